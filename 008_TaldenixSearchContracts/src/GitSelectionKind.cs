@@ -1,0 +1,14 @@
+namespace Taldenix.Search.Contracts;
+
+/// <summary>How a registered Git repository's contents were chosen.</summary>
+public enum GitSelectionKind
+{
+    /// <summary>The current working directory.</summary>
+    CurrentWorkingCopies,
+
+    /// <summary>Only selected retained branches.</summary>
+    SelectedRetainedBranches,
+
+    /// <summary>All retained branches.</summary>
+    AllRetainedBranches,
+}

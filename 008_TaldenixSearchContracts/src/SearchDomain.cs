@@ -1,0 +1,14 @@
+namespace Taldenix.Search.Contracts;
+
+/// <summary>Whether a search covers file renderings or application context.</summary>
+public enum SearchDomain
+{
+    /// <summary>Every matching item across both domains.</summary>
+    All,
+
+    /// <summary>Only files.</summary>
+    Files,
+
+    /// <summary>Application context: messages and memories.</summary>
+    Context,
+}

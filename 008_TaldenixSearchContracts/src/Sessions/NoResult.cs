@@ -1,0 +1,6 @@
+namespace Taldenix.Search.Contracts.Sessions;
+
+/// <summary>
+/// Reply value for session operations that return no data.
+/// </summary>
+public sealed record NoResult;

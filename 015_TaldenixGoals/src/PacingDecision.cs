@@ -1,0 +1,12 @@
+namespace Taldenix.Goals;
+
+/// <summary>
+/// Possible pacing outcomes.
+/// </summary>
+internal enum PacingDecision
+{
+    Nothing,
+    Wait,
+    GoalTurn,
+    CheckIn
+}

@@ -1,0 +1,12 @@
+namespace Taldenix.Tickets;
+
+/// <summary>
+/// Relationships that LinkAsync and UnlinkAsync accept.
+/// </summary>
+public enum TicketLinkType
+{
+    Blocks,
+    Relates,
+    Duplicates,
+    Fixes,
+}

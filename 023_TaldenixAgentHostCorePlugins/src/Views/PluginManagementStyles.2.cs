@@ -1,0 +1,7 @@
+namespace Taldenix.Agent.Host.Core.Plugins.Views;
+
+using Avalonia.Styling;
+
+public sealed partial class PluginManagementStyles : Styles
+{
+}

@@ -1,0 +1,234 @@
+using Taldenix.LocalServices.Contracts;
+using Taldenix.Agent.Host.Core.Inference;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Infrastructure;
+using Taldenix.Agent.Sdk;
+using Taldenix.Search.Contracts.Sessions;
+
+namespace Taldenix.Agent.Plugins.Memory.Sessions;
+
+public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICoreDataStoreOpening, ICoreDataStore, IAsyncDisposable, IDataStoreHolder, ISessionHistoryClearing
+{
+    public async Task<StoredTranscript> ReadTranscriptAsync(
+        ConversationOwner owner,
+        TranscriptPage page,
+        CancellationToken cancellationToken,
+        string? toolFeature = null)
+    {
+        SessionRowCodec.ValidateTranscriptPage(owner, page);
+        var rows = await CallAsync<TranscriptArguments, TranscriptRows>(
+            "sessions.ReadTranscript",
+            new(owner.Id, new(page.AfterSequence, page.BeforeSequence, page.Limit, page.NewestFirst, page.ToolId), toolFeature),
+            cancellationToken).ConfigureAwait(false);
+        // ToDictionary throws on a duplicate id, so a page that returns the same row twice fails
+        // here.
+        var responses = rows.Responses.Select(Row<ModelResponseRow>).ToDictionary(row => row.Id);
+        var messages = rows.Messages.Select(Row<ChatMessageRow>).ToDictionary(row => row.Id);
+        var results = rows.Results.Select(Row<ToolResultRow>).ToDictionary(row => row.Id);
+        var payloads = rows.Payloads.Select(Row<ToolResultPayloadRow>).ToDictionary(row => row.Id);
+        var (humanQuestions, peerQuestions) = QuestionViews(rows.HumanQuestions, rows.PeerQuestions);
+        var entries = new List<StoredTranscriptEntry>();
+        foreach (var node in rows.Nodes.Select(Row<HistoryNodeRow>))
+        {
+            // A node whose response id has no matching row gets a null response instead of
+            // failing, but a response whose message row is missing throws.
+            var response = node.ResponseId is { } responseId && responses.TryGetValue(responseId, out var responseRow)
+                ? SessionRowCodec.ReadResponse(responseRow, messages[responseRow.MessageId], owner)
+                : null;
+            // The same holds for tool results: an unmatched result id yields null, while a missing
+            // payload row throws.
+            var toolResult = node.ToolResultId is { } resultId && results.TryGetValue(resultId, out var resultRow)
+                ? SessionRowCodec.ReadToolResult(resultRow, payloads[resultRow.PayloadId].Payload, owner)
+                : null;
+
+            entries.Add(SessionRowCodec.ReadTranscriptEntry(
+                node,
+                response,
+                toolResult,
+                DescribeHolder(rows.Previews, node.Id),
+                humanQuestions,
+                peerQuestions));
+        }
+
+        // The page's continuation token is passed through unchanged; entries keep the order of the
+        // returned nodes.
+        return new(entries.AsReadOnly(), rows.Next);
+    }
+
+    public async Task<RecordedResponse> RecordResponseAsync(
+        ConversationOwner owner,
+        ResponseExecutionIdentity execution,
+        string text,
+        Guid? responseId,
+        InferencePayload message,
+        IReadOnlyList<PreparedAttachmentPreview> previews,
+        CancellationToken cancellationToken,
+        string? plainText = null)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(execution);
+        ArgumentNullException.ThrowIfNull(text);
+        SessionRowCodec.ValidateId(execution.ExecutionContextId);
+        ArgumentException.ThrowIfNullOrWhiteSpace(execution.ConnectionId);
+        ArgumentException.ThrowIfNullOrWhiteSpace(execution.ProviderId);
+        ArgumentException.ThrowIfNullOrWhiteSpace(execution.ModelId);
+        if (responseId is { } knownResponseId) SessionRowCodec.ValidateId(knownResponseId);
+
+        var bodyText = SessionRowCodec.PayloadText(message);
+        // Copying the content array means later changes to the caller's message cannot alter the
+        // stored body.
+        var body = message with { Content = message.Content.ToArray() };
+        var capturedPreviews = SessionRowCodec.CapturePreviews(previews);
+        var contextResult = await CallAsync<IdArguments, ContextResult>(
+                "sessions.ReadContext",
+                new(execution.ExecutionContextId),
+                cancellationToken)
+            .ConfigureAwait(false);
+        var context = contextResult.Context;
+        // A missing context and a context owned by another conversation both raise the same error,
+        // so the two cases cannot be told apart.
+        if (context is null || context.Context.OwnerId != owner.Id)
+            throw new KeyNotFoundException("The response context does not belong to this conversation.");
+        var configuration = SessionRowCodec.ReadConfiguration(Row<ExecutionContextRow>(context.Context));
+        // Only connection and provider are compared against the stored route; the model id is
+        // checked only for being non-blank.
+        if (configuration.Model.Route.ConnectionId != execution.ConnectionId
+            || configuration.Model.Route.ProviderId != execution.ProviderId)
+            throw new ArgumentException("The response route does not belong to this execution context.", nameof(execution));
+        SessionRowCodec.ValidateKnownIdentity(configuration.LlmSessionId, execution.LlmSessionId);
+        SessionRowCodec.ValidateKnownIdentity(configuration.LlmThreadId, execution.LlmThreadId);
+        var messageRow = new ChatMessageRow
+        {
+            Id = Guid.NewGuid(),
+            Message = bodyText,
+            MessageFormatKind = body.Format.Kind,
+            MessageFormatVersion = body.Format.Version,
+            PlainText = plainText,
+        };
+        var responseRow = new ModelResponseRow
+        {
+            Id = responseId ?? Guid.NewGuid(),
+            OriginId = owner.Id,
+            ExecutionContextId = execution.ExecutionContextId,
+            Execution = System.Text.Json.JsonSerializer.Serialize(execution),
+            MessageId = messageRow.Id,
+        };
+        var node = new HistoryNodeRow
+        {
+            Id = Guid.NewGuid(),
+            Role = "assistant",
+            Text = text,
+            ResponseId = responseRow.Id,
+        };
+        var rows = await CallAsync<RecordResponseArguments, RecordedTurnRows>(
+                "sessions.RecordModelResponse",
+                new(
+                    owner.Id,
+                    Dto(responseRow),
+                    Dto(messageRow),
+                    Dto(node),
+                    HistoryPreviews(capturedPreviews),
+                    HistoryLinks(node.Id, capturedPreviews)),
+                cancellationToken).ConfigureAwait(false);
+
+        // The turn's previews come from the local captured list rather than from the returned
+        // rows, so the result matches exactly what was sent.
+        return new(
+            SessionRowCodec.ReadResponse(Row<ModelResponseRow>(rows.Response), messageRow, owner),
+            SessionRowCodec.ReadTurn(Row<HistoryNodeRow>(rows.Node)) with
+            {
+                Previews = SessionRowCodec.Describe(capturedPreviews),
+            });
+    }
+
+    public async Task<StoredToolProjection> RecordToolProjectionAsync(
+        ToolProjectionDestination destination,
+        ToolResultProjection projection,
+        Guid resultId,
+        CancellationToken cancellationToken)
+    {
+        SessionRowCodec.ValidateToolProjectionWrite(resultId, destination);
+        // Cancellation is checked before encoding, so a cancelled call does no encoding work and
+        // opens no transaction.
+        cancellationToken.ThrowIfCancellationRequested();
+        var (payload, fingerprint) = ToolResultCodec.EncodeProjection(projection);
+        var saved = new ToolProjectionRow
+        {
+            Id = Guid.NewGuid(),
+            ToolResultId = resultId,
+            ExecutionContextId = destination.ExecutionContextId,
+            Destination = System.Text.Json.JsonSerializer.Serialize(destination),
+            Payload = payload,
+            RetryFingerprint = fingerprint,
+        };
+        // Everything inside runs in one transaction, so the read of the result, the context check,
+        // the duplicate check and the write share one consistent view; a failure anywhere discards
+        // the write.
+        return await TransactAsync(async (transaction, transactionCancellation) =>
+        {
+            var resultRead = await transaction.CallAsync<IdArguments, ResultReadRow>(
+                ContractNames.Sessions.ReadToolResult,
+                new(resultId),
+                transactionCancellation).ConfigureAwait(false);
+            var result = Row<ToolResultRow>(resultRead.Row);
+            // The result must come from the same execution context as the destination; a mismatch
+            // is reported as not found, so nothing is revealed about results from other contexts.
+            if (result.ExecutionContextId != destination.ExecutionContextId)
+                throw new KeyNotFoundException("The tool result does not belong to this continuation.");
+            var context = await transaction.CallAsync<IdArguments, ContextResult>(
+                ContractNames.Sessions.ReadContext,
+                new(destination.ContextId),
+                transactionCancellation).ConfigureAwait(false);
+            var current = context.Context ?? throw new KeyNotFoundException("The execution context does not belong to this owner.");
+            // This throws if the context's compaction state has moved on since the caller captured
+            // its configuration and patch, so a projection built against older state is not
+            // stored.
+            SessionRowCodec.ValidateContextCompactionProgress(
+                current.Metadata,
+                destination.ContextConfiguration,
+                destination.BeforeAttemptStatePatch);
+            var existing = await transaction.CallAsync<IdArguments, ToolProjectionRow?>(
+                ContractNames.Sessions.ReadToolProjection,
+                new(resultId),
+                transactionCancellation).ConfigureAwait(false);
+            // A projection already stored for this result is returned as is rather than written
+            // again, so retrying the call after a lost reply yields the stored row. The new
+            // fingerprint goes along with it to be compared against the stored one.
+            if (existing is not null)
+            {
+                return SessionRowCodec.ReadToolProjection(
+                    existing,
+                    result,
+                    destination.ExecutionContextId,
+                    destination.ModelId,
+                    fingerprint,
+                    resultRead.Outcome);
+            }
+            // Only a result that carries an outcome may be projected; the check sits after the
+            // existing-row branch so that a replay of a stored projection is not blocked by it.
+            if (resultRead.Outcome is null)
+                throw new InvalidOperationException("The tool result has no indivisible continuation decision.");
+            await transaction.CallAsync<RecordToolProjectionWithPatchAndReplaySupersessionArguments, RecordToolProjectionWithPatchAndReplaySupersessionResult>(
+                ContractNames.Sessions.RecordToolProjection,
+                new(
+                    Dto(saved),
+                    [.. destination.SupersedeProviderReplayToolResultIds]),
+                transactionCancellation).ConfigureAwait(false);
+            // The row is read back after the write so the caller receives what the store actually
+            // persisted, not the locally built row; a null here means the writer reported success
+            // without a row.
+            var latest = await transaction.CallAsync<IdArguments, ToolProjectionRow?>(
+                ContractNames.Sessions.ReadToolProjection,
+                new(resultId),
+                transactionCancellation).ConfigureAwait(false)
+                ?? throw new InvalidOperationException("The indivisible projection writer did not persist the row.");
+            return SessionRowCodec.ReadToolProjection(
+                latest,
+                result,
+                destination.ExecutionContextId,
+                destination.ModelId,
+                fingerprint,
+                resultRead.Outcome);
+        }, cancellationToken).ConfigureAwait(false);
+    }
+}

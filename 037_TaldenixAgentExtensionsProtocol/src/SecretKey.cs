@@ -1,0 +1,5 @@
+namespace Taldenix.Agent.Extensions.Protocol;
+
+/// <summary>Request naming one secret to read.</summary>
+/// <param name="Key">The secret name.</param>
+public sealed record SecretKey(string Key);

@@ -1,0 +1,69 @@
+using Taldenix.Search.Service.Storage;
+using Microsoft.EntityFrameworkCore;
+using Taldenix.Search.Contracts.Sessions;
+using Taldenix.Search.Service.Control;
+namespace Taldenix.Search.Service.Sessions;
+
+internal sealed partial class TranscriptStore
+{
+    private static async global::System.Threading.Tasks.Task AppendNodeAsync(Call call, SessionRow principal, HistoryNodeRow node)
+    {
+        if (principal.HeadNodeId is Guid headId)
+        {
+            // SingleAsync throws if the head row is missing, so a dangling head id fails the
+            // append.
+            var parent = await call.Set<HistoryNodeRow>().AsNoTracking()
+                .Where(row => row.Id == headId)
+                .Select(row => new { row.Id, row.Position, row.Anchor })
+                .SingleAsync(call.Token).ConfigureAwait(false);
+            node.ParentId = parent.Id;
+            // checked makes an overflowing position throw instead of wrapping to a negative value.
+            node.Position = checked(parent.Position + 1);
+            // Every node whose parent sits at a multiple of 256 anchors to that parent; others
+            // inherit the parent's anchor. Example: parent at position 512 gives anchor = parent
+            // id, parent at 513 passes its own anchor on.
+            node.Anchor = parent.Position % 256 == 0 ? parent.Id : parent.Anchor;
+        }
+        else { node.ParentId = null; node.Position = 0; node.Anchor = null; }
+        node.OriginKind = principal.Kind; node.OriginId = principal.Id;
+        call.Set<HistoryNodeRow>().Add(node);
+        // The head moves to the new node, so the next append attaches after it.
+        principal.HeadNodeId = node.Id;
+        call.IndexChanged = true;
+    }
+
+    public static async global::System.Threading.Tasks.Task<AppendedTurn> AppendAsync(Call call, AppendTurnArguments args)
+    {
+        var principal = await call.OwnerAsync(args.OwnerId, "The display conversation does not exist.").ConfigureAwait(false);
+        var node = RowMap.Entity<HistoryNodeRow>(args.Node);
+        node.ActivitySequence = null; node.Provenance = null;
+        Guid? queued = null;
+        if (args.InputId is Guid inputId)
+        {
+            var input = await call.Set<InputDeliveryRow>().AsNoTracking()
+                .SingleOrDefaultAsync(row => row.Id == inputId && row.OwnerId == args.OwnerId, call.Token).ConfigureAwait(false)
+                ?? throw Fail.NotFound("The input does not belong to this session.");
+            // Only user turns take the queued input's activity sequence; provenance is copied for
+            // every role.
+            if (node.Role == "user") node.ActivitySequence = input.ActivitySequence;
+            node.Provenance = input.Provenance; queued = input.Id;
+        }
+        else if (node.Role == "user") node.ActivitySequence = await NextActivityAsync(call, args.OwnerId).ConfigureAwait(false);
+        if (args.Message is { } message) { call.Set<ChatMessageRow>().Add(RowMap.Entity<ChatMessageRow>(message)); node.MessageId = message.Id; }
+        else node.MessageId = null;
+        await AppendNodeAsync(call, principal, node).ConfigureAwait(false);
+        var previews = global::System.Array.Empty<PreviewDescriptorDto>();
+        if (queued is Guid deliveryId)
+        {
+            previews = (await PendingDescriptorsAsync(call, new RecordId<Guid>(deliveryId)).ConfigureAwait(false)).ToArray();
+            call.Set<HistoryPreviewLinkRow>().AddRange(previews.Select(preview => new HistoryPreviewLinkRow { HistoryNodeId = node.Id, PreviewId = preview.PreviewId }));
+        }
+        // The first save stores the node and preview links before grants are looked up for the
+        // promoted previews.
+        await call.SaveAsync().ConfigureAwait(false);
+        var promoted = new List<Guid>(); promoted.AddRange(previews.Select(preview => preview.PreviewId));
+        var grants = await GrantLinksAsync(call, principal.Id, new RecordIdSet<Guid>(promoted)).ConfigureAwait(false);
+        await call.SaveAsync().ConfigureAwait(false);
+        return new AppendedTurn(RowMap.Dto<HistoryNodeRowDto>(node), previews, RowMap.Dtos<AttachmentGrantRowDto>(grants));
+    }
+}

@@ -1,0 +1,433 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Taldenix.Search.Contracts.Sessions;
+using Taldenix.Search.Service.Storage;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage;
+using Npgsql;
+
+namespace Taldenix.Search.Service.Sessions;
+
+/// <summary>Owns conversation sessions, resumable turns, temporary attachments, and original prompts.</summary>
+internal sealed partial class TranscriptStore {
+    /// <summary>
+    /// Applies a status change only if the caller's revision still matches; a stale revision throws
+    /// rather than overwriting a newer status.
+    /// </summary>
+    private static async Task<LifecycleDto> SetSessionLifecycleAsync(Call call, LifecycleDto args) {
+        SessionRow session = await call.OwnerAsync(args.OwnerId, "The conversation does not exist.").ConfigureAwait(false);
+        if (session.LifecycleRevision != args.Revision) {
+            throw Fail.Concurrency("The session status changed before the write committed.");
+        }
+        // A project stop owner is kept only while a project session is resumable; any other kind
+        // or status clears it.
+        Guid? stoppedOwner = session.Kind == TranscriptKind.Project && args.Status == TranscriptSessionStatuses.Resumable
+            ? args.ProjectStopOwnerId : null;
+        // When neither status nor stop owner changes, nothing is saved and the revision stays the
+        // same, so repeating a call does not bump it.
+        if (session.Status != args.Status || session.ProjectStopOwnerId != stoppedOwner) {
+            session.Status = args.Status;
+            session.ProjectStopOwnerId = stoppedOwner;
+            // checked makes a revision at int.MaxValue throw instead of wrapping to a negative
+            // value that could match an old revision.
+            session.LifecycleRevision = checked(session.LifecycleRevision + 1);
+            await call.SaveAsync().ConfigureAwait(false);
+        }
+        return new LifecycleDto(session.Id, session.Status, session.LifecycleRevision) { ProjectStopOwnerId = session.ProjectStopOwnerId };
+    }
+    /// <summary>
+    /// Replaces the whole resume list. Every id must name an existing session before the old rows
+    /// are deleted, so an unknown id leaves the list unchanged.
+    /// </summary>
+    private static async Task<NoResult> SaveResumeSessionsAsync(Call call, IdsArguments args) {
+        foreach (Guid id in args.Ids.Distinct()) { await call.OwnerAsync(id, "The model conversation was not found.").ConfigureAwait(false); }
+        await call.Row<ResumeSessionRow>().ExecuteDeleteAsync(call.Token).ConfigureAwait(false);
+        List<ResumeSessionRow> rows = [];
+        // Positions come from the original array, not the distinct set, so a repeated id gets one
+        // row per occurrence.
+        for (int i = 0; i < args.Ids.Length; i++) { rows.Add(new ResumeSessionRow { SessionId = args.Ids[i], Position = i }); }
+        await call.Set<ResumeSessionRow>().AddRangeAsync(rows, call.Token).ConfigureAwait(false);
+        await call.SaveAsync().ConfigureAwait(false);
+        return new NoResult();
+    }
+    private static async Task<IdList> ReadResumeSessionsAsync(Call call, NoArguments _) => new(await call.Row<ResumeSessionRow>().OrderBy(row => row.Position).Select(row => row.SessionId).AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false));
+    /// <summary>
+    /// Gives the summary for a session with no usage row. Sessions with unmeasured history report
+    /// Unavailable coverage instead of zero counts, so zero is never shown as a measured total.
+    /// </summary>
+    internal static UsageSummaryRow ZeroSummary(SessionRow session) => session.HasUnmeasuredUsageHistory ? new() { OwnerId = session.Id, Coverage = NodeUsageCoverage.Unavailable, HasUnmeasuredHistory = true } : new() { OwnerId = session.Id, InputTokens = 0, OutputTokens = 0, TotalTokens = 0, KnownInputTokens = 0, KnownOutputTokens = 0, KnownTotalTokens = 0, Coverage = NodeUsageCoverage.Measured };
+    private static async Task<StoredSessionDto[]> StoredAsync(Call call, IReadOnlyList<SessionRow> rows) {
+        Guid[] ids = [.. rows.Select(row => row.Id)];
+        Dictionary<Guid, UsageSummaryRow> usage = await call.Set<UsageSummaryRow>().Where(row => ids.Contains(row.OwnerId)).ToDictionaryAsync(row => row.OwnerId, call.Token).ConfigureAwait(false);
+        return [.. rows.Select(row => { StoredSessionDto d = RowMap.Dto(row); return d with { Summary = RowMap.Dto(usage.GetValueOrDefault(d.Id) is { } value ? UsageStore.WithTurnStatistics(row, value) : ZeroSummary(row)) }; })];
+    }
+    /// <summary>
+    /// Records the results for the tail tool call and, if a follow-up is given, appends it as the
+    /// new tail. Node, tail, revision and Active status are all rechecked because another write may
+    /// have moved the session on.
+    /// </summary>
+    private static async Task<RecordedToolResultRows> RecordToolResultAsync(Call call, RecordToolResultArguments args) {
+        if (args.Rows.Count == 0) { throw Fail.Invalid("No tool results were supplied."); }
+        // The follow-up must belong to the same message as the results.
+        if (args.FollowUp is not null && args.FollowUp.MessageId != args.Rows[0].MessageId) { throw Fail.Invalid("A successor row must follow the recorded tool result."); }
+        NodeRow node = await call.Row<NodeRow>().AsNoTracking().SingleOrDefaultAsync(row => row.Id == args.Id, call.Token).ConfigureAwait(false) ?? throw Fail.NotFound("The tool call was not found.");
+        if (node.Role != TranscriptRole.AssistantToolCall || node.FollowingNodeId is not null) { throw Fail.Concurrency("The tool call is no longer the transcript successor."); }
+        SessionRow? session = await call.Row<SessionRow>().AsNoTracking().SingleOrDefaultAsync(row => row.Id == node.SessionId, call.Token).ConfigureAwait(false);
+        if (session is null || session.TailId != args.Id || session.LifecycleRevision != args.Revision || (session.Status & TranscriptSessionStatuses.Active) == 0) { throw Fail.Concurrency("The session changed before the tool result was recorded."); }
+        // With no follow-up this is the final step: no payload is built and the estimate is 0.
+        bool final = args.FollowUp is null; byte[] data = final ? [] : TranscriptJson.Node(args.FollowUp!); int estimate = final ? 0 : LlmTokenEstimator.Estimate(TranscriptTurns.Estimate(args.FollowUp!));
+        List<ToolResultRow> entities = [];
+        foreach (TranscriptRowDto dto0 in args.Rows) {
+            if (dto0 is not ToolResultRowDto dto) { throw Fail.Invalid("A tool-result command contained a foreign transcript row."); }
+            // Each result must point at this tool call, its message and session, and sit exactly
+            // one level deeper.
+            if (dto.Id != node.Id || dto.MessageId != node.MessageId || dto.SessionId != session.Id || dto.Depth != node.Depth + 1) { throw Fail.Invalid("A tool result does not refer to the active tool call."); }
+            entities.Add((ToolResultRow)RowMap.Entity(dto));
+        }
+        StringBuilder replacementBuilder = new();
+        // Joins the results with blank lines, using a projection's content where one is given for
+        // that index and the raw result otherwise.
+        for (int value = 0; value < args.Rows.Count; value++) {
+            if (value > 0) { replacementBuilder.Append("\n\n"); }
+            replacementBuilder.Append(TranscriptTurns.AccessibleToolOutput(args.Projections?[value]?.Content ?? RowMap.Dto(entities[value]).Result));
+        }
+        // Estimates the tool call's size after its input is replaced by a placeholder and its
+        // logical content by the joined results.
+        int replacementEstimate = LlmTokenEstimator.Estimate(Wire.Text(TranscriptToolResult.ReplaceLogicalContent(
+            Wire.Text(RowMap.Bytes(node.PayloadZstd, "llm")), "[Tool input removed after its opaque result was recorded; inspect the opaque result as needed.]",
+            TranscriptToolResult.Invocation(RowMap.Bytes(node.PayloadJson, "tool.input")),
+            replacementBuilder.ToString())));
+        // In Augment mode the estimate must stay below 95% of the limit (estimate*20 > limit*19),
+        // with longs to avoid overflow. For example, with a limit of 1000, an estimate of 951 is
+        // rejected and 950 passes.
+        if (session.MemoryMode == SessionModes.Augment && (replacementEstimate > args.Mechanics.UnidentifiedRowTokenLimit || replacementEstimate * 20L > (long)args.Mechanics.UnidentifiedRowTokenLimit * 19L)) {
+            throw Fail.InputTooLarge(TranscriptTurns.Failure("The tool result plus summary is too large. Try a local model with a larger context window."));
+        }
+        foreach (ToolResultRow dto in entities) { await call.Set<ToolResultRow>().AddAsync(dto, call.Token).ConfigureAwait(false); }
+        // Clearing the flag marks the tool call for re-indexing now that results are attached.
+        node.SearchIndexed = false;
+        if (args.FollowUp is not null) { await call.Set<NodeRow>().AddAsync(new() { Id = args.FollowUp.Id, MessageId = args.FollowUp.MessageId, SessionId = args.FollowUp.SessionId, PayloadZstd = data, TruncatedStorageBytes = estimate, TokenEstimate = estimate, Role = args.FollowUp.Role, PayloadContentType = args.FollowUp.PayloadContentType, TurnId = args.FollowUp.TurnId, UsageCoverage = args.FollowUp.UsageCoverage, CreatedUtc = args.FollowUp.CreatedUtc, Depth = node.Depth + 1, TruncatedCount = 0, ActiveOrder = 0, SearchIndexed = false }, call.Token).ConfigureAwait(false); }
+        if (!final) {
+            // The tail must be saved before media reconciliation, which works from the follow-up
+            // node.
+            session.TailId = args.FollowUp!.Id; await call.SaveAsync().ConfigureAwait(false);
+            await TranscriptStore.PromptMediaReconcileAsync(call, new PromptMediaReconcileArguments(session.Id, args.FollowUp.Id, []), session.MemoryMode).ConfigureAwait(false);
+        }
+        // The outbox step is consumed only after all checks passed. The save that follows persists
+        // it together with the rows.
+        args.Outbox.Dequeue();
+        await call.SaveAsync().ConfigureAwait(false);
+        // The next loop state follows what remains in the outbox after the dequeue.
+        State state = args.Outbox.Current switch {
+            TranscriptLoopRequest.Completion => new State(TranscriptRequest.Assistant, session.Id, TranscriptTurns.MessageId(args.FollowUp)),
+            TranscriptLoopRequest.ChildToolContinuation => new State(TranscriptRequest.ChildToolAssistant, session.Id, TranscriptTurns.MessageId(args.FollowUp), args.Outbox.ChildTurn),
+            _ => new State(TranscriptRequest.Finished),
+        };
+        return new RecordedToolResultRows(entities, final ? null : args.FollowUp!, args.Outbox.ToCheckpoint(), state, final);
+    }
+    private static async Task<ToolResultRows> ReadToolResultsAsync(Call call, ToolResultsArguments args) {
+        List<ToolResultRow> rows = await call.Set<ToolResultRow>().Where(row => row.NodeId == args.NodeId).OrderBy(row => row.Position).AsNoTracking().ToListAsync(call.Token).ConfigureAwait(false);
+        return new(rows, await PayloadsAsync(call, rows).ConfigureAwait(false));
+    }
+    private static async Task<ToolResultPayloadRowDto[]> PayloadsAsync(Call call, IEnumerable<ToolResultRow> results) {
+        // Byte totals are keyed by result id. A result with no stored media gets 0 from
+        // GetValueOrDefault.
+        IReadOnlyDictionary<Guid, long> totals = await ToolResultMediaPayloads.TotalsAsync(call.Data.Database, results.Select(row => row.Id).Distinct(), call.Token).ConfigureAwait(false);
+        return [.. results.Select(row => ToolResultChunk.Payload(row) with { PayloadBytes = totals.GetValueOrDefault(row.Id), PayloadChunks = ToolResultChunk.Chunks(row.PayloadZstdChunks, row.PayloadZstdChunkBytes), ContentType = ToolResultChunk.ContentType(row.PayloadContentType) })];
+    }
+    private static async Task<ToolResultIdList> ReadToolResultIdsAsync(Call call, OwnerArguments args) => new(await call.Row<ToolResultRow>().Include(row => row.Node).Where(row => row.Node!.SessionId == args.OwnerId).OrderBy(row => row.Position).Select(row => row.Id).AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false));
+    private static async Task<ToolResultRows> ReadToolResultAsync(Call call, ToolResultArguments args) {
+        ToolResultRow row = await call.Row<ToolResultRow>().Include(row => row.Node).AsNoTracking().SingleOrDefaultAsync(row => row.Id == args.Id && row.Node!.SessionId == args.OwnerId, call.Token).ConfigureAwait(false) ?? throw Fail.NotFound("The requested tool result was not found.");
+        return new([row], await PayloadsAsync(call, [row]).ConfigureAwait(false));
+    }
+    /// <summary>
+    /// Get-or-create keyed by result, instruction and value kind, so a repeated request returns the
+    /// stored projection and keeps its earlier provider and model.
+    /// </summary>
+    private static async Task<ToolProjectionRowDto> RecordToolProjectionAsync(Call call, RecordProjectionArguments args) {
+        ToolResultRow result = await call.Row<ToolResultRow>().Include(row => row.Node).AsNoTracking().SingleOrDefaultAsync(row => row.Id == args.ResultId && row.NodeId == args.NodeId, call.Token).ConfigureAwait(false) ?? throw Fail.NotFound("The tool result was not found.");
+        SessionRow session = await call.OwnerAsync(args.OwnerId, "The session was not found.").ConfigureAwait(false);
+        ToolProjectionRow? row = await call.Row<ToolProjectionRow>().SingleOrDefaultAsync(row => row.ResultId == args.ResultId && row.Instruction == args.Instruction && row.ValueKind == args.Payload.ValueKind, call.Token).ConfigureAwait(false);
+        if (row is null) {
+            int estimate = args.Payload.Value is { } value ? LlmTokenEstimator.Estimate(RowMap.AccessibleText(value.ValueKind, RowMap.Bytes(value))) : 0;
+            await call.Set<ToolProjectionRow>().AddAsync(row = new() { ToolResultId = result.Id, ToolResultNodeId = result.NodeId, ResultId = result.ResultId, SessionId = session.Id, Content = args.Payload.Value?.Value.ToArray() ?? [], TruncatedContent = args.Payload.TruncatedValue?.ToArray() ?? [], Instruction = args.Instruction, Provider = args.Provider, ModelId = args.Model, OutputTokenLimit = args.Limit, ValueKind = args.Payload.ValueKind, TokenEstimate = estimate, TruncatedTokenEstimate = args.Payload.TruncatedValue is { } truncated ? LlmTokenEstimator.Estimate(RowMap.AccessibleText(args.Payload.ValueKind, truncated.ToArray())) : 0, ContentType = args.Payload.Value?.ContentType ?? Taldenix.Search.Service.Sessions.ContentType.Markdown, TruncatedContentType = args.Payload.TruncatedValue?.ContentType ?? MediaType.Missing, CreatedUtc = DateTimeOffset.UtcNow }, call.Token).ConfigureAwait(false);
+            await call.SaveAsync().ConfigureAwait(false);
+        }
+        return RowMap.Dto(row);
+    }
+    private static async Task<ProjectionList> ReadToolProjectionsAsync(Call call, IdArguments args) => new((await call.Row<ToolProjectionRow>().Include(row => row.Result!.Node).Where(row => row.ResultId == args.Id).OrderBy(row => row.Id).AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false)).Select(RowMap.Dto).ToArray());
+    private static async Task<ProjectionList> ReadToolProjectionsOfResultsAsync(Call call, IdsArguments args) => new((await call.Row<ToolProjectionRow>().Include(row => row.Result!.Node).Where(row => row.SessionId == args.OwnerId && args.Ids.Contains(row.ResultId)).OrderBy(row => row.ResultPosition).ThenBy(row => row.Id).AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false)).Select(RowMap.Dto).ToArray());
+    private static async Task<NoResult> SavePromptOriginalsAsync(Call call, SaveOriginalsArguments args) {
+        // While private storage is prepared, originals cannot be saved until this account's import
+        // mapping is confirmed.
+        if (call.Store.contexts.IsPrivatePrepared && call.Store.ImportIs(call.Account) != true) { throw Fail.Unavailable("Imported prompt originals must be mapped before communication privacy can be saved."); }
+        SessionRow session = await call.OwnerAsync(args.OwnerId, "The session message was not found.").ConfigureAwait(false);
+        PromptDiscoveryRow? discovery = await call.Row<PromptDiscoveryRow>().SingleOrDefaultAsync(row => row.RootId == args.Id, call.Token).ConfigureAwait(false);
+        // A prompt that roots a discovery turn is handled on its own path: its transient branch is
+        // spliced into the session and the method returns.
+        if (discovery is not null && Wire.TurnId(args.Id) == discovery.Turn) {
+            if (session.Kind != TranscriptKind.MemoryDiscovery || !((Hashtable)Wire.Compact(JsonSerializer.Deserialize(RowMap.Bytes(session.ModelSettings), JsonContext.Default.JsonElement))[discovery.Child]!)[discovery.OwnerId]!.Equals(args.OwnerId)) { throw Fail.Conflict("The project-discovery prompt and its model conversation do not correspond."); }
+            NodeRow session_node = await call.Row<NodeRow>().SingleAsync(node => node.Id == session.TailId, call.Token).ConfigureAwait(false);
+            NodeRow transient = await call.Owner(discovery.TransientOwnerId, "The transient project-discovery owner was not found.").ConfigureAwait(false);
+            await call.Row<MemoryContextPromptRow>().Where(row => row.SessionId == session.Id && !row.SourceIsFile && row.SourceNodeId == discovery.RootId).ExecuteDeleteAsync(call.Token).ConfigureAwait(false);
+            List<NodeRow> branch = [];
+            // Walks back from the transient tail and stops after the first User node, which is
+            // included.
+            for (Guid? id = transient.TailId; id is { } value; ) { NodeRow row = await call.Row<NodeRow>().SingleAsync(node => node.Id == value, call.Token).ConfigureAwait(false); branch.Add(row); if (row.Kind != NodeKind.User) { id = row.PreviousNodeId; } else { break; } }
+            branch.Reverse();
+            // The first user node of the branch is skipped, and the remaining user prompts must
+            // equal the supplied originals in order.
+            if (!args.Originals.SequenceEqual(branch.Where(node => node.Kind == NodeKind.User).Skip(1).Select(App.NodeDto))) { throw Fail.Conflict("The project-discovery originals do not match its model branch."); }
+            int tail = branch.LastOrDefault() is { } replacementTail && await call.Row<OutputIndexRow>().AnyAsync(row => row.NodeId == replacementTail.Id, call.Token).ConfigureAwait(false) ? await call.Row<OutputIndexRow>().SumAsync(row => row.ResponseEstimatedTokens, call.Token).ConfigureAwait(false) : LlmTokenEstimator.Estimate(discovery.Content);
+            discovery.Content = [];
+            discovery.ResponseEstimatedTokens = tail;
+            await call.Set<NodeRow>().AddRangeAsync(branch, call.Token).ConfigureAwait(false);
+            // An inactive session whose tail has no successor takes the transient branch as its
+            // new tail. Otherwise the branch is inserted before the existing successor.
+            if ((session.Status & TranscriptSessionStatuses.Active) == 0 && session_node.NextNodeId is null) {
+                session.NextMessageId = transient.Id; session.TailId = transient.TailId; session.ForkId = discovery.ForkId;
+                session_node.NextNodeId = transient.Id; session.ContextTokenEstimate = transient.ContextTokenEstimate; session.PendingCompactionId = null; session.PendingCompactionThroughManualNameTokens = false; session.PromptEpoch++;
+            } else {
+                NodeRow? next = await call.Row<NodeRow>().SingleOrDefaultAsync(node => node.Id == session_node.NextNodeId, call.Token).ConfigureAwait(false);
+                if (next is null) { throw Fail.Concurrency("The transient summary successor changed while saving its visible prompt."); }
+                session.PromptEpoch++;
+                // The branch is relinked only if it is not already linked in, so repeating the
+                // save does not splice it twice.
+                if (session_node.NextNodeId != transient.Id) {
+                    transient.NextNodeId = next.Id; next.PreviousNodeId = transient.Id; session_node.NextNodeId = transient.Id;
+                    await call.Row<OutputIndexRow>().Where(row => row.NodeId == discovery.RootId).ExecuteDeleteAsync(call.Token).ConfigureAwait(false);
+                }
+            }
+            discovery.CreatedUtc = DateTimeOffset.UtcNow;
+            await call.SaveAsync().ConfigureAwait(false);
+            await TranscriptStore.PromptMediaReconcileAsync(call, new PromptMediaReconcileArguments(session.Id, discovery.RootId, []), session.MemoryMode).ConfigureAwait(false);
+            return new NoResult();
+        }
+        NodeRow? node = await call.Node(args.Id, args.OwnerId, session.Id);
+        if (node is null || (node.Role != TranscriptRole.User && node.Role != TranscriptRole.Queued)) { throw Fail.Conflict("The visible prompt and its model message do not correspond."); }
+        // When no file-less context prompt comes from this node, the supplied originals must match
+        // every user prompt on the tail's chain, oldest first.
+        if (session.TailId != null && !await call.Set<MemoryContextPromptRow>().AnyAsync(row => row.SessionId == session.Id && !row.SourceIsFile && row.SourceNodeId == args.Id, call.Token).ConfigureAwait(false)) {
+            List<NodeRow> branch = [];
+            for (Guid? id = session.TailId; id is { } value;) { NodeRow row = await call.Row<NodeRow>().AsNoTracking().SingleAsync(row => row.Id == value, call.Token).ConfigureAwait(false); branch.Add(row); id = row.PreviousNodeId; }
+            branch.Reverse();
+            List<NodeDto> user = [.. branch.Where(node => node.Role == TranscriptRole.User).Select(App.NodeDto)];
+            if (!args.Originals.SequenceEqual(user)) { throw Fail.Conflict("The visible prompts do not match the stored model history."); }
+        }
+        // Existing originals and context prompts for the node are deleted before the new set is
+        // added, so the call replaces rather than appends.
+        await call.Row<NodeOriginalRow>().Where(row => row.NodeId == args.Id).ExecuteDeleteAsync(call.Token).ConfigureAwait(false);
+        await call.Row<ContextPromptRow>().Where(row => row.NodeId == args.Id).ExecuteDeleteAsync(call.Token).ConfigureAwait(false);
+        await call.Set<NodeOriginalRow>().AddRangeAsync(args.Originals.Select(part => new NodeOriginalRow { NodeId = args.Id, Position = part.Pos, OriginalWidth = part.Orig.Width, OriginalHeight = part.Orig.Height, PreviewWidth = part.Prev.Width, PreviewHeight = part.Prev.Height, OriginalPng = part.Orig.Data, PreviewPng = part.Prev.Data }), call.Token).ConfigureAwait(false);
+        session.Revision = checked(session.Revision + 1);
+        await call.SaveAsync().ConfigureAwait(false);
+        await TranscriptStore.PromptMediaReconcileAsync(call, new PromptMediaReconcileArguments(session.Id, args.Id, []), session.MemoryMode).ConfigureAwait(false);
+        return new();
+    }
+    private static async Task<IdList> ReadPromptOriginalUnitsAsync(Call call, OwnerIdsArguments args) => new(await call.Row<NodeOriginalRow>().Where(row => args.Ids.Contains(row.NodeId) && row.Node!.SessionId == args.OwnerId).OrderBy(row => row.NodeId).ThenBy(row => row.Position).Select(row => row.NodeId).Distinct().AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false));
+    private static async Task<OriginalList> ReadPromptOriginalsAsync(Call call, OwnerIdsArguments args) => new(await call.Row<NodeOriginalRow>().Where(row => args.Ids.Contains(row.NodeId) && row.Node!.SessionId == args.OwnerId).OrderBy(row => row.NodeId).ThenBy(row => row.Position).Select(row => new PromptOriginalDto(row.NodeId, new NodeOriginalDto(row.Position, new MediaDto(row.OriginalWidth, row.OriginalHeight, row.OriginalPng), new MediaDto(row.PreviewWidth, row.PreviewHeight, row.PreviewPng)))).AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false));
+    private static async Task<IdList> ReadContextMediaSourcesAsync(Call call, IdsArguments args) {
+        return new(await call.Set<ContextMediaRow>().Where(row => args.Ids.Contains(row.Sha) && row.Session!.Kind == TranscriptKind.Game && row.Session.Nodes.Any(node => node.Kind != NodeKind.ExportNode)).Select(row => row.SourceId).Distinct().AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false));
+    }
+    private static async Task<MediaList> ReadContextMediaAsync(Call call, IdsArguments args) {
+        // Only rows in game sessions that have at least one non-export node count; ordering by
+        // source keeps results aligned with parameter order.
+        List<ContextMediaRow> rows = await call.Set<ContextMediaRow>().Where(row => args.Ids.Contains(row.Sha) && row.Session!.Kind == TranscriptKind.Game && row.Session.Nodes.Any(node => node.Kind != NodeKind.ExportNode)).OrderBy(row => row.SourceId).AsNoTracking().ToListAsync(call.Token).ConfigureAwait(false);
+        DbConnection conn = call.Data.Database.GetDbConnection(); DbCommand cmd = conn.CreateCommand();
+        try {
+            // An empty match returns early, before any transaction is needed.
+            if (rows.Count == 0) { return new(Array.Empty<byte[]>()); }
+            cmd.Transaction = (NpgsqlTransaction)call.Data.Database.CurrentTransaction!.GetDbTransaction();
+            StringBuilder sql = new();
+            // Builds one SELECT per row joined by UNION ALL, with one positional parameter each.
+            // For example, two rows give "SELECT $1 union all SELECT $2".
+            for (int i = 0; i < rows.Count; i++) { _ = sql.Append(i == 0 ? "SELECT " : " union all SELECT ").Append('$').Append(i + 1); }
+            cmd.CommandText = sql.ToString();
+            foreach (ContextMediaRow row in rows) { cmd.Parameters.Add(new NpgsqlParameter { Value = row.SourceOid }); }
+            List<String> paths = [];
+            await cmd.PrepareAsync(call.Token).ConfigureAwait(false);
+            NpgsqlDataReader reader = await ((NpgsqlCommand)cmd).ExecuteReaderAsync(call.Token).ConfigureAwait(false);
+            try {
+            while (await reader.ReadAsync(call.Token).ConfigureAwait(false)) {
+                if (reader.IsDBNull(0)) { throw Fail.NotFound("A stored context-image body was not found."); }
+                paths.Add(reader.GetString(0));
+            }
+            } finally { await reader.DisposeAsync().ConfigureAwait(false); }
+            // Each row needs exactly one readable path; a null or a missing row fails the whole
+            // read.
+            if (paths.Count != rows.Count) { throw Fail.NotFound("A stored context-image body was not found."); }
+            // Each file is read under a lease on its key, so a concurrent cache change cannot race
+            // the read.
+            return new(await Task.WhenAll(paths.Select(async source => { ArtifactCache cache = await call.Store.contexts.OpenCacheAsync().ConfigureAwait(false); await using KeyGate.Lease lease = await cache.Source.AcquireAsync(FileStatics.Key(source), call.Token).ConfigureAwait(false); return await File.ReadAllBytesAsync(source, call.Token).ConfigureAwait(false); })).ConfigureAwait(false));
+        } finally { await cmd.DisposeAsync().ConfigureAwait(false); }
+    }
+
+    /// <summary>
+    /// Ends any earlier import on this connection without committing, then holds a new write
+    /// transaction for this import. If it cannot start, the context is disposed.
+    /// </summary>
+    private static async Task<byte[]> ImportBeginAsync(TranscriptStore store, string operation, Guid connection, ReadOnlyMemory<byte> body, CancellationToken token) {
+        SessionRequest<ImportBeginArguments> request = SessionWire.Read<SessionRequest<ImportBeginArguments>>(body); await store.EndImportAsync(connection, false).ConfigureAwait(false);
+        MemoryDbContext data = store.contexts.CreateDbContext();
+        HeldTransaction import;
+        try {
+            WriteTransaction transaction = await BeginWriteAsync(data, token).ConfigureAwait(false);
+            import = new HeldTransaction(connection, data, transaction);
+        } catch {
+            await data.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+        Guid id = Guid.NewGuid();
+        store.held[id] = import;
+        store.imports[connection] = id;
+        return await store.ImportStepAsync(connection, request.AccountKey, true, false, token, async call => {
+            // Deferring constraints lets rows be deleted and later reinserted in any order within
+            // the held transaction.
+            await call.Data.Database.ExecuteSqlRawAsync("SET CONSTRAINTS ALL DEFERRED", token).ConfigureAwait(false);
+            Guid[] sessions = (await call.Sessions.Select(row => row.Id).ToListAsync(call.Token).ConfigureAwait(false)).ToArray();
+            await DeleteSetAsync(call, sessions).ConfigureAwait(false);
+            await call.Projects.ExecuteDeleteAsync(call.Token).ConfigureAwait(false);
+            StoreIdentityRow identity = await call.Set<StoreIdentityRow>().SingleAsync(call.Token).ConfigureAwait(false);
+            // Storing the operation id lets later row batches prove they belong to this import.
+            identity.ImportOperationId = request.Arguments.OperationId;
+            if (request.Arguments.AttachmentsFolder != null) { identity.AttachmentsFolder = request.Arguments.AttachmentsFolder; }
+            await call.SaveAsync().ConfigureAwait(false);
+        }).ConfigureAwait(false);
+    }
+
+    private static async Task<byte[]> ImportRowsAsync(TranscriptStore store, string operation, Guid connection, ReadOnlyMemory<byte> body, CancellationToken token) {
+        SessionRequest<ImportRowsArguments> request = SessionWire.Read<SessionRequest<ImportRowsArguments>>(body);
+        return await store.ImportStepAsync(connection, request.AccountKey, false, false, token, call => ImportBatchAsync(call, request.Arguments)).ConfigureAwait(false);
+    }
+
+    private static async Task ImportBatchAsync(Call call, ImportRowsArguments args) {
+        MemoryDbContext data = call.Data;
+        Guid? importId = (await data.Set<StoreIdentityRow>().AsNoTracking().SingleAsync(call.Token).ConfigureAwait(false)).ImportOperationId;
+        // Rejects batches from another or an ended import.
+        if (importId != args.OperationId) { throw Fail.Invalid("The session import is not in progress."); }
+        DbConnection connection = data.Database.GetDbConnection();
+        DbTransaction transaction = data.Database.CurrentTransaction!.GetDbTransaction();
+        foreach (IGrouping<Type, TranscriptRowDto> rows in args.Rows.GroupBy(dto => dto.GetType())) {
+            IEntityType entity = data.Model.FindEntityType(rows.Key)!;
+            StoreObjectIdentifier table = StoreObjectIdentifier.Table(entity.GetTableName()!, entity.GetSchema());
+            IProperty[] columns = [.. entity.GetProperties()];
+            bool history = rows.Key == typeof(HistoryNodeRow);
+            // While private storage is prepared, history nodes and preview links need derived
+            // queue rows, and the full-import setting is switched on around their insert.
+            bool derive = call.Store.contexts.IsPrivatePrepared && (history || rows.Key == typeof(HistoryPreviewLinkRow));
+            if (derive) { await SetFullImportAsync(connection, transaction, true, call.Token).ConfigureAwait(false); }
+            DbCommand insert = connection.CreateCommand();
+            try {
+                insert.Transaction = transaction;
+                // Inserts directly through one prepared command with positional parameters p0..pN
+                // per mapped column, bypassing change tracking. The table name has its quotes
+                // doubled.
+                insert.CommandText = $"INSERT INTO \"{table.Name.Replace("\"", "\"\"")}\" ({string.Join(",", columns.Select(property => property.GetColumnName(table)))}) VALUES ({string.Join(",", columns.Select((_, value) => "p" + value.ToString(CultureInfo.InvariantCulture)))});";
+                for (int value = 0; value < columns.Length; value++) { insert.Parameters.Add(columns[value].GetRelationalTypeMapping().CreateParameter(insert, "p" + value.ToString(CultureInfo.InvariantCulture), null, columns[value].IsNullable)); }
+                await insert.PrepareAsync(call.Token).ConfigureAwait(false);
+                List<Guid>? nodes = derive ? [] : null; List<int>? positions = derive && !history ? [] : null;
+                foreach (TranscriptRowDto dto0 in rows) {
+                    // Imported sessions and projects are stamped with the importing account,
+                    // whatever account the batch carried.
+                    TranscriptRowDto dto = dto0 is SessionRowDto session ? session with { AccountKey = call.Account } : dto0 is ProjectRowDto project ? project with { AccountKey = call.Account } : dto0;
+                    object value = RowMap.Entity(dto);
+                    for (int ordinal = 0; ordinal < columns.Length; ordinal++) {
+                        object? model = columns[ordinal].PropertyInfo!.GetValue(value);
+                        // Values go through the column's provider converter when one exists, and
+                        // null becomes DBNull.
+                        insert.Parameters[ordinal].Value = columns[ordinal].GetRelationalTypeMapping().Converter is { } converter ? converter.ConvertToProvider(model) ?? DBNull.Value : model ?? DBNull.Value;
+                    }
+                    await insert.ExecuteNonQueryAsync(call.Token).ConfigureAwait(false);
+                    if (derive) { nodes!.Add((Guid)value.GetType().GetProperty(history ? "Id" : "NodeId")!.GetValue(value)!); positions?.Add((int)value.GetType().GetProperty("Position")!.GetValue(value)!); }
+                }
+                if (derive) { await DeriveImportedGroupAsync(insert, history, nodes!, positions, call.Token).ConfigureAwait(false); await SetFullImportAsync(connection, transaction, false, call.Token).ConfigureAwait(false); }
+            } finally { await insert.DisposeAsync(); }
+        }
+    }
+
+    private static async Task SetFullImportAsync(DbConnection connection, DbTransaction transaction, bool on, CancellationToken token) {
+        DbCommand command = connection.CreateCommand();
+        try {
+            command.Transaction = transaction;
+            // The true argument makes set_config local to the current transaction, so the setting
+            // ends with it.
+            command.CommandText = on ? "SELECT set_config('taldenix.full_import', 'on', true);" : "SELECT set_config('taldenix.full_import', 'off', true);";
+            await command.ExecuteScalarAsync(token).ConfigureAwait(false);
+        } finally { await command.DisposeAsync(); }
+    }
+
+    private static async Task DeriveImportedGroupAsync(DbCommand inserted, bool history, List<Guid> nodes, List<int>? positions, CancellationToken token) {
+        DbCommand command = inserted.Connection!.CreateCommand();
+        try {
+            command.Transaction = inserted.Transaction;
+            // History nodes of the listed roles are queued for indexing. Preview links are queued
+            // as attachments, and an existing (nodeid, position) pair is skipped. Ordinality keeps
+            // the import order.
+            command.CommandText = history
+                ? "INSERT INTO index_items(Kind,MessageId,SourceId,State) SELECT 0,n.Id,(SELECT TranscriptSourceId FROM store_identity),0 FROM unnest(@nodes) WITH ORDINALITY AS i(NodeId,Ordinal) JOIN history_nodes n ON n.Id=i.NodeId WHERE n.Role IN ('user','assistant','tool','tool-call') ORDER BY i.Ordinal;"
+                : "INSERT INTO attachment_queue(NodeId,Position) SELECT i.NodeId,i.Position FROM unnest(@nodes,@positions) WITH ORDINALITY AS i(NodeId,Position,Ordinal) ORDER BY i.Ordinal ON CONFLICT (nodeid,position) DO NOTHING;";
+            Parameter(command, "nodes", nodes.ToArray());
+            if (positions != null) { Parameter(command, "positions", positions.ToArray()); }
+            await command.ExecuteNonQueryAsync(token).ConfigureAwait(false);
+        } finally { await command.DisposeAsync(); }
+    }
+
+    private static async Task<byte[]> ImportCompleteAsync(TranscriptStore store, string operation, Guid connection, ReadOnlyMemory<byte> body, CancellationToken token) {
+        SessionRequest<ImportCompleteArguments> request = SessionWire.Read<SessionRequest<ImportCompleteArguments>>(body);
+        return await store.ImportStepAsync(connection, request.AccountKey, false, true, token, async call => {
+            foreach (SessionRowDto dto in request.Arguments.Sessions) {
+                if (!dto.HasModel) { continue; }
+                ModelNames names = await call.Store.BoundModelsAsync(call.Data, (byte)(dto.ModelSettings.Speech != null ? 2 : dto.ModelSettings.Image != null ? 1 : 0), dto.ModelSettings.Text, dto.ModelSettings.Embedding, dto.ModelSettings.Image, dto.ModelSettings.Speech).ConfigureAwait(false);
+                await ModelSettingsState.RefreshAsync(data: call.Data, session: dto.Id, settings: dto.ModelSettings, importId: call.Store.ImportId(), text: names.Text, embedding: names.Embedding, image: names.Image, speech: names.Speech, token: call.Token).ConfigureAwait(false);
+            }
+        }).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Runs one import step under the import's gate. A failure or the complete step ends the
+    /// import, and only a successful complete step commits.
+    /// </summary>
+    private async Task<byte[]> ImportStepAsync(Guid connection, string account, bool begin, bool complete, CancellationToken token, Func<Call, Task> step) {
+        if (!imports.TryGetValue(connection, out Guid id) || !held.TryGetValue(id, out HeldTransaction? import)) {
+            return Reply<NoResult>(null, new SessionError(SessionErrorKind.NotFound, "The session import is not in progress."));
+        }
+        bool end = false; bool commit = false;
+        await import.Gate.WaitAsync(token).ConfigureAwait(false);
+        byte[] reply;
+        try {
+            import.Data.ChangeTracker.Clear();
+            Call call = new(import.Data, account, this, connection, token) { Writing = true, DeriveImportDeleteIndexes = begin && contexts.IsPrivatePrepared };
+            try { await step(call).ConfigureAwait(false); reply = Reply(new NoResult(), null); end = commit = complete; }
+            catch (SessionFailure failure) { reply = Reply<NoResult>(null, failure.Error); end = true; }
+            catch { end = true; throw; }
+        } finally {
+            import.Gate.Release();
+            // The import is ended after the gate is released, because EndImportAsync waits on the
+            // same gate.
+            if (end) { await EndImportAsync(connection, commit).ConfigureAwait(false); }
+        }
+        // The indexing callback runs only after a committed completion.
+        if (complete && end) { Indexed?.Invoke(); }
+        return reply;
+    }
+
+    private async Task EndImportAsync(Guid connection, bool commit) {
+        if (!imports.TryRemove(connection, out Guid id) || !held.TryRemove(id, out HeldTransaction? import)) { return; }
+        // Waits for any running step to finish before the transaction is disposed. Removing both
+        // map entries first keeps new steps out.
+        await import.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        await import.DisposeAsync(commit).ConfigureAwait(false);
+    }
+}

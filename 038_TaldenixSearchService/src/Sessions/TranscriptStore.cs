@@ -1,0 +1,690 @@
+namespace Taldenix.Search.Service.Sessions;
+
+using System.Collections.Concurrent;
+using System.Data.Common;
+using System.Globalization;
+using Taldenix.Search.Contracts.Sessions;
+using Taldenix.Search.Service.Storage;
+using Microsoft.EntityFrameworkCore;
+
+internal sealed partial class TranscriptStore
+{
+    private const int MaxDepth = 256;
+    private const int ReplacementPrepared = 0;
+
+    /// <summary>
+    /// Walks from the requested delta toward the root, narrowing the live window at each step. Lo
+    /// is the lowest index still needed and Hi is the end of what this delta may supply. Each
+    /// parent can only contribute indexes below the child's Lo, so Hi becomes LEAST(EntryCount,
+    /// child Lo) and Lo becomes LEAST(KeptEntries, child Lo). The walk stops once Lo reaches 0.
+    /// Example: a child with KeptEntries 3 and EntryCount 5 supplies 3..4; its parent with
+    /// KeptEntries 0 and EntryCount 4 then supplies 0..2, not 0..3.
+    /// </summary>
+    private const string ChainPrefix = """
+WITH RECURSIVE chain(Id, ParentDeltaId, Lo, Hi) AS (
+    SELECT Id, ParentDeltaId, KeptEntries, EntryCount FROM context_deltas WHERE Id = @id
+    UNION ALL
+    SELECT p.Id, p.ParentDeltaId, LEAST(p.KeptEntries, c.Lo), LEAST(p.EntryCount, c.Lo)
+    FROM context_deltas p JOIN chain c ON p.Id = c.ParentDeltaId
+    WHERE c.Lo > 0)
+
+""";
+
+    /// <summary>
+    /// Each index is taken from exactly one chain member, because the [Lo, Hi) windows do not
+    /// overlap. The result is ordered by index so that RequireContiguous can check it position by
+    /// position.
+    /// </summary>
+    private const string ChainSuffix = """
+FROM chain c JOIN context_delta_entries e
+  ON e.DeltaId = c.Id AND e."index" >= c.Lo AND e."index" < c.Hi
+ORDER BY e."index";
+""";
+
+    /// <summary>
+    /// The data and hash reads share one chain walk and differ only in the selected column, so both
+    /// see the same rows for the same delta.
+    /// </summary>
+    private const string ChainDataQuery = ChainPrefix + "SELECT e.\"index\", e.Data\n" + ChainSuffix;
+    private const string ChainHashQuery = ChainPrefix + "SELECT e.\"index\", e.Hash\n" + ChainSuffix;
+
+    /// <summary>
+    /// Expands the given delta ids to all their ancestors. UNION rather than UNION ALL keeps shared
+    /// ancestors from repeating. Ordering by Depth descending puts children before their parents,
+    /// which lets a release pass drop the deepest deltas first.
+    /// </summary>
+    private const string AncestorsQuery = """
+WITH RECURSIVE candidates(Id) AS (
+    SELECT unnest(@ids)
+    UNION
+    SELECT d.ParentDeltaId FROM context_deltas d JOIN candidates c ON d.Id = c.Id WHERE d.ParentDeltaId IS NOT NULL)
+SELECT d.Id FROM context_deltas d JOIN candidates c ON d.Id = c.Id ORDER BY d.Depth DESC;
+""";
+
+    /// <summary>
+    /// A delta's entries and its row are removed only while nothing refers to it: no checkpoint,
+    /// native checkpoint, fork boundary or child delta. The entries are deleted before the delta
+    /// row, and both deletes use the same guard, so a delta that is still referenced keeps all of
+    /// its entries.
+    /// </summary>
+    private const string ReleaseStatement = """
+DELETE FROM context_delta_entries WHERE DeltaId = @id AND NOT EXISTS (SELECT 1 FROM context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM fork_boundaries WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM context_deltas WHERE ParentDeltaId = @id);
+DELETE FROM context_deltas WHERE Id = @id AND NOT EXISTS (SELECT 1 FROM context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM fork_boundaries WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM context_deltas WHERE ParentDeltaId = @id);
+""";
+
+    private const int StoredConfigurationVersion = 2;
+
+    private readonly MemoryDbContextFactory contexts;
+    private readonly StoreDatabase database;
+    private readonly string stagingPath;
+    private readonly ConcurrentDictionary<Guid, HeldTransaction> held;
+
+    internal const string UnknownTransaction = "The session transaction does not exist on this connection.";
+
+    internal const int DeleteBatchNodes = 50;
+
+    private const string UnreachedQuery = """
+WITH RECURSIVE doomed(Id, ParentId) AS (
+    SELECT n.Id, n.ParentId FROM history_nodes n WHERE n.Id = @head
+        AND NOT EXISTS (SELECT 1 FROM sessions o WHERE o.HeadNodeId = n.Id
+            AND o.Id <> ALL(@owners))
+        AND NOT EXISTS (SELECT 1 FROM context_checkpoints k WHERE k.HeadNodeId = n.Id)
+        AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints k WHERE k.HeadNodeId = n.Id)
+        AND NOT EXISTS (SELECT 1 FROM fork_boundaries b WHERE b.HeadNodeId = n.Id)
+        AND NOT EXISTS (SELECT 1 FROM history_nodes c WHERE c.ParentId = n.Id)
+    UNION ALL
+    SELECT p.Id, p.ParentId FROM history_nodes p JOIN doomed d ON p.Id = d.ParentId
+    WHERE NOT EXISTS (SELECT 1 FROM sessions o WHERE o.HeadNodeId = p.Id
+            AND o.Id <> ALL(@owners))
+        AND NOT EXISTS (SELECT 1 FROM context_checkpoints k WHERE k.HeadNodeId = p.Id)
+        AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints k WHERE k.HeadNodeId = p.Id)
+        AND NOT EXISTS (SELECT 1 FROM fork_boundaries b WHERE b.HeadNodeId = p.Id
+            AND NOT EXISTS (SELECT 1 FROM history_nodes u WHERE u.BoundaryId = b.Id AND u.Id = d.Id))
+        AND NOT EXISTS (SELECT 1 FROM history_nodes c WHERE c.ParentId = p.Id AND c.Id <> d.Id))
+SELECT d.Id FROM doomed d LIMIT @limit;
+""";
+
+    // Position 1 is the root; anchors step when a walk can afford it.
+    private const int AnchorInterval = 256;
+
+    private const int QuestionKind = 1;
+    private const int QuestionOpen = 0;
+
+    // Start at the node, answered only while the position has not passed it.
+    private const string WalkQuery = """
+WITH RECURSIVE walk(Id, ParentId, Steps) AS (
+    SELECT Id, ParentId, 1 FROM history_nodes WHERE Id = {0} AND Position >= {2}
+    UNION ALL
+    SELECT n.Id, n.ParentId, w.Steps + 1 FROM history_nodes n JOIN walk w ON n.Id = w.ParentId
+    WHERE w.Steps < {1} AND n.Position >= {2})
+SELECT n.* FROM walk w JOIN history_nodes n ON n.Id = w.Id ORDER BY n.Position
+""";
+
+    /// <summary>
+    /// Jumps by Anchor whenever the anchor's bucket start, ((Position - 1) / 256) * 256, is still
+    /// at or above the target; otherwise it takes a single parent step. Example: from Position 600
+    /// with target 300, the bucket start is 512, so the walk jumps to the anchor. Only the row
+    /// whose Position exactly matches the target is returned, so an empty result means the target
+    /// is not on this path. The 256 here must stay equal to AnchorInterval.
+    /// </summary>
+    private const string SeekQuery = """
+WITH RECURSIVE seek(Id, ParentId, Anchor, Position) AS (
+    SELECT Id, ParentId, Anchor, Position FROM history_nodes WHERE Id = {0}
+    UNION ALL
+    SELECT n.Id, n.ParentId, n.Anchor, n.Position FROM history_nodes n JOIN seek s
+      ON n.Id = CASE WHEN ((s.Position - 1) / 256) * 256 >= {1} THEN s.Anchor ELSE s.ParentId END
+    WHERE s.Position > {1})
+SELECT n.* FROM seek s JOIN history_nodes n ON n.Id = s.Id WHERE s.Position = {1}
+""";
+
+    /// <summary>
+    /// Follows Anchor links only. This visits roughly one node per AnchorInterval between the start
+    /// node and the root.
+    /// </summary>
+    private const string AnchorChainQuery = """
+WITH RECURSIVE chain(Id, Anchor) AS (
+    SELECT Id, Anchor FROM history_nodes WHERE Id = {0}
+    UNION ALL
+    SELECT n.Id, n.Anchor FROM history_nodes n JOIN chain c ON n.Id = c.Anchor)
+SELECT n.* FROM chain c JOIN history_nodes n ON n.Id = c.Id
+""";
+
+    /// <summary>
+    /// Gathers preview files reachable from the session's visible history at or after Position {1},
+    /// plus those linked from this worker's background turns. In the first branch, a preview is
+    /// returned only if it has a source or a snapshot path. UNION removes duplicates when both
+    /// branches find the same preview.
+    /// </summary>
+    private const string GrantQuery = """
+WITH RECURSIVE path(Id, ParentId) AS (
+    SELECT n.Id, n.ParentId FROM history_nodes n
+    JOIN sessions o ON o.HeadNodeId = n.Id AND o.Id = {0}
+    WHERE n.Position >= {1}
+    UNION ALL
+    SELECT n.Id, n.ParentId FROM history_nodes n JOIN path p ON n.Id = p.ParentId
+    WHERE n.Position >= {1})
+SELECT r.Id AS "Id", r.SourcePath AS "SourcePath", r.SnapshotPath AS "SnapshotPath" FROM path
+    JOIN history_preview_links l ON l.NodeId = path.Id
+    JOIN preview_records r ON r.Id = l.PreviewId
+    WHERE r.SourcePath IS NOT NULL OR r.SnapshotPath IS NOT NULL
+UNION
+SELECT r.Id AS "Id", r.SourcePath AS "SourcePath", r.SnapshotPath AS "SnapshotPath" FROM worker_turn_preview_links w
+    JOIN background_worker_turns t ON t.ResponseId = w.ResponseId AND t.WorkerId = {0}
+    JOIN preview_records r ON r.Id = w.PreviewId
+""";
+
+    private const int FilterBatch = 256;
+    private const int HumanOpen = 0;
+    private const int PromptPending = 0;
+    private const int UserOrigin = 0;
+
+    internal const int SessionKind = 0;
+    internal const int WorkerKind = 1;
+    internal const int ProjectKind = 2;
+
+    internal const int Stopped = 0;
+    internal const int Starting = 1;
+    internal const int Ready = 2;
+    internal const int Working = 3;
+
+    private const int CoverageComplete = 0;
+    private const int CoverageUnavailable = 2;
+
+    internal const int PageRows = 1000;
+    internal const long PageBytes = 8388608L;
+
+    private readonly ConcurrentDictionary<Guid, (Guid, string)> exports;
+    private readonly ConcurrentDictionary<Guid, Guid> imports;
+
+    /// <summary>
+    /// Starts from every delta referenced by the account's checkpoints and fork boundaries, then
+    /// adds all of their ancestors. A delta counts as part of the account even when only a
+    /// descendant of it is referenced directly.
+    /// </summary>
+    private const string AccountDeltasQuery = """
+WITH RECURSIVE account(Id) AS (
+    SELECT k.ContextDeltaId FROM context_checkpoints k JOIN execution_contexts c ON c.Id = k.ExecutionContextId
+        JOIN sessions s ON s.Id = c.OwnerId WHERE s.AccountKey = {0}
+    UNION
+    SELECT k.ContextDeltaId FROM native_context_checkpoints k JOIN execution_contexts c ON c.Id = k.ExecutionContextId
+        JOIN sessions s ON s.Id = c.OwnerId WHERE s.AccountKey = {0} AND k.ContextDeltaId IS NOT NULL
+    UNION
+    SELECT b.ContextDeltaId FROM fork_boundaries b JOIN history_nodes n ON n.BoundaryId = b.Id
+        JOIN sessions s ON s.Id = n.OriginId WHERE s.AccountKey = {0}
+    UNION
+    SELECT d.ParentDeltaId FROM context_deltas d JOIN account a ON a.Id = d.Id WHERE d.ParentDeltaId IS NOT NULL)
+
+""";
+
+    private static async Task<(DeltaIdDto[] Deltas, ContextStateDto[] Contexts)> ApplyChangesAsync(Call call, SessionChanges changes)
+    {
+        // Maps the placeholder ids chosen by the caller to the real ids that get written. A later
+        // planned context may name an earlier placeholder as its parent, so the contexts must be
+        // processed in list order.
+        var deltas = new Dictionary<Guid, Guid>();
+        foreach (var planned in changes.Contexts)
+        {
+            // If the parent is not a placeholder from this batch, it is used as given and must
+            // already exist.
+            Guid? parent = planned.ParentDeltaId is { } placeholder && deltas.TryGetValue(placeholder, out var id)
+                ? id : planned.ParentDeltaId;
+            deltas[planned.Placeholder] = await WriteDeltaAsync(call, planned.Split, parent).ConfigureAwait(false);
+        }
+        var contexts = new List<ContextStateDto>(changes.Commits.Count);
+        foreach (var commit in changes.Commits)
+        {
+            contexts.Add(await ApplyCommitAsync(call, commit).ConfigureAwait(false));
+        }
+        // Collects the owners whose summary row comes in this same batch, so that a zero summary
+        // is not added for them a second time.
+        var summarized = changes.Rows.Where(e => e.Row is UsageSummaryRowDto).Select(e => ((UsageSummaryRowDto)e.Row).OwnerId).ToHashSet();
+        foreach (var change in changes.Rows)
+        {
+            var row = Substitute(change.Row, deltas);
+            // The account key always comes from the call and never from the caller's row. This
+            // keeps a write from moving a container into another account.
+            row = row is SessionRowDto session ? session with { AccountKey = call.Account }
+                : row is ProjectRowDto project ? project with { AccountKey = call.Account } : row;
+            // A create has no existing row to check. Updates and deletes must target a row in the
+            // caller's account, and any other row is reported as missing.
+            if ((row is SessionRowDto or ProjectRowDto) && change.Kind != RowChangeKind.Create
+                && !await InAccountAsync(call, row).ConfigureAwait(false))
+                throw Fail.NotFound("The conversation does not exist.");
+            var entity = RowMap.Entity(row);
+            switch (change.Kind)
+            {
+                case RowChangeKind.Create:
+                    call.Data.Add(entity);
+                    // A container is eligible for the usage screen the instant it exists, before any
+                    // buildup lands against it; without its own summary it would never appear in the listing.
+                    if (row is SessionRowDto created && !summarized.Contains(created.Id))
+                    {
+                        call.Data.Add(ZeroSummary((SessionRow)entity));
+                    }
+                    break;
+                case RowChangeKind.Update: call.Data.Update(entity); break;
+                case RowChangeKind.Delete: call.Data.Remove(entity); break;
+            }
+            // Each change is saved and the tracker is cleared before the next one. Without this, a
+            // later Update or Remove of the same key would clash with an entity that is still
+            // tracked.
+            await call.SaveAsync().ConfigureAwait(false);
+            call.Data.ChangeTracker.Clear();
+            if (change.Kind == RowChangeKind.Create)
+            {
+                // This runs after the save, because the raw statement below works on the row that
+                // was just inserted.
+                await StoreValuesOfInsertAsync(call, row).ConfigureAwait(false);
+            }
+        }
+        if (changes.ReleasePreviews.Count > 0)
+        {
+            await DeleteUnlinkedPreviewsAsync(call, changes.ReleasePreviews).ConfigureAwait(false);
+        }
+        return (deltas.Select(pair => new DeltaIdDto(pair.Key, pair.Value)).ToArray(), contexts.ToArray());
+    }
+
+    private static Task StoreValuesOfInsertAsync(Call call, TranscriptRowDto row)
+    {
+        // This write is refused inside a shared transaction, even before the statement runs.
+        if (call.Shared) throw Fail.Conflict("The operation cannot commit inside a shared transaction.");
+
+        return call.Data.Database.ExecuteSqlAsync(
+$$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) || {{row.StoreValues}} WHERE "Id" = {{row.Id}} AND "StoreValues" IS DISTINCT FROM "StoreValues" || {{row.StoreValues}}; DELETE FROM "Sessions" WHERE "Id" = {{row.Id}} AND {{row.Defaults}}""",
+            call.Token);
+    }
+
+    /// <summary>
+    /// Swaps placeholder delta ids in checkpoint and fork boundary rows for the ids written earlier
+    /// in this batch. Other rows, and ids that are not placeholders, pass through unchanged.
+    /// </summary>
+    private static TranscriptRowDto Substitute(TranscriptRowDto row, Dictionary<Guid, Guid> deltas)
+        => row switch
+        {
+            ContextCheckpointRowDto checkpoint when deltas.TryGetValue(checkpoint.ContextDeltaId, out var id)
+                => checkpoint with { ContextDeltaId = id },
+            NativeContextCheckpointRowDto { ContextDeltaId: { } old } when deltas.TryGetValue(old, out var id)
+                => ((NativeContextCheckpointRowDto)row) with { ContextDeltaId = id },
+            ForkBoundaryRowDto boundary when deltas.TryGetValue(boundary.ContextDeltaId, out var id)
+                => boundary with { ContextDeltaId = id },
+            _ => row,
+        };
+
+    /// <summary>
+    /// Deletes only the requested previews that no history or worker turn link still refers to.
+    /// Previews that are still linked are left in place without any error.
+    /// </summary>
+    private static Task DeleteUnlinkedPreviewsAsync(Call call, IReadOnlyCollection<Guid> previewIds)
+        => call.Data.Previews.Where(e => previewIds.Contains(e.Id)
+            && !call.Data.HistoryPreviewLinks.Any(link => link.PreviewId == e.Id)
+            && !call.Data.WorkerTurnPreviewLinks.Any(link => link.PreviewId == e.Id))
+            .ExecuteDeleteAsync(call.Token);
+
+    private static async Task<SessionWriteResult> WriteChangesAsync(Call call, SessionWriteArguments args)
+    {
+        var (deltas, contexts) = await ApplyChangesAsync(call, args.Changes).ConfigureAwait(false);
+        // Account is set from the rows only after the changes have been applied. Up to that point
+        // the account check uses whatever was set on the call beforehand.
+        call.Account = args.Changes.Rows.Select(e => AccountOf(e.Row)).FirstOrDefault(e => e is not null);
+        return new SessionWriteResult { Outcome = call.Reply(), DeltaIds = deltas, Contexts = contexts };
+    }
+
+    private static async Task<SessionRowSet> ReadQueueFamilyAsync(Call call, QueueReadArguments args)
+    {
+        switch (args.Request)
+        {
+            case QueueReads.Queue:
+                var queue = await call.Data.Sessions.AsNoTracking()
+                    .FirstOrDefaultAsync(e => e.Id == args.Id, call.Token).ConfigureAwait(false);
+                return new SessionRowSet
+                {
+                    Count = 1, Queues = queue is null ? [] : [RowMap.Queue((SessionRow)queue)],
+                    Gone = queue is null ? Reply.Outcome(call.Reply(), GoneOutcomes.SubjectMissing) : null,
+                };
+            case QueueReads.ReadyOwners:
+                // Takes the longest-waiting owners first, and uses Id to break ties so that paging
+                // stays stable. The same pattern (requested time, then Id) is used by the worker
+                // queues below.
+                var ready = await call.Data.Sessions.AsNoTracking().Where(e =>
+                        (e.Kind == SessionKind || e.Kind == ProjectKind)
+                        && Resumable.Contains(e.Status) && e.WorkerId == null
+                        && e.PromptState == PromptReady && e.Death == null)
+                    .OrderBy(e => e.LastWorkGrantedAt).ThenBy(e => e.Id).Take(args.Limit).ToListAsync(call.Token).ConfigureAwait(false);
+                var rows = ready.Select(e => RowMap.Queue(e)).ToList();
+                ProjectRow[] projects = await ProjectRowsAsync(call, rows).ConfigureAwait(false);
+                rows.AddRange(call.Read(projects, RowMap.Queue));
+                return new SessionRowSet { Count = 1, Queues = rows };
+            case QueueReads.MemoriesBelow:
+                var below = await call.Data.Sessions.AsNoTracking().Where(e =>
+                        e.OwnerId == args.Id && e.Kind == WorkerKind
+                        && e.MemoriesStatus == PromptRequested
+                        && Resumable.Contains(e.Status) && e.MemoriesWorkerId == null
+                        && e.MemoriesPromptState == PromptReady && e.Death == null)
+                    .OrderBy(e => e.MemoriesRequestedAt).ThenBy(e => e.Id).Take(args.Limit).ToListAsync(call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = 1, Queues = below.Select(e => RowMap.Queue(e, true)).ToList() };
+            case QueueReads.SessionReports:
+                // Unlike the other worker queues, this one has no Take, so all matching report
+                // rows are returned.
+                var reports = await call.Data.Sessions.AsNoTracking().Where(e =>
+                        e.OwnerId == args.Id && e.Kind == WorkerKind
+                        && e.PresentationStatus == PromptRequested && Resumable.Contains(e.Status)
+                        && e.PresentationWorkerId == null && e.PresentationPromptState == PromptReady && e.Death == null)
+                    .OrderBy(e => e.PresentationRequestedAt).ThenBy(e => e.Id).ToListAsync(call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = 1, Queues = reports.Select(e => RowMap.Queue(e, bachelors: true)).ToList() };
+            case QueueReads.FilesBelow:
+                var filed = await call.Data.Sessions.AsNoTracking().Where(e =>
+                        e.OwnerId == args.Id && e.Kind == WorkerKind
+                        && e.FilesStatus == PromptRequested
+                        && Resumable.Contains(e.Status) && e.FilesWorkerId == null
+                        && e.FilesPromptState == PromptReady && e.Death == null)
+                    .OrderBy(e => e.FilesRequestedAt).ThenBy(e => e.Id).Take(args.Limit).ToListAsync(call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = 1, Queues = filed.Select(e => RowMap.Queue(e, files: true)).ToList() };
+            case QueueReads.ResumableNeedingDispatch:
+                // A resumable owner needs dispatch only once a user message exists.
+                // LastUserMessageId being non-null is what makes the Value read in the projection
+                // valid.
+                var needing = await call.Data.Sessions.AsNoTracking().Where(e =>
+                        (e.Kind == SessionKind || e.Kind == ProjectKind)
+                        && Resumable.Contains(e.Status) && e.WorkerId == null && e.PromptState == PromptReady
+                        && e.LastUserMessageId != null && e.Death == null)
+                    .Select(e => new ResumeSizeRow(e.Id, e.OriginId, e.Kind, e.LastUserMessageId!.Value))
+                    .ToListAsync(call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = 1, ResumeSizes = needing.ToArray() };
+        }
+        throw Fail.State("The queue read is not recognized.");
+    }
+
+    private static async Task AddOwnersAsync(Call call, List<TranscriptRowDto> rows, IReadOnlyList<SessionRow> owners)
+    {
+        AsyncProject[] wanted = owners.Where(e => e.Kind == ProjectKind).Select(e => new AsyncProject(e.Id)).ToArray();
+        if (wanted.Length > 0)
+        {
+            AsyncProject[] extra = await call.Read(wanted, AsyncProjections.Get).ConfigureAwait(false);
+            rows.AddRange(call.Read(call.Read(extra, AsyncProjections.Row),
+                e => RowMap.Owner(e.Device, e.Project, e.Workers, e.Note, e.Notice)));
+        }
+        AsyncSummary[] details = await call.Read(owners.Select(e => new AsyncSummary(e.Id)).ToArray(), AsyncProjections.Get).ConfigureAwait(false);
+        rows.AddRange(call.Read(call.Read(details, AsyncProjections.Row),
+            e => e.Worker is null ? RowMap.Owner(e.Value)
+                : RowMap.Owner(e.Value, e.Worker, e.Usage, e.UsageLayers,
+                    e.Coverage is not CoverageComplete and not CoverageUnavailable,
+                    e.Coverage != CoverageUnavailable,
+                    e.Activity, e.WorkerStatus, e.OldestByWorker, e.OldestAnyWorker,
+                    e.MemoryCount, e.MemoryCapacity, e.FileCount, e.FileCapacity, e.BackgroundCount,
+                    e.RecentCount, e.RecentItem, e.BackgroundItem,
+                    e.PreviewCount, e.PreviewBytes)));
+        if (owners.Any(e => e.WorkerId is not null))
+        {
+            rows.AddRange(call.Data.Processes.AsNoTracking().Where(e => e.Scope == "Cli" || e.Scope == "Runtime").AsEnumerable().Select(RowMap.Process));
+        }
+    }
+
+    private static async Task AddQueuesAsync(Call call, List<TranscriptRowDto> rows, Guid[] ownerIds)
+    {
+        AsyncQueueCounts[] items = await call.Read(ownerIds.Select(e => new AsyncQueueCounts(e)).ToArray(), AsyncProjections.Get).ConfigureAwait(false);
+        rows.AddRange(call.Read(call.Read(items, AsyncProjections.Row),
+            e => new QueueCountsRowDto(e.Owner, e.Resume, e.Memories, e.Files, e.Reports)));
+    }
+
+    private static async Task<SessionRowSet> ReadWorkerFamilyAsync(Call call, WorkerReadArguments args)
+    {
+        ArgumentNullException.ThrowIfNull(call); ArgumentNullException.ThrowIfNull(args);
+        var item = new AsyncWorkerActivity(args.WorkerId);
+        // The read is started before the tracker is cleared and awaited afterwards.
+        var task = call.Read([item], AsyncProjections.Get).ConfigureAwait(false);
+        call.Data.ChangeTracker.Clear();
+        var read = (await task)[0];
+        return new SessionRowSet { Sessions = read.SessionId is null ? [] : [RowMap.Owner(read.SessionId.Value, read.Activity, read.ItemKind, read.ItemClaimedAt)], Count = read.SessionId is null ? 0 : 1 };
+    }
+
+    private static async Task<SessionRowSet> ReadConversationFamilyAsync(Call call, ConversationReadArguments args)
+    {
+        ArgumentNullException.ThrowIfNull(call); ArgumentNullException.ThrowIfNull(args); call.Data.ChangeTracker.Clear();
+        switch (args.Request)
+        {
+            case ConversationReads.Conversation:
+                var (session, recent, frontier) = call.Read(await call.Read([new AsyncConversation(args.SessionId)], AsyncProjections.Get).ConfigureAwait(false), AsyncProjections.Row);
+                IReadOnlyList<SessionRow> pair = frontier?.OriginId is { } origin
+                    && call.Read(await call.Read([new AsyncProject(origin)], AsyncProjections.Get).ConfigureAwait(false),
+                        AsyncProjections.Row) is { } found
+                    ? [session, found] : [session];
+                return new SessionRowSet { SelectedSessions = pair.Select(e => RowMap.Session(e, e.Id == session.Id ? recent : null, e.Id == session.Id ? frontier : null)).ToList(), Count = 1 };
+            case ConversationReads.SessionListing:
+                var sessions = await call.Read(await call.Read(await call.Read([new AsyncSessionList(args.Offset, args.Limit)],
+                    AsyncProjections.Page).ConfigureAwait(false), AsyncProjections.Ids).ConfigureAwait(false),
+                    AsyncProjections.Row);
+                var projectItem = new AsyncProject(args.ProjectId);
+                var projectRead = await call.Read([projectItem], AsyncProjections.Page).ConfigureAwait(false);
+                var project = call.Read(projectRead, AsyncProjections.Row);
+                var allRows = new List<TranscriptRowDto>();
+                if (project is not null) allRows.Add(RowMap.Owner(project));
+                // More is true if either the session page or the project page has further rows.
+                // Truncated is set only when both do.
+                var more = new[] { sessions.Has, project?.Has ?? false };
+                foreach (var e in sessions.Values) allRows.Add(RowMap.Summary(e.Id, e.Request, e.Status, e.WorkerId, e.PromptState, e.Death, e.IdleMilestoneSequence, e.IdleSinceMs, e.CreatedAt, e.PromptClaimedAt, e.ProjectId, e.AccountKey, e.BusyMilestoneSequence, e.OriginId, e.CreationSourceId, e.QueuedSuccessorId, e.TotalCompactions, e.Owner));
+                return new SessionRowSet { Sessions = allRows, Count = sessions.Values.Length, More = more.Any(e => e),
+                    Truncated = more.Length > 0 && more.All(e => e) ? AdditionalSessionsTruncated : null };
+            case ConversationReads.LoadOlderHistory:
+                return call.Read(await call.Read([new AsyncOlderHistory(args.ConversationId, args.BeforeSequence!.Value, args.Limit, args.AllBranches)],
+                    AsyncProjections.Get).ConfigureAwait(false), AsyncProjections.Row);
+            case ConversationReads.UserMessageHistory:
+                var history = await call.Read(await call.Read([new AsyncUserMessageHistory(args.SessionId, args.BeforeRequestedAt!.Value, args.BeforeId!.Value, args.Limit)],
+                    AsyncProjections.Page).ConfigureAwait(false), AsyncProjections.Ids).ConfigureAwait(false);
+                return new SessionRowSet
+                {
+                    Count = history.Values.Length,
+                    UserMessages = history.Values.Select(e =>
+                        RowMap.UserMessage(e.EventId, e.RequestedAt, e.AcceptedAt, e.UserOrder, e.Payload,
+                            e.Id is null ? "unavailable" : null, e.Chain, e.Position!.Value, e._recent, e.Page)).ToArray(),
+                };
+        }
+        throw Fail.State("The conversation read is not recognized.");
+    }
+
+    private static async Task<SessionRowSet> ReadHumanFamilyAsync(Call call, HumanReadArguments args)
+    {
+        ArgumentNullException.ThrowIfNull(call); ArgumentNullException.ThrowIfNull(args); call.Data.ChangeTracker.Clear();
+        switch (args.Request)
+        {
+            case HumanReads.Multitool:
+                var multitool = await call.Data.Multitools.AsNoTracking().FirstOrDefaultAsync(e => e.SessionId == args.SessionId, call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = multitool is null ? 0 : 1, Multitools = multitool is null ? [] : [RowMap.Multitool(multitool)] };
+            case HumanReads.OpenQuestion:
+                // Takes two rows so that a duplicate can be detected. Exactly one open question
+                // counts as a result; both zero and two return nothing.
+                var questions = await call.Data.HumanQuestions.AsNoTracking()
+                    .Where(e => e.SessionId == args.SessionId && e.Kind == QuestionKind && e.Status == QuestionOpen)
+                    .OrderByDescending(e => e.Position).Take(2).ToListAsync(call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = questions.Count == 1 ? 1 : 0, Questions = questions.Count == 1 ? [RowMap.Question(questions[0])] : [] };
+            case HumanReads.HumanQuestions:
+                var cards = await call.Data.HumanQuestions.AsNoTracking()
+                    .Where(e => e.SessionId == args.SessionId && e.Kind == QuestionKind)
+                    .OrderByDescending(e => e.Position).Skip(args.Offset).Take(args.Limit)
+                    .ToListAsync(call.Token).ConfigureAwait(false);
+                return new SessionRowSet { Count = cards.Count, Questions = cards.Select(RowMap.Question).ToList() };
+            case HumanReads.HumanPrompts:
+                var requests = await call.Data.HumanEventRequests
+                    .Where(e => e.SessionId == args.SessionId && e.IdempotencyKey.StartsWith("human_question_user:")
+                        && e.Items.Any(item => item.EventKind == HumanPrompt))
+                    .OrderByDescending(e => e.RequestedAt).ThenByDescending(e => e.Id)
+                    .Skip(args.Offset).Take(args.Limit).ToListAsync(call.Token).ConfigureAwait(false);
+                var targeted = new UserMessageTarget(UserOrigin, PromptPending);
+                foreach (var request in requests)
+                {
+                    var item = request.Items.Single(e => e.EventKind == HumanPrompt);
+                    request.Payload = item.ClaimedPayload ?? item.QueuedPayload;
+                    // Accepts only schema 1, or the target schema with a target equal to a pending
+                    // user origin. Any other payload, or one that cannot be read, is reported as
+                    // corrupt rather than skipped.
+                    if (System.Text.Json.JsonSerializer.Deserialize<UserMessagePayloadV1>(
+                        request.Payload, Json.Storage) is not { } stored
+                        || stored.SchemaVersion is not 1 && stored.SchemaVersion != targeted.SchemaVersion
+                        || (stored.SchemaVersion == targeted.SchemaVersion
+                            && !System.Text.Json.JsonSerializer.Deserialize<UserMessageTargetPayloadV2>(
+                                request.Payload, Json.Storage)!.Target.Equals(targeted)))
+                        throw Fail.Corruption("A human prompt history row is corrupt.");
+                }
+                return new SessionRowSet { Count = requests.Count, UserMessages = requests.Select(RowMap.UserMessage).ToArray() };
+        }
+        throw Fail.State("The human-state read is not recognized.");
+    }
+
+    private static async Task<SessionRowSet> ReadUsageFamilyAsync(Call call, UsageReadArguments args)
+    {
+        ArgumentNullException.ThrowIfNull(call); ArgumentNullException.ThrowIfNull(args);
+        if (args.Request == UsageReads.LostGrants)
+        {
+            var lost = await call.Data.DatabaseLostGrants.AsNoTracking().Where(e => e.Subject == args.Subject)
+                .OrderBy(e => e.Sequence).Take(args.Limit).ToListAsync(call.Token).ConfigureAwait(false);
+            return new SessionRowSet { LostGrants = lost.Select(e => new LostGrantRowDto(e.Subject, e.Sequence, e.GrantId.ToString(), e.LostCountBeforeEvent)).ToArray(), Count = lost.Count };
+        }
+        call.Data.ChangeTracker.Clear();
+        var ids = args.Request switch
+        {
+            UsageReads.SessionDisplayUsage => new[] { args.Id },
+            UsageReads.ProjectUsage => await call.Data.Sessions.AsNoTracking().Where(e => e.ProjectId == args.Id).OrderBy(e => e.Id).Select(e => e.Id).Take(args.Limit).ToArrayAsync(call.Token).ConfigureAwait(false),
+            UsageReads.WorkerUsage => await call.Data.Sessions.AsNoTracking().Where(e => e.Kind != WorkerKind && (e.Id == args.Id || e.OwnerId == args.Id)).OrderBy(e => e.Id).Select(e => e.Id).Take(args.Limit).ToArrayAsync(call.Token).ConfigureAwait(false),
+            _ => [],
+        };
+        var items = await call.Read(ids.Select(e => new AsyncUsageSummary(e)).ToArray(), AsyncProjections.Get).ConfigureAwait(false);
+        var summaries = call.Read(call.Read(items, AsyncProjections.Row),
+            e => RowMap.Usage(e.Owner, e.Usage, e.UsageLayers,
+                e.Coverage != CoverageComplete && e.Coverage != CoverageUnavailable,
+                e.Coverage != CoverageUnavailable));
+        return new SessionRowSet { UsageSummaries = summaries.ToArray(), Count = summaries.Count };
+    }
+
+    private static async Task<ForkSourceRows> ReadForkSourceFamilyAsync(Call call, ForkSourceReadArguments args)
+    {
+        ArgumentNullException.ThrowIfNull(call); ArgumentNullException.ThrowIfNull(args); call.Data.ChangeTracker.Clear();
+        // Fork snapshots require a shared transaction, so that every read below sees one
+        // consistent state.
+        if (!call.Shared) throw Fail.Conflict("Fork snapshots must be requested inside a shared transaction.");
+        var session = await call.Data.Sessions.AsNoTracking()
+            .FirstOrDefaultAsync(e => e.Id == args.SessionId, call.Token).ConfigureAwait(false);
+        if (session is null) return new ForkSourceRows { Outcome = Reply.SubjectMissing(call.Reply()) };
+        var rows = new List<TranscriptRowDto>();
+        await AddOwnerAsync(call, rows, session.Id).ConfigureAwait(false);
+        if (session.HeadNodeId is { } visible)
+        {
+            // Exact mode copies the whole history from position 0. Otherwise only the visible
+            // history is copied.
+            var walk = args.Exact ? HistoryRange([visible], 0L) : VisibleHistory(visible);
+            rows.AddRange(await NodesAsync(call, walk).ConfigureAwait(false));
+        }
+        rows.AddRange(await ContextsAsync(call, session.Id).ConfigureAwait(false));
+        if (session.Kind == WorkerKind)
+        {
+            rows.AddRange(await call.Data.BackgroundWorkerTurns.AsNoTracking().Where(e => e.WorkerId == session.Id).Select(e => RowMap.BackgroundTurn(e)).ToListAsync(call.Token).ConfigureAwait(false));
+        }
+        IReadOnlyList<AlwaysAttachedSource> document = call.Read(await call.Read([new AsyncAlwaysAttachedDocument(session.Id)],
+            AsyncProjections.Get).ConfigureAwait(false), AsyncProjections.Row);
+        rows.AddRange(document.Select(e => RowMap.AlwaysAttached(e.Document, e.StrategyKey)));
+        return new ForkSourceRows { Outcome = call.Reply(), Rows = rows };
+    }
+
+    private static async Task<Guid> WriteDeltaAsync(Call call, ContextSplitDto split, Guid? parentDeltaId)
+    {
+        ArgumentNullException.ThrowIfNull(call);
+        // KeptEntries is the count of indexes inherited from the parent chain. This delta then
+        // adds its own entries starting at that index.
+        if (split.KeptEntries > split.EntryCount) throw Fail.Invalid("A delta cannot settle more entries than it holds.");
+        var parent = parentDeltaId is { } id ? await call.Data.ContextDeltas.AsNoTracking().FirstOrDefaultAsync(e => e.Id == id, call.Token).ConfigureAwait(false) : null;
+        if (parentDeltaId is { } && parent is null) throw Fail.Invalid("The parent context delta does not exist.");
+
+        var entries = split.Entries.ToArray();
+        var made = new DeltaEntry[entries.Length];
+        using (var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256))
+        {
+            // Each entry's hash covers the parent's final hash plus all entry bytes up to and
+            // including that entry. GetHashAndReset clears the running state after each entry, so
+            // the chaining carries forward within the delta as well. Because of this, any change
+            // to an earlier byte alters every later hash.
+            if (parent is { }) hash.AppendData(parent.Hash);
+            for (var i = 0; i < entries.Length; i++)
+            {
+                // Empty entries are rejected, so every stored index holds data.
+                if (entries[i].IsEmpty) throw Fail.Corruption("A context entry must contain bytes.");
+                hash.AppendData(entries[i].Span);
+                made[i] = new DeltaEntry((split.KeptEntries + i).ToString(CultureInfo.InvariantCulture), split.KeptEntries + i, entries[i].ToArray(), hash.GetHashAndReset());
+            }
+        }
+        // A delta that adds no entries carries its parent's hash forward. A root delta with no
+        // entries stores an empty hash.
+        var last = made.Length == 0 ? (parent?.Hash ?? Array.Empty<byte>()) : made[^1].Hash;
+        var delta = new ContextDelta { Id = Guid.NewGuid(), ParentDeltaId = parentDeltaId, Depth = parent is null ? 0 : parent.Depth + 1, EntryCount = split.KeptEntries + entries.Length, KeptEntries = split.KeptEntries, Hash = last };
+        for (var i = 0; i < made.Length; i++) made[i] = made[i] with { DelId = delta.Id };
+        call.Data.ContextDeltas.Add(delta);
+        call.Data.ContextDeltaEntries.AddRange(made);
+        await call.SaveAsync().ConfigureAwait(false);
+        // The delta and its entries are detached once saved, so that later reads on the same
+        // context are not served from tracked copies of these rows.
+        call.Data.ContextDeltas.Entry(delta).State = EntityState.Detached;
+        foreach (var entry in made) call.Data.ContextDeltaEntries.Entry(entry).State = EntityState.Detached;
+        return delta.Id;
+    }
+
+    private static async Task<ContextChainDto> ReadDeltaAsync(Call call, Guid deltaId)
+    {
+        ArgumentNullException.ThrowIfNull(call); ArgumentNullException.ThrowIfNull(deltaId);
+        var delta = await call.Data.ContextDeltas.AsNoTracking().FirstOrDefaultAsync(e => e.Id == deltaId, call.Token).ConfigureAwait(false)
+            ?? throw Fail.NotFound($"Context delta {deltaId:D} does not exist.");
+        var rows = await ReadChainAsync(call, deltaId, ChainDataQuery).ConfigureAwait(false);
+        // The chain must return exactly EntryCount rows with indexes 0..n-1. A missing ancestor or
+        // a gap in any window surfaces here as damage, not as a shorter context.
+        RequireContiguous(rows, delta.EntryCount, deltaId);
+        if (call.Shared) throw Fail.Conflict("The operation cannot commit inside a shared transaction.");
+        return new ContextChainDto
+        {
+            Outcome = call.Reply(), DeltaId = deltaId, EntryCount = delta.EntryCount,
+            KeptEntries = delta.KeptEntries, Entries = rows.Select(e => (ReadOnlyMemory<byte>)e.Data).ToArray(),
+        };
+    }
+
+    private static async Task<List<(int Index, byte[] Data)>> ReadChainAsync(Call call, Guid deltaId, string query)
+    {
+        // The connection is opened explicitly because a raw command is run on the context's
+        // connection.
+        await call.Data.Database.OpenConnectionAsync(call.Token).ConfigureAwait(false);
+        await using var command = Command(call, query);
+        Parameter(command, "id", deltaId);
+        var rows = new List<(int, byte[])>();
+        var reader = await command.ExecuteReaderAsync(call.Token).ConfigureAwait(false);
+        try
+        {
+            while (await reader.ReadAsync(call.Token).ConfigureAwait(false))
+            {
+                // The index is read as Int32, so entry indexes are expected to fit in an int.
+                rows.Add((reader.GetInt32(0), (byte[])reader.GetValue(1)));
+            }
+        }
+        finally
+        {
+            await reader.DisposeAsync();
+        }
+        return rows;
+    }
+
+    private static void RequireContiguous(List<(int Index, byte[] Data)> rows, int count, Guid id)
+    {
+        // Checking the count first catches extra rows as well as missing ones. The loop after it
+        // catches gaps and duplicates even when the total happens to match.
+        if (rows.Count != count)
+        {
+            throw Fail.Damaged($"Context delta {id:D} is damaged.");
+        }
+        for (var i = 0; i < rows.Count; i++)
+        {
+            if (rows[i].Index != i)
+            {
+                throw Fail.Damaged($"Context delta {id:D} is damaged.");
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Taldenix.Inference.Tensor.Common;
+
+/// <summary>One backend identity; GGML devices/threads/placements are backend settings.</summary>
+public enum TensorBackendKind
+{
+    /// <summary>
+    /// Auto leaves backend choice to the runtime. It is 0, so it is the default value.
+    /// </summary>
+    Auto = 0,
+    Cpu,
+    GgmlCpu,
+    GgmlMetal,
+    GgmlCuda,
+    GgmlVulkan,
+    Cuda,
+    Mlx,
+    CoreMl,
+    WebGpu,
+}

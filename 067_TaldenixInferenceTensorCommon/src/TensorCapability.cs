@@ -1,0 +1,15 @@
+namespace Taldenix.Inference.Tensor.Common;
+
+/// <summary>
+/// Kinds of work a model pack can provide.
+/// </summary>
+public enum TensorCapability
+{
+    Llm,
+    Image,
+    Decision,
+    SpeechTranscription,
+    Embedding,
+    TextRecognition,
+    MediaDecoding,
+}

@@ -1,0 +1,152 @@
+namespace Taldenix.Inference.Connect.LLM;
+
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+[JsonSourceGenerationOptions(WriteIndented = false, GenerationMode = JsonSourceGenerationMode.Metadata, Converters = [typeof(Taldenix.Inference.Connect.LLM.Internal.LlmAgentContextJsonConverter), typeof(Taldenix.Inference.Connect.LLM.Internal.CallerAuthorityConverter<LlmAgentRuntimeLaunchInputs>), typeof(Taldenix.Inference.Connect.LLM.Internal.CallerAuthorityConverter<LlmAgentRuntimeLoginServices>), typeof(Taldenix.Inference.Connect.LLM.Internal.CallerAuthorityConverter<ILlmAgentRuntimeLoginTerminalFactory>), typeof(Taldenix.Inference.Connect.LLM.Internal.CallerAuthorityConverter<ILlmAgentRuntimeAuthentication>), typeof(Taldenix.Inference.Connect.LLM.Internal.CallerAuthorityConverter<LlmAgentRuntimeLoginTerminalRequest>), typeof(Taldenix.Inference.Connect.LLM.Internal.CallerAuthorityConverter<ILlmAuthPrompt>)])] // Allow raw JSON object passthrough for tool schemas.
+[JsonSerializable(typeof(JsonObject))]
+[JsonSerializable(typeof(LlmVertexCacheStaging))]
+// Azure OpenAI wire. Polymorphic
+// identity-selection records serialize with their concrete runtime type.
+[JsonSerializable(typeof(LlmAzureConfiguration))]
+[JsonSerializable(typeof(LlmAzureApiMode))]
+[JsonSerializable(typeof(LlmAzureAuthenticationMode))]
+[JsonSerializable(typeof(LlmAzureCloud))]
+[JsonSerializable(typeof(LlmAzureTokenAudience))]
+[JsonSerializable(typeof(LlmAzureEntraConfiguration))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.ServicePrincipalSecret))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.ServicePrincipalCertificate))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.WorkloadIdentity))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.SystemAssignedManagedIdentity))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.UserAssignedManagedIdentity))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId.ClientId))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId.ResourceId))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId.ObjectId))]
+[JsonSerializable(typeof(LlmAgentRuntimeProfile))]
+[JsonSerializable(typeof(LlmAgentCapabilities))]
+[JsonSerializable(typeof(LlmAgentRuntimeStateConfiguration))]
+[JsonSerializable(typeof(LlmAgentIsolatedRuntimeState))]
+[JsonSerializable(typeof(LlmAgentAdoptedRuntimeState))]
+[JsonSerializable(typeof(LlmAcpConfiguration))]
+[JsonSerializable(typeof(LlmAcpToolRelayConfiguration))]
+[JsonSerializable(typeof(LlmCopilotEndpointMode))]
+[JsonSerializable(typeof(LlmCopilotConfiguration))]
+[JsonSerializable(typeof(LlmAcpAuthenticationConfiguration))]
+[JsonSerializable(typeof(LlmAcpExternalAuthentication))]
+[JsonSerializable(typeof(LlmAcpAgentAuthentication))]
+[JsonSerializable(typeof(LlmAcpTerminalAuthentication))]
+[JsonSerializable(typeof(LlmAcpAuthenticationFlow))]
+[JsonSerializable(typeof(LlmAcpAuthenticationMethod))]
+[JsonSerializable(typeof(LlmCopilotAuthenticationConfiguration))]
+[JsonSerializable(typeof(LlmCopilotExplicitGitHubToken))]
+[JsonSerializable(typeof(LlmCopilotRuntimeAccount))]
+[JsonSerializable(typeof(LlmAgentRuntimeLoginScope))]
+[JsonSerializable(typeof(LlmAgentRuntimeAuthenticationSnapshot))]
+[JsonSerializable(typeof(LlmAgentRuntimeLoginOptions))]
+[JsonSerializable(typeof(LlmAgentStagedLoginState))]
+[JsonSerializable(typeof(LlmAgentRuntimeLoginResult))]
+[JsonSerializable(typeof(LlmAgentStagedStateDisposition))]
+[JsonSerializable(typeof(LlmAgentStagedStateSnapshot))]
+[JsonSerializable(typeof(LlmAgentStagedStateCommitResult))]
+[JsonSerializable(typeof(LlmConnection))]
+[JsonSerializable(typeof(XaiMultiAgentControls))]
+[JsonSerializable(typeof(LlmAgentTurnRequest))]
+[JsonSerializable(typeof(LlmFileCapabilities))]
+[JsonSerializable(typeof(LlmContextCacheCreate))]
+[JsonSerializable(typeof(LlmContextCacheCreateCorrelation))]
+[JsonSerializable(typeof(LlmContextCache))]
+[JsonSerializable(typeof(LlmContextCacheUsage))]
+[JsonSerializable(typeof(LlmContextCacheList))]
+[JsonSerializable(typeof(LlmContextCachePage))]
+[JsonSerializable(typeof(LlmContextCacheDeleteResult))]
+[JsonSerializable(typeof(LlmContextCacheUnavailableReason))]
+[JsonSerializable(typeof(LlmContextCacheMutation))]
+[JsonSerializable(typeof(LlmAgentShellRequest))]
+[JsonSerializable(typeof(LlmAgentPermissionChoiceKind))]
+[JsonSerializable(typeof(LlmAgentPermissionResult))]
+// ACP tool content.
+[JsonSerializable(typeof(LlmAgentToolPresentationContent))]
+[JsonSerializable(typeof(LlmAgentPresentedContentBlock))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceBody))]
+[JsonSerializable(typeof(LlmAgentPermissionCancelled))]
+[JsonSerializable(typeof(LlmAgentCallbackScope))]
+[JsonSerializable(typeof(LlmAgentPermissionChoice))]
+[JsonSerializable(typeof(LlmAgentPermissionRequest))]
+[JsonSerializable(typeof(LlmAgentPermissionSelected))]
+[JsonSerializable(typeof(LlmAgentToolLocation))]
+[JsonSerializable(typeof(LlmAgentToolPresentedContent))]
+[JsonSerializable(typeof(LlmAgentToolPresentedDiff))]
+[JsonSerializable(typeof(LlmAgentToolPresentedTerminal))]
+[JsonSerializable(typeof(LlmAgentContentAnnotations))]
+[JsonSerializable(typeof(LlmAgentPresentedText))]
+[JsonSerializable(typeof(LlmAgentPresentedImage))]
+[JsonSerializable(typeof(LlmAgentPresentedAudio))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceLink))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceText))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceBytes))]
+[JsonSerializable(typeof(LlmAgentPresentedEmbeddedResource))]
+[JsonSerializable(typeof(LlmAgentTextFileReadRequest))]
+[JsonSerializable(typeof(LlmAgentTextFileWriteRequest))]
+[JsonSerializable(typeof(LlmAgentTextFileWriteResult))]
+[JsonSerializable(typeof(LlmAgentEnvironmentVariable))]
+[JsonSerializable(typeof(LlmAgentTerminalCreateRequest))]
+[JsonSerializable(typeof(LlmAgentTerminalExit))]
+[JsonSerializable(typeof(LlmAgentTerminalOutput))]
+[JsonSerializable(typeof(LlmAgentToolPresentation))]
+[JsonSerializable(typeof(LlmAgentRuntimePolicy))]
+[JsonSerializable(typeof(LlmAgentHostRuntimePolicy))]
+[JsonSerializable(typeof(LlmAgentProviderRuntimePolicy))]
+[JsonSerializable(typeof(LlmAgentRuntimePolicyKind))]
+[JsonSerializable(typeof(LlmAgentClientToolDefinition))]
+[JsonSerializable(typeof(LlmAgentToolDefinition))]
+[JsonSerializable(typeof(LlmAgentShellTool))]
+[JsonSerializable(typeof(LlmAccountUsageSnapshot))]
+[JsonSerializable(typeof(LlmSetupConfiguration))]
+// Canonical facing story: inference requests carry hosted tools directly.
+// Access-gated hosted tool types are serialized only by provider-specific
+// mappers after their gates open.
+[JsonSerializable(typeof(Taldenix.Inference.Common.LLM.LlmInferenceRequest))]
+[JsonSerializable(typeof(Taldenix.Inference.Common.LLM.LlmHostedTool))]
+// Canonical/runtime updates flow through the ordered agent presentation
+// stream. Provider runtime adapters serialize these only inside
+// LlmAgentToolPresentationEvent.
+[JsonSerializable(typeof(LlmAgentHostedToolCallStartedEvent))]
+[JsonSerializable(typeof(LlmAgentHostedToolCallProgressEvent))]
+[JsonSerializable(typeof(LlmAgentHostedToolCallCompletedEvent))]
+[JsonSerializable(typeof(LlmAgentCitationEvent))]
+[JsonSerializable(typeof(LlmAgentCitationsSnapshotEvent))]
+[JsonSerializable(typeof(LlmAgentCompactedEvent))]
+[JsonSerializable(typeof(LlmAgentImageOutputEvent))]
+[JsonSerializable(typeof(LlmAgentResourceSelectionChangedEvent))]
+[JsonSerializable(typeof(LlmAgentToolPresentationEvent))]
+[JsonSerializable(typeof(LlmAgentContentObservationEvent))]
+[JsonSerializable(typeof(LlmAgentContentObservationKind))]
+[JsonSerializable(typeof(LlmAgentContentObservationMode))]
+[JsonSerializable(typeof(LlmChatMessage))]
+// Providers without a native tokenizer endpoint (e.g. xAI) serialize these for
+// their token-free tokenizeText path.
+[JsonSerializable(typeof(LlmTokenization))]
+[JsonSerializable(typeof(LlmToken))]
+[JsonSerializable(typeof(LlmEmbeddingRequest))]
+// Provider-specific embedding mappers deserialize embedding response payloads.
+[JsonSerializable(typeof(LlmEmbeddingResult))]
+[JsonSerializable(typeof(LlmEmbeddingUsage))]
+[JsonSerializable(typeof(LlmAgentContext))]
+// History arrays serialize each entry as the universal Format-3 DTO;
+// ConnectContinuationScopeIdentity deserializes the resume envelope's scope
+// projection even when the rest of the envelope keeps its lossless `payload`
+// fallback.
+[JsonSerializable(typeof(Taldenix.Inference.Connect.LLM.Internal.AgentContextFormat3))]
+// The union converter's legacy branch reads payloads as the lossless
+// exact-shape DTO.
+[JsonSerializable(typeof(Taldenix.Inference.Connect.LLM.Internal.LegacyAgentContext))]
+[JsonSerializable(typeof(LlmAgentContextEntry))]
+[JsonSerializable(typeof(LlmAgentContextStatus))]
+[JsonSerializable(typeof(ConnectContinuationScopeIdentity))]
+internal sealed partial class ConnectLlmJsonContext : JsonSerializerContext;

@@ -1,0 +1,156 @@
+using Taldenix.Inference.Connect.LLM;
+using Taldenix.Inference.Connect.LLM.Internal;
+using Taldenix.Inference.Common.LLM;
+using Taldenix.Inference.Common.Secrets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+namespace Taldenix.Inference.Connect.LLM;
+
+// This context is generated at compile time, and only the types listed here, plus the types
+// reachable from their members, get serialization metadata. Serializing any other type through
+// this context fails at run time instead of falling back to reflection, so a new type must be
+// added with its own attribute. Metadata mode generates type descriptions only, not fast-path
+// writers, so every converter in the options is honoured at run time. Each listed converter takes
+// over the whole JSON form of its type wherever that type appears in any graph handled by this
+// context. Removing one from this list changes how those values are written and read. The nested
+// cases of LlmAzureIdentitySelection and LlmAzureManagedIdentityId are listed one by one so that
+// each case can be serialized directly as its own type, not only through the base. The class must
+// stay partial, because the generator writes its body.
+[JsonSourceGenerationOptions(
+    GenerationMode = JsonSourceGenerationMode.Metadata,
+    Converters = [
+        typeof(LlmAgentContextJsonConverter),
+        typeof(CallerAuthorityConverter<LlmAgentRuntimeLaunchInputs>),
+        typeof(CallerAuthorityConverter<LlmAgentRuntimeLoginServices>),
+        typeof(CallerAuthorityConverter<ILlmAgentRuntimeLoginTerminalFactory>),
+        typeof(CallerAuthorityConverter<ILlmAgentRuntimeAuthentication>),
+        typeof(CallerAuthorityConverter<LlmAgentRuntimeLoginTerminalRequest>),
+        typeof(CallerAuthorityConverter<ILlmAuthPrompt>)])]
+[JsonSerializable(typeof(JsonObject))]
+[JsonSerializable(typeof(LlmVertexCacheStaging))]
+[JsonSerializable(typeof(LlmAzureConfiguration))]
+[JsonSerializable(typeof(LlmAzureApiMode))]
+[JsonSerializable(typeof(LlmAzureAuthenticationMode))]
+[JsonSerializable(typeof(LlmAzureCloud))]
+[JsonSerializable(typeof(LlmAzureTokenAudience))]
+[JsonSerializable(typeof(LlmAzureEntraConfiguration))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.ServicePrincipalSecret))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.ServicePrincipalCertificate))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.WorkloadIdentity))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.SystemAssignedManagedIdentity))]
+[JsonSerializable(typeof(LlmAzureIdentitySelection.UserAssignedManagedIdentity))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId.ClientId))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId.ResourceId))]
+[JsonSerializable(typeof(LlmAzureManagedIdentityId.ObjectId))]
+[JsonSerializable(typeof(LlmAgentRuntimeProfile))]
+[JsonSerializable(typeof(LlmAgentCapabilities))]
+[JsonSerializable(typeof(LlmAgentRuntimeStateConfiguration))]
+[JsonSerializable(typeof(LlmAgentIsolatedRuntimeState))]
+[JsonSerializable(typeof(LlmAgentAdoptedRuntimeState))]
+[JsonSerializable(typeof(LlmAcpConfiguration))]
+[JsonSerializable(typeof(LlmAcpToolRelayConfiguration))]
+[JsonSerializable(typeof(LlmCopilotEndpointMode))]
+[JsonSerializable(typeof(LlmCopilotConfiguration))]
+[JsonSerializable(typeof(LlmAcpAuthenticationConfiguration))]
+[JsonSerializable(typeof(LlmAcpExternalAuthentication))]
+[JsonSerializable(typeof(LlmAcpAgentAuthentication))]
+[JsonSerializable(typeof(LlmAcpTerminalAuthentication))]
+[JsonSerializable(typeof(LlmAcpAuthenticationFlow))]
+[JsonSerializable(typeof(LlmAcpAuthenticationMethod))]
+[JsonSerializable(typeof(LlmCopilotAuthenticationConfiguration))]
+[JsonSerializable(typeof(LlmCopilotExplicitGitHubToken))]
+[JsonSerializable(typeof(LlmCopilotRuntimeAccount))]
+[JsonSerializable(typeof(LlmAgentRuntimeLoginScope))]
+[JsonSerializable(typeof(LlmAgentRuntimeAuthenticationSnapshot))]
+[JsonSerializable(typeof(LlmAgentRuntimeLoginOptions))]
+[JsonSerializable(typeof(LlmAgentStagedLoginState))]
+[JsonSerializable(typeof(LlmAgentRuntimeLoginResult))]
+[JsonSerializable(typeof(LlmAgentStagedStateDisposition))]
+[JsonSerializable(typeof(LlmAgentStagedStateSnapshot))]
+[JsonSerializable(typeof(LlmAgentStagedStateCommitResult))]
+[JsonSerializable(typeof(LlmConnection))]
+[JsonSerializable(typeof(XaiMultiAgentControls))]
+[JsonSerializable(typeof(LlmAgentTurnRequest))]
+[JsonSerializable(typeof(LlmFileCapabilities))]
+[JsonSerializable(typeof(LlmContextCacheCreate))]
+[JsonSerializable(typeof(LlmContextCacheCreateCorrelation))]
+[JsonSerializable(typeof(LlmContextCache))]
+[JsonSerializable(typeof(LlmContextCacheUsage))]
+[JsonSerializable(typeof(LlmContextCacheList))]
+[JsonSerializable(typeof(LlmContextCachePage))]
+[JsonSerializable(typeof(LlmContextCacheDeleteResult))]
+[JsonSerializable(typeof(LlmContextCacheUnavailableReason))]
+[JsonSerializable(typeof(LlmContextCacheMutation))]
+[JsonSerializable(typeof(LlmAgentShellRequest))]
+[JsonSerializable(typeof(LlmAgentPermissionChoiceKind))]
+[JsonSerializable(typeof(LlmAgentPermissionResult))]
+[JsonSerializable(typeof(LlmAgentToolPresentationContent))]
+[JsonSerializable(typeof(LlmAgentPresentedContentBlock))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceBody))]
+[JsonSerializable(typeof(LlmAgentPermissionCancelled))]
+[JsonSerializable(typeof(LlmAgentCallbackScope))]
+[JsonSerializable(typeof(LlmAgentPermissionChoice))]
+[JsonSerializable(typeof(LlmAgentPermissionRequest))]
+[JsonSerializable(typeof(LlmAgentPermissionSelected))]
+[JsonSerializable(typeof(LlmAgentToolLocation))]
+[JsonSerializable(typeof(LlmAgentToolPresentedContent))]
+[JsonSerializable(typeof(LlmAgentToolPresentedDiff))]
+[JsonSerializable(typeof(LlmAgentToolPresentedTerminal))]
+[JsonSerializable(typeof(LlmAgentContentAnnotations))]
+[JsonSerializable(typeof(LlmAgentPresentedText))]
+[JsonSerializable(typeof(LlmAgentPresentedImage))]
+[JsonSerializable(typeof(LlmAgentPresentedAudio))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceLink))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceText))]
+[JsonSerializable(typeof(LlmAgentPresentedResourceBytes))]
+[JsonSerializable(typeof(LlmAgentPresentedEmbeddedResource))]
+[JsonSerializable(typeof(LlmAgentTextFileReadRequest))]
+[JsonSerializable(typeof(LlmAgentTextFileWriteRequest))]
+[JsonSerializable(typeof(LlmAgentTextFileWriteResult))]
+[JsonSerializable(typeof(LlmAgentEnvironmentVariable))]
+[JsonSerializable(typeof(LlmAgentTerminalCreateRequest))]
+[JsonSerializable(typeof(LlmAgentTerminalExit))]
+[JsonSerializable(typeof(LlmAgentTerminalOutput))]
+[JsonSerializable(typeof(LlmAgentToolPresentation))]
+[JsonSerializable(typeof(LlmAgentRuntimePolicy))]
+[JsonSerializable(typeof(LlmAgentHostRuntimePolicy))]
+[JsonSerializable(typeof(LlmAgentProviderRuntimePolicy))]
+[JsonSerializable(typeof(LlmAgentRuntimePolicyKind))]
+[JsonSerializable(typeof(LlmAgentClientToolDefinition))]
+[JsonSerializable(typeof(LlmAgentToolDefinition))]
+[JsonSerializable(typeof(LlmAgentShellTool))]
+[JsonSerializable(typeof(LlmAccountUsageSnapshot))]
+[JsonSerializable(typeof(LlmSetupConfiguration))]
+[JsonSerializable(typeof(LlmInferenceRequest))]
+[JsonSerializable(typeof(LlmHostedTool))]
+[JsonSerializable(typeof(LlmAgentHostedToolCallStartedEvent))]
+[JsonSerializable(typeof(LlmAgentHostedToolCallProgressEvent))]
+[JsonSerializable(typeof(LlmAgentHostedToolCallCompletedEvent))]
+[JsonSerializable(typeof(LlmAgentCitationEvent))]
+[JsonSerializable(typeof(LlmAgentCitationsSnapshotEvent))]
+[JsonSerializable(typeof(LlmAgentCompactedEvent))]
+[JsonSerializable(typeof(LlmAgentImageOutputEvent))]
+[JsonSerializable(typeof(LlmAgentResourceSelectionChangedEvent))]
+[JsonSerializable(typeof(LlmAgentToolPresentationEvent))]
+[JsonSerializable(typeof(LlmAgentContentObservationEvent))]
+[JsonSerializable(typeof(LlmAgentContentObservationKind))]
+[JsonSerializable(typeof(LlmAgentContentObservationMode))]
+[JsonSerializable(typeof(LlmChatMessage))]
+[JsonSerializable(typeof(LlmTokenization))]
+[JsonSerializable(typeof(LlmToken))]
+[JsonSerializable(typeof(LlmEmbeddingRequest))]
+[JsonSerializable(typeof(LlmEmbeddingResult))]
+[JsonSerializable(typeof(LlmEmbeddingUsage))]
+[JsonSerializable(typeof(LlmAgentContext))]
+[JsonSerializable(typeof(AgentContextFormat3))]
+[JsonSerializable(typeof(LegacyAgentContext))]
+[JsonSerializable(typeof(LlmAgentContextEntry))]
+[JsonSerializable(typeof(LlmAgentContextStatus))]
+[JsonSerializable(typeof(ConnectContinuationScopeIdentity))]
+internal sealed partial class ConnectLlmJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,8 @@
+namespace Taldenix.Inference.Connect.LLM.Internal;
+
+internal interface IExternalLlmAuthenticationProbe
+{
+    Task<ExternalAuthenticationState> CheckAuthenticationAsync(
+        LlmConnection connection,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,3 @@
+using Taldenix.Inference.Common.LLM;
+
+namespace Taldenix.Inference.Connect.LLM;

@@ -1,0 +1,6 @@
+namespace Taldenix.Inference.Connect.LLM;
+
+public sealed record LlmCopilotRuntimeAccount(
+  LlmAccountOwnerBinding Owner,
+  LlmCopilotRuntimeAccountSource Source
+);

@@ -1,0 +1,1 @@
+namespace Taldenix.Inference.Connect.LLM;

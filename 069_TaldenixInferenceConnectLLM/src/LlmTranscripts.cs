@@ -1,0 +1,4 @@
+using System.Text.Json;
+using Taldenix.Inference.Common.LLM;
+
+namespace Taldenix.Inference.Connect.LLM;

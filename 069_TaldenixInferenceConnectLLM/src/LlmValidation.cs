@@ -1,0 +1,3 @@
+using Taldenix.Inference.Common.Setup;
+
+namespace Taldenix.Inference.Connect.LLM;

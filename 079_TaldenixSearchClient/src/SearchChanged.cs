@@ -1,0 +1,6 @@
+namespace Taldenix.Search.Client;
+
+/// <summary>
+/// Published when the search set changes.
+/// </summary>
+public sealed record SearchChanged();

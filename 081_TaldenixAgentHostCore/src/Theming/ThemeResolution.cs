@@ -1,0 +1,11 @@
+using Taldenix.Agent.Plugins.Contracts;
+using Taldenix.Agent.Platform.Common;
+
+namespace Taldenix.Agent.Host.Core.Theming;
+
+/// <summary>
+/// Pairs a theme with the key it was resolved under.
+/// </summary>
+public sealed record ThemeResolution(
+    Theme Theme,
+    string Key);

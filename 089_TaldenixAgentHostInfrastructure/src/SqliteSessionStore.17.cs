@@ -1,0 +1,149 @@
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Sdk;
+
+using Microsoft.EntityFrameworkCore;
+
+namespace Taldenix.Agent.Host.Infrastructure;
+
+/// <summary>
+/// A session store backed by SQLite.
+/// </summary>
+public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryClearing, IUsageStore
+{
+    /// <inheritdoc />
+    public async Task<StoredProject> CreateProjectAsync(
+        string workingDirectory,
+        string sessionTitle,
+        CancellationToken cancellationToken = default)
+    {
+        // Null, empty or whitespace values throw before any database context is created.
+        ArgumentException.ThrowIfNullOrWhiteSpace(workingDirectory);
+        ArgumentException.ThrowIfNullOrWhiteSpace(sessionTitle);
+        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // The project row and its primary conversation row are saved together and committed in one
+        // transaction, so a project never exists without its main conversation.
+        var project = new StoredProject(Guid.NewGuid(), Guid.NewGuid(), workingDirectory, false, Position: 0L)
+        {
+            Position = await TopPositionAsync(context, context.Projects, Guid.Empty, cancellationToken)
+                .ConfigureAwait(false),
+        };
+        context.Projects.Add(new ProjectRow
+        {
+            Id = project.Id,
+            WorkingDirectory = project.WorkingDirectory,
+            Position = project.Position,
+        });
+        // One timestamp is used for both CreatedAt and UpdatedAt, so a new conversation starts
+        // with the two equal.
+        var now = DateTimeOffset.UtcNow;
+        context.Sessions.Add(SessionRowCodec.WriteSession(new StoredSession(
+            project.SessionId,
+            project.Id,
+            Kind: ConversationKind.Primary,
+            Status: SessionStatus.Idle,
+            DispatchGeneration: 0L,
+            Title: sessionTitle,
+            CreatedAt: now,
+            UpdatedAt: now)));
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return project;
+    }
+
+    /// <inheritdoc />
+    public async Task<StoredSession> CreateSessionAsync(
+        Guid projectId,
+        string title,
+        ModelSelection? model,
+        bool workspaceBlocked = false,
+        CancellationToken cancellationToken = default)
+    {
+        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // An unknown project id throws KeyNotFoundException before anything is added, and the
+        // disposed transaction is never committed.
+        var project = await context.Projects.SingleOrDefaultAsync(row => row.Id == projectId, cancellationToken)
+            .ConfigureAwait(false)
+            ?? throw new KeyNotFoundException("The project was not found.");
+        var now = DateTimeOffset.UtcNow;
+        var session = new StoredSession(
+            Guid.NewGuid(),
+            project.Id,
+            ConversationKind.Secondary,
+            SessionStatus.Idle,
+            0L,
+            title,
+            now,
+            now,
+            workspaceBlocked,
+            model)
+        {
+            Position = await TopPositionAsync(context, context.Sessions, Guid.Empty, cancellationToken)
+                .ConfigureAwait(false),
+        };
+        context.Sessions.Add(SessionRowCodec.WriteSession(session));
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return session;
+    }
+
+    /// <inheritdoc />
+    public async Task<StoredQueueChange<HumanQuestionResult>> ResolveHumanQuestionAsync(
+        Guid questionId,
+        string pluginId,
+        HumanQuestionOutcome outcome,
+        DateTimeOffset now,
+        TimeSpan? relatedQuestionTimeout,
+        Guid? runningRunId,
+        CancellationToken cancellationToken)
+    {
+        SessionRowCodec.ValidateId(questionId);
+        ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
+        ArgumentNullException.ThrowIfNull(outcome);
+        // A running run id is optional; it is only validated when present.
+        if (runningRunId is { } checkedRun)
+        {
+            SessionRowCodec.ValidateId(checkedRun);
+        }
+
+        // A related-question timeout is optional, but when one is given it must be strictly
+        // positive; zero or a negative span throws.
+        if (relatedQuestionTimeout is { } limit)
+        {
+            ArgumentOutOfRangeException.ThrowIfLessThanOrEqual(limit, TimeSpan.Zero);
+        }
+
+        // The owning conversation is looked up in a separate short-lived context, before the queue
+        // transaction starts, because QueueTransactionAsync needs the owner up front to open its
+        // transaction.
+        Guid owner;
+        await using (var ownerContext = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false))
+        {
+            // Matching on both the question id and the plugin id means that asking with another
+            // feature's plugin id fails the same way as asking with an unknown question id.
+            owner = await ownerContext.HumanQuestions.AsNoTracking()
+                .Where(row => row.Id == questionId && row.PluginId == pluginId)
+                .Select(row => (Guid?)row.SessionId)
+                .SingleOrDefaultAsync(cancellationToken)
+                .ConfigureAwait(false)
+                ?? throw new KeyNotFoundException("The question does not belong to this feature.");
+        }
+
+        var conversationOwner = new ConversationOwner(owner);
+        return await QueueTransactionAsync(
+            conversationOwner,
+            (context, inputOwner) => ResolveHumanQuestionInTransactionAsync(
+                context,
+                inputOwner,
+                conversationOwner,
+                questionId,
+                pluginId,
+                outcome,
+                now,
+                relatedQuestionTimeout,
+                runningRunId,
+                cancellationToken),
+            cancellationToken).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,373 @@
+using Taldenix.Agent.Host.Core.Inference;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Sdk;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+
+namespace Taldenix.Agent.Host.Infrastructure;
+
+public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISessionHistoryClearing
+{
+    private static Task<string> TitleAsync(
+        AgentDbContext data, ConversationOwner owner, CancellationToken cancellationToken) =>
+        data.Sessions.Where(row => row.Id == owner.Id).Select(row => row.Title)
+            .SingleAsync(cancellationToken);
+
+    private static async Task ResolveUnavailableQuestionsAsync(
+        AgentDbContext data, ConversationOwner owner, CancellationToken cancellationToken)
+    {
+        Dictionary<Guid, Guid>? parents = null;
+        string? unavailableSender = null;
+        // The loop runs at most 257 passes, and pass 257 always throws. Each pass that resolves
+        // something saves its changes and rescans, because resolving one question can change
+        // whether another can still be delivered.
+        for (int iteration = 0; iteration <= 257; iteration++)
+        {
+            if (iteration == 257)
+            {
+                throw new InvalidOperationException("Post-abort question clearing exceeded the recovery bound.");
+            }
+            // If the owning conversation itself has become unavailable, clearing stops quietly
+            // instead of resolving questions on its behalf.
+            if (!await ConversationAvailableAsync(data, owner, cancellationToken).ConfigureAwait(false))
+            {
+                break;
+            }
+            var changed = false;
+            foreach (var pending in data.PendingQuestions.Where(question => question.ResolvedAtUtc == null)
+                .OrderBy(question => question.PostedAtUtc)
+                .ThenBy(question => question.Id))
+            {
+                // A recipient that is archived, sits under an archived project, or is a remote box
+                // whose originator is archived gets its question closed as "abortedContext"
+                // without any authority check.
+                if (!await ConversationAvailableAsync(data, new(
+                    pending.RecipientConversationId,
+                    pending.RecipientKind), cancellationToken).ConfigureAwait(false))
+                {
+                    pending.ResolutionOutcome = "abortedContext";
+                    pending.ResolvedAtUtc = DateTimeOffset.UtcNow;
+                    changed = true;
+                    continue;
+                }
+                var sender = new ConversationOwner(pending.SenderConversationId, pending.SenderKind);
+                // A sender that may still message the recipient leaves the question pending. Only
+                // senders that have lost that authority move on to the placement check.
+                if (await MayMessageAsync(data, pending.OwnerPluginId, sender,
+                    new(pending.RecipientConversationId, pending.RecipientKind), cancellationToken)
+                    .ConfigureAwait(false))
+                {
+                    continue;
+                }
+                // unavailableSender caches the result for the last sender checked. It holds that
+                // sender's id in "N" form when the ancestry walk ends at the remote root, and
+                // string.Empty when it does not. The cache avoids repeating the walk for
+                // consecutive questions from the same sender.
+                if (unavailableSender != sender.Id.ToString("N"))
+                {
+                    // The parent map is loaded once per call and reused across passes and senders.
+                    // Host roots and rows with no originating session are left out, so the walk
+                    // stops at them.
+                    parents ??= (await data.Sessions.AsNoTracking()
+                        .Where(row => row.Kind is not ConversationKind.HostRoot
+                            && row.OriginatingSessionId.HasValue)
+                        .Select(row => new { row.Id, row.OriginatingSessionId })
+                        .ToListAsync(cancellationToken).ConfigureAwait(false))
+                        .ToDictionary(row => row.Id, row => row.OriginatingSessionId!.Value);
+                    var current = sender.Id;
+                    var seen = new HashSet<Guid>();
+                    // Walks originating links up to the topmost ancestor. The seen set turns a
+                    // cyclic ancestry into an exception instead of an endless loop.
+                    while (parents.TryGetValue(current, out var next))
+                    {
+                        if (!seen.Add(current))
+                        {
+                            throw new InvalidDataException("Conversation ancestry contains a cycle.");
+                        }
+                        current = next;
+                    }
+                    // Takes the first non-archived, non-local project with a container. When none
+                    // exists, the Guid.Empty default is passed on as null.
+                    var placement = await data.Projects.AsNoTracking()
+                        .Where(project => !project.Archived
+                            && project.ContainerId != null
+                            && project.HostMode != HostPlacementMode.Local)
+                        .Select(project => project.Id)
+                        .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+                    // If the sender's topmost ancestor equals the remote root for this placement
+                    // and kind, the sender is treated as out of reach for now and its questions
+                    // are left pending. Any other ancestry falls through and is closed as
+                    // "disconnected".
+                    unavailableSender = Taldenix.Agent.Host.Core.Session.ConversationPlacement.RemoteRoot(
+                        placement == Guid.Empty ? null : placement,
+                        sender.Kind) == current ? current.ToString("N") : string.Empty;
+                }
+                if (unavailableSender != string.Empty)
+                {
+                    continue;
+                }
+                pending.ResolutionOutcome = "disconnected";
+                pending.ResolvedAtUtc = DateTimeOffset.UtcNow;
+                changed = true;
+            }
+            // A pass with no resolutions ends the loop without saving. Changes are saved only
+            // after a pass that closed at least one question.
+            if (!changed)
+            {
+                break;
+            }
+            await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Availability hides archived targets, those under archived projects
+    /// and remote conversations whose originating conversation is archived.
+    /// </summary>
+    private static Task<bool> ConversationAvailableAsync(
+        AgentDbContext data, ConversationOwner owner, CancellationToken token)
+    {
+        // The origin check applies only to SandboxBox rows. A SandboxBox whose
+        // OriginatingSessionId matches no row counts as unavailable.
+        return data.Sessions.AnyAsync(row =>
+            row.Id == owner.Id && !row.Archived &&
+            data.Projects.Any(project =>
+                project.Id == row.ProjectId && !project.Archived) &&
+            (row.Kind != ConversationKind.SandboxBox ||
+             data.Sessions.Any(origin => origin.Id == row.OriginatingSessionId && !origin.Archived)),
+            token);
+    }
+
+    /// <summary>
+    /// Authority for deferred questions: a remote conversation may message
+    /// only the non-remote conversation it originated from; any other
+    /// conversation may message a remote one only when it originated it
+    /// under the same plugin.
+    /// </summary>
+    private static async Task<bool> MayMessageAsync(
+        AgentDbContext data, string pluginId, ConversationOwner sender,
+        ConversationOwner recipient, CancellationToken token)
+    {
+        // A conversation may never message itself.
+        if (sender == recipient)
+        {
+            return false;
+        }
+        // SingleAsync throws if either conversation row is missing, so callers must pass existing
+        // ids.
+        var from = await data.Sessions.SingleAsync(row => row.Id == sender.Id, token).ConfigureAwait(false);
+        var to = await data.Sessions.SingleAsync(row => row.Id == recipient.Id, token).ConfigureAwait(false);
+        if (from.Kind == ConversationKind.SandboxBox)
+        {
+            return to.Kind != ConversationKind.SandboxBox && from.OriginatingSessionId == to.Id;
+        }
+        if (to.Kind == ConversationKind.SandboxBox)
+        {
+            // The plugin check uses the recipient row's OwnerPluginId, not the sender's.
+            return to.OriginatingSessionId == from.Id && to.OwnerPluginId == pluginId;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// A proposal is stored as a replacement checkpoint against the original's store version. The
+    /// Replacement part of that result is expected to be set when replacement is true.
+    /// </summary>
+    public async Task<StoredContextReplacement> PrepareContextReplacementAsync(
+        ContextCommit original, InferencePayload proposal, CancellationToken cancellationToken = default) =>
+        (await AppendCheckpointAsync(
+            original.ContextId, original.StoreVersion, original.Configuration, proposal,
+            replacement: true, cancellationToken).ConfigureAwait(false)).Replacement!;
+
+    public async Task<StoredExecutionContext> AcceptContextReplacementAsync(
+        Guid replacementId, InferencePayload acceptedContext, CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateId(replacementId);
+        // Computing the payload text serves only as validation, so a payload that cannot be
+        // serialized fails before any database work.
+        _ = SessionRowCodec.PayloadText(acceptedContext);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        var row = await FindReplacementAsync(data, replacementId, cancellationToken).ConfigureAwait(false);
+        var prepared = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
+        var original = await data.ExecutionContexts.SingleAsync(
+            context => context.Id == row.ExecutionContextId, cancellationToken).ConfigureAwait(false);
+        // A non-null result means this replacement was already accepted with the same context, so
+        // the call returns the stored outcome and writes nothing. That makes a repeated accept
+        // idempotent.
+        var result = SessionRowCodec.ReadAcceptedReplacement(original, prepared, acceptedContext);
+        if (result is null)
+        {
+            // The selection must still point at this context with the revision captured at
+            // proposal time. Otherwise a concurrency exception aborts the transaction before
+            // anything is committed.
+            await RequireSelectedReplacementContextAsync(
+                data, row.ExecutionContextId, row.SelectionRevision, cancellationToken).ConfigureAwait(false);
+            var commit = new ContextCommit(
+                row.ExecutionContextId, prepared.Original.StoreVersion, prepared.Configuration,
+                acceptedContext, null, row.SelectionRevision);
+            result = await ApplyContextCommitAsync(
+                data, SessionRowCodec.PrepareContextCommit(commit), null, cancellationToken).ConfigureAwait(false);
+            // The state change and the link to the new checkpoint are saved in the same
+            // transaction as the commit, so an accepted row always refers to an existing
+            // checkpoint.
+            row.State = ContextReplacementState.Accepted;
+            row.AcceptedCheckpointId = result.Checkpoint.Id;
+            await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
+        }
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return result;
+    }
+
+    public async Task<StoredContextReplacement> RejectContextReplacementAsync(
+        Guid replacementId, CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateId(replacementId);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        var row = await FindReplacementAsync(data, replacementId, cancellationToken).ConfigureAwait(false);
+        // Saves only when the codec reports a state change, so rejecting an already rejected
+        // replacement writes nothing.
+        if (SessionRowCodec.RejectReplacement(row))
+        {
+            await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
+        }
+        // Reading back inside the transaction returns the state as it stands after the rejection.
+        var result = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return result;
+    }
+
+    public async Task<IReadOnlyList<StoredContextReplacement>> ReadContextReplacementsAsync(
+        ConversationOwner owner, Guid? contextId = null, CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        // A null contextId returns every replacement of the owner. Ordering by creation time and
+        // then id keeps the result stable when timestamps are equal.
+        var rows = await data.ContextReplacements.AsNoTracking().Where(row => row.OwnerId == owner.Id)
+            .Where(row => contextId == null || row.ExecutionContextId == contextId)
+            .OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.Id).ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var result = new List<StoredContextReplacement>(rows.Count);
+        foreach (var row in rows) result.Add(await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false));
+        return result.AsReadOnly();
+    }
+
+    public async Task<IReadOnlyList<UnresolvedContextReplacement>> ReadUnresolvedContextReplacementsAsync(
+        CancellationToken cancellationToken = default)
+    {
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        // Only replacements still in the Proposed state are returned, across all owners.
+        var rows = await data.ContextReplacements.AsNoTracking()
+            .Where(row => row.State == ContextReplacementState.Proposed)
+            .OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.Id).ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var result = new List<UnresolvedContextReplacement>(rows.Count);
+        foreach (var row in rows)
+        {
+            var value = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
+            result.Add(new(value.Owner, value.Original, value.Lineage, value.ProposedId));
+        }
+        return result.AsReadOnly();
+    }
+
+    private static async Task RequireSelectedReplacementContextAsync(
+        AgentDbContext data, Guid contextId, long selectionRevision,
+        CancellationToken cancellationToken)
+    {
+        if (!await data.ExecutionContexts.AnyAsync(row => row.Id == contextId, cancellationToken)
+            .ConfigureAwait(false))
+            throw new KeyNotFoundException("The replacement context does not exist.");
+        if (!await data.Sessions.AnyAsync(row => row.CurrentContextId == contextId
+            && row.ContextSelectionRevision == selectionRevision, cancellationToken).ConfigureAwait(false))
+            throw new SessionStoreConcurrencyException("The captured context selection is no longer current.");
+    }
+
+    private static async Task<ContextReplacementRow> FindReplacementAsync(
+        AgentDbContext data, Guid id, CancellationToken cancellationToken) =>
+        await data.ContextReplacements.SingleOrDefaultAsync(row => row.Id == id, cancellationToken)
+            .ConfigureAwait(false) ??
+        throw new KeyNotFoundException("The context replacement does not exist.");
+
+    private async Task<StoredContextReplacement> ReadReplacementAsync(
+        AgentDbContext data, ContextReplacementRow row, CancellationToken cancellationToken)
+    {
+        var original = await data.ContextCheckpoints.AsNoTracking()
+            .SingleAsync(checkpoint => checkpoint.Id == row.OriginalCheckpointId, cancellationToken)
+            .ConfigureAwait(false);
+        ContextCheckpointRow? accepted = row.AcceptedCheckpointId is { } acceptedId
+            ? await data.ContextCheckpoints.AsNoTracking()
+                .SingleAsync(checkpoint => checkpoint.Id == acceptedId, cancellationToken)
+                .ConfigureAwait(false)
+            : null;
+        // The proposal is read from the original checkpoint row, and a null accepted row gives the
+        // value read for null.
+        var proposed = await ReadCheckpointAsync(
+            data, original, cancellationToken).ConfigureAwait(false);
+        var acceptedValue = await ReadCheckpointAsync(
+            data, accepted, cancellationToken).ConfigureAwait(false);
+        return SessionRowCodec.ReadReplacement(row, proposed, acceptedValue);
+    }
+
+    public async Task<StoredExecutionContext> CreateExecutionContextAsync(
+        ConversationOwner owner, ExecutionContextConfiguration configuration,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        SessionRowCodec.ValidateConfiguration(configuration);
+        cancellationToken.ThrowIfCancellationRequested();
+        var json = StoredExecutionConfiguration.Write(configuration);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        if (!await data.Sessions.AnyAsync(row => row.Id == owner.Id, cancellationToken).ConfigureAwait(false))
+        {
+            throw new KeyNotFoundException($"Conversation {owner.Id} does not exist.");
+        }
+        // Sequences start at 0 for an owner's first context and otherwise follow the current
+        // maximum. With contexts 0 and 1 present, the next one is 2. Reading the maximum and
+        // inserting happen in one transaction.
+        var maximum = await data.ExecutionContexts.Where(row => row.OwnerId == owner.Id)
+            .MaxAsync(row => (long?)row.Sequence, cancellationToken).ConfigureAwait(false);
+        var sequence = (maximum ?? -1L) + 1L;
+        var context = new ExecutionContextRow
+        {
+            Id = Guid.NewGuid(), OwnerId = owner.Id, Sequence = sequence,
+            Configuration = json,
+            ConfigurationFormatVersion = 2
+        };
+        data.ExecutionContexts.Add(context);
+        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        // A new context has no checkpoints yet, so both latest-checkpoint values are null.
+        return SessionRowCodec.ExecutionContextOf(context, null, null);
+    }
+
+    public async Task<IReadOnlyList<StoredExecutionContext>> ListContextsAsync(
+        ConversationOwner owner, CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        // One transaction covers all reads so that every context and its latest checkpoints come
+        // from the same snapshot.
+        await using var transaction = await data.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        var rows = await data.ExecutionContexts.AsNoTracking()
+            .Where(row => row.OwnerId == owner.Id).OrderBy(row => row.Sequence)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        var result = new List<StoredExecutionContext>(rows.Count);
+        foreach (var context in rows)
+        {
+            result.Add(await ReadExecutionContextAsync(
+                data, context,
+                await LatestCheckpointAsync(data, context.Id, cancellationToken).ConfigureAwait(false),
+                await LatestNativeCheckpointAsync(data, context.Id, cancellationToken).ConfigureAwait(false),
+                cancellationToken).ConfigureAwait(false));
+        }
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return result.AsReadOnly();
+    }
+}

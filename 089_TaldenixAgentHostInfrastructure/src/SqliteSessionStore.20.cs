@@ -1,0 +1,49 @@
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Sdk;
+using Microsoft.EntityFrameworkCore;
+
+namespace Taldenix.Agent.Host.Infrastructure;
+
+public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISessionHistoryClearing
+{
+  // Removes the persisted rows of every worker session that originated from one of the given sessions.
+  private async Task ClearWorkersOfSessionsAsync(IQueryable<Guid> sessionIds, AgentDbContext data, CancellationToken cancellationToken)
+  {
+    // sessionIds stays a query, so EF Core can translate the filter into a single SQL statement
+    // with a subquery. No tracking is needed because only ids are read.
+    var workerIds = await data.Sessions
+      .AsNoTracking()
+      .Where(row => row.OriginatingSessionId != null && sessionIds.Contains(row.OriginatingSessionId.Value))
+      .Select(row => row.Id)
+      .ToArrayAsync(cancellationToken)
+      .ConfigureAwait(false);
+    await this.DeleteWorkerRowsAsync(data, workerIds, cancellationToken).ConfigureAwait(false);
+  }
+
+  /// <summary>Marks every open question whose deadline has passed as expired unanswered, in one
+  /// transaction, and returns snapshots of the affected messages.</summary>
+  public async Task<IReadOnlyList<ConversationMessageSnapshot>> ExpireOverdueQuestionsAsync(
+    DateTimeOffset now, CancellationToken cancellationToken = default)
+  {
+    await using var data = await this.contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+    await using var transaction = await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+
+    // Deadlines are stored as UTC ticks, so comparing against now.UtcTicks ignores the caller's
+    // offset. These rows are tracked so that ResolveQuestionAsync's changes are picked up by the
+    // save below.
+    var conversation = await data.ConversationMessages
+      .Where(row => row.QuestionState == ConversationQuestionState.Open && row.Deadline <= now.UtcTicks)
+      .ToListAsync(cancellationToken)
+      .ConfigureAwait(false);
+    foreach (var row in conversation)
+      await ResolveQuestionAsync(data, row, ConversationQuestionState.ExpiredUnanswered, now, cancellationToken, true).ConfigureAwait(false);
+
+    await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
+    // If saving or cancellation throws before this line, disposing the uncommitted transaction
+    // rolls back every expiry.
+    await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    // Snapshots are taken after resolution, so they show the expired state. If nothing was
+    // overdue, this returns an empty list.
+    return Array.AsReadOnly(conversation.Select(SessionRowCodec.MessageSnapshot).ToArray());
+  }
+}

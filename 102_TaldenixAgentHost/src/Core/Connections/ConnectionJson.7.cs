@@ -1,0 +1,12 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Taldenix.Inference.Connect.LLM;
+
+namespace Taldenix.Agent.Host.Core.Connections;
+
+[JsonSourceGenerationOptions(WriteIndented = true, NewLine = "\n", UseStringEnumConverter = true)]
+[JsonSerializable(typeof(StoredConnection))]
+internal sealed partial class ConnectionJson : JsonSerializerContext
+{
+}

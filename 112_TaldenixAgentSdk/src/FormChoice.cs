@@ -1,0 +1,6 @@
+namespace Taldenix.Agent.Sdk;
+
+/// <summary>
+/// Represents one selectable choice.
+/// </summary>
+public sealed record FormChoice(string Value, string? Label = null);

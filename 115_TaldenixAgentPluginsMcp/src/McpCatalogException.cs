@@ -1,0 +1,14 @@
+using System;
+
+namespace Taldenix.Agent.Plugins.Mcp;
+
+/// <summary>A catalogue operation that failed, with the operation and the reason.</summary>
+internal sealed class McpCatalogException : Exception
+{
+    /// <summary>
+    /// Names the catalogue operation that failed, kept apart from Reason.
+    /// </summary>
+    internal string Operation { get; }
+
+    internal string Reason { get; }
+}

@@ -1,0 +1,6 @@
+namespace Taldenix.Inference.Connect.LLM.Providers;
+
+/// <summary>
+/// One normalised Antigravity CLI transcript event.
+/// </summary>
+internal abstract record AntigravityEvent;

@@ -1,0 +1,56 @@
+namespace Taldenix.Inference.Common.LLM;
+
+public enum LlmBinaryKind
+{
+    Image,
+    Document,
+    Audio,
+    Other,
+}
+
+public enum LlmImageGenerationAction
+{
+    Auto,
+    Generate,
+    Edit,
+}
+
+public enum LlmPromptCacheRetention
+{
+    Default,
+    Extended,
+}
+
+public enum LlmPromptCacheScope
+{
+    Prefix,
+    Conversation,
+}
+
+public enum LlmReasoningLevel
+{
+    None,
+    Minimal,
+    Low,
+    Medium,
+    High,
+    ExtraHigh,
+    Maximum,
+}
+
+public enum LlmToolChoiceMode
+{
+    Auto,
+    None,
+    Required,
+    Specific,
+}
+
+public enum LlmUnboundContinuationState
+{
+    /// <summary>
+    /// Reject and Omit choose what happens to continuation state that has no binding.
+    /// </summary>
+    Reject,
+    Omit,
+}

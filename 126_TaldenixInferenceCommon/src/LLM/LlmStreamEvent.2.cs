@@ -1,0 +1,8 @@
+namespace Taldenix.Inference.Common.LLM;
+
+/// <summary>
+/// The base event record for user-facing LLM streaming completions.
+/// </summary>
+public abstract record LlmStreamEvent
+{
+}

@@ -1,0 +1,53 @@
+using System.ComponentModel;
+using System.Text.Json.Serialization;
+
+namespace Taldenix.Inference.Common.LLM;
+
+/// <summary>
+/// An event produced by streaming inference.
+/// </summary>
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
+[JsonDerivedType(typeof(LlmTextEvent), typeDiscriminator: "text")]
+[JsonDerivedType(typeof(LlmReasoningEvent), typeDiscriminator: "reasoning")]
+[JsonDerivedType(typeof(LlmMetadataEvent), typeDiscriminator: "metadata")]
+[JsonDerivedType(typeof(LlmContinuationEvent), typeDiscriminator: "continuation")]
+[JsonDerivedType(typeof(LlmUsageEvent), typeDiscriminator: "usage")]
+[JsonDerivedType(typeof(LlmWarningEvent), typeDiscriminator: "warning")]
+[JsonDerivedType(typeof(LlmRateLimitEvent), typeDiscriminator: "rateLimit")]
+[JsonDerivedType(typeof(LlmAttachmentEvent), typeDiscriminator: "attachment")]
+[JsonDerivedType(typeof(LlmShellCallEvent), typeDiscriminator: "shellCall")]
+[JsonDerivedType(typeof(LlmToolCallEvent), typeDiscriminator: "toolCall")]
+[JsonDerivedType(typeof(LlmCompletionEvent), typeDiscriminator: "completion")]
+[JsonDerivedType(typeof(LlmErrorEvent), typeDiscriminator: "error")]
+[EditorBrowsable(EditorBrowsableState.Advanced)]
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+public abstract record LlmStreamEvent;
+
+/// <summary>
+/// The model's initiation of a shell call.
+/// </summary>
+/// <param name="Call">The model's initiation of the shell call it wishes to make.</param>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+public sealed record LlmShellCallEvent(
+    LlmShellCall Call) : LlmStreamEvent
+{
+    /// <summary>
+    /// The positional parameter is checked here as well as in the init accessor because a
+    /// primary-constructor call initializes this field directly and never runs the init accessor
+    /// below.
+    /// </summary>
+    private readonly LlmShellCall _call = Call ?? throw new ArgumentNullException(nameof(Call));
+
+    /// <summary>
+    /// Deserialization must supply a call; together with the null checks, an event whose call is
+    /// missing or null always fails instead of producing an empty event.
+    /// </summary>
+    [JsonRequired]
+    public LlmShellCall Call
+    {
+        get => _call;
+        // A with-expression or object initializer that sets Call to null throws here, so every
+        // instance holds a non-null call.
+        init => _call = value ?? throw new ArgumentNullException(nameof(value));
+    }
+}
