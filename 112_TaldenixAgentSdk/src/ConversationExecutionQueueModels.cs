@@ -1,8 +1,4 @@
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Agent.Sdk.Foundation;
-using Taldenix.Agent.Sdk.Queue;
-using Taldenix.Agent.Sdk.Secrets;
-using Taldenix.Agent.Sdk.Tooling;
 
 namespace Taldenix.Agent.Sdk;
 

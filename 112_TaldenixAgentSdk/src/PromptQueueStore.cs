@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Common.Git.Abstractions;
 
 namespace Taldenix.Agent.Sdk;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Taldenix.Agent.Sdk.Serialization;
 
 namespace Taldenix.Agent.Sdk.Inference;
 
@@ -23,7 +22,7 @@ public readonly record struct LlmAgentContextImport : IOpenEnumeration<LlmAgentC
 
 	public string Value => value ?? "none";
 	public bool IsKnown => Known.Contains(this);
-	public static LlmAgentContextImport Parse(string value) => OpenEnumeration.Parse(value, unknown => new(unknown));
+	public static LlmAgentContextImport Parse(string value) => OpenEnumeration.Parse(value, unknown => new LlmAgentContextImport(unknown));
 	/// <summary>
 	/// Equality uses the resolved Value, so default(LlmAgentContextImport) equals None.
 	/// </summary>

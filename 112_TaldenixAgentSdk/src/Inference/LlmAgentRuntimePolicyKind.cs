@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Taldenix.Agent.Sdk.Serialization;
 
 namespace Taldenix.Agent.Sdk.Inference;
 
@@ -23,7 +22,7 @@ public readonly record struct LlmAgentRuntimePolicyKind : IOpenEnumeration<LlmAg
 
 	public string Value => value ?? "host-controlled";
 	public bool IsKnown => Known.Contains(this);
-	public static LlmAgentRuntimePolicyKind Parse(string value) => OpenEnumeration.Parse(value, unknown => new(unknown));
+	public static LlmAgentRuntimePolicyKind Parse(string value) => OpenEnumeration.Parse(value, unknown => new LlmAgentRuntimePolicyKind(unknown));
 	/// <summary>
 	/// Equality is ordinal on Value, so default(LlmAgentRuntimePolicyKind) equals HostControlled
 	/// and case differences stay distinct.

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Taldenix.Agent.Sdk.Serialization;
 
 namespace Taldenix.Agent.Sdk.Inference;
 
@@ -36,7 +35,7 @@ public readonly record struct LlmBinaryKind : IOpenEnumeration<LlmBinaryKind>
 
 	/// <summary>Parses a service value without rejecting values introduced later.</summary>
 	public static LlmBinaryKind Parse(string value) =>
-		OpenEnumeration.Parse(value, unknown => new(unknown));
+		OpenEnumeration.Parse(value, unknown => new LlmBinaryKind(unknown));
 
 	/// <summary>
 	/// Compares the resolved Value ordinally, so a default instance equals Image, and "Image"

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Taldenix.Agent.Sdk.Inference;
 
 public sealed record LlmClientToolResultUnrecognized(string Type, JsonElement Content)
-    : LlmClientToolResult, IUnrecognizedJson<LlmClientToolResultUnrecognized>
+    : LlmClientToolResult(UnrecognizedJson.Text(Content, "toolCallId")), IUnrecognizedJson<LlmClientToolResultUnrecognized>
 {
     /// <summary>
     /// Builds the record from a type name and its raw JSON content, so a tool result with no known

@@ -17,7 +17,7 @@ public readonly record struct LlmReasoningLevel : IOpenEnumeration<LlmReasoningL
     /// Unrecognised strings still parse into a value that round-trips its text and reports IsKnown
     /// as false.
     /// </summary>
-    public static LlmReasoningLevel Parse(string value) => OpenEnumeration.Parse(value, static unknown => new(unknown));
+    public static LlmReasoningLevel Parse(string value) => OpenEnumeration.Parse(value, static unknown => new LlmReasoningLevel(unknown));
     public static LlmReasoningLevel None { get; } = new("none");
     public static LlmReasoningLevel Minimal { get; } = new(nameof(Minimal).ToLowerInvariant());
     public static LlmReasoningLevel Low { get; } = new("low");

@@ -16,7 +16,7 @@ public readonly record struct LlmServiceTier : IOpenEnumeration<LlmServiceTier>
     /// <summary>
     /// Unknown tiers parse to a value that keeps its text, with IsKnown false.
     /// </summary>
-    public static LlmServiceTier Parse(string value) => OpenEnumeration.Parse(value, static unknown => new(unknown));
+    public static LlmServiceTier Parse(string value) => OpenEnumeration.Parse(value, static unknown => new LlmServiceTier(unknown));
     public static LlmServiceTier Auto { get; } = new("auto");
     public static LlmServiceTier Economy { get; } = new(nameof(Economy).ToLowerInvariant());
     public static LlmServiceTier Standard { get; } = new(nameof(Standard).ToLowerInvariant());

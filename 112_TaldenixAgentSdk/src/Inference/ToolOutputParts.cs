@@ -149,6 +149,25 @@ internal static class OpenPolymorphism<TBase, TUnrecognized>
 			.ToHashSet(StringComparer.Ordinal);
 	}
 
+	public static TBase Read(JsonElement element, JsonSerializerOptions options)
+	{
+		if (element.ValueKind != JsonValueKind.Object)
+		{
+			throw new JsonException(
+				$"A {typeof(TBase).Name} must be a JSON object, not {element.ValueKind}.");
+		}
+
+		// A missing or non-string discriminator is kept as unrecognized, like an unknown tag.
+		var type = element.TryGetProperty(Discriminator, out var tag)
+			&& tag.ValueKind == JsonValueKind.String
+			? tag.GetString()!
+			: string.Empty;
+		return Known.Contains(type)
+			? element.Deserialize<TBase>(options)
+				?? throw new JsonException($"A {typeof(TBase).Name} cannot be null.")
+			: TUnrecognized.Create(type, element);
+	}
+
 	public static void Write(
 		Utf8JsonWriter writer,
 		TBase value,
