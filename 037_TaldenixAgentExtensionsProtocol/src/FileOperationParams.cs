@@ -65,8 +65,10 @@ public static class ConditionalWriteBatchLimit
         results.AddRange(writes.Select(write => new ConditionalWriteItem(
             write.Path,
             ConditionalWriteOutcome.Refused,
-            Refusal: ConditionalWriteRefusal.RequestTooLarge,
-            Message: Reason)));
+            null,
+            null,
+            Reason,
+            ConditionalWriteRefusal.RequestTooLarge)));
         return new ConditionalWriteBatchResult(results.AsReadOnly());
     }
 }

@@ -347,7 +347,7 @@ internal sealed class ExtensionHandlers
     [JsonRpcMethod("processSession/output")]
     public Task OutputAsync(ProcessOutput output) =>
         Streams(output.HandleId).AppendAsync(
-            output.Stream == ProcessOutputChannel.Error, output.Data);
+            output.Stream == ProcessOutputChannel.Stderr, output.Data);
 
     [JsonRpcMethod("processSession/exited")]
     public void Exited(ProcessExited exited) => Streams(exited.HandleId).Exit(exited.Exit);
@@ -395,7 +395,7 @@ internal sealed class ExtensionHandlers
                 // code HandlerTable uses for unknown ids.
                 throw new StreamJsonRpc.LocalRpcException(
                     $"No published tool {request.ToolId} in {request.SourceId}/{request.SourceKey}.")
-                { ErrorCode = (int)StreamJsonRpc.JsonRpcErrorCode.MethodNotFound };
+                { ErrorCode = (int)StreamJsonRpc.Protocol.JsonRpcErrorCode.MethodNotFound };
             }
             handler = fromSource;
         }
@@ -512,7 +512,7 @@ internal sealed class HandlerTable<T> where T : class
             // unhandled local exception.
             throw new StreamJsonRpc.LocalRpcException($"No handler is registered for {id}.")
             {
-                ErrorCode = (int)StreamJsonRpc.JsonRpcErrorCode.MethodNotFound
+                ErrorCode = (int)StreamJsonRpc.Protocol.JsonRpcErrorCode.MethodNotFound
             };
         }
         return handler;

@@ -14,6 +14,7 @@ using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Extensions.Protocol;
 using Taldenix.Persist;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Taldenix.Agent.Extensions;
 
@@ -111,10 +112,10 @@ public static class ExtensionRuntime
     private static async Task<int> FailAsync(JsonRpc connection, Exception exception)
     {
         await System.Console.Error.WriteLineAsync(exception.ToString()).ConfigureAwait(false);
-        // Every failure reached through here is reported under the OnLoad stage, including entry
+        // Every failure reached through here is reported under the Load stage, including entry
         // type creation errors, with no diagnostics attached.
         await connection.NotifyWithParameterObjectAsync("loadFailed", new LoadFailedParams(
-            LoadFailureStage.OnLoad, $"{exception.GetType().Name}: {exception.Message}",
+            LoadFailureStage.Load, $"{exception.GetType().Name}: {exception.Message}",
             System.Array.Empty<LoadDiagnostic>())).ConfigureAwait(false);
         return FailedCode;
     }

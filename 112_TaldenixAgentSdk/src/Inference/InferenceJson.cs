@@ -28,6 +28,8 @@ public static class InferenceJson
         options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.KebabCaseLower, allowIntegerValues: true));
         // Every credential is dropped from JSON in both directions.
         options.Converters.Add(new ProviderAuthorizationDropConverter());
+        // Sets typed as IReadOnlySet are read as arrays.
+        options.Converters.Add(new ReadOnlySetJsonConverterFactory());
     }
 
     private static JsonSerializerOptions Create()
