@@ -38,13 +38,6 @@ public enum LlmReasoningLevel
     Maximum,
 }
 
-public enum LlmToolChoiceMode
-{
-    Auto,
-    None,
-    Required,
-    Specific,
-}
 
 public enum LlmUnboundContinuationState
 {

@@ -10,12 +10,12 @@ public sealed record LlmPromptCacheCapabilities
     /// <summary>
     /// Provider/model applies safe automatic prompt caching when possible.
     /// </summary>
-    public InferenceSupport Automatic { get; init; } = InferenceSupport.None;
+    public InferenceSupport Automatic { get; init; } = InferenceSupport.Unknown;
 
     /// <summary>
     /// Provider/model accepts cache hints for logging and native metadata where supported.
     /// </summary>
-    public InferenceSupport AcceptsHints { get; init; } = InferenceSupport.None;
+    public InferenceSupport AcceptsHints { get; init; } = InferenceSupport.Unknown;
 
     /// <summary>
     /// Retention hints supported by this client/model.

@@ -11,9 +11,9 @@ namespace Taldenix.Inference.Common.LLM;
 public sealed record LlmPromptCacheHint
 {
     /// <summary>
-    /// An empty hint means conversation scope with short retention. Records with the same defaults
+    /// An empty hint means conversation scope with default retention. Records with the same defaults
     /// compare equal.
     /// </summary>
     public LlmPromptCacheScope Scope { get; init; } = LlmPromptCacheScope.Conversation;
-    public LlmPromptCacheRetention Retention { get; init; } = LlmPromptCacheRetention.Short;
+    public LlmPromptCacheRetention Retention { get; init; } = LlmPromptCacheRetention.Default;
 }

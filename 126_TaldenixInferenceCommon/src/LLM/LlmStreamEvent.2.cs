@@ -3,6 +3,6 @@ namespace Taldenix.Inference.Common.LLM;
 /// <summary>
 /// The base event record for user-facing LLM streaming completions.
 /// </summary>
-public abstract record LlmStreamEvent
+public abstract partial record LlmStreamEvent
 {
 }

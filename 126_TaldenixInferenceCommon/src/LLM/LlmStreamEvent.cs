@@ -7,21 +7,11 @@ namespace Taldenix.Inference.Common.LLM;
 /// An event produced by streaming inference.
 /// </summary>
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
-[JsonDerivedType(typeof(LlmTextEvent), typeDiscriminator: "text")]
-[JsonDerivedType(typeof(LlmReasoningEvent), typeDiscriminator: "reasoning")]
-[JsonDerivedType(typeof(LlmMetadataEvent), typeDiscriminator: "metadata")]
-[JsonDerivedType(typeof(LlmContinuationEvent), typeDiscriminator: "continuation")]
-[JsonDerivedType(typeof(LlmUsageEvent), typeDiscriminator: "usage")]
-[JsonDerivedType(typeof(LlmWarningEvent), typeDiscriminator: "warning")]
-[JsonDerivedType(typeof(LlmRateLimitEvent), typeDiscriminator: "rateLimit")]
-[JsonDerivedType(typeof(LlmAttachmentEvent), typeDiscriminator: "attachment")]
 [JsonDerivedType(typeof(LlmShellCallEvent), typeDiscriminator: "shellCall")]
-[JsonDerivedType(typeof(LlmToolCallEvent), typeDiscriminator: "toolCall")]
 [JsonDerivedType(typeof(LlmCompletionEvent), typeDiscriminator: "completion")]
-[JsonDerivedType(typeof(LlmErrorEvent), typeDiscriminator: "error")]
 [EditorBrowsable(EditorBrowsableState.Advanced)]
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-public abstract record LlmStreamEvent;
+public abstract partial record LlmStreamEvent;
 
 /// <summary>
 /// The model's initiation of a shell call.

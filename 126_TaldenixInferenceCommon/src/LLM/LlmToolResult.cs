@@ -1,4 +1,3 @@
-using Taldenix.Inference.Common.LLM.Territories;
 
 namespace Taldenix.Inference.Common.LLM;
 

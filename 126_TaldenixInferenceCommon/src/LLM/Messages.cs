@@ -3,21 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Taldenix.Inference.Common.LLM;
 
-/// <summary>Provider-hosted tool category.</summary>
-public enum LlmHostedToolKind
-{
-	WebSearch,
-	CodeInterpreter,
-}
-
-/// <summary>Observable provider-hosted tool phase.</summary>
-public enum LlmHostedToolPhase
-{
-	InProgress,
-	Searching,
-	Interpreting,
-}
-
 /// <summary>Provider-hosted tool result reported by a completed response.</summary>
 public sealed record LlmHostedToolCall
 {

@@ -3,10 +3,7 @@ namespace Taldenix.Inference.Common.Realtime;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using Taldenix.Inference.Common.Configuration;
-using Taldenix.Inference.Common.Conversation;
 using Taldenix.Inference.Common.LLM;
-using Taldenix.Inference.Common.Lifecycle;
 using Taldenix.Inference.Common.Media;
 using Taldenix.Inference.Common.Resources;
 

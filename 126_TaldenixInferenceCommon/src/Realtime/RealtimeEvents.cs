@@ -27,7 +27,7 @@ public abstract record RealtimeEvent
     /// Assigning through the init accessor applies the null check at construction too.
     /// </summary>
     protected RealtimeEvent(RealtimeEventIdentity Identity) => this.Identity = Identity;
-    public abstract RealtimeEvent CreateCopy();
+    public virtual RealtimeEvent CreateCopy() => this with { };
     public void Deconstruct(out RealtimeEventIdentity Identity) => Identity = this.Identity;
 }
 /// <summary>Typed output audio artifact whose bytes remain addressable by an immutable descriptor.</summary>

@@ -1,6 +1,5 @@
 namespace Taldenix.Inference.Common.Realtime;
 
-using Taldenix.Inference.Common.Lifecycle;
 using Taldenix.Inference.Common.Media;
 using Taldenix.Inference.Common.Resources;
 

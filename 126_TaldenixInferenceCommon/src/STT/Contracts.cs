@@ -8,13 +8,13 @@ namespace Taldenix.Inference.Common.STT;
 /// A concrete speech-to-text implementation that owns provider resources.
 /// </summary>
 [JsonConverter(typeof(SpeechTranscriptionClientJsonConverter))]
-public interface ISpeechTranscriptionClient : IRuntimeResource;
+public partial interface ISpeechTranscriptionClient : IRuntimeResource;
 
 /// <summary>
 /// A concrete realtime speech-to-text session.
 /// </summary>
 [JsonConverter(typeof(SpeechTranscriptionSessionJsonConverter))]
-public interface ISpeechTranscriptionSession : IRuntimeResource, IAsyncDisposable;
+public partial interface ISpeechTranscriptionSession : IRuntimeResource, IAsyncDisposable;
 
 internal sealed class SpeechAudioEncodingJsonConverter : JsonConverter<SpeechAudioEncoding>
 {

@@ -4,7 +4,7 @@ namespace Taldenix.Inference.Common.STT;
 /// A speech-to-text model connection. Bulk transcription and incremental sessions share one
 /// descriptor, profile, measurement, and mutation vocabulary.
 /// </summary>
-public interface ISpeechTranscriptionClient : IDisposable, IAsyncDisposable
+public partial interface ISpeechTranscriptionClient : IDisposable, IAsyncDisposable
 {
     /// <summary>Extensible capability descriptor; optional modes use InferenceSupport.Unknown.</summary>
     Task<SpeechTranscriptionCapabilities> GetCapabilitiesAsync(
@@ -37,7 +37,7 @@ public interface ISpeechTranscriptionClient : IDisposable, IAsyncDisposable
 }
 
 /// <summary>An incremental transcription session.</summary>
-public interface ISpeechTranscriptionSession : IAsyncDisposable
+public partial interface ISpeechTranscriptionSession : IAsyncDisposable
 {
     /// <summary>Transcript events from the session.</summary>
     IAsyncEnumerable<SpeechTranscriptEvent> Events { get; }

@@ -8,7 +8,7 @@ namespace Taldenix.Inference.Common.Video;
 /// A concrete, uninterpreted client for one video operation.
 /// </summary>
 [JsonConverter(typeof(VideoInferenceJsonConverter))]
-public interface IVideoInference : IRuntimeResource
+public partial interface IVideoInference : IRuntimeResource
 {
 }
 

@@ -4,7 +4,7 @@ namespace Taldenix.Inference.Common.Video;
 /// Submits and retrieves long-running video-generation jobs. Request, progress, error, and
 /// capability records have no endpoint-specific fields.
 /// </summary>
-public interface IVideoInference : IAsyncDisposable
+public partial interface IVideoInference : IAsyncDisposable
 {
     /// <summary>
     /// A null modelId asks about the default model.
