@@ -31,7 +31,7 @@ public static class EngineServer
         try
         {
             using var session = new EngineSession(library, connection, frames);
-            connection.AddTarget(session);
+            ExtensionConnection.AddTarget(connection, session);
             connection.StartListening();
 
             var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -297,7 +297,7 @@ internal sealed class EngineSession(IEngineLibrary library, JsonRpc connection, 
         if (loaded is null)
         {
             await StatusAsync(EngineState.Stopping).ConfigureAwait(false);
-            return new EngineShutdownResult(true);
+            return new EngineShutdownResult(true, "No model was loaded.");
         }
         await StatusAsync(EngineState.Unloading, observation: loaded.Observation).ConfigureAwait(false);
         EngineShutdownResult result;
