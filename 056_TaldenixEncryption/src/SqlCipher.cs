@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
+using NativeLibrary = System.Runtime.InteropServices.NativeLibrary;
 
 namespace Taldenix.Encryption;
 

@@ -14,8 +14,11 @@ public enum AccountStatus
     [System.Text.Json.Serialization.JsonStringEnumMemberName("pending")]
     Pending,
 
-    [System.Text.Json.Serialization.JsonStringEnumMemberName("approved")]
-    Approved,
+    [System.Text.Json.Serialization.JsonStringEnumMemberName("active")]
+    Active,
+
+    [System.Text.Json.Serialization.JsonStringEnumMemberName("denied")]
+    Denied,
 
     [System.Text.Json.Serialization.JsonStringEnumMemberName("disabled")]
     Disabled,

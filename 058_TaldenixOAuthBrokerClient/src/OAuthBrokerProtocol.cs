@@ -4,14 +4,6 @@ namespace Taldenix.OAuthBroker.Client;
 #pragma warning disable CA1056 // API URLs are strings by product contract
 #pragma warning disable CA2227 // records expose array-backed protocol collections directly
 
-public enum AccountStatus
-{
-    pending,
-    active,
-    denied,
-    disabled
-}
-
 public sealed record IdentityProviderInfo(string Id, string DisplayName);
 
 public sealed record AuthProvidersResponse(

@@ -140,7 +140,7 @@ public sealed class VaultKeyActions
         if (session is null)
         {
             throw new InvalidOperationException(
-                response.AccountStatus == AccountStatus.PendingApproval
+                response.AccountStatus == AccountStatus.Pending
                     ? "Your broker account waits for the operator's approval."
                     : "Your broker account is disabled.");
         }
