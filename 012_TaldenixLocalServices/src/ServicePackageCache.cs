@@ -123,7 +123,7 @@ internal sealed class ServicePackageCache : IDisposable
     private async Task<ServicePackageManifest> VerifyCachedAsync(string path, string digest, CancellationToken token)
     {
         using var handle = fileSystem.Open(System.IO.Path.Combine(path, ".service-package.json"), false);
-        fileSystem.InspectPrivate(handle, write:false, executable:true, windows:false);
+        fileSystem.InspectPrivate(handle, false, readOnly: true);
         using var stream = new FileStream(handle, FileAccess.Read);
         // An empty manifest or one over 4 MiB (4 * 1024 * 1024 bytes) is rejected before
         // allocating the read buffer.
@@ -181,11 +181,11 @@ internal sealed class ServicePackageCache : IDisposable
         if (preferred == digest) return false;
         // The lease lock is taken without creating it; if any pin holds it, TryAcquire returns
         // null and the build is left in place.
-        using var removeLock = leases.TryAcquire(digest + ".lock", create:false);
+        using var removeLock = leases.TryAcquire(digest + ".lock");
         if (removeLock is null || !Exists(BuildPath(digest))) return false;
         // Ownership and permissions of the build directory are checked before the recursive
         // delete.
-        using (var handle = fileSystem.Open(BuildPath(digest), true)) fileSystem.InspectPrivate(handle, write:true, executable:true, windows:false);
+        using (var handle = fileSystem.Open(BuildPath(digest), true)) fileSystem.InspectPrivate(handle, true, readOnly: true, executable: true);
         fileSystem.RemoveTree(BuildPath(digest)); return true;
     }
 
@@ -193,7 +193,7 @@ internal sealed class ServicePackageCache : IDisposable
     {
         // The lease file is created if needed and held for the pin's lifetime, which blocks
         // RemoveLocked for this digest until the pin is disposed.
-        var pin = leases.TryAcquire(digest + ".lock", create:true) ?? throw new IOException("The service build is being collected.");
+        var pin = leases.TryAcquire(digest + ".lock") ?? throw new IOException("The service build is being collected.");
         try
         {
             var manifest = await VerifyCachedAsync(BuildPath(digest), digest, token).ConfigureAwait(false);
@@ -212,7 +212,7 @@ internal sealed class ServicePackageCache : IDisposable
         while (true)
         {
             deadline.Token.ThrowIfCancellationRequested();
-            var acquired = root.TryAcquire("catalog.lock", create:false);
+            var acquired = root.TryAcquire("catalog.lock");
             if (acquired is not null) return acquired;
             await Task.Delay(TimeSpan.FromMilliseconds(25), deadline.Token).ConfigureAwait(false);
         }

@@ -415,6 +415,12 @@ internal static partial class ServiceStartupFiles
             : failure with { OwnerEvidence = failure.OwnerEvidence?.ToArray() };
     }
 
+    private static Attempt? ReadIdentity(ServiceDirectory identities, string fileName)
+    {
+        byte[]? buffer = identities.ReadPrivateFile(fileName, 4096);
+        return buffer is null ? null : JsonSerializer.Deserialize<Attempt>(buffer, IdentityJson);
+    }
+
     private sealed record State(Guid Id, string Value);
 
     private sealed record Attempt(

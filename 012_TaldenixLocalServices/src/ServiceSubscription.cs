@@ -83,6 +83,49 @@ public sealed partial class ServiceSubscription : IServiceSubscription, IAsyncDi
 
 	private static ServiceCallbackResult Failed(ServiceErrorCode code, string? reason = null) =>
 			new(ServiceResultStatus.OperationFailed, null, new ServiceError(code, Guid.NewGuid(), reason));
+
+	/// <summary>Runs one callback through the registered handler and answers the service with its result.</summary>
+	private async Task RunCallbackAsync(CapabilityRequestMessage request, RunningCallback callback)
+	{
+		ServiceCallbackResult result;
+		try
+		{
+			result = CallbackHandler is { } handler
+					? await handler(request, callback.Token).ConfigureAwait(false)
+					: Failed(ServiceErrorCode.UnknownOperation, $"no handler answers {request.Operation}");
+			if (result.Payload is { } payload && System.Text.Encoding.UTF8.GetByteCount(payload.GetRawText()) > CallbackPayloadLimit)
+			{
+				result = Failed(ServiceErrorCode.InvalidFrame, $"{request.Operation}'s result exceeds the callback limit");
+			}
+		}
+		catch (OperationCanceledException) when (callback.Token.IsCancellationRequested)
+		{
+			result = new ServiceCallbackResult(ServiceResultStatus.Cancelled);
+		}
+		catch (Exception exception)
+		{
+			result = Failed(ServiceErrorCode.Internal, $"{request.Operation} failed: {exception.GetType().Name}");
+		}
+
+		try
+		{
+			await SendAsync(new CapabilityResultMessage(Identity.Epoch, request.CallbackId, result.Status, result.Payload, result.Error),
+					stopping.Token).ConfigureAwait(false);
+		}
+		catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException)
+		{
+			// The subscription is closing; its receive loop reports why.
+		}
+		finally
+		{
+			lock (gate)
+			{
+				callbacks.Remove(request.CallbackId);
+			}
+
+			callback.Dispose();
+		}
+	}
 	private ServiceSubscription(ServicePeer peer)
 	{
 		this.peer = peer;
@@ -127,7 +170,7 @@ public sealed partial class ServiceSubscription : IServiceSubscription, IAsyncDi
 
 			if (message is ProtocolErrorMessage rejection)
 			{
-				throw new ServiceProtocolException(rejection.Error);
+				throw new ServiceProtocolException(rejection.Error.Code);
 			}
 
 			if (message is DrainingMessage drain)

@@ -119,10 +119,10 @@ internal abstract class ServiceFileSystem {
 
 internal abstract class ServiceDirectory : IDisposable {
 	internal abstract string Path { get; }
-	internal abstract byte[]? ReadPrivateFile(string name, int? maximumBytes);
+	internal abstract byte[]? ReadPrivateFile(string name, int? maximumBytes = null);
 	internal abstract bool HasPrivateFile(string name);
 	internal abstract void RemovePrivateFile(string name);
-	internal abstract void PublishPrivateFile(string name, ReadOnlySpan<byte> bytes, int? maximumBytes);
+	internal abstract void PublishPrivateFile(string name, ReadOnlySpan<byte> bytes, int? maximumBytes = null);
 	internal abstract IServicePackageLease? TryAcquire(string name, bool shared = false);
 	internal abstract bool IsLeaseHeld(string name);
 	internal abstract void PublishDirectory(string temporaryName, string finalName);

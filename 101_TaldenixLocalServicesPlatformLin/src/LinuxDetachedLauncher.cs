@@ -66,7 +66,7 @@ internal static class LinuxDetachedLauncher
         }
 
         using SafeFileHandle startupSink = new(sinkDescriptor, ownsHandle: true);
-        LinuxNative.InspectPrivate(startupSink, requireOwnerOnly: false, requireDirectory: false, requireFreshInstall: false);
+        LinuxNative.InspectPrivate(startupSink, directory: false);
 
         string executablePath = spec.ExecutablePath;
         IReadOnlyList<string> serviceArguments = spec.Arguments;

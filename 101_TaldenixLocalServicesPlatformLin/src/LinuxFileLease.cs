@@ -14,7 +14,7 @@ internal sealed class LinuxFileLease : IServicePackageLease, IDisposable
     {
         this.descriptor = descriptor;
         // Records the device and inode so a lease can be matched against the file on disk.
-        LinuxNative.FileStatus status = LinuxNative.InspectPrivate(descriptor, requireOwnerOnly: false, requireDirectory: false, requireFreshInstall: false);
+        LinuxNative.FileStatus status = LinuxNative.InspectPrivate(descriptor, directory: false);
         Device = status.Device;
         Inode = status.Inode;
     }
@@ -31,10 +31,10 @@ internal sealed class LinuxFileLease : IServicePackageLease, IDisposable
 
         // Defend against stale or substituted descriptors before adopting a
         // parent lease inherited through the detached service bootstrap.
-        LinuxNative.FileStatus inherited = LinuxNative.InspectPrivate(descriptor, requireOwnerOnly: false, requireDirectory: false, requireFreshInstall: false);
+        LinuxNative.FileStatus inherited = LinuxNative.InspectPrivate(descriptor, directory: false);
         // Reopening by name proves the inherited descriptor still refers to the current cache file
         // and not a replaced or deleted one.
-        LinuxNative.FileStatus current = LinuxNative.InspectPrivate(proof, requireOwnerOnly: false, requireDirectory: false, requireFreshInstall: false);
+        LinuxNative.FileStatus current = LinuxNative.InspectPrivate(proof, directory: false);
         if (inherited.Device != current.Device || inherited.Inode != current.Inode)
         {
             throw new InvalidDataException("The inherited package lease does not match its permanent cache identity.");

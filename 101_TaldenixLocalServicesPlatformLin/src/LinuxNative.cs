@@ -65,6 +65,21 @@ internal static partial class LinuxNative
     [DllImport(LibC, ExactSpelling = true)]
     internal static extern unsafe int unlinkat(nint __directory_native, byte* __name_native, int __flags_native);
 
+    [LibraryImport(LibC, EntryPoint = "open", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int Open(string path, int flags, uint mode);
+
+    [LibraryImport(LibC, EntryPoint = "openat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int OpenAt(SafeFileHandle directory, string name, int flags, uint mode);
+
+    [LibraryImport(LibC, EntryPoint = "mkdirat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int MakeDirectoryAt(SafeFileHandle directory, string name, uint mode);
+
+    [LibraryImport(LibC, EntryPoint = "renameat2", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int RenameAt(SafeFileHandle fromDirectory, string from, SafeFileHandle toDirectory, string to, uint flags);
+
+    [LibraryImport(LibC, EntryPoint = "unlinkat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int UnlinkAt(SafeFileHandle directory, string name, int flags);
+
     [LibraryImport(LibC, EntryPoint = "fcntl", SetLastError = true)]
     internal static partial int SetDescriptorFlags(SafeFileHandle descriptor, int command, int flags);
 
@@ -130,7 +145,7 @@ internal static partial class LinuxNative
         => new($"Local service {operation} failed (errno {error}).", new Win32Exception(error));
 
     /// <summary>Runs the single-link, regular-or-directory ownership and mode/directory-type checks through an open descriptor.</summary>
-    internal static FileStatus InspectPrivate(SafeFileHandle descriptor, bool directory, bool readOnly = false, bool executable = false)
+    internal static FileStatus InspectPrivate(SafeFileHandle descriptor, bool directory = false, bool readOnly = false, bool executable = false)
     {
         if (Fstat(descriptor, out var status) != 0)
         {

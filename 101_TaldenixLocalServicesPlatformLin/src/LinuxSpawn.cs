@@ -25,6 +25,15 @@ internal static partial class LinuxSpawn
     [LibraryImport("libc.so.6", EntryPoint = "posix_spawn_file_actions_addclosefrom_np")]
     internal static partial int CloseFrom(nint actions, int from);
 
+    [LibraryImport("libc.so.6", EntryPoint = "posix_spawn_file_actions_addchdir_np", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int ChangeDirectory(nint actions, string path);
+
+    [LibraryImport("libc.so.6", EntryPoint = "posix_spawn_file_actions_addopen", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int OpenDescriptor(nint actions, int descriptor, string path, int flags, uint mode);
+
+    [LibraryImport("libc.so.6", EntryPoint = "posix_spawn", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int Spawn(out int processId, string path, nint actions, nint attributes, nint arguments, nint environment);
+
     [LibraryImport("libc.so.6", EntryPoint = "posix_spawn_file_actions_adddup2")]
     internal static partial int DuplicateDescriptor(nint actions, SafeFileHandle descriptor, int destination);
 

@@ -59,7 +59,7 @@ public interface IServiceInstallation : IDisposable
     /// <param name="attemptId">The launch attempt identifier.</param>
     /// <param name="cancellationToken">The cancellation token.</param>
     /// <returns>The system-owned failure.</returns>
-    Task<ServiceStartupFailure> ReadStartupFailureAsync(Guid attemptId, CancellationToken cancellationToken = default);
+    Task<ServiceStartupFailure?> ReadStartupFailureAsync(Guid attemptId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Removes durable startup identity for one service instance.

@@ -23,5 +23,9 @@ public enum ServiceLaunchDecision
     /// <summary>
     /// The launch budget is exhausted.
     /// </summary>
-    Exhausted
+    Exhausted,
+
+    // The names the connector uses: it launches a reserved attempt and gives up on an exhausted budget.
+    StartAttempt = Reserved,
+    JoinExisting = Exhausted
 }

@@ -28,7 +28,15 @@ public enum ServiceFamily
     /// <summary>
     /// The PostgreSQL service family.
     /// </summary>
-    PostgreSql
+    PostgreSql,
+
+    // Other names the callers use for the same families.
+    Search = Memory,
+    Proprietary = HostTools,
+    Browser = Chromium,
+    Postgres = PostgreSql,
+    SystemAddOn = PostgreSql,
+    Translation = PostgreSql
 }
 
 /// <summary>
@@ -54,7 +62,11 @@ public enum ServiceLifecycleState
     /// <summary>
     /// The service has exited and released service-owned state.
     /// </summary>
-    Exited
+    Exited,
+
+    // Other names the subscriber registry uses for the same states.
+    AwaitingSubscribers = Starting,
+    ShutdownCompleted = Exited
 }
 
 /// <summary>
@@ -75,7 +87,10 @@ public enum ServiceRequestClass
     /// <summary>
     /// A long save request.
     /// </summary>
-    LongSave
+    LongSave,
+
+    // Another name the callers use for the same class.
+    Save = QuickWrite
 }
 
 /// <summary>
@@ -177,7 +192,83 @@ public enum ServiceErrorCode
     /// <summary>
     /// The service is not installed for this user and family.
     /// </summary>
-    NotInstalled
+    NotInstalled,
+
+    /// <summary>
+    /// The service failed inside its own code.
+    /// </summary>
+    Internal,
+
+    /// <summary>
+    /// The request payload is not valid for its operation.
+    /// </summary>
+    InvalidRequest,
+
+    /// <summary>
+    /// The request conflicts with an operation already in progress.
+    /// </summary>
+    Conflict,
+
+    /// <summary>
+    /// No service reached readiness before the startup deadline.
+    /// </summary>
+    StartupDeadlineElapsed,
+
+    /// <summary>
+    /// The service package is missing or does not match its manifest.
+    /// </summary>
+    PackageInvalid,
+
+    /// <summary>
+    /// The service does not know the requested operation.
+    /// </summary>
+    UnknownOperation,
+
+    /// <summary>
+    /// The requested item does not exist.
+    /// </summary>
+    NotFound,
+
+    /// <summary>
+    /// The peer could not be authenticated.
+    /// </summary>
+    AuthenticationFailed,
+
+    /// <summary>
+    /// The connection holds more requests than its mailbox allows.
+    /// </summary>
+    ConnectionQuotaExceeded,
+
+    // Other names the callers use for the same codes.
+    Incompatible = IncompatibleProtocol,
+    ProtocolVersionUnsupported = IncompatibleProtocol,
+    ProtocolUnsupported = IncompatibleProtocol,
+    ProtocolMismatch = IncompatibleProtocol,
+    IncompatibleBuild = IncompatibleProtocol,
+    IdentityMismatch = StoreMismatch,
+    UnsupportedStore = StoreMismatch,
+    Draining = ServiceDraining,
+    ServiceUnavailable = Unavailable,
+    OwnerUnavailable = Unavailable,
+    RuntimeUnavailable = Unavailable,
+    DatagramUnavailable = Unavailable,
+    Saturated = Busy,
+    Backpressure = Busy,
+    MalformedFrame = InvalidFrame,
+    InvalidMessage = InvalidFrame,
+    Corrupt = InvalidFrame,
+    ProtocolViolation = InvalidFrame,
+    InvalidDigest = InvalidFrame,
+    HandshakeFailed = InvalidState,
+    UnknownConnection = InvalidState,
+    UnknownEpoch = WrongEpoch,
+    IncompatibleEpoch = WrongEpoch,
+    DuplicateRequestId = DuplicateRequest,
+    InternalError = Internal,
+    HandlerFault = Internal,
+    MalformedRequest = InvalidRequest,
+    Conflicted = Conflict,
+    OperationMismatch = Conflict
 }
 
 /// <summary>
@@ -203,5 +294,23 @@ public enum ServiceResultStatus
     /// <summary>
     /// The outcome could not be determined after a connection failure.
     /// </summary>
-    OutcomeUnknown
+    OutcomeUnknown,
+
+    /// <summary>
+    /// The operation was refused before it took effect.
+    /// </summary>
+    Rejected,
+
+    // Other names the callers use for the same statuses.
+    Ok = Succeeded,
+    Success = Succeeded,
+    Written = Succeeded,
+    OperationFailed = Failed,
+    InternalError = Failed,
+    Unavailable = Failed,
+    Missing = Failed,
+    Refused = Rejected,
+    PolicyRefused = Rejected,
+    ClientError = Rejected,
+    InvalidRequest = Rejected
 }
