@@ -21,15 +21,6 @@ public sealed record SearchHit(
     MemoryProvenance? Memory,
     SearchEvidence Evidence);
 
-public sealed record GitProvenance(
-    string RepositoryRegistrationId,
-    string RepositoryRootPath,
-    string? RemoteUrl,
-    string CommitHash,
-    string? Branch,
-    BlameEvidence? Blame,
-    string? FileSha256);
-
 public sealed record ConversationProvenance(
     string Application,
     string ConversationId,

@@ -20,7 +20,13 @@ public enum CoverageState
     Remote,
     Unsupported,
     Merging,
-    DeletedOrArchived
+    DeletedOrArchived,
+
+    // Other names the callers use for the same states.
+    Complete = Ready,
+    Indexed = Ready,
+    Available = Ready,
+    Unavailable = Unknown
 }
 
 /// <summary>

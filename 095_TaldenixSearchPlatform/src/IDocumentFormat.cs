@@ -1,4 +1,3 @@
-using Taldenix.Search.Domain;
 
 namespace Taldenix.Search.Platform;
 

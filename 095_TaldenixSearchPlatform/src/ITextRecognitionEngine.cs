@@ -1,4 +1,3 @@
-using Taldenix.Search.Domain;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

@@ -13,6 +13,10 @@ public enum PathProbeState
 
     /// <summary>The locator cannot be resolved or read.</summary>
     Unavailable,
+
+    // Other names the callers use for the same states.
+    Exists = Present,
+    Supported = Present,
 }
 
 /// <summary>
@@ -31,6 +35,10 @@ public enum SourceEntryKind
 
     /// <summary>Any other directory entry.</summary>
     Other,
+
+    // Other names the callers use for the same kinds.
+    Folder = Directory,
+    Link = SymbolicLink,
 }
 
 /// <summary>
@@ -94,6 +102,14 @@ public enum SourceHintKind
 
     /// <summary>The root cannot be watched.</summary>
     Unavailable,
+
+    // Other names the watches and the monitor use for the same hints.
+    Path = Changed,
+    Change = Changed,
+    Overflow = Reconcile,
+    RepositoryRoot = AvailabilityChanged,
+    WatchFailed = Unavailable,
+    Degrade = Unavailable,
 }
 
 /// <summary>

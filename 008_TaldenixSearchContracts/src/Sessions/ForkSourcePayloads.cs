@@ -1,4 +1,3 @@
-using Taldenix.Search.Contracts.Frames;
 
 namespace Taldenix.Search.Contracts.Sessions;
 

@@ -1,4 +1,3 @@
-using Taldenix.Search.Contracts.Storage;
 
 namespace Taldenix.Search.Contracts.Sessions;
 

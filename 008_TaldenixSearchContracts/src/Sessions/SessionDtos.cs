@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using Taldenix.Search.Contracts.Common;
-using Taldenix.Search.Contracts.Searches;
 
 namespace Taldenix.Search.Contracts.Sessions;
 

@@ -1,9 +1,7 @@
 namespace Taldenix.Search.Contracts.Sessions;
 
-using Taldenix.Search.Contracts.Enums;
 using System.Collections.Generic;
 using System;
-using Taldenix.Search.Contracts.Visualisation;
 
 public sealed record ListWorkersArguments(string PluginId, Guid? OriginatingSessionId,
     IReadOnlyList<int> Statuses);
