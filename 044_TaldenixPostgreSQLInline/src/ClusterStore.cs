@@ -48,10 +48,10 @@ internal sealed class ClusterStore : IDisposable
     internal ClusterOperation? ReadOperation() => Read<ClusterOperation>(OperationFile);
 
     internal void PublishCurrent(CurrentCluster current) =>
-        directory.PublishPrivateFile(CurrentFile, JsonSerializer.SerializeToUtf8Bytes(current, InlineJson.Options), maxLength: 4096);
+        directory.PublishPrivateFile(CurrentFile, JsonSerializer.SerializeToUtf8Bytes(current, InlineJson.Options), maximumBytes: 4096);
 
     internal void PublishOperation(ClusterOperation operation) =>
-        directory.PublishPrivateFile(OperationFile, JsonSerializer.SerializeToUtf8Bytes(operation, InlineJson.Options), maxLength: 4096);
+        directory.PublishPrivateFile(OperationFile, JsonSerializer.SerializeToUtf8Bytes(operation, InlineJson.Options), maximumBytes: 4096);
 
     /// <summary>
     /// Deletes by full path, outside the private directory handle; File.Delete does not throw when
@@ -78,7 +78,7 @@ internal sealed class ClusterStore : IDisposable
     {
         // A null result means the record is absent, which is reported as null and not as
         // corruption.
-        var bytes = directory.ReadPrivateFile(name, maxLength: 4096);
+        var bytes = directory.ReadPrivateFile(name, maximumBytes: 4096);
         if (bytes is null) return null;
         // A literal JSON null deserialises to null and is treated as corrupt, like malformed JSON,
         // so null from this method always means the file is absent.

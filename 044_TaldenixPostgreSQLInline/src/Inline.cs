@@ -47,9 +47,9 @@ internal static class PostgreSqlBackend
                                                                 new RestartPolicy(TimeProvider.System));
             await using var control = new ServiceControlHost(
                 owner.Epoch, Operations,
-                lifecycle.HandleAsync, staging: owner.StagingPath,
-                started: TimeProvider.System.GetTimestamp(),
-                connectionClosed: (connection, reason, expected) =>
+                lifecycle.HandleAsync, stagingPath: owner.StagingPath,
+                startupTimestamp: TimeProvider.System.GetTimestamp(),
+                connectionEnded: (connection, reason, expected) =>
                 {
                     if (!expected)
                         Trace.TraceError($"The PostgreSQL service's connection {connection} ended: {reason}.");

@@ -18,7 +18,9 @@ public enum PostgreSqlState
     Starting = 0,
     Ready = 1,
     Failed = 2,
-    Stopped = 3
+    Stopped = 3,
+    // The client's name for the same state.
+    Preparing = Starting
 }
 
 public enum PostgreSqlErrorKind
@@ -28,7 +30,10 @@ public enum PostgreSqlErrorKind
     UpgradeFailed = 2,
     ServerRestarting = 3,
     RestartLimitReached = 4,
-    Unavailable = 5
+    Unavailable = 5,
+    // The client's names for the same kinds.
+    ServiceUnavailable = Unavailable,
+    Internal = StartFailed
 }
 
 internal enum PostmasterSignal
@@ -219,10 +224,10 @@ internal sealed class MacInlinePlatform : IInlinePlatform
 internal static class InlineComposition
 {
     /// <summary>
-    /// This always returns the macOS platform, whatever machine it runs on.
+    /// Picks the platform of the running system: Linux, or macOS elsewhere.
     /// </summary>
     internal static IInlinePlatform Create() =>
-        new MacInlinePlatform();
+        OperatingSystem.IsLinux() ? new LinuxInlinePlatform() : new MacInlinePlatform();
 }
 
 internal enum ClusterOperationKind

@@ -87,7 +87,7 @@ public static class MacDetachedLauncher
         using var startupOutput = new SafeFileHandle(outputDescriptor, true);
         // Startup output must be a private file. The launcher appends to it and never truncates
         // it.
-        MacNative.InspectPrivate(startupOutput, regular: false, executable: false, allowSharedMask: false);
+        MacNative.InspectPrivate(startupOutput, directory: false);
 
         // argv[0] is the executable path itself, followed by the registered arguments.
         string[] argv = [spec.ExecutablePath, .. spec.Arguments];

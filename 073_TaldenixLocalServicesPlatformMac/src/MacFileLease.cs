@@ -23,7 +23,7 @@ public sealed class MacFileLease : IServicePackageLease
     private MacFileLease(SafeFileHandle descriptor)
     {
         this.descriptor = descriptor;
-        MacNative.FileStatus status = MacNative.InspectPrivate(descriptor, regular: false, executable: false, allowSharedMask: false);
+        MacNative.FileStatus status = MacNative.InspectPrivate(descriptor, directory: false);
         Device = status.Device;
         Inode = status.Inode;
     }
@@ -41,8 +41,8 @@ public sealed class MacFileLease : IServicePackageLease
     internal static MacFileLease AdoptShared(SafeFileHandle descriptor, MacPrivateDirectory directory, string name)
     {
         using SafeFileHandle permanent = directory.OpenPermanentFile(name);
-        MacNative.FileStatus inherited = MacNative.InspectPrivate(descriptor, regular: false, executable: false, allowSharedMask: false);
-        MacNative.FileStatus current = MacNative.InspectPrivate(permanent, regular: false, executable: false, allowSharedMask: false);
+        MacNative.FileStatus inherited = MacNative.InspectPrivate(descriptor, directory: false);
+        MacNative.FileStatus current = MacNative.InspectPrivate(permanent, directory: false);
         if (inherited.Device != current.Device || inherited.Inode != current.Inode)
         {
             throw new InvalidDataException("The inherited package lease does not match its permanent cache identity.");

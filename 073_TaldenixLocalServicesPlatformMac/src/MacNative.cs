@@ -37,6 +37,21 @@ internal static partial class MacNative
         int suffixLength,
         int flags);
 
+    [LibraryImport(LibSystem, EntryPoint = "open", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int Open(string path, int flags);
+
+    [LibraryImport(LibSystem, EntryPoint = "openat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int OpenAt(SafeFileHandle directory, string name, int flags);
+
+    [LibraryImport(LibSystem, EntryPoint = "mkdirat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int MakeDirectoryAt(SafeFileHandle directory, string name, uint mode);
+
+    [LibraryImport(LibSystem, EntryPoint = "renameatx_np", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int RenameAt(SafeFileHandle fromDirectory, string from, SafeFileHandle toDirectory, string to, uint flags);
+
+    [LibraryImport(LibSystem, EntryPoint = "unlinkat", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    internal static partial int UnlinkAt(SafeFileHandle directory, string name, int flags);
+
     [LibraryImport(LibSystem, EntryPoint = "fsync", SetLastError = true)]
     internal static partial int Fsync(SafeFileHandle descriptor);
 

@@ -43,6 +43,15 @@ public sealed partial class MacPrivateDirectory : IDisposable
         CheckLocalFileSystem(handle);
     }
 
+    /// <summary>Refuses a directory on a network or other non-local file system (MNT_LOCAL unset).</summary>
+    private static void CheckLocalFileSystem(SafeFileHandle handle)
+    {
+        if (MacNative.Fstatfs(handle, out var status) != 0)
+            throw MacNative.Error("fstatfs", Marshal.GetLastPInvokeError());
+        if ((status.Flags & 0x1000) == 0)
+            throw new IOException("Local service storage must be on a local file system.");
+    }
+
     public string Path { get; }
     public int Device { get; }
     public ulong Inode { get; }

@@ -41,6 +41,15 @@ internal static partial class MacSpawn
     /// The source handle is marshalled as a SafeFileHandle so it stays referenced while the native
     /// call reads its descriptor.
     /// </summary>
+    [LibraryImport(LibSystem, EntryPoint = "posix_spawn_file_actions_addchdir_np", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int ChangeDirectory(ref nint actions, string path);
+
+    [LibraryImport(LibSystem, EntryPoint = "posix_spawn_file_actions_addopen", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int OpenDescriptor(ref nint actions, int descriptor, string path, int flags, ushort mode);
+
+    [LibraryImport(LibSystem, EntryPoint = "posix_spawn", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int Spawn(out int processId, string path, ref nint actions, ref nint attributes, nint arguments, nint environment);
+
     [LibraryImport(LibSystem, EntryPoint = "posix_spawn_file_actions_adddup2")]
     internal static partial int DuplicateDescriptor(ref nint actions, SafeFileHandle source, int destination);
 

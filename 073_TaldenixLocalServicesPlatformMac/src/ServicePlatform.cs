@@ -179,10 +179,10 @@ public sealed class ServicePlatform : IServicePlatform
         public ServiceLaunchObservation Launch(ServicePackagePin pin, Guid attemptId)
         {
             Require();
-            ServiceLaunchSpec spec = registration.BuildArguments(pin, attemptId);
+            IReadOnlyList<string> spec = registration.BuildArguments(pin, attemptId);
             // Startup output is prepared before the process starts so early failures can be
             // captured for this attempt.
-            ServiceStartupOutput output = ServiceStartupFiles.PrepareOutput(new MacServiceFileSystem(), registration, attemptId, pin.BuildDigest);
+            string output = ServiceStartupFiles.PrepareOutput(new MacServiceFileSystem(), registration, attemptId, pin.BuildDigest);
             DetachedServiceProcess process = MacDetachedLauncher.Start(
                 pin.CreateLaunchSpec(spec, registration.UserHome, registration.ScratchDirectory, output),
                 pin);

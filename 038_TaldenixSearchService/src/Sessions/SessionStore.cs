@@ -1,17 +1,12 @@
 using System.Security.Cryptography;
-using Taldenix.LocalServices.Contracts.ShellIntegration;
-using Taldenix.LocalServices.Contracts.FileSystem;
-using Taldenix.LocalServices.Contracts.Processes;
 using Taldenix.Inference.Common;
 using Taldenix.Search.Contracts;
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Service.Storage;
 using Taldenix.Search.Service.Sources;
 using Taldenix.Search.Service.Search;
-using Taldenix.Search.Service.Artifacts;
 using Taldenix.Search.Service.Indexing;
 using Taldenix.Search.Service.Processing;
-using Taldenix.Search.Service.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Search.Service.Sessions;

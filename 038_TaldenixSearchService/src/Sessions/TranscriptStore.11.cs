@@ -1,7 +1,6 @@
 using Taldenix.Search.Service.Storage;
 using Microsoft.EntityFrameworkCore;
 using Taldenix.Search.Contracts.Sessions;
-using Taldenix.Search.Service.Control;
 namespace Taldenix.Search.Service.Sessions;
 
 internal sealed partial class TranscriptStore

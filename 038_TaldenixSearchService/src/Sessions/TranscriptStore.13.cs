@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Taldenix.LocalServices.Authorization;
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Service.Storage;
 using Microsoft.EntityFrameworkCore;

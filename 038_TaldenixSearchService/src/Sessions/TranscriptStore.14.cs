@@ -1,7 +1,4 @@
 using Taldenix.Search.Contracts.Sessions;
-using Taldenix.Search.Contracts.Worker;
-using Taldenix.Search.Service.Inference;
-using Taldenix.Search.Service.Settings;
 using Taldenix.Search.Service.Storage;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,8 +1,6 @@
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Service;
-using Taldenix.Search.Service.Data;
 using Taldenix.Search.Service.Storage;
-using Taldenix.Search.Service.Support;
 using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Search.Service.Sessions;

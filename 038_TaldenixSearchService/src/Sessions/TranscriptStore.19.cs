@@ -1,5 +1,4 @@
 using Taldenix.Search.Contracts.Sessions;
-using Taldenix.Search.Service.Access;
 using Taldenix.Search.Service.Storage;
 using Microsoft.EntityFrameworkCore;
 

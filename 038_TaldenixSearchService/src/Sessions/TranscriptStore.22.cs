@@ -1,11 +1,6 @@
 using System.Linq.Expressions;
-using Taldenix.Search.Contracts.Common;
-using Taldenix.Search.Contracts.Resources;
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Service.Storage;
-using Taldenix.Search.Service.Storage.Queries;
-using Taldenix.Search.Service.Storage.Visibility;
-using Taldenix.Search.Service.Storage.Visibility.Rows;
 using Microsoft.EntityFrameworkCore;
 using Q = Taldenix.Search.Service.Storage.Queries.Queryable;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json;
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Service.Storage;
-using Taldenix.Search.Service.Storage.Postgres;
 using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Search.Service.Sessions;

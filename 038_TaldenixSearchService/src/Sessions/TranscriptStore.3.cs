@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Taldenix.Search.Contracts.Sessions;
-using Taldenix.Search.Platform.Sessions;
 using Taldenix.Search.Service.Storage;
 using Microsoft.EntityFrameworkCore;
 

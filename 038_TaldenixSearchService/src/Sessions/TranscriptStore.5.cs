@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using Taldenix.LocalServices.Contracts;
-using Taldenix.Search.Storage;
 using Microsoft.EntityFrameworkCore;
 using NpgsqlTypes;
 using Taldenix.Search.Contracts.Sessions;

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Taldenix.Search.Common;
 using Taldenix.Search.Platform;
-using Taldenix.Search.Service.Agent;
 using Taldenix.Search.Service.Storage;
 using ContractMessages = Taldenix.Search.Contracts.Sessions;
 

@@ -1,4 +1,3 @@
-using Taldenix.PostgreSQL.Inline.Runtime;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using NpgsqlTypes;

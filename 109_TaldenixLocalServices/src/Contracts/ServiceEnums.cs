@@ -89,8 +89,9 @@ public enum ServiceRequestClass
     /// </summary>
     LongSave,
 
-    // Another name the callers use for the same class.
-    Save = QuickWrite
+    // Other names the callers use for the same classes.
+    Save = QuickWrite,
+    Standard = Read
 }
 
 /// <summary>

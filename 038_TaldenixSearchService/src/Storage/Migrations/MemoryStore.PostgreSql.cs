@@ -1,5 +1,4 @@
 using System;
-using Taldenix.Search.Service.Storage.Pgsql;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

@@ -1,6 +1,4 @@
 using Taldenix.Inference.Tensor.Common;
-using Taldenix.LocalServices.Contracts.Packs;
-using Taldenix.Search.Platform.Pipeline;
 
 namespace Taldenix.Search.Service.Processing.Engines.Ffmpeg;
 
