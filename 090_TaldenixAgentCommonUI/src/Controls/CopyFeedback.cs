@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Taldenix.Agent.Common.UI.Icons;

@@ -124,7 +124,7 @@ public static class PanelParts
         // Only "primary" and "destructive" pass through; any other variant string, a misspelling
         // included, falls back to "secondary".
         var button = Forms.Button(label, variant == "primary" || variant == "destructive" ? variant : "secondary",
-            click, ButtonSize.ExtraSmall, trailingIcon: true);
+            click, ButtonSize.ExtraSmall);
         button.Classes.Add("panel-button");
         return button;
     }

@@ -13,5 +13,19 @@ public enum TextSelectionMode
 	/// </summary>
 	Auto,
 	Skip,
-	Include
+	Include,
+	/// <summary>Selectable text that also copies as a whole from its row's menu.</summary>
+	Selectable,
+	/// <summary>Selectable, while clicks pass through to the control beneath.</summary>
+	SelectablePassThrough,
+	/// <summary>A row whose text is selected as one block.</summary>
+	Row,
+	/// <summary>Text the element selects and copies itself.</summary>
+	Manual,
+	/// <summary>An interactive element; its text stays selectable.</summary>
+	Interactive,
+	/// <summary>Left out of selection, like Skip.</summary>
+	Off,
+	/// <summary>Left out of selection, like Skip.</summary>
+	Suppress
 }

@@ -23,7 +23,7 @@ public abstract class Watching<TShown> : UserControl where TShown : System.IEqua
 
     protected Watching() => refresh = new UiRefresh(() => _ = ScheduleRefreshAsync(), DispatcherPriority.Background);
 
-    protected abstract IEnumerable<UiChangeSubscription> Owners { get; }
+    protected virtual IEnumerable<UiChangeSubscription> Owners => [];
 
     protected abstract Task<TShown> ReadAsync(CancellationToken cancellationToken);
 
