@@ -92,8 +92,5 @@ interface IApplicationRelauncher {
 /// <summary>
 /// Null from the task means the dialog produced no answer, such as when the user cancels.
 /// </summary>
-interface INativeShellDialog {
-    Task<string?> ShowAsync(
-        NativeShellDialogRequest request,
-        CancellationToken cancellationToken);
+partial interface INativeShellDialog {
 }

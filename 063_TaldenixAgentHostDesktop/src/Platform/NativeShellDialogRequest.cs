@@ -69,7 +69,7 @@ internal sealed record NativeShellDialogRequest
 }
 
 /// <summary>The preferred native shell's message dialog. Implementations either render the request and return the chosen button's id, or refuse the request (no answer).</summary>
-internal interface INativeShellDialog
+internal partial interface INativeShellDialog
 {
 	/// <summary>Shows the dialog and waits for an answer.</summary>
 	/// <param name="request">The rendering; may name up to three buttons, each routed by its own id.</param>
