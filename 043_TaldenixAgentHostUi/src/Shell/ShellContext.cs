@@ -1,0 +1,40 @@
+using Avalonia;
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Plugins;
+
+namespace Taldenix.Agent.Host.Ui.Shell;
+
+/// <summary>
+/// The shell's view of the composed services: views take it in their constructors, or find it on
+/// the visual tree through <see cref="ContextProperty"/>, which the window and the shell view set
+/// and every descendant inherits.
+/// </summary>
+public sealed class ShellContext(IServiceProvider services)
+{
+    public static readonly AttachedProperty<ShellContext?> ContextProperty =
+        AvaloniaProperty.RegisterAttached<ShellContext, AvaloniaObject, ShellContext?>("Context", inherits: true);
+
+    private PluginSurfaceFailures? failures;
+
+    public IServiceProvider Services { get; } = services ?? throw new ArgumentNullException(nameof(services));
+
+    /// <summary>Which sheet is open over the shell.</summary>
+    public OverlayState Overlays => Get<OverlayState>();
+
+    /// <summary>The published plugin generations and their surfaces.</summary>
+    public PluginPublicationState Publication => Get<PluginPublicationState>();
+
+    /// <summary>The plugin surfaces that failed, the composition's own record when it keeps one.</summary>
+    public PluginSurfaceFailures Failures => failures ??= Services.GetService<PluginSurfaceFailures>() ?? new PluginSurfaceFailures();
+
+    /// <summary>A composed service; a missing registration is a composition fault and throws.</summary>
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>The context the visual inherits; a visual outside the shell has none and throws.</summary>
+    public static ShellContext Of(AvaloniaObject visual)
+    {
+        ArgumentNullException.ThrowIfNull(visual);
+        return visual.GetValue(ContextProperty)
+            ?? throw new InvalidOperationException("The visual is not inside the shell.");
+    }
+}
