@@ -358,13 +358,13 @@ public sealed class JiraTicketProvider(HttpClient http, IJiraCredentialSource cr
             JiraMapping.Text(JiraMapping.Object(transition, "to", transitionsOperation), "name", transitionsOperation))).ToArray();
         var matches = transitions.Where(transition => string.Equals(transition.ToStatus, status, StringComparison.OrdinalIgnoreCase)).ToArray();
         var operation = $"POST /rest/api/3/issue/{key}/transitions";
-        // There must be exactly one transition to the target status. None counts as Staleness,
-        // because the issue has moved on, and several count as Ambiguous. In both cases the
+        // There must be exactly one transition to the target status. None counts as NoTransition,
+        // because the issue has moved on, and several count as AmbiguousTransition. In both cases the
         // exception lists every available transition.
         if (matches.Length != 1)
         {
             var available = transitions.Length == 0 ? "none" : string.Join(", ", transitions.Select(transition => $"{transition.Name} -> {transition.ToStatus}"));
-            throw new TicketTransitionException(matches.Length == 0 ? TicketFailureKind.Staleness : TicketFailureKind.Ambiguous, operation,
+            throw new TicketTransitionException(matches.Length == 0 ? TicketFailureKind.NoTransition : TicketFailureKind.AmbiguousTransition, operation,
                 matches.Length == 0 ? $"No transition moves {key} from '{current}' to '{status}'. Available: {available}." : $"{matches.Length} transitions move {key} from '{current}' to '{status}'. Available: {available}.",
                 status, current, transitions);
         }
