@@ -90,7 +90,7 @@ public static class TranscriptPresentation
         PreviewState state = preview.Status switch
         {
             "ReadyImage" => PreviewState.ReadyImage,
-            "GenericDocument" => PreviewState.GenericDocument,
+            "GenericDocument" => PreviewState.Document,
             _ => PreviewState.Unavailable
         };
         return new TranscriptPreview(preview.PreviewId, preview.Position,
@@ -136,22 +136,22 @@ public static class TranscriptPresentation
         }
         // A human-question state takes precedence; peer states are used only when the human state
         // has no wording.
-        bool concluded = output.HumanState is HumanQuestionState.Resolved or HumanQuestionState.Dismissed ||
-            output.PeerState is ConversationQuestionState.Resolved or ConversationQuestionState.TimedOut
-            or ConversationQuestionState.Cancelled or ConversationQuestionState.Unavailable;
-        // Withheld questions are not concluded yet still get a waiting label.
+        bool concluded = output.HumanState is HumanQuestionState.Answered or HumanQuestionState.Dismissed ||
+            output.PeerState is ConversationQuestionState.Answered or ConversationQuestionState.TimedOut
+            or ConversationQuestionState.Cancelled or ConversationQuestionState.RecipientUnavailable;
+        // Open questions are not concluded yet still get a waiting label.
         string? disposition = output.HumanState switch
         {
-            HumanQuestionState.Withheld => "Waiting for your answer",
-            HumanQuestionState.Resolved => output.HumanAnswer ?? "Answered",
+            HumanQuestionState.Open => "Waiting for your answer",
+            HumanQuestionState.Answered => output.HumanAnswer ?? "Answered",
             HumanQuestionState.Dismissed => "Dismissed without an answer",
             _ => output.PeerState switch
             {
-                ConversationQuestionState.Withheld => "Waiting for a reply",
-                ConversationQuestionState.Resolved => output.PeerReply ?? "Answered",
+                ConversationQuestionState.Open => "Waiting for a reply",
+                ConversationQuestionState.Answered => output.PeerReply ?? "Answered",
                 ConversationQuestionState.TimedOut => "Timed out without a reply",
                 ConversationQuestionState.Cancelled => "Cancelled",
-                ConversationQuestionState.Unavailable => "The recipient is no longer available",
+                ConversationQuestionState.RecipientUnavailable => "The recipient is no longer available",
                 _ => null
             }
         };
