@@ -145,7 +145,7 @@ internal sealed class GitConfiguredCommands(
         string key,
         CancellationToken cancellationToken
     ) {
-        var result = await git.RunReadAsync(worktree, ["config", "--get", key], cancellationToken)
+        var result = await git.RunReadAsync(worktree, ["config", "--get", key], cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         // "config --get" exits 1 with no diagnostic when the key is unset. Any other nonzero
         // result goes to the check as an error, not as "unset".

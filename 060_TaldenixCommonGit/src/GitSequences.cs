@@ -564,7 +564,7 @@ internal sealed class GitSequences
       ],
       cancellationToken).ConfigureAwait(false);
     GitRunResult identities = await git.RunReadAsync(
-      worktree, ["patch-id", "--stable"], stdin: patches, cancellationToken: cancellationToken)
+      worktree, ["patch-id", "--stable"], input: patches, cancellationToken: cancellationToken)
       .ConfigureAwait(false);
     GitOperationChecks.Check(identities, "read patch IDs");
     // The keys are compared case-insensitively, to match the lookups in ReadSkippedAsync that use

@@ -136,7 +136,7 @@ internal async Task<GitPushResult> PushAsync(GitPushRequest request, Cancellatio
 	if (request.RemoteName.StartsWith('-') || request.RemoteName.Contains('\0') || !request.DestinationBranchRef.StartsWith("refs/heads/", StringComparison.Ordinal)) throw new ArgumentException("Push requires a configured remote and an exact destination branch ref.", nameof(request));
 	// A fast-forward push must not carry an expected ID. A lease push may omit it, which yields
 	// "--force-with-lease=ref:" with nothing after the colon.
-	if (!Enum.IsDefined(request.Mode) || request.Mode == GitPushMode.FastForward && request.ExpectedRemoteOid is not null || request.ExpectedRemoteOid is not null && !ObjectId(request.ExpectedRemoteOid)) throw new ArgumentException("Only a lease push takes an expected remote commit, and every expected commit is a full ID.", nameof(request));
+	if (!Enum.IsDefined(request.Mode) || request.Mode == GitPushMode.Normal && request.ExpectedRemoteOid is not null || request.ExpectedRemoteOid is not null && !ObjectId(request.ExpectedRemoteOid)) throw new ArgumentException("Only a lease push takes an expected remote commit, and every expected commit is a full ID.", nameof(request));
 	var layout = await reader.LocateAsync(request.RepositoryPath, cancellationToken).ConfigureAwait(false) ?? throw new DirectoryNotFoundException("The push repository is unavailable.");
 	await paths.RequireWriteAsync([layout.CommonDirectory], cancellationToken).ConfigureAwait(false);
 	using var operation = await locks.EnterAsync(layout.CommonDirectory, cancellationToken).ConfigureAwait(false);

@@ -432,7 +432,7 @@ namespace Taldenix.Common.Git
             GitPathAccess access=await paths.GetReadAccessAsync(path,cancellationToken).ConfigureAwait(false);
             // A denied read throws rather than being treated as absent, so a path the policy
             // refuses to read is never reported as removed.
-            if(access==GitPathAccess.Denied)
+            if(access==GitPathAccess.Refused)
             {
                 throw new UnauthorizedAccessException("The path policy refuses reading the path.");
             }
@@ -556,7 +556,7 @@ namespace Taldenix.Common.Git
                 // exists, else from the base ref.  Nothing is fetched.
                 string remoteRef="refs/remotes/origin/"+request.BranchName;
                 bool fromRemote=await RefExistsAsync(repository,remoteRef,cancellationToken).ConfigureAwait(false);
-                source=fromRemote ? GitWorktreeAttachSource.OriginRemote : GitWorktreeAttachSource.BaseRef;
+                source=fromRemote ? GitWorktreeAttachSource.RemoteBranch : GitWorktreeAttachSource.NewBranch;
                 // The start point is resolved to a commit before "worktree add", so the new branch
                 // starts exactly at the commit that was chosen here.
                 string baseCommit=await reader.ResolveCommitAsync(
