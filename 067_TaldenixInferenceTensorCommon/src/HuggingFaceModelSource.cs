@@ -180,10 +180,10 @@ public sealed class HuggingFaceModelSource : ITensorModelSource, ITensorArtifact
 		token.ThrowIfCancellationRequested();
 		try { return new TensorSourceResult<T>(TensorSourceState.Available, await action().ConfigureAwait(false)); }
 		catch (TensorSourceException exception) { return new TensorSourceResult<T>(exception.State, null, [new TensorSourceIssue(exception.Code, exception.Message)]); }
-		catch (ArgumentException exception) { return new TensorSourceResult<T>(TensorSourceState.Invalid, null, [new TensorSourceIssue("source-query", "The source query or artifact path is invalid: " + exception.Message)]); }
+		catch (ArgumentException exception) { return new TensorSourceResult<T>(TensorSourceState.InvalidRequest, null, [new TensorSourceIssue("source-query", "The source query or artifact path is invalid: " + exception.Message)]); }
 		catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException or FormatException) { return new TensorSourceResult<T>(TensorSourceState.Malformed, null, [new TensorSourceIssue("source-metadata", "The source metadata is missing, malformed or unsupported: " + exception.Message)]); }
-		catch (OperationCanceledException) when (!token.IsCancellationRequested) { return new TensorSourceResult<T>(TensorSourceState.Unavailable, null, [new TensorSourceIssue("source-timeout", "The source request timed out.")]); }
-		catch (Exception exception) when (exception is IOException or HttpRequestException) { return new TensorSourceResult<T>(TensorSourceState.Unavailable, null, [new TensorSourceIssue("source-read", "The source response could not be read: " + exception.Message)]); }
+		catch (OperationCanceledException) when (!token.IsCancellationRequested) { return new TensorSourceResult<T>(TensorSourceState.TransientFailure, null, [new TensorSourceIssue("source-timeout", "The source request timed out.")]); }
+		catch (Exception exception) when (exception is IOException or HttpRequestException) { return new TensorSourceResult<T>(TensorSourceState.TransientFailure, null, [new TensorSourceIssue("source-read", "The source response could not be read: " + exception.Message)]); }
 	}
 	private static async Task<JsonDocument> ReadJsonAsync(HttpResponseMessage response, CancellationToken token)
 		=> JsonDocument.Parse(await ReadBoundedAsync(response, MaximumMetadataBytes, token).ConfigureAwait(false), new JsonDocumentOptions { MaxDepth = 32 });

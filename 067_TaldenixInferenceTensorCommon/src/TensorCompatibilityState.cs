@@ -9,4 +9,5 @@ public enum TensorCompatibilityState
     /// Unverified means compatibility could not be confirmed either way.
     /// </summary>
     Unverified,
+    Compatible,
 }

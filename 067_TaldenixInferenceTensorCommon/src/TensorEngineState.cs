@@ -13,4 +13,7 @@ public enum TensorEngineState
     Stopping,
     Stopped,
     Failed,
+    Absent,
+    Downloaded,
+    Ready,
 }

@@ -127,7 +127,7 @@ public static class TensorInstalledPacks
         }
         // Unsupported packs come last and are never checked on disk, so their state is always
         // Unsupported.
-        models.AddRange(installed.Unsupported.Select(pack => new TensorListedModel(pack.Definition, SetupInstallState.Unsupported, null, pack.Reason)));
+        models.AddRange(installed.Unsupported.Select(pack => new TensorListedModel(pack.Definition, SetupInstallState.NotSupported, null, pack.Reason)));
 
         // The last selection is shown even when it is in neither source above: a pack removed
         // from the directory, or a model the build no longer carries.
@@ -171,7 +171,7 @@ public static class TensorInstalledPacks
     /// <remarks>
     /// A size check, not a content one: verifying every artifact's hash would read the whole
     /// model twice over on this path, which runs for every built-in on every start. A torn or
-    /// hand-edited file is <see cref="SetupInstallState.Partial"/> or full, never an
+    /// hand-edited file is <see cref="SetupInstallState.FilesMissing"/> or full, never an
     /// integrity claim.
     /// </remarks>
     private static async Task<string?> FirstMissingAsync(TensorPackDirectory directory, TensorModelKey key, PersistedModelManifest manifest, CancellationToken cancellationToken)
@@ -218,7 +218,7 @@ public static class TensorInstalledPacks
             missing = await FirstMissingAsync(directory, definition.Key, manifest, cancellationToken).ConfigureAwait(false);
             // Every artifact being present also returns NotDownloaded; the Installed state is set
             // only by the caller from the report's keys.
-            return missing is null ? notDownloaded : new(definition, SetupInstallState.Partial, missing, null);
+            return missing is null ? notDownloaded : new(definition, SetupInstallState.FilesMissing, missing, null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
@@ -297,7 +297,7 @@ public static class TensorInstalledPacks
             // turns into skipping the pack.
             ArtifactRoles = description.Artifacts.ToDictionary(artifact => artifact.Role, artifact => artifact.RelativePath, StringComparer.Ordinal),
         };
-        return (await formatCheck.ResolveCandidateAsync(candidate, TensorBackendKind.Auto, new(null, null, null), cancellationToken).ConfigureAwait(false)).Evaluation;
+        return (await formatCheck.ResolveCandidateAsync(candidate, TensorBackendKind.Auto, new TensorArtifactReader(null, null, null), cancellationToken).ConfigureAwait(false)).Evaluation;
     }
 }
 

@@ -33,7 +33,7 @@ public static class TensorJson
 
     /// <summary>The generated metadata for a root type.</summary>
     /// <typeparam name="T">The serialized shape.</typeparam>
-    private static JsonTypeInfo<T> Metadata<T>() => CreateOptions().GetTypeInfo<T>();
+    private static JsonTypeInfo<T> Metadata<T>() => (JsonTypeInfo<T>)CreateOptions().GetTypeInfo(typeof(T));
     /// <summary>
     /// Each property call builds a new options instance, so its metadata is never shared or cached
     /// between calls.

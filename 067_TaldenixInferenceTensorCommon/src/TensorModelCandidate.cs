@@ -1,4 +1,3 @@
-using Taldenix.Inference.Contracts;
 
 namespace Taldenix.Inference.Tensor.Common;
 

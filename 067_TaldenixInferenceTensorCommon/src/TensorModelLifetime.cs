@@ -1,6 +1,5 @@
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.Setup;
-using Taldenix.Inference.Common.Setup.HostedArtifacts;
 
 namespace Taldenix.Inference.Tensor.Common;
 
@@ -303,7 +302,7 @@ public sealed class TensorModelLifetime : IDisposable
         Volatile.Write(ref _observation, new TensorModelObservation(_model, _backend, state, DateTimeOffset.UtcNow, _expertPlacement));
 
     private static InferenceException ModelUnavailable() =>
-        new(InferenceFailureCode.ModelNotLoaded, "No tensor model is available for this request.");
+        new(InferenceFailureCode.ModelUnavailable, "No tensor model is available for this request.");
 
     /// <summary>A load or unload hold on the request lane; disposing releases it once.</summary>
     private sealed class GateLease : IDisposable

@@ -60,13 +60,3 @@ public sealed record TensorFingerprintArtifact(
     TensorArtifactProvenance Provenance,
     string[] Backends);
 
-/// <summary>
-/// Serialized as numbers by default, so member order is part of stored state.
-/// </summary>
-public enum TensorEngineState
-{
-    Absent,
-    Downloaded,
-    Ready,
-    Failed
-}

@@ -164,7 +164,7 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 	}
 	private static SetupTextField Observation(string id, string label, string? value) => new(new(id, label) { IsReadOnly = true }, value, string.Empty, _ => new(SetupEditState.Invalid, new[] { new SetupIssue("read-only", "This field is an observation.", id) }));
 
-	protected override SetupChoicePage? GetLocalChoices(string fieldId, SetupChoiceQuery query) => fieldId switch {
+	protected internal override SetupChoicePage? GetLocalChoices(string fieldId, SetupChoiceQuery query) => fieldId switch {
 		"model" => Page(query, Choices().Select(model => new SetupChoice(model.Key.ToString(), model.Key.ModelId, model.Key.Revision, new SetupChoiceInstall(ChoiceState(model), model.Artifacts.Sum(artifact => artifact.Length))))),
 		"backend" => Page(query, Backends().Select(backend => new SetupChoice(backend.ToString(), BackendName(backend)))),
 		"location-kind" => Page(query, new SetupChoice[] { new("file", "Local file"), new("folder", "Local folder"), new("url", "Artifact URL") }.Concat(_hasSource ? new[] { new SetupChoice("repository", "Repository") } : Array.Empty<SetupChoice>())),
@@ -321,7 +321,7 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 	/// backend match the saved values.
 	/// </summary>
 	protected override bool IsDraftDirty => _model != _original?.Model || _backend != (_original?.Backend ?? TensorBackendKind.Auto) || _repository.Length != 0 || _sourceRevision.Length != 0 || _variant.Length != 0 || _localPath.Length != 0 || _sourceUrl is not null || _license.Length != 0 || _sha256.Length != 0 || _length is not null || _companions.Count != 0 || _locationKind != (_hasSource ? "repository" : "file");
-	protected override TensorSetupChanges CreateChanges() {
+	protected internal override TensorSetupChanges CreateChanges() {
 		// CreateChanges relies on validation having required a selected pack, so _model is
 		// non-null here.
 		var config = new TensorSetupConfiguration(Definition.Implementation.Id, _model!, _backend);

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
-using Taldenix.Inference.Contracts;
 using TensorSharp;
 
 namespace Taldenix.Inference.Tensor.Common;

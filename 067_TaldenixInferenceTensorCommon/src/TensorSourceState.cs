@@ -18,4 +18,5 @@ public enum TensorSourceState
     TransientFailure,
     Unverified,
     InvalidRequest,
+    Malformed,
 }
