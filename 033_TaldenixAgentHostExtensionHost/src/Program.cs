@@ -44,7 +44,7 @@ internal class Program
         var platform = HostingPlatform.CreateHostPlatform();
         var output = platform.TakeProtocolOutput();
         PathRules.Use(SdkPlatform.CreatePathRules());
-        HostOperatingSystem.Use("macos");
+        HostOperatingSystem.Use(OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsLinux() ? "linux" : "macos");
         var extensionFolder = PathRules.Current.Resolve(Path.GetFullPath(args[0]));
         var sourceFolder = PathRules.Current.Resolve(Path.GetFullPath(Path.Combine(extensionFolder, args[1])));
         // A source folder equal to the extension folder is rejected as well as one that escapes
