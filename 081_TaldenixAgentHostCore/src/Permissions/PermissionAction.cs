@@ -18,6 +18,10 @@ public enum PermissionAction
     /// </summary>
     Allow,
     /// <summary>
+    /// Leaves the capability to the user, who is asked.
+    /// </summary>
+    Ask,
+    /// <summary>
     /// Refuses the requested capability.
     /// </summary>
     Block,

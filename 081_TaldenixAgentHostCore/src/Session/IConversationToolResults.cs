@@ -1,13 +1,8 @@
 using System.Collections.Immutable;
 
 using Taldenix.Persist;
-using Taldenix.Agent.Host.Core.Tools;
-using Taldenix.Agent.Host.Core.Tools.Builtin;
-using Taldenix.Agent.Host.Hosting.Agent;
 using Taldenix.Agent.Sdk;
 
-using SdkConversation = Taldenix.Agent.Sdk.Conversation;
-using SdkTools = Taldenix.Agent.Sdk.Tools;
 
 namespace Taldenix.Agent.Host.Core.Session;
 
