@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Agent.Host.Infrastructure.Migrations
 {

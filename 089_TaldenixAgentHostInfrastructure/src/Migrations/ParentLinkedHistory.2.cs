@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 /// <inheritdoc />
-[DbContext(typeof(AgentDbContext))]
-[Migration("20261002185007_ParentLinkedHistory")]
 public partial class ParentLinkedHistory : Migration
 {
     /// <inheritdoc />

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Taldenix.Agent.Host.Infrastructure.Migrations
 {
-    [DbContext(typeof(AgentDbContext))]
-    [Migration("20260926230809_ToolResultOrigin")]
     public partial class ToolResultOrigin : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

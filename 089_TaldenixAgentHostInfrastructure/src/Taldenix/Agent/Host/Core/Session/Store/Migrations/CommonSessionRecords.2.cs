@@ -14,6 +14,10 @@ namespace Taldenix.Agent.Host.Core.Session.Store.Migrations
     [Migration("20261014230424_CommonSessionRecords")]
     public partial class CommonSessionRecords : Migration
     {
+        /// <summary>The tables Up rebuilds take the shape of the current model.</summary>
+        public override Microsoft.EntityFrameworkCore.Metadata.IModel TargetModel
+            => new Taldenix.Agent.Host.Infrastructure.Migrations.AgentDbContextModelSnapshot().Model;
+
         /// <summary>
         /// Declares the keys for a conversation owner table. The primary key is the owner kind plus
         /// id, so each owner has at most one row. Generic over the column type so any anonymous

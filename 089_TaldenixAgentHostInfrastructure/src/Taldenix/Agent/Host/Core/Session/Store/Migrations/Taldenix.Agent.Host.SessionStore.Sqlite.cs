@@ -1,7 +1,5 @@
 namespace Taldenix.Agent.Host.Core.Session.Store.Migrations;
 
-[Microsoft.EntityFrameworkCore.Migrations.Migration("20261014230424_CommonSessionRecords")]
-[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Taldenix.Agent.Host.Infrastructure.AgentDbContext))]
 public partial class CommonSessionRecords : Microsoft.EntityFrameworkCore.Migrations.Migration
 {
     protected override void Up(Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder)
