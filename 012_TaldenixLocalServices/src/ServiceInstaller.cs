@@ -157,10 +157,11 @@ internal static class ServiceInstaller
                             "--build-digest", package.BuildDigest,
                             "--attempt-id", attempt.ToString("D"),
                         ];
-                        // The model argument is omitted entirely when no model path is recorded.
-                        if (current is not null)
+                        // The Memory service always takes a model argument, empty when no model
+                        // path is recorded; other families get it only when one is recorded.
+                        if (current is not null || installation.Family == ServiceFamily.Memory)
                         {
-                            values.AddRange(["--model-path", current]);
+                            values.AddRange(["--model-path", current ?? string.Empty]);
                         }
                         return values;
                     });

@@ -193,7 +193,7 @@ internal sealed class ServicePackageCache : IDisposable
     {
         // The lease file is created if needed and held for the pin's lifetime, which blocks
         // RemoveLocked for this digest until the pin is disposed.
-        var pin = leases.TryAcquire(digest + ".lock") ?? throw new IOException("The service build is being collected.");
+        var pin = leases.TryAcquire(digest + ".lock", shared: true) ?? throw new IOException("The service build is being collected.");
         try
         {
             var manifest = await VerifyCachedAsync(BuildPath(digest), digest, token).ConfigureAwait(false);

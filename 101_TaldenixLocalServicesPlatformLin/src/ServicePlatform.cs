@@ -180,7 +180,7 @@ public sealed class ServicePlatform : IServicePlatform
                     registration.ClientBuildDigest,
                     cancellationToken).ConfigureAwait(false);
             }
-            catch (ServiceProtocolException error) when (error.Code == ServiceErrorCode.Internal)
+            catch (ServiceProtocolException error) when (error.Code == ServiceErrorCode.ServiceUnavailable)
             {
                 return null;
             }

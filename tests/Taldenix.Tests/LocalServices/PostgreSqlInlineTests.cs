@@ -1,0 +1,75 @@
+using System.Diagnostics;
+using Npgsql;
+using Taldenix.PostgreSQL.Inline;
+using Xunit;
+
+namespace Taldenix.Tests.LocalServices;
+
+public sealed class PostgreSqlInlineTests
+{
+    /// <summary>The PostgreSQL service is installed beside the library, launched, queried through its address, and stopped.</summary>
+    [Fact]
+    public async Task StartsTheServiceAnswersQueriesAndStops()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(StartsTheServiceAnswersQueriesAndStops))) return;
+        using var scope = new ServiceScope();
+        var data = Path.Combine(scope.Root, "data");
+        await using var instance = await PostgreSqlInline.StartAsync(data);
+        Assert.Equal(PostgreSqlState.Ready, instance.Status.State);
+        await using (var connection = new NpgsqlConnection(instance.Status.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var command = new NpgsqlCommand("CREATE EXTENSION IF NOT EXISTS pg_trgm; SELECT similarity('memory', 'memories') > 0.3", connection);
+            Assert.True((bool)(await command.ExecuteScalarAsync())!);
+        }
+        await instance.StopAsync();
+        Assert.Equal(PostgreSqlState.Stopped, instance.Status.State);
+        await Assert.ThrowsAsync<ArgumentException>(() => PostgreSqlInline.StartAsync("relative/data"));
+    }
+}
+
+/// <summary>A private temporary root, with XDG_RUNTIME_DIR pointed inside it when the session has none.</summary>
+internal sealed class ServiceScope : IDisposable
+{
+    public ServiceScope()
+    {
+        Root = Directory.CreateTempSubdirectory("taldenix-svc-").FullName;
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")))
+        {
+            var runtime = Directory.CreateDirectory(Path.Combine(Root, "run"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime.FullName);
+        }
+    }
+
+    public string Root { get; }
+
+    /// <summary>
+    /// PostgreSQL refuses to run as root: as root, the named test runs again in a user namespace
+    /// that maps this user to an unprivileged id, and its result stands for this run.
+    /// </summary>
+    public static async Task<bool> RanUnprivilegedAsync(string test)
+    {
+        if (!Environment.IsPrivilegedProcess) return false;
+        var start = new ProcessStartInfo("unshare",
+            ["--user", "--map-user=1000", "--map-group=1000", "--", "dotnet", "test", typeof(ServiceScope).Assembly.Location,
+             "--filter", "FullyQualifiedName~" + test])
+        { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = await process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        Assert.True(process.ExitCode == 0, await output + error);
+        Assert.Contains("Passed!", await output);
+        return true;
+    }
+
+    public void Dispose()
+    {
+        // The package cache seals its builds read-only, so owner write access comes back first.
+        foreach (var entry in new DirectoryInfo(Root).EnumerateFileSystemInfos("*", SearchOption.AllDirectories))
+            if (entry.LinkTarget is null) entry.UnixFileMode |= UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+        try { Directory.Delete(Root, true); }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+}
