@@ -165,10 +165,10 @@ public sealed class TasksPanelModel(
         ChangeAsync(() => TodoRequest.For("complete", ids: [taskId]), cancellationToken);
 
     public Task ReopenAsync(Guid taskId, CancellationToken cancellationToken) =>
-        ChangeAsync(() => TodoRequest.For("reopen", taskId: taskId), cancellationToken);
+        ChangeAsync(() => TodoRequest.For("reopen", id: taskId), cancellationToken);
 
     public Task BlockAsync(Guid taskId, string reason, CancellationToken cancellationToken) =>
-        ChangeAsync(() => TodoRequest.For("block", taskId: taskId, reason: reason), cancellationToken);
+        ChangeAsync(() => TodoRequest.For("block", id: taskId, reason: reason), cancellationToken);
 
     public Task EditAsync(Guid taskId, string text, CancellationToken cancellationToken)
     {
@@ -179,7 +179,7 @@ public sealed class TasksPanelModel(
             // trimming, so no request is sent.
             if (current is not null && current.Text == text.Trim()) return Task.CompletedTask;
         }
-        return ChangeAsync(() => TodoRequest.For("edit", text: text, taskId: taskId), cancellationToken);
+        return ChangeAsync(() => TodoRequest.For("edit", text: text, id: taskId), cancellationToken);
     }
 
     public Task MoveAsync(Guid taskId, int openIndex, CancellationToken cancellationToken)

@@ -81,7 +81,7 @@ internal sealed class RequestUserTool(ISessionManager sessions, QuestionCards ca
         HumanQuestionSnapshot? question = null;
         // Duplicate counts as success, so a repeated invocation gets its existing question and its
         // card is shown again.
-        if (outcome is { Status: ConversationCommandStatus.Accepted or ConversationCommandStatus.Duplicate } and
+        if (outcome is { Status: ConversationCommandStatus.Accepted or ConversationCommandStatus.AlreadyAccepted } and
             { Question: { } accepted })
             question = accepted;
         if (question is null)

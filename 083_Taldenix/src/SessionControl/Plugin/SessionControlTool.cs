@@ -99,7 +99,7 @@ sealed class SessionControlTool(
                     field.Text("task"), field.OptionalText("instructions"),
                     new ModelRoute(field.Text("connectionId"), field.Text("providerId"), field.Text("modelId")),
                     Effort(field.Text("effort")), Workspace(field.Object("workerWorkspace")),
-                    WorkerName: field.Text("workerName")) { AttachmentPaths = field.Texts("attachmentPaths") },
+                    Name: field.Text("workerName")) { AttachmentPaths = field.Texts("attachmentPaths") },
                     cancellationToken);
                 // The worker is read back after start and may already be gone. In that case the
                 // reply still reports accepted, with worker set to null.
@@ -135,12 +135,12 @@ sealed class SessionControlTool(
             ConversationMessageRequest Message()
             {
                 var field = new ToolInput(input);
-                // A missing or unrecognised kind falls back to Answer; it is never rejected.
+                // A missing or unrecognised kind falls back to Reply; it is never rejected.
                 var kind = field.Text("kind") switch
                 {
                     "notification" => ConversationMessageKind.Notification,
                     "question" => ConversationMessageKind.Question,
-                    _ => ConversationMessageKind.Answer
+                    _ => ConversationMessageKind.Reply
                 };
                 return new ConversationMessageRequest(new ConversationOwner(field.Id("recipientId")), kind,
                     field.Text("text"), field.OptionalId("replyTo"), field.Flag("waitForReply"));
