@@ -35,7 +35,7 @@ public sealed class MarkdownViewSurface : AgentSurface, IMarkdownViewSurface
     {
         viewer.Classes.Add("markdown-view");
         viewer.LinkActivated += (_, args)
-            => viewer.RaiseEvent(new LinkActivatedEventArgs(args.Target));
+            => viewer.RaiseEvent(new LinkActivatedEventArgs(LinkActivation.ActivatedEvent, args.Target));
         Content = viewer;
     }
     public string Text
