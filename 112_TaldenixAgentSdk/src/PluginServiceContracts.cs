@@ -91,3 +91,14 @@ public sealed record ArtifactSignature(
     string? TeamId,
     IReadOnlyList<string> Authorities,
     string? Detail);
+
+/// <summary>Drives the system's own web browser; exported by the core tools as "browser.system".</summary>
+public interface ISystemBrowserControl
+{
+    Task<SystemBrowserReadiness> GetReadinessAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Asks the person to grant screen capture of the browser.</summary>
+    Task RequestCaptureAsync(CancellationToken cancellationToken = default);
+
+    Task<SystemBrowserObservation> ActAsync(SystemBrowserAction action, CancellationToken cancellationToken = default);
+}
