@@ -59,14 +59,6 @@ namespace Taldenix.Inference.Connect.LLM
       IReadOnlyList<LlmToken> Tokens );
 
    /// <summary>
-   /// One tokenizer token and its raw UTF-8 contribution to the prompt byte stream.
-   /// </summary>
-   public sealed record LlmToken(
-      uint Id,
-      string Text,
-      ReadOnlyMemory<byte> Bytes );
-
-   /// <summary>
    /// HTTP stack decision made before constructing SDK clients. The options are sealed once
    /// they have been applied and cannot change afterwards.
    /// </summary>

@@ -66,7 +66,7 @@ namespace Taldenix.Inference.Connect.LLM;
 /// <param name="IsolatedInstance">Whether this provider configuration supports a Connect-owned isolated process under its supported OS/architecture policy. Provider portability is not a mutable capability of one process.</param>
 /// <param name="HostedTools">The live hosted-tool families discovered on a hosted inference-output result, distinct from discovered local or remote tools.</param>
 /// <param name="SupportsContextCache">True when provider-backed context-cache identity and lifecycle can be observed for endpoint invalidation.</param>
-public sealed record LlmAgentCapabilities(
+public sealed partial record LlmAgentCapabilities(
     bool SupportsObservationCallbacks,
     LlmAgentCallbackScope ObservationCallbackScope,
     bool ObservationMayUseMachineNotices,

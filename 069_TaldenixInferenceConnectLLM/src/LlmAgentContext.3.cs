@@ -119,7 +119,7 @@ public sealed record LlmAgentContextStatus
     public long? ReservedOutputTokens { get; init; }
     public long? AvailableInputTokens { get; init; }
     public bool? NeedsCompaction { get; init; }
-    public LlmContextMeasurementSource Source { get; init; } = LlmContextMeasurementSource.Unavailable;
+    public LlmContextMeasurementSource Source { get; init; } = LlmContextMeasurementSource.Unknown;
 }
 
 /// <summary>Controls durable Context budgeting and compaction.</summary>

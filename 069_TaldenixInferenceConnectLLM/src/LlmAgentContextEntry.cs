@@ -6,17 +6,6 @@ using Taldenix.Inference.Common.LLM;
 namespace Taldenix.Inference.Connect.LLM;
 
 /// <summary>
-/// ChatMessageCount defaults to one message per entry.
+/// One message of an agent context, with the turn that produced it.
 /// </summary>
-public sealed record LlmAgentContextEntry(
-  string Kind,
-  string Id,
-  string PromptText,
-  DateTimeOffset Timestamp,
-  JsonElement? Content = null,
-  string? Tag = null,
-  string? DisplayContent = null,
-  int ChatMessageCount = 1,
-  LlmAgentContentDescriptor? ContentDescriptor = null,
-  LlmToolDefinition? Definition = null
-);
+public sealed record LlmAgentContextEntry(string Id, string TurnId, LlmChatMessage Message);

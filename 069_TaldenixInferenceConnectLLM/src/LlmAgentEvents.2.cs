@@ -5,53 +5,6 @@ using Taldenix.Inference.Common.LLM;
 namespace Taldenix.Inference.Connect.LLM;
 
 /// <summary>
-/// Ordered observation emitted at a host boundary. Events cannot modify callback results.
-/// </summary>
-public abstract record LlmAgentEvent
-{
-    /// <summary>
-    /// Identity fields stay readonly; the constructor and the init accessors are the only places
-    /// that set them, so each stored value has passed an Identity check.
-    /// </summary>
-    private readonly string _threadId;
-    private readonly string _turnId;
-    /// <summary>Initializes event identity.</summary>
-    /// <param name="threadId">Host thread identifier.</param>
-    /// <param name="turnId">Provider work identifier.</param>
-    protected LlmAgentEvent(string threadId, string turnId)
-    {
-        // Both identifiers go through the same Identity check as the init accessors, so
-        // construction and a later with-expression check alike.
-        _threadId = HostedEventFacts.Identity(threadId);
-        _turnId = HostedEventFacts.Identity(turnId);
-    }
-
-    /// <summary>Gets the host thread for which the event occurred.</summary>
-    public string ThreadId { get { return _threadId; } [param: AllowNull] init { _threadId = LlmAgentEventFacts.Identity(value); } }
-    /// <summary>Gets the provider work identifier, or <see langword="null" />.</summary>
-    public virtual string? TurnId { get { return _turnId; } [param: AllowNull] init { _turnId = HostedEventFacts.Identity(value); } }
-    /// <summary>
-    /// Private protected keeps derived records inside this assembly; this overload skips the
-    /// identity checks and leaves both fields unset.
-    /// </summary>
-    private protected LlmAgentEvent() { }
-}
-
-/// <summary>
-/// Provider work started.
-/// </summary>
-public sealed record LlmAgentTurnStartedEvent : LlmAgentEvent
-{
-    /// <summary>Initializes the event.</summary>
-    /// <param name="threadId">Host thread identifier.</param>
-    /// <param name="turnId">Provider work identifier.</param>
-    public LlmAgentTurnStartedEvent(string threadId, string turnId) : base(threadId, turnId) { }
-
-    /// <summary>Gets the provider work identifier.</summary>
-    public override string TurnId { get { return base.TurnId; } [param: AllowNull] init { base.TurnId = HostedEventFacts.Identity(value); } }
-}
-
-/// <summary>
 /// Provider work ended with a terminal reason.
 /// </summary>
 /// <exception cref="System.ArgumentException">The completion error does not match the reason.</exception>

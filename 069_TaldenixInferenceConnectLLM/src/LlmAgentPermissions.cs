@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Taldenix.Inference.Common.LLM.Tools;
 
 namespace Taldenix.Inference.Connect.LLM;
 
@@ -14,14 +13,8 @@ namespace Taldenix.Inference.Connect.LLM;
 /// <param name="request">CSC1-validated permission request.</param>
 /// <param name="signal">Cooperative cancellation signal from the working turn.</param>
 /// <returns>The permission outcome. A cancelled request is identified inside the result.</returns>
-public delegate Task<LlmAgentPermissionResult> LlmAgentPermissionSelector(LlmAgentCallbackScope scope, CscPermissionRequest request, CancellationToken signal);
+public delegate Task<LlmAgentPermissionResult> LlmAgentPermissionSelector(LlmAgentCallbackScope scope, LlmAgentPermissionRequest request, CancellationToken signal);
 
-/// <summary>Permission decision provider. Each borrowed request has a supplied cancellation signal.</summary>
-public interface ILlmAgentPermissionSelector
-{
-    /// <summary>Decides an automatic permission request.</summary>
-    Task<LlmAgentPermissionResult> Select(LlmAgentCallbackScope scope, CscPermissionRequest request, CancellationToken signal);
-}
 
 /// <summary>
 /// Result returned by a permission selector.

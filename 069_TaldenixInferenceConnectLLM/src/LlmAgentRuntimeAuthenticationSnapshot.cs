@@ -2,20 +2,6 @@ using System.Collections.Generic;
 
 namespace Taldenix.Inference.Connect.LLM;
 
-/// <summary>
-/// The timeout is in seconds; the default 1800 is 30 minutes.
-/// </summary>
-public sealed record LlmAgentRuntimeLoginOptions(
-  bool AllowTerminalWindowLogin = false,
-  int TerminalWindowLoginTimeoutSeconds = 1800
-)
-{
-  /// <summary>
-  /// Both fields go into the fingerprint, so changing either yields a different value.
-  /// </summary>
-  public string Fingerprint => $"terminal={this.AllowTerminalWindowLogin};timeout={this.TerminalWindowLoginTimeoutSeconds}";
-}
-
 public sealed record LlmAgentStagedLoginState(
   IReadOnlyList<string> RelativePaths
 );

@@ -4,20 +4,6 @@ using Taldenix.Inference.Common.LLM;
 namespace Taldenix.Inference.Connect.LLM;
 
 /// <summary>
-/// Connect-owned host capabilities needed by an agent runtime login.
-/// </summary>
-/// <param name="Authentication">
-/// ACP authentication and credential services.
-/// </param>
-/// <param name="TerminalFactory">
-/// Factory for the Connect-owned daemon-side terminal used to display login instructions.
-/// </param>
-public sealed record LlmAgentRuntimeLoginServices(
-  ILlmAgentRuntimeAuthentication Authentication,
-  ILlmAgentRuntimeLoginTerminalFactory TerminalFactory
-);
-
-/// <summary>
 /// A user-selected interactive ACP login entry.
 /// </summary>
 public sealed record LlmAgentLoginSelectionItem(
@@ -45,20 +31,6 @@ public sealed record LlmAgentRuntimeLoginTerminalCommand(
 );
 
 /// <summary>
-/// Connect-owned request for a daemon-side login terminal.
-/// </summary>
-/// <param name="Terminal">
-/// Command line to display.
-/// </param>
-/// <param name="Title">
-/// Safe display title, including diagnostic context for a stateful terminal.
-/// </param>
-public sealed record LlmAgentRuntimeLoginTerminalRequest(
-  LlmAgentRuntimeLoginTerminalCommand Terminal,
-  string Title
-);
-
-/// <summary>
 /// Provider-owned host services used by an <see cref="ILlmAgentRuntimeFactory"/>
 /// during an explicit login transaction.
 /// </summary>
@@ -73,4 +45,12 @@ public interface ILlmAgentRuntimeLoginHost
   /// Creates a terminal-window launcher owned by this login host.
   /// </summary>
   ILlmAgentRuntimeLoginTerminalFactory CreateTerminalFactory();
+}
+
+/// <summary>Where a login selection item came from: an ACP agent method, a terminal login or an external one.</summary>
+public enum LlmAgentLoginSelectionItemSource
+{
+  Agent,
+  Terminal,
+  External,
 }

@@ -3,7 +3,7 @@ namespace Taldenix.Inference.Connect.LLM;
 /// <summary>
 /// Base class for custom runtime policies. Only supported by OpenAI, so far.
 /// </summary>
-public abstract record LlmAgentRuntimePolicy
+public abstract partial record LlmAgentRuntimePolicy
 {
 	/// <summary>
 	/// Private protected keeps subclasses inside this assembly, so Kind only ever holds values the

@@ -2,6 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Taldenix.Inference.Connect.LLM;
 
-[JsonDerivedType(typeof(LlmAgentHostRuntimePolicy), nameof(LlmAgentRuntimePolicyKind.Host))]
-[JsonDerivedType(typeof(LlmAgentProviderRuntimePolicy), nameof(LlmAgentRuntimePolicyKind.Provider))]
+[JsonDerivedType(typeof(LlmAgentHostRuntimePolicy), nameof(LlmAgentRuntimePolicyKind.HostControlled))]
+[JsonDerivedType(typeof(LlmAgentProviderRuntimePolicy), nameof(LlmAgentRuntimePolicyKind.ProviderConfigured))]
 public abstract partial record LlmAgentRuntimePolicy;

@@ -156,7 +156,7 @@ internal static class CacheMutationEvidence
         ArgumentNullException.ThrowIfNull(reference);
         // Update evidence may only come with Update and delete evidence only with Delete; either
         // may be absent.
-        if ((operation == LlmContextCacheMutation.Update && delete is not null) ||
+        if ((operation == LlmContextCacheMutation.UpdateExpiry && delete is not null) ||
             (operation == LlmContextCacheMutation.Delete && update is not null))
             throw new ArgumentException("Cache mutation evidence does not match the operation.");
         // Matches on resource name and model id only, so an observed update with a newer expiry

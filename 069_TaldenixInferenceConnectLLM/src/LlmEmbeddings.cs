@@ -27,7 +27,7 @@ public sealed record LlmEmbeddingRequest
    /// <summary>Gets the optional Matryoshka output width supported by the provider and model.</summary>
    public int? Dimensions { get; init; }
    /// <summary>Gets the provider-facing text or media input representation selected by the caller.</summary>
-   public EmbeddingInputKind Kind { get; init; } = EmbeddingInputKind.Text;
+   public EmbeddingInputKind Kind { get; init; } = EmbeddingInputKind.Document;
    /// <summary>Gets the optional provider instruction or task hint propagated with each text input.</summary>
    public string? Instruction { get; init; }
    /// <summary>Gets a value requesting provider truncation to the model's maximum input length.</summary>

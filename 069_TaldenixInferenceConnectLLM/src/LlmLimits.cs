@@ -1,5 +1,4 @@
 using Taldenix.Inference.Common.LLM;
-using Taldenix.Inference.Common.Time.Core;
 using System.Text.Json;
 
 namespace Taldenix.Inference.Connect.LLM;

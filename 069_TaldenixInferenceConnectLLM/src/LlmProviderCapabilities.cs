@@ -76,10 +76,10 @@ public sealed record LlmProviderCapabilities
     /// </summary>
     public InferenceSupport SupportsReasoning =>
         ReasoningLevels.Count > 0
-            ? ReasoningLevels.Any(level => level > LlmReasoningLevel.Disabled)
+            ? ReasoningLevels.Any(level => level > LlmReasoningLevel.None)
                 ? InferenceSupport.Supported
                 : InferenceSupport.Unsupported
-            : InferenceSupport.None;
+            : InferenceSupport.Unsupported;
 
     /// <summary>
     /// Gets the supported normalized service-tier preferences.
@@ -324,8 +324,8 @@ public sealed record LlmProviderCapabilities
         InferenceSupport second) => first == InferenceSupport.Unsupported ||
         second == InferenceSupport.Unsupported
             ? InferenceSupport.Unsupported
-            : first == InferenceSupport.None || second == InferenceSupport.None
-                ? InferenceSupport.None
+            : first == InferenceSupport.Unsupported || second == InferenceSupport.Unsupported
+                ? InferenceSupport.Unsupported
                 : InferenceSupport.Supported;
 
     /// <summary>

@@ -57,7 +57,7 @@ public sealed record LlmProviderDefinition
     /// <summary>
     /// Providers default to the ConfiguredAi group unless they set another.
     /// </summary>
-    private readonly SetupProviderGroup group = SetupProviderGroup.ConfiguredAi;
+    private readonly SetupProviderGroup group = SetupProviderGroup.More;
     public SetupProviderGroup Group
     {
         get { return group; }
@@ -79,7 +79,7 @@ public sealed record LlmProviderDefinition
     public InferenceSetupDefinition SetupDefinition
         => new(
             new InferenceImplementationDescriptor(
-                Id, DisplayName, InferenceImplementationKind.Bundled, InferenceTask.TextGeneration),
+                Id, DisplayName, InferenceImplementationKind.Connect, InferenceTask.TextGeneration),
             Description, DisplayOrder, IsGuidedSetupOption)
         {
             Icon = Icon,

@@ -1,5 +1,4 @@
 using Taldenix.Inference.Common.Setup;
-using Taldenix.Inference.Common.Time.Core;
 
 namespace Taldenix.Inference.Connect.LLM;
 

@@ -18,7 +18,7 @@ internal static class AnthropicAttachments
     public static JsonObject BuildContentBlock(LlmAttachment attachment) => attachment.Kind switch
     {
         LlmBinaryKind.Image => BuildImage(attachment),
-        LlmBinaryKind.File => BuildDocument(attachment),
+        LlmBinaryKind.Document => BuildDocument(attachment),
         _ => throw new ArgumentOutOfRangeException(nameof(attachment)),
     };
 

@@ -29,10 +29,10 @@ internal static class ImageResourceOperations
         IInferenceResourceWriteHandle? writer = null;
         InferenceResourceReference? reference = null;
         Exception? failure = null;
-        InferenceResourceOperationPhase phase = InferenceResourceOperationPhase.AdmissionOrCreation;
-        var opened = InferenceResourceCommitOutcome.None;
+        InferenceResourceOperationPhase phase = InferenceResourceOperationPhase.OpenWrite;
+        var opened = InferenceResourceCommitOutcome.NotAttempted;
         long? written = 0;
-        var selectionOutcome = InferenceResourceCommitOutcome.None;
+        var selectionOutcome = InferenceResourceCommitOutcome.NotAttempted;
         InferenceResourceSelectionVersion? selectionVersion = null;
         InferenceResourceCommitResult? result = null;
         IReadOnlyList<InferenceResourceCommitResult> retained = Array.Empty<InferenceResourceCommitResult>();
@@ -64,7 +64,7 @@ internal static class ImageResourceOperations
                 || string.IsNullOrEmpty(reference.Id))
             {
                 throw new InferenceException(
-                    InferenceFailureCode.ResponseInvalid,
+                    InferenceFailureCode.ProtocolFailure,
                     "Resource access returned an allocation for a different workspace.");
             }
             var content = writer.Content;
@@ -74,7 +74,7 @@ internal static class ImageResourceOperations
                 throw Invalid();
             }
             Ensure();
-            phase = InferenceResourceOperationPhase.ContentTransfer;
+            phase = InferenceResourceOperationPhase.Write;
             // Null while the write is in flight, so a failure mid-transfer reports an unknown byte
             // count instead of zero.
             written = null;
@@ -84,8 +84,8 @@ internal static class ImageResourceOperations
             phase = InferenceResourceOperationPhase.Commit;
             // Set before committing so a failure during the commit call is reported as a possible
             // commit, not as none.
-            opened = InferenceResourceCommitOutcome.Succeeded;
-            selectionOutcome = InferenceResourceCommitOutcome.Succeeded;
+            opened = InferenceResourceCommitOutcome.Unknown;
+            selectionOutcome = InferenceResourceCommitOutcome.Unknown;
             var committed = await writer.CommitAsync(
                 written.Value,
                 new InferenceResourceCommitOptions { SelectForSession = true },
@@ -94,7 +94,7 @@ internal static class ImageResourceOperations
             // selection the verification check below throws.
             if (committed?.Resource?.Reference == reference)
             {
-                opened = InferenceResourceCommitOutcome.VerifiedRematerialization;
+                opened = InferenceResourceCommitOutcome.Committed;
                 var selection = committed.Selection;
                 if (selection is not null
                     && selection.WorkspaceId == workspaceId
@@ -102,7 +102,7 @@ internal static class ImageResourceOperations
                     && selection.Revision >= 0
                     && selection.SelectedResources.Contains(reference))
                 {
-                    selectionOutcome = InferenceResourceCommitOutcome.VerifiedRematerialization;
+                    selectionOutcome = InferenceResourceCommitOutcome.Committed;
                     selectionVersion = new InferenceResourceSelectionVersion(
                         selection.WorkspaceId, selection.SessionId, selection.Revision);
                 }
@@ -115,7 +115,7 @@ internal static class ImageResourceOperations
                 || (descriptor.SessionId is not null && descriptor.SessionId != sessionId)
                 || (descriptor.Bytes is not null && descriptor.Bytes != written)
                 || ImageContentTypes.ContentTypesConflict(descriptor.ContentType, contentType)
-                || selectionOutcome != InferenceResourceCommitOutcome.VerifiedRematerialization)
+                || selectionOutcome != InferenceResourceCommitOutcome.Committed)
             {
                 throw Invalid();
             }
@@ -259,7 +259,7 @@ internal static class ImageResourceOperations
                     canceled.CancellationToken,
                     new FailureEvidence(error))
                 : new InferenceResourceOperationException(
-                    error is InferenceException inference ? inference.Code : InferenceFailureCode.Unclassified,
+                    error is InferenceException inference ? inference.Code : InferenceFailureCode.ExecutionFailed,
                     "The image resource operation failed.",
                     failure,
                     new FailureEvidence(error));
@@ -312,7 +312,7 @@ internal static class ImageResourceOperations
     }
 
     static InferenceException Invalid() => new(
-        InferenceFailureCode.ResponseInvalid,
+        InferenceFailureCode.ProtocolFailure,
         "The image resource scope or receipt does not match the admitted artifact.");
 
     /// <summary>

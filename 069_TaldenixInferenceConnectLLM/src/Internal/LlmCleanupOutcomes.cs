@@ -23,8 +23,8 @@ internal sealed class LlmCleanupOutcomes
         while (pending.TryPop(out var current))
             if (seen.Add(current))
             {
-                if (current is InferenceResourceOperationException { Failure.Phase: InferenceResourceOperationPhase.LocalCleanup } or
-                    InferenceResourceOperationCanceledException { Failure.Phase: InferenceResourceOperationPhase.LocalCleanup })
+                if (current is InferenceResourceOperationException { Failure.Phase: InferenceResourceOperationPhase.Cleanup } or
+                    InferenceResourceOperationCanceledException { Failure.Phase: InferenceResourceOperationPhase.Cleanup })
                     cleanup.Add(current);
                 if (current is AggregateException aggregate)
                     for (var index = aggregate.InnerExceptions.Count - 1; index >= 0; index -= 1)

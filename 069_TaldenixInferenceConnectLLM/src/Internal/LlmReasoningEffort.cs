@@ -18,8 +18,8 @@ internal static class LlmReasoningEffort
         LlmReasoningLevel.Low => "low",
         LlmReasoningLevel.Medium => "medium",
         LlmReasoningLevel.High => "high",
-        LlmReasoningLevel.XHigh => "xhigh",
-        LlmReasoningLevel.Max => "max",
+        LlmReasoningLevel.ExtraHigh => "xhigh",
+        LlmReasoningLevel.Maximum => "max",
         _ => throw new ArgumentOutOfRangeException(
             nameof(level), level, "The level has no effort word.")
     };
@@ -29,7 +29,7 @@ internal static class LlmReasoningEffort
     /// </summary>
     public static string OpenAiWord(LlmReasoningLevel level) => level switch
     {
-        LlmReasoningLevel.Off => "none",
+        LlmReasoningLevel.None => "none",
         _ => Word(level)
     };
 

@@ -30,7 +30,7 @@ internal static class LlmRequestNormalizer
         var reasoning = LlmReasoningEffort.Nearest(request.ReasoningLevel, capabilities.ReasoningLevels);
         // When the model takes sampling only with reasoning off, Temperature and TopP are cleared
         // for any other reasoning level, even values that would pass the checks below.
-        var suppressSampling = capabilities.SamplingOnlyWithoutReasoning && reasoning != LlmReasoningLevel.Off;
+        var suppressSampling = capabilities.SamplingOnlyWithoutReasoning && reasoning != LlmReasoningLevel.None;
         var normalized = request with
         {
             ReasoningLevel = reasoning,
@@ -46,7 +46,7 @@ internal static class LlmRequestNormalizer
                 request.StopSequences.Where(stop => !string.IsNullOrEmpty(stop))
                     .Take(Math.Max(0, capabilities.MaxStopSequences))],
             MaxOutputTokens = request.MaxOutputTokens is > 0
-                && capabilities.OutputLimitEnforcement != LlmOutputLimitEnforcement.NotRepresented
+                && capabilities.OutputLimitEnforcement != LlmOutputLimitEnforcement.Unsupported
                     ? request.MaxOutputTokens
                     : null,
             MaxHostedTurns = request.MaxHostedTurns is > 0 && capabilities.HostedTools.Count > 0
@@ -68,11 +68,11 @@ internal static class LlmRequestNormalizer
         // Automatic. A tier that is not offered falls back to Standard when offered, else to
         // Automatic, which is returned even when it is absent from the set.
         if (offered.Count == 0) return null;
-        var value = requested ?? LlmServiceTier.Automatic;
-        if (value == LlmServiceTier.Automatic || offered.Contains(value)) return value;
+        var value = requested ?? LlmServiceTier.Auto;
+        if (value == LlmServiceTier.Auto || offered.Contains(value)) return value;
         return offered.Contains(LlmServiceTier.Standard)
             ? LlmServiceTier.Standard
-            : LlmServiceTier.Automatic;
+            : LlmServiceTier.Auto;
     }
 
     private static int? NearestAgentCount(
@@ -95,7 +95,7 @@ internal static class LlmRequestNormalizer
         InferenceSupport support,
         Func<T, bool> valid)
         where T : struct
-        => value is { } candidate && support != InferenceSupport.NotRepresented && valid(candidate)
+        => value is { } candidate && support != InferenceSupport.Unsupported && valid(candidate)
             ? candidate
             : null;
 
@@ -122,10 +122,10 @@ internal static class LlmRequestNormalizer
         LlmToolChoice choice,
         LlmClientToolDefinition[] tools)
         => choice is null
-            || choice.Mode != LlmToolChoiceMode.Named
+            || choice.Mode != LlmToolChoiceMode.Specific
             || tools.OfType<LlmToolDefinition>().Any(tool => tool.Name == choice.Name)
                 ? choice
-                : new LlmToolChoice { Mode = LlmToolChoiceMode.Automatic };
+                : new LlmToolChoice { Mode = LlmToolChoiceMode.Auto };
 
     private static List<LlmChatMessage> Messages(
         IReadOnlyList<LlmChatMessage> messages,
@@ -192,8 +192,8 @@ internal static class LlmRequestNormalizer
     private static string? Omission(LlmMessageAttachment attachment, LlmProviderCapabilities capabilities, bool hasResourceAccess)
     {
         ArgumentNullException.ThrowIfNull(attachment);
-        var images = capabilities.SupportsPromptImages != InferenceSupport.NotRepresented;
-        var documents = capabilities.SupportsPromptDocuments != InferenceSupport.NotRepresented;
+        var images = capabilities.SupportsPromptImages != InferenceSupport.Unsupported;
+        var documents = capabilities.SupportsPromptDocuments != InferenceSupport.Unsupported;
 
         // Resource attachments need resource access on the request and document support on the
         // model.
@@ -202,7 +202,7 @@ internal static class LlmRequestNormalizer
         switch (attachment)
         {
             case LlmFileReference { File: ProviderFileReference file }:
-                return capabilities.SupportsFileReferences == InferenceSupport.NotRepresented
+                return capabilities.SupportsFileReferences == InferenceSupport.Unsupported
                     ? RouteOmits
                     : string.IsNullOrWhiteSpace(file.FileId) ? Invalid : documents ? null : ModelOmits;
             case LlmAttachment binary:

@@ -60,14 +60,14 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         // An error without a resource failure record is treated as an input-phase failure so it
         // can still carry the receipts.
         var original = failure ?? new InferenceResourceOperationFailure(
-            InferenceResourceOperationPhase.Input);
+            InferenceResourceOperationPhase.Read);
         var preserved = original with { GeneratedResources = combined.ToArray() };
         Exception result = error is OperationCanceledException canceled
             ? new InferenceResourceOperationCanceledException(preserved, canceled.CancellationToken, error)
             : new InferenceResourceOperationException(
                 error is InferenceResourceOperationException operation ? operation.Code
                     : error is InferenceException inference
-                        ? inference.Code : InferenceFailureCode.StorageUnavailable,
+                        ? inference.Code : InferenceFailureCode.BackendUnavailable,
                 "The operation failed after committing resources.", preserved, error);
         // A cleanup-phase failure keeps its cleanup classification after rewrapping, so
         // IsCleanupFailure still recognises it.
@@ -322,7 +322,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         Exception result = cleanup is OperationCanceledException canceled
             ? new InferenceResourceOperationCanceledException(failure, canceled.CancellationToken,
                 cleanup)
-            : new InferenceResourceOperationException(InferenceFailureCode.StorageUnavailable,
+            : new InferenceResourceOperationException(InferenceFailureCode.BackendUnavailable,
                 "The owned resource could not be released.", failure, cleanup);
         if (refusedOwner is not null) RetainCleanupOwner(result, refusedOwner);
         return result;
@@ -351,10 +351,10 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         // Errors already classified as resource failures are passed through so their phase and
         // progress are not replaced.
         if (IsResourceFailure(error)) return error;
-        var failure = new InferenceResourceOperationFailure(InferenceResourceOperationPhase.Input);
+        var failure = new InferenceResourceOperationFailure(InferenceResourceOperationPhase.Read);
         return error is OperationCanceledException
             ? new InferenceResourceOperationCanceledException(failure, token, error)
-            : new InferenceResourceOperationException(InferenceFailureCode.StorageUnavailable,
+            : new InferenceResourceOperationException(InferenceFailureCode.BackendUnavailable,
                 "The admitted resource operation failed.", failure, error);
     }
 
@@ -529,7 +529,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         Action guarded = () => Check(fence, token);
         ValidateArguments(request);
         var preparation = new LlmResourcePreparation(request);
-        var phase = InferenceResourceOperationPhase.Preparation;
+        var phase = InferenceResourceOperationPhase.OpenRead;
         InferenceResourceReference? activeReference = null;
         CountingReadStream? activeStream = null;
         try
@@ -554,7 +554,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
                 activeReference = reference;
                 // The phase is updated before each step so a failure is reported with the step
                 // that was running.
-                phase = InferenceResourceOperationPhase.Open;
+                phase = InferenceResourceOperationPhase.OpenRead;
                 var opened = await preparation.OpenNamedAsync(access, reference, descriptor =>
                 {
                     if (string.IsNullOrWhiteSpace(descriptor.FileName))
@@ -562,7 +562,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
                             "The attachment destination requires an observed resource filename.");
                 }, guarded, token).ConfigureAwait(false);
                 activeStream = opened.Content;
-                phase = InferenceResourceOperationPhase.Input;
+                phase = InferenceResourceOperationPhase.Read;
                 // The whole resource is buffered in memory, because the attachment keeps a byte
                 // array.
                 using var memory = new MemoryStream();
@@ -636,7 +636,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         var failure = new InferenceResourceOperationFailure(phase, reference, bytesRead: bytesRead);
         return error is OperationCanceledException canceled
             ? new InferenceResourceOperationCanceledException(failure, canceled.CancellationToken, error)
-            : new InferenceResourceOperationException(InferenceFailureCode.StorageUnavailable,
+            : new InferenceResourceOperationException(InferenceFailureCode.BackendUnavailable,
                 "The resource could not be supplied to the selected destination.", failure, error);
     }
 

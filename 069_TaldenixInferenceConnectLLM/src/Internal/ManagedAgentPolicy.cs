@@ -13,10 +13,10 @@ static class ManagedAgentPolicy
         SupportsContextCapture      = InferenceSupport.Supported,
         SupportsContextReplacement  = InferenceSupport.Supported,
         SupportsContextStatus       = InferenceSupport.Supported,
-        SupportsCompactionHandoff   = InferenceSupport.Approximate,
+        SupportsCompactionHandoff   = InferenceSupport.Supported,
         SupportsCompactNow          = InferenceSupport.Supported,
         SupportsSteering            = InferenceSupport.Supported,
-        SupportsSteeringAttachments = InferenceSupport.Approximate,
+        SupportsSteeringAttachments = InferenceSupport.Supported,
         SupportsInterrupt           = InferenceSupport.Supported,
         RichContentSupported        = RichContentRoutes.Responses
     };
@@ -97,8 +97,8 @@ static class ManagedAgentPolicy
             AvailableInputTokens = limits is { } budget && used_ is { } tokens ? Math.Max(0, budget.UsableWindow - tokens) : null,
             NeedsCompaction = limits is { } threshold && used_ is { } tokens2 ? tokens2 >= threshold.TriggerTokens : null,
             Source = estimate is null ? LlmContextMeasurementSource.Unknown
-                   : estimate.Value.IncludesProviderReport ? LlmContextMeasurementSource.AuthorityAndEstimate
-                   : LlmContextMeasurementSource.Estimate
+                   : estimate.Value.IncludesProviderReport ? LlmContextMeasurementSource.Mixed
+                   : LlmContextMeasurementSource.Estimated
         };
     }
 }

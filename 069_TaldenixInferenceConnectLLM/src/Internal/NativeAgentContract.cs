@@ -23,15 +23,15 @@ internal static class NativeAgentContract
         var capabilities = new LlmProviderCapabilities
         {
             SupportsAgentSessions = InferenceSupport.Supported,
-            SupportsAgentToolUse = supportsAgentToolUse ? InferenceSupport.Supported : InferenceSupport.NotSupported,
+            SupportsAgentToolUse = supportsAgentToolUse ? InferenceSupport.Supported : InferenceSupport.Unsupported,
             Agent = agent,
         }.Apply(connection.CapabilityOverrides);
         if (modelId != null && connection.ModelCapabilityOverrides.TryGetValue(modelId, out var modelOverride)) capabilities = capabilities.Apply(modelOverride);
-        if (capabilities.SupportsAgentSessions == InferenceSupport.NotSupported)
+        if (capabilities.SupportsAgentSessions == InferenceSupport.Unsupported)
             throw new NotSupportedException(AgentSessionsUnsupported);
         // Without tool-use support, a session is still allowed when no tools and no handler are
         // supplied.
-        if (capabilities.SupportsAgentToolUse == InferenceSupport.NotSupported && (tools.Count != 0 || toolHandler != null)) throw new NotSupportedException(AgentToolUseUnsupported);
+        if (capabilities.SupportsAgentToolUse == InferenceSupport.Unsupported && (tools.Count != 0 || toolHandler != null)) throw new NotSupportedException(AgentToolUseUnsupported);
     }
 
     public static NotSupportedException UnsupportedContext(CancellationToken cancellationToken)

@@ -253,7 +253,7 @@ internal static class OpenAiResponsesTools
                 ["type"] = "input_image",
                 ["image_url"] = LlmAttachments.ToDataUrl(attachment)
             },
-            LlmBinaryKind.File => new JsonObject
+            LlmBinaryKind.Document => new JsonObject
             {
                 ["type"] = "input_file",
                 ["filename"] = attachment.FileName,
@@ -314,7 +314,7 @@ internal static class OpenAiResponsesTools
             LlmToolChoiceMode.Auto => "auto",
             LlmToolChoiceMode.None => "none",
             LlmToolChoiceMode.Required => "required",
-            LlmToolChoiceMode.Named => new JsonObject
+            LlmToolChoiceMode.Specific => new JsonObject
             {
                 ["type"] = "function",
                 ["name"] = choice.Name

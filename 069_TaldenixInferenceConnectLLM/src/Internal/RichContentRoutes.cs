@@ -12,21 +12,21 @@ internal static class RichContentRoutes {
 	/// The Responses route sends images, PDFs and text documents natively and turns links, embedded
 	/// resources, structured content and the error flag into text.
 	/// </summary>
-	public static LlmRichContentSupported Responses { get; } = new() { Images = LlmRichContentCarriage.Native, ImageMediaTypes = CommonImageTypes, PdfDocuments = LlmRichContentCarriage.Native, TextDocuments = LlmRichContentCarriage.Native, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Text, ErrorFlag = LlmRichContentCarriage.Text, PreservesOrder = InferenceSupport.Enforced, AllowsEmpty = InferenceSupport.Enforced };
+	public static LlmRichContentSupported Responses { get; } = new() { Images = LlmRichContentCarriage.Native, ImageMediaTypes = CommonImageTypes, PdfDocuments = LlmRichContentCarriage.Native, TextDocuments = LlmRichContentCarriage.Native, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Text, ErrorFlag = LlmRichContentCarriage.Text, PreservesOrder = InferenceSupport.Supported, AllowsEmpty = InferenceSupport.Supported };
 	/// <summary>
 	/// Matches Responses except that the tool error flag is carried natively.
 	/// </summary>
-	public static LlmRichContentSupported Anthropic { get; } = new() { Images = LlmRichContentCarriage.Native, ImageMediaTypes = CommonImageTypes, PdfDocuments = LlmRichContentCarriage.Native, TextDocuments = LlmRichContentCarriage.Native, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Text, ErrorFlag = LlmRichContentCarriage.Native, PreservesOrder = InferenceSupport.Enforced, AllowsEmpty = InferenceSupport.Enforced };
+	public static LlmRichContentSupported Anthropic { get; } = new() { Images = LlmRichContentCarriage.Native, ImageMediaTypes = CommonImageTypes, PdfDocuments = LlmRichContentCarriage.Native, TextDocuments = LlmRichContentCarriage.Native, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Text, ErrorFlag = LlmRichContentCarriage.Native, PreservesOrder = InferenceSupport.Supported, AllowsEmpty = InferenceSupport.Supported };
 	/// <summary>
 	/// AllowsEmpty is not set here, unlike the other routes, and structured content is carried
 	/// natively.
 	/// </summary>
-	public static LlmRichContentSupported BedrockConverse { get; } = new() { Images = LlmRichContentCarriage.Native, ImageMediaTypes = CommonImageTypes, PdfDocuments = LlmRichContentCarriage.Native, TextDocuments = LlmRichContentCarriage.Native, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Native, ErrorFlag = LlmRichContentCarriage.Native, PreservesOrder = InferenceSupport.Enforced };
+	public static LlmRichContentSupported BedrockConverse { get; } = new() { Images = LlmRichContentCarriage.Native, ImageMediaTypes = CommonImageTypes, PdfDocuments = LlmRichContentCarriage.Native, TextDocuments = LlmRichContentCarriage.Native, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Native, ErrorFlag = LlmRichContentCarriage.Native, PreservesOrder = InferenceSupport.Supported };
 	/// <summary>
 	/// Has no image or PDF carriage and no image media types, so those parts cannot be carried
 	/// natively.
 	/// </summary>
-	public static LlmRichContentSupported TextOnly { get; } = new() { TextDocuments = LlmRichContentCarriage.Text, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Text, ErrorFlag = LlmRichContentCarriage.Text, PreservesOrder = InferenceSupport.Enforced, AllowsEmpty = InferenceSupport.Enforced };
+	public static LlmRichContentSupported TextOnly { get; } = new() { TextDocuments = LlmRichContentCarriage.Text, ResourceLinks = LlmRichContentCarriage.Text, EmbeddedTextResources = LlmRichContentCarriage.Text, StructuredContent = LlmRichContentCarriage.Text, ErrorFlag = LlmRichContentCarriage.Text, PreservesOrder = InferenceSupport.Supported, AllowsEmpty = InferenceSupport.Supported };
 	/// <summary>
 	/// Builds on TextOnly but excludes GIF from images and does not preserve part order.
 	/// </summary>

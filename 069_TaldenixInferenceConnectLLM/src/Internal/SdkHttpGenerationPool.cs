@@ -60,7 +60,7 @@ internal sealed class SdkHttpGenerationPool : IHttpClientFactory, IDisposable, I
     /// </summary>
     /// <param name="services">
     /// Service provider; supplies handler options and filters for
-    /// <see cref="InferenceHttpCreationMode.GenerationPipeline"/> and the host factory
+    /// <see cref="InferenceHttpCreationMode.SdkGenerationOwned"/> and the host factory
     /// in borrow mode.
     /// </param>
     /// <param name="configuration">
@@ -77,7 +77,7 @@ internal sealed class SdkHttpGenerationPool : IHttpClientFactory, IDisposable, I
         _configuration = configuration.Snapshot();
         _mode = configuration.Mode;
         _clock = clock;
-        if (_mode == InferenceHttpCreationMode.GenerationPipeline)
+        if (_mode == InferenceHttpCreationMode.SdkGenerationOwned)
         {
             _options = services.GetRequiredService<IOptionsMonitor<HttpClientFactoryOptions>>();
             _filters = services.GetServices<IHttpMessageHandlerBuilderFilter>()
@@ -257,7 +257,7 @@ internal sealed class SdkHttpGenerationPool : IHttpClientFactory, IDisposable, I
     /// <param name="token">Cancellation token linked to the operation lease.</param>
     /// <returns>Lease to <see cref="LlmOperationLifetime.Lease"/> or <c>null</c>.</returns>
     internal LlmOperationLifetime.Lease? EnterConsumption(CancellationToken token)
-        => _mode == InferenceHttpCreationMode.GenerationPipeline ? _lifetime.Enter(token) : null;
+        => _mode == InferenceHttpCreationMode.SdkGenerationOwned ? _lifetime.Enter(token) : null;
 
     /// <summary>
     /// Admit standalone body consumption after response handoff.

@@ -33,7 +33,7 @@ internal static class SpeechResourceWriter
             not InferenceResourceOperationCanceledException)
         {
             InferenceResourceOperationFailure failure = new(
-                InferenceResourceOperationPhase.ObserveSelection,
+                InferenceResourceOperationPhase.ReadSelection,
                 null,
                 default,
                 null);
@@ -43,7 +43,7 @@ internal static class SpeechResourceWriter
                     canceled.CancellationToken,
                     error)
                 : new InferenceResourceOperationException(
-                    InferenceFailureCode.ResourceOperationFailed,
+                    InferenceFailureCode.ExecutionFailed,
                     "The speech resource scope could not be read.",
                     failure,
                     error);
@@ -133,7 +133,7 @@ internal static class SpeechResourceWriter
 
     private static InferenceException Invalid() =>
         new(
-            InferenceFailureCode.ProtocolViolation,
+            InferenceFailureCode.ProtocolFailure,
             "The speech resource receipt does not match the admitted artifact.");
 
     internal sealed class Writer : IAsyncDisposable
@@ -147,7 +147,7 @@ internal static class SpeechResourceWriter
         private System.IO.Stream? _content;
         private InferenceResourceReference? _reference;
         private InferenceResourceSelectionVersion? _version;
-        private InferenceResourceOperationPhase _phase = InferenceResourceOperationPhase.Prepare;
+        private InferenceResourceOperationPhase _phase = InferenceResourceOperationPhase.OpenWrite;
         private InferenceResourceCommitOutcome _commit;
         private InferenceResourceCommitOutcome _selection;
         /// <summary>
@@ -246,7 +246,7 @@ internal static class SpeechResourceWriter
                 // Both outcomes are first set to AcceptedUnconfirmed, so a failure or an
                 // unreadable reply during the commit is reported as possibly committed, not as not
                 // committed.
-                _commit = _selection = InferenceResourceCommitOutcome.AcceptedUnconfirmed;
+                _commit = _selection = InferenceResourceCommitOutcome.Unknown;
                 InferenceResourceCommitResult? result = await _handle!.CommitAsync(
                         _bytes!.Value,
                         new InferenceResourceCommitOptions { SelectForSession = true },
@@ -399,7 +399,7 @@ internal static class SpeechResourceWriter
                     cancelled.CancellationToken,
                     error)
                 : new InferenceResourceOperationException(
-                    InferenceFailureCode.ResourceOperationFailed,
+                    InferenceFailureCode.ExecutionFailed,
                     "The speech artifact could not be published.",
                     failure,
                     error);

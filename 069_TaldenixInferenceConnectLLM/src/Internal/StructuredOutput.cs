@@ -42,10 +42,10 @@ internal static class StructuredOutput
     public static LlmStructuredOutputEnforcement ResolveEnforcement(
         LlmStructuredOutputRequest request,
         LlmProviderCapabilities capabilities) =>
-        !HasObjectRoot(request.Schema) ? LlmStructuredOutputEnforcement.Unsupported :
-        capabilities.SupportsJsonSchema != Common.InferenceSupport.Supported ? LlmStructuredOutputEnforcement.Guidance :
-        capabilities.SupportsJsonObject == Common.InferenceSupport.Supported ? LlmStructuredOutputEnforcement.Unsupported :
-        LlmStructuredOutputEnforcement.Prompt;
+        !HasObjectRoot(request.Schema) ? LlmStructuredOutputEnforcement.LocalValidationOnly :
+        capabilities.SupportsJsonSchema == Common.InferenceSupport.Supported ? LlmStructuredOutputEnforcement.ProviderJsonSchema :
+        capabilities.SupportsJsonObject == Common.InferenceSupport.Supported ? LlmStructuredOutputEnforcement.ProviderJsonObject :
+        LlmStructuredOutputEnforcement.LocalValidationOnly;
 
     private static bool HasObjectRoot(JsonElement schema) =>
         schema.ValueKind == JsonValueKind.Object &&

@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Taldenix.Inference.Common.Connections;
-using Taldenix.Inference.Common.Runtime;
-using Taldenix.Inference.Common.Workspaces;
 
 namespace Taldenix.Inference.Connect.LLM.Internal;
 

@@ -3,7 +3,6 @@
 using System.Buffers;
 using System.Text.Json;
 using System.Threading.Channels;
-using Taldenix.Inference.PrimitivesHuman;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 

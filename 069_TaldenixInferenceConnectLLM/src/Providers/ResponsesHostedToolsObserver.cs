@@ -52,7 +52,7 @@ internal class ResponsesHostedToolsObserver(Func<Exception> malformed) : Respons
         {
             // Image calls need an id, since completion also requires one; failing at start
             // surfaces the problem early.
-            if (tool == LlmHostedToolKind.Image && string.IsNullOrWhiteSpace(id)) throw malformed();
+            if (tool == LlmHostedToolKind.ImageGeneration && string.IsNullOrWhiteSpace(id)) throw malformed();
             if (!string.IsNullOrWhiteSpace(id) && _started.Add(id))
                 yield return new LlmHostedToolCallStartedEvent(id, tool, name);
         }
@@ -142,9 +142,9 @@ internal class ResponsesHostedToolsObserver(Func<Exception> malformed) : Respons
                 id, tool.Kind, tool.Name, status, input, output));
         switch (tool.Kind)
         {
-            case LlmHostedToolKind.Image:
+            case LlmHostedToolKind.ImageGeneration:
                 return CompleteImage(item, id, status);
-            case LlmHostedToolKind.Search:
+            case LlmHostedToolKind.WebSearch:
                 input = OptionalValue(item, "action");
                 // An "action" present but not an object is malformed; a missing or null one gives
                 // a search output with no sources.
@@ -155,10 +155,10 @@ internal class ResponsesHostedToolsObserver(Func<Exception> malformed) : Respons
                 input = OptionalArray(item, "queries", strings: true);
                 output = new LlmHostedDocumentSearchOutput(ReadDocuments(item));
                 break;
-            case LlmHostedToolKind.Code:
+            case LlmHostedToolKind.CodeExecution:
                 output = ReadCode(item);
                 break;
-            case LlmHostedToolKind.Mcp:
+            case LlmHostedToolKind.RemoteMcp:
                 input = OptionalValue(item, "arguments");
                 output = new LlmHostedMcpOutput(
                     input,
@@ -181,7 +181,7 @@ internal class ResponsesHostedToolsObserver(Func<Exception> malformed) : Respons
         var format = GetString(item, "output_format") is { Length: > 0 } value ? value : "png";
         return new LlmHostedToolCallCompletedEvent(new LlmHostedToolCall(
             id,
-            LlmHostedToolKind.Image,
+            LlmHostedToolKind.ImageGeneration,
             ImageName,
             status,
             null,
@@ -191,11 +191,11 @@ internal class ResponsesHostedToolsObserver(Func<Exception> malformed) : Respons
     protected virtual (LlmHostedToolKind Kind, string Name)? Identify(JsonElement item) =>
         GetString(item, "type") switch
         {
-            "image_generation_call" => (LlmHostedToolKind.Image, ImageName),
-            "web_search_call" => (LlmHostedToolKind.Search, "web_search"),
+            "image_generation_call" => (LlmHostedToolKind.ImageGeneration, ImageName),
+            "web_search_call" => (LlmHostedToolKind.WebSearch, "web_search"),
             "file_search_call" => (LlmHostedToolKind.DocumentSearch, "file_search"),
-            "code_interpreter_call" => (LlmHostedToolKind.Code, "code_interpreter"),
-            "mcp_call" => (LlmHostedToolKind.Mcp, RequiredString(item, "name")),
+            "code_interpreter_call" => (LlmHostedToolKind.CodeExecution, "code_interpreter"),
+            "mcp_call" => (LlmHostedToolKind.RemoteMcp, RequiredString(item, "name")),
             _ => null,
         };
 

@@ -1006,7 +1006,7 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
             payload["parallel_tool_calls"] = allowParallelToolCalls;
         }
 
-        if (request.StructuredOutput is not null && enforcement != LlmStructuredOutputEnforcement.LocalValidation)
+        if (request.StructuredOutput is not null && enforcement != LlmStructuredOutputEnforcement.LocalValidationOnly)
         {
             // Local validation adds no format; its output is checked afterwards in
             // BuildResultCore. Every other non-null enforcement writes a text format.
@@ -1023,7 +1023,7 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
             // A raw prompt_cache_options provider option is rejected here, so it cannot clash with
             // the value written next.
             PromptCaching.RejectRawOption(connection, request, "prompt_cache_options");
-            if (cache.Retention == LlmPromptCacheRetention.ExtendedCacheRetention)
+            if (cache.Retention == LlmPromptCacheRetention.Extended)
                 payload["prompt_cache_options"] = new JsonObject { ["ttl"] = "30m" };
         }
 
@@ -1171,18 +1171,18 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
         // error.
         var format = enforcement switch
         {
-            LlmStructuredOutputEnforcement.RemoteJsonSchema => new JsonObject
+            LlmStructuredOutputEnforcement.ProviderJsonSchema => new JsonObject
             {
                 ["type"] = "json_schema",
                 ["name"] = structured.Name,
                 ["strict"] = false,
                 ["schema"] = JsonNode.Parse(structured.Schema.GetRawText())
             },
-            LlmStructuredOutputEnforcement.RemoteJsonObject => new JsonObject
+            LlmStructuredOutputEnforcement.ProviderJsonObject => new JsonObject
             {
                 ["type"] = "json_object"
             },
-            LlmStructuredOutputEnforcement.LocalValidation => throw new ArgumentException(
+            LlmStructuredOutputEnforcement.LocalValidationOnly => throw new ArgumentException(
                 "Local validation does not add a provider response format.", nameof(enforcement)),
             _ => throw new ArgumentOutOfRangeException(nameof(enforcement))
         };
@@ -1190,7 +1190,7 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
         // A description is written only for the JSON schema format; the JSON object format has no
         // place for it.
         if (!string.IsNullOrWhiteSpace(structured.Description) &&
-            enforcement == LlmStructuredOutputEnforcement.RemoteJsonSchema)
+            enforcement == LlmStructuredOutputEnforcement.ProviderJsonSchema)
         {
             format["description"] = structured.Description;
         }
@@ -1243,17 +1243,17 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
             : (providerStatus is null ? null : MapCompletionStatus(providerStatus, incompleteReason))
             ?? providerStatus switch
             {
-                "incomplete" or "cancelled" => LlmCompletionStatus.Truncated,
+                "incomplete" or "cancelled" => LlmCompletionStatus.Incomplete,
                 "failed" => LlmCompletionStatus.Failed,
                 "completed" when toolCalls.Length == 0 => LlmCompletionStatus.Completed,
-                "completed" => LlmCompletionStatus.ToolCalls,
+                "completed" => LlmCompletionStatus.RequiresAction,
                 _ => LlmCompletionStatus.Unknown
             };
 
         LlmStructuredOutputValidation? structuredOutputValidation = null;
         // Structured output is not validated when the model stopped to call tools, because the
         // text is not yet the final answer. A refusal records a failed validation without parsing.
-        if (structuredRequest is not null && enforcement is not null && status != LlmCompletionStatus.ToolCalls)
+        if (structuredRequest is not null && enforcement is not null && status != LlmCompletionStatus.RequiresAction)
         {
             structuredOutputValidation = refusal.Length > 0
                 ? new LlmStructuredOutputValidation(
@@ -1272,12 +1272,12 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
                 connection, credential, response.RequestMessage, observedModel, extraSecrets),
             Refusal = refusal.Length == 0 ? null : refusal,
             Status = status,
-            FinishReason = status == LlmCompletionStatus.ToolCalls ? "tool_calls" : providerStatus,
+            FinishReason = status == LlmCompletionStatus.RequiresAction ? "tool_calls" : providerStatus,
             IncompleteReason = incompleteReason,
             Usage = usage,
             ProviderResponseId = LlmJson.GetString(root, "id"),
             ToolCalls = toolCalls,
-            ContinuationState = status is LlmCompletionStatus.Truncated or LlmCompletionStatus.Failed or
+            ContinuationState = status is LlmCompletionStatus.Incomplete or LlmCompletionStatus.Failed or
                 LlmCompletionStatus.Unknown
                     ? null
                     : OpenAiResponsesTools.EncodeContinuationState(root, connection, modelId, ContinuationCodec) is
@@ -1404,8 +1404,8 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
     {
         SupportsShellTools = InferenceSupport.Supported,
         SupportsNativeResume = InferenceSupport.Supported,
-        SupportsExternalToolHandoff = InferenceSupport.Partial,
+        SupportsExternalToolHandoff = InferenceSupport.Supported,
         SupportsFallbackModels = InferenceSupport.Supported,
-        SupportsTurnCap = InferenceSupport.Partial,
+        SupportsTurnCap = InferenceSupport.Supported,
     };
 }

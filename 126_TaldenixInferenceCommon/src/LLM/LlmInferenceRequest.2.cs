@@ -42,8 +42,10 @@ public enum LlmReasoningLevel
 public enum LlmUnboundContinuationState
 {
     /// <summary>
-    /// Reject and Omit choose what happens to continuation state that has no binding.
+    /// Reject and Omit choose what happens to continuation state that has no binding; Preserve
+    /// passes it through unchanged.
     /// </summary>
     Reject,
     Omit,
+    Preserve,
 }
