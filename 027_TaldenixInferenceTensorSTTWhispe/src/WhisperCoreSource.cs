@@ -31,7 +31,7 @@ internal sealed record WhisperModelMetadata(bool EnglishOnly, InferenceSupport S
     public string Language(SpeechToTextOptions options)
     {
         if (options.TranslateToEnglish && SupportsTranslation == InferenceSupport.Unsupported)
-            throw new InferenceException(InferenceFailureCode.Unsupported, "This Whisper model does not support translation to English.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This Whisper model does not support translation to English.");
 
         if (options.Language is null)
             return EnglishOnly ? "en" : "auto";

@@ -106,7 +106,7 @@ internal static class WhisperPcm
         var output = new List<float>();
         var buffer = new float[4096];
         int read;
-        while ((read = resampler.Read(buffer, 0, buffer.Length)) != 0)
+        while ((read = resampler.Read(buffer.AsSpan())) != 0)
         {
             token.ThrowIfCancellationRequested();
             for (var index = 0; index < read; index++)
@@ -130,10 +130,12 @@ internal static class WhisperPcm
         /// Returns 0 once the array is exhausted, which ends the resampling loop. The position only
         /// moves forward.
         /// </summary>
-        public int Read(float[] buffer, int offset, int count)
+        public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
+
+        public int Read(Span<float> buffer)
         {
-            var read = Math.Min(count, samples.Length - _position);
-            samples.AsSpan(_position, read).CopyTo(buffer.AsSpan(offset, read));
+            var read = Math.Min(buffer.Length, samples.Length - _position);
+            samples.AsSpan(_position, read).CopyTo(buffer);
             _position += read;
             return read;
         }

@@ -16,10 +16,10 @@ public static class WhisperSetup
     /// </summary>
     public static InferenceSetupDefinition Definition { get; } = new(
         new("taldenix.tensor.whisper", "Taldenix Tensor Whisper",
-        InferenceImplementationKind.Native, [InferenceTask.SpeechToText]),
+        InferenceImplementationKind.Tensor, [InferenceTask.SpeechTranscription]),
         "Resident speech transcription with GPU-first automatic selection and CPU fallback. Select and explicitly install a model; the host controls Load and Unload.",
         0, true, InferenceSupport.Supported, InferenceSupport.Supported)
-    { Icon = SetupIcons.FromResource(typeof(SetupIcons).Assembly, "Icons/openai.svg"), Group = SetupProviderGroup.Local };
+    { Icon = SetupIcons.FromResource(typeof(SetupIcons).Assembly, "Icons/openai.svg"), Group = SetupProviderGroup.ThisComputer };
 
     /// <summary>
     /// Without an explicit probe the Whisper probe is used; source and reader may be null and are

@@ -70,17 +70,17 @@ public sealed class WhisperSpeechToTextInference :
         try { definition = await _packs.GetRequiredDefinitionAsync(model, cancellationToken).ConfigureAwait(false); }
         catch (KeyNotFoundException) { throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The Whisper pack is not registered."); }
         if (definition.Key != model) throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The pack manager returned another model.");
-        try { WhisperCompatibility.Validate(definition); } catch (ArgumentException) { throw new InferenceException(InferenceFailureCode.UnsupportedModel, "This is not a compatible Whisper pack."); }
-        if (RequestedBackend is not (TensorBackendKind.Auto or TensorBackendKind.Cpu or TensorBackendKind.Cuda)) throw new InferenceException(InferenceFailureCode.BackendUnsupported, "This Whisper adapter supports CPU and GGML CUDA execution.");
+        try { WhisperCompatibility.Validate(definition); } catch (ArgumentException) { throw new InferenceException(InferenceFailureCode.ModelUnavailable, "This is not a compatible Whisper pack."); }
+        if (RequestedBackend is not (TensorBackendKind.Auto or TensorBackendKind.Cpu or TensorBackendKind.Cuda)) throw new InferenceException(InferenceFailureCode.BackendUnavailable, "This Whisper adapter supports CPU and GGML CUDA execution.");
         // Auto falls back to CPU when the pack does not list CUDA; otherwise Auto is passed on
         // unchanged so the loader picks the device, and the reported backend stays null until the
         // load completes.
         TensorBackendKind backend = RequestedBackend == TensorBackendKind.Auto && !definition.SupportedBackends.Contains(TensorBackendKind.Cuda) ? TensorBackendKind.Cpu : RequestedBackend;
         // An explicit CPU or CUDA request must be listed by the pack; for example, a CUDA request
         // against a pack that supports only CPU fails here before any lease is taken.
-        if (backend is not TensorBackendKind.Auto && !definition.SupportedBackends.Contains(backend)) throw new InferenceException(InferenceFailureCode.BackendUnsupported, "This Whisper pack does not support the selected backend.");
+        if (backend is not TensorBackendKind.Auto && !definition.SupportedBackends.Contains(backend)) throw new InferenceException(InferenceFailureCode.BackendUnavailable, "This Whisper pack does not support the selected backend.");
         var status = await _packs.GetStatusAsync(model, cancellationToken).ConfigureAwait(false);
-        if (status.State != TensorModelPackState.Available) throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The Whisper pack must be installed and verified before Load.");
+        if (status.State != TensorModelPackState.Installed) throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The Whisper pack must be installed and verified before Load.");
         await _lifetime.AcceptAsync(TensorEngineState.Loading, model, backend is TensorBackendKind.Auto ? null : backend, token => LoadCoreAsync(definition, model, backend, token), cancellationToken).ConfigureAwait(false);
     }
 
@@ -112,7 +112,7 @@ public sealed class WhisperSpeechToTextInference :
             // exceptions are mapped so that out-of-memory, bad data or a model-load failure, and
             // anything else each get a distinct failure code.
             if (exception is OperationCanceledException or InferenceException or ObjectDisposedException) throw;
-            throw new InferenceException(exception is OutOfMemoryException ? InferenceFailureCode.OutOfMemory : exception is InvalidDataException or global::Whisper.net.WhisperModelLoadException ? InferenceFailureCode.ModelLoadFailed : InferenceFailureCode.BackendUnsupported, "The Whisper model could not be loaded.", exception);
+            throw new InferenceException(exception is OutOfMemoryException ? InferenceFailureCode.CapacityExhausted : exception is InvalidDataException or global::Whisper.net.WhisperModelLoadException ? InferenceFailureCode.ModelCorrupt : InferenceFailureCode.BackendUnavailable, "The Whisper model could not be loaded.", exception);
         }
     }
 
@@ -154,10 +154,10 @@ public sealed class WhisperSpeechToTextInference :
             var samples = WhisperPcm.Normalize(audio, token);
             // Empty audio after normalization yields an empty transcript without calling the
             // model.
-            recognized = samples.Length == 0 ? new(Array.Empty<SpeechSegment>()) : await model.TranscribeAsync(samples, language, options.TranslateToEnglish, token).ConfigureAwait(false);
+            recognized = samples.Length == 0 ? new(Array.Empty<SpeechSegment>(), null) : await model.TranscribeAsync(samples, language, options.TranslateToEnglish, token).ConfigureAwait(false);
             token.ThrowIfCancellationRequested();
         }
-        catch (Exception exception) when (exception is not OperationCanceledException and not InferenceException) { throw new InferenceException(exception is OutOfMemoryException ? InferenceFailureCode.OutOfMemory : InferenceFailureCode.BackendExecutionFailed, "Whisper could not transcribe the supplied audio.", exception); }
+        catch (Exception exception) when (exception is not OperationCanceledException and not InferenceException) { throw new InferenceException(exception is OutOfMemoryException ? InferenceFailureCode.CapacityExhausted : InferenceFailureCode.ExecutionFailed, "Whisper could not transcribe the supplied audio.", exception); }
         // The combined text joins segment texts with single spaces and trims the ends; segments
         // keep their own timing, and provenance records the runtime assembly version and the
         // backend actually used.

@@ -10,4 +10,6 @@ public enum TensorBackendAvailabilityState
     /// The backend can only be used after the process restarts.
     /// </summary>
     RequiresProcessRestart,
+    UnsupportedRequest,
+    Noticed,
 }

@@ -16,4 +16,13 @@ public enum TensorBackendKind
     Mlx,
     CoreMl,
     WebGpu,
+    Metal,
+    Vulkan,
+    Rocm,
+    Onnx,
+    CpuManaged,
+    CudaNative,
+    Cuda12,
+    CudaGgml,
+    StubCuda,
 }

@@ -12,4 +12,6 @@ public enum TensorCapability
     Embedding,
     TextRecognition,
     MediaDecoding,
+    SpeechToText,
+    SpeechToTranslatedText,
 }

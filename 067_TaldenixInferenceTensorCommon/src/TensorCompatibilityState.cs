@@ -10,4 +10,6 @@ public enum TensorCompatibilityState
     /// </summary>
     Unverified,
     Compatible,
+    Incompatible,
+    MetadataUnavailable,
 }

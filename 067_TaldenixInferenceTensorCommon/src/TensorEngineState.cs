@@ -16,4 +16,5 @@ public enum TensorEngineState
     Absent,
     Downloaded,
     Ready,
+    Running,
 }

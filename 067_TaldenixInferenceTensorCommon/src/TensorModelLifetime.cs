@@ -54,8 +54,8 @@ public sealed class TensorModelLifetime : IDisposable
         TensorBackendKind? backend,
         Func<CancellationToken, Task<TensorEngineStatus>> work,
         CancellationToken cancellationToken,
-        bool teardown = false,
-        bool stops = false)
+        bool terminal = false,
+        bool finishStop = false)
     {
         ArgumentNullException.ThrowIfNull(work);
 
@@ -68,11 +68,11 @@ public sealed class TensorModelLifetime : IDisposable
 
             // Once a stopping request is accepted the flag stays set, because every later call
             // throws above before reaching this line.
-            _stopAccepted = stops;
+            _stopAccepted = finishStop;
 
             // The fence is raised inside the chain lock, so a teardown's cancellation hook is in
             // place before any request queued after it can run.
-            var urgency = teardown ? FenceRequests(cancellationToken) : default;
+            var urgency = terminal ? FenceRequests(cancellationToken) : default;
             var previous = _tail;
             _tail = RunAfterAsync(previous, running, model, backend, work, urgency, cancellationToken);
         }

@@ -88,7 +88,7 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 		TensorModelPackDefinition? selection = SelectedDefinition();
 		List<SetupSection> sections = new() {
 			new("model", "Selection", [
-			new SetupChoiceField(new("model", "Model pack") { IsRequired = true }, _model?.ToString() ?? string.Empty, string.Empty, SelectModel, false, SetupSideEffect.None, new SetupChoiceCapabilities(InferenceSupport.Supported, InferenceSupport.Supported, InferenceSupport.Unsupported), SelectedState() == SetupInstallState.Available),
+			new SetupChoiceField(new("model", "Model pack") { IsRequired = true }, _model?.ToString() ?? string.Empty, string.Empty, SelectModel, false, SetupSideEffect.None, new SetupChoiceCapabilities(InferenceSupport.Supported, InferenceSupport.Supported, InferenceSupport.Unsupported), SelectedState() == SetupInstallState.Installed),
 			.. selection is null ? Array.Empty<SetupField>() : new SetupField[] { new SetupInstallStatusField(new("install-status", "Install state") { IsReadOnly = true }, InstallStatus(selection)) },
 			new SetupChoiceField(new("backend", "Runs on") { IsRequired = true, HelpText = "Supported backend names are not a hardware availability guarantee. Load confirms actual runtime availability." }, _backend.ToString(), TensorBackendKind.Auto.ToString(), SelectBackend, false, SetupSideEffect.None, null, true),
 			Observation("backend-availability", "Backend availability", BackendAvailability?.Reason ?? "Unknown. Run Check backend prerequisites explicitly."),
@@ -101,7 +101,7 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 			new("model-definition", "Model definition (what the pack contains, not whether it is downloaded)", new[] {
 				Observation("pack-details", "Contents", selection is null ? "No resolved pack selected." : $"{selection.Artifacts.Count} artifacts; {SetupByteSize.Format(selection.Artifacts.Sum(artifact => artifact.Length))}; license: {selection.License}. Installation does not support resume."),
 				Observation("pack-artifacts", "Files and provenance", selection is null ? "No resolved pack selected." : string.Join(Environment.NewLine, selection.Artifacts.Select(artifact => $"{artifact.Role}: {artifact.RelativePath}; {SetupByteSize.Format(artifact.Length)}; " + (artifact.Provenance is { } source ? (source.Repository is null ? source.Origin.ToString() : source.Repository + "@" + source.Revision) + "; " + source.License : "Source provenance not supplied by the host.")))),
-			}, advanced: true),
+			}, IsAdvanced: true),
 		};
 		if (_hasResolver) {
 			var elsewhere = new List<SetupField> {
@@ -123,9 +123,9 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 						value => EditSource(roleId, value), pathSelection: SetupPathSelectionKind.File);
 			}));
 			if (_hasSource && _locationKind == "repository") elsewhere.AddRange(new SetupField[] {
-				new SetupChoiceField(new("repository", "Repository"), repository, string.Empty, value => EditSource("repository", value), true, SetupSideEffect.ResolveRemote, SetupChoiceCapabilities.Searchable, true),
-				new SetupChoiceField(new("source-revision", "Revision") { IsEnabled = repository.Length > 0, HelpText = "A branch or tag is pinned to an immutable revision during resolution." }, revision, string.Empty, value => EditSource("source-revision", value), true, SetupSideEffect.ResolveRemote, SetupChoiceCapabilities.Searchable, true),
-				new SetupChoiceField(new("variant", "Primary artifact / variant") { IsEnabled = repository.Length > 0 && revision.Length > 0, HelpText = "A repository file is only a candidate. Resolve compatibility to identify the complete pack." }, _variant, string.Empty, value => EditSource("variant", value), true, SetupSideEffect.ResolveRemote, SetupChoiceCapabilities.Searchable, true),
+				new SetupChoiceField(new("repository", "Repository"), repository, string.Empty, value => EditSource("repository", value), true, SetupSideEffect.Network, SetupChoiceCapabilities.Searchable, true),
+				new SetupChoiceField(new("source-revision", "Revision") { IsEnabled = repository.Length > 0, HelpText = "A branch or tag is pinned to an immutable revision during resolution." }, revision, string.Empty, value => EditSource("source-revision", value), true, SetupSideEffect.Network, SetupChoiceCapabilities.Searchable, true),
+				new SetupChoiceField(new("variant", "Primary artifact / variant") { IsEnabled = repository.Length > 0 && revision.Length > 0, HelpText = "A repository file is only a candidate. Resolve compatibility to identify the complete pack." }, _variant, string.Empty, value => EditSource("variant", value), true, SetupSideEffect.Network, SetupChoiceCapabilities.Searchable, true),
 			});
 			elsewhere.AddRange(new SetupField[] {
 				Observation("compatibility", "Compatibility", Evaluation is null ? "Not evaluated." : Evaluation.State + " (" + Evaluation.SourceState + "). " + string.Join(" ", Evaluation.Issues.Select(issue => issue.Message))),
@@ -145,7 +145,7 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 	}
 
 	private SetupInstallStatus InstallStatus(TensorModelPackDefinition selection) {
-		var listed = SelectedListing() ?? new TensorListedModel(selection, SetupInstallState.NotInstalled);
+		var listed = SelectedListing() ?? new TensorListedModel(selection, SetupInstallState.NotDownloaded, null, null);
 		long size = selection.Artifacts.Sum(artifact => artifact.Length);
 		bool draftActionable = ValidateDraft().IsValid;
 		// Install actions depend on a valid draft and are blocked while the instance has a model
@@ -156,16 +156,16 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 	/// Listed models take precedence over the saved entry when both carry the same key.
 	/// </summary>
 	private TensorListedModel? SelectedListing() => _model is null ? null : Listing.Models.FirstOrDefault(model => model.Definition.Key == _model) ?? (Listing.Saved is { } saved && saved.Definition.Key == _model ? saved : null);
-	private SetupInstallState SelectedState() => SelectedListing()?.State ?? SetupInstallState.NotInstalled;
+	private SetupInstallState SelectedState() => SelectedListing()?.State ?? SetupInstallState.NotDownloaded;
 	private SetupInstallState ChoiceState(TensorModelPackDefinition model) {
 		var state = Listing.Models.FirstOrDefault(listed => listed.Definition.Key == model.Key)?.State;
-		// Choice rows report only Available or Partial. Any other state is shown as NotInstalled.
-		return state is SetupInstallState.Available or SetupInstallState.Partial ? state.Value : SetupInstallState.NotInstalled;
+		// Choice rows report only Installed or FilesMissing. Any other state is shown as NotInstalled.
+		return state is SetupInstallState.Installed or SetupInstallState.FilesMissing ? state.Value : SetupInstallState.NotDownloaded;
 	}
 	private static SetupTextField Observation(string id, string label, string? value) => new(new(id, label) { IsReadOnly = true }, value, string.Empty, _ => new(SetupEditState.Invalid, new[] { new SetupIssue("read-only", "This field is an observation.", id) }));
 
 	protected internal override SetupChoicePage? GetLocalChoices(string fieldId, SetupChoiceQuery query) => fieldId switch {
-		"model" => Page(query, Choices().Select(model => new SetupChoice(model.Key.ToString(), model.Key.ModelId, model.Key.Revision, new SetupChoiceInstall(ChoiceState(model), model.Artifacts.Sum(artifact => artifact.Length))))),
+		"model" => Page(query, Choices().Select(model => new SetupChoice(model.Key.ToString(), model.Key.ModelId, model.Key.Revision) { Install = new SetupChoiceInstall(ChoiceState(model), model.Artifacts.Sum(artifact => artifact.Length)) })),
 		"backend" => Page(query, Backends().Select(backend => new SetupChoice(backend.ToString(), BackendName(backend)))),
 		"location-kind" => Page(query, new SetupChoice[] { new("file", "Local file"), new("folder", "Local folder"), new("url", "Artifact URL") }.Concat(_hasSource ? new[] { new SetupChoice("repository", "Repository") } : Array.Empty<SetupChoice>())),
 		_ => null
@@ -270,13 +270,13 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 		// instance's backend to match the draft and no model to be loaded already.
 		bool draftActionable = ValidateDraft().IsValid, instanceLive = _hasInstance && InstanceObservation is not { State: TensorEngineState.Stopped }, sameBackend = _instanceBackend == _backend;
 		return new[] {
-			new SetupActionDescriptor("backend-check", "Check backend prerequisites", SetupActionPurpose.Inspect, SetupSideEffect.CheckLocalState, _hasBackendProbe, _hasBackendProbe ? null : "This composition does not provide a native backend probe."),
-			new SetupActionDescriptor("resolve", "Inspect model location", SetupActionPurpose.Resolve, SetupSideEffect.ResolveRemote | SetupSideEffect.CheckLocalState, _hasResolver && HasLocation, "Select a location. Inspection reads bounded metadata, never full weights; missing integrity requires explicit Import."),
-			new SetupActionDescriptor("import", "Import model artifacts", SetupActionPurpose.Apply, SetupSideEffect.ResolveRemote | SetupSideEffect.DownloadOrCopy | SetupSideEffect.CheckLocalState, _hasResolver && HasLocation, "Copies complete artifacts, calculates hashes, validates compatibility and installs them into the pack directory. Does not load a model."),
-			new SetupActionDescriptor("verify", "Check files", SetupActionPurpose.Verify, SetupSideEffect.CheckLocalState, draftActionable),
-			new SetupActionDescriptor("load", "Load now", SetupActionPurpose.Load, SetupSideEffect.AllocateResources, draftActionable && instanceLive && sameBackend && InstanceObservation?.Model is null, !instanceLive ? "The host must supply a live instance." : !sameBackend ? "The host must supply an instance configured for this backend." : null),
-			new SetupActionDescriptor("unload", "Unload model", SetupActionPurpose.Host, SetupSideEffect.ReleaseResources, instanceLive),
-			new SetupActionDescriptor("stop", "Stop instance permanently", SetupActionPurpose.Reset, SetupSideEffect.StopInstance | SetupSideEffect.ReleaseResources, instanceLive),
+			new SetupActionDescriptor("backend-check", "Check backend prerequisites", SetupActionPurpose.CheckPrerequisites, SetupSideEffect.LocalVerification, _hasBackendProbe, _hasBackendProbe ? null : "This composition does not provide a native backend probe."),
+			new SetupActionDescriptor("resolve", "Inspect model location", SetupActionPurpose.DiscoverModels, SetupSideEffect.Network | SetupSideEffect.LocalVerification, _hasResolver && HasLocation, "Select a location. Inspection reads bounded metadata, never full weights; missing integrity requires explicit Import."),
+			new SetupActionDescriptor("import", "Import model artifacts", SetupActionPurpose.Install, SetupSideEffect.Network | SetupSideEffect.Download | SetupSideEffect.LocalVerification, _hasResolver && HasLocation, "Copies complete artifacts, calculates hashes, validates compatibility and installs them into the pack directory. Does not load a model."),
+			new SetupActionDescriptor("verify", "Check files", SetupActionPurpose.Verify, SetupSideEffect.LocalVerification, draftActionable),
+			new SetupActionDescriptor("load", "Load now", SetupActionPurpose.Load, SetupSideEffect.ModelLoad, draftActionable && instanceLive && sameBackend && InstanceObservation?.Model is null, !instanceLive ? "The host must supply a live instance." : !sameBackend ? "The host must supply an instance configured for this backend." : null),
+			new SetupActionDescriptor("unload", "Unload model", SetupActionPurpose.Unload, SetupSideEffect.ModelUnload, instanceLive),
+			new SetupActionDescriptor("stop", "Stop instance permanently", SetupActionPurpose.Stop, SetupSideEffect.ModelUnload, instanceLive),
 		};
 	}
 	/// <summary>

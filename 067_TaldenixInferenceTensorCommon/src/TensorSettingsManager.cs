@@ -173,7 +173,7 @@ public sealed class TensorSettingsManager
 	{
 		var source = _resolver?.Source;
 		if (source is null)
-			return new SetupChoicePage([], State: SetupChoiceState.NotApplicable);
+			return new SetupChoicePage([], State: SetupChoiceState.Unavailable);
 
 		switch (fieldId)
 		{
@@ -212,7 +212,7 @@ public sealed class TensorSettingsManager
 					cancellationToken).ConfigureAwait(false);
 				// Variants come back as one list with sizes, so a successful result is paged
 				// locally; any other state goes through SourcePage to surface the source's issues.
-				return artifacts.State == TensorSourceState.Ok && artifacts.Value is not null
+				return artifacts.State == TensorSourceState.Available && artifacts.Value is not null
 					? InferenceSettings.Page(
 						query,
 						artifacts.Value.Items.Select(item => new SetupChoice(
@@ -225,7 +225,7 @@ public sealed class TensorSettingsManager
 						item => new SetupChoice(item.Path, item.Path),
 						fieldId);
 			default:
-				return new SetupChoicePage([], State: SetupChoiceState.NotApplicable);
+				return new SetupChoicePage([], State: SetupChoiceState.Unavailable);
 		}
 	}
 
@@ -235,7 +235,7 @@ public sealed class TensorSettingsManager
 		Func<T, SetupChoice> choice,
 		string field)
 	{
-		if (result.State != TensorSourceState.Ok || result.Value is null)
+		if (result.State != TensorSourceState.Available || result.Value is null)
 		{
 			// When the source reports no issues, one is synthesized from the state, for example
 			// state Unavailable gives code "source-unavailable".
@@ -283,7 +283,7 @@ public sealed class TensorSettingsManager
 		token.ThrowIfCancellationRequested();
 		// The resolved definition is passed through a one-entry catalog so it gets the same
 		// required lookup as catalogued models.
-		var definition = resolution.Evaluation.State == TensorSourceState.Ok &&
+		var definition = resolution.Evaluation.State == TensorCompatibilityState.Compatible &&
 			resolution.Definition is not null
 				? new TensorModelCatalog([resolution.Definition]).GetRequired(
 					resolution.Definition.Key)
@@ -321,7 +321,7 @@ public sealed class TensorSettingsManager
 		// into a resolved state.
 		token.ThrowIfCancellationRequested();
 		var resolution = result.Resolution;
-		var definition = resolution.Evaluation.State == TensorSourceState.Ok &&
+		var definition = resolution.Evaluation.State == TensorCompatibilityState.Compatible &&
 			resolution.Definition is not null
 				? await _packs.GetRequiredDefinitionAsync(
 					resolution.Definition.Key,

@@ -19,4 +19,5 @@ public enum TensorSourceState
     Unverified,
     InvalidRequest,
     Malformed,
+    Acceptable,
 }
