@@ -20,9 +20,11 @@ public enum TensorBackendKind
     Vulkan,
     Rocm,
     Onnx,
-    CpuManaged,
-    CudaNative,
     Cuda12,
     CudaGgml,
     StubCuda,
+    /// <summary>Names the managed CPU and native CUDA backends are also known by.</summary>
+    CpuManaged = Cpu,
+    CudaNative = Cuda,
+    CpuNative = GgmlCpu,
 }

@@ -1,0 +1,65 @@
+using System.Security.Cryptography;
+using Taldenix.Inference.Common;
+using Taldenix.Inference.Tensor.Common;
+using Taldenix.Inference.Tensor.STT;
+using Taldenix.Inference.Tensor.STT.Whisper;
+using Xunit;
+
+namespace Taldenix.Tests.Tensor;
+
+public sealed class WhisperSpeechToTextTests
+{
+    /// <summary>A tiny-model header (magic, vocabulary, contexts, widths, heads, layers, mels, f16) followed by no real weights.</summary>
+    private static byte[] HeaderOnlyCheckpoint()
+    {
+        using var memory = new MemoryStream();
+        using var writer = new BinaryWriter(memory);
+        writer.Write(0x67676d6cu);
+        foreach (int value in new[] { 51864, 1500, 384, 6, 4, 448, 384, 6, 4, 80, 1 }) writer.Write(value);
+        writer.Write(new byte[64]);
+        return memory.ToArray();
+    }
+
+    [Fact]
+    public async Task LoadHandsTheInstalledCheckpointToWhisperNetAndReportsItsRefusal()
+    {
+        string root = Directory.CreateTempSubdirectory("taldenix-whisper-").FullName;
+        try
+        {
+            byte[] bytes = HeaderOnlyCheckpoint();
+            string source = Path.Combine(root, "ggml-tiny.bin");
+            File.WriteAllBytes(source, bytes);
+            var definition = new TensorModelPackDefinition
+            {
+                Key = new("test/whisper-tiny", "1"),
+                Capability = TensorCapability.SpeechToText,
+                RuntimeArchitecture = TensorSpeechModels.WhisperRuntimeArchitecture,
+                License = "MIT",
+                SupportedBackends = new HashSet<TensorBackendKind> { TensorBackendKind.CpuManaged },
+                Artifacts = [new() { Role = "model", RelativePath = "ggml-tiny.bin", Length = bytes.Length,
+                    Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), Sources = [new Uri(source)] }],
+            };
+            using var packs = new TensorModelPackManager(new TensorModelCatalog([definition]), Path.Combine(root, "store"));
+            await packs.InstallAsync(definition.Key);
+            await using var whisper = new WhisperSpeechToTextInference(packs);
+            await whisper.StartAsync();
+
+            // Load is accepted at once; its outcome arrives as the engine's next status.
+            var failed = new TaskCompletionSource<TensorEngineStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+            whisper.EngineStatusChanged += (_, status) => { if (status.State == TensorEngineState.Failed) failed.TrySetResult(status); };
+            await whisper.LoadAsync(definition.Key);
+            var refused = Assert.IsType<InferenceException>((await failed.Task.WaitAsync(TimeSpan.FromSeconds(60))).Error);
+            Assert.NotNull(refused.InnerException);
+            Assert.Equal("Whisper.net", refused.InnerException!.GetType().Assembly.GetName().Name);
+            Assert.Equal(TensorEngineState.Failed, (await whisper.GetObservationAsync()).State);
+
+            // Once stopped, the engine refuses every operation but Stop and Dispose.
+            await Assert.ThrowsAsync<ObjectDisposedException>(async () =>
+            {
+                await whisper.StopAsync();
+                await whisper.TranscribeAsync(new SpeechTranscriptionRequest(new SpeechAudio(new float[3], 16_000, 2)));
+            });
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
