@@ -253,7 +253,7 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
             // Archived rows are never open, so they carry no snapshot and quiet attention.
             IReadOnlyList<SessionRowView> archived = [.. sessions.ArchivedFor(project)
                 .Select(entry => new SessionRowView(entry.Key, project.Id, entry.Title, Open: false, Snapshot: null,
-                    new SessionAttention(AwaitingInput: false, ExpectsResult: false, Unread: false))
+                    new SessionAttention(OpenQuestion: false, HasUnread: false, Busy: false))
                 {
                     SourceSessionId = entry.Stored?.SourceSessionId,
                 })];
