@@ -73,3 +73,22 @@ internal sealed class ServiceScope : IDisposable
         catch (UnauthorizedAccessException) { }
     }
 }
+
+public sealed class ServiceProgramTests
+{
+    /// <summary>The PostgreSQL service program refuses any argument list but its eight name/value pairs, and a family of another service, with exit 2.</summary>
+    [Theory]
+    [InlineData("--family", "PostgreSql")]
+    [InlineData("--family", "Memory", "--store-id", "8b5f3c1e-8a4e-4a57-9d5e-0c3c4c1b2a10", "--layout-id", "l", "--runtime-path", "/r",
+        "--store-path", "/s", "--package-cache-path", "/p", "--build-digest", "d", "--attempt-id", "8b5f3c1e-8a4e-4a57-9d5e-0c3c4c1b2a11")]
+    [InlineData("--family", "PostgreSql", "--store-id", "not-a-guid", "--layout-id", "l", "--runtime-path", "/r",
+        "--store-path", "/s", "--package-cache-path", "/p", "--build-digest", "d", "--attempt-id", "8b5f3c1e-8a4e-4a57-9d5e-0c3c4c1b2a11")]
+    public async Task PostgreSqlServiceRefusesABadArgumentList(params string[] arguments)
+    {
+        var program = Path.Combine(AppContext.BaseDirectory, "postgresql", "service", "payload", "Taldenix.PostgreSQL.Service");
+        using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardError = true })!;
+        await process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        Assert.Equal(2, process.ExitCode);
+    }
+}
