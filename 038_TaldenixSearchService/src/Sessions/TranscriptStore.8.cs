@@ -252,7 +252,7 @@ internal sealed partial class TranscriptStore
         internal IDbContextTransaction Transaction => transaction;
         public ValueTask DisposeAsync() => transaction.DisposeAsync();
     }
-    private sealed partial class Call(MemoryDbContext data, string account, TranscriptStore store, Guid connection,
+    internal sealed partial class Call(MemoryDbContext data, string account, TranscriptStore store, Guid connection,
         CancellationToken token)
     {
         private bool accountLocked;

@@ -8,8 +8,8 @@ namespace Taldenix.Search.Service.Sessions;
 internal sealed partial class TranscriptStore
 {
     private sealed record GrantSource(Guid Id, string SourcePath, string SnapshotPath);
-    private sealed record PathHead(Guid Id, int Position, int Floor);
-    private sealed partial class Call
+    internal sealed record PathHead(Guid Id, int Position, int Floor);
+    internal sealed partial class Call
     {
         public async Task<SessionRow> LockSessionAsync(Guid id, string missing)
         {
