@@ -1,0 +1,20 @@
+using Avalonia;
+using Avalonia.Headless;
+
+namespace Taldenix.Tests.Shell;
+
+/// <summary>One headless Avalonia session for the UI tests; each test dispatches onto its thread.</summary>
+public sealed class UiApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<UiApp>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+}
+
+internal static class UiSession
+{
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(UiApp)));
+
+    public static Task Run(Func<Task> test) => Session.Value.Dispatch(async () => { await test(); return 0; }, CancellationToken.None);
+
+    public static Task Run(Action test) => Session.Value.Dispatch(test, CancellationToken.None);
+}
