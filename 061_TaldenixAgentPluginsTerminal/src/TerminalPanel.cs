@@ -106,6 +106,17 @@ public sealed partial class TerminalPanel : AgentPanel, IAsyncDisposable
         this.Render();
     }
 
+    /// <summary>Shows the tabs, the active screen and the message for the current state.</summary>
+    private void Render()
+    {
+        this.tabViews.Apply(this.tabs.Children, [.. this.views.Select(view => new ShellTab(view, Label(view), view.Shell is null ? null : Label(view), view == this.active))]);
+        foreach (var view in this.views) { view.Screen.IsVisible = view == this.active; }
+        var text = this.unavailable ?? this.error ?? (this.views.Count == 0 ? "No shell is running." : null);
+        this.message.Text = text;
+        this.message.IsVisible = text is not null;
+        this.newShell.IsEnabled = this.unavailable is null && this.pending is null && this.projectId is not null;
+    }
+
     private ShellView Add(TerminalShell? shell)
     {
         var view = new ShellView(new TerminalView(), shell);

@@ -40,6 +40,10 @@ public sealed class TerminalView : TemplatedControl, IDisposable, IEditCommandTa
     private bool disposed;
     private bool allSelected;
 
+    /// <summary>A view with the copy, paste and select-all keys of the running platform.</summary>
+    public TerminalView() : this(Avalonia.Application.Current?.PlatformSettings?.HotkeyConfiguration is { } platform ? KeysFor(platform)
+        : new TerminalKeys(new KeyGesture(Key.C, KeyModifiers.Control | KeyModifiers.Shift), new KeyGesture(Key.V, KeyModifiers.Control | KeyModifiers.Shift), new KeyGesture(Key.A, KeyModifiers.Control | KeyModifiers.Shift))) { }
+
     internal TerminalView(TerminalKeys keys)
     {
         Keys = keys;
