@@ -49,7 +49,7 @@ internal static class BlockReasonSheet
         cancel.Click += async (_, _) => { if (sheet is not null) await sheet.DisposeAsync().ConfigureAwait(true); };
 
         sheet = await ui.ShowSheetAsync(new SheetRequest(
-            "Block task", box, buttons, task.Text, () => (box.Text?.Trim() ?? string.Empty).Length == 0) { Size = DialogSize.Small }, cancellationToken).ConfigureAwait(true);
+            "Block task", box, buttons, task.Text, () => (box.Text?.Trim() ?? string.Empty).Length == 0) { Size = DialogSize.Narrow }, cancellationToken).ConfigureAwait(true);
         box.Focus();
         // The answer is returned only if the sheet completed; any other ending gives null even if
         // text was typed.

@@ -36,7 +36,7 @@ internal sealed class TaskRow : Decorator
         this.task = task;
         this.actions = actions;
         row.Classes.Add("tasks-row");
-        TextSelection.SetMode(row, TextSelectionMode.Suppress);
+        TextSelection.SetMode(row, TextSelectionMode.Skip);
         handle.Classes.Add("tasks-handle");
         AutomationProperties.SetName(handle, "Drag to reorder");
         AutomationProperties.SetName(editor, "Task text");

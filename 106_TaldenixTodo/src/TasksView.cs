@@ -259,7 +259,7 @@ internal sealed class TasksView : UserControl
                 question,
                 "They leave this list. Open tasks stay.",
                 "Clear",
-                Danger: true), lifetime).ConfigureAwait(true);
+                Destructive: true), lifetime).ConfigureAwait(true);
             if (confirmed)
                 await model.ClearDoneAsync(lifetime).ConfigureAwait(true);
         }
