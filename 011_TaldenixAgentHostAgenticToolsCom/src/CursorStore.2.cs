@@ -15,20 +15,6 @@ public sealed record CursorKey(ConversationOwner Owner, string ToolId, string Qu
 /// current page and omit continuation instead of assuming progress is possible.</param>
 public sealed record CursorAdd(string? CursorId);
 
-/// <summary>The possible outcomes of resuming a continuation.</summary>
-public enum CursorTakeStatus
-{
-    /// <summary>The continuation existed for the supplied owner, tool and query.</summary>
-    Found,
-
-    /// <summary>The identifier is unknown, has expired or was evicted.</summary>
-    Unknown,
-
-    /// <summary>The identifier is valid only for a different owner, an older generation of the same owner, a
-    /// different tool or a different canonical query.</summary>
-    Mismatch
-}
-
 /// <summary>The outcome of resuming a continuation.</summary>
 /// <param name="State">The stored state when found; otherwise <see langword="null"/>.</param>
 public sealed record CursorTake(CursorTakeStatus Status, ICursorState? State);
