@@ -1,19 +1,20 @@
 using Taldenix.Chromium.Service.Platform;
-using Taldenix.Chromium.Service.Platform.MacOS;
 using Taldenix.LocalServices;
-using Taldenix.LocalServices.Platform.MacOS;
 
 namespace Taldenix.Chromium.Service;
 
 internal static class ServiceComposition
 {
     /// <summary>
-    /// Platform services for macOS, where this service runs.
+    /// Platform services for the system the service runs on.
     /// </summary>
-    internal static IServicePlatform Create() => new ServicePlatform();
+    internal static IServicePlatform Create() =>
+        OperatingSystem.IsMacOS()
+            ? new LocalServices.Platform.MacOS.ServicePlatform()
+            : new LocalServices.Platform.Linux.ServicePlatform();
 
-    internal static IChromiumServicePlatform CreateChromium()
-    {
-        return new ChromiumServicePlatform();
-    }
+    internal static IChromiumServicePlatform CreateChromium() =>
+        OperatingSystem.IsWindows() ? new Platform.Windows.ChromiumServicePlatform()
+        : OperatingSystem.IsMacOS() ? new Platform.MacOS.ChromiumServicePlatform()
+        : new Platform.Linux.ChromiumServicePlatform();
 }

@@ -176,7 +176,8 @@ public sealed class ChromiumClient : IAsyncDisposable
             operation,
             request,
             30000,
-            token: token).ConfigureAwait(false);
+            ServiceRequestClass.Read,
+            token).ConfigureAwait(false);
         // Only Success returns bytes. Cancelled becomes OperationCanceledException, and any other
         // status throws with the service's message, or a fixed one when it gives none.
         return result.Status switch

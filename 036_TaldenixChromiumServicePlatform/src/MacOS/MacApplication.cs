@@ -10,6 +10,38 @@ namespace Taldenix.Chromium.Service.Platform.MacOS;
 /// </summary>
 internal static class MacApplication
 {
+    /// <summary>
+    /// Registers the subclass once and makes it the shared application, so NSApp answers the
+    /// members Chromium tests.
+    /// </summary>
+    internal static unsafe void Install()
+    {
+        nsApplication = objc_getClass("NSApplication");
+        var subclass = objc_allocateClassPair(nsApplication, "TaldenixChromiumApplication", 0);
+        // Zero means the class already exists, so it was installed before.
+        if (subclass == 0)
+        {
+            return;
+        }
+
+        class_addMethod(subclass, sel_registerName("isHandlingSendEvent"),
+            (nint)(delegate* unmanaged<nint, nint, byte>)&IsHandlingSendEvent, "c@:");
+        class_addMethod(subclass, sel_registerName("setHandlingSendEvent:"),
+            (nint)(delegate* unmanaged<nint, nint, byte, void>)&SetHandlingSendEvent, "v@:c");
+        class_addMethod(subclass, sel_registerName("sendEvent:"),
+            (nint)(delegate* unmanaged<nint, nint, nint, void>)&SendEvent, "v@:@");
+        foreach (var name in new[] { "CrAppProtocol", "CrAppControlProtocol", "CefAppProtocol" })
+        {
+            var protocol = objc_getProtocol(name);
+            if (protocol != 0)
+            {
+                class_addProtocol(subclass, protocol);
+            }
+        }
+        objc_registerClassPair(subclass);
+        Send(subclass, sel_registerName("sharedApplication"));
+    }
+
     private const string ObjC = "/usr/lib/libobjc.A.dylib";
 
     /// <summary>
