@@ -68,7 +68,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != LlmKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests.");
 
         try
         {
@@ -107,7 +107,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != DecisionKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests as decisions.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests as decisions.");
 
         try
         {
@@ -166,7 +166,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != ImageKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests as image generation.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests as image generation.");
 
         try
         {
@@ -344,7 +344,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != EmbedKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests as embeddings.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests as embeddings.");
 
         try
         {

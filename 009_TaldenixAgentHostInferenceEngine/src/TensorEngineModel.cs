@@ -233,7 +233,7 @@ internal sealed class TensorEngineModel : IEngineModel
 			and not EmbeddingInputTooLongException
 			and not InferenceException
 			{
-				Code: InferenceFailureCode.ModelUnavailable or InferenceFailureCode.Unsupported or InferenceFailureCode.NotInstalled,
+				Code: InferenceFailureCode.ModelUnavailable or InferenceFailureCode.UnsupportedFeature or InferenceFailureCode.NotInstalled,
 			};
 
 	private async Task<JsonElement> RunLibraryAsync(
@@ -256,7 +256,7 @@ internal sealed class TensorEngineModel : IEngineModel
 
 		var read = EngineWire.ReadRequest(request);
 		var text = inference
-			?? throw new InferenceException(InferenceFailureCode.Unsupported, "This engine kind does not generate text.");
+			?? throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This engine kind does not generate text.");
 
 		// The backend's own sequence is forwarded unchanged: its deltas carry
 		// its own element kinds and its completion is the wire's result.
@@ -285,7 +285,7 @@ internal sealed class TensorEngineModel : IEngineModel
 	{
 		var read = EngineWire.ReadEmbeddingRequest(request);
 		var vectors = embedding
-			?? throw new InferenceException(InferenceFailureCode.Unsupported, "This engine kind does not embed text.");
+			?? throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This engine kind does not embed text.");
 		try
 		{
 			return EngineWire.WriteResult(await vectors.EmbedAsync(read, cancellationToken).ConfigureAwait(false));
@@ -301,7 +301,7 @@ internal sealed class TensorEngineModel : IEngineModel
 	{
 		var read = EngineWire.ReadDecisionRequest(request);
 		var decider = decision
-			?? throw new InferenceException(InferenceFailureCode.Unsupported, "This engine kind does not make decisions.");
+			?? throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This engine kind does not make decisions.");
 		return EngineWire.WriteResult(await decider.DecideAsync(read, cancellationToken).ConfigureAwait(false));
 	}
 
@@ -312,7 +312,7 @@ internal sealed class TensorEngineModel : IEngineModel
 	{
 		var read = EngineWire.ReadImageRequest(run.Request, run.Frames);
 		var drawing = image
-			?? throw new InferenceException(InferenceFailureCode.Unsupported, "This engine kind does not generate images.");
+			?? throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This engine kind does not generate images.");
 
 		var reports = Channel.CreateUnbounded<ImageGenerationProgress>(
 			new UnboundedChannelOptions { SingleReader = true });

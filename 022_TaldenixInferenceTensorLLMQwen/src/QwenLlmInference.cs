@@ -161,7 +161,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
         // count is reported as OmittedContinuationStateCount.
         var omitted = request.Messages.Count(message => message.ContinuationState is not null);
         if (omitted > 0 && request.UnboundContinuationState != LlmUnboundContinuationState.Omit)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen cannot replay supplied continuation state.");
         if (omitted > 0)
             request = request with
@@ -175,12 +175,12 @@ public sealed class QwenLlmInference : ITensorLlmInference
         await ValidateModelIdAsync(request.ModelId, cancellationToken).ConfigureAwait(false);
         if (request.Messages.Any(static message => message.Attachments.Count > 0) &&
             !_runtime.VisionEncoderLoaded)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "This Qwen model has no vision projector, so it accepts text and no images.");
         var definition = _definition!;
         var executionToken = execution.CancellationToken;
         var backend = _loadedBackend ?? throw new InferenceException(
-            InferenceFailureCode.ResourceBusy, "The Qwen backend was not loaded.");
+            InferenceFailureCode.CapacityExhausted, "The Qwen backend was not loaded.");
         // Serialises runs on the same model and backend; it is held until the finally block below
         // has stopped the runtime stream.
         await using var _ = await _coordinator.AcquireAsync(definition.Key, backend, executionToken)
@@ -451,7 +451,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
         }
         catch (KeyNotFoundException error)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotReady, error.Message, error);
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, error.Message, error);
         }
         try
         {
@@ -459,18 +459,18 @@ public sealed class QwenLlmInference : ITensorLlmInference
         }
         catch (ArgumentException error)
         {
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "The model pack is not supported by Qwen.", error);
         }
         // Done before the install check and before entering the lifecycle, so an unsupported
         // backend fails without acquiring anything.
         if (!GgmlRuntimeOwner.CompatibleBackends(_requestedBackend, _runtimeOwner.Plan.TargetRid)
             .Any(definition.SupportedBackends.Contains))
-            throw new InferenceException(InferenceFailureCode.ResourceBusy,
+            throw new InferenceException(InferenceFailureCode.CapacityExhausted,
                 $"Model pack '{definition.Key}' does not support the requested backend.");
         var status = await _packs.GetStatusAsync(model, cancellationToken).ConfigureAwait(false);
         if (status.State != TensorModelPackState.Installed)
-            throw new InferenceException(InferenceFailureCode.ModelNotReady,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 status.Detail ?? $"Model pack '{definition.Key}' is not installed.");
         Task loading;
         // Admission is checked and accepted under _stopGate so a concurrent StopAsync cannot slip
@@ -494,7 +494,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
         // Only one lease is held at a time; a lease still present means the previous unload has
         // not finished.
         if (_modelLease != null)
-            throw new InferenceException(InferenceFailureCode.ResourceBusy,
+            throw new InferenceException(InferenceFailureCode.CapacityExhausted,
                 "The previous model ownership must be released before loading another model.");
         TensorModelPackLease lease;
         try
@@ -503,7 +503,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
         }
         catch (TensorModelPackException error)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotReady, error.Message, error);
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, error.Message, error);
         }
         try
         {
@@ -515,7 +515,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
                 backend = await _runtimeOwner.AcquireBackendAsync(backend, cancellationToken)
                     .ConfigureAwait(false);
                 if (!definition.SupportedBackends.Contains(backend))
-                    throw new InferenceException(InferenceFailureCode.ResourceBusy,
+                    throw new InferenceException(InferenceFailureCode.CapacityExhausted,
                         "The initialized backend is incompatible with this model pack.");
             }
             // Set before the runtime load so a failure or a concurrent release can see and release
@@ -541,16 +541,16 @@ public sealed class QwenLlmInference : ITensorLlmInference
             throw exception switch
             {
                 OutOfMemoryException => new InferenceException(
-                    InferenceFailureCode.InsufficientResources,
+                    InferenceFailureCode.CapacityExhausted,
                     $"TensorSharp could not load Qwen on backend '{backend}': " +
                     ((exception as AggregateException)?.InnerExceptions[0].Message ?? exception.Message),
                     exception),
                 IOException or InvalidDataException or FormatException or OverflowException =>
-                    new InferenceException(InferenceFailureCode.InvalidModel,
+                    new InferenceException(InferenceFailureCode.ModelCorrupt,
                         $"TensorSharp could not load Qwen on backend '{backend}': " +
                         ((exception as AggregateException)?.InnerExceptions[0].Message ?? exception.Message),
                         exception),
-                _ => new InferenceException(InferenceFailureCode.ResourceBusy,
+                _ => new InferenceException(InferenceFailureCode.CapacityExhausted,
                     $"TensorSharp could not load Qwen on backend '{backend}': " +
                     ((exception as AggregateException)?.InnerExceptions[0].Message ?? exception.Message),
                     exception)
@@ -736,7 +736,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
             cancellationToken).ConfigureAwait(false);
         // The sum is done in long so a large maxOutputTokens cannot overflow int.
         if (prompt is { } tokens && (long)tokens + maxOutputTokens > usable)
-            throw new InferenceException(InferenceFailureCode.InsufficientResources,
+            throw new InferenceException(InferenceFailureCode.CapacityExhausted,
                 $"The request needs about {(long)tokens + maxOutputTokens} tokens; the loaded model fits {usable} in the memory available.");
     }
 
@@ -817,7 +817,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
         {
             LlmToolOutputText textPart => textPart.Text,
             LlmToolOutputResource { Data: null } resource => resource.Text ?? resource.Uri,
-            _ => throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            _ => throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen tool results accept text parts only.")
         }));
         // Parts are joined with newlines; a resource part with no data contributes its text, or
@@ -860,23 +860,23 @@ public sealed class QwenLlmInference : ITensorLlmInference
     static void ValidateRequest(LlmInferenceRequest request)
     {
         if (request.ProviderControls is not null)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen does not implement connector-owned provider controls.");
         if (request.ExplicitCache is not null)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen does not implement native provider cache selection.");
         if (request.Tools.Any(static tool => tool is not LlmToolDefinition) ||
             request.Messages.Any(static message =>
                 message.ToolCalls.Any(static call => call is not LlmToolCall) ||
                 message.ToolResults.Any(static result => result is not LlmToolResult)))
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen implements function tools only.");
         // An empty list is required, and null is refused; the same applies to StopSequences below.
         if (request.HostedTools is null || request.HostedTools.Count > 0 || request.MaxHostedTurns is not null)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen does not implement hosted tools or hosted turn limits.");
         if (request.Resources is not null)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen does not materialize caller-owned resources.");
         if (request.Messages.Count == 0 && string.IsNullOrWhiteSpace(request.Instructions))
             throw new InferenceException(InferenceFailureCode.InvalidRequest,
@@ -900,22 +900,22 @@ public sealed class QwenLlmInference : ITensorLlmInference
         // 0 counts as greedy.
         if ((request.TopP is not null || request.TopK is not null || request.Seed is not null) &&
             !(request.Temperature is { } sampled && (float)sampled > 0))
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen decodes greedily unless Temperature is positive; TopP, TopK and Seed require a sampling temperature.");
         if (request.StopSequences is null || request.StopSequences.Count > 0)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen does not support stop sequences.");
         if (request.ToolChoice is not null || request.AllowParallelToolCalls is not null)
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen does not support a tool choice or parallel-call control.");
         if (request.Messages.Any(message => message.Attachments.Any(attachment =>
                 attachment is not LlmAttachment { Kind: LlmBinaryKind.Image })))
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen accepts image attachments only.");
         if (request.Messages.Any(message => message.ToolResults.Any(result =>
                 result is LlmToolResult toolResult && toolResult.Output.Parts.Any(static part =>
                     part is LlmToolOutputSessionResource))))
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest,
+            throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen accepts text messages only.");
         if (request.ReasoningLevel is { } level && !ReasoningLevels.Contains(level))
             throw new InferenceException(InferenceFailureCode.InvalidRequest,
@@ -933,7 +933,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
                 definition.Capability == TensorCapability.LanguageGeneration &&
                 definition.RuntimeArchitecture == "qwen3-gguf");
         if (modelId is not null && !matches)
-            throw new InferenceException(InferenceFailureCode.ModelNotReady,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 $"Model '{modelId}' is not bound to this Qwen runtime.");
     }
 
@@ -961,7 +961,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
     void ThrowIfReleaseRequired()
     {
         if (_releaseRequired)
-            throw new InferenceException(InferenceFailureCode.ResourceBusy,
+            throw new InferenceException(InferenceFailureCode.CapacityExhausted,
                 "The previous model cleanup failed. Release its ownership before admitting more model work.");
     }
 

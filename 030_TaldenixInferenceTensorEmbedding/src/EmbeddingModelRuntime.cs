@@ -116,7 +116,7 @@ internal static class EmbeddingModelRuntime
 		if (request.Inputs.Any(input => input is not TextEmbeddingInput))
 		{
 			// The text input is the only input this backend runs, and the request type is open.
-			throw new InferenceException(InferenceFailureCode.Unsupported,
+			throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
 				"This embedding model accepts text only.");
 		}
 
@@ -141,7 +141,7 @@ internal static class EmbeddingModelRuntime
 		int dimensions = request.Dimensions ?? model.Dimensions;
 		if (!architecture.SupportedDimensions.Contains(dimensions) || dimensions > model.Dimensions)
 		{
-			throw new InferenceException(InferenceFailureCode.Unsupported,
+			throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
 				$"This model returns vectors of {string.Join(", ", architecture.SupportedDimensions)} dimensions, not {dimensions}.");
 		}
 

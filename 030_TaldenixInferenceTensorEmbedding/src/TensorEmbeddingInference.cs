@@ -111,7 +111,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
             var packs = await _packs.GetDefinitionsAsync(cancellationToken).ConfigureAwait(false);
             definition = packs.FirstOrDefault(pack =>
                 pack.Key.ModelId == modelId && pack.Capability == TensorCapability.Embedding)
-                ?? throw new InferenceException(InferenceFailureCode.ModelNotFound, "No embedding pack with that model ID is registered.");
+                ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable, "No embedding pack with that model ID is registered.");
         }
         var architecture = Architecture(definition);
         return new EmbeddingCapabilities
@@ -131,18 +131,18 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
         ArgumentNullException.ThrowIfNull(model);
         TensorModelPackDefinition definition;
         try { definition = await _packs.GetRequiredDefinitionAsync(model, cancellationToken).ConfigureAwait(false); }
-        catch (KeyNotFoundException) { throw new InferenceException(InferenceFailureCode.ModelNotFound, "The embedding pack is not registered."); }
+        catch (KeyNotFoundException) { throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The embedding pack is not registered."); }
         // The returned definition must carry exactly the requested key, so a manager that resolves
         // to another revision cannot load unnoticed.
         if (definition.Key != model)
-            throw new InferenceException(InferenceFailureCode.ModelNotFound, "The pack manager returned another model.");
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The pack manager returned another model.");
 
         var architecture = Architecture(definition);
         if (RequestedBackend != TensorBackendKind.Unspecified && !definition.SupportedBackends.Contains(RequestedBackend))
-            throw new InferenceException(InferenceFailureCode.Unsupported, "The embedding pack does not support the requested backend.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "The embedding pack does not support the requested backend.");
         var status = await _packs.GetStatusAsync(model, cancellationToken).ConfigureAwait(false);
         if (status.State != TensorModelPackState.Installed)
-            throw new InferenceException(InferenceFailureCode.ModelNotFound, "The embedding pack must be installed and verified before Load.");
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The embedding pack must be installed and verified before Load.");
 
         Task accepted;
         // Stop and release state are checked again under the gate because a stop may have started
@@ -168,12 +168,12 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
         // Only one model is owned at a time; it must be unloaded first, so a second Load never
         // leaks the previous model or lease.
         if (_model is not null || _lease is not null)
-            throw new InferenceException(InferenceFailureCode.Unsupported,
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
                 "The previous embedding model ownership must be released before loading another model.");
         TensorModelPackLease lease;
         try { lease = await _packs.AcquireAsync(definition.Key, cancellationToken).ConfigureAwait(false); }
         catch (TensorModelPackException)
-        { throw new InferenceException(InferenceFailureCode.ModelNotFound, "The embedding pack must be installed and verified before Load."); }
+        { throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The embedding pack must be installed and verified before Load."); }
         // The lease is stored before any further step, so the failure path below can release it.
         _lease = lease;
         try
@@ -187,7 +187,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
                 // pack is checked against the backend actually acquired.
                 backend = await _runtimeOwner.AcquireBackendAsync(RequestedBackend, cancellationToken).ConfigureAwait(false);
                 if (!definition.SupportedBackends.Contains(backend))
-                    throw new InferenceException(InferenceFailureCode.Unsupported,
+                    throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
                         "The initialized backend is incompatible with this embedding pack.");
             }
             var model = await _loader.LoadAsync(definition, architecture, lease, backend, cancellationToken)
@@ -214,9 +214,9 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
             // These exceptions already describe the failure and pass through unchanged; any others
             // are mapped to a failure code.
             if (exception is OperationCanceledException or InferenceException or ObjectDisposedException) throw;
-            var code = exception is OutOfMemoryException ? InferenceFailureCode.OutOfMemory
-                : exception is InvalidDataException or NotSupportedException ? InferenceFailureCode.InvalidModel
-                : InferenceFailureCode.Unsupported;
+            var code = exception is OutOfMemoryException ? InferenceFailureCode.CapacityExhausted
+                : exception is InvalidDataException or NotSupportedException ? InferenceFailureCode.ModelCorrupt
+                : InferenceFailureCode.UnsupportedFeature;
             throw new InferenceException(code, "The embedding model could not be loaded.", exception);
         }
     }
@@ -240,7 +240,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
             // and architecture are read without null checks.
             var definition = _definition!;
             if (request.ModelId != definition.Key.ModelId)
-                throw new InferenceException(InferenceFailureCode.ModelNotFound, "The request does not identify the resident embedding model.");
+                throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The request does not identify the resident embedding model.");
             var started = Stopwatch.GetTimestamp();
             EmbeddingRun run;
             try
@@ -252,7 +252,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
                 exception is not OperationCanceledException and not InferenceException and not EmbeddingInputTooLongException)
             {
                 throw new InferenceException(
-                    exception is OutOfMemoryException ? InferenceFailureCode.OutOfMemory : InferenceFailureCode.Backend,
+                    exception is OutOfMemoryException ? InferenceFailureCode.CapacityExhausted : InferenceFailureCode.Backend,
                     "The embedding model could not embed the supplied inputs.", exception);
             }
             return new()
@@ -408,7 +408,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
     private void ThrowIfReleaseRequired()
     {
         if (_releaseRequired)
-            throw new InferenceException(InferenceFailureCode.Unsupported,
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
                 "The embedding model still owns resources after failed cleanup.");
     }
 }

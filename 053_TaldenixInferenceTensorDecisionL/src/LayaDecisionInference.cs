@@ -82,15 +82,15 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         // also observes lifetime cancellation, so it replaces the caller's token from here on.
         await using var modelUse = await _lifetime.EnterExecutionAsync(false, cancellationToken).ConfigureAwait(false);
         var executionToken = modelUse.CancellationToken;
-        var resources = _resources ?? throw new InferenceException(InferenceFailureCode.ModelNotFound,
+        var resources = _resources ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable,
             "The Laya model was not loaded.");
-        var configuration = _configuration ?? throw new InferenceException(InferenceFailureCode.ModelNotFound,
+        var configuration = _configuration ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable,
             "The Laya agent configuration was not loaded.");
-        var selected = _modelLease?.Key ?? throw new InferenceException(InferenceFailureCode.ModelNotFound,
+        var selected = _modelLease?.Key ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable,
             "The Laya model pack was not loaded.");
         ValidateModelId(request.ModelId, selected);
         var backend = _loadedBackend ?? throw new InferenceException(
-            InferenceFailureCode.UnsupportedBackend, "The Laya backend was not loaded.");
+            InferenceFailureCode.BackendUnavailable, "The Laya backend was not loaded.");
         // The coordinator serialises execution per model and backend. The lease is held until the
         // method returns.
         await using var execution = await _coordinator.AcquireAsync(selected, backend, executionToken)
@@ -126,7 +126,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
                 catch (Exception exception) when (exception is not OperationCanceledException
                                                   and not InferenceException)
                 {
-                    throw new InferenceException(InferenceFailureCode.Unknown,
+                    throw new InferenceException(InferenceFailureCode.ExecutionFailed,
                         $"Laya failed while evaluating question '{question.Id}'.", exception);
                 }
                 // Dividing the logits by the temperature before softmax adjusts how sharp the
@@ -166,9 +166,9 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         ArgumentNullException.ThrowIfNull(request);
         ValidateRequest(request);
         await using var modelUse = await _lifetime.EnterExecutionAsync(false, cancellationToken).ConfigureAwait(false);
-        var meter = _meter ?? throw new InferenceException(InferenceFailureCode.ModelNotFound,
+        var meter = _meter ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable,
             "The Laya model was not loaded.");
-        var selected = _modelLease?.Key ?? throw new InferenceException(InferenceFailureCode.ModelNotFound,
+        var selected = _modelLease?.Key ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable,
             "The Laya model pack was not loaded.");
         ValidateModelId(request.ModelId, selected);
         var executionToken = modelUse.CancellationToken;
@@ -211,19 +211,19 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         try { definition = await _packs.GetRequiredDefinitionAsync(model, cancellationToken).ConfigureAwait(false); }
         catch (KeyNotFoundException exception)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound, exception.Message, exception);
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, exception.Message, exception);
         }
         // The pack manager must return the exact key that was requested. A mismatch is treated as
         // a missing model.
         if (definition.Key != model)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 "The pack manager returned a different model key.");
         }
         try { LayaModelCompatibility.Validate(definition); }
         catch (ArgumentException exception)
         {
-            throw new InferenceException(InferenceFailureCode.UnsupportedCapability, exception.Message, exception);
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, exception.Message, exception);
         }
         var backend = ResolveBackend(_requestedBackend);
         // Only the CPU and CoreML backends are accepted, and the pack must also list the backend
@@ -231,7 +231,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         if ((backend != TensorBackendKind.Cpu && backend != TensorBackendKind.CoreMl) ||
             !definition.SupportedBackends.Contains(backend))
         {
-            throw new InferenceException(InferenceFailureCode.UnsupportedBackend,
+            throw new InferenceException(InferenceFailureCode.BackendUnavailable,
                 $"Model pack '{model}' does not support backend '{backend}'.");
         }
         // Installation is checked before the transition is accepted, so a missing pack fails
@@ -239,7 +239,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         var status = await _packs.GetStatusAsync(model, cancellationToken).ConfigureAwait(false);
         if (status.State != TensorModelPackState.Installed)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 status.Detail ?? $"Model pack '{model}' is not installed.");
         }
         await _lifetime.AcceptAsync(
@@ -264,7 +264,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         try { lease = await _packs.AcquireAsync(model, cancellationToken).ConfigureAwait(false); }
         catch (TensorModelPackException exception)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound, exception.Message, exception);
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, exception.Message, exception);
         }
         // The lease is stored before it is checked so that any failure below reaches the catch
         // block, and ReleaseOwnedModelAsync gives the lease back instead of leaking it.
@@ -273,7 +273,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         {
             if (lease.Key != model)
             {
-                throw new InferenceException(InferenceFailureCode.ModelNotFound,
+                throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                     "The pack lease identifies a different model.");
             }
             var configuration = await LayaAgentConfiguration
@@ -304,10 +304,10 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
             // Everything else becomes an out-of-memory, invalid-data or backend failure code.
             if (exception is OperationCanceledException or InferenceException) throw;
             throw new InferenceException(exception is OutOfMemoryException
-                ? InferenceFailureCode.OutOfMemory
+                ? InferenceFailureCode.CapacityExhausted
                 : exception is InvalidDataException or System.Text.Json.JsonException
-                    ? InferenceFailureCode.InvalidResponse
-                    : InferenceFailureCode.UnsupportedBackend,
+                    ? InferenceFailureCode.ModelCorrupt
+                    : InferenceFailureCode.BackendUnavailable,
                 $"ONNX Runtime could not load Laya on backend '{backend}'.", exception);
         }
     }
@@ -328,7 +328,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
                 return new TensorEngineStatus(null, null, TensorEngineState.Unloaded, DateTimeOffset.UtcNow);
             },
             cancellationToken,
-            allowDuringUnload: true);
+            terminal: true);
     }
 
     public Task StopAsync(CancellationToken cancellationToken = default)
@@ -353,8 +353,8 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
                 return new TensorEngineStatus(null, null, TensorEngineState.Stopped, DateTimeOffset.UtcNow);
             },
             cancellationToken,
-            allowDuringUnload: true,
-            terminal: true);
+            terminal: true,
+            finishStop: true);
     }
 
     public async ValueTask DisposeAsync()
@@ -470,7 +470,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
                 case BooleanDecisionQuestion:
                     break;
                 default:
-                    throw new InferenceException(InferenceFailureCode.UnsupportedCapability,
+                    throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
                         $"Question '{question.Id}' has an unsupported typed question implementation.");
             }
         }
@@ -508,7 +508,7 @@ public sealed class LayaDecisionInference : ITensorDecisionInference
         // compared as ordinal text.
         if (modelId is not null && !string.Equals(modelId, selected.ModelId, StringComparison.Ordinal))
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 $"Model '{modelId}' is not bound to this Laya runtime.");
         }
     }

@@ -30,9 +30,9 @@ public sealed class LayaInputMeter : IDecisionInputMeasurement {
 			var configuration = await LayaAgentConfiguration.LoadAsync(agentConfiguration, cancellationToken).ConfigureAwait(false);
 			return new(loadedTokenizer, configuration);
 		} catch(FileNotFoundException exception) {
-			throw new InferenceException(InferenceFailureCode.ModelMissing, exception.Message, exception);
+			throw new InferenceException(InferenceFailureCode.ModelUnavailable, exception.Message, exception);
 		} catch(Exception exception) when(exception is System.Text.Json.JsonException or InvalidDataException) {
-			throw new InferenceException(InferenceFailureCode.ModelInvalid, "The Laya tokenizer or agent configuration is malformed.", exception);
+			throw new InferenceException(InferenceFailureCode.ModelCorrupt, "The Laya tokenizer or agent configuration is malformed.", exception);
 		}
 	}
 	public Task<DecisionInputMeasurement> MeasureAsync(DecisionInferenceRequest request, CancellationToken cancellationToken = default) {

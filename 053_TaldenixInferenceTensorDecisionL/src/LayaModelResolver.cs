@@ -88,5 +88,5 @@ public sealed class LayaModelResolver : TensorModelResolver {
 		}
 	}
 	internal static TensorModelResolution Rejected(TensorCompatibilityState state, string code, string message) =>
-		new(new TensorModelEvaluation(state, new[] { new TensorSourceIssue(code, message) }), null);
+		new(new TensorModelEvaluation(state, new[] { new TensorSourceIssue(code, message) }, Array.Empty<TensorCompatibilityEvidence>()), null);
 }

@@ -15,7 +15,7 @@ public static class LayaSetup
 		new InferenceImplementationDescriptor(
 			"taldenix.tensor.laya",
 			"Taldenix Tensor Laya",
-			InferenceImplementationKind.DeterministicRuntime,
+			InferenceImplementationKind.Tensor,
 			[InferenceTask.Decision]),
 		"In-process typed decisions using a host-selected, compatible Laya checkpoint.",
 		0,

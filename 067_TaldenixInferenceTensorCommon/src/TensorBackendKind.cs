@@ -27,4 +27,5 @@ public enum TensorBackendKind
     CpuManaged = Cpu,
     CudaNative = Cuda,
     CpuNative = GgmlCpu,
+    Default = Auto,
 }

@@ -12,4 +12,5 @@ public enum TensorCompatibilityState
     Compatible,
     Incompatible,
     MetadataUnavailable,
+    CandidateOnly,
 }

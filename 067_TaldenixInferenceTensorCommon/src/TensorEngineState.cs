@@ -17,4 +17,5 @@ public enum TensorEngineState
     Downloaded,
     Ready,
     Running,
+    Idle,
 }

@@ -20,4 +20,5 @@ public enum TensorSourceState
     InvalidRequest,
     Malformed,
     Acceptable,
+    Trusted,
 }

@@ -92,7 +92,7 @@ public sealed class SupraImageInference : ITensorImageInference
             CancellationToken executionToken = modelUse.CancellationToken;
             // These guards apply when validation passed but no model was loaded, since the model
             // id check accepts any suitable pack then.
-            ISupraImageModel model = _model ?? throw new InferenceException(InferenceFailureCode.ModelNotFound, "The Supra image model was not loaded.");
+            ISupraImageModel model = _model ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable, "The Supra image model was not loaded.");
             TensorBackendKind backend = _loadedBackend ?? throw new InferenceException(InferenceFailureCode.BackendUnavailable, "The Supra backend was not loaded.");
             // The coordinator slot is held for all images of the request and released by await
             // using, even when generation fails.
@@ -208,10 +208,10 @@ public sealed class SupraImageInference : ITensorImageInference
         }
         catch (KeyNotFoundException exception)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound, exception.Message, exception);
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, exception.Message, exception);
         }
         try { SupraModelCompatibility.Validate(definition); }
-        catch (ArgumentException exception) { throw new InferenceException(InferenceFailureCode.Unsupported, "The model pack is not supported by Supra.", exception); }
+        catch (ArgumentException exception) { throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "The model pack is not supported by Supra.", exception); }
         // Auto resolves to CUDA when the runtime reports it available, otherwise to CPU. An
         // explicit choice is kept as given.
         TensorBackendKind backend = await Task.Run(() => ResolveBackend(_requestedBackend), cancellationToken).ConfigureAwait(false);
@@ -226,7 +226,7 @@ public sealed class SupraImageInference : ITensorImageInference
         TensorModelPackStatus packStatus = await _packs.GetStatusAsync(model, cancellationToken).ConfigureAwait(false);
         if (packStatus.State != TensorModelPackState.Installed)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 packStatus.Detail ?? $"Model pack '{definition.Key}' is not installed.");
         }
         await _lifetime.AcceptAsync(TensorEngineState.Loading, model, backend,
@@ -245,7 +245,7 @@ public sealed class SupraImageInference : ITensorImageInference
         }
         catch (TensorModelPackException exception)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound, exception.Message, exception);
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable, exception.Message, exception);
         }
         ISupraImageModel? loadedModel = null;
         try
@@ -285,7 +285,7 @@ public sealed class SupraImageInference : ITensorImageInference
             if (exception is InferenceException) throw;
             throw new InferenceException(exception is OutOfMemoryException
                 ? InferenceFailureCode.ResourceLimitExceeded
-                : exception is InvalidDataException ? InferenceFailureCode.InvalidModel : InferenceFailureCode.BackendUnavailable,
+                : exception is InvalidDataException ? InferenceFailureCode.ModelCorrupt : InferenceFailureCode.BackendUnavailable,
                 $"TensorSharp could not load Supra2-IMG on backend '{backend}'.", exception);
         }
     }
@@ -357,15 +357,15 @@ public sealed class SupraImageInference : ITensorImageInference
     {
         ArgumentNullException.ThrowIfNull(request.References);
         if (request.References.Count != 0)
-            throw new InferenceException(InferenceFailureCode.Unsupported, "Supra2-IMG does not support image references.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "Supra2-IMG does not support image references.");
         if (string.IsNullOrWhiteSpace(request.Prompt))
             throw new InferenceException(InferenceFailureCode.InvalidRequest, "An image prompt is required.");
         if (!string.IsNullOrEmpty(request.NegativePrompt))
-            throw new InferenceException(InferenceFailureCode.Unsupported, "Supra2-IMG does not support a negative prompt.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "Supra2-IMG does not support a negative prompt.");
         // Missing dimensions default to 256, so only an explicit non-256 value is rejected.
         int size = request.Width ?? 256, height = request.Height ?? 256;
         if (size != 256 || height != 256)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"Supra2-IMG supports only {256}x{256} images.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"Supra2-IMG supports only {256}x{256} images.");
         int count = request.Count;
         if (count is < 1 or > MaximumCount)
             throw new InferenceException(InferenceFailureCode.InvalidRequest, $"Image count must be between 1 and {MaximumCount}.");
@@ -391,7 +391,7 @@ public sealed class SupraImageInference : ITensorImageInference
         // A null model id is always accepted and means whatever model is bound.
         if (modelId is not null && !matches)
         {
-            throw new InferenceException(InferenceFailureCode.ModelNotFound,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 $"Model '{modelId}' is not bound to this Supra2-IMG runtime.");
         }
     }

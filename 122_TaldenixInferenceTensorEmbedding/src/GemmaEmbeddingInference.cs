@@ -263,9 +263,9 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
             // The mapping is: OutOfMemoryException to OutOfMemory, InvalidDataException or
             // NotSupportedException to InvalidModel, and anything else to UnsupportedArchitecture.
             var code = exception is OutOfMemoryException
-                ? Common.InferenceFailureCode.OutOfMemory
+                ? Common.InferenceFailureCode.CapacityExhausted
                 : exception is InvalidDataException or NotSupportedException
-                    ? Common.InferenceFailureCode.InvalidModel
+                    ? Common.InferenceFailureCode.ModelCorrupt
                     : Common.InferenceFailureCode.UnsupportedArchitecture;
             throw new Common.InferenceException(code, "The embedding model could not be loaded.", exception);
         }
@@ -302,7 +302,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
         {
             throw new Common.InferenceException(
                 exception is OutOfMemoryException
-                    ? Common.InferenceFailureCode.OutOfMemory
+                    ? Common.InferenceFailureCode.CapacityExhausted
                     : Common.InferenceFailureCode.GenerationFailed,
                 "The embedding model could not embed the supplied inputs.",
                 exception);
