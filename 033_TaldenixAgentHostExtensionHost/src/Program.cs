@@ -166,7 +166,7 @@ namespace Taldenix.Agent.Host.ExtensionHost
             // listed alongside them.
             var errors = diagnostics.Count(diagnostic => diagnostic.Severity == LoadDiagnosticSeverity.Error);
             return new ExtensionBuild([], [], new LoadFailedParams(
-                LoadFailureStage.Compilation,
+                LoadFailureStage.Compile,
                 $"Compilation failed with {errors} error(s).",
                 diagnostics));
         }
@@ -217,7 +217,7 @@ namespace Taldenix.Agent.Host.ExtensionHost
             var message = diagnostic.GetMessage(System.Globalization.CultureInfo.InvariantCulture);
             var span = diagnostic.Location.GetLineSpan();
             return !diagnostic.Location.IsInSource || string.IsNullOrEmpty(span.Path)
-                ? new LoadDiagnostic(severity, diagnostic.Id, message)
+                ? new LoadDiagnostic(severity, diagnostic.Id, message, string.Empty, null, null)
                 : new LoadDiagnostic(
                     severity,
                     diagnostic.Id,
@@ -234,7 +234,7 @@ namespace Taldenix.Agent.Host.ExtensionHost
             Path.GetRelativePath(extensionFolder, path).Replace(Path.DirectorySeparatorChar, '/');
 
         private static ExtensionBuild Failed(string message) =>
-            new([], [], new LoadFailedParams(LoadFailureStage.Compilation, message, []));
+            new([], [], new LoadFailedParams(LoadFailureStage.Compile, message, []));
     }
 
     internal static class ExtensionLibrary

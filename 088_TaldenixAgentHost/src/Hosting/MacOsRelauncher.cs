@@ -24,7 +24,7 @@ internal sealed class MacOsRelauncher : IRelauncher
         // Blocks until the old process exits, so the new instance never overlaps it.
         PosixInterop.WaitForExit(pid);
 
-        if (kind == RelaunchKind.FirstLaunch)
+        if (kind == RelaunchKind.Open)
         {
             // -n: open starts a new instance even when one is already running.
             PosixInterop.Exec(Open, [Open, "-n", target]);

@@ -53,9 +53,9 @@ internal static class MacOsBundleCheck
 	internal static async Task<(BundleIdentity, string)?> CheckAsync(string bundle, MacToolRunner run, CancellationToken cancellationToken)
 	{
 		var outcome = await MacAppBundle.VerifyAsync(bundle, run, cancellationToken).ConfigureAwait(false);
-		// Any state other than Verified is refused, so a signature that is unsigned, altered or
+		// Any state other than Valid is refused, so a signature that is unsigned, altered or
 		// cannot be read never counts as an update.
-		if (outcome.State != MacSignatureState.Verified) return null;
+		if (outcome.State != MacSignatureState.Valid) return null;
 		
 		var signature = await MacAppBundle.ReadCodeSignatureAsync(bundle, run, cancellationToken).ConfigureAwait(false);
 		string? team = signature.TeamId;

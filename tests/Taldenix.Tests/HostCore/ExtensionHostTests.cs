@@ -1,0 +1,146 @@
+using System.Diagnostics;
+using StreamJsonRpc;
+using Taldenix.Agent.Extensions;
+using Taldenix.Agent.Extensions.Protocol;
+using Taldenix.Agent.Sdk;
+using Xunit;
+
+namespace Taldenix.Tests.HostCore;
+
+public sealed class ExtensionHostTests
+{
+    private const string Hello = """
+        using Taldenix.Agent.Extensions;
+
+        public sealed class Hello : AgentExtension
+        {
+            public override ValueTask OnLoad(CancellationToken cancellationToken)
+            {
+                File.WriteAllText(Environment.GetEnvironmentVariable("PROBE_OUT")!, "loaded " + Context.Extension.Id);
+                return ValueTask.CompletedTask;
+            }
+        }
+        """;
+
+    [Fact]
+    public async Task HostCompilesAnExtensionFromSourceAndRunsItOverStdio()
+    {
+        string folder = Directory.CreateTempSubdirectory("taldenix-ext-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "src"));
+            File.WriteAllText(Path.Combine(folder, "src", "Hello.cs"), Hello);
+            string probe = Path.Combine(folder, "probe.txt");
+            using Process host = Start(folder, "src", "Hello");
+            host.StartInfo.Environment["PROBE_OUT"] = probe;
+            host.Start();
+            _ = host.StandardError.ReadToEndAsync();
+
+            HostSide side = new();
+            using JsonRpc connection = ExtensionConnection.Create(host.StandardInput.BaseStream, host.StandardOutput.BaseStream);
+            ExtensionConnection.AddTarget(connection, side);
+            connection.StartListening();
+            await side.Initialized.Task.WaitAsync(TimeSpan.FromSeconds(120));
+            Assert.Equal("loaded hello.ext", File.ReadAllText(probe));
+
+            await connection.InvokeWithParameterObjectAsync<EmptyResult>("shutdown", new { });
+            await connection.NotifyAsync("exit");
+            await host.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(ExtensionRuntime.ExitedCode, host.ExitCode);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task HostReportsABuildFailureAndRefusesBadArgumentsAndListsItsLibraries()
+    {
+        string folder = Directory.CreateTempSubdirectory("taldenix-ext-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "src"));
+            File.WriteAllText(Path.Combine(folder, "src", "Broken.cs"), "public sealed class Broken { int x = ; }");
+            using Process broken = Start(folder, "src", "Broken");
+            broken.Start();
+            _ = broken.StandardError.ReadToEndAsync();
+            HostSide side = new();
+            using JsonRpc connection = ExtensionConnection.Create(broken.StandardInput.BaseStream, broken.StandardOutput.BaseStream);
+            ExtensionConnection.AddTarget(connection, side);
+            connection.StartListening();
+            LoadFailedParams failed = await side.Failed.Task.WaitAsync(TimeSpan.FromSeconds(120));
+            await broken.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(1, broken.ExitCode);
+            Assert.Equal(LoadFailureStage.Compile, failed.Stage);
+            LoadDiagnostic error = Assert.Single(failed.Diagnostics, d => d.Severity == LoadDiagnosticSeverity.Error);
+            Assert.Equal(("src/Broken.cs", 1), (error.Path, error.Line));
+
+            Assert.Equal(2, await ExitOf(Start(folder, "..", "Broken")));
+            Assert.Equal(2, await ExitOf(Start(folder, "src")));
+
+            using Process listing = Start("--supplied-libraries");
+            listing.Start();
+            string[] names = (await listing.StandardOutput.ReadToEndAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            await listing.WaitForExitAsync();
+            Assert.Equal(0, listing.ExitCode);
+            Assert.Contains("System.Runtime", names);
+            Assert.Contains("Taldenix", names);
+            Assert.Equal(names.Order(StringComparer.Ordinal), names);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    private static async Task<int> ExitOf(Process process)
+    {
+        using (process)
+        {
+            process.Start();
+            await process.WaitForExitAsync();
+            return process.ExitCode;
+        }
+    }
+
+    private static Process Start(params string[] arguments)
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Taldenix.sln"))) root = Path.GetDirectoryName(root)!;
+        string bin = Path.Combine(root, "build", "Taldenix.Agent.Host.ExtensionHost", "bin");
+        string program = Directory.GetFiles(bin, "Taldenix.Agent.Host.ExtensionHost.dll", SearchOption.AllDirectories).Single();
+        ProcessStartInfo start = new("dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        start.ArgumentList.Add(program);
+        foreach (string argument in arguments) start.ArgumentList.Add(argument);
+        return new Process { StartInfo = start };
+    }
+
+    /// <summary>Answers the handshake the way the application does.</summary>
+    private sealed class HostSide
+    {
+        public TaskCompletionSource Initialized { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource<LoadFailedParams> Failed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        [JsonRpcMethod("initialize")]
+        public InitializeResult Initialize(InitializeParams request) => new(
+            ExtensionApiVersion.Current,
+            new ExtensionIdentity("hello.ext", "1.0.0"),
+            new ProcessCapabilities(new HashSet<ProcessIoMode>(), false, false, false,
+                new SandboxCapabilities("none", false, new HashSet<CommandSandboxLevel>(), false)),
+            new PluginSettingsDefinition("hello.ext", "Hello", []),
+            null!);
+
+        [JsonRpcMethod("initialized")]
+        public void OnInitialized() => Initialized.TrySetResult();
+
+        [JsonRpcMethod("loadFailed", UseSingleObjectParameterDeserialization = true)]
+        public void OnLoadFailed(LoadFailedParams failed) => Failed.TrySetResult(failed);
+    }
+}
