@@ -3,11 +3,6 @@ namespace Taldenix.Agent.Host.Infrastructure;
 using System.Collections.Immutable;
 
 /// <summary>
-/// Value kinds an export field can hold.
-/// </summary>
-internal enum ExportFieldType { Text, Long, Guid, Bool, Int }
-
-/// <summary>
 /// SinceVersion defaults to 1, so fields without it are treated as present from the first version.
 /// </summary>
 internal sealed record ExportField(

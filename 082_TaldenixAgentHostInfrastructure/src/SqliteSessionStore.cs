@@ -5,7 +5,7 @@ namespace Taldenix.Agent.Host.Infrastructure;
 /// <summary>
 /// Owner of a prompt input queue, tracking the next prompt sequence and a queue revision.
 /// </summary>
-internal interface IInputQueueOwner
+public interface IInputQueueOwner
 {
     ConversationKind Kind { get; }
     Guid Id { get; }

@@ -52,43 +52,6 @@ public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryC
     }
 
     /// <inheritdoc />
-    public async Task<StoredSession> CreateSessionAsync(
-        Guid projectId,
-        string title,
-        ModelSelection? model,
-        bool workspaceBlocked = false,
-        CancellationToken cancellationToken = default)
-    {
-        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        // An unknown project id throws KeyNotFoundException before anything is added, and the
-        // disposed transaction is never committed.
-        var project = await context.Projects.SingleOrDefaultAsync(row => row.Id == projectId, cancellationToken)
-            .ConfigureAwait(false)
-            ?? throw new KeyNotFoundException("The project was not found.");
-        var now = DateTimeOffset.UtcNow;
-        var session = new StoredSession(
-            Guid.NewGuid(),
-            project.Id,
-            ConversationKind.Secondary,
-            SessionStatus.Idle,
-            0L,
-            title,
-            now,
-            now,
-            workspaceBlocked,
-            model)
-        {
-            Position = await TopPositionAsync(context, context.Sessions, Guid.Empty, cancellationToken)
-                .ConfigureAwait(false),
-        };
-        context.Sessions.Add(SessionRowCodec.WriteSession(session));
-        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return session;
-    }
-
-    /// <inheritdoc />
     public async Task<StoredQueueChange<HumanQuestionResult>> ResolveHumanQuestionAsync(
         Guid questionId,
         string pluginId,

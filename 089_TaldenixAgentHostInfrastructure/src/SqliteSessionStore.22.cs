@@ -6,10 +6,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Agent.Host.Infrastructure;
 
-public sealed partial class SqliteSessionStore(AgentDbContextFactory contexts)
+public sealed partial class SqliteSessionStore
     : ISessionStore, IUsageStore, ISessionHistoryClearing
 {
-    private readonly ContextDeltaStore deltas = new(contexts);
 
     /// <summary>
     /// Forks a session at a checkpoint into a new session placed first in its project. Returns null

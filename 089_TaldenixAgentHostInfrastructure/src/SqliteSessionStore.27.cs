@@ -18,17 +18,9 @@ namespace Taldenix.Agent.Host.Infrastructure;
 /// Reference SQLite-backed session primitive store. Mutations are performed
 /// through <see cref="AgentDbContext"/> inside a database transaction.
 /// </summary>
-public sealed partial class SqliteSessionStore(
-    IAgentDbContextFactory contexts,
-    IServiceScopeFactory serviceScopes,
-    IDefaultDataRootProvider dataRoots,
-    IEmbedderFingerprintResolver embeddingFingerprints,
-    IMemoryVectorizer? memoryVectorizer = null)
+public sealed partial class SqliteSessionStore
     : ISessionStore, IUsageStore, ISessionHistoryClearing
 {
-    private readonly IDefaultDataRootProvider _dataRoots = dataRoots;
-    private readonly IEmbedderFingerprintResolver _embeddingFingerprints =
-        embeddingFingerprints;
 
     public async Task<StoredContextReplacement> ReplaceContextAsync(
         ContextCommit original,

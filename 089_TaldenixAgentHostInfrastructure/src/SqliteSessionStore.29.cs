@@ -93,33 +93,4 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             Array.AsReadOnly(snapshots));
     }
 
-    public async Task<IReadOnlyList<StoredConversationPeer>> ListConversationPeersAsync(
-        bool showArchived,
-        CancellationToken cancellationToken = default)
-    {
-        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        var query = context.SessionIdentities.AsNoTracking().Select(identity => new
-        {
-            identity.ConversationSessionId,
-            identity.Agent,
-            identity.Channel,
-            identity.Participant
-        });
-        // With showArchived false, only peers on the PortalDefault channel are left out; rows on
-        // every other channel are kept.
-        if (!showArchived)
-            query = query.Where(identity => identity.Channel != ConversationChannels.PortalDefault);
-        // Agent, then Channel, then Participant gives a stable order for listing peers.
-        return await query
-            .OrderBy(identity => identity.Agent)
-            .ThenBy(identity => identity.Channel)
-            .ThenBy(identity => identity.Participant)
-            .Select(identity => new StoredConversationPeer(
-                identity.ConversationSessionId,
-                identity.Agent,
-                identity.Channel,
-                identity.Participant))
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-    }
 }

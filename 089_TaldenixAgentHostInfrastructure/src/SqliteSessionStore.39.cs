@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Taldenix.Agent.Host.Infrastructure;
 
-public sealed partial class SqliteSessionStore(IDbContextFactory<AgentDbContext> contexts)
+public sealed partial class SqliteSessionStore
     : ISessionStore, IUsageStore, ISessionHistoryClearing
 {
     public async Task<RosterReorderResult> ReorderSessionAsync(

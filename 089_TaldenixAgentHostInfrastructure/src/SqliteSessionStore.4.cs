@@ -67,16 +67,6 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
       return rows.Select(SessionRowCodec.ReadSession).ToArray();
    }
 
-   public async Task<IReadOnlyList<StoredSession>> ListActiveSessionsAsync(
-      CancellationToken cancellationToken = default)
-   {
-      var data = await contexts.CreateDbContextAsync(cancellationToken);
-      await using var _ = data;
-      return (await data.Sessions.AsNoTracking().Where(row => !row.Archived).OrderBy(row => row.Id)
-         .ToListAsync(cancellationToken))
-         .Select(SessionRowCodec.ReadSession).ToArray();
-   }
-
    public async Task<IReadOnlyList<StoredConversationPeer>> ReadConversationPeersAsync(
       bool showArchived, CancellationToken cancellationToken = default)
    {

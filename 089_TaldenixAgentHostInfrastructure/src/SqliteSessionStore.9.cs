@@ -434,7 +434,5 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return result;
     }
 
-    private sealed record PathHead(Guid Id, int Position, int Floor);
-
     private sealed record GrantRow(Guid Id, string SourcePath, string SnapshotPath);
 }

@@ -30,36 +30,6 @@ public sealed partial class SqliteSessionStore
         return result;
     }
 
-    /// <summary>Moves a session within the active roster.</summary>
-    /// <param name="sessionId">The session to reorder.</param>
-    /// <param name="position">The zero-based destination position.</param>
-    /// <param name="cancellationToken">Cancels the operation.</param>
-    /// <returns>A reorder result.</returns>
-    public async Task<RosterReorderResult> ReorderSessionAsync(Guid sessionId, int position, CancellationToken cancellationToken = default)
-    {
-        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        var moved = await data.Sessions.SingleOrDefaultAsync(row => row.Id == sessionId, cancellationToken).ConfigureAwait(false);
-        if (moved is null) return RosterReorderResult.NotFound;
-        // Only live sessions in the same project count: not archived, not owned by a background
-        // worker, and with a conversation projection. Hidden siblings keep their old Position
-        // values.
-        var active = await data.Sessions
-            .Where(row => row.ProjectId == moved.ProjectId
-                && !row.Archived
-                && !data.BackgroundWorkers.Any(worker => worker.SessionId == row.Id)
-                && data.ConversationProjections.Any(projection => projection.ConversationId == row.Id))
-            .OrderBy(row => row.Position)
-            .ThenBy(row => row.Id)
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-        // The position is an index into this filtered list, so it is relative to the visible
-        // sessions only.
-        var result = Reorder(data, active, active.Find(row => row.Id == sessionId), position);
-        await CommitOrderAsync(data, transaction, cancellationToken).ConfigureAwait(false);
-        return result;
-    }
-
     private static async Task CommitOrderAsync(AgentDbContext data, Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction, CancellationToken cancellationToken)
     {
         // With no changed rows, nothing is saved or committed; the transaction is disposed without

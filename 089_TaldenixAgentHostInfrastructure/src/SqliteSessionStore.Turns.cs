@@ -403,19 +403,6 @@ public sealed partial class SqliteSessionStore
         }
     }
 
-    private static async Task<InputDeliveryRow> RequiredInputAsync(
-        AgentDbContext data,
-        ConversationOwner owner,
-        Guid inputId,
-        CancellationToken cancellationToken)
-    {
-        return await data.InputDeliveries.SingleOrDefaultAsync(
-                item => item.OwnerId == owner.Id && item.Id == inputId,
-                cancellationToken)
-               .ConfigureAwait(false) ??
-               throw new KeyNotFoundException("The input does not belong to this conversation.");
-    }
-
     private static async Task<StoredPromptInput> ReadInputAsync(
         AgentDbContext data,
         InputDeliveryRow input,
