@@ -13,4 +13,8 @@ public enum TensorEngineState
     Stopping,
     Stopped,
     Failed,
+    Absent,
+    Downloaded,
+    Ready,
+    Running,
 }

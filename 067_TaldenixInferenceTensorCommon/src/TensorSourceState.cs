@@ -18,4 +18,6 @@ public enum TensorSourceState
     TransientFailure,
     Unverified,
     InvalidRequest,
+    Malformed,
+    Acceptable,
 }
