@@ -10,7 +10,6 @@ namespace Taldenix.Agent.Plugins.Memory.Sessions;
 public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICoreDataStoreOpening, ICoreDataStore,
     IAsyncDisposable, IDataStoreHolder, ISessionHistoryClearing
 {
-    private readonly TimeProvider timeProvider;
 
     Task<StoredSession?> ForkCoreAsync(
         string method,

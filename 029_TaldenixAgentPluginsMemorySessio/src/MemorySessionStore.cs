@@ -16,13 +16,7 @@ namespace Taldenix.Agent.Plugins.Memory.Sessions;
 /// <summary>
 /// The session store is a client of the Memory service.
 /// </summary>
-public sealed partial class MemorySessionStore(
-    Func<CancellationToken, Task<SearchClient>> connect,
-    Func<CancellationToken, Task> stopService,
-    Func<CancellationToken, Task<BrokerAccountView>> currentAccount,
-    Func<CancellationToken, ValueTask<string>> attachmentsFolder,
-    TimeProvider timeProvider,
-    IInferencePayloadCodec codec)
+public sealed partial class MemorySessionStore
     : ISessionStore, IUsageStore, ICoreDataStoreOpening, ICoreDataStore, IAsyncDisposable,
       IDataStoreHolder, ISessionHistoryClearing
 {
@@ -30,12 +24,12 @@ public sealed partial class MemorySessionStore(
 
     private int operations;
     private TaskCompletionSource resumed = new();
-    private readonly Func<CancellationToken, Task<SearchClient>> connect = connect;
-    private readonly Func<CancellationToken, Task> stopService = stopService;
-    private readonly Func<CancellationToken, Task<BrokerAccountView>> currentAccount = currentAccount;
-    private readonly Func<CancellationToken, ValueTask<string>> attachmentsFolder = attachmentsFolder;
-    private readonly TimeProvider timeProvider = timeProvider;
-    private readonly IInferencePayloadCodec codec = codec;
+    private readonly Func<CancellationToken, Task<SearchClient>> connect;
+    private readonly Func<CancellationToken, Task> stopService;
+    private readonly Func<CancellationToken, Task<BrokerAccountView>> currentAccount;
+    private readonly Func<CancellationToken, ValueTask<string>> attachmentsFolder;
+    private readonly TimeProvider timeProvider;
+    private readonly IInferencePayloadCodec codec;
     private SearchClient? client;
     private SessionInvoker? invoke;
     private SessionAccountScope? account;

@@ -225,29 +225,6 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     internal AgentInstructionFiles InstructionFiles { get; init; }
     internal BaseInstructionComposer BaseInstructions { get; init; }
 
-    private async Task<string> ComposeInstructionsAsync(
-        string instructions,
-        AgentToolContext context,
-        ModelRoute route,
-        PermissionMode mode,
-        ConnectionAbilities can,
-        CancellationToken cancellationToken)
-    {
-        string? files = null;
-        // Project instructions are added only when included for this context, a file is found
-        // under the roots, and its text is not blank; the text is trimmed.
-        if (InstructionFiles.Includes(context) && BaseInstructions.Locate(context.Roots) is { } path &&
-            await InstructionFiles.ReadAsync(path, cancellationToken).ConfigureAwait(false) is {} text &&
-            !string.IsNullOrWhiteSpace(text))
-            files = $"Project instructions from {path}:\n{text.Trim()}";
-        var composed = new InstructionComposition(
-            BaseInstructions.Compose(ModelCapabilities.ForModel(route)),
-            tools.All.Where(tool => tool.Available(context, can))
-                .Select(tool => new InstructionContribution(tool.Name, tool.Instructions)),
-            files, instructions);
-        return composed.Render(context.Plan.ProvidersAllowed(mode));
-    }
-
     private string WithRoleInstructions(string instructions)
         => ConversationRoleInstructions.For(Kind) +
            (string.IsNullOrWhiteSpace(instructions) ? "" : "\n\n" + instructions);

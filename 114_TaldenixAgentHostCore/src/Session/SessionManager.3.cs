@@ -306,11 +306,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     internal SessionClears Clears => Volatile.Read(in clears) ?? Interlocked.CompareExchange(
         ref clears, new SessionClears(this), null) ?? clears;
 
-    public async Task<ClearPreview> PreviewClearAsync(
-        Guid sessionId,
-        CancellationToken cancellationToken = default) =>
-        await Clears.PreviewClearAsync(sessionId, cancellationToken).ConfigureAwait(false);
-
     public Task<SessionClearResult> ClearSessionAsync(
         Guid sessionId,
         CancellationToken cancellationToken = default) =>

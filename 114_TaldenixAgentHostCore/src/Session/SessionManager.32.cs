@@ -15,28 +15,6 @@ namespace Taldenix.Agent.Host.Core.Session;
 public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IChangeNotifier,
     ISessionManager, IToolReturnSource
 {
-    private sealed class OpenWorkStop
-    {
-        public OpenWorkStop(StopAttempt attempt,
-            ConversationOwner[] sessions,
-            Guid id)
-        {
-            Attempt = attempt;
-            Sessions = sessions;
-            Id = id;
-        }
-
-        public StopAttempt Attempt { get; }
-
-        public ConversationOwner[] Sessions { get; }
-
-        public Guid Id { get; }
-
-        public TaskCompletionSource Stopped { get; } = new(
-            TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public TaskCompletionSource? ParentQuiescence { get; set; }
-    }
 
     private OpenWorkStop? workStop;
 

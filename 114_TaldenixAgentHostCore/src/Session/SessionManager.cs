@@ -102,7 +102,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private readonly SessionWorkers workers;
     private readonly Guid workerViewPublisherId;
     private long workerViewPublicationSequence;
-    private OpenWorkStop workStop;
     internal const string ResumeContinuation = "Continue your task from the saved context.";
     private const string WorkspaceTemporaryFolder = "tmp";
 
