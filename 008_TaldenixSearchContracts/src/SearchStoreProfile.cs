@@ -8,6 +8,10 @@ public enum SearchStoreEngine
 
     /// <summary>A PostgreSQL database.</summary>
     PostgreSql,
+
+    // Other names the store opening uses for the same engine.
+    Postgresql = PostgreSql,
+    Memory = PostgreSql,
 }
 
 /// <summary>What the image reference names and what the container knows of it.</summary>
@@ -24,4 +28,24 @@ public enum SearchStoreImageKind
 
     /// <summary>An image whose recorded writer is this daemon.</summary>
     RecordedWriter,
+
+    /// <summary>No Memory store exists yet: opening creates a fresh one.</summary>
+    Fresh,
+
+    /// <summary>A legacy SQLite store is present and must be imported.</summary>
+    Legacy,
+
+    /// <summary>A committed store whose receipt is known.</summary>
+    Known,
+
+    /// <summary>A store this service build can open.</summary>
+    Supported,
+
+    /// <summary>A store opened for a test, with no fixed identity.</summary>
+    Test,
+
+    // Other names the client uses for the same kinds.
+    Uninitialized = Fresh,
+    LegacyUnmigratable = Legacy,
+    Opened = Known,
 }

@@ -56,8 +56,10 @@ internal static class ServiceComposition
         => [
             new PlainTextFormat(), new AngleSharpHtmlFormat(),
             new OpenXmlOfficeFormat()];
-    internal static ISourceFileSystem CreateSourceFileSystem() => new MacSourceFileSystem();
-    internal static IServicePlatform Create() => new ServicePlatform();
+    internal static ISourceFileSystem CreateSourceFileSystem() =>
+        OperatingSystem.IsLinux() ? new Taldenix.Search.Platform.SystemIO.LinuxSourceFileSystem() : new MacSourceFileSystem();
+    internal static IServicePlatform Create() =>
+        OperatingSystem.IsLinux() ? new Taldenix.LocalServices.Platform.Linux.ServicePlatform() : new ServicePlatform();
     internal static IPdfEngine CreatePdfEngine() => new PdfiumEngine();
     #endregion Methods
 }

@@ -410,6 +410,26 @@ public static partial class SearchClientRuntime
         CancellationToken cancellationToken = default) =>
         ProbeStoreOpeningAsync(CreatePlatform(), folders, request, cancellationToken);
 
+    /// <summary>
+    /// Asks a running service to probe the store, or inspects the stopped store when none answers.
+    /// </summary>
+    internal static async Task<SearchStoreEvidence> ProbeStoreOpeningAsync(
+        IServicePlatform platform,
+        ServiceFolders folders,
+        SearchStoreProbeRequest request,
+        CancellationToken token)
+    {
+        var registration = await InstallAsync(
+            platform,
+            folders with { CreateIfMissing = false, ModelFiles = null },
+            token).ConfigureAwait(false);
+        var service = await SearchClient.TryConnectTransportAsync(platform, registration, token).ConfigureAwait(false);
+        if (service is null)
+            return await ProbeStoppedAsync(platform, registration, request, token).ConfigureAwait(false);
+        await using (service.ConfigureAwait(false))
+            return await service.OpeningCallAsync<SearchStoreEvidence>("store.open.probe", request, token).ConfigureAwait(false);
+    }
+
     private static async Task<SearchStoreEvidence> ProbeStoppedAsync(
         IServicePlatform platform,
         ServiceRegistration registration,
@@ -538,5 +558,6 @@ public static partial class SearchClientRuntime
         receipt.OwnerPluginId == request.OwnerPluginId &&
         receipt.OwnerVersion == request.OwnerVersion &&
         receipt.OwnerFingerprint == request.OwnerFingerprint;
-    private static IServicePlatform CreatePlatform() => new ServicePlatform();
+    private static IServicePlatform CreatePlatform() =>
+        OperatingSystem.IsLinux() ? new Taldenix.LocalServices.Platform.Linux.ServicePlatform() : new ServicePlatform();
 }

@@ -42,11 +42,12 @@ internal static class SearchStoreIdentity
             {
                 Version: 1,
                 Engine: SearchStoreEngine.Postgresql,
-                StoreId: not Guid.Empty,
+                StoreId: var storeId,
                 RelativeRoot: var relative,
                 SchemaRevision: not null and not "",
                 Receipt: { } recorded
             } &&
+                storeId != Guid.Empty &&
                 ValidRoot(relative) &&
                 ValidReceipt(recorded) &&
                 recorded.StoreId == value.StoreId &&

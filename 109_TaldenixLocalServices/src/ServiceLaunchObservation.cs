@@ -20,4 +20,4 @@ public sealed record ServiceStartupFailure(
     string ExceptionType,
     string Message,
     string OutputPath,
-    byte[]? OwnerEvidence = null);
+    ReadOnlyMemory<byte>? OwnerEvidence = null);

@@ -32,6 +32,12 @@ public sealed class ServiceProtocolException : IOException
     public ServiceProtocolException(ServiceErrorCode code)
         : this(code, $"Local service protocol failed: {code}.") { }
 
+    /// <summary>
+    /// Carries the code and the message of an error a service reported.
+    /// </summary>
+    public ServiceProtocolException(ServiceError error)
+        : this(error.Code, error.Message ?? $"Local service protocol failed: {error.Code}.") { }
+
     internal ServiceProtocolException(ServiceErrorCode code, string message, Exception? inner = null)
         : base(message, inner)
     {
