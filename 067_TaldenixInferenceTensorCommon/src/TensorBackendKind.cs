@@ -16,4 +16,16 @@ public enum TensorBackendKind
     Mlx,
     CoreMl,
     WebGpu,
+    Metal,
+    Vulkan,
+    Rocm,
+    Onnx,
+    Cuda12,
+    CudaGgml,
+    StubCuda,
+    /// <summary>Names the managed CPU and native CUDA backends are also known by.</summary>
+    CpuManaged = Cpu,
+    CudaNative = Cuda,
+    CpuNative = GgmlCpu,
+    Default = Auto,
 }

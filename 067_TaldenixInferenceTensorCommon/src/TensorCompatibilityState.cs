@@ -10,4 +10,7 @@ public enum TensorCompatibilityState
     /// </summary>
     Unverified,
     Compatible,
+    Incompatible,
+    MetadataUnavailable,
+    CandidateOnly,
 }

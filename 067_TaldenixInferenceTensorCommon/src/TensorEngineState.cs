@@ -16,4 +16,6 @@ public enum TensorEngineState
     Absent,
     Downloaded,
     Ready,
+    Running,
+    Idle,
 }
