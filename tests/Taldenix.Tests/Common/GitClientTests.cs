@@ -89,6 +89,25 @@ public sealed class GitClientTests : IDisposable
         Assert.DoesNotContain(await git.ReadWorktreesAsync(repository), entry => entry.Path == worktree);
     }
 
+    [Fact]
+    public async Task ReadsARenameInADiffAndPagesHistory()
+    {
+        Git("mv", "a.txt", "b.txt");
+        Git("commit", "-q", "-m", "rename");
+
+        await using GitDiffResult diff = await git.ReadDiffAsync(new GitDiffRequest(repository, new CommitToCommit("HEAD~1", "HEAD")));
+        GitChangedFile renamed = Assert.Single(diff.Files);
+        Assert.Equal(("b.txt", "a.txt", true), (renamed.Path, renamed.OriginalPath, renamed.IsRename));
+        Assert.Contains("rename to b.txt", new StreamReader(diff.Patch).ReadToEnd());
+
+        GitHistoryPage first = await git.ReadHistoryAsync(new GitHistoryRequest(repository, "HEAD", [], 1));
+        Assert.Equal("rename", Assert.Single(first.Commits).Subject);
+        Assert.True(first.HasMore);
+        GitHistoryPage second = await git.ReadHistoryAsync(new GitHistoryRequest(repository, "HEAD", [], 1, Skip: 1));
+        Assert.Equal(("first", false), (Assert.Single(second.Commits).Subject, second.HasMore));
+        await Assert.ThrowsAsync<GitOperationException>(() => git.ReadHistoryAsync(new GitHistoryRequest(repository, "no-such-branch", [], 1)));
+    }
+
     private string Git(params string[] arguments)
     {
         using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", arguments)

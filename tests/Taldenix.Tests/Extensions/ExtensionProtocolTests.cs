@@ -32,6 +32,27 @@ public sealed class ExtensionProtocolTests
     }
 
     [Fact]
+    public async Task AnExtensionTheApplicationRefusesFailsWithoutLoading()
+    {
+        Pipe toExtension = new(), toHost = new();
+        using JsonRpc hostConnection = ExtensionConnection.Create(toExtension.Writer.AsStream(), toHost.Reader.AsStream());
+        ExtensionConnection.AddTarget(hostConnection, new RefusingHost());
+        hostConnection.StartListening();
+
+        int code = await ExtensionRuntime.RunAsync(typeof(RefusedExtension).Assembly, typeof(RefusedExtension).FullName!,
+            toExtension.Reader.AsStream(), toHost.Writer.AsStream()).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(ExtensionRuntime.FailedCode, code);
+        Assert.False(RefusedExtension.Loaded);
+    }
+
+    private sealed class RefusingHost
+    {
+        [JsonRpcMethod("initialize")]
+        public InitializeResult Initialize(InitializeParams request) =>
+            throw new InvalidOperationException($"API {request.ApiVersion} is not supported.");
+    }
+
+    [Fact]
     public void ApiVersionsAreCompatibleOnlyWithTheSameMajorAndNoNewerMinor()
     {
         Assert.True(ExtensionApiVersion.IsCompatible("2.3", "2.3"));
@@ -82,6 +103,17 @@ public sealed class ProbeExtension : AgentExtension
     public override ValueTask OnShutdown(CancellationToken cancellationToken)
     {
         ShutDown = true;
+        return ValueTask.CompletedTask;
+    }
+}
+
+public sealed class RefusedExtension : AgentExtension
+{
+    public static bool Loaded { get; private set; }
+
+    public override ValueTask OnLoad(CancellationToken cancellationToken)
+    {
+        Loaded = true;
         return ValueTask.CompletedTask;
     }
 }
