@@ -288,7 +288,15 @@ internal sealed partial class GitRepositoryReader(GitCommands git, IGitPathPolic
     /// </summary>
     internal async Task<GitPreservationCheck> CheckPreservationAsync(string worktreePath, CancellationToken cancellationToken)
     {
-        GitLayout layout = await RequireAsync(worktreePath, cancellationToken).ConfigureAwait(false);
+        // A folder that is no readable worktree cannot be shown safe: the check reports that
+        // instead of failing, so a removal can say why it kept the folder.
+        GitLayout? located = await LocateAsync(worktreePath, cancellationToken).ConfigureAwait(false);
+        if (located is null)
+        {
+            return new GitPreservationCheck(null, null, [], [], [], [], ["The folder could not be read as a git worktree."], false, false);
+        }
+
+        GitLayout layout = located;
         string worktree = layout.WorktreePath;
         string[] tracked = [.. Fields(await ReadAsync(worktree, ["status", "--porcelain=v1", "-z", "--untracked-files=no"], cancellationToken).ConfigureAwait(false))
             .Where(field => field.Length > 3 && field[2] == ' ').Select(field => field[3..])];
