@@ -111,17 +111,23 @@ internal static class GitObjects
     {
         GitRunResult run = await git.RunReadAsync(worktree, ["--no-lazy-fetch", "cat-file", "-e", objectId],
             cancellationToken: cancellationToken).ConfigureAwait(false);
+        if (run.Exit is { ExitCode: 129, Diagnostic: null })
+        {
+            // A git older than 2.44 has no --no-lazy-fetch; its plain lookup is the best it offers.
+            run = await git.RunReadAsync(worktree, ["cat-file", "-e", objectId], cancellationToken: cancellationToken).ConfigureAwait(false);
+        }
         if (run.Exit is { ExitCode: 0, Diagnostic: null })
         {
             return true;
         }
 
-        // cat-file -e answers a missing object with a plain non-zero exit and no other failure.
-        if (run.Exit.Diagnostic is not null || run.TimedOut)
+        // cat-file -e answers a missing object with exit 1; anything else is a failed lookup.
+        if (run.Exit is { ExitCode: 1, Diagnostic: null } && !run.TimedOut)
         {
-            GitOperationChecks.Check(run, "look up an object");
+            return false;
         }
 
+        GitOperationChecks.Check(run, "look up an object");
         return false;
     }
 }
