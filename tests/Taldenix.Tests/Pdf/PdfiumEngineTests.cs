@@ -64,6 +64,78 @@ public sealed class PdfiumEngineTests
     }
 
     [Fact]
+    public async Task APasswordProtectedPdfAsksForItsPasswordAndRefusesAWrongOne()
+    {
+        byte[] pdf = EncryptedPdf("secret");
+        PdfiumEngine engine = new();
+        Assert.Equal(PdfOpenStatus.PasswordRequired, (await engine.OpenAsync(pdf, null, CancellationToken.None)).Status);
+        Assert.Equal(PdfOpenStatus.IncorrectPassword, (await engine.OpenAsync(pdf, "wrong", CancellationToken.None)).Status);
+        PdfOpenResult opened = await engine.OpenAsync(pdf, "secret", CancellationToken.None);
+        Assert.Equal(PdfOpenStatus.Opened, opened.Status);
+        await using IPdfDocument document = opened.Document!;
+        Assert.Single(document.Pages);
+    }
+
+    /// <summary>A one-page PDF under the standard security handler, revision 2 (40-bit RC4), with one user password.</summary>
+    private static byte[] EncryptedPdf(string password)
+    {
+        byte[] padding = Convert.FromHexString("28BF4E5E4E758A4164004E56FFFA01082E2E00B6D0683E802F0CA9FE6453697A");
+        byte[] Pad(string text) => [.. Encoding.ASCII.GetBytes(text).Concat(padding).Take(32)];
+        byte[] id = Convert.FromHexString("00112233445566778899AABBCCDDEEFF");
+        const int permissions = -4;
+        byte[] owner = Rc4(System.Security.Cryptography.MD5.HashData(Pad("owner"))[..5], Pad(password));
+        byte[] key = System.Security.Cryptography.MD5.HashData([.. Pad(password), .. owner, .. BitConverter.GetBytes(permissions), .. id])[..5];
+        byte[] user = Rc4(key, padding);
+        byte[] content = Rc4(System.Security.Cryptography.MD5.HashData([.. key, 4, 0, 0, 0, 0])[..10], Encoding.ASCII.GetBytes("0 0 1 rg 10 10 20 20 re f"));
+
+        var pdf = new MemoryStream();
+        void Write(string text) => pdf.Write(Encoding.Latin1.GetBytes(text));
+        var offsets = new List<long>();
+        void Object(string body)
+        {
+            offsets.Add(pdf.Position);
+            Write($"{offsets.Count} 0 obj\n{body}\nendobj\n");
+        }
+
+        Write("%PDF-1.4\n");
+        Object("<< /Type /Catalog /Pages 2 0 R >>");
+        Object("<< /Type /Pages /Kids [3 0 R] /Count 1 >>");
+        Object("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 100 100] /Contents 4 0 R >>");
+        offsets.Add(pdf.Position);
+        Write($"4 0 obj\n<< /Length {content.Length} >>\nstream\n");
+        pdf.Write(content);
+        Write("\nendstream\nendobj\n");
+        Object($"<< /Filter /Standard /V 1 /R 2 /O <{Convert.ToHexString(owner)}> /U <{Convert.ToHexString(user)}> /P {permissions} >>");
+        long xref = pdf.Position;
+        Write($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
+        foreach (long offset in offsets)
+            Write($"{offset:D10} 00000 n \n");
+        Write($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R /Encrypt 5 0 R /ID [<{Convert.ToHexString(id)}> <{Convert.ToHexString(id)}>] >>\nstartxref\n{xref}\n%%EOF\n");
+        return pdf.ToArray();
+    }
+
+    private static byte[] Rc4(byte[] key, byte[] data)
+    {
+        byte[] state = [.. Enumerable.Range(0, 256).Select(value => (byte)value)];
+        for (int i = 0, j = 0; i < 256; i++)
+        {
+            j = (j + state[i] + key[i % key.Length]) & 255;
+            (state[i], state[j]) = (state[j], state[i]);
+        }
+
+        byte[] output = new byte[data.Length];
+        for (int index = 0, i = 0, j = 0; index < data.Length; index++)
+        {
+            i = (i + 1) & 255;
+            j = (j + state[i]) & 255;
+            (state[i], state[j]) = (state[j], state[i]);
+            output[index] = (byte)(data[index] ^ state[(state[i] + state[j]) & 255]);
+        }
+
+        return output;
+    }
+
+    [Fact]
     public async Task BytesThatAreNoPdfFailToOpen()
     {
         await Assert.ThrowsAsync<IOException>(
