@@ -155,6 +155,9 @@ public sealed class LlmAccountUsageObservations : IDisposable
 
     internal sealed class Binding
     {
+        /// <summary>Binds to no observation: a connection built outside the provider service records nothing.</summary>
+        internal static Binding None { get; } = new(new LlmAccountUsageObservations(), string.Empty, null);
+
         private readonly LlmAccountUsageObservations _owner;
         public Binding(
             LlmAccountUsageObservations owner, string connectionId,

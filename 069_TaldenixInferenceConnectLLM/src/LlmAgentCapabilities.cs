@@ -32,4 +32,23 @@ public partial record LlmAgentCapabilities
     public InferenceSupport SupportsTurnCap { get; init; }
     public LlmOperationSupport ResourceObservation { get; init; }
     public IReadOnlySet<LlmAgentRuntimePolicyKind> SupportedRuntimePolicies { get; init; } = new HashSet<LlmAgentRuntimePolicyKind>();
+    /// <summary>How rich tool results travel on this agent lane.</summary>
+    internal LlmRichContentSupported RichContentSupported { get; init; } = new();
+
+    /// <summary>True when the lane declares no agent operation at all.</summary>
+    internal bool IsNone =>
+        HostedTools.Count == 0 && SupportedRuntimePolicies.Count == 0 &&
+        new[]
+        {
+            SupportsShellTools, SupportsContextCapture, SupportsContextReplacement, SupportsContextStatus,
+            SupportsCompactionHandoff, SupportsNativeResume, SupportsSteering, SupportsSteeringAttachments,
+            SupportsInterrupt, SupportsExternalToolHandoff, SupportsCompactNow, SupportsFallbackModels, SupportsTurnCap
+        }.All(support => support != InferenceSupport.Supported);
+
+    /// <summary>Steering with attachments is only declared together with steering.</summary>
+    internal void Validate()
+    {
+        if (SupportsSteeringAttachments == InferenceSupport.Supported && SupportsSteering != InferenceSupport.Supported)
+            throw new InvalidOperationException("An agent lane cannot steer with attachments without steering.");
+    }
 }

@@ -28,10 +28,10 @@ public abstract record LlmAzureIdentitySelection
     public sealed record ServicePrincipalSecret( string TenantId, string ClientId ) : LlmAzureIdentitySelection
     {
         [JsonRequired]
-        public string TenantId { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( TenantId );
+        public string TenantId { get; init => field = CallerData.Id( value ); } = CallerData.Id( TenantId );
 
         [JsonRequired]
-        public string ClientId { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( ClientId );
+        public string ClientId { get; init => field = CallerData.Id( value ); } = CallerData.Id( ClientId );
 
         /// <summary>
         /// Prints a fixed text so tenant and client ids never reach logs; record printing would
@@ -44,10 +44,10 @@ public abstract record LlmAzureIdentitySelection
     public sealed record ServicePrincipalCertificate( string TenantId, string ClientId ) : LlmAzureIdentitySelection
     {
         [JsonRequired]
-        public string TenantId { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( TenantId );
+        public string TenantId { get; init => field = CallerData.Id( value ); } = CallerData.Id( TenantId );
 
         [JsonRequired]
-        public string ClientId { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( ClientId );
+        public string ClientId { get; init => field = CallerData.Id( value ); } = CallerData.Id( ClientId );
 
         public override string ToString() => "ServicePrincipalCertificate { <configuration> }";
     }
@@ -56,17 +56,17 @@ public abstract record LlmAzureIdentitySelection
     public sealed record WorkloadIdentity( string TenantId, string ClientId, string FederatedTokenFile ) : LlmAzureIdentitySelection
     {
         [JsonRequired]
-        public string TenantId { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( TenantId );
+        public string TenantId { get; init => field = CallerData.Id( value ); } = CallerData.Id( TenantId );
 
         [JsonRequired]
-        public string ClientId { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( ClientId );
+        public string ClientId { get; init => field = CallerData.Id( value ); } = CallerData.Id( ClientId );
 
         /// <summary>
         /// The token file path goes through a file check rather than the id check used for the two
         /// ids above.
         /// </summary>
         [JsonRequired]
-        public string FederatedTokenFile { get; init => field = AzureConfigurationData.File( value ); } = AzureConfigurationData.File( FederatedTokenFile );
+        public string FederatedTokenFile { get; init => field = CallerData.Path( value ); } = CallerData.Path( FederatedTokenFile );
 
         public override string ToString() => "WorkloadIdentity { <configuration> }";
     }

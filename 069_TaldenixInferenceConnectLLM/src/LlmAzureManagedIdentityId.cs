@@ -24,7 +24,7 @@ public abstract record LlmAzureManagedIdentityId
     public sealed record ClientId( string Value ) : LlmAzureManagedIdentityId
     {
         [JsonRequired]
-        public string Value { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( Value );
+        public string Value { get; init => field = CallerData.Id( value ); } = CallerData.Id( Value );
 
         /// <summary>
         /// Hides the id value when printed, like the other variants.
@@ -36,7 +36,7 @@ public abstract record LlmAzureManagedIdentityId
     public sealed record ResourceId( string Value ) : LlmAzureManagedIdentityId
     {
         [JsonRequired]
-        public string Value { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( Value );
+        public string Value { get; init => field = CallerData.Id( value ); } = CallerData.Id( Value );
 
         public override string ToString() => "ResourceId { <configuration> }";
     }
@@ -45,7 +45,7 @@ public abstract record LlmAzureManagedIdentityId
     public sealed record ObjectId( string Value ) : LlmAzureManagedIdentityId
     {
         [JsonRequired]
-        public string Value { get; init => field = AzureConfigurationData.Id( value ); } = AzureConfigurationData.Id( Value );
+        public string Value { get; init => field = CallerData.Id( value ); } = CallerData.Id( Value );
 
         public override string ToString() => "ObjectId { <configuration> }";
     }

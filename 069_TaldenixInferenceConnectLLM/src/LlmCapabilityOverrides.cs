@@ -6,6 +6,9 @@ namespace Taldenix.Inference.Connect.LLM;
 /// <summary>Optional setup-selected overrides for compile-time capability defaults.</summary>
 public sealed record LlmCapabilityOverrides
 {
+    /// <summary>Overrides nothing.</summary>
+    public static LlmCapabilityOverrides None { get; } = new();
+
     /// <summary>Overrides streaming support.</summary>
     public InferenceSupport? SupportsStreaming { get; init; }
 

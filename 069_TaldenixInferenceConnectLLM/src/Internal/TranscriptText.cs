@@ -22,7 +22,7 @@ internal static class TranscriptText
         {
             text.Append('[').Append(message.Role.Trim().ToUpperInvariant()).AppendLine("]");
             text.AppendLine(message.Content);
-            foreach (LlmClientToolCall call in ClientTools.Functions(message.ToolCalls))
+            foreach (LlmToolCall call in ClientTools.Functions(message.ToolCalls))
             {
                 text.Append("[TOOL CALL id=").Append(call.Id).Append(" name=")
                     .Append(toolName is null ? call.Name : toolName(call.Name))
@@ -30,7 +30,7 @@ internal static class TranscriptText
                 text.AppendLine(call.ArgumentsJson);
             }
             List<string> omittedToolContent = [];
-            foreach (LlmClientToolResult result in ClientTools.Functions(message.ToolResults))
+            foreach (LlmToolResult result in ClientTools.Functions(message.ToolResults))
             {
                 // A custom projector must return one report entry per output part, since the loop
                 // below indexes the report by part position.

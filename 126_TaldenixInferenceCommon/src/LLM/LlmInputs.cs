@@ -97,6 +97,9 @@ public sealed record LlmToolDefinition : LlmClientToolDefinition
 /// </summary>
 public sealed record LlmToolChoice
 {
+    /// <summary>The model decides whether to call a tool.</summary>
+    public static LlmToolChoice Auto { get; } = new() { Mode = LlmToolChoiceMode.Auto };
+
     
     /// <summary>
     /// Client-hosted tool choice policy.
