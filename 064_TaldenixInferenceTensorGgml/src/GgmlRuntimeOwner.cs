@@ -82,6 +82,16 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
         }
     }
 
+    /// <summary>
+    /// The catalog backends a request may run on, most preferred first: the requested one alone,
+    /// or for Auto the accelerators of the target platform (MLX then Metal on macOS, CUDA then
+    /// Vulkan elsewhere) followed by GGML's CPU build.
+    /// </summary>
+    internal static IReadOnlyList<TensorBackendKind> CompatibleBackends(TensorBackendKind requested, string targetRid) =>
+        requested != TensorBackendKind.Auto ? [requested]
+        : targetRid.StartsWith("osx", StringComparison.Ordinal) ? [TensorBackendKind.Mlx, TensorBackendKind.Metal, TensorBackendKind.Cpu]
+        : [TensorBackendKind.Cuda, TensorBackendKind.Vulkan, TensorBackendKind.Cpu];
+
     internal static bool IsNative(TensorBackendKind backend) => backend is TensorBackendKind.Auto
         or TensorBackendKind.CUDA or TensorBackendKind.Vulkan or TensorBackendKind.HIP
         or TensorBackendKind.SYCL or TensorBackendKind.MLX;
@@ -114,11 +124,11 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
         // Non-native kinds need no loader and pass through unchanged.
         if (!IsNative(requested)) return requested;
         Selection selection = await SelectAsync(requested, cancellationToken).ConfigureAwait(false);
-        // Every missing backend, conflict or failure surfaces as a transient inference failure,
+        // Every missing backend, conflict or failure surfaces as a backend-unavailable failure,
         // carrying the load or start exception when there was one.
         return selection.Backend ?? throw (selection.Error is not null
-            ? new InferenceException(InferenceFailureCode.Transient, selection.Reason, selection.Error)
-            : new InferenceException(InferenceFailureCode.Transient, selection.Reason));
+            ? new InferenceException(InferenceFailureCode.BackendUnavailable, selection.Reason, selection.Error)
+            : new InferenceException(InferenceFailureCode.BackendUnavailable, selection.Reason));
     }
 
     private async Task<Selection> SelectAsync(TensorBackendKind requested, CancellationToken cancellationToken)
@@ -199,7 +209,7 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
             // so at most one native backend enters the process.
             if (chosen is not null)
             {
-                diagnostics.Add(new(candidate.Identity.Id, TensorBackendProbePhase.BackendInitialization, "not-selected",
+                diagnostics.Add(new(candidate.Identity.Id, TensorBackendProbePhase.Initialization, "not-selected",
                     "The candidate was not tried because a native library is already loaded in this process.", true));
                 continue;
             }
@@ -237,8 +247,8 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
         {
             string reason = $"`{Path.GetRelativePath(directory, failedPath)}` could not be loaded: {ex.Message}";
             // The load failure goes first so it leads the diagnostics, ahead of earlier refusals.
-            diagnostics.Insert(0, new(chosen.Identity.Id, TensorBackendProbePhase.RuntimeLoad, "load-failed", reason, true));
-            return Selection.Failed(TensorBackendAvailabilityState.Failed, reason, presence, diagnostics) with { Error = ex };
+            diagnostics.Insert(0, new(chosen.Identity.Id, TensorBackendProbePhase.Load, "load-failed", reason, true));
+            return Selection.Failed(TensorBackendAvailabilityState.Unavailable, reason, presence, diagnostics) with { Error = ex };
         }
 
         try
@@ -251,8 +261,8 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             string reason = $"TensorSharp could not start the {chosen.Backend} backend from the {chosen.Identity.Variant} driver ({ex.GetType().Name}).";
-            diagnostics.Insert(0, new(chosen.Identity.Id, TensorBackendProbePhase.BackendInitialization, "incompatible-hardware", reason, true));
-            return Selection.Failed(TensorBackendAvailabilityState.Failed, reason, presence, diagnostics) with { Error = ex };
+            diagnostics.Insert(0, new(chosen.Identity.Id, TensorBackendProbePhase.Initialization, "incompatible-hardware", reason, true));
+            return Selection.Failed(TensorBackendAvailabilityState.Unavailable, reason, presence, diagnostics) with { Error = ex };
         }
 
         return Selection.Ready(new(chosen.Backend, Plan.Build, Plan.TargetRid, chosen.Identity.Variant, chosen.Identity.Id), presence, diagnostics);
@@ -280,7 +290,7 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
     }
 
     private static TensorBackendCandidateDiagnostic Refusal(TensorRuntimeCandidate candidate, string code, string message)
-        => new(candidate.Identity.Id, TensorBackendProbePhase.CandidateAdmission, code, message, PreventedLoad: false);
+        => new(candidate.Identity.Id, TensorBackendProbePhase.Validation, code, message, NativeStateMayRemain: false);
 
     /// <summary>Stops the probe owner without replacing the process-exclusive initialized backend.</summary>
     public ValueTask DisposeAsync()
@@ -298,10 +308,10 @@ public sealed partial class GgmlRuntimeOwner : ITensorRuntimeOwner, ITensorBacke
         internal Exception? Error { get; init; }
 
         internal static Selection Ready(TensorRuntimeBackendIdentity identity, IReadOnlyList<TensorNativeCandidatePresence> presence, IReadOnlyList<TensorBackendCandidateDiagnostic> diagnostics)
-            => new(TensorBackendAvailabilityState.Ready, $"The {identity.Backend} backend initialized. Model allocation is not guaranteed.", identity.Backend, identity, presence, diagnostics);
+            => new(TensorBackendAvailabilityState.Available, $"The {identity.Backend} backend initialized. Model allocation is not guaranteed.", identity.Backend, identity, presence, diagnostics);
 
         internal static Selection ManagedCpu()
-            => new(TensorBackendAvailabilityState.Ready, "No installed driver offers an accelerated backend; models run on TensorSharp's managed CPU backend.", TensorBackendKind.CPU, null, [], []);
+            => new(TensorBackendAvailabilityState.Available, "No installed driver offers an accelerated backend; models run on TensorSharp's managed CPU backend.", TensorBackendKind.CPU, null, [], []);
 
         internal static Selection Conflict()
             => new(TensorBackendAvailabilityState.Unavailable, "The initialized backend conflicts with this request.", null, null, [], []);

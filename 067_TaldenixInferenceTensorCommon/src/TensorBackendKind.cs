@@ -28,4 +28,10 @@ public enum TensorBackendKind
     CudaNative = Cuda,
     CpuNative = GgmlCpu,
     Default = Auto,
+    Sycl,
+    CUDA = Cuda,
+    HIP = Rocm,
+    SYCL = Sycl,
+    MLX = Mlx,
+    CPU = Cpu,
 }

@@ -9,4 +9,6 @@ public enum TensorRuntimeState
     Initializing,
     Ready,
     Unavailable,
+    CpuFallback,
+    Failed,
 }
