@@ -257,12 +257,12 @@ public static class EngineWire
         try
         {
             item = (LlmStreamEvent?)JsonSerializer.Deserialize(body, descriptor.Info)
-                   ?? throw new InferenceException(InferenceFailureCode.Serialization, $"The engine sent an empty '{eventKind}' event.");
+                   ?? throw new InferenceException(InferenceFailureCode.ProtocolFailure, $"The engine sent an empty '{eventKind}' event.");
         }
         catch (JsonException e)
         {
             throw new InferenceException(
-                InferenceFailureCode.Serialization, $"The engine sent a '{eventKind}' event the library cannot read.", e);
+                InferenceFailureCode.ProtocolFailure, $"The engine sent a '{eventKind}' event the library cannot read.", e);
         }
 
         return true;
@@ -418,7 +418,7 @@ public static class EngineWire
         }
 
         throw new InferenceException(
-            InferenceFailureCode.Serialization,
+            InferenceFailureCode.ProtocolFailure,
             "The engine sent an embedding reply with neither a result nor an over-limit refusal.");
     }
 
@@ -489,12 +489,12 @@ public static class EngineWire
             // returned.
             return JsonSerializer.Deserialize(value, info)
                    ?? throw new InferenceException(
-                       InferenceFailureCode.Serialization, $"The engine sent an empty {what}.");
+                       InferenceFailureCode.ProtocolFailure, $"The engine sent an empty {what}.");
         }
         catch (JsonException e)
         {
             throw new InferenceException(
-                InferenceFailureCode.Serialization, $"The engine sent a {what} the library cannot read.", e);
+                InferenceFailureCode.ProtocolFailure, $"The engine sent a {what} the library cannot read.", e);
         }
     }
 
@@ -530,7 +530,7 @@ public static class EngineWire
             !envelope.TryGetProperty(member, out var body))
         {
             throw new InferenceException(
-                member == "request" ? InferenceFailureCode.InvalidRequest : InferenceFailureCode.Serialization,
+                member == "request" ? InferenceFailureCode.InvalidRequest : InferenceFailureCode.ProtocolFailure,
                 $"The engine {member} is not a kind and {member} envelope.");
         }
 

@@ -72,7 +72,7 @@ internal static class EmbeddingModelRuntime
 		if (result.Embeddings.Length != tokens.Length || result.Embeddings.Any(vector => vector.Length != model.Dimensions))
 		{
 			// A vector the encoder returned but the contract cannot use is a failure, not a result.
-			throw new InferenceException(InferenceFailureCode.Failed,
+			throw new InferenceException(InferenceFailureCode.ExecutionFailed,
 				"The embedding model returned vectors of the wrong number or size.");
 		}
 
@@ -92,7 +92,7 @@ internal static class EmbeddingModelRuntime
 		double length = Math.Sqrt(reduced.Sum(value => (double)value * value));
 		if (length == 0 || !double.IsFinite(length))
 		{
-			throw new InferenceException(InferenceFailureCode.Failed,
+			throw new InferenceException(InferenceFailureCode.ExecutionFailed,
 				"The embedding model returned a vector with no direction.");
 		}
 

@@ -28,6 +28,7 @@ public enum TensorBackendKind
     CudaNative = Cuda,
     CpuNative = GgmlCpu,
     Default = Auto,
+    Unspecified = Auto,
     Sycl,
     CUDA = Cuda,
     HIP = Rocm,

@@ -18,4 +18,5 @@ public enum TensorEngineState
     Ready,
     Running,
     Idle,
+    Disposed,
 }

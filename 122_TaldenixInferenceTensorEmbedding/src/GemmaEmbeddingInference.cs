@@ -47,7 +47,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
             or TensorBackendKind.Cpu
             or TensorBackendKind.WebGpu))
             throw new Common.InferenceException(
-                Common.InferenceFailureCode.UnsupportedArchitecture,
+                Common.InferenceFailureCode.UnsupportedFeature,
                 "EmbeddingGemma supports CPU and WebGPU.");
         _packs = packs;
         _loader = loader;
@@ -173,7 +173,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
         if (RequestedBackend is not TensorBackendKind.Unspecified
             && !definition.SupportedBackends.Contains(RequestedBackend))
             throw new Common.InferenceException(
-                Common.InferenceFailureCode.UnsupportedArchitecture,
+                Common.InferenceFailureCode.UnsupportedFeature,
                 "The embedding pack does not support the requested backend.");
         var status = await _packs.GetStatusAsync(model, cancellationToken).ConfigureAwait(false);
         // Checked before acquiring the lease, but the state can change in between. AcquireAsync
@@ -207,7 +207,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
         // Only one model may be resident. Unload must finish first.
         if (_model is not null || _lease is not null)
             throw new Common.InferenceException(
-                Common.InferenceFailureCode.UnsupportedArchitecture,
+                Common.InferenceFailureCode.UnsupportedFeature,
                 "The previous embedding model ownership must be released before loading another model.");
         TensorModelPackLease lease;
         try
@@ -230,7 +230,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
             var selected = GemmaOnnxBackend.Resolve(RequestedBackend);
             if (!definition.SupportedBackends.Contains(selected))
                 throw new Common.InferenceException(
-                    Common.InferenceFailureCode.UnsupportedArchitecture,
+                    Common.InferenceFailureCode.UnsupportedFeature,
                     "The EmbeddingGemma pack does not support the selected backend.");
             _model = await _loader.LoadAsync(lease, selected, cancellationToken).ConfigureAwait(false);
             // A cancellation arriving after a successful load still discards the new model through
@@ -266,7 +266,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
                 ? Common.InferenceFailureCode.CapacityExhausted
                 : exception is InvalidDataException or NotSupportedException
                     ? Common.InferenceFailureCode.ModelCorrupt
-                    : Common.InferenceFailureCode.UnsupportedArchitecture;
+                    : Common.InferenceFailureCode.UnsupportedFeature;
             throw new Common.InferenceException(code, "The embedding model could not be loaded.", exception);
         }
     }
@@ -303,7 +303,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
             throw new Common.InferenceException(
                 exception is OutOfMemoryException
                     ? Common.InferenceFailureCode.CapacityExhausted
-                    : Common.InferenceFailureCode.GenerationFailed,
+                    : Common.InferenceFailureCode.ExecutionFailed,
                 "The embedding model could not embed the supplied inputs.",
                 exception);
         }
@@ -344,7 +344,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
                     return new TensorEngineStatus(null, null, TensorEngineState.Unloaded, DateTimeOffset.UtcNow);
                 },
                 cancellationToken,
-                keepLifecycle: true);
+                terminal: true);
         }
     }
 
@@ -418,7 +418,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
                     current.Backend,
                     token => StopCoreAsync(completion, token),
                     cancellationToken,
-                    keepLifecycle: true);
+                    terminal: true);
             }
             catch (Exception exception)
             {
@@ -485,7 +485,7 @@ public sealed class GemmaEmbeddingInference : ITensorEmbeddingInference
     {
         if (_releaseRequired)
             throw new Common.InferenceException(
-                Common.InferenceFailureCode.UnsupportedArchitecture,
+                Common.InferenceFailureCode.UnsupportedFeature,
                 "The embedding model still owns resources after failed cleanup.");
     }
 }

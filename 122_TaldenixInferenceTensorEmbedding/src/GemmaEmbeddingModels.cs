@@ -37,7 +37,7 @@ public static class GemmaEmbeddingModels {
  /// </summary>
  internal static string Fingerprint(TensorModelPackDefinition definition)=>Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join('\n',"embeddinggemma2-onnx-fp32-1","ort-1.30.0-webgpu-0.4.0","task: search result | query: {text}","title: {title-or-none} | text: {text}","gemma4-pil-rgb-22bit-patch16-pool3-budget280","sentence_embedding-768-l2",string.Join('\n',definition.Artifacts.OrderBy(artifact=>artifact.Role,StringComparer.Ordinal).Select(artifact=>artifact.Role+"="+artifact.Sha256.ToLowerInvariant()))))));}
 public static class GemmaEmbeddingSetup {
- public static InferenceSetupDefinition Definition { get; } = new(new("taldenix.tensor.embedding.gemma","EmbeddingGemma",Taldenix.Inference.Common.InferenceImplementationKind.Native,new[]{Taldenix.Inference.Common.InferenceTask.Embedding}),"On-device text and image embeddings through ONNX Runtime. Install a model and load it explicitly on CPU or WebGPU.",0,true,Taldenix.Inference.Common.InferenceSupport.Supported,Taldenix.Inference.Common.InferenceSupport.Supported){Icon=Taldenix.Inference.Common.Setup.SetupIcons.FromResource(typeof(GemmaEmbeddingSetup).Assembly,"Icons/gemma.svg"),Group=Taldenix.Inference.Common.Setup.SetupProviderGroup.LocalAi};
+ public static Taldenix.Inference.Common.Setup.InferenceSetupDefinition Definition { get; } = new(new("taldenix.tensor.embedding.gemma","EmbeddingGemma",Taldenix.Inference.Common.InferenceImplementationKind.Tensor,new[]{Taldenix.Inference.Common.InferenceTask.Embedding}),"On-device text and image embeddings through ONNX Runtime. Install a model and load it explicitly on CPU or WebGPU.",0,true,Taldenix.Inference.Common.InferenceSupport.Supported,Taldenix.Inference.Common.InferenceSupport.Supported){Icon=Taldenix.Inference.Common.Setup.SetupIcons.FromResource(typeof(GemmaEmbeddingSetup).Assembly,"Icons/gemma.svg"),Group=Taldenix.Inference.Common.Setup.SetupProviderGroup.ThisComputer};
  public static TensorSettingsManager CreateSettingsManager(Taldenix.Inference.Common.Setup.ISetupCommitTarget<TensorSetupChanges> target,ITensorModelPackManager packs,ITensorModelList models,ITensorEmbeddingInference? instance=null,ITensorBackendProbe? backendProbe=null)=>new(Definition,target,models,packs,instance,backendProbe??new GemmaBackendProbe());
 }
 public sealed class GemmaEmbeddingEngineProvider:ITensorEngineProvider {
@@ -70,7 +70,7 @@ sealed class GemmaBackendProbe:ITensorBackendProbe {
    // Creating the session options is enough to load the native runtime and the chosen execution
    // provider, without allocating the model.
    using var options=GemmaOnnxBackend.CreateOptions(backend);token.ThrowIfCancellationRequested();
-   return TensorBackendAvailability.Observe(request,TensorBackendAvailabilityState.Observed,$"{backend} runtime prerequisites are available. Model allocation is not guaranteed.");
+   return TensorBackendAvailability.Observe(request,TensorBackendAvailabilityState.Available,$"{backend} runtime prerequisites are available. Model allocation is not guaranteed.");
   }catch(Exception error) when(error is Taldenix.Inference.Common.InferenceException or OnnxRuntimeException or DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or TypeInitializationException or PlatformNotSupportedException) {
    return TensorBackendAvailability.Observe(request,TensorBackendAvailabilityState.Unavailable,$"{backend} runtime/device prerequisites are unavailable.");
   }

@@ -3,7 +3,6 @@
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.Embedding;
 using Taldenix.Inference.Tensor.Common;
-using Taldenix.Inference.Tensor.Common.Acceleration;
 using Microsoft.ML.OnnxRuntime;
 
 namespace Taldenix.Inference.Tensor.Embedding.Gemma;
@@ -48,9 +47,9 @@ internal sealed class GemmaOnnxModel : IGemmaEmbeddingModel
         if ((request.Inputs is null) || (request.Inputs.Count == 0) || !Enum.IsDefined(request.Kind))
             throw Invalid("An embedding request needs content and a defined input kind.");
         if (request.Dimensions is { } dims && dims != 768)
-            throw new InferenceException(InferenceFailureCode.UnsupportedOperation, "EmbeddingGemma returns 768-dimensional vectors.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "EmbeddingGemma returns 768-dimensional vectors.");
         if (request.Instruction is not null)
-            throw new InferenceException(InferenceFailureCode.UnsupportedOperation, "EmbeddingGemma uses its search-result query instruction.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "EmbeddingGemma uses its search-result query instruction.");
         var prepared = new PreparedInput[request.Inputs.Count];
         var truncated = new List<int>();
         var overLimit = new List<EmbeddingOverLimitInput>();
@@ -160,7 +159,7 @@ internal sealed class GemmaOnnxModel : IGemmaEmbeddingModel
         if (input is not MediaEmbeddingInput { Media.Data.IsEmpty: false } media)
             throw Invalid("An embedding input requires text or encoded image bytes.");
         if (media.Media.ContentType is not ("image/png" or "image/jpeg"))
-            throw new InferenceException(InferenceFailureCode.UnsupportedOperation,
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
                 "EmbeddingGemma accepts PNG and JPEG image inputs.");
         GemmaImageInput image;
         try { image = GemmaImageInput.Prepare(media.Media.Data.ToArray()); }
