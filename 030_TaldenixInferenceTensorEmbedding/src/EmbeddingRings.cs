@@ -1,6 +1,5 @@
 using Taldenix.Inference.Tensor.Common;
 using Taldenix.Inference.Tensor.Ggml;
-using Taldenix.Inference.Tensor.Ggml.TensorSharp;
 using TensorSharp;
 using TensorSharp.Models;
 using TensorSharp.Runtime;
@@ -20,7 +19,7 @@ internal sealed class EmbeddingBackendProbe(GgmlRuntimeOwner? runtimeOwner = nul
         var failure = TensorBackendProbes.ValidateLocalRequest(request, EmbeddingSetup.Definition.Implementation.Id);
         if (failure is not null) { return Task.FromResult(failure); }
         if (request.RequestedBackend == TensorBackendKind.Cpu) { return Task.FromResult(TensorBackendAvailability.Observe(request, TensorBackendAvailabilityState.Available, "The managed CPU embedding encoder needs no native library.")); }
-        if (request.RequestedBackend != default && !TensorEmbeddingModels.Backends.Contains(request.RequestedBackend)) { return Task.FromResult(TensorBackendAvailability.Observe(request, TensorBackendAvailabilityState.Rejected, "Embeddings run on managed CPU or a GGML backend.")); }
+        if (request.RequestedBackend != default && !TensorEmbeddingModels.Backends.Contains(request.RequestedBackend)) { return Task.FromResult(TensorBackendAvailability.Observe(request, TensorBackendAvailabilityState.Unsupported, "Embeddings run on managed CPU or a GGML backend.")); }
         // Without an injected owner, the shared runtime owner is fetched or created on each call.
         return (runtimeOwner ?? GgmlRuntimeOwner.GetOrCreate()).CheckAsync(request, cancellationToken);
     }

@@ -1,3 +1,4 @@
+using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Tensor.Common;
 
@@ -17,7 +18,7 @@ public static class EmbeddingSetup
 	/// </summary>
 	public static InferenceSetupDefinition Definition { get; } = new(
 		new InferenceImplementationDescriptor("taldenix.tensor.embedding",
-			"Taldenix Tensor Embedding", InferenceImplementationKind.Local, [InferenceTask.Embeddings]),
+			"Taldenix Tensor Embedding", InferenceImplementationKind.Tensor, [InferenceTask.Embedding]),
 		"Resident text embeddings on this machine. Select and explicitly install a model; the host controls Load and Unload.",
 		0, true);
 }

@@ -252,7 +252,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
                 exception is not OperationCanceledException and not InferenceException and not EmbeddingInputTooLongException)
             {
                 throw new InferenceException(
-                    exception is OutOfMemoryException ? InferenceFailureCode.CapacityExhausted : InferenceFailureCode.Backend,
+                    exception is OutOfMemoryException ? InferenceFailureCode.CapacityExhausted : InferenceFailureCode.ExecutionFailed,
                     "The embedding model could not embed the supplied inputs.", exception);
             }
             return new()
@@ -295,7 +295,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
                     return new TensorEngineStatus(null, null, TensorEngineState.Unloaded, DateTimeOffset.UtcNow);
                 },
                 cancellationToken,
-                permitStop: true);
+                terminal: true);
         }
     }
 
@@ -347,7 +347,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
             completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
             _stopAttempt = completion.Task;
             observation = _lifetime.Observation;
-            try { return _lifetime.AcceptAsync(TensorEngineState.Stopping, observation.Model, observation.Backend, token => StopCoreAsync(completion, token), cancellationToken, permitStop: true); }
+            try { return _lifetime.AcceptAsync(TensorEngineState.Stopping, observation.Model, observation.Backend, token => StopCoreAsync(completion, token), cancellationToken, terminal: true); }
             catch (Exception exception) { completion.TrySetException(exception); throw; }
         }
     }
@@ -398,7 +398,7 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
     private static TensorEmbeddingArchitecture Architecture(TensorModelPackDefinition definition)
     {
         try { return EmbeddingCompatibility.Validate(definition); }
-        catch (ArgumentException) { throw new InferenceException(InferenceFailureCode.Incompatible, "This is not a compatible embedding pack."); }
+        catch (ArgumentException) { throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This is not a compatible embedding pack."); }
     }
 
     private void ThrowIfStopped()

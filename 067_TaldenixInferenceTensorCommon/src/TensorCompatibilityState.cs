@@ -13,4 +13,6 @@ public enum TensorCompatibilityState
     Incompatible,
     MetadataUnavailable,
     CandidateOnly,
+    Rejected,
+    Unavailable,
 }
