@@ -18,7 +18,7 @@ namespace Taldenix.Agent.Host.Inference.Engine.Remote;
 //     a protocol message, or closed its protocol output but kept running.
 //
 // In (3) the process is stopped so it does not linger.
-internal sealed class EngineChannel : IAsyncDisposable
+internal sealed class EngineChannel : System.IAsyncDisposable
 {
     private const int UnansweredLimit = 3;
 
