@@ -4,5 +4,5 @@ namespace Taldenix.Agent.Host.Core.Settings;
 /// A plugin's settings definition paired with its resolved values.
 /// </summary>
 public sealed record PreparedSettings(
-    Agent.Sdk.PluginSettingsDefinition Definition,
+    Taldenix.Agent.Sdk.PluginSettingsDefinition Definition,
     IHostSettings Values);

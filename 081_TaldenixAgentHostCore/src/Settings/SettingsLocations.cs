@@ -30,6 +30,31 @@ public sealed record SettingsLocations(
     public const string ProjectsFolderName = "projects";
 
     /// <summary>
+    /// Settings under <paramref name="homeDirectory"/>; a project is read from its file in the
+    /// projects folder (its <c>name</c> and <c>workingDirectory</c>), and an unknown one is null.
+    /// </summary>
+    public SettingsLocations(string homeDirectory)
+        : this(homeDirectory, (projectId, cancellationToken) => ReadProjectAsync(homeDirectory, projectId, cancellationToken))
+    {
+    }
+
+    private static async Task<SettingsProject> ReadProjectAsync(string homeDirectory, Guid projectId, CancellationToken cancellationToken)
+    {
+        var path = Path.Combine(homeDirectory, ProjectsFolderName, projectId.ToString("D").ToLowerInvariant() + ".json");
+        if (!File.Exists(path))
+        {
+            return null!;
+        }
+
+        await using var stream = File.OpenRead(path);
+        using var document = await System.Text.Json.JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var root = document.RootElement;
+        return root.TryGetProperty("name", out var name) && root.TryGetProperty("workingDirectory", out var directory)
+            ? new SettingsProject(name.GetString() ?? string.Empty, directory.GetString() ?? string.Empty)
+            : null!;
+    }
+
+    /// <summary>
     /// Projects remembered here win over the Project callback; entries stay until ForgetProject
     /// removes them.
     /// </summary>
