@@ -142,3 +142,14 @@ public enum PluginStartupEligibility
     RecoveryBlocked,
     ReadyToLoad,
 }
+
+/// <summary>
+/// What one activation request did for one candidate: its outcome, a message for the user, the
+/// problems that stopped it, and the plugin ids it also touched.
+/// </summary>
+public sealed record PluginActivationResult(
+    Taldenix.Agent.Plugin.CandidateKey Candidate,
+    PluginActivationOutcome Outcome,
+    string Message,
+    System.Collections.Immutable.ImmutableArray<PluginDiscoveryProblem> Problems = default,
+    System.Collections.Immutable.ImmutableArray<string> AffectedPluginIds = default);
