@@ -127,7 +127,7 @@ public static class PluginManifestReader
         var apiVersion = ContractVersion(Text(root, "apiVersion", "$"), "$.apiVersion");
         var runtime = Text(root, "runtime", "$") switch
         {
-            "csharp" => ExtensionRuntimeKind.CSharp,
+            "csharp" => ExtensionRuntimeKind.Csharp,
             "python" => ExtensionRuntimeKind.Python,
             _ => throw Error("$.runtime", "requires csharp or python"),
         };

@@ -1,5 +1,3 @@
-using Taldenix.Agent.Host.Core.Semver;
-using Taldenix.Agent.Plugin.SemVer;
 using System.Collections.Immutable;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Taldenix.Agent.Plugin.Sdk;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

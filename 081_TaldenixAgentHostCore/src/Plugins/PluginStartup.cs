@@ -78,7 +78,7 @@ internal sealed class PluginStartupCounter
                     Number = completed.Count,
                     Count = Count,
                     IsRecovery = recovery,
-                    FailedCount = completed.Values.Count(outcome => outcome != PluginActivationOutcome.Activated),
+                    FailedCount = completed.Values.Count(outcome => outcome != PluginActivationOutcome.Loaded),
                 });
             }
         }

@@ -1,25 +1,14 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Taldenix.Agent.Host.Core.AgentRuntime;
-using Taldenix.Agent.Host.Core.Compaction;
 using Taldenix.Agent.Host.Core.Diagnostics;
-using Taldenix.Agent.Host.Core.Hooks;
-using Taldenix.Agent.Host.Core.Instructions;
 using Taldenix.Agent.Host.Core.Observer;
 using Taldenix.Agent.Host.Core.Permissions;
 using Microsoft.Extensions.Logging.Abstractions;
 using Taldenix.Agent.Host.Core.Plugins.Loading;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.ResourceScope;
-using Taldenix.Agent.Host.Core.Runtime;
-using Taldenix.Agent.Host.Core.Workspaces;
-using Taldenix.Agent.Host.Core.Workspaces.Scope;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Sdk.Common;
 using Taldenix.Persist;
-using ConversationMessageRole = Taldenix.Agent.Intelligence.Abstractions.ConversationMessageRole;
-using Taldenix.Agent.Intelligence.Abstractions;
 
 namespace Taldenix.Agent.Host.Core.Session;
 /// <summary>

@@ -4,24 +4,13 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Taldenix.Agent.Host.Core.AgentRuntime;
 using Taldenix.Agent.Host.Core.Diagnostics;
-using Taldenix.Agent.Host.Core.Hooks;
 using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Plugins.Loading;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.ResourceScope;
-using Taldenix.Agent.Host.Core.Runtime;
-using Taldenix.Agent.Host.Core.Tools;
-using Taldenix.Agent.Host.Core.Workspaces;
-using Taldenix.Agent.Host.Core.Workspaces.Scope;
-using Taldenix.Agent.Host.Hosting.Spine;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Sdk.Common;
 using Taldenix.Persist;
-using ConversationMessageRole = Taldenix.Agent.Intelligence.Abstractions.ConversationMessageRole;
-using Taldenix.Agent.Intelligence.Abstractions;
 
 namespace Taldenix.Agent.Host.Core.Session;
 /// <summary>
