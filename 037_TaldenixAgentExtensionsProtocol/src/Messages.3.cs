@@ -33,7 +33,8 @@ public sealed record AccessRunParams(Guid HandleId, ProcessRunRequest Request);
 public enum LoadFailureStage
 {
     Compile,
-    Load
+    Load,
+    Environment
 }
 
 public enum LoadDiagnosticSeverity
