@@ -1,3 +1,6 @@
+using Taldenix.Agent.Host.Core.Session;
+using Microsoft.EntityFrameworkCore;
+
 namespace Taldenix.Agent.Host.Infrastructure;
 
 /// <summary>

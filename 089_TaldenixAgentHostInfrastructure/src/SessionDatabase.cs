@@ -1,3 +1,6 @@
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Sdk;
+
 namespace Taldenix.Agent.Host.Infrastructure;
 
 /// <summary>
