@@ -7,6 +7,7 @@ using Taldenix.Agent.Host.Infrastructure.ContextDeltas;
 using Taldenix.Agent.Sdk;
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Client;
+using ToolResultRows = Taldenix.Search.Contracts.Sessions.ToolResultRows;
 using System.Linq;
 using System.Text.Json;
 
