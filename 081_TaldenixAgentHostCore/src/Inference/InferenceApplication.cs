@@ -2,7 +2,6 @@ using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 
-using SdkConversation = Taldenix.Agent.Sdk.Conversation;
 using SdkInference = Taldenix.Agent.Sdk.Inference;
 
 namespace Taldenix.Agent.Host.Core.Inference;

@@ -84,4 +84,7 @@ public sealed class UnsupportedAttachmentPreviewEncoder : IAttachmentPreviewEnco
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(AttachmentImageConversion.Failed(Reason));
     }
+
+    /// <summary>Holds nothing to release.</summary>
+    public void Dispose() { }
 }

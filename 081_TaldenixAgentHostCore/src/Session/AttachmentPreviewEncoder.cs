@@ -22,21 +22,6 @@ public enum AttachmentPreviewStatus
 }
 
 /// <summary>
-/// Whether an attachment is an image or a document.
-/// </summary>
-public enum AttachmentKind
-{
-    /// <summary>
-    /// The attachment is an image.
-    /// </summary>
-    Image,
-    /// <summary>
-    /// The attachment is a document.
-    /// </summary>
-    Document,
-}
-
-/// <summary>
 /// Content class of an attachment.
 /// </summary>
 public enum AttachmentClassification
@@ -52,26 +37,4 @@ public enum AttachmentClassification
     /// Content that fits no other class.
     /// </summary>
     Other,
-}
-
-/// <summary>
-/// Encodes attachment previews and converts attachment images.
-/// </summary>
-public interface IAttachmentPreviewEncoder
-{
-    /// <summary>
-    /// Encodes a preview from the source bytes and their media type.
-    /// </summary>
-    Task<AttachmentPreviewEncoding> EncodeAsync(
-        ReadOnlyMemory<byte> source,
-        string mediaType,
-        CancellationToken cancellationToken);
-
-    /// <summary>
-    /// Converts an image from its source bytes and media type.
-    /// </summary>
-    Task<AttachmentImageConversion> ConvertAsync(
-        ReadOnlyMemory<byte> source,
-        string mediaType,
-        CancellationToken cancellationToken);
 }

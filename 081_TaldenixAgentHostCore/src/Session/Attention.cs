@@ -1,15 +1,9 @@
 using System.Collections.Immutable;
 
 using Taldenix.Agent.Host.Core.Plugins;
-using Taldenix.Agent.Host.Core.Plugins.UI;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 
-using SdkConversation = Taldenix.Agent.Sdk.Conversation;
-using SdkHosting = Taldenix.Agent.Sdk.Hosting;
-using SdkMessaging = Taldenix.Agent.Sdk.Messaging;
-using SdkTools = Taldenix.Agent.Sdk.Tools;
-using Tools = Taldenix.Agent.Host.Core.Tools;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

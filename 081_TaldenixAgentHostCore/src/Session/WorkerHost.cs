@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Taldenix.Agent.Host.Core.Persistence;
 using Taldenix.Agent.Host.Hosting;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Git;
