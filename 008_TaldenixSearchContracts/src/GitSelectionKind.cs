@@ -11,4 +11,8 @@ public enum GitSelectionKind
 
     /// <summary>All retained branches.</summary>
     AllRetainedBranches,
+
+    // Other names the memory tools and panels use for the same values.
+    Default = CurrentWorkingCopies,
+    AllRetained = AllRetainedBranches,
 }

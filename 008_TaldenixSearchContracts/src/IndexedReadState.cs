@@ -17,4 +17,7 @@ public enum IndexedReadState
 
     /// <summary>The stored text could not currently be read.</summary>
     Unavailable,
+
+    // Other names the memory tools and panels use for the same values.
+    Text = Available,
 }

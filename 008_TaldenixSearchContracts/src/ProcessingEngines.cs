@@ -19,6 +19,9 @@ public enum ProcessingEngineKind
     /// Embeds text and images as vectors in a shared meaning space.
     /// </summary>
     Embedding,
+
+    // Another name the panels use for the same engine.
+    Media = MediaDecoding,
 }
 
 /// <summary>Whether an engine is installed and may serve the daemon.</summary>
@@ -35,4 +38,7 @@ public enum ProcessingEngineState
 
     /// <summary>The operating system has no usable form of this engine.</summary>
     Unavailable,
+
+    // Another name the panels use for the same state.
+    Unsupported = Unavailable,
 }

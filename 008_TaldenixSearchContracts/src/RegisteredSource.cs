@@ -8,6 +8,14 @@ public enum RegisteredSourceKind
 
     /// <summary>A source whose contents arrive from an application.</summary>
     Application,
+
+    // Other names the panels and stores use for the same kinds.
+    Directory = FileSystem,
+    Folder = FileSystem,
+    Local = FileSystem,
+    LocalFolder = FileSystem,
+    Plugin = Application,
+    Conversations = Application,
 }
 
 /// <summary>Whether an item's source is usable now.</summary>
@@ -18,4 +26,7 @@ public enum SourceAvailability
 
     /// <summary>The source is currently unreachable.</summary>
     Unavailable,
+
+    // Other names the memory tools and panels use for the same values.
+    Ready = Available,
 }

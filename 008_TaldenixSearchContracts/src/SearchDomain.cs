@@ -11,4 +11,10 @@ public enum SearchDomain
 
     /// <summary>Application context: messages and memories.</summary>
     Context,
+
+    // Other names the memory tools and panels use for the same values.
+    Content = Context,
+    Memory = Context,
+    Code = Files,
+    File = Files,
 }

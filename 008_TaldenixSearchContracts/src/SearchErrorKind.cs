@@ -14,4 +14,7 @@ public enum SearchErrorKind
 
     /// <summary>Indexed data cannot currently be read.</summary>
     StorageUnavailable,
+
+    // Other names the memory tools and panels use for the same values.
+    InvalidRequest = InvalidInput,
 }

@@ -17,4 +17,7 @@ public enum SearchMode
 
     /// <summary>Treats the query as a single regular expression pattern.</summary>
     Regex,
+
+    // Other names the memory tools and panels use for the same values.
+    Exact = ExactText,
 }

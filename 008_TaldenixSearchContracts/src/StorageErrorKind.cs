@@ -53,4 +53,8 @@ public enum StorageErrorKind
     /// failure; retry the same body.
     /// </summary>
     StorageUnavailable,
+
+    // Other names the memory tools and panels use for the same kinds.
+    Conflict = RevisionConflict,
+    Invalid = InvalidChange,
 }

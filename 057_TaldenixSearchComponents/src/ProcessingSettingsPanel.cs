@@ -272,7 +272,7 @@ public sealed class ProcessingSettingsPanel : UserControl, IAsyncDisposable
         {
             // The save carries a new request id and the revision it was based on, so the server
             // can tell a stale edit apart from a newer one.
-            var result = await client.SaveAsync(new(Guid.NewGuid(), current.Revision, additions, removals), lifetime.Token);
+            var result = await client.SaveAsync(new ProcessingChange(Guid.NewGuid(), current.Revision, additions, removals), lifetime.Token);
             if (result.Error is not null) Show(result.Error.Message);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }

@@ -152,7 +152,7 @@ public sealed class SourcesPanel : UserControl, IAsyncDisposable {
     Task AddAsync() => PerformAsync(async () => {
         SourceRegistration registration = new(Guid.NewGuid(), string.Empty, RegisteredSourceKind.Folder,
             null, null, new([], []), true);
-        StorageReply<SourceRevision> saved = await client.SaveAsync(new(Guid.NewGuid(), registration,
+        StorageReply<SourceRevision> saved = await client.SaveAsync(new SourceChange(Guid.NewGuid(), registration,
             null, new([], [])), lifetime.Token);
         if (saved.Error is { } error) {
             Show(SourceEditor.Message(error));
