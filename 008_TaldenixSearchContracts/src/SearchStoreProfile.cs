@@ -47,5 +47,7 @@ public enum SearchStoreImageKind
     // Other names the client uses for the same kinds.
     Uninitialized = Fresh,
     LegacyUnmigratable = Legacy,
+    LegacyExisting = Legacy,
     Opened = Known,
+    Unreadable = Unknown,
 }

@@ -91,4 +91,19 @@ public sealed class ServiceProgramTests
         await process.WaitForExitAsync();
         Assert.Equal(2, process.ExitCode);
     }
+
+    /// <summary>memory-import refuses a missing, repeated or blank option with exit 2, before it touches any store.</summary>
+    [Theory]
+    [InlineData("--plugin-data", "/tmp/x")]
+    [InlineData("--plugin-data", "/tmp/x", "--model-files", "/tmp/m", "--owner-plugin", "p", "--owner-version", "1", "--owner-version", "2")]
+    [InlineData("--plugin-data", "/tmp/x", "--model-files", "/tmp/m", "--owner-plugin", "p", "--owner-version", "1", "--owner-fingerprint", " ")]
+    public async Task MemoryImportRefusesABadArgumentList(params string[] arguments)
+    {
+        var program = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "build", "memory-import", "bin"),
+            "memory-import", SearchOption.AllDirectories).Single();
+        using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardError = true })!;
+        Assert.Contains("invalid arguments", await process.StandardError.ReadToEndAsync());
+        await process.WaitForExitAsync();
+        Assert.Equal(2, process.ExitCode);
+    }
 }
