@@ -44,7 +44,7 @@ internal class Program
         var platform = HostingPlatform.CreateHostPlatform();
         var output = platform.TakeProtocolOutput();
         PathRules.Use(SdkPlatform.CreatePathRules());
-        HostOperatingSystem.Use("macos");
+        HostOperatingSystem.Use(OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsLinux() ? "linux" : "macos");
         var extensionFolder = PathRules.Current.Resolve(Path.GetFullPath(args[0]));
         var sourceFolder = PathRules.Current.Resolve(Path.GetFullPath(Path.Combine(extensionFolder, args[1])));
         // A source folder equal to the extension folder is rejected as well as one that escapes
@@ -166,7 +166,7 @@ namespace Taldenix.Agent.Host.ExtensionHost
             // listed alongside them.
             var errors = diagnostics.Count(diagnostic => diagnostic.Severity == LoadDiagnosticSeverity.Error);
             return new ExtensionBuild([], [], new LoadFailedParams(
-                LoadFailureStage.Compilation,
+                LoadFailureStage.Compile,
                 $"Compilation failed with {errors} error(s).",
                 diagnostics));
         }
@@ -217,7 +217,7 @@ namespace Taldenix.Agent.Host.ExtensionHost
             var message = diagnostic.GetMessage(System.Globalization.CultureInfo.InvariantCulture);
             var span = diagnostic.Location.GetLineSpan();
             return !diagnostic.Location.IsInSource || string.IsNullOrEmpty(span.Path)
-                ? new LoadDiagnostic(severity, diagnostic.Id, message)
+                ? new LoadDiagnostic(severity, diagnostic.Id, message, string.Empty, null, null)
                 : new LoadDiagnostic(
                     severity,
                     diagnostic.Id,
@@ -234,7 +234,7 @@ namespace Taldenix.Agent.Host.ExtensionHost
             Path.GetRelativePath(extensionFolder, path).Replace(Path.DirectorySeparatorChar, '/');
 
         private static ExtensionBuild Failed(string message) =>
-            new([], [], new LoadFailedParams(LoadFailureStage.Compilation, message, []));
+            new([], [], new LoadFailedParams(LoadFailureStage.Compile, message, []));
     }
 
     internal static class ExtensionLibrary

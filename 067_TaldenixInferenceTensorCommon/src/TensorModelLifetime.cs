@@ -1,6 +1,5 @@
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.Setup;
-using Taldenix.Inference.Common.Setup.HostedArtifacts;
 
 namespace Taldenix.Inference.Tensor.Common;
 
@@ -55,8 +54,8 @@ public sealed class TensorModelLifetime : IDisposable
         TensorBackendKind? backend,
         Func<CancellationToken, Task<TensorEngineStatus>> work,
         CancellationToken cancellationToken,
-        bool teardown = false,
-        bool stops = false)
+        bool terminal = false,
+        bool finishStop = false)
     {
         ArgumentNullException.ThrowIfNull(work);
 
@@ -69,11 +68,11 @@ public sealed class TensorModelLifetime : IDisposable
 
             // Once a stopping request is accepted the flag stays set, because every later call
             // throws above before reaching this line.
-            _stopAccepted = stops;
+            _stopAccepted = finishStop;
 
             // The fence is raised inside the chain lock, so a teardown's cancellation hook is in
             // place before any request queued after it can run.
-            var urgency = teardown ? FenceRequests(cancellationToken) : default;
+            var urgency = terminal ? FenceRequests(cancellationToken) : default;
             var previous = _tail;
             _tail = RunAfterAsync(previous, running, model, backend, work, urgency, cancellationToken);
         }
@@ -303,7 +302,7 @@ public sealed class TensorModelLifetime : IDisposable
         Volatile.Write(ref _observation, new TensorModelObservation(_model, _backend, state, DateTimeOffset.UtcNow, _expertPlacement));
 
     private static InferenceException ModelUnavailable() =>
-        new(InferenceFailureCode.ModelNotLoaded, "No tensor model is available for this request.");
+        new(InferenceFailureCode.ModelUnavailable, "No tensor model is available for this request.");
 
     /// <summary>A load or unload hold on the request lane; disposing releases it once.</summary>
     private sealed class GateLease : IDisposable
