@@ -16,11 +16,16 @@ internal sealed record PosixConstants(
     int? ReadEndOfStreamError)
 {
     /// <summary>
-    /// Only the macOS values, though the record is also marked for Linux; ReadEndOfStreamError
-    /// stays null here.
+    /// The running system's values: on Linux EAGAIN is 11, AT_FDCWD is -100, AT_EACCESS is 0x200,
+    /// and a terminal read past the closed end reports EIO (5); on macOS that read returns zero.
     /// </summary>
-    internal static PosixConstants Current { get; } =
-        new PosixConstants(
+    internal static PosixConstants Current { get; } = OperatingSystem.IsLinux()
+        ? new PosixConstants(
+            TryAgainError: 11,
+            CurrentDirectory: -100,
+            EffectiveAccess: 0x200,
+            ReadEndOfStreamError: 5)
+        : new PosixConstants(
             TryAgainError: 35,
             CurrentDirectory: -2,
             EffectiveAccess: 0x10,
