@@ -30,6 +30,9 @@ public sealed class ShellContext(IServiceProvider services)
     /// <summary>A composed service; a missing registration is a composition fault and throws.</summary>
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
+    /// <summary>A composed service registered under a key, such as a dock's placement.</summary>
+    public T Get<T>(string key) where T : notnull => Services.GetRequiredKeyedService<T>(key);
+
     /// <summary>The context the visual inherits; a visual outside the shell has none and throws.</summary>
     public static ShellContext Of(AvaloniaObject visual)
     {

@@ -8,3 +8,10 @@ namespace Taldenix.Agent.Host.Ui.Components.Sidebar;
 /// <see cref="SidebarOrderSurface"/> only when that row takes part in ordering.
 /// </summary>
 public sealed record SidebarOrderItem(SidebarOrderKind Kind, Guid Id, Guid Owner);
+
+/// <summary>What a dragged sidebar row stands for.</summary>
+public enum SidebarOrderKind
+{
+    Project,
+    Session,
+}
