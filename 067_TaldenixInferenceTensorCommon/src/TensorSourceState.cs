@@ -19,4 +19,6 @@ public enum TensorSourceState
     Unverified,
     InvalidRequest,
     Malformed,
+    Acceptable,
+    Trusted,
 }
