@@ -32,7 +32,9 @@ public static class PlatformComposition
     private const string Reason = "This library is linked only into builds for its operating system (docs/platforms.md).";
 
     /// <summary>Builds the desktop platform the shell asks for.</summary>
-    internal static IDesktopPlatform CreateDesktopPlatform(string executableDirectory) => new MacOsDesktopPlatform(executableDirectory);
+    internal static IDesktopPlatform CreateDesktopPlatform(string executableDirectory) => OperatingSystem.IsLinux()
+        ? new LinuxDesktopPlatform(executableDirectory)
+        : new MacOsDesktopPlatform(executableDirectory);
 
     /// <summary>Installs this platform's backend behind every seam the plugin and agent crossings declare.</summary>
     public static void InstallProcessBackends()
