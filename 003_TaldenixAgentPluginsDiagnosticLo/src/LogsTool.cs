@@ -222,7 +222,7 @@ internal sealed class LogsTool : IAgentToolHandler
 
         builder.Data["text"] = report.Text;
         builder.AddLine(report.Text);
-        builder.AddEvidence(new ToolEvidence(EvidenceKind.File, path));
+        builder.AddEvidence(new ToolEvidence(EvidenceKind.CrashReport, path, true));
         // A cursor means the report text continues. The result is marked truncated and
         // continuation-required, with the cursor passed back as is.
         var continuation = report.Cursor;
@@ -230,7 +230,7 @@ internal sealed class LogsTool : IAgentToolHandler
         {
             builder.Continuation = continuation;
             builder.Truncated = true;
-            builder.IncompleteReason = IncompleteReason.ContinuationRequired;
+            builder.IncompleteReason = IncompleteReason.PageBudget;
             builder.Diagnostic = ToolErrors.OutputLimit();
         }
 
@@ -300,7 +300,7 @@ internal sealed class LogsTool : IAgentToolHandler
             foreach (var report in crashes.Reports)
             {
                 builder.AddLine(Text(report, IsCandidate(runs, report.Path)));
-                builder.AddEvidence(new ToolEvidence(EvidenceKind.File, report.Path));
+                builder.AddEvidence(new ToolEvidence(EvidenceKind.CrashReport, report.Path, true));
             }
 
             if (crashes.Omitted > 0)
@@ -337,7 +337,7 @@ internal sealed class LogsTool : IAgentToolHandler
         // "a.log:1" and "a.log:2" give a single "a.log" entry.
         foreach (var file in logs.Events.Select(found => FileOf(found.Id)).Distinct(StringComparer.Ordinal))
         {
-            builder.AddEvidence(new ToolEvidence(EvidenceKind.LogEntry, file));
+            builder.AddEvidence(new ToolEvidence(EvidenceKind.LogFile, file, true));
         }
 
         foreach (var found in logs.Events)
@@ -354,8 +354,8 @@ internal sealed class LogsTool : IAgentToolHandler
         // incomplete.
         if (logs.Skipped.Count > 0)
         {
-            builder.Status = ToolStatus.Incomplete;
-            builder.IncompleteReason = IncompleteReason.PartialResults;
+            builder.Status = ToolStatus.Partial;
+            builder.IncompleteReason = IncompleteReason.SkippedItems;
         }
 
         // A continuation overrides any earlier incomplete reason. More data pending takes
@@ -365,7 +365,7 @@ internal sealed class LogsTool : IAgentToolHandler
         {
             builder.Continuation = continuation;
             builder.Truncated = true;
-            builder.IncompleteReason = IncompleteReason.ContinuationRequired;
+            builder.IncompleteReason = IncompleteReason.PageBudget;
             builder.Diagnostic = ToolErrors.OutputLimit();
         }
 

@@ -41,5 +41,5 @@ internal static class LogsToolDefinitions
             ["since"] = ToolSchemas.Time(),
             ["until"] = ToolSchemas.Time(),
             ["searchText"] = ToolSchemas.Text(),
-        })));
+        })), null, ToolEffect.Read, false);
 }
