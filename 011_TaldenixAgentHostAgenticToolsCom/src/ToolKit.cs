@@ -30,13 +30,13 @@ public sealed record ToolClause(string Format, IReadOnlyList<string> Tools)
 public static class ToolSchemas
 {
     /// <summary>A tool's input: an object of these properties, no others.</summary>
-    public static JsonElement Input(JsonObject properties, IReadOnlyList<string>? required = null) =>
-        JsonSerializer.SerializeToElement(Shape(properties, required ?? []));
+    public static JsonElement Input(JsonObject properties, params IReadOnlyList<string> required) =>
+        JsonSerializer.SerializeToElement(Shape(properties, required));
 
-    public static JsonObject Shape(JsonObject properties, IReadOnlyList<string>? required = null)
+    public static JsonObject Shape(JsonObject properties, params IReadOnlyList<string> required)
     {
         var shape = new JsonObject { ["type"] = "object", ["properties"] = properties, ["additionalProperties"] = false };
-        if (required is { Count: > 0 }) shape["required"] = Values(required);
+        if (required.Count > 0) shape["required"] = Values(required);
         return shape;
     }
 

@@ -33,8 +33,9 @@ internal static class WorktreeToolDefinitions
 				["path"] = ToolSchemas.Text(),
 			},
 			"action"),
+		OutputSchema: null,
 		Effect: ToolEffect.FilesystemModifying,
-		LowersExtensionPolicy: true);
+		RequiresSequentialExecution: true);
 
 	public static AgentToolDefinition WorktreeDefinition { get; } = new(
 		WorktreeToolDefinitions.Worktree,
@@ -56,8 +57,9 @@ internal static class WorktreeToolDefinitions
 				["path"] = ToolSchemas.Text(),
 			},
 			"action"),
+		OutputSchema: null,
 		Effect: ToolEffect.FilesystemModifying,
-		LowersExtensionPolicy: true);
+		RequiresSequentialExecution: true);
 }
 
 /// <summary>
@@ -162,7 +164,7 @@ internal sealed class WorktreeTool(
 				target,
 				ToolErrors.Unsupported("a background worker already runs in its own worktree") with
 				{
-					Status = ToolStatus.Denied,
+					Status = ToolStatus.Refused,
 				});
 		}
 
@@ -184,7 +186,7 @@ internal sealed class WorktreeTool(
 		{
 			// A path must lie inside this session's directories.
 			if ((await CanonicalPath.ResolveCheckedAsync(context, "path", path, ToolEffect.Net, cancellationToken).ConfigureAwait(false))
-				.Problem is { } containmentProblem)
+				.Diagnostic is { } containmentProblem)
 			{
 				return this.Refuse(context, target, containmentProblem);
 			}

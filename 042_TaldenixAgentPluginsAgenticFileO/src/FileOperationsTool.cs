@@ -127,14 +127,14 @@ private static async Task<(string outcome, ToolDiagnostic? problem)> ApplyAsync(
 }
 
 /// <summary>
-/// Any outcome other than Succeeded or ConflictExists is reported as the source being missing. A
+/// Any outcome other than Done or DestinationExists is reported as the source being missing. A
 /// conflict names the destination when there is one.
 /// </summary>
 private static (string outcome, ToolDiagnostic? problem) Done(FileOperationOutcome outcome, Operation operation) =>
     outcome switch
     {
-        FileOperationOutcome.Succeeded => ("succeeded", null),
-        FileOperationOutcome.ConflictExists => Stop(ToolErrors.Exists(operation.Second ?? operation.First)),
+        FileOperationOutcome.Done => ("succeeded", null),
+        FileOperationOutcome.DestinationExists => Stop(ToolErrors.Exists(operation.Second ?? operation.First)),
         _ => Stop(ToolErrors.Missing(operation.First))
     };
 

@@ -47,13 +47,15 @@ internal sealed class ShellTool(global::Taldenix.Agent.Host.AgenticTools.Common.
     };
 
     return new AgentToolDefinition(
-      id: ToolId,
-      description: description,
-      inputSchemaJson: JsonNodes.ToElement(schema),
-      effect: ToolEffect.AskOnce,
-      readOnly: true,
-      primaryInput: new PrimaryInputDeclaration(PrimaryInputKind.Raw, "/command"))
+      ToolId,
+      description,
+      JsonNodes.ToElement(schema),
+      null,
+      ToolEffect.AskOnce,
+      false,
+      new PrimaryInputDeclaration(PrimaryInputKind.Raw, "/command"))
     {
+      ReadOnlyCompatible = true,
       OutputKeep = ToolOutputKeep.New,
       RequiresProcess = true,
     };
@@ -202,15 +204,15 @@ internal sealed class ShellTool(global::Taldenix.Agent.Host.AgenticTools.Common.
       // its own 127 could never be mistaken for.
       if (run.Exit.ExitCode is not int code)
       {
-        result.Status = ToolStatus.NotRun;
+        result.Status = ToolStatus.Failed;
         message = "The command sandbox returned no exit code" +
           (run.Exit.Diagnostic is { Length: > 0 } d ? ": " + d.TrimEnd('.') : string.Empty) + ".";
       }
       else if (code != 0)
       {
-        // A non-zero exit also reports NotRun, with the code kept in Data and named in the
+        // A non-zero exit also reports Failed, with the code kept in Data and named in the
         // message.
-        result.Status = ToolStatus.NotRun;
+        result.Status = ToolStatus.Failed;
         message = FormattableString.Invariant($"Exit code {code}.");
       }
     }

@@ -31,7 +31,7 @@ internal static class ResourcesToolDefinitions
             },
             ["cursor"] = ToolSchemas.Text(),
             ["maxBytes"] = PageRequest.SchemaProperties()["maxBytes"].DeepClone(),
-        }));
+        }), null, ToolEffect.Read, false);
 }
 /// <summary>The diagnostic_resources keys: a conversation's background processes, workers and
 /// runtime resources, each serialised, rendered and parsed by the key that names it.</summary>

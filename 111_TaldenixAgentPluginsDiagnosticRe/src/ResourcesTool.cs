@@ -222,13 +222,13 @@ internal sealed class ResourcesTool(DiagnosticsServices services) : IAgentToolHa
             builder.Diagnostic = ToolErrors.Unsupported(diagnostic ?? "this resource has no readable output");
         else if (lastStatus == BackgroundOutputStatus.Unavailable)
             builder.Diagnostic = ToolErrors.IoFailure(id,
-                diagnostic ?? "the host cannot read its output now") with { Status = ToolStatus.Incomplete };
+                diagnostic ?? "the host cannot read its output now") with { Status = ToolStatus.Partial };
         else if (truncated)
         {
             // A hard limit withheld a chunk; the continuation reads it next.
             builder.Continuation = nextCursor;
             builder.Truncated = true;
-            builder.IncompleteReason = IncompleteReason.Limit;
+            builder.IncompleteReason = IncompleteReason.PageBudget;
             builder.Diagnostic = ToolErrors.OutputLimit();
         }
         return builder.Build();
