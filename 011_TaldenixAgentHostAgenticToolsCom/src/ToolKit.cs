@@ -194,7 +194,7 @@ public sealed class ToolResultBuilder(ToolImplementation implementation, IReadOn
 /// <summary>Conversions between JSON nodes and elements, and their one-line text.</summary>
 public static class JsonNodes
 {
-    public static JsonElement ToElement(JsonNode? node) => JsonSerializer.SerializeToElement(node);
+    public static JsonElement ToElement(this JsonNode? node) => JsonSerializer.SerializeToElement(node);
 
     /// <summary>The element as JSON text without indentation.</summary>
     public static string Compact(JsonElement element) => JsonSerializer.Serialize(element);

@@ -420,7 +420,7 @@ public interface IHostDiagnostics
     /// <summary>
     /// Diagnostics limited to the named plugins.
     /// </summary>
-    Task<PluginDiagnosticSnapshot> ReadPluginsAsync( IReadOnlyList<string> pluginIds,
+    Task<PluginDiagnosticSnapshot> ReadPluginsAsync( IReadOnlyList<string>? pluginIds = null,
         CancellationToken cancellationToken = default );
 
     /// <summary>One log page the caller may see; absent session fails instead of scanning every log; timestamps are UTC strings.</summary>

@@ -71,7 +71,7 @@ internal sealed class WorkspaceTool(DiagnosticsServices services) : IAgentToolHa
             return services.Refuse(context, target, ToolErrors.Missing(workspace));
         }
 
-        if (location.Entry.Kind != FileEntryKind.Folder)
+        if (location.Entry.Kind != FileEntryKind.Directory)
         {
             return services.Refuse(context, target, ToolErrors.InvalidInput("workspace", "names a file, not a folder"));
         }
