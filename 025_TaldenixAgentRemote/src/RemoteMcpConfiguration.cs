@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Taldenix.OAuthBroker.Client.Serialization;
 
 namespace Taldenix.Agent.Remote;
 

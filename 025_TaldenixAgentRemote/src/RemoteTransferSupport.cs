@@ -4,13 +4,13 @@ namespace Taldenix.Agent.Remote;
 /// Opens a linked text read; the TransferId ties the reply and any later chunk or cancel messages
 /// to this one request.
 /// </summary>
-[RemoteRecord(RemoteMessageNames.LinkedTextRead)]
+[RemoteRecord(RemoteMessageTypes.FileLinkedText)]
 public sealed record RemoteLinkedTextRead(
     Guid SessionId,
     string Path,
     Guid TransferId);
 
-[RemoteRecord(RemoteMessageNames.LinkedText)]
+[RemoteRecord(RemoteMessageTypes.FileLinkedText)]
 public sealed record RemoteLinkedText(string? Text);
 
 /// <summary>
@@ -31,5 +31,5 @@ public sealed record RemoteTransferData(
 [RemoteRecord("transferRead")]
 public sealed record RemoteTransferRead(Guid TransferId, int Index);
 
-[RemoteRecord(RemoteMessageNames.TransferCancel)]
+[RemoteRecord(RemoteMessageTypes.TransferCancel)]
 public sealed record RemoteTransferCancel(Guid TransferId);
