@@ -185,7 +185,7 @@ public sealed class RelayClient : IAsyncDisposable
     {
         if (stopping.IsCancellationRequested) return;
         var current = socket;
-        if (current is { State: WebSocketState.Open })
+        if (current is { State: WebSocketState.Open or WebSocketState.CloseReceived })
         {
             try { await current.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false); }
             catch (WebSocketException) { }
