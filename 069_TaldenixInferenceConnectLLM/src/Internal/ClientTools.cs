@@ -141,7 +141,7 @@ internal static class ClientTools
     /// Input schemas are cloned for the same document lifetime reason as the provider options.
     /// </summary>
     private static ReadOnlyCollection<LlmAgentClientToolDefinition> Snapshot(IReadOnlyList<LlmAgentClientToolDefinition> tools)
-        => Array.AsReadOnly(tools.Select(tool => tool switch
+        => Array.AsReadOnly(tools.Select<LlmAgentClientToolDefinition, LlmAgentClientToolDefinition>(tool => tool switch
         {
             LlmAgentToolDefinition function => function with { InputSchema = function.InputSchema.Clone() },
             LlmAgentShellTool shell => shell with { Tool = shell.Tool with { Skills = shell.Tool.Skills } },
@@ -153,29 +153,29 @@ internal static class ClientTools
         var value = request with { StopSequences = Array.AsReadOnly(request.StopSequences.ToArray()) };
         // Clone detaches each JsonElement from its source document, so the copy stays readable
         // after the caller disposes or reuses that document.
-        value.ProviderOptions = new ReadOnlyDictionary<string, JsonElement>(request.ProviderOptions
-            .ToDictionary(option => option.Key, option => option.Value.Clone(), StringComparer.Ordinal));
-        value.StructuredOutput = request.StructuredOutput is null
+        value = value with { ProviderOptions = new ReadOnlyDictionary<string, JsonElement>(request.ProviderOptions
+            .ToDictionary(option => option.Key, option => option.Value.Clone(), StringComparer.Ordinal)) };
+        value = value with { StructuredOutput = request.StructuredOutput is null
             ? null
-            : request.StructuredOutput with { Schema = request.StructuredOutput.Schema.Clone() };
-        value.Tools = Array.AsReadOnly(request.Tools.Select(tool => tool switch
+            : request.StructuredOutput with { Schema = request.StructuredOutput.Schema.Clone() } };
+        value = value with { Tools = Array.AsReadOnly(request.Tools.Select<LlmClientToolDefinition, LlmClientToolDefinition>(tool => tool switch
         {
             LlmToolDefinition function => function with { InputSchema = function.InputSchema.Clone() },
             LlmShellTool shell => shell with { Skills = shell.Skills },
             _ => throw new NotSupportedException("Unknown client tool definition.")
-        }).ToArray());
-        value.Messages = Array.AsReadOnly(request.Messages.Select(message => message with
+        }).ToArray()) };
+        value = value with { Messages = Array.AsReadOnly(request.Messages.Select(message => message with
         {
             Attachments = Array.AsReadOnly(message.Attachments.Select(LlmAttachments.Copy).ToArray()),
             OmittedAttachments = Array.AsReadOnly(message.OmittedAttachments.ToArray()),
             ToolCalls = Array.AsReadOnly(message.ToolCalls.Select(Snapshot).ToArray()),
-            ToolResults = Array.AsReadOnly(message.ToolResults.Select(result => result switch
+            ToolResults = Array.AsReadOnly(message.ToolResults.Select<LlmClientToolResult, LlmClientToolResult>(result => result switch
             {
                 LlmToolResult function => function with { Output = ManagedAgentContext.CopyOutput(function.Output) },
                 LlmShellCallResult shell => Snapshot(shell),
                 _ => throw new NotSupportedException("Unknown client tool result.")
             }).ToArray())
-        }).ToArray());
+        }).ToArray()) };
         return value;
     }
 

@@ -38,9 +38,9 @@ internal static class EmbeddingRequestData
         return connection with
         {
             ProviderOptions = CopyOptions(connection.ProviderOptions),
-            AdditionalHeaders = new(new Dictionary<string, string>(connection.AdditionalHeaders, StringComparer.OrdinalIgnoreCase)),
+            AdditionalHeaders = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(new Dictionary<string, string>(connection.AdditionalHeaders, StringComparer.OrdinalIgnoreCase)),
             CapabilityOverrides = CopyOverrides(connection.CapabilityOverrides),
-            ModelCapabilityOverrides = new(connection.ModelCapabilityOverrides.ToDictionary(pair => pair.Key, pair => CopyOverrides(pair.Value), StringComparer.Ordinal))
+            ModelCapabilityOverrides = new System.Collections.ObjectModel.ReadOnlyDictionary<string, LlmCapabilityOverrides>(connection.ModelCapabilityOverrides.ToDictionary(pair => pair.Key, pair => CopyOverrides(pair.Value), StringComparer.Ordinal))
         };
     }
     /// <summary>

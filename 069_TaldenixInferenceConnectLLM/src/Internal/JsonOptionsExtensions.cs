@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 
-namespace Taldenix.Inference.Connect.LLM.Internal;
+namespace Taldenix.Inference.Connect.LLM;
 
 internal static class JsonOptionsExtensions
 {

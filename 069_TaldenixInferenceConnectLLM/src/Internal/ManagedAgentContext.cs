@@ -330,7 +330,7 @@ internal static class ManagedAgentContext
         {
             Attachments = attachments(message.Attachments, null),
             ToolCalls = Array.AsReadOnly(message.ToolCalls.Select(ClientTools.Snapshot).ToArray()),
-            ToolResults = Array.AsReadOnly(message.ToolResults.Select(result => result switch
+            ToolResults = Array.AsReadOnly(message.ToolResults.Select<LlmClientToolResult, LlmClientToolResult>(result => result switch
             {
                 LlmToolResult function => function with
                 {

@@ -38,11 +38,11 @@ static class ManagedAgentPolicy
             MaxConcurrentTools = options.MaxConcurrentTools > 0 ? options.MaxConcurrentTools : 4
         };
 
-        normalized.ContextPolicy = policy with
+        normalized = normalized with { ContextPolicy = policy with
         {
             MaxContextTokens = effectiveLimit,
             ReservedOutputTokens = policy.ReservedOutputTokens is > 0 ? policy.ReservedOutputTokens : null
-        };
+        } };
         return normalized;
     }
 
@@ -72,7 +72,7 @@ static class ManagedAgentPolicy
             return estimate;
         // Non-reported estimates get a fixed EstimateMargin of padding; checked arithmetic throws
         // OverflowException instead of wrapping when Tokens is near long.MaxValue.
-        estimate.Tokens = checked(estimate.Tokens + EstimateMargin);
+        estimate = estimate with { Tokens = checked(estimate.Tokens + EstimateMargin) };
         return estimate;
     }
 

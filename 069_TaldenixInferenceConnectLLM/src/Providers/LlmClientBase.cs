@@ -222,7 +222,7 @@ internal abstract class LlmClientBase : ILlmClient, ILlmResourcePreparationClien
         JsonException? innerException = null, IEnumerable<string>? extraSecrets = null) =>
          new(message, Transport, response.StatusCode,
             requestId: ProviderHttp.ReadRequestId(response, credential, extraSecrets),
-            rawResponse: SecretRedactor.Sanitize(rawBody, credential, extraSecrets ?? []),
+            sanitizedResponseBody: SecretRedactor.Sanitize(rawBody, credential, extraSecrets ?? []),
             innerException: innerException == null
                 ? null : SecretRedactor.Sanitize(innerException));
 

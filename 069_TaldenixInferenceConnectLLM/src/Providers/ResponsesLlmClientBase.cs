@@ -571,12 +571,12 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
             {
                 throw new LlmProviderException(
                     $"The model stopped responding after {(int)idle!.Value.After.TotalSeconds}s.",
-                    Transport, response.StatusCode, idle.Value.ProviderCode, isTransient: false);
+                    Transport, response.StatusCode, idle.Value.ProviderCode) { ShouldRetry = false };
             }
             catch (IOException exception) when (!cancellationToken.IsCancellationRequested)
             {
                 throw new LlmProviderException("The model response stream was interrupted.",
-                    Transport, response.StatusCode, exception: exception, isTransient: true);
+                    Transport, response.StatusCode, innerException: exception, isResponseStreamInterrupted: true) { ShouldRetry = true };
             }
 
             if (!moved)
@@ -788,7 +788,7 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
         if (!completionReturned)
         {
             throw new LlmProviderException("The model response stream was interrupted.",
-                Transport, response.StatusCode, isTransient: true);
+                Transport, response.StatusCode, isResponseStreamInterrupted: true) { ShouldRetry = true };
         }
     }
 
@@ -1342,12 +1342,12 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
 
         if (LlmJson.GetObject(usageRoot, "input_tokens_details") is { } inputDetails)
         {
-            usage.CachedInputTokens = LlmJson.GetInt(inputDetails, "cached_tokens");
+            usage = usage with { CachedInputTokens = LlmJson.GetInt(inputDetails, "cached_tokens") };
         }
 
         if (LlmJson.GetObject(usageRoot, "output_tokens_details") is { } outputDetails)
         {
-            usage.ReasoningOutputTokens = LlmJson.GetInt(outputDetails, "reasoning_tokens");
+            usage = usage with { ReasoningOutputTokens = LlmJson.GetInt(outputDetails, "reasoning_tokens") };
         }
 
         return usage;
@@ -1365,9 +1365,9 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
             message,
             Transport,
             response.StatusCode, code, ProviderHttp.ReadRequestId(response, credential, extraSecrets),
-            isContextOverflow: IsContextOverflow(root),
-            isTransient: !IsContextOverflow(root) && RetriesStreamError(root), diagnosticPayload: sanitized)
+            isContextOverflow: IsContextOverflow(root), sanitizedResponseBody: sanitized)
         {
+            ShouldRetry = !IsContextOverflow(root) && RetriesStreamError(root),
             Usage = ReadUsage(root)
         };
     }

@@ -1,0 +1,19 @@
+using Taldenix.Inference.Common;
+
+namespace Taldenix.Inference.Connect.LLM.Internal;
+
+internal static class LlmCapabilityOverrideLookup
+{
+    /// <summary>
+    /// The provider defaults narrowed by the connection's overrides, then by the overrides for
+    /// this model; usage deltas stay unsupported when the client cannot stream them.
+    /// </summary>
+    internal static LlmProviderCapabilities Apply(
+        LlmProviderCapabilities defaults, LlmConnection connection, string? modelId, bool offersUsageDeltas)
+    {
+        var capabilities = defaults.Apply(connection.CapabilityOverrides);
+        if (modelId is not null && connection.ModelCapabilityOverrides.TryGetValue(modelId, out var model))
+            capabilities = capabilities.Apply(model);
+        return offersUsageDeltas ? capabilities : capabilities with { SupportsUsageDeltas = InferenceSupport.Unsupported };
+    }
+}
