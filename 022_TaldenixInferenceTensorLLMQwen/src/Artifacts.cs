@@ -27,7 +27,7 @@ internal sealed class QwenImageFiles : IDisposable
         // marker. Anything else, including empty data, is rejected before any file is written.
         var extension = bytes.StartsWith(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }) ? ".png"
             : bytes.StartsWith(new byte[] { 0xFF, 0xD8, 0xFF }) ? ".jpg"
-            : throw new InferenceException(InferenceFailureCode.BadArtifact, "Qwen reads PNG and JPEG images only.");
+            : throw new InferenceException(InferenceFailureCode.ModelCorrupt, "Qwen reads PNG and JPEG images only.");
         // Files are named by the SHA-256 of their bytes, so the same image attached twice maps to
         // one path and is written once.
         var path = Path.Combine(_directory, Convert.ToHexStringLower(SHA256.HashData(bytes)) + extension);

@@ -60,7 +60,7 @@ internal sealed class QwenBackendProbe(GgmlRuntimeOwner? runtimeOwner = null) : 
         var state = available switch {
             true => TensorBackendAvailabilityState.Available,
             false => TensorBackendAvailabilityState.Unavailable,
-            _ => TensorBackendAvailabilityState.Indeterminate,
+            _ => TensorBackendAvailabilityState.Unknown,
         };
         // Available only means the prerequisites exist; the model may still fail to allocate.
         var reason = available == true

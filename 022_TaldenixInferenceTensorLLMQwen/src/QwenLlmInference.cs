@@ -87,7 +87,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
 
     LlmCapabilities CapabilitiesFor(string? modelId) => new()
     {
-        OutputLimitEnforcement = LlmOutputLimitEnforcement.Exact,
+        OutputLimitEnforcement = LlmOutputLimitEnforcement.EngineEnforced,
         SupportsStreaming = InferenceSupport.Supported,
         SupportsModelListing = InferenceSupport.Supported,
         SupportsJsonSchema = InferenceSupport.Supported,
@@ -155,7 +155,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
         ThrowIfDisposed();
         ThrowIfReleaseRequired();
         ArgumentNullException.ThrowIfNull(request);
-        if (!Enum.IsDefined(request.UnboundContinuationState))
+        if (request.UnboundContinuationState is { } unbound && !Enum.IsDefined(unbound))
             throw new InferenceException(InferenceFailureCode.InvalidRequest, "Unknown continuation policy.");
         // Continuation state is accepted only when the caller allows it to be dropped; the dropped
         // count is reported as OmittedContinuationStateCount.
@@ -236,7 +236,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
                         // Usage numbers come only from the Done update; without one the run counts
                         // as a contract break rather than a normal end.
                         if (promptTokens is null)
-                            throw new InferenceException(InferenceFailureCode.ProviderContractChanged,
+                            throw new InferenceException(InferenceFailureCode.ProtocolFailure,
                                 "The Qwen runtime ended without a terminal update.");
                         // Flushes whatever the parser still holds once the runtime ends.
                         part = parser.Add(string.Empty, true);
@@ -354,10 +354,10 @@ public sealed class QwenLlmInference : ITensorLlmInference
         if (structuredFormat is not null)
         {
             var validation = StructuredOutputValidator.NormalizeOutput(structured, structuredFormat);
-            structuredValidation = new(LlmStructuredOutputEnforcement.Strict,
+            structuredValidation = new(LlmStructuredOutputEnforcement.ProviderJsonSchema,
                 true, validation.IsValid, validation.Errors);
             if (!validation.IsValid)
-                throw new InferenceException(InferenceFailureCode.ProviderContractChanged,
+                throw new InferenceException(InferenceFailureCode.ProtocolFailure,
                     "Qwen output did not satisfy the requested schema: " + string.Join("; ", validation.Errors));
             structured = validation.NormalizedContent;
         }
@@ -914,7 +914,7 @@ public sealed class QwenLlmInference : ITensorLlmInference
                 "Qwen accepts image attachments only.");
         if (request.Messages.Any(message => message.ToolResults.Any(result =>
                 result is LlmToolResult toolResult && toolResult.Output.Parts.Any(static part =>
-                    part is LlmToolOutputSessionResource))))
+                    part is LlmToolOutputResource { Data: not null }))))
             throw new InferenceException(InferenceFailureCode.InvalidRequest,
                 "Qwen accepts text messages only.");
         if (request.ReasoningLevel is { } level && !ReasoningLevels.Contains(level))

@@ -15,6 +15,13 @@ internal static partial class QwenModelCompatibility
     internal static readonly IReadOnlySet<string> Architectures = new HashSet<string>(["qwen35", "qwen35moe", "qwen3next", "qwen4exp"], StringComparer.Ordinal);
     internal static readonly string[] CompanionRoles = ["vision-projector", "mtp-draft"];
 
+    /// <summary>The backends a pack with these artifact roles can run on; every role of a Qwen pack runs on both CUDA backends.</summary>
+    internal static IReadOnlySet<TensorBackendKind> BackendsFor(IEnumerable<string> roles)
+    {
+        ArgumentNullException.ThrowIfNull(roles);
+        return TensorLlmModels.Backends;
+    }
+
     /// <summary>
     /// Checks the pack definition alone, before any GGUF file is read.
     /// </summary>

@@ -14,12 +14,12 @@ public static class QwenSetup
     /// must be embedded in this assembly.
     /// </summary>
     public static InferenceSetupDefinition Definition { get; } = new(
-        new InferenceImplementationDescriptor("taldenix.tensor.qwen", "Taldenix Tensor Qwen", InferenceImplementationKind.Backend, InferenceTask.Text),
+        new InferenceImplementationDescriptor("taldenix.tensor.qwen", "Taldenix Tensor Qwen", InferenceImplementationKind.Tensor, [InferenceTask.TextGeneration]),
         "In-process Qwen text inference with explicitly installed weights and a host-owned resident model.",
         0, true, InferenceSupport.Supported, InferenceSupport.Supported)
     {
         Icon = SetupIcons.FromResource(typeof(QwenSetup).Assembly, "Icons/qwen.svg"),
-        Group = SetupProviderGroup.EmbeddedComponent,
+        Group = SetupProviderGroup.ThisComputer,
     };
 
     /// <summary>

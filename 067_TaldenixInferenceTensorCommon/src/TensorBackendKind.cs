@@ -35,4 +35,6 @@ public enum TensorBackendKind
     SYCL = Sycl,
     MLX = Mlx,
     CPU = Cpu,
+    CudaUnified,
+    Native = Auto,
 }

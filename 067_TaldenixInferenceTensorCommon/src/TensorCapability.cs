@@ -14,4 +14,7 @@ public enum TensorCapability
     MediaDecoding,
     SpeechToText,
     SpeechToTranslatedText,
+    LanguageGeneration = Llm,
+    TextInference = Llm,
+    Text = Llm,
 }

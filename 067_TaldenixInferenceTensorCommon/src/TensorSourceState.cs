@@ -21,4 +21,6 @@ public enum TensorSourceState
     Malformed,
     Acceptable,
     Trusted,
+    IncompatibleSelection,
+    Ready = Available,
 }
