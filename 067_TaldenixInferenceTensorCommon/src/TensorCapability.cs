@@ -17,4 +17,6 @@ public enum TensorCapability
     LanguageGeneration = Llm,
     TextInference = Llm,
     Text = Llm,
+    ImageGeneration = Image,
+    TextToImage = Image,
 }

@@ -15,4 +15,6 @@ public enum TensorCompatibilityState
     CandidateOnly,
     Rejected,
     Unavailable,
+    IncompatibleVariant,
+    IncompatibleBackend,
 }

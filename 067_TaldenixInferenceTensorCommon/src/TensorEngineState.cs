@@ -19,4 +19,6 @@ public enum TensorEngineState
     Running,
     Idle,
     Disposed,
+    NoModelLoaded,
+    ShuttingDown,
 }

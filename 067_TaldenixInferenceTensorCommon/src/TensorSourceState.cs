@@ -23,4 +23,5 @@ public enum TensorSourceState
     Trusted,
     IncompatibleSelection,
     Ready = Available,
+    IncompatiblePack,
 }

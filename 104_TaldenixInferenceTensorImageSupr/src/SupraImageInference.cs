@@ -81,7 +81,7 @@ public sealed class SupraImageInference : ITensorImageInference
         ArgumentNullException.ThrowIfNull(request);
         ValidateRequest(request);
         progress?.Report(new(ImageGenerationStage.Queued));
-        TensorModelLifetime.ExecutionLease modelUse = await _lifetime.EnterExecutionAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+        TensorModelLifetime.ExecutionLease modelUse = await _lifetime.EnterExecutionAsync(false, cancellationToken).ConfigureAwait(false);
         try
         {
             await ValidateModelIdAsync(request.ModelId, cancellationToken).ConfigureAwait(false);
@@ -111,7 +111,7 @@ public sealed class SupraImageInference : ITensorImageInference
                     // 7, 8 and 9. Without a seed the base is 0, so repeated unseeded requests give
                     // the same images.
                     long seed = baseSeed + imageIndex;
-                    progress?.Report(new(ImageGenerationStage.Preparing));
+                    progress?.Report(new(ImageGenerationStage.EncodingPrompt));
                     // The loop index is copied for the progress callback, which runs on the worker
                     // thread.
                     int offset = imageIndex;
@@ -124,7 +124,7 @@ public sealed class SupraImageInference : ITensorImageInference
                         // reports 60 of 200.
                         byte[] pixels = model.Generate(request.Prompt, seed, steps, guidance, (value, maximum) =>
                             progress?.Report(new(ImageGenerationStage.Generating, offset * maximum + value, request.Count * maximum)),
-                            () => progress?.Report(new(ImageGenerationStage.Finishing)), executionToken);
+                            () => progress?.Report(new(ImageGenerationStage.Decoding)), executionToken);
                         // The model returns packed RGB, so the buffer holds 256 × 256 × 3 = 196608
                         // bytes.
                         return MediaCodecs.Image.EncodePng(pixels, 256, 256, 3);
@@ -139,7 +139,7 @@ public sealed class SupraImageInference : ITensorImageInference
             }
             catch (Exception exception) when (exception is not OperationCanceledException and not InferenceException)
             {
-                throw new InferenceException(InferenceFailureCode.RuntimeFailure,
+                throw new InferenceException(InferenceFailureCode.ExecutionFailed,
                     "Supra2-IMG failed while generating an image.", exception);
             }
             progress?.Report(new(ImageGenerationStage.Completed));
@@ -284,7 +284,7 @@ public sealed class SupraImageInference : ITensorImageInference
             // BackendUnavailable otherwise.
             if (exception is InferenceException) throw;
             throw new InferenceException(exception is OutOfMemoryException
-                ? InferenceFailureCode.ResourceLimitExceeded
+                ? InferenceFailureCode.CapacityExhausted
                 : exception is InvalidDataException ? InferenceFailureCode.ModelCorrupt : InferenceFailureCode.BackendUnavailable,
                 $"TensorSharp could not load Supra2-IMG on backend '{backend}'.", exception);
         }
@@ -301,7 +301,7 @@ public sealed class SupraImageInference : ITensorImageInference
                 await ReleaseModelAsync(token).ConfigureAwait(false);
                 return new TensorEngineStatus(null, null, TensorEngineState.Unloaded, DateTimeOffset.UtcNow);
             }, cancellationToken,
-            bypassCaller: true);
+            terminal: true);
     }
     /// <inheritdoc />
     public Task StopAsync(CancellationToken cancellationToken = default)
@@ -321,7 +321,7 @@ public sealed class SupraImageInference : ITensorImageInference
                 if (_ownsCoordinator) _coordinator.Dispose();
                 _lifetime.Dispose();
                 return new TensorEngineStatus(null, null, TensorEngineState.Stopped, DateTimeOffset.UtcNow);
-            }, cancellationToken, bypassCaller: true, stopping: true);
+            }, cancellationToken, terminal: true, finishStop: true);
     }
 
     /// <summary>Releases the model after load and generation operations complete.</summary>

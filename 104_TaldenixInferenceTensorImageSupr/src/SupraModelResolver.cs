@@ -140,9 +140,9 @@ public sealed class SupraModelResolver : TensorModelResolver
 public static class SupraSetup
 {
     public static InferenceSetupDefinition Definition { get; } = new(
-        Descriptor: new InferenceImplementationDescriptor("taldenix.tensor.supra2-img", "Taldenix Tensor Supra2-IMG",
-            InferenceImplementationKind.ModelAdapter, [InferenceTask.ImageGeneration]),
-        Summary: "In-process Supra2 image generation using a complete DiT, text encoder, tokenizer and VAE pack.");
+        Implementation: new InferenceImplementationDescriptor("taldenix.tensor.supra2-img", "Taldenix Tensor Supra2-IMG",
+            InferenceImplementationKind.Tensor, [InferenceTask.ImageGeneration]),
+        Description: "In-process Supra2 image generation using a complete DiT, text encoder, tokenizer and VAE pack.");
 
     public static TensorSettingsManager CreateSettingsManager(
         ISetupCommitTarget<TensorSetupChanges> target,
