@@ -14,4 +14,9 @@ public enum TensorCapability
     MediaDecoding,
     SpeechToText,
     SpeechToTranslatedText,
+    LanguageGeneration = Llm,
+    TextInference = Llm,
+    Text = Llm,
+    ImageGeneration = Image,
+    TextToImage = Image,
 }
