@@ -9,4 +9,8 @@ public enum TensorCompatibilityState
     /// Unverified means compatibility could not be confirmed either way.
     /// </summary>
     Unverified,
+    Compatible,
+    Incompatible,
+    MetadataUnavailable,
+    CandidateOnly,
 }

@@ -13,4 +13,9 @@ public enum TensorEngineState
     Stopping,
     Stopped,
     Failed,
+    Absent,
+    Downloaded,
+    Ready,
+    Running,
+    Idle,
 }

@@ -18,4 +18,7 @@ public enum TensorSourceState
     TransientFailure,
     Unverified,
     InvalidRequest,
+    Malformed,
+    Acceptable,
+    Trusted,
 }

@@ -38,19 +38,14 @@ public enum LlmReasoningLevel
     Maximum,
 }
 
-public enum LlmToolChoiceMode
-{
-    Auto,
-    None,
-    Required,
-    Specific,
-}
 
 public enum LlmUnboundContinuationState
 {
     /// <summary>
-    /// Reject and Omit choose what happens to continuation state that has no binding.
+    /// Reject and Omit choose what happens to continuation state that has no binding; Preserve
+    /// passes it through unchanged.
     /// </summary>
     Reject,
     Omit,
+    Preserve,
 }
