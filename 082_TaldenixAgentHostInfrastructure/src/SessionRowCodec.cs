@@ -58,7 +58,7 @@ public static class SessionRowCodec
             (request.WaitForReply && request.Kind != ConversationMessageKind.Question) ||
             (request.Kind == ConversationMessageKind.Reply) != request.ReplyTo.HasValue)
         {
-            return new ConversationMessageResult(ConversationCommandStatus.Refused, null,
+            return new ConversationMessageResult(ConversationCommandStatus.Invalid, null,
                 "Supply text and valid message, reply and wait fields.");
         }
 
@@ -122,7 +122,7 @@ public static class SessionRowCodec
         ConversationMessageRow previous, string captured, string pluginId) =>
         previous.Request == captured && previous.CreatorPluginId == pluginId
             ? new ConversationMessageResult(ConversationCommandStatus.Accepted, MessageSnapshot(previous), null)
-            : new ConversationMessageResult(ConversationCommandStatus.Refused, null,
+            : new ConversationMessageResult(ConversationCommandStatus.Invalid, null,
                 "This invocation already accepted a different message.");
 
     public static ConversationMessageResult? ValidateQuestionReply(
@@ -130,16 +130,16 @@ public static class SessionRowCodec
         ConversationCommandSource source,
         ConversationMessageRequest request) =>
         question is null || question.Kind != ConversationMessageKind.Question
-            ? new ConversationMessageResult(ConversationCommandStatus.Refused, null,
+            ? new ConversationMessageResult(ConversationCommandStatus.Invalid, null,
                 "ReplyTo must identify a recorded question.")
             : question.RecipientId != source.Owner.Id
-            ? new ConversationMessageResult(ConversationCommandStatus.Unauthorized, null,
+            ? new ConversationMessageResult(ConversationCommandStatus.Forbidden, null,
                 "Only the question's recipient can reply.")
             : request.Recipient != new ConversationOwner(question.SenderId)
-            ? new ConversationMessageResult(ConversationCommandStatus.Refused, null,
+            ? new ConversationMessageResult(ConversationCommandStatus.Invalid, null,
                 "The reply recipient must be the question's recorded sender.")
             : question.QuestionState != ConversationQuestionState.Open
-            ? new ConversationMessageResult(ConversationCommandStatus.Conflicted,
+            ? new ConversationMessageResult(ConversationCommandStatus.Closed,
                 MessageSnapshot(question), "The question is already closed.")
             : null;
 
@@ -148,11 +148,11 @@ public static class SessionRowCodec
         ConversationCommandSource source, long expectedRevision)
     {
         if (question is null || question.Kind != ConversationMessageKind.Question)
-            return new ConversationMessageResult(ConversationCommandStatus.Refused, null, "The question does not exist.");
+            return new ConversationMessageResult(ConversationCommandStatus.Invalid, null, "The question does not exist.");
         // Cancellation needs the same sender and the same plugin that created the question.
         if (question.SenderId != source.Owner.Id || question.CreatorPluginId != pluginId)
         {
-            return new ConversationMessageResult(ConversationCommandStatus.Unauthorized, null,
+            return new ConversationMessageResult(ConversationCommandStatus.Forbidden, null,
                 "Only the question's sender can cancel it.");
         }
 
@@ -161,7 +161,7 @@ public static class SessionRowCodec
         if (question.QuestionState != ConversationQuestionState.Open)
         {
             return new ConversationMessageResult(question.QuestionState == ConversationQuestionState.Cancelled
-                    ? ConversationCommandStatus.Accepted : ConversationCommandStatus.Conflicted,
+                    ? ConversationCommandStatus.Accepted : ConversationCommandStatus.Closed,
                 MessageSnapshot(question), null);
         }
 
@@ -272,7 +272,7 @@ public static class SessionRowCodec
             throw new SessionStoreConcurrencyException("The run already has a different terminal input outcome.");
         return attempt with
         {
-            Acceptance = attempt.Acceptance is InputAcceptance.Unknown ? InputAcceptance.Refused : attempt.Acceptance,
+            Acceptance = attempt.Acceptance is InputAcceptance.Unknown ? InputAcceptance.Rejected : attempt.Acceptance,
             Outcome = outcome,
             ConsumptionConfirmed = attempt.ConsumptionConfirmed || confirmed && attempt.Acceptance is InputAcceptance.Accepted,
         };
@@ -383,7 +383,7 @@ public static class SessionRowCodec
         };
 
     public static bool ReturnsWhenUnsent(InputOriginKind kind) =>
-        kind is InputOriginKind.WakeUp or InputOriginKind.WorkerTransition;
+        kind is InputOriginKind.Application or InputOriginKind.Worker;
 
     public static string? WriteProvenance(PromptProvenance? provenance) =>
         provenance is null ? null : JsonSerializer.Serialize(provenance);
@@ -520,10 +520,10 @@ public static class SessionRowCodec
                 nameof(creation));
         }
 
-        // A worktree is written to, so a read-only file mode or a command policy without a sandbox
-        // level cannot create one.
+        // A worktree is written to, so a read-only file mode or a read-only command sandbox cannot
+        // create one.
         if (creation.Files.Mode == PermissionMode.None ||
-            creation.Policy.SandboxLevel == CommandSandboxLevel.None)
+            creation.Policy.SandboxLevel == CommandSandboxLevel.ReadOnly)
         {
             throw new ArgumentException(
                 "Read-only policy cannot provision a worktree.", nameof(creation));
@@ -1017,7 +1017,7 @@ public static class SessionRowCodec
                 ReadStrings(row.CreatedWorkspaces, $"session {row.Id} workspace claims"),
             WorkspaceBlocked = row.WorkspaceBlocked,
             WorkspaceError = row.WorkspaceError,
-            Worker = row.Kind == ConversationKind.Background
+            Worker = row.Kind == ConversationKind.Worker
                 ? ReadWorkerDetails(row) : null,
         };
 
@@ -1309,7 +1309,7 @@ public static class SessionRowCodec
     public static HumanQuestionResult ReadHumanRetry(HumanQuestionRow row, string pluginId)
         => row.PluginId == pluginId
             ? new HumanQuestionResult(ConversationCommandStatus.Accepted, ReadHumanQuestion(row), null)
-            : new HumanQuestionResult(ConversationCommandStatus.Unauthorized, null, HumanQuestionFeatureDenied);
+            : new HumanQuestionResult(ConversationCommandStatus.Forbidden, null, HumanQuestionFeatureDenied);
 
     public static bool CanEscalateQuestion(
         ConversationMessageRow? question, SessionRow? worker, Guid sessionId,
@@ -1321,8 +1321,8 @@ public static class SessionRowCodec
             {
                 Kind: ConversationMessageKind.Question,
                 QuestionState: ConversationQuestionState.Open,
-                RecipientKind: ConversationKind.ProjectControl or ConversationKind.Conversation,
-                SenderKind: ConversationKind.Background,
+                RecipientKind: ConversationKind.Project or ConversationKind.Session,
+                SenderKind: ConversationKind.Worker,
             } &&
             question.RecipientId == sessionId &&
             !(question.Deadline is { } deadline && deadline <= now.UtcTicks) &&
@@ -1359,7 +1359,7 @@ public static class SessionRowCodec
         // A return becomes backlog on the run that owns the question. Without
         // this, a run that ends while it is queued is resurrected by the next
         // one and answers a conversation nobody asked.
-        if (input.Kind is InputOriginKind.ToolReturn or InputOriginKind.ConversationMessage
+        if (input.Kind is InputOriginKind.ToolReturn or InputOriginKind.Communication
             && Decode<InputOrigin>(input.Origin).TargetRunId != runId)
         {
             DiscardEndedToolReturn(input);
@@ -1415,7 +1415,7 @@ public static class SessionRowCodec
 
                 attempts[index] = attempt with
                 {
-                    Acceptance = InputAcceptance.Refused,
+                    Acceptance = InputAcceptance.Rejected,
                     Outcome = outcome,
                 };
             }
@@ -1423,7 +1423,7 @@ public static class SessionRowCodec
         }
 
         // No row remains ambiguously serving a finished run.
-        if (input.Kind is InputOriginKind.ToolReturn or InputOriginKind.ConversationMessage
+        if (input.Kind is InputOriginKind.ToolReturn or InputOriginKind.Communication
             && queued is { State: PromptState.Pending }
             && Decode<InputOrigin>(input.Origin).TargetRunId == runId)
         {
@@ -1547,7 +1547,7 @@ public static class SessionRowCodec
             throw new SessionStoreConcurrencyException("The session status changed before the write committed.");
         // The stop owner is kept only for a project control session being stopped; any other
         // transition clears it.
-        var ownerId = row.Kind is ConversationKind.ProjectControl &&
+        var ownerId = row.Kind is ConversationKind.Project &&
                       lifecycle.Status is SessionStatus.Stopped
             ? lifecycle.ProjectStopOwnerId
             : null;
@@ -1702,7 +1702,7 @@ public static class SessionRowCodec
                 return (receipt!, false);
             // A native turn has one final total and only its output role
             // arrives after cancellation.
-            if (operation.Native && usage is null && receipt!.State is UsageReceiptState.Input)
+            if (operation.Native && usage is null && receipt!.State is UsageReceiptState.Final)
                 return (receipt, false);
         }
 
@@ -1719,9 +1719,9 @@ public static class SessionRowCodec
         receipt.CachedInputTokens = usage?.CachedInputTokens;
         receipt.CacheWriteInputTokens = usage?.CacheWriteInputTokens;
         receipt.ReasoningOutputTokens = usage?.ReasoningOutputTokens;
-        // A null usage marks the receipt Output, meaning the request ended with no reported
-        // numbers; any reported usage marks it Input.
-        receipt.State = usage is null ? UsageReceiptState.Output : UsageReceiptState.Input;
+        // A null usage marks the receipt Unknown, meaning the request ended with no reported
+        // numbers; any reported usage marks it Final.
+        receipt.State = usage is null ? UsageReceiptState.Unknown : UsageReceiptState.Final;
         receipt.UpdatedTicks = now.UtcTicks;
         if (marks)
         {
@@ -1745,17 +1745,16 @@ public static class SessionRowCodec
             return;
         foreach (var row in receipts.Where(row => row.State is UsageReceiptState.Unknown))
         {
-            row.State = UsageReceiptState.Output;
+            row.State = UsageReceiptState.Unknown;
             row.UpdatedTicks = now.UtcTicks;
         }
 
-        // Completeness requires no conflict, no failed write and every receipt in the Input state;
-        // a single Output receipt, including an Unknown one just turned into Output above, makes
-        // the operation incomplete.
+        // Completeness requires no conflict, no failed write and every receipt in the Final state;
+        // a single Unknown receipt makes the operation incomplete.
         operation.Complete =
             !operation.Conflict &&
             !settlement.WriteFailed &&
-            receipts.All(row => row.State is UsageReceiptState.Input);
+            receipts.All(row => row.State is UsageReceiptState.Final);
         if (operation.Native)
         {
             // A native operation also needs the summed receipt totals to equal the run totals
@@ -1832,7 +1831,7 @@ public static class SessionRowCodec
         (!native || receipt.CachedInputTokens == usage?.CachedInputTokens &&
             receipt.CacheWriteInputTokens == usage?.CacheWriteInputTokens &&
             receipt.ReasoningOutputTokens == usage?.ReasoningOutputTokens &&
-            receipt.State == (usage is null ? UsageReceiptState.Output : UsageReceiptState.Input));
+            receipt.State == (usage is null ? UsageReceiptState.Unknown : UsageReceiptState.Final));
 
     // A partial view never claims a complete subtotal.
     private static long? Breakdown(

@@ -1,0 +1,90 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Serilog;
+using Taldenix.Agent.Host.Infrastructure;
+using Xunit;
+
+namespace Taldenix.Tests.SessionStore;
+
+public sealed class SessionSchemaTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("session-schema-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(folder, recursive: true);
+    }
+
+    private sealed class Contexts(string path) : IDbContextFactory<AgentDbContext>
+    {
+        public AgentDbContext CreateDbContext() =>
+            new(new DbContextOptionsBuilder<AgentDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options);
+    }
+
+    // Tables, columns (name, type, not null, key), foreign keys and indexes, compared by content.
+    private static SortedSet<string> Shape(string path)
+    {
+        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
+        connection.Open();
+        List<string> Read(string sql)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            var rows = new List<string>();
+            while (reader.Read())
+                rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? "" : reader.GetValue(i).ToString())));
+            return rows;
+        }
+        var shape = new SortedSet<string>(StringComparer.Ordinal);
+        foreach (var table in Read("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' AND name NOT LIKE '__EF%'"))
+        {
+            foreach (var column in Read($"SELECT name, upper(type), \"notnull\", pk FROM pragma_table_info('{table}')")) shape.Add($"{table} column {column}");
+            foreach (var key in Read($"SELECT \"table\", \"from\", \"to\", on_delete FROM pragma_foreign_key_list('{table}')")) shape.Add($"{table} fk {key}");
+            foreach (var index in Read($"SELECT name, \"unique\" FROM pragma_index_list('{table}') WHERE origin = 'c'")) shape.Add($"{table} index {index}");
+        }
+        return shape;
+    }
+
+    [Fact]
+    public async Task NewStoreIsMigratedToTheModelsSchema()
+    {
+        var migrated = Path.Combine(folder, "agent-ds.sqlite3");
+        var contexts = new Contexts(migrated);
+        await new SessionSchema(contexts, new LoggerConfiguration().CreateLogger()).UpgradeAsync(CancellationToken.None);
+
+        await using (var context = contexts.CreateDbContext())
+        {
+            Assert.Empty(await context.Database.GetPendingMigrationsAsync());
+            Assert.False(context.Database.HasPendingModelChanges());
+        }
+        var created = Path.Combine(folder, "created.sqlite3");
+        await using (var context = new Contexts(created).CreateDbContext())
+            await context.Database.EnsureCreatedAsync();
+        Assert.Equal(Shape(created), Shape(migrated));
+    }
+
+    [Fact]
+    public async Task OlderStoreLeftLockedByACrashIsUpgraded()
+    {
+        var path = Path.Combine(folder, "agent-ds.sqlite3");
+        var contexts = new Contexts(path);
+        await using (var context = contexts.CreateDbContext())
+        {
+            await context.GetService<IMigrator>().MigrateAsync("20261002185007_ParentLinkedHistory");
+            // An upgrade that crashed leaves its lock row behind.
+            await context.Database.ExecuteSqlRawAsync("""CREATE TABLE IF NOT EXISTS "__EFMigrationsLock" ("Id" INTEGER NOT NULL PRIMARY KEY, "Timestamp" TEXT NOT NULL)""");
+            await context.Database.ExecuteSqlRawAsync("""INSERT INTO "__EFMigrationsLock" ("Id", "Timestamp") VALUES (1, '2026-10-02')""");
+        }
+
+        await new SessionSchema(contexts, new LoggerConfiguration().CreateLogger()).UpgradeAsync(CancellationToken.None);
+
+        await using var upgraded = contexts.CreateDbContext();
+        var (applied, all) = await SessionSchema.ReadAsync(upgraded, CancellationToken.None);
+        Assert.Equal(all, applied);
+        Assert.Equal(0, await upgraded.Database.SqlQueryRaw<int>("""SELECT COUNT(*) AS "Value" FROM "__EFMigrationsLock" """).SingleAsync());
+    }
+}
