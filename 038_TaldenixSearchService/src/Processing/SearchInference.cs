@@ -1,3 +1,4 @@
+using Taldenix.Search.Contracts;
 using Taldenix.Inference.Tensor.Common;
 using Taldenix.Inference.Tensor.Embedding;
 using Taldenix.Inference.Tensor.Embedding.Gemma;
