@@ -246,5 +246,5 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
     }
 
     // A file that does not decode as text is refused as an unsupported format the model can recover from (D3124-014).
-    private static ToolDiagnostic UnsupportedFormat(string target) => ToolErrors.UnsupportedFormat(target) with { Status = ToolStatus.Recoverable };
+    private static ToolDiagnostic UnsupportedFormat(string target) => ToolErrors.UnsupportedFormat(target) with { Status = ToolStatus.Refused };
 }

@@ -36,8 +36,10 @@ internal static class ReadToolDefinitions
                     ["limit"] = Integer(minimum: 1, maximum: 10000),
                 },
                 required: ["path"]),
-            effect: ToolEffect.ReadOnly,
-            defaultInput: PathInput)
+            null,
+            ToolEffect.ReadOnly,
+            false,
+            PathInput)
     {
         // Partial keep applies to read results, so the sha256 an edit names must come from the
         // read itself.
@@ -70,7 +72,9 @@ internal static class ReadToolDefinitions
                     },
                 }),
                 required: ["items"]),
-            effect: ToolEffect.ReadOnly)
+            null,
+            ToolEffect.ReadOnly,
+            false)
     {
         OutputKeep = ToolOutputKeep.Partial,
     };
