@@ -60,7 +60,7 @@ internal static class EditBatch
         // conditional on ExpectedHash.
         var batch = await scope.WriteConditionalBatchAsync(
             plans.Select(plan => new ConditionalFileWrite(
-                plan.Path!, plan.ExpectedHash, plan.Content!, plan.CreateParents)).ToList(),
+                plan.Path!, plan.ExpectedHash, plan.Content!, plan.CreateParents, null)).ToList(),
             cancellationToken).ConfigureAwait(false);
         // Results are matched to plans by index, relying on the batch returning items in request
         // order.
@@ -101,10 +101,10 @@ internal static class EditBatch
 
     private static ToolDiagnostic Refusal(PlannedEdit plan, ConditionalWriteItem item) => item.Refusal switch
     {
-        ConditionalWriteRefusal.InvalidTarget => ToolErrors.InvalidInput(plan.Field, "is not a regular file"),
-        ConditionalWriteRefusal.MissingParent => ToolErrors.InvalidInput(plan.Field, "is in a folder that does not exist; set createParents to create it"),
-        ConditionalWriteRefusal.DuplicateTarget => ToolErrors.InvalidInput(plan.Field, "names the same file as another item"),
-        ConditionalWriteRefusal.TooLarge => ToolErrors.TooLarge(plan.Target, "16 MiB extension request"),
+        ConditionalWriteRefusal.NotRegularFile => ToolErrors.InvalidInput(plan.Field, "is not a regular file"),
+        ConditionalWriteRefusal.ParentMissing => ToolErrors.InvalidInput(plan.Field, "is in a folder that does not exist; set createParents to create it"),
+        ConditionalWriteRefusal.DuplicatePath => ToolErrors.InvalidInput(plan.Field, "names the same file as another item"),
+        ConditionalWriteRefusal.RequestTooLarge => ToolErrors.TooLarge(plan.Target, "16 MiB extension request"),
         _ => ToolErrors.Denied(plan.Target),
     };
 }

@@ -1,0 +1,43 @@
+using Taldenix.Agent.Host.AgenticTools.Common;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Sdk;
+
+namespace Taldenix.Agent.Plugins.AgenticEdit;
+
+/// <summary>The plugin entry: publishes this part's tools as the "workflow" source's default set.</summary>
+public sealed class AgenticEditPlugin : AgentPlugin
+{
+	private readonly List<IPluginRegistration> registrations = [];
+	private CursorStore? cursors;
+
+	public override async ValueTask OnLoad(CancellationToken cancellationToken)
+	{
+		ToolImplementation implementation = new(Context.Plugin.Id, Context.GenerationId);
+		cursors = new(CursorStoreLimits.Default, TimeProvider.System);
+		FilesServices services = new(implementation, cursors, TimeProvider.System);
+		registrations.Add(await WorkflowHelp.RegisterAsync(Context.Tools, "Edit", typeof(AgenticEditPlugin).Assembly, cancellationToken).ConfigureAwait(false));
+		IPluginToolSourceRegistration source = await Context.Tools.RegisterSourceAsync("workflow", cancellationToken).ConfigureAwait(false);
+		// Added before PublishAsync, so Stop still disposes the source if publishing throws.
+		registrations.Add(source);
+		await source.PublishAsync(
+			new("default", new(ToolSourceScopeKind.Host), ToolSourceState.Available,
+			[
+				new(EditToolDefinitions.EditDefinition, new EditTool(services)),
+				new(EditToolDefinitions.FilesEditDefinition, new FilesEditTool(services))
+			])
+			{
+				DisplayName = "Edit",
+				ControlKey = Context.Plugin.Id
+			},
+			cancellationToken).ConfigureAwait(false);
+	}
+
+	public override async ValueTask Stop(CancellationToken cancellationToken)
+	{
+		foreach (IPluginRegistration registration in registrations)
+			await registration.DisposeAsync().ConfigureAwait(false);
+		registrations.Clear();
+		cursors?.Dispose();
+		cursors = null;
+	}
+}
