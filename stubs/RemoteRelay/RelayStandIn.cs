@@ -48,7 +48,7 @@ public sealed class RelayStandIn : IAsyncDisposable
             var free = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             try { return new RelayStandIn(free); }
-            catch (HttpListenerException) when (attempt < 5) { }
+            catch (Exception error) when (error is HttpListenerException or System.Net.Sockets.SocketException && attempt < 20) { }
         }
     }
 
