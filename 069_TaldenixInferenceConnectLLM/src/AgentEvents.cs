@@ -178,7 +178,7 @@ internal static class AgentObservationData
     private static LlmAgentPresentedContentBlock
     Block(LlmAgentPresentedContentBlock value) => (value switch
     { LlmAgentPresentedText text =>
-    text with { },
+    (LlmAgentPresentedContentBlock)(text with { }),
       LlmAgentPresentedImage image => image with
       { Data = image.Data },
       LlmAgentPresentedAudio audio => audio with

@@ -48,6 +48,12 @@ public abstract record LlmAgentEvent(string ThreadId, string TurnId)
     public virtual string ThreadId { get; init; } = ThreadId;
 
     public virtual string TurnId { get; init; } = TurnId;
+
+    /// <summary>For thread events that belong to no turn.</summary>
+    protected LlmAgentEvent(string ThreadId) : this(ThreadId, string.Empty) { }
+
+    /// <summary>For events whose derived record supplies ThreadId and TurnId itself.</summary>
+    protected LlmAgentEvent() : this(string.Empty, string.Empty) { }
 }
 
 public sealed record LlmAgentTurnStartedEvent(

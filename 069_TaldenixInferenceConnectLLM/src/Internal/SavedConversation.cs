@@ -199,7 +199,7 @@ internal sealed class SavedConversation
           cancellationToken).ConfigureAwait(false);
       // Partial is true when nothing is pending, meaning the figure is the bare report with no
       // local part added.
-      estimate = new ContextEstimate(reported + Correct(modelId, delta), Reported: true, Partial: pending.Length == 0);
+      estimate = new ContextEstimate(reported + Correct(modelId, delta), IncludesProviderReport: true, EntirelyReported: pending.Length == 0);
     }
     else
     {
@@ -221,7 +221,7 @@ internal sealed class SavedConversation
         }
       }
 
-      estimate = new ContextEstimate(Correct(modelId, full), Reported: false, Partial: false);
+      estimate = new ContextEstimate(Correct(modelId, full), IncludesProviderReport: false, EntirelyReported: false);
     }
 
     var model = _model(modelId);
