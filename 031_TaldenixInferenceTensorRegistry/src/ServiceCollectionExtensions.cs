@@ -15,17 +15,17 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddTensorEngines(
         this IServiceCollection services,
-        TensorRuntimePlan? ggmlRuntimePlan = null)
+        TensorRuntimePlan? runtime = null)
     {
         ArgumentNullException.ThrowIfNull(services);
-        if (ggmlRuntimePlan is not null)
+        if (runtime is not null)
         {
             // Rebuilds the plan from its parts so that the instance stored and compared below is
             // one this method created.
             var normalizedPlan = new TensorRuntimePlan(
-                ggmlRuntimePlan.Build,
-                ggmlRuntimePlan.TargetRid,
-                ggmlRuntimePlan.Candidates);
+                runtime.Build,
+                runtime.TargetRid,
+                runtime.Candidates);
             // A plan already in the collection must match the new one; the last registration wins
             // at resolve time, so only the last one is checked.
             if (services.LastOrDefault(descriptor =>
@@ -35,7 +35,7 @@ public static class ServiceCollectionExtensions
             {
                 throw new ArgumentException(
                     "The registry already declares a different runtime plan.",
-                    nameof(ggmlRuntimePlan));
+                    nameof(runtime));
             }
             GgmlRuntimeOwner.ValidateGenerationPlan(normalizedPlan);
             // An owner instance registered by the caller carries its own plan, which must agree
@@ -47,7 +47,7 @@ public static class ServiceCollectionExtensions
             {
                 throw new ArgumentException(
                     "The caller-supplied runtime owner has a different plan.",
-                    nameof(ggmlRuntimePlan));
+                    nameof(runtime));
             }
             // TryAdd keeps any plan registered earlier; the checks above make sure that one
             // matches.
