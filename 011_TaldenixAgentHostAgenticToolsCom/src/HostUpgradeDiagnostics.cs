@@ -35,15 +35,15 @@ public static class HostUpgradeKinds
     /// </summary>
     public static HostUpgradeKind For(HostUpgradeErrorKind kind) => kind switch
     {
-        HostUpgradeErrorKind.InvalidInput => Kind(kind, "invalid-input", ToolStatus.Refused, "Fix the named field and call again."),
-        HostUpgradeErrorKind.Denied => Kind(kind, "denied", ToolStatus.Refused, "Ask the user to run it from a session with that permission."),
-        HostUpgradeErrorKind.Pending => Kind(kind, "upgrade-pending", ToolStatus.Refused, "Wait for the pending upgrade or core replacement to finish."),
-        HostUpgradeErrorKind.NotApproved => Kind(kind, "upgrade-not-approved", ToolStatus.Refused, "None; the user declined. Run the action again to ask again."),
-        HostUpgradeErrorKind.WrongOwner => Kind(kind, "upgrade-wrong-owner", ToolStatus.Refused, "Run the host-install action from a top-level session."),
-        HostUpgradeErrorKind.InvalidCandidate => Kind(kind, "invalid-host-candidate", ToolStatus.Failed, "Rebuild the candidate and check its version, build and signature."),
-        HostUpgradeErrorKind.DrainUnconfirmed => Kind(kind, "host-drain-unconfirmed", ToolStatus.Failed, "None; the current host keeps running. Retry after active work ends."),
+        HostUpgradeErrorKind.InvalidRequest => Kind(kind, "invalid-input", ToolStatus.Refused, "Fix the named field and call again."),
+        HostUpgradeErrorKind.Forbidden => Kind(kind, "denied", ToolStatus.Refused, "Ask the user to run it from a session with that permission."),
+        HostUpgradeErrorKind.UpgradePending => Kind(kind, "upgrade-pending", ToolStatus.Refused, "Wait for the pending upgrade or core replacement to finish."),
+        HostUpgradeErrorKind.UpgradeNotApproved => Kind(kind, "upgrade-not-approved", ToolStatus.Refused, "None; the user declined. Run the action again to ask again."),
+        HostUpgradeErrorKind.UpgradeWrongOwner => Kind(kind, "upgrade-wrong-owner", ToolStatus.Refused, "Run the host-install action from a top-level session."),
+        HostUpgradeErrorKind.InvalidHostCandidate => Kind(kind, "invalid-host-candidate", ToolStatus.Failed, "Rebuild the candidate and check its version, build and signature."),
+        HostUpgradeErrorKind.HostDrainUnconfirmed => Kind(kind, "host-drain-unconfirmed", ToolStatus.Failed, "None; the current host keeps running. Retry after active work ends."),
         HostUpgradeErrorKind.UpgradeFailed => Kind(kind, "upgrade-failed", ToolStatus.Failed, "Report the recorded phase to the user before retrying."),
-        HostUpgradeErrorKind.NotInstalled => Kind(kind, "host-not-installed", ToolStatus.Refused, "Run the action from the installed app."),
+        HostUpgradeErrorKind.HostNotInstalled => Kind(kind, "host-not-installed", ToolStatus.Refused, "Run the action from the installed app."),
         HostUpgradeErrorKind.StateUnavailable => Kind(kind, "state-unavailable", ToolStatus.Unavailable, "Report it to the user; host upgrades stay blocked until the host verifies its state."),
         HostUpgradeErrorKind.PlatformUnavailable => Kind(kind, "platform-unavailable", ToolStatus.Unavailable, "None; this needs macOS arm64."),
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "The kind is not a host upgrade error."),

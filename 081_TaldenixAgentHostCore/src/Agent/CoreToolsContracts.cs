@@ -107,7 +107,7 @@ public sealed class HostProcessPath(
 
     private void Apply(ProcessPathResult result)
     {
-        if (result.Source is not ProcessPathSource.Success || string.IsNullOrEmpty(result.Path))
+        if (result.Source is not ProcessPathSource.LoginShell || string.IsNullOrEmpty(result.Path))
         {
             // The unsupported platform outcome is routine and is not logged here.
             if (result.FailureReason != "unsupported platform")

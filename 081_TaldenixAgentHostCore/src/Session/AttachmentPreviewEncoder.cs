@@ -22,21 +22,6 @@ public enum AttachmentPreviewStatus
 }
 
 /// <summary>
-/// Whether an attachment is an image or a document.
-/// </summary>
-public enum AttachmentKind
-{
-    /// <summary>
-    /// The attachment is an image.
-    /// </summary>
-    Image,
-    /// <summary>
-    /// The attachment is a document.
-    /// </summary>
-    Document,
-}
-
-/// <summary>
 /// Content class of an attachment.
 /// </summary>
 public enum AttachmentClassification

@@ -1,0 +1,43 @@
+using Taldenix.Agent.Host.Core.Permissions;
+using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Platform;
+using Xunit;
+
+namespace Taldenix.Tests.HostCore;
+
+public sealed class PermissionTests
+{
+    [Fact]
+    public void RulesAndModesDecideAllowAskOrBlock()
+    {
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        string workspace = Directory.CreateTempSubdirectory("taldenix-perm-").FullName;
+        try
+        {
+            string inside = Path.Combine(workspace, "a.txt");
+            string outside = Path.Combine(Path.GetTempPath(), "elsewhere-" + Guid.NewGuid().ToString("N"), "b.txt");
+            IReadOnlyList<DenyRule> rules = [new DenyRule(ToolEffect.Process, "rm -rf *"), new DenyRule(null, "*.secret")];
+            PrimaryInput Text(string value) => new(PrimaryInputKind.Text, value);
+            PrimaryInput File(string value) => new(PrimaryInputKind.File, value);
+            PermissionAction Decide(PermissionMode mode, ToolEffect effect, PrimaryInput primary) =>
+                PermissionEvaluator.Decide(rules, mode, effect, primary, [workspace]).Action;
+
+            Assert.Equal(PermissionAction.Block, Decide(PermissionMode.FullAccess, ToolEffect.Process, Text("rm -rf /home")));
+            Assert.Equal(PermissionAction.Allow, Decide(PermissionMode.FullAccess, ToolEffect.Process, Text("ls -la")));
+            Assert.Equal(PermissionAction.Block, Decide(PermissionMode.FullAccess, ToolEffect.Read, File(Path.Combine(workspace, "KEY.SECRET"))));
+
+            Assert.Equal(PermissionAction.Allow, Decide(PermissionMode.WorkspaceWrite, ToolEffect.Write, File(inside)));
+            Assert.Equal(PermissionAction.Ask, Decide(PermissionMode.WorkspaceWrite, ToolEffect.Write, File(outside)));
+            Assert.Equal(PermissionAction.Ask, Decide(PermissionMode.WorkspaceWrite, ToolEffect.Write, new PrimaryInput(PrimaryInputKind.Command, "echo hi > x")));
+            Assert.Equal(PermissionAction.Allow, Decide(PermissionMode.FullAccess, ToolEffect.Write, File(outside)));
+
+            Assert.Equal(PermissionAction.Block, Decide(PermissionMode.ReadOnly, ToolEffect.Write, File(inside)));
+            Assert.Equal(PermissionAction.Allow, Decide(PermissionMode.ReadOnly, ToolEffect.Read, File(inside)));
+            Assert.Equal(PermissionAction.Block, PermissionEvaluator.Decide(rules, PermissionMode.FullAccess, ToolEffect.Read, File(outside), [workspace], readableRoots: [workspace]).Action);
+        }
+        finally
+        {
+            Directory.Delete(workspace, true);
+        }
+    }
+}
