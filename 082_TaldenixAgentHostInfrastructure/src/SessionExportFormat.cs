@@ -509,7 +509,7 @@ namespace Taldenix.Agent.Host.Infrastructure
                 E("kind", nameof(SessionRow.Kind), ConversationKinds),
                 E("status", nameof(SessionRow.Status), ["Stopped", "Starting", "Ready", "Working"]),
                 F("lifecycleRevision", nameof(SessionRow.LifecycleRevision), ExportFieldType.Int64),
-                new("projectStopOwnerId", nameof(SessionRow.ProjectStopOwnerId), ExportFieldType.Uuid, nullable: true,
+                new("projectStopOwnerId", nameof(SessionRow.ProjectStopOwnerId), ExportFieldType.Uuid, Nullable: true,
                     [], false, false, true),
                 F("currentContextId", nameof(SessionRow.CurrentContextId), ExportFieldType.Uuid, nullable: true),
                 F("contextSelectionRevision", nameof(SessionRow.ContextSelectionRevision), ExportFieldType.Int64),
