@@ -13,4 +13,8 @@ public enum TensorCompatibilityState
     Incompatible,
     MetadataUnavailable,
     CandidateOnly,
+    Rejected,
+    Unavailable,
+    IncompatibleVariant,
+    IncompatibleBackend,
 }
