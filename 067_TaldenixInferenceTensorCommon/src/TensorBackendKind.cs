@@ -28,4 +28,13 @@ public enum TensorBackendKind
     CudaNative = Cuda,
     CpuNative = GgmlCpu,
     Default = Auto,
+    Unspecified = Auto,
+    Sycl,
+    CUDA = Cuda,
+    HIP = Rocm,
+    SYCL = Sycl,
+    MLX = Mlx,
+    CPU = Cpu,
+    CudaUnified,
+    Native = Auto,
 }

@@ -18,4 +18,7 @@ public enum TensorEngineState
     Ready,
     Running,
     Idle,
+    Disposed,
+    NoModelLoaded,
+    ShuttingDown,
 }
