@@ -24,7 +24,7 @@ public sealed class BuildTargetsPlugin : AgentPlugin
         // The source is tracked before publishing, so Stop still disposes it if publishing throws.
         registrations.Add(source);
         await source.PublishAsync(new Sdk.ToolSourceSnapshot("default",
-            new Sdk.ToolSourceScope(Sdk.ToolSourceScopeKind.Default),
+            new Sdk.ToolSourceScope(Sdk.ToolSourceScopeKind.Host),
             Sdk.ToolSourceState.Available,
             [new(BuildTargetsToolDefinitions.TargetsDefinition,
                 new BuildTargetsTool(implementation, services))])

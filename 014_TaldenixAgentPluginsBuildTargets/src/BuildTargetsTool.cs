@@ -57,7 +57,7 @@ internal sealed class BuildTargetsTool(ToolImplementation implementation, BuildP
         {
             // ??= keeps any status or reason already set on the result.
             result.Status ??= ToolStatus.Partial;
-            result.IncompleteReason ??= IncompleteReason.SafetyLimit;
+            result.IncompleteReason ??= IncompleteReason.SkippedItems;
             // These figures are only message text; nothing here enforces them.
             result.AddLine($"Some project files were not read: the operation policy refused them, "
                 + $"they are larger than {ByteSize.Format(2L * 1024 * 1024)}, "

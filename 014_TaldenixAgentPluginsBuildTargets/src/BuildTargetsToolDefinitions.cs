@@ -19,15 +19,18 @@ namespace Taldenix.Agent.Plugins.BuildTargets
         /// parameters.
         /// </summary>
         public static AgentToolDefinition TargetsDefinition { get; } = new(
-            name: Targets,
-            description:
+            Id: Targets,
+            Description:
                 "List what a workspace can build, read from its files only: the build actions and build " +
                 "profiles of .agent-ds/project.json, its solutions and projects with their target " +
                 "frameworks, which projects are test projects and their test runner, and prerequisites: " +
                 "each build profile's launcher, dotnet on the host PATH and the SDK global.json requests. " +
                 "It runs no build, restore or script.",
-            inputSchema: ToolSchemas.Input(
-                ToolSchemas.Paged(new JsonObject { ["workspace"] = BuildWorkspaceInputs.WorkspaceSchema() })))
+            InputSchema: ToolSchemas.Input(
+                ToolSchemas.Paged(new JsonObject { ["workspace"] = BuildWorkspaceInputs.WorkspaceSchema() })),
+            OutputSchema: null,
+            Effect: ToolEffect.Read,
+            RequiresSequentialExecution: false)
         {
             // Large workspace trees can exceed one response, so the output is kept in pages; this
             // matches the paging parameters that ToolSchemas.Paged adds to the input schema.
