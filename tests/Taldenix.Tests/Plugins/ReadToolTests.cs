@@ -1,0 +1,74 @@
+using System.Text.Json;
+using Taldenix.Agent.Host.AgenticTools.Common;
+using Taldenix.Agent.Plugins.AgenticFiles;
+using Taldenix.Agent.Sdk;
+using Xunit;
+
+namespace Taldenix.Tests.Plugins;
+
+public sealed class ReadToolTests
+{
+    /// <summary>The files of one folder on disk, as a conversation's file scope shows them (only what read asks).</summary>
+    private sealed class DiskScope(string root) : IFileScope
+    {
+        public Task<FileScopeSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default) => Task.FromResult(new FileScopeSnapshot(root, default, []));
+        public Task<FileEntry> GetInfoAsync(string path, CancellationToken cancellationToken = default) => Task.FromResult(
+            File.Exists(path) ? new FileEntry(path, Path.GetFileName(path), FileEntryKind.File, new FileInfo(path).Length, null)
+            : Directory.Exists(path) ? new FileEntry(path, Path.GetFileName(path), FileEntryKind.Directory, null, null) : null!);
+        public Task<Stream> OpenReadAsync(string path, CancellationToken cancellationToken = default) => Task.FromResult<Stream>(File.OpenRead(path));
+        public Task<FileInspection> InspectAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<FileEntry>> ListAsync(string directory, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task WriteAsync(string path, Stream content, FileWriteOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task WriteAsync(string path, ReadOnlyMemory<byte> content, FileWriteOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task CreateDirectoryAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IFileWatch> WatchAsync(FileWatchRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<ConditionalWriteBatchResult> WriteConditionalBatchAsync(IReadOnlyList<ConditionalFileWrite> writes, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<FileOperationOutcome> MoveAsync(string source, string destination, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<FileOperationOutcome> CopyAsync(string source, string destination, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<FileOperationOutcome> MoveToTrashAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<FileOperationOutcome> SetModeAsync(string path, UnixFileMode mode, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+
+    private sealed class AllowAll : IToolOperationPolicy
+    {
+        public Task<OperationDecision> CheckAsync(ToolOperationIntent intent, CancellationToken cancellationToken = default) => Task.FromResult(new OperationDecision(true));
+    }
+
+    private static readonly ToolImplementation Files = new("taldenix.agentic.files", Guid.NewGuid());
+
+    private static async Task<JsonElement> ReadAsync(string root, bool batch, string input)
+    {
+        var context = new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Guid.NewGuid(), null,
+            new DiskScope(root), new ExecutionPolicy(PermissionMode.ReadOnly, CommandSandboxLevel.ReadOnly, false, []), null!, null!)
+        { OperationPolicy = new AllowAll() };
+        var services = new FilesServices(Files, new CursorStore(CursorStoreLimits.Default, TimeProvider.System), TimeProvider.System);
+        var result = await new ReadTool(services, new PdfLimit(null!), batch).ExecuteAsync(JsonElement.Parse(input), context, CancellationToken.None);
+        return result.StructuredContent!.Value;
+    }
+
+    [Fact]
+    public async Task ReadReturnsTheRequestedLinesWithTheFilesHash()
+    {
+        var root = Directory.CreateTempSubdirectory("read-").FullName;
+        await File.WriteAllTextAsync(Path.Combine(root, "notes.txt"), "one\ntwo\nthree\nfour\n");
+        var read = await ReadAsync(root, false, """{"path":"notes.txt","offset":2,"limit":2}""");
+        var text = read.GetRawText();
+        Assert.Equal("succeeded", read.GetProperty("status").GetString());
+        Assert.Contains("two", text);
+        Assert.Contains("three", text);
+        Assert.DoesNotContain("four", text);
+        Assert.Contains(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(root, "notes.txt")))), text);
+    }
+
+    [Fact]
+    public async Task FilesReadRefusesAFolderAndStillReadsTheOtherItems()
+    {
+        var root = Directory.CreateTempSubdirectory("read-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "src"));
+        await File.WriteAllTextAsync(Path.Combine(root, "a.txt"), "alpha\n");
+        var read = await ReadAsync(root, true, """{"items":[{"path":"src"},{"path":"a.txt"}]}""");
+        var items = read.GetProperty("items").EnumerateArray().Select(item => item.GetProperty("status").GetString()).ToArray();
+        Assert.Equal(["refused", "succeeded"], items);
+        Assert.Equal("partial", read.GetProperty("status").GetString());
+    }
+}
