@@ -649,12 +649,3 @@ internal sealed class RemoteSessionEditor
         message.IsVisible = text is not null;
     }
 }
-
-// What closing the editor hands back: whether the session was removed, and a worker whose
-// transcript was chosen.
-internal sealed class RemoteSessionOutcome(bool removed, RemoteWorker? transcript)
-{
-    public bool Removed { get; } = removed;
-
-    public RemoteWorker? Transcript { get; } = transcript;
-}
