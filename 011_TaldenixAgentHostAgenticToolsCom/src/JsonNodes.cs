@@ -12,5 +12,5 @@ public static class JsonNodes
     public static string Compact(JsonElement value) => JsonSerializer.Serialize(value, Plain);
 
     /// <summary>The node as a detached element (null JSON for a null node).</summary>
-    public static JsonElement ToElement(JsonNode? node) => JsonSerializer.SerializeToElement(node, Plain);
+    public static JsonElement ToElement(this JsonNode? node) => JsonSerializer.SerializeToElement(node, Plain);
 }

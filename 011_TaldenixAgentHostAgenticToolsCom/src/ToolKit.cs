@@ -190,12 +190,3 @@ public sealed class ToolResultBuilder(ToolImplementation implementation, IReadOn
 
     private static string Name<T>(T value) where T : struct, Enum => JsonNamingPolicy.CamelCase.ConvertName(value.ToString());
 }
-
-/// <summary>Conversions between JSON nodes and elements, and their one-line text.</summary>
-public static class JsonNodes
-{
-    public static JsonElement ToElement(this JsonNode? node) => JsonSerializer.SerializeToElement(node);
-
-    /// <summary>The element as JSON text without indentation.</summary>
-    public static string Compact(JsonElement element) => JsonSerializer.Serialize(element);
-}
