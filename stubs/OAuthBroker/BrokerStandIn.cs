@@ -43,8 +43,9 @@ public sealed class BrokerStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        listener.Stop();
-        listener.Close();
+        // Close alone: after Stop, Close looks the endpoint up again and may try to bind the port anew.
+        try { listener.Close(); }
+        catch (HttpListenerException) { }
         try { await serving.ConfigureAwait(false); }
         catch (HttpListenerException) { }
         catch (ObjectDisposedException) { }

@@ -184,8 +184,9 @@ public sealed class RelayStandIn : IAsyncDisposable
     {
         stopping.Cancel();
         foreach (var peer in peers.Values) await CloseAsync(peer.Socket, 1001, "relay stopping").ConfigureAwait(false);
-        listener.Stop();
-        listener.Close();
+        // Close alone: after Stop, Close looks the endpoint up again and may try to bind the port anew.
+        try { listener.Close(); }
+        catch (HttpListenerException) { }
         try { await serving.ConfigureAwait(false); }
         catch (ObjectDisposedException) { }
         stopping.Dispose();
