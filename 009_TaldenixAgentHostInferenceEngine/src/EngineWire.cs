@@ -68,7 +68,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != LlmKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests.");
 
         try
         {
@@ -107,7 +107,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != DecisionKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests as decisions.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests as decisions.");
 
         try
         {
@@ -166,7 +166,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != ImageKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests as image generation.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests as image generation.");
 
         try
         {
@@ -257,12 +257,12 @@ public static class EngineWire
         try
         {
             item = (LlmStreamEvent?)JsonSerializer.Deserialize(body, descriptor.Info)
-                   ?? throw new InferenceException(InferenceFailureCode.Serialization, $"The engine sent an empty '{eventKind}' event.");
+                   ?? throw new InferenceException(InferenceFailureCode.ProtocolFailure, $"The engine sent an empty '{eventKind}' event.");
         }
         catch (JsonException e)
         {
             throw new InferenceException(
-                InferenceFailureCode.Serialization, $"The engine sent a '{eventKind}' event the library cannot read.", e);
+                InferenceFailureCode.ProtocolFailure, $"The engine sent a '{eventKind}' event the library cannot read.", e);
         }
 
         return true;
@@ -344,7 +344,7 @@ public static class EngineWire
     {
         var (kind, body) = Open(request, "request");
         if (kind != EmbedKind)
-            throw new InferenceException(InferenceFailureCode.Unsupported, $"This engine does not run '{kind}' requests as embeddings.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"This engine does not run '{kind}' requests as embeddings.");
 
         try
         {
@@ -418,7 +418,7 @@ public static class EngineWire
         }
 
         throw new InferenceException(
-            InferenceFailureCode.Serialization,
+            InferenceFailureCode.ProtocolFailure,
             "The engine sent an embedding reply with neither a result nor an over-limit refusal.");
     }
 
@@ -489,12 +489,12 @@ public static class EngineWire
             // returned.
             return JsonSerializer.Deserialize(value, info)
                    ?? throw new InferenceException(
-                       InferenceFailureCode.Serialization, $"The engine sent an empty {what}.");
+                       InferenceFailureCode.ProtocolFailure, $"The engine sent an empty {what}.");
         }
         catch (JsonException e)
         {
             throw new InferenceException(
-                InferenceFailureCode.Serialization, $"The engine sent a {what} the library cannot read.", e);
+                InferenceFailureCode.ProtocolFailure, $"The engine sent a {what} the library cannot read.", e);
         }
     }
 
@@ -530,7 +530,7 @@ public static class EngineWire
             !envelope.TryGetProperty(member, out var body))
         {
             throw new InferenceException(
-                member == "request" ? InferenceFailureCode.InvalidRequest : InferenceFailureCode.Serialization,
+                member == "request" ? InferenceFailureCode.InvalidRequest : InferenceFailureCode.ProtocolFailure,
                 $"The engine {member} is not a kind and {member} envelope.");
         }
 

@@ -72,7 +72,7 @@ internal static class EmbeddingModelRuntime
 		if (result.Embeddings.Length != tokens.Length || result.Embeddings.Any(vector => vector.Length != model.Dimensions))
 		{
 			// A vector the encoder returned but the contract cannot use is a failure, not a result.
-			throw new InferenceException(InferenceFailureCode.Failed,
+			throw new InferenceException(InferenceFailureCode.ExecutionFailed,
 				"The embedding model returned vectors of the wrong number or size.");
 		}
 
@@ -92,7 +92,7 @@ internal static class EmbeddingModelRuntime
 		double length = Math.Sqrt(reduced.Sum(value => (double)value * value));
 		if (length == 0 || !double.IsFinite(length))
 		{
-			throw new InferenceException(InferenceFailureCode.Failed,
+			throw new InferenceException(InferenceFailureCode.ExecutionFailed,
 				"The embedding model returned a vector with no direction.");
 		}
 
@@ -116,7 +116,7 @@ internal static class EmbeddingModelRuntime
 		if (request.Inputs.Any(input => input is not TextEmbeddingInput))
 		{
 			// The text input is the only input this backend runs, and the request type is open.
-			throw new InferenceException(InferenceFailureCode.Unsupported,
+			throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
 				"This embedding model accepts text only.");
 		}
 
@@ -141,7 +141,7 @@ internal static class EmbeddingModelRuntime
 		int dimensions = request.Dimensions ?? model.Dimensions;
 		if (!architecture.SupportedDimensions.Contains(dimensions) || dimensions > model.Dimensions)
 		{
-			throw new InferenceException(InferenceFailureCode.Unsupported,
+			throw new InferenceException(InferenceFailureCode.UnsupportedFeature,
 				$"This model returns vectors of {string.Join(", ", architecture.SupportedDimensions)} dimensions, not {dimensions}.");
 		}
 

@@ -12,4 +12,11 @@ public enum TensorCapability
     Embedding,
     TextRecognition,
     MediaDecoding,
+    SpeechToText,
+    SpeechToTranslatedText,
+    LanguageGeneration = Llm,
+    TextInference = Llm,
+    Text = Llm,
+    ImageGeneration = Image,
+    TextToImage = Image,
 }

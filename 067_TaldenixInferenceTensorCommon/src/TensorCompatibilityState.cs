@@ -10,4 +10,11 @@ public enum TensorCompatibilityState
     /// </summary>
     Unverified,
     Compatible,
+    Incompatible,
+    MetadataUnavailable,
+    CandidateOnly,
+    Rejected,
+    Unavailable,
+    IncompatibleVariant,
+    IncompatibleBackend,
 }

@@ -16,4 +16,9 @@ public enum TensorEngineState
     Absent,
     Downloaded,
     Ready,
+    Running,
+    Idle,
+    Disposed,
+    NoModelLoaded,
+    ShuttingDown,
 }

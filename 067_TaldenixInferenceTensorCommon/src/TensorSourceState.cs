@@ -19,4 +19,9 @@ public enum TensorSourceState
     Unverified,
     InvalidRequest,
     Malformed,
+    Acceptable,
+    Trusted,
+    IncompatibleSelection,
+    Ready = Available,
+    IncompatiblePack,
 }
