@@ -8,7 +8,7 @@ namespace Taldenix.Agent.Host.Core.Agent;
 public static class ToolsRole
 {
     /// <summary>The bundled plugin that fills the slot by default.</summary>
-    public const string BundledPluginId = "com.taldenixstudios.agent.tools";
+    public const string BundledPluginId = "com.dortevel.agent.tools";
 
     /// <summary>The role id; the capability that grants it.</summary>
     public const string Id = "core.tools";

@@ -9,7 +9,7 @@ public static class InferenceRole
     public const string Id = "core.inference";
 
     /// <summary>The bundled plugin owning <see cref="Id"/>.</summary>
-    public const string BundledPluginId = "com.taldenixstudios.agent.inference";
+    public const string BundledPluginId = "com.dortevel.agent.inference";
 
     /// <summary>The engine directory name beneath its plugin.</summary>
     /// <param name="version">The plugin version.</param>
