@@ -6,7 +6,6 @@ using Taldenix.Agent.Sdk;
 using Taldenix.Common.Workspaces;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Threading;
-using SdkIntegration = Taldenix.Agent.Sdk.Integration;
 
 namespace Taldenix.Agent.Host.Core.Session;
 
