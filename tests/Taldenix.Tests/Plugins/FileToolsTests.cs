@@ -1,12 +1,13 @@
 using System.Text.Json;
 using Taldenix.Agent.Host.AgenticTools.Common;
+using Taldenix.Agent.Plugins.AgenticFileOperations;
 using Taldenix.Agent.Plugins.AgenticFiles;
 using Taldenix.Agent.Sdk;
 using Xunit;
 
 namespace Taldenix.Tests.Plugins;
 
-public sealed class ReadToolTests
+public sealed class FileToolsTests
 {
     /// <summary>The files of one folder on disk, as a conversation's file scope shows them (only what read asks).</summary>
     private sealed class DiskScope(string root) : IFileScope
@@ -17,7 +18,8 @@ public sealed class ReadToolTests
             : Directory.Exists(path) ? new FileEntry(path, Path.GetFileName(path), FileEntryKind.Directory, null, null) : null!);
         public Task<Stream> OpenReadAsync(string path, CancellationToken cancellationToken = default) => Task.FromResult<Stream>(File.OpenRead(path));
         public Task<FileInspection> InspectAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<IReadOnlyList<FileEntry>> ListAsync(string directory, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public async Task<IReadOnlyList<FileEntry>> ListAsync(string directory, CancellationToken cancellationToken = default) =>
+            [.. await Task.WhenAll(Directory.EnumerateFileSystemEntries(directory).Select(entry => GetInfoAsync(entry, cancellationToken)))];
         public Task WriteAsync(string path, Stream content, FileWriteOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task WriteAsync(string path, ReadOnlyMemory<byte> content, FileWriteOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task CreateDirectoryAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
@@ -36,13 +38,16 @@ public sealed class ReadToolTests
 
     private static readonly ToolImplementation Files = new("taldenix.agentic.files", Guid.NewGuid());
 
-    private static async Task<JsonElement> ReadAsync(string root, bool batch, string input)
+    private static Task<JsonElement> ReadAsync(string root, bool batch, string input) =>
+        RunAsync(root, input, services => new ReadTool(services, new PdfLimit(null!), batch));
+
+    private static async Task<JsonElement> RunAsync(string root, string input, Func<FilesServices, IAgentToolHandler> tool)
     {
         var context = new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Guid.NewGuid(), null,
             new DiskScope(root), new ExecutionPolicy(PermissionMode.ReadOnly, CommandSandboxLevel.ReadOnly, false, []), null!, null!)
         { OperationPolicy = new AllowAll() };
         var services = new FilesServices(Files, new CursorStore(CursorStoreLimits.Default, TimeProvider.System), TimeProvider.System);
-        var result = await new ReadTool(services, new PdfLimit(null!), batch).ExecuteAsync(JsonElement.Parse(input), context, CancellationToken.None);
+        var result = await tool(services).ExecuteAsync(JsonElement.Parse(input), context, CancellationToken.None);
         return result.StructuredContent!.Value;
     }
 
@@ -70,5 +75,19 @@ public sealed class ReadToolTests
         var items = read.GetProperty("items").EnumerateArray().Select(item => item.GetProperty("status").GetString()).ToArray();
         Assert.Equal(["refused", "succeeded"], items);
         Assert.Equal("partial", read.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task LsListsAFolderAndRefusesAFile()
+    {
+        var root = Directory.CreateTempSubdirectory("ls-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "src"));
+        await File.WriteAllTextAsync(Path.Combine(root, "readme.md"), "hi");
+        var listed = await RunAsync(root, "{}", services => new ListTool(services));
+        Assert.Equal("succeeded", listed.GetProperty("status").GetString());
+        Assert.Contains("readme.md", listed.GetRawText());
+        Assert.Contains("src", listed.GetRawText());
+        var refused = await RunAsync(root, """{"path":"readme.md"}""", services => new ListTool(services));
+        Assert.Equal("refused", refused.GetProperty("status").GetString());
     }
 }
