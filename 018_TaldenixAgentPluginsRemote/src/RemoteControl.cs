@@ -253,7 +253,7 @@ internal sealed class RemoteControl : IDisposable
     public async Task<IAsyncDisposable> KeepAsync(
         Func<CancellationToken, Task> send,
         Func<Task>? end,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(send);
 
@@ -315,7 +315,7 @@ internal sealed class RemoteControl : IDisposable
         string type,
         object? body,
         string expected,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var reply = await SendRequestAsync(type, body, cancellationToken).ConfigureAwait(false);
         return reply.Expect(expected).Read<T>();
@@ -332,7 +332,7 @@ internal sealed class RemoteControl : IDisposable
     /// </exception>
     /// <exception cref="TimeoutException">The owner did not answer in time.</exception>
     /// <exception cref="RemoteErrorException">The owner refused.</exception>
-    public Task<RemoteMessage> SendRequestAsync(string type, object? body, CancellationToken cancellationToken)
+    public Task<RemoteMessage> SendRequestAsync(string type, object? body, CancellationToken cancellationToken = default)
     {
         var owner = Destination
             ?? throw new RemoteUnavailableException("No Destination is selected.");
@@ -349,7 +349,7 @@ internal sealed class RemoteControl : IDisposable
     /// <exception cref="RemoteUnavailableException">
     /// No owner is selected, it is offline, or the relay link is down.
     /// </exception>
-    public Task SendEventAsync(string type, object? body, CancellationToken cancellationToken)
+    public Task SendEventAsync(string type, object? body, CancellationToken cancellationToken = default)
     {
         var owner = Destination
             ?? throw new RemoteUnavailableException("No Destination is selected.");

@@ -94,7 +94,7 @@ public sealed class RemoteLink(ILogger? logger)
     public RelayClientInfo? Find(string clientId)
         => Clients.FirstOrDefault(client => client.ClientId == clientId);
 
-    public Task<RemoteMessage> RequestAsync(string to, string type, object body, CancellationToken cancellationToken)
+    public Task<RemoteMessage> RequestAsync(string to, string type, object body, CancellationToken cancellationToken = default)
     {
         // The version check runs only for request types listed in the contract and only for a
         // known client. An unknown client goes through unchecked.
@@ -108,7 +108,7 @@ public sealed class RemoteLink(ILogger? logger)
         return Current().RequestAsync(to, type, body, cancellationToken);
     }
 
-    public Task SendAsync(string to, string type, object body, Guid? replyTo, CancellationToken cancellationToken)
+    public Task SendAsync(string to, string type, object body, Guid? replyTo = null, CancellationToken cancellationToken = default)
         => Current().SendAsync(to, type, body, replyTo, cancellationToken);
 
     private RemotePeer Current()
