@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Remote;
 using Taldenix.Agent.Sdk;
 
