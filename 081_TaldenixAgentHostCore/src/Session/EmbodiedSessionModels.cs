@@ -33,7 +33,8 @@ public sealed record SessionWorktreeOutcome(
             ownWorkspace.Path,
             [.. ownWorkspace.Worktrees.Select(member => member.Path)],
             ownWorkspace.Branch,
-            ownWorkspace.Moves)
+            ownWorkspace.Moves,
+            null)
         : new Sdk.SessionWorkspaceOutcome(null, [], null, false, Error, Failure);
 }
 /// <summary>
