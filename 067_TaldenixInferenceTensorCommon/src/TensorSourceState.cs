@@ -21,4 +21,7 @@ public enum TensorSourceState
     Malformed,
     Acceptable,
     Trusted,
+    IncompatibleSelection,
+    Ready = Available,
+    IncompatiblePack,
 }

@@ -1,8 +1,8 @@
 namespace Taldenix.Agent.Host.Core.Session;
 
 /// <summary>
-/// One stored attachment preview: what the file is, whether a preview could be made, and the
-/// downscaled PNG when it could (or the reason it could not).
+/// A stored attachment preview: what the attachment is, its preview status, and for an image the
+/// preview's size and PNG bytes; a preview that could not be made says why.
 /// </summary>
 public sealed record AttachmentPreview(
     Guid Id,
@@ -16,22 +16,22 @@ public sealed record AttachmentPreview(
     byte[]? Png,
     string? UnavailableReason)
 {
-    /// <summary>Where the attached file was read from.</summary>
+    /// <summary>Where the attachment was taken from.</summary>
     public string? SourcePath { get; init; }
 
-    /// <summary>Where the host keeps its copy of the attached file.</summary>
+    /// <summary>The store's own copy of the attachment.</summary>
     public string? SnapshotPath { get; init; }
 }
 
-/// <summary>An attachment image converted to fit the model's byte limit, or the reason it could not be.</summary>
-public sealed record AttachmentImageConversion(
-    ReadOnlyMemory<byte>? Data,
-    string? MediaType,
-    int Width,
-    int Height,
-    string? FailureReason)
+/// <summary>
+/// The outcome of converting an image to one a model accepts: the converted bytes with their media
+/// type and size, or the reason it could not be done.
+/// </summary>
+public sealed record AttachmentImageConversion(byte[]? Data, string? MediaType, int Width, int Height, string? FailureReason)
 {
-    public static AttachmentImageConversion Converted(ReadOnlyMemory<byte> data, string mediaType, int width, int height) =>
+    public bool Succeeded => Data is not null;
+
+    public static AttachmentImageConversion Converted(byte[] data, string mediaType, int width, int height) =>
         new(data, mediaType, width, height, null);
 
     public static AttachmentImageConversion Failed(string reason) => new(null, null, 0, 0, reason);

@@ -38,25 +38,3 @@ public enum AttachmentClassification
     /// </summary>
     Other,
 }
-
-/// <summary>
-/// Encodes attachment previews and converts attachment images.
-/// </summary>
-public interface IAttachmentPreviewEncoder
-{
-    /// <summary>
-    /// Encodes a preview from the source bytes and their media type.
-    /// </summary>
-    Task<AttachmentPreviewEncoding> EncodeAsync(
-        ReadOnlyMemory<byte> source,
-        string mediaType,
-        CancellationToken cancellationToken);
-
-    /// <summary>
-    /// Converts an image from its source bytes and media type.
-    /// </summary>
-    Task<AttachmentImageConversion> ConvertAsync(
-        ReadOnlyMemory<byte> source,
-        string mediaType,
-        CancellationToken cancellationToken);
-}
