@@ -37,6 +37,11 @@ public sealed class ChromiumServiceTests
         Assert.Equal((160, 80, painted.Sequence), (width, height, sequence));
         Assert.All(pixels, value => Assert.Equal(0xFF, value));
 
+        await client.SendAsync(new ResizeBrowser(id, 50, 20, 1, framePath));
+        var resized = Next<BrowserFrame>(events, id, _ => true);
+        Assert.Equal((50, 20), (resized.Width, resized.Height));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => client.CaptureAsync(id));
+
         await client.SendAsync(new MouseBrowser(id, "down", 3, 4));
         await client.SendAsync(new KeyBrowser(id, "char", 65, Character: 97));
         await client.SendAsync(new TextBrowser(id, "text"));
