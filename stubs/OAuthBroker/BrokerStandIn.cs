@@ -44,8 +44,9 @@ public sealed class BrokerStandIn : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // Close alone: after Stop, Close looks the endpoint up again and may try to bind the port anew.
+        // Closing also closes the connections left open, whose streams may already be gone.
         try { listener.Close(); }
-        catch (HttpListenerException) { }
+        catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
         try { await serving.ConfigureAwait(false); }
         catch (HttpListenerException) { }
         catch (ObjectDisposedException) { }

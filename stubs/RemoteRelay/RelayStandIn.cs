@@ -185,8 +185,9 @@ public sealed class RelayStandIn : IAsyncDisposable
         stopping.Cancel();
         foreach (var peer in peers.Values) await CloseAsync(peer.Socket, 1001, "relay stopping").ConfigureAwait(false);
         // Close alone: after Stop, Close looks the endpoint up again and may try to bind the port anew.
+        // Closing also closes the connections left open, whose streams may already be gone.
         try { listener.Close(); }
-        catch (HttpListenerException) { }
+        catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
         try { await serving.ConfigureAwait(false); }
         catch (ObjectDisposedException) { }
         stopping.Dispose();
