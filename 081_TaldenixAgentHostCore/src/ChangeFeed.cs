@@ -145,7 +145,7 @@ public sealed class ChangeFeed<T>
         // Subscriptions attached after this read miss this value; those detached afterwards are
         // skipped inside DeliverAsync.
         var snapshot = Volatile.Read(ref subscriptions);
-        HostEvents.Record(logger, Serilog.Events.LogEventLevel.Verbose, eventName, publisher, sessionId, "Publish", "Published");
+        HostEvents.Record(logger, Serilog.Events.LogEventLevel.Verbose, eventName, publisher, sessionId, "Publish", "Published", null, null, null);
         // Callbacks are invoked on their own executions of the default context, never
         // on the publisher's captured state.
         var parent = currentDelivery.Value;
@@ -187,7 +187,7 @@ public sealed class ChangeFeed<T>
         {
             // The delivery context supplies the tree position and, for session
             // publications, the session identity (NFR-R2-029, SD4-011).
-            HostEvents.Record(logger, Serilog.Events.LogEventLevel.Verbose, eventName, publisher, sessionId, "Entry", "Entered", Index: index);
+            HostEvents.Record(logger, Serilog.Events.LogEventLevel.Verbose, eventName, publisher, sessionId, "Entry", "Entered", index, null, null);
             await subscription.InvokeAsync(value).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (subscription.IsDisposed)
@@ -200,7 +200,7 @@ public sealed class ChangeFeed<T>
         {
             outcome = "Failed";
             HostEvents.Record(logger, Serilog.Events.LogEventLevel.Error, eventName, publisher,
-                sessionId, "Callback", outcome, Index: index, Exception: LiveDiagnostics.ExceptionText(error));
+                sessionId, "Callback", outcome, index, null, LiveDiagnostics.ExceptionText(error));
         }
         finally
         {
@@ -209,8 +209,8 @@ public sealed class ChangeFeed<T>
             try
             {
                 HostEvents.Record(logger, Serilog.Events.LogEventLevel.Verbose, eventName, publisher,
-                    sessionId, "Exit", outcome, Index: index,
-                    DurationMs: System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+                    sessionId, "Exit", outcome, index,
+                    System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds, null);
             }
             finally
             {

@@ -34,7 +34,7 @@ public static class PluginAssemblyInspector
     var duplicate = relevant.GroupBy(reference => reference.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(name => name.Count() > 1);
     if (duplicate is not null) throw Invalid($"The entry assembly has ambiguous {duplicate.Key} references.");
     foreach (var reference in relevant)
-      foreach (var warning in PluginContractCompatibility.ReferenceWarnings(contractVersion, reference.Version, actual: true))
+      foreach (var warning in PluginContractCompatibility.ReferenceWarnings(contractVersion, reference.Version, directEntry: true))
         reportVersionWarning?.Invoke(warning);
     TypeDefinitionHandle match = default;
     foreach (var typeHandle in reader.TypeDefinitions) {

@@ -149,7 +149,7 @@ public sealed class PluginAssemblyLoader : IPluginAssemblyLoader {
                     [],
                     parentAssemblies: bindings,
                     dependencies: dependencyDeclarations,
-                    packageRelativePath: packageRelativePath,
+                    integrationAssembly: packageRelativePath,
                     cancellationToken: cancellationToken);
             if (!problems.IsEmpty) {
                 throw new FileLoadException(string.Join(" ", problems.Select(static problem => problem.Message)));

@@ -86,9 +86,9 @@ internal static class PluginPackagePreflight
                     "api-incompatible",
                     $"Extension API version {apiVersion} is incompatible with {ExtensionApiVersion.Current}."));
             }
-            // Library inspection applies only to in-process .NET extensions; other runtimes get no
+            // Library inspection applies only to C# extensions; other runtimes get no
             // library checks here.
-            if (manifest.Extension is { Runtime: ExtensionRuntimeKind.DotNetInProcess })
+            if (manifest.Extension is { Runtime: ExtensionRuntimeKind.Csharp })
             {
                 problems.AddRange(
                     ExtensionLibraryInspector.Inspect(inventory, nativeImages, cancellationToken));

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Taldenix.Agent.Host.Core.Hosting;
 using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Taldenix.Agent.Extensions.Protocol;
-using Taldenix.Agent.Host.Protocol;
 using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

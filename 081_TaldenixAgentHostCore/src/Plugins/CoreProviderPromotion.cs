@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Serilog;
+using Taldenix.Agent.Plugin;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

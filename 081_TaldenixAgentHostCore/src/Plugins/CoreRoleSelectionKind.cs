@@ -1,6 +1,5 @@
 using Taldenix.Agent.Plugin;
 
-using SdkUpgrades = Taldenix.Agent.Sdk.Upgrades;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Taldenix.Agent.Sdk.Security;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

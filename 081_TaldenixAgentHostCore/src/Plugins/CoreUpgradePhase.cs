@@ -3,23 +3,14 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using Taldenix.Agent.Host.Core.Integration;
 using Taldenix.Agent.Host.Core.Permissions;
-using Taldenix.Agent.Host.Core.Plugins.UI;
 using Taldenix.Agent.Host.Hosting;
-using Taldenix.Agent.Host.Hosting.Agent;
-using Taldenix.Agent.Host.Hosting.Hosting;
-using Taldenix.Agent.Host.Shell;
-using Taldenix.Agent.Host.ViewModels;
 using Taldenix.Agent.Plugin;
-using Taldenix.Agent.Sdk.Hosting;
 
 using Microsoft.Extensions.DependencyInjection;
 
 using Avalonia.Threading;
 
-using SdkEmbedding = Taldenix.Agent.Sdk.Embedding;
-using SdkUpgrades = Taldenix.Agent.Sdk.Upgrades;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Logging;
 using Taldenix.Agent.Host.Core.Updates;
 using Taldenix.Agent.Plugin;
 using Serilog;

@@ -1,8 +1,3 @@
-using Taldenix.Agent.Common.UI.ContextMenu;
-using Taldenix.Agent.Host.Core.Plugins.UI;
-using Taldenix.Agent.Host.Hosting.Hosting;
-using Taldenix.Agent.Host.Shell;
-using Taldenix.Agent.Host.ViewModels;
 using Taldenix.Agent.Plugin;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

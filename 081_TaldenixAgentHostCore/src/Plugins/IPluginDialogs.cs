@@ -1,5 +1,4 @@
 using Taldenix.Agent.Common.UI.Dialogs;
-using Taldenix.Agent.Host.Shell;
 using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

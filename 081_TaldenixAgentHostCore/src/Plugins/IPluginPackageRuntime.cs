@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Reflection;
+using Taldenix.Agent.Plugin;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

@@ -1,5 +1,3 @@
-using Taldenix.Agent.Common.UI.ContextMenu;
-using Taldenix.Agent.Host.Core.Plugins.UI;
 using Taldenix.Agent.Plugin;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

@@ -1,7 +1,5 @@
 using Taldenix.Agent.Sdk;
 
-using SdkNotifications = Taldenix.Agent.Sdk.Notifications;
-using Notifications = Taldenix.Agent.Host.Core.Notifications;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

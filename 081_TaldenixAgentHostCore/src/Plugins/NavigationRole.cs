@@ -1,4 +1,3 @@
-using Taldenix.Agent.Host.Core.Navigation;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 

@@ -443,6 +443,8 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
         }
     }
 
+    private bool IsCurrentInvocationActive => CurrentInvocationKind is not null;
+
     private void ThrowIfCurrentInvocationActive()
     {
         // A call waiting for its own generation to drain would wait on itself forever.

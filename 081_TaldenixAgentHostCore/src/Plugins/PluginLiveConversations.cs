@@ -72,7 +72,7 @@ internal sealed class PluginLiveConversations(IServiceProvider hostServices,
             }
         }
 
-    public async Task<(byte[] Png, int? Width, int? Height)?> ReadPreviewAsync(
+    public async Task<(byte[] Data, int? Width, int? Height)?> ReadPreviewAsync(
         Guid sessionId, Guid holderId, Guid previewId,
         CancellationToken cancellationToken = default)
     {

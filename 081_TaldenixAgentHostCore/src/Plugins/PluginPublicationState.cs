@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace Taldenix.Agent.Host.Core.Plugins;
 
 /// <summary>The synchronized, copy-on-write publication registry.</summary>
-public sealed class PluginPublicationState : Taldenix.Agent.Host.Hosting.IChangeNotifier
+public sealed class PluginPublicationState : IChangeNotifier
 {
     private readonly object gate = new();
     private PluginPublication current = PluginPublication.Empty;
