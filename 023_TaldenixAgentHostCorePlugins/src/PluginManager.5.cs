@@ -145,7 +145,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
         // discovered candidates.
         return profiles.SyncShippedAsync(
             declared.Prepend((
-                "com.taldenixstudios.agent",
+                "com.dortevel.agent",
                 PluginProfiles.HostDefault(coreRoles.Policies.All, options.BundledDefaults, found))),
             rebuild,
             cancellationToken);

@@ -41,7 +41,7 @@ public sealed class PluginGenerationExecutor
             // undestroyed.
             this.generations.RetainFailedPreparation(runtime);
             // Not awaited, so the original exception is rethrown without waiting for teardown.
-            this.generations.RetireAsync(runtime, destroy: false);
+            this.generations.RetireAsync(runtime, completeAfterQuiescence: false);
             throw;
         }
     }
@@ -118,6 +118,9 @@ internal sealed class PluginGenerationActivation : IAsyncDisposable
         // Set only after Publish returns, so a throwing Publish still leads to withdrawal and
         // retirement.
         this.Published = true;
+        // Core providers open together once promoted; any other generation opens on publication.
+        if (this.runtime.CoreInitialization is null)
+            this.runtime.Lifetime.EnableEvents();
         return result;
     }
 
@@ -142,7 +145,7 @@ internal sealed class PluginGenerationActivation : IAsyncDisposable
             {
                 // An unpublished candidate withdraws its startup layout and retires.
                 this.publication.WithdrawStartupLayout(this.runtime.Candidate);
-                this.generations.RetireAsync(this.runtime, destroy: false);
+                this.generations.RetireAsync(this.runtime, completeAfterQuiescence: false);
             }
         }
     }

@@ -418,9 +418,9 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
                 var cancellation = lifetime.CancelAsync();
                 foreach (var subscription in owned)
                     try { await subscription.DisposeAsync().ConfigureAwait(false); }
-                    catch (Exception exception) { Record(LogEventLevel.Error, "Lifetime", nameof(PluginManager), "Detach", "Failed", error: exception); }
+                    catch (Exception exception) { Record(LogEventLevel.Error, "Lifetime", "PluginManager", "Detach", "Failed", error: exception); }
                 try { await cancellation.ConfigureAwait(false); }
-                catch (Exception exception) { Record(LogEventLevel.Error, "Lifetime", nameof(PluginManager), "Cancel", "Failed", error: exception); }
+                catch (Exception exception) { Record(LogEventLevel.Error, "Lifetime", "PluginManager", "Cancel", "Failed", error: exception); }
             });
         }
     }
@@ -450,7 +450,7 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
         // A call waiting for its own generation to drain would wait on itself forever.
         if (IsCurrentInvocationActive)
         {
-            Record(LogEventLevel.Warning, "Lifetime", nameof(PluginManager), "Drain", "Reentrant");
+            Record(LogEventLevel.Warning, "Lifetime", "PluginManager", "Drain", "Reentrant");
             throw new InvalidOperationException("A plugin callback cannot wait for its own generation to drain. Request retirement and return first.");
         }
     }
@@ -493,7 +493,7 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
             var failures = 0;
             foreach (var resource in owned)
                 try { await LiveDiagnostics.RunAsync(logger, $"Plugin.DisposeResource {resource.GetType().FullName ?? "unknown"}", () => ReleaseOwnedResourceAsync(resource).AsTask(), null, LogEventLevel.Information).ConfigureAwait(false); }
-                catch (Exception exception) { failures++; Record(LogEventLevel.Error, "Lifetime", nameof(PluginManager), "DisposeResource", "Failed", error: exception); }
+                catch (Exception exception) { failures++; Record(LogEventLevel.Error, "Lifetime", "PluginManager", "DisposeResource", "Failed", error: exception); }
             // Any failure leaves disposed unset and the token alive so a later release can retry
             // the remaining resources.
             if (failures > 0) throw new InvalidOperationException($"{failures} owned resources could not be released; ownership is retained.");
@@ -511,7 +511,7 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
             // Errors and manager Enter/Exit events go to the diagnostics source context;
             // everything else uses the plugin event context.
             var destination = level >= LogEventLevel.Error ||
-                publisher == nameof(PluginManager) && operation is "Enter" or "Exit"
+                publisher == "PluginManager" && operation is "Enter" or "Exit"
                     ? logger.ForContext("SourceContext", "Taldenix.Agent.Host.Diagnostics")
                     : logger;
             if (!destination.IsEnabled(level)) return;

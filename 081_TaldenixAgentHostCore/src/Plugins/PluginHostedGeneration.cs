@@ -163,7 +163,7 @@ internal sealed class PluginHostedGeneration
                 // Any failure in teardown, UI release or release is recorded on the generation and
                 // surfaced as a faulted retired task; the next RequestRetirement resets the
                 // attempt so it can be retried.
-                Lifetime.Record(LogEventLevel.Error, "Retirement", "PluginManager", "ReleaseGeneration", "Failed", exception: failure);
+                Lifetime.Record(LogEventLevel.Error, "Retirement", "PluginManager", "ReleaseGeneration", "Failed", error: failure);
                 attemptRetired.TrySetException(new InvalidOperationException($"Plugin generation release failed {ExceptionLogText.Cause(failure)}"));
             }
         }

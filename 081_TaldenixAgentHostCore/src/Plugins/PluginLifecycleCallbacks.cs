@@ -100,7 +100,7 @@ public sealed class PluginLifecycleCallbacks : IAsyncDisposable
         catch (Exception failure)
         {
             runtime.Lifetime.Record(Serilog.Events.LogEventLevel.Error, "LifecyclePolicy",
-                "PluginRuntime", "SelfDisable", "Failed", exception: failure);
+                "PluginRuntime", "SelfDisable", "Failed", error: failure);
             throw new InvalidOperationException(
                 "Plugin self-disable policy failed " + ExceptionLogText.Cause(failure));
         }
@@ -142,7 +142,7 @@ public sealed class PluginLifecycleCallbacks : IAsyncDisposable
                 Release(registration);
             }
             runtime.Lifetime.Record(Serilog.Events.LogEventLevel.Error, "LifecyclePolicy",
-                "PluginRuntime", "Crash", "Failed", exception: failure);
+                "PluginRuntime", "Crash", "Failed", error: failure);
         }
     }
 
@@ -211,7 +211,7 @@ public sealed class PluginLifecycleCallbacks : IAsyncDisposable
         {
             report.Runtime.Lifetime.Record(Serilog.Events.LogEventLevel.Error,
                 "LifecyclePolicy", "PluginRuntime", "DeferredReport", "Failed",
-                exception: failure);
+                error: failure);
         }
         finally
         {
@@ -227,7 +227,7 @@ public sealed class PluginLifecycleCallbacks : IAsyncDisposable
         catch (Exception failure)
         {
             runtime.Lifetime.Record(Serilog.Events.LogEventLevel.Error, "LifecyclePolicy",
-                "PluginRuntime", "Settle", "Failed", exception: failure);
+                "PluginRuntime", "Settle", "Failed", error: failure);
         }
         finally
         {

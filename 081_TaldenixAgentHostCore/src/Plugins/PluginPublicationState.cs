@@ -196,10 +196,9 @@ public sealed class PluginPublicationState : IChangeNotifier
                 "Withdraw the previous generation before publishing its replacement.");
         // The copy keeps the caller's instance out of the registry, so assigning Sequence does not
         // change an object the caller still holds.
-        var published = generation with { };
-        // Assign the order only inside this publication's exclusive gate, so
+        // The order is assigned only inside this publication's exclusive gate, so
         // no other publication can interleave or reuse a sequence number.
-        published.Sequence = ++sequence;
+        var published = generation with { Sequence = ++sequence };
         // Declarations are derived again on each publish, because a new generation can change
         // which tools collide or are left out.
         Volatile.Write(ref current, WithDeclarations(current with
@@ -320,7 +319,7 @@ public sealed class PluginPublicationState : IChangeNotifier
                     // Dynamic members carry their binding's scope as the
                     // reserved-name partition, so same-named members of
                     // different scopes never collide.
-                    var scope = instance.Scope.Kind == Taldenix.Agent.Sdk.ToolSourceScopeKind.None
+                    var scope = instance.Scope.Kind == Taldenix.Agent.Sdk.ToolSourceScopeKind.Global
                         ? null
                         : $"{instance.Scope.Kind}:{instance.Scope.OwnerId}";
                     // Listed membership comes from the source declaration's tool

@@ -102,7 +102,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
             generation.Record(
                 LogEventLevel.Warning,
                 "Retirement",
-                nameof(PluginManager),
+                "PluginManager",
                 "Deadline",
                 "Expired");
             await cancellation.ConfigureAwait(false);
@@ -135,7 +135,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
             generation.Record(
                 LogEventLevel.Error,
                 "Retirement",
-                nameof(PluginManager),
+                "PluginManager",
                 "CancelCleanup",
                 "Failed",
                 exception: cancellationFailure);
@@ -177,7 +177,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
             generation.Record(
                 LogEventLevel.Debug,
                 "Retirement",
-                nameof(PluginManager),
+                "PluginManager",
                 "Complete",
                 "Settled");
             completion.TrySetResult();
@@ -187,7 +187,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
             generation.Record(
                 LogEventLevel.Error,
                 "Retirement",
-                nameof(PluginManager),
+                "PluginManager",
                 "Complete",
                 "Failed",
                 exception: failure);
@@ -222,7 +222,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
             generation.Record(
                 LogEventLevel.Information,
                 name,
-                nameof(PluginManager),
+                "PluginManager",
                 "Enter",
                 "Entered",
                 invocationId: invocation.Id);
@@ -232,7 +232,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
                 generation.Record(
                     LogEventLevel.Information,
                     name,
-                    nameof(PluginManager),
+                    "PluginManager",
                     "Exit",
                     "Completed",
                     invocationId: invocation.Id,
@@ -244,7 +244,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
                 generation.Record(
                     LogEventLevel.Error,
                     name,
-                    nameof(PluginManager),
+                    "PluginManager",
                     "Exit",
                     "Failed",
                     invocationId: invocation.Id,

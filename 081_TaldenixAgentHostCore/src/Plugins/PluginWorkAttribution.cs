@@ -74,7 +74,7 @@ public sealed class PluginWorkAttribution
         // LastOrDefault takes the most recent successful load of this generation when the journal
         // holds several; failed attempts never count.
         if (journal.Snapshot.Records.LastOrDefault(record =>
-                record.Status == PluginLoadStatus.Succeeded && record.GenerationId == owner.GenerationId) is not { } load)
+                record.Status == PluginLoadStatus.Success && record.GenerationId == owner.GenerationId) is not { } load)
         {
             Log.Warning("The plugin load log has no load record for {PluginId} generation {GenerationId}; its hang is not recorded",
                 owner.PluginId, owner.GenerationId);

@@ -33,7 +33,7 @@ internal static class SavedPluginCatalogRules
             .ToArray();
         // Only automatic selection with exactly one enabled candidate pins the bundled choice;
         // with zero or several enabled the recorded choice is left as it was.
-        if (family.Selection?.Mode == CandidateSelectionMode.Automatic
+        if (family.Selection?.Mode == CandidateSelectionMode.BundledDefault
             && enabledBundled.Length == 1
             && family.LastResolvedBundled != enabledBundled[0].Candidate)
         {

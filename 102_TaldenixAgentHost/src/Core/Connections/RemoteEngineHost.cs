@@ -698,7 +698,7 @@ internal sealed class RemoteEngineHost(
 		// differ from the saved one.
 		var configuration = saved with { Model = model };
 		var resources = await settings.ReadDefaultTempLocationAsync(cancellationToken).ConfigureAwait(false);
-		var directory = Path.Combine(PluginTemporaryStore.Ensure(resources, "com.taldenixstudios.agent.inference", "engines"), connectionId);
+		var directory = Path.Combine(PluginTemporaryStore.Ensure(resources, "com.dortevel.agent.inference", "engines"), connectionId);
 		// The working directory is wiped on every start, so a new process never sees files a
 		// previous run left behind.
 		if (Directory.Exists(directory))
