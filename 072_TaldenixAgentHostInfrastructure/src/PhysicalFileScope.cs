@@ -264,8 +264,8 @@ internal sealed class PhysicalFileScope : IManagedFileScope
         // between the check and the move.
         await using var locked = await mutations.LockAsync([from, to], cancellationToken).ConfigureAwait(false);
         var kind = EntryKind(from);
-        if (kind is null) return FileOperationOutcome.SourceAbsent;
-        if (EntryKind(to) is not null) return FileOperationOutcome.DestinationOccupied;
+        if (kind is null) return FileOperationOutcome.Missing;
+        if (EntryKind(to) is not null) return FileOperationOutcome.DestinationExists;
         switch (kind.Value)
         {
             case FileKind.Directory:
@@ -296,8 +296,8 @@ internal sealed class PhysicalFileScope : IManagedFileScope
         // Only the destination is locked. The source is only read.
         await using var locked = await mutations.LockAsync([to], cancellationToken).ConfigureAwait(false);
         var kind = EntryKind(from);
-        if (kind is null) return FileOperationOutcome.SourceAbsent;
-        if (EntryKind(to) is not null) return FileOperationOutcome.DestinationOccupied;
+        if (kind is null) return FileOperationOutcome.Missing;
+        if (EntryKind(to) is not null) return FileOperationOutcome.DestinationExists;
         var entries = new List<(string Relative, FileKind Kind)> { ("", kind.Value) };
         // ListTree yields parents before their children, so each directory exists before anything
         // is copied into it.
@@ -336,7 +336,7 @@ internal sealed class PhysicalFileScope : IManagedFileScope
         cancellationToken.ThrowIfCancellationRequested();
         var target = (await ResolveWriteAsync(path, cancellationToken).ConfigureAwait(false)).Require();
         await using var locked = await mutations.LockAsync([target], cancellationToken).ConfigureAwait(false);
-        if (EntryKind(target) is null) return FileOperationOutcome.SourceAbsent;
+        if (EntryKind(target) is null) return FileOperationOutcome.Missing;
         FileModes.Current.Write(target, mode);
         return FileOperationOutcome.Done;
     }
@@ -346,7 +346,7 @@ internal sealed class PhysicalFileScope : IManagedFileScope
         cancellationToken.ThrowIfCancellationRequested();
         var entry = (await ResolveWriteAsync(path, false, cancellationToken).ConfigureAwait(false)).Require();
         await using var locked = await mutations.LockAsync([entry], cancellationToken).ConfigureAwait(false);
-        if (EntryKind(entry) is null) return FileOperationOutcome.SourceAbsent;
+        if (EntryKind(entry) is null) return FileOperationOutcome.Missing;
         // Trashing a directory is checked like a move, against denied roots within it.
         if (EntryKind(entry) == FileKind.Directory)
             await RequireWritableSubtreeAsync(entry, cancellationToken).ConfigureAwait(false);
@@ -605,14 +605,14 @@ internal sealed class PhysicalFileScope : IManagedFileScope
         var before = Info(destination);
         if (before is not null && before.Kind != FileEntryKind.File)
             return new(destination, null, null, false, Refused(
-                write.Path, ConditionalWriteRefusal.NotAFile, "Only ordinary file destinations can be replaced.", null));
+                write.Path, ConditionalWriteRefusal.NotRegularFile, "Only ordinary file destinations can be replaced.", null));
         // Only ordinary files are hashed. Null means the destination is absent.
         var current = before is null ? null : (await Evidence(destination, cancellationToken).ConfigureAwait(false))?.Sha256;
         // A missing parent is refused here, before staging, unless the write asks for parents to
         // be created.
         if (current is null && !write.CreateParents && !Directory.Exists(Path.GetDirectoryName(destination)!))
             return new(destination, null, null, false, Refused(
-                write.Path, ConditionalWriteRefusal.NoParent, "The parent directory does not exist.", null));
+                write.Path, ConditionalWriteRefusal.ParentMissing, "The parent directory does not exist.", null));
         // A null ExpectedHash means the file must not exist yet. A given hash must match the
         // current content, ignoring hex letter case.
         var conditionFailure = (write.ExpectedHash, current) switch
@@ -626,7 +626,7 @@ internal sealed class PhysicalFileScope : IManagedFileScope
         if (conditionFailure is not null)
             return new(destination, current, null, false, new(
                 write.Path,
-                ConditionalWriteOutcome.ConflictChanged,
+                ConditionalWriteOutcome.Conflict,
                 current,
                 null,
                 conditionFailure));
@@ -668,11 +668,11 @@ internal sealed class PhysicalFileScope : IManagedFileScope
             items[index] = stopped
                 ? NotAttempted(write.Path, plan.Current)
                 : plan.Unchanged
-                    ? new(write.Path, ConditionalWriteOutcome.Unchanged, plan.Current, plan.Current)
+                    ? new(write.Path, ConditionalWriteOutcome.Unchanged, plan.Current, plan.Current, null)
                     : await PublishAsync(write, contents[index], plan).ConfigureAwait(false);
-            // The first outcome other than Replaced or Unchanged stops the batch. Later writes are
+            // The first outcome other than Applied or Unchanged stops the batch. Later writes are
             // reported NotAttempted, and earlier ones stay published.
-            stopped = items[index].Outcome is not (ConditionalWriteOutcome.Replaced
+            stopped = items[index].Outcome is not (ConditionalWriteOutcome.Applied
                 or ConditionalWriteOutcome.Unchanged);
         }
         return new(items);
@@ -701,13 +701,13 @@ internal sealed class PhysicalFileScope : IManagedFileScope
                     throw revoked;
                 }, CancellationToken.None)
                 .ConfigureAwait(false);
-            return new(write.Path, ConditionalWriteOutcome.Replaced, plan.Current, content);
+            return new(write.Path, ConditionalWriteOutcome.Applied, plan.Current, content, null);
         }
         catch (Exception) when (refusal is not null)
         { return Refused(write.Path, ConditionalWriteRefusal.PermissionDenied, refusal, plan.Current); }
         catch (CreatedMeanwhileException created)
         {
-            return new(write.Path, ConditionalWriteOutcome.ConflictChanged,
+            return new(write.Path, ConditionalWriteOutcome.Conflict,
                 await HashNowAsync(destination).ConfigureAwait(false), null, created.Message);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
@@ -715,9 +715,9 @@ internal sealed class PhysicalFileScope : IManagedFileScope
             // A create-only write that failed because the file now exists is reported as a
             // conflict carrying the file's current hash.
             if (write.ExpectedHash is null && Path.Exists(destination))
-                return new(write.Path, ConditionalWriteOutcome.ConflictChanged,
+                return new(write.Path, ConditionalWriteOutcome.Conflict,
                     await HashNowAsync(destination).ConfigureAwait(false), null, "The file already exists.");
-            return new(write.Path, ConditionalWriteOutcome.WriteFailed, plan.Current, null, error.Message);
+            return new(write.Path, ConditionalWriteOutcome.Failed, plan.Current, null, error.Message);
         }
     }
 
@@ -786,7 +786,7 @@ internal sealed class PhysicalFileScope : IManagedFileScope
             {
                 FileKind.Regular => FileInspectionKind.File,
                 FileKind.Directory => FileInspectionKind.Directory,
-                FileKind.SymbolicLink => FileInspectionKind.Link,
+                FileKind.SymbolicLink => FileInspectionKind.SymbolicLink,
                 _ => FileInspectionKind.Other,
             };
         }

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Taldenix.Agent.Extensions.Protocol;
 using Taldenix.Agent.Host.Core.Plugins;
-using Taldenix.Agent.Host.Core.Workspaces;
 using Taldenix.Agent.Sdk;
 using StreamJsonRpc;
 

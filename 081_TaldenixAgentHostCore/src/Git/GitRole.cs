@@ -1,6 +1,5 @@
 using System;
 using Taldenix.Agent.Host.Core.Plugins;
-using Taldenix.Agent.Host.Core.Workspaces;
 
 namespace Taldenix.Agent.Host.Core.Git;
 

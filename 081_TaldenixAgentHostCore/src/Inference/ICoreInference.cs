@@ -1,7 +1,6 @@
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 
-using SdkIntegration = Taldenix.Agent.Sdk.Integration;
 using SdkInference = Taldenix.Agent.Sdk.Inference;
 
 namespace Taldenix.Agent.Host.Core.Inference;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Taldenix.Agent.Host.Engines.Contracts;
 using Taldenix.OAuthBroker.Client;
 
 namespace Taldenix.Agent.Host.Core.OAuth;

@@ -8,11 +8,8 @@ using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Prompts;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Hosting;
-using Taldenix.Agent.Host.Hosting.Agent;
 using Taldenix.Agent.Sdk;
 using Taldenix.Encryption;
-using Taldenix.Encryption.Authentication;
-using Taldenix.Encryption.Transform;
 
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;

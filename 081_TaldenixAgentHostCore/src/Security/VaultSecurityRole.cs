@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 using Avalonia.Threading;
 
-using HostModels = Taldenix.Agent.Host.Core.Inference.Inference;
 
 namespace Taldenix.Agent.Host.Core.Security;
 

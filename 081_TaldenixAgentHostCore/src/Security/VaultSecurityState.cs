@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Encryption.Transform;
 
 namespace Taldenix.Agent.Host.Core.Security;
 

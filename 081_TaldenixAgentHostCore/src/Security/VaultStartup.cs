@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Taldenix.Agent.Host.Core.OAuth;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Host.Vault;
 using Taldenix.Encryption;
 using Taldenix.OAuthBroker.Client;
 using Serilog;

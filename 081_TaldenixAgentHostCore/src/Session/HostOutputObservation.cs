@@ -1,3 +1,4 @@
+using Taldenix.Agent.Sdk;
 using Serilog;
 
 namespace Taldenix.Agent.Host.Core.Session;

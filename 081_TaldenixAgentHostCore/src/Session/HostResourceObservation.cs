@@ -1,3 +1,4 @@
+using Taldenix.Agent.Sdk;
 namespace Taldenix.Agent.Host.Core.Session;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using Taldenix.Agent.Sdk;
 using System.Collections.Immutable;
 
 namespace Taldenix.Agent.Host.Core.Session;

@@ -7,7 +7,6 @@ using System.Threading.Channels;
 using Taldenix.Agent.Host.Core.Diagnostics;
 using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Plugins;
-using Taldenix.Agent.Host.Core.Plugins.Loading;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Sdk;
 using Taldenix.Persist;

@@ -163,11 +163,11 @@ public interface ICoreSessions
     /// Returns every message regardless of the loaded window that LoadOlderMessagesAsync and
     /// ReleaseOlderMessagesAsync manage.
     /// </summary>
-    Task<IReadOnlyList<Taldenix.Agent.Plugin.ChatMessage>> ReadAllMessagesAsync(Guid sessionId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ChatMessage>> ReadAllMessagesAsync(Guid sessionId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Addresses a preview through its owner and holder, not through a session id.
     /// </summary>
-    Task<Taldenix.Agent.Plugin.AttachmentPreview> ReadAttachmentPreviewAsync(Taldenix.Agent.Sdk.ConversationOwner owner, Guid holderId, Guid previewId, CancellationToken cancellationToken = default);
+    Task<AttachmentPreview> ReadAttachmentPreviewAsync(Taldenix.Agent.Sdk.ConversationOwner owner, Guid holderId, Guid previewId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Checks a single path against the session's attachment grants, such as those recorded by
     /// GrantAsync.

@@ -285,7 +285,7 @@ public sealed class SessionCommandRoute : ISessionCommands
 
     public Task SetThinkingLevelAsync(
         Guid sessionId,
-        Agent.Sdk.Inference.LlmReasoningLevel? level,
+        Taldenix.Agent.Sdk.Inference.LlmReasoningLevel? level,
         CancellationToken cancellationToken = default)
         => Ready.SetThinkingLevelAsync(
             sessionId,
@@ -294,7 +294,7 @@ public sealed class SessionCommandRoute : ISessionCommands
 
     public Task SetServiceTierAsync(
         Guid sessionId,
-        Agent.Sdk.Inference.LlmServiceTier? tier,
+        Taldenix.Agent.Sdk.Inference.LlmServiceTier? tier,
         CancellationToken cancellationToken = default)
         => Ready.SetServiceTierAsync(
             sessionId,

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Host.Engines.Contracts;
 using Taldenix.Agent.Host.Core.Plugins;
 using Serilog;
 

@@ -1,4 +1,3 @@
-using Taldenix.Agent.Host.Core.Ui;
 
 namespace Taldenix.Agent.Host.Core.Theming;
 

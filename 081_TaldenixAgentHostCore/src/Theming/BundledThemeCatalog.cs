@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.Json.Serialization;
-using Taldenix.Agent.Host.Core.Branding;
-using Taldenix.Agent.Host.Core.Typography;
 
 namespace Taldenix.Agent.Host.Core.Theming;
 

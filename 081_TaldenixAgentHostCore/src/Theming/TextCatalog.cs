@@ -1,4 +1,3 @@
-using Taldenix.Agent.Plugins.Contracts;
 using System.Collections.Immutable;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Taldenix.Agent.Plugins.Contracts;
 
 namespace Taldenix.Agent.Host.Core.Theming;
 

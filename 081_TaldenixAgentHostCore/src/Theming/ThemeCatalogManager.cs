@@ -1,4 +1,3 @@
-using Taldenix.Agent.Platform.Common;
 using System.Collections.Immutable;
 
 namespace Taldenix.Agent.Host.Core.Theming;

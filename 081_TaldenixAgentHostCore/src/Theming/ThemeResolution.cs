@@ -1,5 +1,3 @@
-using Taldenix.Agent.Plugins.Contracts;
-using Taldenix.Agent.Platform.Common;
 
 namespace Taldenix.Agent.Host.Core.Theming;
 

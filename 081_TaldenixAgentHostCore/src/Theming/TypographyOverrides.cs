@@ -139,3 +139,12 @@ public sealed record TypographyOverrides(
 		UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
 	};
 }
+
+/// <summary>A user's face for one role; a null <paramref name="Stack"/> falls back to the theme.</summary>
+public sealed record TypographyRole(string? Stack);
+
+/// <summary>The user's Everywhere faces, one per role; a null role is not overridden.</summary>
+public sealed record TypographyRoles(TypographyRole? Ui, TypographyRole? Code, TypographyRole? Heading);
+
+/// <summary>A user's choice for one text entry in a section: a face, a size, or both; null keeps the theme's.</summary>
+public sealed record TextEntryChoice(string? Stack, double? Size);

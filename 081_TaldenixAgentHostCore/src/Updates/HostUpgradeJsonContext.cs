@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Taldenix.Agent.Host.Core.Runtime.Persistence;
 using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Host.Core.Updates;
