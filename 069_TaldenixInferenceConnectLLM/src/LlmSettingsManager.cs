@@ -89,7 +89,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
             // The sign-in action id comes from the settings, so it is matched first; a null SignIn
             // never matches because ActionId is then null.
             case var id when id == settings.SignIn?.ActionId:
-                if (settings.SignIn.Flow == LlmSignInFlow.Device)
+                if (settings.SignIn.Flow == LlmProviderSignInFlow.DeviceCode)
                 {
                     var start = await service.StartDeviceLoginAsync(settings.Transport, cancellationToken).ConfigureAwait(false);
                     Fence(cancellationToken);
@@ -103,7 +103,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
                 }
                 // Sign-in stops at a pending interaction; the host finishes it later with
                 // "continue-authorization".
-                return new SetupActionResult(SetupActionState.PendingInteraction, Interaction: settings.Interaction);
+                return new SetupActionResult(SetupActionState.NeedsInteraction, Interaction: settings.Interaction);
             case "continue-authorization":
                 return await ContinueAuthorizationAsync(settings, service, progress, cancellationToken).ConfigureAwait(false);
             case "cancel-authorization":
@@ -143,7 +143,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
                 {
                     // Without a required sign-in token the list would fail remotely, so the page
                     // is blocked with the missing-token issue.
-                    return new SetupChoicePage([], State: SetupChoiceState.Blocked, Issues: [missingToken]);
+                    return new SetupChoicePage([], State: SetupChoiceState.Unavailable, Issues: [missingToken]);
                 }
                 await using (var service = Service(settings, cancellationToken))
                 {
@@ -152,7 +152,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
                     Fence(cancellationToken);
                     if (capabilities.SupportsModelListing == InferenceSupport.Unsupported)
                     {
-                        return new SetupChoicePage([], State: SetupChoiceState.Blocked, Issues:
+                        return new SetupChoicePage([], State: SetupChoiceState.Unavailable, Issues:
                         [
                             new SetupIssue("manual-model", "This connection requires manual model entry.", "model")
                         ]);
@@ -174,7 +174,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
         }
         // Unrecognised fields, and AWS fields when the transport has no setup environment, get an
         // empty blocked page.
-        return new SetupChoicePage([], State: SetupChoiceState.Blocked);
+        return new SetupChoicePage([], State: SetupChoiceState.Unavailable);
     }
 
     private static string[] ModelTags(LlmModel model)
@@ -209,7 +209,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
             {
                 Fence(token);
                 settings.ContinueDeviceAuthorization(device.AfterPending(pending));
-                return new SetupActionResult(SetupActionState.PendingInteraction, Interaction: settings.Interaction);
+                return new SetupActionResult(SetupActionState.NeedsInteraction, Interaction: settings.Interaction);
             }
         }
         else if (settings.BrowserAuthorization is { } browser)
@@ -288,7 +288,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
         // authenticated and no sign-in action can fix it.
         settings.CliPrerequisite = !installed || !authenticated && !settings.HasSignInAction;
         settings.RefreshInteraction();
-        return settings.CliPrerequisite ? new SetupActionResult(SetupActionState.PendingInteraction, Interaction: settings.Interaction) : SetupActionResult.Completed;
+        return settings.CliPrerequisite ? new SetupActionResult(SetupActionState.NeedsInteraction, Interaction: settings.Interaction) : SetupActionResult.Completed;
     }
 
     private async Task<SetupActionResult> TestAsync(LlmSettings settings, LlmProviderService service, CancellationToken token)

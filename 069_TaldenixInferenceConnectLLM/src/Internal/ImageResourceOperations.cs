@@ -250,7 +250,7 @@ internal static class ImageResourceOperations
             var safe = result is null
                 ? retained
                 : new[] { result };
-            failure.GeneratedResources = safe;
+            failure = failure with { GeneratedResources = safe };
             // Cancellation keeps its token and stays a cancellation type so callers can tell it
             // from other failures.
             var safeError = error is OperationCanceledException canceled

@@ -18,7 +18,7 @@ internal sealed class LlmOperationLifetime : IDisposable, IAsyncDisposable
     private TaskCompletionSource? _retired;
     private int _active;
 
-    internal Lease Enter(CancellationToken cancellationToken)
+    internal Lease Enter(CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
         using var scope = _gate.EnterScope();

@@ -633,7 +633,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         InferenceResourceReference? reference, long? bytesRead, CancellationToken token)
     {
         if (IsResourceFailure(error)) return error;
-        var failure = new InferenceResourceOperationFailure(phase, reference, bytesRead: bytesRead);
+        var failure = new InferenceResourceOperationFailure(phase, reference, BytesTransferred: bytesRead);
         return error is OperationCanceledException canceled
             ? new InferenceResourceOperationCanceledException(failure, canceled.CancellationToken, error)
             : new InferenceResourceOperationException(InferenceFailureCode.BackendUnavailable,
@@ -653,7 +653,7 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
         for (var index = request.Messages.Count - 1; index >= 0; index--)
         {
             var candidate = request.Messages[index];
-            if (candidate?.Role == LlmChatRole.User && candidate.ContinuationState is null)
+            if (candidate?.Role == "user" && candidate.ContinuationState is null)
             {
                 actualPrompt = index;
                 break;

@@ -15,6 +15,14 @@ internal sealed partial class SdkHttpClientLease : HttpClient
     /// </summary>
     private int _disposed;
 
+    /// <summary>Sends through the entry's pipeline, which the pool owns and disposes.</summary>
+    internal SdkHttpClientLease(SdkHttpGenerationPool owner, SdkHttpClientRegistration registration)
+        : base(registration.Entry.Handler!, disposeHandler: false)
+    {
+        _owner = owner;
+        _registration = registration;
+    }
+
     internal SdkHttpGenerationPool GenerationOwner => _owner;
 
     /// <summary>

@@ -17,6 +17,19 @@ internal sealed partial class SdkHttpMessageHandlerBuilder : HttpMessageHandlerB
     private readonly SdkHttpPipelineEntry _entry;
     private HttpMessageHandler? _primary;
 
+    internal SdkHttpMessageHandlerBuilder(string name, IServiceProvider services, TimeSpan lifetime,
+        SdkHttpConfiguration configuration, SdkHttpGenerationPool owner, SdkHttpPipelineEntry entry)
+    {
+        Name = name;
+        _services = services;
+        _lifetime = lifetime;
+        _configuration = configuration;
+        _owner = owner;
+        _entry = entry;
+        AdditionalHandlers = new List<DelegatingHandler>();
+        Loggers = [];
+    }
+
     public override string Name { get; set; }
     public override IServiceProvider Services => _services;
     public override IList<DelegatingHandler> AdditionalHandlers { get; }

@@ -184,7 +184,7 @@ internal static class SpeechResourceWriter
                 _handle = await _access!.OpenWriteAsync(
                         new InferenceResourceCreate(
                             SessionId: scope.SessionId,
-                            Name: null,
+                            FileName: null,
                             ContentType: contentType,
                             ExpectedBytes: expectedBytes),
                         token)

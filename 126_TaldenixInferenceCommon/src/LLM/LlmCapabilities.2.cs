@@ -61,4 +61,6 @@ public enum LlmCompletionStatus
     Failed,
     RequiresAction,
     Unknown,
+    /// <summary>The answer stopped because the context window was full; the text so far is kept.</summary>
+    ContextTruncated,
 }

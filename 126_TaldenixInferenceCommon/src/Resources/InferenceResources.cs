@@ -91,8 +91,8 @@ public sealed record InferenceResourceOperationFailure
 {
     public InferenceResourceOperationFailure(
         InferenceResourceOperationPhase Phase,
-        InferenceResourceReference? Reference,
-        InferenceResourceCommitOutcome CommitOutcome,
+        InferenceResourceReference? Reference = null,
+        InferenceResourceCommitOutcome CommitOutcome = InferenceResourceCommitOutcome.NotAttempted,
         long? BytesTransferred = null)
     {
         this.Phase = Phase;

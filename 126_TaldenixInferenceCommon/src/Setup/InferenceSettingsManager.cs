@@ -7,7 +7,7 @@ namespace Taldenix.Inference.Common.Setup;
 public abstract class InferenceSettingsManager<TSettings, TChanges> : IInferenceSettingsManager
     where TSettings : InferenceSettings<TChanges>
 {
-    private readonly ISetupCommitTarget<TChanges> _target;
+    private ISetupCommitTarget<TChanges>? _target;
 
     protected InferenceSettingsManager(ISetupCommitTarget<TChanges> target)
     {
@@ -44,11 +44,15 @@ public abstract class InferenceSettingsManager<TSettings, TChanges> : IInference
         var validation = typed.Validate();
         if (!validation.IsValid)
             return new SetupCommitResult(SetupCommitState.Invalid, Issues: validation.Issues);
-        var result = await _target.CommitAsync(typed.CreateChanges(), cancellationToken).ConfigureAwait(false);
+        var target = _target ?? throw new ObjectDisposedException(GetType().Name);
+        var result = await target.CommitAsync(typed.CreateChanges(), cancellationToken).ConfigureAwait(false);
         typed.IsSaved = result.State == SetupCommitState.Committed;
         typed.SaveOutcomeUncertain = result.State == SetupCommitState.Uncertain;
         return result;
     }
+
+    /// <summary>Drops the commit target when the owner retires; later saves fail as disposed.</summary>
+    protected void DetachCommitTarget() => _target = null;
 
     protected abstract Task<SetupActionResult> RunCoreAsync(TSettings settings, SetupActionDescriptor action,
         IProgress<SetupProgress>? progress, CancellationToken cancellationToken);

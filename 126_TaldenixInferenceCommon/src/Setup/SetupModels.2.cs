@@ -28,6 +28,10 @@ public enum SetupActionState
     Failed,
     Cancelled,
     Unavailable,
+    /// <summary>The action ran but could not settle the state it looks at, or its id is not known.</summary>
+    Unknown,
+    /// <summary>The answer came after cancellation or retirement and no longer counts.</summary>
+    Superseded,
 }
 
 public enum SetupChangeIntent
@@ -42,6 +46,8 @@ public enum SetupChoiceState
     Unavailable,
     Failed,
     Cancelled,
+    /// <summary>The page came after cancellation or retirement and no longer counts.</summary>
+    Superseded,
 }
 
 public enum SetupCommitState
