@@ -4,7 +4,6 @@ using System.Text.Json;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.LocalServices.Contracts;
 using Taldenix.Search.Contracts.Sessions;

@@ -1,7 +1,6 @@
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Search.Contracts.Sessions;
 

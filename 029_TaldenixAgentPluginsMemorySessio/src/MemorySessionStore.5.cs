@@ -7,7 +7,6 @@ using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.OAuth;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Search.Client;

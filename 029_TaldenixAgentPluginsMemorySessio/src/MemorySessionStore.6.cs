@@ -4,13 +4,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Taldenix.Agent.Host.Core;
-using Taldenix.Agent.Host.Core.Cryptography;
-using Taldenix.Agent.Host.Core.Ownership;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure;
 using Taldenix.Agent.Sdk;
 using Taldenix.Search.Client;
-using Taldenix.Search.Contracts.Documents;
 using Taldenix.Search.Contracts.Sessions;
 
 namespace Taldenix.Agent.Plugins.Memory.Sessions;

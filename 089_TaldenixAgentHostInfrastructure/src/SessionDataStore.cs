@@ -1,3 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+using Serilog;
+using Taldenix.Agent.Host.Inference.Contracts;
+using Taldenix.Agent.Sdk;
+
 namespace Taldenix.Agent.Host.Infrastructure;
 
 /// <summary>

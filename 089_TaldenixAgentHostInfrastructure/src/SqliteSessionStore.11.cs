@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Text;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Persist;

@@ -1,13 +1,9 @@
 using System.Data.Common;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Paths;
 using Taldenix.Agent.Host.Core.Plugins;
-using Taldenix.Agent.Host.Core.Scheduling;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Host.SessionStore.Format;
-using Taldenix.Agent.Host.SessionStore.Sqlite.Remote;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Microsoft.EntityFrameworkCore;

@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Lifecycle;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
 using Microsoft.Data.Sqlite;

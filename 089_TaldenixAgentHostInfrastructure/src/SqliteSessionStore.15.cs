@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using System.Text;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.ContextWindow;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure.ContextDeltas;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Plugin;

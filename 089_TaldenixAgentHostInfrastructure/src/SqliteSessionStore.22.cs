@@ -1,6 +1,5 @@
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Infrastructure.ContentBlobs;
 using Taldenix.Agent.Host.Infrastructure.ContextDeltas;
 using Microsoft.EntityFrameworkCore;
 

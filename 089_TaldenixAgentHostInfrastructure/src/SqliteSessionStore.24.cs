@@ -40,6 +40,29 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return [.. rows.Select(row => row.ToProject(sessions.GetValueOrDefault(row.Id)))];
     }
 
+    public async Task<StoredProject> SaveProjectAsync(
+        StoredProject project, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(project);
+        ArgumentOutOfRangeException.ThrowIfNegative(project.Revision);
+        if (project.Id == Guid.Empty)
+            throw new ArgumentException("A project identity cannot be empty.", nameof(project));
+        ArgumentException.ThrowIfNullOrWhiteSpace(project.WorkingDirectory);
+        await using var dbContext = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var row = await dbContext.Projects.FirstOrDefaultAsync(value => value.Id == project.Id, cancellationToken)
+            .ConfigureAwait(false) ?? throw new KeyNotFoundException($"Project {project.Id} does not exist.");
+        // Revision is the optimistic concurrency token, as for sessions.
+        if (row.Revision != project.Revision)
+            throw new SessionStoreConcurrencyException("The project metadata changed.");
+        if (row.WorkingDirectory != project.WorkingDirectory)
+        {
+            row.WorkingDirectory = project.WorkingDirectory;
+            row.Revision = checked(row.Revision + 1);
+            await dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        }
+        return SessionRowCodec.ReadProject(row, project.SessionId);
+    }
+
     public async Task<IReadOnlyList<StoredSession>> ListActiveSessionsAsync(
         CancellationToken cancellationToken)
     {

@@ -3,9 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Core.Tools;
-using Taldenix.Agent.Host.SessionStore.Format;
-using Taldenix.Agent.Sdk.Tools;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 

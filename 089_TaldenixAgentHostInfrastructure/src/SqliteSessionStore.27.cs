@@ -1,10 +1,6 @@
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Registry;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.SessionStore.Format;
-using Taldenix.Agent.Host.Shared.Similarity;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Plugin.ConversationMemory;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;

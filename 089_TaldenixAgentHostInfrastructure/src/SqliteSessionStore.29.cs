@@ -11,11 +11,9 @@ using System.Threading.Tasks;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
 using Taldenix.Persist;
-using Taldenix.Persist.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.DependencyInjection;
-using JsonSerializer = Taldenix.Persist.Serialization.JsonSerializer;
 
 namespace Taldenix.Agent.Host.Infrastructure;
 

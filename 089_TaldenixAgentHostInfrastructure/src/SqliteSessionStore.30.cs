@@ -1,8 +1,6 @@
 using System.Linq.Expressions;
-using Taldenix.Agent.Host.Core.Common;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,5 +1,4 @@
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;

@@ -1,10 +1,7 @@
 using System.Text.Json;
-using Taldenix.Agent.Host.Core.Conversation;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Session.Archive;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Agent.Sdk.Plugins;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Serilog;

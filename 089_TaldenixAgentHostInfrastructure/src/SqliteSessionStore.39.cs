@@ -3,7 +3,6 @@ using Taldenix.Agent.Host.Core.Storage;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Diagnostics;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Persist;
 using Microsoft.EntityFrameworkCore;

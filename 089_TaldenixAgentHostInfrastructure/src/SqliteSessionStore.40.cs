@@ -1,4 +1,3 @@
-using Taldenix.Agent.Host.Infrastructure.SessionStore.Sqlite;
 using Taldenix.Agent.Host.Core.Session;
 using Microsoft.EntityFrameworkCore;
 

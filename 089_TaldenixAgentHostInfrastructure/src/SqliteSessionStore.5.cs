@@ -5,10 +5,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
-using Taldenix.Agent.Host.Core.Agency;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Core.Turn;
-using Taldenix.Agent.Host.Core.Turn.Compaction;
 using Taldenix.Agent.Sdk;
 using Invocation = Taldenix.Agent.Sdk.InvocationId;
 

@@ -1,11 +1,7 @@
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Memories;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Core.Runs;
 using Taldenix.Agent.Host.Infrastructure.ContextDeltas;
-using Taldenix.Agent.Host.Infrastructure.UnitOfWork;
 using Taldenix.Agent.Sdk;
-using Taldenix.Persist.Relational.Store;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Data.Sqlite;

@@ -728,7 +728,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return new HashSet<Guid>(stored);
     }
 
-    public async Task<IReadOnlyDictionary<(Guid SourceId, int Position), byte[]>>
+    public async Task<IReadOnlyDictionary<(Guid SourceId, int PartIndex), byte[]>>
         ReadContextMediaAsync(
             IReadOnlyCollection<Guid> sourceIds,
             CancellationToken cancellationToken = default)

@@ -5,11 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
-using Taldenix.Persist.Sqlite;
-using Taldenix.Persist.Sqlite.FormatEntry;
-using Taldenix.Persist.Sqlite.Session;
 using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Agent.Host.Infrastructure;

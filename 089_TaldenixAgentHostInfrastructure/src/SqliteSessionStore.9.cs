@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Infrastructure.Session.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 using Microsoft.EntityFrameworkCore;

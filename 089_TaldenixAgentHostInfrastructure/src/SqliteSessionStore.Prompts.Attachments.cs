@@ -1,7 +1,5 @@
-using Taldenix.Agent.Host.Core.Runs;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
-using Taldenix.Persist.Relational.Store;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
@@ -61,6 +59,8 @@ public sealed partial class SqliteSessionStore
     /// The source path takes priority over the snapshot path.
     /// </summary>
     private static AttachmentGrant Grant(GrantRow row) => new(row.Id, row.SourcePath ?? row.SnapshotPath);
+
+    private sealed record GrantRow(Guid Id, string? SourcePath, string? SnapshotPath);
 
     private static async Task<IReadOnlyList<AttachmentGrant>> GrantsOfAsync(AgentDbContext data, IReadOnlyList<Guid> previewIds, CancellationToken cancellationToken)
     {

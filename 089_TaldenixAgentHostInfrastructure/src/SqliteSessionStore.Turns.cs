@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;

@@ -2,7 +2,6 @@ using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure.ContextDeltas;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;

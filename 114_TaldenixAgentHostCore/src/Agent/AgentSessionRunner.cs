@@ -4,7 +4,6 @@ using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Core.Usage;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;

@@ -4,12 +4,9 @@ using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Sdk.Execution;
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Agent.Sdk.Plugins;
 using Taldenix.Common.Workspaces;
 using Taldenix.Inference.Common;
-using Taldenix.Inference.Connect.Common;
 using Taldenix.Inference.Connect.LLM;
 using Serilog;
 

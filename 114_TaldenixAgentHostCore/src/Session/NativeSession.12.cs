@@ -3,7 +3,6 @@ using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Inference.Connect.LLM;
-using Taldenix.Agent.Host.SessionStore.Format;
 
 namespace Taldenix.Agent.Host.Core.Session;
     public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsyncDisposable, IAgentHost

@@ -1,10 +1,8 @@
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.Identity;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Common.Content;
 using Taldenix.Common.Workspaces;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.LLM;

@@ -1,7 +1,6 @@
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore.Format;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

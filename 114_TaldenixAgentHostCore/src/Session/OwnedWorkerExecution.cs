@@ -1,6 +1,5 @@
 namespace Taldenix.Agent.Host.Core.Session;
 
-using Taldenix.Agent.Host.Contracts;
 
 internal sealed class OwnedWorkerExecution
 {

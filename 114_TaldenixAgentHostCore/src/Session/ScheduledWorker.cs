@@ -1,6 +1,5 @@
 namespace Taldenix.Agent.Host.Core.Session;
 
-using Taldenix.Agent.Host.Contracts;
 
 /// <summary>
 /// The slot a worker holds from admission until Released completes.

@@ -2,7 +2,6 @@ using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 

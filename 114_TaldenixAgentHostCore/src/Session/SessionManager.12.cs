@@ -6,7 +6,6 @@ using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Session.AttachmentRetention;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;

@@ -3,18 +3,12 @@ using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Core.Tools;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore.Stored;
-using Taldenix.Inference.Connect.Common.Models;
-using Taldenix.Inference.Common.Monitoring;
 using Serilog;
 using System.Threading.Channels;
 using Taldenix.Inference.Common;
-using Taldenix.Inference.Common.Models.Llama;
-using Taldenix.Inference.Common.Models.Oai;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -1,12 +1,10 @@
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.Core.Manifest;
 using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Common.Git;
 using Taldenix.Common.Workspaces;
 using Taldenix.Inference;
-using Taldenix.Inference.Connect.Common;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;

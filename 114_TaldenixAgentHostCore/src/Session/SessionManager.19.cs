@@ -1,18 +1,11 @@
 using System.Text.Json;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Host.Core.Agent.Tools;
-using Taldenix.Agent.Host.Core.Gate;
 using Taldenix.Agent.Host.Core.Git;
-using Taldenix.Agent.Host.Core.Host;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Render;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Host.Sessions;
 using Taldenix.Agent.Plugin;
-using Taldenix.Common.Conditions;
-using Taldenix.Common.Extensions;
 using Taldenix.Common.Git;
-using Taldenix.Common.Strings;
 using Taldenix.Common.Workspaces;
 using Taldenix.Inference.Common.LLM;
 

@@ -17,7 +17,6 @@ using Taldenix.Agent.Plugin;
 using Taldenix.Common.Git;
 using Taldenix.Common.Workspaces;
 using Taldenix.Inference.Common;
-using Taldenix.Inference.Connect.Common;
 using Serilog;
 
 namespace Taldenix.Agent.Host.Core.Session;

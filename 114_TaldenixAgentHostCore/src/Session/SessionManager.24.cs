@@ -2,16 +2,9 @@ using System.Collections.Immutable;
 using System.Runtime.ExceptionServices;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Repositories;
-using Taldenix.Agent.Host.Core.Attributions;
-using Taldenix.Agent.Host.Core.Tasks;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Serilog;
-using Taldenix.Agent.Configuration;
-using Taldenix.Agent.Host.Core.Connector;
-using Taldenix.Agent.Healthcheck;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Environment;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Taldenix.Agent.Host.Core.Session;

@@ -1,5 +1,4 @@
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Plugin;
 using Serilog;

@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using Taldenix.Agent.Host.Core.Configuration;
-using Taldenix.Agent.Host.Core.Mcp;
-using Taldenix.Agent.Host.Core.Tools;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Workspaces;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Workspaces;
 using Taldenix.Inference.Common;
@@ -14,8 +10,6 @@ using ContentItem = Taldenix.Agent.Sdk.ContentItem;
 using TokenUsage = Taldenix.Inference.Common.TokenUsage;
 using ToolCall = Taldenix.Agent.Sdk.ToolCall;
 using ToolResult = Taldenix.Agent.Sdk.ToolResult;
-using Taldenix.Agent.Host.Core.Extraction;
-using Taldenix.Agent.Host.Core.Skills;
 namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IChangeNotifier, Taldenix.Agent.Sdk.ISessionManager, IToolReturnSource

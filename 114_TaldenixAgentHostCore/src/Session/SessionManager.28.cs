@@ -5,10 +5,8 @@ using System.Text.Json.Nodes;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Agent.Tools;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Inference.Common;
-using Taldenix.Inference.Connect.Common;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Taldenix.Agent.Host.Core.Configuration;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;

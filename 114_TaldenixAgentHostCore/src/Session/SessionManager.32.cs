@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Threading.Channels;
 using Taldenix.Agent.Host.Core;
-using Taldenix.Agent.Host.Core.Tools;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Workspaces;

@@ -13,25 +13,16 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Taldenix.Agent.Host.Core.Agent.Launch;
-using Taldenix.Agent.Host.Core.Agent.Manifest;
-using Taldenix.Agent.Host.Core.Agent.Models;
-using Taldenix.Agent.Host.Core.Agent.Prompt;
 using Taldenix.Agent.Host.Core.Agent.Tools;
-using Taldenix.Agent.Host.Core.Bundles;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Host.Core.Workers;
-using Taldenix.Agent.Sdk.SessionStore;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Git;
 using Taldenix.Common.Workspaces;
 using Serilog;
 using System.Text.Unicode;
-using Taldenix.Inference.Common.Messages.Model;
-using Taldenix.Inference.Common.Messages.Runtime;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

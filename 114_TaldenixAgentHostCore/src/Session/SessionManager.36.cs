@@ -1,24 +1,16 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Taldenix.Agent.Host.Core.Agent.Hosting;
-using Taldenix.Agent.Host.Core.Agent.Memory;
 using Taldenix.Agent.Host.Core.Agent.Tools;
-using Taldenix.Agent.Host.Core.PromptQueue;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Projects.Selections;
-using Taldenix.Agent.Host.Core.Runtime;
-using Taldenix.Agent.Host.Core.Persistence;
 using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Git;
-using Taldenix.Inference.Common.Compaction;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Serilog;
 using AgentHost = Taldenix.Agent.Host.Core.Agent.AgentHost;
-using Taldenix.Agent.Host.Core.Agent.Requests;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

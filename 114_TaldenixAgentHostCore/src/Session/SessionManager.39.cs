@@ -4,7 +4,6 @@ using Taldenix.Agent.Host.Core.Agent.Tools;
 using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.SessionStore;
 using Taldenix.Common.Git;
 using Taldenix.Agent.Sdk;
 using Serilog;

@@ -1,16 +1,11 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using Taldenix.Agent.Host.Core;
-using Taldenix.Agent.Host.Core.Event;
-using Taldenix.Agent.Host.Core.Prompt;
-using Taldenix.Agent.Host.Core.Progress;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Host.Core.Tools;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Plugin;
-using Taldenix.Agent.Host.Core.Rooms;
 using Taldenix.Agent.Sdk;
 using Serilog;
 

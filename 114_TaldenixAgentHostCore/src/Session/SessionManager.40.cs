@@ -1,21 +1,10 @@
 using System.Text.Json;
-using Taldenix.Agent.Host.Containers;
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.Execution;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.SessionStore;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Sdk.Configuration;
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Agent.Sdk.Inference.Session;
-using Taldenix.Agent.Sdk.Session;
 using Taldenix.Common.Git;
-using Taldenix.Common.Git.Models;
-using Taldenix.Common.Runtime.Notifications;
-using Taldenix.Common.Runtime.Session;
-using Taldenix.Common.Runtime.State;
-using Taldenix.Common.Runtime.Workspaces;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Taldenix.Agent.Host.Core.Execution;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Common.Workspaces;
 using Taldenix.Agent.Sdk;
@@ -8,12 +7,9 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Tools;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Connect.LLM;
-using Taldenix.Inference.Connect.Models;
 using Serilog;
 
 namespace Taldenix.Agent.Host.Core.Session;

@@ -3,7 +3,6 @@ using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Plugin.Identity;
 using Taldenix.Agent.Sdk;
 using Taldenix.Inference.Connect.LLM;
 

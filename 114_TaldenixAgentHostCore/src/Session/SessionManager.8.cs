@@ -1,17 +1,12 @@
-using Taldenix.Agent.Host.Core.Contexts;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Settings;
-using Taldenix.Agent.Host.Core.Tools;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
-using Taldenix.Common.Contexts;
 using SessionFormat = Taldenix.Agent.Host.SessionStore.Format;
 using Serilog;
 using System.Collections.Immutable;
-using Taldenix.Agent.Host.Sessions;
-using Taldenix.Agent.Host.SessionStore;
 using SystemStopwatch = System.Diagnostics.Stopwatch;
 
 namespace Taldenix.Agent.Host.Core.Session;

@@ -1,12 +1,10 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Git;
 using Taldenix.Common.Workspaces;
-using Taldenix.Inference.Common.Tools;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

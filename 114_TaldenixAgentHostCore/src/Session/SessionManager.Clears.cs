@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using Taldenix.Agent.Host.Core.Session.Clears;
-using Taldenix.Commons.Common;
-using Taldenix.Commons.Messaging;
-using Taldenix.Commons.WorkspaceScopeKit;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -1,8 +1,4 @@
-using Taldenix.Agent.Host.Core.Session.SharedWork;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Commons.Common;
-using Taldenix.Commons.Messaging;
-using Taldenix.Commons.WorkspaceScopeKit;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -1,5 +1,3 @@
-using Taldenix.Agent.Host.Core.Session.WorkspaceReview;
-using Taldenix.Commons.WorkspaceScopeKit;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using SdkReviewedQueue = Taldenix.Agent.Sdk.WorkspaceReview.ReviewedCoordinationQueue;

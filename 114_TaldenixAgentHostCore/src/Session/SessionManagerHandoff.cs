@@ -1,4 +1,3 @@
-using Taldenix.Agent.Host.Core.Hosting;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Sdk;

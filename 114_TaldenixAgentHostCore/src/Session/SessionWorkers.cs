@@ -1,6 +1,5 @@
 namespace Taldenix.Agent.Host.Core.Session;
 
-using Taldenix.Agent.Host.Contracts;
 
 /// <summary>
 /// Bookkeeping for background workers, keyed by worker id. Every collection is read and changed

@@ -1,5 +1,4 @@
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Sdk.Agent;
 using Taldenix.Agent.Sdk.Inference;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

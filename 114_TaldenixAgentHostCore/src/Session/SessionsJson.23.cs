@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.Observability;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.Navigation;
-using Taldenix.Agent.Host.Core.Plugin;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Connect.LLM;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk.Inference;
 using InferProto = Taldenix.Inference.Connect.LLM;
 using System.Text.Json;

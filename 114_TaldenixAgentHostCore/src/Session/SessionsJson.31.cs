@@ -1,11 +1,7 @@
 using Taldenix.Agent.Host.Core.Agent;
 using System.Collections.Generic;
-using Taldenix.Agent.Host.Core.Sessions.Sessions;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.TOD;
-using Taldenix.Agent.Host.Core.Workspace;
 using Taldenix.Agent.Host.Inference.Contracts;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;

@@ -10,7 +10,6 @@ using Taldenix.Agent.Plugin;
 
 using Taldenix.Agent.Host.Core.Agent;
 
-using Taldenix.Inference.Common.Events;
 
 using Taldenix.Inference.Connect.LLM;
 

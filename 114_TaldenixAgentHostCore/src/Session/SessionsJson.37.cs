@@ -1,15 +1,5 @@
-using Taldenix.Agent.Host.Core.Configuration;
-using Taldenix.Agent.Host.Core.Data;
-using Taldenix.Agent.Host.Core.Events;
-using Taldenix.Agent.Host.Core.Documents;
-using Taldenix.Agent.Host.Core.Invocation;
-using Taldenix.Agent.Host.Core.Skills;
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.Repositories;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Plugin;
-using Taldenix.Agent.Host.Core.Tasks;
-using Taldenix.Agent.Host.Core.Plans;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Taldenix.Inference.Common;

@@ -1,12 +1,9 @@
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Agent;
-using Taldenix.Agent.Host.Core.SessionStore;
-using Taldenix.Agent.Host.SessionStore.Format;
 using System.Collections.Generic;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Sdk.Models;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

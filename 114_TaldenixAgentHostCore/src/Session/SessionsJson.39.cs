@@ -6,11 +6,8 @@ using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
-using Taldenix.Inference.Common.Contracts;
 using ProjectRecord = Taldenix.Agent.Host.Core.Projects.Project;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Models;
-using Taldenix.Agent.Host.Core.Options;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

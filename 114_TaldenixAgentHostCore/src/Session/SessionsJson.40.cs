@@ -2,8 +2,6 @@ namespace Taldenix.Agent.Host.Core.Session;
 
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.Core.Session.Handoff;
-using Taldenix.Agent.Host.Core.Session.Persistence;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Connect.LLM;

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Inference.Connect.LLM;
 using LlmUsage = Taldenix.Agent.Sdk.Inference.LlmUsage;
 using LlmAgentContextStatus = Taldenix.Agent.Sdk.Inference.LlmAgentContextStatus;

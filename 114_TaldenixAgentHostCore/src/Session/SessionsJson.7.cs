@@ -11,7 +11,6 @@ using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Connect.LLM;

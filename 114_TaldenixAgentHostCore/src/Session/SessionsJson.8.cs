@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
-using Taldenix.Agent.Host.SessionStore.Format;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Connect.LLM;
 
