@@ -9,7 +9,7 @@ namespace Taldenix.Inference.UI.Settings.Avalonia;
 
 public sealed partial class SetupFieldInput
 {
-    private void HandleBoolean(object? sender, Avalonia.Interactivity.RoutedEventArgs args)
+    private void HandleBoolean(object? sender, global::Avalonia.Interactivity.RoutedEventArgs args)
     {
         if (!syncing && field is SetupBooleanField typed) _ = ApplyAsync(typed.SetValue(boolean!.IsChecked == true));
     }

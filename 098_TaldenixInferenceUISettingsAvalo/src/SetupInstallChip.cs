@@ -25,7 +25,7 @@ public sealed class SetupInstallChip : ContentControl
         // The mark and the word sit on one row, with the mark first when there is one.
         StackPanel content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         // Only these two states get a mark; every other state shows its word alone.
-        if (state is SetupInstallState.Installed or SetupInstallState.NotInstalled)
+        if (state is SetupInstallState.Installed or SetupInstallState.NotDownloaded)
         {
             Path mark = new Path
             {
@@ -52,7 +52,7 @@ public sealed class SetupInstallChip : ContentControl
         Classes.Add("inference-install-chip");
         // Any state other than Installed or NotInstalled, NotSupported and Partial included, takes
         // the destructive class.
-        Classes.Add(state == SetupInstallState.Installed ? "success" : state == SetupInstallState.NotInstalled ? "warning" : "destructive");
+        Classes.Add(state == SetupInstallState.Installed ? "success" : state == SetupInstallState.NotDownloaded ? "warning" : "destructive");
     }
 
     /// <summary>One status line of a product in its own words.</summary>

@@ -42,8 +42,8 @@ public sealed class SetupInstallStatusCard : UserControl
                 detail.Children.Add(show);
                 content.Children.Add(detail);
                 break;
-            case SetupInstallState.NotInstalled:
-                content.Children.Add(new SetupInstallChip(SetupInstallState.NotInstalled, "Not downloaded"));
+            case SetupInstallState.NotDownloaded:
+                content.Children.Add(new SetupInstallChip(SetupInstallState.NotDownloaded, "Not downloaded"));
                 content.Children.Add(Text($"This model is not in {status.Location}. The engine cannot load it until it is downloaded."));
                 break;
             case SetupInstallState.NotSupported:
@@ -55,7 +55,7 @@ public sealed class SetupInstallStatusCard : UserControl
             // wording, whatever its actual value.
             default:
                 // Any other state: files of the model are missing.
-                content.Children.Add(new SetupInstallChip(SetupInstallState.Partial, "Files missing"));
+                content.Children.Add(new SetupInstallChip(SetupInstallState.FilesMissing, "Files missing"));
                 content.Children.Add(Text($"{status.MissingFile} is missing from the model store."));
                 break;
         }
@@ -86,7 +86,7 @@ public sealed class SetupInstallStatusCard : UserControl
         Border frame = new Border { Child = content };
         frame.Classes.Add("inference-install-card");
         // Same mapping as the badge, so the frame and the badge always carry the same class.
-        frame.Classes.Add(status.State == SetupInstallState.Installed ? "success" : status.State == SetupInstallState.NotInstalled ? "warning" : "destructive");
+        frame.Classes.Add(status.State == SetupInstallState.Installed ? "success" : status.State == SetupInstallState.NotDownloaded ? "warning" : "destructive");
         // This label names the whole card for assistive tools.
         AutomationProperties.SetName(frame, label);
         Content = frame;

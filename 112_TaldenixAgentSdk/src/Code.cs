@@ -16,7 +16,10 @@ public enum AccountUsageState
     Unavailable,
 
     /// <summary>Ready facts are older than the documented freshness window.</summary>
-    Stale
+    Stale,
+
+    /// <summary>A refresh is running; the last facts, if any, stay shown.</summary>
+    Updating
 }
 
 /// <summary>

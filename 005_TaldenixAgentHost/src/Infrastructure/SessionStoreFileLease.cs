@@ -113,7 +113,7 @@ internal sealed class SessionStoreFileLease(SafeFileHandle descriptor, SessionSt
     private static class Native
     {
         private const string Library = "/usr/lib/libSystem.B.dylib";
-        internal const int WouldBlock = 35;
+        internal static int WouldBlock => OperatingSystem.IsLinux() ? 11 : 35;
 
         [DllImport(Library, EntryPoint = "open", SetLastError = true)]
         private static extern int OpenX64(byte[] path, int flags, uint mode);
@@ -142,23 +142,28 @@ internal sealed class SessionStoreFileLease(SafeFileHandle descriptor, SessionSt
 
         private static bool Arm64 => RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
 
-        internal static int OpenLockFile(byte[] path) => Arm64 ? OpenArm64(path, 0x1000306, 0, 0, 0, 0, 0, 0, 0x180u) : OpenX64(path, 0x1000306, 0x180u);
+        // Linux takes O_RDWR|O_CREAT|O_NONBLOCK|O_NOFOLLOW|O_CLOEXEC under its own numbers, through
+        // the ordinary variadic call on either architecture.
+        internal static int OpenLockFile(byte[] path) => OperatingSystem.IsLinux() ? OpenX64(path, Arm64 ? 0x88842 : 0xA0842, 0x180u) : Arm64 ? OpenArm64(path, 0x1000306, 0, 0, 0, 0, 0, 0, 0x180u) : OpenX64(path, 0x1000306, 0x180u);
         internal static int Status(byte[] path, bool followLinks, out EntryStatus status)
         {
             var raw = new RawStatus();
-            var result = followLinks ? (Arm64 ? StatArm64(path, out raw) : StatX64(path, out raw)) : (Arm64 ? LinkStatusArm64(path, out raw) : LinkStatusX64(path, out raw));
+            var result = OperatingSystem.IsLinux() ? (followLinks ? StatArm64(path, out raw) : LinkStatusArm64(path, out raw))
+                : followLinks ? (Arm64 ? StatArm64(path, out raw) : StatX64(path, out raw)) : (Arm64 ? LinkStatusArm64(path, out raw) : LinkStatusX64(path, out raw));
             status = Entry(raw);
             return result;
         }
         internal static int Status(SafeFileHandle handle, out EntryStatus status)
         {
             var raw = new RawStatus();
-            var result = Arm64 ? FileStatusArm64(handle, out raw) : FileStatusX64(handle, out raw);
+            var result = Arm64 || OperatingSystem.IsLinux() ? FileStatusArm64(handle, out raw) : FileStatusX64(handle, out raw);
             status = Entry(raw);
             return result;
         }
 
-        private static EntryStatus Entry(RawStatus raw) => new(raw.Device, raw.Inode, raw.Mode, raw.Links, raw.User);
+        private static EntryStatus Entry(RawStatus raw) => !OperatingSystem.IsLinux() ? new(raw.Device, raw.Inode, raw.Mode, raw.Links, raw.User)
+            : Arm64 ? new((long)raw.LinuxDevice, raw.Inode, raw.LinuxArm64Mode, raw.LinuxArm64Links, raw.LinuxArm64User)
+            : new((long)raw.LinuxDevice, raw.Inode, raw.LinuxX64Mode, (uint)raw.LinuxX64Links, raw.LinuxX64User);
 
         /// <summary>
         /// Only the leading fields are mapped; the 144-byte size keeps the native call from writing
@@ -172,6 +177,15 @@ internal sealed class SessionStoreFileLease(SafeFileHandle descriptor, SessionSt
             [FieldOffset(6)] internal ushort Links;
             [FieldOffset(8)] internal ulong Inode;
             [FieldOffset(16)] internal uint User;
+            // Linux: st_dev and st_ino lead; x86_64 then has a 64-bit st_nlink before st_mode and
+            // st_uid, arm64 a 32-bit st_mode, st_nlink and st_uid.
+            [FieldOffset(0)] internal ulong LinuxDevice;
+            [FieldOffset(16)] internal ulong LinuxX64Links;
+            [FieldOffset(24)] internal uint LinuxX64Mode;
+            [FieldOffset(28)] internal uint LinuxX64User;
+            [FieldOffset(16)] internal uint LinuxArm64Mode;
+            [FieldOffset(20)] internal uint LinuxArm64Links;
+            [FieldOffset(24)] internal uint LinuxArm64User;
         }
     }
 }

@@ -121,6 +121,6 @@ public sealed class PromptFormDraft {
             errors.TryAdd(key, message);
         Errors = errors;
         // Errors is replaced on every Submit, so a successful one clears earlier messages.
-        return errors.Count == 0 ? new FormReply(FormOutcome.Submitted, values) : null;
+        return errors.Count == 0 ? new FormReply(FormOutcome.Accepted, values) : null;
     }
 }

@@ -29,7 +29,7 @@ namespace Taldenix.Agent.Host.Ui.Shell
       // Null here covers an id or anchor missing from the list as well as a drop that lands where
       // the project already is.
       int? position = Place(order, projectId, anchorId, placement);
-      return position is { } onto ? new SidebarReorder(Sessions: false, projectId, onto) : null;
+      return position is { } onto ? new SidebarReorder(Session: false, projectId, onto) : null;
     }
 
     /// <summary>
@@ -53,11 +53,11 @@ namespace Taldenix.Agent.Host.Ui.Shell
       // project's header, or by a session already first, moves nothing.
       if (placement is SidebarDropPlacement.Top)
         return anchorId == session!.ProjectId && order.IndexOf(sessionId) is not 0
-          ? new SidebarReorder(Sessions: true, sessionId, 0) : null;
+          ? new SidebarReorder(Session: true, sessionId, 0) : null;
       // Dropping a row on itself before or after is a no-op.
       if (anchorId == sessionId) return null;
       int? position = Place(order, sessionId, anchorId, placement);
-      return position is { } onto ? new SidebarReorder(Sessions: true, sessionId, onto) : null;
+      return position is { } onto ? new SidebarReorder(Session: true, sessionId, onto) : null;
     }
 
     /// <summary>

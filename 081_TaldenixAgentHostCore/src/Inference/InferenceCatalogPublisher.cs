@@ -30,7 +30,8 @@ public sealed record InferenceAccountUsageRow(
 /// <summary>
 /// Derives from NotSupportedException, so handlers for that type also catch this one.
 /// </summary>
-public sealed class InferencePayloadFormatException : NotSupportedException
+public sealed class InferencePayloadFormatException(InferencePayloadFormat format)
+    : NotSupportedException($"The inference payload format {format} cannot be read here.")
 {
-    public InferencePayloadFormat Format { get; }
+    public InferencePayloadFormat Format { get; } = format;
 }

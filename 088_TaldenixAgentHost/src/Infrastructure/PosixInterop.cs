@@ -12,6 +12,7 @@ internal static class PosixInterop
 {
 	internal const int ReadOnly = 0;
 	internal const int ReadWrite = 2;
+	internal const int PermissionDenied = 1;
 	internal const int NoSuchProcess = 3;
 
 	internal static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(200);

@@ -24,7 +24,7 @@ public static class AccountQuotaFormat
         string timestamp = row.Snapshot.RetrievedAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture);
         // Stale or action-required rows word the time as a past report rather than a current
         // reading.
-        return row.State is AccountUsageState.Stale or AccountUsageState.ActionRequired
+        return row.State is AccountUsageState.Stale or AccountUsageState.Unavailable
             ? $"Last reported {timestamp}"
             : $"As of {timestamp}";
     }
@@ -56,7 +56,7 @@ public static class AccountQuotaFormat
     {
         var lines = new List<string> { view?.DisplayName ?? "Account quota" };
         if (view?.State == AccountUsageState.Stale) lines.Add("Stale");
-        if (view?.State == AccountUsageState.Refreshing) lines.Add("Updating");
+        if (view?.State == AccountUsageState.Updating) lines.Add("Updating");
         // Without a snapshot the tooltip stops after the name and state lines, because the
         // observation time and the allowance lines all read from the snapshot.
         if (view?.Snapshot is not { } snap) { lines.Add("Remaining quota unavailable."); return string.Join("\n", lines); }

@@ -32,7 +32,7 @@ public static class BaseDocumentEditor
         var close = Forms.Button("Close", "secondary",
             () => { sheet!.Answered(); sheet.Close(); closed.TrySetResult(); });
         close.HorizontalAlignment = HorizontalAlignment.Right;
-        sheet = new Sheet(layer, title, viewing, body: null, footer: close, className: "sheet", automationName: "base-document-editor")
+        sheet = new Sheet(layer, title, viewing, description: null, footer: close, kind: "sheet", targetName: "base-document-editor")
         {
             Dismissed = () => { closed.TrySetResult(); return Task.CompletedTask; }
         };
@@ -96,7 +96,7 @@ public static class BaseDocumentEditor
         var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         footer.Children.Add(cancel); footer.Children.Add(save_);
 
-        sheet = new Sheet(layer, title, editor, body: note, footer: footer, className: "sheet", automationName: "base-document-editor")
+        sheet = new Sheet(layer, title, editor, description: note, footer: footer, kind: "sheet", targetName: "base-document-editor")
         {
             CanDismiss = () => !Changed() || (AskToCloseAsync(), false).Item2,
             Dismissed = () => { closed.TrySetResult(); return Task.CompletedTask; }

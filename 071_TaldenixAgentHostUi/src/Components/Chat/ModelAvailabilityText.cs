@@ -12,12 +12,9 @@ internal static class ModelAvailabilityText
     /// </summary>
     internal static string State(ModelChoice choice)
     {
-        return choice.Availability switch
-        {
-            LlmModelAvailability.Available => "available",
-            LlmModelAvailability.Unavailable => "unavailable",
-            _ => "unknown",
-        };
+        return choice.Availability == LlmModelAvailability.Available ? "available"
+            : choice.Availability == LlmModelAvailability.Unavailable ? "unavailable"
+            : "unknown";
     }
 
     /// <summary>

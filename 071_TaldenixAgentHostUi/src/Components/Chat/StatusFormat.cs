@@ -73,7 +73,7 @@ internal static class StatusFormat
         {
             lines.Add($"{remaining:N0} context left · {used:0.#}% used");
         }
-        if (context.Source is LlmContextMeasurementSource.Estimated or LlmContextMeasurementSource.Mixed)
+        if (context.Source == LlmContextMeasurementSource.Estimated || context.Source == LlmContextMeasurementSource.Mixed)
         {
             lines.Add("Estimated");
         }

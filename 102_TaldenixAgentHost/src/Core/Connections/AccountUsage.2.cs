@@ -499,7 +499,7 @@ public sealed class AccountUsage :
                 var entry = new Entry(view.ConnectionId, view.DisplayName, view.ConfigurationVersion);
                 entry.Observation.Adopt(view);
                 entries[view.ConnectionId] = entry;
-                if (entry.Observation.Current.State == AccountUsageState.Available)
+                if (entry.Observation.Current.State == AccountUsageState.Ready)
                 {
                     ScheduleExpiryUnderLock(view.ConnectionId, entry);
                 }

@@ -23,7 +23,7 @@ internal sealed class AccountUsageObservation(string id, string name, string ver
         name,
         version,
         0,
-        AccountUsageState.Unknown,
+        AccountUsageState.Loading,
         null,
         null,
         null);
@@ -34,12 +34,12 @@ internal sealed class AccountUsageObservation(string id, string name, string ver
     /// </summary>
     internal void Adopt(AccountUsageView view)
     {
-        var normalized = view.State != AccountUsageState.Refreshing
+        var normalized = view.State != AccountUsageState.Updating
             ? view
             : view with
             {
                 State = view.Snapshot is null
-                    ? AccountUsageState.Unknown
+                    ? AccountUsageState.Loading
                     : AccountUsageState.Stale,
                 Diagnostic = view.Snapshot is null
                     ? null
@@ -58,7 +58,7 @@ internal sealed class AccountUsageObservation(string id, string name, string ver
         Current = Current with
         {
             Generation = checked(Current.Generation + 1),
-            State = AccountUsageState.Refreshing,
+            State = AccountUsageState.Updating,
             LastAttempt = now,
             Diagnostic = null
         };
@@ -88,7 +88,7 @@ internal sealed class AccountUsageObservation(string id, string name, string ver
         var newer = Current.Snapshot is null || snapshot.RetrievedAt >= Current.Snapshot.RetrievedAt;
         Current = Current with
         {
-            State = newer ? AccountUsageState.Available : AccountUsageState.Stale,
+            State = newer ? AccountUsageState.Ready : AccountUsageState.Stale,
             Snapshot = newer ? Freeze(snapshot) : Current.Snapshot,
             Diagnostic = newer ? null : "No newer quota reading has been reported."
         };
@@ -124,7 +124,7 @@ internal sealed class AccountUsageObservation(string id, string name, string ver
         // Unknown when there was none.
         var state = unsupported
             ? AccountUsageState.Unsupported
-            : Current.Snapshot is null ? AccountUsageState.Unknown : AccountUsageState.Stale;
+            : Current.Snapshot is null ? AccountUsageState.Loading : AccountUsageState.Stale;
         Current = Current with
         {
             State = state,
@@ -139,7 +139,7 @@ internal sealed class AccountUsageObservation(string id, string name, string ver
     internal bool Expire(DateTimeOffset now)
     {
         // Only Available rows expire, so Stale or Refreshing rows keep their own message.
-        if (Current.State != AccountUsageState.Available || Current.Snapshot is not { } snapshot)
+        if (Current.State != AccountUsageState.Ready || Current.Snapshot is not { } snapshot)
             return false;
         // A quota whose reset time, or credit whose expiry time, is at or before now makes the
         // whole snapshot Stale.

@@ -21,7 +21,7 @@ internal static class EngineKindText
         InferenceTask.SpeechTranscription => "speech transcription",
         InferenceTask.Decision => "decisions",
         InferenceTask.VideoGeneration => "video generation",
-        InferenceTask.VoiceConversation => "realtime voice",
+        InferenceTask.RealtimeVoice => "realtime voice",
         InferenceTask.Embedding => "search by meaning",
         _ => task.ToString(),
     };
