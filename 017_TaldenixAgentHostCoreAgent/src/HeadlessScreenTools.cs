@@ -12,7 +12,7 @@ internal static class HeadlessScreenTools
     {
         public Task<DesktopApplication> FindAsync(string application,CancellationToken cancellationToken=default)=>throw new NotSupportedException(Message);
         public Task<DesktopObservation> ActAsync(DesktopAction action,CancellationToken cancellationToken=default)
-            =>Task.FromResult(new DesktopObservation(null,action.WindowId,DesktopInputState.FullyReceived,[],null,null,Array.Empty<DesktopCaptureObservation>(),Array.Empty<DesktopWindow>(),null,"capability-unavailable",Message));
+            =>Task.FromResult(new DesktopObservation(null,action.WindowId,DesktopInputState.Sent,[],null,null,Array.Empty<DesktopCaptureObservation>(),Array.Empty<DesktopWindow>(),null,"capability-unavailable",Message));
     }
     internal sealed class SystemBrowserControl:ISystemBrowserControl
     {

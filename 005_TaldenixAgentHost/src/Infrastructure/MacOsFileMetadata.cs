@@ -21,7 +21,7 @@ public sealed class MacOsFileMetadata : IFileMetadata
         // than the target it points to.
         if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
         {
-            return FileKind.Symlink;
+            return FileKind.SymbolicLink;
         }
         var info = ReadNative(path);
         // An alias is also a regular file, so it has to be checked before the kind switch or it
@@ -32,7 +32,7 @@ public sealed class MacOsFileMetadata : IFileMetadata
         }
         return info.Kind switch
         {
-            Taldenix.Agent.Sdk.FileEntryKind.Regular => FileKind.RegularFile,
+            Taldenix.Agent.Sdk.FileEntryKind.File => FileKind.Regular,
             Taldenix.Agent.Sdk.FileEntryKind.Directory => FileKind.Directory,
             _ => FileKind.Other
         };
@@ -53,7 +53,7 @@ public sealed class MacOsFileMetadata : IFileMetadata
             // regular, such as a device or socket, becomes Other.
             return directory
                 ? (Taldenix.Agent.Sdk.FileEntryKind.Directory, alias)
-                : Property(url, RegularKey, path) ? (Taldenix.Agent.Sdk.FileEntryKind.Regular, alias) : (Taldenix.Agent.Sdk.FileEntryKind.Other, alias);
+                : Property(url, RegularKey, path) ? (Taldenix.Agent.Sdk.FileEntryKind.File, alias) : (Taldenix.Agent.Sdk.FileEntryKind.Other, alias);
         }
         finally { MacOsCoreFoundation.Release(url); }
     }

@@ -69,14 +69,14 @@ public sealed class PosixTerminalShell : ITerminalShell
             executable,
             ["-l"],
             workingDirectory,
-            Target: null,
-            Io: ProcessIoMode.PseudoTerminal,
+            Scope: null,
+            IoMode: ProcessIoMode.PseudoTerminal,
             Environment: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["TERM"] = "xterm-256color",
                 ["COLORTERM"] = "truecolor",
                 ["TMPDIR"] = temporaryDirectory,
             },
-            PseudoTerminalSize: size);
+            InitialSize: size);
     }
 }

@@ -12,6 +12,9 @@ namespace Taldenix.Agent.Host.Core.Session;
 /// </summary>
 public enum Attention
 {
+    /// <summary>Nothing is owed; the least of the levels, so the most severe is the largest.</summary>
+    None,
+
     /// <summary>Dim: awaiting an input this UI as a whole cannot yet see.</summary>
     Dim,
 

@@ -30,7 +30,7 @@ internal sealed class MacFolderReveal : IFolderReveal
 
         return MacOpenCommand.RunAsync(
             arguments,
-            waitForExit: true,
+            giveScreen: true,
             "The Finder could not show the folder",
             cancellationToken);
     }

@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Taldenix.Agent.Common.UI.Controls;
 using Taldenix.Agent.Common.UI.Icons;
 using Taldenix.Agent.Host.Core.Session;
+using Spinner = Taldenix.Agent.Common.UI.Controls.Spinner;
 
 namespace Taldenix.Agent.Host.Ui.Components.Sidebar
 {
