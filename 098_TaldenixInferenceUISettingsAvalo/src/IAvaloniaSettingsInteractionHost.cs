@@ -6,7 +6,6 @@ using global::Avalonia.Controls.Primitives;
 using global::Avalonia.Layout;
 using global::Avalonia.Markup.Xaml;
 
-using Taldenix.Inference.UI.Settings.Core;
 
 namespace Taldenix.Inference.UI.Settings.Avalonia;
 
