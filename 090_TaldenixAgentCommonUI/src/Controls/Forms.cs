@@ -48,10 +48,13 @@ public static class Forms
         string variant,
         Func<Task> click,
         ButtonSize size = ButtonSize.Default,
-        bool enabled = true)
+        bool enabled = true,
+        bool toolTip = false)
     {
         var button = new Button { Content = label, IsEnabled = enabled };
         button.Classes.Add(variant);
+        // A compact button also names its action in a tool tip.
+        if (toolTip) ToolTip.SetTip(button, label);
 
         var sizeClass = size switch
         {

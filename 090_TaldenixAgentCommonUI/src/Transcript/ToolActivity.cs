@@ -241,7 +241,7 @@ public sealed class ToolActivity : UserControl
 
 	private static bool HasRichInspection(TranscriptOutput tool) =>
 		tool.Structured is not null || tool.Details is not null
-		|| tool.Parts.Any(part => part.Kind == TranscriptPartKinds.Image);
+		|| tool.Parts.Any(part => part is TranscriptBinaryPart binary && binary.MediaType.StartsWith("image/", StringComparison.OrdinalIgnoreCase));
 
 	/// <summary>The blocks shown when the activity is open: reasoning as narration and each
 	/// call as a card, in the order the agent produced them. History recorded before the

@@ -63,7 +63,7 @@ public static class ToolOutput
                 case TranscriptBinaryPart binary:
                     panel.Children.Add(Forms.Text($"{binary.Label} · {binary.MediaType}"));
                     if (preview is not null)
-                        panel.Children.Add(Preview(preview, context, direct ? AttachmentPreviewSize.Inspect : AttachmentPreviewSize.Thumbnail));
+                        panel.Children.Add(Preview(preview, context, direct ? AttachmentPreviewSize.Display : AttachmentPreviewSize.Thumbnail));
                     // Inline rendering and saving need the full bytes, so both are skipped when
                     // any were omitted.
                     if (omittedBytes is null && binary.Bytes is { } content)
