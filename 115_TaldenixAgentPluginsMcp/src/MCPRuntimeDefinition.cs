@@ -22,7 +22,7 @@ internal sealed record McpRuntimeDefinition(
     /// Only the origin "user" maps to the user store; any other origin, including unknown ones,
     /// falls back to the project store unless set explicitly.
     /// </summary>
-    internal McpStore Store { get; init; } = Origin == "user" ? McpStore.User : McpStore.Project;
+    internal McpStore Store { get; init; } = Origin == "user" ? McpStore.UserFile : McpStore.RepositoryFile;
 
     internal string DisplayName => Origin + "/" + Config.Name;
 

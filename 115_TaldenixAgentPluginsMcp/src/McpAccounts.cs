@@ -8,7 +8,7 @@ namespace Taldenix.Agent.Plugins.Mcp;
 internal sealed record McpAccount(string Id, string Label);
 
 /// <summary>The outcome of resolving an account: the account, or why none was found.</summary>
-internal sealed record McpAccountResolution(McpAccount? Account, string? Failure, bool Overridden = false);
+internal sealed record McpAccountResolution(McpAccount? Account, string? Failure, bool Assigned = false);
 
 /// <summary>
 /// Every configured account, the projects by id, and the user.

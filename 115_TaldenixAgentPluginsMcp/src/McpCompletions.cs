@@ -51,8 +51,8 @@ internal sealed class McpCompletions : IDisposable
             // The key joins server, reference kind, catalogue revision, target, argument, value
             // and context sorted by key, with NUL separators, so only an identical request can
             // supersede an earlier one.
-            key = string.Join("\0", new[] { server.Name, reference.Type, Revision(server.Catalogs, reference).ToString(),
-                reference.Type == "ref/prompt" ? reference.Name ?? string.Empty : reference.Uri ?? string.Empty,
+            key = string.Join("\0", new[] { server.Name, reference.Type, Revision(server.Catalogs(), reference).ToString(),
+                reference.Value,
                 argument, value, JsonSerializer.Serialize(context.OrderBy(item => item.Key)) });
             version = ++versions;
             if (latest.TryGetValue(key, out (long Version, CancellationTokenSource Source) previous))
@@ -71,21 +71,21 @@ internal sealed class McpCompletions : IDisposable
             // Waiting out the debounce before sending lets a newer identical request cancel this
             // one before any traffic goes out.
             await Task.Delay(debounce, linked.Token).ConfigureAwait(false);
-            McpRuntimeCatalogs before = server.Catalogs;
-            JsonElement reply = await server.Connection.RequestAsync("completion/complete", new
+            McpRuntimeCatalogs before = server.Catalogs();
+            JsonElement reply = await (before.Connection ?? throw new InvalidOperationException(server.DisplayName + " is not connected.")).RequestAsync("completion/complete", new
             {
                 @ref = reference.Type == "ref/prompt"
-                    ? (object)new { type = "ref/prompt", name = reference.Name }
-                    : new { type = "ref/resource", uri = reference.Uri },
+                    ? (object)new { type = "ref/prompt", name = reference.Value }
+                    : new { type = "ref/resource", uri = reference.Value },
                 argument = new { name = argument, value },
                 context = new { arguments = context }
-            }, server.Config.Timeouts.RequestSeconds, linked.Token).ConfigureAwait(false);
-            McpRuntimeCatalogs current = server.Catalogs;
+            }, (int)server.RequestTimeout.TotalSeconds, linked.Token).ConfigureAwait(false);
+            McpRuntimeCatalogs current = server.Catalogs();
             // A catalogue swap or revision change during the request means the reply may describe
             // prompts or templates that no longer exist, so it is dropped.
             if (!ReferenceEquals(before, current) || Revision(before, reference) != Revision(current, reference))
             {
-                return McpCompletionResult.Empty(McpCompletionStatus.StaleCatalog);
+                return McpCompletionResult.Empty(McpCompletionStatus.Stale);
             }
 
             return Parse(reply, server.Name);

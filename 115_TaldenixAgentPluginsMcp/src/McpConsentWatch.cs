@@ -120,7 +120,7 @@ internal sealed class McpConsent(IPrompts prompts, IFileAccess files, ISessionMa
             var session = await sessions.GetSessionAsync(definition.Owner.Id, cancellationToken).ConfigureAwait(false);
             // Ad-hoc conversations use the worker's file scope; every other session kind,
             // including none found, uses the session scope.
-            workspace = session?.Kind == ConversationKind.AdHoc
+            workspace = session?.Kind == ConversationKind.Worker
                 ? await files.ForWorkerAsync(definition.Owner.Id, cancellationToken).ConfigureAwait(false)
                 : await files.ForSessionAsync(definition.Owner.Id, cancellationToken).ConfigureAwait(false);
         }

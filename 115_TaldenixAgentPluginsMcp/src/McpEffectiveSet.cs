@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Taldenix.Agent.Common.UI;
-using Taldenix.Agent.Plugins.OAuth;
 using Taldenix.Mcp.Contracts;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Linq;

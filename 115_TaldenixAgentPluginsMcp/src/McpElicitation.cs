@@ -138,7 +138,7 @@ internal sealed class McpElicitation : IAsyncDisposable
         // missing value set, answer "cancel" rather than "accept".
         return result.Outcome switch
         {
-            FormOutcome.Submitted when result.Values is { } values
+            FormOutcome.Accepted when result.Values is { } values
                 && McpElicitationSchema.Errors(fields, values).Count == 0
                 => new { action = "accept", content = values },
             FormOutcome.Declined => new { action = "decline" },

@@ -396,5 +396,5 @@ internal static class McpElicitationSchema
     /// Every schema problem is reported to the server as invalid request parameters.
     /// </summary>
     private static McpRequestException Invalid(string message)
-        => new(McpJsonRpc.InvalidParams, message);
+        => new(McpClientRequests.InvalidParams, message);
 }

@@ -146,7 +146,7 @@ internal static class McpFingerprints
         }
         // Directories and missing files add nothing; only regular files with evidence are bound by
         // hash.
-        if (inspection?.TargetKind == FileInspectionKind.RegularFile &&
+        if (inspection?.TargetKind == FileInspectionKind.File &&
             inspection.Evidence is { } evidence)
         {
             covered.Add(new McpCoveredFile(role, inspection.LexicalPath, inspection.ResolvedTarget, evidence.Sha256));

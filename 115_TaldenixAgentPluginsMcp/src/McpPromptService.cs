@@ -389,7 +389,7 @@ internal sealed class McpPromptService(
         // The draft changed since the expected revision, so the user must confirm before it is
         // replaced; the retry uses the revision just reported, and a second change is not
         // confirmed again.
-        if (result.Status == DraftPreparationStatus.Changed)
+        if (result.Status == DraftPreparationStatus.Conflict)
         {
             var confirmation = await prompts.ConfirmAsync(
                     new ConfirmPrompt(
@@ -411,11 +411,11 @@ internal sealed class McpPromptService(
 
         return result.Status switch
         {
-            DraftPreparationStatus.Ready => new CommandResult(true, null, JsonSerializer.SerializeToElement(new
+            DraftPreparationStatus.Applied => new CommandResult(true, null, JsonSerializer.SerializeToElement(new
             {
                 draftRevision = result.DraftRevision
             })),
-            DraftPreparationStatus.Changed => new CommandResult(false, "The draft changed again, so the prompt was not placed in it."),
+            DraftPreparationStatus.Conflict => new CommandResult(false, "The draft changed again, so the prompt was not placed in it."),
             _ => new CommandResult(false, "The session's draft is not available.")
         };
     }

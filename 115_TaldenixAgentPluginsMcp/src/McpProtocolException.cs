@@ -5,11 +5,11 @@ using System.Text.Json;
 namespace Taldenix.Agent.Plugins.Mcp;
 
 /// <summary>A JSON-RPC error a server replied with.</summary>
-internal sealed class McpProtocolException : IOException
+internal sealed class McpProtocolException(int code, string message, JsonElement? data = null) : IOException(message)
 {
-    internal int Code { get; }
+    internal int Code { get; } = code;
 
-    internal JsonElement? ErrorData { get; }
+    internal JsonElement? ErrorData { get; } = data;
 
     /// <summary>
     /// Invariant culture keeps a negative code like -32601 free of locale-specific minus signs.

@@ -71,7 +71,7 @@ internal sealed class McpSampling(IModelCatalog models, IPluginInference inferen
         // capabilities still counts as able to hand off tools.
         var tools = sampling && selected is not null && catalog.Any(choice => choice.Route == selected && Usable(choice)
             && choice.Capabilities?.Agent.SupportsExternalToolHandoff
-                is not InferenceSupport.Unsupported);
+                != InferenceSupport.Unsupported);
 
         return capabilities with { Sampling = sampling, SamplingTools = tools };
     }

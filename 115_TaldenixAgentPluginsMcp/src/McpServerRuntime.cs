@@ -399,7 +399,7 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
                 [], failure, lifetime.Token, rich).ConfigureAwait(false);
             // After publishing the failure, the loop stays parked until the user chooses Retry or
             // the consent watch reports Valid. Wakes for any other reason loop back into the wait.
-            while (Interlocked.Exchange(ref retryRequested, 0) == 0 && consentWatch?.State != ConsentState.Valid)
+            while (Interlocked.Exchange(ref retryRequested, 0) == 0 && consentWatch?.State != ConsentState.Granted)
             {
                 await signal.WaitAsync(lifetime.Token).ConfigureAwait(false);
             }
@@ -458,7 +458,7 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
         // Without a stored catalog there is nothing to offer.
         if (cached is null)
         {
-            McpRuntimeState absent = fetch.SignInRequired ? McpRuntimeState.NeedsSignIn : McpRuntimeState.Failed;
+            McpRuntimeState absent = fetch.SignInRequired ? McpRuntimeState.AwaitingAuthentication : McpRuntimeState.Failed;
             if (fetch.SignInRequired && fetch.Failure is { } missing)
             {
                 Notice("sign-in " + Definition.AccountId, missing);
@@ -894,7 +894,7 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
                         lastFailure = (fault, DateTimeOffset.UtcNow);
                     }
                 }
-                SetState(signIn ? McpRuntimeState.NeedsSignIn : McpRuntimeState.Failed, fault);
+                SetState(signIn ? McpRuntimeState.AwaitingAuthentication : McpRuntimeState.Failed, fault);
                 FailWaiters(fault);
             }
             else
@@ -960,7 +960,7 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
             // wakes the loop.
             McpConsentWatch watch = await consent.WatchAsync(Definition, fingerprint, (current, state) =>
             {
-                if (state == ConsentState.Valid)
+                if (state == ConsentState.Granted)
                 {
                     _ = Wake();
                     return;
@@ -969,23 +969,23 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
                 {
                     return;
                 }
-                current.Withdraw(state == ConsentState.Denied ? NotAllowed : "Needs approval. Choose Allow in Settings, MCP servers.");
+                current.Withdraw(state == ConsentState.Declined ? NotAllowed : "Needs approval. Choose Allow in Settings, MCP servers.");
                 Volatile.Write(ref consentLost, 1);
                 CancelAttempt();
                 _ = Wake();
             }, cancellationToken).ConfigureAwait(false);
             opened(watch);
-            if (watch.State != ConsentState.Valid)
+            if (watch.State != ConsentState.Granted)
             {
                 // The subject is published for the settings surface only while approval is
                 // pending, and cleared as soon as the watch is valid.
                 Volatile.Write(ref awaitingSubject, watch.Subject);
             }
-            if (watch.State == ConsentState.Denied)
+            if (watch.State == ConsentState.Declined)
             {
                 throw new McpConsentRequiredException(NotAllowed);
             }
-            if (watch.State == ConsentState.Required)
+            if (watch.State == ConsentState.Undecided)
             {
                 throw new McpConsentRequiredException("Needs approval. Choose Allow in Settings, MCP servers.");
             }
@@ -993,7 +993,7 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
             watch.Accept();
             // Consent is read again after Accept. An approval revoked between the first read and
             // Accept restarts the whole acquisition with a new fingerprint.
-            if (await watch.RefreshAsync(cancellationToken).ConfigureAwait(false) == ConsentState.Valid)
+            if (await watch.RefreshAsync(cancellationToken).ConfigureAwait(false) == ConsentState.Granted)
             {
                 return watch;
             }
@@ -1012,11 +1012,18 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
         // change. The first check is evaluated before the second, so a changed fingerprint skips
         // the refresh.
         bool changedConsent = (await consent.FingerprintAsync(Definition, cancellationToken).ConfigureAwait(false)).Value != watch.Fingerprint.Value
-            || await watch.RefreshAsync(cancellationToken).ConfigureAwait(false) != ConsentState.Valid;
+            || await watch.RefreshAsync(cancellationToken).ConfigureAwait(false) != ConsentState.Granted;
         if (changedConsent)
         {
             throw new McpConsentChangedException();
         }
+    }
+
+    // The catalogs of a connection that has ended are no longer ready; what they listed stays readable.
+    private void WithdrawCatalogs()
+    {
+        McpRuntimeCatalogs current = Volatile.Read(ref catalogs);
+        if (current.Connection is not null) Volatile.Write(ref catalogs, current with { Connection = null });
     }
 
     private async Task DisconnectedAsync(long expectedEpoch)
@@ -1157,7 +1164,7 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
         // Project conversations get project scope and all others conversation scope. The same rule
         // is used when the snapshot is published.
         HostScopeTarget target = new(
-            owner?.Kind == ConversationKind.Project ? HostScopeKind.Project : HostScopeKind.Conversation,
+            owner?.Kind == ConversationKind.Project ? HostScopeKind.Project : HostScopeKind.Session,
             definition.Owner.Id);
         ProcessStartRequest start = new(
             config.Command,

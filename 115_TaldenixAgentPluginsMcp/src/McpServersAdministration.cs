@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
-using Taldenix.Agent.Plugins.OAuth;
 using Taldenix.Agent.Sdk;
 using Taldenix.Mcp.Contracts;
 
