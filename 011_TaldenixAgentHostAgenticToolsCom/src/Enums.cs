@@ -12,6 +12,7 @@ public enum ToolStatus
     Cancelled,
     Unknown,
     Unavailable,
+    Inconsistent,
 }
 
 /// <summary>

@@ -90,7 +90,7 @@ public sealed class ToolResultBuilder(ToolImplementation implementation, IReadOn
     public IncompleteReason? IncompleteReason { get; set; }
     public bool Truncated { get; set; }
     public bool EndsTurn { get; set; }
-    public string? OperationId { get; set; }
+    public Guid? OperationId { get; set; }
     public int MaxBytes { get; } = maxBytes;
     public int UsedBytes { get; private set; }
 
@@ -103,6 +103,9 @@ public sealed class ToolResultBuilder(ToolImplementation implementation, IReadOn
         text.Append(line).Append('\n');
         UsedBytes += Encoding.UTF8.GetByteCount(line) + 1;
     }
+
+    /// <summary>Adds a line whose clauses name tools, in the words the group's available tools allow.</summary>
+    public void AddLine(ToolText line) => AddLine(line.Render(GroupTools.From(availableTools, implementation)));
 
     /// <summary>Adds a line when it fits the budget; otherwise marks the page full and adds nothing.</summary>
     public bool TryAddUnit(string unit)
@@ -171,7 +174,7 @@ public sealed class ToolResultBuilder(ToolImplementation implementation, IReadOn
         if (Continuation is { } cursor) structured["cursor"] = cursor;
         if (IncompleteReason is { } reason) structured["incomplete"] = Name(reason);
         if (Truncated) structured["truncated"] = true;
-        if (OperationId is { } operation) structured["operationId"] = operation;
+        if (OperationId is { } operation) structured["operationId"] = operation.ToString("D");
         lines.Append(text);
         if (Continuation is { } next) lines.Append("More follows: call again with cursor ").Append(next).Append('\n');
         var content = new List<ToolContent> { new ToolTextContent(lines.ToString().TrimEnd('\n')) };

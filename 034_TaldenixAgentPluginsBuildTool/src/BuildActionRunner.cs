@@ -152,9 +152,9 @@ internal sealed partial class BuildActionRunner(
         // step that may still be running.
         if (run.HostUpgrade is { } receipt && summarized && settled)
             await AcknowledgeAsync(run, receipt).ConfigureAwait(false);
-        // Only a receipt in the Verified state is released. A failed or cancelled install has
+        // Only a receipt in the Installed state is released. A failed or cancelled install has
         // nothing to release here.
-        if (run.PluginInstall is { State: PluginInstallState.Verified } pluginReceipt)
+        if (run.PluginInstall is { State: PluginInstallState.Installed } pluginReceipt)
             await ReleaseAsync(run, pluginReceipt).ConfigureAwait(false);
     }
 
@@ -237,9 +237,9 @@ internal sealed partial class BuildActionRunner(
                 token).ConfigureAwait(false);
             run.PluginInstalled(receipt);
             await log.SystemAsync(index, SystemLines.PluginInstall(receipt.Message)).ConfigureAwait(false);
-            // Only Failed and Cancelled count as failure. The diagnostic code is the camel-cased
-            // state, so Cancelled gives "plugin-install-cancelled".
-            if (receipt.State is PluginInstallState.Failed or PluginInstallState.Cancelled)
+            // Only Failed and Refused count as failure. The diagnostic code is the camel-cased
+            // state, so Refused gives "plugin-install-refused".
+            if (receipt.State is PluginInstallState.Failed or PluginInstallState.Refused)
             {
                 run.Diagnostic(new BuildError(index, receipt.Message,
                     $"plugin-install-{JsonNamingPolicy.CamelCase.ConvertName(receipt.State.ToString())}",

@@ -87,8 +87,8 @@ internal sealed class BuildAdmission(BuildToolServices services)
                 context,
                 name,
                 HostUpgradeKinds.Diagnostic(new HostUpgradeError(
-                    HostUpgradeErrorKind.SessionUnresolved,
-                    HostUpgradeError.For(HostUpgradeErrorKind.SessionUnresolved).Message + " The session is not open.")));
+                    HostUpgradeErrorKind.UpgradeWrongOwner,
+                    HostUpgradeError.For(HostUpgradeErrorKind.UpgradeWrongOwner).Message + " The session is not open.")));
         }
 
         // Every step is checked before any is run; one denial refuses the whole request, so
@@ -99,7 +99,7 @@ internal sealed class BuildAdmission(BuildToolServices services)
             var decision = await context.OperationPolicy.CheckAsync(
                 new ProcessOperation(
                     step.Argv[0],
-                    new ReadOnlyListView<string>(
+                    new System.Collections.ObjectModel.ReadOnlyCollection<string>(
                         new System.Collections.Generic.List<string>(System.Linq.Enumerable.Skip(step.Argv, 1))),
                     step.WorkingDirectory),
                 cancellationToken).ConfigureAwait(false);

@@ -77,7 +77,7 @@ internal sealed class BuildResultTool(BuildToolServices services) : IAgentToolHa
             request.MaxBytes) { OperationId = runId };
         // Outcome, evidence and header are added before the section data, so every section starts
         // with the same run context.
-        RunReport.Outcome(builder, source, readable: true);
+        RunReport.Outcome(builder, source, query: true);
         RunReport.Evidence(builder, source, store, runId);
         RunReport.Header(builder, source);
         if (section != "summary")

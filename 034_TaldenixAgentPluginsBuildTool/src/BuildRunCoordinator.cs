@@ -61,7 +61,7 @@ internal sealed class BuildRunCoordinator : IAsyncDisposable
         List<BuildRunSnapshot> result = [];
         result.AddRange(current.Where(run => run.IsRunning).Select(run => run.Snapshot)
             .OrderByDescending(snapshot => snapshot.AdmissionSequence));
-        return new ReadOnlyListView<BuildRunSnapshot>(result);
+        return result.AsReadOnly();
     }
 
     /// <summary>Most recently admitted run in the session, running or finished.</summary>

@@ -33,7 +33,7 @@ internal static class BuildToolDefinitions
         ToolSchemas.Input(ToolSchemas.Paged(new JsonObject { ["workspace"] = BuildWorkspaceInputs.WorkspaceSchema() }), []),
         default,
         ToolEffect.ReadOnly,
-        concurrencySafe: false) { OutputKeep = ToolOutputKeep.Latest };
+        RequiresSequentialExecution: true) { OutputKeep = ToolOutputKeep.Latest };
 
     /// <summary>The descriptor of <see cref="Run"/>.</summary>
     public static AgentToolDefinition RunDefinition { get; } = new(
@@ -71,7 +71,7 @@ internal static class BuildToolDefinitions
         }, ["request"]),
         default,
         ToolEffect.ExternalWrite,
-        concurrencySafe: true) { RequiresProcess = true };
+        RequiresSequentialExecution: false) { RequiresProcess = true };
 
     /// <summary>The descriptor of <see cref="Test"/>.</summary>
     public static AgentToolDefinition TestDefinition { get; } = new(
@@ -120,7 +120,7 @@ internal static class BuildToolDefinitions
         }, ["testProject", "selection"]),
         default,
         ToolEffect.ExternalWrite,
-        concurrencySafe: true) { RequiresProcess = true };
+        RequiresSequentialExecution: false) { RequiresProcess = true };
 
     /// <summary>The descriptor of <see cref="Result"/>.</summary>
     public static AgentToolDefinition ResultDefinition { get; } = new(
@@ -134,7 +134,7 @@ internal static class BuildToolDefinitions
         }), []),
         default,
         ToolEffect.ReadOnly,
-        concurrencySafe: false) { OutputKeep = ToolOutputKeep.Latest };
+        RequiresSequentialExecution: true) { OutputKeep = ToolOutputKeep.Latest };
 
     /// <summary>The descriptor of <see cref="Cancel"/>.</summary>
     public static AgentToolDefinition CancelDefinition { get; } = new(
@@ -146,7 +146,7 @@ internal static class BuildToolDefinitions
         }, ["runId"]),
         default,
         ToolEffect.ExternalWrite,
-        concurrencySafe: true);
+        RequiresSequentialExecution: false);
 
     /// <summary>The descriptor of <see cref="Cleanup"/>.</summary>
     public static AgentToolDefinition CleanupDefinition { get; } = new(
@@ -165,5 +165,5 @@ internal static class BuildToolDefinitions
         }, ["runIds"]),
         default,
         ToolEffect.LocalWrite,
-        concurrencySafe: true);
+        RequiresSequentialExecution: false);
 }

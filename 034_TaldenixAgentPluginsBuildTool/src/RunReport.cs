@@ -45,13 +45,13 @@ internal static class RunReport
             // For a query, a failed run still reads as Ok when its report and log are present.
             result.Status = incomplete || logState == "missing"
                 ? ToolStatus.Inconsistent
-                : ToolStatus.Ok;
+                : ToolStatus.Succeeded;
         }
         else
         {
             result.Status = state switch
             {
-                "running" or "succeeded" => ToolStatus.Ok,
+                "running" or "succeeded" => ToolStatus.Succeeded,
                 "cancelled" => ToolStatus.Cancelled,
                 "failed" => RunOutcome.HostUpgradeDiagnostic(runData)?.Status ?? ToolStatus.Failed,
                 "interrupted" => ToolStatus.Failed,
@@ -62,11 +62,11 @@ internal static class RunReport
         // Report problems take precedence over a missing log when both apply.
         if (incomplete)
         {
-            result.IncompleteReason = IncompleteReason.EntryLimit;
+            result.IncompleteReason = IncompleteReason.ReportMissing;
         }
         else if (logState == "missing")
         {
-            result.IncompleteReason = IncompleteReason.SizeLimit;
+            result.IncompleteReason = IncompleteReason.LogMissing;
         }
     }
 
@@ -80,7 +80,7 @@ internal static class RunReport
         ArgumentNullException.ThrowIfNull(store);
         // The run record itself is always listed as present.
         result.AddEvidence(new ToolEvidence(
-            EvidenceKind.BuildRun,
+            EvidenceKind.Run,
             runId.ToString("D"),
             true));
         var outputPath = store.OutputPath(runId);
@@ -99,7 +99,7 @@ internal static class RunReport
 
         var report = Path.Combine(store.ReportsDirectory(runId), "result.trx");
         result.AddEvidence(new ToolEvidence(
-            EvidenceKind.TestResult,
+            EvidenceKind.Report,
             report,
             reportState == "complete",
             reportState switch

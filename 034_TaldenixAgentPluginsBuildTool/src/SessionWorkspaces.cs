@@ -42,7 +42,7 @@ internal static class SessionWorkspaces
             // Ordinal name order keeps the workspace list stable across calls; the root, when it
             // qualifies, always comes first.
             foreach (var entry in (await scope.ListAsync(root, cancellationToken).ConfigureAwait(false))
-                         .Where(static entry => entry.Kind == FileEntryKind.Folder)
+                         .Where(static entry => entry.Kind == FileEntryKind.Directory)
                          .OrderBy(static entry => entry.Name, StringComparer.Ordinal))
             {
                 var path = Path.Combine(root, entry.Name);
@@ -76,7 +76,7 @@ internal static class SessionWorkspaces
         {
             var canonical = await CanonicalPath.ResolveAsync(scope, requested, cancellationToken)
                 .ConfigureAwait(false);
-            if (canonical.Entry is not { Kind: FileEntryKind.Folder })
+            if (canonical.Entry is not { Kind: FileEntryKind.Directory })
                 return (null, requested + " is not a folder.");
             return (await BuildDiscovery.ReadConfigurationAsync(scope, canonical.Path, cancellationToken)
                 .ConfigureAwait(false), null);
