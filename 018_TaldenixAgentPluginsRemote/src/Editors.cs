@@ -59,7 +59,7 @@ internal sealed class RemoteDiscardGuard(IPluginUi ui, string noun, Func<bool> d
     private Task<bool> AskAsync() => ui.ConfirmAsync(new ConfirmationRequest(
         "Discard " + noun + " changes?",
         "Your unsaved " + noun + " changes will be lost.",
-        "Discard", destructive: true));
+        "Discard", Destructive: true));
 }
 
 internal sealed class RemoteEventGate(Func<object, CancellationToken, Task> send)

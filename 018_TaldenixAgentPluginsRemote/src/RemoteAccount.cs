@@ -64,7 +64,7 @@ internal sealed class RemoteAccount(
                     {
                         await administration.SignInPluginAccountAsync(signIn.PluginId, signIn.Key,
                             signIn.ProjectId, presenter, token).ConfigureAwait(false);
-                        return new RemoteSignInOutcome(true);
+                        return new RemoteSignInOutcome(true, false, string.Empty);
                     }, cancellationToken).ConfigureAwait(false);
                 break;
             case "accounts.signout":

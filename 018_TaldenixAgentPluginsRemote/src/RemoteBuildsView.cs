@@ -143,10 +143,10 @@ internal sealed class RemoteBuildsView : UserControl, IAsyncDisposable
                     ? key + ": " + caption : key, box));
             }
         var run = Forms.Button("Run", "secondary", () => StartRunAsync(new(
-            "action", Name: name,
-            Parameters: values.Count == 0 ? null : values.ToDictionary(
+            "action", name,
+            values.Count == 0 ? null : values.ToDictionary(
                 pair => pair.Key, pair => pair.Value.Text ?? string.Empty, StringComparer.Ordinal),
-            Workspace: workspace)), ButtonSize.Small);
+            null, null, null, null, null, null, null, false, false, workspace)), ButtonSize.Small);
         run.HorizontalAlignment = HorizontalAlignment.Left;
         panel.Children.Add(run);
         return Forms.ListRow(panel);
@@ -169,8 +169,8 @@ internal sealed class RemoteBuildsView : UserControl, IAsyncDisposable
             Forms.Row(Forms.Field("Target", target), Forms.Field("Configuration", configuration),
                 Forms.Field("Profile", picker)),
             Forms.Button("Build", "secondary", () => StartRunAsync(new(
-                "build", null, null, "build", Target: Blank(target.Text), Configuration: Blank(configuration.Text),
-                Profile: Blank(profile), Workspace: workspace)), ButtonSize.Small)));
+                "build", null, null, "build", Blank(target.Text), null, null, Blank(configuration.Text),
+                null, Blank(profile), false, false, workspace)), ButtonSize.Small)));
     }
 
     private Border TestRun()
@@ -182,11 +182,11 @@ internal sealed class RemoteBuildsView : UserControl, IAsyncDisposable
         return Forms.ListRow(Forms.Stack(4, Forms.Text("Test"),
             Forms.Row(Forms.Field("Test project", project), Forms.Field("Filter", filter)),
             Forms.Button("Test", "secondary", () => StartRunAsync(new(
-                "test", Project: Blank(project.Text),
-                Extra: JsonSerializer.SerializeToElement(string.IsNullOrWhiteSpace(filter.Text)
+                "test", null, null, null, null, Blank(project.Text),
+                JsonSerializer.SerializeToElement(string.IsNullOrWhiteSpace(filter.Text)
                     ? new Dictionary<string, string> { ["kind"] = "all" }
                     : new Dictionary<string, string> { ["kind"] = "filter", ["filter"] = filter.Text.Trim() }),
-                Workspace: workspace)), ButtonSize.Small)));
+                null, null, null, false, false, workspace)), ButtonSize.Small)));
     }
 
     private async Task StartRunAsync(RemoteBuildStartRequest start)
@@ -219,9 +219,9 @@ internal sealed class RemoteBuildsView : UserControl, IAsyncDisposable
         foreach (var run in listed.Runs)
         {
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6.0 };
-            actions.Children.Add(Forms.Button("Open", "ghost", () => ReadAsync(run.RunId), ButtonSize.Tiny));
-            actions.Children.Add(Forms.Button("Cancel", "ghost", () => CancelRunAsync(run.RunId), ButtonSize.Tiny,
-                isEnabled: run.EndedAt is null));
+            actions.Children.Add(Forms.Button("Open", "ghost", () => ReadAsync(run.RunId), ButtonSize.ExtraSmall));
+            actions.Children.Add(Forms.Button("Cancel", "ghost", () => CancelRunAsync(run.RunId), ButtonSize.ExtraSmall,
+                enabled: run.EndedAt is null));
             var text = Forms.Stack(2, Forms.Text(run.Target + " · " + run.State),
                 Forms.Text(run.Started.ToLocalTime().ToString("g"), "muted"));
             runs.Children.Add(RemoteLayout.ListItem(Forms.ListRow(text, actions), text));
@@ -298,7 +298,7 @@ internal sealed class RemoteBuildsView : UserControl, IAsyncDisposable
             result.Children.Add(Forms.Row(Sections.Select(name => Forms.Button(
                 CultureInfo.CurrentCulture.TextInfo.ToTitleCase(name),
                 name == page.Section ? "secondary" : "ghost",
-                () => ReadAsync(runId, name), ButtonSize.Tiny)).ToArray()));
+                () => ReadAsync(runId, name), ButtonSize.ExtraSmall)).ToArray()));
             text = new SourceView { Language = ".json", MinHeight = 240 };
             result.Children.Add(text);
             result.Children.Add(more);

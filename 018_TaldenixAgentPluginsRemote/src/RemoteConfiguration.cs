@@ -322,11 +322,10 @@ internal sealed class RemoteConfiguration(
         // Choices are filled only when the editor is a choice editor and the constraints really
         // are ChoiceConstraints. Routed settings get a routed editor name, so they carry no
         // choices even if their constraints list options.
-        remote.Choices = editor is "choice" or "choiceList"
+        return remote with { Choices = editor is "choice" or "choiceList"
             && definition.Constraints is ChoiceConstraints options
             ? [.. options.Options.Select(option => new RemoteSettingChoice(option.Id, option.DisplayName))]
-            : null;
-        return remote;
+            : null };
     }
 
     private static RemoteConnectionField Field(ConnectionFieldView field) => new(field.Name, field.Label,

@@ -39,7 +39,7 @@ internal sealed class RemoteConfigureView : UserControl
         message.IsVisible = false;
         Content = new ScrollViewer
         {
-            Content = Forms.Stack(padding: 0.0, children: [message, body]),
+            Content = Forms.Stack(0.0, children: [message, body]),
         };
         DetachedFromVisualTree += (_, _) => _ = EndOwnersAsync();
     }
@@ -115,7 +115,7 @@ internal sealed class RemoteConfigureView : UserControl
     private Expander Page(RemoteSettingsPage page, Control content, IReadOnlyList<RemoteOwnerView> pageOwners)
     {
         content.Margin = new Thickness(14, 0, 0, 0);
-        var shown = PanelParts.CollapsibleSection(page.Name, content, expanded.Contains(page.PageId), out _);
+        var shown = PanelParts.CollapsibleSection(page.Name, content, expanded.Contains(page.PageId), false, out _);
         shown.PropertyChanged += (_, change) =>
         {
             if (change.Property != Expander.IsExpandedProperty)
@@ -152,7 +152,7 @@ internal sealed class RemoteConfigureView : UserControl
     private StackPanel PageBody(RemoteSettingsPage page, RemoteConfig config, RemoteConnectionList? connections,
         List<RemoteOwnerView> pageOwners)
     {
-        StackPanel stack = Forms.Stack();
+        StackPanel stack = Forms.Stack(0);
         // Editors a setting gave the page stay there; the rest stay here.
         HashSet<string> editors = new(StringComparer.Ordinal);
         if (page.ListsPlugins)
@@ -199,7 +199,7 @@ internal sealed class RemoteConfigureView : UserControl
         }
 
         RemoteSetting[] settings = page.Groups.SelectMany(group => group.Settings).ToArray();
-        StackPanel groups = Forms.Stack();
+        StackPanel groups = Forms.Stack(0);
         List<RemoteOwnerView> groupOwners = [];
         // A page with project-scoped settings gets a project switch.
         if (settings.Any(setting => setting.Scope != "User") && config.Projects.Count > 0)
@@ -262,7 +262,7 @@ internal sealed class RemoteConfigureView : UserControl
         HashSet<string> shown = new(shownEditors, StringComparer.Ordinal);
         foreach (var group in page.Groups)
         {
-            StackPanel section = Forms.Stack();
+            StackPanel section = Forms.Stack(0);
             if (group.Heading is { } heading)
             {
                 section.Children.Add(RemoteLayout.Section(heading));
@@ -338,7 +338,7 @@ internal sealed class RemoteConfigureView : UserControl
     private StackPanel Host(RemoteHostStatus status, IReadOnlyList<RemoteConfigProject> projects)
     {
         var headless = Control.Destination?.Headless ?? false;
-        StackPanel stack = Forms.Stack(children:
+        StackPanel stack = Forms.Stack(0, children:
         [
             RemoteLayout.Section("Host"),
             NameAndDetail(status.Version + " · build " + status.Build,
@@ -490,7 +490,7 @@ internal sealed class RemoteConfigureView : UserControl
 
         var detail = RemoteLayout.Detail(setting.Description);
         detail.Margin = new Thickness(10, 0, 10, 3);
-        return Forms.Stack(children: [editorControl, detail]);
+        return Forms.Stack(0, children: [editorControl, detail]);
     }
 
     private Control Editor(string owner, RemoteSetting setting, Guid? project, JsonElement? value, string label)
@@ -601,7 +601,7 @@ internal sealed class RemoteConfigureView : UserControl
 
     private StackPanel Connections(RemoteConnectionList list)
     {
-        StackPanel stack = Forms.Stack();
+        StackPanel stack = Forms.Stack(0);
         foreach (var provider in list.Providers)
         {
             var head = Named(provider.Name);

@@ -224,8 +224,8 @@ sealed class RemoteConnectionEditor
         // One editing copy, committed in one Harness round trip per change.
         var values = rows
             .Select(row => row.Select(cell => cell.Kind == "secret"
-                ? new RemoteConnectionFieldValue(cell.Name, null, KeepSecret)
-                : new RemoteConnectionFieldValue(cell.Name, cell.Value)).ToList())
+                ? new RemoteConnectionFieldValue(cell.Name, null, KeepSecret, null)
+                : new RemoteConnectionFieldValue(cell.Name, cell.Value, null, null)).ToList())
             .ToList();
 
         var panel = Stack(6, Text(field.Label, "label"));

@@ -125,7 +125,7 @@ internal sealed class RemoteConnectionSaveTool(
 			}, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			// Dismissing the form, or a callback value that is not a string, is treated as
 			// cancellation.
-			if (formResult.Outcome == FormOutcome.Submitted && formResult.Values?.GetValueOrDefault("callback") is { ValueKind: JsonValueKind.String } callback)
+			if (formResult.Outcome == FormOutcome.Accepted && formResult.Values?.GetValueOrDefault("callback") is { ValueKind: JsonValueKind.String } callback)
 			{
 				await FieldAsync(destination, draftId, callbackField, callback.GetString(), null, null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 				return await drafts.RunAsync(destination.ClientId, draftId, continueActionId, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);

@@ -104,7 +104,7 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
                 case RemoteMessageTypes.SessionsList:
                 {
                     var request = message.Read<RemoteSessionsList>();
-                    var listed = await sessions.ListSessionsAsync(request.ProjectId, false, ConversationKind.Person, token).ConfigureAwait(false);
+                    var listed = await sessions.ListSessionsAsync(request.ProjectId, false, ConversationKind.Session, token).ConfigureAwait(false);
                     await ReplyAsync(from, message, RemoteMessageTypes.Sessions,
                         new RemoteSessions([.. listed.Where(session => !session.Archived)
                             .Select(session => new RemoteSession(session.Id, session.Title, session.IsBusy))]), token).ConfigureAwait(false);
@@ -161,7 +161,7 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
                             ? await conversations.ReadPreviewAsync(request.SessionId, holderId, previewId, token)
                                 .ConfigureAwait(false) switch
                             {
-                                { } data => RemoteFileData.Of(data.Bytes, request.Index) with
+                                { } data => RemoteFileData.Of(data.Data, request.Index) with
                                     { Width = data.Width, Height = data.Height },
                                 null => throw new KeyNotFoundException("The retained preview is unavailable."),
                             }
@@ -279,10 +279,10 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
         var transcript = new RemoteTranscript([.. result.Entries.Select(entry => RemoteMapping.Entry(entry, files.HostRules))],
             forward ? null : result.NextCursor)
         { NextAfterSequence = forward ? result.NextCursor : null };
-        transcript.Live = read.IncludeLive
+        transcript = transcript with { Live = read.IncludeLive
             ? await ObservationAsync(read.SessionId, read.AfterSequence, [], cancellationToken).ConfigureAwait(false)
-            : null;
-        await ReplyAsync(from, message, RemoteMessageTypes.Transcript, transcript, cancellationToken).ConfigureAwait(false);
+            : null };
+        await ReplyAsync(from, message, RemoteMessageTypes.TranscriptRead, transcript, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<RemoteSessionUpdate> ObservationAsync(Guid sessionId, long? basis,
@@ -423,24 +423,20 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
             await link.SendAsync(watch.Controller, RemoteMessageTypes.SessionUpdate, update, null, cancellationToken).ConfigureAwait(false);
             // A full batch means the initial read stopped before the end of the transcript:
             // ask for the next page at once rather than waiting for the host to append again.
-            watch.More = result.Entries.Count == TranscriptPage.MaximumLimit;
-            watch.Revision = result.Revision;
+            watch.More = result.Entries.Count == new TranscriptPage().Limit;
             if (!watch.More) return;
         }
         else if (watch.More)
         {
             // The previous batch was full: drain the next one.
             var page = new TranscriptPage(watch.LastSequence);
-            // Pinning the revision makes the next pages continue from the same snapshot the first
-            // page came from.
-            if (watch.Revision is { } revision) page.ExpectedRevision = revision;
             var next = await sessions.ReadTranscriptAsync(new ConversationOwner(watch.SessionId),
                 page, cancellationToken).ConfigureAwait(false);
             // When a cursor is present, entries at or before LastSequence are dropped and the
             // batch is capped at the limit, so nothing is sent twice.
             IReadOnlyList<TranscriptEntry> entries = next.Entries is { Count: > 0 } batch
                 && next.NextCursor is { }
-                    ? [.. batch.Where(entry => entry.Sequence > watch.LastSequence).Take(TranscriptPage.MaximumLimit)]
+                    ? [.. batch.Where(entry => entry.Sequence > watch.LastSequence).Take(page.Limit)]
                     : next.Entries;
             if (entries.Count > 0)
             {
@@ -486,7 +482,7 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
         Dictionary<Guid, string> names = [];
         // Project names are loaded, archived ones included, only when at least one shown prompt
         // belongs to a session.
-        if (shown.Any(prompt => prompt.SessionId is not null))
+        if (shown.Any(prompt => prompt.Prompt.SessionId is not null))
             foreach (var project in await sessions.ListProjectsAsync(true, cancellationToken).ConfigureAwait(false))
                 names[project.Id] = project.Name;
         // Prompts that RemoteMapping maps to null are dropped.
@@ -514,8 +510,7 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
         public Guid SessionId { get; } = sessionId;
         public long? LastSequence { get; set; } = afterSequence;
         public bool First { get; set; } = true;
-        /// <summary>A previous batch was full: the drain continues on the recorded revision.</summary>
+        /// <summary>A previous batch was full: the drain continues.</summary>
         public bool More { get; set; }
-        public long? Revision { get; set; }
     }
 }

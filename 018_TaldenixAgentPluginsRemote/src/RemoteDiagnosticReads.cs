@@ -120,12 +120,13 @@ internal sealed class RemoteDiagnosticReads(IHostDiagnostics diagnostics, Remote
         // share the one Reader owner whatever peer asks.
         var page = await HostAsync(() => diagnostics.ReadLogsAsync(Reader,
                 new LogDiagnosticQuery(
-                    RunId: read.RunId,
+                    ApplicationRunId: read.RunId,
                     PluginId: string.IsNullOrWhiteSpace(read.PluginId) ? null : read.PluginId,
-                    MinimumLevel: level,
+                    GenerationId: null, Workspace: null,
+                    MinimumLevel: level, From: null, To: null,
                     Text: string.IsNullOrWhiteSpace(read.Text) ? null : read.Text,
-                    PageBytes: PageBytes,
-                    After: read.Cursor),
+                    MaxBytes: PageBytes,
+                    Cursor: read.Cursor),
                 cancellationToken))
             .ConfigureAwait(false);
         IReadOnlyList<RemoteLogEvent> events = [.. page.Events.Select(item =>

@@ -88,7 +88,7 @@ internal sealed class RemoteDiagnosticsView : UserControl
         actions.Children.Add(pluginFilter);
 
         ScrollViewer scroll = new();
-        scroll.Content = Forms.Stack(0, new[]
+        scroll.Content = Forms.Stack(0, new Control[]
         {
             message,
             overview,

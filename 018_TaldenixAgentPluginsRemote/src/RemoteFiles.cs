@@ -418,7 +418,7 @@ internal sealed class RemoteFiles : IRemoteLinkedFiles, IAsyncDisposable
             TranscriptResult page = await sessions.ReadTranscriptAsync(new ConversationOwner(sessionId), new TranscriptPage(after, 50), cancellationToken).ConfigureAwait(false);
             foreach (TranscriptEntry entry in page.Entries)
             {
-                foreach ((string _, string linked) in SourceFilesNote.Read(entry.Text).Links) found.Add(linked);
+                foreach ((string _, string linked) in SourceFilesNote.Read(entry.Text).Files) found.Add(linked);
                 // The cursor starts at -1 when nothing has been read yet, and only ever moves to
                 // the highest sequence seen, so the next call resumes past every entry already
                 // scanned.

@@ -21,8 +21,8 @@ internal sealed class RemoteHarnessesContext(RemoteLink link) : IAgentTurnContex
         AgentTurnContext turn, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(turn);
-        // Only relay conversations get this suffix; a null Session counts as not relay.
-        if (turn.Session?.Kind != ConversationKind.Relay)
+        // Only session conversations (the ones that can act through the relay) get this suffix; a null Session gets none.
+        if (turn.Session?.Kind != ConversationKind.Session)
             return null;
         // Read once so the list queried and the list printed are the same.
         var harnesses = remote.Destinations;

@@ -20,7 +20,7 @@ internal sealed class RemoteHostUpdateView : UserControl
     public RemoteHostUpdateView(RemoteServices services)
     {
         this.services = services!;
-        message = PanelParts.Status(string.Empty, isError: true);
+        message = PanelParts.Status(string.Empty, error: true);
         message.IsVisible = false;
         steps = new StackPanel();
 
@@ -93,7 +93,7 @@ internal sealed class RemoteHostUpdateView : UserControl
         bool last = progress.Stage is "updated" or "rolledBack" or "failed";
         // Steps are only ever added here, so the whole path stays on screen until the next request
         // or a failed request clears it.
-        steps.Children.Add(PanelParts.Status(stage + (progress.Text is { } detail ? ": " + detail : string.Empty), isError: progress.Stage == "failed"));
+        steps.Children.Add(PanelParts.Status(stage + (progress.Text is { } detail ? ": " + detail : string.Empty), error: progress.Stage == "failed"));
         if (last)
         {
             running = false;
@@ -118,7 +118,7 @@ internal sealed class RemoteHostUpdateView : UserControl
         Enable();
         steps.Children.Clear();
         message.IsVisible = false;
-        steps.Children.Add(PanelParts.Status("Asked the Harness to update.", isError: false));
+        steps.Children.Add(PanelParts.Status("Asked the Harness to update.", error: false));
         try
         {
             // Each request carries a fresh id; progress is expected through Append, so a

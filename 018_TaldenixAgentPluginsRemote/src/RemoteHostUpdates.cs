@@ -331,7 +331,7 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 
 	private async Task CheckProjectAsync(Guid projectId, CancellationToken cancellationToken)
 	{
-		SdkProject project = await sessions.GetProjectAsync(projectId, cancellationToken).ConfigureAwait(false)
+		ProjectSnapshot project = await sessions.GetProjectAsync(projectId, cancellationToken).ConfigureAwait(false)
 			?? throw new KeyNotFoundException($"The project {projectId} does not exist on {name}.");
 		if (project.FilePermission == PermissionMode.ReadOnly)
 			throw new InvalidOperationException(ReadOnlyProject);
@@ -438,7 +438,7 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 		{
 			RemoteLog.Warning(logger, $"The remote update session {session.Id} keeps its title", error);
 		}
-		session = await RemoteFiles.WaitForWorkspaceAsync(sessions, session.Id, time: time, cancellationToken: cancellationToken).ConfigureAwait(false);
+		session = await RemoteFiles.WaitForWorkspaceAsync(sessions, session.Id, null, time, cancellationToken).ConfigureAwait(false);
 		await sessions.SelectSessionAsync(session.Id, cancellationToken).ConfigureAwait(false);
 		return session.WorkspaceError is { } workspaceError ? throw new InvalidOperationException(workspaceError) : session;
 	}
@@ -446,15 +446,15 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 	/// <summary>Hands a prepared bundle to the host and records the outcome where it can be reported later.</summary>
 	private async Task QueueAsync(Running running, Guid sessionId, string bundle, CancellationToken cancellationToken)
 	{
-		HostUpgradeReceipt receipt = await administration.QueueHostUpdateAsync(running.UpdateId, bundle, cancellationToken).ConfigureAwait(false);
-		if (receipt.Succeeded)
+		HostUpgradeReceipt receipt = await administration.QueueRemoteHostInstallAsync(sessionId, bundle, running.UpdateId, cancellationToken).ConfigureAwait(false);
+		if (receipt.State != "failed")
 		{
 			try
 			{
 				HostInstallStatus status = await administration.ReadHostInstallAsync(cancellationToken).ConfigureAwait(false);
 				// When the host has already finished this update, the outcome is reported at once
 				// instead of being stored.
-				if (status.Latest is { } latest && latest.UpdateId == receipt.UpdateId && latest.State != "pending")
+				if (status.Latest is { } latest && latest.UpdateId == running.UpdateId && latest.State != "pending")
 				{
 					await ReportOutcomesAsync().ConfigureAwait(false);
 					return;
@@ -467,7 +467,7 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 
 			// The record is saved before the slot is marked queued so the outcome can still be
 			// reported after a restart of this Agent.
-			await persistence.SaveAsync(StoreName, receipt.UpdateId, new UpdateRecord(receipt.UpdateId, running.Client, sessionId), cancellationToken).ConfigureAwait(false);
+			await persistence.SaveStringAsync(StoreName, running.UpdateId, JsonSerializer.Serialize(new UpdateRecord(running.UpdateId, running.Client, sessionId), RemoteJson.Options), cancellationToken).ConfigureAwait(false);
 			await ProgressAsync(running, "installing", null, cancellationToken).ConfigureAwait(false);
 			// The slot is never released after a successful queue, so no second update is accepted
 			// until this Agent restarts.
@@ -475,7 +475,7 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 			return;
 		}
 
-		throw new InvalidOperationException($"The host did not accept the update: {receipt.Reason ?? "no reason given"} Log: {receipt.LogPath}");
+		throw new InvalidOperationException($"The host did not accept the update: {receipt.Message}");
 	}
 
 	/// <summary>Reports finished updates to whichever Endpoint now holds the link.</summary>

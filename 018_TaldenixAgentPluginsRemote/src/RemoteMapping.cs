@@ -25,19 +25,19 @@ internal static class RemoteMapping
 			return new RemoteEntry(
 				entry.Id, entry.Sequence, entry.Role,
 				"Tool: " + string.Join(", ",
-					entry.ToolResults.Select(result => result.ToolId))) { Stored = stored };
+					entry.ToolResults.Select(result => result.ToolId)), null) { Stored = stored };
 		}
 		if (entry.Role == "tool-call")
 		{
 			return new RemoteEntry(entry.Id, entry.Sequence, entry.Role,
-				ToolCallText.Label(entry.Text) ?? "Tool") { Stored = stored };
+				ToolCallText.Label(entry.Text) ?? "Tool", null) { Stored = stored };
 		}
 		// File notes are taken out of the shown text and sent as links; with no files, Files stays
 		// null rather than an empty list.
 		var (text, files) = SourceFilesNote.Read(entry.Text);
 		return new RemoteEntry(entry.Id, entry.Sequence, entry.Role, text,
 			files.Count > 0
-				? [.. files.Select(file => new RemoteFileLink(file.From, file.To, FileKind(rules.KindOf(file.From))))]
+				? [.. files.Select(file => new RemoteFileLink(file.Name, file.FullPath, FileKind(rules.KindOf(file.FullPath))))]
 				: null)
 		{ Stored = stored };
 	}
@@ -103,7 +103,7 @@ internal static class RemoteMapping
 		};
 		// Kinds not listed give null, so the caller has to skip the prompt; the owning project and
 		// session are added only to prompts that did map.
-		return remote is null ? null : remote.Value with
+		return remote is null ? null : remote with
 		{
 			ProjectId = prompt.ProjectId,
 			ProjectName = prompt.ProjectId is { } id && projectNames.TryGetValue(id, out var name) ? name : null,
@@ -118,7 +118,7 @@ internal static class RemoteMapping
 	/// </summary>
 	internal static Prompt Prompt(RemotePrompt remote) => remote.Kind switch
 	{
-		"confirm" => new ConfirmPrompt(remote.Title, remote.Message)
+		"confirm" => (Prompt)new ConfirmPrompt(remote.Title, remote.Message)
 		{
 			ConfirmLabel = remote.Confirm?.ConfirmLabel,
 			DenyLabel = remote.Confirm?.DenyLabel,
@@ -269,7 +269,7 @@ internal static class RemoteMapping
 
 	private static FormField Field(RemoteFormField field) => field.Kind switch
 	{
-		"string" => new StringFormField(field.Name, field.Title)
+		"string" => (FormField)new StringFormField(field.Name, field.Title)
 		{
 			Default = Value<string>(field.Default),
 			MinLength = field.MinLength,

@@ -89,8 +89,8 @@ sealed class RemoteMcpServerSheet
 			if (server.State.Consent is { } required)
 				content.Children.Add(Forms.Row([
 					Forms.Text("Consent: " + required),
-					Forms.Button("Allow", "ghost", () => page.ActAsync(RemoteMcpView.Act("allow", key, chosen) with { Granted = true }), ButtonSize.Compact),
-					Forms.Button("Refuse", "ghost", () => page.ActAsync(RemoteMcpView.Act("allow", key, chosen) with { Granted = false }), ButtonSize.Compact),
+					Forms.Button("Allow", "ghost", () => page.ActAsync(RemoteMcpView.Act("allow", key, chosen) with { Granted = true }), ButtonSize.Small),
+					Forms.Button("Refuse", "ghost", () => page.ActAsync(RemoteMcpView.Act("allow", key, chosen) with { Granted = false }), ButtonSize.Small),
 				]));
 		}
 		else
@@ -104,7 +104,7 @@ sealed class RemoteMcpServerSheet
 		{
 			var saved = Forms.Text(secret.Name + " · " + (secret.Saved ? "saved" : "not saved"));
 			content.Children.Add(RemoteLayout.ListItem(Forms.ListRow(
-				[saved, Forms.Button("Enter", "ghost", () => page.SendAsync(RemoteMcpView.Act("secret", key, project) with { SecretName = secret.Name }), ButtonSize.Compact)]), saved));
+				[saved, Forms.Button("Enter", "ghost", () => page.SendAsync(RemoteMcpView.Act("secret", key, project) with { SecretName = secret.Name }), ButtonSize.Small)]), saved));
 		}
 		if (server.Sessions.Count > 0 || server.Workers > 0)
 			content.Children.Add(Forms.Text("Used by " + string.Join(", ", server.Sessions)
@@ -169,7 +169,7 @@ sealed class RemoteMcpServerSheet
 			var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 			actions.Children.Add(Forms.Button(account.Id == server.AssignedAccountId ? "In use" : "Use", "ghost",
 				() => page.ActAsync(RemoteMcpView.Act("account.choose", key, project) with { AccountId = account.Id }),
-				ButtonSize.Compact, account.Id != server.AssignedAccountId));
+				ButtonSize.Small, account.Id != server.AssignedAccountId));
 			actions.Children.Add(Forms.Button("Rename", "ghost", async () =>
 			{
 				var sent = label.Text ?? string.Empty;
@@ -177,13 +177,13 @@ sealed class RemoteMcpServerSheet
 				// still counts as unsaved.
 				if (await page.ActAsync(RemoteMcpView.Act("account.rename", key, project) with { AccountId = account.Id, Label = sent }).ConfigureAwait(true))
 					labels[account.Id] = (label, sent);
-			}, ButtonSize.Compact));
+			}, ButtonSize.Small));
 			actions.Children.Add(Forms.Button("Projects", "ghost", async () =>
 			{
 				if (await page.ProjectsAsync(RemoteMcpView.Act("account.projects", key, project) with { AccountId = account.Id }).ConfigureAwait(true) is { } conflict)
 					used.Text = conflict.Projects.Count is 0 ? "No project uses it." : "Used by " + string.Join(", ", conflict.Projects);
-			}, ButtonSize.Compact));
-			actions.Children.Add(Forms.Button("Remove", "ghost", () => RemoveAccountAsync(key, account), ButtonSize.Compact));
+			}, ButtonSize.Small));
+			actions.Children.Add(Forms.Button("Remove", "ghost", () => RemoveAccountAsync(key, account), ButtonSize.Small));
 			// A null SignedIn reads as "unknown", separate from a known false.
 			var signed = account.SignedIn is { } value ? value ? "signed in" : "not signed in" : "unknown";
 			panel.Children.Add(Forms.ListRow(
@@ -193,7 +193,7 @@ sealed class RemoteMcpServerSheet
 		// assignment.
 		if (server.HasAccounts && server.AssignedAccountId is not null)
 			panel.Children.Add(Forms.Button("Use no account", "ghost",
-				() => page.ActAsync(RemoteMcpView.Act("account.choose", key, project)), ButtonSize.Compact));
+				() => page.ActAsync(RemoteMcpView.Act("account.choose", key, project)), ButtonSize.Small));
 		var created = new TextBox { PlaceholderText = "New account's label" };
 		Avalonia.Automation.AutomationProperties.SetName(created, "New account");
 		this.created = created;

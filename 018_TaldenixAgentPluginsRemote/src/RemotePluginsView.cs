@@ -43,7 +43,7 @@ internal sealed class RemotePluginsView(RemoteServices services, IPluginUi ui) :
 
     private Expander Family(RemotePluginFamily family)
     {
-        var body = Forms.Stack();
+        var body = Forms.Stack(0);
         // A running family shows its running version. Otherwise it shows the disabled reason, or
         // "off" when none is given.
         var state = family.Running ? "running " + family.RunningCandidate?.Version : family.DisabledReason ?? "off";

@@ -142,7 +142,7 @@ internal sealed class RemoteProfilesView : RemoteOwnerView
             // two parts keeps any '|' inside the source location, and "bundled" has no '|', so it
             // maps to BundledDefault.
             var split = version.Split('|', 2);
-            var selection = split.Length == 2 ? new RemoteCandidateSelection("Explicit", split[0], split[1]) : new RemoteCandidateSelection("BundledDefault");
+            var selection = split.Length == 2 ? new RemoteCandidateSelection("Explicit", split[0], split[1]) : new RemoteCandidateSelection("BundledDefault", null, null);
             return new RemoteProfileEntry(Family.Kind, Family.PluginId, enabled.IsChecked == true, selection);
         }
     }

@@ -247,7 +247,7 @@ internal sealed class RemoteProjectEditing(ISessionManager sessions, IHostAdmini
 
             // The dialog lists the project's archived chats.
             IReadOnlyList<SessionSnapshot> archived = await sessions.ListSessionsAsync(projectId,
-                    includeArchived: true, ConversationKind.Chat, cancellationToken)
+                    showArchived: true, ConversationKind.Session, cancellationToken)
                 .ConfigureAwait(false);
             await ReplyAsync(from, message, "project", new RemoteProjectDetail(project.Id,
                 project.Name, project.AgentName, project.Icon, project.Color, project.Instructions,

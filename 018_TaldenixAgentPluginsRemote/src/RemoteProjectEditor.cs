@@ -211,7 +211,7 @@ internal sealed class RemoteProjectEditor
             this.project is null ? "Add project" : "Project",
             Forms.Stack(8, this.message, this.body),
             actions,
-            CanDismiss: this.guard.CanDismiss) { Size = DialogSize.Large }).ConfigureAwait(true);
+            CanDismiss: this.guard.CanDismiss) { Size = DialogSize.Wide }).ConfigureAwait(true);
         // The guard is given the sheet only after ShowSheetAsync returns, because the sheet does
         // not exist before then.
         this.guard.Sheet = this.sheet;
@@ -367,13 +367,13 @@ internal sealed class RemoteProjectEditor
             _ = edited.ReadDirectories.Remove(path);
             if (read)
             {
-                _ = edited.ReadDirectories.Add(path);
+                edited.ReadDirectories.Add(path);
             }
         });
 
         var primary = Forms.Text(edited.Primary, "path", "folder");
         this.folders.Children.Add(RemoteLayout.ListItem(
-            Forms.ListRow(primary, Level(edited.Primary, primary), new Badge("Primary", BadgeVariant.Neutral)),
+            Forms.ListRow(primary, Level(edited.Primary, primary), new Badge("Primary", BadgeVariant.Secondary)),
             primary));
         foreach (var path in edited.Directories)
         {
@@ -583,15 +583,15 @@ internal sealed class RemoteProjectEditor
             "Delete project",
             "\"" + doomed.Name + "\" is put away on that Harness and its running sessions stop. Its transcripts are kept. The folder on disk is untouched.",
             "Delete",
-            DangerousConfirm: true,
-            Detail: transcripts)).ConfigureAwait(true))
+            Destructive: true,
+            Details: transcripts)).ConfigureAwait(true))
         {
             return;
         }
 
         if (!await this.ChangeAsync(
             "project.remove",
-            new RemoteProjectRemove(doomed.Id, Transcripts: transcripts.IsChecked.GetValueOrDefault()))
+            new RemoteProjectRemove(doomed.Id, DeleteTranscripts: transcripts.IsChecked.GetValueOrDefault()))
             .ConfigureAwait(true))
         {
             return;

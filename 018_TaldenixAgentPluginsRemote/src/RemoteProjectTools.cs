@@ -58,7 +58,7 @@ internal sealed class RemoteProjectReadTool(RemoteLink link) : IAgentToolHandler
         // which is what a creation needs.
         if (RemoteTools.Id(input, "projectId") is { } projectId)
         {
-            (RemoteMessage reply, AgentToolResult? stop) = await RemoteAdmin.RequestAsync<RemoteProjectRead>(
+            (RemoteMessage reply, AgentToolResult? stop) = await RemoteAdmin.RequestAsync(
                     link,
                     input,
                     "project.read",
@@ -70,7 +70,7 @@ internal sealed class RemoteProjectReadTool(RemoteLink link) : IAgentToolHandler
                 return stop;
             project = reply.Read<RemoteProjectDetail>();
         }
-        (RemoteMessage options, AgentToolResult? failure) = await RemoteAdmin.RequestAsync<RemoteEmpty>(
+        (RemoteMessage options, AgentToolResult? failure) = await RemoteAdmin.RequestAsync(
                 link,
                 input,
                 "project.options",
@@ -122,7 +122,7 @@ internal sealed class RemoteProjectSaveTool(RemoteLink link) : IAgentToolHandler
         Guid? projectId = RemoteTools.Id(input, "projectId");
         if (projectId is { } id)
         {
-            (RemoteMessage reply, AgentToolResult? stop) = await RemoteAdmin.RequestAsync<RemoteProjectRead>(
+            (RemoteMessage reply, AgentToolResult? stop) = await RemoteAdmin.RequestAsync(
                     link,
                     input,
                     "project.read",

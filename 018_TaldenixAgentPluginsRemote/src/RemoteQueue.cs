@@ -112,7 +112,7 @@ internal sealed class RemoteQueue : IAsyncDisposable
                                 new RemoteError("already_closed",
                                     "The message is no longer waiting."), cancellationToken).ConfigureAwait(false);
                             return;
-                        case QueuedEditStatus.OpenElsewhere:
+                        case QueuedEditStatus.EditedElsewhere:
                             // Thrown rather than answered: the caller turns this into the refusal
                             // the other device sees, and nothing is recorded here.
                             throw new InvalidOperationException(EditedElsewhereRefusal);

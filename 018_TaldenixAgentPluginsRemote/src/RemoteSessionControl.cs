@@ -183,15 +183,15 @@ internal sealed class RemoteSessionControl
         // Carries the revision read just now with the change. The session manager gets both the id
         // and the revision it was read at.
         var update = new SessionUpdate(current.Id, current.Revision) { Title = change.Title?.Trim() };
-        update.Model = change.Model is { } route
+        update = update with { Model = change.Model is { } route
             ? new ModelSelection(new ModelRoute(route.ConnectionId, route.ProviderId, route.ModelId), null)
-            : null;
+            : null };
 
         // A mode change keeps the session's granted directories and primary directory as they are,
         // so the remote side can switch mode without resending them.
-        update.Policy = change.Mode is null
+        update = update with { Policy = change.Mode is null
             ? null
-            : new SessionPolicyEdit(Mode(change.Mode), current.GrantedDirectories) { PrimaryDirectory = current.PrimaryDirectory };
+            : new SessionPolicyEdit(Mode(change.Mode), current.GrantedDirectories) { PrimaryDirectory = current.PrimaryDirectory } };
 
         return (await _sessions.UpdateSessionAsync(update, cancellationToken).ConfigureAwait(false)).Snapshot;
     }

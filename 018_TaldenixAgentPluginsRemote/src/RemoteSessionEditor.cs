@@ -113,7 +113,7 @@ internal sealed class RemoteSessionEditor
             null,
             guard.CanDismiss)
         {
-            Size = DialogSize.Documentative,
+            Size = DialogSize.Wide,
         });
         // The guard can close the sheet only once it exists.
         guard.Sheet = sheet;
@@ -297,7 +297,7 @@ internal sealed class RemoteSessionEditor
         {
             var label = Forms.Text(folder, "path", "folder");
             var translucent = RemoteLayout.FolderLevel(
-                folder, label, reached.InheritedRead.Contains(folder));
+                folder, label, reached.InheritedRead.Contains(folder), null);
             this.access.Children.Add(RemoteLayout.ListItem<Border>(Forms.ListRow(
                 label, translucent,
                 new Badge(folder == reached.Inherited[0] ? "Primary · from project" : "from project")), label));
@@ -408,13 +408,13 @@ internal sealed class RemoteSessionEditor
             (string.Empty, "Every repository: a workspace"),
         };
         repositories.AddRange(read.Repositories.Select(repository => (repository.Name, repository.Name)));
-        var repository = Forms.Select(repositories, string.Empty, chosen => repositoryChosen = chosen);
+        var repositoryPick = Forms.Select(repositories, string.Empty, chosen => repositoryChosen = chosen);
         var path = new TextBox { PlaceholderText = "A worktree's or workspace's folder" };
         AutomationProperties.SetName(path, "Path");
         workspace.Children.Add(Forms.Row(
             Forms.Field("Branch", branch),
             Forms.Field("Base", source),
-            Forms.Field("Repository", repository)));
+            Forms.Field("Repository", repositoryPick)));
         workspace.Children.Add(Forms.Button("Create", "secondary", () =>
             WorkspaceAsync("session.workspace.create", new RemoteWorkspaceCreate(
                 session.Id, branch.Text ?? string.Empty, Blank(source.Text), Blank(repositoryChosen)))));
@@ -586,8 +586,8 @@ internal sealed class RemoteSessionEditor
             "Delete session",
             $"\"{session.Title}\" and its transcript are removed from that Harness. This cannot be undone.",
             "Delete",
-            destructive: true,
-            content: also))) return;
+            Destructive: true,
+            Details: also))) return;
         // The session is deleted first. removed is set before the history delete, so if that
         // second delete fails, the outcome still reports the session gone and the sheet stays open
         // with the error.

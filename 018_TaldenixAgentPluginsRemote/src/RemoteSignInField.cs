@@ -34,10 +34,10 @@ internal sealed partial class RemoteSignInField : UserControl
         {
             // Stays on the UI thread after the await, since Clear and the toast touch the view.
             var result = await services.SignIns
-                .SignInAsync(destination, type, body, PresentAsync).ConfigureAwait(true);
+                .SignInAsync(destination, type, body, PresentAsync, CancellationToken.None).ConfigureAwait(true);
             if (result.Succeeded)
             {
-                Clear();
+                this.body.Children.Clear();
                 services.Toast(result.Message ?? "Signed in.");
             }
             else

@@ -53,8 +53,8 @@ internal sealed class RemoteTerminalPane : UserControl, IAsyncDisposable
         ackTimer.Tick += (_, _) => Acknowledge();
 
         var commands = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        commands.Children.Add(Forms.Button("New shell", "secondary", OpenAsync, small: true));
-        commands.Children.Add(Forms.Button("Close shell", "ghost", CloseShellAsync, small: true));
+        commands.Children.Add(Forms.Button("New shell", "secondary", OpenAsync, ButtonSize.Small));
+        commands.Children.Add(Forms.Button("Close shell", "ghost", CloseShellAsync, ButtonSize.Small));
         var top = new DockPanel { Margin = new Avalonia.Thickness(0, 0, 0, 6) };
         DockPanel.SetDock(commands, Dock.Right);
         top.Children.Add(commands);
@@ -213,7 +213,7 @@ internal sealed class RemoteTerminalPane : UserControl, IAsyncDisposable
         if (shell is not { } shellId)
             return;
         if (!await ui.ConfirmAsync(new ConfirmationRequest("Close shell",
-            "End this shell on that Harness?", "Close", destructive: true)).ConfigureAwait(true))
+            "End this shell on that Harness?", "Close", Destructive: true)).ConfigureAwait(true))
             return;
         // Another command may have ended it while the confirmation was open.
         if (shell != shellId)

@@ -38,7 +38,7 @@ internal sealed class RemoteToolSourcesView : RemoteOwnerView
     }
     private Expander Source(RemoteToolSource source)
     {
-        var content = Forms.Stack();
+        var content = Forms.Stack(0);
         if (source.ManagedInPage is { } page) content.Children.Add(PanelParts.Status("Managed on the " + page + " page.", false));
         foreach (var group in source.Groups)
         {

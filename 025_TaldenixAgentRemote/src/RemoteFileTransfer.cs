@@ -48,7 +48,7 @@ public sealed record RemoteFileRead(Guid SessionId, string? Path, Guid? HolderId
 /// One chunk of a read file: Length is the whole file's size, Last marks the final chunk, and a
 /// preview carries its pixel size.
 /// </summary>
-public sealed record RemoteFileData(int Index, long Length, bool Last, byte[] Data)
+public sealed record RemoteFileData(int Index, bool Last, long Length, byte[] Data)
 {
     /// <summary>The size of every chunk but the last.</summary>
     public const int ChunkBytes = 1572864;
@@ -65,6 +65,6 @@ public sealed record RemoteFileData(int Index, long Length, bool Last, byte[] Da
         if (start > bytes.Length || (start == bytes.Length && index > 0))
             throw new ArgumentOutOfRangeException(nameof(index), "The file has no such chunk.");
         var count = (int)Math.Min(ChunkBytes, bytes.Length - start);
-        return new RemoteFileData(index, bytes.Length, start + count >= bytes.Length, bytes.AsSpan((int)start, count).ToArray());
+        return new RemoteFileData(index, start + count >= bytes.Length, bytes.Length, bytes.AsSpan((int)start, count).ToArray());
     }
 }
