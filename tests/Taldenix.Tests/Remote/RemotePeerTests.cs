@@ -56,7 +56,7 @@ public sealed class RemotePeerTests
 
     private sealed record Note(string Text);
 
-    private sealed class Connected(RemotePeer peer, RelayClient relay, RelayKeyPair keys) : IAsyncDisposable
+    internal sealed class Connected(RemotePeer peer, RelayClient relay, RelayKeyPair keys) : IAsyncDisposable
     {
         public RemotePeer Peer { get; } = peer;
         public RelayClient Relay { get; } = relay;
@@ -70,19 +70,19 @@ public sealed class RemotePeerTests
         }
     }
 
-    private static async Task<Connected> ConnectAsync(RelayStandIn relay, EcdhP256RelayCipher cipher, string session, string clientId, string kind)
+    internal static async Task<Connected> ConnectAsync(RelayStandIn relay, EcdhP256RelayCipher cipher, string session, string clientId, string kind, string? name = null)
     {
         var keys = cipher.CreateKeyPair();
         var client = new RelayClient(relay.Url);
         var peer = new RemotePeer(client, cipher, keys);
-        await peer.ConnectAsync(session, Hello(clientId, kind, Convert.ToBase64String(keys.PublicKey.Span)), CancellationToken.None);
+        await peer.ConnectAsync(session, Hello(clientId, kind, Convert.ToBase64String(keys.PublicKey.Span)) with { Name = name ?? clientId }, CancellationToken.None);
         return new Connected(peer, client, keys);
     }
 
     private static RelayHello Hello(string clientId, string kind, string publicKey)
         => new(clientId, kind, clientId, "1.0", "Linux", publicKey) { Contract = 1, ContractFrom = 1 };
 
-    private static async Task Eventually(Func<bool> condition)
+    internal static async Task Eventually(Func<bool> condition)
     {
         for (var wait = 0; !condition(); wait++)
         {

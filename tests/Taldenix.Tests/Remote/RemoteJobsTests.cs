@@ -1,0 +1,245 @@
+using System.Collections.Immutable;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Taldenix.Agent.Common.UI.Code;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Plugins.Remote;
+using Taldenix.Agent.Remote;
+using Taldenix.Agent.Sdk;
+using Taldenix.BuildTool.Contracts;
+using Taldenix.Encryption.Relay;
+using Taldenix.FileViewer.Contracts;
+using Taldenix.Git.Contracts;
+using Taldenix.Mcp.Contracts;
+using Taldenix.Memory.Contracts;
+using Taldenix.OAuthBroker.Client;
+using Taldenix.RemoteRelay.StandIn;
+using Taldenix.Search.Contracts;
+using Xunit;
+
+namespace Taldenix.Tests.Remote;
+
+/// <summary>
+/// The remote tools of one Harness ("desk") answered by another ("lab") through the relay stand-in:
+/// the lab runs the plugin's RemoteDestination with the integrations RemoteIntegrations loads, and
+/// the parent plugins' exports (not in the build) are fakes.
+/// </summary>
+public sealed class RemoteJobsTests
+{
+    private static readonly Guid Project = Guid.NewGuid();
+    private static readonly Guid Session = Guid.NewGuid();
+
+    [Fact]
+    public async Task DestinationsListTheOtherHarnessWithItsProjectsAndSessions()
+    {
+        await using var pair = await Pair.StartAsync(new());
+        var result = await pair.RunAsync(new RemoteDestinationsTool(pair.Desk), new { });
+        var lab = Assert.Single(Json(result).EnumerateArray());
+        Assert.Equal("lab", lab.GetProperty("name").GetString());
+        var project = Assert.Single(lab.GetProperty("projects").EnumerateArray());
+        Assert.Equal("Garden", project.GetProperty("name").GetString());
+        Assert.Equal("Weeding", Assert.Single(project.GetProperty("sessions").EnumerateArray()).GetProperty("title").GetString());
+    }
+
+    [Fact]
+    public async Task FilesAreListedAndALinkedFileIsReadThroughTheFileViewer()
+    {
+        var folder = Directory.CreateTempSubdirectory();
+        var linked = Path.Combine(folder.FullName, "notes.txt");
+        await File.WriteAllTextAsync(linked, "ferns and moss");
+        HostScopeTarget? listed = null;
+        var reads = RemoteFake.Of<IRemoteFileReads>(
+            ("ListAsync", args => { listed = (HostScopeTarget)args[0]!; return Task.FromResult(new Taldenix.FileViewer.Contracts.RemoteFileListing(
+                (string)args[1]!, null, [new Taldenix.FileViewer.Contracts.RemoteFileEntry("notes.txt", linked, false, 14)], 0, null)); }),
+            ("DecodeTextAsync", args => Task.FromResult(new TextContent(new StreamReader((Stream)args[0]!).ReadToEnd()))));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.fileviewer"] = reads }, linked);
+
+        var list = await pair.RunAsync(new RemoteFilesListTool(pair.Desk), new { destination = "lab", ownerId = Session, folder = folder.FullName });
+        Assert.Equal(new HostScopeTarget(HostScopeKind.Session, Session), listed);
+        Assert.Equal("notes.txt", Assert.Single(Json(list).GetProperty("entries").EnumerateArray()).GetProperty("name").GetString());
+
+        var read = await pair.RunAsync(new RemoteFileReadTool(pair.Desk), new { destination = "lab", sessionId = Session, path = linked });
+        Assert.Equal("ferns and moss", Json(read).GetProperty("text").GetString());
+        var refused = await pair.RunAsync(new RemoteFileReadTool(pair.Desk), new { destination = "lab", sessionId = Session, path = "/etc/hostname" });
+        Assert.True(refused.Failed);
+    }
+
+    [Fact]
+    public async Task BuildsAreOfferedAndStartedThroughTheBuildTool()
+    {
+        BuildStart? started = null;
+        var run = Guid.NewGuid();
+        var runs = RemoteFake.Of<IBuildRuns>(
+            ("ListActionsAsync", _ => Task.FromResult(new BuildActionList("/src", [], ["Release"], null, []))),
+            ("StartAsync", args => { started = (BuildStart)args[1]!; return Task.FromResult(run); }));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.build-tool"] = runs });
+
+        var actions = await pair.RunAsync(new RemoteBuildActionsTool(pair.Desk), new { destination = "lab", sessionId = Session });
+        Assert.Equal("Release", Assert.Single(Json(actions).GetProperty("profiles").EnumerateArray()).GetString());
+        var start = await pair.RunAsync(new RemoteBuildStartTool(pair.Desk), new { destination = "lab", sessionId = Session, kind = "build", target = "app.sln", noBuild = true });
+        Assert.False(start.Failed);
+        Assert.Equal(run, Json(start).GetProperty("runId").GetGuid());
+        Assert.Equal(("build", "app.sln", true, 600000), (started!.Kind, started.Target, started.NoBuild, started.TimeoutMs));
+    }
+
+    [Fact]
+    public async Task McpServersAreReadThroughTheMcpClient()
+    {
+        var row = new McpServerRowView("user:files", "files", "user", "mcp.json", "User", null, null, "stdio", 3, "running", null, false, false, false, null, false, null);
+        var servers = RemoteFake.Of<IMcpServersAdministration>(
+            ("ReadAsync", _ => Task.FromResult(new McpServersPage([row], [], false))));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.mcp"] = servers });
+
+        var read = await pair.RunAsync(new RemoteMcpTool(pair.Desk, null!), new { destination = "lab", action = "read" });
+        var shown = Assert.Single(Json(read).GetProperty("rows").EnumerateArray());
+        Assert.Equal(("files", 3), (shown.GetProperty("name").GetString(), shown.GetProperty("toolCount").GetInt32()));
+        var absent = await pair.RunAsync(new RemoteMemorySourcesTool(pair.Desk), new { destination = "lab", action = "list" });
+        Assert.True(absent.Failed);
+        Assert.Contains("has no Memory", Text(absent));
+    }
+
+    [Fact]
+    public async Task MemorySourcesAreListedThroughMemory()
+    {
+        var registration = new SourceRegistration(Guid.NewGuid(), "Docs", default, "/docs", null, new SourceExclusions(["bin"], [".log"]), false);
+        var memory = RemoteFake.Of<IMemorySourcesAdministration>(
+            ("ListAsync", _ => Task.FromResult<IReadOnlyList<MemorySourceView>>(
+                [new MemorySourceView(new SourceSnapshot(registration, 7, default, null, [], []), ["text"])])));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.memory"] = memory });
+
+        var listed = await pair.RunAsync(new RemoteMemorySourcesTool(pair.Desk), new { destination = "lab", action = "list" });
+        var source = Assert.Single(Json(listed).GetProperty("sources").EnumerateArray());
+        Assert.Equal(("Docs", 7L), (source.GetProperty("name").GetString(), source.GetProperty("revision").GetInt64()));
+    }
+
+    [Fact]
+    public async Task AFileIsComparedWithItsLastCommitThroughGit()
+    {
+        FileVersion? baseline = null;
+        var hunk = new DiffHunk(1, 1, 1, 1, [new DiffLine(DiffLineKind.Remove, "old", default, 1, null), new DiffLine(DiffLineKind.Add, "new", default, null, 1)]);
+        var git = RemoteFake.Of<IRemoteGitFileReads>(
+            ("CompareAsync", args => { baseline = (FileVersion)args[3]!; return Task.FromResult(new Taldenix.Git.Contracts.RemoteFileComparison("HEAD", "working tree", false, false, [hunk])); }));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.git"] = git });
+
+        var transfer = Guid.NewGuid();
+        var comparison = await RemoteDownload.ReadTransferAsync<Taldenix.Agent.Remote.RemoteFileComparison>(
+            (type, body, token) => pair.Desk.RequestAsync("harness-lab", type, body, token), "file.compare",
+            new RemoteFileCompare(new RemoteOwner("session", Session), "a.cs", "worktree", "commit:HEAD", transfer), transfer, CancellationToken.None);
+        Assert.Equal(new FileVersion("commit", "HEAD"), baseline);
+        Assert.Equal(("HEAD", "working tree"), (comparison.BeforeLabel, comparison.AfterLabel));
+        Assert.Equal(2, Assert.Single(comparison.Hunks).Lines.Count);
+    }
+
+    /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed.</summary>
+    [Fact]
+    public async Task ARequestNobodyAnswersTimesOutAfterThirtySeconds()
+    {
+        await using var relay = RelayStandIn.Start();
+        var cipher = new EcdhP256RelayCipher();
+        await using var silent = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-lab", RelayClientKinds.Harness, "lab");
+        await using var desk = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-desk", RelayClientKinds.Harness, "desk");
+        var link = new RemoteLink(NullLogger.Instance);
+        link.Attach(desk.Peer);
+        var began = DateTimeOffset.UtcNow;
+        var result = await new RemoteFilesListTool(link).ExecuteAsync(Input(new { destination = "lab", ownerId = Session }), Context(), CancellationToken.None);
+        Assert.True(result.Failed);
+        Assert.Equal("lab did not answer.", Text(result));
+        Assert.InRange(DateTimeOffset.UtcNow - began, RemotePeer.RequestTimeout, RemotePeer.RequestTimeout + TimeSpan.FromSeconds(10));
+    }
+
+    internal static JsonElement Input(object value) => JsonSerializer.SerializeToElement(value);
+
+    internal static AgentToolExecutionContext Context() =>
+        new(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Project, null, null!, null!, null!, null!) { OperationPolicy = null! };
+
+    internal static string Text(AgentToolResult result) => ((ToolTextContent)result.Content[0]).Text;
+
+    private static JsonElement Json(AgentToolResult result)
+    {
+        Assert.False(result.Failed, Text(result));
+        return result.StructuredContent ?? JsonDocument.Parse(Text(result)).RootElement;
+    }
+
+    /// <summary>The lab Harness serving through RemoteDestination, and the desk Harness's link to it.</summary>
+    internal sealed class Pair : IAsyncDisposable
+    {
+        private readonly List<IAsyncDisposable> owned = [];
+        public RemoteLink Desk { get; } = new(NullLogger.Instance);
+
+        public static async Task<Pair> StartAsync(Dictionary<string, object> exports, string? linkedPath = null)
+        {
+            var pair = new Pair();
+            var relay = RelayStandIn.Start();
+            pair.owned.Add(relay);
+            var cipher = new EcdhP256RelayCipher();
+            var labPeer = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-lab", RelayClientKinds.Harness, "lab");
+            var deskPeer = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-desk", RelayClientKinds.Harness, "desk");
+            pair.owned.Add(labPeer);
+            pair.owned.Add(deskPeer);
+            var logger = NullLogger.Instance;
+            var lab = new RemoteLink(logger);
+            lab.Attach(labPeer.Peer);
+            pair.Desk.Attach(deskPeer.Peer);
+            await RemotePeerTests.Eventually(() => lab.Find("harness-desk") is not null);
+
+            var sessions = Sessions(linkedPath);
+            var scope = RemoteFake.Of<IFileScope>(
+                ("GetInfoAsync", args => Task.FromResult(new FileEntry((string)args[0]!, Path.GetFileName((string)args[0]!), FileEntryKind.File, null, null))),
+                ("OpenReadAsync", args => Task.FromResult<Stream>(File.OpenRead((string)args[0]!))));
+            var files = new RemoteFiles(null!, null!, RemoteFake.Of<IFileAccess>(("ForSessionAsync", _ => Task.FromResult(scope))),
+                null!, sessions, TimeProvider.System, logger);
+            var transfers = new RemoteTransfers(lab);
+            transfers.Start();
+            var signIns = new RemoteSignIns(lab, logger);
+            var services = RemoteFake.Of<IPluginServices>(("Import", args => exports[(string)args[0]!]));
+            var assemblies = RemoteFake.Of<IPluginAssemblies>(
+                ("get_Dependencies", _ => exports.Keys.Select(id => new PluginDependencyBinding(id, "1.0", Guid.NewGuid())).ToList()),
+                ("LoadAsync", _ => Task.FromResult(typeof(RemoteLink).Assembly)));
+            var integrations = await RemoteIntegrations.LoadAsync(PluginContextOf(services, assemblies), lab, files, signIns, transfers, logger, CancellationToken.None);
+            var destination = new RemoteDestination(sessions, null!, null!, RemoteFake.Of<IPromptQueue>(), files, null!, null!, null!, null!, null!,
+                new RemoteServing(null!, null!, null!, null!, null!, null!, signIns, transfers, integrations), lab, TimeProvider.System, logger);
+            await destination.StartAsync(CancellationToken.None);
+            pair.owned.Add(destination);
+            pair.owned.Add(integrations);
+            return pair;
+        }
+
+        public ValueTask<AgentToolResult> RunAsync(IAgentToolHandler tool, object input)
+            => tool.ExecuteAsync(Input(input), Context(), CancellationToken.None);
+
+        public async ValueTask DisposeAsync()
+        {
+            foreach (var item in Enumerable.Reverse(owned)) await item.DisposeAsync();
+        }
+
+        private static ISessionManager Sessions(string? linkedPath)
+        {
+            var session = new SessionSnapshot(Session, Project, "Weeding", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false,
+                null!, [], null!, false, false, null!, null!, null!, null!);
+            var project = new ProjectSnapshot(Project, "Garden", "/garden", [], "", null!, PermissionMode.Workspace, false, 1);
+            var note = linkedPath is null ? "hello" : SourceFilesNote.Append("look", [(Path.GetFileName(linkedPath), linkedPath)]);
+            return RemoteFake.Of<ISessionManager>(
+                ("ListProjectsAsync", _ => Task.FromResult<IReadOnlyList<ProjectSnapshot>>([project])),
+                ("ListSessionsAsync", _ => Task.FromResult<IReadOnlyList<SessionSnapshot>>([session])),
+                ("ReadTranscriptAsync", args => Task.FromResult(((TranscriptPage)args[1]!).AfterSequence is null
+                    ? new TranscriptResult([new TranscriptEntry(Guid.NewGuid(), 1, "user", note, null!, [])], null)
+                    : new TranscriptResult([], null))));
+        }
+
+        private static PluginContext PluginContextOf(IPluginServices services, IPluginAssemblies assemblies)
+        {
+            var constructor = typeof(PluginContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
+            return (PluginContext)constructor.Invoke([.. constructor.GetParameters().Select(parameter => parameter.Name switch
+            {
+                "plugin" => new PluginDescriptor("taldenix.remote", "Remote", "1.0", "Remote control"),
+                "generationId" => Guid.NewGuid(),
+                "packageDirectory" => AppContext.BaseDirectory,
+                "services" => services,
+                "assemblies" => assemblies,
+                _ => parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null,
+            })]);
+        }
+    }
+}
