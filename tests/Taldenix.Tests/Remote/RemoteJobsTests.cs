@@ -15,6 +15,7 @@ using Taldenix.Git.Contracts;
 using Taldenix.Mcp.Contracts;
 using Taldenix.Memory.Contracts;
 using Taldenix.OAuthBroker.Client;
+using Taldenix.Persist;
 using Taldenix.RemoteRelay.StandIn;
 using Taldenix.Search.Contracts;
 using Xunit;
@@ -132,6 +133,72 @@ public sealed class RemoteJobsTests
         Assert.Equal(2, Assert.Single(comparison.Hunks).Lines.Count);
     }
 
+    /// <summary>
+    /// remote_task_start queues the prompt in a new session on the lab; the session's question
+    /// reaches the desk and remote_task_answer answers it there; the session's reply ends the task,
+    /// which remote_task_read shows and the asking session is told of.
+    /// </summary>
+    [Fact]
+    public async Task ATaskOnTheOtherHarnessAsksIsAnsweredAndReportsItsReply()
+    {
+        var logger = NullLogger.Instance;
+        var queued = Guid.NewGuid();
+        var created = new SessionSnapshot(Session, Project, "Task", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false,
+            null!, [], null!, false, false, new SessionQueueSnapshot(false, 1, []), null!, null!, null!);
+        var current = created with { Queue = new SessionQueueSnapshot(false, 2, [new PromptSnapshot(queued, 4, default)]) };
+        List<TranscriptEntry> transcript = [new(Guid.NewGuid(), 3, "user", "earlier", null!, [])];
+        Func<SessionChanged, CancellationToken, ValueTask>? changed = null;
+        List<Func<ImmutableArray<QueuedPrompt>, CancellationToken, ValueTask>> watchers = [];
+        string? sent = null;
+        PromptReply? reply = null;
+        var labSessions = RemoteFake.Of<ISessionManager>(
+            ("CreateSessionAsync", _ => Task.FromResult(created)),
+            ("GetSessionAsync", _ => Task.FromResult<SessionSnapshot?>(current)),
+            ("ReadTranscriptAsync", _ => Task.FromResult(new TranscriptResult([.. transcript.OrderByDescending(entry => entry.Sequence)], null))),
+            ("SubscribeSessionsAsync", args => { changed = (Func<SessionChanged, CancellationToken, ValueTask>)args[0]!; return ValueTask.FromResult<IPluginRegistration>(null!); }),
+            ("ListProjectsAsync", _ => Task.FromResult<IReadOnlyList<ProjectSnapshot>>([])));
+        var labPrompts = RemoteFake.Of<IPromptQueue>(
+            ("ListAsync", _ => Task.FromResult(ImmutableArray<QueuedPrompt>.Empty)),
+            ("SubscribeAsync", args => { watchers.Add((Func<ImmutableArray<QueuedPrompt>, CancellationToken, ValueTask>)args[0]!); return ValueTask.FromResult<IAsyncDisposable>(null!); }),
+            ("AnswerAsync", args => { reply = (PromptReply)args[1]!; return Task.FromResult(true); }));
+        var sends = RemoteFake.Of<IPersonSends>(("SendAsync", args => { sent = (string)args[1]!; return Task.FromResult(queued); }));
+        List<string> told = [];
+        var deskSessions = RemoteFake.Of<ISessionManager>(
+            ("EnqueuePromptAsync", args => { told.Add(((PromptInput)args[1]!).Text); return Task.FromResult(Guid.NewGuid()); }));
+        var deskPrompts = RemoteFake.Of<IPromptQueue>(
+            ("ListAsync", _ => Task.FromResult(ImmutableArray<QueuedPrompt>.Empty)),
+            ("SetOwned", _ => RemoteFake.Of<IAsyncDisposable>()));
+        await using var pair = await Pair.StartAsync(new(), null, labSessions, labPrompts);
+        var lab = new RemoteTasks(labSessions, sends, labPrompts, pair.LabFiles, new RemoteTaskStore(new OsUserPersist(Directory.CreateTempSubdirectory().FullName)),
+            pair.Lab, new RemoteMirror(labPrompts, pair.Lab, null!, TimeProvider.System, logger), "lab", logger);
+        var desk = new RemoteTasks(deskSessions, null!, deskPrompts, null!, new RemoteTaskStore(new OsUserPersist(Directory.CreateTempSubdirectory().FullName)),
+            pair.Desk, new RemoteMirror(deskPrompts, pair.Desk, null!, TimeProvider.System, logger), "desk", logger);
+        pair.Own(lab);
+        pair.Own(desk);
+        await lab.StartAsync(CancellationToken.None);
+        await desk.StartAsync(CancellationToken.None);
+
+        var started = Json(await pair.RunAsync(new RemoteTaskStartTool(pair.Desk, desk, null!, null!), new { destination = "lab", projectId = Project, taskPrompt = "water the ferns" }));
+        var task = started.GetProperty("remoteTaskId").GetGuid();
+        Assert.Equal((Session, "water the ferns"), (started.GetProperty("sessionId").GetGuid(), sent));
+
+        var question = new QueuedPrompt(Guid.NewGuid(), "taldenix.agent", "Agent",
+            new AskPrompt("Ferns", "Which ferns?", [new PromptQuestion("Which?", ["all", "some"])]) { SessionId = Session }, DateTimeOffset.UtcNow);
+        foreach (var watcher in watchers) await watcher([question], CancellationToken.None);
+        await RemotePeerTests.Eventually(() => desk.ReadAsync(task).Result?.Delivered.Count == 1);
+        var answered = await pair.RunAsync(new RemoteTaskAnswerTool(desk), new { remoteTaskId = task, promptId = question.Id, answers = new[] { new { chosen = new[] { "all" } } } });
+        Assert.Equal("answered", Json(answered).GetProperty("result").GetString());
+        Assert.Equal("all", Assert.Single(Assert.Single(Assert.IsType<AskReply>(reply).Answers).Choices));
+
+        transcript.Add(new(Guid.NewGuid(), 5, "assistant", "All ferns are watered.", null!, []));
+        current = created with { Queue = new SessionQueueSnapshot(false, 3, []) };
+        await changed!(new SessionChanged(RosterChangeKind.Updated, current), CancellationToken.None);
+        await RemotePeerTests.Eventually(() => desk.ReadAsync(task).Result?.State == "completed");
+        var read = Json(await pair.RunAsync(new RemoteTaskReadTool(desk), new { remoteTaskId = task }));
+        Assert.Equal("All ferns are watered.", read.GetProperty("events").EnumerateArray().Last().GetProperty("text").GetString());
+        Assert.Contains(told, text => text.EndsWith("completed. All ferns are watered.", StringComparison.Ordinal));
+    }
+
     /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed.</summary>
     [Fact]
     public async Task ARequestNobodyAnswersTimesOutAfterThirtySeconds()
@@ -167,8 +234,13 @@ public sealed class RemoteJobsTests
     {
         private readonly List<IAsyncDisposable> owned = [];
         public RemoteLink Desk { get; } = new(NullLogger.Instance);
+        public RemoteLink Lab { get; } = new(NullLogger.Instance);
+        public RemoteFiles LabFiles { get; private set; } = null!;
 
-        public static async Task<Pair> StartAsync(Dictionary<string, object> exports, string? linkedPath = null)
+        public void Own(IAsyncDisposable item) => owned.Add(item);
+
+        public static async Task<Pair> StartAsync(Dictionary<string, object> exports, string? linkedPath = null,
+            ISessionManager? labSessions = null, IPromptQueue? labPrompts = null)
         {
             var pair = new Pair();
             var relay = RelayStandIn.Start();
@@ -179,16 +251,16 @@ public sealed class RemoteJobsTests
             pair.owned.Add(labPeer);
             pair.owned.Add(deskPeer);
             var logger = NullLogger.Instance;
-            var lab = new RemoteLink(logger);
+            var lab = pair.Lab;
             lab.Attach(labPeer.Peer);
             pair.Desk.Attach(deskPeer.Peer);
             await RemotePeerTests.Eventually(() => lab.Find("harness-desk") is not null);
 
-            var sessions = Sessions(linkedPath);
+            var sessions = labSessions ?? Sessions(linkedPath);
             var scope = RemoteFake.Of<IFileScope>(
                 ("GetInfoAsync", args => Task.FromResult(new FileEntry((string)args[0]!, Path.GetFileName((string)args[0]!), FileEntryKind.File, null, null))),
                 ("OpenReadAsync", args => Task.FromResult<Stream>(File.OpenRead((string)args[0]!))));
-            var files = new RemoteFiles(null!, null!, RemoteFake.Of<IFileAccess>(("ForSessionAsync", _ => Task.FromResult(scope))),
+            var files = pair.LabFiles = new RemoteFiles(null!, null!, RemoteFake.Of<IFileAccess>(("ForSessionAsync", _ => Task.FromResult(scope))),
                 null!, sessions, TimeProvider.System, logger);
             var transfers = new RemoteTransfers(lab);
             transfers.Start();
@@ -198,7 +270,7 @@ public sealed class RemoteJobsTests
                 ("get_Dependencies", _ => exports.Keys.Select(id => new PluginDependencyBinding(id, "1.0", Guid.NewGuid())).ToList()),
                 ("LoadAsync", _ => Task.FromResult(typeof(RemoteLink).Assembly)));
             var integrations = await RemoteIntegrations.LoadAsync(PluginContextOf(services, assemblies), lab, files, signIns, transfers, logger, CancellationToken.None);
-            var destination = new RemoteDestination(sessions, null!, null!, RemoteFake.Of<IPromptQueue>(), files, null!, null!, null!, null!, null!,
+            var destination = new RemoteDestination(sessions, null!, null!, labPrompts ?? RemoteFake.Of<IPromptQueue>(), files, null!, null!, null!, null!, null!,
                 new RemoteServing(null!, null!, null!, null!, null!, null!, signIns, transfers, integrations), lab, TimeProvider.System, logger);
             await destination.StartAsync(CancellationToken.None);
             pair.owned.Add(destination);
