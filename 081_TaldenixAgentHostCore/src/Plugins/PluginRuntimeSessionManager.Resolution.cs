@@ -30,7 +30,7 @@ namespace Taldenix.Agent.Host.Core.Plugins
             // throws.
             CandidateKey? resolved = selection.Mode switch
             {
-                CandidateSelectionMode.Bundled when
+                CandidateSelectionMode.BundledDefault when
                     selection.Version is null && selection.SourceLocation is null => bundled,
                 CandidateSelectionMode.Explicit when
                     selection.Version is not null && selection.SourceLocation is not null
@@ -61,28 +61,28 @@ namespace Taldenix.Agent.Host.Core.Plugins
                 candidate => candidate.Key == selected);
             // Checks run in order and the first match wins: selection, enabled, core-only,
             // recovery, installed, then problems. A selection that cannot be resolved or found
-            // installed yields RestoreRequired; a host SDK problem outranks all others.
+            // installed yields Missing; a host SDK problem outranks all others.
             return new PluginSelectionAssessment(
                 selected,
                 enabled,
                 installed,
                 selected is null
                     ? family?.Selection is null
-                        ? PluginSelectionStatus.Unselected
-                        : PluginSelectionStatus.RestoreRequired
+                        ? PluginSelectionStatus.NoSelection
+                        : PluginSelectionStatus.Missing
                     : !enabled
                         ? PluginSelectionStatus.Disabled
                         : coreOnly
-                            ? PluginSelectionStatus.BlockedCoreOnly
+                            ? PluginSelectionStatus.CoreOnly
                             : !recoveryAvailable
-                                ? PluginSelectionStatus.BlockedWithoutCoreRecovery
+                                ? PluginSelectionStatus.RecoveryBlocked
                                 : installed is null
-                                    ? PluginSelectionStatus.RestoreRequired
+                                    ? PluginSelectionStatus.Missing
                                     : installed.Problems.Any(static problem =>
                                         problem.Code == "minimum-host-sdk-incompatible")
-                                        ? PluginSelectionStatus.BlockedAwaitingHostUpgrade
+                                        ? PluginSelectionStatus.Incompatible
                                         : !installed.Problems.IsEmpty
-                                            ? PluginSelectionStatus.Repairable
+                                            ? PluginSelectionStatus.Invalid
                                             : PluginSelectionStatus.Ready
             );
         }
