@@ -10,14 +10,14 @@ using Avalonia.Styling;
 namespace Taldenix.Agent.Host.Core.Plugins.Views;
 
 /// <summary>
-/// Style set for plugin management screens; its contents come from the paired XAML markup file.
+/// Style set for plugin management screens; its contents are the compiled form of its markup
+/// (PluginManagementStyles.Generated.cs).
 /// </summary>
-public sealed class PluginManagementStyles : Styles
+public sealed partial class PluginManagementStyles : Styles
 {
     public PluginManagementStyles()
     {
-        // Populates this instance from markup at construction; without it the style set stays
-        // empty.
-        AvaloniaXamlLoader.Load(this);
+        // Populates this instance at construction; without it the style set stays empty.
+        PopulateStyles(null!, this);
     }
 }
