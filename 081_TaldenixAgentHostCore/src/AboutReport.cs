@@ -119,3 +119,6 @@ public sealed record AboutReport(
         return ImmutableCollectionsMarshal.AsImmutableArray(all.ToArray());
     }
 }
+
+/// <summary>One module of the report: its id, its name, its kind, and the version running, if any.</summary>
+public sealed record AboutModule(string Id, string Name, AboutModuleKind Kind, string? Version);

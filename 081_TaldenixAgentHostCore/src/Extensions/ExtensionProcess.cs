@@ -235,7 +235,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
         var message = ReferenceEquals(first, exit)
             ? $"The extension host exited with code {process.ExitCode} before the extension was ready."
             : $"The extension was not ready within {timings.Startup.TotalSeconds:0} seconds.";
-        return new ExtensionStartup(ExtensionStartupOutcome.HostFailed, message, null);
+        return new ExtensionStartup(ExtensionStartupOutcome.Crashed, message, null);
     }
 
     private async Task WatchAsync(Task exit)
