@@ -83,7 +83,7 @@ internal sealed record SandboxLaunchPlan(
         }
 
         // Only write-capable levels keep writable roots; every other level ends with none.
-        var managed = policy.SandboxLevel is CommandSandboxLevel.UnrestrictedWrite or CommandSandboxLevel.WorkspaceWrite;
+        var managed = policy.SandboxLevel is CommandSandboxLevel.DangerFullAccess or CommandSandboxLevel.WorkspaceWrite;
         var writable = managed
             ? policy.WritableRoots.Select(ToolPaths.Real).Distinct(StringComparer.Ordinal).ToArray()
             : Array.Empty<string>();

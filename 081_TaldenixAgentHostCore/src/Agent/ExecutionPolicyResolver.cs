@@ -88,9 +88,9 @@ public static class ExecutionPolicyResolver {
 	/// <exception cref="ArgumentOutOfRangeException"><paramref name="mode"/> is unknown.</exception>
 	internal static CommandSandboxLevel SandboxLevelFor(PermissionMode mode) =>
 		mode switch {
-			PermissionMode.ReadOnly => CommandSandboxLevel.MediatedReadOnly,
-			PermissionMode.ReadWrite => CommandSandboxLevel.FileSystemMediated,
-			PermissionMode.FullAccess => CommandSandboxLevel.Unconfined,
+			PermissionMode.ReadOnly => CommandSandboxLevel.ReadOnly,
+			PermissionMode.ReadWrite => CommandSandboxLevel.WorkspaceWrite,
+			PermissionMode.FullAccess => CommandSandboxLevel.DangerFullAccess,
 			_ => throw new ArgumentOutOfRangeException(nameof(mode))
 		};
 
@@ -131,10 +131,10 @@ public static class ExecutionPolicyResolver {
 		// root the executing policy may write must also be writable under the request. A read-only
 		// mediated executor always passes.
 		bool sandboxLevelAtLeast = requested.SandboxLevel switch {
-			CommandSandboxLevel.Unconfined => Enum.IsDefined(executing.SandboxLevel),
-			CommandSandboxLevel.MediatedReadOnly => executing.SandboxLevel == CommandSandboxLevel.MediatedReadOnly,
-			CommandSandboxLevel.FileSystemMediated => executing.SandboxLevel == CommandSandboxLevel.MediatedReadOnly ||
-				(executing.SandboxLevel == CommandSandboxLevel.FileSystemMediated &&
+			CommandSandboxLevel.DangerFullAccess => Enum.IsDefined(executing.SandboxLevel),
+			CommandSandboxLevel.ReadOnly => executing.SandboxLevel == CommandSandboxLevel.ReadOnly,
+			CommandSandboxLevel.WorkspaceWrite => executing.SandboxLevel == CommandSandboxLevel.ReadOnly ||
+				(executing.SandboxLevel == CommandSandboxLevel.WorkspaceWrite &&
 					requested.WritableRoots.Concat(requested.WriteDeniedRoots)
 						.Concat(executing.WritableRoots).Concat(executing.WriteDeniedRoots)
 						.All(root => !ExecutionPolicyWrites.Allows(executing, root) || ExecutionPolicyWrites.Allows(requested, root))),

@@ -46,8 +46,8 @@ internal sealed class ProcessRelay : IAsyncDisposable
             // Synchronous redirects yield null streams, which complete their pump immediately, so both
             // capture modes flow through one path and ordering is per channel.
             await Task.WhenAll(
-                    PumpAsync(Session.StandardOutput, ProcessOutputChannel.Standard),
-                    PumpAsync(Session.StandardError, ProcessOutputChannel.StandardError))
+                    PumpAsync(Session.StandardOutput, ProcessOutputChannel.Stdout),
+                    PumpAsync(Session.StandardError, ProcessOutputChannel.Stderr))
                 .ConfigureAwait(false);
             // Exit is announced only after both pumps end, so the extension never receives output
             // after the exit notification.

@@ -218,8 +218,8 @@ public sealed class InferenceRelay : IInferenceView, IInferencePublisher
                 }
                 active = null;
                 availability = replacing
-                    ? InferenceAvailability.Upgrading
-                    : InferenceAvailability.HostLost;
+                    ? InferenceAvailability.Replacing
+                    : InferenceAvailability.Unavailable;
             }
             // Without a replacement the generation is dropped even if it was only prepared, and
             // anyone waiting on it is released with the withdrawn exception.

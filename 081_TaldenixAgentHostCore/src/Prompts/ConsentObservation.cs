@@ -33,9 +33,9 @@ public sealed class ConsentObservation : IConsentObservation, IAsyncDisposable
 
 	public static ConsentState ToState(ConsentDecision decision) => decision switch
 	{
-		ConsentDecision.Approved => ConsentState.Approved,
+		ConsentDecision.Approved => ConsentState.Granted,
 		ConsentDecision.Declined => ConsentState.Declined,
-		_ => ConsentState.Unknown,
+		_ => ConsentState.Undecided,
 	};
 
 	public Task<ConsentSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)

@@ -102,7 +102,7 @@ public sealed class HostActivityCensus
     var listingSessions = this.sessions.ListAllSessionsAsync(cancellationToken);
     // Every status is listed so the busy-flag test below also sees workers whose status is not one
     // of the active states.
-    var anyWorker = new BackgroundWorkerQuery(Status: Enum.GetValues<SessionStatus>().ToHashSet());
+    var anyWorker = new BackgroundWorkerQuery(Statuses: Enum.GetValues<SessionStatus>().ToHashSet());
     var listingWorkers = this.sessions.ListBackgroundWorkersAsync(anyWorker, null, cancellationToken);
     // Both queries were started before either is awaited, so they run together and the read takes
     // about as long as the slower one.
