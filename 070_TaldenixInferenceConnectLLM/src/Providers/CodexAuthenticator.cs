@@ -28,7 +28,7 @@ internal sealed class CodexAuthenticator : OAuthAuthenticatorBase, ILlmDeviceLog
     /// <summary>
     /// Gets the managed agent mechanism used for CHATGPT on Codex CLI.
     /// </summary>
-    public override LlmTransport Transport => LlmTransport.AgenticOAuth;
+    public override LlmTransport Transport => LlmTransport.OpenAiCodex;
 
     /// <inheritdoc />
     protected override string ClientId => "YOUR_CLIENT_ID";

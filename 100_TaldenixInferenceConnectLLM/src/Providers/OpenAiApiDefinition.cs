@@ -27,7 +27,7 @@ internal static class OpenAiApiDefinition
         DefaultEndpoint = "https://api.openai.com/v1",
         DisplayOrder = 10,
         Icon = SetupIcons.FromResource(typeof(SetupIcons).Assembly, "Icons/openai.svg"),
-        Group = SetupProviderGroup.HostedModels,
+        Group = SetupProviderGroup.ApiKey,
         AcceptsApiKey = true,
         OffersContextLengths = true,
         ServiceTiers = new LlmProviderServiceTiers(

@@ -14,7 +14,7 @@ internal sealed class OpenAiEmbeddingClient(HttpClient http) : ILlmEmbeddingClie
     private static readonly string[] ReservedFields = ["model", "input", "dimensions"];
     private HttpClient httpClient = http;
 
-    public bool Supports(LlmTransport transport) => transport is LlmTransport.OpenAiHttp or LlmTransport.OpenAiPayg;
+    public bool Supports(LlmTransport transport) => transport is LlmTransport.OpenAiResponses;
 
     public void ValidateRequest(LlmConnection connection, LlmEmbeddingRequest request)
     {
@@ -38,7 +38,7 @@ internal sealed class OpenAiEmbeddingClient(HttpClient http) : ILlmEmbeddingClie
         }
         if (request.Inputs.Any(input => input is not TextEmbeddingInput))
         {
-            throw new InferenceException(InferenceFailureCode.UnsupportedRequest, "This embedding provider accepts text inputs only.");
+            throw new InferenceException(InferenceFailureCode.UnsupportedFeature, "This embedding provider accepts text inputs only.");
         }
         // Null means the provider default, and only an explicit zero or negative value is
         // rejected.
@@ -79,7 +79,7 @@ internal sealed class OpenAiEmbeddingClient(HttpClient http) : ILlmEmbeddingClie
         {
             Content = RequestJson.Content(payload)
         };
-        ProviderHttp.ApplyHeaders(message, connection, sensitive: true);
+        ProviderHttp.ApplyHeaders(message, connection);
         var credential = LlmCredential.Parse(connection.Credential);
         using var response = await httpClient.SendAsync(message, cancellationToken);
         // The headers are read after sending, so any values ProviderHttp.ApplyHeaders added are

@@ -13,15 +13,15 @@ internal sealed record OpenAiModelProfile(
     IReadOnlySet<LlmServiceTier>? ServiceTiers = null)
 {
     /// <summary>
-    /// True when any accepted level ranks above Off, so a set holding only Off counts as
+    /// True when any accepted level ranks above None, so a set holding only None counts as
     /// non-reasoning.
     /// </summary>
-    public bool IsReasoning => ReasoningLevels.Any(level => level > LlmReasoningLevel.Off);
+    public bool IsReasoning => ReasoningLevels.Any(level => level > LlmReasoningLevel.None);
     /// <summary>
     /// Sampling is allowed for unverified profiles, non-reasoning models, or reasoning models that
-    /// also accept Off.
+    /// also accept None.
     /// </summary>
     public bool AllowsSampling =>
-        !Verified || !IsReasoning || ReasoningLevels.Contains(LlmReasoningLevel.Off);
+        !Verified || !IsReasoning || ReasoningLevels.Contains(LlmReasoningLevel.None);
     public bool SamplingRequiresNoReasoning => Verified && IsReasoning;
 }

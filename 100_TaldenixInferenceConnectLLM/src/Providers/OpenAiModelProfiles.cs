@@ -9,7 +9,7 @@ internal static class OpenAiModelProfiles
 {
     private static readonly IReadOnlySet<LlmReasoningLevel> Every = new[]
     {
-        LlmReasoningLevel.Off, LlmReasoningLevel.Minimal, LlmReasoningLevel.Low,
+        LlmReasoningLevel.None, LlmReasoningLevel.Minimal, LlmReasoningLevel.Low,
         LlmReasoningLevel.Medium, LlmReasoningLevel.High, LlmReasoningLevel.Maximum,
     }.ToHashSet();
     /// <summary>
@@ -17,18 +17,18 @@ internal static class OpenAiModelProfiles
     /// prompt-cache support and no service tiers.
     /// </summary>
     internal static readonly OpenAiModelProfile Unverified = new(
-        new[] { LlmReasoningLevel.Off, LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High }.ToHashSet(),
+        new[] { LlmReasoningLevel.None, LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High }.ToHashSet(),
         Verified: false);
     private static readonly IReadOnlySet<LlmServiceTier> AllTiers = new HashSet<LlmServiceTier>
     {
-        LlmServiceTier.Default, LlmServiceTier.Flex, LlmServiceTier.Priority,
+        LlmServiceTier.Standard, LlmServiceTier.Economy, LlmServiceTier.Fast,
     };
     /// <summary>
     /// Tier set for rows that exclude Flex; the pro rows use it.
     /// </summary>
     private static readonly IReadOnlySet<LlmServiceTier> NoEconomy = new HashSet<LlmServiceTier>
     {
-        LlmServiceTier.Default, LlmServiceTier.Priority,
+        LlmServiceTier.Standard, LlmServiceTier.Fast,
     };
     /// <summary>
     /// First matching prefix wins, so longer names must come before their shorter prefixes:
@@ -47,7 +47,7 @@ internal static class OpenAiModelProfiles
         ("gpt-5.1-codex-mini", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High, LlmReasoningLevel.Maximum }, ContextWindow: 400_000, MaxOutputTokens: 128_000, SupportsPromptCacheOptions: InferenceSupport.Supported)),
         ("gpt-5.1-codex-max", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.Medium, LlmReasoningLevel.High, LlmReasoningLevel.Maximum }, ContextWindow: 400_000, MaxOutputTokens: 128_000, SupportsPromptCacheOptions: InferenceSupport.Supported)),
         ("gpt-5.1-codex", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High, LlmReasoningLevel.Maximum }, ContextWindow: 400_000, MaxOutputTokens: 128_000, SupportsPromptCacheOptions: InferenceSupport.Supported)),
-        ("gpt-5.1-chat", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.Off, LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High }, ContextWindow: 128_000, MaxOutputTokens: 16_000, SupportsPromptCacheOptions: InferenceSupport.Supported)),
+        ("gpt-5.1-chat", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.None, LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High }, ContextWindow: 128_000, MaxOutputTokens: 16_000, SupportsPromptCacheOptions: InferenceSupport.Supported)),
         ("gpt-5.1", new(Every, ContextWindow: 400_000, MaxOutputTokens: 128_000, SupportsPromptCacheOptions: InferenceSupport.Supported, ServiceTiers: AllTiers)),
         ("gpt-5-nano", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.Minimal, LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High }, ContextWindow: 400_000, MaxOutputTokens: 128_000, SupportsPromptCacheOptions: InferenceSupport.Supported, ServiceTiers: AllTiers)),
         ("gpt-5-mini", new(new HashSet<LlmReasoningLevel> { LlmReasoningLevel.Minimal, LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High }, ContextWindow: 400_000, MaxOutputTokens: 128_000, SupportsPromptCacheOptions: InferenceSupport.Supported, ServiceTiers: AllTiers)),
