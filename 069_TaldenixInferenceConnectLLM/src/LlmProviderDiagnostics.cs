@@ -8,5 +8,5 @@ namespace Taldenix.Inference.Connect.LLM;
 /// <param name="RawFinalResponseJson">Raw JSON response body returned by the provider for the dispatched attempt.</param>
 public sealed record LlmProviderDiagnostics(
 	int HttpStatusCode,
-	string? RequestId,
-	string? RawFinalResponseJson);
+	string? RequestId = null,
+	string? RawFinalResponseJson = null);

@@ -193,7 +193,7 @@ internal sealed class SelfHostLlmClient(ILlmSelfHost host) : ILlmClient, ILlmCon
         SupportsPresencePenalty = capabilities.SupportsPresencePenalty, SupportsFrequencyPenalty = capabilities.SupportsFrequencyPenalty,
         MaxStopSequences = capabilities.MaxStopSequences, SupportsToolUse = capabilities.SupportsToolUse,
         SupportsShellTools = capabilities.SupportsShellTools, Tools = capabilities.Tools, HostedTools = capabilities.HostedTools,
-        ToolHistory = LlmToolHistory.Native, SupportsAgentSessions = InferenceSupport.Supported,
+        ToolHistory = LlmToolHistory.Structured, SupportsAgentSessions = InferenceSupport.Supported,
         SupportsAgentToolUse = capabilities.SupportsToolUse, Agent = Agent, SupportsPromptImages = capabilities.SupportsPromptImages,
         SupportsPromptDocuments = capabilities.SupportsPromptDocuments, SupportsFileReferences = InferenceSupport.Unsupported
     };
