@@ -16,20 +16,28 @@ namespace Taldenix.Stubs.LlmApi;
 
 public sealed class LlmApiStandIn : IAsyncDisposable
 {
-    private readonly HttpListener listener = new();
+    private readonly HttpListener listener;
     private readonly Task loop;
     private int responses;
 
     public LlmApiStandIn(string model = "stand-in-model")
     {
         Model = model;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}/v1";
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        // A free port is probed and then bound; another process may take it in between, so the
+        // bind is tried again on a fresh port a few times.
+        for (var attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try { listener.Start(); }
+            catch (HttpListenerException) when (attempt < 5) { listener.Close(); continue; }
+            BaseUrl = $"http://127.0.0.1:{port}/v1";
+            break;
+        }
         loop = Task.Run(ServeAsync);
     }
 
