@@ -16,4 +16,12 @@ internal static class LlmCapabilityOverrideLookup
             capabilities = capabilities.Apply(model);
         return offersUsageDeltas ? capabilities : capabilities with { SupportsUsageDeltas = InferenceSupport.Unsupported };
     }
+
+    /// <summary>
+    /// Whether the connection's overrides, or those for this model, set the selected capability;
+    /// a provider then leaves that capability as the overrides made it.
+    /// </summary>
+    internal static bool Overrides(LlmConnection connection, string? modelId, Func<LlmCapabilityOverrides, object?> selector)
+        => selector(connection.CapabilityOverrides) is not null
+           || modelId is not null && connection.ModelCapabilityOverrides.TryGetValue(modelId, out var model) && selector(model) is not null;
 }

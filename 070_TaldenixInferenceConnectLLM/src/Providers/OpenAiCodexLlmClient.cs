@@ -8,15 +8,15 @@ using Taldenix.Inference.Connect.LLM.Internal;
 
 namespace Taldenix.Inference.Connect.LLM.Providers;
 
-internal sealed class OpenAiCodexLlmClient :
-  ResponsesLlmClientBase,
+internal sealed class OpenAiCodexLlmClient(HttpClient http) :
+  ResponsesLlmClientBase(http),
   ILlmAccountUsageClient,
   Internal.ILlmCatalogCapabilities
 {
   internal const string DefaultEndpoint = "https://chatgpt.com/backend-api/codex";
   private const string CodexCompatibilityVersion = "0.159.3";
 
-  public override LlmTransport Transport => LlmTransport.ChatGptCodex;
+  public override LlmTransport Transport => LlmTransport.OpenAiCodex;
   protected override bool SupportsResourcePreparation => true;
 
   protected override LlmAccountUsageSnapshot ObserveAccountUsage(HttpResponseMessage response)
@@ -83,7 +83,7 @@ internal sealed class OpenAiCodexLlmClient :
     // When the connection overrides tool-result images, the catalog has no say and rich content is
     // not restricted further; null also means no restriction when the catalog has no usable
     // modality list.
-    var modelRichSupport = LlmCapabilityOverrideLookup.Overrides(connection, modelId,
+    InferenceSupport? modelRichSupport = LlmCapabilityOverrideLookup.Overrides(connection, modelId,
       overrides => overrides.SupportsToolResultImages)
       ? null
       : imageSupport is null
@@ -117,11 +117,11 @@ internal sealed class OpenAiCodexLlmClient :
           false => InferenceSupport.Unsupported,
           null => capabilities.SupportsPromptImages
         },
-      RichContentSupported = capabilities.RichContentSupported.Restrict(modelRichSupport),
+      RichContentSupported = capabilities.RichContentSupported.Restrict(modelRichSupport, null),
       Agent = capabilities.Agent with
       {
         RichContentSupported = capabilities.Agent.RichContentSupported.Restrict(
-          modelRichSupport)
+          modelRichSupport, null)
       },
       ReasoningLevels = LlmCapabilityOverrideLookup.Overrides(connection, modelId,
         overrides => overrides.ReasoningLevels)
@@ -166,8 +166,8 @@ internal sealed class OpenAiCodexLlmClient :
             "low" => LlmReasoningLevel.Low,
             "medium" => LlmReasoningLevel.Medium,
             "high" => LlmReasoningLevel.High,
-            "xhigh" => LlmReasoningLevel.XHigh,
-            "max" => LlmReasoningLevel.Max,
+            "xhigh" => LlmReasoningLevel.ExtraHigh,
+            "max" => LlmReasoningLevel.Maximum,
             _ => (LlmReasoningLevel?)null
           } is { } level)
         levels.Add(level);
@@ -199,7 +199,7 @@ internal sealed class OpenAiCodexLlmClient :
     // Structured guidance is part of `instructions`; it must not become a
     // conversation message or Codex would persist it as semantic history.
     if (request.StructuredOutput is { } structured &&
-        enforcement != LlmStructuredOutputEnforcement.Request)
+        enforcement != LlmStructuredOutputEnforcement.ProviderJsonSchema)
       instructions.Add(StructuredOutput.Guidance(structured.Schema));
 
     var payload = base.BuildPayload(connection, normalized, enforcement, stream, resources);
@@ -267,7 +267,7 @@ internal sealed class OpenAiCodexLlmClient :
           !document.RootElement.TryGetProperty("models", out var list) ||
           list.ValueKind != JsonValueKind.Array)
         throw ProtocolException("Codex model discovery did not return a model catalog.",
-          response, json, credential, secrets: secrets);
+          response, json, credential, extraSecrets: secrets);
       foreach (var entry in list.EnumerateArray())
       {
         // slug wins over id; entries with neither, or only whitespace, are skipped rather than
@@ -390,7 +390,7 @@ internal sealed class OpenAiCodexLlmClient :
 
     // Connection headers are applied first so the Authorization and Codex headers set below take
     // precedence.
-    ProviderHttp.ApplyHeaders(request, connection, apiKeyEncoding: false);
+    ProviderHttp.ApplyHeaders(request, connection, applyApiKeyAsBearer: false);
     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer",
       token.AccessToken);
     request.Headers.Add("ChatGPT-Account-ID", token.AccountId);
