@@ -125,7 +125,7 @@ public sealed partial class MemorySessionStore :
         return Array.AsReadOnly(list.Sessions.Select(ReadStored).ToArray());
     }
 
-    async Task<IReadOnlyDictionary<(Guid SourceId, int Index), byte[]>> ISessionStore.ReadContextMediaAsync(IReadOnlyCollection<Guid> sourceIds, CancellationToken cancellationToken)
+    async Task<IReadOnlyDictionary<(Guid SourceId, int PartIndex), byte[]>> ISessionStore.ReadContextMediaAsync(IReadOnlyCollection<Guid> sourceIds, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(sourceIds);
         MediaList media = await CallAsync<IdsArguments, MediaList>("sessions.ReadContextMedia", new IdsArguments([.. sourceIds]), cancellationToken).ConfigureAwait(false);
@@ -139,19 +139,5 @@ public sealed partial class MemorySessionStore :
         InputResult result = await CallAsync<IdArguments, InputResult>("sessions.ReadInput", new(inputId), cancellationToken).ConfigureAwait(false);
         return result.Input is null ? null : SessionRowCodec.ReadInput(Row<InputDeliveryRow>(result.Input),
             result.Attachments.Select(Row<InputAttachmentRow>).OrderBy(item => item.Index).ToArray());
-    }
-
-    async Task<IReadOnlyList<StoredResponse>> ISessionStore.ReadResponsesAsync(ConversationOwner owner, Guid? contextId, CancellationToken cancellationToken)
-    {
-        ResponseRows rows = owner is ContextConversationOwner context
-            ? await CallAsync<ReadContextArguments, ResponseRows>("sessions.ReadResponses", new(context.ContextId, null), cancellationToken).ConfigureAwait(false)
-            : await CallAsync<ReadContextArguments, ResponseRows>("sessions.ReadResponses", new(null, (ParentSessionOwnerDto)owner), cancellationToken).ConfigureAwait(false);
-        // Attachments are grouped by input and sorted by index so each response gets its own
-        // ordered list; inputs without attachments get an empty array.
-        Dictionary<Guid, InputAttachmentRow[]> attachments = rows.Attachments.Select(Row<InputAttachmentRow>).GroupBy(item => item.InputId).ToDictionary(group => group.Key, group => group.OrderBy(item => item.Index).ToArray());
-        Dictionary<Guid, ResponseRenderingRow[]> renderings = rows.Renderings.Select(Row<ResponseRenderingRow>).GroupBy(item => item.ResponseId).ToDictionary(group => group.Key, group => group.ToArray());
-        return Array.AsReadOnly(rows.Responses.Select(Row<ResponseRow>).Select(row => Taldenix.Agent.Host.Infrastructure.ResponseJournalProjection.ReadResponse(row,
-            attachments.TryGetValue(row.InputId, out InputAttachmentRow[]? itemAttachments) ? itemAttachments : [],
-            renderings.TryGetValue(row.Id, out ResponseRenderingRow[]? itemRenderings) ? itemRenderings : [])).ToArray());
     }
 }

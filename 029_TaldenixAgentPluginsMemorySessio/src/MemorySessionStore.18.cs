@@ -21,89 +21,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
     IAsyncDisposable, IDataStoreHolder, ISessionHistoryClearing
 {
     /// <inheritdoc/>
-    public async ValueTask InitializeAsync(CancellationToken cancellationToken = default)
-    {
-        await initialization.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            ObjectDisposedException.ThrowIf(disposed, this);
-            // Connects only once: a non-null client means a previous call already finished, and
-            // without a connect delegate or account there is nothing to open.
-            if (connect is not null && client is null && account is not null)
-            {
-                var connected = await connect(cancellationToken).ConfigureAwait(false);
-                try
-                {
-                    var application = await connected.RegisterApplicationAsync("taldenix.harness", "TaldenixHarness", cancellationToken)
-                        .ConfigureAwait(false);
-                    invoke = connected.InvokeSessionAsync;
-                    applicationSourceId = application;
-                    // Marks this flow as inside an operation so the "sessions.open" call below
-                    // skips EnterAsync, which could otherwise wait on the initialization that is
-                    // still running.
-                    inOperation.Value = true;
-                    var open = await SendAsync<OpenArguments, OpenResult>("sessions.open", new OpenArguments(application), null, cancellationToken)
-                        .ConfigureAwait(false);
-                    storeId = open.StoreId;
-                    // Assigned last, so a failed open leaves client null and the next
-                    // InitializeAsync call retries the whole connection.
-                    this.client = connected;
-                }
-                catch (Exception exception)
-                {
-                    // Clears the invoker so later calls fail as "not initialized" instead of
-                    // reaching a disposed connection; the captured exception is rethrown with its
-                    // original stack trace.
-                    invoke = null;
-                    await connected.DisposeAsync().ConfigureAwait(false);
-                    ExceptionDispatchInfo.Capture(exception).Throw();
-                }
-            }
-        }
-        finally { initialization.Release(); }
-
-        // Callers parked on the resume signal are released only after the initialization lock is
-        // freed, and the signal is taken and cleared under the pause lock so it completes once.
-        TaskCompletionSource? waiter;
-        using (pause.EnterScope())
-        {
-            waiter = resumed;
-            resumed = null;
-        }
-        waiter?.TrySetResult();
-    }
-
-    /// <inheritdoc/>
-    public async Task RecordUsageAsync(
-        ConversationOwner owner,
-        Guid operationId,
-        string requestId,
-        LlmUsage usage,
-        CancellationToken cancellationToken = default)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(requestId);
-        // The null-conditional checks let a null usage pass this guard; any negative count rejects
-        // the whole report before anything is sent.
-        if (usage?.InputTokens < 0 || usage?.OutputTokens < 0 || usage?.TotalTokens < 0 ||
-            usage?.CachedInputTokens < 0 || usage?.CacheWriteInputTokens < 0 ||
-            usage?.ReasoningOutputTokens < 0)
-            throw new ArgumentOutOfRangeException(nameof(usage), "Reported token counts cannot be negative.");
-        var recorded = await UsageTransactionAsync<(string, bool)?>("RecordUsage", owner,
-            (tx, token) => tx.RecordUsageAsync(operationId, requestId, SessionRowCodec.UsageInput(usage),
-                SessionRowCodec.PricingInput(owner, usage), token), cancellationToken).ConfigureAwait(false);
-        // A null result means the usage was stored without a clash; a value carries the connection
-        // key and whether the operation had already settled.
-        if (recorded is not { } conflict) return;
-        Log.ForContext<MemorySessionStore>().Warning(
-            "Conflicting usage for session {SessionId} request {RequestId} on connection {ConnectionId} kept the later value; totals are incomplete ({Reason})",
-            owner.Id, requestId, SessionRowCodec.ConnectionOf(conflict.Item1),
-            conflict.Item2 ? "operation already settled" : "host request recorded twice");
-    }
-
-    /// <inheritdoc/>
     public async Task<RecordedToolResult> RecordToolResultAsync(
         ConversationOwner owner, Guid runId, string invocationId, ToolOrigin origin,
-        string text, ToolExecutionDisposition disposition, AgentToolResult result,
+        AgentToolResult result, string text, ToolExecutionDisposition disposition = ToolExecutionDisposition.Unattempted,
         IReadOnlyList<PreparedAttachmentPreview>? previews = null, CancellationToken cancellationToken = default)
     {
         SessionRowCodec.ValidateToolResultWrite(owner, runId, invocationId, origin, text, disposition);

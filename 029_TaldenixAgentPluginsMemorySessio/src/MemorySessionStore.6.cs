@@ -65,6 +65,13 @@ public sealed partial class MemorySessionStore : Taldenix.Agent.Host.Core.Sessio
     private static Taldenix.Agent.Host.Core.Session.RosterReorderResult ReorderOf(ReorderResult result) =>
         result.Applied ? new(RosterReorderStatus.Applied, result.Position) : Taldenix.Agent.Host.Core.Session.RosterReorderResult.NotFound;
 
+    public async Task<StoredSessionLifecycle> ReadSessionLifecycleAsync(ConversationOwner owner, CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        var stored = await CallAsync<OwnerArguments, LifecycleDto>("sessions.ReadSessionLifecycle", new(owner.Id), cancellationToken).ConfigureAwait(false);
+        return new(owner, (SessionStatus)stored.Status, stored.Revision) { ProjectStopOwnerId = stored.ProjectStopOwnerId };
+    }
+
     public async Task<Taldenix.Agent.Host.Core.Session.StoredSessionLifecycle> SetSessionLifecycleAsync(Taldenix.Agent.Host.Core.Session.StoredSessionLifecycle lifecycle, CancellationToken cancellationToken = default)
     {
         SessionRowCodec.ValidateSessionLifecycle(lifecycle);

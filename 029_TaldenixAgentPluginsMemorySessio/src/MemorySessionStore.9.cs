@@ -165,6 +165,19 @@ public sealed partial class MemorySessionStore : ISessionStore, IAsyncDisposable
         return Array.AsReadOnly([.. rows.Projections.Select(row => SessionRowCodec.ReadToolProjection(Row<ToolProjectionRow>(row)))]);
     }
 
+    public async Task<IReadOnlyDictionary<Guid, IReadOnlyList<StoredToolProjection>>> ReadToolProjectionsAsync(
+        IReadOnlyCollection<Guid> resultIds, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(resultIds);
+        foreach (var resultId in resultIds) SessionRowCodec.ValidateId(resultId);
+        var rows = await CallAsync<IdsArguments, ProjectionList>("sessions.ReadToolProjectionsOfResults",
+            new IdsArguments([.. resultIds.Distinct()]), cancellationToken).ConfigureAwait(false);
+        // Results without projections are absent from the dictionary.
+        return rows.Projections.Select(row => Row<ToolProjectionRow>(row)).GroupBy(row => row.ToolResultId)
+            .ToDictionary(group => group.Key, group => (IReadOnlyList<StoredToolProjection>)Array.AsReadOnly(
+                [.. group.Select(SessionRowCodec.ReadToolProjection)]));
+    }
+
     public async Task SavePromptOriginalsAsync(ConversationOwner owner, IReadOnlyDictionary<Guid, InferencePayload> originals,
         CancellationToken cancellationToken = default)
     {
