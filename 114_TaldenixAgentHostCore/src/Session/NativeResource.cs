@@ -11,6 +11,6 @@ internal sealed record NativeResource(NativeResourceKey Key, LlmAgentResource Re
 {
     /// <summary>True once the engine has reported a terminal state, surfaced or not.</summary>
     internal bool Finished
-        => Reported.State is LlmAgentResourceState.Completed or LlmAgentResourceState.Cancelled
+        => Reported.State is LlmAgentResourceState.Completed or LlmAgentResourceState.Stopped
             or LlmAgentResourceState.Failed;
 }
