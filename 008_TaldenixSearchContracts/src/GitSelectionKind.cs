@@ -15,4 +15,6 @@ public enum GitSelectionKind
     // Other names the memory tools and panels use for the same values.
     Default = CurrentWorkingCopies,
     AllRetained = AllRetainedBranches,
+    Worktree = CurrentWorkingCopies,
+    Branch = SelectedRetainedBranches,
 }

@@ -20,4 +20,6 @@ public enum IndexedReadState
 
     // Other names the memory tools and panels use for the same values.
     Text = Available,
+    Absent = Unavailable,
+    Unsupported = NoText,
 }

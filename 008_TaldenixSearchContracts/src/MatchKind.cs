@@ -17,4 +17,11 @@ public enum MatchKind
 
     /// <summary>A name match without item text evidence.</summary>
     Name,
+
+    // Names the search service uses for the same kinds.
+    VisibleWords = Text,
+    Ocr = OcrText,
+    TranscribedWords = Transcript,
+    Image = Visual,
+    Metadata = Name,
 }

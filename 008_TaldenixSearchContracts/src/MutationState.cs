@@ -8,4 +8,5 @@ public enum MutationState
 
     /// <summary>Nothing of the request applied.</summary>
     NotCommitted,
+    Applied = Committed,
 }

@@ -29,13 +29,13 @@ public sealed record IndexedContentReference(Guid StoreId, SearchItemKind Kind, 
 
 /// <summary>Source-relative citation used to locate the exact source again.</summary>
 public sealed record SourceLocation(
-    string Path,
-    string? RelativePath,
-    int? Page,
-    long? FirstLine,
-    long? LastLine,
-    long? StartMilliseconds,
-    long? EndMilliseconds);
+    string Path = "",
+    string? RelativePath = null,
+    int? Page = null,
+    long? FirstLine = null,
+    long? LastLine = null,
+    long? StartMilliseconds = null,
+    long? EndMilliseconds = null);
 
 /// <summary>
 /// Only the repository is required; branch, worktree and commit may each be null.

@@ -17,4 +17,9 @@ public enum SearchDomain
     Memory = Context,
     Code = Files,
     File = Files,
+    FilesAndCode = Files,
+    Sources = Files,
+    Conversations = Context,
+    Records = Context,
+    Indexed = Context,
 }

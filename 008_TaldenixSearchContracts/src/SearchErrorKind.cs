@@ -17,4 +17,7 @@ public enum SearchErrorKind
 
     // Other names the memory tools and panels use for the same values.
     InvalidRequest = InvalidInput,
+    StoreUnavailable = StorageUnavailable,
+    ContentUnreadable = StorageUnavailable,
+    Capability = ProcessingUnavailable,
 }

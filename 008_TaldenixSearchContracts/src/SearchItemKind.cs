@@ -14,4 +14,12 @@ public enum SearchItemKind
 
     /// <summary>A saved memory.</summary>
     Memory,
+
+    // Names the search service uses for the same kinds.
+    LocalWorkspaceFile = File,
+    VersionedRepositoryFile = GitFile,
+    ConversationMessage = Message,
+    MemoryRecord = Memory,
+    UserMemory = Memory,
+    Record = Memory,
 }

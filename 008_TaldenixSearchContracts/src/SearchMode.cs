@@ -20,4 +20,9 @@ public enum SearchMode
 
     // Other names the memory tools and panels use for the same values.
     Exact = ExactText,
+    // Names the search service uses for the same modes.
+    Combined = Hybrid,
+    Meaning = Semantic,
+    Names = Name,
+    Words = ExactText,
 }

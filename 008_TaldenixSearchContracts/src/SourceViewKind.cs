@@ -14,4 +14,9 @@ public enum SourceViewKind
 
     /// <summary>Contents arriving from an application.</summary>
     Application,
+
+    // Names the search service uses for the same views.
+    RepositoryRoot = Files,
+    Worktree = WorkingCopy,
+    RepositoryBranch = RetainedBranch,
 }

@@ -57,4 +57,16 @@ public enum StorageErrorKind
     // Other names the memory tools and panels use for the same kinds.
     Conflict = RevisionConflict,
     Invalid = InvalidChange,
+    Validation = InvalidChange,
+    InvalidContract = InvalidChange,
+    StaleState = RevisionConflict,
+    NotFound = RevisionConflict,
+    RetainedOwner = ReferencedRecord,
+    MissingPayload = BlobUnavailable,
+    KeyConflict = MutationMismatch,
+    Unconfirmed = MutationMismatch,
+    ConfirmedPreviousAttempt = MutationClosed,
+    Unavailable = StorageUnavailable,
+    MarkerIdentityUnavailable = StorageUnavailable,
+    Failed = StorageUnavailable,
 }

@@ -228,7 +228,7 @@ internal sealed class ContentProcessor
 			{
 				var opened = await pdf.OpenAsync(pdfBytes, null, token).ConfigureAwait(false);
 				// Every status other than success is reported as needing a password.
-				if (opened.Status is not PdfOpenStatus.Succeeded)
+				if (opened.Status is not PdfOpenStatus.Opened)
 				{
 					unavailable.Add("PDF extraction requires a password.");
 					return;

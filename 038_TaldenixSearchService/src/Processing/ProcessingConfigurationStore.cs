@@ -111,7 +111,7 @@ internal sealed class ProcessingConfigurationStore
     """).ConfigureAwait(false);
                 db.SearchChanged = true;
                 return new ProcessingConfiguration(revision, languages);
-            }, cancellationToken));
+            }, cancellationToken), cancellationToken);
     }
 
     /// <summary>Lists installed OCR languages.</summary>

@@ -46,7 +46,7 @@ internal sealed class ProcessingEngines : IAsyncDisposable
         try
         {
             return new StorageReply<IReadOnlyList<ProcessingEngineStatus>>([
-                await StatusAsync(ProcessingEngineKind.Image, token).ConfigureAwait(false),
+                await StatusAsync(ProcessingEngineKind.TextRecognition, token).ConfigureAwait(false),
                 await StatusAsync(ProcessingEngineKind.Media, token).ConfigureAwait(false),
                 await _embedding(token).ConfigureAwait(false)]);
         }
@@ -67,7 +67,7 @@ internal sealed class ProcessingEngines : IAsyncDisposable
         return await ReplyAsync(kind, async () =>
         {
             var current = await StatusAsync(kind, token).ConfigureAwait(false);
-            if (current.State == ProcessingEngineState.NotApplicable)
+            if (current.State == ProcessingEngineState.Unavailable)
                 throw NotForThisComputer();
             lock (gate)
             {
@@ -109,7 +109,7 @@ internal sealed class ProcessingEngines : IAsyncDisposable
         return await ReplyAsync(kind, async () =>
         {
             var current = await StatusAsync(kind, token).ConfigureAwait(false);
-            if (current.State == ProcessingEngineState.NotApplicable)
+            if (current.State == ProcessingEngineState.Unavailable)
                 throw NotForThisComputer();
             lock (gate)
             {
@@ -154,7 +154,7 @@ internal sealed class ProcessingEngines : IAsyncDisposable
             // without stale progress.
             lock (gate) downloads.Remove(kind);
             // Image processing serves images and PDFs; media processing serves images and video.
-            IReadOnlyList<string> prefixes = kind == ProcessingEngineKind.Image
+            IReadOnlyList<string> prefixes = kind == ProcessingEngineKind.TextRecognition
                 ? ["image/", "application/pdf"]
                 : ["image/", "video/"];
             try
@@ -218,7 +218,7 @@ internal sealed class ProcessingEngines : IAsyncDisposable
     {
         return kind switch
         {
-            ProcessingEngineKind.Image => _text,
+            ProcessingEngineKind.TextRecognition => _text,
             ProcessingEngineKind.Media => _media,
             _ => throw Errors.Fail(StorageErrorKind.Validation, "kind")
         };

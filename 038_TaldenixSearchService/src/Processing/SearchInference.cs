@@ -62,14 +62,14 @@ internal sealed class SearchInference : IAsyncDisposable
             // Only a verified pack counts as installed; an absent pack can be fetched, any other
             // state is reported as missing.
             var status = (await packs.GetStatusAsync(definition.Key, token).ConfigureAwait(false)).State;
-            var state = status is TensorModelPackState.Verified ? EngineInstallState.Installed
+            var state = status is TensorModelPackState.Installed ? EngineInstallState.Installed
                         : status is TensorModelPackState.NotInstalled
-                            ? EngineInstallState.Acquirable
-                            : EngineInstallState.Missing;
+                            ? EngineInstallState.NotDownloaded
+                            : EngineInstallState.FilesMissing;
             return new EngineInstallation(
                 definition.Key.ModelId, state, modelDirectory, null,
                 definition.Artifacts.Count, definition.Artifacts.Sum(artifact => artifact.Length),
-                definition.License, state == EngineInstallState.Missing ? "A model file" : null);
+                definition.License, state == EngineInstallState.FilesMissing ? "A model file" : null);
         };
 
     internal async Task<bool> InstalledAsync(CancellationToken token) =>
@@ -79,7 +79,7 @@ internal sealed class SearchInference : IAsyncDisposable
     {
         var installation = await this.installation(token).ConfigureAwait(false);
         return new ProcessingEngineStatus(
-            Taldenix.Search.Contracts.ProcessingEngineKind.Local,
+            Taldenix.Search.Contracts.ProcessingEngineKind.Embedding,
             installation.Name,
             Enum.Parse<Taldenix.Search.Contracts.ProcessingEngineState>(installation.State.ToString()),
             installation.Location,
@@ -95,7 +95,7 @@ internal sealed class SearchInference : IAsyncDisposable
         void Observe(object? sender, TensorEngineStatus status)
         {
             if (status.State == TensorEngineState.Ready) loaded.TrySetResult();
-            else if (status.State == TensorEngineState.Error)
+            else if (status.State == TensorEngineState.Failed)
                 loaded.TrySetException(status.Error ?? new InvalidOperationException("The embedding model could not load."));
         }
         // Subscribed before LoadAsync so a Ready or Error raised during the load is not missed.

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Taldenix.Search.Contracts;
 using Taldenix.Search.Service.Search;
+using Taldenix.Search.Service.Indexing;
 using Taldenix.Search.Service.Storage;
 using Npgsql;
 
@@ -50,7 +51,7 @@ internal sealed class FileTranscripts
             await db.ExecuteAsync("DELETE FROM index_chunks WHERE ItemId IN (SELECT Id FROM index_items WHERE RecordId = @p0)",
                 recordId).ConfigureAwait(false);
             await db.ExecuteAsync("UPDATE index_items SET State = @p1, Reason = NULL WHERE RecordId = @p0",
-                recordId, (int)IndexItemState.Pending).ConfigureAwait(false);
+                recordId, IndexWorker.Pending).ConfigureAwait(false);
             db.SearchChanged = true;
             return new FileTranscriptResult(recordId, CoverageState.Pending);
         }, token);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Taldenix.Search.Contracts;
+using Taldenix.Search.Service.Indexing;
 using Taldenix.Search.Service.Storage;
 using Npgsql;
 
@@ -30,7 +31,7 @@ VALUES(@p0, 'memory', @p1, @p2, @p3, 1, @p4, @p4)", id,
             // Memories are indexed under the store's transcript source, so they show up in that
             // source's coverage.
             await db.ExecuteAsync(@"INSERT INTO index_items(Kind, RecordId, SourceId, State) VALUES(@p1, @p0, (SELECT TranscriptSourceId FROM store_identity), @p2)",
-                id, (int)SearchItemKind.Memory, (int)IndexItemState.Pending).ConfigureAwait(false);
+                id, IndexWorker.MemoryKind, IndexWorker.Pending).ConfigureAwait(false);
             db.SearchChanged = true;
             return new MemoryWriteResult(id, 1, CoverageState.Pending);
         }, token);
@@ -61,7 +62,7 @@ WHERE Id = @p0 AND Kind = 'memory' AND AccountKey = @p1 AND Revision = @p6",
             await db.ExecuteAsync("DELETE FROM index_names WHERE itemid = (SELECT Id FROM index_items WHERE RecordId = @p0)",
                 update.MemoryId).ConfigureAwait(false);
             await db.ExecuteAsync("UPDATE index_items SET State = @p1, Reason = NULL WHERE RecordId = @p0",
-                update.MemoryId, (int)IndexItemState.Pending).ConfigureAwait(false);
+                update.MemoryId, IndexWorker.Pending).ConfigureAwait(false);
             db.SearchChanged = true;
             return new MemoryWriteResult(update.MemoryId, revision, CoverageState.Pending);
         }, token);

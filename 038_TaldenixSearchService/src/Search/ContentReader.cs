@@ -25,7 +25,7 @@ internal sealed class ContentReader(StoreDatabase database, Guid storeId, ItemCo
                 return Invalid("range or domain");
             }
             var reference = request.Reference;
-            var fileKind = reference.Kind is SearchItemKind.File or SearchItemKind.FileTranscript;
+            var fileKind = reference.Kind is SearchItemKind.File or SearchItemKind.GitFile;
             if ((request.Domain == SearchDomain.FilesAndCode && !fileKind)
                 || (request.Domain == SearchDomain.Conversations && fileKind))
             {
@@ -153,7 +153,7 @@ internal sealed class ContentReader(StoreDatabase database, Guid storeId, ItemCo
                 return true;
             // Only file transcripts get the second Git mode; other kinds stop after the first
             // query.
-            if (reference.Kind != SearchItemKind.FileTranscript)
+            if (reference.Kind != SearchItemKind.GitFile)
                 break;
         }
         return false;

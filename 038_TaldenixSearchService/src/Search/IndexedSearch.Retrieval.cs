@@ -51,12 +51,12 @@ partial class IndexedSearch
                 // Chunks that the request's scope excludes are missing from the map and are
                 // skipped.
                 if (!itemFor.TryGetValue(chunkId, out var itemId)) continue;
-                var hit = await hits.BuildAsync(db, itemId, chunkId, below: false, cosine)
+                var hit = await hits.BuildAsync(db, itemId, chunkId, lexical: false, cosine)
                     .ConfigureAwait(false);
                 if (hit is null) continue;
                 // Lexical evidence is a file or attachment title holding the query, or the chunk
                 // matching the literal terms.
-                var evidence = hit.Kind is SearchItemKind.File or SearchItemKind.Attachment
+                var evidence = hit.Kind is SearchItemKind.File or SearchItemKind.GitFile
                     && hit.Title.Contains(request.Query, comparison)
                     || terms is not null && await db.OneAsync(ChunkTermsSql,
                         new PostgreSqlText(terms), chunkId).ConfigureAwait(false) is not null;

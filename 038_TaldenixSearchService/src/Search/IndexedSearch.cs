@@ -120,7 +120,7 @@ internal sealed partial class IndexedSearch
                         .ConfigureAwait(false);
                     foreach (var row in rows)
                     {
-                        var hit = await hits.BuildAsync(db, row.Number("Id"), 0, below: true)
+                        var hit = await hits.BuildAsync(db, row.Number("Id"), 0, lexical: true)
                             .ConfigureAwait(false);
                         // The database match is case-insensitive through ILIKE, so the title is
                         // checked again here to honour case-sensitive requests.
@@ -149,7 +149,7 @@ internal sealed partial class IndexedSearch
                         foreach (var row in rows)
                         {
                             var hit = await hits.BuildAsync(db, row.Number("ItemId"),
-                                row.Number("ChunkId"), below: true).ConfigureAwait(false);
+                                row.Number("ChunkId"), lexical: true).ConfigureAwait(false);
                             if (hit is not null)
                                 lexical.Add(new SearchCandidate(hit, row.Number("ChunkId"), (double)row["Rank"]));
                         }
@@ -292,7 +292,7 @@ internal sealed partial class IndexedSearch
                     var located = new TextMatchHit(match.Offset, match.Line,
                         match.LastLine, SearchHits.ExcerptAt(bytes, match.Offset));
                     var hit = await hits.BuildAsync(db, row.Number("Id"),
-                        chunk?.Number("Id") ?? 0, below: true, excerpt: located)
+                        chunk?.Number("Id") ?? 0, lexical: true, match: located)
                         .ConfigureAwait(false);
                     if (hit is not null)
                         candidates.Add(new SearchCandidate(hit, chunk?.Number("Id") ?? 0, 0));

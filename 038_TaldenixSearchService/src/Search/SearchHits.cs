@@ -14,7 +14,7 @@ internal sealed class SearchHits(Guid storeId,GitSelection git)
   // Large enough for readable context, still small compared to files and transcripts.
   internal const int ExcerptBytes=2048;
   private static readonly SourceLocation Nowhere=new SourceLocation(null,null,null,null,null,null,null);
-  internal async Task<SearchHit?> BuildAsync(StoreTransaction db,long itemId,long chunkId,bool lexical,float? cosine,TextMatchHit? match=null)
+  internal async Task<SearchHit?> BuildAsync(StoreTransaction db,long itemId,long chunkId,bool lexical,float? cosine=null,TextMatchHit? match=null)
   {
     var item=await db.OneAsync("SELECT kind AS \"Kind\", messageid AS \"MessageId\", recordid AS \"RecordId\" FROM index_items WHERE id = @p0",itemId).ConfigureAwait(false);
     if(item==null)return null;

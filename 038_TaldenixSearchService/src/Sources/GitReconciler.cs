@@ -205,6 +205,50 @@ internal sealed class GitReconciler
     }
 
     /// <summary>
+    /// Reads the repository behind a checkout, records it with each of its worktrees that overlaps
+    /// the source root and is not excluded, watches its common directory and queues a full listing
+    /// of each such worktree.
+    /// </summary>
+    internal async Task RepositoryAsync(SourceSnapshot source, string checkoutRoot, CancellationToken token)
+    {
+        var sourceId = source.Registration.SourceId;
+        GitInventory? inventory;
+        try
+        {
+            inventory = await reader.ReadInventoryAsync(checkoutRoot, token).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is IOException or Win32Exception)
+        {
+            await problems.SetAsync(sourceId, checkoutRoot, "A Git repository is unavailable.", token).ConfigureAwait(false);
+            return;
+        }
+
+        if (inventory is null) return;
+        var identity = new GitIdentity(writes, files);
+        var repositoryId = await identity.RepositoryAsync(source, inventory, token).ConfigureAwait(false);
+        var root = source.Registration.RootPath;
+        var selection = new SourceSelection(files, owned, source.Registration);
+        var worktrees = new List<(Guid Id, string Path)>();
+        foreach (var entry in inventory.Worktrees.Where(w => !w.Bare &&
+            (files.Contains(root, w.Path) || files.Contains(w.Path, root)) && !selection.Excludes(w.Path, w.Path, true)))
+        {
+            var branch = await identity.BranchAsync(source, repositoryId, entry.Branch, token).ConfigureAwait(false);
+            worktrees.Add((await identity.WorktreeAsync(source, repositoryId, entry.Path, entry.Head!, branch, token)
+                .ConfigureAwait(false), entry.Path));
+        }
+
+        lock (gate)
+        {
+            var known = Known(sourceId);
+            known.Repositories[repositoryId] = (inventory.Repository.CommonDirectory, checkoutRoot);
+            foreach (var (id, path) in worktrees) known.Worktrees[id] = (repositoryId, path);
+        }
+
+        await watch(sourceId, [new WatchTarget(inventory.Repository.CommonDirectory, true)], token).ConfigureAwait(false);
+        foreach (var (id, _) in worktrees) work.Add(new ViewWork(sourceId, id, true), SourceWorkOrigin.Listing);
+    }
+
+    /// <summary>
     /// Rebuilds one worktree's view from the checkout, records committed versions when HEAD or
     /// branch moved, and queues per-file or full listing work.
     /// </summary>
@@ -291,7 +335,7 @@ internal sealed class GitReconciler
             IReadOnlyList<GitTreeEntry> tracked = checkout.HeadCommit is null
                 ? []
                 : await reader.ReadTreeAsync(checkout.WorktreePath, checkout.HeadCommit, token).ConfigureAwait(false);
-            nested = tracked.Where(entry => entry.Kind == GitEntryKind.Submodule).ToArray();
+            nested = tracked.Where(entry => entry.Kind == GitEntryKind.GitLink).ToArray();
             var present = tracked.Where(entry => entry.Kind is GitEntryKind.RegularFile or GitEntryKind.ExecutableFile)
                 .Where(entry => files.Contains(selectedRoot, Path.Combine(checkout.WorktreePath, entry.Path)) &&
                     !selection.Excludes(Path.Combine(checkout.WorktreePath, entry.Path), selectedRoot, false))

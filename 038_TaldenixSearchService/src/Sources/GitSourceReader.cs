@@ -23,7 +23,7 @@ internal sealed class GitSourceReader
             processes,
             UnrestrictedGitPathPolicy.Instance,
             new GitRepositoryLocks(),
-            GitReadPolicy.Permissive);
+            GitReadPolicy.Configured);
     }
 
     /// <summary>
@@ -113,10 +113,8 @@ internal sealed class GitSourceReader
             // Cancellation is checked between files as well as being passed to each read, so a
             // long tree stops at the next entry.
             token.ThrowIfCancellationRequested();
-            // Directory entries carry no content, and the filter is only consulted for
-            // non-directory entries.
-            if (entry.Kind == GitEntryKind.Directory
-                || !include(entry))
+            // The tree is read recursively, so every entry is a blob or a gitlink.
+            if (!include(entry))
             {
                 continue;
             }

@@ -154,7 +154,7 @@ internal sealed class SourceReconciler
         // at or above the root is found in RootAsync.
         if (!files.Contains(directory, root) &&
             (await files.ProbeAsync(Path.Combine(directory, ".git"), token)
-                .ConfigureAwait(false)).State == PathProbeState.Value)
+                .ConfigureAwait(false)).State == PathProbeState.Present)
         {
             work.Add(new RepositoryWork(sourceId, directory), SourceWorkOrigin.Listing);
             await QueueStoredAsync(sourceId, directory, SourceWorkOrigin.Listing, token).ConfigureAwait(false);
@@ -186,7 +186,7 @@ internal sealed class SourceReconciler
                 {
                     PathProbe child = await files.ProbeAsync(Path.Combine(entry.Locator, ".git"), token)
                         .ConfigureAwait(false);
-                    if (child.State == PathProbeState.Value)
+                    if (child.State == PathProbeState.Present)
                     {
                         work.Add(new RepositoryWork(sourceId, entry.Locator), SourceWorkOrigin.Listing);
                         checkouts.Add(name);
@@ -243,7 +243,7 @@ internal sealed class SourceReconciler
                 // A missing file is removed only while the root probes as present and no
                 // unavailable mount holds the file. This keeps an unmounted drive from wiping its
                 // entries.
-                if ((await files.ProbeAsync(root, token).ConfigureAwait(false)).State != PathProbeState.Value ||
+                if ((await files.ProbeAsync(root, token).ConfigureAwait(false)).State != PathProbeState.Present ||
                     (await Mounts(source).UnavailableAsync(locator, token)
                         .ConfigureAwait(false)).Any(path => files.Contains(path, locator)))
                     return;
@@ -324,7 +324,7 @@ internal sealed class SourceReconciler
         for (string? directory = root; directory != null; directory = Path.GetDirectoryName(directory))
         {
             PathProbe probe = await files.ProbeAsync(Path.Combine(directory, ".git"), token).ConfigureAwait(false);
-            if (probe.State == PathProbeState.Value) return directory;
+            if (probe.State == PathProbeState.Present) return directory;
             if (probe.State == PathProbeState.Unavailable)
                 throw new IOException("Git discovery is unavailable for this source.");
         }

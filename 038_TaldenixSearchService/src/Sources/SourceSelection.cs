@@ -59,7 +59,8 @@ internal sealed record CapturedFile(
     string MediaType,
     long ByteLength,
     string Sha256,
-    long? ModifiedTicks);
+    long? ModifiedTicks,
+    string? IdentityKey = null);
 
 /// <summary>Reads a source file's identity: its bytes' digest and a media type named from its extension.</summary>
 internal static class SourceCapture

@@ -133,7 +133,7 @@ SELECT RecordId, Sha256 FROM files WHERE RepositoryId = @p0 AND memory.path_dige
         var record = existing.Id("RecordId");
         // The file is missing rather than deleted, so the record is kept and marked lost.
         if (missing) await FileRecords.LostAsync(db, record).ConfigureAwait(false);
-        else if (await FileRecords.LinkedAsync(db, record).ConfigureAwait(false)) await FileRecords.MoveAsync(db, record).ConfigureAwait(false);
+        else if (await FileRecords.LinkedAsync(db, record).ConfigureAwait(false)) await FileRecords.MoveAsync(db, record, null).ConfigureAwait(false);
         else await db.ExecuteAsync("DELETE FROM records WHERE Id=@p0", record).ConfigureAwait(false);
         db.SearchChanged = true;
     }, token);
@@ -277,7 +277,7 @@ SELECT RecordId, Sha256 FROM files WHERE RepositoryId = @p0 AND memory.path_dige
             await write(db).ConfigureAwait(false);
             return true;
         }, token, "WriteAsync").ConfigureAwait(false);
-        if (reply.Error is { Kind: StorageErrorKind.NotFound }) throw new SourceChangedException();
+        if (reply.Error is { Kind: StorageErrorKind.NotFound }) throw new SourceChangedException("The source changed while it was being written.");
         if (reply.Error is { } error) throw new StorageFailure(error);
     }
     private static async Task DetachLinkedAsync(StoreTransaction db, string column, Guid id)
@@ -338,7 +338,7 @@ WHERE f.RecordId=@p1 AND f.SourceId=@p0 AND f.RepositoryId IS NOT NULL
         // All git columns are cleared, so the record no longer matches any repository or worktree
         // query.
         await db.ExecuteAsync("UPDATE files SET Path=@p1,RepositoryId=NULL,GitObjectId=NULL,GitMode=NULL,WorktreeId=NULL WHERE RecordId=@p0", record, original).ConfigureAwait(false);
-        await FileRecords.MoveAsync(db, record).ConfigureAwait(false);
+        await FileRecords.MoveAsync(db, record, null).ConfigureAwait(false);
     }
     /// <summary>
     /// Committed versions are shared by repository, path and object id. Branches and worktrees that

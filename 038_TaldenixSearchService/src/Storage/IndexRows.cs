@@ -65,7 +65,7 @@ public sealed class IndexTermRow
     /// <summary>
     /// The ts vector that full-text matching uses, built from SearchText.
     /// </summary>
-    public NpgsqlTsVector? Document { get; set; }
+    public NpgsqlTsVector Document { get; set; } = null!;
     public string SearchText { get; set; } = string.Empty;
 }
 

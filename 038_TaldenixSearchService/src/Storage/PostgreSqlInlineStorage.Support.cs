@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Taldenix.Search.Contracts;
 using Npgsql;
+using static Taldenix.Search.Client.SearchStoreIdentity;
 
 static class Errors
 {
@@ -83,8 +84,8 @@ static partial class SearchStoreIdentity
             if (state is not { } stateBytes)
             {
                 if (Exists(Path.Combine(storePath, LegacyDatabaseFile)))
-                    return new(SearchStoreImageKind.LegacySqlite, request.OperationId, registeredStore);
-                return new(SearchStoreImageKind.Missing, request.OperationId, registeredStore);
+                    return new(SearchStoreImageKind.Legacy, request.OperationId, registeredStore, null!, null, null, null, null, null);
+                return new(SearchStoreImageKind.Missing, request.OperationId, registeredStore, null!, null, null, null, null, null);
             }
             if (ParseRoot(stateBytes) is not { } root)
                 return Unknown(request.OperationId, RootStateCode, RootStateMessage);
@@ -102,10 +103,10 @@ static partial class SearchStoreIdentity
                 .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
             var schema = new SearchStoreSchemaEvidence(Copy(readerSchema.Engine),
                 Copy(readerSchema.BuildDigest), Array.AsReadOnly(revisions),
-                Array.AsReadOnly(readerSchema.KnownMigrations.Select(Copy).ToArray()));
+                Array.AsReadOnly(readerSchema.KnownMigrations.Select(Copy).ToArray()), null!);
             // The state digest is the hex SHA-256 of the raw state bytes exactly as stored.
             return new(SearchStoreImageKind.Supported, request.OperationId,
-                root.StoreId, Convert.ToHexStringLower(SHA256.HashData(stateBytes.Span)), root.Receipt, schema);
+                root.StoreId, Convert.ToHexStringLower(SHA256.HashData(stateBytes.Span)), root.Receipt, schema, null, null, null);
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return Unknown(request.OperationId, "ProbeFailed", "The original Memory image could not be inspected.");
@@ -201,5 +202,5 @@ static partial class SearchStoreIdentity
     }
     internal static SearchStoreEvidence Unknown(Guid operation,
         string? code = null, string? message = null) => new(SearchStoreImageKind.Unknown,
-            operation, null, failureCode: code, failureMessage: message);
+            operation, null, null!, null, null, code, message, null);
 }

@@ -69,7 +69,7 @@ internal sealed class PostgreSqlStore : IAsyncDisposable
         {
             if (disposed) return;
             latest = status;
-            bool usable = status.State is PostgreSqlState.Running && status.ConnectionString is not null;
+            bool usable = status.State is PostgreSqlState.Ready && status.ConnectionString is not null;
             // A repeat status for the same running server keeps the current pool and its open
             // connections.
             if (usable && source is not null && status.ServerId == serverId) return;

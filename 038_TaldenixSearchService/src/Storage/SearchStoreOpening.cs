@@ -81,7 +81,7 @@ internal sealed class SearchStoreOpening : IAsyncDisposable
             // Validation runs after the request is stored as the gate holder, but a rejected
             // request throws before being stored. A later valid call can therefore still prepare.
             if (incoming.OperationId == Guid.Empty || incoming.ExpectedStoreId is { } expected && expected != this.start.StoreId ||
-                string.IsNullOrWhiteSpace(incoming.OwnerPluginId) || string.IsNullOrWhiteSpace(incoming.OwnerVersion) || !SearchStoreIdentity.Digest(incoming.OwnerFingerprint))
+                string.IsNullOrWhiteSpace(incoming.OwnerPluginId) || string.IsNullOrWhiteSpace(incoming.OwnerVersion) || !Client.SearchStoreIdentity.Digest(incoming.OwnerFingerprint))
             {
                 throw new ServiceProtocolException(ServiceErrorCode.InvalidRequest);
             }
@@ -231,7 +231,7 @@ internal sealed class SearchStoreOpening : IAsyncDisposable
         stamp.OwnerVersion == incoming.OwnerVersion && stamp.OwnerFingerprint == incoming.OwnerFingerprint &&
         stamp.ServiceBuildDigest == this.start.BuildDigest;
 
-    internal SearchStoreEvidence Probe(Guid operation) => this.Probe(new(
+    internal SearchStoreEvidence Probe(Guid operation) => this.Probe(new SearchStoreProbeRequest(
         operation, this.request?.ExpectedStoreId, this.request?.BeforeImageFingerprint, this.request) { ReaderSchema = this.request?.ReaderSchema });
 
     internal SearchStoreEvidence Probe(SearchStoreProbeRequest probe) =>

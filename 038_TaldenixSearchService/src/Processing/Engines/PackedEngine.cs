@@ -61,23 +61,16 @@ internal abstract class PackedEngine : IProcessingEngine
         {
             // With no packs, there is no build for this computer, so the engine reports
             // Unsupported with zero artifacts.
-            return new(name, EngineInstallState.Unsupported, string.Empty, null, 0, 0, string.Empty, null);
+            return new(name, EngineInstallState.Unavailable, string.Empty, null, 0, 0, string.Empty, null);
         }
 
         List<(EnginePack Pack, EngineInstallState State, string? Missing)> listed = new(packs.Count);
         foreach ((EnginePack pack, TensorModelPackManager manager) in packs)
         {
             TensorInstalledReport report = await TensorInstalledPacks.ReportAsync(
-                manager: manager,
-                packs: [pack.Definition],
-                extraSelector: _ => false,
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                manager, [pack.Definition], _ => false, null, cancellationToken).ConfigureAwait(false);
             TensorListedModel model = (await TensorInstalledPacks.ListAsync(
-                manager: manager,
-                folder: pack.Folder,
-                packs: [pack.Definition],
-                report: report,
-                cancellationToken: cancellationToken).ConfigureAwait(false)).Models.Single();
+                manager, pack.Folder, [pack.Definition], report, null, cancellationToken).ConfigureAwait(false)).Models.Single();
             // Relies on the tensor state names matching EngineInstallState member names.
             // Enum.Parse throws otherwise.
             listed.Add((pack, Enum.Parse<EngineInstallState>(model.State.ToString()), model.MissingFile));
@@ -85,9 +78,9 @@ internal abstract class PackedEngine : IProcessingEngine
         // Every pack installed gives Installed, every pack uninstalled gives Uninstalled, and any
         // mix gives Partial.
         EngineInstallState state = listed.All(item => item.State == EngineInstallState.Installed) ? EngineInstallState.Installed
-            : listed.All(item => item.State == EngineInstallState.Uninstalled) ? EngineInstallState.Uninstalled
-            : EngineInstallState.Partial;
-        string? missing = state == EngineInstallState.Partial
+            : listed.All(item => item.State == EngineInstallState.NotDownloaded) ? EngineInstallState.NotDownloaded
+            : EngineInstallState.FilesMissing;
+        string? missing = state == EngineInstallState.FilesMissing
             ? listed.Where(item => item.State != EngineInstallState.Installed).Select(item => item.Missing ?? item.Pack.Definition.Artifacts[0].RelativePath).First()
             : null;
         IReadOnlyList<TensorModelArtifactDefinition> all = [.. packs.SelectMany(item => item.Pack.Definition.Artifacts)];

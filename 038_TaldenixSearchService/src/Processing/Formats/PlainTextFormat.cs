@@ -24,7 +24,7 @@ internal sealed class PlainTextFormat : IDocumentFormat
             0,
             Encoding.UTF8.GetByteCount(text),
             MatchKind.Text,
-            new SourceLocation(Line: 1, LineEnd: text.Count(static c => c == '\n') + 1))]);
+            new SourceLocation(FirstLine: 1, LastLine: text.Count(static c => c == '\n') + 1))]);
     }
 
     private static string DecodeText(byte[] bytes)

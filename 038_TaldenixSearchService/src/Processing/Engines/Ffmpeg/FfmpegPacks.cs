@@ -46,7 +46,7 @@ internal static class FfmpegPacks
       return new()
       {
          Key = new TensorModelKey("search-media-ffmpeg-" + rid, payload),
-         Capability = TensorCapability.Media,
+         Capability = TensorCapability.MediaDecoding,
          RuntimeArchitecture = "ffmpeg-9",
          License = Lgpl,
          ProjectUri = new Uri("https://ffmpeg.org/"),

@@ -14,6 +14,14 @@ internal sealed class TesseractEngine : PackedEngine, ITextRecognitionEngine {
     internal const string LanguageRole="language/";
     readonly System.Collections.Generic.IReadOnlySet<string> installedCodes;
     /// <summary>
+    /// The library pack is kept in the program folder and the language pack in the language folder;
+    /// a platform with no packs gets an engine that reports itself unavailable.
+    /// </summary>
+    internal TesseractEngine((TensorModelPackDefinition engine, TensorModelPackDefinition language)? packs, string programFolder, string languageFolder)
+        : base("Tesseract", packs is { } pair ? [new EnginePack(pair.engine, programFolder), new EnginePack(pair.language, languageFolder)] : [])
+        => installedCodes = packs?.language.Artifacts.Where(artifact => artifact.Role.StartsWith(LanguageRole, System.StringComparison.Ordinal))
+            .Select(artifact => artifact.Role[LanguageRole.Length..]).ToHashSet(System.StringComparer.Ordinal) ?? [];
+    /// <summary>
     /// Returns an empty list unless the installation is complete, and reports short codes such as
     /// "en" in ordinal order rather than native codes.
     /// </summary>
