@@ -35,11 +35,11 @@ internal static class Fail
     internal static SessionFailure Concurrency(string message) => new(SessionErrorKind.Concurrency, message);
 
     /// <summary>Semantically invalid request.</summary>
-    internal static SessionFailure Invalid(string message) => new(SessionErrorKind.Invalid, message);
+    internal static SessionFailure Invalid(string message) => new(SessionErrorKind.InvalidOperation, message);
 
     /// <summary>Owner argument conflict.</summary>
-    internal static SessionFailure Argument(string message) => new(SessionErrorKind.ArgumentConflict, message);
+    internal static SessionFailure Argument(string message) => new(SessionErrorKind.InvalidArgument, message);
 
     /// <summary>Integrity failure.</summary>
-    internal static SessionFailure Damaged(string message) => new(SessionErrorKind.IntegrityFailure, message);
+    internal static SessionFailure Damaged(string message) => new(SessionErrorKind.InvalidData, message);
 }

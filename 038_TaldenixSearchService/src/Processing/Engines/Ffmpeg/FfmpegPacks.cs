@@ -50,7 +50,7 @@ internal static class FfmpegPacks
          RuntimeArchitecture = "ffmpeg-9",
          License = Lgpl,
          ProjectUri = new Uri("https://ffmpeg.org/"),
-         SupportedBackends = new HashSet<TensorBackendKind> { TensorBackendKind.Process },
+         SupportedBackends = new HashSet<TensorBackendKind> { TensorBackendKind.Cpu },
          Artifacts =
          [
             PackedEngine.Published(prefix, "ffmpeg", "ffmpeg" + extension, ffmpegLength, ffmpegSha256, Lgpl),
