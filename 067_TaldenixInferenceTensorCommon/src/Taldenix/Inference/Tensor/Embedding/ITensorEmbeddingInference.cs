@@ -5,7 +5,7 @@ using Taldenix.Inference.Tensor.Common;
 namespace Taldenix.Inference.Tensor.Embedding;
 
 /// <summary>A local embedding engine instance.</summary>
-public interface ITensorEmbeddingInference : ITensorModelInstance
+public interface ITensorEmbeddingInference : ITensorModelInstance, IEmbeddingInference
 {
     InferenceImplementationDescriptor Descriptor { get; }
 
