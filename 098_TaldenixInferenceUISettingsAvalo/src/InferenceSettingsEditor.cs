@@ -2,8 +2,8 @@ using Avalonia.Controls;
 
 namespace Taldenix.Inference.UI.Settings.Avalonia;
 
-/// <summary>The settings editor's shared parts: the buttons and tag chips its field inputs and cards use.</summary>
-public static class InferenceSettingsEditor
+/// <summary>The settings editor; its shared parts, the buttons and tag chips of its field inputs and cards, are static.</summary>
+public sealed class InferenceSettingsEditor : UserControl
 {
     /// <summary>A button of the given variant class that runs <paramref name="click"/>; it stays
     /// disabled while the action runs, so a second click does not start it twice.</summary>
