@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using Taldenix.Agent.Common.UI.Transcript;
 using Taldenix.Agent.Host.Core.Session;
-using Taldenix.Agent.Host.Ui.Shell.Panels.Conversation;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 
@@ -96,7 +95,7 @@ public sealed record SessionView
     /// <see cref="Draft"/>: each thread remembers its own last source
     /// independently of the others.
     /// </summary>
-    public PromptProvenance Provenance { get; init; } = PromptProvenance.None;
+    public PromptProvenance? Provenance { get; init; }
 
     /// <summary>
     /// Backs <see cref="DraftView"/>'s external-change detection. Bumped by
