@@ -7,6 +7,7 @@ using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Core.Theming;
 using Taldenix.Agent.Host.Infrastructure;
 using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Platform;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Taldenix.Agent.Host.Desktop.Platform;
