@@ -44,8 +44,8 @@ internal sealed class GrepTool : IAgentToolHandler
         // holding a null entry.
         var list = glob is null ? [] : (IReadOnlyList<string>)[glob];
         // The directory is paired with the field name "path", which is likely used in messages
-        // about that directory. The result mode is Line, so matches come back one per line.
-        var request = new SearchRequest([(dir, "path")], pattern, true, list, ignoreCase, 0, SearchResultMode.Line, false, Fields);
+        // about that directory. The result mode is Matches, so matches come back one per line.
+        var request = new SearchRequest([(dir, "path")], pattern, true, list, ignoreCase, 0, SearchResultMode.Matches, false, Fields);
         return await new FileSearch(filesServices).RunAsync("grep", input, request, page, context, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -33,6 +33,9 @@ internal static class SearchToolDefinitions
 				["ignore_case"] = ToolSchemas.Boolean()
 			}),
 			"pattern"),
+		null,
+		ToolEffect.ReadOnly,
+		false,
 		PrimaryInput: PathInput)
 	{
 		OutputKeep = ToolOutputKeep.Tail
@@ -68,7 +71,10 @@ internal static class SearchToolDefinitions
 						["contextLines"] = ToolSchemas.Integer(0, 20),
 						["resultMode"] = ToolSchemas.Enum(["matches", "paths", "count"]),
 						["includeExcluded"] = ToolSchemas.Boolean()
-					})))
+					})),
+			null,
+			ToolEffect.ReadOnly,
+			false)
 		{
 			OutputKeep = ToolOutputKeep.Tail
 		};

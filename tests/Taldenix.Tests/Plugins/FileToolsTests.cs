@@ -2,6 +2,7 @@ using System.Text.Json;
 using Taldenix.Agent.Host.AgenticTools.Common;
 using Taldenix.Agent.Plugins.AgenticFileOperations;
 using Taldenix.Agent.Plugins.AgenticFiles;
+using Taldenix.Agent.Plugins.AgenticSearch;
 using Taldenix.Agent.Sdk;
 using Xunit;
 
@@ -89,5 +90,26 @@ public sealed class FileToolsTests
         Assert.Contains("src", listed.GetRawText());
         var refused = await RunAsync(root, """{"path":"readme.md"}""", services => new ListTool(services));
         Assert.Equal("refused", refused.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task GrepFindsMatchesOutsideExcludedFoldersAndFilesSearchListsGlobbedPaths()
+    {
+        var root = Directory.CreateTempSubdirectory("grep-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "src"));
+        Directory.CreateDirectory(Path.Combine(root, "bin"));
+        await File.WriteAllTextAsync(Path.Combine(root, "src", "a.cs"), "class A {}\n// find the Needle here\n");
+        await File.WriteAllTextAsync(Path.Combine(root, "notes.txt"), "no match\n");
+        await File.WriteAllTextAsync(Path.Combine(root, "bin", "b.cs"), "Needle in a build output\n");
+
+        var grep = await RunAsync(root, """{"pattern":"needle","ignore_case":true}""", services => new GrepTool(services));
+        var found = grep.GetProperty("data");
+        var match = Assert.Single(found.GetProperty("matches").EnumerateArray());
+        Assert.EndsWith("a.cs", match.GetProperty("path").GetString());
+        Assert.Equal(1, found.GetProperty("count").GetInt64());
+        Assert.True(found.GetProperty("complete").GetBoolean());
+
+        var paths = await RunAsync(root, """{"globs":["*.cs"],"includeExcluded":true}""", services => new FilesSearchTool(services));
+        Assert.Equal(["b.cs", "a.cs"], paths.GetProperty("data").GetProperty("paths").EnumerateArray().Select(path => Path.GetFileName(path.GetProperty("path").GetString())).ToArray());
     }
 }
