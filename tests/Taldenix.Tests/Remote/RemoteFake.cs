@@ -4,7 +4,7 @@ namespace Taldenix.Tests.Remote;
 
 /// <summary>
 /// A stand-in for a host or parent-plugin contract that is not in the build: each named member
-/// answers with the given function; any other member completes with its type's default.
+/// answers with the given function; any other member completes with a fake of an interface or its type's default.
 /// </summary>
 public class RemoteFake : DispatchProxy
 {
@@ -31,5 +31,7 @@ public class RemoteFake : DispatchProxy
         return Default(type);
     }
 
-    private static object? Default(Type type) => type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+    internal static object? Default(Type type) =>
+        type.IsInterface ? typeof(RemoteFake).GetMethod(nameof(Of))!.MakeGenericMethod(type).Invoke(null, [Array.Empty<(string, Func<object?[], object?>)>()])
+        : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
 }

@@ -269,7 +269,7 @@ public sealed class RemoteJobsTests
             var assemblies = RemoteFake.Of<IPluginAssemblies>(
                 ("get_Dependencies", _ => exports.Keys.Select(id => new PluginDependencyBinding(id, "1.0", Guid.NewGuid())).ToList()),
                 ("LoadAsync", _ => Task.FromResult(typeof(RemoteLink).Assembly)));
-            var integrations = await RemoteIntegrations.LoadAsync(PluginContextOf(services, assemblies), lab, files, signIns, transfers, logger, CancellationToken.None);
+            var integrations = await RemoteIntegrations.LoadAsync(RemoteJobsTests.PluginContextOf(services, assemblies), lab, files, signIns, transfers, logger, CancellationToken.None);
             var destination = new RemoteDestination(sessions, null!, null!, labPrompts ?? RemoteFake.Of<IPromptQueue>(), files, null!, null!, null!, null!, null!,
                 new RemoteServing(null!, null!, null!, null!, null!, null!, signIns, transfers, integrations), lab, TimeProvider.System, logger);
             await destination.StartAsync(CancellationToken.None);
@@ -299,19 +299,19 @@ public sealed class RemoteJobsTests
                     ? new TranscriptResult([new TranscriptEntry(Guid.NewGuid(), 1, "user", note, null!, [])], null)
                     : new TranscriptResult([], null))));
         }
+    }
 
-        private static PluginContext PluginContextOf(IPluginServices services, IPluginAssemblies assemblies)
+    /// <summary>A plugin context as the host builds one: the given services, and a fake for every other contract.</summary>
+    internal static PluginContext PluginContextOf(params object[] given)
+    {
+        var constructor = typeof(PluginContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
+        return (PluginContext)constructor.Invoke([.. constructor.GetParameters().Select(parameter => parameter.Name switch
         {
-            var constructor = typeof(PluginContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
-            return (PluginContext)constructor.Invoke([.. constructor.GetParameters().Select(parameter => parameter.Name switch
-            {
-                "plugin" => new PluginDescriptor("taldenix.remote", "Remote", "1.0", "Remote control"),
-                "generationId" => Guid.NewGuid(),
-                "packageDirectory" => AppContext.BaseDirectory,
-                "services" => services,
-                "assemblies" => assemblies,
-                _ => parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null,
-            })]);
-        }
+            "plugin" => new PluginDescriptor("taldenix.remote", "Remote", "1.0", "Remote control"),
+            "generationId" => Guid.NewGuid(),
+            "packageDirectory" => AppContext.BaseDirectory,
+            _ => given.FirstOrDefault(parameter.ParameterType.IsInstanceOfType)
+                ?? RemoteFake.Default(parameter.ParameterType),
+        })]);
     }
 }
