@@ -175,16 +175,16 @@ public sealed class TensorEngineLibrary : IEngineLibrary
     }
 
     /// <summary>
-    /// Integrity failures whose code mentions "hash" or "size" become hash-mismatch, other
-    /// integrity failures a missing prerequisite, load failures load-failed, and every other phase
+    /// Validation failures whose code mentions "hash" or "size" become hash-mismatch, other
+    /// validation failures a missing prerequisite, load failures load-failed, and every other phase
     /// incompatible hardware.
     /// </summary>
     internal static string RefusalCode(TensorBackendCandidateDiagnostic diagnostic)
         => diagnostic.Phase switch
         {
-            TensorBackendProbePhase.Integrity when diagnostic.Code.Contains("hash", StringComparison.Ordinal)
+            TensorBackendProbePhase.Validation when diagnostic.Code.Contains("hash", StringComparison.Ordinal)
                 || diagnostic.Code.Contains("size", StringComparison.Ordinal) => "hash-mismatch",
-            TensorBackendProbePhase.Integrity => "missing-prerequisite",
+            TensorBackendProbePhase.Validation => "missing-prerequisite",
             TensorBackendProbePhase.Load => "load-failed",
             _ => "incompatible-hardware",
         };

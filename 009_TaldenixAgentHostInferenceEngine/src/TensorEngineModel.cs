@@ -102,7 +102,7 @@ internal sealed class TensorEngineModel : IEngineModel
 			packs = new TensorModelPackManager(
 				new TensorModelCatalog([]),
 				Path.Combine(initialize.ModelStore, kind.Definition.ModelStoreKey),
-				sourceAccess: null);
+				access: null);
 			await packs.RegisterAsync(definition, cancellationToken).ConfigureAwait(false);
 
 			instance = kind.CreateInstance(packs, configuration.Backend, initialize.ScratchDirectory);
@@ -233,7 +233,7 @@ internal sealed class TensorEngineModel : IEngineModel
 			and not EmbeddingInputTooLongException
 			and not InferenceException
 			{
-				Code: InferenceFailureCode.ModelUnavailable or InferenceFailureCode.UnsupportedFeature or InferenceFailureCode.NotInstalled,
+				Code: InferenceFailureCode.ModelUnavailable or InferenceFailureCode.UnsupportedFeature,
 			};
 
 	private async Task<JsonElement> RunLibraryAsync(
@@ -276,9 +276,9 @@ internal sealed class TensorEngineModel : IEngineModel
 			}
 			await Console.Error.WriteLineAsync($"The engine skipped a stream event it has no wire kind for ({item.GetType().FullName}).".AsMemory(), CancellationToken.None).ConfigureAwait(false);
 		}
-		// A stream that ends without a completion event counts as Unavailable, which EndsProcess
+		// A stream that ends without a completion event counts as BackendUnavailable, which EndsProcess
 		// treats as fatal.
-		return EngineWire.WriteResult(result ?? throw new InferenceException(InferenceFailureCode.Unavailable, "The library stream ended without a completion."));
+		return EngineWire.WriteResult(result ?? throw new InferenceException(InferenceFailureCode.BackendUnavailable, "The library stream ended without a completion."));
 	}
 
 	private async Task<JsonElement> EmbedAsync(JsonElement request, CancellationToken cancellationToken)
