@@ -268,7 +268,7 @@ public sealed class RemoteJobsTests
             var services = RemoteFake.Of<IPluginServices>(("Import", args => exports[(string)args[0]!]));
             var assemblies = RemoteFake.Of<IPluginAssemblies>(
                 ("get_Dependencies", _ => exports.Keys.Select(id => new PluginDependencyBinding(id, "1.0", Guid.NewGuid())).ToList()),
-                ("LoadAsync", _ => Task.FromResult(typeof(RemoteLink).Assembly)));
+                ("LoadAsync", args => Task.FromResult(Assembly.Load(Path.GetFileNameWithoutExtension((string)args[0]!)))));
             var integrations = await RemoteIntegrations.LoadAsync(RemoteJobsTests.PluginContextOf(services, assemblies), lab, files, signIns, transfers, logger, CancellationToken.None);
             var destination = new RemoteDestination(sessions, null!, null!, labPrompts ?? RemoteFake.Of<IPromptQueue>(), files, null!, null!, null!, null!, null!,
                 new RemoteServing(null!, null!, null!, null!, null!, null!, signIns, transfers, integrations), lab, TimeProvider.System, logger);
