@@ -234,8 +234,9 @@ public sealed class LlmApiStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        listener.Stop();
-        listener.Close();
+        // Closing also closes the connections left open, whose streams may already be gone.
+        try { listener.Stop(); listener.Close(); }
+        catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
         await loop.ConfigureAwait(false);
     }
 }
