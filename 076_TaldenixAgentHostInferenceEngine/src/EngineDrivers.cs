@@ -1,9 +1,7 @@
 using Taldenix.Agent.Host.Core.Drivers;
 using Taldenix.Agent.Host.Core.Engines;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Models;
 using Taldenix.Agent.Host.Engines;
-using Taldenix.Agent.Host.Engines.Contracts;
 
 namespace Taldenix.Agent.Host.Inference.Engine.Remote;
 
