@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Threading.Channels;
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Plugins.Mcp;
 using Taldenix.Agent.Sdk;
 using Xunit;
@@ -87,5 +89,71 @@ public sealed class McpTests
 
         await Assert.ThrowsAsync<AgentToolExecutionException>(() => resources.ExecuteAsync(
             JsonElement.Parse("""{"action":"read","server":"notes-id","uri":"file:///etc/passwd"}"""), owner, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ARuntimeStartsItsServerOffersItsToolsAsASourceAndRunsThem()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Taldenix.sln"))) root = Path.GetDirectoryName(root)!;
+        string server = Directory.GetFiles(Path.Combine(root, "stubs", "McpServer", "bin"), "mcp-server-stand-in.dll", SearchOption.AllDirectories).First();
+        string work = Directory.CreateTempSubdirectory("mcp-work-").FullName;
+        ConversationOwner owner = new(Guid.NewGuid());
+        SessionSnapshot session = new(owner.Id, Guid.NewGuid(), "mcp", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false, null!, [], null!,
+            false, false, null!, null!, null!, null!) { Kind = ConversationKind.Session, WorkingDirectory = work };
+        IFileScope scope = BuildToolTests.Host.Of<IFileScope>(new() { ["GetSnapshotAsync"] = _ => Task.FromResult(new FileScopeSnapshot(work, default, [])) });
+        Channel<ToolSourceSnapshot> published = Channel.CreateUnbounded<ToolSourceSnapshot>();
+        IPluginToolSourceRegistration source = BuildToolTests.Host.Of<IPluginToolSourceRegistration>(new()
+        {
+            ["PublishAsync"] = args => { published.Writer.TryWrite((ToolSourceSnapshot)args[0]!); return ValueTask.CompletedTask; },
+            ["AppendLogAsync"] = _ => ValueTask.CompletedTask,
+            ["RemoveAsync"] = _ => ValueTask.CompletedTask,
+        });
+        using CancellationTokenSource lifetime = new(TimeSpan.FromSeconds(60));
+        PluginContext context = new(new PluginDescriptor("taldenix.mcp", "MCP", "1.0.0", "MCP servers"), Guid.NewGuid(), work,
+            null!, null!, null!,
+            BuildToolTests.Host.Of<IFileAccess>(new() { ["ForSessionAsync"] = _ => Task.FromResult(scope) }),
+            BuildToolTests.Host.Of<IProcessAccess>(new()
+            {
+                ["StartAsync"] = args =>
+                {
+                    ProcessStartRequest request = (ProcessStartRequest)args[0]!;
+                    ProcessStartInfo start = new(request.Executable, request.Arguments)
+                    {
+                        WorkingDirectory = request.WorkingDirectory,
+                        RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+                    };
+                    foreach ((string name, string value) in request.Environment!) start.Environment[name] = value;
+                    return Task.FromResult<IProcessSession>(new ChildProcess(Process.Start(start)!));
+                }
+            }),
+            null, null, null, null, null!, null, null, null!, null!,
+            BuildToolTests.Host.Of<ISessionManager>(new() { ["GetSessionAsync"] = _ => Task.FromResult<SessionSnapshot?>(session) }),
+            null!,
+            BuildToolTests.Host.Of<IDataStore>(new()
+            {
+                ["GetSharedTemporaryDirectoryAsync"] = _ => Task.FromResult(work),
+                ["GetUserDirectoryAsync"] = _ => Task.FromResult(work),
+            }),
+            null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null, null!, null, null, null, null!, null!, null, null!, null!, null!,
+            null!, null!, null!, null!, (_, _) => ValueTask.CompletedTask, lifetime.Token);
+        using JsonDocument entry = JsonDocument.Parse(JsonSerializer.Serialize(new { command = "dotnet", args = new[] { server }, env = new { NOTES_FOLDER = work } }));
+        McpRuntimeDefinition definition = new("notes/" + owner.Id, "notes-id", "stamp", "user", session.ProjectId, owner, ConversationKind.Session, work,
+            McpConfiguration.Parse("notes", entry.RootElement));
+        await using McpResourceService resources = new(null!, () => [], lifetime.Token);
+        McpOAuthCoordinator oauth = new(null!);
+        // The catalog is listed over a connection of its own, as the plugin entry lists it.
+        McpCatalogCache cache = new(context.DataStore, (listed, diagnostics, token) => McpServerRuntime.OpenAsync(context, oauth, listed,
+            new McpCredentialScope(listed.Identity, null), diagnostics, new McpClientRequests(McpClientCapabilities.Default), _ => Task.CompletedTask, token),
+            lifetime.Token);
+        await using McpServerRuntime runtime = new(context, oauth, source, resources, cache, definition);
+
+        ToolSourceSnapshot offered;
+        do offered = await published.Reader.ReadAsync(lifetime.Token);
+        while (offered.Tools.Count == 0 && offered.State != ToolSourceState.Failed);
+        Assert.True(offered.Tools.Count > 0, offered.State + ": " + offered.Diagnostic);
+        DiscoveredTool add = Assert.Single(offered.Tools, tool => tool.Definition.Id == "add");
+        AgentToolResult result = await add.Handler.ExecuteAsync(JsonElement.Parse("""{"a":20,"b":22}"""), null!, lifetime.Token);
+        Assert.Equal("42", Assert.IsType<ToolTextContent>(Assert.Single(result.Content)).Text);
     }
 }
