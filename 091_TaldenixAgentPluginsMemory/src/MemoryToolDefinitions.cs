@@ -14,20 +14,20 @@ internal static class MemoryToolDefinitions
     public static AgentToolDefinition GrepDefinition { get; } = new(
         Grep,
         "Search the shared index of files, code and media text. Regex is line-oriented; literal mode also matches across lines. Returns source/version references, excerpts and coverage. Defaults to every indexed source and current working copies. Read a returned reference with file_search. Indexed locations do not grant access to original files.",
-        Schema(GrepSchema()));
+        Schema(GrepSchema()), null, ToolEffect.ReadOnly, false);
     public static AgentToolDefinition FileSearchDefinition { get; } = new(
         FileSearch,
         "Search indexed files, code and media by meaning, exact text or name; messages and memories are excluded. Read full indexed text in portions using a reference returned by either file_search or grep. Reads stay tied to that indexed version, even when the original file is unavailable or outside the sandbox. Report pending/unavailable coverage.",
-        Schema(new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(SearchSchema(), ReadSchema()) }));
+        Schema(new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(SearchSchema(), ReadSchema()) }), null, ToolEffect.ReadOnly, false);
     public static AgentToolDefinition ContextSearchDefinition { get; } = new(
         ContextSearch,
         "Search the signed-in Harness account's indexed memories and conversations by meaning or exact text. Files and source code are excluded. Read full indexed text using the exact returned reference. Report pending and unavailable coverage.",
-        Schema(new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(ContextSearchSchema(), ReadSchema()) }));
+        Schema(new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(ContextSearchSchema(), ReadSchema()) }), null, ToolEffect.ReadOnly, false);
     public static AgentToolDefinition MemoryDefinition { get; } = new(
         Memory,
         "Save explicit facts for later recall, or update a saved memory using its memoryId and expectedRevision. Memories belong to the signed-in Harness account and remain independent of conversation deletion. A successful save is durable; indexing runs in the background.",
         Schema(new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(MemorySchema(false), MemorySchema(true)) }),
-        Effect: ToolEffect.Write);
+        null, ToolEffect.Write, false);
     /// <summary>
     /// Keys that only the read shape declares, so a request carrying any of them can be told apart
     /// from a search; members shared by both shapes, like "operation", drop out of the difference.
