@@ -14,13 +14,14 @@ public sealed class SearchStoreTests
 {
     /// <summary>
     /// On the store's PostgreSQL service, the initializer applies both migrations, a saved memory is
-    /// queued for indexing under the store's transcript source, and the count trigger keeps that
-    /// source's pending count; a second store id is refused.
+    /// queued under the store's transcript source (the count trigger keeps its pending count), the
+    /// index worker indexes it without an embedding model, a word search finds it, after an update
+    /// only its new words do, and a second store id is refused.
     /// </summary>
     [Fact]
-    public async Task InitializesTheStoreAndQueuesASavedMemory()
+    public async Task SavedAndUpdatedMemoryIsFoundByWordSearch()
     {
-        if (await ServiceScope.RanUnprivilegedAsync(nameof(InitializesTheStoreAndQueuesASavedMemory))) return;
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(SavedAndUpdatedMemoryIsFoundByWordSearch))) return;
         using var scope = new ServiceScope();
         await using var store = await PostgreSqlStore.StartAsync(scope.Root, default);
         var source = store.DataSource;
@@ -35,7 +36,9 @@ public sealed class SearchStoreTests
             """))
             Assert.Equal(2L, await command.ExecuteScalarAsync());
 
-        var saved = await new MemoryRecords(new StoreDatabase(contexts)).SaveAsync(
+        var database = new StoreDatabase(contexts);
+        var memories = new MemoryRecords(database);
+        var saved = await memories.SaveAsync(
             new MemorySave(Guid.NewGuid(), "account", "Tea", "Green tea steeps at eighty degrees."), default);
         Assert.True(saved.Error is null, saved.Error?.ToString());
         Assert.Equal(CoverageState.Pending, saved.Value!.Coverage);
@@ -44,7 +47,6 @@ public sealed class SearchStoreTests
 
         // Wired as SearchBackend wires the service; the embedding model cannot be fetched here, so
         // indexing runs on words alone.
-        var database = new StoreDatabase(contexts);
         await using var inference = SearchInference.Create(Path.Combine(scope.Root, "embeddings"));
         var files = ServiceComposition.CreateSourceFileSystem();
         var text = ServiceComposition.CreateTextRecognition(Path.Combine(scope.Root, "ocr-program"), Path.Combine(scope.Root, "ocr"));
@@ -54,16 +56,28 @@ public sealed class SearchStoreTests
         var content = new ItemContent(files, await ServiceComposition.CreateGitSourceReaderAsync(scope.Root), processor);
         await using var log = new SearchLog();
         using var indexer = new IndexWorker(database, processor, content, new AttachmentLinker(database, files), log);
+        database.Changed = () => { indexer.Signal(); return ValueTask.CompletedTask; };
         using var stop = new CancellationTokenSource();
         var indexing = indexer.RunAsync(inference.Initialization, stop.Token);
-        for (var wait = 0; wait < 300 && (long)(await source.CreateCommand("SELECT pendingcount FROM memory.sources").ExecuteScalarAsync())! != 0; wait++)
-            await Task.Delay(100);
         var search = new IndexedSearch(database, storeId, new SemanticSearch(inference.Engine, inference.Model.ModelId, inference.InstalledAsync),
             new ContentReader(database, storeId, content));
-        var found = await search.SearchAsync(new SearchRequest("steeps", SearchDomain.All, SearchMode.ExactText, [],
-            new GitSelection(GitSelectionKind.CurrentWorkingCopies, []), 10, false) { AccountKey = "account" }, () => TimeSpan.FromSeconds(30));
-        Assert.True(found.Error is null, found.Error?.ToString());
-        Assert.Equal("Tea", Assert.Single(found.Value!.Hits).Title);
+        async Task<IReadOnlyList<SearchHit>> IndexedHitsAsync(string words)
+        {
+            for (var wait = 0; wait < 300 && (long)(await source.CreateCommand("SELECT pendingcount FROM memory.sources").ExecuteScalarAsync())! != 0; wait++)
+                await Task.Delay(100);
+            var found = await search.SearchAsync(new SearchRequest(words, SearchDomain.All, SearchMode.ExactText, [],
+                new GitSelection(GitSelectionKind.CurrentWorkingCopies, []), 10, false) { AccountKey = "account" }, () => TimeSpan.FromSeconds(30));
+            Assert.True(found.Error is null, found.Error?.ToString());
+            return found.Value!.Hits;
+        }
+        Assert.Equal("Tea", Assert.Single(await IndexedHitsAsync("steeps")).Title);
+
+        // An update replaces the indexed text: the old words no longer find it, the new ones do.
+        var updated = await memories.UpdateAsync(new MemoryUpdate(Guid.NewGuid(), "account", saved.Value.MemoryId, 1, "Tea", "Black tea brews at boiling."), default);
+        Assert.True(updated.Error is null, updated.Error?.ToString());
+        Assert.Equal(2, updated.Value!.Revision);
+        Assert.Equal("Tea", Assert.Single(await IndexedHitsAsync("boiling")).Title);
+        Assert.Empty(await IndexedHitsAsync("steeps"));
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => indexing);
 
