@@ -29,7 +29,7 @@ public sealed record IndexedContentReference(Guid StoreId, SearchItemKind Kind, 
 
 /// <summary>Source-relative citation used to locate the exact source again.</summary>
 public sealed record SourceLocation(
-    string Path = "",
+    string? Path = null,
     string? RelativePath = null,
     int? Page = null,
     long? FirstLine = null,

@@ -71,6 +71,8 @@ public sealed class SearchStoreTests
             return found.Value!.Hits;
         }
         Assert.Equal("Tea", Assert.Single(await IndexedHitsAsync("steeps")).Title);
+        // Without the model the item is kept unavailable for meaning search, never failed.
+        Assert.Equal(0L, await source.CreateCommand("SELECT count(*) FROM memory.index_items WHERE reason LIKE 'Indexing failed%'").ExecuteScalarAsync());
 
         // An update replaces the indexed text: the old words no longer find it, the new ones do.
         var updated = await memories.UpdateAsync(new MemoryUpdate(Guid.NewGuid(), "account", saved.Value.MemoryId, 1, "Tea", "Black tea brews at boiling."), default);
