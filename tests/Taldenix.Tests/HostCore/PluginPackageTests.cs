@@ -70,6 +70,10 @@ public sealed class PluginPackageTests
                 manifest = await PluginManifestReader.ReadAsync(stream);
             Assert.Equal(("com.example.sample", "1.0.0.0", "Sample.SamplePlugin"), (manifest.Id, manifest.Version, manifest.Entry.Type));
 
+            // The runtime's dependency walk finds every reference of the entry in the package or the host.
+            Assert.Empty(PluginDependencyInspector.Inspect(new UnsupportedNativeImageInspector(), folder, manifest.Entry,
+                manifest.ContractVersion, [], dependencies: manifest.Dependencies));
+
             IPluginAssembly package = new PluginAssemblyLoader(new UnsupportedNativeImageInspector()).Prepare(folder, manifest.Entry,
                 manifest.Exports, default, manifest.Dependencies);
             AgentPlugin plugin = package.Construct();
