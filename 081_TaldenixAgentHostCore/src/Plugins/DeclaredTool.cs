@@ -38,15 +38,3 @@ internal sealed record ToolDeclarationOutcome(ImmutableArray<bool> Kept, Immutab
 /// carries the wording.
 /// </summary>
 public sealed record ToolWarning(string PluginId, string ToolId, ToolWarningKind Kind, string Message);
-
-public enum ToolWarningKind
-{
-    /// <summary>
-    /// The declaration named a parameter type that checking rejected.
-    /// </summary>
-    InvalidParameterType,
-    /// <summary>
-    /// Another declaration already claimed this tool id.
-    /// </summary>
-    DuplicateToolId,
-}

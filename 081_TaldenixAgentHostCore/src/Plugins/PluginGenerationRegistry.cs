@@ -3,9 +3,6 @@ using Taldenix.Agent.Plugin;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
 
-/// <summary>The running generation of a plugin family as the catalog shows it.</summary>
-public sealed record PluginActiveGeneration(CandidateKey Candidate, Guid GenerationId, string? BuildIdentity);
-
 /// <summary>
 /// Owns every live plugin generation of this run: generations enter when they are prepared and
 /// leave once their retirement has released them. Captures are copies, so callers may enumerate
