@@ -4,13 +4,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Taldenix.Agent.Host.Core;
-using Taldenix.Agent.Host.Core.Cryptography;
-using Taldenix.Agent.Host.Core.Ownership;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure;
 using Taldenix.Agent.Sdk;
 using Taldenix.Search.Client;
-using Taldenix.Search.Contracts.Documents;
 using Taldenix.Search.Contracts.Sessions;
 
 namespace Taldenix.Agent.Plugins.Memory.Sessions;
@@ -67,6 +64,13 @@ public sealed partial class MemorySessionStore : Taldenix.Agent.Host.Core.Sessio
     /// </summary>
     private static Taldenix.Agent.Host.Core.Session.RosterReorderResult ReorderOf(ReorderResult result) =>
         result.Applied ? new(RosterReorderStatus.Applied, result.Position) : Taldenix.Agent.Host.Core.Session.RosterReorderResult.NotFound;
+
+    public async Task<StoredSessionLifecycle> ReadSessionLifecycleAsync(ConversationOwner owner, CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        var stored = await CallAsync<OwnerArguments, LifecycleDto>("sessions.ReadSessionLifecycle", new(owner.Id), cancellationToken).ConfigureAwait(false);
+        return new(owner, (SessionStatus)stored.Status, stored.Revision) { ProjectStopOwnerId = stored.ProjectStopOwnerId };
+    }
 
     public async Task<Taldenix.Agent.Host.Core.Session.StoredSessionLifecycle> SetSessionLifecycleAsync(Taldenix.Agent.Host.Core.Session.StoredSessionLifecycle lifecycle, CancellationToken cancellationToken = default)
     {
