@@ -34,6 +34,12 @@ public sealed class AgentRunForeground
         lock (gate) opened[processId] = Environment.TickCount64;
     }
 
+    /// <summary>A run's process that was reported opened has ended; its windows are no longer reclaimed.</summary>
+    public void Closed(int processId)
+    {
+        lock (gate) opened.Remove(processId);
+    }
+
     /// <summary>
     /// Whether the screen should be taken back from <paramref name="processId"/>: true, once, when
     /// it or the leader of its session <paramref name="sessionId"/> is a recent launch of a run.

@@ -50,16 +50,16 @@ public static class ExtensionTurnContextSettings
                     SettingValueType.Boolean,
                     SettingScope.Global,
                     JsonSerializer.SerializeToElement(declaration.FailTurnOnError),
-                    title: "Fail the run when turn context fails",
-                    description: "Fail the run when this extension's turn context fails or is late."),
+                    DisplayName: "Fail the run when turn context fails",
+                    ShortDescription: "Fail the run when this extension's turn context fails or is late."),
                 new SettingDefinition(
                     TimeoutKey,
                     SettingValueType.Integer,
                     SettingScope.Global,
                     JsonSerializer.SerializeToElement((long)declaration.TimeoutSeconds),
-                    title: "Turn context deadline",
-                    description: "Seconds this extension's turn context may take.",
-                    constraints: new IntegerConstraints(Minimum: 1, Maximum: 3600))
+                    DisplayName: "Turn context deadline",
+                    ShortDescription: "Seconds this extension's turn context may take.",
+                    Constraints: new IntegerConstraints(Minimum: 1, Maximum: 3600))
             ]);
     }
 }
