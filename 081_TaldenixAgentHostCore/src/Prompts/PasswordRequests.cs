@@ -41,12 +41,12 @@ public sealed class PasswordRequests
             Title: $"Password for {Environment.UserName} on {Environment.MachineName}",
             Message: $"A command in this session asks for **{Environment.UserName}**'s login password on **{Environment.MachineName}**. Type it and press "
                 + "Submit to let the command continue, or press Cancel to refuse. It is used once and not kept.",
-            Requester: ask.Asker,
+            Asker: ask.Asker,
             Command: command,
             Challenge: ask.Challenge)
         {
             ProjectId = session?.ProjectId,
-            SessionId = session?.Kind == ConversationKind.Chat ? session.Id : null,
+            SessionId = session?.Kind == ConversationKind.Session ? session.Id : null,
             SessionTitle = session?.Title,
             Blocking = true,
         };
