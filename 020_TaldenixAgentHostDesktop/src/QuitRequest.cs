@@ -67,7 +67,7 @@ internal sealed class QuitRequest
         {
             // Any result is discarded; only a cancellation keeps the application open, and any
             // other failure still ends in the close.
-            _ = await workStops.StopWorkAsync(WorkStopOperation.Quit, "Quit", requestShutdown: true).ConfigureAwait(false);
+            _ = await workStops.StopWorkAsync(WorkStopOperation.Quit, "Quit").ConfigureAwait(false);
         }
         catch (WorkStopCancelledException)
         {

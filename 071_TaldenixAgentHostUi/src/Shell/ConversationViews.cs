@@ -314,10 +314,8 @@ public sealed class ConversationViews : ProviderViewState<ConversationViewState>
             return source;
         }
 
-        // A copy is changed so the caller's snapshot keeps its own messages.
-        var presented = source with { };
-        presented.Messages = [.. source.Messages, .. unseen];
-        return presented;
+        // A copy takes the added messages, so the caller's snapshot keeps its own.
+        return source with { Messages = [.. source.Messages, .. unseen] };
     }
 
     /// <summary>Prepares a single-session draft atomically against the observed revision.</summary>
@@ -329,7 +327,7 @@ public sealed class ConversationViews : ProviderViewState<ConversationViewState>
         ArgumentNullException.ThrowIfNull(prompt);
         // Update assigns the result inside its callback; this starting value is what the caller
         // gets only if that callback never runs.
-        var result = new DraftPreparationResult(DraftPreparationStatus.Dirty, 0, false);
+        var result = new DraftPreparationResult(DraftPreparationStatus.Unavailable, 0, false);
         Update(state =>
         {
             var current = state.Sessions.GetValueOrDefault(sessionId) ?? SessionView.Empty;
@@ -339,7 +337,7 @@ public sealed class ConversationViews : ProviderViewState<ConversationViewState>
             if (current.DraftRevision != expectedRevision)
             {
                 result = new DraftPreparationResult(
-                    DraftPreparationStatus.Stale,
+                    DraftPreparationStatus.Conflict,
                     current.DraftRevision,
                     current.DraftRevision == 0);
                 return state;

@@ -475,7 +475,7 @@ public sealed class ComposerCommandMenu : UserControl
         // overwrite the draft.
         offer = result.Status switch
         {
-            DraftPreparationStatus.Prepared => null,
+            DraftPreparationStatus.Applied => null,
             DraftPreparationStatus.Conflict => current with { Conflict = true, DraftRevision = result.DraftRevision },
             _ => current with { Message = "The draft cannot be changed right now. Try again." },
         };

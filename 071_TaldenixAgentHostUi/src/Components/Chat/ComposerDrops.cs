@@ -308,7 +308,7 @@ public sealed class ComposerDrops : IAsyncDisposable
                 file.Name,
                 data,
                 declaredLength: file.Size,
-                preferredContentType: null,
+                path: null,
                 cancellationToken);
         }
         catch (EndOfStreamException)
