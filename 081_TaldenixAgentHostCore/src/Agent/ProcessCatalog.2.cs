@@ -115,9 +115,9 @@ public sealed class ProcessCatalog : IProcessCatalog
         lock (gate)
         {
             if (!entries.TryGetValue(processId, out var entry))
-                return new BackgroundStopResult(BackgroundStopStatus.NotFound, "This process is not retained by the host.");
+                return new BackgroundStopResult(BackgroundStopStatus.Unknown, "This process is not retained by the host.");
             // An exited process counts as stopped without contacting the session.
-            if (entry.Item.Exit is not null) return new BackgroundStopResult(BackgroundStopStatus.Stopped, null);
+            if (entry.Item.Exit is not null) return new BackgroundStopResult(BackgroundStopStatus.Exited, null);
             process = entry.Process;
         }
         try
@@ -125,7 +125,7 @@ public sealed class ProcessCatalog : IProcessCatalog
             // process is non-null here because Process is cleared only together with setting Exit.
             await process!.RequestStopAsync(cancellationToken).ConfigureAwait(false);
             var current = await process.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
-            return new BackgroundStopResult(current.State == ProcessState.Exited ? BackgroundStopStatus.Stopped : BackgroundStopStatus.StillRunning, null);
+            return new BackgroundStopResult(current.State == ProcessState.Exited ? BackgroundStopStatus.Exited : BackgroundStopStatus.Requested, null);
         }
         catch (OperationCanceledException)
         {
