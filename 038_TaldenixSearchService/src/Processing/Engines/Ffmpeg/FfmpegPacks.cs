@@ -46,11 +46,11 @@ internal static class FfmpegPacks
       return new()
       {
          Key = new TensorModelKey("search-media-ffmpeg-" + rid, payload),
-         Capability = TensorCapability.Media,
+         Capability = TensorCapability.MediaDecoding,
          RuntimeArchitecture = "ffmpeg-9",
          License = Lgpl,
          ProjectUri = new Uri("https://ffmpeg.org/"),
-         SupportedBackends = new HashSet<TensorBackendKind> { TensorBackendKind.Process },
+         SupportedBackends = new HashSet<TensorBackendKind> { TensorBackendKind.Cpu },
          Artifacts =
          [
             PackedEngine.Published(prefix, "ffmpeg", "ffmpeg" + extension, ffmpegLength, ffmpegSha256, Lgpl),
