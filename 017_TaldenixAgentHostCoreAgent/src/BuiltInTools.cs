@@ -37,7 +37,7 @@ public sealed class BuiltInTools : ICoreTools
         // like any other tool failure.
         return tool==null
             ? Task.FromResult(new ToolExecutionResult(Taldenix.Agent.Sdk.AgentToolResult.Error(Unavailable(invocation.Name)),
-                Taldenix.Agent.Sdk.ToolExecutionDisposition.Failed,false,null))
+                Taldenix.Agent.Sdk.ToolExecutionDisposition.Failure,false,null))
             : ToolExecution.ExecuteAsync(
                 tool,invocation.Arguments,invocation.Context,cancellationToken);
     }

@@ -297,12 +297,12 @@ public static class SidebarOrderSurface
             return;
         }
 
-        // Any status other than Saved or Missing gets the same retry message, so a status added
+        // Any status other than Applied or NotFound gets the same retry message, so a status added
         // later still reaches the user.
         var failure = result.Status switch
         {
-            RosterReorderStatus.Saved => null,
-            RosterReorderStatus.Missing => item.Kind is SidebarOrderKind.Project
+            RosterReorderStatus.Applied => null,
+            RosterReorderStatus.NotFound => item.Kind is SidebarOrderKind.Project
                 ? "The project is no longer in the list."
                 : "The session is no longer in the list.",
             _ => "Sessions are not available right now. Try again in a moment.",
