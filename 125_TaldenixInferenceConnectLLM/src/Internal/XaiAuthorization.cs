@@ -7,7 +7,7 @@ namespace Taldenix.Inference.Connect.LLM.Internal;
 internal static class XaiAuthorization {
     internal static AuthenticationHeaderValue Require(LlmConnection connection) {
         if (!TryGet(LlmCredential.Parse(connection.Credential), out var header))
-            throw new InferenceException(InferenceFailureCode.Authentication, "Grok requires a valid OAuth credential.");
+            throw new InferenceException(InferenceFailureCode.AuthenticationRequired, "Grok requires a valid OAuth credential.");
         return header;
     }
     internal static bool IsValid(LlmCredential credential) => TryGet(credential, out _);

@@ -17,7 +17,7 @@ internal static class XaiRequestHeaders {
         ApplyProxyHeaders(message, authorization, stream);
     }
 
-    internal static void ApplyProxyHeaders(HttpRequestMessage message, AuthenticationHeaderValue authorization, bool stream) {
+    internal static void ApplyProxyHeaders(HttpRequestMessage message, AuthenticationHeaderValue authorization, bool stream = false) {
         message.Headers.Authorization = authorization;
         message.Headers.TryAddWithoutValidation("X-XAI-Token-Auth", "xai-grok-cli");
         message.Headers.TryAddWithoutValidation("x-authenticateresponse", "authenticate-response");
@@ -45,7 +45,7 @@ internal static class XaiRequestHeaders {
 
     internal static void ValidateEndpoint(LlmConnection connection) {
         RuntimeInputAdmission.Validate(connection);
-        if (connection.Transport != LlmTransport.GrokResponses)
+        if (connection.Transport != LlmTransport.XaiResponses)
             throw new ArgumentException("Select the Grok Responses transport.", nameof(connection));
         // A trailing slash is tolerated, but any other difference from the subscription endpoint
         // is rejected, including letter case.

@@ -48,9 +48,9 @@ internal static class XaiUsage
     private static readonly (string Field, LlmHostedToolKind Kind)[] s_hostedToolCounters =
     [
         ("web_search_calls", LlmHostedToolKind.WebSearch),
-        ("x_search_calls", LlmHostedToolKind.XSearch),
-        ("code_interpreter_calls", LlmHostedToolKind.CodeInterpreter),
-        ("mcp_calls", LlmHostedToolKind.Mcp),
+        ("x_search_calls", LlmHostedToolKind.SocialSearch),
+        ("code_interpreter_calls", LlmHostedToolKind.CodeExecution),
+        ("mcp_calls", LlmHostedToolKind.RemoteMcp),
         ("image_generation_calls", LlmHostedToolKind.ImageGeneration)
     ];
 

@@ -15,7 +15,7 @@ internal sealed class GrokAuthenticator : OAuthAuthenticatorBase, ILlmDeviceLogi
 
 	public GrokAuthenticator(HttpClient http) : base(http) { }
 
-	public override LlmTransport Transport => LlmTransport.GrokOAuth;
+	public override LlmTransport Transport => LlmTransport.XaiResponses;
 	protected override string ClientId => "<xai-oauth-client-id>";
 	protected override string TokenEndpoint => $"{AuthBase}/oauth2/token";
 	protected override TimeSpan RefreshSkew => TimeSpan.FromMinutes(5);
@@ -163,5 +163,5 @@ internal sealed class GrokAuthenticator : OAuthAuthenticatorBase, ILlmDeviceLogi
 	/// <summary>
 	/// Carries no status code or response text, so nothing from the server reaches the message.
 	/// </summary>
-	private static LlmProviderException ProtocolFailure() => new("Grok returned an incomplete or invalid authorization response.", LlmTransport.GrokOAuth, null, "xai_authorization_protocol_error");
+	private static LlmProviderException ProtocolFailure() => new("Grok returned an incomplete or invalid authorization response.", LlmTransport.XaiResponses, null, "xai_authorization_protocol_error");
 }

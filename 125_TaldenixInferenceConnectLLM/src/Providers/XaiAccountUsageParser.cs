@@ -84,7 +84,7 @@ internal static class XaiAccountUsageParser
                     RemainingFraction = 1 - usedFraction,
                     WindowDuration = end - start,
                     ResetsAt = end,
-                    State = usedFraction >= 1 ? LlmQuotaState.Exhausted : LlmQuotaState.Ok
+                    State = usedFraction >= 1 ? LlmQuotaState.Exhausted : LlmQuotaState.Available
                 }
             ],
             Credits = credits

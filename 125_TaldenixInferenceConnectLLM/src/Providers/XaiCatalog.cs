@@ -110,7 +110,7 @@ internal static class XaiCatalog
                 const string problem =
                     "Grok model discovery returned an invalid catalog.";
                 throw new LlmProviderException(problem,
-                    LlmTransport.OpenAiCompatible,
+                    LlmTransport.OpenAiCompatibleChat,
                     response.StatusCode,
                     null,
                     ProviderHttp.ReadRequestId(response,
@@ -202,7 +202,7 @@ internal static class XaiCatalog
             if (!identifiers.Add(id))
                 throw new LlmProviderException(
                     "Grok model discovery returned duplicate model identifiers.",
-                    LlmTransport.OpenAiCompatible);
+                    LlmTransport.OpenAiCompatibleChat);
             models.Add(new LlmModel(id, String(item, "name") ?? id,
                 String(item, "owned_by"))
             {

@@ -25,9 +25,9 @@ internal static class XaiStepRetryPolicy {
             return null;
         if (error is LlmProviderException { ProviderCode: "grok_repetition_loop" }) {
             // At most two resamples; each one starts a new step and adds the looping reminder.
-            if (context.Count(LlmStepRetryKind.Resample) >= MaxRepetitionResamples)
+            if (context.Count(LlmStepRetryKind.RepetitionLoop) >= MaxRepetitionResamples)
                 return null;
-            return new(LlmStepRetryKind.Resample, TimeSpan.Zero) {
+            return new(LlmStepRetryKind.RepetitionLoop, TimeSpan.Zero) {
                 NewStep = true,
                 Reminder = "<system_reminder>Your messages have been flagged as looping. Your response has been flagged as repeating the same text pattern. Avoid excessive repetition. If you are having trouble ask the user for guidance.</system_reminder>"
             };
@@ -38,9 +38,9 @@ internal static class XaiStepRetryPolicy {
             return context.Count(kind) < IdleWaits.Length ? Retry(kind, IdleWaits[context.Count(kind)]) : null;
         }
         // Only a 401 wrapped inside an authentication failure is retried, at 0s, 1s, 2s and 4s.
-        if (error is InferenceException { Code: InferenceFailureCode.Authentication } &&
+        if (error is InferenceException { Code: InferenceFailureCode.AuthenticationRequired } &&
             error.InnerException is LlmProviderException { StatusCode: System.Net.HttpStatusCode.Unauthorized }) {
-            var kind = LlmStepRetryKind.Authentication;
+            var kind = LlmStepRetryKind.Unauthorized;
             return context.Count(kind) < UnauthorizedWaits.Length ? Retry(kind, UnauthorizedWaits[context.Count(kind)]) : null;
         }
         var delay = (error as LlmProviderException)?.RetryAfter;
@@ -51,13 +51,13 @@ internal static class XaiStepRetryPolicy {
                 return null;
             // A server Retry-After is capped at 120s; without one, 2s is jittered to between 1.6s
             // and 2.4s.
-            return Retry(LlmStepRetryKind.RateLimit, delay > TimeSpan.Zero ? Cap(delay.Value, MaxRateLimitWait) : Jitter(TimeSpan.FromSeconds(2)));
+            return Retry(LlmStepRetryKind.RateLimited, delay > TimeSpan.Zero ? Cap(delay.Value, MaxRateLimitWait) : Jitter(TimeSpan.FromSeconds(2)));
         }
         // Status codes 500 to 599 are retried except 525 and 526, along with network errors and
         // broken streams.
         if (error is System.Net.Http.HttpRequestException or LlmProviderException { StatusCode: >= System.Net.HttpStatusCode.InternalServerError and <= (System.Net.HttpStatusCode)599
             and not (System.Net.HttpStatusCode)525 and not (System.Net.HttpStatusCode)526 } or LlmProviderException { IsResponseStreamInterrupted: true }) {
-            var kind = LlmStepRetryKind.Transport;
+            var kind = LlmStepRetryKind.Transient;
             var count = context.Count(kind);
             if (count >= MaxTransientSends)
                 return null;
