@@ -234,8 +234,11 @@ public sealed class LlmApiStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        listener.Stop();
-        listener.Close();
-        await loop.ConfigureAwait(false);
+        // Closing can throw when another listener in the process released the same endpoint;
+        // the stand-in is gone either way.
+        try { listener.Stop(); } catch (HttpListenerException) { }
+        try { listener.Close(); } catch (HttpListenerException) { }
+        try { await loop.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
+        catch (TimeoutException) { }
     }
 }
