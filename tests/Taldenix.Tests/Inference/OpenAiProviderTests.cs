@@ -81,6 +81,24 @@ public sealed class OpenAiProviderTests
     }
 
     [Fact]
+    public async Task AnEndpointThatRefusesTheRequestFailsTheStreamWithItsStatusAndNoKey()
+    {
+        await using var server = new LlmApiStandIn();
+        using var services = Services();
+        var client = services.GetRequiredService<OpenAiResponsesLlmClient>();
+        var connection = Connection(server) with { Endpoint = server.BaseUrl + "/elsewhere" };
+
+        var failure = await Assert.ThrowsAsync<LlmProviderException>(async () =>
+        {
+            await foreach (var _ in client.StreamAsync(connection, new LlmChatRequest { ModelId = server.Model, Messages = [new LlmChatMessage("user", "hi")] })) { }
+        });
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, failure.StatusCode);
+        // The refusal is read from the status, not mistaken for a stream that broke off.
+        Assert.False(failure.IsResponseStreamInterrupted);
+        Assert.DoesNotContain("sk-stand-in", failure.ToString(), StringComparison.Ordinal);
+    }
+
+    [Fact]
     public async Task ModelsAreListedFromTheEndpointAndEmbeddingsComeBackOnePerInput()
     {
         await using var server = new LlmApiStandIn();
