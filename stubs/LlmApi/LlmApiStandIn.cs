@@ -234,10 +234,11 @@ public sealed class LlmApiStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Closing can throw when another listener in the process released the same endpoint;
-        // the stand-in is gone either way.
-        try { listener.Stop(); } catch (HttpListenerException) { }
-        try { listener.Close(); } catch (HttpListenerException) { }
+        // Closing also closes the connections left open, whose streams may already be gone, and
+        // can throw when another listener in the process released the same endpoint; the
+        // stand-in is gone either way.
+        try { listener.Stop(); } catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
+        try { listener.Close(); } catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
         try { await loop.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
         catch (TimeoutException) { }
     }
