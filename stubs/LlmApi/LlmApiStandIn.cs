@@ -234,9 +234,12 @@ public sealed class LlmApiStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Closing also closes the connections left open, whose streams may already be gone.
-        try { listener.Stop(); listener.Close(); }
-        catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
-        await loop.ConfigureAwait(false);
+        // Closing also closes the connections left open, whose streams may already be gone, and
+        // can throw when another listener in the process released the same endpoint; the
+        // stand-in is gone either way.
+        try { listener.Stop(); } catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
+        try { listener.Close(); } catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or IOException) { }
+        try { await loop.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
+        catch (TimeoutException) { }
     }
 }
