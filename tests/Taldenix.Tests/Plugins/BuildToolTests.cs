@@ -29,24 +29,6 @@ public sealed class BuildToolTests
             members.TryGetValue(method!.Name, out var member) ? member(args ?? []) : throw new NotSupportedException(method.Name);
     }
 
-    /// <summary>A started process as the host hands it over: its pipes, its exit and its stop.</summary>
-    private sealed class Child(Process process) : IProcessSession
-    {
-        public Stream StandardInput => process.StandardInput.BaseStream;
-        public Stream StandardOutput => process.StandardOutput.BaseStream;
-        public Stream StandardError => process.StandardError.BaseStream;
-        public IPseudoTerminal Terminal => throw new NotSupportedException();
-        public Task<ProcessSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public async Task<ProcessExit> WaitForExitAsync(CancellationToken cancellationToken = default)
-        {
-            await process.WaitForExitAsync(cancellationToken);
-            return new(process.ExitCode, DateTimeOffset.UtcNow);
-        }
-        public Task RequestStopAsync(CancellationToken cancellationToken = default) { process.Kill(true); return Task.CompletedTask; }
-        public Task ForceStopAsync(CancellationToken cancellationToken = default) { process.Kill(true); return Task.CompletedTask; }
-        public ValueTask DisposeAsync() { process.Dispose(); return ValueTask.CompletedTask; }
-    }
-
     private sealed class AllowAll : IToolOperationPolicy
     {
         public Task<OperationDecision> CheckAsync(ToolOperationIntent intent, CancellationToken cancellationToken = default) => Task.FromResult(new OperationDecision(true));
@@ -73,7 +55,7 @@ public sealed class BuildToolTests
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
         };
         foreach (var (name, value) in request.Environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
-        return Task.FromResult<IProcessSession>(new Child(Process.Start(start)!));
+        return Task.FromResult<IProcessSession>(new McpTests.ChildProcess(Process.Start(start)!));
     }
 
     [Fact]

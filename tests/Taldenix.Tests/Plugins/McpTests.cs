@@ -12,7 +12,7 @@ namespace Taldenix.Tests.Plugins;
 public sealed class McpTests
 {
     /// <summary>A child process as the host's process access hands it to the plugin (only the streams and stops the transport uses).</summary>
-    private sealed class ChildProcess(Process process) : IProcessSession
+    internal sealed class ChildProcess(Process process) : IProcessSession
     {
         public Stream StandardInput => process.StandardInput.BaseStream;
         public Stream StandardOutput => process.StandardOutput.BaseStream;
