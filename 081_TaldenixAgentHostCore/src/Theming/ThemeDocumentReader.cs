@@ -72,7 +72,7 @@ public static class ThemeDocumentReader
         ThemeFontDefinition? fonts = null;
         if (definition.Fonts is { } definedFonts)
         {
-            ThemeFonts set = new(
+            ThemeFonts set = new ThemeFonts(
                     definedFonts.Faces ?? Array.Empty<ThemeFontFace>(),
                     definedFonts.Defaults,
                     definedFonts.Sections,
