@@ -350,6 +350,53 @@ public sealed partial class ThemeStore : IChangeNotifier, IDisposable
         GC.SuppressFinalize(this);
     }
 
+    /// <summary>Reads the themes directory: the bundled themes in order, then each valid stored theme by file name.</summary>
+    /// <param name="cancellationToken">The token of the call that asked for the scan.</param>
+    private Scanned Scan(CancellationToken cancellationToken)
+    {
+        var files = new List<ScannedFile>();
+        if (Directory.Exists(themes.Directory))
+        {
+            foreach (string path in Directory.EnumerateFiles(themes.Directory, "*" + FileExtension)
+                         .Order(StringComparer.Ordinal))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                try
+                {
+                    files.Add(new ScannedFile(Path.GetFileName(path), File.ReadAllText(path)));
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+                {
+                    string cause = Cause(error);
+                    ReportOnce(path, () => logger.Error("Theme file {ThemeFile} could not be read {Cause}", path, cause));
+                }
+            }
+        }
+
+        var entries = ImmutableArray.CreateBuilder<ThemeCatalogEntry>();
+        foreach (Theme theme in BundledThemeCatalog.Themes)
+        {
+            entries.Add(new ThemeCatalogEntry(ThemeKeys.ForBuiltin(theme.Id), theme, null));
+        }
+
+        foreach (ScannedFile file in files)
+        {
+            try
+            {
+                entries.Add(new ThemeCatalogEntry(ThemeKeys.ForFile(file.Leaf),
+                    ThemeResolver.Resolve(BundledThemeCatalog.Default, ThemeDocumentReader.Read(file.Text)), file.Leaf));
+            }
+            catch (Exception error) when (error is InvalidDataException or JsonException)
+            {
+                string cause = Cause(error);
+                ReportOnce(file.Leaf + "\n" + file.Text,
+                    () => logger.Error("Theme file {ThemeFile} is not a valid theme {Cause}", file.Leaf, cause));
+            }
+        }
+
+        return new Scanned(new ThemeCatalog(entries.ToImmutable()), new ShownList<ScannedFile>(files));
+    }
+
     private void ReportOnce(string key, Action report)
     {
         // TryAdd succeeds for only one caller per key, even under concurrent scans.
