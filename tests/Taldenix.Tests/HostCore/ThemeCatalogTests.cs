@@ -1,4 +1,5 @@
 using System.IO;
+using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Core.Theming;
 using Xunit;
 
@@ -25,4 +26,30 @@ public class ThemeCatalogTests
     public void ReaderRejectsUnsafeColours() =>
         Assert.Throws<InvalidDataException>(() => ThemeDocumentReader.Read(
             """{"schemaVersion":1,"theme":{"id":"x","name":"X","colours":{"bg":"red;}"}}}"""));
+
+    [Fact]
+    public async Task StoreImportsAThemeAndSkipsAnInvalidFile()
+    {
+        string home = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string themes = Path.Combine(home, "themes");
+            Directory.CreateDirectory(themes);
+            File.WriteAllText(Path.Combine(themes, "broken.json"), "{}");
+            string source = Path.Combine(home, "Dusk.json");
+            File.WriteAllText(source, """{"schemaVersion":1,"theme":{"id":"dusk","name":"Dusk","dark":true}}""");
+            var locations = new SettingsLocations(home);
+            using var store = new ThemeStore(new CoreSettings(new JsonSettingsProvider(locations), locations), locations, new ThemeLocations(themes));
+
+            var imported = await store.ImportAsync(source);
+
+            Assert.Equal(["builtin:liminal", "builtin:daylight", "file:Dusk.json"], (await store.AllAsync()).Select(entry => entry.Key));
+            Assert.Equal("Dusk", (await store.ResolveAsync("file:Dusk.json")).Theme.Name);
+            Assert.Equal("builtin:liminal", (await store.ResolveAsync("file:gone.json")).Key);
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
 }
