@@ -16,7 +16,7 @@ public sealed class DriverStoreTests
     }
 
     // The desktop platform module installs the real probe at start (its Linux one is not in the build yet); the test installs this one.
-    private sealed class Probe : Taldenix.Agent.Host.Core.Agent.Tools.IRegularFileProbe
+    internal sealed class Probe : Taldenix.Agent.Host.Core.Agent.Tools.IRegularFileProbe
     {
         public bool IsRegularFile(string path) => File.Exists(path) && new FileInfo(path).LinkTarget is null;
     }

@@ -30,6 +30,7 @@ public class ThemeCatalogTests
     [Fact]
     public async Task StoreImportsAThemeAndSkipsAnInvalidFile()
     {
+        Taldenix.Agent.Host.Core.Agent.Tools.RegularFile.UseProbe(new DriverStoreTests.Probe());
         string home = Directory.CreateTempSubdirectory().FullName;
         try
         {
