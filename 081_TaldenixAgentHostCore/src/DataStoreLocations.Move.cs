@@ -43,7 +43,7 @@ public sealed partial class DataStoreLocations
             if (saveSetting) { await SaveSettingAsync(target, cancellationToken).ConfigureAwait(false); }
             await CommitAsync(target, cancellationToken).ConfigureAwait(false);
             Publish(target, null, 0, 0, null);
-            return new(true);
+            return new(true, null);
         }
         IReadOnlyList<DataStoreMove.Folder> folders;
         try
@@ -122,7 +122,7 @@ public sealed partial class DataStoreLocations
             logger.Warning(problem, "The moved data store folders under {Source} could not be deleted", from);
         }
         logger.Information("The data store moved from {Source} to {Target}", from, to);
-        return new(true);
+        return new(true, null);
     }
 
     /// <summary>

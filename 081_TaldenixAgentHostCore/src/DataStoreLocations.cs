@@ -261,12 +261,12 @@ public sealed partial class DataStoreLocations : IChangeNotifier
         Guid request;
         // The work stop blocks both host and plugin work; a cancelled or refused stop returns a
         // result instead of throwing.
-        try { request = await workStops.StopWorkAsync(WorkStopOperation.PersistenceMaintenance, MoveLabel, true, null, null, cancellationToken).ConfigureAwait(false); }
+        try { request = await workStops.StopWorkAsync(WorkStopOperation.DataStoreMove, MoveLabel, true, null, null, cancellationToken).ConfigureAwait(false); }
         catch (WorkStopCancelledException) { return new DataStoreMoveResult(false, MoveCancelled); }
         catch (InvalidOperationException problem) { return new DataStoreMoveResult(false, problem.Message); }
 
         // Starts as not moved, so the work stop ends as failed when the move throws.
-        DataStoreMoveResult result = new(false);
+        DataStoreMoveResult result = new(false, null);
         try
         {
             result = await RunMoveAsync(target, saveSetting: true, cancellationToken).ConfigureAwait(false);

@@ -84,6 +84,18 @@ public enum CoreStoreEvidenceKind
 
     /// <summary>Provider committed its expected native data.</summary>
     Committed,
+
+    /// <summary>The store opened as the expected writer.</summary>
+    Opened,
+
+    /// <summary>The Memory index was found current for the store.</summary>
+    MemoryIndexFresh,
+
+    /// <summary>The store carries another writer's receipt than the one expected.</summary>
+    WriterReceiptMismatch,
+
+    /// <summary>The store's identity was read before anything was written.</summary>
+    StoreIdentityBeforeWrite,
 }
 
 /// <summary>Whether desktop input was sent.</summary>

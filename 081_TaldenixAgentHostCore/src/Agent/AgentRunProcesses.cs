@@ -89,8 +89,12 @@ internal sealed class AgentRunProcesses : Taldenix.Agent.Sdk.IProcessAccess, IAs
                 : CancellationTokenSource.CreateLinkedTokenSource(closing.Token);
             using (creation)
             {
+                ExecutionPolicy current;
+                lock (gate) current = policy;
                 var process = await provider.StartAsync(
-                    owner, scope, policy, rules, creation.Token).ConfigureAwait(false);
+                    new SandboxProcessRequest(request.Executable, request.Arguments, request.WorkingDirectory, current,
+                        request.Environment, request.IoMode, request.InitialSize, request.Scope ?? scope),
+                    owner, grace, creation.Token).ConfigureAwait(false);
                 // Track before publishing either the handle or its reported ID.
                 bool registered;
                 // A start that completes after closing was cancelled is released here rather than

@@ -58,8 +58,8 @@ public sealed class ExtensionEndpoint : IAsyncDisposable
         this.turnContext = turnContext;
         // Handle changes and bus messages use separate queues, each capped at 16 MiB (16 × 1024 ×
         // 1024 = 16,777,216 bytes), so a burst on one does not hold back the other.
-        changes = new ChangeQueue(maximumBytes: 16L * 1024 * 1024, time: time);
-        messages = new ChangeQueue(maximumBytes: 16L * 1024 * 1024, time: time);
+        changes = new ChangeQueue(bound: 16L * 1024 * 1024, time: time);
+        messages = new ChangeQueue(bound: 16L * 1024 * 1024, time: time);
         this.extension = extension ?? throw new ArgumentNullException(nameof(extension));
         this.services = services;
         this.disable = disable;

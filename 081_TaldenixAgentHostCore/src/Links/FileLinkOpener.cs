@@ -25,7 +25,7 @@ public sealed class FileLinkOpener(
             await NotifyAsync(
                 "No file opener", "No installed plugin opens file links.",
                 ToastLevel.Warning, cancellationToken).ConfigureAwait(false);
-            return FileOpenStatus.Unhandled;
+            return FileOpenStatus.Failed;
         }
         // Settings are read only when more than one opener is registered; a single opener is used
         // without consulting the stored choice.
@@ -53,17 +53,17 @@ public sealed class FileLinkOpener(
                 return FileOpenStatus.Opened;
             // A decline is logged rather than shown, and the status is passed through unchanged to
             // the caller.
-            case FileOpenStatus.Declined:
+            case FileOpenStatus.Unsupported:
                 Log.Information("{Opener} does not show the clicked file",
                     opener.Description.DisplayName);
-                return FileOpenStatus.Declined;
+                return FileOpenStatus.Unsupported;
             // Any other status is reported as Unhandled after telling the user, preferring the
             // opener's own diagnostic text when it gave one.
             default:
                 await NotifyAsync("File not opened", string.IsNullOrEmpty(result.Diagnostic) ?
                     opener.Description.DisplayName + " did not open " + target.Path + "." :
                     result.Diagnostic, ToastLevel.Error, cancellationToken).ConfigureAwait(false);
-                return FileOpenStatus.Unhandled;
+                return FileOpenStatus.Failed;
         }
     }
 

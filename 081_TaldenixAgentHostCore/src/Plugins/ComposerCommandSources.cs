@@ -220,7 +220,7 @@ public sealed class ComposerCommandSources {
                 // set; at or under the cap the source's own reply is returned unchanged.
                 return raw.Values.Count > MaximumCompletionValues
                     ? new ComposerCompletion([.. raw.Values.Take(
-                        MaximumCompletionValues)], Truncated: true)
+                        MaximumCompletionValues)], HasMore: true)
                     : raw;
             }, cancellationToken);
         }

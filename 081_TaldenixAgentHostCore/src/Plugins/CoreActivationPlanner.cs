@@ -78,7 +78,7 @@ public sealed class CoreActivationPlanner : IAsyncDisposable
         if (selected.IsDefaultOrEmpty
             || selected.Any(candidate => candidate is null
                 || !candidate.Problems.IsEmpty
-                || candidate.Manifest.Kind != PluginKind.Core)
+                || candidate.Manifest.Kind != FeatureKind.Plugin)
             || !selected.Select(candidate => candidate.Key).OrderBy(key => key.PluginId, StringComparer.Ordinal)
                 .SequenceEqual(effective.Select(binding => binding.Candidate)
                     .Distinct().OrderBy(key => key.PluginId, StringComparer.Ordinal)))
@@ -387,12 +387,19 @@ internal sealed class CorePreparedPackage
         // Core packages are prepared without a host, so createHost is always false here.
         return new PluginPreparedCandidate(
             Candidate, inspection, [], [],
-            createHost: false);
+            runtimeBound: false);
     }
 }
 
 internal sealed class CorePreparationException : InvalidOperationException
 {
+    internal CorePreparationException(CandidateKey candidate, string message, ImmutableArray<PluginDiscoveryProblem> problems)
+        : base(message)
+    {
+        Candidate = candidate;
+        Problems = problems;
+    }
+
     internal CandidateKey Candidate { get; }
     internal ImmutableArray<PluginDiscoveryProblem> Problems { get; }
 }

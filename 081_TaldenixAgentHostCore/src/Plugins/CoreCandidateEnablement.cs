@@ -255,7 +255,7 @@ public sealed class CoreCandidateEnablement
 
     private async Task<PluginDiscoveredCandidate[]> InstalledAsync(CancellationToken cancellationToken)
     {
-        PluginDiscoveryResult discovered = await discovery.ScanAsync(cancellationToken).ConfigureAwait(false);
+        PluginDiscoverySnapshot discovered = await discovery.ScanAsync(cancellationToken).ConfigureAwait(false);
         // Candidates with any discovery problem are treated as not installed. They neither cover a
         // required role nor serve as a replacement.
         return discovered.Families

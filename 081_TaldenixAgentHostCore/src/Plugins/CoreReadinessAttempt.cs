@@ -79,16 +79,16 @@ internal sealed class CoreReadinessAttempt
                 Complete(this.budget.HasExpired ? CoreReadinessOutcome.TimedOut
                     : linked.IsCancellationRequested || cancellationToken.IsCancellationRequested
                     || lease.Lifetime.IsCancellationRequested
-                        ? CoreReadinessOutcome.Canceled
+                        ? CoreReadinessOutcome.Cancelled
                         : lease.Generation.IsFenced || lease.Generation.SelfDisableReason is not null
                             ? CoreReadinessOutcome.Unavailable
-                            : CoreReadinessOutcome.Completed);
+                            : CoreReadinessOutcome.Ready);
             }
             catch (OperationCanceledException)
                 when (linked.IsCancellationRequested || cancellationToken.IsCancellationRequested
                     || lease.Lifetime.IsCancellationRequested)
             {
-                Complete(this.budget.HasExpired ? CoreReadinessOutcome.TimedOut : CoreReadinessOutcome.Canceled);
+                Complete(this.budget.HasExpired ? CoreReadinessOutcome.TimedOut : CoreReadinessOutcome.Cancelled);
             }
             catch (Exception exception)
             {
@@ -114,7 +114,7 @@ internal sealed class CoreReadinessAttempt
                 if (finished.Task.IsCompleted) return;
                 // The outcome is published before cancelling, so a provider that ignores its token
                 // cannot delay Result.
-                Complete(this.budget.HasExpired ? CoreReadinessOutcome.TimedOut : CoreReadinessOutcome.Canceled);
+                Complete(this.budget.HasExpired ? CoreReadinessOutcome.TimedOut : CoreReadinessOutcome.Cancelled);
                 try { await linked.CancelAsync().ConfigureAwait(false); }
                 catch (Exception exception)
                 {

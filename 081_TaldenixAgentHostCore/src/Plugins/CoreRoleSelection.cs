@@ -502,7 +502,7 @@ public sealed class CoreRoleSelection
                     var user = paths.IsUserInstalled(item.Key);
                     // Anything not user-installed is always marked as a fallback; user installs
                     // are marked only when the fallback predicate says so.
-                    return new CoreRoleCandidateSnapshot(item.Key, item.Manifest.Name, item.Key == policy.BundledDefault, user, failed(item.Key), provider is null ? [] : ImmutableCollectionsMarshal.AsImmutableArray(Moving(policy.RoleId, provider, item.Manifest, running).ToArray()), Fallback: !user || fallback(item.Key), Description: item.Manifest.Description, ToolDeclarations: PluginToolDeclarations.From(item.Manifest), LastLoad: lastLoad(item.Key));
+                    return new CoreRoleCandidateSnapshot(item.Key, item.Manifest.Name, item.Key == policy.BundledDefault, user, failed(item.Key), provider is null ? [] : ImmutableCollectionsMarshal.AsImmutableArray(Moving(policy.RoleId, provider, item.Manifest, running).ToArray())) { Fallback = !user || fallback(item.Key), Description = item.Manifest.Description, ToolDeclarations = PluginToolDeclarations.From(item.Manifest), LastLoad = lastLoad(item.Key) };
                 }).ToImmutableArray();
             // The selection kind is Bundled unless a saved Explicit preference exists, which
             // includes roles with no saved preference at all.

@@ -25,8 +25,8 @@ internal sealed class CoreServiceCalls(Action<FrozenSet<string>> reopened)
             // While lifecycle or scheduled-through-coordinator invocations run, calls are admitted
             // even past a fence, so replay can finish.
             bool replaying = PluginGenerationLifetime.ActiveInvocations()
-                .Any(invocation => invocation.Kind is PluginInvocationKind.Lifecycle
-                    or (>= PluginInvocationKind.Scheduled and <= PluginInvocationKind.Coordinator));
+                .Any(invocation => invocation.Kind is PluginInvocationKind.Startup or PluginInvocationKind.Cleanup
+                    or PluginInvocationKind.Readiness or PluginInvocationKind.Handoff);
             // A fenced role refuses new calls unless replaying, retained, or nested inside a call
             // already on one of the fenced roles; refusal is reported as null.
             if (this.fences.TryGetValue(roleId, out var fence)

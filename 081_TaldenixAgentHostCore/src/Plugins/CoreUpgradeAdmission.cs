@@ -93,7 +93,7 @@ public sealed class CoreUpgradeAdmission : IDisposable
       PluginDiscoveredCandidate FindInstalled(CandidateKey candidate)
       {
         PluginDiscoveredCandidate? found = installed.SingleOrDefault(item => item.Key == candidate);
-        if (found is null || found.Manifest.Kind != PluginKind.Host || !found.Problems.IsEmpty)
+        if (found is null || found.Manifest.Kind != FeatureKind.Plugin || !found.Problems.IsEmpty)
         {
           throw new InvalidOperationException(
             "A requested or retained core provider is not a valid installed plugin package.");

@@ -149,7 +149,7 @@ internal sealed class CoreUpgradeHandoff(PreparedCoreUpgrade prepared, PluginPub
 }
 
 internal sealed class CoreHandoffCaptureException(CandidateKey candidate, string reason)
-    : InvalidOperationException($"{candidate.PluginId}:{candidate.Version}+{candidate.Marker} cannot prepare handoff state: {reason}")
+    : InvalidOperationException($"{candidate.PluginId}:{candidate.Version}+{candidate.SourceLocation} cannot prepare handoff state: {reason}")
 {
     internal CandidateKey Candidate { get; } = candidate;
 }

@@ -329,15 +329,3 @@ public sealed class CoreUpgradeSupervisor
         }
     }
 }
-
-public sealed record ExportedServiceIdentity(
-    string PluginId,
-    string Version,
-    Guid GenerationId,
-    string ExportId);
-
-public sealed class ExportedServiceUnavailableException : InvalidOperationException
-{
-    public string ParentPluginId { get; }
-    public string ExportId { get; }
-}

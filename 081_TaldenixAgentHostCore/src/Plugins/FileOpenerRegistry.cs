@@ -124,10 +124,10 @@ public sealed class FileOpenerRegistry
             }
             // A fenced or stopped generation yields Unhandled instead of throwing, so routing can
             // fall through to other openers.
-            if (invocation is null) return new FileOpenOutcome(FileOpenStatus.Unhandled, Description.DisplayName + " is not running.");
+            if (invocation is null) return new FileOpenOutcome(FileOpenStatus.Failed, Description.DisplayName + " is not running.");
             using (invocation)
             {
-                if (current is null) return new FileOpenOutcome(FileOpenStatus.Unhandled, Description.DisplayName + " no longer opens file links.");
+                if (current is null) return new FileOpenOutcome(FileOpenStatus.Failed, Description.DisplayName + " no longer opens file links.");
                 using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, generation.Lifetime);
                 long started = Stopwatch.GetTimestamp();
                 generation.Record(Serilog.Events.LogEventLevel.Verbose, "FileOpener",
@@ -137,7 +137,7 @@ public sealed class FileOpenerRegistry
                     // Task.Run keeps a handler that blocks synchronously off the caller's thread;
                     // a null outcome from the plugin becomes Unhandled.
                     FileOpenOutcome outcome = await Task.Run(() => current.OpenAsync(target, linked.Token).AsTask(), linked.Token).ConfigureAwait(false)
-                        ?? new FileOpenOutcome(FileOpenStatus.Unhandled, Description.DisplayName + " returned no outcome.");
+                        ?? new FileOpenOutcome(FileOpenStatus.Failed, Description.DisplayName + " returned no outcome.");
                     generation.Record(Serilog.Events.LogEventLevel.Verbose, "FileOpener",
                         nameof(FileOpenerRegistry), "Exit", outcome.Status.ToString(), invocation.Id, Stopwatch.GetElapsedTime(started).TotalMilliseconds);
                     // A fresh outcome is built so the caller never holds the plugin's own object.
@@ -148,7 +148,7 @@ public sealed class FileOpenerRegistry
                 {
                     generation.Record(Serilog.Events.LogEventLevel.Error, "FileOpener",
                         nameof(FileOpenerRegistry), "Exit", "Failed", invocation.Id, Stopwatch.GetElapsedTime(started).TotalMilliseconds, exception);
-                    return new FileOpenOutcome(FileOpenStatus.Unhandled, exception.Message);
+                    return new FileOpenOutcome(FileOpenStatus.Failed, exception.Message);
                 }
             }
         }

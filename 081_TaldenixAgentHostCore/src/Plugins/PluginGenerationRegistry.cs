@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Plugin;
 
 namespace Taldenix.Agent.Host.Core.Plugins;
@@ -56,6 +57,18 @@ public sealed class PluginGenerationRegistry
     internal bool Reloads(PluginGenerationLifetime? caller, string pluginId)
         => caller is not null && string.Equals(caller.PluginId, pluginId, StringComparison.Ordinal)
             && Capture().Any(owner => ReferenceEquals(owner.Lifetime, caller));
+
+    /// <summary>
+    /// The package folder of the owned, unretired generation that is the given inference owner and
+    /// fills the role; null when no such generation is live.
+    /// </summary>
+    internal string? EngineOwnerDirectory(InferenceGenerationIdentity owner, string roleId)
+    {
+        ArgumentNullException.ThrowIfNull(owner);
+        return Capture().FirstOrDefault(item => !item.RetirementRequested && !item.Lifetime.IsFenced
+            && item.Candidate.PluginId == owner.PluginId && item.Candidate.Version == owner.Version
+            && item.Lifetime.GenerationId == owner.GenerationId && item.Lifetime.CoreRoleIds.Contains(roleId))?.PackageDirectory;
+    }
 
     internal CoreInitializationGroup BeginCoreInitialization(CoreUpgradeLedger ledger, PluginPublicationState publication,
         Guid operationId, ImmutableArray<CoreRoleCandidate> effective)

@@ -59,7 +59,7 @@ public sealed class PluginProcessAccessFactory
             return scope with
             {
                 Mode = PermissionMode.Full,
-                SandboxLevel = CommandSandboxLevel.Full,
+                SandboxLevel = CommandSandboxLevel.DangerFullAccess,
                 WritableRoots = [],
                 ReadableRoots = null,
             };
@@ -68,7 +68,7 @@ public sealed class PluginProcessAccessFactory
         // What is added back is the drivers root and nothing else: it joins the writable roots, and the
         // readable roots when those are restricted.
         if (hostInstallDrivers is null || string.IsNullOrWhiteSpace(hostInstallDrivers) ||
-            scope.SandboxLevel == CommandSandboxLevel.Full)
+            scope.SandboxLevel == CommandSandboxLevel.DangerFullAccess)
         {
             return scope;
         }
@@ -76,16 +76,15 @@ public sealed class PluginProcessAccessFactory
         // Trimmed and resolved so the same root compares equal in HasHostInstallDrivers and in
         // Roots.
         var driversRoot = ToolPaths.Real(hostInstallDrivers.Trim());
-        ExecutionPolicy policy = scope with
-        {
-            Mode = PermissionMode.WorkspaceWrite,
-            SandboxLevel = CommandSandboxLevel.Workspace,
-            WritableRoots = Roots(scope.WritableRoots, driversRoot),
-        };
         // Null readable roots mean reads are not restricted, so null stays null rather than
         // becoming a list holding only the drivers root.
-        policy.ReadableRoots = scope.ReadableRoots is { } readable ? Roots(readable, driversRoot) : null;
-        return policy;
+        return scope with
+        {
+            Mode = PermissionMode.WorkspaceWrite,
+            SandboxLevel = CommandSandboxLevel.WorkspaceWrite,
+            WritableRoots = Roots(scope.WritableRoots, driversRoot),
+            ReadableRoots = scope.ReadableRoots is { } readable ? Roots(readable, driversRoot) : null,
+        };
     }
 
     /// <summary>
@@ -157,7 +156,7 @@ public sealed class PluginProcessAccessFactory
             // A shared store name with no scope, or with any scope kind other than Conversation or
             // Task, is rejected before any storage is created or admission taken.
             if (snapshot.SharedTemporaryStoreName is not null &&
-                snapshot.Scope?.Kind is not (HostScopeKind.Conversation or HostScopeKind.Task))
+                snapshot.Scope?.Kind is not (HostScopeKind.Session or HostScopeKind.Worker))
             {
                 throw new ArgumentException(
                     "A shared temporary store requires a session or worker scope.", nameof(request));
@@ -212,11 +211,11 @@ public sealed class PluginProcessAccessFactory
 
                 var launchOwner = snapshot.Scope?.Kind switch
                 {
-                    HostScopeKind.Conversation => new ConversationOwner(snapshot.Scope.Id),
-                    HostScopeKind.Task => new ConversationOwner(snapshot.Scope.Id),
+                    HostScopeKind.Session => new ConversationOwner(snapshot.Scope.Id),
+                    HostScopeKind.Worker => new ConversationOwner(snapshot.Scope.Id),
                     _ => null,
                 };
-                var owner = new ResourceOwner(generation.PluginId, generation.GenerationId, launchOwner);
+                var owner = new ResourceOwner(generation.PluginId, generation.GenerationId, launchOwner, null);
                 var timeout = await settings.ReadPluginRetirementTimeoutAsync(operation.Token).ConfigureAwait(false);
                 var managed = await provider.StartAsync(
                     new SandboxProcessRequest(
@@ -245,7 +244,7 @@ public sealed class PluginProcessAccessFactory
                         // Task scopes skip the coverage check, so only conversation scopes refuse
                         // a helper whose start-time policy is no longer covered by the scope's
                         // current policy.
-                        if (scope.Kind != HostScopeKind.Task &&
+                        if (scope.Kind != HostScopeKind.Worker &&
                             !ExecutionPolicyResolver.Covers(currentPolicy, managed.Policy))
                         {
                             throw new InvalidOperationException(

@@ -143,7 +143,7 @@ public sealed class PluginServiceBindingsFactory
         // Only Core plugins get a core service registration; every other kind gets null here and
         // in CoreServices. GetRequiredService throws when either contract is not registered, so a
         // Core manifest fails to prepare without them.
-        var coreServices = manifest.Kind == PluginKind.Core
+        var coreServices = manifest.Kind == FeatureKind.Plugin
             ? new CoreServiceRegistration(manifest, generation, publication,
                 hostServices.GetRequiredService<CoreServiceContracts>(),
                 hostServices.GetRequiredService<PluginPrivateServices>())

@@ -74,7 +74,7 @@ public sealed class PluginToolRunFactory
             facts.SnapshotSessionId,
             facts.WorkerId,
             facts.Policy.Mode,
-            processes.ProcessCapabilities,
+            this.processes.ProcessCapabilities,
             await this.switches.GetDisabledAsync(cancellationToken).ConfigureAwait(false));
         // The grace is read once per Run, so a settings change applies only to Runs prepared
         // afterwards.

@@ -122,7 +122,7 @@ internal sealed class PublishedCoreReadiness(
             // Reading Result.Result is non-blocking here because Completion finishing successfully
             // means Complete was already called.
             if (!generation.CanReceiveCallbacks || attempt?.Completion.IsCompletedSuccessfully != true
-                || attempt.Result.Result.Outcome != CoreReadinessOutcome.Completed)
+                || attempt.Result.Result.Outcome != CoreReadinessOutcome.Ready)
             {
                 throw new InvalidOperationException("Core admission requires completed readiness and active generation ownership.");
             }

@@ -70,7 +70,7 @@ public static partial class ExecutionPolicyDerivation
 
     // Each test stands alone: a core-mode scope, a blank plugin id, a store folder whose own name
     // breaks the data-store syntax, or a path outside that plugin's stores all refuse the grant.
-    if (kind == HostScopeKind.CoreMode || string.IsNullOrWhiteSpace(pluginId)
+    if (kind == HostScopeKind.Project || string.IsNullOrWhiteSpace(pluginId)
       || !DataStoreNameSyntax.IsValid(Path.GetFileName(sharedTemporaryStorePath))
       || !PluginTemporaryStore.IsPluginPath(sharedTemporaryStorePath, pluginId))
     {
@@ -152,4 +152,13 @@ public static partial class ExecutionPolicyDerivation
     // granted.
     return granted is not null && ExecutionPolicyResolver.Covers(granted, executing);
   }
+
+  /// <summary>
+  /// Attached files become readable where reads are restricted; a policy without readable roots
+  /// already reads everywhere and stays as it is.
+  /// </summary>
+  internal static ExecutionPolicy WithAttachedReads(ExecutionPolicy policy, IReadOnlyList<string>? attachedReads)
+    => attachedReads is not { Count: > 0 } || policy.ReadableRoots is null
+      ? policy
+      : policy with { ReadableRoots = [.. policy.ReadableRoots.Concat(attachedReads).Distinct(StringComparer.Ordinal)] };
 }
