@@ -9,6 +9,7 @@ public enum StoreKind
     Database,
     Asset,
     Plugin,
+    Settings,
 }
 
 /// <summary>Why a seal or an open could not be done.</summary>

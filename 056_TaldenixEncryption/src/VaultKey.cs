@@ -89,6 +89,7 @@ public sealed class VaultKey : IDisposable
         StoreKind.Database => "database",
         StoreKind.Asset => "asset",
         StoreKind.Plugin => "plugin",
+        StoreKind.Settings => "settings",
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "Unknown store kind."),
     };
 

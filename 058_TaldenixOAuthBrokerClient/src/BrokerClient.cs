@@ -137,10 +137,12 @@ public sealed class BrokerClient
         return SendAsync<AccountPage>(HttpMethod.Get, path, null, brokerSession, cancellationToken);
     }
 
+    /// <summary>Rows changed after <paramref name="cursor"/>; an idle broker holds the request up to <paramref name="wait"/>.</summary>
     public Task<AccountChanges> GetAccountChangesAsync(
-        string brokerSession, string cursor, CancellationToken cancellationToken = default) =>
+        string brokerSession, string cursor, TimeSpan? wait = null, CancellationToken cancellationToken = default) =>
         SendAsync<AccountChanges>(
-            HttpMethod.Get, "admin/accounts/changes?after=" + Uri.EscapeDataString(cursor),
+            HttpMethod.Get, "admin/accounts/changes?after=" + Uri.EscapeDataString(cursor)
+                + (wait is { } held ? "&wait=" + (int)held.TotalSeconds : ""),
             null, brokerSession, cancellationToken);
 
     public Task<AccountRow> ApproveAsync(

@@ -127,12 +127,12 @@ public sealed class AuthServerAccountManager : IChangeNotifier, IAsyncDisposable
             (BrokerClient client, string session) = await this.broker.GetSessionAsync(cancellationToken).ConfigureAwait(false);
             AccountRow row = action switch
             {
-                AuthServerAction.Approve => await client.ApproveAccountAsync(session, accountId, expectedRevision, cancellationToken).ConfigureAwait(false),
-                AuthServerAction.Deny => await client.DenyAccountAsync(session, accountId, expectedRevision, cancellationToken).ConfigureAwait(false),
-                _ => await client.LockAccountAsync(session, accountId, expectedRevision, cancellationToken).ConfigureAwait(false),
+                AuthServerAction.Approve => await client.ApproveAsync(session, accountId, expectedRevision, cancellationToken).ConfigureAwait(false),
+                AuthServerAction.Deny => await client.DenyAsync(session, accountId, expectedRevision, cancellationToken).ConfigureAwait(false),
+                _ => await client.DisableAsync(session, accountId, expectedRevision, cancellationToken).ConfigureAwait(false),
             };
             this.Merge([row], null);
-            return row.UserId;
+            return row.AccountId;
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
@@ -188,9 +188,10 @@ public sealed class AuthServerAccountManager : IChangeNotifier, IAsyncDisposable
                 cursor ??= await this.LoadSnapshotAsync(url, cancellationToken).ConfigureAwait(false);
                 // RetryDelay doubles as the long-poll wait, so an idle broker answers with no rows
                 // and a new cursor about every five seconds.
-                AccountChanges changes = await this.broker.WatchAccountsAsync(cursor, RetryDelay, cancellationToken).ConfigureAwait(false);
-                this.Merge(changes.Rows, changes.Broker);
-                cursor = changes.Cursor;
+                (BrokerClient client, string session) = await this.broker.GetSessionAsync(cancellationToken).ConfigureAwait(false);
+                AccountChanges changes = await client.GetAccountChangesAsync(session, cursor, RetryDelay, cancellationToken).ConfigureAwait(false);
+                this.Merge(changes.Accounts, url);
+                cursor = changes.NextCursor;
             }
             catch (OperationCanceledException)
             {
@@ -238,7 +239,7 @@ public sealed class AuthServerAccountManager : IChangeNotifier, IAsyncDisposable
         {
             // Later pages name the first page's snapshot id, so every page comes from the same
             // listing.
-            page = await client.GetAccountsAsync(session, snapshot: page.SnapshotId, pageToken: next, cancellationToken: cancellationToken).ConfigureAwait(false);
+            page = await client.GetAccountsAsync(session, snapshotId: page.SnapshotId, page: next, cancellationToken: cancellationToken).ConfigureAwait(false);
             loaded.AddRange(page.Accounts);
         }
 

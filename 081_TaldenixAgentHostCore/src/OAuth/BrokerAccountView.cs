@@ -6,7 +6,7 @@ namespace Taldenix.Agent.Host.Core.OAuth;
 public sealed record BrokerAccountView(
     Uri? Broker,
     BrokerAccountStatus Status,
-    string? AccountId,
-    bool Administrator,
-    string? Operation,
-    string? Label);
+    string? AccountId = null,
+    bool Administrator = false,
+    string? Operation = null,
+    string? Label = null);

@@ -462,7 +462,7 @@ public sealed class VaultSecurityManager : IChangeNotifier, IAsyncDisposable
 
     private static VaultKey Copy(VaultKey key)
     {
-        var bytes = new byte[VaultKey.SizeInBytes];
+        var bytes = new byte[VaultKey.Length];
         try
         {
             key.CopyTo(bytes);

@@ -29,4 +29,7 @@ public enum VaultSecurityState
 
     /// <summary>No replacement page may start while deterministic closure completes.</summary>
     Closing,
+
+    /// <summary>Storage is not encrypted; nothing has to be unlocked before it opens.</summary>
+    Off,
 }
