@@ -40,7 +40,7 @@ internal static class HostScopeProcessEnforcement {
                     .ConfigureAwait(false);
                 // An unconfirmed stop is only logged; the process stays in the catalog and a later
                 // pass sees it again.
-                if (result.Status == BackgroundStopStatus.Unconfirmed)
+                if (result.Status == BackgroundStopStatus.Unknown)
                     Log.Warning(
                         "Process {ProcessId} policy stop was not confirmed; the provider retains ownership",
                         item.Process.Id);
