@@ -130,7 +130,7 @@ public sealed class LlmAccountUsageObservations : IDisposable
         }
     }
 
-    internal sealed class Reservation
+    internal sealed class Reservation : IDisposable, IAsyncDisposable
     {
         private readonly LlmAccountUsageObservations _owner;
         public Reservation(
@@ -151,6 +151,11 @@ public sealed class LlmAccountUsageObservations : IDisposable
 
         internal LlmAccountUsageSnapshot? Get(LlmConnection connection) =>
             _owner.Get(this, connection);
+
+        /// <summary>A reservation holds only its order: ending it releases nothing.</summary>
+        public void Dispose() { }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     internal sealed class Binding

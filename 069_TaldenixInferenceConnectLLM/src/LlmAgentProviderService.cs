@@ -52,7 +52,7 @@ public sealed class LlmAgentProviderService : IDisposable, IAsyncDisposable
         List<LlmTransport> supported = [];
         // Sorted by enum value so the list order does not depend on registration order.
         supported.AddRange(_clients.Keys.OrderBy(transport => transport));
-        SupportedTransports = new EnumerableBox<LlmTransport>(supported);
+        SupportedTransports = supported.AsReadOnly();
     }
 
     public IReadOnlyList<LlmTransport> SupportedTransports { get; }

@@ -80,6 +80,12 @@ internal sealed record LlmChatRequest
 
 	public string? ConversationKey { get; init; }
 
+	/// <summary>
+	/// The continuation scope of the agent session that sent the request; null for plain streaming.
+	/// The provider service refuses a request whose scope is not the one its route expects.
+	/// </summary>
+	public string? AgentToolScope { get; init; }
+
 	public LlmPromptCacheHint? PromptCache { get; init; }
 
 	public LlmExplicitCacheReference? ExplicitCache { get; init; }

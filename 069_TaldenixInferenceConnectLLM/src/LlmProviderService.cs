@@ -259,10 +259,10 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
                 // mutation carrying the observed result, so the caller knows the change landed.
                 throw new LlmContextCacheMutationCancelledException(
                     LlmContextCacheMutation.UpdateExpiry, admission.Reference, token, ex,
-                    observed: observed);
+                    observedUpdate: observed);
             }
             throw new LlmContextCacheMutationUncertainException(
-                LlmContextCacheMutation.UpdateExpiry, admission.Reference, ex, observed: observed);
+                LlmContextCacheMutation.UpdateExpiry, admission.Reference, ex, observedUpdate: observed);
         }
         }).ConfigureAwait(false);
     }
@@ -503,15 +503,6 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
             _clients, _authenticators.Values, _setupEnvironments, target, agents);
     }
 
-    internal ILlmInference Bind(string connectionId)
-    {
-        // Binding does no lookup. An unknown connection ID is only detected when the returned
-        // inference object is first used.
-        _lifetime.ThrowIfStopping();
-        ArgumentException.ThrowIfNullOrWhiteSpace(connectionId);
-        return new ConnectLlmInference(this, connectionId);
-    }
-
     public async Task<ILlmContextCacheClient> BindContextCacheAsync(
         string connectionId,
         CancellationToken cancellationToken = default)
@@ -602,7 +593,7 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
             connection.Transport == LlmTransport.AzureOpenAiChat)
         {
             LlmAzureConfiguration? azure = connection.Azure;
-            if (azure is not null && azure.AuthenticationMode is not AzureLlmAuthenticationMode.ApiKey)
+            if (azure is not null && azure.AuthenticationMode is not LlmAzureAuthenticationMode.ApiKey)
             {
                 throw new NotSupportedException(
                     "The selected Azure authentication mode does not accept an API key.");
@@ -781,26 +772,14 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
                 "The agent workflow scope does not match the request execution policy.",
                 resolved.Transport);
         }
-        LlmChatRequest operationalRequest = request with
-        {
-            Options = SamplingOptions.Normalize(request.Options)
-        };
-        // Normalization changed the options, meaning public sampling values were set. Combined
-        // with raw Extra values that is ambiguous, so it is refused.
-        if (operationalRequest.Options != request.Options && request.Options.Extra is not null)
-        {
-            throw new ArgumentException(
-                "The public sampling values and raw provider values conflict.", nameof(request));
-        }
+        LlmChatRequest operationalRequest = request;
         ThrowIfOperationCanceled(cancellationToken);
         var client = ClientFor(resolved.Transport);
         LlmConnection connection = await RefreshConnectionAsync(
             connectionId, resolved, client, cancellationToken).ConfigureAwait(false);
 
-        // Scope changes are blocked before the cache sequence is taken, so an admission is never
-        // ordered ahead of a pending scope switch.
-        await LlmScopeCredentialBridge.BlockScopeChangeAsync(
-                connection.ResolvedContinuationScope, cancellationToken).ConfigureAwait(false);
+        // Rate limits the stream reports are credited to the observation bound to this connection.
+        connection = connection with { AccountUsageObservationBinding = observation.Bind(connection) };
         long admissionSequence = _cacheBindings.BeginOperation();
         try
         {
@@ -808,16 +787,6 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
                 await AdmitContextCacheAsync(connectionId, connection, client,
                     operationalRequest, admissionSequence, cancellationToken)
                     .ConfigureAwait(false);
-            // The request is held until the scope confirms this exact connection version and
-            // credential. Its abort handle is registered with the lifetime, so retirement can cut
-            // it off.
-            await LlmScopeCredentialBridge
-                .BlockRequestUntilScopeConfirmsAsync(
-                    new LlmScopeCredentialBridge.Credential(
-                        connectionId, connection.Version, connection.Credential),
-                    request => _lifetime.RegisterOperationCancellation(request.RequestAbort),
-                    cancellationToken)
-                .ConfigureAwait(false);
             ThrowIfOperationCanceled(cancellationToken);
         }
         catch (Exception admissionException)
@@ -844,11 +813,9 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
                            .StreamAsync(connection, operationalRequest, cancellationToken)
                            .WithCancellation(cancellationToken).ConfigureAwait(false))
         {
-            // A completion is rewritten with redacted diagnostics before it is yielded. Its rate
-            // limits are recorded first, from the unredacted result.
+            // A completion is rewritten with redacted diagnostics before it is yielded.
             if (item is LlmChatCompletionEvent completion)
             {
-                observation.Record(completion.Result.AccountRateLimits);
                 yield return completion with
                 {
                     Result = SanitizeDiagnostics(completion.Result, connection)
@@ -857,9 +824,9 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
             }
             // Diagnostics events feed the usage observation only and are never forwarded to the
             // caller.
-            if (item is LlmProviderRequestDiagnosticsEvent diagnostics)
+            if (item is AccountUsageObservedEvent usage)
             {
-                observation.Record(diagnostics.Diagnostics.AccountRateLimits);
+                connection.AccountUsageObservationBinding.Record(usage.Snapshot);
                 continue;
             }
             yield return item;

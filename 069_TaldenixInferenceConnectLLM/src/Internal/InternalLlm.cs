@@ -34,6 +34,12 @@ internal interface ILlmStepRetryPolicy
     LlmStepRetry Decide(Exception error, LlmStepRetryContext context);
 }
 
+/// <summary>
+/// Marks a client whose credential may be renewed after the endpoint answers 401: its retry policy
+/// retries an unauthorized step, and each retried step resolves the connection (and its credential) again.
+/// </summary>
+internal interface ILlmUnauthorizedRenewal;
+
 internal interface ILlmCredentialAdmissionPolicy
 {
     void ValidateCredential(LlmConnection connection);

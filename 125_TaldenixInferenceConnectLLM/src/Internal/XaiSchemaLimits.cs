@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Taldenix.Inference.Common;
-using Taldenix.Inference.Common.Discussion;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Json.Pointer;

@@ -328,6 +328,10 @@ internal sealed class GrokResponsesLlmClient
         }
     }
 
+    /// <summary>A model whose catalog entry names a default reasoning effort reasons unasked.</summary>
+    protected override bool ReasonsByDefault(LlmConnection connection, string modelId) =>
+        XaiModelProfiles.Get(connection, modelId).DefaultReasoningLevel is { } level && level != LlmReasoningLevel.None;
+
     /// <summary>Grok's responses carry no account usage.</summary>
     protected override LlmAccountUsageSnapshot? ObserveAccountUsage(HttpResponseMessage response) => null;
 

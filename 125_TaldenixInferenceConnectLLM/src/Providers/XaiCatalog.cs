@@ -83,7 +83,7 @@ internal static class XaiCatalog
             await XaiErrorClassifier.ThrowIfUnsuccessfulAsync(response,
                 LlmCredential.Parse(connection.Credential),
                 appliedHeaderValues,
-                consumption.Token, preservePolicyHttpFailure: true)
+                consumption.Token)
                 .ConfigureAwait(false);
             AbortIfCancelled();
             var text = await SdkHttpConsumption.ReadAsStringAsync(response.Content, consumption.Token)
