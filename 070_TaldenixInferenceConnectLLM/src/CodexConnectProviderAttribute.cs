@@ -13,7 +13,7 @@ internal sealed class CodexConnectProviderAttribute : LlmConnectProviderAttribut
         // its own typed client the same way.
         _ = services.AddSingleton<LlmProviderDefinition>(Taldenix.Inference.Connect.LLM.Providers.CodexDefinition.Value).AddInferenceHttpClient<Taldenix.Inference.Connect.LLM.Providers.OpenAiCodexLlmClient>().Services
         .AddTransient<ILlmClient>(static provider => provider.GetRequiredService<Taldenix.Inference.Connect.LLM.Providers.OpenAiCodexLlmClient>())
-        .AddTransient<ILlmAgentClient>(static provider => new Taldenix.Inference.Connect.LLM.Providers.ManagedLlmAgentClient<Taldenix.Inference.Connect.LLM.Providers.OpenAiCodexLlmClient>(provider.GetRequiredService<Taldenix.Inference.Connect.LLM.Providers.OpenAiCodexLlmClient>(), provider.GetRequiredService<LlmProviderService>(), provider.GetRequiredService<Taldenix.Inference.Connect.LLM.Internal.LearnedModelContext>()))
+        .AddTransient<ILlmAgentClient>(static provider => new ManagedLlmAgentClient<Taldenix.Inference.Connect.LLM.Providers.OpenAiCodexLlmClient>(provider.GetRequiredService<Taldenix.Inference.Connect.LLM.Providers.OpenAiCodexLlmClient>(), provider.GetRequiredService<LlmProviderService>(), provider.GetRequiredService<Taldenix.Inference.Connect.LLM.Internal.LearnedModelContext>()))
         .AddInferenceHttpClient<Taldenix.Inference.Connect.LLM.Providers.CodexAuthenticator>().Services
             .AddTransient<ILlmAuthenticator>(static provider => provider.GetRequiredService<Taldenix.Inference.Connect.LLM.Providers.CodexAuthenticator>());
     }
