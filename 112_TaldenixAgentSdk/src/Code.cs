@@ -72,7 +72,8 @@ public enum BackgroundResourceChange
     Updated,
     Ended,
     Removed,
-    CoverageChanged
+    CoverageChanged,
+    Snapshot
 }
 
 /// <summary>

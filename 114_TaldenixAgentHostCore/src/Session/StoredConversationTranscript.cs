@@ -35,7 +35,7 @@ internal sealed class StoredConversationTranscript : ILlmConversationTranscript
         int closed = 0;
         while (true)
         {
-            StoredTranscript page = await store.ReadTranscriptAsync(owner, new TranscriptPage(next, limit), cancellationToken: cancellationToken).ConfigureAwait(false);
+            StoredTranscript page = await store.ReadTranscriptAsync(owner, new TranscriptPage(next, limit), toolFeature: null, cancellationToken: cancellationToken).ConfigureAwait(false);
             foreach (StoredTranscriptEntry entry in page.Entries)
             {
                 // The size check runs only when a new user turn starts, so a single turn longer

@@ -5,6 +5,7 @@ public enum LlmBinaryKind
     Image,
     Document,
     Audio,
+    Video,
     Other,
 }
 
