@@ -203,8 +203,8 @@ internal static class SearchBackend
 					transcripts,
 					search,
 					content,
-					records: new MemoryRecords(store),
-					transcriptRecords: new FileTranscripts(store),
+					memories: new MemoryRecords(store),
+					fileTranscripts: new FileTranscripts(store),
 					log: log);
 				openingControl.Prepared(dispatcher);
 				storeOpening.RecordTiming("backend", Stopwatch.GetElapsedTime(backendStarted.Value), "succeeded", "nested", true);

@@ -196,7 +196,7 @@ internal sealed class SearchOpeningControl(SearchStoreOpening opening,
 	}
 	private static ServiceOperationResult Refused(ServiceErrorCode code, string? message = null) => new(
 		ServiceResultStatus.Refused,
-		error: new(code, Guid.NewGuid(), message));
+		Error: new(code, Guid.NewGuid(), message));
 	private static ServiceOperationResult Result<T>(T value) => new(
 		ServiceResultStatus.Succeeded,
 		new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(value, SearchJson.Options), false));

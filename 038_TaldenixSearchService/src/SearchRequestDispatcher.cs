@@ -148,7 +148,7 @@ internal sealed class SearchRequestDispatcher
                 "log.take" => Result(log.Take()),
                 _ => new ServiceOperationResult(
                     ServiceResultStatus.Rejected,
-                    error: new ServiceError(ServiceErrorCode.UnknownOperation, Guid.NewGuid(), null))
+                    Error: new ServiceError(ServiceErrorCode.UnknownOperation, Guid.NewGuid(), null))
             };
         }
         catch (JsonException)
@@ -158,7 +158,7 @@ internal sealed class SearchRequestDispatcher
             // operation receives a StorageReply carrying a Rejected storage error. Both errors
             // name "request" as the offending field.
             var error = new SearchError(
-                SearchErrorKind.Rejected,
+                SearchErrorKind.InvalidInput,
                 "The search or read request is invalid: request.",
                 "request");
             return context.Request.Operation switch
@@ -167,7 +167,7 @@ internal sealed class SearchRequestDispatcher
                 "content.read" => Result(new SearchReply<IndexedReadResult>(null, error)),
                 _ => Result(new StorageReply<object>(
                     null,
-                    Errors.Fail(StorageErrorKind.Rejected, "request").Error))
+                    Errors.Fail(StorageErrorKind.InvalidChange, "request").Error))
             };
         }
         catch (InvalidDataException error)
@@ -176,7 +176,7 @@ internal sealed class SearchRequestDispatcher
             // and message in the detail.
             return new ServiceOperationResult(
                 ServiceResultStatus.Rejected,
-                error: new ServiceError(
+                Error: new ServiceError(
                     ServiceErrorCode.UnknownOperation,
                     Guid.NewGuid(),
                     $"({error.GetType().FullName}): {error.Message}"));
@@ -193,7 +193,7 @@ internal sealed class SearchRequestDispatcher
             // result with DatagramUnavailable and the exception text.
             return new ServiceOperationResult(
                 ServiceResultStatus.PolicyRefused,
-                error: new ServiceError(
+                Error: new ServiceError(
                     ServiceErrorCode.DatagramUnavailable,
                     Guid.NewGuid(),
                     $"({error.GetType().FullName}): {error.Message}"));
