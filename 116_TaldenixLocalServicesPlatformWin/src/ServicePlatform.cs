@@ -407,7 +407,7 @@ internal static class WindowsDetachedLauncher
                     if (!WindowsSpawn.GetExitCodeProcess(process, out uint exitCode)) throw WindowsNative.Error("read service exit");
                     // Exit codes are unsigned, so large values map to negative ints here rather
                     // than overflowing.
-                    return new ServiceProcessExit(processId, unchecked((int)exitCode));
+                    return new ServiceProcessExit(processId, unchecked((int)exitCode), null);
                 }
                 if (wait != WindowsNative.WaitTimeout) throw WindowsNative.Error("observe service exit");
                 await Task.Delay(TimeSpan.FromMilliseconds(100)).ConfigureAwait(false);
