@@ -24,7 +24,7 @@ public sealed class LinuxSourceFileSystem : SourceFileSystem
                 PathProbeState.Supported,
                 new SourcePath(resolved, PathKey(resolved), null, kind,
                     kind == SourceEntryKind.File ? ((FileInfo)info).Length : null,
-                    info.LastWriteTimeUtc, null),
+                    info.LastWriteTimeUtc, MountPoint(resolved)),
                 null);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
@@ -34,6 +34,22 @@ public sealed class LinuxSourceFileSystem : SourceFileSystem
     }
 
     protected override string PathKey(string locator) => FullPath(locator);
+
+    /// <summary>The longest mount point in /proc/self/mounts that holds the path (spaces and tabs come octal-escaped).</summary>
+    private static string MountPoint(string path)
+    {
+        var best = "/";
+        foreach (var line in File.ReadLines("/proc/self/mounts"))
+        {
+            var fields = line.Split(' ');
+            if (fields.Length < 2) continue;
+            var mount = System.Text.RegularExpressions.Regex.Replace(fields[1], @"\\([0-7]{3})",
+                match => ((char)Convert.ToInt32(match.Groups[1].Value, 8)).ToString());
+            if (mount.Length > best.Length && (path == mount || path.StartsWith(mount.TrimEnd('/') + "/", StringComparison.Ordinal)))
+                best = mount;
+        }
+        return best;
+    }
 
     protected override Stream OpenRegular(string locator)
     {
