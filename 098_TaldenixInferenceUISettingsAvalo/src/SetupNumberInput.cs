@@ -80,6 +80,73 @@ public sealed partial class SetupNumberInput<T>
     /// <summary>Whether the field is showing an invalid number.</summary>
     private bool invalid;
 
+    /// <summary>A number field labelled <paramref name="label"/>, kept within the range where one is given.</summary>
+    public SetupNumberInput(string label, T? minimum, T? maximum, T step, bool required)
+    {
+        this.Minimum = minimum;
+        this.Maximum = maximum;
+        this.Step = step;
+        this.Required = required;
+        this.box = new TextBox { MinWidth = 80 };
+        AutomationProperties.SetName(this.box, label);
+        this.decrease = new Button { Content = "\u2212" };
+        this.increase = new Button { Content = "+" };
+        AutomationProperties.SetName(this.decrease, "Decrease " + label);
+        AutomationProperties.SetName(this.increase, "Increase " + label);
+        this.decrease.Click += this.OnDecreaseClick;
+        this.increase.Click += this.OnIncreaseClick;
+        this.box.TextChanged += this.OnTextChanged;
+        this.box.KeyDown += this.OnBoxKeyDown;
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        row.Children.Add(this.decrease);
+        row.Children.Add(this.box);
+        row.Children.Add(this.increase);
+        this.Classes.Add("inference-settings-number");
+        this.Content = row;
+    }
+
+    /// <summary>Reads typed text as a number: empty is no number (refused when one is required),
+    /// anything else must be a number within the range.</summary>
+    private SetupNumberEdit<T> Parse(string text)
+    {
+        string trimmed = text.Trim();
+        if (trimmed.Length == 0)
+        {
+            return new SetupNumberEdit<T>(text, null, this.Required ? "A number is required." : null);
+        }
+
+        if (!T.TryParse(trimmed, NumberStyles.Number, CultureInfo.InvariantCulture, out T value))
+        {
+            return new SetupNumberEdit<T>(text, null, "Enter a number.");
+        }
+
+        if (this.Minimum is { } low && value < low || this.Maximum is { } high && value > high)
+        {
+            return new SetupNumberEdit<T>(text, value, $"Enter a number from {Format(this.Minimum) ?? "any"} to {Format(this.Maximum) ?? "any"}.");
+        }
+
+        return new SetupNumberEdit<T>(text, value, null);
+    }
+
+    /// <summary>The number the field shows now, or none when its text is not one.</summary>
+    private T? Current() => this.Parse(this.Text) is { Value: { } value, Error: null } ? value : null;
+
+    /// <summary>Whether a step up (or down) stays within the range.</summary>
+    private bool CanStep(bool up) => this.Current() is not { } value
+        || (up ? this.Maximum is not { } high || value < high : this.Minimum is not { } low || value > low);
+
+    /// <summary>Raises or lowers the shown number by one step, held within the range; the new text is
+    /// reported as an edit like a typed one.</summary>
+    private void StepBy(bool up)
+    {
+        if (this.disabled || !this.CanStep(up)) return;
+        T value = this.Current() ?? this.Minimum ?? T.Zero;
+        value = up ? value + this.Step : value - this.Step;
+        if (this.Maximum is { } high && value > high) value = high;
+        if (this.Minimum is { } low && value < low) value = low;
+        this.box.Text = Format(value);
+    }
+
     /// <summary>Raised when an edit changes the number.</summary>
     public event EventHandler<SetupNumberEdit<T>>? Edited;
 

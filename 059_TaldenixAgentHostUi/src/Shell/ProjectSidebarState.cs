@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Projects;
@@ -6,7 +7,7 @@ using Taldenix.Agent.Host.Core.Settings;
 namespace Taldenix.Agent.Host.Ui.Shell;
 public sealed class ProjectSidebarState(
     CoreSettings settings, ILoggerFactory loggerFactory) :
-    ProviderViewState<NavigationViewState>(new(), loggerFactory), IDisposable
+    ProviderViewState<NavigationViewState>(NavigationViewJson.Default.NavigationViewState), IDisposable
 {
     CoreSettings coreSettings = settings;
     readonly SemaphoreSlim writes = new(1, 1);

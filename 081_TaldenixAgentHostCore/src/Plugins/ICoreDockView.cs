@@ -27,3 +27,8 @@ public interface ICentralTranscriptView : ICoreDockView
         long expectedDraftRevision,
         CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// The left navigation control that the core.navigation role provides; consumers know it only by its surface.
+/// </summary>
+public interface ILeftNavigationControl : ICoreDockView;

@@ -10,10 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Taldenix.Agent.Common.UI.Controls;
 using Avalonia.Data;
-using Taldenix.Agent.Common.UI.Services;
-using Taldenix.Agent.Common.UI.Viewmodels;
 using Taldenix.Agent.Host.Core.Plugins;
-using Taldenix.Agent.Host.Engines.Contracts;
 using Taldenix.Agent.Host.Ui.Shell;
 using Taldenix.Agent.Plugin;
 

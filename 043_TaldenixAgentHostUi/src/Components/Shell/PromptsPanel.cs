@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Taldenix.Agent.Common.UI;
 using Taldenix.Agent.Common.UI.Controls;
-using Taldenix.Agent.Common.UI.Controls.Forms;
 using Taldenix.Agent.Common.UI.Errors;
 using Taldenix.Agent.Common.UI.Icons;
 using Taldenix.Agent.Host.Core.Plugins;

@@ -11,8 +11,6 @@ using Avalonia.Threading;
 using Taldenix.Agent.Common.UI.Controls;
 using Taldenix.Agent.Common.UI.Transcript;
 using Taldenix.Agent.Host.Ui.Components.Links;
-using Taldenix.Agent.Host.Ui.Components.Transcript;
-using Taldenix.Agent.Host.Ui.Components.Worker;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;

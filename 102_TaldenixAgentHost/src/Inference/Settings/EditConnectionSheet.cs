@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Taldenix.Agent.Common.UI.Controls;
 using Taldenix.Agent.Common.UI.Dialogs;
-using Taldenix.Agent.Common.UI.Shell;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Core.Plugins;
