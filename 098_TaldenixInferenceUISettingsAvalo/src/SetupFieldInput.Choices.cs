@@ -167,13 +167,13 @@ public sealed partial class SetupFieldInput
             loading = true; choiceIssue = null; Render();
             // Providers with side effects need host permission before querying. A denial is only
             // reported if this load is still current.
-            if (choice.ChoiceSideEffects != SetupChoiceSideEffects.Passive && !await host.AuthorizeAsync("Load " + choice.Description.DisplayName, choice.ChoiceSideEffects, source.Token)) { if (Current()) choiceIssue = "Choice loading was not authorized."; return; }
+            if (choice.ChoiceSideEffects != SetupSideEffect.None && !await host.AuthorizeAsync("Load " + choice.Description.DisplayName, choice.ChoiceSideEffects, source.Token)) { if (Current()) choiceIssue = "Choice loading was not authorized."; return; }
             if (!Current()) return;
             // The page size is 50 when paging is supported. Otherwise it is 200, so the whole list
             // is expected in one page.
             var page = await manager.QueryChoicesAsync(settings, choice.Description.Id, new SetupChoiceQuery(query, after, choice.Capabilities.SupportsPaging != InferenceSupport.Unsupported ? 50 : 200), source.Token);
             if (!Current()) return;
-            if (page.State is SetupChoiceState.Success) {
+            if (page.State is SetupChoiceState.Completed) {
                 // Pages are appended without duplicates by value. The first occurrence is kept.
                 choices = choices.Concat(page.Choices).DistinctBy(item => item.Value).ToList();
                 continuation = page.Continuation; loadedVersion = version;

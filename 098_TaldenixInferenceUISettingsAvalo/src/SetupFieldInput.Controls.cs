@@ -49,7 +49,7 @@ public sealed partial class SetupFieldInput
             Input.Secret = secret.Text ?? string.Empty; Input.Pending = Input.Secret.Length > 0; Input.Issues = [];
             // A required secret can't be replaced with an empty string.
             replace!.IsEnabled = !Unavailable && (!field.Description.IsRequired || Input.Secret.Length > 0);
-            edited(new SetupEditResult(SetupEditState.Valid, []));
+            edited(new SetupEditResult(SetupEditState.Applied, []));
         };
         panel.Children.Add(secret);
         replace = InferenceSettingsEditor.Button("Replace secret", "outline", ReplaceSecretAsync);

@@ -180,7 +180,7 @@ public sealed partial class SetupFieldInput : UserControl
         if (disposed) return;
         // Any state other than Valid keeps the input pending, so the user's rejected text stays
         // instead of reverting to the stored value.
-        Input.Pending = result.State is not SetupEditState.Valid;
+        Input.Pending = result.State is not SetupEditState.Applied;
         // A non-valid result with no issues still gets a generic error, so a rejected edit is
         // never silent. The id is built from the lower-cased state, for example "input-invalid".
         Input.Issues = result.Issues.Count > 0 ? result.Issues : Input.Pending ? [new SetupIssue("input-" + result.State.ToString().ToLowerInvariant(), "The edit was not applied. Review the current settings and try again.", field.Description.Id, Severity: SetupIssueSeverity.Error)] : [];
@@ -217,7 +217,7 @@ public sealed partial class SetupFieldInput : UserControl
         var result = typed.SetValue(SetupSecretEdit.Replace(Input.Secret));
         // The typed secret is cleared only when the replacement is accepted, so a rejected secret
         // can be fixed and retried.
-        if (result.State is SetupEditState.Valid) Input.Secret = string.Empty;
+        if (result.State is SetupEditState.Applied) Input.Secret = string.Empty;
         await ApplyAsync(result);
     }
     private async Task SetSecretAsync(SetupSecretEdit change)

@@ -40,7 +40,7 @@ internal sealed class MacWindowVisibility : IWindowVisibility
     /// Null until SampleOnUiThread has run once; SampledAt is in Stopwatch ticks, comparable only
     /// with Stopwatch.GetTimestamp.
     /// </summary>
-    public (bool Visible, long SampledAt)? Last
+    public (bool Shown, long At)? Last
     {
         get
         {
