@@ -41,7 +41,7 @@ internal sealed class FileBrowser : UserControl, IDisposable
 
         // Browser heading with an icon-only refresh.
         var header = PanelParts.Section(out var title, out var by);
-        PanelParts.ShowSection(header, title, by, "Workspace files");
+        PanelParts.ShowSection(header, title, by, "Workspace files", null);
 
         var refreshButton = PanelParts.IconButton(AppIcons.Refresh, "Refresh", () => this.model.RefreshAsync(), MarkerWidth, 0);
         DockPanel.SetDock(refreshButton, Dock.Right);

@@ -267,7 +267,7 @@ internal sealed class FileDocument : UserControl, IAsyncDisposable
         else
         {
             DockPanel numberHeader = PanelParts.Section(out TextBlock numberTitle, out TextBlock numberActions);
-            PanelParts.ShowSection(numberHeader, numberTitle, numberActions, "Line");
+            PanelParts.ShowSection(numberHeader, numberTitle, numberActions, "Line", null);
             body.Children.Add(numberHeader);
             body.Children.Add(line);
             StackPanel actions = new() { Classes = { "panel-buttons" } };

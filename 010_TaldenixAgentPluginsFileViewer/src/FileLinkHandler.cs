@@ -42,7 +42,7 @@ public sealed class FileLinkHandler : IFileOpenHandler
         // opener can still take the link.
         if (!await loader.CanShowAsync(origin, target.Path, cancellationToken).ConfigureAwait(false))
         {
-            return new(FileOpenStatus.Unhandled);
+            return new(FileOpenStatus.Unsupported);
         }
 
         // Lines belong to text views only; a PDF opens at the top.
@@ -51,7 +51,7 @@ public sealed class FileLinkHandler : IFileOpenHandler
         ViewerOpenResult result = await opener.OpenAsync(request, target.SessionId, cancellationToken).ConfigureAwait(false);
         // A viewer that could not open passes its diagnostic back with the failure.
         return result.Opened
-            ? new(FileOpenStatus.Handled)
+            ? new(FileOpenStatus.Opened)
             : new(FileOpenStatus.Failed, result.Diagnostic);
     }
 }

@@ -134,21 +134,14 @@ public sealed class FileViewerState(
 		bool refresh) {
 		OpenPdf? previous = null;
 		try {
-			LoadedDocument next = password is null
-				? await loader.LoadAsync(request, preferences, cancellation.Token).ConfigureAwait(false)
-				: await loader.LoadPdfAsync(request, preferences, password, cancellation.Token).ConfigureAwait(false);
-			if (saveViewer is not null) preferences.SetViewer(next.Context.File.Path, saveViewer);
+			LoadedDocument next = await loader.LoadAsync(request, password, cancellation.Token).ConfigureAwait(false);
+			if (saveViewer is not null) await preferences.SaveAsync(next.Context.File.Path, saveViewer, cancellation.Token).ConfigureAwait(false);
 			IFileScope? readScope = null;
-			// Read access is requested only for a fresh open; a refresh or resume reuses the grant
-			// already resolved.
-			if (replaceWatch && !refresh)
-				await loader.Plugin.Files.RequestReadAsync(request.Origin, request.OriginatingSessionId, cancellation.Token)
-					.ConfigureAwait(false);
 			if (replaceWatch) {
-				readScope = await loader.Plugin.Files.ResolveAsync(request.Origin, request.OriginatingSessionId, cancellation.Token).ConfigureAwait(false);
-				watch = await PathWatch.CreateAsync(readScope, request.Path,
+				readScope = await loader.ScopeAsync(request.Origin, cancellation.Token).ConfigureAwait(false)
+					?? throw new IOException("The original file workspace is unavailable.");
+				watch = await PathWatch.CreateAsync(readScope, new FileWatchRequest(next.Context.File.Path, FileWatchKind.File),
 					token => RefreshWatchedAsync(next.Context.File, token), cancellation.Token).ConfigureAwait(false);
-				watch.Start();
 			}
 
 			lock (gate) {
@@ -180,15 +173,6 @@ public sealed class FileViewerState(
 		} catch (Exception exception) when (exception is not OutOfMemoryException) {
 			if (password is not null) throw;
 			Exception failure = exception;
-			// A locked PDF only clears Loading and keeps whatever was shown, so the caller can
-			// prompt for a password.
-			if (failure is LockedPdfException) {
-				lock (gate) if (attached && operation == revision) {
-						snapshot = snapshot with { Loading = false, Revision = ++revision };
-					}
-				Changed?.Invoke();
-				return new OpenResult(false, failure.Message, request.Path, null);
-			}
 			OpenPdf? dropped = null;
 			lock (gate) {
 				if (attached && operation == revision) {

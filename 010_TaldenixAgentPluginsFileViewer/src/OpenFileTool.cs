@@ -19,7 +19,7 @@ public sealed class OpenFileTool(ViewerOpener opener) : IAgentToolHandler {
 			FileViewMode viewMode = mode switch {
 				"source" => FileViewMode.Source,
 				"preview" => FileViewMode.Preview,
-				_ => FileViewMode.Auto
+				_ => FileViewMode.Default
 			};
 			int? line = input.TryGetProperty("line", out JsonElement lineElement)
 				? lineElement.GetInt32()

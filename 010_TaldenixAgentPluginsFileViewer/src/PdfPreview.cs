@@ -43,7 +43,7 @@ internal sealed class PdfPreview : UserControl, IFileFind, IDisposable
         {
             // An InvalidPassword status means a password was already tried, so the prompt opens
             // with the error note.
-            Content = Locked(pdf.Status == Taldenix.Common.Pdf.PdfOpenStatus.InvalidPassword);
+            Content = Locked(pdf.Status == Taldenix.Common.Pdf.PdfOpenStatus.IncorrectPassword);
             return;
         }
         viewer = new PdfViewer { Document = open.Document, Zoom = open.Position.Zoom };

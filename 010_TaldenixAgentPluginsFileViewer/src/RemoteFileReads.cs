@@ -38,8 +38,8 @@ public sealed class ViewerOpener(PluginContext plugin, FileViewerState state)
         // Any other panel status reports failure even though the file state was already updated.
         return panel.Status switch
         {
-            PanelOpenStatus.Opened => new ViewerOpenResult(true, null, file.Path, Staged: true, Note: file.Note),
-            PanelOpenStatus.Focused => new ViewerOpenResult(true, null, file.Path, Note: file.Note),
+            PanelOpenStatus.Staged => new ViewerOpenResult(true, null, file.Path, Staged: true, Note: file.Note),
+            PanelOpenStatus.Opened => new ViewerOpenResult(true, null, file.Path, Note: file.Note),
             _ => new ViewerOpenResult(false, panel.Diagnostic ?? "File Viewer panel unavailable.")
         };
     }

@@ -47,7 +47,7 @@ internal sealed class PathWatch : IAsyncDisposable
                 .ConfigureAwait(false);
             // A watch that subscribed but is not active would never refresh, so creation fails
             // with its diagnostic instead of returning a silent watcher.
-            if (snapshot.State != FileWatchState.Active)
+            if (snapshot.State != FileWatchState.Watching)
             {
                 throw new IOException(
                     snapshot.Diagnostic
