@@ -13,7 +13,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Taldenix.Agent.Common.UI.Controls;
-using Taldenix.Agent.Plugin.UI;
 using Taldenix.Common.Git;
 
 // The "Branches" view in the shell's view list. It owns no session of its
@@ -310,7 +309,7 @@ internal sealed class GitBranchesView : UserControl, IGitView, IDisposable
                 new StackPanel { Children = { Rows, more } },
                 open,
                 !chevronWhenOpen,
-                ref count);
+                out count);
             // The expanded state is also kept in the help text so assistive tools can tell whether
             // the section is open.
             Section.PropertyChanged += (_, args) =>

@@ -230,7 +230,7 @@ internal sealed class GitChangesView : UserControl, IGitView, IDisposable
         operationButtons.Children.AddRange([continueButton, abort]);
 
         DockPanel conflictsHeader = Section(out TextBlock conflictsTitle, out TextBlock conflictsCount);
-        ShowSection(conflictsHeader, conflictsTitle, conflictsCount, "Conflicts");
+        ShowSection(conflictsHeader, conflictsTitle, conflictsCount, "Conflicts", null);
         operationPanel = new StackPanel();
         operationPanel.Children.AddRange([operation, operationButtons, conflictsHeader, conflicts]);
 

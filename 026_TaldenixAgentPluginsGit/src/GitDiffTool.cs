@@ -61,7 +61,7 @@ internal sealed class GitDiffTool : IAgentToolHandler
             return result.Status switch
             {
                 PanelOpenStatus.Opened => AgentToolResult.Ok("Opened the diff of " + Path.GetRelativePath(working, full) + " in the Git panel."),
-                PanelOpenStatus.ExecutionDeferred => AgentToolResult.Ok("Diff requested; the Git panel opens it when the shell is available."),
+                PanelOpenStatus.Staged => AgentToolResult.Ok("Diff requested; the Git panel opens it when the shell is available."),
                 _ => AgentToolResult.Error(result.Diagnostic ?? "Git panel unavailable."),
             };
         }

@@ -70,13 +70,7 @@ internal static class GitDocumentReader
             case IndexSide index:
             {
                 GitIndexFileContent content;
-                // A conflicted index entry becomes an IOException, so ReadAsync reports it as a
-                // diagnostic and does not let it escape.
-                try { content = await git.ReadFileAtIndexAsync(owner, new GitIndexFileRequest(request.Worktree, index.Path, maximum), cancellationToken).ConfigureAwait(false); }
-                catch (GitOperationException exception) when (exception.Failure == GitFailure.Conflict)
-                {
-                    throw new IOException("This file has unresolved conflicts. Use Resolve to open the configured merge tool.", exception);
-                }
+                content = await git.ReadFileAtIndexAsync(owner, new GitIndexFileRequest(request.Worktree, index.Path, maximum), cancellationToken).ConfigureAwait(false);
                 // The content owns its stream, so it is disposed even when the mode check throws.
                 await using (content)
                 {

@@ -93,8 +93,8 @@ internal sealed class GitDocumentView : UserControl
         CloseFind();
       }
     };
-    var previous = IconButton(AppIcons.Chevron, "Previous match", () => Step(-1), 10, iconRotation: -90);
-    var next = IconButton(AppIcons.Chevron, "Next match", () => Step(1), 10, iconRotation: 90);
+    var previous = IconButton(AppIcons.Chevron, "Previous match", () => Step(-1), 10, angle: -90);
+    var next = IconButton(AppIcons.Chevron, "Next match", () => Step(1), 10, angle: 90);
     var close = IconButton(AppIcons.Close, "Close Find", CloseFind, 12);
     var position = new StackPanel
     {

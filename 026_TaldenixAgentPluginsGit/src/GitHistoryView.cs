@@ -131,7 +131,7 @@ internal sealed class GitHistoryView : UserControl, IGitView, IDisposable
         header.IsVisible = heading is not null;
         if (heading is not null)
         {
-            PanelParts.ShowSection(header, title, count, $"History of {heading}");
+            PanelParts.ShowSection(header, title, count, $"History of {heading}", null);
         }
         rowViews.Apply(rows.Children, items);
         more.IsVisible = hasMore;
@@ -205,8 +205,8 @@ internal sealed class GitHistoryView : UserControl, IGitView, IDisposable
             menu.Items.Add(GitParts.Item("Compare with Working Tree", () => state.CompareWithWorkingTreeAsync(row)));
         }
         RowCopy.Add(menu, button,
-            ("Copy commit id", () => Task.FromResult(oid)),
-            ("Copy message", () => state.ReadCommitMessageAsync(oid)));
+            ("Copy commit id", () => Task.FromResult<string?>(oid)),
+            ("Copy message", () => state.ReadCommitMessageAsync(oid, CancellationToken.None)));
         button.ContextMenu = menu;
     }
 

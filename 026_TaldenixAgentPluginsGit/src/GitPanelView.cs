@@ -54,7 +54,7 @@ internal sealed class GitPanelView : UserControl, IDisposable
         var views = new Panel { Children = { changes, branches, history, document, message } };
         // Tabs, search bar and status lines docked at the top.
         var panel = new DockPanel();
-        foreach (Control item in new[] { tabs, bar, running, diagnostic })
+        foreach (Control item in new Control[] { tabs, bar, running, diagnostic })
         {
             DockPanel.SetDock(item, Dock.Top);
             panel.Children.Add(item);

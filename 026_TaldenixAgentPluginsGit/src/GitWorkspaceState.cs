@@ -256,7 +256,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		await ReadSelectedAsync(withBranches: true, cancellationToken).ConfigureAwait(false);
 	}
 
-	internal async Task ShowBranchHistoryAsync(string refName, CancellationToken cancellationToken)
+	internal async Task ShowBranchHistoryAsync(string refName, CancellationToken cancellationToken = default)
 	{
 		var call = Selected();
 		if (call is null)
@@ -274,7 +274,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		await ReadBranchHistoryAsync(call, refName, null, 0, cancellationToken).ConfigureAwait(false);
 	}
 
-	internal async Task LoadMoreBranchHistoryAsync(CancellationToken cancellationToken)
+	internal async Task LoadMoreBranchHistoryAsync(CancellationToken cancellationToken = default)
 	{
 		var call = Selected();
 		if (call is null)
@@ -353,6 +353,18 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			call.Root, call.Worktree, change.Path, left, right, GitView.Changes), cancellationToken).ConfigureAwait(false);
 	}
 
+	/// <summary>Whether the selection is a session's checkout, which Files opens.</summary>
+	internal bool CanOpenInFiles
+	{
+		get
+		{
+			lock (gate)
+			{
+				return OpenTarget() is not null;
+			}
+		}
+	}
+
 	internal async Task<string?> OpenInFilesAsync(GitChangeRow change, CancellationToken cancellationToken)
 	{
 		ArgumentNullException.ThrowIfNull(change);
@@ -374,7 +386,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		var result = await panels.OpenAsync(new PanelInvocation(new ContributionKey("taldenix.fileviewer", "files"),
 			new SurfaceScopeContext(target.Project, target.Openness),
 			new FileOpenArguments(Guid.NewGuid(), target.Project, target.Session, full).ToJson()), cancellationToken).ConfigureAwait(false);
-		if (result.Status is PanelOpenStatus.Confirmed or PanelOpenStatus.Pending)
+		if (result.Status is PanelOpenStatus.Opened or PanelOpenStatus.Staged)
 		{
 			return null;
 		}
@@ -413,7 +425,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		await ReadFileHistoryAsync(call, path, "HEAD", 0, cancellationToken).ConfigureAwait(false);
 	}
 
-	internal async Task LoadMoreHistoryAsync(CancellationToken cancellationToken)
+	internal async Task LoadMoreHistoryAsync(CancellationToken cancellationToken = default)
 	{
 		var call = Selected();
 		if (call is null)
@@ -432,7 +444,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		await ReadFileHistoryAsync(call, history.Path, history.ResolvedOid, history.Rows.Count, cancellationToken).ConfigureAwait(false);
 	}
 
-	internal async Task ViewVersionAsync(GitHistoryRow row, CancellationToken cancellationToken)
+	internal async Task ViewVersionAsync(GitHistoryRow row, CancellationToken cancellationToken = default)
 	{
 		ArgumentNullException.ThrowIfNull(row);
 		var call = Selected();
@@ -445,7 +457,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			call.Root, call.Worktree, history.Path, null, new CommitSide(row.Oid, row.PathAtCommit), GitView.History), cancellationToken).ConfigureAwait(false);
 	}
 
-	internal async Task CompareWithWorkingTreeAsync(GitHistoryRow row, CancellationToken cancellationToken)
+	internal async Task CompareWithWorkingTreeAsync(GitHistoryRow row, CancellationToken cancellationToken = default)
 	{
 		ArgumentNullException.ThrowIfNull(row);
 		var call = Selected();
@@ -544,7 +556,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 					return null;
 				}
 				var result = await call.Git.DeleteFileAsync(null, new GitFileActionRequest(call.Worktree, change.Path), token).ConfigureAwait(false);
-				return result == Taldenix.Agent.Sdk.FileOperationOutcome.Deleted
+				return result == Taldenix.Agent.Sdk.FileOperationOutcome.Done
 					? "Moved " + change.Path + " to the Trash"
 					: change.Path + " was already gone";
 			}, cancellationToken);
@@ -583,7 +595,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		}, cancellationToken);
 	}
 
-	internal Task CheckoutAsync(string branchRef, CancellationToken cancellationToken)
+	internal Task CheckoutAsync(string branchRef, CancellationToken cancellationToken = default)
 		=> MutateAsync("check out the branch", async (call, token) =>
 		{
 			var result = await call.Git.CheckoutAsync(null, new(call.Worktree, branchRef), token).ConfigureAwait(false);
@@ -604,7 +616,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			{
 				await call.Git.CreateBranchAsync(null, new(repository, name, startRef, expected), token).ConfigureAwait(false);
 			}
-			catch (GitOperationException failure) when (failure.Failure == GitFailure.UnbornStart)
+			catch (GitOperationException failure) when (failure.Failure == GitFailure.RevisionNotFound)
 			{
 				throw new GitPanelException("Commit once before creating a branch from this starting point.");
 			}
@@ -624,7 +636,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			return "Created and checked out " + name;
 		}, cancellationToken, branches: true);
 
-	internal Task MergeAsync(string branchRef, CancellationToken cancellationToken)
+	internal Task MergeAsync(string branchRef, CancellationToken cancellationToken = default)
 		=> MutateAsync("merge", async (call, token) =>
 		{
 			// The merge message uses the displayed branch name, or "HEAD" when no branch is shown.
@@ -640,7 +652,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			return Sequence(result, "Merged " + into + " into " + current);
 		}, cancellationToken, branches: true);
 
-	internal Task RebaseAsync(string branchRef, CancellationToken cancellationToken)
+	internal Task RebaseAsync(string branchRef, CancellationToken cancellationToken = default)
 		=> MutateAsync("rebase", async (call, token) =>
 		{
 			string current = Shown.CurrentBranch?.DisplayName ?? "HEAD";
@@ -783,7 +795,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 				{
 					// Commit is titled "Commit". Every other action uses its own verb phrase as
 					// the title.
-					await notifications.NotifyAsync(new(
+					await notifications.NotifyAsync(new SystemNotification(
 						string.Equals(action, "commit", StringComparison.Ordinal) ? "Commit" : action,
 						notice), token).ConfigureAwait(false);
 				}
@@ -838,7 +850,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		{
 			try
 			{
-				references = await call.Git.ListBranchesAsync(null, call.Worktree, cancellationToken).ConfigureAwait(false);
+				references = await call.Git.ReadBranchesAsync(null, call.Worktree, cancellationToken).ConfigureAwait(false);
 				// Ahead and behind counts are kept for local branches that have an upstream and
 				// are either free or checked out in this worktree.
 				var tracked = references
@@ -958,7 +970,6 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		switch (result.State)
 		{
 			case GitSequenceState.Completed:
-			case GitSequenceState.Nothing:
 				return success;
 			case GitSequenceState.Conflicted:
 				throw new GitPanelException("Git stopped on conflicts. Resolve them, stage the files, then Continue, or Abort.");
@@ -1355,7 +1366,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		try
 		{
 			var page = await InSlotAsync(
-				() => call.Git.ReadBranchHistoryAsync(null, new(call.Worktree, refName, resolved, skip, PageSize), cancellationToken),
+				() => call.Git.ReadHistoryAsync(null, new(call.Worktree, resolved ?? refName, [], PageSize, skip), cancellationToken),
 				cancellationToken).ConfigureAwait(false);
 			Update(() =>
 			{
@@ -1379,7 +1390,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{
 		}
-		catch (GitOperationException failure) when (failure.Failure == GitFailure.UnbornStart)
+		catch (GitOperationException failure) when (failure.Failure == GitFailure.RevisionNotFound)
 		{
 			Update(() => diagnostic = NoCommits);
 		}
@@ -1393,10 +1404,9 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 	{
 		try
 		{
-			// Follow keeps the history going across renames. Later pages pass the resolved oid
-			// instead of HEAD, so they stay on the same commit.
+			// Later pages pass the resolved oid instead of HEAD, so they stay on the same commit.
 			var page = await InSlotAsync(
-				() => call.Git.ReadFileHistoryAsync(null, new(call.Worktree, path, revision, skip, PageSize, Follow: true), cancellationToken),
+				() => call.Git.ReadFileHistoryAsync(null, new(call.Worktree, revision, path, PageSize, skip), cancellationToken),
 				cancellationToken).ConfigureAwait(false);
 			Update(() =>
 			{
@@ -1414,7 +1424,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{
 		}
-		catch (GitOperationException failure) when (failure.Failure == GitFailure.UnbornStart)
+		catch (GitOperationException failure) when (failure.Failure == GitFailure.RevisionNotFound)
 		{
 			Update(() => diagnostic = NoCommits);
 		}
@@ -1471,7 +1481,7 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		try
 		{
 			var application = await files.ForApplicationAsync(cancellationToken).ConfigureAwait(false);
-			var read = await GitDocumentReader.ReadAsync(request, access, application, cancellationToken: cancellationToken).ConfigureAwait(false);
+			var read = await GitDocumentReader.ReadAsync(request, access, application, null!, cancellationToken).ConfigureAwait(false);
 			Update(() =>
 			{
 				// Also requires the same request, so a reread never replaces a document the user
@@ -1560,10 +1570,8 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			var created = new List<PathWatch>();
 			foreach (string directory in directories)
 			{
-				created.Add(await PathWatch.CreateDirectoryAsync(application, directory,
-					(_, _) => WatchedChangeAsync(stop.Token),
-					(_, error) => Update(() => diagnostic = "Automatic refresh unavailable. Use Refresh. " + error.Message),
-					cancellationToken).ConfigureAwait(false));
+				created.Add(await PathWatch.CreateAsync(application, new FileWatchRequest(directory, FileWatchKind.Directory, true),
+					_ => WatchedChangeAsync(stop.Token), cancellationToken).ConfigureAwait(false));
 			}
 			watches.AddRange(created);
 		}

@@ -63,7 +63,7 @@ internal sealed class RemoteGitFileReads(IFileAccess files, IGitAccess git) : IR
         var home = owner.Kind switch
         {
             HostScopeKind.Project => files.ForProjectAsync(owner.Id, cancellationToken),
-            HostScopeKind.AgentSession => files.ForSessionAsync(owner.Id, cancellationToken),
+            HostScopeKind.Session => files.ForSessionAsync(owner.Id, cancellationToken),
             HostScopeKind.Worker => files.ForWorkerAsync(owner.Id, cancellationToken),
             _ => throw new ArgumentException("Unknown file owner.", nameof(owner))
         };
