@@ -283,7 +283,8 @@ public static class ChromiumClientRuntime
     }
 
     private static IServicePlatform CreatePlatform()
-        => new Taldenix.LocalServices.Platform.MacOS.ServicePlatform();
+        => OperatingSystem.IsLinux() ? new Taldenix.LocalServices.Platform.Linux.ServicePlatform()
+            : new Taldenix.LocalServices.Platform.MacOS.ServicePlatform();
 
     /// <summary>
     /// Missing, empty and whitespace-only values are all refused, so installation never runs with a

@@ -1,0 +1,55 @@
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Infrastructure.Plugins;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Platform;
+using Taldenix.Tests.LocalServices;
+using Taldenix.Tests.Remote;
+using Taldenix.Tests.Shell;
+using Xunit;
+
+namespace Taldenix.Tests.Chromium;
+
+public sealed class ChromiumPluginTests
+{
+    /// <summary>
+    /// The browser plugin's package as the desktop finds it under plugins/taldenix.chromium: OnLoad exports
+    /// browser.engine, and a browser made by that export opens a page on the Chromium service its client starts
+    /// (the address comes back). No tool of the first commit imports browser.engine, so the test is its user.
+    /// </summary>
+    [Fact]
+    public Task ThePackageExportsTheBrowserEngineAndAPageOpensThroughIt() => UiSession.Run(async () =>
+    {
+        // The desktop's platform module installs these at startup.
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        using var scope = new ServiceScope();
+        var package = Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.chromium");
+        PluginManifest manifest;
+        await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
+            manifest = await PluginManifestReader.ReadAsync(stream);
+        var assembly = new PluginAssemblyLoader(new UnsupportedNativeImageInspector())
+            .Prepare(package, manifest.Entry, manifest.Exports, dependencies: manifest.Dependencies);
+        var plugin = assembly.Construct();
+
+        (string Id, object? Service) export = default;
+        var context = RemoteJobsTests.PluginContextOf(
+            RemoteFake.Of<IPluginServices>(("Export", args => { export = ((string)args[0]!, args[1]); return null; })),
+            RemoteFake.Of<IDataStore>(("GetUserDirectoryAsync", _ => Task.FromResult(Path.Combine(scope.Root, "plugin"))),
+                ("HoldAsync", _ => ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>()))));
+        plugin.Bind(context);
+        await plugin.OnLoad(CancellationToken.None);
+        Assert.Equal("browser.engine", export.Id);
+
+        var page = new Uri("http://127.0.0.1:9/page");
+        await using (var browser = Assert.IsAssignableFrom<IEmbeddedBrowserFactory>(export.Service).Create("owner"))
+        {
+            var arrived = new TaskCompletionSource();
+            browser.Changed += (_, _) => { if (browser.Address == page) arrived.TrySetResult(); };
+            await browser.NavigateAsync(page);
+            await arrived.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(EmbeddedBrowserState.Running, browser.State);
+        }
+        await plugin.Stop(CancellationToken.None);
+        assembly.RequestUnload();
+    });
+}
