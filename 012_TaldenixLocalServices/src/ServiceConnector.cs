@@ -138,8 +138,10 @@ public sealed class ServiceConnector : IServiceConnector
         {
             // Stopping does not require a matching build, so a service of another build can still
             // be asked to stop.
-            var peer = await TryConnectAsync(installation, cancellationToken, false)
-                .ConfigureAwait(false);
+            ServiceSubscription? peer = null;
+            // A service that is already draining is on its way down: there is nothing to ask.
+            try { peer = await TryConnectAsync(installation, cancellationToken, false).ConfigureAwait(false); }
+            catch (ServiceProtocolException exception) when (exception.Code is ServiceErrorCode.Draining) { }
             if (peer is not null)
             {
                 await using (peer.ConfigureAwait(false))
