@@ -19,8 +19,8 @@ public sealed record ServiceStart(
 
 public sealed record ServiceFolders(
     string PluginData,
-    string ModelFiles,
-    bool CreateIfMissing);
+    string? ModelFiles = null,
+    bool CreateIfMissing = true);
 
 /// <summary>
 /// Pairs the client's build digest with the service's own; StoreIdentity is an optional lookup from

@@ -91,7 +91,9 @@ public enum ServiceRequestClass
 
     // Other names the callers use for the same classes.
     Save = QuickWrite,
-    Standard = Read
+    Standard = Read,
+    ReadOnly = Read,
+    Control = Read
 }
 
 /// <summary>
