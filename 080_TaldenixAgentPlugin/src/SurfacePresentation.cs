@@ -9,7 +9,9 @@ public enum SurfacePresentation
     Before,
     After,
     InsideStart,
-    InsideEnd
+    InsideEnd,
+    /// <summary>Shown in the window the request came from rather than beside a target.</summary>
+    CurrentWindow
 }
 
 /// <summary>
@@ -21,5 +23,12 @@ public enum SurfaceTrigger
     Always = 1,
     Hover = 2,
     Focus = 4,
-    Click = 8
+    Click = 8,
+    /// <summary>Opened on an explicit request.</summary>
+    Explicit = 16,
+    /// <summary>Opened when the attachment becomes active.</summary>
+    Activation = 32,
+    Connect = 64,
+    Reconnect = 128,
+    WorkflowOpen = 256
 }

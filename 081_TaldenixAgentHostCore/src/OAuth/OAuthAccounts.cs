@@ -211,7 +211,7 @@ public sealed class OAuthAccounts : IDisposable
             }
 
             BrokerClient client = await broker.ClientAsync(url, cancellationToken).ConfigureAwait(false);
-            ProviderCatalogResponse catalog = await client.GetPluginProvidersAsync(cancellationToken).ConfigureAwait(false);
+            PluginProvidersResponse catalog = await client.GetPluginProvidersAsync(cancellationToken).ConfigureAwait(false);
             ImmutableArray<OAuthProvider> found = catalog.Providers
                 .Select(provider => new OAuthProvider(
                     provider.Id,

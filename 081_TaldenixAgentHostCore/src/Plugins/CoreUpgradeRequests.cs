@@ -84,7 +84,7 @@ public sealed class CoreUpgradeRequests
         SessionSnapshot? session = await sessions.GetSessionAsync(ask.SessionId, cancellationToken).ConfigureAwait(false);
         // A plugin or unknown caller has no session to report to and no confirmation model, so the
         // request is refused up front; the supervisor's caller-generation capture stays the later backstop.
-        if (session is null || session.Kind is ConversationKind.Plugin)
+        if (session is null || session.Kind is not ConversationKind.Session)
         {
             return new CoreUpgradeReceipt(null, "Only a session can request a core upgrade; its outcome returns to that session.");
         }

@@ -243,18 +243,18 @@ internal sealed class HostDiagnostics : IHostDiagnostics
         var enabled = family.EffectiveState == PluginEffectiveState.Enabled;
         var entry = new PluginDiagnostic(
             family.PluginId,
-            DisplayName: null,
-            Candidates: [.. family.Candidates
+            CoreRole: null!,
+            InstalledCandidates: [.. family.Candidates
                 .Where(candidate => candidate.Installed)
                 .Select(candidate => Candidate(candidate.Candidate))],
-            Selected: family.SelectedCandidate is { } selected ? Candidate(selected) : null,
+            SelectedCandidate: family.SelectedCandidate is { } selected ? Candidate(selected) : null,
             Running: family.ActiveGeneration is { } active ? Running(active, published) : null,
-            State: enabled
+            Lifecycle: enabled
                 ? "running"
                 : family.DisabledReason?.ToString() is { } reason
                     ? JsonNamingPolicy.KebabCaseLower.ConvertName(reason)
                     : "not-loaded",
-            RunningReason: enabled
+            Reason: enabled
                 ? null
                 : family.DisabledDetail
                     ?? family.Candidates.FirstOrDefault(candidate => candidate.Candidate == family.SelectedCandidate)
@@ -290,12 +290,12 @@ internal sealed class HostDiagnostics : IHostDiagnostics
                         : "not-loaded";
         var entry = new PluginDiagnostic(
             (role.Running?.Candidate ?? selected ?? role.BundledDefault)?.PluginId ?? role.RoleId,
-            DisplayName: role.RoleId,
-            Candidates: [.. role.Candidates.Select(candidate => Candidate(candidate.Candidate))],
-            Selected: selected is null ? null : Candidate(selected),
+            CoreRole: role.RoleId,
+            InstalledCandidates: [.. role.Candidates.Select(candidate => Candidate(candidate.Candidate))],
+            SelectedCandidate: selected is null ? null : Candidate(selected),
             Running: role.Running is { } active ? Running(active, published) : null,
-            State: state,
-            RunningReason: role.RunningReason)
+            Lifecycle: state,
+            Reason: role.RunningReason)
         {
             // A role switch swaps discovered code into the host, not into a
             // plugin: the recorded diagnostic is the answer once the switch

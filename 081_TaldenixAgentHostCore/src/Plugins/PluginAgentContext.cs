@@ -159,13 +159,13 @@ internal sealed class PublishedPluginInstruction
         using var invocation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, generation.Lifetime);
         var start = Stopwatch.GetTimestamp();
         generation.Record(LogEventLevel.Verbose, Id, "TurnContext", "Enter", "Entered", lease.InvocationId,
-            conversationId: turn.ProjectId);
+            projectId: turn.ProjectId);
         try
         {
             invocation.Token.ThrowIfCancellationRequested();
             var result = await lease.Handler.ApplyAsync(turn, invocation.Token).ConfigureAwait(false);
             generation.Record(LogEventLevel.Verbose, Id, "TurnContext", "Exit", "Completed", lease.InvocationId,
-                Stopwatch.GetElapsedTime(start).TotalMilliseconds, conversationId: turn.ProjectId);
+                Stopwatch.GetElapsedTime(start).TotalMilliseconds, projectId: turn.ProjectId);
             // The result is copied into a new AgentTurnContextResult, keeping only Instructions
             // and PromptSuffix.
             return result is null ? null : new AgentTurnContextResult(result.Instructions)
@@ -176,7 +176,7 @@ internal sealed class PublishedPluginInstruction
         catch (OperationCanceledException) when (invocation.IsCancellationRequested)
         {
             generation.Record(LogEventLevel.Debug, Id, "TurnContext", "Exit", "Cancelled", lease.InvocationId,
-                conversationId: turn.ProjectId);
+                projectId: turn.ProjectId);
             // The rethrown cancellation carries the caller's token when the caller cancelled and
             // the generation lifetime otherwise, so callers can tell which one ended the call.
             throw new OperationCanceledException(cancellationToken.IsCancellationRequested

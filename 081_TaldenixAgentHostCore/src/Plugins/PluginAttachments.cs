@@ -257,20 +257,20 @@ public sealed class PluginAttachments : IChangeNotifier, IDisposable {
         attachment.WasPublished |= available;
         List<PluginAttachmentMatch> nextMatches = new();
         HashSet<Guid> targetIds = new();
-        if (!attachment.WasPublished) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, UiAttachmentStatus.Pending), null, null));
-        else if (!available || !current!.Surfaces.ContainsKey(request.SurfaceId)) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, UiAttachmentStatus.Rejected, "The surface is unavailable."), null, null));
-        else if (attachment.Diagnostic is { } diagnostic) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, UiAttachmentStatus.Rejected, diagnostic), null, null));
-        else if (attachment.Targets.Length == 0) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, request.Target is TargetInstance ? UiAttachmentStatus.Rejected : UiAttachmentStatus.Waiting, request.Target is TargetInstance ? "The target is no longer available." : null), null, null));
+        if (!attachment.WasPublished) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, UiAttachmentStatus.Staged), null, null));
+        else if (!available || !current!.Surfaces.ContainsKey(request.SurfaceId)) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, UiAttachmentStatus.Failed, "The surface is unavailable."), null, null));
+        else if (attachment.Diagnostic is { } diagnostic) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, UiAttachmentStatus.Failed, diagnostic), null, null));
+        else if (attachment.Targets.Length == 0) nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, null, null, request.Target is TargetInstance ? UiAttachmentStatus.Failed : UiAttachmentStatus.WaitingForTarget, request.Target is TargetInstance ? "The target is no longer available." : null), null, null));
         else foreach (UiTargetSnapshot target in attachment.Targets) {
-            if (!target.Presentations.Contains(request.Presentation)) { nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, target.Id, null, UiAttachmentStatus.Incompatible, "The target does not support this presentation."), target, null)); continue; }
+            if (!target.Presentations.Contains(request.Presentation)) { nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, target.Id, null, UiAttachmentStatus.UnsupportedTarget, "The target does not support this presentation."), target, null)); continue; }
             SurfaceScopeContext? scope = attachment.Scopes.GetValueOrDefault(target.Id);
-            if (scope is null) { nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, target.Id, null, UiAttachmentStatus.Rejected, "The target and supplied scope do not resolve to available owners required by this surface."), target, null)); continue; }
+            if (scope is null) { nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, target.Id, null, UiAttachmentStatus.Failed, "The target and supplied scope do not resolve to available owners required by this surface."), target, null)); continue; }
             // A scope change replaces the instance. This gives the match a new identity and clears
             // Failed, Mounted and InstanceId, so a pending mount for the old instance is later
             // ignored by UpdateMount.
             if (!attachment.Instances.TryGetValue(target.Id, out Instance? instance) || instance.Scope != scope) attachment.Instances[target.Id] = instance = new Instance(scope);
             targetIds.Add(target.Id);
-            nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, target.Id, instance.InstanceId, instance.Failed ? UiAttachmentStatus.Rejected : instance.Mounted ? UiAttachmentStatus.Mounted : UiAttachmentStatus.Ready, instance.Failed ? "The component failed to mount." : null), target, scope) { Identity = instance.Identity });
+            nextMatches.Add(new PluginAttachmentMatch(new UiAttachmentSnapshot(attachment.Id, target.Id, instance.InstanceId, instance.Failed ? UiAttachmentStatus.Failed : instance.Mounted ? UiAttachmentStatus.Mounted : UiAttachmentStatus.Ready, instance.Failed ? "The component failed to mount." : null), target, scope) { Identity = instance.Identity });
         }
         // Instances for targets that dropped out, or that became incompatible or unresolved, are
         // discarded. A reappearing target therefore starts with a fresh instance.
@@ -324,7 +324,7 @@ public sealed class PluginAttachments : IChangeNotifier, IDisposable {
             "inside-start" => SurfacePresentation.InsideStart,
             "inside-end" => SurfacePresentation.InsideEnd,
             _ => throw new ArgumentException("Unknown startup presentation.", nameof(startup))
-        }, SurfaceTrigger.Immediate);
+        }, SurfaceTrigger.Activation);
 
     private sealed class MatchComparer : IEqualityComparer<PluginAttachmentMatch> {
         internal static MatchComparer Instance { get; } = new();

@@ -45,7 +45,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
         // operation.Token ties the call to both the caller's token and the plugin lifetime, so
         // shutdown cancels it.
         return await manager.ReadWorkerOptionsAsync(
-            owner: null,
+            authority: null,
             operation.Token).ConfigureAwait(false);
     }
 
@@ -62,7 +62,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
         return await manager.StartBackgroundWorkerAsync(
             generation.PluginId,
             request,
-            ownerSessionId: null,
+            authority: null,
             operation.Token).ConfigureAwait(false);
     }
 
@@ -103,7 +103,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
             generation.PluginId,
             workerId,
             prompt,
-            ownerSessionId: null,
+            authority: null,
             attachmentPaths,
             operation.Token).ConfigureAwait(false);
     }
@@ -118,7 +118,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
         await manager.DeleteBackgroundWorkerAsync(
             generation.PluginId,
             workerId,
-            ownerSessionId: null,
+            authority: null,
             operation.Token).ConfigureAwait(false);
     }
 
@@ -135,7 +135,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
             cancellationToken);
         return await manager.StopBackgroundWorkerAsync(
             workerId,
-            ownerSessionId: null,
+            authority: null,
             operation.Token).ConfigureAwait(false);
     }
 
@@ -148,7 +148,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
             cancellationToken);
         return await manager.ListBackgroundWorkersAsync(
             query,
-            ownerSessionId: null,
+            authority: null,
             operation.Token).ConfigureAwait(false);
     }
 
@@ -161,7 +161,7 @@ internal sealed class PluginBackgroundWorkers : IBackgroundWorkers
             cancellationToken);
         return await manager.GetBackgroundWorkerAsync(
             workerId,
-            ownerSessionId: null,
+            authority: null,
             operation.Token).ConfigureAwait(false);
     }
 }

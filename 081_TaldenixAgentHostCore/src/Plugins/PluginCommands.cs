@@ -94,7 +94,7 @@ public sealed class PluginCommands : IPluginCommands
     {
         // Resolution runs against one snapshot, so the plugin and the command are looked up in the
         // same published state.
-        PublishedPluginSnapshot snapshot = await publication.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
+        PluginPublication snapshot = await publication.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
         if (!snapshot.Generations.TryGetValue(request.Target.PluginId, out PublishedPluginGeneration? generation) ||
             !generation.Commands.TryGetValue(request.Target.LocalId, out PublishedPluginCommand? binding))
             return new CommandResult(false, "The requested command is unavailable.");

@@ -287,7 +287,7 @@ public sealed partial class PluginDockHost : IChangeNotifier, IAsyncDisposable
             await intent.SubscribeAsync().ConfigureAwait(false);
             // Returns Opening with the ID allocated for the staged intent, without waiting for any
             // mount.
-            return new(PanelOpenStatus.Opening, id);
+            return new(PanelOpenStatus.Staged, id);
         }
 
         // Only the wait is cancelled. The accepted open keeps running under the turnstile, so its
@@ -606,7 +606,7 @@ public sealed partial class PluginDockHost : IChangeNotifier, IAsyncDisposable
             panel.LastShellScope = selected;
         }
         // Only an activation that observes a new selection updates the weak binding.
-        var scopeContext = panel.Navigation == PluginPanelNavigation.SessionScoped
+        var scopeContext = panel.Navigation == PluginPanelNavigation.FollowSelectedContext
             && panel.FollowSelectionObserved
             ? selected
             : panel.Request.Scope;

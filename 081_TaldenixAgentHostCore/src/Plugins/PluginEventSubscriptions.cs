@@ -139,6 +139,12 @@ internal sealed partial class PluginEventSubscriptions<T> : IDisposable
     {
         private PluginEventSubscriptions<T> owner;
 
+        internal Subscription(PluginEventSubscriptions<T> owner, EventHandler<T> handler)
+        {
+            this.owner = owner;
+            Handler = handler;
+        }
+
         internal EventHandler<T>? Handler { get; set; }
 
         internal void Invoke(object? ignoredSender, T args)
@@ -183,7 +189,7 @@ internal sealed partial class PluginEventSubscriptions<T> : IDisposable
                 {
                     outcome = "Failed";
                     this.owner.generation.Record(LogEventLevel.Error, this.owner.name, this.owner.publisher,
-                        "Callback", outcome, invocation.Id, exception: exception, projectId: context);
+                        "Callback", outcome, invocation.Id, error: exception, projectId: context);
                 }
                 finally
                 {

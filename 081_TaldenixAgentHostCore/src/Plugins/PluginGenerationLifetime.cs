@@ -443,7 +443,7 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
         }
     }
 
-    private bool IsCurrentInvocationActive => CurrentInvocationKind is not null;
+    internal bool IsCurrentInvocationActive => CurrentInvocationKind is not null;
 
     private void ThrowIfCurrentInvocationActive()
     {

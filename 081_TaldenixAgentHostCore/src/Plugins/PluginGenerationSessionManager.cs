@@ -636,7 +636,7 @@ internal sealed class PluginGenerationSessionManager(
         // an archived session, no authority, or an unavailable service. Its revision is 0 and its
         // flag is false.
         var unavailable = new DraftPreparationResult(
-            DraftPreparationStatus.SessionClosed, 0, false);
+            DraftPreparationStatus.Unavailable, 0, false);
         // The prompt is stamped with this plugin's id before it reaches the draft authority.
         // Whatever source the caller set is replaced by the calling plugin.
         prompt = ComposerCommandSources.Stamp(prompt, generation.PluginId);

@@ -60,7 +60,7 @@ internal sealed class PluginGenerationTaldenixAccount : ITaldenixAccount
             BrokerAccountStatus.Pending => TaldenixAccountState.Pending,
             BrokerAccountStatus.Approved => TaldenixAccountState.Approved,
             BrokerAccountStatus.Disabled => TaldenixAccountState.Disabled,
-            _ => TaldenixAccountState.Unknown
+            _ => TaldenixAccountState.SignedOut
         };
         return new(state, snapshot.AccountId);
     }

@@ -274,7 +274,7 @@ internal sealed class PluginHostAdministration : IHostAdministration
         var entrypoints = catalog.Families.Select(family => new AdminPlugin(
             family.PluginId, PluginFamilyName.Of(family),
             (family.ActiveGeneration?.Candidate ?? family.SelectedCandidate)?.Version ?? string.Empty,
-            family.RequestedEnabled, CoreRole: false));
+            family.RequestedEnabled, Core: false));
         // A role-only provider has no entrypoint family; it is listed from its core role so it
         // is shown and can be turned off.
         var providers = catalog.CoreRoles is { IsDefault: false } roles
@@ -288,7 +288,7 @@ internal sealed class PluginHostAdministration : IHostAdministration
                     var name = role.Candidates.FirstOrDefault(candidate => candidate.Candidate == provider)
                         ?.DisplayName ?? provider.PluginId;
                     return new AdminPlugin(provider.PluginId, name, provider.Version,
-                        Enabled: role.Running is not null, CoreRole: true);
+                        Enabled: role.Running is not null, Core: true);
                 })
             : Array.Empty<AdminPlugin>();
         // Families and role providers are merged and sorted by id with ordinal ordering. A plugin
@@ -372,7 +372,7 @@ internal sealed class PluginHostAdministration : IHostAdministration
         // account's Administrator flag also feeds into the layout.
         var sections = await SettingsLayout.BuildAsync(publication, prepared, secrets,
             (await Get<OAuth.BrokerAccount>().GetViewAsync(operation.Token).ConfigureAwait(false)).Administrator,
-            includePrivateGroups: true, operation.Token).ConfigureAwait(false);
+            about: true, operation.Token).ConfigureAwait(false);
         var plugins = new Dictionary<string, PreparedSettings>(StringComparer.Ordinal);
         // The core section is left out of the per-plugin map; it is shown through the fixed core
         // groups below.
@@ -395,7 +395,7 @@ internal sealed class PluginHostAdministration : IHostAdministration
         foreach (var section in sections)
         {
             var groups = new List<AdminSettingsGroup>();
-            if (section.Group == AdminSettingGroup.Core && core is not null && coreValues is not null)
+            if (section.Group == SettingsGroup.Taldenix && core is not null && coreValues is not null)
             {
                 foreach (var group in SettingsLayout.CoreGroupsFor(section.Id))
                 {
@@ -422,8 +422,8 @@ internal sealed class PluginHostAdministration : IHostAdministration
 
             pages.Add(new AdminSettingsPage(
                 section.Id, section.Label, SettingsLayout.GroupLabel(section.Group), section.Parent,
-                Plugins: section.Id == "plugins",
-                Models: section.Id == "models",
+                ListsPlugins: section.Id == "plugins",
+                ListsConnections: section.Id == "models",
                 groups.Where(group => group.Settings.Count > 0 || group.Secrets.Count > 0).ToArray()));
         }
 
@@ -873,7 +873,7 @@ internal sealed class PluginHostAdministration : IHostAdministration
         var snapshot = await Get<IPluginManager>().ReadCatalogAsync(operation.Token).ConfigureAwait(false);
         var families = snapshot.Families.Select(family => new PluginFamilyView(
             family.PluginId, PluginFamilyName.Of(family), family.Kind.ToString(), family.RequestedEnabled,
-            ActiveGeneration: family.ActiveGeneration is not null, family.DisabledReason?.ToString(),
+            Running: family.ActiveGeneration is not null, family.DisabledReason?.ToString(),
             family.DisabledDetail, family.Selection, family.SelectedCandidate,
             family.ActiveGeneration?.Candidate, family.BundledDefault, family.Progress.RequestInProgress,
             family.Candidates.Select(candidate => new PluginCandidateView(
@@ -965,13 +965,13 @@ internal sealed class PluginHostAdministration : IHostAdministration
         {
             if (replacement == "bundled")
             {
-                await manager.SelectAsync(target.PluginId, new(CandidateSelectionMode.Bundled, null, null),
+                await manager.SelectAsync(target.PluginId, new(CandidateSelectionMode.BundledDefault, null, null),
                     cancellationToken).ConfigureAwait(false);
             }
             else if (removal.ReplacementCandidate is { } replacementCandidate)
             {
                 await manager.EnableAsync(target.PluginId, new(
-                    CandidateSelectionMode.Candidate, replacementCandidate.Version,
+                    CandidateSelectionMode.Explicit, replacementCandidate.Version,
                     replacementCandidate.SourceLocation), cancellationToken).ConfigureAwait(false);
             }
             else

@@ -45,7 +45,7 @@ internal sealed class PluginInstalls(
         // A session that cannot be found is let through; only a Direct conversation is turned away
         // here.
         var session = await sessions.GetSessionAsync(source.Owner.Id, cancellationToken).ConfigureAwait(false);
-        if (session is not null && session.Kind == ConversationKind.Direct)
+        if (session is not null && session.Kind == ConversationKind.Worker)
             return new PluginInstallReceipt(installId, PluginInstallState.Failed, string.Empty, null,
                 "Only a session can install a plugin; ask your parent session.");
 
@@ -162,7 +162,7 @@ internal sealed class PluginInstalls(
                 $"{pluginId} {version} is installed and selected. {displayName} is turned off, so it stays off; turn it on to run {version}."),
             PluginInstallState.Failed => new PluginInstallReceipt(installId, PluginInstallState.Failed,
                 pluginId, version, outcome.Detail),
-            _ => new PluginInstallReceipt(installId, PluginInstallState.LoadFailed, pluginId, version,
+            _ => new PluginInstallReceipt(installId, PluginInstallState.Failed, pluginId, version,
                 $"{pluginId} {version} did not load: "
                 + $"{Clause(outcome.Detail)}. {RunsNow(pluginId, outcome.RunningVersion)}")
         };
@@ -254,7 +254,7 @@ internal sealed class PluginInstalls(
             }
         // Example: a waiting install of 2.1 over a running 2.0 reads "... 2.1 is installed and
         // replaces 2.0 once this run ends."
-        return new PluginInstallReceipt(entry.Id, PluginInstallState.ReadyNextRun,
+        return new PluginInstallReceipt(entry.Id, PluginInstallState.Installed,
             candidate.PluginId, candidate.Version,
             $"{name} {candidate.Version} is installed and replaces {entry.Running?.Version ?? "nothing"} once this run ends. "
             + "The outcome arrives as a message.");
@@ -423,7 +423,7 @@ internal sealed class PluginInstalls(
         var outcome = results.IsDefault ? null
             : results.FirstOrDefault(result => result.Candidate == candidate);
         // A storage failure still counts as running, because the plugin loaded.
-        if (outcome?.Outcome is PluginActivationOutcome.Active or PluginActivationOutcome.LoadedWithStorageFailure)
+        if (outcome?.Outcome is PluginActivationOutcome.Loaded or PluginActivationOutcome.LoadedWithStorageFailure)
             return new OrdinaryOutcome(PluginInstallState.Running, name, string.Empty, candidate.Version);
         // The fallbacks chain from the diagnostic, to the outcome name, to "no diagnostic" when
         // there is no result for this candidate.
@@ -452,7 +452,7 @@ internal sealed class PluginInstalls(
 
         // This can be null after the restore, and RunsNow then reports that no version runs.
         var now = await ActiveAsync(pluginId, cancellationToken).ConfigureAwait(false);
-        return new OrdinaryOutcome(PluginInstallState.LoadFailed, name, diagnostic, now?.Version);
+        return new OrdinaryOutcome(PluginInstallState.Failed, name, diagnostic, now?.Version);
     }
 
     private async Task<CandidateKey> ActiveAsync(string pluginId, CancellationToken cancellationToken)
@@ -501,7 +501,7 @@ internal sealed class PluginInstalls(
             await PluginDetachedWork.Run(async () =>
             {
                 await PluginHostAdministration.RemovePluginSourceAsync(manager,
-                        new PluginRemoval(candidate), cancellationToken)
+                        new PluginRemoval(candidate, null!, null, false), cancellationToken)
                     .ConfigureAwait(false);
                 return true;
             }).ConfigureAwait(false);

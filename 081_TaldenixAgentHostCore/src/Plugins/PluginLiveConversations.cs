@@ -88,7 +88,7 @@ internal sealed class PluginLiveConversations(IServiceProvider hostServices,
         // The fence is checked again after the await, since the generation may have been fenced
         // while the read was pending.
         generation.ThrowIfFenced();
-        return preview is { Status: AttachmentPreviewStatus.Available, Png: { } png }
+        return preview is { Status: AttachmentPreviewStatus.ReadyImage, Png: { } png }
             ? (png.ToArray(), preview.Width, preview.Height)
             : null;
     }

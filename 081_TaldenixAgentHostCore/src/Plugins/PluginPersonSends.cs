@@ -86,7 +86,7 @@ internal sealed class PluginPersonSends(
                 throw new ArgumentException(file.Name + " has neither a path nor content.", nameof(files));
             }
             store ??= await hostServices.GetRequiredService<CoreSettings>().ReadAttachmentsFolderAsync(operation.Token).ConfigureAwait(false);
-            var imported = await AttachmentReader.ReadAsync(file.Name, content, cancellationToken: operation.Token).ConfigureAwait(false);
+            var imported = await AttachmentReader.ReadAsync(file.Name, content, null, null, operation.Token).ConfigureAwait(false);
             // Imported content is recorded by a snapshot path from the store, the imported id and
             // the name, so notes point at that path rather than at any original source.
             var promptPath = UserAttachmentSnapshots.PathFor(store, imported.Id, file.Name);

@@ -138,7 +138,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
                 "PluginManager",
                 "CancelCleanup",
                 "Failed",
-                exception: cancellationFailure);
+                error: cancellationFailure);
         }
     }
 
@@ -190,7 +190,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
                 "PluginManager",
                 "Complete",
                 "Failed",
-                exception: failure);
+                error: failure);
             // Failure reaches Completion, and DisposeAsync rethrows it to whoever awaits disposal.
             completion.TrySetException(
                 new InvalidOperationException(
@@ -236,7 +236,7 @@ internal sealed class PluginRetirement : IAsyncDisposable
                     "Exit",
                     "Completed",
                     invocationId: invocation.Id,
-                    durationMilliseconds:
+                    elapsedMs:
                         Stopwatch.GetElapsedTime(start).TotalMilliseconds);
             }
             catch (Exception failure)
@@ -248,9 +248,9 @@ internal sealed class PluginRetirement : IAsyncDisposable
                     "Exit",
                     "Failed",
                     invocationId: invocation.Id,
-                    durationMilliseconds:
+                    elapsedMs:
                         Stopwatch.GetElapsedTime(start).TotalMilliseconds,
-                    exception: failure);
+                    error: failure);
             }
         }
         // Waits for any invocations started during the hook before the next phase begins.

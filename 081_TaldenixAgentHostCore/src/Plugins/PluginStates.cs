@@ -152,4 +152,11 @@ public sealed record PluginActivationResult(
     PluginActivationOutcome Outcome,
     string Message,
     System.Collections.Immutable.ImmutableArray<PluginDiscoveryProblem> Problems = default,
-    System.Collections.Immutable.ImmutableArray<string> AffectedPluginIds = default);
+    System.Collections.Immutable.ImmutableArray<string> AffectedPluginIds = default)
+{
+    /// <summary>The message as a diagnostic line.</summary>
+    public string Diagnostic => Message;
+
+    /// <summary>Contract mismatches the candidate loaded with.</summary>
+    public System.Collections.Immutable.ImmutableArray<string> ContractWarnings { get; init; }
+}

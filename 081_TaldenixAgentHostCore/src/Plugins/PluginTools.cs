@@ -64,7 +64,7 @@ public sealed class PluginTools : IPluginToolRegistry
         CancellationToken cancellationToken=default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return ValueTask.FromResult(tools.Register(toolId,handler));
+        return ValueTask.FromResult<IPluginRegistration>(tools.Register(toolId,handler));
     }
 
     public ValueTask<IPluginToolSourceRegistration> RegisterSourceAsync(string sourceId,
@@ -97,8 +97,7 @@ public sealed class PluginTools : IPluginToolRegistry
             // The binding takes effect only once the source is enabled, and withdrawing it removes
             // the published help for this source.
             PluginBinding<WorkflowHelpContent> binding=new(generation,content,publication,
-                ()=>publication.WithdrawToolHelp(generation.PluginId,generation.GenerationId,sourceId),
-                requiresEnablement:true);
+                ()=>publication.WithdrawToolHelp(generation.PluginId,generation.GenerationId,sourceId));
             help.Add(sourceId,new PublishedToolHelp(sourceId,groupName,content,binding));
             return ValueTask.FromResult<IPluginRegistration>(binding);
         }

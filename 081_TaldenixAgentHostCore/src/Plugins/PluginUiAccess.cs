@@ -203,7 +203,7 @@ internal sealed class PluginUiAccess : IPluginUi
         }
         var snapshots = await targets.QueryAsync(
                 frozen,
-                operation: null,
+                excludedAttachmentId: null,
                 operation.Token)
             .ConfigureAwait(false);
         operation.Token.ThrowIfCancellationRequested();

@@ -41,7 +41,7 @@ internal sealed class PublishedPluginResponses : IDisposable
     {
         this.generation = generation;
         binding = new PluginBinding<AgentPlugin>(
-            generation, plugin, publication);
+            generation, plugin, publication, static () => { });
         generation.OwnSubscription(this);
     }
 
@@ -129,7 +129,7 @@ internal sealed class PublishedPluginResponses : IDisposable
                     "Exit",
                     "Completed",
                     invocationId: lease.InvocationId,
-                    durationMilliseconds:
+                    elapsedMs:
                         Stopwatch.GetElapsedTime(started)
                             .TotalMilliseconds);
             }
@@ -153,10 +153,10 @@ internal sealed class PublishedPluginResponses : IDisposable
                     "Exit",
                     "Failed",
                     invocationId: lease.InvocationId,
-                    durationMilliseconds:
+                    elapsedMs:
                         Stopwatch.GetElapsedTime(started)
                             .TotalMilliseconds,
-                    exception: failure);
+                    error: failure);
             }
         }
     }

@@ -338,8 +338,8 @@ public sealed class SurfaceHost : ContentControl, IAsyncDisposable
                     "SurfaceHost",
                     "Dispose",
                     "Failed",
-                    owner: item.ExceptionType,
-                    correlationId: $"Control {item.ControlType}");
+                    errorType: item.ExceptionType,
+                    errorDetails: $"Control {item.ControlType}");
             }
             // Throwing after recording every failure means the cached close task faults, and each
             // later DisposeAsync sees the same fault.

@@ -20,8 +20,7 @@ public static class ToolSourceCatalog
     var result = new ToolSourceCatalogEntry(source.PluginId, generation.Settings.Definition.PluginDisplayName, source.Declaration.Id, source.Declaration.DisplayName, source.Declaration.Description, ImmutableCollectionsMarshal.AsImmutableArray(source.Instances.Values.OrderBy(instance => instance.SourceKey, StringComparer.Ordinal).Select(instance => new ToolSourceInstanceEntry(instance.SourceKey, instance.Scope, instance.State, instance.Direct, instance.Diagnostic, ImmutableCollectionsMarshal.AsImmutableArray(instance.Tools.Values.Select(tool => new ToolSourceToolEntry(tool.Definition.Id, tool.Definition.Description)).OrderBy(tool => tool.Id, StringComparer.Ordinal).ToArray()), instance.Actions, instance.DisplayName) { ControlKey = instance.ControlKey, Status = instance.Status }).ToArray())) { Groups = ImmutableCollectionsMarshal.AsImmutableArray(source.Groups.Values.OrderBy(group => group.DisplayName, StringComparer.OrdinalIgnoreCase).ThenBy(group => group.ControlKey, StringComparer.Ordinal).ToArray()) };
     // A source that declares a managing surface links to the first settings page of its generation
     // with that surface id; if none matches, ManagedIn stays null and the source is shown inline.
-    result.ManagedIn = source.Declaration.ManagedIn is { } surfaceId ? generation.SettingsPages.FirstOrDefault(page => page.SurfaceId == surfaceId) : null;
-    return result;
+    return result with { ManagedIn = source.Declaration.ManagedIn is { } surfaceId ? generation.SettingsPages.FirstOrDefault(page => page.SurfaceId == surfaceId) : null };
   }
   public static ToolSourceView View(ToolSourceCatalogEntry source, ImmutableArray<string> logKeys, ImmutableHashSet<ToolSourceSwitch> disabled, Guid project)
   {

@@ -121,7 +121,7 @@ public sealed partial class ConsentRecords : IDisposable
             }
 
             // Always sets AllVersions only; any fingerprints recorded earlier stay in the entry.
-            if (choice is ConsentChoice.Always) entry.AllVersions = true;
+            if (choice is ConsentChoice.AlwaysAllow) entry.AllVersions = true;
             else
             {
                 entry.Fingerprints ??= [];

@@ -168,7 +168,7 @@ public sealed class PluginEncryptionCoordinator : IChangeNotifier, IAsyncDisposa
                 this.Key(pluginId),
                 state is PluginEncryptionState.Encrypted
                     ? EncryptionDirective.None
-                    : EncryptionDirective.EncryptNew),
+                    : EncryptionDirective.Encrypt),
             VaultStorageState.DecryptingPlugins when
                     state is PluginEncryptionState.Encrypted or PluginEncryptionState.Failed
                 => new PluginEncryptionGrant(this.Key(pluginId), EncryptionDirective.Decrypt),

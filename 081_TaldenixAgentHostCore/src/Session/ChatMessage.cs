@@ -55,6 +55,18 @@ public sealed record ChatMessage(
     /// <summary>Compact provenance for peer-agent turns rendered in the conversation surface.</summary>
     public PeerMessageView? Peer { get; init; }
 
+    /// <summary>
+    /// The entry as plugins see a live conversation: the call with its progress, and the tool
+    /// outcome with its question states.
+    /// </summary>
+    public Taldenix.Agent.Plugin.LiveTranscriptEntry ToLive() => new(
+        Role, Text, Id, Sequence, ResponseId,
+        Call: Call is null ? null : new Taldenix.Agent.Plugin.LiveTranscriptCall(Call.CallId, Call.DisplayName ?? Call.Name,
+            Call.Arguments, Call.Running, Call.Success, Call.Progress!),
+        Outputs: Tool is null ? null : [new Taldenix.Agent.Plugin.LiveTranscriptOutput(Tool.InvocationId, Tool.Result, Tool.OmittedContent,
+            Tool.Question?.State, Tool.Question?.AnswerDisplay!, Tool.PeerQuestion?.State, Tool.PeerQuestion?.Reply!)],
+        Previews: [.. Previews.Select(PreviewMetadataOf)]);
+
     /// <summary>Builds the SDK preview metadata for an attachment preview.</summary>
     public static PreviewMetadata PreviewMetadataOf(AttachmentPreviewDescriptor preview)
         => new(preview.PreviewId, preview.Position, preview.Name, preview.Classification.ToString(), preview.Status.ToString());

@@ -95,7 +95,7 @@ internal sealed class HostResourceObservation
         // attachment's baseline goes out.
         return () => _ = changes.SendAsync(new BackgroundResourceChanged(
             mapped.Revision,
-            BackgroundResourceChange.Snapshot,
+            BackgroundResourceChange.CoverageChanged,
             null,
             mapped), sessionId);
     }

@@ -65,7 +65,7 @@ public sealed class HostScopeAuthority : IAsyncDisposable
             var physical = entry.Scope ?? PhysicalScopes.Create(
                 () => Read(entry)?.Files,
                 token => ReadFilePolicyAsync(entry, token),
-                target.Kind is HostScopeKind.Conversation or HostScopeKind.AppCore
+                target.Kind is HostScopeKind.Session or HostScopeKind.Project
                     ? ReadDataStoreAsync
                     : null);
             return entry.Scope = physical;
@@ -92,7 +92,7 @@ public sealed class HostScopeAuthority : IAsyncDisposable
                         ObjectDisposedException.ThrowIf(closed, this);
                     return Task.FromResult(new ExecutionPolicy(
                         PermissionMode.ReadOnlyReview,
-                        CommandSandboxLevel.None,
+                        CommandSandboxLevel.ReadOnly,
                         false,
                         []));
                 });

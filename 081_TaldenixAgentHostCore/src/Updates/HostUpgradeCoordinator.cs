@@ -87,15 +87,15 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 	{
 		ArgumentNullException.ThrowIfNull(request);
 		if (!platform.IsSupported)
-			throw Refusal(HostUpgradeErrorKind.Unsupported);
+			throw Refusal(HostUpgradeErrorKind.PlatformUnavailable);
 		if (!platform.IsInstalledHost)
-			throw Refusal(HostUpgradeErrorKind.NotInstalled);
+			throw Refusal(HostUpgradeErrorKind.HostNotInstalled);
 		if (!IsWellFormed(request))
-			throw Refusal(HostUpgradeErrorKind.Invalid);
+			throw Refusal(HostUpgradeErrorKind.InvalidRequest);
 		var session = await sessions.GetSessionAsync(requester.Owner.Id, cancellationToken).ConfigureAwait(false);
 		// Ask sessions may neither request an upgrade nor be told its outcome; ReportOutcomeAsync
 		// applies the same rule.
-		if (session?.Kind == ConversationKind.Ask)
+		if (session?.RequestedPolicy.Mode == PermissionMode.Ask)
 			throw Refusal(HostUpgradeErrorKind.Forbidden);
 		// An update the settings dialog queued for a session that has since been deleted is refused. The
 		// accept paths still establish no authority of their own: they either introduce the record for an
@@ -112,7 +112,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 		// The gate admits one host-code upgrade at a time. The lease it hands out is released by
 		// AbandonAsync or Release, and never by this method on success.
 		if (!gate.TryEnterHost(id, out var lease))
-			throw Refusal(HostUpgradeErrorKind.AlreadyActive);
+			throw Refusal(HostUpgradeErrorKind.UpgradePending);
 		HostUpgradeStage? stage = null;
 		var recorded = false;
 		var accepted = false;
@@ -120,16 +120,16 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 		{
 			var previous = await ReadCurrentAsync(cancellationToken).ConfigureAwait(false);
 			if (previous is not null && !previous.IsTerminal)
-				throw Refusal(HostUpgradeErrorKind.AlreadyActive);
-			var candidate = await Step(() => platform.VerifyCandidateAsync(request.CandidatePath, cancellationToken), HostUpgradeErrorKind.Rejected).ConfigureAwait(false);
-			stage = await Step(() => platform.StageAsync(id, candidate, cancellationToken), HostUpgradeErrorKind.FinalizationFailed).ConfigureAwait(false);
+				throw Refusal(HostUpgradeErrorKind.UpgradePending);
+			var candidate = await Step(() => platform.VerifyCandidateAsync(request.CandidatePath, cancellationToken), HostUpgradeErrorKind.InvalidHostCandidate).ConfigureAwait(false);
+			stage = await Step(() => platform.StageAsync(id, candidate, cancellationToken), HostUpgradeErrorKind.UpgradeFailed).ConfigureAwait(false);
 			// The record is re-read under the mutation lock because another host or call may have
 			// written one since the unlocked read above; only a terminal record is archived and
 			// replaced.
 			await MutateAsync(async latest =>
 			{
 				if (latest is not null && !latest.IsTerminal)
-					throw Refusal(HostUpgradeErrorKind.AlreadyActive);
+					throw Refusal(HostUpgradeErrorKind.UpgradePending);
 				if (latest is not null)
 					await records.ArchiveAsync(latest, CancellationToken.None).ConfigureAwait(false);
 				await records.WriteCurrentAsync(NewRecord(stage, requester, updateId), CancellationToken.None)
@@ -151,7 +151,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			await MutateAsync(async _ =>
 			{
 				if (_ is null || _.Id != id || _.State != HostUpgradeState.Staged)
-					throw Refusal(HostUpgradeErrorKind.ResidentMismatch);
+					throw Refusal(HostUpgradeErrorKind.StateUnavailable);
 				await records.WriteCurrentAsync(_ with
 				{
 					State = HostUpgradeState.WaitingForDrain,
@@ -190,41 +190,41 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 	{
 		ArgumentNullException.ThrowIfNull(caller);
 		if (!platform.IsSupported)
-			throw Refusal(HostUpgradeErrorKind.Unsupported);
+			throw Refusal(HostUpgradeErrorKind.PlatformUnavailable);
 		var record = await FindAsync(upgradeId, cancellationToken).ConfigureAwait(false) ??
-			throw Refusal(HostUpgradeErrorKind.Invalid);
+			throw Refusal(HostUpgradeErrorKind.InvalidRequest);
 		var requester = new HostUpgradeRequester(caller.Owner, caller.RunId, caller.InvocationId);
 		if (record.Requester != requester)
 			throw Refusal(HostUpgradeErrorKind.Forbidden);
 		var session = await sessions.GetSessionAsync(caller.Owner.Id, cancellationToken).ConfigureAwait(false);
-		if (session?.Kind == ConversationKind.Ask)
+		if (session?.RequestedPolicy.Mode == PermissionMode.Ask)
 			throw Refusal(HostUpgradeErrorKind.Forbidden);
 		// This is idempotent: a repeated acknowledgement returns the existing receipt, whatever
 		// state the record has moved to since.
 		if (record.CallerReady)
 			return Receipt(record);
 		if (record.State == HostUpgradeState.Failed)
-			throw Refusal(HostUpgradeErrorKind.FinalizationFailed);
+			throw Refusal(HostUpgradeErrorKind.UpgradeFailed);
 		if (record.State != HostUpgradeState.WaitingForDrain)
-			throw Refusal(HostUpgradeErrorKind.Invalid);
+			throw Refusal(HostUpgradeErrorKind.InvalidRequest);
 		var now = time.GetUtcNow();
 		// The deadline check here only gives a fast refusal. The driver makes the decision that
 		// counts when it re-reads CallerReady after its wait.
 		if (record.ReadinessDeadlineUtc is { } deadline && now >= deadline)
-			throw Refusal(HostUpgradeErrorKind.FinalizationFailed);
+			throw Refusal(HostUpgradeErrorKind.UpgradeFailed);
 		cancellationToken.ThrowIfCancellationRequested();
 
 		HostUpgradeRecord? written = null;
 		await MutateAsync(async _ =>
 		{
 			if (_ is null || _.Id != upgradeId)
-				throw Refusal(HostUpgradeErrorKind.FinalizationFailed);
+				throw Refusal(HostUpgradeErrorKind.UpgradeFailed);
 			// The check is repeated under the lock because the driver may have failed the upgrade,
 			// or another acknowledgement may have landed, since the read above.
 			if (_.CallerReady)
 				written = _;
 			else if (_.State != HostUpgradeState.WaitingForDrain)
-				throw Refusal(HostUpgradeErrorKind.FinalizationFailed);
+				throw Refusal(HostUpgradeErrorKind.UpgradeFailed);
 			else
 			{
 				written = _ with { CallerReady = true };
@@ -268,7 +268,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			var refusal = HostInstallFiles.ReadText(HostInstallFiles.NoRestore(status, record.Id));
 			if (refusal is not null)
 			{
-				await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.FinalizationFailed), null, refusal)
+				await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.UpgradeFailed), null, refusal)
 					.ConfigureAwait(false);
 				await DiscardStageQuietlyAsync(record.Id).ConfigureAwait(false);
 				return;
@@ -320,7 +320,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			// The host restarted before shutdown was ever requested, so the predecessor lost its
 			// chance to confirm and the upgrade counts as timed out.
 			case HostUpgradeState.WaitingForDrain:
-				await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.Timeout), null)
+				await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.HostDrainUnconfirmed), null)
 					.ConfigureAwait(false);
 				return;
 			case HostUpgradeState.Failed:
@@ -362,8 +362,8 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			// If the previous build is still installed, the install did not finish. Any other
 			// build means something else replaced the install.
 			var kind = installed == record.PreviousBuild
-				? HostUpgradeErrorKind.FinalizationFailed
-				: HostUpgradeErrorKind.ResidentMismatch;
+				? HostUpgradeErrorKind.UpgradeFailed
+				: HostUpgradeErrorKind.StateUnavailable;
 			await FailAsync(record.Id, HostUpgradeError.For(kind), null,
 				HostInstallFiles.ReadText(HostInstallFiles.Failed(recovery.Status.StatusDirectory, record.Id)))
 				.ConfigureAwait(false);
@@ -377,7 +377,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 		var installed = await platform.ReadInstalledBuildAsync(cancellationToken).ConfigureAwait(false);
 		if (installed != record.Build)
 		{
-			await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.ResidentMismatch), null, null)
+			await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.StateUnavailable), null, null)
 				.ConfigureAwait(false);
 			return;
 		}
@@ -433,7 +433,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 
 		// The build applied at login and is now being checked by a fresh host with no swapper to restore it from.
 		// The old binaries are gone, so the failure names what is left: the update's logs and those of the checks.
-		await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.FinalizationFailed), null, failure)
+		await FailAsync(record.Id, HostUpgradeError.For(HostUpgradeErrorKind.UpgradeFailed), null, failure)
 			.ConfigureAwait(false);
 	}
 
@@ -547,11 +547,11 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 		var stop = stopping.Token;
 		HostRestartPreparation? restart = null;
 		Guid? workStop = null;
-		var failure = HostUpgradeErrorKind.Timeout;
+		var failure = HostUpgradeErrorKind.HostDrainUnconfirmed;
 		try
 		{
 			var record = await ReadCurrentAsync(stop).ConfigureAwait(false) ??
-				throw Refusal(HostUpgradeErrorKind.ResidentMismatch);
+				throw Refusal(HostUpgradeErrorKind.StateUnavailable);
 			if (!record.CallerReady)
 			{
 				// ReadinessDeadlineUtc is always set when the record moves to WaitingForDrain,
@@ -562,9 +562,9 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 						.ConfigureAwait(false);
 				stop.ThrowIfCancellationRequested();
 				record = await ReadCurrentAsync(stop).ConfigureAwait(false) ??
-					throw Refusal(HostUpgradeErrorKind.ResidentMismatch);
+					throw Refusal(HostUpgradeErrorKind.StateUnavailable);
 				if (!record.CallerReady)
-					throw Refusal(HostUpgradeErrorKind.Timeout);
+					throw Refusal(HostUpgradeErrorKind.HostDrainUnconfirmed);
 			}
 
 			await sessions.WaitForRunSettlementAsync(requester.Owner.Id, requester.RunId, stop)
@@ -572,8 +572,8 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			// The gate may have passed ownership elsewhere while the run settled; a lost lease
 			// refuses rather than installing.
 			if (!gate.IsHostOwner(upgrade.Id))
-				throw Refusal(HostUpgradeErrorKind.ResidentMismatch);
-			var operation = WorkStopOperation.Update;
+				throw Refusal(HostUpgradeErrorKind.StateUnavailable);
+			var operation = WorkStopOperation.HostUpgrade;
 			var key = $"Upgrade to Taldenix {record.Version} ({record.Build})";
 			workStop = await workStops.StopWorkAsync(operation, key, true, null,
 				record.UpdateId is null ? requester.Owner.Id : null, stop).ConfigureAwait(false);
@@ -584,7 +584,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			restart = await sessions.PrepareHostRestartAsync(upgrade.Id, linked.Token).ConfigureAwait(false);
 			// From here on an unexplained failure is reported as FinalizationFailed instead of the
 			// default Timeout.
-			failure = HostUpgradeErrorKind.FinalizationFailed;
+			failure = HostUpgradeErrorKind.UpgradeFailed;
 			await plugins.PrepareHostInstallAsync(upgrade.Id, stop).ConfigureAwait(false);
 			await TransitionAsync(upgrade.Id, HostUpgradeState.WaitingForDrain,
 				latest => latest with { State = HostUpgradeState.ShutdownRequested }, stop).ConfigureAwait(false);
@@ -612,7 +612,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 		catch (WorkStopCancelledException)
 		{
 			logger.Information("Host upgrade {UpgradeId} was cancelled while running work wrapped up", upgrade.Id);
-			await FailAsync(upgrade.Id, HostUpgradeError.For(HostUpgradeErrorKind.Cancelled), restart)
+			await FailAsync(upgrade.Id, HostUpgradeError.For(HostUpgradeErrorKind.UpgradeNotApproved), restart)
 				.ConfigureAwait(false);
 		}
 		catch (Exception error)
@@ -692,7 +692,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			if (record.UpdateId is null)
 			{
 				var open = await sessions.GetSessionAsync(session, CancellationToken.None).ConfigureAwait(false);
-				if (open is not null && open.Kind != ConversationKind.Ask)
+				if (open is not null && open.RequestedPolicy.Mode != PermissionMode.Ask)
 				{
 					await sessions.EnqueueApplicationInputAsync(session, OutcomeNotice(record, during),
 						CancellationToken.None).ConfigureAwait(false);
@@ -779,7 +779,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 		var reply = await prompts.ShowAsync("agent-ds.host", "Taldenix", prompt, cancellationToken)
 			.ConfigureAwait(false);
 		if (reply is not ConfirmReply { Confirmed: true })
-			throw Refusal(HostUpgradeErrorKind.Cancelled);
+			throw Refusal(HostUpgradeErrorKind.UpgradeNotApproved);
 	}
 
 	private async Task TransitionAsync(Guid id, HostUpgradeState from,
@@ -790,7 +790,7 @@ public sealed class HostUpgradeCoordinator : IHostUpgrades, IAsyncDisposable
 			// The transition is a compare-and-set on id and state. A lost race surfaces as
 			// ResidentMismatch rather than overwriting.
 			if (current?.Id != id || current.State != from)
-				throw Refusal(HostUpgradeErrorKind.ResidentMismatch);
+				throw Refusal(HostUpgradeErrorKind.StateUnavailable);
 			await records.WriteCurrentAsync(change(current), CancellationToken.None).ConfigureAwait(false);
 		}, cancellationToken).ConfigureAwait(false);
 	}
