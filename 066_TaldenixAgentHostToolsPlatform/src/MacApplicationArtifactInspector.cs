@@ -22,19 +22,19 @@ internal sealed class MacApplicationArtifactInspector : IApplicationArtifactInsp
         // reported as not an application, before any process runs.
         if (!MacAppBundle.HasBundleName(path) ||
             await files.GetInfoAsync(MacAppBundle.InfoPlist(path), cancellationToken).ConfigureAwait(false) is not { Kind: FileEntryKind.File })
-            return new(ApplicationArtifactStatus.NotAnApplication, null, null);
+            return new(ApplicationArtifactStatus.NotRecognized, null, null);
 
         // One runner is shared by the identity, signature and verification reads.
         var run = Runner(processes);
         var identity = await MacAppBundle.ReadIdentityAsync(path, run, cancellationToken).ConfigureAwait(false);
         var display = await MacAppBundle.ReadCodeSignatureAsync(path, run, cancellationToken).ConfigureAwait(false);
         var verdict = await MacAppBundle.VerifyAsync(path, run, cancellationToken).ConfigureAwait(false);
-        // Any state other than Valid or Invalid maps to Unknown.
+        // The remaining state, no signature at all, maps to Unsigned.
         var state = verdict.State switch
         {
             MacSignatureState.Valid => ArtifactSignatureState.Valid,
             MacSignatureState.Invalid => ArtifactSignatureState.Invalid,
-            _ => ArtifactSignatureState.Unknown
+            _ => ArtifactSignatureState.Unsigned
         };
         // An invalid signature keeps its detail but drops the hash, team and authorities, so
         // callers never report identity from a signature that failed verification.
@@ -42,7 +42,7 @@ internal sealed class MacApplicationArtifactInspector : IApplicationArtifactInsp
             ? new ArtifactSignature(state, null, null, [], verdict.Detail)
             : new ArtifactSignature(state, display.CdHash, display.TeamId, display.Authorities, verdict.Detail);
         return new(
-            ApplicationArtifactStatus.Application,
+            ApplicationArtifactStatus.Inspected,
             new(Format, identity.Identifier, identity.Version, identity.Build, identity.Executable),
             signature);
     }

@@ -69,7 +69,7 @@ public sealed class AppearancePage : Watching<AppearancePage.Shown>
         {
             cards.Children.Add(Card(entry));
         }
-        var import = Forms.Button("Import theme…", "secondary", ImportAsync, ButtonSize.Medium, enabled: !importing);
+        var import = Forms.Button("Import theme…", "secondary", ImportAsync, ButtonSize.Default, enabled: !importing);
         import.Name = CoreLayout.Anchor("Import theme");
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         var title = Forms.Heading("Theme", 3);
