@@ -19,12 +19,12 @@ internal static class GitOperationChecks
                 [],
                 files.Mode,
                 ToolEffect.Write,
-                new PrimaryInput(PrimaryInputKind.Path, path),
+                new PrimaryInput(PrimaryInputKind.File, path),
                 files.Roots.Where(root => !root.ReadOnly).Select(root => root.Path).ToArray(),
-                requestedReadOnlyPaths: files.Roots.Where(root => root.ReadOnly).Select(root => root.Path).ToArray());
+                writeDenied: files.Roots.Where(root => root.ReadOnly).Select(root => root.Path).ToArray());
             // Any decision other than Allow stops the operation, and the refusal reason goes into
             // the exception.
-            if (decision.Action is not PermissionDecisionAction.Allow)
+            if (decision.Action is not PermissionAction.Allow)
                 throw new UnauthorizedAccessException(decision.Reason);
         }
     }

@@ -105,7 +105,7 @@ public sealed record ProjectSettingsValues(
             null,
             null,
             null,
-            Taldenix.Agent.Sdk.PermissionMode.Allow,
+            Taldenix.Agent.Sdk.PermissionMode.Default,
             Array.Empty<string>());
     }
 
