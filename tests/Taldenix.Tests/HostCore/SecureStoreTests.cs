@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using SecureStore;
+using Taldenix.Agent.Host.Core.Security;
 using Taldenix.Encryption;
 using Xunit;
 
@@ -59,5 +60,25 @@ public sealed class SecureStoreTests
         Assert.Throws<EncryptionException>(() => Envelope.Open(otherStore, "notes.json", sealedBytes));
         sealedBytes[^1] ^= 1;
         Assert.Equal(EncryptionFailure.Tampered, Assert.Throws<EncryptionException>(() => Envelope.Open(key, "notes.json", sealedBytes)).Failure);
+    }
+
+    [Fact]
+    public void SavedKeyFileReadsBackAsTheSameKeyAndADamagedOneIsRefused()
+    {
+        using VaultKey key = VaultKey.Generate();
+        byte[] file = RecoveryKeyFile.Serialize(key, DateTimeOffset.UnixEpoch);
+        using (VaultKey read = RecoveryKeyFile.Parse(file))
+        {
+            Assert.Equal(key.Fingerprint, read.Fingerprint);
+        }
+
+        string text = Encoding.UTF8.GetString(file);
+        using VaultKey other = VaultKey.Generate();
+        byte[] root = new byte[VaultKey.Length];
+        other.CopyTo(root);
+        string swapped = System.Text.RegularExpressions.Regex.Replace(text, "\"key\": \"[^\"]+\"", "\"key\": \"" + Convert.ToBase64String(root) + "\"");
+        Assert.NotEqual(text, swapped);
+        Assert.Throws<InvalidDataException>(() => RecoveryKeyFile.Parse(Encoding.UTF8.GetBytes(swapped)));
+        Assert.Throws<InvalidDataException>(() => RecoveryKeyFile.Parse(Encoding.UTF8.GetBytes("{}")));
     }
 }
