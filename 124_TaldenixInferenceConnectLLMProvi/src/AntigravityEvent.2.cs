@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 /// <summary>
 /// Base class for events emitted by the antigravity CLI.
 /// </summary>
-internal abstract record AntigravityEvent
+internal abstract partial record AntigravityEvent
 {
 }
 

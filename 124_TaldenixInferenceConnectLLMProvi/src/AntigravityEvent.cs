@@ -3,4 +3,4 @@ namespace Taldenix.Inference.Connect.LLM.Providers;
 /// <summary>
 /// One normalised Antigravity CLI transcript event.
 /// </summary>
-internal abstract record AntigravityEvent;
+internal abstract partial record AntigravityEvent;

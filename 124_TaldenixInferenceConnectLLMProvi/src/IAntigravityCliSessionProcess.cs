@@ -24,7 +24,7 @@ internal interface IAntigravityCliSessionProcess : IAsyncDisposable
     /// <summary>
     /// Wait for the process to exit. Returns exit code and full stderr.
     /// </summary>
-    Task<(int ExitCode, string Stderr)> WaitForExitAsync(CancellationToken cancellationToken = default);
+    Task<(int ExitCode, string StandardError)> WaitForExitAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Kill the process if it is still running.

@@ -142,5 +142,9 @@ internal static partial class CliProcessTermination
 
 internal sealed partial class CliProcessTerminationException : Exception
 {
+    public CliProcessTerminationException(int processId)
+        : base($"The CLI process {processId} did not exit within {CliProcessTermination.ExitBound.TotalSeconds:0} seconds after it was signalled.") =>
+        ProcessId = processId;
+
     public int ProcessId { get; }
 }

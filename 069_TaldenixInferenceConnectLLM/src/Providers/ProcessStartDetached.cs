@@ -1,0 +1,32 @@
+using System.Diagnostics;
+
+namespace Taldenix.Inference.Connect.LLM.Providers;
+
+/// <summary>
+/// <c>ProcessStartInfo.StartDetached</c> for the .NET 10 build, which lacks the member: on Unix the
+/// child is started through setsid(1), so it leads a session and process group of its own (the
+/// POSIX_SPAWN_SETSID start that <see cref="CliProcessTermination"/> signals as a group). setsid
+/// execs the program in place, so the process keeps the PID the caller sees.
+/// </summary>
+internal static class ProcessStartDetached
+{
+    private const string SetSid = "setsid";
+
+    extension(ProcessStartInfo startInfo)
+    {
+        public bool StartDetached
+        {
+            get => startInfo.FileName == SetSid;
+            set
+            {
+                if (!value || startInfo.StartDetached || OperatingSystem.IsWindows()) return;
+                var program = startInfo.FileName;
+                startInfo.FileName = SetSid;
+                if (startInfo.ArgumentList.Count > 0 || string.IsNullOrEmpty(startInfo.Arguments))
+                    startInfo.ArgumentList.Insert(0, program);
+                else
+                    startInfo.Arguments = "\"" + program.Replace("\"", "\\\"") + "\" " + startInfo.Arguments;
+            }
+        }
+    }
+}
