@@ -83,7 +83,7 @@ public sealed class HostToolsClient : IAsyncDisposable
     {
         using var body = new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(message, HostToolsProtocol.Json));
         var result = await _subscription.InvokeAsync(operation, body, deadline,
-            Taldenix.LocalServices.Contracts.ServiceRequestClass.Control, cancellationToken).ConfigureAwait(false);
+            Taldenix.LocalServices.Contracts.ServiceRequestClass.Standard, cancellationToken).ConfigureAwait(false);
         // A cancellation that arrives after the service answered still surfaces as cancellation,
         // not as a result.
         cancellationToken.ThrowIfCancellationRequested();

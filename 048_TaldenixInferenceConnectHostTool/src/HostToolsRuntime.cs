@@ -46,7 +46,7 @@ public static class HostToolsRuntime
             // Stopping runs the same install-or-repair step as connecting, so the registration is
             // resolved from the package rather than looked up separately.
             var registration = await InstallAsync(
-                platform, package, new ServiceFolders(pluginData), cancellationToken)
+                platform, package, new ServiceFolders(pluginData, null, false), cancellationToken)
                 .ConfigureAwait(false);
             await new ServiceConnector(platform, registration, ObserveLaunch)
                 .StopAsync(cancellationToken).ConfigureAwait(false);

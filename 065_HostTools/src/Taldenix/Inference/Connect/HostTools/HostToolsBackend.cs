@@ -57,8 +57,8 @@ internal static class HostToolsBackend
                     router.HandleAsync,
                     owner.StagingPath,
                     timeProvider: null,
-                    epochTimestamp: TimeProvider.System.GetTimestamp(),
-                    connectionClosed: null);
+                    startupTimestamp: TimeProvider.System.GetTimestamp(),
+                    connectionEnded: null);
                 // Set before publishing, so peers cannot reach a "call" while the router still has
                 // no control host to relay through.
                 router.Control = control;
@@ -79,7 +79,7 @@ internal static class HostToolsBackend
 
                 // Stages run in order: new peer connections stop first, then the control host is
                 // disposed and the remaining peers are joined.
-                ServiceProcessShutdown shutdown = await ServiceProcessShutdown.RunAsync(
+                ServiceCleanupReport shutdown = await ServiceProcessShutdown.RunAsync(
                     [new ServiceCleanupStage("accept", _ => peers.StopAcceptingAsync()),
                      new ServiceCleanupStage("subscribers", async _ =>
                      {

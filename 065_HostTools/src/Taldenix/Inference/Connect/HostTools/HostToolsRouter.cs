@@ -82,12 +82,12 @@ internal sealed class HostToolsRouter
                 // callback's status and error on unchanged.
                 return result is { Status: Taldenix.LocalServices.Contracts.ServiceResultStatus.Success, Payload: { } payload }
                     ? new ServiceOperationResult(Taldenix.LocalServices.Contracts.ServiceResultStatus.Success, new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(payload)))
-                    : new ServiceOperationResult(result!.Status, error: result.Error);
+                    : new ServiceOperationResult(result!.Status, Error: result.Error);
             }
             default:
                 return new ServiceOperationResult(
                     Taldenix.LocalServices.Contracts.ServiceResultStatus.ClientError,
-                    error: new Taldenix.LocalServices.Contracts.ServiceError(Taldenix.LocalServices.Contracts.ServiceErrorCode.InvalidRequest, Guid.NewGuid()));
+                    Error: new Taldenix.LocalServices.Contracts.ServiceError(Taldenix.LocalServices.Contracts.ServiceErrorCode.InvalidRequest, Guid.NewGuid()));
         }
     }
 
@@ -133,7 +133,7 @@ internal sealed class HostToolsRouter
 
     private static ServiceOperationResult UnknownSession() => new(
         Taldenix.LocalServices.Contracts.ServiceResultStatus.ClientError,
-        error: new Taldenix.LocalServices.Contracts.ServiceError(Taldenix.LocalServices.Contracts.ServiceErrorCode.InvalidRequest, Guid.NewGuid()));
+        Error: new Taldenix.LocalServices.Contracts.ServiceError(Taldenix.LocalServices.Contracts.ServiceErrorCode.InvalidRequest, Guid.NewGuid()));
 
     private readonly Lock _gate = new();
     /// <summary>

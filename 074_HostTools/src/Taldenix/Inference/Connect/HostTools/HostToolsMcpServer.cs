@@ -33,7 +33,7 @@ internal static class HostToolsMcpServer
         using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
         // The connection starts on the first list or call and is shared; it uses the lifetime
         // token so it stops when the server ends, not when one request is cancelled.
-        var client = new Lazy<Task<HostToolsClient>>(() => connect(lifetime.Token));
+        var client = new Microsoft.VisualStudio.Threading.AsyncLazy<HostToolsClient>(() => connect(lifetime.Token), null);
         var options = new McpServerOptions
         {
             ServerInfo = new Implementation
@@ -48,7 +48,7 @@ internal static class HostToolsMcpServer
                 ListToolsHandler = async (_, cancellationToken) =>
                     session is null
                         ? new ListToolsResult { Tools = [] }
-                        : Read<ListToolsResult>(await (await client.Value.WaitAsync(cancellationToken).ConfigureAwait(false))
+                        : Read<ListToolsResult>(await (await client.GetValueAsync(cancellationToken).ConfigureAwait(false))
                             .ListAsync(session, cancellationToken).ConfigureAwait(false)),
                 CallToolHandler = async (request, cancellationToken) =>
                 {
@@ -57,7 +57,7 @@ internal static class HostToolsMcpServer
                     {
                         // WaitAsync lets this request give up while the shared connection keeps
                         // running for later requests.
-                        var service = await client.Value.WaitAsync(cancellationToken).ConfigureAwait(false);
+                        var service = await client.GetValueAsync(cancellationToken).ConfigureAwait(false);
                         var wireRequest = JsonSerializer.SerializeToElement(
                             request.Params, McpJsonUtilities.DefaultOptions);
                         var wire = await service
@@ -93,7 +93,7 @@ internal static class HostToolsMcpServer
             {
                 // A connection cancelled by the step above throws here; that is expected during
                 // shutdown and is ignored.
-                try { await (await client.Value.ConfigureAwait(false)).DisposeAsync().ConfigureAwait(false); }
+                try { await (await client.GetValueAsync().ConfigureAwait(false)).DisposeAsync().ConfigureAwait(false); }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
             }
         }
