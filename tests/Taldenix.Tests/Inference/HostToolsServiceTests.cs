@@ -1,0 +1,51 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Taldenix.Inference.Connect.HostTools;
+using Taldenix.LocalServices;
+using Taldenix.Tests.LocalServices;
+using Xunit;
+
+namespace Taldenix.Tests.Inference;
+
+public sealed class HostToolsServiceTests
+{
+    /// <summary>
+    /// The runtime installs the service package beside the library and starts it with its launch
+    /// arguments; a session registers its tools, the list comes back through the service, and a
+    /// call is relayed to the registering session's handler and its answer returned.
+    /// </summary>
+    [Fact]
+    public async Task TheServiceListsARegisteredSessionsToolsAndRelaysItsCalls()
+    {
+        using var scope = new ServiceScope();
+        var package = Path.Combine(AppContext.BaseDirectory, HostToolsRuntime.PackageFolder);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await using var client = await HostToolsRuntime.ConnectAsync(package, new ServiceFolders(Path.Combine(scope.Root, "plugin"), null, true), timeout.Token);
+        using var tools = JsonDocument.Parse("""{"tools":[{"name":"echo","inputSchema":{"type":"object"}}]}""");
+        var seen = new List<string>();
+
+        await using (await client.RegisterAsync("s1", tools.RootElement, (parameters, _) =>
+        {
+            seen.Add(parameters.GetProperty("name").GetString()!);
+            return Task.FromResult(JsonSerializer.SerializeToElement(new { content = new[] { new { type = "text", text = "echoed" } } }));
+        }, timeout.Token))
+        {
+            var listed = await client.ListAsync("s1", timeout.Token);
+            Assert.Equal("echo", listed.GetProperty("tools")[0].GetProperty("name").GetString());
+            var result = await client.CallAsync("s1", JsonSerializer.SerializeToElement(new { name = "echo", arguments = new { } }), timeout.Token);
+            Assert.Equal("echoed", result.GetProperty("content")[0].GetProperty("text").GetString());
+            Assert.Equal(["echo"], seen);
+        }
+        // An unregistered session has no tools to call.
+        await Assert.ThrowsAnyAsync<Exception>(() => client.CallAsync("s1", JsonSerializer.SerializeToElement(new { name = "echo" }), timeout.Token));
+    }
+
+    [Fact]
+    public async Task TheServiceProgramRefusesAnIncompleteArgumentList()
+    {
+        var program = Path.Combine(AppContext.BaseDirectory, HostToolsRuntime.PackageFolder, "payload", "Taldenix.HostTools.Service");
+        using var process = Process.Start(new ProcessStartInfo(program, ["--family", "Proprietary"]))!;
+        await process.WaitForExitAsync();
+        Assert.Equal(2, process.ExitCode);
+    }
+}
