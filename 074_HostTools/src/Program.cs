@@ -24,7 +24,7 @@ using (var interrupt = new CancellationTokenSource())
             folder,
             cancellationToken => HostToolsRuntime.ConnectAsync(
                 package,
-                new ServiceFolders(folder),
+                new ServiceFolders(folder, null, true),
                 cancellationToken),
             interrupt.Token);
     }

@@ -40,6 +40,32 @@ public sealed class HostToolsServiceTests
         await Assert.ThrowsAnyAsync<Exception>(() => client.CallAsync("s1", JsonSerializer.SerializeToElement(new { name = "echo" }), timeout.Token));
     }
 
+    /// <summary>
+    /// The MCP bridge, started as the Antigravity CLI starts it (session and folder in its
+    /// environment), lists the session's tools from the service and relays a call to the session.
+    /// </summary>
+    [Fact]
+    public async Task TheMcpBridgeServesTheSessionsToolsOverStdio()
+    {
+        using var scope = new ServiceScope();
+        var folder = Path.Combine(scope.Root, "plugin");
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await using var client = await HostToolsRuntime.ConnectAsync(Path.Combine(AppContext.BaseDirectory, HostToolsRuntime.PackageFolder), new ServiceFolders(folder, null, true), timeout.Token);
+        using var tools = JsonDocument.Parse("""{"tools":[{"name":"echo","description":"Echoes.","inputSchema":{"type":"object"}}]}""");
+        await using var registration = await client.RegisterAsync("s1", tools.RootElement, (_, _) =>
+            Task.FromResult(JsonSerializer.SerializeToElement(new { content = new[] { new { type = "text", text = "echoed" } } })), timeout.Token);
+
+        var transport = new ModelContextProtocol.Client.StdioClientTransport(new ModelContextProtocol.Client.StdioClientTransportOptions
+        {
+            Command = Path.Combine(AppContext.BaseDirectory, "hosttools", "mcp", "taldenix-host-tools-mcp"),
+            EnvironmentVariables = new Dictionary<string, string?> { ["TALDENIX_HOST_TOOLS_SESSION"] = "s1", ["TALDENIX_HOST_TOOLS_FOLDER"] = folder },
+        });
+        await using var mcp = await ModelContextProtocol.Client.McpClient.CreateAsync(transport, cancellationToken: timeout.Token);
+        Assert.Equal("echo", Assert.Single(await mcp.ListToolsAsync(cancellationToken: timeout.Token)).Name);
+        var result = await mcp.CallToolAsync("echo", new Dictionary<string, object?>(), cancellationToken: timeout.Token);
+        Assert.Equal("echoed", Assert.IsType<ModelContextProtocol.Protocol.TextContentBlock>(Assert.Single(result.Content)).Text);
+    }
+
     [Fact]
     public async Task TheServiceProgramRefusesAnIncompleteArgumentList()
     {
