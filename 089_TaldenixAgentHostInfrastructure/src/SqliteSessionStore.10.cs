@@ -19,12 +19,9 @@ namespace Taldenix.Agent.Host.Infrastructure
         {
             var rows = await (
                     from queued in data.PromptQueue
-                    where queued.OwnerId == owner.Id && queued.State == PromptQueueState.Queued
+                    where queued.OwnerId == owner.Id && queued.State == PromptState.Pending
                     join input in data.InputDeliveries on queued.PromptId equals input.Id
-                    where input.Kind == InputDeliveryKind.ToolApproval
-                        || input.Kind == InputDeliveryKind.ToolDenial
-                        || input.Kind == InputDeliveryKind.ToolCancellation
-                        || input.Kind == InputDeliveryKind.ToolResult
+                    where input.Kind == InputOriginKind.ToolReturn
                     orderby queued.Sequence
                     select new { Queued = queued, Input = input })
                 .ToListAsync(cancellationToken).ConfigureAwait(false);

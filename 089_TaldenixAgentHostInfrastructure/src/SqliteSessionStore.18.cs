@@ -54,7 +54,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             PermissionMode.FullAccess,
             0,
             false);
-        stored.WorkspaceBlocked = workspaceBlocked;
+        stored = stored with { WorkspaceBlocked = workspaceBlocked };
 
         // The position is computed only from sessions of the same project. Guid.Empty is passed
         // because the new session has no row yet.

@@ -36,7 +36,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
       .ToListAsync(cancellationToken)
       .ConfigureAwait(false);
     foreach (var row in conversation)
-      await ResolveQuestionAsync(data, row, ConversationQuestionState.ExpiredUnanswered, now, cancellationToken, true).ConfigureAwait(false);
+      await ResolveQuestionAsync(data, row, ConversationQuestionState.TimedOut, now, cancellationToken, true).ConfigureAwait(false);
 
     await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
     // If saving or cancellation throws before this line, disposing the uncommitted transaction

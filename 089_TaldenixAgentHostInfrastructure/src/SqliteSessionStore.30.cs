@@ -26,7 +26,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // set.
         return await (from session in db.Sessions.AsNoTracking()
                       join project in db.Projects.AsNoTracking() on session.ProjectId equals project.Id
-                      where session.Kind != SessionKind.Subagent &&
+                      where session.Kind != ConversationKind.Worker &&
                             (showArchived || (!session.Archived && !project.Archived))
                       orderby project.Position, project.Id, session.Position, session.Id
                       select new StoredConversationPeer(
@@ -35,10 +35,10 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                           session.Title,
                           session.Focus,
                           session.Archived || project.Archived,
-                          session.Status == SessionHistoryStatus.Idle,
+                          session.Status == SessionStatus.Idle,
                           db.ConversationMessages.Any(row =>
                               row.SenderId == session.Id && row.WaitForReply &&
-                              row.QuestionState == ConversationQuestionState.Pending)))
+                              row.QuestionState == ConversationQuestionState.Open)))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
     }
@@ -53,7 +53,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // MinAsync over a nullable Deadline yields null when no pending row exists, rather than
         // throwing on an empty sequence.
         var earliest = await db.ConversationMessages
-            .Where(row => row.QuestionState == ConversationQuestionState.Pending)
+            .Where(row => row.QuestionState == ConversationQuestionState.Open)
             .MinAsync(row => row.Deadline, cancellationToken)
             .ConfigureAwait(false);
         // Deadline is stored as UTC ticks, so it is rebuilt with a zero offset. A stored value of

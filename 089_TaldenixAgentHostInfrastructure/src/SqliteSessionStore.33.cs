@@ -34,7 +34,7 @@ public sealed partial class SqliteSessionStore
 
         var rows = await (
                 from question in data.HumanQuestions.AsNoTracking()
-                where question.PluginId == pluginId && question.State == HumanQuestionState.Pending
+                where question.PluginId == pluginId && question.State == HumanQuestionState.Open
                 join session in data.Sessions.AsNoTracking() on question.SessionId equals session.Id
                 where !session.Archived
                       && data.Projects.Any(project => project.Id == session.ProjectId && !project.Archived)

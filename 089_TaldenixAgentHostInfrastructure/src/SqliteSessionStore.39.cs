@@ -67,7 +67,7 @@ public sealed partial class SqliteSessionStore
         var rows = await data.ConversationMessages
             .Where(row =>
                 row.QuestionState ==
-                    ConversationQuestionState.Pending &&
+                    ConversationQuestionState.Open &&
                 (row.SenderId == owner.Id || row.RecipientId == owner.Id))
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var row in rows)
@@ -79,8 +79,8 @@ public sealed partial class SqliteSessionStore
                 data,
                 row,
                 fromOwner
-                    ? ConversationQuestionState.Withdrawn
-                    : ConversationQuestionState.Closed,
+                    ? ConversationQuestionState.Cancelled
+                    : ConversationQuestionState.RecipientUnavailable,
                 DateTimeOffset.UtcNow,
                 cancellationToken,
                 forceAgentState: !fromOwner).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Sdk;
 using Microsoft.EntityFrameworkCore;
 
 namespace Taldenix.Agent.Host.Infrastructure;
@@ -36,7 +37,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // project.
         var sessionId = await db.Sessions
             .Where(session => session.ProjectId == row.Id
-                && session.Kind == SessionKind.Interactive
+                && session.Kind == ConversationKind.Session
                 && session.SourceSessionId == null)
             .Select(session => session.Id)
             .SingleAsync(cancellationToken).ConfigureAwait(false);

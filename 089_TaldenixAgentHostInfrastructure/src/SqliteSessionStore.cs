@@ -282,7 +282,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         await using var transaction = await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
         // Takes the earliest deadline among pending questions.
         var deadline = await data.ConversationMessages.AsNoTracking()
-            .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question && row.QuestionState == ConversationQuestionState.Pending)
+            .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question && row.QuestionState == ConversationQuestionState.Open)
             .Select(row => row.Deadline).OrderBy(row => row)
             .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -299,7 +299,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // order.
         var expired = await data.ConversationMessages
             .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question
-                && row.QuestionState == ConversationQuestionState.Pending && row.Deadline <= now.UtcTicks)
+                && row.QuestionState == ConversationQuestionState.Open && row.Deadline <= now.UtcTicks)
             .OrderBy(row => row.Created).ThenBy(row => row.Id).ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var question in expired)
         {
@@ -333,7 +333,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     {
         // A question that is no longer pending stays as it is, which makes repeated expiry or
         // cancellation harmless.
-        if (question.QuestionState != ConversationQuestionState.Pending)
+        if (question.QuestionState != ConversationQuestionState.Open)
         {
             return;
         }

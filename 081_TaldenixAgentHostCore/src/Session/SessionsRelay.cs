@@ -404,7 +404,7 @@ public static class SessionStoreChecks
     public static void RequireSessionFork(ConversationKind kind)
     {
         // Only Background sessions are rejected here; every other kind may be forked.
-        if (kind == ConversationKind.Background) throw new InvalidOperationException("Background worker sessions cannot be forked.");
+        if (kind == ConversationKind.Worker) throw new InvalidOperationException("Background worker sessions cannot be forked.");
     }
 }
 
