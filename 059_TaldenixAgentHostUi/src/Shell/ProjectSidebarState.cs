@@ -30,6 +30,9 @@ public sealed class ProjectSidebarState(
     public void OpenFlyout(Guid? id) =>
         Update(state => state with {FlyoutProjectId = id});
 
+    /// <summary>Keeps the open flyout open (re-asserts the project it shows).</summary>
+    public void OpenFlyout() => OpenFlyout(FlyoutProjectId);
+
     public void SetFlyout(Guid projectId, bool open)
     {
         // Only acts when the flyout would change, so closing a project whose flyout is not open

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -193,7 +194,7 @@ public sealed class ProjectTree : Watching<ProjectTree.Shown>
 
     internal static Button IconButton(Control content, string name, Action click)
     {
-        Button button = Forms.Button(string.Empty, "ghost", click, widthAuto: true);
+        Button button = Forms.Button(string.Empty, "ghost", click);
         button.Content = content;
         button.Classes.Add("icon");
         ToolTip.SetTip(button, name);
@@ -469,7 +470,7 @@ public sealed class ProjectTree : Watching<ProjectTree.Shown>
             SessionRowView view = tree.sessions.Navigation.Row(line.Id)
                 ?? new SessionRowView(line.Id, projectId, string.Empty, false, null, new SessionAttention(false, false, false));
             // Only top-level conversations are shown with a companion; workers are not.
-            row = new SessionRow(tree.sessions, tree.sessionCommands, tree.state, view, companion: !line.Worker);
+            row = new SessionRow(tree.sessions, tree.sessionCommands, tree.state, view, orderable: !line.Worker);
             Show(line);
         }
         public void Show(SessionLine line)

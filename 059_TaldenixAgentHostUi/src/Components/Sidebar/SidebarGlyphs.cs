@@ -22,7 +22,7 @@ namespace Taldenix.Agent.Host.Ui.Components.Sidebar
     /// A new project's glyph (SDUCK-29): the project's own icon, tinted in its
     /// colour when it has one and shown in its natural colours otherwise.
     /// </summary>
-    public static Icon Project(string icon, string color, double size = 18)
+    public static Icon Project(string icon = "", string color = "", double size = 18)
     {
       var glyph = new Icon { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
       glyph.Classes.Add("project-icon");
