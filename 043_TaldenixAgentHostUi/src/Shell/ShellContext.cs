@@ -1,6 +1,5 @@
 using Avalonia;
 using Microsoft.Extensions.DependencyInjection;
-using Taldenix.Agent.Host.Core.Plugins;
 
 namespace Taldenix.Agent.Host.Ui.Shell;
 
@@ -9,23 +8,15 @@ namespace Taldenix.Agent.Host.Ui.Shell;
 /// the visual tree through <see cref="ContextProperty"/>, which the window and the shell view set
 /// and every descendant inherits.
 /// </summary>
-public sealed class ShellContext(IServiceProvider services)
+public sealed partial class ShellContext(IServiceProvider services)
 {
     public static readonly AttachedProperty<ShellContext?> ContextProperty =
         AvaloniaProperty.RegisterAttached<ShellContext, AvaloniaObject, ShellContext?>("Context", inherits: true);
-
-    private PluginSurfaceFailures? failures;
 
     public IServiceProvider Services { get; } = services ?? throw new ArgumentNullException(nameof(services));
 
     /// <summary>Which sheet is open over the shell.</summary>
     public OverlayState Overlays => Get<OverlayState>();
-
-    /// <summary>The published plugin generations and their surfaces.</summary>
-    public PluginPublicationState Publication => Get<PluginPublicationState>();
-
-    /// <summary>The plugin surfaces that failed, the composition's own record when it keeps one.</summary>
-    public PluginSurfaceFailures Failures => failures ??= Services.GetService<PluginSurfaceFailures>() ?? new PluginSurfaceFailures();
 
     /// <summary>A composed service; a missing registration is a composition fault and throws.</summary>
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
