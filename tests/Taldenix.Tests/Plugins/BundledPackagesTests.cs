@@ -1,0 +1,64 @@
+using System.Runtime.Loader;
+using Microsoft.Extensions.Logging.Abstractions;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Infrastructure.Plugins;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Platform;
+using Taldenix.Tests.Remote;
+using Xunit;
+
+namespace Taldenix.Tests.Plugins;
+
+public sealed class BundledPackagesTests
+{
+    /// <summary>
+    /// Each workflow-tool package as the desktop finds it under plugins/&lt;id&gt;/: its plugin.json reads, its entry is built in a
+    /// plugin load context, and OnLoad publishes exactly the tools, help and guidance its manifest declares.
+    /// </summary>
+    [Fact]
+    public async Task EachWorkflowPackageLoadsAndPublishesWhatItsManifestDeclares()
+    {
+        // The desktop's platform module installs these at startup.
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        string[] ids = ["taldenix.diagnostic.logs", "taldenix.build-targets", "taldenix.agentic.search", "taldenix.agentic.worktree",
+            "taldenix.agentic.file-operations", "taldenix.agentic.files", "taldenix.agentic.edit", "taldenix.agentic.diagnostics",
+            "taldenix.agentic.shell", "taldenix.diagnostic.resources"];
+        foreach (string id in ids)
+        {
+            string package = Path.Combine(AppContext.BaseDirectory, "plugins", id);
+            PluginManifest manifest;
+            await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
+                manifest = await PluginManifestReader.ReadAsync(stream);
+            Assert.Equal(id, manifest.Id);
+            Assert.Empty(PluginDependencyInspector.Inspect(new UnsupportedNativeImageInspector(), package, manifest.Entry,
+                manifest.ContractVersion, [], dependencies: manifest.Dependencies));
+            var assembly = new PluginAssemblyLoader(new UnsupportedNativeImageInspector())
+                .Prepare(package, manifest.Entry, manifest.Exports, dependencies: manifest.Dependencies);
+            AgentPlugin plugin = assembly.Construct();
+            Assert.True(AssemblyLoadContext.GetLoadContext(plugin.GetType().Assembly)!.IsCollectible);
+
+            List<string> sources = [], helped = [], published = [], handlers = [];
+            var source = RemoteFake.Of<IPluginToolSourceRegistration>(("PublishAsync", args =>
+            {
+                published.AddRange(((ToolSourceSnapshot)args[0]!).Tools.Select(tool => tool.Definition.Id));
+                return ValueTask.CompletedTask;
+            }));
+            plugin.Bind(RemoteJobsTests.PluginContextOf(
+                RemoteFake.Of<IPluginServices>(("get_Logging", _ => NullLoggerFactory.Instance)),
+                RemoteFake.Of<IPluginToolRegistry>(
+                    ("RegisterSourceAsync", args => { sources.Add((string)args[0]!); return ValueTask.FromResult(source); }),
+                    ("RegisterHelpAsync", args => { helped.Add((string)args[0]!); return ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>()); })),
+                RemoteFake.Of<IAgentContextRegistry>(("RegisterAsync", args => { handlers.Add((string)args[0]!); return ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>()); }))));
+            await plugin.OnLoad(CancellationToken.None);
+
+            var declared = Assert.Single(manifest.ToolSources);
+            Assert.Equal([declared.Id], sources);
+            Assert.Equal([declared.Id], helped);
+            Assert.Equal(declared.Tools, published);
+            Assert.Equal(manifest.InstructionHandlers, handlers);
+            await plugin.Stop(CancellationToken.None);
+            assembly.RequestUnload();
+        }
+    }
+}
