@@ -13,7 +13,7 @@ namespace Taldenix.Tests.Plugins;
 public sealed class BundledPackagesTests
 {
     /// <summary>
-    /// Each workflow-tool package as the desktop finds it under plugins/&lt;id&gt;/: its plugin.json reads, its entry is built in a
+    /// Each workflow-tool package as the desktop finds it under plugins/&lt;id&gt;-&lt;version&gt;/ (the folder bundled-features.json names): its plugin.json reads, its entry is built in a
     /// plugin load context, and OnLoad publishes exactly the tools, help and guidance its manifest declares.
     /// </summary>
     [Fact]
@@ -26,7 +26,7 @@ public sealed class BundledPackagesTests
             "taldenix.agentic.shell", "taldenix.diagnostic.resources", "taldenix.build-tool"];
         foreach (string id in ids)
         {
-            string package = Path.Combine(AppContext.BaseDirectory, "plugins", id);
+            string package = Path.Combine(AppContext.BaseDirectory, "plugins", id + "-1.0.0.0");
             PluginManifest manifest;
             await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
                 manifest = await PluginManifestReader.ReadAsync(stream);
