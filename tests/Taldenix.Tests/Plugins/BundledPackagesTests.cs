@@ -13,17 +13,17 @@ namespace Taldenix.Tests.Plugins;
 public sealed class BundledPackagesTests
 {
     /// <summary>
-    /// Each workflow-tool package as the desktop finds it under plugins/&lt;id&gt;-&lt;version&gt;/ (the folder bundled-features.json names): its plugin.json reads, its entry is built in a
-    /// plugin load context, and OnLoad publishes exactly the tools, help and guidance its manifest declares.
+    /// Each plugin part's package as the desktop finds it under plugins/&lt;id&gt;-&lt;version&gt;/ (the folder bundled-features.json names): its plugin.json reads, its entry is built in a
+    /// plugin load context, and OnLoad publishes exactly the tools, help, guidance, surfaces and service exports its manifest declares.
     /// </summary>
     [Fact]
-    public async Task EachWorkflowPackageLoadsAndPublishesWhatItsManifestDeclares()
+    public async Task EachBundledPackageLoadsAndRegistersWhatItsManifestDeclares()
     {
         // The desktop's platform module installs these at startup.
         PathRules.Use(SdkPlatform.CreatePathRules());
         string[] ids = ["taldenix.diagnostic.logs", "taldenix.build-targets", "taldenix.agentic.search", "taldenix.agentic.worktree",
             "taldenix.agentic.file-operations", "taldenix.agentic.files", "taldenix.agentic.edit", "taldenix.agentic.diagnostics",
-            "taldenix.agentic.shell", "taldenix.diagnostic.resources", "taldenix.build-tool"];
+            "taldenix.agentic.shell", "taldenix.diagnostic.resources", "taldenix.build-tool", "taldenix.terminal"];
         foreach (string id in ids)
         {
             string package = Path.Combine(AppContext.BaseDirectory, "plugins", id + "-1.0.0.0");
@@ -38,25 +38,27 @@ public sealed class BundledPackagesTests
             AgentPlugin plugin = assembly.Construct();
             Assert.True(AssemblyLoadContext.GetLoadContext(plugin.GetType().Assembly)!.IsCollectible);
 
-            List<string> sources = [], helped = [], published = [], handlers = [];
+            List<string> sources = [], helped = [], published = [], handlers = [], surfaces = [], exports = [];
             var source = RemoteFake.Of<IPluginToolSourceRegistration>(("PublishAsync", args =>
             {
                 published.AddRange(((ToolSourceSnapshot)args[0]!).Tools.Select(tool => tool.Definition.Id));
                 return ValueTask.CompletedTask;
             }));
             plugin.Bind(RemoteJobsTests.PluginContextOf(
-                RemoteFake.Of<IPluginServices>(("get_Logging", _ => NullLoggerFactory.Instance)),
+                RemoteFake.Of<IPluginServices>(("get_Logging", _ => NullLoggerFactory.Instance), ("Export", args => { exports.Add((string)args[0]!); return null; })),
+                RemoteFake.Of<IPluginUi>(("RegisterAsync", args => { surfaces.Add((string)args[0]!); return ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>()); })),
                 RemoteFake.Of<IPluginToolRegistry>(
                     ("RegisterSourceAsync", args => { sources.Add((string)args[0]!); return ValueTask.FromResult(source); }),
                     ("RegisterHelpAsync", args => { helped.Add((string)args[0]!); return ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>()); })),
                 RemoteFake.Of<IAgentContextRegistry>(("RegisterAsync", args => { handlers.Add((string)args[0]!); return ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>()); }))));
             await plugin.OnLoad(CancellationToken.None);
 
-            var declared = Assert.Single(manifest.ToolSources);
-            Assert.Equal([declared.Id], sources);
-            Assert.Equal([declared.Id], helped);
-            Assert.Equal(declared.Tools, published);
+            Assert.Equal(manifest.ToolSources.Select(declared => declared.Id), sources);
+            Assert.Equal(sources, helped);
+            Assert.Equal(manifest.ToolSources.SelectMany(declared => declared.Tools), published);
             Assert.Equal(manifest.InstructionHandlers, handlers);
+            Assert.Equal(manifest.Surfaces.Select(surface => surface.Id), surfaces);
+            Assert.Equal(manifest.ServiceExports.Select(export => export.Id), exports);
             await plugin.Stop(CancellationToken.None);
             assembly.RequestUnload();
         }
