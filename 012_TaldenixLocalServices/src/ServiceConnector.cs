@@ -138,8 +138,17 @@ public sealed class ServiceConnector : IServiceConnector
         {
             // Stopping does not require a matching build, so a service of another build can still
             // be asked to stop.
-            var peer = await TryConnectAsync(installation, cancellationToken, false)
-                .ConfigureAwait(false);
+            ServiceSubscription? peer;
+            try
+            {
+                peer = await TryConnectAsync(installation, cancellationToken, false)
+                    .ConfigureAwait(false);
+            }
+            // A service that is already draining is on its way down; only the wait remains.
+            catch (ServiceProtocolException exception) when (exception.Code == ServiceErrorCode.Draining)
+            {
+                peer = null;
+            }
             if (peer is not null)
             {
                 await using (peer.ConfigureAwait(false))

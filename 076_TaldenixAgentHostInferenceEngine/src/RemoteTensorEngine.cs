@@ -168,7 +168,7 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
         RemoteEngineOptions options,
         CancellationToken cancellationToken)
     {
-        var process = await launcher.LaunchAsync(request, cancellationToken).ConfigureAwait(false);
+        var process = await launcher.StartAsync(request, cancellationToken).ConfigureAwait(false);
         var engine = new RemoteTensorEngine(process, options);
         try
         {
@@ -250,7 +250,7 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
         Func<JsonElement, CancellationToken, ValueTask> onEvent,
         CancellationToken cancellationToken)
     {
-        var operation = request.GetProperty(nameof(EngineRunRequest.OperationId)).GetGuid();
+        var operation = Guid.NewGuid();
         var events = new RunEvents();
         // A duplicate operation id would share another run's events.
         if (!runs.TryAdd(operation, events))
@@ -280,8 +280,8 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
             try
             {
                 var result = await channel.InvokeAsync<EngineRunResult>(
-                    "engine/invokeOperation",
-                    request,
+                    EngineProtocol.Run,
+                    new EngineRun(operation, request, input is not null),
                     linked.Token).ConfigureAwait(false);
                 // Delivery is finished before the pump stops and before failures are checked, so
                 // every event the engine sent has reached the callback or been released.
@@ -314,7 +314,8 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
                 linked.Token.ThrowIfCancellationRequested();
                 // Reached only when neither input, events nor cancellation explain the error, so
                 // the engine's own refusal is what surfaces.
-                throw new RemoteEngineOperationException(operation, operationError);
+                throw new RemoteEngineRequestException(operationError.ErrorCode, operationError.Message,
+                    operationError.ErrorData is JsonElement { ValueKind: JsonValueKind.String } library ? library.GetString() : null);
             }
         }
         finally

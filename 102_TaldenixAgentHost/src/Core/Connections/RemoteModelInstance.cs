@@ -121,7 +121,7 @@ internal class RemoteModelInstance(
         }
 
         // The load runs later on the queue and its result is never returned. A failure reaches the
-        // caller only as a Crashed event.
+        // caller only as a Failed event.
         Enqueue(() => LoadCoreAsync(model, cancel));
         return Task.CompletedTask;
     }
@@ -238,7 +238,7 @@ internal class RemoteModelInstance(
             // Errors other than InferenceException or InvalidOperationException are wrapped in an
             // InvalidOperationException with the same message, so listeners see only those two
             // types.
-            Raise(TensorEngineState.Crashed, model,
+            Raise(TensorEngineState.Failed, model,
                 error: error is InferenceException or InvalidOperationException
                     ? error
                     : new InvalidOperationException(error.Message, error));
@@ -373,7 +373,7 @@ internal class RemoteModelInstance(
         Log.Error("Engine {EngineId} process crashed while {Model} was loaded (exit code {ExitCode}, forced {Forced}); the reason is not logged",
             id, model, exit.ExitCode, exit.Forced);
 
-        Raise(TensorEngineState.Crashed, model,
+        Raise(TensorEngineState.Failed, model,
             error: new InvalidOperationException(reason));
 
         await loaded.DisposeAsync().ConfigureAwait(false);
@@ -467,14 +467,14 @@ internal class RemoteModelInstance(
     {
         var engine = Engine;
         if (engine is null)
-            throw new InferenceException(InferenceFailureCode.ProviderError,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 $"Engine '{Id}' is not loaded.");
         // A null modelId accepts whatever model is loaded. Otherwise the loaded key's ModelId must
         // match it exactly.
         if (modelId is not null &&
             LoadedModel?.ModelId != modelId)
         {
-            throw new InferenceException(InferenceFailureCode.ProviderError,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 $"Engine '{Id}' has not loaded {modelId}.");
         }
 
@@ -504,12 +504,12 @@ internal class RemoteModelInstance(
         {
             // A reply whose frame table does not describe the document cannot be read.
             Log.Error("Engine {EngineId} sent a reply whose binary frames cannot be read: {Reason}", Id, error.Message);
-            throw new InferenceException(InferenceFailureCode.JsonProtocol,
+            throw new InferenceException(InferenceFailureCode.ProtocolFailure,
                 $"Engine '{Id}' sent a reply whose binary frames cannot be read: {error.Message}", error);
         }
         catch (RemoteEngineRequestException error) when (error.Code == -32012)
         {
-            throw new InferenceException(InferenceFailureCode.ProviderError,
+            throw new InferenceException(InferenceFailureCode.ModelUnavailable,
                 $"Engine '{Id}' is not loaded.", error);
         }
         catch (RemoteEngineRequestException error) when (error.Code == -32014)
@@ -518,7 +518,7 @@ internal class RemoteModelInstance(
             // library's text; its code carries the rest.
             Log.Warning("Engine {EngineId} is ending after a native failure ({LibraryError}, code {Code}); the library's message is not logged",
                 Id, error.LibraryError, error.Code);
-            throw new InferenceException(InferenceFailureCode.EngineError,
+            throw new InferenceException(InferenceFailureCode.ExecutionFailed,
                 $"Engine '{Id}' stopped. {error.Message} The next request starts a fresh engine.",
                 error);
         }
@@ -528,13 +528,13 @@ internal class RemoteModelInstance(
             // host's log does not carry it.
             Log.Warning("Engine {EngineId} failed a run ({LibraryError}, code {Code}); the library's message is not logged",
                 Id, error.LibraryError, error.Code);
-            throw new InferenceException(InferenceFailureCode.EngineError,
+            throw new InferenceException(InferenceFailureCode.ExecutionFailed,
                 $"Engine '{Id}' failed the request: {error.Message}", error);
         }
         catch (RemoteEngineCrashedException error)
         {
             // Its message is the engine's own diagnostic.
-            throw new InferenceException(InferenceFailureCode.EngineError,
+            throw new InferenceException(InferenceFailureCode.ExecutionFailed,
                 $"Engine '{Id}' stopped during the request: {error.Message} The next request starts a fresh engine.",
                 error);
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Inference.Engine.Library;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.Embedding;
@@ -30,7 +31,7 @@ namespace Taldenix.Agent.Host.Inference.Engine.Remote
             // Undefined and Null both count as not reported, so an engine that sends null
             // capabilities fails the same as one that sends none.
             if (loaded is not { ValueKind: not (JsonValueKind.Undefined or JsonValueKind.Null) } declared)
-                throw new InferenceException(InferenceFailureCode.Unsupported, $"Engine '{Id}' reported no capabilities for its model.");
+                throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"Engine '{Id}' reported no capabilities for its model.");
             return Task.FromResult(EngineWire.ReadEmbeddingCapabilities(declared));
         }
 
@@ -67,7 +68,7 @@ namespace Taldenix.Agent.Host.Inference.Engine.Remote
             // Every part must match the first in fingerprint and dimensions, otherwise
             // concatenated vectors would mix models.
             if (parts.Any(part => part.ModelFingerprint != first.ModelFingerprint || part.Dimensions != first.Dimensions))
-                throw new InferenceException(InferenceFailureCode.NotFound, $"Engine '{Id}' changed model during one request.");
+                throw new InferenceException(InferenceFailureCode.ModelUnavailable, $"Engine '{Id}' changed model during one request.");
             EmbeddingResult combined = first with
             {
                 Vectors = [.. parts.SelectMany(part => part.Vectors)],
