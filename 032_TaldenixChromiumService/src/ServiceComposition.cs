@@ -9,9 +9,9 @@ internal static class ServiceComposition
     /// Platform services for the system the service runs on.
     /// </summary>
     internal static IServicePlatform Create() =>
-        OperatingSystem.IsMacOS()
-            ? new LocalServices.Platform.MacOS.ServicePlatform()
-            : new LocalServices.Platform.Linux.ServicePlatform();
+        OperatingSystem.IsWindows() ? new LocalServices.Platform.Windows.ServicePlatform()
+        : OperatingSystem.IsMacOS() ? new LocalServices.Platform.MacOS.ServicePlatform()
+        : new LocalServices.Platform.Linux.ServicePlatform();
 
     internal static IChromiumServicePlatform CreateChromium() =>
         OperatingSystem.IsWindows() ? new Platform.Windows.ChromiumServicePlatform()

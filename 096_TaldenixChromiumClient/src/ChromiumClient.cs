@@ -283,7 +283,8 @@ public static class ChromiumClientRuntime
     }
 
     private static IServicePlatform CreatePlatform()
-        => OperatingSystem.IsLinux() ? new Taldenix.LocalServices.Platform.Linux.ServicePlatform()
+        => OperatingSystem.IsWindows() ? new Taldenix.LocalServices.Platform.Windows.ServicePlatform()
+            : OperatingSystem.IsLinux() ? new Taldenix.LocalServices.Platform.Linux.ServicePlatform()
             : new Taldenix.LocalServices.Platform.MacOS.ServicePlatform();
 
     /// <summary>
