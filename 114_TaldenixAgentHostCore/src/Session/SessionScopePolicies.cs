@@ -100,7 +100,7 @@ internal sealed class SessionScopePolicies
             snapshot,
             target.Kind == HostScopeKind.Worker
                 ? facts.WorkerPolicy(target.Id)
-                : ExecutionPolicyResolver.Resolve(snapshot.Mode, snapshot.Roots, broadReadRoots: []))
+                : ExecutionPolicyResolver.Resolve(snapshot.Mode, snapshot.Roots))
         {
             AttachedReads = [.. facts.AttachedReads(target)]
         };
