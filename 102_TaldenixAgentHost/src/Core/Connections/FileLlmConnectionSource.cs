@@ -4,6 +4,7 @@ using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Connect.LLM;
 using SecureStore;
 using System.Text.Json;
+using LlmAccountUsageSnapshot = Taldenix.Agent.Sdk.Inference.LlmAccountUsageSnapshot;
 
 namespace Taldenix.Agent.Host.Core.Connections;
 
