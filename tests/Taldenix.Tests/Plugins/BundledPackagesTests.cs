@@ -55,7 +55,9 @@ public sealed class BundledPackagesTests
 
             Assert.Equal(manifest.ToolSources.Select(declared => declared.Id), sources);
             Assert.Equal(sources, helped);
-            Assert.Equal(manifest.ToolSources.SelectMany(declared => declared.Tools), published);
+            // A runtime-tools source lists no tools; its tools are whatever the code publishes.
+            if (!manifest.ToolSources.Any(declared => declared.RuntimeTools))
+                Assert.Equal(manifest.ToolSources.SelectMany(declared => declared.Tools), published);
             Assert.Equal(manifest.InstructionHandlers, handlers);
             Assert.Equal(manifest.Surfaces.Select(surface => surface.Id), surfaces);
             Assert.Equal(manifest.ServiceExports.Select(export => export.Id), exports);
