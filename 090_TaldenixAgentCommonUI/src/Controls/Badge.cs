@@ -11,8 +11,8 @@ public sealed class Badge : ContentControl
         Content = text;
         Classes.Add("badge");
         // The variant name, lower-cased, becomes a style class, e.g. BadgeVariant.Default adds
-        // "default".
-        Classes.Add(variant.ToString().ToLowerInvariant());
+        // "default". A synonym (Error, Danger) would make the name ambiguous, so Destructive is named.
+        Classes.Add(variant is BadgeVariant.Destructive ? "destructive" : variant.ToString().ToLowerInvariant());
     }
 
     /// <summary>

@@ -8,5 +8,10 @@ public enum BadgeVariant
 	Default,
 	Secondary,
 	Outline,
-	Destructive
+	Destructive,
+	Success,
+	Warning,
+	Info,
+	Error = Destructive,
+	Danger = Destructive
 }

@@ -8,5 +8,9 @@ public enum ButtonSize
 	Default,
 	Small,
 	ExtraSmall,
-	Large
+	Large,
+	Sm = Small,
+	Compact = Small,
+	Inline = ExtraSmall,
+	Medium = Default
 }

@@ -121,6 +121,14 @@ public static class Forms
         return border;
     }
 
+    /// <summary>Adds a style class and returns the control, so a view is built in one expression.</summary>
+    public static T Class<T>(this T control, string name) where T : Avalonia.StyledElement
+    {
+        control.Classes.Add(name);
+
+        return control;
+    }
+
     /// <summary>A plain vertical stack with a fixed gap.</summary>
     public static StackPanel Stack(double spacing, params Control[] children)
     {

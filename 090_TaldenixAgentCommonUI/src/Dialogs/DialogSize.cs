@@ -7,5 +7,6 @@ public enum DialogSize
 {
 	Narrow,
 	Medium,
-	Wide
+	Wide,
+	Large = Wide
 }

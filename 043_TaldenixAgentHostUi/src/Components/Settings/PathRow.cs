@@ -67,9 +67,9 @@ public sealed class PathRow : Watching<PathRow.Shown>
         below.IsVisible = false;
 
         reveal = Forms.Button(shell.Get<IFolderReveal>().ActionLabel, "secondary",
-            RevealAsync, ButtonSize.Small, always: true);
+            RevealAsync, ButtonSize.Small, enabled: true);
         change = Forms.Button(kind == PathKind.Folder ? "Move…" : "Change…", "secondary",
-            ChangeAsync, ButtonSize.Small, always: true);
+            ChangeAsync, ButtonSize.Small, enabled: true);
         actions = Forms.Row(reveal, change);
 
         // Reset clears a plain setting, but for a store-backed path it moves the data back to the

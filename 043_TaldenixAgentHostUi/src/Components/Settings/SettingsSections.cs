@@ -109,7 +109,7 @@ public sealed class AdvancedSection : UserControl
                     : error.Message;
                 problem.IsVisible = true;
             }
-        }, ButtonSize.Secondary, true);
+        }, ButtonSize.Small, true);
 
         Grid grid = new()
         {

@@ -288,7 +288,7 @@ public sealed class ProjectEditor : Watching<ProjectEditor.Shown>
             editor,
             scope: new SurfaceScopeContext(ProjectId: project.Id),
             footer: buttons,
-            surface: "project-editor",
+            targetName: "project-editor",
             size: DialogSize.Large)
         {
             CanDismiss = editor.GuardDismiss,

@@ -148,14 +148,14 @@ public sealed class SessionAccess : Watching<SessionAccess.Shown>
     {
         var draft = Draft;
         var refused = guard is null
-            ? (IReadOnlyList<(string Folder, string Reason)>)[]
+            ? (IReadOnlyList<(string Path, string Reason)>)[]
             : await guard.RefusedAsync(draft.Granted.AsSpan().ToArray(), cancellationToken);
         var items = new List<AccessRow>();
         items.AddRange(inherited.Select(path => new AccessRow(true, path, path == draft.Primary,
             inheritedRead.Contains(path, StringComparer.Ordinal))));
         items.AddRange(draft.Granted.Select(path => new AccessRow(false, path, path == draft.Primary,
             draft.Read.Contains(path))
-        { Refusal = refused.FirstOrDefault(item => item.Folder == path).Reason }));
+        { Refusal = refused.FirstOrDefault(item => item.Path == path).Reason }));
         return new Shown(new(items));
     }
 

@@ -82,9 +82,10 @@ public sealed class DriverOfferPrompt(ShellContext shell) : Watching<DriverOffer
             title: "Install optional drivers?",
             message: "This system can use drivers that run GGUF models on its graphics hardware. "
                    + "Nothing downloads unless you choose Install. You can install or remove drivers later in Settings.",
-            content: choices,
-            confirmText: "Install",
-            closeText: "Not now");
+            details: choices,
+            confirmation: "Install",
+            destructive: false,
+            cancelLabel: "Not now");
         DriverStore store = Store;
         // Declining, or closing the dialog, still answers the offer, with an empty list, so
         // nothing downloads.

@@ -41,9 +41,9 @@ public sealed class DriverSettingsPanel : Watching<DriverSettingsPanel.Shown>
     private readonly TextBlock noCatalog = Forms.Text(string.Empty, ["settings-empty"]);
     private readonly TextBlock catalogNote = Forms.Text(string.Empty, ["settings-note"]);
     private readonly TextBlock noAccelerated = Forms.Text(string.Empty, ["settings-note"]);
-    private readonly StackPanel variants = Forms.Stack();
+    private readonly StackPanel variants = Forms.Stack(4);
     private readonly TextBlock loadsTitle = Forms.Heading("Last engine loads");
-    private readonly StackPanel loads = Forms.Stack();
+    private readonly StackPanel loads = Forms.Stack(4);
     private readonly KeyedViews<string, LoadShown, StackPanel> loadRows;
 
     public DriverSettingsPanel(ShellContext shell, Func<string, string?> connectionName)

@@ -306,7 +306,7 @@ public sealed class PluginSettingEditor
     private async Task AskDiscardAsync()
     {
         if ((await ConfirmDialog.AskAsync(shell.Get<ModalLayer>(), "Discard setting changes",
-            "Close without saving this value?", null, "Discard", destructive: true, cancelText: "Cancel")).Confirmed)
+            "Close without saving this value?", null, "Discard", destructive: true, cancelLabel: "Cancel")).Confirmed)
             Finish();
     }
 
