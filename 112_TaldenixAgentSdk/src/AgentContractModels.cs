@@ -96,6 +96,15 @@ public enum CoreStoreEvidenceKind
 
     /// <summary>The store's identity was read before anything was written.</summary>
     StoreIdentityBeforeWrite,
+
+    /// <summary>No store was opened yet.</summary>
+    NotOpened,
+
+    /// <summary>The opening was prepared on the existing image.</summary>
+    Prepared,
+
+    /// <summary>The Memory index build began on the store.</summary>
+    MemoryIndexCommencing,
 }
 
 /// <summary>Whether desktop input was sent.</summary>

@@ -148,7 +148,7 @@ public sealed class CoreActivationExecutor(
                                 if (CoreMemoryStoreVersions.OwnsRole("core.session-store", entering))
                                     await RequireMemoryWriterAsync(
                                         load.Runtime,
-                                        new(CoreStoreEvidenceKind.NotOpened),
+                                        new(CoreStoreEvidenceKind.NotOpened, null!, null, null, null, null, null!, null!, null),
                                         stopping).ConfigureAwait(false);
                                 phase = "Initialization";
                                 try
@@ -712,10 +712,7 @@ public sealed class CoreActivationExecutor(
             failedOperationId, cancellationToken).ConfigureAwait(false);
         // The failure is recorded only if the operation is not already in a terminal failure
         // phase, so an existing terminal phase is kept.
-        if (failedOperation.Phase is not (CoreUpgradePhase.Failed or
-            CoreUpgradePhase.Blocked or
-            CoreUpgradePhase.RetirementFailed or
-            CoreUpgradePhase.RollbackFailed))
+        if (failedOperation.Phase is not CoreUpgradePhase.Failed)
         {
             await this.ledger.RecordFailureAsync(
                 failedOperationId, failure, CancellationToken.None).ConfigureAwait(false);
@@ -821,7 +818,7 @@ public sealed class CoreActivationExecutor(
                 var promotedStores = CoreActivationStoreState.Merge(stores, result.StoreState);
                 // A failed activation is recorded against the new operation. The original failure
                 // is used when the result has no diagnostic.
-                if (result.Outcome != CorePromotionOutcome.Promoted)
+                if (result.Outcome != CorePromotionOutcome.Activated)
                     await ledger.RecordFailureAsync(
                         startup.OperationId,
                         result.Diagnostic ?? failure,

@@ -335,7 +335,7 @@ public sealed class CoreBootstrapSupervisor
                         operation.OperationId,
                         cohort,
                         selected,
-                        objectStorePreactivated: false,
+                        false,
                         stopping).ConfigureAwait(false);
                     await using PreparedCoreActivation prepared = preparedPlan;
                     // This only advances when the operation is still in Preparing, which happens
@@ -400,7 +400,7 @@ public sealed class CoreBootstrapSupervisor
                     // before it is used for results or further transitions.
                     operation = ledger.Current.Operations
                         .Single(item => item.OperationId == operation.OperationId);
-                    if (promotion.Outcome == CorePromotionOutcome.Committed)
+                    if (promotion.Outcome == CorePromotionOutcome.Activated)
                     {
                         Report(PluginActivationOutcome.Loaded);
                         return (new(
@@ -508,7 +508,7 @@ public sealed class CoreBootstrapSupervisor
                         storeState = CoreActivationStoreState.Merge(
                             storeState,
                             committed.StoreState);
-                        if (committed.Outcome == CorePromotionOutcome.Committed)
+                        if (committed.Outcome == CorePromotionOutcome.Activated)
                         {
                             return (new(
                                 true,

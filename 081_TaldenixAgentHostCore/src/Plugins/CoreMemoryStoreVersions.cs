@@ -256,8 +256,8 @@ public sealed class CoreMemoryStoreVersions
         // An unfinished upgrade that requested the current version means the store may already
         // hold that version's writes, so the current package wins a version tie below.
         var interrupted = ledger.Current.Operations.Any(operation =>
-            operation.Phase is not (CoreUpgradePhase.Committed or CoreUpgradePhase.RolledBack or
-                CoreUpgradePhase.Recovered or CoreUpgradePhase.Cancelled) &&
+            operation.Phase is not (CoreUpgradePhase.Committed or CoreUpgradePhase.Rejected or
+                CoreUpgradePhase.Recovered) &&
             operation.Request.Requested.Any(binding => binding.RoleId == "core.session-store" &&
                 binding.Candidate.PluginId == MemoryPluginId &&
                 binding.Candidate.Version == state.Current?.Candidate.Version));
@@ -496,7 +496,7 @@ public sealed class CoreMemoryStoreVersions
         // handoff.
         return journal.Operations.Any(item =>
             item.RoleId == change.RoleId &&
-            item.State is CoreDataOperationState.Pending or CoreDataOperationState.Exported &&
+            item.State is CoreDataOperationState.Exporting or CoreDataOperationState.Exported &&
             (item.Source?.Location == selected.Location ||
                 item.From == change.From || item.To == change.To ||
                 MatchesWriter(item.From, opened) || MatchesWriter(item.To, opened)));
@@ -892,15 +892,15 @@ public sealed class CoreMemoryStoreVersions
             return;
         }
         if (ledger.Current.Operations.Any(operation =>
-                operation.Phase is not (CoreUpgradePhase.Committed or CoreUpgradePhase.RolledBack or
-                    CoreUpgradePhase.Recovered or CoreUpgradePhase.Cancelled) &&
+                operation.Phase is not (CoreUpgradePhase.Committed or CoreUpgradePhase.Rejected or
+                    CoreUpgradePhase.Recovered) &&
                 operation.Request.Requested.Any(binding => aliases.Contains(binding.Candidate))))
         {
             return;
         }
 
         if (journal.Operations.Any(operation =>
-                operation.State is CoreDataOperationState.Pending or CoreDataOperationState.Exported &&
+                operation.State is CoreDataOperationState.Exporting or CoreDataOperationState.Exported &&
                 (aliases.Contains(operation.From) || aliases.Contains(operation.To))))
         {
             return;

@@ -81,6 +81,22 @@ public sealed partial class CorePluginManagementLifecycle
         }
     }
 
+    /// <summary>
+    /// Reads the ledger, the load journal and the role choices once, releases choices an earlier host
+    /// release pinned, and fixes the requested core mapping (disabled candidates skipped) and the
+    /// startup count.
+    /// </summary>
+    private async Task PrepareCoreAsync()
+    {
+        CancellationToken stopping = runtime.Stopping;
+        await ledger.InitializeAsync(stopping).ConfigureAwait(false);
+        PreparedPluginStartup startup = await startupPreparation.PrepareAsync(stopping).ConfigureAwait(false);
+        foreach (CoreRolePreference choice in (await release.ReconcileAsync(stopping).ConfigureAwait(false)).Where(ShowsReleasedPreference))
+            Serilog.Log.Information("Core role {RoleId} follows the bundled provider again after a host release", choice.RoleId);
+        requested = await enablement.SkipDisabledAsync(preferences.Resolve(), ledger.Current.Roles, stopping).ConfigureAwait(false);
+        progress = new PluginStartupCounter(requested.Select(binding => binding.Candidate), startup.Snapshot);
+    }
+
     /// <summary>Composes retained candidates and publishes the ready boundary.</summary>
     public Task<ImmutableArray<PluginActivationResult>> ActivateStartupAsync(
         PluginGenerationFactory factory, Action<PluginStartupLoading>? loading = null)

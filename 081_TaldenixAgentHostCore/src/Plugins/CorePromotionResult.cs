@@ -5,6 +5,6 @@ using Taldenix.Agent.Sdk;
 namespace Taldenix.Agent.Host.Core.Plugins;
 
 /// <summary>Reports activation with the stored promotion version.</summary>
-internal sealed record CorePromotionResult(CorePromotionOutcome Outcome, CoreUpgradeOperation Promotion,
-    ImmutableArray<CoreReadinessResult> Readiness, CoreUpgradeDiagnostic Diagnostic,
-    CoreActivationStoreState StoreState);
+internal sealed record CorePromotionResult(CorePromotionOutcome Outcome, CoreUpgradeOperation? Promotion = null,
+    ImmutableArray<CoreReadinessResult> Readiness = default, CoreUpgradeDiagnostic? Diagnostic = null,
+    CoreActivationStoreState StoreState = null!);

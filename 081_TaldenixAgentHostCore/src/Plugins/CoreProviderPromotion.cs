@@ -205,7 +205,7 @@ public sealed class CoreProviderPromotion
         }
         // Only attempts that finished successfully contribute results. A cleanup failure replaces
         // the earlier diagnostic and changes the outcome.
-        return new(retired ? CorePromotionOutcome.Failed : CorePromotionOutcome.StoppedAfterFailedRetirement, promotion,
+        return new(retired ? CorePromotionOutcome.Retired : CorePromotionOutcome.RetirementFailed, promotion,
             ImmutableCollectionsMarshal.AsImmutableArray(attempts.Where(attempt => attempt.Result.IsCompletedSuccessfully).Select(attempt => attempt.Result.Result!).ToArray()),
             failure, stores);
 
@@ -247,7 +247,7 @@ public sealed class CoreProviderPromotion
         // An operation from another run, or in the wrong health phase, is stale. The expected
         // phase depends on whether this is a recovered upgrade.
         if (operation.RunId != generations.RunId
-            || operation.Phase != (recovered ? CoreUpgradePhase.RecoveredHealth : CoreUpgradePhase.Health))
+            || operation.Phase != (recovered ? CoreUpgradePhase.Recovering : CoreUpgradePhase.CheckingHealth))
             throw new InvalidOperationException("The core health operation is stale or not in its health phase.");
         return operation;
     }

@@ -268,10 +268,10 @@ public sealed class CoreUpgradeExecution(PluginRuntimeOperations runtime,
             // attempt.
             var requested = await activation.ActivateAsync(
                 factory, prepared.Requested, requestedContexts, ownedSnapshots, true,
-                onServicesAdmitted: prepared.ReopenServiceCalls).ConfigureAwait(false);
+                admitted: prepared.ReopenServiceCalls).ConfigureAwait(false);
             storeState = requested.StoreState;
             current = Operation();
-            if (requested.Outcome is CorePromotionOutcome.Succeeded)
+            if (requested.Outcome is CorePromotionOutcome.Activated)
             {
                 return new CoreUpgradeExecutionResult(true, current, [], storeState);
             }
@@ -323,7 +323,7 @@ public sealed class CoreUpgradeExecution(PluginRuntimeOperations runtime,
             // left in the store.
             var retry = await activation.ActivateAsync(factory, prepared.Recovery,
                 recoveryContexts, CoreActivationStoreState.Merge(ownedSnapshots, storeState), true,
-                onServicesAdmitted: prepared.ReopenServiceCalls).ConfigureAwait(false);
+                admitted: prepared.ReopenServiceCalls).ConfigureAwait(false);
             // Carry forward any schema that moved before the retry itself failed.
             storeState = CoreActivationStoreState.Merge(storeState, retry.StoreState);
             // The decision is made against the cold set, which is the fallback still ahead if this
@@ -331,14 +331,14 @@ public sealed class CoreUpgradeExecution(PluginRuntimeOperations runtime,
             var retryDecision = memoryVersions.DecideRecovery(
                 prepared.Requested.Effective, prepared.ColdRecovery.Effective, storeState);
             // A committed schema outranks the last good providers.
-            if (retry.Outcome is not CorePromotionOutcome.Succeeded
+            if (retry.Outcome is not CorePromotionOutcome.Activated
                 && retryDecision.Kind == CoreStoreRecoveryKind.Committed)
             {
                 return await RestartCommittedAsync(
                     retryDecision.Effective, retry.Diagnostic ?? failure, retry.Outcome, stopping)
                     .ConfigureAwait(false);
             }
-            if (retry.Outcome is CorePromotionOutcome.Succeeded)
+            if (retry.Outcome is CorePromotionOutcome.Activated)
             {
                 // Ready, but the first failure is still reported.
                 return new CoreUpgradeExecutionResult(true, Operation(), [failure], storeState);
@@ -374,18 +374,18 @@ public sealed class CoreUpgradeExecution(PluginRuntimeOperations runtime,
             // data.
             var cold = await activation.ActivateAsync(factory, prepared.ColdRecovery,
                 coldContexts, CoreActivationStoreState.Merge(ownedSnapshots, storeState), true,
-                onServicesAdmitted: prepared.ReopenServiceCalls).ConfigureAwait(false);
+                admitted: prepared.ReopenServiceCalls).ConfigureAwait(false);
             storeState = CoreActivationStoreState.Merge(storeState, cold.StoreState);
             var coldDecision = memoryVersions.DecideRecovery(
                 prepared.Requested.Effective, prepared.ColdRecovery.Effective, storeState);
-            if (cold.Outcome is not CorePromotionOutcome.Succeeded
+            if (cold.Outcome is not CorePromotionOutcome.Activated
                 && coldDecision.Kind == CoreStoreRecoveryKind.Committed)
             {
                 return await RestartCommittedAsync(
                         coldDecision.Effective, cold.Diagnostic ?? failure, cold.Outcome, stopping)
                     .ConfigureAwait(false);
             }
-            if (cold.Outcome is CorePromotionOutcome.Succeeded)
+            if (cold.Outcome is CorePromotionOutcome.Activated)
             {
                 // Ready, with both earlier failures kept for the caller.
                 return new CoreUpgradeExecutionResult(true, Operation(), [failure, recoveryFailure], storeState);
@@ -431,7 +431,7 @@ public sealed class CoreUpgradeExecution(PluginRuntimeOperations runtime,
                         retryFence?.Dispose();
                     }, stopping).ConfigureAwait(false);
                 storeState = CoreActivationStoreState.Merge(storeState, restarted.StoreState);
-                if (restarted.Outcome is CorePromotionOutcome.Succeeded)
+                if (restarted.Outcome is CorePromotionOutcome.Activated)
                 {
                     return new CoreUpgradeExecutionResult(true, Operation(), [failure], storeState);
                 }

@@ -142,8 +142,8 @@ public sealed class CoreUpgradeRequests
     {
         SessionSnapshot? session = await sessions.GetSessionAsync(ask.SessionId, cancellationToken).ConfigureAwait(false);
         PromptReply reply = await prompts.ShowAsync(
-            PendingPrompts.HostId,
-            HostBoundary.Own().Identity.DisplayName,
+            "agent-ds.host",
+            "Taldenix",
             new ConfirmPrompt($"Replace {ask.RoleId} with {ask.Version}?", $"{serving.PluginId} {serving.Version} serves {ask.RoleId}. Running turns wrap up first, then {ask.Version} replaces it.")
             {
                 ConfirmLabel = "Replace", DenyLabel = "Cancel", Blocking = true,

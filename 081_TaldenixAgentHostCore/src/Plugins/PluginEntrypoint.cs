@@ -45,6 +45,8 @@ internal sealed class PluginEntrypoint
             generation.OwnSubscription(await generation.SubscribeCallbacksEnabledAsync(StartAsync, linked.Token).ConfigureAwait(false));
             await entry.OnLoad(linked.Token).ConfigureAwait(false);
         }
+        // A plugin that turned itself off while loading is not published.
+        if (generation.SelfDisableReason is { } reason) throw new PluginSelfDisabledException(reason);
         services.CoreServices?.Seal(plugin);
         return services.PreparePublication(candidate, generation, publication, plugin);
     }
@@ -73,3 +75,6 @@ internal sealed class PluginEntrypoint
         return retirement.Completion;
     }
 }
+
+/// <summary>The plugin turned itself off during its load; the message is its reason.</summary>
+internal sealed class PluginSelfDisabledException(string reason) : InvalidOperationException(reason);

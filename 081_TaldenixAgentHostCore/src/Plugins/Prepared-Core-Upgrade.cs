@@ -25,10 +25,10 @@ public sealed class CoreUpgradePreparation(PluginTransitionReservations reservat
         disabled.SourceLocation, "core-candidate-disabled",
         $"{disabled.PluginId} {disabled.Version} is disabled; enable it before upgrading to it.")));
     CoreUpgradeLedger.ValidateEffectiveMapping(
-      operation, admitted.Effective, allowStopped: false);
+      operation, admitted.Effective, recovered: false);
     // Recovery is replaced by the validated mapping, and stopped bindings are allowed only for it.
     recovery = CoreUpgradeLedger.ValidateEffectiveMapping(
-      operation, recovery, allowStopped: true);
+      operation, recovery, recovered: true);
     var installedScan = await discovery.ScanAsync(cancellationToken).ConfigureAwait(false);
     var installed = installedScan.Families.SelectMany(family => family.Candidates).ToArray();
     var requestedPackages = PackagesFor(admitted.Effective);
@@ -66,8 +66,8 @@ public sealed class CoreUpgradePreparation(PluginTransitionReservations reservat
         ledger.BeginSwitch(operationId, named.RoleId, Display(requestedPackages, named.Candidate),
           Display(recoveryPackages, recovery.Single(binding => binding.RoleId == named.RoleId)
             .Candidate), reason);
-        workStop = await workStops.StopWorkAsync(WorkStopOperation.CoreUpgrade, reason,
-          cooperative: true, () => ledger.SwitchStep(
+        workStop = await workStops.StopWorkAsync(WorkStopOperation.CoreReplacement, reason,
+          true, () => ledger.SwitchStep(
             operationId, CoreSwitchStep.HaltWorkingSessions),
           cancellationToken: cancellationToken).ConfigureAwait(false);
       }
@@ -88,12 +88,12 @@ public sealed class CoreUpgradePreparation(PluginTransitionReservations reservat
       // drain or plans are built.
       CurrentExpecting(expected);
       requestedPlan = await planner.PrepareAsync(operationId,
-        admitted.Effective, requestedPackages, allowStoppedBindings: false,
+        admitted.Effective, requestedPackages, prepareRecovery: false,
         cancellationToken).ConfigureAwait(false);
       recoveryPlan = await planner.PrepareAsync(operationId, recovery, recoveryPackages,
-        allowStoppedBindings: true, cancellationToken).ConfigureAwait(false);
+        prepareRecovery: true, cancellationToken).ConfigureAwait(false);
       coldPlan = await planner.PrepareAsync(operationId, recovery, recoveryPackages,
-        allowStoppedBindings: true, cancellationToken).ConfigureAwait(false);
+        prepareRecovery: true, cancellationToken).ConfigureAwait(false);
       CurrentExpecting(expected);
       // From here the returned object owns every acquired resource, and the catch block below no
       // longer runs for them.

@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 using Taldenix.Agent.Plugin;
 namespace Taldenix.Agent.Host.Core.Plugins
 {
-    internal sealed class CoreUpgradeConflictException : InvalidOperationException { internal Guid OperationId { get; } }
+    internal sealed class CoreUpgradeConflictException(Guid operationId) : InvalidOperationException("Another core upgrade request was admitted under this request key.") { internal Guid OperationId { get; } = operationId; }
     /// <summary>
     /// Previous may be null when no earlier package is retained; RemovalIntent is null unless a
     /// removal is pending.

@@ -83,7 +83,7 @@ public sealed class VaultConversion
     {
         ArgumentNullException.ThrowIfNull(root);
 
-        if (this.vault.Record.State != VaultStorageState.Plain)
+        if (this.vault.Record.State != VaultStorageState.Off)
         {
             throw new InvalidOperationException("Storage is already encrypted or converting.");
         }
@@ -254,7 +254,6 @@ public sealed class VaultConversion
         await AtomicFile.WriteAsync(
                 this.JournalPath,
                 JsonSerializer.SerializeToUtf8Bytes(journal, Json),
-                durable: true,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
     }

@@ -143,7 +143,7 @@ public sealed class VaultKeyActions
             // different copy arrives as the key_conflict error.
             StoreKeyResult result = string.Equals(stored.Result, "stored", StringComparison.Ordinal)
                 ? StoreKeyResult.Stored
-                : StoreKeyResult.AlreadyStored;
+                : StoreKeyResult.Unchanged;
             this.logger.Information("Storing the key on {Broker} returned {StoreKeyResult}", url.Host, result);
             return result;
         }

@@ -40,7 +40,7 @@ public sealed class VaultStartup : IChangeNotifier, IDisposable
 		changes = new ChangeSignal("VaultStartup", logger);
 		this.logger = logger.ForContext(Serilog.Core.Constants.SourceContextPropertyName, "Taldenix.Agent.Host.Vault");
 		view = new VaultStartupView(VaultStartupStage.None, DefaultBrokerUrl,
-			System.Array.Empty<IdentityProviderInfo>(), false);
+			System.Array.Empty<IdentityProviderInfo>(), false, null, null, false);
 	}
 
 	public void Dispose()

@@ -373,20 +373,16 @@ public sealed class HostScopeAuthority : IAsyncDisposable
             targets,
             async (item, token) =>
             {
-                // Conversation and app-core targets are enforced over their core data store rather
-                // than their published file scope.
-                var paths = item.Kind is HostScopeKind.Conversation or HostScopeKind.AppCore
-                    ? new FileScopeSnapshot(item.CoreDataStore, PermissionMode.ReadOnlyReview, [])
-                    : GetScope(item.Target).Snapshot();
+                var paths = await GetScope(item.Scope).GetSnapshotAsync(token).ConfigureAwait(false);
                 HostScopeAuthorityValue current;
                 lock (gate)
-                    current = scopes.TryGetValue(item.Target, out var entry) ? Read(entry) : null;
+                    current = scopes.TryGetValue(item.Scope, out var entry) ? Read(entry) : null;
                 // A target closed or gone since the snapshot fails with ObjectDisposedException
                 // instead of being given a policy.
                 if (current is null)
                     throw new ObjectDisposedException(nameof(IFileScope));
                 return ExecutionPolicyDerivation.ForScope(
-                    item.Kind,
+                    item.Scope.Kind,
                     current.Policy,
                     paths,
                     extras,
