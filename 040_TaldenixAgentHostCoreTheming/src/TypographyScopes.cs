@@ -119,6 +119,11 @@ public static class TypographyScopes
             : saved with { Sections = Sections(saved).Remove(scope) };
     }
 
+    /// <summary>Whether Without would remove anything for this scope.</summary>
+    public static bool HasSaved(TypographyOverrides saved, string scope) => scope == Global
+        ? saved.Global is not null || saved.ScalePercent is not null
+        : saved.Sections?.ContainsKey(scope) == true;
+
     private static ImmutableDictionary<string, IReadOnlyDictionary<string, TextEntryChoice>> Sections(
         TypographyOverrides saved) =>
         (saved.Sections ?? ImmutableDictionary<string, IReadOnlyDictionary<string, TextEntryChoice>>.Empty)

@@ -37,7 +37,7 @@ internal sealed class ToolSourceLogView : Watching<ToolSourceLogView.Shown>
         this.sourceKey = sourceKey;
         lines = logs.LinesOf(pluginId, sourceId, sourceKey);
         var head = Forms.Row(Forms.Button("Back", "secondary", close,
-            ButtonSize.Compact, subdued: true), Forms.Heading(title, 3), Forms.Text("· Diagnostics log", ["settings-note"]), removed);
+            ButtonSize.Compact), Forms.Heading(title, 3), Forms.Text("· Diagnostics log", ["settings-note"]), removed);
         head.Classes.Add("tool-source-log-head");
         channelPicker = Forms.Select([(AllChannels, "All channels")], AllChannels, value =>
         {

@@ -400,7 +400,7 @@ internal sealed class GitService : ICoreGit, IGitAccess
                 // other mutations.
                 await call.Paths.RequireWriteAsync([folder], cancellationToken).ConfigureAwait(false);
             }
-            else if (await call.Paths.GetReadAccessAsync(folder, cancellationToken).ConfigureAwait(false) == GitPathAccess.Denied)
+            else if (await call.Paths.GetReadAccessAsync(folder, cancellationToken).ConfigureAwait(false) == GitPathAccess.Refused)
             {
                 throw new UnauthorizedAccessException("The workspace is outside the permitted file scope.");
             }
