@@ -1,5 +1,7 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
+using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
 
@@ -122,6 +124,7 @@ internal sealed class SessionDataStore : ICoreDataStore {
                                         pending = 0;
                                     }
                                 },
+                                requirePlainText: false,
                                 cancellationToken: cancellationToken)
                             .ConfigureAwait(false);
                         // The final partial batch, as ReadAsync leaves it unsaved.

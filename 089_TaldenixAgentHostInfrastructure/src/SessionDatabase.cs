@@ -1,3 +1,5 @@
+using Microsoft.Data.Sqlite;
+using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
 

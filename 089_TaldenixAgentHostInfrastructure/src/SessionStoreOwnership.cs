@@ -71,5 +71,28 @@ public sealed class SessionStoreOwnership(ISessionStoreLocks locks) : IDisposabl
         }
     }
 
+    /// <summary>
+    /// Takes the store lock of each directory not yet held and returns each one's physical
+    /// directory, in the order given; a directory already held is not locked twice.
+    /// </summary>
+    internal IReadOnlyList<string> AcquireDirectories(params string[] directories)
+    {
+        lock (gate)
+        {
+            ObjectDisposedException.ThrowIf(closed, this);
+            var held = new List<string>(directories.Length);
+            foreach (var directory in directories)
+            {
+                var identity = locks.Identify(directory);
+                if (!leases.ContainsKey(identity.Key))
+                {
+                    leases[identity.Key] = locks.Acquire(identity);
+                }
+                held.Add(CanonicalHeldDirectory(identity));
+            }
+            return held;
+        }
+    }
+
     private string CanonicalHeldDirectory(SessionStoreIdentity identity) => leases[identity.Key].Identity.Directory;
 }

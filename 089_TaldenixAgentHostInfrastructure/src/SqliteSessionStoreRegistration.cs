@@ -75,10 +75,10 @@ public static class SqliteSessionStoreRegistration
 	private sealed class DurabilityInterceptor(SessionDurability durability) : DbConnectionInterceptor
 	{
 		/// <summary>
-		/// Fsync maps to FULL; every other durability value maps to NORMAL.
+		/// Safe maps to FULL; every other durability value maps to NORMAL.
 		/// </summary>
 		private string Pragma =>
-			durability == SessionDurability.Fsync ? "PRAGMA synchronous=FULL;" : "PRAGMA synchronous=NORMAL;";
+			durability == SessionDurability.Safe ? "PRAGMA synchronous=FULL;" : "PRAGMA synchronous=NORMAL;";
 
 		public override void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData)
 		{
