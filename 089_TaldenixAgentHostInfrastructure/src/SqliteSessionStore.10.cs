@@ -12,6 +12,19 @@ namespace Taldenix.Agent.Host.Infrastructure
     public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISessionHistoryClearing
     {
         /// <summary>
+        /// Claims one run's queued tool returns in the owner's queue transaction.
+        /// </summary>
+        public Task<StoredQueueChange<IReadOnlyList<StoredPromptClaim>>> ClaimToolReturnsAsync(
+            ConversationOwner owner, Guid runId, string turnId, CancellationToken cancellationToken = default)
+        {
+            SessionRowCodec.ValidateOwner(owner);
+            SessionRowCodec.ValidateId(runId);
+            ArgumentException.ThrowIfNullOrWhiteSpace(turnId);
+            return QueueTransactionAsync(owner, (data, session) =>
+                ClaimToolReturnsAsync(data, session, owner, runId, turnId, cancellationToken), cancellationToken);
+        }
+
+        /// <summary>
         /// Claims queued tool returns (approval, denial, cancellation, result) for one run and
         /// turn, in queue order. Changes are only tracked on the context; nothing is saved here.
         /// </summary>

@@ -15,9 +15,9 @@ public sealed partial class SqliteSessionStore :
     /// Records a human question once per (session, run, invocation); a retry with the same key
     /// returns the stored question instead of adding another row.
     /// </summary>
-    public async Task<HumanQuestionResult> CaptureHumanQuestionAsync(
+    public async Task<HumanQuestionResult> AskHumanAsync(
         Guid sessionId, Guid runId, string invocationId, string pluginId, JsonElement payload,
-        Guid? relatedQuestionId, DateTimeOffset now, CancellationToken cancellationToken)
+        Guid? relatedQuestionId, DateTimeOffset now, CancellationToken cancellationToken = default)
     {
         // Validation runs on the normalized payload, so the stored text is exactly the text that
         // was checked.

@@ -52,14 +52,14 @@ public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryC
     }
 
     /// <inheritdoc />
-    public async Task<StoredQueueChange<HumanQuestionResult>> ResolveHumanQuestionAsync(
+    public async Task<StoredQueueChange<HumanQuestionResult>> CloseHumanQuestionAsync(
         Guid questionId,
         string pluginId,
         HumanQuestionOutcome outcome,
-        DateTimeOffset now,
-        TimeSpan? relatedQuestionTimeout,
         Guid? runningRunId,
-        CancellationToken cancellationToken)
+        TimeSpan? relatedQuestionTimeout,
+        DateTimeOffset now,
+        CancellationToken cancellationToken = default)
     {
         SessionRowCodec.ValidateId(questionId);
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
