@@ -94,10 +94,6 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return claims;
     }
 
-    private static async Task<InputDeliveryRow> RequiredInputAsync(AgentDbContext data, ConversationOwner owner, Guid promptId, CancellationToken cancellationToken)
-        => await data.InputDeliveries.SingleOrDefaultAsync(row => row.OwnerId == owner.Id && row.Id == promptId, cancellationToken)
-            ?? throw new InvalidDataException("The queued item has no durable input record.");
-
     /// <inheritdoc />
     public async Task<bool> ResolveInputSubmissionAsync(ConversationOwner owner, Guid promptId, PromptResolution resolution, CancellationToken cancellationToken)
         => await ResolveWithSessionAsync(owner, promptId, async (data, session) => await ApplyInputResolutionAsync(data, session, promptId, resolution, null, cancellationToken), cancellationToken);

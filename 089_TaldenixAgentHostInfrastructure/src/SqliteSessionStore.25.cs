@@ -103,21 +103,4 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // AfterSequence.
         return (rows, last >= head.Position ? null : last);
     }
-
-    private static async Task<(ExecutionContextRow Context, ContextCheckpointRow Checkpoint)>
-        LoadForkSourceAsync(AgentDbContext data, Guid sessionId, Guid checkpointId,
-            CancellationToken cancellationToken)
-    {
-        SessionRowCodec.ValidateId(checkpointId);
-        var checkpoint = await data.ContextCheckpoints.AsNoTracking()
-            .SingleOrDefaultAsync(row => row.Id == checkpointId, cancellationToken).ConfigureAwait(false)
-            ?? throw new KeyNotFoundException("The fork checkpoint does not exist.");
-        var sourceContext = await data.ExecutionContexts.AsNoTracking()
-            .Where(row => row.Id == checkpoint.ExecutionContextId)
-            .SingleAsync(cancellationToken).ConfigureAwait(false);
-        // The checkpoint is found by id alone, so ownership of its execution context is checked
-        // against the session only after both rows are loaded.
-        SessionRowCodec.RequirePortableForkOwner(sourceContext, sessionId, checkpointId);
-        return (sourceContext, checkpoint);
-    }
 }

@@ -748,4 +748,8 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             return true;
         }, cancellationToken);
     }
+
+    private static async Task<InputDeliveryRow> RequiredInputAsync(AgentDbContext data, ConversationOwner owner, Guid promptId, CancellationToken cancellationToken)
+        => await data.InputDeliveries.SingleOrDefaultAsync(row => row.OwnerId == owner.Id && row.Id == promptId, cancellationToken)
+            ?? throw new InvalidDataException("The queued item has no durable input record.");
 }
