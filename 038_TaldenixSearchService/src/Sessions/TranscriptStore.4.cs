@@ -88,25 +88,4 @@ internal sealed partial class TranscriptStore
 
     private static SessionFailure Broken(Guid head) =>
         Fail.Damaged($"The history path from node {head:D} is broken.");
-
-    private static DbCommand Command(Call call, string text)
-    {
-        var command = Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions
-        .GetDbConnection(call.Data.Database).CreateCommand();
-        command.CommandText = text;
-
-        // The command joins the context's open transaction, if there is one, so it reads that
-        // transaction's uncommitted rows.
-        command.Transaction = call.Data.Database.CurrentTransaction?.GetDbTransaction();
-
-        return command;
-    }
-
-    private static void Parameter(DbCommand command, string name, object value)
-    {
-        DbParameter parameter = command.CreateParameter();
-        parameter.ParameterName = name;
-        parameter.Value = value;
-        command.Parameters.Add(parameter);
-    }
 }

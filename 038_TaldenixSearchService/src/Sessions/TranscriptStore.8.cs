@@ -276,7 +276,7 @@ internal sealed partial class TranscriptStore
             // A session of another account is reported as NotFound, the same as one that does not
             // exist. SingleOrDefault throws if the filter matches more than one row.
             var row = await Sessions.SingleOrDefaultAsync(entity => entity.Id == id, Token).ConfigureAwait(false);
-            return row ?? throw new SessionException(SessionErrorKind.NotFound, missing);
+            return row ?? throw Fail.NotFound(missing);
         }
         internal async Task<List<SessionRow>> SessionsAsync(IReadOnlyCollection<Guid> ids) =>
             await Sessions.Where(row => ids.Contains(row.Id)).ToListAsync(Token).ConfigureAwait(false);

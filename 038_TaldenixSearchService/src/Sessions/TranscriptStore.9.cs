@@ -16,11 +16,11 @@ internal sealed partial class TranscriptStore
             // Writing picks a raw FOR UPDATE query, so the row stays locked until the surrounding
             // transaction ends; otherwise a plain lookup by id runs with no row lock.
             IQueryable<SessionRow> query = Writing
-                ? db.Set<SessionRow>().FromSqlRaw("SELECT * FROM sessions WHERE id = {0} AND accountkey = {1} FOR UPDATE", id, PostgreSqlStoreValues.Encode(accountKey))
+                ? Data.Set<SessionRow>().FromSqlRaw("SELECT * FROM sessions WHERE id = {0} AND accountkey = {1} FOR UPDATE", id, PostgreSqlStoreValues.Encode(Account))
                 : Sessions.Where(row => row.Id == id);
             // More than one match throws rather than returning; no match raises
             // Fail.NotFound(missing).
-            return await query.SingleOrDefaultAsync(ct).ConfigureAwait(false) ?? throw Fail.NotFound(missing);
+            return await query.SingleOrDefaultAsync(Token).ConfigureAwait(false) ?? throw Fail.NotFound(missing);
         }
     }
     private sealed record ExportPageRows(IReadOnlyList<TranscriptRowDto> Rows);

@@ -12,41 +12,6 @@ internal sealed partial class TranscriptStore
     private const int MaxDepth = 256;
     private const int ReplacementPrepared = 0;
 
-    /// <summary>
-    /// Walks from the requested delta toward the root, narrowing the live window at each step. Lo
-    /// is the lowest index still needed and Hi is the end of what this delta may supply. Each
-    /// parent can only contribute indexes below the child's Lo, so Hi becomes LEAST(EntryCount,
-    /// child Lo) and Lo becomes LEAST(KeptEntries, child Lo). The walk stops once Lo reaches 0.
-    /// Example: a child with KeptEntries 3 and EntryCount 5 supplies 3..4; its parent with
-    /// KeptEntries 0 and EntryCount 4 then supplies 0..2, not 0..3.
-    /// </summary>
-    private const string ChainPrefix = """
-WITH RECURSIVE chain(Id, ParentDeltaId, Lo, Hi) AS (
-    SELECT Id, ParentDeltaId, KeptEntries, EntryCount FROM context_deltas WHERE Id = @id
-    UNION ALL
-    SELECT p.Id, p.ParentDeltaId, LEAST(p.KeptEntries, c.Lo), LEAST(p.EntryCount, c.Lo)
-    FROM context_deltas p JOIN chain c ON p.Id = c.ParentDeltaId
-    WHERE c.Lo > 0)
-
-""";
-
-    /// <summary>
-    /// Each index is taken from exactly one chain member, because the [Lo, Hi) windows do not
-    /// overlap. The result is ordered by index so that RequireContiguous can check it position by
-    /// position.
-    /// </summary>
-    private const string ChainSuffix = """
-FROM chain c JOIN context_delta_entries e
-  ON e.DeltaId = c.Id AND e."index" >= c.Lo AND e."index" < c.Hi
-ORDER BY e."index";
-""";
-
-    /// <summary>
-    /// The data and hash reads share one chain walk and differ only in the selected column, so both
-    /// see the same rows for the same delta.
-    /// </summary>
-    private const string ChainDataQuery = ChainPrefix + "SELECT e.\"index\", e.Data\n" + ChainSuffix;
-    private const string ChainHashQuery = ChainPrefix + "SELECT e.\"index\", e.Hash\n" + ChainSuffix;
 
     /// <summary>
     /// Expands the given delta ids to all their ancestors. UNION rather than UNION ALL keeps shared
@@ -80,12 +45,7 @@ DELETE FROM context_deltas WHERE Id = @id AND NOT EXISTS (SELECT 1 FROM context_
 
     private const int StoredConfigurationVersion = 2;
 
-    private readonly MemoryDbContextFactory contexts;
-    private readonly StoreDatabase database;
-    private readonly string stagingPath;
-    private readonly ConcurrentDictionary<Guid, HeldTransaction> held;
 
-    internal const string UnknownTransaction = "The session transaction does not exist on this connection.";
 
     internal const int DeleteBatchNodes = 50;
 
@@ -196,11 +156,7 @@ SELECT r.Id AS "Id", r.SourcePath AS "SourcePath", r.SnapshotPath AS "SnapshotPa
     private const int CoverageComplete = 0;
     private const int CoverageUnavailable = 2;
 
-    internal const int PageRows = 1000;
-    internal const long PageBytes = 8388608L;
 
-    private readonly ConcurrentDictionary<Guid, (Guid, string)> exports;
-    private readonly ConcurrentDictionary<Guid, Guid> imports;
 
     /// <summary>
     /// Starts from every delta referenced by the account's checkpoints and fork boundaries, then
@@ -647,44 +603,4 @@ $$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) 
         };
     }
 
-    private static async Task<List<(int Index, byte[] Data)>> ReadChainAsync(Call call, Guid deltaId, string query)
-    {
-        // The connection is opened explicitly because a raw command is run on the context's
-        // connection.
-        await call.Data.Database.OpenConnectionAsync(call.Token).ConfigureAwait(false);
-        await using var command = Command(call, query);
-        Parameter(command, "id", deltaId);
-        var rows = new List<(int, byte[])>();
-        var reader = await command.ExecuteReaderAsync(call.Token).ConfigureAwait(false);
-        try
-        {
-            while (await reader.ReadAsync(call.Token).ConfigureAwait(false))
-            {
-                // The index is read as Int32, so entry indexes are expected to fit in an int.
-                rows.Add((reader.GetInt32(0), (byte[])reader.GetValue(1)));
-            }
-        }
-        finally
-        {
-            await reader.DisposeAsync();
-        }
-        return rows;
-    }
-
-    private static void RequireContiguous(List<(int Index, byte[] Data)> rows, int count, Guid id)
-    {
-        // Checking the count first catches extra rows as well as missing ones. The loop after it
-        // catches gaps and duplicates even when the total happens to match.
-        if (rows.Count != count)
-        {
-            throw Fail.Damaged($"Context delta {id:D} is damaged.");
-        }
-        for (var i = 0; i < rows.Count; i++)
-        {
-            if (rows[i].Index != i)
-            {
-                throw Fail.Damaged($"Context delta {id:D} is damaged.");
-            }
-        }
-    }
 }

@@ -91,6 +91,7 @@ public enum ServiceRequestClass
 
     // Other names the callers use for the same classes.
     Save = QuickWrite,
+    Write = QuickWrite,
     Standard = Read,
     ReadOnly = Read,
     Control = Read
@@ -253,7 +254,7 @@ public enum ServiceErrorCode
     Draining = ServiceDraining,
     ServiceUnavailable = Unavailable,
     OwnerUnavailable = Unavailable,
-    RuntimeUnavailable = Unavailable,
+    RuntimeUnavailable = PackageInvalid,
     DatagramUnavailable = Unavailable,
     Saturated = Busy,
     Backpressure = Busy,
