@@ -154,8 +154,8 @@ internal sealed record QuestionRequest(
                 choices = Choices,
                 multiple = Multiple,
                 recommended = Recommended,
-                answer.Choices,
-                answer.Text,
+                // Nested: beside "choices", a top-level "Choices" would clash when the serializer binds the anonymous type.
+                answer = new { answer.Choices, answer.Text },
                 relatedQuestion = RelatedQuestion is null ? null : new
                 {
                     RelatedQuestion.Id,

@@ -13,7 +13,7 @@ namespace Taldenix.Tests.Chromium;
 public sealed class ChromiumPluginTests
 {
     /// <summary>
-    /// The browser plugin's package as the desktop finds it under plugins/taldenix.chromium: OnLoad exports
+    /// The browser plugin's package as the desktop finds it under plugins/taldenix.chromium-1.0.0.0: OnLoad exports
     /// browser.engine, and a browser made by that export opens a page on the Chromium service its client starts
     /// (the address comes back). No tool of the first commit imports browser.engine, so the test is its user.
     /// </summary>
@@ -23,7 +23,7 @@ public sealed class ChromiumPluginTests
         // The desktop's platform module installs these at startup.
         PathRules.Use(SdkPlatform.CreatePathRules());
         using var scope = new ServiceScope();
-        var package = Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.chromium");
+        var package = Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.chromium-1.0.0.0");
         PluginManifest manifest;
         await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
             manifest = await PluginManifestReader.ReadAsync(stream);

@@ -11,7 +11,7 @@ namespace Taldenix.Tests.Plugins;
 public sealed class FileToolsTests
 {
     /// <summary>The files of one folder on disk, as a conversation's file scope shows them (only what read asks).</summary>
-    private sealed class DiskScope(string root) : IFileScope
+    internal sealed class DiskScope(string root) : IFileScope
     {
         public Task<FileScopeSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default) => Task.FromResult(new FileScopeSnapshot(root, default, []));
         public Task<FileEntry> GetInfoAsync(string path, CancellationToken cancellationToken = default) => Task.FromResult(
@@ -24,7 +24,8 @@ public sealed class FileToolsTests
         public Task WriteAsync(string path, Stream content, FileWriteOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task WriteAsync(string path, ReadOnlyMemory<byte> content, FileWriteOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task CreateDirectoryAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<IFileWatch> WatchAsync(FileWatchRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IFileWatch> WatchAsync(FileWatchRequest request, CancellationToken cancellationToken = default) => Task.FromResult(Remote.RemoteFake.Of<IFileWatch>(
+            ("GetSnapshotAsync", _ => Task.FromResult(new FileWatchSnapshot(Guid.NewGuid(), 1, request.Path, FileWatchState.Watching, false)))));
         public Task<ConditionalWriteBatchResult> WriteConditionalBatchAsync(IReadOnlyList<ConditionalFileWrite> writes, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<FileOperationOutcome> MoveAsync(string source, string destination, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<FileOperationOutcome> CopyAsync(string source, string destination, CancellationToken cancellationToken = default) => throw new NotSupportedException();

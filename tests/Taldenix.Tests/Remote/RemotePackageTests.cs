@@ -12,7 +12,7 @@ namespace Taldenix.Tests.Remote;
 public sealed class RemotePackageTests
 {
     /// <summary>
-    /// The remote package as the desktop finds it under plugins/taldenix.remote: its plugin.json reads, its entry is
+    /// The remote package as the desktop finds it under plugins/taldenix.remote-1.0.0.0: its plugin.json reads, its entry is
     /// built in a plugin load context, OnLoad registers exactly the declared tools, panel and context, and each bound
     /// parent's integration assembly loads from the package.
     /// </summary>
@@ -21,7 +21,7 @@ public sealed class RemotePackageTests
     {
         // The desktop's platform module installs these at startup.
         PathRules.Use(SdkPlatform.CreatePathRules());
-        var package = Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.remote");
+        var package = Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.remote-1.0.0.0");
         PluginManifest manifest;
         await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
             manifest = await PluginManifestReader.ReadAsync(stream);

@@ -1,0 +1,221 @@
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Infrastructure.Plugins;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Platform;
+using Taldenix.Common.Pdf;
+using Taldenix.Tests.Remote;
+using Xunit;
+
+namespace Taldenix.Tests.Plugins;
+
+/// <summary>
+/// The panel and conversation plugins (file viewer, git, todo, questions, session control) as the desktop loads them:
+/// from plugins/&lt;id&gt;-&lt;version&gt;/, bound to a context, loaded and started; each job then runs through the
+/// tool handler the plugin registered with the host.
+/// </summary>
+public sealed class PanelPluginsTests
+{
+    /// <summary>One loaded package and what its OnLoad registered with the host.</summary>
+    private sealed class Loaded
+    {
+        public required PluginManifest Manifest { get; init; }
+        public Dictionary<string, IAgentToolHandler> Tools { get; } = new(StringComparer.Ordinal);
+        public List<string> Surfaces { get; } = [];
+        public List<string> Handlers { get; } = [];
+        public List<string> Exports { get; } = [];
+        public List<PanelInvocation> Panels { get; } = [];
+    }
+
+    private static readonly Guid Project = Guid.NewGuid(), Session = Guid.NewGuid();
+
+    private static async Task<Loaded> LoadAsync(string id, params object[] given)
+    {
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        string package = Path.Combine(AppContext.BaseDirectory, "plugins", id + "-1.0.0.0");
+        PluginManifest manifest;
+        await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
+            manifest = await PluginManifestReader.ReadAsync(stream);
+        var plugin = new PluginAssemblyLoader(new UnsupportedNativeImageInspector())
+            .Prepare(package, manifest.Entry, manifest.Exports, dependencies: manifest.Dependencies).Construct();
+        var loaded = new Loaded { Manifest = manifest };
+        var registration = ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>());
+        object[] fakes =
+        [
+            RemoteFake.Of<IPluginServices>(("get_Logging", _ => NullLoggerFactory.Instance),
+                ("Export", args => { loaded.Exports.Add((string)args[0]!); return null; }),
+                ("Import", args => (string)args[1]! == "pdf.engine" ? RemoteFake.Of<IPdfEngine>() : RemoteFake.Of<IConversationClears>())),
+            RemoteFake.Of<IPluginUi>(("RegisterAsync", args => { loaded.Surfaces.Add((string)args[0]!); return registration; })),
+            RemoteFake.Of<IPluginToolRegistry>(("RegisterAsync", args => { loaded.Tools.Add((string)args[0]!, (IAgentToolHandler)args[1]!); return registration; })),
+            RemoteFake.Of<IAgentContextRegistry>(("RegisterAsync", args => { loaded.Handlers.Add((string)args[0]!); return registration; })),
+            RemoteFake.Of<IRightPanels>(("OpenAsync", args =>
+            {
+                loaded.Panels.Add((PanelInvocation)args[0]!);
+                return Task.FromResult(new PanelOpenResult(PanelOpenStatus.Opened, Guid.NewGuid()));
+            })),
+        ];
+        var constructor = typeof(PluginContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
+        plugin.Bind((PluginContext)constructor.Invoke([.. constructor.GetParameters().Select(parameter => parameter.Name switch
+        {
+            "plugin" => new PluginDescriptor(id, manifest.Name, manifest.Version.ToString(), manifest.Description),
+            "generationId" => Guid.NewGuid(),
+            "packageDirectory" => package,
+            _ => given.Concat(fakes).FirstOrDefault(parameter.ParameterType.IsInstanceOfType) ?? RemoteFake.Default(parameter.ParameterType),
+        })]));
+        await plugin.OnLoad(CancellationToken.None);
+        await plugin.Start(CancellationToken.None);
+        return loaded;
+    }
+
+    private static AgentToolExecutionContext Call(string root, Guid? originatingSession = null) =>
+        new(new ConversationOwner(Session), Guid.NewGuid(), "call-1", Project, originatingSession, new FileToolsTests.DiskScope(root),
+            new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, []), null!, null!) { OperationPolicy = null! };
+
+    private static ISessionManager Sessions(params (string Member, Func<object?[], object?> Answer)[] more) => RemoteFake.Of<ISessionManager>(
+        [("GetSessionAsync", args => Task.FromResult<SessionSnapshot?>((Guid)args[0]! == Session
+            ? new SessionSnapshot(Session, Project, "Tidy", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false, null!, [], null!, false, false, null!, null!, null!, null!)
+            : null)), .. more]);
+
+    private static string Text(AgentToolResult result) => string.Concat(result.Content.OfType<ToolTextContent>().Select(content => content.Text));
+
+    [Fact]
+    public async Task EachPackageRegistersTheToolsPanelsHandlersAndExportsItsManifestDeclares()
+    {
+        foreach (var id in new[] { "taldenix.fileviewer", "taldenix.git", "taldenix.todo", "taldenix.questions", "taldenix.session-control" })
+        {
+            var loaded = await LoadAsync(id);
+            Assert.Equal(loaded.Manifest.Tools.Select(tool => tool.Id).Order(), loaded.Tools.Keys.Order());
+            Assert.Equal(loaded.Manifest.Surfaces.Select(surface => surface.Id), loaded.Surfaces);
+            Assert.Equal(loaded.Manifest.InstructionHandlers, loaded.Handlers);
+            Assert.Equal(loaded.Manifest.ServiceExports.Select(export => export.Id), loaded.Exports);
+        }
+    }
+
+    [Fact]
+    public async Task OpenFileLoadsTheFileAndOpensTheFilesPanelButRefusesAFolder()
+    {
+        var root = Directory.CreateTempSubdirectory("open-file-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "src"));
+        await File.WriteAllTextAsync(Path.Combine(root, "src", "a.cs"), "class A\n{\n}\n");
+        var files = RemoteFake.Of<IFileAccess>(("ForSessionAsync", _ => Task.FromResult<IFileScope>(new FileToolsTests.DiskScope(root))));
+        var loaded = await LoadAsync("taldenix.fileviewer", files, Sessions());
+
+        var opened = await loaded.Tools["open_file"].ExecuteAsync(JsonElement.Parse("""{"path":"src/a.cs","line":2,"viewMode":"source"}"""), Call(root), CancellationToken.None);
+        Assert.False(opened.Failed, Text(opened));
+        Assert.Equal("Opened src/a.cs", Text(opened));
+        var panel = Assert.Single(loaded.Panels);
+        Assert.Equal(new ContributionKey("taldenix.fileviewer", "files"), panel.Target);
+
+        var folder = await loaded.Tools["open_file"].ExecuteAsync(JsonElement.Parse("""{"path":"src"}"""), Call(root), CancellationToken.None);
+        Assert.True(folder.Failed);
+        Assert.Single(loaded.Panels);
+    }
+
+    [Fact]
+    public async Task GitDiffOpensTheFilesDiffAgainstTheReferenceInTheGitPanel()
+    {
+        var root = Directory.CreateTempSubdirectory("git-diff-").FullName;
+        await File.WriteAllTextAsync(Path.Combine(root, "a.txt"), "one\n");
+        var loaded = await LoadAsync("taldenix.git", Sessions());
+
+        var result = await loaded.Tools["git_diff"].ExecuteAsync(JsonElement.Parse("""{"path":"a.txt","gitReference":"HEAD~1"}"""), Call(root), CancellationToken.None);
+        Assert.Equal("Opened the diff of a.txt in the Git panel.", Text(result));
+        var panel = Assert.Single(loaded.Panels);
+        Assert.Equal(new ContributionKey("taldenix.git", "git"), panel.Target);
+        var arguments = panel.Arguments!.Value;
+        Assert.Equal(Path.Combine(root, "a.txt"), arguments.GetProperty("path").GetString());
+        Assert.Equal("HEAD~1", arguments.GetProperty("gitReference").GetString());
+        Assert.Equal(Session.ToString(), arguments.GetProperty("owner").GetString());
+    }
+
+    [Fact]
+    public async Task TodoAddsCompletesAndListsTheSessionsTasksInTheProjectsDataFolder()
+    {
+        var data = Directory.CreateTempSubdirectory("todo-").FullName;
+        var store = RemoteFake.Of<IDataStore>(("GetProjectDirectoryAsync", _ => Task.FromResult(data)));
+        var loaded = await LoadAsync("taldenix.todo", store, Sessions());
+        async Task<JsonElement> Todo(string input)
+        {
+            var result = await loaded.Tools["todo"].ExecuteAsync(JsonElement.Parse(input), Call(data), CancellationToken.None);
+            Assert.False(result.Failed, Text(result));
+            return JsonElement.Parse(Text(result));
+        }
+
+        await Todo("""{"action":"add","taskText":"  Write the test  "}""");
+        var added = await Todo("""{"action":"add","taskText":"Ship it"}""");
+        var first = added.GetProperty("tasks")[0].GetProperty("id").GetString();
+        await Todo($$"""{"action":"complete","taskIds":["{{first}}"]}""");
+        var listed = await Todo("""{"action":"list"}""");
+        var tasks = listed.GetProperty("tasks").EnumerateArray().Select(task => (task.GetProperty("text").GetString(), task.GetProperty("status").GetString())).ToArray();
+        Assert.Equal([("Write the test", "done"), ("Ship it", "open")], tasks);
+        Assert.NotEmpty(Directory.EnumerateFiles(data, "*", SearchOption.AllDirectories));
+
+        var refused = await loaded.Tools["todo"].ExecuteAsync(JsonElement.Parse("""{"action":"add","taskText":"   "}"""), Call(data), CancellationToken.None);
+        Assert.True(refused.Failed);
+    }
+
+    [Fact]
+    public async Task RequestUserAsksTheUserOnACardAndClosesTheQuestionWithTheAnswer()
+    {
+        var question = Guid.NewGuid();
+        JsonElement? asked = null;
+        var closed = new TaskCompletionSource<HumanQuestionOutcome>();
+        var sessions = Sessions(
+            ("ReadOpenHumanQuestionsAsync", _ => Task.FromResult<IReadOnlyList<HumanQuestionSnapshot>>([])),
+            ("AskHumanAsync", args =>
+            {
+                asked = (JsonElement)args[1]!;
+                return Task.FromResult(new HumanQuestionResult(ConversationCommandStatus.Accepted, new HumanQuestionSnapshot(question, Session, Guid.NewGuid(),
+                    "call-1", "taldenix.questions", asked.Value, null, HumanQuestionState.Open, null, null, DateTimeOffset.UtcNow, null)));
+            }),
+            ("CloseHumanQuestionAsync", args =>
+            {
+                closed.TrySetResult((HumanQuestionOutcome)args[1]!);
+                return Task.FromResult(new HumanQuestionResult(ConversationCommandStatus.Accepted));
+            }));
+        AskPrompt? shown = null;
+        var prompts = RemoteFake.Of<IPrompts>(("AskAsync", args =>
+        {
+            shown = (AskPrompt)args[0]!;
+            return Task.FromResult(new AskResult(PromptStatus.Answered, [new PromptAnswer(["Later"], null)]));
+        }));
+        var loaded = await LoadAsync("taldenix.questions", sessions, prompts);
+        var input = JsonElement.Parse("""{"kind":"blocker","decisionMessage":"Deploy now?","choices":["Now","Later"],"recommended":["Later"]}""");
+
+        var worker = await loaded.Tools["request_user"].ExecuteAsync(input, Call("/", originatingSession: Guid.NewGuid()), CancellationToken.None);
+        Assert.True(worker.Failed);
+        Assert.Null(asked);
+
+        var result = await loaded.Tools["request_user"].ExecuteAsync(input, Call("/"), CancellationToken.None);
+        Assert.Equal($"Question opened. Question id: {question}.", Text(result));
+        var outcome = await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Deploy now?", shown!.Message);
+        Assert.Equal(HumanQuestionState.Answered, outcome.State);
+        Assert.Equal("2. Later", outcome.AnswerDisplay);
+        Assert.Contains("\"Later\"", outcome.ModelText);
+    }
+
+    [Fact]
+    public async Task MessageToSendsTheMessageFromThisConversationToItsRecipient()
+    {
+        var recipient = Guid.NewGuid();
+        (ConversationCommandSource Source, ConversationMessageRequest Request)? sent = null;
+        var sessions = Sessions(("SendMessageAsync", args =>
+        {
+            sent = ((ConversationCommandSource)args[0]!, (ConversationMessageRequest)args[1]!);
+            return Task.FromResult(new ConversationMessageResult(ConversationCommandStatus.Accepted));
+        }));
+        var loaded = await LoadAsync("taldenix.session-control", sessions);
+
+        var result = await loaded.Tools["message_to"].ExecuteAsync(JsonElement.Parse($$"""{"recipientId":"{{recipient}}","kind":"question","text":"Done yet?"}"""), Call("/"), CancellationToken.None);
+        Assert.False(result.Failed, Text(result));
+        Assert.Equal(Session, sent!.Value.Source.Owner.Id);
+        Assert.Equal(new ConversationMessageRequest(new ConversationOwner(recipient), ConversationMessageKind.Question, "Done yet?"), sent.Value.Request);
+
+        var missing = await loaded.Tools["message_to"].ExecuteAsync(JsonElement.Parse("""{"kind":"reply","text":"hi"}"""), Call("/"), CancellationToken.None);
+        Assert.True(missing.Failed);
+    }
+}
