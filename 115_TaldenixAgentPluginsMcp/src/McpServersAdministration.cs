@@ -183,7 +183,7 @@ internal sealed class McpServersAdministration : IMcpServersAdministration
         return management.AllowAsync(controlKey, projectId, granted, cancellationToken);
     }
 
-    public Task<CommandResult> SaveFilterAsync(string controlKey, Guid? projectId, McpToolFilter filter, CancellationToken cancellationToken)
+    public Task<CommandResult> SaveFilterAsync(string controlKey, Guid? projectId, Taldenix.Mcp.Contracts.McpToolFilter filter, CancellationToken cancellationToken)
     {
         // The view's include and exclude lists are passed through unchanged into the plugin's rule
         // type.
@@ -273,9 +273,9 @@ internal sealed class McpServersAdministration : IMcpServersAdministration
             state.SignsIn, state.SignedIn, state.SigningIn, state.AccountLabel, state.ProjectAccount, state.Consent is { } decision ? McpServersText.Consent(decision) : null);
     }
 
-    private static McpToolFilter Filter(McpToolFilterRule rule)
+    private static Taldenix.Mcp.Contracts.McpToolFilter Filter(McpToolFilterRule rule)
     {
-        return new McpToolFilter(rule.Include, rule.Exclude);
+        return new Taldenix.Mcp.Contracts.McpToolFilter(rule.Include, rule.Exclude);
     }
 
     private static McpCatalogView Catalog(McpCatalogDetails catalog)
