@@ -26,6 +26,8 @@ public sealed partial class WorkflowHelpTool : IAgentTool
 
     public ToolOutputKeep OutputKeep => ToolOutputKeep.SmallResult;
 
+    public JsonElement InputSchema { get; }
+
     public static JsonElement SchemaFor(IReadOnlyList<string> groups)
     {
         ArgumentNullException.ThrowIfNull(groups);

@@ -69,5 +69,5 @@ internal sealed class GitModule
             ExecutionPolicyResolver.Resolve(PermissionMode.ReadOnly, [], null, null, null))
         {
             OutputRetention = ProcessOutputRetention.Diagnostic
-        }, new ResourceOwner(), TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
+        }, new ResourceOwner(null, null, null, null), TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
 }

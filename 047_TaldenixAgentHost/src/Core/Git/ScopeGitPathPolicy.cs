@@ -15,17 +15,17 @@ internal sealed class ScopeGitPathPolicy(IFileScope files) : IGitPathPolicy
     public async ValueTask<GitPathAccess> GetReadAccessAsync(
         string absolutePath, CancellationToken cancellationToken)
     {
-        // A path the scope refuses maps to Outside instead of throwing. A null entry maps to
-        // Missing, and anything other than a regular file maps to NotFileOrDirectory.
+        // A path the scope refuses maps to Refused instead of throwing. A null entry maps to
+        // Absent, a regular file to File, and anything else to Directory.
         try
         {
             var entry = await files.GetInfoAsync(absolutePath, cancellationToken).ConfigureAwait(false);
-            if (entry is null) return GitPathAccess.Missing;
+            if (entry is null) return GitPathAccess.Absent;
             return entry.Kind == FileEntryKind.File
-                ? GitPathAccess.ReadablePath
-                : GitPathAccess.NotFileOrDirectory;
+                ? GitPathAccess.File
+                : GitPathAccess.Directory;
         }
-        catch (UnauthorizedAccessException) { return GitPathAccess.Outside; }
+        catch (UnauthorizedAccessException) { return GitPathAccess.Refused; }
     }
 
     public async ValueTask RequireWriteAsync(
