@@ -16,14 +16,14 @@ internal sealed class ScopeGitPathPolicy(IFileScope files) : IGitPathPolicy
         string absolutePath, CancellationToken cancellationToken)
     {
         // A path the scope refuses maps to Refused instead of throwing. A null entry maps to
-        // Absent, a directory to Directory, and anything else to File.
+        // Absent, a regular file to File, and anything else to Directory.
         try
         {
             var entry = await files.GetInfoAsync(absolutePath, cancellationToken).ConfigureAwait(false);
             if (entry is null) return GitPathAccess.Absent;
-            return entry.Kind == FileEntryKind.Directory
-                ? GitPathAccess.Directory
-                : GitPathAccess.File;
+            return entry.Kind == FileEntryKind.File
+                ? GitPathAccess.File
+                : GitPathAccess.Directory;
         }
         catch (UnauthorizedAccessException) { return GitPathAccess.Refused; }
     }
