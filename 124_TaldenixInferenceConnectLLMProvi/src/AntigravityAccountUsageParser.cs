@@ -52,7 +52,7 @@ internal static partial class AntigravityAccountUsageParser
                     UsedFraction = used,
                     RemainingFraction = Math.Clamp(remaining, 0, 1),
                     ResetsAt = ParseTimestamp(resetText),
-                    State = remaining <= 0 ? LlmQuotaState.Exhausted : LlmQuotaState.Ready
+                    State = remaining <= 0 ? LlmQuotaState.Exhausted : LlmQuotaState.Available
                 });
                 continue;
             }
@@ -68,7 +68,7 @@ internal static partial class AntigravityAccountUsageParser
                 quotas.Add(new LlmQuotaWindow
                 {
                     Id = UniqueId(quotas, Slug(label) + ":" + unit), DisplayName = label, MeterId = Slug(label), Remaining = remainingCount, Unit = unit + "s",
-                    ResetsAt = ParseTimestamp(ReadReset(line)), State = remainingCount <= 0 ? LlmQuotaState.Exhausted : LlmQuotaState.Ready
+                    ResetsAt = ParseTimestamp(ReadReset(line)), State = remainingCount <= 0 ? LlmQuotaState.Exhausted : LlmQuotaState.Available
                 });
                 continue;
             }
@@ -106,7 +106,7 @@ internal static partial class AntigravityAccountUsageParser
                     UsedFraction = remaining == null ? null : Math.Clamp(1 - remaining.Value, 0, 1),
                     RemainingFraction = remaining == null ? null : Math.Clamp(remaining.Value, 0, 1),
                     ResetsAt = reset,
-                    State = remaining == null ? LlmQuotaState.Unknown : remaining.Value <= 0 ? LlmQuotaState.Exhausted : LlmQuotaState.Ready
+                    State = remaining == null ? LlmQuotaState.Unknown : remaining.Value <= 0 ? LlmQuotaState.Exhausted : LlmQuotaState.Available
                 });
             }
             snapshot = new LlmAccountUsageSnapshot

@@ -27,7 +27,7 @@ internal sealed class AntigravityAgentClient : ILlmAgentResumeClient
     }
 
     /// <inheritdoc />
-    public LlmTransport Transport => LlmTransport.AntigravityCli;
+    public LlmTransport Transport => LlmTransport.GoogleAntigravityCli;
 
     /// <inheritdoc />
     public async Task<ILlmAgentSession> StartSessionAsync(string connectionId, LlmConnection connection, LlmAgentSessionOptions options, CancellationToken cancellationToken = default)
@@ -124,7 +124,7 @@ internal sealed class AntigravityAgentClient : ILlmAgentResumeClient
         NativeAgentContract.ValidateConnection(connection, AntigravityNativeAgent.Capabilities, true, modelId, tools, toolHandler);
         // Calls must run to their result inside the process; pausing to hand tool calls back to
         // the caller is rejected.
-        if (toolHandling is LlmAgentToolHandling.PauseForToolCalls)
+        if (toolHandling is LlmAgentToolHandling.ReturnRequests)
         {
             throw new NotSupportedException("Antigravity CLI runs each host tool call to its result; SupportsExternalToolHandoff is Unsupported.");
         }

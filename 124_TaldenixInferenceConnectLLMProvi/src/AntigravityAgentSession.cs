@@ -118,7 +118,7 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
     }
     public Task<LlmAgentContextStatus> GetContextStatusAsync(LlmAgentTurnRequest? prospectiveTurn = null, CancellationToken cancellationToken = default) { using var operation = _retirement.Enter(cancellationToken); throw NativeAgentContract.UnsupportedContext(operation.Token); }
     public Task<LlmAgentContext> CaptureContextAsync(LlmAgentContextCaptureOptions? options = null, CancellationToken cancellationToken = default) { using var operation = _retirement.Enter(cancellationToken); throw NativeAgentContract.UnsupportedContext(operation.Token); }
-    public LlmCompactionResponsibility CompactionResponsibility => LlmCompactionResponsibility.None;
+    public LlmCompactionResponsibility CompactionResponsibility => LlmCompactionResponsibility.Provider;
     public Task<LlmAgentCompactedEvent> CompactNowAsync(CancellationToken cancellationToken = default) { using var operation = _retirement.Enter(cancellationToken); throw NativeAgentContract.UnsupportedContext(operation.Token); }
     public Task ReplaceContextAsync(LlmAgentContext context, long expectedRevision, CancellationToken cancellationToken = default) { using var operation = _retirement.Enter(cancellationToken); throw NativeAgentContract.UnsupportedContext(operation.Token); }
 
@@ -227,7 +227,7 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
                 settled = true;
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new LlmAgentTurnCompletedEvent(ThreadId, turnId,
-                    LlmAgentCompletionReason.Failed, handshakeConflict);
+                    LlmAgentCompletionReason.ProviderFailure, handshakeConflict);
                 yield break;
             }
 
@@ -392,7 +392,7 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
         {
             throw new LlmProviderException(
                 "Antigravity CLI was not found. Install agy, run it once, and complete Google sign-in.",
-                LlmTransport.Cli, innerException: exception, reason: "antigravity_cli_not_found");
+                LlmTransport.GoogleAntigravityCli, innerException: exception, providerCode: "antigravity_cli_not_found");
         }
 
         using var handshake = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -707,7 +707,7 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
     }
 
     private static LlmProviderException Failure(string message, string code) =>
-        new(message, LlmTransport.Cli, reason: code);
+        new(message, LlmTransport.GoogleAntigravityCli, providerCode: code);
 
     public ValueTask DisposeAsync()
     {
@@ -927,9 +927,9 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
             var (reason, detail) = result.Status switch
             {
                 "SUCCESS" => (LlmAgentCompletionReason.Completed, null),
-                "ERROR" or "INVALID" => (LlmAgentCompletionReason.Failed, "Antigravity CLI reported a provider error."),
-                "CANCELED" or "INTERRUPTED" => (LlmAgentCompletionReason.Cancelled, "Antigravity CLI reported the turn as interrupted."),
-                _ => (LlmAgentCompletionReason.Interrupted, "Antigravity CLI returned terminal status '" + result.Status + "'."),
+                "ERROR" or "INVALID" => (LlmAgentCompletionReason.ProviderFailure, "Antigravity CLI reported a provider error."),
+                "CANCELED" or "INTERRUPTED" => (LlmAgentCompletionReason.Interruption, "Antigravity CLI reported the turn as interrupted."),
+                _ => (LlmAgentCompletionReason.Interruption, "Antigravity CLI returned terminal status '" + result.Status + "'."),
             };
             if (reason != LlmAgentCompletionReason.Completed && result.Error is not null) detail += " CLI detail: " + result.Error;
             // A full, schema-conforming result is portable even when Auto produced no native chunk.
@@ -938,9 +938,9 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
                 var structured = result.StructuredOutput?.GetRawText();
                 // A Completed status without valid structured output is reported as Failed, yet
                 // the session is not faulted.
-                if (structured is null || !StructuredOutput.Validate(structured, new LlmStructuredOutputRequest { Name = "output", Schema = _requestedSchema!.Value }, LlmStructuredOutputEnforcement.Native).IsValid)
+                if (structured is null || !StructuredOutput.Validate(structured, new LlmStructuredOutputRequest { Name = "output", Schema = _requestedSchema!.Value }, LlmStructuredOutputEnforcement.ProviderJsonSchema).IsValid)
                 {
-                    events.Add(new LlmAgentTurnCompletedEvent(ThreadId, _turnId, LlmAgentCompletionReason.Failed, "Antigravity CLI returned no valid structured output for the requested schema."));
+                    events.Add(new LlmAgentTurnCompletedEvent(ThreadId, _turnId, LlmAgentCompletionReason.ProviderFailure, "Antigravity CLI returned no valid structured output for the requested schema."));
                     return events;
                 }
                 events.Add(new LlmAgentStructuredOutputSnapshotEvent(
@@ -959,7 +959,7 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
             // Only faulting failures stop later turns; the caller applies FaultReason after the
             // loop ends.
             if (fault) FaultReason = reason;
-            return [new LlmAgentTurnCompletedEvent(ThreadId, _turnId, LlmAgentCompletionReason.Failed, reason)];
+            return [new LlmAgentTurnCompletedEvent(ThreadId, _turnId, LlmAgentCompletionReason.ProviderFailure, reason)];
         }
     }
 }

@@ -27,7 +27,7 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
         this.dataFolder = dataFolder;
     }
 
-    public LlmTransport Transport => LlmTransport.LocalServiceProcess;
+    public LlmTransport Transport => LlmTransport.GoogleAntigravityCli;
     public LlmProviderDefinition ProviderDefinition => AntigravityDefinition.Value;
 
     public LlmProviderCapabilities GetCapabilities(LlmConnection connection, string? modelId = null)
@@ -38,7 +38,7 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
         string? modelId)
     {
         ValidateConnection(connection);
-        var effective = LlmCapabilityOverrideLookup.Apply(Capabilities, connection, modelId, isCustomModel: false);
+        var effective = LlmCapabilityOverrideLookup.Apply(Capabilities, connection, modelId, offersUsageDeltas: true);
         // Model ids that carry an effort suffix support exactly that one level. Unlisted ids keep
         // the overridden family levels.
         var specific = modelId switch
@@ -89,20 +89,20 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
         // Each requested level maps to a fallback order: the level itself, then the nearest lower
         // levels, then higher ones. For example, XHigh on a model that supports only Medium and
         // High yields High. Off and Minimal are treated as Low.
-        var order = requested is LlmReasoningLevel.Off or LlmReasoningLevel.Minimal or LlmReasoningLevel.Low
+        var order = requested is LlmReasoningLevel.None or LlmReasoningLevel.Minimal or LlmReasoningLevel.Low
             ? new[] { LlmReasoningLevel.Low, LlmReasoningLevel.Medium, LlmReasoningLevel.High,
-                LlmReasoningLevel.XHigh, LlmReasoningLevel.Max }
+                LlmReasoningLevel.ExtraHigh, LlmReasoningLevel.Maximum }
             : requested is LlmReasoningLevel.Medium
                 ? new[] { LlmReasoningLevel.Medium, LlmReasoningLevel.Low, LlmReasoningLevel.High,
-                    LlmReasoningLevel.XHigh, LlmReasoningLevel.Max }
+                    LlmReasoningLevel.ExtraHigh, LlmReasoningLevel.Maximum }
             : requested is LlmReasoningLevel.High
                 ? new[] { LlmReasoningLevel.High, LlmReasoningLevel.Medium, LlmReasoningLevel.Low,
-                    LlmReasoningLevel.XHigh, LlmReasoningLevel.Max }
-                : requested is LlmReasoningLevel.XHigh
-                    ? new[] { LlmReasoningLevel.XHigh, LlmReasoningLevel.High, LlmReasoningLevel.Medium,
-                        LlmReasoningLevel.Low, LlmReasoningLevel.Max }
-                    : requested is LlmReasoningLevel.Max
-                        ? new[] { LlmReasoningLevel.Max, LlmReasoningLevel.XHigh, LlmReasoningLevel.High,
+                    LlmReasoningLevel.ExtraHigh, LlmReasoningLevel.Maximum }
+                : requested is LlmReasoningLevel.ExtraHigh
+                    ? new[] { LlmReasoningLevel.ExtraHigh, LlmReasoningLevel.High, LlmReasoningLevel.Medium,
+                        LlmReasoningLevel.Low, LlmReasoningLevel.Maximum }
+                    : requested is LlmReasoningLevel.Maximum
+                        ? new[] { LlmReasoningLevel.Maximum, LlmReasoningLevel.ExtraHigh, LlmReasoningLevel.High,
                             LlmReasoningLevel.Medium, LlmReasoningLevel.Low }
                         : null;
         // Requested levels outside Off through Max have no order and are rejected here rather than
@@ -127,7 +127,7 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
         request = Prepare(connection, request, descriptor);
         var enforcement = ValidateRequest(request, descriptor);
         var prompt = BuildPrompt(request, enforcement);
-        var providerSchema = enforcement == LlmStructuredOutputEnforcement.ProviderNative
+        var providerSchema = enforcement == LlmStructuredOutputEnforcement.ProviderJsonSchema
             ? request.StructuredOutput?.Schema
             : null;
         var executable = ResolveExecutable(connection.Endpoint);
@@ -408,8 +408,8 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
             // A clean exit with at least one parsable model counts as signed in. Any other
             // provider exception except not-found propagates to the caller.
             return result.ExitCode is 0 && ParseModels(result.StandardOutput).Count > 0
-                ? ExternalAuthenticationState.Authenticated
-                : ExternalAuthenticationState.NotAuthenticated;
+                ? ExternalAuthenticationState.SignedIn
+                : ExternalAuthenticationState.SignedOut;
         }
         catch (LlmProviderException exception) when (
             string.Equals(exception.ProviderCode, "antigravity_cli_not_found", StringComparison.Ordinal))
@@ -662,8 +662,8 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
     // agy has no adjustable sampling, tool-history, stop-sequence, multimodal, or output-limit path.
     private static readonly LlmProviderCapabilities Capabilities = new()
     {
-        OutputLimitEnforcement = LlmOutputLimitEnforcement.CooperativeBalanceReservedForVisibleText,
-        ToolHistory = LlmToolHistory.None,
+        OutputLimitEnforcement = LlmOutputLimitEnforcement.Unsupported,
+        ToolHistory = LlmToolHistory.Text,
         SupportsStreaming = InferenceSupport.Supported,
         SupportsStreamingUsage = InferenceSupport.Supported,
         SupportsUsageDeltas = InferenceSupport.Supported,
@@ -675,8 +675,8 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
             LlmReasoningLevel.Low,
             LlmReasoningLevel.Medium,
             LlmReasoningLevel.High,
-            LlmReasoningLevel.XHigh,
-            LlmReasoningLevel.Max),
+            LlmReasoningLevel.ExtraHigh,
+            LlmReasoningLevel.Maximum),
         SupportsTemperature = InferenceSupport.Unsupported,
         SupportsToolUse = InferenceSupport.Unsupported,
         SupportsAgentSessions = InferenceSupport.Supported,
@@ -721,7 +721,7 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
                 prompt.AppendLine(output.Description.Trim());
             // The schema is embedded in the prompt only under local validation. Under
             // provider-native enforcement it is passed through "--json-schema" instead.
-            if (enforcement == LlmStructuredOutputEnforcement.LocalValidation)
+            if (enforcement == LlmStructuredOutputEnforcement.LocalValidationOnly)
             {
                 prompt.AppendLine("The response will be checked locally against this JSON Schema:");
                 prompt.AppendLine(output.Schema.GetRawText());
@@ -833,8 +833,8 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
             : "antigravity_cli_input_closed";
         return new LlmProviderException(
             $"Antigravity CLI exited with code {result.ExitCode}.{inputDetail}{action}{detailText}",
-            LlmTransport.LocalServiceProcess, providerCode: providerCode,
-            providerMessage: detail.Length is 0 ? null : detail);
+            LlmTransport.GoogleAntigravityCli, providerCode: providerCode,
+            sanitizedResponseBody: detail.Length is 0 ? null : detail);
     }
 
     private static string? ReadExitError(string output)
@@ -873,10 +873,10 @@ internal sealed class AntigravityCliLlmClient : ILlmClient, ILlmAccountUsageClie
         // by RuntimeInputAdmission.
         RuntimeInputAdmission.Validate(connection);
         ArgumentNullException.ThrowIfNull(connection);
-        if (connection.Transport != LlmTransport.LocalServiceProcess)
+        if (connection.Transport != LlmTransport.GoogleAntigravityCli)
         {
             throw new ArgumentException(
-                $"A {connection.Transport} connection cannot be used with the {LlmTransport.LocalServiceProcess} client.",
+                $"A {connection.Transport} connection cannot be used with the {LlmTransport.GoogleAntigravityCli} client.",
                 nameof(connection));
         }
 

@@ -19,11 +19,12 @@ internal sealed class AntigravityCliSessionProcess : IAntigravityCliSessionProce
         _process = new CliSessionProcess(
             process,
             "Antigravity CLI",
-            MaximumStandardErrorCharacters);
+            MaximumStandardErrorCharacters,
+            truncateError: true);
     }
 
     public ValueTask WriteAsync(string text, CancellationToken cancellationToken = default) =>
-        _process.WriteAsync(text, async: false, cancellationToken);
+        _process.WriteAsync(text, newline: false, cancellationToken);
 
     public void CloseInput() => _process.CloseInput();
     public ValueTask<string?> ReadLineAsync(CancellationToken cancellationToken = default) => _process.ReadLineAsync(cancellationToken);

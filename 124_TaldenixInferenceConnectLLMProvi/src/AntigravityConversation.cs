@@ -19,7 +19,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
     private readonly string _modelId;
     private readonly LlmAgentExecutionOptions _execution;
     private readonly string? _resumeConversationId;
-    private readonly NoAgentResources _resources = new(LlmAgentResourceStopStatus.NotSupported);
+    private readonly NoAgentResources _resources = new(LlmAgentResourceStopStatus.Unsupported);
     private readonly SavedConversation _history;
     private readonly ConversationCompactor _compactor;
     private readonly SemaphoreSlim _slot = new(1, 1);
@@ -41,7 +41,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
         _execution = execution ?? new LlmAgentExecutionOptions();
         _resumeConversationId = resumeConversationId;
         _history = new SavedConversation(connectionId, connection, chat, learned,
-            _execution, tools: null, access: null, limits: AntigravityModelLimits.Get,
+            _execution, framing: string.Empty, resources: null, model: AntigravityModelLimits.Get,
             history: history);
         _compactor = new ConversationCompactor(
             MeasureForCompactionAsync,
@@ -57,7 +57,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
     public string SessionId => ThreadId;
     /// <inheritdoc />
     public LlmCompactionResponsibility CompactionResponsibility =>
-        LlmCompactionResponsibility.ConvergedHistory;
+        LlmCompactionResponsibility.Provider;
     private bool Preserve => _execution.ContextPolicy.PreserveSuppliedContext;
 
     /// <summary>Opens the first native thread or resumes a specific one at construction.</summary>
@@ -90,7 +90,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
         // a resumable backend thread.
         var report = inner is not null && inner.ThreadId == ThreadId
             ? adapter
-            : adapter with { SupportsNativeResume = InferenceSupport.NotSupported };
+            : adapter with { SupportsNativeResume = InferenceSupport.Unsupported };
         return Task.FromResult(report);
     }
 
@@ -104,7 +104,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
         var modelId = string.IsNullOrWhiteSpace(prospectiveTurn?.ModelId) ? _modelId : prospectiveTurn.ModelId;
         LlmChatMessage? pending = prospectiveTurn is null ? null :
             ManagedAgentSession.UserMessage(ClientTools.Snapshot(prospectiveTurn));
-        return _history.StatusAsync(modelId, pending, replayed: false, cancellationToken);
+        return _history.StatusAsync(modelId, pending, observe: false, cancellationToken);
     }
 
     /// <inheritdoc />
@@ -218,7 +218,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
         turn.Write(new LlmAgentTurnStartedEvent(ThreadId, turn.Id));
         await EnsureOpenAsync(token).ConfigureAwait(false);
         turn.PendingInput = ManagedAgentSession.UserMessage(request);
-        var pending = await _history.StatusAsync(turn.ModelId, turn.PendingInput, replayed: true,
+        var pending = await _history.StatusAsync(turn.ModelId, turn.PendingInput, observe: true,
             token).ConfigureAwait(false);
         turn.Write(new LlmAgentContextStatusEvent(ThreadId, turn.Id, pending));
         // Compaction is skipped when the policy preserves the supplied context, even if the limit
@@ -287,7 +287,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
         // a silent success.
         if (completed is null)
             throw new LlmProviderException("Antigravity CLI ended the turn without a result.",
-                LlmTransport.HostPipe, null, "antigravity_cli_invalid_response");
+                LlmTransport.GoogleAntigravityCli, null, "antigravity_cli_invalid_response");
         turn.Write(completed with { ThreadId = ThreadId, TurnId = turn.Id });
     }
 
@@ -313,13 +313,13 @@ internal sealed class AntigravityConversation : ILlmAgentSession
             {
                 turn.Usage.Add(unknown);
                 turn.Write(new LlmAgentUsageEvent(ThreadId, turn.Id, Guid.NewGuid().ToString("N"), unknown,
-                    turn.Usage.Totals()));
+                    turn.Usage.Totals(null)));
             }
             // An empty activity text with the same item id clears the progress line shown during
             // compaction.
             turn.Write(new LlmAgentActivityEvent(ThreadId, turn.Id, itemId, string.Empty));
             turn.Write(new LlmAgentTurnCompletedEvent(ThreadId, turn.Id,
-                LlmAgentCompletionReason.Failed, ex.Message));
+                LlmAgentCompletionReason.ProviderFailure, ex.Message));
             return false;
         }
         if (result.Changed)
@@ -333,17 +333,17 @@ internal sealed class AntigravityConversation : ILlmAgentSession
             // reported in the compaction event.
             var revision = await OpenNewAsync(result.Context, true, token).ConfigureAwait(false);
             var compactionId = Guid.NewGuid().ToString("N");
-            turn.Write(result.ToEvent(ThreadId, turn.Id, compactionId, revision, applied: true));
+            turn.Write(result.ToEvent(ThreadId, turn.Id, compactionId, revision, carriesContext: true));
             if (result.Usage is not null)
             {
                 turn.Usage.Add(result.Usage);
-                turn.Write(new LlmAgentUsageEvent(ThreadId, turn.Id, compactionId, result.Usage, turn.Usage.Totals()));
+                turn.Write(new LlmAgentUsageEvent(ThreadId, turn.Id, compactionId, result.Usage, turn.Usage.Totals(null)));
             }
         }
         turn.Write(new LlmAgentActivityEvent(ThreadId, turn.Id, itemId, string.Empty));
         // Status is recomputed against the new context so the client sees the post-compaction size
         // before the turn input is sent.
-        var recomputed = await _history.StatusAsync(turn.ModelId, turn.PendingInput, replayed: true, token)
+        var recomputed = await _history.StatusAsync(turn.ModelId, turn.PendingInput, observe: true, token)
             .ConfigureAwait(false);
         turn.Write(new LlmAgentContextStatusEvent(ThreadId, turn.Id, recomputed));
         return true;
@@ -354,7 +354,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
     {
         ObjectDisposedException.ThrowIf(_retirement is not null, this);
         if (AntigravityCliLlmClient.ResolveCapabilities(_connection, _modelId)
-            .Agent.SupportsCompactNow == InferenceSupport.NotSupported)
+            .Agent.SupportsCompactNow == InferenceSupport.Unsupported)
             throw new NotSupportedException("The selected connection disables this agent operation.");
         if (!_slot.Wait(0, cancellationToken)) throw new InvalidOperationException("The session is running or paused.");
         try
@@ -375,7 +375,7 @@ internal sealed class AntigravityConversation : ILlmAgentSession
             var revision = await OpenNewAsync(result.Context, replaceHistory: true, cancellationToken)
                 .ConfigureAwait(false);
             return result.ToEvent(ThreadId, lastTurnId, Guid.NewGuid().ToString("N"),
-                revision, applied: true);
+                revision, carriesContext: true);
         }
         finally { _slot.Release(); }
     }

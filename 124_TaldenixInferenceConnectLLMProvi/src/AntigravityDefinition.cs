@@ -13,14 +13,14 @@ internal static class AntigravityDefinition
         Id = "gemini-subscription",
         DisplayName = "Gemini Subscription (Antigravity)",
         Description = "Use a Google subscription through the separately authenticated Antigravity CLI.",
-        Transport = LlmTransport.Cli,
+        Transport = LlmTransport.GoogleAntigravityCli,
         DefaultEndpoint = "agy",
         DefaultModelId = "auto",
         DisplayOrder = 40,
-        Group = SetupProviderGroup.SubscriptionCli,
+        Group = SetupProviderGroup.Subscription,
         HomeFolder = ".gemini",
         EndpointKind = LlmProviderEndpointKind.Executable,
-        AuthenticationCheck = LlmProviderAuthenticationCheck.SetupStepOnly,
+        AuthenticationCheck = LlmProviderAuthenticationCheck.ExternalTool,
         SetupSteps =
         [
             new()

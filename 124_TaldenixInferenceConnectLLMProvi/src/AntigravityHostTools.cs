@@ -70,9 +70,9 @@ internal sealed class AntigravityHostTools : IAsyncDisposable
 
         var bridge = new McpToolBridge(
             "taldenix-host-tools", definitions, Internal.LlmToolNames.Create(definitions.Select(tool => tool.Name), McpToolBridge.IsValidToolName),
-            handler: handler, richContentSupported: AntigravityNativeAgent.Capabilities.RichContentSupported.For(connection),
-            modelRichContentSupported: AntigravityNativeAgent.Capabilities.RichContentSupported.For(connection, modelId),
-            requestConnection: () => connection, requestResources: () => resources, selectionBaseline: baseline);
+            handler: handler, richRoute: AntigravityNativeAgent.Capabilities.RichContentSupported.For(connection, null),
+            richContent: AntigravityNativeAgent.Capabilities.RichContentSupported.For(connection, modelId),
+            connection: () => connection, resourceAccess: () => resources, resourceScope: baseline!);
         var hostTools = new AntigravityHostTools(bridge);
         // If setup or registration fails, the partly built instance is disposed so its bridge and
         // any registration do not leak.

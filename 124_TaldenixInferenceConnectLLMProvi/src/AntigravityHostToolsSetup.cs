@@ -31,7 +31,7 @@ internal static class AntigravityHostToolsSetup
             // Registering again for an executable already set up would rerun the CLI command for
             // nothing.
             if (Configured.Contains(executable)) return;
-            var result = await runner.RunAsync(new(executable, ["mcp", "add", "taldenix-host-tools", McpProgram], OutputContract: null, WorkingDirectory: workingDirectory), cancellationToken).ConfigureAwait(false);
+            var result = await runner.RunAsync(new(executable, ["mcp", "add", "taldenix-host-tools", McpProgram], StandardInput: null, WorkingDirectory: workingDirectory), cancellationToken).ConfigureAwait(false);
             if (result.ExitCode != 0) throw new InvalidOperationException($"Antigravity CLI could not register the host-tools MCP server (exit {result.ExitCode}): {result.StandardError.Trim()}");
             await AllowAsync(SettingsPath, cancellationToken).ConfigureAwait(false);
             Configured.Add(executable);

@@ -6,7 +6,9 @@ internal static class AntigravityNativeAgent
     /// Instructions go through the backend system prompt, and rich-content support is decided per
     /// connection and model.
     /// </summary>
-    public static LlmAgentCapabilities Capabilities { get; } = ReliabilityCapabilities.Conformant(
-        BackendInstructions(LlmAgentInstructionCarrier.BackendSystemPrompt),
-        RichContentSupported.PerConnection());
+    public static LlmAgentCapabilities Capabilities { get; } = new()
+    {
+        SupportedRuntimePolicies = new HashSet<LlmAgentRuntimePolicyKind> { LlmAgentRuntimePolicyKind.HostControlled },
+        RichContentSupported = Internal.RichContentRoutes.TextOnly,
+    };
 }

@@ -152,7 +152,7 @@ internal static class AntigravityProtocol
 
 	internal static string SanitizeDiagnostic(string source)
 	{
-		var sanitized = SecretRedactor.Sanitize(source).ReplaceLineEndings(" ").Trim();
+		var sanitized = SecretRedactor.Sanitize(source, null).ReplaceLineEndings(" ").Trim();
 		// A 600-character message keeps its first 512 characters plus "...".
 		return sanitized.Length <= 512 ? sanitized : sanitized[..512] + "...";
 	}
@@ -180,7 +180,7 @@ internal static class AntigravityProtocol
 		=> owner.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
 	private static LlmProviderException Malformed(Exception? innerException = null) => new(
-		"Antigravity CLI returned malformed streaming JSON.", LlmTransport.Command, null,
+		"Antigravity CLI returned malformed streaming JSON.", LlmTransport.GoogleAntigravityCli, null,
 		"antigravity_cli_invalid_json", null, null, null, innerException);
 }
 

@@ -185,6 +185,6 @@ internal static partial class AccountUsageSanitizer
     /// <summary>
     /// Credential secrets are removed first, then e-mail addresses in what remains.
     /// </summary>
-    public static string Sanitize(string? summary, LlmCredential credential)
+    public static string Sanitize(string? summary, LlmCredential? credential = null)
         => EmailAddress().Replace(SecretRedactor.Sanitize(summary, credential), "[REDACTED EMAIL]");
 }

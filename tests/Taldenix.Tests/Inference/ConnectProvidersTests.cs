@@ -25,7 +25,7 @@ public sealed class ConnectProvidersTests
     }
 
     /// <summary>The host's engine list, empty: the self-host provider is registered but unused here.</summary>
-    private sealed class NoEngines : ILlmSelfHost
+    internal sealed class NoEngines : ILlmSelfHost
     {
         public Task<IReadOnlyList<LlmSelfHostEngine>> ListEnginesAsync(CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<LlmSelfHostEngine>>([]);
         public Task<ILlmInference> GetInferenceAsync(string engineId, CancellationToken cancellationToken = default) => throw new KeyNotFoundException(engineId);
@@ -40,8 +40,8 @@ public sealed class ConnectProvidersTests
 
         var definitions = services.Where(service => service.ServiceType == typeof(LlmProviderDefinition))
             .Select(service => ((LlmProviderDefinition)service.ImplementationInstance!).Id).Order(StringComparer.Ordinal);
-        Assert.Equal(["chatgpt-subscription", "openai-api-key", "self-host"], definitions);
-        foreach (var name in new[] { "Codex", "OpenAI", "SelfHost" })
+        Assert.Equal(["chatgpt-subscription", "gemini-subscription", "openai-api-key", "self-host"], definitions);
+        foreach (var name in new[] { "Codex", "OpenAI", "SelfHost", "Antigravity" })
         {
             var assembly = Assert.Single(AppDomain.CurrentDomain.GetAssemblies(), loaded => loaded.GetName().Name == "Taldenix.Inference.Connect." + name);
             Assert.NotNull(System.Reflection.CustomAttributeExtensions.GetCustomAttribute<LlmConnectProviderAttribute>(assembly));
@@ -54,6 +54,8 @@ public sealed class ConnectProvidersTests
         await using var server = new LlmApiStandIn();
         var services = new ServiceCollection().AddLlmConnect();
         services.AddSingleton<ILlmSelfHost, NoEngines>();
+        using var data = new CliProviderTests.TemporaryDataFolder();
+        services.AddSingleton<ILlmDataFolder>(data);
         services.AddSingleton<ILlmConnectionSource>(new OneConnection(new LlmConnection
         {
             Version = "1",

@@ -1,0 +1,67 @@
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Inference.Common.LLM;
+using Taldenix.Inference.Connect.LLM;
+using Xunit;
+
+namespace Taldenix.Tests.Inference;
+
+/// <summary>
+/// The command-line providers as AddLlmConnect registers them, each started by path: the stand-in
+/// programs in stubs/ speak the stream-json the clients read and echo the prompt's last line.
+/// </summary>
+public sealed class CliProviderTests
+{
+    private sealed class OneConnection(LlmConnection connection) : ILlmConnectionSource
+    {
+        public Task<LlmConnection> GetConnectionAsync(string connectionId, CancellationToken cancellationToken = default) =>
+            connectionId == "c1" ? Task.FromResult(connection) : throw new KeyNotFoundException(connectionId);
+
+        public Task SaveCredentialAsync(string connectionId, string credentialJson, string expectedVersion, CancellationToken cancellationToken = default) =>
+            Task.CompletedTask;
+    }
+
+    internal sealed class TemporaryDataFolder : ILlmDataFolder, IDisposable
+    {
+        public string Path { get; } = Directory.CreateTempSubdirectory("taldenix-llm-").FullName;
+        public ValueTask<string> ReadAsync(CancellationToken cancellationToken = default) => ValueTask.FromResult(Path);
+        public void Dispose() => Directory.Delete(Path, recursive: true);
+    }
+
+    private static string StandIn(string folder, string program)
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(System.IO.Path.Combine(root, "Taldenix.sln"))) root = System.IO.Path.GetDirectoryName(root)!;
+        return System.IO.Path.Combine(root, "stubs", folder, program);
+    }
+
+    private static async Task<List<LlmStreamEvent>> StreamAsync(LlmTransport transport, string executable, string modelId, string text)
+    {
+        using var data = new TemporaryDataFolder();
+        var services = new ServiceCollection().AddLlmConnect();
+        services.AddSingleton<ILlmDataFolder>(data);
+        services.AddSingleton<ILlmSelfHost, ConnectProvidersTests.NoEngines>();
+        services.AddSingleton<ILlmConnectionSource>(new OneConnection(new LlmConnection
+        {
+            Version = "1",
+            Transport = transport,
+            Endpoint = executable,
+        }));
+        await using var provider = services.BuildServiceProvider();
+        var llm = provider.GetRequiredService<LlmProviderService>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var events = new List<LlmStreamEvent>();
+        await foreach (var item in llm.StreamAsync("c1", new LlmChatRequest { ModelId = modelId, Messages = [new LlmChatMessage("user", text)] }, timeout.Token))
+            events.Add(item);
+        return events;
+    }
+
+    [Fact]
+    public async Task AnAntigravityPromptRunsTheAgyProgramAndItsReplyStreamsBack()
+    {
+        var events = await StreamAsync(LlmTransport.GoogleAntigravityCli, StandIn("AntigravityCli", "agy"), "auto", "hello from the test");
+
+        Assert.Contains("hello from the test", string.Concat(events.OfType<LlmTextDeltaEvent>().Select(delta => delta.Delta)));
+        var completion = Assert.IsType<LlmChatCompletionEvent>(events[^1]);
+        Assert.Contains("hello from the test", completion.Result.Text);
+    }
+}
