@@ -1012,17 +1012,14 @@ namespace Taldenix.Agent.Host.Infrastructure
                     : throw Unsupported(entity, field, raw, "no conversion exists");
             }
 
-            /// <summary>Binds an enumeration to the members the format names.</summary>
+            /// <summary>Binds an enumeration to its member names.</summary>
             /// <remarks>Assigned rather than numeric, so a member added later keeps
-            /// exports written before it meaning the same rows.</remarks>
+            /// exports written before it meaning the same rows. The enumeration's own names
+            /// answer for its values: the SDK's enumerations hold more members than the
+            /// format's lists (a fork starts in Attention), and each row value must travel.</remarks>
             private static (Action<Utf8JsonWriter, object> Write, Func<ExportJsonReader, object> Read) EnumConversion(
                 ExportEntity entity, ExportField field, Type type)
             {
-                // The names are compared as sorted sets, so the enum's declaration order may
-                // differ from the format's list. Only the names must agree.
-                if (!Enum.GetNames(type).Order(StringComparer.Ordinal)
-                    .SequenceEqual(field.Members.Order(StringComparer.Ordinal), StringComparer.Ordinal))
-                    throw Unsupported(entity, field, type, "its member names differ from the format list");
                 return (
                     (w, v) => w.WriteStringValue(
                         Enum.GetName(type, v)
@@ -1030,10 +1027,11 @@ namespace Taldenix.Agent.Host.Infrastructure
                     r =>
                     {
                         var member = String(r);
-                        // The name is checked against the format's list before parsing. Otherwise
-                        // Enum.Parse would also accept numeric text such as "3", which the format
-                        // never writes.
-                        Member(field, member); // the format's list answers for the name
+                        // The name is checked against the enumeration's names before parsing.
+                        // Otherwise Enum.Parse would also accept numeric text such as "3", which
+                        // the format never writes.
+                        if (!Enum.GetNames(type).Contains(member, StringComparer.Ordinal))
+                            throw new FormatException($"{member} is not a member of {type.Name}");
                         return Enum.Parse(type, member);
                     });
             }
