@@ -23,10 +23,10 @@ internal sealed class CompositionTargets(UiTargetCatalog catalog) : IComposition
     /// presentation.</summary>
     public Control CreateSlot(CompositionTarget target, CompositionSlot slot)
         => new InlineSlot(target, slot switch {
-            CompositionSlot.AboveComposer => SurfacePresentation.AboveComposer,
-            CompositionSlot.BelowComposer => SurfacePresentation.BelowComposer,
-            CompositionSlot.BeforeComposer => SurfacePresentation.BeforeComposer,
-            _ => SurfacePresentation.AfterComposer,
+            CompositionSlot.Before => SurfacePresentation.Before,
+            CompositionSlot.After => SurfacePresentation.After,
+            CompositionSlot.InsideStart => SurfacePresentation.InsideStart,
+            _ => SurfacePresentation.InsideEnd,
         });
 
     /// <summary>Publish a live target, revising its registration when its properties change.</summary>
@@ -51,7 +51,7 @@ internal sealed class CompositionTargets(UiTargetCatalog catalog) : IComposition
     /// </summary>
     private void Register(CompositionTarget target) => registered[target] = catalog.Register(
         UiTargetCatalog.Describe(Guid.NewGuid(), target.TargetName, target.Tags,
-            target.Scope, adornable: true), target);
+            target.Scope, composition: true), target);
 
     private void Changed(object? sender, AvaloniaPropertyChangedEventArgs args) {
         // Ignores changes from targets that were removed or never registered.
@@ -64,6 +64,6 @@ internal sealed class CompositionTargets(UiTargetCatalog catalog) : IComposition
         } else if (args.Property == CompositionTarget.TargetNameProperty
                    || args.Property == CompositionTarget.TagsProperty)
             registration.Update(UiTargetCatalog.Describe(registration.Id, target.TargetName,
-                target.Tags, target.Scope, adornable: true));
+                target.Tags, target.Scope, composition: true));
     }
 }

@@ -104,7 +104,7 @@ public sealed class PermissionRulesPage : Watching<PermissionRulesPage.Shown> {
         var result = await shell.Get<ISessionCommands>().ChangeDeniedActionAsync(id, rule, expectedHash);
         // Any status other than Completed keeps the message on screen until the next successful
         // change clears it.
-        problem = result.Status == Taldenix.Agent.Sdk.StructuredChangeStatus.Completed ? null : result.Message;
+        problem = result.Status == Taldenix.Agent.Sdk.StructuredChangeStatus.Applied ? null : result.Message;
         Refresh();
     }
 
@@ -116,7 +116,7 @@ public sealed class PermissionRulesPage : Watching<PermissionRulesPage.Shown> {
         var scope = rule.Effect switch {
             Taldenix.Agent.Sdk.ToolEffect.Read => "Read files",
             Taldenix.Agent.Sdk.ToolEffect.Write => "Change files",
-            Taldenix.Agent.Sdk.ToolEffect.Execute => "Run commands",
+            Taldenix.Agent.Sdk.ToolEffect.Executes => "Run commands",
             _ => "Any action"
         };
         return string.IsNullOrEmpty(rule.Match) ? scope : $"{scope} matching {rule.Match}";

@@ -455,7 +455,7 @@ public sealed class SettingsView : Watching<SettingsView.Shown>, IModal
     }
 
     static bool IsAdministrator(Taldenix.Agent.Host.Core.OAuth.BrokerAccountView view) =>
-        view is { Status: Taldenix.Agent.Host.Core.OAuth.BrokerAccountStatus.SignedIn, Administrator: true };
+        view is { Status: Taldenix.Agent.Host.Core.OAuth.BrokerAccountStatus.Approved, Administrator: true };
 
     /// <summary>
     /// The settings window's finished catalog work — the prepared catalog and its navigation.

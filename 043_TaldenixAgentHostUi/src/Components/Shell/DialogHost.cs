@@ -105,7 +105,7 @@ public sealed class DialogHost : Watching<DialogHost.Shown>
 						"sheet system-dashboard",
 						"system-dashboard",
 						null,
-						DialogSize.L)
+						DialogSize.Large)
 					{
 						Dismissed = CloseAsync,
 					},

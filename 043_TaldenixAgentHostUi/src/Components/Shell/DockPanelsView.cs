@@ -55,6 +55,51 @@ internal sealed class DockPanelsView
     private IDisposable? focusHold;
     private long focusHolds;
 
+    /// <summary>
+    /// A dock's panels: the tab strip (when <paramref name="showTabs"/>), the pinned bars of tabless
+    /// panels, then the active panel's body.
+    /// </summary>
+    /// <param name="dockClass">The style class of the dock's frame, such as <c>left-panel</c>.</param>
+    /// <param name="targetName">The composition target name each panel body carries.</param>
+    /// <param name="label">The dock's accessible name.</param>
+    /// <param name="tabsLabel">The tab strip's accessible name.</param>
+    /// <param name="catalogTabs">Whether catalog entries show as tabs before their panels open.</param>
+    internal DockPanelsView(
+        ShellContext shell,
+        PluginDockHost host,
+        string dockClass,
+        string targetName,
+        string label,
+        string tabsLabel,
+        bool catalogTabs,
+        bool showTabs,
+        PanelTabsOverflow overflow)
+    {
+        this.shell = shell;
+        this.host = host;
+        this.targetName = targetName;
+        this.label = label;
+        this.catalogTabs = catalogTabs;
+        this.showTabs = showTabs;
+        tabStrip = new PanelTabs<ContributionKey>(tabsLabel, TabClicked, overflow);
+        pinned = new StackPanel();
+        bodies = new Grid();
+        frame = new DockPanel { LastChildFill = true };
+        DockPanel.SetDock(tabStrip, Avalonia.Controls.Dock.Top);
+        DockPanel.SetDock(pinned, Avalonia.Controls.Dock.Top);
+        frame.Children.Add(tabStrip);
+        frame.Children.Add(pinned);
+        frame.Children.Add(bodies);
+        frame.Classes.Add(dockClass);
+        Avalonia.Automation.AutomationProperties.SetName(this, this.label);
+        Content = frame;
+    }
+
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+    [
+        new(host.SubscribeChangesAsync),
+    ];
+
     internal string? LeadingTitle { get; init; }
     internal Action? LeadingSelected { get; init; }
     internal Control? LeadingBody { get; init; }
@@ -239,8 +284,8 @@ internal sealed class DockPanelsView
             }
         }
 
-        bodies.Children.Apply(showing);
-        pinned.Children.Apply(pinnedBars);
+        KeyedChildren.Apply(bodies.Children, showing);
+        KeyedChildren.Apply(pinned.Children, pinnedBars);
     }
 
     private void TabClicked(ContributionKey target)
@@ -310,7 +355,7 @@ internal sealed class DockPanelsView
                     PanelLook ? "panel-failure" : "surface-failure-card");
             }
 
-            card.Card.Children.Apply([cause, card.Alert]);
+            KeyedChildren.Apply(card.Card.Children, new Control[] { cause, card.Alert });
         }
 
         card.Panel = panel;
@@ -619,7 +664,7 @@ internal sealed class DockPanelsView
             // Invocations are refused once the mount is disposed or the generation stops admitting
             // actions. The entered invocation is held until the dispatch finishes.
             if (closed || !lifetime.TryEnter(
-                    PluginInvocationKind.Action,
+                    PluginInvocationKind.Callback,
                     out var invocation))
             {
                 return false;
@@ -649,7 +694,7 @@ internal sealed class DockPanelsView
             var lifetime = presentation.Request.Generation;
             cancellationToken.ThrowIfCancellationRequested();
             if (closed || !lifetime.TryEnter(
-                    PluginInvocationKind.Action,
+                    PluginInvocationKind.Callback,
                     out var invocation))
             {
                 return;
@@ -663,7 +708,7 @@ internal sealed class DockPanelsView
             {
                 lifetime.Record(LogEventLevel.Verbose, "Surface",
                     nameof(DockPanelsView), "Icon", "Entered",
-                    operation: invocation.Id);
+                    invocationId: invocation.Id);
                 try
                 {
                     await Dispatcher.UIThread.InvokeAsync(async () =>
@@ -676,13 +721,13 @@ internal sealed class DockPanelsView
                     });
                     lifetime.Record(LogEventLevel.Verbose, "Surface",
                         nameof(DockPanelsView), "Icon", "Completed",
-                        operation: invocation.Id);
+                        invocationId: invocation.Id);
                 }
                 catch (Exception failed)
                 {
                     lifetime.Record(LogEventLevel.Error, "Surface",
                         nameof(DockPanelsView), "Icon", "Failed",
-                        operation: invocation.Id, error: failed);
+                        invocationId: invocation.Id, error: failed);
                     await owner.shell.Get<NotificationRouter>()
                         .NotifyAsync(new ToastNotification(
                             "Panel action failed",

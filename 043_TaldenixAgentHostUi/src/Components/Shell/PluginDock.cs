@@ -198,7 +198,7 @@ public sealed class BottomDock : Watching<BottomDock.Shown>
             "Bottom panels",
             true,
             true,
-            PanelTabsOverflow.None);
+            PanelTabsOverflow.Trim);
     }
 
     private BottomDockLayout Layout => shell.Get<BottomDockLayout>();

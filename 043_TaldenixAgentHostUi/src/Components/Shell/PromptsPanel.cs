@@ -263,7 +263,7 @@ public sealed class PromptsPanel : Watching<PromptsPanel.Shown>
                 // Consent: nothing is ever pre-checked.
                 var consent = Actions();
                 consent.Children.Add(Forms.Button("Allow this version", "primary",
-                    () => AnswerAsync(queued.Id, new ConsentReply(ConsentChoice.AllowThisVersion))));
+                    () => AnswerAsync(queued.Id, new ConsentReply(ConsentChoice.AllowVersion))));
                 consent.Children.Add(Forms.Button("Always allow from this repository", "secondary",
                     () => AnswerAsync(queued.Id, new ConsentReply(ConsentChoice.AlwaysAllow))));
                 consent.Children.Add(Forms.Button("Decline", "destructive",

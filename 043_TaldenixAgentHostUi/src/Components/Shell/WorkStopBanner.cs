@@ -58,7 +58,7 @@ public sealed class WorkStopBanner : Watching<WorkStopBanner.Shown>
     private void Draw()
     {
         // A waiting replace is excluded here even though the controls can label a replace button.
-        var waiting = view is { State: WorkStopState.Waiting, Operation: not WorkStopOperation.Replace } value
+        var waiting = view is { State: WorkStopState.Waiting, Operation: not WorkStopOperation.CoreReplacement } value
             ? value
             : null;
         // Visibility and controls are driven from the same value, so both hide together when

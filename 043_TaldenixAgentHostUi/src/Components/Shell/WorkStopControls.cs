@@ -90,10 +90,10 @@ public sealed class WorkStopControls
         now.IsVisible = waiting.OffersProceedNow;
         now.Content = waiting.Operation switch
         {
-            WorkStopOperation.Install => "Install now",
-            WorkStopOperation.Replace => "Replace now",
+            WorkStopOperation.HostUpgrade => "Install now",
+            WorkStopOperation.CoreReplacement => "Replace now",
             WorkStopOperation.Restart => "Restart now",
-            WorkStopOperation.Move => "Move now",
+            WorkStopOperation.DataStoreMove => "Move now",
             _ => "Quit now"
         };
         return detail;

@@ -64,7 +64,7 @@ public sealed class NavigationDialogs
         var roster = this.sessions.Navigation;
         var session = NavigationDialogs.WhileOpen(views.DeletingSessionId, roster.Row);
         var project = NavigationDialogs.WhileOpen(views.DeletingProjectId, roster.Roster);
-        var inspect = this.shell.Overlays.Open is OverlaySheet.Inspect ? this.sessions.Selected?.Id : null;
+        var inspect = this.shell.Overlays.Open is OverlaySheet.Access ? this.sessions.Selected?.Id : null;
         var editing = NavigationDialogs.WhileOpen(views.EditingProjectId, roster.Roster);
         return Task.FromResult(new Shown(session, project, inspect, editing));
     }

@@ -34,7 +34,7 @@ public static class AttachmentPreviewOwner
 			RetainedPreviewImage image when commands is not null =>
 				await commands.ReadAttachmentPreviewAsync(
 						image.Owner, image.HolderId, image.PreviewId, cancellationToken) is
-					{ Status: AttachmentPreviewStatus.Available, Png: { } png } read
+					{ Status: AttachmentPreviewStatus.ReadyImage, Png: { } png } read
 					? (png, read.Width, read.Height)
 					: ((ReadOnlyMemory<byte>, int?, int?)?)null,
 			DraftPreviewImage image => (image.Data, (int?)null, (int?)null),

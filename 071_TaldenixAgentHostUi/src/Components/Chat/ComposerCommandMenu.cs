@@ -244,7 +244,7 @@ public sealed class ComposerCommandMenu : UserControl
         {
             var typed = draft[1..];
             var available = KnownCommands.Concat(
-                sources.List().Select(source => (source.NamespaceId, source.DisplayName + " commands")))
+                sources.List().Select(source => (Id: source.NamespaceId, Use: source.DisplayName + " commands")))
                 .Where(command => command.Id.StartsWith(typed, StringComparison.OrdinalIgnoreCase));
             foreach (var (id, what) in available)
             {

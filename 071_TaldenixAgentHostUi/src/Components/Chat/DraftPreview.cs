@@ -13,7 +13,7 @@ public sealed record DraftPreview(
 {
     /// <summary>
     /// Builds the summary in three outcomes: a non-decodable description passes through unchanged
-    /// with no image, a decodable file the source refuses becomes Oversized with no image, and only
+    /// with no image, a decodable file the source refuses becomes UnavailableImage with no image, and only
     /// otherwise is an image attached.
     /// </summary>
     public static DraftPreview Of(Guid attachmentId, string name,
@@ -22,19 +22,19 @@ public sealed record DraftPreview(
         var description = Taldenix.Agent.Host.Core.Session.AttachmentPreviewPreparer.Describe(
             name, data.Span, declaredMediaType, declaredImage);
 
-        // Any status other than Decodable skips the source check, so Oversized is set only on
-        // descriptions that were Decodable.
-        if (description.Status != Taldenix.Agent.Host.Core.Session.AttachmentPreviewStatus.Decodable)
+        // Any status other than ReadyImage skips the source check, so UnavailableImage is set only on
+        // descriptions that were ReadyImage.
+        if (description.Status != Taldenix.Agent.Host.Core.Session.AttachmentPreviewStatus.ReadyImage)
             return new DraftPreview(description, null);
 
         // A source refusal means the file is decodable but cannot be shown
         // natively. A file card is presented instead, and the description is
-        // marked Oversized so every surface agrees.
+        // marked UnavailableImage so every surface agrees.
         if (Taldenix.Agent.Host.Core.Session.AttachmentPreviewPreparer.SourceRefusal(data.Span)
             is not null)
             return new DraftPreview(
                 description with {
-                    Status = Taldenix.Agent.Host.Core.Session.AttachmentPreviewStatus.Oversized
+                    Status = Taldenix.Agent.Host.Core.Session.AttachmentPreviewStatus.UnavailableImage
                 }, null);
 
         // The image takes the media type from the description, not the declared one.

@@ -169,7 +169,7 @@ public sealed class ModelChips : Watching<ModelChips.Shown>
                 false,
                 "Couldn't list models",
                 ShownList<string>.Empty,
-                HeaderOnly: true));
+                IsHeader: true));
         // Each section emits a header row followed by its models, so the flat list keeps model
         // rows under their connection title.
         foreach (var section in ModelSections.Group(snapshot.Models, connections, snapshot.ListingConnections))
@@ -185,7 +185,7 @@ public sealed class ModelChips : Watching<ModelChips.Shown>
                 false,
                 section.Title,
                 new ShownList<string>(section.Models.Select(choice => choice.DisplayName)),
-                HeaderOnly: true));
+                IsHeader: true));
             options.AddRange(section.Models.Select(choice => new ModelOption(
                 ModelKeys.For(choice.Route),
                 choice.DisplayName,
@@ -197,7 +197,7 @@ public sealed class ModelChips : Watching<ModelChips.Shown>
                 ModelAvailabilityText.State(choice) == "unavailable",
                 section.Title,
                 ShownList<string>.Empty,
-                HeaderOnly: false)));
+                IsHeader: false)));
         }
         return Task.FromResult(new Shown(
             Scope: ShellScope.Selected(sessions),

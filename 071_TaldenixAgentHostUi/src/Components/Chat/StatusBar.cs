@@ -171,7 +171,7 @@ public sealed class StatusBar : Watching<StatusBar.Shown>
         context.State switch
         {
             ContextReadingState.Updating => (int)Math.Round(context.UsedPercent ?? 0),
-            ContextReadingState.Available or ContextReadingState.Stale when context.UsedPercent is double used
+            ContextReadingState.Ready or ContextReadingState.Stale when context.UsedPercent is double used
                 => (int)Math.Round(used),
             _ => null,
         };
@@ -228,7 +228,7 @@ public sealed class StatusBar : Watching<StatusBar.Shown>
     {
         // The name is passed to the form helper and also set as the accessible name, because
         // icon-only buttons have no visible text.
-        Button button = Forms.Button(name, "ghost", click, ButtonSize.SmallIcon, true);
+        Button button = Forms.Button(name, "ghost", click, ButtonSize.Small, true);
         button.Content = new Icon { Source = icon, Width = 14, Height = 14 };
         button.Classes.Add("statusbar-icon");
         // An empty tip means no tooltip is attached; Render sets the panel button's tip itself,

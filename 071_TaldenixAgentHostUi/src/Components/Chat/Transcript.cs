@@ -12,6 +12,7 @@ using Taldenix.Agent.Host.Ui.Components.Links;
 using Taldenix.Agent.Host.Ui.Shell;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
+using Spinner = Taldenix.Agent.Common.UI.Controls.Spinner;
 
 namespace Taldenix.Agent.Host.Ui.Components.Chat;
 
@@ -203,15 +204,15 @@ public sealed class Transcript : Watching<Transcript.Shown>
         // it runs only once made is set.
         TranscriptPane? made = null;
         made = new TranscriptPane(id, plugin, new TranscriptActions(
-            Edit: shown.Session.Kind == ConversationKind.Ephemeral ? null : async turn => await EditAsync(id, turn),
+            Edit: async turn => await EditAsync(id, turn),
             Steer: async prompt => await SteerAsync(id, prompt),
-            RemoveWaiting: async prompt => await RemoveAsync(id, prompt),
-            EditWaiting: async prompt =>
+            Remove: async prompt => await RemoveAsync(id, prompt),
+            BeginEdit: async prompt =>
             {
                 var start = await commands.BeginQueuedEditAsync(id, prompt);
-                return new QueueBegin(start.Status, start.EditId);
+                return new QueueBegin((QueueBeginStatus)start.Status, start.EditId);
             },
-            SaveEdit: async (prompt, handle, text, kept) => await commands.SaveQueuedEditAsync(id, prompt, (Guid)handle, text, kept),
+            SaveEdit: async (prompt, handle, text, kept) => (QueueSaveStatus)await commands.SaveQueuedEditAsync(id, prompt, (Guid)handle, text, kept),
             CancelEdit: (prompt, handle) => commands.CancelQueuedEditAsync(id, prompt, (Guid)handle)),
             views.For(id).Anchor,
             // Scrolling is recorded against the conversation the pane holds, never whichever one is selected.

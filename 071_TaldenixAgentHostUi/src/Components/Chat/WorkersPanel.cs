@@ -311,6 +311,26 @@ public sealed class WorkersPanel : Watching<WorkersPanel.Shown>
         }
     }
 
+    protected override void Render(Shown? previous, Shown current)
+    {
+        // Panes of workers no longer in scope let go of their file index.
+        if (previous?.Open != current.Open)
+        {
+            panes.Keep(panesHost, current.Open.ToHashSet());
+        }
+        // The list and one opened worker share the host; only one of them shows.
+        listPane.IsVisible = current.Worker is null;
+        opened.IsVisible = current.Worker is not null;
+        if (current.Worker is { } workerId)
+        {
+            RenderOpened(workerId, current);
+        }
+        else
+        {
+            RenderList(current);
+        }
+    }
+
     private void RenderList(Shown current)
     {
         Error(listError, current.Error);
@@ -391,13 +411,20 @@ public sealed class WorkersPanel : Watching<WorkersPanel.Shown>
             new ConversationOwner(workerId), finder.Use, CancellationToken.None).AsTask();
         var owner = new ConversationOwner(workerId);
         var context = AttachmentPreviewOwner.Context(plugin(), notifications, picker, previews, owner, finder, fileLinks);
-        var pane = new TranscriptPane(workerId, context, new(), views.State.Workers.Anchors.GetValueOrDefault(workerId),
+        var pane = new TranscriptPane(workerId, context, ReadOnlyActions, views.State.Workers.Anchors.GetValueOrDefault(workerId),
             recorded => Scrolled(workerId, recorded),
             token => NearTopAsync(workerId, token),
             () => { });
         AttachmentPreviewOwner.RouteLinks(pane, context);
         return (pane, index);
     }
+
+    /// <summary>A worker's transcript is read here, never edited or steered: its queue has nothing waiting for this view.</summary>
+    private static readonly TranscriptActions ReadOnlyActions = new(
+        _ => Task.CompletedTask, _ => Task.CompletedTask, _ => Task.CompletedTask,
+        _ => Task.FromResult(new QueueBegin(QueueBeginStatus.NotWaiting, null)),
+        (_, _, _, _) => Task.FromResult(QueueSaveStatus.NotWaiting),
+        (_, _) => Task.CompletedTask);
 
     private void ShowFacts(WorkerViewSnapshot observation)
     {

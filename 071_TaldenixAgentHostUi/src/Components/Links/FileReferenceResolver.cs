@@ -12,6 +12,16 @@ namespace Taldenix.Agent.Host.Ui.Components.Links;
 /// itself beyond it; not the path the conversation acts on.</param>
 internal sealed record FileReferenceMatch(string Path, string RelativePath);
 
+/// <summary>The kinds of answer a reference resolves to.</summary>
+internal enum FileReferenceResolutionKind
+{
+    Found,
+    Ambiguous,
+    NotFound,
+    Unreadable,
+    Directory,
+}
+
 /// <summary>
 /// What a reference resolved to. An ambiguous name offers its matches instead
 /// of guessing; every other answer names the reason one cannot be made.

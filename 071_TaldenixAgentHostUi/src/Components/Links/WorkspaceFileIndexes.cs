@@ -44,6 +44,37 @@ public sealed class WorkspaceFileIndexes
 		lock (gate) return owners.TryGetValue(owner.Id, out var held) ? held.Files : null;
 	}
 
+	/// <summary>
+	/// Holds the index of the owner's root, started once per root, and hands it to
+	/// <paramref name="follow"/>; disposing the lease stops following and drops the hold.
+	/// </summary>
+	internal async ValueTask<IAsyncDisposable> AcquireAsync(
+		ConversationOwner owner, Func<WorkspaceFileIndex, IDisposable> follow, CancellationToken cancellationToken = default)
+	{
+		if (await FindAsync(owner, cancellationToken).ConfigureAwait(false) is not { } found) return Nothing.Instance;
+		Shared shared;
+		lock (gate)
+		{
+			if (!roots.TryGetValue(found.Root, out shared!))
+				roots[found.Root] = shared = new Shared(WorkspaceFileIndex.StartAsync(found.Scope, found.Root));
+			shared.Holders++;
+		}
+		WorkspaceFileIndex index;
+		try { index = await shared.Index.WaitAsync(cancellationToken).ConfigureAwait(false); }
+		catch
+		{
+			await ReleaseRootAsync(found.Root, shared).ConfigureAwait(false);
+			throw;
+		}
+		var following = follow(index);
+		lock (gate)
+		{
+			var holders = owners.TryGetValue(owner.Id, out var held) ? held.Holders : 0;
+			owners[owner.Id] = (new OwnerFiles(found.ProjectId, found.SessionId, found.Scope, index), holders + 1);
+		}
+		return new Lease(this, owner.Id, found.Root, shared, following);
+	}
+
 	/// <summary>Resolves the project, and the scope that reports where an entry belongs.</summary>
 	private async Task<(Guid ProjectId, Guid? SessionId, IFileScope Scope, string Root)?> FindAsync(
 		ConversationOwner owner, CancellationToken cancellationToken)
@@ -57,7 +88,7 @@ public sealed class WorkspaceFileIndexes
 
 		// A worker is indexed under its own project and reports its originating session instead of
 		// the worker's own id.
-		if (session.Kind == ConversationKind.BackgroundWorker)
+		if (session.Kind == ConversationKind.Worker)
 		{
 			var worker = await plugin.BackgroundWorkers.GetAsync(owner.Id, cancellationToken).ConfigureAwait(false);
 			if (worker is null) return null;

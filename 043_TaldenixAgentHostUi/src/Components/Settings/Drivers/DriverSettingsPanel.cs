@@ -86,7 +86,7 @@ public sealed class DriverSettingsPanel : Watching<DriverSettingsPanel.Shown>
             Loads: new ShownList<LoadShown>(view.LoadReports.Select(report => new LoadShown(
                 report.ConnectionId,
                 $"{connectionName(report.ConnectionId) ?? report.ConnectionId}: " +
-                    (report.Loaded is { } loaded
+                    (report.Selected is { } loaded
                         ? $"loaded {loaded.Variant} {loaded.Version}"
                         : "no driver loaded"),
                 new ShownList<string>(report.Refusals.Select(refusal =>
@@ -187,7 +187,7 @@ public sealed class DriverSettingsPanel : Watching<DriverSettingsPanel.Shown>
         DriverInstallPhase.Downloading =>
             $"Downloading {Sizes.Format(progress.Received)} of {Sizes.Format(progress.Total)}",
         DriverInstallPhase.Verifying => "Verifying",
-        DriverInstallPhase.Unpacking => "Checking and unpacking",
+        DriverInstallPhase.Extracting => "Checking and unpacking",
         _ => "Finishing"
     };
 
@@ -268,16 +268,16 @@ public sealed class DriverSettingsPanel : Watching<DriverSettingsPanel.Shown>
             // States not listed here, if any, leave the action area empty.
             switch (state)
             {
-                case DriverVariantState.Included:
+                case DriverVariantState.Bundled:
                     actions.Children.Add(new Badge("Included"));
                     break;
-                case DriverVariantState.Missing:
+                case DriverVariantState.NotInstalled:
                 case DriverVariantState.Failed:
                     actions.Children.Add(Forms.Button(
                         state == DriverVariantState.Failed ? "Try again" : "Install",
                         "secondary", () => panel.Install(shown)));
                     break;
-                case DriverVariantState.Downloading:
+                case DriverVariantState.Installing:
                     actions.Children.Add(Forms.Button("Cancel", "ghost",
                         () => panel.Store.CancelInstall(shown.DriverId, shown.Variant)));
                     break;

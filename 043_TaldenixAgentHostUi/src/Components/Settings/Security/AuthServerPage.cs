@@ -127,7 +127,7 @@ public sealed class AuthServerPage : Watching<AuthServerPage.Shown>
             actions.Children.Add(Forms.Button("Deny", "secondary",
                 () => ConfirmAsync(row, AuthServerAction.Deny), size: ButtonSize.Small));
         }
-        else if (row.Status is AccountStatus.Approved)
+        else if (row.Status is AccountStatus.Active)
         {
             actions.Children.Add(Forms.Button("Disable", "secondary",
                 () => ConfirmAsync(row, AuthServerAction.Disable), size: ButtonSize.Small));
@@ -142,7 +142,7 @@ public sealed class AuthServerPage : Watching<AuthServerPage.Shown>
         // The badge takes the lower-cased enum name, for example Pending becomes "pending"; any
         // status other than Approved or Pending is shown in red.
         Badge status = new(row.Status.ToString().ToLowerInvariant(),
-            row.Status is AccountStatus.Approved ? BadgeVariant.Success
+            row.Status is AccountStatus.Active ? BadgeVariant.Success
             : row.Status is AccountStatus.Pending ? BadgeVariant.Warning : BadgeVariant.Error);
         status.Classes.Add("account-status");
         header.Children.Add(status);
@@ -179,7 +179,7 @@ public sealed class AuthServerPage : Watching<AuthServerPage.Shown>
             action is AuthServerAction.Deny ? "Deny this account?" : "Disable this account?",
             $"{row.Label ?? row.AccountId} ({row.AccountId}) can no longer use this broker. "
             + "Signing in again does not undo this.",
-            confirmLabel: action is AuthServerAction.Deny ? "Deny" : "Disable")).Item1;
+            confirmation: action is AuthServerAction.Deny ? "Deny" : "Disable")).Item1;
         // When the dialog is dismissed or cancelled, no action runs and the account keeps its
         // status.
         if (confirmed)

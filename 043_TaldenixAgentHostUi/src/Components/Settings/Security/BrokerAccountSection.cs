@@ -112,7 +112,7 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
         status.IsVisible = view != null;
         server.Text = view == null ? string.Empty : "Sign-in server: " + view.Broker.Host;
 
-        signOut.IsVisible = view?.Status is BrokerAccountStatus.SignedIn or BrokerAccountStatus.Pending;
+        signOut.IsVisible = view?.Status is BrokerAccountStatus.Approved or BrokerAccountStatus.Pending;
         signOut.IsEnabled = !Busy;
 
         // Sign-in buttons are rebuilt on every draw, so their enabled state follows Busy without
@@ -120,7 +120,7 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
         signIn.Children.Clear();
         // Pending and Disabled accounts still see sign-in choices; only a signed-in account hides
         // them.
-        signIn.IsVisible = view != null && view.Status != BrokerAccountStatus.SignedIn;
+        signIn.IsVisible = view != null && view.Status != BrokerAccountStatus.Approved;
         if (view != null)
         {
             status.Text = Status(view);
@@ -222,7 +222,7 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
     {
         string text = view.Status switch
         {
-            BrokerAccountStatus.SignedIn => view.Label is { } label
+            BrokerAccountStatus.Approved => view.Label is { } label
                 ? "Signed in as " + label + "."
                 : "Signed in.",
             BrokerAccountStatus.Pending => "Signed in as " + view.AccountId + ". The account waits for the broker operator's approval.",
