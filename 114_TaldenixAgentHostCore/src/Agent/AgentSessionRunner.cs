@@ -10,6 +10,8 @@ using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Serilog;
+using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
+using LlmToolOutput = Taldenix.Inference.Common.LLM.LlmToolOutput;
 
 namespace Taldenix.Agent.Host.Core.Agent;
 

@@ -9,6 +9,7 @@ using Taldenix.Common.Workspaces;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Connect.LLM;
 using Serilog;
+using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -3,6 +3,7 @@ using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Inference.Connect.LLM;
+using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 
 namespace Taldenix.Agent.Host.Core.Session;
     public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsyncDisposable, IAgentHost

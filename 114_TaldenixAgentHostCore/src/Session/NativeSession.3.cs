@@ -26,6 +26,7 @@ using Taldenix.Inference.Connect.LLM;
 using Serilog;
 using Taldenix.Common.Workspaces;
 using Taldenix.Agent.Host.Core;
+using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -10,6 +10,13 @@ using Taldenix.Inference.Connect.LLM;
 using Serilog;
 using System.Text.Json;
 using ITaldenixLoop = Taldenix.Agent.Host.Core.Agent.IAgentHost;
+using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
+using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
+using LlmAgentContextStatus = Taldenix.Inference.Connect.LLM.LlmAgentContextStatus;
+using LlmAttachment = Taldenix.Inference.Common.LLM.LlmAttachment;
+using LlmChatMessage = Taldenix.Inference.Connect.LLM.LlmChatMessage;
+using LlmReasoningLevel = Taldenix.Inference.Common.LLM.LlmReasoningLevel;
+using LlmServiceTier = Taldenix.Inference.Connect.LLM.LlmServiceTier;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

@@ -1,3 +1,22 @@
+using Taldenix.Agent.Host.Core.Agent;
+using Taldenix.Agent.Host.Core.Inference;
+using Taldenix.Agent.Host.Core.Permissions;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Settings;
+using Taldenix.Agent.Host.Inference.Contracts;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Inference;
+using Taldenix.Inference.Common.LLM;
+using Taldenix.Inference.Connect.LLM;
+using Serilog;
+using LlmAgentContextStatus = Taldenix.Inference.Connect.LLM.LlmAgentContextStatus;
+using LlmReasoningLevel = Taldenix.Inference.Common.LLM.LlmReasoningLevel;
+using LlmServiceTier = Taldenix.Inference.Connect.LLM.LlmServiceTier;
+using LlmUsage = Taldenix.Inference.Common.LLM.LlmUsage;
+using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
+using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
+
 namespace Taldenix.Agent.Host.Core.Session;
 
 /// <summary>

@@ -12,6 +12,8 @@ using LlmFunctionTool = Taldenix.Inference.Connect.Common.LLM.LlmFunctionTool;
 using InferenceMirror = Taldenix.Agent.Host.Core.Inference.InferenceMirror;
 using System.Text.Json;
 using Taldenix.Agent.Host.Core.Agent;
+using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
+using LlmOperationSupport = Taldenix.Inference.Connect.LLM.LlmOperationSupport;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

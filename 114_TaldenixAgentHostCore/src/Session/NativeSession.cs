@@ -10,6 +10,10 @@ using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Serilog;
+using LlmAgentContextStatus = Taldenix.Inference.Connect.LLM.LlmAgentContextStatus;
+using LlmReasoningLevel = Taldenix.Inference.Common.LLM.LlmReasoningLevel;
+using LlmServiceTier = Taldenix.Inference.Connect.LLM.LlmServiceTier;
+using LlmUsage = Taldenix.Inference.Common.LLM.LlmUsage;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

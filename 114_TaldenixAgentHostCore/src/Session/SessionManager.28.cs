@@ -38,7 +38,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     }
   }
 
-  public async Task<ProjectSnapshot> CreateProjectAsync(ProjectCreate request, CancellationToken cancellationToken = default)
+  public async Task<ProjectSnapshot> AddProjectAsync(ProjectCreate request, CancellationToken cancellationToken = default)
   {
     ArgumentNullException.ThrowIfNull(request);
     ArgumentNullException.ThrowIfNull(request.GrantedDirectories);

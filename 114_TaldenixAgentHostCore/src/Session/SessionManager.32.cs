@@ -82,11 +82,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     }
 
     /// <inheritdoc />
-    public async Task<ConversationCommandStatus> FinishWorkerAsync(
-        WorkerCommandAuthority authority,
+    public async Task<ConversationCommandStatus> FinishBackgroundWorkerAsync(
         Guid workerId,
-        string response,
-        CancellationToken cancellationToken)
+        string? response,
+        WorkerCommandAuthority authority,
+        CancellationToken cancellationToken = default)
     {
         // The command does not respect the mutation boundary, so a worker can be finished even
         // while mutations are blocked.

@@ -31,9 +31,9 @@ public sealed partial class SessionManager : ICoreSessions
         };
         return pruned;
     }
-    public async Task<IReadOnlyList<BackgroundWorkerSnapshot>> ListWorkersAsync(
-        WorkerCommandAuthority? authority,
-        BackgroundWorkerQuery? query,
+    public async Task<IReadOnlyList<BackgroundWorkerSnapshot>> ListBackgroundWorkersAsync(
+        BackgroundWorkerQuery? query = null,
+        WorkerCommandAuthority? authority = null,
         CancellationToken cancellationToken = default)
     {
         var commandActivity = BeginCommand(false, false);

@@ -1,12 +1,6 @@
 using System.Collections.Immutable;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Host.Inference.Contracts;
-using SdkServerRequestRoute = Taldenix.Agent.Sdk.ServerRequestRoute.ServerRequestRoute;
-using SdkSendPolicy = Taldenix.Agent.Sdk.ConversationMessageSendPolicy;
-using SdkSendTarget = Taldenix.Agent.Sdk.ConversationMessageSendTarget;
-using SdkSendDedupeKey = Taldenix.Agent.Sdk.ConversationMessageSendDedupeKey;
-using SdkWaitingPromptKind = Taldenix.Agent.Sdk.WaitingPromptKind;
-using SdkMessageDirection = Taldenix.Agent.Sdk.ConversationMessageDirection;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

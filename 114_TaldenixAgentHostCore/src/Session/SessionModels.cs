@@ -21,7 +21,7 @@ internal sealed record ScopeFacts(
     var owner = scope.Kind switch
     {
       HostScopeKind.Session => new ConversationOwner(scope.Id),
-      HostScopeKind.WorkerProcess => new ConversationOwner(scope.Id),
+      HostScopeKind.Worker => new ConversationOwner(scope.Id),
       _ => null,
     };
 
@@ -38,7 +38,7 @@ internal sealed record ScopeFacts(
 
   internal FileScopeSnapshot? FileSnapshot(HostScopeTarget target)
   {
-    if (target.Kind == HostScopeKind.WorkerProcess)
+    if (target.Kind == HostScopeKind.Worker)
     {
       // Delegation: a worker resolves through its originating
       // session — archiving either retires the worker's snapshot.
