@@ -23,9 +23,9 @@ public sealed partial class SqliteSessionStore
     /// Lists the pending human questions raised by the given plugin, skipping questions whose
     /// session or project is archived, ordered by creation time.
     /// </summary>
-    public async Task<IReadOnlyList<HumanQuestionSnapshot>> ListPendingHumanQuestionsAsync(
+    public async Task<IReadOnlyList<HumanQuestionSnapshot>> ReadOpenHumanQuestionsAsync(
         string pluginId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
 

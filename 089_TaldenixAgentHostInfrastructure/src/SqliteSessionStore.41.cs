@@ -13,7 +13,7 @@ namespace Taldenix.Agent.Host.Infrastructure;
 /// <summary>Owns conversation persistence with SQLite as Host-private disk state.</summary>
 public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryClearing, IUsageStore
 {
-    public async Task SetArchivedAsync(Guid sessionId, bool archived, CancellationToken cancellationToken)
+    public async Task SetSessionArchivedAsync(Guid sessionId, bool archived, CancellationToken cancellationToken)
     {
         if (sessionId == Guid.Empty)
         {
@@ -48,8 +48,8 @@ public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryC
         }
     }
 
-    public async Task<StoredSessionLifecycle> UpdateLifecycleAsync(
-        StoredSessionLifecycle lifecycle, CancellationToken cancellationToken)
+    public async Task<StoredSessionLifecycle> SetSessionLifecycleAsync(
+        StoredSessionLifecycle lifecycle, CancellationToken cancellationToken = default)
     {
         SessionRowCodec.ValidateSessionLifecycle(lifecycle);
         await using AgentDbContext data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);

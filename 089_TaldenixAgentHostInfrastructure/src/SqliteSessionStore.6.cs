@@ -61,20 +61,6 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         }, cancellationToken);
     }
 
-    /// <summary>Reads durable targets waiting on Human plugin questions.</summary>
-    /// <param name="pluginId">The Human plugin identity to inspect.</param>
-    /// <param name="cancellationToken">Cancels the read.</param>
-    /// <returns>Monotonically ordered open questions.</returns>
-    public async Task<IReadOnlyList<HumanQuestionSnapshot>> ReadOpenHumanQuestionsAsync(string pluginId, CancellationToken cancellationToken = default)
-    {
-        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // The order by opened time, with question id as tie-break, keeps the result stable when
-        // two questions open at the same instant.
-        return (await data.HumanQuestions.Where(row => row.PluginId == pluginId && row.State == HumanQuestionState.Open)
-            .OrderBy(row => row.OpenedAt).ThenBy(row => row.QuestionId)
-            .Select(row => new HumanQuestionSnapshot(row.SessionId, row.ExecutionId, row.WorkerId, row.QuestionId)).ToListAsync(cancellationToken).ConfigureAwait(false)).AsReadOnly();
-    }
-
     /// <summary>Durably touches every session with an open Human question for the given plugin.</summary>
     /// <param name="pluginId">The Human plugin identity to inspect.</param>
     /// <param name="cancellationToken">Cancels the mutation.</param>
@@ -106,26 +92,6 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var row = await data.Sessions.AsNoTracking().SingleOrDefaultAsync(row => row.Id == owner.Id, cancellationToken).ConfigureAwait(false);
         return row is null ? null : SessionRowCodec.ReadSessionLifecycle(row);
-    }
-
-    /// <summary>Publishes a conversation connection state.</summary>
-    public async Task<StoredSessionLifecycle> SetSessionLifecycleAsync(StoredSessionLifecycle lifecycle, CancellationToken cancellationToken = default)
-    {
-        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        var row = await data.Sessions.SingleOrDefaultAsync(row => row.Id == lifecycle.SessionId, cancellationToken).ConfigureAwait(false);
-        // A lifecycle is published only for a session that exists; no session row is created here.
-        if (row is null) throw new KeyNotFoundException("The owning conversation session does not exist.");
-        // Every lifecycle field is overwritten from the input. No revision comparison is made
-        // here.
-        row.State = lifecycle.State; row.LifecycleOwner = lifecycle.Owner; row.LifecycleRevision = lifecycle.Revision;
-        row.StabilityId = lifecycle.StabilityId; row.StabilityStartedAt = lifecycle.StabilityStartedAt; row.StabilityDuration = lifecycle.StabilityDuration;
-        row.QuietId = lifecycle.QuietId; row.QuietStartedAt = lifecycle.QuietStartedAt; row.QuietDuration = lifecycle.QuietDuration;
-        // The save happens only when a value actually differs, but the transaction is committed
-        // either way.
-        if (data.ChangeTracker.HasChanges()) await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return SessionRowCodec.ReadSessionLifecycle(row);
     }
 
     /// <summary>Reads the latest portable native checkpoint for a context.</summary>

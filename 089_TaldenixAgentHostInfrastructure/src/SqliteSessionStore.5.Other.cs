@@ -621,4 +621,33 @@ public sealed partial class SqliteSessionStore :
             return claims;
         }, cancellationToken);
     }
+
+    private async Task SetSessionArchivedAsync(Guid sessionId, bool archived, CancellationToken cancellationToken)
+    {
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        var row = await data.Sessions.SingleOrDefaultAsync(value => value.Id == sessionId, cancellationToken).ConfigureAwait(false)
+            ?? throw new KeyNotFoundException("The chat does not exist.");
+        if (row.Archived != archived)
+        {
+            row.Archived = archived;
+            row.Revision = checked(row.Revision + 1);
+            // This assumes the chat belongs to a project; a null ProjectId throws here.
+            row.Position = await TopPositionAsync(data, data.Sessions, row.ProjectId!.Value, cancellationToken).ConfigureAwait(false);
+            if (archived)
+                await ResolveUnavailableQuestionsAsync(data, new ConversationOwner(row.Id), cancellationToken).ConfigureAwait(false);
+        }
+        // The check runs after the flag change but before saving. Any live, undisposed worker
+        // archived from this chat rolls back the whole change.
+        var activeWorkers = await data.Sessions.Where(value => value.ArchivedFromSessionId == sessionId
+                && value.DeletedAt == null && value.RetainedArtifactDeletionCompletedAt == null)
+            .CountAsync(cancellationToken).ConfigureAwait(false);
+        if (activeWorkers != 0)
+        {
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            throw new InvalidOperationException("The chat owns running or undisposed work.");
+        }
+        await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    }
 }
