@@ -37,13 +37,11 @@ public sealed class EmbeddingUnavailableException : Exception
 }
 
 /// <summary>A supplied embedding input exceeds the selected model context.</summary>
-public sealed class EmbeddingInputTooLongException : Exception
+public sealed class EmbeddingInputTooLongException(IReadOnlyList<int> inputs, int maximumInputTokens)
+    : Exception($"{inputs.Count} embedding input(s) exceed the model's limit of {maximumInputTokens} tokens.")
 {
-    /// <summary>
-    /// Defaults to an empty list, and with no constructor or setter shown, a thrown instance always
-    /// reports no inputs and a limit of zero.
-    /// </summary>
-    public IReadOnlyList<int> Inputs { get; } = [];
+    /// <summary>The positions, in the request, of the inputs over the limit.</summary>
+    public IReadOnlyList<int> Inputs { get; } = inputs;
 
-    public int MaximumInputTokens { get; }
+    public int MaximumInputTokens { get; } = maximumInputTokens;
 }

@@ -9,6 +9,9 @@ using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
+using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
+using LlmAgentContextEntry = Taldenix.Inference.Connect.LLM.LlmAgentContextEntry;
+using LlmToolOutputText = Taldenix.Inference.Common.LLM.LlmToolOutputText;
 
 namespace Taldenix.Agent.Host.Inference;
 
@@ -66,7 +69,7 @@ internal sealed class CoreInference : ICoreInference
     found.AddRange(stored.Where(connection =>
       connection.TensorEngine is not null &&
       kinds.Contains(connection.Endpoint)).Select(connection =>
-      new ModelConnection(connection.Id, connection.ProviderId, connection.DisplayName)));
+      new ModelConnection(connection.Id, connection.ProviderId, connection.DisplayName, null)));
     return found.AsReadOnly();
   }
 
@@ -97,8 +100,8 @@ internal sealed class CoreInference : ICoreInference
         InputSchema = tool.InputSchema.Clone()
       })],
       ToolHandling = request.ReturnToolCalls
-        ? LlmAgentToolHandling.ClientOwned
-        : LlmAgentToolHandling.RemoteOwned,
+        ? LlmAgentToolHandling.ReturnRequests
+        : LlmAgentToolHandling.Execute,
       ExecutionOptions = new LlmAgentExecutionOptions
       {
         ContextPolicy = new LlmAgentContextPolicy

@@ -4,7 +4,7 @@ using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Connect.LLM;
 using LibraryRuntimePolicy = Taldenix.Inference.Connect.LLM.LlmAgentRuntimePolicyKind;
-using LibraryOwnership = Taldenix.Inference.Connect.LLM.LlmAgentOwnership;
+using LlmProviderCapabilities = Taldenix.Inference.Connect.LLM.LlmProviderCapabilities;
 using LibraryCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 using RuntimeOwnership = Taldenix.Agent.Sdk.Inference.LlmAgentOwnership;
 using RuntimeCapabilities = Taldenix.Agent.Sdk.Inference.LlmAgentCapabilities;
@@ -18,7 +18,7 @@ namespace Taldenix.Agent.Host.Core.Agent;
 public sealed record ConnectionAbilities(LlmProviderCapabilities ProviderCapabilities)
 {
     /// <summary>Whether this connection gives the agent host tools.</summary>
-    public bool HostTools => ProviderCapabilities.SupportsAgentToolUse != InferenceSupport.Unsupported;
+    public bool HostTools => ProviderCapabilities.SupportsAgentToolUse != Taldenix.Inference.Common.InferenceSupport.Unsupported;
 
     /// <summary>Selects the runtime policy for the connection's capabilities, or throws when none can be selected.</summary>
     public static LibraryRuntimePolicy RuntimePolicyFor(LibraryCapabilities capabilities)

@@ -303,7 +303,7 @@ public sealed class AccountUsage :
                     var capabilities = await runtime
                         .GetCapabilitiesAsync(id, entry.Lifetime.Token)
                         .ConfigureAwait(false);
-                    if (capabilities.SupportsAccountUsage == InferenceSupport.No)
+                    if (capabilities.SupportsAccountUsage == Taldenix.Inference.Common.InferenceSupport.Unsupported)
                     {
                         // Turned into the unsupported state in the failure branch below, and the
                         // remembered snapshot is cleared.

@@ -43,9 +43,9 @@ internal sealed class ConnectionDrafts : IAsyncDisposable
             var id = provider.Id;
             var displayName = provider.DisplayName;
             // Connections whose provider id matches no listed provider appear under none.
-            IReadOnlyList<ConnectionSummary> connections = [.. stored
+            IReadOnlyList<Taldenix.Agent.Plugin.ConnectionSummary> connections = [.. stored
                 .Where(connection => connection.ProviderId == provider.Id)
-                .Select(connection => new ConnectionSummary(connection.Id, connection.DisplayName))];
+                .Select(connection => new Taldenix.Agent.Plugin.ConnectionSummary(connection.Id, connection.DisplayName))];
             return new ConnectionProviderView(id, displayName, connections);
         })];
     }
@@ -111,7 +111,7 @@ internal sealed class ConnectionDrafts : IAsyncDisposable
                 draft.Settings.Settings, actionId, null, cancellationToken).ConfigureAwait(false);
             // Only rejection and failure are errors here. Every other state is shown back through
             // the fresh view.
-            if (result.State is SetupActionState.Rejected or SetupActionState.Failed)
+            if (result.State is SetupActionState.Failed)
             {
                 throw new InvalidOperationException(Issues(result.Issues) ?? "The action could not run.");
             }
@@ -143,7 +143,7 @@ internal sealed class ConnectionDrafts : IAsyncDisposable
                     break;
                 // The outcome is uncertain, so no id is returned. The user is told to check the
                 // stored connections instead of saving twice.
-                case SetupCommitState.CommittedWithWarnings:
+                case SetupCommitState.Uncertain:
                     throw new InvalidOperationException(
                         "The connection may have been saved. Read the connections before trying again.");
                 default:
@@ -298,10 +298,10 @@ internal sealed class ConnectionDrafts : IAsyncDisposable
             case SetupIntegerField integer:
                 // Invariant culture keeps the text in the form Set parses back, for example "1.5"
                 // and never "1,5".
-                return View(ConnectionFieldKind.Integer,
+                return View(ConnectionFieldKind.Number,
                     integer.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture));
             case SetupDecimalField number:
-                return View(ConnectionFieldKind.Integer,
+                return View(ConnectionFieldKind.Number,
                     number.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture));
             case SetupBooleanField boolean:
                 return View(ConnectionFieldKind.Boolean, boolean.Value ? "true" : "false");
@@ -431,7 +431,7 @@ internal sealed class ConnectionDrafts : IAsyncDisposable
     /// </summary>
     private static void Require(SetupEditResult result)
     {
-        if (result.State != SetupEditState.Accepted)
+        if (result.State != SetupEditState.Applied)
         {
             throw new ArgumentException(Issues(result.Issues) ?? "The value was refused.");
         }
@@ -452,17 +452,18 @@ internal sealed class ConnectionDrafts : IAsyncDisposable
     private static ConnectionInteractionView? Interaction(SetupInteraction interaction) => interaction switch
     {
         SetupDeviceAuthorization device => new ConnectionInteractionView(
-            ConnectionInteractionKind.ShowInstructions,
+            ConnectionInteractionKind.Device,
             $"Open {device.VerificationUri} and enter the code {device.UserCode}.",
-            uri: device.VerificationUri, code: device.UserCode, until: device.ExpiresAt,
-            continueAction: device.Continue.Id, cancelAction: device.Cancel.Id),
+            Uri: device.VerificationUri, Code: device.UserCode, ExpiresAt: device.ExpiresAt, CallbackField: null,
+            ContinueActionId: device.Continue.Id, CancelActionId: device.Cancel.Id, RecheckActionId: null),
         SetupBrowserAuthorization browser => new ConnectionInteractionView(
-            ConnectionInteractionKind.OpenAddress,
+            ConnectionInteractionKind.Browser,
             "Open the address, sign in, then enter the code the page shows.",
-            uri: browser.AuthorizationUri, until: browser.ExpiresAt, callbackField: browser.Callback.Description.Id,
-            continueAction: browser.Continue.Id, cancelAction: browser.Cancel.Id),
+            Uri: browser.AuthorizationUri, Code: null, ExpiresAt: browser.ExpiresAt, CallbackField: browser.Callback.Description.Id,
+            ContinueActionId: browser.Continue.Id, CancelActionId: browser.Cancel.Id, RecheckActionId: null),
         SetupExternalPrerequisite external => new ConnectionInteractionView(
-            ConnectionInteractionKind.ShowExternalStep, external.Instructions, checkAction: external.Recheck.Id),
+            ConnectionInteractionKind.Prerequisite, external.Instructions, Uri: null, Code: null, ExpiresAt: null,
+            CallbackField: null, ContinueActionId: null, CancelActionId: null, RecheckActionId: external.Recheck.Id),
         _ => null
     };
 

@@ -53,12 +53,10 @@ namespace Taldenix.Agent.Host.Core.Connections
                 // Transports not listed here fall through to true.
                 switch (Provider.Transport)
                 {
-                    case LlmTransport.TensorEngine:
-                    case LlmTransport.LocalConnect:
-                    case LlmTransport.RemoteConnect:
+                    case LlmTransport.SelfHost:
                         // These transports hold no sign-in to remove.
                         return false;
-                    case LlmTransport.GoogleCompletionApi:
+                    case LlmTransport.GoogleVertexAi:
                         // Only the Google service-account choice counts as signable-out; a missing
                         // choice field yields false. The cast throws if Settings is not
                         // InferenceSettings, and SingleOrDefault throws if two fields share the

@@ -37,7 +37,7 @@ public sealed class ConnectionService
         var name = new ConnectionName(await connections.FreeNameAsync(definition.DisplayName, cancellationToken).ConfigureAwait(false));
         // New connections start in Create mode with no existing connection or model and a worker
         // limit of 4.
-        return await this.OpenAsync(definition, new(SetupChangeIntent.Create, id), null, null, name, new ConnectionWorkerLimit(4), cancellationToken).ConfigureAwait(false);
+        return await this.OpenAsync(definition, new(SetupChangeIntent.Create, id, null), null, null, name, new ConnectionWorkerLimit(4), cancellationToken).ConfigureAwait(false);
     }
     public async Task<ProviderSettings> EditSettingsAsync(string connectionId, CancellationToken cancellationToken = default)
     {
@@ -50,7 +50,7 @@ public sealed class ConnectionService
         // Throws when the stored provider id no longer matches any supported provider, so a
         // connection cannot be edited without its definition.
         var definition = this.catalog.SupportedProviders.SingleOrDefault(item => item.Id == stored.ProviderId) ?? throw new InvalidOperationException($"Provider '{stored.ProviderId}' is not available.");
-        return await this.OpenAsync(definition, new(SetupChangeIntent.Modify, connectionId, existing.Version), existing, stored.ModelId, new ConnectionName(stored.DisplayName), new ConnectionWorkerLimit(stored.MaximumConcurrentWorkers), cancellationToken).ConfigureAwait(false);
+        return await this.OpenAsync(definition, new(SetupChangeIntent.Edit, connectionId, existing.Version), existing, stored.ModelId, new ConnectionName(stored.DisplayName), new ConnectionWorkerLimit(stored.MaximumConcurrentWorkers), cancellationToken).ConfigureAwait(false);
     }
     private async Task<ProviderSettings> OpenAsync(LlmProviderDefinition definition, SetupConfigurationIdentity identity, LlmConnection existing, string modelId, ConnectionName name, ConnectionWorkerLimit workerLimit, CancellationToken cancellationToken)
     {

@@ -120,7 +120,7 @@ public sealed class ConnectionSummaries(ConnectionService connections, ModelCata
             // one.
             var action = settings.Settings.Steps.SelectMany(step => step.Sections).SelectMany(section => section.Fields).OfType<SetupInstallStatusField>()
                 .SelectMany(field => field.Status.Actions)
-                .FirstOrDefault(action => action.Purpose == SetupActionPurpose.Update && action.IsEnabled)
+                .FirstOrDefault(action => action.Purpose == SetupActionPurpose.Install && action.IsEnabled)
                 ?? throw new InvalidOperationException("This engine's model has nothing to download.");
             var result = await settings.Manager.RunAsync(settings.Settings, action.Id, progress, cancellationToken).ConfigureAwait(false);
             if (result.State != SetupActionState.Completed)
@@ -143,7 +143,7 @@ public sealed class ConnectionSummaries(ConnectionService connections, ModelCata
         registered
             ? authenticated == false
                 ? ConnectionChip.SignInAgain
-                : group == SetupProviderGroup.Hardware && authenticated == true
+                : group == SetupProviderGroup.ThisComputer && authenticated == true
                     ? ConnectionChip.SignedIn
                     : modelCount > 0
                         ? ConnectionChip.Ready

@@ -5,6 +5,7 @@ using Taldenix.Inference.Connect.LLM;
 using SecureStore;
 using System.Text.Json;
 using LlmAccountUsageSnapshot = Taldenix.Agent.Sdk.Inference.LlmAccountUsageSnapshot;
+using LlmCapabilityOverrides = Taldenix.Inference.Connect.LLM.LlmCapabilityOverrides;
 
 namespace Taldenix.Agent.Host.Core.Connections;
 
@@ -130,7 +131,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
     /// </para>
     /// <para>
     /// Settings are restored when the new credential cannot be written, so persistence
-    /// failures return <see cref="SetupCommitState.StorageFailed"/> rather than leaving
+    /// failures return <see cref="SetupCommitState.Failed"/> rather than leaving
     /// a half-applied configuration.
     /// </para>
     /// </remarks>
@@ -147,7 +148,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
         changes.Identity.Validate();
         if (maximumConcurrentWorkers < 1)
         {
-            return new(SetupCommitState.Rejected, Issues:
+            return new(SetupCommitState.Invalid, Issues:
             [
                 new("invalid-worker-limit", "Max background workers must be a positive whole number.")
             ]);
@@ -157,7 +158,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
         // StoredConnection has nowhere to keep them. Accepting them would silently drop them.
         if (connection.AdditionalHeaders.Count > 0 || connection.ProviderOptions.Count > 0)
         {
-            return new(SetupCommitState.Rejected, Issues:
+            return new(SetupCommitState.Invalid, Issues:
             [
                 new("unsupported-configuration", "Taldenix does not store additional headers or provider options.")
             ]);
@@ -231,7 +232,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
                 Id = id,
                 DisplayName = displayName.Trim(),
                 ProviderId = "tensor-engine",
-                Transport = LlmTransport.Engine,
+                Transport = LlmTransport.SelfHost,
                 Endpoint = implementationId,
                 TensorEngine = engine,
                 Version = version,
@@ -292,7 +293,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
             if (connections.FirstOrDefault(connection =>
                     connection.Id != id && SameName(connection.DisplayName, displayName)) is { } duplicate)
             {
-                return new(SetupCommitState.Rejected, Issues:
+                return new(SetupCommitState.Invalid, Issues:
                 [
                     new("duplicate-name", $"The name '{displayName.Trim()}' is already used by connection '{duplicate.Id}'. Choose another name.")
                 ]);
@@ -326,7 +327,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
                         await DeleteCredentialAsync(CredentialName(id), CancellationToken.None).ConfigureAwait(false);
                         break;
                 }
-                return new(SetupCommitState.Applied, stored.Version);
+                return new(SetupCommitState.Committed, stored.Version);
             }
             catch (Exception ex)
             {
@@ -347,7 +348,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
                 {
                     await store.SetAsync(existing.Connection!).ConfigureAwait(false);
                 }
-                return new(SetupCommitState.StorageFailed, Issues:
+                return new(SetupCommitState.Failed, Issues:
                 [
                     new("credential-failed", ConnectionStorageException.Save(ex).Message)
                 ]);
@@ -355,7 +356,7 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
         }
         catch (ConnectionStorageException ex)
         {
-            return new(SetupCommitState.StorageFailed, Issues:
+            return new(SetupCommitState.Failed, Issues:
             [
                 new("write-failed", ex.Message)
             ]);

@@ -67,7 +67,7 @@ namespace Taldenix.Agent.Host.Core.Connections
                     // Null entries in the listing are skipped; only engine connections still
                     // lacking a resolved engine are refreshed, one after another on the same
                     // token.
-                    if (stored is not null && stored.Transport == Taldenix.Inference.Connect.LLM.LlmTransport.TensorEngine
+                    if (stored is not null && stored.Transport == Taldenix.Inference.Connect.LLM.LlmTransport.SelfHost
                         && stored.TensorEngine is null)
                         await catalog.RefreshConnectionAsync(stored.Id, cancel).ConfigureAwait(false);
                 }

@@ -1,15 +1,12 @@
 using System.Collections.Concurrent;
-using Taldenix.Agent.Host.Core.Connections.Protocol;
 using Taldenix.Agent.Host.Core.Drivers;
 using Taldenix.Agent.Host.Core.Engines;
 using Taldenix.Agent.Host.Core.Inference;
-using Taldenix.Agent.Host.Core.Models.Inventory;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Host.Inference.Engine.Protocol;
 using Taldenix.Agent.Host.Inference.Engine.Remote;
-using Taldenix.Agent.Host.Services.Models;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Inference.Common;
@@ -17,7 +14,6 @@ using Taldenix.Inference.Common.Embedding;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Connect.LLM;
-using Taldenix.Inference.Connect.SelfHost;
 using Taldenix.Inference.Tensor.Common;
 using Taldenix.Inference.Tensor.Decision;
 using Taldenix.Inference.Tensor.Embedding;
@@ -130,7 +126,7 @@ internal sealed class RemoteEngineHost(
 		var (manager, models) = await ManagerAsync(provider, name, null, null, cancellationToken).ConfigureAwait(false);
 		try
 		{
-			var settings = await manager.OpenAsync(new SetupConfigurationIdentity(SetupChangeIntent.Add, connectionId), null, cancellationToken).ConfigureAwait(false);
+			var settings = await manager.OpenAsync(new SetupConfigurationIdentity(SetupChangeIntent.Create, connectionId, null), null, cancellationToken).ConfigureAwait(false);
 			return new(manager, settings, provider.Definition.Setup, connectionId, name, models);
 		}
 		catch
@@ -249,15 +245,15 @@ internal sealed class RemoteEngineHost(
 	{
 		ArgumentException.ThrowIfNullOrWhiteSpace(engineId);
 		var entry = await EntryAsync(engineId, cancellationToken).ConfigureAwait(false)
-			?? throw new InferenceException(InferenceFailureCode.ModelNotFound, $"Engine '{engineId}' does not exist.");
+			?? throw new InferenceException(InferenceFailureCode.ModelUnavailable, $"Engine '{engineId}' does not exist.");
 		if (!registry.TryGetProvider(entry.Endpoint, out var provider))
 		{
-			throw new InferenceException(InferenceFailureCode.ModelNotFound, Unregistered(entry));
+			throw new InferenceException(InferenceFailureCode.ModelUnavailable, Unregistered(entry));
 		}
 
 		if (!GeneratesText(provider))
 		{
-			throw new InferenceException(InferenceFailureCode.UnsupportedTask, $"Engine '{entry.DisplayName}' does not generate text.");
+			throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"Engine '{entry.DisplayName}' does not generate text.");
 		}
 
 		var engine = await EngineAsync(engineId, provider, true, cancellationToken).ConfigureAwait(false);
@@ -329,15 +325,15 @@ internal sealed class RemoteEngineHost(
 	{
 		ArgumentException.ThrowIfNullOrWhiteSpace(engineId);
 		var entry = await EntryAsync(engineId, cancellationToken).ConfigureAwait(false)
-			?? throw new InferenceException(InferenceFailureCode.ModelNotFound, $"Engine '{engineId}' does not exist.");
+			?? throw new InferenceException(InferenceFailureCode.ModelUnavailable, $"Engine '{engineId}' does not exist.");
 		if (!registry.TryGetProvider(entry.Endpoint, out var provider))
 		{
-			throw new InferenceException(InferenceFailureCode.ModelNotFound, Unregistered(entry));
+			throw new InferenceException(InferenceFailureCode.ModelUnavailable, Unregistered(entry));
 		}
 
-		if (!provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.TextEmbedding))
+		if (!provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.Embedding))
 		{
-			throw new InferenceException(InferenceFailureCode.UnsupportedTask, $"Engine '{entry.DisplayName}' does not embed text.");
+			throw new InferenceException(InferenceFailureCode.UnsupportedFeature, $"Engine '{entry.DisplayName}' does not embed text.");
 		}
 
 		// The cast holds because CreateAsync builds a RemoteEmbeddingInstance for a provider with
@@ -357,7 +353,7 @@ internal sealed class RemoteEngineHost(
 		ArgumentException.ThrowIfNullOrWhiteSpace(engineId);
 		var entry = await EntryAsync(engineId, cancellationToken).ConfigureAwait(false);
 		if (entry?.TensorEngine is null || !registry.TryGetProvider(entry.Endpoint, out var provider)
-			|| !provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.TextEmbedding))
+			|| !provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.Embedding))
 		{
 			return null;
 		}
@@ -385,7 +381,7 @@ internal sealed class RemoteEngineHost(
 		var instance = (RemoteEmbeddingInstance)inference;
 		// Find reads the slot again without the gate. If the engine was retired after
 		// GetEmbeddingInferenceAsync, the request fails as ModelNotFound.
-		var engine = Find(engineId) ?? throw new InferenceException(InferenceFailureCode.ModelNotFound, $"Engine '{engineId}' stopped.");
+		var engine = Find(engineId) ?? throw new InferenceException(InferenceFailureCode.ModelUnavailable, $"Engine '{engineId}' stopped.");
 		if (engine.Loaded is null)
 		{
 			// Without waitForLoad, the load runs with CancellationToken.None, so cancelling this
@@ -478,7 +474,7 @@ internal sealed class RemoteEngineHost(
 		}
 		catch (OperationCanceledException)
 		{
-			return new(SetupCommitState.Canceled);
+			return new(SetupCommitState.Cancelled);
 		}
 
 		using (entry)
@@ -486,7 +482,7 @@ internal sealed class RemoteEngineHost(
 			var result = await connections.CommitEngineAsync(changes.Identity, name.Value, implementationId, new TensorEngineRecord(configuration, definition), cancellationToken).ConfigureAwait(false);
 			// Only a saved commit touches the running engine. Conflicts and rejections leave it as
 			// it was.
-			if (result.State != SetupCommitState.Saved)
+			if (result.State != SetupCommitState.Committed)
 			{
 				return result;
 			}
@@ -657,19 +653,19 @@ internal sealed class RemoteEngineHost(
 			chat = new(stored.Id, llm);
 			instance = llm;
 		}
-		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.TextEmbedding))
+		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.Embedding))
 		{
 			instance = new RemoteEmbeddingInstance(stored.Id, configuration.Backend, starter, provider.Definition.Setup.Implementation);
 		}
-		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.SequenceClassification))
+		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.Decision))
 		{
 			instance = new RemoteDecisionInstance(stored.Id, configuration.Backend, starter, provider.Definition.Setup.Implementation);
 		}
-		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.Image))
+		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.ImageGeneration))
 		{
 			instance = new RemoteImageInstance(stored.Id, configuration.Backend, starter, provider.Definition.Setup.Implementation);
 		}
-		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.SpeechToText))
+		else if (provider.Definition.Setup.Implementation.Tasks.Contains(InferenceTask.SpeechTranscription))
 		{
 			instance = new RemoteSpeechInstance(stored.Id, configuration.Backend, starter, provider.Definition.Setup.Implementation);
 		}
@@ -722,7 +718,7 @@ internal sealed class RemoteEngineHost(
 			launcher,
 			drivers,
 			"ggml",
-			binding.Launch(EngineProcessPurpose.Capability),
+			binding.Launch(EngineProcessPurpose.Engine),
 			initialize,
 			binding.Options with { OnStatus = onStatus },
 			cancellationToken).ConfigureAwait(false);
@@ -1335,7 +1331,7 @@ internal sealed class RemoteEngineHost(
 			// started from here.
 			if (entry.Loaded is null)
 			{
-				throw new InferenceException(InferenceFailureCode.ModelNotFound, $"Engine '{engineId}' is not loaded.");
+				throw new InferenceException(InferenceFailureCode.ModelUnavailable, $"Engine '{engineId}' is not loaded.");
 			}
 
 			await foreach (var item in chat.Inference.StreamAsync(request, cancellationToken).ConfigureAwait(false))

@@ -326,7 +326,7 @@ public sealed class AddConnectionSheet
 
     private async Task CommittedAsync(SetupCommitResult result)
     {
-        if (result.State == SetupCommitState.Success)
+        if (result.State == SetupCommitState.Committed)
         {
             // Answered is called before CloseAsync, both here and on the discard path.
             sheet.Answered();
@@ -338,7 +338,7 @@ public sealed class AddConnectionSheet
         if (result.Issues?.FirstOrDefault(issue => issue.Code == "duplicate-name") is { } duplicate)
             ShowMessage(duplicate.Message);
         // Save is what creates the connection, so a failed write may have left one behind.
-        else if (result.State == SetupCommitState.Indeterminate)
+        else if (result.State == SetupCommitState.Uncertain)
             ShowMessage("The save may not have completed. " +
                 "Close this dialog and check the connection list.");
     }

@@ -239,7 +239,7 @@ public sealed class EditConnectionSheet
         {
             ShowMessage(duplicate.Message);
         }
-        else if (result.State == SetupCommitState.OutcomeUnknown)
+        else if (result.State == SetupCommitState.Uncertain)
         {
             ShowMessage("The save may not have completed. Close and reopen this connection to see what was stored.");
         }

@@ -46,7 +46,7 @@ public sealed class EmbeddingEngineChoice : UserControl
         if (available.Length == 0)
         {
             var kind = engines.Kinds
-                .FirstOrDefault(kind => kind.Implementation.Tasks.Contains(InferenceTask.TextEmbedding))?.Implementation.DisplayName ?? "embedding engine";
+                .FirstOrDefault(kind => kind.Implementation.Tasks.Contains(InferenceTask.Embedding))?.Implementation.DisplayName ?? "embedding engine";
             panel.Children.Add(Forms.Field(
                 "Search by meaning uses",
                 Forms.Text($"None. To search code and memory by meaning, add a connection of kind {kind} and choose it here.", "note")));
