@@ -113,6 +113,30 @@ internal static partial class InferenceMirror
         JsonNamingPolicy.KebabCaseLower.ConvertName(value.ToString());
 
     /// <summary>
+    /// The other direction: a library value with no named SDK counterpart travels as the SDK's
+    /// unrecognized wrapper, holding its discriminator and its JSON as its polymorphic base writes it.
+    /// </summary>
+    private static TSdk ToSdkUnrecognized<TSdk>(object value)
+        where TSdk : SdkInference.IUnrecognizedJson<TSdk>
+    {
+        var contract = value.GetType();
+        for (var type = contract.BaseType; type is not null && type != typeof(object); type = type.BaseType)
+        {
+            if (type.IsDefined(typeof(System.Text.Json.Serialization.JsonPolymorphicAttribute), false)
+                || type.IsDefined(typeof(System.Text.Json.Serialization.JsonDerivedTypeAttribute), false))
+            {
+                contract = type;
+                break;
+            }
+        }
+
+        var content = JsonSerializer.SerializeToElement(value, contract, Options);
+        var discriminator = content.ValueKind == JsonValueKind.Object && content.TryGetProperty("type", out var type2)
+            && type2.ValueKind == JsonValueKind.String ? type2.GetString()! : value.GetType().Name;
+        return TSdk.Create(discriminator, content);
+    }
+
+    /// <summary>
     /// Fallback for a payload whose type discriminator is not mapped: the raw content is
     /// deserialized straight into the library type with the SDK's JSON options.
     /// </summary>
