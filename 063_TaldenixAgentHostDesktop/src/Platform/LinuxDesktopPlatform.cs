@@ -42,6 +42,7 @@ internal sealed class LinuxDesktopPlatform(string executableDirectory) : IDeskto
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(paths);
         UnsupportedPlatformServices.Add(services);
+        services.AddSingleton<IFileMetadata, LinuxFileMetadata>();
         services.AddSingleton(Defaults);
         services.AddSingleton(SessionStoreLocks);
         services.AddSingleton<IOperatingSystemDescription, LinuxOperatingSystemDescription>();

@@ -181,10 +181,17 @@ public static class PermissionEvaluator
         ExecutionPolicy policy,
         string? dataStore)
     {
-        if (operation.Effect is not (ToolEffect.Read or ToolEffect.Write))
+        // The SDK's read and write synonyms (ReadFiles, FileSystemRead, Writes, ...) name the same
+        // two effects on a path.
+        operation = operation with
         {
-            throw new ArgumentException("A path operation reads or writes.", nameof(operation));
-        }
+            Effect = operation.Effect switch
+            {
+                ToolEffect.Read or ToolEffect.ReadOnly or ToolEffect.ReadFiles or ToolEffect.FileSystemRead or ToolEffect.ConfigurationRead => ToolEffect.Read,
+                ToolEffect.Write or ToolEffect.Writes or ToolEffect.LocalWrite or ToolEffect.FilesystemModifying or ToolEffect.WorkspaceMutation => ToolEffect.Write,
+                _ => throw new ArgumentException("A path operation reads or writes.", nameof(operation)),
+            },
+        };
 
         if (string.IsNullOrWhiteSpace(operation.Path) || !Path.IsPathFullyQualified(operation.Path))
         {
