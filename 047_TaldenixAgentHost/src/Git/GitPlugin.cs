@@ -26,7 +26,7 @@ public sealed class GitPlugin : AgentPlugin, ICoreProviderReadiness, ICoreProvid
         module = GitModule.Create(host.GetRequiredService<Host.Core.Agent.ICommandSandboxProvider>(),
             (target, token) => ScopeAsync(files, target, token),
             host.GetRequiredService<IFileScopeFactory>());
-        var provider = new GitService(module, Context.Processes, module.Scopes);
+        var provider = new GitService(module, Context.Processes, module.Scopes, bound: null);
         CoreServiceRegistration coreServices = host.GetRequiredService<CoreServiceRegistration>();
         coreServices.Register<Taldenix.Agent.Host.Core.Git.ICoreGit>(
             "core.git", provider);

@@ -271,20 +271,20 @@ internal sealed class GitService : ICoreGit, IGitAccess
             body.CopyTo(next, 0);
             appended.CopyTo(next, body.Length);
             // The write carries the SHA-256 of the bytes read earlier, or null when the file did
-            // not exist. A change made between the read and this write shows up as Mismatched
+            // not exist. A change made between the read and this write shows up as Conflict
             // rather than being overwritten.
             var result = await call.Files.WriteConditionalBatchAsync(
                 [new ConditionalFileWrite(relative, existing is null
-                    ? null
-                    : Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(existing)), next)], token).ConfigureAwait(false);
+                    ? "absent"
+                    : Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(existing)), next, false, null)], token).ConfigureAwait(false);
             // Exactly one write was submitted, so exactly one item is expected back.
             var item = result.Items.Single();
             return item.Outcome switch
             {
-                ConditionalWriteOutcome.Applied or ConditionalWriteOutcome.Skipped => new GitIgnoreResult(relative, false),
-                ConditionalWriteOutcome.Mismatched => throw new GitOperationException(GitFailure.OperationFailed,
+                ConditionalWriteOutcome.Applied or ConditionalWriteOutcome.Unchanged => new GitIgnoreResult(relative, false),
+                ConditionalWriteOutcome.Conflict => throw new GitOperationException(GitFailure.StaleState,
                     "The ignore rules changed. Refresh before trying again."),
-                ConditionalWriteOutcome.Denied => throw new UnauthorizedAccessException(item.Reason ?? "The ignore file cannot be written."),
+                ConditionalWriteOutcome.Refused => throw new UnauthorizedAccessException(item.Reason ?? "The ignore file cannot be written."),
                 _ => throw new IOException(item.Reason ?? "The ignore file was not written."),
             };
         }, cancellationToken);
@@ -295,9 +295,9 @@ internal sealed class GitService : ICoreGit, IGitAccess
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(context.Owner);
         ArgumentNullException.ThrowIfNull(context.Processes);
-        // A context with an originating session acts in that session's scope; otherwise it acts in
-        // the system scope. Either way the scope belongs to the context's owner.
-        var scope = new HostScopeTarget(context.OriginatingSessionId is null ? HostScopeKind.System : HostScopeKind.Session, context.Owner.Id);
+        // Only a worker's context names the session it originated from, so the owner is a worker
+        // then and a session otherwise. Either way the scope belongs to the context's owner.
+        var scope = new HostScopeTarget(context.OriginatingSessionId is null ? HostScopeKind.Session : HostScopeKind.Worker, context.Owner.Id);
         // The per-invocation access is bound to that owner scope and cannot open a folder.
         // Capability checks stay on by default.
         return new GitService(module, context.Processes, module.Scopes, scope, allowFolderBinding: false);
@@ -454,10 +454,13 @@ internal sealed class GitService : ICoreGit, IGitAccess
     {
         RequireCapabilities();
         var files = await scopes(scope, cancellationToken).ConfigureAwait(false);
-        // Path decisions here use the Code permission mode with no extra rules.
-        var paths = new GitCorePathPolicy(files, _ => Task.FromResult(ExecutionPolicyResolver.Resolve(PermissionMode.Code, [], null, null, null)));
-        var client = new GitClient(processes, Capabilities, paths, module.Log, module.Options, MetadataLocks: module.Locks);
-        return new GitCallContext(client, paths, folderRoot, files);
+        // Path decisions here use the Code permission mode with no extra rules, through a managed
+        // scope over the owner's current files.
+        var snapshot = await files.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
+        var owned = module.Files.Create(() => snapshot, _ => Task.FromResult(ExecutionPolicyResolver.Resolve(PermissionMode.Code, [], null, null, null)));
+        var paths = new ScopeGitPathPolicy(owned);
+        var client = new GitClient(new HostGitProcesses(processes.StartAsync, scope), paths, module.Locks);
+        return new GitCallContext(client, paths, files, owned, folderRoot);
     }
 
     private void RequireCapabilities()
@@ -497,7 +500,8 @@ internal sealed class GitService : ICoreGit, IGitAccess
     {
         try
         {
-            var read = await git.ReadFileAtIndexAsync(new GitIndexFileRequest(worktree, path), cancellationToken).ConfigureAwait(false);
+            // A limit of 0 bytes: a non-empty indexed file fails the read, which counts as tracked too.
+            var read = await git.ReadFileAtIndexAsync(new GitIndexFileRequest(worktree, path, 0), cancellationToken).ConfigureAwait(false);
             // The index read result is disposed whether or not the file is present.
             await using (read)
             {
@@ -508,7 +512,7 @@ internal sealed class GitService : ICoreGit, IGitAccess
         {
             return true;
         }
-        catch (GitOperationException exception) when (exception.Failure == GitFailure.RepositoryRejected)
+        catch (GitOperationException exception) when (exception.Failure == GitFailure.CommandFailed)
         {
             return true;
         }

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Taldenix.Agent.Host.AgenticTools.Common;
+using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Git;
 namespace Taldenix.Agent.Host.Git.Tools;
@@ -18,19 +19,19 @@ internal sealed class GitTool(ToolImplementation implementation) : IAgentToolHan
   public const int DefaultTimeoutMs = 120_000;
   public const int MaxTimeoutMs = 600_000;
   public const int OutputLimit = 16 * 1024 * 1024;
-  public static AgentToolDefinition Definition { get; } = new(ToolId, "Run one Git command in a repository inside this session's directories, as a terminal would. args holds the arguments that follow git, one per item; path is the folder Git starts in, default the working directory. -C, --git-dir and --work-tree must name places inside the session's directories. Git and every program it starts run in the session's sandbox. Standard input is closed and Git never waits: a command that needs an editor or a credential prompt fails at once, so give a message with -m or -F. timeout_ms stops a command that runs longer: default 120000, at most 600000. The result holds Git's output and exit code.", JsonElement.Parse("{ \"type\": \"object\", \"properties\": {\n  \"args\": { \"type\": \"array\", \"minItems\": 1, \"items\": { \"type\": \"string\" } },\n  \"path\": { \"type\": \"string\", \"minLength\": 1 },\n  \"timeout_ms\": { \"type\": \"integer\", \"minimum\": 1, \"maximum\": 600000 }\n}, \"required\": [\"args\"], \"additionalProperties\": false }"), Effect: ToolEffect.ReadWrite, ReadOnly: true) { ReadOnlyCompatible = true, RequiresProcess = true, OutputKeep = ToolOutputKeep.Start };
+  public static AgentToolDefinition Definition { get; } = new(ToolId, "Run one Git command in a repository inside this session's directories, as a terminal would. args holds the arguments that follow git, one per item; path is the folder Git starts in, default the working directory. -C, --git-dir and --work-tree must name places inside the session's directories. Git and every program it starts run in the session's sandbox. Standard input is closed and Git never waits: a command that needs an editor or a credential prompt fails at once, so give a message with -m or -F. timeout_ms stops a command that runs longer: default 120000, at most 600000. The result holds Git's output and exit code.", JsonElement.Parse("{ \"type\": \"object\", \"properties\": {\n  \"args\": { \"type\": \"array\", \"minItems\": 1, \"items\": { \"type\": \"string\" } },\n  \"path\": { \"type\": \"string\", \"minLength\": 1 },\n  \"timeout_ms\": { \"type\": \"integer\", \"minimum\": 1, \"maximum\": 600000 }\n}, \"required\": [\"args\"], \"additionalProperties\": false }"), null, ToolEffect.ReadWrite, false) { ReadOnlyCompatible = true, RequiresProcess = true, OutputKeep = ToolOutputKeep.Start };
   public async ValueTask<AgentToolResult> ExecuteAsync(JsonElement input, AgentToolExecutionContext context, CancellationToken cancellationToken)
   {
     var args = ToolInput.Array(input, "args", static value => value.GetString()); var target = ToolInput.String(input, "path");
     var timeout = ToolInput.Int(input, "timeout_ms", DefaultTimeoutMs); var problem = args.Diagnostic ?? target.Diagnostic ?? timeout.Diagnostic;
     if (problem is not null) return Diagnosed(context, target.Value, problem);
     // An empty array passes schema parsing but gives Git nothing to run.
-    if (args.Value is not { Count: > 0 }) return Diagnosed(context, target.Value, ToolErrors.MissingField("args"));
+    if (args.Value is not { Count: > 0 }) return Diagnosed(context, target.Value, ToolErrors.InvalidInput("args", "must hold at least one argument"));
     // Same range as the schema; checked again because the input is not assumed to have been
     // validated.
-    if (timeout.Value is < 1 or > MaxTimeoutMs) return Diagnosed(context, target.Value, ToolErrors.InvalidField("timeout_ms", text: ToolText.Literal("timeout_ms must be between 1 and 600000.")));
-    var snapshot = await context.FileSystem.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
-    var dot = target.Present ? await FolderAsync(context, snapshot, "path", target.Value!, null, cancellationToken).ConfigureAwait(false) : (new CanonicalPath(snapshot.WorkingDirectory, false, false), null);
+    if (timeout.Value is < 1 or > MaxTimeoutMs) return Diagnosed(context, target.Value, ToolErrors.InvalidInput("timeout_ms", "must be between 1 and 600000"));
+    var snapshot = await context.Files.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
+    var dot = target.Present ? await FolderAsync(context, snapshot, "path", target.Value!, null, cancellationToken).ConfigureAwait(false) : (new CanonicalPath(snapshot.WorkingDirectory, null), null);
     if (dot.Item2 is not null) return Diagnosed(context, target.Value, dot.Item2);
     var folderOptions = FolderOptions(args.Value); var command = args.Value.ToArray(); var start = dot.Item1!.Path;
     // All -C options are resolved first and in order, each relative to the previous one, as Git
@@ -41,7 +42,7 @@ internal sealed class GitTool(ToolImplementation implementation) : IAgentToolHan
     foreach (var option in folderOptions.Where(static folder => folder.Option != "-C"))
     { var folder = await FolderAsync(context, snapshot, option.Option, option.Value, start, cancellationToken).ConfigureAwait(false); if (folder.Item2 is not null) return Diagnosed(context, target.Value, folder.Item2); command[option.Index] = folder.Item1!.Path; }
     // Git starts in the path folder itself; any -C change is carried in the rewritten arguments.
-    var run = await GitCommands.RunAsync(dot.Item1.Path, command, taskScope: context.TaskScope ?? "", timeout: TimeSpan.FromMilliseconds(timeout.Value!.Value), maximumOutputBytes: OutputLimit, cancellationToken: cancellationToken).ConfigureAwait(false);
+    var run = await GitCommandLine.RunAsync(new HostGitProcesses(context.Processes.StartAsync, null!), new GitCommandLineRequest(dot.Item1.Path, command!, TimeSpan.FromMilliseconds(timeout.Value!.Value), OutputLimit), cancellationToken).ConfigureAwait(false);
     return Report(context, target.Value ?? ".", timeout.Value.Value, run);
   }
   /// <summary>
