@@ -19,7 +19,7 @@ internal static class ServiceStoreStateFiles
         using var directory = files.OpenExistingPrivateDirectory(storePath)
             ?? throw new DirectoryNotFoundException("The owned store directory is missing.");
         byte[]? value = directory.ReadPrivateFile(FileName);
-        return Task.FromResult<ReadOnlyMemory<byte>?>(value is null ? null : value.AsMemory());
+        return Task.FromResult(value is null ? default(ReadOnlyMemory<byte>?) : value);
     }
 
     /// <summary>

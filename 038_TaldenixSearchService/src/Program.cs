@@ -33,7 +33,7 @@ internal class Program
             await File.WriteAllBytesAsync(
                 schemaPath,
                 JsonSerializer.SerializeToUtf8Bytes(
-                    new { provider = "postgresql", migrations }));
+                    new { engine = "postgresql", knownMigrations = migrations }));
             return 0;
         }
         Trace.Listeners.Add(new TextWriterTraceListener(Console.Error));

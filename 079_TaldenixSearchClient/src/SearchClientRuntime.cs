@@ -419,6 +419,8 @@ public static partial class SearchClientRuntime
         SearchStoreProbeRequest request,
         CancellationToken token)
     {
+        // The reader schema is this client's package catalog, as PrepareStoreAsync reads it.
+        request = request with { ReaderSchema = request.ReaderSchema ?? await ReadReaderAsync(token).ConfigureAwait(false) };
         var registration = await InstallAsync(
             platform,
             folders with { CreateIfMissing = false, ModelFiles = null },

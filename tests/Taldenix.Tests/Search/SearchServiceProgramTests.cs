@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Taldenix.LocalServices;
 using Taldenix.Search.Client;
 using Taldenix.Tests.LocalServices;
@@ -24,13 +23,13 @@ public sealed class SearchServiceProgramTests
     [Fact]
     public async Task WritesTheStoreSchema()
     {
-        using var scope = new ServiceScope();
-        var schema = Path.Combine(scope.Root, "store-schema.json");
+        var schema = Path.Combine(Directory.CreateTempSubdirectory("taldenix-schema-").FullName, "store-schema.json");
         Assert.Equal(0, (await RunAsync(ServiceProgram, "--write-store-schema", schema)).Exit);
         using var json = JsonDocument.Parse(await File.ReadAllBytesAsync(schema));
-        Assert.Equal("postgresql", json.RootElement.GetProperty("provider").GetString());
+        Directory.Delete(Path.GetDirectoryName(schema)!, true);
+        Assert.Equal("postgresql", json.RootElement.GetProperty("engine").GetString());
         Assert.Equal(["20261104184750_MemoryStorePostgreSql", "20261104221023_SessionHistoryStart"],
-            json.RootElement.GetProperty("migrations").EnumerateArray().Select(id => id.GetString()));
+            json.RootElement.GetProperty("knownMigrations").EnumerateArray().Select(id => id.GetString()));
     }
 
     /// <summary>Anything but nine flag/value pairs, or a value that does not parse, exits 2 before a store is touched.</summary>
@@ -40,6 +39,30 @@ public sealed class SearchServiceProgramTests
         "--package-cache-path", "/p", "--build-digest", "d", "--attempt-id", "8b5f3c1e-8a4e-4a57-9d5e-0c3c4c1b2a11", "--model-path", "/m")]
     public async Task SearchServiceRefusesABadArgumentList(params string[] arguments) =>
         Assert.Equal(2, (await RunAsync(ServiceProgram, arguments)).Exit);
+
+    /// <summary>
+    /// memory-import on a store the owner installed: nothing to import in a fresh store (exit 0), and
+    /// a legacy store that is not a Memory store fails (exit 1).
+    /// </summary>
+    [Fact]
+    public async Task MemoryImportExitsOnAnInstalledStore()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(MemoryImportExitsOnAnInstalledStore))) return;
+        using var scope = new ServiceScope();
+        var data = Path.Combine(scope.Root, "data");
+        var models = Directory.CreateDirectory(Path.Combine(scope.Root, "models")).FullName;
+        await SearchClientRuntime.SelectRetainedServiceAsync(new ServiceFolders(data, models, true), ImportFolder, Guid.NewGuid());
+        string[] arguments = ["--plugin-data", data, "--model-files", models, "--owner-plugin", "taldenix.memory",
+            "--owner-version", "1.0.0", "--owner-fingerprint", "f00d"];
+        var fresh = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(fresh.Exit == 0, fresh.Output);
+        Assert.Contains("nothing to import", fresh.Output);
+
+        var legacy = Path.Combine(data, "store", "memory.sqlite3");
+        await File.WriteAllTextAsync(legacy, "not a database");
+        var broken = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(broken.Exit == 1, broken.Output);
+    }
 
     private static async Task<(int Exit, string Output)> RunAsync(string program, params string[] arguments)
     {
