@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Taldenix.Tests.Chromium;
 
+[Collection(UiSession.Collection)]
 public sealed class ChromiumPluginTests
 {
     /// <summary>

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Taldenix.Tests.Remote;
 
+[Collection(UiSession.Collection)]
 public sealed class RemotePanelTests
 {
     /// <summary>
