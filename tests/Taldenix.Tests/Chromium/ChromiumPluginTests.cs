@@ -10,7 +10,6 @@ using Xunit;
 
 namespace Taldenix.Tests.Chromium;
 
-[Collection(UiSession.Collection)]
 public sealed class ChromiumPluginTests
 {
     /// <summary>

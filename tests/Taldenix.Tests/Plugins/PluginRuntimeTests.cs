@@ -5,12 +5,10 @@ using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Platform;
-using Taldenix.Tests.Shell;
 using Xunit;
 
 namespace Taldenix.Tests.Plugins;
 
-[Collection(UiSession.RuntimeCollection)]
 public sealed class PluginRuntimeTests
 {
     /// <summary>

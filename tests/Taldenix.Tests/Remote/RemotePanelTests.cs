@@ -10,7 +10,6 @@ using Xunit;
 
 namespace Taldenix.Tests.Remote;
 
-[Collection(UiSession.Collection)]
 public sealed class RemotePanelTests
 {
     /// <summary>

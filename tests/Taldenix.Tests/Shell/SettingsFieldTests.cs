@@ -8,7 +8,6 @@ using Xunit;
 
 namespace Taldenix.Tests.Shell;
 
-[Collection(UiSession.Collection)]
 public sealed class SettingsFieldTests
 {
     // A provider's number field (as the providers page shows it): typed text is checked against the

@@ -8,7 +8,6 @@ using Xunit;
 
 namespace Taldenix.Tests.Shell;
 
-[Collection(UiSession.Collection)]
 public sealed class TerminalViewTests
 {
     private static readonly TerminalKeys Keys = new(new KeyGesture(Key.C, KeyModifiers.Control | KeyModifiers.Shift),

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace Taldenix.Tests.Shell;
 
-[Collection(UiSession.Collection)]
 public sealed class TranscriptTests
 {
     // Markdown drawn as its plain source, so the test reads what the row shows.
