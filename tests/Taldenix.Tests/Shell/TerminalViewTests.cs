@@ -19,7 +19,8 @@ public sealed class TerminalViewTests
         using var view = new TerminalView(Keys);
         var window = new Window { Content = view, Width = 640, Height = 400 };
         string? copied = null;
-        window.AddHandler(TextCopy.RequestedEvent, (_, e) => { copied = e.Text; e.Handled = true; });
+        // The shell's clipboard service, once another test has made one, handles the request first as a class handler.
+        window.AddHandler(TextCopy.RequestedEvent, (_, e) => { copied = e.Text; e.Handled = true; }, handledEventsToo: true);
         window.Show();
         // A cursor move and an erase in the stream overwrite what the first line said.
         view.Write("first line\r\n"u8);
