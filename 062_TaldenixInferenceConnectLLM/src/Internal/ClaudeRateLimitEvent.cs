@@ -96,7 +96,7 @@ internal static class ClaudeRateLimitEvent
 
     internal static LlmQuotaState ClaudeState(string? status) => status switch
     {
-        "rejected" => LlmQuotaState.Depleted,
+        "rejected" => LlmQuotaState.Exhausted,
         "allowed" or "allowed_warning" => LlmQuotaState.Available,
         _ => LlmQuotaState.Unknown,
     };
@@ -115,7 +115,7 @@ internal static class ClaudeRateLimitEvent
         var state = status is not null
             ? ClaudeState(status)
             : used is not null
-                ? used >= 1d ? LlmQuotaState.Depleted : LlmQuotaState.Available
+                ? used >= 1d ? LlmQuotaState.Exhausted : LlmQuotaState.Available
                 : LlmQuotaState.Unknown;
 
         // A window with no usage, no reset and no known state carries nothing and is skipped.

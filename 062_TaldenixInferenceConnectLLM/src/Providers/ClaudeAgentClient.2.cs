@@ -9,14 +9,6 @@ namespace Taldenix.Inference.Connect.LLM.Providers;
 
 internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 {
-	[LoggerMessage(Level = LogLevel.Warning,
-		Message = "Claude output on thread {ThreadId} came with no echo of written turn {TurnId}; it continues that turn")]
-	private static partial void LogWrittenTurnAdopted(ILogger logger, string threadId, string turnId);
-
-	[LoggerMessage(Level = LogLevel.Information,
-		Message = "Claude summary request on {ConnectionId} thread {ThreadId} started with {Characters} characters")]
-	private static partial void LogSummaryStarted(ILogger logger, string connectionId, string threadId, long characters);
-
 	private sealed partial class ClaudeConversation : ILlmAgentSession
 	{
 		private const string ContinueLine =
@@ -280,7 +272,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 		public IAsyncEnumerable<LlmAgentEvent> RunTurnAsync(
 			LlmAgentTurnRequest request,
 			CancellationToken cancellationToken = default) =>
-			ProduceTurnAsync(request, cancellationToken);
+			StreamAsync(request, cancellationToken);
 
 		private async Task RunAsync(
 			ActiveTurn turn,
@@ -435,8 +427,8 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 			if (completion is null && !turn.TakeReopen())
 				throw new LlmProviderException(
 					"Claude CLI ended the turn without a result.",
-					LlmTransport.StreamParsing,
-					code: "claude_cli_agent_protocol");
+					LlmTransport.AnthropicClaudeCli,
+					providerCode: "claude_cli_agent_protocol");
 			return completion;
 		}
 

@@ -5,10 +5,8 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.LLM;
-using Taldenix.Inference.Connect.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Taldenix.Inference.Connect.LLM.Internal;
-using Taldenix.Inference.Connect.LLM.Providers.Internal;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

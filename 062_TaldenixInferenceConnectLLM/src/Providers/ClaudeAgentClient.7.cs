@@ -95,7 +95,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 var result = await _process.WaitForExitAsync(cancellationToken);
                 failure = new LlmProviderException(
                     $"Claude CLI agent process exited with code {result.ExitCode}.",
-                    LlmTransport.ProviderFailure,
+                    LlmTransport.AnthropicClaudeCli,
                     null,
                     $"claude_cli_exit_{result.ExitCode}");
             }
@@ -187,8 +187,8 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 var capabilities = ClaudeCliLlmClient.ResolveCapabilities(_connection, _selectedModelId);
                 _provider = new ProviderTurn(
                     Guid.NewGuid().ToString(),
-                    new ClaudeStreamUsage(capabilities.SupportsUsageDeltas != InferenceSupport.Supported, _accountedCalls),
-                    capabilities.SupportsReasoningText != InferenceSupport.Supported);
+                    new ClaudeStreamUsage(capabilities.SupportsUsageDeltas != InferenceSupport.Unsupported, _accountedCalls),
+                    capabilities.SupportsReasoningText != InferenceSupport.Unsupported);
                 _activeTurnId = _provider.Id;
                 _pendingToolCalls.Clear();
                 _sessionEvents.Writer.TryWrite(new LlmAgentProviderTurnStartedEvent(ThreadId, _provider.Id));

@@ -56,14 +56,14 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 var (content, warning) = await PrepareInputAsync(request, selectedModelId, capabilities, cancellationToken);
                 var sharedFlags = new JsonObject
                 {
-                    ["showThinkingSummaries"] = capabilities.SupportsReasoningText != InferenceSupport.Native
+                    ["showThinkingSummaries"] = capabilities.SupportsReasoningText != InferenceSupport.Unsupported
                 };
                 if (reasoning is { } level) sharedFlags["effortLevel"] = LlmReasoningEffort.Word(level);
 
                 var providerTurnId = Guid.NewGuid().ToString();
                 turn = new HostTurn(providerTurnId, new ClaudeStreamUsage(
-                    capabilities.SupportsUsageDeltas != InferenceSupport.Native, _accountedCalls),
-                    capabilities.SupportsReasoningText != InferenceSupport.Native) { OutputSchema = request.OutputSchema };
+                    capabilities.SupportsUsageDeltas != InferenceSupport.Unsupported, _accountedCalls),
+                    capabilities.SupportsReasoningText != InferenceSupport.Unsupported) { OutputSchema = request.OutputSchema };
                 // A model switch is sent only when the request names a model that differs from the
                 // one last selected; the stored selection is updated after the child confirms it.
                 if (!string.IsNullOrWhiteSpace(request.ModelId)
@@ -79,7 +79,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 _ = await SendControlRequestAsync(new JsonObject
                     { ["subtype"] = "apply_flag_settings", ["settings"] = sharedFlags }, cancellationToken);
                 _ = await SetThinkingDisplayAsync(
-                    capabilities.SupportsReasoningText != InferenceSupport.Native, cancellationToken);
+                    capabilities.SupportsReasoningText != InferenceSupport.Unsupported, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new LlmAgentTurnStartedEvent(ThreadId, providerTurnId);
                 cancellationToken.ThrowIfCancellationRequested();

@@ -151,6 +151,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                             && OptionalString(message, "model") is { } model)
                         {
                             target.ModelId = model;
+                            target.CurrentProviderMessageId = OptionalString(message, "id");
                         }
 
                         // Only message_start and message_stop change the stopped flag, so a start
@@ -203,30 +204,4 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             }
         }
     }
-
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Claude started its own turn {TurnId} on thread {ThreadId} with no written turn waiting")]
-    private partial void LogProviderTurnStarted(string threadId, string turnId);
-
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Claude reported result {Subtype} on thread {ThreadId} with no turn running")]
-    private partial void LogResultWithoutTurn(string threadId, string subtype);
-
-    [LoggerMessage(Level = LogLevel.Information, Message = "Claude turn {TurnId} on thread {ThreadId} (written {Written}) reported result {Subtype}, stop {StopReason}, queued turns {QueuedTurns}, waits for a steer {WaitsForSteer}")]
-    private partial void LogTurnResult(
-        string threadId,
-        string turnId,
-        bool written,
-        string subtype,
-        string? stopReason,
-        int queuedTurns,
-        bool waitsForSteer);
-
-    /// <summary>
-    /// The window is the smallest of the listed, learned and capped sizes, so a 200000-token
-    /// listing with a learned 180000 reports 180000.
-    /// </summary>
-    [LoggerMessage(Level = LogLevel.Debug, Message = "Claude context on {ConnectionId} thread {ThreadId} at {Point}: model {ModelId}, {UsedTokens} of {WindowTokens} tokens, compaction needed {NeedsCompaction}; window is the smallest of listed {ListedTokens}, learned {LearnedTokens}, policy cap {CapTokens}")]
-    private partial void LogContextStatus(
-        string connectionId, string threadId, string point, string? modelId,
-        long? usedTokens, long? windowTokens, bool? needsCompaction,
-        long? listedTokens, long? learnedTokens, long? capTokens);
 }

@@ -81,7 +81,7 @@ internal sealed partial class ClaudeAgentClient(
     private static partial void LogCompaction(ILogger logger, string connectionId, string threadId, string reason, string modelId, int? droppedEntries, int shortenedResults, long targetTokens, long triggerTokens, long windowTokens);
 
     /// <inheritdoc />
-    public LlmTransport Transport => LlmTransport.VendorAgent;
+    public LlmTransport Transport => LlmTransport.AnthropicClaudeCli;
 
     /// <inheritdoc />
     public Task<ILlmAgentSession> StartSessionAsync(string connectionId, LlmConnection connection, LlmAgentSessionOptions options, CancellationToken cancellationToken = default) =>

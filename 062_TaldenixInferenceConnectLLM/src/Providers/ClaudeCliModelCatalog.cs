@@ -37,5 +37,5 @@ internal static class ClaudeCliModelCatalog
         return Array.AsReadOnly(merged);
     }
 
-    private static LlmProviderException ProtocolFailure() => new("Claude CLI returned invalid model initialization.", LlmTransport.Cli, null, "claude_cli_model_initialization_failed");
+    private static LlmProviderException ProtocolFailure() => new("Claude CLI returned invalid model initialization.", LlmTransport.AnthropicClaudeCli, null, "claude_cli_model_initialization_failed");
 }

@@ -2,23 +2,6 @@ using System.Diagnostics;
 
 namespace Taldenix.Inference.Connect.LLM.Providers;
 
-/// <summary>
-/// A long-lived line-oriented session with the Claude CLI: requests go in as lines on standard
-/// input and events come back as lines on standard output.
-/// </summary>
-internal interface IClaudeCliSessionProcess : IAsyncDisposable
-{
-    ValueTask WriteLineAsync(
-        string line,
-        CancellationToken cancellationToken = default);
-
-    ValueTask<string?> ReadLineAsync(
-        CancellationToken cancellationToken = default);
-
-    Task<ClaudeCliProcessResult> WaitForExitAsync(
-        CancellationToken cancellationToken = default);
-}
-
 internal sealed class ClaudeCliSessionProcess : IClaudeCliSessionProcess
 {
     private readonly CliSessionProcess _process;
@@ -34,7 +17,7 @@ internal sealed class ClaudeCliSessionProcess : IClaudeCliSessionProcess
             process,
             "Claude CLI",
             16 * 1024 * 1024,
-            outputIsBinary: false,
+            truncateError: false,
             exits.AwaitExitAsync);
     }
 
@@ -45,7 +28,7 @@ internal sealed class ClaudeCliSessionProcess : IClaudeCliSessionProcess
         try
         {
             await _process
-                .WriteAsync(line, appendLineEnding: true, cancellationToken)
+                .WriteAsync(line, newline: true, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (IOException exception)

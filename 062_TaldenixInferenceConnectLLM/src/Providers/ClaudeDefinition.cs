@@ -13,7 +13,7 @@ internal static class ClaudeDefinition
         Id = "claude-subscription",
         DisplayName = "Claude Subscription",
         Description = "Use a Claude subscription through the separately authenticated official Claude CLI.",
-        Transport = LlmTransport.CliSession,
+        Transport = LlmTransport.AnthropicClaudeCli,
         DefaultEndpoint = "claude",
         DisplayOrder = 30,
         Icon = SetupIcons.FromResource(
@@ -21,12 +21,12 @@ internal static class ClaudeDefinition
             "Icons/claude.svg"),
         Group = SetupProviderGroup.Subscription,
         HomeFolder = ".claude",
-        EndpointKind = LlmProviderEndpointKind.UserSupplied,
-        AuthenticationCheck = LlmProviderAuthenticationCheck.ExecutableReported,
+        EndpointKind = LlmProviderEndpointKind.Executable,
+        AuthenticationCheck = LlmProviderAuthenticationCheck.ExternalTool,
         SignIn = new LlmProviderSignIn(
             "sign-in-claude",
             "Sign in to a Claude account",
-            LlmProviderSignInFlow.Browser)
+            LlmProviderSignInFlow.BrowserCode)
         {
             IsRequired = true
         },

@@ -38,7 +38,3 @@ internal sealed record ClaudeCliProcessResult(
     string StandardOutput,
     string StandardError,
     string? StandardInputError = null);
-
-internal abstract record ClaudeCliProcessEvent
-{
-}

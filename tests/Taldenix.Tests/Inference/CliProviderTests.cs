@@ -64,4 +64,15 @@ public sealed class CliProviderTests
         var completion = Assert.IsType<LlmChatCompletionEvent>(events[^1]);
         Assert.Contains("hello from the test", completion.Result.Text);
     }
+
+    [Fact]
+    public async Task AClaudePromptRunsTheClaudeProgramAndItsReplyStreamsBack()
+    {
+        var events = await StreamAsync(LlmTransport.AnthropicClaudeCli, StandIn("ClaudeCli", "claude"), "claude-sonnet-4-5", "hello from the test");
+
+        Assert.Equal("echo: hello from the test", string.Concat(events.OfType<LlmTextDeltaEvent>().Select(delta => delta.Delta)));
+        var completion = Assert.IsType<LlmChatCompletionEvent>(events[^1]);
+        Assert.Equal("echo: hello from the test", completion.Result.Text);
+        Assert.Equal(5, completion.Result.Usage?.OutputTokens);
+    }
 }
