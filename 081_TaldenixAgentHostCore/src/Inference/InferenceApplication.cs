@@ -144,6 +144,16 @@ public enum InferenceConnectionState
     /// The connection is listed as a candidate until the user starts access.
     /// </summary>
     Unknown,
+
+    /// <summary>
+    /// An engine connection whose engine kind this application does not register; the entry is kept unchanged.
+    /// </summary>
+    UnknownEngineKind,
+
+    /// <summary>
+    /// A connection this version cannot read; the entry is kept unchanged.
+    /// </summary>
+    UnknownProvider,
 }
 
 /// <summary>

@@ -63,7 +63,9 @@ internal sealed class InferenceLifecycle(
         }
         cancellationToken.ThrowIfCancellationRequested();
 
-        var package = generations.EnginePackage(identity) ?? throw new InvalidOperationException("The core.inference generation has no installed package.");
+        var package = (generations.EngineOwnerDirectory(identity, "core.inference") is { } directory
+            ? new Core.Drivers.DriverPackage(identity, identity.PluginId, identity.Version, directory)
+            : null) ?? throw new InvalidOperationException("The core.inference generation has no installed package.");
         await drivers.RegisterPackageAsync(package, cancellationToken).ConfigureAwait(false);
         // Set right after registration so DisposeAsync retires the package even if a later step
         // throws.
@@ -135,7 +137,7 @@ internal sealed class InferenceLifecycle(
             await activating.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
         // Capture withdraws the relay; DisposeAsync skips its own withdraw once captured is set.
-        publication.Withdraw(retiring: true);
+        publication.Withdraw(replacing: true);
         captured = true;
         return ImmutableDictionary<string, JsonElement>.Empty.Add("core.inference", WriteState(accountUsage.Capture()));
     }
@@ -221,7 +223,7 @@ internal sealed class InferenceLifecycle(
         if (current is not null) await current.ConfigureAwait(false);
         var changes = modelListChanges;
         if (changes is not null) await changes.DisposeAsync().ConfigureAwait(false);
-        if (prepared && !captured) publication.Withdraw();
+        if (prepared && !captured) publication.Withdraw(replacing: false);
         await publication.DisposeAsync().ConfigureAwait(false);
         if (registered)
         {

@@ -115,6 +115,41 @@ internal sealed partial class InferenceRelayPublication : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 
+    /// <summary>
+    /// Builds and publishes a snapshot, then again for as long as changes arrived meanwhile; a
+    /// failed build is logged and the next change tries again.
+    /// </summary>
+    private async Task PublishAsync()
+    {
+        // Leaves the caller's lock before any source is read.
+        await Task.Yield();
+        while (true)
+        {
+            try
+            {
+                publisher.Publish(await BuildAsync(stopping.Token).ConfigureAwait(false));
+            }
+            catch (OperationCanceledException) when (stopping.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception error)
+            {
+                Serilog.Log.Warning(error, "The inference settings snapshot could not be built");
+            }
+
+            lock (gate)
+            {
+                if (!pending || !serving)
+                {
+                    pending = false;
+                    return;
+                }
+                pending = false;
+            }
+        }
+    }
+
     private async Task<InferencePublication> BuildAsync(CancellationToken cancellationToken)
     {
         // Serializes builds so two snapshots never read the sources concurrently; each build takes
@@ -130,7 +165,7 @@ internal sealed partial class InferenceRelayPublication : IAsyncDisposable
             // for engine ones.
             List<InferenceConnectionRow> rows = stored.Select(connection => connection.TensorEngine is not null && !kinds.Contains(connection.Endpoint)
                 ? new InferenceConnectionRow(connection.Id, connection.ProviderId, connection.DisplayName, InferenceConnectionState.UnknownEngineKind, "Engine kind '" + connection.Endpoint + "' is not registered in this application. The entry is kept unchanged.")
-                : new InferenceConnectionRow(connection.Id, connection.ProviderId, connection.DisplayName, InferenceConnectionState.Usable, null)
+                : new InferenceConnectionRow(connection.Id, connection.ProviderId, connection.DisplayName, InferenceConnectionState.Available, null)
                 { MaximumConcurrentWorkers = connection.TensorEngine is null ? connection.MaximumConcurrentWorkers : null }).ToList();
             // Unknown entries without an Id are skipped entirely; a missing display name falls
             // back to the Id and a missing provider to an empty string.

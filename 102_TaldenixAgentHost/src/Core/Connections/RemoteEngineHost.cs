@@ -979,7 +979,7 @@ internal sealed class RemoteEngineHost(
 		private TensorModelKey? loaded;
 		private TaskCompletionSource? loading;
 		private bool stopped;
-		private (InferenceEngineState State, string? Reason) observed = (InferenceEngineState.Initialized, null);
+		private (InferenceEngineState State, string? Reason) observed = (InferenceEngineState.Unloaded, null);
 
 		/// <summary>
 		/// Gets the platform connection identifier.
@@ -1083,17 +1083,17 @@ internal sealed class RemoteEngineHost(
 				// even the transitional states that change nothing else.
 				observed = status.State switch
 				{
-					TensorEngineState.Ready => (InferenceEngineState.Ready, null),
+					TensorEngineState.Ready or TensorEngineState.Loaded => (InferenceEngineState.Loaded, null),
 					TensorEngineState.Failed => (InferenceEngineState.Failed, status.Error?.Message ?? "The engine failed."),
-					TensorEngineState.Unloading or TensorEngineState.Exited => (InferenceEngineState.Ended, null),
-					TensorEngineState.Unloaded or TensorEngineState.Crashed => (InferenceEngineState.Initialized, null),
+					TensorEngineState.Unloading or TensorEngineState.Stopping => (InferenceEngineState.Stopping, null),
+					TensorEngineState.Unloaded or TensorEngineState.Stopped => (InferenceEngineState.Unloaded, null),
 					_ => (InferenceEngineState.Loading, null)
 				};
 			}
 
 			switch (status.State)
 			{
-				case TensorEngineState.Ready:
+				case TensorEngineState.Ready or TensorEngineState.Loaded:
 					// A Ready report without a model completes no waiter and leaves loaded null.
 					// Callers keep waiting until a report names the model.
 					if (status.Model is { } model)
@@ -1119,8 +1119,7 @@ internal sealed class RemoteEngineHost(
 					chat?.Unloaded();
 					Settle(status.Error ?? new InvalidOperationException("The engine failed."));
 					break;
-				case TensorEngineState.Exited:
-				case TensorEngineState.Crashed:
+				case TensorEngineState.Stopped:
 					using (var _ = sync.EnterScope())
 					{
 						loaded = null;
