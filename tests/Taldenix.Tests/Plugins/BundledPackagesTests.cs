@@ -42,6 +42,9 @@ public sealed class BundledPackagesTests
             var source = RemoteFake.Of<IPluginToolSourceRegistration>(("PublishAsync", args =>
             {
                 published.AddRange(((ToolSourceSnapshot)args[0]!).Tools.Select(tool => tool.Definition.Id));
+                // A parameter the manifest does not describe keeps the tool from agent runs (ToolDeclarationRules).
+                foreach (var tool in ((ToolSourceSnapshot)args[0]!).Tools)
+                    Assert.All(ToolDeclarationRules.ParameterNames(tool.Definition.InputSchema), name => Assert.Contains(name, manifest.Parameters.Keys));
                 return ValueTask.CompletedTask;
             }));
             plugin.Bind(RemoteJobsTests.PluginContextOf(

@@ -32,6 +32,8 @@ public sealed class PluginRuntimeTests
         await using var activation = await provider.GetRequiredService<PluginGenerationExecutor>().PrepareAsync(factory, prepared, CancellationToken.None);
         var published = await activation.InitializeAsync(false, CancellationToken.None);
         Assert.Equal(candidate, published!.Candidate);
+        // The manifest describes each parameter of the tool, so the publication keeps it and an agent run is offered it.
+        Assert.NotNull(PluginToolRunSnapshot.Capture(publication.Current, Guid.NewGuid(), null, null, PermissionMode.Default, null!, []).Find("build_targets"));
 
         var tool = publication.Current.Generations[candidate.PluginId].ToolSources["workflow"].Instances.Values.Single().Tools["build_targets"];
         using var lease = tool.Acquire()!;
