@@ -61,7 +61,7 @@ internal sealed class PluginShellPresenter : IAsyncDisposable
 		menu.ShowPluginItems(snapshot, Choose);
 
 		var status = snapshot
-			.Where(item => item.Kind == ShellItemKind.StatusNotifierItem)
+			.Where(item => item.Kind == ShellItemKind.Tray)
 			.ToArray();
 
 		if (status.Length == 0)

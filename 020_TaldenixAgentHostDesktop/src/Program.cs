@@ -774,20 +774,20 @@ internal static class Program
         services.AddSingleton(ConversationRole.Contract);
         services.AddSingleton(InferenceRole.Contract);
         services.AddSingleton(GitRole.Contract);
-        // The themes role allows only one candidate; every other role allows several.
+        // The themes role is optional; every other role is required.
         services.AddSingleton(provider => new CoreRolePolicies(provider.GetRequiredService<CoreServiceContracts>(), [
             new CoreRolePolicy(
-                ServiceIdentifier: "core.plugin-management",
-                Many: true,
-                Bundled: ResolveBundledManagement(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.themes", Many: false, Bundled: ResolveBundledThemes(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.tools", Many: true, Bundled: ResolveBundledTools(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.sessions", Many: true, Bundled: ResolveBundledSessions(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.session-store", Many: true, Bundled: ResolveBundledSessionStore(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.navigation", Many: true, Bundled: ResolveBundledNavigation(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.conversation", Many: true, Bundled: ResolveBundledConversation(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.inference", Many: true, Bundled: ResolveBundledInference(provider.GetRequiredService<PluginHostOptions>())),
-            new CoreRolePolicy("core.git", Many: true, Bundled: ResolveBundledGit(provider.GetRequiredService<PluginHostOptions>()))
+                RoleId: "core.plugin-management",
+                Required: true,
+                BundledDefault: ResolveBundledManagement(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.themes", Required: false, BundledDefault: ResolveBundledThemes(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.tools", Required: true, BundledDefault: ResolveBundledTools(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.sessions", Required: true, BundledDefault: ResolveBundledSessions(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.session-store", Required: true, BundledDefault: ResolveBundledSessionStore(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.navigation", Required: true, BundledDefault: ResolveBundledNavigation(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.conversation", Required: true, BundledDefault: ResolveBundledConversation(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.inference", Required: true, BundledDefault: ResolveBundledInference(provider.GetRequiredService<PluginHostOptions>())),
+            new CoreRolePolicy("core.git", Required: true, BundledDefault: ResolveBundledGit(provider.GetRequiredService<PluginHostOptions>()))
         ]));
         services.AddSingleton<CoreRolePreferences>();
         services.AddSingleton<CoreCandidateEnablement>();
@@ -821,7 +821,7 @@ internal static class Program
         services.TryAddSingleton<PluginLogBuffer>();
         services.AddSingleton<PluginEventLogging>();
         services.AddSingleton(platform.SessionStoreLocks);
-        services.AddSingleton(new SessionStoreOptions { Location = sessionStoreDirectory ?? string.Empty, Durability = SessionDurability.OnSessionSaved });
+        services.AddSingleton(new SessionStoreOptions { Location = sessionStoreDirectory ?? string.Empty, Durability = SessionDurability.Safe });
         services.AddSingleton<OverlayState>();
         services.AddSingleton<SessionCommands>();
         services.AddSingleton(new ThemeLocations(AppPaths.ThemesDirectory));

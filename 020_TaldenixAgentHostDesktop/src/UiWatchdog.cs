@@ -479,7 +479,7 @@ internal sealed class UiWatchdog : IDisposable
         }
         // Queued work is released as part of the stop, so the restart waits only for work already
         // running.
-        await workStops.StopWorkAsync(WorkStopOperation.Restart, "Restart", releaseQueuedWork: true, cancellationToken: cancellationToken).ConfigureAwait(false);
+        await workStops.StopWorkAsync(WorkStopOperation.Restart, "Restart", cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     private void TickDeferred(long now, UiWatchdogThresholds limits)

@@ -116,7 +116,7 @@ internal sealed class MacMenu : IAppMenu
 
         // Only menu commands are shown, one submenu per menu title, in the order the titles first
         // appear.
-        foreach (var group in items.Where(item => item.Kind == ShellItemKind.MenuCommand).GroupBy(item => item.MenuTitle))
+        foreach (var group in items.Where(item => item.Kind == ShellItemKind.Menu).GroupBy(item => item.MenuTitle))
         {
             var submenu = new NativeMenu();
             foreach (var item in group)

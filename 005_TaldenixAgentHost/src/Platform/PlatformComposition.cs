@@ -34,7 +34,7 @@ public static class PlatformComposition
     /// <summary>Builds the desktop platform the shell asks for.</summary>
     internal static IDesktopPlatform CreateDesktopPlatform(string executableDirectory) => OperatingSystem.IsLinux()
         ? new LinuxDesktopPlatform(executableDirectory)
-        : new MacOsDesktopPlatform(executableDirectory);
+        : throw new PlatformNotSupportedException("This build has no desktop platform for this system (MacOsDesktopPlatform is not in it yet).");
 
     /// <summary>Installs this platform's backend behind every seam the plugin and agent crossings declare.</summary>
     public static void InstallProcessBackends()

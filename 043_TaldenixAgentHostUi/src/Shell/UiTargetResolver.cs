@@ -90,7 +90,7 @@ public sealed class UiTargetResolver(UiTargetCatalog targets) : IUiTargetResolve
         // Freezing happens on the caller's thread, so a malformed query throws before any
         // dispatch.
         var frozen = PluginTargetQuerySyntax.Freeze(query);
-        return Dispatcher.UIThread.InvokeAsync(() =>
+        return Dispatcher.UIThread.InvokeAsync<IReadOnlyList<UiTargetSnapshot>>(() =>
         {
             cancellationToken.ThrowIfCancellationRequested();
             var matches = frozen switch

@@ -28,6 +28,7 @@ public enum PluginActivationOutcome
     /// A plugin it depends on is blocked.
     /// </summary>
     DependencyBlocked,
+    Failed,
 }
 
 /// <summary>

@@ -122,6 +122,13 @@ public sealed class CoreSettings
 
     public async Task<Uri?> ReadBrokerUrlAsync(CancellationToken cancellationToken = default) => ParseBrokerUrl(await TextAsync("broker.url", cancellationToken).ConfigureAwait(false));
 
+    public async Task SetBrokerUrlAsync(Uri address, CancellationToken cancellationToken = default)
+    {
+        var values = await GetAsync(cancellationToken).ConfigureAwait(false);
+        values.Set("broker.url", address.ToString());
+        await SaveAsync(values, cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task<string?> ReadEmbeddingEngineAsync(CancellationToken cancellationToken = default) => await TextAsync("inference.embedding", cancellationToken).ConfigureAwait(false);
 
     public async Task<StructuredChangeResult> WriteEmbeddingEngineAsync(string? connectionId, CancellationToken cancellationToken = default)

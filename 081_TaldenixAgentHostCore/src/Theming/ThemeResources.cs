@@ -20,4 +20,17 @@ public static class ThemeResources
         resources["font-scale"] = typography.Scale;
         return resources;
     }
+
+    /// <summary>
+    /// The font family for a stack of comma-separated names, each name a face the theme loaded
+    /// (taken from its font collection, "fonts:taldenix-theme") or else a system family.
+    /// </summary>
+    public static Avalonia.Media.FontFamily Family(string stack, IReadOnlySet<string> loaded)
+    {
+        ArgumentNullException.ThrowIfNull(stack);
+        ArgumentNullException.ThrowIfNull(loaded);
+        var names = stack.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(name => loaded.Contains(name) ? $"fonts:taldenix-theme#{name}" : name);
+        return Avalonia.Media.FontFamily.Parse(string.Join(", ", names));
+    }
 }

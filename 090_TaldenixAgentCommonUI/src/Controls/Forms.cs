@@ -85,9 +85,13 @@ public static class Forms
         return button;
     }
 
-    /// <summary>A button whose action is synchronous.</summary>
-    public static Button Button(string label, string variant, Action click, ButtonSize size = ButtonSize.Default, bool enabled = true) =>
-        Button(label, variant, () => { click(); return Task.CompletedTask; }, size, enabled);
+    /// <summary>A button whose action is synchronous; a pressed one acts on the press, not the release.</summary>
+    public static Button Button(string label, string variant, Action click, ButtonSize size = ButtonSize.Default, bool enabled = true, bool pressed = false)
+    {
+        var button = Button(label, variant, () => { click(); return Task.CompletedTask; }, size, enabled);
+        if (pressed) button.ClickMode = ClickMode.Press;
+        return button;
+    }
 
     /// <summary>A labelled field: muted label above the control, in the canonical <c>field</c> shape.</summary>
     public static StackPanel Field(string label, Control field)

@@ -211,7 +211,7 @@ public sealed class SettingsView : Watching<SettingsView.Shown>, IModal
         var entries = new List<NavEntry>();
         // Groups are listed in this fixed order, and a group with no top-level sections gets no
         // header.
-        foreach (SettingsGroup kind in new[] { SettingsGroup.Agent, SettingsGroup.Plugins })
+        foreach (SettingsGroup kind in new[] { SettingsGroup.Taldenix, SettingsGroup.Plugins })
         {
             var tops = sections.Where(section => section.Group == kind && section.Parent == null).ToArray();
             if (tops.Length == 0)

@@ -80,7 +80,7 @@ public sealed class AnchoredLayer : AttachmentOutlet
         // The startup envelope is shown with the matching item, which may be null when no live
         // item matches the reservation yet.
         Present(surface, plan.Item);
-        return new AnchorEnvelope(entry.Anchor, SurfaceTrigger.Manifest, surface,
+        return new AnchorEnvelope(entry.Anchor, SurfaceTrigger.Activation, surface,
             plan.Surface.DisplayName);
     }
 

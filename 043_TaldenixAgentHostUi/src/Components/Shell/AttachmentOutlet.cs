@@ -77,9 +77,9 @@ public abstract class AttachmentOutlet : Watching<AttachmentOutlet.Shown>
                     continue;
                 foreach (var match in await attachments.ReadMatchesAsync(rule.Id, cancellationToken))
                 {
-                    // Only matches with a target, a non-empty identity and a visible or failed
-                    // status reach the subclass filter.
-                    if (match.Target is not null && match.Identity != Guid.Empty && (match.Status.Status == UiAttachmentStatus.Visible || match.Status.Status == UiAttachmentStatus.Failed) && Includes(rule, match))
+                    // Only matches with a target, a non-empty identity and a ready (to mount), mounted or
+                    // failed status reach the subclass filter.
+                    if (match.Target is not null && match.Identity != Guid.Empty && match.Status.Status is UiAttachmentStatus.Ready or UiAttachmentStatus.Mounted or UiAttachmentStatus.Failed && Includes(rule, match))
                         next.Add(new Item(generation.Candidate, attachments, rule, match, surface.Generation, surface.Declaration.DisplayName));
                 }
             }

@@ -68,7 +68,7 @@ public sealed partial class CoreSwitchDialog : Watching<CoreSwitchDialog.Shown>
 
         // Stop controls appear only while the switch is still running, is in the halting step, and
         // the pending stop request belongs to the core switch; otherwise none are passed.
-        view.Show(current, current.Outcome is null && current.Step == CoreSwitchStep.Halting && stop is { State: WorkStopState.Requested, Operation: WorkStopOperation.CoreSwitch } active ? active : null);
+        view.Show(current, current.Outcome is null && current.Step == CoreSwitchStep.HaltWorkingSessions && stop is { State: WorkStopState.Waiting, Operation: WorkStopOperation.CoreReplacement } active ? active : null);
 
         // The shown flag keeps the modal layer from receiving a second Show for a view already
         // displayed, or a Close for one never shown.
@@ -90,14 +90,14 @@ public sealed partial class CoreSwitchDialog : Watching<CoreSwitchDialog.Shown>
 
     internal static string StepName(CoreSwitchStep step) => step switch
     {
-        CoreSwitchStep.Pausing => "Pause new activity",
-        CoreSwitchStep.Halting => "Halt working sessions",
-        CoreSwitchStep.Exporting => "Export the handoff",
-        CoreSwitchStep.Stopping => "Shut down the old core",
-        CoreSwitchStep.Starting => "Load the new core",
-        CoreSwitchStep.Importing => "Import the handoff",
-        CoreSwitchStep.Health => "Check health",
-        CoreSwitchStep.Resuming => "Lift the pause",
+        CoreSwitchStep.PauseNewActivity => "Pause new activity",
+        CoreSwitchStep.HaltWorkingSessions => "Halt working sessions",
+        CoreSwitchStep.ExportHandoff => "Export the handoff",
+        CoreSwitchStep.ShutDownOldCore => "Shut down the old core",
+        CoreSwitchStep.LoadNewCore => "Load the new core",
+        CoreSwitchStep.ImportHandoff => "Import the handoff",
+        CoreSwitchStep.CheckHealth => "Check health",
+        CoreSwitchStep.LiftPause => "Lift the pause",
         _ => "Resume halted sessions"
     };
 

@@ -349,7 +349,7 @@ public sealed class StartupEnvelope : Watching<StartupEnvelope.Shown>
         {
             await shell.Get<PluginSurfaceScopes>()
                 .ResolveAsync(Identity.Candidate.PluginId,
-                    "StartupLayout", surface.Scope, target.Scope,
+                    "StartupLayout", surface.Scope, target.Scope, null,
                     cancellationToken: cancellationToken);
             // A successful resolve clears the remembered reason, so if the same failure comes back
             // later it is logged again.

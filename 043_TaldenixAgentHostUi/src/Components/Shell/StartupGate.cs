@@ -188,8 +188,8 @@ internal sealed class VaultStartupPanel : UserControl
 
         // The last setup-like stage is remembered so the Conversion heading can tell encrypting
         // from decrypting when the view carries no progress yet.
-        if (view.Stage is VaultStartupStage.Setup or VaultStartupStage.SaveKey) wasEncrypting = true;
-        if (view.Stage is VaultStartupStage.Unlock or VaultStartupStage.TurnOff) wasEncrypting = false;
+        if (view.Stage is VaultStartupStage.Encrypt or VaultStartupStage.SaveKey) wasEncrypting = true;
+        if (view.Stage is VaultStartupStage.Unlock or VaultStartupStage.Decrypt) wasEncrypting = false;
 
         var children = new List<Control>();
         switch (view.Stage)
@@ -207,7 +207,7 @@ internal sealed class VaultStartupPanel : UserControl
                     }, enabled: !view.Busy));
                 }
                 break;
-            case VaultStartupStage.Setup:
+            case VaultStartupStage.Encrypt:
                 children.Add(Forms.Heading("Encrypt your Taldenix data", 2));
                 children.Add(Forms.Text("Sign in to your broker. It creates your key, or returns the key your account already has."));
                 children.Add(Providers(view, provider => vault.CreateKeyAsync(provider)));
@@ -220,7 +220,7 @@ internal sealed class VaultStartupPanel : UserControl
                     Forms.Button("Save key file…", "primary", () => vault.SaveKeyAndEncryptAsync(), enabled: !view.Busy),
                     Forms.Button("Cancel", "secondary", () => vault.CancelAsync(), enabled: !view.Busy)));
                 break;
-            case VaultStartupStage.TurnOff:
+            case VaultStartupStage.Decrypt:
                 children.Add(Forms.Heading("Turn off encryption", 2));
                 children.Add(Forms.Text("Sign in to your broker, or choose your key file. Taldenix then decrypts your data."));
                 children.Add(Providers(view, provider => vault.DecryptWithBrokerAsync(provider)));
@@ -228,7 +228,7 @@ internal sealed class VaultStartupPanel : UserControl
                     Forms.Button("Use a key file…", "secondary", () => vault.DecryptWithKeyFileAsync(), enabled: !view.Busy),
                     Forms.Button("Keep encryption on", "secondary", () => vault.CancelAsync(), enabled: !view.Busy)));
                 break;
-            case VaultStartupStage.Conversion:
+            case VaultStartupStage.Converting:
                 // Reported progress decides the direction first. Without it, the choice falls back
                 // to the stage seen before conversion began, which is false if none was seen.
                 var encrypting = view.Progress?.Encrypting ?? wasEncrypting;
@@ -256,7 +256,7 @@ internal sealed class VaultStartupPanel : UserControl
             line.Classes.Add("vault-startup-error");
             children.Add(line);
         }
-        else if (view.Busy && view.Stage is VaultStartupStage.Unlock or VaultStartupStage.Setup or VaultStartupStage.TurnOff)
+        else if (view.Busy && view.Stage is VaultStartupStage.Unlock or VaultStartupStage.Encrypt or VaultStartupStage.Decrypt)
         {
             children.Add(Forms.Text("Finish signing in in your browser…"));
         }

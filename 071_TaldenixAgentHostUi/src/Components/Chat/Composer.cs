@@ -229,7 +229,14 @@ public sealed class Composer : Watching<Composer.Shown>
 
     private async void OnDropAsync(object? sender, DragEventArgs e)
     {
-        if (e.DataTransfer.TryGetFiles() is not { } items) return;
+        e.Handled = true;
+        await DropAsync(e.DataTransfer);
+    }
+
+    /// <summary>Attaches dropped files to the selected session (a drop here or anywhere on the conversation column).</summary>
+    internal async Task DropAsync(IDataTransfer data)
+    {
+        if (data.TryGetFiles() is not { } items) return;
         if (drops.Dropped(await DroppedFile.FromAsync(items)) is { } notice && active is { } session)
             views.Refused(session.Id, notice);
     }

@@ -109,14 +109,14 @@ public sealed class EncryptionSection : Watching<EncryptionSection.Shown>
                 Forms.Button("Restart now", "primary", RestartNowAsync, ButtonSize.Small, true),
                 Forms.Button("Don't encrypt", "secondary", () => RunAsync(() => Actions.CancelRequestAsync()), ButtonSize.Small, !working)));
         }
-        else if (record.Request == VaultRequest.Decrypt)
+        else if (record.Request == VaultRequest.Disable)
         {
             content.Children.Add(Forms.Text("Decryption starts when Taldenix restarts.", "note"));
             content.Children.Add(Forms.Row(
                 Forms.Button("Restart now", "primary", RestartNowAsync, ButtonSize.Small, true),
                 Forms.Button("Keep encryption on", "secondary", () => RunAsync(() => Actions.CancelRequestAsync()), ButtonSize.Small, !working)));
         }
-        else if (record.State == VaultStorageState.Disposable)
+        else if (record.State == VaultStorageState.DecryptingPlugins)
         {
             content.Children.Add(Forms.Text(
                 "Your conversations are decrypted. Taldenix still decrypts plugin data, so each start asks for your key until it finishes.",
@@ -377,12 +377,12 @@ public sealed class EncryptionSection : Watching<EncryptionSection.Shown>
             notice = result switch
             {
                 StoreKeyResult.Stored => brokerHost + " now keeps your key.",
-                StoreKeyResult.AlreadyStored => brokerHost + " already keeps this key.",
+                StoreKeyResult.Unchanged => brokerHost + " already keeps this key.",
                 _ => null,
             };
-            // Taken maps to a null notice above and sets error instead; CancelStore still runs, so
+            // Conflict maps to a null notice above and sets error instead; CancelStore still runs, so
             // the provider choices close after any result.
-            if (result == StoreKeyResult.Taken)
+            if (result == StoreKeyResult.Conflict)
             {
                 error = brokerHost + " keeps a different key for that account. Nothing changed.";
             }
