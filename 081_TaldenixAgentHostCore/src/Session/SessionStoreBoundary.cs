@@ -31,7 +31,7 @@ public enum InputOriginKind
 /// <summary>
 /// Unknown covers a claim whose result cannot be known, such as a run cut short.
 /// </summary>
-public enum InputAcceptance { Claimed, Accepted, Rejected, Unknown }
+public enum InputAcceptance { Claimed, Accepted, Rejected, Unknown, WaitingForTurnStart, Dispatching }
 public enum SessionSelectionStatus { Selected, Paused, StorageFailed, Unavailable }
 public enum UsagePurpose { Ordinary, ProviderStarted, Compaction }
 public enum UsageReceiptState { Pending, Final, Unknown }

@@ -126,7 +126,7 @@ internal sealed class AgentSubmission(Func<SessionSubmissionAcknowledgement, Val
         return completed.Status switch
         {
             Taldenix.Inference.Connect.LLM.LlmAgentTurnStatus.Completed => InputRunOutcome.Completed,
-            Taldenix.Inference.Connect.LLM.LlmAgentTurnStatus.Cancelled => InputRunOutcome.Cancelled,
+            Taldenix.Inference.Connect.LLM.LlmAgentTurnStatus.Interrupted => InputRunOutcome.Cancelled,
             Taldenix.Inference.Connect.LLM.LlmAgentTurnStatus.Failed => InputRunOutcome.Failed,
             _ => throw new InvalidDataException("Unknown runtime turn outcome.")
         };

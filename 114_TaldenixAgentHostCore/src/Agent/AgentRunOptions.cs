@@ -16,17 +16,17 @@ public sealed record AgentRunOptions
 {
     internal PluginToolRun PluginTools { get; init; }
 
-    internal ExecutionPolicy Policy { get; init; } = new();
+    internal ExecutionPolicy Policy { get; init; } = new(PermissionMode.ReadOnly, CommandSandboxLevel.ReadOnly, false, []);
 
     public required CoreToolCatalog BuiltInTools { get; init; }
 
     public required IReadOnlyList<AvailableAgentTool> AvailableTools { get; init; }
 
-    internal AgentSubmission Submission { get; init; } = AgentSubmission.Empty;
+    internal AgentSubmission Submission { get; init; } = new();
 
-    internal ToolRunHistory ToolHistory { get; init; } = ToolRunHistory.Empty;
+    internal ToolRunHistory? ToolHistory { get; init; }
 
-    internal NativeTranscript Transcript { get; init; } = NativeTranscript.Empty;
+    internal NativeTranscript? Transcript { get; init; }
 
     internal ILlmConversationTranscript? ConversationTranscript { get; init; }
 
@@ -66,7 +66,7 @@ public sealed record AgentRunOptions
 
     public bool AllowRuntimeBackgroundWork { get; init; }
 
-    public LlmAgentRuntimePolicyKind RuntimePolicy { get; init; } = LlmAgentRuntimePolicyKind.SingleRun;
+    public LlmAgentRuntimePolicyKind RuntimePolicy { get; init; } = LlmAgentRuntimePolicyKind.HostControlled;
 
     /// <summary>
     /// Defaults to 1 MiB (1024 * 1024 = 1,048,576 bytes) of retained runtime output.

@@ -27,11 +27,11 @@ internal static class ToolDefinitions
             .OrderBy(tool => tool.Name, StringComparer.Ordinal)
             .Select(tool => new AvailableAgentTool(
                 tool.Name,
-                ProjectName: null,
-                ProjectId: null,
-                Tool: tool.Name,
-                Command: null,
-                Arguments: null,
+                PluginId: null!,
+                GenerationId: null,
+                ToolId: tool.Name,
+                SourceId: null!,
+                SourceKey: null!,
                 Description: tool.Description,
                 Effect: tool.Effect)));
         tools.AddRange(plugins?.AvailableTools ?? []);

@@ -350,9 +350,9 @@ public sealed class ToolRunner(ICoreTools tools, IAgentHost host)
             options.Context.DataStore,
             policy.WriteDeniedRoots);
 
-        // Any action other than Deny lets the call go ahead. Only an explicit deny is turned into
+        // Any action other than Block lets the call go ahead. Only an explicit block is turned into
         // a refusal.
-        if (decision.Action != PermissionAction.Deny)
+        if (decision.Action != PermissionAction.Block)
             return null;
 
         await host.AccessDeniedAsync(DeniedTarget(name, primary), CancellationToken.None).ConfigureAwait(false);

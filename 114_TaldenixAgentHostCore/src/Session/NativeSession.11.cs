@@ -9,8 +9,6 @@ using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.LLM;
-using CommonAgentMessage = Taldenix.Inference.Common.LLM.Message;
-using CommonProvenance = Taldenix.Inference.Common.LLM.Provenance;
 using Taldenix.Inference.Connect.LLM;
 using Serilog;
 
@@ -24,7 +22,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     /// the caller as an exception.
     /// </summary>
     public async ValueTask<SessionCompactionResult> CompactAsync(
-        HostContextPolicy contextPolicy,
+        LlmAgentContextPolicy contextPolicy,
         bool admissionReleased = false,
         CancellationToken cancellationToken = default)
     {

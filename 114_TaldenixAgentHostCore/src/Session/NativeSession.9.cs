@@ -7,7 +7,7 @@ using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
-using AttachmentKind = Taldenix.Agent.Sdk.AttachmentKind;
+using Taldenix.Agent.Sdk;
 using LlmMessageAttachment = Taldenix.Inference.Common.LLM.LlmMessageAttachment;
 
 namespace Taldenix.Agent.Host.Core.Session;
@@ -22,57 +22,57 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             // snapshot is taken.
             await WaitForDrainAsync(cancellationToken).ConfigureAwait(false);
             bool loadedAgent;
-            using (azg.guard.EnterScope())
-                loadedAgent = azg.agent is not null && azg.resourceOwners.Count != 0;
+            using (owner!.guard.EnterScope())
+                loadedAgent = owner!.agent is not null && owner!.resourceOwners.Count != 0;
             // The live agent is retired outside the lock because retirement awaits; it only
             // happens when resource owners exist, so a loaded agent without owners keeps its
             // provider state in the handoff.
             if (loadedAgent)
-                await azg.RetireAgentAsync().ConfigureAwait(false);
+                await owner!.RetireAgentAsync().ConfigureAwait(false);
             // Retiring awaited without the lock, so the suspension is checked again before
             // anything is read.
-            using (azg.guard.EnterScope())
+            using (owner!.guard.EnterScope())
                 ValidateUnderLock();
-            using (azg.guard.EnterScope())
+            using (owner!.guard.EnterScope())
             {
                 // This re-enters the guard already held here; it refuses the handoff while
                 // operations run, the session is busy, or run completions are unconfirmed.
                 RequireConfirmedRunCompletion();
-                LlmAgentContext conversation = azg.conversation.Capture();
+                LlmAgentContext conversation = owner!.conversation.Capture();
                 SessionDisplayHandoff display = new(
-                    azg.shown.ToArray(),
-                    azg.toolCalls,
-                    azg.shownOffset,
-                    azg.shownOffset + azg.shown.Count);
-                SessionConfigurationHandoff configuration = new(azg.Title,
-                    azg.Workspace, [.. azg.Roots], [.. azg.Rules], [.. azg.Models], azg.Model,
-                    azg.ThinkingLevel.ToSdk(), azg.ServiceTier.ToSdk(), azg.Instructions,
-                    azg.Mode, azg.AllowRuntimeBackgroundWork, azg.Status, azg.ErrorMessage,
-                    azg.modelRequestRevision, azg.modelChangeState, azg.modelChangeDiagnostic);
-                SessionObservationsHandoff observations = azg.ObservationsUnderLock();
+                    owner!.shown.ToArray(),
+                    owner!.toolCalls,
+                    owner!.shownOffset,
+                    owner!.shownOffset + owner!.shown.Count);
+                SessionConfigurationHandoff configuration = new(owner!.Title,
+                    owner!.Workspace, [.. owner!.Roots], [.. owner!.Rules], [.. owner!.Models], owner!.Model,
+                    owner!.ThinkingLevel.ToSdk(), owner!.ServiceTier.ToSdk(), owner!.Instructions,
+                    owner!.Mode, owner!.AllowRuntimeBackgroundWork, owner!.Status, owner!.ErrorMessage,
+                    owner!.modelRequestRevision, owner!.modelChangeState, owner!.modelChangeDiagnostic);
+                SessionObservationsHandoff observations = owner!.ObservationsUnderLock();
                 SessionProviderHandoff provider = CaptureProviderUnderLock();
                 SessionResourcesHandoff resources = SessionResourcesHandoff.Capture(
-                    azg.resourceView, azg.resourceOwners.Count != 0, azg.codec);
+                    owner!.resourceView, owner!.resourceOwners.Count != 0, owner!.codec);
                 // AI: Every payload is built and serialized under the same lock, so the handoff is
                 // one coherent snapshot.
                 SessionContextHandoff built = new(
-                    azg.Owner, azg.selectionRevision,
-                    azg.executionContext?.Id, azg.executionContext?.StoreVersion,
-                    azg.codec.EncodeLiveContext(conversation),
+                    owner!.Owner, owner!.selectionRevision,
+                    owner!.executionContext?.Id, owner!.executionContext?.StoreVersion,
+                    owner!.codec.EncodeLiveContext(conversation),
                     JsonSerializer.SerializeToUtf8Bytes(display, SessionsJson.Default.SessionDisplayHandoff),
                     JsonSerializer.SerializeToUtf8Bytes(configuration, SessionsJson.Default.SessionConfigurationHandoff),
                     JsonSerializer.SerializeToUtf8Bytes(observations, SessionsJson.Default.SessionObservationsHandoff),
                     JsonSerializer.SerializeToUtf8Bytes(provider, SessionsJson.Default.SessionProviderHandoff),
-                    azg.agent is null ? null : new InferencePayload(
-                        azg.codec.CurrentFormat("inference.agent-session-configuration"),
-                        azg.runner.CaptureConfiguration(azg.agent)),
-                    azg.agent is null ? [] : JsonSerializer.SerializeToUtf8Bytes(new SessionPreparedProviderHandoff(
-                        azg.agentFingerprint!, azg.preparedBinding!.Files,
-                        azg.preparedBinding.Capabilities?.ToSdk(),
-                        azg.preparedBinding.AgentCapabilities.ToSdk()),
+                    owner!.agent is null ? null : new InferencePayload(
+                        owner!.codec.CurrentFormat("inference.agent-session-configuration"),
+                        owner!.runner.CaptureConfiguration(owner!.agent)),
+                    owner!.agent is null ? [] : JsonSerializer.SerializeToUtf8Bytes(new SessionPreparedProviderHandoff(
+                        owner!.agentFingerprint!, owner!.preparedBinding!.Files,
+                        owner!.preparedBinding.Capabilities?.ToSdk(),
+                        owner!.preparedBinding.AgentCapabilities.ToSdk()),
                         SessionsJson.Default.SessionPreparedProviderHandoff),
                     JsonSerializer.SerializeToUtf8Bytes(resources, SessionsJson.Default.SessionResourcesHandoff),
-                    azg.InferenceSource);
+                    owner!.InferenceSource);
                 return built;
             }
         }
@@ -83,25 +83,25 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         /// </summary>
         private SessionProviderHandoff CaptureProviderUnderLock()
         {
-            if (azg.retiringAgents.Count != 0 || azg.toolRuns.Count != 0)
+            if (owner!.retiringAgents.Count != 0 || owner!.toolRuns.Count != 0)
                 throw new InvalidOperationException(
                     "Provider and tool cleanup must settle before handoff.");
-            ILlmAgentSession? agent = azg.agent;
+            ILlmAgentSession? agent = owner!.agent;
             if (agent is null)
                 return SessionProviderHandoff.None;
-            StoredExecutionContext? context = azg.executionContext;
+            StoredExecutionContext? context = owner!.executionContext;
             // A binding only counts when it was made for this exact context id and model and a
             // fingerprint exists; otherwise the provider state could belong to a different
             // context.
-            if (context is not null && azg.preparedBinding is { AgentCapabilities: not null } binding &&
+            if (context is not null && owner!.preparedBinding is { AgentCapabilities: not null } binding &&
                 binding.ExecutionContextId == context.Id &&
                 binding.Model == context.Configuration.Model &&
-                azg.agentFingerprint is not null)
+                owner!.agentFingerprint is not null)
             {
                 // A provider restored from an earlier handoff is reused only while the same agent
                 // instance, context id and store version still hold; any change falls back to
                 // describing the live agent.
-                RestoredProvider? restored = azg.restoredProvider;
+                RestoredProvider? restored = owner!.restoredProvider;
                 if (restored is not null && ReferenceEquals(restored.Agent, agent) &&
                     restored.ContextId == context.Id && restored.StoreVersion == context.StoreVersion)
                     return restored.Provider;
@@ -118,27 +118,27 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         /// </summary>
         internal void RequireConfirmedRunCompletion()
         {
-            using (azg.guard.EnterScope())
+            using (owner!.guard.EnterScope())
             {
                 ValidateUnderLock();
-                if (azg.operations.Count != 0 || azg.Busy)
+                if (owner!.operations.Count != 0 || owner!.Busy)
                     throw new InvalidOperationException(
                         "Session work must settle before run completion is validated.");
                 // Run completions that were never confirmed would be lost or duplicated across the
                 // handoff, so they must be reconciled first.
-                if (azg.unconfirmedRunCompletions.Count != 0)
+                if (owner!.unconfirmedRunCompletions.Count != 0)
                     throw new InvalidOperationException(
-                        $"Session {azg.Id:D} has unconfirmed run completion evidence. Handoff requires reconciliation.");
+                        $"Session {owner!.Id:D} has unconfirmed run completion evidence. Handoff requires reconciliation.");
             }
         }
 
         private void ValidateUnderLock()
         {
             ObjectDisposedException.ThrowIf(disposed, this);
-            ObjectDisposedException.ThrowIf(azg.disposal is not null, azg);
+            ObjectDisposedException.ThrowIf(owner!.disposal is not null, azg);
             // A newer suspension replaces this one; a stale suspension must not capture or
             // validate.
-            if (!ReferenceEquals(azg.operationSuspension, this))
+            if (!ReferenceEquals(owner!.operationSuspension, this))
                 throw new InvalidOperationException("The session operation suspension is no longer current.");
             // A provider turn observed while suspended means the snapshot could miss its events,
             // so the handoff is refused and must be retried.
@@ -153,13 +153,13 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         /// </summary>
         public void Dispose()
         {
-            using (azg.guard.EnterScope())
+            using (owner!.guard.EnterScope())
             {
                 if (disposed)
                     return;
                 disposed = true;
-                if (ReferenceEquals(azg.operationSuspension, this))
-                    azg.operationSuspension = null;
+                if (ReferenceEquals(owner!.operationSuspension, this))
+                    owner!.operationSuspension = null;
             }
         }
     }

@@ -181,7 +181,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             snapshot, scope, policy, processProvider.BuildStepsRunAtFullAccess, drivers);
     }
 
-    private string HostInstallDrivers() => aow.HostInstallDrivers;
+    private string HostInstallDrivers() => scopeAuthority.HostInstallDrivers;
 
     private async Task<bool> HasIncompatibleSessionProcessesAsync(Guid sessionId, CancellationToken cancellationToken = default)
     {

@@ -52,7 +52,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
 
     private void RecordSettingsProject(StoredProject row, string? name)
     {
-        apd?.RememberProject(
+        settingsLocations?.RememberProject(
             row.Id,
             new SettingsProject(
                 name ?? ProjectSettingsValues.Unconfigured(row.WorkingDirectory).Name,
@@ -63,7 +63,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
     {
         // Without the settings provider the log names the project by its dashed identity instead
         // of a file path.
-        return apd?.ProjectFile(projectId) ?? projectId.ToString("D");
+        return settingsLocations?.ProjectFile(projectId) ?? projectId.ToString("D");
     }
 
     private async Task SaveProjectSettingsAsync(

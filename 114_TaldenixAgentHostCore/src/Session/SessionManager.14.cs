@@ -13,7 +13,7 @@ using Taldenix.Inference.Common;
 namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class SessionManager
-    : Taldenix.Agent.Host.Core.ICoreSessions,
+    : ICoreSessions,
       IAsyncDisposable,
       Taldenix.Agent.Host.Core.IChangeNotifier,
       Taldenix.Agent.Sdk.ISessionManager,

@@ -20,10 +20,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // work starts.
         using var command = BeginCommand(acceptClosing: false, acceptDraining: false);
         if (authority is not null) RequireWorkerSource(authority);
-        var catalog = this.apf ?? throw new InvalidOperationException("Worker model discovery is not configured.");
+        var catalog = this.modelCatalog ?? throw new InvalidOperationException("Worker model discovery is not configured.");
         // The observed configuration is captured once, and the identity check under the gate
         // depends on this exact reference.
-        if (this.ape is not { Availability: InferenceAvailability.Available, Current: { } observed })
+        if (this.inferenceView is not { Availability: InferenceAvailability.Available, Current: { } observed })
             throw new InvalidOperationException("Inference is not available for worker discovery.");
         if (observed.ConnectionStoreError is { } configurationError) throw new InvalidOperationException(configurationError);
 
@@ -41,7 +41,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // it. If the current configuration is no longer the same instance that was observed,
             // the model list may belong to another generation, and the caller must read the
             // options again.
-            if (this.ape.Availability is not InferenceAvailability.Available || !ReferenceEquals(this.ape.Current, observed))
+            if (this.inferenceView.Availability is not InferenceAvailability.Available || !ReferenceEquals(this.inferenceView.Current, observed))
                 throw new InvalidOperationException("Inference configuration changed during worker discovery. Read the options again.");
             // Occupancy is read under the gate so worker ids match the same state as the
             // connection rows. A connection with no workers gets an empty array, not a missing
@@ -71,7 +71,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 .ToArray();
             // The injected time provider is used when present, so tests can fix the timestamp.
             // Otherwise system time is used.
-            return new(this.apa?.GetUtcNow() ?? TimeProvider.System.GetUtcNow(), observed.Generation.GenerationId,
+            return new(this.timeProvider?.GetUtcNow() ?? TimeProvider.System.GetUtcNow(), observed.Generation.GenerationId,
                 observed.Revision, connections);
         }
         finally { lifetime.WorkflowGate.Release(); }
@@ -191,7 +191,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private void WakeWorkerScheduler()
     {
         using (roster.Gate.EnterScope())
-            if (AdmissionHeld || lifetime.ShuttingDown || !lifetime.QueuesRecovered || this.aox is null || aoz is null) return;
+            if (AdmissionHeld || lifetime.ShuttingDown || !lifetime.QueuesRecovered || this.nativeSessionFactory is null || workerPlanner is null) return;
             else workers.Wake(PumpWorkersAsync);
     }
 
@@ -204,9 +204,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // each source is observed only once.
             if (!this.workers.KeepSettingsSubscription(subscription)) await CloseBackgroundSourceAsync(subscription).ConfigureAwait(false);
         }
-        if (this.ape is not null && !this.workers.ObservesInference)
+        if (this.inferenceView is not null && !this.workers.ObservesInference)
         {
-            var subscription = RegisterBackgroundSource((IChangeSubscription)await this.ape.Changes.SubscribeChangesAsync(async token =>
+            var subscription = RegisterBackgroundSource((IChangeSubscription)await this.inferenceView.Changes.SubscribeChangesAsync(async token =>
             {
                 // On an inference change, the scheduler is woken first so admission can use the
                 // new connections. Model lists are refreshed afterward.
@@ -224,7 +224,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             open = this.executions.Open().OfType<NativeSession>().ToArray();
         // When no catalog is configured, the set of known connections is null, and only sessions
         // with no model get a selection applied.
-        var known = this.apf is null ? null : (await this.apf.ListConnectionsAsync(cancellationToken).ConfigureAwait(false)).Select(static connection => connection.ConnectionId).ToHashSet(StringComparer.Ordinal);
+        var known = this.modelCatalog is null ? null : (await this.modelCatalog.ListConnectionsAsync(cancellationToken).ConfigureAwait(false)).Select(static connection => connection.ConnectionId).ToHashSet(StringComparer.Ordinal);
         await Task.WhenAll(open.Select(async session =>
         {
             try

@@ -756,7 +756,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 			var discovered = await reader.InspectWorkspaceAsync(target, path,
 				[], cancellationToken).ConfigureAwait(false);
 			children = [.. discovered.OtherWorktrees];
-			if (discovered.Strays.Count > 0 && aoy is not null) await aoy.NotifyAsync(new ToastNotification(
+			if (discovered.Strays.Count > 0 && notifier is not null) await notifier.NotifyAsync(new ToastNotification(
 				"Extra workspace items", path + " also holds: " + string.Join(", ", discovered.Strays) +
 				". Repair the workspace to move them aside."), cancellationToken).ConfigureAwait(false);
 		}

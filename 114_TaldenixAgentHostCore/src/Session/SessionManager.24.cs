@@ -45,7 +45,7 @@ public sealed partial class SessionManager : ICoreSessions,
                     }
                     // The settings record made before the save is dropped whether or not the
                     // delete succeeded, so memory never keeps a project whose creation failed.
-                    cof.apd?.ForgetProject(project.Id);
+                    cof.settingsLocations?.ForgetProject(project.Id);
                     // Rethrowing through the captured dispatch info keeps the original save
                     // failure's stack trace, and a failed cleanup delete never replaces the save
                     // failure reported to the caller.

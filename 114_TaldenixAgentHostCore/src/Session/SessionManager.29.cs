@@ -6,7 +6,6 @@ using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Serilog;
-using CoreMcpServerConnection = Taldenix.Agent.Host.Core.ModelContextProtocol.ConnectedMcpServer;
 using Lock = System.Threading.Lock;
 
 namespace Taldenix.Agent.Host.Core.Session;
@@ -32,8 +31,8 @@ public sealed partial class SessionManager
                 if (lifetime.ShuttingDown || AdmissionHeld)
                     return false;
             }
-            if (ape is null ||
-                ape.Availability != InferenceAvailability.Available)
+            if (inferenceView is null ||
+                inferenceView.Availability != InferenceAvailability.Available)
                 return false;
             foreach (var candidate in await store.ListWorkersAsync(
                 new BackgroundWorkerQuery(
@@ -89,7 +88,7 @@ public sealed partial class SessionManager
                 }
                 // The connection must carry an outbound model and match the worker's route; a
                 // missing, inactive or zero-capacity row is reported and the candidate skipped.
-                var row = ape.Current?.Connections.FirstOrDefault(
+                var row = inferenceView.Current?.Connections.FirstOrDefault(
                     continuation => continuation.OutboundModel is not null &&
                         continuation.ConnectionId ==
                             candidate.Model.Route.ConnectionId);

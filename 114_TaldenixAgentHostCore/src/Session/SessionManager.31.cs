@@ -16,7 +16,7 @@ public sealed partial class SessionManager :
     /// or by throwing.
     /// </summary>
     private async Task PumpPromptsAsync
-        (Guid sessionId, PromptSessionControl control, PromptExecutionWorker? worker = null)
+        (Guid sessionId, PromptControl control, OwnedWorkerExecution? worker = null)
     {
         (string Text, PromptInput Input, IReadOnlyList<
             PreparedAttachmentPreview> Attachments)? idleContinuation = null;

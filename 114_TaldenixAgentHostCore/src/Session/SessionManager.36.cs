@@ -10,7 +10,6 @@ using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Serilog;
-using AgentHost = Taldenix.Agent.Host.Core.Agent.AgentHost;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

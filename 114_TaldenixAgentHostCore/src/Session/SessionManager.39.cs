@@ -16,7 +16,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// Applies a validated configuration edit on the session's job queue and waits for it to finish
     /// before returning the updated state.
     /// </summary>
-    public async Task<SessionUpdateResult> ApplySessionEditAsync(Guid sessionId, NativeSession requiredRuntime, long? expectedRevision, bool onlyUnnamed, SessionConfigurationEdit edit, bool initializeModel, ModelSelection unusable, string removedWorkspace, bool guardGrants, bool prepareIdle, CancellationToken cancellationToken = default)
+    internal async Task<SessionUpdateResult> ApplySessionEditAsync(Guid sessionId, NativeSession requiredRuntime, long? expectedRevision, bool onlyUnnamed, SessionConfigurationEdit edit, bool initializeModel, ModelSelection unusable, string removedWorkspace, bool guardGrants, bool prepareIdle, CancellationToken cancellationToken = default)
     {
         using var commandLease = BeginCommand();
         if (sessionId == Guid.Empty)

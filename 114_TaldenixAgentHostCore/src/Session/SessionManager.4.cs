@@ -95,9 +95,9 @@ public sealed partial class SessionManager : ICoreSessions
     /// </summary>
     private string? InventoryRefusal()
     {
-        ValueTuple<long, bool>? published = aph?.PublishedCatalog;
+        ValueTuple<long, bool>? published = pluginRunState?.PublishedCatalog;
         // Clearing is refused until the catalog in force has been published and its evidence is
-        // complete (Item2 true); with no aph the state is null and clearing always waits.
+        // complete (Item2 true); with no pluginRunState the state is null and clearing always waits.
         if (published is not { Item2: true } state)
         {
             return InventoryIncomplete;
@@ -542,7 +542,7 @@ public sealed partial class SessionManager : ICoreSessions
             views = executions.Open().OfType<NativeSession>().ToArray();
         }
 
-        aph?.WakeSessionsReadiness();
+        pluginRunState?.WakeSessionsReadiness();
         ResumePendingWindowReads();
 
         communicationQuestions?.Pulse();

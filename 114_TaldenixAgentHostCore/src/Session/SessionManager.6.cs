@@ -302,20 +302,18 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         SessionHistory? history = null,
         PluginManagerRunState? runState = null)
     {
-        // These fields keep their names. Only the shown constructor assignments and uses define
-        // them.
-        aow = scopeAuthority;
-        aox = newSession;
-        aoy = notifier;
-        aoz = workerPlanner;
-        apa = timeProvider;
-        apb = accountUsage;
-        apc = navigation;
-        apd = settingsLocations;
-        ape = inferenceView;
-        apf = modelCatalog;
-        apg = dataStore;
-        aph = runState;
+        this.scopeAuthority = scopeAuthority;
+        nativeSessionFactory = newSession;
+        this.notifier = notifier;
+        this.workerPlanner = workerPlanner;
+        this.timeProvider = timeProvider;
+        usageRefresh = accountUsage;
+        navigationFence = navigation;
+        this.settingsLocations = settingsLocations;
+        this.inferenceView = inferenceView;
+        this.modelCatalog = modelCatalog;
+        dataStoreLocations = dataStore;
+        pluginRunState = runState;
         // Grants start empty. Updates replace the immutable map as a whole rather than mutating
         // it.
         attachmentGrants = ImmutableDictionary<ConversationOwner, ImmutableArray<AttachmentGrant>>.Empty;
@@ -335,9 +333,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // SessionHistory.
         historyClearing = (history ?? new SessionHistory(store as ISessionHistoryClearing)).Value;
         lifetime = new();
-        // The clock comes from the same optional provider kept in apa, falling back to the system
+        // The clock comes from the same optional provider kept in timeProvider, falling back to the system
         // clock.
-        clock = apa ?? TimeProvider.System;
+        clock = timeProvider ?? TimeProvider.System;
         questionClockGate = new(1, 1);
         observations = new SessionObservations(logger ?? Log.Logger);
         executions = new SessionExecutions();
@@ -355,11 +353,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         open = [];
         branches = new(StringComparer.Ordinal);
         dataStoreGate = new Lock();
-        // Must run after aow is assigned, and policies below shares the same authority, so both
+        // Must run after scopeAuthority is assigned, and policies below shares the same authority, so both
         // see one set of scopes.
-        fileScopes = aow.PhysicalScopes;
+        fileScopes = scopeAuthority.PhysicalScopes;
         hostRestarts = [];
-        policies = new SessionScopePolicies(aow, processProvider, settings, permissionRules, readScope);
+        policies = new SessionScopePolicies(scopeAuthority, processProvider, settings, permissionRules, readScope);
         pendingProjectSettings = [];
         pendingWorkspaces = [];
         preparationsToRerun = [];
@@ -376,8 +374,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     {
         try
         {
-            if (apb is not null)
-                await apb.RefreshAsync(connectionId, afterCurrent,
+            if (usageRefresh is not null)
+                await usageRefresh.RefreshAsync(connectionId, afterCurrent,
                     CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception error)

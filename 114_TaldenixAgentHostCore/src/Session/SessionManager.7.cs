@@ -346,7 +346,7 @@ public sealed partial class SessionManager : ICoreSessions
     {
         var model = project.DefaultModel;
         // A stale route must not create a provider session the user cannot later recover.
-        if (model is not null && apf is not null && !(await apf.ListConnectionsAsync(cancellationToken).ConfigureAwait(false))
+        if (model is not null && modelCatalog is not null && !(await modelCatalog.ListConnectionsAsync(cancellationToken).ConfigureAwait(false))
             .Any(connection => connection.ConnectionId == model.Route.ConnectionId))
             model = null;
         return model;
@@ -378,7 +378,7 @@ public sealed partial class SessionManager : ICoreSessions
     {
         return LiveDiagnostics.RunAsync(Serilog.Log.Logger, "Session.Select", async () =>
         {
-            using var change = apc?.BeginSelection();
+            using var change = navigationFence?.BeginSelection();
             using var choice = roster.BeginPersonChoice(sessionId);
             await SelectSessionAsync(sessionId, null, choice.Token, cancellationToken).ConfigureAwait(false);
         }, sessionId, Serilog.Events.LogEventLevel.Information);

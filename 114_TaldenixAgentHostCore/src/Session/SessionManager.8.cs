@@ -4,7 +4,6 @@ using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
-using SessionFormat = Taldenix.Agent.Host.SessionStore.Format;
 using Serilog;
 using System.Collections.Immutable;
 using SystemStopwatch = System.Diagnostics.Stopwatch;
@@ -214,11 +213,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// <summary>Creates a runtime from a record, with its host-native wiring attached.</summary>
     private NativeSession CreateRuntime(StoredSession record)
     {
-        if (aox is null)
+        if (nativeSessionFactory is null)
             throw new InvalidOperationException("This manager was built without a way to make sessions.");
         // The runtime is wired to this manager before it is returned, so restore and attach
         // already see these callbacks.
-        var session = aox(record);
+        var session = nativeSessionFactory(record);
         session.ToolReturns = this;
         session.AccessDenied = ShowAccessDeniedAsync;
         session.BindContextServices(settings);
@@ -274,11 +273,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private async Task ApplyModelAsync(NativeSession session, StoredSession record,
         IReadOnlyList<ConnectionModels> listings, CancellationToken cancellationToken)
     {
-        // Without apf every connection is treated as known; otherwise a remembered route counts
+        // Without modelCatalog every connection is treated as known; otherwise a remembered route counts
         // only while its connection id is still listed, compared ordinally.
-        var known = apf is null
+        var known = modelCatalog is null
             ? null
-            : (await apf.ListConnectionsAsync(cancellationToken).ConfigureAwait(false))
+            : (await modelCatalog.ListConnectionsAsync(cancellationToken).ConfigureAwait(false))
                 .Select(connection => connection.ConnectionId).ToHashSet(StringComparer.Ordinal);
         var usable = record.Model is { } own && (known is null || known.Contains(own.Route.ConnectionId))
             ? own : null;

@@ -79,8 +79,8 @@ public sealed partial class SessionManager : ICoreSessions
             ? WakePromptPumpAsync(session.Id, wake) : Task.CompletedTask;
         var persistence = NameFromFirstPromptAsync(session);
         // Without a notifier no completion notice is sent, even when the turn completed.
-        var notification = completed && aoy is not null
-            ? NotifyCompletionAsync(aoy, session.Title) : Task.CompletedTask;
+        var notification = completed && notifier is not null
+            ? NotifyCompletionAsync(notifier, session.Title) : Task.CompletedTask;
         // The session change is raised before the worker runtime is updated and before the
         // background tasks are awaited.
         RaiseSessionChange(session.Id);
@@ -99,7 +99,7 @@ public sealed partial class SessionManager : ICoreSessions
     private async Task ShowAccessDeniedAsync(string target)
     {
         // Without a notifier the denial is dropped without any message.
-        if (aoy is null)
+        if (notifier is null)
         {
             return;
         }
@@ -107,7 +107,7 @@ public sealed partial class SessionManager : ICoreSessions
         // the conversation.
         try
         {
-            await aoy.NotifyAsync(new ToastNotification(
+            await notifier.NotifyAsync(new ToastNotification(
                 "Access denied", target, ToastLevel.Warning, null),
                 CancellationToken.None).ConfigureAwait(false);
         }
@@ -186,7 +186,7 @@ public sealed partial class SessionManager : ICoreSessions
     {
         // With no data store there is nothing to observe, and DataStorePaused stays at its current
         // value.
-        if (apg is null)
+        if (dataStoreLocations is null)
         {
             return;
         }
@@ -199,7 +199,7 @@ public sealed partial class SessionManager : ICoreSessions
                 return;
             }
         }
-        var created = await apg.SubscribeChangesAsync(
+        var created = await dataStoreLocations.SubscribeChangesAsync(
             _ =>
             {
                 DataStoreChanged();
@@ -231,7 +231,7 @@ public sealed partial class SessionManager : ICoreSessions
     /// </summary>
     private void DataStoreChanged()
     {
-        var paused = apg!.State.Phase is not null;
+        var paused = dataStoreLocations!.State.Phase is not null;
         lock (dataStoreGate)
         {
             // Raise runs only when the paused flag actually flips, and always outside the gate.

@@ -5,10 +5,6 @@ namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class SessionManager
 {
-    /// <summary>Outcome of preparing one clear: a usable preview, or the reason it is
-    /// refused.</summary>
-    public sealed record ClearPreview(IReadOnlyList<string> Lines, string? Refusal);
-
     // Server clear handler. Refuse if the clear cannot go ahead or another is in flight,
     // then ask every clear participant to describe itself. The composed lines go back to
     // the confirmation card.

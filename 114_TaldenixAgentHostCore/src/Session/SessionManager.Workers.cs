@@ -221,7 +221,7 @@ public sealed partial class SessionManager
             ObjectDisposedException.ThrowIf(lifetime.ShuttingDown, this);
             // The planner is read once into a local, so the rest of this call uses one consistent
             // instance even if the field changes.
-            planner = aoz!;
+            planner = workerPlanner!;
             if (planner is null)
             {
                 throw new InvalidOperationException("The background worker creation service is not configured.");
@@ -372,7 +372,7 @@ public sealed partial class SessionManager
         OwnedWorkerExecution owned;
         try
         {
-            if (aox is null)
+            if (nativeSessionFactory is null)
             {
                 throw new InvalidOperationException("The worker runtime factory is not configured.");
             }
@@ -482,7 +482,7 @@ public sealed partial class SessionManager
                 // service budget from the committed deadline.
                 roster.StopTimers(worker.Id, (ToolBranch?)null, excluding: worker.Id);
             });
-            using var runtime = aox(worker);
+            using var runtime = nativeSessionFactory(worker);
             Func<Task> operation = async () =>
             {
                 try
@@ -923,7 +923,7 @@ public sealed partial class SessionManager
     {
         // Maintenance is skipped when there is no planner, the last turn has no outcome, or the
         // workspace is already removed.
-        if (aoz is null || worker.Worker?.Turns[^1].Outcome is null
+        if (workerPlanner is null || worker.Worker?.Turns[^1].Outcome is null
             || worker.Worker.Workspace.Cleanup == WorkerWorkspaceCleanupState.Removed)
         {
             return null;
@@ -942,7 +942,7 @@ public sealed partial class SessionManager
                 return current;
             }
             owned = new OwnedWorkerMaintenance(worker, new WorkerWorkspaceMaintenanceRun(
-                store, worker, runId, fileScopes, policies.Writer, processProvider, aoz.Git, grace));
+                store, worker, runId, fileScopes, policies.Writer, processProvider, workerPlanner.Git, grace));
             workers.AddMaintenance(owned);
         }
         RunWorkerMaintenanceAttempt(owned);

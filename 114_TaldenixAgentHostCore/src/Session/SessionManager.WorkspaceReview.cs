@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
-using SdkReviewedQueue = Taldenix.Agent.Sdk.WorkspaceReview.ReviewedCoordinationQueue;
-using SdkReviewedThread = Taldenix.Agent.Sdk.WorkspaceReview.ReviewedConversationThread;
 
 namespace Taldenix.Agent.Host.Core.Session;
 

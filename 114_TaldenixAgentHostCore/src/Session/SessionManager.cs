@@ -10,6 +10,7 @@ using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Inference.Contracts;
 using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Plugin;
 using Taldenix.Common.Git;
 using Taldenix.Common.Workspaces;
 using Serilog;
