@@ -684,4 +684,537 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return await sessions.OrderByDescending(row => row.CreatedAt).ThenByDescending(row => row.Id)
             .Select(row => row.Id).ToListAsync(cancellationToken);
     }
+
+    /// <summary>
+    /// Reads one page of a conversation transcript, either along the whole history path or only the
+    /// turns that relate to one tool feature. All reads share one read transaction, so the page and
+    /// its version fingerprint agree.
+    /// </summary>
+    public async Task<StoredTranscript> ReadTranscriptAsync(
+        ConversationOwner owner,
+        TranscriptPage page,
+        string? toolFeature,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(page);
+#pragma warning disable CA1861
+        await using AgentDbContext data = await contexts.CreateDbContextAsync(
+            cancellationToken).ConfigureAwait(false);
+        await using Microsoft.Data.Sqlite.SqliteTransaction transaction =
+            await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
+        await OwnerRowAsync(data, owner, "The transcript conversation does not exist.", cancellationToken)
+            .ConfigureAwait(false);
+        PathHead? head = await HeadAsync(data, owner, cancellationToken).ConfigureAwait(false);
+        if (head is null)
+        {
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            // A conversation with no history returns an empty page. The caller's cursor is handed
+            // back and the empty version fingerprint is used.
+            return new StoredTranscript([], null, page.Cursor, TranscriptAversion.Empty);
+        }
+        // The version fingerprint combines the head node, the count of visible turns and the
+        // content epoch, so a caller can tell whether the history changed between pages.
+        TranscriptAversion aversion = new(
+            head.Id,
+            VisibleCount(head),
+            head.ContentEpoch);
+
+        (List<HistoryNodeRow> rawRows, long? last) = toolFeature is null
+            ? await PathPageAsync(
+                    data,
+                    head,
+                    page,
+                    cancellationToken)
+                .ConfigureAwait(false)
+            : await FilteredPageAsync(
+                    data,
+                    head,
+                    page,
+                    ToolId.Parse(toolFeature, nameof(toolFeature)),
+                    toolFeature,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        List<HistoryNodeRow> rows = rawRows;
+#pragma warning restore CA1861
+        IReadOnlyList<ChatMessage> messages = await ReadTurnMessagesAsync(
+                data,
+                owner,
+                rows,
+                cancellationToken)
+            .ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        // The continuation cursor is left null here. Paging continues from the returned last
+        // position.
+        return new StoredTranscript(messages, last, null, aversion);
+    }
+
+    private static async Task<(List<HistoryNodeRow> Rows, long? Last)> PathPageAsync(
+        AgentDbContext data,
+        PathHead head,
+        TranscriptPage page,
+        CancellationToken cancellationToken)
+    {
+        // One row more than the limit is read. That extra row shows whether another page exists
+        // and gives its position.
+        List<HistoryNodeRow> rows = page.Direction == PageDirection.Before
+            ? await WalkAsync(
+                    data,
+                    head,
+                    page.Cursor!.Value,
+                    checked(page.Limit + 1),
+                    0,
+                    cancellationToken)
+                .ConfigureAwait(false)
+            : [.. await AnchoredPathAsync(
+                data,
+                head,
+                head.Id,
+                null,
+                page.Cursor!.Value,
+                checked(page.Limit + 1),
+                cancellationToken).ConfigureAwait(false)];
+        // Going backwards, the extra row's position becomes the next cursor. Going forwards, the
+        // next cursor is the content epoch minus the position of the first row past the cursor.
+        // With an epoch of 40 and a first row at position 12, it is 28.
+        long? last = page.Direction == PageDirection.Before
+            ? rows.Skip(page.Limit).Select(row => (long?)row.Position).SingleOrDefault()
+            : rows.FirstOrDefault(row => (long)row.Position > page.Cursor!.Value) is { } found
+                ? head.ContentEpoch - found.Position
+                : null;
+        return (rows.Take(page.Limit).ToList(), last);
+    }
+
+    private static async Task<(List<HistoryNodeRow> Rows, long? Last)> FilteredPageAsync(
+        AgentDbContext data,
+        PathHead head,
+        TranscriptPage page,
+        string? toolId,
+        string toolFeature,
+        CancellationToken cancellationToken)
+    {
+        // Only backward paging needs the archived anchor positions. Forward paging starts from an
+        // empty map.
+        Dictionary<int, Guid> anchors = page.Direction == PageDirection.Before
+            ? await ArchivedPositionsAsync(data, head, cancellationToken).ConfigureAwait(false)
+            : [];
+        Dictionary<int, HashSet<Guid>> spans = [];
+        List<HistoryNodeRow> matches = [];
+        // Carry marks that the previous visited node was a call of the filtered tool, so the node
+        // that follows it, its result, is kept as well.
+        bool carry = false;
+        AnchoredAsyncEnumerable source = page.Direction == PageDirection.Before
+            ? BeforeAnchoredPathAsync(
+                data,
+                head,
+                head.Id,
+                null,
+                page.Cursor!.Value,
+                cancellationToken)
+            : AnchoredPathAsync(
+                data,
+                head,
+                head.Id,
+                null,
+                page.Cursor!.Value,
+                checked(head.Position + 1),
+                cancellationToken);
+        await foreach (HistoryNodeRow left in source.ConfigureAwait(false))
+        {
+            // The root node at position 0 is never part of a page. Nodes that are not on the
+            // current head's path are skipped as well.
+            if (left.Position == 0 || !await OnAnchoredPathAsync(
+                    data, head, anchors, spans, left, cancellationToken).ConfigureAwait(false))
+            {
+                continue;
+            }
+
+            bool matched = page.Direction == PageDirection.After
+                && left.Position <= page.Cursor!.Value
+                || page.Direction == PageDirection.After && carry
+                || page.Direction == PageDirection.Before
+                && left.Position >= page.Cursor!.Value
+                || page.Direction == PageDirection.Before && await IsInferenceToolCallAsync(
+                    data,
+                    head,
+                    anchors,
+                    spans,
+                    left,
+                    toolId!,
+                    cancellationToken).ConfigureAwait(false);
+            if (matched)
+            {
+                matches.Add(left);
+                // Collecting one match beyond the limit is what tells whether another page exists.
+                if (matches.Count > page.Limit)
+                {
+                    break;
+                }
+            }
+
+            carry = page.Direction == PageDirection.Before && left.Role != "tool"
+                && await IsInferenceToolCallAsync(
+                        data,
+                        head,
+                        anchors,
+                        spans,
+                        left,
+                        toolId!,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            if (page.Direction == PageDirection.After && left.Position > page.Cursor!.Value)
+            {
+                carry = await IsInferenceToolCallAsync(
+                        data,
+                        head,
+                        anchors,
+                        spans,
+                        left,
+                        toolId!,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+        }
+
+        return page.Direction == PageDirection.Before
+            ? (matches.Take(page.Limit).ToList(), matches.Skip(page.Limit).Select(row => (long?)row.Position)
+                .SingleOrDefault())
+            : (matches.Take(page.Limit).ToList(),
+                matches.FirstOrDefault(row => (long)row.Position > page.Cursor!.Value) is { } found
+                    ? head.ContentEpoch - found.Position
+                    : null);
+    }
+
+    /// <summary>
+    /// Saves the original prompt tapes of one conversation, keyed by prompt unit. Every entry is
+    /// checked and snapshotted before the database is opened, so one bad entry leaves nothing
+    /// written. An empty map returns without touching the store.
+    /// </summary>
+    public async Task SavePromptOriginalsAsync(
+        ConversationOwner owner,
+        IReadOnlyDictionary<Guid, InferencePayload> originals,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(originals);
+        cancellationToken.ThrowIfCancellationRequested();
+
+        Dictionary<Guid, PromptOriginalStateStore.Original[]> snapshots = [];
+        foreach (KeyValuePair<Guid, InferencePayload> entry in originals)
+        {
+            if (entry.Key == Guid.Empty)
+            {
+                throw new ArgumentException("Prompt unit IDs must not be empty.", nameof(originals));
+            }
+
+            ArgumentNullException.ThrowIfNull(entry.Value);
+            if (entry.Value.Count == 0)
+            {
+                throw new ArgumentException(
+                    "Prompt original tape must contain at least one entry.",
+                    nameof(originals));
+            }
+
+            // The snapshot starts empty so the finally block can always call Release. After a
+            // successful Add, the same array is also released again after the commit.
+            PromptOriginalStateStore.Original[] snapshot = [];
+            try
+            {
+                var view = entry.Value.Snapshot();
+                var descriptors = PromptOriginalStateStore.Clone(view.ToArray());
+                snapshot = descriptors;
+                // Keys in a dictionary are normally unique. This check only matters when the
+                // dictionary behind the interface allows repeated keys during enumeration.
+                if (snapshots.ContainsKey(entry.Key))
+                {
+                    throw new ArgumentException(
+                        "Prompt unit IDs must not contain duplicates.",
+                        nameof(originals));
+                }
+                snapshots.Add(entry.Key, descriptors);
+            }
+            finally
+            {
+                PromptOriginalStateStore.Release(snapshot);
+            }
+        }
+        if (snapshots.Count == 0)
+        {
+            return;
+        }
+
+        await using AgentDbContext data = await contexts
+            .CreateDbContextAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction =
+            await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // Throws if the conversation does not exist. The save that follows writes nothing, because
+        // only reads have happened on this context so far.
+        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
+            .ConfigureAwait(false);
+        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+
+        // Each message is stored at its index within its unit, so Position runs 0, 1, 2 and so on
+        // per unit. A unit with three messages gives rows at positions 0, 1 and 2. Media rows
+        // record their index within the message.
+        var saved = from unitId in snapshots.Keys
+                    from entry in snapshots[unitId].Select((item, index) => new { item, index })
+                    select new SavedPromptOriginalRow
+                    {
+                        Id = Guid.NewGuid(),
+                        PromptUnitId = unitId,
+                        Position = entry.index,
+                        Role = entry.item.Role,
+                        Text = entry.item.Text,
+                        ToolCallId = entry.item.ToolCallId,
+                        ToolCallsJson = entry.item.ToolCallsJson,
+                        SenderId = entry.item.SenderId,
+                        SenderStandpointId = entry.item.SenderStandpointId,
+                        ToolResultId = entry.item.ToolResultId,
+                        ToolMediaJson = entry.item.ToolMediaJson,
+                        Media = [.. entry.item.Media.Select((media, index) => new SavedPromptOriginalMediaRow
+                        {
+                            SavedPromptOriginalId = Guid.NewGuid(),
+                            AttachmentIndex = index,
+                            MimeType = media.MimeType,
+                            Data = media.Data.ToArray(),
+                            Name = media.Name,
+                            AttachmentId = media.AttachmentId,
+                            Kind = media.Kind
+                        })]
+                    };
+        // The query is deferred, so new row IDs are generated when AddRange enumerates it.
+        data.SavedPromptOriginals.AddRange(saved);
+        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        // Snapshots are released only after a successful commit. When the save or commit throws,
+        // this loop does not run.
+        foreach (var original in snapshots.Values)
+        {
+            PromptOriginalStateStore.Release(original);
+        }
+    }
+
+    /// <summary>
+    /// Returns the requested units that have a saved tape. A unit counts as saved when its row at
+    /// Position 0 exists, and every saved tape has one because tapes are never empty.
+    /// </summary>
+    public async Task<IReadOnlySet<Guid>> ReadPromptOriginalUnitsAsync(
+        ConversationOwner owner,
+        IReadOnlyCollection<Guid> unitIds,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(unitIds);
+        // Duplicate IDs are removed before validation and before the query.
+        Guid[] requested = [.. unitIds.Distinct()];
+        foreach (Guid unitId in requested)
+        {
+            if (unitId == Guid.Empty)
+            {
+                throw new ArgumentException(
+                    "Prompt unit IDs must not be empty.",
+                    nameof(unitIds));
+            }
+        }
+
+        await using AgentDbContext data = await contexts
+            .CreateDbContextAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
+            .ConfigureAwait(false);
+        // Rows are matched by unit ID only, not by owner. The owner check above only confirms that
+        // the conversation exists.
+        Guid[] stored = await data.SavedPromptOriginals
+            .AsNoTracking()
+            .Where(row => row.Position == 0 && requested.Contains(row.PromptUnitId))
+            .Select(row => row.PromptUnitId)
+            .ToArrayAsync(cancellationToken)
+            .ConfigureAwait(false);
+        return new HashSet<Guid>(stored);
+    }
+
+    /// <summary>
+    /// Reloads the saved tapes of the requested units inside one read transaction, so all rows come
+    /// from one consistent state. Units with nothing saved are absent from the result.
+    /// </summary>
+    public async Task<IReadOnlyDictionary<Guid, InferencePayload>> ReadPromptOriginalsAsync(
+        ConversationOwner owner,
+        IReadOnlyCollection<Guid> unitIds,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(unitIds);
+        Guid[] requested = [.. unitIds.Distinct()];
+        foreach (Guid unitId in requested)
+        {
+            if (unitId == Guid.Empty)
+            {
+                throw new ArgumentException(
+                    "Prompt unit IDs must not be empty.",
+                    nameof(unitIds));
+            }
+        }
+
+        await using AgentDbContext data = await contexts
+            .CreateDbContextAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using Microsoft.Data.Sqlite.SqliteTransaction transaction =
+            await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
+        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
+            .ConfigureAwait(false);
+        var rows = await data.SavedPromptOriginals
+            .AsNoTracking()
+            .Where(row => requested.Contains(row.PromptUnitId))
+            .Select(row => new
+            {
+                row.Id,
+                row.PromptUnitId,
+                row.Position,
+                row.Role,
+                row.Text,
+                row.ToolCallId,
+                row.ToolCallsJson,
+                row.SenderId,
+                row.SenderStandpointId,
+                row.ToolResultId,
+                row.ToolMediaJson,
+                Media = row.Media
+                    .OrderBy(media => media.AttachmentIndex)
+                    .Select(media => new
+                    {
+                        media.MimeType,
+                        media.Data,
+                        media.Name,
+                        media.AttachmentId,
+                        media.Kind
+                    })
+                    .ToList()
+            })
+            .ToArrayAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var original = rows
+            .Select(row => new
+            {
+                row.Id,
+                row.PromptUnitId,
+                row.Position,
+                Message = new InferenceMessage(
+                    row.Role,
+                    row.Text,
+                    row.ToolCallId,
+                    row.ToolCallsJson is null
+                        ? []
+                        : InferenceToolCodec.ParseCallBatch(row.ToolCallsJson).ToArray(),
+                    row.SenderId,
+                    row.SenderStandpointId,
+                    row.ToolResultId,
+                    row.Media.Select(media => new InferenceMedia(
+                        media.MimeType,
+                        media.Data,
+                        media.Name,
+                        media.AttachmentId,
+                        media.Kind)).ToArray())
+                {
+                    // ToolMediaJson may be null. Whatever ParseMediaBatch returns for null becomes
+                    // the ToolMedia value.
+                    ToolMedia = InferenceToolCodec.ParseMediaBatch(row.ToolMediaJson)
+                }
+            })
+            .GroupBy(row => row.PromptUnitId)
+            .ToDictionary(
+                group => group.Key,
+                group =>
+                {
+                    // The array is sized by the number of distinct rows in the unit, and each row
+                    // is placed at its stored Position. This relies on positions being contiguous
+                    // from 0, as SavePromptOriginalsAsync writes them. Three rows at positions 0,
+                    // 1 and 2 fill slots 0 to 2.
+                    var descriptors = new PromptOriginalStateStore.Original[
+                        group.Select(row => row.Id).Distinct().Count()];
+                    try
+                    {
+                        foreach (var descriptor in group.OrderBy(row => row.Position))
+                        {
+                            descriptors[descriptor.Position] = new(
+                                descriptor.Id,
+                                descriptor.Position,
+                                descriptor.Message);
+                        }
+
+                        // The tape is built from a clone, so releasing the temporary descriptors
+                        // in finally does not affect it.
+                        return InferencePayload.Create(PromptOriginalStateStore.Clone(descriptors));
+                    }
+                    finally
+                    {
+                        PromptOriginalStateStore.Release(descriptors);
+                    }
+                });
+        transaction.Commit();
+        return original;
+    }
+
+	private async Task DeleteOwnersAsync(
+		AgentDbContext data,
+		IQueryable<Guid> ownerIds,
+		CancellationToken cancellationToken)
+	{
+		// Delete step chains leaf first, before their owner.
+		while (true)
+		{
+			// A leaf is a step that no other step names as its parent. Deleting leaves one at a
+			// time means a parent step is never removed while a child still points at it; a chain
+			// of n steps takes n rounds of query, update and delete.
+			var leaf = await data.Steps.Where(row =>
+					ownerIds.Contains(row.OwnerId)
+					&& !data.Steps.Any(child => child.ParentStepId == row.Id))
+				.Select(row => row.Id).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+			// FirstOrDefaultAsync yields Guid.Empty when no childless step remains for these
+			// owners, so an empty Guid ends the loop. A real step stored with the empty Guid as
+			// its id would end it early and be left to the bulk step delete below.
+			if (leaf == Guid.Empty) break;
+			// Checkpoints that name this step as parent or owner are detached before the step is
+			// deleted, so the delete never leaves a checkpoint pointing at a missing step. Those
+			// checkpoints are removed later through their execution context.
+			await data.ContextCheckpoints
+				.Where(row => row.ParentStepId == leaf || row.OwningStepId == leaf)
+				.ExecuteUpdateAsync(setter => setter
+					.SetProperty(row => row.ParentStepId, row => null)
+					.SetProperty(row => row.OwningStepId, row => null), cancellationToken)
+				.ConfigureAwait(false);
+			await data.Steps.Where(row => row.Id == leaf).ExecuteDeleteAsync(cancellationToken)
+				.ConfigureAwait(false);
+		}
+		// Rows that hang off an owner go before the owner itself. All of these run on the caller's
+		// context and transaction, so a failure partway leaves nothing committed.
+		await data.BackgroundState.Where(row => ownerIds.Contains(row.OwnerId))
+			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.HistoryNodes.Where(row => ownerIds.Contains(row.OwnerId))
+			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.Steps.Where(row => ownerIds.Contains(row.OwnerId))
+			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		// Checkpoints are reached through their execution context, not through an owner column, so
+		// this runs while the contexts still exist. Moved below the context delete, it would match
+		// nothing.
+		await data.ContextCheckpoints
+			.Where(row => data.ExecutionContexts.Any(context => context.Id == row.ExecutionContextId
+				&& ownerIds.Contains(context.OwnerId)))
+			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.ExecutionContexts.Where(row => ownerIds.Contains(row.OwnerId))
+			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		// Child conversations branched from a deleted owner lose their parent link rather than
+		// being deleted, so they outlive the parent. Only rows that also have a parent node are
+		// detached.
+		await data.Sessions.Where(row => ownerIds.Contains(row.ParentSessionId!.Value))
+			.Where(row => row.ParentNodeId != null).ExecuteUpdateAsync(
+				setter => setter
+					.SetProperty(row => row.ParentSessionId, row => null)
+					.SetProperty(row => row.ParentNodeId, row => null),
+				cancellationToken)
+			.ConfigureAwait(false);
+		// Owner rows go last, after every row that refers to them has been deleted or detached.
+		await data.Sessions.Where(row => ownerIds.Contains(row.Id)).ExecuteDeleteAsync(cancellationToken)
+			.ConfigureAwait(false);
+	}
 }

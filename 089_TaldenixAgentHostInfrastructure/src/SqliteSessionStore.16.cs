@@ -27,7 +27,7 @@ public sealed partial class SqliteSessionStore :
         if (error is not null)
         {
             return new HumanQuestionResult(
-                ConversationCommandStatus.InvalidArgument, null, error);
+                ConversationCommandStatus.Invalid, null, error);
         }
 
         await using AgentDbContext db = await contexts.CreateDbContextAsync(cancellationToken)
@@ -59,7 +59,7 @@ public sealed partial class SqliteSessionStore :
             // Returning before the commit lets the transaction roll back on dispose, so nothing is
             // written.
             return new HumanQuestionResult(
-                ConversationCommandStatus.SessionNotFound, null,
+                ConversationCommandStatus.Unavailable, null,
                 "The question's session is no longer available.");
         }
 
@@ -77,7 +77,7 @@ public sealed partial class SqliteSessionStore :
             if (!SessionRowCodec.CanEscalateQuestion(escalated, recipient, sessionId, now))
             {
                 return new HumanQuestionResult(
-                    ConversationCommandStatus.InvalidArgument, null,
+                    ConversationCommandStatus.Invalid, null,
                     "relatedQuestionId must identify an open question from this parent's worker to this parent.");
             }
         }
@@ -95,31 +95,6 @@ public sealed partial class SqliteSessionStore :
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         await tx.CommitAsync(cancellationToken).ConfigureAwait(false);
         return new HumanQuestionResult(
-            ConversationCommandStatus.Succeeded, SessionRowCodec.ReadHumanQuestion(row));
-    }
-
-    public async Task<StoredQueueChange<HumanQuestionResult>>
-        AnswerHumanQuestionAsync(
-            Guid questionId,
-            HumanQuestionOutcome outcome,
-            DateTimeOffset now,
-            TimeSpan? relatedQuestionTimeout,
-            Guid? runningRunId,
-            string pluginId,
-            CancellationToken cancellationToken)
-    {
-        await using AgentDbContext db = await contexts.CreateDbContextAsync(cancellationToken)
-            .ConfigureAwait(false);
-        // Projecting to Guid? makes an unknown id come back as null rather than an empty Guid.
-        Guid? sessionId = await db.HumanQuestions.AsNoTracking()
-            .Where(row => row.Id == questionId)
-            .Select(row => (Guid?)row.SessionId)
-            .SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-        if (sessionId is null)
-            return new(new(ConversationCommandStatus.TargetNotFound, null,
-                $"Unknown question {questionId} in plugin {pluginId}."), Changed: false);
-        return await ConversationMigration.MigrateWaitQueueAsync(
-            sessionId.Value, SessionRowCodec.WaitQueueRetentionEnabled, cancellationToken)
-            .ConfigureAwait(false);
+            ConversationCommandStatus.Accepted, SessionRowCodec.ReadHumanQuestion(row));
     }
 }

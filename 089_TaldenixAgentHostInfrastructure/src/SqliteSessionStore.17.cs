@@ -1,3 +1,4 @@
+using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
 
@@ -23,7 +24,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryC
         await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         // The project row and its primary conversation row are saved together and committed in one
         // transaction, so a project never exists without its main conversation.
-        var project = new StoredProject(Guid.NewGuid(), Guid.NewGuid(), workingDirectory, false, Position: 0L)
+        var project = new StoredProject(Guid.NewGuid(), Guid.NewGuid(), workingDirectory, false)
         {
             Position = await TopPositionAsync(context, context.Projects, Guid.Empty, cancellationToken)
                 .ConfigureAwait(false),
@@ -40,12 +41,14 @@ public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryC
         context.Sessions.Add(SessionRowCodec.WriteSession(new StoredSession(
             project.SessionId,
             project.Id,
-            Kind: ConversationKind.Primary,
+            Kind: ConversationKind.Project,
             Status: SessionStatus.Idle,
-            DispatchGeneration: 0L,
+            LifecycleRevision: 0L,
             Title: sessionTitle,
-            CreatedAt: now,
-            UpdatedAt: now)));
+            Created: now,
+            Updated: now,
+            Archived: false,
+            Model: null!)));
         await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         return project;
@@ -108,5 +111,55 @@ public sealed partial class SqliteSessionStore : ISessionStore, ISessionHistoryC
                 runningRunId,
                 cancellationToken),
             cancellationToken).ConfigureAwait(false);
+    }
+
+    // Closes a question inside the queue transaction: a closed question answers idempotently for
+    // the same outcome; an answer is queued as a tool return, a dismissal only to a running run.
+    private static async Task<HumanQuestionResult> ResolveHumanQuestionInTransactionAsync(
+        AgentDbContext data, IInputQueueOwner queue, ConversationOwner owner, Guid questionId,
+        string pluginId, HumanQuestionOutcome outcome, DateTimeOffset now,
+        TimeSpan? relatedQuestionTimeout, Guid? runningRunId, CancellationToken cancellationToken)
+    {
+        var row = await data.HumanQuestions.SingleAsync(item => item.Id == questionId, cancellationToken)
+            .ConfigureAwait(false);
+        if (row.State != HumanQuestionState.Open)
+        {
+            return SessionRowCodec.SameHumanOutcome(row, outcome)
+                ? new HumanQuestionResult(ConversationCommandStatus.AlreadyAccepted, SessionRowCodec.ReadHumanQuestion(row), null)
+                : new HumanQuestionResult(ConversationCommandStatus.Closed, SessionRowCodec.ReadHumanQuestion(row),
+                    "The question is already closed.");
+        }
+        if (!await ConversationAvailableAsync(data, owner, cancellationToken).ConfigureAwait(false))
+        {
+            return new HumanQuestionResult(ConversationCommandStatus.Unavailable, SessionRowCodec.ReadHumanQuestion(row),
+                "The question's session is no longer available.");
+        }
+        if (SessionRowCodec.InvalidHumanOutcome(outcome) is { } problem)
+            return new HumanQuestionResult(ConversationCommandStatus.Invalid, SessionRowCodec.ReadHumanQuestion(row), problem);
+        SessionRowCodec.ApplyHumanOutcome(row, outcome, now);
+        var sequence = await NextActivityAsync(data, owner, cancellationToken).ConfigureAwait(false);
+        // The related message's deadline restarts only when no other open question points at it.
+        if (row.RelatedQuestionId is { } relatedId
+            && await data.ConversationMessages.SingleOrDefaultAsync(item => item.Id == relatedId, cancellationToken)
+                .ConfigureAwait(false) is { QuestionState: ConversationQuestionState.Open } related
+            && !await data.HumanQuestions.AnyAsync(other => other.Id != row.Id
+                && other.State == HumanQuestionState.Open && other.RelatedQuestionId == relatedId, cancellationToken)
+                .ConfigureAwait(false))
+        {
+            related.Deadline = relatedQuestionTimeout is { } timeout ? now.Add(timeout).UtcTicks : null;
+        }
+        if (outcome.State is HumanQuestionState.Answered)
+        {
+            AppendQueuedInput(data, queue, row.Id, ToolReturns.Format(row.Id, row.InvocationId, outcome.ModelText),
+                new InputOrigin(InputOriginKind.ToolReturn, null, pluginId)
+                    { HumanQuestionId = row.Id, InvocationId = row.InvocationId }).ActivitySequence = sequence;
+        }
+        else if (runningRunId is { } runId)
+        {
+            AppendQueuedInput(data, queue, row.Id, ToolReturns.FormatDismissal(row.Id, row.InvocationId),
+                new InputOrigin(InputOriginKind.HumanDismissal, null, pluginId)
+                    { HumanQuestionId = row.Id, InvocationId = row.InvocationId, TargetRunId = runId }).ActivitySequence = sequence;
+        }
+        return new HumanQuestionResult(ConversationCommandStatus.Accepted, SessionRowCodec.ReadHumanQuestion(row), null);
     }
 }

@@ -8,7 +8,6 @@ using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using SdkMessageRole = Taldenix.Agent.Sdk.MessageRole;
 
 namespace Taldenix.Agent.Host.Infrastructure;
 

@@ -37,7 +37,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
 
         // A project with no root project-kind session gets the default id from GetValueOrDefault.
         // If one project has two such sessions, ToDictionaryAsync throws instead of picking one.
-        return [.. rows.Select(row => row.ToProject(sessions.GetValueOrDefault(row.Id)))];
+        return [.. rows.Select(row => SessionRowCodec.ReadProject(row, sessions.GetValueOrDefault(row.Id)))];
     }
 
     public async Task<StoredProject> SaveProjectAsync(
@@ -89,7 +89,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         {
             // The kind is encoded before the query so the comparison runs against the stored
             // column value.
-            var wanted = SessionRowCodec.Encode(kind.Value);
+            var wanted = kind.Value;
             // A kind filter also drops branched sessions (those with a SourceSessionId). Without a
             // kind, branches are returned alongside their sources.
             query = query.Where(row => row.Kind == wanted && row.SourceSessionId == null);

@@ -118,13 +118,13 @@ public sealed partial class SqliteSessionStore
 			?? throw new KeyNotFoundException("The conversation does not exist.");
 		var identity = await data.ExecutionContexts
 			.Where(row => row.Id == contextId)
-			.Select(row => new { row.OwnerId, row.OwnerKind })
+			.Select(row => new { row.OwnerId })
 			.SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false)
 			?? throw new KeyNotFoundException("The execution context does not exist.");
-		// Owner id and kind are checked with a narrow projection before the full row is loaded. A
+		// The owner is checked with a narrow projection before the full row is loaded. A
 		// context belonging to another conversation is reported as not found, the same way as a
 		// missing one.
-		if (identity.OwnerId != owner.Id || identity.OwnerKind != session.Kind)
+		if (identity.OwnerId != owner.Id)
 			throw new KeyNotFoundException("The execution context does not belong to this conversation.");
 		// The row is read a second time to load the full entity, inside the same transaction as
 		// the ownership check.
@@ -132,14 +132,19 @@ public sealed partial class SqliteSessionStore
 			item => item.Id == contextId,
 			cancellationToken).ConfigureAwait(false)
 			?? throw new KeyNotFoundException("The execution context does not exist.");
-		var resolved = new StoredModelContext(
-			await ReadExecutionContextAsync(
+		var execution = await ReadExecutionContextAsync(
 				data,
 				row,
 				await LatestCheckpointAsync(data, row.Id, cancellationToken).ConfigureAwait(false),
 				await LatestNativeCheckpointAsync(data, row.Id, cancellationToken).ConfigureAwait(false),
-				cancellationToken).ConfigureAwait(false),
-			owner);
+				cancellationToken).ConfigureAwait(false);
+		// The responses that ran in this context are its provenance.
+		var provenance = await data.ModelResponses.AsNoTracking().Where(item => item.ExecutionContextId == row.Id)
+			.Select(item => item.Execution).ToListAsync(cancellationToken).ConfigureAwait(false);
+		var resolved = new StoredModelContext(
+			SessionRowCodec.ReadContextSnapshot(row, session.CurrentContextId),
+			execution.CurrentPortableContext!,
+			Array.AsReadOnly(provenance.Select(SessionRowCodec.Decode<ResponseExecutionIdentity>).ToArray()));
 		await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
 		return resolved;
 	}
@@ -160,33 +165,14 @@ public sealed partial class SqliteSessionStore
 			.SingleOrDefaultAsync(row => row.Id == owner.Id, cancellationToken)
 			.ConfigureAwait(false)
 			?? throw new KeyNotFoundException("The conversation does not exist.");
-		// A conversation that exists but has never had a context selected is an invalid state
-		// here, not a missing one, so it throws a different exception type.
-		var currentContextId = session.CurrentContextId ?? throw new InvalidOperationException(
-			"The conversation does not have a current execution context.");
-		var identity = await data.ExecutionContexts
-			.Where(row => row.Id == currentContextId)
-			.Select(row => new { row.OwnerId, row.OwnerKind })
-			.SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false)
-			?? throw new KeyNotFoundException("The conversation's current execution context does not exist.");
-		// The current pointer is still checked against owner and kind rather than trusted.
-		if (identity.OwnerId != owner.Id || identity.OwnerKind != session.Kind)
-			throw new KeyNotFoundException("The execution context does not belong to this conversation.");
-		var row = await data.ExecutionContexts.SingleOrDefaultAsync(
-			item => item.Id == currentContextId,
-			cancellationToken).ConfigureAwait(false)
-			?? throw new KeyNotFoundException(
-				$"Execution context {currentContextId} does not exist.");
-		var resolved = new StoredConversationContext(
-			await ReadExecutionContextAsync(
-				data,
-				row,
-				await LatestCheckpointAsync(data, row.Id, cancellationToken).ConfigureAwait(false),
-				await LatestNativeCheckpointAsync(data, row.Id, cancellationToken).ConfigureAwait(false),
-				cancellationToken).ConfigureAwait(false),
-			owner);
+		// The conversation's own questions that still wait for an answer.
+		var openQuestions = await data.ConversationMessages.AsNoTracking()
+			.Where(row => row.SenderId == owner.Id && row.QuestionState == ConversationQuestionState.Open)
+			.OrderBy(row => row.Created).ThenBy(row => row.Id)
+			.ToListAsync(cancellationToken).ConfigureAwait(false);
 		await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-		return resolved;
+		return new StoredConversationContext(owner, session.Focus, session.OriginatingSessionId,
+			Array.AsReadOnly(openQuestions.Select(SessionRowCodec.MessageSnapshot).ToArray()));
 	}
 
 	/// <summary>Reads which execution context receives visible turns for a conversation.</summary>
@@ -204,7 +190,9 @@ public sealed partial class SqliteSessionStore
 		var row = await data.Sessions.AsNoTracking()
 			.SingleOrDefaultAsync(item => item.Id == owner.Id, cancellationToken).ConfigureAwait(false)
 			?? throw new KeyNotFoundException("The conversation does not exist.");
-		var selection = new StoredContextSelection(row.CurrentContextId, row.ContextSelectionRevision);
+		var selection = new StoredContextSelection(owner, row.ContextSelectionRevision,
+			row.CurrentContextId is { } currentId ? await CurrentContextAsync(data, currentId, cancellationToken)
+				.ConfigureAwait(false) : null!);
 		await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
 		return selection;
 	}
@@ -235,17 +223,13 @@ public sealed partial class SqliteSessionStore
 		var context = await data.ExecutionContexts.SingleOrDefaultAsync(
 			row => row.Id == contextId, cancellationToken).ConfigureAwait(false)
 			?? throw new KeyNotFoundException("The execution context does not exist.");
-		// Both owner id and owner kind must match. A context owned by a different kind of owner
-		// with the same id is reported as not found and is never exposed.
-		if (context.OwnerId != owner.Id || context.OwnerKind != owner.Kind)
+		// A context owned by another conversation is reported as not found and is never exposed.
+		if (context.OwnerId != owner.Id)
 			throw new KeyNotFoundException(
 				"The execution context does not belong to this conversation.");
-		// An archived context stays readable but can never be selected as current.
-		if (context.Status == ExecutionContextStatus.Archived)
-			throw new InvalidOperationException("An archived execution context cannot become current.");
 		// The caller's view of the context must match its stored version exactly, so a context
 		// that changed after the caller read it cannot be activated.
-		if (context.Version != expectedStoreVersion)
+		if (context.StoreVersion != expectedStoreVersion)
 			throw new SessionStoreConcurrencyException("The execution context changed before activation.");
 		// The selection change and the version checks above run in one transaction, and nothing is
 		// written until SaveChangesAsync.
@@ -257,9 +241,20 @@ public sealed partial class SqliteSessionStore
 		await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 		await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
 		return new StoredContextSelection(
-			principal.CurrentContextId,
-			principal.ContextSelectionRevision);
+			owner,
+			principal.ContextSelectionRevision,
+			await CurrentContextAsync(data, context.Id, cancellationToken).ConfigureAwait(false));
 	}
+
+	private async Task<StoredExecutionContext> CurrentContextAsync(
+		AgentDbContext data, Guid contextId, CancellationToken cancellationToken) =>
+		await ReadExecutionContextAsync(
+			data,
+			await data.ExecutionContexts.AsNoTracking().SingleAsync(item => item.Id == contextId, cancellationToken)
+				.ConfigureAwait(false),
+			await LatestCheckpointAsync(data, contextId, cancellationToken).ConfigureAwait(false),
+			await LatestNativeCheckpointAsync(data, contextId, cancellationToken).ConfigureAwait(false),
+			cancellationToken).ConfigureAwait(false);
 
 	/// <summary>Applies a validated current-context change and its matching revision; callers own save and transaction.</summary>
 	/// <param name="data">The open persistence context.</param>
@@ -492,7 +487,7 @@ public sealed partial class SqliteSessionStore
 		var currentContextId = contextId ?? await data.Sessions.Where(row => row.Id == owner.Id)
 			.Select(row => row.CurrentContextId).SingleAsync(cancellationToken).ConfigureAwait(false);
 		// Joining on the message id drops any response whose message row is missing. Results are
-		// ordered by OriginSequence, oldest first.
+		// ordered by their history position, oldest first.
 		foreach (var item in await data.ModelResponses
 			.Where(row => row.OriginId == owner.Id && row.ExecutionContextId == currentContextId)
 			.Join(
@@ -500,74 +495,58 @@ public sealed partial class SqliteSessionStore
 				response => response.MessageId,
 				message => message.Id,
 				(response, message) => new { Response = response, Message = message })
-			.OrderBy(row => row.Response.OriginSequence)
+			.OrderBy(row => data.HistoryNodes.Where(node => node.ResponseId == row.Response.Id)
+				.Select(node => node.Position).FirstOrDefault())
 			.ToListAsync(cancellationToken).ConfigureAwait(false))
 			rows.Add((item.Response, item.Message));
 		return rows;
 	}
 
 
-	private async Task DeleteOwnersAsync(
+	private static async Task DeleteOwnersAsync(
 		AgentDbContext data,
 		IQueryable<Guid> ownerIds,
 		CancellationToken cancellationToken)
 	{
-		// Delete step chains leaf first, before their owner.
-		while (true)
-		{
-			// A leaf is a step that no other step names as its parent. Deleting leaves one at a
-			// time means a parent step is never removed while a child still points at it; a chain
-			// of n steps takes n rounds of query, update and delete.
-			var leaf = await data.Steps.Where(row =>
-					ownerIds.Contains(row.OwnerId)
-					&& !data.Steps.Any(child => child.ParentStepId == row.Id))
-				.Select(row => row.Id).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-			// FirstOrDefaultAsync yields Guid.Empty when no childless step remains for these
-			// owners, so an empty Guid ends the loop. A real step stored with the empty Guid as
-			// its id would end it early and be left to the bulk step delete below.
-			if (leaf == Guid.Empty) break;
-			// Checkpoints that name this step as parent or owner are detached before the step is
-			// deleted, so the delete never leaves a checkpoint pointing at a missing step. Those
-			// checkpoints are removed later through their execution context.
-			await data.ContextCheckpoints
-				.Where(row => row.ParentStepId == leaf || row.OwningStepId == leaf)
-				.ExecuteUpdateAsync(setter => setter
-					.SetProperty(row => row.ParentStepId, row => null)
-					.SetProperty(row => row.OwningStepId, row => null), cancellationToken)
-				.ConfigureAwait(false);
-			await data.Steps.Where(row => row.Id == leaf).ExecuteDeleteAsync(cancellationToken)
-				.ConfigureAwait(false);
-		}
-		// Rows that hang off an owner go before the owner itself. All of these run on the caller's
-		// context and transaction, so a failure partway leaves nothing committed.
-		await data.BackgroundState.Where(row => ownerIds.Contains(row.OwnerId))
-			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-		await data.HistoryNodes.Where(row => ownerIds.Contains(row.OwnerId))
-			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-		await data.Steps.Where(row => ownerIds.Contains(row.OwnerId))
-			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-		// Checkpoints are reached through their execution context, not through an owner column, so
-		// this runs while the contexts still exist. Moved below the context delete, it would match
-		// nothing.
-		await data.ContextCheckpoints
-			.Where(row => data.ExecutionContexts.Any(context => context.Id == row.ExecutionContextId
-				&& ownerIds.Contains(context.OwnerId)))
-			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-		await data.ExecutionContexts.Where(row => ownerIds.Contains(row.OwnerId))
-			.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-		// Child conversations branched from a deleted owner lose their parent link rather than
-		// being deleted, so they outlive the parent. Only rows that also have a parent node are
-		// detached.
-		await data.Sessions.Where(row => ownerIds.Contains(row.ParentSessionId!.Value))
-			.Where(row => row.ParentNodeId != null).ExecuteUpdateAsync(
-				setter => setter
-					.SetProperty(row => row.ParentSessionId, row => null)
-					.SetProperty(row => row.ParentNodeId, row => null),
-				cancellationToken)
+		await DeleteOwnedRowsAsync(data, ownerIds, cancellationToken).ConfigureAwait(false);
+		// Conversations that originated from a deleted owner lose that link rather than being
+		// deleted, so they outlive it.
+		await data.Sessions.Where(row => row.OriginatingSessionId != null && ownerIds.Contains(row.OriginatingSessionId.Value))
+			.ExecuteUpdateAsync(setter => setter.SetProperty(row => row.OriginatingSessionId, row => null), cancellationToken)
 			.ConfigureAwait(false);
 		// Owner rows go last, after every row that refers to them has been deleted or detached.
 		await data.Sessions.Where(row => ownerIds.Contains(row.Id)).ExecuteDeleteAsync(cancellationToken)
 			.ConfigureAwait(false);
+	}
+
+	// Deletes what the owners own, dependents before the rows they refer to. History nodes stay:
+	// forks share them. All of it runs on the caller's context and transaction.
+	private static async Task DeleteOwnedRowsAsync(
+		AgentDbContext data,
+		IQueryable<Guid> ownerIds,
+		CancellationToken cancellationToken)
+	{
+		var contextIds = data.ExecutionContexts.Where(row => ownerIds.Contains(row.OwnerId)).Select(row => row.Id);
+		var inputIds = data.InputDeliveries.Where(row => ownerIds.Contains(row.OwnerId)).Select(row => row.Id);
+		var turnIds = data.WorkerTurns.Where(row => ownerIds.Contains(row.WorkerId)).Select(row => row.ResponseId);
+		await data.Sessions.Where(row => ownerIds.Contains(row.Id))
+			.ExecuteUpdateAsync(setter => setter.SetProperty(row => row.CurrentContextId, row => null), cancellationToken)
+			.ConfigureAwait(false);
+		await data.ToolProjections.Where(row => ownerIds.Contains(row.OwnerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.ContextReplacements.Where(row => contextIds.Contains(row.ExecutionContextId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.ContextCheckpoints.Where(row => contextIds.Contains(row.ExecutionContextId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.NativeContextCheckpoints.Where(row => contextIds.Contains(row.ExecutionContextId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.ExecutionContexts.Where(row => ownerIds.Contains(row.OwnerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.PromptQueue.Where(row => ownerIds.Contains(row.OwnerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.InputAttachments.Where(row => inputIds.Contains(row.InputId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.PendingPreviewLinks.Where(row => inputIds.Contains(row.InputId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.InputDeliveries.Where(row => ownerIds.Contains(row.OwnerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.UsageReceipts.Where(row => ownerIds.Contains(row.OwnerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.UsageOperations.Where(row => ownerIds.Contains(row.OwnerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.WorkerTurnPreviewLinks.Where(row => turnIds.Contains(row.ResponseId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.WorkerTurns.Where(row => ownerIds.Contains(row.WorkerId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.SessionResumes.Where(row => ownerIds.Contains(row.Id)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+		await data.HumanQuestions.Where(row => ownerIds.Contains(row.SessionId)).ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
 	}
 
 	/// <summary>

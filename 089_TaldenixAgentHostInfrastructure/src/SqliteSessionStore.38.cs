@@ -13,73 +13,63 @@ namespace Taldenix.Agent.Host.Infrastructure;
 /// </summary>
 public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISessionHistoryClearing
 {
-    public async Task<StoredToolProjection> ProjectToolResultAsync(Guid resultId,
-        ToolProjectionDestination destination, ToolResultProjection projection,
+    /// <summary>
+    /// Stores a wire or CSV projection of a recorded tool result. Each call adds a new row with
+    /// Sequence 0. The hash and provenance are derived from the content when the projection does
+    /// not carry them.
+    /// </summary>
+    public async Task<StoredToolProjection> ProjectToolResultAsync(
+        Guid resultId,
+        ToolProjectionDestination destination,
+        ToolResultProjection projection,
         CancellationToken cancellationToken = default)
     {
-        SessionRowCodec.ValidateToolProjectionWrite(resultId, destination);
-        // Validation and cancellation checks run before any database work, so invalid input never
-        // opens a connection.
+        // Any other destination value, including an undefined one, is rejected before any database
+        // work starts.
+        if (destination is not (ToolProjectionDestination.Wire or ToolProjectionDestination.Csv))
+        {
+            throw new ArgumentOutOfRangeException(nameof(destination));
+        }
+
+        SessionRowCodec.ValidateId(resultId);
+        ArgumentNullException.ThrowIfNull(projection);
         cancellationToken.ThrowIfCancellationRequested();
 
-        var target = JsonSerializer.Serialize(destination);
-        var (payload, fingerprint) = ToolResultCodec.EncodeProjection(projection);
-
-        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken)
+        await using AgentDbContext data = await contexts
+            .CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(false);
-
-        var result = await context.ToolResults.AsNoTracking()
-            .SingleOrDefaultAsync(row => row.Id == resultId, cancellationToken).ConfigureAwait(false)
-            ?? throw new KeyNotFoundException("The original tool result does not exist.");
-        // The context must belong to the same owner as the original result, so a result can never
-        // be delivered into another conversation's context.
-        var contextRow = await context.ExecutionContexts.AsNoTracking()
-            .SingleOrDefaultAsync(row => row.Id == destination.ExecutionContextId
-                && row.OwnerId == result.OriginId, cancellationToken).ConfigureAwait(false);
-        if (contextRow is null)
+        await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction =
+            await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // Checking that the result exists inside the transaction means the projection is never
+        // attached to a missing result row.
+        if (await data.ToolResults
+            .AsNoTracking()
+            .AnyAsync(row => row.Id == resultId, cancellationToken)
+            .ConfigureAwait(false) == false)
         {
-            throw new KeyNotFoundException("The destination context belongs to a different conversation or does not exist.");
-        }
-        SessionRowCodec.ValidateToolProjectionContext(contextRow, destination);
-
-        // An exact retry of the same planned delivery returns the original immutable decision.
-        var existing = await context.ToolProjections.AsNoTracking()
-            .SingleOrDefaultAsync(row => row.ToolResultId == resultId
-                && row.Destination == target
-                && row.RetryFingerprint == fingerprint, cancellationToken).ConfigureAwait(false);
-        // Committing the read-only transaction here returns the stored decision unchanged, so a
-        // retry never creates a second row or a new sequence number.
-        if (existing is not null)
-        {
-            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-            return SessionRowCodec.ReadToolProjection(existing);
+            throw new KeyNotFoundException("The recorded tool result does not exist.");
         }
 
-        // Sequences start at 0 for a result's first delivery: with no prior rows the max is null,
-        // falls back to -1, and the new row gets 0; with rows 0..2 the next is 3. checked makes an
-        // overflow throw instead of wrapping.
-        var next = (await context.ToolProjections
-            .Where(row => row.ToolResultId == resultId)
-            .MaxAsync(row => (long?)row.Sequence, cancellationToken).ConfigureAwait(false)) ?? -1;
-        var row = new ToolProjectionRow
+        // A hash supplied by the caller is copied so the row does not share the caller's buffer.
+        // Otherwise the hash is computed from the projection content.
+        byte[] hash = projection.Hash?.ToArray() ??
+            ToolProjectionCodec.ComputeHash(projection.Content);
+        ToolProjectionRow projectionRow = new()
         {
             Id = Guid.NewGuid(),
             ToolResultId = resultId,
-            OwnerId = result.OriginId,
-            ExecutionContextId = contextRow.Id,
-            Sequence = checked(next + 1),
-            Destination = target,
-            Payload = payload,
-            RetryFingerprint = fingerprint
+            Sequence = 0,
+            Destination = destination,
+            Disposition = projection.Disposition,
+            Content = ToolProjectionCodec.Encode(projection.Content),
+            Hash = hash,
+            Provenance = projection.Provenance?.ToArray() ??
+                ToolProjectionCodec.AppendProvenance([], projection.Disposition, null)
         };
-        context.ToolProjections.Add(row);
-        // Media rows are added before the single SaveChanges call, so the projection and its media
-        // are written together or not at all.
-        context.ContextMedia.AddRange(SessionRowCodec.CaptureProjectionMedia(row, projection));
-        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        data.ToolProjections.Add(projectionRow);
+        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return SessionRowCodec.ReadToolProjection(row);
+        return SessionRowCodec.ReadToolProjection(projectionRow);
     }
 
     public async Task AddUsageAsync(ConversationOwner owner, Guid operationId,

@@ -57,7 +57,7 @@ public sealed partial class SqliteSessionStore
         return result;
     }
 
-    private static async Task ResolveQuestionsAsync(
+    private static async Task ResolveUnavailableQuestionsAsync(
         AgentDbContext data,
         ConversationOwner owner,
         CancellationToken cancellationToken)
@@ -83,7 +83,7 @@ public sealed partial class SqliteSessionStore
                     : ConversationQuestionState.RecipientUnavailable,
                 DateTimeOffset.UtcNow,
                 cancellationToken,
-                forceAgentState: !fromOwner).ConfigureAwait(false);
+                deliverOutcome: !fromOwner).ConfigureAwait(false);
         }
     }
 }

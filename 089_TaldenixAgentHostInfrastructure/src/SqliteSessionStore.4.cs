@@ -67,18 +67,34 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
       return rows.Select(SessionRowCodec.ReadSession).ToArray();
    }
 
-   public async Task<IReadOnlyList<StoredConversationPeer>> ReadConversationPeersAsync(
-      bool showArchived, CancellationToken cancellationToken = default)
-   {
-      var data = await contexts.CreateDbContextAsync(cancellationToken);
-      await using var _ = data;
-      var sessions = data.Sessions.AsNoTracking();
-      if (!showArchived) {
-         sessions = sessions.Where(row => !row.Archived);
-      }
-      var rows = await sessions.OrderBy(row => row.Id).ToListAsync(cancellationToken);
-      return rows.Select(row => SessionRowCodec.ProjectPeer(SessionRowCodec.ReadSession(row))).ToArray();
-   }
+    public async Task<IReadOnlyList<StoredConversationPeer>> ReadConversationPeersAsync(
+        bool showArchived, CancellationToken cancellationToken)
+    {
+        // Each call opens and disposes its own context, so no tracked state is shared between
+        // calls.
+        await using var db = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+
+        // The ordering ends in project.Id and session.Id so peers that share a Position still come
+        // back in a stable order. Subagent sessions are always excluded, even when showArchived is
+        // set.
+        return await (from session in db.Sessions.AsNoTracking()
+                      join project in db.Projects.AsNoTracking() on session.ProjectId equals project.Id
+                      where session.Kind != ConversationKind.Worker &&
+                            (showArchived || (!session.Archived && !project.Archived))
+                      orderby project.Position, project.Id, session.Position, session.Id
+                      select new StoredConversationPeer(
+                          session.Id,
+                          session.ProjectId,
+                          session.Title,
+                          session.Focus,
+                          session.Archived || project.Archived,
+                          session.Status == SessionStatus.Idle,
+                          db.ConversationMessages.Any(row =>
+                              row.SenderId == session.Id && row.WaitForReply &&
+                              row.QuestionState == ConversationQuestionState.Open)))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+    }
 
    // Without a kind, only ordinary sessions are listed.
    public async Task<IReadOnlyList<StoredSession>> ListSessionsAsync(Guid projectId,

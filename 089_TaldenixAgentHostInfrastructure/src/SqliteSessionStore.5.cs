@@ -4,6 +4,7 @@ using System.Text.Json;
 
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
@@ -77,204 +78,125 @@ public sealed partial class SqliteSessionStore :
             sessionId, fork.CheckpointId, title, prepared, cancellationToken);
     }
 
-    private async Task<StoredSession> ForkCoreAsync(
-        Guid sessionId,
-        Guid checkpointId,
-        string? title,
-        SessionRowCodec.PreparedNativeFork? nativeFork,
-        CancellationToken cancellationToken)
+    /// <summary>
+    /// Forks a session at a checkpoint into a new session placed first in its project. Returns null
+    /// when the source session does not exist; everything is written in one transaction, so a
+    /// failure leaves no partial fork.
+    /// </summary>
+    private async Task<StoredSession?> ForkCoreAsync(
+        Guid sessionId, Guid checkpointId, string title,
+        SessionRowCodec.PreparedNativeFork? nativeFork = null,
+        CancellationToken cancellationToken = default)
     {
-        await using var data = await contexts.CreateDbContextAsync(
-            cancellationToken).ConfigureAwait(false);
-        // Serializable isolation keeps the parent, its head and its checkpoints from changing
-        // between the checks below and the save.
-        await using var transaction = await data.Database.BeginTransactionAsync(
-            IsolationLevel.Serializable, cancellationToken)
-            .ConfigureAwait(false);
-        var parent = await data.Sessions.SingleOrDefaultAsync(
-            row => row.Id == sessionId, cancellationToken)
-            .ConfigureAwait(false)
-            ?? throw new KeyNotFoundException("The session does not exist.");
-        string? sourceParentKind = null;
-        Guid? sourceParentId = null;
-        IReadOnlyList<HistoryNodeRow> rows;
-        ExecutionContextRow? branchContext = null;
-        ContextCheckpointRow? branchCheckpoint = null;
-        // A worker session is forked from the primary session that started it, through the tool
-        // return that carries the worker's output. Other sessions fork from their own history.
-        var forkedWorker = OwnerKind.Parse(parent.OwnerKind) ==
-            OwnerKind.WorkerAssistant;
-        if (forkedWorker)
+        SessionRowCodec.ValidateId(sessionId);
+        SessionRowCodec.ValidateId(checkpointId);
+        ArgumentException.ThrowIfNullOrWhiteSpace(title);
+        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await context.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // Read without tracking: the source row is only copied, never updated here.
+        var source = await context.Sessions.AsNoTracking().FirstOrDefaultAsync(
+            row => row.Id == sessionId, cancellationToken).ConfigureAwait(false);
+        if (source is null) return null;
+        SessionStoreChecks.RequireSessionFork(source.Kind);
+        var owner = new Taldenix.Agent.Sdk.ConversationOwner(sessionId);
+        var current = await context.Sessions.AsNoTracking()
+            .SingleAsync(row => row.Id == sessionId, cancellationToken).ConfigureAwait(false);
+        var copy = SessionRowCodec.CopyForkSession(source, title, DateTimeOffset.UtcNow);
+        ExecutionContextRow child;
+        Guid? head;
+        // With a native fork, the child context reuses the model's saved state through the native
+        // handle; otherwise it replays from a stored context delta.
+        if (nativeFork is not null)
         {
-            // A worker is expected to record both the primary session and the tool-return message.
-            // Without either there is nothing to fork from.
-            if (parent.ParentSessionId is not { } session ||
-                parent.ParentMessageId is not { } message)
-            {
-                throw new InvalidOperationException(
-                    "The worker is missing its owning tool return.");
-            }
-            sourceParentKind = OwnerKind.PrimaryAssistant.Value;
-            sourceParentId = session;
-            var primaryHead = await (from p in data.Sessions.AsNoTracking()
-                                     join node in data.HistoryNodes.AsNoTracking()
-                                         on p.HeadNodeId equals node.Id
-                                     where p.Id == session
-                                       && p.OwnerKind
-                                           == OwnerKind.PrimaryAssistant.Value
-                                       && p.HeadNodeId != null
-                                       && node.Position <= int.MaxValue
-                                     select new PathHead(
-                                         node.Id,
-                                         (int)node.Position,
-                                         p.HistoryStart))
-                .SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false)
-                ?? throw new KeyNotFoundException(
-                    "The worker has no initiating session.");
-
-            ToolReturnRow? returnRow =
-                await data.ToolReturns.AsNoTracking()
-                    .SingleOrDefaultAsync(
-                        row => row.Id == message &&
-                            row.OwnerKind == OwnerKind.PrimaryAssistant.Value &&
-                            row.OwnerId == session,
-                        cancellationToken).ConfigureAwait(false);
-            HistoryNodeRow? projected =
-                await data.HistoryNodes.AsNoTracking()
-                    .SingleOrDefaultAsync(
-                        row => row.Id == message,
-                        cancellationToken).ConfigureAwait(false);
-            if (returnRow is null || projected is null)
-            {
-                throw new InvalidOperationException(
-                    "The worker's initiating tool return is unavailable.");
-            }
-            // The return row counts positions back from the primary head. With the head at 20 and
-            // a distance of 3, the anchor must sit at 16 and the projected return node at 17.
-            var ancestor = await data.HistoryNodes.AsNoTracking()
-                .SingleOrDefaultAsync(
-                    row => row.Position ==
-                        primaryHead.Position - 1 -
-                            returnRow.HistoryFromEndPosition,
-                    cancellationToken).ConfigureAwait(false);
-            // The anchor id, the projected position and the path membership must all agree. Any
-            // mismatch is reported as a corrupt reference instead of forking from the wrong node.
-            if (ancestor?.Id != returnRow.AnchorNodeId ||
-                projected.Position !=
-                    primaryHead.Position - returnRow.HistoryFromEndPosition ||
-                !await OnPathAsync(
-                    data, primaryHead, projected, cancellationToken)
-                    .ConfigureAwait(false))
-            {
-                throw new InvalidOperationException(
-                    "The worker's returned-history reference is corrupt.");
-            }
-            // The walk stops at the projected node's own position when the fork is taken at that
-            // node, and otherwise at the position stored as the distance from the end.
-            rows = await WalkAsync(
-                data, primaryHead, projected.Id,
-                int.MaxValue, projected.Id == checkpointId
-                    ? projected.Position
-                    : returnRow.HistoryFromEndPosition,
-                cancellationToken).ConfigureAwait(false);
-            var selectedContext =
-                await data.ExecutionContexts.AsNoTracking().SingleOrDefaultAsync(
-                    row => row.Id == primaryHead.CurrentContextId &&
-                        row.OwnerKind ==
-                            OwnerKind.PrimaryAssistant.Value &&
-                        row.OwnerId == session,
-                    cancellationToken).ConfigureAwait(false);
-            ContextCheckpointRow? selectedAnchor = null;
-            if (selectedContext?.AnchorNodeId is { } selectedAnchorId)
-            {
-                selectedAnchor =
-                    await data.ContextCheckpoints.AsNoTracking()
-                        .SingleOrDefaultAsync(
-                            row => row.Id == selectedAnchorId,
-                            cancellationToken).ConfigureAwait(false);
-            }
-            if (returnRow.ContextSequence is { } sequence)
-            {
-                branchContext =
-                    await data.ExecutionContexts.AsNoTracking()
-                        .SingleOrDefaultAsync(
-                            row => row.OwnerKind ==
-                                    OwnerKind.PrimaryAssistant.Value &&
-                                row.OwnerId == session &&
-                                row.Sequence == sequence,
-                            cancellationToken).ConfigureAwait(false);
-                if (branchContext?.AnchorNodeId is { } anchorId)
-                {
-                    branchCheckpoint =
-                        await data.ContextCheckpoints.AsNoTracking()
-                            .SingleOrDefaultAsync(
-                                row => row.Id == anchorId,
-                                cancellationToken).ConfigureAwait(false);
-                }
-            }
-            (ExecutionContextRow? authority, ContextCheckpointRow? authorityAnchor)
-                = await OwnedForkCheckpointAsync(
-                    data, session, checkpointId, cancellationToken).ConfigureAwait(false);
-            var matchesLive = selectedContext is not null &&
-                ReferenceEquals(branchContext, selectedContext) &&
-                ReferenceEquals(branchCheckpoint, selectedAnchor);
-            // The live context counts as the returning turn only if its carrier output is this
-            // return's response and its prompt anchor lies on the primary head's path at the
-            // anchor checkpoint's position.
-            var returningTurn = selectedContext?.CarrierOutputId is { } output &&
-                output == returnRow.ResponseId && selectedAnchor is not null &&
-                selectedContext.PromptAnchorMessageId is { } prompt &&
-                await OnPathAsync(
-                    data, new PathHead(
-                        primaryHead.Id, (int)primaryHead.Position, 0),
-                    new HistoryNodeRow {
-                        Id = prompt, Position = selectedAnchor.Position, Role = null
-                    }, cancellationToken).ConfigureAwait(false);
-            // The branch context already equals the live selection, so it is kept unchanged.
-            if (matchesLive)
-            {
-            }
-            else if (returningTurn)
-            {
-                branchContext = selectedContext;
-                branchCheckpoint = selectedAnchor;
-            }
-            else
-            {
-                branchContext = authority;
-                branchCheckpoint = authorityAnchor;
-            }
-            // Every branch needs a context and a checkpoint that agree on the anchor, and the
-            // projected node must not fall before the checkpoint shifted back by the return
-            // distance. This is stricter unless the fork is taken exactly at the projected node,
-            // on or after the checkpoint.
-            if (branchContext is null ||
-                branchCheckpoint is null ||
-                branchContext.AnchorNodeId != branchCheckpoint.Id ||
-                projected.Position <
-                    branchCheckpoint.Position - returnRow.HistoryFromEndPosition ||
-                ((checkpointId != projected.Id ||
-                    projected.Position < branchCheckpoint.Position) &&
-                projected.Position < branchCheckpoint.Position -
-                    returnRow.HistoryFromEndPosition))
-            {
-                throw new InvalidOperationException(
-                    "The worker's returned-history checkpoint is unavailable.");
-            }
+            var parent = await OwnedNativeForkCheckpointAsync(context, sessionId,
+                checkpointId, nativeFork, cancellationToken).ConfigureAwait(false);
+            var (context0, ids) = parent;
+            // Rejects forking from a checkpoint whose context predates the source session's last
+            // history clear.
+            SessionRowCodec.RequireForkAfterClear(source, context0.Sequence, checkpointId);
+            head = ids.HeadNodeId;
+            child = SessionRowCodec.WriteForkContext(
+                copy.Id, context0.Id, nativeFork.Configuration, nativeFork.NativeHandle);
+            var initial = nativeFork.Context;
+            // Content is copied to a fresh array so the stored delta does not share the caller's
+            // buffer.
+            var deltaId = initial is null ? (Guid?)null
+                : await deltas.WriteAsync(context, initial with { Content = initial.Content.ToArray() },
+                    ids.ContextDeltaId, cancellationToken).ConfigureAwait(false);
+            context.NativeContextCheckpoints.Add(SessionRowCodec.WriteNativeForkCheckpoint(
+                child, nativeFork.Fork.Handle.BoundaryId, deltaId, head));
+            // A context checkpoint is added only when a delta was written, so a native fork
+            // without initial context has only the native checkpoint.
+            if (deltaId is { } replicatedDelta)
+                context.ContextCheckpoints.Add(SessionRowCodec.WriteForkCheckpoint(
+                    child.Id, replicatedDelta, head));
         }
         else
         {
-            (branchContext, branchCheckpoint) =
-                await OwnedForkCheckpointAsync(
-                    data, sessionId, checkpointId, cancellationToken)
-                    .ConfigureAwait(false);
-            rows = await WalkAsync(
-                data, parent, checkpointId, int.MaxValue, 0, cancellationToken)
-                .ConfigureAwait(false);
+            // The checkpoint id may name either a fork boundary or an ordinary checkpoint owned by
+            // the session; boundaries are tried first.
+            var boundary = await context.ForkBoundaries.AsNoTracking().SingleOrDefaultAsync(
+                row => row.Id == checkpointId, cancellationToken).ConfigureAwait(false);
+            Guid sourceDeltaId;
+            Guid sourceContextId;
+            ExecutionContextConfiguration configuration;
+            if (boundary is not null)
+            {
+                var node = await context.HistoryNodes.AsNoTracking().SingleOrDefaultAsync(
+                    row => row.BoundaryId == boundary.Id, cancellationToken).ConfigureAwait(false);
+                // A boundary counts only if its history node lies on the path to this session's
+                // current head, which keeps a fork from reaching into another conversation.
+                if (node is null || !await OnPathAsync(context, await HeadAsync(context, owner, cancellationToken)
+                        .ConfigureAwait(false), node, cancellationToken).ConfigureAwait(false))
+                    throw new ArgumentException("The fork boundary belongs to a different conversation.",
+                        nameof(checkpointId));
+                // The source context may be missing, in which case a null sequence is passed to
+                // the clear check.
+                SessionRowCodec.RequireForkAfterClear(source, await context.ExecutionContexts
+                    .AsNoTracking().Where(row => row.Id == boundary.SourceContextId)
+                    .Select(row => (long?)row.Sequence)
+                    .SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false), checkpointId);
+                sourceDeltaId = boundary.ContextDeltaId;
+                sourceContextId = boundary.SourceContextId;
+                configuration = StoredExecutionConfiguration.Read(boundary.Configuration,
+                    boundary.ConfigurationFormatVersion, boundary.Id);
+                head = boundary.HeadNodeId;
+            }
+            else
+            {
+                var checkpoint = await OwnedForkCheckpointAsync(context, sessionId, checkpointId,
+                    cancellationToken).ConfigureAwait(false);
+                var (context0, stored) = checkpoint;
+                SessionRowCodec.RequireForkAfterClear(source, context0.Sequence, checkpointId);
+                sourceDeltaId = stored.ContextDeltaId;
+                sourceContextId = context0.Id;
+                configuration = SessionRowCodec.DetachedForkConfiguration(context0);
+                head = stored.HeadNodeId;
+            }
+            child = SessionRowCodec.WriteForkContext(
+                copy.Id, sourceContextId, StoredExecutionConfiguration.Write(configuration), null);
+            context.ContextCheckpoints.Add(SessionRowCodec.WriteForkCheckpoint(child.Id, sourceDeltaId, head));
         }
-        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        // Position is computed inside the same transaction so the new session sorts above every
+        // existing session of the project.
+        copy = copy with
+        {
+            Position = await TopPositionAsync(context, context.Sessions.Where(
+                row => row.ProjectId == copy.ProjectId), Guid.Empty, cancellationToken).ConfigureAwait(false),
+        };
+        var row = SessionRowCodec.WriteSession(copy);
+        // The fork starts at the checkpoint's history node but keeps the source's activity
+        // sequence.
+        row.HeadNodeId = head; row.ActivitySequence = current.ActivitySequence;
+        context.Sessions.Add(row); context.ExecutionContexts.Add(child);
+        // The session and child context must be saved before the context selection runs against
+        // the child.
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await ApplyContextSelectionAsync(context, child, 0L, cancellationToken).ConfigureAwait(false);
+        await SaveContextChangesAsync(context, cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return SessionRowCodec.ReadSession(parent);
+        return copy;
     }
 
     private async Task SetProjectArchivedAsync(
@@ -363,7 +285,7 @@ public sealed partial class SqliteSessionStore :
             // node and head change.
             data.ChangeTracker.Clear();
             throw new SessionStoreConcurrencyException(
-                "The conversation advanced before the update committed.", node.Id, error);
+                "The conversation advanced before the update committed.");
         }
     }
 

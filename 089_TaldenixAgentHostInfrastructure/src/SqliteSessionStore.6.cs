@@ -32,14 +32,10 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // reports whether anything changed.
         return UpdateQueueAsync(owner, async (data, session) =>
         {
-            // Tool returns, external callbacks, conversation events and environment changes are
-            // all settled the same way for this run.
+            // The tool returns of this run are settled.
             var rows = await data.InputDeliveries
                 .Where(row => row.OwnerId == owner.Id
-                    && (row.Kind == InputDeliveryKind.ToolReturn
-                        || row.Kind == InputDeliveryKind.ExternalCallback
-                        || row.Kind == InputDeliveryKind.ConversationEvent
-                        || row.Kind == InputDeliveryKind.EnvironmentChange))
+                    && row.Kind == InputOriginKind.ToolReturn)
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
             var changed = false;

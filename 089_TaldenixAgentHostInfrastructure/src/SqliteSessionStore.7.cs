@@ -60,8 +60,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                     queue!,
                     Guid.NewGuid(),
                     note,
-                    new InputOrigin(InputOriginKind.System),
-                    model: null);
+                    new InputOrigin(InputOriginKind.Application));
                 // The note takes the next activity sequence number of the conversation. The
                 // checked increment throws on overflow instead of wrapping to a sequence that was
                 // already used.
@@ -316,63 +315,73 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return SessionRowCodec.ReadToolResult(row, payload, owner);
     }
 
-    /// <summary>
-    /// Stores a wire or CSV projection of a recorded tool result. Each call adds a new row with
-    /// Sequence 0. The hash and provenance are derived from the content when the projection does
-    /// not carry them.
-    /// </summary>
-    public async Task<StoredToolProjection> RecordToolProjectionAsync(
-        Guid resultId,
-        ToolProjectionDestination destination,
-        ToolResultProjection projection,
+    public async Task<StoredToolProjection> RecordToolProjectionAsync(Guid resultId,
+        ToolProjectionDestination destination, ToolResultProjection projection,
         CancellationToken cancellationToken = default)
     {
-        // Any other destination value, including an undefined one, is rejected before any database
-        // work starts.
-        if (destination is not (ToolProjectionDestination.Wire or ToolProjectionDestination.Csv))
-        {
-            throw new ArgumentOutOfRangeException(nameof(destination));
-        }
-
-        SessionRowCodec.ValidateId(resultId);
-        ArgumentNullException.ThrowIfNull(projection);
+        SessionRowCodec.ValidateToolProjectionWrite(resultId, destination);
+        // Validation and cancellation checks run before any database work, so invalid input never
+        // opens a connection.
         cancellationToken.ThrowIfCancellationRequested();
 
-        await using AgentDbContext data = await contexts
-            .CreateDbContextAsync(cancellationToken)
+        var target = JsonSerializer.Serialize(destination);
+        var (payload, fingerprint) = ToolResultCodec.EncodeProjection(projection);
+
+        await using var context = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken)
             .ConfigureAwait(false);
-        await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction =
-            await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        // Checking that the result exists inside the transaction means the projection is never
-        // attached to a missing result row.
-        if (await data.ToolResults
-            .AsNoTracking()
-            .AnyAsync(row => row.Id == resultId, cancellationToken)
-            .ConfigureAwait(false) == false)
+
+        var result = await context.ToolResults.AsNoTracking()
+            .SingleOrDefaultAsync(row => row.Id == resultId, cancellationToken).ConfigureAwait(false)
+            ?? throw new KeyNotFoundException("The original tool result does not exist.");
+        // The context must belong to the same owner as the original result, so a result can never
+        // be delivered into another conversation's context.
+        var contextRow = await context.ExecutionContexts.AsNoTracking()
+            .SingleOrDefaultAsync(row => row.Id == destination.ExecutionContextId
+                && row.OwnerId == result.OriginId, cancellationToken).ConfigureAwait(false);
+        if (contextRow is null)
         {
-            throw new KeyNotFoundException("The recorded tool result does not exist.");
+            throw new KeyNotFoundException("The destination context belongs to a different conversation or does not exist.");
+        }
+        SessionRowCodec.ValidateToolProjectionContext(contextRow, destination);
+
+        // An exact retry of the same planned delivery returns the original immutable decision.
+        var existing = await context.ToolProjections.AsNoTracking()
+            .SingleOrDefaultAsync(row => row.ToolResultId == resultId
+                && row.Destination == target
+                && row.RetryFingerprint == fingerprint, cancellationToken).ConfigureAwait(false);
+        // Committing the read-only transaction here returns the stored decision unchanged, so a
+        // retry never creates a second row or a new sequence number.
+        if (existing is not null)
+        {
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return SessionRowCodec.ReadToolProjection(existing);
         }
 
-        // A hash supplied by the caller is copied so the row does not share the caller's buffer.
-        // Otherwise the hash is computed from the projection content.
-        byte[] hash = projection.Hash?.ToArray() ??
-            ToolProjectionCodec.ComputeHash(projection.Content);
-        ToolProjectionRow projectionRow = new()
+        // Sequences start at 0 for a result's first delivery: with no prior rows the max is null,
+        // falls back to -1, and the new row gets 0; with rows 0..2 the next is 3. checked makes an
+        // overflow throw instead of wrapping.
+        var next = (await context.ToolProjections
+            .Where(row => row.ToolResultId == resultId)
+            .MaxAsync(row => (long?)row.Sequence, cancellationToken).ConfigureAwait(false)) ?? -1;
+        var row = new ToolProjectionRow
         {
             Id = Guid.NewGuid(),
             ToolResultId = resultId,
-            Sequence = 0,
-            Destination = destination,
-            Disposition = projection.Disposition,
-            Content = ToolProjectionCodec.Encode(projection.Content),
-            Hash = hash,
-            Provenance = projection.Provenance?.ToArray() ??
-                ToolProjectionCodec.AppendProvenance([], projection.Disposition, null)
+            OwnerId = result.OriginId,
+            ExecutionContextId = contextRow.Id,
+            Sequence = checked(next + 1),
+            Destination = target,
+            Payload = payload,
+            RetryFingerprint = fingerprint
         };
-        data.ToolProjections.Add(projectionRow);
-        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        context.ToolProjections.Add(row);
+        // Media rows are added before the single SaveChanges call, so the projection and its media
+        // are written together or not at all.
+        context.ContextMedia.AddRange(SessionRowCodec.CaptureProjectionMedia(row, projection));
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return SessionRowCodec.ReadToolProjection(projectionRow);
+        return SessionRowCodec.ReadToolProjection(row);
     }
 
     public async Task<IReadOnlyList<StoredToolProjection>> ReadToolProjectionsAsync(
@@ -424,275 +433,8 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             id => (IReadOnlyList<StoredToolProjection>)grouped[id].AsReadOnly());
     }
 
-    /// <summary>
-    /// Saves the original prompt tapes of one conversation, keyed by prompt unit. Every entry is
-    /// checked and snapshotted before the database is opened, so one bad entry leaves nothing
-    /// written. An empty map returns without touching the store.
-    /// </summary>
-    public async Task SavePromptOriginalsAsync(
-        ConversationOwner owner,
-        IReadOnlyDictionary<Guid, InferencePayload> originals,
-        CancellationToken cancellationToken = default)
-    {
-        SessionRowCodec.ValidateOwner(owner);
-        ArgumentNullException.ThrowIfNull(originals);
-        cancellationToken.ThrowIfCancellationRequested();
 
-        Dictionary<Guid, PromptOriginalStateStore.Original[]> snapshots = [];
-        foreach (KeyValuePair<Guid, InferencePayload> entry in originals)
-        {
-            if (entry.Key == Guid.Empty)
-            {
-                throw new ArgumentException("Prompt unit IDs must not be empty.", nameof(originals));
-            }
 
-            ArgumentNullException.ThrowIfNull(entry.Value);
-            if (entry.Value.Count == 0)
-            {
-                throw new ArgumentException(
-                    "Prompt original tape must contain at least one entry.",
-                    nameof(originals));
-            }
-
-            // The snapshot starts empty so the finally block can always call Release. After a
-            // successful Add, the same array is also released again after the commit.
-            PromptOriginalStateStore.Original[] snapshot = [];
-            try
-            {
-                var view = entry.Value.Snapshot();
-                var descriptors = PromptOriginalStateStore.Clone(view.ToArray());
-                snapshot = descriptors;
-                // Keys in a dictionary are normally unique. This check only matters when the
-                // dictionary behind the interface allows repeated keys during enumeration.
-                if (snapshots.ContainsKey(entry.Key))
-                {
-                    throw new ArgumentException(
-                        "Prompt unit IDs must not contain duplicates.",
-                        nameof(originals));
-                }
-                snapshots.Add(entry.Key, descriptors);
-            }
-            finally
-            {
-                PromptOriginalStateStore.Release(snapshot);
-            }
-        }
-        if (snapshots.Count == 0)
-        {
-            return;
-        }
-
-        await using AgentDbContext data = await contexts
-            .CreateDbContextAsync(cancellationToken)
-            .ConfigureAwait(false);
-        await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction =
-            await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        // Throws if the conversation does not exist. The save that follows writes nothing, because
-        // only reads have happened on this context so far.
-        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
-            .ConfigureAwait(false);
-        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-
-        // Each message is stored at its index within its unit, so Position runs 0, 1, 2 and so on
-        // per unit. A unit with three messages gives rows at positions 0, 1 and 2. Media rows
-        // record their index within the message.
-        var saved = from unitId in snapshots.Keys
-                    from entry in snapshots[unitId].Select((item, index) => new { item, index })
-                    select new SavedPromptOriginalRow
-                    {
-                        Id = Guid.NewGuid(),
-                        PromptUnitId = unitId,
-                        Position = entry.index,
-                        Role = entry.item.Role,
-                        Text = entry.item.Text,
-                        ToolCallId = entry.item.ToolCallId,
-                        ToolCallsJson = entry.item.ToolCallsJson,
-                        SenderId = entry.item.SenderId,
-                        SenderStandpointId = entry.item.SenderStandpointId,
-                        ToolResultId = entry.item.ToolResultId,
-                        ToolMediaJson = entry.item.ToolMediaJson,
-                        Media = [.. entry.item.Media.Select((media, index) => new SavedPromptOriginalMediaRow
-                        {
-                            SavedPromptOriginalId = Guid.NewGuid(),
-                            AttachmentIndex = index,
-                            MimeType = media.MimeType,
-                            Data = media.Data.ToArray(),
-                            Name = media.Name,
-                            AttachmentId = media.AttachmentId,
-                            Kind = media.Kind
-                        })]
-                    };
-        // The query is deferred, so new row IDs are generated when AddRange enumerates it.
-        data.SavedPromptOriginals.AddRange(saved);
-        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        // Snapshots are released only after a successful commit. When the save or commit throws,
-        // this loop does not run.
-        foreach (var original in snapshots.Values)
-        {
-            PromptOriginalStateStore.Release(original);
-        }
-    }
-
-    /// <summary>
-    /// Returns the requested units that have a saved tape. A unit counts as saved when its row at
-    /// Position 0 exists, and every saved tape has one because tapes are never empty.
-    /// </summary>
-    public async Task<IReadOnlySet<Guid>> ReadPromptOriginalUnitsAsync(
-        ConversationOwner owner,
-        IReadOnlyCollection<Guid> unitIds,
-        CancellationToken cancellationToken = default)
-    {
-        SessionRowCodec.ValidateOwner(owner);
-        ArgumentNullException.ThrowIfNull(unitIds);
-        // Duplicate IDs are removed before validation and before the query.
-        Guid[] requested = [.. unitIds.Distinct()];
-        foreach (Guid unitId in requested)
-        {
-            if (unitId == Guid.Empty)
-            {
-                throw new ArgumentException(
-                    "Prompt unit IDs must not be empty.",
-                    nameof(unitIds));
-            }
-        }
-
-        await using AgentDbContext data = await contexts
-            .CreateDbContextAsync(cancellationToken)
-            .ConfigureAwait(false);
-        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
-            .ConfigureAwait(false);
-        // Rows are matched by unit ID only, not by owner. The owner check above only confirms that
-        // the conversation exists.
-        Guid[] stored = await data.SavedPromptOriginals
-            .AsNoTracking()
-            .Where(row => row.Position == 0 && requested.Contains(row.PromptUnitId))
-            .Select(row => row.PromptUnitId)
-            .ToArrayAsync(cancellationToken)
-            .ConfigureAwait(false);
-        return new HashSet<Guid>(stored);
-    }
-
-    /// <summary>
-    /// Reloads the saved tapes of the requested units inside one read transaction, so all rows come
-    /// from one consistent state. Units with nothing saved are absent from the result.
-    /// </summary>
-    public async Task<IReadOnlyDictionary<Guid, InferencePayload>> ReadPromptOriginalsAsync(
-        ConversationOwner owner,
-        IReadOnlyCollection<Guid> unitIds,
-        CancellationToken cancellationToken = default)
-    {
-        SessionRowCodec.ValidateOwner(owner);
-        ArgumentNullException.ThrowIfNull(unitIds);
-        Guid[] requested = [.. unitIds.Distinct()];
-        foreach (Guid unitId in requested)
-        {
-            if (unitId == Guid.Empty)
-            {
-                throw new ArgumentException(
-                    "Prompt unit IDs must not be empty.",
-                    nameof(unitIds));
-            }
-        }
-
-        await using AgentDbContext data = await contexts
-            .CreateDbContextAsync(cancellationToken)
-            .ConfigureAwait(false);
-        await using Microsoft.Data.Sqlite.SqliteTransaction transaction =
-            await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
-        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
-            .ConfigureAwait(false);
-        var rows = await data.SavedPromptOriginals
-            .AsNoTracking()
-            .Where(row => requested.Contains(row.PromptUnitId))
-            .Select(row => new
-            {
-                row.Id,
-                row.PromptUnitId,
-                row.Position,
-                row.Role,
-                row.Text,
-                row.ToolCallId,
-                row.ToolCallsJson,
-                row.SenderId,
-                row.SenderStandpointId,
-                row.ToolResultId,
-                row.ToolMediaJson,
-                Media = row.Media
-                    .OrderBy(media => media.AttachmentIndex)
-                    .Select(media => new
-                    {
-                        media.MimeType,
-                        media.Data,
-                        media.Name,
-                        media.AttachmentId,
-                        media.Kind
-                    })
-                    .ToList()
-            })
-            .ToArrayAsync(cancellationToken)
-            .ConfigureAwait(false);
-        var original = rows
-            .Select(row => new
-            {
-                row.Id,
-                row.PromptUnitId,
-                row.Position,
-                Message = new InferenceMessage(
-                    row.Role,
-                    row.Text,
-                    row.ToolCallId,
-                    row.ToolCallsJson is null
-                        ? []
-                        : InferenceToolCodec.ParseCallBatch(row.ToolCallsJson).ToArray(),
-                    row.SenderId,
-                    row.SenderStandpointId,
-                    row.ToolResultId,
-                    row.Media.Select(media => new InferenceMedia(
-                        media.MimeType,
-                        media.Data,
-                        media.Name,
-                        media.AttachmentId,
-                        media.Kind)).ToArray())
-                {
-                    // ToolMediaJson may be null. Whatever ParseMediaBatch returns for null becomes
-                    // the ToolMedia value.
-                    ToolMedia = InferenceToolCodec.ParseMediaBatch(row.ToolMediaJson)
-                }
-            })
-            .GroupBy(row => row.PromptUnitId)
-            .ToDictionary(
-                group => group.Key,
-                group =>
-                {
-                    // The array is sized by the number of distinct rows in the unit, and each row
-                    // is placed at its stored Position. This relies on positions being contiguous
-                    // from 0, as SavePromptOriginalsAsync writes them. Three rows at positions 0,
-                    // 1 and 2 fill slots 0 to 2.
-                    var descriptors = new PromptOriginalStateStore.Original[
-                        group.Select(row => row.Id).Distinct().Count()];
-                    try
-                    {
-                        foreach (var descriptor in group.OrderBy(row => row.Position))
-                        {
-                            descriptors[descriptor.Position] = new(
-                                descriptor.Id,
-                                descriptor.Position,
-                                descriptor.Message);
-                        }
-
-                        // The tape is built from a clone, so releasing the temporary descriptors
-                        // in finally does not affect it.
-                        return InferencePayload.Create(PromptOriginalStateStore.Clone(descriptors));
-                    }
-                    finally
-                    {
-                        PromptOriginalStateStore.Release(descriptors);
-                    }
-                });
-        transaction.Commit();
-        return original;
-    }
 
 #pragma warning disable CA1861
     /// <summary>
@@ -719,7 +461,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             .ConfigureAwait(false);
         // A source with several media rows appears more than once here. The set then collapses the
         // repeats.
-        Guid[] stored = await data.MessageContextMedia
+        Guid[] stored = await data.ContextMedia
             .AsNoTracking()
             .Where(row => requested.Contains(row.SourceId))
             .Select(row => row.SourceId)
@@ -748,219 +490,22 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         await using AgentDbContext data = await contexts
             .CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(false);
-        var rows = await data.MessageContextMedia
+        var rows = await data.ContextMedia
             .AsNoTracking()
             .Where(row => requested.Contains(row.SourceId))
-            .Select(row => new { row.SourceId, row.Position, row.Data })
+            .Select(row => new { row.SourceId, row.Index, row.Data })
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
         // Keys are a source ID and position pair. If two rows share the same pair, ToDictionary
         // throws.
         return rows.ToDictionary(
-            row => (row.SourceId, row.Position),
+            row => (row.SourceId, row.Index),
             row => row.Data);
     }
 #pragma warning restore CA1861
 
-    /// <summary>
-    /// Reads one page of a conversation transcript, either along the whole history path or only the
-    /// turns that relate to one tool feature. All reads share one read transaction, so the page and
-    /// its version fingerprint agree.
-    /// </summary>
-    public async Task<StoredTranscript> ReadTranscriptAsync(
-        ConversationOwner owner,
-        TranscriptPage page,
-        string? toolFeature,
-        CancellationToken cancellationToken = default)
-    {
-        SessionRowCodec.ValidateOwner(owner);
-        ArgumentNullException.ThrowIfNull(page);
-#pragma warning disable CA1861
-        await using AgentDbContext data = await contexts.CreateDbContextAsync(
-            cancellationToken).ConfigureAwait(false);
-        await using Microsoft.Data.Sqlite.SqliteTransaction transaction =
-            await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
-        await OwnerRowAsync(data, owner, "The transcript conversation does not exist.", cancellationToken)
-            .ConfigureAwait(false);
-        PathHead? head = await HeadAsync(data, owner, cancellationToken).ConfigureAwait(false);
-        if (head is null)
-        {
-            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-            // A conversation with no history returns an empty page. The caller's cursor is handed
-            // back and the empty version fingerprint is used.
-            return new StoredTranscript([], null, page.Cursor, TranscriptAversion.Empty);
-        }
-        // The version fingerprint combines the head node, the count of visible turns and the
-        // content epoch, so a caller can tell whether the history changed between pages.
-        TranscriptAversion aversion = new(
-            head.Id,
-            VisibleCount(head),
-            head.ContentEpoch);
 
-        (List<HistoryNodeRow> rawRows, long? last) = toolFeature is null
-            ? await PathPageAsync(
-                    data,
-                    head,
-                    page,
-                    cancellationToken)
-                .ConfigureAwait(false)
-            : await FilteredPageAsync(
-                    data,
-                    head,
-                    page,
-                    ToolId.Parse(toolFeature, nameof(toolFeature)),
-                    toolFeature,
-                    cancellationToken)
-                .ConfigureAwait(false);
-        List<HistoryNodeRow> rows = rawRows;
-#pragma warning restore CA1861
-        IReadOnlyList<ChatMessage> messages = await ReadTurnMessagesAsync(
-                data,
-                owner,
-                rows,
-                cancellationToken)
-            .ConfigureAwait(false);
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        // The continuation cursor is left null here. Paging continues from the returned last
-        // position.
-        return new StoredTranscript(messages, last, null, aversion);
-    }
 
-    private static async Task<(List<HistoryNodeRow> Rows, long? Last)> PathPageAsync(
-        AgentDbContext data,
-        PathHead head,
-        TranscriptPage page,
-        CancellationToken cancellationToken)
-    {
-        // One row more than the limit is read. That extra row shows whether another page exists
-        // and gives its position.
-        List<HistoryNodeRow> rows = page.Direction == PageDirection.Before
-            ? await WalkAsync(
-                    data,
-                    head,
-                    page.Cursor!.Value,
-                    checked(page.Limit + 1),
-                    0,
-                    cancellationToken)
-                .ConfigureAwait(false)
-            : [.. await AnchoredPathAsync(
-                data,
-                head,
-                head.Id,
-                null,
-                page.Cursor!.Value,
-                checked(page.Limit + 1),
-                cancellationToken).ConfigureAwait(false)];
-        // Going backwards, the extra row's position becomes the next cursor. Going forwards, the
-        // next cursor is the content epoch minus the position of the first row past the cursor.
-        // With an epoch of 40 and a first row at position 12, it is 28.
-        long? last = page.Direction == PageDirection.Before
-            ? rows.Skip(page.Limit).Select(row => (long?)row.Position).SingleOrDefault()
-            : rows.FirstOrDefault(row => (long)row.Position > page.Cursor!.Value) is { } found
-                ? head.ContentEpoch - found.Position
-                : null;
-        return (rows.Take(page.Limit).ToList(), last);
-    }
-
-    private static async Task<(List<HistoryNodeRow> Rows, long? Last)> FilteredPageAsync(
-        AgentDbContext data,
-        PathHead head,
-        TranscriptPage page,
-        string? toolId,
-        string toolFeature,
-        CancellationToken cancellationToken)
-    {
-        // Only backward paging needs the archived anchor positions. Forward paging starts from an
-        // empty map.
-        Dictionary<int, Guid> anchors = page.Direction == PageDirection.Before
-            ? await ArchivedPositionsAsync(data, head, cancellationToken).ConfigureAwait(false)
-            : [];
-        Dictionary<int, HashSet<Guid>> spans = [];
-        List<HistoryNodeRow> matches = [];
-        // Carry marks that the previous visited node was a call of the filtered tool, so the node
-        // that follows it, its result, is kept as well.
-        bool carry = false;
-        AnchoredAsyncEnumerable source = page.Direction == PageDirection.Before
-            ? BeforeAnchoredPathAsync(
-                data,
-                head,
-                head.Id,
-                null,
-                page.Cursor!.Value,
-                cancellationToken)
-            : AnchoredPathAsync(
-                data,
-                head,
-                head.Id,
-                null,
-                page.Cursor!.Value,
-                checked(head.Position + 1),
-                cancellationToken);
-        await foreach (HistoryNodeRow left in source.ConfigureAwait(false))
-        {
-            // The root node at position 0 is never part of a page. Nodes that are not on the
-            // current head's path are skipped as well.
-            if (left.Position == 0 || !await OnAnchoredPathAsync(
-                    data, head, anchors, spans, left, cancellationToken).ConfigureAwait(false))
-            {
-                continue;
-            }
-
-            bool matched = page.Direction == PageDirection.After
-                && left.Position <= page.Cursor!.Value
-                || page.Direction == PageDirection.After && carry
-                || page.Direction == PageDirection.Before
-                && left.Position >= page.Cursor!.Value
-                || page.Direction == PageDirection.Before && await IsInferenceToolCallAsync(
-                    data,
-                    head,
-                    anchors,
-                    spans,
-                    left,
-                    toolId!,
-                    cancellationToken).ConfigureAwait(false);
-            if (matched)
-            {
-                matches.Add(left);
-                // Collecting one match beyond the limit is what tells whether another page exists.
-                if (matches.Count > page.Limit)
-                {
-                    break;
-                }
-            }
-
-            carry = page.Direction == PageDirection.Before && left.Role != "tool"
-                && await IsInferenceToolCallAsync(
-                        data,
-                        head,
-                        anchors,
-                        spans,
-                        left,
-                        toolId!,
-                        cancellationToken)
-                    .ConfigureAwait(false);
-            if (page.Direction == PageDirection.After && left.Position > page.Cursor!.Value)
-            {
-                carry = await IsInferenceToolCallAsync(
-                        data,
-                        head,
-                        anchors,
-                        spans,
-                        left,
-                        toolId!,
-                        cancellationToken)
-                    .ConfigureAwait(false);
-            }
-        }
-
-        return page.Direction == PageDirection.Before
-            ? (matches.Take(page.Limit).ToList(), matches.Skip(page.Limit).Select(row => (long?)row.Position)
-                .SingleOrDefault())
-            : (matches.Take(page.Limit).ToList(),
-                matches.FirstOrDefault(row => (long)row.Position > page.Cursor!.Value) is { } found
-                    ? head.ContentEpoch - found.Position
-                    : null);
-    }
 
     /// <summary>
     /// Decides whether a node lies on the path of the current head. Nodes are grouped into blocks
@@ -1055,5 +600,164 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         return new StoredTurnWindow(messages, VisibleCount(head));
+    }
+
+    private static async Task<(List<HistoryNodeRow> Nodes, long? NextBeforeSequence)> PageHistoryAsync(
+        AgentDbContext data, PathHead head, TranscriptPage page,
+        CancellationToken cancellationToken)
+    {
+        if (page.NewestFirst)
+        {
+            // Newest-first paging counts down from just below BeforeSequence; with no cursor it
+            // starts at the head itself, since head.Position + 1 - 1 is head.Position.
+            var boundary = page.BeforeSequence ?? head.Position + 1;
+            // A cursor past the head is clamped to the head, so BeforeSequence 50 on a head at
+            // position 10 reads from 10 downward.
+            var candidate = Math.Min(boundary - 1, head.Position);
+            // Nothing lies below the floor, so a candidate under it ends paging with no next
+            // cursor.
+            if (candidate < 0 || candidate < head.Floor)
+                return ([], null);
+
+            var nodeAt = await AncestorAtAsync(data, head, (int)candidate, cancellationToken)
+                .ConfigureAwait(false) ?? throw Broken(head.Id);
+
+            var nodes = await WalkAsync(data, head, nodeAt.Id, page.Limit, 0, cancellationToken)
+                .ConfigureAwait(false);
+            // The walk goes from the candidate toward older nodes, so after reversing, the last
+            // entry holds the oldest position, which becomes the next BeforeSequence.
+            nodes.Reverse();
+            return (nodes, nodes.Count == 0 || nodes[^1].Position <= head.Floor
+                ? null
+                : nodes[^1].Position);
+        }
+
+        // Oldest-first paging starts just after AfterSequence, or at 0 with no cursor, but never
+        // below the floor.
+        var first = Math.Max((page.AfterSequence ?? -1) + 1, head.Floor);
+        if (first > head.Position) return ([], null);
+        // The page ends at first + Limit - 1 or at the head, whichever comes first; with first 4
+        // and Limit 10 on a head at 8, it covers 4 through 8.
+        var last = (int)Math.Min(first + page.Limit - 1, head.Position);
+        var after = await AncestorAtAsync(data, head, last, cancellationToken).ConfigureAwait(false)
+            ?? throw Broken(head.Id);
+        var rows = await WalkAsync(data, head, after.Id, last - (int)first + 1, (int)first,
+            cancellationToken).ConfigureAwait(false);
+        // Reaching the head returns no cursor; otherwise the last position read is the next
+        // AfterSequence.
+        return (rows, last >= head.Position ? null : last);
+    }
+
+    public async Task<StoredTranscript> ReadTranscriptAsync(
+        ConversationOwner owner,
+        TranscriptPage page,
+        string? toolFeature,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(page);
+        await using AgentDbContext data = await contexts.CreateDbContextAsync(
+            cancellationToken).ConfigureAwait(false);
+        await using Microsoft.Data.Sqlite.SqliteTransaction transaction =
+            await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
+        await OwnerRowAsync(data, owner, "The transcript conversation does not exist.", cancellationToken)
+            .ConfigureAwait(false);
+        PathHead? head = await HeadAsync(data, owner, cancellationToken).ConfigureAwait(false);
+        if (head is null)
+        {
+            // A conversation with no history returns an empty last page.
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return new StoredTranscript([], null);
+        }
+        // A page that names a tool reads only that tool's results of the given feature.
+        var (rows, next) = page.ToolId is { } toolId && toolFeature is not null
+            ? await ReadPageAsync(data, head, toolId, toolFeature, page, cancellationToken).ConfigureAwait(false)
+            : await PageHistoryAsync(data, head, page, cancellationToken).ConfigureAwait(false);
+        var responseIds = rows.Where(row => row.ResponseId is not null).Select(row => row.ResponseId!.Value).ToArray();
+        var responses = await (from response in data.ModelResponses.AsNoTracking()
+                               join message in data.ChatMessages.AsNoTracking() on response.MessageId equals message.Id
+                               where responseIds.Contains(response.Id)
+                               select new { response, message })
+            .ToDictionaryAsync(item => item.response.Id, cancellationToken).ConfigureAwait(false);
+        var resultIds = rows.Where(row => row.ToolResultId is not null).Select(row => row.ToolResultId!.Value).ToArray();
+        var results = await (from result in data.ToolResults.AsNoTracking()
+                             join payload in data.ToolResultPayloads.AsNoTracking() on result.PayloadId equals payload.Id
+                             where resultIds.Contains(result.Id)
+                             select new { result, payload.Payload })
+            .ToDictionaryAsync(item => item.result.Id, cancellationToken).ConfigureAwait(false);
+        var previews = await NodePreviewsAsync(data, rows, cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        var entries = rows.Select(row =>
+        {
+            var response = row.ResponseId is { } responseId && responses.TryGetValue(responseId, out var found)
+                ? SessionRowCodec.ReadResponse(found.response, found.message, owner) : null;
+            IReadOnlyList<TranscriptToolResult> toolResults = row.ToolResultId is { } resultId
+                && results.TryGetValue(resultId, out var stored)
+                ? [ToTranscriptResult(SessionRowCodec.ReadToolResult(stored.result, stored.Payload, owner))] : [];
+            return new StoredTranscriptEntry(row.Id, row.Position, row.Role, row.Text, response, toolResults)
+            {
+                Previews = previews[row.Id],
+                Provenance = SessionRowCodec.ReadProvenance(row.Provenance),
+            };
+        }).ToArray();
+        return new StoredTranscript(Array.AsReadOnly(entries), next);
+    }
+
+    private static TranscriptToolResult ToTranscriptResult(StoredToolResult result) => new(
+        result.Id, result.InvocationId, result.Result, result.RunId, result.Disposition, result.OmittedContent,
+        result.Origin.ToolId, result.Origin.Feature);
+
+    // A prompt unit's original payload is stored once per unit, in the owner's conversation.
+    public async Task SavePromptOriginalsAsync(
+        ConversationOwner owner,
+        IReadOnlyDictionary<Guid, InferencePayload> originals,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(originals);
+        // All rows are encoded first, so an invalid payload throws before anything is written.
+        var rows = originals.Select(pair => SessionRowCodec.WritePromptOriginal(owner, pair.Key, pair.Value)).ToArray();
+        if (rows.Length == 0)
+        {
+            return;
+        }
+        await using AgentDbContext data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        await OwnerRowAsync(data, owner, "The original-prompt conversation does not exist.", cancellationToken)
+            .ConfigureAwait(false);
+        data.ContextPromptOriginals.AddRange(rows);
+        await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<IReadOnlySet<Guid>> ReadPromptOriginalUnitsAsync(
+        ConversationOwner owner,
+        IReadOnlyCollection<Guid> unitIds,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(unitIds);
+        Guid[] requested = [.. unitIds.Distinct()];
+        await using AgentDbContext data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        return (await data.ContextPromptOriginals.AsNoTracking()
+            .Where(row => row.OwnerId == owner.Id && requested.Contains(row.UnitId))
+            .Select(row => row.UnitId).ToListAsync(cancellationToken).ConfigureAwait(false)).ToHashSet();
+    }
+
+    public async Task<IReadOnlyDictionary<Guid, InferencePayload>> ReadPromptOriginalsAsync(
+        ConversationOwner owner,
+        IReadOnlyCollection<Guid> unitIds,
+        CancellationToken cancellationToken = default)
+    {
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(unitIds);
+        Guid[] requested = [.. unitIds.Distinct()];
+        await using AgentDbContext data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        // Requested units with no stored original are absent from the result.
+        return await data.ContextPromptOriginals.AsNoTracking()
+            .Where(row => row.OwnerId == owner.Id && requested.Contains(row.UnitId))
+            .ToDictionaryAsync(row => row.UnitId, row => new InferencePayload(
+                new InferencePayloadFormat(row.FormatKind, row.FormatVersion), row.Content), cancellationToken)
+            .ConfigureAwait(false);
     }
 }

@@ -45,7 +45,7 @@ public sealed partial class SqliteSessionStore
 
         if (completion.Usage is { } usage)
         {
-            await this.ApplyUsageSettlementAsync(
+            await ApplyUsageSettlementAsync(
                     data,
                     new ConversationOwner(worker.Id),
                     usage,
@@ -59,7 +59,7 @@ public sealed partial class SqliteSessionStore
         var configuration = SessionRowCodec.Decode<SessionRowCodec.WorkerConfiguration>(
             worker.WorkerConfiguration);
         SessionRowCodec.ApplyWorkerOutcome(worker, prepared, DateTimeOffset.UtcNow);
-        await this.ResolveUnavailableQuestionsAsync(
+        await ResolveUnavailableQuestionsAsync(
                 data, new Taldenix.Agent.Sdk.ConversationOwner(worker.Id), cancellationToken)
             .ConfigureAwait(false);
         // The answer is posted back only when the worker was configured to deliver to its
@@ -77,7 +77,7 @@ public sealed partial class SqliteSessionStore
                 originating,
                 turn!.ResponseId,
                 completion.Response,
-                new InputOrigin(InputOriginKind.BackgroundWorkerResult, worker.Id,
+                new InputOrigin(InputOriginKind.Worker, worker.Id,
                     worker.OwnerPluginId),
                 completion.Diagnostic);
         }
@@ -204,7 +204,7 @@ public sealed partial class SqliteSessionStore
         {
             Id = workerId,
             ProjectId = origin.ProjectId,
-            Kind = ConversationKind.BackgroundWorker,
+            Kind = ConversationKind.Worker,
             Title = title,
             OriginatingSessionId = origin.Id,
             Model = creation.Model,
@@ -242,7 +242,7 @@ public sealed partial class SqliteSessionStore
         SessionRowCodec.ValidateId(workerId);
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var worker = await data.Sessions.AsNoTracking().SingleOrDefaultAsync(
-                row => row.Id == workerId && row.Kind == ConversationKind.BackgroundWorker,
+                row => row.Id == workerId && row.Kind == ConversationKind.Worker,
                 cancellationToken)
             .ConfigureAwait(false);
         // A row that exists but is not a background worker reads as null, the same as a missing
@@ -255,60 +255,39 @@ public sealed partial class SqliteSessionStore
         CancellationToken cancellationToken = default)
     {
         query ??= new BackgroundWorkerQuery();
-        // The limit must be from 1 up to and including MaximumListLimit.
-        if (query.Limit <= 0 || query.Limit > ISessionStore.MaximumListLimit)
+        // A null plugin id means no filter; a supplied one must not be blank.
+        if (query.PluginId is not null)
         {
-            throw new ArgumentOutOfRangeException(
-                nameof(query),
-                query.Limit,
-                "Background-worker list limit is out of range.");
+            ArgumentException.ThrowIfNullOrWhiteSpace(query.PluginId);
         }
-        SessionRowCodec.ValidateId(query.ProjectId);
-        SessionRowCodec.ValidateId(query.OriginatingSessionId);
-        // A negative sequence or an empty id is rejected. The cursor filter applies only when both
-        // parts are supplied; if only one is present, the list starts from the top.
-        if (query.ContinuationSequence is < 0 || query.ContinuationId == Guid.Empty)
+        if (query.OriginatingSessionId is { } origin)
         {
-            throw new ArgumentOutOfRangeException(
-                nameof(query),
-                "Background-worker continuation is invalid.");
+            SessionRowCodec.ValidateId(origin);
+        }
+        var states = query.Statuses?.ToArray();
+        if (states is not null && states.Any(state => !Enum.IsDefined(state)))
+        {
+            throw new ArgumentException("Unknown worker state.", nameof(query));
         }
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var workers = data.Sessions.AsNoTracking().Where(
-            row => row.Kind == ConversationKind.BackgroundWorker);
-        if (query.ProjectId is { } projectId)
+            row => row.Kind == ConversationKind.Worker);
+        if (query.PluginId is { } pluginId)
         {
-            workers = workers.Where(row => row.ProjectId == projectId);
+            workers = workers.Where(row => row.OwnerPluginId == pluginId);
         }
         if (query.OriginatingSessionId is { } originatingSessionId)
         {
             workers = workers.Where(
                 row => row.OriginatingSessionId == originatingSessionId);
         }
-        if (query.IncludeArchived == false)
+        if (states is not null)
         {
-            // Both rows are joined so parent archival cannot be hidden by stale
-            // or hand-written enabling state in the worker row itself.
-            workers = workers.Where(
-                row => !row.Archived
-                    && data.Sessions.Any(
-                        origin => origin.Id == row.OriginatingSessionId
-                            && !origin.Archived)
-                    && data.Projects.Any(
-                        project => project.Id == row.ProjectId && !project.Archived));
+            workers = workers.Where(row => states.Contains(row.Status));
         }
-        // This keyset condition matches the ordering below: sequence descending, then id
-        // descending. A page resumes strictly after the last row of the previous page, and ties on
-        // sequence are broken by id.
-        if (query.ContinuationSequence is { } cursor && query.ContinuationId is { } cursorId)
-        {
-            workers = workers.Where(
-                row => row.WorkerSequence < cursor
-                    || (row.WorkerSequence == cursor && row.Id.CompareTo(cursorId) < 0));
-        }
+        // Newest worker first, with ties broken by id.
         var rows = await workers.OrderByDescending(row => row.WorkerSequence)
             .ThenByDescending(row => row.Id)
-            .Take(query.Limit)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         return rows.Select(SessionRowCodec.ReadSession).ToList().AsReadOnly();
@@ -327,7 +306,7 @@ public sealed partial class SqliteSessionStore
             .ConfigureAwait(false);
         // Only background-worker rows can be deleted here. Other kinds report not found.
         var worker = await data.Sessions.AsNoTracking().SingleOrDefaultAsync(
-                row => row.Id == workerId && row.Kind == ConversationKind.BackgroundWorker,
+                row => row.Id == workerId && row.Kind == ConversationKind.Worker,
                 cancellationToken)
             .ConfigureAwait(false) ?? throw new KeyNotFoundException("The worker does not exist.");
         SessionRowCodec.RequireWorkerDeletion(worker, expectedRevision, ownerPluginId);
@@ -375,7 +354,7 @@ public sealed partial class SqliteSessionStore
         {
             return;
         }
-        await this.DeleteWorkerAttentionAsync(data, workerIds, cancellationToken)
+        await DeleteOwnedRowsAsync(data, workerIds.AsQueryable(), cancellationToken)
             .ConfigureAwait(false);
         // The origin ids must be read before the link is cleared and the rows are deleted.
         // Afterwards the workers can no longer be traced to their origins.
@@ -512,7 +491,7 @@ public sealed partial class SqliteSessionStore
                 inputId,
                 target.Text,
                 new InputOrigin(
-                    InputOriginKind.WorkStopNotification,
+                    InputOriginKind.WorkStop,
                     null,
                     null)
                 {
@@ -535,6 +514,14 @@ public sealed partial class SqliteSessionStore
     }
 
     private sealed record AttentionRow(Guid Id, long Sequence, bool OpenQuestion);
+
+    // A session's attention: its activity number, and whether a question of a plugin that is not
+    // hidden is still open on it.
+    private static IQueryable<AttentionRow> AttentionQuery(AgentDbContext data, IQueryable<SessionRow> sessions,
+        string[] hidden) =>
+        sessions.Select(row => new AttentionRow(row.Id, row.ActivitySequence,
+            data.HumanQuestions.Any(question => question.SessionId == row.Id
+                && question.State == HumanQuestionState.Open && !hidden.Contains(question.PluginId))));
 
     private sealed record PathHead(Guid Id, int Position, int Floor);
 }

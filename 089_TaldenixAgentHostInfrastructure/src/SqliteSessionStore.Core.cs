@@ -71,44 +71,57 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
 
     private static async Task<IReadOnlyList<ChatMessage>> ReadTurnMessagesAsync(AgentDbContext data, ConversationOwner owner, IReadOnlyList<HistoryNodeRow> rows, CancellationToken cancellationToken)
     {
-        // Media ids are gathered from three places (context media, tool-result media and citation
-        // blocks) so that a single query can load every attachment on the page.
-        var mediaIds = rows.SelectMany(row => SessionRowCodec.DecodeMediaIds(System.Text.Json.JsonSerializer.Serialize(row.ContextMediaIds, SessionRowCodec.Json)))
-            .Concat(SessionRowCodec.ResultMediaIdsByNode(rows).Values.SelectMany(values => values))
-            .Concat(rows.SelectMany(row => row.CitationBlocks is null ? [] : SessionRowCodec.ReadCitations(row.CitationBlocks).Select(c => c.MediaId)))
-            .Distinct().ToArray();
-        // Attachments are filtered by owner, so a media id that belongs to someone else is never
-        // loaded.
-        var attachments = mediaIds.Length == 0 ? [] : (await data.Attachments.AsNoTracking().Where(row => row.OwnerId == owner.Id && mediaIds.Contains(row.MediaId)).ToListAsync(cancellationToken).ConfigureAwait(false))
-            .ToDictionary(row => row.MediaId);
-        var resultMediaByNode = SessionRowCodec.ResultMediaIdsByNode(rows);
-        // The indexer throws if a result media id has no attachment row for this owner, rather
-        // than returning a message with a missing attachment.
-        var resultAttachments = resultMediaByNode.Values.SelectMany(ids => ids).Distinct()
-            .ToDictionary(value => value, value => attachments[value]);
+        // Each node is joined with its tool result and payload, the state of the questions its
+        // run asked, and its attachment previews; the nodes keep their order.
+        var resultIds = rows.Where(row => row.ToolResultId is not null).Select(row => row.ToolResultId!.Value).Distinct().ToArray();
+        var results = await data.ToolResults.AsNoTracking().Where(row => resultIds.Contains(row.Id))
+            .ToDictionaryAsync(row => row.Id, cancellationToken).ConfigureAwait(false);
+        var payloadIds = results.Values.Select(row => row.PayloadId).ToArray();
+        var payloads = await data.ToolResultPayloads.AsNoTracking().Where(row => payloadIds.Contains(row.Id))
+            .ToDictionaryAsync(row => row.Id, row => row.Payload, cancellationToken).ConfigureAwait(false);
+        var question = await ReadQuestionsAsync(data, owner, [.. results.Values.Select(row => row.RunId).Distinct()], cancellationToken).ConfigureAwait(false);
+        var previews = await NodePreviewsAsync(data, rows, cancellationToken).ConfigureAwait(false);
+        return Array.AsReadOnly(rows.Select(row => SessionRowCodec.ToMessage(row,
+                row.ToolResultId is { } resultId && results.TryGetValue(resultId, out var result)
+                    ? (result, payloads[result.PayloadId]) : null,
+                question.Human, question.Peer) with { Previews = previews[row.Id] }).ToArray());
+    }
+
+    // The attachment previews of each history node, in their position order.
+    private static async Task<IReadOnlyDictionary<Guid, IReadOnlyList<AttachmentPreviewDescriptor>>> NodePreviewsAsync(
+        AgentDbContext data, IReadOnlyList<HistoryNodeRow> rows, CancellationToken cancellationToken)
+    {
         var nodeIds = rows.Select(row => row.Id).ToArray();
-        var question = await ReadQuestionsAsync(data, owner, nodeIds, cancellationToken).ConfigureAwait(false);
-        return SessionRowCodec.ToMessages(rows, rows.Select(row => row.Id).ToArray(), attachments,
-            resultMediaByNode, resultAttachments, question.Human, question.Peer);
+        var links = (await (from link in data.HistoryPreviewLinks.AsNoTracking()
+                            join preview in data.PreviewRecords.AsNoTracking() on link.PreviewId equals preview.Id
+                            where nodeIds.Contains(link.NodeId)
+                            select new { link.NodeId, link.Position, preview.Id, preview.Name, preview.Classification, preview.Status })
+                .ToListAsync(cancellationToken).ConfigureAwait(false))
+            .ToLookup(row => row.NodeId);
+        return nodeIds.ToDictionary(id => id, id => (IReadOnlyList<AttachmentPreviewDescriptor>)Array.AsReadOnly(links[id]
+            .OrderBy(preview => preview.Position)
+            .Select(preview => new AttachmentPreviewDescriptor(preview.Id, preview.Position, preview.Name,
+                preview.Classification, preview.Status)).ToArray()));
     }
     /// <summary>
-    /// Questions are keyed by (run id, McpId), the pair that ToMessages uses to join each question
-    /// to the turn that raised it.
+    /// Questions are keyed by (run id, invocation id), the pair that ToMessage uses to join each
+    /// question to the tool call that raised it.
     /// </summary>
     private static async Task<(Dictionary<(Guid, string), HumanQuestionView> Human, Dictionary<(Guid, string), PeerQuestionView> Peer)> ReadQuestionsAsync(AgentDbContext data, ConversationOwner owner, Guid[] runIds, CancellationToken cancellationToken)
     {
         // An empty id list skips both queries.
         if (runIds.Length == 0) return ([], []);
-        var human = (await data.HumanQuestions.AsNoTracking().Where(row => row.OwnerId == owner.Id && runIds.Contains(row.RunId)).Include(row => row.Options).ToListAsync(cancellationToken).ConfigureAwait(false))
-            .ToDictionary(row => (row.RunId, row.McpId), row => new HumanQuestionView(row.Prompt, row.Kind, row.AllowNo, row.Options.OrderBy(option => option.OptionIndex).Select(option => option.OptionId).ToArray()));
-        var peerRows = await data.PeerMessages.AsNoTracking().Where(row => row.OwnerId == owner.Id && row.RunId != null && runIds.Contains(row.RunId.Value)).ToListAsync(cancellationToken).ConfigureAwait(false);
-        // A peer message can point at a human question outside this page, so its targets are
-        // loaded by id in a separate query.
-        var referenced = peerRows.Select(row => row.TargetQuestionId).Where(id => id is not null).Cast<Guid>().ToArray();
-        var targets = referenced.Length == 0 ? [] : (await data.HumanQuestions.AsNoTracking().Where(row => row.OwnerId == owner.Id && referenced.Contains(row.Id)).Include(row => row.Options).ToListAsync(cancellationToken).ConfigureAwait(false))
-            .ToDictionary(row => row.Id, row => new HumanQuestionView(row.Prompt, row.Kind, row.AllowNo, row.Options.OrderBy(option => option.OptionIndex).Select(option => option.OptionId).ToArray()));
-        var peer = peerRows
-            .ToDictionary(row => (row.RunId!.Value, row.McpId), row => new PeerQuestionView(row.Content, row.TargetHandle, row.TargetQuestionId is { } target && targets.TryGetValue(target, out var view) ? view : null));
+        Dictionary<(Guid, string), HumanQuestionView> human = [];
+        foreach (var row in await data.HumanQuestions.AsNoTracking().Where(row => row.SessionId == owner.Id && runIds.Contains(row.RunId))
+            .ToListAsync(cancellationToken).ConfigureAwait(false))
+            human.TryAdd((row.RunId, row.InvocationId), new HumanQuestionView(row.State, row.AnswerDisplay));
+        Dictionary<(Guid, string), PeerQuestionView> peer = [];
+        foreach (var row in await data.ConversationMessages.AsNoTracking()
+            .Where(row => row.SenderId == owner.Id && runIds.Contains(row.RunId) && row.QuestionState != null)
+            .Select(row => new { row.RunId, row.InvocationId, row.QuestionState,
+                Reply = data.ConversationMessages.Where(reply => reply.ReplyTo == row.Id).Select(reply => reply.Text).FirstOrDefault() })
+            .ToListAsync(cancellationToken).ConfigureAwait(false))
+            peer.TryAdd((row.RunId, row.InvocationId), new PeerQuestionView(row.QuestionState!.Value, row.Reply));
         return (human, peer);
     }
 
@@ -167,7 +180,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     {
         ArgumentNullException.ThrowIfNull(usage);
         await DispatchUsageAsync(owner, operationId, requestId, cancellationToken).ConfigureAwait(false);
-        await SettleUsageAsync(owner, UsageSettlement.Settled(operationId, requestId, [], usage), cancellationToken).ConfigureAwait(false);
+        await SettleUsageAsync(owner, new UsageSettlement(operationId, Complete: true, RunTotals: usage), cancellationToken).ConfigureAwait(false);
     }
 
     public async Task SettleUsageAsync(ConversationOwner owner, UsageSettlement settlement, CancellationToken cancellationToken = default)

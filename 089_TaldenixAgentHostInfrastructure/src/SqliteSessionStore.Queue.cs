@@ -86,7 +86,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                 continue;
             }
 
-            await data.AttachmentPreviews.Where(row => row.Id == id)
+            await data.PreviewRecords.Where(row => row.Id == id)
                 .ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
         }
     }
@@ -97,9 +97,9 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         IReadOnlyList<PreparedAttachmentPreview>? previews = null,
         CancellationToken cancellationToken = default)
     {
-        // Direct messages carry no feature, sender or invocation in their origin.
+        // A user's message carries no feature, sender or invocation in its origin.
         return EnqueueCoreAsync(owner, input, new InputOrigin(
-            InputOriginKind.DirectConversationMessage, null, null, null, null, null), cancellationToken, previews);
+            InputOriginKind.User, null, null, null, null, null), cancellationToken, previews);
     }
 
     public Task<StoredQueueChange<StoredPromptInput>> EnqueueFromFeatureAsync(
@@ -114,7 +114,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // as given.
         ArgumentException.ThrowIfNullOrWhiteSpace(featureId);
         return EnqueueCoreAsync(owner, input, new InputOrigin(
-            InputOriginKind.FeatureDelivery, null, featureId, null, null, sender),
+            InputOriginKind.Application, null, featureId, null, null, sender),
             cancellationToken, previews);
     }
 
@@ -129,7 +129,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return EnqueueCoreAsync(
             owner,
             new PromptInput(text, Array.Empty<Taldenix.Agent.Sdk.Inference.LlmAttachment>()),
-            new InputOrigin(InputOriginKind.FeatureDelivery, null, null, null, null, null),
+            new InputOrigin(InputOriginKind.Application, null, null, null, null, null),
             cancellationToken);
     }
 

@@ -231,11 +231,11 @@ public sealed partial class SqliteSessionStore
                     }
 
                     // After a restart, any attempt with no outcome counts as cancelled. An Unknown
-                    // acceptance becomes Unsent because its run can no longer report.
+                    // acceptance becomes Rejected because its run can no longer report.
                     attempts[index] = attempt with
                     {
                         Acceptance = attempt.Acceptance == InputAcceptance.Unknown
-                            ? InputAcceptance.Unsent
+                            ? InputAcceptance.Rejected
                             : attempt.Acceptance,
                         Outcome = InputRunOutcome.Cancelled
                     };
@@ -244,10 +244,9 @@ public sealed partial class SqliteSessionStore
 
                 var queuedInput = queued.Find(row => row.PromptId == input.Id);
                 var settled = false;
-                // Resume inputs are never queued again after a restart. Any queue row they still
-                // have is settled as discarded.
-                if ((input.Kind == InputOriginKind.ResumeRun ||
-                        input.Kind == InputOriginKind.ResumeContinuation) &&
+                // Stop notices belong to a run that no longer exists after a restart, so they are
+                // never queued again. Any queue row they still have is settled as discarded.
+                if (input.Kind == InputOriginKind.WorkStop &&
                     queuedInput is not null)
                 {
                     SettleUnsent(data, input, queuedInput, RunEndedDiagnostic);

@@ -197,7 +197,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                 await ResolveQuestionAsync(data, question, ConversationQuestionState.TimedOut, now, cancellationToken).ConfigureAwait(false);
                 await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-                return new ConversationMessageResult(ConversationCommandStatus.QuestionTimedOut,
+                return new ConversationMessageResult(ConversationCommandStatus.Closed,
                     SessionRowCodec.MessageSnapshot(question!), "The question timed out.");
             }
         }
@@ -210,7 +210,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         }
         if (!await MayMessageAsync(data, pluginId, source.Owner, recipient, cancellationToken).ConfigureAwait(false))
         {
-            return new ConversationMessageResult(ConversationCommandStatus.Policy, null, "This conversation cannot address that recipient.");
+            return new ConversationMessageResult(ConversationCommandStatus.Forbidden, null, "This conversation cannot address that recipient.");
         }
         var message = SessionRowCodec.WriteConversationMessage(pluginId, source, request, captured, now, questionTimeout);
         // SingleAsync throws if either session row is missing, which rolls the whole message back.
@@ -227,7 +227,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         else
         {
             PeerMessageKind kind = request.Kind == ConversationMessageKind.Question
-                ? PeerMessageKind.Question : PeerMessageKind.Message;
+                ? PeerMessageKind.Question : PeerMessageKind.Notification;
             var peer = new PeerMessageView(kind, source.Owner,
                 await TitleAsync(data, source.Owner, cancellationToken).ConfigureAwait(false), request.Text);
             // A new question is referenced by its own id, so a later reply or cancellation can
@@ -376,7 +376,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // sender's own id.
         var queueOwner = await QueueOwnerAsync(data, sender, cancellationToken).ConfigureAwait(false);
         var delivery = AppendQueuedInput(data, queueOwner, deliveryId, text,
-            new InputOrigin(InputOriginKind.Peer, null, question.CreatorPluginId, null, question.Id,
+            new InputOrigin(InputOriginKind.Communication, null, question.CreatorPluginId, null, question.Id,
                 new ConversationOwner(question.RecipientId)) { InvocationId = question.InvocationId }, null);
         // Each delivery takes the next activity number of the session it belongs to, so attention
         // readers see it as newer.
@@ -392,7 +392,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // owner, while the activity number is taken from the recipient.
         var queueOwner = await QueueOwnerAsync(data, recipient, cancellationToken).ConfigureAwait(false);
         var delivery = AppendQueuedInput(data, queueOwner, inputId, text,
-            new InputOrigin(InputOriginKind.Peer, null, pluginId, messageId, questionId, sender) { Peer = peer }, null);
+            new InputOrigin(InputOriginKind.Communication, null, pluginId, messageId, questionId, sender) { Peer = peer }, null);
         delivery.ActivitySequence = await NextActivityAsync(data, recipient, cancellationToken).ConfigureAwait(false);
     }
 }
