@@ -21,7 +21,7 @@ public sealed record SearchStoreEvidence(
     SearchStoreImageKind Kind,
     Guid OperationId,
     Guid? StoreId,
-    string ImageFingerprint,
+    string? ImageFingerprint,
     SearchStoreOpenReceipt? RecordedCommit,
     SearchStoreSchemaEvidence? Structure,
     string? ErrorCode,

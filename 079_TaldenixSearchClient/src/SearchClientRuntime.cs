@@ -86,7 +86,8 @@ public static partial class SearchClientRuntime
             Path.Combine(directory, "service", "payload"),
             manifest,
             manifest.BuildDigest(),
-            folders)
+            folders,
+            SearchStoreIdentity.LegacyStoreId)
         {
             StartupState = startupState,
             StartupStateToClear = startupStateToClear,

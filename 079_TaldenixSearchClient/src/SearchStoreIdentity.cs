@@ -16,6 +16,33 @@ internal static class SearchStoreIdentity
     internal const string SchemaFailureMessage =
         "The incoming Memory schema metadata does not match its verified reader.";
 
+    /// <summary>
+    /// The store id a legacy SQLite store records, so that the first install registers the store
+    /// under it and the import's identity check holds; null when there is no readable legacy store.
+    /// </summary>
+    internal static Guid? LegacyStoreId(string storePath)
+    {
+        var path = Path.Combine(storePath, LegacyDatabaseFile);
+        if (!File.Exists(path)) return null;
+        try
+        {
+            using var connection = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
+            {
+                DataSource = path,
+                Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly,
+                Pooling = false,
+            }.ToString());
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT StoreId FROM store_identity";
+            return Guid.TryParse(command.ExecuteScalar() as string, out var id) ? id : null;
+        }
+        catch (Microsoft.Data.Sqlite.SqliteException)
+        {
+            return null;
+        }
+    }
+
     internal static string RootFor(Guid opening) =>
         Engine + "/" + opening.ToString("N");
 

@@ -64,6 +64,49 @@ public sealed class SearchServiceProgramTests
         Assert.True(broken.Exit == 1, broken.Output);
     }
 
+    /// <summary>
+    /// memory-import on a legacy SQLite store the owner's first install found: the store keeps the
+    /// legacy store's identity, its memory record is copied into PostgreSQL (exit 0), and a second
+    /// run finds nothing left to import.
+    /// </summary>
+    [Fact]
+    public async Task MemoryImportConvertsALegacyStore()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(MemoryImportConvertsALegacyStore))) return;
+        using var scope = new ServiceScope();
+        var data = Path.Combine(scope.Root, "data");
+        var models = Directory.CreateDirectory(Path.Combine(scope.Root, "models")).FullName;
+        // The old store lies in the owner's private folder, as the old service left it.
+        var store = Directory.CreateDirectory(Path.Combine(Directory.CreateDirectory(data, Private).FullName, "store"), Private).FullName;
+        await using (var legacy = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(store, "memory.sqlite3") + ";Pooling=False"))
+        {
+            await legacy.OpenAsync();
+            await using var command = legacy.CreateCommand();
+            command.CommandText = $"""
+                CREATE TABLE __EFMigrationsHistory(MigrationId TEXT PRIMARY KEY, ProductVersion TEXT);
+                INSERT INTO __EFMigrationsHistory VALUES ('20250101000000_MemoryStore', '9.0.0');
+                CREATE TABLE store_identity(StoreId TEXT, ProcessingRevision INTEGER, OcrLanguages TEXT, TranscriptSourceId TEXT, AttachmentsFolder TEXT);
+                INSERT INTO store_identity VALUES ('{Guid.NewGuid()}', 3, 'eng', NULL, NULL);
+                CREATE TABLE records(Id TEXT PRIMARY KEY, Kind TEXT, AccountKey TEXT, Title TEXT, Text TEXT, Revision INTEGER, CreatedTicks INTEGER, UpdatedTicks INTEGER);
+                INSERT INTO records VALUES ('{Guid.NewGuid()}', 'memory', 'account', 'Tea', 'Green tea steeps at eighty degrees.', 1, 1, 1);
+                CREATE TABLE index_items(Id INTEGER PRIMARY KEY, Kind INTEGER, MessageId TEXT, RecordId TEXT, SourceId TEXT, State INTEGER);
+                CREATE TABLE index_chunks(Id INTEGER PRIMARY KEY, ItemId INTEGER, StartByte INTEGER, ByteLength INTEGER, Excerpt TEXT);
+                CREATE TABLE index_terms(searchtext TEXT);
+                CREATE TABLE index_names(searchname TEXT);
+                """;
+            await command.ExecuteNonQueryAsync();
+        }
+        await SearchClientRuntime.SelectRetainedServiceAsync(new ServiceFolders(data, models, true), ImportFolder, Guid.NewGuid());
+        string[] arguments = ["--plugin-data", data, "--model-files", models, "--owner-plugin", "taldenix.memory",
+            "--owner-version", "1.0.0", "--owner-fingerprint", new string('f', 64)];
+        var imported = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(imported.Exit == 0 && imported.Output.Contains("memory-import: imported."), imported.Output);
+        var again = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(again.Exit == 0 && again.Output.Contains("nothing to import"), again.Output);
+    }
+
+    private const UnixFileMode Private = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+
     private static async Task<(int Exit, string Output)> RunAsync(string program, params string[] arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
