@@ -103,8 +103,9 @@ public sealed partial class BrokerAccount : IChangeNotifier, IDisposable
         }
 
         // Only the presence of a held credential is checked here, so this view says Approved
-        // without asking the broker; RefreshViewAsync gives the broker's actual status.
-        var held = await credentials.GetAsync(RefreshName(broker), cancellationToken).ConfigureAwait(false) is not null;
+        // without asking the broker; RefreshViewAsync gives the broker's actual status. With no
+        // broker configured there is no credential to hold, and the view says SignedOut.
+        var held = broker is not null && await credentials.GetAsync(RefreshName(broker), cancellationToken).ConfigureAwait(false) is not null;
         known = new BrokerAccountView(broker, held ? BrokerAccountStatus.Approved : BrokerAccountStatus.SignedOut);
         view = known;
         return known with { Operation = operation };

@@ -77,8 +77,8 @@ public sealed class VaultKeyActions
                     path,
                     content,
                     UnixFileMode.UserRead | UnixFileMode.UserWrite,
-                    durable: true,
-                    onMovedInto: null,
+                    overwrite: true,
+                    beforeCommit: null,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
