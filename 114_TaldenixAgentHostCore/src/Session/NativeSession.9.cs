@@ -135,7 +135,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         private void ValidateUnderLock()
         {
             ObjectDisposedException.ThrowIf(disposed, this);
-            ObjectDisposedException.ThrowIf(owner!.disposal is not null, azg);
+            ObjectDisposedException.ThrowIf(owner!.disposal is not null, owner);
             // A newer suspension replaces this one; a stale suspension must not capture or
             // validate.
             if (!ReferenceEquals(owner!.operationSuspension, this))

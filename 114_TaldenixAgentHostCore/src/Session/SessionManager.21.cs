@@ -31,7 +31,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             // Beginning a command while scheduling is suspended is refused here, so no terminal
             // work starts in the middle of a suspension.
-            var command = ccj.BeginCommand(mustStartRun: false, rejectWhileSchedulingSuspended: true);
+            var command = manager!.BeginCommand(mustStartRun: false, rejectWhileSchedulingSuspended: true);
             try
             {
                 CancellationTokenSource cancel;
@@ -52,9 +52,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
                 try
                 {
-                    ccj.ValidateBackgroundKey(cck);
-                    var terminal = await ccj.processProvider.Processes
-                        .GetTerminalAsync(cck.ProcessId, cancel.Token)
+                    manager!.ValidateBackgroundKey(key);
+                    var terminal = await manager!.processProvider.Processes
+                        .GetTerminalAsync(key.ProcessId, cancel.Token)
                         .ConfigureAwait(false);
                     await run(terminal, cancel.Token).ConfigureAwait(false);
                 }
