@@ -119,15 +119,13 @@ internal static class SessionPayloads
         entry.Id, entry.Sequence, entry.Role, entry.Text, entry.Response is { } response ? codec.ToSdk(response) : null,
         entry.ToolResults, entry.ForkPoint)
       {
-        // Provenance is only settable at initialization, while the other fields are assigned after
-        // construction.
-        Provenance = entry.Provenance
+        Provenance = entry.Provenance,
+        // Previews are copied into a new array, so the public entry does not share the stored
+        // collection.
+        Previews = [.. entry.Previews.Select(ChatMessage.PreviewMetadataOf)],
+        ActivityTitle = entry.ActivityTitle,
+        ActivityText = entry.ActivityText,
       };
-      // Previews are copied into a new array, so the public entry does not share the stored
-      // collection.
-      value.Previews = [.. entry.Previews.Select(ChatMessage.PreviewMetadataOf)];
-      value.ActivityTitle = entry.ActivityTitle;
-      value.ActivityText = entry.ActivityText;
       return value;
     }).ToArray().AsReadOnly(), transcript.NextCursor);
 
@@ -209,12 +207,12 @@ internal sealed record SessionProviderHandoff(
     // acknowledged portable context and a provider that can capture context.
     if (configuration.Ownership == LlmAgentOwnership.Host)
     {
-      if (capabilities.SupportsContextCapture == InferenceSupport.Unavailable ||
+      if (capabilities.SupportsContextCapture == Taldenix.Inference.Common.InferenceSupport.Unsupported ||
           context.CurrentPortableContext is null)
         throw new NotSupportedException("The managed provider has no acknowledged complete context for handoff.");
       return new(SessionProviderRestoration.HostHistory, configuration, null);
     }
-    if (capabilities.SupportsNativeResume != InferenceSupport.Unavailable)
+    if (capabilities.SupportsNativeResume != Taldenix.Inference.Common.InferenceSupport.Unsupported)
     {
       // A stored native handle wins. With neither a handle nor a checkpoint, a handle is built
       // from the live session and thread; a checkpoint without a handle yields no native position,
@@ -233,8 +231,8 @@ internal sealed record SessionProviderHandoff(
     }
     // Recreating from an opening context needs capture, explicit import support and a stored
     // portable context; missing any one leaves no way to resume.
-    if (capabilities.SupportsContextCapture != InferenceSupport.Unavailable &&
-        capabilities.ContextImport == Taldenix.Inference.Connect.LLM.LlmAgentContextImport.Supported &&
+    if (capabilities.SupportsContextCapture != Taldenix.Inference.Common.InferenceSupport.Unsupported &&
+        capabilities.ContextImport == Taldenix.Inference.Connect.LLM.LlmAgentContextImport.OpeningContext &&
         context.CurrentPortableContext is not null)
       return new(SessionProviderRestoration.OpeningContext, configuration, null);
     throw new NotSupportedException("The bound provider cannot resume or recreate its exported context. Retry handoff after changing the binding.");
