@@ -226,9 +226,11 @@ public sealed class AgentDbContext : DbContext
             // Each update checks the revision it read, so a stale project write fails instead of
             // overwriting.
             project.Property(row => row.Revision).IsConcurrencyToken();
+            // A project made without a model keeps the selection's own "null" text.
             project.Property(row => row.DefaultModel).HasConversion(
-                model => SessionRowCodec.WriteSelection(model),
-                json => SessionRowCodec.ReadSelection(json));
+                new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<ModelSelection, string>(
+                    model => SessionRowCodec.WriteSelection(model),
+                    json => SessionRowCodec.ReadSelection(json), convertsNulls: true));
             project.HasIndex(row => row.WorkingDirectory);
             project.HasIndex(row => row.Archived);
         });
@@ -260,9 +262,12 @@ public sealed class AgentDbContext : DbContext
 
             // A selection becomes exactly the text the projection columns hold, and reads
             // back as that value — the store, not each mapper, is what keeps the two in step.
+            // A session made without a model (CreateSessionAsync's model is optional) keeps the
+            // selection's own "null" text.
             session.Property(row => row.Model).HasConversion(
-                model => SessionRowCodec.WriteSelection(model),
-                json => SessionRowCodec.ReadSelection(json));
+                new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<ModelSelection, string>(
+                    model => SessionRowCodec.WriteSelection(model),
+                    json => SessionRowCodec.ReadSelection(json), convertsNulls: true));
 
             // Instants go to the table as a plain order-preserving integer, so only one UTC
             // convention exists here — and ordering and time arithmetic can be expressed in

@@ -67,10 +67,22 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     /// Replacement part of that result is expected to be set when replacement is true.
     /// </summary>
     public async Task<StoredContextReplacement> PrepareContextReplacementAsync(
-        ContextCommit original, InferencePayload proposal, CancellationToken cancellationToken = default) =>
-        (await AppendCheckpointAsync(
-            original.ContextId, original.StoreVersion, original.Configuration, proposal,
-            replacement: true, cancellationToken).ConfigureAwait(false)).Replacement!;
+        ContextCommit original, InferencePayload proposal, CancellationToken cancellationToken = default)
+    {
+        var captured = SessionRowCodec.PrepareReplacementCommit(original);
+        _ = SessionRowCodec.PayloadText(proposal);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // The original is committed as the checkpoint the proposal replaces.
+        var saved = await ApplyContextCommitAsync(data, captured, null, cancellationToken).ConfigureAwait(false);
+        var row = SessionRowCodec.WriteReplacement(saved, captured, proposal);
+        data.ContextReplacements.Add(row);
+        await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
+        var result = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return result;
+    }
 
     public async Task<StoredExecutionContext> AcceptContextReplacementAsync(
         Guid replacementId, InferencePayload acceptedContext, CancellationToken cancellationToken = default)
@@ -138,11 +150,12 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     {
         SessionRowCodec.ValidateOwner(owner);
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // A null contextId returns every replacement of the owner. Ordering by creation time and
-        // then id keeps the result stable when timestamps are equal.
-        var rows = await data.ContextReplacements.AsNoTracking().Where(row => row.OwnerId == owner.Id)
+        // A null contextId returns every replacement of the owner's contexts. Ordering by the
+        // captured selection revision and then id keeps the result stable.
+        var rows = await data.ContextReplacements.AsNoTracking().Where(row => data.ExecutionContexts
+                .Any(context => context.Id == row.ExecutionContextId && context.OwnerId == owner.Id))
             .Where(row => contextId == null || row.ExecutionContextId == contextId)
-            .OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.Id).ToListAsync(cancellationToken)
+            .OrderBy(row => row.SelectionRevision).ThenBy(row => row.Id).ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         var result = new List<StoredContextReplacement>(rows.Count);
         foreach (var row in rows) result.Add(await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false));
@@ -153,16 +166,17 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         CancellationToken cancellationToken = default)
     {
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // Only replacements still in the Proposed state are returned, across all owners.
+        // Only replacements still in the Prepared state are returned, across all owners.
         var rows = await data.ContextReplacements.AsNoTracking()
-            .Where(row => row.State == ContextReplacementState.Proposed)
-            .OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.Id).ToListAsync(cancellationToken)
+            .Where(row => row.State == ContextReplacementState.Prepared)
+            .OrderBy(row => row.SelectionRevision).ThenBy(row => row.Id).ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         var result = new List<UnresolvedContextReplacement>(rows.Count);
         foreach (var row in rows)
         {
-            var value = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
-            result.Add(new(value.Owner, value.Original, value.Lineage, value.ProposedId));
+            var owner = await data.ExecutionContexts.Where(context => context.Id == row.ExecutionContextId)
+                .Select(context => context.OwnerId).SingleAsync(cancellationToken).ConfigureAwait(false);
+            result.Add(new(new ConversationOwner(owner), row.Id, row.ExecutionContextId, row.OriginalCheckpointId));
         }
         return result.AsReadOnly();
     }

@@ -685,7 +685,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                              where resultIds.Contains(result.Id)
                              select new { result, payload.Payload })
             .ToDictionaryAsync(item => item.result.Id, cancellationToken).ConfigureAwait(false);
-        var previews = await NodePreviewsAsync(data, rows, cancellationToken).ConfigureAwait(false);
+        var previews = await HistoryDescriptorsAsync(data, [.. rows.Select(row => row.Id)], cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         var entries = rows.Select(row =>
         {
@@ -696,7 +696,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                 ? [ToTranscriptResult(SessionRowCodec.ReadToolResult(stored.result, stored.Payload, owner))] : [];
             return new StoredTranscriptEntry(row.Id, row.Position, row.Role, row.Text, response, toolResults)
             {
-                Previews = previews[row.Id],
+                Previews = [.. previews[row.Id]],
                 Provenance = SessionRowCodec.ReadProvenance(row.Provenance),
             };
         }).ToArray();

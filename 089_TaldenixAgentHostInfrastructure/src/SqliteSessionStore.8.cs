@@ -374,8 +374,6 @@ public sealed partial class SqliteSessionStore
             .ConfigureAwait(false);
         await data.Sessions.Where(row => workerIds.Contains(row.Id))
             .ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-        // Entry bodies are reconsidered for each distinct origin only once its workers are gone.
-        await this.RetainEntryBodiesAsync(data, originIds, cancellationToken).ConfigureAwait(false);
     }
 
     public Task<StoredSession> BeginWorkerWorkspaceAsync(

@@ -80,29 +80,13 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         var payloads = await data.ToolResultPayloads.AsNoTracking().Where(row => payloadIds.Contains(row.Id))
             .ToDictionaryAsync(row => row.Id, row => row.Payload, cancellationToken).ConfigureAwait(false);
         var question = await ReadQuestionsAsync(data, owner, [.. results.Values.Select(row => row.RunId).Distinct()], cancellationToken).ConfigureAwait(false);
-        var previews = await NodePreviewsAsync(data, rows, cancellationToken).ConfigureAwait(false);
+        var previews = await HistoryDescriptorsAsync(data, [.. rows.Select(row => row.Id)], cancellationToken).ConfigureAwait(false);
         return Array.AsReadOnly(rows.Select(row => SessionRowCodec.ToMessage(row,
                 row.ToolResultId is { } resultId && results.TryGetValue(resultId, out var result)
                     ? (result, payloads[result.PayloadId]) : null,
-                question.Human, question.Peer) with { Previews = previews[row.Id] }).ToArray());
+                question.Human, question.Peer) with { Previews = [.. previews[row.Id]] }).ToArray());
     }
 
-    // The attachment previews of each history node, in their position order.
-    private static async Task<IReadOnlyDictionary<Guid, IReadOnlyList<AttachmentPreviewDescriptor>>> NodePreviewsAsync(
-        AgentDbContext data, IReadOnlyList<HistoryNodeRow> rows, CancellationToken cancellationToken)
-    {
-        var nodeIds = rows.Select(row => row.Id).ToArray();
-        var links = (await (from link in data.HistoryPreviewLinks.AsNoTracking()
-                            join preview in data.PreviewRecords.AsNoTracking() on link.PreviewId equals preview.Id
-                            where nodeIds.Contains(link.NodeId)
-                            select new { link.NodeId, link.Position, preview.Id, preview.Name, preview.Classification, preview.Status })
-                .ToListAsync(cancellationToken).ConfigureAwait(false))
-            .ToLookup(row => row.NodeId);
-        return nodeIds.ToDictionary(id => id, id => (IReadOnlyList<AttachmentPreviewDescriptor>)Array.AsReadOnly(links[id]
-            .OrderBy(preview => preview.Position)
-            .Select(preview => new AttachmentPreviewDescriptor(preview.Id, preview.Position, preview.Name,
-                preview.Classification, preview.Status)).ToArray()));
-    }
     /// <summary>
     /// Questions are keyed by (run id, invocation id), the pair that ToMessage uses to join each
     /// question to the tool call that raised it.

@@ -12,10 +12,14 @@ public sealed partial class SqliteSessionStore
     public async Task<AttachmentPreview> ReadAttachmentPreviewAsync(ConversationOwner owner, Guid holderId, Guid previewId, CancellationToken cancellationToken = default)
     {
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // The artifact id is stored as text and parsed as an invariant integer. An unknown preview
-        // id throws from SingleAsync.
-        var artifact = long.Parse((await data.PreviewRecords.AsNoTracking().SingleAsync(row => row.Id == previewId, cancellationToken).ConfigureAwait(false)).ArtifactId, CultureInfo.InvariantCulture);
-        var preview = await assets.ReadAsync(artifact, cancellationToken).ConfigureAwait(false);
+        // An unknown preview id throws from SingleAsync.
+        var record = await data.PreviewRecords.AsNoTracking().SingleAsync(row => row.Id == previewId, cancellationToken).ConfigureAwait(false);
+        var preview = new AttachmentPreview(record.Id, record.Name, record.Classification, record.MediaType,
+            record.OriginalLength, record.Status, record.Width, record.Height, record.Png, record.UnavailableReason)
+        {
+            SourcePath = record.SourcePath,
+            SnapshotPath = record.SnapshotPath,
+        };
         // Without a head, the floor is zero, so no history position is excluded.
         var floor = (await HeadAsync(data, owner, cancellationToken).ConfigureAwait(false))?.Floor ?? 0;
         // A preview is readable if it is linked to a pending input owned by this conversation.
@@ -36,7 +40,7 @@ public sealed partial class SqliteSessionStore
                   JOIN history_preview_links l ON l.NodeId = path.Id
                   WHERE l.NodeId = {2} AND l.PreviewId = {3}
                 """, Key(owner.Id), floor, Key(holderId), Key(previewId)).ToListAsync(cancellationToken).ConfigureAwait(false)).Single() != 0;
-        // The asset is read before this check, but it is returned only when the link exists.
+        // The preview is read before this check, but it is returned only when the link exists.
         if (!exists)
             throw new KeyNotFoundException("The wanted preview is not part of that conversation.");
         return preview;
@@ -72,7 +76,7 @@ public sealed partial class SqliteSessionStore
         // The rows come back in the order of the ids given. Ids with no record, or with neither
         // path, are dropped.
         var order = previewIds.ToList();
-        return rows.OrderBy(row => order.IndexOf(row.Id)).Select(Grant).ToList();
+        return rows.OrderBy(row => order.IndexOf(row.Id)).Select(row => new AttachmentGrant(row.Id, (row.SourcePath ?? row.SnapshotPath)!)).ToList();
     }
 
     private static void AddPreviewRecords(AgentDbContext data, IReadOnlyList<PreparedAttachmentPreview> previews)
@@ -128,21 +132,10 @@ public sealed partial class SqliteSessionStore
         var rows = await data.PendingPreviewLinks.AsNoTracking()
             .Where(row => inputIds.Contains(row.InputId))
             .Join(data.PreviewRecords.AsNoTracking(), link => link.PreviewId, preview => preview.Id, (link, preview) => new { link.InputId, link.Position, Preview = preview })
-            .Join(data.Set<AssetRow>().AsNoTracking(), joined => joined.Preview.ArtifactId, asset => asset.Id.ToString(), (joined, asset) => new
-            {
-                joined.InputId,
-                joined.Preview.MediaType,
-                joined.Position,
-                joined.Preview.Width,
-                joined.Preview.Height,
-                Context = joined.Preview.ContextPayloadJson == null ? null : MessageContextBlockCodec.ReadContextJson(joined.Preview.ContextPayloadJson),
-                TotalBytes = asset.LogicalLength,
-                ContentHash = asset.ContentHash,
-                Preview = joined.Preview
-            })
+            .Select(joined => new { joined.InputId, joined.Position, joined.Preview.Id, joined.Preview.Name, joined.Preview.Classification, joined.Preview.Status })
             .OrderBy(row => row.InputId).ThenBy(row => row.Position)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
-        return rows.Select(row => new KeyValuePair<Guid, AttachmentPreviewDescriptor>(row.InputId, new AttachmentPreviewDescriptor(row.Preview.Id, row.MediaType, row.Position, row.Width, row.Height, row.Context, row.TotalBytes, row.ContentHash))).ToLookup(row => row.Key, row => row.Value);
+        return rows.Select(row => new KeyValuePair<Guid, AttachmentPreviewDescriptor>(row.InputId, new AttachmentPreviewDescriptor(row.Id, row.Position, row.Name, row.Classification, row.Status))).ToLookup(row => row.Key, row => row.Value);
     }
 
     private static async Task<ILookup<Guid, AttachmentPreviewDescriptor>> HistoryDescriptorsAsync(
@@ -154,20 +147,9 @@ public sealed partial class SqliteSessionStore
             .Where(row => nodeIds.Contains(row.NodeId))
             .Join(data.
                 PreviewRecords.AsNoTracking(), link => link.PreviewId, preview => preview.Id, (link, preview) => new { link.NodeId, link.Position, Preview = preview })
-            .Join(data.Set<AssetRow>().AsNoTracking(), joined => joined.Preview.ArtifactId, asset => asset.Id.ToString(), (joined, asset) => new
-            {
-                joined.NodeId,
-                joined.Preview.MediaType,
-                joined.Position,
-                joined.Preview.Width,
-                joined.Preview.Height,
-                Context = joined.Preview.ContextPayloadJson == null ? null : MessageContextBlockCodec.ReadContextJson(joined.Preview.ContextPayloadJson),
-                TotalBytes = asset.LogicalLength,
-                ContentHash = asset.ContentHash,
-                Preview = joined.Preview
-            })
+            .Select(joined => new { joined.NodeId, joined.Position, joined.Preview.Id, joined.Preview.Name, joined.Preview.Classification, joined.Preview.Status })
             .OrderBy(row => row.NodeId).ThenBy(row => row.Position)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
-        return rows.Select(row => new KeyValuePair<Guid, AttachmentPreviewDescriptor>(row.NodeId, new AttachmentPreviewDescriptor(row.Preview.Id, row.MediaType, row.Position, row.Width, row.Height, row.Context, row.TotalBytes, row.ContentHash))).ToLookup(row => row.Key, row => row.Value);
+        return rows.Select(row => new KeyValuePair<Guid, AttachmentPreviewDescriptor>(row.NodeId, new AttachmentPreviewDescriptor(row.Id, row.Position, row.Name, row.Classification, row.Status))).ToLookup(row => row.Key, row => row.Value);
     }
 }

@@ -285,27 +285,36 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return snapshot;
     }
 
+    // The queue rows that still wait for, or hold, a claim.
+    private static readonly PromptState[] _pendingStates = [PromptState.Pending, PromptState.Claimed];
+
     private static async Task<StoredPromptQueueSnapshot> ReadQueueAsync(
         AgentDbContext data, IInputQueueOwner session, CancellationToken cancellationToken)
     {
-        // The open count is queried separately from the stream, so it comes from the count query
-        // itself.
-        var openCount = await data.PromptQueue.CountAsync(
-            row => row.OwnerId == session.Id && _pendingStates.Contains(row.State),
-            cancellationToken).ConfigureAwait(false);
-        var inputs = new List<StoredPromptInput>();
-        await foreach (var (delivery, attachments) in JoinedInputStream(
-            data,
-            query => query.Where(row => row.QueueRow.OwnerId == session.Id
-                && _pendingStates.Contains(row.QueueRow.State)),
-            ascending: true, cancellationToken).ConfigureAwait(false))
+        // The rows and the revision are read on the caller's context, so the snapshot's revision
+        // matches its contents.
+        var queued = await data.PromptQueue.AsNoTracking()
+            .Where(row => row.OwnerId == session.Id && _pendingStates.Contains(row.State))
+            .OrderBy(row => row.Sequence)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        var ids = queued.Select(row => row.PromptId).ToArray();
+        var deliveries = await data.InputDeliveries.AsNoTracking().Where(row => ids.Contains(row.Id))
+            .ToDictionaryAsync(row => row.Id, cancellationToken).ConfigureAwait(false);
+        var items = new List<StoredQueuedPrompt>();
+        foreach (var row in queued)
         {
-            inputs.Add(SessionRowCodec.ReadInput(delivery, attachments));
+            items.Add(new StoredQueuedPrompt(
+                await ReadInputAsync(data, deliveries[row.PromptId], cancellationToken).ConfigureAwait(false),
+                row.State, row.ClaimId));
         }
+        var status = await data.Sessions.Where(row => row.Id == session.Id).Select(row => row.Status)
+            .SingleAsync(cancellationToken).ConfigureAwait(false);
+        // An open human question holds back every input but the user's own and tool returns.
+        var questionHeld = await data.HumanQuestions.AnyAsync(
+            row => row.SessionId == session.Id && row.State == HumanQuestionState.Open, cancellationToken)
+            .ConfigureAwait(false);
         return new StoredPromptQueueSnapshot(
-            [.. inputs],
-            session.QueueRevision,
-            openCount);
+            status == SessionStatus.Paused, session.QueueRevision, items.AsReadOnly(), questionHeld);
     }
 
     /// <summary>
@@ -320,7 +329,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         PromptQueueRow[] rows;
         // The existence check runs before the transaction so an unknown owner is answered without
         // locking.
-        if (!await data.SendQueueOwners.AnyAsync(
+        if (!await data.Sessions.AnyAsync(
                 s => s.Id == owner.Id, cancellationToken).ConfigureAwait(false))
         {
             return [];
@@ -329,7 +338,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         await using var transaction =
             await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var session = await QueueOwnerAsync(data, owner, cancellationToken).ConfigureAwait(false);
-        if (session.ArchivedUtc is not null)
+        if (((SessionRow)session).Archived)
         {
             return [];
         }
@@ -338,8 +347,12 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             .Where(row => row.OwnerId == owner.Id && _pendingStates.Contains(row.State))
             .OrderBy(row => row.Sequence)
             .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-        var inputs = await InputsByIdAsync(data, rows.Select(row => row.PromptId), cancellationToken)
-            .ConfigureAwait(false);
+        var ids = rows.Select(row => row.PromptId).ToArray();
+        var inputs = await data.InputDeliveries.AsNoTracking().Where(row => ids.Contains(row.Id))
+            .ToDictionaryAsync(row => row.Id, row => (InputDeliveryRow?)row, cancellationToken).ConfigureAwait(false);
+        var withAttachments = (await data.InputAttachments.AsNoTracking().Where(row => ids.Contains(row.InputId))
+            .Select(row => row.InputId).Distinct().ToListAsync(cancellationToken).ConfigureAwait(false)).ToHashSet();
+        var previews = await PendingDescriptorsAsync(data, ids, cancellationToken).ConfigureAwait(false);
         var result = new List<WaitingPrompt>();
         foreach (var queueRow in rows)
         {
@@ -354,9 +367,9 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             {
                 throw new InvalidDataException("Queue row references a missing input.");
             }
-            // Waiting prompts are read without attachments.
-            result.Add(new WaitingPrompt(SessionRowCodec.ReadInput(
-                candidate, [])));
+            // Waiting prompts are read without attachment bytes.
+            result.Add(new WaitingPrompt(promptId, candidate.Text, withAttachments.Contains(promptId),
+                [.. previews[promptId]]));
         }
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         return result;
@@ -427,38 +440,25 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                     .ToArrayAsync(cancellationToken).ConfigureAwait(false)
                 : await data.PromptQueue
                     .Where(row => row.OwnerId == session.Id
-                        && row.Claimant == ClaimantKind.None
+                        && row.ClaimId == null
                         && row.State == PromptState.Pending)
                     .OrderByDescending(row => row.Sequence).Take(1).ToArrayAsync(cancellationToken)
                     .ConfigureAwait(false);
-            // A steering claim marks the row for input delivery to this owner. Otherwise the rows
-            // are marked for the turn.
-            if (candidate.Length != 0 && llmTurnId is not null)
-            {
-                candidate[0].IntendedOwnerId = session.Id;
-                candidate[0].Claimant = ClaimantKind.Input;
-                candidate[0].InvocationId = runId;
-            }
-            else
-            {
-            foreach (var row in candidate)
-            {
-                row.Claimant = ClaimantKind.Turn;
-                row.InvocationId = runId;
-            }
-            }
             var claims = new List<StoredPromptClaim>();
             foreach (var row in candidate)
             {
-                await MarkPreviewPhaseAsync(
-                    data, row.PromptId, InputAttachmentPreviewPhase.Sending,
-                    cancellationToken).ConfigureAwait(false);
-                var attachmentRows = await AttachmentRowsAsync(data, row.PromptId, cancellationToken)
+                // Each claim is an attempt on the input; its id marks the queue row it holds.
+                var input = await RequiredInputAsync(data, owner, row.PromptId, cancellationToken)
                     .ConfigureAwait(false);
-                claims.Add(new StoredPromptClaim(SessionRowCodec.ReadClaimedInput(
-                    row, attachmentRows)
-                    with
-                    { SendState = InputSendState.Claimed, RunId = runId }));
+                var claimId = Guid.NewGuid();
+                var attempts = SessionRowCodec.Decode<List<InputSubmissionAttempt>>(input.Attempts);
+                attempts.Add(new InputSubmissionAttempt(claimId, runId, llmTurnId ?? string.Empty, InputAcceptance.Claimed));
+                input.Attempts = System.Text.Json.JsonSerializer.Serialize(attempts);
+                row.State = PromptState.Claimed;
+                row.ClaimId = claimId;
+                claims.Add(new StoredPromptClaim(
+                    await ReadInputAsync(data, input, cancellationToken).ConfigureAwait(false),
+                    claimId, runId, llmTurnId ?? string.Empty));
                 // The revision rises once per claimed row, so a claim of two rows adds two.
                 session.QueueRevision = checked(session.QueueRevision + 1);
             }
@@ -477,7 +477,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(claims);
-        if (!Enum.IsDefined(acceptance) || acceptance == InputAcceptance.Pending)
+        if (!Enum.IsDefined(acceptance) || acceptance == InputAcceptance.Claimed)
         {
             throw new ArgumentException(
                 "A resolution must be accepted, rejected or unknown.", nameof(acceptance));
@@ -539,7 +539,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                     // attempt to be still pending.
                     if (queue?.ClaimId != claim.ClaimId
                         || queue.State != PromptState.Claimed
-                        || attempt.Acceptance != InputAcceptance.Pending)
+                        || attempt.Acceptance != InputAcceptance.Claimed)
                     {
                         throw new SessionStoreConcurrencyException(
                             "The input is no longer awaiting this claim's acknowledgement.");
@@ -618,22 +618,26 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             var (delivery, queue) = await UnsubmittedAsync(data, owner, promptId, cancellationToken)
                 .ConfigureAwait(false);
             var attempts = SessionRowCodec.Decode<List<InputSubmissionAttempt>>(delivery.Attempts);
-            // Only an attempt with no run yet can be reconciled. Without one, the call reports no
-            // change.
-            var edit = attempts.FindIndex(attempt => attempt.RunId is null);
+            // Only an attempt whose delivery is still uncertain can be reconciled. Without one, the
+            // call reports no change.
+            var edit = attempts.FindIndex(attempt => attempt.Acceptance == InputAcceptance.Unknown);
             if (edit < 0)
             {
                 return false;
             }
+            var diagnostic = resolution is PromptResolution.Edited
+                ? "Moved back to the composer for editing."
+                : "Pending input explicitly discarded.";
             // The revision is bumped only while the prompt still has a queue row.
             if (queue is not null)
             {
                 session.QueueRevision = checked(session.QueueRevision + 1);
+                SettleUnsent(data, delivery, queue, diagnostic);
             }
-            return SettleUnsent(data, delivery, queue,
-                resolution is PromptResolution.Edited
-                    ? "Moved back to the composer for editing."
-                    : omission.Explanation.Trim(), omission);
+            delivery.Discarded = true;
+            delivery.Diagnostic = diagnostic;
+            await ReleaseInputBytesAsync(data, delivery, omission, cancellationToken).ConfigureAwait(false);
+            return true;
         }, cancellationToken);
     }
 
@@ -668,41 +672,31 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         {
             var (row, queue) = await UnsubmittedAsync(data, owner, promptId, cancellationToken)
                 .ConfigureAwait(false);
-            var attempts = SessionRowCodec.Decode<List<InputSubmissionAttempt>>(row.Attempts);
-            var edit = attempts.FindIndex(attempt => attempt.RunId is null);
-            if (edit < 0)
+            // Only a prompt that no run has claimed yet can be edited.
+            if (queue is not { State: PromptState.Pending })
             {
                 return false;
             }
+            var attachments = await data.InputAttachments.AsNoTracking().Where(item => item.InputId == row.Id)
+                .OrderBy(item => item.Index).ToListAsync(cancellationToken).ConfigureAwait(false);
             // Reject every invalid slot before any durable mutation.
             foreach (var index in keptAttachments)
             {
-                if ((uint)index >= (uint)row.Attachments.Count)
+                if ((uint)index >= (uint)attachments.Count)
                 {
                     throw new ArgumentOutOfRangeException(nameof(keptAttachments));
                 }
             }
             row.Text = text;
-            var kept = row.Attachments.Where(rowData => keptAttachments.Contains(rowData.Index))
-                .OrderBy(rowData => rowData.Index).ToArray();
-            var decoded = new List<InputAttachmentRow>(row.Attachments);
-            decoded.Sort((left, right) => left.Index.CompareTo(right.Index));
-            row.Attachments.Clear();
-            foreach (var item in decoded)
-            {
-                if (!keptAttachments.Contains(item.Index))
+            // Kept attachments are renumbered densely by their old order. For example, keeping
+            // indices 0, 2 and 5 gives them 0, 1 and 2.
+            await data.InputAttachments.Where(item => item.InputId == row.Id)
+                .ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+            data.InputAttachments.AddRange(attachments.Where(item => keptAttachments.Contains(item.Index))
+                .Select((item, index) => new InputAttachmentRow
                 {
-                    continue;
-                }
-                // Kept attachments are renumbered densely by their old order. For example, keeping
-                // indices 0, 2 and 5 gives them 0, 1 and 2.
-                item.Index = kept.TakeWhile(rowData => rowData.Index != item.Index).Count();
-                row.Attachments.Add(item);
-            }
-            // Preview conversion is deferred until after commit and is given the final text and
-            // the kept rows.
-            RequestPreviewConversionAfterCommit(data, () =>
-                MarkConvertedAndTailOverwrittenAsync(row.Id, session.Id, row.Text, kept));
+                    InputId = item.InputId, Index = index, Kind = item.Kind, FileName = item.FileName, Data = item.Data,
+                }));
             return true;
         }, cancellationToken);
     }
@@ -741,7 +735,9 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                 removed.Select(row => row.PromptId).Contains(input.Id)).ToListAsync(cancellationToken)
                 .ConfigureAwait(false))
             {
-                SettleUnsent(data, input, null, omission.Explanation.Trim(), omission);
+                input.Discarded = true;
+                input.Diagnostic = "Pending input explicitly discarded.";
+                await ReleaseInputBytesAsync(data, input, omission, cancellationToken).ConfigureAwait(false);
             }
             // A discard always bumps the revision once, however many rows it removed.
             session.QueueRevision = checked(session.QueueRevision + 1);
@@ -752,4 +748,12 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     private static async Task<InputDeliveryRow> RequiredInputAsync(AgentDbContext data, ConversationOwner owner, Guid promptId, CancellationToken cancellationToken)
         => await data.InputDeliveries.SingleOrDefaultAsync(row => row.OwnerId == owner.Id && row.Id == promptId, cancellationToken)
             ?? throw new InvalidDataException("The queued item has no durable input record.");
+
+    // A queued input of this owner together with its queue row, which is null once the row left
+    // the queue.
+    private static async Task<(InputDeliveryRow Delivery, PromptQueueRow? Queue)> UnsubmittedAsync(
+        AgentDbContext data, ConversationOwner owner, Guid promptId, CancellationToken cancellationToken) =>
+        (await RequiredInputAsync(data, owner, promptId, cancellationToken).ConfigureAwait(false),
+            await data.PromptQueue.SingleOrDefaultAsync(row => row.PromptId == promptId, cancellationToken)
+                .ConfigureAwait(false));
 }
