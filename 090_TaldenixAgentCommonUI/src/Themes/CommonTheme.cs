@@ -22,10 +22,7 @@ public sealed class CommonTheme : Styles {
         });
 
         Add(new ControlStyles());
-        Add(new StyleInclude(new System.Uri("avares://Taldenix.Agent.Common.UI")) {
-            Source = new System.Uri(
-                "avares://Taldenix.Agent.Common.UI/Themes/TranscriptStyles.axaml")
-        });
+        Add(new TranscriptStyles());
         // Registered under the control type, so every CompositionTarget takes this theme without
         // naming it.
         Resources[typeof(CompositionTarget)] = CompositionTargetTheme();
