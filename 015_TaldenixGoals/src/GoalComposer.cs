@@ -53,7 +53,7 @@ internal sealed class GoalComposer : IComposerCommandSource
 
     public ValueTask<ComposerCompletion> CompleteAsync(
         ComposerCompletionRequest request, CancellationToken cancellationToken)
-        => ValueTask.FromResult(new ComposerCompletion(Array.Empty<string>(), PreferExactOnly: false));
+        => ValueTask.FromResult(new ComposerCompletion(Array.Empty<string>(), HasMore: false));
 
     public async ValueTask<ComposerInvocationResult> InvokeAsync(
         ComposerInvocation request, CancellationToken cancellationToken)
@@ -129,7 +129,7 @@ internal sealed class GoalComposer : IComposerCommandSource
         }
 
         await _coordinator.SetAsync(projectId, owner, GoalOwnerKind.Session, null, text,
-            Array.Empty<string>(), GoalSetter.Person, minutes, release: true, token).ConfigureAwait(false);
+            Array.Empty<string>(), GoalSetter.Person, minutes, personRelease: true, token).ConfigureAwait(false);
         return await ToastAsync(replacing ? "Goal set. The previous goal is cleared." : "Goal set.", token)
             .ConfigureAwait(false);
     }

@@ -127,7 +127,7 @@ internal sealed class GoalCoordinator : IDisposable
         // on a working goal asks for a turn immediately, since nothing else would wake it.
         if (tickMinutes is null && saved.State == GoalState.Working)
         {
-            await RequestAsync(owner, ContinuationStopPolicy.ClearNone, token).ConfigureAwait(false);
+            await RequestAsync(owner, ContinuationStopPolicy.Preserve, token).ConfigureAwait(false);
         }
         return saved;
     }
@@ -139,7 +139,7 @@ internal sealed class GoalCoordinator : IDisposable
         {
             // A person-requested set or resume first clears any paced continuation, so the goal
             // turn is not held behind a paced wait.
-            await RequestAsync(owner, ContinuationStopPolicy.ClearPaced, token).ConfigureAwait(false);
+            await RequestAsync(owner, ContinuationStopPolicy.Release, token).ConfigureAwait(false);
         }
         if (pacing.Stopped)
         {
@@ -158,7 +158,7 @@ internal sealed class GoalCoordinator : IDisposable
         // (or 0 from an uncommitted write) yields no turn.
         if (pacing.ApplyTick(owner.Id, generation, activity))
         {
-            await RequestAsync(owner, ContinuationStopPolicy.ClearNone, token).ConfigureAwait(false);
+            await RequestAsync(owner, ContinuationStopPolicy.Preserve, token).ConfigureAwait(false);
         }
     }
 
@@ -187,7 +187,7 @@ internal sealed class GoalCoordinator : IDisposable
                     }
                     if (pacing.ApplyTick(due.Owner, due.Generation, activity))
                     {
-                        await RequestAsync(owner, ContinuationStopPolicy.ClearNone, lifetime).ConfigureAwait(false);
+                        await RequestAsync(owner, ContinuationStopPolicy.Preserve, lifetime).ConfigureAwait(false);
                         if (pacing.Stopped)
                         {
                             return;
@@ -196,7 +196,7 @@ internal sealed class GoalCoordinator : IDisposable
                 }
                 if (due.CheckIn)
                 {
-                    await RequestAsync(owner, ContinuationStopPolicy.ClearNone, lifetime).ConfigureAwait(false);
+                    await RequestAsync(owner, ContinuationStopPolicy.Preserve, lifetime).ConfigureAwait(false);
                     if (pacing.Stopped)
                     {
                         return;
@@ -244,7 +244,7 @@ internal sealed class GoalCoordinator : IDisposable
             }
             // The continuation is cleared before the paused record is written, while the gate is
             // still held, so no goal turn is queued for a goal that is about to read Paused.
-            await RequestAsync(owner, ContinuationStopPolicy.ClearNone, token).ConfigureAwait(false);
+            await RequestAsync(owner, ContinuationStopPolicy.Preserve, token).ConfigureAwait(false);
             // Clearing PausedByProjectSessionId means no Project Session's resume check can match
             // this pause.
             var goal = current with { State = GoalState.Paused, Reason = null, PausedByProjectSessionId = null };
@@ -311,8 +311,8 @@ internal sealed class GoalCoordinator : IDisposable
             // The latch request is made before the write; any outcome other than Accepted throws,
             // so nothing is written and the pacing callback never runs.
             var outcome = await RequestAsync(new ConversationOwner(sessionId),
-                ContinuationStopPolicy.Latch, token).ConfigureAwait(false);
-            if (outcome == ContinuationRequestOutcome.Stopped)
+                ContinuationStopPolicy.RequireNotStopped, token).ConfigureAwait(false);
+            if (outcome == ContinuationRequestOutcome.OwnerStopped)
             {
                 throw new GoalException("The Session is stopped. Goal resume does not release a Session stop.");
             }
@@ -389,7 +389,7 @@ internal sealed class GoalCoordinator : IDisposable
             }
             // The continuation is cleared before the record is removed, so no goal turn fires
             // after the goal is gone.
-            await RequestAsync(owner, ContinuationStopPolicy.ClearNone, token).ConfigureAwait(false);
+            await RequestAsync(owner, ContinuationStopPolicy.Preserve, token).ConfigureAwait(false);
             // Stall counters live outside the record; without this line a later goal for the same
             // owner would inherit them.
             stalls.TryRemove(owner.Id, out _);
@@ -562,9 +562,9 @@ internal sealed class GoalCoordinator : IDisposable
         }
         return result.Decision switch
         {
-            PacingDecision.GoalTurn => ContinuationReply.Run(new PromptInput(GoalText.Turn(idle.Kind))),
+            PacingDecision.GoalTurn => ContinuationReply.Run(new PromptInput(GoalText.Turn(idle.Kind), [])),
             PacingDecision.CheckIn => ContinuationReply.Run(new PromptInput(
-                GoalText.CheckIn(idle.Kind, idle.Awaiting, result.StretchStart!.Value, time.GetUtcNow()))),
+                GoalText.CheckIn(idle.Kind, idle.Awaiting, result.StretchStart!.Value, time.GetUtcNow()), [])),
             PacingDecision.Wait => ContinuationReply.Wait,
             _ => ContinuationReply.None,
         };
@@ -612,13 +612,10 @@ internal sealed class GoalCoordinator : IDisposable
                 }
             }
         }
-        // In a goal conversation, any run that was not a goal turn answers a needs-you, stalled
-        // or review goal; elsewhere a person's or script's input answers a needs-you goal.
-        // Either way the goal resumes.
-        var personAnswers = kind == ConversationKind.Goal
-            ? goal.State is GoalState.NeedsYou or GoalState.Stalled or GoalState.Review && !goalTurn
-            : goal.State == GoalState.NeedsYou
-                && run.Inputs.Any(input => input.Source is RunInputSource.Person or RunInputSource.Script);
+        // A person's message, or their answer to a question, answers a needs-you goal, and the
+        // goal resumes.
+        var personAnswers = goal.State == GoalState.NeedsYou
+            && run.Inputs.Any(input => input.Source is RunInputSource.Person or RunInputSource.HumanAnswer);
         return personAnswers ? Resumed(goal) : goal;
     }
 
@@ -815,7 +812,7 @@ internal sealed class GoalCoordinator : IDisposable
                 {
                     continue;
                 }
-                await RequestAsync(new ConversationOwner(owner), ContinuationStopPolicy.ClearNone, token).ConfigureAwait(false);
+                await RequestAsync(new ConversationOwner(owner), ContinuationStopPolicy.Preserve, token).ConfigureAwait(false);
             }
         }
     }

@@ -205,7 +205,7 @@ internal sealed class GoalPacing(TimeProvider clock, Func<Task> onDue, string fe
                 }
                 state.Outstanding = PacingDecision.Nothing;
             }
-            if (goal is null || goal.State != GoalState.Active)
+            if (goal is null || goal.State != GoalState.Working)
             {
                 // Dropping the schedule and bumping the generation together make any in-flight
                 // tick for this owner stale.
@@ -226,8 +226,9 @@ internal sealed class GoalPacing(TimeProvider clock, Func<Task> onDue, string fe
             PacingDecision decision;
             if (state.TickMinutes is not null)
             {
-                // Explicit cadence: without tendency, only a headless conversation gets a goal turn.
-                PacingDecision untended = idle.Kind == ConversationKind.Headless
+                // Explicit cadence: without tendency, only a headless conversation (a worker, which
+                // no window watches) gets a goal turn.
+                PacingDecision untended = idle.Kind == ConversationKind.Worker
                     ? PacingDecision.GoalTurn
                     : PacingDecision.Nothing;
                 if (state.CheckInDue && busy)

@@ -38,7 +38,7 @@ internal static partial class GoalTick
         // Tokens that look like a duration but are not a valid tick, such as "90s", "-2m", "1.5h"
         // or "0m", get their own kind, separate from text that is plainly unrecognized.
         return new GoalTickToken(
-            DurationSyntax().IsMatch(text) ? GoalTickTokenKind.BareSeconds : GoalTickTokenKind.Unrecognized,
+            DurationSyntax().IsMatch(text) ? GoalTickTokenKind.Refused : GoalTickTokenKind.NotATick,
             null);
     }
 

@@ -4,7 +4,7 @@ namespace Taldenix.Goals;
 
 /// <summary>
 /// Whether a settled run took input from a plugin feature: an input whose source is
-/// <see cref="RunInputSource.Plugin"/> and whose feature id is the given one.
+/// <see cref="RunInputSource.Peer"/> and whose feature id is the given one.
 /// </summary>
 internal static class GoalTurns
 {
@@ -13,5 +13,5 @@ internal static class GoalTurns
     /// count.
     /// </summary>
     internal static bool TookInput(SettledRun run, string featureId)
-        => run.Inputs.Any(input => input.Source == RunInputSource.Plugin && input.FeatureId == featureId);
+        => run.Inputs.Any(input => input.Source == RunInputSource.Peer && input.FeatureId == featureId);
 }

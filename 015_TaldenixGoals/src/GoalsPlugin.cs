@@ -32,28 +32,32 @@ public sealed class GoalsPlugin : AgentPlugin
     private ILogger? logger;
     public override async ValueTask OnLoad(CancellationToken cancellationToken)
     {
-        var coordinator = new GoalCoordinator(Context);
-        var session = Context.UserServices.Services.Get<IConversationSession>();
-        clears = Context.UserServices.Services.Get<IConversationClears>();
-        var continuations = Context.UserServices.Services.Get<IConversationContinuations>();
-        var ui = Context.UserServices.Services.Get<IPluginUi>();
-        logger = Context.UserServices.Services.Get<ILoggerFactory>().CreateLogger("Taldenix.Goals");
-        if (ui is null)
-            throw new InvalidOperationException("The Goals plugin needs plugin UI services.");
+        // The host's sessions role exports the continuation and clear services; the bar, the
+        // editor panel and the relation hook of the other plugin API have no place in this one.
+        var continuations = Context.Services.Import<IConversationContinuations>("core.sessions", "sessions.continuations");
+        clears = Context.Services.Import<IConversationClears>("core.sessions", "sessions.clears");
+        logger = Context.Services.Logging.CreateLogger("Taldenix.Goals");
+        var coordinator = new GoalCoordinator(Context.Sessions, Context.BackgroundWorkers, Context.DataStore, continuations,
+            new GoalDrafts(), Context.Plugin.Id, logger, lifetime: Context.Lifetime);
         // Add throws if this context already has a coordinator, so a second OnLoad on the same
         // context fails rather than replacing the shared one.
         Coordinators.Add(Context, coordinator);
-        registrations.Add(ui.Items.Register(new GoalBar(coordinator, session)));
-        registrations.Add(await ui.Panels.RegisterAsync(new GoalPanel(coordinator), cancellationToken)
+        Func<Taldenix.Agent.Common.UI.Dialogs.ConfirmationRequest, CancellationToken, Task<bool>> confirm = Context.Ui.ConfirmAsync;
+        registrations.Add(await Context.Tools.RegisterAsync("goal", new GoalTool(coordinator, Context.BackgroundWorkers, confirm),
+            cancellationToken).ConfigureAwait(false));
+        registrations.Add(await Context.Tools.RegisterAsync("session_goal", new SessionGoalTool(coordinator), cancellationToken)
             .ConfigureAwait(false));
-        // Removing a panel beneath the host must release the attachment
-        // itself: a second attachment to the same panel would reuse a wiki
-        // preview host that is no longer aboard.
-        registrations.Add(Context.UserServices.Services.Get<IGoalRelationChanges>()
-            .Register(coordinator.Relations));
+        registrations.Add(await Context.AgentContext.RegisterAsync("goal", new GoalTurnContext(coordinator), cancellationToken)
+            .ConfigureAwait(false));
+        registrations.Add(await Context.Composer.RegisterSourceAsync("goal", new GoalComposer(coordinator, Context.Notifications!, confirm),
+            cancellationToken).ConfigureAwait(false));
+        // Pause-on-stop follows the session roster.
+        registrations.Add(await Context.Sessions.SubscribeSessionsAsync(coordinator.ObserveAsync, cancellationToken)
+            .ConfigureAwait(false));
         continuation = await continuations.RegisterAsync(Context.Plugin.Id,
-            new GoalContinuation(coordinator, session), cancellationToken).ConfigureAwait(false);
+            new GoalContinuation(coordinator), cancellationToken).ConfigureAwait(false);
     }
+
     public override async ValueTask Start(CancellationToken cancellationToken)
     {
         var coordinator = For(Context);
@@ -68,7 +72,11 @@ public sealed class GoalsPlugin : AgentPlugin
         // passed inside is what ends the pass.
         _ = Task.Run(async () =>
         {
-            try { await coordinator.ContinueWorkingGoalsAsync(lifetime).ConfigureAwait(false); }
+            try
+            {
+                await coordinator.SeedStatusesAsync(lifetime).ConfigureAwait(false);
+                await coordinator.ContinueWorkingGoalsAsync(lifetime).ConfigureAwait(false);
+            }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
             catch (Exception e)
             {
@@ -89,7 +97,7 @@ public sealed class GoalsPlugin : AgentPlugin
         Coordinators.TryGetValue(Context, out var coordinator);
         if (coordinator is not null) await coordinator.StopAsync().ConfigureAwait(false);
         // Registrations are disposed only after the coordinator has stopped, so nothing it is
-        // still finishing loses its bar, panel or relation hook.
+        // still finishing loses its tools or handlers.
         foreach (var registration in registrations)
             await registration!.DisposeAsync().ConfigureAwait(false);
         registrations.Clear();

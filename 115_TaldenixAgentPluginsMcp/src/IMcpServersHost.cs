@@ -33,7 +33,7 @@ internal interface IMcpServersHost
     /// </summary>
     Task<IReadOnlyList<McpServerRowState>> RowsAsync(Guid? projectId, CancellationToken cancellationToken);
 
-    IReadOnlyList<McpOriginProblem> Problems(Guid? projectId);
+    IReadOnlyList<McpOriginProblem> Problems(Guid? projectId = null);
 
     bool HasPluginLog { get; }
 

@@ -10,17 +10,7 @@ internal sealed partial class McpManagement
     /// <summary>The status a server's tool source shows for the runtime's state, in the servers page's words.</summary>
     internal static ToolSourceStatus Status(McpRuntimeState state)
     {
-        McpServerStatus status = state switch
-        {
-            McpRuntimeState.Connected => McpServerStatus.Connected,
-            McpRuntimeState.Ready => McpServerStatus.Ready,
-            McpRuntimeState.Connecting => McpServerStatus.Connecting,
-            McpRuntimeState.AwaitingAuthentication => McpServerStatus.SignInRequired,
-            McpRuntimeState.AwaitingConsent => McpServerStatus.ApprovalRequired,
-            McpRuntimeState.Failed => McpServerStatus.Failed,
-            McpRuntimeState.Disabled => McpServerStatus.Disabled,
-            _ => McpServerStatus.NotRunning
-        };
+        McpServerStatus status = StatusOf(state);
         ToolSourceTone tone = status switch
         {
             McpServerStatus.Connected or McpServerStatus.Ready => ToolSourceTone.Positive,

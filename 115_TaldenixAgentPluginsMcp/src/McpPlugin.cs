@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
+using Taldenix.Mcp.Contracts;
 
 namespace Taldenix.Agent.Plugins.Mcp;
 
@@ -20,6 +21,7 @@ public sealed class McpPlugin : AgentPlugin
     private McpCatalogCache? cache;
     private McpOAuthCoordinator? oauth;
     private McpConsent? consent;
+    private McpManagement? management;
 
     internal static AgentToolDefinition ResourcesDefinition { get; } = new(
         McpResourceService.ToolId,
@@ -55,6 +57,20 @@ public sealed class McpPlugin : AgentPlugin
             },
             cancellationToken).ConfigureAwait(false);
         registrations.Add(await Context.AgentContext.RegisterAsync(McpResourceService.HandlerId, resources, cancellationToken).ConfigureAwait(false));
+        management = new McpManagement(Context, () => Runtimes().Cast<McpServerRuntime>());
+        McpServersBinding.Add(Context, new McpServersBinding(management));
+        Context.Services.Export<IMcpServersAdministration>("mcp.servers", new McpServersAdministration(management, Context.Lifetime));
+        registrations.Add(await Context.Ui.RegisterAsync<McpServersSurface>("servers", cancellationToken).ConfigureAwait(false));
+        registrations.Add(await Context.Settings.SubscribeAsync((change, _) =>
+        {
+            management.OnSettingChanged(change);
+            return ValueTask.CompletedTask;
+        }, cancellationToken).ConfigureAwait(false));
+        registrations.Add(await Context.Sessions.SubscribeSelectionAsync((selection, _) =>
+        {
+            management.OnSelection(selection);
+            return ValueTask.CompletedTask;
+        }, cancellationToken).ConfigureAwait(false));
         registrations.Add(await Context.Sessions.SubscribeSessionsAsync(OnSessionAsync, cancellationToken).ConfigureAwait(false));
     }
 
@@ -82,6 +98,7 @@ public sealed class McpPlugin : AgentPlugin
                 resources!.Retire(runtime.Definition);
                 await runtime.DisposeAsync().ConfigureAwait(false);
             }
+            if (stale.Length != 0) management?.NotifyChanged();
             if (change.Kind is RosterChangeKind.Removed or RosterChangeKind.Deleted || session.Archived
                 || session.WorkingDirectory.Length == 0)
             {
@@ -89,7 +106,7 @@ public sealed class McpPlugin : AgentPlugin
             }
             foreach (McpConfiguredServer server in McpEffectiveSet.For(Configured(session), session.ProjectId).Winners)
             {
-                if (server.Config.Error is not null) continue;
+                if (server.Config.Error is not null || management!.Disabled(server.ControlKey, session.ProjectId)) continue;
                 McpRuntimeDefinition definition = new(
                     server.ControlKey + "/" + session.Id.ToString("N"),
                     server.ControlKey,
@@ -101,7 +118,8 @@ public sealed class McpPlugin : AgentPlugin
                     session.WorkingDirectory,
                     server.Config);
                 McpServerRuntime runtime = new(Context, oauth!, source!, resources!, cache!, definition,
-                    consent: server.Store == McpStore.RepositoryFile ? consent : null);
+                    management.FilterFor(server.ControlKey, session.ProjectId), management.NotifyChanged,
+                    consent: server.Store == McpStore.RepositoryFile ? consent : null, log: management.Log);
                 lock (runtimes) runtimes[definition.Key] = runtime;
             }
         }
@@ -112,23 +130,39 @@ public sealed class McpPlugin : AgentPlugin
     }
 
     /// <summary>The servers of ~/.mcp.json and of the repository's .mcp.json, each under its "mcpServers" object.</summary>
-    private static IEnumerable<McpConfiguredServer> Configured(SessionSnapshot session)
+    private static IEnumerable<McpConfiguredServer> Configured(SessionSnapshot session) =>
+        Configured(session.WorkingDirectory, session.ProjectId, null);
+
+    /// <summary>The configured file of a level: ~/.mcp.json for the global level, the working folder's .mcp.json for a project.</summary>
+    internal static string FileOf(string? workingDirectory) =>
+        Path.Combine(workingDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mcp.json");
+
+    /// <summary>The global servers, and those of the project's working folder when one is given; a file that cannot be read is a problem.</summary>
+    internal static IEnumerable<McpConfiguredServer> Configured(string? workingDirectory, Guid projectId, List<McpOriginProblem>? problems)
     {
-        string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        foreach ((string path, McpLevel level) in new[]
-                 {
-                     (Path.Combine(home, ".mcp.json"), McpLevel.Global),
-                     (Path.Combine(session.WorkingDirectory, ".mcp.json"), McpLevel.Project)
-                 })
+        foreach ((string path, McpLevel level) in workingDirectory is null
+                     ? new[] { (FileOf(null), McpLevel.Global) }
+                     : new[] { (FileOf(null), McpLevel.Global), (FileOf(workingDirectory), McpLevel.Project) })
         {
             if (!File.Exists(path)) continue;
-            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path));
-            if (!document.RootElement.TryGetProperty("mcpServers", out JsonElement servers) || servers.ValueKind != JsonValueKind.Object) continue;
+            JsonElement servers;
+            try
+            {
+                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path));
+                if (!document.RootElement.TryGetProperty("mcpServers", out servers) || servers.ValueKind != JsonValueKind.Object) continue;
+                servers = servers.Clone();
+            }
+            catch (Exception error) when (error is JsonException or IOException or UnauthorizedAccessException)
+            {
+                if (problems is null) throw;
+                problems.Add(new McpOriginProblem(level == McpLevel.Global ? "~/.mcp.json" : ".mcp.json", path, error.Message));
+                continue;
+            }
             string origin = McpConfiguration.Origin(level);
             foreach (JsonProperty entry in servers.EnumerateObject())
             {
-                yield return new McpConfiguredServer(McpConfiguration.Identity(origin, session.ProjectId, entry.Name), origin,
-                    level == McpLevel.Project ? session.ProjectId : null, McpConfiguration.ParseOrError(entry.Name, entry.Value))
+                yield return new McpConfiguredServer(McpConfiguration.Identity(origin, projectId, entry.Name), origin,
+                    level == McpLevel.Project ? projectId : null, McpConfiguration.ParseOrError(entry.Name, entry.Value))
                 {
                     FilePath = path,
                     Entry = entry.Value.Clone()
@@ -142,6 +176,7 @@ public sealed class McpPlugin : AgentPlugin
         foreach (IPluginRegistration registration in registrations)
             await registration.DisposeAsync().ConfigureAwait(false);
         registrations.Clear();
+        McpServersBinding.Remove(Context);
         foreach (McpServerRuntime runtime in Runtimes().Cast<McpServerRuntime>())
             await runtime.DisposeAsync().ConfigureAwait(false);
         lock (runtimes) runtimes.Clear();

@@ -333,7 +333,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
             Children =
             {
                 McpUi.Row(McpUi.Text("Defined in", "muted"), McpUi.Text(file.Path, "code")),
-                McpUi.Text(file.Store == McpStore.Global
+                McpUi.Text(file.Store == McpStore.UserFile
                     ? "Edit ~/.mcp.json to change this server."
                     : "Edit this repository's .mcp.json to change this server.", "muted"),
             },
@@ -354,7 +354,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
                 // Reads the current details when clicked, not those captured at build time, so the
                 // log opened matches the latest reload.
                 if (details is { } server) openLog((server.ControlKey, server.Name + " log"));
-            }, toggle: true),
+            }),
             McpUi.Text(McpServersText.Count(log.Lines, "line"), "muted"))),
         _ => throw new ArgumentOutOfRangeException(nameof(part), part, "A details section has no builder."),
     };
@@ -370,7 +370,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
             {
                 // The Entry! assumes that a server in the Taldenix store always carries its entry.
                 if (details is { } server) edit(McpServerForm.From(server.Name, server.Entry!));
-            }, toggle: true));
+            }));
         }
 
         actions.Children.Add(McpUi.Button("Remove", "destructive", () =>
@@ -379,7 +379,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
             // RemoveAsync from the confirm row.
             confirmRemove = true;
             Render();
-        }, toggle: true));
+        }));
 
         var column = new StackPanel { Spacing = 8 };
         column.Children.Add(actions);
@@ -388,7 +388,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
         {
             string definition = removal.Store == McpStore.Taldenix
                 ? "its definition"
-                : removal.Store == McpStore.Global ? "its entry from ~/.mcp.json"
+                : removal.Store == McpStore.UserFile ? "its entry from ~/.mcp.json"
                 : "its entry from this repository's .mcp.json";
             var confirm = new StackPanel { Spacing = 6 };
             confirm.Children.Add(McpUi.Text($"Remove {removal.Name}? This deletes {definition}, the sign-ins and saved "
@@ -397,12 +397,12 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
                 McpUi.Button("Remove server", "destructive", () =>
                 {
                     _ = RemoveAsync();
-                }, toggle: true),
+                }),
                 McpUi.Button("Cancel", "ghost", () =>
                 {
                     confirmRemove = false;
                     Render();
-                }, toggle: true)));
+                })));
 
             var border = new Border { Child = confirm };
             border.Classes.Add("mcp-confirm");
@@ -433,7 +433,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
         // twice.
         if (status.Reason is { } reason && reason != status.LastFailure)
             children.Add(McpUi.Code(reason, status.Status == McpServerStatus.Failed ? "mcp-error"
-                : status.Status == McpServerStatus.AttentionRequired ? "mcp-warning" : "mcp-detail"));
+                : status.Status is McpServerStatus.SignInRequired or McpServerStatus.ApprovalRequired ? "mcp-warning" : "mcp-detail"));
 
         if (status.Reconciliation is { } reconciliation && reconciliation != status.Reason)
             children.Add(McpUi.Code(reconciliation, "mcp-error"));
@@ -441,7 +441,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
         if (status.Retry)
         {
             children.Add(McpUi.Row(McpUi.Button("Retry", "secondary", () =>
-                RunAsync("retrying the server", () => host.RetryAsync(controlKey, projectId, lifetime)), toggle: true)));
+                RunAsync("retrying the server", () => host.RetryAsync(controlKey, projectId, lifetime)))));
         }
 
         return McpUi.Section("Status", children.ToArray());
@@ -475,15 +475,13 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
         if (approval.Decision != McpConsentDecision.Approved)
         {
             buttons.Children.Add(McpUi.Button("Allow", "primary", () =>
-                RunAsync("allowing the server", () => host.AllowAsync(controlKey, approval.Project, true, lifetime)),
-                toggle: true));
+                RunAsync("allowing the server", () => host.AllowAsync(controlKey, approval.Project, true, lifetime))));
         }
 
         if (approval.Decision != McpConsentDecision.Declined)
         {
             buttons.Children.Add(McpUi.Button("Don't allow", "secondary", () =>
-                RunAsync("not allowing the server", () => host.AllowAsync(controlKey, approval.Project, false, lifetime)),
-                toggle: true));
+                RunAsync("not allowing the server", () => host.AllowAsync(controlKey, approval.Project, false, lifetime))));
         }
 
         return McpUi.Section("Approval", McpUi.Heading("Approval", 4),
@@ -567,12 +565,12 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
                     // follows the command rebuilds the section without it.
                     creating = false;
                     _ = RunAsync("creating an account", () => host.CreateAccountAsync(controlKey, label, projectId, lifetime));
-                }, toggle: true),
+                }),
                 McpUi.Button("Cancel", "ghost", () =>
                 {
                     creating = false;
                     Render();
-                }, toggle: true)));
+                })));
         }
 
         // Account actions need an assigned account, so a project on the global account gets no
@@ -586,14 +584,14 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
                 renaming = true;
                 renameTo.Text = chosen.Label;
                 Render();
-            }, toggle: true));
+            }));
             // The account with id "default" can be renamed but never removed from this view.
             if (chosen.Id != "default")
             {
                 actions.Children.Add(McpUi.Button("Remove", "ghost", () =>
                 {
                     _ = ConfirmRemoveAccountAsync(chosen);
-                }, toggle: true));
+                }));
             }
 
             children.Add(actions);
@@ -606,12 +604,12 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
                         renaming = false;
                         string label = (renameTo.Text ?? string.Empty).Trim();
                         _ = RunAsync("renaming an account", () => host.RenameAccountAsync(controlKey, chosen.Id, label, lifetime));
-                    }, toggle: true),
+                    }),
                     McpUi.Button("Cancel", "ghost", () =>
                     {
                         renaming = false;
                         Render();
-                    }, toggle: true)));
+                    })));
             }
 
             // Removing is set only after the projects that use the account have been read, so the
@@ -627,12 +625,12 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
                     {
                         removingAccount = null;
                         _ = RunAsync("removing an account", () => host.RemoveAccountAsync(controlKey, chosen.Id, lifetime));
-                    }, toggle: true),
+                    }),
                     McpUi.Button("Cancel", "ghost", () =>
                     {
                         removingAccount = null;
                         Render();
-                    }, toggle: true)));
+                    })));
 
                 var border = new Border { Child = confirm };
                 border.Classes.Add("mcp-confirm");
@@ -650,18 +648,18 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
         if (signIn.SigningIn)
         {
             buttons.Children.Add(McpUi.Text("Waiting for the browser…", "muted"));
-            buttons.Children.Add(McpUi.Button("Cancel", "ghost", () => host.CancelSignIn(controlKey, projectId), toggle: true));
+            buttons.Children.Add(McpUi.Button("Cancel", "ghost", () => host.CancelSignIn(controlKey, projectId)));
         }
         else
         {
             buttons.Children.Add(McpUi.Button("Sign in", "primary", () =>
-                RunAsync("signing in", () => host.SignInAsync(controlKey, projectId)), toggle: true));
+                RunAsync("signing in", () => host.SignInAsync(controlKey, projectId))));
             // Sign out is offered in a project view only when the project signs in with its own
             // account. Global sign-ins are ended from the global view.
             if (signIn.SignedIn && (projectId is null || signIn.ProjectAccount))
             {
                 buttons.Children.Add(McpUi.Button("Sign out", "secondary", () =>
-                    RunAsync("signing out", () => host.SignOutAsync(controlKey, projectId, lifetime)), toggle: true));
+                    RunAsync("signing out", () => host.SignOutAsync(controlKey, projectId, lifetime))));
             }
         }
 
@@ -710,7 +708,7 @@ internal sealed class McpServerDetailsView : UserControl, IDisposable
             children.Add(McpUi.Row(McpUi.Button("Choose tools…", "secondary", () =>
             {
                 if (details is { } server) chooseTools(server);
-            }, toggle: true)));
+            })));
         }
 
         return McpUi.Section("Tools", children.ToArray());

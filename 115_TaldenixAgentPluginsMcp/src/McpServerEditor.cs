@@ -47,7 +47,7 @@ internal sealed class McpServerEditor : UserControl
         // Taken before any edits. Dirty compares later snapshots to this one, so both must come
         // from the same ToEntry rules.
         opened = Snapshot();
-        errorFrame = McpUi.Notice(string.Empty, warning: true);
+        errorFrame = McpUi.Notice(string.Empty, failed: true);
         errorFrame.Child = error;
         errorFrame.IsVisible = false;
         save = McpUi.Button("Save", "primary", () => SaveAsync(), "sm");

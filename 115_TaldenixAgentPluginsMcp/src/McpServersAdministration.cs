@@ -146,7 +146,7 @@ internal sealed class McpServersAdministration : IMcpServersAdministration
                 Log(details.Log));
     }
 
-    public McpLogView ReadLog(string key, Guid? projectId)
+    public Taldenix.Mcp.Contracts.McpLogView ReadLog(string key, Guid? projectId)
     {
         return Log(management.Log.Read(key, projectId));
     }
@@ -286,9 +286,9 @@ internal sealed class McpServersAdministration : IMcpServersAdministration
                 catalog.Capabilities.PromptsListChanged, catalog.Capabilities.Completions));
     }
 
-    private static McpLogView Log(McpServerLogPage page)
+    private static Taldenix.Mcp.Contracts.McpLogView Log(McpServerLogPage page)
     {
-        return new McpLogView(page.Lines.Select(line => new McpLogLineView(
+        return new Taldenix.Mcp.Contracts.McpLogView(page.Lines.Select(line => new McpLogLineView(
             line.Sequence, line.Timestamp, line.Level.ToString(), line.Channel,
             line.Owner?.Id, line.ProjectId, line.Text, line.Truncated)).ToArray(), page.Dropped);
     }

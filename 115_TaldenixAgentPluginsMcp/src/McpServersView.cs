@@ -87,7 +87,7 @@ internal sealed class McpServersView : UserControl, IDisposable
                 // Escape closes the sheet only when it reports no unsaved changes; with no sheet
                 // open sheetDirty is null, the test gives true, and the key is left to other
                 // handlers.
-                if (args.Key != Key.Escape || this.sheetDirty?.Invoke() ?? true) return;
+                if (args.Key != Key.Escape || (this.sheetDirty?.Invoke() ?? true)) return;
                 args.Handled = true;
                 this.CloseSheet();
             },
@@ -541,7 +541,7 @@ internal sealed class McpServersView : UserControl, IDisposable
         // already the current decision.
         if (this.Project is { } consentProject && current.Consent is { } consent)
         {
-            if (consent != McpConsentDecision.Allowed)
+            if (consent != McpConsentDecision.Approved)
             {
                 actions.Children.Add(McpUi.Button(
                     "Allow",

@@ -156,4 +156,50 @@ public sealed class McpTests
         AgentToolResult result = await add.Handler.ExecuteAsync(JsonElement.Parse("""{"a":20,"b":22}"""), null!, lifetime.Token);
         Assert.Equal("42", Assert.IsType<ToolTextContent>(Assert.Single(result.Content)).Text);
     }
+
+    /// <summary>
+    /// The mcp.servers service as the plugin exports it (the settings page and Remote.Mcp read it): a project's .mcp.json servers are
+    /// listed with their state, an add and a remove edit the file, a name already taken is refused, and a server switched off for the
+    /// project shows as disabled.
+    /// </summary>
+    [Fact]
+    public async Task TheServersServiceListsAProjectsServersAndEditsItsFile()
+    {
+        string folder = Directory.CreateTempSubdirectory("mcp-project-").FullName;
+        string file = Path.Combine(folder, ".mcp.json");
+        File.WriteAllText(file, """{"mcpServers":{"notes":{"command":"notes-server"},"broken":{"type":"http"}}}""");
+        var project = new ProjectSnapshot(Guid.NewGuid(), "Garden", folder, [], "", null!, PermissionMode.Workspace, false, 1);
+        Taldenix.Mcp.Contracts.IMcpServersAdministration? servers = null;
+        var plugin = new McpPlugin();
+        plugin.Bind(Remote.RemoteJobsTests.PluginContextOf(
+            Remote.RemoteFake.Of<IPluginServices>(("Export", args => { servers = (Taldenix.Mcp.Contracts.IMcpServersAdministration)args[1]!; return null; })),
+            Remote.RemoteFake.Of<ISessionManager>(("GetProjectAsync", _ => Task.FromResult(project)),
+                ("ListProjectsAsync", _ => Task.FromResult<IReadOnlyList<ProjectSnapshot>>([project]))),
+            Remote.RemoteFake.Of<IDataStore>(("GetUserDirectoryAsync", _ => Task.FromResult(folder))),
+            // No account is saved yet: each layer of the accounts settings is empty.
+            Remote.RemoteFake.Of<IPluginSettings>(("GetStructuredAsync", args => ValueTask.FromResult(new StructuredSettingView((string)args[0]!,
+                (SettingsContext)args[1]!, [.. new[] { StructuredOriginKind.User, StructuredOriginKind.Project }.Select(kind =>
+                    new StructuredOriginView(new StructuredOrigin(kind), kind.ToString(), null, true, [], null))]))))));
+        await plugin.OnLoad(CancellationToken.None);
+        // The package's manifest declares the page and the export the plugin registers.
+        await using (var manifest = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.mcp-1.0.0.0", "plugin.json")))
+            Assert.Equal("servers", Assert.Single((await Taldenix.Agent.Host.Infrastructure.Plugins.PluginManifestReader.ReadAsync(manifest)).Surfaces).Id);
+
+        var page = await servers!.ReadAsync(project.Id, CancellationToken.None);
+        var notes = Assert.Single(page.Rows, row => row.Name == "notes");
+        Assert.Equal(("Not running", "stdio"), (notes.Status, notes.Transport));
+        Assert.NotNull(Assert.Single(page.Rows, row => row.Name == "broken").ConfigurationError);
+
+        JsonElement entry = JsonElement.Parse("""{"command":"search-server","args":["--stdio"]}""");
+        Assert.True((await servers.AddAsync(project.Id, "search", entry, CancellationToken.None)).Succeeded);
+        Assert.False((await servers.AddAsync(project.Id, "search", entry, CancellationToken.None)).Succeeded);
+        Assert.True((await servers.RemoveAsync(notes.ControlKey, CancellationToken.None)).Succeeded);
+        using (JsonDocument saved = JsonDocument.Parse(File.ReadAllText(file)))
+            Assert.Equal(["broken", "search"], saved.RootElement.GetProperty("mcpServers").EnumerateObject().Select(server => server.Name));
+
+        var search = Assert.Single((await servers.ReadAsync(project.Id, CancellationToken.None)).Rows, row => row.Name == "search");
+        Assert.True((await servers.SetEnabledAsync(search.ControlKey, project.Id, false, CancellationToken.None)).Succeeded);
+        Assert.Equal("Disabled", Assert.Single((await servers.ReadAsync(project.Id, CancellationToken.None)).Rows, row => row.Name == "search").Status);
+        await plugin.Stop(CancellationToken.None);
+    }
 }
