@@ -55,39 +55,4 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         return new(owner, principal.ContextSelectionRevision, stored);
     }
 
-    private static async Task AppendHistoryNodeAsync(
-        AgentDbContext data,
-        SessionRow principal,
-        HistoryNodeRow node,
-        CancellationToken cancellationToken)
-    {
-        if (principal.HeadNodeId is Guid headId)
-        {
-            var parent = await data.HistoryNodes
-                .AsNoTracking()
-                .Where(row => row.Id == headId)
-                .Select(row => new { row.Id, row.Position, row.Anchor })
-                .SingleAsync(cancellationToken)
-                .ConfigureAwait(false);
-            node.ParentId = parent.Id;
-            // Overflow throws instead of wrapping, so positions only ever increase along a chain.
-            node.Position = checked(parent.Position + 1);
-            // Every node whose parent sits at a position divisible by 256 anchors on that parent;
-            // the rest inherit the parent's anchor. Example: a parent at position 512 becomes the
-            // anchor for the child at 513, while the child at 514 keeps 512's id.
-            node.Anchor = parent.Position % 256 == 0 ? parent.Id : parent.Anchor;
-        }
-        else
-        {
-            // With no head the node starts a new chain at position zero.
-            node.ParentId = null;
-            node.Position = 0;
-            node.Anchor = null;
-        }
-        node.OriginKind = principal.Kind;
-        node.OriginId = principal.Id;
-        data.HistoryNodes.Add(node);
-        // The session head moves to the new node, so the next append links to it.
-        principal.HeadNodeId = node.Id;
-    }
 }

@@ -6,19 +6,17 @@ namespace Taldenix.Agent.Host.Infrastructure;
 
 public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISessionHistoryClearing
 {
-  // Removes the persisted rows of every worker session that originated from one of the given sessions.
-  private async Task ClearWorkersOfSessionsAsync(IQueryable<Guid> sessionIds, AgentDbContext data, CancellationToken cancellationToken)
-  {
-    // sessionIds stays a query, so EF Core can translate the filter into a single SQL statement
-    // with a subquery. No tracking is needed because only ids are read.
-    var workerIds = await data.Sessions
-      .AsNoTracking()
-      .Where(row => row.OriginatingSessionId != null && sessionIds.Contains(row.OriginatingSessionId.Value))
-      .Select(row => row.Id)
-      .ToArrayAsync(cancellationToken)
-      .ConfigureAwait(false);
-    await this.DeleteWorkerRowsAsync(data, workerIds, cancellationToken).ConfigureAwait(false);
-  }
+    private async Task ClearWorkersOfSessionsAsync(
+        AgentDbContext data,
+        IQueryable<Guid> sessionIds,
+        CancellationToken cancellationToken)
+    {
+        await this.DeleteWorkerRowsAsync(
+                data,
+                await sessionIds.ToArrayAsync(cancellationToken).ConfigureAwait(false),
+                cancellationToken)
+            .ConfigureAwait(false);
+    }
 
   /// <summary>Marks every open question whose deadline has passed as expired unanswered, in one
   /// transaction, and returns snapshots of the affected messages.</summary>

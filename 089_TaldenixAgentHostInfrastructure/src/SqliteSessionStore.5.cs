@@ -267,17 +267,9 @@ public sealed partial class SqliteSessionStore :
         HistoryNodeRow node,
         CancellationToken cancellationToken)
     {
-        var head = await HeadAsync(data, new ConversationOwner(principal.Id),
-            cancellationToken).ConfigureAwait(false);
-        node.ParentId = head?.Id;
-        // Positions are dense from the parent. With no head the first node gets 0; with a head at
-        // 7 the new node gets 8. checked turns an overflow into an exception instead of a wrapped
-        // position.
-        node.Position = checked((head?.Position ?? -1) + 1);
         // The head moves in the same save as the insert, so the new node and the session pointer
         // commit together.
-        principal.HeadNodeId = node.Id;
-        data.HistoryNodes.Add(node);
+        await AppendHistoryNodeAsync(data, principal, node, cancellationToken).ConfigureAwait(false);
         try { await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false); }
         catch (DbUpdateConcurrencyException error)
         {
@@ -496,5 +488,41 @@ public sealed partial class SqliteSessionStore :
         await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         return SessionRowCodec.ReadSession(principal);
+    }
+
+    private static async Task AppendHistoryNodeAsync(
+        AgentDbContext data,
+        SessionRow principal,
+        HistoryNodeRow node,
+        CancellationToken cancellationToken)
+    {
+        if (principal.HeadNodeId is Guid headId)
+        {
+            var parent = await data.HistoryNodes
+                .AsNoTracking()
+                .Where(row => row.Id == headId)
+                .Select(row => new { row.Id, row.Position, row.Anchor })
+                .SingleAsync(cancellationToken)
+                .ConfigureAwait(false);
+            node.ParentId = parent.Id;
+            // Overflow throws instead of wrapping, so positions only ever increase along a chain.
+            node.Position = checked(parent.Position + 1);
+            // Every node whose parent sits at a position divisible by 256 anchors on that parent;
+            // the rest inherit the parent's anchor. Example: a parent at position 512 becomes the
+            // anchor for the child at 513, while the child at 514 keeps 512's id.
+            node.Anchor = parent.Position % 256 == 0 ? parent.Id : parent.Anchor;
+        }
+        else
+        {
+            // With no head the node starts a new chain at position zero.
+            node.ParentId = null;
+            node.Position = 0;
+            node.Anchor = null;
+        }
+        node.OriginKind = principal.Kind;
+        node.OriginId = principal.Id;
+        data.HistoryNodes.Add(node);
+        // The session head moves to the new node, so the next append links to it.
+        principal.HeadNodeId = node.Id;
     }
 }

@@ -89,4 +89,38 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
         var resolved = await store.ResolveClaimsAsync(owner, claimed.Value, InputAcceptance.Accepted);
         Assert.Empty(resolved.Items);
     }
+
+    [Fact]
+    public async Task The_transcript_pages_the_history_oldest_first()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var owner = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        await store.AppendTurnAsync(owner, "user", "question", null, null, null, null);
+        await store.AppendTurnAsync(owner, "assistant", "answer", null, null, null, null);
+
+        var first = await store.ReadTranscriptAsync(owner, new TranscriptPage(null, 1), null);
+        Assert.Equal("question", Assert.Single(first.Entries).Text);
+        Assert.NotNull(first.NextCursor);
+        var rest = await store.ReadTranscriptAsync(owner, new TranscriptPage(first.NextCursor, 10), null);
+        var entry = Assert.Single(rest.Entries);
+        Assert.Equal(("assistant", "answer"), (entry.Role, entry.Text));
+        Assert.Null(rest.NextCursor);
+    }
+
+    [Fact]
+    public async Task An_archived_session_is_listed_only_with_the_archive_and_a_deleted_one_is_gone()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var kept = await store.CreateSessionAsync(project.Id, "Kept", Model);
+        var owner = new ConversationOwner(kept.Id);
+        await store.EnqueueAsync(owner, new PromptInput("pending", []));
+        await store.AppendTurnAsync(owner, "user", "question", null, null, null, null);
+
+        await store.ArchiveSessionAsync(kept.Id);
+        Assert.DoesNotContain(await store.ListSessionsAsync(project.Id), session => session.Id == kept.Id);
+        Assert.Contains(await store.ListSessionsAsync(project.Id, showArchived: true), session => session.Id == kept.Id);
+
+        await store.DeleteSessionAsync(kept.Id);
+        Assert.Null(await store.ReadSessionAsync(kept.Id));
+    }
 }
