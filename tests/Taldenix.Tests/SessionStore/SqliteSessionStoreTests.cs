@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -122,5 +123,28 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
 
         await store.DeleteSessionAsync(kept.Id);
         Assert.Null(await store.ReadSessionAsync(kept.Id));
+    }
+
+    [Fact]
+    public async Task An_answered_question_is_queued_once_as_a_tool_return_and_a_hidden_plugin_draws_no_attention()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var session = await store.CreateSessionAsync(project.Id, "First", Model);
+        var runId = Guid.NewGuid();
+        var asked = await store.AskHumanAsync(session.Id, runId, "call-1", "taldenix.questions",
+            JsonDocument.Parse("""{"text":"Which one?"}""").RootElement, null, DateTimeOffset.UtcNow);
+        Assert.Equal(ConversationCommandStatus.Accepted, asked.Status);
+        Assert.True((await store.ReadSessionAttentionAsync(session.Id, new HashSet<string>())).OpenQuestion);
+        Assert.False((await store.ReadSessionAttentionAsync(session.Id, new HashSet<string> { "taldenix.questions" })).OpenQuestion);
+
+        var answer = new HumanQuestionOutcome(HumanQuestionState.Answered, JsonDocument.Parse("\"A\"").RootElement, "The user chose A.", "A");
+        var closed = await store.CloseHumanQuestionAsync(asked.Question!.Id, "taldenix.questions", answer, runId, null, DateTimeOffset.UtcNow);
+        Assert.Equal(ConversationCommandStatus.Accepted, closed.Value.Status);
+        Assert.Equal(InputOriginKind.ToolReturn, Assert.Single(closed.Queue.Items).Input.Origin.Kind);
+
+        var again = await store.CloseHumanQuestionAsync(asked.Question.Id, "taldenix.questions", answer, runId, null, DateTimeOffset.UtcNow);
+        Assert.Equal(ConversationCommandStatus.AlreadyAccepted, again.Value.Status);
+        Assert.Single(again.Queue.Items);
+        Assert.False((await store.ReadSessionAttentionAsync(session.Id, new HashSet<string>())).OpenQuestion);
     }
 }
