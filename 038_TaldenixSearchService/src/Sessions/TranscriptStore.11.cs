@@ -5,32 +5,6 @@ namespace Taldenix.Search.Service.Sessions;
 
 internal sealed partial class TranscriptStore
 {
-    private static async global::System.Threading.Tasks.Task AppendNodeAsync(Call call, SessionRow principal, HistoryNodeRow node)
-    {
-        if (principal.HeadNodeId is Guid headId)
-        {
-            // SingleAsync throws if the head row is missing, so a dangling head id fails the
-            // append.
-            var parent = await call.Set<HistoryNodeRow>().AsNoTracking()
-                .Where(row => row.Id == headId)
-                .Select(row => new { row.Id, row.Position, row.Anchor })
-                .SingleAsync(call.Token).ConfigureAwait(false);
-            node.ParentId = parent.Id;
-            // checked makes an overflowing position throw instead of wrapping to a negative value.
-            node.Position = checked(parent.Position + 1);
-            // Every node whose parent sits at a multiple of 256 anchors to that parent; others
-            // inherit the parent's anchor. Example: parent at position 512 gives anchor = parent
-            // id, parent at 513 passes its own anchor on.
-            node.Anchor = parent.Position % 256 == 0 ? parent.Id : parent.Anchor;
-        }
-        else { node.ParentId = null; node.Position = 0; node.Anchor = null; }
-        node.OriginKind = principal.Kind; node.OriginId = principal.Id;
-        call.Set<HistoryNodeRow>().Add(node);
-        // The head moves to the new node, so the next append attaches after it.
-        principal.HeadNodeId = node.Id;
-        call.IndexChanged = true;
-    }
-
     public static async global::System.Threading.Tasks.Task<AppendedTurn> AppendAsync(Call call, AppendTurnArguments args)
     {
         var principal = await call.OwnerAsync(args.OwnerId, "The display conversation does not exist.").ConfigureAwait(false);

@@ -57,7 +57,7 @@ internal sealed partial class TranscriptStore
                 // checkpoint it has no base.
                 ContextCheckpointRow latest = await TranscriptStore.LatestCheckpointAsync(call, context.Id)
                     .ConfigureAwait(false);
-                deltaId = await TranscriptStore.WriteDeltaAsync(
+                deltaId = await call.Store.StoreDeltaAsync(
                     call, commit.Context, latest?.ContextDeltaId)
                     .ConfigureAwait(false);
             }

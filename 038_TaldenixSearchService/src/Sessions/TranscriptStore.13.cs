@@ -53,7 +53,7 @@ internal sealed partial class TranscriptStore
         PathHead? previous = await HeadAsync(call, args.OwnerId).ConfigureAwait(false);
         // History now starts just after the current head, so earlier nodes drop out of view
         // without being deleted; with no head the start is left unchanged.
-        if (previous != null) row.HistoryStart = checked(previous.Position + 1L);
+        if (previous != null) row.HistoryStart = checked(previous.Position + 1);
         long? context = await Contexts(call).AsNoTracking().Where(row => row.OwnerId == args.OwnerId).MaxAsync(row => (long?)row.Sequence, call.Token).ConfigureAwait(false);
         if (context.HasValue) row.ClearedContextSequence = context.Value;
         row.CurrentContextId = null;

@@ -75,4 +75,25 @@ internal sealed partial class TranscriptStore
             ? await DeleteStepAsync(call, [args.Id], DeleteBatchNodes).ConfigureAwait(false)
             : new DeleteProgress(true);
     }
+
+    /// <summary>
+    /// Each call does at most one unit of work, so a large deletion advances over many calls. It
+    /// reports not-done after clearing one member or releasing one history batch, and finishes only
+    /// when neither has work left. An empty member set goes straight to finishing.
+    /// </summary>
+    private static async Task<DeleteProgress> DeleteStepAsync(Call call, IReadOnlyCollection<Guid> named,
+        int batchNodes, Guid? project)
+    {
+        var set = await MembersAsync(call, named);
+        if (set.Length != 0)
+        {
+            if (await ClearOneMemberAsync(call, set))
+                return new DeleteProgress(false);
+            if (await ReleaseOneHistoryAsync(call, set, batchNodes))
+                return new DeleteProgress(false);
+        }
+
+        await FinishAsync(call, set, project);
+        return new DeleteProgress(true);
+    }
 }

@@ -11,64 +11,6 @@ namespace Taldenix.Search.Service.Sessions;
 
 internal sealed partial class TranscriptStore
 {
-	private static async Task ReleaseDeltasAsync(Call call, IReadOnlyCollection<Guid> candidates)
-	{
-		// Nothing to release; returns before opening a connection or issuing any command.
-		if (candidates.Count == 0)
-			return;
-
-		// Opened explicitly so the raw commands below share the connection, and with it the
-		// transaction, that the context already holds.
-		await call.Data.Database.OpenConnectionAsync(call.Token).ConfigureAwait(false);
-		List<Guid> ordered = new();
-
-		await using (DbCommand command = Command(call, AncestorsQuery))
-		{
-			// Duplicates are removed before the query so the same delta is not released twice in
-			// one pass.
-			Parameter(command, "ids", candidates.Distinct().ToArray());
-			await using DbDataReader reader = await command.ExecuteReaderAsync(call.Token).ConfigureAwait(false);
-
-			while (await reader.ReadAsync(call.Token).ConfigureAwait(false))
-				ordered.Add(reader.GetGuid(0));
-		}
-
-		// Releases run one by one in the order the ancestors query returned them, so that order
-		// decides which delta is released first.
-		foreach (Guid id in ordered)
-		{
-			await using DbCommand command = Command(call, ReleaseStatement);
-			Parameter(command, "id", id);
-			await command.ExecuteNonQueryAsync(call.Token).ConfigureAwait(false);
-		}
-	}
-
-	private static Task<ContextCheckpointRow?> LatestCheckpointAsync(Call call, Guid contextId) => call.Set<ContextCheckpointRow>().AsNoTracking()
-		.Where(row => row.ExecutionContextId == contextId).OrderByDescending(row => row.StoreVersion).FirstOrDefaultAsync(call.Token);
-
-	private static Task<NativeContextCheckpointRow?> LatestNativeCheckpointAsync(Call call, Guid contextId) => call.Set<NativeContextCheckpointRow>().AsNoTracking()
-		.Where(row => row.ExecutionContextId == contextId).OrderByDescending(row => row.StoreVersion).FirstOrDefaultAsync(call.Token);
-
-	private static async Task<ContextStateDto> StateAsync(Call call, ExecutionContextRow context, params Guid[] written)
-	{
-		ContextCheckpointRow? checkpoint = await LatestCheckpointAsync(call, context.Id).ConfigureAwait(false);
-		NativeContextCheckpointRow? native = await LatestNativeCheckpointAsync(call, context.Id).ConfigureAwait(false);
-
-		// A checkpoint written by this same call is not read back as a delta; its context comes
-		// back null while the checkpoint row itself is still returned.
-		ContextChainDto? checkpointContext = checkpoint is null || written.Contains(checkpoint.Id) ?
-			null : await ReadDeltaAsync(call, checkpoint.ContextDeltaId).ConfigureAwait(false);
-
-		// The live chain is read only when the native checkpoint has a delta and was not written
-		// by this call; otherwise it stays null.
-		ContextChainDto? live = native?.ContextDeltaId is { } id && !written.Contains(native.Id) ?
-			await ReadDeltaAsync(call, id).ConfigureAwait(false) : null;
-
-		return new(RowMap.Dto<ExecutionContextRowDto>(context),
-			checkpoint is null ? null : RowMap.Dto<ContextCheckpointRowDto>(checkpoint), checkpointContext,
-			native is null ? null : RowMap.Dto<NativeContextCheckpointRowDto>(native), live);
-	}
-
 	private static async Task<ExecutionContextRowDto> CreateExecutionContextAsync(Call call, CreateContextArguments args)
 	{
 		NormalExecutionContext context = await call.NormalExecutionContext(args.OwnerId, args.Mutation).ConfigureAwait(false);
@@ -312,38 +254,6 @@ internal sealed partial class TranscriptStore
 			((ModelContext)call.Model).Forget(context.Id);
 
 		return await call.StateAsync(context).ConfigureAwait(false);
-	}
-
-	private static async Task<CheckpointResult> ReadCheckpointAsync(Call call, IdArguments args)
-	{
-		ContextCheckpointRow? row = await LatestCheckpointAsync(call, args.Id).ConfigureAwait(false);
-
-		return await CheckpointAsync(call, row).ConfigureAwait(false);
-	}
-
-
-	private static async Task<CheckpointResult> CheckpointAsync(Call call, ContextCheckpointRow? row)
-	{
-		if (row is null)
-			return new(null, null);
-
-		ContextCheckpointRowDto dto = RowMap.Dto<ContextCheckpointRowDto>(row);
-
-		ContextChainDto delta = await ReadDeltaAsync(call, row.ContextDeltaId).ConfigureAwait(false);
-
-		return new(dto, delta);
-	}
-
-	private static async Task<NativeCheckpointResult> ReadNativeCheckpointAsync(Call call, NativeCheckpointArguments args)
-	{
-		NativeContextCheckpointRow? row = await LatestNativeCheckpointAsync(call, args.ContextId).ConfigureAwait(false);
-		if (row is null)
-			return new(null, null);
-
-		NativeContextCheckpointRowDto dto = RowMap.Dto<NativeContextCheckpointRowDto>(row);
-		ContextChainDto? delta = row.ContextDeltaId is null ? null : await ReadDeltaAsync(call, row.ContextDeltaId.Value).ConfigureAwait(false);
-
-		return new(dto, delta);
 	}
 
 	private static async Task<ReplacementDto> ReplacementAsync(Call call, ContextReplacementRow row)

@@ -32,7 +32,7 @@ internal sealed partial class TranscriptStore
         // Only grants stored under this owner's session are loaded, so a visible id that belongs
         // to another session is still left out.
         List<AttachmentGrantRow> loaded = await ids.Where(row => row.SessionId == args.OwnerId).ToListAsync(call.Token).ConfigureAwait(false);
-        return new GrantList(RowMap.Dtos<AttachmentGrantRowDto>(loaded.Where(row => visible.Contains(row.Id))));
+        return new GrantList(RowMap.Dtos<AttachmentGrantRowDto>(loaded.Where(row => visible.Contains(row.PreviewId))));
     }
 
     /// <summary>Reads one execution context and returns its state.</summary>

@@ -14,27 +14,6 @@ namespace Taldenix.Search.Service.Sessions;
 /// </summary>
 internal sealed partial class TranscriptStore
 {
-    /// <summary>
-    /// Each call does at most one unit of work, so a large deletion advances over many calls. It
-    /// reports not-done after clearing one member or releasing one history batch, and finishes only
-    /// when neither has work left. An empty member set goes straight to finishing.
-    /// </summary>
-    private static async Task<DeleteProgress> DeleteStepAsync(Call call, IReadOnlyCollection<Guid> named,
-        int batchNodes, Guid? project)
-    {
-        var set = await MembersAsync(call, named);
-        if (set.Length != 0)
-        {
-            if (await ClearOneMemberAsync(call, set))
-                return new DeleteProgress(false);
-            if (await ReleaseOneHistoryAsync(call, set, batchNodes))
-                return new DeleteProgress(false);
-        }
-
-        await FinishAsync(call, set, project);
-        return new DeleteProgress(true);
-    }
-
     private static async Task DeletePreparedHistoryIndexesAsync(Call call, IReadOnlyList<Guid> doomed)
     {
         var nodes = doomed.ToArray();
@@ -140,13 +119,6 @@ internal sealed partial class TranscriptStore
         var floor = await FloorAsync(call, owner);
         return await call.Data.Database.SqlQueryRaw<GrantSource>(GrantQuery, owner, floor)
             .ToListAsync(call.Token);
-    }
-
-    private static async Task<TurnWindow> ReadTurnsAsync(Call call, OwnerArguments args)
-    {
-        var head = await HeadAsync(call, args.OwnerId);
-        var walk = head is null ? [] : await WalkAsync(call, head, head.Id, int.MaxValue, 0);
-        return await WindowAsync(call, args.OwnerId, walk, head);
     }
 
     private static async Task<TurnWindow> ReadTurnPointsAsync(Call call, OwnerArguments args)

@@ -88,4 +88,11 @@ internal sealed partial class TranscriptStore
 
     private static SessionFailure Broken(Guid head) =>
         Fail.Damaged($"The history path from node {head:D} is broken.");
+
+    private static async Task<TurnWindow> ReadTurnsAsync(Call call, OwnerArguments args)
+    {
+        var head = await HeadAsync(call, args.OwnerId);
+        var walk = head is null ? [] : await WalkAsync(call, head, head.Id, int.MaxValue, 0);
+        return await WindowAsync(call, args.OwnerId, walk, head);
+    }
 }

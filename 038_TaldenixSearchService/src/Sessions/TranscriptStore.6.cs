@@ -640,36 +640,6 @@ internal sealed partial class TranscriptStore
         return result;
     }
 
-    private static ContractMessages.ReorderResult Reorder<TRow>(
-        List<TRow> active,
-        TRow? source,
-        int position,
-        Func<TRow, long> read,
-        Action<TRow, long> write) where TRow : class
-    {
-        if (source == null) return new ContractMessages.ReorderResult(false, 0);
-        var ordered = active.ToList();
-        ordered.Remove(source);
-        int index = Math.Clamp(position, 0, ordered.Count);
-        ordered.Insert(index, source);
-        Renumber(ordered, 0, read, write);
-        return new ContractMessages.ReorderResult(true, index);
-    }
-
-    private static async Task<long> TopPositionAsync<TRow>(
-        IQueryable<TRow> scope,
-        Guid excluded,
-        CancellationToken token) where TRow : class
-    {
-        return (await scope.Where(row => EF.Property<Guid>(row, "Id") != excluded && EF.Property<bool>(row, "Archived") == false)
-            .MaxAsync(row => (long?)EF.Property<long>(row, "Position"), token).ConfigureAwait(false) ?? -1) + 1;
-    }
-
-    private static void Renumber<TRow>(IReadOnlyList<TRow> ordered, long first, Func<TRow, long> read, Action<TRow, long> write)
-    {
-        for (int index = 0; index < ordered.Count; index++) if (read(ordered[index]) != first + index) write(ordered[index], first + index);
-    }
-
     private static async Task<ContractMessages.LifecycleDto> ReadSessionLifecycleAsync(Call call, ContractMessages.OwnerArguments args)
     {
         SessionRow session = await call.OwnerAsync(args.Session.Date, $"Session {args.Session.Date} does not exist.").ConfigureAwait(false);

@@ -63,11 +63,6 @@ internal sealed partial class TranscriptStore {
         return new NoResult();
     }
     private static async Task<IdList> ReadResumeSessionsAsync(Call call, NoArguments _) => new(await call.Row<ResumeSessionRow>().OrderBy(row => row.Position).Select(row => row.SessionId).AsNoTracking().ToArrayAsync(call.Token).ConfigureAwait(false));
-    /// <summary>
-    /// Gives the summary for a session with no usage row. Sessions with unmeasured history report
-    /// Unavailable coverage instead of zero counts, so zero is never shown as a measured total.
-    /// </summary>
-    internal static UsageSummaryRow ZeroSummary(SessionRow session) => session.HasUnmeasuredUsageHistory ? new() { OwnerId = session.Id, Coverage = NodeUsageCoverage.Unavailable, HasUnmeasuredHistory = true } : new() { OwnerId = session.Id, InputTokens = 0, OutputTokens = 0, TotalTokens = 0, KnownInputTokens = 0, KnownOutputTokens = 0, KnownTotalTokens = 0, Coverage = NodeUsageCoverage.Measured };
     private static async Task<StoredSessionDto[]> StoredAsync(Call call, IReadOnlyList<SessionRow> rows) {
         Guid[] ids = [.. rows.Select(row => row.Id)];
         Dictionary<Guid, UsageSummaryRow> usage = await call.Set<UsageSummaryRow>().Where(row => ids.Contains(row.OwnerId)).ToDictionaryAsync(row => row.OwnerId, call.Token).ConfigureAwait(false);

@@ -203,8 +203,10 @@ ORDER BY e."index";
         }
     }
     /// <summary>
-    /// The routes of TranscriptStore.5.cs whose handlers are in the build: the held transaction
-    /// and the export. The full table there comes in once the pieces with the other handlers do.
+    /// The routes of TranscriptStore.5.cs whose handlers are in the build: the held transaction,
+    /// the export, and the session, context and turn reads and writes of the pieces that compile
+    /// against this entity model. The full table there comes in once the pieces with the other
+    /// handlers do.
     /// </summary>
     private static Dictionary<string, Entry> Build() => new(StringComparer.Ordinal)
     {
@@ -214,6 +216,17 @@ ORDER BY e."index";
         ["sessions.export"] = Read<NoArguments, ExportResult>(ExportAsync),
         ["sessions.export.read"] = new Entry(ExportReadAsync, ServiceRequestClass.Read),
         ["sessions.export.release"] = new Entry(ExportReleaseAsync, ServiceRequestClass.Read),
+        ["sessions.read.usage"] = Read<UsageReadArguments, SessionRowSet>((call, args) => call.Store.UsageReadAsync(call, args)),
+        ["sessions.ReadWorker"] = Read<IdArguments, SessionResult>((call, args) => call.Store.SessionAsync(call, args)),
+        ["sessions.CreateSession"] = Write<CreateSessionArguments, StoredSessionDto>((call, args) => CreateSessionCoreAsync(args, call)),
+        ["sessions.ClearSessionHistory"] = Write<ClearHistoryArguments, SessionRowDto>((call, args) => ClearHistoryCoreAsync(args, call)),
+        ["sessions.ReadTurnPoints"] = Read<OwnerArguments, TurnWindow>(ReadTurnPointsAsync),
+        ["sessions.ReadAttachmentGrants"] = Read<OwnerArguments, GrantList>((call, args) => ListGrantsAsync(args, call)),
+        ["sessions.CreateExecutionContext"] = Write<CreateContextArguments, ExecutionContextRowDto>((call, args) => CreateContextCoreAsync(args, call)),
+        ["sessions.ReadContext"] = Read<IdArguments, ContextResult>((call, args) => ReadContextAsync(args, call)),
+        ["sessions.ReadCurrentContext"] = Read<OwnerArguments, ContextSelectionDto>((call, args) => SelectionAsync(args, call)),
+        ["sessions.ReadCheckpoint"] = Read<IdArguments, CheckpointResult>(ReadCheckpointAsync),
+        ["sessions.ReadNativeCheckpoint"] = Read<NativeCheckpointArguments, NativeCheckpointResult>(ReadNativeCheckpointAsync),
     };
 
     /// <summary>
@@ -309,5 +322,343 @@ ORDER BY e."index";
         parameter.ParameterName = name;
         parameter.Value = value;
         command.Parameters.Add(parameter);
+    }
+
+    // The constants of TranscriptStore.cs and the context-state reads of TranscriptStore.2.cs,
+    // moved here from those pieces of another version (reads of a delta go through ChainAsync).
+    private const int MaxDepth = 256;
+    private const int ReplacementPrepared = 0;
+
+
+    /// <summary>
+    /// Expands the given delta ids to all their ancestors. UNION rather than UNION ALL keeps shared
+    /// ancestors from repeating. Ordering by Depth descending puts children before their parents,
+    /// which lets a release pass drop the deepest deltas first.
+    /// </summary>
+    private const string AncestorsQuery = """
+WITH RECURSIVE candidates(Id) AS (
+    SELECT unnest(@ids)
+    UNION
+    SELECT d.ParentDeltaId FROM context_deltas d JOIN candidates c ON d.Id = c.Id WHERE d.ParentDeltaId IS NOT NULL)
+SELECT d.Id FROM context_deltas d JOIN candidates c ON d.Id = c.Id ORDER BY d.Depth DESC;
+""";
+
+    /// <summary>
+    /// A delta's entries and its row are removed only while nothing refers to it: no checkpoint,
+    /// native checkpoint, fork boundary or child delta. The entries are deleted before the delta
+    /// row, and both deletes use the same guard, so a delta that is still referenced keeps all of
+    /// its entries.
+    /// </summary>
+    private const string ReleaseStatement = """
+DELETE FROM context_delta_entries WHERE DeltaId = @id AND NOT EXISTS (SELECT 1 FROM context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM fork_boundaries WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM context_deltas WHERE ParentDeltaId = @id);
+DELETE FROM context_deltas WHERE Id = @id AND NOT EXISTS (SELECT 1 FROM context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM fork_boundaries WHERE ContextDeltaId = @id)
+    AND NOT EXISTS (SELECT 1 FROM context_deltas WHERE ParentDeltaId = @id);
+""";
+
+    private const int StoredConfigurationVersion = 2;
+
+
+
+    internal const int DeleteBatchNodes = 50;
+
+    private const string UnreachedQuery = """
+WITH RECURSIVE doomed(Id, ParentId) AS (
+    SELECT n.Id, n.ParentId FROM history_nodes n WHERE n.Id = @head
+        AND NOT EXISTS (SELECT 1 FROM sessions o WHERE o.HeadNodeId = n.Id
+            AND o.Id <> ALL(@owners))
+        AND NOT EXISTS (SELECT 1 FROM context_checkpoints k WHERE k.HeadNodeId = n.Id)
+        AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints k WHERE k.HeadNodeId = n.Id)
+        AND NOT EXISTS (SELECT 1 FROM fork_boundaries b WHERE b.HeadNodeId = n.Id)
+        AND NOT EXISTS (SELECT 1 FROM history_nodes c WHERE c.ParentId = n.Id)
+    UNION ALL
+    SELECT p.Id, p.ParentId FROM history_nodes p JOIN doomed d ON p.Id = d.ParentId
+    WHERE NOT EXISTS (SELECT 1 FROM sessions o WHERE o.HeadNodeId = p.Id
+            AND o.Id <> ALL(@owners))
+        AND NOT EXISTS (SELECT 1 FROM context_checkpoints k WHERE k.HeadNodeId = p.Id)
+        AND NOT EXISTS (SELECT 1 FROM native_context_checkpoints k WHERE k.HeadNodeId = p.Id)
+        AND NOT EXISTS (SELECT 1 FROM fork_boundaries b WHERE b.HeadNodeId = p.Id
+            AND NOT EXISTS (SELECT 1 FROM history_nodes u WHERE u.BoundaryId = b.Id AND u.Id = d.Id))
+        AND NOT EXISTS (SELECT 1 FROM history_nodes c WHERE c.ParentId = p.Id AND c.Id <> d.Id))
+SELECT d.Id FROM doomed d LIMIT @limit;
+""";
+
+    // Position 1 is the root; anchors step when a walk can afford it.
+    private const int AnchorInterval = 256;
+
+    private const int QuestionKind = 1;
+    private const int QuestionOpen = 0;
+
+    // Start at the node, answered only while the position has not passed it.
+    private const string WalkQuery = """
+WITH RECURSIVE walk(Id, ParentId, Steps) AS (
+    SELECT Id, ParentId, 1 FROM history_nodes WHERE Id = {0} AND Position >= {2}
+    UNION ALL
+    SELECT n.Id, n.ParentId, w.Steps + 1 FROM history_nodes n JOIN walk w ON n.Id = w.ParentId
+    WHERE w.Steps < {1} AND n.Position >= {2})
+SELECT n.* FROM walk w JOIN history_nodes n ON n.Id = w.Id ORDER BY n.Position
+""";
+
+    /// <summary>
+    /// Jumps by Anchor whenever the anchor's bucket start, ((Position - 1) / 256) * 256, is still
+    /// at or above the target; otherwise it takes a single parent step. Example: from Position 600
+    /// with target 300, the bucket start is 512, so the walk jumps to the anchor. Only the row
+    /// whose Position exactly matches the target is returned, so an empty result means the target
+    /// is not on this path. The 256 here must stay equal to AnchorInterval.
+    /// </summary>
+    private const string SeekQuery = """
+WITH RECURSIVE seek(Id, ParentId, Anchor, Position) AS (
+    SELECT Id, ParentId, Anchor, Position FROM history_nodes WHERE Id = {0}
+    UNION ALL
+    SELECT n.Id, n.ParentId, n.Anchor, n.Position FROM history_nodes n JOIN seek s
+      ON n.Id = CASE WHEN ((s.Position - 1) / 256) * 256 >= {1} THEN s.Anchor ELSE s.ParentId END
+    WHERE s.Position > {1})
+SELECT n.* FROM seek s JOIN history_nodes n ON n.Id = s.Id WHERE s.Position = {1}
+""";
+
+    /// <summary>
+    /// Follows Anchor links only. This visits roughly one node per AnchorInterval between the start
+    /// node and the root.
+    /// </summary>
+    private const string AnchorChainQuery = """
+WITH RECURSIVE chain(Id, Anchor) AS (
+    SELECT Id, Anchor FROM history_nodes WHERE Id = {0}
+    UNION ALL
+    SELECT n.Id, n.Anchor FROM history_nodes n JOIN chain c ON n.Id = c.Anchor)
+SELECT n.* FROM chain c JOIN history_nodes n ON n.Id = c.Id
+""";
+
+    /// <summary>
+    /// Gathers preview files reachable from the session's visible history at or after Position {1},
+    /// plus those linked from this worker's background turns. In the first branch, a preview is
+    /// returned only if it has a source or a snapshot path. UNION removes duplicates when both
+    /// branches find the same preview.
+    /// </summary>
+    private const string GrantQuery = """
+WITH RECURSIVE path(Id, ParentId) AS (
+    SELECT n.Id, n.ParentId FROM history_nodes n
+    JOIN sessions o ON o.HeadNodeId = n.Id AND o.Id = {0}
+    WHERE n.Position >= {1}
+    UNION ALL
+    SELECT n.Id, n.ParentId FROM history_nodes n JOIN path p ON n.Id = p.ParentId
+    WHERE n.Position >= {1})
+SELECT r.Id AS "Id", r.SourcePath AS "SourcePath", r.SnapshotPath AS "SnapshotPath" FROM path
+    JOIN history_preview_links l ON l.NodeId = path.Id
+    JOIN preview_records r ON r.Id = l.PreviewId
+    WHERE r.SourcePath IS NOT NULL OR r.SnapshotPath IS NOT NULL
+UNION
+SELECT r.Id AS "Id", r.SourcePath AS "SourcePath", r.SnapshotPath AS "SnapshotPath" FROM worker_turn_preview_links w
+    JOIN background_worker_turns t ON t.ResponseId = w.ResponseId AND t.WorkerId = {0}
+    JOIN preview_records r ON r.Id = w.PreviewId
+""";
+
+    private const int FilterBatch = 256;
+    private const int HumanOpen = 0;
+    private const int PromptPending = 0;
+    private const int UserOrigin = 0;
+
+    internal const int SessionKind = 0;
+    internal const int WorkerKind = 1;
+    internal const int ProjectKind = 2;
+
+    internal const int Stopped = 0;
+    internal const int Starting = 1;
+    internal const int Ready = 2;
+    internal const int Working = 3;
+
+    private const int CoverageComplete = 0;
+    private const int CoverageUnavailable = 2;
+
+
+
+    /// <summary>
+    /// Starts from every delta referenced by the account's checkpoints and fork boundaries, then
+    /// adds all of their ancestors. A delta counts as part of the account even when only a
+    /// descendant of it is referenced directly.
+    /// </summary>
+    private const string AccountDeltasQuery = """
+WITH RECURSIVE account(Id) AS (
+    SELECT k.ContextDeltaId FROM context_checkpoints k JOIN execution_contexts c ON c.Id = k.ExecutionContextId
+        JOIN sessions s ON s.Id = c.OwnerId WHERE s.AccountKey = {0}
+    UNION
+    SELECT k.ContextDeltaId FROM native_context_checkpoints k JOIN execution_contexts c ON c.Id = k.ExecutionContextId
+        JOIN sessions s ON s.Id = c.OwnerId WHERE s.AccountKey = {0} AND k.ContextDeltaId IS NOT NULL
+    UNION
+    SELECT b.ContextDeltaId FROM fork_boundaries b JOIN history_nodes n ON n.BoundaryId = b.Id
+        JOIN sessions s ON s.Id = n.OriginId WHERE s.AccountKey = {0}
+    UNION
+    SELECT d.ParentDeltaId FROM context_deltas d JOIN account a ON a.Id = d.Id WHERE d.ParentDeltaId IS NOT NULL)
+
+""";
+    private static async Task ReleaseDeltasAsync(Call call, IReadOnlyCollection<Guid> candidates)
+    {
+        // Nothing to release; returns before opening a connection or issuing any command.
+        if (candidates.Count == 0)
+            return;
+
+        // Opened explicitly so the raw commands below share the connection, and with it the
+        // transaction, that the context already holds.
+        await call.Data.Database.OpenConnectionAsync(call.Token).ConfigureAwait(false);
+        List<Guid> ordered = new();
+
+        await using (DbCommand command = Command(call, AncestorsQuery))
+        {
+            // Duplicates are removed before the query so the same delta is not released twice in
+            // one pass.
+            Parameter(command, "ids", candidates.Distinct().ToArray());
+            await using DbDataReader reader = await command.ExecuteReaderAsync(call.Token).ConfigureAwait(false);
+
+            while (await reader.ReadAsync(call.Token).ConfigureAwait(false))
+                ordered.Add(reader.GetGuid(0));
+        }
+
+        // Releases run one by one in the order the ancestors query returned them, so that order
+        // decides which delta is released first.
+        foreach (Guid id in ordered)
+        {
+            await using DbCommand command = Command(call, ReleaseStatement);
+            Parameter(command, "id", id);
+            await command.ExecuteNonQueryAsync(call.Token).ConfigureAwait(false);
+        }
+    }
+
+    private static Task<ContextCheckpointRow?> LatestCheckpointAsync(Call call, Guid contextId) => call.Set<ContextCheckpointRow>().AsNoTracking()
+        .Where(row => row.ExecutionContextId == contextId).OrderByDescending(row => row.StoreVersion).FirstOrDefaultAsync(call.Token);
+
+    private static Task<NativeContextCheckpointRow?> LatestNativeCheckpointAsync(Call call, Guid contextId) => call.Set<NativeContextCheckpointRow>().AsNoTracking()
+        .Where(row => row.ExecutionContextId == contextId).OrderByDescending(row => row.StoreVersion).FirstOrDefaultAsync(call.Token);
+
+    private static async Task<ContextStateDto> StateAsync(Call call, ExecutionContextRow context, params Guid[] written)
+    {
+        ContextCheckpointRow? checkpoint = await LatestCheckpointAsync(call, context.Id).ConfigureAwait(false);
+        NativeContextCheckpointRow? native = await LatestNativeCheckpointAsync(call, context.Id).ConfigureAwait(false);
+
+        // A checkpoint written by this same call is not read back as a delta; its context comes
+        // back null while the checkpoint row itself is still returned.
+        ContextChainDto? checkpointContext = checkpoint is null || written.Contains(checkpoint.Id) ?
+            null : await ChainAsync(checkpoint.ContextDeltaId, call).ConfigureAwait(false);
+
+        // The live chain is read only when the native checkpoint has a delta and was not written
+        // by this call; otherwise it stays null.
+        ContextChainDto? live = native?.ContextDeltaId is { } id && !written.Contains(native.Id) ?
+            await ChainAsync(id, call).ConfigureAwait(false) : null;
+
+        return new(RowMap.Dto<ExecutionContextRowDto>(context),
+            checkpoint is null ? null : RowMap.Dto<ContextCheckpointRowDto>(checkpoint), checkpointContext,
+            native is null ? null : RowMap.Dto<NativeContextCheckpointRowDto>(native), live);
+    }
+
+    private static async Task<CheckpointResult> ReadCheckpointAsync(Call call, IdArguments args)
+    {
+        ContextCheckpointRow? row = await LatestCheckpointAsync(call, args.Id).ConfigureAwait(false);
+
+        return await CheckpointAsync(call, row).ConfigureAwait(false);
+    }
+
+
+    private static async Task<CheckpointResult> CheckpointAsync(Call call, ContextCheckpointRow? row)
+    {
+        if (row is null)
+            return new(null, null);
+
+        ContextCheckpointRowDto dto = RowMap.Dto<ContextCheckpointRowDto>(row);
+
+        ContextChainDto delta = await ChainAsync(row.ContextDeltaId, call).ConfigureAwait(false);
+
+        return new(dto, delta);
+    }
+
+    private static async Task<NativeCheckpointResult> ReadNativeCheckpointAsync(Call call, NativeCheckpointArguments args)
+    {
+        NativeContextCheckpointRow? row = await LatestNativeCheckpointAsync(call, args.ContextId).ConfigureAwait(false);
+        if (row is null)
+            return new(null, null);
+
+        NativeContextCheckpointRowDto dto = RowMap.Dto<NativeContextCheckpointRowDto>(row);
+        ContextChainDto? delta = row.ContextDeltaId is null ? null : await ChainAsync(row.ContextDeltaId.Value, call).ConfigureAwait(false);
+
+        return new(dto, delta);
+    }
+
+    // Moved here from TranscriptStore.6.cs, .7.cs and .11.cs (pieces of another version), and the
+    // account's execution contexts and stored sessions that the pieces in the build read.
+
+    private static ReorderResult Reorder<TRow>(
+        List<TRow> active,
+        TRow? source,
+        int position,
+        Func<TRow, long> read,
+        Action<TRow, long> write) where TRow : class
+    {
+        if (source == null) return new ReorderResult(false, 0);
+        var ordered = active.ToList();
+        ordered.Remove(source);
+        int index = Math.Clamp(position, 0, ordered.Count);
+        ordered.Insert(index, source);
+        Renumber(ordered, 0, read, write);
+        return new ReorderResult(true, index);
+    }
+
+    private static async Task<long> TopPositionAsync<TRow>(
+        IQueryable<TRow> scope,
+        Guid excluded,
+        CancellationToken token) where TRow : class
+    {
+        return (await scope.Where(row => EF.Property<Guid>(row, "Id") != excluded && EF.Property<bool>(row, "Archived") == false)
+            .MaxAsync(row => (long?)EF.Property<long>(row, "Position"), token).ConfigureAwait(false) ?? -1) + 1;
+    }
+
+    private static void Renumber<TRow>(IReadOnlyList<TRow> ordered, long first, Func<TRow, long> read, Action<TRow, long> write)
+    {
+        for (int index = 0; index < ordered.Count; index++) if (read(ordered[index]) != first + index) write(ordered[index], first + index);
+    }
+
+    /// <summary>
+    /// Gives the summary for a session with no usage row. Sessions with unmeasured history report
+    /// Unavailable coverage instead of zero counts, so zero is never shown as a measured total.
+    /// </summary>
+    internal static UsageSummaryRow ZeroSummary(SessionRow session) => session.HasUnmeasuredUsageHistory ? new() { OwnerId = session.Id, Coverage = CoverageUnavailable, HasUnmeasuredHistory = true } : new() { OwnerId = session.Id, InputTokens = 0, OutputTokens = 0, TotalTokens = 0, KnownInputTokens = 0, KnownOutputTokens = 0, KnownTotalTokens = 0, Coverage = CoverageComplete };
+
+    private static async global::System.Threading.Tasks.Task AppendNodeAsync(Call call, SessionRow principal, HistoryNodeRow node)
+    {
+        if (principal.HeadNodeId is Guid headId)
+        {
+            // SingleAsync throws if the head row is missing, so a dangling head id fails the
+            // append.
+            var parent = await call.Set<HistoryNodeRow>().AsNoTracking()
+                .Where(row => row.Id == headId)
+                .Select(row => new { row.Id, row.Position, row.Anchor })
+                .SingleAsync(call.Token).ConfigureAwait(false);
+            node.ParentId = parent.Id;
+            // checked makes an overflowing position throw instead of wrapping to a negative value.
+            node.Position = checked(parent.Position + 1);
+            // Every node whose parent sits at a multiple of 256 anchors to that parent; others
+            // inherit the parent's anchor. Example: parent at position 512 gives anchor = parent
+            // id, parent at 513 passes its own anchor on.
+            node.Anchor = parent.Position % 256 == 0 ? parent.Id : parent.Anchor;
+        }
+        else { node.ParentId = null; node.Position = 0; node.Anchor = null; }
+        node.OriginKind = principal.Kind; node.OriginId = principal.Id;
+        call.Set<HistoryNodeRow>().Add(node);
+        // The head moves to the new node, so the next append attaches after it.
+        principal.HeadNodeId = node.Id;
+        call.IndexChanged = true;
+    }
+
+    /// <summary>The execution contexts of the calling account's sessions.</summary>
+    private static IQueryable<ExecutionContextRow> Contexts(Call call) =>
+        call.Set<ExecutionContextRow>().Where(context => call.Sessions.Any(session => session.Id == context.OwnerId));
+
+    /// <summary>Each session with its background turns, in turn order.</summary>
+    private static async Task<StoredSessionDto[]> StoredAsync(Call call, IReadOnlyList<SessionRow> rows)
+    {
+        Guid[] ids = [.. rows.Select(row => row.Id)];
+        ILookup<Guid, WorkerTurnRow> turns = (await call.Set<WorkerTurnRow>().AsNoTracking().Where(turn => ids.Contains(turn.WorkerId))
+            .OrderBy(turn => turn.Number).ToListAsync(call.Token).ConfigureAwait(false)).ToLookup(turn => turn.WorkerId);
+        return [.. rows.Select(row => new StoredSessionDto(RowMap.Dto<SessionRowDto>(row), RowMap.Dtos<WorkerTurnRowDto>(turns[row.Id])))];
     }
 }

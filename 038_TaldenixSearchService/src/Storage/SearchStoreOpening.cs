@@ -257,7 +257,7 @@ internal sealed class SearchStoreOpening : IAsyncDisposable
         // through unchanged.
         try
         {
-            string payload = Path.Combine(start.PackageCachePath, start.BuildDigest);
+            string payload = Path.Combine(start.PackageCachePath, "builds", start.BuildDigest);
             ServicePackageManifest manifest = ServicePackageManifest.Parse(
                 await File.ReadAllBytesAsync(Path.Combine(payload, ".service-package.json"), token)
                     .ConfigureAwait(false));

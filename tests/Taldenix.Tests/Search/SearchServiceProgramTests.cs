@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using Taldenix.LocalServices;
 using Taldenix.Search.Client;
+using Taldenix.Search.Contracts;
 using Taldenix.Tests.LocalServices;
 using Xunit;
 
@@ -74,9 +75,65 @@ public sealed class SearchServiceProgramTests
     {
         if (await ServiceScope.RanUnprivilegedAsync(nameof(MemoryImportConvertsALegacyStore))) return;
         using var scope = new ServiceScope();
+        var (_, arguments) = await InstallOverLegacyStoreAsync(scope);
+        var imported = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(imported.Exit == 0 && imported.Output.Contains("memory-import: imported."), imported.Output);
+        var again = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(again.Exit == 0 && again.Output.Contains("nothing to import"), again.Output);
+    }
+
+    /// <summary>
+    /// On the store memory-import opened, SearchClientRuntime starts the search service program and
+    /// connects: a folder registered through the client is indexed, and search.query finds its text
+    /// file by a word of its text (full text) and by part of its name (trigram).
+    /// </summary>
+    [Fact]
+    public async Task ClientRuntimeStartsTheServiceThatFindsARegisteredFolder()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(ClientRuntimeStartsTheServiceThatFindsARegisteredFolder))) return;
+        using var scope = new ServiceScope();
+        var (folders, arguments) = await InstallOverLegacyStoreAsync(scope);
+        var imported = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
+        Assert.True(imported.Exit == 0, imported.Output);
+        var notes = Directory.CreateDirectory(Path.Combine(scope.Root, "notes")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(notes, "harvest-plan.txt"), "The orchard picks apples after the first frost.");
+
+        await using var client = await SearchClientRuntime.ConnectAsync(new SearchPackagePlatform(), folders with { CreateIfMissing = false }, default);
+        var change = new SourceChange(Guid.NewGuid(),
+            new SourceRegistration(Guid.NewGuid(), "Notes", RegisteredSourceKind.FileSystem, notes, null, new SourceExclusions([], []), false),
+            null, new SourceExclusions([], []));
+        // The service reopens its committed store before it serves; until then it refuses calls.
+        StorageReply<SourceRevision>? saved = null;
+        for (var wait = 0; saved is null; wait++)
+            try { saved = await client.SaveAsync(change); }
+            catch (ServiceProtocolException) when (wait < 300) { await Task.Delay(100); }
+        Assert.True(saved.Error is null, saved.Error?.ToString());
+        async Task<IReadOnlyList<SearchHit>> HitsAsync(string query, SearchMode mode)
+        {
+            IReadOnlyList<SearchHit> hits = [];
+            for (var wait = 0; wait < 300 && hits.Count == 0; wait++)
+            {
+                var found = await client.SearchAsync(new SearchRequest(query, SearchDomain.All, mode, [],
+                    new GitSelection(GitSelectionKind.CurrentWorkingCopies, []), 10, false) { AccountKey = "account" });
+                Assert.True(found.Error is null, found.Error?.ToString());
+                hits = found.Value!.Hits;
+                if (hits.Count == 0) await Task.Delay(100);
+            }
+            return hits;
+        }
+        Assert.Equal("harvest-plan.txt", Assert.Single(await HitsAsync("frost", SearchMode.ExactText)).Title);
+        Assert.Equal("harvest-plan.txt", Assert.Single(await HitsAsync("vest-pl", SearchMode.Name)).Title);
+        await SearchClientRuntime.StopServiceAsync(folders with { CreateIfMissing = false, ModelFiles = null });
+    }
+
+    /// <summary>
+    /// A legacy SQLite store (one memory record) in the owner's private folder, as the old service
+    /// left it, and the search package of memory-import's folder installed over it by its owner.
+    /// </summary>
+    private static async Task<(ServiceFolders Folders, string[] Arguments)> InstallOverLegacyStoreAsync(ServiceScope scope)
+    {
         var data = Path.Combine(scope.Root, "data");
         var models = Directory.CreateDirectory(Path.Combine(scope.Root, "models")).FullName;
-        // The old store lies in the owner's private folder, as the old service left it.
         var store = Directory.CreateDirectory(Path.Combine(Directory.CreateDirectory(data, Private).FullName, "store"), Private).FullName;
         await using (var legacy = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(store, "memory.sqlite3") + ";Pooling=False"))
         {
@@ -96,13 +153,36 @@ public sealed class SearchServiceProgramTests
                 """;
             await command.ExecuteNonQueryAsync();
         }
-        await SearchClientRuntime.SelectRetainedServiceAsync(new ServiceFolders(data, models, true), ImportFolder, Guid.NewGuid());
-        string[] arguments = ["--plugin-data", data, "--model-files", models, "--owner-plugin", "taldenix.memory",
-            "--owner-version", "1.0.0", "--owner-fingerprint", new string('f', 64)];
-        var imported = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
-        Assert.True(imported.Exit == 0 && imported.Output.Contains("memory-import: imported."), imported.Output);
-        var again = await RunAsync(Path.Combine(ImportFolder, "memory-import"), arguments);
-        Assert.True(again.Exit == 0 && again.Output.Contains("nothing to import"), again.Output);
+        var folders = new ServiceFolders(data, models, true);
+        await SearchClientRuntime.SelectRetainedServiceAsync(folders, ImportFolder, Guid.NewGuid());
+        return (folders, ["--plugin-data", data, "--model-files", models, "--owner-plugin", "taldenix.memory",
+            "--owner-version", "1.0.0", "--owner-fingerprint", new string('f', 64)]);
+    }
+
+    /// <summary>
+    /// The Linux platform installing the search package of memory-import's folder: beside the test's
+    /// own library, service/ holds the Chromium service package.
+    /// </summary>
+    private sealed class SearchPackagePlatform : IServicePlatform
+    {
+        private readonly IServicePlatform platform = new Taldenix.LocalServices.Platform.Linux.ServicePlatform();
+
+        public async Task<ServiceRegistration?> InstallAsync(ServicePackageInstallation installation, CancellationToken cancellationToken = default)
+        {
+            var manifest = ServicePackageManifest.Parse(await File.ReadAllBytesAsync(Path.Combine(ImportFolder, "service", "manifest.json"), cancellationToken));
+            return await platform.InstallAsync(installation with
+            {
+                PackageDirectory = Path.Combine(ImportFolder, "service", "payload"), Manifest = manifest, ServiceBuildDigest = manifest.BuildDigest(),
+            }, cancellationToken);
+        }
+
+        public IServiceInstallation OpenInstallation(ServiceRegistration registration) => platform.OpenInstallation(registration);
+        public Task<IServiceStoreInspection?> TryInspectStoppedStoreAsync(ServiceRegistration registration, CancellationToken cancellationToken = default) =>
+            platform.TryInspectStoppedStoreAsync(registration, cancellationToken);
+        public Task WriteStartupFailureAsync(ServiceStart start, ServiceStartupFailure failure, CancellationToken cancellationToken = default) =>
+            platform.WriteStartupFailureAsync(start, failure, cancellationToken);
+        public Task<IServiceOwner?> TryOwnAsync(ServiceStart start, CancellationToken cancellationToken = default) => platform.TryOwnAsync(start, cancellationToken);
+        public Task WaitUntilStoppedAsync(string pluginData, CancellationToken cancellationToken = default) => platform.WaitUntilStoppedAsync(pluginData, cancellationToken);
     }
 
     private const UnixFileMode Private = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
