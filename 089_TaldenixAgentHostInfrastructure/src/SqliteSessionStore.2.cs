@@ -13,113 +13,6 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         data.Sessions.Where(row => row.Id == owner.Id).Select(row => row.Title)
             .SingleAsync(cancellationToken);
 
-    private static async Task ResolveUnavailableQuestionsAsync(
-        AgentDbContext data, ConversationOwner owner, CancellationToken cancellationToken)
-    {
-        Dictionary<Guid, Guid>? parents = null;
-        string? unavailableSender = null;
-        // The loop runs at most 257 passes, and pass 257 always throws. Each pass that resolves
-        // something saves its changes and rescans, because resolving one question can change
-        // whether another can still be delivered.
-        for (int iteration = 0; iteration <= 257; iteration++)
-        {
-            if (iteration == 257)
-            {
-                throw new InvalidOperationException("Post-abort question clearing exceeded the recovery bound.");
-            }
-            // If the owning conversation itself has become unavailable, clearing stops quietly
-            // instead of resolving questions on its behalf.
-            if (!await ConversationAvailableAsync(data, owner, cancellationToken).ConfigureAwait(false))
-            {
-                break;
-            }
-            var changed = false;
-            foreach (var pending in data.PendingQuestions.Where(question => question.ResolvedAtUtc == null)
-                .OrderBy(question => question.PostedAtUtc)
-                .ThenBy(question => question.Id))
-            {
-                // A recipient that is archived, sits under an archived project, or is a remote box
-                // whose originator is archived gets its question closed as "abortedContext"
-                // without any authority check.
-                if (!await ConversationAvailableAsync(data, new(
-                    pending.RecipientConversationId,
-                    pending.RecipientKind), cancellationToken).ConfigureAwait(false))
-                {
-                    pending.ResolutionOutcome = "abortedContext";
-                    pending.ResolvedAtUtc = DateTimeOffset.UtcNow;
-                    changed = true;
-                    continue;
-                }
-                var sender = new ConversationOwner(pending.SenderConversationId, pending.SenderKind);
-                // A sender that may still message the recipient leaves the question pending. Only
-                // senders that have lost that authority move on to the placement check.
-                if (await MayMessageAsync(data, pending.OwnerPluginId, sender,
-                    new(pending.RecipientConversationId, pending.RecipientKind), cancellationToken)
-                    .ConfigureAwait(false))
-                {
-                    continue;
-                }
-                // unavailableSender caches the result for the last sender checked. It holds that
-                // sender's id in "N" form when the ancestry walk ends at the remote root, and
-                // string.Empty when it does not. The cache avoids repeating the walk for
-                // consecutive questions from the same sender.
-                if (unavailableSender != sender.Id.ToString("N"))
-                {
-                    // The parent map is loaded once per call and reused across passes and senders.
-                    // Host roots and rows with no originating session are left out, so the walk
-                    // stops at them.
-                    parents ??= (await data.Sessions.AsNoTracking()
-                        .Where(row => row.Kind is not ConversationKind.HostRoot
-                            && row.OriginatingSessionId.HasValue)
-                        .Select(row => new { row.Id, row.OriginatingSessionId })
-                        .ToListAsync(cancellationToken).ConfigureAwait(false))
-                        .ToDictionary(row => row.Id, row => row.OriginatingSessionId!.Value);
-                    var current = sender.Id;
-                    var seen = new HashSet<Guid>();
-                    // Walks originating links up to the topmost ancestor. The seen set turns a
-                    // cyclic ancestry into an exception instead of an endless loop.
-                    while (parents.TryGetValue(current, out var next))
-                    {
-                        if (!seen.Add(current))
-                        {
-                            throw new InvalidDataException("Conversation ancestry contains a cycle.");
-                        }
-                        current = next;
-                    }
-                    // Takes the first non-archived, non-local project with a container. When none
-                    // exists, the Guid.Empty default is passed on as null.
-                    var placement = await data.Projects.AsNoTracking()
-                        .Where(project => !project.Archived
-                            && project.ContainerId != null
-                            && project.HostMode != HostPlacementMode.Local)
-                        .Select(project => project.Id)
-                        .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-                    // If the sender's topmost ancestor equals the remote root for this placement
-                    // and kind, the sender is treated as out of reach for now and its questions
-                    // are left pending. Any other ancestry falls through and is closed as
-                    // "disconnected".
-                    unavailableSender = Taldenix.Agent.Host.Core.Session.ConversationPlacement.RemoteRoot(
-                        placement == Guid.Empty ? null : placement,
-                        sender.Kind) == current ? current.ToString("N") : string.Empty;
-                }
-                if (unavailableSender != string.Empty)
-                {
-                    continue;
-                }
-                pending.ResolutionOutcome = "disconnected";
-                pending.ResolvedAtUtc = DateTimeOffset.UtcNow;
-                changed = true;
-            }
-            // A pass with no resolutions ends the loop without saving. Changes are saved only
-            // after a pass that closed at least one question.
-            if (!changed)
-            {
-                break;
-            }
-            await data.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        }
-    }
-
     /// <summary>
     /// Availability hides archived targets, those under archived projects
     /// and remote conversations whose originating conversation is archived.
@@ -133,7 +26,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             row.Id == owner.Id && !row.Archived &&
             data.Projects.Any(project =>
                 project.Id == row.ProjectId && !project.Archived) &&
-            (row.Kind != ConversationKind.SandboxBox ||
+            (row.Kind != ConversationKind.Worker ||
              data.Sessions.Any(origin => origin.Id == row.OriginatingSessionId && !origin.Archived)),
             token);
     }
@@ -157,11 +50,11 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // ids.
         var from = await data.Sessions.SingleAsync(row => row.Id == sender.Id, token).ConfigureAwait(false);
         var to = await data.Sessions.SingleAsync(row => row.Id == recipient.Id, token).ConfigureAwait(false);
-        if (from.Kind == ConversationKind.SandboxBox)
+        if (from.Kind == ConversationKind.Worker)
         {
-            return to.Kind != ConversationKind.SandboxBox && from.OriginatingSessionId == to.Id;
+            return to.Kind != ConversationKind.Worker && from.OriginatingSessionId == to.Id;
         }
-        if (to.Kind == ConversationKind.SandboxBox)
+        if (to.Kind == ConversationKind.Worker)
         {
             // The plugin check uses the recipient row's OwnerPluginId, not the sender's.
             return to.OriginatingSessionId == from.Id && to.OwnerPluginId == pluginId;
@@ -174,10 +67,22 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     /// Replacement part of that result is expected to be set when replacement is true.
     /// </summary>
     public async Task<StoredContextReplacement> PrepareContextReplacementAsync(
-        ContextCommit original, InferencePayload proposal, CancellationToken cancellationToken = default) =>
-        (await AppendCheckpointAsync(
-            original.ContextId, original.StoreVersion, original.Configuration, proposal,
-            replacement: true, cancellationToken).ConfigureAwait(false)).Replacement!;
+        ContextCommit original, InferencePayload proposal, CancellationToken cancellationToken = default)
+    {
+        var captured = SessionRowCodec.PrepareReplacementCommit(original);
+        _ = SessionRowCodec.PayloadText(proposal);
+        await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await data.Database
+            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        // The original is committed as the checkpoint the proposal replaces.
+        var saved = await ApplyContextCommitAsync(data, captured, null, cancellationToken).ConfigureAwait(false);
+        var row = SessionRowCodec.WriteReplacement(saved, captured, proposal);
+        data.ContextReplacements.Add(row);
+        await SaveContextChangesAsync(data, cancellationToken).ConfigureAwait(false);
+        var result = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return result;
+    }
 
     public async Task<StoredExecutionContext> AcceptContextReplacementAsync(
         Guid replacementId, InferencePayload acceptedContext, CancellationToken cancellationToken = default)
@@ -245,11 +150,12 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     {
         SessionRowCodec.ValidateOwner(owner);
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // A null contextId returns every replacement of the owner. Ordering by creation time and
-        // then id keeps the result stable when timestamps are equal.
-        var rows = await data.ContextReplacements.AsNoTracking().Where(row => row.OwnerId == owner.Id)
+        // A null contextId returns every replacement of the owner's contexts. Ordering by the
+        // captured selection revision and then id keeps the result stable.
+        var rows = await data.ContextReplacements.AsNoTracking().Where(row => data.ExecutionContexts
+                .Any(context => context.Id == row.ExecutionContextId && context.OwnerId == owner.Id))
             .Where(row => contextId == null || row.ExecutionContextId == contextId)
-            .OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.Id).ToListAsync(cancellationToken)
+            .OrderBy(row => row.SelectionRevision).ThenBy(row => row.Id).ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         var result = new List<StoredContextReplacement>(rows.Count);
         foreach (var row in rows) result.Add(await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false));
@@ -260,16 +166,17 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         CancellationToken cancellationToken = default)
     {
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        // Only replacements still in the Proposed state are returned, across all owners.
+        // Only replacements still in the Prepared state are returned, across all owners.
         var rows = await data.ContextReplacements.AsNoTracking()
-            .Where(row => row.State == ContextReplacementState.Proposed)
-            .OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.Id).ToListAsync(cancellationToken)
+            .Where(row => row.State == ContextReplacementState.Prepared)
+            .OrderBy(row => row.SelectionRevision).ThenBy(row => row.Id).ToListAsync(cancellationToken)
             .ConfigureAwait(false);
         var result = new List<UnresolvedContextReplacement>(rows.Count);
         foreach (var row in rows)
         {
-            var value = await ReadReplacementAsync(data, row, cancellationToken).ConfigureAwait(false);
-            result.Add(new(value.Owner, value.Original, value.Lineage, value.ProposedId));
+            var owner = await data.ExecutionContexts.Where(context => context.Id == row.ExecutionContextId)
+                .Select(context => context.OwnerId).SingleAsync(cancellationToken).ConfigureAwait(false);
+            result.Add(new(new ConversationOwner(owner), row.Id, row.ExecutionContextId, row.OriginalCheckpointId));
         }
         return result.AsReadOnly();
     }
