@@ -23,7 +23,7 @@ public sealed class BundledPackagesTests
         PathRules.Use(SdkPlatform.CreatePathRules());
         string[] ids = ["taldenix.diagnostic.logs", "taldenix.build-targets", "taldenix.agentic.search", "taldenix.agentic.worktree",
             "taldenix.agentic.file-operations", "taldenix.agentic.files", "taldenix.agentic.edit", "taldenix.agentic.diagnostics",
-            "taldenix.agentic.shell", "taldenix.diagnostic.resources", "taldenix.build-tool", "taldenix.terminal"];
+            "taldenix.agentic.shell", "taldenix.diagnostic.resources", "taldenix.build-tool", "taldenix.terminal", "taldenix.goals"];
         foreach (string id in ids)
         {
             string package = Path.Combine(AppContext.BaseDirectory, "plugins", id + "-1.0.0.0");
