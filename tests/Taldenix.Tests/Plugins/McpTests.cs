@@ -169,23 +169,12 @@ public sealed class McpTests
         string file = Path.Combine(folder, ".mcp.json");
         File.WriteAllText(file, """{"mcpServers":{"notes":{"command":"notes-server"},"broken":{"type":"http"}}}""");
         var project = new ProjectSnapshot(Guid.NewGuid(), "Garden", folder, [], "", null!, PermissionMode.Workspace, false, 1);
-        Taldenix.Mcp.Contracts.IMcpServersAdministration? servers = null;
-        var plugin = new McpPlugin();
-        plugin.Bind(Remote.RemoteJobsTests.PluginContextOf(
-            Remote.RemoteFake.Of<IPluginServices>(("Export", args => { servers = (Taldenix.Mcp.Contracts.IMcpServersAdministration)args[1]!; return null; })),
-            Remote.RemoteFake.Of<ISessionManager>(("GetProjectAsync", _ => Task.FromResult(project)),
-                ("ListProjectsAsync", _ => Task.FromResult<IReadOnlyList<ProjectSnapshot>>([project]))),
-            Remote.RemoteFake.Of<IDataStore>(("GetUserDirectoryAsync", _ => Task.FromResult(folder))),
-            // No account is saved yet: each layer of the accounts settings is empty.
-            Remote.RemoteFake.Of<IPluginSettings>(("GetStructuredAsync", args => ValueTask.FromResult(new StructuredSettingView((string)args[0]!,
-                (SettingsContext)args[1]!, [.. new[] { StructuredOriginKind.User, StructuredOriginKind.Project }.Select(kind =>
-                    new StructuredOriginView(new StructuredOrigin(kind), kind.ToString(), null, true, [], null))]))))));
-        await plugin.OnLoad(CancellationToken.None);
+        var (plugin, servers) = await LoadAsync(project);
         // The package's manifest declares the page and the export the plugin registers.
         await using (var manifest = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.mcp-1.0.0.0", "plugin.json")))
             Assert.Equal("servers", Assert.Single((await Taldenix.Agent.Host.Infrastructure.Plugins.PluginManifestReader.ReadAsync(manifest)).Surfaces).Id);
 
-        var page = await servers!.ReadAsync(project.Id, CancellationToken.None);
+        var page = await servers.ReadAsync(project.Id, CancellationToken.None);
         var notes = Assert.Single(page.Rows, row => row.Name == "notes");
         Assert.Equal(("Not running", "stdio"), (notes.Status, notes.Transport));
         Assert.NotNull(Assert.Single(page.Rows, row => row.Name == "broken").ConfigurationError);
@@ -200,6 +189,50 @@ public sealed class McpTests
         var search = Assert.Single((await servers.ReadAsync(project.Id, CancellationToken.None)).Rows, row => row.Name == "search");
         Assert.True((await servers.SetEnabledAsync(search.ControlKey, project.Id, false, CancellationToken.None)).Succeeded);
         Assert.Equal("Disabled", Assert.Single((await servers.ReadAsync(project.Id, CancellationToken.None)).Rows, row => row.Name == "search").Status);
+        await plugin.Stop(CancellationToken.None);
+    }
+
+    /// <summary>The plugin loaded with a project, and the mcp.servers service it exports.</summary>
+    private static async Task<(McpPlugin, Taldenix.Mcp.Contracts.IMcpServersAdministration)> LoadAsync(ProjectSnapshot project)
+    {
+        string folder = project.WorkingDirectory;
+        Taldenix.Mcp.Contracts.IMcpServersAdministration? servers = null;
+        var plugin = new McpPlugin();
+        plugin.Bind(Remote.RemoteJobsTests.PluginContextOf(
+            Remote.RemoteFake.Of<IPluginServices>(("Export", args => { servers = (Taldenix.Mcp.Contracts.IMcpServersAdministration)args[1]!; return null; })),
+            Remote.RemoteFake.Of<ISessionManager>(("GetProjectAsync", _ => Task.FromResult(project)),
+                ("ListProjectsAsync", _ => Task.FromResult<IReadOnlyList<ProjectSnapshot>>([project]))),
+            Remote.RemoteFake.Of<IDataStore>(("GetUserDirectoryAsync", _ => Task.FromResult(folder))),
+            // No account is saved yet: each layer of the accounts settings is empty.
+            Remote.RemoteFake.Of<IPluginSettings>(("GetStructuredAsync", args => ValueTask.FromResult(new StructuredSettingView((string)args[0]!,
+                (SettingsContext)args[1]!, [.. new[] { StructuredOriginKind.User, StructuredOriginKind.Project }.Select(kind =>
+                    new StructuredOriginView(new StructuredOrigin(kind), kind.ToString(), null, true, [], null))]))))));
+        await plugin.OnLoad(CancellationToken.None);
+        return (plugin, servers!);
+    }
+
+    /// <summary>
+    /// A project's .mcp.json that does not parse is listed as a problem beside the other servers, and a tool filter saved for
+    /// every project stands until the project saves its own.
+    /// </summary>
+    [Fact]
+    public async Task AnUnreadableFileIsAProblemAndAProjectsOwnFilterOverridesTheEveryProjectOne()
+    {
+        string folder = Directory.CreateTempSubdirectory("mcp-project-").FullName;
+        var project = new ProjectSnapshot(Guid.NewGuid(), "Garden", folder, [], "", null!, PermissionMode.Workspace, false, 1);
+        var (plugin, servers) = await LoadAsync(project);
+        File.WriteAllText(Path.Combine(folder, ".mcp.json"), """{"mcpServers":{"notes":""");
+        var problem = Assert.Single((await servers.ReadAsync(project.Id, CancellationToken.None)).Problems);
+        Assert.Equal(Path.Combine(folder, ".mcp.json"), problem.FilePath);
+
+        File.WriteAllText(Path.Combine(folder, ".mcp.json"), """{"mcpServers":{"notes":{"command":"notes-server"}}}""");
+        string key = Assert.Single((await servers.ReadAsync(project.Id, CancellationToken.None)).Rows, row => row.Name == "notes").ControlKey;
+        await servers.SaveFilterAsync(key, null, new(["read_*"], []), CancellationToken.None);
+        var server = await servers.ReadServerAsync(key, project.Id, CancellationToken.None);
+        Assert.Equal(["read_*"], server.EveryProjectFilter!.Include);
+        Assert.Empty(server.ProjectFilter.Include);
+        await servers.SaveFilterAsync(key, project.Id, new([], ["write_*"]), CancellationToken.None);
+        Assert.Equal(["write_*"], (await servers.ReadServerAsync(key, project.Id, CancellationToken.None)).ProjectFilter.Exclude);
         await plugin.Stop(CancellationToken.None);
     }
 }
