@@ -386,7 +386,7 @@ internal static class Program
                     abandonedPlugins(abandoned.Count > 0);
                     IClassicDesktopStyleApplicationLifetime lifetime = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
                     Log.Information("Shutting down the application lifetime with {WindowCount} windows open", lifetime.Windows.Count);
-                    lifetime.Shutdown();
+                    lifetime.Shutdown(Environment.ExitCode);
                     Log.Information("The application lifetime shut down with {WindowCount} windows open", lifetime.Windows.Count);
                 });
             }

@@ -126,8 +126,8 @@ public sealed class PersonalPermissionRules : IDisposable
     {
         var item = await settings.GetStructuredAsync("sandbox.deny-rules", SettingsContext.User, cancellationToken)
             .ConfigureAwait(false);
-        // Single throws if the user context does not have exactly one global origin.
-        return item.Origins.Single(value => value.Origin.Kind == StructuredOriginKind.Global);
+        // Single throws if the user context does not have exactly one user-layer origin (the one ChangeAsync writes).
+        return item.Origins.Single(value => value.Origin.Kind == StructuredOriginKind.UserLayer);
     }
 
     private static string NewId() => Guid.NewGuid().ToString("N");

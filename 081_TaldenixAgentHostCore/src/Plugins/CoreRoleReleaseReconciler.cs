@@ -17,8 +17,9 @@ public sealed class CoreRoleReleaseReconciler(IPersist persist, CoreRolePreferen
     internal async Task<ImmutableArray<CoreRolePreference>> ReconcileAsync(CancellationToken cancellationToken)
     {
         var saved = await persist.ReadStringAsync(PluginJournal.StoreName, AssetName, cancellationToken).ConfigureAwait(false);
-        if (saved == release) return [];
+        // The preferences are loaded either way: the core's startup resolves them right after this.
         var snapshot = await preferences.InitializeAsync(cancellationToken).ConfigureAwait(false);
+        if (saved == release) return [];
         ImmutableArray<CoreRolePreference> released = [.. snapshot.Preferences.Where(preference =>
             preference is { Choice: CoreRoleChoice.Explicit, Candidate: { } pinned }
             && preferences.Policies.Find(preference.RoleId)?.BundledDefault is { } bundled

@@ -47,6 +47,7 @@ public sealed class CoreSettings
         Text("plugins.root", "Plugins"),
         Text("extensions.root", "Extensions"),
         Items("plugins.profiles", "Profiles"),
+        Items("plugins.core-roles", "Core role choices"),
         Text("plugins.file-opener", "Open file links with"),
         Flag("upgrades.ask-for-host-upgrade", true, "Ask before a host upgrade"),
         Flag("upgrades.ask-for-core-upgrade", true, "Ask before a core plugin upgrade"),

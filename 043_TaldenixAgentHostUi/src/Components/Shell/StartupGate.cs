@@ -67,6 +67,13 @@ public sealed class StartupGate : Watching<StartupGate.Shown>
         Content = new TextSelectionScope { Child = layers };
     }
 
+    /// <summary>The application's startup state and the vault's startup step decide what the gate shows.</summary>
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+    [
+        new UiChangeSubscription(shell.Get<ApplicationLifetime>().SubscribeChangesAsync),
+        new UiChangeSubscription(shell.Get<VaultStartup>().SubscribeChangesAsync),
+    ];
+
     protected override async Task<Shown?> ReadAsync(CancellationToken cancellationToken)
         => new(
             await shell.Get<ApplicationLifetime>().GetStateAsync(cancellationToken).ConfigureAwait(true),
