@@ -48,6 +48,8 @@ public sealed class CoreSettings
         Text("extensions.root", "Extensions"),
         Items("plugins.profiles", "Profiles"),
         Items("plugins.core-roles", "Core role choices"),
+        Flag("sidebar-collapsed", false, "Sidebar collapsed"),
+        Flag("bottom-dock-visible", false, "Bottom panel shown"),
         Text("plugins.file-opener", "Open file links with"),
         Flag("upgrades.ask-for-host-upgrade", true, "Ask before a host upgrade"),
         Flag("upgrades.ask-for-core-upgrade", true, "Ask before a core plugin upgrade"),

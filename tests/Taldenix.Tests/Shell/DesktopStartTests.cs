@@ -13,6 +13,18 @@ namespace Taldenix.Tests.Shell;
 
 public sealed class DesktopStartTests
 {
+    /// <summary>As Program.Run: the platform of the running system, its process prepared, then the composition on an isolated profile.</summary>
+    internal static ServiceProvider Compose()
+    {
+        var home = Directory.CreateTempSubdirectory("desktop-start-").FullName;
+        var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
+        platform.PrepareProcess();
+        var services = new ServiceCollection();
+        Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
+            new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
+        return services.BuildServiceProvider();
+    }
+
     /// <summary>
     /// The window's content as Program.Start sets it: the startup gate over the shell, from the
     /// program's own composition on an isolated profile; preparation (storage, settings, vault,
@@ -21,14 +33,7 @@ public sealed class DesktopStartTests
     [Fact]
     public Task Preparation_completes_and_the_startup_gate_builds_the_shell() => UiSession.Run(async () =>
     {
-        var home = Directory.CreateTempSubdirectory("desktop-start-").FullName;
-        // As Program.Run: the platform of the running system, its process prepared, then the composition.
-        var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
-        platform.PrepareProcess();
-        var services = new ServiceCollection();
-        Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
-            new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = Compose();
         var shell = provider.GetRequiredService<ShellContext>();
         ShellView? built = null;
         var gate = new StartupGate(shell, () => built = new ShellView(shell));
