@@ -99,7 +99,7 @@ public sealed class CoreUpgradeLedger : ICoreUpgradeStatus
                 return (current, memoryVersions, existing);
             }
             var operation = new CoreUpgradeOperation(Guid.NewGuid(), RunId, request, CoreUpgradePhase.Accepted,
-                request.AffectedRoles, default, null!);
+                request.AffectedRoles, [], null!);
             return (current with { Operations = current.Operations.Add(operation) }, memoryVersions, operation);
         }, cancellationToken);
     }
