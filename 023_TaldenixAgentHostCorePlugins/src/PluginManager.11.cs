@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Taldenix.Agent.Plugin;
-using Taldenix.Agent.Sdk.Plugin;
 using Serilog;
 
 namespace Taldenix.Agent.Host.Core.Plugins;

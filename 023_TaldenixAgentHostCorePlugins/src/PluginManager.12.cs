@@ -1,10 +1,8 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
-using Taldenix.Agent.Common.UI.Extensions;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Extensions;
-using Taldenix.Agent.Host.Ui.Extensions;
 using Taldenix.Agent.Plugin;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;

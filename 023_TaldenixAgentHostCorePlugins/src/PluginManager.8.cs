@@ -1,8 +1,5 @@
 using System.Collections.Immutable;
 using System.Linq;
-using Taldenix.Agent.Host.Core.Assets;
-using Taldenix.Agent.Host.Core.Filesystem;
-using Taldenix.Agent.Host.Core.Lifecycle;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Serilog;

@@ -14,12 +14,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Taldenix.Agent.Extensions.Protocol;
-using Taldenix.Agent.Common.UI.Contract;
-using Taldenix.Agent.Common.UI.Theming;
 using Taldenix.Agent.Plugin;
-using Taldenix.Agent.Plugin.Contracts;
-using Taldenix.Agent.Sdk.Transport;
-using Taldenix.Agent.Host.Ui.Plugins;
 using Taldenix.Agent.Host.Core.Plugins;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -33,7 +28,7 @@ public sealed partial class PluginManager :
     IPluginManagementLifecycle
 {
     public async Task<ImmutableArray<PluginActivationResult>> RemoveSourceAsync(
-        PluginSourceRemovalRequest request,
+        PluginSourceRemoval request,
         CancellationToken token)
     {
         await ScanInstalledAsync(token).ConfigureAwait(false);

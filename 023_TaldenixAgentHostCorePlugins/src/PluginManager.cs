@@ -3,11 +3,8 @@ namespace Taldenix.Agent.Host.Core.Plugins;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Taldenix.Agent.Host.Core.Events;
 using Taldenix.Agent.Host.Core.Extensions;
-using Taldenix.Agent.Host.Core.Extensions.Context;
 using Taldenix.Agent.Plugin;
-using Taldenix.Agent.Plugin.Manifests;
 using Taldenix.Agent.Sdk;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
@@ -74,7 +71,7 @@ public sealed partial class
         set => PluginPolicyInvocation.Operation.Value = value?.Frame;
     }
 
-    internal Task<ImmutableArray<PluginActivationResult>> ActivateStartupAsync(
+    public Task<ImmutableArray<PluginActivationResult>> ActivateStartupAsync(
         PluginGenerationFactory factory,
         Action<PluginStartupLoading>? loading = null)
     {
@@ -232,7 +229,7 @@ public sealed partial class
         return new(shutdown.Task);
     }
 
-    internal void ThrowIfShutdownReentrant()
+    public void ThrowIfShutdownReentrant()
     {
         ThrowIfPolicyRetirementReentrant();
         operations.ThrowIfShutdownReentrant();

@@ -1,0 +1,35 @@
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Infrastructure.Plugins;
+using Taldenix.Agent.Plugin;
+using Taldenix.Tests.Shell;
+using Xunit;
+
+namespace Taldenix.Tests.Plugins;
+
+public sealed class CorePackagesTests
+{
+    /// <summary>
+    /// The core-role packages built so far, as the desktop program's own composition finds them: each bundled default its
+    /// CoreRolePolicies name (Program.ResolveBundled*, plugins/&lt;role&gt;-&lt;version&gt;/) is discovered with no problems,
+    /// declares its role, and its entry is constructed from the package.
+    /// </summary>
+    [Fact]
+    public async Task The_bundled_core_packages_are_found_where_the_program_expects_them()
+    {
+        await using var provider = DesktopStartTests.Compose();
+        var policies = provider.GetRequiredService<CoreRolePolicies>();
+        var found = (await provider.GetRequiredService<PluginDiscovery>().ScanAsync()).Families.SelectMany(family => family.Candidates).ToArray();
+        foreach (var role in new[] { "core.themes", "core.tools", "core.session-store", "core.navigation", "core.conversation", "core.git" })
+        {
+            var bundled = policies.Get(role).BundledDefault!;
+            var candidate = Assert.Single(found, item => item.Key == bundled);
+            Assert.Empty(candidate.Problems);
+            Assert.Contains(candidate.Manifest.Roles, declared => declared.Id == role);
+            var assembly = new PluginAssemblyLoader(new UnsupportedNativeImageInspector())
+                .Prepare(bundled.SourceLocation, candidate.Manifest.Entry, candidate.Manifest.Exports, dependencies: candidate.Manifest.Dependencies);
+            Assert.IsAssignableFrom<AgentPlugin>(assembly.Construct());
+            assembly.RequestUnload();
+        }
+    }
+}
