@@ -1,7 +1,6 @@
-using System.Text.Json.Serialization;
-
 namespace Taldenix.Inference.Connect.LLM;
 
-[JsonDerivedType(typeof(LlmAgentHostRuntimePolicy), nameof(LlmAgentRuntimePolicyKind.HostControlled))]
-[JsonDerivedType(typeof(LlmAgentProviderRuntimePolicy), nameof(LlmAgentRuntimePolicyKind.ProviderConfigured))]
+// No [JsonDerivedType] here: each context that carries a policy names its variants itself
+// (ConnectLlmJson's modifier, 114's RuntimePolicyJsonConverter), and a converter cannot serve a
+// type whose attributes also declare polymorphism.
 public abstract partial record LlmAgentRuntimePolicy;

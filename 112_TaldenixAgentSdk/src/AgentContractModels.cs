@@ -21,6 +21,7 @@ public enum ContextReadingState
     Updating,
     Ready,
     Stale,
+    NotMeasured,
 }
 
 /// <summary>Outcome of a conversation command.</summary>

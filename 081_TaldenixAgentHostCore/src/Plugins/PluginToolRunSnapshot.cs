@@ -49,6 +49,8 @@ internal sealed class PluginToolRunSnapshot
     internal IReadOnlyDictionary<string, string> CoreToolParameters { get; }
     internal ImmutableArray<ToolGroupHelp> ToolHelp { get; }
     internal ImmutableArray<PublishedPluginInstruction> Instructions { get; }
+    /// <summary>Which generation's tool stands behind each advertised name: a run whose stamp changes binds other tools.</summary>
+    internal string BindingStamp => string.Join('\0', AvailableTools.Select(tool => $"{tool.ProviderName}\u0001{tool.PluginId}\u0001{tool.GenerationId}\u0001{tool.ToolId}"));
 
     /// <summary>The planned plugin tool of that provider name, or null when the run has none.</summary>
     internal PublishedPluginTool? Find(string name) => tools.GetValueOrDefault(name);

@@ -35,7 +35,7 @@ public sealed record AgentToolStarted(
     string CallId,
     string Name,
     string? Arguments,
-    string DisplayName) : AgentActivity(RunId);
+    string? DisplayName = null) : AgentActivity(RunId);
 
 /// <summary>
 /// Ends the tool call with the same CallId; a null Success means the outcome is unknown, not

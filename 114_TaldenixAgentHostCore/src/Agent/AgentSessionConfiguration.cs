@@ -38,19 +38,18 @@ internal sealed record AgentSessionConfiguration(
 
     internal LlmAgentSessionOptions Opening(LlmAgentContext context, string threadId, string sessionId, LlmAgentToolHandler handler, ILlmConversationTranscript transcript, SessionResourceAccess resources)
     {
+        // A missing context policy falls back to default settings. The tool-round cap becomes the
+        // model iteration limit. Caller services stay null only when both transcript and resources
+        // are absent. If either is given, both are carried, even when one of them is null.
         var options = new LlmAgentSessionOptions
         {
             Context = context, ThreadId = threadId, SessionId = sessionId, ModelId = ModelId, Runtime = Runtime,
-            Instructions = Instructions, Tools = Tools, ToolHandler = HandlerFor(handler)
+            Instructions = Instructions, Tools = Tools, ToolHandler = HandlerFor(handler),
+            ExecutionOptions = new LlmAgentExecutionOptions { MaxModelIterations = MaxToolRounds, ContextPolicy = ContextPolicy ?? new() },
+            ResourceOutputRetentionBytes = ResourceOutputRetentionBytes,
+            HostedTools = [new LlmImageGenerationTool()],
+            CallerServices = transcript is null && resources is null ? null : new() { Transcript = transcript, Resources = resources }
         };
-        // A missing context policy falls back to default settings. The tool-round cap becomes the
-        // model iteration limit.
-        options.ExecutionOptions = new LlmAgentExecutionOptions { MaxModelIterations = MaxToolRounds, ContextPolicy = ContextPolicy ?? new() };
-        options.ResourceOutputRetentionBytes = ResourceOutputRetentionBytes;
-        options.HostedTools = [new LlmImageGenerationTool()];
-        // Caller services stay null only when both transcript and resources are absent. If either
-        // is given, both are carried, even when one of them is null.
-        options.CallerServices = transcript is null && resources is null ? null : new() { Transcript = transcript, Resources = resources };
         return options;
     }
 
@@ -63,9 +62,9 @@ internal sealed record AgentSessionConfiguration(
             Context = context, ModelId = ModelId, Runtime = Runtime ?? throw new InvalidOperationException("Native resume requires runtime options."),
             Instructions = Instructions, Tools = Tools, ToolHandler = HandlerFor(handler),
             ExecutionOptions = new LlmAgentExecutionOptions { MaxModelIterations = MaxToolRounds, ContextPolicy = ContextPolicy ?? new() },
-            ResourceOutputRetentionBytes = ResourceOutputRetentionBytes, HostedTools = [new LlmImageGenerationTool()]
+            ResourceOutputRetentionBytes = ResourceOutputRetentionBytes, HostedTools = [new LlmImageGenerationTool()],
+            CallerServices = transcript is null && resources is null ? null : new() { Transcript = transcript, Resources = resources }
         };
-        options.CallerServices = transcript is null && resources is null ? null : new() { Transcript = transcript, Resources = resources };
         return options;
     }
 

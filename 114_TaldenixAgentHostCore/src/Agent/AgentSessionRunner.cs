@@ -12,6 +12,9 @@ using Taldenix.Inference.Connect.LLM;
 using Serilog;
 using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
 using LlmToolOutput = Taldenix.Inference.Common.LLM.LlmToolOutput;
+using LlmAgentRuntimePolicyKind = Taldenix.Inference.Connect.LLM.LlmAgentRuntimePolicyKind;
+using LlmAttachment = Taldenix.Inference.Common.LLM.LlmAttachment;
+using LlmBinaryKind = Taldenix.Inference.Common.LLM.LlmBinaryKind;
 
 namespace Taldenix.Agent.Host.Core.Agent;
 
@@ -56,7 +59,7 @@ public sealed class AgentSessionRunner
         var instructions = SessionInstructions(options);
         var tools = options.UseTools
             ? ToolDefinitions.AgentDefinitions(options.BuiltInTools, options.PluginTools?.Snapshot,
-                forModelLoop: !native)
+                managed: !native)
             : [];
         return new(
             options.ConnectionId,
@@ -71,7 +74,7 @@ public sealed class AgentSessionRunner
 
     /// <summary>The run's instructions, unless a provider-managed runtime keeps its own.</summary>
     private static string? SessionInstructions(AgentRunOptions options)
-        => options.ManagedRuntime || options.RuntimePolicy != LlmAgentRuntimePolicyKind.Provider
+        => options.ManagedRuntime || options.RuntimePolicy != LlmAgentRuntimePolicyKind.ProviderConfigured
             ? options.Instructions
             : null;
 
@@ -82,18 +85,18 @@ public sealed class AgentSessionRunner
         var policy = ResolvePolicy(options);
         var hostTools = options.UseTools
             ? string.Join('\0', ToolDefinitions.AgentDefinitions(options.BuiltInTools, options.PluginTools?.Snapshot,
-                forModelLoop: options.ManagedRuntime).Select(tool => tool.Name))
+                managed: options.ManagedRuntime).Select(tool => tool.Name))
             : string.Empty;
         var plugins = options.UseTools ? options.PluginTools : null;
         var toolInventory = hostTools + (plugins is null ? string.Empty : "\0" + plugins.Snapshot.BindingStamp);
-        var confined = options.ManagedRuntime || options.RuntimePolicy == LlmAgentRuntimePolicyKind.Host;
+        var confined = options.ManagedRuntime || options.RuntimePolicy == LlmAgentRuntimePolicyKind.HostControlled;
         var instructions = SessionInstructions(options);
         return new(
             options.ConnectionId,
             options.ProviderId,
             options.ModelId,
             instructions,
-            options.ManagedRuntime ? null : options.RuntimePolicy.ToSdk(),
+            options.ManagedRuntime ? null : InferenceMirror.ToSdk(options.RuntimePolicy),
             confined ? policy.SandboxLevel : null,
             confined && policy.NetworkAllowed,
             confined ? string.Join('\0', policy.WritableRoots) : string.Empty,
@@ -252,12 +255,12 @@ public sealed class AgentSessionRunner
         {
             outcome = await options.Submission.ObserveAsync(item).ConfigureAwait(false) ?? outcome;
             if (ProgressFor(options.RunId, item) is { } progress)
-                await host.ProgressAsync(progress).ConfigureAwait(false);
+                await host.ProgressAsync(progress, cancellationToken).ConfigureAwait(false);
 
             if (item is LlmAgentToolEvent started && started.Status != "inProgress")
-                await host.ActivityAsync(StartFor(options.RunId, started)).ConfigureAwait(false);
+                await host.ActivityAsync(StartFor(options.RunId, started), cancellationToken).ConfigureAwait(false);
             if (ActivityFor(options.RunId, item) is { } activity)
-                await host.ActivityAsync(activity).ConfigureAwait(false);
+                await host.ActivityAsync(activity, cancellationToken).ConfigureAwait(false);
 
             if (item is LlmAgentCompactedEvent compaction &&
                 compaction.Context is { } compactedContext)
@@ -360,8 +363,7 @@ public sealed class AgentSessionRunner
             image.ThreadId,
             image.TurnId,
             image.ItemId);
-        response.AttachmentSnapshotPaths = [file.SnapshotPath];
-        return response;
+        return response with { AttachmentSnapshotPaths = [file.SnapshotPath] };
     }
 
     /// <summary>The progress an event reports, or null when the event reports none.</summary>
@@ -428,9 +430,9 @@ public sealed class AgentSessionRunner
 
     private static LlmAgentSandboxMode MapSandbox(CommandSandboxLevel level) => level switch
     {
-        CommandSandboxLevel.None => LlmAgentSandboxMode.DangerFullAccess,
-        CommandSandboxLevel.FilesystemNetwork => LlmAgentSandboxMode.WorkspaceWrite,
-        CommandSandboxLevel.Filesystem => LlmAgentSandboxMode.FilesystemRestricted,
+        CommandSandboxLevel.DangerFullAccess => LlmAgentSandboxMode.DangerFullAccess,
+        CommandSandboxLevel.WorkspaceWrite => LlmAgentSandboxMode.WorkspaceWrite,
+        CommandSandboxLevel.ReadOnly => LlmAgentSandboxMode.ReadOnly,
         _ => throw new ArgumentOutOfRangeException(nameof(level)),
     };
 
@@ -441,7 +443,7 @@ public sealed class AgentSessionRunner
             WorkingDirectory = options.Context.WorkingDirectory,
             Policy = options.RuntimePolicy switch
             {
-                LlmAgentRuntimePolicyKind.Host => new LlmAgentHostRuntimePolicy
+                LlmAgentRuntimePolicyKind.HostControlled => new LlmAgentHostRuntimePolicy
                 {
                     WritableRoots = policy.WritableRoots,
                     NetworkAllowed = policy.NetworkAllowed,
@@ -451,7 +453,7 @@ public sealed class AgentSessionRunner
                     Sandbox = MapSandbox(policy.SandboxLevel),
                     AllowRuntimeBackgroundWork = options.AllowRuntimeBackgroundWork,
                 },
-                LlmAgentRuntimePolicyKind.Provider => new LlmAgentProviderRuntimePolicy(),
+                LlmAgentRuntimePolicyKind.ProviderConfigured => new LlmAgentProviderRuntimePolicy(),
                 _ => throw new ArgumentOutOfRangeException(nameof(options), "Unknown runtime policy."),
             },
         };

@@ -36,9 +36,9 @@ public sealed partial class BaseInstructionComposer(SettingsLocations locations,
         List<string> parts = [];
         // The vendor block, when included, always precedes the system document.
         if (vendorInstructions)
-            parts.Add(Fill(await ReadAsync(BaseDocument.Vendor, cancellationToken)
+            parts.Add(Fill(await ReadAsync(BaseDocument.VendorInstructions, cancellationToken)
                 .ConfigureAwait(false), values));
-        parts.Add(Fill(await ReadAsync(BaseDocument.System, cancellationToken)
+        parts.Add(Fill(await ReadAsync(BaseDocument.SystemDefaults, cancellationToken)
             .ConfigureAwait(false), values));
         parts.Add(rest);
         // Blank or whitespace-only parts are dropped after trimming, so a missing vendor block or

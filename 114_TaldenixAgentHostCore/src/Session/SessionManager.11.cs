@@ -59,15 +59,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         finally { command?.Dispose(); }
     }
 
-    // The Project working directory sessions start in by default: a session's own primary
-    // when it has one that is still an entry, otherwise the project's. The session record
-    // is the member's own configuration; the active workspace is where work actually runs
-    // and the two differ while a change is being applied.
-    internal static string EffectivePrimary(StoredSession session, Project project) => session.PrimaryDirectory is { } primary &&
-        (project.Directories.Contains(primary, StringComparer.Ordinal) ||
-         session.Directories.Contains(primary, StringComparer.Ordinal))
-        ? primary : project.WorkingDirectory;
-
     private async Task FollowPrimaryAsync(Guid sessionId)
     {
         using var change = BeginCommand();
@@ -171,7 +162,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // snapshot to show. Deciding from the host alone would let this answer
             // "nothing to respawn", and then no catalog update would ever re-evaluate
             // the pending start.
-            if (policies.HasIncompatiblePendingStart(Facts, scope, policy)) { return true; }
+            if (policies.HasIncompatiblePendingStart(Facts, scope, policy, drivers)) { return true; }
         }
         // The snapshot is awaited outside the gate; the compatibility test then re-reads Facts
         // under the gate, so roster changes during the await are reflected in the answer.

@@ -124,7 +124,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         using (var locked = roster.Gate.EnterScope())
         foreach (var (sessionId, policy) in policies)
         {
-            if (this.policies.HasIncompatiblePendingStart(Facts, SessionScope(sessionId), policy))
+            if (this.policies.HasIncompatiblePendingStart(Facts, SessionScope(sessionId), policy, drivers))
                 incompatible.Add(sessionId);
         }
         // The process snapshot is taken outside the gate because it awaits; pending starts were

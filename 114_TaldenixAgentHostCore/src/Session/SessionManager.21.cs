@@ -210,11 +210,6 @@ private sealed record AskedContinuation(
     bool KeepWaiting);
 
 
-    internal sealed record RosterData(
-        Project[] Projects,
-        StoredSession[] Sessions,
-        Dictionary<Guid, StoredPromptQueueSnapshot> Queues);
-
     internal sealed class SchedulingSuspension : IAsyncDisposable
     {
         private SessionManager cdd;

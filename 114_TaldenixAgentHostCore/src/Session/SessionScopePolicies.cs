@@ -135,10 +135,10 @@ internal sealed class SessionScopePolicies
     /// True when any reserved start for the same scope has a policy that the new policy does not
     /// cover.
     /// </summary>
-    internal bool HasIncompatiblePendingStart(ScopeFacts facts, HostScopeTarget scope, ExecutionPolicy policy)
+    internal bool HasIncompatiblePendingStart(ScopeFacts facts, HostScopeTarget scope, ExecutionPolicy policy, string hostInstallDrivers)
     {
         lock (gate) return pending.Any(start => start.Scope == scope &&
-            !facts.Covers(policy, start.Policy, scope, start.StorePluginId, processes.BuildStepsRunAtFullAccess));
+            !facts.Covers(policy, start.Policy, scope, start.StorePluginId, processes.BuildStepsRunAtFullAccess, hostInstallDrivers));
     }
 
     internal Guid Issue(IProcessStartAdmission admission)

@@ -22,10 +22,8 @@ namespace Taldenix.Agent.Host.Core.Session;
 [JsonSerializable(typeof(SessionProviderHandoff))]
 [JsonSerializable(typeof(SessionPreparedProviderHandoff))]
 [JsonSerializable(typeof(NativeResource[]))]
-internal sealed partial class SessionsJson : JsonSerializerContext;
-
-// A second partial declaration extends the same source-generated context, so these types get
-// metadata alongside the session types above. The SDK types that carry a TypeInfoPropertyName are
+// The SDK and policy types below get metadata alongside the session types above (one declaration
+// carries them all: the generator makes one context per attributed declaration). The SDK types that carry a TypeInfoPropertyName are
 // given an "Sdk" prefix so their generated property names on the context are fixed and cannot
 // collide with same-named types registered from other namespaces. Collection and nullable forms
 // such as IReadOnlySet and LlmReasoningLevel? are listed separately because the generator emits
@@ -72,6 +70,6 @@ internal sealed partial class SessionsJson : JsonSerializerContext;
   TypeInfoPropertyName = "SdkIReadOnlySetLlmToolChoiceMode")]
 [JsonSerializable(typeof(LlmReasoningLevel?),
   TypeInfoPropertyName = "SdkNullableLlmReasoningLevel")]
-internal partial class SessionsJson
+internal sealed partial class SessionsJson : JsonSerializerContext
 {
 }
