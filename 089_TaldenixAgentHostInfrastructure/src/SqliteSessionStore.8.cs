@@ -391,10 +391,10 @@ public sealed partial class SqliteSessionStore
                 SessionRowCodec.CompareWorkerVersion(worker, expectedRevision);
                 var configuration = SessionRowCodec.Decode<SessionRowCodec.WorkerConfiguration>(
                     worker.WorkerConfiguration);
-                // Only a worker whose acquisition is still NotApplicable can begin. After the
-                // first call the state is Pending, so a repeated begin throws.
+                // Only a worker whose acquisition is still NotStarted (as planned) can begin. After
+                // the first call the state is Attempting, so a repeated begin throws.
                 if (configuration.Workspace.Acquisition
-                    != WorkerWorkspaceAcquisitionState.NotApplicable)
+                    != WorkerWorkspaceAcquisitionState.NotStarted)
                 {
                     throw new InvalidOperationException(
                         "Workspace acquisition requires a starting worker with a recorded plan.");
@@ -410,7 +410,7 @@ public sealed partial class SqliteSessionStore
                     {
                         Workspace = configuration.Workspace with
                         {
-                            Acquisition = WorkerWorkspaceAcquisitionState.Pending,
+                            Acquisition = WorkerWorkspaceAcquisitionState.Attempting,
                         },
                     });
             },

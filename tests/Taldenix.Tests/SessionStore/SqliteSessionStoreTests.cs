@@ -3,11 +3,13 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Inference;
 using Taldenix.Agent.Host.Infrastructure;
 using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Persist;
 using Xunit;
 
@@ -22,8 +24,24 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     private ISessionStore store = null!;
 
     private static readonly ModelSelection Model = new(new ModelRoute("local", "stand-in", "model"));
+    private static readonly ExecutionContextConfiguration Host = new(Model, LlmAgentOwnership.Host);
+
+    private static InferencePayload Payload(string text) => new(new InferencePayloadFormat("test.text", 1), System.Text.Encoding.UTF8.GetBytes(text));
+
+    private static string Text(InferencePayload? payload) => System.Text.Encoding.UTF8.GetString(payload!.Content.Span);
+
+    private async Task<string[]> TranscriptAsync(Guid sessionId) =>
+        (await store.ReadTranscriptAsync(new ConversationOwner(sessionId), new TranscriptPage(null, 50), null))
+            .Entries.Select(entry => entry.Text).ToArray();
 
     public async Task InitializeAsync()
+    {
+        provider = Compose(Path.Combine(home, "sessions"));
+        store = provider.GetRequiredService<ISessionStore>();
+        await provider.GetRequiredService<SessionDatabase>().OpenAsync(CancellationToken.None);
+    }
+
+    private ServiceProvider Compose(string location)
     {
         var locations = new SettingsLocations(home);
         var settings = new CoreSettings(new JsonSettingsProvider(locations), locations);
@@ -32,11 +50,9 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
         // work stops they hold never reach the sessions).
         var dataStore = new DataStoreLocations(settings, locations, persist,
             new WorkStops(null!, settings, TimeProvider.System, Log.Logger, null), Log.Logger);
-        provider = new ServiceCollection().AddSqliteSessionStorage(new PosixSessionStoreLocks(), persist,
-            new SessionStoreOptions { Location = Path.Combine(home, "sessions") }, dataStore,
+        return new ServiceCollection().AddSqliteSessionStorage(new PosixSessionStoreLocks(), persist,
+            new SessionStoreOptions { Location = location }, dataStore,
             TimeProvider.System, Log.Logger, new InferencePayloadCodec()).BuildServiceProvider();
-        store = provider.GetRequiredService<ISessionStore>();
-        await provider.GetRequiredService<SessionDatabase>().OpenAsync(CancellationToken.None);
     }
 
     public async Task DisposeAsync()
@@ -146,5 +162,123 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
         Assert.Equal(ConversationCommandStatus.AlreadyAccepted, again.Value.Status);
         Assert.Single(again.Queue.Items);
         Assert.False((await store.ReadSessionAttentionAsync(session.Id, new HashSet<string>())).OpenQuestion);
+    }
+
+    [Fact]
+    public async Task A_fork_at_a_checkpoint_starts_a_new_session_with_the_history_and_context_up_to_it()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var session = await store.CreateSessionAsync(project.Id, "First", Model);
+        var owner = new ConversationOwner(session.Id);
+        await store.AppendTurnAsync(owner, "user", "question", null, null, null, null);
+        var context = await store.CreateExecutionContextAsync(owner, Host);
+        var committed = await store.CommitContextAsync(new ContextCommit(context.Id, context.StoreVersion, Host, Payload("context one")));
+        await store.AppendTurnAsync(owner, "user", "later", null, null, null, null);
+
+        var fork = await store.ForkAsync(session.Id, committed.Checkpoint!.Id, "Fork");
+        Assert.NotEqual(session.Id, fork.Id);
+        Assert.Equal(("Fork", project.Id), (fork.Title, fork.ProjectId));
+        Assert.Equal(["question"], await TranscriptAsync(fork.Id));
+        Assert.Equal(["question", "later"], await TranscriptAsync(session.Id));
+        Assert.Equal("context one", Text((await store.ReadCurrentContextAsync(new ConversationOwner(fork.Id))).Context.CurrentPortableContext));
+
+        // A checkpoint of another conversation is not this session's to fork from.
+        var other = await store.CreateSessionAsync(project.Id, "Other", Model);
+        await Assert.ThrowsAnyAsync<Exception>(() => store.ForkAsync(other.Id, committed.Checkpoint.Id, "Wrong"));
+    }
+
+    [Fact]
+    public async Task A_compaction_proposal_stays_unresolved_until_accepted_and_then_replaces_the_context()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var owner = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        var context = await store.CreateExecutionContextAsync(owner, Host);
+        var selected = await store.ActivateContextAsync(owner, 0, context.Id, context.StoreVersion);
+
+        var proposal = await store.PrepareContextReplacementAsync(
+            new ContextCommit(context.Id, context.StoreVersion, Host, Payload("long history"), ExpectedSelectionRevision: selected.Revision),
+            Payload("summary"));
+        Assert.Equal(proposal.Id, Assert.Single(await store.ReadUnresolvedContextReplacementsAsync()).Id);
+        Assert.Equal("long history", Text(proposal.Original.Context));
+
+        var accepted = await store.AcceptContextReplacementAsync(proposal.Id, Payload("summary"));
+        Assert.Equal("summary", Text(accepted.Checkpoint!.Context));
+        Assert.Equal("summary", Text((await store.ReadCurrentContextAsync(owner)).Context.CurrentPortableContext));
+        Assert.Empty(await store.ReadUnresolvedContextReplacementsAsync());
+        // A repeated accept returns the stored outcome and writes no further checkpoint.
+        Assert.Equal(accepted.Checkpoint.Id, (await store.AcceptContextReplacementAsync(proposal.Id, Payload("summary"))).Checkpoint!.Id);
+    }
+
+    [Fact]
+    public async Task A_proposal_whose_context_is_no_longer_selected_is_refused()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var owner = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        var context = await store.CreateExecutionContextAsync(owner, Host);
+        var selected = await store.ActivateContextAsync(owner, 0, context.Id, context.StoreVersion);
+        var proposal = await store.PrepareContextReplacementAsync(
+            new ContextCommit(context.Id, context.StoreVersion, Host, Payload("long history"), ExpectedSelectionRevision: selected.Revision),
+            Payload("summary"));
+        var next = await store.CreateExecutionContextAsync(owner, Host);
+        await store.ActivateContextAsync(owner, selected.Revision, next.Id, next.StoreVersion);
+
+        await Assert.ThrowsAsync<SessionStoreConcurrencyException>(() => store.AcceptContextReplacementAsync(proposal.Id, Payload("summary")));
+        Assert.Single(await store.ReadUnresolvedContextReplacementsAsync());
+    }
+
+    [Fact]
+    public async Task A_worker_is_listed_under_its_session_and_its_completion_is_queued_there_once()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var session = await store.CreateSessionAsync(project.Id, "First", Model);
+        var worker = await store.CreateWorkerAsync(new WorkerCreation(session.Id, "taldenix.workers", "Look into the parser", null, Model,
+            new FileScopeSnapshot(home, PermissionMode.ReadWrite, [new FileRoot(home, true)]), new ExecutionPolicy(PermissionMode.ReadWrite, default, false, []),
+            OutcomeDelivery: WorkerOutcomeDelivery.OriginatingSession));
+        Assert.Equal(("Look into the parser", ConversationKind.Worker), (worker.Title, worker.Kind));
+        Assert.Equal(worker.Id, Assert.Single(await store.ListWorkersAsync(new BackgroundWorkerQuery(OriginatingSessionId: session.Id))).Id);
+
+        // Work that never started cannot complete successfully.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.CompleteWorkerAsync(
+            new WorkerCompletion(worker.Id, worker.Revision, InputRunOutcome.Completed, "found it")));
+        var entered = await store.BeginWorkerWorkspaceAsync(worker.Id, worker.Revision);
+        await store.FinishWorkerWorkspaceAsync(worker.Id, entered.Revision, new WorkerWorkspaceAcquisition(true, home, false));
+        var started = await store.RecordWorkerActiveTimeAsync(worker.Id, 1, DateTimeOffset.UtcNow, TimeSpan.FromSeconds(3));
+        var completion = new WorkerCompletion(worker.Id, started.Revision, InputRunOutcome.Completed, "found it");
+        var completed = await store.CompleteWorkerAsync(completion);
+        Assert.Equal(session.Id, completed.Owner.Id);
+        var delivered = Assert.Single(completed.Queue.Items).Input;
+        Assert.Equal(("found it", InputOriginKind.Worker, worker.Id), (delivered.Input.Text, delivered.Origin.Kind, delivered.Origin.WorkerId));
+
+        // The same completion again changes nothing; a different one conflicts.
+        Assert.Single((await store.CompleteWorkerAsync(completion)).Queue.Items);
+        await Assert.ThrowsAsync<SessionStoreConcurrencyException>(() => store.CompleteWorkerAsync(completion with { Response = "other" }));
+    }
+
+    [Fact]
+    public async Task An_exported_store_imports_into_a_new_one_and_the_same_data_is_kept_as_it_is()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var session = await store.CreateSessionAsync(project.Id, "Exported", Model);
+        await store.AppendTurnAsync(new ConversationOwner(session.Id), "user", "question", null, null, null, null);
+        var source = provider.GetRequiredService<SessionDataStore>();
+        using var archive = new MemoryStream();
+        var state = await source.ExportAsync(archive);
+        var handoff = new CoreDataHandoff(Guid.NewGuid(), source.Format, source.FormatVersion, state, false,
+            _ => ValueTask.FromResult<Stream>(new MemoryStream(archive.ToArray())));
+
+        // As the core's activation does: the new store imports before it opens.
+        await using (var target = Compose(Path.Combine(home, "target")))
+        {
+            Assert.Equal(CoreDataImportResult.Imported, await target.GetRequiredService<SessionDataStore>().ImportAsync(handoff));
+            await target.GetRequiredService<SessionDatabase>().OpenAsync(CancellationToken.None);
+            var imported = target.GetRequiredService<ISessionStore>();
+            Assert.Equal("Exported", (await imported.ReadSessionAsync(session.Id))!.Title);
+            var turns = await imported.ReadTranscriptAsync(new ConversationOwner(session.Id), new TranscriptPage(null, 10), null);
+            Assert.Equal("question", Assert.Single(turns.Entries).Text);
+        }
+        SqliteConnection.ClearAllPools();
+
+        // Handed back to the store it came from, at the revision it holds, nothing is replaced.
+        Assert.Equal(CoreDataImportResult.Kept, await source.ImportAsync(handoff with { Returning = true }));
     }
 }
