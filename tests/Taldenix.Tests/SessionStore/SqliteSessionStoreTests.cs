@@ -236,6 +236,7 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
             OutcomeDelivery: WorkerOutcomeDelivery.OriginatingSession));
         Assert.Equal(("Look into the parser", ConversationKind.Worker), (worker.Title, worker.Kind));
         Assert.Equal(worker.Id, Assert.Single(await store.ListWorkersAsync(new BackgroundWorkerQuery(OriginatingSessionId: session.Id))).Id);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.ForkAsync(worker.Id, Guid.NewGuid(), "Fork"));
 
         // Work that never started cannot complete successfully.
         await Assert.ThrowsAsync<InvalidOperationException>(() => store.CompleteWorkerAsync(
@@ -280,5 +281,34 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
 
         // Handed back to the store it came from, at the revision it holds, nothing is replaced.
         Assert.Equal(CoreDataImportResult.Kept, await source.ImportAsync(handoff with { Returning = true }));
+    }
+
+    [Fact]
+    public async Task An_import_with_a_broken_reference_is_refused_and_leaves_no_data()
+    {
+        // A session whose project the export does not hold.
+        var orphan = new SessionRow
+        {
+            Id = Guid.NewGuid(), ProjectId = Guid.NewGuid(), Title = "Orphan", Created = DateTimeOffset.UnixEpoch,
+            Updated = DateTimeOffset.UnixEpoch, Model = Model,
+        };
+        using var archive = new MemoryStream();
+        var source = new CoreDataStoreState(Path.Combine(home, "elsewhere"), "");
+        await SessionExportFormat.WriteAsync(archive, source, DateTimeOffset.UnixEpoch,
+            (type, _) => Only(type == typeof(SessionRow) ? orphan : null), new InferencePayloadCodec());
+
+        await using var target = Compose(Path.Combine(home, "target"));
+        var data = target.GetRequiredService<SessionDataStore>();
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => data.ImportAsync(new CoreDataHandoff(Guid.NewGuid(), data.Format,
+            data.FormatVersion, source, false, _ => ValueTask.FromResult<Stream>(new MemoryStream(archive.ToArray())))).AsTask());
+        Assert.Contains("broken references", refused.Message);
+        await target.GetRequiredService<SessionDatabase>().OpenAsync(CancellationToken.None);
+        Assert.Null(await target.GetRequiredService<ISessionStore>().ReadSessionAsync(orphan.Id));
+    }
+
+    private static async IAsyncEnumerable<object> Only(object? row)
+    {
+        await Task.CompletedTask;
+        if (row is not null) yield return row;
     }
 }
