@@ -205,7 +205,7 @@ public static class HeadlessControl
         }
 
         await writer.WriteLineAsync("Build: " + Build()).ConfigureAwait(false);
-        await writer.WriteLineAsync("Broker: " + view.Broker.Host).ConfigureAwait(false);
+        await writer.WriteLineAsync("Broker: " + view.Broker?.Host).ConfigureAwait(false);
         // Any status other than SignedOut, Pending and Disabled is reported as signed in.
         await writer.WriteLineAsync(view.Status switch
         {

@@ -6,8 +6,12 @@ namespace Taldenix.Tests.Shell;
 /// <summary>One headless Avalonia session for the UI tests; each test dispatches onto its thread.</summary>
 public sealed class UiApp : Application
 {
-    // Templated controls (lists, scroll viewers, buttons) draw nothing without a theme.
-    public override void Initialize() => Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
+    // Templated controls (lists, scroll viewers, buttons, composition targets) draw nothing without a theme: the desktop's own two.
+    public override void Initialize()
+    {
+        Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
+        Styles.Add(new Taldenix.Agent.Host.Ui.Themes.ShellTheme());
+    }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<UiApp>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });

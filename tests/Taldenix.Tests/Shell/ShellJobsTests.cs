@@ -1,0 +1,134 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Taldenix.Agent.Common.UI.Dialogs;
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.OAuth;
+using Taldenix.Agent.Host.Core.Projects;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Ui.Components.Shell;
+using Taldenix.Agent.Host.Ui.Shell;
+using Xunit;
+
+namespace Taldenix.Tests.Shell;
+
+/// <summary>The shell as Program.Start builds it, on the program's own composition, prepared.</summary>
+internal sealed class ShellWindow : IAsyncDisposable
+{
+    public required ServiceProvider Provider { get; init; }
+    public required ShellContext Shell { get; init; }
+    public required Window Window { get; init; }
+
+    public static async Task<ShellWindow> OpenAsync()
+    {
+        var provider = DesktopStartTests.Compose();
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var shell = provider.GetRequiredService<ShellContext>();
+        var window = new Window { Width = 1440, Height = 900 };
+        provider.GetRequiredService<ModalLayer>().Attach(window);
+        window.Content = new ShellView(shell);
+        window.SetValue(ShellContext.ContextProperty, shell);
+        window.Show();
+        var opened = new ShellWindow { Provider = provider, Shell = shell, Window = window };
+        await opened.SettleAsync();
+        return opened;
+    }
+
+    /// <summary>Runs the dispatcher until the views' reads and renders have landed.</summary>
+    public async Task SettleAsync(Func<bool>? until = null)
+    {
+        for (var i = 0; i < 60 && (i < 4 || until?.Invoke() == false); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+    }
+
+    /// <summary>The text the window shows.</summary>
+    public string[] Shown() => Window.GetVisualDescendants().OfType<TextBlock>()
+        .Where(block => block.IsEffectivelyVisible).Select(block => block.Text ?? "").ToArray();
+
+    public async ValueTask DisposeAsync()
+    {
+        Window.Close();
+        await Provider.DisposeAsync();
+    }
+}
+
+public sealed class ShellJobsTests
+{
+    private static SessionRowView Row(Project project, string title) =>
+        new(Guid.NewGuid(), project.Id, title, true, null, null!);
+
+    /// <summary>
+    /// Ctrl+K over the shell opens the command palette, listing the sessions the sessions role
+    /// published (under their project) and the application's commands; Ctrl+K again closes it.
+    /// </summary>
+    [Fact]
+    public Task Ctrl_K_opens_the_palette_listing_sessions_and_commands() => UiSession.Run(async () =>
+    {
+        await using var shell = await ShellWindow.OpenAsync();
+        var project = new Project(Guid.NewGuid(), "Orchard", Path.GetTempPath());
+        shell.Provider.GetRequiredService<SessionsRelay>().PublishNavigation(new SessionsNavigation(
+            [new ProjectRoster(project, [Row(project, "Prune the pear trees")], [], Attention.None, false)], project.Id, null, null, null));
+
+        // Ctrl+K from whatever holds the focus inside the shell (here a pane divider).
+        shell.Window.GetVisualDescendants().OfType<PaneDivider>().First().Focus();
+        shell.Window.KeyPress(Key.K, RawInputModifiers.Control, PhysicalKey.K, null);
+        await shell.SettleAsync(() => shell.Shown().Contains("Prune the pear trees"));
+        Assert.True(shell.Shell.Overlays.PaletteOpen);
+        Assert.Contains("Prune the pear trees", shell.Shown());
+        Assert.Contains("Model providers…", shell.Shown());
+
+        shell.Window.KeyPress(Key.K, RawInputModifiers.Control, PhysicalKey.K, null);
+        await shell.SettleAsync(() => !shell.Shown().Contains("Prune the pear trees"));
+        Assert.DoesNotContain("Prune the pear trees", shell.Shown());
+    });
+}
+
+public sealed class HeadlessControlTests
+{
+    /// <summary>
+    /// A headless instance (Program.Start with --headless) serves the control socket under its settings home
+    /// once prepared; `status`, `login` and `logout` as the only argument relay through it and exit with its
+    /// answer (the broker stand-in refuses every sign-in); with no instance serving, a command exits 1.
+    /// </summary>
+    [Fact]
+    public async Task Status_login_and_logout_relay_through_the_served_control_socket()
+    {
+        await using var broker = Taldenix.OAuthBroker.StandIn.BrokerStandIn.Start();
+        await using var provider = DesktopStartTests.Compose();
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var home = provider.GetRequiredService<Taldenix.Agent.Host.Core.Settings.SettingsLocations>().HomeDirectory;
+        using var stop = new CancellationTokenSource();
+        var serving = HeadlessControl.ServeAsync(provider.GetRequiredService<BrokerAccount>(), home, stop.Token);
+        for (var i = 0; i < 100 && !File.Exists(HeadlessControl.SocketPath(home)); i++) await Task.Delay(20);
+
+        async Task<(int Code, string Text)> Run(string command)
+        {
+            var output = new StringWriter();
+            var code = await HeadlessControl.RunCommandAsync(command, home, output);
+            return (code, output.ToString());
+        }
+
+        // A fresh instance has no broker set yet.
+        var status = await Run("status");
+        Assert.Equal(0, status.Code);
+        Assert.Contains("Account: not signed in", status.Text);
+        await provider.GetRequiredService<Taldenix.Agent.Host.Core.Settings.CoreSettings>().SetBrokerUrlAsync(broker.Url);
+        var login = await Run("login");
+        Assert.Equal(1, login.Code);
+        Assert.DoesNotContain("Signed in", login.Text);
+        var logout = await Run("logout");
+        Assert.Equal((0, "Signed out." + Environment.NewLine), logout);
+
+        await stop.CancelAsync();
+        await serving;
+        var none = await Run("status");
+        Assert.Equal(1, none.Code);
+        Assert.Contains("No headless Taldenix is running", none.Text);
+    }
+}
