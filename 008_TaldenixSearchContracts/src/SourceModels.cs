@@ -68,7 +68,7 @@ public sealed record SourceSnapshot(
     /// Deprecated flat count, retained so a client that predates <see cref="Views"/>
     /// keeps working. A search client should consume <see cref="Views"/>.
     /// </summary>
-    public SourceProgress Progress { get; init; }
+    public SourceProgress? Progress { get; init; }
 
     /// <summary>
     /// Items that could not be indexed despite being seen. Not part of

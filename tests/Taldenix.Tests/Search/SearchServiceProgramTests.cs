@@ -14,7 +14,7 @@ namespace Taldenix.Tests.Search;
 /// </summary>
 public sealed class SearchServiceProgramTests
 {
-    private static readonly string ImportFolder = Path.GetDirectoryName(Path.GetFullPath(Directory.GetFiles(
+    internal static readonly string ImportFolder = Path.GetDirectoryName(Path.GetFullPath(Directory.GetFiles(
         Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "build", "memory-import", "bin"),
         "memory-import", SearchOption.AllDirectories).Single()))!;
 
@@ -130,7 +130,7 @@ public sealed class SearchServiceProgramTests
     /// A legacy SQLite store (one memory record) in the owner's private folder, as the old service
     /// left it, and the search package of memory-import's folder installed over it by its owner.
     /// </summary>
-    private static async Task<(ServiceFolders Folders, string[] Arguments)> InstallOverLegacyStoreAsync(ServiceScope scope)
+    internal static async Task<(ServiceFolders Folders, string[] Arguments)> InstallOverLegacyStoreAsync(ServiceScope scope)
     {
         var data = Path.Combine(scope.Root, "data");
         var models = Directory.CreateDirectory(Path.Combine(scope.Root, "models")).FullName;
@@ -163,7 +163,7 @@ public sealed class SearchServiceProgramTests
     /// The Linux platform installing the search package of memory-import's folder: beside the test's
     /// own library, service/ holds the Chromium service package.
     /// </summary>
-    private sealed class SearchPackagePlatform : IServicePlatform
+    internal sealed class SearchPackagePlatform : IServicePlatform
     {
         private readonly IServicePlatform platform = new Taldenix.LocalServices.Platform.Linux.ServicePlatform();
 
@@ -187,7 +187,7 @@ public sealed class SearchServiceProgramTests
 
     private const UnixFileMode Private = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
 
-    private static async Task<(int Exit, string Output)> RunAsync(string program, params string[] arguments)
+    internal static async Task<(int Exit, string Output)> RunAsync(string program, params string[] arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var output = process.StandardOutput.ReadToEndAsync();
