@@ -32,8 +32,8 @@ public sealed class GoalsPlugin : AgentPlugin
     private ILogger? logger;
     public override async ValueTask OnLoad(CancellationToken cancellationToken)
     {
-        // The host's sessions role exports the continuation and clear services; the bar, the
-        // editor panel and the relation hook of the other plugin API have no place in this one.
+        // The host's sessions role exports the continuation and clear services; the relation hook
+        // of the other plugin API has no place in this one.
         var continuations = Context.Services.Import<IConversationContinuations>("core.sessions", "sessions.continuations");
         clears = Context.Services.Import<IConversationClears>("core.sessions", "sessions.clears");
         logger = Context.Services.Logging.CreateLogger("Taldenix.Goals");
@@ -49,6 +49,9 @@ public sealed class GoalsPlugin : AgentPlugin
             .ConfigureAwait(false));
         registrations.Add(await Context.AgentContext.RegisterAsync("goal", new GoalTurnContext(coordinator), cancellationToken)
             .ConfigureAwait(false));
+        // The bar sits after the transcript and the editor opens as a right panel (the manifest's surfaces).
+        registrations.Add(await Context.Ui.RegisterAsync<GoalBar>(BarId, cancellationToken).ConfigureAwait(false));
+        registrations.Add(await Context.Ui.RegisterAsync<GoalPanel>(PanelId, cancellationToken).ConfigureAwait(false));
         registrations.Add(await Context.Composer.RegisterSourceAsync("goal", new GoalComposer(coordinator, Context.Notifications!, confirm),
             cancellationToken).ConfigureAwait(false));
         // Pause-on-stop follows the session roster.

@@ -4,6 +4,8 @@ using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Goals;
 using Taldenix.Tests.Remote;
+using Avalonia.VisualTree;
+using Taldenix.Agent.Common.UI.Composition;
 using Xunit;
 
 namespace Taldenix.Tests.Plugins;
@@ -116,4 +118,48 @@ public sealed class GoalsTests
         await session.StopAsync();
         await worker.StopAsync();
     }
+    /// <summary>
+    /// The goal bar the plugin registers follows the selected conversation's goal: shown with its state and objective once a goal
+    /// is set, it changes when the goal is paused, and its edit button opens the goal editor panel for that conversation.
+    /// </summary>
+    [Fact]
+    public Task TheGoalBarShowsTheSelectedConversationsGoalAndOpensTheEditor() => Shell.UiSession.Run(async () =>
+    {
+        string data = Directory.CreateTempSubdirectory("goals-").FullName;
+        var project = new ProjectSnapshot(Guid.NewGuid(), "Garden", "/garden", [], "", null!, PermissionMode.Workspace, false, 1);
+        var session = new SessionSnapshot(Guid.NewGuid(), project.Id, "Weeding", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false,
+            null!, [], null!, false, false, null!, null!, null!, null!);
+        List<PanelInvocation> opened = [];
+        var context = RemoteJobsTests.PluginContextOf(
+            RemoteFake.Of<IPluginServices>(("get_Logging", _ => NullLoggerFactory.Instance)),
+            RemoteFake.Of<ISessionManager>(("GetSelectionAsync", _ => Task.FromResult(new SessionSelection(project, session)))),
+            RemoteFake.Of<IRightPanels>(("OpenAsync", args => { opened.Add((PanelInvocation)args[0]!); return Task.FromResult(new PanelOpenResult(PanelOpenStatus.Opened, Guid.NewGuid())); })),
+            RemoteFake.Of<IDataStore>(("GetProjectDirectoryAsync", _ => Task.FromResult(data))));
+        var plugin = new GoalsPlugin();
+        plugin.Bind(context);
+        await plugin.OnLoad(CancellationToken.None);
+        var bar = new GoalBar { PluginContext = context, SurfaceContext = new SurfaceContext(Guid.NewGuid(), new(project.Id, session.Id), null!, null, CancellationToken.None) };
+        var window = new Avalonia.Controls.Window { Content = bar };
+        window.Show();
+        async Task Until(Func<bool> shown)
+        {
+            for (var wait = 0; wait < 200 && !shown(); wait++) { Avalonia.Threading.Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+            Assert.True(shown());
+        }
+        await Until(() => !bar.IsVisible);
+
+        var coordinator = GoalsPlugin.For(context);
+        var owner = new ConversationOwner(session.Id);
+        await coordinator.SetAsync(project.Id, owner, GoalOwnerKind.Session, null, "Ship the parser", ["The parser tests pass"], GoalSetter.Person, null, false, CancellationToken.None);
+        await Until(() => bar.IsVisible && bar.Shown == ("Pursuing goal", "Ship the parser"));
+        await coordinator.PauseAsync(project.Id, owner, CancellationToken.None);
+        await Until(() => bar.Shown.State == "Paused");
+
+        var edit = bar.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single();
+        edit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        await Until(() => opened.Count == 1);
+        Assert.Equal((GoalsPlugin.PanelId, session.Id), (opened[0].Target.LocalId, opened[0].Scope.SessionId));
+        window.Close();
+        await plugin.Stop(CancellationToken.None);
+    });
 }
