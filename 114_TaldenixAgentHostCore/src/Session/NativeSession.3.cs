@@ -371,7 +371,7 @@ public sealed partial class NativeSession : IAgentSession
 
         try
         {
-            if (submission.Acceptance != InputAcceptance.Refused)
+            if (submission.Acceptance != InputAcceptance.Rejected)
             {
                 var context = executionContext;
                 if (context is not null)

@@ -315,7 +315,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                                 input, attempt.ClaimId, attempt.RunId, attempt.LlmTurnId
                             ),
                         ],
-                        InputAcceptance.Appended,
+                        InputAcceptance.Accepted,
                         turnId,
                         null,
                         cancellationToken

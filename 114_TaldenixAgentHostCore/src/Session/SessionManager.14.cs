@@ -84,7 +84,7 @@ public sealed partial class SessionManager
         catch (Exception error)
         {
             result = new SessionRunResult(
-                InputAcceptance.SafeFailure,
+                InputAcceptance.Unknown,
                 InputRunOutcome.Failed,
                 error.Message);
             // Once the commit callback has run, the failure came from or after the commit, so it
@@ -121,7 +121,7 @@ public sealed partial class SessionManager
             throw new InvalidOperationException(diagnostic);
         // Only the prompt id and outcome are logged. The diagnostic text goes to the store and is
         // deliberately kept out of the log.
-        if (result.Acceptance == InputAcceptance.DurableFailure)
+        if (result.Acceptance == InputAcceptance.Rejected)
         {
             foreach (StoredPromptClaim claim in claims)
                 Log.Warning(
@@ -135,7 +135,7 @@ public sealed partial class SessionManager
                 new ConversationOwner(sessionId), claims,
                 result.Acceptance,
                 result.Acceptance == InputAcceptance.Accepted ? result.LlmTurnId : null,
-                result.Acceptance == InputAcceptance.DurableFailure
+                result.Acceptance == InputAcceptance.Rejected
                     ? result.Diagnostic
                     : null,
                 CancellationToken.None).ConfigureAwait(false);

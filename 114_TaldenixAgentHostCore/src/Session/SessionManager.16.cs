@@ -32,14 +32,14 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // case that stores the runtime diagnostic.
             InputAcceptance acceptance = result.Status switch
             {
-                SteerStatus.Started => InputAcceptance.FoldedIntoTurn,
-                SteerStatus.Closed => InputAcceptance.Cancelled,
-                _ => InputAcceptance.Refused
+                SteerStatus.Started => InputAcceptance.Accepted,
+                SteerStatus.Closed => InputAcceptance.Unknown,
+                _ => InputAcceptance.Rejected
             };
             // Runtime diagnostics can contain model, provider, or request
             // details. It is therefore available to the model-visible tool
             // result but deliberately not copied into host logs.
-            if (acceptance == InputAcceptance.Refused) Serilog.Log.Warning(
+            if (acceptance == InputAcceptance.Rejected) Serilog.Log.Warning(
                 "Session {SessionId} refused steering prompt {PromptId} ({Status}); the reason is not logged",
                 sessionId, claim.Input.Id, result.Status);
             // The claim is resolved under the prompt control gate so the queue snapshot and the
@@ -51,11 +51,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 {
                     StoredPromptQueueSnapshot snapshot =
                         await store.ResolveClaimsAsync(new(sessionId), [claim], acceptance,
-                            turnId: acceptance == InputAcceptance.FoldedIntoTurn ? admission.TurnId : null,
-                            refusalDiagnostic: acceptance == InputAcceptance.Refused ? result.Diagnostic : null)
+                            llmTurnId: acceptance == InputAcceptance.Accepted ? admission.TurnId : null,
+                            reason: acceptance == InputAcceptance.Rejected ? result.Diagnostic : null)
                         .ConfigureAwait(false);
                     ObserveQueue(sessionId, snapshot);
-                    if (acceptance == InputAcceptance.FoldedIntoTurn)
+                    if (acceptance == InputAcceptance.Accepted)
                         try { await admission.RecordDisplayAsync(claim.Input).ConfigureAwait(false); }
                         catch (Exception e)
                         {

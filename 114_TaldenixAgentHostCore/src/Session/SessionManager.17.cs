@@ -265,7 +265,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         if (scheduled.CommunicationClaims.Count is not 0)
         {
             await CommitPromptAsync(new ConversationOwner(scheduled.Worker.Id).Id, scheduled.CommunicationClaims,
-                new SessionRunResult(InputAcceptance.ExecutionFailed,
+                new SessionRunResult(InputAcceptance.Unknown,
                     scheduled.Cancellation.Token.IsCancellationRequested ? InputRunOutcome.Cancelled : InputRunOutcome.Failed,
                     diagnostic), null).ConfigureAwait(false);
             var reread = await this.store.ReadWorkerAsync(scheduled.Worker.Id, cancellationToken: default).ConfigureAwait(false);
