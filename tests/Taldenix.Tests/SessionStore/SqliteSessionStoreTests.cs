@@ -108,6 +108,23 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task After_a_restart_a_claimed_user_prompt_is_not_sent_again_and_an_application_prompt_returns_to_the_queue()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var user = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        var application = new ConversationOwner((await store.CreateSessionAsync(project.Id, "Second", Model)).Id);
+        var fromUser = await store.EnqueueAsync(user, new PromptInput("from the user", []));
+        var fromApplication = await store.EnqueueFromApplicationAsync(application, "from the application");
+        Assert.Single((await store.TryClaimAsync(user, fromUser.Queue.Revision, Guid.NewGuid())).Value);
+        Assert.Single((await store.TryClaimAsync(application, fromApplication.Queue.Revision, Guid.NewGuid())).Value);
+
+        var recovered = await store.RecoverQueuesAsync(_ => Payload("omitted"));
+        Assert.Empty(recovered[user].Items);
+        var item = Assert.Single(recovered[application].Items);
+        Assert.Equal(("from the application", PromptState.Pending), (item.Input.Input.Text, item.State));
+    }
+
+    [Fact]
     public async Task The_transcript_pages_the_history_oldest_first()
     {
         var project = await store.CreateProjectAsync(home, "Main");
