@@ -205,6 +205,28 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_native_fork_adopts_its_own_provider_thread_and_is_refused_once_the_source_moved_on()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var session = await store.CreateSessionAsync(project.Id, "First", Model);
+        var owner = new ConversationOwner(session.Id);
+        var native = new ExecutionContextConfiguration(Model, LlmAgentOwnership.Provider, "s1", "t1");
+        var context = await store.CreateExecutionContextAsync(owner, native);
+        var selected = await store.ActivateContextAsync(owner, 0, context.Id, context.StoreVersion);
+        var committed = await store.CommitContextAsync(new ContextCommit(context.Id, context.StoreVersion, native, NativeHandle: new("s1", "t1")));
+        var fork = new NativeForkCommit(committed.NativeCheckpoint!.Id, committed.StoreVersion, selected.Revision,
+            native with { LlmThreadId = "t2" }, new NativeContextHandle("s1", "t2"));
+
+        // Sharing the source's thread would let both conversations write into one history.
+        await Assert.ThrowsAsync<ArgumentException>(() => store.ForkAsync(session.Id, fork with { Configuration = native, Handle = new("s1", "t1") }, "Same"));
+        var forked = await store.ForkAsync(session.Id, fork, "Fork");
+        Assert.Equal("t2", (await store.ReadCurrentContextAsync(new ConversationOwner(forked.Id))).Context.NativeHandle!.ThreadId);
+
+        await store.CommitContextAsync(new ContextCommit(context.Id, committed.StoreVersion, native, NativeHandle: new("s1", "t1")));
+        await Assert.ThrowsAsync<SessionStoreConcurrencyException>(() => store.ForkAsync(session.Id, fork, "Late"));
+    }
+
+    [Fact]
     public async Task A_compaction_proposal_stays_unresolved_until_accepted_and_then_replaces_the_context()
     {
         var project = await store.CreateProjectAsync(home, "Main");
