@@ -28,14 +28,14 @@ internal sealed partial class TranscriptStore
         var previews = global::System.Array.Empty<PreviewDescriptorDto>();
         if (queued is Guid deliveryId)
         {
-            previews = (await PendingDescriptorsAsync(call, new RecordId<Guid>(deliveryId)).ConfigureAwait(false)).ToArray();
-            call.Set<HistoryPreviewLinkRow>().AddRange(previews.Select(preview => new HistoryPreviewLinkRow { HistoryNodeId = node.Id, PreviewId = preview.PreviewId }));
+            previews = (await PendingDescriptorsAsync(call, deliveryId).ConfigureAwait(false)).ToArray();
+            call.Set<HistoryPreviewLinkRow>().AddRange(previews.Select(preview => new HistoryPreviewLinkRow { NodeId = node.Id, Position = preview.Position, PreviewId = preview.PreviewId }));
         }
         // The first save stores the node and preview links before grants are looked up for the
         // promoted previews.
         await call.SaveAsync().ConfigureAwait(false);
         var promoted = new List<Guid>(); promoted.AddRange(previews.Select(preview => preview.PreviewId));
-        var grants = await GrantLinksAsync(call, principal.Id, new RecordIdSet<Guid>(promoted)).ConfigureAwait(false);
+        var grants = await GrantLinksAsync(call, principal.Id, promoted).ConfigureAwait(false);
         await call.SaveAsync().ConfigureAwait(false);
         return new AppendedTurn(RowMap.Dto<HistoryNodeRowDto>(node), previews, RowMap.Dtos<AttachmentGrantRowDto>(grants));
     }

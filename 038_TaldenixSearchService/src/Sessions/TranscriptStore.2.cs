@@ -227,14 +227,6 @@ internal sealed partial class TranscriptStore
 		return session;
 	}
 
-	private static async Task<ContextStateDto> CommitContextAsync(Call call, CommitContextArguments args)
-	{
-		if (args.Decided is not null)
-			await ApplyChangesAsync(call, args.Decided).ConfigureAwait(false);
-
-		return await ApplyCommitAsync(call, args.Commit).ConfigureAwait(false);
-	}
-
 	private static async Task<ContextStateDto> ApplyCommitAsync(Call call, ContextCommitDto commit)
 	{
 		ExecutionContextRow context = await OwnedContext(call, commit.Context.Id).ConfigureAwait(false);

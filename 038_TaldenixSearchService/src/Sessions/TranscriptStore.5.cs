@@ -119,16 +119,7 @@ internal sealed partial class TranscriptStore {
         // argument and result types. Nothing in this table tells them apart beyond the key, so a
         // name that needs its own argument shape or request class must go in the initializer above
         // instead of this list.
-        foreach (var method in new[] {
-            "PrepareSessionResumption", "Fork", "ForkNative", "BindForkCheckpoint", "PrepareContextReplacement", "AcceptContextReplacement",
-            "RejectContextReplacement", "TryClaim", "ResolveClaims", "ReconcileInput", "ClearPending", "RemovePending",
-            "UpdatePending",
-            "CompleteRun", "RecoverQueues", "EnqueueWorkStopInputs", "AcceptConversationMessage", "CancelConversationQuestion",
-            "ExpireConversationQuestions", "AskHuman", "CloseHumanQuestion", "ClaimToolReturns", "SettleToolReturns", "RecordWorkerActiveTime", "ArchiveWorker",
-            "ContinueWorker", "SettleWorkerRun", "CompleteWorker", "BeginWorkerWorkspace", "FinishWorkerWorkspace",
-            "RecordWorkerWorkspaceCleanup", "BeginUsage", "DispatchUsage",
-            "RecordUsage", "SettleUsage",
-        }) {
+        foreach (var method in WriteMethods) {
             // The indexer assignment replaces any existing entry without throwing. A name listed
             // both here and in the initializer would quietly lose its specific handler to
             // WriteChangesAsync, because this loop runs after the initializer. Adding a name to

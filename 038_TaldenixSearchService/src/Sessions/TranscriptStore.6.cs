@@ -353,17 +353,6 @@ internal sealed partial class TranscriptStore
         return new ContractMessages.EnqueuedInput(RowMap.Dto<ContractMessages.InputPromptDto>(row));
     }
 
-    private static InputDeliveryRow AppendQueuedInput(Call call, SessionRow session, InputDeliveryRow input)
-    {
-        long sequence = session.NextPromptSequence++;
-        session.QueueRevision++;
-        input.OwnerId = session.Id;
-        input.Sequence = sequence;
-        call.Set<InputDeliveryRow>().Add(input);
-        call.Set<PromptQueueRow>().Add(new PromptQueueRow { PromptId = input.Id, OwnerId = session.Id, Sequence = sequence, State = 0 });
-        return input;
-    }
-
     private static async Task<ContractMessages.QueueSnapshotDto> ReadQueueAsync(Call call, ContractMessages.OwnerArguments args) =>
         await QueueAsync(call, args.Session.Date).ConfigureAwait(false);
 

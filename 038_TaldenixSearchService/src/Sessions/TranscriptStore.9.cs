@@ -7,7 +7,7 @@ namespace Taldenix.Search.Service.Sessions;
 
 internal sealed partial class TranscriptStore
 {
-    private sealed record GrantSource(Guid Id, string SourcePath, string SnapshotPath);
+    private sealed record GrantSource(Guid Id, string? SourcePath, string? SnapshotPath);
     internal sealed record PathHead(Guid Id, int Position, int Floor);
     internal sealed partial class Call
     {

@@ -208,8 +208,10 @@ ORDER BY e."index";
     /// against this entity model. The full table there comes in once the pieces with the other
     /// handlers do.
     /// </summary>
-    private static Dictionary<string, Entry> Build() => new(StringComparer.Ordinal)
+    private static Dictionary<string, Entry> Build()
     {
+        var entries = new Dictionary<string, Entry>(StringComparer.Ordinal)
+        {
         ["sessions.tx.begin"] = new Entry(BeginAsync, ServiceRequestClass.Write),
         ["sessions.tx.commit"] = End(true),
         ["sessions.tx.rollback"] = End(false),
@@ -227,7 +229,36 @@ ORDER BY e."index";
         ["sessions.ReadCurrentContext"] = Read<OwnerArguments, ContextSelectionDto>((call, args) => SelectionAsync(args, call)),
         ["sessions.ReadCheckpoint"] = Read<IdArguments, CheckpointResult>(ReadCheckpointAsync),
         ["sessions.ReadNativeCheckpoint"] = Read<NativeCheckpointArguments, NativeCheckpointResult>(ReadNativeCheckpointAsync),
-    };
+        ["sessions.ActivateContext"] = Write<ActivateContextArguments, ContextSelectionDto>(ActivateContextAsync),
+        ["sessions.CommitContext"] = Write<CommitContextArguments, ContextStateDto>(CommitContextAsync),
+        ["sessions.AppendTurn"] = Write<AppendTurnArguments, AppendedTurn>(AppendAsync),
+        ["sessions.ReadTurns"] = Read<OwnerArguments, TurnWindow>(ReadTurnsAsync),
+        ["sessions.ReadRecentTurns"] = Read<TurnWindowArguments, TurnWindow>(ReadRecentTurnsAsync),
+        ["sessions.ReadTurnsBefore"] = Read<TurnWindowArguments, TurnWindow>((call, args) => call.Store.TurnWindowAsync(args, call)),
+        ["sessions.ReadTurnsFrom"] = Read<TurnWindowArguments, TurnWindow>(ReadTurnsFromAsync),
+        ["sessions.ReadUsage"] = Read<OwnerArguments, UsageResult>((call, args) => call.Store.UsageAsync(args, call)),
+        ["sessions.ReadQueue"] = Read<OwnerArguments, QueueSnapshotDto>((call, args) => QueueAsync(call, args.OwnerId)),
+        ["sessions.Enqueue"] = Write<EnqueueArguments, EnqueuedInput>((call, args) => call.Store.EnqueueAsync(call, args)),
+        ["sessions.EnqueueFromApplication"] = Write<EnqueueArguments, EnqueuedInput>((call, args) => call.Store.EnqueueAsync(call, args)),
+        ["sessions.EnqueueToolReturn"] = Write<EnqueueArguments, EnqueuedInput>((call, args) => call.Store.EnqueueAsync(call, args)),
+        };
+        // The decided-change writes of TranscriptStore.5.cs: one handler, WriteAsync, for every name.
+        foreach (string method in WriteMethods)
+            entries["sessions." + method] = Write<SessionWriteArguments, SessionWriteResult>(WriteAsync);
+        return entries;
+    }
+
+    /// <summary>The names that TranscriptStore.5.cs routes to the one decided-change write handler.</summary>
+    private static string[] WriteMethods => [
+            "PrepareSessionResumption", "Fork", "ForkNative", "BindForkCheckpoint", "PrepareContextReplacement", "AcceptContextReplacement",
+            "RejectContextReplacement", "TryClaim", "ResolveClaims", "ReconcileInput", "ClearPending", "RemovePending",
+            "UpdatePending",
+            "CompleteRun", "RecoverQueues", "EnqueueWorkStopInputs", "AcceptConversationMessage", "CancelConversationQuestion",
+            "ExpireConversationQuestions", "AskHuman", "CloseHumanQuestion", "ClaimToolReturns", "SettleToolReturns", "RecordWorkerActiveTime", "ArchiveWorker",
+            "ContinueWorker", "SettleWorkerRun", "CompleteWorker", "BeginWorkerWorkspace", "FinishWorkerWorkspace",
+            "RecordWorkerWorkspaceCleanup", "BeginUsage", "DispatchUsage",
+            "RecordUsage", "SettleUsage"
+    ];
 
     /// <summary>
     /// Runs one typed operation: inside the connection's held transaction when the request names

@@ -9,74 +9,6 @@ using Microsoft.EntityFrameworkCore;
 
 internal sealed partial class TranscriptStore
 {
-    private static async Task<(DeltaIdDto[] Deltas, ContextStateDto[] Contexts)> ApplyChangesAsync(Call call, SessionChanges changes)
-    {
-        // Maps the placeholder ids chosen by the caller to the real ids that get written. A later
-        // planned context may name an earlier placeholder as its parent, so the contexts must be
-        // processed in list order.
-        var deltas = new Dictionary<Guid, Guid>();
-        foreach (var planned in changes.Contexts)
-        {
-            // If the parent is not a placeholder from this batch, it is used as given and must
-            // already exist.
-            Guid? parent = planned.ParentDeltaId is { } placeholder && deltas.TryGetValue(placeholder, out var id)
-                ? id : planned.ParentDeltaId;
-            deltas[planned.Placeholder] = await WriteDeltaAsync(call, planned.Split, parent).ConfigureAwait(false);
-        }
-        var contexts = new List<ContextStateDto>(changes.Commits.Count);
-        foreach (var commit in changes.Commits)
-        {
-            contexts.Add(await ApplyCommitAsync(call, commit).ConfigureAwait(false));
-        }
-        // Collects the owners whose summary row comes in this same batch, so that a zero summary
-        // is not added for them a second time.
-        var summarized = changes.Rows.Where(e => e.Row is UsageSummaryRowDto).Select(e => ((UsageSummaryRowDto)e.Row).OwnerId).ToHashSet();
-        foreach (var change in changes.Rows)
-        {
-            var row = Substitute(change.Row, deltas);
-            // The account key always comes from the call and never from the caller's row. This
-            // keeps a write from moving a container into another account.
-            row = row is SessionRowDto session ? session with { AccountKey = call.Account }
-                : row is ProjectRowDto project ? project with { AccountKey = call.Account } : row;
-            // A create has no existing row to check. Updates and deletes must target a row in the
-            // caller's account, and any other row is reported as missing.
-            if ((row is SessionRowDto or ProjectRowDto) && change.Kind != RowChangeKind.Create
-                && !await InAccountAsync(call, row).ConfigureAwait(false))
-                throw Fail.NotFound("The conversation does not exist.");
-            var entity = RowMap.Entity(row);
-            switch (change.Kind)
-            {
-                case RowChangeKind.Create:
-                    call.Data.Add(entity);
-                    // A container is eligible for the usage screen the instant it exists, before any
-                    // buildup lands against it; without its own summary it would never appear in the listing.
-                    if (row is SessionRowDto created && !summarized.Contains(created.Id))
-                    {
-                        call.Data.Add(ZeroSummary((SessionRow)entity));
-                    }
-                    break;
-                case RowChangeKind.Update: call.Data.Update(entity); break;
-                case RowChangeKind.Delete: call.Data.Remove(entity); break;
-            }
-            // Each change is saved and the tracker is cleared before the next one. Without this, a
-            // later Update or Remove of the same key would clash with an entity that is still
-            // tracked.
-            await call.SaveAsync().ConfigureAwait(false);
-            call.Data.ChangeTracker.Clear();
-            if (change.Kind == RowChangeKind.Create)
-            {
-                // This runs after the save, because the raw statement below works on the row that
-                // was just inserted.
-                await StoreValuesOfInsertAsync(call, row).ConfigureAwait(false);
-            }
-        }
-        if (changes.ReleasePreviews.Count > 0)
-        {
-            await DeleteUnlinkedPreviewsAsync(call, changes.ReleasePreviews).ConfigureAwait(false);
-        }
-        return (deltas.Select(pair => new DeltaIdDto(pair.Key, pair.Value)).ToArray(), contexts.ToArray());
-    }
-
     private static Task StoreValuesOfInsertAsync(Call call, TranscriptRowDto row)
     {
         // This write is refused inside a shared transaction, even before the statement runs.
@@ -86,32 +18,6 @@ internal sealed partial class TranscriptStore
 $$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) || {{row.StoreValues}} WHERE "Id" = {{row.Id}} AND "StoreValues" IS DISTINCT FROM "StoreValues" || {{row.StoreValues}}; DELETE FROM "Sessions" WHERE "Id" = {{row.Id}} AND {{row.Defaults}}""",
             call.Token);
     }
-
-    /// <summary>
-    /// Swaps placeholder delta ids in checkpoint and fork boundary rows for the ids written earlier
-    /// in this batch. Other rows, and ids that are not placeholders, pass through unchanged.
-    /// </summary>
-    private static TranscriptRowDto Substitute(TranscriptRowDto row, Dictionary<Guid, Guid> deltas)
-        => row switch
-        {
-            ContextCheckpointRowDto checkpoint when deltas.TryGetValue(checkpoint.ContextDeltaId, out var id)
-                => checkpoint with { ContextDeltaId = id },
-            NativeContextCheckpointRowDto { ContextDeltaId: { } old } when deltas.TryGetValue(old, out var id)
-                => ((NativeContextCheckpointRowDto)row) with { ContextDeltaId = id },
-            ForkBoundaryRowDto boundary when deltas.TryGetValue(boundary.ContextDeltaId, out var id)
-                => boundary with { ContextDeltaId = id },
-            _ => row,
-        };
-
-    /// <summary>
-    /// Deletes only the requested previews that no history or worker turn link still refers to.
-    /// Previews that are still linked are left in place without any error.
-    /// </summary>
-    private static Task DeleteUnlinkedPreviewsAsync(Call call, IReadOnlyCollection<Guid> previewIds)
-        => call.Data.Previews.Where(e => previewIds.Contains(e.Id)
-            && !call.Data.HistoryPreviewLinks.Any(link => link.PreviewId == e.Id)
-            && !call.Data.WorkerTurnPreviewLinks.Any(link => link.PreviewId == e.Id))
-            .ExecuteDeleteAsync(call.Token);
 
     private static async Task<SessionWriteResult> WriteChangesAsync(Call call, SessionWriteArguments args)
     {

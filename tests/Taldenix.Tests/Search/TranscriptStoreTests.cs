@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Taldenix.Search.Contracts.Sessions;
 using Taldenix.Search.Service.Sessions;
 using Taldenix.Search.Service.Storage;
@@ -18,38 +19,177 @@ public sealed class TranscriptStoreTests
     public async Task SessionOperationsRouteToTheStore()
     {
         if (await ServiceScope.RanUnprivilegedAsync(nameof(SessionOperationsRouteToTheStore))) return;
-        using var scope = new ServiceScope();
-        await using var postgres = await PostgreSqlStore.StartAsync(scope.Root, default);
-        var contexts = new MemoryDbContextFactory(() => new(() => postgres.DataSource, false));
-        await new SearchStoreInitializer(contexts).InitializeAsync(Guid.NewGuid());
-        var project = Guid.NewGuid();
-        await using (var data = contexts.CreateDbContext())
-        {
-            data.Set<ProjectRow>().Add(new ProjectRow { Id = project, AccountKey = "account", Name = "Garden" });
-            await data.SaveChangesAsync();
-        }
-        var store = new TranscriptStore(contexts, Path.Combine(scope.Root, "staging"), new StoreDatabase(contexts));
-        var connection = Guid.NewGuid();
-        async Task<SessionReply<TResult>> CallAsync<TArgs, TResult>(string operation, TArgs arguments, string account = "account") =>
-            SessionWire.Read<SessionReply<TResult>>(await store.HandleAsync(operation, connection,
-                SessionWire.Write(new SessionRequest<TArgs>(account, arguments)), default));
+        await using var store = await Store.OpenAsync();
+        var worker = await store.CreateAsync(1);
+        Assert.Equal(worker, (await store.CallAsync<IdArguments, SessionResult>("sessions.ReadWorker", new(worker))).Value!.Session.Row.Id);
 
-        var worker = Guid.NewGuid();
-        var created = await CallAsync<CreateSessionArguments, StoredSessionDto>("sessions.CreateSession",
-            new(project, new SessionRowDto { Id = worker, Kind = 1, OwnerPluginId = "taldenix.memory" }));
-        Assert.Null(created.Error);
-        Assert.Equal(worker, (await CallAsync<IdArguments, SessionResult>("sessions.ReadWorker", new(worker))).Value!.Session.Row.Id);
+        Assert.Equal(0, (await store.CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(worker, "{}", 2))).Value!.Sequence);
+        Assert.Equal(1, (await store.CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(worker, "{}", 2))).Value!.Sequence);
 
-        Assert.Equal(0, (await CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(worker, "{}", 2))).Value!.Sequence);
-        Assert.Equal(1, (await CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(worker, "{}", 2))).Value!.Sequence);
-
-        var cleared = (await CallAsync<ClearHistoryArguments, SessionRowDto>("sessions.ClearSessionHistory", new(worker, "History cleared."))).Value!;
+        var cleared = (await store.CallAsync<ClearHistoryArguments, SessionRowDto>("sessions.ClearSessionHistory", new(worker, "History cleared."))).Value!;
         Assert.NotNull(cleared.HeadNodeId);
         Assert.Equal(1, cleared.ContextSelectionRevision);
-        var selection = (await CallAsync<OwnerArguments, ContextSelectionDto>("sessions.ReadCurrentContext", new(worker))).Value!;
+        var selection = (await store.CallAsync<OwnerArguments, ContextSelectionDto>("sessions.ReadCurrentContext", new(worker))).Value!;
         Assert.Equal(1, selection.Revision);
 
-        var foreign = await CallAsync<OwnerArguments, ContextSelectionDto>("sessions.ReadCurrentContext", new(worker), "another");
+        var foreign = await store.CallAsync<OwnerArguments, ContextSelectionDto>("sessions.ReadCurrentContext", new(worker), "another");
         Assert.Equal(SessionErrorKind.NotFound, foreign.Error!.Kind);
+    }
+
+    /// <summary>
+    /// A context commit stores the context as a delta under a checkpoint at the next store version
+    /// and selects the context; a later commit that shares the leading entry keeps it through the
+    /// parent delta; a commit against a stale store version, or from another account, changes
+    /// nothing.
+    /// </summary>
+    [Fact]
+    public async Task CommitContextStoresCheckpointsAndRefusesStaleVersions()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(CommitContextStoresCheckpointsAndRefusesStaleVersions))) return;
+        await using var store = await Store.OpenAsync();
+        var owner = await store.CreateAsync(0);
+        var context = (await store.CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(owner, "{}", 2))).Value!;
+        static ContextSplitDto Split(params byte[][] entries) => new("entries", 1, [], 0, entries,
+            [.. entries.Select(entry => SHA256.HashData(entry))], entries.Sum(entry => entry.Length), SHA256.HashData([.. entries.SelectMany(entry => entry)]));
+        CommitContextArguments Commit(long version, long? selection, ContextSplitDto split) =>
+            new(new(context.Id, version, owner, "{}", split, null, null, false, selection, null, Guid.NewGuid(), Guid.NewGuid()), new([], [], [], []));
+
+        var first = await store.CallAsync<CommitContextArguments, ContextStateDto>("sessions.CommitContext", Commit(context.StoreVersion, 0, Split([1], [2])));
+        Assert.Equal(context.StoreVersion + 1, first.Value!.Context.StoreVersion);
+        Assert.Equal(context.Id, (await store.CallAsync<OwnerArguments, ContextSelectionDto>("sessions.ReadCurrentContext", new(owner))).Value!.Context!.Context.Id);
+        var firstDelta = (await store.CallAsync<IdArguments, CheckpointResult>("sessions.ReadCheckpoint", new(context.Id))).Value!.Context.Delta.Id;
+
+        var second = await store.CallAsync<CommitContextArguments, ContextStateDto>("sessions.CommitContext", Commit(context.StoreVersion + 1, null, Split([1], [3])));
+        var read = (await store.CallAsync<IdArguments, CheckpointResult>("sessions.ReadCheckpoint", new(context.Id))).Value!;
+        Assert.Equal(second.Value!.Checkpoint!.Id, read.Checkpoint.Id);
+        Assert.Equal(firstDelta, read.Context.Delta.ParentDeltaId);
+        Assert.Equal(new byte[][] { [1], [3] }, read.Context.Entries);
+
+        var stale = await store.CallAsync<CommitContextArguments, ContextStateDto>("sessions.CommitContext", Commit(context.StoreVersion, null, Split([4])));
+        Assert.Equal(SessionErrorKind.Concurrency, stale.Error!.Kind);
+        var foreign = await store.CallAsync<CommitContextArguments, ContextStateDto>("sessions.CommitContext", Commit(context.StoreVersion + 2, null, Split([4])), "another");
+        Assert.Equal(SessionErrorKind.NotFound, foreign.Error!.Kind);
+        Assert.Equal(read.Checkpoint.Id, (await store.CallAsync<IdArguments, CheckpointResult>("sessions.ReadCheckpoint", new(context.Id))).Value!.Checkpoint.Id);
+    }
+
+    /// <summary>
+    /// Appended turns form the owner's active path: the turn reads return it in order, the recent,
+    /// before-turn and from-sequence windows cut it, a turn that carries a tool result (written
+    /// through a decided-change write) brings its result and payload, and an anchor that is not on
+    /// the owner's path is not found.
+    /// </summary>
+    [Fact]
+    public async Task TurnWindowsReadTheActivePath()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(TurnWindowsReadTheActivePath))) return;
+        await using var store = await Store.OpenAsync();
+        var owner = await store.CreateAsync(0);
+        var payload = new ToolResultPayloadRowDto { Id = Guid.NewGuid(), Payload = "{\"lines\":3}" };
+        var result = new ToolResultRowDto { Id = Guid.NewGuid(), OriginKind = 0, OriginId = owner, RunId = Guid.NewGuid(), InvocationId = "call-1", ToolId = "grep", Disposition = 0, PayloadId = payload.Id };
+        var written = await store.CallAsync<SessionWriteArguments, SessionWriteResult>("sessions.SettleToolReturns",
+            new(new([], [], [new(RowChangeKind.Insert, payload), new(RowChangeKind.Insert, result)], []), [owner]));
+        Assert.Equal(owner, Assert.Single(written.Value!.Queues).OwnerId);
+        var turns = new Guid[3];
+        for (var index = 0; index < turns.Length; index++)
+            turns[index] = (await store.CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn", new(owner, new HistoryNodeRowDto
+            {
+                Id = Guid.NewGuid(), Position = 0, OriginKind = 0, OriginId = owner, Role = index == 2 ? "tool" : "user", Text = "turn " + index,
+                ToolResultId = index == 2 ? result.Id : null,
+            }, null, null!))).Value!.Node.Id;
+
+        var all = (await store.CallAsync<OwnerArguments, TurnWindow>("sessions.ReadTurns", new(owner))).Value!;
+        Assert.Equal(turns, all.Nodes.Select(node => node.Id));
+        Assert.Equal(3, all.Count);
+        Assert.Equal(result.Id, Assert.Single(all.Results).Id);
+        Assert.Equal(payload.Payload, Assert.Single(all.Payloads).Payload);
+        async Task<Guid[]> WindowAsync(string operation, TurnWindowArguments arguments) =>
+            [.. (await store.CallAsync<TurnWindowArguments, TurnWindow>(operation, arguments)).Value!.Nodes.Select(node => node.Id)];
+        Assert.Equal(turns[1..], await WindowAsync("sessions.ReadRecentTurns", new(owner, 2, null, 0)));
+        Assert.Equal(turns[..2], await WindowAsync("sessions.ReadTurnsBefore", new(owner, 10, turns[2], 0)));
+        Assert.Equal(turns[1..], await WindowAsync("sessions.ReadTurnsFrom", new(owner, int.MaxValue, null, 1)));
+
+        var other = await store.CreateAsync(0);
+        var off = await store.CallAsync<TurnWindowArguments, TurnWindow>("sessions.ReadTurnsBefore", new(other, 10, turns[2], 0));
+        Assert.Equal(SessionErrorKind.NotFound, off.Error!.Kind);
+    }
+
+    /// <summary>
+    /// An enqueued input stands in the owner's queue (another account cannot enqueue there); a turn
+    /// appended from it takes over its previews and grants the owner the one preview that has a
+    /// path; the grant list shows it to the owner and to no other account, and another owner's
+    /// input cannot be appended.
+    /// </summary>
+    [Fact]
+    public async Task AppendedInputsGrantTheirPreviews()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(AppendedInputsGrantTheirPreviews))) return;
+        await using var store = await Store.OpenAsync();
+        var owner = await store.CreateAsync(0);
+        var file = new PreviewRecordRowDto { Id = Guid.NewGuid(), Name = "notes.txt", MediaType = "text/plain", SourcePath = "/home/notes.txt" };
+        var image = new PreviewRecordRowDto { Id = Guid.NewGuid(), Name = "pasted.png", MediaType = "image/png" };
+        var input = new InputDeliveryRowDto { Id = Guid.NewGuid(), OwnerId = owner, Text = "look" };
+        var enqueued = await store.CallAsync<EnqueueArguments, EnqueuedInput>("sessions.Enqueue", new(owner, input, [], [file, image],
+            [new() { InputId = input.Id, Position = 0, PreviewId = file.Id }, new() { InputId = input.Id, Position = 1, PreviewId = image.Id }], null!));
+        Assert.Equal(input.Id, Assert.Single(enqueued.Value!.Queue.Queue).PromptId);
+        var foreign = await store.CallAsync<EnqueueArguments, EnqueuedInput>("sessions.Enqueue", new(owner, input with { Id = Guid.NewGuid() }, [], [], [], null!), "another");
+        Assert.Equal(SessionErrorKind.NotFound, foreign.Error!.Kind);
+        HistoryNodeRowDto Node() => new() { Id = Guid.NewGuid(), Position = 0, OriginKind = 0, OriginId = owner, Role = "user", Text = "look" };
+
+        var appended = (await store.CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn", new(owner, Node(), input.Id, null!))).Value!;
+        Assert.Equal(new[] { file.Id, image.Id }, appended.Previews.Select(preview => preview.PreviewId));
+        var grant = Assert.Single(appended.Grants);
+        Assert.Equal((owner, file.Id, file.SourcePath), (grant.SessionId, grant.PreviewId, grant.Path));
+        Assert.Equal(2, (await store.CallAsync<OwnerArguments, TurnWindow>("sessions.ReadTurns", new(owner))).Value!.Previews.Count(preview => preview.HolderId == appended.Node.Id));
+        Assert.Equal(file.Id, Assert.Single((await store.CallAsync<OwnerArguments, GrantList>("sessions.ReadAttachmentGrants", new(owner))).Value!.Grants).PreviewId);
+        Assert.Empty((await store.CallAsync<OwnerArguments, GrantList>("sessions.ReadAttachmentGrants", new(owner), "another")).Value!.Grants);
+
+        var other = await store.CreateAsync(0);
+        var refused = await store.CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn", new(other, Node() with { OriginId = other }, input.Id, null!));
+        Assert.Equal(SessionErrorKind.NotFound, refused.Error!.Kind);
+    }
+
+    /// <summary>A transcript store on a fresh PostgreSQL store, with one project of the account.</summary>
+    internal sealed class Store : IAsyncDisposable
+    {
+        private readonly ServiceScope scope = new();
+        private readonly Guid connection = Guid.NewGuid();
+        private readonly Guid project = Guid.NewGuid();
+        private PostgreSqlStore? postgres;
+        private TranscriptStore? store;
+
+        internal static async Task<Store> OpenAsync()
+        {
+            var opened = new Store();
+            opened.postgres = await PostgreSqlStore.StartAsync(opened.scope.Root, default);
+            var contexts = new MemoryDbContextFactory(() => new(() => opened.postgres.DataSource, false));
+            await new SearchStoreInitializer(contexts).InitializeAsync(Guid.NewGuid());
+            await using (var data = contexts.CreateDbContext())
+            {
+                data.Set<ProjectRow>().Add(new ProjectRow { Id = opened.project, AccountKey = "account", Name = "Garden" });
+                await data.SaveChangesAsync();
+            }
+            opened.store = new TranscriptStore(contexts, Path.Combine(opened.scope.Root, "staging"), new StoreDatabase(contexts));
+            return opened;
+        }
+
+        internal async Task<SessionReply<TResult>> CallAsync<TArgs, TResult>(string operation, TArgs arguments, string account = "account") =>
+            SessionWire.Read<SessionReply<TResult>>(await store!.HandleAsync(operation, connection,
+                SessionWire.Write(new SessionRequest<TArgs>(account, arguments)), default));
+
+        /// <summary>A session of the given kind (0 a conversation, 1 a worker) in the project.</summary>
+        internal async Task<Guid> CreateAsync(int kind)
+        {
+            var id = Guid.NewGuid();
+            var created = await CallAsync<CreateSessionArguments, StoredSessionDto>("sessions.CreateSession",
+                new(project, new SessionRowDto { Id = id, Kind = kind, OwnerPluginId = "taldenix.memory" }));
+            Assert.Null(created.Error);
+            return id;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            if (postgres is not null) await postgres.DisposeAsync();
+            scope.Dispose();
+        }
     }
 }
