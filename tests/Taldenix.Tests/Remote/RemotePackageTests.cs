@@ -48,6 +48,8 @@ public sealed class RemotePackageTests
         await plugin.OnLoad(CancellationToken.None);
 
         Assert.Equal(manifest.Tools.Select(tool => tool.Id), tools);
+        // A parameter the manifest does not describe keeps the tool from agent runs (ToolDeclarationRules).
+        Assert.All(manifest.Tools, tool => Assert.All(ToolDeclarationRules.ParameterNames(tool.InputSchema), name => Assert.Contains(name, manifest.Parameters.Keys)));
         Assert.Equal(Assert.Single(manifest.Surfaces).Id, panel);
         Assert.Equal(manifest.InstructionHandlers, handlers);
         Assert.Equal(["FileViewer", "Git", "BuildTool", "Mcp", "Memory"], loaded.Select(path => path["Taldenix.Agent.Plugins.Remote.".Length..^".dll".Length]));
