@@ -102,11 +102,11 @@ public sealed class SearchServiceProgramTests
         var change = new SourceChange(Guid.NewGuid(),
             new SourceRegistration(Guid.NewGuid(), "Notes", RegisteredSourceKind.FileSystem, notes, null, new SourceExclusions([], []), false),
             null, new SourceExclusions([], []));
-        // The service reopens its committed store before it serves; until then it refuses calls.
+        // The service reopens its committed store before it serves (up to two minutes on a loaded machine); until then it refuses calls.
         StorageReply<SourceRevision>? saved = null;
         for (var wait = 0; saved is null; wait++)
             try { saved = await client.SaveAsync(change); }
-            catch (ServiceProtocolException) when (wait < 300) { await Task.Delay(100); }
+            catch (ServiceProtocolException) when (wait < 1200) { await Task.Delay(100); }
         Assert.True(saved.Error is null, saved.Error?.ToString());
         async Task<IReadOnlyList<SearchHit>> HitsAsync(string query, SearchMode mode)
         {
