@@ -258,19 +258,6 @@ public sealed partial class SessionManager
         return Task.FromResult(session);
     }
 
-    /// <summary>
-    /// This swallows and logs the failure, so a faulting cancellation callback cannot break
-    /// shutdown or fencing.
-    /// </summary>
-    internal static async Task ObserveCancellationAsync(Task cancellation)
-    {
-        try { await cancellation.ConfigureAwait(false); }
-        catch (Exception error)
-        {
-            Log.Error(error, "Session cancellation callback failed");
-        }
-    }
-
     private void RaiseSessionChange(Guid sessionId)
     {
         // A busy control owns ordering for its cooperative release callback.

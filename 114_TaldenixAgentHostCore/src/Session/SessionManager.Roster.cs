@@ -1,9 +1,11 @@
 using Taldenix.Agent.Host.Core.Projects;
+using Serilog;
 
 namespace Taldenix.Agent.Host.Core.Session;
 
-// The manager's roster shape and its primary-directory rule (moved here from SessionManager.21 and
-// .11): SessionsJson and SessionModels name them, and they need none of the manager's state.
+// The manager's roster shape, its primary-directory rule and its cancellation observer (moved here
+// from SessionManager.21, .11 and .14): SessionsJson, SessionModels and WorkerCancellation name them,
+// and they need none of the manager's state.
 public sealed partial class SessionManager
 {
     internal sealed record RosterData(
@@ -19,4 +21,17 @@ public sealed partial class SessionManager
         (project.Directories.Contains(primary, StringComparer.Ordinal) ||
          session.Directories.Contains(primary, StringComparer.Ordinal))
         ? primary : project.WorkingDirectory;
+
+    /// <summary>
+    /// This swallows and logs the failure, so a faulting cancellation callback cannot break
+    /// shutdown or fencing.
+    /// </summary>
+    internal static async Task ObserveCancellationAsync(Task cancellation)
+    {
+        try { await cancellation.ConfigureAwait(false); }
+        catch (Exception error)
+        {
+            Log.Error(error, "Session cancellation callback failed");
+        }
+    }
 }
