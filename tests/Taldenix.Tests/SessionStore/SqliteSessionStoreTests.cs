@@ -108,6 +108,23 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task After_a_restart_a_claimed_user_prompt_is_not_sent_again_and_an_application_prompt_returns_to_the_queue()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var user = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        var application = new ConversationOwner((await store.CreateSessionAsync(project.Id, "Second", Model)).Id);
+        var fromUser = await store.EnqueueAsync(user, new PromptInput("from the user", []));
+        var fromApplication = await store.EnqueueFromApplicationAsync(application, "from the application");
+        Assert.Single((await store.TryClaimAsync(user, fromUser.Queue.Revision, Guid.NewGuid())).Value);
+        Assert.Single((await store.TryClaimAsync(application, fromApplication.Queue.Revision, Guid.NewGuid())).Value);
+
+        var recovered = await store.RecoverQueuesAsync(_ => Payload("omitted"));
+        Assert.Empty(recovered[user].Items);
+        var item = Assert.Single(recovered[application].Items);
+        Assert.Equal(("from the application", PromptState.Pending), (item.Input.Input.Text, item.State));
+    }
+
+    [Fact]
     public async Task The_transcript_pages_the_history_oldest_first()
     {
         var project = await store.CreateProjectAsync(home, "Main");
@@ -185,6 +202,28 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
         // A checkpoint of another conversation is not this session's to fork from.
         var other = await store.CreateSessionAsync(project.Id, "Other", Model);
         await Assert.ThrowsAnyAsync<Exception>(() => store.ForkAsync(other.Id, committed.Checkpoint.Id, "Wrong"));
+    }
+
+    [Fact]
+    public async Task A_native_fork_adopts_its_own_provider_thread_and_is_refused_once_the_source_moved_on()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var session = await store.CreateSessionAsync(project.Id, "First", Model);
+        var owner = new ConversationOwner(session.Id);
+        var native = new ExecutionContextConfiguration(Model, LlmAgentOwnership.Provider, "s1", "t1");
+        var context = await store.CreateExecutionContextAsync(owner, native);
+        var selected = await store.ActivateContextAsync(owner, 0, context.Id, context.StoreVersion);
+        var committed = await store.CommitContextAsync(new ContextCommit(context.Id, context.StoreVersion, native, NativeHandle: new("s1", "t1")));
+        var fork = new NativeForkCommit(committed.NativeCheckpoint!.Id, committed.StoreVersion, selected.Revision,
+            native with { LlmThreadId = "t2" }, new NativeContextHandle("s1", "t2"));
+
+        // Sharing the source's thread would let both conversations write into one history.
+        await Assert.ThrowsAsync<ArgumentException>(() => store.ForkAsync(session.Id, fork with { Configuration = native, Handle = new("s1", "t1") }, "Same"));
+        var forked = await store.ForkAsync(session.Id, fork, "Fork");
+        Assert.Equal("t2", (await store.ReadCurrentContextAsync(new ConversationOwner(forked.Id))).Context.NativeHandle!.ThreadId);
+
+        await store.CommitContextAsync(new ContextCommit(context.Id, committed.StoreVersion, native, NativeHandle: new("s1", "t1")));
+        await Assert.ThrowsAsync<SessionStoreConcurrencyException>(() => store.ForkAsync(session.Id, fork, "Late"));
     }
 
     [Fact]
