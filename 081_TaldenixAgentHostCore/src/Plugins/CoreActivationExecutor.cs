@@ -72,11 +72,10 @@ public sealed class CoreActivationExecutor(
                 // Single throws when the ledger has no operation with this id or has more than
                 // one. Either case ends the activation before any provider is bound.
                 var prior = ledger.Current.Operations.Single(item => item.OperationId == prepared.OperationId);
-                // The run must belong to the current generation registry. A fresh activation must
-                // be in RetiringTarget and a recovery must be in Activating; any other phase is
-                // refused.
+                // The run must belong to the current generation registry and the operation must be
+                // in Activating (both callers advance it there); any other phase is refused.
                 if (prepared.RunId != this.generations.RunId || prior.RunId != prepared.RunId ||
-                    prior.Phase != (prepared.Recovered ? CoreUpgradePhase.Activating : CoreUpgradePhase.RetiringTarget))
+                    prior.Phase != CoreUpgradePhase.Activating)
                     throw new InvalidOperationException("Core execution requires the current activation or recovery operation.");
                 CoreUpgradeLedger.ValidateEffectiveMapping(prior, prepared.Effective, prepared.Recovered);
                 prepared.RequireExternalParents(this.generations);
@@ -790,9 +789,7 @@ public sealed class CoreActivationExecutor(
                     {
                         Candidate = candidate,
                     }).ToImmutableArray();
-                // ActivateAsync requires a non-recovered operation to be in RetiringTarget.
-                // Advancing to Activating here meets that check together with the planner's
-                // recovery flag.
+                // ActivateAsync requires the operation to be in Activating.
                 foreach (var phase in new[]
                 {
                     CoreUpgradePhase.WaitingForSafePoint,

@@ -218,7 +218,7 @@ public sealed class CoreUpgradeLedger : ICoreUpgradeStatus
         ArgumentNullException.ThrowIfNull(operation);
         if (effective.IsDefault
             || !effective.Select(binding => binding.RoleId).SequenceEqual(operation.AffectedRoles.Order(StringComparer.Ordinal), StringComparer.Ordinal)
-            || !recovered && !operation.Effective.IsDefault && !effective.SequenceEqual(operation.Effective))
+            || !recovered && !operation.Effective.IsDefaultOrEmpty && !effective.SequenceEqual(operation.Effective))
             throw new InvalidOperationException("The role mapping does not match the core upgrade operation.");
         return effective;
     }

@@ -49,6 +49,7 @@ public sealed class CoreSettings
         Items("plugins.profiles", "Profiles"),
         Items("plugins.core-roles", "Core role choices"),
         Flag("sidebar-collapsed", false, "Sidebar collapsed"),
+        List("sidebar.collapsed-projects", "Collapsed projects"),
         Flag("bottom-dock-visible", false, "Bottom panel shown"),
         Text("plugins.file-opener", "Open file links with"),
         Flag("upgrades.ask-for-host-upgrade", true, "Ask before a host upgrade"),

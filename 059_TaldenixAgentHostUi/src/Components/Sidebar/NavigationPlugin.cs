@@ -46,6 +46,7 @@ public sealed class NavigationPlugin : AgentPlugin, ICoreProviderReadiness, ICor
         // by this provider and its surface, separate from other providers.
         var services = new ServiceCollection();
         services.AddSingleton(host.GetRequiredService<CoreSettings>());
+        services.AddSingleton(base.Context.Services.Logging);
         services.AddSingleton<ProjectSidebarState>();
         services.AddSingleton<SurfaceMount>();
         var provider = core.RegisterPrivateServices(services);
