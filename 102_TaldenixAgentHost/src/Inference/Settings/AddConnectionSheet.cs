@@ -68,7 +68,7 @@ public sealed class AddConnectionSheet
         strip.SetValue(AutomationProperties.NameProperty, "Setup steps");
         message.IsVisible = false;
 
-        back = Forms.Button("Back", "ghost", BackToProvidersAsync, ghost: true);
+        back = Forms.Button("Back", "ghost", BackToProvidersAsync);
         add = Forms.Button("Add connection", "primary", SaveAsync);
         var footer = new DockPanel();
         DockPanel.SetDock(back, Dock.Left);
@@ -79,7 +79,7 @@ public sealed class AddConnectionSheet
             Spacing = 8,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
         };
-        end.Children.Add(Forms.Button("Cancel", "secondary", Cancel, ghost: true));
+        end.Children.Add(Forms.Button("Cancel", "secondary", Cancel));
         end.Children.Add(add);
         footer.Children.Add(end);
 
@@ -87,7 +87,7 @@ public sealed class AddConnectionSheet
             layer, "Add connection",
             Forms.Stack(16, strip, body, message),
             footer: footer,
-            classes: "sheet provider-editor", tag: "provider-editor")
+            kind: "sheet provider-editor", targetName: "provider-editor")
         {
             CanDismiss = GuardDismiss,
             Dismissed = CloseAsync,
@@ -114,7 +114,7 @@ public sealed class AddConnectionSheet
             // Engines that cannot be created are not offered.
             all.AddRange(from kind in engines.Kinds
                          where kind.IsGuidedSetupOption
-                               && kind.SupportsCreate != InferenceSupport.NotAvailable
+                               && kind.SupportsCreate != InferenceSupport.Unsupported
                          select kind);
             return all;
         }

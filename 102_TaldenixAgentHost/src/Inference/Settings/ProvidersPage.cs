@@ -95,7 +95,7 @@ namespace Taldenix.Agent.Host.Inference.Settings
             // The callback can fire off the UI thread, so the refresh is posted to the dispatcher
             // rather than run inline; the page state and controls are only touched on the UI
             // thread.
-            IAsyncDisposable subscription = await this.catalog.SubscribeChangesAsync(_ =>
+            IAsyncDisposable subscription = await this.catalog.SubscribeChangesAsync(cancellation =>
             {
                 Dispatcher.UIThread.Post(() => _ = RefreshAsync());
                 return ValueTask.CompletedTask;
@@ -255,15 +255,15 @@ namespace Taldenix.Agent.Host.Inference.Settings
             // engine without a chip shows no badge.
             Badge? chip = engine.Chip is { } calculated ? Chip(calculated) : engine.State switch
             {
-                SetupInstallState.NotPresent => new Badge("Not downloaded", BadgeVariant.Success),
-                SetupInstallState.Broken => new Badge("Files missing", BadgeVariant.Warning),
-                SetupInstallState.Unsupported => new Badge("Not supported", BadgeVariant.Warning),
+                SetupInstallState.NotDownloaded => new Badge("Not downloaded", BadgeVariant.Success),
+                SetupInstallState.FilesMissing => new Badge("Files missing", BadgeVariant.Warning),
+                SetupInstallState.NotSupported => new Badge("Not supported", BadgeVariant.Warning),
                 _ => null,
             };
             var actions = Forms.Row();
             // The button is hidden while a download for this connection is tracked, which stops a
             // second download of the same engine from being started from the list.
-            if (engine.State is SetupInstallState.NotPresent or SetupInstallState.Broken && !this.downloads.ContainsKey(engine.ConnectionId))
+            if (engine.State is SetupInstallState.NotDownloaded or SetupInstallState.FilesMissing && !this.downloads.ContainsKey(engine.ConnectionId))
             {
                 actions.Children.Add(Forms.Button("Download", "secondary", () => this.DownloadAsync(engine.ConnectionId), ButtonSize.Small, true));
             }
