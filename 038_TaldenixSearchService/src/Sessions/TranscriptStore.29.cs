@@ -11,29 +11,6 @@ internal sealed partial class TranscriptStore
     /// before anything is added if the response's execution context is not owned by this
     /// conversation.
     /// </summary>
-    public async Task<RecordedTurnRows> AppendTurnAsync(Call call, RecordResponseArguments args)
-    {
-        if (!await Contexts(call).AnyAsync(row => row.Id == args.Response.ExecutionContextId && row.OwnerId == args.OwnerId, call.Token).ConfigureAwait(false))
-        {
-            throw Fail.NotFound("The response context does not belong to this conversation.");
-        }
-
-        var owner = await call.OwnerAsync(args.OwnerId, "The response conversation does not exist.").ConfigureAwait(false);
-        var response = RowMap.Entity<ModelResponseRow>(args.Response);
-        response.OriginKind = owner.Kind;
-        response.OriginId = owner.Id;
-        // The node is tied to the response id before anything is added, so both rows refer to each
-        // other from the start.
-        var node = RowMap.Entity<HistoryNodeRow>(args.Node);
-        node.ResponseId = response.Id;
-        call.Set<ChatMessageRow>().Add(RowMap.Entity<ChatMessageRow>(args.Message));
-        call.Set<ModelResponseRow>().Add(response);
-        await AppendNodeAsync(call, owner, node).ConfigureAwait(false);
-        await AddHistoryPreviewsAsync(call, owner.Id, node.Id, args.Previews, args.Links).ConfigureAwait(false);
-
-        return new RecordedTurnRows(RowMap.Dto<ModelResponseRowDto>(response), RowMap.Dto<HistoryNodeRowDto>(node));
-    }
-
     public async Task<ToolProjectionRowDto> RecordProjectionAsync(Call call, RecordProjectionArguments args)
     {
         var tool = await call.Set<ToolResultRow>().AsNoTracking().FirstOrDefaultAsync(row => row.Id == args.Projection.ToolResultId, call.Token).ConfigureAwait(false);

@@ -24,7 +24,7 @@ internal sealed partial class TranscriptStore
             var historyNode = await call.Set<HistoryNodeRow>().AsNoTracking().SingleAsync(row => row.ToolResultId == existing.Id, call.Token).ConfigureAwait(false);
             // The leading true marks a replayed result, so callers can tell it apart from a new
             // write.
-            return new RecordedToolResultRows(true, RowMap.Dto<ToolResultRowDto>(existing), RowMap.Dto<ToolResultPayloadRowDto>(stored), RowMap.Dto<HistoryNodeRowDto>(historyNode), await HistoryDescriptorsAsync(call, new RowKey<Guid>(historyNode.Id)).ConfigureAwait(false));
+            return new RecordedToolResultRows(true, RowMap.Dto<ToolResultRowDto>(existing), RowMap.Dto<ToolResultPayloadRowDto>(stored), RowMap.Dto<HistoryNodeRowDto>(historyNode), await HistoryDescriptorsAsync(call, [historyNode.Id]).ConfigureAwait(false));
         }
 
         var result = RowMap.Entity<ToolResultRow>(args.Result);
@@ -39,13 +39,13 @@ internal sealed partial class TranscriptStore
         call.Set<ToolResultPayloadRow>().Add(RowMap.Entity<ToolResultPayloadRow>(args.Payload));
         call.Set<ToolResultRow>().Add(result);
         await AppendNodeAsync(call, session, node).ConfigureAwait(false);
-        await AddHistoryPreviewsAsync(call, session.Id, node.Id, args.Previews, args.Links).ConfigureAwait(false);
+        await RecordPreviewsAsync(call, node.Id, args.Previews, args.Links, session.Id).ConfigureAwait(false);
         // The payload is echoed from the arguments rather than re-read.
         return new RecordedToolResultRows(
             false,
             RowMap.Dto<ToolResultRowDto>(result),
             args.Payload,
             RowMap.Dto<HistoryNodeRowDto>(node),
-            await HistoryDescriptorsAsync(call, new RowKey<Guid>(node.Id)).ConfigureAwait(false));
+            await HistoryDescriptorsAsync(call, [node.Id]).ConfigureAwait(false));
     }
 }

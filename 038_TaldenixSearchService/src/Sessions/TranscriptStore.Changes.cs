@@ -7,7 +7,8 @@ namespace Taldenix.Search.Service.Sessions;
 /// <summary>
 /// The decided changes a write carries (moved here from TranscriptStore.cs, the account check and
 /// grant reconciliation from TranscriptStore.18.cs, the commit handler from TranscriptStore.2.cs, the
-/// queued input from TranscriptStore.6.cs),
+/// queued input from TranscriptStore.6.cs, the recorded model response from TranscriptStore.29.cs, the
+/// worker creation from TranscriptStore.14.cs),
 /// and the turn window, preview and grant helpers that the pieces in the build call.
 /// </summary>
 internal sealed partial class TranscriptStore
@@ -172,17 +173,20 @@ internal sealed partial class TranscriptStore
             .Select(row => new PeerQuestionStateDto(row.RunId, row.InvocationId, row.QuestionState,
                 messages.Where(reply => reply.ReplyTo == row.Id).Select(reply => reply.Text).FirstOrDefault()))
             .ToListAsync(call.Token).ConfigureAwait(false);
-        Guid[] nodeIds = [.. rows.Select(row => row.Id)];
-        List<PreviewDescriptorDto> previews = await call.Set<HistoryPreviewLinkRow>().AsNoTracking()
+        List<PreviewDescriptorDto> previews = await HistoryDescriptorsAsync(call, [.. rows.Select(row => row.Id)]).ConfigureAwait(false);
+        return new TurnWindow(RowMap.Dtos<HistoryNodeRowDto>(rows), RowMap.Dtos<ToolResultRowDto>(results),
+            RowMap.Dtos<ToolResultPayloadRowDto>(payloads), previews, human, peers, VisibleCount(head));
+    }
+
+    /// <summary>The previews linked to history nodes, each held by its node, in node and link order.</summary>
+    private static async Task<List<PreviewDescriptorDto>> HistoryDescriptorsAsync(Call call, IReadOnlyCollection<Guid> nodeIds) =>
+        await call.Set<HistoryPreviewLinkRow>().AsNoTracking()
             .Where(link => nodeIds.Contains(link.NodeId))
             .Join(call.Set<PreviewRecordRow>().AsNoTracking(), link => link.PreviewId, preview => preview.Id,
                 (link, preview) => new { link.NodeId, link.Position, preview.Id, preview.Name, preview.Classification, preview.Status })
             .OrderBy(row => row.NodeId).ThenBy(row => row.Position)
             .Select(row => new PreviewDescriptorDto(row.NodeId, row.Position, row.Id, row.Name, row.Classification, row.Status))
             .ToListAsync(call.Token).ConfigureAwait(false);
-        return new TurnWindow(RowMap.Dtos<HistoryNodeRowDto>(rows), RowMap.Dtos<ToolResultRowDto>(results),
-            RowMap.Dtos<ToolResultPayloadRowDto>(payloads), previews, human, peers, VisibleCount(head));
-    }
 
     /// <summary>The previews linked to a pending input, in link order, held by that input.</summary>
     private static async Task<List<PreviewDescriptorDto>> PendingDescriptorsAsync(Call call, Guid inputId) =>
@@ -257,5 +261,92 @@ internal sealed partial class TranscriptStore
         call.Set<InputDeliveryRow>().Add(input);
         call.Set<PromptQueueRow>().Add(new PromptQueueRow { PromptId = input.Id, OwnerId = session.Id, Sequence = sequence, State = 0 });
         return input;
+    }
+
+    public async Task<RecordedTurnRows> AppendTurnAsync(Call call, RecordResponseArguments args)
+    {
+        if (!await Contexts(call).AnyAsync(row => row.Id == args.Response.ExecutionContextId && row.OwnerId == args.OwnerId, call.Token).ConfigureAwait(false))
+        {
+            throw Fail.NotFound("The response context does not belong to this conversation.");
+        }
+
+        var owner = await call.OwnerAsync(args.OwnerId, "The response conversation does not exist.").ConfigureAwait(false);
+        var response = RowMap.Entity<ModelResponseRow>(args.Response);
+        response.OriginKind = owner.Kind;
+        response.OriginId = owner.Id;
+        // The node is tied to the response id before anything is added, so both rows refer to each
+        // other from the start.
+        var node = RowMap.Entity<HistoryNodeRow>(args.Node);
+        node.ResponseId = response.Id;
+        call.Set<ChatMessageRow>().Add(RowMap.Entity<ChatMessageRow>(args.Message));
+        call.Set<ModelResponseRow>().Add(response);
+        await AppendNodeAsync(call, owner, node).ConfigureAwait(false);
+        await RecordPreviewsAsync(call, node.Id, args.Previews, args.Links, owner.Id).ConfigureAwait(false);
+
+        return new RecordedTurnRows(RowMap.Dto<ModelResponseRowDto>(response), RowMap.Dto<HistoryNodeRowDto>(node));
+    }
+
+    public async Task<StoredSessionDto> CreateWorkerAsync(
+        Call call,
+        CreateWorkerArguments args)
+    {
+        SessionRow origin = await call.Sessions.AsNoTracking()
+            .SingleOrDefaultAsync(
+                row => row.Id == args.Worker.OriginatingSessionId,
+                call.Token).ConfigureAwait(false)
+            ?? throw Fail.NotFound(
+                "The worker's originating session does not exist.");
+        // An archived session, or a project that is missing or archived, both reject creation; the
+        // project lookup also filters by archive state.
+        if (origin.Archived
+            || !await call.Projects.AnyAsync(
+                row => row.Id == origin.ProjectId && !row.Archived,
+                call.Token).ConfigureAwait(false))
+        {
+            throw Fail.Invalid(
+                "Cannot create a worker for an archived conversation.");
+        }
+
+        WorkerOwnerVersionDto? version = args.ExpectedOwner;
+        // Concurrency is checked only when the caller supplies an expected owner version; with no
+        // version, the worker is created against whatever configuration is current.
+        if (version != null && (origin.Revision != version.SessionRevision
+            || !await call.Projects.AnyAsync(
+                row => row.Id == origin.ProjectId
+                    && row.Revision == version.ProjectRevision,
+                call.Token).ConfigureAwait(false)))
+        {
+            throw Fail.Concurrency(
+                "The origin configuration changed during worker admission.");
+        }
+
+        SessionRow session = RowMap.Entity<SessionRow>(args.Worker);
+        session.AccountKey = call.Account;
+        session.ProjectId = origin.ProjectId;
+        // The number comes from a database sequence, not from the rows, so concurrent worker
+        // creations never read the same maximum and collide.
+        session.WorkerSequence = await call.Data.Database.SqlQueryRaw<long>(
+                "SELECT nextval('memory.worker_sequence') AS \"Value\"")
+            .SingleAsync(call.Token)
+            .ConfigureAwait(false);
+        WorkerTurnRow firstTurn = RowMap.Entity<WorkerTurnRow>(
+            args.FirstTurn with { WorkerId = session.Id });
+        call.Set<SessionRow>().Add(session);
+        call.Set<WorkerTurnRow>().Add(firstTurn);
+        call.Set<WorkerTurnPreviewLinkRow>().AddRange(args.Links
+            .Select(link => RowMap.Entity<WorkerTurnPreviewLinkRow>(link with { ResponseId = firstTurn.ResponseId })));
+        call.Set<UsageSummaryRow>().Add(ZeroSummary(session));
+        // The first save must come before link grants, because the grants refer to the new session
+        // and its links, which have to exist first.
+        await call.SaveAsync().ConfigureAwait(false);
+        await GrantLinksAsync(
+                call,
+                session.Id,
+                [.. args.Links.Select(link => link.PreviewId)])
+            .ConfigureAwait(false);
+        await call.SaveAsync().ConfigureAwait(false);
+        return new StoredSessionDto(
+            RowMap.Dto<SessionRowDto>(session),
+            [RowMap.Dto<WorkerTurnRowDto>(firstTurn)]);
     }
 }

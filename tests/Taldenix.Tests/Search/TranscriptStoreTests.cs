@@ -38,8 +38,8 @@ public sealed class TranscriptStoreTests
 
     /// <summary>
     /// A context commit stores the context as a delta under a checkpoint at the next store version
-    /// and selects the context; a later commit that shares the leading entry keeps it through the
-    /// parent delta; a commit against a stale store version, or from another account, changes
+    /// and selects the context; a later commit, carried by a decided-change write, that shares the
+    /// leading entry keeps it through the parent delta; a commit against a stale store version, or from another account, changes
     /// nothing.
     /// </summary>
     [Fact]
@@ -59,9 +59,11 @@ public sealed class TranscriptStoreTests
         Assert.Equal(context.Id, (await store.CallAsync<OwnerArguments, ContextSelectionDto>("sessions.ReadCurrentContext", new(owner))).Value!.Context!.Context.Id);
         var firstDelta = (await store.CallAsync<IdArguments, CheckpointResult>("sessions.ReadCheckpoint", new(context.Id))).Value!.Context.Delta.Id;
 
-        var second = await store.CallAsync<CommitContextArguments, ContextStateDto>("sessions.CommitContext", Commit(context.StoreVersion + 1, null, Split([1], [3])));
+        var second = await store.CallAsync<SessionWriteArguments, SessionWriteResult>("sessions.CompleteRun",
+            new(new([], [Commit(context.StoreVersion + 1, null, Split([1], [3])).Commit], [], []), [owner]));
+        Assert.Equal(owner, Assert.Single(second.Value!.Queues).OwnerId);
         var read = (await store.CallAsync<IdArguments, CheckpointResult>("sessions.ReadCheckpoint", new(context.Id))).Value!;
-        Assert.Equal(second.Value!.Checkpoint!.Id, read.Checkpoint.Id);
+        Assert.Equal(Assert.Single(second.Value.Contexts).Checkpoint!.Id, read.Checkpoint.Id);
         Assert.Equal(firstDelta, read.Context.Delta.ParentDeltaId);
         Assert.Equal(new byte[][] { [1], [3] }, read.Context.Entries);
 
@@ -73,10 +75,10 @@ public sealed class TranscriptStoreTests
     }
 
     /// <summary>
-    /// Appended turns form the owner's active path: the turn reads return it in order, the recent,
-    /// before-turn and from-sequence windows cut it, a turn that carries a tool result (written
-    /// through a decided-change write) brings its result and payload, and an anchor that is not on
-    /// the owner's path is not found.
+    /// A user turn, a model response with a preview of a file, and a tool result form the owner's
+    /// active path: the turn reads return it with the result, payload and preview, the recent,
+    /// before-turn and from-sequence windows cut it, the file is granted, a tool result recorded
+    /// twice stands once, and an anchor that is not on the owner's path is not found.
     /// </summary>
     [Fact]
     public async Task TurnWindowsReadTheActivePath()
@@ -84,24 +86,30 @@ public sealed class TranscriptStoreTests
         if (await ServiceScope.RanUnprivilegedAsync(nameof(TurnWindowsReadTheActivePath))) return;
         await using var store = await Store.OpenAsync();
         var owner = await store.CreateAsync(0);
+        var context = (await store.CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(owner, "{}", 2))).Value!;
+        HistoryNodeRowDto Node(string role) => new() { Id = Guid.NewGuid(), Position = 0, OriginKind = 0, OriginId = owner, Role = role, Text = role };
+        var turns = new Guid[3];
+        turns[0] = (await store.CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn", new(owner, Node("user"), null, null!))).Value!.Node.Id;
+        var message = new ChatMessageRowDto { Id = Guid.NewGuid(), Message = "{}" };
+        var file = new PreviewRecordRowDto { Id = Guid.NewGuid(), Name = "plan.md", MediaType = "text/markdown", SourcePath = "/home/plan.md" };
+        turns[1] = (await store.CallAsync<RecordResponseArguments, RecordedTurnRows>("sessions.RecordModelResponse", new(owner,
+            new() { Id = Guid.NewGuid(), OriginKind = 0, OriginId = owner, ExecutionContextId = context.Id, MessageId = message.Id }, message,
+            Node("assistant"), [file], [new() { Position = 0, PreviewId = file.Id }]))).Value!.Node.Id;
         var payload = new ToolResultPayloadRowDto { Id = Guid.NewGuid(), Payload = "{\"lines\":3}" };
         var result = new ToolResultRowDto { Id = Guid.NewGuid(), OriginKind = 0, OriginId = owner, RunId = Guid.NewGuid(), InvocationId = "call-1", ToolId = "grep", Disposition = 0, PayloadId = payload.Id };
-        var written = await store.CallAsync<SessionWriteArguments, SessionWriteResult>("sessions.SettleToolReturns",
-            new(new([], [], [new(RowChangeKind.Insert, payload), new(RowChangeKind.Insert, result)], []), [owner]));
-        Assert.Equal(owner, Assert.Single(written.Value!.Queues).OwnerId);
-        var turns = new Guid[3];
-        for (var index = 0; index < turns.Length; index++)
-            turns[index] = (await store.CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn", new(owner, new HistoryNodeRowDto
-            {
-                Id = Guid.NewGuid(), Position = 0, OriginKind = 0, OriginId = owner, Role = index == 2 ? "tool" : "user", Text = "turn " + index,
-                ToolResultId = index == 2 ? result.Id : null,
-            }, null, null!))).Value!.Node.Id;
+        RecordToolResultArguments Tool() => new(owner, result, payload, Node("tool"), [], []);
+        turns[2] = (await store.CallAsync<RecordToolResultArguments, RecordedToolResultRows>("sessions.RecordToolResult", Tool())).Value!.Node.Id;
+        var again = (await store.CallAsync<RecordToolResultArguments, RecordedToolResultRows>("sessions.RecordToolResult", Tool())).Value!;
+        Assert.True(again.Existing);
+        Assert.Equal(turns[2], again.Node.Id);
 
         var all = (await store.CallAsync<OwnerArguments, TurnWindow>("sessions.ReadTurns", new(owner))).Value!;
         Assert.Equal(turns, all.Nodes.Select(node => node.Id));
         Assert.Equal(3, all.Count);
         Assert.Equal(result.Id, Assert.Single(all.Results).Id);
         Assert.Equal(payload.Payload, Assert.Single(all.Payloads).Payload);
+        Assert.Equal((turns[1], file.Id), Assert.Single(all.Previews) is var preview ? (preview.HolderId, preview.PreviewId) : default);
+        Assert.Equal(file.Id, Assert.Single((await store.CallAsync<OwnerArguments, GrantList>("sessions.ReadAttachmentGrants", new(owner))).Value!.Grants).PreviewId);
         async Task<Guid[]> WindowAsync(string operation, TurnWindowArguments arguments) =>
             [.. (await store.CallAsync<TurnWindowArguments, TurnWindow>(operation, arguments)).Value!.Nodes.Select(node => node.Id)];
         Assert.Equal(turns[1..], await WindowAsync("sessions.ReadRecentTurns", new(owner, 2, null, 0)));
@@ -117,7 +125,8 @@ public sealed class TranscriptStoreTests
     /// An enqueued input stands in the owner's queue (another account cannot enqueue there); a turn
     /// appended from it takes over its previews and grants the owner the one preview that has a
     /// path; the grant list shows it to the owner and to no other account, and another owner's
-    /// input cannot be appended.
+    /// input cannot be appended. A worker created with a link to the file on its first turn is
+    /// granted it too, unless the conversation's revision has moved on.
     /// </summary>
     [Fact]
     public async Task AppendedInputsGrantTheirPreviews()
@@ -146,6 +155,13 @@ public sealed class TranscriptStoreTests
         var other = await store.CreateAsync(0);
         var refused = await store.CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn", new(other, Node() with { OriginId = other }, input.Id, null!));
         Assert.Equal(SessionErrorKind.NotFound, refused.Error!.Kind);
+
+        CreateWorkerArguments Worker(long revision) => new(new SessionRowDto { Id = Guid.NewGuid(), Kind = 1, OriginatingSessionId = owner },
+            new WorkerTurnRowDto { ResponseId = Guid.NewGuid(), Number = 0, Prompt = "summarise" }, [new() { Position = 0, PreviewId = file.Id }], new(revision, 0));
+        var worker = (await store.CallAsync<CreateWorkerArguments, StoredSessionDto>("sessions.CreateWorker", Worker(0))).Value!;
+        Assert.Equal(worker.Row.Id, Assert.Single(worker.Turns).WorkerId);
+        Assert.Equal(file.Id, Assert.Single((await store.CallAsync<OwnerArguments, GrantList>("sessions.ReadAttachmentGrants", new(worker.Row.Id))).Value!.Grants).PreviewId);
+        Assert.Equal(SessionErrorKind.Concurrency, (await store.CallAsync<CreateWorkerArguments, StoredSessionDto>("sessions.CreateWorker", Worker(5))).Error!.Kind);
     }
 
     /// <summary>A transcript store on a fresh PostgreSQL store, with one project of the account.</summary>
