@@ -47,13 +47,4 @@ internal sealed partial class TranscriptStore
             .ConfigureAwait(false);
         return new SessionList(await StoredAsync(call, rows).ConfigureAwait(false));
     }
-
-    public async Task<ContextList> ListContextsAsync(OwnerArguments args, Call call)
-    {
-        var rows = await Contexts(call).AsNoTracking().Where(row => row.OwnerId == args.OwnerId).OrderBy(row => row.Sequence).ToListAsync(call.Token).ConfigureAwait(false);
-        var states = new List<ContextStateDto>(rows.Count);
-        // Each context is resolved one at a time, in sequence order, with no extra ids passed in.
-        foreach (var row in rows) states.Add(await StateAsync(call, row, Array.Empty<Guid>()).ConfigureAwait(false));
-        return new ContextList(states);
-    }
 }

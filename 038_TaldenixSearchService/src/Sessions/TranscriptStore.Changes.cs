@@ -8,7 +8,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// The decided changes a write carries (moved here from TranscriptStore.cs, the account check and
 /// grant reconciliation from TranscriptStore.18.cs, the commit handler from TranscriptStore.2.cs, the
 /// queued input from TranscriptStore.6.cs, the recorded model response from TranscriptStore.29.cs, the
-/// worker creation from TranscriptStore.14.cs),
+/// worker creation from TranscriptStore.14.cs, the context list from TranscriptStore.18.cs),
 /// and the turn window, preview and grant helpers that the pieces in the build call.
 /// </summary>
 internal sealed partial class TranscriptStore
@@ -348,5 +348,14 @@ internal sealed partial class TranscriptStore
         return new StoredSessionDto(
             RowMap.Dto<SessionRowDto>(session),
             [RowMap.Dto<WorkerTurnRowDto>(firstTurn)]);
+    }
+
+    public async Task<ContextList> ListContextsAsync(OwnerArguments args, Call call)
+    {
+        var rows = await Contexts(call).AsNoTracking().Where(row => row.OwnerId == args.OwnerId).OrderBy(row => row.Sequence).ToListAsync(call.Token).ConfigureAwait(false);
+        var states = new List<ContextStateDto>(rows.Count);
+        // Each context is resolved one at a time, in sequence order, with no extra ids passed in.
+        foreach (var row in rows) states.Add(await StateAsync(call, row, Array.Empty<Guid>()).ConfigureAwait(false));
+        return new ContextList(states);
     }
 }

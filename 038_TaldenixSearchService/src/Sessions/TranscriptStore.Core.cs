@@ -225,6 +225,7 @@ ORDER BY e."index";
         ["sessions.ReadTurnPoints"] = Read<OwnerArguments, TurnWindow>(ReadTurnPointsAsync),
         ["sessions.ReadAttachmentGrants"] = Read<OwnerArguments, GrantList>((call, args) => ListGrantsAsync(args, call)),
         ["sessions.CreateExecutionContext"] = Write<CreateContextArguments, ExecutionContextRowDto>((call, args) => CreateContextCoreAsync(args, call)),
+        ["sessions.ListContexts"] = Read<OwnerArguments, ContextList>((call, args) => call.Store.ListContextsAsync(args, call)),
         ["sessions.ReadContext"] = Read<IdArguments, ContextResult>((call, args) => ReadContextAsync(args, call)),
         ["sessions.ReadCurrentContext"] = Read<OwnerArguments, ContextSelectionDto>((call, args) => SelectionAsync(args, call)),
         ["sessions.ReadCheckpoint"] = Read<IdArguments, CheckpointResult>(ReadCheckpointAsync),

@@ -39,8 +39,10 @@ public sealed class TranscriptStoreTests
     /// <summary>
     /// A context commit stores the context as a delta under a checkpoint at the next store version
     /// and selects the context; a later commit, carried by a decided-change write, that shares the
-    /// leading entry keeps it through the parent delta; a commit against a stale store version, or from another account, changes
-    /// nothing.
+    /// leading entry keeps it through the parent delta; a commit against a stale store version, or
+    /// from another account, changes nothing. Activating another context needs the current
+    /// selection revision; the contexts list in sequence order; the usage summary reads for the
+    /// account alone.
     /// </summary>
     [Fact]
     public async Task CommitContextStoresCheckpointsAndRefusesStaleVersions()
@@ -72,6 +74,14 @@ public sealed class TranscriptStoreTests
         var foreign = await store.CallAsync<CommitContextArguments, ContextStateDto>("sessions.CommitContext", Commit(context.StoreVersion + 2, null, Split([4])), "another");
         Assert.Equal(SessionErrorKind.NotFound, foreign.Error!.Kind);
         Assert.Equal(read.Checkpoint.Id, (await store.CallAsync<IdArguments, CheckpointResult>("sessions.ReadCheckpoint", new(context.Id))).Value!.Checkpoint.Id);
+
+        var later = (await store.CallAsync<CreateContextArguments, ExecutionContextRowDto>("sessions.CreateExecutionContext", new(owner, "{}", 2))).Value!;
+        Assert.Equal(SessionErrorKind.Concurrency, (await store.CallAsync<ActivateContextArguments, ContextSelectionDto>("sessions.ActivateContext", new(owner, 0, later.Id, later.StoreVersion))).Error!.Kind);
+        var activated = (await store.CallAsync<ActivateContextArguments, ContextSelectionDto>("sessions.ActivateContext", new(owner, 1, later.Id, later.StoreVersion))).Value!;
+        Assert.Equal((2L, later.Id), (activated.Revision, activated.Context.Context.Id));
+        Assert.Equal(new[] { context.Id, later.Id }, (await store.CallAsync<OwnerArguments, ContextList>("sessions.ListContexts", new(owner))).Value!.Contexts.Select(state => state.Context.Id));
+        Assert.Equal(owner, (await store.CallAsync<OwnerArguments, UsageResult>("sessions.ReadUsage", new(owner))).Value!.Summary.OwnerId);
+        Assert.Equal(SessionErrorKind.NotFound, (await store.CallAsync<OwnerArguments, UsageResult>("sessions.ReadUsage", new(owner), "another")).Error!.Kind);
     }
 
     /// <summary>
@@ -140,6 +150,7 @@ public sealed class TranscriptStoreTests
         var enqueued = await store.CallAsync<EnqueueArguments, EnqueuedInput>("sessions.Enqueue", new(owner, input, [], [file, image],
             [new() { InputId = input.Id, Position = 0, PreviewId = file.Id }, new() { InputId = input.Id, Position = 1, PreviewId = image.Id }], null!));
         Assert.Equal(input.Id, Assert.Single(enqueued.Value!.Queue.Queue).PromptId);
+        Assert.Equal(input.Id, Assert.Single((await store.CallAsync<OwnerArguments, QueueSnapshotDto>("sessions.ReadQueue", new(owner))).Value!.Inputs).Id);
         var foreign = await store.CallAsync<EnqueueArguments, EnqueuedInput>("sessions.Enqueue", new(owner, input with { Id = Guid.NewGuid() }, [], [], [], null!), "another");
         Assert.Equal(SessionErrorKind.NotFound, foreign.Error!.Kind);
         HistoryNodeRowDto Node() => new() { Id = Guid.NewGuid(), Position = 0, OriginKind = 0, OriginId = owner, Role = "user", Text = "look" };
