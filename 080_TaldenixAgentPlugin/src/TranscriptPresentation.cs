@@ -55,8 +55,8 @@ public static class TranscriptPresentation
                 entry.Call.Progress is { } progress
                     ? new TranscriptProgress(progress.Value, progress.Total, progress.Message)
                     : null),
-        [.. entry.Outputs.Select(Output)],
-        [.. entry.Previews.Select(preview => Preview(preview, entry.Id, imageKey))],
+        [.. (entry.Outputs ?? []).Select(Output)],
+        [.. (entry.Previews ?? []).Select(preview => Preview(preview, entry.Id, imageKey))],
         entry.ActivityTitle,
         entry.ActivityText);
 

@@ -39,6 +39,8 @@ public sealed class AppearancePage : Watching<AppearancePage.Shown>
         public string InUse { get; init; } = InUse;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(changes.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var listed = await themes.ListThemesAsync(cancellationToken);

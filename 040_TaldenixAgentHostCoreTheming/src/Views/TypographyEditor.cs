@@ -131,6 +131,8 @@ public sealed class TypographyEditor
         Content = stack;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(changes.SubscribeChangesAsync), new(views.SubscribeChangesAsync)];
+
     /// <inheritdoc />
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {

@@ -14,7 +14,7 @@ namespace Taldenix.Tests.Shell;
 public sealed class DesktopStartTests
 {
     /// <summary>As Program.Run: the platform of the running system, its process prepared, then the composition on an isolated profile.</summary>
-    internal static ServiceProvider Compose()
+    internal static ServiceProvider Compose(Action<IServiceCollection>? replace = null)
     {
         var home = Directory.CreateTempSubdirectory("desktop-start-").FullName;
         var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
@@ -22,6 +22,7 @@ public sealed class DesktopStartTests
         var services = new ServiceCollection();
         Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
             new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
+        replace?.Invoke(services);
         return services.BuildServiceProvider();
     }
 

@@ -87,6 +87,29 @@ public sealed class ShellJobsTests
         await shell.SettleAsync(() => !shell.Shown().Contains("Prune the pear trees"));
         Assert.DoesNotContain("Prune the pear trees", shell.Shown());
     });
+    /// <summary>
+    /// The settings sheet (OverlayState.Show(Settings) → DialogHost → SettingsView) lists its sections; a section
+    /// chosen in its sidebar shows its page, and one selected from outside while the sheet is open (as the
+    /// palette's "Model providers…" entry does) replaces it.
+    /// </summary>
+    [Fact]
+    public Task The_settings_sheet_shows_the_section_chosen_in_it_or_from_outside() => UiSession.Run(async () =>
+    {
+        await using var shell = await ShellWindow.OpenAsync();
+        shell.Shell.Overlays.Show(OverlaySheet.Settings);
+        await shell.SettleAsync(() => shell.Shown().Contains("Security and privacy"));
+        Assert.Contains("Storage", shell.Shown());
+
+        var security = shell.Window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
+            .Single(row => row.Content is TextBlock { Text: "Security and privacy" });
+        security.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await shell.SettleAsync(() => shell.Shown().Contains("Blocked actions"));
+        Assert.Contains("Blocked actions", shell.Shown());
+
+        shell.Shell.Overlays.SelectSettingsTab("storage");
+        await shell.SettleAsync(() => !shell.Shown().Contains("Blocked actions"));
+        Assert.DoesNotContain("Blocked actions", shell.Shown());
+    });
 }
 
 public sealed class HeadlessControlTests

@@ -110,6 +110,9 @@ public sealed class SettingsView : Watching<SettingsView.Shown>, IModal
         return Task.CompletedTask;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(shell.Overlays.SubscribeChangesAsync), new(shell.Publication.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var account = await shell.Get<Taldenix.Agent.Host.Core.OAuth.BrokerAccount>().GetViewAsync(cancellationToken);

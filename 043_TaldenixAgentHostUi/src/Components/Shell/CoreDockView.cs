@@ -40,6 +40,9 @@ public sealed class CoreDockView : Watching<CoreDockView.Shown>
         Content = panel;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(shell.Publication.SubscribeChangesAsync), new(shell.Get<CoreDockMounts>().SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var published = await shell.Publication.GetSnapshotAsync(cancellationToken);

@@ -103,6 +103,9 @@ public sealed class LeftDock : Watching<LeftDock.Shown>
         await Sidebar.InitializeAsync();
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(host.SubscribeChangesAsync), new(Layout.SubscribeChangesAsync), new(Sidebar.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var open = await host.GetSnapshotAsync(cancellationToken);

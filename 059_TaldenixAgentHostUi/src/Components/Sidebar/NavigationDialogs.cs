@@ -58,6 +58,9 @@ public sealed class NavigationDialogs
 
     // The four intents this surface renders. A deletion or a project edit is held while its session or project is
     // still in the roster; the access sheet is held only while the overlay is open on it.
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(sessions.NavigationChanges.SubscribeChangesAsync), new(state.SubscribeChangesAsync), new(shell.Overlays.SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(System.Threading.CancellationToken cancellationToken)
     {
         var views = this.state.State;

@@ -65,6 +65,9 @@ public sealed class ProjectRail : Watching<ProjectRail.Shown>
         }
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(sessions.NavigationChanges.SubscribeChangesAsync), new(state.SubscribeChangesAsync), new(commands.SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         // Read what is shown, by id, one roster each; a project gone

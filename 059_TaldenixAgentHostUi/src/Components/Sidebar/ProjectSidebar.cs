@@ -127,6 +127,9 @@ public sealed class ProjectSidebar : Watching<ProjectSidebar.Shown>
 	protected override Task InitializeAsync(CancellationToken cancellationToken)
 		=> layout.InitializeAsync();
 
+	protected override IEnumerable<UiChangeSubscription> Owners =>
+		[new(sessions.NavigationChanges.SubscribeChangesAsync), new(state.SubscribeChangesAsync), new(layout.SubscribeChangesAsync)];
+
 	protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
 	{
 		SessionsNavigation navigation = sessions.Navigation;

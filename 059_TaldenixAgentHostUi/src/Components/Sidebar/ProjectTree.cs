@@ -91,6 +91,9 @@ public sealed class ProjectTree : Watching<ProjectTree.Shown>
             Refresh();
         }
     }
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(sessions.NavigationChanges.SubscribeChangesAsync), new(state.SubscribeChangesAsync), new(commands.SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         SessionsNavigation navigation = sessions.Navigation;

@@ -123,6 +123,8 @@ public sealed class SessionRow : Watching<SessionRow.Shown>
     /// <summary>The conversation this row navigates to.</summary>
     public System.Guid SessionId => view.Id;
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(sessions.NavigationChanges.SubscribeChangesAsync)];
+
     // The watch's own read: resolve the live row (so the watch tracks renames),
     // then project the state to show.
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)

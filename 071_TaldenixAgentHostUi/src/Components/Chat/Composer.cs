@@ -170,9 +170,9 @@ public sealed class Composer : Watching<Composer.Shown>
         var view = views.For(id);
         var text = view.Draft.Trim();
         if (text.Length == 0 && view.Attachments.IsEmpty && view.PreparedAttachments.IsEmpty) return;
-        if (text.StartsWith('/') && await CommandAsync(session, text))
+        if (text.StartsWith('/'))
         {
-            views.SetDraft(id, string.Empty);
+            if (await CommandAsync(session, text)) views.SetDraft(id, string.Empty);
             return;
         }
         try

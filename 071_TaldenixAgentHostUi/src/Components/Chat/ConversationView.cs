@@ -90,6 +90,13 @@ public sealed class ConversationView : Watching<ConversationView.Shown>
     /// A failed open takes precedence over the active session: the header then names the failed
     /// session's project and shows "not open", and only the open error is listed.
     /// </summary>
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+    [
+        new(sessions.ConversationChanges.SubscribeChangesAsync),
+        new(sessions.NavigationChanges.SubscribeChangesAsync),
+        new(commands.SubscribeChangesAsync),
+    ];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         // Read the roster and the selection separately: their combined snapshot

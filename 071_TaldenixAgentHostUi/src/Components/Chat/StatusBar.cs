@@ -93,6 +93,13 @@ public sealed class StatusBar : Watching<StatusBar.Shown>
         => bottom.InitializeAsync(cancellationToken);
 
     /// <inheritdoc />
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+    [
+        new(sessions.NavigationChanges.SubscribeChangesAsync),
+        new(commands.SubscribeChangesAsync),
+        new(bottom.SubscribeChangesAsync),
+    ];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         SessionsNavigation navigation = sessions.Navigation;

@@ -84,6 +84,13 @@ public sealed class Transcript : Watching<Transcript.Shown>
         Classes.Add("transcript-pane");
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+    [
+        new(sessions.ConversationChanges.SubscribeChangesAsync),
+        new(sessions.NavigationChanges.SubscribeChangesAsync),
+        new(views.SubscribeChangesAsync),
+    ];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         views.Reconcile(sessions);

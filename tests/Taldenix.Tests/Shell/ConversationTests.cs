@@ -1,0 +1,160 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Links;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Projects;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Ui.Components.Chat;
+using Taldenix.Agent.Host.Ui.Components.Links;
+using Taldenix.Agent.Common.UI.Dialogs;
+using Taldenix.Agent.Host.Ui.Shell;
+using Taldenix.Agent.Plugin;
+using Taldenix.Agent.Sdk;
+using Taldenix.Tests.Remote;
+using Xunit;
+
+namespace Taldenix.Tests.Shell;
+
+/// <summary>
+/// The conversation surface (ConversationPlugin's "conversation") over the desktop's composition: the sessions
+/// role, whose provider (114) is not built yet, is a recording fake, and its relay is fed as that role feeds it.
+/// </summary>
+public sealed class ConversationTests
+{
+    private sealed record Harness(ShellWindow Window, SessionsRelay Relay, List<string> Calls, Project Project, SessionSnapshot Session)
+    {
+        public TextBox Prompt => Window.Window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("composer-prompt"));
+
+        public async Task SubmitAsync(string text)
+        {
+            Prompt.Focus();
+            Prompt.Text = text;
+            Window.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await Window.SettleAsync();
+        }
+
+        public void Publish(params ChatMessage[] messages) => Relay.PublishComplete(
+            new SessionsNavigation([new ProjectRoster(Project, [new SessionRowView(Session.Id, Project.Id, Session.Title, true, Session, new SessionAttention(false, false, false))], [], Attention.None, false)],
+                Project.Id, Session.Id, null, null),
+            [new ConversationSnapshot(Session, SessionStatus.Ready, null, false, messages, "", "", "", SessionStatisticsSnapshot.Unavailable, default, false,
+                [], new ModelChoice("c", "p", "m", "Model"), null, null, true, true, [Project.WorkingDirectory], [], [], "")]);
+    }
+
+    private static async Task<Harness> OpenAsync()
+    {
+        var calls = new List<string>();
+        var window = await PluginSurfaces.OpenAsync<ConversationSurface>(RemoteFake.Of<ICoreSessions>(
+            ("SendPromptAsync", args => { calls.Add("send " + ((PromptInput)args[1]!).Text); return Task.FromResult(Guid.NewGuid()); }),
+            ("ArchiveSessionAsync", _ => { calls.Add("archive"); return Task.CompletedTask; }),
+            ("ClearQueueAsync", _ => { calls.Add("clear"); return Task.CompletedTask; }),
+            ("CreateSessionAsync", _ => { calls.Add("new"); return Task.FromResult<SessionSnapshot>(null!); })),
+            (provider, context) =>
+            {
+                var indexes = new WorkspaceFileIndexes(context, provider.GetRequiredService<FileOpenerRegistry>());
+                return [new SurfaceMount(), new ConversationViews(), indexes, new TranscriptFileLinks(indexes, provider.GetRequiredService<FileLinkOpener>(), context.Notifications)];
+            });
+        var (project, session) = PluginSurfaces.Pears();
+        var harness = new Harness(window, window.Provider.GetRequiredService<SessionsRelay>(), calls, project, session);
+        harness.Publish();
+        await harness.Window.SettleAsync();
+        return harness;
+    }
+
+    /// <summary>A prompt typed in the composer and sent with Enter reaches the sessions role; the answer it publishes shows in the transcript.</summary>
+    [Fact]
+    public Task A_prompt_sent_from_the_composer_is_answered_in_the_transcript() => UiSession.Run(async () =>
+    {
+        var harness = await OpenAsync();
+        await using var _ = harness.Window;
+
+        await harness.SubmitAsync("What is six times seven?");
+        Assert.Equal(["send What is six times seven?"], harness.Calls);
+        Assert.Equal("", harness.Prompt.Text);
+
+        harness.Publish(new ChatMessage("user", "What is six times seven?", Guid.NewGuid()), new ChatMessage("assistant", "It is 42.", Guid.NewGuid()));
+        await harness.Window.SettleAsync(() => harness.Window.Shown().Contains("It is 42."));
+        Assert.Contains("It is 42.", harness.Window.Shown());
+    });
+
+    /// <summary>
+    /// The composer's built-in slash commands: /help lists them, /archive, /clear and /new reach the sessions role,
+    /// and an unknown command stays in the box with a hint.
+    /// </summary>
+    [Fact]
+    public Task Slash_commands_run_in_the_composer() => UiSession.Run(async () =>
+    {
+        var harness = await OpenAsync();
+        await using var _ = harness.Window;
+
+        await harness.SubmitAsync("/help");
+        Assert.Contains(harness.Window.Shown(), text => text.Contains("/compact  Summarise the conversation"));
+        await harness.SubmitAsync("/archive");
+        await harness.SubmitAsync("/clear");
+        await harness.SubmitAsync("/new");
+        Assert.Equal(["archive", "clear", "new"], harness.Calls);
+
+        await harness.SubmitAsync("/prune");
+        Assert.Equal("/prune", harness.Prompt.Text);
+        Assert.Contains(harness.Window.Shown(), text => text.Contains("/prune is not a command"));
+        Assert.Equal(3, harness.Calls.Count);
+    });
+}
+
+/// <summary>
+/// A core plugin's surface as the host mounts it (PluginViewActivator: the plugin's private services, then the
+/// desktop's), over the program's composition with the sessions role (114, not built yet) replaced by a fake.
+/// </summary>
+internal static class PluginSurfaces
+{
+    public static async Task<ShellWindow> OpenAsync<TSurface>(ICoreSessions sessions, Func<IServiceProvider, PluginContext, object[]> privates)
+        where TSurface : AgentSurface
+    {
+        var provider = DesktopStartTests.Compose(services => services.AddSingleton(sessions));
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var context = ContextOf(provider);
+        var surface = ActivatorUtilities.CreateInstance<TSurface>(provider, privates(provider, context));
+        surface.PluginContext = context;
+        var shell = provider.GetRequiredService<ShellContext>();
+        var layer = provider.GetRequiredService<ModalLayer>();
+        var window = new Window { Width = 1000, Height = 800, Content = new Panel { Children = { surface, layer } } };
+        layer.Attach(window);
+        window.SetValue(ShellContext.ContextProperty, shell);
+        window.Show();
+        return new ShellWindow { Provider = provider, Shell = shell, Window = window };
+    }
+
+    /// <summary>A project with one conversation in it.</summary>
+    public static (Project, SessionSnapshot) Pears()
+    {
+        var project = new Project(Guid.NewGuid(), "Orchard", Directory.CreateTempSubdirectory("orchard-").FullName);
+        return (project, new SessionSnapshot(Guid.NewGuid(), project.Id, "Pears", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false, null!,
+            [project.WorkingDirectory], null!, false, true, null!, null!, null!, null!));
+    }
+
+    /// <summary>The plugin context the host hands a core plugin, over the desktop's services.</summary>
+    private static PluginContext ContextOf(IServiceProvider host)
+    {
+        var constructor = typeof(PluginContext).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
+        return (PluginContext)constructor.Invoke([.. constructor.GetParameters().Select(parameter => parameter.Name switch
+        {
+            "plugin" => new PluginDescriptor("core", "Core", "1.0.0", ""),
+            "generationId" => Guid.NewGuid(),
+            "packageDirectory" => AppContext.BaseDirectory,
+            "hostServices" => host,
+            // The markdown renderer is a plugin of its own (markdown-view), not loaded here: messages show as their plain text.
+            "ui" => RemoteFake.Of<IPluginUi>(("CreateMarkdownView", _ => PlainMarkdown())),
+            _ => RemoteFake.Default(parameter.ParameterType),
+        })]);
+    }
+
+    private static IMarkdownView PlainMarkdown()
+    {
+        var block = new TextBlock();
+        return RemoteFake.Of<IMarkdownView>(("get_Control", _ => block), ("get_Text", _ => block.Text), ("set_Text", args => block.Text = (string?)args[0]));
+    }
+}

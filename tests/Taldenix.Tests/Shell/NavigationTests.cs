@@ -1,0 +1,67 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Ui.Components.Sidebar;
+using Taldenix.Agent.Host.Ui.Shell;
+using Taldenix.Agent.Sdk;
+using Taldenix.Tests.Remote;
+using Xunit;
+
+namespace Taldenix.Tests.Shell;
+
+public sealed class NavigationTests
+{
+    /// <summary>
+    /// The navigation sidebar (NavigationPlugin's "navigation" surface) lists what the sessions role publishes;
+    /// a session renamed from its row's menu is renamed with Enter and left as it was with Escape, and Delete…
+    /// asks first and deletes only once confirmed.
+    /// </summary>
+    [Fact]
+    public Task Sessions_are_listed_renamed_with_Enter_or_Escape_and_deleted_after_confirming() => UiSession.Run(async () =>
+    {
+        var calls = new List<string>();
+        await using var window = await PluginSurfaces.OpenAsync<NavigationSurface>(RemoteFake.Of<ICoreSessions>(
+            ("UpdateSessionAsync", args => { calls.Add("rename " + ((SessionUpdate)args[0]!).Title); return Task.FromResult<SessionUpdateResult>(null!); }),
+            ("DeleteSessionAsync", args => { calls.Add("delete"); return Task.CompletedTask; })),
+            (provider, _) => [new SurfaceMount(), ActivatorUtilities.CreateInstance<ProjectSidebarState>(provider)]);
+        var (project, session) = PluginSurfaces.Pears();
+        window.Provider.GetRequiredService<SessionsRelay>().PublishComplete(new SessionsNavigation(
+            [new ProjectRoster(project, [new SessionRowView(session.Id, project.Id, session.Title, true, session, new SessionAttention(false, false, false))], [], Attention.None, false)],
+            project.Id, session.Id, null, null), []);
+        await window.SettleAsync(() => window.Shown().Contains("Pears"));
+        Assert.Contains("Orchard", window.Shown());
+        Assert.Contains("Pears", window.Shown());
+
+        var row = window.Window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("session"));
+        void Choose(string item) => row.ContextMenu!.Items.OfType<MenuItem>().Single(menu => Equals(menu.Header, item)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        TextBox Editor() => window.Window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("rename"));
+
+        Choose("Rename");
+        await window.SettleAsync();
+        Editor().Focus();
+        Editor().Text = "Ripe pears";
+        window.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await window.SettleAsync();
+        Choose("Rename");
+        await window.SettleAsync();
+        Editor().Focus();
+        Editor().Text = "Rotten pears";
+        window.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await window.SettleAsync();
+        Assert.Equal(["rename Ripe pears"], calls);
+        Assert.Contains("Pears", window.Shown());
+
+        Choose("Delete…");
+        await window.SettleAsync(() => window.Shown().Contains("Cancel"));
+        Assert.Equal(["rename Ripe pears"], calls);
+        window.Window.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, "Delete"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await window.SettleAsync(() => calls.Count > 1);
+        Assert.Equal(["rename Ripe pears", "delete"], calls);
+    });
+}
