@@ -23,13 +23,12 @@ public sealed class AgentRunTests
     public AgentRunTests() => PathRules.Use(SdkPlatform.CreatePathRules());
 
     /// <summary>
-    /// Opens the library's managed agent session on one stand-in connection. The run asks for the
-    /// hosted image tool, which the Responses route declares no support for, so it is left out here.
+    /// Opens the library's managed agent session on one stand-in connection.
     /// </summary>
     private sealed class StandInRuntime(OpenAiResponsesLlmClient client, LlmConnection connection) : ILlmAgentRuntime
     {
         public Task<ILlmAgentSession> StartAgentSessionAsync(string connectionId, LlmAgentSessionOptions options, CancellationToken cancellationToken = default)
-            => ManagedAgentSession.CreateAsync(connectionId, connection, options with { HostedTools = [] }, [], client,
+            => ManagedAgentSession.CreateAsync(connectionId, connection, options, [], client,
                 (request, token) => client.StreamAsync(connection, request, token),
                 model => client.GetCapabilities(connection, model), new LearnedModelContext(), () => { },
                 null, null, null, cancellationToken);
