@@ -66,6 +66,9 @@ internal sealed class ToolSourceLogView : Watching<ToolSourceLogView.Shown>
         Content = view;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(lines.SubscribeChangesAsync), new(publication.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         // Reads only lines after the last one rendered; expected is one past the highest sequence

@@ -52,6 +52,9 @@ public sealed class UsagePage : Watching<UsagePage.Shown>
         Content = stack;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(shell.Publication.SubscribeChangesAsync), new(shell.Get<InferenceUsage>().SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(
         CancellationToken cancellationToken)
     {

@@ -48,6 +48,8 @@ public sealed class PromptsPanel : Watching<PromptsPanel.Shown>
 
     private PendingPrompts Prompts => shell.Get<PendingPrompts>();
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(Prompts.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var queue = await Prompts.ListAsync(cancellationToken);

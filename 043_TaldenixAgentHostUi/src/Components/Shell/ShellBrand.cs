@@ -32,6 +32,8 @@ public sealed class ShellBrand : Watching<ShellBrand.Shown>
         Content = brand;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(shell.Get<AppearanceState>().SubscribeChangesAsync)];
+
     /// <summary>
     /// Brand comes from the current appearance state each time it is read.
     /// </summary>

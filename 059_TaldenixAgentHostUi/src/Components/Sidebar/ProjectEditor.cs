@@ -314,6 +314,9 @@ public sealed class ProjectEditor : Watching<ProjectEditor.Shown>
         storedWorkspace = [.. repositories];
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(state.SubscribeChangesAsync), new(sessions.NavigationChanges.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var draft = Draft;

@@ -144,6 +144,8 @@ public sealed class SessionAccess : Watching<SessionAccess.Shown>
     /// <summary>Read the rows: the project's, then the session's draft — read against <see cref="AgentReadScope"/>
     /// (<c>refusedAsync</c>), each flagged <c>inherited</c> or a refusal.  Without a scope the rows are as given and
     /// nothing is refused.</summary>
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(state.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken = default)
     {
         var draft = Draft;

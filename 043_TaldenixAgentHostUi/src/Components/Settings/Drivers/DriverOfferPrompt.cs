@@ -24,6 +24,8 @@ public sealed class DriverOfferPrompt(ShellContext shell) : Watching<DriverOffer
 
     private DriverStore Store => cog.Get<DriverStore>();
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(Store.SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         return Task.FromResult(new Shown(Store.Current.PendingOffer));

@@ -69,6 +69,8 @@ public sealed class DriverSettingsPanel : Watching<DriverSettingsPanel.Shown>
 
     private DriverStore Store => shell.Get<DriverStore>();
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(Store.SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var view = Store.Current;

@@ -37,6 +37,8 @@ public sealed class AuthServerPage : Watching<AuthServerPage.Shown>
         return Task.CompletedTask;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(Accounts.SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         return Task.FromResult(new Shown(Accounts.View));

@@ -85,6 +85,8 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
 
     protected override Task InitializeAsync(CancellationToken cancellationToken) => Broker.RefreshViewAsync(cancellationToken);
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(Broker.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         BrokerAccountView current = await Broker.GetViewAsync(cancellationToken);

@@ -74,6 +74,9 @@ public sealed class EncryptionSection : Watching<EncryptionSection.Shown>
         }
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(context.Get<VaultSecurityManager>().SubscribeChangesAsync), new(context.Get<PluginEncryptionCoordinator>().SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         PluginEncryptionCoordinator coordinator = context.Get<PluginEncryptionCoordinator>();

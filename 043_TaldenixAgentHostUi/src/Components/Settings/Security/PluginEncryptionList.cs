@@ -22,6 +22,9 @@ public sealed class PluginEncryptionList : Watching<PluginEncryptionList.Shown>
         this.decrypting = decrypting;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(shell.Get<PluginEncryptionCoordinator>().SubscribeChangesAsync)];
+
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         return Task.FromResult(new Shown(new ShownList<PluginEncryptionStatus>(
