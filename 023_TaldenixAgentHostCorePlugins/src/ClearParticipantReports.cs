@@ -53,6 +53,8 @@ internal sealed class ClearParticipantReports : IAsyncDisposable
             .Order(StringComparer.Ordinal)];
     }
 
+    internal bool HasValue { get { lock (gate) return value is not null; } }
+
     internal void Set(long revision, ImmutableArray<string> ids)
     {
         lock (gate)

@@ -154,13 +154,13 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 return null;
             var current = after.Families.SingleOrDefault(item => string.Equals(item.PluginId, entry.Key.Id, StringComparison.Ordinal))
                 ?.Candidates.FirstOrDefault(item => item.Enabled);
-            if (current is not null && current.Key.Equals(candidate.Key))
+            if (current is not null && current.Candidate.Equals(candidate.Candidate))
                 return null;
-            return new ProfileEntry(candidate.Key, candidate.Enabled, candidate.Enabled, entry.SuppressRestart);
+            return new ProfileEntry(entry.Key, true, new CandidateSelection(CandidateSelectionMode.Explicit, candidate.Candidate.Version, candidate.Candidate.SourceLocation));
         }
 
-        ProfileEntryResult NotReached(ProfileEntry entry) => new(entry.Key,
-            ProfileEntryOutcome.Failed, $"Not applied: a plugin role in the same profile could not be switched first. {roleFailure}");
+        ProfileEntryResult NotReached(ProfileEntry entry) => new(entry,
+            ProfileEntryOutcome.Failed, null, $"Not applied: a plugin role in the same profile could not be switched first. {roleFailure}");
     }
 
     /// <summary>
@@ -197,6 +197,6 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
         if (!catalog.Current.Families.Single(item => item.PluginId == pluginId).Candidates.Any(item => item.Enabled))
             return ImmutableArray<PluginActivationResult>.Empty;
         if (enable) await generationFactory.Sessions.SetPluginFamilyEnabledAsync(pluginId, true).ConfigureAwait(false);
-        return await ReloadCoreAsync(pluginId, cancellationToken).ConfigureAwait(false);
+        return await ActivateSavedEnabledAsync(pluginId, cancellationToken, false).ConfigureAwait(false);
     }
 }

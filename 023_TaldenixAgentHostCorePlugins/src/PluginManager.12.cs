@@ -96,11 +96,12 @@ public sealed partial class PluginManager :
         {
             if (plan.StartupDependencies is not null)
                 plan.StartupDependencies.Consider(candidate,
-                    generations.Capture().Where(live => candidate.DependsOnRole(live.Roles)));
+                    generations.Capture().Where(live => candidate.Manifest.Dependencies.Any(dependency =>
+                        live.Manifest.Roles.Any(role => role.Id == dependency.Role))));
             else
             {
                 var observed = SelectedDeclarations().ToDictionary(item => item.Key.PluginId, StringComparer.Ordinal);
-                foreach (var live in generations.Capture().Where(item => item.CallbackCount > 0))
+                foreach (var live in generations.Capture().Where(item => item.IsHealthy))
                     observed[live.Candidate.PluginId] = new PluginDiscoveredCandidate(
                         live.Candidate, live.Manifest, []);
                 // Candidates under consideration override both selected declarations and live
@@ -121,16 +122,14 @@ public sealed partial class PluginManager :
                 // A parent is skipped when already completed, or when not explicitly requested and
                 // a live generation with callbacks already descends from it.
                 if (plan.Completed.Contains(parentId)
-                    || !requested && generations.Capture().Any(live => live.CallbackCount > 0
-                        && live.Candidate.Ancestry.Length > 0
-                        && live.Candidate.Ancestry[^1].Id == parentId))
+                    || !requested && generations.Capture().Any(live => live.IsHealthy
+                        && live.Candidate.PluginId == parentId))
                     continue;
                 var parent = SelectedDeclarations().SingleOrDefault(
-                    item => item.Manifest.Ancestry.Length > 1
-                        && item.Manifest.Ancestry[^1].Id == parentId);
+                    item => item.Key.PluginId == parentId);
                 if (parent is null) continue;
                 if (plan.StartupCandidates is not null && !plan.StartupCandidates.Contains(parent.Key)
-                    || !catalog.Current.Families.Any(family => family.Familyname == parent.Manifest.ParentFamily)
+                    || !catalog.Current.Families.Any(family => family.PluginId == parentId)
                         && !requested)
                     continue;
                 ImmutableArray<PluginActivationResult> prerequisites;
@@ -149,7 +148,7 @@ public sealed partial class PluginManager :
                 else if (plan.Startup is not null)
                     prerequisites = await plan.Startup(parent.Key, cancellationToken).ConfigureAwait(false);
                 else
-                    prerequisites = await ReloadCoreAsync(parentId, cancellationToken, false)
+                    prerequisites = await ActivateSavedEnabledAsync(parentId, cancellationToken, false)
                         .ConfigureAwait(false);
                 // Completed is marked only after the parent's activation returns, so a failing
                 // prerequisite is retried on a later call.

@@ -23,7 +23,7 @@ public sealed partial class PluginManager : IPluginManager
             var load = journal.Snapshot; var currentPublication = published;
             var progress = generations.Capture().Select(owner => new PluginGenerationProgress(
                 owner.Candidate, owner.Lifetime.GenerationId,
-                owner.Lifetime.IsFenced ? PluginGenerationPhase.Draining : PluginGenerationPhase.Running)).ToArray();
+                owner.Lifetime.IsFenced ? PluginGenerationPhase.Stopping : PluginGenerationPhase.Loading)).ToArray();
             var stopped = Volatile.Read(ref disposed);
             // Opening is attempted only at Normal recovery: for the startup record of this run if
             // it belongs to the current RunId, otherwise for the level planned for the next
@@ -47,7 +47,7 @@ public sealed partial class PluginManager : IPluginManager
                 var savedFamily = saved?.Families.FirstOrDefault(item => item.PluginId == id);
                 var found = discovery?.Families.FirstOrDefault(item => item.PluginId == id);
                 currentPublication.Generations.TryGetValue(id, out var active);
-                var selection = PluginSelectionResolver.Assess(id, savedFamily, found, attemptOpen, load.CanLoad);
+                var selection = PluginSelectionResolver.Assess(id, savedFamily, found, !attemptOpen, load.CanLoad);
                 var selected = selection.Selected;
                 // Candidates are listed newest version first by plugin version precedence, with
                 // ties broken by ordinal source location. The active candidate is included even
@@ -88,21 +88,22 @@ public sealed partial class PluginManager : IPluginManager
                 // every selection status, so a disposed host reports shutdown even when a
                 // candidate is chosen.
                 PluginDisabledReason? effective = active is not null ? null :
-                    stopped ? PluginDisabledReason.HostShutdown :
+                    stopped ? PluginDisabledReason.Closing :
                     selection.Status switch
                     {
-                        PluginSelectionStatus.NoSelectedCandidate => PluginDisabledReason.NoSelectedCandidate,
-                        PluginSelectionStatus.Disabled => PluginDisabledReason.Disabled,
-                        PluginSelectionStatus.Virgin => PluginDisabledReason.HostVirgin,
-                        PluginSelectionStatus.BatchBlocked => PluginDisabledReason.Preflight,
-                        PluginSelectionStatus.RuntimeRejected => PluginDisabledReason.PortableRuntimeUnavailable,
-                        PluginSelectionStatus.RepeatedFailure => PluginDisabledReason.RepeatedFailure,
-                        PluginSelectionStatus.ChosenCandidate => operation.Generations.Any(item => item.Phase == PluginGenerationPhase.Running) ? PluginDisabledReason.OperationInProgress :
-                            selectedView?.LastAttempt?.Outcome == PluginActivationOutcome.Declined ? PluginDisabledReason.DefaultSelectionDeclined :
-                            selectedView?.LastAttempt?.Outcome is PluginActivationOutcome.Failed or PluginActivationOutcome.Rejected or PluginActivationOutcome.ReducedActivated
-                                or PluginActivationOutcome.ReducedCandidate or PluginActivationOutcome.ExplicitFallbackActivated ? PluginDisabledReason.WindowsActivationFailed :
+                        PluginSelectionStatus.NoSelection => PluginDisabledReason.NoSelection,
+                        PluginSelectionStatus.Missing => PluginDisabledReason.Missing,
+                        PluginSelectionStatus.Disabled => PluginDisabledReason.UserDisabled,
+                        PluginSelectionStatus.CoreOnly => PluginDisabledReason.CoreOnly,
+                        PluginSelectionStatus.RecoveryBlocked => PluginDisabledReason.RecoveryBlocked,
+                        PluginSelectionStatus.Incompatible => PluginDisabledReason.Incompatible,
+                        PluginSelectionStatus.Invalid => PluginDisabledReason.Invalid,
+                        PluginSelectionStatus.Ready => operation.Generations.Any(item => item.Phase == PluginGenerationPhase.Loading) ? PluginDisabledReason.NotLoaded :
+                            selectedView?.LastAttempt?.Outcome == PluginActivationOutcome.DependencyBlocked ? PluginDisabledReason.DependencyBlocked :
+                            selectedView?.LastAttempt?.Outcome is PluginActivationOutcome.Failed or PluginActivationOutcome.Rejected or PluginActivationOutcome.StartupFailed
+                                or PluginActivationOutcome.HostFailure or PluginActivationOutcome.Crashed ? PluginDisabledReason.Failed :
                             run.SelfDisabled.ContainsKey(id) ? PluginDisabledReason.SelfDisabled :
-                            selectedView?.LastLoad is { } lastLoad && load.BadCandidates.Contains(lastLoad.Candidate) ? PluginDisabledReason.LoadFailure : PluginDisabledReason.OperationInProgress,
+                            selectedView?.LastLoad is { } lastLoad && load.BadCandidates.Contains(lastLoad.Candidate) ? PluginDisabledReason.Quarantined : PluginDisabledReason.NotLoaded,
                         _ => throw new System.Diagnostics.UnreachableException()
                     };
                 // Manifest details come from the selected candidate when discovered, otherwise
@@ -111,11 +112,11 @@ public sealed partial class PluginManager : IPluginManager
                 var found2 = found?.Candidates.FirstOrDefault(item => item.Key == selected) ?? found?.Candidates.FirstOrDefault();
                 var manifest = found2?.Manifest;
                 var designated = options.BundledDefaults.FirstOrDefault(item => item.Candidate.PluginId == id)?.Candidate;
-                families.Add(new PluginFamilySnapshot(id, requestedEnabled, active is null ? PluginEffectiveState.Disabled : PluginEffectiveState.Active,
+                families.Add(new PluginFamilySnapshot(id, requestedEnabled, active is null ? PluginEffectiveState.Disabled : PluginEffectiveState.Enabled,
                     effective, savedFamily?.Selection, selected, active is null ? null : new PluginActiveGeneration(active.Candidate, active.GenerationId, active.BuildIdentity),
                     operation, candidateView)
                 {
-                    DisabledDetail = effective == PluginDisabledReason.SelfDisabled ? run.SelfDisabled[id] : effective == PluginDisabledReason.DefaultSelectionDeclined ? selectedView?.LastAttempt?.Diagnostic : null,
+                    DisabledDetail = effective == PluginDisabledReason.SelfDisabled ? run.SelfDisabled[id] : effective is PluginDisabledReason.Failed or PluginDisabledReason.DependencyBlocked ? selectedView?.LastAttempt?.Diagnostic : null,
                     BundledDefault = found is not null && found.Candidates.Any(item => item.Key == designated) ? designated : null,
                     Kind = manifest?.Kind ?? default,
                     Runtime = manifest?.Extension?.Runtime
@@ -172,7 +173,7 @@ public sealed partial class PluginManager : IPluginManager
         // Inputs are validated before taking the lock, so bad requests fail fast without touching
         // activation state.
         CoreUpgradeLedger.RequireBindings(request.HealthyProviders);
-        Strings(request.DepartedCoreFamilies); Strings(request.AffectedFamilies);
+        RequireDistinctFamilies(request.DepartedCoreFamilies); RequireDistinctFamilies(request.AffectedFamilies);
         // Roots are the plugin ids of the healthy providers plus departed core families,
         // deduplicated and ordinally sorted for a stable transition order.
         var roots = ImmutableCollectionsMarshal.AsImmutableArray(request.HealthyProviders.Select(binding => binding.Candidate.PluginId)

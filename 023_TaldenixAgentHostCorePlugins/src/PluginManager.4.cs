@@ -193,7 +193,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             Roles = [.. declaration.Manifest.Roles.Select(role => role.Id)],
         });
         if (preparePrerequisites)
-            await EnsurePrerequisitesAsync(declaration, cancellationToken).ConfigureAwait(false);
+            await ActivateDependencyAsync(declaration, cancellationToken).ConfigureAwait(false);
         var healthy = generations.Capture().Where(generation => generation.IsHealthy).ToArray();
         // Healthy running generations override the selected declarations by plugin id, so
         // dependencies are resolved against what is actually loaded. The candidate under

@@ -287,7 +287,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 if (marked is null)
                 {
                     results.Add(new PluginActivationResult(
-                        requested, PluginActivationOutcome.MarginalActionNeeded,
+                        requested, PluginActivationOutcome.FallbackBlocked,
                         "Equally recent fallback candidates require explicit selection."));
                     break;
                 }
@@ -314,7 +314,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             if (!retired)
             {
                 results.Add(new PluginActivationResult(
-                    requested, PluginActivationOutcome.MarginalActionNeeded,
+                    requested, PluginActivationOutcome.FallbackBlocked,
                     "The previous generation has not completed retirement; no fallback was started."));
                 break;
             }
@@ -337,16 +337,14 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             // Only load failures move on to the next candidate; success or any other outcome ends
             // recovery.
             if (result.Outcome is not (
-                PluginActivationOutcome.ConstructionFailed or
-                PluginActivationOutcome.Quarantined or
-                PluginActivationOutcome.QuarantinedByLimit or
-                PluginActivationOutcome.SetupFailed)) break;
+                PluginActivationOutcome.StartupFailed or
+                PluginActivationOutcome.Skipped)) break;
         }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch (PluginTransitionReplanException) { throw; }
         catch (Exception ex)
-        { results.Add(new PluginActivationResult(requested, PluginActivationOutcome.DependencyFailed,
+        { results.Add(new PluginActivationResult(requested, PluginActivationOutcome.DependencyBlocked,
             $"Fallback preparation failed {Taldenix.Agent.Host.Core.ExceptionLogText.Cause(ex)}")); }
         // Completion is recorded even after a caught failure, so a later call returns the same
         // results.
@@ -449,7 +447,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
         ArgumentNullException.ThrowIfNull(selection);
         // Core-role candidates accept only an exact selection, since the resolver gets no
         // discovered candidates to choose from.
-        if (selection.Mode != CandidateSelectionMode.Exact)
+        if (selection.Mode != CandidateSelectionMode.Explicit)
             throw new ArgumentException("A core-role candidate is enabled by its exact version and source.", nameof(selection));
         await coreEnablement.EnableAsync(PluginSelectionResolver.Resolve(pluginId, selection, null), cancellationToken).ConfigureAwait(false);
         return [];

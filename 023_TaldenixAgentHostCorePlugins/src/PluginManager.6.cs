@@ -2,7 +2,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
     public sealed partial class PluginManager : System.IAsyncDisposable, IPluginManager, IPluginManagement, IPluginManagementLifecycle {
         internal System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>> ReloadAsync(string pluginId, System.Threading.CancellationToken cancellationToken = default) {
             return TransitionAsync(pluginId, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>>>((System.Threading.CancellationToken token) => {
-                return ReloadCoreAsync(pluginId, token, false);
+                return ActivateSavedEnabledAsync(pluginId, token, false);
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>));
         }
         internal System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>> DisableAsync(string pluginId, System.Threading.CancellationToken cancellationToken = default) {
@@ -51,7 +51,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             // A bundled default is only honoured in Default mode, and only when it is still among
             // the installed candidates found by a fresh scan. If it is missing, bundled stays null
             // and the last resolved bundled value from the catalog is used instead.
-            if (selection.Mode == Taldenix.Agent.Plugin.CandidateSelectionMode.Default) {
+            if (selection.Mode == Taldenix.Agent.Plugin.CandidateSelectionMode.BundledDefault) {
                 // SingleOrDefault throws if more than one bundled default names this family.
                 Taldenix.Agent.Plugin.CandidateKey designated = System.Linq.ImmutableArrayExtensions.SingleOrDefault<PluginBundledDefault>(options.BundledDefaults, new System.Func<PluginBundledDefault, bool>((PluginBundledDefault item) => {
                     return item.Candidate.PluginId == pluginId;
@@ -72,7 +72,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 return family.PluginId == pluginId;
             } ))?.LastResolvedBundled;
             Taldenix.Agent.Plugin.CandidateKey resolved = PluginSelectionResolver.Resolve(pluginId, selection, lastBundled);
-            return await CommitSelectionAsync(pluginId, enable, resolved, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<Taldenix.Agent.Plugin.CandidateKey>>((System.Threading.CancellationToken token) => {
+            return await ReplaceCommunicationAsync(pluginId, resolved, enable, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<Taldenix.Agent.Plugin.CandidateKey>>((System.Threading.CancellationToken token) => {
                 // The catalog receives only the freshly verified bundled key, not the saved
                 // fallback that was used for resolution.
                 return enable ? catalog.EnableAsync(pluginId, selection, bundled, token) : catalog.SelectAsync(pluginId, selection, bundled, token);
@@ -81,7 +81,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
         private System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>> SelectInstalledCoreAsync(Taldenix.Agent.Plugin.CandidateKey candidate, bool enable, System.Threading.CancellationToken cancellationToken) {
             // Installing always commits the exact candidate that was given, with no resolution
             // step.
-            return CommitSelectionAsync(candidate.PluginId, enable, candidate, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<Taldenix.Agent.Plugin.CandidateKey>>(async (System.Threading.CancellationToken token) => {
+            return ReplaceCommunicationAsync(candidate.PluginId, candidate, enable, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<Taldenix.Agent.Plugin.CandidateKey>>(async (System.Threading.CancellationToken token) => {
                 await catalog.ApplyInstallAsync(candidate, enable, token).ConfigureAwait(false);
                 return candidate;
             } ), cancellationToken);
@@ -106,7 +106,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             // any remaining roots are not awaited.
             foreach (PluginHostedGeneration owner in retiring) {
                 if (!await generations.WaitForRetirementAsync(owner, cancellationToken).ConfigureAwait(false)) {
-                    return System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray<PluginActivationResult>(new PluginActivationResult[]{new PluginActivationResult(owner.Candidate, PluginActivationOutcome.RetirementPending, "The family is disabled but its prior generation has not completed retirement.", default(System.Collections.Immutable.ImmutableArray<PluginDiscoveryProblem>), default(System.Collections.Immutable.ImmutableArray<string>))});
+                    return System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray<PluginActivationResult>(new PluginActivationResult[]{new PluginActivationResult(owner.Candidate, PluginActivationOutcome.RetirementIncomplete, "The family is disabled but its prior generation has not completed retirement.", default(System.Collections.Immutable.ImmutableArray<PluginDiscoveryProblem>), default(System.Collections.Immutable.ImmutableArray<string>))});
                 }
             }
             return System.Collections.Immutable.ImmutableArray<PluginActivationResult>.Empty;
@@ -160,7 +160,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
         }
         private void ThrowIfCoreRoleFamily(string pluginId) {
             if (IsCoreRoleFamily(pluginId)) {
-                throw new CoreRoleFamilyException(pluginId);
+                throw new CoreRoleFamilyException(pluginId, $"{pluginId} provides a core role; it is managed through its role.");
             }
         }
         private bool IsCoreRoleFamily(string pluginId) {

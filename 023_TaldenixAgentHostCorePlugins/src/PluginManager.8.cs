@@ -33,7 +33,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 // neither kind is applied.
                 if (profile.Entries.Count(other => other.Key.Id == entry.Key.Id) != 1)
                 {
-                    outcomes[entry.Key] = (ProfileEntryOutcome.InvalidConflict, "A family cannot be requested as both a plugin and an extension.");
+                    outcomes[entry.Key] = (ProfileEntryOutcome.Incompatible, "A family cannot be requested as both a plugin and an extension.");
                     continue;
                 }
 
@@ -44,7 +44,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 // rejected whole, even if the chosen candidate matches.
                 if (pluginDiscoveredFamily is not null && pluginDiscoveredFamily.Candidates.Any(item => item.Manifest.Kind != entry.Key.Kind))
                 {
-                    outcomes[entry.Key] = (ProfileEntryOutcome.InvalidConflict, "The installed family kind does not match the profile entry.");
+                    outcomes[entry.Key] = (ProfileEntryOutcome.Incompatible, "The installed family kind does not match the profile entry.");
                 }
                 else
                 {
@@ -85,10 +85,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
         {
             try
             {
-                if (entry.Key.Kind == FeatureKind.Core)
-                {
-                    manager.ThrowIfCoreRoleFamily(entry.Key.Id);
-                }
+                manager.ThrowIfCoreRoleFamily(entry.Key.Id);
 
                 PluginFamilySnapshot pluginFamilySnapshot = manager.CurrentCatalog.Families.SingleOrDefault(family => family.PluginId == entry.Key.Id);
                 if (ProfileSatisfied(entry, pluginFamilySnapshot))
@@ -97,7 +94,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     // otherwise it is selected again.
                     if (!entry.RequestedEnabled || manager.HasCurrentBindings(pluginFamilySnapshot.SelectedCandidate, PluginDependencyGraph.Create(manager.SelectedDeclarations(), manager.RoleProviders())))
                     {
-                        outcomes[key] = (ProfileEntryOutcome.Preserved, null);
+                        outcomes[key] = (ProfileEntryOutcome.AlreadySatisfied, null);
                         return ImmutableArray<PluginActivationResult>.Empty;
                     }
                 }
@@ -105,7 +102,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 ImmutableArray<PluginActivationResult> immutableArray;
                 if (entry.RequestedEnabled)
                 {
-                    immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, allowCurrent: true, token).ConfigureAwait(false);
+                    immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: true, token).ConfigureAwait(false);
                 }
                 else
                 {
@@ -114,7 +111,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     // current candidate.
                     if (immutableArray.IsEmpty)
                     {
-                        immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, allowCurrent: false, token).ConfigureAwait(false);
+                        immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: false, token).ConfigureAwait(false);
                     }
                 }
 
@@ -135,7 +132,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             }
             catch (KeyNotFoundException ex)
             {
-                outcomes[key] = (ProfileEntryOutcome.InvalidNoSelection, ex.Message);
+                outcomes[key] = (ProfileEntryOutcome.Missing, ex.Message);
                 return ImmutableArray<PluginActivationResult>.Empty;
             }
             catch (Exception ex2)

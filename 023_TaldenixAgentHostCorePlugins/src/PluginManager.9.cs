@@ -43,7 +43,7 @@ public sealed partial class PluginManager :
                 // normalized on both sides so that relative and absolute forms of one folder
                 // compare equal.
                 var dependent = CurrentCatalog.CoreRoles.FirstOrDefault(role => string.Equals(
-                    Path.GetFullPath(role.Candidate.SourceLocation),
+                    Path.GetFullPath(role.Selected.SourceLocation),
                     Path.GetFullPath(request.SourceLocation),
                     StringComparison.Ordinal));
                 if (dependent is not null)
@@ -57,17 +57,17 @@ public sealed partial class PluginManager :
                 // is de-duplicated and sorted ordinally, which gives the reservation one stable
                 // order.
                 families = CurrentCatalog.Families
-                    .Where(family => family.Versions.Any(version => string.Equals(
-                        Path.GetFullPath(version.SourceLocation),
+                    .Where(family => family.Candidates.Any(version => string.Equals(
+                        Path.GetFullPath(version.Candidate.SourceLocation),
                         Path.GetFullPath(request.SourceLocation),
                         StringComparison.Ordinal)))
-                    .Select(family => family.Id)
+                    .Select(family => family.PluginId)
                     .Union((Discovered?.Families ?? ImmutableArray<PluginDiscoveredFamily>.Empty)
                         .Where(family => family.Candidates.Any(item => string.Equals(
                             Path.GetFullPath(item.Key.SourceLocation),
                             Path.GetFullPath(request.SourceLocation),
                             StringComparison.Ordinal)))
-                        .Select(family => family.Key.PluginId), StringComparer.Ordinal)
+                        .Select(family => family.PluginId), StringComparer.Ordinal)
                     .Order(StringComparer.Ordinal)
                     .ToArray();
                 // A reservation is taken on every affected family while the gate is held, so no
@@ -118,7 +118,7 @@ public sealed partial class PluginManager :
                 // This is captured before the files are deleted: only manifests whose id still has
                 // a family in the current catalog get their python entries removed afterwards.
                 var remainingFamilies = removedManifests
-                    .Where(manifest => CurrentCatalog.Families.Any(family => family.Id == manifest.Id))
+                    .Where(manifest => CurrentCatalog.Families.Any(family => family.PluginId == manifest.Id))
                     .ToArray();
                 await packages.RemoveSourceAsync(
                     extensions ? roots.Extensions : roots.Plugins,
@@ -226,7 +226,7 @@ public sealed partial class PluginManager :
             throw new InvalidOperationException("Retry requires the exact currently requested enabled candidate.");
         }
 
-        return await ReloadCoreAsync(candidate.PluginId, cancellationToken, true)
+        return await ActivateSavedEnabledAsync(candidate.PluginId, cancellationToken, true)
             .ConfigureAwait(false);
     }
 

@@ -18,7 +18,7 @@ public sealed partial class
     private readonly ICoreUpgradeStatus? upgrades;
     private readonly ChangeObservation upgradeObservation;
     private readonly PluginGenerationRegistry generations = new();
-    private readonly PluginRuntimeOperations operations = new();
+    private readonly PluginRuntimeOperations operations;
     private readonly PluginGenerationExecutor executor;
     private readonly PluginLifecycleCallbacks.Registration lifecycleCallbacks;
     private readonly PluginTransitionReservations reservations;
@@ -223,7 +223,7 @@ public sealed partial class
         // Only the first caller begins disposal; every caller waits on the same shutdown task.
         if (Interlocked.CompareExchange(ref disposalStarted, 1, 0) == 0)
         {
-            _ = DisposeCoreAsync(shutdownRuntime: true);
+            _ = ShutdownAsync(shutdownRuntime: true);
         }
 
         return new(shutdown.Task);
@@ -336,10 +336,8 @@ public sealed partial class
                         ];
                     },
                     _,
-                    lifecycle: false,
-                    reconcile: null,
-                    reconcileAutomatically: true,
-                    forcedCascadeFamilies: affected),
+                    lifecycle: true,
+                    reconcile: affected),
                 operations.Stopping)
                 .ConfigureAwait(false);
         }
@@ -357,7 +355,7 @@ public sealed partial class
                 nameof(PluginManager),
                 "Reconcile",
                 "Failed",
-                exception: exception);
+                error: exception);
         }
     }
 
@@ -548,7 +546,7 @@ public sealed partial class
             }
             else
             {
-                results.AddRange(await ReloadCoreAsync(id, cancellationToken, forceStopping: false).ConfigureAwait(false));
+                results.AddRange(await ActivateSavedEnabledAsync(id, cancellationToken, retry: false).ConfigureAwait(false));
                 reconciled.Add(id);
             }
         }

@@ -34,7 +34,7 @@ namespace Taldenix.Agent.Host.Core.Plugins
       // succeeded or replaced.
       if (this.CurrentActivationPlan?.Loads.TryGetValue(candidate, out PluginActivationResult? ring0) ?? false)
       {
-        if (ring0.Outcome is PluginActivationOutcome.Success or PluginActivationOutcome.Replaced)
+        if (ring0.Outcome is PluginActivationOutcome.Loaded)
           return [ring0, .. await this.RecoverStartupAsync(memberFactory, candidate, cancellationToken, false).ConfigureAwait(false)];
         return [ring0];
       }
@@ -43,7 +43,7 @@ namespace Taldenix.Agent.Host.Core.Plugins
         if (this.options.CoreOnly)
           return [new PluginActivationResult(candidate, PluginActivationOutcome.Failed, "Plugin loading is suppressed by explicit Core-only safe start.", [new PluginDiscoveryProblem(candidate.SourceLocation, "core-only", "Restart without Core-only safe start to load plugins.")])];
         if (!this.journal.Snapshot.CanLoad)
-          return [new PluginActivationResult(candidate, PluginActivationOutcome.Invalid, "The load log is unavailable; clear it before loading plugins.")];
+          return [new PluginActivationResult(candidate, PluginActivationOutcome.Rejected, "The load log is unavailable; clear it before loading plugins.")];
         PluginStartupProgress? startup = this.journal.Snapshot.Startup;
         // Automatic Core-only recovery blocks loading only within the run that recorded it; a
         // recovery level left from an earlier run id does not block.
@@ -59,20 +59,20 @@ namespace Taldenix.Agent.Host.Core.Plugins
         PluginTransitionRevision preRevision = this.CaptureTransitionRevision(pluginId);
         PluginPreparedCandidate prepared = await this.InspectCandidateAsync(memberFactory, candidate, cancellationToken, true).ConfigureAwait(false);
         this.ValidateTransitionGraph(new PluginDiscoveredCandidate(candidate, prepared.Inspection.Manifest, ImmutableArray<PluginDiscoveryProblem>.Empty));
-        await this.ValidateProspectiveDependentsAsync(prepared, cancellationToken).ConfigureAwait(false);
+        await this.PreflightDependentClosureAsync(prepared, cancellationToken).ConfigureAwait(false);
         // Every older generation must finish retiring before the replacement loads; if any does
         // not, nothing new is started and the result is Superseded.
         PluginHostedGeneration[] old = this.BeginFamilyRetirement(pluginId, preRevision);
         for (int i = 0; i < old.Length; ++i)
         {
           if (!await this.generations.WaitForRetirementAsync(old[i], cancellationToken).ConfigureAwait(false))
-            return [new PluginActivationResult(candidate, PluginActivationOutcome.Superseded, "The prior generation has not completed retirement; no replacement was started.")];
+            return [new PluginActivationResult(candidate, PluginActivationOutcome.RetirementIncomplete, "The prior generation has not completed retirement; no replacement was started.")];
         }
         // Cancellation is checked once more after the retirement waits, because loading past this
         // point starts the new generation.
         cancellationToken.ThrowIfCancellationRequested();
         PluginActivationResult loaded = await this.LoadSelectedAsync(memberFactory, candidate, cancellationToken, prepared, retry).ConfigureAwait(false);
-        if (loaded.Outcome is PluginActivationOutcome.Success or PluginActivationOutcome.Replaced)
+        if (loaded.Outcome is PluginActivationOutcome.Loaded)
           return [loaded, .. await this.RecoverStartupAsync(memberFactory, candidate, cancellationToken, false).ConfigureAwait(false)];
         return [loaded];
       }
@@ -86,7 +86,7 @@ namespace Taldenix.Agent.Host.Core.Plugins
       }
       catch (PluginDependencyBlockedException ex)
       {
-        return [new PluginActivationResult(candidate, PluginActivationOutcome.SkippedDependency, ex.Message, ex.Problems)];
+        return [new PluginActivationResult(candidate, PluginActivationOutcome.DependencyBlocked, ex.Message, ex.Problems)];
       }
       catch (PluginPreflightException ex)
       {
@@ -95,7 +95,7 @@ namespace Taldenix.Agent.Host.Core.Plugins
       }
       catch (Exception ex)
       {
-        return [new PluginActivationResult(candidate, PluginActivationOutcome.Invalid, "Reload preparation failed " + ExceptionLogText.Cause(ex))];
+        return [new PluginActivationResult(candidate, PluginActivationOutcome.Rejected, "Reload preparation failed " + ExceptionLogText.Cause(ex))];
       }
     }
 

@@ -17,8 +17,23 @@ public sealed class PluginCatalog
     private readonly IPersist persist;
     private readonly SemaphoreSlim writes = new(1, 1);
     private SavedPluginCatalog? current;
+    private ImmutableArray<PluginSetAsideValue> setAside = [];
 
     public PluginCatalog(IPersist persist) => this.persist = persist;
+
+    public PluginCatalog(IPersist persist, Taldenix.Agent.Host.Core.Settings.CoreSettings settings) : this(persist) => Settings = settings;
+
+    /// <summary>The host settings the plugin roots and feature profiles are kept in.</summary>
+    internal Taldenix.Agent.Host.Core.Settings.CoreSettings Settings { get; } = null!;
+
+    /// <summary>Raised after every saved change.</summary>
+    internal event EventHandler? Changed;
+
+    /// <summary>A saved catalog that could not be read, kept beside the new one.</summary>
+    internal ImmutableArray<PluginSetAsideValue> SetAside => setAside;
+
+    /// <summary>Why the saved choices could not be read, or null when they were.</summary>
+    internal string? UnreadableChoices { get; private set; }
 
     internal SavedPluginCatalog? CurrentOrNull => Volatile.Read(ref current);
 
@@ -33,10 +48,24 @@ public sealed class PluginCatalog
         {
             if (CurrentOrNull is not null) return;
             string? text = await persist.ReadStringAsync(StoreName, AssetName, cancellationToken).ConfigureAwait(false);
-            SavedPluginCatalog catalog = text is null ? new([]) : JsonSerializer.Deserialize<SavedPluginCatalog>(text, Json)
-                ?? throw new InvalidDataException("The plugin catalog is empty.");
-            catalog = catalog with { Families = catalog.Families.IsDefault ? catalog.Families : [.. catalog.Families.Select(SavedPluginCatalogRules.Normalize)] };
-            SavedPluginCatalogRules.Validate(catalog);
+            SavedPluginCatalog catalog;
+            try
+            {
+                catalog = text is null ? new([]) : JsonSerializer.Deserialize<SavedPluginCatalog>(text, Json)
+                    ?? throw new InvalidDataException("The plugin catalog is empty.");
+                catalog = catalog with { Families = catalog.Families.IsDefault ? catalog.Families : [.. catalog.Families.Select(SavedPluginCatalogRules.Normalize)] };
+                SavedPluginCatalogRules.Validate(catalog);
+            }
+            catch (Exception error) when (error is JsonException or InvalidDataException or ArgumentException)
+            {
+                // The unreadable choices are kept beside the catalog, and the host starts from the
+                // bundled defaults.
+                const string kept = "catalog.unreadable.json";
+                await persist.SaveStringAsync(StoreName, kept, text!, cancellationToken).ConfigureAwait(false);
+                UnreadableChoices = error.Message;
+                setAside = setAside.Add(new PluginSetAsideValue("plugin catalog", error.Message, kept));
+                catalog = new([]);
+            }
             Volatile.Write(ref current, catalog);
         }
         finally { writes.Release(); }
@@ -112,6 +141,63 @@ public sealed class PluginCatalog
     internal Task SetCoreFallbackAsync(CandidateKey candidate, bool fallback, CancellationToken cancellationToken)
         => UpdateAsync(catalog => Set(catalog, candidate, saved => saved with { FallbackOpt = fallback }), cancellationToken);
 
+    /// <summary>Opts a version in or out of automatic fallback.</summary>
+    internal Task SetFallbackAsync(CandidateKey candidate, bool fallback, CancellationToken cancellationToken)
+        => SetCoreFallbackAsync(candidate, fallback, cancellationToken);
+
+    /// <summary>
+    /// Saves a family's selection; the version it resolves to becomes the enabled one when the
+    /// family was on. Returns that version, or null when the selection resolves to none.
+    /// </summary>
+    internal Task<CandidateKey?> SelectAsync(string pluginId, CandidateSelection selection, CandidateKey? bundled,
+        CancellationToken cancellationToken) => ChooseAsync(pluginId, selection, bundled, enable: false, cancellationToken);
+
+    /// <summary>Saves a family's selection and turns the version it resolves to on.</summary>
+    internal Task<CandidateKey?> EnableAsync(string pluginId, CandidateSelection selection, CandidateKey? bundled,
+        CancellationToken cancellationToken) => ChooseAsync(pluginId, selection, bundled, enable: true, cancellationToken);
+
+    /// <summary>Turns every version of a family off; its selection stays.</summary>
+    internal Task DisableAsync(string pluginId, CancellationToken cancellationToken) => UpdateAsync(catalog => catalog with
+    {
+        Families = [.. catalog.Families.Select(family => family.PluginId != pluginId ? family
+            : family with { Candidates = [.. family.Candidates.Select(saved => saved with { Enabled = false })] })],
+    }, cancellationToken);
+
+    /// <summary>An installed version becomes the family's explicit selection, on or off as asked.</summary>
+    internal async Task ApplyInstallAsync(CandidateKey candidate, bool enable, CancellationToken cancellationToken)
+        => await ChooseAsync(candidate.PluginId, new CandidateSelection(CandidateSelectionMode.Explicit, candidate.Version, candidate.SourceLocation),
+            null, enable, cancellationToken).ConfigureAwait(false);
+
+    private async Task<CandidateKey?> ChooseAsync(string pluginId, CandidateSelection selection, CandidateKey? bundled, bool enable,
+        CancellationToken cancellationToken)
+    {
+        CandidateKey? resolved = null;
+        await UpdateAsync(catalog =>
+        {
+            var families = catalog.Families.ToList();
+            int index = families.FindIndex(family => family.PluginId == pluginId);
+            SavedPluginFamily family = index < 0
+                ? new SavedPluginFamily(pluginId, selection, bundled!, [], null!)
+                : families[index];
+            CandidateKey? lastBundled = bundled ?? family.LastResolvedBundled;
+            resolved = PluginSelectionResolver.Resolve(pluginId, selection, lastBundled);
+            bool on = enable || family.Candidates.Any(saved => saved.Enabled);
+            var candidates = family.Candidates;
+            if (resolved is not null && !candidates.Any(saved => saved.Candidate == resolved))
+                candidates = candidates.Add(new SavedPluginCandidate(resolved, false, false, null));
+            family = SavedPluginCatalogRules.Normalize(family with
+            {
+                Selection = selection,
+                LastResolvedBundled = lastBundled!,
+                Candidates = [.. candidates.Select(saved => saved with { Enabled = on && saved.Candidate == resolved })],
+            });
+            if (index < 0) families.Add(family);
+            else families[index] = family;
+            return catalog with { Families = [.. families] };
+        }, cancellationToken).ConfigureAwait(false);
+        return resolved;
+    }
+
     /// <summary>Drops a version from its family; true when the catalog held it.</summary>
     internal async Task<bool> ForgetCandidateAsync(CandidateKey candidate, CancellationToken cancellationToken)
     {
@@ -169,5 +255,6 @@ public sealed class PluginCatalog
             Volatile.Write(ref current, next);
         }
         finally { writes.Release(); }
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 }

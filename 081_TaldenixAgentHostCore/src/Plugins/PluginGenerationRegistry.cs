@@ -9,12 +9,18 @@ namespace Taldenix.Agent.Host.Core.Plugins;
 /// leave once their retirement has released them. Captures are copies, so callers may enumerate
 /// them while generations come and go.
 /// </summary>
-public sealed class PluginGenerationRegistry
+public sealed class PluginGenerationRegistry : IChangeNotifier
 {
     private readonly object gate = new();
     private readonly List<PluginHostedGeneration> owned = [];
     private readonly List<PluginHostedGeneration> failedPreparations = [];
     private ImmutableArray<AbandonedPluginGeneration> abandoned = [];
+    private readonly Dictionary<PluginHostedGeneration, TaskCompletionSource<bool>> retirements = [];
+    private readonly ChangeSignal changes = new(nameof(PluginGenerationRegistry));
+
+    /// <summary>Signals when a generation joins or leaves the registry.</summary>
+    public ValueTask<IAsyncDisposable> SubscribeChangesAsync(Func<CancellationToken, ValueTask> callback,
+        CancellationToken cancellationToken = default) => changes.SubscribeAsync(callback, cancellationToken);
 
     /// <summary>Identifies this process run, so records of an earlier run are told apart.</summary>
     internal Guid RunId { get; } = Guid.NewGuid();
@@ -41,6 +47,7 @@ public sealed class PluginGenerationRegistry
                 throw new InvalidOperationException("The generation is already owned.");
             owned.Add(runtime);
         }
+        changes.Send();
     }
 
     /// <summary>Keeps a generation whose preparation failed as evidence until its retirement ends.</summary>
@@ -127,9 +134,71 @@ public sealed class PluginGenerationRegistry
         bool applicationShutdown = false)
     {
         ArgumentNullException.ThrowIfNull(runtime);
+        Retirement(runtime);
         runtime.RequestRetirement(applicationShutdown);
-        Task retired = await runtime.BeginRetirementAsync(applicationShutdown).ConfigureAwait(false);
+        Task retired;
+        try { retired = await runtime.BeginRetirementAsync(applicationShutdown).ConfigureAwait(false); }
+        catch { Retired(runtime, false); throw; }
         return CompleteAsync(runtime, retired, completeAfterQuiescence);
+    }
+
+    /// <summary>
+    /// Requests retirement of the live generations of the families, provided the registry still
+    /// matches the revision the caller planned against; otherwise the caller replans.
+    /// </summary>
+    internal PluginRetirementBatch RequestRetirementBatch(IEnumerable<string> families, PluginGenerationRevision expected)
+    {
+        var ids = families.ToHashSet(StringComparer.Ordinal);
+        lock (gate)
+        {
+            if (!PluginGenerationRevision.Capture(owned).RestrictTo(ids).EquivalentTo(expected.RestrictTo(ids)))
+                throw new PluginTransitionReplanException();
+            PluginHostedGeneration[] roots = [.. owned.Where(owner => ids.Contains(owner.Candidate.PluginId) && !owner.RetirementRequested)];
+            foreach (PluginHostedGeneration root in roots)
+                Retirement(root);
+            // Every generation that hangs on a root, directly or through another, goes with it.
+            var all = roots.ToHashSet();
+            while (owned.FirstOrDefault(owner => !all.Contains(owner) && owner.Parents.Any(all.Contains)) is { } child)
+                all.Add(child);
+            return new(roots, [.. all]);
+        }
+    }
+
+    /// <summary>
+    /// Waits until the generation has left the registry: true when it retired, false when its
+    /// retirement failed and it was abandoned.
+    /// </summary>
+    internal async Task<bool> WaitForRetirementAsync(PluginHostedGeneration runtime, CancellationToken cancellationToken = default)
+    {
+        Task<bool> retired;
+        lock (gate)
+        {
+            if (!owned.Contains(runtime) && !retirements.ContainsKey(runtime)) return true;
+            retired = Retirement(runtime).Task;
+        }
+        return await retired.WaitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private TaskCompletionSource<bool> Retirement(PluginHostedGeneration runtime)
+    {
+        lock (gate)
+        {
+            if (!retirements.TryGetValue(runtime, out var retirement))
+                retirements[runtime] = retirement = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            return retirement;
+        }
+    }
+
+    private void Retired(PluginHostedGeneration runtime, bool retired)
+    {
+        TaskCompletionSource<bool>? retirement;
+        lock (gate)
+        {
+            retirement = Retirement(runtime);
+            retirements.Remove(runtime);
+        }
+        retirement.TrySetResult(retired);
+        changes.Send();
     }
 
     internal async Task RetireAsync(PluginHostedGeneration runtime, bool completeAfterQuiescence = true)
@@ -146,6 +215,7 @@ public sealed class PluginGenerationRegistry
             lock (gate)
                 abandoned = abandoned.Add(new AbandonedPluginGeneration(runtime.Candidate.PluginId, runtime.Candidate.Version,
                     runtime.Lifetime.GenerationId, runtime.Lifetime.RetirementPhase ?? "Release"));
+            Retired(runtime, false);
             throw;
         }
         finally
@@ -157,6 +227,7 @@ public sealed class PluginGenerationRegistry
             owned.Remove(runtime);
             failedPreparations.Remove(runtime);
         }
+        Retired(runtime, true);
         if (completeAfterQuiescence && runtime.Collected is { } collected && !await collected.ConfigureAwait(false))
             lock (gate)
                 abandoned = abandoned.Add(new AbandonedPluginGeneration(runtime.Candidate.PluginId, runtime.Candidate.Version,

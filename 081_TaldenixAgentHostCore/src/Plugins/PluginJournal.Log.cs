@@ -116,6 +116,41 @@ public sealed class PluginJournal
         finally { writes.Release(); }
     }
 
+    /// <summary>Empties the log, so every candidate may load again and startup begins at Normal.</summary>
+    internal async Task ClearAsync(CancellationToken cancellationToken = default)
+    {
+        await writes.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try { await WriteAsync(new(true, [], [], null, null, []), cancellationToken).ConfigureAwait(false); }
+        finally { writes.Release(); }
+    }
+
+    /// <summary>Lets a candidate marked bad load again.</summary>
+    internal async Task ReleaseCandidateAsync(CandidateKey candidate, CancellationToken cancellationToken = default)
+    {
+        await writes.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            PluginLoadLogSnapshot current = Snapshot;
+            if (current.BadCandidates.Contains(candidate))
+                await WriteAsync(current with { BadCandidates = current.BadCandidates.Remove(candidate) }, cancellationToken).ConfigureAwait(false);
+        }
+        finally { writes.Release(); }
+    }
+
+    /// <summary>Marks this run's startup complete with the set that is running.</summary>
+    internal async Task CompleteStartupAsync(Guid runId, ImmutableArray<CandidateKey> running, CancellationToken cancellationToken = default)
+    {
+        await writes.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            PluginLoadLogSnapshot current = Snapshot;
+            if (current.Startup is not { } startup || startup.RunId != runId) return;
+            await WriteAsync(current with { Startup = startup with { Completed = true }, LastSuccessfulCandidates = running },
+                cancellationToken).ConfigureAwait(false);
+        }
+        finally { writes.Release(); }
+    }
+
     private static IEnumerable<PluginLoadRecord> Pending(ImmutableArray<PluginLoadRecord> records, Guid runId)
         => records.Where(record => record.RunId == runId && record.Status == PluginLoadStatus.Loading
             && !records.Any(later => later.RunId == runId && later.GenerationId == record.GenerationId && later.Status != PluginLoadStatus.Loading));
