@@ -13,11 +13,6 @@ namespace Taldenix.Agent.Common.UI.Themes;
 /// </summary>
 public sealed partial class ControlStyles : Styles
 {
-    public ControlStyles()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Three points in a 16-unit box, drawn as one polyline: down-left stroke then the long rising
     /// stroke.

@@ -12,8 +12,8 @@ using Taldenix.Inference.Connect.LLM;
 using Taldenix.Inference.Connect.LLM.Internal;
 
 /// <summary>Grok Responses SSE client and <see cref="ILlmProvider"/> implementation.</summary>
-internal sealed class GrokResponsesLlmClient
-    : ResponsesLlmClientBase,
+internal sealed class GrokResponsesLlmClient(HttpClient http)
+    : ResponsesLlmClientBase(http),
         ILlmCatalogCapabilities,
         IExternalLlmAuthenticationProbe,
         ILlmCredentialAdmissionPolicy,
@@ -37,8 +37,8 @@ internal sealed class GrokResponsesLlmClient
         "no_inline_citations", "stream_tool_calls"
     }, StringComparer.Ordinal);
 
-    /// <summary>The hosted tools a session advertises.</summary>
-    public IReadOnlyList<LlmHostedTool> SessionHostedTools { get; } = GrokHostedTools.Value;
+    /// <summary>The hosted tools a session advertises: web search, which every Grok model serves.</summary>
+    public IReadOnlyList<LlmHostedTool> SessionHostedTools { get; } = [new LlmWebSearchTool()];
 
     /// <summary>
     /// Resolves the structured-output enforcement against xAI's schema limits.
@@ -117,8 +117,8 @@ internal sealed class GrokResponsesLlmClient
             "Grok kept repeating itself; the turn stopped.",
             Transport, response.StatusCode, "grok_repetition_loop", null);
 
-    /// <summary>Grok is served over the OpenAI Responses transport (<see cref="LlmTransport.OpenAiResponses"/>).</summary>
-    public override LlmTransport Transport => LlmTransport.OpenAiResponses;
+    /// <summary>Grok is served over its own Responses transport (<see cref="LlmTransport.XaiResponses"/>), the one its definition and endpoint check name.</summary>
+    public override LlmTransport Transport => LlmTransport.XaiResponses;
 
     /// <summary>Grok provider identity, transports, default endpoints, and model metadata.</summary>
     public override LlmProviderDefinition ProviderDefinition => GrokDefinition.Value;
@@ -135,9 +135,12 @@ internal sealed class GrokResponsesLlmClient
     /// </summary>
     /// <inheritdoc/>
     protected override LlmProviderCapabilities DefaultCapabilities { get; } =
-        new(ResponsesToolsToken: ResponsesToolsTokens.XaiBoolean)
+        new()
         {
-            ReasoningLevels = null,
+            SupportsStreaming = InferenceSupport.Supported,
+            SupportsStreamingUsage = InferenceSupport.Supported,
+            SupportsModelListing = InferenceSupport.Supported,
+            SupportsToolUse = InferenceSupport.Supported,
             SupportsTopK = InferenceSupport.Unsupported,
             SupportsSeed = InferenceSupport.Supported,
             SupportsPresencePenalty = InferenceSupport.Supported,
@@ -145,28 +148,24 @@ internal sealed class GrokResponsesLlmClient
             MaxStopSequences = 0,
             Tools = new LlmToolCapabilities
             {
-                PromptQualified = true,
-                SupportsChoice = InferenceSupport.Supported,
+                ChoiceModes = FrozenSet.ToFrozenSet(Enum.GetValues<LlmToolChoiceMode>()),
                 SupportsParallelCalls = InferenceSupport.Supported,
-                SupportsStrictSchemas = InferenceSupport.Supported,
-                StructuredToolResults = true
+                SupportsParallelCallControl = InferenceSupport.Supported
             },
             HostedTools = FrozenSet.ToFrozenSet(new[]
             {
                 LlmHostedToolKind.WebSearch,
-                LlmHostedToolKind.FileSearch
+                LlmHostedToolKind.DocumentSearch
             }),
-            RichContentSupported = new LlmRichContentCapabilities
+            SupportsPromptImages = InferenceSupport.Supported,
+            SupportsPromptDocuments = InferenceSupport.Supported,
+            RichContentSupported = new LlmRichContentSupported
             {
-                Images = LlmRichContentCarriage.Wire,
-                PromptDocumentMimeTypes = FrozenSet.ToFrozenSet(
-                    PromptDocumentClassifier.GatedTextTypesWithPdf,
-                    StringComparer.Ordinal),
-                MaxAttachmentBytes = MaxImageBytes
+                Images = LlmRichContentCarriage.Native,
+                MaxBinaryBytes = MaxImageBytes
             },
             SupportsAccountUsage = InferenceSupport.Supported,
-            ServiceTiers = FrozenSet.ToFrozenSet(new HashSet<LlmServiceTier>()),
-            PromptExecutionDetailAvailable = true
+            ServiceTiers = FrozenSet.ToFrozenSet(new HashSet<LlmServiceTier>())
         };
 
     void ILlmCredentialAdmissionPolicy.ValidateCredential(Taldenix.Inference.Connect.LLM.LlmConnection connection)
@@ -181,8 +180,8 @@ internal sealed class GrokResponsesLlmClient
     /// </summary>
     public Task<ExternalAuthenticationState> CheckAuthenticationAsync(Taldenix.Inference.Connect.LLM.LlmConnection connection, CancellationToken cancellationToken = default)
         => Task.FromResult(XaiAuthorization.IsValid(Taldenix.Inference.Connect.LLM.LlmCredential.Parse(connection.Credential))
-            ? ExternalAuthenticationState.Authenticated
-            : ExternalAuthenticationState.Invalid);
+            ? ExternalAuthenticationState.SignedIn
+            : ExternalAuthenticationState.SignedOut);
 
     /// <summary>
     /// Applies the model's <see cref="XaiModelProfiles"/> entry: its reasoning levels, whether it streams
@@ -209,25 +208,25 @@ internal sealed class GrokResponsesLlmClient
             SupportsPresencePenalty = InferenceSupport.Supported,
             SupportsFrequencyPenalty = InferenceSupport.Supported,
             MaxStopSequences = 0,
-            ServiceTiers = FrozenSet.ToFrozenSet(new HashSet<LlmServiceTier>())
+            ServiceTiers = FrozenSet.ToFrozenSet(new HashSet<LlmServiceTier>()),
+            // Argument streaming follows the profile alone and ignores any override. BuildPayload
+            // reads the same StreamsToolCalls flag, so the advertised capability and stream_tool_calls
+            // on the wire always agree.
+            Tools = capabilities.Tools with
+            {
+                SupportsArgumentStreaming = profile.StreamsToolCalls
+                    ? InferenceSupport.Supported
+                    : InferenceSupport.Unsupported
+            },
+            // Intersection can only remove tools, never add them. For example, with {WebSearch,
+            // DocumentSearch} after overrides and a profile that does not search on the backend, the
+            // result is {WebSearch}. If an override removed WebSearch, the result is empty.
+            HostedTools = FrozenSet.ToFrozenSet(
+                capabilities.HostedTools.Intersect(
+                    profile.SearchesOnBackend
+                        ? DefaultCapabilities.HostedTools
+                        : new[] { LlmHostedToolKind.WebSearch }))
         };
-        // Argument streaming follows the profile alone and ignores any override. BuildPayload
-        // reads the same StreamsToolCalls flag, so the advertised capability and stream_tool_calls
-        // on the wire always agree.
-        capabilities.Tools = capabilities.Tools with
-        {
-            SupportsArgumentStreaming = profile.StreamsToolCalls
-                ? InferenceSupport.Supported
-                : InferenceSupport.Unsupported
-        };
-        // Intersection can only remove tools, never add them. For example, with {WebSearch,
-        // FileSearch} after overrides and a profile that does not search on the backend, the
-        // result is {WebSearch}. If an override removed WebSearch, the result is empty.
-        capabilities.HostedTools = FrozenSet.ToFrozenSet(
-            capabilities.HostedTools.Intersect(
-                profile.SearchesOnBackend
-                    ? DefaultCapabilities.HostedTools
-                    : new[] { LlmHostedToolKind.WebSearch }));
         return capabilities;
     }
 
@@ -298,7 +297,7 @@ internal sealed class GrokResponsesLlmClient
         using (response)
         {
             // An unsuccessful status throws here, before the body is read as usage.
-            await XaiErrorClassifier.ThrowIfUnsuccessfulAsync(response, credential, secrets, cancellationToken, dispose: true).ConfigureAwait(false);
+            await XaiErrorClassifier.ThrowIfUnsuccessfulAsync(response, credential, secrets, cancellationToken).ConfigureAwait(false);
             var json = await SdkHttpConsumption.ReadAsStringAsync(response.Content, cancellationToken).ConfigureAwait(false);
             // A reply that is not the JSON account-usage object is named with the
             // xai_account_usage_unrecognized code instead of leaking a JSON parser error.
@@ -341,7 +340,7 @@ internal sealed class GrokResponsesLlmClient
     /// <summary>Classifies unsuccessful Grok responses through <see cref="XaiErrorClassifier"/>.</summary>
     protected override Task ThrowIfUnsuccessfulAsync(
         HttpResponseMessage response, LlmCredential credential, IReadOnlyList<string> secrets, CancellationToken cancellationToken)
-        => XaiErrorClassifier.ThrowIfUnsuccessfulAsync(response, credential, secrets, cancellationToken, dispose: true);
+        => XaiErrorClassifier.ThrowIfUnsuccessfulAsync(response, credential, secrets, cancellationToken);
 
     /// <summary>Applies the xAI request headers and the repetition-check header.</summary>
     protected override void ApplyRequestHeaders(HttpRequestMessage message, LlmConnection connection, LlmChatRequest request)
@@ -491,7 +490,7 @@ internal sealed class GrokResponsesLlmClient
 
         // The same 20 MiB ceiling applies to tool-output images carried on the wire.
         if (GetCapabilities(connection, request.ModelId).RichContentSupported.Images
-            is LlmRichContentCarriage.Wire)
+            is LlmRichContentCarriage.Native)
             foreach (var part in request.Messages.SelectMany(message => message.ToolResults.OfType<LlmToolResult>())
                 .SelectMany(result => result.Output.Parts))
                 switch (part)

@@ -40,8 +40,8 @@ public sealed class ConnectProvidersTests
 
         var definitions = services.Where(service => service.ServiceType == typeof(LlmProviderDefinition))
             .Select(service => ((LlmProviderDefinition)service.ImplementationInstance!).Id).Order(StringComparer.Ordinal);
-        Assert.Equal(["chatgpt-subscription", "claude-subscription", "gemini-subscription", "openai-api-key", "self-host"], definitions);
-        foreach (var name in new[] { "Codex", "OpenAI", "SelfHost", "Antigravity", "Claude" })
+        Assert.Equal(["chatgpt-subscription", "claude-subscription", "gemini-subscription", "grok-subscription", "openai-api-key", "self-host"], definitions);
+        foreach (var name in new[] { "Codex", "OpenAI", "SelfHost", "Antigravity", "Claude", "Grok" })
         {
             var assembly = Assert.Single(AppDomain.CurrentDomain.GetAssemblies(), loaded => loaded.GetName().Name == "Taldenix.Inference.Connect." + name);
             Assert.NotNull(System.Reflection.CustomAttributeExtensions.GetCustomAttribute<LlmConnectProviderAttribute>(assembly));
