@@ -11,32 +11,16 @@ using Taldenix.Inference.Connect.LLM;
 using Serilog;
 using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 
+using InferenceSupport = Taldenix.Inference.Common.InferenceSupport;
+using LlmOperationSupport = Taldenix.Inference.Connect.LLM.LlmOperationSupport;
+using LlmAgentContextImport = Taldenix.Inference.Connect.LLM.LlmAgentContextImport;
 namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsyncDisposable, IAgentHost
 {
     private async Task<(ILlmAgentSession Agent, LlmAgentCapabilities Capabilities)> EnsureAgentAsync(AgentRunOptions options, LlmAgentCapabilities? capabilities, AgentSessionRunner driver, CancellationToken cancellationToken, Guid? beforeTurnId = null)
     {
-        var unlimited = options with { };
-        unlimited.ContextPolicy = options.ContextPolicy;
-        unlimited.ConversationTranscript = new StoredConversationTranscript(store, Owner, codec);
-        unlimited.SessionResources = resources;
-        // Background work needs both the session flag and supported resource observation. With
-        // unknown (null) capabilities it stays off.
-        unlimited.AllowRuntimeBackgroundWork = AllowRuntimeBackgroundWork && capabilities?.ResourceObservation == LlmOperationSupport.Supported;
-        unlimited.RuntimeOutputRetentionBytes = await ReadRuntimeOutputRetentionAsync().ConfigureAwait(false);
-        var unlimitedLimits = unlimited;
-        unlimitedLimits.MaxIterations = await ReadMaxToolRoundsAsync().ConfigureAwait(false);
-        // Policy resolves the provider's live capability descriptor and
-        // follows the transport seam. Native sessions may retain a stored
-        // provider thread; managed sessions must pass ordered local context.
-        unlimited.ManagedRuntime = capabilities is not null &&
-            ConnectionAbilities.OwnershipOf(capabilities) == LlmAgentOwnership.Host;
-        unlimited.RuntimePolicy = ConnectionAbilities.RuntimePolicyFor(capabilities);
-        options = unlimited;
-        // The binding and resolved policy are applied before fingerprinting, so they take part in
-        // the reuse comparison.
-        options = AgentSessionRunner.WithResolvedPolicy(WithStoredRuntimeBinding(options));
+        options = await AgentOptionsAsync(options, capabilities).ConfigureAwait(false);
         var requested = AgentSessionRunner.FingerprintFor(options);
         // Reuse only when every fingerprinted option matches. Any difference, including policy
         // resolved below, forces a new agent.
@@ -67,7 +51,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             throw new NotSupportedException("The prior provider has not exposed portable context for this transition.");
         // Import applies only when nothing is being resumed and the prior agent left host-usable
         // context. It also requires that the provider declares context import supported.
-        var importableNativeHistory = !managed && resume is null && priorHost && capabilities?.ContextImport == LlmAgentContextImport.Supported;
+        var importableNativeHistory = !managed && resume is null && priorHost && capabilities is { ContextImport: not LlmAgentContextImport.None };
         // Without resume or import, a new native agent would start blank. That is only allowed
         // when there is no stored conversation and no native handle to abandon.
         if (!managed && resume is null && !importableNativeHistory &&
@@ -114,5 +98,34 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                     beforeTurnId: beforeTurnId).ConfigureAwait(false);
                 return (candidate, providerCapabilities);
             }).ConfigureAwait(false);
+    }
+
+    /// <summary>The options an agent is opened with: the session's transcript, resources and limits, and the
+    /// runtime policy and stored binding for the capabilities.</summary>
+    private async Task<AgentRunOptions> AgentOptionsAsync(AgentRunOptions options, LlmAgentCapabilities? capabilities)
+    {
+        var retention = await ReadRuntimeOutputRetentionAsync().ConfigureAwait(false);
+        var maxToolRounds = await ReadMaxToolRoundsAsync().ConfigureAwait(false);
+        options = options with
+        {
+            ContextPolicy = options.ContextPolicy,
+            ConversationTranscript = new StoredConversationTranscript(store, Owner, codec),
+            SessionResources = resources,
+            // Background work needs both the session flag and supported resource observation. With
+            // unknown (null) capabilities it stays off.
+            AllowRuntimeBackgroundWork = AllowRuntimeBackgroundWork && capabilities?.ResourceObservation == LlmOperationSupport.Supported,
+            RuntimeOutputRetentionBytes = retention,
+            MaxIterations = maxToolRounds,
+            // Policy resolves the provider's live capability descriptor and
+            // follows the transport seam. Native sessions may retain a stored
+            // provider thread; managed sessions must pass ordered local context.
+            ManagedRuntime = capabilities is not null &&
+                ConnectionAbilities.OwnershipOf(capabilities) == LlmAgentOwnership.Host,
+            RuntimePolicy = ConnectionAbilities.RuntimePolicyFor(capabilities),
+        };
+        // The binding and resolved policy are applied before fingerprinting, so they take part in
+        // the reuse comparison.
+        options = AgentSessionRunner.WithResolvedPolicy(WithStoredRuntimeBinding(options));
+        return options;
     }
 }

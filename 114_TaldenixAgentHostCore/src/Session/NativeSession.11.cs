@@ -12,6 +12,8 @@ using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Serilog;
 
+using InferenceSupport = Taldenix.Inference.Common.InferenceSupport;
+using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
 namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsyncDisposable, IAgentHost
@@ -21,15 +23,15 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     /// Unsupported, Failed and Applied all come back through Reject, so only cancellation reaches
     /// the caller as an exception.
     /// </summary>
-    public async ValueTask<SessionCompactionResult> CompactAsync(
+    public async Task<SessionCompactionResult> CompactNowAsync(
         LlmAgentContextPolicy contextPolicy,
-        bool admissionReleased = false,
+        Task? admissionReleased = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(contextPolicy);
         // requireSettled asks BeginOperation for a settled session; the settled check under the
         // lock below still returns Deferred when unsettled work remains.
-        var operation = BeginOperation(cancellationToken, requireModel: false, requireSettled: true);
+        var operation = BeginOperation(cancellationToken);
         var operationId = Guid.NewGuid();
         // Stays null until the lock-held checks pass. The outer finally reads this to decide
         // whether the context reading must be refreshed.
@@ -121,7 +123,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                         activeIdleOptions.BuiltInTools,
                         [],
                         cancellation).ConfigureAwait(false);
-                    pluginIdleOptions.Instructions = composed.Instructions;
+                    pluginIdleOptions = pluginIdleOptions with { Instructions = composed.Instructions };
                     activeIdleOptions = pluginIdleOptions;
                 }
                 idleOptions = activeIdleOptions;
@@ -134,11 +136,11 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 {
                     UseTools = idleAbilities.HostTools
                 };
-                preparedOptions.AvailableTools =
+                preparedOptions = preparedOptions with { AvailableTools =
                     ToolDefinitions.AvailableTools(
                         idleOptions.BuiltInTools,
                         idleOptions.PluginTools?.Snapshot,
-                        idleAbilities.HostTools);
+                        idleAbilities.HostTools) };
                 idleOptions = preparedOptions;
                 var (session, capabilities) = await PrepareIdleLaneAsync(
                         idleAbilities,
@@ -147,7 +149,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 // Only an explicit NotSupported is rejected. Any other support value goes ahead,
                 // and a later null result is still reported as Unsupported.
                 if (capabilities.SupportsCompactNow ==
-                    InferenceSupport.NotSupported)
+                    InferenceSupport.Unsupported)
                 {
                     return Reject(SessionCompactionStatus.Unsupported,
                         "The provider does not support native compaction.");
@@ -158,9 +160,11 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                     new UsageOperation(
                         operationId,
                         Owner,
+                        ParentRunId: null,
                         ExecutionContextId: executionContext!.Id,
                         Route: preparation.Model.Route,
-                        Purpose: UsagePurpose.Compaction));
+                        Purpose: UsagePurpose.Compaction,
+                        Native: true));
                 // The usage record is begun before the provider call. The finally below settles it
                 // on every exit path, including the null-result return.
                 await usage.BeginAsync(cancellation).ConfigureAwait(false);
@@ -189,14 +193,12 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                         // captured. Otherwise the compacted context copy, if present, is adopted
                         // into the local conversation.
                         if (capabilities.SupportsContextCapture !=
-                            InferenceSupport.NotSupported)
+                            InferenceSupport.Unsupported)
                         {
                             ShowCompactionStage("Applying the compacted context");
                             (adopted, nativeContext) = await CaptureNativeContextAsync(
                                 session,
-                                capabilities,
-                                preservedPolicy: null,
-                                route: null).ConfigureAwait(false);
+                                capabilities).ConfigureAwait(false);
                         }
                         else if (compacted.Context is { } cloned)
                         {
@@ -214,15 +216,15 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                             // store can compare it against the context this compaction started
                             // from.
                             var commit = new ContextCommit(
-                                ExpectedId: previousContext.Id,
-                                AfterStoreVersion: previousContext.StoreVersion,
+                                ExecutionContextId: previousContext.Id,
+                                ExpectedStoreVersion: previousContext.StoreVersion,
                                 Configuration: previousContext.Configuration,
-                                ReplayShape: adopted is null
+                                Context: adopted is null
                                     ? null
                                     : SessionPayloads.Settled(codec, adopted),
-                                NativeState: nativeContext,
-                                ScopeRevision: selectionRevision,
-                                ExpectedRequestId: null)
+                                NativeHandle: nativeContext,
+                                ExpectedSelectionRevision: selectionRevision,
+                                HistoryBeforeTurnId: null)
                             {
                                 ClearsNativeHandle = clearsNative
                             };
@@ -302,5 +304,10 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 }
             }
         }
+
+        // Every outcome is reported through here; a failure of a prepared operation also sets
+        // ErrorMessage.
+        SessionCompactionResult Reject(SessionCompactionStatus status, string? diagnostic)
+            => CompactionResult(status, diagnostic, preparation is null ? null : operationId);
     }
 }

@@ -12,10 +12,11 @@ namespace Taldenix.Agent.Host.Core.Session;
         {
             // A shallow copy keeps the caller's options unchanged when context and tools are
             // replaced.
-            var prepared = options with { };
-            prepared.Context = await WithReadScopeAsync(options.Context, cancellationToken).ConfigureAwait(false);
-            prepared.BuiltInTools = await tools.ListToolsAsync(new ToolContextFacts(options.Mode), cancellationToken).ConfigureAwait(false);
-            return prepared;
+            return options with
+            {
+                Context = await WithReadScopeAsync(options.Context, cancellationToken).ConfigureAwait(false),
+                BuiltInTools = await tools.ListToolsAsync(new ToolContextFacts(options.Mode), cancellationToken).ConfigureAwait(false)
+            };
         }
 
         private async Task<string?> ComposeInstructionsAsync(
@@ -45,7 +46,7 @@ namespace Taldenix.Agent.Host.Core.Session;
                 .ToArray();
             var facts = new SessionFacts(route.ModelId, context.WorkingDirectory, extra, mode)
             {
-                ReadDirectories = new(context.Roots.Where(static root => root.ReadOnly).Select(static root => root.Path)),
+                ReadDirectories = [.. context.Roots.Where(static root => root.ReadOnly).Select(static root => root.Path)],
                 WorkingDirectoryReadOnly = context.Roots.Any(root =>
                     !root.ReadOnly &&
                     RootsEqual(root.Path, context.WorkingDirectory))
@@ -66,9 +67,9 @@ namespace Taldenix.Agent.Host.Core.Session;
             LlmAgentCapabilities? agentCapabilities,
             Action? activate)
         {
-            // Task conversations and contexts the host does not own never record a turn boundary,
+            // Worker conversations and contexts the host does not own never record a turn boundary,
             // so beforeTurnId is dropped before any commit.
-            if (Kind == ConversationKind.Task || configuration.Ownership != LlmAgentOwnership.Host)
+            if (Kind == ConversationKind.Worker || configuration.Ownership != LlmAgentOwnership.Host)
                 beforeTurnId = null;
             var existing = executionContext;
             var revision = selectionRevision;

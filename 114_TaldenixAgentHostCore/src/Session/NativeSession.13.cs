@@ -106,7 +106,7 @@ public sealed partial class NativeSession
                 refreshedGeneration = contextGeneration;
                 contextReading = contextReading with
                 {
-                    State = ContextReadingState.Refreshing
+                    State = ContextReadingState.Updating
                 };
             }
             // Listeners are notified outside the lock.

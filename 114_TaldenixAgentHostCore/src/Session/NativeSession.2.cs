@@ -38,7 +38,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(handoff);
-        var operation = BeginOperation(cancellationToken, requireRestore: false, ignoreRestore: true);
+        var operation = BeginOperation(cancellationToken);
         try
         {
             lock (guard)
@@ -83,7 +83,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             // invalid part aborts the handoff with the session unchanged.
             AgentSessionConfiguration? opening = null;
             SessionPreparedProviderHandoff? prepared = null;
-            if (provider.Restoration == SessionProviderRestoration.Inactive)
+            if (provider.Restoration == SessionProviderRestoration.None)
             {
                 // An inactive provider must arrive with no configuration and an empty binding;
                 // carrying either is treated as corrupt data rather than ignored.
@@ -191,20 +191,26 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         AgentToolContext context,
         CancellationToken cancellationToken)
     {
-        // Without an engine preparation, engine patterns fall back to the peer patterns of
-        // category Engine; a null PeerPatterns gives an empty list.
-        var engine = Engines is null
-            ? ReadScope.PeerPatterns?
-                .Where(static pattern => pattern.Category == ChannelCategory.Engine)
-                .Select(static pattern => pattern.Pattern)
-                .ToArray() ?? []
-            : await Engines.PatternsAsync(cancellationToken).ConfigureAwait(false);
-        // The peer patterns are the static scope plus the engine patterns; attached patterns
-        // prefer the live reader and fall back to the scope's fixed allows.
+        // The host's extra readable and writable folders, the temporary files location and the
+        // data store come from the read scope; the attached reads from the live reader.
+        IReadOnlyList<string> attached = ReadAttachedReads?.Invoke() ?? [];
+        if (ReadScope is null)
+            return context with { ReadableExtras = [.. context.ReadableExtras ?? [], .. attached] };
+        var readable = await ReadScope.ReadExtrasAsync(cancellationToken).ConfigureAwait(false);
+        var writable = await ReadScope.WritableExtrasAsync(cancellationToken).ConfigureAwait(false);
+        var inAnyMode = await ReadScope.WritableInAnyModeAsync(cancellationToken).ConfigureAwait(false);
+        var dataStore = await ReadScope.DataStoreAsync(cancellationToken).ConfigureAwait(false);
+        lock (guard)
+        {
+            writableExtras = writable;
+            writableInAnyMode = inAnyMode;
+        }
         return context with
         {
-            PeerPatterns = [.. ReadScope.PeerPatterns ?? [], .. engine],
-            AttachedPatterns = ReadAttachedReads?.Invoke() ?? ReadScope.AttachedReadAllows
+            ReadableExtras = [.. readable, .. attached],
+            WritableExtras = writable,
+            WritableInAnyMode = inAnyMode,
+            DataStore = dataStore
         };
     }
 
@@ -484,7 +490,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
 
     public async Task RestoreAsync(CancellationToken cancellationToken = default)
     {
-        var operation = BeginOperation(cancellationToken, requireRestore: false, ignoreRestore: true);
+        var operation = BeginOperation(cancellationToken);
         try
         {
             await RestoreCoreAsync(operation, null).ConfigureAwait(false);

@@ -28,6 +28,8 @@ using Taldenix.Common.Workspaces;
 using Taldenix.Agent.Host.Core;
 using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 
+using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
+using InferenceSupport = Taldenix.Inference.Common.InferenceSupport;
 namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class NativeSession : IAgentSession
@@ -135,7 +137,7 @@ public sealed partial class NativeSession : IAgentSession
                 Workspace = workspace;
                 // An empty or null directory list falls back to a single writable root at the
                 // workspace.
-                Roots = Array.AsReadOnly(directories is { Count: > 0 } ? directories.ToArray() : [new FileRoot(workspace, Writable: true)]);
+                Roots = Array.AsReadOnly(directories is { Count: > 0 } ? directories.ToArray() : [new FileRoot(workspace, IsPrimary: true)]);
                 Model = model;
                 ResetModelTransitionUnderLock();
                 Instructions = instructions;
@@ -199,7 +201,7 @@ public sealed partial class NativeSession : IAgentSession
 
     private void ApplyProjectUnderLock(IReadOnlyList<FileRoot> directories, IReadOnlyList<DenyRule> rules, string? instructions)
     {
-        Roots = Array.AsReadOnly(directories is { Count: > 0 } ? directories.ToArray() : [new FileRoot(Workspace, Writable: true)]);
+        Roots = Array.AsReadOnly(directories is { Count: > 0 } ? directories.ToArray() : [new FileRoot(Workspace, IsPrimary: true)]);
         Rules = rules;
         Instructions = instructions;
     }
@@ -245,7 +247,7 @@ public sealed partial class NativeSession : IAgentSession
     internal static bool IsPersonInput(InputOrigin origin)
     {
         return origin is
-            { Kind: InputOriginKind.Client, WorkerId: null, PluginId: null };
+            { Kind: InputOriginKind.User, WorkerId: null, PluginId: null };
     }
 
     /// <summary>
@@ -263,14 +265,14 @@ public sealed partial class NativeSession : IAgentSession
             return (text, "user");
         }
 
-        if (origin?.Kind == InputOriginKind.Interaction
+        if (origin?.Kind == InputOriginKind.Communication
             && (origin.HumanQuestionId is { } questionId && questionId != Guid.Empty
                 || origin.InvocationId is { Length: > 0 }))
         {
             return (text, "answer");
         }
 
-        if (origin?.Kind == InputOriginKind.ToolResult && origin.InvocationId is { Length: > 0 })
+        if (origin?.Kind == InputOriginKind.ToolReturn && origin.InvocationId is { Length: > 0 })
         {
             return (text, "answer");
         }
@@ -285,7 +287,7 @@ public sealed partial class NativeSession : IAgentSession
             return (labelled, "worker");
         }
 
-        if (origin?.Kind == InputOriginKind.Session && origin is { Sender: { } sender, PluginId: { } feature })
+        if (origin?.Kind == InputOriginKind.Application && origin is { Sender: { } sender, PluginId: { } feature })
         {
             var labelled = "Project Session assignment\n"
                 + $"Sender: {sender.Id:D}\n"

@@ -18,6 +18,12 @@ using LlmChatMessage = Taldenix.Inference.Connect.LLM.LlmChatMessage;
 using LlmReasoningLevel = Taldenix.Inference.Common.LLM.LlmReasoningLevel;
 using LlmServiceTier = Taldenix.Inference.Connect.LLM.LlmServiceTier;
 
+using InferenceSupport = Taldenix.Inference.Common.InferenceSupport;
+using LlmAgentRuntimePolicyKind = Taldenix.Inference.Connect.LLM.LlmAgentRuntimePolicyKind;
+using LlmToolCall = Taldenix.Inference.Common.LLM.LlmToolCall;
+using LlmToolResult = Taldenix.Inference.Common.LLM.LlmToolResult;
+using LlmToolOutputText = Taldenix.Inference.Common.LLM.LlmToolOutputText;
+using LlmBinaryKind = Taldenix.Inference.Common.LLM.LlmBinaryKind;
 namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsyncDisposable, ITaldenixLoop
@@ -31,11 +37,11 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
 		Guid? beforeTurnId = null)
 	{
 		// A native runtime binding is created only when the connection supports context capture,
-		// the run is not managed and the policy is Native. In every other case the execution
+		// the run is not managed and the policy is provider-configured. In every other case the execution
 		// context carries a null binding.
 		NativeRuntimeBinding? nativeRuntime = capabilities.SupportsContextCapture == InferenceSupport.Supported
 			&& !options.ManagedRuntime
-			&& options.RuntimePolicy == LlmAgentRuntimePolicyKind.Native
+			&& options.RuntimePolicy == LlmAgentRuntimePolicyKind.ProviderConfigured
 			? new NativeRuntimeBinding(
 				InferenceMirror.ToSdk(options.RuntimePolicy),
 				options.Context.WorkingDirectory)
@@ -117,8 +123,8 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
 	/// characters of arguments and one 5-character text output gives 35.
 	/// </summary>
 	private static long Characters(LlmChatMessage message) => message.Content.Length
-		+ message.ToolCalls.OfType<LlmToolCall>().Sum(call=>call.Arguments.Length)
-		+ message.ToolResults.OfType<LlmToolResult>().SelectMany(result=>result.Output).OfType<LlmToolOutputText>().Sum(output=>output.Text.Length);
+		+ message.ToolCalls.OfType<LlmToolCall>().Sum(call=>call.ArgumentsJson.Length)
+		+ message.ToolResults.OfType<LlmToolResult>().SelectMany(result=>result.Output.Parts).OfType<LlmToolOutputText>().Sum(output=>output.Text.Length);
 	private void AdoptCompactedContext(LlmAgentContext compacted)
 		=> conversation.Restore(compacted with { Revision = checked(conversation.Capture().Revision + 1) });
 	private async Task<(LlmAgentContext Context, NativeContextHandle? Native)> CaptureNativeContextAsync(
@@ -190,8 +196,8 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
 	}
 	internal async Task<IReadOnlyList<ConnectionModels>> RefreshModelsAsync(CancellationToken cancellationToken)
 	{
-		// Since abortSensitive is false, AbortAsync does not cancel a model refresh.
-		Operation operation = BeginOperation(cancellationToken, abortSensitive: false, modelSensitive: true);
+		// Since it is not policy-sensitive, AbortAsync does not cancel a model refresh.
+		Operation operation = BeginOperation(cancellationToken, policySensitive: false);
 		try { return await RefreshModelsCoreAsync(operation.Cancellation.Token).ConfigureAwait(false); }
 		finally { await EndOperationAsync(operation).ConfigureAwait(false); }
 	}
@@ -236,7 +242,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
 		ArgumentNullException.ThrowIfNull(choice);
 		ModelSelectionRules.Validate(new ModelSelection(choice.Route, InferenceMirror.ToSdk(thinkingLevel)));
 		// Choosing a model also applies the service-tier field, which here carries null.
-		return ChangeConfigurationAsync(new SessionConfigurationEdit(choice, ApplyModel: true, thinkingLevel, null, null, null, null, false, null, ApplyServiceTier: true, null, null, null), cancellationToken);
+		return ChangeConfigurationAsync(new SessionConfigurationEdit(choice, HasThinking: true, thinkingLevel, null, null, null, null, false, null, HasTier: true, null, null, null), cancellationToken);
 	}
 	public Task SetThinkingLevelAsync(LlmReasoningLevel? level, CancellationToken cancellationToken = default)
 	{

@@ -77,11 +77,10 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         // `persistenceDiagnostic` about the display turn rather than being reported as a whole-response failure.
         if (displayId is null && response.Message.Content.Length > 0)
             persistenceDiagnostic = persistenceDiagnostic is null ? "Display storage failed." : $"{persistenceDiagnostic} Display storage failed.";
-        // Web chat never writes the shared return directory, so a web-owned response must not enter a channel outbox.
-        if (identity is not null && Kind != ConversationKind.WebChat)
+        if (identity is not null)
         {
             var notification = new PluginResponse(
-                Guid.NewGuid(), Id, response.RunId, response.Message.ToSdk(), identity, storedResponse, persistenceDiagnostic);
+                Guid.NewGuid(), Id, response.RunId, InferenceMirror.ToSdk(response.Message), identity, storedResponse, persistenceDiagnostic);
             // The dispatcher is awaited before the event is raised, so queued delivery precedes
             // in-process subscribers.
             if (responseDispatcher is not null)
@@ -174,7 +173,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         {
             // A failed write is still shown, with no id or Sequence, so it lands at the end of the
             // displayed list.
-            PublishInOrder(new ChatMessage(role, text, tool: tool, call: call) { Peer = peer, InputId = inputId });
+            PublishInOrder(new ChatMessage(role, text, Tool: tool, Call: call) { Peer = peer, InputId = inputId });
             Raise();
             ErrorMessage = failure.Message;
             Log.Error(failure, "Could not persist session {SessionId} display turn", Id);
@@ -184,7 +183,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         // written them alongside the parts.
         if (stored.AttachmentGrants.Count > 0 && GrantsPresented is { } presented)
             await presented(Owner, stored.AttachmentGrants).ConfigureAwait(false);
-        PublishInOrder(new ChatMessage(role, text, stored.Id, tool: tool, call: call)
+        PublishInOrder(new ChatMessage(role, text, stored.Id, Tool: tool, Call: call)
         {
             Provenance = stored.Provenance,
             Sequence = stored.Seq,
@@ -218,7 +217,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     private Guid ShowStored(StoredTurn turn, ChatToolResult tool = null)
     {
         PublishInOrder(new ChatMessage(turn.Role, turn.Text, turn.Id, turn.ForkCheckpointId, turn.ResponseId,
-            turn.ToolResultId, tool: tool)
+            turn.ToolResultId, Tool: tool)
         {
             Provenance = turn.Provenance,
             Sequence = turn.Seq,

@@ -17,6 +17,7 @@ using LlmUsage = Taldenix.Inference.Common.LLM.LlmUsage;
 using LlmAgentCapabilities = Taldenix.Inference.Connect.LLM.LlmAgentCapabilities;
 using LlmAgentContext = Taldenix.Inference.Connect.LLM.LlmAgentContext;
 
+using InferenceSupport = Taldenix.Inference.Common.InferenceSupport;
 namespace Taldenix.Agent.Host.Core.Session;
 
 /// <summary>
@@ -34,7 +35,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         if (point.ExecutionContextId == Guid.Empty) throw new ArgumentException("A context identity cannot be empty.", nameof(point));
         if (point.BoundaryId is not null) ArgumentException.ThrowIfNullOrWhiteSpace(point.BoundaryId, nameof(point.BoundaryId));
         cancellationToken.ThrowIfCancellationRequested();
-        var operation = BeginOperation(cancellationToken, admitted: true);
+        var operation = BeginOperation(cancellationToken);
         var admitted = false;
         try
         {
@@ -61,7 +62,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             var context = await store.ReadContextAsync(point.ExecutionContextId, token).ConfigureAwait(false)
                           ?? throw new KeyNotFoundException("The source execution context does not exist.");
             if (context.Owner != Owner) throw new ArgumentException("The execution context belongs to another conversation.", nameof(point));
-            if (context.Configuration.Ownership is not LlmAgentOwnership.Provider) throw new NotSupportedException("Host-owned history must fork a stored checkpoint.");
+            if (context.Configuration.Ownership != Taldenix.Agent.Sdk.Inference.LlmAgentOwnership.Provider) throw new NotSupportedException("Host-owned history must fork a stored checkpoint.");
             StoredNativeCheckpoint boundary = await store.ReadNativeCheckpointAsync(
                     Owner,
                     context.Id,
@@ -124,7 +125,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     {
         ArgumentNullException.ThrowIfNull(contextPolicy);
         cancellationToken.ThrowIfCancellationRequested();
-        var operation = BeginOperation(cancellationToken, admitted: true);
+        var operation = BeginOperation(cancellationToken);
         var admitted = false;
         try
         {
@@ -132,21 +133,25 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             string instructions;
             PermissionMode mode;
             IReadOnlyList<DenyRule> rules;
+            ModelSelection requested;
+            long revision;
             using (guard.EnterScope())
             {
                 if (!SettledUnderLock)
                     throw new InvalidOperationException("The session must be idle with settled resources before its model route changes.");
+                requested = RequestedModelUnderLock() ?? throw new InvalidOperationException("A ready model is required.");
+                revision = modelRequestRevision;
                 admitted = Busy = true;
                 scope = ToolContextUnderLock;
                 instructions = Instructions;
                 mode = Mode;
                 rules = [.. Rules];
-                modelChangeState = ConfigurationChangeState.Preparing;
+                modelChangeState = ConfigurationChangeState.Pending;
                 modelChangeDiagnostic = null;
             }
             CancellationToken token = await AwaitIdleAdmissionAsync(operation, admissionReleased).ConfigureAwait(false);
             var policy = ExecutionPolicyResolver.Resolve(mode, scope.Roots);
-            var preparation = new IdleModelPreparation(Guid.NewGuid(), operation, contextPolicy, policy);
+            var preparation = new IdleModelPreparation(requested, revision, operation, null!, policy);
             (preparation, ConnectionAbilities can) = await BindIdlePreparationAsync(preparation, policy, token).ConfigureAwait(false);
             ModelSelection model = preparation.Model;
             var options = IdleOptionsUnderLock(Guid.Empty, model, contextPolicy);
@@ -163,16 +168,16 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 await PrepareIdleLaneAsync(can, options, token).ConfigureAwait(false);
             ModelTransitionSnapshot result = await PrepareCandidateAsync(candidate, "Model preparation and cleanup failed.", async () =>
             {
-                LlmAgentContext restored = await candidate.RestoreContextAsync(conversation.Capture(), token).ConfigureAwait(false);
+                LlmAgentContext restored = await candidate.CaptureContextAsync(null, token).ConfigureAwait(false);
                 if (!SameConversation(conversation.Capture(), restored))
                     throw new InvalidOperationException("The replacement provider reported a different reconstructed context.");
-                LlmAgentContext prepared = await candidate.SaveContextAsync(token).ConfigureAwait(false);
+                LlmAgentContext prepared = await candidate.CaptureContextAsync(null, token).ConfigureAwait(false);
                 if (!SameConversation(conversation.Capture(), prepared))
                     throw new InvalidOperationException("The prepared provider context differs from the committed conversation context.");
                 await ValidateIdleStateAsync(preparation, token).ConfigureAwait(false);
-                return new ModelTransitionSnapshot(model, null, ConfigurationChangeState.Prepared);
+                return new ModelTransitionSnapshot(model, null, ConfigurationChangeState.Applied);
             }).ConfigureAwait(false);
-            await ReleaseAgentAsync(candidate).ConfigureAwait(false);
+            await RetireAgentAsync().ConfigureAwait(false);
             token.ThrowIfCancellationRequested();
             return result;
         }
@@ -182,7 +187,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     private bool SettledUnderLock => !Busy && toolRuns.Count == 0 && retiringAgents.Count == 0;
 
     private AgentToolContext ToolContextUnderLock => new(Workspace, [.. Directories],
-        PermissionMode.Default, ConversationId: Owner)
+        PermissionMode.Default, Owner: Owner)
     {
         ToolResults = new ConversationToolResults(store, Owner),
         ReadDirectories = [.. Roots.Where(static root => root.ReadOnly).Select(static root => root.Path)]
@@ -212,14 +217,8 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         AgentRunOptions options,
         CancellationToken cancellationToken)
     {
-        var composition = await composer.ComposeForOptionsAsync(options, ConnectionAbilities.Absent, cancellationToken).ConfigureAwait(false);
-        return options with
-        {
-            Tools = runner.ToolCatalog.PreserveNames(
-                (options.Tools ?? CoreToolCatalog.Empty).With(composition.AdditionalTools)),
-            AdditionalContextParameters = composition.AdditionalContextParameters,
-            Plugins = composition.Plugins
-        };
+        // The session's read scope and the built-in tools its mode lists.
+        return await WithReadScopeAsync(options, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<AgentRunOptions> WithComposedInstructionsAsync(
@@ -227,15 +226,12 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         ConnectionAbilities can,
         CancellationToken cancellationToken)
     {
-        var composition = await composer.ComposeForOptionsAsync(options, can, cancellationToken).ConfigureAwait(false);
+        // The project's instruction files and the base instructions for the route.
         return options with
         {
-            Instructions = composition.ExtendInstructions(options.Instructions),
-            Tools = runner.ToolCatalog.PreserveNames(
-                (options.Tools ?? CoreToolCatalog.Empty).With(composition.AdditionalTools)),
-            AdditionalContextParameters = composition.AdditionalContextParameters,
-            HostedTools = [.. (options.HostedTools ?? []).Concat(composition.AdditionalHostedTools)],
-            Plugins = composition.Plugins
+            Instructions = await ComposeInstructionsAsync(options.Instructions, options.Context,
+                new ModelRoute(options.ConnectionId, options.ProviderId, options.ModelId), options.Mode, can,
+                cancellationToken).ConfigureAwait(false)
         };
     }
 
@@ -344,15 +340,15 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     {
         modelRequestRevision = checked(modelRequestRevision + 1);
         modelChangeState = RequestedModelUnderLock() == preparedModel
-            ? ConfigurationChangeState.Committed
-            : ConfigurationChangeState.Preparing;
+            ? ConfigurationChangeState.Applied
+            : ConfigurationChangeState.Pending;
         modelChangeDiagnostic = null;
     }
 
     private void RequestModelTransitionUnderLock()
     {
         modelRequestRevision = checked(modelRequestRevision + 1);
-        modelChangeState = ConfigurationChangeState.Preparing;
+        modelChangeState = ConfigurationChangeState.Pending;
         modelChangeDiagnostic = null;
     }
 
@@ -423,7 +419,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         using var suspension = SuspendOperations();
         await suspension.WaitForDrainAsync().ConfigureAwait(false);
         suspension.RequireConfirmedRunCompletion();
-        if (executionContext is { Configuration.Ownership: LlmAgentOwnership.Host } retained)
+        if (executionContext is { } retained && retained.Configuration.Ownership == Taldenix.Agent.Sdk.Inference.LlmAgentOwnership.Host)
         {
             var commit = new ContextCommit(retained.Id, retained.StoreVersion, retained.Configuration,
                 SessionPayloads.Settled(codec, conversation.Capture()));
@@ -452,22 +448,23 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             catch (Exception failure) { RetainIndeterminateHandoff(provider, operation, failure); throw; }
             await PrepareCandidateAsync(candidate, "Provider handoff and candidate cleanup failed.", async () =>
             {
-                LlmAgentContext actual = await candidate.RestoreContextAsync(conversation, operation.Cancellation.Token)
+                LlmAgentContext actual = await candidate.CaptureContextAsync(null, operation.Cancellation.Token)
                     .ConfigureAwait(false);
                 if (!SameConversation(conversation, actual))
                     throw new InvalidDataException("The provider did not restore the exact durable conversation.");
-                if (prepared.ExecutionContext is not null)
+                if (provider.Resume is { } resumed)
                 {
-                    if (prepared.ExecutionContext.Handle.SessionId != candidate.SessionId
-                        || prepared.ExecutionContext.Handle.ThreadId != candidate.ThreadId)
+                    if (resumed.SessionId != candidate.SessionId
+                        || resumed.ThreadId != candidate.ThreadId)
                         throw new InvalidDataException("The provider did not resume the opened native thread.");
-                    LlmAgentContext nativeContext = await candidate.SaveContextAsync(
-                        operation.Cancellation.Token).ConfigureAwait(false);
+                    LlmAgentContext nativeContext = await candidate.CaptureContextAsync(
+                        null, operation.Cancellation.Token).ConfigureAwait(false);
                     if (!SameConversation(conversation, nativeContext))
                         throw new InvalidDataException("The provider opened a different native thread.");
                 }
                 return true;
             }, failure => RetainIndeterminateHandoff(provider, operation, failure)).ConfigureAwait(false);
+            AdoptHandoff(candidate, provider, prepared);
         }
         finally { using (guard.EnterScope()) Busy = false; }
     }

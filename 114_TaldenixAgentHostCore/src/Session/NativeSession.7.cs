@@ -135,11 +135,11 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
     }
 
     /// <summary>
-    /// Runtime conversations carry no user requests. Other conversations keep only inputs whose
+    /// Worker conversations carry no user requests. Other conversations keep only inputs whose
     /// origin is a person.
     /// </summary>
     private AgentUserRequest[] UserRequestsFor(IEnumerable<SessionPromptPart> inputs)
-        => Kind == ConversationKind.Runtime
+        => Kind == ConversationKind.Worker
             ? []
             : inputs.Where(input => IsPersonInput(input.Origin))
                 .Select(input => new AgentUserRequest(input.InputId, input.Text)).ToArray();
@@ -195,13 +195,13 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         // in between surfaces as ObjectDisposedException and is mapped to the same ended-runtime
         // result.
         lock (guard) resourceOwners.TryGetValue(key, out owner);
-        if (owner is null) return Unavailable(EndedRuntime);
+        if (owner is null) return BackgroundOutputUnavailable(EndedRuntime);
         LlmAgentResourceOutput read;
         try { read = await owner.Agent.ReadResourceOutputAsync(key.ResourceId, cursor, cancellationToken).ConfigureAwait(false); }
-        catch (ObjectDisposedException) { return Unavailable(EndedRuntime); }
+        catch (ObjectDisposedException) { return BackgroundOutputUnavailable(EndedRuntime); }
         // Records that the start of this resource's output is gone. The flag is set only once, so
         // repeated replay-unavailable reads do not republish the view.
-        if (read.Status == LlmAgentResourceOutputStatus.ReplayUnavailable) {
+        if (read.Status == LlmAgentResourceOutputStatus.Gap) {
             lock (guard) {
                 var found = resourceView.Resources.GetValueOrDefault(key);
                 if (found is not null && !found.StartEvicted) PublishResources(resourceView with
@@ -209,14 +209,14 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             }
         }
         return read.Status switch {
-            LlmAgentResourceOutputStatus.Ready => new BackgroundOutputRead(
-                BackgroundOutputStatus.Ready, read.Data, BackgroundOutputChannel.Combined,
+            LlmAgentResourceOutputStatus.Data => new BackgroundOutputRead(
+                BackgroundOutputStatus.Data, read.Data, BackgroundOutputChannel.Combined,
                 read.NextCursor, read.EarliestCursor, read.Closed, null),
-            LlmAgentResourceOutputStatus.Empty => new BackgroundOutputRead(
-                BackgroundOutputStatus.Empty, ReadOnlyMemory<byte>.Empty, BackgroundOutputChannel.Combined,
+            LlmAgentResourceOutputStatus.NoData => new BackgroundOutputRead(
+                BackgroundOutputStatus.NoData, ReadOnlyMemory<byte>.Empty, BackgroundOutputChannel.Combined,
                 read.NextCursor, read.EarliestCursor, read.Closed, null),
-            LlmAgentResourceOutputStatus.ReplayUnavailable => new BackgroundOutputRead(
-                BackgroundOutputStatus.ReplayUnavailable, read.Data, BackgroundOutputChannel.Combined,
+            LlmAgentResourceOutputStatus.Gap => new BackgroundOutputRead(
+                BackgroundOutputStatus.Gap, read.Data, BackgroundOutputChannel.Combined,
                 read.NextCursor, read.EarliestCursor, read.Closed,
                 "Output before the earliest retained cursor was discarded."),
             _ => new BackgroundOutputRead(
@@ -235,7 +235,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         catch (ObjectDisposedException) { return new(BackgroundStopStatus.Unknown, EndedRuntime); }
         // Marks the stop as requested only for a resource that is still live, not yet marked, and
         // not yet ended. Subscribers are raised only when the view actually changed.
-        if (stopped == LlmAgentResourceStopStatus.Accepted)
+        if (stopped == LlmAgentResourceStopStatus.Requested)
         {
             bool changed;
             lock (guard)
@@ -252,10 +252,10 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             if (changed) RaiseResources();
         }
         return stopped switch {
-            LlmAgentResourceStopStatus.Accepted => new(BackgroundStopStatus.Accepted, null),
-            LlmAgentResourceStopStatus.AlreadyEnded => new(BackgroundStopStatus.AlreadyEnded, null),
+            LlmAgentResourceStopStatus.Requested => new(BackgroundStopStatus.Requested, null),
+            LlmAgentResourceStopStatus.Exited => new(BackgroundStopStatus.Exited, null),
             LlmAgentResourceStopStatus.Unsupported => new(BackgroundStopStatus.Unsupported, "The runtime cannot stop this resource."),
-            LlmAgentResourceStopStatus.Rejected => new(BackgroundStopStatus.Rejected, "The runtime did not accept the stop request."),
+            LlmAgentResourceStopStatus.Failed => new(BackgroundStopStatus.Failed, "The runtime did not accept the stop request."),
             _ => new(BackgroundStopStatus.Unknown, "The runtime does not know this resource.") };
     }
 

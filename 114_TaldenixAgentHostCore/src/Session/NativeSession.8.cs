@@ -200,7 +200,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             status.ReservedOutputTokens,
             Inference.InferenceMirror.ToSdk(status.Source),
             DateTimeOffset.UtcNow,
-            ContextReadingState.Available);
+            ContextReadingState.Ready);
     }
 
     private SessionCompactionResult CompactionResult(SessionCompactionStatus status, string? diagnostic, Guid? preparedOperationId)

@@ -46,7 +46,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                     owner!.shownOffset + owner!.shown.Count);
                 SessionConfigurationHandoff configuration = new(owner!.Title,
                     owner!.Workspace, [.. owner!.Roots], [.. owner!.Rules], [.. owner!.Models], owner!.Model,
-                    owner!.ThinkingLevel.ToSdk(), owner!.ServiceTier.ToSdk(), owner!.Instructions,
+                    InferenceMirror.ToSdk(owner!.ThinkingLevel), InferenceMirror.ToSdk(owner!.ServiceTier), owner!.Instructions,
                     owner!.Mode, owner!.AllowRuntimeBackgroundWork, owner!.Status, owner!.ErrorMessage,
                     owner!.modelRequestRevision, owner!.modelChangeState, owner!.modelChangeDiagnostic);
                 SessionObservationsHandoff observations = owner!.ObservationsUnderLock();
@@ -68,8 +68,8 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                         owner!.runner.CaptureConfiguration(owner!.agent)),
                     owner!.agent is null ? [] : JsonSerializer.SerializeToUtf8Bytes(new SessionPreparedProviderHandoff(
                         owner!.agentFingerprint!, owner!.preparedBinding!.Files,
-                        owner!.preparedBinding.Capabilities?.ToSdk(),
-                        owner!.preparedBinding.AgentCapabilities.ToSdk()),
+                        InferenceMirror.Optional(owner!.preparedBinding.Capabilities, InferenceMirror.ToSdk),
+                        InferenceMirror.ToSdk(owner!.preparedBinding.AgentCapabilities)),
                         SessionsJson.Default.SessionPreparedProviderHandoff),
                     JsonSerializer.SerializeToUtf8Bytes(resources, SessionsJson.Default.SessionResourcesHandoff),
                     owner!.InferenceSource);
@@ -230,7 +230,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         internal Task Settled => operation.Settled.Task;
         private static IReadOnlyList<LlmAttachment> Attached(StoredPromptInput input) =>
         [
-            .. input.Input.Attachments.Select(static file => file.ToLibrary())
+            .. input.Input.Attachments.Select(static file => InferenceMirror.ToLibrary(file))
         ];
 
         /// <summary>
@@ -243,8 +243,8 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             string prepared = preparedText ?? throw new InvalidOperationException(
                 "The steering input has not been prepared.");
             Guid? displayed = await owner.AddAsync(
-                kind, input.Input.Text, displayId: input.Id,
-                agent: new LlmChatMessage("user", prepared) { Attachments = Attached(input) })
+                kind, input.Input.Text, CancellationToken.None, inputId: input.Id,
+                input: new LlmChatMessage("user", prepared) { Attachments = Attached(input) })
                 .ConfigureAwait(false);
             if (input.Input.Text.Length > 0 && displayed is null)
                 throw new IOException("The accepted steering display entry was not persisted.");
@@ -258,7 +258,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             run = owner.steeringRun ?? throw new InvalidOperationException(
                 "No native steering run is admitted.");
             TurnId = turnId;
-            operation = owner.BeginOperation(cancellationToken, changesWorkspace: false, steeringOnly: true);
+            operation = owner.BeginOperation(cancellationToken);
         }
 
         internal async Task<SteerResult> SendAsync(StoredPromptInput input, Task admissionReleased)
@@ -299,7 +299,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 owner.ReconcileRunPolicy();
                 if (prepared is not null)
                     foreach (PluginTurnContextFailure failure in prepared.Failures)
-                        await owner.AddAsync("notice", failure.Notice)
+                        await owner.AddAsync("notice", failure.Notice, CancellationToken.None)
                             .ConfigureAwait(false);
                 using (owner.guard.EnterScope())
                 {

@@ -347,7 +347,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         // Once a durable writer is bound it takes the edit in full, and nothing is applied here
         // directly.
         if (writer is not null) { await writer(edit, cancellationToken).ConfigureAwait(false); return; }
-        Operation operation = BeginOperation(cancellationToken, clearProjection: false);
+        Operation operation = BeginOperation(cancellationToken);
         try {
             using (guard.EnterScope()) {
                 ObjectDisposedException.ThrowIf(disposal is not null, this);

@@ -53,4 +53,16 @@ public sealed class NativeSessionFactory
         this.pluginTools = pluginTools;
         this.codec = codec;
     }
+
+    /// <summary>The native session for a stored session, over this factory's collaborators.</summary>
+    public NativeSession Create(StoredSession identity) => new(identity, tools, codec, models.ReadAsync, store, runtime,
+        capabilities.ResolveAsync, responses, pluginTools)
+    {
+        Previews = previews,
+        Engines = engines,
+        ReadScope = readScope,
+        InstructionFiles = instructionFiles,
+        InferenceSource = inferenceSource?.Codec,
+        BaseInstructions = baseInstructions
+    };
 }
