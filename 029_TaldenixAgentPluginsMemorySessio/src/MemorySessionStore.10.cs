@@ -80,29 +80,10 @@ public sealed partial class MemorySessionStore
 
     public async Task RecordUsageAsync(ConversationOwner owner, Guid operationId, string requestId, Taldenix.Agent.Sdk.Inference.LlmUsage usage, CancellationToken cancellationToken = default)
     {
+        // A whole request in one go, as the SQLite store records it: dispatch, then settle.
         ArgumentNullException.ThrowIfNull(usage);
-        ArgumentException.ThrowIfNullOrWhiteSpace(requestId);
-        await UsageTransactionAsync("RecordUsage", owner, (tx, _) =>
-        {
-            var operation = tx.Get<UsageOperationRow>(owner.Id, operationId)
-                ?? throw new KeyNotFoundException(UsageOperationMissing);
-            var receipt = tx.Get<UsageReceiptRow>(owner.Id, operationId, requestId);
-            // A request that already has a receipt may be recorded again only with identical token
-            // counts and commit flag, and only while neither the receipt nor the operation has
-            // settled. Any difference is reported as a concurrency conflict instead of overwriting
-            // the counts.
-            if (receipt is not null)
-            {
-                if (receipt.Settled || operation.Settled || receipt.IsCommit != usage.IsContextCommit
-                    || receipt.InputTokens != usage.InputTokens || receipt.OutputTokens != usage.OutputTokens)
-                    throw new SessionStoreConcurrencyException("The provider request already has different usage.");
-                return true;
-            }
-            if (operation.Settled)
-                throw new SessionStoreConcurrencyException("The usage operation has settled.");
-            tx.Insert(SessionRowCodec.NewReceipt(operation, requestId, usage, timeProvider.GetUtcNow()));
-            return true;
-        }, cancellationToken).ConfigureAwait(false);
+        await DispatchUsageAsync(owner, operationId, requestId, cancellationToken).ConfigureAwait(false);
+        await SettleUsageAsync(owner, new UsageSettlement(operationId, Complete: true, RunTotals: usage), cancellationToken).ConfigureAwait(false);
     }
 
     public Task SettleUsageAsync(ConversationOwner owner, UsageSettlement settlement, CancellationToken cancellationToken = default)
@@ -167,7 +148,7 @@ public sealed partial class MemorySessionStore
     private static void WriteUsageSummary(SessionTransaction tx, ConversationOwner owner)
     {
         var session = tx.Get<SessionRow>(owner.Id) ?? throw new KeyNotFoundException("The usage owner does not exist.");
-        tx.Write(RowChangeKind.Modified, SummaryRow(owner.Id, SessionRowCodec.ReadUsageSummary(session,
+        tx.Write(RowChangeKind.Update, SummaryRow(owner.Id, SessionRowCodec.ReadUsageSummary(session,
             [.. tx.All<UsageOperationRow>().Where(row => row.OwnerId == owner.Id)],
             [.. tx.All<UsageReceiptRow>().Where(row => row.OwnerId == owner.Id)])));
     }
@@ -198,7 +179,7 @@ public sealed partial class MemorySessionStore
         {
             Id = creation.Id,
             ProjectId = Guid.Empty,
-            Kind = ConversationKind.BackgroundWorker,
+            Kind = ConversationKind.Worker,
             Title = title,
             OriginatingSessionId = creation.OriginatingSessionId,
             Model = creation.Model,
@@ -242,15 +223,6 @@ public sealed partial class MemorySessionStore
         return stored is null ? null : ReadStored(stored);
     }
 
-    public async Task<IReadOnlyList<StoredSession>> ListWorkersAsync(BackgroundWorkerQuery? query = null, CancellationToken cancellationToken = default)
-    {
-        query ??= new BackgroundWorkerQuery();
-        var result = await CallAsync<WorkerListArguments, ConversationListResult>(
-            SessionMethods.ListWorkers,
-            new WorkerListArguments(query.OwnerPluginId, query.DeclinedOnly, query.ActiveOnly, query.ArchivedOnly, query.Limit),
-            cancellationToken).ConfigureAwait(false);
-        return result.Conversations.Select(ReadStored).ToArray();
-    }
 
     public Task<StoredSession> RecordWorkerActiveTimeAsync(
         Guid workerId,
@@ -300,7 +272,7 @@ public sealed partial class MemorySessionStore
                 var row = tx.Get<SessionRow>(workerId) ?? throw new KeyNotFoundException("The worker does not exist.");
                 // A session that exists but is not a background worker is reported as missing, so
                 // this method cannot delete ordinary conversations.
-                if (row.Kind != ConversationKind.BackgroundWorker)
+                if (row.Kind != ConversationKind.Worker)
                     throw new KeyNotFoundException("The worker does not exist.");
                 SessionRowCodec.RequireWorkerDeletion(row, expectedRevision, ownerPluginId);
                 await tx.ReadAsync("conversation",

@@ -63,7 +63,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                     target.Append(
                         worker.Turns.MaxBy(turn => turn.Number)!.ResponseId,
                         completion.Response,
-                        new InputOrigin(InputOriginKind.DelegateWorker, worker.Id, worker.OwnerPluginId, null, null, null),
+                        new InputOrigin(InputOriginKind.Worker, worker.Id, worker.OwnerPluginId, null, null, null),
                         completion.Diagnostic);
                 }
             }
@@ -334,7 +334,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             {
                 Inputs = tx.All<InputDeliveryRow>().Where(row => row.OwnerId == owner.Id).ToDictionary(row => row.Id),
                 Pending = tx.All<PromptQueueRow>().Where(row => row.OwnerId == owner.Id).OrderBy(row => row.Sequence).ToList(),
-                QuestionHeld = tx.All<ConversationMessageRow>().Any(row => row.SenderId == owner.Id && row.WaitForReply && row.QuestionState == ConversationQuestionState.AwaitingResponse)
+                QuestionHeld = tx.All<ConversationMessageRow>().Any(row => row.SenderId == owner.Id && row.WaitForReply && row.QuestionState == ConversationQuestionState.Open)
             };
         }
         internal InputDeliveryRow RequiredInput(Guid id)

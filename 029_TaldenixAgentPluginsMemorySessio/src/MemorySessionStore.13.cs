@@ -18,19 +18,19 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
     {
         // A closed question is idempotent for the same outcome. A different outcome reports the
         // question as terminal, and no state or queue is touched in either case.
-        if (row.State != HumanQuestionState.Pending)
+        if (row.State != HumanQuestionState.Open)
         {
             return SessionRowCodec.SameHumanOutcome(row, outcome)
-                ? new HumanQuestionResult(ConversationCommandStatus.AlreadyApplied, SessionRowCodec.ReadHumanQuestion(row), null)
+                ? new HumanQuestionResult(ConversationCommandStatus.AlreadyAccepted, SessionRowCodec.ReadHumanQuestion(row), null)
                 : new HumanQuestionResult(
-                    ConversationCommandStatus.ObjectTerminal,
+                    ConversationCommandStatus.Closed,
                     SessionRowCodec.ReadHumanQuestion(row),
                     "The question is already closed.");
         }
         if (!Available(tx, owner.Id))
         {
             return new HumanQuestionResult(
-                ConversationCommandStatus.NoDeliveryRoute,
+                ConversationCommandStatus.Unavailable,
                 SessionRowCodec.ReadHumanQuestion(row),
                 "The question's session is no longer available.");
         }
@@ -39,7 +39,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         if (SessionRowCodec.InvalidHumanOutcome(outcome) is { } problem)
         {
             return new HumanQuestionResult(
-                ConversationCommandStatus.ObjectStateConflict,
+                ConversationCommandStatus.Invalid,
                 SessionRowCodec.ReadHumanQuestion(row),
                 problem);
         }
@@ -51,7 +51,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         if (row.RelatedQuestionId is { } relatedId
             && tx.Get<ConversationMessageRow>(relatedId) is { QuestionState: ConversationQuestionState.Open } related
             && !tx.All<HumanQuestionRow>().Any(other => other.Id != row.Id
-                && other.State is HumanQuestionState.Pending
+                && other.State is HumanQuestionState.Open
                 && other.RelatedQuestionId == relatedId))
         {
             // A null timeout clears the deadline instead of keeping the old one. For example, with
@@ -65,7 +65,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             queue.Append(
                 row.Id,
                 ToolReturns.Format(row.Id, row.InvocationId, outcome.ModelText),
-                new InputOrigin(InputOriginKind.HumanQuestionAnswer, null, pluginId, null, null, null)
+                new InputOrigin(InputOriginKind.ToolReturn, null, pluginId, null, null, null)
                 {
                     HumanQuestionId = row.Id,
                     InvocationId = row.InvocationId,
@@ -77,7 +77,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             queue.Append(
                 row.Id,
                 ToolReturns.FormatDismissal(row.Id, row.InvocationId),
-                new InputOrigin(InputOriginKind.HumanQuestionDismissal, null, pluginId, null, null, null)
+                new InputOrigin(InputOriginKind.HumanDismissal, null, pluginId, null, null, null)
                 {
                     HumanQuestionId = row.Id,
                     InvocationId = row.InvocationId,
@@ -114,7 +114,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         // The attempt is matched by the queue entry's claim id. A missing match, or an attempt
         // that is no longer Uncertain, means the stored rows disagree with each other.
         var attemptIndex = attempts.FindIndex(attempt => attempt.ClaimId == queued.ClaimId);
-        if (attemptIndex < 0 || attempts[attemptIndex].Acceptance != InputAcceptance.Uncertain)
+        if (attemptIndex < 0 || attempts[attemptIndex].Acceptance != InputAcceptance.Unknown)
         {
             throw new InvalidDataException("The uncertain queue item has no matching submission attempt.");
         }
@@ -163,7 +163,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         // Only a pending ordinary prompt can be edited. A claimed, uncertain or non-ordinary input
         // returns false without any change.
         if (queue.QueuedOf(promptId) is not { State: PromptState.Pending } queued
-            || queue.Inputs.GetValueOrDefault(promptId) is not { Kind: InputOriginKind.Ordinary } input)
+            || queue.Inputs.GetValueOrDefault(promptId) is not { Kind: InputOriginKind.User } input)
         {
             return false;
         }
@@ -289,7 +289,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 source.InvocationId,
                 [source.Owner.Id, request.Recipient.Id]),
             token).ConfigureAwait(false);
-        var result = ApplyConversationMessage(tx, request, source, captured, pluginId, now, questionTimeout);
+        var result = SendConversationMessage(tx, request, source, captured, pluginId, now, questionTimeout);
         await tx.WriteAsync("AcceptConversationMessage", Array.Empty<Guid>(), token).ConfigureAwait(false);
         return result;
     }

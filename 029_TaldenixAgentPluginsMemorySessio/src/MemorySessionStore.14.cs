@@ -54,8 +54,8 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             // answering it, even if the periodic expiry has not yet run.
             if (question.Deadline <= now.UtcTicks)
             {
-                ResolveQuestion(tx, question, ConversationQuestionState.Expired, true);
-                return new ConversationMessageResult(ConversationCommandStatus.Expired, SessionRowCodec.MessageSnapshot(question), "The question timed out.");
+                ResolveQuestion(tx, question, ConversationQuestionState.TimedOut, true);
+                return new ConversationMessageResult(ConversationCommandStatus.Closed, SessionRowCodec.MessageSnapshot(question), "The question timed out.");
             }
         }
 
@@ -86,7 +86,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         {
             bool asksQuestion = request.Kind == ConversationMessageKind.Question;
             PeerMessageView peer = new(
-                asksQuestion ? PeerMessageKind.Question : PeerMessageKind.Message,
+                asksQuestion ? PeerMessageKind.Question : PeerMessageKind.Notification,
                 source.Owner,
                 Principal(tx, source.Owner).Title,
                 request.Text,
@@ -96,7 +96,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 recipient,
                 message.Id,
                 SessionRowCodec.FormatMessage(message),
-                new InputOrigin(InputOriginKind.Conversation, null, pluginId, message.Id, asksQuestion ? message.Id : null, source.Owner) { Peer = peer });
+                new InputOrigin(InputOriginKind.Communication, null, pluginId, message.Id, asksQuestion ? message.Id : null, source.Owner) { Peer = peer });
         }
 
         return new ConversationMessageResult(ConversationCommandStatus.Accepted, SessionRowCodec.MessageSnapshot(message), null);
@@ -107,14 +107,14 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
     {
         // Rows must be read into the transaction before All can see them; the deadline argument
         // narrows what is loaded.
-        await tx.ReadAsync("conversation", new ConversationReadArguments(null, now.UtcTicks, null, null, null, null, null), token).ConfigureAwait(false);
+        await tx.ReadAsync("conversation", new ConversationReadArguments(null, now.UtcTicks, [], null, null, null, []), token).ConfigureAwait(false);
         // The query is materialised first because ResolveQuestion changes QuestionState while the
         // loop runs.
         ConversationMessageRow[] questions = [.. tx.All<ConversationMessageRow>().Where(row =>
-            row.QuestionState == ConversationQuestionState.Pending && row.Deadline <= now.UtcTicks)];
+            row.QuestionState == ConversationQuestionState.Open && row.Deadline <= now.UtcTicks)];
         foreach (ConversationMessageRow question in questions)
         {
-            ResolveQuestion(tx, question, ConversationQuestionState.Expired, true);
+            ResolveQuestion(tx, question, ConversationQuestionState.TimedOut, true);
         }
 
         // Writes even when nothing expired; an empty question list returns an empty snapshot list.

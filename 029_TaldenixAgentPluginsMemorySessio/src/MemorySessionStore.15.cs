@@ -37,7 +37,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         var records = prepared.Select(preview => Dto<PreviewRecordRowDto>(SessionRowCodec.WritePreview(preview.Preview))).ToArray();
         // Each preview is linked to the new delivery row by its Id, which is generated locally
         // before the call so links and row agree.
-        var links = prepared.Select(preview => new PendingPreviewLinkRowDto(row.Id, preview.Preview.PreviewId)).ToArray();
+        var links = prepared.Select(preview => PreviewLink(row, preview)).ToArray();
         var result = await CallAsync<EnqueueArguments, EnqueuedInput>(operation,
             new(owner.Id, Dto<InputDeliveryRowDto>(row), attachments.Select(Dto<InputAttachmentRowDto>).ToArray(),
             records, links, folder), cancellationToken).ConfigureAwait(false);

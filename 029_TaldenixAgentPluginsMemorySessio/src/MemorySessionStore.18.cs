@@ -83,9 +83,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             if (reply.Error is { } error) throw error.Kind switch
             {
                 SessionErrorKind.NotFound => new KeyNotFoundException(error.Message),
-                SessionErrorKind.Conflict => new SessionStoreConcurrencyException(error.Message),
-                SessionErrorKind.Invalid => new ArgumentException(error.Message),
-                SessionErrorKind.Format => new InvalidDataException(error.Message),
+                SessionErrorKind.Concurrency => new SessionStoreConcurrencyException(error.Message),
+                SessionErrorKind.InvalidArgument => new ArgumentException(error.Message),
+                SessionErrorKind.InvalidData => new InvalidDataException(error.Message),
                 _ => new InvalidOperationException(error.Message)
             };
             // A reply with no error is expected to carry a value.

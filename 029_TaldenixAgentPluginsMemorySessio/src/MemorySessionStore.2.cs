@@ -124,10 +124,7 @@ public sealed partial class MemorySessionStore
     /// is settled alongside ordinary tool returns.
     /// </summary>
     static bool IsToolReturnKind(InputOriginKind kind) => kind
-        is InputOriginKind.ToolReturn
-        or InputOriginKind.ToolTimeout
-        or InputOriginKind.ToolCancellation
-        or InputOriginKind.RuntimeFailure;
+        is InputOriginKind.ToolReturn;
 
     /// <summary>
     /// Increments and returns the conversation's activity counter within the transaction; the
@@ -157,7 +154,7 @@ public sealed partial class MemorySessionStore
             new CreateContextArguments(
                 owner.Id,
                 StoredExecutionConfiguration.Write(configuration),
-                ContextLifecycleState.Active),
+                StoredExecutionConfiguration.CurrentFormatVersion),
             cancellationToken).ConfigureAwait(false));
         return SessionRowCodec.ExecutionContextOf(row, null, null);
     }
@@ -431,7 +428,7 @@ public sealed partial class MemorySessionStore
             Guid.NewGuid());
     }
 
-    public async Task<RecordedResponse> RecordModelResponseAsync(
+    public Task<RecordedResponse> RecordModelResponseAsync(
         ConversationOwner owner,
         ResponseExecutionIdentity execution,
         InferencePayload message,
@@ -440,72 +437,23 @@ public sealed partial class MemorySessionStore
         Guid? responseId,
         string? plainText,
         CancellationToken cancellationToken = default)
-    {
-        // Without a supplied response identifier a new one is generated, and plain text falls back
-        // to the full text when none is given.
-        var result = await CallAsync<RecordResponseArguments,
-            RecordedResponseDto>("sessions.RecordModelResponse",
-            new RecordResponseArguments(
-                owner.Id,
-                new ModelResponseRowDto
-                {
-                    Id = responseId ?? Guid.NewGuid(),
-                    OwnerId = owner.Id,
-                    Execution = SessionRowCodec.Encode(execution),
-                    Message = SessionRowCodec.EncodePortable(message),
-                    Text = text,
-                    PlainText = plainText ?? text,
-                },
-                HistoryPreviews(previews)),
-            cancellationToken).ConfigureAwait(false);
-        // A null response from the service means the conversation does not exist.
-        if (result.Response is null)
-        {
-            throw new KeyNotFoundException(
-                "The conversation does not exist.");
-        }
-        // The stored response echoes the caller's message object instead of decoding the encoded
-        // copy that was sent.
-        return new RecordedResponse(
-            new StoredResponse(
-                result.Response.Id,
-                SessionRowCodec.Decode<ResponseExecutionIdentity>(
-                    result.Response.Execution),
-                message,
-                text,
-                result.Response.PlainText,
-                result.Response.OriginKind,
-                null,
-                result.Response.CreatedAt),
-            result.Previews.Select(row =>
-                SessionRowCodec.ReadPreview(Dto(row))).ToArray());
-    }
+        => RecordResponseAsync(owner, execution, text, responseId, message, previews, cancellationToken, plainText);
 
     public async Task<IReadOnlyList<StoredResponse>> ReadModelResponsesAsync(
         ConversationOwner owner,
         Guid? contextId = null,
         CancellationToken cancellationToken = default)
     {
-        var rows = await CallAsync<OwnerContextArguments, ResponseList>(
+        SessionRowCodec.ValidateOwner(owner);
+        if (contextId is not null) SessionRowCodec.ValidateId(contextId.Value);
+        var rows = await CallAsync<ResponsesArguments, ResponseRows>(
             "sessions.ReadModelResponses",
-            new OwnerContextArguments(owner.Id, contextId),
+            new ResponsesArguments(owner.Id, contextId),
             cancellationToken).ConfigureAwait(false);
-        return Array.AsReadOnly(rows.Responses.Select(row =>
-        {
-            var execution = SessionRowCodec.Decode<
-                ResponseExecutionIdentity>(row.Execution);
-            return new StoredResponse(
-                row.Id,
-                execution,
-                SessionRowCodec.DecodePortable(row.Message),
-                row.Text,
-                row.PlainText,
-                row.OriginKind,
-                null,
-                row.CreatedAt,
-                PortableTranscriptEditBoundary
-                    .ProvidedModelEditableCodeUnits);
-        }).ToArray());
+        // A response whose message row is missing throws, as in the transcript read.
+        var messages = rows.Messages.Select(Row<ChatMessageRow>).ToDictionary(row => row.Id);
+        return Array.AsReadOnly(rows.Responses.Select(Row<ModelResponseRow>)
+            .Select(row => SessionRowCodec.ReadResponse(row, messages[row.MessageId], owner)).ToArray());
     }
 
     static PreviewRecordRowDto[] HistoryPreviews(

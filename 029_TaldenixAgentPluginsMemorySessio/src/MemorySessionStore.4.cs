@@ -125,7 +125,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 // A fresh fork starts its selection revision at 1. RequireSelectedReplacement
                 // later compares against this value to detect a changed selection.
                 row.ContextSelectionRevision = 1;
-                await tx.WriteAsync(method, [], ct, emittedSessionId: row.Id).ConfigureAwait(false);
+                await tx.WriteAsync(method, [], ct, forkSessionId: row.Id).ConfigureAwait(false);
                 return await ReadSessionCoreAsync(tx, row.Id, ct).ConfigureAwait(false);
             },
             cancellationToken);
@@ -159,15 +159,14 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         var capturedProposal = proposal with { Content = proposal.Content.ToArray() };
         return TransactAsync(async (tx, token) =>
         {
-            var dto = await tx.CallAsync<PrepareReplacementArguments, ReplacementDto>(
-                "sessions.PrepareContextReplacement",
-                new(DtoRows.PreparedReplacement(captured), DtoRows.Payload(capturedProposal)), token)
-                .ConfigureAwait(false);
-            return SessionRowCodec.ReadReplacement(
-                Row<ContextReplacementRow>(dto.Replacement), original.Original,
-                dto.Accepted is null
-                    ? null
-                    : CheckpointOf(dto.Accepted.Checkpoint, dto.Accepted.Context, captured));
+            // The original is committed first, as the checkpoint the proposal replaces.
+            var commit = await PrepareCommitAsync(tx, captured, null, token).ConfigureAwait(false);
+            var state = await tx.CallAsync<CommitContextArguments, ContextStateDto>(
+                "sessions.CommitContext", new(commit, tx.Changed ? tx.TakeChanges() : null), token).ConfigureAwait(false);
+            var row = SessionRowCodec.WriteReplacement(ContextOf(state, captured.Context), captured, capturedProposal);
+            tx.Insert(row);
+            await tx.WriteAsync("PrepareContextReplacement", [], token).ConfigureAwait(false);
+            return ReplacementOf(tx, await ReplacementAsync(tx, row.Id, token).ConfigureAwait(false));
         }, cancellationToken);
     }
 
@@ -194,11 +193,10 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             RequireSelectedReplacement(tx, row.ExecutionContextId, row.SelectionRevision);
             var prepared = SessionRowCodec.PrepareContextCommit(new ContextCommit(
                 row.ExecutionContextId, replacement.Original.StoreVersion,
-                replacement.Configuration, captured,
-                SelectionRevision: row.SelectionRevision));
+                replacement.Configuration, captured, null, row.SelectionRevision));
             var commit = await PrepareCommitAsync(tx, prepared, null, token).ConfigureAwait(false);
             var state = await tx.CallAsync<CommitContextArguments, ContextStateDto>(
-                "sessions.CommitContext", new(commit), token).ConfigureAwait(false);
+                "sessions.CommitContext", new(commit, tx.Changed ? tx.TakeChanges() : null), token).ConfigureAwait(false);
             var accepted = ContextOf(state, prepared.Context);
             // The replacement is marked accepted only after the commit returns, and it records the
             // checkpoint that commit produced.
@@ -302,9 +300,37 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         InferencePayload? message, PeerMessageView? peer,
         string? plainText, CancellationToken cancellationToken = default)
     {
-        var node = SessionRowCodec.PrepareTurn(owner.Id, role, text, inputId, message, peer, plainText);
-        return SessionRowCodec.ReadTurn(Row<HistoryNodeRow>(await CallAsync<AppendTurnArguments, HistoryNodeRowDto>(
-            "sessions.AppendTurn", new(DtoRows.Node(node)), cancellationToken).ConfigureAwait(false)));
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentException.ThrowIfNullOrWhiteSpace(role);
+        ArgumentNullException.ThrowIfNull(text);
+        // A user or other role may carry an input message, but assistant and tool nodes may not.
+        if (message is not null && role is "assistant" or "tool")
+            throw new ArgumentException("A response or tool result node holds its own content, not an input message.", nameof(message));
+        var node = new HistoryNodeRow
+        {
+            Id = Guid.NewGuid(), Role = role, Text = text,
+            Peer = peer is null ? null : System.Text.Json.JsonSerializer.Serialize(peer),
+        };
+        ChatMessageRow? content = null;
+        if (message is not null)
+        {
+            content = new ChatMessageRow
+            {
+                Id = Guid.NewGuid(), Message = SessionRowCodec.PayloadText(message),
+                MessageFormatKind = message.Format.Kind, MessageFormatVersion = message.Format.Version, PlainText = plainText,
+            };
+            node.MessageId = content.Id;
+        }
+        // The service links the queued input's activity, provenance and previews to the node.
+        var appended = await CallAsync<AppendTurnArguments, AppendedTurn>("sessions.AppendTurn",
+            new(owner.Id, Dto<HistoryNodeRowDto>(node), inputId, content is null ? null! : Dto<ChatMessageRowDto>(content)),
+            cancellationToken).ConfigureAwait(false);
+        var saved = Row<HistoryNodeRow>(appended.Node);
+        return SessionRowCodec.ReadTurn(saved) with
+        {
+            Previews = DescribeHolder(appended.Previews, saved.Id),
+            AttachmentGrants = Grants(appended.Grants),
+        };
     }
 
     public async Task<IReadOnlyList<ChatMessage>> ReadTurnsAsync(
@@ -358,16 +384,4 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         return window.Nodes.Select(node => SessionRowCodec.ReadTurn(Row<HistoryNodeRow>(node))).ToArray().AsReadOnly();
     }
 
-    public async Task<StoredTranscript> ReadTranscriptAsync(
-        ConversationOwner owner, TranscriptPage page, string? toolFeature, CancellationToken cancellationToken = default)
-    {
-        SessionRowCodec.ValidateOwner(owner);
-        // A transcript page needs a positive limit and a non-negative offset. For example, Limit
-        // 20 with Offset 40 asks for the third page of twenty.
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(page.Limit);
-        ArgumentOutOfRangeException.ThrowIfNegative(page.Offset);
-        var window = await CallAsync<TranscriptWindowArguments, TranscriptWindowDto>(
-            "sessions.ReadTranscript", new(owner.Id, toolFeature, page.Limit, page.Offset), cancellationToken).ConfigureAwait(false);
-        return new(window.Turns.Select(MessageOf).ToArray(), window.HasMore);
-    }
 }

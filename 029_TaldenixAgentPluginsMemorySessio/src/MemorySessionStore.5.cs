@@ -360,7 +360,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
     internal CoreStoreOpeningEvidence EvidenceFrom(
         SearchStoreEvidence observed,
         CoreStoreOpeningContext context,
-        string? before)
+        string? before = null)
     {
         CoreStoreOpeningReceipt? committed = observed.RecordedCommit is { } value ? ReceiptFrom(value) : null;
         // The generation counts as live only when the committed writer is the previous one and not
@@ -384,15 +384,15 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             observed.StoreId is { } observedStore &&
             (!expectedStoreId.HasValue || observedStore == expectedStoreId.Value) &&
             structure is not null &&
-            observed.Kind is SearchStoreImageKind.Client or SearchStoreImageKind.Service;
+            observed.Kind is SearchStoreImageKind.Known or SearchStoreImageKind.Supported;
         // Without a commit only a matching client image is a clean writer; with a commit, a live
         // matching generation is a committed writer and anything else is just committed.
         CoreStoreEvidenceKind kind = committed is null
-            ? identityMatches && observed.Kind == SearchStoreImageKind.Client
-                ? CoreStoreEvidenceKind.CleanWriter
+            ? identityMatches && observed.Kind == SearchStoreImageKind.Known
+                ? CoreStoreEvidenceKind.StoreIdentityBeforeWrite
                 : CoreStoreEvidenceKind.Unknown
             : liveGeneration && identityMatches
-                ? CoreStoreEvidenceKind.CommittedWriter
+                ? CoreStoreEvidenceKind.PreviousImageVerified
                 : CoreStoreEvidenceKind.Committed;
         return new(
             kind,
@@ -417,9 +417,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         ProjectRow project = new() { Id = Guid.NewGuid(), WorkingDirectory = workingDirectory };
         DateTimeOffset now = timeProvider.GetUtcNow();
         SessionRow session = SessionRowCodec.WriteSession(new StoredSession(
-            Guid.NewGuid(), project.Id, ConversationKind.ProjectSession, SessionStatus.Active, 0,
-            sessionTitle, now, now, IsPinned: false, Model: null, Tags: null,
-            PermissionMode: PermissionMode.Default, Revision: 0, IsArchived: false));
+            Guid.NewGuid(), project.Id, ConversationKind.Project, SessionStatus.Active, 0,
+            sessionTitle, now, now, Archived: false, Model: null!,
+            Mode: PermissionMode.Default, Revision: 0));
         ProjectRowDto persisted = await CallAsync<CreateProjectArguments, ProjectRowDto>(
             "sessions.CreateProject", new(Dto<ProjectRowDto>(project), Dto<SessionRowDto>(session)), cancellationToken).ConfigureAwait(false);
         return SessionRowCodec.ReadProject(Row<ProjectRow>(persisted), session.Id);
@@ -467,10 +467,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         ModelSelectionRules.Validate(model);
         DateTimeOffset now = timeProvider.GetUtcNow();
         SessionRow row = SessionRowCodec.WriteSession(new StoredSession(
-            Guid.NewGuid(), projectId, ConversationKind.Base, SessionStatus.Active, 0,
-            title, now, now, IsPinned: false, model, Tags: null,
-            PermissionMode: PermissionMode.Default, Revision: 0,
-            IsArchived: false) { WorkspaceBlocked = workspaceBlocked });
+            Guid.NewGuid(), projectId, ConversationKind.Session, SessionStatus.Active, 0,
+            title, now, now, Archived: false, model!,
+            Mode: PermissionMode.Default, Revision: 0) { WorkspaceBlocked = workspaceBlocked });
         StoredSessionDto persisted = await CallAsync<CreateSessionArguments, StoredSessionDto>(
             "sessions.CreateSession", new(projectId, Dto<SessionRowDto>(row)), cancellationToken).ConfigureAwait(false);
         return ReadStored(persisted);

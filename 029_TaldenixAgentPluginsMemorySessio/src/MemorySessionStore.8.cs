@@ -20,11 +20,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         {
             // Only queued rows are removed. Inputs from spawns, forks, automatic continuations and
             // stop notices come from the host, not the user, so they cannot be discarded.
-            var discarded = queue.Pending.Where(row => row.State == PromptState.Queued
+            var discarded = queue.Pending.Where(row => row.State is PromptState.Pending or PromptState.Claimed
                 && (!promptId.HasValue || row.PromptId == promptId.Value)
-                && queue.Inputs[row.PromptId].Kind is not
-                    (InputOriginKind.SameSessionSpawn or InputOriginKind.Forking
-                        or InputOriginKind.AutomaticContinuation or InputOriginKind.WorkStop))
+                && queue.Inputs[row.PromptId].Kind is not InputOriginKind.WorkStop)
                 .ToArray();
             foreach (var row in discarded)
             {
@@ -93,10 +91,10 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                     matchedInAttempt = inputMatched = true;
                     var original = attempts[i];
                     var settled = SessionRowCodec.CompleteInputAttempt(original, outcome, wantsConfirmation);
-                    // A submission that was only requested may never have reached the run. The
+                    // A submission of unknown acceptance may never have reached the run. The
                     // queue row is touched only while it is still claimed under the same claim id,
                     // so a row claimed again later is left alone.
-                    if (original.Acceptance == InputAcceptance.Requested)
+                    if (original.Acceptance == InputAcceptance.Unknown)
                     {
                         var queueRow = queue.QueuedOf(input.Id);
                         if (queueRow is not null && queueRow.ClaimId == original.ClaimId
@@ -154,7 +152,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         AttachmentOmission omission, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(omission);
-        return TransactAsync(async (tx, token) =>
+        return TransactAsync<IReadOnlyDictionary<ConversationOwner, StoredPromptQueueSnapshot>>(async (tx, token) =>
         {
             // A null owner list reads the queues of every session.
             await tx.ReadAsync<QueueReadArguments>("queue", new(null), token).ConfigureAwait(false);
@@ -171,13 +169,13 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                     {
                         var attempt = attempts[i];
                         // Attempts that already have an outcome are final. Any open attempt at
-                        // restart is marked interrupted, and a requested acceptance becomes
-                        // unknown because the run may or may not have seen the prompt.
+                        // restart is marked interrupted, and an unknown acceptance becomes
+                        // rejected because its run can no longer report.
                         if (attempt.Outcome is not null) continue;
                         attempts[i] = attempt with
                         {
-                            Acceptance = attempt.Acceptance == InputAcceptance.Requested
-                                ? InputAcceptance.AcceptanceUnknown : attempt.Acceptance,
+                            Acceptance = attempt.Acceptance == InputAcceptance.Unknown
+                                ? InputAcceptance.Rejected : attempt.Acceptance,
                             Outcome = InputRunOutcome.Interrupted
                         };
                         inputChanged = true;
@@ -186,7 +184,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                     var queueSettled = false;
                     // Stop notices and automatic continuations belong to a run that no longer
                     // exists after a restart, so they are settled and never resent.
-                    if ((input.Kind is InputOriginKind.WorkStop or InputOriginKind.AutomaticContinuation)
+                    if (input.Kind is InputOriginKind.WorkStop
                         && queued is not null)
                     {
                         queue.SettleUnsent(input, queued, RunEndedDiagnostic);
@@ -282,7 +280,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             || project.Archived) return false;
         // A side conversation is available only while its originating session exists and is not
         // archived, in addition to its own session and project checks.
-        return session.Kind != ConversationKind.SideConversation
+        return session.Kind != ConversationKind.Worker
             || session.OriginatingSessionId is { } parent && tx.Get<SessionRow>(parent) is { } parentRow
             && !parentRow.Archived;
     }

@@ -27,7 +27,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IAsyncDisposable
             new StoredQueuedPrompt(SessionRowCodec.ReadInput(inputs[row.PromptId], [.. attachments[row.PromptId].OrderBy(item => item.Index)]), row.State, row.ClaimId)).ToArray();
         // The snapshot counts as ready only when the owner status is exactly Ready; every other
         // status yields false.
-        return new StoredPromptQueueSnapshot(queue.Status == OwnerStatus.Ready, queue.QueueRevision, prompts, queue.QuestionHeld);
+        return new StoredPromptQueueSnapshot(queue.Status == (int)Taldenix.Agent.Sdk.SessionStatus.Paused, queue.QueueRevision, prompts, queue.QuestionHeld);
     }
 
     private static StoredPromptQueueSnapshot QueueOf(SessionWriteResult result, Guid owner) =>
@@ -149,10 +149,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IAsyncDisposable
         };
         return await TransactAsync(async (transaction, innerToken) =>
         {
-            await transaction.ExecuteAsync(Store.SaveToolProjection, saved, innerToken).ConfigureAwait(false);
-            // The return value is built from the row just saved, without reading it back from the
-            // store.
-            return SessionRowCodec.ReadToolProjection(saved);
+            return await ReadProjectionFromTransaction(transaction, destination, saved, projection, innerToken).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
     }
 

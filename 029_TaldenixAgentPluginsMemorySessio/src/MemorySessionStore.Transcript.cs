@@ -12,13 +12,14 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
     public async Task<StoredTranscript> ReadTranscriptAsync(
         ConversationOwner owner,
         TranscriptPage page,
-        CancellationToken cancellationToken,
-        string? toolFeature = null)
+        string? toolFeature,
+        CancellationToken cancellationToken = default)
     {
-        SessionRowCodec.ValidateTranscriptPage(owner, page);
+        SessionRowCodec.ValidateOwner(owner);
+        ArgumentNullException.ThrowIfNull(page);
         var rows = await CallAsync<TranscriptArguments, TranscriptRows>(
             "sessions.ReadTranscript",
-            new(owner.Id, new(page.AfterSequence, page.BeforeSequence, page.Limit, page.NewestFirst, page.ToolId), toolFeature),
+            new(owner.Id, new(page.AfterSequence, page.BeforeSequence, page.Limit, page.NewestFirst, page.ToolId!), toolFeature!),
             cancellationToken).ConfigureAwait(false);
         // ToDictionary throws on a duplicate id, so a page that returns the same row twice fails
         // here.
@@ -26,7 +27,6 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         var messages = rows.Messages.Select(Row<ChatMessageRow>).ToDictionary(row => row.Id);
         var results = rows.Results.Select(Row<ToolResultRow>).ToDictionary(row => row.Id);
         var payloads = rows.Payloads.Select(Row<ToolResultPayloadRow>).ToDictionary(row => row.Id);
-        var (humanQuestions, peerQuestions) = QuestionViews(rows.HumanQuestions, rows.PeerQuestions);
         var entries = new List<StoredTranscriptEntry>();
         foreach (var node in rows.Nodes.Select(Row<HistoryNodeRow>))
         {
@@ -41,13 +41,14 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 ? SessionRowCodec.ReadToolResult(resultRow, payloads[resultRow.PayloadId].Payload, owner)
                 : null;
 
-            entries.Add(SessionRowCodec.ReadTranscriptEntry(
-                node,
-                response,
-                toolResult,
-                DescribeHolder(rows.Previews, node.Id),
-                humanQuestions,
-                peerQuestions));
+            IReadOnlyList<TranscriptToolResult> toolResults = toolResult is null ? [] : [new(
+                toolResult.Id, toolResult.InvocationId, toolResult.Result, toolResult.RunId, toolResult.Disposition,
+                toolResult.OmittedContent, toolResult.Origin.ToolId, toolResult.Origin.Feature)];
+            entries.Add(new StoredTranscriptEntry(node.Id, node.Position, node.Role, node.Text, response, toolResults)
+            {
+                Previews = DescribeHolder(rows.Previews, node.Id),
+                Provenance = SessionRowCodec.ReadProvenance(node.Provenance),
+            });
         }
 
         // The page's continuation token is passed through unchanged; entries keep the order of the
@@ -124,9 +125,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 "sessions.RecordModelResponse",
                 new(
                     owner.Id,
-                    Dto(responseRow),
-                    Dto(messageRow),
-                    Dto(node),
+                    Dto<ModelResponseRowDto>(responseRow),
+                    Dto<ChatMessageRowDto>(messageRow),
+                    Dto<HistoryNodeRowDto>(node),
                     HistoryPreviews(capturedPreviews),
                     HistoryLinks(node.Id, capturedPreviews)),
                 cancellationToken).ConfigureAwait(false);
@@ -141,94 +142,4 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             });
     }
 
-    public async Task<StoredToolProjection> RecordToolProjectionAsync(
-        ToolProjectionDestination destination,
-        ToolResultProjection projection,
-        Guid resultId,
-        CancellationToken cancellationToken)
-    {
-        SessionRowCodec.ValidateToolProjectionWrite(resultId, destination);
-        // Cancellation is checked before encoding, so a cancelled call does no encoding work and
-        // opens no transaction.
-        cancellationToken.ThrowIfCancellationRequested();
-        var (payload, fingerprint) = ToolResultCodec.EncodeProjection(projection);
-        var saved = new ToolProjectionRow
-        {
-            Id = Guid.NewGuid(),
-            ToolResultId = resultId,
-            ExecutionContextId = destination.ExecutionContextId,
-            Destination = System.Text.Json.JsonSerializer.Serialize(destination),
-            Payload = payload,
-            RetryFingerprint = fingerprint,
-        };
-        // Everything inside runs in one transaction, so the read of the result, the context check,
-        // the duplicate check and the write share one consistent view; a failure anywhere discards
-        // the write.
-        return await TransactAsync(async (transaction, transactionCancellation) =>
-        {
-            var resultRead = await transaction.CallAsync<IdArguments, ResultReadRow>(
-                ContractNames.Sessions.ReadToolResult,
-                new(resultId),
-                transactionCancellation).ConfigureAwait(false);
-            var result = Row<ToolResultRow>(resultRead.Row);
-            // The result must come from the same execution context as the destination; a mismatch
-            // is reported as not found, so nothing is revealed about results from other contexts.
-            if (result.ExecutionContextId != destination.ExecutionContextId)
-                throw new KeyNotFoundException("The tool result does not belong to this continuation.");
-            var context = await transaction.CallAsync<IdArguments, ContextResult>(
-                ContractNames.Sessions.ReadContext,
-                new(destination.ContextId),
-                transactionCancellation).ConfigureAwait(false);
-            var current = context.Context ?? throw new KeyNotFoundException("The execution context does not belong to this owner.");
-            // This throws if the context's compaction state has moved on since the caller captured
-            // its configuration and patch, so a projection built against older state is not
-            // stored.
-            SessionRowCodec.ValidateContextCompactionProgress(
-                current.Metadata,
-                destination.ContextConfiguration,
-                destination.BeforeAttemptStatePatch);
-            var existing = await transaction.CallAsync<IdArguments, ToolProjectionRow?>(
-                ContractNames.Sessions.ReadToolProjection,
-                new(resultId),
-                transactionCancellation).ConfigureAwait(false);
-            // A projection already stored for this result is returned as is rather than written
-            // again, so retrying the call after a lost reply yields the stored row. The new
-            // fingerprint goes along with it to be compared against the stored one.
-            if (existing is not null)
-            {
-                return SessionRowCodec.ReadToolProjection(
-                    existing,
-                    result,
-                    destination.ExecutionContextId,
-                    destination.ModelId,
-                    fingerprint,
-                    resultRead.Outcome);
-            }
-            // Only a result that carries an outcome may be projected; the check sits after the
-            // existing-row branch so that a replay of a stored projection is not blocked by it.
-            if (resultRead.Outcome is null)
-                throw new InvalidOperationException("The tool result has no indivisible continuation decision.");
-            await transaction.CallAsync<RecordToolProjectionWithPatchAndReplaySupersessionArguments, RecordToolProjectionWithPatchAndReplaySupersessionResult>(
-                ContractNames.Sessions.RecordToolProjection,
-                new(
-                    Dto(saved),
-                    [.. destination.SupersedeProviderReplayToolResultIds]),
-                transactionCancellation).ConfigureAwait(false);
-            // The row is read back after the write so the caller receives what the store actually
-            // persisted, not the locally built row; a null here means the writer reported success
-            // without a row.
-            var latest = await transaction.CallAsync<IdArguments, ToolProjectionRow?>(
-                ContractNames.Sessions.ReadToolProjection,
-                new(resultId),
-                transactionCancellation).ConfigureAwait(false)
-                ?? throw new InvalidOperationException("The indivisible projection writer did not persist the row.");
-            return SessionRowCodec.ReadToolProjection(
-                latest,
-                result,
-                destination.ExecutionContextId,
-                destination.ModelId,
-                fingerprint,
-                resultRead.Outcome);
-        }, cancellationToken).ConfigureAwait(false);
-    }
 }

@@ -114,160 +114,8 @@ public sealed partial class MemorySessionStore
         if (error is not null)
             return Task.FromResult(error);
         string captured = JsonSerializer.Serialize(request);
-        return TransactAsync(async (tx, token) =>
-        {
-            // The request is serialized before the transaction and rebuilt inside it, so each
-            // attempt of the transaction body works on its own copy and a retried attempt never
-            // sees changes made by an earlier one.
-            ConversationMessageRequest message = JsonSerializer.Deserialize<ConversationMessageRequest>(captured)!;
-            IReadOnlyDictionary<Guid, SessionRow> sessions = await LoadSessionsAsync(
-                account!.Snapshot.User.Id, tx, true, token).ConfigureAwait(false);
-            if (source.Owner.Kind != ConversationKind.Session ||
-                !sessions.TryGetValue(source.Owner.Id, out SessionRow? owner) ||
-                owner.OwnerPluginId != pluginId)
-                return new ConversationMessageResult(ConversationCommandStatus.Unauthorized,
-                    null, "The authenticated session is not owned by the invoking plugin.");
-            if (!sessions.TryGetValue(message.Recipient.Id, out SessionRow? recipient))
-                return new ConversationMessageResult(ConversationCommandStatus.NotFound,
-                    null, $"Session {message.Recipient.Id} does not exist.");
-            if (!MayMessage(tx, pluginId, source.Owner, message.Recipient))
-                return new ConversationMessageResult(ConversationCommandStatus.Rejected,
-                    null, "Only the child conversation owner's plugin may use its direct channel.");
-            Guid id = Guid.NewGuid();
-            // An Answer or Cancel sent through this path is stored as a plain Tell. Only Ask opens
-            // a question, and closing a question goes through its own methods.
-            var kind = message.Kind is ConversationMessageKind.Answer or ConversationMessageKind.Cancel
-                ? ConversationMessageKind.Tell : message.Kind;
-            var questionState = kind == ConversationMessageKind.Ask
-                ? ConversationQuestionState.Open : ConversationQuestionState.None;
-            ConversationMessageRow row = new()
-            {
-                Id = id,
-                SenderId = source.Owner.Id,
-                SenderPluginId = pluginId,
-                CreatorPluginId = pluginId,
-                RecipientId = message.Recipient.Id,
-                RecipientPluginId = recipient.OwnerPluginId,
-                Kind = kind,
-                QuestionState = questionState,
-                QuestionUpdatedTicks = questionState == ConversationQuestionState.Open
-                    ? now.UtcTicks : null,
-                QuestionDeadlineTicks = questionState == ConversationQuestionState.Open
-                    ? now.Add(questionTimeout!.Value).UtcTicks : null,
-                InvocationId = source.InvocationId,
-                ActivitySequence = tx.NextSequence(
-                    Row<ActivitySequenceRow>(account.Snapshot.User.Id)),
-                Text = message.Text,
-                Attachments = message.Attachments?.ToArray(),
-                CreatedTicks = now.UtcTicks,
-            };
-            await tx.WriteAsync(MemoryModel.ConversationTable, new(tx, row), token);
-            var origin = new InputOrigin(
-                InputOriginKind.Communication, null, pluginId, null,
-                row.Id, new ConversationOwner(recipient.Id)) { InvocationId = row.InvocationId };
-            AppendCommunication(tx, new(recipient.Id), id, message.Text, origin);
-            // A message to a child communication cancels every open question that child sends or
-            // receives, and each cancellation is delivered back to the asker as a tool return.
-            if (message.Recipient.Kind == ConversationKind.Communication)
-                foreach (ConversationMessageRow question in tx.AllOf<ConversationMessageRow>(
-                    MemoryModel.ConversationTable, token))
-                    if (question.QuestionState == ConversationQuestionState.Open &&
-                        (question.SenderId == message.Recipient.Id ||
-                         question.RecipientId == message.Recipient.Id))
-                        ResolveQuestion(tx, question, ConversationQuestionState.Cancelled, true);
-            Guid? turnId = null;
-            if (kind != ConversationMessageKind.Ask)
-            {
-                // Only children whose FailureDiagnostic is null count toward the limit. A message
-                // that reaches the limit is still written, but the result is Rejected with the
-                // message snapshot.
-                int outstanding = sessions.Values.Count(row =>
-                    row.OriginatingSessionId == source.Owner.Id && row.FailureDiagnostic is null);
-                if (outstanding >= RecursiveTaskPolicy.MaximumOutstandingPerSession)
-                    return new ConversationMessageResult(ConversationCommandStatus.Rejected,
-                        SessionRowCodec.MessageSnapshot(row),
-                        "This cell has reached its outstanding child limit.");
-                SessionRow activeRecipient = sessions.TryGetValue(recipient.Id, out SessionRow? active)
-                    ? active : SessionRowCodec.Archived(recipient);
-                int depth = 0;
-                // The walk starts at the recipient when it is a session, otherwise at its
-                // originating session, and climbs OriginatingSessionId links. A missing ancestor
-                // also rejects. The depth may reach MaximumInvestigationDepth - 1 and no further.
-                for (Guid? parent = activeRecipient.Kind == ConversationKind.Session
-                        ? activeRecipient.Id : activeRecipient.OriginatingSessionId;
-                     parent is { } ancestor;
-                     parent = sessions.TryGetValue(ancestor, out SessionRow? next)
-                        ? next.OriginatingSessionId : null)
-                    if (!sessions.TryGetValue(ancestor, out SessionRow? parentRow) ||
-                        ++depth > RecursiveTaskPolicy.MaximumInvestigationDepth - 1)
-                        return new ConversationMessageResult(ConversationCommandStatus.Rejected,
-                            SessionRowCodec.MessageSnapshot(row),
-                            "This session has reached the investigation depth limit.");
-                if (kind == ConversationMessageKind.Task)
-                {
-                    SessionRow child = new()
-                    {
-                        Id = recipient.Id,
-                        AccountId = account.Snapshot.User.Subject,
-                        UserId = account.Snapshot.User.Id,
-                        These = source.These,
-                        OwnerPluginId = pluginId,
-                        Title = recipient.Title,
-                        Namespace = recipient.Namespace,
-                        Purpose = recipient.Purpose,
-                        CapabilityProfile = recipient.CapabilityProfile,
-                        ToolProfileVersion = ToolProfile.Current,
-                        Kind = ConversationKind.Session,
-                        Users = [account.Snapshot.User.Id],
-                        OriginatingSessionId = source.Owner.Id,
-                        ActivitySequence = row.ActivitySequence!.Value,
-                        CreatedAt = now,
-                    };
-                    await tx.WriteAsync(MemoryModel.SessionsTable, new(tx, child), token);
-                    // Sessions are reloaded so that later reads in this transaction include the
-                    // child just written.
-                    sessions = await LoadSessionsAsync(account.Snapshot.User.Id, tx, true, token);
-                    UsageControl control = (await CallAsync<OwnerArguments, UsageControl>(
-                        SessionMethod.UsageControl,
-                        new(child.Id, new[] { MemoryModel.UsageUserCell }), token)
-                        .ConfigureAwait(false)).Control;
-                    // A workflow control error throws rather than returning a result, so the whole
-                    // transaction fails with it.
-                    string? workflowError = SessionRowCodec.WorkflowControlError(control);
-                    if (workflowError is not null)
-                        throw new InvalidOperationException(workflowError);
-                }
-                else
-                    AppendCommunication(tx, source.Owner, Guid.NewGuid(),
-                        $"`{pluginId}` gave you `{message.Recipient.Id:N}` because: {message.Text}", origin with
-                        { Kind = InputOriginKind.Session, ReceiptKind = "task-child-created" });
-                // The non-Ask path queues a fresh Tell to the recipient under a new turn id. The
-                // returned snapshot carries that turn id, so the caller can follow the turn.
-                turnId = Guid.NewGuid();
-                var first = new ConversationMessageRow
-                {
-                    Id = Guid.NewGuid(),
-                    SenderId = source.Owner.Id,
-                    SenderPluginId = pluginId,
-                    CreatorPluginId = pluginId,
-                    RecipientId = message.Recipient.Id,
-                    RecipientPluginId = pluginId,
-                    Kind = ConversationMessageKind.Tell,
-                    QuestionState = ConversationQuestionState.None,
-                    InvocationId = source.InvocationId,
-                    ActivitySequence = tx.NextSequence(
-                        Row<ActivitySequenceRow>(account.Snapshot.User.Id)),
-                    Text = message.Text,
-                    Attachments = message.Attachments?.ToArray(),
-                    CreatedTicks = now.UtcTicks,
-                };
-                await tx.WriteAsync(MemoryModel.ConversationTable, new(tx, first), token);
-                AppendCommunication(tx, message.Recipient, first.Id, message.Text,
-                    origin with { TurnId = turnId.Value, MessageId = first.Id });
-            }
-            return new ConversationMessageResult(ConversationCommandStatus.Succeeded,
-                SessionRowCodec.MessageSnapshot(row) with { TurnId = turnId });
-        }, cancellationToken);
+        return TransactAsync((tx, token) => AcceptConversationMessage(
+            tx, request, source, captured, pluginId, now, questionTimeout, token), cancellationToken);
     }
 
     public Task<ConversationMessageResult> CancelConversationQuestionAsync(
@@ -288,33 +136,14 @@ public sealed partial class MemorySessionStore
             if (error is not null)
                 return error;
             ResolveQuestion(tx, question, ConversationQuestionState.Cancelled, true);
-            return new ConversationMessageResult(ConversationCommandStatus.Succeeded,
+            return new ConversationMessageResult(ConversationCommandStatus.Accepted,
                 SessionRowCodec.MessageSnapshot(question));
         }, cancellationToken);
     }
 
     public Task<IReadOnlyList<ConversationMessageSnapshot>> ExpireConversationQuestionsAsync(
         DateTimeOffset now, CancellationToken cancellationToken = default)
-    {
-        return TransactAsync<IReadOnlyList<ConversationMessageSnapshot>>(async (tx, token) =>
-        {
-            // The read asks only for questions due to expire. The filter below checks both the
-            // Open state and the deadline again.
-            await tx.ReadAsync("conversation", new ConversationReadArguments(null, expirationDue: true), token).ConfigureAwait(false);
-            var expired = new List<ConversationMessageSnapshot>();
-            foreach (ConversationMessageRow question in tx.All<ConversationMessageRow>()
-                .Where(question => question.QuestionState == ConversationQuestionState.Open &&
-                    question.QuestionDeadlineTicks <= now.UtcTicks))
-            {
-                ResolveQuestion(tx, question, ConversationQuestionState.Expired, true);
-                expired.Add(SessionRowCodec.MessageSnapshot(question));
-            }
-            // An empty id list still goes out so the changes made by ResolveQuestion in this
-            // transaction are written.
-            await tx.WriteAsync(MemoryModel.ConversationMethod, Array.Empty<Guid>(), token).ConfigureAwait(false);
-            return expired.AsReadOnly();
-        }, cancellationToken);
-    }
+        => TransactAsync((tx, token) => ExpireConversationQuestionsAsync(tx, now, token), cancellationToken);
 
     private Task<ConversationMessageResult> QuestionTransactionAsync(string method,
         Guid questionId, Func<SessionTransaction, ConversationMessageRow, ConversationMessageResult> decide,
@@ -399,18 +228,18 @@ public sealed partial class MemorySessionStore
         {
             bool sender = question.SenderId == owner;
             SessionRowCodec.SetQuestionState(question, sender
-                ? ConversationQuestionState.Cancelled : ConversationQuestionState.Archived);
+                ? ConversationQuestionState.Cancelled : ConversationQuestionState.RecipientUnavailable);
             // An asker that is a communication whose originating session is being archived also
             // gets no outcome, because that asker is going away too.
             if (!sender && !archiving.Contains(question.SenderId) &&
                 Available(tx, question.SenderId) &&
-                !(tx.Get<SessionRow>(question.SenderId) is { Kind: ConversationKind.Communication } sourceOwner &&
+                !(tx.Get<SessionRow>(question.SenderId) is { Kind: ConversationKind.Worker } sourceOwner &&
                   sourceOwner.OriginatingSessionId is { } sourceId && archiving.Contains(sourceId)))
             {
                 question.OutcomeInputId = Guid.NewGuid();
                 AppendCommunication(tx, new ConversationOwner(question.SenderId), question.OutcomeInputId.Value,
                     ToolReturns.FormatPeerOutcome(question.Id, question.InvocationId,
-                        question.Text, ConversationQuestionState.Archived), new InputOrigin(
+                        question.Text, ConversationQuestionState.RecipientUnavailable), new InputOrigin(
                         InputOriginKind.ToolReturn, null, question.CreatorPluginId, null,
                         question.Id, new ConversationOwner(question.RecipientId)) { InvocationId = question.InvocationId });
             }
@@ -429,11 +258,11 @@ public sealed partial class MemorySessionStore
             return false;
         SessionRow senderRow = Principal(tx, sender);
         SessionRow recipientRow = Principal(tx, recipient);
-        if (senderRow.Kind == ConversationKind.Communication)
-            return recipientRow.Kind == ConversationKind.Communication
+        if (senderRow.Kind == ConversationKind.Worker)
+            return recipientRow.Kind == ConversationKind.Worker
                 ? false
                 : senderRow.OriginatingSessionId == recipientRow.Id;
-        return recipientRow.Kind == ConversationKind.Communication
+        return recipientRow.Kind == ConversationKind.Worker
             ? recipientRow.OriginatingSessionId == senderRow.Id &&
               recipientRow.OwnerPluginId == pluginId
             : true;
@@ -449,39 +278,40 @@ public sealed partial class MemorySessionStore
         string pluginId, JsonElement payload, Guid? relatedQuestionId,
         DateTimeOffset now, CancellationToken cancellationToken = default)
     {
-        HumanQuestionPayload captured = SessionRowCodec.CaptureHumanQuestion(
+        // Validation runs on the normalized payload, so the stored text is exactly the text that
+        // was checked.
+        string normalized = SessionRowCodec.CaptureHumanQuestion(
             sessionId, runId, invocationId, pluginId, payload, relatedQuestionId);
-        string? validationError = SessionRowCodec.HumanQuestionPayloadError(captured);
-        if (validationError is not null)
-            return Task.FromResult(new HumanQuestionResult(ConversationCommandStatus.Rejected,
-                null, validationError));
+        if (SessionRowCodec.HumanQuestionPayloadError(normalized) is { } invalid)
+            return Task.FromResult(new HumanQuestionResult(ConversationCommandStatus.Invalid, null, invalid));
         return TransactAsync(async (tx, token) =>
         {
-            await tx.ReadAsync(MemoryModel.SessionsTable,
-                new(new AccountUserIdentity(account!.Snapshot.User.Subject, account.Snapshot.User.Id)),
-                token).ConfigureAwait(false);
-            await tx.ReadAsync(MemoryModel.HumanQuestionTable,
-                new(null, OpenOnly: true), token).ConfigureAwait(false);
-            // RelatedTimeout is filled in only when a related question is given. It is looked up
-            // among the open questions of the same session, and it is null if none matches.
-            HumanQuestionPayload question = captured with
+            await tx.ReadAsync("human", new HumanReadArguments(sessionId, null, runId, invocationId, relatedQuestionId), token).ConfigureAwait(false);
+            // A retried invocation returns the question it already recorded.
+            if (tx.All<HumanQuestionRow>().SingleOrDefault(row => row.SessionId == sessionId && row.RunId == runId
+                && row.InvocationId == invocationId) is { } existing)
+                return SessionRowCodec.ReadHumanRetry(existing, pluginId);
+            if (!Available(tx, sessionId))
+                return new HumanQuestionResult(ConversationCommandStatus.Unavailable, null,
+                    "The question's session is no longer available.");
+            ConversationMessageRow? escalated = null;
+            if (relatedQuestionId is Guid relatedId)
             {
-                RelatedTimeout = relatedQuestionId is null ? null
-                    : tx.GetAll<HumanQuestionRow>(MemoryModel.HumanQuestionTable, Guid.Empty).SingleOrDefault(
-                        row => row.SessionId == captured.SessionId && row.Id == relatedQuestionId)?.TimedOut,
-            };
-            string? error = SessionRowCodec.ValidateHumanQuestion(
-                await SessionAsync(question.SessionId, tx, true, token).ConfigureAwait(false),
-                await QueueAsync(question.SessionId, tx, true, token).ConfigureAwait(false), question);
-            if (error is not null)
-                return new HumanQuestionResult(ConversationCommandStatus.Rejected, null, error);
-            HumanQuestionRow row = SessionRowCodec.OpenHumanQuestion(tx.NextSequence(
-                Row<ActivitySequenceRow>(account.Snapshot.User.Id)), question, now);
-            // The question row is opened by OpenHumanQuestion. This write stores it with an empty
-            // id list.
-            await tx.WriteAsync(MemoryModel.HumanQuestionTable, Array.Empty<Guid>(), token).ConfigureAwait(false);
-            return new HumanQuestionResult(ConversationCommandStatus.Succeeded,
-                SessionRowCodec.HumanQuestionSnapshot(row));
+                escalated = tx.Get<ConversationMessageRow>(relatedId);
+                SessionRow? recipient = escalated is null ? null : tx.Get<SessionRow>(escalated.SenderId);
+                if (!SessionRowCodec.CanEscalateQuestion(escalated, recipient, sessionId, now))
+                    return new HumanQuestionResult(ConversationCommandStatus.Invalid, null,
+                        "relatedQuestionId must identify an open question from this parent's worker to this parent.");
+            }
+            HumanQuestionRow row = SessionRowCodec.WriteHumanQuestion(
+                sessionId, runId, invocationId, pluginId, normalized, relatedQuestionId, now);
+            tx.Insert(row);
+            // The escalated question's deadline is cleared in the same write as the new question.
+            if (escalated is not null)
+                escalated.Deadline = null;
+            NextActivity(tx, sessionId);
+            await tx.WriteAsync("AskHuman", Array.Empty<Guid>(), token).ConfigureAwait(false);
+            return new HumanQuestionResult(ConversationCommandStatus.Accepted, SessionRowCodec.ReadHumanQuestion(row));
         }, cancellationToken);
     }
 
@@ -499,8 +329,19 @@ public sealed partial class MemorySessionStore
             SessionRowCodec.ValidateId(runId);
         if (relatedQuestionTimeout is { } limit)
             ArgumentOutOfRangeException.ThrowIfLessThanOrEqual(limit, TimeSpan.Zero);
-        return TransactAsync((tx, token) => SessionRowCodec.CloseHumanQuestionAsync(questionId, pluginId,
-            outcome, runningRunId, relatedQuestionTimeout, now, tx, token), cancellationToken);
+        return TransactAsync(async (tx, token) =>
+        {
+            await tx.ReadAsync("human", new HumanReadArguments(null, questionId, null, null, null), token).ConfigureAwait(false);
+            // Asking with another feature's plugin id fails the same way as an unknown question id.
+            HumanQuestionRow row = tx.Get<HumanQuestionRow>(questionId) is { } found && found.PluginId == pluginId
+                ? found : throw new KeyNotFoundException("The question does not belong to this feature.");
+            ConversationOwner owner = new(row.SessionId);
+            await tx.ReadAsync<QueueReadArguments>("queue", new([owner.Id]), token).ConfigureAwait(false);
+            HumanQuestionResult result = ResolveHumanQuestion(QueueView.Load(tx, owner), tx, row, owner, outcome, now,
+                relatedQuestionTimeout, runningRunId, pluginId);
+            SessionWriteResult written = await tx.WriteAsync("CloseHumanQuestion", [owner.Id], token).ConfigureAwait(false);
+            return new StoredQueueChange<HumanQuestionResult>(owner, result, QueueOf(written, owner.Id));
+        }, cancellationToken);
     }
 
     public Task<StoredQueueChange<IReadOnlyList<StoredPromptClaim>>> ClaimToolReturnsAsync(

@@ -122,7 +122,7 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
         // still holds it; stopping that service without creating folders or passing model files,
         // then probing once more, lets the writer check see the real image instead of failing on
         // the lock.
-        if (observed.Kind == SearchStoreImageKind.Uninstalled && observed.ErrorCode == "StoreInUse")
+        if (observed.Kind == SearchStoreImageKind.Unknown && observed.ErrorCode == "StoreInUse")
         {
             await SearchClientRuntime.StopServiceAsync(
                 folders with { CreateIfMissing = false, ModelFiles = null }, token).ConfigureAwait(false);
@@ -151,18 +151,18 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
             // set, is reported as uninstalled with no recorded commit, so no evidence from a
             // foreign store is carried forward.
             if (observed.StoreId != recorded.StoreId || (store.ExpectedStoreId(context.ExpectedStore) is { } expected && expected != recorded.StoreId))
-                throw new CoreStoreOpeningException(store.EvidenceFrom(observed with { Kind = SearchStoreImageKind.Uninstalled, RecordedCommit = null }, context) with
+                throw new CoreStoreOpeningException(store.EvidenceFrom(observed with { Kind = SearchStoreImageKind.Unknown, RecordedCommit = null }, context) with
                 {
                     ErrorCode = "StoreMismatch",
                     Message = "The observed writer does not belong to the selected Memory store."
                 });
             if (!owner && !previous)
-                throw new CoreStoreOpeningException(store.EvidenceFrom(observed, context) with { Kind = CoreStoreEvidenceKind.CommittedUnknown });
+                throw new CoreStoreOpeningException(store.EvidenceFrom(observed, context) with { Kind = CoreStoreEvidenceKind.WriterReceiptMismatch });
             return;
         }
         // With no recorded commit, an uninstalled image cannot be opened; any other kind passes
         // and is left to preparation.
-        if (observed.Kind == SearchStoreImageKind.Uninstalled)
+        if (observed.Kind == SearchStoreImageKind.Unknown)
             throw new CoreStoreOpeningException(store.EvidenceFrom(observed, context));
     }
 
@@ -197,7 +197,7 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
         // After a rollback, or when the previous version was opened, the retained service from the
         // previous package directory is selected so the running service matches the code that owns
         // the store.
-        if ((evidence.Kind == CoreStoreEvidenceKind.RolledBack || evidence.Kind == CoreStoreEvidenceKind.OpenedPrevious) &&
+        if (evidence.Kind == CoreStoreEvidenceKind.PreviousImageVerified &&
             context.PreviousPackageDirectory is { } previousDirectory)
             await SearchClientRuntime.SelectRetainedServiceAsync(folders, previousDirectory, context.OperationId, token).ConfigureAwait(false);
         return evidence;
@@ -294,7 +294,7 @@ internal sealed record SessionAccountScope(string Broker, string AccountId)
         var current = await account.GetViewAsync(token).ConfigureAwait(false);
         // A ready view with no account id is refreshed once; any other status is returned
         // unchanged.
-        return current.Status == BrokerAccountStatus.Ready && string.IsNullOrWhiteSpace(current.AccountId)
+        return current.Status == BrokerAccountStatus.Approved && string.IsNullOrWhiteSpace(current.AccountId)
             ? await account.RefreshViewAsync(token).ConfigureAwait(false)
             : current;
     }
@@ -303,7 +303,7 @@ internal sealed record SessionAccountScope(string Broker, string AccountId)
     {
         ArgumentNullException.ThrowIfNull(account);
         // Only a ready account with a non-blank id has a scope; anything else requires sign-in.
-        if (account.Status != BrokerAccountStatus.Ready || string.IsNullOrWhiteSpace(account.AccountId))
+        if (account.Status != BrokerAccountStatus.Approved || string.IsNullOrWhiteSpace(account.AccountId))
             throw BrokerAccount.SignInRequired();
         // The broker is reduced to scheme, host and port, so two broker addresses differing only
         // in path map to the same scope.
