@@ -20,7 +20,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
         CancellationToken cancellationToken = default
     )
     {
-        using var _ = BeginCommand(admission: false);
+        using var _ = BeginCommand(false);
         await RecoverQueuesOnceAsync(cancellationToken).ConfigureAwait(false);
         return await RunQueueCommandAsync(
                 sessionId,
@@ -114,22 +114,22 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
         ArgumentNullException.ThrowIfNull(source);
-        // Only top-level Root and Chat sessions may ask the user; workers and unknown owners are
+        // Only top-level Project and Session conversations may ask the user; workers and unknown owners are
         // refused before any gate is taken.
-        if (roster.Sessions.GetValueOrDefault(source.Owner.Id)?.Kind is not (ConversationKind.Root or ConversationKind.Chat))
+        if (roster.Sessions.GetValueOrDefault(source.Owner.Id)?.Kind is not (ConversationKind.Project or ConversationKind.Session))
             return new(ConversationCommandStatus.Forbidden, null, WorkerAskRefused);
-        using var _ = BeginCommand(admission: false);
+        using var _ = BeginCommand(false);
         // The workflow gate serialises the source check with the store write, so a run cannot end
         // between confirming it is current and recording its question.
         await lifetime.WorkflowGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         HumanQuestionResult result;
         try
         {
-            // A source whose run is no longer current gets Conflict rather than a question tied to
+            // A source whose run is no longer current gets Closed rather than a question tied to
             // a finished run.
             if (!IsCurrentCommunicationSource(source))
                 return new(
-                    ConversationCommandStatus.Conflict,
+                    ConversationCommandStatus.Closed,
                     null,
                     AskingRunEnded
                 );
@@ -167,7 +167,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
         ArgumentNullException.ThrowIfNull(outcome);
-        using var _ = BeginCommand(admission: false);
+        using var _ = BeginCommand(false);
         await RecoverQueuesOnceAsync(cancellationToken).ConfigureAwait(false);
         var installed = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
         var timeout = CoreSettings.QuestionTimeout(installed);
@@ -539,7 +539,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                         .ReorderProjectAsync(projectId, position, cancellationToken)
                         .ConfigureAwait(false);
                     // The in-memory order is refreshed only after a successful store write.
-                    if (result.Status == RosterReorderStatus.Success)
+                    if (result.Status == RosterReorderStatus.Applied)
                         await RefreshProjectOrderAsync().ConfigureAwait(false);
                     return result;
                 }, message =>
@@ -549,7 +549,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                 }
             ),
             cancellationToken,
-            resumeSchedulers: false
+            false
         );
 
     /// <summary>A plugin rearranged sessions: as <see cref="ReorderProjectAsync"/>, per owner.</summary>
@@ -569,7 +569,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                     Guid? projectId;
                     using (roster.Gate.EnterScope())
                         projectId = roster.Sessions.GetValueOrDefault(sessionId)?.ProjectId;
-                    if (result.Status == RosterReorderStatus.Success && projectId is { } project)
+                    if (result.Status == RosterReorderStatus.Applied && projectId is { } project)
                         await RefreshSessionOrderAsync(project).ConfigureAwait(false);
                     return result;
                 }, message =>
@@ -579,7 +579,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                 }
             ),
             cancellationToken,
-            resumeSchedulers: false
+            false
         );
 
     /// <summary>Performs one arrangement write without changing scheduler state.</summary>
@@ -591,7 +591,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
     {
         var result = await WriteRosterAsync(write, failed).ConfigureAwait(false);
         // Only a successful write publishes the landed order.
-        if (result.Status == RosterReorderStatus.Success)
+        if (result.Status == RosterReorderStatus.Applied)
             await DeferOwnerNotificationAsync(notifications).ConfigureAwait(false);
         return result;
     }

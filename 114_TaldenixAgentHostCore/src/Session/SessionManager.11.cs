@@ -25,7 +25,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ArgumentNullException.ThrowIfNull(source);
         // A missing session has a null Kind and fails this pattern too, so an unknown owner is
         // rejected the same way as a child session.
-        if (roster.Sessions.GetValueOrDefault(source.Owner.Id)?.Kind is not (ConversationKind.Plain or ConversationKind.Designer))
+        if (roster.Sessions.GetValueOrDefault(source.Owner.Id)?.Kind is not (ConversationKind.Session or ConversationKind.Project))
         {
             throw new InvalidOperationException("Only top-level sessions can discover peers.");
         }
@@ -309,7 +309,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             throw new InvalidOperationException(MemberUnavailable);
         }
         // The exact immutable creation identity, not merely the current representative.
-        if (actor.Kind is not ConversationKind.Designer || project.SessionId != source.Owner.Id)
+        if (actor.Kind is not ConversationKind.Project || project.SessionId != source.Owner.Id)
         {
             throw new InvalidOperationException("Only the Project Session may manage its direct Sessions.");
         }
@@ -321,7 +321,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             {
                 throw new InvalidOperationException(MemberUnavailable);
             }
-            if (target.Kind is not ConversationKind.Plain || target.ProjectId != project.Id)
+            if (target.Kind is not ConversationKind.Session || target.ProjectId != project.Id)
             {
                 throw new InvalidOperationException("The target is not a direct ordinary Session of this project.");
             }
@@ -351,8 +351,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
             var queued = await QueuePromptAsync(
-                created.Id, new PromptInput(task, []), pluginId: pluginId,
-                source: source, cancellationToken: cancellationToken).ConfigureAwait(false);
+                created.Id, new PromptInput(task, []), release: true, sources: null,
+                cancellationToken, featureId: pluginId, projectSource: source).ConfigureAwait(false);
             return new ProjectSessionStartResult(
                 await ReadSessionSnapshotAsync(created.Id, cancellationToken).ConfigureAwait(false),
                 queued,
@@ -394,8 +394,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // The target is validated before queuing and the captured source is passed
         // again to SteerCoreAsync.
         RequireProjectSession(source, sessionId);
-        var queued = await QueuePromptAsync(sessionId, new PromptInput(text, []), pluginId: pluginId,
-            source: source, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var queued = await QueuePromptAsync(sessionId, new PromptInput(text, []), release: false, sources: null,
+            cancellationToken, featureId: pluginId, projectSource: source).ConfigureAwait(false);
         var result = await SteerCoreAsync(sessionId, queued, cancellationToken, source).ConfigureAwait(false);
         return new ProjectSessionSteerResult(queued, result);
     }

@@ -380,7 +380,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
     {
         // The command scope is held until the method returns, covering the queue write and the
         // attachment cleanup.
-        using var command = BeginCommand(acceptsRuntimeWork: false, rejectsProposedWork: false);
+        using var command = BeginCommand(false, false);
         RequireNewWorkAdmitted();
         if (projectSource is not null)
         {
@@ -499,12 +499,12 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
         ContinuationStopPolicy stopPolicy,
         CancellationToken cancellationToken)
     {
-        using var command = TryBeginCommand(acceptsRuntimeWork: false, rejectsProposedWork: false);
+        using var command = TryBeginCommand(false, false);
         if (command is null)
         {
-            // If no command can begin, for example during shutdown, the request reports a fault
+            // If no command can begin, for example during shutdown, the request reports that commands are suspended
             // instead of throwing.
-            return ContinuationRequestOutcome.Faulted;
+            return ContinuationRequestOutcome.CommandsSuspended;
         }
         await RecoverQueuesOnceAsync(cancellationToken).ConfigureAwait(false);
         var control = PromptControlFor(owner.Id);
@@ -515,18 +515,17 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
             {
                 // A session this control no longer owns counts as completed, since there is
                 // nothing left to continue.
-                return ContinuationRequestOutcome.Completed;
+                return ContinuationRequestOutcome.OwnerUnavailable;
             }
             var lifecycle = await RequireSessionLifecycleAsync(owner, cancellationToken)
                 .ConfigureAwait(false);
-            if (stopPolicy is ContinuationStopPolicy.StopBefore && lifecycle.Status is SessionStatus.Stopped)
+            if (stopPolicy is ContinuationStopPolicy.RequireNotStopped && lifecycle.Status is SessionStatus.Stopped)
             {
-                return ContinuationRequestOutcome.Stopped;
+                return ContinuationRequestOutcome.OwnerStopped;
             }
-            if (stopPolicy is ContinuationStopPolicy.StartThenStop && native.Kind is not ConversationKind.Dormant)
+            if (stopPolicy is ContinuationStopPolicy.Release)
             {
-                // For start-then-stop, any session that is not dormant is released first so the
-                // continuation can run.
+                // For release, the stopped session is released first so the continuation can run.
                 await ReleaseStoppedSessionAsync(owner.Id, CancellationToken.None).ConfigureAwait(false);
             }
             // The flag coalesces requests: the pump reads it once, so several requests before it
@@ -544,18 +543,14 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
         }
     }
 
-    private static RunInput RunInputFor(StoredPromptInput input) => input.Origin.Kind switch
+    private static RunInput? RunInputFor(StoredPromptInput input) => input.Origin.Kind switch
     {
-        InputOriginKind.FromUser when input.Origin.PluginId is null && input.Origin.WorkerId is null
-            => new RunInput(input.Id, RunInputSource.User),
-        InputOriginKind.QuestionChoice => new RunInput(
-            input.Id,
-            input.Origin.HumanQuestionId is null
-                ? RunInputSource.SystemCompensation
-                : RunInputSource.HumanQuestionChoice),
-        InputOriginKind.FromPlugin => new RunInput(input.Id, RunInputSource.Plugin, input.Origin.PluginId),
-        InputOriginKind.Internal => new RunInput(input.Id, RunInputSource.Internal),
-        InputOriginKind.Hook or InputOriginKind.Feature => null,
-        _ => new RunInput(input.Id, RunInputSource.Worker, input.Origin.PluginId),
+        InputOriginKind.User when input.Origin.PluginId is null && input.Origin.WorkerId is null
+            => new RunInput(input.Id, RunInputSource.Person, null),
+        InputOriginKind.Communication when input.Origin.HumanQuestionId is not null
+            => new RunInput(input.Id, RunInputSource.HumanAnswer, null),
+        InputOriginKind.Application => new RunInput(input.Id, RunInputSource.Feature, input.Origin.PluginId),
+        InputOriginKind.Worker => new RunInput(input.Id, RunInputSource.Worker, input.Origin.PluginId),
+        _ => null,
     };
 }

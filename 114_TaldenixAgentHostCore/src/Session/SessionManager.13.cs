@@ -21,8 +21,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // Returned inputs for this run are taken out before the Closed check, so a closed control
         // never keeps them behind.
         var returned = control.Returned
-            .Where(item => item.RunId == runId).Select(item => item.Input).ToArray();
-        control.Returned.RemoveAll(item => item.RunId == runId);
+            .Where(item => item.Id == runId).Select(item => item.Input).ToArray();
+        control.Returned.RemoveAll(item => item.Id == runId);
         if (control.Closed) return;
         // Claims whose input yields no RunInput are dropped. Re-run claim inputs come first, then
         // the inputs the run returned.
@@ -173,7 +173,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // The store read may finish after cancellation was requested. Checking here keeps a
         // cancelled call from publishing the observation.
         cancellationToken.ThrowIfCancellationRequested();
-        ResolveProjectId(SessionId: sessionId);
+        ResolveProjectId(null, sessionId);
         return ObserveQueue(sessionId, queue);
     }
     public async Task<IReadOnlyList<WaitingPrompt>> ReadWaitingPromptsAsync(
@@ -184,7 +184,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         var prompts = await store.ReadWaitingPromptsAsync(
             new ConversationOwner(sessionId), cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
-        ResolveProjectId(SessionId: sessionId);
+        ResolveProjectId(null, sessionId);
         return prompts;
     }
     private T ObserveQueue<T>(StoredQueueChange<T> change)
@@ -294,103 +294,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             return change;
         }, cancellationToken).ConfigureAwait(false);
     }
-    public async Task<QueuedEditStart> BeginQueuedEditAsync(
-        Guid sessionId, Guid promptId, CancellationToken cancellationToken = default)
-    {
-        using var command = BeginCommand();
-        return await RunQueueCommandAsync(sessionId, async control =>
-        {
-            var queue = await store.ReadQueueAsync(
-                new ConversationOwner(sessionId), cancellationToken).ConfigureAwait(false);
-            ObserveQueue(sessionId, queue);
-            // Only a prompt that is currently held for edit can begin an edit. Any other prompt
-            // counts as not found.
-            var item = queue.Items.SingleOrDefault(
-                entry => entry.Input.Id == promptId && entry.State == PromptState.HeldForEdit)
-                ?? throw new KeyNotFoundException();
-            var held = await ConvertStoredPromptInputAsync(
-                item.Input, cancellationToken).ConfigureAwait(false);
-            // The edit starts from the most recent saved edit, or from the initial input when
-            // there is none.
-            var saved = item.Input.PreviousEdits.LastOrDefault()
-                ?? item.Input.InitialInput;
-            // The same limit is checked again when the edit is saved, so an edit is opened only
-            // for text that could be saved back.
-            if (saved.Text.Length > SessionLimits.MaxPromptBytes)
-                throw new InvalidOperationException(
-                    "The prompt has grown past the editable queued-prompt limit.");
-            var begin = new QueuedEditStart(
-                held.Item1, saved.Text, saved.Attachments.ToArray());
-            // The hold records this edit's id. Save and cancel act only when their id still
-            // matches, so a stale edit cannot overwrite or release a newer one.
-            control.Held[promptId] = begin.Id;
-            if (!control.Closed) StartPromptPump(sessionId, control);
-            return begin;
-        }, cancellationToken).ConfigureAwait(false);
-    }
-    public async Task<QueuedEditSaveStatus> SaveQueuedEditAsync(
-        Guid sessionId, Guid promptId, Guid editId, string text,
-        IReadOnlyList<int> keptAttachments, CancellationToken cancellationToken = default)
-    {
-        using var command = BeginCommand();
-        ArgumentNullException.ThrowIfNull(text);
-        ArgumentNullException.ThrowIfNull(keptAttachments);
-        if (string.IsNullOrWhiteSpace(text) && keptAttachments.Count == 0)
-            // A saved queued prompt must carry something.
-            text = ContinuationText;
-        return await RunQueueCommandAsync(sessionId, async control =>
-        {
-            var queue = await store.ReadQueueAsync(
-                new ConversationOwner(sessionId), cancellationToken).ConfigureAwait(false);
-            ObserveQueue(sessionId, queue);
-            var item = queue.Items.SingleOrDefault(entry => entry.Input.Id == promptId)
-                ?? throw new KeyNotFoundException();
-            // Kept attachments are indexes into the initial input's attachments. A single index
-            // outside 0 to count - 1 rejects the whole save before anything is stored.
-            var originals = item.Input.InitialInput.Attachments.Count;
-            foreach (var index in keptAttachments)
-                if (index < 0 || index >= originals)
-                    throw new ArgumentOutOfRangeException(
-                        nameof(keptAttachments), index, null);
-            var save = new QueuedEditSave(text.Trim(), keptAttachments.ToArray());
-            if (save.Text.Length > SessionLimits.MaxPromptBytes)
-                throw new InvalidOperationException(
-                    "The edited prompt is too large.");
-            // The gate's count is captured before any store call made in this branch.
-            var admission = control.Gate.CurrentCount;
-            // When the hold no longer carries this edit id, the save cannot be applied as a held
-            // edit. It either reports Ambiguous at once, when the captured count is zero, or tries
-            // to claim the prompt with the edit as override.
-            if (control.Held.GetValueOrDefault(promptId) != editId)
-            {
-                if (admission == 0) return QueuedEditSaveStatus.Ambiguous;
-                // The owner claim is built the same way as the one the prompt pump uses for its
-                // claims.
-                var delivered = await store.ClaimPendingAsync(new ConversationOwner(sessionId), promptId,
-                    ownerClaim: new Guid(1, 0, 0, control.OwnerClaim), editId: editId,
-                    @override: save, omissions: SessionPayloads.Omission(codec), cancellationToken: cancellationToken).ConfigureAwait(false);
-                var markedDelivered = ObserveQueue(sessionId, delivered);
-                // The hold is removed only if it still carries this edit id, because a newer edit
-                // may have taken it while the claim was awaited.
-                if (control.Held.GetValueOrDefault(promptId) == editId)
-                    control.Held.Remove(promptId);
-                // Ambiguous is reported only when the claim left the prompt delivered-ambiguous.
-                // Any other outcome counts as changed or expired.
-                return markedDelivered.Items.Any(entry => entry.Id == promptId
-                    && entry.State == PromptState.DeliveredAmbiguous)
-                    ? QueuedEditSaveStatus.Ambiguous : QueuedEditSaveStatus.ChangedOrExpired;
-            }
-            var snapshot = await store.SaveHeldEditAsync(new ConversationOwner(sessionId),
-                promptId, save, SessionPayloads.Omission(codec), cancellationToken).ConfigureAwait(false);
-            var change = ObserveQueue(sessionId, snapshot);
-            control.Held.Remove(promptId);
-            StartPromptPump(sessionId, control);
-            // Changed is reported only if the stored snapshot still shows the prompt held after
-            // the save.
-            return change.Held(promptId)
-                ? QueuedEditSaveStatus.Changed : QueuedEditSaveStatus.ChangedOrExpired;
-        }, cancellationToken).ConfigureAwait(false);
-    }
     public async Task CancelQueuedEditAsync(
         Guid sessionId, Guid promptId, Guid editId,
         CancellationToken cancellationToken = default)
@@ -444,7 +347,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         finally
         {
             ReleasePromptControl(control);
-            if (raise) Raise(SessionId: sessionId);
+            if (raise) Raise(session: sessionId);
         }
     }
     private void ReleaseAdmission(PromptControl control,
@@ -455,7 +358,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
             ReleasePromptControl(control);
-            if (raise) Raise(SessionId: control.SessionId);
+            if (raise) Raise(session: control.SessionId);
         }
         finally { released?.TrySetResult(); }
     }

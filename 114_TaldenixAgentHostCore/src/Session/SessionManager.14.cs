@@ -360,7 +360,7 @@ public sealed partial class SessionManager
                     // marked ShuttingDown.
                     if (lifetime.ShuttingDown) return;
                     // Each retirement owns the service transition and wins over status cancellation.
-                    managerStatus = SessionManagerStatus.ShuttingDown;
+                    managerStatus = SessionManagerStatus.Halting;
                     lifetime.BeginShutdown();
                     // Closing every control first stops new prompt passes while sessions are
                     // fenced below.
@@ -408,7 +408,7 @@ public sealed partial class SessionManager
                             // again.
                             if (workers.OpenWorkerStarts <= 0)
                             {
-                                managerStatus = SessionManagerStatus.Shutdown;
+                                managerStatus = SessionManagerStatus.Halting;
                                 break;
                             }
 
@@ -547,7 +547,7 @@ public sealed partial class SessionManager
         IReadOnlyList<StoredSession> rows = await store.ListSessionsAsync(
             projectId,
             true,
-            ConversationKind.Chat,
+            ConversationKind.Session,
             cancellationToken).ConfigureAwait(false);
         using (roster.Gate.EnterScope())
         {

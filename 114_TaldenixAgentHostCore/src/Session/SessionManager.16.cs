@@ -88,7 +88,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // Notifications collected while the prompt control was held run only after its release
             // and disposal, never under the gate.
             foreach (Action notify in notifications) notify();
-            Raise(sessionId: sessionId);
+            Raise(session: sessionId);
         }
     }
 
@@ -364,7 +364,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             using (roster.Gate.EnterScope())
                 return WorkerSnapshotFor(stored)
                     ?? throw new KeyNotFoundException("The worker's parent does not exist.");
-        }, cancellationToken, activeScope: false);
+        }, cancellationToken, false);
     }
 
     /// <summary>Reads a bounded, read-only page of one worker's transcript.</summary>
@@ -399,7 +399,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
         await RunOwnerLifecycleAsync(notifications => DeleteBackgroundWorkerCoreAsync(
             pluginId, workerId, authority, notifications, cancellationToken), cancellationToken,
-            activeScope: false).ConfigureAwait(false);
+            false).ConfigureAwait(false);
     }
 
     private async Task DeleteBackgroundWorkerCoreAsync(

@@ -18,12 +18,12 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     {
         // The command scope refuses a manager that is closing or draining, before any discovery
         // work starts.
-        using var command = BeginCommand(acceptClosing: false, acceptDraining: false);
+        using var command = BeginCommand(false, false);
         if (authority is not null) RequireWorkerSource(authority);
         var catalog = this.modelCatalog ?? throw new InvalidOperationException("Worker model discovery is not configured.");
         // The observed configuration is captured once, and the identity check under the gate
         // depends on this exact reference.
-        if (this.inferenceView is not { Availability: InferenceAvailability.Available, Current: { } observed })
+        if (this.inferenceView is not { Availability: InferenceAvailability.Active, Current: { } observed })
             throw new InvalidOperationException("Inference is not available for worker discovery.");
         if (observed.ConnectionStoreError is { } configurationError) throw new InvalidOperationException(configurationError);
 
@@ -41,7 +41,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // it. If the current configuration is no longer the same instance that was observed,
             // the model list may belong to another generation, and the caller must read the
             // options again.
-            if (this.inferenceView.Availability is not InferenceAvailability.Available || !ReferenceEquals(this.inferenceView.Current, observed))
+            if (this.inferenceView.Availability is not InferenceAvailability.Active || !ReferenceEquals(this.inferenceView.Current, observed))
                 throw new InvalidOperationException("Inference configuration changed during worker discovery. Read the options again.");
             // Occupancy is read under the gate so worker ids match the same state as the
             // connection rows. A connection with no workers gets an empty array, not a missing
@@ -131,7 +131,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         WorkerCommandAuthority? authority = null,
         CancellationToken cancellationToken = default)
     {
-        using var command = BeginCommand(acceptClosing: false, acceptDraining: false);
+        using var command = BeginCommand(false, false);
         if (workerId == Guid.Empty) throw new ArgumentException("A worker identity cannot be empty.", nameof(workerId));
         cancellationToken.ThrowIfCancellationRequested();
         ObjectDisposedException.ThrowIf(lifetime.ShuttingDown, this);
@@ -343,7 +343,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
     internal async Task SetPluginFamilyEnabledAsync(string pluginId, bool enabled, CancellationToken cancellationToken = default)
     {
-        using var command = BeginCommand(acceptClosing: false, acceptDraining: false);
+        using var command = BeginCommand(false, false);
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
         IReadOnlyList<StoredSession> entered = [];
         await this.lifetime.WorkflowGate.WaitAsync(cancellationToken).ConfigureAwait(false);

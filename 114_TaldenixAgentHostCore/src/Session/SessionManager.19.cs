@@ -126,7 +126,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 	{
 		// The command scope is entered before argument checks, so even a rejected call is counted
 		// as a command.
-		using var command = BeginCommand(allowReadOnly: false);
+		using var command = BeginCommand(false);
 		ArgumentException.ThrowIfNullOrWhiteSpace(branch);
 		var (record, _) = WorktreeSession(sessionId);
 		if (record.Mode == PermissionMode.ReadOnly) throw new UnauthorizedAccessException(
@@ -148,7 +148,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		Guid sessionId, string branch, string? repository = null, string? sourceRef = null,
 		CancellationToken cancellationToken = default)
 	{
-		using var command = BeginCommand(allowReadOnly: false);
+		using var command = BeginCommand(false);
 		ArgumentException.ThrowIfNullOrWhiteSpace(branch);
 		var (record, project) = WorktreeSession(sessionId);
 		if (record.Mode == PermissionMode.ReadOnly)
@@ -337,7 +337,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 	public async Task<SessionWorktree> SelectSessionWorktreeAsync(
 		Guid sessionId, string path, CancellationToken cancellationToken = default)
 	{
-		using var command = BeginCommand(allowReadOnly: false);
+		using var command = BeginCommand(false);
 		//A malformed path is a caller error; the rest is the host's account of a folder it cannot use.
 		ArgumentException.ThrowIfNullOrWhiteSpace(path);
 		var (record, project) = WorktreeSession(sessionId);
@@ -387,7 +387,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 	public async Task<SessionRepairOutcome> RepairSessionWorkspaceAsync(
 		Guid sessionId, string path, CancellationToken cancellationToken = default)
 	{
-		using var command = BeginCommand(allowReadOnly: false);
+		using var command = BeginCommand(false);
 		// Expected failures become an outcome carrying the message and its classification rather
 		// than an exception. Any other exception type still propagates.
 		try

@@ -49,7 +49,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             try {
                // CancellationToken.None is used because the wake outlives the change that
                // triggered it.
-               await RequestContinuationAsync(new ConversationOwner(owner), ContinuationStopPolicy.Automatic, CancellationToken.None).ConfigureAwait(false);
+               await RequestContinuationAsync(new ConversationOwner(owner), ContinuationStopPolicy.RequireNotStopped, CancellationToken.None).ConfigureAwait(false);
             } catch (Exception exception) {
                this.logger.Debug(
                   "Waking {OwnerId} for a change of {SessionId} failed: {Shape}",
@@ -114,7 +114,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
       if (key is NativeResourceKey native && NativeOwner(native) is {} native_owner)
          return await native_owner.ReadNativeOutputAsync(native, cursor, cancellationToken).ConfigureAwait(false);
       return new BackgroundOutputRead(
-         BackgroundOutputStatus.Missing, default, default, null, null, false,
+         BackgroundOutputStatus.Unavailable, default, default, null, null, false,
          key is NativeResourceKey ? NoNativeResource : "This process output is no longer retained.");
    }
 
@@ -190,7 +190,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             => await StopWorkerResourceAsync(worker.WorkerId, cancellationToken).ConfigureAwait(false),
          NativeResourceKey native when NativeOwner(native) is {} owner
             => await owner.StopNativeResourceAsync(native, cancellationToken).ConfigureAwait(false),
-         _ => new BackgroundStopResult(BackgroundStopStatus.Unavailable, NoNativeResource)
+         _ => new BackgroundStopResult(BackgroundStopStatus.Unknown, NoNativeResource)
       };
    }
 

@@ -31,7 +31,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             // Beginning a command while scheduling is suspended is refused here, so no terminal
             // work starts in the middle of a suspension.
-            var command = manager!.BeginCommand(mustStartRun: false, rejectWhileSchedulingSuspended: true);
+            var command = manager!.BeginCommand(false, true);
             try
             {
                 CancellationTokenSource cancel;

@@ -14,7 +14,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// ordered, remembered and initialized unless its workspace is blocked.
     /// </summary>
     private Task<ManagedView<SessionSnapshot>> CreateFencedSessionAsync(Guid sessionId, ManagedView<SessionSnapshot>? requiredSource, Func<CancellationToken, Task<StoredSession?>> create, CancellationToken cancellationToken)
-        => WithOwnerNotificationsAsync(async notifications =>
+        => RunOwnerLifecycleAsync(async notifications =>
         {
             StoredSession session = await WriteRosterAsync<StoredSession>(async () =>
             {
@@ -49,8 +49,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // Attention and owner notifications run only after the roster write has returned.
             await HydrateAttentionAsync(cancellationToken).ConfigureAwait(false);
             await DeferOwnerNotificationAsync(notifications).ConfigureAwait(false);
-            return SessionView(session.Id);
-        });
+            return SessionView(session.Id)!;
+        }, cancellationToken);
 
     /// <summary>The directories that stay: those the project does not grant, and those explicitly kept.</summary>
     private static IReadOnlyList<string> RetainedDirectories(IEnumerable<string> directories, ProjectSettingsValues values, IReadOnlyList<string> kept)
@@ -115,15 +115,15 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // Publishing happens after the roster write. The lambda reads managedNotifications late,
         // so it picks up the value assigned inside the write, or the no-op when the write returned
         // early.
-        await PublishProjectSettingsAsync(runtimeNotifications, following, () => managedNotifications).ConfigureAwait(false);
+        await PublishProjectSettingsAsync(Task.CompletedTask, () => managedNotifications, runtimeNotifications, following).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Starts editing a queued prompt. Only a pending prompt the user typed can be
     /// edited, and only one edit may hold it at a time.
     /// </summary>
-    public Task<QueuedEditStart> StartQueuedEditAsync(Guid sessionId, Guid promptId, CancellationToken cancellationToken)
-        => WithPromptControlAsync(sessionId, async control =>
+    public Task<QueuedEditStart> BeginQueuedEditAsync(Guid sessionId, Guid promptId, CancellationToken cancellationToken = default)
+        => RunQueueCommandAsync(sessionId, async control =>
         {
             StoredPromptQueueSnapshot queue = await store.ReadQueueAsync(new ConversationOwner(sessionId), cancellationToken).ConfigureAwait(false);
             // The read is observed before the checks, so the session's queue view matches what the
@@ -131,26 +131,26 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             ObserveQueue(sessionId, queue);
             StoredQueuedPrompt? prompt = queue.Items.FirstOrDefault(item => item.Input.Id == promptId);
             if (prompt is null || prompt.State != PromptState.Pending || prompt.Input.Origin.Kind != InputOriginKind.User)
-                return new QueuedEditStart(QueuedEditStatus.Unavailable, null);
+                return new QueuedEditStart(QueuedEditStatus.NotWaiting, null);
             // A prompt has at most one hold. A second start is refused instead of replacing the
             // first edit id.
             if (control.Held.ContainsKey(promptId))
-                return new QueuedEditStart(QueuedEditStatus.AlreadyEditing, null);
+                return new QueuedEditStart(QueuedEditStatus.EditedElsewhere, null);
             Guid editId = Guid.NewGuid();
             control.Held.Add(promptId, editId);
-            return new QueuedEditStart(QueuedEditStatus.Started, editId);
-        });
+            return new QueuedEditStart(QueuedEditStatus.Held, editId);
+        }, cancellationToken);
 
     /// <summary>
     /// Saves the text and kept attachments of a queued prompt under edit, then
     /// releases the hold and restarts the session's prompt pump. An edit that no
     /// longer holds the prompt saves nothing.
     /// </summary>
-    public Task<QueuedEditSaveStatus> SaveQueuedEditAsync(Guid sessionId, Guid promptId, Guid editId, string text, IReadOnlyList<int> keptAttachments, CancellationToken cancellationToken)
-        => WithPromptControlAsync(sessionId, async control =>
+    public Task<QueuedEditSaveStatus> SaveQueuedEditAsync(Guid sessionId, Guid promptId, Guid editId, string text, IReadOnlyList<int> keptAttachments, CancellationToken cancellationToken = default)
+        => RunQueueCommandAsync(sessionId, async control =>
         {
-            // A missing or different edit id means this edit lost the hold. The result is Stale
-            // while the prompt is still pending, and Unavailable once it is gone or no longer
+            // A missing or different edit id means this edit lost the hold. The result is HoldEnded
+            // while the prompt is still pending, and NotWaiting once it is gone or no longer
             // pending.
             if (!control.Held.TryGetValue(promptId, out Guid held) || held != editId)
             {
@@ -158,8 +158,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 ObserveQueue(sessionId, queue);
                 StoredQueuedPrompt? prompt = queue.Items.FirstOrDefault(item => item.Input.Id == promptId);
                 return prompt is not null && prompt.State == PromptState.Pending
-                    ? QueuedEditSaveStatus.Stale
-                    : QueuedEditSaveStatus.Unavailable;
+                    ? QueuedEditSaveStatus.HoldEnded
+                    : QueuedEditSaveStatus.NotWaiting;
             }
             StoredQueueChange<bool> change = await store.UpdatePendingAsync(new ConversationOwner(sessionId), promptId, text, keptAttachments, cancellationToken).ConfigureAwait(false);
             bool saved = ObserveQueue<bool>(change);
@@ -167,6 +167,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // failed save never leaves the prompt stuck.
             control.Held.Remove(promptId);
             StartPromptPump(sessionId, control);
-            return saved ? QueuedEditSaveStatus.Saved : QueuedEditSaveStatus.Unavailable;
-        });
+            return saved ? QueuedEditSaveStatus.Saved : QueuedEditSaveStatus.NotWaiting;
+        }, cancellationToken);
 }

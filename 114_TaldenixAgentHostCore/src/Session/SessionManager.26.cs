@@ -119,7 +119,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         var maximum = row.MaximumConcurrentWorkers;
         // A connection is offered only when it is ready, has a positive worker limit, is known and
         // authenticated, and has at least one usable model.
-        var selectable = row.State == InferenceConnectionState.Ready &&
+        var selectable = row.State == InferenceConnectionState.Available &&
                          maximum > 0 &&
                          connection is not null &&
                          connection.IsAuthenticated == true &&

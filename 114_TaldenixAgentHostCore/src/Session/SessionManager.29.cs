@@ -32,7 +32,7 @@ public sealed partial class SessionManager
                     return false;
             }
             if (inferenceView is null ||
-                inferenceView.Availability != InferenceAvailability.Available)
+                inferenceView.Availability != InferenceAvailability.Active)
                 return false;
             foreach (var candidate in await store.ListWorkersAsync(
                 new BackgroundWorkerQuery(
@@ -92,7 +92,7 @@ public sealed partial class SessionManager
                     continuation => continuation.OutboundModel is not null &&
                         continuation.ConnectionId ==
                             candidate.Model.Route.ConnectionId);
-                if (row is not { State: InferenceConnectionState.Active } ||
+                if (row is not { State: InferenceConnectionState.Available } ||
                     row.MaximumConcurrentWorkers is not > 0)
                 {
                     ReportStoreError(
@@ -179,13 +179,13 @@ public sealed partial class SessionManager
         notify?.Invoke();
         return true;
     }
-    private async Task<IReadOnlyList<AwaitedWork>> ListAwaitedWorkAsync(
+    private async Task<IReadOnlyList<AwaitedWork>> AwaitedWorkAsync(
         StoredSession owner,
         CancellationToken cancellationToken)
     {
         switch (owner.Kind)
         {
-            case ConversationKind.Interactive:
+            case ConversationKind.Session:
             {
                 using var scope = roster.Gate.EnterScope();
                 var work = new List<AwaitedWork>();
@@ -195,7 +195,7 @@ public sealed partial class SessionManager
                 foreach (var member in members)
                 {
                     // Idle members are not awaited; the remaining ones count only if activating,
-                    // running, busy, queued, or holding a pending communication they can receive.
+                    // running, busy or queued.
                     if (member.Status == SessionStatus.Idle)
                     {
                         continue;
@@ -207,26 +207,19 @@ public sealed partial class SessionManager
                         SessionStatus.Activating => true,
                         _ when control?.Running == true => true,
                         _ when OpenSession(member.Id)?.Busy == true => true,
-                        _ when executions.Queue(member.Id) is
-                            { Items.Count: > 0 } => true,
-                        _ => roster.Sessions.Values.Any(communication =>
-                            communication.Worker is { } communicationWorker &&
-                            communicationWorker.PendingCommunication
-                                ?.Item1 == member.Id &&
-                            communication.Model.Route.Receive.Contains(
-                                member.Kind))
+                        _ => executions.Queue(member.Id) is { Items.Count: > 0 },
                     };
                     if (!item) continue;
                     work.Add(new AwaitedWork(
                         member.Id,
-                        ConversationKind.UserSession,
+                        ConversationKind.Worker,
                         member.Title,
                         control?.RunStarted,
                         null));
                 }
                 return work;
             }
-            case ConversationKind.UserSession:
+            case ConversationKind.Project:
             {
                 Guid[] scoped;
                 // Ids are copied under the gate so the store reads below run without holding the
@@ -234,7 +227,7 @@ public sealed partial class SessionManager
                 using (var scope = roster.Gate.EnterScope())
                     scoped = roster.Sessions.Values
                         .Where(session => session.Kind ==
-                            ConversationKind.WorkerSession)
+                            ConversationKind.Worker)
                         .Select(session => session.Id)
                         .ToArray();
                 var work = new List<AwaitedWork>();
@@ -254,7 +247,7 @@ public sealed partial class SessionManager
                     {
                         work.Add(new AwaitedWork(
                             snapshot.Id,
-                            ConversationKind.WorkerSession,
+                            ConversationKind.Worker,
                             snapshot.Name,
                             snapshot.Started,
                             snapshot.ActiveTime));

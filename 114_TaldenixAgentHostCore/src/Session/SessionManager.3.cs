@@ -35,14 +35,14 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             projectId = reported?.ProjectId ?? projectId;
             Guid? origin = reported?.OriginatingSessionId ?? scopedSession?.Worker.OriginatingSessionId;
             // A catalog diagnostic takes precedence over the process state. Any state other than
-            // Starting or Running counts as Exited.
+            // Starting or Running counts as Ended.
             var state = catalogItem.Diagnostic is not null
-                ? BackgroundResourceState.Degraded
+                ? BackgroundResourceState.Unknown
                 : process.State == ProcessState.Starting
                     ? BackgroundResourceState.Starting
                     : process.State == ProcessState.Running
                         ? BackgroundResourceState.Running
-                        : BackgroundResourceState.Exited;
+                        : BackgroundResourceState.Ended;
             resources.Add(new BackgroundResourceSnapshot(
                 new CoreProcessKey(process.Id),
                 process.Owner,
@@ -73,12 +73,12 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // resources still exist. Otherwise it counts as exited.
             var state = worker.Status switch
             {
-                SessionStatus.Idle => BackgroundResourceState.Waiting,
-                SessionStatus.Aborted => BackgroundResourceState.Stopped,
+                SessionStatus.Idle => BackgroundResourceState.Running,
+                SessionStatus.Aborted => BackgroundResourceState.Ended,
                 SessionStatus.Running when workers.Slot(worker.Id) is { CommunicationClaims.Count: > 0 } ownedWorker &&
-                    !ownedWorker.Cancellation.Token.IsCancellationRequested => BackgroundResourceState.Degraded,
-                SessionStatus.Running when workers.HasSlot(worker.Id) || workers.HasResources(worker.Id) => BackgroundResourceState.Stopping,
-                _ => BackgroundResourceState.Exited
+                    !ownedWorker.Cancellation.Token.IsCancellationRequested => BackgroundResourceState.Unknown,
+                SessionStatus.Running when workers.HasSlot(worker.Id) || workers.HasResources(worker.Id) => BackgroundResourceState.StopRequested,
+                _ => BackgroundResourceState.Ended
             };
             resources.Add(new(
                 new CoreWorkerKey(worker.Id),
@@ -176,17 +176,16 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         BackgroundResourceKey? owner)
     {
         var reported = resource.Reported;
-        // A requested stop turns Running or Waiting into Stopping. States this mapping does not
-        // know are shown as Degraded rather than rejected.
+        // A requested stop turns Running or Paused into StopRequested. States this mapping does not
+        // know are shown as Unknown rather than rejected.
         var state = reported.State switch
         {
-            LlmAgentResourceState.Starting => BackgroundResourceState.Starting,
-            LlmAgentResourceState.Running or LlmAgentResourceState.Waiting => resource.StopRequested
-                ? BackgroundResourceState.Stopping
-                : reported.State == LlmAgentResourceState.Running ? BackgroundResourceState.Running
-                : BackgroundResourceState.Waiting,
-            LlmAgentResourceState.Stopped or LlmAgentResourceState.Failed or LlmAgentResourceState.Lost => BackgroundResourceState.Exited,
-            _ => BackgroundResourceState.Degraded
+            LlmAgentResourceState.Pending => BackgroundResourceState.Starting,
+            LlmAgentResourceState.Running or LlmAgentResourceState.Paused => resource.StopRequested
+                ? BackgroundResourceState.StopRequested
+                : BackgroundResourceState.Running,
+            LlmAgentResourceState.Stopped or LlmAgentResourceState.Failed or LlmAgentResourceState.Completed => BackgroundResourceState.Ended,
+            _ => BackgroundResourceState.Unknown
         };
         // Once the owning runtime session is gone, output and stop are no longer offered. The
         // third operation stays available with an explanation.
@@ -283,7 +282,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        using var command = BeginCommand(requireConversation: false, true);
+        using var command = BeginCommand(false, true);
         ValidateBackgroundKey(key);
         // Only OS processes have a terminal. Workers and runtime-owned resources are refused with
         // distinct messages.
@@ -326,7 +325,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         string title,
         CancellationToken cancellationToken = default)
     {
-        using var command = BeginCommand(requireConversation: false, false);
+        using var command = BeginCommand(false, false);
         ArgumentException.ThrowIfNullOrWhiteSpace(title);
         RequireProjectSession(source, sessionId);
         // Renames against the revision just read. A concurrency conflict on the first attempt
@@ -354,6 +353,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         CancellationToken cancellationToken = default)
     {
         RequireProjectSession(source, sessionId);
-        return SetSessionArchivedAsync(sessionId, true, cancellationToken, archiveDescendants: true);
+        return SetSessionArchivedAsync(sessionId, true, cancellationToken, archiveWorkers: true);
     }
 }

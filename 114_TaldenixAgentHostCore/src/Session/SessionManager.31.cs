@@ -88,7 +88,7 @@ public sealed partial class SessionManager :
 
                 if (worker is null)
                 {
-                    lease = TryBeginCommand(requirePlacement: false, enterMode: false);
+                    lease = TryBeginCommand(false, false);
                     if (lease is null)
                     {
                         control.Pump = null;
@@ -363,7 +363,7 @@ public sealed partial class SessionManager :
                 work.Dispose();
                 lease?.Dispose();
                 ReleasePromptControl(control);
-                Raise(conversation: sessionId);
+                Raise(session: sessionId);
             }
         }
     }

@@ -90,7 +90,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     {
         // The command does not respect the mutation boundary, so a worker can be finished even
         // while mutations are blocked.
-        using var activity = BeginCommand(respectMutationBoundary: false);
+        using var activity = BeginCommand(false);
         ArgumentNullException.ThrowIfNull(authority);
         ArgumentException.ThrowIfNullOrWhiteSpace(response);
         await lifetime.WorkflowGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -118,7 +118,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 execution.Wake();
                 return ConversationCommandStatus.Applied;
             }
-            return ConversationCommandStatus.Conflict;
+            return ConversationCommandStatus.Closed;
         }
         finally
         {

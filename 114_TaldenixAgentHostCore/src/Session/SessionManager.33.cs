@@ -60,7 +60,7 @@ public sealed partial class SessionManager : ICoreSessions
                 var hasWorker = roster.Sessions.GetValueOrDefault(authority.Source.Owner.Id);
                 // A background conversation gets no owner scope in the store query; its list is
                 // narrowed to its own id after the read instead.
-                var ownerScope = hasWorker?.Kind == ConversationKind.Background ? (Guid?)null : authority.Source.Owner.Id;
+                var ownerScope = hasWorker?.Kind == ConversationKind.Worker ? (Guid?)null : authority.Source.Owner.Id;
                 query = new(authority.PluginId, ownerScope, query?.Statuses);
             }
             var values = await store.ListWorkersAsync(query, cancellationToken).ConfigureAwait(false);
@@ -69,7 +69,7 @@ public sealed partial class SessionManager : ICoreSessions
                 // The roster is read again after the awaited store call, because the owner's
                 // session may have changed in between.
                 var continuing = roster.Sessions.GetValueOrDefault(authority.Source.Owner.Id);
-                if (continuing?.Kind == ConversationKind.Background)
+                if (continuing?.Kind == ConversationKind.Worker)
                 {
                     values = [.. values.Where(value => value.OwnerConversationId == authority.Source.Owner.Id)];
                 }

@@ -75,7 +75,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ArgumentNullException.ThrowIfNull(owner);
         var routing = git ?? throw new InvalidOperationException("Workspace reading is not configured.");
         var session = roster.Sessions.GetValueOrDefault(owner.Id);
-        var host = session?.Kind == ConversationKind.Autonomous
+        var host = session?.Kind == ConversationKind.Worker
             ? HostScopeKind.AutonomousSession
             : HostScopeKind.AgentSession;
         var target = new HostScopeTarget(host, owner.Id);
@@ -150,7 +150,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private async Task WakeBeforeSchedulingAsync(ConversationOwner owner, CancellationToken cancellationToken)
     {
         var target = roster.Sessions.GetValueOrDefault(owner.Id);
-        if (target?.Kind == ConversationKind.Autonomous)
+        if (target?.Kind == ConversationKind.Worker)
         {
             workers.Execution(owner.Id)?.Wake();
             WakeWorkerScheduler();

@@ -119,7 +119,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // moves. The current revision rejects the save if the session changed in between.
         if (ToolPaths.Real(EffectivePrimary(running, project)) == ToolPaths.Real(folder))
         {
-            await SaveSessionEditAsync(sessionId, new SessionConfigurationEdit(CacheFidelityApproved: false, PrimaryWorkspace: folder, Grants: null), cancellationToken, expectedRevision: running.Revision, checkReso: true).ConfigureAwait(false);
+            await SaveSessionEditAsync(sessionId, new SessionConfigurationEdit(HasPrimary: true, Primary: folder), cancellationToken, expectedRevision: running.Revision).ConfigureAwait(false);
             return chosen with { Moves = false };
         }
 

@@ -633,7 +633,7 @@ public sealed partial class SessionManager : ICoreSessions
             if (!IsCurrentCommunicationSource(source))
             {
                 return new ConversationMessageResult(
-                    ConversationCommandStatus.Superseded,
+                    ConversationCommandStatus.Closed,
                     null,
                     "The captured conversation run is no longer active.");
             }
@@ -654,10 +654,10 @@ public sealed partial class SessionManager : ICoreSessions
         switch (result.Status)
         {
             case ConversationCommandStatus.Accepted:
-            case ConversationCommandStatus.AlreadyApplied:
+            case ConversationCommandStatus.AlreadyAccepted:
             {
                 communicationQuestions?.Pulse();
-                // AlreadyApplied still pulses and refreshes the queues but does not publish again,
+                // AlreadyAccepted still pulses and refreshes the queues but does not publish again,
                 // so a retry does not emit a duplicate question event.
                 if (result.Status == ConversationCommandStatus.Accepted)
                 {
@@ -716,7 +716,7 @@ public sealed partial class SessionManager : ICoreSessions
             if (!IsCurrentCommunicationSource(source))
             {
                 return new ConversationMessageResult(
-                    ConversationCommandStatus.Superseded,
+                    ConversationCommandStatus.Closed,
                     null,
                     "The captured conversation run is no longer active.");
             }
@@ -735,7 +735,7 @@ public sealed partial class SessionManager : ICoreSessions
         }
 
         if (result.Status is ConversationCommandStatus.Accepted
-            or ConversationCommandStatus.AlreadyApplied)
+            or ConversationCommandStatus.AlreadyAccepted)
         {
             communicationQuestions?.Pulse();
             if (result.Status == ConversationCommandStatus.Accepted)

@@ -63,7 +63,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 // Runs after the snapshot above. Anything the action closes was already recorded
                 // in the open and wake sets.
                 await action(notifications).ConfigureAwait(false);
-            }, cancellationToken, admitAdministration: false)
+            }, cancellationToken, false)
                 .ConfigureAwait(false);
         }
         finally
@@ -263,17 +263,17 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             : null;
         return SaveSessionEditAsync(request.SessionId, new SessionConfigurationEdit(
             model,
-            ModelSelected: model is not null,
+            HasThinking: model is not null,
             InferenceMirror.ToLibrary(request.Model?.ThinkingLevel),
             request.Policy?.Mode,
             request.Title,
             request.Policy?.GrantedDirectories,
             request.AllowRuntimeBackgroundWork,
-            RestructurePolicy: request.Policy is not null,
+            HasPrimary: request.Policy is not null,
             request.Policy?.PrimaryDirectory,
-            ModelChosen: model is not null,
+            HasTier: model is not null,
             InferenceMirror.ToLibrary(request.Model?.ServiceTier),
-            WorkingDirectory: null,
+            ClaimWorkspace: null,
             request.Policy?.ReadDirectories),
         cancellationToken, expectedRevision: request.ExpectedRevision,
         guardGrants: true);

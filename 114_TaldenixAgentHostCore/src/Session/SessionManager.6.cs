@@ -73,7 +73,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         }
         catch (KeyNotFoundException error)
         {
-            return Task.FromResult(new ProjectResolution(ProjectResolutionStatus.NotFound, null, error.Message));
+            return Task.FromResult(new ProjectResolution(ProjectResolutionStatus.Unavailable, null, error.Message));
         }
         catch (ObjectDisposedException error)
         {
@@ -102,13 +102,13 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         }
         catch (KeyNotFoundException error)
         {
-            return new SessionSelectionOutcome(SessionSelectionStatus.NotFound, error.Message);
+            return new SessionSelectionOutcome(SessionSelectionStatus.Unavailable, error.Message);
         }
         catch (Exception error) when (error is IOException or InvalidDataException
             or UnauthorizedAccessException or JsonException)
         {
             Log.Error(error, "Session {SessionId} could not be opened", sessionId);
-            return new SessionSelectionOutcome(SessionSelectionStatus.Unreadable, error.Message);
+            return new SessionSelectionOutcome(SessionSelectionStatus.StorageFailed, error.Message);
         }
     }
 

@@ -133,7 +133,7 @@ public sealed partial class SessionManager : ICoreSessions
     {
         // The command scope is opened before argument checks, so a rejected request still passes
         // through the same command scope.
-        using var change = BeginCommand(ignoreShutdown: false);
+        using var change = BeginCommand(false);
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(request.GrantedDirectories);
         if (request.ProjectId == Guid.Empty) throw new ArgumentException("A project identity cannot be empty.", nameof(request));
@@ -406,7 +406,7 @@ public sealed partial class SessionManager : ICoreSessions
     private async Task<bool> SelectSessionAsync(Guid sessionId,
         ManagedView<SessionSnapshot>? expectedHandle, Guid? choiceToken, CancellationToken cancellationToken)
     {
-        using var change = BeginCommand(ignoreShutdown: false);
+        using var change = BeginCommand(false);
 
         if (sessionId == Guid.Empty) throw new ArgumentException("A session identity cannot be empty.", nameof(sessionId));
         ObjectDisposedException.ThrowIf(lifetime.ShuttingDown, this);
@@ -484,7 +484,7 @@ public sealed partial class SessionManager : ICoreSessions
 
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
-        using var change = BeginCommand(ignoreShutdown: false);
+        using var change = BeginCommand(false);
 
         // Subscribe before observing concurrent selection changes.
         if (!observations.ObservingWindow)
@@ -555,7 +555,7 @@ public sealed partial class SessionManager : ICoreSessions
     /// </summary>
     public async Task RestoreLastSessionAsync(CancellationToken cancellationToken = default)
     {
-        using var change = BeginCommand(ignoreShutdown: false);
+        using var change = BeginCommand(false);
 
         cancellationToken.ThrowIfCancellationRequested();
         ObjectDisposedException.ThrowIf(lifetime.ShuttingDown, this);
@@ -579,7 +579,7 @@ public sealed partial class SessionManager : ICoreSessions
 
     public async Task<string?> ForkForEditAsync(Guid sessionId, Guid turnId, CancellationToken cancellationToken = default)
     {
-        using var change = BeginCommand(ignoreShutdown: false);
+        using var change = BeginCommand(false);
 
         RequireNewWorkAdmitted();
         // The choice starts with no target and is retargeted to the forked session once it exists.
@@ -617,9 +617,9 @@ public sealed partial class SessionManager : ICoreSessions
         ArgumentNullException.ThrowIfNull(directories);
         if (primary is not null) ArgumentException.ThrowIfNullOrWhiteSpace(primary);
         RefuseEditWhilePending(sessionId);
-        return SaveSessionEditAsync(sessionId, new SessionConfigurationEdit(GrantedDirectories: directories,
-            PrimaryDirectory: primary, PrimaryDirectorySpecified: primary is not null,
-            ReadDirectories: readDirectories), cancellationToken);
+        return SaveSessionEditAsync(sessionId, new SessionConfigurationEdit(Grants: directories,
+            Primary: primary, HasPrimary: primary is not null,
+            ReadGrants: readDirectories), cancellationToken);
     }
 
     private void Enqueue(Func<Task> write, Action<string> failed, TaskCompletionSource? completion = null)

@@ -78,7 +78,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         long start = 0, model = 0;
         // Only a record with WorkspaceBlocked exactly false starts; a null or true value and
         // headless conversations stay unstarted, so start and model stay 0 in the log.
-        var starts = record.WorkspaceBlocked is false && record.Kind != ConversationKind.Headless;
+        var starts = record.WorkspaceBlocked is false && record.Kind != ConversationKind.Worker;
         if (starts && startBehind)
             _ = StartBehindAsync(session, project);
         else if (starts)
@@ -153,7 +153,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // An empty edit saved with the session as setup owner persists what the start and
             // model choice applied.
             await SaveSessionEditAsync(session.Id, new SessionConfigurationEdit(), CancellationToken.None,
-                setupOwner: session).ConfigureAwait(false);
+                requiredRuntime: session).ConfigureAwait(false);
             logger.Information("Started session {SessionId} behind its transcript: start {StartMs}, model {ModelMs}",
                 session.Id, start, model);
             started = true;
@@ -186,7 +186,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         if (current)
         {
             if (session.Model is { } now)
-                RefreshAccountUsageAsync(now.ConnectionId, notify: false);
+                RefreshAccountUsageAsync(now.ConnectionId, false);
         }
         // Prepare and pump only the ready runtime.
         var control = PromptControlFor(session.Id);
@@ -252,7 +252,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         lock (roster.Gate)
         {
             executions.Attach(session, changes, projectId);
-            roster.Bump(RosterMask.Sessions);
+            roster.Bump(1);
         }
         await LoadAttachmentGrantsAsync(session.Owner, cancellationToken).ConfigureAwait(false);
     }
@@ -262,7 +262,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         CancellationToken cancellationToken)
     {
         var (directories, denyRules) = await RulesForAsync(session, project, cancellationToken).ConfigureAwait(false);
-        await session.StartAsync(EffectivePrimary(record, project), directories, resumeFrom: null,
+        await session.StartAsync(EffectivePrimary(record, project), directories, model: null!,
             project.SystemPrompt, session.Mode, denyRules, cancellationToken).ConfigureAwait(false);
     }
 
@@ -365,18 +365,18 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                     return;
             }
             if (!executions.IsOpen(session)
-                || whileOpening && opening?.Id != session.Id)
+                || whileOpening && opening?.SessionId != session.Id)
                 return;
             roster.Select(session.Id);
             // Messages are marked read only while the window is visible, counted as of entry to
             // this method.
             if (!window.Minimized)
                 observations.MarkRead(session.Id, totalMessages);
-            roster.Bump(RosterMask.Sessions);
+            roster.Bump(1);
         }
         await SavePreferenceAsync("last-session-id", session.Id.ToString("D"), cancellationToken).ConfigureAwait(false);
         if (session.Model is { } now)
-            RefreshAccountUsageAsync(now.ConnectionId, notify: false);
+            RefreshAccountUsageAsync(now.ConnectionId, false);
     }
 
     /// <summary>The work <see cref="DisposeAsync"/> owns once, for it and every caller that follows.</summary>
@@ -398,7 +398,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // WatchAsync from selecting a session.
             lifetime.MarkShuttingDown();
             roster.Select(null);
-            roster.Bump(RosterMask.Sessions);
+            roster.Bump(1);
         }
         await StopQuestionClockAsync().ConfigureAwait(false);
         await StopObservingDataStoreAsync().ConfigureAwait(false);

@@ -52,7 +52,7 @@ public sealed partial class SessionManager : ICoreSessions
             var conceivablyVisible = selected && !window.Minimized;
             var acknowledge = observations.ObserveProgress(
                 session.Id, messages, offset, running, conceivablyVisible);
-            roster.Bump(changes: 1);
+            roster.Bump(1);
             // A completion notice goes out only when progress needs acknowledging, the session has
             // stopped running and the user is not already looking at it.
             completed = acknowledge && !running && !(selected && focus.IsFrontmost);
@@ -84,7 +84,7 @@ public sealed partial class SessionManager : ICoreSessions
         // The session change is raised before the worker runtime is updated and before the
         // background tasks are awaited.
         RaiseSessionChange(session.Id);
-        if (session.Kind == ConversationKind.WorkerAgent
+        if (session.Kind == ConversationKind.Worker
             && workers.Execution(session.Id) is { } execution)
         {
             await WorkerRuntimeChangedAsync(execution, cancellationToken)
@@ -379,7 +379,7 @@ public sealed partial class SessionManager : ICoreSessions
         lock (roster.Gate)
         {
             var worker = roster.Sessions.GetValueOrDefault(sessionId)
-                is { Kind: ConversationKind.WorkerAgent };
+                is { Kind: ConversationKind.Worker };
             return new HostScopeTarget(
                 worker ? HostScopeKind.Worker : HostScopeKind.Session, sessionId);
         }
@@ -588,19 +588,19 @@ public sealed partial class SessionManager : ICoreSessions
         // This kind check reads the roster without its lock as a quick filter; the session is read
         // again under the lock inside the queued work.
         var kind = roster.Sessions.GetValueOrDefault(source.Owner.Id)?.Kind;
-        if (kind is not (ConversationKind.PrimaryAgent or ConversationKind.Chat))
+        if (kind is not (ConversationKind.Project or ConversationKind.Session))
         {
-            return ConversationCommandStatus.Stale;
+            return ConversationCommandStatus.Unavailable;
         }
         using var command = BeginCommand();
         var result = new TaskCompletionSource(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        var status = ConversationCommandStatus.Failed;
+        var status = ConversationCommandStatus.Closed;
         Action? notify = null;
         Enqueue(async () =>
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // A source that is no longer current leaves the status at Failed.
+            // A source that is no longer current leaves the status at Closed.
             if (!IsCurrentCommunicationSource(source))
             {
                 return;
@@ -611,17 +611,17 @@ public sealed partial class SessionManager : ICoreSessions
                 session = roster.Sessions[source.Owner.Id];
             }
             var normalized = focus.Trim();
-            // Trimmed focus that equals the stored value skips the save and reports Unchanged.
+            // Trimmed focus that equals the stored value skips the save and reports AlreadyAccepted.
             if (session.Focus == normalized)
             {
-                status = ConversationCommandStatus.Unchanged;
+                status = ConversationCommandStatus.AlreadyAccepted;
                 return;
             }
             var saved = await store.SaveSessionAsync(
                 session with { Focus = normalized, Updated = clock.GetUtcNow() },
                 cancellationToken).ConfigureAwait(false);
             RememberSession(saved);
-            status = ConversationCommandStatus.Succeeded;
+            status = ConversationCommandStatus.Accepted;
             // The change notification runs only after the queued work has finished and the caller
             // has resumed.
             notify = () => RaiseSessionChange(saved.Id);
@@ -791,12 +791,12 @@ public sealed partial class SessionManager : ICoreSessions
             }
             deferred.Add(() =>
             {
-                roster.Bump(changes: 1);
+                roster.Bump(1);
                 Raise(session: sessionId);
             });
             return new ManagedView<SessionSnapshot>(snapshot,
                 new ManagedSnapshotRevision(observations.NextRevision(forked.Id)));
-        }, cancellationToken, enableLeaseMaintenance: false);
+        }, cancellationToken, false);
 
     public Task<bool> IsSessionOpenAsync(Guid sessionId,
         CancellationToken cancellationToken = default) =>

@@ -10,7 +10,7 @@ public sealed partial class SessionManager
     // the confirmation card.
     public async Task<ClearPreview> PreviewClearAsync(System.Guid sessionId, CancellationToken cancellationToken)
     {
-        using SessionsLifetime.CommandActivity command = BeginCommand(requireActiveStreams: false, requireUnclaimedSession: false);
+        using SessionsLifetime.CommandActivity command = BeginCommand(false, false);
         // Participants are snapshotted once, so one registering mid-preview neither joins nor
         // breaks this pass.
         ImmutableArray<SessionClears.Entry> participants = Clears.Snapshot();

@@ -191,14 +191,14 @@ public sealed partial class SessionManager
         {
             await StopBackgroundWorkerAsync(workerId, null, cancellationToken).ConfigureAwait(false);
             // HasResources is sampled after the stop returns. Resources that are still settling
-            // asynchronously therefore report Unavailable rather than Stopped.
+            // asynchronously therefore report Requested rather than Exited.
             return new BackgroundStopResult(workers.HasResources(workerId)
-                ? BackgroundStopStatus.Unavailable
-                : BackgroundStopStatus.Stopped, null);
+                ? BackgroundStopStatus.Requested
+                : BackgroundStopStatus.Exited, null);
         }
         catch (KeyNotFoundException)
         {
-            return new BackgroundStopResult(BackgroundStopStatus.SessionMissing, "The worker is unavailable.");
+            return new BackgroundStopResult(BackgroundStopStatus.Unknown, "The worker is unavailable.");
         }
     }
 

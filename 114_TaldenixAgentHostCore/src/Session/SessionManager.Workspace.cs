@@ -74,7 +74,7 @@ public sealed partial class SessionManager
 
         string[] scopes = admitted.Select(index => destinations[index]).ToArray();
 
-        HostScopeTarget workspaceScope = new(HostScopeKind.Sessions, record.Id);
+        HostScopeTarget workspaceScope = new(HostScopeKind.Session, record.Id);
         // The grant covers the folder and every admitted destination; each failure path below must
         // restore it.
         long grant = await GrantAsync(record, [folder, .. scopes]).ConfigureAwait(false);

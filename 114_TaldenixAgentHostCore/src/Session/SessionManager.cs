@@ -77,7 +77,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private readonly ICoreUpgradeStatus upgrades;
     private readonly IInferencePayloadCodec codec;
     private readonly SessionRoster roster;
-    private (Guid, Guid?)? opening;
+    private (Guid SessionId, Guid? ChoiceToken)? opening;
     private readonly List<IAgentSession> open;
     public const string UnnamedSession = "New session";
     private const int FirstPromptScan = 20;
@@ -86,7 +86,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private IAsyncDisposable? dataStoreSubscription;
     private bool dataStorePaused;
     private readonly IFileScopeFactory fileScopes;
-    private readonly Dictionary<Guid, (Guid, WorkSuspension)> hostRestarts;
+    private readonly Dictionary<Guid, (Guid UpgradeId, WorkSuspension Suspension)> hostRestarts;
     private const string WorkerAskRefused = "Workers must ask their recorded parent first. Only a top-level session can ask the user.";
     private const string AskingRunEnded = "The captured parent run is no longer active.";
     private const string NotThisFeature = "The question does not belong to this feature.";
@@ -256,7 +256,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
     private void ResumePendingWindowReads()
     {
-        using var activity = TryBeginCommand(allowDrain: false, allowWhilePaused: false);
+        using var activity = TryBeginCommand(false, false);
         if (activity is null) return;
         List<Guid> changed;
         using (roster.Gate.EnterScope())
@@ -400,7 +400,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     internal async Task<ConversationActivity?> ReadActivityAsync(ConversationOwner owner, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(owner);
-        using var command = TryBeginCommand(allowDrain: false, allowWhilePaused: false);
+        using var command = TryBeginCommand(false, false);
         if (command is null) return null;
         await RecoverQueuesOnceAsync(cancellationToken).ConfigureAwait(false);
         var control = PromptControlFor(owner.Id);

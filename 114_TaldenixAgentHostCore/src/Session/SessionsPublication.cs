@@ -252,7 +252,7 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
 
             // Archived rows are never open, so they carry no snapshot and quiet attention.
             IReadOnlyList<SessionRowView> archived = [.. sessions.ArchivedFor(project)
-                .Select(entry => new SessionRowView(entry.Key, project.Id, entry.Title, Open: false, Snapshot: null,
+                .Select(entry => new SessionRowView(entry.Key, project.Id, entry.Title, IsOpen: false, Snapshot: null,
                     new SessionAttention(OpenQuestion: false, HasUnread: false, Busy: false))
                 {
                     SourceSessionId = entry.Stored?.SourceSessionId,
@@ -295,7 +295,7 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
         {
             recovery = (await sessions.ReadWaitingPromptsAsync(session.Id, cancellationToken).ConfigureAwait(false))
                 .Where(prompt => view.Queue.Items.Any(item => item.PromptId == prompt.PromptId
-                    && item.State == Taldenix.Agent.Sdk.PromptState.InProgress))
+                    && item.State == Taldenix.Agent.Sdk.PromptState.Processing))
                 .ToList();
         }
         catch (Exception error) when (error is KeyNotFoundException or InvalidOperationException)

@@ -1,0 +1,271 @@
+using Taldenix.Agent.Host.Core.Permissions;
+using Taldenix.Agent.Host.Core.Projects;
+using Taldenix.Agent.Sdk;
+
+namespace Taldenix.Agent.Host.Core.Session;
+
+/// <summary>ICoreSessions members that no piece of SessionManager holds, written from their callers.</summary>
+public sealed partial class SessionManager
+{
+    private Task? disposing;
+
+    /// <summary>Remembers the model last chosen; a session with no usable model of its own opens on it.</summary>
+    public async Task RememberAsync(ModelChoice choice, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(choice);
+        var values = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
+        values.Set("last-connection-id", choice.ConnectionId);
+        values.Set("last-provider-id", choice.ProviderId);
+        values.Set("last-model-id", choice.ModelId);
+        await settings.SaveAsync(values, cancellationToken).ConfigureAwait(false);
+    }
+
+    public Task<IReadOnlyList<PersonalDenyRule>> GetDeniedActionsAsync(CancellationToken cancellationToken = default) =>
+        permissionRules.GetEntriesAsync(cancellationToken);
+
+    public Task<StructuredChangeResult> ChangeDeniedActionAsync(string id, DenyRule rule, string expectedHash,
+        CancellationToken cancellationToken = default) =>
+        permissionRules.ChangeAsync(id, rule, expectedHash, cancellationToken);
+
+    /// <summary>Runs DisposeCoreAsync once; every caller awaits that one run, then its notifications go out.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        Task work;
+        lock (roster.Gate) work = disposing ??= Task.Run(async () =>
+        {
+            List<Action> notifications = [];
+            await DisposeCoreAsync(notifications).ConfigureAwait(false);
+            foreach (var notify in notifications) notify();
+        });
+        await work.ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Reads the session snapshots of every live project, then reconciles the published session
+    /// views and, after them, the project views (whose counts read the sessions). During shutdown
+    /// nothing is read, so every published view is reconciled as removed. The returned action
+    /// sends the changes, the projects' first.
+    /// </summary>
+    private async Task<Action> PrepareManagedNotificationsAsync()
+    {
+        Project[] projects;
+        using (roster.Gate.EnterScope())
+            projects = lifetime.ShuttingDown ? [] : [.. roster.Projects.Where(project => !project.Archived)];
+        List<SessionSnapshot> snapshots = [];
+        foreach (var project in projects)
+        {
+            try
+            {
+                snapshots.AddRange(await ReadSessionSnapshotsAsync(project.Id, false, null, null, CancellationToken.None)
+                    .ConfigureAwait(false));
+            }
+            // A project that left the roster meanwhile has no sessions to publish.
+            catch (KeyNotFoundException) { }
+        }
+        ViewChanges<SessionSnapshot> sessions;
+        using (roster.Gate.EnterScope())
+            sessions = observations.ReconcileSessions(
+                snapshots.Select(snapshot => (snapshot.Id, snapshot)),
+                areEquivalent: (current, snapshot) => current == snapshot,
+                repair: current => current);
+        var projectNotifications = PrepareProjectNotifications();
+        return () =>
+        {
+            projectNotifications();
+            sessions.Send(observations.SessionChanges, (kind, snapshot) => new SessionChanged(kind, snapshot));
+        };
+    }
+
+    /// <summary>Resolves once every roster write issued so far has landed.</summary>
+    private Task FlushAsync() => roster.Writes;
+
+    /// <summary>
+    /// Runs one queued roster write after the previous one. A failure goes to the caller's
+    /// callback and, when given, to the landing; the slot is always released for the next write.
+    /// </summary>
+    private async Task SaveAfterAsync(Task previous, Func<Task> write, Action<string> failed,
+        TaskCompletionSource mine, TaskCompletionSource? completion)
+    {
+        try
+        {
+            await previous.ConfigureAwait(false);
+            await write().ConfigureAwait(false);
+            completion?.TrySetResult();
+        }
+        catch (Exception error)
+        {
+            logger.Error(error, "A session roster write failed");
+            failed(error.Message);
+            completion?.TrySetException(error);
+        }
+        finally
+        {
+            mine.TrySetResult();
+        }
+    }
+
+    /// <summary>
+    /// Closes an open runtime and retires it. With removeFromRoster the session change is raised
+    /// at once; otherwise the caller raises it with its own change.
+    /// </summary>
+    private async Task CloseAsync(NativeSession runtime, bool removeFromRoster)
+    {
+        IAsyncDisposable? owned;
+        lock (roster.Gate)
+        {
+            if (!executions.Close(runtime, out owned)) return;
+            OwnRuntimeRetirement(runtime);
+        }
+        await ResumeRetirementAsync(new RuntimeRetirement(runtime, owned!) { ChangesDisposed = owned is null })
+            .ConfigureAwait(false);
+        if (removeFromRoster) Raise(session: runtime.Id);
+    }
+
+    /// <summary>
+    /// Runs the retirement steps not done yet, in order, marking each once it is done, so a
+    /// retirement that failed part way can be resumed: the change subscription, the resource
+    /// bridge, the runtime itself, then the drain of its change feeds.
+    /// </summary>
+    private async Task ResumeRetirementAsync(RuntimeRetirement retirement)
+    {
+        if (!retirement.ChangesDisposed)
+        {
+            await retirement.Changes.DisposeAsync().ConfigureAwait(false);
+            retirement.ChangesDisposed = true;
+        }
+        if (!retirement.Detached)
+        {
+            await DetachNativeResourcesAsync(retirement.Runtime).ConfigureAwait(false);
+            retirement.Detached = true;
+        }
+        if (!retirement.Disposed)
+        {
+            await retirement.Runtime.DisposeAsync().ConfigureAwait(false);
+            retirement.Disposed = true;
+        }
+        retirement.Drain ??= observations.StartRuntimeRetirementDrain(retirement.Runtime);
+    }
+
+    public Task<SteerResult> SteerAsync(Guid sessionId, Guid promptId, CancellationToken cancellationToken = default) =>
+        SteerCoreAsync(sessionId, promptId, cancellationToken);
+
+    /// <summary>
+    /// Steers a queued prompt into the running turn. Under the prompt control gate the owner is
+    /// checked, the runtime admits the steering and the prompt is claimed for that turn; sending
+    /// and resolving the claim run in CompleteSteeringAsync after the gate is released.
+    /// </summary>
+    private async Task<SteerResult> SteerCoreAsync(Guid sessionId, Guid promptId, CancellationToken cancellationToken,
+        ConversationCommandSource? source = null)
+    {
+        using var command = BeginCommand();
+        var control = PromptControlFor(sessionId);
+        await control.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        var released = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        NativeSession.SteeringAdmission? admission = null;
+        StoredPromptClaim claim;
+        try
+        {
+            if (source is not null) RequireProjectSession(source, sessionId);
+            RequirePromptOwner(sessionId, control);
+            if (OpenSession(sessionId) is not { } native)
+                return new SteerResult(SteerStatus.NoActiveTurn, "The session has no running turn to steer.");
+            admission = native.AdmitSteering(out var refusal, cancellationToken);
+            if (admission is null) return refusal!;
+            var queue = await store.ReadQueueAsync(new ConversationOwner(sessionId), cancellationToken).ConfigureAwait(false);
+            ObserveQueue(sessionId, queue);
+            var claims = ObserveQueue(await store.TryClaimAsync(new ConversationOwner(sessionId), queue.Revision,
+                Guid.NewGuid(), promptId, admission.TurnId, cancellationToken).ConfigureAwait(false));
+            if (claims.Count == 0)
+            {
+                await admission.DisposeAsync().ConfigureAwait(false);
+                return new SteerResult(SteerStatus.Unavailable, "The prompt is no longer waiting.");
+            }
+            claim = claims[0];
+        }
+        catch
+        {
+            if (admission is not null) await admission.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+        finally
+        {
+            ReleasePromptControl(control);
+            released.TrySetResult();
+        }
+        return await CompleteSteeringAsync(sessionId, control, admission, claim, released.Task).ConfigureAwait(false);
+    }
+
+    public Task ArchiveProjectAsync(Guid projectId, CancellationToken cancellationToken = default) =>
+        SetProjectArchivedAsync(projectId, archived: true, cancellationToken);
+
+    public Task RestoreProjectAsync(Guid projectId, CancellationToken cancellationToken = default) =>
+        SetProjectArchivedAsync(projectId, archived: false, cancellationToken);
+
+    /// <summary>
+    /// Archiving a project archives its live sessions first, each with its workers, then the
+    /// project row. Restoring brings back the project alone; its sessions are restored one by one.
+    /// </summary>
+    private async Task SetProjectArchivedAsync(Guid projectId, bool archived, CancellationToken cancellationToken)
+    {
+        using var command = BeginCommand();
+        var project = await ReadProjectAsync(projectId, cancellationToken).ConfigureAwait(false);
+        if (project.Archived == archived) return;
+        if (archived)
+        {
+            Guid[] live;
+            using (roster.Gate.EnterScope())
+                live = [.. roster.Sessions.Values.Where(record => record.ProjectId == projectId && record.Worker is null)
+                    .Select(record => record.Id)];
+            foreach (var sessionId in live)
+                await SetSessionArchivedAsync(sessionId, true, cancellationToken, archiveWorkers: true).ConfigureAwait(false);
+            await FlushAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+            await store.ArchiveProjectAsync(projectId, cancellationToken).ConfigureAwait(false);
+        }
+        else await store.RestoreProjectAsync(projectId, cancellationToken).ConfigureAwait(false);
+        RememberProject(project with { Archived = archived });
+        Raise(PrepareProjectNotifications());
+    }
+
+    /// <summary>
+    /// Deletes a project with every conversation in it: open runtimes are closed first, then the
+    /// store removes the rows and the roster forgets the project and its sessions.
+    /// </summary>
+    public async Task DeleteProjectAsync(Guid projectId, CancellationToken cancellationToken = default)
+    {
+        using var command = BeginCommand();
+        NativeSession[] runtimes;
+        using (roster.Gate.EnterScope())
+            runtimes = [.. roster.Sessions.Values.Where(record => record.ProjectId == projectId)
+                .Select(record => OpenSession(record.Id)).OfType<NativeSession>()];
+        foreach (var runtime in runtimes) await CloseAsync(runtime, false).ConfigureAwait(false);
+        await FlushAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+        await store.DeleteProjectAsync(projectId, cancellationToken).ConfigureAwait(false);
+        ForgetProject(projectId);
+        settingsLocations?.ForgetProject(projectId);
+        Raise(PrepareProjectNotifications());
+    }
+
+    /// <summary>
+    /// Deletes one conversation and its workers: the open runtime is closed, the store removes the
+    /// rows, and the roster forgets the session, its workers and its archived row.
+    /// </summary>
+    public async Task DeleteSessionAsync(Guid sessionId, CancellationToken cancellationToken = default)
+    {
+        using var command = BeginCommand();
+        var record = roster.Sessions.GetValueOrDefault(sessionId)
+            ?? await store.ReadSessionAsync(sessionId, cancellationToken).ConfigureAwait(false);
+        if (record is null) return;
+        Guid[] owned;
+        using (roster.Gate.EnterScope())
+            owned = [sessionId, .. roster.Sessions.Values
+                .Where(worker => worker.Worker?.OriginatingSessionId == sessionId).Select(worker => worker.Id)];
+        foreach (var id in owned)
+            if (OpenSession(id) is { } runtime) await CloseAsync(runtime, false).ConfigureAwait(false);
+        await FlushAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+        await store.DeleteSessionAsync(sessionId, cancellationToken).ConfigureAwait(false);
+        foreach (var id in owned) ForgetSession(id);
+        using (roster.Gate.EnterScope()) roster.RemoveArchivedRow(sessionId);
+        await RefreshSessionOrderAsync(record.ProjectId).ConfigureAwait(false);
+        Raise(session: sessionId);
+    }
+}
