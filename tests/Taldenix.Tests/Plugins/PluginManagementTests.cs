@@ -1,0 +1,70 @@
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Desktop;
+using Taldenix.Agent.Host.Desktop.Platform;
+using Taldenix.Agent.Host.Platform;
+using Taldenix.Agent.Plugin;
+using Taldenix.Persist;
+using Taldenix.Tests.Remote;
+using Taldenix.Tests.Shell;
+using Xunit;
+
+namespace Taldenix.Tests.Plugins;
+
+public sealed class PluginManagementTests
+{
+    /// <summary>The desktop program's composition on a home of its own, with only the given bundled features as defaults.</summary>
+    private static ServiceProvider Compose(string home, params string[] features)
+    {
+        var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
+        platform.PrepareProcess();
+        var services = new ServiceCollection();
+        services.AddSingleton(provider => new PluginStartupOptions
+        {
+            BundledDefaults = [.. Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>())
+                .Where(bundle => features.Contains(bundle.Candidate.PluginId))],
+        });
+        Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
+            new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
+        services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
+        // Every plugin's start registers with core.sessions, whose provider (114) is not built yet.
+        services.AddSingleton(RemoteFake.Of<ICoreSessions>());
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// The manager as the plugin-management package creates it over the host's services: its startup pass loads the
+    /// enabled bundled feature; disabling the family saves it off and retires its generation; enabling it on its bundled
+    /// default saves it on and loads it again.
+    /// </summary>
+    [Fact]
+    public Task Disabling_and_enabling_a_plugin_changes_the_saved_catalog_and_what_runs() => UiSession.Run(async () =>
+    {
+        const string id = "taldenix.diagnostic.logs";
+        var home = Directory.CreateTempSubdirectory("plugin-management-").FullName;
+        await using var provider = Compose(home, id);
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        await using var manager = ActivatorUtilities.CreateInstance<PluginManager>(provider);
+        IPluginManagement management = manager;
+        await management.PrepareStartupAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var started = await management.ActivateStartupAsync(provider.GetRequiredService<PluginGenerationFactory>()).WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Contains(started, result => result.Candidate.PluginId == id && result.Outcome == PluginActivationOutcome.Loaded);
+        var catalog = provider.GetRequiredService<PluginCatalog>();
+
+        await management.DisableAsync(id).WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.DoesNotContain(catalog.Current.Families.Single(family => family.PluginId == id).Candidates, saved => saved.Enabled);
+        var off = (await management.ReadCatalogAsync()).Families.Single(family => family.PluginId == id);
+        Assert.False(off.RequestedEnabled);
+        Assert.Null(off.ActiveGeneration);
+        Assert.Equal(PluginDisabledReason.UserDisabled, off.DisabledReason);
+
+        var enabled = await management.EnableAsync(id, new CandidateSelection(CandidateSelectionMode.BundledDefault)).WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Contains(enabled, result => result.Outcome == PluginActivationOutcome.Loaded);
+        Assert.Contains(catalog.Current.Families.Single(family => family.PluginId == id).Candidates, saved => saved.Enabled);
+        var on = (await management.ReadCatalogAsync()).Families.Single(family => family.PluginId == id);
+        Assert.True(on.RequestedEnabled);
+        Assert.Equal(PluginEffectiveState.Enabled, on.EffectiveState);
+    });
+}
