@@ -196,7 +196,7 @@ public sealed class WorkerCreationPlanner : IAsyncDisposable
                         processes,
                         new ConversationOwner(request.OriginatingSessionId),
                         new HostScopeTarget(
-                            HostScopeKind.WorkerInspection,
+                            HostScopeKind.Session,
                             request.OriginatingSessionId),
                         Guid.NewGuid(),
                         requestedPolicy,
@@ -218,7 +218,7 @@ public sealed class WorkerCreationPlanner : IAsyncDisposable
                         null);
                     var prepared = await git.Bind(inspectionResources, gitFiles, null)
                         .PrepareWorktreeAsync(
-                            new HostScopeTarget(HostScopeKind.WorkerInspection, request.OriginatingSessionId),
+                            new HostScopeTarget(HostScopeKind.Session, request.OriginatingSessionId),
                             newWorktree.RepositoryPath,
                             newWorktree.SourceRef,
                             newWorktree.BranchName,
@@ -281,7 +281,7 @@ public sealed class WorkerCreationPlanner : IAsyncDisposable
             PermissionMode.Plan => requested.SandboxLevel == CommandSandboxLevel.ReadOnly &&
                 requested.WritableRoots.Count == 0,
             PermissionMode.AutoApprove => requested.SandboxLevel == CommandSandboxLevel.WorkspaceWrite,
-            PermissionMode.BypassPermissions => requested.SandboxLevel == CommandSandboxLevel.FullAccess &&
+            PermissionMode.BypassPermissions => requested.SandboxLevel == CommandSandboxLevel.DangerFullAccess &&
                 requested.WritableRoots.Count == 0,
             _ => false,
         };

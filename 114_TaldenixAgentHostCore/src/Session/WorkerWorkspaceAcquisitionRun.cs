@@ -5,6 +5,7 @@ using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Sdk;
 using Taldenix.Common.Git;
+using GitOperationChecks = Taldenix.Agent.Host.Core.Git.GitOperationChecks;
 
 namespace Taldenix.Agent.Host.Core.Session;
 
@@ -64,7 +65,7 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
             // A worktree is only provisioned when the captured grants allow writes to the recorded
             // repository, and this check runs before any path is derived.
             GitOperationChecks.RequireWrites(worker.Worker.Files, [worker.Worker.Workspace.RepositoryIdentity]);
-            if (worker.Worker.Policy.SandboxLevel == CommandSandboxLevel.None)
+            if (worker.Worker.Policy.SandboxLevel == CommandSandboxLevel.ReadOnly)
             {
                 throw new UnauthorizedAccessException("Read-only policy cannot provision a worktree.");
             }
@@ -79,11 +80,8 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
             }
             // The `with { }` clones leave the worker's recorded grants and policy untouched, and
             // the widened roots apply only to this run's resources.
-            var expandedRead = readOnly with { };
-            expandedRead.Roots = [.. readOnly.Roots, new FileRoot(managedRoot, false)];
-            readOnly = expandedRead;
-            policy = policy with { };
-            policy.WritableRoots = [.. policy.WritableRoots, worker.Worker.Workspace.IntendedPath];
+            readOnly = readOnly with { Roots = [.. readOnly.Roots, new FileRoot(managedRoot, false)] };
+            policy = policy with { WritableRoots = [.. policy.WritableRoots, worker.Worker.Workspace.IntendedPath] };
         }
         // The last policy also grants the parent root for writing, so the parent can be created.
         // Readable roots stay null when the policy had none, because extending null would turn
