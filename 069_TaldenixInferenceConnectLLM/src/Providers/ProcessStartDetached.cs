@@ -1,11 +1,11 @@
-using System.Diagnostics;
-
-namespace Taldenix.Inference.Connect.LLM.Providers;
+// In the namespace of ProcessStartInfo, where .NET 11 declares the member, so the callers written
+// against it find it with their own using.
+namespace System.Diagnostics;
 
 /// <summary>
 /// <c>ProcessStartInfo.StartDetached</c> for the .NET 10 build, which lacks the member: on Unix the
 /// child is started through setsid(1), so it leads a session and process group of its own (the
-/// POSIX_SPAWN_SETSID start that <see cref="CliProcessTermination"/> signals as a group). setsid
+/// POSIX_SPAWN_SETSID start that <see cref="Taldenix.Inference.Connect.LLM.Providers.CliProcessTermination"/> signals as a group). setsid
 /// execs the program in place, so the process keeps the PID the caller sees.
 /// </summary>
 internal static class ProcessStartDetached
