@@ -184,9 +184,9 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                     )
                     .ConfigureAwait(false))
                     .Value!;
-            // A failed outcome for a session that is being cleared is closed directly, outside the
+            // A dismissed outcome for a session that is being cleared is closed directly, outside the
             // session's queue command, and no prompt pump is started for it.
-            if (outcome.State is HumanQuestionState.Failed && IsClearing(open.SessionId))
+            if (outcome.State is HumanQuestionState.Dismissed && IsClearing(open.SessionId))
             {
                 var change = await store
                     .CloseHumanQuestionAsync(

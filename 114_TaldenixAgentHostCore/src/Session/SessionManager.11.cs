@@ -50,7 +50,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 {
                     // Archived peers never report a runtime status or busy flag, even if a runtime
                     // is still captured for them.
-                    var runtime = peer.Archived ? null : capture.Runtimes.GetValueOrDefault(peer.Id);
+                    var runtime = peer.Archived ? null : capture.SessionData.GetValueOrDefault(peer.Id);
                     return new ConversationPeerSnapshot(
                         peer.Id, peer.ProjectId, projects[peer.ProjectId], peer.Title, peer.Focus, peer.Archived,
                         runtime?.Runtime?.Status, runtime?.Busy == true, peer.Paused, peer.QuestionHeld);

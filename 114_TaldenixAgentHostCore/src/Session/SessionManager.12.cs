@@ -238,7 +238,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
         // the default view. The read happens before the gate is taken, so no I/O runs under the
         // lock.
         IEnumerable<Project>? fresh = showArchived
-            ? await ReadProjectsAsync(cancellationToken, includeArchived: true).ConfigureAwait(false)
+            ? await ReadProjectsAsync(cancellationToken, showArchived: true).ConfigureAwait(false)
             : null;
         using var scope = roster.Gate.EnterScope();
         ObjectDisposedException.ThrowIf(lifetime.ShuttingDown, this);
@@ -344,9 +344,9 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
         ArgumentNullException.ThrowIfNull(prompt);
         ArgumentOutOfRangeException.ThrowIfNegative(expectedDraftRevision);
         cancellationToken.ThrowIfCancellationRequested();
-        // Drafts always report that a session is required. The arguments are still validated so
+        // Drafts are always unavailable here: a session is required. The arguments are still validated so
         // callers fail the same way they would elsewhere.
-        return Task.FromResult(new DraftPreparationResult(DraftPreparationStatus.SessionRequired, 0));
+        return Task.FromResult(new DraftPreparationResult(DraftPreparationStatus.Unavailable, 0, DraftIsEmpty: true));
     }
 
     public Task<Guid> SendPromptAsync(
@@ -431,7 +431,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
             }
             StartPromptPump(sessionId, control);
             return saved.Id;
-        }, cancellationToken, releaseDormant: true).ConfigureAwait(false);
+        }, cancellationToken).ConfigureAwait(false);
         }
         finally
         {

@@ -503,120 +503,22 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 control.Closed || lifetime.ShuttingDown ||
                 OpenSession(sessionId)?.Busy == true ||
                 !IsPromptOwner(sessionId, control, out _, out _)) return;
+            // The pass itself is PumpPromptsAsync, which clears Pump on every exit under the gate;
+            // a failure is logged and ends the pump.
             var task = SessionExecutionContext.StartWithoutFlow(async () =>
             {
-                var ran = false;
                 try
                 {
-                    StoredPromptQueueSnapshot queue;
-                    StoredPromptInput next;
-                    ConversationContext context;
-                    try
-                    {
-                        await WorkRunner.ExecuteAsync(control.Gate, async () =>
-                        {
-                            queue = await store.ReadQueueAsync(new ConversationOwner(sessionId), control.Token).ConfigureAwait(false);
-                            ObserveQueue(sessionId, queue);
-                            var candidate = lifetime.PromptAdmissionPaused || queue.Paused
-                                ? null : queue.NextEligible;
-                            if (candidate != null)
-                            {
-                                // A retry that is waiting for a time in the future and has no
-                                // attempt yet is deferred to that time rather than claimed.
-                                DateTimeOffset? retryAt = candidate.State == PromptState.AwaitingRetry
-                                    && candidate.Attempt == null
-                                    ? candidate.NextRetryAt : null;
-                                if (retryAt is { } due && due > clock.GetUtcNow())
-                                    await store.DeferPendingAsync(new ConversationOwner(sessionId), candidate.Input.Id, due,
-                                        SessionPayloads.Omission(codec), control.Token).ConfigureAwait(false);
-                                else
-                                {
-                                    var claimed = await store.ClaimPendingAsync(new ConversationOwner(sessionId), candidate.Input.Id,
-                                        ownerClaim: new Guid(1, 0, 0, control.OwnerClaim),
-                                            omissions: SessionPayloads.Omission(codec),
-                                            cancellationToken: control.Token).ConfigureAwait(false);
-                                    ObserveQueue(sessionId, claimed);
-                                }
-                            }
-                        }, control.Token).ConfigureAwait(false);
-                        Action? notify;
-                        lock (roster.Gate)
-                        {
-                            // This runs inside a lock, which cannot contain an await, so the
-                            // second read blocks. It makes choosing the next input and
-                            // MarkStarting a single step under the roster lock.
-                            queue = store.ReadQueueAsync(new ConversationOwner(sessionId), CancellationToken.None)
-                                .GetAwaiter().GetResult();
-                            ObserveQueue(sessionId, queue);
-                            var owner = roster.Sessions.GetValueOrDefault(sessionId);
-                            var workerPrompt = owner?.Kind == ConversationKind.Worker;
-                            notify = workerPrompt
-                                || queue.NextEligible?.State is PromptState.RetryingAtWill
-                                    or PromptState.AwaitingRetry
-                                ? PrepareManagedNotificationsAsync().GetAwaiter().GetResult() : null;
-                            // null means nothing to run. Worker prompts, paused admission and a
-                            // paused queue all lead here.
-                            next = workerPrompt || lifetime.PromptAdmissionPaused || queue.Paused
-                                ? null! : (queue.NextEligible?.Input ?? null!);
-                            context = next is null ? null! : ContextFor(sessionId);
-                            if (next is not null) MarkStarting(sessionId);
-                        }
-                        // Notifications run outside the roster lock.
-                        notify?.Invoke();
-                    }
-                    finally
-                    {
-                        // Admission is released before the run starts, so queue commands can take
-                        // the gate while the prompt runs.
-                        ReleaseAdmission(control, null);
-                    }
-                    // When nothing was chosen, ran stays false, so the finally block does not
-                    // restart the pump.
-                    if (next is null) return;
-                    ran = true;
-                    var content = await ConvertStoredPromptInputAsync(next, control.Token).ConfigureAwait(false);
-                    var message = new InferenceMessage(
-                        InferenceRole.User, content.Item1);
-                    var run = await SessionRuns.RunAsync(
-                        context, message, content.Item2.Count == 0 ? null : content.Item2,
-                        cancellationToken: control.Token, admissionHeld: false,
-                        enteredAdmission: true).ConfigureAwait(false);
-                    control.Returned.AddRange(run.Returned.Select(returned =>
-                        (run.RunId, returned)));
-                    RecordSettledRun(control, run.RunId, run.Result, [], clock.GetUtcNow());
+                    await PumpPromptsAsync(sessionId, control).ConfigureAwait(false);
                 }
-                catch (OperationCanceledException)
+                catch (Exception error) when (error is not OperationCanceledException)
                 {
-                    // Cancellation through the control's own token ends the pump quietly. Any
-                    // other cancellation is rethrown.
-                    if (control.Token.IsCancellationRequested) return;
-                    throw;
-                }
-                catch (Exception error)
-                {
-                    // Other failures are logged, and the finally block still decides whether to
-                    // pump again.
                     logger.Warning(
                         "Queued prompt execution failed for session {SessionId}: {Shape}",
                         sessionId, ExceptionLogText.Shape(error));
-                }
-                finally
-                {
-                    WithKnownSession(sessionId, session => session.EndUserInvocation(), false);
-                    bool again;
                     lock (roster.Gate)
-                    {
-                        // Pump is cleared only while this control is still the registered one for
-                        // the session. A replaced control keeps its Pump set, so it cannot start
-                        // another pump.
-                        if (ReferenceEquals(this.executions.ExistingControl(sessionId), control))
+                        if (ReferenceEquals(executions.ExistingControl(sessionId), control))
                             control.Pump = null;
-                        // Another round starts only after a prompt actually ran, and only while
-                        // the control is open and the host is live. It is started outside the
-                        // lock.
-                        again = ran && !control.Closed && !lifetime.ShuttingDown;
-                    }
-                    if (again) StartPromptPump(sessionId, control);
                 }
             });
             // Pump is set inside the same roster lock as the check above, so a concurrent start

@@ -104,7 +104,7 @@ public sealed partial class SessionManager
         claim.Input.Input.Attachments.Select(file => new Attachment(
             file.FileName,
             null,
-            file.Kind == LlmBinaryKind.Image ? AttachmentKind.Image : AttachmentKind.Text,
+            file.Kind == LlmBinaryKind.Image ? AttachmentKind.Image : AttachmentKind.Document,
             file.Data)).ToArray(),
         claim.Input.Origin,
         claim.Input.Id);
@@ -387,7 +387,7 @@ public sealed partial class SessionManager
                             .Where(_ => !discardedReplacement).ToArray();
                     }
                     foreach (NativeSession? session in sessions)
-                        await FencePromptQueueAsync(session!.SessionId, []).ConfigureAwait(false);
+                        await FencePromptQueueAsync(session!.Id, []).ConfigureAwait(false);
                     foreach (NativeSession? session in sessions)
                         if (session is not null) await session.AbortAsync(CancellationToken.None).ConfigureAwait(false);
                     using (roster.Gate.EnterScope())

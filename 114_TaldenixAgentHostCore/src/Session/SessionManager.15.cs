@@ -160,7 +160,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // Archived work has no scheduler admission to replan the next start.
         ModelTransitionSnapshot model = observation?.Model ?? new ModelTransitionSnapshot(record.Model,
             null,
-            record.Model is null ? ConfigurationChangeState.NoChange : ConfigurationChangeState.Pending);
+            record.Model is null ? ConfigurationChangeState.Unchanged : ConfigurationChangeState.Pending);
         // A stored model that differs from the one the runtime last saw marks the transition
         // pending again and clears the old diagnostic.
         if (model.Requested != record.Model) model = model with { Requested = record.Model, State = ConfigurationChangeState.Pending, Diagnostic = null };

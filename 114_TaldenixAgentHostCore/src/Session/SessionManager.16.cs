@@ -127,7 +127,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // the next, which a session run leaves null.
         return new(new(workerId), worker.ProjectId, worker.Worker.OriginatingSessionId,
             worker.Worker.OriginatingSessionId, workerId,
-            new(HostScopeKind.BackgroundWorker, workerId),
+            new(HostScopeKind.Worker, workerId),
             fileSnapshot, worker.Worker.Policy);
     }
 
@@ -207,10 +207,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetModelAsync(choice, cancellationToken); }
     public Task SetThinkingLevelAsync(Guid sessionId, LlmReasoningLevel? level,
         CancellationToken cancellationToken = default)
-    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetThinkingLevelAsync(level.ToLibrary(), cancellationToken); }
+    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetThinkingLevelAsync(InferenceMirror.ToLibrary(level), cancellationToken); }
     public Task SetServiceTierAsync(Guid sessionId, LlmServiceTier? tier,
         CancellationToken cancellationToken = default)
-    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetServiceTierAsync(tier.ToLibrary(), cancellationToken); }
+    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetServiceTierAsync(InferenceMirror.ToLibrary(tier), cancellationToken); }
     public Task SetModeAsync(Guid sessionId, PermissionMode mode,
         CancellationToken cancellationToken = default)
     {
@@ -384,7 +384,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // and stop paths shown here.
             RequireWorkerAuthority(authority, stored, allowSelf: true);
             return SessionPayloads.ToSdk(codec, await store.ReadTranscriptAsync(
-                new(workerId), page, ct: cancellationToken).ConfigureAwait(false));
+                new(workerId), page, toolFeature: null, cancellationToken: cancellationToken).ConfigureAwait(false));
         }
         finally { lifetime.WorkflowGate.Release(); }
     }
@@ -522,6 +522,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// </summary>
     public Task<BackgroundWorkerSnapshot> StopBackgroundWorkerAsync(Guid workerId,
         WorkerCommandAuthority? authority = null, CancellationToken cancellationToken = default)
-        => StopWorkerCoreAsync(workerId, authority, userRequested: null,
+        => StopWorkerCoreAsync(workerId, authority, view: null,
             cancellationToken: cancellationToken);
 }

@@ -37,7 +37,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // the scope's read restrictions do not apply to them.
             policy = policy with
             {
-                SandboxLevel = CommandSandboxLevel.ProviderStandard,
+                SandboxLevel = CommandSandboxLevel.WorkspaceWrite,
                 ReadableRoots = null,
             };
         }
@@ -157,10 +157,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
         private void OnChanged(object? sender, BackgroundNotice notice)
         {
-            // Invalidated changes are always forwarded. Other changes are forwarded only if the
+            // Snapshot changes are always forwarded. Other changes are forwarded only if the
             // resource belonged to this session before or after the change, so moves into or out
             // of the session are both seen.
-            if (Disposed || (notice.Change.Kind != BackgroundResourceChange.Invalidated
+            if (Disposed || (notice.Change.Kind != BackgroundResourceChange.Snapshot
                 && !Matches(notice.Before, sessionId) && !Matches(notice.After, sessionId)))
             {
                 return;

@@ -45,7 +45,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 if (!created.WorkspaceBlocked)
                     await FinishSessionInitializationAsync(new ConversationOwner(created.Id), CancellationToken.None).ConfigureAwait(false);
                 return created;
-            }, message => ReportSessionStoreError(sessionId, message)).ConfigureAwait(false);
+            }, message => ReportStoreError(sessionId, message)).ConfigureAwait(false);
             // Attention and owner notifications run only after the roster write has returned.
             await HydrateAttentionAsync(cancellationToken).ConfigureAwait(false);
             await DeferOwnerNotificationAsync(notifications).ConfigureAwait(false);
@@ -72,7 +72,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // can be removed before the write runs.
         if (!roster.Projects.Any(project => project.Id == projectId))
             return;
-        await WriteRosterAsync(async () =>
+        await WriteRosterAsync<bool>(async () =>
         {
             Project? current;
             using (roster.Gate.EnterScope())
@@ -81,15 +81,15 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 // shutdown still drops it.
                 pendingProjectSettings.Remove(projectId);
                 if (lifetime.ShuttingDown)
-                    return;
+                    return false;
                 current = roster.Projects.FirstOrDefault(candidate => candidate.Id == projectId);
             }
             if (current is null)
-                return;
+                return false;
             Project composed = await ComposeProjectAsync(RowOf(current), CancellationToken.None).ConfigureAwait(false);
             // Settings that compose to the same values cause no save and no notifications.
             if (ProjectSettingsValues.Of(composed).SameAs(ProjectSettingsValues.Of(current)))
-                return;
+                return false;
             StoredProject saved;
             try
             {
@@ -111,6 +111,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             if (!project.Archived)
                 await ApplySavedProjectAsync(project, runtimeNotifications, following, CancellationToken.None).ConfigureAwait(false);
             managedNotifications = await PrepareManagedNotificationsAsync().ConfigureAwait(false);
+            return true;
         }, message => ReportProjectStoreError(projectId, message)).ConfigureAwait(false);
         // Publishing happens after the roster write. The lambda reads managedNotifications late,
         // so it picks up the value assigned inside the write, or the no-op when the write returned

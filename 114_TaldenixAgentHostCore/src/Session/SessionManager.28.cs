@@ -1,3 +1,4 @@
+using System.Runtime.ExceptionServices;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -53,23 +54,47 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         [request.WorkingDirectory, .. request.GrantedDirectories], request.ReadDirectories, [], [])
     };
     ProjectSettingsValues values = defaults.Normalized();
-    return await this.RunOwnerLifecycleAsync(writes =>
+    // The project row, its settings and its project session are made in one roster write; a
+    // settings save that fails deletes the row again.
+    Project created = await WriteRosterAsync(async () =>
     {
-      Project project = new(Guid.CreateVersion7(), new WorkingDirectory(request.WorkingDirectory), values)
+      StoredProject project = await store.CreateProjectAsync(request.WorkingDirectory, values.Name, cancellationToken)
+        .ConfigureAwait(false);
+      await RefreshProjectOrderAsync().ConfigureAwait(false);
+      // The settings record is made before the save so the name is known while saving; the catch
+      // block below undoes it on failure.
+      RecordSettingsProject(project, values.Name);
+      try
       {
-        Revision = this.revisions.Start(),
-        CatalogRevision = this.revisions.Start()
-      };
-      this.roster.Projects.Add(project);
-      // Registered undo for the owner lifecycle: removes the project and its expanded state if the
-      // lifecycle does not commit.
-      writes.Add(() =>
+        // From here on the project row exists, so later steps use CancellationToken.None to avoid
+        // stopping partway and leaving the project half built.
+        await SaveProjectSettingsAsync(project.Id, values, CancellationToken.None).ConfigureAwait(false);
+      }
+      catch (Exception saveFailure)
       {
-        this.roster.Projects.Remove(project);
-        this.roster.Expanded.Remove(project.Id);
-      });
-      return Task.FromResult(project.Public());
-    }, cancellationToken).ConfigureAwait(false);
+        try { await store.DeleteProjectAsync(project.Id, CancellationToken.None).ConfigureAwait(false); }
+        catch (Exception cleanupFailure)
+        {
+          logger.Error(cleanupFailure, "The roster row of project {ProjectId}, whose settings could not be saved, could not be deleted", project.Id);
+        }
+        settingsLocations?.ForgetProject(project.Id);
+        ExceptionDispatchInfo.Capture(saveFailure).Throw();
+      }
+      Project composed = Compose(project, await GuardedAsync(values, CancellationToken.None).ConfigureAwait(false));
+      RememberProject(composed);
+      // The project is remembered before its session is read, so the model choice and session
+      // startup below can look it up.
+      StoredSession session = await store.ReadSessionAsync(project.SessionId, CancellationToken.None).ConfigureAwait(false)
+        ?? throw new InvalidOperationException("The project session does not exist.");
+      session = session with { Model = await InitialSessionModelAsync(composed, CancellationToken.None).ConfigureAwait(false) };
+      session = await store.SaveSessionAsync(session, CancellationToken.None).ConfigureAwait(false);
+      RememberSession(session, newIdentity: true);
+      await FinishSessionInitializationAsync(new ConversationOwner(composed.SessionId), CancellationToken.None)
+        .ConfigureAwait(false);
+      return composed;
+    }, message => logger.Error("A project could not be created: {Message}", message)).ConfigureAwait(false);
+    Raise(await PrepareManagedNotificationsAsync().ConfigureAwait(false));
+    return ProjectView(created.Id)?.Current ?? ProjectSnapshotFor(created);
   }
 
   public async Task<Guid> CreateBackgroundWorkerAsync(

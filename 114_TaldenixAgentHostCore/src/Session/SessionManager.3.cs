@@ -27,7 +27,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             Guid? sessionId = scope?.Kind == HostScopeKind.Session
                 ? scope.Id
                 : scopedSession?.ProjectId
-                  ?? roster.Sessions.GetValueOrDefault(process.Owner.ConversationOwner?.SessionId ?? Guid.Empty)?.ProjectId;
+                  ?? roster.Sessions.GetValueOrDefault(process.Owner.Conversation?.Id ?? Guid.Empty)?.ProjectId;
             var reported = current.Resources.FirstOrDefault(resource =>
                 resource.Key == new CoreProcessKey(process.Id));
             // Values from the reported resource override the ones derived from the scope; the
@@ -114,7 +114,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             var conversation = new ConversationOwner(native.Id);
             var view = native.NativeResources;
             coverage.Add(new(
-                new("Taldenix.Agent", null, null, conversation),
+                new("Taldenix.Agent", null, conversation, null),
                 "Session runtime",
                 view.Coverage,
                 view.Diagnostic));
@@ -131,7 +131,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             var conversation = new ConversationOwner(worker.Id);
             var view = native.NativeResources;
             coverage.Add(new(
-                new("Taldenix.Agent", null, null, conversation),
+                new("Taldenix.Agent", null, conversation, null),
                 "Worker runtime",
                 view.Coverage,
                 view.Diagnostic));
@@ -253,7 +253,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             SessionId = sessionId,
             Resources = [.. snapshot.Resources.Where(resource =>
                 resource.SessionId == sessionId || resource.OriginatingSessionId == sessionId)],
-            Coverage = [.. snapshot.Coverage.Where(coverage => coverage.Owner.SessionId == sessionId)]
+            Coverage = [.. snapshot.Coverage.Where(coverage => coverage.Owner.Conversation?.Id == sessionId)]
         };
 
     private async Task CloseBackgroundObservationsAsync()

@@ -76,7 +76,7 @@ public sealed partial class SessionManager :
             DateTimeOffset observedAt = default;
             NativeSession? acquiredRuntime = null;
             CancellationTokenSource? work = null;
-            PromptLease? lease = null;
+            SessionsLifetime.CommandActivity? lease = null;
             await control.Gate.WaitAsync().ConfigureAwait(false);
             try
             {

@@ -33,7 +33,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         await ResumeAfterWorkStopAsync(stop).ConfigureAwait(false);
     }
 
-    private async Task StopWorkspacePreparationAsync(Guid sessionId)
+    private async Task FenceSessionWorkspacePreparationAsync(Guid sessionId)
     {
         var control = executions.ExistingControl(sessionId);
         if (control is null)
@@ -99,7 +99,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             var stored = await store.ReadWorkerAsync(workerId, cancellationToken)
                 .ConfigureAwait(false)
                 ?? throw new KeyNotFoundException("The worker does not exist.");
-            RequireWorkerAuthority(authority, stored, verifyToken: true);
+            RequireWorkerAuthority(authority, stored, allowSelf: true);
             // Assumes the worker has at least one turn; the outcome of the last turn decides what
             // status is returned.
             var lastTurn = stored.Worker.Turns[^1];
@@ -107,7 +107,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             if (lastTurn.Outcome?.State == InputRunOutcome.Completed)
                 return ConversationCommandStatus.Unavailable;
             if (lastTurn.Outcome is not null || stored.Status == SessionStatus.Idle)
-                return ConversationCommandStatus.NoActiveInput;
+                return ConversationCommandStatus.Unavailable;
             var execution = workers.Execution(workerId);
             // A closing execution cannot take a finish request, so it is reported as a conflict.
             if (execution is not null && !execution.Closing)
@@ -116,7 +116,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                     return ConversationCommandStatus.Unavailable;
                 // The execution may be waiting, so it is woken to pick up the finish.
                 execution.Wake();
-                return ConversationCommandStatus.Applied;
+                return ConversationCommandStatus.Accepted;
             }
             return ConversationCommandStatus.Closed;
         }

@@ -10,7 +10,7 @@ namespace Taldenix.Agent.Host.Core.Session;
 
 public sealed partial class SessionManager : ICoreSessions
 {
-    private async Task<ProjectSettingsValues> PruneMissingDirectoriesAsync(
+    private async Task<ProjectSettingsValues> GuardedAsync(
         ProjectSettingsValues values,
         CancellationToken cancellationToken)
     {

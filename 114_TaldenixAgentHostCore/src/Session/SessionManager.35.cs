@@ -76,8 +76,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         var routing = git ?? throw new InvalidOperationException("Workspace reading is not configured.");
         var session = roster.Sessions.GetValueOrDefault(owner.Id);
         var host = session?.Kind == ConversationKind.Worker
-            ? HostScopeKind.AutonomousSession
-            : HostScopeKind.AgentSession;
+            ? HostScopeKind.Worker
+            : HostScopeKind.Session;
         var target = new HostScopeTarget(host, owner.Id);
         var scope = await FileScopeAsync(target, cancellationToken).ConfigureAwait(false);
         var snapshot = await scope.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);

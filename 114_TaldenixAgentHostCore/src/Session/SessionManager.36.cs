@@ -20,7 +20,7 @@ public sealed partial class SessionManager
         Taldenix.Agent.Sdk.ISessionManager,
         IToolReturnSource
 {
-    public async Task ResumeSessionAsync(
+    public async Task ReleaseStoppedSessionAsync(
         Guid sessionId,
         CancellationToken cancellationToken,
         Guid? projectStopOwnerId = null)

@@ -663,7 +663,7 @@ public sealed partial class SessionManager : ICoreSessions
                 {
                     // An answer publishes the question it replies to, and a question publishes
                     // itself. Other message kinds publish null.
-                    var questionId = result.Message.Kind == ConversationMessageKind.Answer
+                    var questionId = result.Message.Kind == ConversationMessageKind.Reply
                         ? result.Message.ReplyTo!.Value
                         : result.Message.Kind == ConversationMessageKind.Question
                             ? result.Message.Id
@@ -682,7 +682,7 @@ public sealed partial class SessionManager : ICoreSessions
             // A message that expired on arrival is published, and only the sender's queue is
             // refreshed, because the recipient never received it.
             case var _ when
-                result.Message?.QuestionState == ConversationQuestionState.Expired:
+                result.Message?.QuestionState == ConversationQuestionState.TimedOut:
             {
                 var expired = result.Message;
                 communicationQuestions?.Pulse();

@@ -431,7 +431,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             }
             // Cleared before the work starts. The catch block puts it back if preparation fails.
             control.PendingModelPreparation = null;
-            var runtime = await OpenRuntimeAsync(saved).ConfigureAwait(false);
+            var runtime = await OpenRuntimeAsync(saved, CancellationToken.None).ConfigureAwait(false);
             var policy = await runtime.ReadContextPolicyAsync().ConfigureAwait(false);
             await runtime.PrepareIdleModelAsync(policy, ct: default).ConfigureAwait(false);
         }
@@ -645,7 +645,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             return new SessionWorktreeOutcome(await CreateSessionWorktreeAsync(
                 sessionId, branch, repository, sourceRef, cancellationToken)
-                .ConfigureAwait(false));
+                .ConfigureAwait(false), null);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
                    or UnauthorizedAccessException or KeyNotFoundException or System.IO.IOException)
@@ -660,7 +660,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
             return new SessionWorktreeOutcome(await SelectSessionWorktreeAsync(
-                sessionId, path, cancellationToken).ConfigureAwait(false));
+                sessionId, path, cancellationToken).ConfigureAwait(false), null);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
                    or UnauthorizedAccessException or KeyNotFoundException or System.IO.IOException)
@@ -675,7 +675,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
             return new SessionWorktreeOutcome(await CreateSessionWorkspaceAsync(
-                sessionId, branch, sourceRef, cancellationToken).ConfigureAwait(false));
+                sessionId, branch, sourceRef, cancellationToken).ConfigureAwait(false), null);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
                    or UnauthorizedAccessException or KeyNotFoundException or System.IO.IOException)

@@ -151,162 +151,56 @@ public sealed partial class SessionManager : ICoreSessions
             async () =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-
-                int index;
-                Project existing;
-                bool projectChanged;
-                bool configurationChanged;
-                bool containerChanged;
-                bool pluginChanged;
+                Project project;
+                // The lookup and the availability checks run under the roster gate, so shutdown,
+                // archive and closing state are read together. Saving happens after the gate is
+                // released.
                 using (roster.Gate.EnterScope())
                 {
-                    // The project's position in the roster list is looked up and cast to an int
-                    // index, and that index is written back at the end of the queued write.
-                    if (!roster.ProjectIds.TryGetValue(request.ProjectId, out var position))
-                        throw new KeyNotFoundException($"Project {request.ProjectId} does not exist.");
-
-                    index = (int)position;
-                    existing = roster.Projects[index];
-                    pluginChanged = request.PluginChanged;
-                    // A runtime change is refused while any live open session has a pending
-                    // question, since that question would be left under a runtime it no longer
-                    // belongs to.
-                    if (pluginChanged && request.Plugin != existing.Identity && roster.Sessions.Values.Any(session => !session.Archived
-                        && OpenSession(session.Id) is { PendingAsk: not null }))
-                        throw new InvalidOperationException("Wait until pending questions are no longer waiting before changing this project's runtime.");
-                    projectChanged = existing.Name != request.Name ||
-                                     existing.Description != request.Description ||
-                                     existing.WorkingDirectory != request.WorkingDirectory ||
-                                     !SameDirectories(existing.GrantedDirectories, request.GrantedDirectories);
-                    configurationChanged = existing.DefaultModel != request.DefaultModel || existing.GitEnabled != request.GitEnabled || pluginChanged;
-                    containerChanged = request.ContainerChange is not null &&
-                                       request.ContainerChange != existing.ContainerSpecification;
-                    // A request that changes nothing returns here without touching the store, and
-                    // the completion still finishes the command.
-                    if (!projectChanged && !configurationChanged && !containerChanged)
-                        return;
-
-                    // Container changes can restart services and must not cross an active model turn.
-                    if (containerChanged &&
-                        roster.Sessions.Values.Any(session => !session.Archived &&
-                                                             OpenSession(session.Id) is { Lifecycle: SessionLifecycleState.Working })
-                       )
-                        throw new InvalidOperationException("Stop active model work before changing the project container.");
+                    ObjectDisposedException.ThrowIf(lifetime.ShuttingDown, this);
+                    project = roster.Projects.FirstOrDefault(candidate => candidate.Id == request.ProjectId)
+                        ?? throw new KeyNotFoundException($"Project {request.ProjectId} does not exist.");
+                    // Archived projects and projects being closed are rejected, so an edit cannot
+                    // race with their teardown.
+                    if (project.Archived || lifetime.IsClosing(project.Id))
+                        throw new InvalidOperationException("The project is not available for editing.");
                 }
-
-                string? cachedLocalInformation = null;
-                if (projectChanged)
+                var row = RowOf(project) with { WorkingDirectory = request.WorkingDirectory ?? project.WorkingDirectory };
+                // Read directories are worked out from the working directory after the edit plus
+                // the requested grants, with the project's current grants passed in as well.
+                var values = new ProjectSettingsValues(request.Name, request.AgentName, request.Icon, request.Color,
+                    request.Instructions, request.DefaultModel, request.FilePermission, request.GrantedDirectories)
                 {
-                    // Local project information is created or refreshed for the new working
-                    // directory, and its write must yield a receipt before the store update runs.
-                    var information = LocalProjectInformation.CreateOrRefresh(
-                        store.Root, request.WorkingDirectory!);
-                    cachedLocalInformation = information.Path;
-                    (await store.WriteLocalProjectInformationAsync(request.WorkingDirectory!,
-                        information, cancellationToken).ConfigureAwait(false)).EnsureReceipt();
+                    ReadDirectories = FolderGrants.ReadAfterEdit(row.WorkingDirectory,
+                        [row.WorkingDirectory, .. request.GrantedDirectories], request.ReadDirectories,
+                        project.Directories, project.ReadDirectories),
+                }.Normalized();
+                // Nothing is written when neither the normalized settings nor the roster row
+                // changed, so an edit with no changes stores nothing and sends no notifications.
+                if (values.SameAs(ProjectSettingsValues.Of(project)) && row == RowOf(project))
+                    return;
+                // Settings are saved only when they differ, but the roster row is always saved.
+                if (!values.SameAs(ProjectSettingsValues.Of(project)))
+                    await SaveProjectSettingsAsync(project.Id, values, cancellationToken).ConfigureAwait(false);
+                StoredProject stored;
+                try { stored = await store.SaveProjectAsync(row, cancellationToken).ConfigureAwait(false); }
+                catch (Exception storeFailure) when (storeFailure is not OperationCanceledException
+                    || !cancellationToken.IsCancellationRequested)
+                {
+                    logger.Error(storeFailure, "The roster row of project {ProjectId} could not be saved", project.Id);
+                    throw;
                 }
-
-                await store.UpdateProjectAsync(request, cancellationToken).ConfigureAwait(false);
-                // The local information path is recorded only after the store update succeeds, so
-                // a failed update leaves no record of it.
-                if (cachedLocalInformation is not null)
-                    ProjectStoreLocation.RecordLocalInformation(cachedLocalInformation);
-                Project? containerReplacement = null;
-                // Container replacement and rendering both run under the compatibility read scope.
-                using (compatibilityGate.EnterReadScope())
-                {
-                    if (request.ContainerChange is not null)
-                        await services.ReplaceContainerAsync(request.ProjectId, request.ContainerChange,
-                            cancellationToken);
-                    // A new plugin identity renders a fresh container specification from the
-                    // working directory the project had before this update.
-                    if (request.Plugin != existing.Identity && request.Plugin is PluginIdentity identity)
-                        containerReplacement = existing with
-                        {
-                            ContainerSpecification = await services.RenderContainerAsync(identity,
-                                existing.WorkingDirectory, cancellationToken).ConfigureAwait(false)
-                        };
-                }
-
-                // Refresh from the store so Position, order and timestamps match a fresh load.
-                var updated = await store.ReadProjectAsync(request.ProjectId, cancellationToken).ConfigureAwait(false) ?? existing with
-                {
-                    Name = request.Name,
-                    Description = request.Description,
-                    WorkingDirectory = request.WorkingDirectory ?? existing.WorkingDirectory,
-                    GrantedDirectories = request.GrantedDirectories,
-                    DefaultModel = request.DefaultModel,
-                    GitEnabled = request.GitEnabled,
-                    ContainerSpecification = request.ContainerChange is null ? existing.ContainerSpecification :
-                        request.ContainerChange.RemoveContainer ? null :
-                        request.ContainerChange.RemovesPlugin ? new ContainerSpecification(NativeCompatibility.Identity,
-                            new ContainerImageSpecification([], null)) : request.ContainerChange.Specification,
-                    LastAccessedAt = DateTimeOffset.UtcNow
-                };
-                // Only a rendered container replacement triggers a second store write; otherwise
-                // the reread project is kept as it is.
-                updated = containerReplacement is null ? updated
-                    : await store.UpdateProjectAsync(updated, cancellationToken).ConfigureAwait(false);
-                // The project is written back at the index captured under the gate at the start,
-                // so its place in the roster list is unchanged.
-                using (roster.Gate.EnterScope()) roster.Projects[index] = updated;
-                await BlockForNewPluginCompatibilityAsync(request.ProjectId, updated.DefaultModel,
-                    cancellationToken).ConfigureAwait(false);
-                // A connection is attached only when the default model changed; an unchanged model
-                // keeps its current attachment.
-                if (updated.DefaultModel != existing.DefaultModel)
-                    AttachDefaultModelConnection(NativeCompatibility.Identity, updated.DefaultModel);
-
-                // Project updates have no session owner; observation belongs to every owner in
-                // the changed project and to its unattributed roster projection.
-                managedNotifications = await ProjectFreshnessNotificationsAsync(request.ProjectId, updated)
+                // The project is composed again from the stored row and the saved settings.
+                var updated = await ComposeProjectAsync(stored, cancellationToken).ConfigureAwait(false);
+                // The settings record is refreshed from the stored row so the name matches what
+                // was actually persisted.
+                RecordSettingsProject(stored, updated.Name);
+                RememberProject(updated);
+                await ApplySavedProjectAsync(updated, runtimeNotifications, following, cancellationToken)
                     .ConfigureAwait(false);
-
-                // Only the project's live sessions are read, since false is passed for the
-                // archived flag, and each one's Archived, Position, Kind, Parent and last access
-                // are merged into the roster.
-                var persistedRecords = await store.ReadProjectSessionsAsync(request.ProjectId, false,
-                    cancellationToken).ConfigureAwait(false);
-                foreach (var record in persistedRecords)
-                {
-                    StoredSession known;
-                    using (roster.Gate.EnterScope())
-                    {
-                        // A session the roster did not yet know is taken from the store record as
-                        // it is.
-                        known = roster.Sessions.GetValueOrDefault(record.Id) ?? record;
-                        roster.Sessions[record.Id] = known with
-                        {
-                            Archived = record.Archived,
-                            Position = record.Position,
-                            Kind = record.Kind,
-                            Parent = record.ProjectionParent(),
-                            LastAccessedAt = record.LastAccessedAt
-                        };
-                    }
-                    // An open instance whose stored project differs from the roster's moves to the
-                    // updated project.
-                    if (known.ProjectId != record.ProjectId && OpenSession(record.Id) is { } instance)
-                        instance.MoveToProject(updated);
-                }
-                runtimeNotifications.Add(() =>
-                    Notify("project.updated", data: new ProjectChangedNotification(request.ProjectId, updated)));
-
-                // A configuration change adds a second project.updated notification.
-                if (configurationChanged)
-                {
-                    var openSessions = persistedRecords.Where(session => !session.Archived && OpenSession(session.Id) is not null);
-                    runtimeNotifications.Add(() =>
-                        Notify("project.updated", data: new ProjectChangedNotification(request.ProjectId, updated)));
-
-                    // Prompt owners remain serialized; other selected sessions only need a fresh instance view.
-                    following.AddRange(openSessions.Where(session => !roster.Sessions.TryGetValue(session.Id, out var queueRecord)
-                            || queueRecord.QueueLease is null && queueRecord.QueuedPrompts.Count == 0
-                        ).Select(session => session.Id));
-                }
+                managedNotifications = await PrepareManagedNotificationsAsync().ConfigureAwait(false);
             },
-            error => ReportApplicationError(
-                $"The project store did not prove its content:\n{error}"),
+            message => ReportProjectStoreError(request.ProjectId, message),
             completion);
 
         // Notifications and follow-ups run only after the queued write completes; the lists are

@@ -756,47 +756,14 @@ public sealed partial class SessionManager : ICoreSessions
             null, cancellationToken);
     }
 
+    /// <summary>A fork is a session created from a source that must still stand (CreateFencedSessionAsync).</summary>
     private Task<ManagedView<SessionSnapshot>> CreateForkAsync(
         Guid sessionId,
         Func<CancellationToken, Task<StoredSession>> create,
         ManagedView<SessionSnapshot>? requiredSource,
-        CancellationToken cancellationToken) => RunOwnerLifecycleAsync(
-        async deferred =>
-        {
-            StoredSession forked;
-            try
-            {
-                forked = await create(cancellationToken).ConfigureAwait(false);
-            }
-            catch (FileNotFoundException failure)
-                when (requiredSource is not null)
-            {
-                deferred.Add(() => throw new ManagedStateChangedException(
-                    requiredSource.Current, failure));
-                await DeferOwnerNotificationAsync(deferred).ConfigureAwait(false);
-                return null;
-            }
-            SessionSnapshot snapshot;
-            lock (roster.Gate)
-            {
-                // A forked session starts with an empty, inactive prompt queue before it is
-                // remembered.
-                ObserveQueue(forked.Id, new StoredPromptQueueSnapshot(false, 0, [], false));
-                RememberSession(forked);
-                snapshot = declaredModels.TryGetValue(forked.Id, out var models)
-                    ? SnapshotFromStored(forked, forked.Focus, models)
-                    : SnapshotFromStored(forked);
-                // The fork becomes the selected session.
-                roster.Select(forked.Id);
-            }
-            deferred.Add(() =>
-            {
-                roster.Bump(1);
-                Raise(session: sessionId);
-            });
-            return new ManagedView<SessionSnapshot>(snapshot,
-                new ManagedSnapshotRevision(observations.NextRevision(forked.Id)));
-        }, cancellationToken, false);
+        CancellationToken cancellationToken) =>
+        CreateFencedSessionAsync(sessionId, requiredSource,
+            async token => await create(token).ConfigureAwait(false), cancellationToken);
 
     public Task<bool> IsSessionOpenAsync(Guid sessionId,
         CancellationToken cancellationToken = default) =>
@@ -826,7 +793,7 @@ public sealed partial class SessionManager : ICoreSessions
                 var prompt = ObserveQueue(change);
                 StartPromptPump(sessionId, control);
                 return prompt.Id;
-            }, cancellationToken, replayable: true)
+            }, cancellationToken)
             .ConfigureAwait(false);
     }
 }

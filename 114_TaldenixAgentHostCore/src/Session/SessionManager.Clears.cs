@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Host.Core.Session;
 
@@ -31,7 +32,7 @@ public sealed partial class SessionManager
         }
         // Refusal is checked before the pending-clear flag, so a clear that cannot go ahead
         // reports its own reason instead of AlreadyClearing.
-        string? refusal = await ClearRefusalAsync(sessionId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        string? refusal = await ClearRefusalAsync(sessionId, null, cancellationToken).ConfigureAwait(false);
         if (refusal is not null) return new ClearPreview([], refusal);
         if (pendingClear) return new ClearPreview([], AlreadyClearing);
         IReadOnlyList<WaitingPrompt> discarded = await ReadWaitingPromptsAsync(sessionId, cancellationToken).ConfigureAwait(false);
@@ -64,7 +65,7 @@ public sealed partial class SessionManager
 
     // Bring the open session's question card up to date. The card is in the session
     // whose transcript holds the question, which is not always the one open.
-    private async Task PublishQuestionChangeAsync(Guid? questionId)
+    private async Task PublishQuestionAsync(Guid? questionId)
     {
         // A null question id means nothing changed, so no card is touched.
         if (questionId is not Guid id) return;

@@ -268,4 +268,183 @@ public sealed partial class SessionManager
         await RefreshSessionOrderAsync(record.ProjectId).ConfigureAwait(false);
         Raise(session: sessionId);
     }
+
+    /// <summary>The project of a session's record, whether or not the project is archived; null for an unknown session.</summary>
+    internal Project? ProjectOf(IAgentSession session) =>
+        roster.Sessions.TryGetValue(session.Id, out var record)
+            ? roster.Projects.FirstOrDefault(project => project.Id == record.ProjectId)
+            : null;
+
+    /// <summary>Whether the open runtime has a turn running that steering could reach.</summary>
+    internal bool CanSteer(Guid sessionId) => OpenSession(sessionId) is { Busy: true };
+
+    internal bool CanSteerAttachments(Guid sessionId) => OpenSession(sessionId)?.CanSteerAttachments ?? false;
+
+    /// <summary>
+    /// The branch checked out in a workspace, read from its git HEAD and kept until HEAD changes;
+    /// null for a detached HEAD or a folder that is no repository.
+    /// </summary>
+    internal string? BranchOf(string workspace)
+    {
+        var git = Path.Combine(workspace, ".git");
+        var head = Directory.Exists(git) ? Path.Combine(git, "HEAD")
+            : File.Exists(git) && File.ReadAllText(git).Trim() is var link && link.StartsWith("gitdir:", StringComparison.Ordinal)
+                ? Path.Combine(Path.GetFullPath(link["gitdir:".Length..].Trim(), workspace), "HEAD")
+                : null;
+        if (head is null || !File.Exists(head)) return null;
+        var written = File.GetLastWriteTimeUtc(head);
+        lock (branches)
+            if (branches.TryGetValue(workspace, out var cached) && cached.Item2 == written && cached.Item3 == head)
+                return cached.Item1.Length == 0 ? null : cached.Item1;
+        var text = File.ReadAllText(head).Trim();
+        var branch = text.StartsWith("ref:", StringComparison.Ordinal) ? ShortBranch(text["ref:".Length..].Trim()) : null;
+        lock (branches) branches[workspace] = (branch ?? string.Empty, written, head);
+        return branch;
+    }
+
+    private const int FirstPromptTitleLength = 60;
+
+    /// <summary>
+    /// Names a session still called UnnamedSession after its first prompt: the first line of the
+    /// first user message among its first FirstPromptScan messages, cut to a title's length. A
+    /// session is named at most once a run of the host, and a title set meanwhile is kept.
+    /// </summary>
+    private async Task NameFromFirstPromptAsync(IAgentSession session)
+    {
+        if (session.Title != UnnamedSession
+            || !roster.Sessions.TryGetValue(session.Id, out var record) || record.Title != UnnamedSession)
+            return;
+        var prompt = session.Messages.Take(FirstPromptScan)
+            .FirstOrDefault(message => message.Role == "user" && !string.IsNullOrWhiteSpace(message.Text));
+        if (prompt is null || !executions.BeginNaming(session.Id)) return;
+        var line = prompt.Text.Trim().Split('\n')[0].Trim();
+        var title = line.Length <= FirstPromptTitleLength ? line : line[..FirstPromptTitleLength].TrimEnd() + "\u2026";
+        try
+        {
+            await SaveSessionEditAsync(session.Id, new SessionConfigurationEdit(Title: title), CancellationToken.None,
+                onlyUnnamed: true, prepareIdle: false).ConfigureAwait(false);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            logger.Warning(error, "Session {SessionId} could not be named from its first prompt", session.Id);
+        }
+    }
+
+    /// <summary>
+    /// Starts preparing a new session's workspace in the background. The session stays blocked and
+    /// pending until its effective primary folder exists; the store then unblocks it (or records
+    /// the failure) and an unblocked session finishes its initialization.
+    /// </summary>
+    private void StartSessionWorkspacePreparation(Guid sessionId, PromptControl control)
+    {
+        var cancellation = new CancellationTokenSource();
+        using (roster.Gate.EnterScope()) pendingWorkspaces.Add(sessionId);
+        control.WorkspaceCancellation = cancellation;
+        control.WorkspacePreparation = PrepareSessionWorkspaceAsync(sessionId, cancellation.Token);
+    }
+
+    /// <summary>Starts again the preparations recorded for rerun, each once.</summary>
+    private void StartPreparationsToRerun()
+    {
+        Guid[] rerun;
+        using (roster.Gate.EnterScope())
+        {
+            rerun = [.. preparationsToRerun];
+            preparationsToRerun.Clear();
+        }
+        foreach (var sessionId in rerun) StartSessionWorkspacePreparation(sessionId, PromptControlFor(sessionId));
+    }
+
+    private async Task PrepareSessionWorkspaceAsync(Guid sessionId, CancellationToken cancellationToken)
+    {
+        await Task.Yield();
+        string? error = null;
+        try
+        {
+            StoredSession record;
+            Project project;
+            using (roster.Gate.EnterScope())
+            {
+                if (!roster.Sessions.TryGetValue(sessionId, out record!)) return;
+                project = roster.Projects.First(candidate => candidate.Id == record.ProjectId);
+            }
+            cancellationToken.ThrowIfCancellationRequested();
+            Directory.CreateDirectory(EffectivePrimary(record, project));
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { return; }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
+        {
+            error = failure.Message;
+        }
+        var saved = await store.SetSessionWorkspaceStateAsync(sessionId, error is not null, error, CancellationToken.None)
+            .ConfigureAwait(false);
+        RememberSession(saved);
+        using (roster.Gate.EnterScope()) pendingWorkspaces.Remove(sessionId);
+        if (error is null)
+        {
+            var control = PromptControlFor(sessionId);
+            await control.Gate.WaitAsync().ConfigureAwait(false);
+            try { await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false); }
+            finally { ReleasePromptControl(control); }
+        }
+        await SendManagedNotificationsAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>A restored session is blocked again until its workspace is prepared afresh.</summary>
+    private async Task BlockForFreshWorkspaceAsync(Guid sessionId, CancellationToken cancellationToken)
+    {
+        var saved = await store.SetSessionWorkspaceStateAsync(sessionId, true, null, cancellationToken).ConfigureAwait(false);
+        using (roster.Gate.EnterScope()) pendingWorkspaces.Add(sessionId);
+        RememberSession(saved);
+    }
+
+    private void StartFreshWorkspace(Guid sessionId) =>
+        StartSessionWorkspacePreparation(sessionId, PromptControlFor(sessionId));
+
+    /// <summary>
+    /// Starts the clock that expires conversation questions at their deadlines, once; the
+    /// counterpart of StopQuestionClockAsync.
+    /// </summary>
+    private async Task StartQuestionClockAsync(CancellationToken cancellationToken)
+    {
+        await questionClockGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (communicationQuestions is not null || lifetime.ShuttingDown) return;
+            communicationQuestions = new ConversationQuestionClock(clock,
+                token => store.ReadConversationQuestionDeadlineAsync(token),
+                ExpireCommunicationQuestionsAsync);
+        }
+        finally
+        {
+            questionClockGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Adds plugins to the clear participants, the counterpart of ForgetClearParticipantAsync. With a
+    /// catalog revision, a plugin forgotten at that revision or a newer one is not added back.
+    /// </summary>
+    internal async Task AddClearParticipantsAsync(IEnumerable<string> pluginIds, CancellationToken cancellationToken,
+        long? catalogRevision = null)
+    {
+        await clearParticipantsWrites.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var values = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
+            var current = values.Get<IReadOnlyList<string>>("sessions.clear-participants")
+                          ?? (IReadOnlyList<string>)Array.Empty<string>();
+            var added = pluginIds.Where(id => !current.Contains(id, StringComparer.Ordinal)
+                    && (catalogRevision is not { } revision
+                        || forgottenClearParticipants.GetValueOrDefault(id, long.MinValue) < revision))
+                .Distinct(StringComparer.Ordinal).ToArray();
+            if (added.Length == 0) return;
+            values.Set("sessions.clear-participants", (IReadOnlyList<string>)[.. current, .. added]);
+            await settings.SaveAsync(values, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            clearParticipantsWrites.Release();
+        }
+    }
 }

@@ -17,7 +17,7 @@ public sealed partial class SessionManager
     /// Stops one worker in two phases. Under the workflow gate it records the stop and captures the
     /// worker's execution, slot and acquisition handles. After the gate is released it cancels them
     /// and waits for settlement. Missing workers and owners surface as KeyNotFoundException, which
-    /// StopWorkerResourceAsync maps to SessionMissing.
+    /// StopWorkerResourceAsync maps to Unknown.
     /// </summary>
     private async Task<BackgroundWorkerSnapshot> StopWorkerCoreAsync(
         Guid workerId,

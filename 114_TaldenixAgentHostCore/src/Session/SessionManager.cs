@@ -323,7 +323,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             // The provisioning git may write only the new folder but may read every source and
             // every configured repository, since the workspace is cut from all of them.
-            await using var provisioning = await ProvisioningGitAsync(target, controller, folder, [folder], [.. sources, .. repositoryEntries.Select(entry => entry.Repository)], forceConfirmedSecrets: false, cancellationToken).ConfigureAwait(false);
+            await using var provisioning = await ProvisioningGitAsync(target, controller, folder, [folder], [.. sources, .. repositoryEntries.Select(entry => entry.Repository)], hostOperation: false, cancellationToken).ConfigureAwait(false);
             var repositories = await WorkerRepositoriesAsync(provisioning.Git, target, primary, sources, repositoryEntries, cancellationToken).ConfigureAwait(false);
             var result = await provisioning.Git.CreateWorkspaceAsync(target, new WorkspaceCreateRequest(folder, branch, repositories, false), new WorkspaceActor(workerId.ToString(), "worker initialization"), cancellationToken).ConfigureAwait(false);
             return result.Folder;

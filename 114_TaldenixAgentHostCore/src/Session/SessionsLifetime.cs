@@ -14,6 +14,15 @@ internal sealed class SessionsLifetime
 
     internal SemaphoreSlim WorkflowGate { get; } = new(1, 1);
 
+    /// <summary>Milliseconds since the given timestamp, which then moves to now: one step of a timed sequence.</summary>
+    internal long MeasureStep(ref long step)
+    {
+        var now = System.Diagnostics.Stopwatch.GetTimestamp();
+        var elapsed = (long)System.Diagnostics.Stopwatch.GetElapsedTime(step, now).TotalMilliseconds;
+        step = now;
+        return elapsed;
+    }
+
     internal SemaphoreSlim RecoveryGate { get; } = new(1, 1);
 
     internal bool ShuttingDown => shuttingDown;

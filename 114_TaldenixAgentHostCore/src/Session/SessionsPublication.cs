@@ -37,22 +37,14 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
 
     private async Task StartOnceAsync(CancellationToken cancellationToken)
     {
-        var subscription = await sessions.SubscribeChanges(OnChangedAsync).ConfigureAwait(false);
+        var subscription = await sessions.SubscribeChangesAsync(OnChangedAsync).ConfigureAwait(false);
         var relays = new[]
         {
-            await sessions.SubscribeTitleChanges(Relay<(Guid SessionId, string Title)>(publisher.PublishTitle)).ConfigureAwait(false),
-            await sessions.SubscribeChildren(Relay<ChildSessionChange>(publisher.PublishChild)).ConfigureAwait(false),
-            await sessions.SubscribeStatistics(Relay<(Guid SessionId, SessionStatistics Statistics)>(publisher.PublishStatistics)).ConfigureAwait(false),
-            await sessions.SubscribeModel(Relay<(Guid SessionId, string? ModelId)>(publisher.PublishModel)).ConfigureAwait(false),
-            await sessions.SubscribeAvailableModels(Relay<(Guid SessionId, IReadOnlyList<ModelInfo> Models, string? FailureReason)>(publisher.PublishAvailableModels)).ConfigureAwait(false),
-            await sessions.SubscribeThinkingLevel(Relay<(Guid SessionId, ThinkingLevel Level)>(publisher.PublishThinkingLevel)).ConfigureAwait(false),
-            await sessions.SubscribeServiceTier(Relay<(Guid SessionId, string? ServiceTier)>(publisher.PublishServiceTier)).ConfigureAwait(false),
-            await sessions.SubscribeProjects(Relay<IReadOnlyList<Taldenix.Agent.Host.Core.Projects.Project>>(projects => publisher.PublishProjects(projects))).ConfigureAwait(false),
-            await sessions.SubscribeGrants(Relay<(Guid ProjectId, Guid SessionId, Guid GrantId)>(publisher.PublishGrant)).ConfigureAwait(false),
-            await sessions.SubscribeOpening(Relay<Guid?>(publisher.PublishOpening)).ConfigureAwait(false),
-            await sessions.SubscribeStoreErrors(Relay<(Guid SessionId, string Reason)>(publisher.PublishStoreError)).ConfigureAwait(false),
-            await sessions.SubscribeRulesNotices(Relay<(Guid SessionId, string Message)>(publisher.PublishRulesNotice)).ConfigureAwait(false),
-            await sessions.SubscribeRosterImports(Relay<RosterImport>(publisher.PublishRosterImport)).ConfigureAwait(false),
+            await sessions.SubscribeProjectsAsync(Relay<ProjectChanged>(publisher.ProjectChanged)).ConfigureAwait(false),
+            await sessions.SubscribeSessionsAsync(Relay<SessionChanged>(publisher.SessionChanged)).ConfigureAwait(false),
+            await sessions.SubscribeSelectionAsync(Relay<SessionSelection>(publisher.SelectionChanged)).ConfigureAwait(false),
+            await sessions.SubscribeAllResponsesAsync(Relay<PluginResponse>(publisher.ResponseReceived)).ConfigureAwait(false),
+            await sessions.SubscribeWorkersAsync(Relay<BackgroundWorkerEvent>(publisher.WorkerChanged)).ConfigureAwait(false),
         };
 
         // The full state is published before the subscriptions are stored, so disposal during
@@ -262,7 +254,7 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
             var workers = RowsOf(ConversationKind.Worker);
             // A project has at most one project conversation; if several rows match, the first is
             // used, and with none the conversation is null.
-            var conversation = RowsOf(ConversationKind.ProjectConversation).FirstOrDefault();
+            var conversation = RowsOf(ConversationKind.Project).FirstOrDefault();
 
             return new ProjectRoster(project, active, archived, sessions.ProjectAttention(project.Id),
                 sessions.IsWorking(project)) { Conversation = conversation, Workers = workers };
