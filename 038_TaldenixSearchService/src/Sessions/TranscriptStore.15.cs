@@ -82,7 +82,7 @@ internal sealed partial class TranscriptStore
     /// when neither has work left. An empty member set goes straight to finishing.
     /// </summary>
     private static async Task<DeleteProgress> DeleteStepAsync(Call call, IReadOnlyCollection<Guid> named,
-        int batchNodes, Guid? project)
+        int batchNodes, Guid? project = null)
     {
         var set = await MembersAsync(call, named);
         if (set.Length != 0)

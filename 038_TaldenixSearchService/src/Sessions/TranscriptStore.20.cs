@@ -26,47 +26,6 @@ internal sealed partial class TranscriptStore
 
     // ---------------------------------------------------------------- reads
 
-    private static async Task<(List<HistoryNodeRow> Page, long? NextSequence)> LoadPageAsync(Call call, PathHead head, TranscriptPageDto page)
-    {
-        if (page.NewestFirst)
-        {
-            // With no BeforeSequence this is head.Position; with BeforeSequence 10 and Position 20
-            // it is 9. The Math.Min caps a cursor past the tip at the tip.
-            long newest = Math.Min((page.BeforeSequence ?? head.Position + 1) - 1, head.Position);
-            // A start below zero or below the floor means nothing newer than the floor is left, so
-            // an empty page with no cursor ends the backward paging.
-            if (newest < 0 || newest < head.Floor)
-            {
-                return (new List<HistoryNodeRow>(), null);
-            }
-
-            var top = await AncestorAtAsync(call, head, (int)newest).ConfigureAwait(false)
-                ?? throw Broken(head.Id);
-            var walked = await WalkAsync(call, head, top.Id, page.Limit, 0).ConfigureAwait(false);
-            walked.Reverse();
-            // The next cursor is the position of the last element after the reverse. It is null
-            // once the page reaches the floor, so the caller stops paging.
-            return (walked, walked.Count > 0 && walked[^1].Position > head.Floor ? walked[^1].Position : null);
-        }
-
-        // An AfterSequence of 4 with floor 2 gives 5. With no AfterSequence this gives max(0,
-        // floor), so rows below the floor are never returned.
-        long oldest = Math.Max((page.AfterSequence ?? -1) + 1, head.Floor);
-        if (oldest > head.Position)
-        {
-            return (new List<HistoryNodeRow>(), null);
-        }
-
-        // Oldest 5, limit 10 and Position 12 give last 12, so the walk takes 12 - 5 + 1 = 8 nodes.
-        int last = (int)Math.Min(oldest + page.Limit - 1, head.Position);
-        var bottom = await AncestorAtAsync(call, head, last).ConfigureAwait(false)
-            ?? throw Broken(head.Id);
-        var page2 = await WalkAsync(call, head, bottom.Id, last - (int)oldest + 1, (int)oldest).ConfigureAwait(false);
-        // The cursor is only set while rows remain above this page, and the caller resumes with
-        // AfterSequence = last.
-        return (page2, last < head.Position ? last : null);
-    }
-
     private static async Task<QueueSnapshotDto> QueueSnapshotAsync(Call call, Guid owner)
     {
         var (failed, pending) = await call.Queue().QueueCountsAsync(call.StoreId, owner).ConfigureAwait(false);

@@ -204,9 +204,9 @@ ORDER BY e."index";
     }
     /// <summary>
     /// The routes of TranscriptStore.5.cs whose handlers are in the build: the held transaction,
-    /// the export, and the session, context and turn reads and writes of the pieces that compile
-    /// against this entity model. The full table there comes in once the pieces with the other
-    /// handlers do.
+    /// the export and import, the deletion steps, and the session, context, transcript and turn
+    /// reads and writes of the pieces that compile against this entity model. The full table there
+    /// is of another version; its other handlers stand in pieces of that version.
     /// </summary>
     private static Dictionary<string, Entry> Build()
     {
@@ -245,6 +245,15 @@ ORDER BY e."index";
         ["sessions.Enqueue"] = Write<EnqueueArguments, EnqueuedInput>((call, args) => call.Store.EnqueueAsync(call, args)),
         ["sessions.EnqueueFromApplication"] = Write<EnqueueArguments, EnqueuedInput>((call, args) => call.Store.EnqueueAsync(call, args)),
         ["sessions.EnqueueToolReturn"] = Write<EnqueueArguments, EnqueuedInput>((call, args) => call.Store.EnqueueAsync(call, args)),
+        ["sessions.DeleteProject"] = Write<OwnerChangeArguments, DeleteProgress>((call, args) => call.Store.DeleteSessionsAsync(call, args)),
+        ["sessions.DeleteSession"] = Write<OwnerChangeArguments, DeleteProgress>(DeleteAsync),
+        ["sessions.DeleteWorker"] = Write<OwnerChangeArguments, DeleteProgress>(OwnerChangeAsync),
+        ["sessions.ReadTranscript"] = Read<TranscriptArguments, TranscriptRows>(ReadTranscriptAsync),
+        ["sessions.ReadModelContext"] = Read<OwnerContextArguments, ModelContextRows>((call, args) => call.Store.ModelContextAsync(call, args)),
+        ["sessions.ReadModelResponses"] = Read<ResponsesArguments, ResponseRows>((call, args) => PathResponsesAsync(call, args.OwnerId, args.ContextId)),
+        ["sessions.import.begin"] = new Entry(ImportBeginAsync, ServiceRequestClass.LongSave),
+        ["sessions.import.rows"] = new Entry(ImportRowsAsync, ServiceRequestClass.Write),
+        ["sessions.import.complete"] = new Entry(ImportCompleteAsync, ServiceRequestClass.LongSave),
         };
         // The decided-change writes of TranscriptStore.5.cs: one handler, WriteAsync, for every name.
         foreach (string method in WriteMethods)

@@ -2031,6 +2031,17 @@ namespace Taldenix.Search.Service.Storage.Migrations {
 				principalColumn: "id",
 				onDelete: ReferentialAction.Restrict);
 
+			// Every foreign key may be deferred, so an import that sets its constraints deferred
+			// can insert rows before the rows they refer to; outside it they are checked at once.
+			migrationBuilder.Sql("""
+				DO $$
+				DECLARE c record;
+				BEGIN
+				  FOR c IN SELECT conrelid::regclass AS tbl, conname FROM pg_constraint WHERE contype = 'f' AND connamespace = 'memory'::regnamespace LOOP
+				    EXECUTE format('ALTER TABLE %s ALTER CONSTRAINT %I DEFERRABLE INITIALLY IMMEDIATE', c.tbl, c.conname);
+				  END LOOP;
+				END $$;
+				""");
 			// Path lookups compare a digest of the path before the path itself, so long paths
 			// stay indexable.
 			migrationBuilder.Sql("CREATE FUNCTION memory.path_digest(value text) RETURNS bytea LANGUAGE sql IMMUTABLE STRICT PARALLEL SAFE AS $$ SELECT sha256(convert_to(value, 'UTF8')) $$;");
@@ -2042,22 +2053,25 @@ namespace Taldenix.Search.Service.Storage.Migrations {
 			migrationBuilder.Sql("CREATE INDEX \"IX_files_Committed\" ON memory.files (repositoryid, memory.path_digest(relativepath), gitobjectid) WHERE repositoryid IS NOT NULL;");
 			migrationBuilder.Sql("CREATE INDEX \"IX_files_Worktree\" ON memory.files (worktreeid, memory.path_digest(relativepath)) WHERE worktreeid IS NOT NULL;");
 			// A history node that carries a chat message is queued for indexing under the store's
-			// transcript source.
+			// transcript source, except during a full import, which queues what it imports itself.
 			migrationBuilder.Sql("""
 				CREATE FUNCTION memory.history_nodes_index() RETURNS trigger LANGUAGE plpgsql AS $$
 				BEGIN
-				  IF NEW.messageid IS NOT NULL THEN
+				  IF NEW.messageid IS NOT NULL AND current_setting('taldenix.full_import', true) IS DISTINCT FROM 'on' THEN
 				    INSERT INTO memory.index_items(kind, messageid, sourceid, state)
 				    VALUES (0, NEW.id, (SELECT transcriptsourceid FROM memory.store_identity WHERE singleton = 1), 0);
 				  END IF;
 				  RETURN NULL;
 				END $$;
 				""");
-			// A new preview link queues its attachment for the attachment linker.
+			// A new preview link queues its attachment for the attachment linker (a full import
+			// queues its own).
 			migrationBuilder.Sql("""
 				CREATE FUNCTION memory.history_preview_links_attach() RETURNS trigger LANGUAGE plpgsql AS $$
 				BEGIN
-				  INSERT INTO memory.attachment_queue(nodeid, position) VALUES (NEW.nodeid, NEW.position) ON CONFLICT DO NOTHING;
+				  IF current_setting('taldenix.full_import', true) IS DISTINCT FROM 'on' THEN
+				    INSERT INTO memory.attachment_queue(nodeid, position) VALUES (NEW.nodeid, NEW.position) ON CONFLICT DO NOTHING;
+				  END IF;
 				  RETURN NULL;
 				END $$;
 				""");
