@@ -123,5 +123,11 @@ public sealed class NativeSessionTests : IAsyncLifetime
         var turns = await store.ReadRecentTurnsAsync(new ConversationOwner(stored.Id), 50, CancellationToken.None);
         Assert.Equal(["hello from the test", "hello from the test"], turns.Turns.Select(turn => turn.Text).ToArray());
         Assert.False(session.Busy);
+
+        // The next prompt continues the same conversation on the agent the first one opened.
+        var next = await session.PromptAsync([new SessionPromptPart("and again", [], new InputOrigin(InputOriginKind.User))], cancellationToken: timeout.Token);
+        Assert.True(next.Outcome == InputRunOutcome.Completed, next.Diagnostic);
+        Assert.Equal(["hello from the test", "hello from the test", "and again", "and again"],
+            session.Messages.Select(message => message.Text).ToArray());
     }
 }
