@@ -104,7 +104,7 @@ public sealed partial class SessionManager
         claim.Input.Input.Attachments.Select(file => new Attachment(
             file.FileName,
             null,
-            file.Kind == LlmBinaryKind.Image ? AttachmentKind.Image : AttachmentKind.Text,
+            file.Kind == LlmBinaryKind.Image ? AttachmentKind.Image : AttachmentKind.Document,
             file.Data)).ToArray(),
         claim.Input.Origin,
         claim.Input.Id);
@@ -360,7 +360,7 @@ public sealed partial class SessionManager
                     // marked ShuttingDown.
                     if (lifetime.ShuttingDown) return;
                     // Each retirement owns the service transition and wins over status cancellation.
-                    managerStatus = SessionManagerStatus.ShuttingDown;
+                    managerStatus = SessionManagerStatus.Halting;
                     lifetime.BeginShutdown();
                     // Closing every control first stops new prompt passes while sessions are
                     // fenced below.
@@ -387,7 +387,7 @@ public sealed partial class SessionManager
                             .Where(_ => !discardedReplacement).ToArray();
                     }
                     foreach (NativeSession? session in sessions)
-                        await FencePromptQueueAsync(session!.SessionId, []).ConfigureAwait(false);
+                        await FencePromptQueueAsync(session!.Id, []).ConfigureAwait(false);
                     foreach (NativeSession? session in sessions)
                         if (session is not null) await session.AbortAsync(CancellationToken.None).ConfigureAwait(false);
                     using (roster.Gate.EnterScope())
@@ -408,7 +408,7 @@ public sealed partial class SessionManager
                             // again.
                             if (workers.OpenWorkerStarts <= 0)
                             {
-                                managerStatus = SessionManagerStatus.Shutdown;
+                                managerStatus = SessionManagerStatus.Halting;
                                 break;
                             }
 
@@ -547,7 +547,7 @@ public sealed partial class SessionManager
         IReadOnlyList<StoredSession> rows = await store.ListSessionsAsync(
             projectId,
             true,
-            ConversationKind.Chat,
+            ConversationKind.Session,
             cancellationToken).ConfigureAwait(false);
         using (roster.Gate.EnterScope())
         {

@@ -88,7 +88,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // Notifications collected while the prompt control was held run only after its release
             // and disposal, never under the gate.
             foreach (Action notify in notifications) notify();
-            Raise(sessionId: sessionId);
+            Raise(session: sessionId);
         }
     }
 
@@ -127,7 +127,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // the next, which a session run leaves null.
         return new(new(workerId), worker.ProjectId, worker.Worker.OriginatingSessionId,
             worker.Worker.OriginatingSessionId, workerId,
-            new(HostScopeKind.BackgroundWorker, workerId),
+            new(HostScopeKind.Worker, workerId),
             fileSnapshot, worker.Worker.Policy);
     }
 
@@ -207,10 +207,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetModelAsync(choice, cancellationToken); }
     public Task SetThinkingLevelAsync(Guid sessionId, LlmReasoningLevel? level,
         CancellationToken cancellationToken = default)
-    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetThinkingLevelAsync(level.ToLibrary(), cancellationToken); }
+    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetThinkingLevelAsync(InferenceMirror.ToLibrary(level), cancellationToken); }
     public Task SetServiceTierAsync(Guid sessionId, LlmServiceTier? tier,
         CancellationToken cancellationToken = default)
-    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetServiceTierAsync(tier.ToLibrary(), cancellationToken); }
+    { RefuseEditWhilePending(sessionId); return RequireOpen(sessionId).SetServiceTierAsync(InferenceMirror.ToLibrary(tier), cancellationToken); }
     public Task SetModeAsync(Guid sessionId, PermissionMode mode,
         CancellationToken cancellationToken = default)
     {
@@ -364,7 +364,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             using (roster.Gate.EnterScope())
                 return WorkerSnapshotFor(stored)
                     ?? throw new KeyNotFoundException("The worker's parent does not exist.");
-        }, cancellationToken, activeScope: false);
+        }, cancellationToken, false);
     }
 
     /// <summary>Reads a bounded, read-only page of one worker's transcript.</summary>
@@ -384,7 +384,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // and stop paths shown here.
             RequireWorkerAuthority(authority, stored, allowSelf: true);
             return SessionPayloads.ToSdk(codec, await store.ReadTranscriptAsync(
-                new(workerId), page, ct: cancellationToken).ConfigureAwait(false));
+                new(workerId), page, toolFeature: null, cancellationToken: cancellationToken).ConfigureAwait(false));
         }
         finally { lifetime.WorkflowGate.Release(); }
     }
@@ -399,7 +399,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ArgumentException.ThrowIfNullOrWhiteSpace(pluginId);
         await RunOwnerLifecycleAsync(notifications => DeleteBackgroundWorkerCoreAsync(
             pluginId, workerId, authority, notifications, cancellationToken), cancellationToken,
-            activeScope: false).ConfigureAwait(false);
+            false).ConfigureAwait(false);
     }
 
     private async Task DeleteBackgroundWorkerCoreAsync(
@@ -522,6 +522,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// </summary>
     public Task<BackgroundWorkerSnapshot> StopBackgroundWorkerAsync(Guid workerId,
         WorkerCommandAuthority? authority = null, CancellationToken cancellationToken = default)
-        => StopWorkerCoreAsync(workerId, authority, userRequested: null,
+        => StopWorkerCoreAsync(workerId, authority, view: null,
             cancellationToken: cancellationToken);
 }

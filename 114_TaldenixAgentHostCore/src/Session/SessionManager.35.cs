@@ -75,9 +75,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ArgumentNullException.ThrowIfNull(owner);
         var routing = git ?? throw new InvalidOperationException("Workspace reading is not configured.");
         var session = roster.Sessions.GetValueOrDefault(owner.Id);
-        var host = session?.Kind == ConversationKind.Autonomous
-            ? HostScopeKind.AutonomousSession
-            : HostScopeKind.AgentSession;
+        var host = session?.Kind == ConversationKind.Worker
+            ? HostScopeKind.Worker
+            : HostScopeKind.Session;
         var target = new HostScopeTarget(host, owner.Id);
         var scope = await FileScopeAsync(target, cancellationToken).ConfigureAwait(false);
         var snapshot = await scope.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
@@ -150,7 +150,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private async Task WakeBeforeSchedulingAsync(ConversationOwner owner, CancellationToken cancellationToken)
     {
         var target = roster.Sessions.GetValueOrDefault(owner.Id);
-        if (target?.Kind == ConversationKind.Autonomous)
+        if (target?.Kind == ConversationKind.Worker)
         {
             workers.Execution(owner.Id)?.Wake();
             WakeWorkerScheduler();

@@ -633,7 +633,7 @@ public sealed partial class SessionManager : ICoreSessions
             if (!IsCurrentCommunicationSource(source))
             {
                 return new ConversationMessageResult(
-                    ConversationCommandStatus.Superseded,
+                    ConversationCommandStatus.Closed,
                     null,
                     "The captured conversation run is no longer active.");
             }
@@ -654,16 +654,16 @@ public sealed partial class SessionManager : ICoreSessions
         switch (result.Status)
         {
             case ConversationCommandStatus.Accepted:
-            case ConversationCommandStatus.AlreadyApplied:
+            case ConversationCommandStatus.AlreadyAccepted:
             {
                 communicationQuestions?.Pulse();
-                // AlreadyApplied still pulses and refreshes the queues but does not publish again,
+                // AlreadyAccepted still pulses and refreshes the queues but does not publish again,
                 // so a retry does not emit a duplicate question event.
                 if (result.Status == ConversationCommandStatus.Accepted)
                 {
                     // An answer publishes the question it replies to, and a question publishes
                     // itself. Other message kinds publish null.
-                    var questionId = result.Message.Kind == ConversationMessageKind.Answer
+                    var questionId = result.Message.Kind == ConversationMessageKind.Reply
                         ? result.Message.ReplyTo!.Value
                         : result.Message.Kind == ConversationMessageKind.Question
                             ? result.Message.Id
@@ -682,7 +682,7 @@ public sealed partial class SessionManager : ICoreSessions
             // A message that expired on arrival is published, and only the sender's queue is
             // refreshed, because the recipient never received it.
             case var _ when
-                result.Message?.QuestionState == ConversationQuestionState.Expired:
+                result.Message?.QuestionState == ConversationQuestionState.TimedOut:
             {
                 var expired = result.Message;
                 communicationQuestions?.Pulse();
@@ -716,7 +716,7 @@ public sealed partial class SessionManager : ICoreSessions
             if (!IsCurrentCommunicationSource(source))
             {
                 return new ConversationMessageResult(
-                    ConversationCommandStatus.Superseded,
+                    ConversationCommandStatus.Closed,
                     null,
                     "The captured conversation run is no longer active.");
             }
@@ -735,7 +735,7 @@ public sealed partial class SessionManager : ICoreSessions
         }
 
         if (result.Status is ConversationCommandStatus.Accepted
-            or ConversationCommandStatus.AlreadyApplied)
+            or ConversationCommandStatus.AlreadyAccepted)
         {
             communicationQuestions?.Pulse();
             if (result.Status == ConversationCommandStatus.Accepted)

@@ -63,7 +63,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 // Runs after the snapshot above. Anything the action closes was already recorded
                 // in the open and wake sets.
                 await action(notifications).ConfigureAwait(false);
-            }, cancellationToken, admitAdministration: false)
+            }, cancellationToken, false)
                 .ConfigureAwait(false);
         }
         finally
@@ -263,17 +263,17 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             : null;
         return SaveSessionEditAsync(request.SessionId, new SessionConfigurationEdit(
             model,
-            ModelSelected: model is not null,
+            HasThinking: model is not null,
             InferenceMirror.ToLibrary(request.Model?.ThinkingLevel),
             request.Policy?.Mode,
             request.Title,
             request.Policy?.GrantedDirectories,
             request.AllowRuntimeBackgroundWork,
-            RestructurePolicy: request.Policy is not null,
+            HasPrimary: request.Policy is not null,
             request.Policy?.PrimaryDirectory,
-            ModelChosen: model is not null,
+            HasTier: model is not null,
             InferenceMirror.ToLibrary(request.Model?.ServiceTier),
-            WorkingDirectory: null,
+            ClaimWorkspace: null,
             request.Policy?.ReadDirectories),
         cancellationToken, expectedRevision: request.ExpectedRevision,
         guardGrants: true);
@@ -431,7 +431,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             }
             // Cleared before the work starts. The catch block puts it back if preparation fails.
             control.PendingModelPreparation = null;
-            var runtime = await OpenRuntimeAsync(saved).ConfigureAwait(false);
+            var runtime = await OpenRuntimeAsync(saved, CancellationToken.None).ConfigureAwait(false);
             var policy = await runtime.ReadContextPolicyAsync().ConfigureAwait(false);
             await runtime.PrepareIdleModelAsync(policy, ct: default).ConfigureAwait(false);
         }
@@ -645,7 +645,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             return new SessionWorktreeOutcome(await CreateSessionWorktreeAsync(
                 sessionId, branch, repository, sourceRef, cancellationToken)
-                .ConfigureAwait(false));
+                .ConfigureAwait(false), null);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
                    or UnauthorizedAccessException or KeyNotFoundException or System.IO.IOException)
@@ -660,7 +660,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
             return new SessionWorktreeOutcome(await SelectSessionWorktreeAsync(
-                sessionId, path, cancellationToken).ConfigureAwait(false));
+                sessionId, path, cancellationToken).ConfigureAwait(false), null);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
                    or UnauthorizedAccessException or KeyNotFoundException or System.IO.IOException)
@@ -675,7 +675,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
             return new SessionWorktreeOutcome(await CreateSessionWorkspaceAsync(
-                sessionId, branch, sourceRef, cancellationToken).ConfigureAwait(false));
+                sessionId, branch, sourceRef, cancellationToken).ConfigureAwait(false), null);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException
                    or UnauthorizedAccessException or KeyNotFoundException or System.IO.IOException)

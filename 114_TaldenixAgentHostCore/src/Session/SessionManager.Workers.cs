@@ -17,7 +17,7 @@ public sealed partial class SessionManager
     /// Stops one worker in two phases. Under the workflow gate it records the stop and captures the
     /// worker's execution, slot and acquisition handles. After the gate is released it cancels them
     /// and waits for settlement. Missing workers and owners surface as KeyNotFoundException, which
-    /// StopWorkerResourceAsync maps to SessionMissing.
+    /// StopWorkerResourceAsync maps to Unknown.
     /// </summary>
     private async Task<BackgroundWorkerSnapshot> StopWorkerCoreAsync(
         Guid workerId,
@@ -191,14 +191,14 @@ public sealed partial class SessionManager
         {
             await StopBackgroundWorkerAsync(workerId, null, cancellationToken).ConfigureAwait(false);
             // HasResources is sampled after the stop returns. Resources that are still settling
-            // asynchronously therefore report Unavailable rather than Stopped.
+            // asynchronously therefore report Requested rather than Exited.
             return new BackgroundStopResult(workers.HasResources(workerId)
-                ? BackgroundStopStatus.Unavailable
-                : BackgroundStopStatus.Stopped, null);
+                ? BackgroundStopStatus.Requested
+                : BackgroundStopStatus.Exited, null);
         }
         catch (KeyNotFoundException)
         {
-            return new BackgroundStopResult(BackgroundStopStatus.SessionMissing, "The worker is unavailable.");
+            return new BackgroundStopResult(BackgroundStopStatus.Unknown, "The worker is unavailable.");
         }
     }
 
