@@ -260,7 +260,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             var writableExtras = await processReadScope.WritableExtrasAsync(cancellationToken).ConfigureAwait(false);
             var writableInAnyMode = await processReadScope.WritableInAnyModeAsync(cancellationToken).ConfigureAwait(false);
             ExecutionPolicy? spawnerPolicy;
-            IReadOnlyList<SharedFileLayout> attachedReads;
+            IReadOnlyList<string> attachedReads;
             using (roster.Gate.EnterScope())
             {
                 var facts = Facts;
