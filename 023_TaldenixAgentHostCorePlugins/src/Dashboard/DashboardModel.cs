@@ -16,10 +16,11 @@ public static class DashboardModel
     public static StatusLightState LightState(ModuleLight light) => light switch
     {
         ModuleLight.Active => StatusLightState.Active,
-        ModuleLight.Off => StatusLightState.Inactive,
-        ModuleLight.Failed => StatusLightState.Error,
-        ModuleLight.Fallback => StatusLightState.Warning,
-        _ => StatusLightState.Unknown,
+        ModuleLight.Off => StatusLightState.Off,
+        ModuleLight.Failed => StatusLightState.Failed,
+        ModuleLight.Fallback => StatusLightState.Fallback,
+        ModuleLight.Busy => StatusLightState.Busy,
+        _ => StatusLightState.Off,
     };
 
     public static ImmutableArray<DashboardModule> From(
@@ -92,7 +93,7 @@ public static class DashboardModel
                         // outcome counts as failed or its last load failed or was incompatible.
                         bool failedLastStart = item.LastAttempt?.Outcome is { } outcome
                             && PluginList.IsFailedOutcome(outcome)
-                            || item.LastLoad?.Status is PluginLoadStatus.Failed or PluginLoadStatus.Incompatible;
+                            || item.LastLoad?.Status is PluginLoadStatus.Quarantined;
                         return new DashboardAlternate(
                             item.Candidate,
                             Origin(paths.IsUserInstalled(item.Candidate)),
@@ -120,9 +121,9 @@ public static class DashboardModel
         {
             // Activating wins over Deactivating when both phases are present, so a swap in
             // progress reads as "loading…".
-            string? phase = generations.Any(item => item.Phase == PluginGenerationPhase.Activating)
+            string? phase = generations.Any(item => item.Phase == PluginGenerationPhase.Loading)
                 ? "loading…"
-                : generations.Any(item => item.Phase == PluginGenerationPhase.Deactivating)
+                : generations.Any(item => item.Phase == PluginGenerationPhase.Stopping)
                     ? "stopping…"
                     : null;
             return (ModuleLight.Busy, null, phase);
@@ -138,8 +139,8 @@ public static class DashboardModel
         // A start that failed on the chosen candidate while the family is disabled for that same
         // reason shows as Active, not Failed, so this check must stay ahead of the general failure
         // branch below.
-        if (chosen?.LastAttempt?.Outcome == PluginActivationOutcome.ActivationFailed
-            && family.DisabledReason == PluginDisabledReason.ActivationFailed)
+        if (chosen?.LastAttempt?.Outcome == PluginActivationOutcome.StartupFailed
+            && family.DisabledReason == PluginDisabledReason.Failed)
         {
             return (ModuleLight.Active, null, null);
         }
@@ -147,7 +148,7 @@ public static class DashboardModel
         {
             return (
                 ModuleLight.Failed,
-                reason == PluginDisabledReason.QuarantinedAfterCrashLoop
+                reason == PluginDisabledReason.Quarantined
                     ? "Quarantined after repeated crashes"
                     : family.DisabledDetail,
                 null);
@@ -213,11 +214,11 @@ public static class DashboardModel
         }
         return last.Phase switch
         {
-            CoreUpgradePhase.Completed => new DashboardSwitch(
+            CoreUpgradePhase.Committed => new DashboardSwitch(
                 ModuleLight.Active,
                 last.Requested is null ? $"Moved with {requested}" : $"Switched to {requested}",
                 null),
-            CoreUpgradePhase.RolledBack => new DashboardSwitch(
+            CoreUpgradePhase.Recovered => new DashboardSwitch(
                 ModuleLight.Fallback,
                 last.Requested is null ? $"Rolled back with {requested}" : $"{requested} rolled back to v{running.Version}",
                 detail),
@@ -245,7 +246,7 @@ public static class DashboardModel
         {
             return (ModuleLight.Busy, null, step);
         }
-        bool rolledBack = last?.Phase == CoreUpgradePhase.RolledBack && last.Requested is not null
+        bool rolledBack = last?.Phase == CoreUpgradePhase.Recovered && last.Requested is not null
             && last.Requested != running;
         // The fallback is detected either from a rolled-back switch whose requested candidate is
         // not the one running, or from this exact running-reason text; the string must match the
@@ -263,12 +264,12 @@ public static class DashboardModel
 
     private static string? SwitchStep(CoreRoleSwitch last, CandidateKey running) => last.Phase switch
     {
-        CoreUpgradePhase.Acquiring or CoreUpgradePhase.Staged or CoreUpgradePhase.Ready => "checking…",
-        CoreUpgradePhase.Draining => "waiting for the turn to end…",
-        CoreUpgradePhase.StoppingActive or CoreUpgradePhase.SwitchingCandidate
-            or CoreUpgradePhase.StartingCandidate => "swapping…",
-        CoreUpgradePhase.ValidatingCandidate => "checking health…",
-        CoreUpgradePhase.RestoringPrevious => last.Requested == running ? "restoring…" : "restoring v" + running.Version + "…",
+        CoreUpgradePhase.Accepted or CoreUpgradePhase.Validating or CoreUpgradePhase.Preparing => "checking…",
+        CoreUpgradePhase.WaitingForSafePoint => "waiting for the turn to end…",
+        CoreUpgradePhase.RetiringDependents or CoreUpgradePhase.RetiringTarget
+            or CoreUpgradePhase.Activating => "swapping…",
+        CoreUpgradePhase.CheckingHealth => "checking health…",
+        CoreUpgradePhase.Recovering => last.Requested == running ? "restoring…" : "restoring v" + running.Version + "…",
         _ => null,
     };
 

@@ -11,23 +11,17 @@ public static class PluginList
 {
 	private static readonly PluginDisabledReason[] FailureReasons =
 	[
-		PluginDisabledReason.LoadFailed,
-		PluginDisabledReason.ProviderContractFailed,
-		PluginDisabledReason.DependencyProviderFailed,
-		PluginDisabledReason.Error
+		PluginDisabledReason.Failed,
+		PluginDisabledReason.DependencyBlocked
 	];
 
 	private static readonly PluginActivationOutcome[] FailedOutcomes =
 	[
-		PluginActivationOutcome.FilesMissing,
-		PluginActivationOutcome.PackageFailed,
-		PluginActivationOutcome.SdkMismatch,
-		PluginActivationOutcome.LoadFailed,
-		PluginActivationOutcome.ContractFailed,
-		PluginActivationOutcome.EntrypointFailed,
-		PluginActivationOutcome.DependencyUnavailable,
-		PluginActivationOutcome.NativeSourceDenied,
-		PluginActivationOutcome.Error
+		PluginActivationOutcome.Rejected,
+		PluginActivationOutcome.Failed,
+		PluginActivationOutcome.StartupFailed,
+		PluginActivationOutcome.DependencyBlocked,
+		PluginActivationOutcome.HostFailure
 	];
 
 	/// <summary>Whether a disabled reason records a failure.</summary>
@@ -171,17 +165,17 @@ public static class PluginList
 	/// <summary>In words the host already uses; the reason's own name would be jargon in this row.</summary>
 	internal static string ReasonText(PluginDisabledReason reason) => reason switch
 	{
-		PluginDisabledReason.FilesMissing => "its files are missing.",
-		PluginDisabledReason.PackageFailed => "its package has problems.",
-		PluginDisabledReason.SdkMismatch => "it needs a newer Taldenix.",
-		PluginDisabledReason.NativeSourceDenied => "Taldenix is running with its own modules only.",
-		PluginDisabledReason.LoadStateUnavailable => "the plugin load log could not be read.",
-		PluginDisabledReason.BlockedByPreviousFailure => "it stopped Taldenix from starting before.",
+		PluginDisabledReason.Missing => "its files are missing.",
+		PluginDisabledReason.Invalid => "its package has problems.",
+		PluginDisabledReason.Incompatible => "it needs a newer Taldenix.",
+		PluginDisabledReason.CoreOnly => "Taldenix is running with its own modules only.",
+		PluginDisabledReason.RecoveryBlocked => "the plugin load log could not be read.",
+		PluginDisabledReason.Quarantined => "it stopped Taldenix from starting before.",
 		PluginDisabledReason.NotLoaded => "it has not loaded yet.",
-		PluginDisabledReason.LoadFailed => "it failed to start.",
-		PluginDisabledReason.HostShutdown => "Taldenix is closing.",
-		PluginDisabledReason.PluginRequested => "it turned itself off.",
-		PluginDisabledReason.ProviderContractFailed => "a plugin it needs is not running.",
+		PluginDisabledReason.Failed => "it failed to start.",
+		PluginDisabledReason.Closing => "Taldenix is closing.",
+		PluginDisabledReason.SelfDisabled => "it turned itself off.",
+		PluginDisabledReason.DependencyBlocked => "a plugin it needs is not running.",
 		_ => "it is turned off."
 	};
 
@@ -204,9 +198,9 @@ public static class PluginList
 
 		// 'DisabledDetail' is preferred over the generic wording of the reason. No reason, or the
 		// user's own choice of off, does not belong in the error list.
-		if (family.EffectiveState == PluginEffectiveState.Failed
+		if (family.EffectiveState == PluginEffectiveState.Disabled
 			&& family.DisabledReason is { } reason
-			&& reason is not (PluginDisabledReason.None or PluginDisabledReason.UserDisabled))
+			&& IsFailure(reason))
 		{
 			errors.Add("Couldn't start: "
 				+ (family.DisabledDetail is { Length: > 0 } detail ? detail : ReasonText(reason)));
@@ -245,7 +239,7 @@ public static class PluginList
 			// attempt at all, leaves failed false.
 			var failed = candidate.LastAttempt?.Outcome is { } outcome && IsFailedOutcome(outcome);
 			var retryable = failed
-				|| candidate.LastLoad?.Status is PluginLoadStatus.LoadFailed or PluginLoadStatus.ContractFailed;
+				|| candidate.LastLoad?.Status is PluginLoadStatus.Quarantined;
 			foreach (var problem in candidate.Problems)
 			{
 				errors.Add(key.Version + ": " + problem.Message);
@@ -334,7 +328,7 @@ public static class PluginList
 		// Any error line, including a refused action or log errors, turns the chip to Error ahead
 		// of the off state.
 		var chip = errors.Count > 0
-			? PluginChip.Error
+			? PluginChip.Problem
 			: family.EffectiveState == PluginEffectiveState.Disabled
 				? PluginChip.Off
 				: PluginChip.OnByDefault;
@@ -342,8 +336,8 @@ public static class PluginList
 			family.PluginId,
 			name,
 			IsCore: false,
-			RequestedEnabled: family.RequestedEnabled,
-			FallbackCandidate: family.RequestedEnabled ? family.SelectedCandidate : null,
+			Enabled: family.RequestedEnabled,
+			ActiveVersion: family.RequestedEnabled ? family.SelectedCandidate : null,
 			new ShownList<string>(errors),
 			new ShownList<PluginVersionModel>(
 				versions.ToArray().OrderByDescending(item => item.Candidate, NewestFirst.Instance)),
@@ -466,13 +460,13 @@ public static class PluginList
 			?? candidates.FirstOrDefault();
 		var description = hostCandidate?.Description ?? string.Empty;
 		var chip = errors.Count > 0
-			? PluginChip.Error
+			? PluginChip.Problem
 			: activeVersion is not null ? PluginChip.Running : PluginChip.OnByDefault;
 		return new PluginRowModel(
 			pluginId,
 			name,
 			IsCore: true,
-			RequestedEnabled: activeVersion is not null,
+			Enabled: activeVersion is not null,
 			activeVersion,
 			new ShownList<string>(errors),
 			new ShownList<PluginVersionModel>(

@@ -151,10 +151,7 @@ public sealed class PluginProfileEditor : Watching<PluginProfileEditor.Shown>
         {
             // The copy holds Name, Original and the other fields, and only Entries and Dirty are
             // replaced.
-            ProfileDraft next = value with { };
-            next.Entries = value.Entries.RemoveAll(item => item.Key == key);
-            next.Dirty = true;
-            return next;
+            return value with { Entries = value.Entries.RemoveAll(item => item.Key == key), Dirty = true };
         }), ButtonSize.Compact);
         AutomationProperties.SetName(remove, $"Remove {key.Id}");
         return Forms.Row(summary, edit, remove);
@@ -247,7 +244,7 @@ public sealed class PluginProfileEditor : Watching<PluginProfileEditor.Shown>
     private async Task AskDiscardAsync()
     {
         (bool discard, _) = await ConfirmDialog.AskAsync(layer, "Discard profile changes",
-            "Close this editor and discard unsaved changes?", confirmLabel: "Discard", destructive: true);
+            "Close this editor and discard unsaved changes?", confirmation: "Discard", destructive: true);
         // The flag is cleared before ConfirmDiscard is reset, so a later dismiss attempt can ask
         // again.
         asking = false;

@@ -227,7 +227,7 @@ public sealed class PluginProfileEntryEditor : Common.UI.Controls.Watching<Profi
         // Version and source are kept only for an exact selection; the bundled default carries
         // neither.
         var selection = exact
-            ? new CandidateSelection(CandidateSelectionMode.Exact, draft.Version, draft.Source)
+            ? new CandidateSelection(CandidateSelectionMode.Explicit, draft.Version, draft.Source)
             : new CandidateSelection(CandidateSelectionMode.BundledDefault, null, null);
         await AnswerAsync(new ProfileEntry(key, draft.Enabled, selection));
     }

@@ -225,7 +225,7 @@ public sealed class PluginProfilesPanel : Watching<PluginProfilesPanel.Shown>
     /// example "2.1.0 from a feed location".
     /// </summary>
     private static string SelectionLabel(CandidateSelection selection) =>
-        selection.Mode == CandidateSelectionMode.Bundled
+        selection.Mode == CandidateSelectionMode.BundledDefault
             ? "bundled default"
             : $"{selection.Version} from {selection.SourceLocation}";
 
@@ -265,11 +265,11 @@ public sealed class PluginProfilesPanel : Watching<PluginProfilesPanel.Shown>
 
     private async Task ApplyAsync(FeatureProfile profile)
     {
-        (bool confirmed, string _) = await ConfirmDialog.AskAsync(
+        (bool confirmed, bool _) = await ConfirmDialog.AskAsync(
             layer,
             "Apply profile",
             $"Apply {profile.Name} revision {profile.Revision}? Entries apply in order; partial success is retained.",
-            confirmLabel: "Apply",
+            confirmation: "Apply",
             cancelLabel: "Cancel");
         // Clearing asking and the pending field after the dialog closes lets the same profile be
         // requested again later, because the next Render sees a null pending value first.
@@ -287,11 +287,11 @@ public sealed class PluginProfilesPanel : Watching<PluginProfilesPanel.Shown>
 
     private async Task DeleteAsync(FeatureProfile profile)
     {
-        (bool confirmed, string _) = await ConfirmDialog.AskAsync(
+        (bool confirmed, bool _) = await ConfirmDialog.AskAsync(
             layer,
             "Delete profile",
             $"Delete {profile.Name} revision {profile.Revision}?",
-            confirmLabel: "Delete",
+            confirmation: "Delete",
             destructive: true,
             cancelLabel: "Cancel");
         asking = null;

@@ -288,7 +288,7 @@ public static class PluginVersionGrid
         row.Children.Add(active);
         row.Children.Add(fallback);
         // The remove button shows only when the version has a removal state other than None.
-        if (version.Removal is not PluginRemovalState.None)
+        if (version.Removal is not PluginVersionRemoval.None)
         {
             var remove = Forms.Button(
                 "Remove",

@@ -150,7 +150,7 @@ public sealed class AlternateVersions : UserControl
         if (alternate.FailedLastStart)
         {
             leading.Children.Add(new StatusLight(
-                StatusLightState.Error,
+                StatusLightState.Failed,
                 "Failed its health check",
                 $"{module.Id}/{alternate.Candidate.Version}"));
         }

@@ -189,9 +189,9 @@ public sealed class HostBox :
         if (previous?.Health != health)
             light.Content = new StatusLight(health.Level switch
             {
-                    HostHealthLevel.Healthy => StatusLightState.On,
-                    HostHealthLevel.Attention => StatusLightState.Warning,
-                    _ => StatusLightState.Error
+                    HostHealthLevel.Healthy => StatusLightState.Active,
+                    HostHealthLevel.Degraded => StatusLightState.Fallback,
+                    _ => StatusLightState.Failed
                 },
                 health.Reason ?? "Healthy",
                 "host");

@@ -187,7 +187,7 @@ public sealed class ModuleCard : UserControl
         version.Text = current.Running is null
             ? null
             : "v" + current.Running.Version
-              + (current.Runtime is { } runtime ? " · " + (runtime == ExtensionRuntimeKind.CSharp ? "C#" : "Python") : null);
+              + (current.Runtime is { } runtime ? " · " + (runtime == ExtensionRuntimeKind.Csharp ? "C#" : "Python") : null);
         // The version line is shown only while there is no progress text, so the two never appear
         // together. Example: Running.Version 1.2 with a C# runtime reads "v1.2 · C#". Without a
         // runtime, it reads just "v1.2".

@@ -81,7 +81,7 @@ public sealed class ModuleDetailDialog : UserControl
         dialog.sheet = new Sheet(
             layer, module.Name, dialog, Summary(module),
             new StatusLight(DashboardModel.LightState(module.Light), ModuleCard.Describe(module.Light), module.Id + "/detail"),
-            surfaceName: "module-detail")
+            targetName: "module-detail")
         {
             Dismissed = closed,
         };

@@ -1,5 +1,4 @@
 using Taldenix.Agent.Host.Core;
-using Taldenix.Agent.Host.Core.Domain;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Ui.Shell;
 using Taldenix.Agent.Plugin;

@@ -303,18 +303,18 @@ public sealed class SystemDashboardView : Watching<SystemDashboardView.Shown>
             // Phases not listed here are still in progress and stay watched.
             switch (resolved.Phase)
             {
-                case CoreUpgradePhase.Settled:
+                case CoreUpgradePhase.Committed:
                     watched.Remove(roleId);
                     Play(roleId, "swap-settle");
                     break;
-                case CoreUpgradePhase.RolledBack:
-                case CoreUpgradePhase.RestoreFailed:
+                case CoreUpgradePhase.Recovered:
+                case CoreUpgradePhase.Failed:
                     watched.Remove(roleId);
                     Play(roleId, "swap-shake");
                     break;
                 // Only an interrupted switch carries a toast; settled and rolled-back switches
                 // just animate the card.
-                case CoreUpgradePhase.Interrupted:
+                case CoreUpgradePhase.Rejected:
                     watched.Remove(roleId);
                     DashboardModule? module = Find(roleId);
                     if (module is not null)
@@ -349,7 +349,7 @@ public sealed class SystemDashboardView : Watching<SystemDashboardView.Shown>
         }
         // The first succeeded result names the version actually running, which may differ from the
         // one requested.
-        PluginActivationResult? result = results.FirstOrDefault(item => item.Outcome == PluginActivationOutcome.Succeeded);
+        PluginActivationResult? result = results.FirstOrDefault(item => item.Outcome == PluginActivationOutcome.Loaded);
         if (result?.Candidate == candidate)
         {
             Play(module.Id, "swap-settle");

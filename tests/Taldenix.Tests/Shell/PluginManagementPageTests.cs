@@ -1,0 +1,75 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Common.UI.Dialogs;
+using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Plugins.Views;
+using Taldenix.Agent.Host.Desktop;
+using Taldenix.Agent.Host.Desktop.Platform;
+using Taldenix.Agent.Host.Platform;
+using Taldenix.Agent.Host.Ui.Shell;
+using Taldenix.Persist;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Tests.Remote;
+using Xunit;
+
+namespace Taldenix.Tests.Shell;
+
+public sealed class PluginManagementPageTests
+{
+    /// <summary>
+    /// The plugins page (023 PluginManagementPage) over the manager as the plugin-management package creates it from the
+    /// program's composition, with one bundled feature as default: the page lists it running, and "Turn off" from its row's
+    /// menu disables it (saved off, no generation running) and the row then shows it off.
+    /// </summary>
+    [Fact]
+    public Task The_plugins_page_lists_a_plugin_and_turns_it_off() => UiSession.Run(async () =>
+    {
+        const string id = "taldenix.diagnostic.logs";
+        var home = Directory.CreateTempSubdirectory("plugins-page-").FullName;
+        var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
+        platform.PrepareProcess();
+        var services = new ServiceCollection();
+        services.AddSingleton(provider => new PluginStartupOptions
+        {
+            BundledDefaults = [.. Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>()).Where(bundle => bundle.Candidate.PluginId == id)],
+        });
+        Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
+            new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
+        services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
+        // The sessions role's package (114) is not built yet: the feature's start asks the sessions service for nothing here.
+        services.AddSingleton(RemoteFake.Of<ICoreSessions>());
+        await using var provider = services.BuildServiceProvider();
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        await using var manager = ActivatorUtilities.CreateInstance<PluginManager>(provider);
+        IPluginManagement management = manager;
+        await management.PrepareStartupAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        await management.ActivateStartupAsync(provider.GetRequiredService<PluginGenerationFactory>()).WaitAsync(TimeSpan.FromSeconds(60));
+
+        var shell = provider.GetRequiredService<ShellContext>();
+        var layer = provider.GetRequiredService<ModalLayer>();
+        var page = new PluginManagementPage(manager, provider.GetRequiredService<PluginHostOptions>(), new PluginManagementViews(),
+            provider.GetRequiredService<OverlayState>(), provider.GetRequiredService<IFilePicker>(), shell);
+        var window = new Window { Width = 1000, Height = 800, Content = new Panel { Children = { page, layer } } };
+        layer.Attach(window);
+        window.SetValue(ShellContext.ContextProperty, shell);
+        window.Show();
+        var shown = new ShellWindow { Provider = provider, Shell = shell, Window = window };
+        Border Row() => window.GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-row") && AutomationProperties.GetName(box) == "Log diagnostics");
+        string Chip() => Row().GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-chip")).GetVisualDescendants().OfType<TextBlock>().Single().Text!;
+        await shown.SettleAsync(() => shown.Shown().Contains("Log diagnostics"));
+        Assert.NotEqual("Off", Chip());
+
+        var more = Row().GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions");
+        ((MenuFlyout)more.Flyout!).Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Turn off")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        for (var waited = 0; waited < 30_000 && Chip() != "Off"; waited += 25) await shown.SettleAsync();
+        Assert.Equal("Off", Chip());
+        var family = (await manager.ReadCatalogAsync()).Families.Single(item => item.PluginId == id);
+        Assert.False(family.RequestedEnabled);
+        Assert.Null(family.ActiveGeneration);
+        window.Close();
+    });
+}
