@@ -204,8 +204,8 @@ ORDER BY e."index";
     }
     /// <summary>
     /// The routes of TranscriptStore.5.cs whose handlers are in the build: the held transaction,
-    /// the export and import, the deletion steps, and the session, context, transcript and turn
-    /// reads and writes of the pieces that compile against this entity model. The full table there
+    /// the export and import, the deletion steps, the projects and sessions, and the context,
+    /// transcript and turn reads and writes of the pieces that compile against this entity model. The full table there
     /// is of another version; its other handlers stand in pieces of that version.
     /// </summary>
     private static Dictionary<string, Entry> Build()
@@ -254,6 +254,19 @@ ORDER BY e."index";
         ["sessions.import.begin"] = new Entry(ImportBeginAsync, ServiceRequestClass.LongSave),
         ["sessions.import.rows"] = new Entry(ImportRowsAsync, ServiceRequestClass.Write),
         ["sessions.import.complete"] = new Entry(ImportCompleteAsync, ServiceRequestClass.LongSave),
+        ["sessions.ReadSession"] = Read<IdArguments, SessionWithProject>(ReadSessionAsync),
+        ["sessions.ListAllSessions"] = Read<NoArguments, SessionList>(ListAllSessionsAsync),
+        ["sessions.ListSessions"] = Read<ListSessionsArguments, SessionList>(ListSessionsAsync),
+        ["sessions.ListProjects"] = Read<ListProjectsArguments, ProjectList>(ListProjectsAsync),
+        ["sessions.CreateProject"] = Write<CreateProjectArguments, ProjectRowDto>(CreateProjectAsync),
+        ["sessions.SaveProject"] = Write<SaveArguments<ProjectRowDto>, ProjectWithSession>((call, args) => SaveProjectAsync(args, call)),
+        ["sessions.ArchiveProject"] = Write<OwnerChangeArguments, NoResult>((call, args) => ArchiveAsync(args, call, true)),
+        ["sessions.RestoreProject"] = Write<OwnerChangeArguments, NoResult>((call, args) => ArchiveAsync(args, call, false)),
+        ["sessions.ArchiveSession"] = Write<OwnerChangeArguments, NoResult>((call, args) => ApplyOwnerChangeAsync(args, call, true)),
+        ["sessions.RestoreSession"] = Write<OwnerChangeArguments, NoResult>((call, args) => ApplyOwnerChangeAsync(args, call, false)),
+        ["sessions.SaveResumeSessions"] = Write<IdsArguments, NoResult>((call, args) => PinAsync(args, call)),
+        ["sessions.ReadResumeSessions"] = Read<NoArguments, IdList>(ReadResumeSessionsAsync),
+        ["sessions.ReadSessionLifecycle"] = Read<OwnerArguments, LifecycleDto>(ReadSessionLifecycleAsync),
         };
         // The decided-change writes of TranscriptStore.5.cs: one handler, WriteAsync, for every name.
         foreach (string method in WriteMethods)

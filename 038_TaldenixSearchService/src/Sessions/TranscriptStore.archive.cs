@@ -28,7 +28,7 @@ internal sealed partial class TranscriptStore
         await call.SaveAsync().ConfigureAwait(false);
         // SingleAsync throws unless exactly one project session without a source session exists.
         Guid id = await call.Sessions.Where(session =>
-                session.ProjectId == row.Id && session.Kind == (int)SessionKind.Project && session.SourceSessionId == null)
+                session.ProjectId == row.Id && session.Kind == ProjectKind && session.SourceSessionId == null)
             .Select(session => session.Id).SingleAsync(call.Token).ConfigureAwait(false);
         return new ProjectWithSession(RowMap.Dto<ProjectRowDto>(row), id);
     }

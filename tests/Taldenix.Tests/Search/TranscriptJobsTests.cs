@@ -162,4 +162,49 @@ public sealed class TranscriptJobsTests
         Assert.Equal(SessionErrorKind.NotFound, (await store.CallAsync<ImportCompleteArguments, NoResult>("sessions.import.complete", new(operation, []))).Error!.Kind);
         Assert.Equal(2, (await store.CallAsync<OwnerArguments, TurnWindow>("sessions.ReadTurns", new(session.Id))).Value!.Count);
     }
+
+    /// <summary>
+    /// A project is created with its project session and listed with it; it is saved against its
+    /// revision (a stale one is refused), archived out of the list and restored; a session of it is
+    /// read with its project, listed, archived and restored, and marked for resume. Another account
+    /// sees none of it.
+    /// </summary>
+    [Fact]
+    public async Task ProjectsAndSessionsAreKeptPerAccount()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(ProjectsAndSessionsAreKeptPerAccount))) return;
+        await using var store = await Store.OpenAsync();
+        var project = new ProjectRowDto { Id = Guid.NewGuid(), Name = "Orchard" };
+        var main = new SessionRowDto { Id = Guid.NewGuid(), ProjectId = project.Id, Kind = 2, OwnerPluginId = "taldenix.memory" };
+        Assert.Null((await store.CallAsync<CreateProjectArguments, ProjectRowDto>("sessions.CreateProject", new(project, main))).Error);
+        async Task<ProjectWithSession[]> ProjectsAsync(bool archived = false, string account = "account") =>
+            [.. (await store.CallAsync<ListProjectsArguments, ProjectList>("sessions.ListProjects", new(archived), account)).Value!.Projects];
+        Assert.Equal(main.Id, Assert.Single(await ProjectsAsync(), listed => listed.Project.Id == project.Id).SessionId);
+
+        var saved = (await store.CallAsync<SaveArguments<ProjectRowDto>, ProjectWithSession>("sessions.SaveProject", new(project with { WorkingDirectory = "/home/orchard" }))).Value!;
+        Assert.Equal(("/home/orchard", 1L, main.Id), (saved.Project.WorkingDirectory, saved.Project.Revision, saved.SessionId));
+        Assert.Equal(SessionErrorKind.Concurrency, (await store.CallAsync<SaveArguments<ProjectRowDto>, ProjectWithSession>("sessions.SaveProject", new(project))).Error!.Kind);
+        await store.CallAsync<OwnerChangeArguments, NoResult>("sessions.ArchiveProject", new(project.Id, null!));
+        Assert.DoesNotContain(await ProjectsAsync(), listed => listed.Project.Id == project.Id);
+        Assert.Contains(await ProjectsAsync(true), listed => listed.Project.Id == project.Id);
+        await store.CallAsync<OwnerChangeArguments, NoResult>("sessions.RestoreProject", new(project.Id, null!));
+        Assert.Contains(await ProjectsAsync(), listed => listed.Project.Id == project.Id);
+
+        var session = new SessionRowDto { Id = Guid.NewGuid(), Kind = 0, OwnerPluginId = "taldenix.memory" };
+        Assert.Null((await store.CallAsync<CreateSessionArguments, StoredSessionDto>("sessions.CreateSession", new(project.Id, session))).Error);
+        var read = (await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id))).Value!;
+        Assert.Equal((session.Id, project.Id), (read.Session.Row.Id, read.Project.Id));
+        async Task<Guid[]> SessionsAsync() => [.. (await store.CallAsync<ListSessionsArguments, SessionList>("sessions.ListSessions", new(project.Id, false, 0))).Value!.Sessions.Select(listed => listed.Row.Id)];
+        Assert.Equal(new[] { session.Id }, await SessionsAsync());
+        await store.CallAsync<OwnerChangeArguments, NoResult>("sessions.ArchiveSession", new(session.Id, null!));
+        Assert.Empty(await SessionsAsync());
+        await store.CallAsync<OwnerChangeArguments, NoResult>("sessions.RestoreSession", new(session.Id, null!));
+        Assert.Equal(new[] { session.Id }, await SessionsAsync());
+        await store.CallAsync<IdsArguments, NoResult>("sessions.SaveResumeSessions", new([session.Id]));
+        Assert.Equal(session.Id, Assert.Single((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new())).Value!.Ids));
+
+        Assert.Empty(await ProjectsAsync(true, "another"));
+        Assert.Equal(SessionErrorKind.NotFound, (await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id), "another")).Error!.Kind);
+        Assert.Empty((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new(), "another")).Value!.Ids);
+    }
 }
