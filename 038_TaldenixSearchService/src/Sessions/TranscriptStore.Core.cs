@@ -204,7 +204,7 @@ ORDER BY e."index";
     }
     /// <summary>
     /// The routes of TranscriptStore.5.cs whose handlers are in the build: the held transaction,
-    /// the export and import, the deletion steps, the projects and sessions, and the context,
+    /// the reads a Memory transaction runs before it writes, the export and import, the deletion steps, the projects and sessions, and the context,
     /// transcript and turn reads and writes of the pieces that compile against this entity model. The full table there
     /// is of another version; its other handlers stand in pieces of that version.
     /// </summary>
@@ -218,6 +218,10 @@ ORDER BY e."index";
         ["sessions.export"] = Read<NoArguments, ExportResult>(ExportAsync),
         ["sessions.export.read"] = new Entry(ExportReadAsync, ServiceRequestClass.Read),
         ["sessions.export.release"] = new Entry(ExportReleaseAsync, ServiceRequestClass.Read),
+        ["sessions.read.queue"] = Read<QueueReadArguments, SessionRowSet>(ReadQueueRowsAsync),
+        ["sessions.read.worker"] = Read<WorkerReadArguments, SessionRowSet>(ReadWorkerRowsAsync),
+        ["sessions.read.conversation"] = Read<ConversationReadArguments, SessionRowSet>(ReadConversationRowsAsync),
+        ["sessions.read.human"] = Read<HumanReadArguments, SessionRowSet>(ReadHumanRowsAsync),
         ["sessions.read.usage"] = Read<UsageReadArguments, SessionRowSet>((call, args) => call.Store.UsageReadAsync(call, args)),
         ["sessions.ReadWorker"] = Read<IdArguments, SessionResult>((call, args) => call.Store.SessionAsync(call, args)),
         ["sessions.CreateSession"] = Write<CreateSessionArguments, StoredSessionDto>((call, args) => CreateSessionCoreAsync(args, call)),

@@ -207,4 +207,32 @@ public sealed class TranscriptJobsTests
         Assert.Equal(SessionErrorKind.NotFound, (await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id), "another")).Error!.Kind);
         Assert.Empty((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new(), "another")).Value!.Ids);
     }
+
+    /// <summary>
+    /// The reads a Memory transaction runs before it writes: a queue read carries the owner, its
+    /// project and its inputs, a worker read the worker with its turn and the session that started
+    /// it; another account reads none of them.
+    /// </summary>
+    [Fact]
+    public async Task TransactionReadsCarryTheOwnersRows()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(TransactionReadsCarryTheOwnersRows))) return;
+        await using var store = await Store.OpenAsync();
+        var owner = await store.CreateAsync(0);
+        var input = new InputDeliveryRowDto { Id = Guid.NewGuid(), OwnerId = owner, Text = "next" };
+        Assert.Null((await store.CallAsync<EnqueueArguments, EnqueuedInput>("sessions.Enqueue", new(owner, input, [], [], [], null!))).Error);
+        var queue = (await store.CallAsync<QueueReadArguments, SessionRowSet>("sessions.read.queue", new([owner]))).Value!.Rows;
+        Assert.Equal(owner, Assert.Single(queue.OfType<SessionRowDto>()).Id);
+        Assert.Single(queue.OfType<ProjectRowDto>());
+        Assert.Equal(input.Id, Assert.Single(queue.OfType<InputDeliveryRowDto>()).Id);
+
+        var worker = (await store.CallAsync<CreateWorkerArguments, StoredSessionDto>("sessions.CreateWorker", new(
+            new SessionRowDto { Id = Guid.NewGuid(), Kind = 1, OriginatingSessionId = owner },
+            new WorkerTurnRowDto { ResponseId = Guid.NewGuid(), Number = 0, Prompt = "summarise" }, [], new(0, 0)))).Value!.Row.Id;
+        var rows = (await store.CallAsync<WorkerReadArguments, SessionRowSet>("sessions.read.worker", new(worker))).Value!.Rows;
+        Assert.Equal(new[] { owner, worker }.Order(), rows.OfType<SessionRowDto>().Select(row => row.Id).Order());
+        Assert.Single(rows.OfType<WorkerTurnRowDto>());
+        Assert.Empty((await store.CallAsync<QueueReadArguments, SessionRowSet>("sessions.read.queue", new([owner]), "another")).Value!.Rows);
+        Assert.Empty((await store.CallAsync<WorkerReadArguments, SessionRowSet>("sessions.read.worker", new(worker), "another")).Value!.Rows);
+    }
 }
