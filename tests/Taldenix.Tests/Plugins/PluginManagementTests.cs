@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Plugins;
@@ -66,5 +67,25 @@ public sealed class PluginManagementTests
         var on = (await management.ReadCatalogAsync()).Families.Single(family => family.PluginId == id);
         Assert.True(on.RequestedEnabled);
         Assert.Equal(PluginEffectiveState.Enabled, on.EffectiveState);
+    });
+
+    /// <summary>
+    /// The desktop program's core bootstrap starts the bundled plugin-management package from plugins/: the package's
+    /// plugin creates the manager over the host's services, registers it as core.plugin-management and becomes ready, and
+    /// the program's IPluginManager reaches it and reports the role running.
+    /// </summary>
+    [Fact]
+    public Task The_core_bootstrap_starts_the_bundled_plugin_management_package() => UiSession.Run(async () =>
+    {
+        var home = Directory.CreateTempSubdirectory("plugin-management-").FullName;
+        await using var provider = Compose(home);
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var role = PluginManagementRole.Id;
+        var requested = ImmutableArray.Create(new CoreRoleCandidate(role, provider.GetRequiredService<CoreRolePolicies>().Get(role).BundledDefault!));
+        var result = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(provider.GetRequiredService<PluginGenerationFactory>(),
+            requested, new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.True(result.Ready, string.Join("; ", result.Failures.Select(failure => failure.Code + ": " + failure.Message)));
+        var catalog = await provider.GetRequiredService<IPluginManager>().ReadCatalogAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Contains(catalog.CoreRoles, snapshot => snapshot.RoleId == role && snapshot.Running is not null);
     });
 }
