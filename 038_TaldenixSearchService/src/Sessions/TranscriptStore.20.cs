@@ -8,22 +8,6 @@ namespace Taldenix.Search.Service.Sessions;
 
 internal sealed partial class TranscriptStore
 {
-    public static async Task<OpenResult> OpenAsync(Call call, OpenArguments args)
-    {
-        // Check existence first to return NotFound cleanly, then pin the source to the store.
-        if (!await call.Set<SourceRow>().AnyAsync(row => row.Id == args.ApplicationSourceId, call.Token).ConfigureAwait(false))
-        {
-            throw Fail.NotFound($"Source {args.ApplicationSourceId} does not exist.");
-        }
-
-        // SingleAsync throws unless the store holds exactly one identity row.
-        var identity = await call.Set<StoreIdentityRow>().SingleAsync(call.Token).ConfigureAwait(false);
-        // Pinning the transcript to the source replaces any source pinned before.
-        identity.TranscriptSourceId = args.ApplicationSourceId;
-        await call.SaveAsync().ConfigureAwait(false);
-        return new OpenResult(Guid.Parse(identity.StoreId));
-    }
-
     // ---------------------------------------------------------------- reads
 
     private static async Task<QueueSnapshotDto> QueueSnapshotAsync(Call call, Guid owner)

@@ -212,6 +212,7 @@ ORDER BY e."index";
     {
         var entries = new Dictionary<string, Entry>(StringComparer.Ordinal)
         {
+        ["sessions.open"] = Write<OpenArguments, OpenResult>(OpenAsync),
         ["sessions.tx.begin"] = new Entry(BeginAsync, ServiceRequestClass.Write),
         ["sessions.tx.commit"] = End(true),
         ["sessions.tx.rollback"] = End(false),

@@ -33,6 +33,21 @@ public sealed class TranscriptJobsTests
             null, null, false, selection, null, Guid.NewGuid(), Guid.NewGuid()), new([], [], [], []));
 
     /// <summary>
+    /// Opening with the registered application source answers the store's id, the same on
+    /// every open and for every account; a source that was never registered is not found.
+    /// </summary>
+    [Fact]
+    public async Task OpeningAnswersTheStoresId()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(OpeningAnswersTheStoresId))) return;
+        await using var store = await Store.OpenAsync();
+        foreach (var account in new[] { "account", "account", "another" })
+            Assert.Equal(store.Identity, (await store.CallAsync<OpenArguments, OpenResult>("sessions.open", new(store.Application), account)).Value!.StoreId);
+        var unknown = await store.CallAsync<OpenArguments, OpenResult>("sessions.open", new(Guid.NewGuid()));
+        Assert.Equal(SessionErrorKind.NotFound, unknown.Error!.Kind);
+    }
+
+    /// <summary>
     /// Deleting a session takes several steps (its own rows, then its history, then the session
     /// with the worker it started) and reports finished once both are gone, while a session beside
     /// it keeps its turns; another account's delete finishes without touching it.

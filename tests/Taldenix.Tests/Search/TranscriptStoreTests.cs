@@ -183,16 +183,20 @@ public sealed class TranscriptStoreTests
         private readonly Guid project = Guid.NewGuid();
         private PostgreSqlStore? postgres;
         private TranscriptStore? store;
+        internal Guid Identity { get; } = Guid.NewGuid();
+        /// <summary>The application source the Memory session store registers before it opens.</summary>
+        internal Guid Application { get; } = Guid.NewGuid();
 
         internal static async Task<Store> OpenAsync()
         {
             var opened = new Store();
             opened.postgres = await PostgreSqlStore.StartAsync(opened.scope.Root, default);
             var contexts = new MemoryDbContextFactory(() => new(() => opened.postgres.DataSource, false));
-            await new SearchStoreInitializer(contexts).InitializeAsync(Guid.NewGuid());
+            await new SearchStoreInitializer(contexts).InitializeAsync(opened.Identity);
             await using (var data = contexts.CreateDbContext())
             {
                 data.Set<ProjectRow>().Add(new ProjectRow { Id = opened.project, AccountKey = "account", Name = "Garden" });
+                data.Set<SourceRow>().Add(new SourceRow { Id = opened.Application, Name = "Taldenix", Kind = 1, Application = "taldenix" });
                 await data.SaveChangesAsync();
             }
             opened.store = new TranscriptStore(contexts, Path.Combine(opened.scope.Root, "staging"), new StoreDatabase(contexts));
