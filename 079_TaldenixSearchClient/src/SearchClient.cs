@@ -178,6 +178,7 @@ public sealed class SearchClient : IAsyncDisposable
     {
         using var body = new MemoryStream(request as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(request, request.GetType(), SearchJson.Options), false);
         var result = await subscription.InvokeAsync(operation, body, CallDeadlineMilliseconds, requestClass, cancellationToken).ConfigureAwait(false);
+        if (result.Status == ServiceResultStatus.Cancelled) cancellationToken.ThrowIfCancellationRequested();
         if (result.Status != ServiceResultStatus.Succeeded || result.Body is null)
             throw new ServiceProtocolException(result.Error?.Code ?? ServiceErrorCode.Unavailable,
                 $"{operation} ended with {result.Status}{(result.Error?.Message is { } detail ? ": " + detail : "")}.");
