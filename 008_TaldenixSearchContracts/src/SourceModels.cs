@@ -21,7 +21,7 @@ public sealed record SourceRegistration(
     Guid SourceId,
     string Name,
     RegisteredSourceKind Kind,
-    string RootPath,
+    string? RootPath,
     string? Application,
     SourceExclusions Exclusions,
     bool Draft

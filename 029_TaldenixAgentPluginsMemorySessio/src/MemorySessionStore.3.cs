@@ -81,9 +81,24 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore,
         account?.Key ?? throw new InvalidOperationException(
             "The session store is not initialized.");
 
-    /// <remarks>Opens the account's store on the Search service (EnsureOpenAsync).</remarks>
+    /// <remarks>
+    /// Opens the account's store on the Search service (EnsureOpenAsync) as an operation of its own,
+    /// so its "sessions.open" does not wait at EnterAsync; then releases the callers parked on the
+    /// resume gate, which a new store holds closed until it is open.
+    /// </remarks>
     /// <param name="cancellationToken">Observed while waiting for initialization and while the Search connection opens.</param>
-    public Task InitializeAsync(CancellationToken cancellationToken = default) => EnsureOpenAsync(cancellationToken);
+    public async Task InitializeAsync(CancellationToken cancellationToken = default)
+    {
+        this.inOperation.Value = true;
+        await EnsureOpenAsync(cancellationToken).ConfigureAwait(false);
+        TaskCompletionSource? waiter;
+        using (this.pause.EnterScope())
+        {
+            waiter = this.resumed;
+            this.resumed = null!;
+        }
+        waiter?.TrySetResult();
+    }
 
     /// <summary>
     /// Every call opens the store once and then checks that the scoped account is still the

@@ -98,7 +98,7 @@ public sealed class SearchClient : IAsyncDisposable
         var listed = await ListAsync(cancellationToken).ConfigureAwait(false);
         if (listed.Value?.Sources.FirstOrDefault(source => source.Registration.Application == application) is { } existing)
             return existing.Registration.SourceId;
-        var registration = new SourceRegistration(Guid.NewGuid(), name, RegisteredSourceKind.Application, null!, application,
+        var registration = new SourceRegistration(Guid.NewGuid(), name, RegisteredSourceKind.Application, null, application,
             new SourceExclusions([], []), false);
         var saved = await SaveAsync(new SourceChange(Guid.NewGuid(), registration, null, new SourceExclusions([], [])), cancellationToken).ConfigureAwait(false);
         return saved.Value?.SourceId ?? throw new IOException(saved.Error?.Message ?? "The application source was not registered.");

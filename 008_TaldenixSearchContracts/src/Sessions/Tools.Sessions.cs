@@ -3,8 +3,8 @@ namespace Taldenix.Search.Contracts.Sessions;
 using System.Collections.Generic;
 using System;
 
-public sealed record ListWorkersArguments(string PluginId, Guid? OriginatingSessionId,
-    IReadOnlyList<int> Statuses);
+public sealed record ListWorkersArguments(string? PluginId, Guid? OriginatingSessionId,
+    IReadOnlyList<int>? Statuses);
 
 public sealed record SessionResult(StoredSessionDto Session);
 

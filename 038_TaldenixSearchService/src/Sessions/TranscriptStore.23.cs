@@ -10,7 +10,7 @@ internal sealed partial class TranscriptStore
     /// Returns empty results with both path flags false and a null head when no owning session can
     /// be resolved.
     /// </summary>
-    public async Task<ForkSourceRows> ForkSourcesAsync(Call call, TranscriptArgs args)
+    private static async Task<ForkSourceRows> ForkSourcesAsync(Call call, ForkSourceReadArguments args)
     {
         var rows = new List<TranscriptRowDto>();
         var chains = new Dictionary<Guid, ContextChainDto>();
@@ -36,7 +36,7 @@ internal sealed partial class TranscriptStore
         if (session is null)
             return new(rows, [], false, false, null);
 
-        await AddOwnersAsync(call, rows, [session]).ConfigureAwait(false);
+        rows.AddRange(await OwnerRowsAsync(call, [session.Id]).ConfigureAwait(false));
         var contextIds = new HashSet<Guid>();
         Guid? sourceContext = null;
         // One checkpoint id is looked up as a regular checkpoint, a native checkpoint and a fork
@@ -155,12 +155,19 @@ internal sealed partial class TranscriptStore
                     .SingleOrDefaultAsync(row => row.Id == prefixId, call.Token).ConfigureAwait(false);
                 if (prefix is not null)
                     targetPath = await OnPathAsync(call, target.ParentId is { } parent ?
-                        new PathHead(parent, target.Position - 1) : null, prefix).ConfigureAwait(false);
+                        new PathHead(parent, target.Position - 1, 0) : null, prefix).ConfigureAwait(false);
             }
         }
 
         // Context chains are keyed by id in the dictionary, so each appears once even when several
         // checkpoints share it.
         return new(rows, [.. chains.Values.ToArray()], basePath, targetPath, head?.Id);
+    }
+
+    /// <summary>Adds the context chain of a delta once.</summary>
+    private static async Task AddContextDeltaJsonAsync(Call call, Dictionary<Guid, ContextChainDto> chains, Guid? deltaId)
+    {
+        if (deltaId is { } id && !chains.ContainsKey(id))
+            chains[id] = await ChainAsync(id, call).ConfigureAwait(false);
     }
 }

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using Taldenix.Search.Service.Storage;
 using Microsoft.EntityFrameworkCore;
 
@@ -135,13 +136,36 @@ internal sealed partial class TranscriptStore
     }
 
     /// <summary>
-    /// Deletes the member sessions (their grants, resume rows and usage summaries go with them)
-    /// and then the project, when a project is being deleted.
+    /// The history a member made that a session outside the set still reaches (a fork sharing its
+    /// early turns) passes to the first such session of the project whose path holds it, as a
+    /// node's origin must be a session that exists.
+    /// </summary>
+    private const string AdoptQuery = """
+WITH RECURSIVE path(SessionId, Kind, Id, ParentId) AS (
+    SELECT s.Id, s.Kind, h.Id, h.ParentId FROM sessions s JOIN history_nodes h ON h.Id = s.HeadNodeId
+    WHERE s.ProjectId IN (SELECT m.ProjectId FROM sessions m WHERE m.Id = ANY(@owners)) AND s.Id <> ALL(@owners)
+    UNION
+    SELECT p.SessionId, p.Kind, h.Id, h.ParentId FROM history_nodes h JOIN path p ON h.Id = p.ParentId)
+UPDATE history_nodes n SET OriginId = r.SessionId, OriginKind = r.Kind
+FROM (SELECT DISTINCT ON (Id) Id, SessionId, Kind FROM path ORDER BY Id, SessionId) r
+WHERE n.Id = r.Id AND n.OriginId = ANY(@owners);
+""";
+
+    /// <summary>
+    /// Deletes the member sessions (their grants, resume rows and usage summaries go with them),
+    /// once the history they made that others still reach has passed to those others, and then
+    /// the project, when a project is being deleted.
     /// </summary>
     private static async Task FinishAsync(Call call, Guid[] set, Guid? project)
     {
         if (set.Length != 0)
         {
+            await call.Data.Database.OpenConnectionAsync(call.Token).ConfigureAwait(false);
+            await using (DbCommand adopt = Command(call, AdoptQuery))
+            {
+                Parameter(adopt, "owners", set);
+                await adopt.ExecuteNonQueryAsync(call.Token).ConfigureAwait(false);
+            }
             // The links between members are cleared first, as a worker's origin restricts the
             // deletion of the session it came from.
             await call.Sessions.Where(row => set.Contains(row.Id) && row.OriginatingSessionId != null)

@@ -219,7 +219,7 @@ public sealed class TranscriptJobsTests
         Assert.Equal(session.Id, Assert.Single((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new())).Value!.Ids));
 
         Assert.Empty(await ProjectsAsync(true, "another"));
-        Assert.Equal(SessionErrorKind.NotFound, (await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id), "another")).Error!.Kind);
+        Assert.Null((await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id), "another")).Value);
         Assert.Empty((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new(), "another")).Value!.Ids);
     }
 

@@ -207,6 +207,10 @@ public sealed class TranscriptStoreTests
             SessionWire.Read<SessionReply<TResult>>(await store!.HandleAsync(operation, connection,
                 SessionWire.Write(new SessionRequest<TArgs>(account, arguments)), default));
 
+        /// <summary>Hands a session request to the store as the search service's dispatcher does.</summary>
+        internal Task<byte[]> InvokeAsync(string operation, byte[] body, CancellationToken token) =>
+            store!.HandleAsync(operation, connection, body, token);
+
         /// <summary>A session of the given kind (0 a conversation, 1 a worker) in the project.</summary>
         internal async Task<Guid> CreateAsync(int kind)
         {

@@ -1,6 +1,13 @@
+using Taldenix.Agent.Host.Core.OAuth;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Inference;
 using Taldenix.Agent.Plugins.Memory.Sessions;
 using Taldenix.Agent.Sdk;
+using Taldenix.LocalServices;
+using Taldenix.Search.Client;
 using Taldenix.Search.Contracts;
+using Taldenix.Tests.LocalServices;
+using Taldenix.Tests.Search;
 using Xunit;
 
 namespace Taldenix.Tests.SessionStore;
@@ -38,5 +45,39 @@ public sealed class MemorySessionStoreTests
             MemorySessionStorePlugin.ValidateObservedWriter(store, context, Observed(candidate, observedStore: Guid.NewGuid()))).Evidence.ErrorCode);
         Assert.Throws<CoreStoreOpeningException>(() => MemorySessionStorePlugin.ValidateObservedWriter(store, context,
             new SearchStoreEvidence(SearchStoreImageKind.Unknown, context.OperationId, null, null, null, null, "StoreInUse", null, null)));
+    }
+
+    /// <summary>
+    /// The store as its plugin creates it (the plugin's constructor arguments: the connect and stop of the search
+    /// service, the signed-in account, the payload codec), over the search service program memory-import installed:
+    /// it opens the account's store, and a project and a session written read back.
+    /// </summary>
+    [Fact]
+    public async Task ASessionWrittenThroughTheServiceReadsBack()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(ASessionWrittenThroughTheServiceReadsBack))) return;
+        using var scope = new ServiceScope();
+        var (folders, arguments) = await SearchServiceProgramTests.InstallOverLegacyStoreAsync(scope);
+        var imported = await SearchServiceProgramTests.RunAsync(Path.Combine(SearchServiceProgramTests.ImportFolder, "memory-import"), arguments);
+        Assert.True(imported.Exit == 0, imported.Output);
+        // The service reopens its committed store before it serves; until then it refuses calls.
+        async Task<SearchClient> ConnectAsync(CancellationToken token)
+        {
+            var client = await SearchClientRuntime.ConnectAsync(new SearchServiceProgramTests.SearchPackagePlatform(), folders with { CreateIfMissing = false }, token);
+            for (var wait = 0; ; wait++)
+                try { await client.ListAsync(); return client; }
+                catch (ServiceProtocolException) when (wait < 1200) { await Task.Delay(100, token); }
+        }
+        var account = new BrokerAccountView(new Uri("https://broker.test/"), BrokerAccountStatus.Approved, "account-1");
+        await using var store = new MemorySessionStore(ConnectAsync,
+            token => SearchClientRuntime.StopServiceAsync(folders with { CreateIfMissing = false, ModelFiles = null }, token),
+            _ => Task.FromResult(account), new InferencePayloadCodec(), TimeProvider.System, _ => ValueTask.FromResult(scope.Root));
+
+        await store.InitializeAsync();
+        var project = await store.CreateProjectAsync(scope.Root, "Orchard");
+        var session = await store.CreateSessionAsync(project.Id, "Harvest plan");
+        var read = Assert.IsType<StoredSession>(await store.ReadSessionAsync(session.Id));
+        Assert.Equal(("Harvest plan", project.Id), (read.Title, read.ProjectId));
+        Assert.Contains(await store.ListAllSessionsAsync(), item => item.Id == session.Id);
     }
 }
