@@ -47,27 +47,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // connection rows. A connection with no workers gets an empty array, not a missing
             // entry.
             var occupied = this.workers.OccupiedByConnection();
-            // Only connections that are Ready or Unchecked are offered. Recommended models sort
-            // first, then by display name, ignoring case in the current culture.
-            var connections = observed.Connections.Where(static row =>
-                row.Readiness is ModelConnectionReadiness.Ready or ModelConnectionReadiness.Unchecked)
-                .Select(row => new WorkerConnectionOptions(
-                    row.ConnectionId,
-                    row.Provider,
-                    row.DisplayName,
-                    models.Where(model => string.Equals(model.ConnectionId, row.ConnectionId, StringComparison.Ordinal))
-                        .OrderByDescending(model => model.Recommended)
-                        .ThenBy(model => model.Display, StringComparer.CurrentCultureIgnoreCase)
-                        .Select(model => model.Reference)
-                        .ToArray(),
-                    row.ModelMetadata
-                        .Select(item => new WorkerConnectionModelMetadata(item.Model, item.ContextWindowTokens,
-                            item.MaximumOutputTokens, item.InputPriceMicros, item.OutputPriceMicros,
-                            item.CachedInputPriceMicros, item.Currency))
-                        .OrderBy(item => item.Model, StringComparer.Ordinal)
-                        .ToArray(),
-                    metadata.SingleOrDefault(item => string.Equals(item.ConnectionId, row.ConnectionId, StringComparison.Ordinal)),
-                    occupied.TryGetValue(row.ConnectionId, out var workerIds) ? workerIds : []))
+            // Every observed connection is described; one that cannot take a worker now is offered
+            // as unavailable, with its diagnostic.
+            var connections = observed.Connections
+                .Select(row => DescribeConnection(row, observed, metadata, models, occupied))
                 .ToArray();
             // The injected time provider is used when present, so tests can fix the timestamp.
             // Otherwise system time is used.
@@ -232,7 +215,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 var models = await session.RefreshModelsAsync(cancellationToken).ConfigureAwait(false) ?? [];
                 StoredSession? durable;
                 using (roster.Gate.EnterScope()) durable = roster.Sessions.GetValueOrDefault(session.Id);
-                if (durable is null || durable.WorkspaceBlocked || durable.Kind is ConversationKind.Output) return;
+                if (durable is null || durable.WorkspaceBlocked || durable.Kind is ConversationKind.Worker) return;
                 // A model is applied again when none is selected, or when the selected connection
                 // is no longer listed.
                 if (durable.Model is not { } selection || known is not null && !known.Contains(selection.Route.ConnectionId))

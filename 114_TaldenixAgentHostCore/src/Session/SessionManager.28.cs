@@ -99,14 +99,14 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
   public async Task<Guid> CreateBackgroundWorkerAsync(
     string pluginId,
-    string workspace,
+    string? workspace,
     Guid workerId,
     BackgroundWorkerRequest request,
     WorkerCreationPlanner planner,
-    WorkerCommandAuthority authority,
+    WorkerCommandAuthority? authority,
     CancellationToken cancellationToken = default)
   {
-    Session origin;
+    StoredSession origin;
     Project project;
     SessionRunIdentity? defaults;
     FileScopeSnapshot captured;
@@ -117,8 +117,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
       this.RequirePromptOwner(request.OriginatingSessionId,
         this.PromptControlFor(request.OriginatingSessionId));
       origin = this.roster.Sessions[request.OriginatingSessionId];
-      // Single throws unless exactly one project contains the originating session.
-      project = this.roster.Projects.Single(candidate => candidate.Contains(origin.Id));
+      // Single throws unless exactly one project is the originating session's.
+      project = this.roster.Projects.Single(candidate => IsOriginProject(candidate, origin));
       defaults = this.OpenSession(origin.Id)?.CaptureWorkerDefaults();
       // Prefers the file scope the open session captured for workers; falls back to the session's
       // current scope when the session is not open or captured none.
@@ -126,7 +126,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         this.FileSnapshot(new HostScopeTarget(HostScopeKind.Session, origin.Id));
     }
 
-    using IManagedFileScope scope = this.fileScopes.Create(() => captured, GrantWorkerGitDataAsync);
+    using IManagedFileScope scope = this.fileScopes.Create(() => captured, token => OriginPolicyAsync(origin, token));
     captured = await scope.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
 
     PermissionMode mode = captured.Mode;
@@ -199,12 +199,12 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
       // The store write and the insertion run through the queue; insertion happens only when the
       // store returned a record.
       this.Enqueue(
-        async () => record = await this.store.CreateWorkerAsync(new WorkerSpawn(origin.Id, pluginId, origin.Model, origin.Model.Effort, records.ConversationKind.worker, creation, policy), CancellationToken.None).ConfigureAwait(false),
-        _ =>
+        async () =>
         {
-          if (record is not null)
-            this.InsertSession(new Session(record, SessionWarnings.FromSpawn(request)), attachAtFront: true);
+          record = await this.ReserveWorkerAsync(creation, workspace, CancellationToken.None).ConfigureAwait(false);
+          this.RememberSession(record, newIdentity: true);
         },
+        message => logger.Error("A background worker could not be created: {Message}", message),
         completion);
       await completion.Task.ConfigureAwait(false);
       stored = record!;

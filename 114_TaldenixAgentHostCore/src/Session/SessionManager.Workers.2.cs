@@ -14,7 +14,7 @@ public sealed partial class SessionManager
             {
                 workers.BeginPumpPass();
                 // Admits workers one by one until none more can start in this pass.
-                while (await AdmitNextWorkerAsync().ConfigureAwait(false)) { }
+                while (await TryStartAutonomousWorkerAsync().ConfigureAwait(false)) { }
                 if (!workers.EndPumpPass(lifetime.ShuttingDown)) break;
             }
         }
@@ -26,10 +26,4 @@ public sealed partial class SessionManager
             ReportWorkerSchedulingFailure(null, null, exception);
         }
     }
-
-    // The wake start of one worker.
-    private async Task<StoredSession> RecordWakeWorkerStartAsync(Guid workerId, Guid runId, CancellationToken cancellationToken, long expectedRevision = 0, string? stage = null) =>
-        await store.CreateWakeStartAsync(
-            workerId, runId, owners.Claim.ClaimToken, sharedWorkCore.NextStartWaker(), cancellationToken,
-            expectedRevision: expectedRevision, stage: stage).ConfigureAwait(false);
 }

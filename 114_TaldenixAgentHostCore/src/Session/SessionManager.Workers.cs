@@ -151,31 +151,17 @@ public sealed partial class SessionManager
         return committed;
     }
 
-    // Destroy may have truthfully reached no-profile Claimed/Failed before this settlement coordinator
-    // established its own decision. The table record that settlement is authoritative; it must not turn
-    // an idempotent stop of an already-failed worker into an operation error after allocation ended.
+    // The stopped acquisition is disposed (its attempt cancelled and awaited, its resources released)
+    // and leaves the worker table whether that succeeded or failed.
     private async Task SettleStoppedAcquisitionAsync(Guid workerId, OwnedWorkspaceAcquisition acquisition)
     {
         try
         {
-            await acquisition.SettleStoppedAsync().ConfigureAwait(false);
-        }
-        catch (InvalidOperationException)
-        {
-            // A settle failure is tolerated only when the durable acquisition record is already
-            // Claimed or Failed. Any other state rethrows the original exception.
-            var recorded = await store.ReadAcquisitionAsync(acquisition.Recorded.Id, CancellationToken.None)
-                .ConfigureAwait(false);
-            if (recorded is not { State: AcquisitionState.Claimed or AcquisitionState.Failed })
-            {
-                throw;
-            }
+            await acquisition.Operation.DisposeAsync().ConfigureAwait(false);
         }
         finally
         {
-            // The acquisition leaves the worker table whether settlement succeeded, was tolerated,
-            // or failed.
-            workers.RemoveAcquisition(workerId, acquisition);
+            workers.ForgetAcquisition(workerId, acquisition, lifecycleSettled: true);
         }
     }
 
@@ -203,8 +189,9 @@ public sealed partial class SessionManager
     }
 
     /// <summary>
-    /// Validates and plans a new worker under the workflow gate. The gate is then released and
-    /// admission runs outside it, so slow resource approval does not block other workflow commands.
+    /// Checks the start under the workflow gate. The gate is then released: the worker's workspace
+    /// is cut and the worker planned and created outside it, and CreateBackgroundWorkerAsync repeats
+    /// its own guards before it commits.
     /// </summary>
     internal async Task<Guid> StartBackgroundWorkerAsync(
         string pluginId,
@@ -214,7 +201,6 @@ public sealed partial class SessionManager
     {
         WorkerCreationPlanner planner;
         Guid workerId;
-        string workspace;
         await lifetime.WorkflowGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -226,31 +212,26 @@ public sealed partial class SessionManager
             {
                 throw new InvalidOperationException("The background worker creation service is not configured.");
             }
-            // The spawner policy is approved first, and the worker folder is then added to its
-            // roots (see WithWorkerFolder).
-            request = WithWorkerFolder(
-                await authority!.ApproveSpawnerPolicyAsync(request, cancellationToken).ConfigureAwait(false),
-                planner.WorkerFolder);
-
             // Cheap preconditions fail the caller immediately; none of them reserves repository resources
-            // or runnable capacity. The admitted execution additionally includes prompt and split-brain
-            // guards immediately before resource acquisition.
-            plugins.PlanBackgroundRun(pluginId, request);
+            // or runnable capacity.
+            RequireWorkerStartAuthority(authority, pluginId, request);
+            RequireWorkerFamilyEnabled(pluginId);
             // The identity is created before the workspace path is resolved because the path is
             // derived from it.
             workerId = Guid.NewGuid();
-            workspace = await WorkerWorkspaceAsync(workerId, request.Workspace, cancellationToken)
-                .ConfigureAwait(false);
-            await admission.PreflightAsync(authority!, request, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
-            // The gate is released before admission. Anything checked above can change before
-            // AdmitBackgroundWorkerAsync commits, which is why admission repeats its own guards.
             lifetime.WorkflowGate.Release();
         }
-        return await AdmitBackgroundWorkerAsync(
-            pluginId, request, authority!, planner, workerId, workspace, cancellationToken)
+        // A worker that names no workspace gets one cut from its origin's repositories (none when the
+        // origin has none).
+        var workspace = request.Workspace is null
+            ? await ProvisionWorkerWorkspaceAsync(request.OriginatingSessionId, workerId, cancellationToken)
+                .ConfigureAwait(false)
+            : null;
+        return await CreateBackgroundWorkerAsync(
+            pluginId, workspace, workerId, request, planner, authority, cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -264,94 +245,6 @@ public sealed partial class SessionManager
                 : policy.WritableRoots,
             ReadableRoots = policy.ReadableRoots is null ? null : [.. policy.ReadableRoots, folder],
         };
-
-    /// <summary>
-    /// Builds the initial StoredSession for the worker: turn 1, a workspace that is Preparing and
-    /// Retained, and outcome delivery Withheld. The session is committed through AdmitWorkerAsync
-    /// and the work queue is then signalled.
-    /// </summary>
-    private async Task<Guid> AdmitBackgroundWorkerAsync(
-        string pluginId,
-        BackgroundWorkerRequest request,
-        WorkerCommandAuthority? authority,
-        WorkerCreationPlanner planner,
-        Guid workerId,
-        string workspace,
-        CancellationToken cancellationToken)
-    {
-        StoredSession worker;
-        try
-        {
-            // The workspace resource is always the first entry. Every resource starts at 0 and
-            // gets its own fresh identity.
-            var resources = new List<WorkerResource>
-            {
-                new(Guid.NewGuid(), workerId, WorkerResourceKind.Workspace, 0),
-            };
-            var requirement = await authority!.LocalApproveResources(request, cancellationToken).ConfigureAwait(false);
-            resources.AddRange(requirement.Resources.Select(kind => new WorkerResource(
-                Guid.NewGuid(), workerId, kind, 0)));
-            // Only approved resource kinds that map to an execution-environment component become
-            // acquisition kinds. Kinds mapping to null are dropped.
-            var acquisitionKinds = requirement.Resources
-                .Select(RemoteAcquisition.ComponentOf)
-                .Where(component => component is not null)
-                .Cast<ExecutionEnvironmentComponent>()
-                .ToArray();
-            var behavior = authority.Behavior;
-            var tools = plugins.BackgroundRunTools(pluginId);
-            var providerProfileId = planner.ResolveProfile(request.ProfileName, authority.TrustRoot).Id;
-            // Unset thinking behaviour defaults to "off". Writable roots are copied from the trust
-            // root, or left empty when it has none.
-            worker = new StoredSession(
-                workerId, authority.TrustRoot.Id, authority.TrustRoot.PermissionMode,
-                authority.TrustRoot.AllowedWritableRoots is { } roots ? [.. roots] : [],
-                providerProfileId, request.Model, behavior.Thinking ?? "off",
-                behavior.SafeCommands, planner.Git.CurrentBranch(authority.WorkspaceRoot), null,
-                request.ModelMaxTokens, behavior.Narrate, behavior.ChangeLog, behavior.NarrateBefore,
-                true, SessionStatus.Idle,
-                tools.Enabled.Select(tool => tool.Name).ToArray(), tools.Ask.Select(tool => tool.Name).ToArray(),
-                [],
-                request.Instructions, [],
-                null, null, false, 0, null,
-                [SystemMessages.SystemMessageBytes($"format:{request.Kind}")],
-                0, 0, null, authority.WorkspaceRoot,
-                (remote.ResolveRouteAddress(authority.TrustRoot.Id)
-                    ?? throw new InvalidOperationException("The remote host route is unavailable."))
-                    .WithProtocol(authority.InheritedRemote.Protocol),
-                workspace, [],
-                authority.SpawnerWorkerId, authority.TrustRoot.ExecutionFingerprint, null, authority.InheritedRemote,
-                new WorkerMetadata(pluginId, request.Kind, authority.OriginatingSessionId,
-                    authority.RefinementParentWorkerId, request.Instructions, request.Timeout, resources,
-                    [new WorkerTurn(1, new WorkerHandoff(
-                        authority.File.FilePath, authority.File.PluginId, authority.File.ContentHash,
-                        authority.File.Input.Schema is null
-                            ? WorkerInputDelivery.Omitted
-                            : WorkerInputDelivery.Arguments),
-                        new WorkerWorkspace(workspace, null, null,
-                            WorkerWorkspaceAcquisitionState.Preparing,
-                            WorkerWorkspaceIntegrationState.NotContributed,
-                            WorkerWorkspaceCleanupState.Retained,
-                            acquisitionKinds),
-                        null, ExecutionLeaseState.Preparing, null, null, null)],
-                    1, WorkerOutcomeDelivery.Withheld,
-                    authority.HandoffDeliverability,
-                    WorkerOutcomeDelivery.Withheld),
-                workerId, null, 0, authority.ContextBaseline);
-            worker = await AdmitWorkerAsync(authority.OriginatingSessionId, worker, cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception failure) when (plugins.CleanupAbandonedBackgroundFile(pluginId, authority!.File))
-        {
-            throw new InvalidOperationException(
-                "The background worker handoff file was retained in quarantine.", failure);
-        }
-
-        // Explicit spawn and subscription admission use the same mutation queue and ownership indexes as
-        // ordinary accepted asynchronous work. Callers of SendPromptAsync do not observe this operational
-        // generation; their acceptance remains a communication-only result.
-        await SignalWork(worker.ProjectId, worker.Id).ConfigureAwait(false);
-        return worker.Id;
-    }
 
     internal async Task<StoredSession> ExecuteWorkerAsync(
         Guid workerId,
@@ -379,10 +272,10 @@ public sealed partial class SessionManager
             var worker = await ReadWorkerForStageAsync(
                     workerId, expectedRevision, runId, "execution", cancellationToken)
                 .ConfigureAwait(false);
-            // Execution needs an Idle or Stopped worker whose workspace acquisition is already
-            // Claimed. Preparing or released workspaces are refused.
-            if (worker.Status is not (SessionStatus.Idle or SessionStatus.Stopped) ||
-                worker.Worker!.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Claimed)
+            // Execution needs an Idle, Queued or Stopped worker whose workspace acquisition is already
+            // Acquired. Preparing or released workspaces are refused.
+            if (worker.Status is not (SessionStatus.Idle or SessionStatus.Queued or SessionStatus.Stopped) ||
+                worker.Worker!.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Acquired)
             {
                 throw new InvalidOperationException("Worker execution requires admitted work with an acquired workspace.");
             }
@@ -413,7 +306,7 @@ public sealed partial class SessionManager
             // The execution starts in the background while the gate is held. The caller waits for
             // its result only after the gate is released, because settlement itself needs the
             // gate.
-            StartWorkerActivity(() => RunWorkerExecutionAsync(owned));
+            StartWorkerActivity(() => RunOwnedWorkerAsync(owned));
         }
         finally
         {
@@ -428,232 +321,22 @@ public sealed partial class SessionManager
         }
     }
 
-    /// <summary>
-    /// Runs one execution to settlement and records every failure path as a redelivery completion.
-    /// Its finally block always finishes task status, notifies at most once, and forgets the
-    /// execution.
-    /// </summary>
-    private async Task RunWorkerExecutionAsync(OwnedWorkerExecution owned)
+    // Reads a worker for one stage of its scheduled run: the worker must still be at the revision the
+    // run last saw, and its slot must belong to that run.
+    private async Task<StoredSession> ReadWorkerForStageAsync(
+        Guid workerId, long expectedRevision, Guid runId, string stage, CancellationToken cancellationToken)
     {
-        try
+        var worker = await store.ReadWorkerAsync(workerId, cancellationToken).ConfigureAwait(false)
+            ?? throw new KeyNotFoundException("The worker does not exist.");
+        if (worker.Revision != expectedRevision)
         {
-            var worker = owned.Worker;
-            // Execution has no host-event continuation. However long it waits for its model turn and child
-            // result, including sleeping-host liveness across suspend and resume, here is its semantic
-            // ceiling. The ceiling covers committed prompts and delegated execution, so the plugin receives
-            // nothing that the authoritative state machine has not carried rather than a timer racing in
-            // front of a successor.
-            TimeSpan timeout;
-            if (worker.Worker!.Timeout is { } policy)
-            {
-                var state = await store.ReadStateAsync(cancellationToken: CancellationToken.None).ConfigureAwait(false);
-                var plugin = state.Plugins.FirstOrDefault(candidate => candidate.PluginId == worker.Worker!.PluginId)
-                    ?? throw new InvalidPluginInputException(
-                        "worker-plugin-unavailable", "The worker's plugin is unavailable.");
-                // The plugin's retry-after backoff counts only when its timeout class matches the
-                // worker's limit. Negative or missing remaining time is clamped to 0; for example,
-                // -500 ms becomes TimeSpan.Zero.
-                TimeSpan? remaining = plugin.TimeoutBackoff.Class == policy.Limit.Class
-                    ? TimeSpan.FromMilliseconds(Math.Max(0,
-                        plugin.TimeoutBackoff.RetryAfterRemainingMilliseconds ?? 0))
-                    : null;
-                timeout = policy.TimeoutFor(remaining);
-            }
-            else
-            {
-                // A worker without a timeout policy gets no ceiling of its own.
-                timeout = TimeSpan.MaxValue;
-            }
-            var deadline = DateTime.UtcNow + timeout;
-            using var timeoutCancellation = new CancellationTokenSource(timeout);
-            var execution = new WorkerExecutionToken(worker.Id, timeout);
-            // The linked token fires on a sandbox termination or on the ceiling, whichever comes
-            // first.
-            using var linked = pluginExecutions.Join(owned.SandboxTerminations.Token, timeoutCancellation.Token);
-            owned.Execution = execution;
-            // The ambient execution context is cleared in the inner finally so it does not leak
-            // into later work on this flow.
-            WorkerExecutionContext.Current = execution;
-            ChangeScopeOwners(() =>
-            {
-                roster.EjectWorker(worker.Id, TimeSpan.Zero);
-                // Active-time truth cannot discount waits that Stop already committed. Close only the
-                // previous still-running activity here; the ceiling armed above owns the remaining current
-                // service budget from the committed deadline.
-                roster.StopTimers(worker.Id, (ToolBranch?)null, excluding: worker.Id);
-            });
-            using var runtime = nativeSessionFactory(worker);
-            Func<Task> operation = async () =>
-            {
-                try
-                {
-                    await AttachAsync(worker, runtime, execution).ConfigureAwait(false);
-                    // A remote owned worker's retained lease now has a durable holder. Close its protocol
-                    // lane while the burst runs, then rebind the newest active lane before the terminal
-                    // commit reconnects the pool.
-                    var remoteLifecycle = runtime.RemoteExecutionLifecycle;
-                    // Only remote runtimes park. Local runtimes continue immediately through a
-                    // completed task.
-                    Task parked = remoteLifecycle?.ParkAsync(linked.Token) ?? Task.CompletedTask;
-                    await parked.ConfigureAwait(false);
-                    // A runtime-owned child never overlaps the parent's hosted command/browser authority.
-                    // Commit the reservation only after the unrelated idle/disconnect wait has returned.
-                    HostReservation? childReservation = child is not null
-                        ? await operationCoordinator.RunHostOperationAsync(owned.Lease, true, child.HostOperation)
-                            .ConfigureAwait(false)
-                        : null;
-                    try
-                    {
-                        await RunTimedOutTurnAsync(runtime, linked.Token);
-                        // Reactivation, clock re-arming, and terminal settlement belong to the runtime-owned
-                        // clock scope. Settle live descendants there now that execution reached terminal time.
-                        ChangeScopeOwners(() => roster.StopTimers(worker.Id, (ToolBranch?)null, excluding: worker.Id));
-                        // Rebinding is attempted only when parking actually succeeded, so a failed
-                        // park never rebinds a lane it did not hold.
-                        if (parked.IsCompletedSuccessfully && remoteLifecycle is not null)
-                        {
-                            Task rebinding = remoteLifecycle.RebindAsync(linked.Token);
-                            await rebinding.ConfigureAwait(false);
-                        }
-                        StoredPromptClaim[] claims = owned.CommunicationClaims.ToArray();
-                        // Without communication claims, the execution commit is bounded by the
-                        // same deadline as the turn. With claims, the reply is committed through
-                        // the guarded prompt path under the linked token.
-                        if (claims.Length == 0)
-                        {
-                            using var settlementLimit = BoundedOperation(deadline);
-                            await CommitWorkerExecutionAsync(owned).WaitAsync(settlementLimit.Token).ConfigureAwait(false);
-                        }
-                        else
-                        {
-                            // An execution also owns the terminal delivery of its current RecoveringReply. This is
-                            // deliberately the same guarded primitive used by an already-running session, never an
-                            // alternate claim from the restored handoff snapshot.
-                            (PromptIdempotentResult change, _) = await CommitPromptAsync(
-                                    owned.Worker.Id, claims, owned.Result, owned, linked.Token)
-                                .ConfigureAwait(false);
-                            // The committed owner is cast back to the worker session, and the
-                            // status is taken from the prompt result.
-                            owned.Committed = ((StoredSession)(object)change.Owner) with { Status = change.Status };
-                        }
-                        if (child is not null)
-                        {
-                            // The wait for the child's terminal state is skipped when the child
-                            // already recorded an intervention for this run.
-                            if (!owned.Committed!.Worker!.Turns[^1].RecoveredPluginInterventions.Any(intervention =>
-                                intervention.InterventionId == owned.RunId))
-                            {
-                                // A durable child can legitimately outlive the idle parent. Its relay remains a
-                                // guarded lifecycle suspense until the child settles under the same caller ceiling.
-                                // Settlement still follows the child's durable outcome even across clock suspension
-                                // and restart. Every participant shares one ceiling and its semantic
-                                // Exhausted/Error edges survive the interruption.
-                                using var childLimit = BoundedOperation(child.Deadline);
-                                await child.ListenToTerminalTrap().WaitAsync(childLimit.Token).ConfigureAwait(false);
-                            }
-                        }
-                        childReservation?.Dispose();
-                        // Cleared after disposal so the finally block below does not dispose the
-                        // reservation a second time.
-                        childReservation = null;
-                    }
-                    finally
-                    {
-                        childReservation?.Dispose();
-                        // The runtime is disposed and the scope split on every path, including
-                        // failures inside the turn.
-                        await runtime.DisposeAsync().ConfigureAwait(false);
-                        ChangeScopeOwners(() => roster.SplitWorker(worker.Id));
-                    }
-                }
-                catch (Exception ex) when (IsSandboxTermination(owned.SandboxTask, ex))
-                {
-                    await CompleteRedeliveryWorkerAsync(
-                        owned.Worker.Id, WorkerTimeoutMessage(execution),
-                        execution.Detail, WorkerIncompleteDelivery(execution)).ConfigureAwait(false);
-                }
-                catch (TimeoutException ex) when (execution.IsExpired)
-                {
-                    await CompleteRedeliveryWorkerAsync(
-                        owned.Worker.Id, WorkerTimeoutMessage(execution),
-                        ex.Message, WorkerIncompleteDelivery(execution)).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    await CompleteRedeliveryWorkerAsync(
-                        owned.Worker.Id, "Background worker failed",
-                        ex.ToString(), WorkerIncompleteDelivery(execution)).ConfigureAwait(false);
-                }
-                finally
-                {
-                    WorkerExecutionContext.Current = null;
-                }
-            };
-            await operationCoordinator.RunHostOperationAsync(owned.Lease, false, operation).ConfigureAwait(false);
+            throw new SessionStoreConcurrencyException($"The worker changed before its {stage} stage.");
         }
-        catch (OperationCanceledException)
+        if (workers.Slot(workerId)?.RunId != runId)
         {
-            try
-            {
-                await CompleteRedeliveryWorkerAsync(owned.Worker.Id, WorkerRecoveryMessage).ConfigureAwait(false);
-            }
-            catch (SessionStoreConcurrencyException)
-            {
-                // Another owner published a fresh execution epoch. The old attempt remains unsettled;
-                // its replay can still complete from that newer committed fence.
-            }
+            throw new InvalidOperationException($"The worker's {stage} stage does not belong to its scheduled run.");
         }
-        catch (Exception ex)
-        {
-            Exception? inputFailure = ex;
-            try
-            {
-                await CompleteRedeliveryWorkerAsync(
-                    owned.Worker.Id,
-                    inputFailure is InvalidPluginInputException ? "Invalid plugin input" : "Background worker failed",
-                    inputFailure.ToString()).ConfigureAwait(false);
-            }
-            catch (SessionStoreConcurrencyException)
-            {
-                // See above.
-            }
-        }
-        finally
-        {
-            // Task status is finished here only when there are no claims; claimed executions
-            // settle status through the prompt commit.
-            if (owned.CommunicationClaims.Count == 0)
-            {
-                try
-                {
-                    await FinishWorkerTaskStatusAsync(owned.Worker.Id).ConfigureAwait(false);
-                }
-                catch (SessionStoreConcurrencyException)
-                {
-                    // WorkerResultDeliveryAsync may have already advanced task status while returning an
-                    // Immediate or Permanent delivery result. The committed worker snapshot below remains the
-                    // source of truth.
-                }
-            }
-            // If the worker row is gone, the in-memory snapshot is used so a notification can
-            // still be prepared.
-            StoredSession committedSettled = await store.ReadWorkerAsync(owned.Worker.Id).ConfigureAwait(false)
-                ?? owned.Worker;
-            Action? completionNotification = PrepareWorkerCompletionNotification(
-                owned,
-                committedSettled,
-                CanDeliverWorkerCompletionNotification());
-            if (completionNotification is not null)
-            {
-                completionNotification();
-                // Worker mailbox/status mutations reach their RuntimeHub through exactly this owner-free
-                // signal; the direct status path raises it too.
-                Raise(null, null);
-            }
-            // Forgetting is skipped while a fence is closing this execution; the fence forgets it
-            // itself.
-            ForgetWorkerExecution(owned);
-        }
+        return worker;
     }
 
     /// <summary>
@@ -689,7 +372,7 @@ public sealed partial class SessionManager
                     throw new InvalidOperationException(
                         "Worker completion failed; its result is retained without replay.", owned.Failure);
                 }
-                await CommitWorkerExecutionAsync(owned).ConfigureAwait(false);
+                await CommitWorkerExecutionAsync(owned, requireIdle: true).ConfigureAwait(false);
                 // A first commit that requires idle and leaves nothing committed is followed by
                 // one attempt without the idle requirement.
                 if (owned.Committed is null)
@@ -975,7 +658,7 @@ public sealed partial class SessionManager
             Enqueue(async () =>
             {
                 bool reserved = await IsWorkspaceClaimedAsync(
-                        ToolPaths.Real(owned.Worker.Worker!.Workspace.IntendedPath), [])
+                        ToolPaths.Real(owned.Worker.Worker!.Workspace.IntendedPath), [], CancellationToken.None)
                     .ConfigureAwait(false);
                 recorded = await owned.Operation.ExecuteAsync(reserved).ConfigureAwait(false);
             }, static _ => { }, cleanup);
