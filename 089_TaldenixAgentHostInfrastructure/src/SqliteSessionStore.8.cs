@@ -205,6 +205,8 @@ public sealed partial class SqliteSessionStore
             Id = workerId,
             ProjectId = origin.ProjectId,
             Kind = ConversationKind.Worker,
+            // A new worker waits for admission.
+            Status = SessionStatus.Pending,
             Title = title,
             OriginatingSessionId = origin.Id,
             Model = creation.Model,

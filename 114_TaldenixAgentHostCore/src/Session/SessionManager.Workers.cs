@@ -272,10 +272,10 @@ public sealed partial class SessionManager
             var worker = await ReadWorkerForStageAsync(
                     workerId, expectedRevision, runId, "execution", cancellationToken)
                 .ConfigureAwait(false);
-            // Execution needs an Idle, Queued or Stopped worker whose workspace acquisition is already
-            // Acquired. Preparing or released workspaces are refused.
-            if (worker.Status is not (SessionStatus.Idle or SessionStatus.Queued or SessionStatus.Stopped) ||
-                worker.Worker!.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Acquired)
+            // Execution needs an Activating, Idle, Queued or Stopped worker whose workspace acquisition is already
+            // Confirmed. Preparing or released workspaces are refused.
+            if (worker.Status is not (SessionStatus.Activating or SessionStatus.Idle or SessionStatus.Queued or SessionStatus.Stopped) ||
+                worker.Worker!.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Confirmed)
             {
                 throw new InvalidOperationException("Worker execution requires admitted work with an acquired workspace.");
             }

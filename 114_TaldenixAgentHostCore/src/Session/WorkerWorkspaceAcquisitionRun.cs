@@ -28,8 +28,8 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
     internal Task<StoredSession> Entered => entered.Task;
 
     /// <summary>
-    /// Validates the worker before any provisioning. It throws unless the worker is Starting or
-    /// Preparing and its workspace is Planned or Acquired. A Planned managed worktree also widens
+    /// Validates the worker before any provisioning. It throws unless the worker is Activating or
+    /// Preparing and its workspace is NotStarted (planned) or Confirmed. A planned worktree also widens
     /// the read and write roots, using the folder's parent directory and the intended path.
     /// </summary>
     internal WorkerWorkspaceAcquisitionRun(
@@ -48,8 +48,8 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(worker);
         // Every later read goes through this owned copy, not the caller's instance.
         this.worker = worker = WorkerWorkspaceResources.Own(worker);
-        if (worker.Status is not SessionStatus.Starting and not SessionStatus.Preparing
-            || worker.Worker.Workspace.Acquisition is not (WorkerWorkspaceAcquisitionState.Planned or WorkerWorkspaceAcquisitionState.Acquired))
+        if (worker.Status is not SessionStatus.Activating and not SessionStatus.Preparing
+            || worker.Worker.Workspace.Acquisition is not (WorkerWorkspaceAcquisitionState.NotStarted or WorkerWorkspaceAcquisitionState.Confirmed))
         {
             throw new InvalidOperationException("Acquisition requires a starting worker with a persisted workspace plan or retained workspace.");
         }
@@ -59,8 +59,8 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
         var readOnly = worker.Worker.Files;
         var policy = worker.Worker.Policy;
         string? managedRoot = null;
-        if (worker.Worker.Workspace.Strategy == WorkerWorkspaceStrategy.ManagedWorktree
-            && worker.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Planned)
+        if (worker.Worker.Workspace.Strategy == WorkerWorkspaceStrategy.Worktree
+            && worker.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.NotStarted)
         {
             // A worktree is only provisioned when the captured grants allow writes to the recorded
             // repository, and this check runs before any path is derived.
@@ -125,7 +125,7 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
         try
         {
             using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, closing.Token);
-            if (worker.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Acquired)
+            if (worker.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Confirmed)
             {
                 // Standalone revalidation has no starting state to enter.
                 this.entered.TrySetResult(null!);
@@ -134,7 +134,7 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
                 completion.TrySetResult(worker);
                 return;
             }
-            // This durably records the Starting state before any directory is touched. If the
+            // This durably records the Attempting state before any directory is touched. If the
             // worker record was changed first, the revision check fails.
             var entered = await store.BeginWorkerWorkspaceAsync(worker.Id, worker.Revision, cancellation.Token).ConfigureAwait(false);
             this.entered.TrySetResult(entered);
@@ -157,7 +157,7 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
                 {
                     // A failed acquisition is still passed to finish as an observation. It is not
                     // thrown, so the record settles with a retained location instead of being left
-                    // in Starting.
+                    // in Attempting.
                     var settled = await finish(entered, observation).ConfigureAwait(false);
                     completion.TrySetResult(settled);
                     break;
@@ -169,10 +169,10 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
                     var current = await store.ReadWorkerAsync(entered.Id, CancellationToken.None).ConfigureAwait(false)
                         ?? throw new KeyNotFoundException("The worker was removed during workspace acquisition.");
                     // The retry continues only while the record is still in this attempt's
-                    // Starting acquisition and in a live or failed status. Any other state means
+                    // Attempting acquisition and in a live or failed status. Any other state means
                     // someone else settled it, and the concurrency error is rethrown.
-                    if (current.Worker.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Starting
-                        || current.Status is not SessionStatus.Starting and not SessionStatus.Failed and not SessionStatus.Preparing)
+                    if (current.Worker.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Attempting
+                        || current.Status is not SessionStatus.Activating and not SessionStatus.Failed and not SessionStatus.Preparing)
                     {
                         throw;
                     }
@@ -203,13 +203,13 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
         {
             throw new IOException("The recorded canonical workspace path changed.");
         }
-        if (workspace.Strategy == WorkerWorkspaceStrategy.ExistingDirectory)
+        if (workspace.Strategy == WorkerWorkspaceStrategy.None)
         {
             // Existing directories are checked only against the captured read grants, under
             // read-only mode and effect. No write grant is needed because Core never owns or
             // removes them.
             var authorization = PermissionEvaluator.Decide(
-                [], PermissionMode.ReadOnly, ToolEffect.ReadOnly,
+                [], PermissionMode.ReadOnly, ToolEffect.Read,
                 new(PrimaryInputKind.Path, workspace.IntendedPath),
                 [.. worker.Worker.Files.Roots.Select(static root => root.Path)]);
             if (authorization.Action != PermissionAction.Allow)
@@ -265,7 +265,7 @@ internal sealed class WorkerWorkspaceAcquisitionRun : IAsyncDisposable
         {
             throw new DirectoryNotFoundException("The retained worker directory is unavailable.");
         }
-        if (workspace.Strategy == WorkerWorkspaceStrategy.ManagedWorktree
+        if (workspace.Strategy == WorkerWorkspaceStrategy.Worktree
             && !await resources.MatchesRecordedWorktreeAsync(workspace, cancellationToken).ConfigureAwait(false))
         {
             throw new IOException("The retained worker repository, worktree or branch changed.");

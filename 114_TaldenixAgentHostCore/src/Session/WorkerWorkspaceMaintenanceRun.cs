@@ -121,7 +121,7 @@ internal sealed class WorkerWorkspaceMaintenanceRun : IAsyncDisposable
     private async Task<WorkerWorkspaceCleanup> ObserveAsync(CancellationToken cancellationToken)
     {
         var workspace = worker.Worker.Workspace;
-        if (workspace.Strategy == WorkerWorkspaceStrategy.ExistingDirectory)
+        if (workspace.Strategy == WorkerWorkspaceStrategy.None)
         {
             return new(WorkerWorkspaceCleanupState.Retained, null,
                 "Existing directories are not Core-owned and are never automatically removed.");
@@ -129,7 +129,7 @@ internal sealed class WorkerWorkspaceMaintenanceRun : IAsyncDisposable
         // Removal needs full ownership evidence: created by Core, acquired, a stable canonical
         // path, and a name equal to the worker id. Anything short of that is retained.
         if (!workspace.CreatedByCore
-            || workspace.Acquisition != WorkerWorkspaceAcquisitionState.Acquired
+            || workspace.Acquisition != WorkerWorkspaceAcquisitionState.Confirmed
             || workspace.CanonicalPath is null
             || workspace.CanonicalPath != workspace.IntendedPath
             || Path.GetFileName(workspace.CanonicalPath) != worker.Id.ToString("D"))
