@@ -8,7 +8,7 @@ public sealed partial class SessionManager
     /// Saves the settled result once as a completion and retries on concurrency conflicts until the
     /// store accepts it.
     /// </summary>
-    private async Task ObserveCompletionAsync(OwnedWorkerExecution owned, bool requireIdle)
+    private async Task CommitWorkerExecutionAsync(OwnedWorkerExecution owned, bool requireIdle)
     {
         StoredSession? current = null;
         SessionRunResult result = owned.Result
