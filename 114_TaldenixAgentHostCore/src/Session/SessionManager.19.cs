@@ -168,7 +168,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		// widen what is accepted here.
 		var files = await (await FileScopeAsync(target, cancellationToken).ConfigureAwait(false))
 			.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
-		bool Reaches(string path) => files.IsWithin(path);
+		bool Reaches(string path) => files.Roots.Any(root => PathContainment.IsWithin(path, root.Path));
 		// The path is resolved through links and its trailing separator is dropped, so containment
 		// tests compare real paths.
 		var start = Path.TrimEndingDirectorySeparator(ToolPaths.Real(repository ?? EffectivePrimary(record, project)));
@@ -189,7 +189,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		var revision = await GrantAsync(record, [destination]).ConfigureAwait(false);
 		try
 		{
-			await using var provisioning = await ProvisioningGitAsync(target, coreGit, folder, [destination], [source], createsSession: false, cancellationToken)
+			await using var provisioning = await ProvisioningGitAsync(target, coreGit, folder, [destination], [source], hostOperation: false, cancellationToken)
 				.ConfigureAwait(false);
 			await ((IGitAccess)provisioning.Git).CreateWorktreeAsync(
 				target, new GitWorktreeRequest(source, destination, sourceRef ?? "HEAD", branch.Trim()), cancellationToken).ConfigureAwait(false);
@@ -247,76 +247,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 			// path, starts from HEAD, and has no remote.
 			entries = [new WorkspaceRepository(directory, directory, "HEAD", null)];
 		}
-		return await BuildWorkspaceAsync(record, coreGit, branch.Trim(), sourceRef, entries, inTurn,
+		return await BuildWorkspaceAsync(entries, sourceRef, branch.Trim(), record, inTurn, coreGit,
 			cancellationToken).ConfigureAwait(false);
-	}
-
-	private async Task<WorkspaceBuild> BuildWorkspaceAsync(
-		StoredSession record, ICoreGit coreGit, string branch, string? sourceRef,
-		IReadOnlyList<WorkspaceRepository> entries, bool inTurn,
-		CancellationToken cancellationToken)
-	{
-		// The grant is taken once and shared by both build attempts, so a fallback reuses it
-		// instead of granting twice.
-		var target = Target(record.Id);
-		var directories = record.Directories;
-		//The grant provisioning depends on must reach disk before any of it runs, so the provisioner inspects the live grant.
-		var revision = await GrantAsync(record, directories).ConfigureAwait(false);
-		async Task<MultiWorkspace?> Build(string reference, bool grantAdditions)
-		{
-			// Every build targets the folder worktree path of the first entry, which is where the
-			// workspace folder will be created.
-			await using var provisioning = await ProvisioningGitAsync(target, coreGit,
-				coreGit.GetFolderWorktreePath(entries[0].FolderPath, branch)!, directories,
-				[.. entries.Select(entry => entry.EntryPath)], createsSession: grantAdditions,
-				cancellationToken).ConfigureAwait(false);
-			var workspace = new GitMultiWorkspaceRequest
-			{
-				SourceEntryPath = entries[0].EntryPath,
-				Branch = branch, SourceRef = reference, ShippedRepositories = [],
-				Repositories = entries.Select(entry => new GitMultiWorkspaceItem(entry.EntryPath,
-					entry.FolderPath, reference, entry.Remote)).ToList()
-			}.Build();
-			return await provisioning.Git.CreateWorkspaceAsync(target, workspace,
-				cancellationToken).ConfigureAwait(false);
-		}
-		MultiWorkspace? result;
-		try
-		{
-			//A named reference may no longer resolve; the remote head is used instead.
-			ReferenceArgument.Validate(sourceRef);
-			// No sourceRef means going straight to the remote-head build. Additions are granted
-			// only on the first attempt.
-			result = sourceRef is null ? null : await Build(sourceRef, grantAdditions: true).ConfigureAwait(false);
-		}
-		catch (InvalidRefException)
-		{
-			// An invalid or unresolvable reference is not an error here. It only makes the build
-			// fall through to the remote head.
-			result = null;
-		}
-		catch
-		{
-			// Any other failure restores the grant before rethrowing, so the session is not left
-			// granted folders that no build used.
-			await RestoreAsync(record, revision).ConfigureAwait(false);
-			throw;
-		}
-		if (result is null)
-		{
-			try
-			{
-				result = await Build(GitMultiWorkspaceRequest.RemoteHeadReference, grantAdditions: false)
-					.ConfigureAwait(false);
-			}
-			catch
-			{
-				await RestoreAsync(record, revision).ConfigureAwait(false);
-				throw;
-			}
-		}
-		// A null result from the fallback is passed on as it is.
-		return new WorkspaceBuild(result!, revision);
 	}
 
 	/// <summary>The name a skipped checkout is reported under: its folder name, or its entry when it has none.</summary>
@@ -326,13 +258,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		// An empty folder name counts as no folder name.
 		return folder is { Length: > 0 } ? folder : entry.Entry;
 	}
-	private static string WithoutFinalPeriod(string message) =>
-		message.EndsWith('.') ? message[..^1] : message;
 
 	/// <summary>
-	/// Selects a session's workspace folder and moves its whole grant to it: the
-	/// previous folder leaves the grant, the new folder's worktrees join it, and the
-	/// session's own directories stay.
+	/// Selects a session's workspace folder: the folder becomes the session's primary directory and
+	/// joins its grant, and the session's own directories stay.
 	/// </summary>
 	public async Task<SessionWorktree> SelectSessionWorktreeAsync(
 		Guid sessionId, string path, CancellationToken cancellationToken = default)
@@ -347,41 +276,16 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		//Naming one of a repository's own folders switches to the workspace that holds it.
 		var members = await InspectWorktreesAsync(coreGit, record, project, path, cancellationToken)
 			.ConfigureAwait(false);
-		if (members.Members.Count == 0) throw new InvalidOperationException(
-			"The folder " + path + " holds no workspace to return to. Create a workspace instead.");
-		// The directory of the first member stands for the whole workspace folder.
-		var folder = members.Members[0].Worktree.Directory;
-		// The previous claim is looked up before the switch, because the commit changes
-		// CurrentWorkspaceFolder.
-		var previous = record.Workspaces.FirstOrDefault(claim =>
-			WorkspaceRegistry.Equal(claim.Folder, record.CurrentWorkspaceFolder));
-		string? notice = null;
-		//Only a genuine move is a spend: reselecting the live workspace returns without rebuilding what is already checked out.
-		if (!WorkspaceRegistry.Equal(folder, record.CurrentWorkspaceFolder))
+		var folder = Path.TrimEndingDirectorySeparator(ToolPaths.Real(path));
+		//Only a genuine move is a spend: reselecting the live workspace returns without an edit.
+		if (EffectivePrimary(record, project) != folder)
+			await UpdateWorkspaceAsync(record, record.Revision, [folder], primary: folder, provisioning: false,
+				prompt: null).ConfigureAwait(false);
+		var first = members.Members[0].Worktree;
+		return new SessionWorktree(folder, first.Branch, first.Repository)
 		{
-			try
-			{
-				await CommitWorkspaceAsync(record, project, folder, members,
-					additions: false, cancellationToken).ConfigureAwait(false);
-			}
-			catch (SessionWorkspaceBlockedException)
-			{
-				// A blocked switch is rethrown with the state model's wording when there is one,
-				// otherwise with a generic git message.
-				throw new SessionWorkspaceBlockedException(
-					WithoutFinalPeriod(await StateModelErrorAsync("git couldn't switch to " + folder) ?? "git couldn't switch"
-						+ ": the checkout holds local commits or edits not on this session's branch, so git refused to overwrite them."));
-			}
-			var t = members.Members[0].Worktree;
-			notice = "Switched to " + path.Trim() + " on branch " + t.Branch + " of " + t.Source;
-		}
-		else notice = "This session is already in " + members.Members[0].Worktree.Source +
-			" on branch " + members.Members[0].Worktree.Branch + ", at its own worktree.";
-		// The previous folder is released only when it neither contains nor lies within the new
-		// one, so nested selections keep their shared grant.
-		if (previous is not null && !WorkspaceRegistry.PathsReach(previous.Folder, folder))
-			await ReleaseWorkspaceAsync(sessionId, previous.Folder).ConfigureAwait(false);
-		return members.Members[0].Worktree;
+			Worktrees = [.. members.Members.Select(member => member.Worktree)],
+		};
 	}
 	/// <summary>Assembles each reachable checkout's server-side standing.</summary>
 	public async Task<SessionRepairOutcome> RepairSessionWorkspaceAsync(
@@ -392,7 +296,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		// than an exception. Any other exception type still propagates.
 		try
 		{
-			return await RepairWorkspaceFolderAsync(sessionId, path, cancellationToken).ConfigureAwait(false);
+			return await RepairWorkspaceAsync(sessionId, path, cancellationToken).ConfigureAwait(false);
 		}
 		catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
 			or UnauthorizedAccessException or KeyNotFoundException or IOException)
@@ -400,196 +304,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 			return new SessionRepairOutcome(null, [], [], null, [], [], exception.Message,
 				WorkspaceFailureOf(exception));
 		}
-	}
-
-	/// <summary>Repairs the intersection of individually recoverable checkouts in this session's authorized workspace tree.</summary>
-	private async Task<SessionRepairOutcome> RepairWorkspaceFolderAsync(Guid sessionId, string path,
-		CancellationToken cancellationToken)
-	{
-		var (record, project) = WorktreeSession(sessionId);
-		if (record.Mode == PermissionMode.ReadOnly)
-			throw new UnauthorizedAccessException("A Read only session cannot repair a workspace.");
-		var coreGit = git ?? throw new InvalidOperationException("Workspace repair is not configured.");
-		var members = await InspectWorktreesAsync(coreGit, record, project, path, cancellationToken)
-			.ConfigureAwait(false);
-		if (members.Members.Count == 0) throw new InvalidOperationException(
-			path + " holds no git worktrees, so there is no workspace to repair.");
-		var checkouts = members.Members.Select(member => member.Snapshot).ToArray();
-		//A foreign checkout's folder reports cleanly from its own rules while the worktree lists it as a stray.
-		var folder = members.Workspace ? members.Members[0].Worktree.Directory : Path.TrimEndingDirectorySeparator(ToolPaths.Real(path));
-		var folderStrays = System.IO.Directory.Exists(folder)
-			? GitWorkspaceProvisioner.FolderStrayNames(folder, checkouts.Select(checkout => checkout.WorktreePath))
-			: [];
-		// Strays inside the folder are about to be moved, so their claims are removed from each
-		// checkout before planning.
-		var doomed = folderStrays.Select(name => Path.Combine(folder, name)).ToArray();
-		var repairable = checkouts.Select(checkout => checkout with
-		{
-			OtherWorkspaceClaims = checkout.OtherWorkspaceClaims.Except(doomed,
-				StringComparer.Ordinal).ToArray()
-		}).ToArray();
-		//A read-only search still exposes grants from private metadata.  The mutation revalidates real containment below.
-		var readable = (await FilesAsync(record).ConfigureAwait(false)).Search.Select(ToolPaths.Real).Where(directory => PathContainment.IsWithin(folder, directory))
-			.Distinct(StringComparer.Ordinal).ToArray();
-		var plan = GitCheckoutRepair.PlanAll(repairable, readable);
-		// Only members the plan has not already served add paths. Removals add what they remove,
-		// and the others add their residual items.
-		var added = plan.Where(member => !member.AlreadyServed).SelectMany(member =>
-			member.Remove ? member.Removed : member.Residual).ToArray();
-		// Under ApprovedWrite, moving anything aside needs lockdown confirmation first. With
-		// nothing to move, repair goes ahead.
-		if (added.Length > 0 && record.Mode == PermissionMode.ApprovedWrite)
-			throw new NeedsLockdownException(
-				"Repairing this workspace also moves " + string.Join(", ", added) +
-				" aside, so it is a lockdown-only operation. Confirm it first.");
-		bool moves = added.Length > 0;
-		List<SessionRepairMove> outcomeMoves = [];
-		// The recovery folder name carries a UTC second timestamp. For example,
-		// recovered-20250101T120000Z.
-		var workspaceRoot = Path.Combine(Path.TrimEndingDirectorySeparator(ToolPaths.Real(folder)),
-			"recovered-" + DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ"));
-		long revision = 0;
-		//Pierce an outer lock before inspecting: the candidate exists, but only durable claims authorize writing it.
-		await ApplyFirstRunProtectionAsync(record, cancellationToken).ConfigureAwait(false);
-		if (moves)
-		{
-			// The folder and the recovery root are granted before any move, because the git and
-			// file operations below need them in the grant.
-			revision = await GrantForFirstRunAsync(record, [folder, workspaceRoot]).ConfigureAwait(false);
-			try
-			{
-				// Protection is applied a second time after the grant, so claims for the newly
-				// granted folders exist before the outermost claim is chosen.
-				await ApplyFirstRunProtectionAsync(record, cancellationToken).ConfigureAwait(false);
-				// The shortest claim that contains or lies within the folder is taken as the
-				// outermost one. First throws if no claim overlaps.
-				var outermost = record.ProtectedClaims.Where(claim => PathContainment.IsWithin(claim.Folder,
-					folder) || PathContainment.IsWithin(folder, claim.Folder)).OrderBy(claim => claim.Folder.Length).First();
-				foreach (var addedPath in added)
-				{
-					if (!PathContainment.IsWithin(addedPath, folder)) throw new InvalidOperationException(
-						"Repair's destination " + addedPath + " lies outside " + folder + ".");
-					// Each added path keeps the state of the deepest inside-scope claim over it,
-					// or Protected when no such claim exists.
-					var covers = record.ProtectedClaims.Where(claim => claim.Revision.Scope == ScopeRevisionKind.Inside && PathContainment.IsWithin(addedPath, claim.Folder)).OrderByDescending(claim => claim.Folder.Length).FirstOrDefault();
-					var carried = covers is null ? StoredPermissionState.Protected : covers.State;
-					var protectedRecord = await ApplyAutomaticProtectionAsync(record, addedPath, carried, outermost.State,
-						false, cancellationToken).ConfigureAwait(false);
-					if (protectedRecord?.State != carried) throw new InvalidOperationException(
-						"Repair could no longer protect " + addedPath + " with its carried permission.");
-				}
-				// Worktree metadata is prepared for every checkout before any removal, so later
-				// git steps find consistent administration data.
-				await PrepareMetadataAsync(coreGit, folder, checkouts.Select(checkout => checkout.Target)
-					.ToArray(), cancellationToken).ConfigureAwait(false);
-				foreach (var member in plan.Where(member => member.Remove))
-				{
-					var destination = Path.Combine(workspaceRoot, Path.GetFileName(member.Checkout.WorktreePath));
-					await ((IGitAdministration)coreGit).RemoveWorktreeForRepairAsync(member.Checkout.Target,
-						member.Checkout.WorktreePath, cancellationToken).ConfigureAwait(false);
-					outcomeMoves.Add(new SessionRepairMove(member.Checkout.WorktreePath, destination,
-						member.Checkout.Branch ?? "HEAD"));
-					// Removed worktrees also leave the session's grant.
-					await RemoveAsync(record.Id, member.Checkout.WorktreePath).ConfigureAwait(false);
-				}
-				foreach (var member in plan.Where(member => !member.Remove && member.Residual.Count > 0))
-				{
-					var destination = Path.Combine(workspaceRoot, Path.GetFileName(member.Checkout.WorktreePath));
-					await ((IGitAdministration)coreGit).RemoveWorktreeForRepairAsync(member.Checkout.Target,
-						member.Checkout.WorktreePath, cancellationToken).ConfigureAwait(false);
-					outcomeMoves.Add(new SessionRepairMove(member.Checkout.WorktreePath, destination,
-						member.Checkout.Branch ?? "HEAD"));
-
-					// A detached checkout is recreated at its resolved commit, because it has no
-					// branch to name.
-					var registrationReference = member.Checkout.Branch ??
-						await ((IGitAccess)coreGit).ResolveCommitAsync(member.Checkout.Target,
-							member.Checkout.WorktreePath, "HEAD", cancellationToken).ConfigureAwait(false);
-					await ((IGitAccess)coreGit).CreateWorktreeAsync(member.Checkout.Target,
-						new GitWorktreeRequest(member.Checkout.SourceRepository, destination,
-							registrationReference, member.Checkout.Branch), cancellationToken)
-						.ConfigureAwait(false);
-					foreach (var stray in member.Residual)
-					{
-						var from = Path.Combine(member.Checkout.WorktreePath, stray);
-						var to = Path.Combine(destination, stray);
-						// Each destination is checked again just before moving, because a link
-						// created meanwhile could redirect the move out of the recovery root.
-						if (PathContainment.IsUnsafeSymbolicOutput(to, workspaceRoot)) throw new UnauthorizedAccessException(
-							"Repair's recovery leaf " + to + " has become unsafe.");
-						//A loose object or recorded leftover is already checkout-independent; a dirty path must travel.
-						if (Taldenix.Common.Git.GitPathChecks.NamedPathExists(from)) System.IO.Directory.Move(from, to);
-					}
-					await UpdateWorkspaceAsync(record, revision, [destination], primary: null, provisioning: false,
-						prompt: null, claim: folder).ConfigureAwait(false);
-					// Each update advances the revision, so the next update and any restore use
-					// the latest one.
-					revision = record.Revision;
-				}
-				foreach (var member in plan)
-				{
-					//A symbolic link occupying the registered destination is unsafe stray state, even though it is not a directory.
-					if (member.Remove && (System.IO.Directory.Exists(member.Checkout.WorktreePath) ||
-						System.IO.File.Exists(member.Checkout.WorktreePath) || SymbolicLink(
-						member.Checkout.WorktreePath) is not null))
-					{
-						string destination = Path.Combine(workspaceRoot, Path.GetFileName(
-							member.Checkout.WorktreePath));
-						if (PathContainment.IsUnsafeSymbolicOutput(destination, workspaceRoot)) throw new UnauthorizedAccessException(
-							"Repair's recovery leaf " + destination + " has become unsafe.");
-						if (PathContainment.IsWithin(destination, member.Checkout.WorktreePath)) throw new InvalidOperationException(
-							"Repair would move the stray checkout " + member.Checkout.WorktreePath + " into itself.");
-						var strayProtection = record.ProtectedClaims.Where(claim => claim.Revision.Scope ==
-							ScopeRevisionKind.Inside && PathContainment.IsWithin(member.Checkout.WorktreePath,
-							claim.Folder)).OrderByDescending(claim => claim.Folder.Length).FirstOrDefault();
-						string destinationParent = Path.GetDirectoryName(destination)!;
-						// The move is refused if the destination already exists or if either
-						// parent is a changing symbolic link.
-						if (GitPathChecks.NamedPathExists(destination) || Taldenix.Common.Git.GitPathChecks.VolatileSymbolicLink(destinationParent) ||
-							Path.GetDirectoryName(destinationParent) is var workspaceParent &&
-							Taldenix.Common.Git.GitPathChecks.VolatileSymbolicLink(workspaceParent ?? string.Empty))
-							throw new UnauthorizedAccessException("Repair's quarantine location, " + destinationParent + ", changed before an unsafe move.");
-						// Whether the path was a directory is recorded before the move, because
-						// afterwards the original path is gone.
-						bool wasDirectory = SymbolicLink(member.Checkout.WorktreePath) is null &&
-							System.IO.Directory.Exists(member.Checkout.WorktreePath);
-						await RunCancellableAsync(() => RepairPathContainment.MoveNamedPath(member.Checkout.WorktreePath, destination,
-							(current, replacement) => PathContainment.IsWithin(replacement, current), cancellationToken),
-							cancellationToken: cancellationToken).ConfigureAwait(false);
-						RepairPathContainment.ApplyMovedProtection(record, member.Checkout.WorktreePath, destination,
-							workspaceRoot, record.ProtectedClaims, strayProtection?.State,
-							outcomeMoves.Add, message =>
-							{
-								try { Notify(message); }
-								catch
-								{
-									//The filesystem move is already durable and cannot be rolled back from a notifier failure.
-								}
-							}, wasDirectory);
-					}
-				}
-			}
-			catch (Exception exception)
-			{
-				await RestoreAsync(record, revision).ConfigureAwait(false);
-				// Once something has moved, or for failures other than step and authorization
-				// errors, a partial outcome reports the moves already made. Step and authorization
-				// failures with no moves propagate.
-				if (outcomeMoves.Count > 0 || exception is not RepairStepException && exception is not UnauthorizedAccessException) return new SessionRepairOutcome(folder,
-					members.Members.Select(member => member.Worktree.Directory).ToArray(), outcomeMoves,
-					workspaceRoot,
-					members.Members.Select(member => member.Snapshot).SelectMany(checkout => checkout.Conflicts).ToArray(),
-					readable, ConditionPresentation.Symptom(exception.Message), WorkspaceFailureOf(exception));
-				throw;
-			}
-		}
-		//After automatic recovery, an unchanged checkout gets endpoint-backed lock coverage when everything beneath it is locked.
-		await ApplyFirstRunProtectionAsync(record, cancellationToken).ConfigureAwait(false);
-		// The recovery root is reported only when something was moved into it.
-		return new SessionRepairOutcome(folder, members.Members.Select(member => member.Worktree.Directory).ToArray(),
-			outcomeMoves, moves ? workspaceRoot : null,
-			members.Members.Select(member => member.Snapshot).SelectMany(checkout => checkout.Conflicts).ToArray(), readable,
-			null, null);
 	}
 
 	/// <summary>Removes whatever of the session's workspace `folder` remains, after which it holds nothing git knows about.</summary>
@@ -601,31 +315,16 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 			.ConfigureAwait(false);
 		// Members[0] is read without a count check, so a path that holds no members throws here.
 		var member = members.Members[0].Worktree;
-		//Every checkout whose registration locks the directory must be removed first, each under its own repository's metadata lock.
-		var mayRemove = GitWorkspaceRepair.OwnedStrays(
-			members.Members.Select(entry => entry.Snapshot).ToArray(), Array.Empty<string>());
-		// Metadata is pruned once per distinct source repository, covering both owned strays and
-		// member worktrees.
-		foreach (string repository in members.Members.Select(entry => entry.Snapshot.SourceRepository)
-			.Distinct(StringComparer.Ordinal))
-			await ((IGitAdministration)coreGit).PruneWorkspaceMetadataAsync(Target(record.Id), repository,
-				mayRemove.Concat(members.Members.Select(entry => entry.Snapshot.WorktreePath)).ToArray(),
-				cancellationToken).ConfigureAwait(false);
-		var doomed = members.Members.Select(entry => entry.Worktree.Directory).ToArray();
-		// The sessions being deleted are excluded from claim checks, so their own claims do not
-		// block removal.
-		var deleting = await SessionIdsForWorkspaceMaintenanceAsync(folder: path)
-			.ConfigureAwait(false);
-		var removals = await lifetime.WorkspaceMaintenance.ReserveRemovalsAsync(deleting,
-			folder: path).ConfigureAwait(false);
-		// Registrations are removed inside a serialized removal that protects the reserved paths.
-		// Its failures are ignored so that reserved removals still run.
-		await GitWorkspaceRepair.CompleteIgnoringAsync(lifetime.WorkspaceMaintenance.SerializeRemoval(
-			[member.Directory], removals.Protect, coreGit,
-			() => RemoveRegistrationsAsync(record, project, doomed, deleting,
-				cancellationToken)), cancellationToken: cancellationToken).ConfigureAwait(false);
-		foreach (var removal in removals.Removals) await RemoveUnclaimedWorkspaceAsync(removal, deleting,
-			cancellationToken).ConfigureAwait(false);
+		var target = Target(record.Id);
+		var files = await (await FileScopeAsync(target, cancellationToken).ConfigureAwait(false))
+			.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
+		var policy = await ProcessPolicyAsync(target, cancellationToken).ConfigureAwait(false);
+		// The removal git writes only the workspace folder and the git data of its worktrees.
+		await using var opened = await BindWorkspaceRemovalGitAsync(target, coreGit, files, policy,
+			path, [.. members.Members.Select(entry => entry.Worktree.Path)], cancellationToken).ConfigureAwait(false);
+		// The session's own claim does not block removal; another live session's does.
+		await RemoveUnclaimedWorkspaceAsync(new WorkspaceRemoval(Path.TrimEndingDirectorySeparator(ToolPaths.Real(path)),
+			target, opened.Git), [record.Id], cancellationToken).ConfigureAwait(false);
 		return member;
 	}
 
@@ -652,49 +351,38 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
 	/// <summary>Whether a live session outside `deleting` created a workspace inside or around `path`.</summary>
 	private async Task<bool> IsWorkspaceClaimedAsync(
-		string path, IReadOnlyCollection<Guid> deleting, CancellationToken cancellationToken) =>
+		string path, IReadOnlyCollection<Guid> deleting, CancellationToken cancellationToken = default) =>
 		(await store.ListAllSessionsAsync(cancellationToken).ConfigureAwait(false)).Any(session =>
 			!session.Archived && !deleting.Contains(session.Id) && session.CreatedWorkspaces.Any(claim =>
 				PathContainment.IsWithin(ToolPaths.Real(claim), path) ||
 				PathContainment.IsWithin(path, ToolPaths.Real(claim))));
 
-	/// <summary>Returns a session's workspace folder, the folders under it, and any failures from reading them.</summary>
+	/// <summary>Maps the repositories checked out in an owner's working directory to the project's configured bases.</summary>
 	public async Task<OwnerWorkspaceSnapshot> ReadWorkspaceAsync(
 		ConversationOwner owner, CancellationToken cancellationToken = default)
 	{
-		// The read gate keeps project moves out while folders are read. It is released in finally
-		// even when a read fails.
-		ProjectMoveGate.EnterRead();
-		try
-		{
-			var project = OwnerProject(owner);
-			var coreGit = git ?? throw new InvalidOperationException("Workspace reads are not configured.");
-			var readable = (await FilesAsync(FuReservation(), cancellationToken).ConfigureAwait(false)).Search;
-		var reads = await OwnerGitReadsAsync(Target(owner.Id), coreGit, readable,
-			cancellationToken).ConfigureAwait(false);
-		var reader = reads.Reader;
+		var project = OwnerProject(owner);
+		var coreGit = git ?? throw new InvalidOperationException("Workspace reads are not configured.");
+		StoredSession record;
+		lock (roster.Gate) record = roster.Sessions[owner.Id];
+		var primary = Path.TrimEndingDirectorySeparator(Path.GetFullPath(EffectivePrimary(record, project)));
+		var entries = WorkspaceRepositories.Read(await settings!.ReadWorkspaceRepositoriesAsync(project.Id,
+			cancellationToken).ConfigureAwait(false), project.Directories);
 		//Read-only remains display-only: no file-scope approval, runtime materialization, or first-run mutation.
-			if (!await reader.IsRepositoryAsync(Target(owner.Id), project.WorkingDirectory,
-				cancellationToken).ConfigureAwait(false))
-			{
-				return new OwnerWorkspaceSnapshot([], [],
-				[new OwnerWorkspaceFailure(project.WorkingDirectory, project.WorkingDirectory,
-				"This workspace is not a git checkout, so it cannot provide a repository snapshot.")]);
-			}
-			//Each folder is checked on its own, so only the repositories among them are read.
-			var folders = await Task.WhenAll(project.Directories.Select(async folder => await git!.IsRepositoryAsync(
-					Target(owner.Id), folder, cancellationToken).ConfigureAwait(false) ? folder : null)).ConfigureAwait(false);
-			//The globally reserved lane serializes all real Git work, including repository identity prepare-ahead.
-			var snapshot = await Task.WhenAll(folders.Where(folder => folder is not null).Select(folder =>
-				reader.ReadSnapshotAsync(Target(owner.Id), folder!, cancellationToken))).ConfigureAwait(false);
-			// Folders that are not repositories are dropped, so the snapshot may hold fewer
-			// entries than the project has directories.
-			return new OwnerWorkspaceSnapshot(snapshot, [], []);
-		}
-		finally
+		await using var reads = await OwnerGitReadsAsync(Target(owner.Id), coreGit, cancellationToken)
+			.ConfigureAwait(false);
+		List<MappedRepository> mapped = [];
+		var complete = true;
+		foreach (var folder in Directory.Exists(primary) ? WorkerSources(primary) : [])
 		{
-			ProjectMoveGate.ExitRead();
+			var snapshot = await InspectAsync(reads.Reader, Target(owner.Id), folder, cancellationToken).ConfigureAwait(false);
+			// A checkout that cannot be read leaves the mapping incomplete rather than failing it.
+			if (snapshot is null) { complete = false; continue; }
+			var name = Path.GetFileName(folder);
+			mapped.Add(new MappedRepository(name, snapshot.WorktreePath, snapshot.CommonDirectory,
+				entries.FirstOrDefault(entry => entry.FolderName == name)?.Base ?? "HEAD"));
 		}
+		return new OwnerWorkspaceSnapshot(primary, mapped, complete);
 	}
 
 	/// <summary>Resolves the project whose folders an owner's conversation works in.</summary>
@@ -708,20 +396,19 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		}
 	}
 
-	/// <summary>
-	/// Runs git reads through the lane authorized for the session whose grant describes their target,
-	/// reusing a dispatcher carrying the same target instead of opening a second one. With no
-	/// authorized folder there is nothing to scope, so the read rides the manager's own dispatcher.
-	/// </summary>
-	private async Task<OwnerGitReads> OwnerGitReadsAsync(
-		HostScopeTarget target, ICoreGit coreGit, IReadOnlyList<string> readable,
+	/// <summary>Runs git reads through a lane bound to the session's own file scope and policy: it reaches what the session reaches.</summary>
+	private async Task<OwnerGitReads> OwnerGitReadsAsync(HostScopeTarget target, ICoreGit coreGit,
 		CancellationToken cancellationToken)
 	{
-		// With no readable folders, no scoped dispatcher is made and the manager's own git is
-		// used. created stays null, so disposing releases nothing.
-		var created = readable.Count == 0 ? null : await SessionScopedGitAsync(target, coreGit, readable,
-			cancellationToken).ConfigureAwait(false);
-		return new OwnerGitReads(created ?? coreGit, created);
+		var files = await (await FileScopeAsync(target, cancellationToken).ConfigureAwait(false))
+			.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
+		var policy = await ProcessPolicyAsync(target, cancellationToken).ConfigureAwait(false);
+		var retirement = await settings.ReadPluginRetirementTimeoutAsync(cancellationToken).ConfigureAwait(false);
+		var id = Guid.NewGuid();
+		var grant = policies.Writer.GrantOperation(target, id, new HostScopeAuthorityValue(files, policy));
+		var processes = new AgentRunProcesses(processProvider, new ConversationOwner(target.Id), target, id, policy, [], retirement);
+		var scope = fileScopes.Create(() => files, _ => Task.FromResult(policy));
+		return new OwnerGitReads(processes, scope, grant, coreGit.Bind(processes, scope, target));
 	}
 
 	/// <summary>
@@ -732,7 +419,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		ICoreGit coreGit, StoredSession record, Project project, string path, CancellationToken cancellationToken)
 	{
 		var target = new HostScopeTarget(HostScopeKind.Session, record.Id);
-		var reads = await OwnerGitReadsAsync(target, coreGit, [path], cancellationToken).ConfigureAwait(false);
+		var reads = await OwnerGitReadsAsync(target, coreGit, cancellationToken).ConfigureAwait(false);
 		try
 		{
 		var reader = reads.Reader;
@@ -811,7 +498,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 	{
 		// The stored snapshot is preferred over the in-memory record so that coverage reflects
 		// what was last persisted.
-		var snapshot = await store.GetSessionSnapshotAsync(record.Id, CancellationToken.None).ConfigureAwait(false);
+		var snapshot = await store.ReadSessionAsync(record.Id, CancellationToken.None).ConfigureAwait(false);
 		var existing = snapshot?.Directories ?? record.Directories;
 		var uncovered = folders.Where(folder => !existing.Contains(folder,
 			StringComparer.Ordinal)).ToArray();

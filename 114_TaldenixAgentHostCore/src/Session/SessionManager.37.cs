@@ -54,7 +54,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, Ta
         {
             var standalone = Path.TrimEndingDirectorySeparator(Path.GetFullPath(project.WorkingDirectory));
             if (RepositoryRoot(standalone) is null) throw new NotAGitRepositoryException(standalone);
-            declared = [new WorkspaceRepository(FolderName: standalone, Repository: standalone, Base: "HEAD")];
+            declared = [new WorkspaceRepository(standalone, standalone, "HEAD", null)];
         }
         // Any entry that failed to read stops the whole repair instead of repairing the remaining
         // repositories.
@@ -64,7 +64,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, Ta
                 $"The workspace repository entry \"{readFailed.Entry}\" is not valid: {readFailed.Problem}.");
         var repositories = declared.Select(entry =>
             new Taldenix.Common.Workspaces.WorkspaceRepository(entry.FolderName, entry.Repository, entry.Base)).ToArray();
-        var requestedFolders = repositories.Select(repository => repository.FolderName).ToArray();
+        var requestedFolders = declared.Select(entry => DestinationFor(entry, folder)).ToArray();
         var scope = new HostScopeTarget(HostScopeKind.Session, record.Id);
         // Access to the folder and every repository folder is granted before any git work, and the
         // returned generation is kept for the workspace update after the repair.
@@ -88,13 +88,13 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, Ta
         }
         // Widens the session's workspace to the repaired folder and its repositories, passing the
         // generation returned by the earlier grant.
-        await UpdateWorkspaceAsync(record, grantGeneration, [folder, .. requestedFolders]).ConfigureAwait(false);
+        await UpdateWorkspaceAsync(record, grantGeneration, [folder, .. requestedFolders], primary: null,
+            provisioning: false, prompt: null).ConfigureAwait(false);
         return new SessionRepairOutcome(result.Folder, [.. result.Recreated.Select(worktree => worktree.Worktree.Path)],
             [.. result.Moved.Select(item => new SessionRepairMove(item.From, item.To))], result.RepairedFolder,
-            [.. result.Conflicts.Select(conflict => new SessionRepairConflict(conflict.Path, conflict.ResolveBase,
-                conflict.ResolveBranch, MergeBlocked: conflict.TargetHasNotMergedChanges, ForceBlocked: conflict.ForceRefused,
-                BaseMoved: conflict.BaseMoved, HostOwned: conflict.HostOwned, BehindBase: conflict.BehindBase))],
-            result.OtherWorktrees);
+            [.. result.Conflicts.Select(conflict => new SessionRepairConflict(conflict.Repository.SourceRepository,
+                conflict.StashCommit, conflict.ConflictedPaths))],
+            result.OtherWorktrees, null);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed partial class SessionManager
     /// </summary>
     private async Task<WorkspaceBuild> BuildWorkspaceAsync(
         IReadOnlyList<WorkspaceRepository> entries,
-        string sourceRef,
+        string? sourceRef,
         string branch,
         StoredSession record,
         bool inTurn,
@@ -70,7 +70,7 @@ public sealed partial class SessionManager
 
         // Destinations line up with entries by index so a skip reported by entry can be mapped
         // back to its slot.
-        string[] destinations = entries.Select(entry => entry.Entry).ToArray();
+        string[] destinations = entries.Select(entry => DestinationFor(entry, folder)).ToArray();
 
         string[] scopes = admitted.Select(index => destinations[index]).ToArray();
 
@@ -86,7 +86,7 @@ public sealed partial class SessionManager
                 coreGit,
                 folder,
                 [folder, .. scopes],
-                [.. admitted.Select(index => entries[index].Folder)],
+                [.. admitted.Select(index => entries[index].Repository)],
                 !inTurn,
                 cancellationToken).ConfigureAwait(false);
 
@@ -95,8 +95,8 @@ public sealed partial class SessionManager
                 new WorkspaceCreateRequest(
                     folder,
                     branch,
-                    [.. admitted.Select(index => entries[index])],
-                    WritableRepositories: !inTurn),
+                    [.. admitted.Select(index => ToWorkspaceRepository(entries[index], sourceRef))],
+                    SkipFailures: !inTurn),
                 new WorkspaceActor(record.Id.ToString(), inTurn ? "workspace creation" : "session initialization"),
                 cancellationToken).ConfigureAwait(false);
 
@@ -104,7 +104,7 @@ public sealed partial class SessionManager
             {
                 // Assumes every skipped entry matches a destination; an unknown entry gives -1 and
                 // the write throws, which restores the grant.
-                int at = Array.FindIndex(destinations, destination => destination == skip.Entry);
+                int at = Array.FindIndex(destinations, destination => IsSkippedDestination(destination, folder, skip));
                 skips[at] = new SkippedRepository(SkippedName(entries[at]), skip.Reason);
             }
         }
@@ -139,17 +139,9 @@ public sealed partial class SessionManager
         return new WorkspaceBuild(new SessionWorktree(
             Path: folder,
             Branch: branch,
-            SourceRepositories: string.Join(", ", created.Worktrees.Select(worktree => worktree.Repository.SourceRepository)))
+            Repository: string.Join(", ", created.Worktrees.Select(worktree => worktree.Repository.SourceRepository)))
         {
-            Worktrees = [.. created.Worktrees.Select(worktree => new SessionWorktree(
-                Path: worktree.Path,
-                Branch: worktree.Branch,
-                SourceRepositories: worktree.Repository.SourceRepository)
-            {
-                RepositoryId = worktree.Repository.Id,
-                SourceBranch = worktree.SourceBranch,
-                BranchRef = worktree.BranchRef,
-            })],
+            Worktrees = [.. created.Worktrees.Select(worktree => ToSessionWorktree(worktree, branch))],
             Moves = !inTurn,
         }, rejected);
     }
