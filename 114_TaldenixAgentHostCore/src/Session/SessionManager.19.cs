@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Taldenix.Agent.Sdk;
+using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Agent.Tools;
 using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Projects;
