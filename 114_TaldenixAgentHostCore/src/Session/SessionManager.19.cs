@@ -358,33 +358,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 				PathContainment.IsWithin(ToolPaths.Real(claim), path) ||
 				PathContainment.IsWithin(path, ToolPaths.Real(claim))));
 
-	/// <summary>Maps the repositories checked out in an owner's working directory to the project's configured bases.</summary>
-	public async Task<OwnerWorkspaceSnapshot> ReadWorkspaceAsync(
-		ConversationOwner owner, CancellationToken cancellationToken = default)
-	{
-		var project = OwnerProject(owner);
-		var coreGit = git ?? throw new InvalidOperationException("Workspace reads are not configured.");
-		StoredSession record;
-		lock (roster.Gate) record = roster.Sessions[owner.Id];
-		var primary = Path.TrimEndingDirectorySeparator(Path.GetFullPath(EffectivePrimary(record, project)));
-		var entries = WorkspaceRepositories.Read(await settings!.ReadWorkspaceRepositoriesAsync(project.Id,
-			cancellationToken).ConfigureAwait(false), project.Directories);
-		//Read-only remains display-only: no file-scope approval, runtime materialization, or first-run mutation.
-		await using var reads = await OwnerGitReadsAsync(Target(owner.Id), coreGit, cancellationToken)
-			.ConfigureAwait(false);
-		List<MappedRepository> mapped = [];
-		var complete = true;
-		foreach (var folder in Directory.Exists(primary) ? WorkerSources(primary) : [])
-		{
-			var snapshot = await InspectAsync(reads.Reader, Target(owner.Id), folder, cancellationToken).ConfigureAwait(false);
-			// A checkout that cannot be read leaves the mapping incomplete rather than failing it.
-			if (snapshot is null) { complete = false; continue; }
-			var name = Path.GetFileName(folder);
-			mapped.Add(new MappedRepository(name, snapshot.WorktreePath, snapshot.CommonDirectory,
-				entries.FirstOrDefault(entry => entry.FolderName == name)?.Base ?? "HEAD"));
-		}
-		return new OwnerWorkspaceSnapshot(primary, mapped, complete);
-	}
+	/// <summary>The owner's working directory and the worktrees of its mapped repositories (.35).</summary>
+	public Task<OwnerWorkspaceSnapshot> ReadWorkspaceAsync(
+		ConversationOwner owner, CancellationToken cancellationToken = default) =>
+		OwnerWorkspaceAsync(owner, cancellationToken);
 
 	/// <summary>Resolves the project whose folders an owner's conversation works in.</summary>
 	private Project OwnerProject(ConversationOwner owner)
@@ -397,18 +374,26 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		}
 	}
 
-	/// <summary>Runs git reads through a lane bound to the session's own file scope and policy: it reaches what the session reaches.</summary>
+	/// <summary>
+	/// Runs git reads through a lane bound to the session's own policy whose files are the readable
+	/// folders the session reaches, read-only, and their git data.
+	/// </summary>
 	private async Task<OwnerGitReads> OwnerGitReadsAsync(HostScopeTarget target, ICoreGit coreGit,
-		CancellationToken cancellationToken)
+		IReadOnlyList<string> readable, CancellationToken cancellationToken)
 	{
 		var files = await (await FileScopeAsync(target, cancellationToken).ConfigureAwait(false))
 			.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
 		var policy = await ProcessPolicyAsync(target, cancellationToken).ConfigureAwait(false);
+		FileScopeSnapshot reads = files with
+		{
+			Roots = [.. readable.Where(path => files.Roots.Any(root => PathContainment.IsWithin(path, root.Path)))
+				.Select(path => new FileRoot(path, false) { ReadOnly = true }), .. FolderGrants.GitData(files.Roots, readable)]
+		};
 		var retirement = await settings.ReadPluginRetirementTimeoutAsync(cancellationToken).ConfigureAwait(false);
 		var id = Guid.NewGuid();
-		var grant = policies.Writer.GrantOperation(target, id, new HostScopeAuthorityValue(files, policy));
+		var grant = policies.Writer.GrantOperation(target, id, new HostScopeAuthorityValue(reads, policy));
 		var processes = new AgentRunProcesses(processProvider, new ConversationOwner(target.Id), target, id, policy, [], retirement);
-		var scope = fileScopes.Create(() => files, _ => Task.FromResult(policy));
+		var scope = fileScopes.Create(() => reads, _ => Task.FromResult(policy));
 		return new OwnerGitReads(processes, scope, grant, coreGit.Bind(processes, scope, target));
 	}
 
@@ -420,7 +405,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		ICoreGit coreGit, StoredSession record, Project project, string path, CancellationToken cancellationToken)
 	{
 		var target = new HostScopeTarget(HostScopeKind.Session, record.Id);
-		var reads = await OwnerGitReadsAsync(target, coreGit, cancellationToken).ConfigureAwait(false);
+		var reads = await OwnerGitReadsAsync(target, coreGit,
+			[path, .. project.Directories, .. record.Directories], cancellationToken).ConfigureAwait(false);
 		try
 		{
 		var reader = reads.Reader;
