@@ -506,13 +506,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 	{
 		// The policy is rewritten from the record's mode, directories and primary directory at the
 		// given revision. This drops folders that were granted after the record was taken.
-		await ApplySessionUpdateAsync(new SessionUpdate(record.Id, revision)
-		{
-			Policy = new SessionPolicyEdit(record.Mode, record.Directories)
-			{
-				PrimaryDirectory = record.PrimaryDirectory,
-			}
-		}, CancellationToken.None).ConfigureAwait(false);
+		// It goes the way of the grant it undoes, so a session whose workspace is still being
+		// prepared can be restored too.
+		await SaveSessionEditAsync(record.Id, new SessionConfigurationEdit(Mode: record.Mode, Grants: record.Directories,
+			HasPrimary: true, Primary: record.PrimaryDirectory), CancellationToken.None, revision,
+			prepareIdle: false).ConfigureAwait(false);
 	}
 
 	/// <summary>Applies a workspace folder's effects to the session in one committed edit.</summary>
