@@ -240,6 +240,43 @@ public sealed class CoreSettings
         await prepared.Values.SaveAsync(values, cancellationToken).ConfigureAwait(false);
     }
 
+    private static readonly JsonSerializerOptions ProjectFileOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+
+    /// <summary>A project's own settings from its file in the projects folder; null when it has none or it cannot be read.</summary>
+    public async Task<Taldenix.Agent.Host.Core.Projects.ProjectSettingsValues?> ReadProjectAsync(Guid projectId, Serilog.ILogger logger, CancellationToken cancellationToken = default)
+    {
+        var path = locations.ProjectFile(projectId);
+        if (!File.Exists(path))
+        {
+            return null;
+        }
+
+        try
+        {
+            await using var stream = File.OpenRead(path);
+            return await JsonSerializer.DeserializeAsync<Taldenix.Agent.Host.Core.Projects.ProjectSettingsValues>(stream, ProjectFileOptions, cancellationToken).ConfigureAwait(false) is { Name.Length: > 0 } values
+                ? values with { GrantedDirectories = values.GrantedDirectories ?? [], ReadDirectories = values.ReadDirectories ?? [] }
+                : null;
+        }
+        catch (Exception failure) when (failure is JsonException or IOException)
+        {
+            logger.Warning(failure, "The settings of project {ProjectId} in {SettingsFile} could not be read", projectId, path);
+            return null;
+        }
+    }
+
+    /// <summary>Writes a project's own settings to its file, keeping the working directory the file records.</summary>
+    public async Task SaveProjectAsync(Guid projectId, Taldenix.Agent.Host.Core.Projects.ProjectSettingsValues values, CancellationToken cancellationToken = default)
+    {
+        var path = locations.ProjectFile(projectId);
+        var node = JsonSerializer.SerializeToNode(values.Normalized(), ProjectFileOptions)!.AsObject();
+        node["workingDirectory"] = (await locations.FindProjectAsync(projectId, cancellationToken).ConfigureAwait(false))?.WorkingDirectory;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var temporary = path + ".tmp";
+        await File.WriteAllTextAsync(temporary, node.ToJsonString(ProjectFileOptions), cancellationToken).ConfigureAwait(false);
+        File.Move(temporary, path, overwrite: true);
+    }
+
     private async Task<PreparedSettings> PreparedAsync(CancellationToken cancellationToken)
     {
         if (Volatile.Read(ref definitions) is { } ready)

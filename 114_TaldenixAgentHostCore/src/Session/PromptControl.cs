@@ -122,4 +122,17 @@ internal sealed class PromptControl
     /// re-earns a waiter before those streams soften again.
     /// </summary>
     public bool AskAgain { get; set; }
+
+    /// <summary>The current run has been told to stop and has not ended yet.</summary>
+    public bool Stopping => Cancellation?.IsCancellationRequested == true;
+
+    /// <summary>Waits for the pump's work, whatever its outcome, so nothing it writes lands after this returns.</summary>
+    public async Task DrainAppendsAwaitedAsync()
+    {
+        if (Pump is { } pump)
+        {
+            try { await pump.ConfigureAwait(false); }
+            catch (Exception) { }
+        }
+    }
 }

@@ -117,7 +117,7 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
             {
                 // The queued work ignores caller cancellation so that a reload already started is
                 // applied in full.
-                var saved = await ProjectCatalog.ReloadAsync(CancellationToken.None).ConfigureAwait(false);
+                var saved = await ReadProjectAsync(projectId, CancellationToken.None).ConfigureAwait(false);
                 // Notifications are prepared inside the queued work, after the reload, so they
                 // reflect the reloaded roster; they are sent only after the work completes.
                 managedNotifications = PrepareProjectNotifications();

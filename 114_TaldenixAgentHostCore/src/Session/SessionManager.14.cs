@@ -354,72 +354,27 @@ public sealed partial class SessionManager
             await lifetime.WorkflowGate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
+                NativeSession[] sessions;
                 using (roster.Gate.EnterScope())
                 {
                     // A repeated or concurrent shutdown returns here after the first one has
                     // marked ShuttingDown.
                     if (lifetime.ShuttingDown) return;
-                    // Each retirement owns the service transition and wins over status cancellation.
                     managerStatus = SessionManagerStatus.Halting;
-                    lifetime.BeginShutdown();
+                    lifetime.MarkShuttingDown();
                     // Closing every control first stops new prompt passes while sessions are
                     // fenced below.
                     foreach (KeyValuePair<Guid, PromptControl> pair in executions.Controls())
                         pair.Value.Closed = true;
+                    // When scope authority is preserved (a replacement takes over), nothing is fenced.
+                    sessions = PreserveScopeAuthority ? [] : [.. executions.Open().OfType<NativeSession>()];
                 }
-
-                while (true)
-                {
-                    await PauseActiveProjectStopsForShutdownAsync().ConfigureAwait(false);
-                    NativeSession?[] sessions;
-                    // Cancel while an admitted open or stage owns the shared WorkflowGate.
-                    using (roster.Gate.EnterScope())
-                    {
-                        bool discardedReplacement = PreserveScopeAuthority;
-                        // While project stops are active, only sessions owning a stop are fenced.
-                        // A null entry is kept and would throw at the fence. When scope authority
-                        // is preserved, nothing is fenced.
-                        sessions = (roster.ActiveProjectStops.Count == 0 ? executions.OpenSessions()
-                            : [..executions.OpenSessions().Where(session => session is null ||
-                                roster.TryGetSession(session.SessionId, out StoredSession row) &&
-                                roster.ActiveProjectStops.GetValueOrDefault(
-                                    row.ProjectId) == session.SessionId)])
-                            .Where(_ => !discardedReplacement).ToArray();
-                    }
-                    foreach (NativeSession? session in sessions)
-                        await FencePromptQueueAsync(session!.Id, []).ConfigureAwait(false);
-                    foreach (NativeSession? session in sessions)
-                        if (session is not null) await session.AbortAsync(CancellationToken.None).ConfigureAwait(false);
-                    using (roster.Gate.EnterScope())
-                    {
-                        // The loop repeats until no project stop remains active, since pausing
-                        // stops can expose more sessions to fence.
-                        if (roster.ActiveProjectStops.Count != 0) continue;
-                    }
-
-                    // An admitted bundle may start after the cancellation snapshot above.
-                    while (true)
-                    {
-                        Task admission;
-                        using (roster.Gate.EnterScope())
-                        {
-                            // Shutdown status is only set once no worker start is open. Otherwise
-                            // the current admission pass is awaited and the count is checked
-                            // again.
-                            if (workers.OpenWorkerStarts <= 0)
-                            {
-                                managerStatus = SessionManagerStatus.Halting;
-                                break;
-                            }
-
-                            admission = workers.AdmissionPass;
-                        }
-
-                        await admission.ConfigureAwait(false);
-                    }
-
-                    break;
-                }
+                foreach (NativeSession session in sessions)
+                    await FencePromptQueueAsync(session.Id, []).ConfigureAwait(false);
+                foreach (NativeSession session in sessions)
+                    await session.AbortAsync(CancellationToken.None).ConfigureAwait(false);
+                // A worker admission pass already started is awaited before the status settles.
+                await workers.AdmissionPass.ConfigureAwait(false);
             }
             finally
             {
@@ -432,6 +387,7 @@ public sealed partial class SessionManager
                 // that gate to finish. Pump errors are logged, but cancellation propagates.
                 await Task.WhenAll(executions.Controls().Select(pair => pair.Value.Pump ?? Task.CompletedTask))
                     .ConfigureAwait(false);
+                await Task.WhenAll(workers.ActivityCompletions()).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -442,18 +398,7 @@ public sealed partial class SessionManager
                 Log.Error(error, "Session passes stopped with an error during shutdown");
             }
 
-            await workers.ShutdownAsync(() => true).ConfigureAwait(false);
             await observations.DrainAllResponsesAsync(cancellationToken).ConfigureAwait(false);
-            ((ILifecycleClaim)termination).ClaimDestructiveCommand();
-            try
-            {
-                await executions.ReleaseAsync().ConfigureAwait(false);
-                policies.RestoreCallbacks();
-            }
-            finally
-            {
-                ((ILifecycleClaim)termination).ReleaseDestructiveCommand();
-            }
         }
 
     }

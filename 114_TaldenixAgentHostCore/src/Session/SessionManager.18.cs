@@ -76,7 +76,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         try
         {
         var found = await store.ListWorkersAsync(
-                new(ParentId: parentId, Statuses: Enum.GetValues<SessionStatus>().ToHashSet()),
+                new(OriginatingSessionId: parentId, Statuses: Enum.GetValues<SessionStatus>().ToHashSet()),
                 cancellationToken)
             .ConfigureAwait(false);
         // Only unarchived workers waiting for their parent have their queue read, so the number of
@@ -158,7 +158,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         var history = await store.ReadTranscriptAsync(
             owner,
             page,
-            viewerId: null,
+            toolFeature: null,
             cancellationToken).ConfigureAwait(false);
         var context = await store.ReadConversationContextAsync(owner, cancellationToken).ConfigureAwait(false);
         ConversationTranscriptSnapshot? captured;
@@ -349,33 +349,15 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private async Task<StoredSession> FinishWorkerWorkspaceAsync(
         StoredSession entered, WorkerWorkspaceAcquisition observation)
     {
-        // Sidebar-root canonicalisation only; never resolves retained history.
-        var settingsRoot = await settings.ReadWorktreesRootAsync().ConfigureAwait(false);
-        // The worktrees root is resolved before the queued action, so the action itself awaits
-        // nothing before the pin and the Starting to Running write.
-        var localRoot = ToolPaths.Real(settingsRoot);
         var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         StoredSession? saved = null;
         // The write runs on the serialized queue. The method waits on the completion source and
         // not on the queued delegate, so its order relative to other queued store writes is kept.
         Enqueue(async () =>
         {
-            // X5b keeps Live authority while X6 resolves a Worktree descendant and performs late same-tree revalidation.
-            // Landing or vanishing after Pending started in Live, not on this worktree's virtual Material future.
-            var pinned = entered.Worker.Origin?.Kind != WorkerOriginKind.Live
-                ? await observation.PinStartingAsync(
-                    localRoot, AppPaths.WorktreesDirectory, CancellationToken.None).ConfigureAwait(false)
-                : new(entered, 0);
-            // X3 Native has already run the one-shot and made a terminal result ineligible. A Python attempt receives
-            // Starting only after hold/revalidate and may still advance while this queue turn waits.
-            if (observation.CanPublishStart())
-            {
-                saved = await store.ConvertStartingToRunningAsync(
-                        pinned.Result, entered.Worker.NextTurnRevision,
-                        pinned.Created + pinned.Cost, pinned.AgePart,
-                        CancellationToken.None)
-                    .ConfigureAwait(false);
-            }
+            saved = await store.FinishWorkerWorkspaceAsync(entered.Id, entered.Revision, observation, CancellationToken.None)
+                .ConfigureAwait(false);
+            RememberSession(saved);
         }, error => ReportStoreError(entered.Id, error), completion);
 
         await completion.Task.ConfigureAwait(false);
@@ -444,7 +426,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         var updated = capability.Worker;
         // The losing side of the compare-and-set returns null and leaves the roster untouched;
         // only the winner records the updated worker.
-        if (!capability.Won)
+        if (!capability.Changed)
         {
             return null;
         }
@@ -479,7 +461,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 // State is read under the same gate as the fence reference, so the view never
                 // pairs one fence's Id with another's state. Stopping is only a placeholder when
                 // no fence is open, and that case returns null anyway.
-                state = open?.State ?? WorkStopState.Stopping;
+                state = open?.State ?? WorkStopState.Waiting;
             }
 
             return open is null ? null : new(
@@ -499,8 +481,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     {
         if (NewWorkRefusal() is { } refusal)
         {
-            // Any open fence refuses new work, whatever its state, including Proceeding and
-            // ResumptionRequired.
+            // Any open fence refuses new work, whatever its state, including Proceeding.
             throw new CoreServiceRefusedException("core.sessions", refusal);
         }
     }
@@ -515,25 +496,13 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         }
     }
 
-    // The Core plugin claims the public method while it owns the fence's serialized publication. Worker admission and
-    // scheduling also call this method with the same serialized policy, but deliberately without retaining that claim.
-    internal async Task<Guid> BeginWorkStopAsync(
+    internal Task<Guid> BeginWorkStopAsync(
         WorkStopOperation operation,
         string label,
         bool offersProceedNow = true,
         Guid? requesterId = null,
-        CancellationToken cancellationToken = default)
-    {
-        // The requester is passed to the access control and not to the core start, which always
-        // receives false for its fourth argument.
-        var created = await SerializedAccessControlAsync(
-                PromotedService.WorkStop,
-                requesterId,
-                ct => BeginWorkStopCoreAsync(operation, label, offersProceedNow, false, ct),
-                cancellationToken)
-            .ConfigureAwait(false);
-        return created.RequestId;
-    }
+        CancellationToken cancellationToken = default) =>
+        RequestWorkStopAsync(operation, label, offersProceedNow, requesterId, cancellationToken);
 
     internal Task WaitForWorkStoppedAsync(Guid requestId, CancellationToken cancellationToken = default)
     {
@@ -598,104 +567,40 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         bool completed,
         CancellationToken cancellationToken = default)
     {
-        CapturedAgentSession? captured;
         OpenWorkStop open;
         using (roster.Gate.EnterScope())
         {
-            var current = RequireWorkStop(requestId);
-            // One authority clears both the SDK turn and owner-level Resume claim; absolute applies stay queued for resumption.
-            captured = current.State != WorkStopState.ResumptionRequired && roster.SelectedSession?.Captured == true
-                ? null
-                : roster.CaptureSelected();
-            open = current;
+            open = RequireWorkStop(requestId);
+            open.State = completed ? WorkStopState.Completed : WorkStopState.Cancelled;
         }
 
+        // A completed stop posts the resumption note to the sessions it paused; an abandoned one
+        // only reopens admission.
         if (completed)
-        {
-            // Requester-only marker: revoke the privilege immediately, then release it only if resumption can observe it.
-            var releasedRequester = open.Requester;
-            if (releasedRequester is not null)
-            {
-                // The requester release waits for the user-facing workflow gate with no token, so
-                // a cancelled caller cannot skip it.
-                using var releaseGate = await lifetime.WorkflowGate.WaitForUserFacingAsync(CancellationToken.None)
-                    .ConfigureAwait(false);
-                await PersistWorkStopReleaseAsync(releasedRequester, open, CancellationToken.None).ConfigureAwait(false);
-            }
-
-            if (captured is not null)
-            {
-                await ResumeAfterWorkStopAsync(open).ConfigureAwait(false);
-            }
-        }
-
+            await ResumeAfterWorkStopAsync(open).ConfigureAwait(false);
         using (roster.Gate.EnterScope())
         {
-            // The fence is cleared only if it is still this request; a fence opened in the
-            // meantime is left alone. An incomplete or uncaptured end keeps admission paused in
-            // ResumptionRequired.
+            // The fence is cleared only if it is still this request.
             if (ReferenceEquals(workStop, open))
-            {
-                if (completed && captured is not null)
-                {
-                    // Admission opens atomically with the one-way request state, before resumption awaits native work.
-                    workStop = null;
-                    open.Closed.SetResult();
-                }
-                else
-                {
-                    open.State = WorkStopState.ResumptionRequired;
-                }
-            }
-
-            if (completed && captured is not null)
-            {
-                // Promptless terminal receipts in this new epoch must not receive a second automatic re-bracket.
-                foreach (var session in roster.Sessions.Values)
-                {
-                    session.PostWorkStopUnbracketed = 0;
-                }
-            }
+                workStop = null;
         }
 
+        await ReopenAdmissionAsync().ConfigureAwait(false);
         Raise();
     }
 
-    // Promotes a selected turn's starting mode and re-arms automatic turns for every surviving background agent:
-    // a task with a promised message pending, and a parked multitask session, whose resume delivers its envelope.
-    // The promotion is never staged: first the selected loaded runtime leaves its promise under gate A, and only then do
-    // submitted/pending teardown attempts that had no Native owner tombstone their exact visible unit. A broker/store/
-    // abandon failure propagates to this exact attempt; the selected runtime is already outside its promise while every
-    // still-promised loaded sibling keeps its epoch. No automatic bracket, idle status, or resume preparation is written.
-    // A Proceed now undo restores prompt ownership while the abandoned promises stay reappliable in the continuation.
     private async Task ResumeAfterWorkStopAsync(OpenWorkStop open)
     {
-        // Store the consumed request under gate A first; cancellation never rolls the evidenced marker back. Session
-        // completion and resumed takeover retain it, Stop drops it, and a failed runtime resume preserves it.
-        if (open.Requester is { } requester)
-        {
-            await ReleaseRequesterAsync(requester, CancellationToken.None).ConfigureAwait(false);
-        }
-
-        // Native starts outside the workflow gate. Any async SDK seam may let control/user work observe this intermediate
-        // promptful, promise-free state; only write unconfirmed authority again.
         await PrepareSessionResumptionAsync(EndedWorkStopNote(open), CancellationToken.None).ConfigureAwait(false);
-
         using (roster.Gate.EnterScope())
         {
-            // Resumption awaits native work while the fence may still be published, so it is
+            // Resumption awaits store work while the fence may still be published, so it is
             // cleared here only if it is still the same request.
             if (ReferenceEquals(workStop, open))
-            {
                 workStop = null;
-            }
         }
 
-        // X4a's successful prompt cleanup is the sole private pending-start verdict. Selected native resumption and
-        // unchanged submitted abandonment have already completed; resume the exact cleanup-held background/worker starts
-        // and privileged-ready resume only after their promise/epoch/prompt authority has converged.
         await ActivateSchedulingAsync().ConfigureAwait(false);
-
         Raise();
     }
 
@@ -716,7 +621,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // An already open fence is joined rather than replaced, whatever its operation; only with
         // no fence is a plugin-upgrade fence opened for the replacement.
         requestId ??= await BeginWorkStopAsync(
-                WorkStopOperation.PluginUpgrade,
+                WorkStopOperation.CoreReplacement,
                 "Session replacement",
                 offersProceedNow: true,
                 cancellationToken: cancellationToken)
@@ -778,7 +683,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     }
 
     private static string EndedWorkStopNote(OpenWorkStop? open)
-        => open is { Operation: WorkStopOperation.PluginUpgrade }
+        => open is { Operation: WorkStopOperation.CoreReplacement }
             ? CoreSwitchNote(open.Label)
             : NotRestartedNote(RunningVersion);
 
@@ -789,48 +694,15 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     private async Task PrepareSessionResumptionAsync(string note, CancellationToken cancellationToken)
     {
         // The workflow gate is never replaced with ambient cancellation because a rollback path needs it too.
-        using var releaseGate = await lifetime.WorkflowGate.WaitForUserFacingAsync(CancellationToken.None)
-            .ConfigureAwait(false);
+        await lifetime.WorkflowGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
-            // Startup validation is staged only when a switch application has not already selected
-            // its target. The flag is read under the roster gate but acted on outside it.
-            await WorkflowTransactionAsync(async ct =>
-            {
-                bool switchApplication;
-                using (roster.Gate.EnterScope())
-                {
-                    // Switch application already selected its target schema/current code after its staged activating
-                    // run and retirement. The final launch must not consume that proof and re-promote the settings run.
-                    switchApplication = policies.Modules.IsSwitchApplication;
-                }
-
-                if (!switchApplication)
-                {
-                    await policies.Modules.PrepareStartupValidationAsync(ct).ConfigureAwait(false);
-                }
-            }, cancellationToken).ConfigureAwait(false);
+            await ResumeNamedSessionsOnceAsync(note, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception possibleCancellation) when (
-            possibleCancellation is OperationCanceledException or ObjectDisposedException)
+        finally
         {
-            try
-            {
-                await policies.Modules.CancelStartupValidationStagingAsync().ConfigureAwait(false);
-            }
-            finally
-            {
-                policies.Modules.ReleaseStartupValidationStaging();
-            }
-
-            throw;
+            lifetime.WorkflowGate.Release();
         }
-
-        // Always run SDK startup once and clear activation even when SDK has nothing to conclude or its target is unavailable.
-        await policies.Modules.FinalizeStagedActivationAsync(cancellationToken).ConfigureAwait(false);
-        await AddStartupNotesAsync(
-                ActiveOwners().DistinctBy(owner => owner.Id), note, cancellationToken)
-            .ConfigureAwait(false);
     }
 
     private static async Task JoinWorkStopAttemptAsync(OpenWorkStop open, CancellationToken cancellationToken)
@@ -846,43 +718,6 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             // The bracketing caller observes the attempt's failed outcome on this same task.
             _ = error;
-        }
-    }
-
-    // A cancelled request still consumes its exact backlog and yields once before a blocking waiter. A newer request
-    // makes progress impossible here; its own bracketing caller performs the only consume/release.
-    private async Task ReleaseRequesterAsync(ConversationOwner requester, CancellationToken cancellationToken)
-    {
-        while (true)
-        {
-            OpenWorkStop current;
-            using (roster.Gate.EnterScope())
-            {
-                current = workStop
-                    ?? throw new InvalidOperationException("The work-stop request is not open.");
-                // The expression is true when the fence has no requester or a different one, since
-                // a null requester makes the comparison null and it falls back to true.
-                if (!current.Requester?.SameEffect(requester) == true)
-                {
-                    throw new InvalidOperationException(
-                        "The work-stop requester is not the current prompt owner.");
-                }
-            }
-
-            // Each loop persists a release and yields. It repeats only while the same fence still
-            // names the same requester, and ends once the fence has changed or the requester is no
-            // longer current.
-            await PersistWorkStopReleaseAsync(requester, current, cancellationToken).ConfigureAwait(false);
-            await Task.Yield();
-            using (roster.Gate.EnterScope())
-            {
-                if (ReferenceEquals(workStop, current) && current.Requester?.SameEffect(requester) == true)
-                {
-                    continue;
-                }
-            }
-
-            return;
         }
     }
 
@@ -935,10 +770,12 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 
     private NativeSession[] RunningRuntimes() => executions.Open().OfType<NativeSession>()
         // Only live Native SDK turns count; archive/delete refuses any promptful owner before fencing.
-        .Where(static runtime => runtime.Running)
+        .Where(static runtime => runtime.Busy)
         .ToArray();
 
     private NativeSession? RuntimeFor(ConversationOwner owner) => OpenSession(owner.Id);
+
+    private bool IsRunning(ConversationOwner owner) => RuntimeFor(owner)?.Busy == true;
 
     // Status/diagnostics only; absent owner attribution, all withdrawal validation remains fail-closed.
     private string OwnerTitle(ConversationOwner owner)

@@ -52,7 +52,7 @@ public sealed partial class SessionManager
                 }
                 var candidateOwner = new ConversationOwner(candidate.Id);
                 var lifecycle = await RequireSessionLifecycleAsync(
-                    candidateOwner).ConfigureAwait(false);
+                    candidateOwner, CancellationToken.None).ConfigureAwait(false);
                 StoredPromptQueueSnapshot? snapshot = null;
                 switch (lifecycle.Status)
                 {
@@ -86,11 +86,10 @@ public sealed partial class SessionManager
                 {
                     continue;
                 }
-                // The connection must carry an outbound model and match the worker's route; a
+                // The connection must match the worker's route; a
                 // missing, inactive or zero-capacity row is reported and the candidate skipped.
                 var row = inferenceView.Current?.Connections.FirstOrDefault(
-                    continuation => continuation.OutboundModel is not null &&
-                        continuation.ConnectionId ==
+                    continuation => continuation.ConnectionId ==
                             candidate.Model.Route.ConnectionId);
                 if (row is not { State: InferenceConnectionState.Available } ||
                     row.MaximumConcurrentWorkers is not > 0)
@@ -166,8 +165,7 @@ public sealed partial class SessionManager
                 // worker on the next pass.
                 workers.AddSlot(scheduled);
                 notify = PrepareWorkerNotification(activation);
-                _ = StartWorkerActivity(() =>
-                    RunWorkerActivityAsync(candidate, scheduled));
+                StartWorkerActivity(() => RunScheduledWorkerAsync(scheduled));
                 break;
             }
         }

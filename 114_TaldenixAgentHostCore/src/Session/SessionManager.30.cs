@@ -92,14 +92,14 @@ public sealed partial class SessionManager : ICoreSessions,
             // without one are resumed but never signalled.
             var targets = RunningRuntimes()
                 .Where(runtime => open.Sessions.Contains(runtime.Owner))
-                .Select(runtime => new WorkStopTarget(runtime.Owner, open.Id))
+                .Select(runtime => new WorkStopTarget(runtime.Owner, runtime.CurrentRun?.RunId ?? open.Id, NewWorkPausedMessage(open.Label)))
                 .ToArray();
             foreach (var change in await store.EnqueueWorkStopInputsAsync(targets, cancellationToken)
                                               .ConfigureAwait(false))
                 ObserveQueue(change);
             // Not awaited: completion runs in the background, and the request id goes back to the
             // caller at once.
-            _ = FinishWorkStopAsync(open, targets);
+            _ = SettleWorkStopAsync(targets, open);
         }
         catch
         {
@@ -143,6 +143,6 @@ public sealed partial class SessionManager : ICoreSessions,
                                               policy, [], retirement);
         var fileScope = fileScopes.Create(() => provisioning,
                                           _ => Task.FromResult(policy));
-        return new ProvisioningGit(runtime, fileScope, policyGrant, coreGit.Bind(runtime, fileScope));
+        return new ProvisioningGit(runtime, fileScope, policyGrant, coreGit.Bind(runtime, fileScope, target));
     }
 }

@@ -71,7 +71,7 @@ public sealed partial class SessionManager : ICoreSessions
                 var continuing = roster.Sessions.GetValueOrDefault(authority.Source.Owner.Id);
                 if (continuing?.Kind == ConversationKind.Worker)
                 {
-                    values = [.. values.Where(value => value.OwnerConversationId == authority.Source.Owner.Id)];
+                    values = [.. values.Where(value => value.Worker?.OriginatingSessionId == authority.Source.Owner.Id)];
                 }
             }
             lock (roster.Gate)
@@ -141,6 +141,6 @@ public sealed partial class SessionManager : ICoreSessions
             [],
             retirementTimeout);
         var scope2 = fileScopes.Create(() => snapshot, _ => Task.FromResult(policy), null);
-        return new OwnerGitReads(processes, scope2, grant, coreGit.Bind(processes, scope2));
+        return new OwnerGitReads(processes, scope2, grant, coreGit.Bind(processes, scope2, target));
     }
 }

@@ -13,13 +13,13 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         Action? notify = null;
         try
         {
-            await hostServices.ValidateModelAsync(scheduled.Worker.Model, scheduled.Cancellation.Token)
+            await workerPlanner.ValidateModelAsync(scheduled.Worker.Model, scheduled.Cancellation.Token)
                 .ConfigureAwait(false);
             var prepared = await AcquireWorkerWorkspaceAsync(
                     scheduled.Worker.Id,
                     scheduled.Worker.Revision,
                     scheduled.RunId,
-                    hostServices.Git,
+                    workerPlanner.Git,
                     scheduled.Cancellation.Token)
                 .ConfigureAwait(false);
             scheduled.Cancellation.Token.ThrowIfCancellationRequested();
@@ -145,7 +145,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 var result = await owned.Runtime.PromptAsync(
                         [new SessionPromptPart(turns[^1].Prompt, Array.Empty<Attachment>(), null, null)],
                         null,
-                        uptake => BindOwnedWorkerUptakeAsync(owned, uptake),
+                        uptake => SettleWorkerTurnAsync(owned, uptake),
                         owned.RunId,
                         owned.Cancellation.Token)
                     .ConfigureAwait(false);
@@ -172,7 +172,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 }
                 if (owned.Committed == null && result.Outcome == InputRunOutcome.Succeeded)
                 {
-                    await DrainPromptsAsync(owned.Worker.Id, control, owned).ConfigureAwait(false);
+                    await WakePromptPumpAsync(owned.Worker.Id, control).ConfigureAwait(false);
                 }
             }
         }

@@ -149,6 +149,23 @@ public sealed partial class SessionManager : ICoreSessions
         ViewClaim? claim = null;
         var stage = EndingTurnStage;
         string? unfinished = null;
+
+        // The first staged step admits the clear: its window opens (taking over a retirement left
+        // by an earlier clear) and the participants are captured; every step runs in its lifecycle step.
+        void StageClear(List<Action> pending, Action step)
+        {
+            lock (roster.Gate)
+            {
+                retiring = clearing.TryGetValue(sessionId, out var held) ? held.Retiring : null;
+                clearing[sessionId] = new ClearWindow(clearId, ClearWindowState.Executing, retiring);
+                participants = Clears.Snapshot();
+                admitted = true;
+            }
+            step();
+        }
+
+        Task StageWork(Func<Task> step) => step();
+
         try
         {
             // The first lifecycle step closes prompt control so no new prompt starts mid-clear. It
@@ -196,16 +213,15 @@ public sealed partial class SessionManager : ICoreSessions
 
             await RunOwnerLifecycleAsync(pending =>
             {
-                StageClear(pending, async () =>
+                return StageWork(async () =>
                 {
                     // CancellationToken.None is used so the history deletion, once staged, is not
                     // abandoned halfway by the caller's cancellation.
-                    await store.ClearHistoryAsync(sessionId, Taldenix.Agent.Host.Core.Prompt.PromptClear.ToStartAfter(HistoryStartOf(sessionId)), CancellationToken.None).ConfigureAwait(false);
+                    RememberSession(await historyClearing!.ClearSessionHistoryAsync(owner, project is null ? null! : ProjectClearNotice, CancellationToken.None).ConfigureAwait(false));
                     // Waits for queued appends to land, so none is written into the history after
                     // it has been cleared.
                     await control.DrainAppendsAwaitedAsync().ConfigureAwait(false);
                 });
-                return Task.CompletedTask;
             }, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception failure) when (admitted && (failure is not OperationCanceledException ||

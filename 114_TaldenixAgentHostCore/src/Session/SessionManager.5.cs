@@ -1,3 +1,4 @@
+using Taldenix.Agent.Host.Core.Agent.Tools;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Taldenix.Agent.Host.Core.Inference;
@@ -106,44 +107,16 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     }
 
     /// <summary>
-    /// Recomputes <see cref="CommunicationQueueStatus.QuestionAwaiting"/> and
-    /// <see cref="CommunicationQueueStatus.OutcomeRetry"/> for an owner's queue
-    /// from the current durable store: open questions naming it the recipient,
-    /// and retained one-shot refusals. Does nothing while the manager shuts down.
+    /// Tells the owner's views that its communication queue changed (a question opened or closed,
+    /// a refusal was kept), so they read it again. Does nothing while the manager shuts down.
     /// </summary>
-    private async Task RefreshCommunicationQueueAsync(
+    private Task RefreshCommunicationQueueAsync(
         ConversationOwner owner,
         CancellationToken cancellationToken = default)
     {
-        // The shutdown check is taken once, up front. A shutdown that begins during the awaits
-        // below does not stop this refresh.
-        if (lifetime.ShuttingDown)
-            return;
-        var questions = await store.ReadConversationQuestionsAsync(owner, cancellationToken)
-            .ConfigureAwait(false);
-        var retries = await store.HasCommunicationOutcomeRetryAsync(owner, cancellationToken)
-            .ConfigureAwait(false);
-        var awaiting = questions.Any(question =>
-            question.QuestionState == ConversationQuestionState.Open
-            && question.Recipient == owner);
-        // The same delegate updates both the session and the mirrored member, so the two flags
-        // agree in both places.
-        Func<CommunicationQueueStatus, CommunicationQueueStatus> status = current => current with
-        {
-            QuestionAwaiting = awaiting,
-            OutcomeRetry = retries
-        };
-        await UpdateSessionAsync(owner.Id, status, cancellationToken).ConfigureAwait(false);
-        await mirror.UpdateMemberStatusAsync(
-            owner.Id.ToString(),
-            member =>
-            {
-                var operational = member.Operational ?? new OperationalStatus();
-                operational.Communication = new CommunicationStatus();
-                operational.Communication.QueueStatus = status(operational.Communication.QueueStatus);
-                member.Operational = operational;
-            },
-            cancellationToken).ConfigureAwait(false);
+        if (!lifetime.ShuttingDown)
+            RaiseSessionChange(owner.Id);
+        return Task.CompletedTask;
     }
 
     private async Task ReportUnresolvedCompactionsAsync(CancellationToken cancellationToken)
@@ -280,9 +253,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     }
 
     /// <summary>
-    /// Enforces the selected operation's admission boundary, commits the edit, and
-    /// — only when the session is provably at a quiescent locked boundary after
-    /// release — prepares the replacement route inside this same bracket.
+    /// Merges the edit into the stored session, saves it when something changed, hands the saved
+    /// record to the open runtime, and prepares the new model while the session is idle.
     /// </summary>
     private async Task<SessionUpdateResult> SaveSessionEditAsync(
         Guid sessionId, SessionConfigurationEdit edit, CancellationToken cancellationToken,
@@ -291,66 +263,89 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ModelSelection? unusable = null, string? removedWorkspace = null,
         bool guardGrants = false)
     {
-        // The admitted command is disposed at the end of the scope, and also explicitly further
-        // down before idle preparation starts.
-        await using var command = await AdmitSessionEditAsync(
-            sessionId, edit, expectedRevision, cancellationToken).ConfigureAwait(false);
-        var saved = command.Session;
-        var view = command.View;
-        if (removedWorkspace is not null)
-            command.Dispose();
-        var modelChanged = unusable is not null;
-        // With no unusable selection, this path only passes modelChanged as false.
-        // FinishSessionEditAsync then takes the prompt gate and returns without preparing a model.
-        if (!modelChanged || saved.Model is null)
+        StoredSession current;
+        Project owner;
+        ManagedView<SessionSnapshot> view;
+        using (BeginCommand())
         {
-            await FinishSessionEditAsync(saved, view, false, cancellationToken)
-                .ConfigureAwait(false);
-            return SessionEditResult(view);
-        }
+            lock (roster.Gate)
+            {
+                current = roster.Sessions.GetValueOrDefault(sessionId) ?? throw new KeyNotFoundException($"Session {sessionId} does not exist.");
+                if (expectedRevision is { } expected && current.Revision != expected)
+                    throw new SessionStoreConcurrencyException("The session metadata changed.");
+                if (requiredRuntime is not null && !ReferenceEquals(OpenSession(sessionId), requiredRuntime))
+                    throw new InvalidOperationException("The session is not available for configuration changes.");
+                owner = roster.Projects.First(project => project.Id == current.ProjectId);
+            }
+            if (onlyUnnamed && current.Title != UnnamedSession)
+                return await SessionEditResultAsync(sessionId, cancellationToken).ConfigureAwait(false);
 
-        if (unusable is not null)
-            RefuseUnusableChoice(unusable, command.Busy);
-        else if (requiredRuntime is not null)
-            await RequireFrozenPolicyRuntimeAsync(requiredRuntime, command.Busy).ConfigureAwait(false);
-        else
-            command.AssertNoRetryWorkPending();
-        // Retry state is passed with the capabilities only when idle preparation is requested.
-        var persisted = await store.UpdateSessionConfigurationAsync(
-            edit.WithModelCapabilities(inference.SelectedModelCapabilities,
-                prepareIdle ? interactive.RetryState(sessionId) : null),
-            onlyUnnamed, force: false, guardGrants, cancellationToken).ConfigureAwait(false);
-        if (requiredRuntime is not null)
-            await requiredRuntime.AdoptPolicyAsync(
-                persisted.Entity,
-                workspaceEditing.Supports(CoreCapabilityFamily.WorkspaceRemoval),
-                cancellationToken).ConfigureAwait(false);
-        edit = RetireRemovedReadOnlyUser(persisted, edit);
-        // Forwarded communication is woken only when the forwarding hook exists and reports true.
-        if (ForwardAccessGrants?.Invoke(persisted.Entity, edit) == true)
-            await WakeForwardedCommunicationAsync(persisted.Id, cancellationToken)
-                .ConfigureAwait(false);
-        if (edit.AllowRuntimeBackgroundWork == true)
-            await RetryWorkDeferredForRuntimeAsync(persisted, cancellationToken)
-                .ConfigureAwait(false);
-        // When an unusable selection was given, no session is kept for idle preparation, so the
-        // later finish step is skipped.
-        StoredSession? nativeCandidate = unusable is null ? persisted : null;
-        SetChanged([(persisted.Id, persisted.Delta(saved))], forget:
-            [(persisted.Id, saved)]);
-        // The timer revision moves only for a command that was disabled and only when a next
-        // waiting time exists.
-        if (command.WasDisabled
-            && await NextWaitingAtAsync(cancellationToken).ConfigureAwait(false) is { } due)
-            TimerRevision = due;
-        // The command is released before finishing, so the idle preparation below takes the prompt
-        // gate after this edit's admission has ended.
-        await command.DisposeAsync().ConfigureAwait(false);
-        if (nativeCandidate is not null)
-            await FinishSessionEditAsync(
-                nativeCandidate, view, prepareIdle && modelChanged, cancellationToken)
-                .ConfigureAwait(false);
-        return SessionEditResult(view);
+            // A model replacement brings its own thinking level and tier; either one edited alone is
+            // layered onto the current model. Initializing keeps a usable current model.
+            var model = edit.Model is null || initializeModel && current.Model is not null && current.Model != unusable
+                ? current.Model
+                : new ModelSelection(edit.Model.Route, InferenceMirror.ToSdk(edit.Thinking)) { ServiceTier = InferenceMirror.ToSdk(edit.Tier) };
+            if (edit.Model is null && (edit.HasThinking || edit.HasTier))
+                model = (model ?? throw new InvalidOperationException("Choose a model first.")) with
+                {
+                    ThinkingLevel = edit.HasThinking ? InferenceMirror.ToSdk(edit.Thinking) : model.ThinkingLevel,
+                    ServiceTier = edit.HasTier ? InferenceMirror.ToSdk(edit.Tier) : model.ServiceTier,
+                };
+            ModelSelectionRules.Validate(model);
+            var grants = edit.Grants ?? current.Grants;
+            var primary = edit.HasPrimary ? edit.Primary : current.PrimaryDirectory;
+            if (primary == owner.WorkingDirectory) primary = null;
+            var created = current.CreatedWorkspaces;
+            if (edit.ClaimWorkspace is { } claimed && !created.Contains(ToolPaths.Real(claimed), StringComparer.Ordinal))
+                created = [.. created, ToolPaths.Real(claimed)];
+            if (removedWorkspace is { } removed)
+            {
+                created = [.. created.Where(path => !PathContainment.IsWithin(path, removed))];
+                grants = [.. current.Directories.Where(path => !PathContainment.IsWithin(ToolPaths.Real(path), removed))];
+                if (PathContainment.IsWithin(ToolPaths.Real(EffectivePrimary(current, owner)), removed)) primary = null;
+            }
+            if (guardGrants && grants is not null && grants.Except(current.Directories, StringComparer.Ordinal).ToArray() is { Length: > 0 } added)
+            {
+                var kept = await KeptGrantsAsync(added, "session.granted-directories", cancellationToken).ConfigureAwait(false);
+                grants = [.. grants.Where(path => !added.Contains(path, StringComparer.Ordinal) || kept.Contains(path, StringComparer.Ordinal))];
+            }
+            var updated = current with
+            {
+                Title = edit.Title ?? current.Title,
+                Grants = grants,
+                ReadDirectories = FolderGrants.ReadAfterEdit(null, grants ?? [], edit.ReadGrants, current.Directories, current.ReadDirectories),
+                Model = model!,
+                Mode = edit.Mode ?? current.Mode,
+                AllowRuntimeBackgroundWork = edit.BackgroundWork ?? current.AllowRuntimeBackgroundWork,
+                PrimaryDirectory = primary!,
+                CreatedWorkspaces = created,
+            };
+            var changed = updated with { Grants = current.Grants, ReadDirectories = current.ReadDirectories, CreatedWorkspaces = current.CreatedWorkspaces } != current
+                || !updated.Directories.SequenceEqual(current.Directories, StringComparer.Ordinal)
+                || !updated.ReadDirectories.SequenceEqual(current.ReadDirectories, StringComparer.Ordinal)
+                || !updated.CreatedWorkspaces.SequenceEqual(current.CreatedWorkspaces, StringComparer.Ordinal);
+            var saved = changed
+                ? await store.SaveSessionAsync(updated with { Updated = clock.GetUtcNow() }, cancellationToken).ConfigureAwait(false)
+                : current;
+            if (changed) RememberSession(saved, false);
+            Action? notify = changed ? () => RaiseSessionChange(sessionId) : null;
+            if (OpenSession(sessionId) is { } open && ProjectOf(open) is { } project)
+            {
+                var (roots, denies) = await RulesForAsync(open, project, cancellationToken).ConfigureAwait(false);
+                notify = open.ApplySavedConfiguration(saved, edit.Model!, roots, denies, project.SystemPrompt) ?? notify;
+            }
+            notify?.Invoke();
+            lock (roster.Gate) view = observations.SessionView(sessionId);
+            current = saved;
+        }
+        await FinishSessionEditAsync(current, view, prepareIdle && edit.Model is not null, cancellationToken).ConfigureAwait(false);
+        return await SessionEditResultAsync(sessionId, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<SessionUpdateResult> SessionEditResultAsync(Guid sessionId, CancellationToken cancellationToken)
+    {
+        var snapshot = await ReadSessionSnapshotAsync(sessionId, cancellationToken).ConfigureAwait(false);
+        return new SessionUpdateResult(snapshot, snapshot.ModelTransition, snapshot.PolicyTransition);
     }
 
     private async Task FinishSessionEditAsync(
@@ -433,7 +428,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             control.PendingModelPreparation = null;
             var runtime = await OpenRuntimeAsync(saved, CancellationToken.None).ConfigureAwait(false);
             var policy = await runtime.ReadContextPolicyAsync().ConfigureAwait(false);
-            await runtime.PrepareIdleModelAsync(policy, ct: default).ConfigureAwait(false);
+            await runtime.PrepareIdleModelAsync(policy, cancellationToken: default).ConfigureAwait(false);
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {

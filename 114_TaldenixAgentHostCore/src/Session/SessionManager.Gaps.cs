@@ -9,6 +9,17 @@ public sealed partial class SessionManager
 {
     private Task? disposing;
 
+    /// <summary>A clear ends the session's running turn; its queued prompts wait behind the closed control.</summary>
+    private void DeferScopedPrompts(Guid sessionId) => PromptControlFor(sessionId).Cancellation?.Cancel();
+
+    /// <summary>
+    /// Worker results reach the session through its prompt pump, which the clear's closed control
+    /// holds and its last step drains: there is nothing more to hold here.
+    /// </summary>
+    private static void DeferWorkerAppends(Guid sessionId, List<Action> pending)
+    {
+    }
+
     /// <summary>Remembers the model last chosen; a session with no usable model of its own opens on it.</summary>
     public async Task RememberAsync(ModelChoice choice, CancellationToken cancellationToken = default)
     {
@@ -329,77 +340,6 @@ public sealed partial class SessionManager
             logger.Warning(error, "Session {SessionId} could not be named from its first prompt", session.Id);
         }
     }
-
-    /// <summary>
-    /// Starts preparing a new session's workspace in the background. The session stays blocked and
-    /// pending until its effective primary folder exists; the store then unblocks it (or records
-    /// the failure) and an unblocked session finishes its initialization.
-    /// </summary>
-    private void StartSessionWorkspacePreparation(Guid sessionId, PromptControl control)
-    {
-        var cancellation = new CancellationTokenSource();
-        using (roster.Gate.EnterScope()) pendingWorkspaces.Add(sessionId);
-        control.WorkspaceCancellation = cancellation;
-        control.WorkspacePreparation = PrepareSessionWorkspaceAsync(sessionId, cancellation.Token);
-    }
-
-    /// <summary>Starts again the preparations recorded for rerun, each once.</summary>
-    private void StartPreparationsToRerun()
-    {
-        Guid[] rerun;
-        using (roster.Gate.EnterScope())
-        {
-            rerun = [.. preparationsToRerun];
-            preparationsToRerun.Clear();
-        }
-        foreach (var sessionId in rerun) StartSessionWorkspacePreparation(sessionId, PromptControlFor(sessionId));
-    }
-
-    private async Task PrepareSessionWorkspaceAsync(Guid sessionId, CancellationToken cancellationToken)
-    {
-        await Task.Yield();
-        string? error = null;
-        try
-        {
-            StoredSession record;
-            Project project;
-            using (roster.Gate.EnterScope())
-            {
-                if (!roster.Sessions.TryGetValue(sessionId, out record!)) return;
-                project = roster.Projects.First(candidate => candidate.Id == record.ProjectId);
-            }
-            cancellationToken.ThrowIfCancellationRequested();
-            Directory.CreateDirectory(EffectivePrimary(record, project));
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { return; }
-        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
-        {
-            error = failure.Message;
-        }
-        var saved = await store.SetSessionWorkspaceStateAsync(sessionId, error is not null, error, CancellationToken.None)
-            .ConfigureAwait(false);
-        RememberSession(saved);
-        using (roster.Gate.EnterScope()) pendingWorkspaces.Remove(sessionId);
-        if (error is null)
-        {
-            var control = PromptControlFor(sessionId);
-            await control.Gate.WaitAsync().ConfigureAwait(false);
-            try { await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false); }
-            finally { ReleasePromptControl(control); }
-        }
-        await SendManagedNotificationsAsync().ConfigureAwait(false);
-    }
-
-    /// <summary>A restored session is blocked again until its workspace is prepared afresh.</summary>
-    private async Task BlockForFreshWorkspaceAsync(Guid sessionId, CancellationToken cancellationToken)
-    {
-        var saved = await store.SetSessionWorkspaceStateAsync(sessionId, true, null, cancellationToken).ConfigureAwait(false);
-        using (roster.Gate.EnterScope()) pendingWorkspaces.Add(sessionId);
-        RememberSession(saved);
-    }
-
-    private void StartFreshWorkspace(Guid sessionId) =>
-        StartSessionWorkspacePreparation(sessionId, PromptControlFor(sessionId));
 
     /// <summary>
     /// Starts the clock that expires conversation questions at their deadlines, once; the

@@ -342,7 +342,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // repository stops the whole cut before any workspace is created.
             if (!GitPathChecks.NamedPathExists(repository))
                 throw new DirectoryNotFoundException("Attribution could not locate " + repository + ".");
-            return await git.ReadRepositoryAsync(target, repository, cancellationToken)
+            return await git.InspectAsync(target, repository, cancellationToken)
                 ?? throw new DirectoryNotFoundException("Attribution could not locate " + repository + ".");
         }
         var held = new List<(string Repository, string Common)>();
