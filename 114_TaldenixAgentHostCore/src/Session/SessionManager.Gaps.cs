@@ -9,6 +9,17 @@ public sealed partial class SessionManager
 {
     private Task? disposing;
 
+    /// <summary>A clear ends the session's running turn; its queued prompts wait behind the closed control.</summary>
+    private void DeferScopedPrompts(Guid sessionId) => PromptControlFor(sessionId).Cancellation?.Cancel();
+
+    /// <summary>
+    /// Worker results reach the session through its prompt pump, which the clear's closed control
+    /// holds and its last step drains: there is nothing more to hold here.
+    /// </summary>
+    private static void DeferWorkerAppends(Guid sessionId, List<Action> pending)
+    {
+    }
+
     /// <summary>Remembers the model last chosen; a session with no usable model of its own opens on it.</summary>
     public async Task RememberAsync(ModelChoice choice, CancellationToken cancellationToken = default)
     {
