@@ -5,7 +5,7 @@ namespace Taldenix.Inference.Connect.LLM;
 
 /// <summary>
 /// Module attribute for the Claude subscription provider: the definition, the <c>claude</c> CLI
-/// chat client.
+/// chat client and the agent client that hosts the CLI as a persistent session.
 /// </summary>
 internal sealed class ClaudeConnectProviderAttribute : LlmConnectProviderAttribute
 {
@@ -19,5 +19,6 @@ internal sealed class ClaudeConnectProviderAttribute : LlmConnectProviderAttribu
         services.AddSingleton<IClaudeCliSessionProcessFactory, ClaudeCliSessionProcessFactory>();
         services.AddSingleton<ClaudeCliLlmClient>();
         services.AddTransient<ILlmClient>(provider => provider.GetRequiredService<ClaudeCliLlmClient>());
+        services.AddTransient<ILlmAgentClient, ClaudeAgentClient>();
     }
 }

@@ -21,7 +21,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 		private readonly string _workingDirectory;
 		private readonly bool _ephemeral;
 		private readonly string? _resumeThreadId;
-		private readonly NoAgentResources _resources = new(LlmAgentResourceStopStatus.NotFound);
+		private readonly NoAgentResources _resources = new(LlmAgentResourceStopStatus.Unknown);
 		private readonly SemaphoreSlim _slot = new(1, 1);
 		private readonly Lock _sync = new();
 		private readonly LlmAgentToolHandler? _toolHandler;
@@ -288,7 +288,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 					turn.Write(new LlmAgentTurnCompletedEvent(
 						ThreadId,
 						turn.Id,
-						LlmAgentCompletionReason.Interrupted));
+						LlmAgentCompletionReason.Interruption));
 				}
 			catch (Exception exception) { failure = exception; }
 			// TryComplete is used because the writer may already be complete, and a null failure
@@ -359,7 +359,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 			}
 			// After an overflow that is passed to the caller, the inner session is closed so the
 			// next turn does not run on the dead-end context.
-			if (completion.Reason == LlmAgentCompletionReason.ContextOverflow) await CloseInnerAsync().ConfigureAwait(false);
+			if (completion.IsContextOverflow) await CloseInnerAsync().ConfigureAwait(false);
 			turn.Write(completion with
 			{
 				ThreadId = ThreadId,

@@ -51,10 +51,10 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                     {
                         turn.Usage.Add(usage);
                         turn.Write(new LlmAgentUsageEvent(
-                            ThreadId, turn.Id, Guid.NewGuid().ToString("N"), usage, turn.Usage.Totals()));
+                            ThreadId, turn.Id, Guid.NewGuid().ToString("N"), usage, turn.Usage.Totals(null)));
                     }
                     turn.Write(new LlmAgentTurnCompletedEvent(
-                        ThreadId, turn.Id, LlmAgentCompletionReason.BoundaryFailure, exception.Message));
+                        ThreadId, turn.Id, LlmAgentCompletionReason.ProviderFailure, exception.Message));
                     return false;
                 }
             }
@@ -92,13 +92,13 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 {
                     turn.Usage.Add(outcome.Usage);
                     turn.Write(new LlmAgentUsageEvent(
-                        ThreadId, turn.Id, compactedId, outcome.Usage, turn.Usage.Totals()));
+                        ThreadId, turn.Id, compactedId, outcome.Usage, turn.Usage.Totals(null)));
                 }
             }
 
             // During a turn the status counts the pending input and output headroom. The manual
             // path counts neither.
-            var status = await _history.StatusAsync(turn.ModelId, turn.PendingInput, countOutputHeadroom: true, token);
+            var status = await _history.StatusAsync(turn.ModelId, turn.PendingInput, true, token);
             turn.Write(new LlmAgentContextStatusEvent(ThreadId, turn.Id, status));
             LogStatus("after reopen", turn.ModelId, status);
             return true;
@@ -117,7 +117,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 modelId = _options.ModelId;
             }
             var caps = ClaudeCliLlmClient.ResolveCapabilities(_connection, modelId);
-            if (caps.Agent.SupportsCompactNow == InferenceSupport.Disabled)
+            if (caps.Agent.SupportsCompactNow == InferenceSupport.Unsupported)
             {
                 throw new NotSupportedException("The selected connection disables this agent operation.");
             }
@@ -159,7 +159,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 LogCompaction(_owner.Logger, _connectionId, ThreadId, "manual", resolved,
                     outcome.DroppedMessageCount, outcome.ShortenedToolOutputCount,
                     limits.TargetTokens, limits.TriggerTokens, limits.Window);
-                var status = await _history.StatusAsync(resolved, inFlight: null, countOutputHeadroom: false, cancellationToken);
+                var status = await _history.StatusAsync(resolved, null, false, cancellationToken);
                 LogStatus("after manual compaction", resolved, status);
                 return Compacted(ended, Guid.NewGuid().ToString("N"), revision, outcome);
             }
@@ -172,7 +172,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
         private LlmAgentCompactedEvent Compacted(
             string turnId, string requestId, long revision, CompactionResult result)
         {
-            return result.ToEvent(ThreadId, turnId, requestId, revision, announced: true);
+            return result.ToEvent(ThreadId, turnId, requestId, revision, true);
         }
 
         public ValueTask DisposeAsync()
@@ -456,7 +456,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 return model;
             }
             var limit = ClaudeModelLimits.Get(modelId);
-            return new LlmModel(modelId, modelId, caps: null)
+            return new LlmModel(modelId, modelId)
             {
                 MaxContextTokens = limit.ContextTokens,
                 MaxOutputTokens = limit.OutputTokens,
@@ -584,7 +584,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             if (completed is null && !turn.TakeReopen())
             {
                 throw new LlmProviderException(
-                    "Claude CLI ended the turn without a result.", type: "claude_cli_agent_protocol");
+                    "Claude CLI ended the turn without a result.", LlmTransport.AnthropicClaudeCli, providerCode: "claude_cli_agent_protocol");
             }
             return completed;
         }

@@ -56,7 +56,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             var turnCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var turnId = Guid.NewGuid().ToString("N");
             var turn = new ActiveTurn(
-                turnId, new TurnRecord(turnId, _options.ToolHandling == LlmAgentToolHandling.Automatic), channel.Writer, turnCancellation);
+                turnId, new TurnRecord(turnId, _options.ToolHandling == LlmAgentToolHandling.Execute), channel.Writer, turnCancellation);
             Task execution;
             try
             {

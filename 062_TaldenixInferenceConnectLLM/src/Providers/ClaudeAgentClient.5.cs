@@ -16,7 +16,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
 {
     private sealed partial record PendingToolCall;
 
-    private sealed record McpResponse(JsonElement Message, LlmAgentToolEvent ToolEvent);
+    private sealed record McpResponse(JsonElement Message, LlmAgentToolEvent? ToolEvent = null);
 
     private sealed partial class ClaudeAgentSession : ILlmAgentSession
     {
@@ -48,7 +48,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
         private readonly Channel<LlmAgentEvent> _sessionEvents = Channel.CreateUnbounded<LlmAgentEvent>(new() { SingleReader = true });
         private readonly Dictionary<string, TaskCompletionSource<JsonElement>> _controlWaiters = new(StringComparer.Ordinal);
         private readonly List<HostTurn> _written = [];
-        private readonly NoAgentResources _resources = new(LlmAgentResourceStopStatus.IdentityUnknown);
+        private readonly NoAgentResources _resources = new(LlmAgentResourceStopStatus.Unknown);
         private readonly CancellationTokenSource _readerStop = new();
         private readonly LlmOperationLifetime _lifetime = new();
         private readonly Action<LlmAgentEvent> _record;
@@ -101,7 +101,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
         }
 
         // no preflight: the CLI compacts under its own authority
-        public LlmCompactionResponsibility CompactionResponsibility => LlmCompactionResponsibility.ManagedAgent;
+        public LlmCompactionResponsibility CompactionResponsibility => LlmCompactionResponsibility.Provider;
 
         public Task<LlmAgentCompactedEvent> CompactNowAsync(CancellationToken cancellationToken = default)
         {
@@ -181,14 +181,14 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
         }
 
         public IAsyncEnumerable<LlmAgentEvent> RunTurnAsync(LlmAgentTurnRequest request, CancellationToken cancellationToken = default)
-            => _lifetime.StreamAsync(token => ProduceTurnAsync(request, token), cancellationToken, null);
+            => _lifetime.StreamAsync(token => ResumeTurnAsync(request, token), cancellationToken, null);
 
         /// <summary>
         /// The turn's model id takes precedence over the selected one; when both are null an empty
         /// id is passed through unchanged.
         /// </summary>
         private Task<(JsonArray Input, string Notice)> PrepareInputAsync(LlmAgentTurnRequest turn, string selectedModelId, LlmProviderCapabilities capabilities, CancellationToken token)
-            => ProjectUserMessageAsync(turn.Attachments, turn.ModelId ?? selectedModelId ?? string.Empty, capabilities, _openingContext, notice =>
+            => BuildInputAsync(turn.ModelId ?? selectedModelId ?? string.Empty, turn.Attachments, capabilities, _openingContext, notice =>
             [
                 .. string.IsNullOrEmpty(turn.Instructions) ? Array.Empty<LlmAgentContent>() : [new LlmAgentTextContent("Instructions for this turn:\n" + turn.Instructions + "\n\n")],
                 .. turn.Input,
@@ -220,7 +220,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             // Projection runs before the route lock is taken, since it awaits; the active-turn
             // check happens only afterwards, so a turn can end while its steering input is being
             // projected.
-            var steered = (await ProjectUserMessageAsync(attachments, modelId ?? string.Empty, ClaudeCliLlmClient.ResolveCapabilities(_connection, modelId), null,
+            var steered = (await BuildInputAsync(modelId ?? string.Empty, attachments, ClaudeCliLlmClient.ResolveCapabilities(_connection, modelId), null,
                 notice => [.. input, .. notice.Length == 0 ? Array.Empty<LlmAgentContent>() : [new LlmAgentTextContent(notice)]], cancellationToken)).Item1;
             HostTurn owner;
             using (_route.EnterScope())

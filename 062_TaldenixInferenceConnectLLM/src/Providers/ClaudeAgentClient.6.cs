@@ -428,7 +428,7 @@ internal sealed partial class ClaudeAgentClient :
             // The CLI turn is interrupted before the completion event is emitted, because the host
             // now supplies the tool output itself.
             await TryInterruptAsync(host);
-            Emit(new LlmAgentTurnCompletedEvent(ThreadId, host.Id, LlmAgentCompletionReason.ReturnedToolOutput));
+            Emit(new LlmAgentTurnCompletedEvent(ThreadId, host.Id, LlmAgentCompletionReason.ToolRequests));
             lock (_route)
             {
                 host.Events.Writer.TryComplete();
@@ -515,7 +515,7 @@ internal sealed partial class ClaudeAgentClient :
                         // stopped and this was the last outstanding call.
                         if (_messageStopped && _pendingToolCalls.Count == 0 && _toolCalls.Count == 0)
                         {
-                            Emit(new LlmAgentTurnCompletedEvent(ThreadId, origin.Id, LlmAgentCompletionReason.Normal));
+                            Emit(new LlmAgentTurnCompletedEvent(ThreadId, origin.Id, LlmAgentCompletionReason.Completed));
                         }
                     }
                 }

@@ -89,7 +89,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 // failure given to every waiter.
                 while (await _process.ReadLineAsync(cancellationToken) is { } line)
                 {
-                    await RouteAsync(line, cancellationToken);
+                    await HandleLineAsync(line, cancellationToken);
                 }
 
                 var result = await _process.WaitForExitAsync(cancellationToken);
@@ -179,7 +179,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                 // Output that arrives with no active turn goes first to the oldest written host
                 // turn. A provider turn is made only when nothing was written, so CLI output
                 // started on its own has somewhere to land.
-                var target = _host as TurnTarget ?? _provider ?? AdoptWrittenTurn();
+                var target = _host as TurnTarget ?? (TurnTarget?)_provider ?? AdoptWrittenTurn();
                 if (target is not null)
                 {
                     return target;
@@ -191,7 +191,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                     capabilities.SupportsReasoningText != InferenceSupport.Unsupported);
                 _activeTurnId = _provider.Id;
                 _pendingToolCalls.Clear();
-                _sessionEvents.Writer.TryWrite(new LlmAgentProviderTurnStartedEvent(ThreadId, _provider.Id));
+                _sessionEvents.Writer.TryWrite(new LlmAgentProviderTurnStartedEvent(ThreadId, _provider.Id, _provider.Id));
                 LogProviderTurnStarted(_logger, ThreadId, _provider.Id);
                 return _provider;
             }
@@ -248,7 +248,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             TurnTarget? turn;
             // A result can arrive before any stream event has picked a target, so the oldest
             // written turn is adopted here too.
-            lock (_route) turn = (TurnTarget?)_host ?? _provider ?? AdoptWrittenTurn();
+            lock (_route) turn = (TurnTarget?)_host ?? (TurnTarget?)_provider ?? AdoptWrittenTurn();
             if (turn is null)
             {
                 LogResultWithoutTurn(_logger, ThreadId, OptionalString(root, "subtype") ?? "none");
@@ -295,19 +295,19 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             // "success" subtype and a missing, end_turn or stop_sequence stop reason. Anything
             // else is Unknown, with the raw values given in the error text.
             var status = subtype.Contains("interrupt", StringComparison.OrdinalIgnoreCase)
-                ? LlmAgentCompletionReason.Interrupted
+                ? LlmAgentCompletionReason.Interruption
                 : subtype == "error_max_turns"
-                    ? LlmAgentCompletionReason.TurnLimit
+                    ? LlmAgentCompletionReason.IterationLimit
                     : isError
-                        ? LlmAgentCompletionReason.Error
+                        ? LlmAgentCompletionReason.ProviderFailure
                         : stopReason == "refusal"
                             ? LlmAgentCompletionReason.Refusal
                             : stopReason == "max_tokens" || stopReason == "model_context_window_exceeded"
-                                ? LlmAgentCompletionReason.TokenLimit
+                                ? LlmAgentCompletionReason.Truncation
                                 : subtype == "success" && (stopReason == null || stopReason == "end_turn" || stopReason == "stop_sequence")
-                                    ? LlmAgentCompletionReason.Natural
+                                    ? LlmAgentCompletionReason.Completed
                                     : LlmAgentCompletionReason.Unknown;
-            var error = status == LlmAgentCompletionReason.TurnLimit
+            var error = status == LlmAgentCompletionReason.IterationLimit
                 ? FirstError(root)
                 : isError
                 ? "Claude CLI reported a turn error." + ClaudeCliConfiguration.ErrorDetail(root, LlmCredential.Parse(_connection.Credential))
@@ -318,7 +318,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             {
                 IsContextOverflow = isError && ClaudeOverflow.IsContextOverflow(error),
                 StructuredOutput = hostTurn?.OutputSchema is { } outputSchema
-                    ? ClientTools.AnswerCheck(outputSchema, result, status, LlmStructuredOutputEnforcement.Validate)
+                    ? ClientTools.AnswerCheck(outputSchema, result, status, LlmStructuredOutputEnforcement.LocalValidationOnly)
                     : null,
             });
             lock (_route)

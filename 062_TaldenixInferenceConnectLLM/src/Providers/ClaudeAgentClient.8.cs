@@ -3,6 +3,7 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
+using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Taldenix.Inference.Connect.LLM.Internal;
@@ -24,7 +25,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
             // The request is snapshotted and its input serialized before the gate is taken, so
             // invalid input fails without occupying the session.
             request = ClientTools.Snapshot(request);
-            SerializeInput(request.Input);
+            SerializeInput(request.Input, []);
             // One turn never waits behind another: the transcript is ordered and a second message while generating
             // would only interleave half-turns into a conversation the child did not plan.
             if (!_turnGate.Wait(0, cancellationToken)) throw new InvalidOperationException("The session is running or paused.");
@@ -41,7 +42,7 @@ internal sealed partial class ClaudeAgentClient : ILlmAgentResumeClient
                     // flag is set before the last yield so a caller that stops after the start
                     // event does not trigger an abandon either.
                     abandoned = true;
-                    yield return new LlmAgentTurnCompletedEvent(ThreadId, emptyTurnId);
+                    yield return new LlmAgentTurnCompletedEvent(ThreadId, emptyTurnId, LlmAgentCompletionReason.Completed);
                     yield break;
                 }
                 string? selectedModelId;

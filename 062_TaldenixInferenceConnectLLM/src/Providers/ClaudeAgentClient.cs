@@ -130,8 +130,8 @@ internal sealed partial class ClaudeAgentClient(
         var workingDirectory = options.Runtime?.WorkingDirectory ?? Environment.CurrentDirectory;
         var ephemeral = options.Runtime?.Ephemeral ?? false;
         // A conversation whose client hosts the tools is not persisted either.
-        var clientHostsTools = ephemeral || options.ToolHandling == LlmAgentToolHandling.SuspendForClientTool;
-        NativeAgentContract.ValidateConnection(connection, ClaudeNativeAgent.Capabilities, requireNative: true, options.ModelId, options.Tools, options.ToolHandler);
+        var clientHostsTools = ephemeral || options.ToolHandling == LlmAgentToolHandling.ReturnRequests;
+        NativeAgentContract.ValidateConnection(connection, ClaudeNativeAgent.Capabilities, true, options.ModelId, options.Tools, options.ToolHandler);
         ClaudeCliConfiguration.ValidateConnection(connection);
         // This rejects a blank model id or an unusable working directory before anything is
         // spawned.
@@ -141,7 +141,7 @@ internal sealed partial class ClaudeAgentClient(
         // content opens the session.
         var opening = options.Context is null
             ? new LlmAgentContext()
-            : ManagedAgentContext.WithoutContinuationState(options.Context, true).Previous;
+            : ManagedAgentContext.WithoutContinuationState(options.Context, true).Context;
         var session = new ClaudeConversation(
             this,
             connectionId,
@@ -235,14 +235,14 @@ internal sealed partial class ClaudeAgentClient(
                                         opening.ResourceSelectionVersion is null &&
                                         opening.SelectedResources.Count == 0;
         var (openingContext, referenceCount) = AgentOpeningContext.Validate(
-            options with { Context = continuationBeforeOpening ? null : opening }, requireBoundReferences: true);
+            options with { Context = continuationBeforeOpening ? null : opening }, true);
         // Validation adopted and normalized every declared resource. Local (CLI) callers never observe
         // them, and remote callers rebuild the opening tail from the host's selection snapshot below.
         if (options.CallerServices?.Resources is null && openingContext is not null)
         {
             // The call is made only for its validation side effects on local callers; its result
             // is not kept.
-            AgentOpeningContext.From(openingContext, referenceCount, exposeResources: true);
+            AgentOpeningContext.From(openingContext, referenceCount, carriesAttachments: true);
         }
 
         var resourceAccess = options.CallerServices?.Resources;
@@ -260,7 +260,7 @@ internal sealed partial class ClaudeAgentClient(
             ephemeral: ephemeral,
             requestReasoningText: capabilities.SupportsReasoningText != InferenceSupport.Unsupported,
             fallbackModelIds: options.FallbackModelIds,
-            execution: options.ExecutionOptions is { } execution ? ManagedAgentPolicy.Normalize(execution) : null);
+            execution: options.ExecutionOptions is { } execution ? ManagedAgentPolicy.Normalize(execution, connection.Catalog?.FirstOrDefault(model => model.Id == modelId)!) : null);
 
         // The resource scope is read after the arguments are built but before the process starts.
         // If the selection, its descriptors or the attachment references fail validation, no
@@ -293,8 +293,8 @@ internal sealed partial class ClaudeAgentClient(
             tools,
             names,
             options.ToolHandler,
-            options.ToolHandling == LlmAgentToolHandling.SuspendForClientTool,
-            ClaudeNativeAgent.Capabilities.RichContentSupported.For(connection),
+            options.ToolHandling == LlmAgentToolHandling.ReturnRequests,
+            ClaudeNativeAgent.Capabilities.RichContentSupported.For(connection, null),
             ClaudeNativeAgent.Capabilities.RichContentSupported.For(connection, modelId),
             (openingContext, referenceCount),
             resourceAccess,
@@ -310,7 +310,7 @@ internal sealed partial class ClaudeAgentClient(
             // The session starts reading process output before initialization sends the
             // instructions, so replies to initialization are not missed.
             session.Start();
-            await session.InitializeAsync(options.Instructions, reasoningText: capabilities.SupportsReasoningText != InferenceSupport.Unsupported, cancellationToken);
+            await session.InitializeAsync(options.Instructions, requestReasoningText: capabilities.SupportsReasoningText != InferenceSupport.Unsupported, cancellationToken);
             return session;
         }
         catch (Exception original)

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Taldenix.Inference.Common;
 using Taldenix.Inference.Common.LLM;
+using Taldenix.Inference.Common.Resources;
 using Taldenix.Inference.Connect.LLM.Internal;
 
 namespace Taldenix.Inference.Connect.LLM.Providers;
@@ -13,7 +14,7 @@ namespace Taldenix.Inference.Connect.LLM.Providers;
 /// standard input and the reply streams back as stream-json lines. The agent client also uses it
 /// for its summary requests.
 /// </summary>
-internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSessionProcessFactory sessions) : ILlmClient
+internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSessionProcessFactory sessions) : ILlmClient, ILlmContextEstimator
 {
     private static readonly LlmProviderCapabilities Capabilities = new()
     {
@@ -201,6 +202,16 @@ internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSess
             }
         }
         throw new LlmProviderException("Claude CLI ended before it listed its models.", Transport, providerCode: "claude_cli_model_initialization_failed");
+    }
+
+    public string? EstimateDiagnostic => "Estimated with a tokenizer that is not this model's; the CLI's own framing is not counted.";
+
+    /// <summary>Counts the prompt text that print mode would send for the request (the agent client's context status).</summary>
+    public ValueTask<ContextEstimate?> EstimateAsync(LlmConnection connection, LlmChatRequest request, IReadOnlyDictionary<InferenceResourceReference, InferenceResourceDescriptor> resources, CancellationToken cancellationToken)
+    {
+        request = LlmRequestNormalizer.Normalize(connection, request, GetCapabilities(connection, request.ModelId));
+        var empty = string.IsNullOrWhiteSpace(request.Instructions) && request.Messages.Count == 0;
+        return ValueTask.FromResult<ContextEstimate?>(new ContextEstimate(empty ? 0 : LocalTokenCount.Count(BuildPrompt(request))));
     }
 
     /// <summary>The whole request as one prose prompt: the CLI's print mode has no role syntax.</summary>

@@ -34,9 +34,8 @@ public sealed class CliProviderTests
         return System.IO.Path.Combine(root, "stubs", folder, program);
     }
 
-    private static async Task<List<LlmStreamEvent>> StreamAsync(LlmTransport transport, string executable, string modelId, string text)
+    private static ServiceProvider Services(LlmTransport transport, string executable, TemporaryDataFolder data)
     {
-        using var data = new TemporaryDataFolder();
         var services = new ServiceCollection().AddLlmConnect();
         services.AddSingleton<ILlmDataFolder>(data);
         services.AddSingleton<ILlmSelfHost, ConnectProvidersTests.NoEngines>();
@@ -46,7 +45,13 @@ public sealed class CliProviderTests
             Transport = transport,
             Endpoint = executable,
         }));
-        await using var provider = services.BuildServiceProvider();
+        return services.BuildServiceProvider();
+    }
+
+    private static async Task<List<LlmStreamEvent>> StreamAsync(LlmTransport transport, string executable, string modelId, string text)
+    {
+        using var data = new TemporaryDataFolder();
+        await using var provider = Services(transport, executable, data);
         var llm = provider.GetRequiredService<LlmProviderService>();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var events = new List<LlmStreamEvent>();
@@ -74,5 +79,28 @@ public sealed class CliProviderTests
         var completion = Assert.IsType<LlmChatCompletionEvent>(events[^1]);
         Assert.Equal("echo: hello from the test", completion.Result.Text);
         Assert.Equal(5, completion.Result.Usage?.OutputTokens);
+    }
+
+    [Fact]
+    public async Task AClaudeAgentSessionRunsAPromptThroughTheClaudeProgram()
+    {
+        using var data = new TemporaryDataFolder();
+        await using var provider = Services(LlmTransport.AnthropicClaudeCli, StandIn("ClaudeCli", "claude"), data);
+        await using var scope = provider.CreateAsyncScope();
+        var agents = scope.ServiceProvider.GetRequiredService<LlmAgentProviderService>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+
+        await using var session = await agents.StartSessionAsync("c1", new LlmAgentSessionOptions
+        {
+            ModelId = "claude-sonnet-4-5",
+            Runtime = new LlmAgentNativeRuntimeOptions { WorkingDirectory = data.Path },
+        }, timeout.Token);
+        var events = new List<LlmAgentEvent>();
+        await foreach (var item in session.RunTurnAsync(new LlmAgentTurnRequest { Input = [new LlmAgentTextContent("hello from the agent test")] }, timeout.Token))
+            events.Add(item);
+
+        Assert.Equal("echo: hello from the agent test", string.Concat(events.OfType<LlmAgentTextDeltaEvent>().Select(delta => delta.Delta)));
+        Assert.Equal("echo: hello from the agent test", Assert.Single(events.OfType<LlmAgentMessageCompletedEvent>()).Text);
+        Assert.Equal(LlmAgentCompletionReason.Completed, Assert.IsType<LlmAgentTurnCompletedEvent>(events[^1]).Reason);
     }
 }
