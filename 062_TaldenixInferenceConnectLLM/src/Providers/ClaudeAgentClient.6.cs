@@ -500,6 +500,13 @@ internal sealed partial class ClaudeAgentClient :
                 {
                     EmitFor(origin, result.ToolEvent);
                 }
+                // Before the last result of a model step goes back, the conversation may stop the
+                // run (to compact): the host turn then ends without a result and stays open.
+                if (LastCallOfStep(running) && origin is HostTurn host && await _beforeResults(CancellationToken.None))
+                {
+                    lock (_route) { host.Suspended = true; host.Events.Writer.TryComplete(); }
+                    return;
+                }
                 // The MCP reply is written even when the call was cancelled or the caller's token
                 // has fired, so the CLI's request is always answered.
                 await WriteMcpResponseAsync(requestId, result.Message, CancellationToken.None);
@@ -510,13 +517,8 @@ internal sealed partial class ClaudeAgentClient :
                 {
                     lock (_route)
                     {
+                        // The turn goes on after its tool calls; its result line completes it.
                         _toolCalls.Remove(running);
-                        // The normal turn completion is emitted when the assistant message has
-                        // stopped and this was the last outstanding call.
-                        if (_messageStopped && _pendingToolCalls.Count == 0 && _toolCalls.Count == 0)
-                        {
-                            Emit(new LlmAgentTurnCompletedEvent(ThreadId, origin.Id, LlmAgentCompletionReason.Completed));
-                        }
                     }
                 }
                 finally

@@ -35,7 +35,11 @@ internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSess
         SupportsPresencePenalty = InferenceSupport.Unsupported,
         SupportsFrequencyPenalty = InferenceSupport.Unsupported,
         MaxStopSequences = 0,
-        SupportsToolUse = InferenceSupport.Unsupported
+        SupportsToolUse = InferenceSupport.Unsupported,
+        // Agent sessions run through ClaudeAgentClient, which serves client tools over MCP.
+        SupportsAgentSessions = InferenceSupport.Supported,
+        SupportsAgentToolUse = InferenceSupport.Supported,
+        Agent = ClaudeNativeAgent.Capabilities
     };
 
     public LlmTransport Transport => LlmTransport.AnthropicClaudeCli;

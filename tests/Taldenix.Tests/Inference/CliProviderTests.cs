@@ -103,4 +103,36 @@ public sealed class CliProviderTests
         Assert.Equal("echo: hello from the agent test", Assert.Single(events.OfType<LlmAgentMessageCompletedEvent>()).Text);
         Assert.Equal(LlmAgentCompletionReason.Completed, Assert.IsType<LlmAgentTurnCompletedEvent>(events[^1]).Reason);
     }
+
+    [Fact]
+    public async Task AClaudeAgentSessionServesTheModelsToolCallOverItsMcpServer()
+    {
+        using var data = new TemporaryDataFolder();
+        await using var provider = Services(LlmTransport.AnthropicClaudeCli, StandIn("ClaudeCli", "claude"), data);
+        await using var scope = provider.CreateAsyncScope();
+        var agents = scope.ServiceProvider.GetRequiredService<LlmAgentProviderService>();
+        using var schema = System.Text.Json.JsonDocument.Parse("""{"type":"object","properties":{"city":{"type":"string"}},"required":["city"]}""");
+        var asked = new List<string>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+
+        await using var session = await agents.StartSessionAsync("c1", new LlmAgentSessionOptions
+        {
+            ModelId = "claude-sonnet-4-5",
+            Runtime = new LlmAgentNativeRuntimeOptions { WorkingDirectory = data.Path },
+            Tools = [new LlmAgentToolDefinition { Name = "weather", Description = "The weather in a city.", InputSchema = schema.RootElement.Clone() }],
+            ToolHandler = (call, _) =>
+            {
+                asked.Add(call.Name + ":" + call.Arguments.GetProperty("city").GetString());
+                return Task.FromResult(LlmToolOutput.FromText("sunny"));
+            },
+        }, timeout.Token);
+        var events = new List<LlmAgentEvent>();
+        await foreach (var item in session.RunTurnAsync(new LlmAgentTurnRequest { Input = [new LlmAgentTextContent("""call weather {"city":"Oslo"}""")] }, timeout.Token))
+            events.Add(item);
+
+        Assert.Equal(["weather:Oslo"], asked);
+        Assert.True(events.OfType<LlmAgentToolEvent>().Last().Success);
+        Assert.Equal("echo: tool result: sunny", events.OfType<LlmAgentMessageCompletedEvent>().Last().Text);
+        Assert.Equal(LlmAgentCompletionReason.Completed, Assert.IsType<LlmAgentTurnCompletedEvent>(events[^1]).Reason);
+    }
 }
