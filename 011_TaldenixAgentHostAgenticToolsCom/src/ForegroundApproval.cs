@@ -82,10 +82,10 @@ internal static class PointerRoute
         // Observation continues after failed activation; the caller decides using the ids and the
         // joined messages.
         return new(
-            PriorForegroundObserved: true,
-            PriorProcessId: priorProcess,
-            ObservedTargetProcessId: observedProcess,
-            ObservedTargetWindowId: null,
+            ActivationAttempted: true,
+            BeforeProcessId: priorProcess,
+            PreparedProcessId: server.ProcessId,
+            AfterProcessId: observedProcess,
             PointOwnerProcessId: pointOwner,
             Message: messages.Count == 0 ? null : string.Join(" ", messages));
     }
