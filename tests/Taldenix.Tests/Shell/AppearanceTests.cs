@@ -14,6 +14,21 @@ namespace Taldenix.Tests.Shell;
 
 public sealed class AppearanceTests
 {
+    private static async Task<(ShellWindow, ThemeManager, AppearanceState, ThemePresentation)> OpenAsync()
+    {
+        ThemeManager? manager = null;
+        var window = await PluginSurfaces.OpenAsync<AppearanceSurface>(RemoteFake.Of<ICoreSessions>(), (provider, _) =>
+        {
+            manager = new ThemeManager(provider.GetRequiredService<CoreSettings>(), new ThemeStore(provider.GetRequiredService<CoreSettings>(),
+                provider.GetRequiredService<SettingsLocations>(), provider.GetRequiredService<ThemeLocations>()));
+            return [manager, new AppearanceViews()];
+        });
+        var appearance = window.Provider.GetRequiredService<AppearanceState>();
+        var presentation = new ThemePresentation(manager!, appearance, window.Provider.GetRequiredService<ThemeNotifications>());
+        await presentation.StartAsync();
+        return (window, manager!, appearance, presentation);
+    }
+
     /// <summary>
     /// The appearance page (ThemesPlugin's "appearance" surface, over the store, manager and presentation the
     /// plugin composes): choosing another theme's card saves it, applies its style to the shell's appearance,
@@ -22,16 +37,9 @@ public sealed class AppearanceTests
     [Fact]
     public Task Choosing_a_theme_applies_it_and_marks_it_in_use() => UiSession.Run(async () =>
     {
-        ThemeManager? manager = null;
-        await using var window = await PluginSurfaces.OpenAsync<AppearanceSurface>(RemoteFake.Of<ICoreSessions>(), (provider, _) =>
-        {
-            manager = new ThemeManager(provider.GetRequiredService<CoreSettings>(), new ThemeStore(provider.GetRequiredService<CoreSettings>(),
-                provider.GetRequiredService<SettingsLocations>(), provider.GetRequiredService<ThemeLocations>()));
-            return [manager, new AppearanceViews()];
-        });
-        var appearance = window.Provider.GetRequiredService<AppearanceState>();
-        await using var presentation = new ThemePresentation(manager!, appearance, window.Provider.GetRequiredService<ThemeNotifications>());
-        await presentation.StartAsync();
+        var (window, manager, appearance, presentation) = await OpenAsync();
+        await using var _ = window;
+        await using var __ = presentation;
         var before = await appearance.GetAsync();
         IEnumerable<Button> Cards() => window.Window.GetVisualDescendants().OfType<Button>().Where(button => button.Classes.Contains("theme-card-choose"));
         string? InUse() => Cards().Where(button => button.FindAncestorOfType<Border>()!.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "In use"))
@@ -43,8 +51,32 @@ public sealed class AppearanceTests
         other.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await window.SettleAsync(() => InUse() is { } now && now != first);
         Assert.Equal(AutomationProperties.GetName(other), InUse());
-        var used = (await manager!.GetThemeAsync()).Key;
+        var used = (await manager.GetThemeAsync()).Key;
         Assert.Equal(AutomationProperties.GetName(other), (await manager.ListThemesAsync()).Single(entry => entry.Key == used).DisplayName);
         Assert.NotEqual(before, await appearance.GetAsync());
+    });
+
+    /// <summary>
+    /// The page's text settings (TypographyEditor): "Larger text" saves the text scale one step up, applies it to
+    /// the shell's appearance and shows it; "Reset to theme defaults" clears the saved scale again.
+    /// </summary>
+    [Fact]
+    public Task Larger_text_saves_and_applies_the_scale_and_reset_clears_it() => UiSession.Run(async () =>
+    {
+        var (window, manager, appearance, presentation) = await OpenAsync();
+        await using var _ = window;
+        await using var __ = presentation;
+        Button Find(Func<Button, bool> which) => window.Window.GetVisualDescendants().OfType<Button>().Single(which);
+        await window.SettleAsync(() => window.Shown().Contains("Text size"));
+        var before = await appearance.GetAsync();
+
+        Find(button => AutomationProperties.GetName(button) == "Larger text").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await window.SettleAsync(() => window.Shown().Contains("105%"));
+        Assert.Equal(105, (await manager.GetTypographyAsync()).ScalePercent);
+        Assert.NotEqual(before, await appearance.GetAsync());
+
+        Find(button => Equals(button.Content, "Reset to theme defaults")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await window.SettleAsync(() => !window.Shown().Contains("105%"));
+        Assert.Null((await manager.GetTypographyAsync()).ScalePercent);
     });
 }

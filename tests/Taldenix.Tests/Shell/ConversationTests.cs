@@ -45,19 +45,19 @@ public sealed class ConversationTests
                 [], new ModelChoice("c", "p", "m", "Model"), null, null, true, true, [Project.WorkingDirectory], [], [], "")]);
     }
 
-    private static async Task<Harness> OpenAsync()
+    private static async Task<Harness> OpenAsync(Action<IServiceCollection>? replace = null, params (string, Func<object?[], object?>)[] answers)
     {
         var calls = new List<string>();
-        var window = await PluginSurfaces.OpenAsync<ConversationSurface>(RemoteFake.Of<ICoreSessions>(
+        var window = await PluginSurfaces.OpenAsync<ConversationSurface>(RemoteFake.Of<ICoreSessions>([
             ("SendPromptAsync", args => { calls.Add("send " + ((PromptInput)args[1]!).Text); return Task.FromResult(Guid.NewGuid()); }),
             ("ArchiveSessionAsync", _ => { calls.Add("archive"); return Task.CompletedTask; }),
             ("ClearQueueAsync", _ => { calls.Add("clear"); return Task.CompletedTask; }),
-            ("CreateSessionAsync", _ => { calls.Add("new"); return Task.FromResult<SessionSnapshot>(null!); })),
+            ("CreateSessionAsync", _ => { calls.Add("new"); return Task.FromResult<SessionSnapshot>(null!); }), .. answers]),
             (provider, context) =>
             {
                 var indexes = new WorkspaceFileIndexes(context, provider.GetRequiredService<FileOpenerRegistry>());
                 return [new SurfaceMount(), new ConversationViews(), indexes, new TranscriptFileLinks(indexes, provider.GetRequiredService<FileLinkOpener>(), context.Notifications)];
-            });
+            }, replace);
         var (project, session) = PluginSurfaces.Pears();
         var harness = new Harness(window, window.Provider.GetRequiredService<SessionsRelay>(), calls, project, session);
         harness.Publish();
@@ -103,6 +103,32 @@ public sealed class ConversationTests
         Assert.Contains(harness.Window.Shown(), text => text.Contains("/prune is not a command"));
         Assert.Equal(3, harness.Calls.Count);
     });
+
+    /// <summary>
+    /// /export saves the selected conversation as markdown where the save dialog points; a /compact that the
+    /// sessions role turns down shows its reason in the conversation.
+    /// </summary>
+    [Fact]
+    public Task Export_saves_the_conversation_as_markdown_and_a_refused_compact_is_told() => UiSession.Run(async () =>
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("export-").FullName, "pears.md");
+        var harness = await OpenAsync(services => services.AddSingleton(RemoteFake.Of<IFilePicker>(("PickSaveAsync", _ => Task.FromResult<string?>(file)))),
+            ("ReadAllMessagesAsync", _ => Task.FromResult<IReadOnlyList<ChatMessage>>(
+                [new ChatMessage("user", "Are the pears ripe?", Guid.NewGuid()), new ChatMessage("assistant", "Not yet.", Guid.NewGuid())])),
+            ("CompactAsync", _ => Task.FromResult(new SessionCompactionResult(SessionCompactionStatus.Busy, null, null, "A turn is still running."))));
+        await using var _ = harness.Window;
+
+        await harness.SubmitAsync("/export");
+        await harness.Window.SettleAsync(() => File.Exists(file));
+        var saved = File.ReadAllText(file);
+        Assert.StartsWith("# Pears", saved);
+        var asked = saved.IndexOf("Are the pears ripe?", StringComparison.Ordinal);
+        Assert.True(asked > 0 && saved.IndexOf("Not yet.", StringComparison.Ordinal) > asked, saved);
+
+        await harness.SubmitAsync("/compact");
+        await harness.Window.SettleAsync(() => harness.Window.Shown().Contains("A turn is still running."));
+        Assert.Contains("A turn is still running.", harness.Window.Shown());
+    });
 }
 
 /// <summary>
@@ -111,10 +137,11 @@ public sealed class ConversationTests
 /// </summary>
 internal static class PluginSurfaces
 {
-    public static async Task<ShellWindow> OpenAsync<TSurface>(ICoreSessions sessions, Func<IServiceProvider, PluginContext, object[]> privates)
+    public static async Task<ShellWindow> OpenAsync<TSurface>(ICoreSessions sessions, Func<IServiceProvider, PluginContext, object[]> privates,
+        Action<IServiceCollection>? replace = null)
         where TSurface : AgentSurface
     {
-        var provider = DesktopStartTests.Compose(services => services.AddSingleton(sessions));
+        var provider = DesktopStartTests.Compose(services => { services.AddSingleton(sessions); replace?.Invoke(services); });
         await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
         var context = ContextOf(provider);
         var surface = ActivatorUtilities.CreateInstance<TSurface>(provider, privates(provider, context));

@@ -54,4 +54,33 @@ public sealed class DesktopStartTests
         Assert.NotNull(built);
         window.Close();
     });
+
+    /// <summary>The built desktop program, started with HOME and TALDENIX_TEST_PROFILE_HOME set; its exit code and standard error.</summary>
+    internal static async Task<(int Code, string Error)> StartProgramAsync(string home, string profile, params string[] arguments)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Taldenix.Agent.Host.Desktop"), arguments)
+            { RedirectStandardError = true, RedirectStandardOutput = true };
+        start.Environment["HOME"] = home;
+        start.Environment["TALDENIX_TEST_PROFILE_HOME"] = profile;
+        using var process = System.Diagnostics.Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = await process.StandardError.ReadToEndAsync();
+        await output;
+        await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(120));
+        return (process.ExitCode, error.Trim());
+    }
+
+    /// <summary>
+    /// The program's start refuses a test profile that is not an existing absolute folder, or one that is not the
+    /// effective user home, with exit code 1 and the reason on standard error, before it touches any settings.
+    /// </summary>
+    [Fact]
+    public async Task An_invalid_test_profile_ends_the_start_with_exit_1_and_its_reason()
+    {
+        var home = Directory.CreateTempSubdirectory("profile-").FullName;
+        Assert.Equal((1, "The isolated test profile home is invalid."), await StartProgramAsync(home, "profile", "--headless"));
+        Assert.Equal((1, "The isolated test profile does not own the effective home and application-data directories."),
+            await StartProgramAsync(home, Directory.CreateTempSubdirectory("other-").FullName, "--headless"));
+        Assert.Empty(Directory.GetFileSystemEntries(home));
+    }
 }

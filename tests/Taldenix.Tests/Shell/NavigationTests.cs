@@ -64,4 +64,47 @@ public sealed class NavigationTests
         await window.SettleAsync(() => calls.Count > 1);
         Assert.Equal(["rename Ripe pears", "delete"], calls);
     });
+
+    /// <summary>
+    /// "Add project" adds the folder picked in the dialog as a project and starts a session in it; a session
+    /// dropped before the first row of its project is saved there, and a drop that moves nothing saves nothing.
+    /// </summary>
+    [Fact]
+    public Task A_picked_folder_becomes_a_project_with_a_session_and_a_dropped_session_is_saved_in_its_place() => UiSession.Run(async () =>
+    {
+        var calls = new List<string>();
+        var folder = Directory.CreateTempSubdirectory("quinces-").FullName;
+        var (project, pears) = PluginSurfaces.Pears();
+        await using var window = await PluginSurfaces.OpenAsync<NavigationSurface>(RemoteFake.Of<ICoreSessions>(
+            ("AddProjectAsync", args =>
+            {
+                var create = (ProjectCreate)args[0]!;
+                calls.Add("add " + create.WorkingDirectory);
+                return Task.FromResult(new ProjectSnapshot(project.Id, create.Name, create.WorkingDirectory, [], "", null!, default, false, 1));
+            }),
+            ("CreateSessionAsync", args => { calls.Add("create in " + ((Guid)args[0]! == project.Id ? "it" : "another")); return Task.FromResult(pears); }),
+            ("SelectSessionAsync", args => { calls.Add("select"); return Task.FromResult(SessionSelectionOutcome.Selected); }),
+            ("ReorderSessionAsync", args => { calls.Add($"move to {args[1]}"); return Task.FromResult(new RosterReorderResult(RosterReorderStatus.Applied, (int)args[1]!)); })),
+            (provider, _) => [new SurfaceMount(), ActivatorUtilities.CreateInstance<ProjectSidebarState>(provider)],
+            services => services.AddSingleton(RemoteFake.Of<Taldenix.Agent.Host.Core.IFilePicker>(("PickFolderAsync", _ => Task.FromResult<string?>(folder)))));
+        // The sessions role has published (the sidebar's commands wait for it): Orchard with two sessions.
+        SessionRowView Row(Guid id, string title) => new(id, project.Id, title, true, pears with { Id = id, Title = title }, new SessionAttention(false, false, false));
+        var (first, second) = (Guid.NewGuid(), Guid.NewGuid());
+        window.Provider.GetRequiredService<SessionsRelay>().PublishComplete(new SessionsNavigation(
+            [new ProjectRoster(project, [Row(first, "Quinces"), Row(second, "Medlars")], [], Attention.None, false)], project.Id, first, null, null), []);
+        await window.SettleAsync(() => window.Shown().Contains("Medlars"));
+
+        window.Window.GetVisualDescendants().OfType<Button>().Single(button => Avalonia.Automation.AutomationProperties.GetName(button) == "Add project")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await window.SettleAsync(() => calls.Count >= 3);
+        Assert.Equal(["add " + folder, "create in it", "select"], calls);
+
+        calls.Clear();
+        var sessions = window.Provider.GetRequiredService<ISessionsView>();
+        var commands = window.Provider.GetRequiredService<ISessionCommands>();
+        var notifications = window.Provider.GetRequiredService<NotificationRouter>();
+        await SidebarOrderSurface.DropAsync(sessions, commands, notifications, new SidebarOrderItem(SidebarOrderKind.Session, second, project.Id), first, SidebarDropPlacement.Before);
+        await SidebarOrderSurface.DropAsync(sessions, commands, notifications, new SidebarOrderItem(SidebarOrderKind.Session, first, project.Id), second, SidebarDropPlacement.Before);
+        Assert.Equal(["move to 0"], calls);
+    });
 }

@@ -110,6 +110,32 @@ public sealed class ShellJobsTests
         await shell.SettleAsync(() => !shell.Shown().Contains("Blocked actions"));
         Assert.DoesNotContain("Blocked actions", shell.Shown());
     });
+
+    /// <summary>
+    /// Settings → Model usage by plugin counts the model calls the host recorded for a plugin (a call whose
+    /// usage went unreported counts as unknown and adds no tokens); Settings → About opens the about dialog.
+    /// </summary>
+    [Fact]
+    public Task The_usage_page_counts_plugin_model_calls_and_About_opens_its_dialog() => UiSession.Run(async () =>
+    {
+        await using var shell = await ShellWindow.OpenAsync();
+        var usage = shell.Provider.GetRequiredService<Taldenix.Agent.Host.Core.Plugins.InferenceUsage>();
+        var key = new Taldenix.Agent.Host.Core.Plugins.InferenceUsageKey("taldenix.memory", "stand-in", "small-model");
+        usage.Record(key, new Taldenix.Agent.Sdk.Inference.LlmUsage(1200, 34, 1234));
+        usage.Record(key, null);
+        shell.Shell.Overlays.Show(OverlaySheet.Settings);
+        shell.Shell.Overlays.SelectSettingsTab("advanced/usage");
+        await shell.SettleAsync(() => shell.Shown().Contains("small-model"));
+        var row = shell.Window.GetVisualDescendants().OfType<Grid>().Single(grid => grid.Classes.Contains("usage-row") && grid.IsEffectivelyVisible
+            && !grid.Classes.Contains("usage-head"));
+        Assert.Equal(["taldenix.memory", "stand-in", "small-model", "2", "1", (1200).ToString("N0"), "34", (1234).ToString("N0")],
+            row.Children.OfType<TextBlock>().Select(cell => cell.Text));
+
+        shell.Window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
+            .Single(entry => entry.Content is TextBlock { Text: "About" }).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await shell.SettleAsync(() => shell.Shown().Contains("About Taldenix"));
+        Assert.Contains(shell.Shown(), text => text.StartsWith("OS: ", StringComparison.Ordinal));
+    });
 }
 
 public sealed class HeadlessControlTests
