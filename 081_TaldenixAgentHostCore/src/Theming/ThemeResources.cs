@@ -3,8 +3,10 @@ namespace Taldenix.Agent.Host.Core.Theming;
 /// <summary>Builds the resource-name-to-value map the host UI applies for a theme.</summary>
 public static class ThemeResources
 {
+    private static readonly int[] BrushOpacities = [3, 10, 15, 20, 30, 40, 60, 80, 90];
+
     /// <summary>
-    /// Resolved colours (parsed where Avalonia reads them, else kept as text), chrome radii and
+    /// Resolved colours (parsed where Avalonia reads them, with their brushes, else kept as text), chrome radii and
     /// shadows, the theme's font faces and the typography scale.
     /// </summary>
     public static IReadOnlyDictionary<string, object> Build(Theme theme, TypographyOverrides typography)
@@ -13,7 +15,19 @@ public static class ThemeResources
         ArgumentNullException.ThrowIfNull(typography);
         var resources = new Dictionary<string, object>(StringComparer.Ordinal);
         foreach (var (name, value) in theme.ResolvedColours())
-            resources[name] = Avalonia.Media.Color.TryParse(value, out var colour) ? colour : value;
+        {
+            if (!Avalonia.Media.Color.TryParse(value, out var colour))
+            {
+                resources[name] = value;
+                continue;
+            }
+            // The views paint with "<colour>.brush", and with "<colour>.brush.<percent>" at the
+            // opacities they name ("bg.brush.60" is the background at 60%).
+            resources[name] = colour;
+            resources[name + ".brush"] = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(colour);
+            foreach (var percent in BrushOpacities)
+                resources[$"{name}.brush.{percent}"] = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(colour, percent / 100d);
+        }
         foreach (var (key, value) in theme.Chrome.Resources())
             resources[key] = value;
         resources["font-faces"] = theme.Fonts.Faces;

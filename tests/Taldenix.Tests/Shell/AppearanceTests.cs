@@ -79,4 +79,33 @@ public sealed class AppearanceTests
         await window.SettleAsync(() => !window.Shown().Contains("105%"));
         Assert.Null((await manager.GetTypographyAsync()).ScalePercent);
     });
+
+    /// <summary>
+    /// The appearance the program applies at its start (AppearanceResources, before any theme package runs: the
+    /// bundled default theme) paints the startup screen: its background and its status line take the theme's colours,
+    /// not the controls' defaults (black on black).
+    /// </summary>
+    [Fact]
+    public Task The_startup_screen_paints_in_the_applied_theme() => UiSession.Run(async () =>
+    {
+        await using var provider = DesktopStartTests.Compose();
+        var resources = provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.AppearanceResources>();
+        await resources.StartAsync(Avalonia.Application.Current!);
+        var window = new Avalonia.Controls.Window { Width = 800, Height = 600,
+            Content = new Taldenix.Agent.Host.Ui.Components.Shell.StartupGate(provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.ShellContext>(), () => new Panel()) };
+        window.Show();
+        TextBlock? Status() => window.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Classes.Contains("status") && text.IsEffectivelyVisible);
+        for (var i = 0; i < 60 && Status() is null; i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+
+        var colours = BundledThemeCatalog.Default.ResolvedColours();
+        var screen = window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("application-startup-screen"));
+        Assert.Equal(Avalonia.Media.Color.Parse(colours["bg"]), ((Avalonia.Media.ISolidColorBrush)screen.Background!).Color);
+        Assert.Equal(Avalonia.Media.Color.Parse(colours["muted"]), ((Avalonia.Media.ISolidColorBrush)Status()!.Foreground!).Color);
+        window.Close();
+        await resources.DisposeAsync();
+    });
 }
