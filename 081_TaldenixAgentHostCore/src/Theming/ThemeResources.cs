@@ -7,7 +7,7 @@ public static class ThemeResources
 
     /// <summary>
     /// Resolved colours (parsed where Avalonia reads them, with their brushes, else kept as text), chrome radii and
-    /// shadows, the theme's font faces and the typography scale.
+    /// shadows, the theme's font faces, the typography scale and each text entry's stack and size.
     /// </summary>
     public static IReadOnlyDictionary<string, object> Build(Theme theme, TypographyOverrides typography)
     {
@@ -32,6 +32,16 @@ public static class ThemeResources
             resources[key] = value;
         resources["font-faces"] = theme.Fonts.Faces;
         resources["font-scale"] = typography.Scale;
+        // Each text entry the theme declares gives the views "font-<entry>", its stack (the host
+        // resolves it into a family through "font-stacks"), and "font-size-<entry>" at the scale.
+        var stacks = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var entry in TextEntries.All.Where(entry => theme.Fonts.Entries?.ContainsKey(entry.Key) == true))
+        {
+            var resolved = typography.Resolve(theme, null, entry);
+            stacks["font-" + entry.Key] = resolved.Stack;
+            resources["font-size-" + entry.Key] = resolved.Size * typography.Scale;
+        }
+        resources["font-stacks"] = stacks;
         return resources;
     }
 

@@ -82,8 +82,8 @@ public sealed class AppearanceTests
 
     /// <summary>
     /// The appearance the program applies at its start (AppearanceResources, before any theme package runs: the
-    /// bundled default theme) paints the startup screen: its background and its status line take the theme's colours,
-    /// not the controls' defaults (black on black).
+    /// bundled default theme) paints the startup screen: its background and its status line take the theme's colours
+    /// and text size, not the controls' defaults (black on black).
     /// </summary>
     [Fact]
     public Task The_startup_screen_paints_in_the_applied_theme() => UiSession.Run(async () =>
@@ -105,6 +105,7 @@ public sealed class AppearanceTests
         var screen = window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("application-startup-screen"));
         Assert.Equal(Avalonia.Media.Color.Parse(colours["bg"]), ((Avalonia.Media.ISolidColorBrush)screen.Background!).Color);
         Assert.Equal(Avalonia.Media.Color.Parse(colours["muted"]), ((Avalonia.Media.ISolidColorBrush)Status()!.Foreground!).Color);
+        Assert.Equal(BundledThemeCatalog.Default.Fonts.Entries!["title"].Size, Status()!.FontSize);
         window.Close();
         await resources.DisposeAsync();
     });
