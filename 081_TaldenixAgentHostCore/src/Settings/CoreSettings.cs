@@ -66,6 +66,10 @@ public sealed class CoreSettings
         Items("plugins.set-aside", "Set-aside plugins"),
         List("sessions.clear-participants", "Clear participants"),
         Text("oauth.install-id", "Install id"),
+        Text("last-session-id", "Last selected session"),
+        Text("last-connection-id", "Last chosen connection"),
+        Text("last-provider-id", "Last chosen provider"),
+        Text("last-model-id", "Last chosen model"),
         new SettingDefinition("workspace.repositories", SettingValueType.StringList, SettingScope.Project, Json(Array.Empty<string>()), "Workspace repositories", ""),
     ]);
 

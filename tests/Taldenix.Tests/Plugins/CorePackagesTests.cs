@@ -20,7 +20,7 @@ public sealed class CorePackagesTests
         await using var provider = DesktopStartTests.Compose();
         var policies = provider.GetRequiredService<CoreRolePolicies>();
         var found = (await provider.GetRequiredService<PluginDiscovery>().ScanAsync()).Families.SelectMany(family => family.Candidates).ToArray();
-        foreach (var role in new[] { "core.themes", "core.tools", "core.session-store", "core.navigation", "core.conversation", "core.git", "core.plugin-management" })
+        foreach (var role in new[] { "core.themes", "core.tools", "core.session-store", "core.navigation", "core.conversation", "core.git", "core.plugin-management", "core.sessions" })
         {
             var bundled = policies.Get(role).BundledDefault!;
             var candidate = Assert.Single(found, item => item.Key == bundled);
