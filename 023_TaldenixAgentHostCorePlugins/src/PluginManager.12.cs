@@ -114,8 +114,9 @@ public sealed partial class PluginManager :
             }
             ValidateTransitionGraph(candidate);
             var roles = RoleProviders();
-            // Parents are visited in ordinal order so activation order is deterministic.
-            foreach (var parentId in candidate.Manifest.Dependencies.Select(item => roles.GetValueOrDefault(item.Role))
+            // Parents are visited in ordinal order so activation order is deterministic; a dependency named by plugin id
+            // has no role provider to start.
+            foreach (var parentId in candidate.Manifest.Dependencies.Where(item => item.Role is not null).Select(item => roles.GetValueOrDefault(item.Role!))
                          .OfType<string>().Order(StringComparer.Ordinal))
             {
                 var requested = plan.Requests?.ContainsKey(parentId) == true;

@@ -93,7 +93,11 @@ public enum SettingUnit { Bytes, Megabytes, Seconds, Minutes, Tokens, Characters
 public enum SettingSourceLevel { User, Project }
 
 /// <summary>Kind of a tool's primary input.</summary>
-public enum PrimaryInputKind { Text, Path, File, Filesystem, AccessPath, Command, Preview, Raw, RawJson, JsonInput, Guess, Query }
+/// <remarks>
+/// Guess and Query are the names the host's pointer check (PrimaryInputPointers) gives the two kinds a tool may
+/// declare, which the manifest reader reads as "path" and "command"; Raw is the shell's command input.
+/// </remarks>
+public enum PrimaryInputKind { Text, Path, File, Filesystem, AccessPath, Command, Preview, RawJson, JsonInput, Raw = Command, Guess = Path, Query = Command }
 
 /// <summary>How a process's input and output are connected.</summary>
 public enum ProcessIoMode { None, Redirected, ReadOnlyRedirected, RedirectedPipe, Pipes, PseudoTerminal, PseudoConsole, Terminal, InteractiveTerminal, NoWindow }

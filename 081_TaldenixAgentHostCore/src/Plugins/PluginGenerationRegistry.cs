@@ -101,7 +101,8 @@ public sealed class PluginGenerationRegistry : IChangeNotifier
                 return false;
         }
         if (!PluginGenerationLifetime.TryEnableCoreEvents(cohort.Select(owner => owner.Lifetime).ToArray())) return false;
-        foreach (PluginHostedGeneration owner in cohort) owner.Lifetime.NotifyCoreEventsEnabled();
+        // A promoted provider is a healthy parent for the generations that bind its role.
+        foreach (PluginHostedGeneration owner in cohort) { owner.MarkHealthy(); owner.Lifetime.NotifyCoreEventsEnabled(); }
         return true;
     }
 

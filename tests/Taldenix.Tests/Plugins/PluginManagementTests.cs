@@ -16,17 +16,21 @@ namespace Taldenix.Tests.Plugins;
 
 public sealed class PluginManagementTests
 {
-    /// <summary>The desktop program's composition on a home of its own, with only the given bundled features as defaults.</summary>
+    /// <summary>
+    /// The desktop program's composition on a home of its own, with only the given bundled features as defaults (all of
+    /// bundled-features.json when none are given).
+    /// </summary>
     private static ServiceProvider Compose(string home, params string[] features)
     {
         var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
         platform.PrepareProcess();
         var services = new ServiceCollection();
-        services.AddSingleton(provider => new PluginStartupOptions
-        {
-            BundledDefaults = [.. Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>())
-                .Where(bundle => features.Contains(bundle.Candidate.PluginId))],
-        });
+        if (features.Length > 0)
+            services.AddSingleton(provider => new PluginStartupOptions
+            {
+                BundledDefaults = [.. Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>())
+                    .Where(bundle => features.Contains(bundle.Candidate.PluginId))],
+            });
         Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
             new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
         services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
@@ -87,5 +91,45 @@ public sealed class PluginManagementTests
         Assert.True(result.Ready, string.Join("; ", result.Failures.Select(failure => failure.Code + ": " + failure.Message)));
         var catalog = await provider.GetRequiredService<IPluginManager>().ReadCatalogAsync().WaitAsync(TimeSpan.FromSeconds(60));
         Assert.Contains(catalog.CoreRoles, snapshot => snapshot.RoleId == role && snapshot.Running is not null);
+    });
+
+    /// <summary>
+    /// The desktop program's start on its own bundled-features.json: the core bootstrap starts the core roles that run
+    /// without the shell (navigation and conversation become ready when the shell mounts their docks; sessions, 114, has
+    /// no package yet), then the core.plugin-management role's manager runs the startup pass as the lifecycle hands it
+    /// over. Every enabled bundled feature loads and the host's catalog shows it running, except those that require
+    /// core.sessions, and the remote package loads the integration of each parent it is bound to from its package folder.
+    /// </summary>
+    [Fact]
+    public Task The_program_start_loads_every_enabled_bundled_package() => UiSession.Run(async () =>
+    {
+        var home = Directory.CreateTempSubdirectory("plugin-management-").FullName;
+        await using var provider = Compose(home);
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var policies = provider.GetRequiredService<CoreRolePolicies>();
+        string[] roles = ["core.git", "core.inference", "core.plugin-management", "core.session-store", "core.themes", "core.tools"];
+        var factory = provider.GetRequiredService<PluginGenerationFactory>();
+        var core = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(factory,
+            [.. roles.Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!))], new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
+        Assert.True(core.Ready, string.Join("; ", core.Failures.Select(failure => failure.Code + ": " + failure.Message)));
+        var results = await provider.GetRequiredService<CoreServiceRouter>().Get<IPluginManagement>(PluginManagementRole.Id).InvokeAsync(
+            async (manager, _) => await ((IPluginManagementLifecycle)manager).ActivateStartupAsync(factory), CancellationToken.None).AsTask().WaitAsync(TimeSpan.FromSeconds(180));
+
+        var catalog = await provider.GetRequiredService<IPluginManager>().ReadCatalogAsync();
+        var defaults = Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>());
+        Assert.Contains(defaults, feature => feature.Candidate.PluginId == "taldenix.remote" && feature.Enabled);
+        foreach (var feature in defaults.Where(feature => feature.Enabled))
+        {
+            var result = Assert.Single(results, result => result.Candidate == feature.Candidate);
+            var family = catalog.Families.Single(family => family.PluginId == feature.Candidate.PluginId);
+            if (result.Outcome == PluginActivationOutcome.DependencyBlocked && result.Message.Contains("core.sessions", StringComparison.Ordinal))
+                continue;
+            Assert.True(result.Outcome == PluginActivationOutcome.Loaded, feature.Candidate.PluginId + ": " + result.Message);
+            Assert.Equal(PluginEffectiveState.Enabled, family.EffectiveState);
+            Assert.Equal(feature.Candidate, family.ActiveGeneration?.Candidate);
+        }
+        var remote = provider.GetRequiredService<PluginGenerationRegistry>().Capture().Single(generation => generation.Candidate.PluginId == "taldenix.remote");
+        Assert.Equal(["BuildTool", "FileViewer", "Git", "Mcp"], remote.LoadContext!.Assemblies.Select(assembly => assembly.GetName().Name!)
+            .Where(name => name.StartsWith("Taldenix.Agent.Plugins.Remote.", StringComparison.Ordinal)).Select(name => name["Taldenix.Agent.Plugins.Remote.".Length..]).Order(StringComparer.Ordinal));
     });
 }
