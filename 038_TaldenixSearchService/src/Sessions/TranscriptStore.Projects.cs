@@ -10,11 +10,11 @@ namespace Taldenix.Search.Service.Sessions;
 /// </summary>
 internal sealed partial class TranscriptStore
 {
-    /// <summary>A session of the account with its project; another account's, or none, reads as none.</summary>
+    /// <summary>A session of the account with its project; another account's, or none, answers no session.</summary>
     private static async Task<SessionWithProject> ReadSessionAsync(Call call, IdArguments args)
     {
         if (await call.Sessions.AsNoTracking().SingleOrDefaultAsync(row => row.Id == args.Id, call.Token).ConfigureAwait(false) is not { } session)
-            return null!;
+            return new SessionWithProject(null!, null!);
         ProjectRow project = await call.Projects.AsNoTracking().SingleAsync(row => row.Id == session.ProjectId, call.Token).ConfigureAwait(false);
         return new SessionWithProject((await StoredAsync(call, [session]).ConfigureAwait(false))[0], RowMap.Dto<ProjectRowDto>(project));
     }

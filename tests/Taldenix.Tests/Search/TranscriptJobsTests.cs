@@ -219,7 +219,7 @@ public sealed class TranscriptJobsTests
         Assert.Equal(session.Id, Assert.Single((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new())).Value!.Ids));
 
         Assert.Empty(await ProjectsAsync(true, "another"));
-        Assert.Null((await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id), "another")).Value);
+        Assert.Null((await store.CallAsync<IdArguments, SessionWithProject>("sessions.ReadSession", new(session.Id), "another")).Value!.Session);
         Assert.Empty((await store.CallAsync<NoArguments, IdList>("sessions.ReadResumeSessions", new(), "another")).Value!.Ids);
     }
 
