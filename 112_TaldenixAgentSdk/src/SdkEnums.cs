@@ -93,7 +93,7 @@ public enum SettingUnit { Bytes, Megabytes, Seconds, Minutes, Tokens, Characters
 public enum SettingSourceLevel { User, Project }
 
 /// <summary>Kind of a tool's primary input.</summary>
-public enum PrimaryInputKind { Text, Path, File, Filesystem, AccessPath, Command, Preview, Raw, RawJson, JsonInput, Guess, Query }
+public enum PrimaryInputKind { Text, Path, File, Filesystem, AccessPath, Command, Preview, Raw, RawJson, JsonInput, Guess = Path, Query = Command }
 
 /// <summary>How a process's input and output are connected.</summary>
 public enum ProcessIoMode { None, Redirected, ReadOnlyRedirected, RedirectedPipe, Pipes, PseudoTerminal, PseudoConsole, Terminal, InteractiveTerminal, NoWindow }

@@ -49,7 +49,14 @@ public sealed class PanelPluginsTests
                 ("Export", args => { loaded.Exports.Add((string)args[0]!); return null; }),
                 ("Import", args => (string)args[1]! == "pdf.engine" ? RemoteFake.Of<IPdfEngine>() : RemoteFake.Of<IConversationClears>())),
             RemoteFake.Of<IPluginUi>(("RegisterAsync", args => { loaded.Surfaces.Add((string)args[0]!); return registration; })),
-            RemoteFake.Of<IPluginToolRegistry>(("RegisterAsync", args => { loaded.Tools.Add((string)args[0]!, (IAgentToolHandler)args[1]!); return registration; })),
+            RemoteFake.Of<IPluginToolRegistry>(("RegisterAsync", args => { loaded.Tools.Add((string)args[0]!, (IAgentToolHandler)args[1]!); return registration; }),
+                ("RegisterHelpAsync", _ => registration),
+                // A workflow source's tools, as its publication hands them to the host.
+                ("RegisterSourceAsync", _ => ValueTask.FromResult(RemoteFake.Of<IPluginToolSourceRegistration>(("PublishAsync", args =>
+                {
+                    foreach (var tool in ((ToolSourceSnapshot)args[0]!).Tools) loaded.Tools.Add(tool.Definition.Id, tool.Handler);
+                    return ValueTask.CompletedTask;
+                }))))),
             RemoteFake.Of<IAgentContextRegistry>(("RegisterAsync", args => { loaded.Handlers.Add((string)args[0]!); return registration; })),
             RemoteFake.Of<IRightPanels>(("OpenAsync", args =>
             {
@@ -217,5 +224,30 @@ public sealed class PanelPluginsTests
 
         var missing = await loaded.Tools["message_to"].ExecuteAsync(JsonElement.Parse("""{"kind":"reply","text":"hi"}"""), Call("/"), CancellationToken.None);
         Assert.True(missing.Failed);
+    }
+
+    [Fact]
+    public async Task WorktreeSelectMovesTheSessionButABackgroundWorkerIsRefused()
+    {
+        string root = Directory.CreateTempSubdirectory("worktree-").FullName, other = Directory.CreateDirectory(Path.Combine(root, "feature")).FullName;
+        (Guid Session, string Path)? selected = null;
+        var sessions = Sessions(("SelectSessionWorktreeAsync", args =>
+        {
+            selected = ((Guid)args[0]!, (string)args[1]!);
+            return Task.FromResult(new SessionWorkspaceOutcome(other, [other], "feature", true, null));
+        }));
+        var loaded = await LoadAsync("taldenix.agentic.worktree", sessions);
+        var input = JsonElement.Parse($$"""{"action":"select","path":{{JsonSerializer.Serialize(other)}}}""");
+        // The host's policy takes no ToolEffect.Net path check (PermissionEvaluator.DecidePath); every path is allowed here.
+        var policy = RemoteFake.Of<IToolOperationPolicy>(("CheckAsync", _ => Task.FromResult(new OperationDecision(true))));
+
+        var worker = await loaded.Tools["worktree"].ExecuteAsync(input, Call(root, Guid.NewGuid()) with { OperationPolicy = policy }, CancellationToken.None);
+        Assert.True(worker.Failed);
+        Assert.Null(selected);
+
+        var result = await loaded.Tools["worktree"].ExecuteAsync(input, Call(root) with { OperationPolicy = policy }, CancellationToken.None);
+        Assert.False(result.Failed, Text(result));
+        Assert.Equal((Session, other), selected);
+        Assert.Contains("moves there when this turn ends", Text(result));
     }
 }

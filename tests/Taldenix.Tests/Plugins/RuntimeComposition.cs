@@ -29,8 +29,9 @@ namespace Taldenix.Tests.Plugins;
 /// </summary>
 internal static class RuntimeComposition
 {
-    /// <summary>The plugin runtime's part of the desktop's service composition, on the Linux platform, under a home of its own.</summary>
-    internal static ServiceProvider Build(string home, string bundledRoot)
+    /// <summary>The plugin runtime's part of the desktop's service composition, on the Linux platform, under a home of its own;
+    /// <paramref name="more"/> adds what Program.Main registers before ConfigureServices.</summary>
+    internal static ServiceProvider Build(string home, string bundledRoot, Action<ServiceCollection>? more = null)
     {
         var platform = new LinuxDesktopPlatform(AppContext.BaseDirectory);
         var services = new ServiceCollection();
@@ -115,6 +116,7 @@ internal static class RuntimeComposition
         foreach (var contract in new[] { PluginManagementRole.Contract, ThemeManagementRole.Contract, ToolsRole.Contract, SessionsRole.Contract,
             SessionStoreRole.Contract, NavigationRole.Contract, ConversationRole.Contract, InferenceRole.Contract, GitRole.Contract })
             services.AddSingleton(contract);
+        more?.Invoke(services);
         return services.BuildServiceProvider();
     }
 }
