@@ -55,19 +55,24 @@ public sealed class DesktopStartTests
         window.Close();
     });
 
-    /// <summary>The built desktop program, started with HOME and TALDENIX_TEST_PROFILE_HOME set; its exit code and standard error.</summary>
-    internal static async Task<(int Code, string Error)> StartProgramAsync(string home, string profile, params string[] arguments)
+    /// <summary>The built desktop program, to be started with HOME and TALDENIX_TEST_PROFILE_HOME set.</summary>
+    private static System.Diagnostics.ProcessStartInfo Desktop(string home, string profile, params string[] arguments)
     {
         var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Taldenix.Agent.Host.Desktop"), arguments)
             { RedirectStandardError = true, RedirectStandardOutput = true };
         start.Environment["HOME"] = home;
         start.Environment["TALDENIX_TEST_PROFILE_HOME"] = profile;
-        using var process = System.Diagnostics.Process.Start(start)!;
+        return start;
+    }
+
+    /// <summary>The built desktop program run to its end: its exit code, standard error and standard output.</summary>
+    internal static async Task<(int Code, string Error, string Output)> StartProgramAsync(string home, string profile, params string[] arguments)
+    {
+        using var process = System.Diagnostics.Process.Start(Desktop(home, profile, arguments))!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = await process.StandardError.ReadToEndAsync();
-        await output;
         await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(120));
-        return (process.ExitCode, error.Trim());
+        return (process.ExitCode, error.Trim(), await output);
     }
 
     /// <summary>
@@ -78,9 +83,23 @@ public sealed class DesktopStartTests
     public async Task An_invalid_test_profile_ends_the_start_with_exit_1_and_its_reason()
     {
         var home = Directory.CreateTempSubdirectory("profile-").FullName;
-        Assert.Equal((1, "The isolated test profile home is invalid."), await StartProgramAsync(home, "profile", "--headless"));
-        Assert.Equal((1, "The isolated test profile does not own the effective home and application-data directories."),
+        Assert.Equal((1, "The isolated test profile home is invalid.", ""), await StartProgramAsync(home, "profile", "--headless"));
+        Assert.Equal((1, "The isolated test profile does not own the effective home and application-data directories.", ""),
             await StartProgramAsync(home, Directory.CreateTempSubdirectory("other-").FullName, "--headless"));
         Assert.Empty(Directory.GetFileSystemEntries(home));
+    }
+
+    /// <summary>
+    /// A headless start that fails (here its settings file cannot be read) quits with exit code 1 and logs why.
+    /// </summary>
+    [Fact]
+    public async Task A_failed_headless_start_ends_with_exit_1_and_its_reason()
+    {
+        var home = Directory.CreateTempSubdirectory("failing-").FullName;
+        Directory.CreateDirectory(Path.Combine(home, ".agent-ds"));
+        File.WriteAllText(Path.Combine(home, ".agent-ds", "settings.json"), "{ not json");
+        var (code, _, output) = await StartProgramAsync(home, home, "--headless");
+        Assert.Equal(1, code);
+        Assert.Contains("Headless startup failed, so the application closes with exit code 1: Application startup failed (System.Text.Json.JsonReaderException)", output);
     }
 }
