@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.OAuth;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
@@ -101,5 +102,42 @@ public sealed class DesktopStartTests
         var (code, _, output) = await StartProgramAsync(home, home, "--headless");
         Assert.Equal(1, code);
         Assert.Contains("Headless startup failed, so the application closes with exit code 1: Application startup failed (System.Text.Json.JsonReaderException)", output);
+    }
+
+    /// <summary>
+    /// The real start, headless, on a profile of its own: the bundled core packages load, the application
+    /// becomes ready and the control socket answers the program's own `status` command.
+    /// </summary>
+    [Fact]
+    public async Task The_headless_start_becomes_ready_and_answers_status()
+    {
+        var home = Directory.CreateTempSubdirectory("start-").FullName;
+        using var process = System.Diagnostics.Process.Start(Desktop(home, home, "--headless"))!;
+        var log = new System.Text.StringBuilder();
+        var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        process.OutputDataReceived += (_, line) =>
+        {
+            lock (log) log.AppendLine(line.Data);
+            if (line.Data?.Contains("Agent-DS Successfully Loaded", StringComparison.Ordinal) == true) ready.TrySetResult();
+        };
+        process.ErrorDataReceived += (_, line) => { lock (log) log.AppendLine(line.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            await Task.WhenAny(ready.Task, process.WaitForExitAsync(), Task.Delay(TimeSpan.FromMinutes(3)));
+            var socket = HeadlessControl.SocketPath(Path.Combine(home, ".agent-ds"));
+            for (var i = 0; i < 100 && ready.Task.IsCompleted && !File.Exists(socket); i++) await Task.Delay(50);
+            string Log() { lock (log) return log.ToString(); }
+            Assert.True(ready.Task.IsCompleted && File.Exists(socket), Log());
+
+            var status = await StartProgramAsync(home, home, "status");
+            Assert.Equal(0, status.Code);
+            Assert.Contains("Account: not signed in", status.Output);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
     }
 }
