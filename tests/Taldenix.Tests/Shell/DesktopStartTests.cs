@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.OAuth;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
@@ -55,19 +56,24 @@ public sealed class DesktopStartTests
         window.Close();
     });
 
-    /// <summary>The built desktop program, started with HOME and TALDENIX_TEST_PROFILE_HOME set; its exit code and standard error.</summary>
-    internal static async Task<(int Code, string Error)> StartProgramAsync(string home, string profile, params string[] arguments)
+    /// <summary>The built desktop program, to be started with HOME and TALDENIX_TEST_PROFILE_HOME set.</summary>
+    private static System.Diagnostics.ProcessStartInfo Desktop(string home, string profile, params string[] arguments)
     {
         var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Taldenix.Agent.Host.Desktop"), arguments)
             { RedirectStandardError = true, RedirectStandardOutput = true };
         start.Environment["HOME"] = home;
         start.Environment["TALDENIX_TEST_PROFILE_HOME"] = profile;
-        using var process = System.Diagnostics.Process.Start(start)!;
+        return start;
+    }
+
+    /// <summary>The built desktop program run to its end: its exit code, standard error and standard output.</summary>
+    internal static async Task<(int Code, string Error, string Output)> StartProgramAsync(string home, string profile, params string[] arguments)
+    {
+        using var process = System.Diagnostics.Process.Start(Desktop(home, profile, arguments))!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = await process.StandardError.ReadToEndAsync();
-        await output;
         await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(120));
-        return (process.ExitCode, error.Trim());
+        return (process.ExitCode, error.Trim(), await output);
     }
 
     /// <summary>
@@ -78,9 +84,60 @@ public sealed class DesktopStartTests
     public async Task An_invalid_test_profile_ends_the_start_with_exit_1_and_its_reason()
     {
         var home = Directory.CreateTempSubdirectory("profile-").FullName;
-        Assert.Equal((1, "The isolated test profile home is invalid."), await StartProgramAsync(home, "profile", "--headless"));
-        Assert.Equal((1, "The isolated test profile does not own the effective home and application-data directories."),
+        Assert.Equal((1, "The isolated test profile home is invalid.", ""), await StartProgramAsync(home, "profile", "--headless"));
+        Assert.Equal((1, "The isolated test profile does not own the effective home and application-data directories.", ""),
             await StartProgramAsync(home, Directory.CreateTempSubdirectory("other-").FullName, "--headless"));
         Assert.Empty(Directory.GetFileSystemEntries(home));
+    }
+
+    /// <summary>
+    /// A headless start that fails (here its settings file cannot be read) quits with exit code 1 and logs why.
+    /// </summary>
+    [Fact]
+    public async Task A_failed_headless_start_ends_with_exit_1_and_its_reason()
+    {
+        var home = Directory.CreateTempSubdirectory("failing-").FullName;
+        Directory.CreateDirectory(Path.Combine(home, ".agent-ds"));
+        File.WriteAllText(Path.Combine(home, ".agent-ds", "settings.json"), "{ not json");
+        var (code, _, output) = await StartProgramAsync(home, home, "--headless");
+        Assert.Equal(1, code);
+        Assert.Contains("Headless startup failed, so the application closes with exit code 1: Application startup failed (System.Text.Json.JsonReaderException)", output);
+    }
+
+    /// <summary>
+    /// The real start, headless, on a profile of its own: the bundled core packages load, the application
+    /// becomes ready and the control socket answers the program's own `status` command.
+    /// </summary>
+    [Fact]
+    public async Task The_headless_start_becomes_ready_and_answers_status()
+    {
+        var home = Directory.CreateTempSubdirectory("start-").FullName;
+        using var process = System.Diagnostics.Process.Start(Desktop(home, home, "--headless"))!;
+        var log = new System.Text.StringBuilder();
+        var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        process.OutputDataReceived += (_, line) =>
+        {
+            lock (log) log.AppendLine(line.Data);
+            if (line.Data?.Contains("Agent-DS Successfully Loaded", StringComparison.Ordinal) == true) ready.TrySetResult();
+        };
+        process.ErrorDataReceived += (_, line) => { lock (log) log.AppendLine(line.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            await Task.WhenAny(ready.Task, process.WaitForExitAsync(), Task.Delay(TimeSpan.FromMinutes(3)));
+            var socket = HeadlessControl.SocketPath(Path.Combine(home, ".agent-ds"));
+            for (var i = 0; i < 100 && ready.Task.IsCompleted && !File.Exists(socket); i++) await Task.Delay(50);
+            string Log() { lock (log) return log.ToString(); }
+            Assert.True(ready.Task.IsCompleted && File.Exists(socket), Log());
+
+            var status = await StartProgramAsync(home, home, "status");
+            Assert.Equal(0, status.Code);
+            Assert.Contains("Account: not signed in", status.Output);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
     }
 }
