@@ -69,7 +69,7 @@ public sealed partial class SessionManager
             try
             {
                 if (git is null || record.Mode == PermissionMode.Untracked) throw new NotAGitRepositoryException(project.WorkingDirectory);
-                await ProvisionWorkspaceAsync(record, project, SessionWorkspaceName(sessionId), null, false,
+                await PrepareSessionWorkspaceAsync(sessionId, SessionWorkspaceName(sessionId), null, false,
                     cancellationToken).ConfigureAwait(false);
             }
             catch (NotAGitRepositoryException)
