@@ -93,6 +93,8 @@ public sealed partial class SessionManager
             await control.Gate.WaitAsync().ConfigureAwait(false);
             try { await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false); }
             finally { ReleasePromptControl(control); }
+            // Prompts sent while the workspace was pending waited behind the block.
+            StartPromptPump(sessionId, control);
         }
         await SendManagedNotificationsAsync().ConfigureAwait(false);
     }
