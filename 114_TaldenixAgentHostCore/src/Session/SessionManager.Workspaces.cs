@@ -69,7 +69,7 @@ public sealed partial class SessionManager
             try
             {
                 if (git is null || record.Mode == PermissionMode.Untracked) throw new NotAGitRepositoryException(project.WorkingDirectory);
-                await ProvisionWorkspaceAsync(record, project, SessionWorkspaceName(sessionId), null, false,
+                await PrepareSessionWorkspaceAsync(sessionId, SessionWorkspaceName(sessionId), null, false,
                     cancellationToken).ConfigureAwait(false);
             }
             catch (NotAGitRepositoryException)
@@ -93,6 +93,8 @@ public sealed partial class SessionManager
             await control.Gate.WaitAsync().ConfigureAwait(false);
             try { await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false); }
             finally { ReleasePromptControl(control); }
+            // Prompts sent while the workspace was pending waited behind the block.
+            StartPromptPump(sessionId, control);
         }
         await SendManagedNotificationsAsync().ConfigureAwait(false);
     }
