@@ -113,9 +113,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             if (worker.Revision != expectedRevision)
                 throw new SessionStoreConcurrencyException(
                     "The worker changed before run preparation.");
-            if (worker.Status is not (SessionStatus.Ready or SessionStatus.Waiting)
+            if (worker.Status is not (SessionStatus.Activating or SessionStatus.Idle or SessionStatus.Queued)
                 || worker.Worker.Workspace.Acquisition
-                    != WorkerWorkspaceAcquisitionState.Acquired)
+                    != WorkerWorkspaceAcquisitionState.Confirmed)
                 throw new InvalidOperationException(
                     "Worker run preparation requires an acquired workspace and admitted work.");
         }

@@ -157,7 +157,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         // A folder is recorded only when the core created it, acquisition succeeded, and it lies
         // strictly inside the root, never the root itself.
         if (observation.CreatedByCore &&
-            saved.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Acquired &&
+            saved.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Confirmed &&
             intended != root &&
             PathContainment.IsWithin(intended, root))
         {

@@ -26,8 +26,8 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             var status = prepared.Status;
             // Execution needs both a runnable status and an acquired workspace; any other
             // combination is settled unexecuted with the workspace diagnostic as the reason.
-            if ((status == SessionStatus.Idle || status == SessionStatus.Queued) &&
-                prepared.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Acquired)
+            if ((status == SessionStatus.Idle || status == SessionStatus.Queued || status == SessionStatus.Activating) &&
+                prepared.Worker.Workspace.Acquisition == WorkerWorkspaceAcquisitionState.Confirmed)
             {
                 settled = await ExecuteWorkerAsync(
                         prepared.Id, prepared.Revision, scheduled.RunId, scheduled.Cancellation.Token)
