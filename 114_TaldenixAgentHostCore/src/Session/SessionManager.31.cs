@@ -120,10 +120,10 @@ public sealed partial class SessionManager :
                     new ConversationOwner(sessionId), CancellationToken.None)
                     .ConfigureAwait(false);
                 ObserveQueue(sessionId, queue);
-                // Held inputs, or a next item that is not in the Queued state, mean nothing can be
+                // Held inputs, or a next item that is not waiting (Pending), mean nothing can be
                 // claimed now. Plugins may be asked to continue only when the queue is otherwise
                 // truly idle.
-                if (control.Held.Count > 0 || queue.NextEligible?.State != PromptState.Queued)
+                if (control.Held.Count > 0 || queue.NextEligible?.State != PromptState.Pending)
                 {
                     var mayContinue = Continuations.HasHandlers &&
                         control.Held.Count == 0 &&
