@@ -86,6 +86,28 @@ public sealed class RemoteJobsTests
     }
 
     [Fact]
+    public async Task BuildRunsAreListedReadAndCancelledThroughTheBuildTool()
+    {
+        var run = Guid.NewGuid();
+        List<(string, ConversationOwner)> asked = [];
+        var runs = RemoteFake.Of<IBuildRuns>(
+            ("ListRunsAsync", args => { asked.Add(("list", (ConversationOwner)args[0]!)); return Task.FromResult(new BuildRunList(
+                [new BuildRunView(run, (ConversationOwner)args[0]!, "app.sln", "running", DateTimeOffset.UtcNow, null)], 0, null)); }),
+            ("ReadAsync", args => { asked.Add(((string)args[2]!, (ConversationOwner)args[0]!)); return Task.FromResult(new BuildRunPage(
+                (string)args[2]!, JsonSerializer.SerializeToElement(new { passed = 3 }), [], null)); }),
+            ("CancelAsync", args => { asked.Add(("cancel", (ConversationOwner)args[0]!)); return Task.FromResult(new BuildCancelView(true, "cancelled", false)); }));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.build-tool"] = runs });
+
+        var listed = await pair.RunAsync(new RemoteBuildRunsTool(pair.Desk), new { destination = "lab", sessionId = Session });
+        Assert.Equal(run, Assert.Single(Json(listed).GetProperty("runs").EnumerateArray()).GetProperty("runId").GetGuid());
+        var read = await pair.RunAsync(new RemoteBuildReadTool(pair.Desk), new { destination = "lab", remoteOwnerId = Session, runId = run });
+        Assert.Equal(3, Json(read).GetProperty("frame").GetProperty("passed").GetInt32());
+        var cancelled = await pair.RunAsync(new RemoteBuildCancelTool(pair.Desk), new { destination = "lab", remoteOwnerId = Session, runId = run });
+        Assert.Equal("cancelled", Json(cancelled).GetProperty("terminalState").GetString());
+        Assert.Equal([("list", new(Session)), ("summary", new(Session)), ("cancel", new ConversationOwner(Session))], asked);
+    }
+
+    [Fact]
     public async Task McpServersAreReadThroughTheMcpClient()
     {
         var row = new McpServerRowView("user:files", "files", "user", "mcp.json", "User", null, null, "stdio", 3, "running", null, false, false, false, null, false, null);
@@ -113,6 +135,27 @@ public sealed class RemoteJobsTests
         var listed = await pair.RunAsync(new RemoteMemorySourcesTool(pair.Desk), new { destination = "lab", action = "list" });
         var source = Assert.Single(Json(listed).GetProperty("sources").EnumerateArray());
         Assert.Equal(("Docs", 7L), (source.GetProperty("name").GetString(), source.GetProperty("revision").GetInt64()));
+    }
+
+    /// <summary>Adding a source drafts one on the lab and saves the draft; a save the lab refuses removes the draft again.</summary>
+    [Fact]
+    public async Task ASourceAddedWhoseSaveIsRefusedLeavesNoDraft()
+    {
+        var draft = new SourceRevision(Guid.NewGuid(), 1);
+        MemorySourceEdit? saved = null;
+        SourceRemoval? removed = null;
+        var memory = RemoteFake.Of<IMemorySourcesAdministration>(
+            ("AddDraftAsync", _ => Task.FromResult(draft)),
+            ("SaveAsync", args => { saved = (MemorySourceEdit)args[0]!; return Task.FromException<SourceRevision>(new InvalidOperationException("The folder is gone.")); }),
+            ("RemoveAsync", args => { removed = (SourceRemoval)args[0]!; return Task.CompletedTask; }));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.memory"] = memory });
+
+        var added = await pair.RunAsync(new RemoteMemorySourcesTool(pair.Desk), new { destination = "lab", action = "add", sourceName = " Notes ", rootPath = "/gone" });
+        Assert.True(added.Failed);
+        Assert.Equal("The source was not added: The folder is gone.", Text(added));
+        Assert.Equal((draft.SourceId, 1L, "Notes", "/gone"), (saved!.SourceId, saved.ExpectedRevision, saved.Name, saved.RootPath));
+        Assert.Equal(new SourceRemoval(draft.SourceId, 1), removed);
+        Assert.Equal("removed", added.StructuredContent!.Value.GetProperty("cleanup").GetString());
     }
 
     [Fact]
