@@ -123,6 +123,25 @@ public sealed class RemoteJobsTests
         Assert.Contains("has no Memory", Text(absent));
     }
 
+    /// <summary>A server added on the lab answers with its control key; an action the lab's MCP refuses is a tool error.</summary>
+    [Fact]
+    public async Task AnMcpServerIsAddedAndARefusedActionFails()
+    {
+        (Guid?, string, string)? added = null;
+        var servers = RemoteFake.Of<IMcpServersAdministration>(
+            ("AddAsync", args => { added = ((Guid?)args[0], (string)args[1]!, ((JsonElement)args[2]!).GetProperty("command").GetString()!);
+                return Task.FromResult(new McpEdit(true, "Added.", "user:files")); }),
+            ("SetEnabledAsync", _ => Task.FromResult(new CommandResult(false, "files is managed by policy."))));
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.mcp"] = servers });
+
+        var add = await pair.RunAsync(new RemoteMcpTool(pair.Desk, null!), new { destination = "lab", action = "add", projectId = Project, serverName = "files", serverEntry = new { command = "mcp-files" } });
+        Assert.Equal("user:files", Json(add).GetProperty("controlKey").GetString());
+        Assert.Equal((Project, "files", "mcp-files"), added);
+        var enable = await pair.RunAsync(new RemoteMcpTool(pair.Desk, null!), new { destination = "lab", action = "enable", serverKey = "user:files", projectId = Project, serverEnabled = false });
+        Assert.True(enable.Failed);
+        Assert.Equal("files is managed by policy.", Text(enable));
+    }
+
     [Fact]
     public async Task MemorySourcesAreListedThroughMemory()
     {
