@@ -18,7 +18,7 @@ public sealed partial class MemorySessionStore : Taldenix.Agent.Host.Core.Sessio
         Array.AsReadOnly((await CallAsync<NoArguments, SessionList>("sessions.ListActiveSessions", new NoArguments(), cancellationToken).ConfigureAwait(false)).Sessions.Select(ReadStored).ToArray());
 
     public async Task<IReadOnlyList<Taldenix.Agent.Host.Core.Session.StoredConversationPeer>> ReadConversationPeersAsync(bool showArchived, CancellationToken cancellationToken = default) =>
-        Array.AsReadOnly((await CallAsync<ReadPeersArguments, PeerList>("sessions.ReadPeers", new ReadPeersArguments(showArchived), cancellationToken).ConfigureAwait(false)).Peers.Select(peer => new Taldenix.Agent.Host.Core.Session.StoredConversationPeer(peer.Id, peer.ProjectId, peer.Title, peer.Focus, peer.Archived, peer.Status == 0, peer.QuestionHeld)).ToArray());
+        Array.AsReadOnly((await CallAsync<ReadPeersArguments, PeerList>("sessions.ReadPeers", new ReadPeersArguments(showArchived), cancellationToken).ConfigureAwait(false)).Peers.Select(peer => new Taldenix.Agent.Host.Core.Session.StoredConversationPeer(peer.Id, peer.ProjectId, peer.Title, peer.Focus, peer.Archived, peer.Status == (int)Taldenix.Agent.Sdk.SessionStatus.Paused, peer.QuestionHeld)).ToArray());
 
     public async Task<IReadOnlyList<Taldenix.Agent.Host.Core.Session.StoredSession>> ListSessionsAsync(Guid projectId, bool showArchived = false, ConversationKind? kind = null, CancellationToken cancellationToken = default)
     {

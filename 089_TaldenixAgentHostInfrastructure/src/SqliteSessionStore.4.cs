@@ -88,7 +88,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                           session.Title,
                           session.Focus,
                           session.Archived || project.Archived,
-                          session.Status == SessionStatus.Idle,
+                          session.Status == SessionStatus.Paused,
                           db.ConversationMessages.Any(row =>
                               row.SenderId == session.Id && row.WaitForReply &&
                               row.QuestionState == ConversationQuestionState.Open)))

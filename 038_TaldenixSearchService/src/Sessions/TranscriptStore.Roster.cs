@@ -100,8 +100,7 @@ internal sealed partial class TranscriptStore
 
     /// <summary>
     /// Every session but workers, in project and session order, archived ones on request: its
-    /// focus, whether it is idle (status code 0, as the store reads it) and whether a question it
-    /// asked waits for a reply.
+    /// focus, its status code and whether a question it asked waits for a reply.
     /// </summary>
     private static async Task<PeerList> ReadPeersAsync(Call call, ReadPeersArguments args) =>
         new(await (from session in call.Sessions.AsNoTracking()
@@ -109,7 +108,7 @@ internal sealed partial class TranscriptStore
                    where session.Kind != WorkerKind && (args.ShowArchived || (!session.Archived && !project.Archived))
                    orderby project.Position, project.Id, session.Position, session.Id
                    select new PeerRowDto(session.Id, session.ProjectId, session.Title, session.Focus, session.Archived || project.Archived,
-                       session.Status == (int)SessionStatus.Idle ? 0 : session.Status,
+                       session.Status,
                        call.Set<ConversationMessageRow>().Any(row => row.SenderId == session.Id && row.WaitForReply && row.QuestionState == QuestionOpen)))
             .ToListAsync(call.Token).ConfigureAwait(false));
 

@@ -128,6 +128,23 @@ public sealed class MemorySessionStoreJobsTests
         Assert.False((await sessions.ReadSessionAttentionAsync(session.Id, new HashSet<string>())).OpenQuestion);
     }
 
+    /// <summary>A peer is held by the user when its session is paused, as its prompt queue is, and not when it is idle.</summary>
+    [Fact]
+    public async Task APausedSessionIsAUserHeldPeerAndAnIdleOneIsNot()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(APausedSessionIsAUserHeldPeerAndAnIdleOneIsNot))) return;
+        await using var store = await Store.OpenAsync();
+        var sessions = await OpenAsync(store);
+        var project = await sessions.CreateProjectAsync(Home, "Main");
+        await sessions.CreateSessionAsync(project.Id, "Idle", Model);
+        var paused = new ConversationOwner((await sessions.CreateSessionAsync(project.Id, "Paused", Model)).Id);
+        await sessions.SetSessionLifecycleAsync(await sessions.ReadSessionLifecycleAsync(paused) with { Status = SessionStatus.Paused });
+
+        Assert.True((await sessions.ReadQueueAsync(paused)).Paused);
+        Assert.Equal([("Idle", false), ("Paused", true)], (await sessions.ReadConversationPeersAsync(false))
+            .Where(peer => peer.Title != "Main").Select(peer => (peer.Title, peer.Paused)).Order());
+    }
+
     /// <summary>
     /// A session moves among its project's sessions and a project among the projects, each to the
     /// position asked within the list; an unknown one is not found; a save from a stale read is

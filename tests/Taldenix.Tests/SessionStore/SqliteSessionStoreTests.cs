@@ -158,6 +158,20 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
         Assert.Null(await store.ReadSessionAsync(kept.Id));
     }
 
+    /// <summary>A peer is held by the user when its session is paused, as its prompt queue is, and not when it is idle.</summary>
+    [Fact]
+    public async Task A_paused_session_is_a_user_held_peer_and_an_idle_one_is_not()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        await store.CreateSessionAsync(project.Id, "Idle", Model);
+        var paused = new ConversationOwner((await store.CreateSessionAsync(project.Id, "Paused", Model)).Id);
+        await store.SetSessionLifecycleAsync(await store.ReadSessionLifecycleAsync(paused) with { Status = SessionStatus.Paused });
+
+        Assert.True((await store.ReadQueueAsync(paused)).Paused);
+        Assert.Equal([("Idle", false), ("Paused", true)], (await store.ReadConversationPeersAsync(false))
+            .Where(peer => peer.Title != "Main").Select(peer => (peer.Title, peer.Paused)).Order());
+    }
+
     [Fact]
     public async Task An_answered_question_is_queued_once_as_a_tool_return_and_a_hidden_plugin_draws_no_attention()
     {
