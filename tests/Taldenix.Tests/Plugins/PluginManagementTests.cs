@@ -20,7 +20,7 @@ public sealed class PluginManagementTests
     /// The desktop program's composition on a home of its own, with only the given bundled features as defaults (all of
     /// bundled-features.json when none are given).
     /// </summary>
-    private static ServiceProvider Compose(string home, params string[] features)
+    internal static ServiceProvider Compose(string home, params string[] features)
     {
         var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
         platform.PrepareProcess();

@@ -7,6 +7,7 @@ using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
+using Taldenix.Tests.Remote;
 using Xunit;
 
 namespace Taldenix.Tests.Plugins;
@@ -100,5 +101,35 @@ public sealed class WorkflowToolsTests
         Assert.False(result.Failed, Json(result));
         Assert.Contains("Tidying the garden", Json(result));
         Assert.Contains(runId.ToString(), Json(result));
+    }
+
+    [Fact]
+    public async Task DiagnosticResourcesListsAndReadsOnlyThisConversationsResources()
+    {
+        string root = Directory.CreateTempSubdirectory("diag-resources-").FullName;
+        CoreProcessKey mine = new(Guid.NewGuid()), theirs = new(Guid.NewGuid());
+        BackgroundResourceSnapshot Process(CoreProcessKey key, Guid owner, string label) => new(key, new ResourceOwner(null, null, new ConversationOwner(owner), null),
+            null, owner, null, null, "process", label, BackgroundResourceState.Running, DateTimeOffset.UtcNow, null, 4242, null,
+            new BackgroundResourceSupport(OperationSupport.Supported, OperationSupport.Supported, OperationSupport.Unsupported));
+        // The sessions core role's catalog: the caller's process and another conversation's.
+        var sessions = RemoteFake.Of<ICoreSessions>(
+            ("ListBackgroundResourcesAsync", args => Task.FromResult(new BackgroundResourceSetSnapshot((Guid?)args[0], 3,
+                [Process(mine, (Guid)args[0]!, "dotnet watch"), Process(theirs, Guid.NewGuid(), "npm start")], []))),
+            ("ReadBackgroundOutputAsync", args => Task.FromResult(args[1] is null
+                ? new BackgroundOutputRead(BackgroundOutputStatus.Data, "Now listening\n"u8.ToArray(), BackgroundOutputChannel.Stdout, "c1", "c0", false)
+                : new BackgroundOutputRead(BackgroundOutputStatus.NoData, default, BackgroundOutputChannel.Stdout, null!, "c0", false))));
+        Task<AgentToolResult> Run(string input) => RunAsync("taldenix.diagnostic.resources", "diagnostic_resources", root, input,
+            services => services.AddSingleton(sessions));
+
+        var listed = await Run("""{"kind":"process"}""");
+        Assert.False(listed.Failed, Json(listed));
+        Assert.Contains("dotnet watch", Json(listed));
+        Assert.DoesNotContain("npm start", Json(listed));
+
+        var read = await Run($$$"""{"resourceKey":{"kind":"core-process","processId":"{{{mine.ProcessId}}}"}}""");
+        Assert.False(read.Failed, Json(read));
+        Assert.Contains("Now listening", Json(read));
+        var other = await Run($$$"""{"resourceKey":{"kind":"core-process","processId":"{{{theirs.ProcessId}}}"}}""");
+        Assert.True(other.Failed, Json(other));
     }
 }
