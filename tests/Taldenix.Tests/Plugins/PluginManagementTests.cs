@@ -34,8 +34,9 @@ public sealed class PluginManagementTests
         Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
             new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
         services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
-        // Every plugin's start registers with core.sessions, whose provider (114) is not built yet.
-        services.AddSingleton(RemoteFake.Of<ICoreSessions>());
+        // A plugin's start registers with core.sessions, which a test of a single feature does not start.
+        if (features.Length > 0)
+            services.AddSingleton(RemoteFake.Of<ICoreSessions>());
         return services.BuildServiceProvider();
     }
 
@@ -95,10 +96,9 @@ public sealed class PluginManagementTests
 
     /// <summary>
     /// The desktop program's start on its own bundled-features.json: the core bootstrap starts the core roles that run
-    /// without the shell (navigation and conversation become ready when the shell mounts their docks; sessions, 114, has
-    /// no package yet), then the core.plugin-management role's manager runs the startup pass as the lifecycle hands it
-    /// over. Every enabled bundled feature loads and the host's catalog shows it running, except those that require
-    /// core.sessions, and the remote package loads the integration of each parent it is bound to from its package folder.
+    /// without the shell (navigation and conversation become ready when the shell mounts their docks), then the
+    /// core.plugin-management role's manager runs the startup pass as the lifecycle hands it over. Every enabled bundled feature loads and the host's catalog shows it running (goals, todo and questions with
+    /// core.sessions), and the remote package loads the integration of each parent it is bound to from its package folder.
     /// </summary>
     [Fact]
     public Task The_program_start_loads_every_enabled_bundled_package() => UiSession.Run(async () =>
@@ -107,7 +107,7 @@ public sealed class PluginManagementTests
         await using var provider = Compose(home);
         await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
         var policies = provider.GetRequiredService<CoreRolePolicies>();
-        string[] roles = ["core.git", "core.inference", "core.plugin-management", "core.session-store", "core.themes", "core.tools"];
+        string[] roles = ["core.git", "core.inference", "core.plugin-management", "core.session-store", "core.sessions", "core.themes", "core.tools"];
         var factory = provider.GetRequiredService<PluginGenerationFactory>();
         var core = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(factory,
             [.. roles.Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!))], new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
@@ -122,8 +122,6 @@ public sealed class PluginManagementTests
         {
             var result = Assert.Single(results, result => result.Candidate == feature.Candidate);
             var family = catalog.Families.Single(family => family.PluginId == feature.Candidate.PluginId);
-            if (result.Outcome == PluginActivationOutcome.DependencyBlocked && result.Message.Contains("core.sessions", StringComparison.Ordinal))
-                continue;
             Assert.True(result.Outcome == PluginActivationOutcome.Loaded, feature.Candidate.PluginId + ": " + result.Message);
             Assert.Equal(PluginEffectiveState.Enabled, family.EffectiveState);
             Assert.Equal(feature.Candidate, family.ActiveGeneration?.Candidate);
