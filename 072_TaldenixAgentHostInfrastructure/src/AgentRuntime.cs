@@ -48,13 +48,14 @@ internal sealed class DisabledProcessOutput
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // Every read reports ChannelClosed with no bytes, whatever the cursor; the closed flag
+        // Every read reports Unavailable with no bytes, whatever the cursor; the closed flag
         // still follows channel endings.
         lock (gate) return Task.FromResult(new BackgroundOutputRead(
-            BackgroundOutputStatus.ChannelClosed,
+            BackgroundOutputStatus.Unavailable,
             ReadOnlyMemory<byte>.Empty,
-            closed: Closed,
-            diagnostic: Diagnostic));
+            default, null, null,
+            Closed: Closed,
+            Diagnostic: Diagnostic));
     }
 
     /// <summary>
@@ -85,8 +86,8 @@ internal sealed class DisabledProcessOutput
     private bool Closed => endedChannels == channelCount && !failed;
     private BackgroundOutputAvailability Snapshot()
         => new(
-            (BackgroundResourceKey)Key, revision, OperationSupport.Supported, false,
-            closed: Closed, diagnostic: Diagnostic);
+            (BackgroundResourceKey)Key, revision, OperationSupport.Supported, false, null, null,
+            Closed: Closed, Diagnostic: Diagnostic);
 }
 
 /// <summary>The sole path that turns request policy into process-creation facts.</summary>
@@ -122,16 +123,16 @@ internal sealed class SandboxedProcessStarter(
         if (!capabilities.SupportedLevels.Contains(request.Policy.SandboxLevel))
             throw new NotSupportedException(levelUnsupported.Replace(
                 "{level}", request.Policy.SandboxLevel.ToString(), StringComparison.Ordinal));
-        // An explicit temporary directory wins; otherwise only working-tree and sandbox scopes get
+        // An explicit temporary directory wins; otherwise only session and worker scopes get
         // a scope folder, and a missing resolver gives null.
         var temporaryDirectory = request.TemporaryDirectory
-            ?? (request.Scope is { Kind: HostScopeKind.WorkingTree or HostScopeKind.Sandbox }
+            ?? (request.Scope is { Kind: HostScopeKind.Session or HostScopeKind.Worker }
                     && scopeTemporaryDirectory is not null
                 ? await scopeTemporaryDirectory(request.Scope, cancellationToken).ConfigureAwait(false)
                 : null);
-        // Isolated processes get no data-store denial list; other levels query it when a source is
+        // Read-only processes get no data-store denial list; other levels query it when a source is
         // configured.
-        var denial = request.Policy.SandboxLevel != CommandSandboxLevel.Isolated && dataStores is not null
+        var denial = request.Policy.SandboxLevel != CommandSandboxLevel.ReadOnly && dataStores is not null
             ? await dataStores(cancellationToken).ConfigureAwait(false) : null;
         var path = pathEnvironment is null ? null
             : await pathEnvironment.WaitAsync(cancellationToken).ConfigureAwait(false);

@@ -59,9 +59,9 @@ internal sealed class PosixProcessSession : IStartingProcess
             ? new ProcessOutputHistory(current.Id, 1_048_576, maxChunks)
             : new DisabledProcessOutput(current.Id, maxChunks);
         Output = sink;
-        output = new(rawOutput, sink, terminal is null ? BackgroundOutputChannel.Standard : BackgroundOutputChannel.Combined);
+        output = new(rawOutput, sink, terminal is null ? BackgroundOutputChannel.Stdout : BackgroundOutputChannel.Combined);
         if (rawError is not null)
-            error = new(rawError, sink, BackgroundOutputChannel.Error);
+            error = new(rawError, sink, BackgroundOutputChannel.Stderr);
         if (terminal is not null)
             Terminal = new TerminalAccess(this, terminal);
         // Flow suppression keeps the caller's async locals out of the timer callback and the

@@ -124,3 +124,10 @@ internal static class PosixProcessSignals
         throw new IOException($"Could not signal owned process {id} (errno {error}).");
     }
 }
+
+/// <summary>The signal numbers the owned sessions send; both are the same on macOS and Linux.</summary>
+internal static class Signals
+{
+    internal const int Terminate = 15;
+    internal const int Kill = 9;
+}

@@ -19,9 +19,12 @@ internal sealed class PosixPseudoTerminal : IPseudoTerminalDevice
     private readonly SafeFileHandle master;
     private readonly SafeFileHandle slave;
     private const string Library = "/usr/lib/libSystem.B.dylib";
-    private const int SetWindowSize = unchecked((int)0x8008_7467);
-    private const int CloseOnExecRequest = unchecked((int)0x2000_6601);
-    private const nuint NonBlocking = 0x8004_667E;
+    // The ioctl requests TIOCSWINSZ, FIOCLEX and FIONBIO: Linux numbers them apart from macOS.
+    private static readonly int SetWindowSize = OperatingSystem.IsLinux() ? 0x5414 : unchecked((int)0x8008_7467);
+    private static readonly int CloseOnExecRequest = OperatingSystem.IsLinux() ? 0x5451 : unchecked((int)0x2000_6601);
+    private static readonly nuint NonBlocking = OperatingSystem.IsLinux() ? 0x5421 : 0x8004_667E;
+    // Only Apple's Arm64 convention passes the variadic argument on the stack.
+    private static readonly bool StackVariadic = OperatingSystem.IsMacOS() && RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct WindowSize
@@ -228,7 +231,7 @@ internal sealed class PosixPseudoTerminal : IPseudoTerminalDevice
         int value = 1;
         // On Arm64 the six zero arguments fill registers x2 to x7, so the variadic pointer
         // argument is passed on the stack where ioctl reads it.
-        return RuntimeInformation.ProcessArchitecture != Architecture.Arm64
+        return !StackVariadic
             ? SetNonBlockingX64(handle, NonBlocking, ref value)
             : SetNonBlockingArm64(handle, NonBlocking, 0, 0, 0, 0, 0, 0, ref value);
     }
@@ -237,7 +240,7 @@ internal sealed class PosixPseudoTerminal : IPseudoTerminalDevice
     /// The same register padding applies to every ioctl that goes through this helper.
     /// </summary>
     private static int Control(SafeFileHandle handle, int request, ref WindowSize dimensions) =>
-        RuntimeInformation.ProcessArchitecture != Architecture.Arm64
+        !StackVariadic
             ? ControlX64(handle, unchecked((uint)request), ref dimensions)
             : ControlArm64(handle, unchecked((uint)request), 0, 0, 0, 0, 0, 0, ref dimensions);
 }

@@ -49,6 +49,15 @@ internal sealed class LinuxDesktopPlatform(string executableDirectory) : IDeskto
         services.AddSingleton<IProcessTable, LinuxProcessTable>();
         services.AddSingleton<IFontFallbacks, LinuxFontFallbacks>();
         services.AddSingleton<IAppMenuPresence>(new AppMenuPresence(false));
+        services.AddSingleton<ICommandShell>(new PosixBashShell());
+        services.AddSingleton<ITerminalShell>(new PosixTerminalShell("/bin/bash"));
+        // The scope authority is resolved at the first start only, since it is built over this
+        // provider.
+        services.AddSingleton<ICommandSandboxProvider>(provider => new LinuxProcessProvider(
+            provider.GetRequiredService<IProcessTable>(),
+            Path.Combine(executableDirectory, "Taldenix.Agent.Host.Helper"),
+            provider.GetService<ProcessPathEnvironment>(),
+            (target, token) => SandboxedProcessStarter.ScopeTemporaryDirectories(provider.GetRequiredService<HostScopeAuthority>())(target, token)));
     }
 }
 

@@ -58,7 +58,7 @@ public sealed class PluginProcessAccessFactory
             // limits.
             return scope with
             {
-                Mode = PermissionMode.Full,
+                Mode = PermissionMode.FullAccess,
                 SandboxLevel = CommandSandboxLevel.DangerFullAccess,
                 WritableRoots = [],
                 ReadableRoots = null,
@@ -189,7 +189,7 @@ public sealed class PluginProcessAccessFactory
                 // Without a scope there is no admission, and the process runs under a full-access
                 // policy built from empty roots.
                 var policy = admission is null
-                    ? ExecutionPolicyResolver.Resolve(PermissionMode.Full, [], null, null, null)
+                    ? ExecutionPolicyResolver.Resolve(PermissionMode.FullAccess, [], null, null, null)
                     : ForPlugin(admission.Policy, generation.PluginId,
                         provider.BuildStepsRunAtFullAccess, hostInstallDrivers);
                 // Host-managed placement resolves physical paths, but comparison is not identity.

@@ -18,7 +18,8 @@ internal static class PosixInterop
 	internal static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(200);
 	private const string Library = "/usr/lib/libSystem.B.dylib";
 	private const uint RenameSwap = 2;
-	private const ulong TakeTerminal = 536900705;
+	// TIOCSCTTY: Linux numbers it apart from macOS.
+	private static readonly ulong TakeTerminal = OperatingSystem.IsLinux() ? 0x540EUL : 536900705;
 	private const int LocalLevel = 0;
 	private const int PeerProcessOption = 2;
 

@@ -110,6 +110,7 @@ internal static class RuntimeComposition
         services.AddSingleton<ISessionEvents>(provider => provider.GetRequiredService<SessionsRelay>());
         services.AddSingleton<IFileAccess>(provider => provider.GetRequiredService<HostScopes>());
         services.AddSingleton<PluginProcessAccessFactory>();
+        services.AddSingleton<ProcessPathEnvironment>();
         services.AddSingleton<IFileScopeFactory, PhysicalFileScopeFactory>();
         services.AddSingleton<HostScopeAuthority>();
         services.AddSingleton<HostScopes>();
