@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using Taldenix.Search.Contracts;
 using Taldenix.Search.Service;
@@ -17,7 +18,8 @@ public sealed class SearchSourceTests
     /// Wired as SearchBackend serves a store: a folder registered as a source is listed and
     /// indexed, a word in a text file is found by full-text search and part of its name by the
     /// trigram name search; an audio file is indexed only once its transcript is set, and then a
-    /// word of the transcript finds it.
+    /// word of the transcript finds it; a folder that is a Git checkout has its committed file found
+    /// as a versioned file of its branch, and a Git-ignored file not at all.
     /// </summary>
     [Fact]
     public async Task RegisteredFolderIsIndexedAndFoundByWordsNamesAndTranscript()
@@ -92,6 +94,27 @@ public sealed class SearchSourceTests
             new MediaTranscript(sha, [new TranscriptSegment(0, 1500, "Welcome aboard the lighthouse tour.")])) { AccountKey = "account" }, default);
         Assert.True(set.Error is null, set.Error?.ToString());
         Assert.Equal("talk.mp3", Assert.Single(await HitsAsync("lighthouse", SearchMode.ExactText, 1)).Title);
+
+        var repository = Directory.CreateDirectory(Path.Combine(scope.Root, "repository")).FullName;
+        void Git(params string[] arguments)
+        {
+            using var git = Process.Start(new ProcessStartInfo("git", ["-C", repository, .. arguments]) { RedirectStandardError = true })!;
+            git.WaitForExit();
+            Assert.True(git.ExitCode == 0, git.StandardError.ReadToEnd());
+        }
+        Git("init", "-q", "-b", "trunk");
+        await File.WriteAllTextAsync(Path.Combine(repository, ".gitignore"), "*.log\n");
+        await File.WriteAllTextAsync(Path.Combine(repository, "pier.txt"), "The ferry docks at the northern pier.");
+        await File.WriteAllTextAsync(Path.Combine(repository, "build.log"), "The ferry log is ignored.");
+        Git("add", ".");
+        Git("-c", "user.name=Test", "-c", "user.email=test@example.invalid", "commit", "-q", "-m", "pier");
+        saved = await catalog.SaveAsync(new SourceChange(Guid.NewGuid(),
+            new SourceRegistration(Guid.NewGuid(), "Repository", RegisteredSourceKind.FileSystem, repository, null, new SourceExclusions([], []), false),
+            null, new SourceExclusions([], [])));
+        Assert.True(saved.Error is null, saved.Error?.ToString());
+        var versioned = Assert.Single(await HitsAsync("ferry", SearchMode.ExactText, 1));
+        Assert.Equal(("pier.txt", SearchItemKind.VersionedRepositoryFile), (versioned.Title, versioned.Kind));
+        Assert.EndsWith("trunk", versioned.Git!.BranchName);
 
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => indexing);

@@ -18,8 +18,9 @@ namespace Taldenix.Tests.Plugins;
 public sealed class MemoryTests
 {
     /// <summary>
-    /// A folder added through the exported memory sources document is indexed and file_search finds its file; a memory saved
-    /// with the memory tool is found by context_search for the signed-in account.
+    /// A folder added through the exported memory sources document is indexed: file_search finds and reads its file, grep
+    /// finds it by pattern, and once the source is removed (a change the document announces) it is found no more; a memory
+    /// saved with the memory tool is found by context_search for the signed-in account.
     /// </summary>
     [Fact]
     public async Task MemorySourcesAndToolsRunOverTheSearchService()
@@ -71,9 +72,23 @@ public sealed class MemoryTests
         }
 
         var draft = await sources.AddDraftAsync(CancellationToken.None);
-        await sources.SaveAsync(new MemorySourceEdit(draft.SourceId, draft.Revision, "Notes", notes, new([], []), new([], [])), CancellationToken.None);
+        var revision = await sources.SaveAsync(new MemorySourceEdit(draft.SourceId, draft.Revision, "Notes", notes, new([], []), new([], [])), CancellationToken.None);
         Assert.Contains(await sources.ListAsync(CancellationToken.None), view => view.Snapshot.Registration is { Name: "Notes", Draft: false });
-        Assert.Contains("harvest-plan.txt", await FindAsync("file_search", """{"operation":"search","query":"frost","mode":"exactText"}""", "harvest-plan.txt"));
+        var found = await FindAsync("file_search", """{"operation":"search","query":"frost","mode":"exactText"}""", "harvest-plan.txt");
+        var reference = found.Split('\n').Single(line => line.StartsWith("Reference: "))["Reference: ".Length..];
+        var read = await tools["file_search"].ExecuteAsync(JsonElement.Parse($$"""{"operation":"read","contentReference":{{reference}}}"""), run, CancellationToken.None);
+        Assert.Contains("after the first frost", Assert.IsType<ToolTextContent>(Assert.Single(read.Content)).Text);
+        Assert.Contains("harvest-plan.txt", await FindAsync("grep", """{"searchPattern":"apples? after","mode":"regex"}""", "harvest-plan.txt"));
+
+        // A removed source announces the change and its file is no longer found.
+        var changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using (await sources.SubscribeAsync(_ => { changed.TrySetResult(); return ValueTask.CompletedTask; }, CancellationToken.None))
+        {
+            await sources.RemoveAsync(new SourceRemoval(revision.SourceId, revision.Revision), CancellationToken.None);
+            await changed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        Assert.DoesNotContain(await sources.ListAsync(CancellationToken.None), view => view.Snapshot.Registration.SourceId == revision.SourceId);
+        Assert.StartsWith("0 indexed matches", await FindAsync("file_search", """{"operation":"search","query":"frost","mode":"exactText"}""", "0 indexed matches"));
 
         var saved = await tools["memory"].ExecuteAsync(JsonElement.Parse("""{"operation":"save","title":"Oolong","text":"Oolong steeps at ninety degrees."}"""), run, CancellationToken.None);
         Assert.False(saved.Failed, saved.StructuredContent?.GetRawText());
