@@ -19,8 +19,9 @@ public sealed class MemoryTests
 {
     /// <summary>
     /// A folder added through the exported memory sources document is indexed: file_search finds and reads its file, grep
-    /// finds it by pattern, and once the source is removed (a change the document announces) it is found no more; a memory
-    /// saved with the memory tool is found by context_search for the signed-in account.
+    /// finds it by pattern, an OCR language that is not installed is refused, and once the source is removed (a change the
+    /// document announces) it is found no more; a memory saved with the memory tool is found by context_search for the
+    /// signed-in account.
     /// </summary>
     [Fact]
     public async Task MemorySourcesAndToolsRunOverTheSearchService()
@@ -79,6 +80,12 @@ public sealed class MemoryTests
         var read = await tools["file_search"].ExecuteAsync(JsonElement.Parse($$"""{"operation":"read","contentReference":{{reference}}}"""), run, CancellationToken.None);
         Assert.Contains("after the first frost", Assert.IsType<ToolTextContent>(Assert.Single(read.Content)).Text);
         Assert.Contains("harvest-plan.txt", await FindAsync("grep", """{"searchPattern":"apples? after","mode":"regex"}""", "harvest-plan.txt"));
+
+        // The processing document keeps only OCR languages that are installed.
+        var processing = await sources.ReadProcessingAsync(CancellationToken.None);
+        Assert.Contains(processing.Engines, engine => engine.Kind == ProcessingEngineKind.TextRecognition);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => sources.SaveLanguagesAsync(processing.Configuration.Revision, ["xx"], [], CancellationToken.None));
+        Assert.Contains("installed OCR language", refused.Message);
 
         // A removed source announces the change and its file is no longer found.
         var changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -143,7 +143,7 @@ public sealed class SearchServiceProgramTests
                 CREATE TABLE __EFMigrationsHistory(MigrationId TEXT PRIMARY KEY, ProductVersion TEXT);
                 INSERT INTO __EFMigrationsHistory VALUES ('20250101000000_MemoryStore', '9.0.0');
                 CREATE TABLE store_identity(StoreId TEXT, ProcessingRevision INTEGER, OcrLanguages TEXT, TranscriptSourceId TEXT, AttachmentsFolder TEXT);
-                INSERT INTO store_identity VALUES ('{Guid.NewGuid()}', 3, 'eng', NULL, NULL);
+                INSERT INTO store_identity VALUES ('{Guid.NewGuid()}', 3, '["eng"]', NULL, NULL);
                 CREATE TABLE records(Id TEXT PRIMARY KEY, Kind TEXT, AccountKey TEXT, Title TEXT, Text TEXT, Revision INTEGER, CreatedTicks INTEGER, UpdatedTicks INTEGER);
                 INSERT INTO records VALUES ('{Guid.NewGuid()}', 'memory', 'account', 'Tea', 'Green tea steeps at eighty degrees.', 1, 1, 1);
                 CREATE TABLE index_items(Id INTEGER PRIMARY KEY, Kind INTEGER, MessageId TEXT, RecordId TEXT, SourceId TEXT, State INTEGER);
