@@ -12,8 +12,8 @@ namespace Taldenix.Agent.Host.Core.Plugins;
 internal sealed class PluginEntrypoint
 {
     private readonly PluginGenerationLifetime generation;
-    private readonly PluginServiceBindings services;
-    private readonly PluginContext context;
+    private PluginServiceBindings services;
+    private PluginContext context;
     private readonly PluginPublicationState publication;
     private AgentPlugin? plugin;
 
@@ -67,12 +67,20 @@ internal sealed class PluginEntrypoint
         }
     }
 
-    internal Task RetireAsync(TimeSpan timeout, bool applicationShutdown)
+    /// <summary>
+    /// Drops the entry object and its bindings once the generation is released: the retired generation stays
+    /// reachable while its unload is watched, so what it holds must not keep the unloading context alive.
+    /// </summary>
+    internal void Release() => (plugin, services, context) = (null, null!, null!);
+
+    internal async Task RetireAsync(TimeSpan timeout, bool applicationShutdown)
     {
         PluginRetirement retirement = generation.BeginRetirement(timeout, publication, applicationShutdown,
             token => plugin?.OnShutdown(token) ?? ValueTask.CompletedTask,
             token => plugin?.Stop(token) ?? ValueTask.CompletedTask);
-        return retirement.Completion;
+        await retirement.Completion.ConfigureAwait(false);
+        // The private container, published under the entry's load context, would keep that context alive.
+        if (services.CoreServices is { } core) await core.ReleasePrivateServicesAsync().ConfigureAwait(false);
     }
 }
 

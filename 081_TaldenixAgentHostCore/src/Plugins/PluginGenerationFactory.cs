@@ -285,7 +285,11 @@ namespace Taldenix.Agent.Host.Core.Plugins
         public Task<PublishedPluginGeneration> InitializeAsync(CandidateKey candidate, CancellationToken cancellationToken)
             => _entrypoint.InitializeAsync(candidate, _assembly.Construct, cancellationToken);
         public Task RetireAsync(TimeSpan timeout, bool applicationShutdown) => _entrypoint.RetireAsync(timeout, applicationShutdown);
-        public WeakReference Release() => _assembly.RequestUnload();
+        public WeakReference Release()
+        {
+            _entrypoint.Release();
+            return _assembly.RequestUnload();
+        }
         public ImmutableArray<string> SharedAssemblies => _assembly.SharedAssemblies;
     }
 }

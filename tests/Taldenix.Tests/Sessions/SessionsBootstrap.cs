@@ -78,6 +78,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // As the program closes: the application (its plugins) before the services they use.
+        await Provider.GetRequiredService<ApplicationLifetime>().DisposeAsync();
         await Provider.DisposeAsync();
         await Server.DisposeAsync();
     }

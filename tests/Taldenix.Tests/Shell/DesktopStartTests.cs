@@ -12,6 +12,11 @@ using Xunit;
 
 namespace Taldenix.Tests.Shell;
 
+/// <summary>The program's own starts run after the other tests, alone: their shutdown has the program's 30 s deadline.</summary>
+[CollectionDefinition(nameof(DesktopStartTests), DisableParallelization = true)]
+public sealed class DesktopProcessCollection;
+
+[Collection(nameof(DesktopStartTests))]
 public sealed class DesktopStartTests
 {
     /// <summary>As Program.Run: the platform of the running system, its process prepared, then the composition on an isolated profile.</summary>
@@ -106,10 +111,11 @@ public sealed class DesktopStartTests
 
     /// <summary>
     /// The real start, headless, on a profile of its own: the bundled core packages load, the application
-    /// becomes ready and the control socket answers the program's own `status` command.
+    /// becomes ready and the control socket answers the program's own `status` command; SIGTERM then closes it
+    /// in order (its plugin generations retired and let go) with exit code 0, not by the forced exit.
     /// </summary>
     [Fact]
-    public async Task The_headless_start_becomes_ready_and_answers_status()
+    public async Task The_headless_start_becomes_ready_answers_status_and_closes_in_order_on_SIGTERM()
     {
         var home = Directory.CreateTempSubdirectory("start-").FullName;
         using var process = System.Diagnostics.Process.Start(Desktop(home, home, "--headless"))!;
@@ -134,6 +140,10 @@ public sealed class DesktopStartTests
             var status = await StartProgramAsync(home, home, "status");
             Assert.Equal(0, status.Code);
             Assert.Contains("Account: not signed in", status.Output);
+
+            System.Diagnostics.Process.Start("kill", ["-TERM", process.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)])!.WaitForExit();
+            await process.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
+            Assert.True(process.ExitCode == 0 && Log().Contains("Agent-DS orderly shutdown complete", StringComparison.Ordinal), Log());
         }
         finally
         {
