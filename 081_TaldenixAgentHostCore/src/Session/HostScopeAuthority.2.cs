@@ -390,7 +390,7 @@ public sealed class HostScopeAuthority : IAsyncDisposable
                     writable,
                     current.AttachedReads);
             },
-            cancellationToken);
+            cancellationToken, hostInstallDrivers);
     }
 
     private async Task<ExecutionPolicy> ReadFilePolicyAsync(

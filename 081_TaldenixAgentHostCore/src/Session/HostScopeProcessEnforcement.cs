@@ -13,7 +13,7 @@ internal static class HostScopeProcessEnforcement {
         ICommandSandboxProvider provider,
         IReadOnlySet<HostScopeTarget> scopes,
         Func<ProcessCatalogItem, CancellationToken, Task<ExecutionPolicy?>> readPolicy,
-        CancellationToken cancellationToken = default) {
+        CancellationToken cancellationToken = default, string? hostInstallDrivers = null) {
         // Takes one snapshot per pass; processes started after it are left to the pass their
         // catalog change requests.
         ProcessCatalogSnapshot snapshot = await provider.Processes.GetSnapshotAsync(cancellationToken)
@@ -31,10 +31,12 @@ internal static class HostScopeProcessEnforcement {
                 ExecutionPolicy? current = await readPolicy(item, cancellationToken).ConfigureAwait(false);
                 // A null current policy means the scope no longer admits anything, so the process
                 // is stopped. Worker scopes keep running as long as any policy is still readable;
-                // other scopes also need the current policy to cover the one admitted at start.
+                // other scopes also need the current policy, with the owning plugin's access and
+                // its own managed store as at launch, to cover the one admitted at start.
                 if (current is not null &&
                     (scope.Kind == HostScopeKind.Worker ||
-                     ExecutionPolicyResolver.Covers(current, item.Policy)))
+                     ExecutionPolicyDerivation.Covers(current, scope.Kind, item.Process.Owner.PluginId, item.Policy,
+                         provider.BuildStepsRunAtFullAccess, hostInstallDrivers)))
                     continue;
                 var result = await provider.Processes.StopAsync(item.Process.Id, cancellationToken)
                     .ConfigureAwait(false);

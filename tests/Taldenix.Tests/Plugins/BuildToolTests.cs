@@ -1,16 +1,23 @@
-using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
-using Microsoft.Extensions.Logging.Abstractions;
-using Taldenix.Agent.Host.AgenticTools.Common;
-using Taldenix.Agent.Plugins.BuildTool;
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Agent;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Core.Settings;
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
-using Taldenix.Agent.Sdk.Platform;
+using Taldenix.Tests.Sessions;
+using Taldenix.Tests.Shell;
 using Xunit;
 
 namespace Taldenix.Tests.Plugins;
 
-/// <summary>build_run and build_result on a tiny project the test writes, run by the real dotnet through the plugin's own runner.</summary>
+/// <summary>
+/// The build tool as the program runs it: the package loaded from plugins/taldenix.build-tool-1.0.0.0 by the host, over a
+/// session the bundled sessions package made (full access, as Linux runs commands), each tool invoked through a prepared
+/// plugin tool run of that session, as the host's ToolRunner binds it; the real dotnet builds and tests a tiny project.
+/// </summary>
 public sealed class BuildToolTests
 {
     /// <summary>A host service that answers only the members a test names; any other call is a test fault.</summary>
@@ -29,81 +36,112 @@ public sealed class BuildToolTests
             members.TryGetValue(method!.Name, out var member) ? member(args ?? []) : throw new NotSupportedException(method.Name);
     }
 
-    private sealed class AllowAll : IToolOperationPolicy
-    {
-        public Task<OperationDecision> CheckAsync(ToolOperationIntent intent, CancellationToken cancellationToken = default) => Task.FromResult(new OperationDecision(true));
-    }
+    private static readonly TimeSpan Limit = TimeSpan.FromMinutes(4);
 
-    private static IFileScope Disk(string root) => Host.Of<IFileScope>(new()
+    /// <summary>The session's folder, and a call of one build tool through the session's prepared run.</summary>
+    private sealed record Lab(string Workspace, Func<string, string, Task<JsonElement>> Run);
+
+    private static Task Within(Func<Lab, Task> test) => UiSession.Run(async () =>
     {
-        ["GetSnapshotAsync"] = _ => Task.FromResult(new FileScopeSnapshot(root, default, [])),
-        ["GetInfoAsync"] = args => Task.FromResult(Entry((string)args[0]!)),
-        ["ListAsync"] = args => Task.FromResult<IReadOnlyList<FileEntry>>(
-            [.. Directory.EnumerateFileSystemEntries((string)args[0]!).Select(Entry).OfType<FileEntry>()]),
-        ["OpenReadAsync"] = args => Task.FromResult<Stream>(File.OpenRead((string)args[0]!)),
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var provider = bootstrap.Provider;
+        // As the person does: the session is opened by selecting it, and set to full access.
+        await bootstrap.Sessions.SelectSessionAsync(bootstrap.Session.Id).WaitAsync(Limit);
+        await bootstrap.Sessions.SetModeAsync(bootstrap.Session.Id, PermissionMode.FullAccess).WaitAsync(Limit);
+        const string id = "taldenix.build-tool";
+        var factory = provider.GetRequiredService<PluginGenerationFactory>();
+        var prepared = await factory.InspectCandidateAsync(new CandidateKey(id, "1.0.0.0", Path.Combine(AppContext.BaseDirectory, "plugins", id + "-1.0.0.0"))).WaitAsync(Limit);
+        await using var activation = await provider.GetRequiredService<PluginGenerationExecutor>().PrepareAsync(factory, prepared, CancellationToken.None).WaitAsync(Limit);
+        await activation.InitializeAsync(false, CancellationToken.None).WaitAsync(Limit);
+        var tools = provider.GetRequiredService<PluginPublicationState>().Current.Generations[id].ToolSources["workflow"].Instances.Values.Single().Tools;
+        // The session's prepared plugin tool run, as the sessions package composes its factory (SessionsComposition).
+        var runs = new PluginToolRunFactory(bootstrap.Sessions, provider.GetRequiredService<HostScopes>(), provider.GetRequiredService<PluginPublicationState>(),
+            provider.GetRequiredService<ICommandSandboxProvider>(), provider.GetRequiredService<ToolSourceSwitches>(), provider.GetRequiredService<CoreSettings>(),
+            provider.GetRequiredService<AgentRunForeground>());
+        await using var run = await runs.PrepareAsync(bootstrap.Session.Id, Guid.NewGuid(), CancellationToken.None).WaitAsync(Limit);
+        var workspace = run.Files.WorkingDirectory;
+
+        async Task<JsonElement> Call(string toolId, string input)
+        {
+            var tool = tools[toolId];
+            using var lease = tool.Acquire()!;
+            var policy = run.OperationPolicy(Path.Combine(workspace, ".data"));
+            var result = await lease.Handler.ExecuteAsync(JsonElement.Parse(input),
+                tool.BindContext(run.Context("call-" + Guid.NewGuid().ToString("N"), Host.Of<IToolProgressReporter>([]), policy, [])), CancellationToken.None).AsTask().WaitAsync(Limit);
+            policy.End();
+            return result.StructuredContent!.Value;
+        }
+        await test(new Lab(workspace, Call));
     });
 
-    private static FileEntry? Entry(string path) =>
-        File.Exists(path) ? new FileEntry(path, Path.GetFileName(path), FileEntryKind.File, new FileInfo(path).Length, null)
-        : Directory.Exists(path) ? new FileEntry(path, Path.GetFileName(path), FileEntryKind.Directory, null, null) : null;
-
-    private static Task<IProcessSession> Start(ProcessStartRequest request)
-    {
-        ProcessStartInfo start = new(request.Executable, request.Arguments)
-        {
-            WorkingDirectory = request.WorkingDirectory,
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
-        };
-        foreach (var (name, value) in request.Environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
-        return Task.FromResult<IProcessSession>(new McpTests.ChildProcess(Process.Start(start)!));
-    }
-
     [Fact]
-    public async Task BuildRunReportsACompileErrorOfATinyProjectAndBuildResultReadsTheSameRun()
+    public Task BuildRunReportsACompileErrorOfATinyProjectAndBuildResultReadsTheSameRun() => Within(async lab =>
     {
-        // The host installs its path rules at start, as the desktop program does.
-        PathRules.Use(SdkPlatform.CreatePathRules());
-        var root = Directory.CreateTempSubdirectory("build-").FullName;
-        var data = Directory.CreateTempSubdirectory("build-data-").FullName;
-        await File.WriteAllTextAsync(Path.Combine(root, "tiny.csproj"),
+        await File.WriteAllTextAsync(Path.Combine(lab.Workspace, "tiny.csproj"),
             """<Project Sdk="Microsoft.NET.Sdk"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>""");
-        await File.WriteAllTextAsync(Path.Combine(root, "Broken.cs"), "class Broken { int Value => missing; }\n");
+        await File.WriteAllTextAsync(Path.Combine(lab.Workspace, "Broken.cs"), "class Broken { int Value => missing; }\n");
 
-        var owner = new ConversationOwner(Guid.NewGuid());
-        var session = new SessionSnapshot(owner.Id, Guid.NewGuid(), "build", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false, null!, [], null!,
-            false, false, null!, null!, null!, null!) { Kind = ConversationKind.Session, WorkingDirectory = root };
-        var scope = Disk(root);
-        var sessions = Host.Of<ISessionManager>(new() { ["GetSessionAsync"] = _ => Task.FromResult<SessionSnapshot?>(session) });
-        var files = Host.Of<IFileAccess>(new() { ["ForSessionAsync"] = _ => Task.FromResult(scope) });
-        var dataStore = Host.Of<IDataStore>(new()
-        {
-            ["GetDirectoryAsync"] = _ => Task.FromResult(data),
-            ["GetSharedTemporaryDirectoryAsync"] = _ => Task.FromResult(data),
-        });
-        var processes = Host.Of<IProcessAccess>(new()
-        {
-            ["get_Capabilities"] = _ => new ProcessCapabilities(new HashSet<ProcessIoMode>(), true, true, true, null!),
-            ["StartAsync"] = args => Start((ProcessStartRequest)args[0]!),
-        });
-        var logger = NullLogger.Instance;
-        await using var coordinator = new BuildRunCoordinator(dataStore, CancellationToken.None, logger);
-        var runner = new BuildActionRunner(coordinator, processes, files, null!, null!, sessions, logger);
-        var services = new BuildToolServices(new ToolImplementation("taldenix.build-tool", Guid.NewGuid()), "taldenix.build-tool", coordinator, runner,
-            new BuildPager(new CursorStore(CursorStoreLimits.Default, TimeProvider.System)), processes, null!, null!, sessions, logger);
-        var context = new AgentToolExecutionContext(owner, Guid.NewGuid(), "call-1", Guid.NewGuid(), null, scope,
-            new ExecutionPolicy(PermissionMode.Full, CommandSandboxLevel.ReadOnly, false, []), null!, null!) { OperationPolicy = new AllowAll() };
-
-        var run = (await new BuildRunTool(services).ExecuteAsync(JsonElement.Parse("""
-            {"request":{"kind":"dotnet","operation":"build","target":"tiny.csproj","restore":true},"waitMs":300000}
-            """), context, CancellationToken.None)).StructuredContent!.Value;
+        var run = await lab.Run("build_run", """{"request":{"kind":"dotnet","operation":"build","target":"tiny.csproj","restore":true},"waitMs":200000}""");
         var text = run.GetRawText();
         Assert.True(text.Contains("CS0103"), text);
         Assert.Contains("Broken.cs", text);
         var runId = run.GetProperty("operationId").GetString()!;
 
-        var result = (await new BuildResultTool(services).ExecuteAsync(JsonElement.Parse($$"""{"runId":"{{runId}}"}"""), context, CancellationToken.None))
-            .StructuredContent!.Value.GetRawText();
-        Assert.Contains("failed", result);
+        var result = (await lab.Run("build_result", $$"""{"runId":"{{runId}}"}""")).GetRawText();
+        Assert.Contains("\"failed\"", result);
         Assert.Contains("CS0103", result);
-    }
+    });
+
+    [Fact]
+    public Task BuildListNamesTheWorkspacesActionAndBuildCancelStopsItsRun() => Within(async lab =>
+    {
+        Directory.CreateDirectory(Path.Combine(lab.Workspace, ".agent-ds"));
+        await File.WriteAllTextAsync(Path.Combine(lab.Workspace, ".agent-ds", "project.json"),
+            """{"buildActions":[{"name":"wait","description":"Waits a long time.","commands":[{"command":"sleep 300"}]}]}""");
+
+        var listed = await lab.Run("build_list", "{}");
+        Assert.Contains("wait", listed.GetProperty("data").GetProperty("actions").GetRawText());
+
+        var started = await lab.Run("build_run", """{"request":{"kind":"action","actionName":"wait"},"waitMs":1000}""");
+        Assert.True(started.GetRawText().Contains("running"), started.GetRawText());
+        var runId = started.GetProperty("operationId").GetString()!;
+
+        var cancelled = await lab.Run("build_cancel", $$"""{"runId":"{{runId}}"}""");
+        var data = cancelled.GetProperty("data");
+        Assert.True(data.GetProperty("cancellationRequested").GetBoolean(), cancelled.GetRawText());
+        Assert.Equal("cancelled", data.GetProperty("terminalState").GetString());
+        Assert.True(data.GetProperty("settled").GetBoolean(), cancelled.GetRawText());
+        Assert.Contains(runId, (await lab.Run("build_list", "{}")).GetProperty("data").GetProperty("runs").GetRawText());
+    });
+
+    [Fact]
+    public Task TestRunRunsATinyTestProjectAndReportsItsPassedAndFailedTests() => Within(async lab =>
+    {
+        await File.WriteAllTextAsync(Path.Combine(lab.Workspace, "tiny.tests.csproj"), """
+            <Project Sdk="Microsoft.NET.Sdk">
+              <PropertyGroup><TargetFramework>net10.0</TargetFramework><IsTestProject>true</IsTestProject></PropertyGroup>
+              <ItemGroup>
+                <PackageReference Include="Microsoft.NET.Test.Sdk" Version="18.0.1" />
+                <PackageReference Include="xunit" Version="2.9.3" />
+                <PackageReference Include="xunit.runner.visualstudio" Version="3.1.5" />
+              </ItemGroup>
+            </Project>
+            """);
+        await File.WriteAllTextAsync(Path.Combine(lab.Workspace, "Sums.cs"), """
+            public class Sums
+            {
+                [Xunit.Fact] public void Adds() => Xunit.Assert.Equal(4, 2 + 2);
+                [Xunit.Fact] public void Miscounts() => Xunit.Assert.Equal(5, 2 + 2);
+            }
+            """);
+
+        var run = await lab.Run("test_run", """{"testProject":"tiny.tests.csproj","selection":{"kind":"all"},"restore":true,"waitMs":200000}""");
+        var text = run.GetRawText();
+        Assert.True(text.Contains("Miscounts"), text);
+        Assert.Contains("\"failed\"", text);
+        var tests = run.GetProperty("data").GetProperty("tests");
+        Assert.True(tests.TryGetProperty("passed", out var passed) && passed.ValueKind == JsonValueKind.Number, text);
+        Assert.Equal(1, passed.GetInt32());
+        Assert.Equal(1, tests.GetProperty("failed").GetInt32());
+    });
 }
