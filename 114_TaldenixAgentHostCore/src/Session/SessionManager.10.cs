@@ -419,6 +419,8 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
             managerStatus = SessionManagerStatus.Ready;
         }
         await ReopenAdmissionAsync().ConfigureAwait(false);
+        // Ready now: what core.sessions refused while it was not (a clear-participant report) is sent again.
+        pluginRunState?.WakeSessionsReadiness();
     }
 
     private async Task<StoredSessionLifecycle> RequireSessionLifecycleAsync(

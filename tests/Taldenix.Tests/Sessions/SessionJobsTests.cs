@@ -1,0 +1,45 @@
+using Taldenix.Agent.Sdk;
+using Taldenix.Tests.Shell;
+using Xunit;
+
+namespace Taldenix.Tests.Sessions;
+
+/// <summary>
+/// The session jobs of the conversation and the sidebar, each through the program's ICoreSessions over the bundled
+/// sessions package (SessionsBootstrap).
+/// </summary>
+public sealed class SessionJobsTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+
+    [Fact]
+    public Task A_session_is_renamed() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var current = await sessions.GetSessionAsync(session.Id).WaitAsync(Wait);
+        await sessions.UpdateSessionAsync(new SessionUpdate(session.Id, current.Revision) { Title = "Parser work" }).WaitAsync(Wait);
+        Assert.Equal("Parser work", (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).Title);
+    });
+
+    [Fact]
+    public Task An_archived_session_is_listed_only_with_the_archive_until_restored() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session, project) = (bootstrap.Sessions, bootstrap.Session, bootstrap.Project);
+        await sessions.ArchiveSessionAsync(session.Id).WaitAsync(Wait);
+        Assert.DoesNotContain(await sessions.ListSessionsAsync(project.Id).WaitAsync(Wait), listed => listed.Id == session.Id);
+        Assert.True((await sessions.ListSessionsAsync(project.Id, showArchived: true).WaitAsync(Wait)).Single(listed => listed.Id == session.Id).Archived);
+        await sessions.RestoreSessionAsync(session.Id).WaitAsync(Wait);
+        Assert.Contains(await sessions.ListSessionsAsync(project.Id).WaitAsync(Wait), listed => listed.Id == session.Id);
+    });
+
+    [Fact]
+    public Task A_deleted_session_is_gone() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session, project) = (bootstrap.Sessions, bootstrap.Session, bootstrap.Project);
+        await sessions.DeleteSessionAsync(session.Id).WaitAsync(Wait);
+        Assert.DoesNotContain(await sessions.ListSessionsAsync(project.Id, showArchived: true).WaitAsync(Wait), listed => listed.Id == session.Id);
+    });
+}
