@@ -504,8 +504,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 OpenSession(sessionId)?.Busy == true ||
                 !IsPromptOwner(sessionId, control, out _, out _)) return;
             // The pass itself is PumpPromptsAsync, which clears Pump on every exit under the gate;
-            // a failure is logged and ends the pump.
-            var task = SessionExecutionContext.StartWithoutFlow(async () =>
+            // a failure is logged and ends the pump. It runs on the thread pool, so a pass that
+            // ends at once cannot clear Pump before it is set below.
+            var task = SessionExecutionContext.StartWithoutFlow(() => Task.Run(async () =>
             {
                 try
                 {
@@ -520,7 +521,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                         if (ReferenceEquals(executions.ExistingControl(sessionId), control))
                             control.Pump = null;
                 }
-            });
+            }));
             // Pump is set inside the same roster lock as the check above, so a concurrent start
             // sees it and does not create a second pump.
             control.Pump = task;

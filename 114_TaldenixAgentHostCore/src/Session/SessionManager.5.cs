@@ -355,12 +355,14 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         var control = PromptControlFor(saved.Id);
         Task<ModelTransitionSnapshot>? work = null;
         TaskCompletionSource? admissionReleased = null;
+        // Nothing to prepare is decided before the gate: a runtime opened under the gate (the
+        // prompt pump's) saves its initial model through here.
+        if (!modelChanged || saved.Model is null)
+            return;
         // Unlike compaction, this waits for the gate rather than refusing when it is contended.
         await control.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (!modelChanged || saved.Model is null)
-                return;
             // Skips preparation when ownership has moved or the stored model no longer equals the
             // saved one. A later edit has then superseded this one.
             if (!IsPromptOwner(saved.Id, control, out var stored, out _)
