@@ -11,12 +11,13 @@ internal static class PosixSandboxProbe
 
     /// <summary>
     /// Without a sandbox, no I/O modes are offered and each capability flag is false, with the
-    /// unavailable reason passed through.
+    /// unavailable reason passed through. Redirected pipes are offered under each name the host's
+    /// callers ask for them by (core git asks for ReadOnlyRedirected, process runs for Redirected).
     /// </summary>
     internal static ProcessCapabilities ProcessCapabilitiesFor(SandboxCapabilities capabilities) =>
         new(
             (capabilities.IsAvailable
-                ? new[] { ProcessIoMode.Pipes, ProcessIoMode.PseudoTerminal }
+                ? new[] { ProcessIoMode.Pipes, ProcessIoMode.Redirected, ProcessIoMode.RedirectedPipe, ProcessIoMode.ReadOnlyRedirected, ProcessIoMode.PseudoTerminal }
                 : Array.Empty<ProcessIoMode>()).ToFrozenSet(),
             capabilities.IsAvailable,
             capabilities.IsAvailable,

@@ -52,12 +52,14 @@ internal sealed class LinuxDesktopPlatform(string executableDirectory) : IDeskto
         services.AddSingleton<ICommandShell>(new PosixBashShell());
         services.AddSingleton<ITerminalShell>(new PosixTerminalShell("/bin/bash"));
         // The scope authority is resolved at the first start only, since it is built over this
-        // provider.
+        // provider; the data stores a confined command may not reach come from the host's read scope.
         services.AddSingleton<ICommandSandboxProvider>(provider => new LinuxProcessProvider(
             provider.GetRequiredService<IProcessTable>(),
             Path.Combine(executableDirectory, "Taldenix.Agent.Host.Helper"),
             provider.GetService<ProcessPathEnvironment>(),
-            (target, token) => SandboxedProcessStarter.ScopeTemporaryDirectories(provider.GetRequiredService<HostScopeAuthority>())(target, token)));
+            (target, token) => SandboxedProcessStarter.ScopeTemporaryDirectories(provider.GetRequiredService<HostScopeAuthority>())(target, token),
+            token => SandboxedProcessStarter.DataStoreDenials(provider.GetRequiredService<HostScopeAuthority>(),
+                provider.GetRequiredService<AgentReadScope>)(token)));
     }
 }
 

@@ -80,7 +80,7 @@ public sealed class PluginProcessAccessFactory
         // becoming a list holding only the drivers root.
         return scope with
         {
-            Mode = PermissionMode.WorkspaceWrite,
+            Mode = PermissionMode.ReadWrite,
             SandboxLevel = CommandSandboxLevel.WorkspaceWrite,
             WritableRoots = Roots(scope.WritableRoots, driversRoot),
             ReadableRoots = scope.ReadableRoots is { } readable ? Roots(readable, driversRoot) : null,

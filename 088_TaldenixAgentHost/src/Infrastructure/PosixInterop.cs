@@ -71,6 +71,11 @@ internal static class PosixInterop
 	[DllImport(Library, EntryPoint = "renamex_np", SetLastError = true)]
 	private static extern int RenameExtended(byte[] from, byte[] to, uint flags);
 
+	// Linux names the swap renameat2 with RENAME_EXCHANGE (also 2), relative to AT_FDCWD.
+	[DllImport(Library, EntryPoint = "renameat2", SetLastError = true)]
+	private static extern int RenameAt(int fromDirectory, byte[] from, int toDirectory, byte[] to, uint flags);
+	private const int CurrentDirectory = -100;
+
 	[DllImport(Library, EntryPoint = "realpath", SetLastError = true)]
 	internal static extern nint RealPath([MarshalAs(UnmanagedType.LPUTF8Str)] string path, nint resolved);
 
@@ -155,8 +160,9 @@ internal static class PosixInterop
 	}
 
 	/// <summary>Swaps two paths in one atomic rename, so neither ever answers to the other's name or goes missing in between.</summary>
-	internal static int ExchangeNames(string first, string second) =>
-		RenameExtended(System.Text.Encoding.UTF8.GetBytes(first + "\0"), System.Text.Encoding.UTF8.GetBytes(second + "\0"), RenameSwap);
+	internal static int ExchangeNames(string first, string second) => OperatingSystem.IsLinux()
+		? RenameAt(CurrentDirectory, System.Text.Encoding.UTF8.GetBytes(first + "\0"), CurrentDirectory, System.Text.Encoding.UTF8.GetBytes(second + "\0"), RenameSwap)
+		: RenameExtended(System.Text.Encoding.UTF8.GetBytes(first + "\0"), System.Text.Encoding.UTF8.GetBytes(second + "\0"), RenameSwap);
 
 	/// <summary>Opens the named terminal for both reading and writing; the descriptor is what a child process inherits as its own stdio.</summary>
 	internal static int OpenTerminal(string tty) => Open(System.Text.Encoding.UTF8.GetBytes(tty + "\0"), ReadWrite);

@@ -58,7 +58,7 @@ public sealed class LinuxProcessesTests
     }
 
     [Fact]
-    public async Task TheShellToolRunsACommandWithFullAccessAndIsRefusedWhereNoSandboxCanConfineIt()
+    public async Task TheShellToolRunsACommandWithFullAccessAndConfinesAWorkspaceWriteRunToItsWorkspace()
     {
         string root = Directory.CreateTempSubdirectory("shell-").FullName;
         await File.WriteAllTextAsync(Path.Combine(root, "note.txt"), "garden\n");
@@ -70,11 +70,13 @@ public sealed class LinuxProcessesTests
         // Standard output and error come back combined by line, in arrival order.
         Assert.Equal(new[] { "42", "garden", root }.Order(StringComparer.Ordinal), data.GetProperty("output").GetString()!.Split('\n').Order(StringComparer.Ordinal));
 
-        // Linux has no sandbox engine: a workspace-write run's command is refused, not run unconfined.
-        var refused = await RunShellAsync(root, """{"command":"touch made.txt"}""", PermissionMode.ReadWrite);
-        Assert.True(refused.Failed);
-        Assert.Contains("full access", refused.StructuredContent!.Value.GetRawText());
-        Assert.False(File.Exists(Path.Combine(root, "made.txt")));
+        // A workspace-write run's command runs in the platform's sandbox (bubblewrap): it writes in its workspace, and
+        // a folder beside it stays read-only.
+        string beside = Directory.CreateTempSubdirectory("beside-").FullName;
+        var confined = await RunShellAsync(root, $$"""{"command":"touch made.txt; touch {{beside}}/escaped.txt"}""", PermissionMode.ReadWrite);
+        Assert.True(File.Exists(Path.Combine(root, "made.txt")), confined.StructuredContent!.Value.GetRawText());
+        Assert.Contains("Read-only file system", confined.StructuredContent!.Value.GetRawText());
+        Assert.False(File.Exists(Path.Combine(beside, "escaped.txt")));
     }
 
     [Fact]

@@ -113,6 +113,7 @@ internal static class RuntimeComposition
         services.AddSingleton<ProcessPathEnvironment>();
         services.AddSingleton<IFileScopeFactory, PhysicalFileScopeFactory>();
         services.AddSingleton<HostScopeAuthority>();
+        services.AddSingleton<AgentReadScope>();
         services.AddSingleton<HostScopes>();
         foreach (var contract in new[] { PluginManagementRole.Contract, ThemeManagementRole.Contract, ToolsRole.Contract, SessionsRole.Contract,
             SessionStoreRole.Contract, NavigationRole.Contract, ConversationRole.Contract, InferenceRole.Contract, GitRole.Contract })
