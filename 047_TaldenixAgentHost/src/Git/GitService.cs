@@ -454,10 +454,10 @@ internal sealed class GitService : ICoreGit, IGitAccess
     {
         RequireCapabilities();
         var files = await scopes(scope, cancellationToken).ConfigureAwait(false);
-        // Path decisions here use the Code permission mode with no extra rules, through a managed
+        // Path decisions here use the read-write permission mode with no extra rules, through a managed
         // scope over the owner's current files.
         var snapshot = await files.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
-        var owned = module.Files.Create(() => snapshot, _ => Task.FromResult(ExecutionPolicyResolver.Resolve(PermissionMode.Code, [], null, null, null)));
+        var owned = module.Files.Create(() => snapshot, _ => Task.FromResult(ExecutionPolicyResolver.Resolve(PermissionMode.ReadWrite, [], null, null, null)));
         var paths = new ScopeGitPathPolicy(owned);
         var client = new GitClient(new HostGitProcesses(processes.StartAsync, scope), paths, module.Locks);
         return new GitCallContext(client, paths, files, owned, folderRoot);

@@ -5,6 +5,7 @@ using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
