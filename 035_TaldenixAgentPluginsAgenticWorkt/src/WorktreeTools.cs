@@ -381,7 +381,7 @@ internal sealed class WorktreeTool(
 			cancellationToken).ConfigureAwait(false);
 		// Both the status and the flag must agree; a dismissed, expired or denied prompt counts as
 		// not approved.
-		return confirmation is { Status: PromptStatus.Confirmed, Confirmed: true };
+		return confirmation is { Status: PromptStatus.Answered, Confirmed: true };
 	}
 
 	private ToolDiagnostic NotApproved(string target) =>

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SecureStore;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Connections;
+using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
@@ -29,7 +30,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
     public required ProjectSnapshot Project { get; init; }
     public required SessionSnapshot Session { get; init; }
 
-    public static async Task<SessionsBootstrap> StartAsync()
+    /// <param name="git">Core git starts too, and the project folder is a Git repository with one commit.</param>
+    public static async Task<SessionsBootstrap> StartAsync(bool git = false)
     {
         PathRules.Use(SdkPlatform.CreatePathRules());
         var server = new LlmApiStandIn();
@@ -54,7 +56,7 @@ sealed class SessionsBootstrap : IAsyncDisposable
 
         var policies = provider.GetRequiredService<CoreRolePolicies>();
         var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id }
-            .Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
+            .Concat(git ? [GitRole.Id] : []).Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
         var started = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(provider.GetRequiredService<PluginGenerationFactory>(),
             requested, new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
         Assert.True(started.Ready, string.Join("; ", started.Failures.Select(failure => failure.Code + ": " + failure.Message)));
@@ -67,6 +69,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
 
         var sessions = provider.GetRequiredService<ICoreSessions>();
         var folder = Directory.CreateTempSubdirectory("sessions-project-").FullName;
+        foreach (var arguments in git ? new[] { "init -q -b main", "-c user.name=t -c user.email=t@localhost commit -q --allow-empty -m first" } : [])
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", arguments) { WorkingDirectory = folder })!.WaitForExit();
         var model = new ModelSelection(new ModelRoute("stand-in", "openai-api-key", server.Model));
         var project = await sessions.AddProjectAsync(new ProjectCreate("Main", folder, [], DefaultModel: model)).WaitAsync(TimeSpan.FromSeconds(60));
         var session = await sessions.CreateSessionAsync(project.Id).WaitAsync(TimeSpan.FromSeconds(60));
