@@ -112,7 +112,7 @@ public sealed class DesktopStartTests
     /// <summary>
     /// The real start, headless, on a profile of its own: the bundled core packages load, the application
     /// becomes ready and the control socket answers the program's own `status` command; SIGTERM then closes it
-    /// in order (its plugin generations retired and let go) with exit code 0, not by the forced exit.
+    /// in order (its plugin generations retired and unloaded) with exit code 0, not by the forced exit.
     /// </summary>
     [Fact]
     public async Task The_headless_start_becomes_ready_answers_status_and_closes_in_order_on_SIGTERM()
@@ -144,6 +144,8 @@ public sealed class DesktopStartTests
             System.Diagnostics.Process.Start("kill", ["-TERM", process.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)])!.WaitForExit();
             await process.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
             Assert.True(process.ExitCode == 0 && Log().Contains("Agent-DS orderly shutdown complete", StringComparison.Ordinal), Log());
+            // Every generation unloads, the conversation and navigation ones too (mounted in the shell that closing detaches).
+            Assert.DoesNotContain("was not released", Log());
         }
         finally
         {

@@ -164,6 +164,17 @@ public sealed class ShellView : Watching<ShellView.Shown>
         _ = shell.Get<ShellRendererWork>().StartAsync();
     }
 
+    /// <summary>
+    /// The modal layer and the sidebar colours are the application's own, held for the whole run: a detached
+    /// shell lets them go, or they would keep the shell and every plugin surface mounted in it.
+    /// </summary>
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        ((Panel)Content!).Children.Remove(shell.Get<ModalLayer>());
+        sidebar.Resources.MergedDictionaries.Remove(shell.Get<AppearanceResources>().Sidebar);
+    }
+
     protected override IEnumerable<UiChangeSubscription> Owners =>
     [
         new(Sessions.NavigationChanges.SubscribeChangesAsync),

@@ -94,12 +94,13 @@ public sealed class StartupGate : Watching<StartupGate.Shown>
             content = createShell();
             layers.Children.Insert(0, content);
         }
-        // On closing, the shell is removed and the method returns early. The opacity step below
-        // then never touches a detached control, and the shell is not rebuilt because content
-        // stays set.
+        // On closing, the shell is removed and let go, and the method returns early. The opacity
+        // step below then never touches a detached control, and the shell is not rebuilt because
+        // closing never ends; held, the detached shell would keep every plugin surface it mounted.
         if (state.IsClosing && content is not null)
         {
             layers.Children.Remove(content);
+            content = null;
             return;
         }
         if (content is not null)
