@@ -3,6 +3,7 @@ using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.OAuth;
+using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
@@ -58,6 +59,19 @@ public sealed class DesktopStartTests
         var state = await application.GetStateAsync(CancellationToken.None);
         Assert.True(state.IsPrepared, state.Failure);
         Assert.NotNull(built);
+        // The shell's renderer work loads the plugins and completes the start; every enabled bundled default then runs,
+        // as the plugins page's catalog lists it.
+        for (var i = 0; i < 1200 && !state.IsReady && state.Failure is null; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+            state = await application.GetStateAsync(CancellationToken.None);
+        }
+        Assert.True(state.IsReady, state.Failure);
+        var catalog = await provider.GetRequiredService<IPluginManager>().ReadCatalogAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        foreach (var feature in Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>()).Where(feature => feature.Enabled))
+            Assert.True(catalog.Families.SingleOrDefault(family => family.PluginId == feature.Candidate.PluginId) is
+                { EffectiveState: PluginEffectiveState.Enabled, ActiveGeneration: not null }, feature.Candidate.PluginId + " is not running");
         window.Close();
     });
 
