@@ -1,13 +1,10 @@
 using System.Text.Json;
-using Taldenix.Agent.Host.AgenticTools.Common;
-using Taldenix.Agent.Plugins.AgenticFileOperations;
-using Taldenix.Agent.Plugins.AgenticFiles;
-using Taldenix.Agent.Plugins.AgenticSearch;
 using Taldenix.Agent.Sdk;
 using Xunit;
 
 namespace Taldenix.Tests.Plugins;
 
+/// <summary>The agentic file tools (read, files_read, ls, grep, files_search), each from its package as the host loads it.</summary>
 public sealed class FileToolsTests
 {
     /// <summary>The files of one folder on disk, as a conversation's file scope shows them (only what read asks).</summary>
@@ -33,25 +30,12 @@ public sealed class FileToolsTests
         public Task<FileOperationOutcome> SetModeAsync(string path, UnixFileMode mode, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 
-    private sealed class AllowAll : IToolOperationPolicy
-    {
-        public Task<OperationDecision> CheckAsync(ToolOperationIntent intent, CancellationToken cancellationToken = default) => Task.FromResult(new OperationDecision(true));
-    }
-
-    private static readonly ToolImplementation Files = new("taldenix.agentic.files", Guid.NewGuid());
+    /// <summary>The tool of the package loaded by the host, run as an agent run finds it, on <paramref name="root"/>.</summary>
+    private static async Task<JsonElement> RunAsync(string root, string id, string toolId, string input) =>
+        (await WorkflowToolsTests.RunAsync(id, toolId, root, input)).StructuredContent!.Value;
 
     private static Task<JsonElement> ReadAsync(string root, bool batch, string input) =>
-        RunAsync(root, input, services => new ReadTool(services, new PdfLimit(null!), batch));
-
-    private static async Task<JsonElement> RunAsync(string root, string input, Func<FilesServices, IAgentToolHandler> tool)
-    {
-        var context = new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Guid.NewGuid(), null,
-            new DiskScope(root), new ExecutionPolicy(PermissionMode.ReadOnly, CommandSandboxLevel.ReadOnly, false, []), null!, null!)
-        { OperationPolicy = new AllowAll() };
-        var services = new FilesServices(Files, new CursorStore(CursorStoreLimits.Default, TimeProvider.System), TimeProvider.System);
-        var result = await tool(services).ExecuteAsync(JsonElement.Parse(input), context, CancellationToken.None);
-        return result.StructuredContent!.Value;
-    }
+        RunAsync(root, "taldenix.agentic.files", batch ? "files_read" : "read", input);
 
     [Fact]
     public async Task ReadReturnsTheRequestedLinesWithTheFilesHash()
@@ -85,11 +69,11 @@ public sealed class FileToolsTests
         var root = Directory.CreateTempSubdirectory("ls-").FullName;
         Directory.CreateDirectory(Path.Combine(root, "src"));
         await File.WriteAllTextAsync(Path.Combine(root, "readme.md"), "hi");
-        var listed = await RunAsync(root, "{}", services => new ListTool(services));
+        var listed = await RunAsync(root, "taldenix.agentic.file-operations", "ls", "{}");
         Assert.Equal("succeeded", listed.GetProperty("status").GetString());
         Assert.Contains("readme.md", listed.GetRawText());
         Assert.Contains("src", listed.GetRawText());
-        var refused = await RunAsync(root, """{"path":"readme.md"}""", services => new ListTool(services));
+        var refused = await RunAsync(root, "taldenix.agentic.file-operations", "ls", """{"path":"readme.md"}""");
         Assert.Equal("refused", refused.GetProperty("status").GetString());
     }
 
@@ -103,14 +87,14 @@ public sealed class FileToolsTests
         await File.WriteAllTextAsync(Path.Combine(root, "notes.txt"), "no match\n");
         await File.WriteAllTextAsync(Path.Combine(root, "bin", "b.cs"), "Needle in a build output\n");
 
-        var grep = await RunAsync(root, """{"pattern":"needle","ignore_case":true}""", services => new GrepTool(services));
+        var grep = await RunAsync(root, "taldenix.agentic.search", "grep", """{"pattern":"needle","ignore_case":true}""");
         var found = grep.GetProperty("data");
         var match = Assert.Single(found.GetProperty("matches").EnumerateArray());
         Assert.EndsWith("a.cs", match.GetProperty("path").GetString());
         Assert.Equal(1, found.GetProperty("count").GetInt64());
         Assert.True(found.GetProperty("complete").GetBoolean());
 
-        var paths = await RunAsync(root, """{"globs":["*.cs"],"includeExcluded":true}""", services => new FilesSearchTool(services));
+        var paths = await RunAsync(root, "taldenix.agentic.search", "files_search", """{"globs":["*.cs"],"includeExcluded":true}""");
         Assert.Equal(["b.cs", "a.cs"], paths.GetProperty("data").GetProperty("paths").EnumerateArray().Select(path => Path.GetFileName(path.GetProperty("path").GetString())).ToArray());
     }
 }

@@ -19,7 +19,8 @@ namespace Taldenix.Tests.Plugins;
 /// </summary>
 public sealed class WorkflowToolsTests
 {
-    private static async Task<AgentToolResult> RunAsync(string id, string toolId, string workspace, string input, Action<ServiceCollection>? more = null)
+    /// <summary>The package <paramref name="id"/> loaded by the host from plugins/; its tool, as an agent run's snapshot finds it, runs on <paramref name="workspace"/>.</summary>
+    internal static async Task<AgentToolResult> RunAsync(string id, string toolId, string workspace, string input, Action<ServiceCollection>? more = null)
     {
         new LinuxDesktopPlatform(AppContext.BaseDirectory).PrepareProcess();
         string home = Directory.CreateTempSubdirectory("workflow-").FullName;
@@ -31,12 +32,14 @@ public sealed class WorkflowToolsTests
         await using var activation = await provider.GetRequiredService<PluginGenerationExecutor>().PrepareAsync(factory, prepared, CancellationToken.None);
         await activation.InitializeAsync(false, CancellationToken.None);
 
-        var tool = provider.GetRequiredService<PluginPublicationState>().Current.Generations[id].ToolSources["workflow"].Instances.Values.Single().Tools[toolId];
+        var project = Guid.NewGuid();
+        var tool = PluginToolRunSnapshot.Capture(provider.GetRequiredService<PluginPublicationState>().Current, project, null, null, PermissionMode.Workspace, null!, []).Find(toolId)!;
+        Assert.Equal(id, tool.Identity.PluginId);
         using var lease = tool.Acquire()!;
         var policy = new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, []);
         var scope = provider.GetRequiredService<IFileScopeFactory>().Create(
             () => new FileScopeSnapshot(workspace, PermissionMode.Workspace, [new FileRoot(workspace, true)]), _ => Task.FromResult(policy));
-        var context = new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Guid.NewGuid(), null, scope, policy, null!, null!)
+        var context = new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", project, null, scope, policy, null!, null!)
             { OperationPolicy = new InvocationOperationPolicy([], policy, workspace, Path.Combine(home, "data")) };
         return await lease.Handler.ExecuteAsync(JsonElement.Parse(input), tool.BindContext(context), CancellationToken.None);
     }
