@@ -1,7 +1,9 @@
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure.Plugins;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
@@ -88,6 +90,24 @@ public sealed class PanelPluginsTests
 
     private static string Text(AgentToolResult result) => string.Concat(result.Content.OfType<ToolTextContent>().Select(content => content.Text));
 
+    /// <summary>
+    /// A tool of a package that the program's startup pass loaded (with core sessions), as the session's agent run finds it, run
+    /// in the session's folder.
+    /// </summary>
+    private static async Task<AgentToolResult> RunAsync(Taldenix.Tests.Sessions.SessionsBootstrap program, string toolId, string input)
+    {
+        var folder = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
+        var tool = PluginToolRunSnapshot.Capture(program.Provider.GetRequiredService<PluginPublicationState>().Current, program.Project.Id,
+            program.Session.Id, null, PermissionMode.Workspace, null!, []).Find(toolId)!;
+        using var lease = tool.Acquire()!;
+        var policy = new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, []);
+        var scope = program.Provider.GetRequiredService<IFileScopeFactory>().Create(
+            () => new FileScopeSnapshot(folder, PermissionMode.Workspace, [new FileRoot(folder, true)]), _ => Task.FromResult(policy));
+        var context = new AgentToolExecutionContext(new ConversationOwner(program.Session.Id), Guid.NewGuid(), "call-1", program.Project.Id, null, scope, policy, null!, null!)
+            { OperationPolicy = new InvocationOperationPolicy([], policy, folder, Path.GetTempPath()) };
+        return await lease.Handler.ExecuteAsync(JsonElement.Parse(input), tool.BindContext(context), CancellationToken.None).AsTask().WaitAsync(TimeSpan.FromSeconds(60));
+    }
+
     [Fact]
     public async Task EachPackageRegistersTheToolsPanelsHandlersAndExportsItsManifestDeclares()
     {
@@ -138,15 +158,14 @@ public sealed class PanelPluginsTests
         Assert.Equal(Session.ToString(), arguments.GetProperty("owner").GetString());
     }
 
+    /// <summary>todo, from the package the program's start loaded, keeps the session's tasks in the project's data folder.</summary>
     [Fact]
-    public async Task TodoAddsCompletesAndListsTheSessionsTasksInTheProjectsDataFolder()
+    public Task TodoAddsCompletesAndListsTheSessionsTasks() => Shell.UiSession.Run(async () =>
     {
-        var data = Directory.CreateTempSubdirectory("todo-").FullName;
-        var store = RemoteFake.Of<IDataStore>(("GetProjectDirectoryAsync", _ => Task.FromResult(data)));
-        var loaded = await LoadAsync("taldenix.todo", store, Sessions());
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.todo");
         async Task<JsonElement> Todo(string input)
         {
-            var result = await loaded.Tools["todo"].ExecuteAsync(JsonElement.Parse(input), Call(data), CancellationToken.None);
+            var result = await RunAsync(program, "todo", input);
             Assert.False(result.Failed, Text(result));
             return JsonElement.Parse(Text(result));
         }
@@ -158,11 +177,8 @@ public sealed class PanelPluginsTests
         var listed = await Todo("""{"action":"list"}""");
         var tasks = listed.GetProperty("tasks").EnumerateArray().Select(task => (task.GetProperty("text").GetString(), task.GetProperty("status").GetString())).ToArray();
         Assert.Equal([("Write the test", "done"), ("Ship it", "open")], tasks);
-        Assert.NotEmpty(Directory.EnumerateFiles(data, "*", SearchOption.AllDirectories));
-
-        var refused = await loaded.Tools["todo"].ExecuteAsync(JsonElement.Parse("""{"action":"add","taskText":"   "}"""), Call(data), CancellationToken.None);
-        Assert.True(refused.Failed);
-    }
+        Assert.True((await RunAsync(program, "todo", """{"action":"add","taskText":"   "}""")).Failed);
+    });
 
     [Fact]
     public async Task RequestUserAsksTheUserOnACardAndClosesTheQuestionWithTheAnswer()

@@ -6,6 +6,7 @@ using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Platform;
 using Taldenix.Inference.Connect.LLM;
@@ -29,7 +30,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
     public required ProjectSnapshot Project { get; init; }
     public required SessionSnapshot Session { get; init; }
 
-    public static async Task<SessionsBootstrap> StartAsync()
+    /// <param name="features">The program's bundled default features to start with it (by plugin id).</param>
+    public static async Task<SessionsBootstrap> StartAsync(params string[] features)
     {
         PathRules.Use(SdkPlatform.CreatePathRules());
         var server = new LlmApiStandIn();
@@ -37,7 +39,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
         var provider = DesktopStartTests.Compose(services =>
         {
             services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
-            services.AddSingleton(new PluginStartupOptions { BundledDefaults = [] });
+            services.AddSingleton(provider => new PluginStartupOptions { BundledDefaults =
+                [.. Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>()).Where(bundle => features.Contains(bundle.Candidate.PluginId))] });
         });
         await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
         // A connection to the stand-in API, kept where core.inference reads its connections.
@@ -53,7 +56,7 @@ sealed class SessionsBootstrap : IAsyncDisposable
         await credentials.SetAsync("connection/stand-in", new LlmCredential { ApiKey = "sk-stand-in" }.Serialize());
 
         var policies = provider.GetRequiredService<CoreRolePolicies>();
-        var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id }
+        var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id, Taldenix.Agent.Host.Core.Agent.ToolsRole.Id }
             .Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
         var started = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(provider.GetRequiredService<PluginGenerationFactory>(),
             requested, new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
