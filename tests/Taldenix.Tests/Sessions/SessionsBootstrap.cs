@@ -31,9 +31,12 @@ sealed class SessionsBootstrap : IAsyncDisposable
     public required ProjectSnapshot Project { get; init; }
     public required SessionSnapshot Session { get; init; }
 
+    /// <param name="features">The program's bundled default features to start with it (by plugin id).</param>
+    public static Task<SessionsBootstrap> StartAsync(params string[] features) => StartAsync(false, features);
+
     /// <param name="git">Core git starts too, and the project folder is a Git repository with one commit.</param>
     /// <param name="features">The program's bundled default features to start with it (by plugin id).</param>
-    public static async Task<SessionsBootstrap> StartAsync(bool git = false, params string[] features)
+    public static async Task<SessionsBootstrap> StartAsync(bool git, params string[] features)
     {
         PathRules.Use(SdkPlatform.CreatePathRules());
         var server = new LlmApiStandIn();
@@ -58,7 +61,7 @@ sealed class SessionsBootstrap : IAsyncDisposable
         await credentials.SetAsync("connection/stand-in", new LlmCredential { ApiKey = "sk-stand-in" }.Serialize());
 
         var policies = provider.GetRequiredService<CoreRolePolicies>();
-        var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id }
+        var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id, Taldenix.Agent.Host.Core.Agent.ToolsRole.Id }
             .Concat(git ? [GitRole.Id] : []).Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
         var started = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(provider.GetRequiredService<PluginGenerationFactory>(),
             requested, new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
