@@ -440,9 +440,9 @@ internal sealed class RemoteViewerView : A.UserControl, IAsyncDisposable
         {
             return;
         }
-        // Any status other than Ok, or no document, leads to the password prompt; the wording
-        // depends only on whether it was WrongPassword.
-        if (result.Status != PdfOpenStatus.Ok || result.Document is not { } open)
+        // Any status other than Opened, or no document, leads to the password prompt; the wording
+        // depends only on whether it was IncorrectPassword.
+        if (result.Status != PdfOpenStatus.Opened || result.Document is not { } open)
         {
             if (!IsCurrent(token))
             {
@@ -453,7 +453,7 @@ internal sealed class RemoteViewerView : A.UserControl, IAsyncDisposable
             A.Button open2 = Forms.Button("Open", "primary",
                 () => ShowPdfAsync(bytes, secret.Text ?? string.Empty, Begin()), ButtonSize.Small);
             shown.Content = Forms.Stack(6,
-                Forms.Text(result.Status == PdfOpenStatus.WrongPassword ? "That password does not open this PDF." : "This PDF needs a password.", "muted"),
+                Forms.Text(result.Status == PdfOpenStatus.IncorrectPassword ? "That password does not open this PDF." : "This PDF needs a password.", "muted"),
                 Forms.Row(secret, open2));
             return;
         }
