@@ -9,7 +9,9 @@ namespace Taldenix.Agent.Host.Ui.Shell;
 public sealed class ShellLinks(IExternalBrowser browser)
 {
     /// <summary>Whether the target is an absolute web or mail address.</summary>
-    public static bool IsExternal(string target) => Taldenix.Common.Markdown.MarkdownSafety.IsAllowedTarget(target);
+    public static bool IsExternal(string target) =>
+        Uri.TryCreate(target, UriKind.Absolute, out var address)
+        && (address.Scheme == Uri.UriSchemeHttps || address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeMailto);
 
     public Task OpenAsync(string target, CancellationToken cancellationToken = default) =>
         IsExternal(target)
