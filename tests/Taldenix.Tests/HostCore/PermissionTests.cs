@@ -40,4 +40,19 @@ public sealed class PermissionTests
             Directory.Delete(workspace, true);
         }
     }
+
+    /// <summary>
+    /// The build tool's drivers grant (ForPlugin widens a read-write scope by the drivers root) is covered by the scope it
+    /// widens, so a launch under it is kept, not stopped as exceeding its scope.
+    /// </summary>
+    [Fact]
+    public void TheBuildToolsDriversGrantStaysWithinItsScope()
+    {
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        string workspace = Directory.CreateTempSubdirectory("taldenix-scope-").FullName, drivers = Directory.CreateTempSubdirectory("taldenix-drivers-").FullName;
+        var scope = Taldenix.Agent.Host.Core.Agent.ExecutionPolicyResolver.Resolve(PermissionMode.ReadWrite, [new FileRoot(workspace, false)]);
+        var executing = Taldenix.Agent.Host.Core.Plugins.PluginProcessAccessFactory.ForPlugin(scope, "taldenix.build-tool", false, drivers);
+        Assert.Contains(drivers, executing.WritableRoots);
+        Assert.True(Taldenix.Agent.Host.Core.Session.ExecutionPolicyDerivation.Covers(scope, HostScopeKind.Session, "taldenix.build-tool", executing, false, drivers));
+    }
 }
