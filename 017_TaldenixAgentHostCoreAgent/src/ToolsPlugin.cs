@@ -52,6 +52,9 @@ public sealed class ToolsPlugin:AgentPlugin,ICoreProviderReadiness
         registrations.Export<ISystemBrowserControl>(SystemBrowserExport,systemBrowserControl);
         await Context.Ui.RegisterAsync<ToolSourcesSurface>("tool-sources",cancellationToken)
             .ConfigureAwait(false);
+        // Its settings page: the settings sheet names the target, this surface fills it.
+        await Context.Ui.AttachAsync("tool-sources", new SurfaceAttachmentRequest("tool-sources", new SemanticTargets("settings-plugins-tool-sources", []),
+            SurfacePresentation.InsideEnd, SurfaceTrigger.Activation), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -35,6 +35,11 @@ public sealed class PluginManagementPlugin : AgentPlugin, ICoreProviderReadiness
             cancellationToken).ConfigureAwait(false);
         await Context.Ui.RegisterAsync<SystemDashboardSurface>("system-dashboard",
             cancellationToken).ConfigureAwait(false);
+        // Its settings pages: the settings sheet names the targets, these surfaces fill them.
+        await Context.Ui.AttachAsync("management", new SurfaceAttachmentRequest("management", new SemanticTargets("settings-plugins-installed", []),
+            SurfacePresentation.InsideEnd, SurfaceTrigger.Activation), cancellationToken).ConfigureAwait(false);
+        await Context.Ui.AttachAsync("topics", new SurfaceAttachmentRequest("topics", new SemanticTargets("settings-plugins-topics", []),
+            SurfacePresentation.InsideEnd, SurfaceTrigger.Activation), cancellationToken).ConfigureAwait(false);
     }
     public async ValueTask WaitUntilReadyAsync(CoreReadinessContext context,
         CancellationToken cancellationToken = default)

@@ -71,6 +71,9 @@ public sealed class ThemesPlugin : AgentPlugin, ICoreProviderReadiness, ICorePro
         await Context.Ui.RegisterAsync<Views.AppearanceSurface>(
                 "appearance", cancellationToken)
             .ConfigureAwait(false);
+        // Its settings page: the settings sheet names the target, this surface fills it.
+        await Context.Ui.AttachAsync("appearance", new SurfaceAttachmentRequest("appearance", new SemanticTargets("settings-appearance", []),
+            SurfacePresentation.InsideEnd, SurfaceTrigger.Activation), cancellationToken).ConfigureAwait(false);
     }
 
     public async ValueTask WaitUntilReadyAsync(

@@ -64,6 +64,9 @@ public sealed class InferencePlugin : AgentPlugin
         registration.RegisterHandoff(lifecycle);
         await Context.Ui.RegisterAsync<ProvidersSurface>("providers",
             cancellationToken).ConfigureAwait(false);
+        // Its settings page: the settings sheet names the target, this surface fills it.
+        await Context.Ui.AttachAsync("providers", new SurfaceAttachmentRequest("providers", new SemanticTargets("settings-providers", []),
+            SurfacePresentation.InsideEnd, SurfaceTrigger.Activation), cancellationToken).ConfigureAwait(false);
         // This holds the data store for the provider files users until Stop disposes it.
         holding = await Context.DataStore.HoldAsync(new ProviderFilesHolder(
             owned.GetServices<ILlmDataFolderUser>()), cancellationToken).ConfigureAwait(false);

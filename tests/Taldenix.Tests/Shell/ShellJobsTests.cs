@@ -28,6 +28,7 @@ internal sealed class ShellWindow : IAsyncDisposable
         await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
         var shell = provider.GetRequiredService<ShellContext>();
         var window = new Window { Width = 1440, Height = 900 };
+        provider.GetRequiredService<CompositionTargets>().Install();
         provider.GetRequiredService<ModalLayer>().Attach(window);
         window.Content = new ShellView(shell);
         window.SetValue(ShellContext.ContextProperty, shell);
@@ -135,6 +136,71 @@ public sealed class ShellJobsTests
             .Single(entry => entry.Content is TextBlock { Text: "About" }).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await shell.SettleAsync(() => shell.Shown().Contains("About Taldenix"));
         Assert.Contains(shell.Shown(), text => text.StartsWith("OS: ", StringComparison.Ordinal));
+    });
+}
+
+/// <summary>The shell with the bundled plugins loaded, as the window shows it once startup is ready.</summary>
+public sealed class LoadedShellTests
+{
+    private static async Task<ShellWindow> OpenReadyAsync()
+    {
+        var shell = await ShellWindow.OpenAsync();
+        var application = shell.Provider.GetRequiredService<ApplicationLifetime>();
+        for (var i = 0; i < 400 && !(await application.GetStateAsync(CancellationToken.None)).IsReady; i++) await shell.SettleAsync();
+        return shell;
+    }
+
+    private static void Click(ShellWindow shell, string label) => shell.Window.GetVisualDescendants().OfType<Button>()
+        .First(button => (button.Content as string ?? (button.Content as TextBlock)?.Text) == label)
+        .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>
+    /// Settings → Advanced → Tool sources shows the tool sources the loaded plugins publish (the tools plugin's page
+    /// in the sheet's target), and Advanced → Message bus topics the topics they declare (none here).
+    /// </summary>
+    [Fact]
+    public Task Tool_sources_and_topics_open_from_Advanced_with_what_the_plugins_publish() => UiSession.Run(async () =>
+    {
+        await using var shell = await OpenReadyAsync();
+        shell.Shell.Overlays.Show(OverlaySheet.Settings);
+        await shell.SettleAsync(() => shell.Shown().Contains("Advanced"));
+        shell.Window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
+            .Single(entry => entry.Content is TextBlock { Text: "Advanced" }).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await shell.SettleAsync(() => shell.Shown().Contains("Tool sources  ›"));
+
+        Click(shell, "Tool sources  ›");
+        await shell.SettleAsync(() => shell.Shown().Contains("Build targets"));
+        Assert.Contains("Choose a project to turn sources on or off.", shell.Shown());
+        Assert.Contains("Build targets", shell.Shown());
+
+        Click(shell, "Advanced");
+        await shell.SettleAsync(() => shell.Shown().Contains("Message bus topics  ›"));
+        Click(shell, "Message bus topics  ›");
+        await shell.SettleAsync(() => shell.Shown().Contains("No plugin or extension declares a message bus topic."));
+        Assert.Contains("No plugin or extension declares a message bus topic.", shell.Shown());
+    });
+
+    /// <summary>
+    /// The palette lists the loaded plugins' panels beside the sessions; choosing "Show Remote" (search, then Enter)
+    /// opens the remote plugin's panel (application-wide, so no session needed) in the right dock.
+    /// </summary>
+    [Fact]
+    public Task A_palette_panel_entry_opens_its_panel() => UiSession.Run(async () =>
+    {
+        await using var shell = await OpenReadyAsync();
+        var dock = shell.Shell.Get<Taldenix.Agent.Host.Core.Plugins.PluginDockHost>("right-panel");
+        shell.Window.GetVisualDescendants().OfType<PaneDivider>().First().Focus();
+        shell.Window.KeyPress(Key.K, RawInputModifiers.Control, PhysicalKey.K, null);
+        await shell.SettleAsync(() => shell.Shown().Contains("Show Remote"));
+        Assert.Contains("Show Tasks", shell.Shown());
+        Assert.DoesNotContain(await dock.GetSnapshotAsync(CancellationToken.None), panel => panel.Target.PluginId == "taldenix.remote");
+
+        shell.Window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("palette-input")).Text = "Show Remote";
+        shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        for (var i = 0; i < 40 && !(await dock.GetSnapshotAsync(CancellationToken.None)).Any(panel => panel.Target.PluginId == "taldenix.remote"); i++)
+            await shell.SettleAsync();
+        Assert.False(shell.Shell.Overlays.PaletteOpen);
+        Assert.Contains(await dock.GetSnapshotAsync(CancellationToken.None), panel => panel.Target.PluginId == "taldenix.remote");
     });
 }
 
