@@ -150,6 +150,13 @@ public sealed class LoadedShellTests
         return shell;
     }
 
+    /// <summary>Waits (up to some 60 s) until the window shows the text: plugin surfaces mount as their attachments resolve.</summary>
+    private static async Task ShowsAsync(ShellWindow shell, string text)
+    {
+        for (var i = 0; i < 40 && !shell.Shown().Contains(text); i++) await shell.SettleAsync(() => shell.Shown().Contains(text));
+        Assert.Contains(text, shell.Shown());
+    }
+
     private static void Click(ShellWindow shell, string label) => shell.Window.GetVisualDescendants().OfType<Button>()
         .First(button => (button.Content as string ?? (button.Content as TextBlock)?.Text) == label)
         .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
@@ -163,21 +170,18 @@ public sealed class LoadedShellTests
     {
         await using var shell = await OpenReadyAsync();
         shell.Shell.Overlays.Show(OverlaySheet.Settings);
-        await shell.SettleAsync(() => shell.Shown().Contains("Advanced"));
-        shell.Window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
-            .Single(entry => entry.Content is TextBlock { Text: "Advanced" }).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        await shell.SettleAsync(() => shell.Shown().Contains("Tool sources  ›"));
+        await ShowsAsync(shell, "Advanced");
+        Click(shell, "Advanced");
+        await ShowsAsync(shell, "Tool sources  ›");
 
         Click(shell, "Tool sources  ›");
-        await shell.SettleAsync(() => shell.Shown().Contains("Build targets"));
+        await ShowsAsync(shell, "Build targets");
         Assert.Contains("Choose a project to turn sources on or off.", shell.Shown());
-        Assert.Contains("Build targets", shell.Shown());
 
         Click(shell, "Advanced");
-        await shell.SettleAsync(() => shell.Shown().Contains("Message bus topics  ›"));
+        await ShowsAsync(shell, "Message bus topics  ›");
         Click(shell, "Message bus topics  ›");
-        await shell.SettleAsync(() => shell.Shown().Contains("No plugin or extension declares a message bus topic."));
-        Assert.Contains("No plugin or extension declares a message bus topic.", shell.Shown());
+        await ShowsAsync(shell, "No plugin or extension declares a message bus topic.");
     });
 
     /// <summary>
