@@ -55,6 +55,8 @@ internal sealed class ShellWindow : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Window.Close();
+        // The presenter is process-wide: later windows of other tests must not register with this closed shell's catalog.
+        Taldenix.Agent.Common.UI.Composition.CompositionTarget.Presenter = null;
         await Provider.DisposeAsync();
     }
 }
