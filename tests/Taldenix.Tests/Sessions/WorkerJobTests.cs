@@ -8,22 +8,23 @@ namespace Taldenix.Tests.Sessions;
 public sealed class WorkerJobTests
 {
     /// <summary>
-    /// The worker job through the desktop program's core bootstrap (bundled inference, SQLite store and sessions
-    /// packages): a session starts a background worker on the stand-in API's model and the worker gets past its
-    /// workspace acquisition and run preparation.
+    /// The worker job through the desktop program's core bootstrap (bundled inference, SQLite store, sessions and tools
+    /// packages): a session starts a background worker on the stand-in API's model, the worker's model turn is answered
+    /// (the stand-in echoes its task) and the worker's result is read back through core.sessions.
     /// </summary>
     [Fact]
-    public Task A_background_worker_runs_its_task_and_its_answer_comes_back_to_its_session() => UiSession.Run(async () =>
+    public Task A_background_worker_runs_its_model_turn_and_its_result_is_read_back() => UiSession.Run(async () =>
     {
         await using var bootstrap = await SessionsBootstrap.StartAsync();
         var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
         var workerId = await sessions.StartBackgroundWorkerAsync("taldenix.workers",
             new BackgroundWorkerRequest(session.Id, "look into the parser", Model: bootstrap.Model.Route)).WaitAsync(TimeSpan.FromSeconds(60));
-        // The worker's folder is acquired and its run prepared; a worker the core could not start is settled Failed at once.
-        // (Its model turn waits for the prompt pump, which does not claim the store's Pending prompts yet.)
-        await Task.Delay(TimeSpan.FromSeconds(5));
-        var worker = await sessions.GetBackgroundWorkerAsync(workerId);
-        Assert.NotNull(worker);
-        Assert.NotEqual(InputRunOutcome.Failed, worker.Turns[^1].Outcome?.State);
+        BackgroundWorkerSnapshot? worker = null;
+        for (var wait = 0; wait < 600 && worker?.Turns[^1].Outcome is null; wait++, await Task.Delay(100))
+            worker = await sessions.GetBackgroundWorkerAsync(workerId).WaitAsync(TimeSpan.FromSeconds(30));
+        // The stored outcome of the worker's turn: Completed, with the model's answer as its response.
+        var outcome = worker?.Turns[^1].Outcome;
+        Assert.True(outcome?.State == InputRunOutcome.Completed, $"{outcome?.State}: {outcome?.Response} {outcome?.Diagnostic} {worker?.Diagnostic}");
+        Assert.Contains("look into the parser", outcome!.Response);
     });
 }
