@@ -2,11 +2,12 @@ using System.Collections.Immutable;
 using Microsoft.Extensions.DependencyInjection;
 using SecureStore;
 using Taldenix.Agent.Host.Core;
-using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Connections;
+using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Inference;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Sdk;
 using Taldenix.Agent.Sdk.Platform;
 using Taldenix.Inference.Connect.LLM;
@@ -30,7 +31,12 @@ sealed class SessionsBootstrap : IAsyncDisposable
     public required ProjectSnapshot Project { get; init; }
     public required SessionSnapshot Session { get; init; }
 
-    public static async Task<SessionsBootstrap> StartAsync()
+    /// <param name="features">The program's bundled default features to start with it (by plugin id).</param>
+    public static Task<SessionsBootstrap> StartAsync(params string[] features) => StartAsync(false, features);
+
+    /// <param name="git">Core git starts too, and the project folder is a Git repository with one commit.</param>
+    /// <param name="features">The program's bundled default features to start with it (by plugin id).</param>
+    public static async Task<SessionsBootstrap> StartAsync(bool git, params string[] features)
     {
         PathRules.Use(SdkPlatform.CreatePathRules());
         var server = new LlmApiStandIn();
@@ -38,7 +44,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
         var provider = DesktopStartTests.Compose(services =>
         {
             services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
-            services.AddSingleton(new PluginStartupOptions { BundledDefaults = [] });
+            services.AddSingleton(provider => new PluginStartupOptions { BundledDefaults =
+                [.. Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>()).Where(bundle => features.Contains(bundle.Candidate.PluginId))] });
         });
         await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
         // A connection to the stand-in API, kept where core.inference reads its connections.
@@ -54,8 +61,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
         await credentials.SetAsync("connection/stand-in", new LlmCredential { ApiKey = "sk-stand-in" }.Serialize());
 
         var policies = provider.GetRequiredService<CoreRolePolicies>();
-        var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id, ToolsRole.Id }
-            .Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
+        var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id, Taldenix.Agent.Host.Core.Agent.ToolsRole.Id }
+            .Concat(git ? [GitRole.Id] : []).Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
         var started = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(provider.GetRequiredService<PluginGenerationFactory>(),
             requested, new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
         Assert.True(started.Ready, string.Join("; ", started.Failures.Select(failure => failure.Code + ": " + failure.Message)));
@@ -68,6 +75,8 @@ sealed class SessionsBootstrap : IAsyncDisposable
 
         var sessions = provider.GetRequiredService<ICoreSessions>();
         var folder = Directory.CreateTempSubdirectory("sessions-project-").FullName;
+        foreach (var arguments in git ? new[] { "init -q -b main", "-c user.name=t -c user.email=t@localhost commit -q --allow-empty -m first" } : [])
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", arguments) { WorkingDirectory = folder })!.WaitForExit();
         var model = new ModelSelection(new ModelRoute("stand-in", "openai-api-key", server.Model));
         var project = await sessions.AddProjectAsync(new ProjectCreate("Main", folder, [], DefaultModel: model)).WaitAsync(TimeSpan.FromSeconds(60));
         var session = await sessions.CreateSessionAsync(project.Id).WaitAsync(TimeSpan.FromSeconds(60));

@@ -3,6 +3,7 @@ using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.OAuth;
+using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
@@ -58,6 +59,19 @@ public sealed class DesktopStartTests
         var state = await application.GetStateAsync(CancellationToken.None);
         Assert.True(state.IsPrepared, state.Failure);
         Assert.NotNull(built);
+        // The shell's renderer work loads the plugins and completes the start; every enabled bundled default then runs,
+        // as the plugins page's catalog lists it.
+        for (var i = 0; i < 1200 && !state.IsReady && state.Failure is null; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+            state = await application.GetStateAsync(CancellationToken.None);
+        }
+        Assert.True(state.IsReady, state.Failure);
+        var catalog = await provider.GetRequiredService<IPluginManager>().ReadCatalogAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        foreach (var feature in Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>()).Where(feature => feature.Enabled))
+            Assert.True(catalog.Families.SingleOrDefault(family => family.PluginId == feature.Candidate.PluginId) is
+                { EffectiveState: PluginEffectiveState.Enabled, ActiveGeneration: not null }, feature.Candidate.PluginId + " is not running");
         window.Close();
     });
 
@@ -112,7 +126,7 @@ public sealed class DesktopStartTests
     /// <summary>
     /// The real start, headless, on a profile of its own: the bundled core packages load, the application
     /// becomes ready and the control socket answers the program's own `status` command; SIGTERM then closes it
-    /// in order (its plugin generations retired and let go) with exit code 0, not by the forced exit.
+    /// in order (its plugin generations retired and unloaded) with exit code 0, not by the forced exit.
     /// </summary>
     [Fact]
     public async Task The_headless_start_becomes_ready_answers_status_and_closes_in_order_on_SIGTERM()
@@ -144,6 +158,8 @@ public sealed class DesktopStartTests
             System.Diagnostics.Process.Start("kill", ["-TERM", process.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)])!.WaitForExit();
             await process.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
             Assert.True(process.ExitCode == 0 && Log().Contains("Agent-DS orderly shutdown complete", StringComparison.Ordinal), Log());
+            // Every generation unloads, the conversation and navigation ones too (mounted in the shell that closing detaches).
+            Assert.DoesNotContain("was not released", Log());
         }
         finally
         {
