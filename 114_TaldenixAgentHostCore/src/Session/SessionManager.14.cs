@@ -373,8 +373,6 @@ public sealed partial class SessionManager
                     await FencePromptQueueAsync(session.Id, []).ConfigureAwait(false);
                 foreach (NativeSession session in sessions)
                     await session.AbortAsync(CancellationToken.None).ConfigureAwait(false);
-                // A worker admission pass already started is awaited before the status settles.
-                await workers.AdmissionPass.ConfigureAwait(false);
             }
             finally
             {
@@ -383,8 +381,10 @@ public sealed partial class SessionManager
 
             try
             {
-                // Pumps are awaited after the workflow gate is released, because a pump may need
-                // that gate to finish. Pump errors are logged, but cancellation propagates.
+                // A worker admission pass already started, and the pumps, are awaited after the
+                // workflow gate is released, because they may need that gate to finish. Pump
+                // errors are logged, but cancellation propagates.
+                await workers.AdmissionPass.ConfigureAwait(false);
                 await Task.WhenAll(executions.Controls().Select(pair => pair.Value.Pump ?? Task.CompletedTask))
                     .ConfigureAwait(false);
                 await Task.WhenAll(workers.ActivityCompletions()).ConfigureAwait(false);
