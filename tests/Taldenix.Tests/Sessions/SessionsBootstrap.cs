@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using Microsoft.Extensions.DependencyInjection;
 using SecureStore;
 using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Inference;
@@ -19,7 +20,7 @@ using Xunit;
 namespace Taldenix.Tests.Sessions;
 
 /// <summary>
-/// The desktop program's core bootstrap with the bundled inference, SQLite session-store and sessions packages started,
+/// The desktop program's core bootstrap with the bundled inference, SQLite session-store, sessions and tools packages started,
 /// a connection to the stand-in API, a project on its model and a new session whose folder is ready.
 /// </summary>
 sealed class SessionsBootstrap : IAsyncDisposable
@@ -84,6 +85,18 @@ sealed class SessionsBootstrap : IAsyncDisposable
         for (var wait = 0; wait < 600 && (await sessions.ReadSessionSnapshotAsync(session.Id, CancellationToken.None))!.WorkspacePending; wait++)
             await Task.Delay(100);
         return new SessionsBootstrap { Server = server, Provider = provider, Sessions = sessions, Model = model, Project = project, Session = session };
+    }
+
+    /// <summary>Waits up to a minute for the owner's transcript to hold an entry that matches.</summary>
+    public async Task<TranscriptEntry> TranscriptEntryAsync(ConversationOwner owner, Func<TranscriptEntry, bool> match)
+    {
+        IReadOnlyList<TranscriptEntry> entries = [];
+        for (var wait = 0; wait < 600; wait++, await Task.Delay(100))
+        {
+            entries = (await Sessions.ReadTranscriptAsync(owner, new TranscriptPage()).WaitAsync(TimeSpan.FromSeconds(30))).Entries;
+            if (entries.FirstOrDefault(match) is { } found) return found;
+        }
+        throw new TimeoutException("No such entry in: " + string.Join(" | ", entries.Select(entry => entry.Role + ": " + entry.Text)));
     }
 
     public async ValueTask DisposeAsync()
