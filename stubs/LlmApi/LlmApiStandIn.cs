@@ -44,6 +44,9 @@ public sealed class LlmApiStandIn : IAsyncDisposable
     public string BaseUrl { get; }
     public string Model { get; }
 
+    /// <summary>The wait between two streamed words of an answer, as a slower model would take (none by default).</summary>
+    public TimeSpan Pace { get; set; }
+
     /// <summary>Each request answered, "METHOD /path", with the Authorization header seen.</summary>
     public List<(string Request, string? Authorization)> Requests { get; } = [];
 
@@ -181,7 +184,10 @@ public sealed class LlmApiStandIn : IAsyncDisposable
             await Send(new JsonObject { ["type"] = "response.output_item.added", ["output_index"] = 0, ["item"] = item.DeepClone() }).ConfigureAwait(false);
             // The answer streams a word at a time, as a model's deltas would.
             foreach (var piece in Pieces(answer))
+            {
+                if (Pace > TimeSpan.Zero) await Task.Delay(Pace).ConfigureAwait(false);
                 await Send(new JsonObject { ["type"] = "response.output_text.delta", ["output_index"] = 0, ["content_index"] = 0, ["item_id"] = $"msg_{id}", ["delta"] = piece }).ConfigureAwait(false);
+            }
             item["content"] = new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = answer, ["annotations"] = new JsonArray() });
             item["status"] = "completed";
         }

@@ -145,6 +145,7 @@ public sealed partial class SessionManager : ICoreSessions
         var admitted = false;
         var unresolved = false;
         var wasOpen = false;
+        var otherClear = false;
         RuntimeRetirement? retiring = null;
         ViewClaim? claim = null;
         var stage = EndingTurnStage;
@@ -156,7 +157,8 @@ public sealed partial class SessionManager : ICoreSessions
         {
             lock (roster.Gate)
             {
-                retiring = clearing.TryGetValue(sessionId, out var held) ? held.Retiring : null;
+                otherClear = clearing.TryGetValue(sessionId, out var held) && held.State == ClearWindowState.Executing;
+                retiring = held?.Retiring;
                 clearing[sessionId] = new ClearWindow(clearId, ClearWindowState.Executing, retiring);
                 participants = Clears.Snapshot();
                 admitted = true;
@@ -178,7 +180,7 @@ public sealed partial class SessionManager : ICoreSessions
                 var controller = OpenSession(sessionId);
                 // Once unresolved is true it stays true. A teardown left unresolved, or another
                 // clear already executing, makes this clear unresolved.
-                unresolved = unresolved || controller?.TeardownUnresolved == true || IsClearing(sessionId);
+                unresolved = unresolved || controller?.TeardownUnresolved == true || otherClear;
                 wasOpen = controller is not null;
                 DeferScopedPrompts(sessionId);
                 DeferWorkerAppends(sessionId, pending);

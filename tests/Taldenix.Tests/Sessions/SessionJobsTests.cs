@@ -42,4 +42,22 @@ public sealed class SessionJobsTests
         await sessions.DeleteSessionAsync(session.Id).WaitAsync(Wait);
         Assert.DoesNotContain(await sessions.ListSessionsAsync(project.Id, showArchived: true).WaitAsync(Wait), listed => listed.Id == session.Id);
     });
+
+    [Fact]
+    public Task A_running_turn_is_stopped() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(500); // the answer would stream for 30 s
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput(string.Join(' ', Enumerable.Range(1, 60).Select(n => "word" + n)), [])).WaitAsync(Wait);
+        for (var wait = 0; wait < 600 && !bootstrap.Server.Requests.ToArray().Any(seen => seen.Request.EndsWith("/responses")); wait++)
+            await Task.Delay(100);
+        Assert.True((await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy);
+        var started = DateTime.UtcNow;
+        await sessions.StopAsync(session.Id).WaitAsync(Wait);
+        for (var wait = 0; wait < 300 && (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy; wait++)
+            await Task.Delay(100);
+        Assert.False((await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
+    });
 }

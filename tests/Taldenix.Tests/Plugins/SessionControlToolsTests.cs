@@ -1,0 +1,30 @@
+using Taldenix.Agent.Sdk;
+using Taldenix.Tests.Sessions;
+using Taldenix.Tests.Shell;
+using Xunit;
+
+namespace Taldenix.Tests.Plugins;
+
+public sealed class SessionControlToolsTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+
+    /// <summary>
+    /// The session-control package started by the program's startup pass with core.sessions: a session's model (the
+    /// stand-in, asked to call a tool) calls session_list, and the tool's result, listing this session and the project's
+    /// other one, is stored in the session's transcript.
+    /// </summary>
+    [Fact]
+    public Task A_sessions_model_lists_the_projects_sessions_with_session_list() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync("taldenix.session-control");
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var owner = new ConversationOwner(session.Id);
+        var peer = await sessions.CreateSessionAsync(bootstrap.Project.Id).WaitAsync(Wait);
+
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("call session_list {}", [])).WaitAsync(Wait);
+        var listed = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role == "tool");
+        Assert.Contains(session.Id.ToString(), listed.Text);
+        Assert.Contains(peer.Id.ToString(), listed.Text);
+    });
+}
