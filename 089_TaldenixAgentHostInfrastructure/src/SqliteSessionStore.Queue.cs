@@ -524,7 +524,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                 }
                 var attempt = attempts[index];
                 // A turn id already reserved on the attempt must match the acknowledgement.
-                if (llmTurnId is not null && attempt.LlmTurnId is { } reserved
+                if (llmTurnId is not null && attempt.LlmTurnId is { Length: > 0 } reserved
                     && reserved != llmTurnId)
                 {
                     throw new SessionStoreConcurrencyException(

@@ -1,3 +1,4 @@
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Tests.Shell;
 using Xunit;
@@ -59,5 +60,22 @@ public sealed class SessionJobsTests
             await Task.Delay(100);
         Assert.False((await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy);
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
+    });
+
+    [Fact]
+    public Task A_waiting_prompt_is_edited_and_runs_after_the_running_one() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(300);
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("one two three four five six seven eight nine ten", [])).WaitAsync(Wait);
+        var second = await sessions.EnqueuePromptAsync(session.Id, new PromptInput("second", [])).WaitAsync(Wait);
+        var held = await sessions.BeginQueuedEditAsync(session.Id, second).WaitAsync(Wait);
+        Assert.Equal(QueuedEditStatus.Held, held.Status);
+        Assert.Equal(QueuedEditSaveStatus.Saved, await sessions.SaveQueuedEditAsync(session.Id, second, held.EditId!.Value, "second, edited", []).WaitAsync(Wait));
+        var owner = new ConversationOwner(session.Id);
+        var edited = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text == "second, edited");
+        var first = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text.StartsWith("one"));
+        Assert.True(first.Sequence < edited.Sequence);
     });
 }
