@@ -11,11 +11,11 @@ public sealed class SessionControlToolsTests
 
     /// <summary>
     /// The session-control package started by the program's startup pass with core.sessions: a session's model (the
-    /// stand-in, asked to call a tool) calls session_list, and the tool's result, listing this session and the project's
-    /// other one, is stored in the session's transcript.
+    /// stand-in, asked to call a tool) calls session_list, whose result lists this session and the project's other one, then
+    /// message_to that other one; each tool's result is stored in the session's transcript.
     /// </summary>
     [Fact]
-    public Task A_sessions_model_lists_the_projects_sessions_with_session_list() => UiSession.Run(async () =>
+    public Task A_sessions_model_lists_the_projects_sessions_and_messages_one() => UiSession.Run(async () =>
     {
         await using var bootstrap = await SessionsBootstrap.StartAsync("taldenix.session-control");
         var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
@@ -26,5 +26,10 @@ public sealed class SessionControlToolsTests
         var listed = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role == "tool");
         Assert.Contains(session.Id.ToString(), listed.Text);
         Assert.Contains(peer.Id.ToString(), listed.Text);
+
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput(
+            $$"""call message_to {"recipientId":"{{peer.Id}}","kind":"notification","text":"the parser is done"}""", [])).WaitAsync(Wait);
+        var sent = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role == "tool" && entry.Sequence > listed.Sequence);
+        Assert.DoesNotContain("error", sent.Text, StringComparison.OrdinalIgnoreCase);
     });
 }
