@@ -1,3 +1,4 @@
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Tests.Shell;
 using Xunit;
@@ -41,5 +42,40 @@ public sealed class SessionJobsTests
         var (sessions, session, project) = (bootstrap.Sessions, bootstrap.Session, bootstrap.Project);
         await sessions.DeleteSessionAsync(session.Id).WaitAsync(Wait);
         Assert.DoesNotContain(await sessions.ListSessionsAsync(project.Id, showArchived: true).WaitAsync(Wait), listed => listed.Id == session.Id);
+    });
+
+    [Fact]
+    public Task A_running_turn_is_stopped() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(500); // the answer would stream for 30 s
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput(string.Join(' ', Enumerable.Range(1, 60).Select(n => "word" + n)), [])).WaitAsync(Wait);
+        for (var wait = 0; wait < 600 && !bootstrap.Server.Requests.ToArray().Any(seen => seen.Request.EndsWith("/responses")); wait++)
+            await Task.Delay(100);
+        Assert.True((await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy);
+        var started = DateTime.UtcNow;
+        await sessions.StopAsync(session.Id).WaitAsync(Wait);
+        for (var wait = 0; wait < 300 && (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy; wait++)
+            await Task.Delay(100);
+        Assert.False((await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
+    });
+
+    [Fact]
+    public Task A_waiting_prompt_is_edited_and_runs_after_the_running_one() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(300);
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("one two three four five six seven eight nine ten", [])).WaitAsync(Wait);
+        var second = await sessions.EnqueuePromptAsync(session.Id, new PromptInput("second", [])).WaitAsync(Wait);
+        var held = await sessions.BeginQueuedEditAsync(session.Id, second).WaitAsync(Wait);
+        Assert.Equal(QueuedEditStatus.Held, held.Status);
+        Assert.Equal(QueuedEditSaveStatus.Saved, await sessions.SaveQueuedEditAsync(session.Id, second, held.EditId!.Value, "second, edited", []).WaitAsync(Wait));
+        var owner = new ConversationOwner(session.Id);
+        var edited = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text == "second, edited");
+        var first = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text.StartsWith("one"));
+        Assert.True(first.Sequence < edited.Sequence);
     });
 }

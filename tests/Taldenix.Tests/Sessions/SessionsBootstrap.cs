@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using Microsoft.Extensions.DependencyInjection;
 using SecureStore;
 using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Core.Git;
 using Taldenix.Agent.Host.Core.Inference;
