@@ -121,25 +121,33 @@ public sealed class PanelPluginsTests
         }
     }
 
+    /// <summary>open_file, from the file viewer package the program's start loaded, opens a file of the session's folder in the files panel (the right dock's), and refuses a folder.</summary>
     [Fact]
-    public async Task OpenFileLoadsTheFileAndOpensTheFilesPanelButRefusesAFolder()
+    public Task OpenFileOpensTheFileInTheFilesPanelButRefusesAFolder() => Shell.UiSession.Run(async () =>
     {
-        var root = Directory.CreateTempSubdirectory("open-file-").FullName;
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.fileviewer");
+        var root = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
         Directory.CreateDirectory(Path.Combine(root, "src"));
         await File.WriteAllTextAsync(Path.Combine(root, "src", "a.cs"), "class A\n{\n}\n");
-        var files = RemoteFake.Of<IFileAccess>(("ForSessionAsync", _ => Task.FromResult<IFileScope>(new FileToolsTests.DiskScope(root))));
-        var loaded = await LoadAsync("taldenix.fileviewer", files, Sessions());
+        var dock = program.Provider.GetRequiredKeyedService<PluginDockHost>(PluginDockPlacement.RightPanel);
+        // The shell's right dock, whose view renders the host's panels.
+        var shell = program.Provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.ShellContext>();
+        var window = new Avalonia.Controls.Window { Width = 1200, Height = 800,
+            Content = new Taldenix.Agent.Host.Ui.Components.Shell.PluginDock(shell, new Avalonia.Controls.Border()).Dock };
+        window.SetValue(Taldenix.Agent.Host.Ui.Shell.ShellContext.ContextProperty, shell);
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
 
-        var opened = await loaded.Tools["open_file"].ExecuteAsync(JsonElement.Parse("""{"path":"src/a.cs","line":2,"viewMode":"source"}"""), Call(root), CancellationToken.None);
+        var opened = await RunAsync(program, "open_file", """{"path":"src/a.cs","line":2,"viewMode":"source"}""");
         Assert.False(opened.Failed, Text(opened));
         Assert.Equal("Opened src/a.cs", Text(opened));
-        var panel = Assert.Single(loaded.Panels);
-        Assert.Equal(new ContributionKey("taldenix.fileviewer", "files"), panel.Target);
+        Assert.Equal(new ContributionKey("taldenix.fileviewer", "files"), Assert.Single(await dock.GetSnapshotAsync()).Target);
 
-        var folder = await loaded.Tools["open_file"].ExecuteAsync(JsonElement.Parse("""{"path":"src"}"""), Call(root), CancellationToken.None);
+        var folder = await RunAsync(program, "open_file", """{"path":"src"}""");
         Assert.True(folder.Failed);
-        Assert.Single(loaded.Panels);
-    }
+        Assert.Single(await dock.GetSnapshotAsync());
+        window.Close();
+    });
 
     [Fact]
     public async Task GitDiffOpensTheFilesDiffAgainstTheReferenceInTheGitPanel()
