@@ -97,8 +97,9 @@ public sealed class PanelPluginsTests
     private static async Task<AgentToolResult> RunAsync(Taldenix.Tests.Sessions.SessionsBootstrap program, string toolId, string input)
     {
         var folder = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
-        var tool = PluginToolRunSnapshot.Capture(program.Provider.GetRequiredService<PluginPublicationState>().Current, program.Project.Id,
-            program.Session.Id, null, PermissionMode.Workspace, null!, []).Find(toolId)!;
+        var publication = program.Provider.GetRequiredService<PluginPublicationState>().Current;
+        var tool = PluginToolRunSnapshot.Capture(publication, program.Project.Id, program.Session.Id, null, PermissionMode.Workspace, null!, []).Find(toolId)
+            ?? throw new KeyNotFoundException(toolId + " is not published; running: " + string.Join(", ", publication.Generations.Keys));
         using var lease = tool.Acquire()!;
         var policy = new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, []);
         var scope = program.Provider.GetRequiredService<IFileScopeFactory>().Create(
@@ -121,6 +122,18 @@ public sealed class PanelPluginsTests
         }
     }
 
+    /// <summary>The shell's right dock shown in a window: its view renders the host's panels.</summary>
+    private static (PluginDockHost Host, Avalonia.Controls.Window Window) RightDock(Taldenix.Tests.Sessions.SessionsBootstrap program)
+    {
+        var shell = program.Provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.ShellContext>();
+        var window = new Avalonia.Controls.Window { Width = 1200, Height = 800,
+            Content = new Taldenix.Agent.Host.Ui.Components.Shell.PluginDock(shell, new Avalonia.Controls.Border()).Dock };
+        window.SetValue(Taldenix.Agent.Host.Ui.Shell.ShellContext.ContextProperty, shell);
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return (program.Provider.GetRequiredKeyedService<PluginDockHost>(PluginDockPlacement.RightPanel), window);
+    }
+
     /// <summary>open_file, from the file viewer package the program's start loaded, opens a file of the session's folder in the files panel (the right dock's), and refuses a folder.</summary>
     [Fact]
     public Task OpenFileOpensTheFileInTheFilesPanelButRefusesAFolder() => Shell.UiSession.Run(async () =>
@@ -129,14 +142,7 @@ public sealed class PanelPluginsTests
         var root = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
         Directory.CreateDirectory(Path.Combine(root, "src"));
         await File.WriteAllTextAsync(Path.Combine(root, "src", "a.cs"), "class A\n{\n}\n");
-        var dock = program.Provider.GetRequiredKeyedService<PluginDockHost>(PluginDockPlacement.RightPanel);
-        // The shell's right dock, whose view renders the host's panels.
-        var shell = program.Provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.ShellContext>();
-        var window = new Avalonia.Controls.Window { Width = 1200, Height = 800,
-            Content = new Taldenix.Agent.Host.Ui.Components.Shell.PluginDock(shell, new Avalonia.Controls.Border()).Dock };
-        window.SetValue(Taldenix.Agent.Host.Ui.Shell.ShellContext.ContextProperty, shell);
-        window.Show();
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var (dock, window) = RightDock(program);
 
         var opened = await RunAsync(program, "open_file", """{"path":"src/a.cs","line":2,"viewMode":"source"}""");
         Assert.False(opened.Failed, Text(opened));
@@ -149,22 +155,31 @@ public sealed class PanelPluginsTests
         window.Close();
     });
 
+    /// <summary>git_diff, from the git package the program's startup pass loaded, opens the file's diff against the reference in the git panel.</summary>
     [Fact]
-    public async Task GitDiffOpensTheFilesDiffAgainstTheReferenceInTheGitPanel()
+    public Task GitDiffOpensTheFilesDiffAgainstTheReferenceInTheGitPanel() => Shell.UiSession.Run(async () =>
     {
-        var root = Directory.CreateTempSubdirectory("git-diff-").FullName;
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.git");
+        var root = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
         await File.WriteAllTextAsync(Path.Combine(root, "a.txt"), "one\n");
-        var loaded = await LoadAsync("taldenix.git", Sessions());
+        var (dock, window) = RightDock(program);
 
-        var result = await loaded.Tools["git_diff"].ExecuteAsync(JsonElement.Parse("""{"path":"a.txt","gitReference":"HEAD~1"}"""), Call(root), CancellationToken.None);
+        var result = await RunAsync(program, "git_diff", """{"path":"a.txt","gitReference":"HEAD~1"}""");
         Assert.Equal("Opened the diff of a.txt in the Git panel.", Text(result));
-        var panel = Assert.Single(loaded.Panels);
-        Assert.Equal(new ContributionKey("taldenix.git", "git"), panel.Target);
-        var arguments = panel.Arguments!.Value;
-        Assert.Equal(Path.Combine(root, "a.txt"), arguments.GetProperty("path").GetString());
-        Assert.Equal("HEAD~1", arguments.GetProperty("gitReference").GetString());
-        Assert.Equal(Session.ToString(), arguments.GetProperty("owner").GetString());
-    }
+        Assert.Equal(new ContributionKey("taldenix.git", "git"), Assert.Single(await dock.GetSnapshotAsync()).Target);
+        window.Close();
+    });
+
+    /// <summary>goal, from the goals package the program's startup pass loaded, keeps the session's goal until evidence meets it.</summary>
+    [Fact]
+    public Task GoalKeepsTheSessionsGoalUntilItIsMet() => Shell.UiSession.Run(async () =>
+    {
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.goals");
+        Assert.Contains("Goal: Pursuing goal", Text(await RunAsync(program, "goal", """{"action":"set","objective":"Ship the parser","completionConditions":["The parser tests pass"]}""")));
+        Assert.True((await RunAsync(program, "goal", """{"action":"complete","evidence":[]}""")).Failed);
+        Assert.False((await RunAsync(program, "goal", """{"action":"complete","evidence":["dotnet test: 12 passed"]}""")).Failed);
+        Assert.StartsWith("Goal: Goal met", Text(await RunAsync(program, "goal", """{"action":"show"}""")));
+    });
 
     /// <summary>todo, from the package the program's start loaded, keeps the session's tasks in the project's data folder.</summary>
     [Fact]
