@@ -72,6 +72,9 @@ public sealed class DesktopStartTests
         foreach (var feature in Program.ResolveBundledFeatures(provider.GetRequiredService<PluginHostOptions>()).Where(feature => feature.Enabled))
             Assert.True(catalog.Families.SingleOrDefault(family => family.PluginId == feature.Candidate.PluginId) is
                 { EffectiveState: PluginEffectiveState.Enabled, ActiveGeneration: not null }, feature.Candidate.PluginId + " is not running");
+        // Their tools are all offered to agent runs: none is left out for a clash or an undescribed parameter.
+        var publication = provider.GetRequiredService<PluginPublicationState>().Current;
+        Assert.True(publication.LeftOutTools.IsEmpty, string.Join("; ", publication.ToolWarnings.Select(warning => $"{warning.PluginId} {warning.ToolId}: {warning.Message}")));
         window.Close();
     });
 
