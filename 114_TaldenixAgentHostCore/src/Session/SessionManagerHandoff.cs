@@ -99,6 +99,7 @@ sealed internal class SessionManagerHandoff(
             {
                 if (inferenceActive is { } active) await active.ConfigureAwait(false);
                 publication.PublishServing();
+                publication.PublishAvailability(true);
             }, stopping.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
