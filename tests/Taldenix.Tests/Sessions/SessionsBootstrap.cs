@@ -37,7 +37,10 @@ sealed class SessionsBootstrap : IAsyncDisposable
 
     /// <param name="git">Core git starts too, and the project folder is a Git repository with one commit.</param>
     /// <param name="features">The program's bundled default features to start with it (by plugin id).</param>
-    public static async Task<SessionsBootstrap> StartAsync(bool git, params string[] features)
+    public static Task<SessionsBootstrap> StartAsync(bool git, params string[] features) => StartAsync(git, null, features);
+
+    /// <param name="dock">Given, core.conversation starts too; it is called first to mount the dock, as that role's readiness waits for the mount.</param>
+    public static async Task<SessionsBootstrap> StartAsync(bool git, Action<ServiceProvider>? dock, params string[] features)
     {
         PathRules.Use(SdkPlatform.CreatePathRules());
         var server = new LlmApiStandIn();
@@ -61,9 +64,10 @@ sealed class SessionsBootstrap : IAsyncDisposable
         }
         await credentials.SetAsync("connection/stand-in", new LlmCredential { ApiKey = "sk-stand-in" }.Serialize());
 
+        dock?.Invoke(provider);
         var policies = provider.GetRequiredService<CoreRolePolicies>();
         var requested = ImmutableArray.CreateRange(new[] { InferenceRole.Id, SessionStoreRole.Id, SessionsRole.Id, PluginManagementRole.Id, Taldenix.Agent.Host.Core.Agent.ToolsRole.Id }
-            .Concat(git ? [GitRole.Id] : []).Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
+            .Concat(git ? [GitRole.Id] : []).Concat(dock is null ? [] : [ConversationRole.Id]).Order(StringComparer.Ordinal).Select(role => new CoreRoleCandidate(role, policies.Get(role).BundledDefault!)));
         var started = await provider.GetRequiredService<CoreBootstrapSupervisor>().StartAsync(provider.GetRequiredService<PluginGenerationFactory>(),
             requested, new CoreStartupContext(0)).WaitAsync(TimeSpan.FromSeconds(120));
         Assert.True(started.Ready, string.Join("; ", started.Failures.Select(failure => failure.Code + ": " + failure.Message)));

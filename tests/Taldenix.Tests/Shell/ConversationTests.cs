@@ -2,6 +2,7 @@ using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core;
@@ -11,11 +12,13 @@ using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Ui.Components.Chat;
 using Taldenix.Agent.Host.Ui.Components.Links;
+using Taldenix.Agent.Host.Ui.Components.Shell;
 using Taldenix.Agent.Common.UI.Dialogs;
 using Taldenix.Agent.Host.Ui.Shell;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Tests.Remote;
+using Taldenix.Tests.Sessions;
 using Xunit;
 
 namespace Taldenix.Tests.Shell;
@@ -80,6 +83,49 @@ public sealed class ConversationTests
         await harness.Window.SettleAsync(() => harness.Window.Shown().Contains("It is 42."));
         Assert.Contains("It is 42.", harness.Window.Shown());
     });
+
+    /// <summary>
+    /// Over the real sessions package: the conversation dock (CoreDockView, as the shell places it) shows the
+    /// selected session; a prompt typed in its composer and sent with Enter runs on the stand-in model, and the
+    /// answer (the stand-in echoes the prompt) is stored in the session's transcript.
+    /// </summary>
+    [Fact]
+    public Task A_prompt_from_the_dock_composer_is_answered_by_the_sessions_package() => UiSession.Run(async () =>
+    {
+        Window window = null!;
+        var starting = SessionsBootstrap.StartAsync(false, provider =>
+        {
+            var shell = provider.GetRequiredService<ShellContext>();
+            window = new Window { Width = 1000, Height = 800, Content = new CoreDockView(shell, ConversationRole.Id) };
+            window.SetValue(ShellContext.ContextProperty, shell);
+            window.Show();
+        }, "com.dortevel.agent.markdown-view");
+        await Pump(() => starting.IsCompleted, 180);
+        await using var bootstrap = await starting;
+        await bootstrap.Sessions.SelectSessionAsync(bootstrap.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        TextBox? Prompt() => window.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(box => box.Classes.Contains("composer-prompt") && box.IsEffectivelyEnabled
+            && box.GetVisualAncestors().All(view => view.Opacity > 0));
+        await Pump(() => Prompt() is not null && bootstrap.Provider.GetRequiredService<ISessionsView>().IsAvailable, 30);
+
+        const string asked = "Are the pears ripe yet?";
+        Prompt()!.Focus();
+        Prompt()!.Text = asked;
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        // The answer reaches the session's transcript (the transcript view does not show it yet: see the report).
+        var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(bootstrap.Session.Id), entry => entry.Role != "user");
+        window.Close();
+        Assert.Equal(asked, answer.Text);
+    });
+
+    /// <summary>Runs the dispatcher until the condition holds or the seconds pass.</summary>
+    private static async Task Pump(Func<bool> until, int seconds)
+    {
+        for (var waited = 0; !until() && waited < seconds * 1000; waited += 20)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
 
     /// <summary>
     /// The composer's built-in slash commands: /help lists them, /archive, /clear and /new reach the sessions role,
