@@ -1,7 +1,7 @@
 // Stand-in for the hosted LLM HTTP APIs (OpenAI Responses and the Responses-shaped Codex and Grok
 // routes), which can't be had here. A small HTTP server on 127.0.0.1 at a free port: point a
 // connection's Endpoint at BaseUrl. It answers POST {base}/responses as an SSE stream in the
-// Responses event shape, GET {base}/models, and POST {base}/embeddings. Replies come from the
+// Responses event shape, GET {base}/models (a 128k-token context_length), and POST {base}/embeddings. Replies come from the
 // request: the last user text is echoed back; a user text of the fixed form
 // `call <tool> {json arguments}` naming a declared function tool is answered with that function
 // call; a turn whose last input is a function_call_output is answered with "tool result: <output>".
@@ -79,7 +79,7 @@ public sealed class LlmApiStandIn : IAsyncDisposable
                     await WriteJsonAsync(response, new JsonObject
                     {
                         ["object"] = "list",
-                        ["data"] = new JsonArray(new JsonObject { ["id"] = Model, ["object"] = "model", ["owned_by"] = "stand-in" })
+                        ["data"] = new JsonArray(new JsonObject { ["id"] = Model, ["object"] = "model", ["owned_by"] = "stand-in", ["context_length"] = 128_000 })
                     }).ConfigureAwait(false);
                     break;
                 case ("POST", "/v1/embeddings") when body is not null:

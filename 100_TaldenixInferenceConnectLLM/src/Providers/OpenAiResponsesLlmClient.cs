@@ -11,7 +11,7 @@ namespace Taldenix.Inference.Connect.LLM.Providers;
 /// continuation state follows <see cref="OpenAiApiReplay"/>, and error envelopes are read by
 /// <see cref="OpenAiApiErrors"/>.
 /// </summary>
-internal sealed class OpenAiResponsesLlmClient(HttpClient http) : ResponsesLlmClientBase(http)
+internal sealed class OpenAiResponsesLlmClient(HttpClient http) : ResponsesLlmClientBase(http), ILlmCatalogCapabilities
 {
     public override LlmTransport Transport => LlmTransport.OpenAiResponses;
 

@@ -179,12 +179,10 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                             "There is no model context to compact.");
                     }
                     // Dispatch and record use the provider's request id, so the usage entry
-                    // matches the compaction request.
+                    // matches the compaction request. A compaction that reports no usage records none.
                     await usage.DispatchAsync(compacted.RequestId, cancellation).ConfigureAwait(false);
-                    await usage.RecordAsync(
-                        compacted.RequestId,
-                        InferenceMirror.Optional(compacted.Usage, InferenceMirror.ToSdk))
-                        .ConfigureAwait(false);
+                    if (InferenceMirror.Optional(compacted.Usage, InferenceMirror.ToSdk) is { } spent)
+                        await usage.RecordAsync(compacted.RequestId, spent).ConfigureAwait(false);
                     if (executionContext is { } previousContext)
                     {
                         LlmAgentContext? adopted = null;
