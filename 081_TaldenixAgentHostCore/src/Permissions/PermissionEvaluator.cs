@@ -109,7 +109,7 @@ public static class PermissionEvaluator
         }
 
         // A workspace session never changes the settings folder.
-        if (mode == PermissionMode.WorkspaceWrite && effect == ToolEffect.Write
+        if (mode == PermissionMode.ReadWrite && effect == ToolEffect.Write
             && primary.Kind == PrimaryInputKind.File
             && AgentWriteGuard.IsWriteProtected(primary.Value))
         {
@@ -117,7 +117,7 @@ public static class PermissionEvaluator
                 PermissionAction.Block,
                 "A workspace session never writes the settings folder ~/.agent-ds.");
         }
-        if (mode == PermissionMode.WorkspaceWrite && effect == ToolEffect.Write
+        if (mode == PermissionMode.ReadWrite && effect == ToolEffect.Write
             && primary.Kind != PrimaryInputKind.Text)
         {
             // A write names a file, and it has to land, by its real path, in

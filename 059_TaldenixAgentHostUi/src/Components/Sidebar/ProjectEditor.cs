@@ -169,7 +169,7 @@ public sealed class ProjectEditor : Watching<ProjectEditor.Shown>
         model = Forms.Select(modelEntries, initial.ModelKey, key =>
             Edit(current => current with { ModelKey = key }));
 
-        filePermission = Forms.Select(Enum.GetValues<PermissionMode>().Select(mode => (Value: mode.ToString(), Label: FilePermissionLabel(mode))).ToList(),
+        filePermission = Forms.Select(new[] { PermissionMode.ReadOnly, PermissionMode.ReadWrite, PermissionMode.FullAccess }.Select(mode => (Value: mode.ToString(), Label: FilePermissionLabel(mode))).ToList(),
             project.FilePermission.ToString(), mode =>
                 Edit(current => current with { FilePermission = Enum.Parse<PermissionMode>(mode) }));
 
@@ -640,7 +640,7 @@ public sealed class ProjectEditor : Watching<ProjectEditor.Shown>
     private static string FilePermissionLabel(PermissionMode mode) => mode switch
     {
         PermissionMode.ReadOnly => "Read only",
-        PermissionMode.Workspace => "Workspace",
+        PermissionMode.ReadWrite => "Workspace",
         _ => "Full access",
     };
 
