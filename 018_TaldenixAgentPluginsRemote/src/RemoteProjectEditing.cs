@@ -346,7 +346,7 @@ internal sealed class RemoteProjectEditing(ISessionManager sessions, IHostAdmini
             if (!Enum.TryParse(mode, ignoreCase: false, out PermissionMode parsed) || !Enum.IsDefined(parsed)
                 || !RemotePermissionModes.All.Contains(mode))
             {
-                throw new ArgumentException($"{mode} is not a permission mode: use ReadOnly, Workspace or Full.");
+                throw new ArgumentException($"{mode} is not a permission mode: use ReadOnly, ReadWrite or FullAccess.");
             }
 
             return parsed;

@@ -228,11 +228,11 @@ internal sealed class RemoteSessionControl
     private static PermissionMode Mode(string mode)
     {
         // A mode must be in RemotePermissionModes.All and also parse as a PermissionMode with
-        // matching case. For example, "workspace" in lower case fails even when "Workspace" is
+        // matching case. For example, "readwrite" in lower case fails even when "ReadWrite" is
         // allowed.
         if (!RemotePermissionModes.All.Contains(mode) || !Enum.TryParse<PermissionMode>(mode, ignoreCase: false, out var parsed))
         {
-            throw new ArgumentException($"{mode} is not a permission mode: use ReadOnly, Workspace or Full.");
+            throw new ArgumentException($"{mode} is not a permission mode: use ReadOnly, ReadWrite or FullAccess.");
         }
 
         return parsed;

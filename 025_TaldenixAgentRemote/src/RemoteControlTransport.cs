@@ -18,17 +18,17 @@ public sealed record RemoteModelRoute(string ConnectionId, string ProviderId, st
 public static class RemotePermissionModes
 {
     public const string ReadOnly = "ReadOnly";
-    public const string Workspace = "Workspace";
-    public const string Full = "Full";
+    public const string Workspace = "ReadWrite";
+    public const string Full = "FullAccess";
     /// <summary>
     /// All lists the modes in order from least to most file access.
     /// </summary>
     public static IReadOnlyList<string> All { get; } = [ReadOnly, Workspace, Full];
     /// <summary>
-    /// Name gives the display label for a mode; Workspace maps to its own value, and any string
+    /// Name gives the display label for a mode, and any string
     /// outside the three constants comes back unchanged, so unknown modes still display.
     /// </summary>
-    public static string Name(string mode) => mode switch { ReadOnly => "Read only", Workspace => Workspace, Full => "Full access", _ => mode };
+    public static string Name(string mode) => mode switch { ReadOnly => "Read only", Workspace => "Workspace", Full => "Full access", _ => mode };
 }
 
 public sealed record RemoteProjectRead(Guid ProjectId);
