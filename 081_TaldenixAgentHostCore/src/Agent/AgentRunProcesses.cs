@@ -93,7 +93,8 @@ internal sealed class AgentRunProcesses : Taldenix.Agent.Sdk.IProcessAccess, IAs
                 lock (gate) current = policy;
                 var process = await provider.StartAsync(
                     new SandboxProcessRequest(request.Executable, request.Arguments, request.WorkingDirectory, current,
-                        request.Environment, request.IoMode, request.InitialSize, request.Scope ?? scope),
+                        request.Environment, request.IoMode, request.InitialSize, request.Scope ?? scope)
+                    { OutputRetention = request.OutputRetention },
                     owner, grace, creation.Token).ConfigureAwait(false);
                 // Track before publishing either the handle or its reported ID.
                 bool registered;
