@@ -121,11 +121,11 @@ public sealed class CoreSettings
             ? url
             : null;
 
-    /// <summary>How long a question waits for its answer; infinite when the setting is 0.</summary>
-    public static TimeSpan QuestionTimeout(PluginSettingValues values)
+    /// <summary>How long a question waits for its answer; none (null, as the session stores take it) when the setting is 0.</summary>
+    public static TimeSpan? QuestionTimeout(PluginSettingValues values)
     {
         var seconds = values.Get<long>("prompts.timeout-seconds");
-        return seconds > 0 ? TimeSpan.FromSeconds(seconds) : Timeout.InfiniteTimeSpan;
+        return seconds > 0 ? TimeSpan.FromSeconds(seconds) : null;
     }
 
     public async Task<Uri?> ReadBrokerUrlAsync(CancellationToken cancellationToken = default) => ParseBrokerUrl(await TextAsync("broker.url", cancellationToken).ConfigureAwait(false));

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using System.Threading.Channels;
+using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Plugins.Mcp;
 using Taldenix.Agent.Sdk;
@@ -36,11 +37,17 @@ public sealed class McpTests
         public Task<McpRuntimeCatalogs> ConnectAsync(CancellationToken cancellationToken) => Task.FromResult(catalogs);
     }
 
-    private static async Task<McpConnection> ConnectAsync(string notes)
+    /// <summary>The stand-in server's program (stubs/McpServer).</summary>
+    private static string StandIn()
     {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Taldenix.sln"))) root = Path.GetDirectoryName(root)!;
-        string server = Directory.GetFiles(Path.Combine(root, "stubs", "McpServer", "bin"), "mcp-server-stand-in.dll", SearchOption.AllDirectories).First();
+        return Directory.GetFiles(Path.Combine(root, "stubs", "McpServer", "bin"), "mcp-server-stand-in.dll", SearchOption.AllDirectories).First();
+    }
+
+    private static async Task<McpConnection> ConnectAsync(string notes)
+    {
+        string server = StandIn();
         ProcessStartInfo start = new("dotnet", [server])
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
@@ -94,9 +101,7 @@ public sealed class McpTests
     [Fact]
     public async Task ARuntimeStartsItsServerOffersItsToolsAsASourceAndRunsThem()
     {
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Taldenix.sln"))) root = Path.GetDirectoryName(root)!;
-        string server = Directory.GetFiles(Path.Combine(root, "stubs", "McpServer", "bin"), "mcp-server-stand-in.dll", SearchOption.AllDirectories).First();
+        string server = StandIn();
         string work = Directory.CreateTempSubdirectory("mcp-work-").FullName;
         ConversationOwner owner = new(Guid.NewGuid());
         SessionSnapshot session = new(owner.Id, Guid.NewGuid(), "mcp", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false, null!, [], null!,
@@ -235,4 +240,37 @@ public sealed class McpTests
         Assert.Equal(["write_*"], (await servers.ReadServerAsync(key, project.Id, CancellationToken.None)).ProjectFilter.Exclude);
         await plugin.Stop(CancellationToken.None);
     }
+
+    /// <summary>
+    /// The MCP package as the program's startup pass loads it: a new session of a project whose .mcp.json names the stand-in
+    /// server (which the user allowed for the project) starts the server, whose tool and mcp_resources then answer through
+    /// the host's tool path for that session.
+    /// </summary>
+    [Fact]
+    public Task AProjectsServerStartsForANewSessionAndAnswersThroughTheHostsToolPath() => Shell.UiSession.Run(async () =>
+    {
+        await using var program = await Sessions.SessionsBootstrap.StartAsync("taldenix.mcp");
+        string folder = program.Project.WorkingDirectory;
+        await File.WriteAllTextAsync(Path.Combine(folder, "readme.txt"), "the notes of this project");
+        await File.WriteAllTextAsync(Path.Combine(folder, ".mcp.json"), JsonSerializer.Serialize(new
+            { mcpServers = new { notes = new { command = "dotnet", args = new[] { StandIn() }, env = new { NOTES_FOLDER = folder } } } }));
+        // Settings, MCP servers: the user chose to always allow this project's notes server.
+        await program.Provider.GetRequiredService<Taldenix.Agent.Host.Core.Prompts.ConsentRecords>().RecordAsync(new(
+            Taldenix.Agent.Host.Core.Prompts.ConsentSource.For(folder), "taldenix.mcp", "mcp-server:notes"), "any", ConsentChoice.AlwaysAllow);
+        var session = await program.Sessions.CreateSessionAsync(program.Project.Id).WaitAsync(TimeSpan.FromSeconds(60));
+
+        AgentToolResult added = null!;
+        for (var wait = 0; wait < 600 && added is null; wait++)
+        {
+            try { added = await PanelPluginsTests.RunAsync(program, "add", """{"a":20,"b":22}""", session.Id); }
+            catch (KeyNotFoundException) { await Task.Delay(100); }
+        }
+        Assert.Equal("42", Assert.IsType<ToolTextContent>(Assert.Single(added.Content)).Text);
+
+        string server = McpConfiguration.Identity(McpConfiguration.Origin(McpLevel.Project), program.Project.Id, "notes");
+        var read = await PanelPluginsTests.RunAsync(program, "mcp_resources",
+            $$$"""{"action":"read","server":"{{{server}}}","uriTemplate":"notes://{name}","arguments":{"name":"readme"}}""", session.Id);
+        ToolResourceContent content = Assert.IsType<ToolResourceContent>(Assert.Single(read.Content));
+        Assert.Equal("the notes of this project", Assert.IsType<ToolResourceText>(content.Body).Text);
+    });
 }

@@ -1,4 +1,6 @@
 using System.Reflection;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
@@ -92,19 +94,20 @@ public sealed class PanelPluginsTests
 
     /// <summary>
     /// A tool of a package that the program's startup pass loaded (with core sessions), as the session's agent run finds it, run
-    /// in the session's folder.
+    /// in the session's folder (<paramref name="session"/>, else the bootstrap's).
     /// </summary>
-    private static async Task<AgentToolResult> RunAsync(Taldenix.Tests.Sessions.SessionsBootstrap program, string toolId, string input)
+    internal static async Task<AgentToolResult> RunAsync(Taldenix.Tests.Sessions.SessionsBootstrap program, string toolId, string input, Guid? session = null)
     {
-        var folder = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
+        var owner = session ?? program.Session.Id;
+        var folder = (await program.Sessions.ReadSessionSnapshotAsync(owner, CancellationToken.None))!.WorkingDirectory;
         var publication = program.Provider.GetRequiredService<PluginPublicationState>().Current;
-        var tool = PluginToolRunSnapshot.Capture(publication, program.Project.Id, program.Session.Id, null, PermissionMode.Workspace, null!, []).Find(toolId)
+        var tool = PluginToolRunSnapshot.Capture(publication, program.Project.Id, owner, null, PermissionMode.Workspace, null!, []).Find(toolId)
             ?? throw new KeyNotFoundException(toolId + " is not published; running: " + string.Join(", ", publication.Generations.Keys));
         using var lease = tool.Acquire()!;
         var policy = new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, []);
         var scope = program.Provider.GetRequiredService<IFileScopeFactory>().Create(
             () => new FileScopeSnapshot(folder, PermissionMode.Workspace, [new FileRoot(folder, true)]), _ => Task.FromResult(policy));
-        var context = new AgentToolExecutionContext(new ConversationOwner(program.Session.Id), Guid.NewGuid(), "call-1", program.Project.Id, null, scope, policy, null!, null!)
+        var context = new AgentToolExecutionContext(new ConversationOwner(owner), Guid.NewGuid(), "call-1", program.Project.Id, null, scope, policy, null!, null!)
             { OperationPolicy = new InvocationOperationPolicy([], policy, folder, Path.GetTempPath()) };
         return await lease.Handler.ExecuteAsync(JsonElement.Parse(input), tool.BindContext(context), CancellationToken.None).AsTask().WaitAsync(TimeSpan.FromSeconds(60));
     }
@@ -201,6 +204,107 @@ public sealed class PanelPluginsTests
         var tasks = listed.GetProperty("tasks").EnumerateArray().Select(task => (task.GetProperty("text").GetString(), task.GetProperty("status").GetString())).ToArray();
         Assert.Equal([("Write the test", "done"), ("Ship it", "open")], tasks);
         Assert.True((await RunAsync(program, "todo", """{"action":"add","taskText":"   "}""")).Failed);
+    });
+
+    /// <summary>Runs the dispatcher until the condition holds or some 60 s pass.</summary>
+    private static async Task Pump(Func<bool> until)
+    {
+        for (var waited = 0; !until() && waited < 60_000; waited += 20)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    private static IEnumerable<string> Shown(Avalonia.Controls.Window window) => window.GetVisualDescendants()
+        .OfType<Avalonia.Controls.TextBlock>().Where(block => block.IsEffectivelyVisible).Select(block => block.Text ?? "");
+
+    /// <summary>The tasks panel of the todo package the program's start loaded, shown in the right dock, lists the task todo added to the selected session.</summary>
+    [Fact]
+    public Task TheTasksPanelShowsTheTaskTodoAddedToTheSelectedSession() => Shell.UiSession.Run(async () =>
+    {
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.todo");
+        await program.Sessions.SelectSessionAsync(program.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        var (dock, window) = RightDock(program);
+        Assert.False((await RunAsync(program, "todo", """{"action":"add","taskText":"Water the pears"}""")).Failed);
+
+        Assert.Equal(PanelOpenStatus.Opened, (await dock.ShowAsync(new ContributionKey("taldenix.todo", "tasks"))).Status);
+        await Pump(() => Shown(window).Contains("Water the pears"));
+        Assert.Contains("Water the pears", Shown(window));
+        window.Close();
+    });
+
+    /// <summary>
+    /// request_user, from the questions package the program's start loaded, called by the session's model (the stand-in, asked to
+    /// call it): the question is opened, each later turn of the session is told it waits (the open-questions context), its card
+    /// waits among the host's prompts, and the user's answer there closes it and reaches the session.
+    /// </summary>
+    [Fact]
+    public Task RequestUserOpensAQuestionThatTheTurnContextListsUntilTheUserAnswersIt() => Shell.UiSession.Run(async () =>
+    {
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.questions");
+        var owner = new ConversationOwner(program.Session.Id);
+        async Task<string?> OpenQuestions()
+        {
+            var snapshot = PluginToolRunSnapshot.Capture(program.Provider.GetRequiredService<PluginPublicationState>().Current, program.Project.Id,
+                program.Session.Id, null, PermissionMode.Workspace, null!, []);
+            var session = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!;
+            return (await PluginAgentContext.ComposeAsync(snapshot.Instructions, new AgentTurnContext(program.Project.Id, "Go on", "", "", session, null!,
+                owner) { UserRequests = [] })).PromptSuffix;
+        }
+
+        await program.Sessions.EnqueuePromptAsync(program.Session.Id, new PromptInput(
+            """call request_user {"kind":"blocker","decisionMessage":"Deploy now?","choices":["Now","Later"],"recommended":["Later"]}""", [])).WaitAsync(TimeSpan.FromSeconds(60));
+        var opened = await program.TranscriptEntryAsync(owner, entry => entry.Role == "tool");
+        Assert.Contains("Question opened. Question id: ", opened.Text);
+        Assert.Contains(": Deploy now?", await OpenQuestions());
+
+        var prompts = program.Provider.GetRequiredService<Taldenix.Agent.Host.Core.Prompts.PendingPrompts>();
+        for (var wait = 0; wait < 100 && !(await prompts.ListAsync()).Any(prompt => prompt.FeatureId == "taldenix.questions"); wait++) await Task.Delay(100);
+        var card = Assert.Single(await prompts.ListAsync(), prompt => prompt.FeatureId == "taldenix.questions");
+        await prompts.AnswerAsync(card.Id, new AskReply([new PromptAnswer(["Later"], null)]));
+        var answered = await program.TranscriptEntryAsync(owner, entry => entry.Sequence > opened.Sequence && entry.Text.Contains("\"Later\""));
+        Assert.Contains("Human answer", answered.Text);
+        Assert.Null(await OpenQuestions());
+    });
+
+    /// <summary>
+    /// The terminal panel of the package the program's start loaded, mounted in the bottom dock for the selected session's project:
+    /// New shell starts a shell on a pseudo-terminal, and a command typed on its screen shows its output there.
+    /// </summary>
+    [Fact]
+    public Task TheTerminalPanelRunsACommandTypedInANewShell() => Shell.UiSession.Run(async () =>
+    {
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.terminal");
+        await program.Sessions.SelectSessionAsync(program.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        var shell = program.Provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.ShellContext>();
+        var window = new Avalonia.Controls.Window { Width = 1000, Height = 600, Content = new Taldenix.Agent.Host.Ui.Components.Shell.BottomDock(shell) };
+        window.SetValue(Taldenix.Agent.Host.Ui.Shell.ShellContext.ContextProperty, shell);
+        string? copied = null;
+        window.AddHandler(Taldenix.Agent.Common.UI.Controls.TextCopy.RequestedEvent, (_, e) => { copied = e.Text; e.Handled = true; }, handledEventsToo: true);
+        window.Show();
+        var dock = program.Provider.GetRequiredKeyedService<PluginDockHost>(PluginDockPlacement.BottomPanel);
+        Assert.Equal(PanelOpenStatus.Opened, (await dock.ShowAsync(new ContributionKey("taldenix.terminal", "terminal"))).Status);
+        Avalonia.Controls.Button? NewShell() => window.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
+            .FirstOrDefault(button => button.Content as string == "New shell" && button.IsEffectivelyEnabled);
+        await Pump(() => NewShell() is not null);
+        NewShell()!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        string Screen()
+        {
+            if (window.GetVisualDescendants().OfType<Taldenix.Agent.Common.UI.Terminal.TerminalView>().FirstOrDefault() is not { } screen) return "";
+            screen.SelectAll();
+            screen.Copy();
+            return copied ?? "";
+        }
+        // The shell's prompt on the screen: it has started and its output is attached.
+        await Pump(() => Screen().Trim().Length > 0);
+
+        window.GetVisualDescendants().OfType<Taldenix.Agent.Common.UI.Terminal.TerminalView>().Single().FocusScreen();
+        window.KeyTextInput("echo tty-$((6*7))");
+        window.KeyPress(Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await Pump(() => Screen().Contains("tty-42"));
+        Assert.Contains("tty-42", Screen());
+        window.Close();
     });
 
     [Fact]
