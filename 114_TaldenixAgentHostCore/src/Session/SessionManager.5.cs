@@ -205,7 +205,18 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         ArgumentNullException.ThrowIfNull(request);
         // Thrown synchronously, before any edit is committed.
         RefuseEditWhilePending(request.SessionId);
-        return ApplySessionUpdateAsync(request, cancellationToken);
+        return PublishedAsync(ApplySessionUpdateAsync(request, cancellationToken));
+    }
+
+    /// <summary>
+    /// The edit's change notice waits while another holder has the session's prompt gate, so the
+    /// published views are brought up to date before the edit completes: a read after it sees it.
+    /// </summary>
+    private async Task<SessionUpdateResult> PublishedAsync(Task<SessionUpdateResult> update)
+    {
+        var result = await update.ConfigureAwait(false);
+        (await PrepareManagedNotificationsAsync().ConfigureAwait(false))();
+        return result;
     }
 
     /// <summary>

@@ -85,8 +85,9 @@ sealed class SessionsBootstrap : IAsyncDisposable
         var model = new ModelSelection(new ModelRoute("stand-in", "openai-api-key", server.Model));
         var project = await sessions.AddProjectAsync(new ProjectCreate("Main", folder, [], DefaultModel: model)).WaitAsync(TimeSpan.FromSeconds(60));
         var session = await sessions.CreateSessionAsync(project.Id).WaitAsync(TimeSpan.FromSeconds(60));
-        // A new session's folder is prepared first; its prompts run once it is ready.
-        for (var wait = 0; wait < 600 && (await sessions.ReadSessionSnapshotAsync(session.Id, CancellationToken.None))!.WorkspacePending; wait++)
+        // A new session's folder is prepared first; its prompts run once it is ready. Its published view shows it ready
+        // only after its initialization, with the revision the preparation saved.
+        for (var wait = 0; wait < 600 && await sessions.GetSessionAsync(session.Id) is not { WorkspacePending: false }; wait++)
             await Task.Delay(100);
         return new SessionsBootstrap { Server = server, Provider = provider, Sessions = sessions, Model = model, Project = project, Session = session };
     }
