@@ -18,7 +18,7 @@ internal sealed class SessionObservations
     private readonly Dictionary<Guid, ChangeFeed<PluginResponse>> responseFeeds = [];
     private readonly ViewSet<ProjectSnapshot> projects = new();
     private readonly ViewSet<SessionSnapshot> sessions = new();
-    private readonly Dictionary<Guid, long> removedAt = [];
+    private readonly Dictionary<Guid, long> changedAt = [];
     private readonly Dictionary<Guid, int> totals = [];
     private readonly Dictionary<Guid, int> reads = [];
     private readonly Dictionary<Guid, int> acknowledged = [];
@@ -75,21 +75,26 @@ internal sealed class SessionObservations
         Func<ProjectSnapshot, ProjectSnapshot, bool> areEquivalent, Func<ProjectSnapshot, ProjectSnapshot> repair) =>
         projects.Reconcile(current, areEquivalent, repair, _ => { });
 
-    /// <summary>Like ReconcileProjects; a session that leaves is recorded as removed at the next revision.</summary>
+    /// <summary>Like ReconcileProjects; a session that leaves is recorded as changed at the next revision.</summary>
     internal ViewChanges<SessionSnapshot> ReconcileSessions(IEnumerable<(Guid Id, SessionSnapshot Snapshot)> current,
         Func<SessionSnapshot, SessionSnapshot, bool> areEquivalent, Func<SessionSnapshot, SessionSnapshot> repair) =>
-        sessions.Reconcile(current, areEquivalent, repair, id => removedAt[id] = NextRevision(id));
+        sessions.Reconcile(current, areEquivalent, repair, id => NextRevision(id));
 
-    /// <summary>Advances the conversation revision; a session's own change is one step.</summary>
+    /// <summary>Advances the conversation revision; a session's own change is one step, recorded against it.</summary>
     internal long NextRevision(Guid? session)
     {
-        if (session is { } id) removedAt.Remove(id);
-        return ++revision;
+        lock (gate)
+        {
+            if (session is { } id) changedAt[id] = revision + 1;
+            return ++revision;
+        }
     }
 
-    /// <summary>The current revision and the conversations removed after the given one.</summary>
-    internal (long Revision, IReadOnlySet<Guid> Removed) ChangesSince(long since) =>
-        (revision, removedAt.Where(pair => pair.Value > since).Select(pair => pair.Key).ToHashSet());
+    /// <summary>The current revision and the conversations changed or removed after the given one.</summary>
+    internal (long Revision, IReadOnlySet<Guid> Removed) ChangesSince(long since)
+    {
+        lock (gate) return (revision, changedAt.Where(pair => pair.Value > since).Select(pair => pair.Key).ToHashSet());
+    }
 
     // Unread state: a session is unread while it holds more messages than were last read.
     internal bool IsUnread(Guid sessionId) => totals.GetValueOrDefault(sessionId) > reads.GetValueOrDefault(sessionId);

@@ -86,8 +86,8 @@ public sealed class ConversationTests
 
     /// <summary>
     /// Over the real sessions package: the conversation dock (CoreDockView, as the shell places it) shows the
-    /// selected session; a prompt typed in its composer and sent with Enter runs on the stand-in model, and the
-    /// answer (the stand-in echoes the prompt) is stored in the session's transcript.
+    /// selected session; a prompt typed in its composer and sent with Enter runs on the stand-in model, the
+    /// answer (the stand-in echoes the prompt) is stored in the session's transcript, and the dock's transcript view shows both.
     /// </summary>
     [Fact]
     public Task A_prompt_from_the_dock_composer_is_answered_by_the_sessions_package() => UiSession.Run(async () =>
@@ -111,10 +111,16 @@ public sealed class ConversationTests
         Prompt()!.Focus();
         Prompt()!.Text = asked;
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        // The answer reaches the session's transcript (the transcript view does not show it yet: see the report).
         var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(bootstrap.Session.Id), entry => entry.Role != "user");
+        // The dock's transcript view shows the prompt and the answer, each in its row (the markdown view writes its text as inlines).
+        string? Row(string role) => window.GetVisualDescendants().OfType<Border>().Where(row => row.Classes.Contains("transcript-message") && row.Classes.Contains(role))
+            .SelectMany(row => row.GetVisualDescendants().OfType<TextBlock>()).Select(block => string.IsNullOrEmpty(block.Text) ? block.Inlines?.Text : block.Text)
+            .FirstOrDefault(text => text == asked);
+        await Pump(() => Row("user") is not null && Row("assistant") is not null, 30);
+        var shown = (Row("user"), Row("assistant"));
         window.Close();
         Assert.Equal(asked, answer.Text);
+        Assert.Equal((asked, asked), shown);
     });
 
     /// <summary>Runs the dispatcher until the condition holds or the seconds pass.</summary>
