@@ -92,25 +92,11 @@ public sealed class ConversationTests
     [Fact]
     public Task A_prompt_from_the_dock_composer_is_answered_by_the_sessions_package() => UiSession.Run(async () =>
     {
-        Window window = null!;
-        var starting = SessionsBootstrap.StartAsync(false, provider =>
-        {
-            var shell = provider.GetRequiredService<ShellContext>();
-            window = new Window { Width = 1000, Height = 800, Content = new CoreDockView(shell, ConversationRole.Id) };
-            window.SetValue(ShellContext.ContextProperty, shell);
-            window.Show();
-        }, "com.dortevel.agent.markdown-view");
-        await Pump(() => starting.IsCompleted, 180);
-        await using var bootstrap = await starting;
-        await bootstrap.Sessions.SelectSessionAsync(bootstrap.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
-        TextBox? Prompt() => window.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(box => box.Classes.Contains("composer-prompt") && box.IsEffectivelyEnabled
-            && box.GetVisualAncestors().All(view => view.Opacity > 0));
-        await Pump(() => Prompt() is not null && bootstrap.Provider.GetRequiredService<ISessionsView>().IsAvailable, 30);
+        var (bootstrap, window, send) = await DockAsync();
+        await using var _ = bootstrap;
 
         const string asked = "Are the pears ripe yet?";
-        Prompt()!.Focus();
-        Prompt()!.Text = asked;
-        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        send(asked);
         var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(bootstrap.Session.Id), entry => entry.Role != "user");
         // The dock's transcript view shows the prompt and the answer, each in its row (the markdown view writes its text as inlines).
         string? Row(string role) => window.GetVisualDescendants().OfType<Border>().Where(row => row.Classes.Contains("transcript-message") && row.Classes.Contains(role))
@@ -122,6 +108,48 @@ public sealed class ConversationTests
         Assert.Equal(asked, answer.Text);
         Assert.Equal((asked, asked), shown);
     });
+
+    /// <summary>/new typed in the dock's composer over the real sessions package makes a new session in the project and opens it.</summary>
+    [Fact]
+    public Task New_from_the_dock_composer_opens_a_new_session_of_the_sessions_package() => UiSession.Run(async () =>
+    {
+        var (bootstrap, window, send) = await DockAsync();
+        await using var _ = bootstrap;
+        var view = bootstrap.Provider.GetRequiredService<ISessionsView>();
+
+        send("/new");
+        await Pump(() => view.Navigation.SelectedSessionId is { } id && id != bootstrap.Session.Id && view.Selected is not null, 60);
+        var listed = await bootstrap.Sessions.ListSessionsAsync(bootstrap.Project.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        window.Close();
+        Assert.NotEqual(bootstrap.Session.Id, view.Navigation.SelectedSessionId);
+        Assert.Equal(view.Navigation.SelectedSessionId, view.Selected?.Id);
+        Assert.Contains(listed, session => session.Id == view.Navigation.SelectedSessionId);
+    });
+
+    /// <summary>The real sessions package with the conversation dock mounted and its session selected; sends text from the dock's composer with Enter.</summary>
+    private static async Task<(SessionsBootstrap, Window, Action<string>)> DockAsync()
+    {
+        Window window = null!;
+        var starting = SessionsBootstrap.StartAsync(false, provider =>
+        {
+            var shell = provider.GetRequiredService<ShellContext>();
+            window = new Window { Width = 1000, Height = 800, Content = new CoreDockView(shell, ConversationRole.Id) };
+            window.SetValue(ShellContext.ContextProperty, shell);
+            window.Show();
+        }, "com.dortevel.agent.markdown-view");
+        await Pump(() => starting.IsCompleted, 180);
+        var bootstrap = await starting;
+        await bootstrap.Sessions.SelectSessionAsync(bootstrap.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        TextBox? Prompt() => window.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(box => box.Classes.Contains("composer-prompt") && box.IsEffectivelyEnabled
+            && box.GetVisualAncestors().All(view => view.Opacity > 0));
+        await Pump(() => Prompt() is not null && bootstrap.Provider.GetRequiredService<ISessionsView>().IsAvailable, 30);
+        return (bootstrap, window, text =>
+        {
+            Prompt()!.Focus();
+            Prompt()!.Text = text;
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        });
+    }
 
     /// <summary>Runs the dispatcher until the condition holds or the seconds pass.</summary>
     private static async Task Pump(Func<bool> until, int seconds)
