@@ -86,11 +86,48 @@ public sealed class ConversationTests
 
     /// <summary>
     /// Over the real sessions package: the conversation dock (CoreDockView, as the shell places it) shows the
-    /// selected session; a prompt typed in its composer and sent with Enter runs on the stand-in model, and the
-    /// answer (the stand-in echoes the prompt) is stored in the session's transcript.
+    /// selected session; a prompt typed in its composer and sent with Enter runs on the stand-in model, the
+    /// answer (the stand-in echoes the prompt) is stored in the session's transcript, and the dock's transcript view shows both.
     /// </summary>
     [Fact]
     public Task A_prompt_from_the_dock_composer_is_answered_by_the_sessions_package() => UiSession.Run(async () =>
+    {
+        var (bootstrap, window, send) = await DockAsync();
+        await using var _ = bootstrap;
+
+        const string asked = "Are the pears ripe yet?";
+        send(asked);
+        var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(bootstrap.Session.Id), entry => entry.Role != "user");
+        // The dock's transcript view shows the prompt and the answer, each in its row (the markdown view writes its text as inlines).
+        string? Row(string role) => window.GetVisualDescendants().OfType<Border>().Where(row => row.Classes.Contains("transcript-message") && row.Classes.Contains(role))
+            .SelectMany(row => row.GetVisualDescendants().OfType<TextBlock>()).Select(block => string.IsNullOrEmpty(block.Text) ? block.Inlines?.Text : block.Text)
+            .FirstOrDefault(text => text == asked);
+        await Pump(() => Row("user") is not null && Row("assistant") is not null, 30);
+        var shown = (Row("user"), Row("assistant"));
+        window.Close();
+        Assert.Equal(asked, answer.Text);
+        Assert.Equal((asked, asked), shown);
+    });
+
+    /// <summary>/new typed in the dock's composer over the real sessions package makes a new session in the project and opens it.</summary>
+    [Fact]
+    public Task New_from_the_dock_composer_opens_a_new_session_of_the_sessions_package() => UiSession.Run(async () =>
+    {
+        var (bootstrap, window, send) = await DockAsync();
+        await using var _ = bootstrap;
+        var view = bootstrap.Provider.GetRequiredService<ISessionsView>();
+
+        send("/new");
+        await Pump(() => view.Navigation.SelectedSessionId is { } id && id != bootstrap.Session.Id && view.Selected is not null, 60);
+        var listed = await bootstrap.Sessions.ListSessionsAsync(bootstrap.Project.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        window.Close();
+        Assert.NotEqual(bootstrap.Session.Id, view.Navigation.SelectedSessionId);
+        Assert.Equal(view.Navigation.SelectedSessionId, view.Selected?.Id);
+        Assert.Contains(listed, session => session.Id == view.Navigation.SelectedSessionId);
+    });
+
+    /// <summary>The real sessions package with the conversation dock mounted and its session selected; sends text from the dock's composer with Enter.</summary>
+    private static async Task<(SessionsBootstrap, Window, Action<string>)> DockAsync()
     {
         Window window = null!;
         var starting = SessionsBootstrap.StartAsync(false, provider =>
@@ -101,21 +138,18 @@ public sealed class ConversationTests
             window.Show();
         }, "com.dortevel.agent.markdown-view");
         await Pump(() => starting.IsCompleted, 180);
-        await using var bootstrap = await starting;
+        var bootstrap = await starting;
         await bootstrap.Sessions.SelectSessionAsync(bootstrap.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
         TextBox? Prompt() => window.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(box => box.Classes.Contains("composer-prompt") && box.IsEffectivelyEnabled
             && box.GetVisualAncestors().All(view => view.Opacity > 0));
         await Pump(() => Prompt() is not null && bootstrap.Provider.GetRequiredService<ISessionsView>().IsAvailable, 30);
-
-        const string asked = "Are the pears ripe yet?";
-        Prompt()!.Focus();
-        Prompt()!.Text = asked;
-        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        // The answer reaches the session's transcript (the transcript view does not show it yet: see the report).
-        var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(bootstrap.Session.Id), entry => entry.Role != "user");
-        window.Close();
-        Assert.Equal(asked, answer.Text);
-    });
+        return (bootstrap, window, text =>
+        {
+            Prompt()!.Focus();
+            Prompt()!.Text = text;
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        });
+    }
 
     /// <summary>Runs the dispatcher until the condition holds or the seconds pass.</summary>
     private static async Task Pump(Func<bool> until, int seconds)
