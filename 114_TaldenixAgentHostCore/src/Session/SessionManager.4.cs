@@ -178,12 +178,21 @@ public sealed partial class SessionManager : ICoreSessions
 
                 stage = EndingTurnStage;
                 var controller = OpenSession(sessionId);
-                // Once unresolved is true it stays true. A teardown left unresolved, or another
-                // clear already executing, makes this clear unresolved.
-                unresolved = unresolved || controller?.TeardownUnresolved == true || otherClear;
                 wasOpen = controller is not null;
                 DeferScopedPrompts(sessionId);
                 DeferWorkerAppends(sessionId, pending);
+                try
+                {
+                    // The open runtime is closed and retired, so the reopen after the clear starts a
+                    // fresh one over the cleared history.
+                    if (controller is not null) await CloseAsync(controller, false).ConfigureAwait(false);
+                }
+                finally
+                {
+                    // Once unresolved is true it stays true. A teardown left unresolved, or another
+                    // clear already executing, makes this clear unresolved.
+                    unresolved = unresolved || controller?.TeardownUnresolved == true || otherClear;
+                }
                 return null;
             }, cancellationToken).ConfigureAwait(false);
             if (stopped is not null)
@@ -217,12 +226,12 @@ public sealed partial class SessionManager : ICoreSessions
             {
                 return StageWork(async () =>
                 {
-                    // CancellationToken.None is used so the history deletion, once staged, is not
-                    // abandoned halfway by the caller's cancellation.
-                    RememberSession(await historyClearing!.ClearSessionHistoryAsync(owner, project is null ? null! : ProjectClearNotice, CancellationToken.None).ConfigureAwait(false));
                     // Waits for queued appends to land, so none is written into the history after
                     // it has been cleared.
                     await control.DrainAppendsAwaitedAsync().ConfigureAwait(false);
+                    // CancellationToken.None is used so the history deletion, once staged, is not
+                    // abandoned halfway by the caller's cancellation.
+                    RememberSession(await historyClearing!.ClearSessionHistoryAsync(owner, project is null ? null! : ProjectClearNotice, CancellationToken.None).ConfigureAwait(false));
                 });
             }, cancellationToken).ConfigureAwait(false);
         }

@@ -93,4 +93,21 @@ public sealed class SessionJobsTests
         var contexts = await sessions.ListExecutionContextsAsync(new ConversationOwner(session.Id)).WaitAsync(Wait);
         Assert.True(contexts.Single(context => context.Id == compacted.ExecutionContextId).IsCurrent);
     });
+
+    [Fact]
+    public Task A_cleared_session_starts_over_and_answers_the_next_prompt() => UiSession.Run(async () =>
+    {
+        // The bundled plugins that keep state per conversation join every clear, which refuses while one is not running.
+        await using var bootstrap = await SessionsBootstrap.StartAsync("taldenix.goals", "taldenix.questions", "taldenix.todo");
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var owner = new ConversationOwner(session.Id);
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("remember the parser", [])).WaitAsync(Wait);
+        await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text.StartsWith("remember the parser"));
+        var cleared = await sessions.ClearSessionAsync(session.Id).WaitAsync(Wait);
+        Assert.True(cleared.Cleared, cleared.Unfinished);
+        Assert.Empty((await sessions.ReadTranscriptAsync(owner, new TranscriptPage()).WaitAsync(Wait)).Entries);
+        // The reopened runtime answers the next prompt.
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("start over", [])).WaitAsync(Wait);
+        await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text.StartsWith("start over"));
+    });
 }
