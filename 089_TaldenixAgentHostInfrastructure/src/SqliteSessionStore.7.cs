@@ -694,7 +694,9 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             IReadOnlyList<TranscriptToolResult> toolResults = row.ToolResultId is { } resultId
                 && results.TryGetValue(resultId, out var stored)
                 ? [ToTranscriptResult(SessionRowCodec.ReadToolResult(stored.result, stored.Payload, owner))] : [];
-            return new StoredTranscriptEntry(row.Id, row.Position, row.Role, row.Text, response, toolResults)
+            // A prompt bound to its pre-input boundary offers that boundary as its fork point.
+            return new StoredTranscriptEntry(row.Id, row.Position, row.Role, row.Text, response, toolResults,
+                row.BoundaryId is { } boundary ? new StoredCheckpointFork(boundary) : null)
             {
                 Previews = [.. previews[row.Id]],
                 Provenance = SessionRowCodec.ReadProvenance(row.Provenance),

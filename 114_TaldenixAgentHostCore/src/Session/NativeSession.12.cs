@@ -146,5 +146,12 @@ namespace Taldenix.Agent.Host.Core.Session;
             }
             // Listeners are notified after the guard is released.
             Raise();
+            // The commit cut before a user prompt checkpoints the context just before it: the
+            // prompt's fork boundary, which forking and editing that prompt start from.
+            bool prompt;
+            using (guard.EnterScope()) prompt = shown.Any(message => message.Id == beforeTurnId && message.Role == "user");
+            if (prompt && existing?.Checkpoint is { } before)
+                await BindInputBoundaryAsync(before.Id, new InputForkCheckpoint(beforeTurnId!.Value, before.HeadNodeId, before.Context),
+                    cancellationToken).ConfigureAwait(false);
         }
     }

@@ -93,4 +93,46 @@ public sealed class SessionJobsTests
         var contexts = await sessions.ListExecutionContextsAsync(new ConversationOwner(session.Id)).WaitAsync(Wait);
         Assert.True(contexts.Single(context => context.Id == compacted.ExecutionContextId).IsCurrent);
     });
+
+    [Fact]
+    public Task An_answered_session_is_forked_at_a_prompt() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var owner = new ConversationOwner(session.Id);
+        foreach (var prompt in new[] { "first question", "second question" })
+        {
+            await sessions.EnqueuePromptAsync(session.Id, new PromptInput(prompt, [])).WaitAsync(Wait);
+            await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text == prompt);
+        }
+        for (var wait = 0; wait < 300 && (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).IsBusy; wait++)
+            await Task.Delay(100);
+        var before = await TranscriptAsync(bootstrap, session.Id);
+        var second = before.Single(entry => entry.Role == "user" && entry.Text == "second question");
+        Assert.NotNull(second.ForkPoint);
+        var fork = await sessions.ForkAsync(session.Id, second.ForkPoint, "Fork").WaitAsync(Wait);
+        Assert.Contains(await sessions.ListSessionsAsync(bootstrap.Project.Id).WaitAsync(Wait), listed => listed.Id == fork.Id);
+        Assert.Equal(before.TakeWhile(entry => entry.Id != second.Id).Select(entry => entry.Role + ": " + entry.Text),
+            (await TranscriptAsync(bootstrap, fork.Id)).Select(entry => entry.Role + ": " + entry.Text));
+        Assert.Equal(before.Select(entry => entry.Id), (await TranscriptAsync(bootstrap, session.Id)).Select(entry => entry.Id));
+    });
+
+    [Fact]
+    public Task A_sent_prompt_is_edited_into_a_fork_and_answered() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("parse the header", [])).WaitAsync(Wait);
+        await bootstrap.TranscriptEntryAsync(new ConversationOwner(session.Id), entry => entry.Role != "user" && entry.Text == "parse the header");
+        var sent = (await TranscriptAsync(bootstrap, session.Id)).Single(entry => entry.Role == "user");
+        var listed = (await sessions.ListSessionsAsync(bootstrap.Project.Id).WaitAsync(Wait)).Select(listed => listed.Id).ToArray();
+        Assert.Equal("parse the header", await sessions.ForkForEditAsync(session.Id, sent.Id).WaitAsync(Wait));
+        var fork = (await sessions.ListSessionsAsync(bootstrap.Project.Id).WaitAsync(Wait)).Single(found => !listed.Contains(found.Id));
+        await sessions.EnqueuePromptAsync(fork.Id, new PromptInput("parse the footer", [])).WaitAsync(Wait);
+        await bootstrap.TranscriptEntryAsync(new ConversationOwner(fork.Id), entry => entry.Role != "user" && entry.Text == "parse the footer");
+        Assert.DoesNotContain(await TranscriptAsync(bootstrap, fork.Id), entry => entry.Text == "parse the header");
+    });
+
+    private static async Task<IReadOnlyList<TranscriptEntry>> TranscriptAsync(SessionsBootstrap bootstrap, Guid sessionId) =>
+        (await bootstrap.Sessions.ReadTranscriptAsync(new ConversationOwner(sessionId), new TranscriptPage()).WaitAsync(Wait)).Entries;
 }
