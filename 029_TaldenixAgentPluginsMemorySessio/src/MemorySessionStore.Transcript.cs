@@ -44,7 +44,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
             IReadOnlyList<TranscriptToolResult> toolResults = toolResult is null ? [] : [new(
                 toolResult.Id, toolResult.InvocationId, toolResult.Result, toolResult.RunId, toolResult.Disposition,
                 toolResult.OmittedContent, toolResult.Origin.ToolId, toolResult.Origin.Feature)];
-            entries.Add(new StoredTranscriptEntry(node.Id, node.Position, node.Role, node.Text, response, toolResults)
+            // A prompt bound to its pre-input boundary offers that boundary as its fork point.
+            entries.Add(new StoredTranscriptEntry(node.Id, node.Position, node.Role, node.Text, response, toolResults,
+                node.BoundaryId is { } boundary ? new StoredCheckpointFork(boundary) : null)
             {
                 Previews = DescribeHolder(rows.Previews, node.Id),
                 Provenance = SessionRowCodec.ReadProvenance(node.Provenance),

@@ -72,6 +72,29 @@ public sealed class MemorySessionStoreJobsTests
     }
 
     /// <summary>
+    /// A prompt bound to the checkpoint cut just before it offers that boundary as its transcript
+    /// entry's fork point, and a fork there starts before the prompt.
+    /// </summary>
+    [Fact]
+    public async Task APromptBoundToItsBoundaryIsAForkPoint()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(APromptBoundToItsBoundaryIsAForkPoint))) return;
+        await using var store = await Store.OpenAsync();
+        var sessions = await OpenAsync(store);
+        var project = await sessions.CreateProjectAsync(Home, "Main");
+        var session = await sessions.CreateSessionAsync(project.Id, "First", Model);
+        var owner = new ConversationOwner(session.Id);
+        var prompt = await sessions.AppendTurnAsync(owner, "user", "question", null, null, null, null);
+        var context = await sessions.CreateExecutionContextAsync(owner, Host);
+        var before = (await sessions.CommitContextAsync(new ContextCommit(context.Id, context.StoreVersion, Host, Payload("before"),
+            HistoryBeforeTurnId: prompt.Id))).Checkpoint!;
+        var boundary = await sessions.BindForkCheckpointAsync(session.Id, before.Id, new InputForkCheckpoint(prompt.Id, before.HeadNodeId, before.Context));
+        var entry = (await sessions.ReadTranscriptAsync(owner, new TranscriptPage(null, 50), null)).Entries.Single();
+        Assert.Equal(new StoredCheckpointFork(boundary), entry.ForkPoint);
+        Assert.Empty(await TranscriptAsync(sessions, (await sessions.ForkAsync(session.Id, boundary, "Fork")).Id));
+    }
+
+    /// <summary>
     /// A worker is listed under the session that started it (and not under another), and only the
     /// sessions of unarchived projects count as active.
     /// </summary>
