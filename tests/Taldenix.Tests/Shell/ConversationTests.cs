@@ -129,12 +129,12 @@ public sealed class ConversationTests
 
     /// <summary>
     /// The composer's built-in slash commands: /help lists them, /archive, /clear and /new reach the sessions role,
-    /// and an unknown command stays in the box with a hint.
+    /// a refused /clear all says why, and an unknown command stays in the box with a hint.
     /// </summary>
     [Fact]
     public Task Slash_commands_run_in_the_composer() => UiSession.Run(async () =>
     {
-        var harness = await OpenAsync();
+        var harness = await OpenAsync(null, ("ClearSessionAsync", _ => Task.FromResult(new SessionClearResult(false, "taldenix.goals is not running", null!))));
         await using var _ = harness.Window;
 
         await harness.SubmitAsync("/help");
@@ -143,6 +143,8 @@ public sealed class ConversationTests
         await harness.SubmitAsync("/clear");
         await harness.SubmitAsync("/new");
         Assert.Equal(["archive", "clear", "new"], harness.Calls);
+        await harness.SubmitAsync("/clear all");
+        Assert.Contains(harness.Window.Shown(), text => text.Contains("taldenix.goals is not running"));
 
         await harness.SubmitAsync("/prune");
         Assert.Equal("/prune", harness.Prompt.Text);

@@ -200,7 +200,10 @@ public sealed class Composer : Watching<Composer.Shown>
                 case "export": await commands.ExportAsync(); break;
                 case "archive": await sessionCommands.ArchiveSessionAsync(id); break;
                 case "clear": await sessionCommands.ClearQueueAsync(id); break;
-                case "clear all": await sessionCommands.ClearSessionAsync(id); break;
+                case "clear all":
+                    // A refused or unfinished clear says why in the conversation.
+                    if ((await sessionCommands.ClearSessionAsync(id)).Unfinished is { } unfinished) views.Said(id, unfinished);
+                    break;
                 default:
                     views.Said(id, string.Join('\n', ComposerNamespaces.BuiltIn.Select(command => $"/{command.Name}  {command.Description}")
                         .Concat(sources.List().Select(source => $"/{source.NamespaceId}  {source.DisplayName}"))));
