@@ -206,6 +206,14 @@ public sealed class PanelPluginsTests
         Assert.True((await RunAsync(program, "todo", """{"action":"add","taskText":"   "}""")).Failed);
     });
 
+    /// <summary>Selects the program's session and waits until the published navigation, under which the docks open a panel, shows it.</summary>
+    private static async Task SelectAsync(Taldenix.Tests.Sessions.SessionsBootstrap program)
+    {
+        await program.Sessions.SelectSessionAsync(program.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        var view = program.Provider.GetRequiredService<ISessionsView>();
+        await Pump(() => view.Navigation.SelectedSessionId == program.Session.Id);
+    }
+
     /// <summary>Runs the dispatcher until the condition holds or some 60 s pass.</summary>
     private static async Task Pump(Func<bool> until)
     {
@@ -224,7 +232,7 @@ public sealed class PanelPluginsTests
     public Task TheTasksPanelShowsTheTaskTodoAddedToTheSelectedSession() => Shell.UiSession.Run(async () =>
     {
         await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.todo");
-        await program.Sessions.SelectSessionAsync(program.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        await SelectAsync(program);
         var (dock, window) = RightDock(program);
         Assert.False((await RunAsync(program, "todo", """{"action":"add","taskText":"Water the pears"}""")).Failed);
 
@@ -276,7 +284,7 @@ public sealed class PanelPluginsTests
     public Task TheTerminalPanelRunsACommandTypedInANewShell() => Shell.UiSession.Run(async () =>
     {
         await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync("taldenix.terminal");
-        await program.Sessions.SelectSessionAsync(program.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
+        await SelectAsync(program);
         var shell = program.Provider.GetRequiredService<Taldenix.Agent.Host.Ui.Shell.ShellContext>();
         var window = new Avalonia.Controls.Window { Width = 1000, Height = 600, Content = new Taldenix.Agent.Host.Ui.Components.Shell.BottomDock(shell) };
         window.SetValue(Taldenix.Agent.Host.Ui.Shell.ShellContext.ContextProperty, shell);
