@@ -9,6 +9,7 @@ using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
 using Taldenix.Agent.Host.Ui.Components.Shell;
 using Taldenix.Agent.Host.Ui.Shell;
+using Taldenix.Persist;
 using Xunit;
 
 namespace Taldenix.Tests.Shell;
@@ -29,6 +30,10 @@ public sealed class DesktopStartTests
         var services = new ServiceCollection();
         Program.ConfigureServices(services, Path.Combine(home, "sessions"), Path.Combine(home, ".agent-ds"), platform,
             new PlatformPaths(Path.Combine(home, "data"), AppContext.BaseDirectory, home), headless: true, isolatedTestRun: true);
+        // The program's isolated run has the profile as its home, so its durable state (the plugin load log among it) is its
+        // own; here the process's home is shared by every composition, and one's load in flight reads to another as a
+        // load that ended its run, which holds that plugin back.
+        services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
         replace?.Invoke(services);
         return services.BuildServiceProvider();
     }
