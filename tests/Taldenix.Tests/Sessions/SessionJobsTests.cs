@@ -20,9 +20,6 @@ public sealed class SessionJobsTests
         var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
         var current = await sessions.GetSessionAsync(session.Id).WaitAsync(Wait);
         await sessions.UpdateSessionAsync(new SessionUpdate(session.Id, current.Revision) { Title = "Parser work" }).WaitAsync(Wait);
-        // The session views are reconciled with the saved edit in the background (SendManagedNotificationsInBackground).
-        for (var wait = 0; wait < 100 && (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait))!.Title != "Parser work"; wait++)
-            await Task.Delay(100);
         Assert.Equal("Parser work", (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).Title);
     });
 
