@@ -202,7 +202,7 @@ public sealed class WindowsAttachmentPreviewEncoder : NativeAttachmentPreviewEnc
 
         public override int Height => height;
 
-        public override byte[] EncodePng()
+        public override byte[]? EncodePng()
         {
             var container = Wic.Png;
             // A photograph has nothing to gain from carrying four bytes a pixel with a channel
@@ -210,7 +210,7 @@ public sealed class WindowsAttachmentPreviewEncoder : NativeAttachmentPreviewEnc
             return Encode(container, (opaque ??= Opaque(premultiplied)) is false, null);
         }
 
-        public override byte[] EncodeJpeg(double quality) =>
+        public override byte[]? EncodeJpeg(double quality) =>
             Encode(Wic.Jpeg, false, (float)quality);
 
         public override void Dispose()

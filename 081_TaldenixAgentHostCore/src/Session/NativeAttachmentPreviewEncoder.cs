@@ -42,7 +42,7 @@ public abstract class NativeAttachmentPreviewEncoder : IAttachmentPreviewEncoder
 
     protected NativeAttachmentPreviewEncoder() { }
 
-    protected abstract DecodedRaster Decode(ReadOnlyMemory<byte> source);
+    protected abstract DecodedRaster? Decode(ReadOnlyMemory<byte> source);
 
     public Task<AttachmentPreviewEncoding> EncodeAsync(ReadOnlyMemory<byte> source,
         string mediaType, CancellationToken cancellationToken)
