@@ -394,7 +394,7 @@ internal static class WindowsDetachedLauncher
         return result.Append('\\', slashes * 2).Append('"').ToString();
     }
 
-    private static async Task<ServiceProcessExit> ObserveAsync(SafeProcessHandle process, int processId)
+    internal static async Task<ServiceProcessExit> ObserveAsync(SafeProcessHandle process, int processId)
     {
         using (process)
             while (true)

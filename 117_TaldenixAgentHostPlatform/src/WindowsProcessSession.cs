@@ -25,7 +25,7 @@ internal sealed class WindowsProcessSession : IStartingProcess
     private readonly IWindowsChild child;
     private readonly WindowsPseudoConsole? console;
     private readonly Lock gate = new();
-    private readonly ChangeFeed<ProcessSnapshot> changes = new(nameof(ProcessSnapshot.Changed), nameof(WindowsProcessSession), Log.Logger);
+    private readonly ChangeFeed<ProcessSnapshot> changes = new("Changed", nameof(WindowsProcessSession), Log.Logger);
     private readonly Timer watchdog;
     private readonly Stream input;
     private readonly Stream rawOutput;
@@ -98,10 +98,10 @@ internal sealed class WindowsProcessSession : IStartingProcess
             ? (IProcessOutputSink)new DisabledProcessOutput(current.Id, expected)
             : new ProcessOutputHistory(current.Id, 1024 * 1024, expected);
         Output = sink;
-        output = Unflowed(() => new ProcessOutputPipe(rawOutput, sink, console is null ? BackgroundOutputChannel.Standard : BackgroundOutputChannel.Console));
+        output = Unflowed(() => new ProcessOutputPipe(rawOutput, sink, console is null ? BackgroundOutputChannel.Stdout : BackgroundOutputChannel.Combined));
         if (rawError is not null)
         {
-            error = Unflowed(() => new ProcessOutputPipe(rawError, sink, BackgroundOutputChannel.Error));
+            error = Unflowed(() => new ProcessOutputPipe(rawError, sink, BackgroundOutputChannel.Stderr));
         }
 
         if (console is not null)

@@ -35,7 +35,7 @@ public sealed class WindowsSandboxProvider : ICommandSandboxProvider
     private static readonly IReadOnlySet<CommandSandboxLevel> AllLevels =
         Enum.GetValues<CommandSandboxLevel>().ToFrozenSet();
     private static readonly IReadOnlySet<CommandSandboxLevel> FullOnly =
-        new[] { CommandSandboxLevel.BypassSandbox }.ToFrozenSet();
+        new[] { CommandSandboxLevel.DangerFullAccess }.ToFrozenSet();
 
     private readonly SandboxedProcessStarter starter;
     private readonly string installTree;
@@ -85,8 +85,9 @@ public sealed class WindowsSandboxProvider : ICommandSandboxProvider
         }
         Capabilities = new SandboxCapabilities(
             "Windows process isolation",
-            SupportsWorkingDirectory: true,
-            SupportedLevels: unavailable is null ? AllLevels : FullOnly
+            true,
+            unavailable is null ? AllLevels : FullOnly,
+            false
         );
     }
 
@@ -129,7 +130,7 @@ public sealed class WindowsSandboxProvider : ICommandSandboxProvider
         ProcessPathResult path,
         CancellationToken cancellationToken)
     {
-        var full = request.Policy.SandboxLevel == CommandSandboxLevel.BypassSandbox;
+        var full = request.Policy.SandboxLevel == CommandSandboxLevel.DangerFullAccess;
         if (request.IoMode == ProcessIoMode.Terminal && !full)
         {
             throw new NotSupportedException("On Windows a terminal process runs only at Full access.");
@@ -141,7 +142,7 @@ public sealed class WindowsSandboxProvider : ICommandSandboxProvider
             throw new NotSupportedException("Network-disabled scopes are not supported on Windows.");
         }
         var plan = SandboxLaunchPlan.Capture(
-            request, temporary, path, Executables, denial, profile: null);
+            request, temporary, path, Executables, denial);
         var environment = WindowsEnvironment.Build(
             plan.EnvironmentChanges(WindowsEnvironment.TemporaryVariables));
         var line = WindowsCommandLine.Join(plan.Executable, plan.Arguments);
@@ -365,7 +366,7 @@ public sealed class WindowsSandboxProvider : ICommandSandboxProvider
             {
                 Ui = new ProcessContainerUiPolicy
                 {
-                    Isolation = ProcessContainerUiIsolation.None,
+                    Isolation = ProcessContainerUiIsolation.Desktop,
                 },
             },
             TimeoutMs = null,
