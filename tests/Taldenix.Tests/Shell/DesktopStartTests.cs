@@ -132,6 +132,55 @@ public sealed class DesktopStartTests
     }
 
     /// <summary>
+    /// The window start under Xvfb, its one screen split into two RandR monitors LEFT and RIGHT (1600x1000 each):
+    /// TALDENIX_WINDOW_DISPLAY naming the second (any case) opens the 1440x900 window centred on it, not on the first.
+    /// </summary>
+    [Fact]
+    public async Task TALDENIX_WINDOW_DISPLAY_opens_the_window_centred_on_the_display_it_names()
+    {
+        // -displayfd 1 prints a free display number; -noreset keeps the monitors once xrandr disconnects.
+        using var xvfb = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 3200x1000x24 -nolisten tcp -noreset")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        System.Diagnostics.Process? program = null;
+        try
+        {
+            var display = ":" + await xvfb.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            string X(string tool, string arguments)
+            {
+                var start = new System.Diagnostics.ProcessStartInfo(tool, arguments) { RedirectStandardOutput = true };
+                start.Environment["DISPLAY"] = display;
+                using var run = System.Diagnostics.Process.Start(start)!;
+                var output = run.StandardOutput.ReadToEnd();
+                run.WaitForExit();
+                return output;
+            }
+            // LEFT takes the screen's output (replacing its automatic monitor), RIGHT has none.
+            X("xrandr", "--setmonitor LEFT 1600/423x1000/265+0+0 screen");
+            X("xrandr", "--setmonitor RIGHT 1600/423x1000/265+1600+0 none");
+            var home = Directory.CreateTempSubdirectory("display-").FullName;
+            var start = Desktop(home, home);
+            start.Environment["DISPLAY"] = display;
+            start.Environment[Program.WindowDisplayVariable] = "right";
+            program = System.Diagnostics.Process.Start(start)!;
+            program.BeginOutputReadLine();
+            program.BeginErrorReadLine();
+            // The program's window as the X server places it, e.g. `("Taldenix.Agent.Host.Desktop" ...)  1440x900+1680+50  +1680+50`.
+            string? window = null;
+            for (var i = 0; i < 1200 && window?.Contains("1440x900+1680+50", StringComparison.Ordinal) != true && !program.HasExited; i++, await Task.Delay(50))
+                window = X("xwininfo", "-root -tree").Split('\n').LastOrDefault(line => line.Contains("Taldenix.Agent.Host.Desktop") && line.Contains("1440x900"));
+            Assert.Contains("1440x900+1680+50", window);
+        }
+        finally
+        {
+            program?.Kill(entireProcessTree: true);
+            program?.Dispose();
+            // SIGTERM, so Xvfb removes its lock file and socket.
+            System.Diagnostics.Process.Start("kill", ["-TERM", xvfb.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)])!.WaitForExit();
+            await xvfb.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+    }
+
+    /// <summary>
     /// The real start, headless, on a profile of its own: the bundled core packages load, the application
     /// becomes ready and the control socket answers the program's own `status` command; SIGTERM then closes it
     /// in order (its plugin generations retired and unloaded) with exit code 0, not by the forced exit.
