@@ -141,8 +141,7 @@ internal sealed class LinuxProcessLaunch : IProcessLaunch
                 start.ArgumentList.Add(executable);
             }
             foreach (var argument in plan.Arguments) start.ArgumentList.Add(argument);
-            foreach (var (name, value) in plan.EnvironmentChanges(["TMPDIR"]))
-                start.Environment[name] = value;
+            PosixLaunchEnvironment.ApplyEnvironment(plan, start);
             return new LinuxProcessLaunch(start, plan.Policy, terminal);
         }
         catch

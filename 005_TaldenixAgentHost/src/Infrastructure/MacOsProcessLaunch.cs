@@ -51,7 +51,7 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
         SandboxProcessRequest request,
         ResourceOwner owner,
         PosixAskpass askpass,
-        string temporaryDirectory,
+        string? temporaryDirectory,
         string terminalLauncher,
         ProcessPathResult? pathResult = null,
         DataStoreDenial? denial = null)
@@ -86,9 +86,9 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
         try
         {
             launchAskpass = askpass.Prepare(request, owner, plan.EffectivePath);
-            if (request.IoMode == ProcessIoMode.Terminal)
+            if (request.IoMode is ProcessIoMode.PseudoTerminal or ProcessIoMode.Terminal or ProcessIoMode.InteractiveTerminal)
                 terminal = Terminals.Open(request.InitialSize ?? new TerminalSize(80, 24));
-            var sandboxed = policy.SandboxLevel != CommandSandboxLevel.Unrestricted;
+            var sandboxed = policy.SandboxLevel != CommandSandboxLevel.DangerFullAccess;
             var executable = sandboxed ? SandboxExecutable : plan.Executable;
             var start = new ProcessStartInfo
             {
@@ -152,9 +152,9 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
             start.ArgumentList.Add("-D");
             start.ArgumentList.Add($"DENY_{index}={plan.WriteDeniedRoots[index]}");
         }
-        // PROTECTED and USER_TEMP are only referenced by the Trusted profile; other levels would
+        // PROTECTED and USER_TEMP are only referenced by the workspace-write profile; other levels would
         // define unused parameters.
-        if (policy.SandboxLevel == CommandSandboxLevel.Trusted)
+        if (policy.SandboxLevel == CommandSandboxLevel.WorkspaceWrite)
         {
             start.ArgumentList.Add("-D");
             start.ArgumentList.Add("PROTECTED=" +
@@ -261,7 +261,7 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
     private static string Profile(ExecutionPolicy policy, IReadOnlyList<string> roots, int grantedCount, int holdCount) =>
         policy.SandboxLevel switch
         {
-            CommandSandboxLevel.Workspace =>
+            CommandSandboxLevel.ReadOnly =>
                 "(version 1)\n" +
                 "(allow default)\n" +
                 "(deny file-write*)\n" +
@@ -273,7 +273,7 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
             // The system temporary folder (`/private/tmp`) and the per-user temporary folder
             // (`$TMPDIR`) are both granted so a command may use scratch space. The per-user folder
             // is granted at its real path.
-            CommandSandboxLevel.Trusted =>
+            CommandSandboxLevel.WorkspaceWrite =>
                 "(version 1)\n" +
                 "(allow default)\n" +
                 "(deny file-write*)\n" +

@@ -29,7 +29,7 @@ public sealed class MacOsSandboxExecProvider : ICommandSandboxProvider
         PosixAskpass askpass,
         int endedProcessCapacity = 64,
         ProcessPathEnvironment? pathEnvironment = null,
-        Func<HostScopeTarget, CancellationToken, Task<string>>? scopeTemporaryDirectory = null,
+        Func<HostScopeTarget, CancellationToken, Task<string?>>? scopeTemporaryDirectory = null,
         Func<CancellationToken, Task<DataStoreDenial?>>? dataStores = null)
     {
         starter = new SandboxedProcessStarter(
