@@ -255,7 +255,7 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
     private static extern nuint Confstr(int name, [Out] byte[] buffer, nuint length);
 
     /// <summary>
-    /// Unknown levels throw; Unrestricted never reaches here because AddSeatbelt only runs for
+    /// Unknown levels throw; DangerFullAccess never reaches here because AddSeatbelt only runs for
     /// sandboxed launches.
     /// </summary>
     private static string Profile(ExecutionPolicy policy, IReadOnlyList<string> roots, int grantedCount, int holdCount) =>

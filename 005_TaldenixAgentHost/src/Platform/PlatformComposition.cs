@@ -34,7 +34,9 @@ public static class PlatformComposition
     /// <summary>Builds the desktop platform the shell asks for.</summary>
     internal static IDesktopPlatform CreateDesktopPlatform(string executableDirectory) => OperatingSystem.IsLinux()
         ? new LinuxDesktopPlatform(executableDirectory)
-        : throw new PlatformNotSupportedException("This build has no desktop platform for this system (MacOsDesktopPlatform is not in it yet).");
+        : OperatingSystem.IsMacOS()
+            ? new MacOsDesktopPlatform(executableDirectory)
+            : throw new PlatformNotSupportedException("This build has no desktop platform for this system.");
 
     /// <summary>Installs this platform's backend behind every seam the plugin and agent crossings declare.</summary>
     public static void InstallProcessBackends()

@@ -89,7 +89,7 @@ internal sealed class MacOsDesktopPlatform(string executableDirectory) : IDeskto
                 64,
                 provider.GetRequiredService<ProcessPathEnvironment>(),
                 (target, token) => SandboxedProcessStarter.ScopeTemporaryDirectories(provider.GetRequiredService<HostScopeAuthority>())(target, token),
-                token => ApplicationDataDenial.Registered(ApplicationDataDenials.Revoke(processTable), token));
+                token => SandboxedProcessStarter.DataStoreDenials(provider.GetRequiredService<HostScopeAuthority>(), provider.GetRequiredService<AgentReadScope>)(token));
         });
 
         // One browser instance serves both external opening and the SDK's browser.
