@@ -11,10 +11,11 @@ public sealed record SearchStoreReaderSchema(
 
 /// <summary>
 /// Schema found in a checked store, set beside the reader's known migrations for comparison.
+/// ReadableFrom is null where the store recorded none or the probe does not read it.
 /// </summary>
 public sealed record SearchStoreSchemaEvidence(
     string Engine,
     string ReaderBuildDigest,
     IReadOnlyList<string> AppliedMigrations,
     IReadOnlyList<string> KnownMigrations,
-    string ReadableFrom);
+    string? ReadableFrom);

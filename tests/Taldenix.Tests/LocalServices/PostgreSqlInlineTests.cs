@@ -28,17 +28,18 @@ public sealed class PostgreSqlInlineTests
     }
 }
 
-/// <summary>A private temporary root, with XDG_RUNTIME_DIR pointed inside it when the session has none.</summary>
+/// <summary>
+/// A private temporary root, with XDG_RUNTIME_DIR pointed at a private folder of its own when the session has none.
+/// The variable is process-wide and the unprivileged reruns inherit it, so that folder outlives every scope: a scope
+/// that deleted it would take the PostgreSQL sockets of services that tests running beside it still use.
+/// </summary>
 internal sealed class ServiceScope : IDisposable
 {
     public ServiceScope()
     {
         Root = Directory.CreateTempSubdirectory("taldenix-svc-").FullName;
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")))
-        {
-            var runtime = Directory.CreateDirectory(Path.Combine(Root, "run"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime.FullName);
-        }
+            Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Directory.CreateTempSubdirectory("taldenix-run-").FullName);
     }
 
     public string Root { get; }
