@@ -93,7 +93,7 @@ public sealed class ShellJobsTests
     /// <summary>
     /// The settings sheet (OverlayState.Show(Settings) → DialogHost → SettingsView) lists its sections; a section
     /// chosen in its sidebar shows its page, and one selected from outside while the sheet is open (as the
-    /// palette's "Model providers…" entry does) replaces it.
+    /// palette's "Model providers…" entry does) replaces it. The sheet is painted over a painted backdrop.
     /// </summary>
     [Fact]
     public Task The_settings_sheet_shows_the_section_chosen_in_it_or_from_outside() => UiSession.Run(async () =>
@@ -102,6 +102,10 @@ public sealed class ShellJobsTests
         shell.Shell.Overlays.Show(OverlaySheet.Settings);
         await shell.SettleAsync(() => shell.Shown().Contains("Security and privacy"));
         Assert.Contains("Storage", shell.Shown());
+        await shell.Provider.GetRequiredService<AppearanceResources>().StartAsync(Avalonia.Application.Current!);
+        Border Styled(string style) => shell.Window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains(style));
+        Assert.NotNull(Styled("modal-backdrop").Background);
+        Assert.NotNull(Styled("settings-view").Background);
 
         var security = shell.Window.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
             .Single(row => row.Content is TextBlock { Text: "Security and privacy" });
