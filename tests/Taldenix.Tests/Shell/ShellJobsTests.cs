@@ -92,8 +92,8 @@ public sealed class ShellJobsTests
     });
     /// <summary>
     /// The settings sheet (OverlayState.Show(Settings) → DialogHost → SettingsView) lists its sections; a section
-    /// chosen in its sidebar shows its page, and one selected from outside while the sheet is open (as the
-    /// palette's "Model providers…" entry does) replaces it.
+    /// chosen in its sidebar shows its page (Security and privacy: its account signed out, with no broker set), and
+    /// one selected from outside while the sheet is open (as the palette's "Model providers…" entry does) replaces it.
     /// </summary>
     [Fact]
     public Task The_settings_sheet_shows_the_section_chosen_in_it_or_from_outside() => UiSession.Run(async () =>
@@ -108,6 +108,9 @@ public sealed class ShellJobsTests
         security.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await shell.SettleAsync(() => shell.Shown().Contains("Blocked actions"));
         Assert.Contains("Blocked actions", shell.Shown());
+        const string signedOut = "Not signed in. Plugin sign-ins need a signed-in Taldenix account.";
+        await shell.SettleAsync(() => shell.Shown().Contains(signedOut));
+        Assert.Contains(signedOut, shell.Shown());
 
         shell.Shell.Overlays.SelectSettingsTab("storage");
         await shell.SettleAsync(() => !shell.Shown().Contains("Blocked actions"));

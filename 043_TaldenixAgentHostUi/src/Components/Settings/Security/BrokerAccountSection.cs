@@ -94,7 +94,7 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
         // changed; a refresh for the same broker keeps what the operator typed.
         if (view == null || view.Broker != current.Broker)
         {
-            url.Text = current.Broker.AbsoluteUri.TrimEnd('/');
+            url.Text = current.Broker?.AbsoluteUri.TrimEnd('/');
             providers = null;
             changing = false;
         }
@@ -112,7 +112,7 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
         change.IsEnabled = !Busy;
         ShowUse();
         status.IsVisible = view != null;
-        server.Text = view == null ? string.Empty : "Sign-in server: " + view.Broker.Host;
+        server.Text = view?.Broker == null ? string.Empty : "Sign-in server: " + view.Broker.Host;
 
         signOut.IsVisible = view?.Status is BrokerAccountStatus.Approved or BrokerAccountStatus.Pending;
         signOut.IsEnabled = !Busy;
@@ -153,7 +153,7 @@ public sealed class BrokerAccountSection : Watching<BrokerAccountSection.Shown>
     void ShowUse()
     {
         use.IsVisible = view != null && !string.Equals(
-            url.Text?.Trim().TrimEnd('/'), view.Broker.AbsoluteUri.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
+            url.Text?.Trim().TrimEnd('/'), view.Broker?.AbsoluteUri.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
         use.IsEnabled = !Busy;
     }
 
