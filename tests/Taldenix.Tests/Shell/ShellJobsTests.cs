@@ -162,7 +162,7 @@ public sealed class LoadedShellTests
         Assert.Contains(text, shell.Shown());
     }
 
-    private static void Click(ShellWindow shell, string label) => shell.Window.GetVisualDescendants().OfType<Button>()
+    private static void Click(ShellWindow shell, string label, Avalonia.Visual? within = null) => (within ?? shell.Window).GetVisualDescendants().OfType<Button>()
         .First(button => (button.Content as string ?? (button.Content as TextBlock)?.Text) == label)
         .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
@@ -187,6 +187,44 @@ public sealed class LoadedShellTests
         await ShowsAsync(shell, "Message bus topics  ›");
         Click(shell, "Message bus topics  ›");
         await ShowsAsync(shell, "No plugin or extension declares a message bus topic.");
+    });
+
+    /// <summary>
+    /// Settings → File Viewer shows its list setting (string-list) with its item count; an item added in its Manage
+    /// sheet and saved is counted.
+    /// </summary>
+    [Fact]
+    public Task The_File_Viewer_page_shows_its_list_setting_and_keeps_an_added_item() => UiSession.Run(async () =>
+    {
+        await using var shell = await OpenReadyAsync();
+        shell.Shell.Overlays.Show(OverlaySheet.Settings);
+        await ShowsAsync(shell, "File Viewer");
+        Click(shell, "File Viewer");
+        await ShowsAsync(shell, "Viewer for each file type");
+        Assert.Contains("0 items", shell.Shown());
+
+        Click(shell, "Manage");
+        await ShowsAsync(shell, "New item");
+        var editor = shell.Window.GetVisualDescendants().OfType<Border>().Single(sheet => sheet.Classes.Contains("plugin-setting-editor"));
+        editor.GetVisualDescendants().OfType<TextBox>().Single().Text = ".md=preview";
+        await shell.SettleAsync();
+        Click(shell, "Add item", editor);
+        await ShowsAsync(shell, ".md=preview");
+        Click(shell, "Save", editor);
+        await ShowsAsync(shell, "1 item");
+    });
+
+    /// <summary>Settings → MCP servers shows its two structured settings, each with its item count.</summary>
+    [Fact]
+    public Task The_MCP_servers_page_shows_its_structured_settings() => UiSession.Run(async () =>
+    {
+        await using var shell = await OpenReadyAsync();
+        shell.Shell.Overlays.Show(OverlaySheet.Settings);
+        await ShowsAsync(shell, "MCP servers");
+        Click(shell, "MCP servers");
+        await ShowsAsync(shell, "MCP server account choices");
+        Assert.Contains("MCP server accounts", shell.Shown());
+        Assert.Equal(2, shell.Shown().Count(text => text == "0 items"));
     });
 
     /// <summary>

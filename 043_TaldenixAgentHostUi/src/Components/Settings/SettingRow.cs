@@ -110,9 +110,10 @@ public sealed class SettingRow : Watching<SettingRow.Shown>
             SettingValueType.Boolean => values.Get<bool>(definition.Key).ToString(),
             SettingValueType.Integer => values.Get<long>(definition.Key).ToString(CultureInfo.InvariantCulture),
             SettingValueType.Number => values.Get<double>(definition.Key).ToString(CultureInfo.InvariantCulture),
-            SettingValueType.OrderedList or SettingValueType.Set or SettingValueType.CredentialAccounts =>
+            SettingValueType.StringList or SettingValueType.ChoiceList or SettingValueType.ModelList =>
                 string.Join("\n", values.Get<IReadOnlyList<string>>(definition.Key) ?? []),
             SettingValueType.Secret => string.Empty,
+            SettingValueType.Structured => values.Get<JsonElement>(definition.Key).GetRawText(),
             _ => values.Get<string>(definition.Key) ?? string.Empty
         };
     }
@@ -149,9 +150,9 @@ public sealed class SettingRow : Watching<SettingRow.Shown>
                 AutomationProperties.SetName(select, definition.DisplayName);
                 return select;
 
-            case SettingValueType.OrderedList:
-            case SettingValueType.Set:
-            case SettingValueType.CredentialAccounts:
+            case SettingValueType.StringList:
+            case SettingValueType.ChoiceList:
+            case SettingValueType.ModelList:
                 // A missing list counts as zero items.
                 var count = (current.Get<IReadOnlyList<string>>(key) ?? []).Count;
                 // The dialog is told whether it edits a project's values or the user's, from the
@@ -169,6 +170,12 @@ public sealed class SettingRow : Watching<SettingRow.Shown>
                     definition.DisplayName, current.Get<string>(key) ?? string.Empty, modelChoices, modelConnections,
                     value => _ = CommitAsync(values => values.Set(key, value), true),
                     ReloadModelsAsync);
+
+            case SettingValueType.Structured:
+                // Its plugin changes it one item at a time; the row shows how many items it holds.
+                var held = current.Get<JsonElement>(key);
+                var items = held.ValueKind == JsonValueKind.Object ? held.EnumerateObject().Count() : 0;
+                return Forms.Text(items == 1 ? "1 item" : $"{items} items", "settings-note");
 
             default:
                 var box = new TextBox { Text = current.Get<string>(key) ?? string.Empty, MinWidth = 240 };

@@ -48,7 +48,7 @@ public sealed class PluginSettingEditor
     {
         // Only list types are edited here; a scalar setting reaching this dialog is a caller
         // error.
-        if (definition.Type is not (SettingValueType.List or SettingValueType.ChoiceList or SettingValueType.ModelList))
+        if (definition.Type is not (SettingValueType.StringList or SettingValueType.ChoiceList or SettingValueType.ModelList))
             throw new ArgumentException(
                 $"Setting '{definition.Key}' is not a list; its row edits it.", nameof(definition));
         if (projectScope && projectId is null) throw new ArgumentException("Project settings require a project.");
@@ -179,7 +179,7 @@ public sealed class PluginSettingEditor
             RenderBody();
             return Task.CompletedTask;
         }, ButtonSize.Compact, !string.IsNullOrWhiteSpace(newItem));
-        if (definition.Type == SettingValueType.List)
+        if (definition.Type == SettingValueType.StringList)
         {
             TextBox entry = new() { Text = newItem };
             entry.TextChanged += (_, _) =>
