@@ -186,6 +186,28 @@ public sealed class ConversationTests
         Assert.Equal(3, harness.Calls.Count);
     });
 
+    /// <summary>The slash menu follows the draft as it is typed: "/" lists the commands, "/ne" only /new, an emptied box none.</summary>
+    [Fact]
+    public Task The_command_list_follows_the_typed_draft() => UiSession.Run(async () =>
+    {
+        var harness = await OpenAsync();
+        await using var _ = harness.Window;
+        string[] Listed() => harness.Window.Window.GetVisualDescendants().OfType<TextBlock>()
+            .Where(block => block.Classes.Contains("command-name") && block.IsEffectivelyVisible).Select(block => block.Text!).ToArray();
+
+        harness.Prompt.Focus();
+        harness.Window.Window.KeyTextInput("/");
+        await harness.Window.SettleAsync(() => Listed().Length > 1);
+        Assert.Contains("/help", Listed());
+        harness.Window.Window.KeyTextInput("ne");
+        await harness.Window.SettleAsync(() => Listed().Length == 1);
+        Assert.Equal(["/new"], Listed());
+        for (var i = 0; i < 3; i++) harness.Window.Window.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
+        await harness.Window.SettleAsync(() => Listed().Length == 0);
+        Assert.Equal("", harness.Prompt.Text);
+        Assert.Empty(Listed());
+    });
+
     /// <summary>
     /// /export saves the selected conversation as markdown where the save dialog points; a /compact that the
     /// sessions role turns down shows its reason in the conversation.

@@ -124,6 +124,7 @@ public sealed class ComposerCommandMenu : UserControl
         if (changed is not null && ComposerCommandLine.Parse(before)?.Namespace != changed.Namespace)
             Forget(current.Id, changed.Namespace);
         RequestCompletion(current.Id);
+        Render();
     }
 
     public async Task<bool> InvokeAsync(Guid sessionId, ComposerCommandLine line, ComposerCommandSources.Registration source, string typed)
