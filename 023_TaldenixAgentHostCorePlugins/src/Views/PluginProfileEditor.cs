@@ -35,9 +35,10 @@ public sealed class PluginProfileEditor : Watching<PluginProfileEditor.Shown>
         });
         name.TextChanged += (_, _) =>
         {
-            // Only user typing reaches here, so any edit, even one back to the original text,
-            // marks the draft dirty.
-            if (!syncing)
+            // TextChanged is raised after the change is posted, so Render's write-back arrives here
+            // too, as a text equal to the draft's name; any other edit, even one back to the
+            // original text, marks the draft dirty.
+            if (!syncing && (name.Text ?? string.Empty) != Draft.Name)
                 Change(draft => draft with
                 {
                     Name = name.Text ?? string.Empty,
@@ -93,6 +94,8 @@ public sealed class PluginProfileEditor : Watching<PluginProfileEditor.Shown>
         sheet.Close();
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(views.SubscribeChangesAsync)];
+
     /// <summary>Reads draft and entry-child identity for one render snapshot.</summary>
     protected override Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
@@ -107,8 +110,8 @@ public sealed class PluginProfileEditor : Watching<PluginProfileEditor.Shown>
     {
         if (name.Text != current.Name)
         {
-            // Setting the text raises TextChanged; the flag stops that echo from writing the name
-            // back into the draft and marking it dirty.
+            // Setting the text raises TextChanged; the handler takes a text equal to the draft's
+            // name for that echo, so it neither writes the name back nor marks the draft dirty.
             syncing = true;
             name.Text = current.Name;
             syncing = false;

@@ -40,8 +40,10 @@ public sealed class PluginProfileEntryEditor : Common.UI.Controls.Watching<Profi
         this.existingKeys = existingKeys;
         this.closed = closed;
         enabled.IsCheckedChanged += (_, _) => Edit(draft => draft with { Enabled = enabled.IsChecked == true, Dirty = true });
-        version.TextChanged += (_, _) => Edit(draft => draft with { Version = version.Text ?? string.Empty, Dirty = true });
-        source.TextChanged += (_, _) => Edit(draft => draft with { Source = source.Text ?? string.Empty, Dirty = true });
+        // TextChanged is raised after the change is posted, so Render's write-back arrives here too,
+        // as a text equal to the draft's; only a different text is an edit.
+        version.TextChanged += (_, _) => { if ((version.Text ?? string.Empty) != Draft.Version) Edit(draft => draft with { Version = version.Text ?? string.Empty, Dirty = true }); };
+        source.TextChanged += (_, _) => { if ((source.Text ?? string.Empty) != Draft.Source) Edit(draft => draft with { Source = source.Text ?? string.Empty, Dirty = true }); };
         save = Forms.Button("Save entry", "primary", SaveAsync);
         error.IsVisible = false;
         // Switching kind clears Id because an id chosen under one kind is not offered in the other
@@ -95,13 +97,16 @@ public sealed class PluginProfileEntryEditor : Common.UI.Controls.Watching<Profi
         sheet.Close();
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(views.SubscribeChangesAsync)];
+
     protected override Task<ProfileEntryDraft> ReadAsync(CancellationToken cancellationToken) =>
         Task.FromResult(Draft);
 
     protected override void Render(ProfileEntryDraft? previous, ProfileEntryDraft current) {
         var draft = current;
         // While syncing is set, control events raised by assigning values below are ignored by
-        // Edit, so rendering the draft never writes back into state or marks it dirty.
+        // Edit (the text boxes' later TextChanged matches the draft), so rendering the draft never
+        // writes back into state or marks it dirty.
         syncing = true;
         try {
             if (draft.Original is null) {

@@ -58,6 +58,8 @@ public sealed class PluginProfilesPanel : Watching<PluginProfilesPanel.Shown>
         Content = root;
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(views.SubscribeChangesAsync)];
+
     /// <summary>Loads the saved profile inventory once.</summary>
     protected override Task InitializeAsync(CancellationToken cancellationToken) => LoadProfilesAsync();
 

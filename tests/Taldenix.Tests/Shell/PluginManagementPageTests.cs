@@ -1,5 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,6 +31,77 @@ public sealed class PluginManagementPageTests
     public Task The_plugins_page_lists_a_plugin_and_turns_it_off() => UiSession.Run(async () =>
     {
         const string id = "taldenix.diagnostic.logs";
+        var (shown, manager) = await OpenAsync(id);
+        await using var __ = shown;
+        await using var _ = manager;
+        var window = shown.Window;
+        Border Row() => window.GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-row") && AutomationProperties.GetName(box) == "Log diagnostics");
+        string Chip() => Row().GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-chip")).GetVisualDescendants().OfType<TextBlock>().Single().Text!;
+        await shown.SettleAsync(() => shown.Shown().Contains("Log diagnostics"));
+        Assert.NotEqual("Off", Chip());
+
+        var more = Row().GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions");
+        ((MenuFlyout)more.Flyout!).Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Turn off")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        for (var waited = 0; waited < 30_000 && Chip() != "Off"; waited += 25) await shown.SettleAsync();
+        Assert.Equal("Off", Chip());
+        var family = (await manager.ReadCatalogAsync()).Families.Single(item => item.PluginId == id);
+        Assert.False(family.RequestedEnabled);
+        Assert.Null(family.ActiveGeneration);
+    });
+
+    /// <summary>
+    /// Settings → Plugins → Profiles, clicked and typed: New profile opens the editor, an untouched entry editor cancels,
+    /// an entry added there turns the feature off, Create profile saves it and the list shows it; Edit opens it again and
+    /// Escape closes it unchanged.
+    /// </summary>
+    [Fact]
+    public Task A_profile_is_made_in_the_profiles_sheet_and_an_edit_is_cancelled() => UiSession.Run(async () =>
+    {
+        var (shown, manager) = await OpenAsync("taldenix.diagnostic.logs");
+        await using var __ = shown;
+        await using var _ = manager;
+        var window = shown.Window;
+        IEnumerable<Control> In(string target) => window.GetVisualDescendants().OfType<Taldenix.Agent.Common.UI.Composition.CompositionTarget>()
+            .Where(sheet => sheet.TargetName == target).SelectMany(sheet => sheet.GetVisualDescendants()).OfType<Control>();
+        async Task Click(string target, string label)
+        {
+            await shown.SettleAsync(() => In(target).OfType<Button>().Any(button => Equals(button.Content, label)));
+            In(target).OfType<Button>().Last(button => Equals(button.Content, label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await shown.SettleAsync();
+        }
+        await shown.SettleAsync(() => shown.Shown().Contains("Log diagnostics"));
+        window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Profiles")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Click("plugin-profiles", "New profile");
+        await shown.SettleAsync(() => In("profile-editor").OfType<TextBox>().Any());
+        In("profile-editor").OfType<TextBox>().First().Focus();
+        window.KeyTextInput("Quiet");
+        await Click("profile-editor", "Add entry");
+        await Click("profile-entry-editor", "Cancel");
+        Assert.Empty(In("profile-entry-editor"));
+        await Click("profile-editor", "Add entry");
+        await shown.SettleAsync(() => In("profile-entry-editor").OfType<ComboBox>().Any());
+        In("profile-entry-editor").OfType<ComboBox>().Single(box => box.PlaceholderText == "Choose by name").SelectedIndex = 0;
+        In("profile-entry-editor").OfType<CheckBox>().Single().IsChecked = false;
+        await Click("profile-entry-editor", "Add entry");
+        await Click("profile-editor", "Create profile");
+        await shown.SettleAsync(() => shown.Shown().Contains("Quiet"));
+        Assert.Contains("Quiet", shown.Shown());
+        var saved = (await manager.ListProfilesAsync()).Single(profile => profile.Name == "Quiet");
+        Assert.False(Assert.Single(saved.Entries).RequestedEnabled);
+
+        In("plugin-profiles").OfType<Border>().Single(box => box.Classes.Contains("plugin-profile") && box.GetVisualDescendants().OfType<TextBlock>().Any(name => name.Text == "Quiet"))
+            .GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Edit")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await shown.SettleAsync(() => In("profile-editor").Any());
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await shown.SettleAsync(() => !In("profile-editor").Any());
+        Assert.Empty(In("profile-editor"));
+        var kept = (await manager.ListProfilesAsync()).Single(profile => profile.Name == "Quiet");
+        Assert.Equal((saved.Revision, saved.Entries.Single()), (kept.Revision, kept.Entries.Single()));
+    });
+
+    /// <summary>The plugins page over the manager as the plugin-management package creates it from the program's composition, with one bundled feature as default.</summary>
+    private static async Task<(ShellWindow, PluginManager)> OpenAsync(string id)
+    {
         var home = Directory.CreateTempSubdirectory("plugins-page-").FullName;
         var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
         platform.PrepareProcess();
@@ -42,9 +115,9 @@ public sealed class PluginManagementPageTests
         services.AddSingleton<IPersist>(new OsUserPersist(Path.Combine(home, "state")));
         // The sessions role's package (114) is not built yet: the feature's start asks the sessions service for nothing here.
         services.AddSingleton(RemoteFake.Of<ICoreSessions>());
-        await using var provider = services.BuildServiceProvider();
+        var provider = services.BuildServiceProvider();
         await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
-        await using var manager = ActivatorUtilities.CreateInstance<PluginManager>(provider);
+        var manager = ActivatorUtilities.CreateInstance<PluginManager>(provider);
         IPluginManagement management = manager;
         await management.PrepareStartupAsync().WaitAsync(TimeSpan.FromSeconds(60));
         await management.ActivateStartupAsync(provider.GetRequiredService<PluginGenerationFactory>()).WaitAsync(TimeSpan.FromSeconds(60));
@@ -58,18 +131,6 @@ public sealed class PluginManagementPageTests
         window.SetValue(ShellContext.ContextProperty, shell);
         window.Show();
         var shown = new ShellWindow { Provider = provider, Shell = shell, Window = window };
-        Border Row() => window.GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-row") && AutomationProperties.GetName(box) == "Log diagnostics");
-        string Chip() => Row().GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-chip")).GetVisualDescendants().OfType<TextBlock>().Single().Text!;
-        await shown.SettleAsync(() => shown.Shown().Contains("Log diagnostics"));
-        Assert.NotEqual("Off", Chip());
-
-        var more = Row().GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions");
-        ((MenuFlyout)more.Flyout!).Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Turn off")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        for (var waited = 0; waited < 30_000 && Chip() != "Off"; waited += 25) await shown.SettleAsync();
-        Assert.Equal("Off", Chip());
-        var family = (await manager.ReadCatalogAsync()).Families.Single(item => item.PluginId == id);
-        Assert.False(family.RequestedEnabled);
-        Assert.Null(family.ActiveGeneration);
-        window.Close();
-    });
+        return (shown, manager);
+    }
 }
