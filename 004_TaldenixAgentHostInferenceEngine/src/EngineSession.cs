@@ -74,8 +74,8 @@ internal sealed class EngineSession(IEngineLibrary library, JsonRpc connection, 
             catch (Exception failure)
             {
                 // An unexpected library exception becomes a load failure with an empty report, so
-                // the client always receives a load report.
-                throw await LoadFailedAsync(new EngineLoadReport(request.ConnectionId, null, null, [], DateTimeOffset.UtcNow), $"The library failed while loading ({failure.GetType().FullName}).").ConfigureAwait(false);
+                // the client always receives a load report, with the library's reason (and its cause's).
+                throw await LoadFailedAsync(new EngineLoadReport(request.ConnectionId, null, null, [], DateTimeOffset.UtcNow), $"The library failed while loading ({failure.GetType().FullName}): {failure.Message}{(failure.InnerException is { } cause ? " " + cause.Message : string.Empty)}").ConfigureAwait(false);
             }
             bool adopted;
             lock (gate)

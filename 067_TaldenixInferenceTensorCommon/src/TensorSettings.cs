@@ -141,7 +141,7 @@ public sealed class TensorSettings : InferenceSettings<TensorSetupChanges> {
 				id => EditDraft(() => { if (id.StartsWith(prefix, StringComparison.Ordinal)) _companions.Remove(id); ClearResolution(); })));
 			sections.Add(new("elsewhere", "Use a model from somewhere else", elsewhere.AsReadOnly(), true));
 		}
-		return new[] { new SetupStep("model", "Model and backend", "Select a supported pack. Browsing and saving never install or load weights.", sections) };
+		return new[] { new SetupStep("model", "Model and backend", "Select a supported pack. Browsing and saving never install or load weights.", sections) { ActionIds = CreateActions().Select(action => action.Id).ToArray() } };
 	}
 
 	private SetupInstallStatus InstallStatus(TensorModelPackDefinition selection) {

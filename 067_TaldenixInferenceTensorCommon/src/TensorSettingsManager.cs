@@ -145,8 +145,9 @@ public sealed class TensorSettingsManager
 				return await VerifyAsync(settings, cancellationToken).ConfigureAwait(false);
 			case "load":
 				// Load, unload and stop assume an instance was supplied; without one these actions
-				// throw.
-				await _instance!
+				// throw. The instance is started first (Start, then Load); a started one ignores it.
+				await _instance!.StartAsync(cancellationToken).ConfigureAwait(false);
+				await _instance
 					.LoadAsync(settings.Model, cancellationToken)
 					.ConfigureAwait(false);
 				await RefreshStatusAsync(settings).ConfigureAwait(false);
