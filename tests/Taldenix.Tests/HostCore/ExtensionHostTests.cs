@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using StreamJsonRpc;
+using Taldenix.Agent.Host.Core.Extensions;
+using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Extensions;
 using Taldenix.Agent.Extensions.Protocol;
 using Taldenix.Agent.Sdk;
@@ -92,6 +94,19 @@ public sealed class ExtensionHostTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    /// <summary>The desktop's output holds the extension host where its layout names it, as ExtensionHostOptions starts it.</summary>
+    [Fact]
+    public async Task TheDesktopsExtensionHostIsWhereItsLayoutNamesIt()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Taldenix.sln"))) root = Path.GetDirectoryName(root)!;
+        string desktop = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(root, "build", "Taldenix.Agent.Host.Desktop", "bin"),
+            "Taldenix.Agent.Host.Desktop.dll", SearchOption.AllDirectories).Single())!;
+        var layout = new FlatAppLayout(desktop, "taldenix.png", string.Empty);
+        var supplied = await new ExtensionHostLibraries(new ExtensionHostOptions(layout.ExtensionHostExecutable, [])).ReadAsync();
+        Assert.Contains("Taldenix", supplied);
     }
 
     private static async Task<int> ExitOf(Process process)

@@ -1,4 +1,12 @@
 using System.Diagnostics;
+using System.Text.Json;
+using StreamJsonRpc;
+using Taldenix.Agent.Host.Core.Connections;
+using Taldenix.Agent.Host.Desktop.Platform;
+using Taldenix.Agent.Host.Engines;
+using Taldenix.Agent.Host.Inference.Engine.Protocol;
+using Taldenix.Inference.Tensor.Common;
+using Taldenix.Inference.Tensor.STT.Whisper;
 using Xunit;
 
 namespace Taldenix.Tests.Tensor;
@@ -46,6 +54,49 @@ public sealed class EngineHostTests
         Assert.Equal(3, await ExitOf(Start(Tests, "No.Such.Entry", "agentds-engine/1")));
         Assert.Equal(3, await ExitOf(Start(Tests, typeof(EngineHostTests).FullName!, "agentds-engine/1")));
         Assert.Equal(4, await ExitOf(Start(Tests, typeof(FailingEngineEntry).FullName!, "agentds-engine/1")));
+    }
+
+    /// <summary>
+    /// The engine host beside the desktop, where its layout names it, runs the core.inference package's engine entry
+    /// as EngineLauncher starts it, and a model that isn't installed is refused with the library's own reason.
+    /// </summary>
+    [Fact]
+    public async Task TheDesktopsEngineHostRunsThePackagesEntryAndRefusesAMissingModelWithTheLibrarysReason()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Taldenix.sln"))) root = Path.GetDirectoryName(root)!;
+        string desktop = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(root, "build", "Taldenix.Agent.Host.Desktop", "bin"),
+            "Taldenix.Agent.Host.Desktop.dll", SearchOption.AllDirectories).Single())!;
+        var layout = new FlatAppLayout(desktop, "taldenix.png", string.Empty);
+        string package = Path.Combine(layout.BundledPluginsRoot, "inference-1.0.0.0");
+        ProcessStartInfo start = new(layout.EngineHostExecutable)
+        {
+            WorkingDirectory = package, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        start.ArgumentList.Add(Path.Combine(package, RemoteEngineBinding.LibraryEntryAssembly));
+        start.ArgumentList.Add(RemoteEngineBinding.LibraryEntryType);
+        start.ArgumentList.Add(EngineHostLaunch.Dialect);
+        using Process host = Process.Start(start)!;
+        _ = host.StandardError.ReadToEndAsync();
+        string store = Directory.CreateTempSubdirectory("engine-store-").FullName;
+        try
+        {
+            using JsonRpc connection = EngineConnection.Create(host.StandardInput.BaseStream, host.StandardOutput.BaseStream, new EngineFrames(64 * 1024 * 1024));
+            connection.StartListening();
+            var pack = TensorSpeechModels.Whisper[0];
+            var initialize = new EngineInitialize(3, RemoteEngineBinding.InferenceLibraryVersion(), "tensor-whisper-test", "taldenix.tensor.whisper",
+                JsonSerializer.SerializeToElement(new TensorSetupConfiguration("taldenix.tensor.whisper", pack.Key, TensorBackendKind.Auto), TensorJson.SetupConfiguration),
+                JsonSerializer.SerializeToElement(pack, TensorJson.ModelPack), store, store, "linux-x64", []);
+            var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() =>
+                connection.InvokeWithParameterObjectAsync<EngineInitialized>("engine/initialize", initialize).WaitAsync(TimeSpan.FromSeconds(60)));
+            Assert.Equal(-32010, refused.ErrorCode);
+            Assert.Matches(@"^The library failed while loading \([^)]+\): \S", refused.Message);
+            await host.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            Directory.Delete(store, true);
+        }
     }
 
     private static async Task<int> ExitOf(Process process)
