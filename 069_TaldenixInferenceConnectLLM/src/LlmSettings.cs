@@ -43,7 +43,8 @@ public sealed class LlmSettings : InferenceSettings<LlmSetupChanges>
     internal string AuthorizationCallback { get; private set; } = string.Empty;
     internal bool CliPrerequisite { get; set; }
     internal bool ChecksExternalTool => _provider.AuthenticationCheck == LlmProviderAuthenticationCheck.ExternalTool;
-    internal bool RequiresSignInToken => SignIn?.IsRequired == true;
+    /// <summary>A required sign-in leaves a token in the draft, unless the provider's own tool signs in (checked through it).</summary>
+    internal bool RequiresSignInToken => SignIn?.IsRequired == true && !ChecksExternalTool;
     internal bool HasSignInToken => !string.IsNullOrEmpty(_credential);
     internal bool HasSignInAction => SignIn is not null;
     internal bool UsesApple => Transport == LlmTransport.AppleFoundationModels;

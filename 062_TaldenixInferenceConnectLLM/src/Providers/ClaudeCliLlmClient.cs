@@ -14,7 +14,8 @@ namespace Taldenix.Inference.Connect.LLM.Providers;
 /// standard input and the reply streams back as stream-json lines. The agent client also uses it
 /// for its summary requests.
 /// </summary>
-internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSessionProcessFactory sessions) : ILlmClient, ILlmContextEstimator
+internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSessionProcessFactory sessions) : ILlmClient, ILlmContextEstimator,
+    IExternalLlmAuthenticationProbe
 {
     private static readonly LlmProviderCapabilities Capabilities = new()
     {
@@ -206,6 +207,36 @@ internal sealed class ClaudeCliLlmClient(IClaudeCliRunner runner, IClaudeCliSess
             }
         }
         throw new LlmProviderException("Claude CLI ended before it listed its models.", Transport, providerCode: "claude_cli_model_initialization_failed");
+    }
+
+    /// <summary>
+    /// The CLI's own sign-in, as <c>claude auth status --json</c> reports it: signed in when it
+    /// reports <c>loggedIn</c>; a CLI that cannot be started is not installed.
+    /// </summary>
+    public async Task<ExternalAuthenticationState> CheckAuthenticationAsync(LlmConnection connection, CancellationToken cancellationToken = default)
+    {
+        ClaudeCliConfiguration.ValidateConnection(connection);
+        ClaudeCliProcessResult result;
+        try
+        {
+            result = await runner.RunAsync(new ClaudeCliInvocation(
+                ClaudeCliConfiguration.ResolveExecutable(connection.Endpoint), ["auth", "status", "--json"], string.Empty, Environment.CurrentDirectory)
+            { AccountToken = ClaudeCliEnvironment.AccountToken(LlmCredential.Parse(connection.Credential)) }, cancellationToken);
+        }
+        catch (ClaudeCliUnavailableException)
+        {
+            return ExternalAuthenticationState.NotInstalled;
+        }
+        try
+        {
+            using var status = JsonDocument.Parse(result.StandardOutput);
+            return status.RootElement.ValueKind == JsonValueKind.Object && status.RootElement.TryGetProperty("loggedIn", out var signedIn)
+                && signedIn.ValueKind == JsonValueKind.True ? ExternalAuthenticationState.SignedIn : ExternalAuthenticationState.SignedOut;
+        }
+        catch (JsonException)
+        {
+            return ExternalAuthenticationState.SignedOut;
+        }
     }
 
     public string? EstimateDiagnostic => "Estimated with a tokenizer that is not this model's; the CLI's own framing is not counted.";

@@ -51,14 +51,15 @@ internal static partial class CliProcessLauncher
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        // Must run before the platform branches, since Unix group signalling relies on the child
-        // leading its own session.
-        CliProcessTermination.Isolate(start);
-
         if (OperatingSystem.IsWindows())
             ConfigureWindows(start, executable, arguments);
         else
             ConfigureUnix(start, executable, arguments, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+
+        // Runs once the program and its arguments are in place: on Unix the child is started
+        // through setsid, which takes them as its own, so it leads its own session, as Unix group
+        // signalling relies on.
+        CliProcessTermination.Isolate(start);
 
         return start;
     }

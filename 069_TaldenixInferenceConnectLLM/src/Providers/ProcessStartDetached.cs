@@ -19,8 +19,10 @@ internal static class ProcessStartDetached
             get => startInfo.FileName == SetSid;
             set
             {
-                if (!value || startInfo.StartDetached || OperatingSystem.IsWindows()) return;
                 var program = startInfo.FileName;
+                // A program that is not there is left to fail its own start, as a detached start
+                // does; setsid would start and report it only in its exit code.
+                if (!value || startInfo.StartDetached || OperatingSystem.IsWindows() || !Exists(program)) return;
                 startInfo.FileName = SetSid;
                 if (startInfo.ArgumentList.Count > 0 || string.IsNullOrEmpty(startInfo.Arguments))
                     startInfo.ArgumentList.Insert(0, program);
@@ -29,4 +31,9 @@ internal static class ProcessStartDetached
             }
         }
     }
+
+    private static bool Exists(string program) => program.Contains('/')
+        ? File.Exists(program)
+        : (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+            .Any(directory => File.Exists(Path.Combine(directory, program)));
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Common.LLM;
 using Taldenix.Inference.Connect.LLM;
 using Xunit;
@@ -134,5 +135,28 @@ public sealed class CliProviderTests
         Assert.True(events.OfType<LlmAgentToolEvent>().Last().Success);
         Assert.Equal("echo: tool result: sunny", events.OfType<LlmAgentMessageCompletedEvent>().Last().Text);
         Assert.Equal(LlmAgentCompletionReason.Completed, Assert.IsType<LlmAgentTurnCompletedEvent>(events[^1]).Reason);
+    }
+
+    private sealed class NoCommit : ISetupCommitTarget<LlmSetupChanges>
+    {
+        public Task<SetupCommitResult> CommitAsync(LlmSetupChanges changes, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task AClaudeConnectionIsCheckedThroughTheClaudeProgramAndListsItsModelsInTheSheet()
+    {
+        using var data = new TemporaryDataFolder();
+        await using var provider = Services(LlmTransport.AnthropicClaudeCli, StandIn("ClaudeCli", "claude"), data);
+        await using var manager = provider.GetRequiredService<LlmProviderService>().CreateSettingsManager(new NoCommit());
+        var settings = await manager.OpenAsync(LlmTransport.AnthropicClaudeCli, new SetupConfigurationIdentity(SetupChangeIntent.Create, "draft-1", null));
+        settings.Steps.SelectMany(step => step.Sections).SelectMany(section => section.Fields).OfType<SetupTextField>()
+            .Single(field => field.Description.Id == "endpoint").SetValue(StandIn("ClaudeCli", "claude"));
+
+        var check = await manager.RunAsync(settings, "check");
+        var models = await manager.QueryChoicesAsync(settings, "model", new SetupChoiceQuery());
+
+        Assert.Equal(SetupActionState.Completed, check.State);
+        Assert.True(settings.Status.Authenticated.Value);
+        Assert.Equal(["claude-sonnet-4-5"], models.Choices.Select(choice => choice.Value));
     }
 }
