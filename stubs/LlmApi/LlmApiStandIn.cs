@@ -20,21 +20,25 @@ public sealed class LlmApiStandIn : IAsyncDisposable
     private readonly Task loop;
     private int responses;
 
-    public LlmApiStandIn(string model = "stand-in-model")
+    public LlmApiStandIn(string model = "stand-in-model", int port = 0)
     {
         Model = model;
         // A free port is probed and then bound; another process may take it in between, so the
-        // bind is tried again on a fresh port a few times.
+        // bind is tried again on a fresh port a few times. A given port is bound as it is.
+        var given = port != 0;
         for (var attempt = 1; ; attempt++)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            if (!given)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
             listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             try { listener.Start(); }
-            catch (HttpListenerException) when (attempt < 5) { listener.Close(); continue; }
+            catch (HttpListenerException) when (attempt < 5 && !given) { listener.Close(); continue; }
             BaseUrl = $"http://127.0.0.1:{port}/v1";
             break;
         }
