@@ -55,11 +55,14 @@ public sealed partial class SetupFieldInput
                 PlaceholderText = "Choose or search"
             };
             AutomationProperties.SetName(openChoices, choice.Description.DisplayName);
-            openChoices.SelectionChanged += (_, _) => { if (!syncing && openChoices.SelectedItem is SetupChoice typed && typed.Value != Value && field is SetupChoiceField current) _ = ChooseAsync(current, typed.Value); };
+            // The choice is applied after the list has finished its selection: applying it reloads
+            // the choices, which must not replace the list's items while it is still selecting.
+            openChoices.SelectionChanged += (_, _) => { if (!syncing && openChoices.SelectedItem is SetupChoice typed && typed.Value != Value && field is SetupChoiceField current) Dispatcher.UIThread.Post(() => _ = ChooseAsync(current, typed.Value)); };
             // Losing focus or pressing Enter commits free text, but only for fields that allow
-            // manual entry, as ChooseTyped checks. Enter is caught in the tunnel phase, before the
-            // AutoCompleteBox handles it itself.
-            openChoices.LostFocus += (_, _) => ChooseTyped();
+            // manual entry, as ChooseTyped checks. Focus moving into the open drop-down or back to
+            // the box's text (as a click on one of the list's items does) is not losing it. Enter
+            // is caught in the tunnel phase, before the AutoCompleteBox handles it itself.
+            openChoices.LostFocus += (_, _) => { if (!openChoices.IsDropDownOpen && !openChoices.IsKeyboardFocusWithin) ChooseTyped(); };
             openChoices.AddHandler(InputElement.KeyDownEvent, (_, args) => { if (args.Key == Key.Enter) ChooseTyped(); }, RoutingStrategies.Tunnel);
             panel.Children.Add(openChoices);
             if (choice.AllowsManualEntry)
