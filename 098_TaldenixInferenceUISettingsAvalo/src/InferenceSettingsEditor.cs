@@ -104,11 +104,13 @@ public sealed class InferenceSettingsEditor : UserControl
         fields.Clear();
     }
 
-    /// <summary>What the current step holds; the tree is rebuilt only when this changes, so an
-    /// input keeps its focus while the user types.</summary>
+    /// <summary>What the current step holds, with whether each of its actions is available (an
+    /// action's button and reason are drawn with the step); the tree is rebuilt only when this
+    /// changes, so an input keeps its focus while the user types.</summary>
     private string Shape(IReadOnlyList<SetupStep> steps) => string.Join("|", steps.Skip(step).Take(1)
         .SelectMany(current => current.Sections.SelectMany(section => section.Fields)
-            .Select(field => field.GetType().Name + ":" + field.Description.Id).Concat(current.ActionIds))
+            .Select(field => field.GetType().Name + ":" + field.Description.Id)
+            .Concat(current.ActionIds.Select(id => id + ":" + settings.Actions.FirstOrDefault(action => action.Id == id)?.IsEnabled)))
         .Append(settings.Interaction?.GetType().Name ?? string.Empty).Append(steps.Count + "/" + step));
 
     private void Render()
