@@ -124,7 +124,7 @@ public sealed class LlmSettings : InferenceSettings<LlmSetupChanges>
                 _provider.EndpointKind == LlmProviderEndpointKind.Executable ? SetupPathSelectionKind.File : null));
         if (_provider.AcceptsApiKey)
             connection.Add(new SetupTextField(new("api-key", "API key") { HelpText = HasSignInToken ? "A key is stored; enter a new one to replace it." : null },
-                string.Empty, string.Empty, value => Edit(() => { _apiKey = (value ?? string.Empty).Trim(); _credentialEdit = _apiKey.Length > 0 ? SetupSecretEdit.Replace(_apiKey) : SetupSecretEdit.Keep; })));
+                _apiKey, string.Empty, value => Edit(() => { _apiKey = (value ?? string.Empty).Trim(); _credentialEdit = _apiKey.Length > 0 ? SetupSecretEdit.Replace(new LlmCredential { ApiKey = _apiKey }.Serialize()) : SetupSecretEdit.Keep; })));
         var model = new SetupChoiceField(new("model", "Model") { IsRequired = true }, ModelId ?? string.Empty, _provider.DefaultModelId,
             value => Edit(() => ModelId = string.IsNullOrWhiteSpace(value) ? null : value.Trim()), true, SetupSideEffect.Network, SetupChoiceCapabilities.Searchable);
         return [.. _provider.SetupSteps.Select((step, index) => step with
