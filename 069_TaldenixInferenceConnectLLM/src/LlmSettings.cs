@@ -43,7 +43,8 @@ public sealed class LlmSettings : InferenceSettings<LlmSetupChanges>
     internal string AuthorizationCallback { get; private set; } = string.Empty;
     internal bool CliPrerequisite { get; set; }
     internal bool ChecksExternalTool => _provider.AuthenticationCheck == LlmProviderAuthenticationCheck.ExternalTool;
-    internal bool RequiresSignInToken => SignIn?.IsRequired == true;
+    /// <summary>A required sign-in leaves a token in the draft, unless the provider's own tool signs in (checked through it).</summary>
+    internal bool RequiresSignInToken => SignIn?.IsRequired == true && !ChecksExternalTool;
     internal bool HasSignInToken => !string.IsNullOrEmpty(_credential);
     internal bool HasSignInAction => SignIn is not null;
     internal bool UsesApple => Transport == LlmTransport.AppleFoundationModels;
@@ -124,7 +125,7 @@ public sealed class LlmSettings : InferenceSettings<LlmSetupChanges>
                 _provider.EndpointKind == LlmProviderEndpointKind.Executable ? SetupPathSelectionKind.File : null));
         if (_provider.AcceptsApiKey)
             connection.Add(new SetupTextField(new("api-key", "API key") { HelpText = HasSignInToken ? "A key is stored; enter a new one to replace it." : null },
-                string.Empty, string.Empty, value => Edit(() => { _apiKey = (value ?? string.Empty).Trim(); _credentialEdit = _apiKey.Length > 0 ? SetupSecretEdit.Replace(_apiKey) : SetupSecretEdit.Keep; })));
+                _apiKey, string.Empty, value => Edit(() => { _apiKey = (value ?? string.Empty).Trim(); _credentialEdit = _apiKey.Length > 0 ? SetupSecretEdit.Replace(new LlmCredential { ApiKey = _apiKey }.Serialize()) : SetupSecretEdit.Keep; })));
         var model = new SetupChoiceField(new("model", "Model") { IsRequired = true }, ModelId ?? string.Empty, _provider.DefaultModelId,
             value => Edit(() => ModelId = string.IsNullOrWhiteSpace(value) ? null : value.Trim()), true, SetupSideEffect.Network, SetupChoiceCapabilities.Searchable);
         return [.. _provider.SetupSteps.Select((step, index) => step with
