@@ -117,7 +117,7 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
             context.Candidate.Version, context.Candidate.PackageFingerprint, context.HasHandoff);
         var folders = await FoldersAsync(token).ConfigureAwait(false);
         var observed = await SearchClientRuntime.ProbeStoreOpeningAsync(
-            folders, new SearchStoreProbeRequest(context.OperationId, expected, null, request), token).ConfigureAwait(false);
+            folders, new SearchStoreProbeRequest(context.OperationId, expected, null, request), token, Context.PackageDirectory).ConfigureAwait(false);
         // A probe that reports the store uninstalled because it is in use means a running service
         // still holds it; stopping that service without creating folders or passing model files,
         // then probing once more, lets the writer check see the real image instead of failing on
@@ -125,14 +125,14 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
         if (observed.Kind == SearchStoreImageKind.Unknown && observed.ErrorCode == "StoreInUse")
         {
             await SearchClientRuntime.StopServiceAsync(
-                folders with { CreateIfMissing = false, ModelFiles = null }, token).ConfigureAwait(false);
+                folders with { CreateIfMissing = false, ModelFiles = null }, token, Context.PackageDirectory).ConfigureAwait(false);
             observed = await SearchClientRuntime.ProbeStoreOpeningAsync(
-                folders, new SearchStoreProbeRequest(context.OperationId, expected, null, request), token).ConfigureAwait(false);
+                folders, new SearchStoreProbeRequest(context.OperationId, expected, null, request), token, Context.PackageDirectory).ConfigureAwait(false);
         }
         // The observed writer is checked before PrepareStoreAsync, so a store owned by an unknown
         // or mismatched writer is refused without being prepared for this candidate.
         ValidateObservedWriter(store, context, observed);
-        return await SearchClientRuntime.PrepareStoreAsync(folders, request, token).ConfigureAwait(false);
+        return await SearchClientRuntime.PrepareStoreAsync(folders, request, token, Context.PackageDirectory).ConfigureAwait(false);
     }
 
     internal static void ValidateObservedWriter(MemorySessionStore store, CoreStoreOpeningContext context, SearchStoreEvidence observed)
@@ -204,10 +204,10 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
     }
 
     private async Task<SearchClient> ConnectAsync(CancellationToken token) =>
-        await SearchClientRuntime.ConnectAsync(await FoldersAsync(token).ConfigureAwait(false), token).ConfigureAwait(false);
+        await SearchClientRuntime.ConnectAsync(await FoldersAsync(token).ConfigureAwait(false), token, Context.PackageDirectory).ConfigureAwait(false);
 
     private async Task StopServiceAsync(CancellationToken token) =>
-        await SearchClientRuntime.StopServiceAsync(await FoldersAsync(token).ConfigureAwait(false), token).ConfigureAwait(false);
+        await SearchClientRuntime.StopServiceAsync(await FoldersAsync(token).ConfigureAwait(false), token, Context.PackageDirectory).ConfigureAwait(false);
 
     private async Task<ServiceFolders> FoldersAsync(CancellationToken token)
     {

@@ -12,18 +12,21 @@ public static partial class SearchClientRuntime
 {
     public static Task<SearchClient> ConnectAsync(
         ServiceFolders folders,
-        CancellationToken cancellationToken = default) =>
-        ConnectAsync(CreatePlatform(), folders, cancellationToken);
+        CancellationToken cancellationToken = default,
+        string? packageDirectory = null) =>
+        ConnectAsync(CreatePlatform(), folders, cancellationToken, packageDirectory);
 
     internal static async Task<SearchClient> ConnectAsync(
         IServicePlatform platform,
         ServiceFolders folders,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        string? packageDirectory = null)
     {
         var registration = await InstallAsync(
             platform,
             folders,
-            cancellationToken).ConfigureAwait(false);
+            cancellationToken,
+            packageDirectory: packageDirectory).ConfigureAwait(false);
         return await SearchClient.ConnectAsync(
             platform,
             registration,
@@ -33,7 +36,8 @@ public static partial class SearchClientRuntime
 
     public static async Task StopServiceAsync(
         ServiceFolders folders,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        string? packageDirectory = null)
     {
         var platform = CreatePlatform();
         ServiceRegistration registration;
@@ -42,7 +46,8 @@ public static partial class SearchClientRuntime
             registration = await InstallAsync(
                 platform,
                 folders,
-                cancellationToken).ConfigureAwait(false);
+                cancellationToken,
+                packageDirectory: packageDirectory).ConfigureAwait(false);
         }
         catch (ServiceProtocolException error) when (
             error.Code == Taldenix.LocalServices.Contracts.ServiceErrorCode.PackageInvalid &&
@@ -106,20 +111,22 @@ public static partial class SearchClientRuntime
     public static Task<SearchStoreOpening> PrepareStoreAsync(
         ServiceFolders folders,
         SearchStoreOpenRequest request,
-        CancellationToken cancellationToken = default) =>
-        PrepareStoreAsync(CreatePlatform(), folders, request, cancellationToken);
+        CancellationToken cancellationToken = default,
+        string? packageDirectory = null) =>
+        PrepareStoreAsync(CreatePlatform(), folders, request, cancellationToken, packageDirectory);
 
     internal static async Task<SearchStoreOpening> PrepareStoreAsync(
         IServicePlatform platform,
         ServiceFolders folders,
         SearchStoreOpenRequest request,
-        CancellationToken token)
+        CancellationToken token,
+        string? packageDirectory = null)
     {
         // A prepared opening installs and restarts the service, so only a caller that may create
         // folders, the owner, may start one.
         if (!folders.CreateIfMissing)
             throw new ArgumentException("A prepared opening requires the service owner.", nameof(folders));
-        var reader = await ReadReaderAsync(token).ConfigureAwait(false);
+        var reader = await ReadReaderAsync(token, packageDirectory).ConfigureAwait(false);
         request = request with { ReaderSchema = SearchStoreIdentity.ValidateReader(reader, null, null) };
         var readerDigest = reader.BuildDigest;
         ServiceRegistration? existing = null;
@@ -130,7 +137,8 @@ public static partial class SearchClientRuntime
             existing = await InstallAsync(
                 platform,
                 folders with { CreateIfMissing = false, ModelFiles = null },
-                token).ConfigureAwait(false);
+                token,
+                packageDirectory: packageDirectory).ConfigureAwait(false);
         }
         catch (ServiceProtocolException error) when (error.Code == Taldenix.LocalServices.Contracts.ServiceErrorCode.PackageInvalid) { }
         SearchStoreEvidence before;
@@ -172,7 +180,7 @@ public static partial class SearchClientRuntime
                                 receipt,
                                 _ => Task.FromResult(receipt),
                                 () => Task.CompletedTask,
-                                cancellation => ResolveFailureAsync(platform, folders, request, warm.ImageFingerprint, null, cancellation));
+                                cancellation => ResolveFailureAsync(platform, folders, request, warm.ImageFingerprint, null, cancellation, packageDirectory));
                         }
                     }
                     catch (Exception error) when (
@@ -235,7 +243,8 @@ public static partial class SearchClientRuntime
             registration = await InstallAsync(platform, folders, token,
                 new ServiceStartupState(
                     request.OperationId,
-                    JsonSerializer.SerializeToUtf8Bytes(request, SearchJson.Options))).ConfigureAwait(false);
+                    JsonSerializer.SerializeToUtf8Bytes(request, SearchJson.Options)),
+                packageDirectory: packageDirectory).ConfigureAwait(false);
             var bound = await SearchClient.ConnectTransportAsync(platform, registration, token).ConfigureAwait(false);
             connected = bound;
             var committed = await bound.OpeningCallAsync<SearchStoreOpenReceipt>(
@@ -275,7 +284,8 @@ public static partial class SearchClientRuntime
                             request,
                             registration.StoreId,
                             request.BeforeImageFingerprint),
-                        CancellationToken.None).ConfigureAwait(false);
+                        CancellationToken.None,
+                        packageDirectory).ConfigureAwait(false);
                     if (durable.RecordedCommit is { } receipt &&
                         receipt.OperationId == request.OperationId &&
                         Matches(receipt, request))
@@ -299,7 +309,7 @@ public static partial class SearchClientRuntime
                 await installation.ClearStartupStateAsync(
                     request.OperationId,
                     CancellationToken.None).ConfigureAwait(false);
-            }, cancellation => ResolveFailureAsync(platform, folders, request, before.ImageFingerprint, null, cancellation));
+            }, cancellation => ResolveFailureAsync(platform, folders, request, before.ImageFingerprint, null, cancellation, packageDirectory));
             // Publishing happens only after the opening object exists. An uncommitted opening
             // waits for Commit.
             if (committed.Committed)
@@ -316,7 +326,8 @@ public static partial class SearchClientRuntime
                 request,
                 before.ImageFingerprint,
                 error,
-                CancellationToken.None).ConfigureAwait(false);
+                CancellationToken.None,
+                packageDirectory).ConfigureAwait(false);
             if (connected is not null)
                 await connected.DisposeAsync().ConfigureAwait(false);
             throw failure;
@@ -329,9 +340,10 @@ public static partial class SearchClientRuntime
         SearchStoreOpenRequest request,
         string before,
         Exception? error,
-        CancellationToken token)
+        CancellationToken token,
+        string? packageDirectory = null)
     {
-        request = request with { ReaderSchema = await ReadReaderAsync(token).ConfigureAwait(false) };
+        request = request with { ReaderSchema = await ReadReaderAsync(token, packageDirectory).ConfigureAwait(false) };
         // Evidence is re-bound against the reader catalog currently shipped in the package, not
         // the schema carried by the request, so the recovered commit is judged by the client build
         // actually present now.
@@ -344,7 +356,8 @@ public static partial class SearchClientRuntime
             var registration = await InstallAsync(
                 platform,
                 folders with { CreateIfMissing = false, ModelFiles = null },
-                token).ConfigureAwait(false);
+                token,
+                packageDirectory: packageDirectory).ConfigureAwait(false);
             await new ServiceConnector(platform, registration, _ => { })
                 .StopAsync(token).ConfigureAwait(false);
             observation = await ProbeStoppedAsync(
@@ -408,8 +421,9 @@ public static partial class SearchClientRuntime
     public static Task<SearchStoreEvidence> ProbeStoreOpeningAsync(
         ServiceFolders folders,
         SearchStoreProbeRequest request,
-        CancellationToken cancellationToken = default) =>
-        ProbeStoreOpeningAsync(CreatePlatform(), folders, request, cancellationToken);
+        CancellationToken cancellationToken = default,
+        string? packageDirectory = null) =>
+        ProbeStoreOpeningAsync(CreatePlatform(), folders, request, cancellationToken, packageDirectory);
 
     /// <summary>
     /// Asks a running service to probe the store, or inspects the stopped store when none answers.
@@ -418,14 +432,16 @@ public static partial class SearchClientRuntime
         IServicePlatform platform,
         ServiceFolders folders,
         SearchStoreProbeRequest request,
-        CancellationToken token)
+        CancellationToken token,
+        string? packageDirectory = null)
     {
         // The reader schema is this client's package catalog, as PrepareStoreAsync reads it.
-        request = request with { ReaderSchema = request.ReaderSchema ?? await ReadReaderAsync(token).ConfigureAwait(false) };
+        request = request with { ReaderSchema = request.ReaderSchema ?? await ReadReaderAsync(token, packageDirectory).ConfigureAwait(false) };
         var registration = await InstallAsync(
             platform,
             folders with { CreateIfMissing = false, ModelFiles = null },
-            token).ConfigureAwait(false);
+            token,
+            packageDirectory: packageDirectory).ConfigureAwait(false);
         var service = await SearchClient.TryConnectTransportAsync(platform, registration, token).ConfigureAwait(false);
         if (service is null)
             return await ProbeStoppedAsync(platform, registration, request, token).ConfigureAwait(false);
@@ -534,11 +550,11 @@ public static partial class SearchClientRuntime
         ReaderSchema = SearchStoreIdentity.ValidateReader(request.ReaderSchema, null, null),
     };
 
-    private static async Task<SearchStoreReaderSchema> ReadReaderAsync(CancellationToken token)
+    private static async Task<SearchStoreReaderSchema> ReadReaderAsync(CancellationToken token, string? packageDirectory = null)
     {
         try
         {
-            var (directory, manifest) = await ReadPackageAsync(null, token).ConfigureAwait(false);
+            var (directory, manifest) = await ReadPackageAsync(packageDirectory, token).ConfigureAwait(false);
             return await SearchStoreIdentity.ReadCatalogAsync(
                 Path.Combine(directory, "service", "payload"),
                 manifest,

@@ -87,6 +87,8 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
         Content = Forms.Stack(12, header, messages, body);
     }
 
+    protected override IEnumerable<UiChangeSubscription> Owners => [new(views.SubscribeChangesAsync)];
+
     protected override async Task InitializeAsync(CancellationToken cancellationToken)
     {
         // This is set before subscribing, so the first read fetches the whole catalog even if a
