@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Infrastructure.Plugins;
 using Taldenix.Agent.Plugin;
+using Taldenix.LocalServices;
 using Taldenix.Tests.Shell;
 using Xunit;
 
@@ -31,5 +32,23 @@ public sealed class CorePackagesTests
             Assert.IsAssignableFrom<AgentPlugin>(assembly.Construct());
             assembly.RequestUnload();
         }
+    }
+
+    /// <summary>
+    /// The Memory session store as the desktop bundles it: found under the program's bundled root as a core.session-store
+    /// candidate with no problems, its package carrying its own search service (service/, validated as core package
+    /// retention validates it), the package folder the store hands SearchClientRuntime.
+    /// </summary>
+    [Fact]
+    public async Task The_Memory_session_store_is_a_session_store_candidate_with_its_search_service()
+    {
+        await using var provider = DesktopStartTests.Compose();
+        var found = (await provider.GetRequiredService<PluginDiscovery>().ScanAsync()).Families
+            .Single(family => family.PluginId == "taldenix.memory.sessions").Candidates.Single();
+        Assert.Empty(found.Problems);
+        Assert.Contains(found.Manifest.Roles, declared => declared.Id == "core.session-store");
+        Assert.NotEmpty(await CorePackageRetention.ReadAndValidateServiceDigestAsync(found.Key.SourceLocation));
+        var service = ServicePackageManifest.Parse(await File.ReadAllBytesAsync(Path.Combine(found.Key.SourceLocation, "service", "manifest.json")));
+        Assert.Equal("Taldenix.Search.Service", service.EntryPoint);
     }
 }
