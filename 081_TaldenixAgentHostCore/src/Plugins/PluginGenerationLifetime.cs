@@ -300,8 +300,10 @@ public sealed partial class PluginGenerationLifetime : IAsyncDisposable
             var allow = !disposed && kind switch
             {
                 PluginInvocationKind.Startup => !fenced && !eventsEnabled,
-                PluginInvocationKind.Callback or PluginInvocationKind.Handoff => !fenced && eventsEnabled,
-                PluginInvocationKind.Readiness => !fenced,
+                PluginInvocationKind.Callback => !fenced && eventsEnabled,
+                // A core provider's handoff is imported while it activates, before its events open
+                // together with the others' on promotion.
+                PluginInvocationKind.Readiness or PluginInvocationKind.Handoff => !fenced,
                 PluginInvocationKind.Cleanup => fenced && retirementPreparation.IsCompletedSuccessfully && entered == 0,
                 _ => false,
             };

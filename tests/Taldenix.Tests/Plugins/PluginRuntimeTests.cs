@@ -50,4 +50,19 @@ public sealed class PluginRuntimeTests
         Assert.Contains("\"succeeded\"", text);
         Assert.Contains("tiny.csproj", text);
     }
+
+    /// <summary>
+    /// A core provider's generation, as the factory makes it (its events open only on promotion, with the other
+    /// providers'), admits the core data journal's handoff while it activates: the import of a pending handoff (the
+    /// session store coming back after a failed switch) runs there. Ordinary callbacks still wait for the events.
+    /// </summary>
+    [Fact]
+    public async Task A_core_provider_takes_its_handoff_before_its_events_open()
+    {
+        await using var generation = new PluginGenerationLifetime("com.dortevel.agent.session-store.sqlite", "1.0.0.0",
+            AppContext.BaseDirectory, Guid.NewGuid(), Serilog.Log.Logger);
+        Assert.False(generation.TryEnter(PluginInvocationKind.Callback, out _));
+        Assert.True(generation.TryEnter(PluginInvocationKind.Handoff, out var handoff));
+        handoff.Dispose();
+    }
 }
