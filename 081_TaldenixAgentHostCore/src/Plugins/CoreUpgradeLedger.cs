@@ -168,13 +168,13 @@ public sealed class CoreUpgradeLedger : ICoreUpgradeStatus
 
     /// <summary>Starts the live progress of a switch that halts working sessions.</summary>
     internal void BeginSwitch(Guid operationId, string roleId, string incoming, string? fallback, string reason)
-        => Publish(new CoreSwitchProgress(operationId, roleId, incoming, fallback, Label(CoreSwitchStep.PauseNewActivity),
+        => Publish(new CoreSwitchProgress(operationId, roleId, incoming, fallback, CoreRoleNames.Display(roleId),
             CoreSwitchStep.PauseNewActivity, null, null, null, reason));
 
     internal void SwitchStep(Guid operationId, CoreSwitchStep step)
     {
         if (Volatile.Read(ref switchProgress) is { Outcome: null } progress && progress.OperationId == operationId)
-            Publish(progress with { Step = step, Label = Label(step), Done = null, Total = null });
+            Publish(progress with { Step = step, Done = null, Total = null });
     }
 
     internal void EndSwitch(CoreUpgradeOperation operation, bool ready)
@@ -272,19 +272,6 @@ public sealed class CoreUpgradeLedger : ICoreUpgradeStatus
         Volatile.Write(ref switchProgress, progress);
         switchChanges.Send();
     }
-
-    private static string Label(CoreSwitchStep step) => step switch
-    {
-        CoreSwitchStep.PauseNewActivity => "Pausing new activity",
-        CoreSwitchStep.HaltWorkingSessions => "Halting working sessions",
-        CoreSwitchStep.ExportHandoff => "Exporting data",
-        CoreSwitchStep.ShutDownOldCore => "Shutting down the old core",
-        CoreSwitchStep.LoadNewCore => "Loading the new core",
-        CoreSwitchStep.ImportHandoff => "Importing data",
-        CoreSwitchStep.CheckHealth => "Checking health",
-        CoreSwitchStep.LiftPause => "Lifting the pause",
-        _ => "Resuming halted sessions",
-    };
 
     private sealed record SavedLedger(ImmutableArray<CoreRoleHistory> Roles, ImmutableArray<CoreUpgradeOperation> Operations,
         MemoryStoreVersionState? MemoryVersions);
