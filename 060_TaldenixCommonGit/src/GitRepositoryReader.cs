@@ -327,7 +327,7 @@ internal sealed partial class GitRepositoryReader(GitCommands git, IGitPathPolic
         }
 
         return new GitStatusSnapshot(state.CommonDirectory, state.Worktree, state.Head, state.BranchRef ?? "", upstream!,
-            state.Changes, new GitOperationState(state.OperationKind ?? "", state.ConflictedPaths), state.ObservedAt);
+            state.Changes, new GitOperationState(state.OperationKind!, state.ConflictedPaths), state.ObservedAt);
     }
 
     /// <summary>The working state from <c>git status --porcelain=v2</c> and the operation files, or null outside a worktree.</summary>
@@ -364,13 +364,13 @@ internal sealed partial class GitRepositoryReader(GitCommands git, IGitPathPolic
             {
                 // "1 XY sub mH mI mW hH hI path"
                 string[] parts = field.Split(' ', 9);
-                changes.Add(new GitChange(parts[8], parts[8], Status(parts[1][0]), Status(parts[1][1])));
+                changes.Add(new GitChange(parts[8], parts[8], parts[1][0], parts[1][1]));
             }
             else if (field.StartsWith("2 ", StringComparison.Ordinal))
             {
                 // "2 XY sub mH mI mW hH hI Xscore path", followed by the original path.
                 string[] parts = field.Split(' ', 10);
-                changes.Add(new GitChange(parts[9], fields[++index], Status(parts[1][0]), Status(parts[1][1])));
+                changes.Add(new GitChange(parts[9], fields[++index], parts[1][0], parts[1][1]));
             }
             else if (field.StartsWith("u ", StringComparison.Ordinal))
             {
@@ -401,9 +401,6 @@ internal sealed partial class GitRepositoryReader(GitCommands git, IGitPathPolic
         return new GitWorkingState(layout.CommonDirectory, layout.WorktreePath,
             await ObjectFormatAsync(layout.WorktreePath, cancellationToken).ConfigureAwait(false),
             head, branch, upstream, ahead, behind, changes, conflicted, kind, operation, DateTimeOffset.UtcNow);
-
-        // Porcelain v2 writes "." for an unchanged side; GitChange uses a space as v1 does.
-        static char Status(char value) => value == '.' ? ' ' : value;
     }
 
     /// <summary>Merge bases, how far each side is ahead of the other and whether either contains the other.</summary>

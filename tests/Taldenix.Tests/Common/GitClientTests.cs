@@ -36,7 +36,7 @@ public sealed class GitClientTests : IDisposable
         File.WriteAllText(Path.Combine(repository, "a.txt"), "two\n");
         File.WriteAllText(Path.Combine(repository, "new.txt"), "new\n");
         GitStatusSnapshot status = await git.ReadStatusAsync(repository);
-        Assert.Contains(status.Changes, change => change is { Path: "a.txt", IndexStatus: ' ', WorktreeStatus: 'M' });
+        Assert.Contains(status.Changes, change => change is { Path: "a.txt", IndexStatus: '.', WorktreeStatus: 'M' });
         Assert.Contains(status.Changes, change => change is { Path: "new.txt", IndexStatus: '?' });
 
         GitStashSaveResult saved = await git.SaveStashAsync(new GitStashSaveRequest(repository, "work", IncludeUntracked: true));
