@@ -725,6 +725,30 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 	private sealed record Probe(GitRepositoryLocation? Repository, GitRepositoryRow? Row, IReadOnlyList<FileEntry> Entries);
 	private sealed record Call(string Root, string Worktree, IGitAccess Git);
 
+	/// <summary>
+	/// A Git access bound to one owner's scope: a call whose scope is null runs in that scope, where
+	/// the host resolves the owner's files and runs its git.
+	/// </summary>
+	internal class ScopedGit : System.Reflection.DispatchProxy
+	{
+		private IGitAccess git = null!;
+		private HostScopeTarget scope = null!;
+
+		internal static IGitAccess Bind(IGitAccess git, HostScopeTarget scope)
+		{
+			var bound = Create<IGitAccess, ScopedGit>();
+			((ScopedGit)(object)bound).git = git;
+			((ScopedGit)(object)bound).scope = scope;
+			return bound;
+		}
+
+		protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+		{
+			if (args is [null, ..] && method!.GetParameters()[0].ParameterType == typeof(HostScopeTarget)) args[0] = scope;
+			return method!.Invoke(git, System.Reflection.BindingFlags.DoNotWrapExceptions, null, args, null);
+		}
+	}
+
 	private async Task<bool> UseRootsAsync(
 		GitSource next,
 		IReadOnlyList<string> nextRoots,
@@ -750,9 +774,13 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 				return;
 			}
 			diagnostic = null;
-			// Every root is mapped to the same Git access. The per-root map lets Selected and
+			// Every root is mapped to the same Git access, bound to the followed owner's scope so the
+			// calls below that name no scope run in it. The per-root map lets Selected and
 			// ReadDocumentAsync look the access up by a row's Root.
-			accesses = nextRoots.ToDictionary(root => root, _ => git, StringComparer.Ordinal);
+			var bound = next is OwnerSource owner
+				? ScopedGit.Bind(git, new(owner.Worker ? HostScopeKind.Worker : HostScopeKind.Session, owner.OwnerId))
+				: git;
+			accesses = nextRoots.ToDictionary(root => root, _ => bound, StringComparer.Ordinal);
 		});
 		return capabilities.IsAvailable;
 	}
@@ -1046,6 +1074,9 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 			// Watches are set up after the rows are published, covering the roots and any Git
 			// directories found outside them.
 			await WatchAsync(scannedRoots, found, current.Token).ConfigureAwait(false);
+			// The selection the scan kept or chose is read, so its changes and branches show
+			// without waiting for a change on disk.
+			await ReadSelectedAsync(withBranches: true, current.Token).ConfigureAwait(false);
 		}
 		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{

@@ -243,6 +243,26 @@ public sealed class PanelPluginsTests
     });
 
     /// <summary>
+    /// The Git panel of the git package the program's start loaded, shown in the right dock for the selected session of a Git
+    /// project, lists the file changed in the session's folder and its branch: core.git reads them in the session's scope.
+    /// </summary>
+    [Fact]
+    public Task TheGitPanelShowsTheSelectedSessionsChangesAndBranch() => Shell.UiSession.Run(async () =>
+    {
+        await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync(true, "taldenix.git");
+        var root = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
+        await File.WriteAllTextAsync(Path.Combine(root, "b.txt"), "two\n");
+        await SelectAsync(program);
+        var (dock, window) = RightDock(program);
+
+        Assert.Equal(PanelOpenStatus.Opened, (await dock.ShowAsync(new ContributionKey("taldenix.git", "git"))).Status);
+        await Pump(() => Shown(window).Contains("b.txt"));
+        Assert.Contains("b.txt", Shown(window));
+        Assert.DoesNotContain(Shown(window), text => text.Contains("core.git"));
+        window.Close();
+    });
+
+    /// <summary>
     /// request_user, from the questions package the program's start loaded, called by the session's model (the stand-in, asked to
     /// call it): the question is opened, each later turn of the session is told it waits (the open-questions context), its card
     /// waits among the host's prompts, and the user's answer there closes it and reaches the session.
