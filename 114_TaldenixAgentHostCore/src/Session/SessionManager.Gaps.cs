@@ -55,7 +55,8 @@ public sealed partial class SessionManager
     /// Reads the session snapshots of every live project, then reconciles the published session
     /// views and, after them, the project views (whose counts read the sessions). During shutdown
     /// nothing is read, so every published view is reconciled as removed. The returned action
-    /// sends the changes, the projects' first.
+    /// sends the changes, the projects' first, then the selection when it moved to another
+    /// project or session.
     /// </summary>
     private async Task<Action> PrepareManagedNotificationsAsync()
     {
@@ -80,12 +81,24 @@ public sealed partial class SessionManager
                 areEquivalent: (current, snapshot) => current == snapshot,
                 repair: current => current);
         var projectNotifications = PrepareProjectNotifications();
+        SessionSelection? moved = null;
+        using (roster.Gate.EnterScope())
+            if (!lifetime.ShuttingDown && (SelectedProjectView?.Current, SelectedSessionView?.Current) is var (project, session)
+                && (project?.Id, session?.Id) != publishedSelection)
+            {
+                publishedSelection = (project?.Id, session?.Id);
+                moved = new SessionSelection(project!, session!);
+            }
         return () =>
         {
             projectNotifications();
             sessions.Send(observations.SessionChanges, (kind, snapshot) => new SessionChanged(kind, snapshot));
+            if (moved is not null) observations.SelectionChanges.SendAsync(moved);
         };
     }
+
+    /// <summary>The project and session the selection feed last carried.</summary>
+    private (Guid? Project, Guid? Session) publishedSelection;
 
     /// <summary>Resolves once every roster write issued so far has landed.</summary>
     private Task FlushAsync() => roster.Writes;

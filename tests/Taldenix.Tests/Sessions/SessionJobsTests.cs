@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Tests.Shell;
@@ -21,6 +22,25 @@ public sealed class SessionJobsTests
         var current = await sessions.GetSessionAsync(session.Id).WaitAsync(Wait);
         await sessions.UpdateSessionAsync(new SessionUpdate(session.Id, current.Revision) { Title = "Parser work" }).WaitAsync(Wait);
         Assert.Equal("Parser work", (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).Title);
+    });
+
+    /// <summary>A session the user selects reaches the selection subscribers (the panels that follow it), with its project.</summary>
+    [Fact]
+    public Task A_selected_session_reaches_the_selection_subscribers() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var other = await sessions.CreateSessionAsync(bootstrap.Project.Id).WaitAsync(Wait);
+        var reached = new TaskCompletionSource<SessionSelection>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var subscription = await bootstrap.Provider.GetRequiredService<Taldenix.Agent.Host.Core.Session.ISessionEvents>()
+            .SubscribeSelectionAsync((selection, _) =>
+            {
+                if (selection.Session?.Id == session.Id) reached.TrySetResult(selection);
+                return ValueTask.CompletedTask;
+            });
+        await sessions.SelectSessionAsync(other.Id).WaitAsync(Wait);
+        await sessions.SelectSessionAsync(session.Id).WaitAsync(Wait);
+        Assert.Equal(bootstrap.Project.Id, (await reached.Task.WaitAsync(Wait)).Project.Id);
     });
 
     [Fact]
