@@ -14,7 +14,9 @@ internal sealed class SessionScopePolicies
     private readonly object gate = new();
     private readonly HashSet<HostScopeTarget> observed = [];
     private readonly HashSet<HostScopeTarget> published;
-    private readonly HashSet<PendingStart> pending = [];
+    // Each reservation is its own entry: two starts in one scope under one policy are equal
+    // records, and the first to settle would otherwise end the other's admission.
+    private readonly HashSet<PendingStart> pending = new(ReferenceEqualityComparer.Instance);
     private readonly ConcurrentDictionary<Guid, IProcessStartAdmission> tickets = [];
     private readonly AsyncLocal<PolicyActivity?> context = new();
     private bool closed, monitoringClosed;
