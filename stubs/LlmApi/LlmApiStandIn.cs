@@ -2,7 +2,7 @@
 // routes), which can't be had here. A small HTTP server on 127.0.0.1 at a free port: point a
 // connection's Endpoint at BaseUrl. It answers POST {base}/responses as an SSE stream in the
 // Responses event shape, GET {base}/models (a 128k-token context_length), and POST {base}/embeddings. Replies come from the
-// request: the last user text is echoed back; a user text of the fixed form
+// request: the last user text is echoed back; a user text whose first line has the fixed form
 // `call <tool> {json arguments}` naming a declared function tool is answered with that function
 // call; a turn whose last input is a function_call_output is answered with "tool result: <output>".
 // Embeddings are a letter histogram of each input, scaled to unit length.
@@ -200,10 +200,11 @@ public sealed class LlmApiStandIn : IAsyncDisposable
         await stream.WriteAsync("data: [DONE]\n\n"u8.ToArray()).ConfigureAwait(false);
     }
 
-    /// <summary>`call name {json}` asks for a declared function tool; anything else is plain text.</summary>
+    /// <summary>`call name {json}` as the text's first line (the host may add turn context after the prompt) asks for a
+    /// declared function tool; anything else is plain text.</summary>
     private static (string Name, string Arguments)? ToolCall(string text, HashSet<string?> tools)
     {
-        var trimmed = text.Trim();
+        var trimmed = text.Trim().Split('\n')[0].Trim();
         if (!trimmed.StartsWith("call ", StringComparison.Ordinal)) return null;
         var rest = trimmed[5..].TrimStart();
         var space = rest.IndexOf(' ');
