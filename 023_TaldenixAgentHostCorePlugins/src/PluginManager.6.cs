@@ -100,6 +100,9 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 await generationFactory.Sessions.SetPluginFamilyEnabledAsync(pluginId, false, System.Threading.CancellationToken.None).ConfigureAwait(false);
             } finally {
                 retiring = BeginFamilyRetirement(pluginId, null);
+                // A turned-off family's panels leave the dock catalog (and the palette) with it;
+                // its next load publishes them again.
+                foreach (PluginHostedGeneration owner in retiring) publication.WithdrawStartupLayout(owner.Candidate);
             }
             // Retirement is awaited per root, with the caller's token. The first root that does
             // not finish yields a single RetirementPending result. The family stays disabled and

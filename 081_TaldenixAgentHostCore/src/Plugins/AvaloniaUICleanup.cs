@@ -92,9 +92,10 @@ public sealed class AvaloniaUICleanup : IUICleanup
                 ((System.Collections.IDictionary)Field(registry, cacheName)).Clear();
 
             // Observers held by properties that the host keeps may still point into the extension,
-            // so they are detached as well.
+            // so they are detached as well. Reading a field runs its type's static constructor,
+            // which may register more properties, so the walk goes over a snapshot.
             foreach (var property in ((System.Collections.IDictionary)Field(registry, PropertyTable))
-                .Values.Cast<AvaloniaProperty>())
+                .Values.Cast<AvaloniaProperty>().ToList())
                 routedCount += RemoveObservers(property, Owned);
         }
 
@@ -108,7 +109,7 @@ public sealed class AvaloniaUICleanup : IUICleanup
         // enumerating its keys would throw.
         foreach (var type in routed.Keys.Cast<Type>().Where(Owned).ToList())
             routed.Remove(type);
-        foreach (System.Collections.IList events in routed.Values)
+        foreach (var events in routed.Values.Cast<System.Collections.IList>().ToList())
             for (var index = events.Count - 1; index >= 0; index--)
             {
                 var routedEvent = (RoutedEvent)events[index]!;

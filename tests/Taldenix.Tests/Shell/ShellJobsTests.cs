@@ -254,6 +254,52 @@ public sealed class LoadedShellTests
         Assert.False(shell.Shell.Overlays.PaletteOpen);
         Assert.Contains(await dock.GetSnapshotAsync(CancellationToken.None), panel => panel.Target.PluginId == "taldenix.remote");
     });
+
+    /// <summary>
+    /// Settings → Plugins → Tasks "…" → Turn off: the row shows it off (no problem: its generation retires and its
+    /// context unloads), and the palette no longer offers its panel; Turn on brings "Show Tasks" back.
+    /// </summary>
+    [Fact]
+    public Task Turning_Tasks_off_and_on_takes_its_panel_from_the_palette_and_brings_it_back() => UiSession.Run(async () =>
+    {
+        await using var shell = await OpenReadyAsync();
+        async Task<string[]> PaletteAsync()
+        {
+            shell.Window.GetVisualDescendants().OfType<PaneDivider>().First().Focus();
+            shell.Window.KeyPress(Key.K, RawInputModifiers.Control, PhysicalKey.K, null);
+            await shell.SettleAsync(() => shell.Shown().Contains("Model providers…"));
+            var shown = shell.Shown();
+            shell.Window.KeyPress(Key.K, RawInputModifiers.Control, PhysicalKey.K, null);
+            await shell.SettleAsync(() => !shell.Shell.Overlays.PaletteOpen);
+            return shown;
+        }
+        Border Row() => shell.Window.GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-row") && Avalonia.Automation.AutomationProperties.GetName(box) == "Tasks");
+        string Chip() => Row().GetVisualDescendants().OfType<Border>().Single(box => box.Classes.Contains("plugin-chip")).GetVisualDescendants().OfType<TextBlock>().Single().Text!;
+        async Task<string> TurnAsync(string action, Func<bool> done)
+        {
+            shell.Shell.Overlays.Show(OverlaySheet.Settings);
+            await ShowsAsync(shell, "Plugins");
+            Click(shell, "Plugins");
+            await ShowsAsync(shell, "Tasks");
+            var more = Row().GetVisualDescendants().OfType<Button>().Single(button => Avalonia.Automation.AutomationProperties.GetName(button) == "Tasks actions");
+            ((MenuFlyout)more.Flyout!).Items.OfType<MenuItem>().Single(item => Equals(item.Header, action)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            for (var waited = 0; waited < 30_000 && !done(); waited += 25) await shell.SettleAsync();
+            var chip = Chip();
+            shell.Shell.Overlays.Show(OverlaySheet.None);
+            await shell.SettleAsync();
+            return chip;
+        }
+        Assert.Contains("Show Tasks", await PaletteAsync());
+
+        Assert.Equal("Off", await TurnAsync("Turn off", () => Chip() is "Off" or "Problem"));
+        var unloads = shell.Provider.GetRequiredService<Taldenix.Agent.Host.Core.Plugins.GenerationUnloadMonitor>();
+        await unloads.WaitForObservationsAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.DoesNotContain(unloads.Retained, retained => retained.PluginId == "taldenix.todo");
+        Assert.DoesNotContain("Show Tasks", await PaletteAsync());
+
+        Assert.Equal("Built in", await TurnAsync("Turn on", () => Chip() != "Off"));
+        Assert.Contains("Show Tasks", await PaletteAsync());
+    });
 }
 
 public sealed class HeadlessControlTests
