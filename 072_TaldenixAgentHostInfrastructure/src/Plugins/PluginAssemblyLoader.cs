@@ -11,6 +11,10 @@ namespace Taldenix.Agent.Host.Infrastructure.Plugins;
 /// This implementation records no transaction and knows no registries.
 /// </summary>
 public sealed class PluginAssemblyLoader : IPluginAssemblyLoader {
+    private static readonly MethodInfo? ClearJsonCaches = typeof(System.Text.Json.JsonSerializer).Assembly
+        .GetCustomAttributes<System.Reflection.Metadata.MetadataUpdateHandlerAttribute>()
+        .Select(handler => handler.HandlerType.GetMethod("ClearCache", BindingFlags.Public | BindingFlags.Static))
+        .FirstOrDefault(method => method is not null);
     private readonly INativeImageInspector nativeImages;
 
     public PluginAssemblyLoader(INativeImageInspector nativeImages)
@@ -172,6 +176,10 @@ public sealed class PluginAssemblyLoader : IPluginAssemblyLoader {
             if (previous is not null) {
                 released = previous.SharedAssemblies;
                 previous.Unload();
+                // System.Text.Json keeps what it built for every type it serialized by reflection
+                // (the generation's own among them) in process-wide caches, which would keep the
+                // context alive; they are cleared the way a hot reload clears them.
+                ClearJsonCaches?.Invoke(null, [null]);
             }
 
             return observation;

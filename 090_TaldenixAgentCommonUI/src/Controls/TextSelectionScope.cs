@@ -23,7 +23,7 @@ public sealed class TextSelectionScope : Decorator, IEditCommandTarget
     {
         AddHandler(PointerPressedEvent, Pressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(PointerMovedEvent, Moved, RoutingStrategies.Tunnel, handledEventsToo: true);
-        AddHandler(PointerReleasedEvent, (_, _) => dragging = false, RoutingStrategies.Tunnel, handledEventsToo: true);
+        AddHandler(PointerReleasedEvent, Released, RoutingStrategies.Tunnel, handledEventsToo: true);
     }
 
     /// <summary>Raised whenever the selected range changes, including when it is cleared.</summary>
@@ -76,6 +76,9 @@ public sealed class TextSelectionScope : Decorator, IEditCommandTarget
         anchor = focus = null;
         foreach (var block in blocks)
             TextHighlight.Show(block, 0, 0);
+        // The blocks are let go with the selection, so a view taken out of the window (a closed
+        // sheet, a retired plugin's panel) is not kept by the last press.
+        blocks = [];
         if (TopLevel.GetTopLevel(this) is { } window)
             TextSelection.Release(window, this);
         SelectionChanged?.Invoke(this, EventArgs.Empty);
@@ -106,13 +109,27 @@ public sealed class TextSelectionScope : Decorator, IEditCommandTarget
     {
         if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
             return;
+        ClearSelection();
         blocks = Blocks();
         var hit = Hit(e);
-        ClearSelection();
         if (hit is null)
+        {
+            blocks = [];
             return;
+        }
         anchor = focus = hit;
         dragging = true;
+    }
+
+    private void Released(object? sender, PointerReleasedEventArgs e)
+    {
+        dragging = false;
+        // A press that selected nothing keeps no blocks.
+        if (Range() is null)
+        {
+            anchor = focus = null;
+            blocks = [];
+        }
     }
 
     private void Moved(object? sender, PointerEventArgs e)

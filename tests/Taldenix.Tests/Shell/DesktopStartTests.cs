@@ -181,6 +181,58 @@ public sealed class DesktopStartTests
     }
 
     /// <summary>
+    /// The window under Xvfb, clicked once (a press in the window, as any use of it begins), then SIGTERM: the close
+    /// runs in order, every plugin generation unloads (none missed its deadline) and the program ends with exit 0.
+    /// </summary>
+    [Fact]
+    public async Task After_a_click_in_the_window_SIGTERM_unloads_every_plugin_generation_and_exits_0()
+    {
+        using var xvfb = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1600x1000x24 -nolisten tcp -noreset")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        System.Diagnostics.Process? program = null;
+        var log = new System.Text.StringBuilder();
+        string Log() { lock (log) return log.ToString(); }
+        try
+        {
+            var display = ":" + await xvfb.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            var home = Directory.CreateTempSubdirectory("quit-").FullName;
+            var start = Desktop(home, home);
+            start.Environment["DISPLAY"] = display;
+            program = System.Diagnostics.Process.Start(start)!;
+            var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            program.OutputDataReceived += (_, line) =>
+            {
+                lock (log) log.AppendLine(line.Data);
+                if (line.Data?.Contains("Agent-DS Successfully Loaded", StringComparison.Ordinal) == true) ready.TrySetResult();
+            };
+            program.ErrorDataReceived += (_, line) => { lock (log) log.AppendLine(line.Data); };
+            program.BeginOutputReadLine();
+            program.BeginErrorReadLine();
+            await Task.WhenAny(ready.Task, program.WaitForExitAsync(), Task.Delay(TimeSpan.FromMinutes(3)));
+            Assert.True(ready.Task.IsCompleted, Log());
+            await Task.Delay(1000);
+            // The window (1440x900, centred) clicked in its conversation area.
+            var click = new System.Diagnostics.ProcessStartInfo("xdotool", "mousemove 800 500 click 1");
+            click.Environment["DISPLAY"] = display;
+            System.Diagnostics.Process.Start(click)!.WaitForExit();
+            await Task.Delay(1000);
+
+            System.Diagnostics.Process.Start("kill", ["-TERM", program.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)])!.WaitForExit();
+            await program.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
+            Assert.True(program.ExitCode == 0 && Log().Contains("Agent-DS orderly shutdown complete", StringComparison.Ordinal), Log());
+            Assert.DoesNotContain("was not released", Log());
+            Assert.DoesNotContain("missed its retirement deadline", Log());
+        }
+        finally
+        {
+            if (program is { HasExited: false }) program.Kill(entireProcessTree: true);
+            program?.Dispose();
+            System.Diagnostics.Process.Start("kill", ["-TERM", xvfb.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)])!.WaitForExit();
+            await xvfb.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+    }
+
+    /// <summary>
     /// The real start, headless, on a profile of its own: the bundled core packages load, the application
     /// becomes ready and the control socket answers the program's own `status` command; SIGTERM then closes it
     /// in order (its plugin generations retired and unloaded) with exit code 0, not by the forced exit.
