@@ -74,7 +74,9 @@ public sealed class PluginAttachmentQueries : IAsyncDisposable
             dirty = true;
             if (running) return;
             running = true;
-            pending = Task.Run(RunAsync);
+            // The runner outlives the change that started it, so it does not take that delivery's
+            // context along (its feed's delivery chain, and through it the subscriber's views).
+            pending = SessionExecutionContext.StartWithoutFlow(() => Task.Run(RunAsync));
         }
     }
 
