@@ -306,10 +306,11 @@ public sealed partial class SessionManager
 
     /// <summary>
     /// The branch checked out in a workspace, read from its git HEAD and kept until HEAD changes;
-    /// null for a detached HEAD or a folder that is no repository.
+    /// null for a detached HEAD, a folder that is no repository or a session with no folder.
     /// </summary>
     internal string? BranchOf(string workspace)
     {
+        if (string.IsNullOrEmpty(workspace)) return null;
         var git = Path.Combine(workspace, ".git");
         var head = Directory.Exists(git) ? Path.Combine(git, "HEAD")
             : File.Exists(git) && File.ReadAllText(git).Trim() is var link && link.StartsWith("gitdir:", StringComparison.Ordinal)
