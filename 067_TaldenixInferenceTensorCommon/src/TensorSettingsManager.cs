@@ -146,12 +146,32 @@ public sealed class TensorSettingsManager
 			case "load":
 				// Load, unload and stop assume an instance was supplied; without one these actions
 				// throw. The instance is started first (Start, then Load); a started one ignores it.
-				await _instance!.StartAsync(cancellationToken).ConfigureAwait(false);
-				await _instance
-					.LoadAsync(settings.Model, cancellationToken)
-					.ConfigureAwait(false);
+				// Load can return before the engine reports an outcome, so the action's result is
+				// the first settling status, and a failure carries the engine's reason.
+				var settled = new TaskCompletionSource<TensorEngineStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+				EventHandler<TensorEngineStatus> settle = (_, status) => { if (status.State is TensorEngineState.Loaded or TensorEngineState.Ready or TensorEngineState.Failed or TensorEngineState.Stopped) settled.TrySetResult(status); };
+				_instance!.EngineStatusChanged += settle;
+				TensorEngineStatus outcome;
+				try
+				{
+					await _instance.StartAsync(cancellationToken).ConfigureAwait(false);
+					await _instance
+						.LoadAsync(settings.Model, cancellationToken)
+						.ConfigureAwait(false);
+					outcome = await settled.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+				}
+				finally
+				{
+					_instance.EngineStatusChanged -= settle;
+				}
 				await RefreshStatusAsync(settings).ConfigureAwait(false);
-				return SetupActionResult.Completed;
+				return outcome.State is TensorEngineState.Loaded or TensorEngineState.Ready
+					? SetupActionResult.Completed
+					: new SetupActionResult(
+						SetupActionState.Failed,
+						[new SetupIssue("load-failed", outcome.Error?.Message ?? "The engine did not load the model.")],
+						null,
+						true);
 			case "unload":
 				await _instance!.UnloadAsync(cancellationToken).ConfigureAwait(false);
 				await RefreshStatusAsync(settings).ConfigureAwait(false);

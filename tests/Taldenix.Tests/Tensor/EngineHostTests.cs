@@ -5,6 +5,8 @@ using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Engines;
 using Taldenix.Agent.Host.Inference.Engine.Protocol;
+using Taldenix.Agent.Host.Inference.Engine.Remote;
+using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Tensor.Common;
 using Taldenix.Inference.Tensor.STT.Whisper;
 using Xunit;
@@ -97,6 +99,34 @@ public sealed class EngineHostTests
         {
             Directory.Delete(store, true);
         }
+    }
+
+    /// <summary>
+    /// "Load now" in a saved engine's settings answers with the refusal its instance reports only as a status once the
+    /// load has run (here the host's install check, before any engine starts), so the sheet's notice shows it.
+    /// </summary>
+    [Fact]
+    public async Task LoadNowAnswersWithTheRefusalTheEngineReportsAfterAcceptingTheLoad()
+    {
+        var provider = new WhisperEngineProvider();
+        var pack = TensorSpeechModels.Whisper[0];
+        string store = Directory.CreateTempSubdirectory("engine-store-").FullName;
+        using var packs = new TensorModelPackManager(new TensorModelCatalog(TensorSpeechModels.Whisper), store);
+        await using var instance = new RemoteSpeechInstance("tensor-whisper-test", TensorBackendKind.Auto,
+            (model, _, _) => throw new InvalidOperationException($"{model} is not installed."), provider.Definition.Setup.Implementation);
+        var manager = provider.CreateSettingsManager(new NoCommit(), packs,
+            TensorModelList.Fixed(new TensorModelListing(store, [new TensorListedModel(pack, SetupInstallState.Installed, null, null)], null)), instance);
+        var settings = await manager.OpenAsync(new SetupConfigurationIdentity(SetupChangeIntent.Edit, "tensor-whisper-test", "1"),
+            new TensorSetupConfiguration(provider.Definition.Setup.Implementation.Id, pack.Key, TensorBackendKind.Auto));
+        var result = await manager.RunAsync(settings, "load").WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(SetupActionState.Failed, result.State);
+        Assert.Equal($"{pack.Key} is not installed.", Assert.Single(result.Issues!).Message);
+        Directory.Delete(store, true);
+    }
+
+    private sealed class NoCommit : ISetupCommitTarget<TensorSetupChanges>
+    {
+        public Task<SetupCommitResult> CommitAsync(TensorSetupChanges changes, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 
     private static async Task<int> ExitOf(Process process)
