@@ -275,8 +275,8 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             cancellationToken).ConfigureAwait(false);
         // Count, rows and revision are read in one transaction so the snapshot's revision matches
         // its contents.
-        await using var transaction = await data.Database.BeginTransactionAsync(
-            cancellationToken).ConfigureAwait(false);
+        await using var transaction = await BeginReadAsync(
+            data, cancellationToken).ConfigureAwait(false);
         var session = await QueueOwnerAsync(
             data, owner, cancellationToken).ConfigureAwait(false);
         var snapshot = await ReadQueueAsync(
