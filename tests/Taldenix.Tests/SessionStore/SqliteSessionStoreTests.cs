@@ -172,6 +172,22 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
             .Where(peer => peer.Title != "Main").Select(peer => (peer.Title, peer.Paused)).Order());
     }
 
+    /// <summary>A queue read (each sessions snapshot reads one per session) takes no write lock, so a
+    /// write held meanwhile, as a turn's recording holds it, does not keep it for the busy timeout.</summary>
+    [Fact]
+    public async Task A_queue_read_does_not_wait_for_a_write_held_meanwhile()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var owner = new ConversationOwner((await store.CreateSessionAsync(project.Id, "Reading", Model)).Id);
+        var file = Directory.GetFiles(home, "agent-ds.sqlite3", SearchOption.AllDirectories).Single();
+        await using var writer = new SqliteConnection($"Data Source={file}");
+        await writer.OpenAsync();
+        await using var held = writer.BeginTransaction(deferred: false);
+
+        var queue = await Task.Run(() => store.ReadQueueAsync(owner)).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Empty(queue.Items);
+    }
+
     [Fact]
     public async Task An_answered_question_is_queued_once_as_a_tool_return_and_a_hidden_plugin_draws_no_attention()
     {
