@@ -198,10 +198,11 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         lock (roster.Gate)
         {
             // During shutdown, or for a session not in the roster, the snapshot is still recorded
-            // but no waiting owners are woken.
+            // but no waiting owners are woken; nor are they for a revision already remembered (a
+            // snapshot's reread), as a lifecycle wakes them only when it moved.
             var known = !lifetime.ShuttingDown && roster.Sessions.ContainsKey(sessionId);
             var next = executions.ObserveQueue(sessionId, change, known);
-            if (known) WakeAwaitingOwners(sessionId);
+            if (known && ReferenceEquals(next, change)) WakeAwaitingOwners(sessionId);
             return next;
         }
     }
