@@ -1,7 +1,13 @@
-// Stand-in broker's start: `Taldenix.OAuthBroker.StandIn [port]` serves until Enter or end of input.
+// Stand-in broker's start: `Taldenix.OAuthBroker.StandIn [port]` serves until an empty line or end of
+// input; every other line typed is a device sign-in's user code, approved as this operator's account.
 using Taldenix.OAuthBroker.StandIn;
 
 var port = args.Length > 0 && int.TryParse(args[0], out var given) ? given : 0;
 await using var broker = BrokerStandIn.Start(port);
 Console.WriteLine(broker.Url);
-Console.ReadLine();
+while (Console.ReadLine() is { Length: > 0 } line)
+{
+    Console.WriteLine(broker.Approve(line) is { } label
+        ? $"Approved the sign-in of {label}."
+        : $"No pending sign-in has the code {line}.");
+}

@@ -18,10 +18,10 @@ public sealed class BrokerClientTests
         Assert.Equal("stand-in", providers.BrokerInstanceId);
         Assert.Empty(providers.Providers);
 
-        BrokerException refused = await Assert.ThrowsAsync<BrokerException>(
-            () => client.StartDeviceSignInAsync(new DeviceSignInRequest("agent", "desk")));
-        Assert.Equal(BrokerErrors.IdentityRejected, refused.Error);
-        Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
+        DeviceSignInResponse device = await client.StartDeviceSignInAsync(new DeviceSignInRequest("agent", "desk"));
+        BrokerException pending = await Assert.ThrowsAsync<BrokerException>(() => client.RedeemDeviceAsync(device.DeviceCode));
+        Assert.Equal(BrokerErrors.AuthorizationPending, pending.Error);
+        Assert.Equal(HttpStatusCode.BadRequest, pending.Status);
 
         BrokerException unknown = await Assert.ThrowsAsync<BrokerException>(() => client.GetAccountAsync("no-session"));
         Assert.Equal(BrokerErrors.BrokerSignInRequired, unknown.Error);

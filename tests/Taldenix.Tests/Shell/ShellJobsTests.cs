@@ -307,7 +307,7 @@ public sealed class HeadlessControlTests
     /// <summary>
     /// A headless instance (Program.Start with --headless) serves the control socket under its settings home
     /// once prepared; `status`, `login` and `logout` as the only argument relay through it and exit with its
-    /// answer (the broker stand-in refuses every sign-in); with no instance serving, a command exits 1.
+    /// answer (`login` ends signed in once its code is approved at the broker); with no instance serving, a command exits 1.
     /// </summary>
     [Fact]
     public async Task Status_login_and_logout_relay_through_the_served_control_socket()
@@ -332,9 +332,19 @@ public sealed class HeadlessControlTests
         Assert.Equal(0, status.Code);
         Assert.Contains("Account: not signed in", status.Text);
         await provider.GetRequiredService<Taldenix.Agent.Host.Core.Settings.CoreSettings>().SetBrokerUrlAsync(broker.Url);
-        var login = await Run("login");
-        Assert.Equal(1, login.Code);
-        Assert.DoesNotContain("Signed in", login.Text);
+        var said = new StringWriter();
+        var output = TextWriter.Synchronized(said);
+        var login = HeadlessControl.RunCommandAsync("login", home, output);
+        string? code = null;
+        for (var i = 0; i < 200 && code is null; i++)
+        {
+            await Task.Delay(50);
+            lock (output) code = System.Text.RegularExpressions.Regex.Match(said.ToString(), @"approve code (\S+)") is { Success: true } m ? m.Groups[1].Value : null;
+        }
+        Assert.NotNull(broker.Approve(code!));
+        Assert.Equal(0, await login.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains("Signed in as ", said.ToString());
+        Assert.Contains(", signed in", (await Run("status")).Text);
         var logout = await Run("logout");
         Assert.Equal((0, "Signed out." + Environment.NewLine), logout);
 
