@@ -31,7 +31,7 @@ public sealed class BrokerStandIn : IAsyncDisposable
 
     private BrokerStandIn(int port)
     {
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add($"http://127.0.0.1:{port}{Prefix}");
         listener.Start();
         Url = new Uri($"http://127.0.0.1:{port}/");
         serving = Task.Run(ServeAsync);

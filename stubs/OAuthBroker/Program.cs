@@ -1,9 +1,12 @@
 // Stand-in broker's start: `Taldenix.OAuthBroker.StandIn [port]` serves until an empty line or end of
 // input; every other line typed is a device sign-in's user code, approved as this operator's account.
+// The relay stand-in shares the port: the remote plugin reaches the relay at the broker's address.
 using Taldenix.OAuthBroker.StandIn;
+using Taldenix.RemoteRelay.StandIn;
 
 var port = args.Length > 0 && int.TryParse(args[0], out var given) ? given : 0;
 await using var broker = BrokerStandIn.Start(port);
+await using var relay = RelayStandIn.Start(broker.Url.Port);
 Console.WriteLine(broker.Url);
 while (Console.ReadLine() is { Length: > 0 } line)
 {
