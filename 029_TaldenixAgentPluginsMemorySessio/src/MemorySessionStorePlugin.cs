@@ -116,8 +116,18 @@ public sealed class MemorySessionStorePlugin : AgentPlugin, ICoreProviderReadine
             context.OperationId, expected, context.Candidate.PluginId,
             context.Candidate.Version, context.Candidate.PackageFingerprint, context.HasHandoff);
         var folders = await FoldersAsync(token).ConfigureAwait(false);
-        var observed = await SearchClientRuntime.ProbeStoreOpeningAsync(
-            folders, new SearchStoreProbeRequest(context.OperationId, expected, null, request), token, Context.PackageDirectory).ConfigureAwait(false);
+        SearchStoreEvidence observed;
+        try
+        {
+            observed = await SearchClientRuntime.ProbeStoreOpeningAsync(
+                folders, new SearchStoreProbeRequest(context.OperationId, expected, null, request), token, Context.PackageDirectory).ConfigureAwait(false);
+        }
+        catch (ServiceProtocolException error) when (error.Code == ServiceErrorCode.RuntimeUnavailable)
+        {
+            // No owner has set the service up in this folder yet: there is no writer to check, and
+            // preparing the store installs the service and opens it as uninitialized.
+            return await SearchClientRuntime.PrepareStoreAsync(folders, request, token, Context.PackageDirectory).ConfigureAwait(false);
+        }
         // A probe that reports the store uninstalled because it is in use means a running service
         // still holds it; stopping that service without creating folders or passing model files,
         // then probing once more, lets the writer check see the real image instead of failing on
