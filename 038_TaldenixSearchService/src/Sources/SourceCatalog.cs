@@ -176,9 +176,9 @@ internal sealed class SourceCatalog(StoreDatabase database, ISourceFileSystem fi
     private static async Task<IReadOnlyList<SourceView>> ViewsAsync(StoreTransaction db, StoreRow source)
     {
         var id = source.Id("Id");
-        // Application sources have a single view and no repository data.
+        // Application sources have a single view, located by the application, and no repository data.
         if (source.Number("Kind") == ApplicationKind)
-            return new[] { new SourceView(SourceViewKind.Application, null, null, null, null, null) };
+            return new[] { new SourceView(SourceViewKind.Application, source.Text("Application"), null, null, null, null) };
         var views = new List<SourceView>
         {
             new(SourceViewKind.RepositoryRoot, source.Text("RootPath"), null, null, null, null)

@@ -120,4 +120,30 @@ public sealed class SearchSourceTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => indexing);
         try { await monitoring; } catch (OperationCanceledException) { }
     }
+
+    /// <summary>
+    /// An application source saved to a store is listed back in the reply the service sends, as
+    /// the Memory session store finds its registration again when it reopens the store (its view
+    /// had a null Locator, which the reply's JSON refused, so the list failed as an invalid request).
+    /// </summary>
+    [Fact]
+    public async Task SavedApplicationSourceIsListed()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(SavedApplicationSourceIsListed))) return;
+        using var scope = new ServiceScope();
+        await using var store = await PostgreSqlStore.StartAsync(Path.Combine(scope.Root, "store"), default);
+        var contexts = new MemoryDbContextFactory(() => new(() => store.DataSource, false));
+        await new SearchStoreInitializer(contexts).InitializeAsync(Guid.NewGuid());
+        var files = ServiceComposition.CreateSourceFileSystem();
+        var catalog = new SourceCatalog(new StoreDatabase(contexts), files, new ServiceOwnedPaths(files, [Path.Combine(scope.Root, "store")]));
+        var source = Guid.NewGuid();
+        var saved = await catalog.SaveAsync(new SourceChange(Guid.NewGuid(),
+            new SourceRegistration(source, "Harness", RegisteredSourceKind.Application, null, "taldenix.harness", new SourceExclusions([], []), false),
+            null, new SourceExclusions([], [])));
+        Assert.True(saved.Error is null, saved.Error?.ToString());
+        var listed = System.Text.Json.JsonSerializer.Deserialize<StorageReply<SourceList>>(
+            System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(await catalog.ListAsync(), SearchJson.Options), SearchJson.Options)!;
+        Assert.True(listed.Error is null, listed.Error?.ToString());
+        Assert.Equal(source, Assert.Single(listed.Value!.Sources).Registration.SourceId);
+    }
 }
