@@ -82,10 +82,10 @@ public sealed partial class MemorySessionStore :
                 catch (Exception error)
                 {
                     // Clearing these lets the next call retry the whole open; the failed client is
-                    // disposed so no connection leaks.
+                    // disposed so no connection leaks, unless the prepared opening owns it.
                     invoke = null;
                     account = null;
-                    await opened.DisposeAsync().ConfigureAwait(false);
+                    if (opened != preparedOpening?.Client) await opened.DisposeAsync().ConfigureAwait(false);
                     // Rethrowing through ExceptionDispatchInfo keeps the original stack trace
                     // after the awaited dispose.
                     ExceptionDispatchInfo.Capture(error).Throw();

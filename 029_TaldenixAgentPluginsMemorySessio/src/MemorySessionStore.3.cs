@@ -281,7 +281,8 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore,
             }
             finally
             {
-                if (this.client is not null)
+                // The client taken over from the prepared opening was disposed with it.
+                if (this.client is not null && this.client != this.preparedOpening?.Client)
                     await this.client.DisposeAsync().ConfigureAwait(false);
                 this.client = null;
                 this.invoke = null;
