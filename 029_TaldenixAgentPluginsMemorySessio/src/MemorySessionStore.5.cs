@@ -419,7 +419,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         SessionRow session = SessionRowCodec.WriteSession(new StoredSession(
             Guid.NewGuid(), project.Id, ConversationKind.Project, SessionStatus.Active, 0,
             sessionTitle, now, now, Archived: false, Model: null!,
-            Mode: PermissionMode.Default, Revision: 0));
+            Mode: PermissionMode.ReadWrite, Revision: 0));
         ProjectRowDto persisted = await CallAsync<CreateProjectArguments, ProjectRowDto>(
             "sessions.CreateProject", new(Dto<ProjectRowDto>(project), Dto<SessionRowDto>(session)), cancellationToken).ConfigureAwait(false);
         return SessionRowCodec.ReadProject(Row<ProjectRow>(persisted), session.Id);
@@ -469,7 +469,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         SessionRow row = SessionRowCodec.WriteSession(new StoredSession(
             Guid.NewGuid(), projectId, ConversationKind.Session, SessionStatus.Active, 0,
             title, now, now, Archived: false, model!,
-            Mode: PermissionMode.Default, Revision: 0) { WorkspaceBlocked = workspaceBlocked });
+            Mode: PermissionMode.ReadWrite, Revision: 0) { WorkspaceBlocked = workspaceBlocked });
         StoredSessionDto persisted = await CallAsync<CreateSessionArguments, StoredSessionDto>(
             "sessions.CreateSession", new(projectId, Dto<SessionRowDto>(row)), cancellationToken).ConfigureAwait(false);
         return ReadStored(persisted);
