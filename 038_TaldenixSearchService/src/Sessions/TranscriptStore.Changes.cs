@@ -35,6 +35,10 @@ internal sealed partial class TranscriptStore
         // Collects the owners whose summary row comes in this same batch, so that a zero summary
         // is not added for them a second time.
         var summarized = changes.Rows.Where(e => e.Row is UsageSummaryRowDto).Select(e => ((UsageSummaryRowDto)e.Row).OwnerId).ToHashSet();
+        // Rows the commits, or earlier operations of a held transaction, left tracked are saved and
+        // let go first, so the changes below do not clash with them either.
+        await call.SaveAsync().ConfigureAwait(false);
+        call.Data.ChangeTracker.Clear();
         foreach (var change in changes.Rows)
         {
             var row = Substitute(change.Row, deltas);
