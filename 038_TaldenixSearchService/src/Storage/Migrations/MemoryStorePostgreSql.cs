@@ -1117,7 +1117,6 @@ namespace Taldenix.Search.Service.Storage.Migrations {
 					parentrunid = table.Column<Guid>(type: "uuid", nullable: true),
 					purpose = table.Column<int>(type: "integer", nullable: false),
 					route = table.Column<string>(type: "text", nullable: false),
-					runid = table.Column<Guid>(type: "uuid", nullable: false),
 					settled = table.Column<bool>(type: "boolean", nullable: false),
 					updatedticks = table.Column<long>(type: "bigint", nullable: false)
 				},
