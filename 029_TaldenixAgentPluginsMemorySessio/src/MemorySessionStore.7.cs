@@ -98,7 +98,7 @@ public sealed partial class MemorySessionStore:plg::ISessionStore,plg::IUsageSto
                 if(!seen.Add(claim.Input.Id))throw new ArgumentException("A batch cannot name an input twice.",nameof(claims));
                 var row=queue.RequiredInput(claim.Input.Id);var attempts=d::SessionRowCodec.Decode<List<plg::InputSubmissionAttempt>>(row.Attempts);var index=attempts.FindIndex(attempt=>attempt.ClaimId==claim.ClaimId&&attempt.RunId==claim.RunId);
                 if(index<0)throw new plg::SessionStoreConcurrencyException("The claim does not belong to this input.");
-                var current=attempts[index];if(llmTurnId!=null&&current.LlmTurnId is{} previous&&previous!=llmTurnId)throw new plg::SessionStoreConcurrencyException("The acknowledgement identifies a different runtime turn.");
+                var current=attempts[index];if(llmTurnId!=null&&current.LlmTurnId is{Length:>0} previous&&previous!=llmTurnId)throw new plg::SessionStoreConcurrencyException("The acknowledgement identifies a different runtime turn.");
                 // A holder is looked up only when acceptance changes. The change is allowed only
                 // if the holder is still Processing under this claim and the attempt was
                 // NotAttempted, so an input can move out of NotAttempted once.
