@@ -79,6 +79,15 @@ public sealed class BrokerStandIn : IAsyncDisposable
         }
     }
 
+    /// <summary>The account of the broker session <paramref name="brokerSession"/> it granted and still holds, or null.</summary>
+    public string? AccountOf(string brokerSession)
+    {
+        lock (gate)
+        {
+            return sessions.TryGetValue(brokerSession, out var held) && held.Expires > DateTimeOffset.UtcNow ? Account : null;
+        }
+    }
+
     /// <summary>Approves the pending device sign-in whose user code is <paramref name="userCode"/>; its device label, or null.</summary>
     public string? Approve(string userCode)
     {

@@ -1,9 +1,10 @@
 // Stand-in for the remote relay (a server that the program's peers meet through, which can't be had
 // here). It listens on 127.0.0.1 and speaks the web-socket frames of the project's RelayClient at
-// `{relay}/relay/v1`: clients that present the same broker session are one account; each hello is
+// `{relay}/relay/v1`: clients that present the same broker session are one account, or, started with
+// the broker stand-in's session lookup, clients whose sessions it granted to one account; each hello is
 // welcomed with the account's other online clients, who hear it come and go; a sent payload is
 // delivered to the named client of the account, or reported undeliverable. It closes with the
-// relay's codes: 4403 without a session, 4400 on a malformed frame, 4410 for a client replaced by a
+// relay's codes: 4403 without a (known) session, 4400 on a malformed frame, 4410 for a client replaced by a
 // newer connection with its id, 4413 for a frame over 4 MiB.
 using System.Collections.Concurrent;
 using System.Net;
@@ -25,9 +26,11 @@ public sealed class RelayStandIn : IAsyncDisposable
     private readonly ConcurrentDictionary<(string Account, string ClientId), Peer> peers = new();
     private readonly CancellationTokenSource stopping = new();
     private readonly Task serving;
+    private readonly Func<string, string?>? accountOf;
 
-    private RelayStandIn(int port)
+    private RelayStandIn(int port, Func<string, string?>? accountOf)
     {
+        this.accountOf = accountOf;
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         Url = new Uri($"http://127.0.0.1:{port}/");
@@ -37,17 +40,18 @@ public sealed class RelayStandIn : IAsyncDisposable
     /// <summary>The relay's base address, for the relay setting.</summary>
     public Uri Url { get; }
 
-    /// <summary>Starts the stand-in on <paramref name="port"/>, or on a free port when it is 0.</summary>
-    public static RelayStandIn Start(int port = 0)
+    /// <summary>Starts the stand-in on <paramref name="port"/>, or on a free port when it is 0; <paramref name="accountOf"/>
+    /// names the account of a broker session (null: unknown), else the session itself is the account.</summary>
+    public static RelayStandIn Start(int port = 0, Func<string, string?>? accountOf = null)
     {
-        if (port != 0) return new RelayStandIn(port);
+        if (port != 0) return new RelayStandIn(port, accountOf);
         for (var attempt = 0; ; attempt++)
         {
             var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var free = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            try { return new RelayStandIn(free); }
+            try { return new RelayStandIn(free, accountOf); }
             catch (Exception error) when (error is HttpListenerException or System.Net.Sockets.SocketException && attempt < 20) { }
         }
     }
@@ -74,6 +78,7 @@ public sealed class RelayStandIn : IAsyncDisposable
         }
         var authorization = context.Request.Headers["Authorization"] ?? "";
         var account = authorization.StartsWith("Bearer ", StringComparison.Ordinal) ? authorization[7..].Trim() : "";
+        if (accountOf is not null && account.Length > 0) account = accountOf(account) ?? "";
         var socket = (await context.AcceptWebSocketAsync(null).ConfigureAwait(false)).WebSocket;
         try
         {
