@@ -1,10 +1,17 @@
 using System.Diagnostics;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using StreamJsonRpc;
+using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Session;
+using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Core.Extensions;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Extensions;
 using Taldenix.Agent.Extensions.Protocol;
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
+using Taldenix.Tests.Plugins;
 using Xunit;
 
 namespace Taldenix.Tests.HostCore;
@@ -107,6 +114,81 @@ public sealed class ExtensionHostTests
         var layout = new FlatAppLayout(desktop, "taldenix.png", string.Empty);
         var supplied = await new ExtensionHostLibraries(new ExtensionHostOptions(layout.ExtensionHostExecutable, [])).ReadAsync();
         Assert.Contains("Taldenix", supplied);
+    }
+
+    private const string PythonManifest = """
+        {"manifestVersion": 2, "kind": "extension", "id": "hello.python", "name": "Hello", "version": "1.0.0.0", "description": "Says hello.",
+         "apiVersion": "1.0", "runtime": "python", "entry": {"sources": "src", "type": "hello.extension.Hello"},
+         "commands": [{"id": "greet", "displayName": "Greet", "description": "Greets a name."}],
+         "tools": [{"id": "py_shout", "description": "Shouts the text.", "effect": "read-only",
+                    "inputSchema": {"type": "object", "properties": {"text": {"type": "string"}}, "required": ["text"]}}],
+         "parameters": {"text": "The text to shout."}}
+        """;
+
+    private const string PythonHello = """
+        from taldenix_agent import AgentExtension, AgentToolResult, CommandResult
+
+        class Greet:
+            def execute(self, request):
+                return CommandResult(True, f"Hello, {request.arguments['name']}, from {request.target.plugin_id}")
+
+        class Shout:
+            def execute(self, input, context):
+                return AgentToolResult.ok(input["text"].upper())
+
+        class Hello(AgentExtension):
+            def on_load(self):
+                self.context.commands.register("greet", Greet())
+                self.context.tools.register("py_shout", Shout())
+        """;
+
+    /// <summary>
+    /// A Python extension loaded as the program loads one (its own environment, made by PythonEnvironments with the
+    /// configured interpreter, runs taldenix_agent from the desktop's python/ folder): its command and its tool, as
+    /// an agent run finds it, are answered by the extension.
+    /// </summary>
+    [Fact]
+    public async Task APythonExtensionsCommandAndToolAreAnswered()
+    {
+        new LinuxDesktopPlatform(AppContext.BaseDirectory).PrepareProcess();
+        string home = Directory.CreateTempSubdirectory("python-ext-").FullName, folder = Path.Combine(home, "extensions", "hello");
+        Directory.CreateDirectory(Path.Combine(folder, "src", "hello"));
+        File.WriteAllText(Path.Combine(folder, "plugin.json"), PythonManifest);
+        File.WriteAllText(Path.Combine(folder, "src", "hello", "extension.py"), PythonHello);
+        await using var provider = RuntimeComposition.Build(home, Path.Combine(AppContext.BaseDirectory, "plugins"));
+        var settings = provider.GetRequiredService<CoreSettings>();
+        var values = await settings.GetAsync();
+        values.Set("extensions.python-path", await PythonAsync());
+        await settings.SaveAsync(values);
+        var factory = provider.GetRequiredService<PluginGenerationFactory>();
+        await provider.GetRequiredService<PluginJournal>().InitializeAsync();
+        var prepared = await factory.InspectCandidateAsync(new CandidateKey("hello.python", "1.0.0.0", folder));
+        await using var activation = await provider.GetRequiredService<PluginGenerationExecutor>().PrepareAsync(factory, prepared, CancellationToken.None);
+        await activation.InitializeAsync(false, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(120));
+
+        var publication = provider.GetRequiredService<PluginPublicationState>();
+        var greeted = await PluginCommands.InvokePublishedAsync(publication,
+            new CommandInvocation(new ContributionKey("hello.python", "greet"), null, null, JsonElement.Parse("""{"name":"Ada"}""")));
+        Assert.Equal((true, "Hello, Ada, from hello.python"), (greeted.Succeeded, greeted.Message));
+        var tool = PluginToolRunSnapshot.Capture(publication.Current, Guid.NewGuid(), null, null, PermissionMode.Default, null!, []).Find("py_shout")!;
+        using var lease = tool.Acquire()!;
+        var policy = new ExecutionPolicy(PermissionMode.Default, CommandSandboxLevel.ReadOnly, false, []);
+        var result = await lease.Handler.ExecuteAsync(JsonElement.Parse("""{"text":"hi"}"""), tool.BindContext(
+            new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Guid.NewGuid(), null, null!, policy, null!, null!) { OperationPolicy = null! }), CancellationToken.None);
+        Assert.Equal("HI", Assert.IsType<ToolTextContent>(Assert.Single(result.Content)).Text);
+    }
+
+    /// <summary>A Python the host accepts (Linux offers no interpreter search, so the setting names one): pyenv's or the system's.</summary>
+    private static async Task<string> PythonAsync()
+    {
+        string pyenv = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".pyenv", "versions");
+        foreach (string python in (Directory.Exists(pyenv) ? Directory.GetDirectories(pyenv).Order().Select(version => Path.Combine(version, "bin", "python3")) : [])
+            .Append("/usr/local/bin/python3").Append("/usr/bin/python3").Where(File.Exists))
+        {
+            using Process check = Process.Start(new ProcessStartInfo(python, "--version") { RedirectStandardOutput = true })!;
+            if (PythonEnvironments.ParseVersion(await check.StandardOutput.ReadToEndAsync()) >= PythonEnvironments.Minimum) return python;
+        }
+        throw new InvalidOperationException($"No Python {PythonEnvironments.Minimum} or newer on this machine.");
     }
 
     private static async Task<int> ExitOf(Process process)

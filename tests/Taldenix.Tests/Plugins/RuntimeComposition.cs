@@ -92,7 +92,7 @@ internal static class RuntimeComposition
         services.AddSingleton<PluginGenerationFactory>();
         services.AddSingleton(new ExtensionHostOptions(Path.Combine(AppContext.BaseDirectory, "Taldenix.Agent.Host.ExtensionHost"), []));
         services.AddSingleton<ExtensionHostLibraries>();
-        services.AddSingleton(new PythonEnvironmentOptions(Path.Combine(home, "extension-envs"), Path.Combine(home, "python-sdk"), Path.Combine(home, "python-bytecode")));
+        services.AddSingleton(new PythonEnvironmentOptions(Path.Combine(home, "extension-envs"), platform.Layout.PythonSdk, Path.Combine(home, "python-bytecode")));
         services.AddSingleton<PythonEnvironments>();
         services.AddSingleton<ExtensionLaunchers>();
         services.AddSingleton<NotificationRouter>();
