@@ -168,11 +168,13 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 await PrepareIdleLaneAsync(can, options, token).ConfigureAwait(false);
             ModelTransitionSnapshot result = await PrepareCandidateAsync(candidate, "Model preparation and cleanup failed.", async () =>
             {
-                LlmAgentContext restored = await candidate.CaptureContextAsync(null, token).ConfigureAwait(false);
-                if (!SameConversation(conversation.Capture(), restored))
+                // A provider that keeps its own context (it refuses a capture) has none to compare, as a fork treats it.
+                LlmAgentContext? restored = actual.SupportsContextCapture is not InferenceSupport.Unsupported
+                    ? await TryCaptureContextAsync(candidate, token).ConfigureAwait(false) : null;
+                if (restored is not null && !SameConversation(conversation.Capture(), restored))
                     throw new InvalidOperationException("The replacement provider reported a different reconstructed context.");
-                LlmAgentContext prepared = await candidate.CaptureContextAsync(null, token).ConfigureAwait(false);
-                if (!SameConversation(conversation.Capture(), prepared))
+                LlmAgentContext? prepared = restored is null ? null : await candidate.CaptureContextAsync(null, token).ConfigureAwait(false);
+                if (prepared is not null && !SameConversation(conversation.Capture(), prepared))
                     throw new InvalidOperationException("The prepared provider context differs from the committed conversation context.");
                 await ValidateIdleStateAsync(preparation, token).ConfigureAwait(false);
                 return new ModelTransitionSnapshot(model, null, ConfigurationChangeState.Applied);

@@ -28,7 +28,7 @@ public sealed class CliProviderTests
         public void Dispose() => Directory.Delete(Path, recursive: true);
     }
 
-    private static string StandIn(string folder, string program)
+    internal static string StandIn(string folder, string program)
     {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(System.IO.Path.Combine(root, "Taldenix.sln"))) root = System.IO.Path.GetDirectoryName(root)!;

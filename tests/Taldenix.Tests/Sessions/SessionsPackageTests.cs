@@ -1,6 +1,11 @@
+using Microsoft.Extensions.DependencyInjection;
+using SecureStore;
 using Taldenix.Agent.Host.Core;
+using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
+using Taldenix.Inference.Connect.LLM;
+using Taldenix.Tests.Inference;
 using Taldenix.Tests.Shell;
 using Xunit;
 
@@ -26,5 +31,31 @@ public sealed class SessionsPackageTests
         Assert.NotEqual(Guid.Empty, promptId);
         var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(session.Id), entry => entry.Role != "user");
         Assert.Equal("hello from the test", answer.Text);
+    });
+
+    /// <summary>
+    /// A session's model is changed, while it is idle, to one on an Antigravity connection (its CLI stand-in), whose
+    /// session keeps its own context and refuses to hand it over: the change applies without comparing a captured
+    /// context, and the next prompt is answered by that model with the person's text.
+    /// </summary>
+    [Fact]
+    public Task A_session_moved_to_a_model_whose_provider_keeps_its_own_context_is_answered_there() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        using (var connections = new ConnectionStore(bootstrap.Provider.GetRequiredService<ICredentialStore>(), ["gemini-subscription"]))
+            await connections.SetAsync(new StoredConnection
+            {
+                Id = "agy", DisplayName = "Antigravity", ProviderId = "gemini-subscription", Transport = LlmTransport.GoogleAntigravityCli,
+                Endpoint = CliProviderTests.StandIn("AntigravityCli", "agy"), ModelId = "auto", Version = "1",
+            });
+        var current = await sessions.GetSessionAsync(session.Id);
+        await sessions.UpdateSessionAsync(new SessionUpdate(session.Id, current.Revision)
+            { Model = new ModelSelection(new ModelRoute("agy", "gemini-subscription", "gemini-3.1-pro-high")) }).WaitAsync(TimeSpan.FromSeconds(60));
+
+        await sessions.SendPromptAsync(session.Id, new PromptInput("hello agy", []), []).WaitAsync(TimeSpan.FromSeconds(60));
+        var answer = await bootstrap.TranscriptEntryAsync(new ConversationOwner(session.Id), entry => entry.Role != "user");
+        Assert.Equal("echo: hello agy", answer.Text);
+        Assert.Equal("gemini-3.1-pro-high", (await sessions.GetSessionAsync(session.Id)).Model.Route.ModelId);
     });
 }
