@@ -266,7 +266,7 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
         };
         settings.CliPrerequisite = false;
         settings.RefreshInteraction();
-        return SetupActionResult.Completed;
+        return new SetupActionResult(SetupActionState.Completed) { Message = "The connection answered and listed its models." };
     }
 
     private async Task<SetupActionResult> CheckCliAsync(LlmSettings settings, LlmProviderService service, CancellationToken token)
@@ -288,7 +288,8 @@ public sealed class LlmSettingsManager : InferenceSettingsManager<LlmSettings, L
         // authenticated and no sign-in action can fix it.
         settings.CliPrerequisite = !installed || !authenticated && !settings.HasSignInAction;
         settings.RefreshInteraction();
-        return settings.CliPrerequisite ? new SetupActionResult(SetupActionState.NeedsInteraction, Interaction: settings.Interaction) : SetupActionResult.Completed;
+        return settings.CliPrerequisite ? new SetupActionResult(SetupActionState.NeedsInteraction, Interaction: settings.Interaction)
+            : new SetupActionResult(SetupActionState.Completed) { Message = authenticated ? "The program is installed and signed in." : "The program is installed but not signed in." };
     }
 
     private async Task<SetupActionResult> TestAsync(LlmSettings settings, LlmProviderService service, CancellationToken token)

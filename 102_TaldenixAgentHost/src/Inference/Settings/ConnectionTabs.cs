@@ -21,6 +21,7 @@ public sealed class ConnectionTabs : UserControl
             ShowSaveButton = false,
             ShowHeading = false,
             ShowStepList = false,
+            ShowActionEffects = false,
         };
         IReadOnlyList<SetupStep> steps = settings.Steps;
         strip.ItemsSource = steps.Select(step => step.Title).ToArray();
