@@ -50,7 +50,8 @@ public sealed partial class SetupFieldInput
         ItemTemplate = itemTemplate,
         MinimumPrefixLength = 0,
                 FilterMode = AutoCompleteFilterMode.Custom,
-                ItemFilter = (typed, item) => item is SetupChoice option && (string.IsNullOrEmpty(typed) || ChoiceSearchText(option).Contains(typed, StringComparison.OrdinalIgnoreCase)),
+                // The box showing the chosen value lists every choice; typed text filters them.
+                ItemFilter = (typed, item) => item is SetupChoice option && (string.IsNullOrEmpty(typed) || typed == Value || ChoiceSearchText(option).Contains(typed, StringComparison.OrdinalIgnoreCase)),
                 ItemSelector = (_, item) => item is SetupChoice typed ? typed.Value : string.Empty,
                 PlaceholderText = "Choose or search"
             };
@@ -64,6 +65,8 @@ public sealed partial class SetupFieldInput
             // is caught in the tunnel phase, before the AutoCompleteBox handles it itself.
             openChoices.LostFocus += (_, _) => { if (!openChoices.IsDropDownOpen && !openChoices.IsKeyboardFocusWithin) ChooseTyped(); };
             openChoices.AddHandler(InputElement.KeyDownEvent, (_, args) => { if (args.Key == Key.Enter) ChooseTyped(); }, RoutingStrategies.Tunnel);
+            // A click on the box opens its list, as on a plain drop-down.
+            openChoices.AddHandler(InputElement.PointerPressedEvent, (_, _) => openChoices.IsDropDownOpen = true, RoutingStrategies.Tunnel);
             panel.Children.Add(openChoices);
             if (choice.AllowsManualEntry)
             {
