@@ -386,7 +386,12 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// </summary>
     private async Task SendManagedNotificationsAsync()
     {
-        try { (await PrepareManagedNotificationsAsync().ConfigureAwait(false))(); }
+        try
+        {
+            (await PrepareManagedNotificationsAsync().ConfigureAwait(false))();
+            // Raise signalled the change before these views caught up, so the sessions view is published again from them.
+            if (!lifetime.ShuttingDown) observations.Changes.Send();
+        }
         catch (ObjectDisposedException) { }
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
 using Taldenix.Tests.Shell;
@@ -14,14 +15,24 @@ public sealed class SessionJobsTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
+    /// <summary>
+    /// Renamed twice as the sidebar's row renames (its published row's revision), each title reaches the published navigation
+    /// at once, with the revision the next rename needs.
+    /// </summary>
     [Fact]
-    public Task A_session_is_renamed() => UiSession.Run(async () =>
+    public Task A_session_is_renamed_twice_from_its_published_row() => UiSession.Run(async () =>
     {
         await using var bootstrap = await SessionsBootstrap.StartAsync();
         var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
-        var current = await sessions.GetSessionAsync(session.Id).WaitAsync(Wait);
-        await sessions.UpdateSessionAsync(new SessionUpdate(session.Id, current.Revision) { Title = "Parser work" }).WaitAsync(Wait);
-        Assert.Equal("Parser work", (await sessions.GetSessionAsync(session.Id).WaitAsync(Wait)).Title);
+        var view = bootstrap.Provider.GetRequiredService<ISessionsView>();
+        foreach (var title in new[] { "Parser work", "Lexer work" })
+        {
+            var row = view.Navigation.Row(session.Id)!;
+            await sessions.UpdateSessionAsync(new SessionUpdate(session.Id, row.Snapshot!.Revision) { Title = title }).WaitAsync(Wait);
+            for (var wait = 0; wait < 50 && view.Navigation.Row(session.Id)?.Title != title; wait++)
+                await Task.Delay(100);
+            Assert.Equal(title, view.Navigation.Row(session.Id)?.Title);
+        }
     });
 
     /// <summary>A session the user selects reaches the selection subscribers (the panels that follow it), with its project.</summary>
