@@ -179,7 +179,7 @@ internal sealed class ManagedAgentSession : ILlmAgentSession
         return Task.CompletedTask;
     }
 
-    public async Task<LlmAgentCompactedEvent> CompactNowAsync(CancellationToken cancellationToken = default)
+    public async Task<LlmAgentCompactedEvent?> CompactNowAsync(CancellationToken cancellationToken = default)
     {
         var context = Snapshot();
         var model = Model(_options.ModelId);
@@ -194,6 +194,8 @@ internal sealed class ManagedAgentSession : ILlmAgentSession
         var requestId = Guid.NewGuid().ToString("N");
         var result = await compactor.CompactAsync(context, _options.ModelId, string.Empty, new HashSet<string>(),
             limits, static (_, _) => ValueTask.CompletedTask, cancellationToken).ConfigureAwait(false);
+        // As the CLI agents' manual compaction: a pass that changed nothing is no compaction, and the session says so.
+        if (!result.Changed) return null;
         long revision;
         lock (_gate)
         {

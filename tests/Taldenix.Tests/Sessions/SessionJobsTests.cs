@@ -111,21 +111,6 @@ public sealed class SessionJobsTests
     });
 
     [Fact]
-    public Task An_answered_conversation_is_compacted_into_a_new_context() => UiSession.Run(async () =>
-    {
-        await using var bootstrap = await SessionsBootstrap.StartAsync();
-        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
-        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("remember the parser", [])).WaitAsync(Wait);
-        await bootstrap.TranscriptEntryAsync(new ConversationOwner(session.Id), entry => entry.Role != "user" && entry.Text == "remember the parser");
-        var compacted = await sessions.CompactAsync(session.Id).WaitAsync(Wait);
-        for (var wait = 0; wait < 100 && compacted.Status == SessionCompactionStatus.Busy; wait++)
-            compacted = await Task.Delay(100).ContinueWith(_ => sessions.CompactAsync(session.Id)).Unwrap().WaitAsync(Wait);
-        Assert.True(compacted.Status == SessionCompactionStatus.Applied, compacted.Status + ": " + compacted.Diagnostic);
-        var contexts = await sessions.ListExecutionContextsAsync(new ConversationOwner(session.Id)).WaitAsync(Wait);
-        Assert.True(contexts.Single(context => context.Id == compacted.ExecutionContextId).IsCurrent);
-    });
-
-    [Fact]
     public Task A_cleared_session_starts_over_and_answers_the_next_prompt() => UiSession.Run(async () =>
     {
         // The bundled plugins that keep state per conversation join every clear, which refuses while one is not running.

@@ -126,8 +126,43 @@ public sealed class ConversationTests
         Assert.Contains(listed, session => session.Id == view.Navigation.SelectedSessionId);
     });
 
+    /// <summary>
+    /// /compact typed in the dock's composer over the sessions package: after a short answer there is nothing to compact and
+    /// the dock says so; after an answered tool call the listing's old output is shortened, the notice stored in the transcript
+    /// and shown in the dock.
+    /// </summary>
+    [Fact]
+    public Task Compact_from_the_dock_composer_compacts_the_answered_conversation() => UiSession.Run(async () =>
+    {
+        var (bootstrap, window, send) = await DockAsync("taldenix.agentic.file-operations");
+        await using var _ = bootstrap;
+        var owner = new ConversationOwner(bootstrap.Session.Id);
+        bool Shown(string text) => window.GetVisualDescendants().OfType<TextBlock>().Any(block => block.Text == text);
+        async Task CompactAnsweredAsync(string prompt, Func<TranscriptEntry, bool> answer)
+        {
+            send(prompt);
+            await bootstrap.TranscriptEntryAsync(owner, answer);
+            await Pump(() => bootstrap.Provider.GetRequiredService<ISessionsView>().Selected is { Busy: false, Status: SessionStatus.Ready }, 30);
+            send("/compact");
+        }
+        await CompactAnsweredAsync("remember the parser", entry => entry.Role == "assistant");
+        await Pump(() => Shown("There is no model context to compact."), 30);
+        var told = Shown("There is no model context to compact.");
+        // A listing longer than the 2000 characters compaction keeps of an old tool output.
+        foreach (var pear in Enumerable.Range(1, 120))
+            File.WriteAllText(Path.Combine(bootstrap.Project.WorkingDirectory, $"pear-{pear:D3}-with-a-long-name.txt"), "");
+        await CompactAnsweredAsync("""call ls {"path":"."}""", entry => entry.Role == "assistant" && entry.Text.StartsWith("tool result"));
+        var compacted = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role == "compaction");
+        await Pump(() => Shown("Context compacted"), 30);
+        var shown = Shown("Context compacted");
+        window.Close();
+        Assert.True(told);
+        Assert.Equal("Removed 1 old tool outputs from context.", compacted.Text);
+        Assert.True(shown);
+    });
+
     /// <summary>The real sessions package with the conversation dock mounted and its session selected; sends text from the dock's composer with Enter.</summary>
-    private static async Task<(SessionsBootstrap, Window, Action<string>)> DockAsync()
+    private static async Task<(SessionsBootstrap, Window, Action<string>)> DockAsync(params string[] features)
     {
         Window window = null!;
         var starting = SessionsBootstrap.StartAsync(false, provider =>
@@ -136,7 +171,7 @@ public sealed class ConversationTests
             window = new Window { Width = 1000, Height = 800, Content = new CoreDockView(shell, ConversationRole.Id) };
             window.SetValue(ShellContext.ContextProperty, shell);
             window.Show();
-        }, "com.dortevel.agent.markdown-view");
+        }, ["com.dortevel.agent.markdown-view", .. features]);
         await Pump(() => starting.IsCompleted, 180);
         var bootstrap = await starting;
         await bootstrap.Sessions.SelectSessionAsync(bootstrap.Session.Id).WaitAsync(TimeSpan.FromSeconds(30));
