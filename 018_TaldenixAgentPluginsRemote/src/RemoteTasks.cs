@@ -257,6 +257,9 @@ internal sealed partial class RemoteTasks : IAsyncDisposable
                 continue;
             }
             var reply = await LastReplyAsync(record).ConfigureAwait(false);
+            // The revision recorded at start is the published session view's, which can still
+            // predate the enqueue: at that revision a missing prompt with no reply proves nothing.
+            if (reply is null && session.Queue.Revision == record.QueueRevision) continue;
             await AppendAsync(record.TaskId, reply is null ? "failed" : "completed",
                 reply ?? "The task's message left the queue before it ran.", null).ConfigureAwait(false);
         }

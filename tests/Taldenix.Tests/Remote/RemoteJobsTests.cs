@@ -196,9 +196,10 @@ public sealed class RemoteJobsTests
     }
 
     /// <summary>
-    /// remote_task_start queues the prompt in a new session on the lab; the session's question
-    /// reaches the desk and remote_task_answer answers it there; the session's reply ends the task,
-    /// which remote_task_read shows and the asking session is told of.
+    /// remote_task_start queues the prompt in a new session on the lab; a session view that does not
+    /// show the prompt yet, as the published view right after the send, ends nothing; the session's
+    /// question reaches the desk and remote_task_answer answers it there; the session's reply ends
+    /// the task, which remote_task_read shows and the asking session is told of.
     /// </summary>
     [Fact]
     public async Task ATaskOnTheOtherHarnessAsksIsAnsweredAndReportsItsReply()
@@ -207,7 +208,7 @@ public sealed class RemoteJobsTests
         var queued = Guid.NewGuid();
         var created = new SessionSnapshot(Session, Project, "Task", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false,
             null!, [], null!, false, false, new SessionQueueSnapshot(false, 1, []), null!, null!, null!);
-        var current = created with { Queue = new SessionQueueSnapshot(false, 2, [new PromptSnapshot(queued, 4, default)]) };
+        var current = created;
         List<TranscriptEntry> transcript = [new(Guid.NewGuid(), 3, "user", "earlier", null!, [])];
         Func<SessionChanged, CancellationToken, ValueTask>? changed = null;
         List<Func<ImmutableArray<QueuedPrompt>, CancellationToken, ValueTask>> watchers = [];
@@ -243,6 +244,7 @@ public sealed class RemoteJobsTests
         var started = Json(await pair.RunAsync(new RemoteTaskStartTool(pair.Desk, desk, null!, null!), new { destination = "lab", projectId = Project, taskPrompt = "water the ferns" }));
         var task = started.GetProperty("remoteTaskId").GetGuid();
         Assert.Equal((Session, "water the ferns"), (started.GetProperty("sessionId").GetGuid(), sent));
+        await changed!(new SessionChanged(RosterChangeKind.Updated, created), CancellationToken.None);
 
         var question = new QueuedPrompt(Guid.NewGuid(), "taldenix.agent", "Agent",
             new AskPrompt("Ferns", "Which ferns?", [new PromptQuestion("Which?", ["all", "some"])]) { SessionId = Session }, DateTimeOffset.UtcNow);
