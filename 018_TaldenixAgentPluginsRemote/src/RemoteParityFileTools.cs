@@ -13,7 +13,8 @@ internal sealed class RemoteFilesListTool : RemoteParityTool
 	{
 		var kind = call.OptionalText("ownerKind") ?? "session";
 		var owner = new RemoteOwner(kind, call.RequiredId("ownerId", "a session or project id from remote_destinations"));
-		return call.SendAsync("files.list", new RemoteFilesList(owner, call.OptionalText("folder") ?? string.Empty,
+		// No folder lists the owner's own folder, the one its relative paths start from.
+		return call.SendAsync("files.list", new RemoteFilesList(owner, call.OptionalText("folder") is { Length: > 0 } folder ? folder : ".",
 			(int?)call.Number("start")), "files", "The folder's entries.", cancellationToken);
 	}
 }

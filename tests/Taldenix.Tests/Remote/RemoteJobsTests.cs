@@ -3,6 +3,8 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
+using Taldenix.Agent.Host.Desktop.Platform;
+using Taldenix.Agent.Host.Infrastructure;
 using Taldenix.Agent.Common.UI.Code;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Plugins.Remote;
@@ -65,6 +67,25 @@ public sealed class RemoteJobsTests
         Assert.Equal("ferns and moss", Json(read).GetProperty("text").GetString());
         var refused = await pair.RunAsync(new RemoteFileReadTool(pair.Desk), new { destination = "lab", sessionId = Session, path = "/etc/hostname" });
         Assert.True(refused.Failed);
+    }
+
+    /// <summary>With no folder, a project's own folder is listed through the file viewer package's reads over the host's file scope.</summary>
+    [Fact]
+    public async Task AProjectsOwnFolderIsListedWhenNoFolderIsGiven()
+    {
+        PathRules.Use(Taldenix.Agent.Sdk.Platform.SdkPlatform.CreatePathRules());
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        await File.WriteAllTextAsync(Path.Combine(folder, "notes.txt"), "ferns");
+        var scope = new PhysicalFileScopeFactory(Serilog.Log.Logger, new LinuxFileMetadata(), null!).Create(
+            () => new FileScopeSnapshot(folder, PermissionMode.Workspace, [new FileRoot(folder, true)]),
+            _ => Task.FromResult(new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, [])));
+        var viewer = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.fileviewer-1.0.0.0", "Taldenix.Agent.Plugins.FileViewer.dll"));
+        var reads = Activator.CreateInstance(viewer.GetType("Taldenix.Agent.Plugins.FileViewer.RemoteFileReads")!,
+            RemoteFake.Of<IFileAccess>(("ForProjectAsync", _ => Task.FromResult<IFileScope?>(scope))))!;
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.fileviewer"] = reads });
+
+        var list = await pair.RunAsync(new RemoteFilesListTool(pair.Desk), new { destination = "lab", ownerKind = "project", ownerId = Project });
+        Assert.Equal("notes.txt", Assert.Single(Json(list).GetProperty("entries").EnumerateArray()).GetProperty("name").GetString());
     }
 
     [Fact]
