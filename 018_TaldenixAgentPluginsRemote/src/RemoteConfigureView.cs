@@ -41,8 +41,12 @@ internal sealed class RemoteConfigureView : UserControl
         {
             Content = Forms.Stack(0.0, children: [message, body]),
         };
-        DetachedFromVisualTree += (_, _) => _ = EndOwnersAsync();
+        // Shown, it reads everything once and takes the host-update progress the control is handed.
+        AttachedToVisualTree += (_, _) => { Control.HostProgressed += Progressed; _ = RefreshAsync(); };
+        DetachedFromVisualTree += (_, _) => { Control.HostProgressed -= Progressed; _ = EndOwnersAsync(); };
     }
+
+    private void Progressed(RemoteHostProgress progress) => Dispatcher.UIThread.Post(() => ShowProgress(progress));
 
     private RemoteControl Control => services.Control;
 
