@@ -3,6 +3,8 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
+using Taldenix.Agent.Host.Desktop.Platform;
+using Taldenix.Agent.Host.Infrastructure;
 using Taldenix.Agent.Common.UI.Code;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Plugins.Remote;
@@ -65,6 +67,25 @@ public sealed class RemoteJobsTests
         Assert.Equal("ferns and moss", Json(read).GetProperty("text").GetString());
         var refused = await pair.RunAsync(new RemoteFileReadTool(pair.Desk), new { destination = "lab", sessionId = Session, path = "/etc/hostname" });
         Assert.True(refused.Failed);
+    }
+
+    /// <summary>With no folder, a project's own folder is listed through the file viewer package's reads over the host's file scope.</summary>
+    [Fact]
+    public async Task AProjectsOwnFolderIsListedWhenNoFolderIsGiven()
+    {
+        PathRules.Use(Taldenix.Agent.Sdk.Platform.SdkPlatform.CreatePathRules());
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        await File.WriteAllTextAsync(Path.Combine(folder, "notes.txt"), "ferns");
+        var scope = new PhysicalFileScopeFactory(Serilog.Log.Logger, new LinuxFileMetadata(), null!).Create(
+            () => new FileScopeSnapshot(folder, PermissionMode.Workspace, [new FileRoot(folder, true)]),
+            _ => Task.FromResult(new ExecutionPolicy(PermissionMode.Workspace, CommandSandboxLevel.ReadOnly, false, [])));
+        var viewer = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.fileviewer-1.0.0.0", "Taldenix.Agent.Plugins.FileViewer.dll"));
+        var reads = Activator.CreateInstance(viewer.GetType("Taldenix.Agent.Plugins.FileViewer.RemoteFileReads")!,
+            RemoteFake.Of<IFileAccess>(("ForProjectAsync", _ => Task.FromResult<IFileScope?>(scope))))!;
+        await using var pair = await Pair.StartAsync(new() { ["taldenix.fileviewer"] = reads });
+
+        var list = await pair.RunAsync(new RemoteFilesListTool(pair.Desk), new { destination = "lab", ownerKind = "project", ownerId = Project });
+        Assert.Equal("notes.txt", Assert.Single(Json(list).GetProperty("entries").EnumerateArray()).GetProperty("name").GetString());
     }
 
     [Fact]
@@ -196,9 +217,10 @@ public sealed class RemoteJobsTests
     }
 
     /// <summary>
-    /// remote_task_start queues the prompt in a new session on the lab; the session's question
-    /// reaches the desk and remote_task_answer answers it there; the session's reply ends the task,
-    /// which remote_task_read shows and the asking session is told of.
+    /// remote_task_start queues the prompt in a new session on the lab; a session view that does not
+    /// show the prompt yet, as the published view right after the send, ends nothing; the session's
+    /// question reaches the desk and remote_task_answer answers it there; the session's reply ends
+    /// the task, which remote_task_read shows and the asking session is told of.
     /// </summary>
     [Fact]
     public async Task ATaskOnTheOtherHarnessAsksIsAnsweredAndReportsItsReply()
@@ -207,7 +229,7 @@ public sealed class RemoteJobsTests
         var queued = Guid.NewGuid();
         var created = new SessionSnapshot(Session, Project, "Task", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false,
             null!, [], null!, false, false, new SessionQueueSnapshot(false, 1, []), null!, null!, null!);
-        var current = created with { Queue = new SessionQueueSnapshot(false, 2, [new PromptSnapshot(queued, 4, default)]) };
+        var current = created;
         List<TranscriptEntry> transcript = [new(Guid.NewGuid(), 3, "user", "earlier", null!, [])];
         Func<SessionChanged, CancellationToken, ValueTask>? changed = null;
         List<Func<ImmutableArray<QueuedPrompt>, CancellationToken, ValueTask>> watchers = [];
@@ -243,6 +265,7 @@ public sealed class RemoteJobsTests
         var started = Json(await pair.RunAsync(new RemoteTaskStartTool(pair.Desk, desk, null!, null!), new { destination = "lab", projectId = Project, taskPrompt = "water the ferns" }));
         var task = started.GetProperty("remoteTaskId").GetGuid();
         Assert.Equal((Session, "water the ferns"), (started.GetProperty("sessionId").GetGuid(), sent));
+        await changed!(new SessionChanged(RosterChangeKind.Updated, created), CancellationToken.None);
 
         var question = new QueuedPrompt(Guid.NewGuid(), "taldenix.agent", "Agent",
             new AskPrompt("Ferns", "Which ferns?", [new PromptQuestion("Which?", ["all", "some"])]) { SessionId = Session }, DateTimeOffset.UtcNow);
