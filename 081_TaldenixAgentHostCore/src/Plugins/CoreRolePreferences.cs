@@ -33,6 +33,10 @@ public sealed class CoreRolePreferences : IDisposable
     Dictionary<string, string> itemHashes = new(StringComparer.Ordinal);
     ImmutableArray<PluginSetAsideValue> setAside = [];
     IChangeSubscription? settingsChanges;
+    // The settings store tells its subscribers of a write before the write returns, so this
+    // instance's own save reaches RefreshAsync while SetAsync holds the writer; SetAsync installs
+    // what it saved itself.
+    static readonly AsyncLocal<bool> Saving = new();
     bool disposed;
     internal CoreRolePolicies Policies { get; }
     internal event EventHandler? Changed;
@@ -85,7 +89,7 @@ public sealed class CoreRolePreferences : IDisposable
     {
         // Only a user-wide change of the core role setting is read again.
         if (change.Key != "plugins.core-roles" ||
-            change.Context.ProjectId is not null || disposed)
+            change.Context.ProjectId is not null || disposed || Saving.Value)
         {
             return;
         }
@@ -240,6 +244,7 @@ public sealed class CoreRolePreferences : IDisposable
         // Each pass writes only the roles that differ from `previous`. Items written before a
         // conflict keep their new hashes, so the retry skips them once the re-read shows them as
         // equal.
+        Saving.Value = true;
         for (var attempt = 1; ; attempt++)
         {
             var before = previous.Preferences.ToDictionary(item => item.RoleId, StringComparer.Ordinal);
@@ -264,12 +269,12 @@ public sealed class CoreRolePreferences : IDisposable
                         break;
                     }
 
-                    if (result.Status != StructuredChangeStatus.Written)
+                    if (result.Status != StructuredChangeStatus.Changed)
                     {
                         throw new InvalidOperationException($"The core role choice for '{preference.RoleId}' was not saved ({result.Status}): {result.Message}");
                     }
 
-                    // Written always comes with a hash here; it becomes the guard for the next
+                    // Changed always comes with a hash here; it becomes the guard for the next
                     // write of this role.
                     itemHashes[preference.RoleId] = result.Hash!;
                 }

@@ -75,6 +75,27 @@ public sealed class PluginManagementTests
     });
 
     /// <summary>
+    /// A committed core switch's role choice as the switch remembers it: it is saved to the settings store, whose
+    /// subscribers hear the write before it returns, and the manager's catalog shows it as the role's selection at once.
+    /// </summary>
+    [Fact]
+    public Task A_committed_core_role_choice_is_the_selection_in_the_same_run() => UiSession.Run(async () =>
+    {
+        var home = Directory.CreateTempSubdirectory("plugin-management-").FullName;
+        await using var provider = Compose(home, "taldenix.diagnostic.logs");
+        await provider.GetRequiredService<ApplicationLifetime>().PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        await using var manager = ActivatorUtilities.CreateInstance<PluginManager>(provider);
+        IPluginManagement management = manager;
+        await management.PrepareStartupAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var memory = (await management.ReadCatalogAsync()).CoreRoles.Single(role => role.RoleId == "core.session-store")
+            .Candidates.Single(candidate => candidate.Candidate.PluginId == "taldenix.memory.sessions").Candidate;
+
+        await provider.GetRequiredService<CoreRolePreferences>().RememberAsync([new CoreRoleCandidate("core.session-store", memory)])
+            .WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(memory, (await management.ReadCatalogAsync()).CoreRoles.Single(role => role.RoleId == "core.session-store").Selected);
+    });
+
+    /// <summary>
     /// The desktop program's core bootstrap starts the bundled plugin-management package from plugins/: the package's
     /// plugin creates the manager over the host's services, registers it as core.plugin-management and becomes ready, and
     /// the program's IPluginManager reaches it and reports the role running.
