@@ -263,9 +263,13 @@ internal sealed class PreparedCoreUpgrade(PluginTransitionReservations reservati
       // The ledger steps bracket the end of the work stop, so the pause is lifted before halted
       // sessions are reported as resumed.
       ledger.SwitchStep(Requested.OperationId, CoreSwitchStep.LiftPause);
-      // The stop is ended as completed only if Finished was called before disposal.
-      await CoreUpgradePreparation.EndWorkStopQuietlyAsync(workStops, request,
-        wasFinished).ConfigureAwait(false);
+      // The stop is ended as completed only if Finished was called before disposal. It is ended
+      // on the core.sessions that opened it: one retired here took its request along, and the
+      // provider now serving never held it.
+      if (!Revision.Generations.Any(state => state.Owner.Lifetime.IsFenced &&
+        state.Owner.Manifest.Roles.Any(role => role.Id == "core.sessions")))
+        await CoreUpgradePreparation.EndWorkStopQuietlyAsync(workStops, request,
+          wasFinished).ConfigureAwait(false);
       ledger.SwitchStep(Requested.OperationId, CoreSwitchStep.ResumeHaltedSessions);
     }
     // A plan-disposal failure is rethrown with its original stack only after the reservation,
