@@ -122,7 +122,7 @@ public sealed partial class PluginManager : IPluginManager
                     Runtime = manifest?.Extension?.Runtime
                 });
             }
-            var coreRoles = this.coreRoles.Project(discovery, currentPublication, candidate => saved is not null && PluginCatalog.IsCoreCandidateDisabled(saved, candidate),
+            var coreRoles = this.coreRoles.Project(memoryVersions.Listed(discovery), currentPublication, candidate => saved is not null && PluginCatalog.IsCoreCandidateDisabled(saved, candidate),
                 candidate => saved is not null && PluginCatalog.IsCoreCandidateFallback(saved, candidate),
                 candidate => load.Records.LastOrDefault(item => item.Candidate == candidate));
             var switches = lastSwitches;

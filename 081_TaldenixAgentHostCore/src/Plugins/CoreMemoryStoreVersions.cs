@@ -272,7 +272,12 @@ public sealed class CoreMemoryStoreVersions
             .ThenByDescending(item => item.PackageFingerprint == offered.PackageFingerprint)
             .First();
 
-        return Replace(requested, [new CoreRoleCandidate("core.session-store", working.Candidate)]);
+        // The selected source runs under its own key when it is the working build kept at another
+        // location, so the role runs what was selected.
+        var chosen = retainedSources.TryGetValue(store.Candidate, out var selected) &&
+            selected.PackageFingerprint == working.PackageFingerprint &&
+            selected.ServiceBuildDigest == working.ServiceBuildDigest ? store.Candidate : working.Candidate;
+        return Replace(requested, [new CoreRoleCandidate("core.session-store", chosen)]);
 
         // A candidate is eligible only with no discovery problems and a manifest that passes
         // contract validation; a preflight failure means ineligible, not an error.
@@ -369,6 +374,20 @@ public sealed class CoreMemoryStoreVersions
             ref retainedSources,
             entries => entries.SetItem(source, retained).SetItem(retained.Candidate, retained));
         return retained;
+    }
+
+    /// <summary>
+    /// The inventory as the role listing shows it: a retained copy of a package that is installed
+    /// at its own location is that package kept, not another version, so it is left out.
+    /// </summary>
+    internal PluginDiscoverySnapshot? Listed(PluginDiscoverySnapshot? inventory)
+    {
+        var sources = retainedSources;
+        return inventory is null ? null : inventory with { Families = [.. inventory.Families.Select(family => family with
+        {
+            Candidates = [.. family.Candidates.Where(candidate => !sources.Any(item => item.Key != candidate.Key &&
+                item.Value.Candidate == candidate.Key && family.Candidates.Any(other => other.Key == item.Key)))]
+        })] };
     }
 
     internal async Task<CoreStoreOpeningContext> OpeningContextAsync(
