@@ -91,6 +91,25 @@ public sealed class ShellJobsTests
         Assert.DoesNotContain("Prune the pear trees", shell.Shown());
     });
     /// <summary>
+    /// A plugin's confirmation queued once the shell is up opens the Prompts panel (the right dock reads the waiting
+    /// prompts again when they change), and its button answers the waiting caller.
+    /// </summary>
+    [Fact]
+    public Task A_prompt_queued_after_the_shell_is_up_opens_the_Prompts_panel_and_is_answered_there() => UiSession.Run(async () =>
+    {
+        await using var shell = await ShellWindow.OpenAsync();
+        var asked = shell.Provider.GetRequiredService<Taldenix.Agent.Host.Core.Prompts.PendingPrompts>().ShowAsync("taldenix.worktree", "Worktree",
+            new Taldenix.Agent.Sdk.ConfirmPrompt("Create a worktree?", "Create the branch pears.") { ConfirmLabel = "Create" }, CancellationToken.None);
+        await shell.SettleAsync(() => shell.Shown().Contains("Create a worktree?"));
+        Assert.Contains("Create the branch pears.", shell.Shown());
+
+        shell.Window.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "Create" && button.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await shell.SettleAsync(() => asked.IsCompleted);
+        Assert.Equal(new Taldenix.Agent.Plugin.ConfirmReply(true), await asked);
+    });
+
+    /// <summary>
     /// The settings sheet (OverlayState.Show(Settings) → DialogHost → SettingsView) lists its sections; a section
     /// chosen in its sidebar shows its page (Security and privacy: its account signed out, with no broker set), and
     /// one selected from outside while the sheet is open (as the palette's "Model providers…" entry does) replaces it.

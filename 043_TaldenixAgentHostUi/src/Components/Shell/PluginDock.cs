@@ -102,6 +102,9 @@ public sealed class PluginDock : Watching<PluginDock.Shown>
     protected override Task InitializeAsync(CancellationToken cancellationToken)
         => Layout.InitializeAsync(cancellationToken);
 
+    protected override IEnumerable<UiChangeSubscription> Owners =>
+        [new(host.SubscribeChangesAsync), new(shell.Get<Taldenix.Agent.Host.Core.Prompts.PendingPrompts>().SubscribeChangesAsync), new(Prompts.SubscribeChangesAsync)];
+
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         ImmutableArray<PluginPanelIconEntry> entries = await host.GetIconsAsync(cancellationToken).ConfigureAwait(true);
