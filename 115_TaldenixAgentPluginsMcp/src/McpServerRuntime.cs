@@ -1160,12 +1160,9 @@ internal sealed partial class McpServerRuntime : IMcpResourceRuntime, IAsyncDisp
             environment["XDG_CACHE_HOME"] = Path.Combine(temporary, "cache");
             environment["KETCH_TAGS_PATH"] = Path.Combine(temporary, "tags.db");
         }
-        SessionSnapshot? owner = await context.Sessions.GetSessionAsync(definition.Owner.Id, cancellationToken).ConfigureAwait(false);
-        // Project conversations get project scope and all others conversation scope. The same rule
-        // is used when the snapshot is published.
-        HostScopeTarget target = new(
-            owner?.Kind == ConversationKind.Project ? HostScopeKind.Project : HostScopeKind.Session,
-            definition.Owner.Id);
+        // Every conversation, a project's own included, starts its servers in its session scope (a project scope takes a
+        // project's id and no shared temporary store).
+        HostScopeTarget target = new(HostScopeKind.Session, definition.Owner.Id);
         ProcessStartRequest start = new(
             config.Command,
             config.Arguments,
