@@ -140,7 +140,7 @@ namespace Taldenix.Agent.Host.Core.Agent
                     Name = resource.Resource.Name,
                     MediaType = resource.Resource.MediaType,
                     Text = (resource.Body as ToolResourceText)?.Text,
-                    Data = resource.Body is ToolResourceBytes bytes ? new ReadOnlyMemory<byte>(bytes.Data.ToArray()) : null
+                    Data = resource.Body is ToolResourceBytes bytes ? new ReadOnlyMemory<byte>(bytes.Data.ToArray()) : (ReadOnlyMemory<byte>?)null
                 },
                 _ => throw new InvalidOperationException("Only captured tool content reaches the model.")
             };
