@@ -36,6 +36,8 @@ internal sealed class OpenAiResponsesLlmClient(HttpClient http) : ResponsesLlmCl
         MaxStopSequences = 0,
         SupportsToolUse = InferenceSupport.Supported,
         SupportsPromptImages = InferenceSupport.Supported,
+        // What the Responses base carries in a tool result (images and documents, resources as text).
+        RichContentSupported = RichContentRoutes.Responses,
         // The hosted tools the Responses base writes into a request.
         HostedTools = new HashSet<LlmHostedToolKind> { LlmHostedToolKind.ImageGeneration, LlmHostedToolKind.WebSearch, LlmHostedToolKind.CodeExecution, LlmHostedToolKind.DocumentSearch, LlmHostedToolKind.RemoteMcp },
     };

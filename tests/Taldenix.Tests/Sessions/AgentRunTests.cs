@@ -94,9 +94,9 @@ public sealed class AgentRunTests
         // The model asked for the built-in tool; the runner announced it, ran it and stored its result.
         Assert.Equal("workflow_help", Assert.Single(host.Seen.OfType<AgentToolStarted>().Select(started => started.Name).Distinct()));
         Assert.Single(host.Seen.OfType<AgentToolCompletion>());
-        // The tool's answer went back to the model, whose reply to it reached the host.
+        // The tool's answer (a refusal, which the Responses route marks as text) went back to the model, whose reply reached the host.
         var answer = Assert.Single(host.Seen.OfType<AgentResponse>());
-        Assert.Equal("tool result: No tool group in this run has help.", answer.Message.Content);
+        Assert.Equal("tool result: [Tool error]No tool group in this run has help.", answer.Message.Content);
         Assert.Equal(2, server.Requests.Count(seen => seen.Request == "POST /v1/responses"));
     }
 
