@@ -11,14 +11,20 @@ namespace Taldenix.Agent.Common.UI.Themes;
 
 public sealed class CommonTheme : Styles {
     public CommonTheme() {
-        // The colour picker and editor styles are included ahead of this library's own styles, so
-        // ControlStyles and the transcript styles come later and take precedence where they
-        // overlap.
+        // The colour picker, editor and Markdown styles (with the Markdown renderer's default
+        // resources) are included ahead of this library's own styles, so ControlStyles and the
+        // transcript styles come later and take precedence where they overlap.
         Add(new StyleInclude(new System.Uri("avares://Taldenix.Agent.Common.UI")) {
             Source = new System.Uri("avares://Avalonia.Controls.ColorPicker/Themes/Fluent/Fluent.xaml")
         });
         Add(new StyleInclude(new System.Uri("avares://Taldenix.Agent.Common.UI")) {
             Source = new System.Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml")
+        });
+        Add(new StyleInclude(new System.Uri("avares://Taldenix.Agent.Common.UI")) {
+            Source = new System.Uri("avares://LiveMarkdown.Avalonia/Styles.axaml")
+        });
+        Resources.MergedDictionaries.Add(new ResourceInclude(new System.Uri("avares://Taldenix.Agent.Common.UI")) {
+            Source = new System.Uri("avares://LiveMarkdown.Avalonia/Defaults.axaml")
         });
 
         Add(new ControlStyles());
