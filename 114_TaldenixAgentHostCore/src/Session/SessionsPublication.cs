@@ -273,9 +273,9 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
         };
     }
 
-    /// <summary>Captures one session's view snapshot with its in-progress waiting prompts; a failed waiting-prompt
-    /// lookup yields none. The bool is whether a session that resists capture should keep its previously
-    /// published entry.</summary>
+    /// <summary>Captures one session's view snapshot with its prompts still waiting (Pending, the state both stores
+    /// write for a waiting prompt); a failed waiting-prompt lookup yields none. The bool is whether a session that
+    /// resists capture should keep its previously published entry.</summary>
     private async Task<(ConversationSnapshot? Snapshot, bool Retain)> CaptureConversationAsync(IAgentSession session, CancellationToken cancellationToken)
     {
         var view = sessions.SessionView(session.Id)?.Current;
@@ -286,8 +286,10 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
         try
         {
             recovery = (await sessions.ReadWaitingPromptsAsync(session.Id, cancellationToken).ConfigureAwait(false))
-                .Where(prompt => view.Queue.Items.Any(item => item.PromptId == prompt.PromptId
-                    && item.State == Taldenix.Agent.Sdk.PromptState.Processing))
+                // The queue as last observed (the view's copy follows it only on the next view reconcile, which
+                // recaptures nothing), so a prompt queued while nothing else changes shows.
+                .Where(prompt => (sessions.ObservedQueue(session.Id) ?? view.Queue).Items.Any(item => item.PromptId == prompt.PromptId
+                    && item.State == Taldenix.Agent.Sdk.PromptState.Pending))
                 .ToList();
         }
         catch (Exception error) when (error is KeyNotFoundException or InvalidOperationException)
