@@ -56,11 +56,11 @@ public sealed record ChatMessage(
     public PeerMessageView? Peer { get; init; }
 
     /// <summary>
-    /// The entry as plugins see a live conversation: the call with its progress, and the tool
-    /// outcome with its question states.
+    /// The entry as plugins see a live conversation: whether it is a fork point, the call with its
+    /// progress, and the tool outcome with its question states.
     /// </summary>
     public Taldenix.Agent.Plugin.LiveTranscriptEntry ToLive() => new(
-        Role, Text, Id, Sequence, ResponseId,
+        Role, Text, Id, Sequence, ResponseId, ForkCheckpointId is not null,
         Call: Call is null ? null : new Taldenix.Agent.Plugin.LiveTranscriptCall(Call.CallId, Call.DisplayName ?? Call.Name,
             Call.Arguments, Call.Running, Call.Success, Call.Progress!),
         Outputs: Tool is null ? null : [new Taldenix.Agent.Plugin.LiveTranscriptOutput(Tool.InvocationId, Tool.Result, Tool.OmittedContent,

@@ -19,7 +19,7 @@ public sealed record TranscriptContext(
     Func<string, Control, Task> OpenLink,
     Func<string, ReadOnlyMemory<byte>, Task> Save, Func<string, Task> Warn);
 
-/// <param name="Edit">loads a queued message into the input box (dequeues it)</param>
+/// <param name="Edit">forks at a sent prompt's turn, its text into the new session's input box</param>
 /// <param name="Steer">moves a queued message to the front of the queue (the host decides whether to interrupt)</param>
 /// <param name="Remove">abandons a queued message</param>
 /// <param name="BeginEdit">reserves a queued message for editing without dequeuing it</param>

@@ -126,6 +126,54 @@ public sealed class ConversationTests
         Assert.Contains(listed, session => session.Id == view.Navigation.SelectedSessionId);
     });
 
+    /// <summary>Edit on an answered prompt's transcript row forks the session there and opens the fork with the prompt's text in its composer; the edited prompt is answered in the fork.</summary>
+    [Fact]
+    public Task An_answered_prompt_is_edited_from_its_transcript_row_into_a_fork() => UiSession.Run(async () =>
+    {
+        var (bootstrap, window, send) = await DockAsync();
+        await using var _ = bootstrap;
+        var view = bootstrap.Provider.GetRequiredService<ISessionsView>();
+        send("parse the header");
+        await Pump(() => Buttons(window, "user", "Edit").Any(), 60);
+        Buttons(window, "user", "Edit").Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        string? Composed() => window.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(box => box.Classes.Contains("composer-prompt"))?.Text;
+        await Pump(() => view.Selected?.Id != bootstrap.Session.Id && Composed() == "parse the header", 60);
+        var fork = new ConversationOwner(view.Selected!.Id);
+        send("parse the footer");
+        var answer = await bootstrap.TranscriptEntryAsync(fork, entry => entry.Role != "user");
+        window.Close();
+        Assert.Equal("parse the footer", answer.Text);
+    });
+
+    /// <summary>A prompt sent while a turn runs waits in the transcript's queue, where Edit edits it in place; it runs with the new text after the running one.</summary>
+    [Fact]
+    public Task A_queued_prompt_is_edited_in_place_and_runs_with_the_new_text() => UiSession.Run(async () =>
+    {
+        var (bootstrap, window, send) = await DockAsync();
+        await using var _ = bootstrap;
+        var view = bootstrap.Provider.GetRequiredService<ISessionsView>();
+        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(300);
+        send("one two three four five six seven eight nine ten");
+        await Pump(() => view.Selected?.Busy == true, 30);
+        send("second");
+        await Pump(() => Buttons(window, "queued", "Edit").Any(), 30);
+        Buttons(window, "queued", "Edit").Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        TextBox? Editor() => window.GetVisualDescendants().OfType<Border>().Where(row => row.Classes.Contains("queued")).SelectMany(row => row.GetVisualDescendants().OfType<TextBox>()).FirstOrDefault();
+        await Pump(() => Editor() is not null, 30);
+        Editor()!.Text = "second, edited";
+        Buttons(window, "queued", "Save").Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var owner = new ConversationOwner(bootstrap.Session.Id);
+        var edited = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text == "second, edited");
+        var first = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role != "user" && entry.Text.StartsWith("one"));
+        window.Close();
+        Assert.True(first.Sequence < edited.Sequence);
+    });
+
+    /// <summary>The buttons of the shown transcript rows of a role (user, queued) with the label.</summary>
+    private static Button[] Buttons(Window window, string role, string label) => [.. window.GetVisualDescendants().OfType<Border>()
+        .Where(row => row.Classes.Contains("transcript-message") && row.Classes.Contains(role) && row.IsEffectivelyVisible)
+        .SelectMany(row => row.GetVisualDescendants().OfType<Button>()).Where(button => Equals(button.Content, label))];
+
     /// <summary>The real sessions package with the conversation dock mounted and its session selected; sends text from the dock's composer with Enter.</summary>
     private static async Task<(SessionsBootstrap, Window, Action<string>)> DockAsync()
     {
