@@ -110,6 +110,8 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
         {
             ContextPolicy = options.ContextPolicy,
             ConversationTranscript = new StoredConversationTranscript(store, Owner, codec),
+            // Tool results are stored against their calls in the run's context, so a reopened session pairs them again.
+            ToolHistory = executionContext is { } context ? new ToolRunHistory(store, Owner, context.Id, Previews) : null,
             SessionResources = resources,
             // Background work needs both the session flag and supported resource observation. With
             // unknown (null) capabilities it stays off.

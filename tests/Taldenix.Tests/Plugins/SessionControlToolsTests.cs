@@ -26,6 +26,9 @@ public sealed class SessionControlToolsTests
         var listed = await bootstrap.TranscriptEntryAsync(owner, entry => entry.Role == "tool");
         Assert.Contains(session.Id.ToString(), listed.Text);
         Assert.Contains(peer.Id.ToString(), listed.Text);
+        // Stored with its call, so a reopened session draws the result on the call's card.
+        var stored = await sessions.ReadAllMessagesAsync(session.Id).WaitAsync(Wait);
+        Assert.Equal(stored.Single(message => message.Call is not null).Call!.CallId, stored.Single(message => message.Role == "tool").Tool?.InvocationId);
 
         await sessions.EnqueuePromptAsync(session.Id, new PromptInput(
             $$"""call message_to {"recipientId":"{{peer.Id}}","kind":"notification","text":"the parser is done"}""", [])).WaitAsync(Wait);
