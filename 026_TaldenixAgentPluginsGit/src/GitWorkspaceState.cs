@@ -1058,9 +1058,12 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 				{
 					return;
 				}
+				// A worktree under two roots (a workspace folder and its member, both granted) is
+				// one row, under the first root.
 				repositories = [.. rows.OrderBy(row => order[row.Root])
 					.ThenBy(row => row.DisplayName, StringComparer.OrdinalIgnoreCase)
-					.ThenBy(row => row.Worktree, StringComparer.Ordinal)];
+					.ThenBy(row => row.Worktree, StringComparer.Ordinal)
+					.DistinctBy(row => row.Worktree, StringComparer.Ordinal)];
 				scanning = false;
 				string? chosen = selected;
 				// Keeps the selection while its worktree still exists. Otherwise it is cleared and

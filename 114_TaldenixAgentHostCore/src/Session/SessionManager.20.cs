@@ -34,11 +34,14 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         if (hostOperation)
         {
             // Host operations drop to the provider's standard sandbox and clear ReadableRoots, so
-            // the scope's read restrictions do not apply to them.
+            // the scope's read restrictions do not apply to them. That sandbox writes the scope's
+            // writable folders, which a full-access policy (unconfined) does not list.
             policy = policy with
             {
                 SandboxLevel = CommandSandboxLevel.WorkspaceWrite,
                 ReadableRoots = null,
+                WritableRoots = [.. policy.WritableRoots.Union(files.Roots.Where(root => !root.ReadOnly)
+                    .Select(root => ToolPaths.Real(root.Path)), StringComparer.Ordinal)],
             };
         }
 

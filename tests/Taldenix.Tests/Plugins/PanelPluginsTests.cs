@@ -250,8 +250,9 @@ public sealed class PanelPluginsTests
     public Task TheGitPanelShowsTheSelectedSessionsChangesAndBranch() => Shell.UiSession.Run(async () =>
     {
         await using var program = await Taldenix.Tests.Sessions.SessionsBootstrap.StartAsync(true, "taldenix.git");
+        // The session's folder is its workspace, holding its worktree of the project's repository.
         var root = (await program.Sessions.ReadSessionSnapshotAsync(program.Session.Id, CancellationToken.None))!.WorkingDirectory;
-        await File.WriteAllTextAsync(Path.Combine(root, "b.txt"), "two\n");
+        await File.WriteAllTextAsync(Path.Combine(root, Path.GetFileName(program.Project.WorkingDirectory), "b.txt"), "two\n");
         await SelectAsync(program);
         var (dock, window) = RightDock(program);
 

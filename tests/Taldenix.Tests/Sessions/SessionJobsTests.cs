@@ -43,6 +43,17 @@ public sealed class SessionJobsTests
         Assert.Equal(bootstrap.Project.Id, (await reached.Task.WaitAsync(Wait)).Project.Id);
     });
 
+    /// <summary>A session on a Git repository works in its own workspace, the repository's worktree made in the host's sandbox.</summary>
+    [Fact]
+    public Task A_session_on_a_git_repository_runs_its_tools_in_its_own_workspace() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync(true, "taldenix.agentic.file-operations");
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("""call ls {"path":"."}""", [])).WaitAsync(Wait);
+        var listed = await bootstrap.TranscriptEntryAsync(new ConversationOwner(session.Id), entry => entry.Role == "tool");
+        Assert.Contains(Path.GetFileName(bootstrap.Project.WorkingDirectory), listed.Text);
+    });
+
     [Fact]
     public Task An_archived_session_is_listed_only_with_the_archive_until_restored() => UiSession.Run(async () =>
     {
