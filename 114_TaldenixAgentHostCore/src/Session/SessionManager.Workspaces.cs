@@ -91,7 +91,14 @@ public sealed partial class SessionManager
         {
             var control = PromptControlFor(sessionId);
             await control.Gate.WaitAsync().ConfigureAwait(false);
-            try { await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false); }
+            try
+            {
+                await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false);
+                // A session opened while its workspace was pending was left unstarted; it starts now.
+                if (OpenSession(sessionId) is { Workspace.Length: 0 } unstarted && !executions.Starting(sessionId)
+                    && ProjectOf(unstarted) is { } owner)
+                    _ = StartBehindAsync(unstarted, owner);
+            }
             finally { ReleasePromptControl(control); }
             // Prompts sent while the workspace was pending waited behind the block.
             StartPromptPump(sessionId, control);

@@ -43,6 +43,21 @@ public sealed class SessionJobsTests
         Assert.Equal(bootstrap.Project.Id, (await reached.Task.WaitAsync(Wait)).Project.Id);
     });
 
+    /// <summary>
+    /// A new session the sidebar selects at once opens while its Git workspace is still being made; it starts once the
+    /// workspace is ready and answers.
+    /// </summary>
+    [Fact]
+    public Task A_session_selected_while_its_workspace_is_made_answers_once_it_is_ready() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync(git: true);
+        var sessions = bootstrap.Sessions;
+        var session = await sessions.CreateSessionAsync(bootstrap.Project.Id).WaitAsync(Wait);
+        await sessions.SelectSessionAsync(session.Id).WaitAsync(Wait);
+        await sessions.EnqueuePromptAsync(session.Id, new PromptInput("first question", [])).WaitAsync(Wait);
+        await bootstrap.TranscriptEntryAsync(new ConversationOwner(session.Id), entry => entry.Role != "user" && entry.Text == "first question");
+    });
+
     /// <summary>A session on a Git repository works in its own workspace, the repository's worktree made in the host's sandbox.</summary>
     [Fact]
     public Task A_session_on_a_git_repository_runs_its_tools_in_its_own_workspace() => UiSession.Run(async () =>
