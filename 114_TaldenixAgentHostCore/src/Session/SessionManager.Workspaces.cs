@@ -83,15 +83,16 @@ public sealed partial class SessionManager
         {
             error = failure.Message;
         }
-        var saved = await store.SetSessionWorkspaceStateAsync(sessionId, error is not null, error, CancellationToken.None)
-            .ConfigureAwait(false);
-        RememberSession(saved);
-        using (roster.Gate.EnterScope()) pendingWorkspaces.Remove(sessionId);
-        if (error is null)
+        // The state lands under the prompt gate, so no prompt is taken between the unblock and the start below.
+        var control = PromptControlFor(sessionId);
+        await control.Gate.WaitAsync().ConfigureAwait(false);
+        try
         {
-            var control = PromptControlFor(sessionId);
-            await control.Gate.WaitAsync().ConfigureAwait(false);
-            try
+            var saved = await store.SetSessionWorkspaceStateAsync(sessionId, error is not null, error, CancellationToken.None)
+                .ConfigureAwait(false);
+            RememberSession(saved);
+            using (roster.Gate.EnterScope()) pendingWorkspaces.Remove(sessionId);
+            if (error is null)
             {
                 await FinishSessionInitializationAsync(new ConversationOwner(sessionId), CancellationToken.None).ConfigureAwait(false);
                 // A session opened while its workspace was pending was left unstarted; it starts now.
@@ -99,10 +100,10 @@ public sealed partial class SessionManager
                     && ProjectOf(unstarted) is { } owner)
                     _ = StartBehindAsync(unstarted, owner);
             }
-            finally { ReleasePromptControl(control); }
-            // Prompts sent while the workspace was pending waited behind the block.
-            StartPromptPump(sessionId, control);
         }
+        finally { ReleasePromptControl(control); }
+        // Prompts sent while the workspace was pending waited behind the block.
+        if (error is null) StartPromptPump(sessionId, control);
         await SendManagedNotificationsAsync().ConfigureAwait(false);
     }
 
