@@ -27,7 +27,7 @@ public enum SessionCompactionStatus { Applied, Deferred, Busy, Unsupported, Fail
 public enum SteerStatus { Accepted, Started, Transferred, NoTurn, NoActiveTurn, TurnRejected, NotAcknowledged, UnknownOutcome, Closed, Unavailable, Unsupported, Failed }
 
 /// <summary>Why a session workspace request failed.</summary>
-public enum SessionWorkspaceFailure { Failed, InvalidRequest, InvalidInput, NotFound, Missing, AccessDenied, Denied, Unavailable, Unsupported }
+public enum SessionWorkspaceFailure { Failed, InvalidInput, Missing, Denied, Unavailable, Unsupported }
 
 /// <summary>The effect a tool has on its surroundings.</summary>
 public enum ToolEffect { None, Read, ReadOnly, ReadFiles, FileSystemRead, ConfigurationRead, Inspect, Observe, Write, Writes, ReadWrite, LocalWrite, ExternalWrite, FilesystemModifying, WorkspaceMutation, Executes, Process, Interacts, Net, AskOnce }

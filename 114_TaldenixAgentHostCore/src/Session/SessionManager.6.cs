@@ -25,9 +25,9 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
     /// </summary>
     private static SessionWorkspaceFailure WorkspaceFailureOf(Exception error) => error switch
     {
-        ArgumentException => SessionWorkspaceFailure.InvalidRequest,
-        UnauthorizedAccessException => SessionWorkspaceFailure.AccessDenied,
-        KeyNotFoundException or DirectoryNotFoundException => SessionWorkspaceFailure.NotFound,
+        ArgumentException => SessionWorkspaceFailure.InvalidInput,
+        UnauthorizedAccessException => SessionWorkspaceFailure.Denied,
+        KeyNotFoundException or DirectoryNotFoundException => SessionWorkspaceFailure.Missing,
         InvalidOperationException => SessionWorkspaceFailure.Unavailable,
         _ => SessionWorkspaceFailure.Failed,
     };
