@@ -182,13 +182,13 @@ public static class PermissionEvaluator
         string? dataStore)
     {
         // The SDK's read and write synonyms (ReadFiles, FileSystemRead, Writes, ...) name the same
-        // two effects on a path; a check that only looks at a path (None, Observe, Inspect) reads it.
+        // two effects on a path; a check that only looks at a path (None, Observe, Inspect, Net) reads it.
         operation = operation with
         {
             Effect = operation.Effect switch
             {
                 ToolEffect.Read or ToolEffect.ReadOnly or ToolEffect.ReadFiles or ToolEffect.FileSystemRead or ToolEffect.ConfigurationRead
-                    or ToolEffect.None or ToolEffect.Observe or ToolEffect.Inspect => ToolEffect.Read,
+                    or ToolEffect.None or ToolEffect.Observe or ToolEffect.Inspect or ToolEffect.Net => ToolEffect.Read,
                 ToolEffect.Write or ToolEffect.Writes or ToolEffect.LocalWrite or ToolEffect.FilesystemModifying or ToolEffect.WorkspaceMutation => ToolEffect.Write,
                 _ => throw new ArgumentException("A path operation reads or writes.", nameof(operation)),
             },

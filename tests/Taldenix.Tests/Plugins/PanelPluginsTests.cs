@@ -4,6 +4,7 @@ using Avalonia.VisualTree;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Infrastructure.Plugins;
@@ -410,8 +411,7 @@ public sealed class PanelPluginsTests
         }));
         var loaded = await LoadAsync("taldenix.agentic.worktree", sessions);
         var input = JsonElement.Parse($$"""{"action":"select","path":{{JsonSerializer.Serialize(other)}}}""");
-        // The host's policy takes no ToolEffect.Net path check (PermissionEvaluator.DecidePath); every path is allowed here.
-        var policy = RemoteFake.Of<IToolOperationPolicy>(("CheckAsync", _ => Task.FromResult(new OperationDecision(true))));
+        var policy = new InvocationOperationPolicy([], ExecutionPolicyResolver.Resolve(PermissionMode.ReadWrite, [new FileRoot(root, false)]), root, Path.Combine(root, "data"));
 
         var worker = await loaded.Tools["worktree"].ExecuteAsync(input, Call(root, Guid.NewGuid()) with { OperationPolicy = policy }, CancellationToken.None);
         Assert.True(worker.Failed);
