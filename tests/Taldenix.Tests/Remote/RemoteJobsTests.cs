@@ -284,7 +284,7 @@ public sealed class RemoteJobsTests
         Assert.Contains(told, text => text.EndsWith("completed. All ferns are watered.", StringComparison.Ordinal));
     }
 
-    /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed.</summary>
+    /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed (its timer may fire a clock tick early).</summary>
     [Fact]
     public async Task ARequestNobodyAnswersTimesOutAfterThirtySeconds()
     {
@@ -298,7 +298,7 @@ public sealed class RemoteJobsTests
         var result = await new RemoteFilesListTool(link).ExecuteAsync(Input(new { destination = "lab", ownerId = Session }), Context(), CancellationToken.None);
         Assert.True(result.Failed);
         Assert.Equal("lab did not answer.", Text(result));
-        Assert.InRange(DateTimeOffset.UtcNow - began, RemotePeer.RequestTimeout, RemotePeer.RequestTimeout + TimeSpan.FromSeconds(10));
+        Assert.InRange(DateTimeOffset.UtcNow - began, RemotePeer.RequestTimeout - TimeSpan.FromMilliseconds(100), RemotePeer.RequestTimeout + TimeSpan.FromSeconds(10));
     }
 
     internal static JsonElement Input(object value) => JsonSerializer.SerializeToElement(value);
