@@ -99,6 +99,10 @@ public sealed class StartupGate : Watching<StartupGate.Shown>
         // closing never ends; held, the detached shell would keep every plugin surface it mounted.
         if (state.IsClosing && content is not null)
         {
+            // Focus moves to the closing screen first: the window and AvaloniaEdit's commands keep the
+            // element focused last (a composer that closing disabled stays remembered), and with it the shell.
+            screen.Focusable = true;
+            screen.Focus();
             layers.Children.Remove(content);
             content = null;
             return;
