@@ -18,6 +18,7 @@ public sealed class AvaloniaUICleanup : IUICleanup
     private const string Locker = "_unregisteringLocker";
     private const string RoutedEventTable = "_registeredRoutedEvents";
     private const string Observers = "_observers";
+    private const string MetadataCache = "_metadataCache";
     private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public
         | BindingFlags.NonPublic;
     private const int ObserverDepth = 8;
@@ -71,6 +72,12 @@ public sealed class AvaloniaUICleanup : IUICleanup
             }
             owned.UnionWith(((System.Collections.IDictionary)Field(registry, PropertyTable)).Values
                 .Cast<AvaloniaProperty>().Select(p => p.OwnerType).Where(Owned));
+            // Each property caches the metadata it found for every type it was read on, such as a
+            // PanelTabs<TPluginView>, which no table of the registry names.
+            owned.UnionWith(((System.Collections.IDictionary)Field(registry, PropertyTable)).Values
+                .Cast<AvaloniaProperty>().SelectMany(p => ((System.Collections.IDictionary)(typeof(AvaloniaProperty)
+                    .GetField(MetadataCache, Instance)?.GetValue(p) ?? throw new MissingFieldException(nameof(AvaloniaProperty), MetadataCache)))
+                    .Keys.Cast<Type>()).Where(Owned));
 
             if (!registry.UnregisterByModule(owned))
                 throw new InvalidOperationException(
