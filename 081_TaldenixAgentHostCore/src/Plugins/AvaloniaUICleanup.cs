@@ -22,6 +22,8 @@ public sealed class AvaloniaUICleanup : IUICleanup
     private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public
         | BindingFlags.NonPublic;
     private const int ObserverDepth = 8;
+    private static readonly LocalDataStoreSlot? GridScratch = (LocalDataStoreSlot?)typeof(Avalonia.Controls.Grid)
+        .GetField("s_tempDefinitionsDataSlot", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
     private static readonly string[] TypeTables = ["_registered", "_attached", "_direct"];
     private static readonly string[] ListCaches = ["_registeredCache", "_attachedCache",
         "_directCache", "_inheritedCache"];
@@ -48,6 +50,10 @@ public sealed class AvaloniaUICleanup : IUICleanup
         foreach (var assembly in context.Assemblies)
             if (assembly.GetName().Name is { } name)
                 AssetLoader.InvalidateAssemblyCache(name);
+        // The grids of a thread share one scratch array of their rows and columns, which any grid may
+        // keep, and whose upper half no grid clears: an extension's rows and columns stay in it.
+        if (GridScratch is { } slot && (Thread.GetData(slot) as WeakReference)?.Target is Array scratch)
+            Array.Clear(scratch);
 
         var registry = AvaloniaPropertyRegistry.Instance;
         var owned = new HashSet<Type>();
