@@ -15,6 +15,9 @@ public sealed class PluginAssemblyLoader : IPluginAssemblyLoader {
         .GetCustomAttributes<System.Reflection.Metadata.MetadataUpdateHandlerAttribute>()
         .Select(handler => handler.HandlerType.GetMethod("ClearCache", BindingFlags.Public | BindingFlags.Static))
         .FirstOrDefault(method => method is not null);
+    private static readonly object? ProxyAssemblies = typeof(DispatchProxy).Assembly
+        .GetType("System.Reflection.DispatchProxyGenerator")?
+        .GetField("s_alcProxyAssemblyMap", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
     private readonly INativeImageInspector nativeImages;
 
     public PluginAssemblyLoader(INativeImageInspector nativeImages)
@@ -180,6 +183,9 @@ public sealed class PluginAssemblyLoader : IPluginAssemblyLoader {
                 // (the generation's own among them) in process-wide caches, which would keep the
                 // context alive; they are cleared the way a hot reload clears them.
                 ClearJsonCaches?.Invoke(null, [null]);
+                // DispatchProxy keeps, per context, the proxy types it made for the context's own
+                // DispatchProxy subclasses (the git panel's ScopedGit), and through them the context.
+                ProxyAssemblies?.GetType().GetMethod("Remove", [typeof(AssemblyLoadContext)])?.Invoke(ProxyAssemblies, [previous]);
             }
 
             return observation;

@@ -245,6 +245,7 @@ public sealed class PanelPluginsTests
     /// <summary>
     /// The Git panel of the git package the program's start loaded, shown in the right dock for the selected session of a Git
     /// project, lists the file changed in the session's folder and its branch: core.git reads them in the session's scope.
+    /// Closed as the program closes, its generation then unloads within its deadline.
     /// </summary>
     [Fact]
     public Task TheGitPanelShowsTheSelectedSessionsChangesAndBranch() => Shell.UiSession.Run(async () =>
@@ -259,7 +260,14 @@ public sealed class PanelPluginsTests
         await Pump(() => Shown(window).Contains("b.txt"));
         Assert.Contains("b.txt", Shown(window));
         Assert.DoesNotContain(Shown(window), text => text.Contains("core.git"));
+        // As closing takes the shell from the program's window, the dock leaves this one.
+        window.Content = null;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         window.Close();
+        await program.Provider.GetRequiredService<Taldenix.Agent.Host.Core.ApplicationLifetime>().DisposeAsync();
+        var unloads = program.Provider.GetRequiredService<GenerationUnloadMonitor>();
+        await unloads.WaitForObservationsAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.DoesNotContain(unloads.Retained, retained => retained.PluginId == "taldenix.git");
     });
 
     /// <summary>
