@@ -18,9 +18,12 @@ public sealed class AvaloniaUICleanup : IUICleanup
     private const string Locker = "_unregisteringLocker";
     private const string RoutedEventTable = "_registeredRoutedEvents";
     private const string Observers = "_observers";
+    private const string MetadataCache = "_metadataCache";
     private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public
         | BindingFlags.NonPublic;
     private const int ObserverDepth = 8;
+    private static readonly LocalDataStoreSlot? GridScratch = (LocalDataStoreSlot?)typeof(Avalonia.Controls.Grid)
+        .GetField("s_tempDefinitionsDataSlot", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
     private static readonly string[] TypeTables = ["_registered", "_attached", "_direct"];
     private static readonly string[] ListCaches = ["_registeredCache", "_attachedCache",
         "_directCache", "_inheritedCache"];
@@ -47,6 +50,10 @@ public sealed class AvaloniaUICleanup : IUICleanup
         foreach (var assembly in context.Assemblies)
             if (assembly.GetName().Name is { } name)
                 AssetLoader.InvalidateAssemblyCache(name);
+        // The grids of a thread share one scratch array of their rows and columns, which any grid may
+        // keep, and whose upper half no grid clears: an extension's rows and columns stay in it.
+        if (GridScratch is { } slot && (Thread.GetData(slot) as WeakReference)?.Target is Array scratch)
+            Array.Clear(scratch);
 
         var registry = AvaloniaPropertyRegistry.Instance;
         var owned = new HashSet<Type>();
@@ -71,6 +78,12 @@ public sealed class AvaloniaUICleanup : IUICleanup
             }
             owned.UnionWith(((System.Collections.IDictionary)Field(registry, PropertyTable)).Values
                 .Cast<AvaloniaProperty>().Select(p => p.OwnerType).Where(Owned));
+            // Each property caches the metadata it found for every type it was read on, such as a
+            // PanelTabs<TPluginView>, which no table of the registry names.
+            owned.UnionWith(((System.Collections.IDictionary)Field(registry, PropertyTable)).Values
+                .Cast<AvaloniaProperty>().SelectMany(p => ((System.Collections.IDictionary)(typeof(AvaloniaProperty)
+                    .GetField(MetadataCache, Instance)?.GetValue(p) ?? throw new MissingFieldException(nameof(AvaloniaProperty), MetadataCache)))
+                    .Keys.Cast<Type>()).Where(Owned));
 
             if (!registry.UnregisterByModule(owned))
                 throw new InvalidOperationException(
