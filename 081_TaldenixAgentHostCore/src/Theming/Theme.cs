@@ -51,6 +51,10 @@ public sealed record Theme(
             resolved["code-inline"] = Readable(warn, fg, bg1);
         if (!resolved.ContainsKey("link") && resolved.TryGetValue("accent", out var accent))
             resolved["link"] = accent;
+        // The prompt cards' rule, choice rows and choice marks follow a theme colour unless the
+        // theme names its own.
+        foreach (var (token, colour) in PromptColours)
+            if (resolved.TryGetValue(colour, out var value)) resolved.TryAdd(token, value);
         return resolved;
     }
 
@@ -118,6 +122,8 @@ public sealed record Theme(
         ("positive", "ok"), ("positive-text", "ok"), ("warning", "warn"), ("warning-text", "warn"),
         ("info", "accent"), ("info-text", "accent")
     ];
+    private static readonly (string Token, string Colour)[] PromptColours =
+        [("prompt-card-rule", "accent"), ("prompt-choice", "bg"), ("choice-selected", "accent"), ("choice-recommended", "ok")];
     private static readonly (string Semantic, string Surface)[] Contrasts =
     [
         ("primary-foreground", "accent"), ("sidebar-primary-foreground", "accent"),

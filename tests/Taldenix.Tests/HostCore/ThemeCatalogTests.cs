@@ -13,6 +13,8 @@ public class ThemeCatalogTests
         Assert.Equal(["liminal", "daylight"], BundledThemeCatalog.Themes.Select(theme => theme.Id));
         Assert.Equal("builtin:liminal", ThemeKeys.Default);
         Assert.True(BundledThemeCatalog.DefaultStyle.Resources.ContainsKey("color-background"));
+        Assert.All(["prompt-card-rule", "prompt-choice", "choice-selected", "choice-recommended"],
+            name => Assert.Contains(name + ".brush", BundledThemeCatalog.DefaultStyle.Resources.Keys));
 
         var partial = ThemeDocumentReader.Read(
             """{"schemaVersion":1,"theme":{"id":"mine","name":"Mine","colours":{"accent":"#ff0000"}}}""");
