@@ -124,8 +124,10 @@ public sealed class SessionJobsTests
     {
         await using var bootstrap = await SessionsBootstrap.StartAsync();
         var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
-        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(300);
+        bootstrap.Server.Pace = TimeSpan.FromMilliseconds(500);
         await sessions.EnqueuePromptAsync(session.Id, new PromptInput("one two three four five six seven eight nine ten", [])).WaitAsync(Wait);
+        for (var wait = 0; wait < 600 && !bootstrap.Server.Requests.ToArray().Any(seen => seen.Request.EndsWith("/responses")); wait++)
+            await Task.Delay(100);
         var second = await sessions.EnqueuePromptAsync(session.Id, new PromptInput("second", [])).WaitAsync(Wait);
         var held = await sessions.BeginQueuedEditAsync(session.Id, second).WaitAsync(Wait);
         Assert.Equal(QueuedEditStatus.Held, held.Status);
