@@ -61,6 +61,9 @@ public sealed class AvaloniaUICleanup : IUICleanup
             owned.Add(type);
 
         var routedCount = 0;
+        // Observers share their targets, so each object found not to belong is kept with the least
+        // depth it was walked from, and is not walked again from there or deeper.
+        var clear = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
         // The owned set is built and the tables are edited under the registry's own unregister
         // lock, so concurrent unregistering never sees a half-edited table.
         lock (Field(registry, Locker))
@@ -156,7 +159,7 @@ public sealed class AvaloniaUICleanup : IUICleanup
                     byId.Remove(key);
         }
 
-        static int RemoveObservers(object owner, Func<Type, bool> owns)
+        int RemoveObservers(object owner, Func<Type, bool> owns)
         {
             var removed = 0;
             for (var type = owner.GetType(); type is not null; type = type.BaseType)
@@ -178,8 +181,9 @@ public sealed class AvaloniaUICleanup : IUICleanup
 
         // A value belongs to the extension when its type, its delegate method or target, or any
         // reference field up to ObserverDepth levels deep is owned.
-        static bool Belongs(object value, Func<Type, bool> owns, int depth)
+        bool Belongs(object value, Func<Type, bool> owns, int depth)
         {
+            if (clear.TryGetValue(value, out var walked) && walked <= depth) return false;
             if (owns(value.GetType())) return true;
             if (value is Delegate { Method: { } method } delegated
                 && (owns(method.DeclaringType!)
@@ -196,6 +200,7 @@ public sealed class AvaloniaUICleanup : IUICleanup
                     if (field.GetValue(value) is { } sink && Belongs(sink, owns, depth + 1))
                         return true;
                 }
+            clear[value] = depth;
             return false;
         }
     }
