@@ -133,7 +133,9 @@ internal sealed class FileDocument : UserControl, IAsyncDisposable
     }
     private void RefreshNow()
     {
-        if (disposed) return;
+        // A refresh posted before the generation began retiring (the markdown view retiring first)
+        // can run after it; the host then refuses every call, so it renders nothing.
+        if (disposed || plugin.Lifetime.IsCancellationRequested) return;
         // Clearing mounted for a markdown preview forces Mount, so a changed markdown view is
         // rebuilt rather than updated.
         if (markdownChanged)
