@@ -160,7 +160,7 @@ public sealed class PluginRuntimeOperations : IAsyncDisposable
                 // retire.
                 var cancellation = stopping.CancelAsync();
                 // Families retire stage by stage in ascending order: stage 0 first, tools-role
-                // families (stage 4) last; each stage waits for all of its retirements before the
+                // families (stage 5) last; each stage waits for all of its retirements before the
                 // next begins.
                 foreach (var group in generations.Capture()
                     .GroupBy(ShutdownStage)
@@ -222,14 +222,16 @@ public sealed class PluginRuntimeOperations : IAsyncDisposable
 
     /// <summary>
     /// Stage picks the first matching role in priority order, e.g. roles {core.sessions,
-    /// core.inference} give 3; no role at all gives 0; roles without any core role give 1.
+    /// core.inference} give 4; no role at all gives 0; roles without any core role give 1. The
+    /// session store retires after core.sessions, which reads and holds it until it retires.
     /// </summary>
     internal static int ShutdownStage(
         ImmutableArray<PluginRoleDeclaration> roles)
     {
         if (roles.IsDefaultOrEmpty) return 0;
-        if (roles.Any(static role => role.Id == "core.tools")) return 4;
-        if (roles.Any(static role => role.Id == "core.inference")) return 3;
+        if (roles.Any(static role => role.Id == "core.tools")) return 5;
+        if (roles.Any(static role => role.Id == "core.inference")) return 4;
+        if (roles.Any(static role => role.Id == "core.session-store")) return 3;
         if (!roles.Any(static role => role.Id == "core.sessions")) return 1;
         return 2;
     }

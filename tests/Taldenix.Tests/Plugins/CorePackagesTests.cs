@@ -51,4 +51,20 @@ public sealed class CorePackagesTests
         var service = ServicePackageManifest.Parse(await File.ReadAllBytesAsync(Path.Combine(found.Key.SourceLocation, "service", "manifest.json")));
         Assert.Equal("Taldenix.Search.Service", service.EntryPoint);
     }
+
+    /// <summary>
+    /// At quit each bundled session store retires after core.sessions, which reads it until it retires (the Memory store
+    /// retired first: core.sessions then met it disposed and held its generation past the unload deadline), and before
+    /// core.inference, whose codec it uses.
+    /// </summary>
+    [Fact]
+    public async Task At_quit_the_session_stores_retire_between_core_sessions_and_core_inference()
+    {
+        await using var provider = DesktopStartTests.Compose();
+        var candidates = (await provider.GetRequiredService<PluginDiscovery>().ScanAsync()).Families.SelectMany(family => family.Candidates).ToArray();
+        int Stage(string role) => candidates.Where(item => item.Manifest.Roles.Any(declared => declared.Id == role))
+            .Select(item => PluginRuntimeOperations.ShutdownStage(item.Manifest.Roles)).Distinct().Single();
+        Assert.True(Stage("core.sessions") < Stage("core.session-store"));
+        Assert.True(Stage("core.session-store") < Stage("core.inference"));
+    }
 }
