@@ -113,6 +113,17 @@ public sealed class ModalLayer : Panel
     }
 
     /// <summary>
+    /// Taken out of the window with the shell that showed them, the open dialogs close: the layer
+    /// outlives the shell, and a dialog left open (the settings sheet at quit) would keep the shell
+    /// and every plugin surface mounted in it.
+    /// </summary>
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        foreach (var (_, dialog) in open.ToArray()) Close(dialog);
+    }
+
+    /// <summary>
     /// Route the Escape key to the topmost dialog as if its cancel answer had been given.
     /// </summary>
     public void Attach(TopLevel window) => window.AddHandler(

@@ -319,6 +319,37 @@ public sealed class LoadedShellTests
         Assert.Equal("Built in", await TurnAsync("Turn on", () => Chip() != "Off"));
         Assert.Contains("Show Tasks", await PaletteAsync());
     });
+
+    /// <summary>
+    /// Quitting with the settings sheet open, in the window as Program.Start builds it: as closing takes the shell out
+    /// of the window, the sheet left in the application's modal layer goes with it, and the themes plugin whose
+    /// Appearance page it showed unloads.
+    /// </summary>
+    [Fact]
+    public Task Quitting_with_the_settings_sheet_open_unloads_the_plugin_pages_it_showed() => UiSession.Run(async () =>
+    {
+        var provider = DesktopStartTests.Compose();
+        var application = provider.GetRequiredService<ApplicationLifetime>();
+        await application.PrepareAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        var context = provider.GetRequiredService<ShellContext>();
+        var window = new Window { Width = 1440, Height = 900 };
+        provider.GetRequiredService<CompositionTargets>().Install();
+        provider.GetRequiredService<ModalLayer>().Attach(window);
+        window.Content = new StartupGate(context, () => new ShellView(context));
+        window.SetValue(ShellContext.ContextProperty, context);
+        window.Show();
+        await using var shell = new ShellWindow { Provider = provider, Shell = context, Window = window };
+        for (var i = 0; i < 400 && !(await application.GetStateAsync(CancellationToken.None)).IsReady; i++) await shell.SettleAsync();
+        context.Overlays.Show(OverlaySheet.Settings);
+        await ShowsAsync(shell, "Interface font");
+
+        var quit = application.DisposeAsync().AsTask();
+        for (var i = 0; i < 40 && !quit.IsCompleted; i++) await shell.SettleAsync(() => quit.IsCompleted);
+        await quit;
+        var unloads = provider.GetRequiredService<Taldenix.Agent.Host.Core.Plugins.GenerationUnloadMonitor>();
+        await unloads.WaitForObservationsAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.DoesNotContain(unloads.Retained, retained => retained.PluginId == "com.dortevel.agent.themes");
+    });
 }
 
 public sealed class HeadlessControlTests
