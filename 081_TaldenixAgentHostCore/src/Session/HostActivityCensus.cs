@@ -105,7 +105,8 @@ public sealed class HostActivityCensus
     var anyWorker = new BackgroundWorkerQuery(Statuses: Enum.GetValues<SessionStatus>().ToHashSet());
     var listingWorkers = this.sessions.ListBackgroundWorkersAsync(anyWorker, null, cancellationToken);
     // Both queries were started before either is awaited, so they run together and the read takes
-    // about as long as the slower one.
+    // about as long as the slower one; both are awaited, so a failure of one leaves the other observed.
+    await Task.WhenAll(listingSessions, listingWorkers).ConfigureAwait(false);
     var allSessions = await listingSessions.ConfigureAwait(false);
     var allWorkers = await listingWorkers.ConfigureAwait(false);
     var busySessions = allSessions
