@@ -80,6 +80,13 @@ public static class ModelSections
         }
 
         box.GotFocus += (_, _) => Unfold();
+        // The list's items take no focus: a press on one moved focus out of the text, and the box,
+        // taking it back, closed the list before the item was chosen.
+        box.TemplateApplied += (_, args) =>
+        {
+            if (args.NameScope.Find<ListBox>("PART_SelectingItemsControl") is { } list)
+                list.ContainerPrepared += (_, prepared) => prepared.Container.Focusable = false;
+        };
         box.AddHandler(Avalonia.Input.InputElement.PointerPressedEvent, (_, _) =>
         {
             // A press reopens the list only when the box is empty or still shows the current

@@ -45,11 +45,13 @@ public sealed class ModelChips : Watching<ModelChips.Shown>
         model.Classes.Add("model-chip");
         tier.Classes.Add("tier-chip");
         model.DropDownOpened += (_, _) => LoadConnectionsAsync();
-        model.SelectionChanged += (_, _) =>
+        model.DropDownClosed += (_, _) =>
         {
-            // Header rows carry no route, so picking a section title or the connections problem
-            // row does nothing.
-            if (syncing || model.SelectedItem is not ModelOption { Route: { } route })
+            // A model is applied when the list closes on it (Enter or a click), not as Down or Up
+            // pass it; Escape puts the typed text back, so the item moved to is not taken. Header
+            // rows carry no route, so picking a section title or the connections problem row does
+            // nothing.
+            if (syncing || model.SelectedItem is not ModelOption { Route: { } route } chosen || model.Text != chosen.Label)
                 return;
             _ = ApplyModelAsync(route);
         };
