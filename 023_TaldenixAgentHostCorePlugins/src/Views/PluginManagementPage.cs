@@ -36,7 +36,7 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
     private readonly TextBlock none = Forms.Text("No plugins installed.");
     private readonly StackPanel rowsPanel = new();
     private readonly KeyedViews<string, RowShown, UiRegion> rowViews;
-    private readonly ContentControl versionsBody = new();
+    private ContentControl versionsBody = new();
 
     private PluginCatalogSnapshot catalog = new(0, false, false, [], [], null);
     private ImmutableArray<PluginRowModel> rows = [];
@@ -287,7 +287,7 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
         {
             CloseVersions();
             versionsFor = row.PluginId;
-            versionsSheet = new Sheet(layer, row.Name + " versions", versionsBody, null, null, null, "sheet", "plugin-versions", size: DialogSize.Wide)
+            versionsSheet = new Sheet(layer, row.Name + " versions", versionsBody = new ContentControl(), null, null, null, "sheet", "plugin-versions", size: DialogSize.Wide)
             {
                 Dismissed = () =>
                 {

@@ -99,6 +99,38 @@ public sealed class PluginManagementPageTests
         Assert.Equal((saved.Revision, saved.Entries.Single()), (kept.Revision, kept.Entries.Single()));
     });
 
+    /// <summary>
+    /// Versions from a row's menu, closed with its ✕ and chosen again: each sheet shows the version rows (the sheets shared
+    /// one body, which the closed sheet still held, so the second measured empty).
+    /// </summary>
+    [Fact]
+    public Task A_plugins_versions_sheet_opened_again_shows_its_rows() => UiSession.Run(async () =>
+    {
+        var (shown, manager) = await OpenAsync("taldenix.diagnostic.logs");
+        await using var __ = shown;
+        await using var _ = manager;
+        await shown.SettleAsync(() => shown.Shown().Contains("Log diagnostics"));
+        for (var opened = 0; opened < 2; opened++)
+        {
+            OpenVersions(shown.Window);
+            await shown.SettleAsync(() => VersionRows(shown.Window).Any());
+            Assert.NotEmpty(VersionRows(shown.Window));
+            Versions(shown.Window).Single().GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Close")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await shown.SettleAsync(() => !Versions(shown.Window).Any());
+        }
+    });
+
+    private static void OpenVersions(Window window) =>
+        ((MenuFlyout)window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions").Flyout!)
+            .Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Versions")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    private static IEnumerable<Taldenix.Agent.Common.UI.Composition.CompositionTarget> Versions(Window window) =>
+        window.GetVisualDescendants().OfType<Taldenix.Agent.Common.UI.Composition.CompositionTarget>().Where(sheet => sheet.TargetName == "plugin-versions");
+
+    private static IEnumerable<Grid> VersionRows(Window window) =>
+        Versions(window).SelectMany(sheet => sheet.GetVisualDescendants()).OfType<Grid>().Where(row => row.Classes.Contains("plugin-version"));
+
     /// <summary>The plugins page over the manager as the plugin-management package creates it from the program's composition, with one bundled feature as default.</summary>
     private static async Task<(ShellWindow, PluginManager)> OpenAsync(string id)
     {
