@@ -321,6 +321,15 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
         sheet.Close();
     }
 
+    /// <summary>A page taken out of the window (a core switch rebuilds the settings' plugin pages) closes its
+    /// version sheet, which it no longer updates; the open plugin stays in the view state, so the page shown
+    /// next opens the sheet again on its own catalog.</summary>
+    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        CloseVersions();
+    }
+
     private void OpenProfiles()
     {
         var panel = new PluginProfilesPanel(manager, views, layer) { Catalog = catalog };

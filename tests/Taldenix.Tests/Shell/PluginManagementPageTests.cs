@@ -121,6 +121,31 @@ public sealed class PluginManagementPageTests
         }
     });
 
+    /// <summary>
+    /// A core switch rebuilds the settings' plugin pages: the page taken out with its Versions sheet open closes it, and the
+    /// page put in its place shows the one sheet, with its rows (the old page's sheet stayed open and no longer updated, so
+    /// after the switch to the Memory session store it showed the store not Active).
+    /// </summary>
+    [Fact]
+    public Task A_plugins_page_put_in_place_of_one_with_versions_open_shows_one_sheet() => UiSession.Run(async () =>
+    {
+        var views = new PluginManagementViews();
+        var (shown, manager) = await OpenAsync("taldenix.diagnostic.logs", views);
+        await using var __ = shown;
+        await using var _ = manager;
+        await shown.SettleAsync(() => shown.Shown().Contains("Log diagnostics"));
+        OpenVersions(shown.Window);
+        await shown.SettleAsync(() => VersionRows(shown.Window).Any());
+
+        var pages = ((Panel)shown.Window.Content!).Children;
+        pages.RemoveAt(0);
+        pages.Insert(0, new PluginManagementPage(manager, shown.Provider.GetRequiredService<PluginHostOptions>(), views,
+            shown.Provider.GetRequiredService<OverlayState>(), shown.Provider.GetRequiredService<IFilePicker>(), shown.Shell));
+        await shown.SettleAsync(() => Versions(shown.Window).Count() == 1 && VersionRows(shown.Window).Any());
+        Assert.Single(Versions(shown.Window));
+        Assert.NotEmpty(VersionRows(shown.Window));
+    });
+
     private static void OpenVersions(Window window) =>
         ((MenuFlyout)window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions").Flyout!)
             .Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Versions")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -132,7 +157,7 @@ public sealed class PluginManagementPageTests
         Versions(window).SelectMany(sheet => sheet.GetVisualDescendants()).OfType<Grid>().Where(row => row.Classes.Contains("plugin-version"));
 
     /// <summary>The plugins page over the manager as the plugin-management package creates it from the program's composition, with one bundled feature as default.</summary>
-    private static async Task<(ShellWindow, PluginManager)> OpenAsync(string id)
+    private static async Task<(ShellWindow, PluginManager)> OpenAsync(string id, PluginManagementViews? views = null)
     {
         var home = Directory.CreateTempSubdirectory("plugins-page-").FullName;
         var platform = PlatformComposition.CreateDesktopPlatform(AppContext.BaseDirectory);
@@ -156,7 +181,7 @@ public sealed class PluginManagementPageTests
 
         var shell = provider.GetRequiredService<ShellContext>();
         var layer = provider.GetRequiredService<ModalLayer>();
-        var page = new PluginManagementPage(manager, provider.GetRequiredService<PluginHostOptions>(), new PluginManagementViews(),
+        var page = new PluginManagementPage(manager, provider.GetRequiredService<PluginHostOptions>(), views ?? new PluginManagementViews(),
             provider.GetRequiredService<OverlayState>(), provider.GetRequiredService<IFilePicker>(), shell);
         var window = new Window { Width = 1000, Height = 800, Content = new Panel { Children = { page, layer } } };
         layer.Attach(window);
