@@ -36,7 +36,7 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
     private readonly TextBlock none = Forms.Text("No plugins installed.");
     private readonly StackPanel rowsPanel = new();
     private readonly KeyedViews<string, RowShown, UiRegion> rowViews;
-    private readonly ContentControl versionsBody = new();
+    private ContentControl versionsBody = new();
 
     private PluginCatalogSnapshot catalog = new(0, false, false, [], [], null);
     private ImmutableArray<PluginRowModel> rows = [];
@@ -287,7 +287,7 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
         {
             CloseVersions();
             versionsFor = row.PluginId;
-            versionsSheet = new Sheet(layer, row.Name + " versions", versionsBody, null, null, null, "sheet", "plugin-versions", size: DialogSize.Wide)
+            versionsSheet = new Sheet(layer, row.Name + " versions", versionsBody = new ContentControl(), null, null, null, "sheet", "plugin-versions", size: DialogSize.Wide)
             {
                 Dismissed = () =>
                 {
@@ -319,6 +319,15 @@ public sealed class PluginManagementPage : Watching<PluginManagementPage.Shown>
         versionsFor = null;
         sheet.Answered();
         sheet.Close();
+    }
+
+    /// <summary>A page taken out of the window (a core switch rebuilds the settings' plugin pages) closes its
+    /// version sheet, which it no longer updates; the open plugin stays in the view state, so the page shown
+    /// next opens the sheet again on its own catalog.</summary>
+    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        CloseVersions();
     }
 
     private void OpenProfiles()
