@@ -63,7 +63,13 @@ internal sealed partial class TranscriptStore
                         call.Data.Add(ZeroSummary((SessionRow)entity));
                     }
                     break;
-                case RowChangeKind.Update: call.Data.Update(entity); break;
+                case RowChangeKind.Update:
+                    call.Data.Update(entity);
+                    // A session's head moves only with the history appended to it, each append
+                    // committing on its own; the row here was read earlier, and its head would set
+                    // back a turn appended since (the next turn would then stand beside it).
+                    if (entity is SessionRow) call.Data.Entry(entity).Property(nameof(SessionRow.HeadNodeId)).IsModified = false;
+                    break;
                 case RowChangeKind.Delete: call.Data.Remove(entity); break;
             }
             // Each change is saved and the tracker is cleared before the next one. Without this, a

@@ -25,10 +25,10 @@ public sealed class MemorySessionStoreJobsTests
     private static InferencePayload Payload(string text) => new(new InferencePayloadFormat("test.text", 1), System.Text.Encoding.UTF8.GetBytes(text));
 
     /// <summary>The store as its plugin scopes it to the signed-in account and opens it, over the transcript store.</summary>
-    private static async Task<ISessionStore> OpenAsync(Store store)
+    private static async Task<ISessionStore> OpenAsync(Store store, SessionInvoker? invoke = null)
     {
         var account = new BrokerAccountView(new Uri("https://broker.test/"), BrokerAccountStatus.Approved, "account-1");
-        var sessions = new MemorySessionStore(store.InvokeAsync, store.Application, SessionAccountScope.From(account),
+        var sessions = new MemorySessionStore(invoke ?? store.InvokeAsync, store.Application, SessionAccountScope.From(account),
             _ => Task.FromResult(account), TimeProvider.System, new InferencePayloadCodec());
         await sessions.InitializeAsync();
         return sessions;
@@ -69,6 +69,40 @@ public sealed class MemorySessionStoreJobsTests
         await sessions.DeleteSessionAsync(session.Id);
         Assert.Null(await sessions.ReadSessionAsync(session.Id));
         Assert.Equal(["question"], await TranscriptAsync(sessions, fork.Id));
+    }
+
+    /// <summary>
+    /// A turn appended while a queue change is under way (a tool call while the prompt queue
+    /// settles) stays on the session's path: the queue change, which read the session before,
+    /// does not set its head back, so the next turn (the tool's result) follows the call.
+    /// </summary>
+    [Fact]
+    public async Task ATurnAppendedDuringAQueueChangeStaysOnThePath()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(ATurnAppendedDuringAQueueChangeStaysOnThePath))) return;
+        await using var store = await Store.OpenAsync();
+        ISessionStore sessions = null!;
+        ConversationOwner? during = null;
+        sessions = await OpenAsync(store, async (operation, body, token) =>
+        {
+            var reply = await store.InvokeAsync(operation, body, token);
+            if (operation == "sessions.read.queue" && during is { } owner)
+            {
+                during = null;
+                await sessions.AppendTurnAsync(owner, "tool-call", "call", null, null, null, null, token);
+            }
+            return reply;
+        });
+        var project = await sessions.CreateProjectAsync(Home, "Main");
+        var session = await sessions.CreateSessionAsync(project.Id, "First", Model);
+        var owner = new ConversationOwner(session.Id);
+        await sessions.AppendTurnAsync(owner, "user", "question", null, null, null, null);
+        await sessions.EnqueueFromApplicationAsync(owner, "later");
+
+        during = owner;
+        await sessions.ClearPendingAsync(owner, _ => Payload("omitted"));
+        await sessions.AppendTurnAsync(owner, "tool", "result", null, null, null, null);
+        Assert.Equal(["question", "call", "result"], await TranscriptAsync(sessions, session.Id));
     }
 
     /// <summary>
