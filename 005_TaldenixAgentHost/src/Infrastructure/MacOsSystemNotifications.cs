@@ -68,6 +68,8 @@ public sealed class MacOsSystemNotifications : ISystemNotificationTransport
 
     private static readonly Lock SettingsGate = new();
 
+    private static readonly Lock AdditionGate = new();
+
     /// <summary>
     /// Only the most recent request is completed; a callback for an earlier one lands on whichever
     /// source is current when it arrives.
@@ -273,6 +275,8 @@ public sealed class MacOsSystemNotifications : ISystemNotificationTransport
                         identifier,
                         content,
                         nint.Zero);
+
+                    using var adding = AdditionGate.EnterScope();
 
                     var outcome = new TaskCompletionSource<long?>(
                         TaskCreationOptions.RunContinuationsAsynchronously);
