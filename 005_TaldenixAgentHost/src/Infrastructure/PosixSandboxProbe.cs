@@ -45,7 +45,7 @@ internal static class PosixSandboxProbe
 
             return probe.ExitCode == 0 ? null : $"The {sandboxName} availability probe exited with {probe.ExitCode}.";
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
             return $"The {sandboxName} availability probe failed: {exception.Message}";
         }
