@@ -106,5 +106,5 @@ public sealed class BrowserModel : IAsyncDisposable
     /// finishes quickly; a second call returns after the disposed check.
     /// </summary>
     public async ValueTask DisposeAsync()
-    { Interlocked.Increment(ref revision); await selection.CancelAsync().ConfigureAwait(false); await gate.WaitAsync().ConfigureAwait(false); try{if(disposed)return;disposed=true;foreach(var root in Roots)await ReleaseAsync(root).ConfigureAwait(false);Roots=Array.Empty<BrowserNode>();scope=null;Shown=BrowserShown.None;Changed=null;selection.Dispose();} finally{gate.Release();}}
+    { Interlocked.Increment(ref revision); try{await selection.CancelAsync().ConfigureAwait(false);}catch(ObjectDisposedException){} await gate.WaitAsync().ConfigureAwait(false); try{if(disposed)return;disposed=true;foreach(var root in Roots)await ReleaseAsync(root).ConfigureAwait(false);Roots=Array.Empty<BrowserNode>();scope=null;Shown=BrowserShown.None;Changed=null;selection.Dispose();} finally{gate.Release();}}
 }
