@@ -424,6 +424,7 @@ internal sealed class FileDocument : UserControl, IAsyncDisposable
         // is disposed.
         if (disposed) return; disposed = true; await closing.CancelAsync(); closing.Dispose();
         state.Changed -= refresh.Request;
+        (tools.Child as IDisposable)?.Dispose();
         if (markdownChanges is not null) await markdownChanges.DisposeAsync();
     }
 }
