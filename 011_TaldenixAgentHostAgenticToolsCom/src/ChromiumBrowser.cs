@@ -281,7 +281,7 @@ internal static class ChromiumBrowser
         {
             // Ids increase per Protocol instance, so each connection numbers its requests from 1.
             var request = ++id;
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(new { id = request, method, parameters, sessionId });
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(new { id = request, method, @params = parameters, sessionId });
             await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cancellationToken)
                 .ConfigureAwait(false);
             var buffer = new byte[16 * 1024];
