@@ -510,8 +510,15 @@ public sealed class ServiceControlHost : IAsyncDisposable
         lock (gate) incoming = connection.Requests.GetValueOrDefault(chunk.RequestId);
         // Chunks for a request that is unknown or already finished are dropped silently.
         if (incoming is null) return;
-        await incoming.Transfer.AppendAsync(chunk, connection.Stop.Token).ConfigureAwait(false);
-        if (incoming.Transfer.Complete) incoming.Ready.TrySetResult();
+        try
+        {
+            await incoming.Transfer.AppendAsync(chunk, connection.Stop.Token).ConfigureAwait(false);
+            if (incoming.Transfer.Complete) incoming.Ready.TrySetResult();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The request finished while the chunk was being written; the chunk is dropped.
+        }
     }
 
     private async Task RunRequestAsync(
