@@ -611,6 +611,11 @@ internal sealed class GoalCoordinator : IDisposable
                         PausedByProjectSessionId = null };
                 }
             }
+            else
+            {
+                // A completed goal turn breaks both streaks.
+                stalls.TryRemove(goal.OwnerId, out _);
+            }
         }
         // A person's message, or their answer to a question, answers a needs-you goal, and the
         // goal resumes.

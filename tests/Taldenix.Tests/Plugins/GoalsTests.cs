@@ -118,6 +118,18 @@ public sealed class GoalsTests
         await session.StopAsync();
         await worker.StopAsync();
     }
+
+    /// <summary>A completed goal turn breaks the no-progress streak, so wasted turns on either side of it do not stall the goal.</summary>
+    [Fact]
+    public async Task ACompletedGoalTurnBreaksTheStallStreak()
+    {
+        var clock = new Clock();
+        var (coordinator, owner, project) = await WorkingGoalAsync(clock, null, GoalOwnerKind.Session);
+        foreach (var outcome in new[] { InputRunOutcome.Failed, InputRunOutcome.Failed, InputRunOutcome.Completed, InputRunOutcome.Failed })
+            await coordinator.DecideAsync(new(owner, project, ConversationKind.Session, [GoalTurn(clock, 0, 0, outcome)], []), CancellationToken.None);
+        Assert.Equal(GoalState.Working, (await coordinator.GetAsync(project, owner.Id, CancellationToken.None))!.State);
+        await coordinator.StopAsync();
+    }
     /// <summary>
     /// The goal bar the plugin registers follows the selected conversation's goal: shown with its state and objective once a goal
     /// is set, it changes when the goal is paused, and its edit button opens the goal editor panel for that conversation.
