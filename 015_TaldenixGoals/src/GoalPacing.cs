@@ -52,8 +52,8 @@ internal sealed class GoalPacing(TimeProvider clock, Func<Task> onDue, string fe
             // generation no longer matches any schedule. While stopped the result is 0, and no
             // schedule is stored.
             long generation = ++this.generation;
-            // NextTick is left null here, so this schedule only fires once a check-in stretch sets
-            // NextCheckIn.
+            // NextTick starts one interval after the anchor when an interval is given; otherwise this
+            // schedule only fires once a check-in stretch sets NextCheckIn.
             owners[owner] = new Schedule(generation, tickMinutes, time.GetUtcNow());
             Reschedule();
             return generation;
@@ -319,7 +319,8 @@ internal sealed class GoalPacing(TimeProvider clock, Func<Task> onDue, string fe
         internal long Generation { get; } = generation;
         internal int? TickMinutes { get; } = tickMinutes;
         internal DateTimeOffset Anchor { get; } = anchor;
-        internal DateTimeOffset? NextTick { get; set; }
+        internal DateTimeOffset? NextTick { get; set; } =
+            tickMinutes is { } minutes ? anchor.AddMinutes(minutes) : null;
 
         /// <summary>
         /// The tendency window: armed at a quiet delivery-time reading, disarmed by awaited work

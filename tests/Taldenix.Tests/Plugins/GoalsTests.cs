@@ -130,6 +130,19 @@ public sealed class GoalsTests
         Assert.Equal(GoalState.Working, (await coordinator.GetAsync(project, owner.Id, CancellationToken.None))!.State);
         await coordinator.StopAsync();
     }
+
+    /// <summary>An explicit tick falls due one interval after its anchor, so the timer has a tick to fire.</summary>
+    [Fact]
+    public async Task AnAnchoredTickFallsDueOneIntervalLater()
+    {
+        var clock = new Clock();
+        var pacing = new GoalPacing(clock, () => Task.CompletedTask, "taldenix.goals");
+        var owner = Guid.NewGuid();
+        long generation = pacing.Anchor(owner, 10);
+        clock.Now = clock.Now.AddMinutes(10);
+        Assert.Equal(new DueOwner(owner, generation, clock.Now, true, false), Assert.Single(pacing.TakeDue()));
+        await pacing.DisposeAsync();
+    }
     /// <summary>
     /// The goal bar the plugin registers follows the selected conversation's goal: shown with its state and objective once a goal
     /// is set, it changes when the goal is paused, and its edit button opens the goal editor panel for that conversation.
