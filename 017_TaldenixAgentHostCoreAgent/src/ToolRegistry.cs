@@ -40,8 +40,8 @@ public sealed class ToolRegistry
         return new CoreToolCatalog(descriptors);
     }
     /// <summary>
-    /// Plan mode offers only Inspect tools; every other mode offers all tools.
+    /// Plan mode offers only Inspect and ReadOnly tools; every other mode offers all tools.
     /// </summary>
     private static bool Offers(PermissionMode mode,IAgentTool tool)
-        => mode!=PermissionMode.Plan||tool.Effect==ToolEffect.Inspect;
+        => mode!=PermissionMode.Plan||tool.Effect==ToolEffect.Inspect||tool.Effect==ToolEffect.ReadOnly;
 }

@@ -39,7 +39,7 @@ public sealed class CoreToolsTests
     public async Task PlanModeAndUnknownNamesGetNoTool()
     {
         var plan = await Tools.ListToolsAsync(new ToolContextFacts(PermissionMode.Plan) { HelpGroups = ["Logs"] });
-        Assert.All(plan.Tools, tool => Assert.Equal(ToolEffect.Inspect, tool.Effect));
+        Assert.All(plan.Tools, tool => Assert.Contains(tool.Effect, new[] { ToolEffect.Inspect, ToolEffect.ReadOnly }));
 
         var missing = await Tools.InvokeAsync(new ToolInvocation("rm_everything", Json("{}"), new AgentToolContext("/tmp", [])));
         Assert.Equal(ToolExecutionDisposition.Failure, missing.Disposition);
