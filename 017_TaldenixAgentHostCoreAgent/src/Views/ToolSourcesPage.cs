@@ -248,9 +248,11 @@ internal sealed class ToolSourcesPage : Watching<ToolSourcesPage.Shown>
                 // with the shown value drops those echoes so only a user's flip calls
                 // SetEnabledAsync.
                 if (shown is not { } value || Toggle.IsChecked == value.Enabled) return;
+                var enabled = Toggle.IsChecked ?? false;
+                shown = value with { Enabled = enabled };
                 // The returned task is discarded, so a failed write is not reported here; the next
                 // read shows the stored state again.
-                _ = switches.SetEnabledAsync(value.Target, Toggle.IsChecked ?? false);
+                _ = switches.SetEnabledAsync(value.Target, enabled);
             };
         }
 
