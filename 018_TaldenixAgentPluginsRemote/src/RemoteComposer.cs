@@ -277,7 +277,8 @@ internal sealed class RemoteComposer : UserControl
             var uploads = new List<Guid>();
             // The loop walks a copy, so a chip removed while the uploads are running does not
             // break the enumeration. The removed file is still sent in this round.
-            foreach (var file in files.ToArray())
+            var batch = files.ToArray();
+            foreach (var file in batch)
             {
                 await using var content = await file.Open().ConfigureAwait(true);
                 uploads.Add(await RemoteUpload.SendFileAsync(new RemoteUpload.Request(selected.SendRequestAsync),
@@ -295,9 +296,12 @@ internal sealed class RemoteComposer : UserControl
                 Show(null);
                 return;
             }
-            // The text is cleared before Clear, because Clear itself leaves the text as it is.
-            text.Text = string.Empty;
-            Clear();
+            // Only the sent text and files are cleared, so anything added while sending stays queued.
+            var current = text.Text ?? string.Empty;
+            text.Text = current.StartsWith(message, StringComparison.Ordinal) ? current[message.Length..] : current;
+            files.RemoveAll(batch.Contains);
+            ShowChips();
+            Show(null);
         }
         // A frame too large for the relay, or a file that won't read, is shown as a single
         // line, not a crash.
