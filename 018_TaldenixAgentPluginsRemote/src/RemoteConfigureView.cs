@@ -569,7 +569,7 @@ internal sealed class RemoteConfigureView : UserControl
         {
             // Integers and numbers are parsed with the invariant culture, so "1.5" is read the
             // same under every locale. A bad entry shows a message and sends nothing. A value too
-            // large for long throws OverflowException, which is not caught here.
+            // large for long throws OverflowException, which shows the same message.
             value = setting.Type switch
             {
                 "Integer" => JsonSerializer.SerializeToElement(long.Parse(typed, CultureInfo.InvariantCulture)),
@@ -577,7 +577,7 @@ internal sealed class RemoteConfigureView : UserControl
                 _ => JsonSerializer.SerializeToElement(typed),
             };
         }
-        catch (FormatException)
+        catch (Exception exception) when (exception is FormatException or OverflowException)
         {
             Show(setting.Name + " must be a number.");
             return Task.CompletedTask;
@@ -594,7 +594,7 @@ internal sealed class RemoteConfigureView : UserControl
         var box = new TextBox { PasswordChar = '•', PlaceholderText = secret.IsSet ? "Set" : "Not set" };
         box.Classes.Add("panel-search");
         AutomationProperties.SetName(box, secret.Name);
-        var set = PanelParts.RowButton("Set", () => ChangeAsync("secret.set",
+        var set = PanelParts.RowButton("Set", () => box.Text is null ? Task.CompletedTask : ChangeAsync("secret.set",
             new RemoteSecretSet(owner, secret.SecretKey, box.Text), "The change is saved."));
         // Clearing sends a null value for the secret. It is enabled only while the secret is set.
         var clear = PanelParts.RowButton("Clear", () => ChangeAsync("secret.set",
