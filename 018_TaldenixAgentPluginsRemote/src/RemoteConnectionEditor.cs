@@ -253,8 +253,8 @@ sealed class RemoteConnectionEditor
             {
                 // The closure's row index assumes the list has not shifted; Render runs after a
                 // successful round trip and rebuilds every handler with fresh indices.
-                values.RemoveAt(row);
-                return SetAsync(field.Name, null, null, values);
+                var remaining = values.Where((_, at) => at != row).ToList();
+                return SetAsync(field.Name, null, null, remaining);
             }, ButtonSize.ExtraSmall));
             panel.Children.Add(ListRow(cells));
         }
