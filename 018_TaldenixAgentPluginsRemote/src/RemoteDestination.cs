@@ -416,8 +416,8 @@ internal sealed class RemoteDestination(ISessionManager sessions, IPersonSends s
                 ? await sessions.ReadTranscriptAsync(new ConversationOwner(watch.SessionId),
                     new TranscriptPage(last), cancellationToken).ConfigureAwait(false)
                 : new TranscriptResult([], null);
-            if (watch.LastSequence is null)
-                watch.LastSequence = result.Entries.Count == 0 ? 0 : result.Entries[^1].Sequence;
+            if (result.Entries.Count > 0) watch.LastSequence = result.Entries[^1].Sequence;
+            else watch.LastSequence ??= 0;
             var update = await ObservationAsync(watch.SessionId, last,
                 [.. result.Entries.Select(Entry)], cancellationToken).ConfigureAwait(false);
             await link.SendAsync(watch.Controller, RemoteMessageTypes.SessionUpdate, update, null, cancellationToken).ConfigureAwait(false);
