@@ -46,8 +46,8 @@ internal sealed class RemoteDrafts : IDisposable
         }
         finally
         {
-            // Removed on every outcome so a late draft event finds nothing to complete.
-            waiting.TryRemove(draftId, out _);
+            // Removed on every outcome, when still this action's own, so a late draft event finds nothing to complete.
+            waiting.TryRemove(KeyValuePair.Create(draftId, (destination, done)));
         }
     }
 
