@@ -106,9 +106,17 @@ internal sealed class RemoteTaskStore(IPersist persistence)
             string? text = await this.persist.ReadStringAsync(StoreName, name, cancellationToken).ConfigureAwait(false);
             // A name listed but already gone reads as null and is skipped. Deserialize returns
             // null for a file whose text is the JSON literal null.
-            RemoteTaskRecord? record = text is null
-                ? null
-                : JsonSerializer.Deserialize<RemoteTaskRecord>(text, RemoteJson.Options);
+            RemoteTaskRecord? record;
+            try
+            {
+                record = text is null
+                    ? null
+                    : JsonSerializer.Deserialize<RemoteTaskRecord>(text, RemoteJson.Options);
+            }
+            catch (JsonException)
+            {
+                record = null;
+            }
             // Records keep the store's listing order; callers must not assume any ordering by id
             // or state.
             if (record is not null)

@@ -284,6 +284,18 @@ public sealed class RemoteJobsTests
         Assert.Contains(told, text => text.EndsWith("completed. All ferns are watered.", StringComparison.Ordinal));
     }
 
+    /// <summary>A task record that no longer parses is skipped, and the other tasks still load.</summary>
+    [Fact]
+    public async Task AnUnreadableTaskRecordIsSkippedWhenTasksLoad()
+    {
+        var persist = new OsUserPersist(Directory.CreateTempSubdirectory().FullName);
+        var store = new RemoteTaskStore(persist);
+        await persist.SaveStringAsync(RemoteTaskStore.StoreName, "broken.json", "{", CancellationToken.None);
+        var kept = new RemoteTaskRecord { TaskId = Guid.NewGuid(), Role = "origin", PeerClientId = "lab", PeerName = "lab", ProjectId = Project, State = "running" };
+        await store.SaveAsync(kept, CancellationToken.None);
+        Assert.Equal(kept.TaskId, Assert.Single(await store.LoadAllAsync(CancellationToken.None)).TaskId);
+    }
+
     /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed (its timer may fire a clock tick early).</summary>
     [Fact]
     public async Task ARequestNobodyAnswersTimesOutAfterThirtySeconds()
