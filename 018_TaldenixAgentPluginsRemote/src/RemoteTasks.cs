@@ -396,7 +396,11 @@ internal sealed partial class RemoteTasks : IAsyncDisposable
         if (!tasks.TryGetValue(item.TaskId, out var record) || record.Role != "origin" || record.PeerClientId != from)
             return;
         // Sequences already mirrored are acknowledged again without repeating work.
-        if (item.Sequence > (record.Delivered.Count == 0 ? 0 : record.Delivered[^1].Sequence))
+        var last = record.Delivered.Count == 0 ? 0 : record.Delivered[^1].Sequence;
+        // A sequence after a gap is neither mirrored nor acknowledged; the destination keeps it
+        // pending and resends it in order.
+        if (item.Sequence > last + 1) return;
+        if (item.Sequence > last)
         {
             var text = item.Text ?? (item.Prompt is not null ? RemoteMapping.QuestionText(item.Prompt) : string.Empty);
             var message = $"Remote task {item.TaskId} on {record.PeerName}: {item.Kind}." +
