@@ -72,7 +72,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
         var candidate = runtime.Candidate;
         // Reload is skipped when another generation of the same plugin is live, so a stale runtime
         // cannot reload over its replacement.
-        if (generations.Capture().Any(current => current.Candidate.PluginId == candidate.PluginId && !ReferenceEquals(current, runtime)))
+        if (generations.Capture().Any(current => current.Candidate.PluginId == candidate.PluginId && !ReferenceEquals(current.Lifetime, runtime.Lifetime)))
             return ImmutableArray<PluginActivationResult>.Empty;
         // Reload is skipped unless this exact candidate is still the single enabled choice in the
         // current catalog.
