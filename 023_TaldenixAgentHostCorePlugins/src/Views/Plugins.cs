@@ -75,7 +75,10 @@ public sealed class PluginRow : UserControl
         more.Classes.Add("ghost");
         more.Classes.Add("xs");
         var menu = new MenuFlyout();
-        menu.Items.Add(Item("Log", actions.OpenLog));
+        if (actions.OpenLog is { } log)
+        {
+            menu.Items.Add(Item("Log", log));
+        }
         menu.Items.Add(Item("Versions", actions.OpenVersions));
         if (actions.Turn is { } run)
         {
