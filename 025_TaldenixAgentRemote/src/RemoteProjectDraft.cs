@@ -128,7 +128,8 @@ public sealed class RemoteProjectDraft
     {
         // The folder must still lack a record, so a folder the project already records, or one
         // just added here, can't gain a second repository line through this call.
-        if (!UnlistedFolders.Contains(folder) || string.IsNullOrWhiteSpace(reference)) return false;
+        if (!UnlistedFolders.Contains(folder) || string.IsNullOrWhiteSpace(reference)
+            || WorkspaceRepositories.Any(line => line.StartsWith(folder + " | ", System.StringComparison.Ordinal))) return false;
         WorkspaceRepositories.Add(folder + " | " + reference.Trim());
         return true;
     }
