@@ -17,7 +17,7 @@ public sealed record RemoteLinkedText(string? Text);
 /// One chunk of a transfer, ordered by Index; Last marks the final chunk and Length carries the
 /// whole transfer size.
 /// </summary>
-[RemoteRecord("transferData")]
+[RemoteRecord(RemoteMessageTypes.TransferData)]
 public sealed record RemoteTransferData(
     Guid TransferId,
     int Index,
@@ -28,7 +28,7 @@ public sealed record RemoteTransferData(
 /// <summary>
 /// Asks for the chunk at Index of an existing transfer, so a client pulls chunks one by one.
 /// </summary>
-[RemoteRecord("transferRead")]
+[RemoteRecord(RemoteMessageTypes.TransferRead)]
 public sealed record RemoteTransferRead(Guid TransferId, int Index);
 
 [RemoteRecord(RemoteMessageTypes.TransferCancel)]
