@@ -46,7 +46,7 @@ public sealed class WhisperModelResolver : TensorModelResolver
             if (metadata.EnglishOnly != published.EnglishOnly ||
                 metadata.SupportsTranslation != published.SupportsTranslationToEnglish)
                 return Unmatchable(TensorCompatibilityState.Incompatible, "whisper-header", "The checkpoint header disagrees with its declared weight identity.");
-            TensorModelPackDefinition pack = TensorResolvedPack.Create(candidate, TensorCapability.SpeechToTranslatedText,
+            TensorModelPackDefinition pack = TensorResolvedPack.Create(candidate, TensorCapability.SpeechToText,
                 "whisper-ggml", known.SupportedBackends, [TensorResolvedPack.Artifact(artifact, "model", artifact.Path)], known);
             WhisperCompatibility.Validate(pack);
             return new(new(TensorCompatibilityState.Compatible, [],
