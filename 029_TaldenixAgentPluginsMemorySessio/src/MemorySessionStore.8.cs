@@ -193,7 +193,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                     }
                     else if (SessionRowCodec.ReturnsWhenUnsent(input.Kind) && inputChanged && !input.Discarded)
                     {
-                        if (queued is null) queue.Requeue(input);
+                        if (queued is null) { queue.Requeue(input); queued = queue.QueuedOf(input.Id); }
                         else SessionRowCodec.ReturnToPending(queued);
                         changed = true;
                     }
