@@ -44,10 +44,9 @@ public sealed class TensorEmbeddingInference : ITensorEmbeddingInference
     {
         ArgumentNullException.ThrowIfNull(packs);
         ArgumentNullException.ThrowIfNull(loader);
-        // Only CPU or a concrete native GGML backend is accepted; Auto is rejected because the
-        // pack's supported backends are checked against one specific kind.
-        if (backend is not TensorBackendKind.Cpu &&
-            (backend is TensorBackendKind.Auto || !GgmlRuntimeOwner.IsNative(backend)))
+        // Only CPU or a native GGML backend is accepted. Unspecified is the same value as Auto: the
+        // shared runtime owner picks the backend, and the pack is checked against the one it picks.
+        if (backend is not TensorBackendKind.Cpu && !GgmlRuntimeOwner.IsNative(backend))
             throw new ArgumentOutOfRangeException(nameof(backend), "Embeddings run on managed CPU or a GGML backend.");
 
         _packs = packs;
