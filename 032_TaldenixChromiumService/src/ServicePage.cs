@@ -325,11 +325,14 @@ internal sealed class ServicePage : IDisposable
     internal Task Close()
     {
         // Repeated closes share one task; the page is only released once the browser reports it
-        // has closed.
+        // has closed, or at once when no browser has been created yet.
         if (closing) return closed.Task;
         closing = true;
         FailPending();
-        host!.CloseBrowser(true);
+        if (host is null)
+            BeforeClose();
+        else
+            host.CloseBrowser(true);
         return closed.Task;
     }
 
