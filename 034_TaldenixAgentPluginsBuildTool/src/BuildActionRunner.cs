@@ -63,7 +63,7 @@ internal sealed partial class BuildActionRunner(
             state = "succeeded";
             // Every step's executable is resolved up front, so a missing tool fails the run before
             // any step has run.
-            if (FirstMissing(run.Recipe) is { } missing)
+            if (FirstMissing(run.Recipe, run.Workspace, null) is { } missing)
             {
                 run.Diagnostic(RunDiagnostics.Missing(missing.Index, missing.Prerequisite));
                 await log.SystemAsync(missing.Index, SystemLines.Missing(missing.Prerequisite)).ConfigureAwait(false);
@@ -560,6 +560,10 @@ internal sealed partial class BuildActionRunner(
     /// <summary>Finds the first step whose executable the machine cannot resolve, so the run halts there.</summary>
     /// <param name="path">The `PATH` to resolve against; the machine's own when omitted.</param>
     static (int Index, MissingPrerequisite Prerequisite)? FirstMissing(BuildRunRecipe recipe, string? path = null)
+        => FirstMissing(recipe, null, path);
+
+    /// <summary>Finds the first missing step, resolving each working directory under <paramref name="workspace"/> when one is given.</summary>
+    static (int Index, MissingPrerequisite Prerequisite)? FirstMissing(BuildRunRecipe recipe, string? workspace, string? path)
     {
         ArgumentNullException.ThrowIfNull(recipe);
         // A null PATH is passed through as is when the machine has no PATH variable.
@@ -567,9 +571,12 @@ internal sealed partial class BuildActionRunner(
         for (var index = 0; index < recipe.Steps.Count; index++)
         {
             var step = recipe.Steps[index];
-            // Each step resolves against its own working directory, so a relative executable is
-            // found from that directory.
-            if (Prerequisites.Resolve(step.Argv[0], step.WorkingDirectory, path) is null)
+            // Each step resolves against its own working directory, taken under the workspace, so a
+            // relative executable is found from that directory.
+            var directory = workspace is null
+                ? step.WorkingDirectory
+                : Path.GetFullPath(Path.Combine(workspace, step.WorkingDirectory));
+            if (Prerequisites.Resolve(step.Argv[0], directory, path) is null)
                 return (index, Prerequisites.Describe(step.Argv[0]));
         }
         return null;
