@@ -43,8 +43,8 @@ internal static class BuildInputs
                 var traits = element.GetProperty("traits").EnumerateArray()
                     .Select(trait => new KeyValuePair<string, string>(
                         ToolFields.Text(trait, "traitName"), ToolFields.Text(trait, "value"))).ToList();
-                // Only trait values are checked; trait names pass through as given.
-                if (traits.Any(pair => HasBreak(pair.Value)))
+                // Trait names and values are both checked for line breaks and NUL.
+                if (traits.Any(pair => HasBreak(pair.Key) || HasBreak(pair.Value)))
                 {
                     return ToolErrors.InvalidInput("selection.traits.value", "must be non-empty without line breaks");
                 }
