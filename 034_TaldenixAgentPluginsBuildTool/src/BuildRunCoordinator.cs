@@ -136,8 +136,7 @@ internal sealed class BuildRunCoordinator : IAsyncDisposable
         _ = Task.Run(async () =>
         {
             try { await body(run).ConfigureAwait(false); }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException or
-                UnauthorizedAccessException or OperationCanceledException)
+            catch (Exception ex)
             {
                 if (logger is not null)
                     using (run.LogScope(logger)) RunFailed(logger, run.Id, ex.Message, ex);
