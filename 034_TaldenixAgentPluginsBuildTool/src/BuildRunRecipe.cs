@@ -86,14 +86,20 @@ internal sealed record BuildRunRecipe( string Action, string Purpose, IReadOnlyL
       }
     }
 
-    // FromJson requires a baseline with ownerKind and branch, while ToJson writes null when
-    // Baseline is null, so such a recipe does not read back.
-    if( o["baseline"] is not JsonObject ownership || Text( ownership["ownerKind"] ) is not { } kind || Text( ownership["branch"] ) is not { } branch )
+    // A missing or null baseline reads as null; a present one must hold ownerKind and branch.
+    BuildRunBaseline? baseline = null;
+
+    if( o["baseline"] is { } baselineNode )
     {
-      return null;
+      if( baselineNode is not JsonObject ownership || Text( ownership["ownerKind"] ) is not { } kind || Text( ownership["branch"] ) is not { } branch )
+      {
+        return null;
+      }
+
+      baseline = new BuildRunBaseline( kind, branch );
     }
 
-    return new BuildRunRecipe( Text( o["action"] )!, Text( o["purpose"] )!, steps, Text( o["hostBundlePath"] )!, values, new BuildRunBaseline( kind, branch ) ) { PluginPackagePath = Text( o["pluginPackagePath"] ) };
+    return new BuildRunRecipe( Text( o["action"] )!, Text( o["purpose"] )!, steps, Text( o["hostBundlePath"] )!, values, baseline ) { PluginPackagePath = Text( o["pluginPackagePath"] ) };
   }
 
   static JsonObject Json
