@@ -185,7 +185,7 @@ internal sealed class WorktreeTool(
 		else if (path.Length > 0)
 		{
 			// A path must lie inside this session's directories.
-			if ((await CanonicalPath.ResolveCheckedAsync(context, "path", path, ToolEffect.Net, cancellationToken).ConfigureAwait(false))
+			if ((await CanonicalPath.ResolveCheckedAsync(context, "path", path, ToolEffect.Read, cancellationToken).ConfigureAwait(false))
 				.Diagnostic is { } containmentProblem)
 			{
 				return this.Refuse(context, target, containmentProblem);
