@@ -314,7 +314,11 @@ internal abstract class PackedEngine : IProcessingEngine
             using (gate.EnterScope())
             {
                 exclusive = false;
-                drained = null;
+                // Only the call that holds the semaphore owns the drain signal.
+                if (entered)
+                {
+                    drained = null;
+                }
             }
             // A cancelled wait never took the semaphore, so releasing it here would raise its
             // count above one.
