@@ -44,6 +44,10 @@ internal sealed partial class IndexedSearch
         // Set by any step cut short by the deadline or by an interrupted embedding; once set,
         // every searched source is reported incomplete at the end.
         var stopped = false;
+        // Kept outside the try so a deadline outside a guarded step still returns what was found.
+        List<SourceCoverage>? partialCoverage = null;
+        SearchCandidates? partialCandidates = null;
+        List<SearchCandidate>? partialMeanings = null;
 
         // Runs one retrieval step; a step cut short by the request deadline keeps
         // the hits found so far, and the interruption is reported at the end.
@@ -102,9 +106,11 @@ internal sealed partial class IndexedSearch
             var eligibility = new SearchEligibility(request);
             var hits = new SearchHits(storeId, request.Git);
             var coverage = await eligibility.CoverageAsync(db, runtimePending).ConfigureAwait(false);
+            partialCoverage = coverage;
             // Candidates are kept up to one more than the limit so the reply can tell whether more
             // results exist.
             var lexical = new SearchCandidates(request.Limit + 1);
+            partialCandidates = lexical;
             var terms = LiteralTerms(request.Query);
             var comparison = request.CaseSensitive
                 ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
@@ -164,6 +170,7 @@ internal sealed partial class IndexedSearch
             }
             var ranked = lexical.Ranked();
             var meanings = new List<SearchCandidate>();
+            partialMeanings = meanings;
             if (embedded is not null)
             {
                 var cosines = new Dictionary<long, float>();
@@ -222,9 +229,23 @@ internal sealed partial class IndexedSearch
         }
         catch (StoreTimeExpired)
         {
-            // A deadline that expires outside a guarded step yields an empty result with no error
-            // instead of a failure.
-            return new SearchReply<SearchResult>(new SearchResult([], [], false), null);
+            // A deadline that expires outside a guarded step keeps the hits found so far and marks
+            // every source incomplete; before coverage exists it is reported as a failure.
+            if (partialCoverage is null || partialCandidates is null)
+                return Failure(SearchErrorKind.ContentUnreadable,
+                    "The indexed content could not be read (StoreTimeExpired): " + SearchStopped);
+            foreach (var source in partialCoverage.Select(c => c.SourceId).Distinct().ToArray())
+                SearchEligibility.Incomplete(partialCoverage, source, SearchStopped);
+            var found = partialCandidates.Ranked();
+            SearchCandidate[] kept = request.Mode switch
+            {
+                SearchMode.Combined => Fuse(found, [.. partialMeanings ?? []]),
+                SearchMode.Meaning => [.. partialMeanings ?? []],
+                _ => found,
+            };
+            return new SearchReply<SearchResult>(new SearchResult(
+                [.. kept.Take(request.Limit).Select(c => c.Hit)], partialCoverage,
+                kept.Length > request.Limit), null);
         }
         catch (Exception error) when (error is NpgsqlException or DecoderFallbackException)
         {

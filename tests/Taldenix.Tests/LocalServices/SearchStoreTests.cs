@@ -71,6 +71,9 @@ public sealed class SearchStoreTests
             return found.Value!.Hits;
         }
         Assert.Equal("Tea", Assert.Single(await IndexedHitsAsync("steeps")).Title);
+        // A deadline already spent before coverage is read fails the search instead of reading as no matches.
+        Assert.NotNull((await search.SearchAsync(new SearchRequest("steeps", SearchDomain.All, SearchMode.ExactText, [],
+            new GitSelection(GitSelectionKind.CurrentWorkingCopies, []), 10, false) { AccountKey = "account" }, () => TimeSpan.Zero)).Error);
         // Without the model the item is kept unavailable for meaning search, never failed.
         Assert.Equal(0L, await source.CreateCommand("SELECT count(*) FROM memory.index_items WHERE reason LIKE 'Indexing failed%'").ExecuteScalarAsync());
 
