@@ -34,9 +34,9 @@ internal sealed class SearchHits(Guid storeId,GitSelection git)
         if(excerpt==null&&chunk!=null&&match==null)excerpt=Slice(await ItemContent.MessageTextAsync(db,messageId).ConfigureAwait(false),chunk);
         var session=new ConversationProvenance("taldenix.harness",Text(m.Id("SessionId"))!,Text(m.OptionalId("OriginatingSessionId")),Text(m.OptionalId("SourceSessionId")),Text(messageId)!,m.Text("InvocationId"),m.Text("Role")!,m.Flag("Archived"),m.Flag("Cleared"));
         return new(new(storeId,SearchItemKind.Message,messageId),SearchItemKind.Message,kind,m.Text("Title")!,"text/plain",m.Text("Title")!,excerpt,offset,location,null,session,null,evidence);
-      case 1:var recordId=item.Id("RecordId");var r=await db.OneAsync("SELECT title AS \"Title\", text AS \"Text\", revision AS \"Revision\" FROM records WHERE id = @p0",recordId).ConfigureAwait(false);
+      case 1:var recordId=item.Id("RecordId");var r=await db.OneAsync("SELECT title AS \"Title\", text AS \"Text\", revision AS \"Revision\" FROM records WHERE id = @p0",recordId).ConfigureAwait(false);if(r==null)return null;
         if(excerpt==null&&chunk!=null&&match==null)excerpt=Slice(r.Text("Text"),chunk);return new(new(storeId,SearchItemKind.MemoryRecord,recordId),SearchItemKind.MemoryRecord,kind,r.Text("Title")!,"text/plain",r.Text("Title")!,excerpt,offset,location,null,null,new MemoryProvenance(recordId,r.Number("Revision")),evidence);
-      default:var fileId=item.Id("RecordId");var f=await db.OneAsync(FileSql,fileId).ConfigureAwait(false);
+      default:var fileId=item.Id("RecordId");var f=await db.OneAsync(FileSql,fileId).ConfigureAwait(false);if(f==null)return null;
         var title=f.Text("Title")!;var relative=f.Text("RelativePath")!;var path=f.Text("Path");GitProvenance? git=null;
         // A missing stored path is rebuilt from the worktree path and relative path, for example a
         // worktree path plus src/a.cs.
