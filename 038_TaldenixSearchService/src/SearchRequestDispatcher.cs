@@ -221,7 +221,7 @@ internal sealed class SearchRequestDispatcher
     /// reused after this call.
     /// </summary>
     private static ServiceOperationResult Bytes(byte[] body) => new(
-        ServiceResultStatus.Success,
+        ServiceResultStatus.Succeeded,
         new MemoryStream(body, false));
 
     /// <summary>
