@@ -391,7 +391,7 @@ internal sealed partial class TranscriptStore
 		CachedNativeMetadata? metadata = await call.Fingerprints.ReadNativeMetadataAsync(call.Data, ids, call.Token).ConfigureAwait(false);
 		foreach ((EntryCounters count, long version, HistoricalNodeRow? created_parent) in created)
 		{
-			HistoricalNodeRow row_ = version is < long.MaxValue and >= long.MinValue ? (HistoricalNodeRow)call.Data.ChangeTracker.Entries<HistoricalNodeRow>().First(value => value.Entity.StoreVersion == version).Entity
+			HistoricalNodeRow row_ = version is < long.MaxValue and > long.MinValue ? (HistoricalNodeRow)call.Data.ChangeTracker.Entries<HistoricalNodeRow>().First(value => value.Entity.StoreVersion == version).Entity
 				: await call.Data.HistoricalNodes.SingleAsync(value => value.LogicalHistoryId == count.Serialize(), call.Token).ConfigureAwait(false);
 			(metadata, HistoricalNodeRow _, Guid directoryContext) = await call.Fingerprints.PrepareCreatedNodeAsync(call.Data, row_.LogicalHistoryId!,
 				directories, metadata, call.Token).ConfigureAwait(false);
@@ -483,7 +483,7 @@ internal sealed partial class TranscriptStore
 				DirectoryName = call.Native.DirectoryName,
 				PreviewRecordId = value.PreviewRecordId
 			};
-			node.ExpositionPolicies.Add(HistoryPreviewLinkRow.CreateFromEntityValues(call.Native.DirectoryName, nodeId, value.PreviewRecordId, owner));
+			node.ExpositionPolicies.Add(row);
 			call.Data.HistoryPreviewLinks.Add(row);
 		}
 	}
