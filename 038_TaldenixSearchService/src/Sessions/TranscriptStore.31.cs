@@ -62,9 +62,9 @@ internal sealed partial class TranscriptStore
         SaveArguments<ProjectRowDto> args)
     {
         ProjectRow existing = await call.Projects.SingleAsync(row => row.Id == args.RowId, call.Token).ConfigureAwait(false);
-        // An archived project may only be saved by a patch that keeps it archived; any other edit
+        // An archived project may only be saved by a patch that restores it; any other edit
         // must restore it first.
-        if (existing.Archived && args.Patch.Archived != true)
+        if (existing.Archived && args.Patch.Archived != false)
         {
             throw new InvalidOperationException("an archived project must be restored before it is edited");
         }
