@@ -161,7 +161,7 @@ internal sealed partial class TranscriptStore
                 call.Connection,
                 transaction,
                 args.Session,
-                5,
+                HistoryWindow + 1,
                 2147483645,
                 TypedHistoryProjection,
                 "ContextHistory").Count;
@@ -353,8 +353,11 @@ internal sealed partial class TranscriptStore
         return new ContractMessages.EnqueuedInput(RowMap.Dto<ContractMessages.InputPromptDto>(row));
     }
 
-    private static async Task<ContractMessages.QueueSnapshotDto> ReadQueueAsync(Call call, ContractMessages.OwnerArguments args) =>
-        await QueueAsync(call, args.Session.Date).ConfigureAwait(false);
+    private static async Task<ContractMessages.QueueSnapshotDto> ReadQueueAsync(Call call, ContractMessages.OwnerArguments args)
+    {
+        await call.OwnerAsync(args.Session.Date, $"Session {args.Session.Date} does not exist.").ConfigureAwait(false);
+        return await QueueAsync(call, args.Session.Date).ConfigureAwait(false);
+    }
 
     private static async Task<ContractMessages.QueueSnapshotDto> QueueAsync(Call call, Guid owner)
     {
@@ -365,7 +368,11 @@ internal sealed partial class TranscriptStore
         PromptQueueRow? queue = await call.Get<PromptQueueRow>()
             .FirstOrDefaultAsync(row => row.OwnerId == owner, call.Token)
             .ConfigureAwait(false);
-        long revision = queue?.QueueRevision ?? 0;
+        long revision = await call.Sessions
+            .Where(row => row.Id == owner)
+            .Select(row => row.QueueRevision)
+            .FirstOrDefaultAsync(call.Token)
+            .ConfigureAwait(false);
         return new ContractMessages.QueueSnapshotDto(revision, [.. rows.Select(row => new ContractMessages.QueueEntryDto(
             row.Id,
             owner,
@@ -378,7 +385,7 @@ internal sealed partial class TranscriptStore
             new ContractMessages.BrowserSupervisorParagraphDto(row.Parts[0].Summary.Text, row.Parts[0].Summary is { Kind: var kind } ? (Taldenix.Search.Contracts.BrowserSupervisorParagraphKind)kind : Taldenix.Search.Contracts.BrowserSupervisorParagraphKind.Primary, row.Parts[0].Summary?.MutationId, row.Parts[0].Summary?.MutationSeries),
             new ContractMessages.BrowserSupervisorParagraphDto(row.Parts.Length > 1 ? row.Parts[1].Summary.Text : "", row.Parts.Length > 1 && row.Parts[1].Summary is { Kind: var secondKind } ? (Taldenix.Search.Contracts.BrowserSupervisorParagraphKind)secondKind : Taldenix.Search.Contracts.BrowserSupervisorParagraphKind.Primary, row.Parts.ElementAtOrDefault(1)?.Summary?.MutationId, row.Parts.ElementAtOrDefault(1)?.Summary?.MutationSeries),
             DateTimeOffset.FromUnixTimeMilliseconds(row.Timestamp),
-            row.Immediate ? ContractMessages.QueueMode.Sequential : ContractMessages.QueueMode.Next,
+            row.Immediate ? ContractMessages.QueueMode.Next : ContractMessages.QueueMode.Sequential,
             row.Parts.Count(),
             [.. row.Parts
                 .Skip(2)
@@ -387,7 +394,7 @@ internal sealed partial class TranscriptStore
     }
 
     private static async Task<ContractMessages.WaitingPromptList> ReadWaitingPromptsAsync(Call call, ContractMessages.OwnerArguments args) =>
-        new([.. (await AttentionQuery(call.Get<ConversationMessageRow>().Where(row => row.SessionId == args.Session.Date))
+        new([.. (await AttentionQuery(call.Get<ConversationMessageRow>().Where(row => row.SessionId == args.Session.Date && row.AccountKey == call.Account))
             .OrderBy(row => row.Deadline ?? long.MaxValue)
             .ToListAsync(call.Token).ConfigureAwait(false))
             .Select(row => ConversationJson.ToWaitingPrompt(row)!)]);
@@ -518,6 +525,7 @@ internal sealed partial class TranscriptStore
         ProjectRow row = await Get<ProjectRow>(call, project.Id, $"Project {project.Id} does not exist.").ConfigureAwait(false);
         if (row.Revision != project.Revision) throw Fail.Concurrency("The project metadata changed.");
         row.Name = project.Name;
+        row.Revision++;
         await call.SaveAsync().ConfigureAwait(false);
         return (await StoredAsync(call, [row]).ConfigureAwait(false))[0].Session with { Project = project.Name };
     }
@@ -596,13 +604,15 @@ internal sealed partial class TranscriptStore
             if (archived)
             {
                 List<SessionRow> workers = await call.Sessions.Where(row => row.Parent != null && (row.Parent == session || row.Parent.Parent == session)).ToListAsync(call.Token).ConfigureAwait(false);
-                if (workers.Any(worker => call.Get<SessionReleaseRow>().Any(release => release.ActiveSession == worker))) throw Fail.Conflict("The session root or a worker is active, so it cannot be archived.");
+                if (call.Get<SessionReleaseRow>().Any(release => release.ActiveSession == session) ||
+                    workers.Any(worker => call.Get<SessionReleaseRow>().Any(release => release.ActiveSession == worker))) throw Fail.Conflict("The session root or a worker is active, so it cannot be archived.");
             }
             session.Archived = archived;
             if (archived) { session.Archivedorder = -1; }
             else
             {
-                long position = await TopPositionAsync(call.Sessions, session.Id, call.Token).ConfigureAwait(false);
+                long position = (await call.Sessions.Where(row => row.Id != session.Id && !row.Archived)
+                    .MaxAsync(row => (long?)row.Archivedorder, call.Token).ConfigureAwait(false) ?? -1) + 1;
                 session.Archivedorder = position;
             }
             session.Revision++;
