@@ -22,9 +22,8 @@ $$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) 
     private static async Task<SessionWriteResult> WriteChangesAsync(Call call, SessionWriteArguments args)
     {
         var (deltas, contexts) = await ApplyChangesAsync(call, args.Changes).ConfigureAwait(false);
-        // Account is set from the rows only after the changes have been applied. Up to that point
-        // the account check uses whatever was set on the call beforehand.
-        call.Account = args.Changes.Rows.Select(e => AccountOf(e.Row)).FirstOrDefault(e => e is not null);
+        // The account stays the one set on the call beforehand, both for the account check and
+        // for the reply.
         return new SessionWriteResult { Outcome = call.Reply(), DeltaIds = deltas, Contexts = contexts };
     }
 
@@ -296,7 +295,7 @@ $$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) 
         using (var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256))
         {
             // Each entry's hash covers the parent's final hash plus all entry bytes up to and
-            // including that entry. GetHashAndReset clears the running state after each entry, so
+            // including that entry. GetCurrentHash keeps the running state after each entry, so
             // the chaining carries forward within the delta as well. Because of this, any change
             // to an earlier byte alters every later hash.
             if (parent is { }) hash.AppendData(parent.Hash);
@@ -305,7 +304,7 @@ $$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) 
                 // Empty entries are rejected, so every stored index holds data.
                 if (entries[i].IsEmpty) throw Fail.Corruption("A context entry must contain bytes.");
                 hash.AppendData(entries[i].Span);
-                made[i] = new DeltaEntry((split.KeptEntries + i).ToString(CultureInfo.InvariantCulture), split.KeptEntries + i, entries[i].ToArray(), hash.GetHashAndReset());
+                made[i] = new DeltaEntry((split.KeptEntries + i).ToString(CultureInfo.InvariantCulture), split.KeptEntries + i, entries[i].ToArray(), hash.GetCurrentHash());
             }
         }
         // A delta that adds no entries carries its parent's hash forward. A root delta with no
@@ -332,7 +331,6 @@ $$"""UPDATE "Sessions" SET "StoreValues" = COALESCE("StoreValues", '{}'::jsonb) 
         // The chain must return exactly EntryCount rows with indexes 0..n-1. A missing ancestor or
         // a gap in any window surfaces here as damage, not as a shorter context.
         RequireContiguous(rows, delta.EntryCount, deltaId);
-        if (call.Shared) throw Fail.Conflict("The operation cannot commit inside a shared transaction.");
         return new ContextChainDto
         {
             Outcome = call.Reply(), DeltaId = deltaId, EntryCount = delta.EntryCount,
