@@ -381,6 +381,9 @@ internal sealed class GitReconciler
             }
             tree = comparable;
         }
+        else if (list && checkout.HeadCommit is not null)
+            nested = (await reader.ReadTreeAsync(checkout.WorktreePath, checkout.HeadCommit, token).ConfigureAwait(false))
+                .Where(entry => entry.Kind == GitEntryKind.GitLink).ToArray();
 
         IReadOnlyDictionary<string, StoredLink>? relatedLinks = null;
         if (view is not null)
