@@ -39,9 +39,9 @@ internal sealed class SourceMounts
 				continue;
 			}
 
-			// The stored value is the mount point, so the probe checks whether that mount point
-			// still resolves.
-			var probe = await _files.ProbeAsync( pair.Value, token ).ConfigureAwait( false );
+			// The stored value is the mount point, so the probe checks whether the folder still
+			// resolves on that mount point.
+			var probe = await _files.ProbeAsync( pair.Key, token ).ConfigureAwait( false );
 			// A missing probe result, or a mount point that now resolves elsewhere, marks the
 			// folder unavailable.
 			if( probe.Path == null || !SamePath( pair.Value, probe.Path.MountPoint ) )
