@@ -90,7 +90,8 @@ internal sealed class SourceReconciler
         SourceExclusions current = registration.Exclusions;
         SourceSelection selection = new SourceSelection(files, owned, registration);
         // Only newly added directory or extension exclusions rescan stored files. Removed
-        // exclusions are handled by the loop below.
+        // directory exclusions are handled by the loop below; a removed extension exclusion never
+        // comes here, as the monitor rebuilds the whole source for it.
         if (current.Directories.Except(previous.Directories, StringComparer.Ordinal).Any() ||
             current.FileExtensions.Except(previous.FileExtensions, StringComparer.Ordinal).Any())
         {
