@@ -12,6 +12,7 @@ namespace Taldenix.Search.Service.Storage.Migrations
         {
             migrationBuilder.CreateTable(
                 name: "context_replacements",
+                schema: "memory",
                 columns: table => new
                 {
                     id = table.Column<long>(type: "bigint", nullable: false)
