@@ -9,8 +9,6 @@ using Taldenix.Search.Service.Storage;
 namespace Taldenix.Search.Service.Storage.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(MemoryDbContext))]
-[Migration("20261104184750_MemoryStorePostgreSql")]
 public partial class MemoryStorePostgreSql : Migration
 {
     [Serializable]
