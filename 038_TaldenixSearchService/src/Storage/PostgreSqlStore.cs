@@ -131,10 +131,16 @@ internal sealed class PostgreSqlStore : IAsyncDisposable
         }
         // Unsubscribed before disposal, so no further status can start a new pool.
         instance.StatusChanged -= Changed;
-        if (live is not null) await live.DisposeAsync().ConfigureAwait(false);
-        // Every retired pool drains before the instance itself is released.
-        await retiring.ConfigureAwait(false);
-        await instance.DisposeAsync().ConfigureAwait(false);
+        try
+        {
+            if (live is not null) await live.DisposeAsync().ConfigureAwait(false);
+            // Every retired pool drains before the instance itself is released.
+            await retiring.ConfigureAwait(false);
+        }
+        finally
+        {
+            await instance.DisposeAsync().ConfigureAwait(false);
+        }
     }
 }
 
