@@ -103,9 +103,13 @@ private static async Task<(string outcome, ToolDiagnostic? problem)> ApplyAsync(
                         : Stop(ToolErrors.Exists(operation.First));
                 await scope.CreateDirectoryAsync(first!, cancellationToken).ConfigureAwait(false);
                 return ("succeeded", null);
-            // Read only produces delete, move, copy, mkdir or chmod, so the default branch runs
-            // only for chmod, which always carries a Mode.
+            // The default branch acts only for chmod with a parsed Mode; any other op, or a chmod
+            // whose permissions did not parse, is refused.
             default:
+                if (operation.Op is not "chmod" || operation.Mode is null)
+                    return Stop(operation.Op is "chmod"
+                        ? ToolErrors.InvalidInput(operation.Prefix + ".permissions", "must be an octal number")
+                        : ToolErrors.InvalidInput(operation.Prefix + ".op", "must be delete, move, copy, mkdir or chmod"));
                 var subject = await scope.InspectAsync(first!, cancellationToken).ConfigureAwait(false);
                 if (subject.Kind is FileInspectionKind.Missing) return Stop(ToolErrors.Missing(operation.First));
                 // Links are refused rather than followed, so a chmod cannot reach a file through a
@@ -218,12 +222,15 @@ private sealed class Operation
         var path = ToolFields.Text(item, "path");
         if (op is not "chmod") return new() { Prefix = prefix, Op = op, First = path };
         var text = ToolFields.Text(item, "permissions");
+        UnixFileMode? mode = null;
+        try { mode = (UnixFileMode)Convert.ToInt32(text, 8); }
+        catch (Exception exception) when (exception is FormatException or ArgumentException or OverflowException) { }
         return new()
         {
             Prefix = prefix,
             Op = op,
             First = path,
-            Mode = (UnixFileMode)Convert.ToInt32(text, 8),
+            Mode = mode,
             ModeText = text
         };
     }
