@@ -217,9 +217,13 @@ public sealed class PluginSettingEditor
 
         try
         {
+            var shown = modelChoices.Count;
             modelChoices = await catalog.ListAsync();
             modelConnections = await catalog.ListConnectionsAsync();
             ShowModelProblem(null);
+            // The pickers are rebuilt only when the number of models changed, as SettingRow does:
+            // the reload runs as a picker opens, and a rebuild would close the open list.
+            if (modelChoices.Count != shown) RenderBody();
         }
         catch (ObjectDisposedException)
         {
