@@ -178,7 +178,11 @@ public sealed class SettingRow : Watching<SettingRow.Shown>
                 return Forms.Text(items == 1 ? "1 item" : $"{items} items", "settings-note");
 
             default:
-                var box = new TextBox { Text = current.Get<string>(key) ?? string.Empty, MinWidth = 240 };
+                var box = new TextBox
+                {
+                    Text = definition.Type == SettingValueType.Secret ? string.Empty : current.Get<string>(key) ?? string.Empty,
+                    MinWidth = 240
+                };
                 AutomationProperties.SetName(box, definition.DisplayName);
                 OnCommit(box, entered => _ = CommitAsync(values => values.Set(key, entered), true));
                 return box;
