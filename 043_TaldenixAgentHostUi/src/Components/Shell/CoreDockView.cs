@@ -71,6 +71,7 @@ public sealed class CoreDockView : Watching<CoreDockView.Shown>
             // existing view and never remounts.
             if (!shown.TryGetValue(surface.GenerationId, out var view))
                 shown[surface.GenerationId] = view = new(shell, surface, staged);
+            view.Staged = staged;
             // A staged surface stays in the tree, so it is created and mounted, but it is
             // invisible and takes neither input nor focus until it becomes current.
             view.IsHitTestVisible = !staged;
@@ -112,7 +113,7 @@ internal sealed class CoreDockSurface : ContentControl
 {
     private readonly ShellContext shell;
     private readonly PublishedPluginSurface surface;
-    private readonly bool staged;
+    private bool staged;
     private SurfaceContext? surfaceContext;
     private SurfaceHost? host;
 
@@ -123,6 +124,8 @@ internal sealed class CoreDockSurface : ContentControl
         this.staged = staged;
         Classes.Add("core-dock-surface");
     }
+
+    internal bool Staged { set => staged = value; }
 
     protected override Type StyleKeyOverride => typeof(ContentControl);
 
