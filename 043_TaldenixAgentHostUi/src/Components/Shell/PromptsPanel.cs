@@ -300,8 +300,9 @@ public sealed class PromptsPanel : Watching<PromptsPanel.Shown>
         }
 
         var form = new StackPanel { Spacing = 10 };
-        for (var position = 0; position < ask.Questions.Count; position++)
+        for (var index = 0; index < ask.Questions.Count; index++)
         {
+            var position = index;
             // Captured per iteration: the lambdas below must not all see the last question.
             var question = ask.Questions[position];
             var choices = question.Choices ?? [];
@@ -427,7 +428,7 @@ public sealed class PromptsPanel : Watching<PromptsPanel.Shown>
                     AutomationProperties.SetName(text, question.Text);
                 }
 
-                // position is a per-iteration loop variable, so each box writes to its own slot in
+                // position is a per-iteration copy of the loop index, so each box writes to its own slot in
                 // the draft.
                 text.TextChanged += (_, _) => draft.Texts[position] = text.Text;
                 // The handler is added on the tunnel route so it sees Enter before the box inserts
