@@ -174,12 +174,19 @@ public sealed class UiStartupLayout(
             catch (Exception exception)
             {
                 Log.Error(exception, "Startup layout resolution failed");
-                var publicationSnapshot = await publication
-                    .GetSnapshotAsync()
-                    .ConfigureAwait(false);
-                // On failure an empty, ready view is published at the current revision. Waiters
-                // are released instead of hanging, and callers see no matches.
-                Publish(publicationSnapshot.StartupLayout.Revision, []);
+                try
+                {
+                    var publicationSnapshot = await publication
+                        .GetSnapshotAsync()
+                        .ConfigureAwait(false);
+                    // On failure an empty, ready view is published at the current revision. Waiters
+                    // are released instead of hanging, and callers see no matches.
+                    Publish(publicationSnapshot.StartupLayout.Revision, []);
+                }
+                catch (Exception snapshotException)
+                {
+                    Log.Error(snapshotException, "Startup layout snapshot read failed");
+                }
             }
         }
     }
