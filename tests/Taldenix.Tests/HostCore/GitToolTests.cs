@@ -53,6 +53,18 @@ public sealed class GitToolTests
         }
     }
 
+    /// <summary>Every fence taken while a Git mutation runs ends when that mutation ends.</summary>
+    [Fact]
+    public async Task TwoFencesBothEndWhenTheMutationEnds()
+    {
+        var fence = new Taldenix.Agent.Host.Core.Git.GitMutationFence();
+        var mutation = fence.Enter();
+        var first = fence.FenceAsync(CancellationToken.None);
+        var second = fence.FenceAsync(CancellationToken.None);
+        mutation.Dispose();
+        await Task.WhenAll(first, second).WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
     private static Task<IProcessSession> Start(ProcessStartRequest request)
     {
         ProcessStartInfo start = new(request.Executable, request.Arguments)

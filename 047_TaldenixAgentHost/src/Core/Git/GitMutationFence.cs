@@ -32,7 +32,7 @@ internal sealed class GitMutationFence
             // Release.
             drained = mutations == 0
                 ? null
-                : new(TaskCreationOptions.RunContinuationsAsynchronously);
+                : drained ?? new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             wait = drained?.Task ?? Task.CompletedTask;
         }
         await wait.WaitAsync(cancellationToken).ConfigureAwait(false);
