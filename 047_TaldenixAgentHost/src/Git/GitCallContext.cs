@@ -41,7 +41,7 @@ internal sealed class GitCallContext(
         // GetFullPath collapses ".." before the check. For example, worktree "/r" with "../etc"
         // becomes "/etc", which is rejected when the root is "/r".
         var path = Path.GetFullPath(Path.Combine(worktree, relativePath));
-        RequireInside(path);
+        RequireInside(Paths.Resolve(path));
         return path;
     }
 
