@@ -53,6 +53,36 @@ public sealed class GitToolTests
         }
     }
 
+    /// <summary>A --git-dir joined to its value keeps the option when its checked path replaces it.</summary>
+    [Fact]
+    public async Task AJoinedGitDirOptionKeepsItsName()
+    {
+        string root = Directory.CreateTempSubdirectory("git-tool-").FullName;
+        try
+        {
+            Process.Start(new ProcessStartInfo("git", ["init", "-q", root]))!.WaitForExit();
+            File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+            var scope = Host.Of<IFileScope>(new()
+            {
+                ["GetSnapshotAsync"] = _ => Task.FromResult(new FileScopeSnapshot(root, PermissionMode.Full, [new FileRoot(root, true)])),
+                ["GetInfoAsync"] = args => Task.FromResult<FileEntry?>(Directory.Exists((string)args[0]!)
+                    ? new FileEntry((string)args[0]!, Path.GetFileName((string)args[0]!), FileEntryKind.Directory, null, null) : null),
+            });
+            var processes = Host.Of<IProcessAccess>(new() { ["StartAsync"] = args => Start((ProcessStartRequest)args[0]!) });
+            var context = new AgentToolExecutionContext(new ConversationOwner(Guid.NewGuid()), Guid.NewGuid(), "call-1", Guid.NewGuid(), null,
+                scope, new ExecutionPolicy(PermissionMode.Full, CommandSandboxLevel.ReadOnly, false, []), processes, null!) { OperationPolicy = new AllowAll() };
+            var tool = new GitTool(new ToolImplementation("taldenix.core-git", Guid.NewGuid()));
+
+            var status = await tool.ExecuteAsync(JsonElement.Parse("""{"args":["--git-dir=.git","status","--porcelain"]}"""), context, CancellationToken.None);
+            Assert.False(status.Failed, Text(status));
+            Assert.Contains("?? a.txt", Text(status));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
     /// <summary>Every fence taken while a Git mutation runs ends when that mutation ends.</summary>
     [Fact]
     public async Task TwoFencesBothEndWhenTheMutationEnds()

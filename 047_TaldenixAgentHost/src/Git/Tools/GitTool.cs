@@ -40,7 +40,7 @@ internal sealed class GitTool(ToolImplementation implementation) : IAgentToolHan
     foreach (var option in folderOptions.Where(static folder => folder.Option == "-C"))
     { var folder = await FolderAsync(context, snapshot, option.Option, option.Value, start, cancellationToken).ConfigureAwait(false); if (folder.Item2 is not null) return Diagnosed(context, target.Value, folder.Item2); start = folder.Item1!.Path; command[option.Index] = start; }
     foreach (var option in folderOptions.Where(static folder => folder.Option != "-C"))
-    { var folder = await FolderAsync(context, snapshot, option.Option, option.Value, start, cancellationToken).ConfigureAwait(false); if (folder.Item2 is not null) return Diagnosed(context, target.Value, folder.Item2); command[option.Index] = folder.Item1!.Path; }
+    { var folder = await FolderAsync(context, snapshot, option.Option, option.Value, start, cancellationToken).ConfigureAwait(false); if (folder.Item2 is not null) return Diagnosed(context, target.Value, folder.Item2); command[option.Index] = args.Value[option.Index] == option.Value ? folder.Item1!.Path : option.Option + "=" + folder.Item1!.Path; }
     // Git starts in the path folder itself; any -C change is carried in the rewritten arguments.
     var run = await GitCommandLine.RunAsync(new HostGitProcesses(context.Processes.StartAsync, null!), new GitCommandLineRequest(dot.Item1.Path, command!, TimeSpan.FromMilliseconds(timeout.Value!.Value), OutputLimit), cancellationToken).ConfigureAwait(false);
     return Report(context, target.Value ?? ".", timeout.Value.Value, run);
