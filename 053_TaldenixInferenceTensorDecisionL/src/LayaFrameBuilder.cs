@@ -120,7 +120,7 @@ internal static class LayaSequenceBuilder
 					score.Levels.Select((_, index) => index.ToString(System.Globalization.CultureInfo.InvariantCulture)).ToArray(),
 					score.Levels.Select((item, index) => $"level {index}: {item.Description}").ToArray(), 1);
 			case BooleanDecisionQuestion boolean:
-				return ("noul", new[] { "false", "true" },
+				return ("boolean", new[] { "false", "true" },
 					new[] { $"false: {(string.IsNullOrEmpty(boolean.FalseDescription) ? "no, the statement does not hold" : boolean.FalseDescription)}", $"true: {(string.IsNullOrEmpty(boolean.TrueDescription) ? "yes, the statement holds" : boolean.TrueDescription)}" }, 2);
 			default:
 				throw new ArgumentOutOfRangeException(nameof(question));
