@@ -71,7 +71,7 @@ public static class MacAppBundle
         // Output goes to stdout with "-o -"; the path is one argv element, so spaces or leading
         // dashes inside the bundle path are not split.
         var result = await run(
-            Plutil, ["-convert", "json", "-o", "-", $"{InfoPlist(bundle)}"], Folder(bundle),
+            Plutil, ["-convert", "json", "-o", "-", $"{Path.GetFullPath(InfoPlist(bundle))}"], Folder(bundle),
             cancellationToken).ConfigureAwait(false);
         // A nonzero plutil exit covers a missing file and a plist that is not valid in any format.
         if (result.ExitCode != 0)
@@ -105,7 +105,7 @@ public static class MacAppBundle
         ArgumentNullException.ThrowIfNull(run);
 
         var result = await run(
-            Codesign, ["--verify", "--deep", "--strict", bundle], Folder(bundle), cancellationToken)
+            Codesign, ["--verify", "--deep", "--strict", Path.GetFullPath(bundle)], Folder(bundle), cancellationToken)
             .ConfigureAwait(false);
 
         // Any nonzero exit is Invalid unless stderr holds codesign's "not signed at all" wording,
@@ -129,7 +129,7 @@ public static class MacAppBundle
 
         // `--display` writes its findings to stderr.
         var result = await run(
-            Codesign, ["--display", "--verbose=4", bundle], Folder(bundle), cancellationToken)
+            Codesign, ["--display", "--verbose=4", Path.GetFullPath(bundle)], Folder(bundle), cancellationToken)
             .ConfigureAwait(false);
 
         // A failed or empty codesign run is not an error here: it yields null hash, null team and
