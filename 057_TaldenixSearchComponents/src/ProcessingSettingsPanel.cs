@@ -99,10 +99,10 @@ public sealed class ProcessingSettingsPanel : UserControl, IAsyncDisposable
             if (read.Error is not null) Show(read.Error.Message);
             else if (configuration is null || read.Value.Revision >= configuration.Revision) configuration = read.Value;
             var engineState = await client.ListEnginesAsync(lifetime.Token);
-            // On an engine-list error the method returns before Render, so the previous engine
-            // list stays on screen with the message.
-            if (engineState.Error is not null) { Show(engineState.Error.Message); return; }
-            engines = engineState.Value ?? Array.Empty<ProcessingEngineStatus>();
+            // On an engine-list error the previous engine list is kept and rendered again with the
+            // message.
+            if (engineState.Error is not null) Show(engineState.Error.Message);
+            else engines = engineState.Value ?? Array.Empty<ProcessingEngineStatus>();
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
         catch (Exception exception) when (exception is IOException or InvalidOperationException) { Show(exception.Message); }
