@@ -101,6 +101,7 @@ public sealed class SourcesPanel : UserControl, IAsyncDisposable {
                 ? source.Progress.Total - source.Progress.Indexed is 1 ? "Indexing, 1 file left"
                 : string.Create(System.Globalization.CultureInfo.CurrentCulture,
                     $"Indexing, {source.Progress.Total - source.Progress.Indexed:N0} files left")
+                : source.Progress.Total == 0 ? "Indexing"
                 : $"Indexing · {source.Progress.Indexed * 100 / source.Progress.Total}%";
         // Unavailable entries without a reason all collapse into one "Unavailable" line, and
         // repeated reasons appear once.
