@@ -28,7 +28,7 @@ internal sealed class GitCommits(GitCommands git, GitRepositoryReader reader, Gi
         HashSet<string> staged = [];
         foreach (string path in Encoding.UTF8.GetString(output).Split('\0', StringSplitOptions.RemoveEmptyEntries))
         {
-            staged.Add(path);
+            staged.Add(path.Replace('/', Path.DirectorySeparatorChar));
         }
 
         return new(Array.AsReadOnly(paths.Where(staged.Contains).ToArray()));
