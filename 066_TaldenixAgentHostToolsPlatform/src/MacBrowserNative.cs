@@ -31,7 +31,9 @@ internal static class MacBrowserNative
     [DllImport(ObjC, EntryPoint = "objc_msgSend")] internal static extern nint Send(nint receiver, nint selector, nint arg);
     [DllImport(ObjC, EntryPoint = "objc_msgSend")] internal static extern nint Send(nint receiver, nint selector, nint first, nint second, nint third);
     [DllImport(ObjC, EntryPoint = "objc_msgSend")] internal static extern nint Send(nint receiver, nint selector, byte first, byte second, nint block);
-    [DllImport(ObjC, EntryPoint = "objc_msgSend")] internal static extern Rect GetRect(nint receiver, nint selector);
+    [DllImport(ObjC, EntryPoint = "objc_msgSend")] private static extern Rect GetRectPlain(nint receiver, nint selector);
+    [DllImport(ObjC, EntryPoint = "objc_msgSend_stret")] private static extern Rect GetRectStret(nint receiver, nint selector);
+    internal static Rect GetRect(nint receiver, nint selector) => RuntimeInformation.ProcessArchitecture == Architecture.X64 ? GetRectStret(receiver, selector) : GetRectPlain(receiver, selector);
     [DllImport(ObjC, EntryPoint = "objc_msgSend")] internal static extern float GetFloat(nint receiver, nint selector);
     [DllImport(CoreFoundation, EntryPoint = "CFRelease")] internal static extern void CFRelease(nint value);
     [DllImport(CoreFoundation, EntryPoint = "CFRetain")] internal static extern nint CFRetain(nint value);
