@@ -77,7 +77,7 @@ public static class TensorResolvedPack
             RelativePath = relativePath,
             Length = source.Length ?? throw new ArgumentException("Artifact length is unknown."),
             Sha256 = source.Sha256 ?? throw new ArgumentException("Artifact integrity is unknown."),
-            Sources = [source.DownloadUri],
+            Sources = source.DownloadUri is { } downloadUri ? [downloadUri] : [],
             Provenance = source.Provenance
         };
 }
