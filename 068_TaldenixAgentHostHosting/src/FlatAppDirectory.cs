@@ -249,9 +249,14 @@ public static class FlatAppDirectory
     public static FlatAppIdentity? CheckTree(string tree, string executable, Func<string, string?> refusal)
     {
         ArgumentNullException.ThrowIfNull(refusal);
-        // Read throws on a missing or malformed plist, so only a readable tree reaches the
-        // null-returning checks below.
-        var identity = Read(tree);
+        // A missing or malformed plist is refused as no identity, so only a readable tree reaches
+        // the checks below.
+        var identity = TryReadAsync(tree, CancellationToken.None).GetAwaiter().GetResult();
+        if (identity is null)
+        {
+            return null;
+        }
+
         // The version only has to be non-empty. The build must parse as plain decimal digits,
         // though its value is not compared here.
         if (identity.Identifier != BundleIdentifier
