@@ -83,18 +83,20 @@ public sealed record LlmAgentContentObservationEvent : LlmAgentEvent
     /// </summary>
     [JsonRequired]
     public string ItemId
-        { get; init => field = AgentObservationData.Item(
-          value, Mode); }
+        { get; init { field = AgentObservationData.Item(
+          value, Mode); itemIdSet = true; } }
+    private bool itemIdSet;
     [JsonRequired]
     public LlmAgentContentObservationKind Kind
         { get; init => field = AgentObservationData.Kind(value); }
     /// <summary>
-    /// This setter checks against the current ItemId. With ItemId still unset, Replace throws here.
+    /// This setter checks against the current ItemId once it is set. Until then the ItemId setter
+    /// runs the Replace check.
     /// </summary>
     [JsonRequired]
     public LlmAgentContentObservationMode Mode
         { get; init => field = AgentObservationData.Mode(value,
-          ItemId); }
+          itemIdSet ? ItemId : string.Empty); }
     [JsonRequired]
     public bool IsReplay
         { get; init; }
