@@ -703,8 +703,8 @@ internal sealed class LlmResourcePreparation : IAsyncDisposable
     private static void ValidateImmutableFacts(InferenceResourceDescriptor? lookup,
         InferenceResourceDescriptor handle)
     {
-        if (lookup is { SessionId: var sessionId } &&
-            handle.SessionId != sessionId ||
+        if (lookup is { SessionId: { } sessionId } && handle.SessionId is { } actualSessionId &&
+            sessionId != actualSessionId ||
             lookup is { FileName: { } fileName } && handle.FileName is { } actualFileName &&
             fileName != actualFileName ||
             lookup is { ContentType: { } contentType } && handle.ContentType is { } actualContentType &&
