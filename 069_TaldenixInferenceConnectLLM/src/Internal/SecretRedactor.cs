@@ -137,10 +137,9 @@ internal static class SecretRedactor
         IEnumerable<string> credentialSecrets = credential is null
             ? Array.Empty<string>()
             : CredentialSecrets(credential);
-        // Unlike Sanitize, additionalSecrets is passed straight to Concat here with no null
-        // fallback.
+        // As in Sanitize, a null additionalSecrets is treated as empty.
         return credentialSecrets
-            .Concat(additionalSecrets)
+            .Concat(additionalSecrets ?? [])
             .Any(secret =>
                 !string.IsNullOrWhiteSpace(secret) &&
                 value.Contains(secret, StringComparison.Ordinal));
