@@ -76,10 +76,16 @@ internal static class UsageTotals
 
       foreach (var (kind, count) in left)
       {
-         // Only kinds present in both dictionaries are kept; a kind in just one side, or whose sum
-         // overflows, is dropped.
-         if (right.TryGetValue(kind, out var other)
-            && Sum(count, other) is { } total)
+         // A kind in just one side keeps its own count; a kind whose sum overflows is dropped.
+         if (Sum(count, right.TryGetValue(kind, out var other) ? other : 0) is { } total)
+         {
+            totals.Add(kind, total);
+         }
+      }
+
+      foreach (var (kind, count) in right)
+      {
+         if (!left.ContainsKey(kind) && Sum(count, 0) is { } total)
          {
             totals.Add(kind, total);
          }
