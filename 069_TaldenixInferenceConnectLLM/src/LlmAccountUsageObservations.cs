@@ -93,8 +93,8 @@ public sealed class LlmAccountUsageObservations : IDisposable
             foreach (LlmQuotaWindow next in snapshot.Quotas)
             {
                 if (entry.Quotas.TryGetValue(next.Id, out LlmQuotaWindow? current) &&
-                    !(current.Observation?.ObservedAt is { } currentAt &&
-                      next.Observation?.ObservedAt is { } nextAt && currentAt <= nextAt))
+                    current.Observation?.ObservedAt is { } currentAt &&
+                    next.Observation?.ObservedAt is { } nextAt && currentAt > nextAt)
                     continue;
                 entry.Quotas[next.Id] = next;
             }
@@ -102,8 +102,8 @@ public sealed class LlmAccountUsageObservations : IDisposable
             foreach (LlmCreditBalance next in snapshot.Credits)
             {
                 if (entry.Credits.TryGetValue(next.Id, out LlmCreditBalance? current) &&
-                    !(current.Observation?.ObservedAt is { } currentAt &&
-                      next.Observation?.ObservedAt is { } nextAt && currentAt <= nextAt))
+                    current.Observation?.ObservedAt is { } currentAt &&
+                    next.Observation?.ObservedAt is { } nextAt && currentAt > nextAt)
                     continue;
                 entry.Credits[next.Id] = next;
             }
@@ -114,6 +114,12 @@ public sealed class LlmAccountUsageObservations : IDisposable
                     entry.Snapshot?.RetrievedAt is { } previousAt &&
                     previousAt > snapshot.RetrievedAt ? entry.Snapshot.RetrievedAt :
                     snapshot.RetrievedAt,
+                Plan = entry.Snapshot?.RetrievedAt > snapshot.RetrievedAt
+                    ? entry.Snapshot!.Plan : snapshot.Plan,
+                Summary = entry.Snapshot?.RetrievedAt > snapshot.RetrievedAt
+                    ? entry.Snapshot!.Summary : snapshot.Summary,
+                Metrics = entry.Snapshot?.RetrievedAt > snapshot.RetrievedAt
+                    ? entry.Snapshot!.Metrics : snapshot.Metrics,
                 Quotas = Array.AsReadOnly(entry.Quotas.Values.ToArray()),
                 Credits = Array.AsReadOnly(entry.Credits.Values.ToArray())
             };

@@ -87,4 +87,19 @@ public sealed class InferenceContractTests
         Assert.Throws<ArgumentException>(() => new SetupConfigurationIdentity(SetupChangeIntent.Create, "c1", "v3").Validate());
         Assert.Throws<ArgumentException>(() => new SetupConfigurationIdentity(SetupChangeIntent.Edit, "c1", " ").Validate());
     }
+
+    /// <summary>Account usage observed on a connection reads back with its plan and with the latest reading of a quota.</summary>
+    [Fact]
+    public void ObservedAccountUsageKeepsItsPlanAndItsLatestQuota()
+    {
+        using var observations = new LlmAccountUsageObservations();
+        var reservation = observations.Reserve("c1");
+        var binding = reservation.Bind(Connection());
+        binding.Record(new LlmAccountUsageSnapshot { RetrievedAt = DateTimeOffset.UnixEpoch, Plan = "pro", Quotas = [new LlmQuotaWindow { Id = "day", RemainingFraction = 0.9 }] });
+        binding.Record(new LlmAccountUsageSnapshot { RetrievedAt = DateTimeOffset.UnixEpoch.AddMinutes(1), Plan = "pro", Quotas = [new LlmQuotaWindow { Id = "day", RemainingFraction = 0.5 }] });
+
+        var read = reservation.Get(Connection())!;
+        Assert.Equal("pro", read.Plan);
+        Assert.Equal(0.5, Assert.Single(read.Quotas).RemainingFraction);
+    }
 }
