@@ -27,7 +27,7 @@ public sealed record LlmAgentContext(
     public static LlmAgentContext Empty { get; } = new(
         ConnectOneSidedJsonValue.Null,
         Array.Empty<LlmAgentContextEntry>(),
-        LlmAgentContextStatus.Resuming);
+        LlmAgentContextStatus.Open);
 
     /// <summary>
     /// The frozen runner-visible transcript projected directly into inference work.
