@@ -105,10 +105,19 @@ public sealed class LlmModelListCache : IDisposable, IAsyncDisposable
                     // rather than replacement, so it is rethrown to the caller.
                     if (_disposed || epoch.Next is null) throw;
                     while (epoch.Next is { } next) epoch = next;
-                    // The newest epoch always holds this family here, because only a caller that
-                    // installs a family task links in a new epoch, and it adds that task under the
-                    // same lock.
-                    fetch = epoch.Families[family];
+                    // The newest epoch may lack this family when another family started it; a
+                    // waiter of the same scope then installs a producer there, otherwise the
+                    // cancellation is rethrown.
+                    if (!epoch.Families.TryGetValue(family, out fetch!)) {
+                        if (epoch.Scope != scope) throw;
+                        var target = epoch;
+                        var nextCompletion = new TaskCompletionSource<IReadOnlyList<LlmModel>>(TaskCreationOptions.RunContinuationsAsynchronously);
+                        fetch = nextCompletion.Task;
+                        target.Families[family] = fetch;
+                        var nextProducer = new Producer(client, snapshot);
+                        var nextOperation = _lifetime.Enter(CancellationToken.None);
+                        _ = Task.Run(() => ProduceFamilyAsync(connectionId, target, nextProducer, nextOperation, nextCompletion), CancellationToken.None);
+                    }
                 }
             }
         }
