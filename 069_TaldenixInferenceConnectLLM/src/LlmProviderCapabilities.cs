@@ -263,29 +263,30 @@ public sealed record LlmProviderCapabilities
             return this;
         }
 
-        // Apart from the agent lanes, each override replaces the provider value as given and is
-        // not checked against it. Properties not listed here, such as prompt cache, explicit
+        // Apart from the agent lanes, each override replaces the provider value as given, except
+        // that the support flags from streaming through tool use keep a provider Unsupported
+        // value. Properties not listed here, such as prompt cache, explicit
         // cache, service tiers, agent counts, shell tools, hosted tools, tool history and files,
         // always carry over unchanged.
         return this with
         {
-            SupportsStreaming = overrides.SupportsStreaming ?? SupportsStreaming,
-            SupportsStreamingUsage = overrides.SupportsStreamingUsage ?? SupportsStreamingUsage,
-            SupportsUsageDeltas = overrides.SupportsUsageDeltas ?? SupportsUsageDeltas,
-            SupportsReasoningText = overrides.SupportsReasoningText ?? SupportsReasoningText,
-            SupportsModelListing = overrides.SupportsModelListing ?? SupportsModelListing,
-            SupportsAccountUsage = overrides.SupportsAccountUsage ?? SupportsAccountUsage,
-            SupportsJsonSchema = overrides.SupportsJsonSchema ?? SupportsJsonSchema,
-            SupportsJsonObject = overrides.SupportsJsonObject ?? SupportsJsonObject,
+            SupportsStreaming = Narrow(overrides.SupportsStreaming, SupportsStreaming),
+            SupportsStreamingUsage = Narrow(overrides.SupportsStreamingUsage, SupportsStreamingUsage),
+            SupportsUsageDeltas = Narrow(overrides.SupportsUsageDeltas, SupportsUsageDeltas),
+            SupportsReasoningText = Narrow(overrides.SupportsReasoningText, SupportsReasoningText),
+            SupportsModelListing = Narrow(overrides.SupportsModelListing, SupportsModelListing),
+            SupportsAccountUsage = Narrow(overrides.SupportsAccountUsage, SupportsAccountUsage),
+            SupportsJsonSchema = Narrow(overrides.SupportsJsonSchema, SupportsJsonSchema),
+            SupportsJsonObject = Narrow(overrides.SupportsJsonObject, SupportsJsonObject),
             ReasoningLevels = overrides.ReasoningLevels ?? ReasoningLevels,
-            SupportsTemperature = overrides.SupportsTemperature ?? SupportsTemperature,
-            SupportsTopP = overrides.SupportsTopP ?? SupportsTopP,
-            SupportsTopK = overrides.SupportsTopK ?? SupportsTopK,
-            SupportsSeed = overrides.SupportsSeed ?? SupportsSeed,
-            SupportsPresencePenalty = overrides.SupportsPresencePenalty ?? SupportsPresencePenalty,
-            SupportsFrequencyPenalty = overrides.SupportsFrequencyPenalty ?? SupportsFrequencyPenalty,
+            SupportsTemperature = Narrow(overrides.SupportsTemperature, SupportsTemperature),
+            SupportsTopP = Narrow(overrides.SupportsTopP, SupportsTopP),
+            SupportsTopK = Narrow(overrides.SupportsTopK, SupportsTopK),
+            SupportsSeed = Narrow(overrides.SupportsSeed, SupportsSeed),
+            SupportsPresencePenalty = Narrow(overrides.SupportsPresencePenalty, SupportsPresencePenalty),
+            SupportsFrequencyPenalty = Narrow(overrides.SupportsFrequencyPenalty, SupportsFrequencyPenalty),
             MaxStopSequences = overrides.MaxStopSequences ?? MaxStopSequences,
-            SupportsToolUse = overrides.SupportsToolUse ?? SupportsToolUse,
+            SupportsToolUse = Narrow(overrides.SupportsToolUse, SupportsToolUse),
             Tools = overrides.SupportsToolUse == InferenceSupport.Unsupported
                 ? new()
                 : Tools,
@@ -347,4 +348,12 @@ public sealed record LlmProviderCapabilities
         // Supported, since only Unsupported is guarded.
         return requested ?? implemented;
     }
+
+    /// <summary>
+    /// Resolves one caller override, keeping an implemented Unsupported value as it is.
+    /// </summary>
+    private static InferenceSupport Narrow(InferenceSupport? requested,
+        InferenceSupport implemented) => implemented == InferenceSupport.Unsupported
+            ? implemented
+            : requested ?? implemented;
 }
