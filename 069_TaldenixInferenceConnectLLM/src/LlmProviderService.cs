@@ -763,6 +763,9 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
         // The observation is reserved before resolution. Rate limits reported by this stream are
         // credited to this connection ID even if the connection is later replaced.
         LlmAccountUsageObservations.Reservation observation = _observations.Reserve(connectionId);
+        bool observationDisposed = false;
+        try
+        {
         LlmConnection resolved = await ResolveConnectionAsync(connectionId, cancellationToken).ConfigureAwait(false);
         // The scopes must match exactly. Plain streaming passes null, so a request carrying an
         // agent scope is refused there, and an agent stream refuses one without it.
@@ -791,6 +794,7 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
         }
         catch (Exception admissionException)
         {
+            observationDisposed = true;
             try
             {
                 await observation.DisposeAsync().ConfigureAwait(false);
@@ -831,8 +835,18 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
             }
             yield return item;
         }
-        // The reservation is released only after the provider stream has been read to its end.
+        // On normal completion the reservation is released after the provider stream has been read
+        // to its end. Any other exit releases it in the finally block below.
+        observationDisposed = true;
         await observation.DisposeAsync();
+        }
+        finally
+        {
+            if (!observationDisposed)
+            {
+                await observation.DisposeAsync();
+            }
+        }
     }
 
     public async Task<LlmTokenization> TokenizeAsync(
@@ -954,7 +968,7 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
         using LlmOperationLifetime.Lease operation = _lifetime.Enter(cancellationToken);
         // The observed read needs no refresh or client support. It returns null when nothing has
         // been recorded for this connection.
-        LlmAccountUsageObservations.Reservation reservation = _observations.Reserve(connectionId);
+        await using LlmAccountUsageObservations.Reservation reservation = _observations.Reserve(connectionId);
         LlmConnection connection = await ResolveConnectionAsync(connectionId, operation.Token);
         ThrowIfOperationCanceled(operation.Token);
         LlmAccountUsageSnapshot? observed = reservation.Get(connection);
@@ -968,7 +982,7 @@ public sealed class LlmProviderService : ILlmTextTokenizer, IDisposable, IAsyncD
     {
         using LlmOperationLifetime.Lease operation = _lifetime.Enter(cancellationToken);
         cancellationToken = operation.Token;
-        LlmAccountUsageObservations.Reservation reservation = _observations.Reserve(connectionId);
+        await using LlmAccountUsageObservations.Reservation reservation = _observations.Reserve(connectionId);
         LlmConnection resolved = await ResolveConnectionAsync(connectionId, cancellationToken);
         var clientForCapabilities = ClientFor(resolved.Transport);
         // Support is judged from the unrefreshed connection. Unsupported routes are refused
