@@ -338,7 +338,7 @@ namespace Taldenix.Inference.Connect.LLM
                 {
                     ObjectCreator = null,
                     ObjectWithParameterizedConstructorCreator = static (args) => new global::Taldenix.Inference.Connect.LLM.LlmAgentRuntimeAuthenticationSnapshot { Transport = ((global::Taldenix.Inference.Connect.LLM.LlmTransport)args[0]),ProfileId = ((string)args[1]) },
-                    PropertyMetadataInitializer = static (_) => LlmAgentRuntimeAuthenticationSnapshotPropInit(options),
+                    PropertyMetadataInitializer = _ => LlmAgentRuntimeAuthenticationSnapshotPropInit(options),
                     ConstructorParameterMetadataInitializer = LlmAgentRuntimeAuthenticationSnapshotCtorParamInit,
                     ConstructorAttributeProviderFactory = static () => typeof(global::Taldenix.Inference.Connect.LLM.LlmAgentRuntimeAuthenticationSnapshot).GetConstructor(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic, null, global::System.Array.Empty<global::System.Type>(), null),
                     SerializeHandler = null,
