@@ -100,6 +100,7 @@ internal sealed class WorkerTranscriptWindow
         Merge(incoming.Transcript);
         NextCursor = incoming.NextCursor;
         Rebuild();
+        readingOlder = false;
         // Bumping the epoch after a page is applied makes any fence captured before it stale, so
         // the same page cannot be applied twice.
         epoch++;
