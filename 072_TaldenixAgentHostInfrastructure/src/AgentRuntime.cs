@@ -80,10 +80,10 @@ internal sealed class DisabledProcessOutput
     }
 
     /// <summary>
-    /// Closed only when every channel has ended and none ended with an error; with two channels,
-    /// one clean end leaves it open, and any failing end keeps it open for good.
+    /// Closed only when every channel has ended, whether cleanly or with an error; with two
+    /// channels, one end leaves it open.
     /// </summary>
-    private bool Closed => endedChannels == channelCount && !failed;
+    private bool Closed => endedChannels == channelCount;
     private BackgroundOutputAvailability Snapshot()
         => new(
             (BackgroundResourceKey)Key, revision, OperationSupport.Supported, false, null, null,
