@@ -76,12 +76,6 @@ internal sealed record SandboxLaunchPlan(
         {
             throw new ArgumentException("Unknown sandbox level.", nameof(request));
         }
-        // A read-only sandbox combined with a network ban is rejected as a conflicting policy.
-        if (policy.SandboxLevel == CommandSandboxLevel.ReadOnly && !policy.NetworkAllowed)
-        {
-            throw new ArgumentException("The requested sandbox level and network policy conflict.", nameof(request));
-        }
-
         // Only write-capable levels keep writable roots; every other level ends with none.
         var managed = policy.SandboxLevel is CommandSandboxLevel.DangerFullAccess or CommandSandboxLevel.WorkspaceWrite;
         var writable = managed

@@ -33,7 +33,7 @@ public sealed class LinuxProcessesTests
     }
 
     /// <summary>The shell package loaded by the host; its tool runs with a run's processes under the given mode.</summary>
-    private static async Task<AgentToolResult> RunShellAsync(string workspace, string input, PermissionMode mode)
+    private static async Task<AgentToolResult> RunShellAsync(string workspace, string input, PermissionMode mode, bool network = true)
     {
         await using var provider = Compose(out string home);
         const string id = "taldenix.agentic.shell";
@@ -45,7 +45,7 @@ public sealed class LinuxProcessesTests
 
         var tool = provider.GetRequiredService<PluginPublicationState>().Current.Generations[id].ToolSources["workflow"].Instances.Values.Single().Tools["shell"];
         using var lease = tool.Acquire()!;
-        var policy = ExecutionPolicyResolver.Resolve(mode, [new FileRoot(workspace, false)]);
+        var policy = ExecutionPolicyResolver.Resolve(mode, [new FileRoot(workspace, false)]) with { NetworkAllowed = network };
         var owner = new ConversationOwner(Guid.NewGuid());
         var scope = provider.GetRequiredService<IFileScopeFactory>().Create(
             () => new FileScopeSnapshot(workspace, mode, [new FileRoot(workspace, false)]), _ => Task.FromResult(policy));
@@ -77,6 +77,16 @@ public sealed class LinuxProcessesTests
         Assert.True(File.Exists(Path.Combine(root, "made.txt")), confined.StructuredContent!.Value.GetRawText());
         Assert.Contains("Read-only file system", confined.StructuredContent!.Value.GetRawText());
         Assert.False(File.Exists(Path.Combine(beside, "escaped.txt")));
+    }
+
+    /// <summary>A read-only run with the network off, the most confined policy, still runs its command.</summary>
+    [Fact]
+    public async Task TheShellToolRunsAReadOnlyCommandWithoutNetwork()
+    {
+        string root = Directory.CreateTempSubdirectory("shell-").FullName;
+        var ran = await RunShellAsync(root, """{"command":"echo $((6*7))"}""", PermissionMode.ReadOnly, network: false);
+        Assert.False(ran.Failed, ran.StructuredContent!.Value.GetRawText());
+        Assert.Equal("42", ran.StructuredContent!.Value.GetProperty("data").GetProperty("output").GetString()!.Trim());
     }
 
     [Fact]
