@@ -823,7 +823,14 @@ internal static class JsonMemberEditor
             using MemoryStream memory = new();
             using (Utf8JsonWriter writer = new(memory, options))
             {
-                value.WriteTo(writer);
+                if (value is null)
+                {
+                    writer.WriteNullValue();
+                }
+                else
+                {
+                    value.WriteTo(writer);
+                }
             }
 
             string serialized = Encoding.UTF8.GetString(memory.ToArray());
