@@ -66,6 +66,30 @@ public sealed class HostToolsServiceTests
         Assert.Equal("echoed", Assert.IsType<ModelContextProtocol.Protocol.TextContentBlock>(Assert.Single(result.Content)).Text);
     }
 
+    /// <summary>
+    /// When the service cannot be reached, a tool call gets an error result, and the bridge still
+    /// ends quietly when its client goes away.
+    /// </summary>
+    [Fact]
+    public async Task TheMcpBridgeEndsQuietlyAfterItsConnectionFailed()
+    {
+        var toServer = new System.IO.Pipelines.Pipe();
+        var toClient = new System.IO.Pipelines.Pipe();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var serving = HostToolsMcpServer.RunAsync(
+            new ModelContextProtocol.Server.StreamServerTransport(toServer.Reader.AsStream(), toClient.Writer.AsStream()),
+            "s1", "/nowhere", _ => Task.FromException<HostToolsClient>(new IOException("No service.")), timeout.Token);
+        await using (var mcp = await ModelContextProtocol.Client.McpClient.CreateAsync(
+            new ModelContextProtocol.Protocol.StreamClientTransport(toServer.Writer.AsStream(), toClient.Reader.AsStream()),
+            cancellationToken: timeout.Token))
+        {
+            var result = await mcp.CallToolAsync("echo", new Dictionary<string, object?>(), cancellationToken: timeout.Token);
+            Assert.True(result.IsError);
+        }
+        await toServer.Writer.CompleteAsync();
+        await serving.WaitAsync(timeout.Token);
+    }
+
     [Fact]
     public async Task TheServiceProgramRefusesAnIncompleteArgumentList()
     {

@@ -92,9 +92,17 @@ internal static class HostToolsMcpServer
             if (client.IsValueCreated)
             {
                 // A connection cancelled by the step above throws here; that is expected during
-                // shutdown and is ignored.
-                try { await (await client.GetValueAsync().ConfigureAwait(false)).DisposeAsync().ConfigureAwait(false); }
+                // shutdown and is ignored. So is a connection that failed: its requests already
+                // saw the failure, and there is no client to dispose.
+                bool connected = false;
+                try
+                {
+                    var service = await client.GetValueAsync().ConfigureAwait(false);
+                    connected = true;
+                    await service.DisposeAsync().ConfigureAwait(false);
+                }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+                catch (Exception) when (!connected) { }
             }
         }
     }
