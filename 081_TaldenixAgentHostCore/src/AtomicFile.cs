@@ -119,6 +119,7 @@ public static class AtomicFile
                 ownsTemporary = true;
                 await content.CopyToAsync(staged, cancellationToken).ConfigureAwait(false);
                 await staged.FlushAsync(cancellationToken).ConfigureAwait(false);
+                staged.Flush(flushToDisk: true);
             }
             // The mode is applied to the staged file before the move, so the destination never
             // appears without it.
