@@ -83,11 +83,17 @@ internal sealed class ChangeObservation(
             // behind a failed observation, and a later call is the retry unit:
             // detach every successful subscription and clear the cached task
             // before resolving the start.
-            foreach (var subscription in made)
-                await subscription.DisposeAsync().ConfigureAwait(false);
-            // Clearing the cached task lets the next EnsureAsync try again from the beginning.
-            lock (gate) started = null;
-            starting.TrySetException(error);
+            try
+            {
+                foreach (var subscription in made)
+                    await subscription.DisposeAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                // Clearing the cached task lets the next EnsureAsync try again from the beginning.
+                lock (gate) started = null;
+                starting.TrySetException(error);
+            }
         }
     }
 
@@ -96,13 +102,17 @@ internal sealed class ChangeObservation(
     public async ValueTask DisposeAsync()
     {
         IAsyncDisposable[] current;
+        Task? start;
         lock (gate)
         {
             if (disposed) return;
             disposed = true;
             current = subscriptions;
             subscriptions = [];
+            start = started;
         }
+        // A start already in progress, including its baseline callback, finishes before detachment.
+        if (start is not null) await Task.WhenAny(start).ConfigureAwait(false);
         // Disposal awaits each detach in order, and the first failure stops the rest.
         foreach (var subscription in current)
             await subscription.DisposeAsync().ConfigureAwait(false);
