@@ -84,7 +84,7 @@ Timeout = Limit
 // through the read loop and raises its own cancellation.
 await using UrlActionPromptLease lease = new(_prompts, "agent-ds.core", "Taldenix", prompt, CancellationToken.None, cancellationToken);
 
-// Only a launch completes the open and a cancel stops it; any other answer keeps waiting.
+// A launch or Done completes the open and a cancel stops it; any other answer keeps waiting.
 
 while (true)
 
@@ -117,6 +117,8 @@ switch (action)
 case UrlPromptAction.Cancel:
 
 throw new OperationCanceledException("The address was not opened.");
+
+case UrlPromptAction.Done:
 
 case UrlPromptAction.LaunchUri:
 
