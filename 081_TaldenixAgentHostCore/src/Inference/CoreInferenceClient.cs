@@ -12,7 +12,7 @@ public sealed class CoreInferenceClient(
     /// <summary>Lists provider-owned home folders.</summary>
     public async Task<IReadOnlyList<string>> ListProviderHomeFoldersAsync(
         CancellationToken cancellationToken = default) =>
-        await inference.InvokeAsync(
+        await CallAsync(
             static (service, token) =>
                 new ValueTask<IReadOnlyList<string>>(service.ListProviderHomeFoldersAsync(token)),
             cancellationToken).ConfigureAwait(false);
