@@ -109,8 +109,17 @@ public sealed class AuthServerAccountManager : IChangeNotifier, IAsyncDisposable
         }
         stopping?.Dispose();
         // The view is cleared only after the loop has finished, so a late merge cannot fill it
-        // again.
-        this.Clear();
+        // again; a loop started by a window opened meanwhile keeps its rows.
+        lock (this.gate)
+        {
+            if (this.feed is not null)
+            {
+                return;
+            }
+            this.rows.Clear();
+            this.view = AuthServerView.Empty;
+        }
+        this.changes.Send();
     }
 
     /// <summary>Approves or denies one pending link or locks a linked account. The
