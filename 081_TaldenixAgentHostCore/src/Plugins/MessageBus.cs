@@ -87,12 +87,21 @@ public sealed class MessageBus
         var registration = await feed.SubscribeAsync((delivery, token) =>
             BusTopics.Matches(topicFilter, delivery.Message.Topic) ? callback(delivery, token) : ValueTask.CompletedTask,
             cancellationToken).ConfigureAwait(false);
-        foreach (var (message, expires) in Retained(topicFilter))
+        try
         {
-            // Replayed messages carry Retained = true and the stored expiry. The caller's token is
-            // passed through, not the feed's token.
-            await callback(new BusDelivery(message with { Retained = true }, expires), cancellationToken)
-                .ConfigureAwait(false);
+            foreach (var (message, expires) in Retained(topicFilter))
+            {
+                // Replayed messages carry Retained = true and the stored expiry. The caller's token is
+                // passed through, not the feed's token.
+                await callback(new BusDelivery(message with { Retained = true }, expires), cancellationToken)
+                    .ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            // A failed replay detaches the feed subscription, which the caller never receives.
+            await registration.DisposeAsync().ConfigureAwait(false);
+            throw;
         }
         return registration;
     }
