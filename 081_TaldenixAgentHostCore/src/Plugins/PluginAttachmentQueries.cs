@@ -86,11 +86,6 @@ public sealed class PluginAttachmentQueries : IAsyncDisposable
         {
             while (true)
             {
-                var publication = await this.publication.GetSnapshotAsync(lifetime.Token)
-                    .ConfigureAwait(false);
-                PluginAttachments[] owners;
-                IAsyncDisposable[] removed;
-                PluginAttachments[] added;
                 lock (gate)
                 {
                     // Clearing running under the same lock that checks dirty means a change
@@ -101,6 +96,19 @@ public sealed class PluginAttachmentQueries : IAsyncDisposable
                         return;
                     }
                     dirty = false;
+                }
+                var publication = await this.publication.GetSnapshotAsync(lifetime.Token)
+                    .ConfigureAwait(false);
+                PluginAttachments[] owners;
+                IAsyncDisposable[] removed;
+                PluginAttachments[] added;
+                lock (gate)
+                {
+                    if (closed)
+                    {
+                        running = false;
+                        return;
+                    }
                     // Ordinal sort by plugin id gives a stable resolution order across passes.
                     owners = publication.Generations.Values
                         .OrderBy(static generation => generation.Candidate.PluginId,
@@ -169,6 +177,11 @@ public sealed class PluginAttachmentQueries : IAsyncDisposable
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
         {
+        }
+        catch (Exception)
+        {
+            lock (gate) running = false;
+            throw;
         }
     }
 
