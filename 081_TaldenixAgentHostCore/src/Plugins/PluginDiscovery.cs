@@ -32,6 +32,13 @@ public sealed class PluginDiscovery(IPluginPackageRuntime runtime, PluginHostOpt
             problems.AddRange(result.Problems);
             foreach (var candidate in result.Candidates)
             {
+                // A package whose manifest could not be read reports only its problems.
+                if (candidate.Manifest is null)
+                {
+                    problems.AddRange(candidate.Problems);
+                    continue;
+                }
+
                 // A package whose manifest kind does not match the root it was found in is
                 // reported and never becomes a candidate.
                 if (candidate.Manifest.Kind == kind)
