@@ -542,9 +542,9 @@ internal sealed class PluginGenerationNotifier(NotificationRouter transport, Plu
         ArgumentNullException.ThrowIfNull(notification);
         ArgumentNullException.ThrowIfNull(notification.Title);
         ArgumentNullException.ThrowIfNull(notification.Body);
-        // Fails with the retiring message before trying admission, which would give the generic
-        // one.
-        generation.ThrowIfFenced();
+        // Outside cleanup, fails with the retiring message before trying admission, which would
+        // give the generic one; cleanup is admitted after fencing.
+        if (generation.CurrentInvocationKind != PluginInvocationKind.Cleanup) generation.ThrowIfFenced();
         if (!generation.TryEnterOwnedOperation(out var invocation, out var cleanup))
             throw new InvalidOperationException("The plugin generation is not accepting notifications.");
         using (invocation)
