@@ -882,9 +882,9 @@ internal sealed class PluginHostAdministration : IHostAdministration
                 candidate.LastAttempt is { } bus ? $"{bus.Outcome} {bus.Diagnostic}".TrimEnd() : null,
                 candidate.Problems.Select(problem => problem.Message).ToArray(), candidate.DataRemovalPrompt,
                 candidate.Description)).ToArray())).ToArray();
-        // Unlike ReadPluginsAsync, this does not check IsDefault, so a default CoreRoles array
-        // throws here.
-        var roles = snapshot.CoreRoles.Select(role => new CoreRoleView(
+        // Like ReadPluginsAsync, this checks IsDefault, so a default CoreRoles array yields no
+        // roles.
+        var roles = (snapshot.CoreRoles.IsDefault ? [] : snapshot.CoreRoles).Select(role => new CoreRoleView(
                 role.RoleId, role.Required, role.Choice.ToString(), role.Selected, role.BundledDefault,
                 role.Running?.Candidate, role.RunningReason,
                 role.Candidates.Select(candidate => new CoreRoleCandidateView(
