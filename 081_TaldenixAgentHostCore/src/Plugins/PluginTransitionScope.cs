@@ -30,7 +30,7 @@ internal sealed record PluginTransitionScope(
         var owners = new List<string>();
         owners.AddRange(selected.Select(candidate => candidate.Key.PluginId));
         owners.AddRange(generations
-            .Where(state => state.Owner.Manifest.Roles.Any(role => transitioning.Contains(role.Id)))
+            .Where(state => RoleIds(state.Owner.Manifest).Any(transitioning.Contains))
             .Select(state => state.Owner.Candidate.PluginId));
         return Create(owners.ToArray(), installed, selected, generations);
     }
