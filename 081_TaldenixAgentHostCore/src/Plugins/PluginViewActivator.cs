@@ -19,7 +19,7 @@ public sealed class PluginViewActivator(PluginPrivateServices privateServices, I
 
     private sealed class PrivateThenHostServices(
         ServiceProvider owned,
-        IServiceProvider host) : IServiceProvider, IKeyedServiceProvider
+        IServiceProvider host) : IServiceProvider, IKeyedServiceProvider, IServiceProviderIsKeyedService
     {
         /// <summary>
         /// Registration is checked against the owned container's IsService, so an unregistered type
@@ -31,12 +31,13 @@ public sealed class PluginViewActivator(PluginPrivateServices privateServices, I
         {
             // Returning this keeps a view that injects IServiceProvider inside the same
             // private-then-host routing.
-            if (serviceType == typeof(IServiceProvider) || serviceType == typeof(IKeyedServiceProvider))
+            if (serviceType == typeof(IServiceProvider) || serviceType == typeof(IKeyedServiceProvider)
+                || serviceType == typeof(IServiceProviderIsService) || serviceType == typeof(IServiceProviderIsKeyedService))
             {
                 return this;
             }
-            // Scope factory and registration queries always come from the host, even when owned
-            // registers them itself.
+            // The scope factory always comes from the host, even when owned registers it itself;
+            // registration queries are answered here from both owned and host.
             return IsContainerService(serviceType) || !this.registered.IsService(Registered(serviceType))
                 ? host.GetService(serviceType)
                 : owned.GetService(serviceType);
@@ -59,6 +60,14 @@ public sealed class PluginViewActivator(PluginPrivateServices privateServices, I
             this.GetKeyedService(serviceType, serviceKey)
             ?? throw new InvalidOperationException(
                 $"There is no registered keyed service of type '{serviceType}' with key '{serviceKey}'.");
+
+        public bool IsService(Type serviceType) =>
+            this.registered.IsService(serviceType)
+            || host.GetService<IServiceProviderIsService>()?.IsService(serviceType) == true;
+
+        public bool IsKeyedService(Type serviceType, object? serviceKey) =>
+            (this.registered as IServiceProviderIsKeyedService)?.IsKeyedService(serviceType, serviceKey) == true
+            || host.GetService<IServiceProviderIsKeyedService>()?.IsKeyedService(serviceType, serviceKey) == true;
 
         /// <summary>
         /// IEnumerable&lt;T&gt; is routed by T, so a list of T comes wholly from owned when owned
