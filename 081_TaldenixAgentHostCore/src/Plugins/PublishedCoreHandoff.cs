@@ -46,7 +46,7 @@ internal sealed class PublishedCoreHandoff
         {
             // A faulted or cancelled earlier attempt does not block a new one; only one still
             // running, or not yet finished, does.
-            if (active is { IsCompletedSuccessfully: false })
+            if (active is { IsCompleted: false })
             {
                 throw new InvalidOperationException(
                     "An earlier handoff has not released this provider.");
