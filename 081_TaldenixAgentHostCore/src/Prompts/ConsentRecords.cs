@@ -113,7 +113,10 @@ public sealed partial class ConsentRecords : IDisposable
             var (own, other) = choice is ConsentChoice.Decline
                 ? (document.Declines, document.Approvals)
                 : (document.Approvals, document.Declines);
-            other.FirstOrDefault(entry => entry.Matches(key))?.Fingerprints?.Remove(recorded);
+            var opposite = other.FirstOrDefault(entry => entry.Matches(key));
+            opposite?.Fingerprints?.Remove(recorded);
+            // A decline also clears an all-versions approval, which would otherwise still approve.
+            if (choice is ConsentChoice.Decline && opposite is not null) opposite.AllVersions = null;
             var entry = own.FirstOrDefault(item => item.Matches(key));
             if (entry is null)
             {

@@ -39,4 +39,23 @@ public sealed class ConsentRecordsTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task ADeclineAfterAlwaysDeclinesThatVersion()
+    {
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        string folder = Directory.CreateTempSubdirectory("taldenix-consent-").FullName;
+        try
+        {
+            using var records = new ConsentRecords(Path.Combine(folder, "extensions.json"));
+            var key = new ConsentKey("github.com/acme/tool", "com.example.feature", "run-tests");
+            await records.RecordAsync(key, "ab12", ConsentChoice.AlwaysAllow);
+            await records.RecordAsync(key, "ab12", ConsentChoice.Decline);
+            Assert.Equal(ConsentDecision.Declined, await records.DecideAsync(key, "ab12"));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
