@@ -389,9 +389,10 @@ public sealed class VaultSecurityManager : IChangeNotifier, IAsyncDisposable
         {
             root?.Dispose();
             root = null;
-            // Disabled is not Off, so IsOpen reports false after this point until the state
-            // changes again.
-            state = VaultSecurityState.Disabled;
+            // Storage is now unencrypted, so the state matches the Off record and IsOpen stays
+            // true.
+            state = VaultSecurityState.Off;
+            UpdateOpen();
         }
         logger.Information(
             "Every subscribing plugin decrypted its data; storage is Off, "
