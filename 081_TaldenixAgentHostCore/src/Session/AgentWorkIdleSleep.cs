@@ -138,7 +138,7 @@ public sealed class AgentWorkIdleSleep : IAsyncDisposable
                         await this.ApplyAsync(stop).ConfigureAwait(false);
                     }
                     catch (Exception exception) when (
-                        exception is not OperationCanceledException)
+                        exception is not OperationCanceledException || !stop.IsCancellationRequested)
                     {
                         Log.Warning(
                             "The idle-sleep check failed ({ErrorType}); the next change checks again",
