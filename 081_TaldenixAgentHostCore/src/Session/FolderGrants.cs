@@ -198,10 +198,10 @@ public static class FolderGrants
     IReadOnlyList<string>? previous,
     IReadOnlyList<string>? previousRead)
   {
-    // An explicit read list wins over the previous one; with neither, the Select would be called
-    // on null.
-    var reads = (read ?? previousRead).Select(Canonical).ToHashSet(StringComparer.Ordinal);
-    var old = previous.Select(Canonical).ToHashSet(StringComparer.Ordinal);
+    // An explicit read list wins over the previous one; with neither, no folder is listed as
+    // read-only.
+    var reads = (read ?? previousRead ?? []).Select(Canonical).ToHashSet(StringComparer.Ordinal);
+    var old = (previous ?? []).Select(Canonical).ToHashSet(StringComparer.Ordinal);
     var canonicalPrimary = primary is null ? null : Canonical(primary);
     // With no read list, a folder not present before counts as read-only unless it is the primary;
     // e.g. adding /b to [/a] with primary /a makes /b read-only.
