@@ -193,23 +193,28 @@ internal sealed class HostScopeProcessMonitor(HostScopeAuthority authority,
                     notify = notifyChanges;
                     notifyChanges = false;
                 }
-                // CancellationToken.None: once a pass starts it always runs to completion,
-                // including during close.
-                IReadOnlyList<string> extras = await reads.ReadExtrasAsync(CancellationToken.None)
-                    .ConfigureAwait(false);
-                IReadOnlyList<string> writableExtras = await reads.WritableExtrasAsync(CancellationToken.None)
-                    .ConfigureAwait(false);
-                IReadOnlyList<string> hostWide = await reads.WritableInAnyModeAsync(CancellationToken.None)
-                    .ConfigureAwait(false);
-                string? drivers = await ReadHostInstallDriversAsync(CancellationToken.None)
-                    .ConfigureAwait(false);
-                await authority.ReconcileProcessesAsync(
-                    provider, extras, writableExtras, hostWide, drivers, CancellationToken.None)
-                    .ConfigureAwait(false);
-                // Sends the revision as read now, which may already include requests arriving
-                // during this pass; those still get their own pass.
-                if (notify)
-                    await changes.SendAsync(Revision).ConfigureAwait(false);
+                try {
+                    // CancellationToken.None: once a pass starts it always runs to completion,
+                    // including during close.
+                    IReadOnlyList<string> extras = await reads.ReadExtrasAsync(CancellationToken.None)
+                        .ConfigureAwait(false);
+                    IReadOnlyList<string> writableExtras = await reads.WritableExtrasAsync(CancellationToken.None)
+                        .ConfigureAwait(false);
+                    IReadOnlyList<string> hostWide = await reads.WritableInAnyModeAsync(CancellationToken.None)
+                        .ConfigureAwait(false);
+                    string? drivers = await ReadHostInstallDriversAsync(CancellationToken.None)
+                        .ConfigureAwait(false);
+                    await authority.ReconcileProcessesAsync(
+                        provider, extras, writableExtras, hostWide, drivers, CancellationToken.None)
+                        .ConfigureAwait(false);
+                    // Sends the revision as read now, which may already include requests arriving
+                    // during this pass; those still get their own pass.
+                    if (notify)
+                        await changes.SendAsync(Revision).ConfigureAwait(false);
+                } catch (Exception exception) {
+                    Log.Warning("Host scope process reconciliation pass failed ({ErrorDetails})",
+                        LiveDiagnostics.ExceptionText(exception));
+                }
             }
         } finally {
             executing.Value = false;
