@@ -17,14 +17,22 @@ public sealed class WorkStops(ICoreSessions sessions, CoreSettings settings, Tim
         Action? halting = null, Guid? requesterId = null, CancellationToken cancellationToken = default)
     {
         var requestId = await sessions.BeginWorkStopAsync(operation, label, offersProceedNow, requesterId, cancellationToken).ConfigureAwait(false);
-        // Called after the request is held and before the wait begins; an exception thrown here
-        // leaves the request held, since the try below has not yet started.
-        halting?.Invoke();
         lock (waiting)
         {
             // The label is kept before the wait so the toast can find it even when the wait fails
             // at once.
             labels[requestId] = label;
+        }
+        // Called after the request is held and before the wait begins; an exception thrown here
+        // ends the request as not completed.
+        try
+        {
+            halting?.Invoke();
+        }
+        catch
+        {
+            await EndQuietlyAsync(requestId, completed: false).ConfigureAwait(false);
+            throw;
         }
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         lock (waiting)
