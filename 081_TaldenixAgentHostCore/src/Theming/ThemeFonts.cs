@@ -16,7 +16,9 @@ public sealed record ThemeFonts(
         ReferenceEquals(left, right) ||
         (left is not null && right is not null && left.Defaults == right.Defaults &&
             left.Faces.SequenceEqual(right.Faces) && left.Sections.Count == right.Sections.Count &&
-            left.Sections.All(pair => right.Sections.TryGetValue(pair.Key, out var other) && pair.Value == other));
+            left.Sections.All(pair => right.Sections.TryGetValue(pair.Key, out var other) && pair.Value == other) &&
+            left.Entries.Count == right.Entries.Count &&
+            left.Entries.All(pair => right.Entries.TryGetValue(pair.Key, out var other) && pair.Value == other));
 
     /// <summary>The host validates faces at plugin events.</summary>
     internal ThemeFonts Validate()
