@@ -89,7 +89,7 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
                 "        (SELECT json_object(\n" +
                 "                'choices', json(COALESCE(json_extract(d.Origin, '$.UserAnswer.Choices'), '[]')),\n" +
                 "                'text', json_extract(d.Origin, '$.UserAnswer.Text'))\n" +
-                "            FROM input_deliveries d WHERE d.Id = t.Id AND d.Kind = 4) AS Answer,\n" +
+                "            FROM input_deliveries d WHERE upper(json_extract(d.Origin, '$.UserRequestId')) = t.Id AND d.Kind = 4) AS Answer,\n" +
                 "        COALESCE(t.RequestCreatedTicks, n.Now) AS CreatedTicks,\n" +
                 "        upper(json_extract(t.UserRequest, '$.RelatedQuestionId')) AS RelatedQuestionId\n" +
                 "    FROM tool_results t,\n" +

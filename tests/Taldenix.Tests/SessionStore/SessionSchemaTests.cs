@@ -67,6 +67,46 @@ public sealed class SessionSchemaTests : IDisposable
         Assert.Equal(Shape(created), Shape(migrated));
     }
 
+    // A row with the given values and a plain value for every other required column.
+    private static void Insert(SqliteConnection connection, string table, Dictionary<string, object> values)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = $"SELECT name, upper(type) FROM pragma_table_info('{table}') WHERE \"notnull\" = 1 AND dflt_value IS NULL";
+        using (var reader = command.ExecuteReader())
+            while (reader.Read())
+                values.TryAdd(reader.GetString(0), reader.GetString(1) == "INTEGER" ? 0 : Guid.NewGuid().ToString().ToUpperInvariant());
+        // Each reference the row holds gets a parent row of its own.
+        command.CommandText = $"SELECT id, \"table\", \"from\", \"to\" FROM pragma_foreign_key_list('{table}')";
+        var keys = new List<(long Key, string Table, string From, string To)>();
+        using (var reader = command.ExecuteReader())
+            while (reader.Read())
+                keys.Add((reader.GetInt64(0), reader.GetString(1), reader.GetString(2), reader.GetString(3)));
+        foreach (var key in keys.GroupBy(key => key.Key).Where(key => key.First().Table != table && key.All(column => values.ContainsKey(column.From))))
+            Insert(connection, key.First().Table, key.ToDictionary(column => column.To, column => values[column.From]));
+        command.CommandText = $"INSERT INTO {table} ({string.Join(", ", values.Keys)}) VALUES ({string.Join(", ", values.Keys.Select(key => "@" + key))})";
+        foreach (var (key, value) in values) command.Parameters.AddWithValue("@" + key, value);
+        command.ExecuteNonQuery();
+    }
+
+    [Fact]
+    public async Task AnAnsweredLegacyRequestKeepsItsAnswerAsAHumanQuestion()
+    {
+        var path = Path.Combine(folder, "agent-ds.sqlite3");
+        await using var context = new Contexts(path).CreateDbContext();
+        var migrator = context.GetService<IMigrator>();
+        await migrator.MigrateAsync("20261007011759_SessionFocus");
+        var request = Guid.NewGuid();
+        using (var connection = new SqliteConnection($"Data Source={path};Pooling=False;Foreign Keys=False"))
+        {
+            connection.Open();
+            Insert(connection, "tool_results", new() { ["Id"] = request.ToString().ToUpperInvariant(), ["RequestState"] = 2, ["UserRequest"] = """{"Kind":0,"Message":"Which colour?"}""" });
+            Insert(connection, "input_deliveries", new() { ["Kind"] = 4, ["Origin"] = $$$"""{"UserRequestId":"{{{request}}}","UserAnswer":{"Text":"Blue","Choices":[]}}""" });
+        }
+
+        await migrator.MigrateAsync("20261007011800_HumanQuestions");
+        Assert.Equal("Blue", await context.Database.SqlQueryRaw<string>("""SELECT json_extract(Answer, '$.text') AS "Value" FROM human_questions""").SingleAsync());
+    }
+
     [Fact]
     public async Task OlderStoreLeftLockedByACrashIsUpgraded()
     {
