@@ -112,11 +112,11 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
                 defaultValue: "");
 
             // Only the first element of each list is read back. Entries after $[0] are not carried
-            // into the restored columns. json_extract gives SQL NULL for a JSON null, so COALESCE
-            // turns a null From back into the text 'null', which is what Up's json('null')
-            // consumed.
+            // into the restored columns. The -> operator returns each candidate as JSON text, so a
+            // string keeps its quotes and a null From comes back as the text 'null', which is what
+            // Up's json('null') consumed.
             migrationBuilder.Sql(
-                "UPDATE migration_journal SET RoleId = json_extract(Cohort, '$[0].RoleId'), FromCandidate = COALESCE(json_extract(Cohort, '$[0].From'), 'null'), ToCandidate = json_extract(Cohort, '$[0].To');",
+                "UPDATE migration_journal SET RoleId = json_extract(Cohort, '$[0].RoleId'), FromCandidate = COALESCE(Cohort -> '$[0].From', 'null'), ToCandidate = Cohort -> '$[0].To';",
                 suppressTransaction: false);
 
             // Cohort is dropped only after its first entry has been copied out.
