@@ -233,6 +233,10 @@ public partial class ParentLinkedHistory : Migration
                 Kind = table.Column<int>(type: "INTEGER", nullable: false),
                 BranchId = table.Column<string>(type: "TEXT", nullable: false),
                 ForkCheckpointId = table.Column<Guid>(type: "TEXT", nullable: true),
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_conversation_turns", x => x.Id);
             });
 
         migrationBuilder.CreateIndex(
