@@ -37,6 +37,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // Take(maximum) still belong to a batch, so selection works on whole batches, not on the
         // loaded slice.
         var batchIds = await data.PromptQueue.Where(row => row.OwnerId == owner.Id && row.State == PromptState.Queued && loadedBatchIds.Contains(row.BatchId)).Select(row => row.BatchId).Distinct().ToListAsync(cancellationToken);
+        queued = await data.PromptQueue.Where(row => row.OwnerId == owner.Id && row.State == PromptState.Queued && loadedBatchIds.Contains(row.BatchId)).OrderBy(row => row.SequenceNumber).ToListAsync(cancellationToken);
         // Preview ids are gathered once for the whole owner. Every claim carries this same set as
         // the preserved content ids.
         var previews = await data.PendingPreviewLinks.Where(link => data.PromptQueue.Any(row => row.PromptId == link.InputId && row.OwnerId == owner.Id)).Select(link => link.PreviewId).Distinct().ToListAsync(cancellationToken);
@@ -248,6 +249,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             // The expected revision must match exactly before anything is written. The checked
             // increment below throws rather than wrapping at long.MaxValue.
             if (target.Revision != expectedRevision) throw new SessionStoreConcurrencyException("The session changed before client metadata could be saved.", actual: target.Revision);
+            target.ClientSetName = name;
             target.ClientSetDescribe = describe;
             target.Revision = checked(target.Revision + 1);
             try { await data.SaveChangesAsync(cancellationToken); await tx.CommitAsync(cancellationToken); }
@@ -377,9 +379,9 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             MessageRow? existing = await data.Messages.FindAsync([owner.Id, document.MessageId], cancellationToken);
             if (existing is null) data.Messages.Add(document); else data.Entry(existing).CurrentValues.SetValues(document);
         }
-        // Metadata is truncated from the durable count onward, and the counter is reset to zero
+        // All stored metadata is truncated, and the counter is reset to zero
         // before all extensions are re-appended.
-        await data.MessageMetadata.Where(row => row.OwnerId == owner.Id && row.Ordinal >= meta.DurableMetadataCount).ExecuteDeleteAsync(cancellationToken);
+        await data.MessageMetadata.Where(row => row.OwnerId == owner.Id).ExecuteDeleteAsync(cancellationToken);
         meta.DurableMetadataCount = 0; await AppendMetadataAsync(data, meta, context.Extensions, cancellationToken);
         await AdvanceSkillTurnsAsync(data, meta, observations, cancellationToken);
         IInputQueueOwner input = await GetOrCreateInputQueueAsync(data, owner, cancellationToken);
