@@ -149,8 +149,9 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             task => task.Result.ToDictionary(row => row.ToolResultId), cancellationToken).ConfigureAwait(false);
         // Only previews with owner kind 4 are read, ordered by role and then position. They are
         // grouped by owner id so each history node picks up its own previews, or an empty set.
+        var nodeIds = rows.Select(row => row.Id).ToArray();
         var previews = (await data.AttachmentPreviews
-            .Where(row => row.OwnerId == owner.Id && row.OwnerKind == 4)
+            .Where(row => row.OwnerKind == 4 && nodeIds.Contains(row.OwnerId))
             .OrderBy(row => row.Role).ThenBy(row => row.OrdinalPosition)
             .ToListAsync(cancellationToken).ConfigureAwait(false))
             .ToLookup(row => row.OwnerId);
@@ -186,7 +187,8 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             .Select(row => new { Result = row, Payload = row.Payload != null
                 ? data.ContentPayloads.Where(node => node.Id == row.Payload.TextRootNodeId).Select(node => node.Text).FirstOrDefault() : null })
             .ToDictionaryAsync(row => row.Result.ToolResultId, row => (row.Result, row.Payload), cancellationToken);
-        var previews = (await data.AttachmentPreviews.Where(row => row.OwnerId == owner.Id && row.OwnerKind == 4)
+        var nodeIds = rows.Select(row => row.Id).ToArray();
+        var previews = (await data.AttachmentPreviews.Where(row => row.OwnerKind == 4 && nodeIds.Contains(row.OwnerId))
             .OrderBy(row => row.Role).ThenBy(row => row.OrdinalPosition).ToListAsync(cancellationToken)).ToLookup(row => row.OwnerId);
         var questions = await HumanQuestions(data, await HumanRequestIds(
             data, (ResponseIds: [], ToolResultIds: toolIds)), cancellationToken).ConfigureAwait(false);
@@ -211,12 +213,13 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     {
         var reader = await OpenReadAsync(cancellationToken).ConfigureAwait(false);
         // Candidate prompts are user-side history nodes in the last prompt context, meaning nodes
-        // that are neither a response nor a tool result. The last element of the unordered result
-        // is taken as the committed one; with none, the lookup falls back to the legacy context
-        // id.
+        // that are neither a response nor a tool result. The last element of the result, ordered
+        // by creation time and id, is taken as the committed one; with none, the lookup falls back
+        // to the legacy context id.
         var committedPromptIds = await reader.HistoryNodes.Where(node =>
             node.OwnerId == owner.Id && node.ExecutionContextId == lastPromptContextId &&
             !node.Archived && node.ResponseId == null && node.ToolResultId == null)
+            .OrderBy(node => node.CreatedAt).ThenBy(node => node.Id)
             .Select(node => node.ContentPayloadId).ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
         var committedPromptId = committedPromptIds.Length == 0
@@ -578,7 +581,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             // before SaveChanges runs. A null session id matches only nodes that have no session.
             var ids = data.HistoryNodes.Where(row => row.OwnerId == owner.Id && row.SessionId == sessionId).Select(row => row.Id);
             data.HistoryNodes.RemoveRange(data.HistoryNodes.Where(row => row.OwnerId == owner.Id && row.SessionId == sessionId));
-            data.AttachmentPreviews.RemoveRange(data.AttachmentPreviews.Where(row => row.OwnerId == owner.Id && ids.Contains(row.OwnerId)));
+            data.AttachmentPreviews.RemoveRange(data.AttachmentPreviews.Where(row => row.OwnerKind == 4 && ids.Contains(row.OwnerId)));
             return await data.SaveChangesAsync(cancellationToken2).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
     }
