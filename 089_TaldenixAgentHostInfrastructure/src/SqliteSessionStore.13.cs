@@ -101,6 +101,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             };
             StoredExecutionContext ordinaryContext = reference with
             {
+                Id = Guid.NewGuid(),
                 ClosedGoal = null,
                 CreatedAt = owner.Clock.GetUtcNow(),
                 PluginState = []
