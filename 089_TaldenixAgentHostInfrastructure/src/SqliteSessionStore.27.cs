@@ -117,10 +117,11 @@ public sealed partial class SqliteSessionStore
         {
             // A failed insert for an owner that already has a preview record means another holder
             // claimed it, so null is returned. Any other failure is rethrown.
-            if (!await LiveHolderClaimExistsAsync(
-                    db,
-                    owner,
-                    cancellationToken).ConfigureAwait(false))
+            if (!await db.PreviewRecords
+                    .AnyAsync(r => r.HolderKind == row.HolderKind &&
+                        r.HolderId == holderId,
+                        cancellationToken)
+                    .ConfigureAwait(false))
             {
                 throw;
             }
