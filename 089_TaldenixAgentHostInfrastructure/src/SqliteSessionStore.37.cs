@@ -54,16 +54,11 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         await using var transaction = await data.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var row = await data.ToolResults.SingleOrDefaultAsync(row => row.Id == resultId, cancellationToken)
             ?? throw new InvalidOperationException("The persisted tool result row is missing.");
-        var market = await data.ExecutionContexts.SingleOrDefaultAsync(context => context.ExecutionContextId == row.ExecutionContextId, cancellationToken);
+        var market = await data.ExecutionContexts.SingleOrDefaultAsync(context => context.ExecutionContextId == row.ExecutionContextId, cancellationToken)
+            ?? throw new InvalidOperationException("The execution context row for the tool result is missing.");
         // A projection is keyed by uri, blob id and blob version, so a retry with the same
         // destination finds the row it created before.
         var existing = await data.ToolProjections.SingleOrDefaultAsync(row => row.Uri == uri.Uri && row.BlobId == blobId && row.BlobVersion == version, cancellationToken);
-        // True when the result already points at this uri as projected.
-        var marker = row.State == (int)ToolResultState.Projected && row.ArtifactUri == uri.Uri;
-        if (marker && existing is null)
-        {
-            resultId = Guid.NewGuid();
-        }
         // Rejects a destination whose projection row is linked to a different result id.
         if (existing is not null && existing.ResultId != resultId)
             throw new InvalidOperationException("The deterministic tool projection already belongs to another result.");
@@ -87,8 +82,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         existing.State = (int)ToolProjectionState.Projected;
         row.ArtifactUri = uri.Uri;
         row.Summary = projection.Summary;
-        // Reads from the execution context lookup, which can return null when no matching context
-        // row exists.
+        // Reads from the execution context row loaded above, which is known to exist.
         row.Visibility = (int)market.Visibility;
         row.Commentary = market.PostCommentary;
         row.RawArtifactUri = uri.Uri;
