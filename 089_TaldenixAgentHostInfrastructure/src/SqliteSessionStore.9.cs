@@ -163,6 +163,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                 .OrderBy(queue => queue.Order)
                 .Select(queue => queue.PromptId)
                 .ToArrayAsync(cancellationToken);
+            queued = [.. queued, promptId];
             if (branchId is null)
             {
                 data.Sessions.Single(row => row.Id == sessionId).QueuedPromptIds = queued;
