@@ -64,10 +64,10 @@ public sealed partial class MemorySessionStore:plg::ISessionStore,plg::IUsageSto
             if(queue.Principal.QueueRevision!=expectedQueueRevision||queue.Principal.WorkspaceBlocked||!Available(tx,owner.Id))
                 return Array.Empty<plg::StoredPromptClaim>();
             // Steering claims the named pending prompt; otherwise the pending unclaimed prompt with
-            // the highest sequence, as the SQLite store claims.
+            // the lowest sequence, as the SQLite store claims.
             d::PromptQueueRow[] candidate=promptId is{} steered
                 ?[..queue.Pending.Where(row=>row.PromptId==steered&&row.State==m::PromptState.Pending)]
-                :[..queue.Pending.Where(row=>row.ClaimId==null&&row.State==m::PromptState.Pending).OrderByDescending(row=>row.Sequence).Take(1)];
+                :[..queue.Pending.Where(row=>row.ClaimId==null&&row.State==m::PromptState.Pending).OrderBy(row=>row.Sequence).Take(1)];
             var claimed=new List<plg::StoredPromptClaim>();
             foreach(var q in candidate)
             {

@@ -400,7 +400,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
     /// <summary>
     /// Claims a queued prompt for a run only if the caller saw the current queue revision. A stale
     /// revision yields an empty claim list, not an error. When neither id is given, the claim takes
-    /// the pending unclaimed prompt with the highest sequence. A prompt id and a turn id must come
+    /// the pending unclaimed prompt with the lowest sequence. A prompt id and a turn id must come
     /// together or not at all.
     /// </summary>
     public Task<StoredQueueChange<IReadOnlyList<StoredPromptClaim>>> TryClaimAsync(
@@ -442,7 +442,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
                     .Where(row => row.OwnerId == session.Id
                         && row.ClaimId == null
                         && row.State == PromptState.Pending)
-                    .OrderByDescending(row => row.Sequence).Take(1).ToArrayAsync(cancellationToken)
+                    .OrderBy(row => row.Sequence).Take(1).ToArrayAsync(cancellationToken)
                     .ConfigureAwait(false);
             var claims = new List<StoredPromptClaim>();
             foreach (var row in candidate)

@@ -108,6 +108,18 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Queued_prompts_are_claimed_in_the_order_they_were_queued()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var owner = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        await store.EnqueueAsync(owner, new PromptInput("first", []));
+        var queued = await store.EnqueueAsync(owner, new PromptInput("second", []));
+
+        var claimed = await store.TryClaimAsync(owner, queued.Queue.Revision, Guid.NewGuid());
+        Assert.Equal("first", Assert.Single(claimed.Value).Input.Input.Text);
+    }
+
+    [Fact]
     public async Task After_a_restart_a_claimed_user_prompt_is_not_sent_again_and_an_application_prompt_returns_to_the_queue()
     {
         var project = await store.CreateProjectAsync(home, "Main");
