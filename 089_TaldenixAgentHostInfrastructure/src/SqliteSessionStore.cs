@@ -283,6 +283,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // Takes the earliest deadline among pending questions.
         var deadline = await data.ConversationMessages.AsNoTracking()
             .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question && row.QuestionState == ConversationQuestionState.Open)
+            .Where(row => row.Deadline > 0)
             .Select(row => row.Deadline).OrderBy(row => row)
             .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);

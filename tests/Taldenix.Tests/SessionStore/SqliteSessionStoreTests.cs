@@ -224,6 +224,22 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_open_question_without_a_deadline_leaves_the_deadline_of_a_timed_one()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var asking = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        var asked = new ConversationOwner((await store.CreateSessionAsync(project.Id, "Second", Model)).Id);
+        var question = new ConversationMessageRequest(asked, ConversationMessageKind.Question, "Which one?");
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal(ConversationCommandStatus.Accepted, (await store.AcceptConversationMessageAsync("taldenix.conversation",
+            new ConversationCommandSource(asking, Guid.NewGuid(), "call-1"), question, now, null)).Status);
+        Assert.Equal(ConversationCommandStatus.Accepted, (await store.AcceptConversationMessageAsync("taldenix.conversation",
+            new ConversationCommandSource(asking, Guid.NewGuid(), "call-2"), question, now, TimeSpan.FromMinutes(5))).Status);
+
+        Assert.Equal(now.AddMinutes(5).UtcTicks, (await store.ReadConversationQuestionDeadlineAsync())?.UtcTicks);
+    }
+
+    [Fact]
     public async Task A_fork_at_a_checkpoint_starts_a_new_session_with_the_history_and_context_up_to_it()
     {
         var project = await store.CreateProjectAsync(home, "Main");
