@@ -63,7 +63,7 @@ public static class SqliteSessionStoreRegistration
 		new SqliteConnectionStringBuilder
 		{
 			DataSource = file,
-			DefaultTimeout = (int)options.BusyTimeout.TotalSeconds,
+			DefaultTimeout = (int)Math.Ceiling(options.BusyTimeout.TotalSeconds),
 			ForeignKeys = true,
 		}.ConnectionString;
 
