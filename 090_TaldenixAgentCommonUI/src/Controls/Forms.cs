@@ -80,6 +80,9 @@ public static class Forms
             {
                 UiRegion.Report(button, error);
             }
+            catch (OperationCanceledException)
+            {
+            }
         };
 
         return button;
