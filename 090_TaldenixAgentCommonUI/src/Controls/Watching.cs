@@ -134,6 +134,8 @@ public abstract class Watching<TShown> : UserControl where TShown : System.IEqua
         finally
         {
             running = false;
+            // A request from a newer attachment that arrived while this loop was ending still runs.
+            if (pending && lifetime != current) _ = ScheduleRefreshAsync();
         }
     }
 
