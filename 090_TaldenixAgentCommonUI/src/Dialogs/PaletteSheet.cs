@@ -111,7 +111,12 @@ public static class PaletteSheet
             // the next item below.
             if (list.SelectedItem is Row { Item: null }) Move(list, +1);
         };
-        list.Tapped += (_, _) => _ = Choose();
+        list.Tapped += (_, args) =>
+        {
+            // A tap on a heading is ignored, even though the selection has moved past it.
+            if ((args.Source as Control)?.DataContext is Row { Item: null }) return;
+            _ = Choose();
+        };
 
         Populate();
         sheet.Show();

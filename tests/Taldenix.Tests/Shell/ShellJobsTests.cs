@@ -91,6 +91,28 @@ public sealed class ShellJobsTests
         Assert.DoesNotContain("Prune the pear trees", shell.Shown());
     });
     /// <summary>
+    /// A tap on a section heading of the palette runs no command.
+    /// </summary>
+    [Fact]
+    public Task A_tap_on_a_palette_heading_runs_nothing() => UiSession.Run(() =>
+    {
+        var layer = new ModalLayer();
+        var window = new Window { Content = layer, Width = 800, Height = 600 };
+        window.Show();
+        var ran = 0;
+        PaletteSheet.Open(layer, [new("Commands", "Show Tasks", "", () => { ran++; return Task.CompletedTask; })], () => Task.CompletedTask);
+        Dispatcher.UIThread.RunJobs();
+
+        var heading = window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Classes.Contains("palette-heading"));
+        var at = Avalonia.VisualExtensions.TranslatePoint(heading, new Avalonia.Point(2, 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(0, ran);
+        window.Close();
+    });
+
+    /// <summary>
     /// A plugin's confirmation queued once the shell is up opens the Prompts panel (the right dock reads the waiting
     /// prompts again when they change), and its button answers the waiting caller.
     /// </summary>
