@@ -119,9 +119,10 @@ public sealed class Sheet : IModal
     // One route for every way out, and exactly one answer: the answer ends it.
     public void RequestDismiss()
     {
-        // Once answered, or while CanDismiss returns false, the request does nothing; a null
-        // CanDismiss allows it.
-        if (answered || CanDismiss?.Invoke() == false) return;
+        // Once answered, the request is a plain close of a sheet still open; while CanDismiss
+        // returns false the request does nothing; a null CanDismiss allows it.
+        if (answered) { if (shown) Close(); return; }
+        if (CanDismiss?.Invoke() == false) return;
         // Set before Close so a second request arriving during the close does nothing.
         answered = true;
         Close();
