@@ -76,8 +76,12 @@ public sealed class TerminalView : TemplatedControl, IDisposable, IEditCommandTa
         // Tunnel routing sees the key before the terminal does, so copy and select-all are claimed
         // first.
         terminal.AddHandler(InputElement.KeyDownEvent, HandleKeyDown, RoutingStrategies.Tunnel);
-        // Any pointer activity settles Select All and leaves ordinary terminal selection running.
-        terminal.AddHandler(InputElement.PointerPressedEvent, (_, _) => allSelected = false,
+        // Any pointer press other than the context-menu button settles Select All and leaves
+        // ordinary terminal selection running.
+        terminal.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
+            {
+                if (!e.GetCurrentPoint(terminal).Properties.IsRightButtonPressed) allSelected = false;
+            },
             RoutingStrategies.Tunnel, handledEventsToo: true);
         // The start is not awaited; the host transport completes synchronously. 640 by 384 is the
         // 80 by 24 grid at 8 by 16 pixel cells.

@@ -36,6 +36,27 @@ public sealed class TerminalViewTests
     });
 
     [Fact]
+    public Task A_right_click_after_select_all_still_copies_the_whole_buffer() => UiSession.Run(() =>
+    {
+        using var view = new TerminalView(Keys);
+        var window = new Window { Content = view, Width = 640, Height = 400 };
+        string? copied = null;
+        window.AddHandler(TextCopy.RequestedEvent, (_, e) => { copied = e.Text; e.Handled = true; }, handledEventsToo: true);
+        window.Show();
+        view.Write("first\r\nsecond"u8);
+        Dispatcher.UIThread.RunJobs();
+
+        view.SelectAll();
+        // The right button opens the menu that holds Copy.
+        window.MouseDown(new Avalonia.Point(20, 20), MouseButton.Right);
+        window.MouseUp(new Avalonia.Point(20, 20), MouseButton.Right);
+        view.Copy();
+
+        Assert.Equal("first\nsecond", copied);
+        window.Close();
+    });
+
+    [Fact]
     public Task Keys_and_typed_text_go_out_as_terminal_input() => UiSession.Run(() =>
     {
         using var view = new TerminalView(Keys);
