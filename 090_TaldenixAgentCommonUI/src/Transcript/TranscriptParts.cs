@@ -28,15 +28,15 @@ public sealed record TranscriptMessage(string Role, string Text, Guid? Id = null
     public const string AnswerRole = "answer";
     public IReadOnlyList<TranscriptDocumentAction> Documents { get; init; } = [];
     /// <summary>
-    /// Outputs and Previews are dereferenced without a null check, so comparing a message whose
-    /// list is null throws here.
+    /// Outputs and Previews compare element by element; a null list matches only another null
+    /// list.
     /// </summary>
-    public bool Equals(TranscriptMessage? other) => other is not null && Role == other.Role && Text == other.Text && Id == other.Id && Sequence == other.Sequence && ResponseId == other.ResponseId && CanAskAgain == other.CanAskAgain && Equals(Call, other.Call) && ActivityTitle == other.ActivityTitle && ActivityText == other.ActivityText && Outputs!.SequenceEqual(other.Outputs!) && Previews!.SequenceEqual(other.Previews!) && Documents.SequenceEqual(other.Documents);
+    public bool Equals(TranscriptMessage? other) => other is not null && Role == other.Role && Text == other.Text && Id == other.Id && Sequence == other.Sequence && ResponseId == other.ResponseId && CanAskAgain == other.CanAskAgain && Equals(Call, other.Call) && ActivityTitle == other.ActivityTitle && ActivityText == other.ActivityText && (Outputs is null ? other.Outputs is null : other.Outputs is not null && Outputs.SequenceEqual(other.Outputs)) && (Previews is null ? other.Previews is null : other.Previews is not null && Previews.SequenceEqual(other.Previews)) && Documents.SequenceEqual(other.Documents);
     /// <summary>
     /// HashCode.Combine takes at most eight values, so the first eight are nested inside the outer
     /// call.
     /// </summary>
-    public override int GetHashCode() => HashCode.Combine(HashCode.Combine(Role, Text, Id, Sequence, ResponseId, CanAskAgain, Call, ActivityTitle), ActivityText, Outputs!.Count, Previews!.Count, Documents.Count);
+    public override int GetHashCode() => HashCode.Combine(HashCode.Combine(Role, Text, Id, Sequence, ResponseId, CanAskAgain, Call, ActivityTitle), ActivityText, Outputs?.Count, Previews?.Count, Documents.Count);
 }
 
 public sealed record TranscriptWaiting(Guid PromptId, string Text, IReadOnlyList<TranscriptPreview> Previews)
