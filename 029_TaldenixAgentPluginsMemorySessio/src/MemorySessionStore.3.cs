@@ -164,14 +164,15 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore,
     {
         Task drainedTask;
         // Under the pause lock, a non-null resumed gate makes EnterAsync park new callers, and a
-        // fresh drained source is armed; if no operation is running it completes at once,
-        // otherwise the last Exit completes it.
+        // fresh drained source is armed unless an earlier release still waits on the current one;
+        // if no operation is running it completes at once, otherwise the last Exit completes it.
         using (this.pause.EnterScope())
         {
             this.resumed ??= new(
                 TaskCreationOptions.RunContinuationsAsynchronously);
-            this.drained = new(
-                TaskCreationOptions.RunContinuationsAsynchronously);
+            if (this.drained.Task.IsCompleted)
+                this.drained = new(
+                    TaskCreationOptions.RunContinuationsAsynchronously);
             if (this.operations == 0) this.drained.TrySetResult();
             drainedTask = this.drained.Task;
         }

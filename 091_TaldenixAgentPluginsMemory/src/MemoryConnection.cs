@@ -56,8 +56,12 @@ internal sealed class MemoryConnection : IIndexedSearch, IMemoryRecords
             // A repeated pause reuses the existing resume signal, so callers already waiting stay
             // registered.
             resumed ??= new(TaskCreationOptions.RunContinuationsAsynchronously);
-            // A fresh drain signal per pause; with no calls in flight it completes at once.
-            drained = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            // A fresh drain signal unless an earlier pause still waits on the current one; with no
+            // calls in flight it completes at once.
+            if (drained.Task.IsCompleted)
+            {
+                drained = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
             if (calls == 0)
             {
                 drained.TrySetResult();
