@@ -329,10 +329,16 @@ internal class RemoteModelInstance(
                 Log.Warning("Engine {EngineId} exited without confirming that the library released its model ({Reply}); the engine's diagnostic is not logged",
                     id, stop.Shutdown is null ? "no reply to engine/shutdown" : "a reply without a release");
         }
+        catch (Exception error)
+        {
+            // A failed shutdown request is logged and the release still completes; the engine's
+            // message is not logged.
+            Log.Warning("Engine {EngineId} failed its shutdown request ({ErrorType}); the engine's message is not logged",
+                id, error.GetType().FullName);
+        }
         finally
         {
-            // The process is disposed even when the unload request throws. The exception still
-            // reaches the caller after that.
+            // The process is disposed even when the unload request throws.
             await engine.DisposeAsync().ConfigureAwait(false);
         }
     }
