@@ -220,7 +220,17 @@ internal sealed class InferenceLifecycle(
         // torn down.
         await stopping.CancelAsync().ConfigureAwait(false);
         var current = activation;
-        if (current is not null) await current.ConfigureAwait(false);
+        if (current is not null)
+        {
+            try
+            {
+                await current.ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Warning(ex, "The core.inference activation ended with an error before disposal");
+            }
+        }
         var changes = modelListChanges;
         if (changes is not null) await changes.DisposeAsync().ConfigureAwait(false);
         if (prepared && !captured) publication.Withdraw(replacing: false);
