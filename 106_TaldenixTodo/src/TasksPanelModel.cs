@@ -16,6 +16,7 @@ public sealed class TasksPanelModel(
     private const string ReadFailure = "The task list could not be read: ";
     private static readonly HashSet<SessionStatus> RunningStatuses =
     [
+        SessionStatus.Running,
         SessionStatus.Idle,
         SessionStatus.Interrupted
     ];
