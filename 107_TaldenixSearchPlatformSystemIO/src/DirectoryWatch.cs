@@ -85,9 +85,12 @@ internal sealed class DirectoryWatch : ISourceWatch, IAsyncDisposable
         Emit(new SourceHint(SourceHintKind.Change, locator, null));
         try
         {
-            // A change under a target only forces a rearm when the target's existence no longer
-            // matches whether it has a watcher, so ordinary file edits do not rebuild watchers.
-            if (targets.Any(t => contains(locator, t.Locator) && ExistenceChanged(t)))
+            // A change at or above a target only forces a rearm when the target's existence no
+            // longer matches whether it has a watcher, or while the target is missing, so the
+            // watched ancestor moves down as intermediate folders appear and ordinary file edits
+            // do not rebuild watchers.
+            if (targets.Any(t => contains(locator, t.Locator) &&
+                    (ExistenceChanged(t) || !Directory.Exists(Path.GetFullPath(t.Locator)))))
             {
                 rearm.Writer.TryWrite(true);
             }

@@ -40,4 +40,26 @@ public sealed class LinuxSourceFileSystemTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    /// <summary>A watched folder that does not exist yet is watched once it appears, even when the folder above it appears first.</summary>
+    [Fact]
+    public async Task AMissingFolderIsWatchedOnceItAppearsBelowANewFolder()
+    {
+        var root = Directory.CreateTempSubdirectory("taldenix-watch-").FullName;
+        try
+        {
+            var between = Path.Combine(root, "a");
+            var target = Path.Combine(between, "b");
+            await using var watch = await new LinuxSourceFileSystem().WatchAsync([new WatchTarget(target, true)]);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            await using var hints = watch.ReadAsync(timeout.Token).GetAsyncEnumerator(timeout.Token);
+            Directory.CreateDirectory(between);
+            while (await hints.MoveNextAsync() && hints.Current.Locator != between) { }
+            await Task.Delay(300);
+            Directory.CreateDirectory(target);
+            while (await hints.MoveNextAsync() && (hints.Current.Kind, hints.Current.Locator) != (SourceHintKind.Reconcile, target)) { }
+            Assert.Equal((SourceHintKind.Reconcile, target), (hints.Current.Kind, hints.Current.Locator));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
