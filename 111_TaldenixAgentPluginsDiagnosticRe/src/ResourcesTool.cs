@@ -33,7 +33,7 @@ internal sealed class ResourcesTool(DiagnosticsServices services) : IAgentToolHa
             : await ListAsync(input, context, cancellationToken).ConfigureAwait(false);
     }
 
-    // A non-core worker's output is visible to the conversation that originated it: a worker-distributed run
+    // A core worker's output is visible to the conversation that originated it: a worker-distributed run
     // spans several sessions whose resources all share one run id and kind, so the run id alone would widen
     // one conversation's listing across its siblings.
     private static bool Owns(ConversationOwner caller, BackgroundResourceSnapshot resource)
