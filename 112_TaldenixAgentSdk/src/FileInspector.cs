@@ -18,8 +18,8 @@ internal sealed class FileInspector
         this.access = access ?? throw new ArgumentNullException(nameof(access));
         this.workspaceRoot = workspaceRoot ?? throw new ArgumentNullException(nameof(workspaceRoot));
         this.sourceControl = sourceControl ?? throw new ArgumentNullException(nameof(sourceControl));
-        // Without a clock, evidence for missing or outside targets is stamped with the current UTC
-        // time.
+        // Without a clock, evidence for missing, outside or non-file targets is stamped with the
+        // current UTC time.
         this.clock = clock ?? (() => DateTimeOffset.UtcNow);
     }
 
@@ -34,7 +34,7 @@ internal sealed class FileInspector
         // The root itself is reported as "." rather than an empty relative path.
         var lexicalPath = resolvedPath == root.ResolvedPath ? "." : definitions.ToSlash(Path.GetRelativePath(root.ResolvedPath, resolvedPath));
 
-        if (IsSymbolicLink(resolvedPath))
+        if ((File.Exists(resolvedPath) || Directory.Exists(resolvedPath)) && IsSymbolicLink(resolvedPath))
         {
             var target = ResolveSymbolicLinkTarget(resolvedPath);
             // A target outside the workspace is reported without being read: its kind stays null
@@ -55,7 +55,9 @@ internal sealed class FileInspector
             // slashes, so callers never see an absolute path.
             var relativeTarget = definitions.ToSlash(Path.GetRelativePath(workspaceRoot, target));
             var targetKind = StatTarget(target);
-            var evidence = CaptureEvidence(target);
+            var evidence = File.Exists(target)
+                ? CaptureEvidence(target)
+                : new FileChangeEvidence(0, clock(), EmptyTextSha256());
             return new FileInspection(
                 lexicalPath,
                 FileInspectionKind.Symlink,
@@ -85,7 +87,9 @@ internal sealed class FileInspector
             null,
             false,
             null,
-            CaptureEvidence(resolvedPath));
+            File.Exists(resolvedPath)
+                ? CaptureEvidence(resolvedPath)
+                : new FileChangeEvidence(0, clock(), EmptyTextSha256()));
     }
 
     internal FileChangeEvidence CaptureEvidence(string path)
