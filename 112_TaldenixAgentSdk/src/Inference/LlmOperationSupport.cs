@@ -35,7 +35,7 @@ public readonly record struct LlmOperationSupport : IOpenEnumeration<LlmOperatio
     /// </summary>
     public static IReadOnlyList<LlmOperationSupport> Known { get; } = [Supported, Unsupported, Unknown];
 
-    public string Value => value ?? "supported";
+    public string Value => value ?? "unknown";
 
     public bool IsKnown => Known.Contains(this);
 
