@@ -84,19 +84,24 @@ public sealed class PluginSettingValues
     }
     internal void AcceptChanges()
     {
-        // Commits go to the project store when a project id is set, otherwise to the user store,
-        // matching where drafts are overlaid.
+        // User-scoped settings always commit to the user store; others go to the project store
+        // when a project id is set, otherwise to the user store.
         var target = Context.ProjectId is null ? user : project;
         foreach (var (id, value) in changes)
-            if (value is { } item) target[id] = item.Clone(); else target.Remove(id);
+        {
+            var store = definitions[id].Scope == SettingScope.User ? user : target;
+            if (value is { } item) store[id] = item.Clone(); else store.Remove(id);
+        }
         changes.Clear();
     }
 
     private bool TryRead(string key, Dictionary<string, JsonElement> stored, out JsonElement value)
     {
-        // Drafts only overlay the dictionary this view writes to, so a staged change for the user
-        // store is ignored when reading project values, and vice versa.
-        if (ReferenceEquals(stored, Context.ProjectId is null ? user : project) && changes.TryGetValue(key, out var draft))
+        // Drafts only overlay the dictionary this view writes them to (the user store for a
+        // user-scoped key), so a staged change for the user store is ignored when reading project
+        // values, and vice versa.
+        if (ReferenceEquals(stored, Context.ProjectId is null || definitions[key].Scope == SettingScope.User ? user : project)
+            && changes.TryGetValue(key, out var draft))
         {
             // A null draft is a staged clear: it reports no value, so the read falls through to
             // the next layer instead of to the stored value.

@@ -183,7 +183,12 @@ public sealed class JsonSettingsProvider : ISettingsProvider
                 throw new ArgumentException($"These values belong to {values.Definition.PluginId}, not {definition.PluginId}.", nameof(values));
             }
 
-            await store.WriteLayerAsync(definition.PluginId, values.Context, values.Changes, cancellationToken).ConfigureAwait(false);
+            // A user-scoped key is written to the user layer even from a project's view, as that is
+            // the only layer Get reads it from.
+            var userLayer = values.Changes.ToLookup(change => values.Context.ProjectId is not null
+                && definition.Settings.Any(setting => setting.Key == change.Key && setting.Scope == SettingScope.User));
+            await store.WriteLayerAsync(definition.PluginId, SettingsContext.User, userLayer[true].ToDictionary(), cancellationToken).ConfigureAwait(false);
+            await store.WriteLayerAsync(definition.PluginId, values.Context, userLayer[false].ToDictionary(), cancellationToken).ConfigureAwait(false);
             values.AcceptChanges();
         }
 

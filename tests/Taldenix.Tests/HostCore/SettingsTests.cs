@@ -59,4 +59,25 @@ public sealed class SettingsTests
             Directory.Delete(home, true);
         }
     }
+
+    /// <summary>A user-scoped setting saved from a project's view is kept in the user layer, so that view and the user's read it.</summary>
+    [Fact]
+    public async Task AUserSettingSavedFromAProjectViewIsReadBack()
+    {
+        string home = Directory.CreateTempSubdirectory("taldenix-settings-").FullName;
+        try
+        {
+            PreparedSettings prepared = await new JsonSettingsProvider(new SettingsLocations(home)).PrepareDefinitionsAsync(Definition);
+            PluginSettingValues local = await prepared.Values.GetAsync(SettingsContext.ForProject(Guid.NewGuid()));
+            local.Set("theme", "dark");
+            await prepared.Values.SaveAsync(local);
+
+            Assert.Equal("dark", local.Get<string>("theme"));
+            Assert.Equal("dark", (await prepared.Values.GetAsync(SettingsContext.User)).Get<string>("theme"));
+        }
+        finally
+        {
+            Directory.Delete(home, true);
+        }
+    }
 }
