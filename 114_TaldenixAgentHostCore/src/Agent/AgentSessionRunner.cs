@@ -139,7 +139,7 @@ public sealed class AgentSessionRunner
         ArgumentException.ThrowIfNullOrWhiteSpace(threadId);
         ArgumentNullException.ThrowIfNull(options);
         cancellationToken.ThrowIfCancellationRequested();
-        var configuration = ConfigurationFor(options, true);
+        var configuration = ConfigurationFor(options, native: !options.ManagedRuntime);
         return await OpenAsync(configuration, handler => runtime.ResumeAgentSessionAsync(
             options.ConnectionId, threadId,
             configuration.Resuming(context, handler, options.ConversationTranscript, options.SessionResources),
