@@ -38,13 +38,13 @@ internal static class ToolResultDelivery
         ArgumentException.ThrowIfNullOrWhiteSpace(invocationId);
         ArgumentNullException.ThrowIfNull(origin);
 
-        // Both stay null when there is no history or storage fails; the completion is still sent
-        // to the host without a stored id or turn.
+        // Both stay null when there is no history or store, or storage fails; the completion is
+        // still sent to the host without a stored id or turn.
         Guid? storedId = null;
         StoredTurn? turn = null;
         ToolRunHistory? history = options.ToolHistory;
 
-        if (history is not null)
+        if (history?.Store is not null)
         {
             // CancellationToken.None keeps a cancelled run from dropping an output the host
             // already observed. Any failure here is logged and reported as a notice, then display
@@ -132,7 +132,7 @@ internal static class ToolResultDelivery
         StoredTurn? turn = null;
         ToolRunHistory? history = options.ToolHistory;
 
-        if (history is not null)
+        if (history?.Store is not null)
         {
             // Preview preparation and recording share one try, so a preview failure also skips
             // storing the result.
