@@ -47,7 +47,7 @@ namespace Taldenix.Agent.Host.Core.Session;
             var facts = new SessionFacts(route.ModelId, context.WorkingDirectory, extra, mode)
             {
                 ReadDirectories = [.. context.Roots.Where(static root => root.ReadOnly).Select(static root => root.Path)],
-                WorkingDirectoryReadOnly = context.Roots.Any(root =>
+                WorkingDirectoryReadOnly = !context.Roots.Any(root =>
                     !root.ReadOnly &&
                     RootsEqual(root.Path, context.WorkingDirectory))
             };
