@@ -286,7 +286,8 @@ public sealed partial class SessionManager : ICoreSessions, IToolReturnSource
                         GrantedDirectories = snapshot.GrantedDirectories,
                         ReadDirectories = snapshot.ReadDirectories,
                     } == snapshot
-                    && current.ReadDirectories.SequenceEqual(snapshot.ReadDirectories, StringComparer.Ordinal),
+                    && current.ReadDirectories.SequenceEqual(snapshot.ReadDirectories, StringComparer.Ordinal)
+                    && current.GrantedDirectories.SequenceEqual(snapshot.GrantedDirectories, StringComparer.Ordinal),
                 repair: current =>
                 {
                     // A project no longer in the roster keeps its current snapshot.
