@@ -249,7 +249,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                 if (existing.UnderstandingPath is null)
                 {
                     await ApplyDefaultRunnerStampAsync(values, cancellationToken).ConfigureAwait(false);
-                    existing = await store.SaveProjectAsync(existing with
+                    existing = ProjectFromStored(await store.SaveProjectAsync(existing with
                     {
                         Name = request.Name,
                         Severity = values.Error,
@@ -259,7 +259,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
                         TraceBytes = values.Bytes,
                         TraceFiles = values.TraceFiles,
                         SystemPrompt = values.System,
-                    }, cancellationToken).ConfigureAwait(false);
+                    }, cancellationToken).ConfigureAwait(false));
                     RebuildRosterIndex();
                 }
                 return existing;
@@ -270,7 +270,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             if (request.ParentId == TopLevelFolderRoot
                 && !string.Equals(request.Id,
                     AgentFiles.Signature(agent.Credential,
-                        Environment.CurrentDirectory, "0"),
+                        Path.GetFullPath(request.Directory), "0"),
                     StringComparison.Ordinal))
             {
                 throw new ArgumentException("Top-level folder identities are host-owned.", nameof(request));
