@@ -259,6 +259,7 @@ public sealed partial class SessionManager :
             {
                 await FailPromptPumpAsync(sessionId, failure).ConfigureAwait(false);
                 control.Pump = null;
+                if (worker is not null) throw;
                 break;
             }
             finally
