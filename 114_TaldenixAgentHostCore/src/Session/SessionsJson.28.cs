@@ -4,6 +4,21 @@ using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Projects;
 using Taldenix.Agent.Sdk.Inference;
 using Taldenix.Inference.Connect.LLM;
+using LlmProviderCapabilities = Taldenix.Agent.Sdk.Inference.LlmProviderCapabilities;
+using LlmToolCapabilities = Taldenix.Agent.Sdk.Inference.LlmToolCapabilities;
+using LlmAgentCapabilities = Taldenix.Agent.Sdk.Inference.LlmAgentCapabilities;
+using LlmOperationSupport = Taldenix.Agent.Sdk.Inference.LlmOperationSupport;
+using LlmUsage = Taldenix.Agent.Sdk.Inference.LlmUsage;
+using LlmContextMeasurementSource = Taldenix.Agent.Sdk.Inference.LlmContextMeasurementSource;
+using LlmAgentContextStatus = Taldenix.Agent.Sdk.Inference.LlmAgentContextStatus;
+using LlmAgentContextImport = Taldenix.Agent.Sdk.Inference.LlmAgentContextImport;
+using LlmAgentOwnership = Taldenix.Agent.Sdk.Inference.LlmAgentOwnership;
+using LlmAgentRuntimePolicyKind = Taldenix.Agent.Sdk.Inference.LlmAgentRuntimePolicyKind;
+using LlmReasoningLevel = Taldenix.Agent.Sdk.Inference.LlmReasoningLevel;
+using LlmToolChoiceMode = Taldenix.Agent.Sdk.Inference.LlmToolChoiceMode;
+using LlmOutputLimitEnforcement = Taldenix.Agent.Sdk.Inference.LlmOutputLimitEnforcement;
+using LlmBinaryKind = Taldenix.Agent.Sdk.Inference.LlmBinaryKind;
+using LlmAttachment = Taldenix.Agent.Sdk.Inference.LlmAttachment;
 
 namespace Taldenix.Agent.Host.Core.Session;
 
