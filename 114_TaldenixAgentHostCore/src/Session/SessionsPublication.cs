@@ -12,6 +12,7 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
 {
     private readonly object gate = new();
     private readonly CancellationTokenSource lifetime = new();
+    private readonly SemaphoreSlim publishing = new(1, 1);
     private IAsyncDisposable? subscription;
     private IPluginRegistration[] relays = Array.Empty<IPluginRegistration>();
     private HashSet<Guid> published = [];
@@ -49,7 +50,9 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
 
         // The full state is published before the subscriptions are stored, so disposal during
         // startup finds nothing stored yet and throws here.
-        await PublishAsync(cancellationToken).ConfigureAwait(false);
+        await publishing.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try { await PublishAsync(cancellationToken).ConfigureAwait(false); }
+        finally { publishing.Release(); }
         lock (gate)
         {
             // If disposal already ran, the subscriptions just taken are not stored.
@@ -143,7 +146,12 @@ public sealed class SessionsPublication(SessionManager sessions, ISessionsPublis
             // Pending is cleared before publishing, so any change noticed after this point
             // triggers one more pass.
             lock (gate) pending = false;
-            try { await PublishAsync(lifetime.Token).ConfigureAwait(false); }
+            try
+            {
+                await publishing.WaitAsync(lifetime.Token).ConfigureAwait(false);
+                try { await PublishAsync(lifetime.Token).ConfigureAwait(false); }
+                finally { publishing.Release(); }
+            }
             catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException
                                               && lifetime.IsCancellationRequested)
             {
