@@ -108,6 +108,18 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Queued_prompts_are_claimed_in_the_order_they_were_queued()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var owner = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        await store.EnqueueAsync(owner, new PromptInput("first", []));
+        var queued = await store.EnqueueAsync(owner, new PromptInput("second", []));
+
+        var claimed = await store.TryClaimAsync(owner, queued.Queue.Revision, Guid.NewGuid());
+        Assert.Equal("first", Assert.Single(claimed.Value).Input.Input.Text);
+    }
+
+    [Fact]
     public async Task After_a_restart_a_claimed_user_prompt_is_not_sent_again_and_an_application_prompt_returns_to_the_queue()
     {
         var project = await store.CreateProjectAsync(home, "Main");
@@ -209,6 +221,22 @@ public sealed class SqliteSessionStoreTests : IAsyncLifetime
         Assert.Equal(ConversationCommandStatus.AlreadyAccepted, again.Value.Status);
         Assert.Single(again.Queue.Items);
         Assert.False((await store.ReadSessionAttentionAsync(session.Id, new HashSet<string>())).OpenQuestion);
+    }
+
+    [Fact]
+    public async Task An_open_question_without_a_deadline_leaves_the_deadline_of_a_timed_one()
+    {
+        var project = await store.CreateProjectAsync(home, "Main");
+        var asking = new ConversationOwner((await store.CreateSessionAsync(project.Id, "First", Model)).Id);
+        var asked = new ConversationOwner((await store.CreateSessionAsync(project.Id, "Second", Model)).Id);
+        var question = new ConversationMessageRequest(asked, ConversationMessageKind.Question, "Which one?");
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal(ConversationCommandStatus.Accepted, (await store.AcceptConversationMessageAsync("taldenix.conversation",
+            new ConversationCommandSource(asking, Guid.NewGuid(), "call-1"), question, now, null)).Status);
+        Assert.Equal(ConversationCommandStatus.Accepted, (await store.AcceptConversationMessageAsync("taldenix.conversation",
+            new ConversationCommandSource(asking, Guid.NewGuid(), "call-2"), question, now, TimeSpan.FromMinutes(5))).Status);
+
+        Assert.Equal(now.AddMinutes(5).UtcTicks, (await store.ReadConversationQuestionDeadlineAsync())?.UtcTicks);
     }
 
     [Fact]
