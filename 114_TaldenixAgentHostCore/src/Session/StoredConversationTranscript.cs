@@ -74,7 +74,7 @@ internal sealed class StoredConversationTranscript : ILlmConversationTranscript
         int start = 0;
         for (int index = 0; index <= count; index++)
         {
-            if (index == count || (read[index].Role == "user" && index > start))
+            if (index > start && (index == count || read[index].Role == "user"))
             {
                 List<StoredTranscriptEntry> group = read.GetRange(start, index - start);
                 // One turn id is shared by every message in a user turn: the first recorded LLM
