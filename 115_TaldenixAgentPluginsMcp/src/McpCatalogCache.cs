@@ -137,9 +137,9 @@ internal sealed class McpCatalogCache
                     await ListAsync("Prompts", connection.ListPromptsAsync, diagnostics, deadline.Token).ConfigureAwait(false));
             }
 
-            // Written with the lifetime token, not the deadline, so a listing that finished just
+            // Saved with the lifetime token, not the deadline, so a listing that finished just
             // before the timeout is still saved.
-            await WriteAsync(key, catalog, lifetime).ConfigureAwait(false);
+            await SaveAsync(definition, catalog, diagnostics, lifetime).ConfigureAwait(false);
 
             diagnostics.Log("client", ToolSourceLogLevel.Information,
                 $"Fetched {definition.DisplayName}: {catalog.Tools.Count} tools, {catalog.Resources.Count} resources, {catalog.Templates.Count} resource templates and {catalog.Prompts.Count} prompts.");

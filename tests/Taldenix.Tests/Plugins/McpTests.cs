@@ -99,6 +99,22 @@ public sealed class McpTests
     }
 
     [Fact]
+    public async Task AListedCatalogIsTheFetchsResultEvenWhenSavingItFails()
+    {
+        string user = Directory.CreateTempSubdirectory("mcp-").FullName;
+        // A file stands where the catalogs folder belongs, so the catalog cannot be saved.
+        await File.WriteAllTextAsync(Path.Combine(user, "catalogs"), "");
+        McpCatalogCache cache = new(BuildToolTests.Host.Of<IDataStore>(new() { ["GetUserDirectoryAsync"] = _ => Task.FromResult(user) }),
+            (_, _, _) => ConnectAsync(user), CancellationToken.None, TimeSpan.FromSeconds(60));
+        McpRuntimeDefinition definition = new("notes/1", "notes-id", "stamp", "user", Guid.NewGuid(), new(Guid.NewGuid()), ConversationKind.Session, user,
+            new("notes", "dotnet", [], new Dictionary<string, string>()));
+
+        McpCatalogFetch fetch = await cache.FetchAsync(definition, new((_, _) => ValueTask.CompletedTask, (_, _) => { }, null, null, "stand-in"));
+        Assert.Null(fetch.Failure);
+        Assert.Contains(fetch.Catalog!.Tools, tool => tool.Name == "add");
+    }
+
+    [Fact]
     public async Task ARuntimeStartsItsServerOffersItsToolsAsASourceAndRunsThem()
     {
         string server = StandIn();
