@@ -208,8 +208,10 @@ internal sealed class McpElicitation : IAsyncDisposable
                 // The card went away without a decision.
                 return "cancel";
             }
-            // Any action other than opening the link, including Cancel, answers "decline".
-            if (action is not (UrlPromptAction.OpenBrowser or UrlPromptAction.OpenDevice))
+            // Any action other than opening the link, including Cancel, answers "decline"; so does
+            // the browser action for a target the card will not launch.
+            if (action is not (UrlPromptAction.OpenBrowser or UrlPromptAction.OpenDevice)
+                || action == UrlPromptAction.OpenBrowser && prompt.LaunchUri is null)
             {
                 return "decline";
             }

@@ -115,6 +115,26 @@ public sealed class McpTests
     }
 
     [Fact]
+    public async Task TheBrowserActionOnAPlainHttpLinkDeclinesWithoutOpeningIt()
+    {
+        List<Uri> opened = [];
+        IUrlActionPromptLease card = BuildToolTests.Host.Of<IUrlActionPromptLease>(new()
+        {
+            ["ReadActionAsync"] = _ => Task.FromResult(UrlPromptAction.OpenBrowser),
+            ["UpdateAsync"] = _ => Task.CompletedTask,
+            ["DisposeAsync"] = _ => ValueTask.CompletedTask,
+        });
+        await using McpElicitation elicitation = new(BuildToolTests.Host.Of<IPrompts>(new() { ["ShowUrlActionAsync"] = _ => Task.FromResult(card) }),
+            BuildToolTests.Host.Of<IExternalBrowser>(new() { ["OpenAsync"] = args => { opened.Add((Uri)args[0]!); return Task.CompletedTask; } }),
+            "notes", null, CancellationToken.None);
+
+        object? answer = await elicitation.HandleAsync(new("elicitation/create", JsonElement.Parse(
+            """{"mode":"url","message":"Sign in to notes","elicitationId":"e1","url":"http://notes.example/sign-in"}"""), null, McpElicitation.UrlVersion), CancellationToken.None);
+        Assert.Empty(opened);
+        Assert.Equal("""{"action":"decline"}""", JsonSerializer.Serialize(answer));
+    }
+
+    [Fact]
     public async Task ARuntimeStartsItsServerOffersItsToolsAsASourceAndRunsThem()
     {
         string server = StandIn();
