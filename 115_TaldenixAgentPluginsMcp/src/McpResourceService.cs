@@ -61,7 +61,8 @@ internal sealed class McpResourceService : IAgentTurnContextHandler, IAsyncDispo
                 // server is given, it goes through Select and is checked like any other action.
                 return (List(owner, Text(input, "server") is null ? null : Select(owner, input)), null);
             case "templates":
-                return (Templates(Select(owner, input)), null);
+                var templatesSource = Select(owner, input);
+                return (Templates(templatesSource, await ReadyAsync(templatesSource, cancellationToken).ConfigureAwait(false)), null);
             case "read":
                 var source = Select(owner, input);
                 var catalogs = await ReadyAsync(source, cancellationToken).ConfigureAwait(false);
@@ -90,10 +91,8 @@ internal sealed class McpResourceService : IAgentTurnContextHandler, IAsyncDispo
         });
     }
 
-    private static JsonElement Templates(IMcpResourceRuntime runtime)
+    private static JsonElement Templates(IMcpResourceRuntime runtime, McpRuntimeCatalogs catalogs)
     {
-        var catalogs = runtime.Catalogs;
-        if (!catalogs.Capabilities.Resources) throw Refuse($"The MCP server {Label(runtime)} does not offer resources.");
         return Serialize(new { Configuration = Describe(runtime), Revision = catalogs.Templates.Revision, Failure = catalogs.Templates.Failure, Templates = catalogs.Templates.Items.Select(template => template.Definition).ToArray() });
     }
 

@@ -30,11 +30,11 @@ public sealed class McpTests
         public ValueTask DisposeAsync() { process.Dispose(); return ValueTask.CompletedTask; }
     }
 
-    private sealed class Runtime(McpRuntimeDefinition definition, McpRuntimeCatalogs catalogs) : IMcpResourceRuntime
+    private sealed class Runtime(McpRuntimeDefinition definition, McpRuntimeCatalogs catalogs, bool connected = true) : IMcpResourceRuntime
     {
         public McpRuntimeDefinition Definition => definition;
-        public McpRuntimeCatalogs Catalogs => catalogs;
-        public Task<McpRuntimeCatalogs> ConnectAsync(CancellationToken cancellationToken) => Task.FromResult(catalogs);
+        public McpRuntimeCatalogs Catalogs => connected ? catalogs : McpRuntimeCatalogs.None;
+        public Task<McpRuntimeCatalogs> ConnectAsync(CancellationToken cancellationToken) { connected = true; return Task.FromResult(catalogs); }
     }
 
     /// <summary>The stand-in server's program (stubs/McpServer).</summary>
@@ -96,6 +96,22 @@ public sealed class McpTests
 
         await Assert.ThrowsAsync<AgentToolExecutionException>(() => resources.ExecuteAsync(
             JsonElement.Parse("""{"action":"read","server":"notes-id","uri":"file:///etc/passwd"}"""), owner, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task TheTemplatesOfAServerNotYetConnectedAreListedOnceItConnects()
+    {
+        string notes = Directory.CreateTempSubdirectory("mcp-").FullName;
+        await using McpConnection connection = await ConnectAsync(notes);
+        ConversationOwner owner = new(Guid.NewGuid());
+        McpRuntimeDefinition definition = new("notes/1", "notes-id", "stamp", "user", Guid.NewGuid(), owner, ConversationKind.Session, notes,
+            new("notes", "dotnet", [], new Dictionary<string, string>()));
+        McpRuntimeCatalogs catalogs = new(1, connection, connection.Capabilities, McpCatalog<McpResource>.Empty,
+            new(1, await connection.ListResourceTemplatesAsync(CancellationToken.None)), McpCatalog<McpPrompt>.Empty);
+        await using McpResourceService resources = new(null!, () => [new Runtime(definition, catalogs, connected: false)], CancellationToken.None);
+
+        (JsonElement listed, _) = await resources.ExecuteAsync(JsonElement.Parse("""{"action":"templates","server":"notes-id"}"""), owner, CancellationToken.None);
+        Assert.Contains("notes://{name}", listed.GetRawText());
     }
 
     [Fact]
