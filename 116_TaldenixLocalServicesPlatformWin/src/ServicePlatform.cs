@@ -243,11 +243,12 @@ internal static class WindowsDetachedLauncher
         WindowsFileSecurity.Inspect(executable, false, true, true);
         // The file is hashed through the same handle that was security-checked, so the bytes
         // checked are those of the file that was opened, not whatever the path points to later.
-        using (var opened = new FileStream(executable, FileAccess.Read))
-            if (!Convert.ToHexString(SHA256.HashData(opened)).Equals(spec.ExecutableSha256,
-                    StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException(
-                    "The installed service executable does not match its registered digest.");
+        // The stream, and with it the handle, stays open until the process has been created.
+        using var opened = new FileStream(executable, FileAccess.Read);
+        if (!Convert.ToHexString(SHA256.HashData(opened)).Equals(spec.ExecutableSha256,
+                StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException(
+                "The installed service executable does not match its registered digest.");
 
         using SafeFileHandle packageHandle = ((WindowsFileLease)pin.Lease).DuplicateForChild();
         using SafeFileHandle nullInput = OpenNull();
