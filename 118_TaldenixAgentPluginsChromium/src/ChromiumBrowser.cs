@@ -202,7 +202,9 @@ internal sealed class ChromiumBrowser :
             connection = client;
             client.EventReceived += OnEvent;
             client.Closed += OnClosed;
-            var (width, height, scale) = size;
+            (int Width, int Height, double Scale) current;
+            using (updates.EnterScope()) current = size;
+            var (width, height, scale) = current;
             // The frame file is created before the page, because the worker is told its path at
             // creation time.
             Directory.CreateDirectory(engine.FramesDirectory);
@@ -217,6 +219,11 @@ internal sealed class ChromiumBrowser :
                 // only be touched there.
                 await Dispatcher.UIThread.InvokeAsync(() => ReplaceFrame(created));
                 state = EmbeddedBrowserState.Running;
+                // A size saved while the page was being created is applied now that it has an id.
+                (int Width, int Height, double Scale) latest;
+                using (updates.EnterScope()) latest = size;
+                if (latest != (width, height, scale))
+                    Resize(latest.Width, latest.Height, latest.Scale);
                 Changed?.Invoke(this, EventArgs.Empty);
             }
             catch
