@@ -14,6 +14,7 @@ internal sealed class ChromiumEngine : IEmbeddedBrowserFactory, IDataStoreHolder
     IClipboardService clipboard;
     readonly System.Threading.Lock gate=new();
     readonly System.Threading.SemaphoreSlim connecting=new(1,1);
+    readonly System.Threading.SemaphoreSlim releasing=new(1,1);
     readonly HashSet<ChromiumBrowser> browsers=[];
     ChromiumConnection? connection;
     IPluginRegistration? holding;
@@ -28,8 +29,8 @@ internal sealed class ChromiumEngine : IEmbeddedBrowserFactory, IDataStoreHolder
         store=dataStore;
         this.clipboard=clipboard;
         this.root=root;
-        // Starts uncompleted, so Leave always has a drain to complete; ReleaseAsync replaces it
-        // before reading the count.
+        // Starts uncompleted, so Leave always has a drain to complete; the first ReleaseAsync after
+        // an open replaces it before reading the count.
         drained=new(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
@@ -170,35 +171,42 @@ internal sealed class ChromiumEngine : IEmbeddedBrowserFactory, IDataStoreHolder
         {
             // Keeps an existing gate so callers already waiting on it stay blocked across repeated
             // releases.
+            // An earlier pending release keeps its drain, so every release waits on the same one.
+            if(resumed==null)drained=new(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
             resumed??=new(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
-            drained=new(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
             // With nothing in flight the release proceeds at once; otherwise the last Leave
             // completes it.
-            if(admitted==0)drained.TrySetResult();
-            wait=drained;
+            if(admitted==0)drained!.TrySetResult();
+            wait=drained!;
         }
 
         await wait.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
-        var current=connection;
-        // Cleared before shutdown so a later ConnectAsync opens a fresh client instead of reusing
-        // this one.
-        connection=null;
+        // Releases that share a drain wake together; they shut down one after another.
+        await releasing.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if(current!=null&&!current.IsClosed)await current.Client.ShutdownAsync(cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            if(current!=null)await current.DisposeAsync().ConfigureAwait(false);
-        }
+            var current=connection;
+            // Cleared before shutdown so a later ConnectAsync opens a fresh client instead of reusing
+            // this one.
+            connection=null;
+            try
+            {
+                if(current!=null&&!current.IsClosed)await current.Client.ShutdownAsync(cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                if(current!=null)await current.DisposeAsync().ConfigureAwait(false);
+            }
 
-        // The service is stopped even when no connection was ever opened.
-        await ChromiumClient.StopServiceAsync(root,cancellationToken).ConfigureAwait(false);
-        ChromiumBrowser[] released;
-        using(gate.EnterScope())released=browsers.ToArray();
-        foreach(var browser in released)await browser.ReleasedAsync().ConfigureAwait(false);
-        // Deleted only after browsers hear of the release.
-        if(System.IO.Directory.Exists(FramesDirectory))System.IO.Directory.Delete(FramesDirectory,true);
+            // The service is stopped even when no connection was ever opened.
+            await ChromiumClient.StopServiceAsync(root,cancellationToken).ConfigureAwait(false);
+            ChromiumBrowser[] released;
+            using(gate.EnterScope())released=browsers.ToArray();
+            foreach(var browser in released)await browser.ReleasedAsync().ConfigureAwait(false);
+            // Deleted only after browsers hear of the release.
+            if(System.IO.Directory.Exists(FramesDirectory))System.IO.Directory.Delete(FramesDirectory,true);
+        }
+        finally{releasing.Release();}
     }
 
     public async ValueTask ReopenAsync(System.Threading.CancellationToken cancellationToken)

@@ -52,4 +52,37 @@ public sealed class ChromiumPluginTests
         await plugin.Stop(CancellationToken.None);
         assembly.RequestUnload();
     });
+
+    /// <summary>
+    /// A data store release waits for a navigation in flight; a dispose that starts behind it must not leave the
+    /// release waiting forever once the navigation ends.
+    /// </summary>
+    [Fact]
+    public Task AReleaseWaitingForACallEndsWhenADisposeStartsBehindIt() => UiSession.Run(async () =>
+    {
+        PathRules.Use(SdkPlatform.CreatePathRules());
+        using var scope = new ServiceScope();
+        var package = Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.chromium-1.0.0.0");
+        PluginManifest manifest;
+        await using (var stream = File.OpenRead(Path.Combine(package, "plugin.json")))
+            manifest = await PluginManifestReader.ReadAsync(stream);
+        var assembly = new PluginAssemblyLoader(new UnsupportedNativeImageInspector())
+            .Prepare(package, manifest.Entry, manifest.Exports, dependencies: manifest.Dependencies);
+        var plugin = assembly.Construct();
+        object? engine = null;
+        plugin.Bind(RemoteJobsTests.PluginContextOf(
+            RemoteFake.Of<IPluginServices>(("Export", args => { engine = args[1]; return null; })),
+            RemoteFake.Of<IDataStore>(("GetUserDirectoryAsync", _ => Task.FromResult(Path.Combine(scope.Root, "plugin"))),
+                ("HoldAsync", _ => ValueTask.FromResult(RemoteFake.Of<IPluginRegistration>())))));
+        await plugin.OnLoad(CancellationToken.None);
+
+        var browser = ((IEmbeddedBrowserFactory)engine!).Create("owner");
+        var navigating = browser.NavigateAsync(new Uri("http://127.0.0.1:9/page"));
+        var released = ((IDataStoreHolder)engine).ReleaseAsync(CancellationToken.None).AsTask();
+        var disposed = ((IAsyncDisposable)engine).DisposeAsync().AsTask();
+        await navigating;
+        await Task.WhenAll(released, disposed).WaitAsync(TimeSpan.FromSeconds(30));
+        await plugin.Stop(CancellationToken.None);
+        assembly.RequestUnload();
+    });
 }
