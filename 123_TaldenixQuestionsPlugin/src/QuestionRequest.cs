@@ -44,18 +44,23 @@ internal sealed record QuestionRequest(
     {
         // Anything other than "blocker" or "action", including an unknown string, becomes
         // Question.
-        var kind = input.GetProperty("kind").GetString() switch
+        if (!input.TryGetProperty("kind", out var kindJson) ||
+            !input.TryGetProperty("decisionMessage", out var messageJson))
+            return null;
+        var kind = kindJson.GetString() switch
         {
             "blocker" => QuestionKind.Blocker,
             "action" => QuestionKind.Action,
             _ => QuestionKind.Question
         };
-        var message = input.GetProperty("decisionMessage").GetString();
+        var message = messageJson.GetString();
         var choices = List(input, "choices");
         var recommended = List(input, "recommended");
         // Multiple is false when the property is absent.
-        var multiple = input.TryGetProperty("multiple", out var multipleJson) &&
-            multipleJson.GetBoolean();
+        var hasMultiple = input.TryGetProperty("multiple", out var multipleJson);
+        if (hasMultiple && multipleJson.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            return null;
+        var multiple = hasMultiple && multipleJson.GetBoolean();
         Guid? related = null;
         if (input.TryGetProperty("relatedQuestionId", out var relatedJson))
         {

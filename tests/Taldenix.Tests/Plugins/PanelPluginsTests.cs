@@ -386,6 +386,17 @@ public sealed class PanelPluginsTests
         Assert.Contains("\"Later\"", outcome.ModelText);
     }
 
+    [Theory]
+    [InlineData("""{"decisionMessage":"Deploy now?","choices":["Now","Later"]}""")]
+    [InlineData("""{"kind":"blocker","decisionMessage":"Deploy now?","multiple":"yes"}""")]
+    public async Task RequestUserAnswersMalformedInputWithTheInputRules(string input)
+    {
+        var loaded = await LoadAsync("taldenix.questions", Sessions(), RemoteFake.Of<IPrompts>());
+        var result = await loaded.Tools["request_user"].ExecuteAsync(JsonElement.Parse(input), Call("/"), CancellationToken.None);
+        Assert.True(result.Failed);
+        Assert.StartsWith("Expected kind question, blocker or action", Text(result));
+    }
+
     [Fact]
     public async Task MessageToSendsTheMessageFromThisConversationToItsRecipient()
     {
