@@ -119,7 +119,7 @@ internal static partial class AntigravityAccountUsageParser
         }
         catch (System.Text.Json.JsonException) { return false; }
     }
-    private static double? ReadDouble(System.Text.Json.JsonElement root, string propertyName) => root.TryGetProperty(propertyName, out var property) && property.TryGetDouble(out var value) ? value : null;
+    private static double? ReadDouble(System.Text.Json.JsonElement root, string propertyName) => root.TryGetProperty(propertyName, out var property) && property.ValueKind == System.Text.Json.JsonValueKind.Number && property.TryGetDouble(out var value) ? value : null;
     private static string? ReadReset(string line)
     {
         var match = Reset().Match(line);

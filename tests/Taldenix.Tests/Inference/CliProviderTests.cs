@@ -72,6 +72,13 @@ public sealed class CliProviderTests
     }
 
     [Fact]
+    public void AnAntigravityQuotaWhoseRemainingFractionIsNullReadsAsUnknown()
+    {
+        var usage = Taldenix.Inference.Connect.LLM.Providers.AntigravityAccountUsageParser.Parse("""{"quota":{"pro":{"remaining_fraction":null}}}""", DateTimeOffset.UnixEpoch);
+        Assert.Equal(LlmQuotaState.Unknown, Assert.Single(usage.Quotas).State);
+    }
+
+    [Fact]
     public async Task AClaudePromptRunsTheClaudeProgramAndItsReplyStreamsBack()
     {
         var events = await StreamAsync(LlmTransport.AnthropicClaudeCli, StandIn("ClaudeCli", "claude"), "claude-sonnet-4-5", "hello from the test");
