@@ -517,7 +517,7 @@ internal sealed class AntigravityAgentSession : ILlmAgentSession
                 lock (_sync)
                 {
                     // Our own shutdown kills the child and ends both streams; only other loss is fatal.
-                    if (exception is not OperationCanceledException && _process is null && generation == _generation)
+                    if (exception is not OperationCanceledException && _process is not null && generation == _generation)
                         RecordCleanupFailure(exception);
                 }
                 WriteProcessLine(new(generation, null, exception));
