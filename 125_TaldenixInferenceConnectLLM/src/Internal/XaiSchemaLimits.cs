@@ -22,12 +22,17 @@ internal static class XaiSchemaLimits
         var disposition = Analyze(output.Schema);
         RefuseInvalid(disposition);
         var schema = output;
-        // Any result other than Guaranteed, including ProviderRejected, reports both JSON-schema
-        // and JSON-object support as Supported before enforcement is resolved. Only a Guaranteed
-        // schema keeps the capabilities passed in.
+        // OutsideGuarantee reports both JSON-schema and JSON-object support as Supported before
+        // enforcement is resolved. ProviderRejected reports JSON-schema support as Unsupported, so
+        // enforcement falls back. Only a Guaranteed schema keeps the capabilities passed in.
         var providerCapabilities = disposition switch
         {
             SchemaDisposition.Guaranteed => capabilities,
+            SchemaDisposition.ProviderRejected => capabilities with
+            {
+                SupportsJsonSchema = InferenceSupport.Unsupported,
+                SupportsJsonObject = InferenceSupport.Supported
+            },
             _ => capabilities with
             {
                 SupportsJsonSchema = InferenceSupport.Supported,

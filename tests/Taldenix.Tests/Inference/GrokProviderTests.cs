@@ -57,4 +57,12 @@ public sealed class GrokProviderTests
         });
         Assert.Equal(sent, server.Requests.Count);
     }
+
+    [Fact]
+    public void ASchemaWithAnEmptyEnumIsNotSentAsASchemaButFallsBackToAJsonObject()
+    {
+        using var schema = System.Text.Json.JsonDocument.Parse("""{"type":"object","properties":{"kind":{"enum":[]}}}""");
+        var request = new LlmStructuredOutputRequest { Name = "answer", Schema = schema.RootElement };
+        Assert.Equal(LlmStructuredOutputEnforcement.ProviderJsonObject, XaiSchemaLimits.ResolveEnforcement(request, new LlmProviderCapabilities()));
+    }
 }
