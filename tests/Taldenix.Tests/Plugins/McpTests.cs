@@ -30,11 +30,11 @@ public sealed class McpTests
         public ValueTask DisposeAsync() { process.Dispose(); return ValueTask.CompletedTask; }
     }
 
-    private sealed class Runtime(McpRuntimeDefinition definition, McpRuntimeCatalogs catalogs) : IMcpResourceRuntime
+    private sealed class Runtime(McpRuntimeDefinition definition, McpRuntimeCatalogs catalogs, bool connected = true) : IMcpResourceRuntime
     {
         public McpRuntimeDefinition Definition => definition;
-        public McpRuntimeCatalogs Catalogs => catalogs;
-        public Task<McpRuntimeCatalogs> ConnectAsync(CancellationToken cancellationToken) => Task.FromResult(catalogs);
+        public McpRuntimeCatalogs Catalogs => connected ? catalogs : McpRuntimeCatalogs.None;
+        public Task<McpRuntimeCatalogs> ConnectAsync(CancellationToken cancellationToken) { connected = true; return Task.FromResult(catalogs); }
     }
 
     /// <summary>The stand-in server's program (stubs/McpServer).</summary>
@@ -96,6 +96,58 @@ public sealed class McpTests
 
         await Assert.ThrowsAsync<AgentToolExecutionException>(() => resources.ExecuteAsync(
             JsonElement.Parse("""{"action":"read","server":"notes-id","uri":"file:///etc/passwd"}"""), owner, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task TheTemplatesOfAServerNotYetConnectedAreListedOnceItConnects()
+    {
+        string notes = Directory.CreateTempSubdirectory("mcp-").FullName;
+        await using McpConnection connection = await ConnectAsync(notes);
+        ConversationOwner owner = new(Guid.NewGuid());
+        McpRuntimeDefinition definition = new("notes/1", "notes-id", "stamp", "user", Guid.NewGuid(), owner, ConversationKind.Session, notes,
+            new("notes", "dotnet", [], new Dictionary<string, string>()));
+        McpRuntimeCatalogs catalogs = new(1, connection, connection.Capabilities, McpCatalog<McpResource>.Empty,
+            new(1, await connection.ListResourceTemplatesAsync(CancellationToken.None)), McpCatalog<McpPrompt>.Empty);
+        await using McpResourceService resources = new(null!, () => [new Runtime(definition, catalogs, connected: false)], CancellationToken.None);
+
+        (JsonElement listed, _) = await resources.ExecuteAsync(JsonElement.Parse("""{"action":"templates","server":"notes-id"}"""), owner, CancellationToken.None);
+        Assert.Contains("notes://{name}", listed.GetRawText());
+    }
+
+    [Fact]
+    public async Task AListedCatalogIsTheFetchsResultEvenWhenSavingItFails()
+    {
+        string user = Directory.CreateTempSubdirectory("mcp-").FullName;
+        // A file stands where the catalogs folder belongs, so the catalog cannot be saved.
+        await File.WriteAllTextAsync(Path.Combine(user, "catalogs"), "");
+        McpCatalogCache cache = new(BuildToolTests.Host.Of<IDataStore>(new() { ["GetUserDirectoryAsync"] = _ => Task.FromResult(user) }),
+            (_, _, _) => ConnectAsync(user), CancellationToken.None, TimeSpan.FromSeconds(60));
+        McpRuntimeDefinition definition = new("notes/1", "notes-id", "stamp", "user", Guid.NewGuid(), new(Guid.NewGuid()), ConversationKind.Session, user,
+            new("notes", "dotnet", [], new Dictionary<string, string>()));
+
+        McpCatalogFetch fetch = await cache.FetchAsync(definition, new((_, _) => ValueTask.CompletedTask, (_, _) => { }, null, null, "stand-in"));
+        Assert.Null(fetch.Failure);
+        Assert.Contains(fetch.Catalog!.Tools, tool => tool.Name == "add");
+    }
+
+    [Fact]
+    public async Task TheBrowserActionOnAPlainHttpLinkDeclinesWithoutOpeningIt()
+    {
+        List<Uri> opened = [];
+        IUrlActionPromptLease card = BuildToolTests.Host.Of<IUrlActionPromptLease>(new()
+        {
+            ["ReadActionAsync"] = _ => Task.FromResult(UrlPromptAction.OpenBrowser),
+            ["UpdateAsync"] = _ => Task.CompletedTask,
+            ["DisposeAsync"] = _ => ValueTask.CompletedTask,
+        });
+        await using McpElicitation elicitation = new(BuildToolTests.Host.Of<IPrompts>(new() { ["ShowUrlActionAsync"] = _ => Task.FromResult(card) }),
+            BuildToolTests.Host.Of<IExternalBrowser>(new() { ["OpenAsync"] = args => { opened.Add((Uri)args[0]!); return Task.CompletedTask; } }),
+            "notes", null, CancellationToken.None);
+
+        object? answer = await elicitation.HandleAsync(new("elicitation/create", JsonElement.Parse(
+            """{"mode":"url","message":"Sign in to notes","elicitationId":"e1","url":"http://notes.example/sign-in"}"""), null, McpElicitation.UrlVersion), CancellationToken.None);
+        Assert.Empty(opened);
+        Assert.Equal("""{"action":"decline"}""", JsonSerializer.Serialize(answer));
     }
 
     [Fact]
