@@ -25,12 +25,11 @@ public static class AppPaths
     public static string HostUpgradesDirectory => Path.Combine(DataDirectory, "host-upgrades");
 
     /// <summary>Durable records for transient files supplied by later user turns
-    /// (NFR-014, UPL-R2-016) until their source session retires them.</summary>
+    /// until their source session retires them.</summary>
     public static string UserAttachmentsDirectory => Path.Combine(DataDirectory, "user-attachments");
 
-    /// <summary>The user-local directory from which user themes are discovered
-    /// (PUI-R2-001..006), well-known and outside the repository
-    /// (Plugins/Themes/08-themes.md §10). Consulted only when the launch-resolved theme
+    /// <summary>The user-local directory from which user themes are discovered,
+    /// well-known and outside the repository. Consulted only when the launch-resolved theme
     /// directory is absent; <see cref="HostBuilder"/> owns that resolution.</summary>
     public static string ThemesDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".agent-ds", "themes");

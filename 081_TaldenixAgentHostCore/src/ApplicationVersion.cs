@@ -4,7 +4,7 @@ namespace Taldenix.Agent.Host.Core;
 
 /// <summary>
 /// Reports the application's running version from MSBuild's canonical version, with no
-/// ASP.NET Core dependency (HS-R2-004).
+/// ASP.NET Core dependency.
 /// </summary>
 public static class ApplicationVersion
 {

@@ -9,11 +9,11 @@ namespace Taldenix.Agent.Host.Core;
 /// snapshots.
 /// </summary>
 /// <remarks>
-/// This is file durability, not a cross-store transaction (HM-R2-001). Callers
+/// This is file durability, not a cross-store transaction. Callers
 /// own that the published file's meaning does not depend on state outside it;
 /// per-key index operations belong in the persistence layer, and staged
 /// host-upgrade continuation is <see cref="AtomicFileSlot{T}"/> over published
-/// manifests (HM-013). Do not route SQLite persistence or the slot through here.
+/// manifests. Do not route SQLite persistence or the slot through here.
 /// </remarks>
 public static class AtomicFile
 {
@@ -56,7 +56,7 @@ public static class AtomicFile
     /// <summary>
     /// Atomically replaces <paramref name="path"/> with one mode and image. Executable text,
     /// scripts, and signal marks become visible together rather than as an ordinary file
-    /// followed by a chmod (HM-R2-034).
+    /// followed by a chmod.
     /// </summary>
     public static async Task WriteAsync(
         string path,
@@ -158,7 +158,7 @@ public static class AtomicFile
             {
                 // Windows can refuse concurrent overwrite replacement without
                 // exposing a partial destination. Keep the source unchanged and
-                // retry a bounded number of times (HM-R3-003).
+                // retry a bounded number of times.
                 await Task.Delay(ReplaceRetryDelay * attempt, cancellationToken).ConfigureAwait(false);
             }
         }

@@ -186,14 +186,14 @@ public sealed class ChangeFeed<T>
         try
         {
             // The delivery context supplies the tree position and, for session
-            // publications, the session identity (NFR-R2-029, SD4-011).
+            // publications, the session identity.
             HostEvents.Record(logger, Serilog.Events.LogEventLevel.Verbose, eventName, publisher, sessionId, "Entry", "Entered", index, null, null);
             await subscription.InvokeAsync(value).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (subscription.IsDisposed)
         {
             outcome = "Cancelled";
-            // Detaching is the delivery's cooperative cancellation (SD4-044).
+            // Detaching is the delivery's cooperative cancellation.
             return;
         }
         catch (Exception error)

@@ -54,7 +54,7 @@ internal sealed class ChangeObservation(
         try
         {
             // Subscribe to every owner in the original order; dispose is the
-            // quiescent seam for all subscriptions (ADR 035, HM-R2-063).
+            // quiescent seam for all subscriptions.
             foreach (var owner in owners)
                 made.Add(await owner.SubscribeChangesAsync(changed).ConfigureAwait(false));
             // Disposal may have run during subscription; in that case the new registrations are

@@ -7,7 +7,7 @@ namespace Taldenix.Agent.Host.Core;
 /// The host's SQLite-specific file operations over the abstract Persist data
 /// store: companion-aware copying, in-use and integrity probes, and deletion
 /// retiring every companion the engine may have written. The interfaces are
-/// SQLite-named — the standing engine exception in docs/nfrs/NFRS.md Section 6;
+/// SQLite-named — the standing engine exception;
 /// the implementation belongs in the persistence layer when this capability set
 /// stops being scalar file operations.
 /// </summary>
@@ -32,7 +32,7 @@ public static class DataStoreFiles
 
     /// <summary>Copies an already verified store that a failed migration is returning to use.
     /// Its source is exclusively locked around the backup, retaining SQLite's declared handle
-    /// ownership boundary (ISS-065, ADR 058).</summary>
+    /// ownership boundary.</summary>
     public static void CopyUnused(string sourceFile, string targetFile)
     {
         using var source = Open(sourceFile, SqliteOpenMode.ReadWrite);

@@ -11,7 +11,7 @@ using Avalonia.Threading;
 namespace Taldenix.Agent.Common.UI.Dialogs;
 
 /// <summary>
-/// The command palette (docs/Design.md#7.15): one search box over a grouped list of what the user can
+/// The command palette: one search box over a grouped list of what the user can
 /// do -- commands as well as objects -- in the order the caller gives them. The palette holds no
 /// command logic of its own; the surface hands it named items and each one carries its own Act.
 /// Sections are data: the caller lists them in order, and a section only contributes rows for its
@@ -40,7 +40,7 @@ public static class PaletteSheet
         // The local functions below capture this variable, so it is declared before the sheet
         // exists and assigned once.
         Sheet? sheet = null;
-        // Medium, like the quick switcher's sheet (§7.15): the palette is a grouped command list
+        // Medium, like the quick switcher's sheet: the palette is a grouped command list
         // with headings, not a small form.
         sheet = new Sheet(layer, "Go to", fill, size: DialogSize.Medium, kind: "palette", targetName: "command-palette") { Dismissed = closed };
 

@@ -12,7 +12,7 @@ namespace Taldenix.Agent.Common.UI.Dialogs;
 /// <summary>
 /// Every editing dialog in the host is built here: one place to set placement, size class, the close
 /// control, the regional error boundary, and the dismissal guard, so the individual dialogs stop
-/// re-declaring the same chrome. A sheet is a small overlaid dialog (docs/Design.md#7.15). The close
+/// re-declaring the same chrome. A sheet is a small overlaid dialog. The close
 /// control answers through <see cref="RequestDismiss"/>, which consults <see cref="CanDismiss"/> first
 /// and then runs <see cref="Dismissed"/> exactly once; nothing closes the dialog behind the user's back.
 /// </summary>
@@ -23,7 +23,7 @@ public sealed class Sheet : IModal
     private bool answered;
     private bool shown;
 
-    /// <param name="size"><c>Compact</c> for quick choices — a short question with a small number of actions — <c>Medium</c> (the default) for save/view/validate or small two-part flows. The class drives the maximum width, never the content region's height, so a short dialog stays a short dialog at every size (docs/Design.md#7.15).</param>
+    /// <param name="size"><c>Compact</c> for quick choices — a short question with a small number of actions — <c>Medium</c> (the default) for save/view/validate or small two-part flows. The class drives the maximum width, never the content region's height, so a short dialog stays a short dialog at every size.</param>
     public Sheet(ModalLayer layer, string title, Control? content = null, string? description = null, Control? leading = null, Control? footer = null, string kind = "sheet", string targetName = "dialog", SurfaceScopeContext? scope = null, DialogSize size = DialogSize.Medium)
     {
         this.layer = layer;
