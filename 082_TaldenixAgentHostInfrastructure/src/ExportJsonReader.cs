@@ -24,7 +24,7 @@ internal sealed class ExportJsonReader
     private JsonReaderState state;
     private string? text;
     private long? number;
-    private bool flag;
+    private bool boolean;
 
     /// <summary>
     /// Starts reading from the export stream.
@@ -80,7 +80,7 @@ internal sealed class ExportJsonReader
             throw new InvalidOperationException($"The current token is a JSON {TokenType}, not a boolean.");
         }
 
-        return flag;
+        return boolean;
     }
 
     /// <summary>
@@ -126,7 +126,7 @@ internal sealed class ExportJsonReader
         // A number that does not fit in a long, such as 1.5 or 1e30, leaves this null, so GetInt64
         // throws for it.
         number = reader.TokenType is JsonTokenType.Number && reader.TryGetInt64(out var integer) ? integer : null;
-        flag = reader.TokenType is JsonTokenType.True;
+        boolean = reader.TokenType is JsonTokenType.True;
         // Advancing start only after a successful read keeps a partial token in the window for
         // FillAsync to carry over.
         start += (int)reader.BytesConsumed;

@@ -150,7 +150,7 @@ internal sealed class PluginHostServices : IServiceProvider, IKeyedServiceProvid
             // Any provider or scope factory obtained through this wrapper is wrapped again, so
             // nested lookups still log and still see the generation's local services. Getting back
             // the same provider returns this instance rather than a new wrapper.
-            var result2 = result switch
+            var wrapped = result switch
             {
                 IServiceProvider child when serviceType == typeof(IServiceProvider)
                     => ReferenceEquals(child, provider)
@@ -176,7 +176,7 @@ internal sealed class PluginHostServices : IServiceProvider, IKeyedServiceProvid
                 result == null ? "Missing" : "Resolved",
                 started,
                 null);
-            return result2;
+            return wrapped;
         }
         catch (Exception exception)
         {
