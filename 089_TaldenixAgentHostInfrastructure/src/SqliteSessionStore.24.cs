@@ -98,9 +98,8 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
 
         // Ordering by Id keeps the result order the same across calls, since SQLite gives no order
         // otherwise.
-        var rows = (await query.OrderBy(row => row.Id)
+        return (await query.OrderBy(row => row.Id)
             .ToListAsync(cancellationToken).ConfigureAwait(false))
             .Select(SessionRowCodec.ReadSession).ToArray();
-        return rows;
     }
 }

@@ -130,7 +130,7 @@ public static class ExecutionPolicyResolver {
 		// For the file-system mediated tier, every root named by either policy is probed, and any
 		// root the executing policy may write must also be writable under the request. A read-only
 		// mediated executor always passes.
-		bool sandboxLevelAtLeast = requested.SandboxLevel switch {
+		return requested.SandboxLevel switch {
 			CommandSandboxLevel.DangerFullAccess => Enum.IsDefined(executing.SandboxLevel),
 			CommandSandboxLevel.ReadOnly => executing.SandboxLevel == CommandSandboxLevel.ReadOnly,
 			CommandSandboxLevel.WorkspaceWrite => executing.SandboxLevel == CommandSandboxLevel.ReadOnly ||
@@ -140,6 +140,5 @@ public static class ExecutionPolicyResolver {
 						.All(root => !ExecutionPolicyWrites.Allows(executing, root) || ExecutionPolicyWrites.Allows(requested, root))),
 			_ => false
 		};
-		return sandboxLevelAtLeast;
 	}
 }

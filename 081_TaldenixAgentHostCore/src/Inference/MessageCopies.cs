@@ -22,7 +22,7 @@ ArgumentNullException.ThrowIfNull(message);
 
 // The with expression copies only the top level, so each list is rebuilt into a new array and
 // wrapped read-only so later changes to the source lists do not show through.
-LlmChatMessage captured = message with
+return message with
 
 {
 
@@ -45,8 +45,6 @@ ToolResults = Array.AsReadOnly((from result in message.ToolResults
 select CaptureResult(result)).ToArray())
 
 };
-
-return captured;
 
 }
 

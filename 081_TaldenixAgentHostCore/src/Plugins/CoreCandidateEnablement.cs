@@ -42,10 +42,8 @@ public sealed class CoreCandidateEnablement
         await catalog.InitializeAsync(cancellationToken).ConfigureAwait(false);
         await memoryVersions.InitializeAsync(cancellationToken).ConfigureAwait(false);
         // A protected memory version counts as enabled even if the catalog marks it disabled.
-        Func<CandidateKey, bool> enabled = candidate =>
+        return candidate =>
             memoryVersions.Protects(candidate) || !catalog.IsCoreCandidateDisabled(candidate);
-
-        return enabled;
     }
 
     internal async Task<Func<CandidateKey, bool>> ReadFallbackAsync(CancellationToken cancellationToken)
@@ -54,12 +52,10 @@ public sealed class CoreCandidateEnablement
         await memoryVersions.InitializeAsync(cancellationToken).ConfigureAwait(false);
         // Bundled candidates are always fallbacks. User-installed ones are fallbacks only when
         // protected or explicitly marked.
-        Func<CandidateKey, bool> fallback = candidate =>
+        return candidate =>
             memoryVersions.Protects(candidate)
             || !paths.IsUserInstalled(candidate)
             || catalog.IsCoreCandidateFallback(candidate);
-
-        return fallback;
     }
 
     internal async Task RequireSourceMutableAsync(string? sourceLocation, CancellationToken cancellationToken)

@@ -241,7 +241,7 @@ internal sealed class HostDiagnostics : IHostDiagnostics
         PluginPublication published)
     {
         var enabled = family.EffectiveState == PluginEffectiveState.Enabled;
-        var entry = new PluginDiagnostic(
+        return new PluginDiagnostic(
             family.PluginId,
             CoreRole: null!,
             InstalledCandidates: [.. family.Candidates
@@ -259,7 +259,6 @@ internal sealed class HostDiagnostics : IHostDiagnostics
                 : family.DisabledDetail
                     ?? family.Candidates.FirstOrDefault(candidate => candidate.Candidate == family.SelectedCandidate)
                         ?.LastAttempt?.Diagnostic);
-        return entry;
     }
 
     private static PluginDiagnostic Role(
@@ -288,7 +287,7 @@ internal sealed class HostDiagnostics : IHostDiagnostics
                     : selectedBlock is not null
                         ? "blocked"
                         : "not-loaded";
-        var entry = new PluginDiagnostic(
+        return new PluginDiagnostic(
             (role.Running?.Candidate ?? selected ?? role.BundledDefault)?.PluginId ?? role.RoleId,
             CoreRole: role.RoleId,
             InstalledCandidates: [.. role.Candidates.Select(candidate => Candidate(candidate.Candidate))],
@@ -306,7 +305,6 @@ internal sealed class HostDiagnostics : IHostDiagnostics
                 : switched.Code,
             BlockedAt = selectedBlock?.Timestamp,
         };
-        return entry;
     }
 
     /// <summary>
