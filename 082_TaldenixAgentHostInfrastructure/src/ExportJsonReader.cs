@@ -94,7 +94,7 @@ internal sealed class ExportJsonReader
         // The reader is a ref struct and cannot live across an await, so each call rebuilds it
         // over the unread bytes and the saved state; isFinalBlock stays false until the stream has
         // returned 0 bytes.
-        var reader = new Utf8JsonReader((buffer.AsSpan())[start..end], finished, state);
+        var reader = new Utf8JsonReader(buffer.AsSpan()[start..end], finished, state);
         bool read;
 
         try

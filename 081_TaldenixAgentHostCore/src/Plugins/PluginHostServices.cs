@@ -154,7 +154,7 @@ internal sealed class PluginHostServices : IServiceProvider, IKeyedServiceProvid
             {
                 IServiceProvider child when serviceType == typeof(IServiceProvider)
                     => ReferenceEquals(child, provider)
-                        ? (object)this
+                        ? this
                         : new PluginHostServices(
                             child,
                             logger,

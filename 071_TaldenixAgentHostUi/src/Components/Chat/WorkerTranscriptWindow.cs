@@ -135,7 +135,7 @@ internal sealed class WorkerTranscriptWindow
                 : ordered[^MaximumMessages..];
             // After trimming, paging resumes from the first kept message's sequence, or stops if
             // it has none.
-            NextCursor = ordered[0].Sequence is null ? null : (long)ordered[0].Sequence!.Value;
+            NextCursor = ordered[0].Sequence;
             epoch++;
         }
         // Messages without an id never enter the store and are appended after the ordered ones,
