@@ -84,7 +84,7 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
 
         while (true)
         {
-            var drivers0 = await EngineDrivers.AcquireAsync(
+            var acquired = await EngineDrivers.AcquireAsync(
                 drivers,
                 request.Owner,
                 driverId,
@@ -95,9 +95,9 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
             {
                 var candidate = await StartOnceAsync(
                     launcher,
-                    drivers0,
+                    acquired,
                     request,
-                    initialize with { Candidates = drivers0.Offered },
+                    initialize with { Candidates = acquired.Offered },
                     options,
                     cancellationToken).ConfigureAwait(false);
 
@@ -135,13 +135,13 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
                 // Try again without the offers that no refusal names. When
                 // every offer or none of them was refused, record the report
                 // and stop.
-                var offered = drivers0.Offered
+                var offered = acquired.Offered
                     .Where(candidate => failure.Report.Refusals.All(refusal => refusal.Candidate != candidate.Install))
                     .ToArray();
                 // A refusal naming every offer leaves nothing to retry with, and one naming none
                 // would retry the same set forever, so both end the loop with the accumulated
                 // report.
-                if (offered.Length is 0 || offered.Length == drivers0.Offered.Count)
+                if (offered.Length is 0 || offered.Length == acquired.Offered.Count)
                 {
                     var report = failure.Report with
                     {

@@ -111,13 +111,13 @@ public sealed partial class SqliteSessionStore :
         {
             var parent = await OwnedNativeForkCheckpointAsync(context, sessionId,
                 checkpointId, nativeFork, cancellationToken).ConfigureAwait(false);
-            var (context0, ids) = parent;
+            var (sourceContext, ids) = parent;
             // Rejects forking from a checkpoint whose context predates the source session's last
             // history clear.
-            SessionRowCodec.RequireForkAfterClear(source, context0.Sequence, checkpointId);
+            SessionRowCodec.RequireForkAfterClear(source, sourceContext.Sequence, checkpointId);
             head = ids.HeadNodeId;
             child = SessionRowCodec.WriteForkContext(
-                copy.Id, context0.Id, nativeFork.Configuration, nativeFork.NativeHandle);
+                copy.Id, sourceContext.Id, nativeFork.Configuration, nativeFork.NativeHandle);
             var initial = nativeFork.Context;
             // Content is copied to a fresh array so the stored delta does not share the caller's
             // buffer.
@@ -167,11 +167,11 @@ public sealed partial class SqliteSessionStore :
             {
                 var checkpoint = await OwnedForkCheckpointAsync(context, sessionId, checkpointId,
                     cancellationToken).ConfigureAwait(false);
-                var (context0, stored) = checkpoint;
-                SessionRowCodec.RequireForkAfterClear(source, context0.Sequence, checkpointId);
+                var (sourceContext, stored) = checkpoint;
+                SessionRowCodec.RequireForkAfterClear(source, sourceContext.Sequence, checkpointId);
                 sourceDeltaId = stored.ContextDeltaId;
-                sourceContextId = context0.Id;
-                configuration = SessionRowCodec.DetachedForkConfiguration(context0);
+                sourceContextId = sourceContext.Id;
+                configuration = SessionRowCodec.DetachedForkConfiguration(sourceContext);
                 head = stored.HeadNodeId;
             }
             child = SessionRowCodec.WriteForkContext(

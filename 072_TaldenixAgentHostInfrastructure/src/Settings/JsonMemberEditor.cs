@@ -328,15 +328,15 @@ internal static class JsonMemberEditor
         // own line, after its siblings' own indentation, and a value that spans lines is
         // serialized to respace against that indentation.
         string indent = LineIndent(text, target.Members[0].NameStart);
-        string member2 = key + ": " + format.Serialize(value, indent);
+        string newMember = key + ": " + format.Serialize(value, indent);
 
-        int last2 = NextSignificant(text, last.ValueEnd);
-        if (last2 < text.Length && text[last2] == ',')
+        int trailing = NextSignificant(text, last.ValueEnd);
+        if (trailing < text.Length && text[trailing] == ',')
         {
             // The object already ends its member list with a comma of its own, so the member
             // goes on a line of its own after that comma, with a comma of its own.
-            int held = LineEndAfter(text, last2 + 1);
-            return Splice(text, (held, held, format.NewLine + indent + member2 + ","));
+            int held = LineEndAfter(text, trailing + 1);
+            return Splice(text, (held, held, format.NewLine + indent + newMember + ","));
         }
 
         // The comma the last member needs goes on the end of its own line, and the new member on
@@ -346,7 +346,7 @@ internal static class JsonMemberEditor
         return Splice(
             text,
             (last.ValueEnd, last.ValueEnd, ","),
-            (position, position, format.NewLine + indent + member2));
+            (position, position, format.NewLine + indent + newMember));
     }
 
     /// <summary>

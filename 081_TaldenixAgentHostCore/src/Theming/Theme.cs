@@ -47,8 +47,8 @@ public sealed record Theme(
         // Derive code-inline and link unless the package supplies them.
         if (!resolved.ContainsKey("code-inline")
             && resolved.TryGetValue("warn", out var warn) && resolved.TryGetValue("text", out var fg)
-            && resolved.TryGetValue("bg", out var bg1))
-            resolved["code-inline"] = Readable(warn, fg, bg1);
+            && resolved.TryGetValue("bg", out var backdrop))
+            resolved["code-inline"] = Readable(warn, fg, backdrop);
         if (!resolved.ContainsKey("link") && resolved.TryGetValue("accent", out var accent))
             resolved["link"] = accent;
         // The prompt cards' rule, choice rows and choice marks follow a theme colour unless the
@@ -65,7 +65,7 @@ public sealed record Theme(
     private static string Readable(string colour, string text, string background)
     {
         if (!TryRgb(colour, out var c) || !TryRgb(text, out var t)
-            || !TryLuminance(background, out var background1)) return colour;
+            || !TryLuminance(background, out var backgroundLuminance)) return colour;
         int Mix(int start, int end, double amount)
             => (int)Math.Round(start + (end - start) * amount);
         for (var step = 0; step <= 20; step++)
@@ -74,7 +74,7 @@ public sealed record Theme(
             var candidate = string.Create(CultureInfo.InvariantCulture,
                 $"#{Mix(c.R, t.R, amount):x2}{Mix(c.G, t.G, amount):x2}{Mix(c.B, t.B, amount):x2}");
             if (TryLuminance(candidate, out var luminance)
-                && Contrast(luminance, background1) >= ReadableContrast) return candidate;
+                && Contrast(luminance, backgroundLuminance) >= ReadableContrast) return candidate;
         }
         // Reached only if even the pure text colour (step 20) misses 4.5:1, so the text colour is
         // used as is.

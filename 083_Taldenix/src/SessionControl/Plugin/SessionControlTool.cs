@@ -41,21 +41,21 @@ sealed class SessionControlTool(
             var source = new ConversationCommandSource(context.Owner, context.RunId, context.InvocationId);
             // Worker calls are scoped to this conversation's owner, run and invocation, so list
             // and read only see what that source is allowed to see.
-            var workers1 = workers.ForConversation(source);
+            var conversationWorkers = workers.ForConversation(source);
             object payload = id switch
             {
-                "worker_options" => WorkerOptionsReport.From(await workers1.ReadOptionsAsync(cancellationToken)),
+                "worker_options" => WorkerOptionsReport.From(await conversationWorkers.ReadOptionsAsync(cancellationToken)),
                 "worker_start" => await StartWorkerAsync(),
-                "worker_list" => (await workers1.ListAsync(cancellationToken)).Select(Summary).ToArray(),
-                "worker_read" => await workers1.GetAsync(new ToolInput(input).Id("workerId"), cancellationToken) is { } read
+                "worker_list" => (await conversationWorkers.ListAsync(cancellationToken)).Select(Summary).ToArray(),
+                "worker_read" => await conversationWorkers.GetAsync(new ToolInput(input).Id("workerId"), cancellationToken) is { } read
                     ? Summary(read) : null,
                 "worker_transcript" => await ReadTranscriptAsync(),
-                "worker_stop" => Summary(await workers1.StopAsync(new ToolInput(input).Id("workerId"), cancellationToken)),
-                "worker_finish" => await workers1.FinishAsync(new ToolInput(input).Id("workerId"),
+                "worker_stop" => Summary(await conversationWorkers.StopAsync(new ToolInput(input).Id("workerId"), cancellationToken)),
+                "worker_finish" => await conversationWorkers.FinishAsync(new ToolInput(input).Id("workerId"),
                     new ToolInput(input).Text("response"), cancellationToken),
                 "worker_continue" => await ContinueWorkerAsync(),
                 "worker_delete" => await DeleteWorkerAsync(),
-                "worker_restore" => await workers1.RestoreAsync(new ToolInput(input).Id("workerId"), cancellationToken),
+                "worker_restore" => await conversationWorkers.RestoreAsync(new ToolInput(input).Id("workerId"), cancellationToken),
                 "session_tool" => await SessionAsync(input, source, cancellationToken),
                 "session_list" => await ListPeersAsync(),
                 "session_focus" => await sessions.SetFocusAsync(source,
@@ -95,7 +95,7 @@ sealed class SessionControlTool(
                 var field = new ToolInput(input);
                 // The worker is started on behalf of this conversation's owner, and
                 // AttachmentPaths is set through the initializer rather than the constructor.
-                var id = await workers1.StartAsync(new BackgroundWorkerRequest(context.Owner.Id,
+                var id = await conversationWorkers.StartAsync(new BackgroundWorkerRequest(context.Owner.Id,
                     field.Text("task"), field.OptionalText("instructions"),
                     new ModelRoute(field.Text("connectionId"), field.Text("providerId"), field.Text("modelId")),
                     Effort(field.Text("effort")), Workspace(field.Object("workerWorkspace")),
@@ -103,7 +103,7 @@ sealed class SessionControlTool(
                     cancellationToken);
                 // The worker is read back after start and may already be gone. In that case the
                 // reply still reports accepted, with worker set to null.
-                var worker = await workers1.GetAsync(id, cancellationToken);
+                var worker = await conversationWorkers.GetAsync(id, cancellationToken);
                 return new { workerId = id, status = "accepted", worker = worker is null ? null : Summary(worker) };
             }
             async Task<TranscriptResult> ReadTranscriptAsync()
@@ -111,7 +111,7 @@ sealed class SessionControlTool(
                 var field = new ToolInput(input);
                 // If entryLimit is not given, a page holds at most 100 entries.
                 var entryLimit = field.Number("entryLimit") ?? 100;
-                return await workers1.ReadTranscriptAsync(field.Id("workerId"),
+                return await conversationWorkers.ReadTranscriptAsync(field.Id("workerId"),
                     new TranscriptPage(field.Number("afterSequence"), (int)entryLimit)
                     {
                         BeforeSequence = field.Number("beforeSequence"),
@@ -123,13 +123,13 @@ sealed class SessionControlTool(
                 var field = new ToolInput(input);
                 // Continue returns only an acceptance status. The worker's new state must be read
                 // separately.
-                await workers1.ContinueAsync(field.Id("workerId"), field.Text("prompt"),
+                await conversationWorkers.ContinueAsync(field.Id("workerId"), field.Text("prompt"),
                     field.Texts("attachmentPaths"), cancellationToken);
                 return new { status = "accepted" };
             }
             async Task<object> DeleteWorkerAsync()
             {
-                await workers1.DeleteAsync(new ToolInput(input).Id("workerId"), cancellationToken);
+                await conversationWorkers.DeleteAsync(new ToolInput(input).Id("workerId"), cancellationToken);
                 return new { status = "deleted" };
             }
             ConversationMessageRequest Message()
