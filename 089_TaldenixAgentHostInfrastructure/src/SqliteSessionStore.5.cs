@@ -109,9 +109,8 @@ public sealed partial class SqliteSessionStore :
         // handle; otherwise it replays from a stored context delta.
         if (nativeFork is not null)
         {
-            var parent = await OwnedNativeForkCheckpointAsync(context, sessionId,
+            var (sourceContext, ids) = await OwnedNativeForkCheckpointAsync(context, sessionId,
                 checkpointId, nativeFork, cancellationToken).ConfigureAwait(false);
-            var (sourceContext, ids) = parent;
             // Rejects forking from a checkpoint whose context predates the source session's last
             // history clear.
             SessionRowCodec.RequireForkAfterClear(source, sourceContext.Sequence, checkpointId);
@@ -165,9 +164,8 @@ public sealed partial class SqliteSessionStore :
             }
             else
             {
-                var checkpoint = await OwnedForkCheckpointAsync(context, sessionId, checkpointId,
+                var (sourceContext, stored) = await OwnedForkCheckpointAsync(context, sessionId, checkpointId,
                     cancellationToken).ConfigureAwait(false);
-                var (sourceContext, stored) = checkpoint;
                 SessionRowCodec.RequireForkAfterClear(source, sourceContext.Sequence, checkpointId);
                 sourceDeltaId = stored.ContextDeltaId;
                 sourceContextId = sourceContext.Id;

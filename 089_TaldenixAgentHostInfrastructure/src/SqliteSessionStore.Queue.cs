@@ -209,11 +209,10 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
             row.Provenance = SessionRowCodec.WriteProvenance(input.Provenance);
             // The activity sequence is taken inside the same transaction, so its order matches the
             // order of commits.
-            var activitySequence = await NextActivityAsync(
+            row.ActivitySequence = await NextActivityAsync(
                 data,
                 new ConversationOwner(session.Id),
                 cancellationToken).ConfigureAwait(false);
-            row.ActivitySequence = activitySequence;
             foreach (var attachment in attachments)
             {
                 // Attachment rows were built before the input id existed and are bound to it only

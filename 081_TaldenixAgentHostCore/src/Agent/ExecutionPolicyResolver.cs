@@ -59,13 +59,12 @@ public static class ExecutionPolicyResolver {
 		// roots as Unconfined set them, and full access ignores extras. Requested writes are added
 		// so every writable grant also stays readable.
 		if (readableExtras is not null && mode != PermissionMode.FullAccess) {
-			var readableGrants = resolved with {
+			resolved = resolved with {
 				ReadableRoots = new ReadOnlyCollection<string>([
 					.. managedRoots.Concat(Roots([.. readableExtras, .. requestedWrites]))
 						.Distinct(StringComparer.Ordinal)
 				])
 			};
-			resolved = readableGrants;
 		}
 
 		return resolved;
