@@ -146,7 +146,7 @@ public sealed class CoreActivationPlanner : IAsyncDisposable
                 // Parents that are already live supply their current exports. Parents prepared in
                 // this run supply their prospective closures, and an unknown parent yields no
                 // assemblies.
-                var prepared = await PluginGenerationFactory
+                var (inspection, manifest) = await PluginGenerationFactory
                     .InspectProspectiveAsync(
                         candidate,
                         packages,
@@ -159,8 +159,6 @@ public sealed class CoreActivationPlanner : IAsyncDisposable
                         prospective,
                         roleProviders,
                         cancellationToken).ConfigureAwait(false);
-                var inspection = prepared.Item1;
-                var manifest = prepared.Item2;
                 // Each provider must advertise exactly its effective role set, no more and no
                 // fewer roles.
                 if (!CoreUpgradeLedger.CoversExactRoles(effective, candidate, manifest))

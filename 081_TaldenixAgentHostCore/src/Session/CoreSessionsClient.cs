@@ -595,22 +595,21 @@ public sealed class CoreSessionsClient : ICoreSessions
         // that produced it. A plain InvokeAsync would resolve the service again on each later
         // call, so a republish between Begin and End could send the policy read or the end to a
         // service that never saw the ticket.
-        var started = await sessions.InvokeRetainingAsync(
+        var (ticket, retention) = await sessions.InvokeRetainingAsync(
             (service, token) => new ValueTask<ProcessStartTicket>(service.BeginProcessStartAsync(
                 scope,
                 token,
                 storePluginId,
                 sharedTemporaryStorePath)),
             cancellationToken).ConfigureAwait(false);
-        // Item1 is the ticket the service returned and Item2 is the retention that keeps its
-        // service version alive. The retention is owned by this client from here on, and
-        // EndProcessStartAsync is the only place that disposes it.
-        var ticket = started.Item1;
+        // The ticket is what the service returned and the retention keeps its service version
+        // alive. The retention is owned by this client from here on, and EndProcessStartAsync is
+        // the only place that disposes it.
         // The entry is stored only after the awaited start completes. If the start throws or is
         // cancelled, nothing is added, so ReadAdmittedProcessPolicyAsync and EndProcessStartAsync
         // treat the id as unknown. The indexer assigns rather than adds, so a repeated id replaces
         // the stored retention.
-        startTickets[ticket.Id] = started.Item2;
+        startTickets[ticket.Id] = retention;
         return ticket;
     }
 
