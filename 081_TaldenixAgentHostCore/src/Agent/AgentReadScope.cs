@@ -50,8 +50,8 @@ public sealed class AgentReadScope(CoreSettings settings, SettingsLocations loca
     {
         ArgumentNullException.ThrowIfNull(entries);
         var protectedLocations = await ProtectedAsync(cancellationToken).ConfigureAwait(false);
-        return [.. entries.Select(entry => (entry, AgentWriteGuard.Refusal(entry, protectedLocations)))
-            .Where(item => item.Item2 is not null).Select(item => (item.entry, item.Item2!))];
+        return [.. entries.Select(entry => (entry, Reason: AgentWriteGuard.Refusal(entry, protectedLocations)))
+            .Where(item => item.Reason is not null).Select(item => (item.entry, item.Reason!))];
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace Taldenix.Agent.Host.Core.Plugins;
 /// <param name="Conflict">True when the publishers declare different schemas.</param>
 public sealed record BusCatalogEntry(
     string Relative,
-    ImmutableArray<(string, BusTopicDeclaration)> Publishers,
+    ImmutableArray<(string PluginId, BusTopicDeclaration Declaration)> Publishers,
     bool Conflict);
 
 /// <summary>The message bus topics a publication announces, one entry per topic path.</summary>
@@ -24,8 +24,8 @@ public static class BusCatalog
             .OrderBy(group => group.Key, StringComparer.Ordinal)
             .Select(group =>
             {
-                ImmutableArray<(string, BusTopicDeclaration)> publishers = [.. group];
-                var conflict = publishers.Select(item => item.Item2.JsonSchema?.GetRawText() ?? item.Item2.Schema)
+                ImmutableArray<(string PluginId, BusTopicDeclaration Declaration)> publishers = [.. group];
+                var conflict = publishers.Select(item => item.Declaration.JsonSchema?.GetRawText() ?? item.Declaration.Schema)
                     .Distinct(StringComparer.Ordinal).Skip(1).Any();
                 return new BusCatalogEntry(group.Key, publishers, conflict);
             })];

@@ -62,12 +62,12 @@ internal sealed class HostDiagnostics : IHostDiagnostics
         return [.. BusCatalog.From(published).Select(topic =>
             new MessageTopicView(
                 topic.Relative,
-                topic.Publishers[0].Item2.Description ?? string.Empty,
+                topic.Publishers[0].Declaration.Description ?? string.Empty,
                 [.. topic.Publishers.Select(publisher =>
                     new MessageTopicPublisher(
-                        publisher.Item1,
-                        publisher.Item2.JsonSchema?.GetRawText() ?? publisher.Item2.Schema,
-                        publisher.Item2.Lifetime.ToString("c", System.Globalization.CultureInfo.InvariantCulture),
+                        publisher.PluginId,
+                        publisher.Declaration.JsonSchema?.GetRawText() ?? publisher.Declaration.Schema,
+                        publisher.Declaration.Lifetime.ToString("c", System.Globalization.CultureInfo.InvariantCulture),
                         topic.Conflict
                             ? "Publishers declare different schemas."
                             : null))]))];

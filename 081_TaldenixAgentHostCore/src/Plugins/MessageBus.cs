@@ -13,7 +13,7 @@ public sealed class MessageBus
     private readonly TimeProvider time;
     private readonly ChangeFeed<BusDelivery> feed;
     private readonly object gate;
-    private ImmutableDictionary<string, (BusMessage, DateTimeOffset)> retained;
+    private ImmutableDictionary<string, (BusMessage Message, DateTimeOffset Expires)> retained;
 
     /// <summary>Initialises the bus.</summary>
     public MessageBus(IPluginToolSchemaValidator schemas, TimeProvider time)
@@ -22,7 +22,7 @@ public sealed class MessageBus
         this.time = time;
         feed = new ChangeFeed<BusDelivery>("Bus.Message", nameof(MessageBus), Serilog.Log.Logger);
         gate = new object();
-        retained = ImmutableDictionary.Create<string, (BusMessage, DateTimeOffset)>(StringComparer.Ordinal);
+        retained = ImmutableDictionary.Create<string, (BusMessage Message, DateTimeOffset Expires)>(StringComparer.Ordinal);
     }
 
     /// <summary>Validates current topic authority and delivers a declared-schema payload.</summary>
@@ -114,9 +114,9 @@ public sealed class MessageBus
         {
             // Expired entries are pruned only here, on subscribe. An entry whose expiry equals now
             // counts as expired.
-            retained = retained.RemoveRange(retained.Where(item => item.Value.Item2 <= now).Select(item => item.Key));
-            return retained.Values.Where(item => BusTopics.Matches(topicFilter, item.Item1.Topic))
-                .OrderBy(item => item.Item1.Topic, StringComparer.Ordinal).ToArray();
+            retained = retained.RemoveRange(retained.Where(item => item.Value.Expires <= now).Select(item => item.Key));
+            return retained.Values.Where(item => BusTopics.Matches(topicFilter, item.Message.Topic))
+                .OrderBy(item => item.Message.Topic, StringComparer.Ordinal).ToArray();
         }
     }
 }

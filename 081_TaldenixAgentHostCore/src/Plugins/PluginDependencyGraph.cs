@@ -23,12 +23,12 @@ public sealed class PluginDependencyGraph
     // Keyed by the losing plugin id, so a plugin found in more than one held pair would make
     // ToImmutableDictionary throw on the duplicate key.
     this.roleProblems = roleHolders.ToImmutableDictionary(
-      pair => pair.Item1.Id,
+      pair => pair.Candidate.Id,
       pair => new PluginDiscoveryProblem(
-        candidates[pair.Item1.Id].Key.SourceLocation,
+        candidates[pair.Candidate.Id].Key.SourceLocation,
         "plugin-role-held",
         new PluginRoleHeldException(
-          pair.Item1.Name, pair.Item2.Name, pair.Item1.PluginRole).Message),
+          pair.Candidate.Name, pair.Holder.Name, pair.Candidate.PluginRole).Message),
       StringComparer.Ordinal);
     // Cycles are computed before the walk because Visit skips every cycle member, so members and
     // the path through them never enter ActivationOrder.

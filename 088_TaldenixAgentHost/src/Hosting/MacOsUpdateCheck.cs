@@ -31,7 +31,7 @@ internal static class MacOsBundleCheck
 		var checkedBundle = await CheckAsync(candidate, run, cancellationToken).ConfigureAwait(false);
 		if (checkedBundle is null) return null;
 		
-		string team = checkedBundle.Value.Item2;
+		string team = checkedBundle.Value.Team;
 		var installedSignature = await MacAppBundle.ReadCodeSignatureAsync(installed, run, cancellationToken).ConfigureAwait(false);
 		// A null installed Team ID never matches, because CheckAsync has already rejected a null
 		// team for the candidate.
@@ -41,16 +41,16 @@ internal static class MacOsBundleCheck
 		// Builds are compared as whole numbers, not text. "120" over "119" passes, while "120"
 		// over "120" and "10" over "9" turned around are refused. A build that does not parse on
 		// either side yields null.
-		return TryBuild(checkedBundle.Value.Item1.Build, out ulong build)
+		return TryBuild(checkedBundle.Value.Identity.Build, out ulong build)
 			&& TryBuild(installedBuild, out ulong current)
 			&& build > current
-			? checkedBundle.Value.Item1
+			? checkedBundle.Value.Identity
 			: null;
 	}
 
 	/// <summary>Verifies a bundle's signature and identifier and returns its identity together with its certificate's Team ID;
 	/// null when the bundle is not ours or not intact.</summary>
-	internal static async Task<(BundleIdentity, string)?> CheckAsync(string bundle, MacToolRunner run, CancellationToken cancellationToken)
+	internal static async Task<(BundleIdentity Identity, string Team)?> CheckAsync(string bundle, MacToolRunner run, CancellationToken cancellationToken)
 	{
 		var outcome = await MacAppBundle.VerifyAsync(bundle, run, cancellationToken).ConfigureAwait(false);
 		// Any state other than Valid is refused, so a signature that is unsigned, altered or

@@ -28,7 +28,7 @@ public sealed class ComposerCommandMenu : UserControl
     /// of the plugin namespaces.
     /// </summary>
     private static readonly (string Id, string Use)[] KnownCommands =
-        ComposerNamespaces.BuiltIn.Select(command => (command.Item1, command.Item2)).ToArray();
+        ComposerNamespaces.BuiltIn.Select(command => (command.Name, command.Description)).ToArray();
 
     /// <summary>
     /// Either Catalog or Error is set. A state with both null makes the namespace menu render
