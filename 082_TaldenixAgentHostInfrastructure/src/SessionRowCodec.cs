@@ -1881,7 +1881,7 @@ public static class SessionRowCodec
 
         // Value is null only when every entry was null; an empty sequence sums to 0 and counts as
         // exact. Exact is false whenever any entry was missing.
-        return (any || missing == false ? total : null, !missing);
+        return (any || !missing ? total : null, !missing);
     }
 
     public static SessionRowCodec.PreparedWorkerCompletion PrepareWorkerCompletion(
