@@ -282,7 +282,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         await using var transaction = await BeginReadAsync(data, cancellationToken).ConfigureAwait(false);
         // Takes the earliest deadline among pending questions.
         var deadline = await data.ConversationMessages.AsNoTracking()
-            .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question && row.QuestionState == ConversationQuestionState.Open)
+            .Where(row => row.Kind == ConversationMessageKind.Question && row.QuestionState == ConversationQuestionState.Open)
             .Where(row => row.Deadline > 0)
             .Select(row => row.Deadline).OrderBy(row => row)
             .FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
@@ -299,7 +299,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         // Rows are ordered by creation and then by id, so the outcomes are queued in a stable
         // order.
         var expired = await data.ConversationMessages
-            .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question
+            .Where(row => row.Kind == ConversationMessageKind.Question
                 && row.QuestionState == ConversationQuestionState.Open && row.Deadline <= now.UtcTicks)
             .OrderBy(row => row.Created).ThenBy(row => row.Id).ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var question in expired)
@@ -322,7 +322,7 @@ public sealed partial class SqliteSessionStore : ISessionStore, IUsageStore, ISe
         SessionRowCodec.ValidateOwner(owner);
         await using var data = await contexts.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var rows = await data.ConversationMessages.AsNoTracking()
-            .Where(row => (int)row.Kind == (int)ConversationMessageKind.Question
+            .Where(row => row.Kind == ConversationMessageKind.Question
                 && (row.SenderId == owner.Id || row.RecipientId == owner.Id))
             .OrderBy(row => row.Created).ThenBy(row => row.Id).ToListAsync(cancellationToken).ConfigureAwait(false);
         return Array.AsReadOnly(rows.Select(SessionRowCodec.MessageSnapshot).ToArray());
