@@ -83,7 +83,7 @@ internal static class McpPromptProjection
         // exchange, and by a user message alone is a seed the User may
         // extend. Carrying those as a plain transcript would let the next
         // exchange present this guidance as though the model had given it.
-        var text2 = (sections is [{ Role: "user" } single])
+        var promptText = (sections is [{ Role: "user" } single])
             ? single.Body
             : $"MCP prompt '{prompt}' from {server}. The labelled " +
               "messages below are the prompt's instructions and " +
@@ -95,7 +95,7 @@ internal static class McpPromptProjection
         // the caller owns.
         var provenance = new PromptProvenance(featureId, server, prompt,
             catalogRevision, result.Clone()) { Diagnostics = diagnostics };
-        return new PreparedPrompt(text2, attachments, provenance);
+        return new PreparedPrompt(promptText, attachments, provenance);
     }
 
     // A host-supplied sentinel stands where a part cannot be included; the
