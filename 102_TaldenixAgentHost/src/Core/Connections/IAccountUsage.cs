@@ -2,7 +2,7 @@ namespace Taldenix.Agent.Host.Core.Connections;
 
 /// <summary>Reports the account usage an engine advertises for one recorded connection.</summary>
 /// <remarks>
-/// The host asks the engine to refresh as well as read (Inference.md §3.3.4): a remote holds a
+/// The host asks the engine to refresh as well as read: a remote holds a
 /// warm connection, so it refreshes after each message. The local engine has no account and
 /// always reports none.
 /// </remarks>

@@ -3,7 +3,7 @@ namespace Taldenix.Agent.Host.Core.Connections;
 /// <summary>Reads the identity, authentication and usage detail of one recorded connection.</summary>
 /// <remarks>
 /// One provider holds every engine implementation and answers what the agent's connection
-/// information sheet shows (Inference.md §3.3.4). The token-backed ones read the chips from
+/// information sheet shows. The token-backed ones read the chips from
 /// their credential stores and the account usage from their
 /// <see cref="IAccountUsage"/> components, so the figures match what polish is offered and
 /// what setup will reinstall; the connection is not disposed just to show these.

@@ -13,14 +13,14 @@ namespace Taldenix.Agent.Host.Core.Connections;
 /// <summary>Opens the composed Tensor engine for one settings row, whatever its implementation.</summary>
 /// <remarks>
 /// The well hands every setup request here rather than naming an engine: the implementation comes
-/// from the row's own metadata (docs/Inference.md §3.3.4), so a kind registered by another
+/// from the row's own metadata, so a kind registered by another
 /// extension is found here without anything in this plugin changing.
 /// </remarks>
 public interface ITensorEngines
 {
     /// <summary>Gets the engine kinds a dropdown may offer, in registration order.</summary>
     /// <remarks>A kind contributed through <see cref="TensorEngineProviders"/> is listed once its
-    /// extension declares the provider (docs/Inference.md §3.3.6); registration without the
+    /// extension declares the provider; registration without the
     /// declaration is not the contract.</remarks>
     IReadOnlyList<InferenceSetupDefinition> Kinds { get; }
 

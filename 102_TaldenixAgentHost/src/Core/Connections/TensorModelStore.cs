@@ -328,7 +328,7 @@ internal sealed class TensorModelStore(CoreSettings settings, IReadOnlyList<ITen
     /// </summary>
     /// <remarks>
     /// Every provider keeps its models under the model folder it shares with the others, so each is
-    /// gated by the key its definition names (Inference.md §3.3.6); without the join two providers
+    /// gated by the key its definition names; without the join two providers
     /// would share one list and one folder.
     /// </remarks>
     private Dictionary<string, Family> Create(string folder) =>
