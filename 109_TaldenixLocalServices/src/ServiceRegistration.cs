@@ -4,7 +4,7 @@ namespace Taldenix.LocalServices;
 
 /// <summary>
 /// Only this pinned, platform-signed registration set reaches a service executable. App/profile/peer
-/// data is never a candidate executable path (the ADR's service-selection trust boundary).  Launch
+/// data is never a candidate executable path (the service-selection trust boundary).  Launch
 /// arguments are derived from the pinned payload/store+layout identity, not from caller construction.
 /// </summary>
 public sealed record ServiceRegistration(

@@ -139,7 +139,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 bool duplicate;
                 using (guard.EnterScope()) { duplicate = !startedCalls.Add(started.CallId); }
                 // A re-run of the same round (a same-second rewind replay) opens nothing new
-                // and duplicates no notice that already arrived (Refactoring.md §11.26, §4.115).
+                // and duplicates no notice that already arrived.
                 if (duplicate) { if (hadProgress) Raise(); break; }
                 // Reasoning gathered before the tool call is recorded first, so it lands ahead of
                 // the call in the transcript.
