@@ -7,7 +7,7 @@ namespace Taldenix.Agent.Sdk;
 /// Surface to rebuild as a real pill or UI action. <see cref="CommandId"/> is
 /// always resolved through the platform's command registry (the same
 /// dictionary that backs <c>tool_source.command</c>), never a tool-private
-/// command table (see the feature plan §Naming disambiguation).
+/// command table.
 ///
 /// <para>
 /// <see cref="Arguments"/> uses the native JSON value type rather than raw

@@ -15,8 +15,7 @@ namespace Taldenix.Agent.Sdk;
 /// <see cref="Summary"/> is the same at-a-glance content on both hosts (scope
 /// line, two or three stats); <see cref="Details"/> are the grouped facts
 /// shown on the tool's drill-down detail surface; <see cref="Actions"/> are
-/// platform-owned command references (see the feature plan §Naming
-/// disambiguation).
+/// platform-owned command references.
 ///
 /// <para>
 /// <see cref="ControlKey"/> is the tool's own wire-stable handle for THIS

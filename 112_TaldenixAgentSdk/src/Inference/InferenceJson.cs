@@ -42,6 +42,6 @@ public static class InferenceJson
         return options;
     }
 
-    /// <summary>Immutable options used by RFC-0023 inference contracts.</summary>
+    /// <summary>Immutable options used by the inference contracts.</summary>
     public static JsonSerializerOptions Options { get; } = Create();
 }

@@ -5,10 +5,8 @@ namespace Taldenix.Agent.Sdk.Inference;
 
 /// <summary>
 /// Attachment rendered inline inside a <see cref="LlmTextContent"/> block.
-/// Upstream <c>FR-009</c> (2026-05-08 getMessages clarifications) defines
-/// this union with <c>"binary"</c> + <c>"file"</c> arms and reserves an
-/// open-enum default arm; downstream Engine-ownership pass amended the
-/// contract with the <c>"workspace-resource"</c> arm.
+/// This union has <c>"binary"</c>, <c>"file"</c> and
+/// <c>"workspace-resource"</c> arms and reserves an open-enum default arm.
 /// </summary>
 /// <remarks>
 /// Discriminator is the wire <c>type</c> field. Unknown values deserialize

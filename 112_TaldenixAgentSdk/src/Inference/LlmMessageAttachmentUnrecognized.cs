@@ -11,10 +11,10 @@ namespace Taldenix.Agent.Sdk.Inference;
 /// <param name="Content">
 /// The verbatim knob body the engine emitted. The SDK preserves it
 /// untouched so downstream consumers (CLI's <c>--json</c> byte-equality
-/// round-trip per FR-021) can re-emit it unchanged.
+/// round-trip) can re-emit it unchanged.
 /// </param>
 /// <remarks>
-/// Pattern matches <c>ToolResultMediaUnrecognized</c> from #179 — typed
+/// Pattern matches <c>ToolResultMediaUnrecognized</c> — typed
 /// record with the discriminator name and the verbatim content slot from
 /// the source element.
 /// </remarks>

@@ -7,8 +7,7 @@ namespace Taldenix.Agent.Sdk.Inference;
 /// lives on <see cref="LlmModelCandidate.Availability"/>.
 /// </summary>
 /// <remarks>
-/// Per upstream <c>FR-022 (possibleModels clarification, 2026-05-19)</c>:
-/// open enum;
+/// Open enum;
 /// unknown values preserved verbatim.
 /// Inherits <c>Available</c> / <c>Unavailable</c> from upstream baseline.
 /// </remarks>

@@ -6,8 +6,7 @@ namespace Taldenix.Agent.Sdk.Inference;
 /// <summary>
 /// Slot stored on a <see cref="LlmAssistantMessage"/> for every
 /// <see cref="LlmAttachment"/> part the engine declined to forward to the
-/// selected provider (per upstream <c>chat-history.schema.json#LlmAttachment</c>
-/// + <c>data-model.md</c> §LlmAttachment).
+/// selected provider.
 /// </summary>
 /// <param name="Kind">Upstream <c>kind</c> of the omitted attachment (closed enum, echoed verbatim).</param>
 /// <param name="FileName">Upstream <c>fileName</c> of the omitted attachment.</param>

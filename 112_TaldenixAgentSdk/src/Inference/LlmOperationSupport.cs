@@ -5,13 +5,12 @@ namespace Taldenix.Agent.Sdk.Inference;
 /// <summary>
 /// Provider-reported support state for a capability family carried as an
 /// op-enum rather than a boolean. Surface lives on
-/// <see cref="LlmProviderCapabilities.PromptCaching"/> (per upstream
-/// <c>FR-010 (#219)</c>) and may be reused for other capability families
+/// <see cref="LlmProviderCapabilities.PromptCaching"/> and may be reused for other capability families
 /// once the provider catalog grows additional op-enum sub-objects.
 /// </summary>
 /// <remarks>
-/// Per upstream <c>FR-013b (catch_up_2026-05-19c #33)</c>: open enum; unknown
-/// values MUST be preserved verbatim. Mirrors the upstream baseline:
+/// Open enum; unknown
+/// values MUST be preserved verbatim. Known values:
 /// <c>supported</c>, <c>unsupported</c>, <c>unknown</c>.
 /// </remarks>
 [JsonConverter(typeof(OpenEnumJsonConverter<LlmOperationSupport>))]

@@ -3,10 +3,10 @@ using System.Text.Json.Serialization;
 namespace Taldenix.Agent.Sdk.Inference;
 
 /// <summary>
-/// Provider-reported enforcement mode for a configured output-token cap
-/// (per upstream <c>NFR-005 (catch_up_2026-05-19c #60)</c>). Surface lives
-/// on <see cref="LlmProviderCapabilities.OutputLimit"/> and mirrors the
-/// bead issue's recommended provider-reported-capability framing. Engine
+/// Provider-reported enforcement mode for a configured output-token cap.
+/// Surface lives
+/// on <see cref="LlmProviderCapabilities.OutputLimit"/> as a
+/// provider-reported capability. Engine
 /// pre-run rejection of invalid caps uses this signal as the advisory
 /// probe; providers are free to reject opaquely regardless.
 /// </summary>

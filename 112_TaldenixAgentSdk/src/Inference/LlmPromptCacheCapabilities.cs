@@ -5,8 +5,7 @@ using System.Text.Json.Serialization;
 namespace Taldenix.Agent.Sdk.Inference;
 
 /// <summary>
-/// Upstream-owned per-provider prompt-caching capability sub-object per
-/// upstream <c>FR-010 (catch_up_2026-05-19c #33)</c> carried on
+/// Upstream-owned per-provider prompt-caching capability sub-object carried on
 /// <see cref="LlmProviderCapabilities.PromptCaching"/>. Two-axis policy
 /// (cache + retention) mirrors the upstream contract:
 /// <list type="bullet">
@@ -17,19 +16,18 @@ namespace Taldenix.Agent.Sdk.Inference;
 /// <para>
 /// SDK shape mirrors <see cref="LlmProviderCapabilities"/> +
 /// <see cref="LlmModelCapabilities"/>: cap fields typed as
-/// <see cref="InferenceSupport"/> (US open-enum carrier that preserves
-/// unrecognised support reports verbatim per <c>FR-013a</c>), retention set
-/// typed as <see cref="IReadOnlySet{T}"/> over the dedicated US
-/// open-enum carrier <see cref="LlmPromptCacheRetention"/> (per
-/// <c>FR-013c</c>). Atomic-swap discipline at the per-provider slot only;
-/// consumer-side type-switch on <see cref="InferenceSupport"/> (US value
-/// type from #179 foundation) selects the supported / unsupported / posture
+/// <see cref="InferenceSupport"/> (open-enum carrier that preserves
+/// unrecognised support reports verbatim), retention set
+/// typed as <see cref="IReadOnlySet{T}"/> over the dedicated
+/// open-enum carrier <see cref="LlmPromptCacheRetention"/>. Atomic-swap discipline at the per-provider slot only;
+/// consumer-side type-switch on <see cref="InferenceSupport"/>
+/// selects the supported / unsupported / posture
 /// / unrecognised arm.
 /// </para>
 /// <para>
-/// Per upstream <c>FR-010 (#219)</c> the sub-object is mandatory on the
+/// The sub-object is mandatory on the
 /// wire when the provider mode advertises prompt caching. SDK keeps the
-/// slot nullable so masked providers and pre-#179 fixtures continue to
+/// slot nullable so masked providers and older fixtures continue to
 /// deserialize; the walker (<c>VerbLlmCapabilities.MapProvider</c>)
 /// substitutes <c>InferenceSupport.Unknown</c> on missing source — per
 /// the contract's SHOULD on conservative all-unknown default.
@@ -39,17 +37,16 @@ public sealed record LlmPromptCacheCapabilities
 {
     /// <summary>
     /// <see langword="true"/> when the provider applies engine-managed prompt
-    /// caching without a caller hint (per upstream <c>FR-010 (#219) Automatic</c>).
-    /// Open-enum support carrier per US foundation #179 — declared via the
+    /// caching without a caller hint.
+    /// Open-enum support carrier — declared via the
     /// typed <c>supported</c> / <c>unsupported</c> / <c>posture</c> markers or
-    /// preserved verbatim when the upstream value is unrecognised (per
-    /// <c>FR-013a</c>).
+    /// preserved verbatim when the upstream value is unrecognised.
     /// </summary>
     public InferenceSupport Automatic { get; init; }
 
     /// <summary>
     /// <see langword="true"/> when the native client can honour an upstream
-    /// prompt-caching hint (per upstream <c>FR-010 (#219) AcceptsHints</c>).
+    /// prompt-caching hint.
     /// When <see cref="Automatic"/> is unrecognised AND both <see cref="AcceptsHints"/>
     /// and the matching caching cap are recognised, the engine consults
     /// <see cref="AcceptsHints"/> as the advisory fallback.
@@ -57,11 +54,10 @@ public sealed record LlmPromptCacheCapabilities
     public InferenceSupport AcceptsHints { get; init; }
 
     /// <summary>
-    /// Retention-window set the native client accepts verbatim per upstream
-    /// <c>FR-010 (#219) Retentions</c>. Empty set is the conservative default;
-    /// the engine resolver rejects retention hints not in this set
-    /// (per upstream <c>FR-013 (#219) Retentions</c>). Per upstream <c>FR-013c</c>
-    /// the carrier is the dedicated <see cref="LlmPromptCacheRetention"/> open
+    /// Retention-window set the native client accepts verbatim.
+    /// Empty set is the conservative default;
+    /// the engine resolver rejects retention hints not in this set.
+    /// The carrier is the dedicated <see cref="LlmPromptCacheRetention"/> open
     /// enum (default <c>default</c> / <c>known extended</c>) rather than the
     /// general <see cref="LlmEnvelopeRetention"/> envelope-retention carrier.
     /// </summary>

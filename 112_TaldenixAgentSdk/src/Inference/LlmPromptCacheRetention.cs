@@ -3,11 +3,11 @@ using System.Text.Json.Serialization;
 namespace Taldenix.Agent.Sdk.Inference;
 
 /// <summary>
-/// Provider prompt-caching retention value per upstream 2026-06-02b
-/// <c>FR-013c</c>. Dedicated open enum (default <c>default</c>,
+/// Provider prompt-caching retention value.
+/// Dedicated open enum (default <c>default</c>,
 /// known extended value <c>extended</c>) rather than reusing the
 /// general <see cref="LlmEnvelopeRetention"/> envelope-retention
-/// carrier — upstream reasoning is that prompt-caching retention
+/// carrier, because prompt-caching retention
 /// vocabularies (e.g. Anthropic &lt;2 h extended) are out of band
 /// from the engine-emitted envelope-retention vocabularies that
 /// <c>LlmEnvelopeRetention</c> models.
