@@ -674,8 +674,7 @@ internal sealed class RemoteEngineHost(
 			instance = new RemoteModelInstance(stored.Id, configuration.Backend, starter);
 		}
 
-		var entry = new Engine(stored.Id, instance, configuration, chat);
-		return entry;
+		return new Engine(stored.Id, instance, configuration, chat);
 	}
 
 	/// <summary>
