@@ -140,7 +140,7 @@ public sealed partial class SessionManager : ICoreSessions
             policy,
             [],
             retirementTimeout);
-        var scope2 = fileScopes.Create(() => snapshot, _ => Task.FromResult(policy), null);
-        return new OwnerGitReads(processes, scope2, grant, coreGit.Bind(processes, scope2, target));
+        var readOnlyScope = fileScopes.Create(() => snapshot, _ => Task.FromResult(policy), null);
+        return new OwnerGitReads(processes, readOnlyScope, grant, coreGit.Bind(processes, readOnlyScope, target));
     }
 }
