@@ -215,10 +215,9 @@ internal sealed class FileInspector
             workspaceRoot,
             parent,
             access).ResolvedPath;
-        var finalTarget = string.IsNullOrWhiteSpace(existingName)
+        return string.IsNullOrWhiteSpace(existingName)
             ? canonicalParent
             : Path.Combine(canonicalParent, existingName);
-        return finalTarget;
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ internal sealed record AgentSessionConfiguration(
         // A missing context policy falls back to default settings. The tool-round cap becomes the
         // model iteration limit. Caller services stay null only when both transcript and resources
         // are absent. If either is given, both are carried, even when one of them is null.
-        var options = new LlmAgentSessionOptions
+        return new LlmAgentSessionOptions
         {
             Context = context, ThreadId = threadId, SessionId = sessionId, ModelId = ModelId, Runtime = Runtime,
             Instructions = Instructions, Tools = Tools, ToolHandler = HandlerFor(handler),
@@ -50,14 +50,13 @@ internal sealed record AgentSessionConfiguration(
             HostedTools = [new LlmImageGenerationTool()],
             CallerServices = transcript is null && resources is null ? null : new() { Transcript = transcript, Resources = resources }
         };
-        return options;
     }
 
     internal LlmAgentResumeOptions Resuming(LlmAgentContext context, LlmAgentToolHandler handler, ILlmConversationTranscript transcript, SessionResourceAccess resources)
     {
         // Resuming needs native runtime options, so it throws for a host-history configuration
         // that Read accepted with a null Runtime.
-        var options = new LlmAgentResumeOptions
+        return new LlmAgentResumeOptions
         {
             Context = context, ModelId = ModelId, Runtime = Runtime ?? throw new InvalidOperationException("Native resume requires runtime options."),
             Instructions = Instructions, Tools = Tools, ToolHandler = HandlerFor(handler),
@@ -65,7 +64,6 @@ internal sealed record AgentSessionConfiguration(
             ResourceOutputRetentionBytes = ResourceOutputRetentionBytes, HostedTools = [new LlmImageGenerationTool()],
             CallerServices = transcript is null && resources is null ? null : new() { Transcript = transcript, Resources = resources }
         };
-        return options;
     }
 
     /// <summary>

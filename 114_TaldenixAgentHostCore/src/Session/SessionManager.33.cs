@@ -24,12 +24,11 @@ public sealed partial class SessionManager : ICoreSessions
         {
             return values;
         }
-        var pruned = values with
+        return values with
         {
             GrantedDirectories = kept,
             ReadDirectories = [.. values.ReadDirectories.Where(kept.Contains)],
         };
-        return pruned;
     }
     public async Task<IReadOnlyList<BackgroundWorkerSnapshot>> ListBackgroundWorkersAsync(
         BackgroundWorkerQuery? query = null,

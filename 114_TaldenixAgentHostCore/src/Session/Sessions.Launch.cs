@@ -333,12 +333,11 @@ public sealed class WorkerCreationPlanner : IAsyncDisposable
             .Select(root => new FileRoot(root, false)));
         roots.AddRange(policy.WriteDeniedRoots.Where(root => root != primary)
             .Select(root => new FileRoot(root, false) { ReadOnly = true }));
-        var narrowed = files with
+        return files with
         {
             Mode = PermissionMode.AutoApprove,
             Roots = Array.AsReadOnly(roots.ToArray()),
         };
-        return narrowed;
     }
 
     private static bool Writable(ExecutionPolicy policy, string path) =>

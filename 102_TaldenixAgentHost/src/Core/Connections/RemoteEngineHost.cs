@@ -713,7 +713,7 @@ internal sealed class RemoteEngineHost(
 			directory,
 			drivers.Rid,
 			[]);
-		var process = await RemoteTensorEngine.StartAsync(
+		return await RemoteTensorEngine.StartAsync(
 			launcher,
 			drivers,
 			"ggml",
@@ -721,7 +721,6 @@ internal sealed class RemoteEngineHost(
 			initialize,
 			binding.Options with { OnStatus = onStatus },
 			cancellationToken).ConfigureAwait(false);
-		return process;
 	}
 
 	/// <summary>

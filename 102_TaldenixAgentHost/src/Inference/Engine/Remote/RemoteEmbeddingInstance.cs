@@ -69,14 +69,13 @@ namespace Taldenix.Agent.Host.Inference.Engine.Remote
             // concatenated vectors would mix models.
             if (parts.Any(part => part.ModelFingerprint != first.ModelFingerprint || part.Dimensions != first.Dimensions))
                 throw new InferenceException(InferenceFailureCode.ModelUnavailable, $"Engine '{Id}' changed model during one request.");
-            EmbeddingResult combined = first with
+            return first with
             {
                 Vectors = [.. parts.SelectMany(part => part.Vectors)],
                 TruncatedInputs = [.. parts.Select((part, index) => (part, index)).Where(item => item.part.TruncatedInputs.Count > 0).Select(item => item.index)],
                 Usage = new(parts.Sum(part => part.Usage.InputTokens)),
                 Provenance = first.Provenance with { Elapsed = parts.Aggregate(TimeSpan.Zero, (total, part) => total + (part.Provenance.Elapsed ?? TimeSpan.Zero)) },
             };
-            return combined;
         }
 
         /// <summary>
