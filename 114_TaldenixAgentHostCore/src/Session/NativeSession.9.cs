@@ -53,7 +53,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
                 SessionProviderHandoff provider = CaptureProviderUnderLock();
                 SessionResourcesHandoff resources = SessionResourcesHandoff.Capture(
                     owner!.resourceView, owner!.resourceOwners.Count != 0, owner!.codec);
-                // AI: Every payload is built and serialized under the same lock, so the handoff is
+                // Every payload is built and serialized under the same lock, so the handoff is
                 // one coherent snapshot.
                 SessionContextHandoff built = new(
                     owner!.Owner, owner!.selectionRevision,
