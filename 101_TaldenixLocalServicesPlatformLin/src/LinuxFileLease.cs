@@ -73,7 +73,7 @@ internal sealed class LinuxFileLease : IServicePackageLease, IDisposable
         }
         int error = Marshal.GetLastPInvokeError();
         // EWOULDBLOCK means another holder exists; other errors are thrown.
-        return error == 11 // EWOULDBLOCK
+        return error == LinuxNative.WouldBlock
             ? true
             : throw LinuxNative.Error("flock", error);
     }
@@ -88,7 +88,7 @@ internal sealed class LinuxFileLease : IServicePackageLease, IDisposable
             if (LinuxNative.Flock(descriptor, shared ? 5 /* LOCK_SH | LOCK_NB */ : 6 /* LOCK_EX | LOCK_NB */) != 0)
             {
                 int error = Marshal.GetLastPInvokeError();
-                if (error == 11) // EWOULDBLOCK
+                if (error == LinuxNative.WouldBlock)
                 {
                     // Contention returns null instead of throwing, so callers can try again or
                     // skip.

@@ -120,7 +120,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
                 {
                     int code = Marshal.GetLastPInvokeError();
                     // ENOENT maps to null only for OpenExisting; OpenPath always throws.
-                    if (missingReturnsNull && code == 2)
+                    if (missingReturnsNull && code == LinuxNative.Missing)
                     {
                         return null;
                     }
@@ -160,7 +160,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         // Exclusive create applies the 0600 mode; if the file already exists it is reopened and
         // then checked by InspectPrivate.
         int fd = LinuxNative.OpenAt(Handle, name, ReadWrite | LinuxNative.NoFollow | CloseOnExec | Create | Exclusive, PrivateFileMode);
-        if (fd < 0 && Marshal.GetLastPInvokeError() == 17)
+        if (fd < 0 && Marshal.GetLastPInvokeError() == LinuxNative.Exists)
         {
             fd = LinuxNative.OpenAt(Handle, name, ReadWrite | LinuxNative.NoFollow | CloseOnExec, 0);
         }
@@ -179,7 +179,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         if (fd < 0)
         {
             int code = Marshal.GetLastPInvokeError();
-            return code == 2 ? null : throw LinuxNative.Error("open permanent file", code);
+            return code == LinuxNative.Missing ? null : throw LinuxNative.Error("open permanent file", code);
         }
         var result = new SafeFileHandle((nint)fd, true);
         try
@@ -209,7 +209,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         if (fd < 0)
         {
             int code = Marshal.GetLastPInvokeError();
-            return code == 2 ? null : throw LinuxNative.Error("read private file", code);
+            return code == LinuxNative.Missing ? null : throw LinuxNative.Error("read private file", code);
         }
         using var handle = new SafeFileHandle((nint)fd, true);
         LinuxNative.InspectPrivate(handle);
