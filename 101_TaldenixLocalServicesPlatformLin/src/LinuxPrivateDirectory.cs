@@ -95,7 +95,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         {
             throw LinuxNative.Error("open root", Marshal.GetLastPInvokeError());
         }
-        var current = new SafeFileHandle((nint)fd, true);
+        var current = new SafeFileHandle(fd, true);
         try
         {
             for (int index = 0; index < components.Length; index++)
@@ -129,7 +129,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
                 // The parent handle is released only after the child is open, so the walk always
                 // holds one live descriptor.
                 current.Dispose();
-                current = new((nint)fd, true);
+                current = new(fd, true);
             }
             if (LinuxNative.Fstat(current, out var status) != 0)
             {
@@ -168,7 +168,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         {
             throw LinuxNative.Error("open permanent file", Marshal.GetLastPInvokeError());
         }
-        var result = new SafeFileHandle((nint)fd, true);
+        var result = new SafeFileHandle(fd, true);
         try { LinuxNative.InspectPrivate(result); return result; } catch { result.Dispose(); throw; }
     }
 
@@ -181,7 +181,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
             int code = Marshal.GetLastPInvokeError();
             return code == LinuxNative.Missing ? null : throw LinuxNative.Error("open permanent file", code);
         }
-        var result = new SafeFileHandle((nint)fd, true);
+        var result = new SafeFileHandle(fd, true);
         try
         {
             LinuxNative.InspectPrivate(result);
@@ -211,7 +211,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
             int code = Marshal.GetLastPInvokeError();
             return code == LinuxNative.Missing ? null : throw LinuxNative.Error("read private file", code);
         }
-        using var handle = new SafeFileHandle((nint)fd, true);
+        using var handle = new SafeFileHandle(fd, true);
         LinuxNative.InspectPrivate(handle);
         using var stream = new FileStream(handle, FileAccess.Read);
         // An empty file is treated as invalid rather than as missing.
@@ -240,7 +240,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         {
             throw LinuxNative.Error("create private metadata", Marshal.GetLastPInvokeError());
         }
-        using var handle = new SafeFileHandle((nint)fd, true);
+        using var handle = new SafeFileHandle(fd, true);
         try
         {
             LinuxNative.InspectPrivate(handle);

@@ -83,7 +83,7 @@ internal sealed class LinuxServiceFileSystem : ServiceFileSystem
         Environment.SetEnvironmentVariable(InheritedPinVariable, null);
         Environment.SetEnvironmentVariable(InheritedDigestVariable, null);
         Environment.SetEnvironmentVariable(InheritedCacheVariable, null);
-        var handle = new SafeFileHandle((nint)InheritedPinDescriptor, true);
+        var handle = new SafeFileHandle(InheritedPinDescriptor, true);
         try
         {
             return LinuxFileLease.AdoptShared(handle, (LinuxPrivateDirectory)leases, digest + ".lock");
