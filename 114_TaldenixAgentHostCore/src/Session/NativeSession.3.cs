@@ -65,7 +65,7 @@ public sealed partial class NativeSession : IAgentSession
             }
             else
             {
-                var summary = await ((IUsageStore)store).ReadUsageAsync(Owner, operation.Cancellation.Token).ConfigureAwait(false);
+                var summary = await store.ReadUsageAsync(Owner, operation.Cancellation.Token).ConfigureAwait(false);
                 using (guard.EnterScope())
                 {
                     tokenSummary = summary;
@@ -591,7 +591,7 @@ public sealed partial class NativeSession : IAgentSession
             // only when neither a caller completion nor a commit will carry it.
             if (completed is null && result.SettledContext is null && result.Usage is { } usageSettlement)
             {
-                await ((IUsageStore)store).SettleUsageAsync(Owner, usageSettlement, CancellationToken.None).ConfigureAwait(false);
+                await store.SettleUsageAsync(Owner, usageSettlement, CancellationToken.None).ConfigureAwait(false);
             }
 
             if (result.SettledContext is { } proposed)

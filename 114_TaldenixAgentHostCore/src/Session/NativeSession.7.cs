@@ -270,7 +270,7 @@ public sealed partial class NativeSession : IAgentSession, IChangeNotifier, IAsy
             // watch.
             if (!ReferenceEquals(agent, live)) return;
             var (coverage, note) = capabilities.ResourceObservation switch {
-                LlmOperationSupport.Supported => (OperationSupport.Supported, (string?)null),
+                LlmOperationSupport.Supported => (OperationSupport.Supported, null),
                 LlmOperationSupport.Unsupported => (OperationSupport.Unsupported, "This runtime does not report its own background work."),
                 _ => (OperationSupport.Unknown, "Whether this runtime reports its own background work is not measured.") };
             PublishResources(resourceView with { Coverage = coverage, Diagnostic = note });

@@ -192,7 +192,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
 		{
 			await using var provisioning = await ProvisioningGitAsync(target, coreGit, folder, [destination], [source], hostOperation: false, cancellationToken)
 				.ConfigureAwait(false);
-			await ((IGitAccess)provisioning.Git).CreateWorktreeAsync(
+			await provisioning.Git.CreateWorktreeAsync(
 				target, new GitWorktreeRequest(source, destination, sourceRef ?? "HEAD", branch.Trim()), cancellationToken).ConfigureAwait(false);
 		}
 		catch

@@ -57,7 +57,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
         {
             // Readers that throw NotSupportedException give null, so callers must treat null as
             // "cannot inspect" rather than as "not a repository".
-            return await ((IGitAccess)reader)
+            return await reader
                 .InspectAsync(target, folder, cancellationToken)
                 .ConfigureAwait(false);
         }

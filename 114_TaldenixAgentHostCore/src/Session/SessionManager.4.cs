@@ -466,7 +466,7 @@ public sealed partial class SessionManager : ICoreSessions
         var values = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
         // A missing setting means no participants are configured, not a failure.
         return values.Get<IReadOnlyList<string>>("sessions.clear-participants")
-               ?? (IReadOnlyList<string>)Array.Empty<string>();
+               ?? Array.Empty<string>();
     }
 
     /// <inheritdoc />
@@ -518,7 +518,7 @@ public sealed partial class SessionManager : ICoreSessions
 
             var values = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
             var current = values.Get<IReadOnlyList<string>>("sessions.clear-participants")
-                          ?? (IReadOnlyList<string>)Array.Empty<string>();
+                          ?? Array.Empty<string>();
             // The revision is recorded even when the plugin is not listed, and in that case
             // nothing is saved.
             if (!current.Contains(pluginId, StringComparer.Ordinal))

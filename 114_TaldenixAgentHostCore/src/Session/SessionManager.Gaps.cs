@@ -387,7 +387,7 @@ public sealed partial class SessionManager
         {
             var values = await settings.GetAsync(cancellationToken).ConfigureAwait(false);
             var current = values.Get<IReadOnlyList<string>>("sessions.clear-participants")
-                          ?? (IReadOnlyList<string>)Array.Empty<string>();
+                          ?? Array.Empty<string>();
             var added = pluginIds.Where(id => !current.Contains(id, StringComparer.Ordinal)
                     && (catalogRevision is not { } revision
                         || forgottenClearParticipants.GetValueOrDefault(id, long.MinValue) < revision))

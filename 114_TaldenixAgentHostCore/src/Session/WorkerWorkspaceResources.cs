@@ -63,7 +63,7 @@ internal sealed class WorkerWorkspaceResources : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         // A null result, meaning nothing was found at the intended path, counts as a mismatch.
-        GitRepositorySnapshot? path = await ((IGitAccess)Git).InspectAsync(Scope, workspace.IntendedPath,
+        GitRepositorySnapshot? path = await Git.InspectAsync(Scope, workspace.IntendedPath,
             cancellationToken).ConfigureAwait(false);
         // All three must agree: worktree path, common git directory as the repository identity,
         // and the branch ref. For example, branch "feature-x" must appear as
