@@ -30,6 +30,6 @@ internal sealed class MemoryWriter(IMemoryRecords records, Func<CancellationToke
         // agent to search again before retrying.
         return reply.Error?.Kind == StorageErrorKind.Conflict ? Conflict() : reply;
     }
-    private static StorageReply<MemoryWriteResult> Invalid(string field) => new((MemoryWriteResult?)null, new(StorageErrorKind.Invalid, $"The memory request is invalid: {field}.", field));
-    private static StorageReply<MemoryWriteResult> Conflict() => new((MemoryWriteResult?)null, new(StorageErrorKind.Conflict, "The memory changed before this update completed. Search for it again before updating.", "expectedRevision"));
+    private static StorageReply<MemoryWriteResult> Invalid(string field) => new(null, new(StorageErrorKind.Invalid, $"The memory request is invalid: {field}.", field));
+    private static StorageReply<MemoryWriteResult> Conflict() => new(null, new(StorageErrorKind.Conflict, "The memory changed before this update completed. Search for it again before updating.", "expectedRevision"));
 }

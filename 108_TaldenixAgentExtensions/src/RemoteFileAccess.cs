@@ -132,7 +132,7 @@ internal sealed class RemoteFileScope : IFileScope
         {
             // Each write is mapped to its wire form. Mode goes over as a nullable int, so an unset
             // mode stays null and is not sent as zero.
-            response = await RemoteCalls.InvokeAsync<ConditionalWriteBatchResult>(connection, "fileScope/writeConditionalBatch", new ConditionalWriteBatchParams(handleId, [.. writes.Select((ConditionalFileWrite write) => new ConditionalFileWriteWire(write.Path, write.ExpectedHash, write.Content, write.CreateParents, write.Mode.HasValue ? ((int)write.Mode.GetValueOrDefault()) : ((int?)null)))]), cancellationToken).ConfigureAwait(false);
+            response = await RemoteCalls.InvokeAsync<ConditionalWriteBatchResult>(connection, "fileScope/writeConditionalBatch", new ConditionalWriteBatchParams(handleId, [.. writes.Select((ConditionalFileWrite write) => new ConditionalFileWriteWire(write.Path, write.ExpectedHash, write.Content, write.CreateParents, write.Mode.HasValue ? ((int)write.Mode.GetValueOrDefault()) : null))]), cancellationToken).ConfigureAwait(false);
         }
 
         return response;

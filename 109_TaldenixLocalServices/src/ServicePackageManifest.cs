@@ -132,7 +132,7 @@ public sealed record ServicePackageManifest(
         if (!Files.Any(file => file.Path == EntryPoint && file.Executable))
             throw new InvalidDataException("The manifest entry point must name an executable payload file.");
         // Total payload is capped at 16 GiB, summed as long so many large files cannot overflow.
-        if (Files.Sum(static file => (long)file.Length) > 16L * 1024 * 1024 * 1024)
+        if (Files.Sum(static file => file.Length) > 16L * 1024 * 1024 * 1024)
             throw new InvalidDataException("The service payload exceeds its total size limit.");
     }
 

@@ -86,7 +86,7 @@ internal static class McpElicitationSchema
                     MaxLength = OptionalInt(schema, "maxLength", name),
                     Format = OptionalString(schema, "format", name) switch
                     {
-                        null => (StringFormFormat?)null,
+                        null => null,
                         "email" => StringFormFormat.Email,
                         "uri" => StringFormFormat.Uri,
                         "date" => StringFormFormat.Date,

@@ -274,7 +274,7 @@ internal sealed class McpPromptService(
     {
         // An explicit session id on the request takes precedence; otherwise a "sessionId" string
         // argument is parsed as a Guid.
-        if ((request.SessionId ?? (Guid.TryParse(Text(request.Arguments, "sessionId"), out var parsed) ? parsed : (Guid?)null)) is not { } sessionId)
+        if ((request.SessionId ?? (Guid.TryParse(Text(request.Arguments, "sessionId"), out var parsed) ? parsed : null)) is not { } sessionId)
         {
             return new CommandResult(false, "Name the session the prompt is for.");
         }

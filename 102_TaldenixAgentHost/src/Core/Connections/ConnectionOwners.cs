@@ -58,10 +58,9 @@ namespace Taldenix.Agent.Host.Core.Connections
                         return false;
                     case LlmTransport.GoogleVertexAi:
                         // Only the Google service-account choice counts as signable-out; a missing
-                        // choice field yields false. The cast throws if Settings is not
-                        // InferenceSettings, and SingleOrDefault throws if two fields share the
+                        // choice field yields false. SingleOrDefault throws if two fields share the
                         // id.
-                        return ((InferenceSettings)Settings).Steps.SelectMany(step => step.Sections).SelectMany(section => section.Fields).OfType<SetupChoiceField>().SingleOrDefault(choice => choice.Description.Id == "google-authentication")?.Value == "ServiceAccount";
+                        return Settings.Steps.SelectMany(step => step.Sections).SelectMany(section => section.Fields).OfType<SetupChoiceField>().SingleOrDefault(choice => choice.Description.Id == "google-authentication")?.Value == "ServiceAccount";
                 }
 
                 return true;
