@@ -11,8 +11,7 @@ namespace Taldenix.Agent.Sdk.Inference;
 /// probe; providers are free to reject opaquely regardless.
 /// </summary>
 /// <remarks>
-/// Per upstream <c>catalog.schema.json#ProviderMetadata.supportedOutputLimitEnforcement</c>
-/// baseline: open enum borrowed inline (no separate datamodel-side closed
+/// Open enum borrowed inline (no separate datamodel-side closed
 /// enum today). Values are preserved verbatim;
 /// unrecognised strings (e.g. a future <c>caller-managed</c>) round-trip
 /// upstream untouched and report <see cref="IsKnown"/> as
