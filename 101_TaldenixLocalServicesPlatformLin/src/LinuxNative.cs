@@ -51,19 +51,19 @@ internal static partial class LinuxNative
     internal static partial int Fsync(SafeFileHandle descriptor);
 
     [DllImport(LibC, ExactSpelling = true)]
-    internal static extern unsafe int open(byte* __path_native, int __flags_native, uint __mode_native);
+    internal static extern unsafe int open(byte* path, int flags, uint mode);
 
     [DllImport(LibC, ExactSpelling = true)]
-    internal static extern unsafe int openat(nint __directory_native, byte* __name_native, int __flags_native, uint __mode_native);
+    internal static extern unsafe int openat(nint directory, byte* name, int flags, uint mode);
 
     [DllImport(LibC, ExactSpelling = true)]
-    internal static extern unsafe int mkdirat(nint __directory_native, byte* __name_native, uint __mode_native);
+    internal static extern unsafe int mkdirat(nint directory, byte* name, uint mode);
 
     [DllImport(LibC, ExactSpelling = true)]
-    internal static extern unsafe int renameat2(nint __fromDirectory_native, byte* __from_native, nint __toDirectory_native, byte* __to_native, uint __flags_native);
+    internal static extern unsafe int renameat2(nint fromDirectory, byte* from, nint toDirectory, byte* to, uint flags);
 
     [DllImport(LibC, ExactSpelling = true)]
-    internal static extern unsafe int unlinkat(nint __directory_native, byte* __name_native, int __flags_native);
+    internal static extern unsafe int unlinkat(nint directory, byte* name, int flags);
 
     [LibraryImport(LibC, EntryPoint = "open", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
     internal static partial int Open(string path, int flags, uint mode);
