@@ -95,7 +95,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         {
             throw LinuxNative.Error("open root", Marshal.GetLastPInvokeError());
         }
-        var current = new SafeFileHandle((nint)fd, true);
+        var current = new SafeFileHandle(fd, true);
         try
         {
             for (int index = 0; index < components.Length; index++)
@@ -120,7 +120,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
                 {
                     int code = Marshal.GetLastPInvokeError();
                     // ENOENT maps to null only for OpenExisting; OpenPath always throws.
-                    if (missingReturnsNull && code == 2)
+                    if (missingReturnsNull && code == LinuxNative.Missing)
                     {
                         return null;
                     }
@@ -129,7 +129,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
                 // The parent handle is released only after the child is open, so the walk always
                 // holds one live descriptor.
                 current.Dispose();
-                current = new((nint)fd, true);
+                current = new(fd, true);
             }
             if (LinuxNative.Fstat(current, out var status) != 0)
             {
@@ -160,7 +160,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         // Exclusive create applies the 0600 mode; if the file already exists it is reopened and
         // then checked by InspectPrivate.
         int fd = LinuxNative.OpenAt(Handle, name, ReadWrite | LinuxNative.NoFollow | CloseOnExec | Create | Exclusive, PrivateFileMode);
-        if (fd < 0 && Marshal.GetLastPInvokeError() == 17)
+        if (fd < 0 && Marshal.GetLastPInvokeError() == LinuxNative.Exists)
         {
             fd = LinuxNative.OpenAt(Handle, name, ReadWrite | LinuxNative.NoFollow | CloseOnExec, 0);
         }
@@ -168,7 +168,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         {
             throw LinuxNative.Error("open permanent file", Marshal.GetLastPInvokeError());
         }
-        var result = new SafeFileHandle((nint)fd, true);
+        var result = new SafeFileHandle(fd, true);
         try { LinuxNative.InspectPrivate(result); return result; } catch { result.Dispose(); throw; }
     }
 
@@ -179,9 +179,9 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         if (fd < 0)
         {
             int code = Marshal.GetLastPInvokeError();
-            return code == 2 ? null : throw LinuxNative.Error("open permanent file", code);
+            return code == LinuxNative.Missing ? null : throw LinuxNative.Error("open permanent file", code);
         }
-        var result = new SafeFileHandle((nint)fd, true);
+        var result = new SafeFileHandle(fd, true);
         try
         {
             LinuxNative.InspectPrivate(result);
@@ -209,9 +209,9 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         if (fd < 0)
         {
             int code = Marshal.GetLastPInvokeError();
-            return code == 2 ? null : throw LinuxNative.Error("read private file", code);
+            return code == LinuxNative.Missing ? null : throw LinuxNative.Error("read private file", code);
         }
-        using var handle = new SafeFileHandle((nint)fd, true);
+        using var handle = new SafeFileHandle(fd, true);
         LinuxNative.InspectPrivate(handle);
         using var stream = new FileStream(handle, FileAccess.Read);
         // An empty file is treated as invalid rather than as missing.
@@ -240,7 +240,7 @@ internal sealed class LinuxPrivateDirectory : ServiceDirectory
         {
             throw LinuxNative.Error("create private metadata", Marshal.GetLastPInvokeError());
         }
-        using var handle = new SafeFileHandle((nint)fd, true);
+        using var handle = new SafeFileHandle(fd, true);
         try
         {
             LinuxNative.InspectPrivate(handle);

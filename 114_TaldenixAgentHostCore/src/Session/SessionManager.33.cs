@@ -24,12 +24,11 @@ public sealed partial class SessionManager : ICoreSessions
         {
             return values;
         }
-        var pruned = values with
+        return values with
         {
             GrantedDirectories = kept,
             ReadDirectories = [.. values.ReadDirectories.Where(kept.Contains)],
         };
-        return pruned;
     }
     public async Task<IReadOnlyList<BackgroundWorkerSnapshot>> ListBackgroundWorkersAsync(
         BackgroundWorkerQuery? query = null,
@@ -140,7 +139,7 @@ public sealed partial class SessionManager : ICoreSessions
             policy,
             [],
             retirementTimeout);
-        var scope2 = fileScopes.Create(() => snapshot, _ => Task.FromResult(policy), null);
-        return new OwnerGitReads(processes, scope2, grant, coreGit.Bind(processes, scope2, target));
+        var readOnlyScope = fileScopes.Create(() => snapshot, _ => Task.FromResult(policy), null);
+        return new OwnerGitReads(processes, readOnlyScope, grant, coreGit.Bind(processes, readOnlyScope, target));
     }
 }

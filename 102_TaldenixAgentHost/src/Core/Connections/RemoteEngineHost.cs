@@ -674,8 +674,7 @@ internal sealed class RemoteEngineHost(
 			instance = new RemoteModelInstance(stored.Id, configuration.Backend, starter);
 		}
 
-		var entry = new Engine(stored.Id, instance, configuration, chat);
-		return entry;
+		return new Engine(stored.Id, instance, configuration, chat);
 	}
 
 	/// <summary>
@@ -714,7 +713,7 @@ internal sealed class RemoteEngineHost(
 			directory,
 			drivers.Rid,
 			[]);
-		var process = await RemoteTensorEngine.StartAsync(
+		return await RemoteTensorEngine.StartAsync(
 			launcher,
 			drivers,
 			"ggml",
@@ -722,7 +721,6 @@ internal sealed class RemoteEngineHost(
 			initialize,
 			binding.Options with { OnStatus = onStatus },
 			cancellationToken).ConfigureAwait(false);
-		return process;
 	}
 
 	/// <summary>
