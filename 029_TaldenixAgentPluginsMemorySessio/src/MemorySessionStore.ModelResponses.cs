@@ -8,7 +8,7 @@ using Taldenix.Search.Contracts.Sessions;
 
 namespace Taldenix.Agent.Plugins.Memory.Sessions;
 
-// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.2.cs; kept out of the build.
+// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.ExecutionContexts.cs; kept out of the build.
 public sealed partial class MemorySessionStore
 {
 

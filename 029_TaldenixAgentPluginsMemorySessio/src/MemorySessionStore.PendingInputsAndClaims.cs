@@ -10,7 +10,7 @@ using plg = Taldenix.Agent.Host.Core.Session;
 
 namespace Taldenix.Agent.Plugins.Memory.Sessions;
 
-// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.7.cs; kept out of the build.
+// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.PromptQueue.cs; kept out of the build.
 public sealed partial class MemorySessionStore
 {
 

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Taldenix.Agent.Plugins.Memory.Sessions;
 
-// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.17.cs; kept out of the build.
+// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.PromptOriginals.cs; kept out of the build.
 public sealed partial class MemorySessionStore
 {
 

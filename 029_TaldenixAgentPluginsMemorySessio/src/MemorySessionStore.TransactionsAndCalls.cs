@@ -14,7 +14,7 @@ using Taldenix.Search.Contracts.Sessions;
 
 namespace Taldenix.Agent.Plugins.Memory.Sessions;
 
-// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.3.cs; kept out of the build.
+// Another version's bodies of MemorySessionStore members, replaced in MemorySessionStore.ServiceConnection.cs; kept out of the build.
 public sealed partial class MemorySessionStore
 {
 

@@ -6,9 +6,9 @@ namespace Taldenix.Search.Service.Sessions;
 
 /// <summary>
 /// The decided changes a write carries (moved here from TranscriptStore.cs, the account check and
-/// grant reconciliation from TranscriptStore.18.cs, the commit handler from TranscriptStore.2.cs, the
-/// queued input from TranscriptStore.6.cs, the recorded model response from TranscriptStore.29.cs, the
-/// worker creation from TranscriptStore.14.cs, the context list from TranscriptStore.18.cs),
+/// grant reconciliation from TranscriptStore.PreviewsAndSessions.cs, the commit handler from TranscriptStore.ExecutionContexts.cs, the
+/// queued input from TranscriptStore.SessionsAndProjects.cs, the recorded model response from TranscriptStore.ToolRecording.cs, the
+/// worker creation from TranscriptStore.SessionDeletion.cs, the context list from TranscriptStore.PreviewsAndSessions.cs),
 /// and the turn window, preview and grant helpers that the pieces in the build call.
 /// </summary>
 internal sealed partial class TranscriptStore

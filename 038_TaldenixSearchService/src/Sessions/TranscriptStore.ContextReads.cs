@@ -8,7 +8,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// <summary>
 /// The context, replacement, preview and waiting-prompt reads of the Memory session store for this
 /// entity model, each of the calling account's sessions (the other versions' handlers stand in
-/// TranscriptStore.2.cs and .6.cs).
+/// TranscriptStore.ExecutionContexts.cs and TranscriptStore.SessionsAndProjects.cs).
 /// </summary>
 internal sealed partial class TranscriptStore
 {

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 
 /// <summary>
 /// The store's state, its dispatch and its transactions (moved here from TranscriptStore.cs and
-/// TranscriptStore.2.cs, whose other members are of another version and wait out of the build).
+/// TranscriptStore.ExecutionContexts.cs, whose other members are of another version and wait out of the build).
 /// </summary>
 internal sealed partial class TranscriptStore
 {
@@ -203,7 +203,7 @@ ORDER BY e."index";
         }
     }
     /// <summary>
-    /// The routes of TranscriptStore.5.cs whose handlers are in the build: the held transaction,
+    /// The routes of TranscriptStore.RoutingTable.cs whose handlers are in the build: the held transaction,
     /// the reads a Memory transaction runs before it writes, the export and import, the deletion steps, the projects and sessions, and the context,
     /// transcript and turn reads and writes of the pieces that compile against this entity model. The full table there
     /// is of another version; its other handlers stand in pieces of that version.
@@ -307,13 +307,13 @@ ORDER BY e."index";
         ["sessions.ReadWaitingPrompts"] = Read<OwnerArguments, WaitingPromptList>(ReadWaitingPromptsAsync),
         ["sessions.ReadInput"] = Read<IdArguments, InputResult>(ReadInputAsync),
         };
-        // The decided-change writes of TranscriptStore.5.cs: one handler, WriteAsync, for every name.
+        // The decided-change writes of TranscriptStore.RoutingTable.cs: one handler, WriteAsync, for every name.
         foreach (string method in WriteMethods)
             entries["sessions." + method] = Write<SessionWriteArguments, SessionWriteResult>(WriteAsync);
         return entries;
     }
 
-    /// <summary>The names that TranscriptStore.5.cs routes to the one decided-change write handler.</summary>
+    /// <summary>The names that TranscriptStore.RoutingTable.cs routes to the one decided-change write handler.</summary>
     private static string[] WriteMethods => [
             "PrepareSessionResumption", "Fork", "ForkNative", "BindForkCheckpoint", "PrepareContextReplacement", "AcceptContextReplacement",
             "RejectContextReplacement", "TryClaim", "ResolveClaims", "ReconcileInput", "ClearPending", "RemovePending",
@@ -420,7 +420,7 @@ ORDER BY e."index";
         command.Parameters.Add(parameter);
     }
 
-    // The constants of TranscriptStore.cs and the context-state reads of TranscriptStore.2.cs,
+    // The constants of TranscriptStore.cs and the context-state reads of TranscriptStore.ExecutionContexts.cs,
     // moved here from those pieces of another version (reads of a delta go through ChainAsync).
     private const int MaxDepth = 256;
     private const int ReplacementPrepared = 0;
@@ -680,7 +680,7 @@ WITH RECURSIVE account(Id) AS (
         return new(dto, delta);
     }
 
-    // Moved here from TranscriptStore.6.cs, .7.cs and .11.cs (pieces of another version), and the
+    // Moved here from TranscriptStore.SessionsAndProjects.cs, TranscriptStore.ToolRecords.cs and TranscriptStore.TurnAppending.cs (pieces of another version), and the
     // account's execution contexts and stored sessions that the pieces in the build read.
 
     private static ReorderResult Reorder<TRow>(

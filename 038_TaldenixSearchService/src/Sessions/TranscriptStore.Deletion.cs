@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Taldenix.Search.Service.Sessions;
 
 /// <summary>
-/// The removal steps that DeleteStepAsync (TranscriptStore.15.cs) runs: the sessions to remove,
+/// The removal steps that DeleteStepAsync (TranscriptStore.StepwiseRemoval.cs) runs: the sessions to remove,
 /// the rows one of them owns, a batch of the history that only they reach, and last the session
 /// and project rows. The rows go child-first, since the links between them restrict deletion.
 /// </summary>

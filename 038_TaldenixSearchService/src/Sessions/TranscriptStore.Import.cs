@@ -11,7 +11,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// <summary>
 /// The session import: begin replaces the account's sessions and projects inside a held write
 /// transaction, rows are inserted batch by batch, and complete writes the usage summaries and
-/// commits (moved here from TranscriptStore.7.cs, a piece of another version).
+/// commits (moved here from TranscriptStore.ToolRecords.cs, a piece of another version).
 /// </summary>
 internal sealed partial class TranscriptStore {
     /// <summary>

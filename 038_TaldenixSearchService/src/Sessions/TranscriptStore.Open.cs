@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Taldenix.Search.Service.Sessions;
 
 /// <summary>
-/// sessions.open, the first call of a Memory session store (moved here from TranscriptStore.20.cs,
+/// sessions.open, the first call of a Memory session store (moved here from TranscriptStore.QueueAndResponseRows.cs,
 /// whose other members are of another version and wait out of the build).
 /// </summary>
 internal sealed partial class TranscriptStore

@@ -6,7 +6,7 @@ namespace Taldenix.Search.Service.Sessions;
 
 /// <summary>
 /// The account's projects and sessions as the Memory session store reads and creates them, for
-/// this entity model (the other versions' handlers stand in TranscriptStore.6.cs and .19.cs).
+/// this entity model (the other versions' handlers stand in TranscriptStore.SessionsAndProjects.cs and TranscriptStore.SnapshotAndProjectLists.cs).
 /// </summary>
 internal sealed partial class TranscriptStore
 {

@@ -8,7 +8,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// The question and attention reads of the Memory session store for this entity model: open
 /// ask-human questions of a plugin, the sessions they touch, each session's activity and open
 /// question, and the conversation messages and questions between sessions (the other versions'
-/// handlers stand in TranscriptStore.6.cs).
+/// handlers stand in TranscriptStore.SessionsAndProjects.cs).
 /// </summary>
 internal sealed partial class TranscriptStore
 {

@@ -7,7 +7,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// <summary>
 /// The transcript page, the model context and the path's responses: ReadTranscriptAsync and
 /// PathResponsesAsync written from their callers, LoadPageAsync moved here from
-/// TranscriptStore.20.cs and ModelContextAsync from TranscriptStore.24.cs (pieces of another
+/// TranscriptStore.QueueAndResponseRows.cs and ModelContextAsync from TranscriptStore.NativeCheckpointSaving.cs (pieces of another
 /// version).
 /// </summary>
 internal sealed partial class TranscriptStore

@@ -9,7 +9,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// The roster writes and lists of the Memory session store for this entity model: session
 /// metadata, workspace state and lifecycle, project and session order, the active sessions, the
 /// conversation peers and the background workers (the other versions' handlers stand in
-/// TranscriptStore.6.cs and .19.cs).
+/// TranscriptStore.SessionsAndProjects.cs and TranscriptStore.SnapshotAndProjectLists.cs).
 /// </summary>
 internal sealed partial class TranscriptStore
 {

@@ -7,7 +7,7 @@ namespace Taldenix.Search.Service.Sessions;
 /// <summary>
 /// The tool results, their projections, the prompt originals and the context media of the
 /// Memory session store for this entity model, each of the calling account's sessions (the other
-/// versions' handlers stand in TranscriptStore.7.cs and .26.cs).
+/// versions' handlers stand in TranscriptStore.ToolRecords.cs and TranscriptStore.SessionStateReads.cs).
 /// </summary>
 internal sealed partial class TranscriptStore
 {
