@@ -4,7 +4,7 @@ namespace Taldenix.Goals;
 
 /// <summary>
 /// One owner's current goal, taken from the newest persisted goal message. This
-/// class is this feature's own type (D4); nothing from the host is imported for it.
+/// class is this feature's own type; nothing from the host is imported for it.
 /// </summary>
 /// <param name="OwnerId">The feature thread that owns the coalescing key.</param>
 /// <param name="OwnerKind">Which feature constructed the owner and decides the input presentation.</param>

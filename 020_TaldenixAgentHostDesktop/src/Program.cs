@@ -285,14 +285,14 @@ internal static class Program
         UiWorkRecorder recorder = UiWorkRecorder.Install(Dispatcher.UIThread);
         IAppLayout layout = services.GetRequiredService<IAppLayout>();
         window.Icon = new WindowIcon(layout.WindowIcon);
-        // The window frame comes from the native platform in every case (ADR-0026);
+        // The window frame comes from the native platform in every case;
         // the only question is whether prior-session geometry is restored into it.
         services.GetRequiredService<DesktopWindowState>().Attach(window);
         ApplicationLifetime application = services.GetRequiredService<ApplicationLifetime>();
         IAppMenu menu = services.GetRequiredService<IAppMenu>();
         ShellContext shell = services.GetRequiredService<ShellContext>();
         // Targets are installed before Sessions publishes its first snapshot; the startup gate
-        // keeps that burst inside the launching window (ADR-0063).
+        // keeps that burst inside the launching window.
         services.GetRequiredService<CompositionTargets>().Install();
         // The modal layer lives in the shell's own overlay layer.
         ModalLayer modals = services.GetRequiredService<ModalLayer>();
@@ -345,8 +345,8 @@ internal static class Program
         ShellRestart restart = services.GetRequiredService<ShellRestart>();
         IApplicationRelauncher relauncher = services.GetRequiredService<IApplicationRelauncher>();
         // The multi-phase composition exit: a quit request stops accepting new agent work up front,
-        // serializes the open prompts at once, and parks the close until the work has stopped
-        // (ADR-0042, ADR-0062). It is declared before the close gate that consults it.
+        // serializes the open prompts at once, and parks the close until the work has stopped.
+        // It is declared before the close gate that consults it.
         ShutdownGate? shutdown = null;
         CancellationTokenSource controlStop = new();
         shutdown = new ShutdownGate(async () =>
@@ -404,7 +404,7 @@ internal static class Program
         Func<bool> requestQuit = () => shutdown.IsClosing ? shutdown.RequestClose() : quit.Request();
         // A local client restart stops and relaunches the composition without a session-scope work
         // allowance, so the in-process quit stops live agent work under the application wind-down
-        // allowance before the host process replaces itself (ADR-0027, ADR-0042, ADR-0062).
+        // allowance before the host process replaces itself.
         restart.ConnectQuit(requestQuit, () => shutdown.IsClosing);
         // A stop signal enters the same graceful composition close a window close request uses,
         // including the agent-work stop, through the same dispatcher-thread callback.
@@ -421,7 +421,7 @@ internal static class Program
             }));
 
         // The shell reports its own activation: window-manager idle hints cannot reach the
-        // application service (ADR-0036).
+        // application service.
         ApplicationFocus focus = services.GetRequiredService<ApplicationFocus>();
         window.Activated += (_, _) => focus.Report(true);
         window.Deactivated += (_, _) => focus.Report(false);
@@ -500,7 +500,7 @@ internal static class Program
 
     /// <summary>
     /// Initializes the host's bundled services against candidates already resolved,
-    /// validated, and immutably bound (ADR-0059).
+    /// validated, and immutably bound.
     /// </summary>
     private static async Task InitializeHostAsync(IServiceProvider services, CancellationToken cancellationToken)
     {
@@ -517,7 +517,7 @@ internal static class Program
         await services.GetRequiredService<PersonalPermissionRules>().InitializeAsync(cancellationToken).ConfigureAwait(false);
         await services.GetRequiredService<PromptNotifications>().StartAsync(cancellationToken).ConfigureAwait(false);
         await services.GetRequiredService<DriverStore>().InitializeAsync(cancellationToken).ConfigureAwait(false);
-        // The dock badge is a start-time host wiring (ADR-0068 D2): it tracks the unread total
+        // The dock badge is a start-time host wiring: it tracks the unread total
         // broadcast by the navigation authority projection and ends with that projection's lifetime.
         // Bound before the first render so session-load increments are counted.
         await BindDockBadgeAsync(services.GetRequiredService<ISessionsView>(), services.GetRequiredService<IDockBadge>(), cancellationToken).ConfigureAwait(false);
@@ -557,7 +557,7 @@ internal static class Program
     /// </summary>
     /// <param name="sessionStoreDirectory">
     /// Overrides the session-store location, for tests. Empty means the platform default;
-    /// the directory is created when the store opens the file (ADR-0016).
+    /// the directory is created when the store opens the file.
     /// </param>
     internal static void ConfigureServices(IServiceCollection services, string? sessionStoreDirectory = null, string? settingsHome = null, IDesktopPlatform? platform = null, PlatformPaths? paths = null, bool headless = false, bool isolatedTestRun = false)
     {
@@ -573,13 +573,13 @@ internal static class Program
         services.AddSingleton(layout);
         platform.AddServices(services, paths);
         services.AddSingleton<IPersist>(static _ => new OsUserPersist());
-        // Shell pane sizes persist through the durable store (ADR-0026).
+        // Shell pane sizes persist through the durable store.
         services.AddSingleton<ShellPaneSizes>();
         services.AddSingleton<SidebarLayout>();
         services.AddSingleton<BottomDockLayout>();
         services.AddSingleton<LeftDockLayout>();
         services.AddSingleton<RightDockLayout>();
-        // XDG state of window geometry and placement memory (ADR-0026).
+        // XDG state of window geometry and placement memory.
         services.AddSingleton<ShellWindowPlacement>();
         services.AddSingleton<DesktopWindowState>();
         services.AddSingleton<IWindowState>(provider => provider.GetRequiredService<DesktopWindowState>());
@@ -607,7 +607,7 @@ internal static class Program
             provider.GetRequiredService<ICoreSessions>(),
             provider.GetRequiredService<SessionsRelay>(),
             provider.GetRequiredService<PluginShellState>(),
-            // Plugin lifecycle registrations resolve lazily (ADR-0060); the lifetime never shuts the
+            // Plugin lifecycle registrations resolve lazily; the lifetime never shuts the
             // core owner, so the sibling is optional here.
             provider.GetService<IPluginManagementLifecycle>(),
             provider.GetService<PluginRuntimeOperations>(),
@@ -624,7 +624,7 @@ internal static class Program
         services.AddSingleton(provider => new ShellContext(provider));
         services.AddSingleton<ModalLayer>();
         services.AddSingleton<ShellLinks>();
-        // The relaunch deferral (ADR-0027): a restart awaiting the last unpersisted
+        // The relaunch deferral: a restart awaiting the last unpersisted
         // draft is this concrete window's lifetime concern, while plugins and headless
         // mode request it through the abstraction.
         services.AddSingleton<ShellRestart>();
@@ -637,7 +637,7 @@ internal static class Program
         services.AddSingleton<UiStartupLayout>();
         services.AddSingleton<ShellRendererWork>();
         services.AddSingleton<PromptsPanelState>();
-        // Plugins reveal the panel without the shell (ADR-0062); the reveal reports true only when
+        // Plugins reveal the panel without the shell; the reveal reports true only when
         // the regular path ran, so a plugin prompt never waits behind the canvas-relocation gate.
         services.AddSingleton<IPromptsReveal>(provider => new ShellPromptsReveal(
             provider.GetRequiredService<OverlayState>(),
@@ -659,7 +659,7 @@ internal static class Program
         services.AddSingleton<PersonalPermissionRules>();
         services.AddSingleton<IWebAccess, HttpWebAccess>();
         // The Tools+ switches are device-local: they read the open sessions each decision
-        // and persist to the user's local state, never into a project file (ADR-0037, ADR-0054).
+        // and persist to the user's local state, never into a project file.
         services.AddSingleton<ToolSourceSwitches>(provider => new ToolSourceSwitches(provider.GetRequiredService<CoreSettings>(), async token =>
         {
             List<Guid> identifiers = [];
@@ -671,7 +671,7 @@ internal static class Program
         services.AddSingleton(TimeProvider.System);
         services.AddSingleton<MessageBus>();
         services.AddSingleton<PendingPrompts>();
-        // The focus register is the daemon state backing the application's focus plugin operation (ADR-0036).
+        // The focus register is the daemon state backing the application's focus plugin operation.
         services.AddSingleton<ApplicationFocus>();
         services.AddSingleton<AgentRunForeground>();
         services.AddSingleton<PromptNotifications>();
@@ -747,7 +747,7 @@ internal static class Program
                         provider.GetRequiredService<BrokerAccount>())
                     .RunAsync(token),
                 // A stranded host cannot serve; an unverifiable checkpoint forces its exit
-                // without acknowledgment (ADR-0057).
+                // without acknowledgment.
                 () => provider.GetRequiredService<IImmediateExit>().Exit(1)),
             provider.GetRequiredService<IPluginManagementLifecycle>()));
         services.AddSingleton(_ => new HostRollbackNotice(AppPaths.HostUpgradesDirectory));
@@ -866,7 +866,7 @@ internal static class Program
         services.AddSingleton<HostScopeAuthority>();
         services.AddSingleton<HostScopes>();
         // Explicit native dialogs: singular in-flight, the loop stays responsive, and
-        // the Avalonia picker remains only a fallback with no native provider (ADR-0026).
+        // the Avalonia picker remains only a fallback with no native provider.
         services.AddSingleton<INativeModals, NativeModals>();
         // The main window is looked up at the time of use, so the picker works only after Avalonia
         // has set up a classic desktop lifetime.
@@ -954,7 +954,7 @@ internal static class Program
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
             {
                 Window window = new() { Title = string.Empty, Width = 1440, Height = 900, MinWidth = 1000, MinHeight = 520, WindowStartupLocation = WindowStartupLocation.CenterScreen };
-                // A display validation probe (ADR-0009) opens the window centered on the display
+                // A display validation probe opens the window centered on the display
                 // whose name is given, so each captured image proves the display it was taken on.
                 string? display = Environment.GetEnvironmentVariable(WindowDisplayVariable);
                 // An empty value is ignored; placement waits for Opened because screens and bounds
