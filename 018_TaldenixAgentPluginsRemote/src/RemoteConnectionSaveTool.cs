@@ -104,7 +104,7 @@ internal sealed class RemoteConnectionSaveTool(
 	{
 		// Only an absolute https address is ever opened in the browser; any other address is
 		// treated as absent.
-		Uri? value = Uri.TryCreate(interaction.Uri, UriKind.Absolute, out var result) && result.Scheme == Uri.UriSchemeHttps ? result : null;
+		Uri? address = Uri.TryCreate(interaction.Uri, UriKind.Absolute, out var parsed) && parsed.Scheme == Uri.UriSchemeHttps ? parsed : null;
 		string title = "Remote: " + destination.Name;
 		// A browser sign-in needs both a field to receive the code and an action to continue;
 		// without either, it falls through to the generic confirm path below.
@@ -112,9 +112,9 @@ internal sealed class RemoteConnectionSaveTool(
 		{
 			string callbackField = interaction.CallbackField;
 			string continueActionId = interaction.ContinueActionId;
-			if (value != null)
+			if (address != null)
 			{
-				await browser.OpenAsync(value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				await browser.OpenAsync(address, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			FormResult formResult = await prompts.AskFormAsync(new FormPrompt(title, interaction.Text, [new StringFormField("callback", "The code the sign-in page shows")
 			{
@@ -134,32 +134,32 @@ internal sealed class RemoteConnectionSaveTool(
 		}
 		// A step that is neither a complete browser sign-in nor has a usable https address cannot
 		// be shown, so the tool stops rather than guessing.
-		if (value == null)
+		if (address == null)
 		{
 			throw new InvalidOperationException(destination.Name + " asks for a step this tool cannot show: " + interaction.Text);
 		}
 		bool isPrerequisite = interaction.Kind == "prerequisite";
 		// A prerequisite is rechecked after the user acts; any other kind continues. With no such
 		// action id the step cannot proceed and is cancelled.
-		string? text = (isPrerequisite ? interaction.RecheckActionId : interaction.ContinueActionId);
-		if (text == null)
+		string? nextActionId = (isPrerequisite ? interaction.RecheckActionId : interaction.ContinueActionId);
+		if (nextActionId == null)
 		{
 			return await CancelAsync(destination, draftId, interaction, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
-		await browser.OpenAsync(value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		await browser.OpenAsync(address, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		string? code = interaction.Code;
-		string arg = ((code != null) ? (" Code: " + code + ".") : string.Empty);
-		string text2 = (isPrerequisite ? "Check again" : "Continue");
-		if (!(await prompts.ConfirmAsync(new ConfirmPrompt(title, interaction.Text + arg + " Address: " + value + ". Press " + text2 + " when you have finished.")
+		string codeNote = ((code != null) ? (" Code: " + code + ".") : string.Empty);
+		string confirmLabel = (isPrerequisite ? "Check again" : "Continue");
+		if (!(await prompts.ConfirmAsync(new ConfirmPrompt(title, interaction.Text + codeNote + " Address: " + address + ". Press " + confirmLabel + " when you have finished.")
 		{
-			ConfirmLabel = text2,
+			ConfirmLabel = confirmLabel,
 			DenyLabel = "Cancel",
 			SessionId = session
 		}, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)).Confirmed)
 		{
 			return await CancelAsync(destination, draftId, interaction, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
-		return await drafts.RunAsync(destination.ClientId, draftId, text, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		return await drafts.RunAsync(destination.ClientId, draftId, nextActionId, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 	}
 
 	/// <summary>
