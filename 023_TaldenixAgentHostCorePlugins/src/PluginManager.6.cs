@@ -21,7 +21,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>));
         }
         internal System.Threading.Tasks.Task SetFallbackCandidateAsync(Taldenix.Agent.Plugin.CandidateKey candidate, bool fallback, System.Threading.CancellationToken cancellationToken = default) {
-            System.ArgumentNullException.ThrowIfNull((object)candidate, "candidate");
+            System.ArgumentNullException.ThrowIfNull(candidate);
             // Marking a fallback goes through the family transition path, but with lifecycle
             // false.
             return TransitionAsync(candidate.PluginId, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>>>(async (System.Threading.CancellationToken token) => {
@@ -39,14 +39,14 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>), true);
         }
         internal System.Threading.Tasks.Task ReleaseBlockedCandidateAsync(Taldenix.Agent.Plugin.CandidateKey candidate, System.Threading.CancellationToken cancellationToken = default) {
-            System.ArgumentNullException.ThrowIfNull((object)candidate, "candidate");
+            System.ArgumentNullException.ThrowIfNull(candidate);
             return AdmitOperationAsync(System.Collections.Immutable.ImmutableArray<string>.Empty, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>>>(async (System.Threading.CancellationToken token) => {
                 await journal.ReleaseCandidateAsync(candidate, token).ConfigureAwait(false);
                 return System.Collections.Immutable.ImmutableArray<PluginActivationResult>.Empty;
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>), true);
         }
         private async System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>> SelectCoreAsync(string pluginId, Taldenix.Agent.Plugin.CandidateSelection selection, bool enable, System.Threading.CancellationToken cancellationToken) {
-            System.ArgumentNullException.ThrowIfNull((object)selection, "selection");
+            System.ArgumentNullException.ThrowIfNull(selection);
             Taldenix.Agent.Plugin.CandidateKey bundled = null;
             // A bundled default is only honoured in Default mode, and only when it is still among
             // the installed candidates found by a fresh scan. If it is missing, bundled stays null
@@ -56,7 +56,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 Taldenix.Agent.Plugin.CandidateKey designated = System.Linq.ImmutableArrayExtensions.SingleOrDefault<PluginBundledDefault>(options.BundledDefaults, new System.Func<PluginBundledDefault, bool>((PluginBundledDefault item) => {
                     return item.Candidate.PluginId == pluginId;
                 } ))?.Candidate;
-                if ((object)designated != null) {
+                if (designated != null) {
                     if (System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((System.Collections.Generic.IEnumerable<PluginDiscoveredFamily>)(await ScanInstalledAsync(cancellationToken).ConfigureAwait(false)).Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily item) => {
                         return (System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>)item.Candidates;
                     } )), new System.Func<PluginDiscoveredCandidate, bool>((PluginDiscoveredCandidate item) => {
@@ -125,7 +125,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 // the loop recaptures the revision and tries again until a batch is accepted.
                 lock (planningGate) {
                     PluginTransitionRevision revision = this.CaptureTransitionRevision(pluginId);
-                    if ((object)expected != null && !expected.EquivalentTo(revision)) {
+                    if (expected != null && !expected.EquivalentTo(revision)) {
                         throw new PluginTransitionReplanException();
                     }
                     this.RequireTransitionCoverage(revision.Scope);
@@ -134,7 +134,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                         // planned against an older revision cannot be applied to a newer one.
                         roots = generations.RequestRetirementBatch((System.Collections.Generic.IEnumerable<string>)new string[]{pluginId}, (expected ?? revision).Ledger).Roots;
                         break;
-                    } catch (PluginTransitionReplanException) when ((object)expected == null) {
+                    } catch (PluginTransitionReplanException) when (expected == null) {
                         continue;
                     }
                 }
@@ -169,7 +169,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
         private bool IsCoreRoleFamily(string pluginId) {
             PluginDiscoverySnapshot snapshot = Discovered;
             bool declared;
-            if ((object)snapshot == null) {
+            if (snapshot == null) {
                 declared = false;
             } else {
                 // A family counts as core-role if any discovered candidate or any hosted
@@ -260,7 +260,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 OwnsLoadQueue = ownsLoadQueue;
                 // Each operation's policy frame is chained to its parent's frame, mirroring the
                 // chain of operations.
-                Frame = new PluginPolicyInvocation((object)this, parent?.Frame);
+                Frame = new PluginPolicyInvocation(this, parent?.Frame);
             }
             internal PluginManager.ManagerOperation Parent {
                 get;
@@ -291,7 +291,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             internal bool IsActiveFor(PluginManager manager) {
                 // An operation counts as active only for the manager that created it, and only
                 // until it is disposed.
-                return (object)owner == (object)manager && System.Threading.Volatile.Read(in active) != 0;
+                return owner == manager && System.Threading.Volatile.Read(in active) != 0;
             }
             public void Dispose() {
                 System.Threading.Interlocked.Exchange(ref active, 0);

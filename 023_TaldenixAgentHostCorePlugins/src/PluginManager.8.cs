@@ -38,8 +38,8 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 }
 
                 PluginDiscoveredFamily pluginDiscoveredFamily = plugins.Families.SingleOrDefault(item => item.PluginId == entry.Key.Id);
-                (PluginDiscoveredCandidate pluginDiscoveredCandidate, ProfileEntry value) = manager.ResolveProfileCandidate(entry, plugins, resolveNewest);
-                resolved[entry.Key] = value;
+                (PluginDiscoveredCandidate pluginDiscoveredCandidate, ProfileEntry resolvedEntry) = manager.ResolveProfileCandidate(entry, plugins, resolveNewest);
+                resolved[entry.Key] = resolvedEntry;
                 // A family whose installed candidates include any other kind than the entry's is
                 // rejected whole, even if the chosen candidate matches.
                 if (pluginDiscoveredFamily is not null && pluginDiscoveredFamily.Candidates.Any(item => item.Manifest.Kind != entry.Key.Kind))
@@ -71,13 +71,13 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             manager.ValidateTransitionGraph(null);
             // Only entries still without an outcome get an apply callback, keyed by plugin Id;
             // each uses its resolved entry, or the original when none was recorded.
-            Dictionary<string, Func<CancellationToken, Task<ImmutableArray<PluginActivationResult>>>> dictionary = profile.Entries
+            Dictionary<string, Func<CancellationToken, Task<ImmutableArray<PluginActivationResult>>>> requests = profile.Entries
                 .Where(entry => !outcomes.ContainsKey(entry.Key))
                 .ToDictionary(
                     entry => entry.Key.Id,
                     entry => (Func<CancellationToken, Task<ImmutableArray<PluginActivationResult>>>)(entryToken => ApplyEntryAsync(entry.Key, resolved.GetValueOrDefault(entry.Key, entry), entryToken)),
                     StringComparer.Ordinal);
-            await manager.ReconcileDependentsAsync(affected, reconciled, attempts, token, dictionary).ConfigureAwait(false);
+            await manager.ReconcileDependentsAsync(affected, reconciled, attempts, token, requests).ConfigureAwait(false);
             return attempts.ToImmutableArray();
         }
 
@@ -99,27 +99,27 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     }
                 }
 
-                ImmutableArray<PluginActivationResult> immutableArray;
+                ImmutableArray<PluginActivationResult> results;
                 if (entry.RequestedEnabled)
                 {
-                    immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: true, token).ConfigureAwait(false);
+                    results = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: true, token).ConfigureAwait(false);
                 }
                 else
                 {
-                    immutableArray = await manager.DisableCoreAsync(entry.Key.Id, token).ConfigureAwait(false);
+                    results = await manager.DisableCoreAsync(entry.Key.Id, token).ConfigureAwait(false);
                     // An empty disable result falls back to a selection that may not reuse the
                     // current candidate.
-                    if (immutableArray.IsEmpty)
+                    if (results.IsEmpty)
                     {
-                        immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: false, token).ConfigureAwait(false);
+                        results = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: false, token).ConfigureAwait(false);
                     }
                 }
 
-                PluginActivationResult pluginActivationResult = immutableArray.FirstOrDefault();
+                PluginActivationResult pluginActivationResult = results.FirstOrDefault();
                 // Only the first activation result sets the outcome; a Skipped result replaces its
                 // diagnostic with a fixed message.
                 outcomes[key] = (ProfileOutcome(pluginActivationResult), (pluginActivationResult != null && pluginActivationResult.Outcome == PluginActivationOutcome.Skipped) ? "The requested candidate is skipped by the load log." : pluginActivationResult?.Diagnostic);
-                return immutableArray;
+                return results;
             }
             catch (PluginTransitionReplanException)
             {
@@ -135,9 +135,9 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 outcomes[key] = (ProfileEntryOutcome.Missing, ex.Message);
                 return ImmutableArray<PluginActivationResult>.Empty;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                outcomes[key] = (ProfileEntryOutcome.Failed, ex2.GetType().Name + ": " + ex2.Message);
+                outcomes[key] = (ProfileEntryOutcome.Failed, ex.GetType().Name + ": " + ex.Message);
                 return ImmutableArray<PluginActivationResult>.Empty;
             }
         }

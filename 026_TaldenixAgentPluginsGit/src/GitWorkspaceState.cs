@@ -737,8 +737,8 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		internal static IGitAccess Bind(IGitAccess git, HostScopeTarget scope)
 		{
 			var bound = Create<IGitAccess, ScopedGit>();
-			((ScopedGit)(object)bound).git = git;
-			((ScopedGit)(object)bound).scope = scope;
+			((ScopedGit)bound).git = git;
+			((ScopedGit)bound).scope = scope;
 			return bound;
 		}
 
