@@ -23,10 +23,10 @@ internal sealed class FilesServices(ToolImplementation implementation, CursorSto
     // A refusal result that carries only the diagnostic.
     public AgentToolResult Refuse(AgentToolExecutionContext context, string target, ToolDiagnostic problem)
     {
-        var target2 = string.IsNullOrEmpty(target) ? "request" : target;
+        var label = string.IsNullOrEmpty(target) ? "request" : target;
         // Falls back to "request" as the target label when none was given; 32768 is the size
         // passed to the builder.
-        var builder = new ToolResultBuilder(Implementation, context.AvailableTools, target2, 32768)
+        var builder = new ToolResultBuilder(Implementation, context.AvailableTools, label, 32768)
         {
             Diagnostic = problem,
         };

@@ -109,8 +109,8 @@ public sealed partial class PluginManager : IPluginManager
                 // Manifest details come from the selected candidate when discovered, otherwise
                 // from the first discovered candidate, so Kind and Runtime can describe a
                 // different version than the selection.
-                var found2 = found?.Candidates.FirstOrDefault(item => item.Key == selected) ?? found?.Candidates.FirstOrDefault();
-                var manifest = found2?.Manifest;
+                var described = found?.Candidates.FirstOrDefault(item => item.Key == selected) ?? found?.Candidates.FirstOrDefault();
+                var manifest = described?.Manifest;
                 var designated = options.BundledDefaults.FirstOrDefault(item => item.Candidate.PluginId == id)?.Candidate;
                 families.Add(new PluginFamilySnapshot(id, requestedEnabled, active is null ? PluginEffectiveState.Disabled : PluginEffectiveState.Enabled,
                     effective, savedFamily?.Selection, selected, active is null ? null : new PluginActiveGeneration(active.Candidate, active.GenerationId, active.BuildIdentity),

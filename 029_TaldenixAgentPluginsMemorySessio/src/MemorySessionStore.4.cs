@@ -28,13 +28,13 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 var source = await tx.ReadForkSourceAsync(
                     new ForkSourceReadArguments(sessionId, checkpointId, null, null, null, null),
                     ct).ConfigureAwait(false);
-                var source0 = tx.Get<SessionRow>(sessionId);
+                var sourceSession = tx.Get<SessionRow>(sessionId);
                 // An unknown session yields null instead of throwing, so callers must handle a
                 // null fork result.
-                if (source0 is null) return null;
-                SessionStoreChecks.RequireSessionFork(source0.Kind);
+                if (sourceSession is null) return null;
+                SessionStoreChecks.RequireSessionFork(sourceSession.Kind);
                 var now = timeProvider.GetUtcNow();
-                var session = SessionRowCodec.CopyForkSession(source0, title, now);
+                var session = SessionRowCodec.CopyForkSession(sourceSession, title, now);
                 ExecutionContextRow fork;
                 Guid? lineageHead;
                 var pending = new List<object>();
@@ -45,15 +45,15 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 {
                     var cp = tx.Get<NativeContextCheckpointRow>(checkpointId)
                         ?? throw new KeyNotFoundException("The native fork checkpoint does not exist.");
-                    var source1 = tx.Get<ExecutionContextRow>(cp.ExecutionContextId)
+                    var sourceContext = tx.Get<ExecutionContextRow>(cp.ExecutionContextId)
                         ?? throw new InvalidDataException($"Context {cp.ExecutionContextId:D} is missing.");
-                    SessionRowCodec.RequireNativeForkSource(source1, cp, source0, sessionId, checkpointId, nativeFork);
+                    SessionRowCodec.RequireNativeForkSource(sourceContext, cp, sourceSession, sessionId, checkpointId, nativeFork);
                     // Each branch checks that the checkpoint's context sequence still falls after
                     // the session's last history clear.
-                    SessionRowCodec.RequireForkAfterClear(source0, source1.Sequence, checkpointId);
+                    SessionRowCodec.RequireForkAfterClear(sourceSession, sourceContext.Sequence, checkpointId);
                     lineageHead = cp.HeadNodeId;
                     fork = SessionRowCodec.WriteForkContext(
-                        session.Id, source1.Id, nativeFork.Configuration, nativeFork.NativeHandle);
+                        session.Id, sourceContext.Id, nativeFork.Configuration, nativeFork.NativeHandle);
                     Guid? replacement = null;
                     // A native fork that carries a portable context gets a context delta of its own,
                     // written on top of the checkpoint's delta before the fork checkpoints are added.
@@ -80,7 +80,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                         if (!source.TurnOnPath)
                             throw new ArgumentException("The fork boundary belongs to a different conversation.", nameof(checkpointId));
                         SessionRowCodec.RequireForkAfterClear(
-                            source0, tx.Get<ExecutionContextRow>(boundary.SourceContextId)?.Sequence, checkpointId);
+                            sourceSession, tx.Get<ExecutionContextRow>(boundary.SourceContextId)?.Sequence, checkpointId);
                         deltaId = boundary.ContextDeltaId;
                         sourceContextId = boundary.SourceContextId;
                         configuration = StoredExecutionConfiguration.Read(
@@ -90,14 +90,14 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                     else
                     {
                         var owned = OwnedForkCheckpoint(tx, sessionId, checkpointId);
-                        var source1 = owned.Context;
+                        var sourceContext = owned.Context;
                         var checkpoint = owned.Checkpoint;
-                        SessionRowCodec.RequireForkAfterClear(source0, source1.Sequence, checkpointId);
+                        SessionRowCodec.RequireForkAfterClear(sourceSession, sourceContext.Sequence, checkpointId);
                         deltaId = checkpoint.ContextDeltaId;
-                        sourceContextId = source1.Id;
+                        sourceContextId = sourceContext.Id;
                         // Without a native handle, the fork gets a configuration detached from the
                         // source context.
-                        configuration = SessionRowCodec.DetachedForkConfiguration(source1);
+                        configuration = SessionRowCodec.DetachedForkConfiguration(sourceContext);
                         lineageHead = checkpoint.HeadNodeId;
                     }
                     fork = SessionRowCodec.WriteForkContext(
@@ -113,7 +113,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 row.HeadNodeId = lineageHead;
                 // The fork keeps the source session's activity sequence instead of starting from
                 // zero.
-                row.ActivitySequence = source0.ActivitySequence;
+                row.ActivitySequence = sourceSession.ActivitySequence;
                 tx.Insert(row);
                 tx.Insert(fork);
                 foreach (var value in pending)

@@ -121,11 +121,11 @@ public sealed partial class MemorySessionStore : Taldenix.Agent.Host.Core.Sessio
                 if (available && session!.Status == SessionStatus.Active)
                 {
                     var queue = QueueView.Load(tx, owner);
-                    var row2 = queue.Append(Guid.NewGuid(), note, new InputOrigin(InputOriginKind.Application), null);
+                    var appended = queue.Append(Guid.NewGuid(), note, new InputOrigin(InputOriginKind.Application), null);
                     // The checked increment throws on overflow, which fails the transaction, so no
                     // note and no mark removal is written.
-                    row2.ActivitySequence = checked(++session.ActivitySequence);
-                    prepared.Add((owner, row2.Id));
+                    appended.ActivitySequence = checked(++session.ActivitySequence);
+                    prepared.Add((owner, appended.Id));
                 }
                 tx.Delete(row);
             }

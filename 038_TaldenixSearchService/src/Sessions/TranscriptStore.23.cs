@@ -98,10 +98,10 @@ internal sealed partial class TranscriptStore
 
         // contextIds is a set, so a context reached through several arguments is expanded only
         // once.
-        foreach (var contextId2 in contextIds)
+        foreach (var expandedId in contextIds)
         {
             var context = await Contexts(call).AsNoTracking()
-                .SingleOrDefaultAsync(row => row.Id == contextId2, call.Token).ConfigureAwait(false);
+                .SingleOrDefaultAsync(row => row.Id == expandedId, call.Token).ConfigureAwait(false);
             if (context is null) continue;
             rows.Add(RowMap.Dto<ExecutionContextRowDto>(context));
             var checkpoint = await LatestCheckpointAsync(call, context.Id).ConfigureAwait(false);

@@ -72,10 +72,10 @@ internal sealed partial class TranscriptStore
         int last = (int)Math.Min(oldest + page.Limit - 1, head.Position);
         var bottom = await AncestorAtAsync(call, head, last).ConfigureAwait(false)
             ?? throw Broken(head.Id);
-        var page2 = await WalkAsync(call, head, bottom.Id, last - (int)oldest + 1, (int)oldest).ConfigureAwait(false);
+        var nodes = await WalkAsync(call, head, bottom.Id, last - (int)oldest + 1, (int)oldest).ConfigureAwait(false);
         // The cursor is only set while rows remain above this page, and the caller resumes with
         // AfterSequence = last.
-        return (page2, last < head.Position ? last : null);
+        return (nodes, last < head.Position ? last : null);
     }
 
     /// <summary>
