@@ -37,12 +37,12 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     continue;
                 }
 
-                PluginDiscoveredFamily pluginDiscoveredFamily = plugins.Families.SingleOrDefault(item => item.PluginId == entry.Key.Id);
-                (PluginDiscoveredCandidate pluginDiscoveredCandidate, ProfileEntry resolvedEntry) = manager.ResolveProfileCandidate(entry, plugins, resolveNewest);
+                PluginDiscoveredFamily installed = plugins.Families.SingleOrDefault(item => item.PluginId == entry.Key.Id);
+                (PluginDiscoveredCandidate candidate, ProfileEntry resolvedEntry) = manager.ResolveProfileCandidate(entry, plugins, resolveNewest);
                 resolved[entry.Key] = resolvedEntry;
                 // A family whose installed candidates include any other kind than the entry's is
                 // rejected whole, even if the chosen candidate matches.
-                if (pluginDiscoveredFamily is not null && pluginDiscoveredFamily.Candidates.Any(item => item.Manifest.Kind != entry.Key.Kind))
+                if (installed is not null && installed.Candidates.Any(item => item.Manifest.Kind != entry.Key.Kind))
                 {
                     outcomes[entry.Key] = (ProfileEntryOutcome.Incompatible, "The installed family kind does not match the profile entry.");
                 }
@@ -51,7 +51,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     // A null declaration means the family should end up with no active candidate:
                     // the entry asks for it disabled, nothing resolved, or the resolved candidate
                     // has problems.
-                    builder[entry.Key.Id] = (!entry.RequestedEnabled || pluginDiscoveredCandidate == null || !pluginDiscoveredCandidate.Problems.IsEmpty) ? null : pluginDiscoveredCandidate;
+                    builder[entry.Key.Id] = (!entry.RequestedEnabled || candidate == null || !candidate.Problems.IsEmpty) ? null : candidate;
                 }
             }
 
@@ -87,12 +87,12 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             {
                 manager.ThrowIfCoreRoleFamily(entry.Key.Id);
 
-                PluginFamilySnapshot pluginFamilySnapshot = manager.CurrentCatalog.Families.SingleOrDefault(family => family.PluginId == entry.Key.Id);
-                if (ProfileSatisfied(entry, pluginFamilySnapshot))
+                PluginFamilySnapshot current = manager.CurrentCatalog.Families.SingleOrDefault(family => family.PluginId == entry.Key.Id);
+                if (ProfileSatisfied(entry, current))
                 {
                     // A satisfied enabled entry is preserved only while its bindings are current;
                     // otherwise it is selected again.
-                    if (!entry.RequestedEnabled || manager.HasCurrentBindings(pluginFamilySnapshot.SelectedCandidate, PluginDependencyGraph.Create(manager.SelectedDeclarations(), manager.RoleProviders())))
+                    if (!entry.RequestedEnabled || manager.HasCurrentBindings(current.SelectedCandidate, PluginDependencyGraph.Create(manager.SelectedDeclarations(), manager.RoleProviders())))
                     {
                         outcomes[key] = (ProfileEntryOutcome.AlreadySatisfied, null);
                         return ImmutableArray<PluginActivationResult>.Empty;
@@ -115,10 +115,10 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     }
                 }
 
-                PluginActivationResult pluginActivationResult = results.FirstOrDefault();
+                PluginActivationResult first = results.FirstOrDefault();
                 // Only the first activation result sets the outcome; a Skipped result replaces its
                 // diagnostic with a fixed message.
-                outcomes[key] = (ProfileOutcome(pluginActivationResult), (pluginActivationResult != null && pluginActivationResult.Outcome == PluginActivationOutcome.Skipped) ? "The requested candidate is skipped by the load log." : pluginActivationResult?.Diagnostic);
+                outcomes[key] = (ProfileOutcome(first), (first != null && first.Outcome == PluginActivationOutcome.Skipped) ? "The requested candidate is skipped by the load log." : first?.Diagnostic);
                 return results;
             }
             catch (PluginTransitionReplanException)
