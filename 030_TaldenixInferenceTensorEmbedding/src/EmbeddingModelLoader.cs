@@ -19,13 +19,12 @@ throw new InvalidDataException("The installed embedding artifact is missing or c
 
 // Loading runs on the thread pool so the caller is not blocked; the token is only checked before
 // it starts.
-IEmbeddingModel model = await Task.Run(() => EmbeddingModel.Load(path, new EmbeddingModelOptions
+return await Task.Run(() => EmbeddingModel.Load(path, new EmbeddingModelOptions
 {
 Backend = BackendName(backend),
 MaxTokens = architecture.MaximumInputTokens,
 ModelName = definition.Key.ModelId
 })).ConfigureAwait(false);
-return model;
 }
 
 private static string BackendName(TensorBackendKind backend) => backend switch

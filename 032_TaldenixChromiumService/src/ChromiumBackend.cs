@@ -119,11 +119,10 @@ internal sealed class ChromiumDispatcher(ChromiumRuntime runtime)
             runtime.RequireServing();
             if (operation == "chromium.initialize")
             {
-                var response = Json(new ChromiumInitialized(
+                return Json(new ChromiumInitialized(
                     await runtime.InitializeAsync(
                         Parse<InitializeChromium>(json).Root,
                         token)));
-                return response;
             }
 
             // Shutdown must be checked before RequireRunning, so a service that was never
@@ -137,10 +136,9 @@ internal sealed class ChromiumDispatcher(ChromiumRuntime runtime)
             runtime.RequireRunning();
             if (operation == "chromium.create")
             {
-                var response = Json(new BrowserCreated(
+                return Json(new BrowserCreated(
                     await (await runtime.OnUiAsync(() => runtime.Create(Parse<CreateBrowser>(json))))
                         .WaitAsync(token)));
-                return response;
             }
 
             // Every other operation needs a browserId, and a missing or malformed one ends up as

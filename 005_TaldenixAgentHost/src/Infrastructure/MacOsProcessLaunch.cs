@@ -226,7 +226,7 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
         if (plan.DataStoreRoot is null) return string.Empty;
         var stores = string.Concat(Enumerable.Range(0, plan.DataStores.Count).Select(index =>
             $" (require-all (subpath (param \"STORE_{index}\")) (require-not (literal (param \"STORE_{index}\"))))"));
-        var content = "\n(deny file-read* file-write* " +
+        return "\n(deny file-read* file-write* " +
             "(regex #\"/\\.agent-ds/data-store/\") " +
             $"(subpath (param \"DATA_STORE\")){stores}" +
             ")\n(deny file-write* (regex #\"/\\.agent-ds/data-store$\"))" +
@@ -234,7 +234,6 @@ internal sealed class MacOsProcessLaunch : IProcessLaunch
             "\n(deny file-write-unlink (literal (param \"STORE_HOLDER\")))" +
             string.Concat(Enumerable.Range(0, plan.DataStores.Count).Select(index =>
                 $"\n(deny file-write-unlink (literal (param \"HOLDER_{index}\")))"));
-        return content;
     }
 
     // The per-user temporary folder ($TMPDIR).
