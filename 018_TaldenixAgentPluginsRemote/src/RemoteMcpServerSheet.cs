@@ -212,9 +212,9 @@ sealed class RemoteMcpServerSheet
 		// removed without its project list having been read.
 		if (await page.ProjectsAsync(RemoteMcpView.Act("account.projects", key, project) with { AccountId = account.Id }).ConfigureAwait(true) is not { } conflict)
 			return;
-		var using_ = conflict.Projects.Count is 0 ? string.Empty
+		var usedBy = conflict.Projects.Count is 0 ? string.Empty
 			: " These projects use it: " + string.Join(", ", conflict.Projects) + ".";
-		if (await page.ConfirmAsync(new("Remove account", "Remove the account " + account.Label + " and its credentials from that Harness?" + using_, "Remove")).ConfigureAwait(true)
+		if (await page.ConfirmAsync(new("Remove account", "Remove the account " + account.Label + " and its credentials from that Harness?" + usedBy, "Remove")).ConfigureAwait(true)
 			&& await page.ActAsync(RemoteMcpView.Act("account.remove", key, project) with { AccountId = account.Id }).ConfigureAwait(true))
 			labels.Remove(account.Id);
 	}
