@@ -42,7 +42,7 @@ public sealed class WorkflowGuidance(ToolImplementation group, IReadOnlyList<Too
     public string Block(GroupTools tools)
     {
         ArgumentNullException.ThrowIfNull(tools);
-        StringBuilder out_ = new();
+        StringBuilder block = new();
         foreach (ToolClause clause in clauses)
         {
             string? rendered = clause.Render(tools);
@@ -55,19 +55,19 @@ public sealed class WorkflowGuidance(ToolImplementation group, IReadOnlyList<Too
             // clause. break rather than continue keeps clauses in order: once one does not fit, no
             // later and shorter one is added. For example, with 1495 characters already written, a
             // 10-character clause needs 1506 and stops the block.
-            if (out_.Length + rendered.Length + 1 > MaximumLength)
+            if (block.Length + rendered.Length + 1 > MaximumLength)
             {
                 break;
             }
 
-            if (out_.Length > 0)
+            if (block.Length > 0)
             {
-                out_.Append(' ');
+                block.Append(' ');
             }
 
-            out_.Append(rendered);
+            block.Append(rendered);
         }
 
-        return out_.ToString();
+        return block.ToString();
     }
 }

@@ -89,17 +89,17 @@ internal sealed class GoalComposer : IComposerCommandSource
         // end when the input is one word.
         var boundary = 0;
         while (boundary < text.Length && !char.IsWhiteSpace(text[boundary])) boundary++;
-        var token_ = GoalTick.Read(text[..boundary]);
-        if (token_.Kind == GoalTickTokenKind.Refused)
+        var tick = GoalTick.Read(text[..boundary]);
+        if (tick.Kind == GoalTickTokenKind.Refused)
             return new ComposerInvocationResult(null,
                 "A tick is a whole number of minutes or hours, at least 1m, such as 2m or 1h.");
 
         // With no tick word the goal is set with a 2-minute tick; "now" and a tick word replace
         // this with the minutes the token carries.
         int? minutes = 2;
-        if (token_.Kind is GoalTickTokenKind.Now or GoalTickTokenKind.Tick)
+        if (tick.Kind is GoalTickTokenKind.Now or GoalTickTokenKind.Tick)
         {
-            minutes = token_.Minutes;
+            minutes = tick.Minutes;
             text = text[boundary..].Trim();
             // A tick with no objective after it only changes the tick, so the current goal is left
             // in place and no replacement is confirmed.

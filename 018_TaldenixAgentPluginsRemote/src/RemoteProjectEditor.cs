@@ -411,9 +411,9 @@ internal sealed class RemoteProjectEditor
 
         try
         {
-            var checked_ = await this.Control.RequestAsync<RemoteProjectChecked>(
+            var result = await this.Control.RequestAsync<RemoteProjectChecked>(
                 "project.check", edited.ToCheck(), "project.check").ConfigureAwait(true);
-            edited.Checked = checked_.WorkspaceRepositories;
+            edited.Checked = result.WorkspaceRepositories;
             this.Show(null);
         }
         catch (Exception exception)

@@ -99,8 +99,8 @@ internal sealed class GitReconciler
             if (view is not null) return new ViewWork(sourceId, view.WorktreeId, true);
             var checkoutRoot = known.Repositories.Values.FirstOrDefault(r => Same(r.Root, target)).CheckoutRoot;
             if (checkoutRoot is not null) return new RepositoryWork(sourceId, checkoutRoot);
-            var known_ = known.Views.Values.FirstOrDefault(v => Same(v.GitDirectory, target));
-            return known_ is not null && known.Repositories.TryGetValue(known_.RepositoryId, out var stored)
+            var gitView = known.Views.Values.FirstOrDefault(v => Same(v.GitDirectory, target));
+            return gitView is not null && known.Repositories.TryGetValue(gitView.RepositoryId, out var stored)
                 ? new RepositoryWork(sourceId, stored.CheckoutRoot)
                 : null;
         }

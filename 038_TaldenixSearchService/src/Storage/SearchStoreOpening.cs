@@ -93,7 +93,7 @@ internal sealed class SearchStoreOpening : IAsyncDisposable
             long observeStarted = Stopwatch.GetTimestamp();
             bool observeCompleted = false;
             string observeDisposition = "new-root";
-            bool private_ = false;
+            bool copyImage = false;
             bool legacyImage = false;
             bool reuse;
             try
@@ -130,8 +130,8 @@ internal sealed class SearchStoreOpening : IAsyncDisposable
                     this.Evidence.RecordedCommit is { } recorded && this.Matches(recorded, incoming);
                 // A new private root is copied only from an existing image. A missing store starts
                 // empty, and a legacy store starts empty and is then imported.
-                private_ = !missingImage && !legacyImage && !reuse;
-                observeDisposition = reuse ? "reuse" : private_ ? "copy" : legacyImage ? "import" : "new-root";
+                copyImage = !missingImage && !legacyImage && !reuse;
+                observeDisposition = reuse ? "reuse" : copyImage ? "copy" : legacyImage ? "import" : "new-root";
                 observeCompleted = true;
             }
             finally
@@ -143,7 +143,7 @@ internal sealed class SearchStoreOpening : IAsyncDisposable
             // The prepared flag marks the database as an unpublished private generation. A reused
             // root is already the committed one, so it is false.
             Volatile.Write(ref this.prepared, !reuse);
-            if (private_)
+            if (copyImage)
             {
                 string source = this.committedRoot?.RelativeRoot
                     ?? throw SearchStoreIdentity.SchemaError();

@@ -138,16 +138,16 @@ public sealed class HostBox :
     protected override async Task<Shown> ReadAsync(CancellationToken cancellationToken)
     {
         var state = await application.GetStateAsync(cancellationToken);
-        PluginCatalogSnapshot? event_;
+        PluginCatalogSnapshot? pending;
         // The pending snapshot is taken and cleared under the lock, so each delivered snapshot is
         // consumed by at most one read.
         lock (deliveryGate)
         {
-            event_ = delivered;
+            pending = delivered;
             delivered = null;
         }
         // With nothing delivered since the last read, the catalog is fetched directly instead.
-        var next = event_ ?? await manager.ReadCatalogAsync(cancellationToken);
+        var next = pending ?? await manager.ReadCatalogAsync(cancellationToken);
         // A read never moves the shown catalog backwards: a fetched catalog older than the one
         // already held is ignored, and equal revisions replace it.
         if (next.Revision >= catalog.Revision)
