@@ -35,8 +35,8 @@ public sealed class EcdhP256RelayCipher : IRelayCipher
         // Layout is a 2-byte big-endian key length, the ephemeral SubjectPublicKeyInfo, a 12-byte
         // nonce, the ciphertext (same length as the plaintext) and a 16-byte tag; a 91-byte key
         // and 10-byte plaintext give 2+91+12+10+16 = 131 bytes.
-        byte[] sealed_ = new byte[LengthPrefixBytes + ephemeralPublicKey.Length + NonceBytes + plaintext.Length + TagBytes];
-        var span = sealed_.AsSpan();
+        byte[] envelope = new byte[LengthPrefixBytes + ephemeralPublicKey.Length + NonceBytes + plaintext.Length + TagBytes];
+        var span = envelope.AsSpan();
         BinaryPrimitives.WriteUInt16BigEndian(span, checked((ushort)ephemeralPublicKey.Length));
         ephemeralPublicKey.CopyTo(span[LengthPrefixBytes..]);
         var nonce = span.Slice(LengthPrefixBytes + ephemeralPublicKey.Length, NonceBytes);
@@ -48,7 +48,7 @@ public sealed class EcdhP256RelayCipher : IRelayCipher
             aes.Encrypt(nonce, plaintext, cipherText, tag);
 
         CryptographicOperations.ZeroMemory(key);
-        return sealed_;
+        return envelope;
     }
 
     public byte[] Open(RelayKeyPair keyPair, ReadOnlySpan<byte> sealedMessage)

@@ -45,7 +45,7 @@ internal sealed class RemoteHostUpdateView : UserControl
         "pending" => "Installing" + (update.Version is { } version ? " to " + version : string.Empty),
         "updated" => "Updated" + (update.Version is { } version ? " to " + version : string.Empty),
         "rolledBack" => "Rolled back: " + (update.Reason ?? "it did not pass its check") + ". The previous build is running." + (update.LogPath is { } where ? " Log: " + where : string.Empty),
-        "failed" => "Failed: " + (update.Reason ?? "no reason was recorded") + "." + (update.LogPath is { } out_ ? " Log: " + out_ : string.Empty),
+        "failed" => "Failed: " + (update.Reason ?? "no reason was recorded") + "." + (update.LogPath is { } logPath ? " Log: " + logPath : string.Empty),
         var other => other + (update.Version is { } version ? " to " + version : string.Empty)
     };
 

@@ -183,7 +183,7 @@ internal sealed class GitHistoryView : UserControl, IGitView, IDisposable
         TextBlock when = (TextBlock)panel.Children[0];
         TextBlock text = (TextBlock)panel.Children[1];
         // A file commit and a branch's carry their details in different shapes.
-        var (subject, author, time, oid, short_) = item switch
+        var (subject, author, time, oid, shortOid) = item switch
         {
             GitHistoryRow file => (file.Subject, file.Author, file.AuthorTime, file.Oid, file.ShortOid),
             GitCommitRow commit => (commit.Subject, commit.Author, commit.AuthorTime, commit.Oid, commit.ShortOid),
@@ -193,8 +193,8 @@ internal sealed class GitHistoryView : UserControl, IGitView, IDisposable
         when.Text = GitNames.ShortDate(time);
         // The tooltip follows the user's culture and local time, while the commit id line stays as
         // given.
-        ToolTip.SetTip(button, string.Create(CultureInfo.CurrentCulture, $"{subject}\n{author}, {time.ToLocalTime():g}\n{short_}"));
-        AutomationProperties.SetName(button, $"Commit {short_}");
+        ToolTip.SetTip(button, string.Create(CultureInfo.CurrentCulture, $"{subject}\n{author}, {time.ToLocalTime():g}\n{shortOid}"));
+        AutomationProperties.SetName(button, $"Commit {shortOid}");
         // A fresh menu is built on each fill, so a reused row never keeps the items of the commit
         // it showed before.
         var menu = new ContextMenu();
