@@ -63,7 +63,7 @@ internal static class PosixProcessSignals
             {
                 // Signal 9 is the kill signal; any outcome other than success, ESRCH or EPERM
                 // aborts the settlement.
-                var result = PosixInterop.Kill(-group, 9) == 0 ? 0 : Marshal.GetLastPInvokeError();
+                var result = PosixInterop.Kill(-group, Signals.Kill) == 0 ? 0 : Marshal.GetLastPInvokeError();
                 if (result is not 0 and not PosixInterop.NoSuchProcess and not PosixInterop.PermissionDenied)
                     throw new IOException($"Could not settle owned process group {group} (errno {result}).");
                 if (result == PosixInterop.PermissionDenied && !reported)

@@ -735,7 +735,7 @@ WITH RECURSIVE account(Id) AS (
             // Every node whose parent sits at a multiple of 256 anchors to that parent; others
             // inherit the parent's anchor. Example: parent at position 512 gives anchor = parent
             // id, parent at 513 passes its own anchor on.
-            node.Anchor = parent.Position % 256 == 0 ? parent.Id : parent.Anchor;
+            node.Anchor = parent.Position % AnchorInterval == 0 ? parent.Id : parent.Anchor;
         }
         else { node.ParentId = null; node.Position = 0; node.Anchor = null; }
         node.OriginKind = principal.Kind; node.OriginId = principal.Id;
