@@ -57,8 +57,8 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                     return item.Candidate.PluginId == pluginId;
                 } ))?.Candidate;
                 if (designated != null) {
-                    if (System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((System.Collections.Generic.IEnumerable<PluginDiscoveredFamily>)(await ScanInstalledAsync(cancellationToken).ConfigureAwait(false)).Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily item) => {
-                        return (System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>)item.Candidates;
+                    if (System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((await ScanInstalledAsync(cancellationToken).ConfigureAwait(false)).Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily item) => {
+                        return item.Candidates;
                     } )), new System.Func<PluginDiscoveredCandidate, bool>((PluginDiscoveredCandidate item) => {
                         return item.Key == designated;
                     } ))) {
@@ -132,7 +132,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                     try {
                         // Uses the caller's expected ledger when one is given, so a retirement
                         // planned against an older revision cannot be applied to a newer one.
-                        roots = generations.RequestRetirementBatch((System.Collections.Generic.IEnumerable<string>)new string[]{pluginId}, (expected ?? revision).Ledger).Roots;
+                        roots = generations.RequestRetirementBatch(new string[]{pluginId}, (expected ?? revision).Ledger).Roots;
                         break;
                     } catch (PluginTransitionReplanException) when (expected == null) {
                         continue;
@@ -175,13 +175,13 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 // A family counts as core-role if any discovered candidate or any hosted
                 // generation declares roles. When nothing has been discovered yet, only the hosted
                 // generations are checked.
-                declared = System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((System.Collections.Generic.IEnumerable<PluginDiscoveredFamily>)snapshot.Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily family) => {
-                    return (System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>)family.Candidates;
+                declared = System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>(snapshot.Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily family) => {
+                    return family.Candidates;
                 } )), new System.Func<PluginDiscoveredCandidate, bool>((PluginDiscoveredCandidate candidate) => {
                     return candidate.Key.PluginId == pluginId && !candidate.Manifest.Roles.IsEmpty;
                 } ));
             }
-            return declared || System.Linq.Enumerable.Any<PluginHostedGeneration>((System.Collections.Generic.IEnumerable<PluginHostedGeneration>)generations.Capture(), new System.Func<PluginHostedGeneration, bool>((PluginHostedGeneration generation) => {
+            return declared || System.Linq.Enumerable.Any<PluginHostedGeneration>(generations.Capture(), new System.Func<PluginHostedGeneration, bool>((PluginHostedGeneration generation) => {
                 return generation.Candidate.PluginId == pluginId && !generation.Manifest.Roles.IsEmpty;
             } ));
         }
@@ -229,7 +229,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 // Disposing twice is harmless, because Dispose only sets active to zero and
                 // disposes the frame again.
                 if (operation != null) {
-                    ((System.IDisposable)operation).Dispose();
+                    operation.Dispose();
                 }
             }
         }
@@ -238,7 +238,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             // ["a","a"] gives a distinct count of 1 against a length of 2, so it throws.
             if (families.IsDefault || (System.Linq.ImmutableArrayExtensions.Any<string>(families, new System.Func<string, bool>((string id) => {
                 return !PluginIdSyntax.IsValid(id);
-            } )) || System.Linq.Enumerable.Count<string>(System.Linq.Enumerable.Distinct<string>((System.Collections.Generic.IEnumerable<string>)families, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal)) != families.Length)) {
+            } )) || System.Linq.Enumerable.Count<string>(System.Linq.Enumerable.Distinct<string>(families, System.StringComparer.Ordinal)) != families.Length)) {
                 throw new System.ArgumentException("Core restoration requires distinct plugin family identities.", "request");
             }
         }
