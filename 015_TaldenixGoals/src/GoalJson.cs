@@ -16,7 +16,7 @@ internal static class GoalJson
 
     /// <summary>
     /// The <c>goal.set</c> and <c>goal.replace</c> 4 KiB checks, measured as UTF-8 bytes.
-    /// Pure, so the boundary cases are unit-testable (D16).
+    /// Pure, so the boundary cases are unit-testable.
     /// </summary>
     internal static void CheckLimits(string? objective, IReadOnlyList<string>? conditions)
     {

@@ -136,7 +136,7 @@ internal sealed class GoalPacing(TimeProvider clock, Func<Task> onDue, string fe
     /// <summary>
     /// Applies one delivery-time activity reading: a quiet reading with nothing awaited arms
     /// tendency, any other reading disarms it, and a quiet reading with work awaited opens a
-    /// check-in stretch. Returns whether the owner was quiet with nothing awaited (D20).
+    /// check-in stretch. Returns whether the owner was quiet with nothing awaited.
     /// </summary>
     internal bool ApplyTick(Guid owner, long generation, ConversationActivity? activity)
     {
