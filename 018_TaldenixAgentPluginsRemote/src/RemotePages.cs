@@ -140,16 +140,16 @@ internal sealed class RemotePages : IAsyncDisposable
 
             case "toolsources.switch":
             {
-                RemoteToolSourceSwitch value = message.Read<RemoteToolSourceSwitch>();
-                await administration.SetToolSourceEnabledAsync(new ToolSourceSwitchRef(value.Target.PluginId, value.Target.SourceId, value.Target.SourceKey, value.Target.ControlKey, value.Target.ProjectId), value.Enabled, cancellationToken).ConfigureAwait(false);
+                RemoteToolSourceSwitch toggle = message.Read<RemoteToolSourceSwitch>();
+                await administration.SetToolSourceEnabledAsync(new ToolSourceSwitchRef(toggle.Target.PluginId, toggle.Target.SourceId, toggle.Target.SourceKey, toggle.Target.ControlKey, toggle.Target.ProjectId), toggle.Enabled, cancellationToken).ConfigureAwait(false);
                 await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
                 break;
             }
 
             case "toolsources.action":
             {
-                RemoteToolSourceRun value = message.Read<RemoteToolSourceRun>();
-                CommandResult result = await administration.RunToolSourceActionAsync(new ToolSourceActionRef(value.Action.PluginId, value.Action.SourceId, value.Action.SourceKey, value.Action.ControlKey, value.Action.CommandId), value.ProjectId, cancellationToken).ConfigureAwait(false);
+                RemoteToolSourceRun run = message.Read<RemoteToolSourceRun>();
+                CommandResult result = await administration.RunToolSourceActionAsync(new ToolSourceActionRef(run.Action.PluginId, run.Action.SourceId, run.Action.SourceKey, run.Action.ControlKey, run.Action.CommandId), run.ProjectId, cancellationToken).ConfigureAwait(false);
                 // A failed action is raised as an exception rather than replied to as ok. If the
                 // result carries no message, a generic one is used.
                 if (!result.Succeeded)
@@ -162,11 +162,11 @@ internal sealed class RemotePages : IAsyncDisposable
 
             case "toolsources.log":
             {
-                RemoteToolSourceLogRead value = message.Read<RemoteToolSourceLogRead>();
+                RemoteToolSourceLogRead read = message.Read<RemoteToolSourceLogRead>();
                 // AfterSequence lets a controller read only the lines newer than its last read. It
                 // can use the returned NextSequence for the next request. EvictedBefore is sent
                 // along so the controller can tell when older lines were dropped.
-                ToolSourceLogView log = await administration.ReadToolSourceLogAsync(value.PluginId, value.SourceId, value.SourceKey, value.AfterSequence, cancellationToken).ConfigureAwait(false);
+                ToolSourceLogView log = await administration.ReadToolSourceLogAsync(read.PluginId, read.SourceId, read.SourceKey, read.AfterSequence, cancellationToken).ConfigureAwait(false);
                 // The level is sent as its name, not as a number.
                 await ReplyAsync(from, message, "toolsources.log", new RemoteToolSourceLog(log.Lines.Select(line => new RemoteToolSourceLogLine(line.Sequence, line.Entry.Channel, line.Entry.Level.ToString(), line.Entry.Timestamp, line.Entry.Text, line.Entry.DroppedBefore, line.Entry.Truncated)).ToList(), log.NextSequence, log.EvictedBefore), cancellationToken).ConfigureAwait(false);
                 break;
