@@ -21,7 +21,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>));
         }
         internal System.Threading.Tasks.Task SetFallbackCandidateAsync(Taldenix.Agent.Plugin.CandidateKey candidate, bool fallback, System.Threading.CancellationToken cancellationToken = default) {
-            System.ArgumentNullException.ThrowIfNull((object)candidate, "candidate");
+            System.ArgumentNullException.ThrowIfNull(candidate);
             // Marking a fallback goes through the family transition path, but with lifecycle
             // false.
             return TransitionAsync(candidate.PluginId, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>>>(async (System.Threading.CancellationToken token) => {
@@ -39,14 +39,14 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>), true);
         }
         internal System.Threading.Tasks.Task ReleaseBlockedCandidateAsync(Taldenix.Agent.Plugin.CandidateKey candidate, System.Threading.CancellationToken cancellationToken = default) {
-            System.ArgumentNullException.ThrowIfNull((object)candidate, "candidate");
+            System.ArgumentNullException.ThrowIfNull(candidate);
             return AdmitOperationAsync(System.Collections.Immutable.ImmutableArray<string>.Empty, new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>>>(async (System.Threading.CancellationToken token) => {
                 await journal.ReleaseCandidateAsync(candidate, token).ConfigureAwait(false);
                 return System.Collections.Immutable.ImmutableArray<PluginActivationResult>.Empty;
             } ), cancellationToken, false, null, true, default(System.Collections.Immutable.ImmutableArray<string>), true);
         }
         private async System.Threading.Tasks.Task<System.Collections.Immutable.ImmutableArray<PluginActivationResult>> SelectCoreAsync(string pluginId, Taldenix.Agent.Plugin.CandidateSelection selection, bool enable, System.Threading.CancellationToken cancellationToken) {
-            System.ArgumentNullException.ThrowIfNull((object)selection, "selection");
+            System.ArgumentNullException.ThrowIfNull(selection);
             Taldenix.Agent.Plugin.CandidateKey bundled = null;
             // A bundled default is only honoured in Default mode, and only when it is still among
             // the installed candidates found by a fresh scan. If it is missing, bundled stays null
@@ -56,9 +56,9 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 Taldenix.Agent.Plugin.CandidateKey designated = System.Linq.ImmutableArrayExtensions.SingleOrDefault<PluginBundledDefault>(options.BundledDefaults, new System.Func<PluginBundledDefault, bool>((PluginBundledDefault item) => {
                     return item.Candidate.PluginId == pluginId;
                 } ))?.Candidate;
-                if ((object)designated != null) {
-                    if (System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((System.Collections.Generic.IEnumerable<PluginDiscoveredFamily>)(await ScanInstalledAsync(cancellationToken).ConfigureAwait(false)).Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily item) => {
-                        return (System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>)item.Candidates;
+                if (designated != null) {
+                    if (System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((await ScanInstalledAsync(cancellationToken).ConfigureAwait(false)).Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily item) => {
+                        return item.Candidates;
                     } )), new System.Func<PluginDiscoveredCandidate, bool>((PluginDiscoveredCandidate item) => {
                         return item.Key == designated;
                     } ))) {
@@ -125,16 +125,16 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 // the loop recaptures the revision and tries again until a batch is accepted.
                 lock (planningGate) {
                     PluginTransitionRevision revision = this.CaptureTransitionRevision(pluginId);
-                    if ((object)expected != null && !expected.EquivalentTo(revision)) {
+                    if (expected != null && !expected.EquivalentTo(revision)) {
                         throw new PluginTransitionReplanException();
                     }
                     this.RequireTransitionCoverage(revision.Scope);
                     try {
                         // Uses the caller's expected ledger when one is given, so a retirement
                         // planned against an older revision cannot be applied to a newer one.
-                        roots = generations.RequestRetirementBatch((System.Collections.Generic.IEnumerable<string>)new string[]{pluginId}, (expected ?? revision).Ledger).Roots;
+                        roots = generations.RequestRetirementBatch(new string[]{pluginId}, (expected ?? revision).Ledger).Roots;
                         break;
-                    } catch (PluginTransitionReplanException) when ((object)expected == null) {
+                    } catch (PluginTransitionReplanException) when (expected == null) {
                         continue;
                     }
                 }
@@ -169,19 +169,19 @@ namespace Taldenix.Agent.Host.Core.Plugins {
         private bool IsCoreRoleFamily(string pluginId) {
             PluginDiscoverySnapshot snapshot = Discovered;
             bool declared;
-            if ((object)snapshot == null) {
+            if (snapshot == null) {
                 declared = false;
             } else {
                 // A family counts as core-role if any discovered candidate or any hosted
                 // generation declares roles. When nothing has been discovered yet, only the hosted
                 // generations are checked.
-                declared = System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>((System.Collections.Generic.IEnumerable<PluginDiscoveredFamily>)snapshot.Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily family) => {
-                    return (System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>)family.Candidates;
+                declared = System.Linq.Enumerable.Any<PluginDiscoveredCandidate>(System.Linq.Enumerable.SelectMany<PluginDiscoveredFamily, PluginDiscoveredCandidate>(snapshot.Families, new System.Func<PluginDiscoveredFamily, System.Collections.Generic.IEnumerable<PluginDiscoveredCandidate>>((PluginDiscoveredFamily family) => {
+                    return family.Candidates;
                 } )), new System.Func<PluginDiscoveredCandidate, bool>((PluginDiscoveredCandidate candidate) => {
                     return candidate.Key.PluginId == pluginId && !candidate.Manifest.Roles.IsEmpty;
                 } ));
             }
-            return declared || System.Linq.Enumerable.Any<PluginHostedGeneration>((System.Collections.Generic.IEnumerable<PluginHostedGeneration>)generations.Capture(), new System.Func<PluginHostedGeneration, bool>((PluginHostedGeneration generation) => {
+            return declared || System.Linq.Enumerable.Any<PluginHostedGeneration>(generations.Capture(), new System.Func<PluginHostedGeneration, bool>((PluginHostedGeneration generation) => {
                 return generation.Candidate.PluginId == pluginId && !generation.Manifest.Roles.IsEmpty;
             } ));
         }
@@ -229,7 +229,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 // Disposing twice is harmless, because Dispose only sets active to zero and
                 // disposes the frame again.
                 if (operation != null) {
-                    ((System.IDisposable)operation).Dispose();
+                    operation.Dispose();
                 }
             }
         }
@@ -238,7 +238,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             // ["a","a"] gives a distinct count of 1 against a length of 2, so it throws.
             if (families.IsDefault || (System.Linq.ImmutableArrayExtensions.Any<string>(families, new System.Func<string, bool>((string id) => {
                 return !PluginIdSyntax.IsValid(id);
-            } )) || System.Linq.Enumerable.Count<string>(System.Linq.Enumerable.Distinct<string>((System.Collections.Generic.IEnumerable<string>)families, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal)) != families.Length)) {
+            } )) || System.Linq.Enumerable.Count<string>(System.Linq.Enumerable.Distinct<string>(families, System.StringComparer.Ordinal)) != families.Length)) {
                 throw new System.ArgumentException("Core restoration requires distinct plugin family identities.", "request");
             }
         }
@@ -260,7 +260,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
                 OwnsLoadQueue = ownsLoadQueue;
                 // Each operation's policy frame is chained to its parent's frame, mirroring the
                 // chain of operations.
-                Frame = new PluginPolicyInvocation((object)this, parent?.Frame);
+                Frame = new PluginPolicyInvocation(this, parent?.Frame);
             }
             internal PluginManager.ManagerOperation Parent {
                 get;
@@ -291,7 +291,7 @@ namespace Taldenix.Agent.Host.Core.Plugins {
             internal bool IsActiveFor(PluginManager manager) {
                 // An operation counts as active only for the manager that created it, and only
                 // until it is disposed.
-                return (object)owner == (object)manager && System.Threading.Volatile.Read(in active) != 0;
+                return owner == manager && System.Threading.Volatile.Read(in active) != 0;
             }
             public void Dispose() {
                 System.Threading.Interlocked.Exchange(ref active, 0);

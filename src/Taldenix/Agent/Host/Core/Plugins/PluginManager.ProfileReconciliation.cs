@@ -37,12 +37,12 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     continue;
                 }
 
-                PluginDiscoveredFamily pluginDiscoveredFamily = plugins.Families.SingleOrDefault(item => item.PluginId == entry.Key.Id);
-                (PluginDiscoveredCandidate pluginDiscoveredCandidate, ProfileEntry value) = manager.ResolveProfileCandidate(entry, plugins, resolveNewest);
-                resolved[entry.Key] = value;
+                PluginDiscoveredFamily installed = plugins.Families.SingleOrDefault(item => item.PluginId == entry.Key.Id);
+                (PluginDiscoveredCandidate candidate, ProfileEntry resolvedEntry) = manager.ResolveProfileCandidate(entry, plugins, resolveNewest);
+                resolved[entry.Key] = resolvedEntry;
                 // A family whose installed candidates include any other kind than the entry's is
                 // rejected whole, even if the chosen candidate matches.
-                if (pluginDiscoveredFamily is not null && pluginDiscoveredFamily.Candidates.Any(item => item.Manifest.Kind != entry.Key.Kind))
+                if (installed is not null && installed.Candidates.Any(item => item.Manifest.Kind != entry.Key.Kind))
                 {
                     outcomes[entry.Key] = (ProfileEntryOutcome.Incompatible, "The installed family kind does not match the profile entry.");
                 }
@@ -51,7 +51,7 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                     // A null declaration means the family should end up with no active candidate:
                     // the entry asks for it disabled, nothing resolved, or the resolved candidate
                     // has problems.
-                    builder[entry.Key.Id] = (!entry.RequestedEnabled || pluginDiscoveredCandidate == null || !pluginDiscoveredCandidate.Problems.IsEmpty) ? null : pluginDiscoveredCandidate;
+                    builder[entry.Key.Id] = (!entry.RequestedEnabled || candidate == null || !candidate.Problems.IsEmpty) ? null : candidate;
                 }
             }
 
@@ -71,13 +71,13 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             manager.ValidateTransitionGraph(null);
             // Only entries still without an outcome get an apply callback, keyed by plugin Id;
             // each uses its resolved entry, or the original when none was recorded.
-            Dictionary<string, Func<CancellationToken, Task<ImmutableArray<PluginActivationResult>>>> dictionary = profile.Entries
+            Dictionary<string, Func<CancellationToken, Task<ImmutableArray<PluginActivationResult>>>> requests = profile.Entries
                 .Where(entry => !outcomes.ContainsKey(entry.Key))
                 .ToDictionary(
                     entry => entry.Key.Id,
                     entry => (Func<CancellationToken, Task<ImmutableArray<PluginActivationResult>>>)(entryToken => ApplyEntryAsync(entry.Key, resolved.GetValueOrDefault(entry.Key, entry), entryToken)),
                     StringComparer.Ordinal);
-            await manager.ReconcileDependentsAsync(affected, reconciled, attempts, token, dictionary).ConfigureAwait(false);
+            await manager.ReconcileDependentsAsync(affected, reconciled, attempts, token, requests).ConfigureAwait(false);
             return attempts.ToImmutableArray();
         }
 
@@ -87,39 +87,39 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
             {
                 manager.ThrowIfCoreRoleFamily(entry.Key.Id);
 
-                PluginFamilySnapshot pluginFamilySnapshot = manager.CurrentCatalog.Families.SingleOrDefault(family => family.PluginId == entry.Key.Id);
-                if (ProfileSatisfied(entry, pluginFamilySnapshot))
+                PluginFamilySnapshot current = manager.CurrentCatalog.Families.SingleOrDefault(family => family.PluginId == entry.Key.Id);
+                if (ProfileSatisfied(entry, current))
                 {
                     // A satisfied enabled entry is preserved only while its bindings are current;
                     // otherwise it is selected again.
-                    if (!entry.RequestedEnabled || manager.HasCurrentBindings(pluginFamilySnapshot.SelectedCandidate, PluginDependencyGraph.Create(manager.SelectedDeclarations(), manager.RoleProviders())))
+                    if (!entry.RequestedEnabled || manager.HasCurrentBindings(current.SelectedCandidate, PluginDependencyGraph.Create(manager.SelectedDeclarations(), manager.RoleProviders())))
                     {
                         outcomes[key] = (ProfileEntryOutcome.AlreadySatisfied, null);
                         return ImmutableArray<PluginActivationResult>.Empty;
                     }
                 }
 
-                ImmutableArray<PluginActivationResult> immutableArray;
+                ImmutableArray<PluginActivationResult> results;
                 if (entry.RequestedEnabled)
                 {
-                    immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: true, token).ConfigureAwait(false);
+                    results = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: true, token).ConfigureAwait(false);
                 }
                 else
                 {
-                    immutableArray = await manager.DisableCoreAsync(entry.Key.Id, token).ConfigureAwait(false);
+                    results = await manager.DisableCoreAsync(entry.Key.Id, token).ConfigureAwait(false);
                     // An empty disable result falls back to a selection that may not reuse the
                     // current candidate.
-                    if (immutableArray.IsEmpty)
+                    if (results.IsEmpty)
                     {
-                        immutableArray = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: false, token).ConfigureAwait(false);
+                        results = await manager.SelectCoreAsync(entry.Key.Id, entry.Selection, enable: false, token).ConfigureAwait(false);
                     }
                 }
 
-                PluginActivationResult pluginActivationResult = immutableArray.FirstOrDefault();
+                PluginActivationResult first = results.FirstOrDefault();
                 // Only the first activation result sets the outcome; a Skipped result replaces its
                 // diagnostic with a fixed message.
-                outcomes[key] = (ProfileOutcome(pluginActivationResult), (pluginActivationResult != null && pluginActivationResult.Outcome == PluginActivationOutcome.Skipped) ? "The requested candidate is skipped by the load log." : pluginActivationResult?.Diagnostic);
-                return immutableArray;
+                outcomes[key] = (ProfileOutcome(first), (first != null && first.Outcome == PluginActivationOutcome.Skipped) ? "The requested candidate is skipped by the load log." : first?.Diagnostic);
+                return results;
             }
             catch (PluginTransitionReplanException)
             {
@@ -135,9 +135,9 @@ public sealed partial class PluginManager : IAsyncDisposable, IPluginManager, IP
                 outcomes[key] = (ProfileEntryOutcome.Missing, ex.Message);
                 return ImmutableArray<PluginActivationResult>.Empty;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                outcomes[key] = (ProfileEntryOutcome.Failed, ex2.GetType().Name + ": " + ex2.Message);
+                outcomes[key] = (ProfileEntryOutcome.Failed, ex.GetType().Name + ": " + ex.Message);
                 return ImmutableArray<PluginActivationResult>.Empty;
             }
         }
