@@ -16,7 +16,7 @@ public sealed record ProviderSessionRequest(
     bool Relay = false);
 
 /// <summary>
-/// Composed-flow request (ADR 001 §6.3): derive the authorize URL. No provider is chosen here —
+/// Composed-flow request: derive the authorize URL. No provider is chosen here —
 /// provider selection happens on the provider-agnostic consent page, which the caller directs the
 /// user's browser to.
 /// </summary>
@@ -36,7 +36,7 @@ public sealed record ProviderRelayRequest(string RelayId);
 /// The broker's reply for a claimed relay session. <c>Handoff</c> is the relay fragment to return
 /// to the callback application; <c>Error</c> or <c>State</c> is set when the provider consent
 /// ended without a code. When present, <c>Code</c> carries the authorization code and
-/// <c>Issuer</c> the RFC 9207 issuer identifier (ADR 004 §3.8); both default to <c>null</c>.
+/// <c>Issuer</c> the RFC 9207 issuer identifier; both default to <c>null</c>.
 /// </summary>
 public sealed record ProviderRelayResponse(
     string Handoff,

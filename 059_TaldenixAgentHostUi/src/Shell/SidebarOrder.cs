@@ -6,8 +6,8 @@ using Taldenix.Agent.Host.Core.Session;
 namespace Taldenix.Agent.Host.Ui.Shell
 {
   /// <summary>
-  /// Turns a row dropped on an anchor row into the position it takes
-  /// (UI-PLATFORM §5, PROJECTS §7). Projects are reordered on the top-level
+  /// Turns a row dropped on an anchor row into the position it takes.
+  /// Projects are reordered on the top-level
   /// list and sessions within their own project; a drop that would not move
   /// anything yields no arrangement. Pure: it reads the navigation and decides.
   /// </summary>

@@ -12,14 +12,14 @@ using Spinner = Taldenix.Agent.Common.UI.Controls.Spinner;
 namespace Taldenix.Agent.Host.Ui.Components.Sidebar
 {
   /// <summary>
-  /// The leading glyphs of sidebar rows and tabs (SDUCK-21, UI-PLATFORM §5): a
+  /// The leading glyphs of sidebar rows and tabs: a
   /// project's icon and the working spinner shared by rows and tabs. Views keep
   /// control over where the glyph sits; these own the look.
   /// </summary>
   public static class Glyphs
   {
     /// <summary>
-    /// A new project's glyph (SDUCK-29): the project's own icon, tinted in its
+    /// A new project's glyph: the project's own icon, tinted in its
     /// colour when it has one and shown in its natural colours otherwise.
     /// </summary>
     public static Icon Project(string icon = "", string color = "", double size = 18)
@@ -52,7 +52,7 @@ namespace Taldenix.Agent.Host.Ui.Components.Sidebar
     }
 
     /// <summary>
-    /// The spinner that labels which session has work in flight (SDUCK-20).
+    /// The spinner that labels which session has work in flight.
     /// </summary>
     public static Spinner Working(string label)
     {
@@ -64,7 +64,7 @@ namespace Taldenix.Agent.Host.Ui.Components.Sidebar
   }
 
   /// <summary>
-  /// The attention dot on sidebar rows and tabs (SDUCK-20, UI-PLATFORM §4): it
+  /// The attention dot on sidebar rows and tabs: it
   /// carries a style class for an unseen request, a seen request or new output,
   /// and describes its level in its tooltip and accessible name.
   /// </summary>
@@ -119,7 +119,7 @@ namespace Taldenix.Agent.Host.Ui.Components.Sidebar
   /// <summary>
   /// A row's working spinner and attention dot as one glyph cell: the spinner a
   /// running session shows while it works and the dot it raises for new
-  /// output or an awaited reply (UI-PLATFORM §4, SDUCK-20). Both live in one
+  /// output or an awaited reply. Both live in one
   /// place, so rows and tabs show the same signal; call sites need only set
   /// the two states they already track.
   /// </summary>
