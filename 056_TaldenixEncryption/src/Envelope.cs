@@ -6,7 +6,7 @@ using System.Text;
 namespace Taldenix.Encryption;
 
 /// <summary>
-/// Field encryption for stores whose rows mix encrypted and plaintext columns (§4.6).
+/// Field encryption for stores whose rows mix encrypted and plaintext columns.
 ///
 /// Layout of a sealed value:
 ///
@@ -24,7 +24,7 @@ public static class Envelope
     /// <summary>The envelope format this library writes and reads.</summary>
     public const byte FormatVersion = 1;
 
-    /// <summary>A field is a name or token, never bulk data (§4.5); this bounds decryption memory.</summary>
+    /// <summary>A field is a name or token, never bulk data; this bounds decryption memory.</summary>
     public const int MaxPlaintextBytes = 64 * 1024 * 1024;
 
     private const int NonceLength = 12;

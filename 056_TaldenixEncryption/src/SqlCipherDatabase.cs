@@ -11,8 +11,6 @@ namespace Taldenix.Encryption;
 
 /// <summary>
 /// A SQLite database this machine's master key protects, opened with SQLCipher and its raw key.
-///
-/// <seealso href="doc/design.md">§4.2</seealso>, <seealso href="doc/design.md">§4.4</seealso>
 /// </summary>
 public sealed class SqlCipherDatabase : IDisposable
 {
@@ -215,7 +213,7 @@ public sealed class SqlCipherDatabase : IDisposable
         }
     }
 
-    /// <summary>The store key in the <c>x'&lt;hex&gt;'</c> form <c>PRAGMA key</c> accepts (§4.4).</summary>
+    /// <summary>The store key in the <c>x'&lt;hex&gt;'</c> form <c>PRAGMA key</c> accepts.</summary>
     /// <remarks>ASCII bytes, which is what <c>sqlite3_key_v2</c> expects as <c>const void*</c>.</remarks>
     internal static byte[] RawKeyBytes(StoreKey key) =>
         Encoding.ASCII.GetBytes("x'" + Convert.ToHexString(key.Bytes) + "'");
