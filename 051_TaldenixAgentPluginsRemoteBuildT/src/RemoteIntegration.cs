@@ -100,7 +100,7 @@ internal sealed class BuildsHandler : IRemoteParentHandler
 				await transfers.SendAsync(from, message, read.TransferId, async token =>
 				{
 					var page = await runs.ReadAsync(new ConversationOwner(read.OwnerId), read.RunId, read.Section, read.Start ?? 0, token).ConfigureAwait(false);
-					return (object)new RemoteBuildPage(page.Section, page.Frame, page.Units, page.Next);
+					return new RemoteBuildPage(page.Section, page.Frame, page.Units, page.Next);
 				}, cancellationToken).ConfigureAwait(false);
 				return;
 			}

@@ -225,7 +225,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
         var sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes));
         data["sha256"] = sha256;
         data["size"] = (long)bytes.Length;
-        outcome.Heading(string.Create(CultureInfo.InvariantCulture, $"{path.Path} (pdf; {(long)bytes.Length} bytes; sha256 {sha256})"));
+        outcome.Heading(string.Create(CultureInfo.InvariantCulture, $"{path.Path} (pdf; {bytes.Length} bytes; sha256 {sha256})"));
         outcome.Result.AddContent(new ToolBinaryContent(ToolBinaryKind.Document, PdfMediaType, bytes, Path.GetFileName(path.Path)));
         outcome.Result.AddLine("The PDF follows as a document part.");
     }

@@ -117,8 +117,7 @@ public sealed class HuggingFaceModelSource : ITensorModelSource, ITensorArtifact
 			var template = Text(gguf, "chat_template");
 			// The chat-template flag has three states: null when gguf has no template string,
 			// false when the string is blank, and true otherwise.
-			var candidate = new TensorModelCandidate(Id, new TensorCandidateSelection(account, identity, selection.Variant), new TensorCandidateMetadata(architecture, contextLength, template is null ? null : !string.IsNullOrWhiteSpace(template)), modelLicense, Boolean(item, "private"), Gated(item), artifacts.AsReadOnly());
-			return candidate;
+			return new TensorModelCandidate(Id, new TensorCandidateSelection(account, identity, selection.Variant), new TensorCandidateMetadata(architecture, contextLength, template is null ? null : !string.IsNullOrWhiteSpace(template)), modelLicense, Boolean(item, "private"), Gated(item), artifacts.AsReadOnly());
 		}, cancellationToken);
 	public Task<TensorSourceResult<TensorMetadataContent>> ReadMetadataAsync(TensorSourceArtifact artifact, TensorMetadataRead read, CancellationToken cancellationToken = default)
 		=> ExecuteAsync(async () =>
