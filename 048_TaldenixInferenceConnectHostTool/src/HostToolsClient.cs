@@ -90,10 +90,10 @@ public sealed class HostToolsClient : IAsyncDisposable
         if (result.Status != ServiceResultStatus.Success)
             throw new IOException($"The host-tools service did not complete {operation}: {result.Status}" +
                 $"{(result.Error is null ? "" : $" ({result.Error.Code})")}.");
-        var body2 = result.Body;
+        var reply = result.Body;
         // An empty or missing body yields null; ListAsync and CallAsync turn null into
         // InvalidDataException.
-        return body2 is { Length: > 0 } ? JsonSerializer.Deserialize<JsonElement>(body2) : null;
+        return reply is { Length: > 0 } ? JsonSerializer.Deserialize<JsonElement>(reply) : null;
     }
 
     // The only operation service-initiated on a host-tools connection: run a tool call for a
@@ -103,18 +103,18 @@ public sealed class HostToolsClient : IAsyncDisposable
     {
         // Any operation other than "call", an unknown session, or a session already unregistered
         // all get InvalidRequest with a fresh error id.
-        var thrown = request.Operation == "call"
+        var toolCall = request.Operation == "call"
             ? JsonSerializer.Deserialize<HostToolsCall>(request.Payload, HostToolsProtocol.Json)
             : null;
         HostToolsCallHandler? handler = null;
-        if (thrown is not null) using (_gate.EnterScope())
-            handler = _sessions.GetValueOrDefault(thrown.Session);
+        if (toolCall is not null) using (_gate.EnterScope())
+            handler = _sessions.GetValueOrDefault(toolCall.Session);
         if (handler is null)
             return new ServiceCallbackResult(ServiceResultStatus.InvalidRequest, null,
                 new ServiceError(ServiceErrorCode.InvalidRequest, Guid.NewGuid()));
         // The handler runs outside the lock, so slow tools do not block registration or other
         // callbacks.
-        var tool = await handler(thrown!.Parameters, cancellationToken).ConfigureAwait(false);
+        var tool = await handler(toolCall!.Parameters, cancellationToken).ConfigureAwait(false);
         return new ServiceCallbackResult(ServiceResultStatus.Success, tool, null);
     }
 

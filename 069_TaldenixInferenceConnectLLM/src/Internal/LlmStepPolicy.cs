@@ -104,8 +104,8 @@ internal sealed class DefaultStepRetryPolicy : ILlmStepRetryPolicy
         }
 
         return RetryDelay(error, context.Count(LlmStepRetryKind.Transient)) is
-            var delay2 && delay2 is not null
-            ? new LlmStepRetry(LlmStepRetryKind.Transient, delay2.Value)
+            var transientDelay && transientDelay is not null
+            ? new LlmStepRetry(LlmStepRetryKind.Transient, transientDelay.Value)
             : null;
     }
 

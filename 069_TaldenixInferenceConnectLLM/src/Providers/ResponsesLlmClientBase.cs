@@ -1222,8 +1222,8 @@ internal abstract class ResponsesLlmClientBase : LlmClientBase, ILlmContextEstim
         string modelId, string? observedModel, IEnumerable<string>? extraSecrets)
     {
         // Streams may nest the resource under "response".
-        var root = eventRoot.TryGetProperty("response", out var response0) && response0.ValueKind == JsonValueKind.Object
-            ? response0
+        var root = eventRoot.TryGetProperty("response", out var nestedResponse) && nestedResponse.ValueKind == JsonValueKind.Object
+            ? nestedResponse
             : eventRoot;
 
         var (content, refusal) = ReadOutput(root, connection.Transport);

@@ -131,8 +131,8 @@ internal static partial class InferenceMirror
         }
 
         var content = JsonSerializer.SerializeToElement(value, contract, Options);
-        var discriminator = content.ValueKind == JsonValueKind.Object && content.TryGetProperty("type", out var type2)
-            && type2.ValueKind == JsonValueKind.String ? type2.GetString()! : value.GetType().Name;
+        var discriminator = content.ValueKind == JsonValueKind.Object && content.TryGetProperty("type", out var typeProperty)
+            && typeProperty.ValueKind == JsonValueKind.String ? typeProperty.GetString()! : value.GetType().Name;
         return TSdk.Create(discriminator, content);
     }
 
