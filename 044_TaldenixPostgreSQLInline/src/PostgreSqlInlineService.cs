@@ -138,10 +138,10 @@ internal static class StoreIdentityReader
 
         // An empty Guid counts as no identity, and the current record wins over the operation
         // record.
-        if (current?.StoreId is { } current0 && current0 != Guid.Empty)
-            return current0;
-        if (operation?.StoreId is { } operation0 && operation0 != Guid.Empty)
-            return operation0;
+        if (current?.StoreId is { } currentId && currentId != Guid.Empty)
+            return currentId;
+        if (operation?.StoreId is { } operationId && operationId != Guid.Empty)
+            return operationId;
 
         // A null result means nothing was found at all. Metadata without a usable identity, or
         // cluster directories without metadata, is rejected rather than treated as a fresh store.

@@ -72,8 +72,7 @@ static class ManagedAgentPolicy
             return estimate;
         // Non-reported estimates get a fixed EstimateMargin of padding; checked arithmetic throws
         // OverflowException instead of wrapping when Tokens is near long.MaxValue.
-        estimate = estimate with { Tokens = checked(estimate.Tokens + EstimateMargin) };
-        return estimate;
+        return estimate with { Tokens = checked(estimate.Tokens + EstimateMargin) };
     }
 
     public static LlmRequestAccounting Account(string modelId, ContextEstimate? estimate, LlmAgentContextPolicy policy, LlmModel? model, long? learnedLimit)
@@ -81,21 +80,21 @@ static class ManagedAgentPolicy
         // The margin is applied before any budget comparison, so status and compaction decisions
         // use the padded figure.
         estimate = estimate is { } used ? WithMargin(used) : null;
-        var used_ = estimate?.Tokens;
+        var usedTokens = estimate?.Tokens;
         var limits = CompactionLimits.For(model?.MaxContextTokens, learnedLimit, model?.MaxOutputTokens, policy);
         return new()
         {
             ModelId = modelId,
             IsSupported = true,
-            Diagnostic = used_ is null ? "Input occupancy is unknown for this projection." : null,
+            Diagnostic = usedTokens is null ? "Input occupancy is unknown for this projection." : null,
             ModelMaxContextTokens = model?.MaxContextTokens,
             ModelMaxOutputTokens = model?.MaxOutputTokens,
             InputBudgetTokens = limits?.UsableWindow,
             MaxContextTokens = limits?.Window,
-            UsedContextTokens = used_,
+            UsedContextTokens = usedTokens,
             ReservedOutputTokens = limits?.Reserve,
-            AvailableInputTokens = limits is { } budget && used_ is { } tokens ? Math.Max(0, budget.UsableWindow - tokens) : null,
-            NeedsCompaction = limits is { } threshold && used_ is { } tokens2 ? tokens2 >= threshold.TriggerTokens : null,
+            AvailableInputTokens = limits is { } budget && usedTokens is { } tokens ? Math.Max(0, budget.UsableWindow - tokens) : null,
+            NeedsCompaction = limits is { } threshold && usedTokens is { } occupancy ? occupancy >= threshold.TriggerTokens : null,
             Source = estimate is null ? LlmContextMeasurementSource.Unknown
                    : estimate.Value.IncludesProviderReport ? LlmContextMeasurementSource.Mixed
                    : LlmContextMeasurementSource.Estimated

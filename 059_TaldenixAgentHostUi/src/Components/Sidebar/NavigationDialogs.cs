@@ -183,9 +183,9 @@ public sealed class NavigationDialogs
         // The session is deleted before its fork source; the source is deleted only when the
         // person ticked it and one was found.
         await this.sessionCommands.DeleteSessionAsync(entry.Id);
-        if (withForkSource && archive is { } source2)
+        if (withForkSource && archive is { } archivedId)
         {
-            await this.sessionCommands.DeleteSessionAsync(source2);
+            await this.sessionCommands.DeleteSessionAsync(archivedId);
         }
     }
 
