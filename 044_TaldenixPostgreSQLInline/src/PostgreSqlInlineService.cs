@@ -240,14 +240,14 @@ internal static partial class UnixLaunch
 {
     internal static string ScratchDirectory()
     {
-        var explicit_ = Environment.GetEnvironmentVariable("TMPDIR");
+        var configured = Environment.GetEnvironmentVariable("TMPDIR");
         // Only an absolute, non-empty TMPDIR is accepted; a relative value would resolve against
         // whatever working directory a process has.
-        if (string.IsNullOrEmpty(explicit_) || !Path.IsPathFullyQualified(explicit_))
+        if (string.IsNullOrEmpty(configured) || !Path.IsPathFullyQualified(configured))
             throw new InvalidOperationException("The PostgreSQL service launch did not supply an absolute TMPDIR.");
         // A trailing slash is trimmed, e.g. "/tmp/" becomes "/tmp", but a lone "/" is kept so the
         // root does not shrink to an empty string.
-        return explicit_.Length == 1 ? explicit_ : explicit_.TrimEnd('/');
+        return configured.Length == 1 ? configured : configured.TrimEnd('/');
     }
 
     internal static Dictionary<string, string?> LaunchEnvironment(string scratchDirectory) => new(StringComparer.Ordinal)

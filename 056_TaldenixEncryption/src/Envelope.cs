@@ -59,8 +59,8 @@ public static class Envelope
         var headerLength = Magic.Length + 1 + 4 + 2 + storeId.Length + NonceLength;
         // One buffer holds header, ciphertext and tag, so the ciphertext is written in place.
         // AES-GCM ciphertext is the same length as the plaintext.
-        var sealed_ = new byte[headerLength + plaintext.Length + TagLength];
-        var header = sealed_.AsSpan(0, headerLength);
+        var sealedValue = new byte[headerLength + plaintext.Length + TagLength];
+        var header = sealedValue.AsSpan(0, headerLength);
 
         Magic.CopyTo(header);
         var i = Magic.Length;
@@ -82,11 +82,11 @@ public static class Envelope
         aes.Encrypt(
             header.Slice(i, NonceLength),
             plaintext,
-            sealed_.AsSpan(headerLength, plaintext.Length),
-            sealed_.AsSpan(headerLength + plaintext.Length, TagLength),
+            sealedValue.AsSpan(headerLength, plaintext.Length),
+            sealedValue.AsSpan(headerLength + plaintext.Length, TagLength),
             associatedData);
 
-        return sealed_;
+        return sealedValue;
     }
 
     /// <summary>

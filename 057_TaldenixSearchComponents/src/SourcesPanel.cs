@@ -15,7 +15,7 @@ public sealed class SourcesPanel : UserControl, IAsyncDisposable {
     readonly SourceCatalogFeed feed;
     readonly SearchLayer layer;
     readonly CancellationTokenSource lifetime = new();
-    readonly Button @add;
+    readonly Button add;
     readonly Button sort = new();
     readonly TextBlock error = SearchControls.Text(string.Empty, "search-error");
     readonly StackPanel rows = new(), conversations = new();

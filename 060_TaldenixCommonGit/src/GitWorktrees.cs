@@ -90,8 +90,8 @@ namespace Taldenix.Common.Git
                 // The base commit is passed back through preparation as its own source ref. Under
                 // the gate this checks again that the branch name is still unused and that the
                 // commit still resolves.
-                PreparedGitWorktree checked_=await PrepareUnderLockAsync(repository,prepared.BaseCommit,prepared.BranchName,cancellationToken).ConfigureAwait(false);
-                baseCommit=checked_.BaseCommit;
+                PreparedGitWorktree rechecked=await PrepareUnderLockAsync(repository,prepared.BaseCommit,prepared.BranchName,cancellationToken).ConfigureAwait(false);
+                baseCommit=rechecked.BaseCommit;
             }
             string branchRef="refs/heads/"+prepared.BranchName;
             // "--" stops option parsing so the destination path is never read as a flag.

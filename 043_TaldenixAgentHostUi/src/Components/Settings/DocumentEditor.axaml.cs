@@ -91,10 +91,10 @@ public static class BaseDocumentEditor
             Finish();
             return Task.CompletedTask;
         });
-        var save_ = Forms.Button("Save", "primary", () => Invoke(() => save(editor.Text ?? string.Empty)));
-        actions.Add(cancel); actions.Add(save_);
+        var saveButton = Forms.Button("Save", "primary", () => Invoke(() => save(editor.Text ?? string.Empty)));
+        actions.Add(cancel); actions.Add(saveButton);
         var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        footer.Children.Add(cancel); footer.Children.Add(save_);
+        footer.Children.Add(cancel); footer.Children.Add(saveButton);
 
         sheet = new Sheet(layer, title, editor, description: note, footer: footer, kind: "sheet", targetName: "base-document-editor")
         {
