@@ -72,7 +72,7 @@ public sealed class SqlCipherDatabase : IDisposable
             return false;
         }
 
-        Span<byte> header = stackalloc byte[16];
+        Span<byte> header = stackalloc byte[PlainHeader.Length];
         using var stream = file.OpenRead();
         // A file shorter than 16 bytes, or one without the plain header, counts as encrypted.
         return stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length ||
