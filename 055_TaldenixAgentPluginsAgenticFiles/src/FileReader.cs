@@ -9,18 +9,18 @@ using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Plugins.AgenticFiles;
 
-// Files_Read (D3124-071): ranged text, BOM aware encodings, content hash, PDF binary part with per response limit and
-// tool local failures. A failure names its argument (D3124-0030) and ends with how to continue (D3124-0048).
+// Files_Read: ranged text, BOM aware encodings, content hash, PDF binary part with per response limit and
+// tool local failures. A failure names its argument and ends with how to continue.
 internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context)
 {
     private PdfLimit pdfLimit = pdf;
     private AgentToolExecutionContext toolContext = context;
     private const string PdfMediaType = "application/pdf";
 
-    // One read per distinct file per response, whatever the number of requests naming it (D3124-058).
+    // One read per distinct file per response, whatever the number of requests naming it.
     private readonly Dictionary<string, OpenedRead> files = new(StringComparer.Ordinal);
-    // The per response PDF budget (D3124-076): the Largest PDF setting read once per response, and the bytes returned
-    // so far toward it (D3124-072).
+    // The per response PDF budget: the Largest PDF setting read once per response, and the bytes returned
+    // so far toward it.
     private long? pdfCap;
     /// <summary>
     /// Bytes of PDFs already returned in this response; it only grows, and only when a PDF is
@@ -33,8 +33,8 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
     /// </summary>
     public async Task ReadAsync(IReadOnlyList<FileReadRequest> requests, ToolResultBuilder result, bool single, CancellationToken cancellationToken)
     {
-        // Path checks run up front, before any file is opened or any result builds (D3124-059). A request for a
-        // folder is refused here too (D3124-001).
+        // Path checks run up front, before any file is opened or any result builds. A request for a
+        // folder is refused here too.
         var paths = new CanonicalPath?[requests.Count];
         var problems = new ToolDiagnostic?[requests.Count];
         for (var index = 0; index < requests.Count; index++)
@@ -62,7 +62,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
             var path = paths[index]!;
             if (!files.TryGetValue(path.Path, out var read))
             {
-                // This and all later requests naming this file, and not refused, share its one read (D3124-047).
+                // This and all later requests naming this file, and not refused, share its one read.
                 var sharing = Enumerable.Range(index, requests.Count - index).Where(other => problems[other] == null && StringComparer.Ordinal.Equals(paths[other]!.Path, path.Path)).Select(other => requests[other]).ToList();
                 // The first request that names a file opens it with the ranges of every later
                 // request sharing it, so the one scan serves them all.
@@ -81,7 +81,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
     }
 
     // Directories are refused before any file I/O so a folder never reaches a read. A folder gets no exception, only
-    // the wording saying what is missing (D3124-001).
+    // the wording saying what is missing.
     private static ToolDiagnostic? Kind(FileReadRequest request, CanonicalPath path) => path.Entry?.Kind switch
     {
         null => ToolErrors.Missing(request.Target),
@@ -93,7 +93,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
 
     private static readonly ToolText PdfRecovery = ToolText.Literal("Ask the user to raise Largest PDF in the Files settings, or read fewer PDFs in one call.");
 
-    // The read of one prepared location happened once; responses name that read per item (D3124-058).
+    // The read of one prepared location happened once; responses name that read per item.
     private sealed class OpenedRead
     {
         public OpenedRead(ToolDiagnostic problem) => Problem = problem;
@@ -123,7 +123,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
             else resultItem.Diagnostic = problem;
         }
 
-        // D3124-057: the output limit wording.
+        // The output limit wording.
         public void Limited()
         {
             if (resultItem != null) resultItem.Diagnostic = ToolErrors.OutputLimit();
@@ -164,7 +164,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
                     return new OpenedRead(FileReader.UnsupportedFormat(request.Target));
 
                 // Each sharing request gets its line range, bounded by the output limit, before the one scan of the
-                // file (D3124-078).
+                // file.
                 foreach (var each in sharing)
                     each.Range = new LineRange(each.Offset, each.Limit, maxBytes);
 
@@ -177,8 +177,8 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
         }
     }
 
-    // A PDF over the remaining Largest PDF budget (D3124-072) is refused before its bytes are read, and the read
-    // itself is bounded by that budget (D3124-075).
+    // A PDF over the remaining Largest PDF budget is refused before its bytes are read, and the read
+    // itself is bounded by that budget.
     private async Task<byte[]?> PdfBytesAsync(OpenedFile file, CanonicalPath path, CancellationToken cancellationToken)
     {
         var remaining = await RoomAsync(cancellationToken).ConfigureAwait(false);
@@ -187,7 +187,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
         return size > remaining ? null : await file.ReadAllAsync(remaining, size, cancellationToken).ConfigureAwait(false);
     }
 
-    // The remaining budget read once per response from the user setting (D3124-076).
+    // The remaining budget read once per response from the user setting.
     private async ValueTask<long> RoomAsync(CancellationToken cancellationToken)
     {
         // The setting is read on the first PDF only; later PDFs in the response reuse it.
@@ -209,7 +209,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
         // refused here, even if it fitted when it was opened.
         if (read.PdfBytes is not { } bytes || bytes.Length > cap)
         {
-            // The awareness data records the size so the model can reason about the limit (D3124-077); the SHA256
+            // The awareness data records the size so the model can reason about the limit; the SHA256
             // is omitted because no bytes came back.
             data["sha256"] = null;
             // The larger of the entry size and the byte count, so the reported size is never zero
@@ -232,7 +232,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
 
     private static void AddText(FileReadRequest request, string canonicalPath, TextScan scan, Outcome outcome)
     {
-        // The hash covers the full file content, never the requested range (D3124-051).
+        // The hash covers the full file content, never the requested range.
         var data = outcome.Data;
         data["canonicalPath"] = (JsonNode?)canonicalPath;
         data["sha256"] = (JsonNode?)scan.Sha256;
@@ -245,6 +245,6 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
             outcome.Limited();
     }
 
-    // A file that does not decode as text is refused as an unsupported format the model can recover from (D3124-014).
+    // A file that does not decode as text is refused as an unsupported format the model can recover from.
     private static ToolDiagnostic UnsupportedFormat(string target) => ToolErrors.UnsupportedFormat(target) with { Status = ToolStatus.Refused };
 }

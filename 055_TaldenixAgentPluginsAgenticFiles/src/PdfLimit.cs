@@ -3,7 +3,7 @@ using Taldenix.Agent.Sdk;
 
 namespace Taldenix.Agent.Plugins.AgenticFiles;
 
-// The Largest PDF user setting that caps the PDF bytes Files_Read returns per response (D3124-071, D3124-076).
+// The Largest PDF user setting that caps the PDF bytes Files_Read returns per response.
 internal sealed class PdfLimit(IPluginSettings settings)
 {
     private IPluginSettings pluginSettings = settings;

@@ -3,7 +3,7 @@ using Taldenix.Agent.Host.AgenticTools.Common;
 
 namespace Taldenix.Agent.Plugins.AgenticFiles;
 
-// The guidance sentences this plugin offers on reading files; {0} and {1} stand for the named tools (D3124-066).
+// The guidance sentences this plugin offers on reading files; {0} and {1} stand for the named tools.
 internal static class ReadGuidance
 {
     /// <summary>
