@@ -202,7 +202,7 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
         // budget after this read happened.
         var cap = await RoomAsync(cancellationToken).ConfigureAwait(false);
         var data = outcome.Data;
-        data["canonicalPath"] = (JsonNode?)path.Path;
+        data["canonicalPath"] = path.Path;
         data["kind"] = "pdf";
         data["encoding"] = null;
         // For example, with a cap of 1000 and 700 already returned, a shared 400 byte read is
@@ -234,11 +234,11 @@ internal sealed class FileReader(PdfLimit pdf, AgentToolExecutionContext context
     {
         // The hash covers the full file content, never the requested range.
         var data = outcome.Data;
-        data["canonicalPath"] = (JsonNode?)canonicalPath;
-        data["sha256"] = (JsonNode?)scan.Sha256;
+        data["canonicalPath"] = canonicalPath;
+        data["sha256"] = scan.Sha256;
         data["kind"] = "text";
         data["encoding"] = TextFileCodec.Name(scan.Encoding);
-        data["size"] = (JsonNode?)scan.Size;
+        data["size"] = scan.Size;
         outcome.Heading(string.Create(CultureInfo.InvariantCulture, $"{canonicalPath} ({TextFileCodec.Name(scan.Encoding)}; {scan.Size} bytes; sha256 {scan.Sha256})"));
         // AddTo returns true when the output limit cut the range short.
         if (request.Range.AddTo(outcome.Result, data, scan.Lines))
