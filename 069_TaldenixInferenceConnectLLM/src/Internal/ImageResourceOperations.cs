@@ -253,7 +253,7 @@ internal static class ImageResourceOperations
             failure = failure with { GeneratedResources = safe };
             // Cancellation keeps its token and stays a cancellation type so callers can tell it
             // from other failures.
-            var safeError = error is OperationCanceledException canceled
+            return error is OperationCanceledException canceled
                 ? (Exception)new InferenceResourceOperationCanceledException(
                     failure,
                     canceled.CancellationToken,
@@ -263,7 +263,6 @@ internal static class ImageResourceOperations
                     "The image resource operation failed.",
                     failure,
                     new FailureEvidence(error));
-            return safeError;
         }
     }
 
@@ -272,12 +271,10 @@ internal static class ImageResourceOperations
         InferenceResourceCommitResult? result,
         System.Collections.Generic.IReadOnlyList<InferenceResourceCommitResult> retained)
     {
-        var output = error;
         var safe = result is null
             ? retained
             : new[] { result };
-        output = LlmResourcePreparation.WithGeneratedResources(output, safe);
-        return output;
+        return LlmResourcePreparation.WithGeneratedResources(error, safe);
     }
 
     /// <summary>
