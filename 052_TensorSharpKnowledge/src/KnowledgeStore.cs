@@ -421,9 +421,9 @@ public sealed class KnowledgeStore : IDisposable
                     IndexedChunk chunk = _chunks[posting.Key];
                     // BM25 term weight with k1 = 1.2 and b = 0.75; 2.2 is k1 + 1. A chunk twice
                     // the average length with tf 1 gets idf * 2.2 / (1 + 1.2 * 1.75) ≈ 0.71 * idf.
-                    double c = idf * posting.Value * 2.2 /
+                    double weight = idf * posting.Value * 2.2 /
                         (posting.Value + 1.2 * (0.25 + 0.75 * chunk.Length / averageLength));
-                    lexical[posting.Key] = lexical.GetValueOrDefault(posting.Key) + c;
+                    lexical[posting.Key] = lexical.GetValueOrDefault(posting.Key) + weight;
                     candidates[posting.Key] = chunk;
                     if (matchesAnchor)
                         anchoredCandidates.Add(posting.Key);
