@@ -50,7 +50,7 @@ public sealed record GitIndexFileContent(
 		// nothing and never throws. Only the stream is released, and Present and Mode are left as
 		// they were, so the record may still be read after disposal but its Content must not be.
 		// The caller owns this record and must dispose it exactly once, typically with await
-		// using, because the shown code keeps no flag that would make a second call return without
+		// using, because this method keeps no flag that would make a second call return without
 		// touching the stream again.
 		return Content?.DisposeAsync() ?? ValueTask.CompletedTask;
 	}
