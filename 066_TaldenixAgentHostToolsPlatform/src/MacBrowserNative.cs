@@ -63,9 +63,9 @@ internal static class MacBrowserNative
     internal static string Text(nint value) => value == 0 ? string.Empty : Marshal.PtrToStringUTF8(Get(value, "UTF8String")) ?? string.Empty;
     internal static nint String(string value)
     {
-        var p = Marshal.StringToCoTaskMemUTF8(value);
-        try { return Send(Class("NSString"), Selector("stringWithUTF8String:"), p); }
-        finally { Marshal.FreeCoTaskMem(p); }
+        var utf8 = Marshal.StringToCoTaskMemUTF8(value);
+        try { return Send(Class("NSString"), Selector("stringWithUTF8String:"), utf8); }
+        finally { Marshal.FreeCoTaskMem(utf8); }
     }
     internal static IEnumerable<nint> Array(nint array)
     {
