@@ -519,7 +519,7 @@ public sealed class TypographyEditor
         try { await work; }
         // The save's own reason already spoke through ShowError; only a failure outside that
         // path reaches the user as words.
-        catch (Exception ex) when (!(ex is OperationCanceledException)) { UiRegion.Report(this, ex); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { UiRegion.Report(this, ex); }
     }
 
     private void ShowError(string? message)
