@@ -357,7 +357,7 @@ public sealed class DialogHost : Watching<DialogHost.Shown>
 			var current = await themes.GetThemeAsync(cancellationToken);
 
 			// Read once, so every entry is compared against the same current theme.
-			var current_key = current.Key;
+			var currentKey = current.Key;
 
 			var entries = await themes.ListThemesAsync(cancellationToken);
 
@@ -366,7 +366,7 @@ public sealed class DialogHost : Watching<DialogHost.Shown>
 				items.Add(new(
 					"Themes",
 					captured.DisplayName,
-					captured.Key == current_key
+					captured.Key == currentKey
 						? "in use"
 						: string.Empty,
 					() => UseThemeAsync(captured)));
