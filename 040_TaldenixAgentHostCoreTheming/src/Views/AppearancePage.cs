@@ -45,8 +45,8 @@ public sealed class AppearancePage : Watching<AppearancePage.Shown>
     {
         var listed = await themes.ListThemesAsync(cancellationToken);
         var catalogue = new ShownList<ThemeCatalogEntry>(listed);
-        var use = await themes.GetThemeAsync(cancellationToken);
-        return new(catalogue, use.Key);
+        var current = await themes.GetThemeAsync(cancellationToken);
+        return new(catalogue, current.Key);
     }
 
     /// <summary>

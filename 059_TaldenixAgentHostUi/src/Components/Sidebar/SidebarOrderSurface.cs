@@ -161,9 +161,9 @@ public static class SidebarOrderSurface
             // The mark class comes from the placement's name, so Before, After and Top give
             // "order-drop-before", "order-drop-after" and "order-drop-top". These must stay equal
             // to the entries in Marks, or the loop below sets no mark at all.
-            var through = $"order-drop-{place.Placement.ToString().ToLowerInvariant()}";
+            var placementMark = $"order-drop-{place.Placement.ToString().ToLowerInvariant()}";
             foreach (var mark in Marks)
-                marked.Classes.Set(mark, mark == through);
+                marked.Classes.Set(mark, mark == placementMark);
         }
 
         void OnDragLeave(object? sender, DragEventArgs args) => Clear();

@@ -167,11 +167,11 @@ public sealed class DriverSettingsPanel : Watching<DriverSettingsPanel.Shown>
     {
         // This applies only when an installed key exists. For example, "Version 1.2 installed, 1.3
         // available". Without a key it falls back to the plain version.
-        var what = row.State == DriverVariantState.UpdateAvailable && row.InstalledKey is { } installed
+        var versionText = row.State == DriverVariantState.UpdateAvailable && row.InstalledKey is { } installed
             ? $"Version {installed.Version} installed, {row.Version} available"
             : $"Version {row.Version}";
         // The size is appended only when known. A note goes on its own line below the summary.
-        var summary = row.Size is { } size ? $"{what}, {Sizes.Format(size)} download" : what;
+        var summary = row.Size is { } size ? $"{versionText}, {Sizes.Format(size)} download" : versionText;
         return row.Note is null ? summary : $"{summary}\n{row.Note}";
     }
 
