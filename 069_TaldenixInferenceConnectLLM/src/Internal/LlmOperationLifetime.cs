@@ -263,7 +263,7 @@ internal sealed class LlmOperationLifetime : IDisposable, IAsyncDisposable
         await _drained.Task.ConfigureAwait(false);
         Exception? failure = null;
         try { if (release is not null) await release().ConfigureAwait(false); }
-        catch (Exception release_failure) { failure = release_failure; }
+        catch (Exception releaseFailure) { failure = releaseFailure; }
         Exception[] cleanup;
         lock (_gate) cleanup = [.. _streamCleanupFailures];
         // With no recorded cleanup failures, a release failure is rethrown as is, keeping its
