@@ -53,8 +53,8 @@ public sealed record LlmRedirectResult(string Code, string State)
         if (Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
         {
             var query = ParseQuery(uri.Query);
-            return query.TryGetValue("code", out var url) && query.TryGetValue("state", out var s) && url.Length > 0 && s.Length > 0
-                ? new LlmRedirectResult(url, s) : throw new FormatException("That URL does not contain an authorization code and state.");
+            return query.TryGetValue("code", out var code) && query.TryGetValue("state", out var state) && code.Length > 0 && state.Length > 0
+                ? new LlmRedirectResult(code, state) : throw new FormatException("That URL does not contain an authorization code and state.");
         }
         var separator = value.IndexOf('#', StringComparison.Ordinal);
         // Splits at the first '#'. The code and state must both be non-empty: "abc#xyz" gives Code
