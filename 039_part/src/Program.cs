@@ -6,7 +6,6 @@ internal class Program
 {
     private static async Task<int> Main(string[] args)
     {
-        (ServiceFolders Folders, SearchStoreOpenRequest Request) request;
         string[] names =
         [
             "--plugin-data", "--model-files", "--owner-plugin", "--owner-version", "--owner-fingerprint"
@@ -43,19 +42,18 @@ internal class Program
         {
             ImportLegacyStore = true
         };
-        request = (folders, storeRequest);
         // The stage names the step in progress so a failure message says where it stopped.
         string stage = "probe";
         bool committed = false;
         try
         {
             SearchStoreEvidence probe = await SearchClientRuntime.ProbeStoreOpeningAsync(
-                request.Folders,
+                folders,
                 new SearchStoreProbeRequest(
-                    request.Request.OperationId,
+                    storeRequest.OperationId,
                     null,
                     null,
-                    request.Request));
+                    storeRequest));
             // Only a readable legacy store is converted; an unreadable one exits 1, and any other
             // kind means there is nothing to import and exits 0.
             if (probe.Kind != SearchStoreImageKind.LegacyExisting)
@@ -72,8 +70,8 @@ internal class Program
 
             stage = "prepare";
             await using (SearchStoreOpening opening = await SearchClientRuntime.PrepareStoreAsync(
-                request.Folders,
-                request.Request))
+                folders,
+                storeRequest))
             {
                 stage = "commit";
                 await opening.CommitAsync();
@@ -82,7 +80,7 @@ internal class Program
             stage = "stop";
             // The stop call must not create folders or load model files, so the folders record is
             // copied with those turned off.
-            await SearchClientRuntime.StopServiceAsync(request.Folders with
+            await SearchClientRuntime.StopServiceAsync(folders with
             {
                 CreateIfMissing = false,
                 ModelFiles = null
