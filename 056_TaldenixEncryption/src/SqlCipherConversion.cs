@@ -235,8 +235,7 @@ public static class SqlCipherConversion
                 var other => ((byte)5, Encoding.UTF8.GetBytes(Convert.ToString(other, CultureInfo.InvariantCulture) ?? "")),
             };
 
-            var tagByte = tag;
-            hash.AppendData(new ReadOnlySpan<byte>(in tagByte));
+            hash.AppendData(new ReadOnlySpan<byte>(in tag));
             // BitConverter uses machine byte order. Both sides of a comparison run in the same
             // process, so the order matches.
             BitConverter.TryWriteBytes(length, (long)bytes.Length);
