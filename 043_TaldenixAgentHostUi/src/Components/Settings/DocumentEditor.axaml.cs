@@ -46,14 +46,13 @@ public static class BaseDocumentEditor
     /// </summary>
     public static Task EditAsync(ModalLayer layer, string title, string note, string text, Func<string, Task> save)
     {
-        var input = text;
         var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        var editor = new TextBox { Text = input, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 520 };
+        var editor = new TextBox { Text = text, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 520 };
 
         // Compares against the starting text, so undoing edits back to the original counts as
         // unchanged; a null box text counts as empty.
-        bool Changed() => (editor.Text ?? string.Empty) != input;
+        bool Changed() => (editor.Text ?? string.Empty) != text;
 
         editor.Classes.Add("code");
         AutomationProperties.SetName(editor, title);
