@@ -27,7 +27,7 @@ internal class Program
         catch (ArgumentException exception)
         {
             Console.Error.WriteLine("memory-import: invalid arguments (" + exception.Message +
-                ")." + " Usage: " + string.Join(' ', names.Select(name => name + " <value>")));
+                "). Usage: " + string.Join(' ', names.Select(name => name + " <value>")));
             // Exit code 2 marks bad arguments, as distinct from 1 for a failed import.
             return 2;
         }
