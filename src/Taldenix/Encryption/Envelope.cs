@@ -6,7 +6,7 @@ using System.Text;
 namespace Taldenix.Encryption;
 
 /// <summary>
-/// Field encryption for stores whose rows mix encrypted and plaintext columns (§4.6).
+/// Field encryption for stores whose rows mix encrypted and plaintext columns.
 ///
 /// Layout of a sealed value:
 ///
@@ -24,7 +24,7 @@ public static class Envelope
     /// <summary>The envelope format this library writes and reads.</summary>
     public const byte FormatVersion = 1;
 
-    /// <summary>A field is a name or token, never bulk data (§4.5); this bounds decryption memory.</summary>
+    /// <summary>A field is a name or token, never bulk data; this bounds decryption memory.</summary>
     public const int MaxPlaintextBytes = 64 * 1024 * 1024;
 
     private const int NonceLength = 12;
@@ -59,8 +59,8 @@ public static class Envelope
         var headerLength = Magic.Length + 1 + 4 + 2 + storeId.Length + NonceLength;
         // One buffer holds header, ciphertext and tag, so the ciphertext is written in place.
         // AES-GCM ciphertext is the same length as the plaintext.
-        var sealed_ = new byte[headerLength + plaintext.Length + TagLength];
-        var header = sealed_.AsSpan(0, headerLength);
+        var sealedValue = new byte[headerLength + plaintext.Length + TagLength];
+        var header = sealedValue.AsSpan(0, headerLength);
 
         Magic.CopyTo(header);
         var i = Magic.Length;
@@ -82,11 +82,11 @@ public static class Envelope
         aes.Encrypt(
             header.Slice(i, NonceLength),
             plaintext,
-            sealed_.AsSpan(headerLength, plaintext.Length),
-            sealed_.AsSpan(headerLength + plaintext.Length, TagLength),
+            sealedValue.AsSpan(headerLength, plaintext.Length),
+            sealedValue.AsSpan(headerLength + plaintext.Length, TagLength),
             associatedData);
 
-        return sealed_;
+        return sealedValue;
     }
 
     /// <summary>

@@ -138,10 +138,10 @@ internal static class StoreIdentityReader
 
         // An empty Guid counts as no identity, and the current record wins over the operation
         // record.
-        if (current?.StoreId is { } current0 && current0 != Guid.Empty)
-            return current0;
-        if (operation?.StoreId is { } operation0 && operation0 != Guid.Empty)
-            return operation0;
+        if (current?.StoreId is { } currentId && currentId != Guid.Empty)
+            return currentId;
+        if (operation?.StoreId is { } operationId && operationId != Guid.Empty)
+            return operationId;
 
         // A null result means nothing was found at all. Metadata without a usable identity, or
         // cluster directories without metadata, is rejected rather than treated as a fresh store.
@@ -240,14 +240,14 @@ internal static partial class UnixLaunch
 {
     internal static string ScratchDirectory()
     {
-        var explicit_ = Environment.GetEnvironmentVariable("TMPDIR");
+        var configured = Environment.GetEnvironmentVariable("TMPDIR");
         // Only an absolute, non-empty TMPDIR is accepted; a relative value would resolve against
         // whatever working directory a process has.
-        if (string.IsNullOrEmpty(explicit_) || !Path.IsPathFullyQualified(explicit_))
+        if (string.IsNullOrEmpty(configured) || !Path.IsPathFullyQualified(configured))
             throw new InvalidOperationException("The PostgreSQL service launch did not supply an absolute TMPDIR.");
         // A trailing slash is trimmed, e.g. "/tmp/" becomes "/tmp", but a lone "/" is kept so the
         // root does not shrink to an empty string.
-        return explicit_.Length == 1 ? explicit_ : explicit_.TrimEnd('/');
+        return configured.Length == 1 ? configured : configured.TrimEnd('/');
     }
 
     internal static Dictionary<string, string?> LaunchEnvironment(string scratchDirectory) => new(StringComparer.Ordinal)

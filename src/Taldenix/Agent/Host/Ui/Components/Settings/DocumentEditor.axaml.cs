@@ -46,14 +46,13 @@ public static class BaseDocumentEditor
     /// </summary>
     public static Task EditAsync(ModalLayer layer, string title, string note, string text, Func<string, Task> save)
     {
-        var input = text;
         var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        var editor = new TextBox { Text = input, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 520 };
+        var editor = new TextBox { Text = text, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 520 };
 
         // Compares against the starting text, so undoing edits back to the original counts as
         // unchanged; a null box text counts as empty.
-        bool Changed() => (editor.Text ?? string.Empty) != input;
+        bool Changed() => (editor.Text ?? string.Empty) != text;
 
         editor.Classes.Add("code");
         AutomationProperties.SetName(editor, title);
@@ -91,10 +90,10 @@ public static class BaseDocumentEditor
             Finish();
             return Task.CompletedTask;
         });
-        var save_ = Forms.Button("Save", "primary", () => Invoke(() => save(editor.Text ?? string.Empty)));
-        actions.Add(cancel); actions.Add(save_);
+        var saveButton = Forms.Button("Save", "primary", () => Invoke(() => save(editor.Text ?? string.Empty)));
+        actions.Add(cancel); actions.Add(saveButton);
         var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        footer.Children.Add(cancel); footer.Children.Add(save_);
+        footer.Children.Add(cancel); footer.Children.Add(saveButton);
 
         sheet = new Sheet(layer, title, editor, description: note, footer: footer, kind: "sheet", targetName: "base-document-editor")
         {
