@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Taldenix.Inference.Common;
+using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Tensor.Common;
 using Taldenix.Inference.Tensor.STT;
 using Taldenix.Inference.Tensor.STT.Whisper;
@@ -18,6 +19,36 @@ public sealed class WhisperSpeechToTextTests
         foreach (int value in new[] { 51864, 1500, 384, 6, 4, 448, 384, 6, 4, 80, 1 }) writer.Write(value);
         writer.Write(new byte[64]);
         return memory.ToArray();
+    }
+
+    /// <summary>A pack installed after the report was read is decided on disk: present at full length means installed.</summary>
+    [Fact]
+    public async Task AListingDecidesAPackTheReportMissedOnDisk()
+    {
+        string root = Directory.CreateTempSubdirectory("taldenix-whisper-").FullName;
+        try
+        {
+            byte[] bytes = HeaderOnlyCheckpoint();
+            string source = Path.Combine(root, "ggml-tiny.bin");
+            File.WriteAllBytes(source, bytes);
+            var definition = new TensorModelPackDefinition
+            {
+                Key = new("test/whisper-tiny", "1"),
+                Capability = TensorCapability.SpeechToText,
+                RuntimeArchitecture = TensorSpeechModels.WhisperRuntimeArchitecture,
+                License = "MIT",
+                SupportedBackends = new HashSet<TensorBackendKind> { TensorBackendKind.CpuManaged },
+                Artifacts = [new() { Role = "model", RelativePath = "ggml-tiny.bin", Length = bytes.Length,
+                    Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), Sources = [new Uri(source)] }],
+            };
+            using var packs = new TensorModelPackManager(new TensorModelCatalog([definition]), Path.Combine(root, "store"));
+            var stale = new TensorInstalledReport([], []);
+            Assert.Equal(SetupInstallState.NotDownloaded, Assert.Single((await TensorInstalledPacks.ListAsync(packs, root, [definition], stale, null)).Models).State);
+            await packs.InstallAsync(definition.Key);
+            Assert.Equal(SetupInstallState.Installed, Assert.Single((await TensorInstalledPacks.ListAsync(packs, root, [definition], stale, null)).Models).State);
+            Assert.Equal(SetupInstallState.Installed, (await TensorInstalledPacks.ListAsync(packs, root, [], stale, definition)).Saved!.State);
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]

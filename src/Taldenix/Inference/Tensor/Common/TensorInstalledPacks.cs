@@ -216,9 +216,8 @@ public static class TensorInstalledPacks
                 || new TensorModelKey(manifest.ModelId, manifest.Revision) != definition.Key)
                 return notDownloaded;
             missing = await FirstMissingAsync(directory, definition.Key, manifest, cancellationToken).ConfigureAwait(false);
-            // Every artifact being present also returns NotDownloaded; the Installed state is set
-            // only by the caller from the report's keys.
-            return missing is null ? notDownloaded : new(definition, SetupInstallState.FilesMissing, missing, null);
+            // Every artifact present at full length is decided here, on disk, as Installed.
+            return missing is null ? new(definition, SetupInstallState.Installed, null, null) : new(definition, SetupInstallState.FilesMissing, missing, null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
