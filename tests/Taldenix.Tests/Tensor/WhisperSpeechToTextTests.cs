@@ -21,6 +21,25 @@ public sealed class WhisperSpeechToTextTests
         return memory.ToArray();
     }
 
+    /// <summary>The probe and the resolver take the backends the packs list and the settings offer: Auto, CPU and CUDA.</summary>
+    [Fact]
+    public async Task TheProbeAndTheResolverAcceptTheBackendsThePacksList()
+    {
+        Assert.Equal([TensorBackendKind.Cpu, TensorBackendKind.Cuda], TensorSpeechModels.Whisper[0].SupportedBackends.Order());
+        var probe = new WhisperBackendProbe(() => new WhisperRuntimeState("CUDA 12", Whisper.net.LibraryLoader.RuntimeLibrary.Cuda12));
+        TensorNativeCandidate native = new("whisper", "/opt/whisper/bridge", "cuda12", new("1"), "linux-x64");
+        var answer = await probe.CheckAsync(new(Guid.NewGuid(), WhisperSetup.Definition.Implementation.Id, TensorBackendKind.Cuda, "linux-x64", null, [native]));
+        Assert.Equal(TensorBackendAvailabilityState.Noticed, answer.State);
+
+        TensorSourceArtifact artifact = new("ggml-tiny.bin", 64, new string('0', 64), new(new("file:///"), null, null, "ggml-tiny.bin", "MIT"), null);
+        TensorModelCandidate candidate = new("local", new("local", null, "ggml-tiny.bin"), new(null, null, null), "MIT", null, null, [artifact]);
+        foreach (var backend in new[] { TensorBackendKind.Auto, TensorBackendKind.Cpu, TensorBackendKind.Cuda })
+        {
+            var resolution = await new WhisperModelResolver().ResolveCandidateAsync(candidate, backend, new TensorArtifactReader(null, null, null));
+            Assert.Equal("whisper-content-unverified", Assert.Single(resolution.Evaluation.Issues).Code);
+        }
+    }
+
     /// <summary>A pack installed after the report was read is decided on disk: present at full length means installed.</summary>
     [Fact]
     public async Task AListingDecidesAPackTheReportMissedOnDisk()

@@ -21,7 +21,7 @@ internal sealed class WhisperBackendProbe(
         if (binding is not null) return binding;
         var requested = request.RequestedBackend;
         if (requested is not (TensorBackendKind.Auto or
-                TensorBackendKind.Cpu or TensorBackendKind.Cuda12))
+                TensorBackendKind.Cpu or TensorBackendKind.Cuda))
             return TensorBackendAvailability.Observe(
                 request,
                 TensorBackendAvailabilityState.UnsupportedRequest,
@@ -34,11 +34,11 @@ internal sealed class WhisperBackendProbe(
         try
         {
             state = (runtimeInfo ?? WhisperRuntime.Inspect)();
-            // Blank runtime info yields Unknown rather than Unavailable. Only an explicit Cuda12
-            // request needs the CUDA library; Auto and CPU accept the CPU runtime.
+            // Blank runtime info yields Unknown rather than Unavailable. Only an explicit CUDA
+            // request needs the CUDA 12 library; Auto and CPU accept the CPU runtime.
             available = string.IsNullOrWhiteSpace(state.Info)
                 ? null
-                : requested != TensorBackendKind.Cuda12 ||
+                : requested != TensorBackendKind.Cuda ||
                     state.Library == RuntimeLibrary.Cuda12;
             // Success messages state that the runtime is callable, not that a model will fit.
             message = available is null

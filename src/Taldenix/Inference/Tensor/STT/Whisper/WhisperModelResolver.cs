@@ -19,9 +19,9 @@ public sealed class WhisperModelResolver : TensorModelResolver
     {
         ArgumentNullException.ThrowIfNull(candidate);
         cancellationToken.ThrowIfCancellationRequested();
-        // StubCuda is accepted here alongside Cpu and CudaGgml; any other backend is rejected
-        // before the candidate's artifacts are examined.
-        if (backend is not TensorBackendKind.Cpu and not TensorBackendKind.StubCuda and not TensorBackendKind.CudaGgml)
+        // Auto, Cpu and Cuda, the kinds the packs and the engine use, are accepted; any other
+        // backend is rejected before the candidate's artifacts are examined.
+        if (backend is not TensorBackendKind.Auto and not TensorBackendKind.Cpu and not TensorBackendKind.Cuda)
             return Unmatchable(TensorCompatibilityState.Incompatible, "backend-unsupported", "This adapter supplies CPU and GGML CUDA runtimes.");
         // Exactly one artifact must have the selected variant as its path; zero or several matches
         // both end as metadata-unavailable rather than guessing.
