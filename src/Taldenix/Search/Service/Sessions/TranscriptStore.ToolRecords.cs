@@ -77,9 +77,9 @@ internal sealed partial class TranscriptStore {
         if (args.Rows.Count == 0) { throw Fail.Invalid("No tool results were supplied."); }
         // The follow-up must belong to the same message as the results.
         if (args.FollowUp is not null && args.FollowUp.MessageId != args.Rows[0].MessageId) { throw Fail.Invalid("A successor row must follow the recorded tool result."); }
-        NodeRow node = await call.Row<NodeRow>().AsNoTracking().SingleOrDefaultAsync(row => row.Id == args.Id, call.Token).ConfigureAwait(false) ?? throw Fail.NotFound("The tool call was not found.");
+        NodeRow node = await call.Row<NodeRow>().SingleOrDefaultAsync(row => row.Id == args.Id, call.Token).ConfigureAwait(false) ?? throw Fail.NotFound("The tool call was not found.");
         if (node.Role != TranscriptRole.AssistantToolCall || node.FollowingNodeId is not null) { throw Fail.Concurrency("The tool call is no longer the transcript successor."); }
-        SessionRow? session = await call.Row<SessionRow>().AsNoTracking().SingleOrDefaultAsync(row => row.Id == node.SessionId, call.Token).ConfigureAwait(false);
+        SessionRow? session = await call.Row<SessionRow>().SingleOrDefaultAsync(row => row.Id == node.SessionId, call.Token).ConfigureAwait(false);
         if (session is null || session.TailId != args.Id || session.LifecycleRevision != args.Revision || (session.Status & TranscriptSessionStatuses.Active) == 0) { throw Fail.Concurrency("The session changed before the tool result was recorded."); }
         // With no follow-up this is the final step: no payload is built and the estimate is 0.
         bool final = args.FollowUp is null; byte[] data = final ? [] : TranscriptJson.Node(args.FollowUp!); int estimate = final ? 0 : LlmTokenEstimator.Estimate(TranscriptTurns.Estimate(args.FollowUp!));
