@@ -224,10 +224,10 @@ internal sealed class MacInlinePlatform : IInlinePlatform
 internal static class InlineComposition
 {
     /// <summary>
-    /// Picks the platform of the running system: Linux, or macOS elsewhere.
+    /// Picks the platform of the running system: Linux, Windows, or macOS elsewhere.
     /// </summary>
     internal static IInlinePlatform Create() =>
-        OperatingSystem.IsLinux() ? new LinuxInlinePlatform() : new MacInlinePlatform();
+        OperatingSystem.IsLinux() ? new LinuxInlinePlatform() : OperatingSystem.IsWindows() ? new WindowsInlinePlatform() : new MacInlinePlatform();
 }
 
 internal enum ClusterOperationKind
