@@ -141,12 +141,12 @@ internal static class DataStoreMove
                     // since.
                     System.IO.Directory.Delete(folder.Target);
                 }
-                System.IO.Directory.Move(folder.Target + CopySuffix, folder.Target);
                 var old = folder.Source + ".moved";
-                if (System.IO.Directory.Exists(old))
-                {
-                    System.IO.Directory.Delete(old, recursive: true);
-                }
+                // A leftover from an earlier move goes before the copy takes the target's name,
+                // and read-only entries do not stop it, so a failure here leaves this folder as
+                // the loop found it.
+                DeleteMoved([folder.Source]);
+                System.IO.Directory.Move(folder.Target + CopySuffix, folder.Target);
                 try
                 {
                     System.IO.Directory.Move(folder.Source, old);
