@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using SecureStore;
 using Taldenix.Agent.Host.Core.Connections;
 using Taldenix.Encryption;
+using Taldenix.Inference.Common.Setup;
 using Taldenix.Inference.Connect.LLM;
 using Xunit;
 
@@ -52,6 +53,24 @@ public sealed class ConnectionStoreTests : IDisposable
         Assert.Equal(("g", "grok"), (unknown.Id, unknown.ProviderId));
         using var wider = Open("openai", "grok");
         Assert.Equal(["a", "g"], (await wider.ReadAsync()).Select(connection => connection.Id).Order());
+    }
+
+    [Fact]
+    public async Task Creating_a_connection_under_the_id_of_an_unreadable_entry_conflicts_and_keeps_it()
+    {
+        using (var store = Open("openai", "grok"))
+            await store.SetAsync(Connection("g", "grok"));
+
+        using var narrower = Open("openai");
+        using var source = new FileLlmConnectionSource(narrower,
+            new EncryptedFileCredentialStore(new AesGcmSecretProtector(key), Path.Combine(folder, "credentials.bin")));
+        using var engine = System.Text.Json.JsonDocument.Parse("{}");
+        var result = await source.CommitEngineAsync(new(SetupChangeIntent.Create, "g", null), "Engine", "llama",
+            new TensorEngineRecord(engine.RootElement, engine.RootElement));
+
+        Assert.Equal(SetupCommitState.Conflict, result.State);
+        var unknown = Assert.Single(await narrower.ReadUnknownAsync());
+        Assert.Equal(("g", "grok"), (unknown.Id, unknown.ProviderId));
     }
 
     public void Dispose() => Directory.Delete(folder, true);

@@ -266,13 +266,13 @@ public sealed class FileLlmConnectionSource : ILlmConnectionSource, ILlmLearnedL
             var entries = await store.ReadEntriesAsync().ConfigureAwait(false);
             var connections = entries.Where(entry => entry.Connection is not null)
                 .Select(entry => entry.Connection!).ToList();
-            var existing = entries.FirstOrDefault(entry => entry.Connection?.Id == id);
+            var existing = entries.FirstOrDefault(entry => entry.Key == id);
             var exists = identity.Intent is SetupChangeIntent.Edit;
             // Edit passes only when the entry exists and still carries the version the edit
             // started from. Create passes only when no entry, recognised or not, already holds the
             // id. Any other case is a conflict, and nothing has been written yet.
             if (exists
-                ? existing is null || existing.Connection!.Version != identity.ExpectedVersion
+                ? existing?.Connection?.Version != identity.ExpectedVersion
                 : existing is not null)
             {
                 // Create expects the id to be unclaimed; Edit expects the version it
