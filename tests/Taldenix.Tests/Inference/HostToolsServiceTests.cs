@@ -41,6 +41,18 @@ public sealed class HostToolsServiceTests
     }
 
     /// <summary>
+    /// Stopping where no service was ever set up returns without effect and creates nothing.
+    /// </summary>
+    [Fact]
+    public async Task StoppingWhereNoServiceIsSetUpDoesNothing()
+    {
+        using var scope = new ServiceScope();
+        var folder = Path.Combine(scope.Root, "plugin");
+        await HostToolsRuntime.StopServiceAsync(Path.Combine(AppContext.BaseDirectory, HostToolsRuntime.PackageFolder), folder);
+        Assert.False(Directory.Exists(folder));
+    }
+
+    /// <summary>
     /// The MCP bridge, started as the Antigravity CLI starts it (session and folder in its
     /// environment), lists the session's tools from the service and relays a call to the session.
     /// </summary>

@@ -43,8 +43,8 @@ public static class HostToolsRuntime
         var platform = CreatePlatform();
         try
         {
-            // Stopping runs the same install-or-repair step as connecting, so the registration is
-            // resolved from the package rather than looked up separately.
+            // Stopping resolves the registration from the package like connecting, but without
+            // CreateIfMissing it installs and repairs nothing.
             var registration = await InstallAsync(
                 platform, package, new ServiceFolders(pluginData, null, false), cancellationToken)
                 .ConfigureAwait(false);
@@ -52,7 +52,8 @@ public static class HostToolsRuntime
                 .StopAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (ServiceProtocolException exception)
-            when (exception.Code == Taldenix.LocalServices.Contracts.ServiceErrorCode.Unavailable)
+            when (exception.Code is Taldenix.LocalServices.Contracts.ServiceErrorCode.Unavailable
+                or Taldenix.LocalServices.Contracts.ServiceErrorCode.RuntimeUnavailable)
         {
             // No service or client installed under this root: nothing to stop.
         }
