@@ -8,7 +8,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Taldenix.Agent.Common.UI.Dialogs;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Plugins;
+using Taldenix.Agent.Host.Core.Plugins.Dashboard;
 using Taldenix.Agent.Host.Core.Plugins.Views;
+using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
 using Taldenix.Agent.Host.Platform;
@@ -145,6 +147,24 @@ public sealed class PluginManagementPageTests
         Assert.Single(Versions(shown.Window));
         Assert.NotEmpty(VersionRows(shown.Window));
     });
+
+    /// <summary>
+    /// The dashboard's light for a feature that is on but whose chosen version failed to start, nothing running: Failed,
+    /// with the failure's detail (it showed a green Active).
+    /// </summary>
+    [Fact]
+    public void A_feature_whose_chosen_version_failed_to_start_shows_failed_on_the_dashboard()
+    {
+        var key = new CandidateKey("taldenix.diagnostic.logs", "1.0.0", "logs");
+        var family = new PluginFamilySnapshot(key.PluginId, true, PluginEffectiveState.Disabled, PluginDisabledReason.Failed,
+            new CandidateSelection(CandidateSelectionMode.BundledDefault), key, null!, new PluginOperationProgress(false, []),
+            [new PluginCandidateSnapshot(key, "Log diagnostics", true, null!, true, false, null, null!,
+                new PluginActivationResult(key, PluginActivationOutcome.StartupFailed, "Its start threw."), [])])
+        { DisabledDetail = "Its start threw." };
+        var module = Assert.Single(DashboardModel.From(new PluginCatalogSnapshot(1, true, false, [family], []), PluginPublication.Empty,
+            new PluginHostOptions("user", "bundled", "user-extensions", "bundled-extensions")));
+        Assert.Equal((ModuleLight.Failed, "Its start threw."), (module.Light, module.Note));
+    }
 
     private static void OpenVersions(Window window) =>
         ((MenuFlyout)window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions").Flyout!)

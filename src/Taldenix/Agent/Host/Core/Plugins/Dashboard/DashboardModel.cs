@@ -137,12 +137,11 @@ public static class DashboardModel
                 : (ModuleLight.Fallback, selected is null ? null : $"v{selected.Version} failed to load", null);
         }
         // A start that failed on the chosen candidate while the family is disabled for that same
-        // reason shows as Active, not Failed, so this check must stay ahead of the general failure
-        // branch below.
+        // reason shows as Failed, with the failure's detail, since nothing is running.
         if (chosen?.LastAttempt?.Outcome == PluginActivationOutcome.StartupFailed
             && family.DisabledReason == PluginDisabledReason.Failed)
         {
-            return (ModuleLight.Active, null, null);
+            return (ModuleLight.Failed, family.DisabledDetail, null);
         }
         if (family.DisabledReason is { } reason && PluginList.IsFailure(reason))
         {
