@@ -3,13 +3,16 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Common.UI.Controls;
 using Taldenix.Agent.Common.UI.Dialogs;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Plugins.Dashboard;
 using Taldenix.Agent.Host.Core.Plugins.Views;
+using Taldenix.Agent.Host.Core.Plugins.Views.Dashboard;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Host.Desktop;
 using Taldenix.Agent.Host.Desktop.Platform;
@@ -165,6 +168,34 @@ public sealed class PluginManagementPageTests
             new PluginHostOptions("user", "bundled", "user-extensions", "bundled-extensions")));
         Assert.Equal((ModuleLight.Failed, "Its start threw."), (module.Light, module.Note));
     }
+
+    /// <summary>
+    /// A module's detail sheet updated after its module changed (here: it stopped running after a failed swap): the
+    /// header's summary and light show the new state, not the one it opened with.
+    /// </summary>
+    [Fact]
+    public Task A_module_detail_sheet_shows_its_modules_new_state_after_an_update() => UiSession.Run(async () =>
+    {
+        var layer = new ModalLayer();
+        var window = new Window { Width = 1000, Height = 800, Content = layer };
+        layer.Attach(window);
+        window.Show();
+        var key = new CandidateKey("taldenix.diagnostic.logs", "1.0.0", "logs");
+        var active = new DashboardModule(key.PluginId, DashboardGroup.Feature, "Log diagnostics", key, null, null, ModuleLight.Active,
+            null, null, true, null, ShownList<DashboardAlternate>.Empty, null);
+        var dialog = ModuleDetailDialog.Open(layer, active, null, _ => Task.CompletedTask, () => Task.CompletedTask);
+        TextBlock Summary() => window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Classes.Contains("dialog-description"));
+        StatusLight Light() => window.GetVisualDescendants().OfType<StatusLight>().Single(light => light.PulseKey == key.PluginId + "/detail");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("Active · v1.0.0 · Bundled", StatusLightState.Active), (Summary().Text, Light().Light));
+
+        dialog.Update(active with { Running = null, Light = ModuleLight.Failed });
+        Dispatcher.UIThread.RunJobs();
+        await Task.Yield();
+        Assert.Equal(("Failed", StatusLightState.Failed), (Summary().Text, Light().Light));
+        dialog.Close();
+        window.Close();
+    });
 
     private static void OpenVersions(Window window) =>
         ((MenuFlyout)window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Log diagnostics actions").Flyout!)

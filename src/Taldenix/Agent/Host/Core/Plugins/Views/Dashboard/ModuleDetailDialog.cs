@@ -5,6 +5,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Taldenix.Agent.Common.UI.Composition;
@@ -30,6 +31,7 @@ public sealed class ModuleDetailDialog : UserControl
     private readonly KeyedViews<string, VersionRow, DockPanel> versionRows;
     private readonly StackPanel versions = Forms.Stack(4);
     private readonly ContentControl latest = new();
+    private readonly ContentControl light = new();
     private readonly TextBlock log = new() { TextWrapping = TextWrapping.Wrap, Inlines = [] };
     private readonly TextBlock empty = Forms.Text(string.Empty, "module-detail-empty");
     private readonly DispatcherTimer polling = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -79,15 +81,13 @@ public sealed class ModuleDetailDialog : UserControl
     {
         var dialog = new ModuleDetailDialog(module, logs, swap);
         dialog.sheet = new Sheet(
-            layer, module.Name, dialog, Summary(module),
-            new StatusLight(DashboardModel.LightState(module.Light), ModuleCard.Describe(module.Light), module.Id + "/detail"),
-            targetName: "module-detail")
+            layer, module.Name, dialog, Summary(module), dialog.light, targetName: "module-detail")
         {
             Dismissed = closed,
         };
         dialog.sheet.View.Classes.Add("module-detail");
-        // Update runs before Show so the rows, latest switch and log are filled when the sheet
-        // first appears.
+        // Update runs before Show so the header's light, the rows, latest switch and log are filled
+        // when the sheet first appears.
         dialog.Update(module);
         dialog.polling.Start();
         dialog.sheet.Show();
@@ -102,6 +102,18 @@ public sealed class ModuleDetailDialog : UserControl
     {
         ArgumentNullException.ThrowIfNull(current);
         module = current;
+        // The header's summary (beside the light in the sheet's header row) and light follow the
+        // module; the light is rebuilt only when its state changes, as on the card.
+        if (light.Parent?.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Classes.Contains("dialog-description")) is { } summary)
+        {
+            summary.Text = Summary(current);
+        }
+
+        if (light.Content is not StatusLight shown || shown.Light != DashboardModel.LightState(current.Light))
+        {
+            light.Content = new StatusLight(DashboardModel.LightState(current.Light), ModuleCard.Describe(current.Light), current.Id + "/detail");
+        }
+
         // While the module is swapping every switch button is disabled, so a second swap cannot be
         // requested mid-swap.
         var busy = current.Light == ModuleLight.Busy;
