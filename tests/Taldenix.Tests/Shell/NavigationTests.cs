@@ -66,6 +66,29 @@ public sealed class NavigationTests
     });
 
     /// <summary>
+    /// Rename on a row already on screen: the editor comes up focused with the whole title selected, so typing replaces
+    /// it (its focus handler was added after the editor had attached, and never ran).
+    /// </summary>
+    [Fact]
+    public Task Rename_on_a_shown_row_focuses_the_editor_with_the_title_selected() => UiSession.Run(async () =>
+    {
+        await using var window = await PluginSurfaces.OpenAsync<NavigationSurface>(RemoteFake.Of<ICoreSessions>(),
+            (provider, _) => [new SurfaceMount(), ActivatorUtilities.CreateInstance<ProjectSidebarState>(provider)]);
+        var (project, session) = PluginSurfaces.Pears();
+        window.Provider.GetRequiredService<SessionsRelay>().PublishComplete(new SessionsNavigation(
+            [new ProjectRoster(project, [new SessionRowView(session.Id, project.Id, session.Title, true, session, new SessionAttention(false, false, false))], [], Attention.None, false)],
+            project.Id, session.Id, null, null), []);
+        await window.SettleAsync(() => window.Shown().Contains("Pears"));
+        var row = window.Window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("session"));
+        row.ContextMenu!.Items.OfType<MenuItem>().Single(menu => Equals(menu.Header, "Rename")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await window.SettleAsync();
+
+        var editor = window.Window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("rename"));
+        Assert.True(editor.IsFocused);
+        Assert.Equal("Pears", editor.SelectedText);
+    });
+
+    /// <summary>
     /// "Add project" adds the folder picked in the dialog as a project and starts a session in it; a session
     /// dropped before the first row of its project is saved there, and a drop that moves nothing saves nothing.
     /// </summary>

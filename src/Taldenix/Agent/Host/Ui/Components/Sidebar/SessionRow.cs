@@ -217,14 +217,15 @@ public sealed class SessionRow : Watching<SessionRow.Shown>
         if (orderable) SidebarOrderSurface.SetSource(row, null);
         var body = (DockPanel)row.Child!;
         body.Children.Remove(title);
-        body.Children.Add(editor);
         // Focus and selection wait until the editor is in the visual tree. Focusing a detached
-        // control would have no effect.
+        // control would have no effect. The handler goes on before the editor is added, since a
+        // row already on screen attaches it during Add.
         editor.AttachedToVisualTree += (_, _) =>
         {
             editor.Focus();
             editor.SelectAll();
         };
+        body.Children.Add(editor);
     }
 
     private void EndRename()
