@@ -19,7 +19,7 @@ public sealed record PluginProfileRoleView(string RoleId, string PluginId, Candi
 /// <param name="Revision">The monotonically increasing revision used for optimistic concurrency.</param>
 /// <param name="Entries">The profile's plugin activation entries.</param>
 /// <param name="Roles">The profile's role stages, including explicit local personalizations.</param>
-/// <param name="Shipped">Whether this profile is the one shipped supported runtime.</param>
+/// <param name="Shipped">Identifies the shipped profile this one is, whose entries follow manifest changes; null for a profile the user made.</param>
 public sealed record PluginProfileView(
     Guid Id,
     string Name,
