@@ -296,6 +296,40 @@ public sealed class RemoteJobsTests
         Assert.Equal(kept.TaskId, Assert.Single(await store.LoadAllAsync(CancellationToken.None)).TaskId);
     }
 
+    /// <summary>An update the host has already finished when its status is read right after the queue is still reported, and its session archived.</summary>
+    [Fact]
+    public async Task AnUpdateTheHostFinishesAtOnceIsReportedAndItsSessionArchived()
+    {
+        await using var relay = RelayStandIn.Start();
+        var cipher = new EcdhP256RelayCipher();
+        await using var labPeer = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-lab", RelayClientKinds.Harness, "lab");
+        await using var deskPeer = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-desk", RelayClientKinds.Harness, "desk");
+        var link = new RemoteLink(NullLogger.Instance);
+        link.Attach(labPeer.Peer);
+        await RemotePeerTests.Eventually(() => link.Find("harness-desk") is not null);
+        var session = new SessionSnapshot(Session, Project, "Remote update", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false,
+            null!, [], null!, false, false, null!, null!, null!, null!);
+        var archived = new TaskCompletionSource<Guid>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var sessions = RemoteFake.Of<ISessionManager>(
+            ("GetProjectAsync", _ => Task.FromResult(new ProjectSnapshot(Project, "Garden", "/garden", [], "", null!, PermissionMode.Workspace, false, 1))),
+            ("CreateSessionAsync", _ => Task.FromResult(session)),
+            ("GetSessionAsync", _ => Task.FromResult<SessionSnapshot?>(session)),
+            ("ArchiveSessionAsync", args => { archived.TrySetResult((Guid)args[0]!); return Task.CompletedTask; }));
+        var administration = RemoteFake.Of<IHostAdministration>(
+            ("get_HostInstallActionName", _ => "install"),
+            ("QueueRemoteHostInstallAsync", _ => Task.FromResult(new HostUpgradeReceipt(Guid.NewGuid(), "queued", "", "2", "2"))),
+            ("ReadHostInstallAsync", _ => Task.FromResult(new HostInstallStatus("2", "2", "Linux", new HostInstallOutcome("u1", "updated", "2", null, "/log")))));
+        var builds = RemoteFake.Of<IHostBuilds>(("BuildAsync", _ => Task.FromResult(new HostBuildResult(true, "/bundle", "/log", null!))));
+        var persist = new OsUserPersist(Directory.CreateTempSubdirectory().FullName);
+        await using var updates = new RemoteHostUpdates(administration, builds, sessions, RemoteFake.Of<IFileAccess>(), persist, link, "lab",
+            TimeProvider.System, NullLogger.Instance);
+
+        await updates.HandleAsync("harness-desk", new RemoteMessage("host.update", Guid.NewGuid(), null,
+            JsonSerializer.SerializeToElement(new RemoteHostUpdate("u1", Project), RemoteJson.Options)), CancellationToken.None);
+        Assert.Equal(Session, await archived.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Empty(await persist.EnumerateAsync(RemoteHostUpdates.StoreName, string.Empty));
+    }
+
     /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed (its timer may fire a clock tick early).</summary>
     [Fact]
     public async Task ARequestNobodyAnswersTimesOutAfterThirtySeconds()

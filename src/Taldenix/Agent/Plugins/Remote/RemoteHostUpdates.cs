@@ -449,11 +449,15 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 		HostUpgradeReceipt receipt = await administration.QueueRemoteHostInstallAsync(sessionId, bundle, running.UpdateId, cancellationToken).ConfigureAwait(false);
 		if (receipt.State != "failed")
 		{
+			// The record is saved before the status read and before the slot is marked queued, so
+			// the outcome can be reported when the host has already finished, or after a restart
+			// of this Agent.
+			await persistence.SaveStringAsync(StoreName, running.UpdateId, JsonSerializer.Serialize(new UpdateRecord(running.UpdateId, running.Client, sessionId), RemoteJson.Options), cancellationToken).ConfigureAwait(false);
 			try
 			{
 				HostInstallStatus status = await administration.ReadHostInstallAsync(cancellationToken).ConfigureAwait(false);
-				// When the host has already finished this update, the outcome is reported at once
-				// instead of being stored.
+				// When the host has already finished this update, the stored outcome is reported
+				// at once.
 				if (status.Latest is { } latest && latest.UpdateId == running.UpdateId && latest.State != "pending")
 				{
 					await ReportOutcomesAsync().ConfigureAwait(false);
@@ -465,9 +469,6 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 				RemoteLog.Warning(logger, "The update outcome is reported after the host finishes installing", error);
 			}
 
-			// The record is saved before the slot is marked queued so the outcome can still be
-			// reported after a restart of this Agent.
-			await persistence.SaveStringAsync(StoreName, running.UpdateId, JsonSerializer.Serialize(new UpdateRecord(running.UpdateId, running.Client, sessionId), RemoteJson.Options), cancellationToken).ConfigureAwait(false);
 			await ProgressAsync(running, "installing", null, cancellationToken).ConfigureAwait(false);
 			// The slot is never released after a successful queue, so no second update is accepted
 			// until this Agent restarts.
