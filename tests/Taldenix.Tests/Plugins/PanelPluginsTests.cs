@@ -272,6 +272,35 @@ public sealed class PanelPluginsTests
         Assert.DoesNotContain(unloads.Retained, retained => retained.PluginId == "taldenix.git");
     });
 
+    /// <summary>With Git unavailable, Refresh in the Git panel of a chosen folder keeps the panel's reason and leaves it not scanning.</summary>
+    [Fact]
+    public async Task RefreshInTheGitPanelWithGitUnavailableKeepsItsReason()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var type = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.git-1.0.0.0", "Taldenix.Agent.Plugins.Git.dll"))
+            .GetType("Taldenix.Agent.Plugins.Git.GitWorkspaceState")!;
+        var scope = RemoteFake.Of<IFileScope>(("GetInfoAsync", _ => Task.FromResult(new FileEntry(folder, Path.GetFileName(folder), FileEntryKind.Directory, null, null))));
+        var state = (IAsyncDisposable)Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null,
+        [
+            RemoteFake.Of<IFileAccess>(("ForApplicationAsync", _ => Task.FromResult(scope))),
+            RemoteFake.Of<IGitAccess>(("GetCapabilitiesAsync", _ => Task.FromResult(new Taldenix.Common.Git.GitCapabilities(false)))),
+            RemoteFake.Of<ISessionManager>(), RemoteFake.Of<IPluginUi>(), RemoteFake.Of<INotifier>(),
+            RemoteFake.Of<IFolderPicker>(("PickFolderAsync", _ => Task.FromResult(folder))), RemoteFake.Of<IRightPanels>(), CancellationToken.None,
+        ], null)!;
+        Task Call(string name) => (Task)type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(state, [CancellationToken.None])!;
+        object Shown(string name)
+        {
+            var shown = type.GetProperty("Shown", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(state)!;
+            return shown.GetType().GetProperty(name)!.GetValue(shown)!;
+        }
+
+        await Call("ChooseFolderAsync");
+        await Call("RefreshAsync");
+        Assert.False((bool)Shown("Scanning"));
+        Assert.StartsWith("Git is unavailable.", (string)Shown("Diagnostic"));
+        await state.DisposeAsync();
+    }
+
     /// <summary>
     /// request_user, from the questions package the program's start loaded, called by the session's model (the stand-in, asked to
     /// call it): the question is opened, each later turn of the session is told it waits (the open-questions context), its card

@@ -307,7 +307,9 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		GitHistoryShown? file;
 		lock (gate)
 		{
-			if (roots.Count == 0)
+			// Roots without an access map mean Git is unavailable: nothing is scanned, and the
+			// reason stays shown.
+			if (roots.Count == 0 || accesses.Count == 0)
 			{
 				return;
 			}
