@@ -68,8 +68,8 @@ internal sealed record RemoteEngineBinding(
 
     /// <summary>The per-connection launch request; the host mints a fresh
     /// request id and run id per activation (out-of-process ids, outside the
-    /// device-trace path). Empty lease set: the remote engine holds no host
-    /// driver lease. Purpose is the seam the exclusive driver role enforces.</summary>
+    /// device-trace path). Empty lease set: the proxy that starts the engine
+    /// adds the driver leases it acquires. Purpose is the seam the exclusive driver role enforces.</summary>
     internal EngineLaunchRequest Launch(EngineProcessPurpose purpose) => new(Owner, PackageDirectory()
         ?? throw new InvalidOperationException($"The core.inference generation {Owner.GenerationId} no longer serves engines."),
         EntryAssembly, EntryType, purpose, Array.Empty<DriverLeaseId>());

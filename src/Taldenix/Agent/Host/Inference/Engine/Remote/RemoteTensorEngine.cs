@@ -168,7 +168,7 @@ public sealed class RemoteTensorEngine : IAsyncDisposable
         RemoteEngineOptions options,
         CancellationToken cancellationToken)
     {
-        var process = await launcher.StartAsync(request, cancellationToken).ConfigureAwait(false);
+        var process = await drivers.LaunchAsync(launcher, request, cancellationToken).ConfigureAwait(false);
         var engine = new RemoteTensorEngine(process, options);
         try
         {
