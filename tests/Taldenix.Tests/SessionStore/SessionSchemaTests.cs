@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Serilog;
 using Taldenix.Agent.Host.Infrastructure;
+using Taldenix.Agent.Host.Infrastructure.ContextDeltas;
 using Xunit;
 
 namespace Taldenix.Tests.SessionStore;
@@ -105,6 +106,29 @@ public sealed class SessionSchemaTests : IDisposable
 
         await migrator.MigrateAsync("20261007011800_HumanQuestions");
         Assert.Equal("Blue", await context.Database.SqlQueryRaw<string>("""SELECT json_extract(Answer, '$.text') AS "Value" FROM human_questions""").SingleAsync());
+    }
+
+    [Fact]
+    public async Task StoredContextsMessagesAndPayloadsMoveIntoTheirOwnTables()
+    {
+        var path = Path.Combine(folder, "agent-ds.sqlite3");
+        await using var context = new Contexts(path).CreateDbContext();
+        var migrator = context.GetService<IMigrator>();
+        await migrator.MigrateAsync("20261002155723_ReceiptDetailsAndProvenance");
+        using (var connection = new SqliteConnection($"Data Source={path};Pooling=False;Foreign Keys=False"))
+        {
+            connection.Open();
+            Insert(connection, "context_checkpoints", new() { ["Context"] = "long history", ["ContextFormatKind"] = "inference.agent-context", ["ContextFormatVersion"] = 2 });
+            Insert(connection, "native_context_checkpoints", new() { ["Context"] = "native history", ["ContextFormatKind"] = "inference.agent-context", ["ContextFormatVersion"] = 2 });
+            Insert(connection, "model_responses", new() { ["Message"] = "an answer", ["MessageFormatKind"] = "inference.chat-message", ["MessageFormatVersion"] = 2 });
+            Insert(connection, "tool_results", new() { ["Payload"] = "a result" });
+        }
+
+        await migrator.MigrateAsync("20261002155724_ContextDeltas");
+        var deltas = await context.ContextDeltas.FromSqlRaw("SELECT * FROM context_deltas WHERE Id IN (SELECT ContextDeltaId FROM context_checkpoints UNION ALL SELECT ContextDeltaId FROM native_context_checkpoints)").ToListAsync();
+        Assert.Equal(["long history", "native history"], deltas.Select(delta => System.Text.Encoding.UTF8.GetString(ContextDeltaCodec.Read(delta, []).Content.Span)).Order());
+        Assert.Equal("an answer", await context.Database.SqlQueryRaw<string>("""SELECT m.Message AS "Value" FROM model_responses r JOIN model_response_messages m ON m.Id = r.MessageId""").SingleAsync());
+        Assert.Equal("a result", await context.Database.SqlQueryRaw<string>("""SELECT p.Payload AS "Value" FROM tool_results t JOIN tool_result_payloads p ON p.Id = t.PayloadId""").SingleAsync());
     }
 
     [Fact]

@@ -14,7 +14,13 @@ public sealed class AgentDbContext : DbContext
     // disposal, the host's IAsyncDisposable pass), so the end is reported only once.
     private int ended;
 
-    public AgentDbContext(DbContextOptions<AgentDbContext> options) : base(options) { }
+    public AgentDbContext(DbContextOptions<AgentDbContext> options) : base(options)
+    {
+        // SQLite has no SHA-256 of its own, and the ContextDeltas migration hashes the contexts it
+        // copies; the connection adds the function each time it opens.
+        if (Database.GetDbConnection() is Microsoft.Data.Sqlite.SqliteConnection connection)
+            connection.CreateFunction("sha256", (byte[] value) => System.Security.Cryptography.SHA256.HashData(value), isDeterministic: true);
+    }
 
     /// <summary>Runs exactly when the context truly ends on disk — after the owning
     /// connection closes — and never on a disposal path that threw first.</summary>

@@ -11,31 +11,14 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Up drops the inline context, message and payload columns without copying their
-            // contents into the new tables, so rows that existed before this change have no stored
-            // content afterwards.
-            migrationBuilder.DropColumn(name: "Context", table: "native_context_checkpoints");
-
-            migrationBuilder.DropColumn(name: "ContextFormatKind", table: "native_context_checkpoints");
-
-            migrationBuilder.DropColumn(name: "ContextFormatVersion", table: "native_context_checkpoints");
-
-            migrationBuilder.DropColumn(name: "Message", table: "model_responses");
-
-            migrationBuilder.DropColumn(name: "MessageFormatVersion", table: "model_responses");
-
+            // The inline context, message and payload columns are dropped only after their
+            // contents are copied into the new tables further down.
             migrationBuilder.DropColumn(name: "PreContinuationMigrationMessage", table: "model_responses");
-
-            migrationBuilder.DropColumn(name: "Context", table: "context_checkpoints");
-
-            migrationBuilder.DropColumn(name: "ContextFormatVersion", table: "context_checkpoints");
 
             migrationBuilder.DropColumn(name: "PreContinuationMigrationContext", table: "context_checkpoints");
 
-            migrationBuilder.DropColumn(name: "Payload", table: "tool_results");
-
-            // Existing tool_results rows get the all-zero Guid, and the foreign key added below
-            // expects that value to be an Id in tool_result_payloads.
+            // Existing tool_results rows get the all-zero Guid until the copy below points each
+            // at its own payload, the Id the foreign key added below expects in tool_result_payloads.
             migrationBuilder.AddColumn<Guid>(
                 name: "PayloadId",
                 table: "tool_results",
@@ -43,8 +26,8 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
                 nullable: false,
                 defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
 
-            // The native checkpoint link is added as nullable with no default, so existing rows
-            // hold null rather than pointing at a delta.
+            // The native checkpoint link is added as nullable with no default; the copy below
+            // points only the rows that hold a context at a delta.
             migrationBuilder.DropColumn(name: "PreContinuationMigrationContext", table: "native_context_checkpoints");
 
             migrationBuilder.AddColumn<Guid>(
@@ -53,10 +36,8 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
                 type: "TEXT",
                 nullable: true);
 
-            migrationBuilder.DropColumn(name: "MessageFormatKind", table: "model_responses");
-
-            // Existing model_responses rows get the all-zero Guid, and the foreign key added below
-            // expects that value to be an Id in model_response_messages.
+            // Existing model_responses rows get the all-zero Guid until the copy below points each
+            // at its own message, the Id the foreign key added below expects in model_response_messages.
             migrationBuilder.AddColumn<Guid>(
                 name: "MessageId",
                 table: "model_responses",
@@ -64,10 +45,8 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
                 nullable: false,
                 defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
 
-            migrationBuilder.DropColumn(name: "ContextFormatKind", table: "context_checkpoints");
-
-            // Existing checkpoint rows get the all-zero Guid here, and the foreign key added
-            // further down expects that value to be an Id in context_deltas.
+            // Existing checkpoint rows get the all-zero Guid here until the copy below points each
+            // at its own delta, the Id the foreign key added further down expects in context_deltas.
             migrationBuilder.AddColumn<Guid>(
                 name: "ContextDeltaId",
                 table: "context_checkpoints",
@@ -136,6 +115,44 @@ namespace Taldenix.Agent.Host.Infrastructure.Migrations
                 {
                     table.PrimaryKey("PK_tool_result_payloads", x => x.Id);
                 });
+
+            // Each stored context becomes a delta stored whole (no entries), as the delta store
+            // reads one: its UTF-8 bytes in Header, their length and SHA-256. Each message and
+            // payload keeps the Id of its row, which then points at it.
+            migrationBuilder.Sql("""
+                INSERT INTO context_deltas (Id, Depth, FormatKind, FormatVersion, Sha256, Length, EntryCount, KeptEntries, Header)
+                SELECT Id, 0, Kind, Version, sha256(Bytes), length(Bytes), 0, 0, Bytes FROM (
+                    SELECT Id, ContextFormatKind AS Kind, ContextFormatVersion AS Version, CAST(Context AS BLOB) AS Bytes FROM context_checkpoints
+                    UNION ALL
+                    SELECT Id, ContextFormatKind, ContextFormatVersion, CAST(Context AS BLOB) FROM native_context_checkpoints WHERE Context IS NOT NULL);
+                UPDATE context_checkpoints SET ContextDeltaId = Id;
+                UPDATE native_context_checkpoints SET ContextDeltaId = Id WHERE Context IS NOT NULL;
+                INSERT INTO model_response_messages (Id, Message, MessageFormatKind, MessageFormatVersion)
+                SELECT Id, Message, MessageFormatKind, MessageFormatVersion FROM model_responses;
+                UPDATE model_responses SET MessageId = Id;
+                INSERT INTO tool_result_payloads (Id, Payload) SELECT Id, Payload FROM tool_results;
+                UPDATE tool_results SET PayloadId = Id;
+                """);
+
+            migrationBuilder.DropColumn(name: "Context", table: "native_context_checkpoints");
+
+            migrationBuilder.DropColumn(name: "ContextFormatKind", table: "native_context_checkpoints");
+
+            migrationBuilder.DropColumn(name: "ContextFormatVersion", table: "native_context_checkpoints");
+
+            migrationBuilder.DropColumn(name: "Message", table: "model_responses");
+
+            migrationBuilder.DropColumn(name: "MessageFormatKind", table: "model_responses");
+
+            migrationBuilder.DropColumn(name: "MessageFormatVersion", table: "model_responses");
+
+            migrationBuilder.DropColumn(name: "Context", table: "context_checkpoints");
+
+            migrationBuilder.DropColumn(name: "ContextFormatKind", table: "context_checkpoints");
+
+            migrationBuilder.DropColumn(name: "ContextFormatVersion", table: "context_checkpoints");
+
+            migrationBuilder.DropColumn(name: "Payload", table: "tool_results");
 
             // This table is created after context_deltas because its foreign key names that table.
             migrationBuilder.CreateTable(
