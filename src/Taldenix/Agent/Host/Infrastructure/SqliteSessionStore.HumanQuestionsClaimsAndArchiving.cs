@@ -477,8 +477,10 @@ public sealed partial class SqliteSessionStore :
             throw new SessionStoreConcurrencyException(
                  "The conversation advanced before the question closed.", null, error);
         }
-        return new(new(question.Id, question.Input), await BuildSnapshotAsync(
+        StoredQueueChange<HumanQuestionResult> result = new(new(question.Id, question.Input), await BuildSnapshotAsync(
             data, question.SessionId, cancellationToken).ConfigureAwait(false));
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        return result;
     }
 
     public Task<StoredQueueChange<IReadOnlyList<StoredPromptClaim>>> ClaimToolReturnsAsync(
