@@ -149,6 +149,10 @@ public sealed class MemorySessionStoreJobsTests
         Assert.Empty(await sessions.ListWorkersAsync(new BackgroundWorkerQuery(OriginatingSessionId: other.Id)));
         Assert.Equal(worker.Id, Assert.Single(await sessions.ListWorkersAsync(new BackgroundWorkerQuery(PluginId: "taldenix.workers"))).Id);
         Assert.Contains(await sessions.ListActiveSessionsAsync(), item => item.Id == other.Id);
+        // Its planned workspace is acquired from the plan, once.
+        var entered = await sessions.BeginWorkerWorkspaceAsync(worker.Id, worker.Revision);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sessions.BeginWorkerWorkspaceAsync(worker.Id, entered.Revision));
+        await sessions.FinishWorkerWorkspaceAsync(worker.Id, entered.Revision, new WorkerWorkspaceAcquisition(true, Home, false));
         await sessions.ArchiveProjectAsync(project.Id);
         Assert.DoesNotContain(await sessions.ListActiveSessionsAsync(), item => item.Id == other.Id);
     }

@@ -77,7 +77,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
         }, cancellationToken);
     }
 
-    /// <summary>Marks an unresolved worker workspace as being acquired, provided the worker's conversation is still available.</summary>
+    /// <summary>Marks a planned worker workspace as being acquired, provided the worker's conversation is still available.</summary>
     public Task<StoredSession> BeginWorkerWorkspaceAsync(
         Guid workerId, long expectedRevision, CancellationToken cancellationToken = default) =>
         WorkerTransactionAsync(
@@ -89,9 +89,9 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 SessionRowCodec.CompareWorkerVersion(worker, expectedRevision);
                 SessionRowCodec.WorkerConfiguration configuration =
                     SessionRowCodec.Decode<SessionRowCodec.WorkerConfiguration>(worker.WorkerConfiguration);
-                // Only an unresolved workspace may start acquiring; calling again while acquiring
-                // throws.
-                if (configuration.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.Unresolved)
+                // Only a workspace still NotStarted (as planned) may start acquiring; calling again
+                // while Attempting throws.
+                if (configuration.Workspace.Acquisition != WorkerWorkspaceAcquisitionState.NotStarted)
                 {
                     throw new InvalidOperationException(
                         "Workspace acquisition requires a starting worker with a recorded plan.");
@@ -100,7 +100,7 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore, ICo
                 RequireWorkerSchedulable(tx, worker);
                 SessionRowCodec.SaveWorkspace(
                     worker,
-                    configuration with { Workspace = configuration.Workspace with { Acquisition = WorkerWorkspaceAcquisitionState.Acquiring } });
+                    configuration with { Workspace = configuration.Workspace with { Acquisition = WorkerWorkspaceAcquisitionState.Attempting } });
             },
             cancellationToken);
 
