@@ -330,6 +330,37 @@ public sealed class RemoteJobsTests
         Assert.Empty(await persist.EnumerateAsync(RemoteHostUpdates.StoreName, string.Empty));
     }
 
+    /// <summary>A push whose end, or an update whose acceptance, cannot be answered frees the slot for the next update.</summary>
+    [Fact]
+    public async Task AnUnansweredPushEndOrUpdateFreesTheSlot()
+    {
+        await using var relay = RelayStandIn.Start();
+        var cipher = new EcdhP256RelayCipher();
+        await using var labPeer = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-lab", RelayClientKinds.Harness, "lab");
+        await using var deskPeer = await RemotePeerTests.ConnectAsync(relay, cipher, "account", "harness-desk", RelayClientKinds.Harness, "desk");
+        var link = new RemoteLink(NullLogger.Instance);
+        link.Attach(labPeer.Peer);
+        await RemotePeerTests.Eventually(() => link.Find("harness-desk") is not null);
+        var sessions = RemoteFake.Of<ISessionManager>(
+            ("GetProjectAsync", _ => Task.FromResult(new ProjectSnapshot(Project, "Garden", "/garden", [], "", null!, PermissionMode.Workspace, false, 1))));
+        var administration = RemoteFake.Of<IHostAdministration>(("get_HostInstallActionName", _ => "install"),
+            ("ReadHostInstallAsync", _ => Task.FromResult(new HostInstallStatus("2", "2", "Linux", null))));
+        await using var updates = new RemoteHostUpdates(administration, RemoteFake.Of<IHostBuilds>(), sessions, RemoteFake.Of<IFileAccess>(),
+            new OsUserPersist(Directory.CreateTempSubdirectory().FullName), link, "lab", TimeProvider.System, NullLogger.Instance);
+        Task Handle(string type, object body) => updates.HandleAsync("harness-desk", new RemoteMessage(type, Guid.NewGuid(), null,
+            JsonSerializer.SerializeToElement(body, RemoteJson.Options)), CancellationToken.None);
+
+        byte[] data = [1, 2, 3];
+        await Handle("host.push.begin", new RemoteHostPushBegin("p1", Project, data.Length, "3", "Linux"));
+        await Handle("host.push.chunk", new RemoteHostPushChunk("p1", 0, data));
+        link.Detach(labPeer.Peer);
+        await Assert.ThrowsAsync<RemoteUnavailableException>(() => Handle("host.push.end",
+            new RemoteHostPushEnd("p1", Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(data)))));
+        await Assert.ThrowsAsync<RemoteUnavailableException>(() => Handle("host.update", new RemoteHostUpdate("u1", Project)));
+        link.Attach(labPeer.Peer);
+        await Handle("host.push.begin", new RemoteHostPushBegin("p2", Project, data.Length, "3", "Linux"));
+    }
+
     /// <summary>A Harness that never answers is reported by name once the peer's 30 s have passed (its timer may fire a clock tick early).</summary>
     [Fact]
     public async Task ARequestNobodyAnswersTimesOutAfterThirtySeconds()

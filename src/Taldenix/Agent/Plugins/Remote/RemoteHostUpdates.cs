@@ -170,8 +170,17 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 				// blocks a later one.
 				Running updating = Claim(new Running(update.UpdateId, from, update.ProjectId));
 				// The reply is only the acceptance; progress and failure arrive later as
-				// host.progress messages.
-				await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				// host.progress messages. An acceptance that cannot be sent releases the slot, so it
+				// is not held with no work running.
+				try
+				{
+					await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				}
+				catch
+				{
+					await ReleaseAsync(updating).ConfigureAwait(false);
+					throw;
+				}
 				Run(updating, token => UpdateAsync(updating, builder, action, token));
 				return;
 			}
@@ -191,8 +200,17 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 				await CheckProjectAsync(begin.ProjectId, cancellationToken).ConfigureAwait(false);
 				// A push is told apart from a built update by Length > 0, which Pushing relies on;
 				// begin refuses a length of zero or less for that reason.
-				Claim(new Running(begin.UpdateId, from, begin.ProjectId) { Length = begin.Length });
-				await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				Running beginning = Claim(new Running(begin.UpdateId, from, begin.ProjectId) { Length = begin.Length });
+				// A reply that cannot be sent releases the slot, as the peer gives the push up.
+				try
+				{
+					await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				}
+				catch
+				{
+					await ReleaseAsync(beginning).ConfigureAwait(false);
+					throw;
+				}
 				return;
 			}
 			case "host.push.chunk":
@@ -222,7 +240,17 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 					receiving.Received += bytes.Length;
 					receiving.Chunks++;
 				}
-				await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				// A reply that cannot be sent releases the slot and the stored chunks, as the peer
+				// gives the push up.
+				try
+				{
+					await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				}
+				catch
+				{
+					await ReleaseAsync(receiving).ConfigureAwait(false);
+					throw;
+				}
 				return;
 			}
 			case "host.push.end":
@@ -244,7 +272,17 @@ internal sealed class RemoteHostUpdates : IAsyncDisposable
 				// end cannot start a second install.
 				lock (gate)
 					received.Complete = true;
-				await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				// A reply that cannot be sent releases the slot and the stored chunks, so the peer
+				// can push again.
+				try
+				{
+					await OkAsync(from, message, cancellationToken).ConfigureAwait(false);
+				}
+				catch
+				{
+					await ReleaseAsync(received).ConfigureAwait(false);
+					throw;
+				}
 				// The ok goes out before the install starts, so the peer's end request returns
 				// while the work continues in the background.
 				Run(received, token => InstallPushAsync(received, token));
