@@ -301,6 +301,43 @@ public sealed class PanelPluginsTests
         await state.DisposeAsync();
     }
 
+    /// <summary>When the Git panel stops following a session while its scan still runs, the scan publishes none of the old rows.</summary>
+    [Fact]
+    public async Task TheGitPanelDropsTheScanOfASessionItNoLongerFollows()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var listing = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        // The root lists one folder once released; that folder cannot be read, which makes a row.
+        async Task<IReadOnlyList<FileEntry>> List(string directory)
+        {
+            if (directory != root) throw new IOException("unreadable");
+            listing.TrySetResult();
+            await release.Task;
+            return [new FileEntry(Path.Combine(root, "sub"), "sub", FileEntryKind.Directory, null, null)];
+        }
+        var application = RemoteFake.Of<IFileScope>(("ListAsync", args => List((string)args[0]!)));
+        var scope = RemoteFake.Of<IFileScope>(("GetSnapshotAsync", _ => Task.FromResult(new FileScopeSnapshot(root, PermissionMode.Workspace, [new FileRoot(root, true)]))));
+        var type = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", "taldenix.git-1.0.0.0", "Taldenix.Agent.Plugins.Git.dll"))
+            .GetType("Taldenix.Agent.Plugins.Git.GitWorkspaceState")!;
+        var state = (IAsyncDisposable)Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null,
+        [
+            RemoteFake.Of<IFileAccess>(("ForApplicationAsync", _ => Task.FromResult(application)), ("ForSessionAsync", _ => Task.FromResult(scope))),
+            RemoteFake.Of<IGitAccess>(("GetCapabilitiesAsync", _ => Task.FromResult(new Taldenix.Common.Git.GitCapabilities(true)))),
+            Sessions(), RemoteFake.Of<IPluginUi>(), RemoteFake.Of<INotifier>(), RemoteFake.Of<IFolderPicker>(), RemoteFake.Of<IRightPanels>(), CancellationToken.None,
+        ], null)!;
+        Task Follow(SessionSnapshot? session) => (Task)type.GetMethod("FollowSessionAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(state, [session, CancellationToken.None])!;
+
+        var followed = Follow(new SessionSnapshot(Session, Project, "Tidy", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, false, null!, [], null!, false, false, null!, null!, null!, null!));
+        await listing.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await Follow(null);
+        release.SetResult();
+        await Record.ExceptionAsync(() => followed);
+        var shown = type.GetProperty("Shown", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(state)!;
+        Assert.Empty((System.Collections.IEnumerable)shown.GetType().GetProperty("Repositories")!.GetValue(shown)!);
+        await state.DisposeAsync();
+    }
+
     /// <summary>
     /// request_user, from the questions package the program's start loaded, called by the session's model (the stand-in, asked to
     /// call it): the question is opened, each later turn of the session is told it waits (the open-questions context), its card

@@ -44,8 +44,8 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 	// reads it triggers share this budget rather than arriving unthrottled.
 	private readonly SemaphoreSlim gitSlots = new(Environment.ProcessorCount);
 	/// <summary>
-	/// The most recent scan's token source. A new scan cancels the previous one, and a finished
-	/// scan publishes only while it is still this one.
+	/// The most recent scan's token source. A new scan cancels the previous one, following no
+	/// session cancels and clears it, and a finished scan publishes only while it is still this one.
 	/// </summary>
 	private CancellationTokenSource? scan;
 	/// <summary>
@@ -129,6 +129,14 @@ internal sealed class GitWorkspaceState : IAsyncDisposable
 		}
 		if (session is null)
 		{
+			// A running scan is cancelled and dropped first, so it can neither publish the old
+			// repositories nor watch roots that are gone.
+			lock (gate)
+			{
+				scan?.Cancel();
+				scan?.Dispose();
+				scan = null;
+			}
 			// Watches are released before the state is cleared, so no late change event can rescan
 			// roots that are already gone.
 			await ReleaseWatchesAsync().ConfigureAwait(false);
