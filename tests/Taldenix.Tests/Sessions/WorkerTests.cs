@@ -5,6 +5,7 @@ using Serilog;
 using Taldenix.Agent.Host.Core;
 using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Git;
+using Taldenix.Agent.Host.Core.Permissions;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Host.Core.Settings;
 using Taldenix.Agent.Host.Desktop.Platform;
@@ -105,5 +106,34 @@ public sealed class WorkerTests : IAsyncLifetime
                 (acquired.Worker!.Workspace.Acquisition, acquired.Worker.Workspace.CanonicalPath, acquired.Worker.Workspace.CreatedByCore));
             Assert.Equal(home, acquired.Worker.Files.WorkingDirectory);
         }
+    }
+
+    /// <summary>Resumes nothing and fails its first resume, as a pass whose prompt wake throws.</summary>
+    private sealed class FailingOnceEffects : IScopePolicyEffects
+    {
+        public int Resumed;
+        public Task ResumeScopesAsync(IReadOnlySet<HostScopeTarget> scopes) =>
+            Interlocked.Increment(ref Resumed) == 1 ? Task.FromException(new IOException("wake failed")) : Task.CompletedTask;
+        public Task PublishAsync() => Task.CompletedTask;
+    }
+
+    /// <summary>A scope reconciliation pass that failed does not stop the next request from running one.</summary>
+    [Fact]
+    public async Task AScopeReconciliationRunsAgainAfterAFailedPass()
+    {
+        var settings = provider.GetRequiredService<CoreSettings>();
+        var locations = new SettingsLocations(home);
+        await using var authority = new HostScopeAuthority(provider.GetRequiredService<IFileScopeFactory>());
+        using var rules = new PersonalPermissionRules(settings, locations);
+        var policies = new SessionScopePolicies(authority, provider.GetRequiredService<ICommandSandboxProvider>(), settings, rules,
+            new AgentReadScope(settings, locations, Log.Logger));
+        var effects = new FailingOnceEffects();
+        await policies.ObserveAsync(new HostScopeTarget(HostScopeKind.Session, Guid.NewGuid()), false, effects);
+        for (var wait = 0; wait < 50 && effects.Resumed < 1; wait++) await Task.Delay(100);
+
+        policies.ScheduleReconciliation();
+        for (var wait = 0; wait < 50 && effects.Resumed < 2; wait++) await Task.Delay(100);
+        Assert.Equal(2, effects.Resumed);
+        await policies.CloseMonitoringAsync();
     }
 }

@@ -260,8 +260,17 @@ internal sealed class SessionScopePolicies
                 foreach (var item in observed) copy.Add(item);
                 scopes = copy;
             }
-            await Authority.WaitForProcessReconciliationAsync().ConfigureAwait(false);
-            await effects.ResumeScopesAsync(scopes).ConfigureAwait(false);
+            try
+            {
+                await Authority.WaitForProcessReconciliationAsync().ConfigureAwait(false);
+                await effects.ResumeScopesAsync(scopes).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A failed pass is cleared too, so a later request starts a new one.
+                lock (gate) pass = null;
+                throw;
+            }
         }
     }
 
