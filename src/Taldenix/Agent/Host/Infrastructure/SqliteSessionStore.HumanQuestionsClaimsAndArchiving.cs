@@ -297,6 +297,8 @@ public sealed partial class SqliteSessionStore :
         var continuation = outcome is CompleteHumanQuestionOutcome &&
             !relatedQuestionTimeout.HasValue;
         var existing = await data.QueueInputs.AsNoTracking()
+            .Where(row => row.OwnerKind == queue.Session.OwnerKind
+                && row.OwnerId == queue.Session.OwnerId)
             .OrderBy(row => row.Position)
             .Select(row => (byte?)row.Kind).FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -323,9 +325,10 @@ public sealed partial class SqliteSessionStore :
                         ? 1 : 0))
             throw new InvalidOperationException(
                 "The complete outcome did not produce the exact close content.");
-        // For dispatch, resolved stays default, so answered below is null and timestamps fall back
-        // to now.
-        var resolved = outcome is CompleteHumanQuestionOutcome finalCompleted
+        // For dispatch, and for a completion that closes a timed-out related question, resolved
+        // stays default, so answered below is null and timestamps fall back to now.
+        var resolved = outcome is CompleteHumanQuestionOutcome finalCompleted &&
+            !relatedQuestionTimeout.HasValue
             ? completed.Single(transform =>
                 transform.Result.Answer is not null)
             : default;
