@@ -158,6 +158,28 @@ public sealed class MemorySessionStoreJobsTests
     }
 
     /// <summary>
+    /// An export writes each entity from its own pages of the service's export: an entity with no rows is
+    /// empty, and sessions that span two pages are all written, under sessions alone.
+    /// </summary>
+    [Fact]
+    public async Task AnExportWritesEachEntityFromItsOwnPages()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(AnExportWritesEachEntityFromItsOwnPages))) return;
+        await using var store = await Store.OpenAsync();
+        var sessions = await OpenAsync(store);
+        var project = await sessions.CreateProjectAsync(Home, "Main");
+        for (var i = 0; i <= Taldenix.Search.Service.Sessions.TranscriptStore.PageRows; i++)
+            await sessions.CreateSessionAsync(project.Id, $"Session {i}", Model);
+        var listed = (await sessions.ListSessionsAsync(project.Id, true)).Count;
+
+        using var export = new MemoryStream();
+        await ((MemorySessionStore)sessions).ExportAsync(export);
+        export.Position = 0;
+        var counts = await Taldenix.Agent.Host.Infrastructure.SessionExportFormat.ReadAsync(export, (_, _) => ValueTask.CompletedTask, false);
+        Assert.Equal((1L, (long)listed, 0L), (counts["projects"], counts["sessions"], counts["usageReceipts"]));
+    }
+
+    /// <summary>
     /// A question asked of the human is open for its plugin and draws the session's attention
     /// (unless that plugin is hidden); answered, it is queued once as the tool's return and no
     /// longer open.

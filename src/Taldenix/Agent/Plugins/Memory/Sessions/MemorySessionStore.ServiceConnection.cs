@@ -331,8 +331,8 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore,
         try
         {
             var pages = new List<(long Offset, Type Type)>();
-            // The first pass walks the whole export once and records, for each row type, the
-            // offset of the page where it first appears; a page with no rows records nothing.
+            // The first pass walks the whole export once and records each page's offset and row
+            // type (a page never mixes types); a page with no rows records nothing.
             for (long? at = 0; at is { } page;)
             {
                 var read = await this.ReadExportPageAsync(
@@ -345,19 +345,16 @@ public sealed partial class MemorySessionStore : ISessionStore, IUsageStore,
             async IAsyncEnumerable<object> ReadRowsAsync(
                 Type type, [EnumeratorCancellation] CancellationToken innerToken)
             {
-                // Single requires each row type to begin on exactly one page; the writer then
-                // streams that type from its start offset onward.
-                var offset = pages.Single(
-                    value => value.Type == type).Offset;
-                while (true)
+                // A row type streams from the pages recorded for it, in export order; a type with
+                // no rows has none and yields nothing.
+                foreach (var (offset, _) in pages.Where(
+                    value => value.Type == type))
                 {
                     var read = await this.ReadExportPageAsync(
                         export.ExportId, offset,
                         innerToken).ConfigureAwait(false);
                     foreach (var row in read.Rows)
                         yield return SessionRowWire.FromDto(row);
-                    if (read.NextOffset is not { } next) yield break;
-                    offset = next;
                 }
             }
 
