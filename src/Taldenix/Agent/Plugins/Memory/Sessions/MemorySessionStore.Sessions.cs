@@ -37,7 +37,7 @@ public sealed partial class MemorySessionStore : Taldenix.Agent.Host.Core.Sessio
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(session.Focus);
-        if (session.Focus.Length > ImportBatchRows) throw new ArgumentException("Session focus exceeds the responsibility paragraph limit.", nameof(session));
+        if (session.Focus.Length > 1000) throw new ArgumentException("Session focus exceeds the responsibility paragraph limit.", nameof(session));
         ArgumentOutOfRangeException.ThrowIfNegative(session.Revision);
         // ToArray gives the saved row its own arrays, so later changes to the caller's collections
         // do not affect what is encoded.
