@@ -185,7 +185,7 @@ internal sealed partial class TranscriptStore {
             // The first user node of the branch is skipped, and the remaining user prompts must
             // equal the supplied originals in order.
             if (!args.Originals.SequenceEqual(branch.Where(node => node.Kind == NodeKind.User).Skip(1).Select(App.NodeDto))) { throw Fail.Conflict("The project-discovery originals do not match its model branch."); }
-            int tail = branch.LastOrDefault() is { } replacementTail && await call.Row<OutputIndexRow>().AnyAsync(row => row.NodeId == replacementTail.Id, call.Token).ConfigureAwait(false) ? await call.Row<OutputIndexRow>().SumAsync(row => row.ResponseEstimatedTokens, call.Token).ConfigureAwait(false) : LlmTokenEstimator.Estimate(discovery.Content);
+            int tail = branch.LastOrDefault() is { } replacementTail && await call.Row<OutputIndexRow>().AnyAsync(row => row.NodeId == replacementTail.Id, call.Token).ConfigureAwait(false) ? await call.Row<OutputIndexRow>().Where(row => row.NodeId == replacementTail.Id).SumAsync(row => row.ResponseEstimatedTokens, call.Token).ConfigureAwait(false) : LlmTokenEstimator.Estimate(discovery.Content);
             discovery.Content = [];
             discovery.ResponseEstimatedTokens = tail;
             await call.Set<NodeRow>().AddRangeAsync(branch, call.Token).ConfigureAwait(false);
