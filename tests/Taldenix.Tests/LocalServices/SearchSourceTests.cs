@@ -146,4 +146,37 @@ public sealed class SearchSourceTests
         Assert.True(listed.Error is null, listed.Error?.ToString());
         Assert.Equal(source, Assert.Single(listed.Value!.Sources).Registration.SourceId);
     }
+
+    /// <summary>
+    /// Two problems reported at once for one source (a watch problem whose write is slow, then a
+    /// store problem) leave the store with the reason shown, the store one, not the slower write's.
+    /// </summary>
+    [Fact]
+    public async Task ConcurrentProblemsLeaveTheShownReasonStored()
+    {
+        if (await ServiceScope.RanUnprivilegedAsync(nameof(ConcurrentProblemsLeaveTheShownReasonStored))) return;
+        using var scope = new ServiceScope();
+        await using var store = await PostgreSqlStore.StartAsync(Path.Combine(scope.Root, "store"), default);
+        var hold = new AsyncLocal<ManualResetEventSlim?>();
+        using var entered = new ManualResetEventSlim();
+        using var gate = new ManualResetEventSlim();
+        var contexts = new MemoryDbContextFactory(() =>
+        {
+            if (hold.Value is { } held) { entered.Set(); held.Wait(); }
+            return new(() => store.DataSource, false);
+        });
+        await new SearchStoreInitializer(contexts).InitializeAsync(Guid.NewGuid());
+        var id = Guid.NewGuid();
+        await using (var command = store.DataSource.CreateCommand($"INSERT INTO memory.sources(id, name, draft, kind, exclusions, revision, availability) VALUES ('{id}', 'notes', false, 1, '{{}}', 1, 0)"))
+            await command.ExecuteNonQueryAsync();
+        var problems = new SourceProblems(new SourceWrites(new StoreDatabase(contexts)));
+        var watch = Task.Run(() => { hold.Value = gate; return problems.SetAsync(id, SourceProblems.WatchKey, "Watch lost.", default); });
+        entered.Wait();
+        var storeProblem = problems.SetAsync(id, SourceProblems.StoreKey, "Store lost.", default);
+        await Task.WhenAny(storeProblem, Task.Delay(1000));
+        gate.Set();
+        await Task.WhenAll(watch, storeProblem);
+        await using (var command = store.DataSource.CreateCommand($"SELECT unavailablereason FROM memory.sources WHERE id = '{id}'"))
+            Assert.Equal("Store lost.", await command.ExecuteScalarAsync());
+    }
 }

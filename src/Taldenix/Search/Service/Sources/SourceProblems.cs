@@ -8,6 +8,7 @@ internal sealed class SourceProblems
 	internal const string StoreKey = "store";
 
 	private readonly object _gate;
+	private readonly SemaphoreSlim _writing = new( 1, 1 );
 	/// <summary>
 	/// Ordinal sorting makes the shown reason the one whose key sorts first, so "store" wins over
 	/// "watch" when both are set.
@@ -26,7 +27,9 @@ internal sealed class SourceProblems
 	internal async Task SetAsync( Guid sourceId, string key, string? reason, CancellationToken cancellationToken )
 	{
 		string? shown;
-		// The lock is released before the await, so the write runs outside it.
+		// Calls run one at a time, so the store is written in the order the shown reasons were
+		// chosen. The lock is released before the await, so the write runs outside it.
+		await _writing.WaitAsync( cancellationToken ).ConfigureAwait( false );
 		lock( _gate )
 		{
 			if( !_reasons.TryGetValue( sourceId, out var current ) )
@@ -47,6 +50,7 @@ internal sealed class SourceProblems
 			// The store is written only when the shown reason changes, including a change to none.
 			if( _shown.TryGetValue( sourceId, out var previous ) && previous == shown )
 			{
+				_writing.Release();
 				return;
 			}
 
@@ -66,6 +70,10 @@ internal sealed class SourceProblems
 			}
 
 			throw;
+		}
+		finally
+		{
+			_writing.Release();
 		}
 	}
 
