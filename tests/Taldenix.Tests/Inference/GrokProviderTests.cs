@@ -65,4 +65,15 @@ public sealed class GrokProviderTests
         var request = new LlmStructuredOutputRequest { Name = "answer", Schema = schema.RootElement };
         Assert.Equal(LlmStructuredOutputEnforcement.ProviderJsonObject, XaiSchemaLimits.ResolveEnforcement(request, new LlmProviderCapabilities()));
     }
+
+    [Theory]
+    [InlineData("out of credits, see account 42")]
+    [InlineData("""{"code":"billing","detail":"account 42"}""")]
+    public async Task WithoutTheDiagnosticBodyAnEntitlementFailureWithNoMessageCarriesOnlyTheFallback(string body)
+    {
+        using var response = new HttpResponseMessage(System.Net.HttpStatusCode.PaymentRequired) { Content = new StringContent(body) };
+        var error = await Assert.ThrowsAsync<Taldenix.Inference.Common.InferenceException>(() => XaiErrorClassifier.ThrowIfUnsuccessfulAsync(response, diagnosticBody: false));
+        Assert.DoesNotContain("account 42", error.Message);
+        Assert.Equal("Provider rejected the request", Assert.IsType<LlmProviderException>(error.InnerException).SanitizedResponseBody);
+    }
 }
