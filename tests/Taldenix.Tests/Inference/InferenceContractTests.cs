@@ -102,4 +102,14 @@ public sealed class InferenceContractTests
         Assert.Equal("pro", read.Plan);
         Assert.Equal(0.5, Assert.Single(read.Quotas).RemainingFraction);
     }
+
+    /// <summary>Realtime metadata left out reads back as an empty map, never null, however it is set.</summary>
+    [Fact]
+    public void RealtimeMetadataLeftOutIsEmpty()
+    {
+        var response = new Taldenix.Inference.Common.Realtime.RealtimeResponseEvent(new(), "done", null, null, null);
+        Assert.Empty(response.Metadata);
+        Assert.Empty((response with { Metadata = null! }).Metadata);
+        Assert.Empty(new Taldenix.Inference.Common.Realtime.RealtimeResponseOptions().Metadata);
+    }
 }

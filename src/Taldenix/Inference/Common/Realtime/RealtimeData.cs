@@ -34,10 +34,10 @@ internal static class RealtimeData
         return value.Select(Defined).ToFrozenSet();
     }
     /// <summary>
-    /// Null stays null. The source comparer is replaced by ordinal matching. A null key or value
-    /// throws, and so do keys that become equal under ordinal comparison.
+    /// Null becomes an empty map. The source comparer is replaced by ordinal matching. A null key or
+    /// value throws, and so do keys that become equal under ordinal comparison.
     /// </summary>
-    internal static IReadOnlyDictionary<string, string>? Map(IReadOnlyDictionary<string, string>? value)
-        => value is null ? null
+    internal static IReadOnlyDictionary<string, string> Map(IReadOnlyDictionary<string, string>? value)
+        => value is null ? ReadOnlyDictionary<string, string>.Empty
         : new ReadOnlyDictionary<string, string>(value.ToDictionary(pair => Required(pair.Key), pair => Required(pair.Value), StringComparer.Ordinal));
 }
