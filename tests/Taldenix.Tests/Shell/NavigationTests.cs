@@ -130,4 +130,12 @@ public sealed class NavigationTests
         await SidebarOrderSurface.DropAsync(sessions, commands, notifications, new SidebarOrderItem(SidebarOrderKind.Session, first, project.Id), second, SidebarDropPlacement.Before);
         Assert.Equal(["move to 0"], calls);
     });
+
+    /// <summary>A fresh sidebar state, before any tab is chosen or any reconcile, is on the projects tab.</summary>
+    [Fact]
+    public void A_fresh_sidebar_state_selects_the_projects_tab()
+    {
+        using var state = new ProjectSidebarState(null!, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+        Assert.Equal("projects", state.TabKey);
+    }
 }

@@ -48,9 +48,9 @@ public sealed record SessionAccessDraft(System.Guid SessionId, ImmutableArray<st
 public sealed record NavigationViewState
 {
     /// <summary>
-    /// Starts empty rather than null, so views can bind to it before any agent name is known.
+    /// The agent whose tab is selected, or null for the projects tab (so a fresh state shows all projects).
     /// </summary>
-    public string AgentName { get; init; } = string.Empty;
+    public string? AgentName { get; init; }
 
     /// <summary>The project whose flyout is open, or null for none.</summary>
     public System.Guid? FlyoutProjectId { get; init; }
