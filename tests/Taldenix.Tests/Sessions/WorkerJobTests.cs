@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Plugins;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Sdk;
 using Taldenix.Tests.Shell;
@@ -26,5 +28,26 @@ public sealed class WorkerJobTests
         var outcome = worker?.Turns[^1].Outcome;
         Assert.True(outcome?.State == InputRunOutcome.Completed, $"{outcome?.State}: {outcome?.Response} {outcome?.Diagnostic} {worker?.Diagnostic}");
         Assert.Contains("look into the parser", outcome!.Response);
+    });
+
+    /// <summary>A project's conversation awaits the workers of its own project only, not those of another project.</summary>
+    [Fact]
+    public Task A_project_conversation_awaits_only_its_own_projects_workers() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var other = await sessions.AddProjectAsync(new ProjectCreate("Other", Directory.CreateTempSubdirectory("sessions-project-").FullName, [],
+            DefaultModel: bootstrap.Model)).WaitAsync(TimeSpan.FromSeconds(60));
+        var workerId = await sessions.StartBackgroundWorkerAsync("taldenix.workers",
+            new BackgroundWorkerRequest(session.Id, "look into the parser", Model: bootstrap.Model.Route)).WaitAsync(TimeSpan.FromSeconds(60));
+        var awaited = await bootstrap.Provider.GetRequiredService<CoreServiceRouter>().Get<ICoreSessions>(SessionsRole.Id).InvokeAsync(async (service, token) =>
+        {
+            var manager = (SessionManager)service;
+            Guid Conversation(Guid projectId) => manager.Projects.Single(project => project.Id == projectId).SessionId;
+            return (Own: (await manager.ReadActivityAsync(new ConversationOwner(Conversation(bootstrap.Project.Id)), token))!.Awaiting,
+                Other: (await manager.ReadActivityAsync(new ConversationOwner(Conversation(other.Id)), token))!.Awaiting);
+        }).AsTask().WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Contains(awaited.Own, work => work.Id == workerId);
+        Assert.Empty(awaited.Other);
     });
 }

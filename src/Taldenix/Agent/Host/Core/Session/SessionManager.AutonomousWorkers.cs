@@ -225,7 +225,7 @@ public sealed partial class SessionManager
                 using (var scope = roster.Gate.EnterScope())
                     scoped = roster.Sessions.Values
                         .Where(session => session.Kind ==
-                            ConversationKind.Worker)
+                            ConversationKind.Worker && session.ProjectId == owner.ProjectId)
                         .Select(session => session.Id)
                         .ToArray();
                 var work = new List<AwaitedWork>();
