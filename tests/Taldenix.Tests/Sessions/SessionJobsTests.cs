@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Taldenix.Agent.Host.Core.Agent;
 using Taldenix.Agent.Host.Core.Session;
 using Taldenix.Agent.Plugin;
 using Taldenix.Agent.Sdk;
@@ -192,6 +193,27 @@ public sealed class SessionJobsTests
         await sessions.EnqueuePromptAsync(fork.Id, new PromptInput("parse the footer", [])).WaitAsync(Wait);
         await bootstrap.TranscriptEntryAsync(new ConversationOwner(fork.Id), entry => entry.Role != "user" && entry.Text == "parse the footer");
         Assert.DoesNotContain(await TranscriptAsync(bootstrap, fork.Id), entry => entry.Text == "parse the header");
+    });
+
+    /// <summary>
+    /// The processes a session's conversation started, in its scope (as its shell tool does) or in none, are listed among
+    /// that session's background resources.
+    /// </summary>
+    [Fact]
+    public Task The_processes_a_session_started_are_listed_as_its_background_resources() => UiSession.Run(async () =>
+    {
+        await using var bootstrap = await SessionsBootstrap.StartAsync();
+        var (sessions, session) = (bootstrap.Sessions, bootstrap.Session);
+        var processes = bootstrap.Provider.GetRequiredService<ICommandSandboxProvider>();
+        foreach (var scope in new[] { new HostScopeTarget(HostScopeKind.Session, session.Id), null })
+            await processes.StartAsync(new SandboxProcessRequest("sleep", ["30"], bootstrap.Project.WorkingDirectory,
+                new ExecutionPolicy(PermissionMode.ReadWrite, default, false, []), Scope: scope),
+                new ResourceOwner("taldenix.tests", null, new ConversationOwner(session.Id), null), TimeSpan.FromSeconds(1)).WaitAsync(Wait);
+        IReadOnlyList<BackgroundResourceSnapshot> listed = [];
+        for (var wait = 0; wait < 100 && listed.Count < 2; wait++, await Task.Delay(100))
+            listed = [.. (await sessions.ListBackgroundResourcesAsync().WaitAsync(Wait)).Resources.Where(resource => resource.Key is CoreProcessKey)];
+        Assert.Equal([session.Id, session.Id], listed.Select(resource => resource.SessionId));
+        Assert.Equal(2, (await sessions.ListBackgroundResourcesAsync(session.Id).WaitAsync(Wait)).Resources.Count(resource => resource.Key is CoreProcessKey));
     });
 
     private static async Task<IReadOnlyList<TranscriptEntry>> TranscriptAsync(SessionsBootstrap bootstrap, Guid sessionId) =>

@@ -18,16 +18,16 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // Only a project scope gives a project id here. A session scope leaves it null until a
             // reported resource fills it in.
             var projectId = scope is { Kind: HostScopeKind.Project } ? scope.Id : null as Guid?;
-            var scopedSession = scope?.Kind == HostScopeKind.Session
+            var scopedSession = scope?.Kind == HostScopeKind.Worker
                 ? roster.Sessions.GetValueOrDefault(scope.Id)
                 : null;
             // A session-scoped process reports the scope id. Otherwise the value comes from the
-            // session found through the process owner's conversation; a missing owner looks up
-            // Guid.Empty and yields null.
+            // scope's worker or the session found through the process owner's conversation; a
+            // missing owner looks up Guid.Empty and yields null.
             Guid? sessionId = scope?.Kind == HostScopeKind.Session
                 ? scope.Id
-                : scopedSession?.ProjectId
-                  ?? roster.Sessions.GetValueOrDefault(process.Owner.Conversation?.Id ?? Guid.Empty)?.ProjectId;
+                : scopedSession?.Id
+                  ?? roster.Sessions.GetValueOrDefault(process.Owner.Conversation?.Id ?? Guid.Empty)?.Id;
             var reported = current.Resources.FirstOrDefault(resource =>
                 resource.Key == new CoreProcessKey(process.Id));
             // Values from the reported resource override the ones derived from the scope; the
@@ -46,10 +46,10 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             resources.Add(new BackgroundResourceSnapshot(
                 new CoreProcessKey(process.Id),
                 process.Owner,
-                sessionId,
                 projectId,
+                sessionId,
                 origin,
-                scope?.Kind == HostScopeKind.Session ? new CoreWorkerKey(scope.Id) : null,
+                scope?.Kind == HostScopeKind.Worker ? new CoreWorkerKey(scope.Id) : null,
                 "process",
                 catalogItem.Executable,
                 state,
