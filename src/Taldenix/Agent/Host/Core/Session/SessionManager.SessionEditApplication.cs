@@ -54,6 +54,7 @@ public sealed partial class SessionManager : ICoreSessions, IAsyncDisposable, IC
             // not as it was when the edit was queued.
             edit = await PrepareSessionEditAsync(before, onlyUnnamed, edit, initializeModel, unusable, removedWorkspace, cancellationToken).ConfigureAwait(false);
             (result, modelChanged) = await ApplySessionEditNowAsync(sessionId, requiredRuntime, expectedRevision, onlyUnnamed, edit, guardGrants, DiscardedRunConversation.Never, cancellationToken).ConfigureAwait(false);
+            lock (roster.Gate) view = observations.SessionView(sessionId);
         }, reason => completion.TrySetException(new OperationCanceledException($"Session job was cancelled: {reason}")), completion);
 
         await completion.Task.ConfigureAwait(false);
